@@ -16,6 +16,11 @@ public partial class DeviceChannel : IDisposable
     public DeviceChannelStream y;
     public DeviceChannelStream l;
 
+    /// <summary>
+    /// The SSH connection that the channel was opened on.
+    /// </summary>
+    public SshConnectionInfo Connection => _transport.Connection;
+
     internal DeviceChannel(FileSystemProvider transport, IntPtr handle)
     {
         _transport = transport;

@@ -26,6 +26,11 @@ public partial class FileSystemProvider
 	public ILogger Logger;
 
 	/// <summary>
+	/// The connection whose channel session this is (SshConnectionInfo.ChannelSession).
+	/// </summary>
+	public SshConnectionInfo Connection;
+
+	/// <summary>
 	/// Some servers drop PTY requests that come too close to each other: the minimal delay between
 	/// two requests, and the delay after each request, in milliseconds.
 	/// </summary>

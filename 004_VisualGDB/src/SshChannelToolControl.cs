@@ -82,7 +82,7 @@ public class SshChannelToolControl : TerminalHostBase
 
 			CommandRunner2 helper = AppHost.ActionRunner.Connections.Connect(this.HostSettings, ConnectionMode.Terminal, null) ?? throw new Exception("Failed to connect to target");
 			m_Session = (helper.target as FileSystemHost)?.Connection ?? throw new Exception("Failed to obtain the SSH session");
-			m_LogFile = (helper.target as FileSystemHost)?.LogFile?.FileName;
+			m_LogFile = (helper.target as FileSystemHost)?.Connection.Settings.FileName;
 			m_Helper = helper;
 			m_Session.ConnectionLost += OnDisconnected;
 			return m_Session;
@@ -311,7 +311,7 @@ public class SshChannelToolControl : TerminalHostBase
 						}
 
 						return 0;
-					}, "Starting X Server", ErrorHandler.CanAbort, new string[] { "Starting X Server..." });
+					}, "Starting X Server", default(Dravidor.GUI.Portable.Legacy.ErrorHandler), new string[] { "Starting X Server..." });
 
 				return controller.SuccessfulSocket ?? throw new Exception(controller.ErrorText ?? "Failed to connect to X server");
 			}
@@ -364,7 +364,7 @@ public class SshChannelToolControl : TerminalHostBase
 			m_Decoder = new ChannelDecoder();
 			newChannel.DataReceived += OnChannelOutput;
 			newChannel.IsOpen = true;
-			newChannel.ResizePty(((SessionInfo)terminalEmulatorControl1.Emulator).Buffer.DisplayWidth, ((SessionInfo)terminalEmulatorControl1.Emulator).Buffer.DisplayHeight, 0, 0);
+			newChannel.ResizePty(terminalEmulatorControl1.Emulator.Buffer.DisplayWidth, terminalEmulatorControl1.Emulator.Buffer.DisplayHeight, 0, 0);
 			AttachX11Forwarder(newChannel, this);
 		}
 
@@ -399,7 +399,7 @@ public class SshChannelToolControl : TerminalHostBase
 	void OnStatusTextChanged(object sender, EventArgs e)
 	{
 		toolStripLabel1.Visible = true;
-		toolStripLabel1.Text = ((SessionInfo)terminalEmulatorControl1.Emulator).StatusText;
+		toolStripLabel1.Text = terminalEmulatorControl1.Emulator.StatusText;
 	}
 
 	/// <summary>
@@ -504,8 +504,8 @@ public class SshChannelToolControl : TerminalHostBase
 	{
 		try
 		{
-			DirectoryDialog ctrl = new DirectoryDialog(_HostState.GetSession(), false);
-			ctrl.BaseDirectory = _HostState.localFolder;
+			var ctrl = new DravidorWindowsIntegration.UploadOrDownloadDirectoryForm(_HostState.GetSession(), false);
+			ctrl.LocalDirectoryName = _HostState.localFolder;
 			ControlWithMargins(ctrl);
 			ctrl.Show();
 		}
@@ -519,8 +519,8 @@ public class SshChannelToolControl : TerminalHostBase
 	{
 		try
 		{
-			DirectoryDialog ctrl = new DirectoryDialog(_HostState.GetSession(), true);
-			ctrl.BaseDirectory = _HostState.localFolder;
+			var ctrl = new DravidorWindowsIntegration.UploadOrDownloadDirectoryForm(_HostState.GetSession(), true);
+			ctrl.LocalDirectoryName = _HostState.localFolder;
 			ControlWithMargins(ctrl);
 			ctrl.Show();
 		}
@@ -946,7 +946,7 @@ public class SshChannelToolControl : TerminalHostBase
 		this.terminalEmulatorControl1.BackColor = System.Drawing.Color.Black;
 		this.terminalEmulatorControl1.BellMode = ManagedLibSSH2.Settings.BeepMode.None;
 		this.terminalEmulatorControl1.WaveFilePath = null;
-		this.terminalEmulatorControl1.CursorColor = System.Drawing.Color.White;
+		this.terminalEmulatorControl1.TextColor = System.Drawing.Color.White;
 		this.terminalEmulatorControl1.DirectKeyInput = false;
 		this.terminalEmulatorControl1.HighlightBounds = new System.Drawing.Rectangle(0, 0, 0, 0);
 		this.terminalEmulatorControl1.ColumnMode = true;
@@ -967,14 +967,10 @@ public class SshChannelToolControl : TerminalHostBase
 		this.terminalEmulatorControl1.Name = "terminalEmulatorControl1";
 		this.terminalEmulatorControl1.NewLineText = null;
 		this.terminalEmulatorControl1.OverwriteMode = false;
-		this.terminalEmulatorControl1.NotificationsSuppressed = true;
-		this.terminalEmulatorControl1.FirstVisibleLine = true;
 		this.terminalEmulatorControl1.CenteredMode = false;
 		this.terminalEmulatorControl1.Size = new System.Drawing.Size(862, 338);
-		this.terminalEmulatorControl1.WordWrap = false;
 		this.terminalEmulatorControl1.TabIndex = 15;
 		this.terminalEmulatorControl1.TabSize = 4;
-		this.terminalEmulatorControl1.Modified = false;
 		this.terminalEmulatorControl1.Visible = false;
 		this.terminalEmulatorControl1.VerticalScrollVisible = true;
 		this.terminalEmulatorControl1.UiInvoker = this.threadRunner1;

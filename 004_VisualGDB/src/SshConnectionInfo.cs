@@ -34,6 +34,12 @@ public class SshConnectionInfo : IDisposable
 	/// </summary>
 	public FileSystemProvider.PtyTiming PtyTiming;
 
+	/// <summary>
+	/// Opens the local connection that an X11 channel of this connection is forwarded to (the SSH
+	/// console hands in one that finds or starts the X server); null when none was handed in.
+	/// </summary>
+	public Func<TcpClient> CreateTcpClient;
+
 	int _Users;
 	DateTime _LastUsed = DateTime.Now;
 
@@ -365,7 +371,7 @@ public class SshConnectionInfo : IDisposable
 		}
 		// Non-blocking from the start: RunBlocking waits for the socket itself.
 		Libssh2Native.libssh2_session_set_blocking(session, 0);
-		var provider = new FileSystemProvider(session, socket);
+		var provider = new FileSystemProvider(session, socket) { Connection = this };
 		provider.MinimumPtyRequestInterval = PtyTiming?.MinimalDelay ?? 0;
 		provider.ExtraPtyRequestDelay = PtyTiming?.ExtraDelay ?? 0;
 		try

@@ -1135,7 +1135,7 @@ namespace SmarTTY.GUI.Backend
 					var session = _Controller.ActiveSession;
 					if (session == null)
 						throw new Exception("No session active");
-					var dlg = new UploadOrDownloadDirectoryForm((SSHSession)session.Session, false) { LocalDirectoryName = _Controller.Settings.DefaultDownloadDirectory };
+					var dlg = new UploadOrDownloadDirectoryForm(((SSHSession)session.Session).Connection, false) { LocalDirectoryName = _Controller.Settings.DefaultDownloadDirectory };
 					dlg.FormClosed += Frm_FormClosed;
 					dlg.Show();
 				}
@@ -1166,7 +1166,7 @@ namespace SmarTTY.GUI.Backend
 					var session = _Controller.ActiveSession;
 					if (session == null)
 						throw new Exception("No session active");
-					var dlg = new UploadOrDownloadDirectoryForm((SSHSession)session.Session, true) { LinuxDirectoryName = _Controller.Settings.DefaultUploadDirectory };
+					var dlg = new UploadOrDownloadDirectoryForm(((SSHSession)session.Session).Connection, true) { LinuxDirectoryName = _Controller.Settings.DefaultUploadDirectory };
 					dlg.FormClosed += Frm_FormClosed;
 					dlg.Show();
 				}

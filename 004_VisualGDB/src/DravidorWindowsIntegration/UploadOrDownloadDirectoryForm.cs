@@ -4,7 +4,6 @@ using System.IO;
 using System.Threading;
 using System.Windows.Forms;
 using ManagedLibSSH2;
-using SmarTTY.GUI.Backend;
 
 namespace DravidorWindowsIntegration
 {
@@ -14,7 +13,7 @@ namespace DravidorWindowsIntegration
 	/// </summary>
 	public class UploadOrDownloadDirectoryForm : Form
 	{
-		readonly SSHSession _Session;
+		readonly SshConnectionInfo _Connection;
 		public readonly bool Upload;
 		readonly TextBox _Local = new TextBox { Dock = DockStyle.Fill };
 		readonly TextBox _Remote = new TextBox { Dock = DockStyle.Fill };
@@ -23,9 +22,9 @@ namespace DravidorWindowsIntegration
 		volatile bool _Cancel;
 		Thread _Thread;
 
-		public UploadOrDownloadDirectoryForm(SSHSession session, bool upload)
+		public UploadOrDownloadDirectoryForm(SshConnectionInfo connection, bool upload)
 		{
-			_Session = session;
+			_Connection = connection;
 			Upload = upload;
 			Text = upload ? "Upload a directory" : "Download a directory";
 			ClientSize = new Size(520, 130);
@@ -101,7 +100,7 @@ namespace DravidorWindowsIntegration
 		int UploadTree(string localDir, string remoteParent)
 		{
 			string remoteDir = remoteParent + "/" + Path.GetFileName(localDir.TrimEnd('\\', '/'));
-			var connection = _Session.Connection;
+			var connection = _Connection;
 			connection.CreateDirectory(remoteDir);
 			int count = 0;
 			foreach (var file in Directory.GetFiles(localDir))
@@ -128,7 +127,7 @@ namespace DravidorWindowsIntegration
 			string localDir = Path.Combine(localParent, UnixPath.GetFileName(remoteDir));
 			Directory.CreateDirectory(localDir);
 			int count = 0;
-			foreach (var entry in _Session.Connection.ListDirectory(remoteDir))
+			foreach (var entry in _Connection.ListDirectory(remoteDir))
 			{
 				if (_Cancel)
 					return count;
@@ -139,7 +138,7 @@ namespace DravidorWindowsIntegration
 				else if (entry.IsRegularFile)
 				{
 					ReportStatus(entry.FullName);
-					using (var source = _Session.Connection.OpenSFTPStream(entry.FullName))
+					using (var source = _Connection.OpenSFTPStream(entry.FullName))
 					using (var dest = File.Create(Path.Combine(localDir, entry.Name)))
 						source.CopyTo(dest);
 					count++;
