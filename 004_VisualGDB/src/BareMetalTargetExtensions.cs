@@ -22,9 +22,9 @@ internal class EspIdfMainItem : StaticLibraryItem, IImageSelectable
 	private IdfProjectConfig projectConfig;
 
 	public EspIdfMainItem(EspIdfCMakeProjectModel parent, IdfProjectConfig config)
-		: base(parent, config.MainTarget ?? throw new Exception("Missing main ESP-IDF target"), false)
+		: base(parent, config.ExecutableTarget ?? throw new Exception("Missing main ESP-IDF target"), false)
 	{
-		idfTarget = new StaticLibraryItem(parent, config.BuildTarget, false);
+		idfTarget = new StaticLibraryItem(parent, config.MainComponent, false);
 		IsSingleGroup = true;
 		projectConfig = config;
 		IconIndex = VisualGDB.CMakeClient.CMakeImageIndex.Espressif;
@@ -32,6 +32,12 @@ internal class EspIdfMainItem : StaticLibraryItem, IImageSelectable
 		// leaves the default name.
 		UpdateFilter(config);
 	}
+
+	/// <summary>
+	/// The item of the main component, whose children the main node shows inline; the project's
+	/// target list names it in place of the main node.
+	/// </summary>
+	public StaticLibraryItem MainComponentItem => idfTarget;
 
 	public override bool CanRename() => true;
 
@@ -43,19 +49,19 @@ internal class EspIdfMainItem : StaticLibraryItem, IImageSelectable
 		ShortName = newName;
 	}
 
-	public override FileLocation Value2 => new FileLocation(((CMakeProjectModel)project).MainCMakeFile);
+	public override FileLocation Value2 => new FileLocation(System.IO.Path.Combine(projectConfig.SourceDirectory, "CMakeLists.txt"));
 
-	protected override void AddSettingsPages(List<SourceFileItem> pages)
+	protected override void AddSettingsPages(List<PropertyPageEntry> pages)
 	{
 		base.AddSettingsPages(pages);
 		// RemoveAt with i-- steps back so the element shifted into slot i is not skipped.
 		for (int i = 0; i < pages.Count; i++)
 		{
-			if (pages[i].Content is CMakeTargetItem.TargetDebugSettingsObject)
+			if (pages[i].Page is CMakeTargetItem.TargetDebugSettingsObject)
 				pages.RemoveAt(i--);
 		}
 		// Solution-level pages go before all target pages.
-		pages.InsertRange(0, project.GetSolutionExplorerItems());
+		pages.InsertRange(0, project.CreateSolutionExplorerWrappers());
 	}
 
 	public override bool UpdateFilter(object projectImportEntity)
@@ -66,15 +72,15 @@ internal class EspIdfMainItem : StaticLibraryItem, IImageSelectable
 		if (config == null)
 			return false;
 		projectConfig = config;
-		if (config.MainTarget == null || config.BuildTarget == null)
+		if (config.ExecutableTarget == null || config.MainComponent == null)
 			return false;
 
 		// The build-target item is updated first, and the main target is not evaluated if that
 		// fails.
-		if (!idfTarget.UpdateFilter(config.BuildTarget) || !base.UpdateFilter(config.MainTarget))
+		if (!idfTarget.UpdateFilter(config.MainComponent) || !base.UpdateFilter(config.ExecutableTarget))
 			return false;
 
-		ShortName = PathUtil2.Canonicalize(config.MainTarget.Configuration.name);
+		ShortName = PathUtil2.Canonicalize(config.ExecutableTarget.RawModel.name);
 		return true;
 	}
 
@@ -106,7 +112,7 @@ internal class EspIdfMainItem : StaticLibraryItem, IImageSelectable
 			if (table.Csv != null && !Path.IsPathRooted(table.Csv))
 			{
 				if (table.Layout == PartitionLayout.Custom)
-					table.Csv = Path.Combine(config.ProjectDirectory, table.Csv);
+					table.Csv = Path.Combine(config.SourceDirectory, table.Csv);
 				else
 					table.Csv = NativePath.CombineAll(new string[] { config.IdfPath, "components", "partition_table", table.Csv });
 			}
@@ -128,13 +134,13 @@ internal class EspIdfMainItem : StaticLibraryItem, IImageSelectable
 		nodes = new IIdentifiable[] { projectConfig.SdkConfigNode, projectConfig.ComponentsNode }
 			.Concat(idfTarget.GetChildNodes(false))
 			.Concat(new IIdentifiable[] { CreatePartitionTable(), projectConfig.ExtrasNode })
-			.Concat(project.GetExtraProjectSections())
+			.Concat(project.GetSourceProviders())
 			.WhereNotNull();
 	}
 
 	public void SetEspressifImage(bool highlighted)
 	{
-		IconIndex = highlighted ? VisualGDB.CMakeClient.CMakeImageIndex.EspressifHighlighted : VisualGDB.CMakeClient.CMakeImageIndex.EspressifDefault;
+		IconIndex = highlighted ? VisualGDB.CMakeClient.CMakeImageIndex.Espressif : VisualGDB.CMakeClient.CMakeImageIndex.EspressifError;
 	}
 
 	protected override CMakeTargetItem.TargetItemNode CreateNode()
@@ -161,15 +167,15 @@ internal class EspIdfMainItem : StaticLibraryItem, IImageSelectable
 					case CommandId.StopBuild:
 						// Stop is offered only during a build. Build, debug and run are blocked
 						// while building, and Rebuild needs the Ready state.
-						return cmakeProject.LoadState.Mode == NodeMode.Loading;
+						return Project.LoadState.Mode == NodeMode.Loading;
 					case CommandId.CollapseAll:
 						return true;
 					case CommandId.Build:
 					case CommandId.StartDebugging:
 					case CommandId.StartWithoutDebugging:
-						return cmakeProject.LoadState.Mode != NodeMode.Loading;
+						return Project.LoadState.Mode != NodeMode.Loading;
 					case CommandId.Rebuild:
-						return cmakeProject.LoadState.Mode == NodeMode.Loaded;
+						return Project.LoadState.Mode == NodeMode.Loaded;
 				}
 			}
 			else if (command is ProjectTreeCommand command2)
@@ -185,27 +191,27 @@ internal class EspIdfMainItem : StaticLibraryItem, IImageSelectable
 				switch (id)
 				{
 					case CommandId.StopBuild:
-						cmakeProject.CancelRunningBuild();
+						Project.Stop();
 						return;
 					case CommandId.Build:
-						cmakeProject.StartBuildAction(CMakeProject.BuildAction.Build, null);
+						Project.StartBuildAction(CMakeProject.BuildAction.Build, null);
 						return;
 					case CommandId.Rebuild:
-						cmakeProject.StartBuildAction(CMakeProject.BuildAction.Rebuild, null);
+						Project.StartBuildAction(CMakeProject.BuildAction.Rebuild, null);
 						return;
 					case CommandId.CollapseAll:
 						// The returned object is disposed at once, so only the collapse itself is
 						// kept.
-						AppHost.ActionRunner.ActiveSession?.SetExpansionMode(NodeExpansionMode.Collapsed, true)?.Dispose();
+						AppHost.ActionRunner.ActiveSession?.CreateOutputSink(NodeExpansionMode.Collapsed, true)?.OnFinished();
 						return;
 					case CommandId.StartDebugging:
 					case CommandId.StartWithoutDebugging:
-						cmakeProject.LaunchDebugSession(id == CommandId.StartDebugging, null);
+						Project.LaunchDebugSession(Project.ActiveConfiguration, false, id == CommandId.StartDebugging, null);
 						return;
 					case CommandId.AddResourceDirectory:
 						// Resource directories are added to the IDF build target, not to the main
 						// target.
-						cmakeProject.EditManager.AddResourceDirectory(mainItem.idfTarget.Target);
+						Project.EditManager.AddResourceDirectory(mainItem.idfTarget.Target);
 						return;
 				}
 			}
@@ -229,8 +235,8 @@ internal class ComponentGroupItem : FolderItemBase<ComponentInfo>
 	public ComponentGroupItem(EspIdfCMakeProjectModel parent, ComponentInfo info)
 		: base(parent,
 			info.Name,
-			info.Type == VisualGDB.ExternalProjectSubsystems.Embedded.ESPIDF.CMake.TargetType.OtherTarget ? VisualGDB.CMakeClient.CMakeImageIndex.TargetFolder : VisualGDB.CMakeClient.CMakeImageIndex.ComponentFolder,
-			info.Type == VisualGDB.ExternalProjectSubsystems.Embedded.ESPIDF.CMake.TargetType.OtherTarget ? VisualGDB.CMakeClient.CMakeImageIndex.TargetFolderOpen : VisualGDB.CMakeClient.CMakeImageIndex.ComponentFolderOpen,
+			info.Type == VisualGDB.ExternalProjectSubsystems.Embedded.ESPIDF.CMake.TargetType.OtherTarget ? VisualGDB.CMakeClient.CMakeImageIndex.Folder_Gear_Closed : VisualGDB.CMakeClient.CMakeImageIndex.Folder_Package_Closed,
+			info.Type == VisualGDB.ExternalProjectSubsystems.Embedded.ESPIDF.CMake.TargetType.OtherTarget ? VisualGDB.CMakeClient.CMakeImageIndex.Folder_Gear_Open : VisualGDB.CMakeClient.CMakeImageIndex.Folder_Package_Open,
 			info)
 	{
 		Path2 = new BrowseSettings(info.UniqueID);
@@ -300,7 +306,7 @@ internal class ComponentGroupItem : FolderItemBase<ComponentInfo>
 				{
 					// Adding new or existing components is enabled only on custom-component
 					// groups.
-					if (owner.Data.Type == VisualGDB.ExternalProjectSubsystems.Embedded.ESPIDF.CMake.TargetType.CustomComponent)
+					if (owner.UnderlyingObject.Type == VisualGDB.ExternalProjectSubsystems.Embedded.ESPIDF.CMake.TargetType.CustomComponent)
 						return true;
 					return false;
 				}

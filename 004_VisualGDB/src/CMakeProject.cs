@@ -84,11 +84,11 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         var cmake = (b.Build as CMakeBuildSubsystemSettings)?.ProjectModeSettings;
         var android = cmake?.AndroidExtension;
         if (android != null)
-            return new bh1(a, b, android);
+            return new AndroidNdkProject(a, b, android);
 
         var esp = cmake?.ESPIDFExtension;
         if (esp != null)
-            return new EspIdfCMakeSubsystem(a, b, esp);
+            return new EspIdfCMakeProjectModel(a, b, esp);
 
         var nrf = cmake?.NRFConnectExtension;
         if (nrf != null)
@@ -96,6 +96,26 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
         return new CMakeProject(a, b);
     }
+
+    /// <summary>
+    /// The new targets that Add->New Item offers on the project (a project kind puts its own
+    /// before the plain CMake ones).
+    /// </summary>
+    public virtual AddNewProjectItemWindow.Item[] GetAddNewItemTemplates() => CreateBuiltInItems();
+
+    /// <summary>
+    /// The plain CMake targets: an executable and a static and a shared library, each defined by
+    /// its add_executable/add_library statement with its first source file.
+    /// </summary>
+    protected AddNewProjectItemWindow.Item[] CreateBuiltInItems() => new[]
+    {
+        new AddNewProjectItemWindow.Item { Name = "Executable", FileNameBase = "Executable", Type = AddNewProjectItemWindow.ItemType.Executable,
+            Tag = new SimpleTargetTemplate { CMakeStatement = "add_executable($$TARGETNAME$$ $$TARGETSOURCES$$)", SourceText = "#include <stdio.h>\n\nint main()\n{\n\tprintf(\"Hello, World!\\n\");\n\treturn 0;\n}\n" } },
+        new AddNewProjectItemWindow.Item { Name = "Static Library", FileNameBase = "StaticLibrary", Type = AddNewProjectItemWindow.ItemType.StaticLibrary,
+            Tag = new SimpleTargetTemplate { CMakeStatement = "add_library($$TARGETNAME$$ STATIC $$TARGETSOURCES$$)", SourceText = "int $$TARGETNAME$$Function()\n{\n\treturn 123;\n}\n" } },
+        new AddNewProjectItemWindow.Item { Name = "Shared Library", FileNameBase = "SharedLibrary", Type = AddNewProjectItemWindow.ItemType.SharedLibrary,
+            Tag = new SimpleTargetTemplate { CMakeStatement = "add_library($$TARGETNAME$$ SHARED $$TARGETSOURCES$$)", SourceText = "int $$TARGETNAME$$Function()\n{\n\treturn 123;\n}\n" } },
+    };
 
     public System.Windows.Forms.ImageList IconImageList => Service.Pages.Images;
     public Guid ProjectGuid { get; private set; }
@@ -317,7 +337,11 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         SaveSettings();
     }
 
-    public virtual IEnumerable<IIdentifiable> GetSourceProviders()
+    /// <summary>
+    /// The project-wide sections shown after the targets: the CMake files and the extra files
+    /// kept in the project's settings (a project kind adds its own).
+    /// </summary>
+    public virtual IEnumerable<IIdentifiable> GetExtraProjectSections()
     {
         var extraFiles = new SettingsFileSource(Path.GetDirectoryName(ProjectSettings.SavedFileName), m_ModeSettings.ExtraFiles);
         extraFiles.Changed += (sender, e) => SetExtraFiles(extraFiles);
@@ -342,7 +366,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
         SaveSettings();
     }
-    public PropertyPageEntry[] CreateSolutionExplorerWrappers()
+    public PropertyPageEntry[] GetSolutionExplorerItems()
     {
         var result = new[] { new PropertyPageEntry { Page = new SolutionExplorerPropertyWrapper(this), PageType = Service.Pages.ItemsPageType } };
         if (IsRemoteBuild)
@@ -490,19 +514,6 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                 s_TargetDefinitions = new ComponentLocation(Path.Combine(AppHost.InstallDirectory, "CMake", "TargetDefinitions"), Diagnostics2.Log, null);
             return s_TargetDefinitions;
         }
-    }
-
-    /// <summary>
-    /// A target that a test framework package defines (its sources are under the test
-    /// frameworks directory).
-    /// </summary>
-    public static bool IsTestFrameworkTarget(ProjectModel2.ProjectTarget target)
-    {
-        string directory = target?.SourceDirectory;
-        if (directory == null)
-            return false;
-        string root = Path.GetFullPath(AppHost.TestFrameworksDirectory).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
-        return (Path.GetFullPath(directory).TrimEnd('\\', '/') + Path.DirectorySeparatorChar).StartsWith(root, StringComparison.InvariantCultureIgnoreCase);
     }
 
     /// <summary>
@@ -715,14 +726,14 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             m_WorkDirectory = ((fb1)m_Context)?.h;
             Directory.CreateDirectory(m_WorkDirectory);
             var ffa = new GenerationOptions(ProjectItemSettings.RedundantTargetMode, ProjectItemSettings.SortTargetsByName);
-            var cz = new CMakeReplyLoader(m_WorkDirectory, ffa, m_Context);
-            var newData = cz.m();
+            var cz = new CMakeReplyLoader(m_WorkDirectory, ffa, m_Context, Diagnostics2.Log, VisualGDB.Backend.RegularExpressionCollection.Instance.BuildMessages.CMake);
+            var newData = cz.TryLoadCachedCodeModel(null);
             // Keeps the previous code model when nothing could be read from the build directory,
             // so the tree stays populated while CMake runs.
             this.CurrentCodeModel = newData ?? CurrentCodeModel;
             var bs = m_Context.GetSubsystem<EnvironmentService>(false) ?? throw new Exception("Failed to obtain CMake build subsystem");
             var buildDirs = bs.CreateCommandContext(m_Context, ReportOptions.Summary | ReportOptions.Detailed);
-            bool isCygwin = m_Context.l1()?.IsCygwin ?? false;
+            bool isCygwin = m_Context.Toolchain?.Host == PathMode2.Cygwin;
             // Build directories are made absolute only for local non-Cygwin builds; remote and
             // Cygwin paths are not Windows paths and must stay as given.
             if (!m_Context.IsRemote && !isCygwin)
@@ -774,19 +785,19 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         // Seeds the CMake client options: only "-D" cache definitions are taken from the user's
         // CMake arguments (after variable expansion), then the build-directory extras are
         // appended; a nonzero a enables the debugger port.
-        var ec = new s13.t
+        var ec = new CMakeServerClient.Options
         {
-            c = b.SourceDirectory,
-            b = b.BuildDirectory,
-            e = global::u.q(m_Context.BuildEnv.ExpandVariables(CMakeSettings.CMakeCommand.Arguments))
+            SourceDirectory = b.SourceDirectory,
+            BuildDirectory = b.BuildDirectory,
+            CacheArguments = KeyValueSplitter.SplitArguments(m_Context.BuildEnv.ExpandVariables(CMakeSettings.CMakeCommand.Arguments))
                 .Where(s => s.StartsWith("-D")).Select(CMakeConfiguration.CMakeVariable.FromSingleString).Concat(b.Variables).Select(s => s.ToDefinition(false)).ToArray(),
-            d = CMakeSettings.CMakeMakefileType ?? AppHost.ActionRunner.Settings.CMake.DefaultCMakeGenerator,
-            a = e
+            Generator = CMakeSettings.CMakeMakefileType ?? AppHost.ActionRunner.Settings.CMake.DefaultCMakeGenerator,
+            DebuggerPort = e
         };
 
         var vcr = f.CreateConfigureCommand(m_Context, b, true);
         if (!m_Context.IsRemote && !a)
-            vcr.Command = CommandRunner.r(CommandRunner.t1.d, CommandRunner.u.a);
+            vcr.Command = CcacheOptions.GetCMakePath(CcacheOptions.CMakeLocatorFlag.None, CcacheOptions.LocateMode.Prompt);
 
         var fingerprint = new CMakeFileAPIFallbackKey
         {
@@ -819,9 +830,9 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                 vcr.AppendArguments("--debug-server-port=" + e);
             var dir = vcr.WorkingDirectory;
             if (a)
-                m_Context?.Toolchain?.AdjustCommandLineAction(vcr, CygwinShellMode.InteractiveBash);
+                m_Context?.Toolchain?.PrepareCommand(vcr, CygwinShellMode.InteractiveBash);
 
-            m_Client = new CMakeClient2(new ToolLauncher(m_Context.GetCommandRunner(m_Context.BuildHost, false), vcr, dir), c, ConfigurationMutex, ec.a != 0);
+            m_Client = new CMakeClient2(new ToolLauncher(m_Context.GetCommandRunner(m_Context.BuildHost, false), vcr, dir), c, ConfigurationMutex, ec.DebuggerPort != 0, Diagnostics2.Log);
         }
         else
         {
@@ -829,18 +840,18 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             if (m_Context.IsRemote)
                 server = new RemoteCMakeServerSession(m_Context.GetCommandRunner(m_Context.BuildHost, false), vcr.Command, vcr.Environment);
             else if (a)
-                server = new py2(m_Context.l1().Location, vcr.Command, vcr.Environment);
+                server = new CygwinCMakeServerSession(m_Context.Toolchain.ToolchainDirectory, vcr.Command, vcr.Environment);
             else
-                server = new eu(vcr.Command, vcr.Environment);
+                server = new LocalCMakeServerSession(vcr.Command, vcr.Environment);
 
-            m_Client = new s13(server, ec, m_Context.IsRemote, c) { r = q2 || !ProjectItemSettings.AutoRefreshProject };
+            m_Client = new CMakeServerClient(server, ec, m_Context.IsRemote, c) { DisableAutomaticReload = !AppHost.ActionRunner.IsInteractive || !ProjectItemSettings.AutoRefreshProject };
         }
 
         m_Client.OutputReceived += (line, isError, action) => u1?.WriteLine(line, isError, action);
         m_Client.StatusChanged += (sender, args) => AppHost.BeginInvoke(() =>
         {
-            if (!args.c && !string.IsNullOrEmpty(args.a))
-                AppHost.ActionRunner.ActiveSession?.ReportProgress("CMake: " + args.a, args.b, args.d);
+            if (!args.Finished && !string.IsNullOrEmpty(args.ProgressText))
+                AppHost.ActionRunner.ActiveSession?.ReportProgress("CMake: " + args.ProgressText, args.Progress, args.ProgressTotal);
             else
                 AppHost.ActionRunner.ActiveSession?.ReportProgress(null, 0, 0);
         });
@@ -861,14 +872,14 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
             // m_OldCMakeWarningShown makes the old-CMake dialog appear at most once per project instance; it only
             // applies to remote or Cygwin builds.
-            if (args.a && !m_OldCMakeWarningShown)
+            if (args.IsCritical && !m_OldCMakeWarningShown)
             {
                 if ((m_Context?.IsRemote ?? false) | a)
                 {
                     m_OldCMakeWarningShown = true;
                     AppHost.BeginInvoke(() =>
                     {
-                        if (Dialogs2.AskYesNo("Looks like you are using an old CMake build (" + args.b + ") that does not support CMake Server Mode. The Advanced CMake Project Subsystem requires requires at least CMake 3.8 (3.10+ is recommended for 2-way synchronization). Show more details?"))
+                        if (Dialogs2.AskYesNo("Looks like you are using an old CMake build (" + args.Message + ") that does not support CMake Server Mode. The Advanced CMake Project Subsystem requires requires at least CMake 3.8 (3.10+ is recommended for 2-way synchronization). Show more details?"))
                             HelpTopics.OpenHelpTopic(HelpTopics.HelpTopic.OldCMake);
                     });
                 }
@@ -1317,7 +1328,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                     {
                         DialogService.i(ex);
                         if (!(ex is OperationCanceledException))
-                            CommandRunner.z2(new DebuggingFailedWindow(ex, runner?.r));
+                            AppHost.ShowDialog(new DebuggingFailedWindow(ex, runner?.r));
                     });
                 }
             }).Start();
@@ -1326,6 +1337,56 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             AppHost.ActionRunner.ActiveSession.OpenGDBSession(flo, a);
 
     }
+
+    /// <summary>
+    /// The debugger setups that the project's settings list, as the custom-shortcut commands of a
+    /// target's node (null: the project node, which debugs the startup target): each starts
+    /// debugging the target with its setup.
+    /// </summary>
+    public DynamicCommandItem[] CreateDebuggerSetups(CMakeTargetItem a)
+        => ProjectSettings?.DebuggerSetups.EnsureNotNull().Select(setup => (DynamicCommandItem)new DebuggerSetupCommand(this, a, setup)).ToArray();
+
+    void StartDebuggerSetup(CMakeTargetItem target, AlternateDebuggerSetup setup)
+    {
+        var info = new VisualGDB.Backend.Subsystems.IDELevelProjectInfoForDebugging();
+        FillLaunchInfo(target, m_ActiveConfiguration, info);
+        var options = new GDBSessionLaunchOptions
+        {
+            MainSettingsFile = new ProjectSettingsFileInfo(ProjectSettings.SavedFileName),
+            ProjectInfo = info,
+            DebuggerSetupName = setup.CommandName,
+        };
+        if (setup.EmbeddedAttach)
+            options.SpecialStartMode = ZalmeZa.Debugging.DebugSessionStartMode.Attach;
+        AppHost.ActionRunner.ActiveSession.OpenGDBSession(options, false);
+    }
+
+    class DebuggerSetupCommand : DynamicCommandItem
+    {
+        readonly CMakeProject _Project;
+        readonly CMakeTargetItem _Target;
+        readonly AlternateDebuggerSetup _Setup;
+
+        public DebuggerSetupCommand(CMakeProject project, CMakeTargetItem target, AlternateDebuggerSetup setup)
+        {
+            _Project = project;
+            _Target = target;
+            _Setup = setup;
+        }
+
+        public void Execute() => _Project.StartDebuggerSetup(_Target, _Setup);
+
+        public override string ToString() => _Setup.CommandName;
+    }
+
+    /// <summary>
+    /// Whether a file of the tree can be copied into the project directory to be edited there
+    /// (the copy of a BSP's or framework's file that an embedded project makes).
+    /// </summary>
+    public virtual bool CanExecuteOperation(SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.FileNode a) => false;
+
+    public virtual void ApplyOperation(SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.FileNode a)
+        => throw new NotSupportedException("Only the files of a BSP or framework can be copied into the project directory");
 
     protected virtual void FillLaunchInfo(CMakeTargetItem c, BuildConfigurationBase a, IDELevelProjectInfoForDebugging b)
     {
@@ -1371,13 +1432,38 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     internal CodeModelResult CurrentCodeModel { get => m_CodeModel; set => m_CodeModel = value; }
 
+    /// <summary>
+    /// The startup target's node; when none was chosen and orFirstExecutable is set, the first
+    /// executable target (the one a launch without a choice debugs).
+    /// </summary>
+    public CMakeTargetItem GetStartupTarget(bool orFirstExecutable)
+        => m_StartupTarget ?? (orFirstExecutable ? TargetNodes.FirstOrDefault(t => t.IsExecutable) : null);
+
+    /// <summary>
+    /// The startup target as the project's properties edit it (the executable targets to choose
+    /// from).
+    /// </summary>
+    public IValueEditor StartupTargetEditor => m_StartupTargetProvider;
+
+    /// <summary>
+    /// The CMake files of the last code model (shown under a project that failed to load, so that
+    /// its CMakeLists.txt can be opened and fixed); null before any model was read.
+    /// </summary>
+    public CMakeListsFile GetCMakeFileApiInput() => CurrentCodeModel?.Files;
+
+    /// <summary>
+    /// The project's node in the tree: the project-wide folders under it (CMake files, natvis
+    /// files) are told apart by its label.
+    /// </summary>
+    public AnalysisResult CurrentConfigurationNode => m_RootNode;
+
     ProjectModel2.ProjectTarget CreateDebugOnlyTarget(ProjectModel2.CMakeConfig b, DebugOnlyTarget a)
     {
         if (string.IsNullOrEmpty(a?.Path))
             return null;
 
         var bd = MeldeTia.Tools.DataExtensions.ReplaceIfNullOrEmpty(PathUtil2.ParentDirectory(a.Path), "/");
-        return new ProjectModel2.ProjectTarget(b, new qe2.Message.Reply.CodeModel.Target { buildDirectory = bd, sourceDirectory = bd, type = "EXECUTABLE", name = Path.GetFileName(a.Path), fullName = Path.GetFileName(a.Path), artifacts = new[] { a.Path } }) { DebugTarget = a, OutputPath = a.Path };
+        return new ProjectModel2.ProjectTarget(b, new Dravidor.ProjectSystems.CMake.Session.CMakeServerMessage.Reply.CMakeServerCodeModel.Target { buildDirectory = bd, sourceDirectory = bd, type = "EXECUTABLE", name = Path.GetFileName(a.Path), fullName = Path.GetFileName(a.Path), artifacts = new[] { a.Path } }) { DebugTarget = a, OutputPath = a.Path };
     }
 
     #endregion
@@ -1584,47 +1670,55 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     public bool SyncConfigurations()
     {
-        CollectPlatformsAndConfigurations(configurationSource.Configurations, out var initialPlatforms, out var initialConfigurations);
         var rci = new RuntimeConfigurationSet(configurationSource, DefaultConfigurations, new[] { DefaultConfigurationName });
 
         var newCfg = ShowConfigurationDialog(rci, out var f);
 
         if (f)
-        {
-            // An empty list from the manager is stored as null, which makes CreateConfigurations
-            // fall back to the default set.
-            if (newCfg.IsNullOrEmpty())
-                ProjectSettings.Configurations = null;
-            else
-                ProjectSettings.Configurations = newCfg;
-
-            m_Configurations.Update(CreateConfigurations());
-            SaveSettings();
-
-            CollectPlatformsAndConfigurations(configurationSource.Configurations, out var newPlatforms, out var newConfigs);
-
-            CollectPlatformsAndConfigurations(AppHost.ActionRunner.ActiveSession.SolutionConfigurations, out var dPlatforms, out var dConfigs);
-
-            var addedPlatforms = newPlatforms.Except(initialPlatforms).ToArray();
-            // Configurations already in the solution are not offered for addition, and only
-            // removals that exist in the solution are offered.
-            var addedConfigs = newConfigs.Except(initialConfigurations).Except(dConfigs).ToArray();
-            var removedPlatforms = initialPlatforms.Except(newPlatforms).Intersect(dPlatforms).ToArray();
-            var removedConfigs = initialConfigurations.Except(newConfigs).Intersect(dConfigs).ToArray();
-
-            if (addedConfigs.Length != 0 || addedPlatforms.Length != 0 || removedConfigs.Length != 0 || removedPlatforms.Length != 0)
-            {
-                var strs = addedPlatforms.Select(s => $"\tAdd the '{s}' platform").Concat(
-                    addedConfigs.Select(s => $"\tAdd the '{s}' configuration")).Concat(
-                    removedPlatforms.Select(s => $"\tRemove the '{s}' platform")).Concat(
-                    removedConfigs.Select(s => $"\tRemove the '{s}' configuration"));
-
-                if (Dialogs2.Confirm($"Do you want to apply the following changes to the solution:\r\n{string.Join("\r\n", strs.ToArray())}"))
-                    AppHost.ActionRunner.ActiveSession.UpdateSolutionConfigurations(addedPlatforms, addedConfigs, removedPlatforms, removedConfigs);
-            }
-        }
+            ApplySolutionChanges(newCfg);
 
         return f;
+    }
+
+    /// <summary>
+    /// Takes the configurations that the configuration manager or the presets editor made (null
+    /// or empty: the default set), saves them, and offers to add and remove the solution's
+    /// configurations and platforms to match.
+    /// </summary>
+    public void ApplySolutionChanges(List<VisualGDBConfiguration> a)
+    {
+        CollectPlatformsAndConfigurations(configurationSource.Configurations, out var initialPlatforms, out var initialConfigurations);
+        // An empty list from the manager is stored as null, which makes CreateConfigurations
+        // fall back to the default set.
+        if (a.IsNullOrEmpty())
+            ProjectSettings.Configurations = null;
+        else
+            ProjectSettings.Configurations = a;
+
+        m_Configurations.Update(CreateConfigurations());
+        SaveSettings();
+
+        CollectPlatformsAndConfigurations(configurationSource.Configurations, out var newPlatforms, out var newConfigs);
+
+        CollectPlatformsAndConfigurations(AppHost.ActionRunner.ActiveSession.SolutionConfigurations, out var dPlatforms, out var dConfigs);
+
+        var addedPlatforms = newPlatforms.Except(initialPlatforms).ToArray();
+        // Configurations already in the solution are not offered for addition, and only
+        // removals that exist in the solution are offered.
+        var addedConfigs = newConfigs.Except(initialConfigurations).Except(dConfigs).ToArray();
+        var removedPlatforms = initialPlatforms.Except(newPlatforms).Intersect(dPlatforms).ToArray();
+        var removedConfigs = initialConfigurations.Except(newConfigs).Intersect(dConfigs).ToArray();
+
+        if (addedConfigs.Length != 0 || addedPlatforms.Length != 0 || removedConfigs.Length != 0 || removedPlatforms.Length != 0)
+        {
+            var strs = addedPlatforms.Select(s => $"\tAdd the '{s}' platform").Concat(
+                addedConfigs.Select(s => $"\tAdd the '{s}' configuration")).Concat(
+                removedPlatforms.Select(s => $"\tRemove the '{s}' platform")).Concat(
+                removedConfigs.Select(s => $"\tRemove the '{s}' configuration"));
+
+            if (Dialogs2.Confirm($"Do you want to apply the following changes to the solution:\r\n{string.Join("\r\n", strs.ToArray())}"))
+                AppHost.ActionRunner.ActiveSession.UpdateSolutionConfigurations(addedPlatforms, addedConfigs, removedPlatforms, removedConfigs);
+        }
     }
 
     protected virtual List<VisualGDBConfiguration> ShowConfigurationDialog(RuntimeConfigurationSet a, out bool b)
@@ -1685,7 +1779,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         }
         finally
         {
-            CommandRunner.z(OnHeadersDiscovered);
+            AppHost.BeginInvoke(OnHeadersDiscovered);
         }
     }
 
@@ -1698,7 +1792,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         using (var runner = AppHost.ActionRunner.Connections.Connect(m_Context.BuildHost, ConnectionMode.Default, null))
             path = AppHost.ShowRemoteFileDialog(runner, null, null, null, Dravidor.GUI.Portable.Services.FileDialogType.Open);
         if (path != null)
-            QueryBuilder.Append(this.GetBrowseSettings(path).e(), false);
+            QueryBuilder.Append(this.GetBrowseSettings(path).GetLocation(), false);
     }
 
     protected virtual bool IsBuildableTarget(ProjectModel2.ProjectTarget a)
@@ -1773,7 +1867,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                                 foreach (var h in fc.GetOrInsert(cacheKey, eee => Directory.GetFiles(eee.a, "*", eee.b ? System.IO.SearchOption.AllDirectories : System.IO.SearchOption.TopDirectoryOnly)))
                                     if (spec.b_2(h))
                                     {
-                                        var rel = RelativePathHelper.c(local, h, false);
+                                        var rel = NativePath.GetRelativePath2(local, h, false);
                                         spec.d.Add(spec.b.CreateEntry(PathUtil2.Combine(dir, rel)));
                                     }
                             }
@@ -1981,7 +2075,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         {
             if (action != null)
             {
-                a.p()?.t_2(line, action);
+                a.ReportCommand(line, ZalmeZa.Building.OutputLineType.Info, action);
                 return;
             }
             a.ReportLine(line, isError ? ZalmeZa.Building.OutputLineType.RawStderr : ZalmeZa.Building.OutputLineType.Raw);
@@ -1991,7 +2085,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         {
             server.OutputReceived += forwarder;
             a.ReportLine("Reconfiguring project due to missing Makefile...", ZalmeZa.Building.OutputLineType.Raw);
-            server.BeginQuery(a.p()?.h_2(), true, null);
+            server.BeginQuery(a.StopEvent, true, null);
         }
         finally
         {
@@ -2260,13 +2354,13 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                             foreach (var macro in inf.defines.EnsureNotNull())
                                 defid.PreprocessorMacros.Add(CodeModelEntry.PreprocessorMacro.FromAEqualsBForm(macro.define, true));
                             foreach (var include in inf.includes.EnsureNotNull())
-                                defid.IncludeDirectories.Add(new CodeModelEntry.FlagItem { Value = PathHelper.c(include.path), Kind = include.isSystem ? CodeModelEntry.FlagKind.SystemIncludeDirectory : CodeModelEntry.FlagKind.IncludeDirectory });
+                                defid.IncludeDirectories.Add(new CodeModelEntry.FlagItem { Value = PathUtil2.NormalizePath(include.path), Kind = include.isSystem ? CodeModelEntry.FlagKind.SystemIncludeDirectory : CodeModelEntry.FlagKind.IncludeDirectory });
                             if (!target.RawModel.link.sysroot.path.IsNullOrEmpty())
                                 defid.AdditionalFlags.Add("--sysroot=" + target.RawModel.link.sysroot.path);
 
                             foreach (var frag in inf.compileCommandFragments.EnsureNotNull())
                                 if (!string.IsNullOrEmpty(frag.fragment))
-                                    def.AddArguments(global::u.q(frag.fragment), null);
+                                    def.AddArguments(KeyValueSplitter.SplitArguments(frag.fragment), null);
 
                             foreach (var t in sg.Sources)
                                 try
@@ -2284,7 +2378,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
             if (a != null)
             {
-                CommandRunner.o2(() => this.b(a, d));
+                AppHost.Invoke(() => this.b(a, d));
             }
 
             return new ProjectModel
@@ -2407,7 +2501,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         public void OnDoubleClick()
         {
             // Line numbers in results start at 1, and the editor call takes them from 0.
-            AppHost.ActionRunner.ActiveSession.OpenSolutionRelativePath(c.i, b.LineNumber - 1, -1, CsvOpenMode.OpenInEditor);
+            AppHost.ActionRunner.ActiveSession.OpenSolutionRelativePath(c.LocalPath, b.LineNumber - 1, -1, CsvOpenMode.OpenInEditor);
         }
 
         public void TriggerTextUpdate()
@@ -2463,10 +2557,10 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             this.h = a;
         }
 
-        public object[] f_2
+        public object[] SuggestedValues
             => h.TargetNodes.Where(a => a.IsExecutable).ToArray();
 
-        public object a_2
+        public object Value
         {
             get => h.m_StartupTarget;
             set
@@ -2478,12 +2572,12 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             }
         }
 
-        public bool g_2
+        public bool SupportsCustomValues
         {
             get { return false; }
         }
 
-        public bool d_2(object a)
+        public bool IsDefaultValue(object a)
         {
             return false;
         }
