@@ -13,9 +13,10 @@ public abstract class BspEngine
 	public abstract string ID { get; }
 
 	/// <summary>
-	/// Looks for the vendor's configuration project in the directory.
+	/// Looks for the vendor's configuration project in the directory (the import of a folder asks
+	/// each translator and takes the best match).
 	/// </summary>
-	public abstract ProjectLookupResult TryTranslateProject(string directory);
+	public abstract ProjectMatchResult AnalyzeImportableDirectory(string directory);
 
 	/// <summary>
 	/// The device that the vendor's configuration project at location.FilePath is configured for,
@@ -40,13 +41,5 @@ public abstract class BspEngine
 		/// The text of BSP.cmake; null when there is nothing to write.
 		/// </summary>
 		public string CMakeContents;
-	}
-
-	public struct ProjectLookupResult
-	{
-		/// <summary>
-		/// The vendor's configuration project that was found; null when the directory holds none.
-		/// </summary>
-		public string Success;
 	}
 }

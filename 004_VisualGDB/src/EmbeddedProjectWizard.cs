@@ -17,7 +17,7 @@ using System.Text.RegularExpressions;
 using VisualGDB.Interfaces.Plugins;
 
 [VisibleProjectWizard("wizards.embedded")]
-public class EmbeddedProjectWizard : IProjectWizard, IImportingProjectWizard
+public partial class EmbeddedProjectWizard : IProjectWizard, IImportingProjectWizard
 {
     public string Name { get { return "Embedded C/C++ Project"; } }
     public Enum Icon { get { return NewItemTypeIcons.Embedded; } }
@@ -179,19 +179,6 @@ public class EmbeddedProjectWizard : IProjectWizard, IImportingProjectWizard
                 model.CreateAdditionalProjectElements(parentDir, projectName, projectSettings, projectFile, projectData, files.AdditionalItems, false);
             // mainFile can still be null here when no file declares main.
             host.AddProjectFromFile(new DocumentPath(projectSettings.SavedFileName), new DocumentPath(mainFile));
-        }
-    }
-
-    public class ImportedProjectSummary : ImportableLocationSummary
-    {
-        public readonly BspEngine MatchedProject;
-        public readonly ProjectMatchResult MatchResult;
-
-        public ImportedProjectSummary(string baseName, string projectFileSuffix, BspEngine sample, ProjectMatchResult detectionResult)
-            : base(baseName, projectFileSuffix, sample != null ? 2000 : 1000)
-        {
-            MatchedProject = sample;
-            MatchResult = detectionResult;
         }
     }
 

@@ -196,8 +196,8 @@ namespace VisualGDB.WPF.Wizards.Embedded
 					ProjectMatchResult result;
 					if (_ImportingPreconfiguredProject)
 					{
-						result = m.a.m_2(_ProjectDir);
-						result.f();
+						result = m.a.AnalyzeImportableDirectory(_ProjectDir);
+						result.ThrowIfNotFound();
 					}
 					else
 					{
@@ -206,7 +206,7 @@ namespace VisualGDB.WPF.Wizards.Embedded
 						result = m.a.e_2(AppHost.GUIService, new NamedOptionSet(_ProjectDir, _ProjectName, null, cfg));
 					}
 
-					BSPEngine.MCU mcu = m.a.a_2(new FilePathInfo(result.b, null));
+					BSPEngine.MCU mcu = m.a.a_2(new FilePathInfo(result.ProjectFile, null));
 					BSPEngine.LoadedBSP.LoadedMCU lm = new LoadedBSP.LoadedMCU()
 					{
 						ExpandedMCU = mcu,
