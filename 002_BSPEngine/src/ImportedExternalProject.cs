@@ -20,6 +20,20 @@ namespace BSPEngine
         public string ImporterID;
         public System.Xml.XmlElement ImporterSettings;
 
+        /// <summary>
+        /// The devices the original project can be built for (a regular expression over device
+        /// IDs; null: any), and the values of the device's properties it sets.
+        /// </summary>
+        public string DeviceNameMask;
+        public PropertyDictionary MCUConfiguration;
+
+        /// <summary>
+        /// The GNU target of the toolchains that build the project (such as arm-none-eabi; null:
+        /// any), and the kinds of those toolchains it supports (null: any).
+        /// </summary>
+        public string GNUTargetID;
+        public ToolchainSubtype[] SupportedToolchainSubtypes;
+
         public class ImportedConfiguration
         {
             public string Name;

@@ -44,6 +44,19 @@ namespace BSPEngine
             return result;
         }
 
+        /// <summary>
+        /// The entries as a map (keys compared by the comparer; null: ordinal); a later entry with
+        /// the same key replaces an earlier one.
+        /// </summary>
+        public Dictionary<string, string> ToDictionary(IEqualityComparer<string> comparer)
+        {
+            var result = new Dictionary<string, string>(comparer);
+            foreach (var kv in Entries ?? new KeyValue[0])
+                if (kv.Key != null)
+                    result[kv.Key] = kv.Value;
+            return result;
+        }
+
         public static PropertyDictionary MakePropertyDictionary(IDictionary<string, string> dict)
         {
             return new PropertyDictionary

@@ -162,6 +162,19 @@ namespace MeldeTia.Tools
 			return defaultValue;
 		}
 
+		/// <summary>
+		/// The entries of the dictionary that the other one does not hold with the same value (a
+		/// copy; {A=1, B=5} minus {B=2, C=3} gives {A=1, B=5}, minus {B=5} gives {A=1}).
+		/// </summary>
+		public static Dictionary<TKey, TValue> Subtract<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, IDictionary<TKey, TValue> other)
+		{
+			var result = new Dictionary<TKey, TValue>();
+			foreach (var kv in dictionary)
+				if (!(other != null && other.TryGetValue(kv.Key, out var value) && EqualityComparer<TValue>.Default.Equals(value, kv.Value)))
+					result[kv.Key] = kv.Value;
+			return result;
+		}
+
 		public static TValue GetOrInsert<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key, Func<TKey, TValue> factory)
 		{
 			TValue value;

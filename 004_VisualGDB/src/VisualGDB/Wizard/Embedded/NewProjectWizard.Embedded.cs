@@ -3,6 +3,7 @@ using System.Windows.Forms;
 using System.Xml.Serialization;
 using VisualGDB.Backend.NewToolchainEngine;
 using BSPEngine;
+using VisualGDB.Wizard.Portable.Embedded;
 
 namespace VisualGDB.Wizard.Embedded
 {
@@ -12,6 +13,7 @@ namespace VisualGDB.Wizard.Embedded
 		public CompilerSpecsProvider.ToolchainTestResult ToolchainTestResult;
 		public BSPEngine.LoadedBSP.ConfiguredMCU SelectedMCU;
 		public ToolFlags ToolFlags;
+		public SmartConfiguratorRunResult SmartConfiguratorResult;
 
 		public string GetEmbeddedProfileFileName()
 		{

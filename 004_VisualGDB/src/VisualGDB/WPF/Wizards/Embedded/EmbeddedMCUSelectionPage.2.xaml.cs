@@ -90,7 +90,7 @@ namespace VisualGDB.WPF.Wizards.Embedded
 				BSPTranslators = BSPTranslatorModel.h(null);
 				// With no stored preference this defaults to true, but it is always false when
 				// importing a preconfigured project.
-				UseDravidorCMakeFramework = CanUseDravidorCMakeFramework && (_Preferences?.g_2?.UseDravidorCMakeFramework ?? true);
+				UseDravidorCMakeFramework = CanUseDravidorCMakeFramework && (_Preferences?.Current?.UseDravidorCMakeFramework ?? true);
             }
 
 			public void UpdateSelectedToolchain(ManagedToolchain toolchain)
@@ -223,7 +223,7 @@ namespace VisualGDB.WPF.Wizards.Embedded
 					// Re-wraps the earlier MCU with the current values; if none was computed,
 					// ComputedMCU stays null.
 					if (ComputedMCU != null)
-						ComputedMCU = new LoadedBSP.ConfiguredMCU(ComputedMCU, cfg);
+						ComputedMCU = new LoadedBSP.ConfiguredMCU(ComputedMCU.MCU, cfg);
 				}
 
 				if (_Preferences != null)
