@@ -90,7 +90,7 @@ namespace VisualGDB.WPF.Wizards.Embedded
 				BSPTranslators = BSPTranslatorModel.h(null);
 				// With no stored preference this defaults to true, but it is always false when
 				// importing a preconfigured project.
-				UseDravidorCMakeFramework = CanUseDravidorCMakeFramework && (_Preferences?.g_2?.UseDravidorCMakeFramework ?? true);
+				UseDravidorCMakeFramework = CanUseDravidorCMakeFramework && (_Preferences?.Current?.UseDravidorCMakeFramework ?? true);
             }
 
 			public void UpdateSelectedToolchain(ManagedToolchain toolchain)
@@ -196,8 +196,8 @@ namespace VisualGDB.WPF.Wizards.Embedded
 					ProjectMatchResult result;
 					if (_ImportingPreconfiguredProject)
 					{
-						result = m.a.m_2(_ProjectDir);
-						result.f();
+						result = m.a.AnalyzeImportableDirectory(_ProjectDir);
+						result.ThrowIfNotFound();
 					}
 					else
 					{
@@ -206,7 +206,7 @@ namespace VisualGDB.WPF.Wizards.Embedded
 						result = m.a.e_2(AppHost.GUIService, new NamedOptionSet(_ProjectDir, _ProjectName, null, cfg));
 					}
 
-					BSPEngine.MCU mcu = m.a.a_2(new FilePathInfo(result.b, null));
+					BSPEngine.MCU mcu = m.a.a_2(new FilePathInfo(result.ProjectFile, null));
 					BSPEngine.LoadedBSP.LoadedMCU lm = new LoadedBSP.LoadedMCU()
 					{
 						ExpandedMCU = mcu,
@@ -223,7 +223,7 @@ namespace VisualGDB.WPF.Wizards.Embedded
 					// Re-wraps the earlier MCU with the current values; if none was computed,
 					// ComputedMCU stays null.
 					if (ComputedMCU != null)
-						ComputedMCU = new LoadedBSP.ConfiguredMCU(ComputedMCU, cfg);
+						ComputedMCU = new LoadedBSP.ConfiguredMCU(ComputedMCU.MCU, cfg);
 				}
 
 				if (_Preferences != null)
