@@ -14,6 +14,11 @@ using MeldeTia.Tools;
 internal partial class StaticLibraryItem : CMakeTargetItem
 {
 	/// <summary>
+	/// The name a test component's node shows, as the component's unit tests node does.
+	/// </summary>
+	const string TestTargetName = "Unit Tests";
+
+	/// <summary>
 	/// Tree node for a library target. A target in default mode shows the unit-test icon and test
 	/// name, and a STATIC_LIBRARY target shows the package icon.
 	/// </summary>
@@ -101,7 +106,7 @@ internal partial class StaticLibraryItem : CMakeTargetItem
 			return null;
 
 		if (!((EspIdfCMakeProjectModel)project).IsUnitTestMode)
-			return new TestSubsystem(Target, TestSubsystem.TestMode.Available);
+			return new TestSubsystem(Target, TestSubsystem.TestMode.Basic);
 
 		var state = Target.State as HostState;
 		// A target with no test target that reports tests as unsupported, or an excluded target,

@@ -80,7 +80,7 @@ internal class UnitTestsItem : FileItemBase
 					case CommandId.SwitchToTestConfiguration:
 						// Each action belongs to exactly one mode: switch for Available, enable
 						// for Debug, create for Full.
-						return test.Mode == TestSubsystem.TestMode.Available;
+						return test.Mode == TestSubsystem.TestMode.Basic;
 					case CommandId.EnableUnitTests:
 						return test.Mode == TestSubsystem.TestMode.Debug;
 					case CommandId.CreateTestComponent:
