@@ -52,7 +52,7 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 		var ESPIDFSettings = cmakeSettings.Settings.ProjectModeSettings?.EffectiveExtension as
 			CMakeBuildSubsystemSettings.ESPIDFSettings;
 
-		string envDir = CheckoutLocator.a(segments, ESPIDFSettings?.IDFCheckout);
+		string envDir = CheckoutLocator.GetIDFPath(segments, ESPIDFSettings?.IDFCheckout);
 
 		if (envDir == null)
 			return null;
@@ -225,7 +225,7 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 
 	private EspIdfLocations FindSdk()
 	{
-		if (Context?.Toolchain?.e1 is EspIdfLocations sdk)
+		if (Context?.Toolchain?.Sdk is EspIdfLocations sdk)
 			return sdk;
 
 		if (Context?.d != null)
