@@ -246,7 +246,7 @@ internal class AIEditSession : SessionBase
         var lm = Host.ModelStore.Get(request.LanguageModel) ?? throw new Exception("Unknown model: " + request.LanguageModel);
         _PendingRequest = request;
         SessionState = AISessionState.Running;
-        _DocumentResolver?.Prepare(request.Scopes.AllScopes);
+        _DocumentResolver?.RegisterScopes(request.Scopes.AllScopes);
 
         // Maps each file to the 1-based number of the last step that changed it. Files with manual
         // edits are marked with the current step count so that their latest content is quoted.
@@ -418,7 +418,7 @@ internal class AIEditSession : SessionBase
                 numPreviouslyAddedMessages = state.Generation;
 
             if (useDebuggerState)
-                text += _DocumentResolver.GetDebugContext(state);
+                text += _DocumentResolver.BuildDebuggerStatePrompt(state);
         }
 
         // After a tool reply, an empty user message is skipped. In every other case a user message
@@ -1020,7 +1020,7 @@ internal class AIEditSession : SessionBase
 
                 // The step is recorded on the UI thread, because FinishStep changes session and
                 // view state.
-                BeginInvoke(() => FinishStep(nextStep));
+                GuiInvoker.InvokeAsync(() => FinishStep(nextStep));
             }
         }
 
@@ -1253,7 +1253,7 @@ internal class AIEditSession : SessionBase
         protected override void OnProgressReport(StatusReport report)
         {
             base.OnProgressReport(report);
-            Dispatcher.BeginInvoke(RefreshSessionState, DispatchPriority.DefaultDispatcherPriority);
+            GuiInvoker.InvokeAsync(RefreshSessionState, DispatchPriority.DefaultDispatcherPriority);
         }
 
         protected override void OnFailed(Exception ex)
@@ -1263,7 +1263,7 @@ internal class AIEditSession : SessionBase
             _Session.SetState(RefreshFlags.State);
             _Session.ClearProgress();
             // A cancelled run rolls back the pending request through RevertLastStep.
-            if (WasCancelled)
+            if (CancelRequested)
                 _Session.RevertLastStep();
         }
 
