@@ -33,6 +33,7 @@ public class EditorContext : SourceTree
 	SharedResource.ResourceHandle _Resource;
 	IDisposable _Registration;
 	bool _Closed;
+	DateTime _LastReparse = DateTime.Now;
 
 	public EditorContext(ProjectCodeSense project, IDocumentHandle2 document, TranslationUnitLocator locator, bool isPrimary)
 	{
@@ -77,6 +78,19 @@ public class EditorContext : SourceTree
 	}
 
 	public ILogger Logger => CodeSense.logger;
+
+	/// <summary>
+	/// Milliseconds since the file's text last changed as its code sense saw it: since its last
+	/// parse result was replaced by a new one (or since it was opened).
+	/// </summary>
+	public int IdleTime
+	{
+		get
+		{
+			lock (_Lock)
+				return (int)Math.Min(int.MaxValue, (DateTime.Now - _LastReparse).TotalMilliseconds);
+		}
+	}
 
 	/// <summary>
 	/// The file was closed (Close): it gets no parse results any more.
@@ -137,6 +151,7 @@ public class EditorContext : SourceTree
 
 			_Resource?.Dispose();
 			_Resource = SharedResource.Acquire(resource);
+			_LastReparse = DateTime.Now;
 			return _Resource.Clone();
 		}
 	}
