@@ -275,6 +275,59 @@ namespace BSPEngine
             /// RAM regions), so that no linker script has to be read for one.
             /// </summary>
             public bool HasMemoryLayout => ExpandedMCU?.GetEffectiveMemoryMap() != null;
+
+            /// <summary>
+            /// The $$...$$ variables that the device's strings are expanded with for a build: the
+            /// package's system variables, its folder, ID and toolchain, the device's ID, the
+            /// framework and test framework folders, and the values chosen for the device's
+            /// properties (these last, so a property value replaces a system value of its name).
+            /// </summary>
+            public Dictionary<string, string> BuildSystemDictionary(SystemDirectories directories)
+            {
+                var result = new Dictionary<string, string>(BSP?.SystemVariables ?? new Dictionary<string, string>());
+                if (BSP?.Directory != null)
+                    result["SYS:BSP_ROOT"] = BSP.Directory.Replace('\\', '/');
+                if (BSP?.BSP?.PackageID != null)
+                    result["SYS:BSP_ID"] = BSP.BSP.PackageID;
+                if (BSP?.Toolchain?.Directory != null)
+                    result["SYS:TOOLCHAIN_ROOT"] = BSP.Toolchain.Directory.Replace('\\', '/');
+                if (ExpandedMCU?.ID != null)
+                    result["SYS:MCU_ID"] = ExpandedMCU.ID;
+                if (directories.EFPBase != null)
+                    result["SYS:EFP_BASE"] = directories.EFPBase.Replace('\\', '/');
+                if (directories.TestFWBase != null)
+                    result["SYS:TESTFW_BASE"] = directories.TestFWBase.Replace('\\', '/');
+                foreach (var kv in Configuration)
+                    result[kv.Key] = kv.Value;
+                return result;
+            }
+
+            /// <summary>
+            /// The device's compilation flags with their $$...$$ variables expanded (a variable
+            /// missing from <paramref name="variables"/> is taken from <paramref name="defaults"/>).
+            /// </summary>
+            public ToolFlags ExpandToolFlags(IDictionary<string, string> variables, IDictionary<string, string> defaults)
+            {
+                var flags = ExpandedMCU?.CompilationFlags;
+                if (flags == null)
+                    return new ToolFlags();
+                return new ToolFlags
+                {
+                    PreprocessorMacros = VariableHelper.ExpandVariables(flags.PreprocessorMacros, variables, defaults),
+                    IncludeDirectories = VariableHelper.ExpandVariables(flags.IncludeDirectories, variables, defaults),
+                    AdditionalLibraryDirectories = VariableHelper.ExpandVariables(flags.AdditionalLibraryDirectories, variables, defaults),
+                    AdditionalLibraries = VariableHelper.ExpandVariables(flags.AdditionalLibraries, variables, defaults),
+                    AdditionalLinkerInputs = VariableHelper.ExpandVariables(flags.AdditionalLinkerInputs, variables, defaults),
+                    AdditionalFrameworks = flags.AdditionalFrameworks,
+                    LinuxPackages = flags.LinuxPackages,
+                    CFLAGS = VariableHelper.ExpandVariables(flags.CFLAGS, variables, defaults),
+                    CXXFLAGS = VariableHelper.ExpandVariables(flags.CXXFLAGS, variables, defaults),
+                    ASFLAGS = VariableHelper.ExpandVariables(flags.ASFLAGS, variables, defaults),
+                    LDFLAGS = VariableHelper.ExpandVariables(flags.LDFLAGS, variables, defaults),
+                    COMMONFLAGS = VariableHelper.ExpandVariables(flags.COMMONFLAGS, variables, defaults),
+                    LinkerScript = VariableHelper.ExpandVariables(flags.LinkerScript, variables, defaults),
+                };
+            }
         }
     }
 }

@@ -29,6 +29,12 @@ namespace BSPEngine
         public string MCUDefinitionFile;
         public KeilExtension KeilExtension;
         public string[] AdditionalSourceFiles;
+
+        /// <summary>
+        /// The toolchain test of a new project compiles AdditionalSourceFiles too (the device's
+        /// startup code needs them to link).
+        /// </summary>
+        public bool AdditionalSourcesRequiredForTesting;
         /// <summary>
         /// Symbols that the linker script needs; a test build defines each of them as 0.
         /// </summary>

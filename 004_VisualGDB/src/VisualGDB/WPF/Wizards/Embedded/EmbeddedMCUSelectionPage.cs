@@ -61,9 +61,9 @@ namespace VisualGDB.WPF.Wizards.Embedded
 					{
 						string[] sources = null;
 						if (mcu.ExpandedMCU != null && mcu.BSP.BSP.PackageID != "com.visualgdb.bsp.in-place" && mcu.ExpandedMCU.AdditionalSourcesRequiredForTesting)
-							sources = ((MCUFamily)mcu.ExpandedMCU).AdditionalSourceFiles;
+							sources = mcu.ExpandedMCU.AdditionalSourceFiles;
 
-						var vars = mcu.BuildSystemDictionary(AppHost.FrameworkCatalog.Device);
+						var vars = mcu.BuildSystemDictionary(AppHost.FrameworkCatalog.Directories);
 
 						if (sources != null)
 							for (int i = 0; i < sources.Length; i++)

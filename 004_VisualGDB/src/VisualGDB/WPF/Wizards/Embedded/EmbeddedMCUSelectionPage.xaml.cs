@@ -103,11 +103,11 @@ namespace VisualGDB.WPF.Wizards.Embedded
 	                    _Subsystem = NewEmbeddedProjectSubsystem.Make;
 
 	                var toolchainKey = new ToolchainKey(projectTemplate.Profile.ToolchainID, projectTemplate.Profile.ToolchainVersion);
-                    var toolchainInfo = AppHost.FrameworkCatalog.Toolchains.GetToolchain(null, null, toolchainKey, BSPEngine.ToolchainType.Embedded);
+                    var toolchainInfo = AppHost.FrameworkCatalog.Toolchains.CreateToolchainByID(null, null, toolchainKey, BSPEngine.ToolchainType.Embedded, ContextFlags.Default);
                     // If the template's toolchain ID and version are not found,
                     // ToolchainController is not assigned on this path.
                     if (toolchainInfo != null)
-                        ToolchainController = new ToolchainSelectionController(new ToolchainFilter(ToolchainType.Embedded, null), ToolchainSelectionDefaults.FromKey(toolchainInfo.Key));
+                        ToolchainController = new ToolchainSelectionController(new ToolchainFilter(ToolchainType.Embedded), ToolchainSelectionDefaults.FromKey(toolchainInfo.Key));
                         
                     // An in-place BSP has no device list, so the device is taken from the template
                     // as a manual MCU and the page is marked as a standalone template.
