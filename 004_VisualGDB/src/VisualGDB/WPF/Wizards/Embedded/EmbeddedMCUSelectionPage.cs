@@ -76,14 +76,14 @@ namespace VisualGDB.WPF.Wizards.Embedded
 						if (_ImportedProject != null && _Subsystem == NewEmbeddedProjectSubsystem.Make)
 						{
 							var configuration = _ImportedProject.Configurations.FirstOrDefault();
-							toolFlags = toolFlags.Merge(configuration?.Settings.MakeToolFlags(vars, _ProjectDir, true));
+							toolFlags = toolFlags.Merge(configuration?.Settings == null ? null : ImportedProjectConverter.GetToolFlags(configuration.Settings, vars, _ProjectDir, true));
 						}
 
 						var tc = _SelectedToolchain.Evaluate(null, default(EvaluationContext2));
 						_ToolchainTestResult = BspContext.RunToolchainTest(new ConfigureOptions(null, null, new BuildLogSink(), tc, toolFlags, null, null, null, null, false), sources, mcu);
 					}
 
-					if (_ToolchainTestResult?.LanguageStandardUnsupported ?? false)
+					if (_ToolchainTestResult?.RetryFixedFlags ?? false)
 					{
 						// Declining aborts the commit by throwing, which keeps the user on this
 						// page.
