@@ -25,19 +25,19 @@ partial class NRFConnectCMakeProject : CMakeProject, IHighLevelHeaderDiscoveryTi
 
 	static NRFConnectCMakeProject()
 	{
-		s_ToolchainFilter = new ToolchainFilter(ToolchainType.ArmEmbeddedGCC, "arm-none-eabi;arm-eabi", null);
+		s_ToolchainFilter = new ToolchainFilter(ToolchainType.Embedded, "arm-none-eabi;arm-eabi", null);
 	}
 
-	public NRFConnectCMakeProject(ProjectHost host, VisualGDBProjectSettings2 settings, CMakeBuildSubsystemSettings.NRFConnectSettings des) : base(host, settings, null)
+	public NRFConnectCMakeProject(CMakeProjectService host, VisualGDBProjectSettings2 settings, CMakeBuildSubsystemSettings.NRFConnectSettings des) : base(host, settings)
 	{
 		m_Settings = des;
 		ForceBuildBeforeDebug = true;
-		ProjectSettingsList = new BindingFactory();
+		SourceFileSettings = new BindingFactory();
 	}
 
 	public TargetSet CurrentTargets { get; private set; }
 
-	protected override CMakeTargetItem UpdateTargetModel(ProjectModel2 model, bool buildSucceeded, ProjectStateData details, CMakeConfiguration configuration)
+	protected override CMakeTargetItem UpdateTargetModel(ProjectModel2 model, bool loadFailed, ProjectStateData details, CMakeConfiguration configuration)
 	{
 		try
 		{
@@ -49,16 +49,16 @@ partial class NRFConnectCMakeProject : CMakeProject, IHighLevelHeaderDiscoveryTi
 			else
 				fileInfo.AppLibraryTargets.DiscoveryResults = null;
 
-			if ((ResultingModel as MainElfTarget)?.UpdateFilter(fileInfo) != true)
-				ResultingModel = new MainElfTarget(this, fileInfo);
+			if ((RootNode as MainElfTarget)?.UpdateFilter(fileInfo) != true)
+				RootNode = new MainElfTarget(this, fileInfo);
 			CurrentTargets = fileInfo;
-			(ResultingModel as MainElfTarget)?.SetEnabled(buildSucceeded);
-			return (MainElfTarget)ResultingModel;
+			(RootNode as MainElfTarget)?.SetEnabled(!loadFailed);
+			return (MainElfTarget)RootNode;
 		}
 		catch (Exception ex)
 		{
 			Diagnostics2.Log.Error(ex, "Failed to build ESP-IDF-specific CMake target model");
-			return base.UpdateTargetModel(model, buildSucceeded, details, configuration);
+			return base.UpdateTargetModel(model, loadFailed, details, configuration);
 		}
 	}
 
@@ -73,27 +73,27 @@ partial class NRFConnectCMakeProject : CMakeProject, IHighLevelHeaderDiscoveryTi
 		var ret = new TargetSet();
 		var rules = AppHost.FrameworkCatalog.Current.VendorRules.NRFConnectRules;
 
-		foreach (var conf in model.Configurations)
+		foreach (var conf in model.Projects)
 		{
-			bool isKernel = rules.ZephyrKernelProject.IsMatch(conf.configuration ?? "");
+			bool isKernel = rules.ZephyrKernelProject.IsMatch(conf.Name ?? "");
 			if (isKernel)
-				ret.ZephyrKernelTargets.link_libraries = conf.link_libraries;
-			else if (ret.AppLibraryTargets.link_libraries == null)
-				ret.AppLibraryTargets.link_libraries = conf.link_libraries;
+				ret.ZephyrKernelTargets.Files = conf.link_libraries;
+			else if (ret.AppLibraryTargets.Files == null)
+				ret.AppLibraryTargets.Files = conf.link_libraries;
 
-			foreach (var t in conf.SortedTargets)
+			foreach (var t in conf.Targets)
 			{
 				// Every target gets a fresh cache, so data from an earlier model never carries
 				// over.
 				var cache = new TargetData();
-				t.CustomCache = cache;
+				t.State = cache;
 				// Only the first matching static library in a non-kernel configuration becomes the
 				// app target; it is then left out of the library groups.
 				if (ret.AppTarget == null && !isKernel)
 				{
-					if (t.details?.type == "STATIC_LIBRARY")
+					if (t.RawModel?.type == "STATIC_LIBRARY")
 					{
-						if (rules.MainAppTarget.IsMatch(t.details?.name ?? ""))
+						if (rules.MainAppTarget.IsMatch(t.RawModel?.name ?? ""))
 						{
 							ret.AppTarget = t;
 							continue;
@@ -105,9 +105,9 @@ partial class NRFConnectCMakeProject : CMakeProject, IHighLevelHeaderDiscoveryTi
 				// the main ELF; it is left out of every group.
 				if (ret.ELFTarget == null && isKernel)
 				{
-					if (t.details?.type == "EXECUTABLE")
+					if (t.RawModel?.type == "EXECUTABLE")
 					{
-						if (rules.MainOutputTarget.IsMatch(t.details?.name ?? ""))
+						if (rules.MainOutputTarget.IsMatch(t.RawModel?.name ?? ""))
 						{
 							ret.ELFTarget = t;
 							continue;
@@ -115,9 +115,9 @@ partial class NRFConnectCMakeProject : CMakeProject, IHighLevelHeaderDiscoveryTi
 					}
 				}
 
-				if (t.details?.type == "STATIC_LIBRARY")
+				if (t.RawModel?.type == "STATIC_LIBRARY")
 				{
-					if (t.details.name != null && t.SourceDirectory != null)
+					if (t.RawModel.name != null && t.SourceDirectory != null)
 					{
 						// When no backtrace entry matches, FirstOrDefault yields null and reading
 						// StatementName on it throws; the caller then treats the model as
@@ -129,7 +129,7 @@ partial class NRFConnectCMakeProject : CMakeProject, IHighLevelHeaderDiscoveryTi
 							// The module name is taken only when the target name ends with "_"
 							// plus the full source path, so ShortName shows the module rather than
 							// the raw library name.
-							if (t.details.name.EndsWith("_" + moduleName))
+							if (t.RawModel.name.EndsWith("_" + moduleName))
 								cache.Module = moduleName;
 						}
 					}
@@ -158,7 +158,7 @@ partial class NRFConnectCMakeProject : CMakeProject, IHighLevelHeaderDiscoveryTi
 		return conf;
 	}
 
-	protected override CMakeEditManager CreateModelBuilder()
+	protected override CMakeEditManager CreateTargetTracker()
 	{
 		return new ZephyrTarget(this);
 	}
@@ -176,7 +176,7 @@ partial class NRFConnectCMakeProject : CMakeProject, IHighLevelHeaderDiscoveryTi
 			.ToArray();
 	}
 
-	protected override void OnCodeModelPreview(CodeModelSnapshot snapshot)
+	protected override void OnCodeModelPreview(CodeModelResult snapshot)
 	{
 		// Exchange takes the backup list exactly once. A second preview finds null and restores
 		// nothing.
@@ -184,14 +184,14 @@ partial class NRFConnectCMakeProject : CMakeProject, IHighLevelHeaderDiscoveryTi
 			file.Restore();
 		base.OnCodeModelPreview(snapshot);
 		// Fixup runs after the base preview, on the directory recorded by the last OnBeforeBuild.
-		NRFConnectHelpers.FixupBuildDirectory(m_BuildDirectory, Engine);
+		NRFConnectHelpers.FixupBuildDirectory(m_BuildDirectory, Context);
 	}
 
 	/// <summary>
 	/// The cache is accepted only if the snapshot still sorts into a target set without throwing,
 	/// the same check the live model gets.
 	/// </summary>
-	protected override bool IsCacheValid(CodeModelSnapshot snapshot, CMakeConfiguration configuration, CacheValidationContext context)
+	protected override bool CanReuseCache(CodeModelResult snapshot, CMakeConfiguration configuration, BuildConfigurationBase context)
 	{
 		if (snapshot == null || !CheckCacheConsistency(false, context))
 			return false;
@@ -214,7 +214,7 @@ partial class NRFConnectCMakeProject : CMakeProject, IHighLevelHeaderDiscoveryTi
 		base.OnBeforeStateApplied(engine, configuration, mode);
 		try
 		{
-			CachedInfo = new CachedProjectInfo() { BuildDirectory = configuration.BuildDirectory, Variables = configuration.Variables };
+			CachedInfo = new CachedProjectInfo() { BuildDirectory = configuration.BuildDirectory, MainSourceDirectory = configuration.SourceDirectory, Variables = configuration.Variables };
 		}
 		catch (Exception ex)
 		{
@@ -228,14 +228,14 @@ partial class NRFConnectCMakeProject : CMakeProject, IHighLevelHeaderDiscoveryTi
 		{
 			// Board names of existing platform configurations are given to the dialog so it can
 			// show them as already chosen.
-			var oldPlatforms = ((CMakeProjectModel)this).Targets.Configurations.Where(c => c.PlatformName != null).Select(c => (c.ProjectSettingsExtension as NRFConnectProjectSubsystemSettingsExtension)?.BoardName).WhereNotNull().ToArray();
-			var nrf = NRFConnectHelpers.GetSdkInfo(Engine).InstallDir ?? throw new Exception("Could not locate the NRFConnect SDK directory");
+			var oldPlatforms = ProjectSettings.Configurations.Where(c => c.PlatformName != null).Select(c => (c.ProjectSettingsExtension as NRFConnectProjectSubsystemSettingsExtension)?.BoardName).WhereNotNull().ToArray();
+			var nrf = NRFConnectHelpers.GetSdkInfo(Context).InstallDir ?? throw new Exception("Could not locate the NRFConnect SDK directory");
 
 			string workspaceDir = null;
 			// A relative BoardRoot is expanded and resolved against the project directory; it is
 			// used only when set.
-			if (((ProjectContext4)Engine).Configuration.Project is NRFConnectProjectSubsystemSettings nsettings && !string.IsNullOrEmpty(nsettings.BoardRoot))
-				workspaceDir = Path.Combine(((ProjectContext4)Engine).ProjectDirectory, Engine.Expressions.ExpandPlatformIndependentProperties(nsettings.BoardRoot));
+			if (((ProjectContext4)Context).Configuration.Project is NRFConnectProjectSubsystemSettings nsettings && !string.IsNullOrEmpty(nsettings.BoardRoot))
+				workspaceDir = Path.Combine(((ProjectContext4)Context).ProjectDirectory, Context.BuildEnv.ExpandVariables(nsettings.BoardRoot));
 
 			var platformDialog = new EmbeddedPlatformsWindow(new NRFConnectPlatformSource(nrf, oldPlatforms, workspaceDir));
 
@@ -252,7 +252,7 @@ partial class NRFConnectCMakeProject : CMakeProject, IHighLevelHeaderDiscoveryTi
 			haveOldPlatforms = false;
 			// Configurations without a platform are always kept. Platform ones are kept only if
 			// their board is still checked; anything dropped or added sets haveOldPlatforms.
-			foreach (var c in ((CMakeProjectModel)this).Targets.Configurations)
+			foreach (var c in ProjectSettings.Configurations)
 			{
 				if (c.PlatformName == null)
 					newConfigurations.Add(c);
@@ -267,7 +267,7 @@ partial class NRFConnectCMakeProject : CMakeProject, IHighLevelHeaderDiscoveryTi
 
 			// New boards copy the first debug override found, so they debug the same way as
 			// existing ones.
-			var debugSettings = ((CMakeProjectModel)this).Targets.Configurations.Select(c => c.DebugSettingsOverride).WhereNotNull().FirstOrDefault();
+			var debugSettings = ProjectSettings.Configurations.Select(c => c.DebugSettingsOverride).WhereNotNull().FirstOrDefault();
 			foreach (var p in platforms.Except(used))
 			{
 				newConfigurations.Add(new VisualGDBConfiguration
@@ -289,11 +289,11 @@ partial class NRFConnectCMakeProject : CMakeProject, IHighLevelHeaderDiscoveryTi
 		}
 	}
 
-	public override IEnumerable<IIdentifiable> GetExtraProjectSections()
+	public override IEnumerable<IIdentifiable> GetSourceProviders()
 	{
-		var result = base.GetExtraProjectSections();
+		var result = base.GetSourceProviders();
 
-		var ext = ((ProjectContext4)Engine)?.Configuration.Project.Extension as NRFConnectProjectSubsystemSettingsExtension;
+		var ext = ((ProjectContext4)Context)?.Configuration.Project.Extension as NRFConnectProjectSubsystemSettingsExtension;
 		if (ext != null)
 			result = result.PrependSlow(new DeviceTreeOverlayItem(this, ext));
 
@@ -303,13 +303,13 @@ partial class NRFConnectCMakeProject : CMakeProject, IHighLevelHeaderDiscoveryTi
 			string name = CMakeCache?.GetValue("BOARD") ?? "Board";
 			// The board node owns its files only when BOARD_DIR differs from ZEPHYR_BASE.
 			var model = new BoardTarget(boardDir, name, !NativePath.ArePathsEqual(boardDir, CMakeCache.GetValue("ZEPHYR_BASE")));
-			setLoadOutput<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>(model, true);
+			RefreshNode<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>(model, true);
 			result = result.PrependSlow<IIdentifiable>(model);
 		}
 		return result;
 	}
 
-	public IHighLevelHeaderDiscoveryTip TryGetHighLevelHeaderDiscoveryTip(MissingHeaderFile[] missingHeaderFiles, bool userHasJustFixedSomething)
+	public override IHighLevelHeaderDiscoveryTip TryGetHighLevelHeaderDiscoveryTip(GalleRio.CppEngine.MissingHeaderFile[] missingHeaderFiles, bool userHasJustFixedSomething)
 	{
 		// Only a missing syscall_list.h triggers the tip; one tip instance is created and reused.
 		var missingFile = missingHeaderFiles?.FirstOrDefault(f => PathUtil2.ToFullPath(f.Name).ToLower() == "syscall_list.h");
@@ -326,7 +326,7 @@ partial class NRFConnectCMakeProject : CMakeProject, IHighLevelHeaderDiscoveryTi
 
 	public void CopyBoardDirectory(BoardTarget model)
 	{
-		var ext = ((ProjectContext4)Engine)?.Configuration.Project as NRFConnectProjectSubsystemSettings ?? throw new Exception("Undefined project settings extension");
+		var ext = ((ProjectContext4)Context)?.Configuration.Project as NRFConnectProjectSubsystemSettings ?? throw new Exception("Undefined project settings extension");
 		var boardDir = model.Location.FullPath;
 		// Goes three levels up from the board directory. For example, .../boards/arm/nrf52dk gives
 		// a relative name of boards\arm\nrf52dk under its parent.
@@ -336,56 +336,58 @@ partial class NRFConnectCMakeProject : CMakeProject, IHighLevelHeaderDiscoveryTi
 			throw new Exception($"The board directory ({relativeName} under {dir}) doesn't start with 'boards'");
 		// The relative layout is kept under BoardRoot, which defaults to the project directory, so
 		// the build can find the copy the same way.
-		var destination = Path.Combine(Engine.Expressions.ExpandPlatformIndependentProperties(ext.BoardRoot ?? "$(ProjectDir)"), relativeName);
-		if (Directory.Exists(destination) && !Dialogs2.YesNoQuestion($"{destination} already exists. Overwrite it?"))
+		var destination = Path.Combine(Context.BuildEnv.ExpandVariables(ext.BoardRoot ?? "$(ProjectDir)"), relativeName);
+		if (Directory.Exists(destination) && !Dialogs2.AskYesNo($"{destination} already exists. Overwrite it?"))
 			throw new OperationCanceledException();
 
 		Directory.CreateDirectory(destination);
-		Cleaner.CopyDirectory(model.Location.FullPath, destination, null);
+		Cleaner.CopyDirectoryTree(model.Location.FullPath, destination, null);
 		// BoardRoot is saved only after the copy, so a failed copy leaves the settings as they
 		// were.
 		if (ext.BoardRoot == null)
 			ext.BoardRoot = "$(ProjectDir)";
 		// The state reset makes the next configure pick up the local board copy.
-		ResetProjectState(true);
+		Reconfigure(ReloadMode.ReloadModeClean);
 		Dialogs2.ShowMessage($"Board directory copied to {destination}.\nYou can now edit its contents to apply changes specific to your board.");
 	}
 
-	public class DeviceTreeOverlayItem : SettingsFileListNode<NRFConnectCMakeProject>
+	/// <summary>
+	/// The device tree overlay files of the project (DTC overlays), kept relative to the project's
+	/// directory in the active platform's settings; a change is saved and the project
+	/// reconfigured, so the build takes the new list.
+	/// </summary>
+	public class DeviceTreeOverlayItem : ItemFolder
 	{
-		readonly OpenFileDialogSettings m_DialogSettings;
+		readonly NRFConnectCMakeProject m_Owner;
 		readonly NRFConnectProjectSubsystemSettingsExtension m_Extension;
 
-		public DeviceTreeOverlayItem(NRFConnectCMakeProject owner, NRFConnectProjectSubsystemSettingsExtension ext) : base(owner)
+		public DeviceTreeOverlayItem(NRFConnectCMakeProject owner, NRFConnectProjectSubsystemSettingsExtension ext)
+			: base("DTC Overlay Files", new FolderInfo(Path.GetDirectoryName(owner.ProjectSettings.SavedFileName), PathKind.Directory))
 		{
-			m_DialogSettings = new OpenFileDialogSettings { Filter = "DTC overlay files (*.overlay)|*.overlay", Title = "Add Device Tree Overlay Files" };
+			m_Owner = owner;
 			m_Extension = ext;
-		}
-
-		public override Enum ItemKind => CMakeImageIndex.File_Generic;
-
-		public override string UniqueID => "nrfconnect://overlay_files";
-
-		public override string Title => "DTC Overlay Files";
-
-		public override OpenFileDialogSettings ItemSettings => m_DialogSettings;
-
-		public override AddNewProjectItemWindow.Item[] Templates =>
-			new AddNewProjectItemWindow.Item[]
+			ItemKind = CMakeImageIndex.File_Generic;
+			FileFilter = new Dravidor.GUI.Portable.Services.MultiFileBrowseRequest("Add Device Tree Overlay Files", "DTC overlay files (*.overlay)|*.overlay", Path.GetDirectoryName(owner.ProjectSettings.SavedFileName));
+			string fileName = Path.GetFileNameWithoutExtension(((CMakeProjectModel)owner).ProjectFilePath) + ".overlay";
+			ItemTemplates = new AddNewProjectItemWindow.Item[]
 			{
 				new AddNewProjectItemWindow.Item
 				{
 					Name = "Device Tree Overlay File",
-					FileNameBase = Path.GetFileNameWithoutExtension(((CMakeProjectModel)SettingsOwner).ProjectFileName) + ".overlay",
+					FileNameBase = fileName,
 					Type = AddNewProjectItemWindow.ItemType.GenericFile,
-					Tag = new NewFileContents()
+					Tag = new FileTemplate
 					{
-						ContentsToWrite = "/* This is a sample DTC overlay file.\r\n   See https://docs.zephyrproject.org/latest/guides/dts/howtos.html#set-devicetree-overlays for more details */\r\n\r\n&spi0 {\r\n\tstatus = \"okay\";\r\n};"
+						FileName = fileName,
+						Contents = "/* This is a sample DTC overlay file.\r\n   See https://docs.zephyrproject.org/latest/guides/dts/howtos.html#set-devicetree-overlays for more details */\r\n\r\n&spi0 {\r\n\tstatus = \"okay\";\r\n};"
 					},
 				}
 			};
+		}
 
-		protected override string[] OverlayFiles
+		public override string UniqueID => "nrfconnect://overlay_files";
+
+		string[] OverlayFiles
 		{
 			get => m_Extension.OverlayFiles;
 			// Every change is saved and triggers a normal refresh, so the new overlay list takes
@@ -393,13 +395,61 @@ partial class NRFConnectCMakeProject : CMakeProject, IHighLevelHeaderDiscoveryTi
 			set
 			{
 				m_Extension.OverlayFiles = value;
-				SettingsOwner.SaveSettings();
-				SettingsOwner.StartRefresh(CMakeProject.RefreshMode.Normal, null);
+				m_Owner.SaveSettings();
+				m_Owner.Reconfigure();
+				OnChanged();
 			}
+		}
+
+		public override IEnumerable<ComponentEntry> GetItems() => OverlayFiles.EnsureNotNull().Select(f => PathResolver.CreateEntry(f)).ToArray();
+
+		/// <summary>
+		/// A file that is listed already is not added twice.
+		/// </summary>
+		public override void AddFiles(string[] fullPaths)
+		{
+			var files = OverlayFiles.EnsureNotNull().ToList();
+			files.AddRange(fullPaths.Select(f => PathResolver.GetRelativePath(f)).Where(f => !files.Contains(f)).ToArray());
+			OverlayFiles = files.ToArray();
+		}
+
+		public override void RemoveItem(ComponentEntry item)
+		{
+			var files = OverlayFiles.EnsureNotNull().ToList();
+			if (files.RemoveAll(f => StringComparer.InvariantCulture.Compare(f, item.Path) == 0) > 0)
+				OverlayFiles = files.ToArray();
+		}
+
+		/// <summary>
+		/// The directory part of the entry stays; an entry without one becomes the new name.
+		/// </summary>
+		public override NodeResult RenameItem(ComponentEntry item, string newName)
+		{
+			var files = OverlayFiles.EnsureNotNull().ToArray();
+			for (int i = 0; i < files.Length; i++)
+			{
+				if (StringComparer.InvariantCulture.Compare(files[i], item.Path) != 0)
+					continue;
+
+				var old = files[i];
+				var leaf = old.LastIndexOfAny(new[] { '\\', '/' });
+				files[i] = leaf == -1 ? newName : old.Substring(0, leaf + 1) + newName;
+				OverlayFiles = files;
+				return new NodeResult { OldPath = new BrowseSettings(PathResolver.CreateEntry(old).FullPath), NewPath = new BrowseSettings(PathResolver.CreateEntry(files[i]).FullPath) };
+			}
+
+			return default(NodeResult);
 		}
 	}
 
+	/// <summary>
+	/// The directories and cache variables of the last configure run, which the edit manager adds
+	/// new libraries under.
+	/// </summary>
 	public partial class CachedProjectInfo
 	{
+		public string BuildDirectory;
+		public string MainSourceDirectory;
+		public List<CMakeConfiguration.CMakeVariable> Variables;
 	}
 }

@@ -26,7 +26,7 @@ internal partial class StaticLibraryItem : CMakeTargetItem
 			IconIndex = VisualGDB.CMakeClient.CMakeImageIndex.UnitTest;
 			ShortName = TestTargetName;
 		}
-		else if (target.Configuration.type == "STATIC_LIBRARY")
+		else if (target.RawModel.type == "STATIC_LIBRARY")
 			IconIndex = VisualGDB.CMakeClient.CMakeImageIndex.Package;
 	}
 
@@ -36,7 +36,7 @@ internal partial class StaticLibraryItem : CMakeTargetItem
 			return false;
 		BrowseSettings location = Path2;
 
-		var name = PathUtil2.Canonicalize(location.GetPath());
+		var name = PathUtil2.Canonicalize(location.Path);
 		// Drops a leading "lib" from the canonical path, so "libfoo" is shown as "foo". A null
 		// name stays null.
 		if (name?.StartsWith("lib") == true)
@@ -49,7 +49,7 @@ internal partial class StaticLibraryItem : CMakeTargetItem
 	{
 		// Only non-default static libraries can be removed (and their files deleted). Every other
 		// target reports None.
-		if (Target.Configuration.type != "STATIC_LIBRARY")
+		if (Target.RawModel.type != "STATIC_LIBRARY")
 			return DeleteFlags.None;
 
 		if (HostStateExtensions.IsDefaultMode(Target))
@@ -59,9 +59,9 @@ internal partial class StaticLibraryItem : CMakeTargetItem
 		// while resolving paths falls back to None.
 		try
 		{
-			if (Target.BinaryFile != null)
+			if (Target.FullPath != null)
 			{
-				var file = Path.GetFullPath(Target.BinaryFile);
+				var file = Path.GetFullPath(Target.FullPath);
 				var idfPath = ((EspIdfCMakeProjectModel)project).ProjectInfo?.IdfPath;
 				if (idfPath != null && NativePath.ArePathsEqual(file, idfPath))
 					return DeleteFlags.None;
@@ -182,7 +182,7 @@ internal partial class StaticLibraryItem : CMakeTargetItem
 			if (command is CommandId id)
 			{
 				if (id == CommandId.SetAsStartupComponent)
-					Model.SetMainComponent(item.Target.Configuration.name);
+					Model.SetMainComponent(item.Target.RawModel.name);
 				else if (id == CommandId.DisableUnitTests)
 				{
 					// Only an existing test target is switched off. Otherwise nothing happens here

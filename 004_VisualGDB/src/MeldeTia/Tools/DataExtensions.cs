@@ -162,6 +162,19 @@ namespace MeldeTia.Tools
 			return defaultValue;
 		}
 
+		/// <summary>
+		/// The entries of the dictionary that the other one does not hold with the same value (a
+		/// copy; {A=1, B=5} minus {B=2, C=3} gives {A=1, B=5}, minus {B=5} gives {A=1}).
+		/// </summary>
+		public static Dictionary<TKey, TValue> Subtract<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, IDictionary<TKey, TValue> other)
+		{
+			var result = new Dictionary<TKey, TValue>();
+			foreach (var kv in dictionary)
+				if (!(other != null && other.TryGetValue(kv.Key, out var value) && EqualityComparer<TValue>.Default.Equals(value, kv.Value)))
+					result[kv.Key] = kv.Value;
+			return result;
+		}
+
 		public static TValue GetOrInsert<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key, Func<TKey, TValue> factory)
 		{
 			TValue value;
@@ -240,6 +253,38 @@ namespace MeldeTia.Tools
 				index++;
 			}
 			return null;
+		}
+
+		//The largest of the selected values, or null when there are no items
+		public static int? MaxOrDefault<T>(this IEnumerable<T> items, Func<T, int> selector)
+		{
+			int? result = null;
+			foreach (T item in items.EnsureNotNull())
+			{
+				int value = selector(item);
+				if (result == null || value > result.Value)
+					result = value;
+			}
+			return result;
+		}
+
+		//The first item with the largest key, or the default value when there are no items
+		public static T MaxOrDefaultBy<T, TKey>(this IEnumerable<T> items, Func<T, TKey> keySelector) where TKey : IComparable<TKey>
+		{
+			T result = default(T);
+			TKey best = default(TKey);
+			bool found = false;
+			foreach (T item in items.EnsureNotNull())
+			{
+				TKey key = keySelector(item);
+				if (!found || key.CompareTo(best) > 0)
+				{
+					result = item;
+					best = key;
+					found = true;
+				}
+			}
+			return result;
 		}
 	}
 }

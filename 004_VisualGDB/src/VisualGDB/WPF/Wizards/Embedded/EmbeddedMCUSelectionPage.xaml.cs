@@ -1,5 +1,4 @@
 using Dravidor.GUI.WPF;
-using static Dravidor.GUI.Portable.Dialogs;
 using VisualGDB.Wizard.Portable.Embedded;
 using VisualGDB.GUI.Portable.Embedded;
 using System.Linq;
@@ -73,13 +72,13 @@ namespace VisualGDB.WPF.Wizards.Embedded
 
                 if (importedPrj != null)
                 {
-                    ToolchainController = new ToolchainSelectionController(new ToolchainFilter(BSPEngine.ToolchainType.GNU_ARM, importedPrj.GNUTargetID, importedPrj.SupportedToolchainSubtypes), ComputeToolchainRequest());
-                    mcuViewMode = favoriteDeviceMgr.LastMCUViewMode;
+                    ToolchainController = new ToolchainSelectionController(new ToolchainFilter(BSPEngine.ToolchainType.Embedded, importedPrj.GNUTargetID, importedPrj.SupportedToolchainSubtypes), ComputeToolchainRequest());
+                    mcuViewMode = favoriteDeviceMgr.ViewMode;
                 }
                 else if (projectTemplate == null)
                 {
-                    ToolchainController = new ToolchainSelectionController(new ToolchainFilter(BSPEngine.ToolchainType.GNU_ARM), ComputeToolchainRequest());
-                    mcuViewMode = favoriteDeviceMgr.LastMCUViewMode;
+                    ToolchainController = new ToolchainSelectionController(new ToolchainFilter(BSPEngine.ToolchainType.Embedded), ComputeToolchainRequest());
+                    mcuViewMode = favoriteDeviceMgr.ViewMode;
                 }
                 else
                 {
@@ -104,11 +103,11 @@ namespace VisualGDB.WPF.Wizards.Embedded
 	                    _Subsystem = NewEmbeddedProjectSubsystem.Make;
 
 	                var toolchainKey = new ToolchainKey(projectTemplate.Profile.ToolchainID, projectTemplate.Profile.ToolchainVersion);
-                    var toolchainInfo = AppHost.FrameworkCatalog.Toolchains.GetToolchain(null, null, toolchainKey, BSPEngine.ToolchainType.GNU_ARM);
+                    var toolchainInfo = AppHost.FrameworkCatalog.Toolchains.GetToolchain(null, null, toolchainKey, BSPEngine.ToolchainType.Embedded);
                     // If the template's toolchain ID and version are not found,
                     // ToolchainController is not assigned on this path.
                     if (toolchainInfo != null)
-                        ToolchainController = new ToolchainSelectionController(new ToolchainFilter(ToolchainType.GNU_ARM, null), ToolchainSelectionDefaults.FromKey(toolchainInfo.Key));
+                        ToolchainController = new ToolchainSelectionController(new ToolchainFilter(ToolchainType.Embedded, null), ToolchainSelectionDefaults.FromKey(toolchainInfo.Key));
                         
                     // An in-place BSP has no device list, so the device is taken from the template
                     // as a manual MCU and the page is marked as a standalone template.
@@ -120,7 +119,7 @@ namespace VisualGDB.WPF.Wizards.Embedded
 	                }
 	                else
 	                {
-		                mcuViewMode = favoriteDeviceMgr.LastMCUViewMode;
+		                mcuViewMode = favoriteDeviceMgr.ViewMode;
 		                if (toolchainInfo?.BSPToolchain != null)
 		                    AppHost.FrameworkCatalog.FindBsp(toolchainInfo?.BSPToolchain, projectTemplate.Profile.BspID, projectTemplate.Profile.BspVersion);
 		                // Only the MCU ID and the saved properties are restored; the other MCU
