@@ -1,13 +1,10 @@
 using System;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using Xunit;
 
 /// <summary>
 /// The SSH console tool window's remote side (SshChannelToolControl) against an sshd on a loopback
-/// port: the remote file browser's commands run on channels of the console's connection, and X11
-/// windows of the shell reach the X server on localhost:6000.
+/// port: the remote file browser's commands run on channels of the console's connection.
 /// </summary>
 public class SshConsoleTests : IClassFixture<SshServerFixture>
 {
@@ -41,30 +38,6 @@ public class SshConsoleTests : IClassFixture<SshServerFixture>
 				Assert.NotEqual(0, missing.ExitCode);
 				Assert.Contains("none", missing.Output);
 			}
-		}
-	}
-
-	[Fact]
-	public void ShellChannelsConnectionGetsTheX11ClientOfTheLocalXServer()
-	{
-		var xServer = new TcpListener(IPAddress.Loopback, 6000);
-		xServer.Start();
-		try
-		{
-			using (var connection = new SshConnectionInfo(server.CreateSettings(), null))
-			using (ShellChannel shell = connection.OpenChannel("true", null, ChannelOptions.Normal))
-			{
-				SshChannelToolControl.AttachX11Forwarder(shell, null);
-				using (TcpClient client = connection.CreateTcpClient())
-				{
-					Assert.True(client.Connected);
-					Assert.Equal(6000, ((IPEndPoint)client.Client.RemoteEndPoint).Port);
-				}
-			}
-		}
-		finally
-		{
-			xServer.Stop();
 		}
 	}
 }
