@@ -379,7 +379,7 @@ class CMakeConfigurationBuilder
 
                     if (!string.IsNullOrEmpty(es.IDFCheckout.Version))
                     {
-                        var m = AppHost.FrameworkCatalog.SdkManager.Rules.ToolSettings.IDFVersionEnv.Match(es.IDFCheckout.Version);
+                        var m = AppHost.FrameworkCatalog.SdkManager.Rules.Value.IDFVersionEnv.Match(es.IDFCheckout.Version);
                         if (m.Success)
                             RuntimeEnv.Add(new CMakeVariable("ESP_IDF_VERSION", m.Groups[1].Value));
                     }
@@ -401,7 +401,7 @@ class CMakeConfigurationBuilder
                             {
                                 // Failures building the git path are ignored, leaving the
                                 // directory as found by the tool lookup.
-                                gitDir = Path.GetDirectoryName(Path.Combine(gitDir, AppHost.FrameworkCatalog.SdkManager.Rules.ToolSettings.RelativeGitPath));
+                                gitDir = Path.GetDirectoryName(Path.Combine(gitDir, AppHost.FrameworkCatalog.SdkManager.Rules.Value.RelativeGitPath));
                             }
                             catch
                             {
