@@ -88,11 +88,15 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
         var esp = cmake?.ESPIDFExtension;
         if (esp != null)
-            return new EspIdfCMakeSubsystem(a, b, esp);
+            return new EspIdfCMakeProjectModel(a, b, esp);
 
         var nrf = cmake?.NRFConnectExtension;
         if (nrf != null)
             return new NRFConnectCMakeProject(a, b, nrf);
+
+        var pico = cmake?.EffectiveExtension as VisualGDB.Integration.RaspberryPi.Subsystems.PicoSDKSettingsExtension;
+        if (pico != null)
+            return new PicoSDKProjectSubsystem(a, b, pico);
 
         return new CMakeProject(a, b);
     }
@@ -514,19 +518,6 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                 s_TargetDefinitions = new ComponentLocation(Path.Combine(AppHost.InstallDirectory, "CMake", "TargetDefinitions"), Diagnostics2.Log, null);
             return s_TargetDefinitions;
         }
-    }
-
-    /// <summary>
-    /// A target that a test framework package defines (its sources are under the test
-    /// frameworks directory).
-    /// </summary>
-    public static bool IsTestFrameworkTarget(ProjectModel2.ProjectTarget target)
-    {
-        string directory = target?.SourceDirectory;
-        if (directory == null)
-            return false;
-        string root = Path.GetFullPath(AppHost.TestFrameworksDirectory).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
-        return (Path.GetFullPath(directory).TrimEnd('\\', '/') + Path.DirectorySeparatorChar).StartsWith(root, StringComparison.InvariantCultureIgnoreCase);
     }
 
     /// <summary>

@@ -6,7 +6,7 @@ using System.Text;
 using BSPEngine;
 using MeldeTia.Tools;
 using Dravidor.GUI.Portable.Services;
-using Dravidor.ProjectSystems.CMake.Session.CMakeFileAPIModel;
+using static VisualGDB.Core.CMakeClient.CMakeFileAPIModel;
 using GardaTec.Terminal;
 using ZalmeZa.Building;
 using ZalmeZa.Commands;
@@ -23,17 +23,24 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 	internal static readonly ToolchainFilter AnyEspToolchain = new ToolchainFilter(ToolchainType.Embedded, "xtensa-esp32-elf;esp32;xtensa-lx106-elf;esp8266", (ToolchainSubtype[])null);
 
 	private CMakeBuildSubsystemSettings.ESPIDFSettings _settings;
+
+	/// <summary>
+	/// The file in the build directory that records the IDF_PATH of the last configure run, and
+	/// the subfolder of a component that holds its unit tests.
+	/// </summary>
+	const string IdfPathFileName = "idf_path.txt";
+	const string TestSubdirectory = "test";
 	private PartitionTableItem _partitionTableItem;
 
-	public EspIdfCMakeProjectModel(s25 host, VisualGDB.VisualGDBProjectSettings2 projectSettings, CMakeBuildSubsystemSettings.ESPIDFSettings IDFSettings, k63 version)
-		: base(host, projectSettings, version)
+	public EspIdfCMakeProjectModel(CMakeProjectService host, VisualGDB.VisualGDBProjectSettings2 projectSettings, CMakeBuildSubsystemSettings.ESPIDFSettings IDFSettings)
+		: base(host, projectSettings)
 	{
 		_settings = IDFSettings;
-		ProjectSettingsList = new PartitionNodeFactory();
+		SourceFileSettings = new PartitionNodeFactory();
 		b4 = true;
 	}
 
-	protected override CMakeEditManager CreateModelBuilder() => new EspIdfProject3(this);
+	protected override CMakeEditManager CreateTargetTracker() => new EspIdfProject3(this);
 
 	protected override Func<BuildOptions, bool> CreateBuildMessageFilter(PathSegments segments, BuildEnvironment2 environment)
 	{
@@ -42,10 +49,10 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 
 		var cmakeSettings = segments.GetSubsystem<EnvironmentService>(false) ?? throw new Exception("Failed to obtain CMake build subsystem");
 
-		var ESPIDFSettings = cmakeSettings.a.ProjectModeSettings?.EffectiveExtension as
+		var ESPIDFSettings = cmakeSettings.Settings.ProjectModeSettings?.EffectiveExtension as
 			CMakeBuildSubsystemSettings.ESPIDFSettings;
 
-		string envDir = CheckoutLocator.a(segments, ESPIDFSettings?.IDFCheckout);
+		string envDir = CheckoutLocator.GetIDFPath(segments, ESPIDFSettings?.IDFCheckout);
 
 		if (envDir == null)
 			return null;
@@ -60,8 +67,8 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 		// The filter always returns true. The cache rebuild runs on every message it is given.
 		return el =>
 		{
-			environment.g_2("Rebuilding ESP-IDF environment cache...", false, null);
-			cmakeSettings.k(segments, ReportOptions.Detailed);
+			environment.WriteLine("Rebuilding ESP-IDF environment cache...", false, null);
+			cmakeSettings.CreateCommandContext(segments, ReportOptions.Detailed);
 			return true;
 		};
 	}
@@ -79,9 +86,9 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 		{
 			for (int i = 0; i < result.Count; i++)
 			{
-				if (md4.l(result[i].h_2) == null)
+				if (md4.l(result[i].ImplicitConfigurationName) == null)
 				{
-					result.Insert(i, new UnresolvedComponentTarget(this, result[i].h_2));
+					result.Insert(i, new UnresolvedComponentTarget(this, result[i].ImplicitConfigurationName));
 					i++;
 				}
 			}
@@ -107,7 +114,7 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 		{
 			// This file is written by OnBeforeStateApplied and holds the IDF_PATH used by the last
 			// configure run.
-			string path = Path.Combine(configuration.BuildDirectory, n);
+			string path = Path.Combine(configuration.BuildDirectory, IdfPathFileName);
 			string idfPath = configuration.EnvironmentVariables?.FirstOrDefault(x => x.VariableName == "IDF_PATH")?.Value;
 
 			if (idfPath != null)
@@ -121,7 +128,7 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 				if (StringComparer.InvariantCultureIgnoreCase.Compare(idfPath, old) != 0 && configuration.BuildDirectory.Length >
 					5) // Clean the extra paranoid way as the cache may refer to non-existent files after the initial checkout.
 				{
-					environment?.g_2($"ESP-IDF path changed from {old} to {idfPath}. Deleting {configuration.BuildDirectory}...", false, null);
+					environment?.WriteLine($"ESP-IDF path changed from {old} to {idfPath}. Deleting {configuration.BuildDirectory}...", false, null);
 					ProjectBuildBase.g(Path.GetFullPath(configuration.BuildDirectory), 5d);
 				}
 			}
@@ -134,16 +141,16 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 	}
 
 	protected override void FillDebugInfo(
-		IDELevelProjectInfoForDebugging generatorInfo, lc1 configuration, CMakeTargetItem item)
+		IDELevelProjectInfoForDebugging generatorInfo, BuildConfigurationBase configuration, CMakeTargetItem item)
 	{
 		base.FillDebugInfo(generatorInfo, configuration, item);
 		try
 		{
-			string dir = ProjectInfo?.i;
+			string dir = ProjectInfo?.BuildDirectory;
 			if (dir == null)
 				throw new Exception("Unable to determine CMake build directory");
-			ESPIDFFlasherArgs data = (ProjectInfo ?? throw new Exception("Unknown flasher args")).j;
-			generatorInfo.AdditionalEmbeddedVariables = CheckoutLocator.c(data, dby, dir);
+			ESPIDFFlasherArgs data = (ProjectInfo ?? throw new Exception("Unknown flasher args")).FlasherArgs;
+			generatorInfo.AdditionalEmbeddedVariables = CheckoutLocator.c(data, Context, dir);
 		}
 		catch (Exception ex)
 		{
@@ -151,11 +158,11 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 		}
 	}
 
-	public ToolchainInfo ModelSubsystem => dby?.m2;
+	public ToolchainInfo ModelSubsystem => Context?.Toolchain;
 
-	protected override void ConfigureBuildInfo(IDELevelProjectInfoForBuilding buildInfo, lc1 configuration)
+	protected override void FillProjectInfo(IDELevelProjectInfoForDebugging buildInfo, BuildConfigurationBase configuration)
 	{
-		base.ConfigureBuildInfo(buildInfo, configuration);
+		base.FillProjectInfo(buildInfo, configuration);
 		if (buildInfo.CMakeInfo != null)
 		{
 			buildInfo.CMakeInfo.ShowMemoryUsageOutput = true;
@@ -165,32 +172,32 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 			{
 				Records = new[]
 				{
-					new ModifiedEnvirionment.Record("ESPPORT", dby?.g3.a_2_2_2_2_2(_settings.COMPort) ?? _settings.COMPort),
-					new ModifiedEnvirionment.Record("ESPBAUD", dby?.g3.a_2_2_2_2_2(_settings.BaudRate) ?? _settings.BaudRate),
+					new ModifiedEnvirionment.Record("ESPPORT", Context?.BuildEnv.ExpandVariables(_settings.COMPort) ?? _settings.COMPort),
+					new ModifiedEnvirionment.Record("ESPBAUD", Context?.BuildEnv.ExpandVariables(_settings.BaudRate) ?? _settings.BaudRate),
 				}.Where(r => !string.IsNullOrEmpty(r.Value)).ToList()
 			};
 
 			var extension = new CMakeSpecificIDEInfo.ESPIDFExtension
 			{
-				SDKConfigFile = ProjectInfo?.e,
-				ProjectDescription = ProjectInfo?.a
+				SDKConfigFile = ProjectInfo?.SdkConfigPath,
+				ProjectDescription = ProjectInfo?.Description
 			};
 			buildInfo.CMakeInfo.Extension = extension;
 
 			if (IsUnitTestMode)
 			{
 				buildInfo.CMakeInfo.HasUnitTests = true;
-				IEnumerable<ProjectModel2.ProjectTarget> targets = ProjectInfo?.n;
+				IEnumerable<ProjectModel2.ProjectTarget> targets = ProjectInfo?.Components;
 				if (targets == null)
 					extension.TestableComponents = null;
 				else
 					extension.TestableComponents = DataExtensions.WhereNotNullArray(targets
-						.Where(t => (t.n1 as HostState)?.a == HostState.HostStateKind.a)
+						.Where(t => (t.State as HostState)?.Kind == HostState.HostStateKind.Configured)
 						.Select(CreateTestableComponentInfo));
 			}
 		}
 
-		EspIdfSdk sdk = FindSdk();
+		EspIdfLocations sdk = FindSdk();
 		if (sdk != null)
 		{
 			IdfProjectConfig project = ProjectInfo;
@@ -199,9 +206,9 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 				// The GDB name is the monitor tool prefix plus "gdb" and the platform extension,
 				// e.g. "xtensa-esp32-elf-gdb.exe" on Windows. The first matching directory in the
 				// export path order wins.
-				string gdbName = project.a?.monitor_toolprefix + "gdb" + Platform2.ExecutableExtension;
-				EspIdfLocations.ExportEnvironment environment = sdk.j(project.k);
-				Diagnostics2.Log.Info($"Trying to locate {gdbName} for debugging {((CMakeProjectModel)this).x}...");
+				string gdbName = project.Description?.monitor_toolprefix + "gdb" + Platform2.ExecutableExtension;
+				EspIdfLocations.ExportEnvironment environment = sdk.GetExportEnvironment(project.IdfPath);
+				Diagnostics2.Log.Info($"Trying to locate {gdbName} for debugging {((CMakeProjectModel)this).ProjectFilePath}...");
 				foreach (string dir in environment.Paths)
 				{
 					string candidate = Path.Combine(dir, gdbName);
@@ -216,27 +223,27 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 		}
 	}
 
-	private EspIdfSdk FindSdk()
+	private EspIdfLocations FindSdk()
 	{
-		if (dby?.m2?.e1 is EspIdfSdk sdk)
+		if (Context?.Toolchain?.Sdk is EspIdfLocations sdk)
 			return sdk;
 
-		if (dby?.d != null)
-			return yf4.a(AppHost.FrameworkCatalog.SdkManager);
+		if (Context?.d != null)
+			return AppHost.FrameworkCatalog.SdkManager;
 
 		return null;
 	}
 
 	private CMakeSpecificIDEInfo.ESPIDFExtension.TestableComponentInfo CreateTestableComponentInfo(ProjectModel2.ProjectTarget target)
 	{
-		string dir = target?.b1;
+		string dir = target?.SourceDirectory;
 		if (dir == null)
 			return null;
 
 		return new CMakeSpecificIDEInfo.ESPIDFExtension.TestableComponentInfo
 		{
 			ComponentName = Path.GetFileName(dir),
-			TestPath = Path.GetFullPath(Path.Combine(dir, d))
+			TestPath = Path.GetFullPath(Path.Combine(dir, TestSubdirectory))
 		};
 	}
 
@@ -245,18 +252,29 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 		base.OnBeforeStateApplied(segments, configuration, mode);
 		try
 		{
-			if (mode == NodeMode.d)
+			if (mode == NodeMode.Loaded)
 			{
-				// Only NodeMode.d records IDF_PATH. OnBeforeBuild later compares against this
+				// Only a loaded project records IDF_PATH. OnBeforeBuild later compares against this
 				// value to detect a switch to another checkout.
 				string idfPath = configuration.EnvironmentVariables?.FirstOrDefault(x => x.VariableName == "IDF_PATH")?.Value;
 				if (idfPath != null && configuration.BuildDirectory != null)
-					File.WriteAllText(Path.Combine(configuration.BuildDirectory, n), idfPath);
+					File.WriteAllText(Path.Combine(configuration.BuildDirectory, IdfPathFileName), idfPath);
 			}
 		}
 		catch (Exception ex)
 		{
 			Diagnostics2.Log.Error(ex, "failed to save cached ESP-IDF CMake project info");
+		}
+
+		try
+		{
+			// The partition table view is refreshed once the configure run is over (its log is
+			// closed when the project is no longer loading). Errors are ignored.
+			if (mode != NodeMode.Loading)
+				_partitionTableItem?.Refresh();
+		}
+		catch
+		{
 		}
 	}
 
@@ -267,13 +285,13 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 	/// </summary>
 	private static HostState GetHostState(ProjectModel2.ProjectTarget target)
 	{
-		if (target.n1 is HostState state)
+		if (target.State is HostState state)
 			return state;
-		target.n1 = state = new HostState();
+		target.State = state = new HostState();
 		return state;
 	}
 
-	protected override CMakeTargetItem UpdateTargetModel(ProjectModel2 model, bool useEspressifImage, ProjectStateData state, CMakeConfiguration configuration)
+	protected override CMakeTargetItem UpdateTargetModel(ProjectModel2 model, bool loadFailed, ProjectStateData state, CMakeConfiguration configuration)
 	{
 		try
 		{
@@ -283,8 +301,8 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 
 			// The existing main item is reused when it accepts the new project info. Otherwise it
 			// is replaced.
-			if ((y1 as EspIdfMainItem)?.UpdateFilter(projectInfo) != true)
-				y1 = new EspIdfMainItem(this, projectInfo);
+			if ((RootNode as EspIdfMainItem)?.UpdateFilter(projectInfo) != true)
+				RootNode = new EspIdfMainItem(this, projectInfo);
 
 			try
 			{
@@ -295,34 +313,34 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 			}
 			catch (Exception ex)
 			{
-				Dialogs2.i1(ex);
+				Dialogs2.ShowException(ex);
 			}
 
-			(y1 as EspIdfMainItem)?.SetEspressifImage(useEspressifImage);
-			return (EspIdfMainItem)y1;
+			(RootNode as EspIdfMainItem)?.SetEspressifImage(!loadFailed);
+			return (EspIdfMainItem)RootNode;
 		}
 		catch (Exception ex)
 		{
 			Diagnostics2.Log.Error(ex, "Failed to build ESP-IDF-specific CMake target model");
-			return base.UpdateTargetModel(model, useEspressifImage, state, configuration);
+			return base.UpdateTargetModel(model, loadFailed, state, configuration);
 		}
 	}
 
 	private void UpdateSpiffsItems(IdfProjectConfig projectInfo)
 	{
-		foreach (BuildProject spiffs in projectInfo.f.Values)
+		foreach (BuildProject spiffs in projectInfo.Projects.Values)
 		{
 			// Failures are swallowed per image, so one broken SPIFFS target does not hide the
 			// others.
 			try
 			{
-				if (spiffs.b != null)
+				if (spiffs.Settings != null)
 				{
-					string sourceDir = PropertyExtensions.GetString(ModelBuilder.GetTargetProperties(spiffs.b).f("spiffs.source", true));
+					string sourceDir = PropertyExtensions.GetString(ModelBuilder.GetTargetProperties(spiffs.Settings).FindProperty("spiffs.source", true));
 					if (sourceDir != null)
 					{
-						string targetDir = MatchesTarget(spiffs.b, null, false);
-						spiffs.c = new SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.ContainerNode(
+						string targetDir = MatchesTarget(spiffs.Settings, null, false);
+						spiffs.Node = new SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.ContainerNode(
 							new FolderInfo(targetDir, PathKind.a).c(sourceDir), (IIdentifiable[])null, (IItemOwner)spiffs)
 						{
 							CollapsedIcon = CMakeImageIndex.File_Generic
@@ -337,9 +355,9 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 
 		try
 		{
-			n62 nodeUpdater = new n62(dbx, dby);
+			n62 nodeUpdater = new n62(dbx, Context);
 			nodeUpdater.q<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>(
-				DataExtensions.WhereNotNullArray(projectInfo.f.Values.Select(p => p.c)));
+				DataExtensions.WhereNotNullArray(projectInfo.Projects.Values.Select(p => p.Node)));
 		}
 		catch
 		{
@@ -357,8 +375,8 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 	}
 
 	/// <summary>
-	/// Two passes over model.z are needed. The first fills targetsByDirectory, so the second can
-	/// attach a test subfolder (named d) to the component in its parent directory, wherever either
+	/// Two passes over model.Targets are needed. The first fills targetsByDirectory, so the second can
+	/// attach a test subfolder (TestSubdirectory) to the component in its parent directory, wherever either
 	/// appears in the list.
 	/// </summary>
 	private static IdfProjectConfig CreateProjectInfo(ProjectModel2 model, ProjectStateData state, CMakeConfiguration configuration, CMakeBuildSubsystemSettings.ESPIDFSettings settings)
@@ -367,7 +385,7 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 		if (idfPath != null)
 			idfPath = Path.GetFullPath(idfPath);
 
-		IdfProjectConfig result = new IdfProjectConfig { i = configuration.BuildDirectory, h = configuration.SourceDirectory, k = idfPath };
+		IdfProjectConfig result = new IdfProjectConfig { BuildDirectory = configuration.BuildDirectory, SourceDirectory = configuration.SourceDirectory, IdfPath = idfPath };
 
 		try
 		{
@@ -376,8 +394,8 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 			// A relative config_file is resolved against configuration.SourceDirectory, not the build directory.
 			if (!Path.IsPathRooted(configFile))
 				configFile = Path.Combine(configuration.SourceDirectory, configFile);
-			result.e = Path.GetFullPath(configFile);
-			result.a = description;
+			result.SdkConfigPath = Path.GetFullPath(configFile);
+			result.Description = description;
 		}
 		catch (Exception ex)
 		{
@@ -386,39 +404,37 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 
 		try
 		{
-			if (result.e != null && File.Exists(result.e))
+			if (result.SdkConfigPath != null && File.Exists(result.SdkConfigPath))
 			{
-				McuMessage kconfig = new McuMessage(new global::b.z[0], h34.b, result.e, (VisualGDB.GUI.Portable.Common.Models.KConfigPreferenceCollection)null, (string)null, (string)null);
-				kconfig.g("IDF_CMAKE", "1");
-				result.l = kconfig;
+				result.SdkConfig = new SdkConfigFile(result.SdkConfigPath);
 			}
 		}
 		catch (Exception ex)
 		{
-			Diagnostics2.Log.Error(ex, "failed to parse " + result.e);
+			Diagnostics2.Log.Error(ex, "failed to parse " + result.SdkConfigPath);
 		}
 
 		// The project must contain an EXECUTABLE target, otherwise the whole model update falls
 		// back to the base implementation.
-		result.m = model.z.FirstOrDefault(t => t.y.type == "EXECUTABLE") ?? throw new Exception("Failed to locate the primary target of the ESP-IDF project");
-		result.o.f = (state as StringListSettings)?.Entries;
+		result.ExecutableTarget = model.Targets.FirstOrDefault(t => t.RawModel.type == "EXECUTABLE") ?? throw new Exception("Failed to locate the primary target of the ESP-IDF project");
+		result.UserComponents.Labels = (state as StringListSettings)?.Entries;
 
 		var targetsByDirectory = new Dictionary<string, ProjectModel2.ProjectTarget>(StringComparer.InvariantCultureIgnoreCase);
-		foreach (ProjectModel2.ProjectTarget target in model.z)
+		foreach (ProjectModel2.ProjectTarget target in model.Targets)
 		{
 			try
 			{
-				if (target.b1 != null && target.y.type == "STATIC_LIBRARY")
+				if (target.SourceDirectory != null && target.RawModel.type == "STATIC_LIBRARY")
 				{
-					string dir = Path.GetFullPath(target.b1);
+					string dir = Path.GetFullPath(target.SourceDirectory);
 					targetsByDirectory[dir] = target;
-					// A static library is marked testable when it has a d subfolder. It is also
+					// A static library is marked testable when it has a test subfolder. It is also
 					// marked enabled when its folder name is listed in the saved UniqueEntries.
-					if (Directory.Exists(Path.Combine(dir, d)))
+					if (Directory.Exists(Path.Combine(dir, TestSubdirectory)))
 					{
-						GetHostState(target).a = HostState.HostStateKind.a;
+						GetHostState(target).Kind = HostState.HostStateKind.Configured;
 						if ((state as StringListSettings)?.UniqueEntries?.Contains(Path.GetFileName(dir)) ?? false)
-							GetHostState(target).f = true;
+							GetHostState(target).Enabled = true;
 					}
 				}
 			}
@@ -428,20 +444,20 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 
 			try
 			{
-				if (target.y.type == "UTILITY")
+				if (target.RawModel.type == "UTILITY")
 				{
-					string ruleName = target.u?.gfe?.f.n;
+					string ruleName = target.BuildRule?.Definition?.Name;
 					if (ruleName == "spiffs_target")
 					{
-						string name = target.y.name;
+						string name = target.RawModel.name;
 						RegexMatch match;
 						// The first regex group is the image name. The build and program targets
-						// of one SPIFFS image share a single entry in result.f, created on first
+						// of one SPIFFS image share a single entry in result.Projects, created on first
 						// use.
-						if ((match = AppHost.FrameworkCatalog.SdkManager.x.a_2.SPIFFSBuildTarget.Match(name)).Success)
-							DataExtensions.GetOrInsertNew(result.f, match.Groups[1].Value).b = target;
-						else if ((match = AppHost.FrameworkCatalog.SdkManager.x.a_2.SPIFFSProgramTarget.Match(name)).Success)
-							DataExtensions.GetOrInsertNew(result.f, match.Groups[1].Value).a = target;
+						if ((match = AppHost.FrameworkCatalog.SdkManager.Rules.Value.SPIFFSBuildTarget.Match(name)).Success)
+							DataExtensions.GetOrInsertNew(result.Projects, match.Groups[1].Value).Settings = target;
+						else if ((match = AppHost.FrameworkCatalog.SdkManager.Rules.Value.SPIFFSProgramTarget.Match(name)).Success)
+							DataExtensions.GetOrInsertNew(result.Projects, match.Groups[1].Value).ProgramTarget = target;
 					}
 				}
 			}
@@ -452,28 +468,28 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 
 		try
 		{
-			result.j = ReadFlasherArgs(configuration.BuildDirectory);
+			result.FlasherArgs = ReadFlasherArgs(configuration.BuildDirectory);
 		}
 		catch (Exception ex)
 		{
 			Diagnostics2.Log.Error(ex, "failed to parse flasher args");
 		}
 
-		foreach (ProjectModel2.ProjectTarget target in model.z)
+		foreach (ProjectModel2.ProjectTarget target in model.Targets)
 		{
-			if (target == result.m)
+			if (target == result.ExecutableTarget)
 				continue;
 
-			if (target.y.type == "STATIC_LIBRARY")
+			if (target.RawModel.type == "STATIC_LIBRARY")
 			{
 				ProjectModel2.ProjectTarget parent = null;
 				bool isInsideIdf;
 				try
 				{
-					string dir = target.b1;
+					string dir = target.SourceDirectory;
 					if (dir != null)
 						dir = Path.GetFullPath(dir);
-					if (StringComparer.InvariantCultureIgnoreCase.Compare(Path.GetFileName(dir), d) == 0)
+					if (StringComparer.InvariantCultureIgnoreCase.Compare(Path.GetFileName(dir), TestSubdirectory) == 0)
 						targetsByDirectory.TryGetValue(Path.GetDirectoryName(dir), out parent);
 					// When idfPath is null, StartsWith throws. The catch then treats the component
 					// as outside ESP-IDF.
@@ -486,35 +502,35 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 				}
 
 				if (isInsideIdf)
-					GetHostState(target).b = true;
+					GetHostState(target).IsIdfComponent = true;
 
 				// The test target and its component point to each other, with the flag marking the
 				// back-link. Such tests are not also listed as IDF or user components.
 				if (parent != null)
 				{
-					GetHostState(parent).d(target, false);
-					GetHostState(target).d(parent, true);
+					GetHostState(parent).Link(target, false);
+					GetHostState(target).Link(parent, true);
 				}
 				else if (isInsideIdf)
-					result.c.d(target);
-				else if (result.b == null && IsMainComponent(target.y, settings))
-					result.b = target;
+					result.IdfComponents.Targets.Add(target);
+				else if (result.MainComponent == null && IsMainComponent(target.RawModel, settings))
+					result.MainComponent = target;
 				else
-					result.o.d(target);
+					result.UserComponents.Targets.Add(target);
 			}
 			else
-				result.d.d(target);
+				result.OtherTargets.Targets.Add(target);
 		}
 
 		// If no main component matched, the first ordinary user component is promoted and removed
 		// from that list so it is not shown twice. A project made only of ESP-IDF components is
 		// rejected.
-		if (result.b == null)
+		if (result.MainComponent == null)
 		{
-			if (result.o.e.Count > 0)
+			if (result.UserComponents.Targets.Count > 0)
 			{
-				result.b = result.o.e[0];
-				result.o.e.RemoveAt(0);
+				result.MainComponent = result.UserComponents.Targets[0];
+				result.UserComponents.Targets.RemoveAt(0);
 			}
 			else
 				throw new Exception("Could not find any components outside the ESP-IDF folder");
@@ -525,11 +541,11 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 
 	public void ReadOrWritePartition(CommandId command, uint offset, uint size)
 	{
-		EnvironmentService cmakeSettings = dby?.s4<EnvironmentService>(false);
+		EnvironmentService cmakeSettings = Context?.GetSubsystem<EnvironmentService>(false);
 		if (cmakeSettings == null)
 			throw new Exception("Failed to locate CMake build subsystem");
 
-		CMakeConfiguration configuration = cmakeSettings.k(dby, ReportOptions.None);
+		CMakeConfiguration configuration = cmakeSettings.CreateCommandContext(Context, ReportOptions.None);
 		string esptool = Path.Combine(configuration.EnvironmentVariables.FirstOrDefault(x => x.VariableName == "IDF_PATH")?.Value ?? throw new Exception("Unknown ESP-IDF location"), "components/esptool_py/esptool/esptool.py");
 		if (!File.Exists(esptool))
 			throw new Exception("Missing " + esptool);
@@ -549,7 +565,7 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 			// offset of 36864 and size of 24576 are written as 0x9000 0x6000.
 			ProgramRunner.ExecuteAndCaptureOutput(python.PythonCommand(string.Format("\"{0}\" {1} read_flash 0x{2:x} 0x{3:x} \"{4}\"", esptool, EsptoolArguments, offset, size, Path.GetFileName(fileName)), Path.GetDirectoryName(fileName), null),
 				"Reading memory", "Failed to read FLASH memory", default(HelpTopics.HelpTopic?));
-			Dialogs2.j("Partition contents saved to " + fileName);
+			Dialogs2.ShowMessage("Partition contents saved to " + fileName);
 			return;
 		}
 
@@ -558,7 +574,7 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 			return;
 
 		python.PythonCommand(string.Format("\"{0}\" {1} write_flash 0x{2:x} 0x{3:x} \"{4}\"", esptool, EsptoolArguments, offset, size, Path.GetFileName(sourceFile)), Path.GetDirectoryName(sourceFile), null);
-		Dialogs2.j("Partition contents programmed from " + sourceFile);
+		Dialogs2.ShowMessage("Partition contents programmed from " + sourceFile);
 	}
 
 	/// <summary>
@@ -571,9 +587,9 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 		{
 			StringBuilder result = new StringBuilder();
 			if (!DataExtensions.IsNullOrEmpty(_settings.COMPort))
-				result.Append(" --port " + dby.g3.a_2_2_2_2_2(_settings.COMPort));
+				result.Append(" --port " + Context.BuildEnv.ExpandVariables(_settings.COMPort));
 			if (!DataExtensions.IsNullOrEmpty(_settings.BaudRate))
-				result.Append(" --baud " + dby.g3.a_2_2_2_2_2(_settings.BaudRate));
+				result.Append(" --baud " + Context.BuildEnv.ExpandVariables(_settings.BaudRate));
 			return result.ToString();
 		}
 	}
@@ -590,13 +606,13 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 	public void SetMainComponent(string folderName)
 	{
 		_settings.MainComponentName = folderName;
-		SaveAndRefresh();
-		t3(CMakeProject.d6.c, null);
+		SaveSettings();
+		Reconfigure();
 	}
 
 	public string ConvertToGdbSourcePath(string sourcePath)
 	{
-		return dby.h.LocalSourcePathToGDBSourcePath(sourcePath, dby.g3, false);
+		return Context.CurrentSourceDirMapping.LocalSourcePathToGDBSourcePath(sourcePath, Context.BuildEnv, false);
 	}
 
 	public bool? CanExecuteCommand(ProjectTreeCommand command, CMakeTargetItem item)
@@ -624,7 +640,7 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 		switch (command)
 		{
 			case ProjectTreeCommand.OpenSmartTerminal:
-				OpenIdfTerminal(null).GoToFolder(new DocumentPath(dby.c, null, default(bool?)));
+				OpenIdfTerminal(null).CurrentDirectory = new DocumentPath(Context.ProjectDirectory, null, default(bool?));
 				break;
 			case ProjectTreeCommand.LaunchMenuconfig:
 				OpenIdfTerminal("menuconfig");
@@ -645,11 +661,11 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 				break;
 			case ProjectTreeCommand.OpenComponentMakefile:
 				{
-					IQueryBuilder queryBuilder = ((CMakeProjectModel)this).k5;
-					ProjectModel2.ProjectTarget target = item?.Target ?? ProjectInfo?.b;
+					IQueryBuilder queryBuilder = ((CMakeProjectModel)this).QueryBuilder;
+					ProjectModel2.ProjectTarget target = item?.Target ?? ProjectInfo?.MainComponent;
 					// Opens CMakeLists.txt of the selected target, or of the main component when
 					// nothing is selected.
-					queryBuilder.Append(h1(target?.b1 + "/CMakeLists.txt").d(), false);
+					queryBuilder.Append(GetBrowseSettings(target?.SourceDirectory + "/CMakeLists.txt").GetLocation(), false);
 				}
 				break;
 			case ProjectTreeCommand.OpenSerialTerminal:
@@ -660,29 +676,29 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 
 	private Model OpenIdfTerminal(string arguments = null)
 	{
-		CheckoutLocator idfProj = dby?.b1<CheckoutLocator>();
+		CheckoutLocator idfProj = Context?.GetSubsystem<CheckoutLocator>(false);
 		if (idfProj == null)
 			throw new Exception("Failed to locate ESP-IDF project subsystem");
 
-		EnvironmentService cmakeSettings = dby?.s4<EnvironmentService>(false);
+		EnvironmentService cmakeSettings = Context?.GetSubsystem<EnvironmentService>(false);
 		if (cmakeSettings == null)
 			throw new Exception("Failed to locate CMake build subsystem");
 
 		// The terminal command uses this toolchain's build directory name after -B, so idf.py acts
 		// on the same build tree as the IDE.
-		EspIdfToolchain toolchain = idfProj.m(dby, _settings.IDFCheckout, "sdkconfig", dby.g3.a_2_2_2_2_2(cmakeSettings.a.BinaryDirectory), false, "");
+		EspIdfToolchain toolchain = idfProj.m(Context, _settings.IDFCheckout, "sdkconfig", Context.BuildEnv.ExpandVariables(cmakeSettings.Settings.BinaryDirectory), false, "");
 
-		var terminal = AppHost.ActionRunner.ActiveSession.x2(global::m3.b) as Model ??
+		var terminal = AppHost.ActionRunner.ActiveSession.OpenToolWindow(ToolWindowKind.SmartTerminal) as Model ??
 					   throw new Exception("Failed to open smart terminal");
 
 		if (arguments != null)
 		{
 			var artifacts = new List<ProjectLevelSmartTerminalContext.IProjectLevelArtifact>();
-			cmakeSettings.d_2(dby, artifacts);
+			cmakeSettings.d_2(Context, artifacts);
 			var environment = artifacts.OfType<ProjectLevelSmartTerminalContext.NamedEnvironmentWithIcon>().FirstOrDefault();
 			// Without a named environment, the terminal opens but no command is started.
 			if (environment != null)
-				terminal.StartCommand(new GardaTec.Terminal.TerminalProcessRequest("idf.py -B " + toolchain.BuildDirName + " " + arguments, new DocumentPath(dby.c, null, default(bool?)), (ModifiedEnvirionment)environment));
+				terminal.StartCommand(new GardaTec.Terminal.TerminalProcessRequest("idf.py -B " + toolchain.BuildDirName + " " + arguments, new DocumentPath(Context.ProjectDirectory, null, default(bool?)), (ModifiedEnvirionment)environment));
 		}
 
 		return terminal;
@@ -692,20 +708,20 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 	{
 		// Source lookups for the executable are redirected to the main component, whose directory
 		// holds the user's sources.
-		if (target == ProjectInfo?.m)
-			target = ProjectInfo.b ?? throw new Exception("Could not find main component for ESP-IDF project.");
+		if (target == ProjectInfo?.ExecutableTarget)
+			target = ProjectInfo.MainComponent ?? throw new Exception("Could not find main component for ESP-IDF project.");
 
 		return base.MatchesTarget(target, sourceFile, forDwarfDebugInfo);
 	}
 
 	private void BuildTargetByName(string component)
 	{
-		ProjectModel2.ProjectTarget target = CodeModel?.c?.z?.FirstOrDefault(t => t.y.name == component);
+		ProjectModel2.ProjectTarget target = CodeModelTargets.FirstOrDefault(t => t.RawModel.name == component);
 
 		if (target == null)
 			throw new Exception($"Failed to locate the '{component}' target");
 
-		BuildTarget(target, VirtualProjectBuildType.Build, false, true, false);
+		BuildTarget(target, VisualGDB.ProjectEngine.VirtualProjectBuildType.Build, false, true);
 	}
 
 	public void OnValue(bool? value)
@@ -713,29 +729,37 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 		BuildTargetByName("flash");
 	}
 
-	public override CMakeTargetItem[] Targets
+	/// <summary>
+	/// Opens the serial terminal of the device, with the project's device terminal settings.
+	/// </summary>
+	public void Complete()
+	{
+		AppHost.ActionRunner.ActiveSession.OpenDeviceTerminal(ProjectSettings.DeviceTerminalSettings, ProjectSettings, null, null);
+	}
+
+	public override CMakeTargetItem[] TargetNodes
 	{
 		get
 		{
-			CMakeTargetItem[] items = base.Targets;
+			CMakeTargetItem[] items = base.TargetNodes;
 			// The main item is replaced by its inner item in the returned list.
 			for (int i = 0; i < items.Length; i++)
 			{
 				if (items[i] is EspIdfMainItem mainItem)
-					items[i] = mainItem.b;
+					items[i] = mainItem.MainComponentItem;
 			}
 			return items;
 		}
 	}
 
-	protected override bool IsNonUtilityTarget(ProjectModel2.ProjectTarget target)
+	protected override bool IsBuildableTarget(ProjectModel2.ProjectTarget target)
 	{
 		// The executable is never treated as a non-utility target. Its sources are shown through
 		// the main component instead.
-		if (target?.y.type == "EXECUTABLE")
+		if (target?.RawModel.type == "EXECUTABLE")
 			return false;
 
-		return base.IsNonUtilityTarget(target);
+		return base.IsBuildableTarget(target);
 	}
 
 	public bool IsUnitTestMode => ActiveConfiguration is UnresolvedComponentTarget;
@@ -744,14 +768,14 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 	{
 		// Test components are identified by their folder name, matching the names stored in
 		// EnabledUnitTests.
-		if (!ApplyUnitTestSelection(DataExtensions.ArraySelect(components, t => Path.GetFileName(t.b1)), enable))
+		if (!ApplyUnitTestSelection(DataExtensions.ArraySelect(components, t => Path.GetFileName(t.SourceDirectory)), enable))
 		{
-			Dialogs2.o("Could not find any test components to update");
+			Dialogs2.ShowWarning("Could not find any test components to update");
 			return;
 		}
 
-		base.k();
-		t3(CMakeProject.d6.c, null);
+		SaveSettings();
+		Reconfigure();
 	}
 
 	public bool ApplyUnitTestSelection(string[] components, bool enable)
@@ -769,28 +793,15 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 		return oldCount != settings.EnabledUnitTests.Length;
 	}
 
-	public EspIdfProject3 ModelBuilder => (EspIdfProject3)base.l;
+	public EspIdfProject3 ModelBuilder => (EspIdfProject3)EditManager;
 
 	internal AnalysisResult CreateOutputTracker(PartitionTableFile partitionTable)
 	{
 		return _partitionTableItem = new PartitionTableItem(this, partitionTable);
 	}
 
-	protected override void DisposeOutputTracker(un1 tracker)
-	{
-		base.DisposeOutputTracker(tracker);
-		try
-		{
-			// The partition table view is refreshed after output tracking ends. Errors are ignored
-			// so disposal always completes.
-			_partitionTableItem?.Refresh();
-		}
-		catch
-		{
-		}
-	}
 
-	private class UnresolvedComponentTarget : lc1
+	private class UnresolvedComponentTarget : BuildConfigurationBase
 	{
 		public UnresolvedComponentTarget(CMakeProject project, string path)
 			: base(project, md4.k(path), (string)null)
@@ -798,8 +809,15 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 		}
 	}
 
+	/// <summary>
+	/// The build's flasher_args.json: the images to program by their offsets (paths relative to
+	/// the build directory) and the esptool write_flash options.
+	/// </summary>
 	public partial struct ESPIDFFlasherArgs
 	{
+		public Dictionary<string, string> flash_files;
+		public string[] write_flash_args;
+
 		/// <summary>
 		/// Produces flasher arguments as offset/path pairs followed by write_flash_args. With
 		/// flash_files {"0x1000": "bootloader/bootloader.bin"} and buildDir C:\b, it yields

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using GardaTec.Dialogs;
+using VisualGDB.Common_GUI.WPF;
 using VisualGDB.ExternalProjectSubsystems.Embedded;
 using VisualGDB.ExternalProjectSubsystems.Embedded.mbed;
 
@@ -13,6 +14,13 @@ using VisualGDB.ExternalProjectSubsystems.Embedded.mbed;
 internal class ZephyrTarget : CMakeEditManager
 {
     readonly List<string> mNewLibraries = new List<string>();
+    readonly NRFConnectCMakeProject Project;
+
+    public ZephyrTarget(NRFConnectCMakeProject project)
+        : base(project)
+    {
+        Project = project;
+    }
 
     protected override ComponentLocation GetBaseDefinitions() { return new ComponentLocation(Path.Combine(Project.Environment.Settings.SDKDirectory, "nrfconnect"), Diagnostics2.Log, base.GetBaseDefinitions()); }
 
@@ -20,9 +28,9 @@ internal class ZephyrTarget : CMakeEditManager
     {
         // Edits aimed at the root target go to the main component instead, and that component must
         // exist.
-        if (target == Project.CurrentTargets?.RootTarget)
+        if (target == Project.CurrentTargets?.ELFTarget)
         {
-            ProjectModel2.ProjectTarget mainComponent = Project.CurrentTargets?.MainComponent;
+            ProjectModel2.ProjectTarget mainComponent = Project.CurrentTargets?.AppTarget;
             if (mainComponent == null)
                 throw new Exception("Failed to locate main ESP-IDF component");
             target = mainComponent;
@@ -45,20 +53,20 @@ internal class ZephyrTarget : CMakeEditManager
                 FileNameBase = "Library",
             }
         };
-        AddNewProjectItemWindow.RunResult runResult = AddNewProjectItemWindow.Run(AppHost.NewLibraryIcon, aItems, folder.DefaultLocation, new ServiceProvider<NRFConnectCMakeProject>(Project), null);
+        AddNewProjectItemWindow.RunResult runResult = AddNewProjectItemWindow.Run(AppHost.GUIService, aItems, folder.DefaultLocation, new ServiceProvider<NRFConnectCMakeProject>(Project), null);
         if (runResult.Item == null)
             return;
         // The name is recorded before the directory is imported, so it is tracked even if a later
         // step throws.
         mNewLibraries.Add(runResult.FinalName);
 
-        var dir = Project.AddImportedDirectoryAndFlushChanges(Path.Combine(runResult.Location, runResult.FinalName));
+        var dir = Project.GetBrowseSettings(Path.Combine(runResult.Location, runResult.FinalName));
 
         // $$TARGETNAME$$ and $$TARGETSOURCES$$ are placeholders. The new library also links
         // against the current Zephyr library.
         const string cmakeTemplate = "zephyr_library($$TARGETNAME$$)\r\nzephyr_library_sources($$TARGETNAME$$ $$TARGETSOURCES$$)\r\nzephyr_link_libraries(${ZEPHYR_CURRENT_LIBRARY})";
 
-        LinkTargetReference(dir, runResult.FinalName, cmakeTemplate, new CMakeEditManager.EmbeddedProjectItemTemplate[] { new CMakeEditManager.EmbeddedProjectItemTemplate() { Name = "$$TARGETNAME$$.cpp", Content = "//TODO: add your library code here" } }, null, CMakeEditManager.TemplateFlags.AddToBuild | CMakeEditManager.TemplateFlags.OpenFiles);
+        LinkTargetReference(dir, runResult.FinalName, cmakeTemplate, new FileTemplate[] { new FileTemplate() { FileName = "$$TARGETNAME$$.cpp", Contents = "//TODO: add your library code here" } }, null, CMakeEditManager.LinkOptions.OpenFile);
     }
     /// <summary>
     /// Libraries added but not yet reloaded still count as loaded targets.
@@ -74,7 +82,7 @@ internal class ZephyrTarget : CMakeEditManager
     {
         var result = base.ApplyTargetOverrides(model, out state);
         // This replaces whatever state the base call produced with the list of new libraries.
-        state = new ESPIDFMatchProperties() { NewLibraries = mNewLibraries.ToArray() };
+        state = new StringListSettings() { Entries = mNewLibraries.ToArray() };
         return result;
     }
 
@@ -83,7 +91,7 @@ internal class ZephyrTarget : CMakeEditManager
         var filter = base.GetTargetTypeKeywords(target);
         // The "app" component builds an executable, so its keywords swap the static library type
         // for the executable type.
-        if (target?.Component?.name == "app")
+        if (target?.RawModel?.name == "app")
         {
             filter.Add("EXECUTABLE");
             filter.Remove("STATIC_LIBRARY");

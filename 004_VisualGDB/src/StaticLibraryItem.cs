@@ -14,6 +14,11 @@ using MeldeTia.Tools;
 internal partial class StaticLibraryItem : CMakeTargetItem
 {
 	/// <summary>
+	/// The name a test component's node shows, as the component's unit tests node does.
+	/// </summary>
+	const string TestTargetName = "Unit Tests";
+
+	/// <summary>
 	/// Tree node for a library target. A target in default mode shows the unit-test icon and test
 	/// name, and a STATIC_LIBRARY target shows the package icon.
 	/// </summary>
@@ -26,7 +31,7 @@ internal partial class StaticLibraryItem : CMakeTargetItem
 			IconIndex = VisualGDB.CMakeClient.CMakeImageIndex.UnitTest;
 			ShortName = TestTargetName;
 		}
-		else if (target.Configuration.type == "STATIC_LIBRARY")
+		else if (target.RawModel.type == "STATIC_LIBRARY")
 			IconIndex = VisualGDB.CMakeClient.CMakeImageIndex.Package;
 	}
 
@@ -36,7 +41,7 @@ internal partial class StaticLibraryItem : CMakeTargetItem
 			return false;
 		BrowseSettings location = Path2;
 
-		var name = PathUtil2.Canonicalize(location.GetPath());
+		var name = PathUtil2.Canonicalize(location.Path);
 		// Drops a leading "lib" from the canonical path, so "libfoo" is shown as "foo". A null
 		// name stays null.
 		if (name?.StartsWith("lib") == true)
@@ -49,7 +54,7 @@ internal partial class StaticLibraryItem : CMakeTargetItem
 	{
 		// Only non-default static libraries can be removed (and their files deleted). Every other
 		// target reports None.
-		if (Target.Configuration.type != "STATIC_LIBRARY")
+		if (Target.RawModel.type != "STATIC_LIBRARY")
 			return DeleteFlags.None;
 
 		if (HostStateExtensions.IsDefaultMode(Target))
@@ -59,9 +64,9 @@ internal partial class StaticLibraryItem : CMakeTargetItem
 		// while resolving paths falls back to None.
 		try
 		{
-			if (Target.BinaryFile != null)
+			if (Target.FullPath != null)
 			{
-				var file = Path.GetFullPath(Target.BinaryFile);
+				var file = Path.GetFullPath(Target.FullPath);
 				var idfPath = ((EspIdfCMakeProjectModel)project).ProjectInfo?.IdfPath;
 				if (idfPath != null && NativePath.ArePathsEqual(file, idfPath))
 					return DeleteFlags.None;
@@ -101,7 +106,7 @@ internal partial class StaticLibraryItem : CMakeTargetItem
 			return null;
 
 		if (!((EspIdfCMakeProjectModel)project).IsUnitTestMode)
-			return new TestSubsystem(Target, TestSubsystem.TestMode.Available);
+			return new TestSubsystem(Target, TestSubsystem.TestMode.Basic);
 
 		var state = Target.State as HostState;
 		// A target with no test target that reports tests as unsupported, or an excluded target,
@@ -182,7 +187,7 @@ internal partial class StaticLibraryItem : CMakeTargetItem
 			if (command is CommandId id)
 			{
 				if (id == CommandId.SetAsStartupComponent)
-					Model.SetMainComponent(item.Target.Configuration.name);
+					Model.SetMainComponent(item.Target.RawModel.name);
 				else if (id == CommandId.DisableUnitTests)
 				{
 					// Only an existing test target is switched off. Otherwise nothing happens here

@@ -19,6 +19,13 @@ namespace VisualGDB.Backend.Subsystems
 		public bool HasUnitTests;
 
 		/// <summary>
+		/// The build prints the program's memory use at its end (embedded projects), and the
+		/// environment the build runs in gets these variables (ESP-IDF's port and baud rate).
+		/// </summary>
+		public bool ShowMemoryUsageOutput;
+		public ZalmeZa.Commands.ModifiedEnvirionment ExtraBuildEnvironment;
+
+		/// <summary>
 		/// The install and staging prefixes from the CMake cache (CMAKE_INSTALL_PREFIX,
 		/// CMAKE_STAGING_PREFIX); null when the cache sets none.
 		/// </summary>
@@ -58,6 +65,7 @@ namespace VisualGDB.Backend.Subsystems
 		public ExtensionBase Extension;
 
 		[XmlInclude(typeof(EmbeddedCMakeExtension))]
+		[XmlInclude(typeof(ESPIDFExtension))]
 		public abstract class ExtensionBase
 		{
 		}
@@ -75,6 +83,23 @@ namespace VisualGDB.Backend.Subsystems
 			/// The device and BSP that the BSP target resolved to when the project was loaded.
 			/// </summary>
 			public ResolvedBSPParameters Resolved;
+		}
+
+		/// <summary>
+		/// What an ESP-IDF CMake project adds: its sdkconfig file, the build's project description
+		/// and, in unit test mode, the components whose tests are built (each with its test folder).
+		/// </summary>
+		public class ESPIDFExtension : ExtensionBase
+		{
+			public string SDKConfigFile;
+			public ESPIDFProjectDescription ProjectDescription;
+			public TestableComponentInfo[] TestableComponents;
+
+			public class TestableComponentInfo
+			{
+				public string ComponentName;
+				public string TestPath;
+			}
 		}
 
 		/// <summary>
