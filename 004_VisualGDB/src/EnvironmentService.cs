@@ -301,6 +301,46 @@ internal class EnvironmentService : BuildSubsystemBase, INodeProcessor, IDisposa
 		return PathUtil.MakeAbsolute(project.BuildEnv.ExpandVariables(project.BuildDirectory.TrimEnd('/', '\\')), project.BuildEnv.ExpandVariables(cmakeSettings.BinaryDirectory), PathSemanticsFlags.Default);
 	}
 
+	/// <summary>
+	/// Where the project's CMake sources are on this computer: the root that the generated
+	/// toolchain file of a GCC project goes under and that the binary directory is made relative
+	/// to (the project directory for a project reached directly over SSH, where the local copies
+	/// are kept).
+	/// </summary>
+	public string GetLocalRootDirectory(PathSegments project)
+	{
+		return project.LocalSourceDirectory ?? ((ProjectContext4)project).ProjectDirectory;
+	}
+
+	/// <summary>
+	/// TOOLCHAIN_ROOT is passed to CMake for the program's own toolchain file (whose paths can be
+	/// under it); a toolchain file of the user's or the Android NDK's does not read it, and CMake
+	/// would warn that it went unused.
+	/// </summary>
+	public bool SupportsToolchainRoot => string.IsNullOrEmpty(cmakeSettings.ExistingToolchainFile) && androidHelper == null;
+
+	/// <summary>
+	/// A project built by a GCC toolchain (not one of the vendor compilers that a Keil or IAR
+	/// toolchain brings): its generated toolchain file is written under the local root.
+	/// </summary>
+	public static bool IsGCCProject(PathSegments project)
+	{
+		return project.Toolchain != null && project.Toolchain.Subtype == ToolchainSubtype.GCC;
+	}
+
+	/// <summary>
+	/// Writes the generated toolchain file at the path a configure run gives to CMake, with what it
+	/// takes from the toolchain and the BSP, even when its id says that the file there is up to date
+	/// (the configure may run in a fresh directory); with report, says so in the build output.
+	/// </summary>
+	public void ForceCopyBSPFiles(PathSegments project, string toolchainFile, bool report)
+	{
+		if (report)
+			project.ReportLine("Updating " + toolchainFile + "...", OutputLineType.Info);
+		Cleaner.DeleteFileIfExists(Path.ChangeExtension(toolchainFile, IdExtension));
+		GenerateToolchainFile(project, toolchainFile, false);
+	}
+
 	public CMakeConfiguration CreateCommandContext(PathSegments project, ReportOptions options)
 	{
 		return new CMakeConfigurationBuilder(project, options, cmakeSettings, this).BuildCMakeConfiguration();
