@@ -96,7 +96,7 @@ internal class EnvironmentService : BuildSubsystemBase, INodeProcessor, IDisposa
 
 		ApplyEnvironment(project, cmd, configuration);
 		if (adjustForProject)
-			cmd = project.BuildEnv.AdjustCommandLineForProjectType(cmd, true);
+			cmd = cmd.ExpandVariables(project.BuildEnv, true);
 		return cmd;
 	}
 
@@ -464,7 +464,7 @@ internal class EnvironmentService : BuildSubsystemBase, INodeProcessor, IDisposa
 		});
 
 		var build = CreateBuildCommand(project, configuration);
-		build = project.BuildEnv.AdjustCommandLineForProjectType(build, true);
+		build = build.ExpandVariables(project.BuildEnv, true);
 		arr.Add(new ProjectLevelSmartTerminalContext.NamedCommand
 		{
 			Name = "Build project",
