@@ -93,7 +93,7 @@ class CMakeConfigurationBuilder
         // The relative default ".." is replaced only when BinaryDirectory holds a path separator
         // or '$'.
         if (m_Settings.BinaryDirectory != null && m_Settings.BinaryDirectory.IndexOfAny(new char[] { '\\', '/', '$' }) != -1)
-            binarySubdir = PathUtil.RelativeLocalUnixPath2Abs(
+            binarySubdir = PathUtil.GetRelativePath(
                 PathUtil2.NormalizePath(LocalRootDirectory.Replace('\\', '/')),
                 sourceDirectory,
                 PathUtil.PathSemanticsOptions.Relaxed,
@@ -505,7 +505,7 @@ class CMakeConfigurationBuilder
             // toolchain needs one and it is not disabled.
             if (!string.IsNullOrEmpty(m_Settings.ExistingToolchainFile))
                 toolchainFile = new ToolchainFile(m_Properties.BuildEnv.ExpandVariables(m_Settings.ExistingToolchainFile), false);
-            else if (((ProjectContext4)m_Properties).ProjectSettings.CommonSettings?.TestFrameworkID != null || (m_Properties.Toolchain?.UseCompilerWrapper == false && !m_Settings.DisableToolchainFile))
+            else if (m_Properties.TestFramework != null || (m_Properties.Toolchain?.UseCompilerWrapper == false && !m_Settings.DisableToolchainFile))
                 toolchainFile = new ToolchainFile(CMakeConfigurationFactory.GetLocalCMakeCustomToolchainFileName(((ProjectContext4)m_Properties).IdeInfo?.ConfigurationNameOverride ?? ((ProjectContext4)m_Properties).ProjectSettings.ConfigurationName, m_Properties.IsSecondStageProject), true);
         }
 
@@ -557,8 +557,8 @@ class CMakeConfigurationBuilder
                 try
                 {
                     string version = AppHost.FrameworkCatalog.SdkManager.DetectVersion(idfPath);
-                    var pythonTool = AppHost.FrameworkCatalog.SdkManager.GetCompatibleTools(version).FirstOrDefault(t => t.Info.Name == "idf-python");
-                    string pythonDir = pythonTool?.Installations?.FirstOrDefault(inst => inst.Location != null)?.Location;
+                    var pythonTool = AppHost.FrameworkCatalog.SdkManager.GetCompatibleTools(version).FirstOrDefault(t => t.Identity.Name == "idf-python");
+                    string pythonDir = pythonTool?.Installs?.FirstOrDefault(inst => inst.InstallPath != null)?.InstallPath;
                     if (pythonDir != null)
                         action.Environment = ModifiedEnvirionment.FromSingleString("PATH=" + pythonDir + ";%PATH%");
                 }

@@ -14,6 +14,11 @@ using MeldeTia.Tools;
 internal partial class StaticLibraryItem : CMakeTargetItem
 {
 	/// <summary>
+	/// The name a test component's node shows, as the component's unit tests node does.
+	/// </summary>
+	const string TestTargetName = "Unit Tests";
+
+	/// <summary>
 	/// Tree node for a library target. A target in default mode shows the unit-test icon and test
 	/// name, and a STATIC_LIBRARY target shows the package icon.
 	/// </summary>
@@ -36,7 +41,7 @@ internal partial class StaticLibraryItem : CMakeTargetItem
 			return false;
 		BrowseSettings location = Path2;
 
-		var name = PathUtil2.Canonicalize(location.GetPath());
+		var name = PathUtil2.Canonicalize(location.Path);
 		// Drops a leading "lib" from the canonical path, so "libfoo" is shown as "foo". A null
 		// name stays null.
 		if (name?.StartsWith("lib") == true)
@@ -59,9 +64,9 @@ internal partial class StaticLibraryItem : CMakeTargetItem
 		// while resolving paths falls back to None.
 		try
 		{
-			if (Target.BinaryFile != null)
+			if (Target.FullPath != null)
 			{
-				var file = Path.GetFullPath(Target.BinaryFile);
+				var file = Path.GetFullPath(Target.FullPath);
 				var idfPath = ((EspIdfCMakeProjectModel)project).ProjectInfo?.IdfPath;
 				if (idfPath != null && NativePath.ArePathsEqual(file, idfPath))
 					return DeleteFlags.None;
@@ -101,7 +106,7 @@ internal partial class StaticLibraryItem : CMakeTargetItem
 			return null;
 
 		if (!((EspIdfCMakeProjectModel)project).IsUnitTestMode)
-			return new TestSubsystem(Target, TestSubsystem.TestMode.Available);
+			return new TestSubsystem(Target, TestSubsystem.TestMode.Basic);
 
 		var state = Target.State as HostState;
 		// A target with no test target that reports tests as unsupported, or an excluded target,
