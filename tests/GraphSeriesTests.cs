@@ -16,6 +16,7 @@ public class GraphSeriesTests
     {
         public string Name { get; set; }
         public string FullName { get; set; }
+        public string Type { get; set; }
         public DataValue Value { get; set; }
         ChildCollection DataNode.Children => Children;
         public ChildList Children { get; set; }

@@ -15,6 +15,11 @@ public interface DataNode
 	string FullName { get; }
 
 	/// <summary>
+	/// The type of the expression, or null when it is not known.
+	/// </summary>
+	string Type { get; }
+
+	/// <summary>
 	/// Null until the value has been fetched.
 	/// </summary>
 	DataValue Value { get; }

@@ -46,11 +46,11 @@ public abstract class DebugStateSerializer
         private static void WriteVariable(MessageScope valueRange, RecordedMemoryChunk mc, ValueFormattingOptions valueFormattingOptions, int index)
         {
             MiscUtils.ThrowPlannedExceptionIfAvailable("Figure out how to detect delayed loading of types");
-            DataNode result = mc.a;
+            DataNode result = mc.Node;
             // A missing value is written as the text "null" rather than leaving the field out, so
             // every variable always has a "value".
             var value = result.Value?.Format(valueFormattingOptions) ?? "null";
-            WriteVariableFields(valueRange, result.Name, result.Type, mc.e.e, value, index);
+            WriteVariableFields(valueRange, result.Name, result.Type, mc.Location.RecordID, value, index);
         }
         /// <summary>
         /// Optional fields are skipped on null or negative input, which lets callers pass -1 or
@@ -78,7 +78,7 @@ public abstract class DebugStateSerializer
                 serializationContext.WriteResult("recordedMemoryChunkId", id);
                 // A null view header leaves address null, so neither "startAddress" nor the
                 // per-item "address" fields are written.
-                var address = memView.i?.LinearAddress;
+                var address = memView.Start?.LinearAddress;
                 if (address.HasValue)
                     serializationContext.WriteResult("startAddress", $"0x{address.Value:X}");
                 using (var valueRanges = serializationContext.CreateRangeOfValues("data", false))
@@ -89,7 +89,7 @@ public abstract class DebugStateSerializer
                     var pitch = DebuggerRequests.StepRequest.GetStepMask(viewItemType);
                     // A null byte array is treated as empty, so every item then reports
                     // "<unavailable>" instead of throwing.
-                    var rawBytes = memView.a ?? new byte[] { };
+                    var rawBytes = memView.Data ?? new byte[] { };
 
                     // viewItemCount may exceed what the bytes hold; items past the end of the data
                     // are still listed, with "<unavailable>" as their value.
@@ -209,15 +209,15 @@ public abstract class DebugStateSerializer
             {
                 // Recorded states are written first and the current state, when present, goes
                 // last; a null list counts as empty.
-                foreach (var state in executionState.m ?? new IBoundGDBExecutionState[] { })
+                foreach (var state in executionState.RecordedStates ?? new IBoundGDBExecutionState[] { })
                 {
                     using (var valueRange = valueRanges.CreateValueRange())
                         ExtractStateAndChildren(valueRange, state, symbolContext);
                 }
 
-                if (executionState.f.a)
+                if (executionState.Current.IsStopped)
                     using (var valueRange = valueRanges.CreateValueRange())
-                        ExtractStateAndChildren(valueRange, new StopStateAdapter(executionState.f), symbolContext);
+                        ExtractStateAndChildren(valueRange, new StopStateAdapter(executionState.Current), symbolContext);
             }
         }
 
@@ -239,7 +239,7 @@ public abstract class DebugStateSerializer
 
         void ExtractStateAndChildren(MessageScope valueRange, IBoundGDBExecutionState state, IDebugSymbolFileContext symbolContext)
         {
-            var valueFormattingOptions = DebugHost.RawData;
+            var valueFormattingOptions = ValueFormattingOptions.RawData;
 
             var executionState = state.Info;
             // Recorded states carry their event number and the current one is marked "current"
@@ -249,31 +249,31 @@ public abstract class DebugStateSerializer
             else
                 valueRange.WriteResult("state", "current");
 
-            var stopReason = executionState.f;
+            var stopReason = executionState.StopReason;
             if (stopReason != null && stopReason.Length > 0)
                 valueRange.WriteResult("stopReason", stopReason);
 
             //Avoid the extra level of the tree if we only have one thread
-            if ((executionState.b?.Length ?? 0) > 1)
+            if ((executionState.Threads?.Length ?? 0) > 1)
             {
                 // The index is written even when it lies outside the thread array; frames are
                 // written at this level only when it is in range.
-                valueRange.WriteResult("stoppedThreadIndex", executionState.d);
-                if (executionState.d >= 0 && executionState.d < executionState.b.Length)
-                    WriteFrames(valueRange, executionState.d, executionState.b[executionState.d], state, symbolContext, valueFormattingOptions);
+                valueRange.WriteResult("stoppedThreadIndex", executionState.StoppedThreadIndex);
+                if (executionState.StoppedThreadIndex >= 0 && executionState.StoppedThreadIndex < executionState.Threads.Length)
+                    WriteFrames(valueRange, executionState.StoppedThreadIndex, executionState.Threads[executionState.StoppedThreadIndex], state, symbolContext, valueFormattingOptions);
 
                 using (var threads = valueRange.CreateRangeOfValues("threads", false))
-                    for (int i = 0; i < executionState.b.Length; i++)
+                    for (int i = 0; i < executionState.Threads.Length; i++)
                     {
-                        var isStoppedThread = i == executionState.d;
+                        var isStoppedThread = i == executionState.StoppedThreadIndex;
                         // The stopped thread's frames are already written one level up, so passing
                         // true as framesAlreadyWritten keeps them from being repeated inside the
                         // thread list.
-                        ExtractThread(threads, i, executionState.b[i], state, symbolContext, valueFormattingOptions, isStoppedThread, isStoppedThread);
+                        ExtractThread(threads, i, executionState.Threads[i], state, symbolContext, valueFormattingOptions, isStoppedThread, isStoppedThread);
                     }
             }
-            else if ((executionState.b?.Length ?? 0) == 1)
-                WriteFrames(valueRange, 0, executionState.b[0], state, symbolContext, valueFormattingOptions);
+            else if ((executionState.Threads?.Length ?? 0) == 1)
+                WriteFrames(valueRange, 0, executionState.Threads[0], state, symbolContext, valueFormattingOptions);
         }
 
         /// <summary>
@@ -289,8 +289,8 @@ public abstract class DebugStateSerializer
             using (var thread = threads.CreateValueRange())
             {
                 thread.WriteResult("index", index);
-                if (threadDetails.e != null)
-                    thread.WriteResult("name", threadDetails.e);
+                if (threadDetails.Name != null)
+                    thread.WriteResult("name", threadDetails.Name);
                 if (isStoppedThread)
                     thread.WriteResultClean("isStoppedThread", true);
 
@@ -305,24 +305,24 @@ public abstract class DebugStateSerializer
             {
                 // A null frame array makes the comparison with null false, so no frames are
                 // written.
-                for (int i = 0; i < threadDetails.b?.Length; i++)
+                for (int i = 0; i < threadDetails.Frames?.Length; i++)
                 {
-                    var handler = threadDetails.b[i];
+                    var handler = threadDetails.Frames[i];
 
                     using (var frame = frames.CreateValueRange())
                     {
                         frame.WriteResult("index", i);
 
-                        if (handler.b != null)
-                            frame.WriteResult("function", handler.b);
+                        if (handler.Function != null)
+                            frame.WriteResult("function", handler.Function);
 
-                        var mappedFile = symbolContext.a_2(handler.f);
+                        var mappedFile = symbolContext.GetNameAt(handler.File);
                         // The file and line are written only together; the line is written one
                         // higher than the stored value, so a stored 0 appears as line 1.
-                        if (mappedFile != null && handler.a >= 0)
+                        if (mappedFile != null && handler.Line >= 0)
                         {
                             frame.WriteResult("file", mappedFile);
-                            frame.WriteResult("line", handler.a + 1);
+                            frame.WriteResult("line", handler.Line + 1);
                         }
 
                         NodeInfo.NodeDescriptor[] results = state?.Expressions?.Combine(threadIndex, i)?.Enumerate();
@@ -330,7 +330,7 @@ public abstract class DebugStateSerializer
                         {
                             using (var expressions = frame.CreateRangeOfValues("expressions", false))
                                 for (int j = 0; j < results.Length; j++)
-                                    ExtractExpression(expressions, results[j].h, -1, valueFormattingOptions, state, threadIndex, i);
+                                    ExtractExpression(expressions, results[j].Root, -1, valueFormattingOptions, state, threadIndex, i);
                         }
                     }
                 }
@@ -341,18 +341,18 @@ public abstract class DebugStateSerializer
         /// Recurses through child expressions, so the depth of the output follows the depth of the
         /// expression tree.
         /// </summary>
-        void ExtractExpression(MessageBuilder.RangeWriter range, NodeInfo.User_StackFrameExpressionEvaluationResult expression, int index, ValueFormattingOptions valueFormattingOptions, IBoundGDBExecutionState state, int threadIndex, int frameIndex)
+        void ExtractExpression(MessageBuilder.RangeWriter range, NodeInfo.ExpressionNode expression, int index, ValueFormattingOptions valueFormattingOptions, IBoundGDBExecutionState state, int threadIndex, int frameIndex)
         {
             using (var item = range.CreateValueRange())
             {
-                var type = state.GetTypeName(expression.a);
-                VariablesSerializer.WriteVariableFields(item, expression.i, type, expression.a.e, expression.e(valueFormattingOptions), index);
+                var type = state.GetTypeName(expression.Location);
+                VariablesSerializer.WriteVariableFields(item, expression.Name, type, expression.Location.RecordID, expression.Format(valueFormattingOptions), index);
 
-                if (expression.g?.Length > 0)
+                if (expression.Children?.Length > 0)
                     using (var children = item.CreateRangeOfValues("children", false))
                     {
-                        for (int ci = 0; ci < expression.g.Length; ci++)
-                            ExtractExpression(children, expression.g[ci], ci, valueFormattingOptions, state, threadIndex, frameIndex);
+                        for (int ci = 0; ci < expression.Children.Length; ci++)
+                            ExtractExpression(children, expression.Children[ci], ci, valueFormattingOptions, state, threadIndex, frameIndex);
                     }
             }
         }

@@ -6,7 +6,7 @@ using MeldeTia.Tools;
 /// Maps source files seen in debugger call stacks to short unique names and dense indexes that
 /// frames carry in encoded form.
 /// </summary>
-public class DocumentResolver : f11
+public class DocumentResolver : IDebugSymbolFileContext
 {
 	readonly UiDispatcher m_Host;
 
@@ -110,36 +110,36 @@ public class DocumentResolver : f11
 	internal void RegisterScopes(IEnumerable<ZalmeZa.Parsing.SemanticOutline.PersistentScope> knownScopes)
 	{
 		// Null scopes are treated as an empty sequence.
-		m_Host.k();
+		m_Host.VerifyAccess();
 
 		foreach (var scope in knownScopes ?? new ZalmeZa.Parsing.SemanticOutline.PersistentScope[0])
 			Internalize(scope.FilePath);
 	}
 
-	public void CollectSourceLocations(NodeInfo.m dap, HashSet<ZalmeZa.Debugging.DebuggerSourceLocation> outLocations, bool topFrameOnly)
+	public void CollectSourceLocations(NodeInfo.ExecutionState dap, HashSet<ZalmeZa.Debugging.DebuggerSourceLocation> outLocations, bool topFrameOnly)
 	{
-		NodeInfo.g[] frames;
+		NodeInfo.ThreadDetails[] frames;
 
-		// Only the frame at dap.d and its first sub-frame are used; an out-of-range dap.d adds
+		// Only the frame at dap.StoppedThreadIndex and its first sub-frame are used; an out-of-range dap.StoppedThreadIndex adds
 		// nothing.
 		if (topFrameOnly)
 		{
-			var current = dap.d;
-			if (dap.b == null || current < 0 || current >= dap.b.Length)
+			var current = dap.StoppedThreadIndex;
+			if (dap.Threads == null || current < 0 || current >= dap.Threads.Length)
 				return;
 
-			frames = new[] { dap.b[current] };
+			frames = new[] { dap.Threads[current] };
 		}
 		else
-			frames = dap.b ?? new NodeInfo.g[0];
+			frames = dap.Threads ?? new NodeInfo.ThreadDetails[0];
 
 		foreach (var frame in frames)
 		{
-			var subFrames = topFrameOnly ? frame.b?.Take(1) : frame.b;
+			var subFrames = topFrameOnly ? frame.Frames?.Take(1) : frame.Frames;
 
-			foreach (var subFrame in subFrames ?? new NodeInfo.l[0])
+			foreach (var subFrame in subFrames ?? new NodeInfo.FrameDetails[0])
 			{
-				var fileID = DecodeIndex(subFrame.f);
+				var fileID = DecodeIndex(subFrame.File);
 				DocumentEntry file = null;
 
 				if (fileID != null && fileID >= 0)
@@ -150,7 +150,7 @@ public class DocumentResolver : f11
 				}
 
 				if (file != null)
-					outLocations.Add(new ZalmeZa.Debugging.DebuggerSourceLocation(file.Path, subFrame.a + 1));
+					outLocations.Add(new ZalmeZa.Debugging.DebuggerSourceLocation(file.Path, subFrame.Line + 1));
 			}
 		}
 	}
@@ -159,25 +159,25 @@ public class DocumentResolver : f11
 	/// Overwrites each sub-frame's f in place with the encoded registry index and records its line
 	/// for HasLineBreakpoint.
 	/// </summary>
-	public void RebindDocumentIndexes(NodeInfo.m dap, i82 b1)
+	public void RebindDocumentIndexes(NodeInfo.ExecutionState dap, ISourceFileTable b1)
 	{
-		foreach (var thread in dap.b ?? new NodeInfo.g[0])
+		foreach (var thread in dap.Threads ?? new NodeInfo.ThreadDetails[0])
 		{
-			if (thread.b != null)
-				for (var i = 0; i < thread.b.Length; i++)
+			if (thread.Frames != null)
+				for (var i = 0; i < thread.Frames.Length; i++)
 				{
-					var p = b1.a(thread.b[i].f);
+					var p = b1.GetPathAt(thread.Frames[i].File);
 					if (p.IsValid)
 					{
 						var rf = Internalize(p);
-						rf.AddMarkedLine(thread.b[i].a);
-						thread.b[i].f = EncodeIndex(rf.Index);
+						rf.AddMarkedLine(thread.Frames[i].Line);
+						thread.Frames[i].File = EncodeIndex(rf.Index);
 					}
 				}
 		}
 	}
 
-	public string BuildDebuggerStatePrompt(nv request)
+	public string BuildDebuggerStatePrompt(GDBExecutionState request)
 	{
 		var sw = new DebugStateSerializer.StopEventSerializer();
 		sw.WriteStopEvent(request, this);

@@ -35,7 +35,7 @@ public static class DebuggerRequests
 	{
 		public AllThreadsRequest(ComponentContext router) : base(router)
 		{
-			ci5.a("Impl this");
+			MeldeTia.Tools.MiscUtils.ThrowPlannedExceptionIfAvailable("Impl this");
 		}
 	}
 
@@ -118,7 +118,7 @@ public static class DebuggerRequests
 		/// The step chunk is written for this index, kind and thread before the request itself is
 		/// visited. Reordering changes what the serializer emits first.
 		/// </summary>
-		public void Execute(ml3 target, int index)
+		public void Execute(ConstrainedData target, int index)
 		{
 			DebugStateSerializer.MemoryChunkSerializer serializer = new DebugStateSerializer.MemoryChunkSerializer();
 			serializer.WriteMemoryChunk(index, StepKind, ThreadId, target);
@@ -193,7 +193,7 @@ public static class SourceRequests
 
 			// Only files the resolver already knows about can be named. An invalid path is
 			// rejected before any lookup runs.
-			DocumentPath Path = Result.GetPathFromName(SourceFile);
+			DocumentPath Path = Result.GetPathByName(SourceFile);
 			if(!Path.IsValid)
 				throw new ArgumentException("Unknown file name: " + SourceFile + ". Can only use files already shown in prior steps.");
 

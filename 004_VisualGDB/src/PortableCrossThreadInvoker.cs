@@ -12,6 +12,8 @@ public class PortableCrossThreadInvoker : UiDispatcher
 
 	public Action<Action> UIInvokeCallback;
 
+	public override bool CheckAccess() => _Dispatcher.CheckAccess();
+
 	protected override void BeginInvoke(Action aWhat, DispatchPriority priority)
 	{
 		_Dispatcher.BeginInvoke(aWhat, ToDispatcherPriority(priority));

@@ -12,6 +12,20 @@ public abstract partial class UiDispatcher
 	/// </summary>
 	public virtual bool IsSynchronous => false;
 
+	/// <summary>
+	/// Whether the calling thread is the dispatcher's own.
+	/// </summary>
+	public virtual bool CheckAccess() => true;
+
+	/// <summary>
+	/// Throws when called from a thread other than the dispatcher's own.
+	/// </summary>
+	public void VerifyAccess()
+	{
+		if (!CheckAccess())
+			throw new InvalidOperationException("This call must be made on the user interface thread");
+	}
+
 	protected abstract void BeginInvoke(Action aWhat, DispatchPriority priority);
 	protected abstract object Invoke(Func<object> aWhat);
 

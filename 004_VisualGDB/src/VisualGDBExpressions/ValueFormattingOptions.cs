@@ -12,6 +12,11 @@ namespace VisualGDBExpressions
         public readonly bool ShowHexAndDecValues;
         public readonly string GroupSeparator;
 
+        /// <summary>
+        /// Values written as plain data for a reader that is no person: decimal, characters as escapes.
+        /// </summary>
+        public static readonly ValueFormattingOptions RawData = new ValueFormattingOptions(10, false);
+
         public ValueFormattingOptions(int radix, bool unescape8BitChars, bool showHexAndDecValues = false, string groupSeparator = null)
         {
             Radix = radix;

@@ -15,6 +15,8 @@ namespace Dravidor.GUI.Portable.Services
 			_Dispatcher = dispatcher;
 		}
 
+		public override bool CheckAccess() => _Dispatcher.CheckAccess();
+
 		/// <summary>
 		/// Runs the function on the UI thread and waits for its result. Called on the UI thread,
 		/// it runs at once.
