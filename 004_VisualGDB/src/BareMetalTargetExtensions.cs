@@ -61,7 +61,7 @@ internal class EspIdfMainItem : StaticLibraryItem, IImageSelectable
 				pages.RemoveAt(i--);
 		}
 		// Solution-level pages go before all target pages.
-		pages.InsertRange(0, project.CreateSolutionExplorerWrappers());
+		pages.InsertRange(0, project.GetSolutionExplorerItems());
 	}
 
 	public override bool UpdateFilter(object projectImportEntity)
@@ -134,7 +134,7 @@ internal class EspIdfMainItem : StaticLibraryItem, IImageSelectable
 		nodes = new IIdentifiable[] { projectConfig.SdkConfigNode, projectConfig.ComponentsNode }
 			.Concat(idfTarget.GetChildNodes(false))
 			.Concat(new IIdentifiable[] { CreatePartitionTable(), projectConfig.ExtrasNode })
-			.Concat(project.GetSourceProviders())
+			.Concat(project.GetExtraProjectSections())
 			.WhereNotNull();
 	}
 

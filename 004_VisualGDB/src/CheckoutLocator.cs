@@ -20,4 +20,25 @@ partial class CheckoutLocator
 			return null;
 		return info.GetCheckoutDirectory(checkout);
 	}
+
+	/// <summary>
+	/// The ESP-IDF environment of the project's toolchain for a checkout: the toolchain's folder
+	/// (its shell), the checkout's folder exported as IDF_PATH (ADF_PATH for ESP-ADF) and the
+	/// project's folder with '/' separators as the shell takes them, and the sdkconfig file and
+	/// build directory that make or idf.py work on.
+	/// </summary>
+	public EspIdfToolchain CreateEnvironment(PathSegments project, IDFCheckoutDatabase.IDFCheckout checkout, string sdkConfigName, string buildDirName, bool verboseBuild, string extraMakeArgs)
+	{
+		return new EspIdfToolchain
+		{
+			InstallPath = EspressifToolchainInfo.FromToolchain(project.Toolchain).ToolchainDir,
+			SdkType = checkout?.Type ?? default(IDFCheckoutDatabase.SDKType),
+			SdkPathValue = GetIDFPath(project, checkout)?.Replace('\\', '/'),
+			ProjectDir = project.ProjectDirectory?.Replace('\\', '/'),
+			SdkConfigName = sdkConfigName,
+			BuildDirName = buildDirName,
+			VerboseBuild = verboseBuild,
+			ExtraMakeArgs = extraMakeArgs,
+		};
+	}
 }

@@ -534,6 +534,28 @@ public static class Cleaner
     }
 
     /// <summary>
+    /// Delete a directory with everything in it, retrying until the timeout (in seconds) expires
+    /// while files in it are still held open; a missing directory is no error
+    /// </summary>
+    public static void DeleteDirectoryWithRetry(string path, double timeoutSeconds)
+    {
+        DateTime start = DateTime.Now;
+        while (true)
+        {
+            try
+            {
+                if (Directory.Exists(path))
+                    Directory.Delete(path, true);
+                return;
+            }
+            catch when ((DateTime.Now - start).TotalSeconds < timeoutSeconds)
+            {
+                Thread.Sleep(200);
+            }
+        }
+    }
+
+    /// <summary>
     /// Count the directories, files and bytes in a directory subtree
     /// </summary>
     public static DirectoryStats MeasureDirectory(string path, IReadyState cancel = null)

@@ -129,7 +129,7 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 					5) // Clean the extra paranoid way as the cache may refer to non-existent files after the initial checkout.
 				{
 					environment?.WriteLine($"ESP-IDF path changed from {old} to {idfPath}. Deleting {configuration.BuildDirectory}...", false, null);
-					ProjectBuildBase.g(Path.GetFullPath(configuration.BuildDirectory), 5d);
+					Cleaner.DeleteDirectoryWithRetry(Path.GetFullPath(configuration.BuildDirectory), 5d);
 				}
 			}
 		}
@@ -150,7 +150,7 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 			if (dir == null)
 				throw new Exception("Unable to determine CMake build directory");
 			ESPIDFFlasherArgs data = (ProjectInfo ?? throw new Exception("Unknown flasher args")).FlasherArgs;
-			generatorInfo.AdditionalEmbeddedVariables = CheckoutLocator.c(data, Context, dir);
+			generatorInfo.AdditionalEmbeddedVariables = data.GetCommandLine(dir);
 		}
 		catch (Exception ex)
 		{
@@ -686,7 +686,7 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 
 		// The terminal command uses this toolchain's build directory name after -B, so idf.py acts
 		// on the same build tree as the IDE.
-		EspIdfToolchain toolchain = idfProj.m(Context, _settings.IDFCheckout, "sdkconfig", Context.BuildEnv.ExpandVariables(cmakeSettings.Settings.BinaryDirectory), false, "");
+		EspIdfToolchain toolchain = idfProj.CreateEnvironment(Context, _settings.IDFCheckout, "sdkconfig", Context.BuildEnv.ExpandVariables(cmakeSettings.Settings.BinaryDirectory), false, "");
 
 		var terminal = AppHost.ActionRunner.ActiveSession.OpenToolWindow(ToolWindowKind.SmartTerminal) as Model ??
 					   throw new Exception("Failed to open smart terminal");
@@ -694,7 +694,7 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 		if (arguments != null)
 		{
 			var artifacts = new List<ProjectLevelSmartTerminalContext.IProjectLevelArtifact>();
-			cmakeSettings.d_2(Context, artifacts);
+			cmakeSettings.AddProjectArtifacts(Context, artifacts);
 			var environment = artifacts.OfType<ProjectLevelSmartTerminalContext.NamedEnvironmentWithIcon>().FirstOrDefault();
 			// Without a named environment, the terminal opens but no command is started.
 			if (environment != null)
@@ -734,7 +734,7 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 	/// </summary>
 	public void Complete()
 	{
-		AppHost.ActionRunner.ActiveSession.OpenDeviceTerminal(ProjectSettings.DeviceTerminalSettings, ProjectSettings, null, null);
+		AppHost.ActionRunner.ActiveSession.OpenTerminal(ProjectSettings.DeviceTerminalSettings, ProjectSettings, null, null);
 	}
 
 	public override CMakeTargetItem[] TargetNodes

@@ -37,7 +37,7 @@ class MainElfTarget : AppComponentTarget, IImageSelectable
 			if (pages[i].Page is CMakeTargetItem.TargetDebugSettingsObject)
 				pages.RemoveAt(i--);
 		}
-		pages.InsertRange(0, project.CreateSolutionExplorerWrappers());
+		pages.InsertRange(0, project.GetSolutionExplorerItems());
 	}
 
 	public override bool UpdateFilter(object node)
@@ -67,7 +67,7 @@ class MainElfTarget : AppComponentTarget, IImageSelectable
 		models = new IIdentifiable[] { m_Targets.ZephyrKernelTargets, m_Targets.AppLibraryTargets }
 			.Concat(m_AppComponent.GetChildNodes(false))
 			.Concat(new IIdentifiable[] { m_Targets.NonAppComponent })
-			.Concat(project.GetSourceProviders());
+			.Concat(project.GetExtraProjectSections());
 	}
 
 	public bool IsEnabled { get; private set; }

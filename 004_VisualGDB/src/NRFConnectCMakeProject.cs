@@ -289,9 +289,9 @@ partial class NRFConnectCMakeProject : CMakeProject, IHighLevelHeaderDiscoveryTi
 		}
 	}
 
-	public override IEnumerable<IIdentifiable> GetSourceProviders()
+	public override IEnumerable<IIdentifiable> GetExtraProjectSections()
 	{
-		var result = base.GetSourceProviders();
+		var result = base.GetExtraProjectSections();
 
 		var ext = ((ProjectContext4)Context)?.Configuration.Project.Extension as NRFConnectProjectSubsystemSettingsExtension;
 		if (ext != null)

@@ -287,7 +287,7 @@ internal class PicoSDKProjectSubsystem : CMakeProject
         if (CommandLine != null)
         {
             var artifacts = new List<ProjectLevelSmartTerminalContext.IProjectLevelArtifact>();
-            build.CollectProjectLevelArtifacts(Context, artifacts);
+            build.AddProjectArtifacts(Context, artifacts);
             var env = Enumerable.OfType<ProjectLevelSmartTerminalContext.NamedEnvironmentWithIcon>(artifacts).FirstOrDefault();
             if (env != null)
                 im.StartCommand(new TerminalProcessRequest("picotool", new DocumentPath(Context.ProjectDirectory, null, null), env));
