@@ -4,9 +4,10 @@ using VisualGDB.ExternalProjectSubsystems.Embedded.NRFConnect;
 /// <summary>
 /// One group of an nRF Connect project's targets as the project tree shows it (TargetGroupNode):
 /// the libraries of the Zephyr kernel, those of the application, or the other targets; with the
-/// CMake files of the project they come from and the directory they are grouped by paths under.
+/// CMake files of the project they come from (the group owns their nodes) and the directory they
+/// are grouped by paths under.
 /// </summary>
-internal class ResourceReference : IIdentifiable
+internal class ResourceReference : IIdentifiable, IItemOwner
 {
 	public readonly string Name;
 	public readonly TargetType Type;

@@ -31,7 +31,7 @@ internal class TargetGroupNode : FolderItemBase<ResourceReference>
         IEnumerable<IIdentifiable> orderedNodes = reference.Components.Where(IsTargetVisible).Cast<IIdentifiable>();
         // Files may be null, and then only the components are listed.
         if (reference.Files != null)
-            orderedNodes = orderedNodes.Concat(reference.Files.EnsureNotNull().Select<string, IIdentifiable>(f => new FileNode(f)));
+            orderedNodes = orderedNodes.Concat(reference.Files.EnsureNotNull().Select<string, IIdentifiable>(f => new FileNode(new FolderInfo(UnderlyingObject.BaseDirectory, PathKind.Directory).CreateEntry(f), UnderlyingObject)));
 
         // Items can be regrouped by path only when there is a base directory. The grouping follows
         // the project's group-by-paths setting.
