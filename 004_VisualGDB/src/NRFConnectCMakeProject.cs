@@ -44,8 +44,8 @@ partial class NRFConnectCMakeProject : CMakeProject, IHighLevelHeaderDiscoveryTi
 			var fileInfo = collectFileInfo(model);
 			fileInfo.ConnectToModels();
 
-			if (details is LowLevelBuildExceptionDetails ll)
-				fileInfo.AppLibraryTargets.DiscoveryResults = ll.DiscoveryResults;
+			if (details is StringListSettings ll)
+				fileInfo.AppLibraryTargets.DiscoveryResults = ll.Entries;
 			else
 				fileInfo.AppLibraryTargets.DiscoveryResults = null;
 

@@ -14,6 +14,11 @@ internal class ResourceReference : IIdentifiable, IItemOwner
 	public readonly List<ProjectModel2.ProjectTarget> Components = new List<ProjectModel2.ProjectTarget>();
 	public string[] Files;
 	public string BaseDirectory;
+	/// <summary>
+	/// The Zephyr libraries added to the application that CMake has not reloaded yet (the state
+	/// ZephyrTarget hands to the project's target model); null for the other groups.
+	/// </summary>
+	public string[] DiscoveryResults;
 
 	public ResourceReference(string name, TargetType type)
 	{
