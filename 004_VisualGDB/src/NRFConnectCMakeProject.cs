@@ -44,8 +44,8 @@ partial class NRFConnectCMakeProject : CMakeProject, IHighLevelHeaderDiscoveryTi
 			var fileInfo = collectFileInfo(model);
 			fileInfo.ConnectToModels();
 
-			if (details is LowLevelBuildExceptionDetails ll)
-				fileInfo.AppLibraryTargets.DiscoveryResults = ll.DiscoveryResults;
+			if (details is StringListSettings ll)
+				fileInfo.AppLibraryTargets.DiscoveryResults = ll.Entries;
 			else
 				fileInfo.AppLibraryTargets.DiscoveryResults = null;
 
@@ -289,9 +289,9 @@ partial class NRFConnectCMakeProject : CMakeProject, IHighLevelHeaderDiscoveryTi
 		}
 	}
 
-	public override IEnumerable<IIdentifiable> GetSourceProviders()
+	public override IEnumerable<IIdentifiable> GetExtraProjectSections()
 	{
-		var result = base.GetSourceProviders();
+		var result = base.GetExtraProjectSections();
 
 		var ext = ((ProjectContext4)Context)?.Configuration.Project.Extension as NRFConnectProjectSubsystemSettingsExtension;
 		if (ext != null)
