@@ -627,7 +627,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
                         terminalSettings,
                         session?.GetDeviceSettings(),
                         session.GetBSP()?.ProjectInfo?.RawTerminalResetSequence,
-                        (TerminalOptions)((ProjectSettingsBase)session?.Settings)?.TerminalSettings);
+                        (TerminalProfile?)((ProjectSettingsBase)session?.Settings)?.TerminalSettings);
                     addIn.RawTerminalWindow.ActivateWithReason(RawTerminalActivationReason.SessionStarting, host => host.InnerControl?.Initialize((ITerminalSettings)settingsBundle));
                     return true;
                 }

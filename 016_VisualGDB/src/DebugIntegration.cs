@@ -859,7 +859,7 @@ internal partial class DebugIntegration : SettingsFileFilter, ISolutionManager, 
 			}
 	}
 
-	public void OpenDeviceTerminal(DeviceTerminalSettings consoleSettings, VisualGDBProjectSettings2 ownerProject, string terminalName, TerminalOptions options)
+	public void OpenDeviceTerminal(DeviceTerminalSettings consoleSettings, VisualGDBProjectSettings2 ownerProject, string terminalName, TerminalProfile? options)
 	{
 		var bundle = new TerminalSettingsBundle(consoleSettings, ownerProject, terminalName, options);
 		addIn.RawTerminalWindow.ExecuteSafeTransaction((ToolWindowHost<GardaTec.Terminal.LowLevel.LowLevelTerminalToolControl.ModelImpl> w) => { w.InnerControl?.Initialize(bundle); }, ToolWindowActivationMode.ActivateAndAlwaysForceExternalExceptionsToGUIThread);
