@@ -14,6 +14,7 @@ public class EmbeddedProjectTreeTests
 	{
 		public Project() : base(null, null)
 		{
+			codeModel = new Editor(this);
 		}
 
 		protected override string QueryingStatusText => "Querying...";
@@ -44,6 +45,31 @@ public class EmbeddedProjectTreeTests
 		{
 			var target = (BuildTarget2)item;
 			return new Leaf(target.DisplayName ?? System.IO.Path.GetFileName(target.FullPath));
+		}
+	}
+
+	/// <summary>
+	/// The project's own build files as an editor that leaves every rename to the common handling.
+	/// </summary>
+	class Editor : ComponentModelBase
+	{
+		public Editor(BuildSystemBase project) : base(project)
+		{
+		}
+
+		public override void AddSourceFolders(BuildTarget2 target, ComponentEntry[] entries, ChangeBatch batch, VisualGDB.Backend.AdvancedProjectHelpers.VirtualSourceFolder folder, SourceAdditionOptions options = SourceAdditionOptions.Default)
+		{
+		}
+
+		protected override string GetProjectItemPath(BuildTarget2 target) => "/proj/build/app.elf";
+
+		protected override void RenameProjectFolder(SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.GroupNode group, string oldPath, string newPath, ComponentEntry[] entries, bool flag)
+		{
+		}
+
+		protected override void RenameProjectFile(SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FileNode file, string newName, bool flag, out bool handled)
+		{
+			handled = false;
 		}
 	}
 
@@ -117,5 +143,30 @@ public class EmbeddedProjectTreeTests
 		Assert.True(components.UpdateFilter(new FolderNodeSource(reread)));
 		Assert.Equal(new[] { "drivers" }, ((AnalysisResult)components).Children2.Select(c => c.Label));
 		Assert.False(components.UpdateFilter(new SpecialTargetsSource(reread)));
+	}
+
+	[Fact]
+	public void FilesRemovedOrRenamedInTheTreeLeaveTheTargetBeforeTheNextQuery()
+	{
+		var project = new Project();
+		var target = Build(out _);
+		var main = new SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FileNode(Root.CreateEntry("app/main.c"), target);
+		var util = new SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FileNode(Root.CreateEntry("app/util.c"), target);
+
+		project.CodeModelEditor.UpdateFile(main, null, false).Handle?.Dispose();
+		var renamed = project.CodeModelEditor.UpdateFile(util, "helpers.c", false);
+		renamed.Handle?.Dispose();
+
+		var elf = Image("app.elf");
+		foreach (var source in new[] { "app/main.c", "app/util.c", "app/other.c" })
+			elf.Inputs.Add(new CodeModel2.InputInfo(new CodeModel2.SourceFileInfo(Root.CreateEntry(source), null, new string[0])));
+		var model = new CodeModel2();
+		model.Targets[elf.Output] = elf;
+		project.CodeModelEditor.ProcessItems(new[] { new ProjectAnalysisResult { Folder = Root, CodeModel = model } });
+
+		Assert.Equal(new[] { "/proj/app/helpers.c", "/proj/app/other.c" }, elf.Inputs.Select(i => i.Entry.FullPath));
+		Assert.Equal("/proj/app/util.c", renamed.OldPath.Path);
+		Assert.Equal("/proj/app/helpers.c", renamed.NewPath.Path);
+		Assert.Equal("/proj/app/helpers.c", util.DisplayName);
 	}
 }

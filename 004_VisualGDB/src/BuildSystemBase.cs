@@ -63,9 +63,44 @@ internal abstract class BuildSystemBase : CMakeProjectModel, ITargetMatcher<Buil
 
 	/// <summary>
 	/// The tree node for an item of the project tree (a target, a folder group, a file); the
-	/// serializer is passed on to the nodes so that they make their children the same way.
+	/// serializer is passed on to the nodes so that they make their children the same way. Each
+	/// kind of project makes the nodes of its own items and leaves the common ones to this; an
+	/// item of no known kind gets no node.
 	/// </summary>
-	public abstract AnalysisResult CreateNodeFor(IIdentifiable item, NullSettingsSerializer serializer);
+	public virtual AnalysisResult CreateNodeFor(IIdentifiable item, NullSettingsSerializer serializer)
+	{
+		if (item is BuildTarget2 target)
+			return CreateTargetNode(target);
+		if (item is SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FileNode file)
+			return new ProjectItemNode(this, file, serializer);
+		if (item is SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.GroupNode group)
+			return new NormalFolderNode(this, group, serializer);
+		if (item is SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FilterDefinition filter)
+			return new FilterFolderNode(this, filter, serializer);
+		if (item is VisualGDB.Backend.AdvancedProjectHelpers.VirtualSourceFolder.BackendObject<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2> folder)
+			return new VirtualSourceFolderNode(this, folder, serializer);
+		return null;
+	}
+
+	/// <summary>
+	/// The node of a target of the code model: its sources under it, grouped as the project's mode
+	/// settings say.
+	/// </summary>
+	protected virtual SourceItemNode CreateTargetNode(BuildTarget2 target)
+	{
+		return new SourceItemNode(this, target);
+	}
+
+	/// <summary>
+	/// A file of the tree that its editor saved under another path: the build files name the new
+	/// file from now on (the file itself is already written there).
+	/// </summary>
+	public void SetFilePath(SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FileNode file, string path)
+	{
+		if (codeModel == null || !codeModel.TryGetItemState(file, out _))
+			return;
+		codeModel.UpdateFile(file, Path.GetFileName(path), false).Handle?.Dispose();
+	}
 
 	/// <summary>
 	/// The context of the project as its code model was last read (its settings with the

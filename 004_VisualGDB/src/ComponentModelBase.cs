@@ -71,6 +71,118 @@ internal abstract class ComponentModelBase : TargetResolver<BuildTarget2, NodeHe
 	}
 
 	/// <summary>
+	/// Renames (newName) or removes (null) a file of the tree in the project's build files, before
+	/// its tree node moves or deletes the file itself (deleteFile: the file goes from the disk too).
+	/// What the kind of project leaves unhandled is kept as an edit of the file's target, so that
+	/// the tree shows the new name (or no file) before the next query. The result's handle holds
+	/// back the project's reaction to the file's change on disk until the node disposes it.
+	/// </summary>
+	public NodeResult UpdateFile(SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FileNode file, string newName, bool deleteFile)
+	{
+		BeginSourceUpdate();
+		ComponentEntry oldEntry = file.SourcePath;
+		ComponentEntry newEntry = newName == null ? null : oldEntry.WithFileName(newName);
+
+		RenameProjectFile(file, newName, deleteFile, out bool handled);
+		if (!handled)
+		{
+			if (file.Owner is BuildTarget2 target)
+			{
+				var edits = GetModelEntry(GetProjectItemPath(target));
+				lock (_Edits)
+				{
+					edits.AddedSources.RemoveAll(e => string.Equals(e.FullPath, oldEntry.FullPath, StringComparison.InvariantCultureIgnoreCase));
+					edits.Overrides[oldEntry.FullPath] = new SourceOverride { Replacement = newEntry };
+				}
+			}
+			// The kind of project may have given the file its new name itself.
+			if (newName != null && file.SourcePath == oldEntry)
+				file.ApplySegment(newName, true);
+		}
+
+		NodeResult result = default(NodeResult);
+		result.OldPath = _Owner.GetBrowseSettings(oldEntry.FullPath);
+		if (newEntry != null)
+		{
+			result.NewPath = _Owner.GetBrowseSettings(newEntry.FullPath);
+			if (_Owner.RemoteFileSystem == null)
+				result.Handle = _Owner.RenameLocalFile(result.OldPath.LocalPath, result.NewPath.LocalPath);
+		}
+		else if (_Owner.RemoteFileSystem == null)
+			result.Handle = _Owner.DeleteLocalFiles(Priority3.Medium, new[] { result.OldPath.LocalPath });
+		return result;
+	}
+
+	/// <summary>
+	/// Renames (newName) or removes (null) a folder of the tree: the kind of project moves or
+	/// removes the folder in its build files and on disk (deleteFolder: from the disk too), and the
+	/// files under it are kept as edits of their targets under the new folder (or as removed). The
+	/// result's handles hold back the project's reaction to the changes on disk until the node
+	/// disposes them.
+	/// </summary>
+	public FolderUpdateResult UpdateFolder(SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.GroupNode folder, string newName, bool deleteFolder)
+	{
+		BeginSourceUpdate();
+		var files = new List<SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FileNode>();
+		CollectFiles(folder, files);
+
+		string oldFolder = folder.FilePath;
+		string newFolder = newName == null ? null : folder.Path.WithFileName(newName).FullPath;
+		bool local = _Owner.RemoteFileSystem == null;
+
+		var result = new FolderUpdateResult();
+		result.Primary.OldPath = _Owner.GetBrowseSettings(oldFolder);
+		if (newFolder != null)
+			result.Primary.NewPath = _Owner.GetBrowseSettings(newFolder);
+		if (local)
+			result.Primary.Handle = _Owner.SuppressChangeNotifications(Priority3.Medium, newFolder == null ? new[] { result.Primary.OldPath.LocalPath } : new[] { result.Primary.OldPath.LocalPath, result.Primary.NewPath.LocalPath });
+
+		result.Related = new NodeResult[files.Count];
+		for (int i = 0; i < files.Count; i++)
+		{
+			ComponentEntry oldEntry = files[i].SourcePath;
+			ComponentEntry newEntry = null;
+			if (newFolder != null)
+			{
+				// The file keeps its place under the folder: a/b/c.cpp of folder a/b renamed to d is a/d/c.cpp.
+				string relative = oldEntry.FullPath.Substring(Math.Min(oldFolder.Length, oldEntry.FullPath.Length)).TrimStart('/', '\\');
+				newEntry = oldEntry.GetRelatedItem(System.IO.Path.Combine(newFolder, relative));
+			}
+
+			if (files[i].Owner is BuildTarget2 target)
+			{
+				var edits = GetModelEntry(GetProjectItemPath(target));
+				lock (_Edits)
+					edits.Overrides[oldEntry.FullPath] = new SourceOverride { Replacement = newEntry };
+			}
+
+			result.Related[i].OldPath = _Owner.GetBrowseSettings(oldEntry.FullPath);
+			if (newEntry != null)
+			{
+				result.Related[i].NewPath = _Owner.GetBrowseSettings(newEntry.FullPath);
+				if (local)
+					result.Related[i].Handle = _Owner.RenameLocalFile(result.Related[i].OldPath.LocalPath, result.Related[i].NewPath.LocalPath);
+			}
+			else if (local)
+				result.Related[i].Handle = _Owner.DeleteLocalFiles(Priority3.Medium, new[] { result.Related[i].OldPath.LocalPath });
+		}
+
+		RenameProjectFolder(folder, oldFolder, newName, files.Select(f => f.SourcePath).ToArray(), deleteFolder);
+		return result;
+	}
+
+	static void CollectFiles(SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.GroupNode folder, List<SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FileNode> files)
+	{
+		foreach (var item in folder.Items.EnsureNotNull())
+		{
+			if (item is SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FileNode file)
+				files.Add(file);
+			else if (item is SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.GroupNode subfolder)
+				CollectFiles(subfolder, files);
+		}
+	}
+
+	/// <summary>
 	/// Starts an edit of the build files; refused while the code model is being read.
 	/// </summary>
 	protected void BeginSourceUpdate()

@@ -21,7 +21,7 @@ class NormalFolderNode : TreeItemBase<BuildSystemBase, ExternalProjectImages.Ext
 
     public void Delete(bool b)
     {
-        var result = project.Items.UpdateFolder(Definition, null, b);
+        var result = project.CodeModelEditor.UpdateFolder(CurrentFolderDescriptor, null, b);
         DisposeAll(result);
     }
 
@@ -34,10 +34,10 @@ class NormalFolderNode : TreeItemBase<BuildSystemBase, ExternalProjectImages.Ext
     /// </summary>
     public void Rename(string folder)
     {
-        var result = project.Items.UpdateFolder(Definition, folder, false);
-        Definition.Rename(folder);
+        var result = project.CodeModelEditor.UpdateFolder(CurrentFolderDescriptor, folder, false);
+        CurrentFolderDescriptor.Rename(folder);
         DisposeAll(result);
-        Path2 = result.Primary.Path;
+        Path2 = result.Primary.NewPath;
     }
 
     /// <summary>
@@ -46,14 +46,14 @@ class NormalFolderNode : TreeItemBase<BuildSystemBase, ExternalProjectImages.Ext
     /// </summary>
     void DisposeAll(FolderUpdateResult result)
     {
-        result.Primary.Resource?.Dispose();
+        result.Primary.Handle?.Dispose();
         foreach (NodeResult item in result.Related.EnsureNotNull())
-            item.Resource?.Dispose();
+            item.Handle?.Dispose();
     }
 
     protected override void InitializeFrom(SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.GroupNode description)
     {
-        Path2 = project.ResolvePath(description.FilePath, description.Target, description.Provider);
+        Path2 = project.GetBrowseSettings(description.FilePath);
         // A folder with a build target gets its own command editor as both command handler and
         // parent; without one, both are cleared.
         if (description.Target != null)

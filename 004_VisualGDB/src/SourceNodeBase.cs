@@ -403,6 +403,15 @@ internal abstract class SourceNodeBase<_ProjectType, _IconIndexType, _TargetType
             Path = Path.i(segment);
         }
 
+        /// <summary>
+        /// The folder under its new name (after the project renamed it), so that the node finds
+        /// it again by path.
+        /// </summary>
+        public void Rename(string newName)
+        {
+            Path = Path.WithFileName(newName);
+        }
+
         public GroupNode(ComponentEntry parent, string name, IEnumerable<IIdentifiable> items, _TargetType target, bool collapse, IItemProvider provider)
         {
             Name = name;

@@ -11,7 +11,7 @@ class ProjectItemNode : FolderFileItem<BuildSystemBase, ExternalProjectImages.Ex
     {
         // The base path is updated before the project records the file's new path.
         base.OnSavedAs(path);
-        project.SetFilePath(File, path);
+        project.SetFilePath(Descriptor, path);
     }
 
     protected override bool HasApp
@@ -19,7 +19,7 @@ class ProjectItemNode : FolderFileItem<BuildSystemBase, ExternalProjectImages.Ex
         get
         {
             DeleteFlags kind;
-            return project.Items.TryGetItemState(File, out kind);
+            return project.CodeModelEditor.TryGetItemState(Descriptor, out kind);
         }
     }
 
@@ -27,7 +27,7 @@ class ProjectItemNode : FolderFileItem<BuildSystemBase, ExternalProjectImages.Ex
     {
         DeleteFlags kind;
         // Files the item list does not know can be neither removed nor deleted.
-        if (!project.Items.TryGetItemState(File, out kind))
+        if (!project.CodeModelEditor.TryGetItemState(Descriptor, out kind))
             return DeleteFlags.None;
         return kind;
     }
@@ -35,13 +35,13 @@ class ProjectItemNode : FolderFileItem<BuildSystemBase, ExternalProjectImages.Ex
     protected override NodeResult RemoveItem(SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FileNode file, bool b)
     {
         // A null name makes the update a removal; the flag is passed through unchanged.
-        return project.Items.UpdateFile(file, null, b);
+        return project.CodeModelEditor.UpdateFile(file, null, b);
     }
 
     protected override NodeResult RenameItem(SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FileNode file, string name)
     {
         // Renaming always passes false where removal passes the caller's flag.
-        return project.Items.UpdateFile(file, name, false);
+        return project.CodeModelEditor.UpdateFile(file, name, false);
     }
 }
 
