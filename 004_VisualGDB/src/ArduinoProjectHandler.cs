@@ -454,6 +454,6 @@ internal class ArduinoProjectHandler : ComponentModelBase
 
 	protected override PropertySet CreateSession(ITargetHolder<BuildTarget2> holder, ComponentEntry entry)
 	{
-		return CreateRules<ArduinoRules, ArduinoRules.Entry>(holder, entry, RuleSource, RuleContext);
+		return CreatePropertySet<ArduinoRules, ArduinoRules.Entry>(holder, entry, RuleSource, RuleContext);
 	}
 }

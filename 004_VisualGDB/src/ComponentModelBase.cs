@@ -276,6 +276,30 @@ internal abstract class ComponentModelBase : TargetResolver<BuildTarget2, NodeHe
 	protected override PropertySet CreateSession(ITargetHolder<BuildTarget2> target, ComponentEntry entry) => null;
 
 	/// <summary>
+	/// The property session of a target (or of one of its files) whose properties come from the
+	/// project's own build settings: the target's rules (Resolve) made into properties by the
+	/// router's statement rules, which read the settings through the factory (the mbed
+	/// configuration, the sketch's flags). A target without rules has no session.
+	/// </summary>
+	protected PropertySet CreatePropertySet<_Statement, _NewStatementArgs>(ITargetHolder<BuildTarget2> holder, ComponentEntry entry, IStatementFactory<_Statement, _NewStatementArgs> factory, StatementRouter<_Statement, _NewStatementArgs> router) where _Statement : ComponentReference
+	{
+		PropertyDescriptorSet rules = Resolve(holder, entry, out _);
+		if (rules == null)
+			return null;
+
+		BuildTarget2 target = holder?.Value2;
+		var backtrace = new Dravidor.PropertyEngine.TargetBacktraceEntry { RawFilePath = _Owner.ProjectFilePath, LineNumber = 0, StatementName = target?.DisplayName };
+		var logger = new IRewriteLogger
+		{
+			Name = target?.DisplayName,
+			Backtrace = new[] { backtrace },
+			Statement = new Dravidor.PropertyEngine.StatementReference { Backtrace = backtrace, IsPrimary = true },
+			BaseDirectory = _Owner.ProjectLocation.Path,
+		};
+		return rules.CreateProperties(logger, factory, entry?.FullPath, router, null);
+	}
+
+	/// <summary>
 	/// Forgets the kept edits: the next query reads them from the build files.
 	/// </summary>
 	protected virtual void ResetCaches()
