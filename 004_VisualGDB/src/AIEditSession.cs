@@ -123,7 +123,7 @@ internal class AIEditSession : SessionBase
 
                 if (!f.SuggestedEdits.IsNullOrEmpty())
                 {
-                    var edit = tab.Document?.ApplyEdits(new SuggestedEditList(f.SuggestedEdits), f.StartingState.OldOutline);
+                    var edit = tab.Document?.ApplyEdits(new CoarseEditSet(f.SuggestedEdits), f.StartingState.OldOutline);
                     if (edit != null)
                     {
                         pendingEdits.Add(edit);

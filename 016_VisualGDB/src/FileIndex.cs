@@ -424,7 +424,7 @@ class EditableDocument : DocumentHandle, IDisposable
 	}
 
 
-	public StructurallyEditableDocumentCheckpoint CreateCheckpoint(CheckpointRequest state)
+	public StructurallyEditableDocumentCheckpoint CreateCheckpoint(CheckpointOptions state)
 	{
 		// Without an open view the checkpoint text comes from disk.
 		var text = textView?.TextBuffer?.CurrentSnapshot.GetText() ?? File.ReadAllText(path.FullPath);

@@ -5,6 +5,7 @@ using System.Xml.Serialization;
 using ObroVex.Interfaces;
 using ObroVex.Templates;
 using ZalmeZa.Documents;
+using ZalmeZa.Editor;
 using ZalmeZa.Parsing.SemanticOutline;
 using ZalmeZa.Parsing.SemanticOutline.Patcher;
 
@@ -107,6 +108,11 @@ namespace ObroVex.Session
 			/// The edits that the step proposes for the file.
 			/// </summary>
 			public CoarseTextEdit[] SuggestedEdits;
+			/// <summary>
+			/// The file as it was before the step's edits were applied (reverting the step goes
+			/// back to it).
+			/// </summary>
+			public StructurallyEditableDocumentCheckpoint StartingState;
 
 			public EditedFile()
 			{
