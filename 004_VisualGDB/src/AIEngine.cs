@@ -40,6 +40,12 @@ public class AIEngine
 	/// </summary>
 	public readonly ObroVex.Engine.LanguageModelStore ModelStore;
 
+	/// <summary>
+	/// The IDE's GUI thread, that the sessions report to and run their model steps from; null
+	/// when the engine runs without an IDE.
+	/// </summary>
+	public Dravidor.GUI.Portable.Services.PortableInvoker Dispatcher => Editor?.GUIService.Invoker;
+
 	public AIEngine(string dataDirectory, string workspaceRulesDirectory, GardaTec.IGenericIDEWithGUI editor = null)
 	{
 		Editor = editor;

@@ -5,7 +5,7 @@ using System.Xml.Serialization;
 using ObroVex.Interfaces;
 using ObroVex.Templates;
 using ZalmeZa.Documents;
-using ZalmeZa.Editor;
+using ZalmeZa.Editor.Interfaces;
 using ZalmeZa.Parsing.SemanticOutline;
 using ZalmeZa.Parsing.SemanticOutline.Patcher;
 
@@ -60,6 +60,16 @@ namespace ObroVex.Session
 			public int DebuggerStateGeneration;
 
 			public bool HadToolCalls => ToolCallCount > 0;
+
+			/// <summary>
+			/// Forgets the undo states that the step's files were saved at (the step was reverted;
+			/// applying it again saves new ones).
+			/// </summary>
+			public void ClearFileLevelCheckpoints()
+			{
+				foreach (var f in EditedFiles ?? new EditedFile[0])
+					f.StartingState.UndoState = null;
+			}
 
 			public LinearAIEditingStep()
 			{

@@ -1,6 +1,6 @@
 using System;
 
-namespace ZalmeZa.Editor
+namespace ZalmeZa.Editor.Interfaces
 {
     /// <summary>
     /// What a document checkpoint is taken for: the state before an AI step's edits (primary,

@@ -1,7 +1,7 @@
 using System.Xml.Serialization;
 using ZalmeZa.Parsing.SemanticOutline;
 
-namespace ZalmeZa.Editor
+namespace ZalmeZa.Editor.Interfaces
 {
     /// <summary>
     /// A document's state saved before an edit: the undo state to go back to, the whole text at
