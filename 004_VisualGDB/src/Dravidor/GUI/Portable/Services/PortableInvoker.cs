@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Windows.Threading;
 
 namespace Dravidor.GUI.Portable.Services
@@ -9,6 +10,7 @@ namespace Dravidor.GUI.Portable.Services
 	public class PortableInvoker : UiDispatcher
 	{
 		private readonly Dispatcher _Dispatcher;
+		private readonly List<DispatcherOperation> _Queued = new List<DispatcherOperation>();
 
 		public PortableInvoker(Dispatcher dispatcher)
 		{
@@ -37,9 +39,34 @@ namespace Dravidor.GUI.Portable.Services
 		/// <summary>
 		/// Queues the action on the UI thread and returns without waiting.
 		/// </summary>
-		public void BeginInvoke(Action action) => _Dispatcher.BeginInvoke(action);
+		public void BeginInvoke(Action action) => Queue(_Dispatcher.BeginInvoke(action));
 
-		protected override void BeginInvoke(Action action, DispatchPriority priority) => _Dispatcher.BeginInvoke(action, PortableCrossThreadInvoker.ToDispatcherPriority(priority));
+		protected override void BeginInvoke(Action action, DispatchPriority priority) => Queue(_Dispatcher.BeginInvoke(action, PortableCrossThreadInvoker.ToDispatcherPriority(priority)));
+
+		private void Queue(DispatcherOperation operation)
+		{
+			lock (_Queued)
+			{
+				_Queued.RemoveAll(op => op.Status != DispatcherOperationStatus.Pending);
+				_Queued.Add(operation);
+			}
+		}
+
+		/// <summary>
+		/// Drops the queued actions that have not run yet (an AI session clears its progress so).
+		/// </summary>
+		public void CancelPendingActions()
+		{
+			DispatcherOperation[] queued;
+			lock (_Queued)
+			{
+				queued = _Queued.ToArray();
+				_Queued.Clear();
+			}
+			foreach (var op in queued)
+				if (op.Status == DispatcherOperationStatus.Pending)
+					op.Abort();
+		}
 
 		protected override object Invoke(Func<object> func) => Invoke<object>(func);
 	}
