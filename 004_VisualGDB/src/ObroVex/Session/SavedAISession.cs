@@ -5,6 +5,7 @@ using System.Xml.Serialization;
 using ObroVex.Interfaces;
 using ObroVex.Templates;
 using ZalmeZa.Documents;
+using ZalmeZa.Editor.Interfaces;
 using ZalmeZa.Parsing.SemanticOutline;
 using ZalmeZa.Parsing.SemanticOutline.Patcher;
 
@@ -60,6 +61,16 @@ namespace ObroVex.Session
 
 			public bool HadToolCalls => ToolCallCount > 0;
 
+			/// <summary>
+			/// Forgets the undo states that the step's files were saved at (the step was reverted;
+			/// applying it again saves new ones).
+			/// </summary>
+			public void ClearFileLevelCheckpoints()
+			{
+				foreach (var f in EditedFiles ?? new EditedFile[0])
+					f.StartingState.UndoState = null;
+			}
+
 			public LinearAIEditingStep()
 			{
 			}
@@ -107,6 +118,11 @@ namespace ObroVex.Session
 			/// The edits that the step proposes for the file.
 			/// </summary>
 			public CoarseTextEdit[] SuggestedEdits;
+			/// <summary>
+			/// The file as it was before the step's edits were applied (reverting the step goes
+			/// back to it).
+			/// </summary>
+			public StructurallyEditableDocumentCheckpoint StartingState;
 
 			public EditedFile()
 			{
