@@ -274,7 +274,7 @@ class CMakeConfigurationBuilder
             cacheVariables.Add(new CMakeVariable("SDKCONFIG_DEFAULTS", sdkConfig + ".defaults"));
         }
 
-        m_Properties.GetSubsystem<ExtensionHooks>(false)?.AdjustCacheVariables(m_Properties, cacheVariables, runtimeVariables);
+        m_Properties.GetSubsystem<ICMakeBuildSubsystemCallback>(false)?.PopulateDebugEntries(m_Properties, cacheVariables, runtimeVariables);
 
         var nrfExtension = ((ProjectContext4)m_Properties).BuildSubsystem.MergedSettings.Extension as NRFConnectCMakeBuildSubsystemSettingsExtension;
         if (nrfExtension != null && !string.IsNullOrEmpty(nrfExtension.ConfigurationFile))
@@ -510,7 +510,7 @@ class CMakeConfigurationBuilder
         }
 
         var setupContext = new ToolchainSetupContext { Project = m_Properties, Settings = m_Settings, Extension = settings, CacheVariables = AllEnv, RuntimeVariables = RuntimeEnv, SetupEnvironment = setupCommandExecutor, LocalSourcesDirectory = localSourcesDirectory };
-        m_Properties.GetSubsystem<ExtensionHooks>(false)?.AdjustBootstrappingVariables(setupContext);
+        m_Properties.GetSubsystem<ICMakeBuildSubsystemCallback>(false)?.AddCMakeSettings(setupContext);
         setupCommandExecutor = setupContext.SetupEnvironment;
         writeRuntimeEnvironment = setupContext.WriteRuntimeEnvironment;
         return toolchainFile;

@@ -182,6 +182,11 @@ internal partial class PathSegments
 	/// </summary>
 	public BSPEngine.ToolchainType ToolchainType => Toolchain?.ToolchainBinding?.Toolchain?.ToolchainType ?? BSPEngine.ToolchainType.Unknown;
 
+	/// <summary>
+	/// The project's toolchain builds for ARM (its GNU target is arm-...); false without a toolchain.
+	/// </summary>
+	public bool IsARM => EmbeddedDebugSubsystem.GetArchitecture(Toolchain?.ToolchainBinding?.Toolchain) == DebugArchitecture.ARM;
+
 	public ToolchainKey ToolchainID => (Configuration.Build as BuildSubsystemSettingsWithToolchain)?.ToolchainID ?? default(ToolchainKey);
 
 	ToolchainInfo _Toolchain;

@@ -179,27 +179,27 @@ class PicoSDKSubsystem : EmbeddedProjectBase2, ISubsystemWithLoadedSettings, IPr
                     BuildEnvironment3 swFile = embeddedSdk.gxc(settings.PicoPlatform, sdkPath);
                     // The software file supplies its own make program, so any earlier value is
                     // dropped to avoid two conflicting entries.
-                    context.CMakeSettings.RemoveAll(x => x.Name == "CMAKE_MAKE_PROGRAM");
+                    context.CacheVariables.RemoveAll(x => x.Name == "CMAKE_MAKE_PROGRAM");
                     context.PopulateSDKReferenceFromSoftwareFile(swFile, path);
                 }
                 else
                 {
                     var dir = sdk?.Directory;
                     if (dir != null)
-                        context.CMakeSettings.Add(new CMakeConfiguration.CMakeVariable(PicoSDKSubsystem.SdkPathVariable, dir.Replace('\\', '/')));
+                        context.CacheVariables.Add(new CMakeConfiguration.CMakeVariable(PicoSDKSubsystem.SdkPathVariable, dir.Replace('\\', '/')));
 
                     var toolchain = context.Project.Toolchain;
                     if (toolchain != null)
                     {
-                        context.CMakeSettings.Add(new CMakeConfiguration.CMakeVariable("CMAKE_C_COMPILER", toolchain.GetFirstTool(KnownToolchainTool.GCC, true).Replace('\\', '/')));
-                        context.CMakeSettings.Add(new CMakeConfiguration.CMakeVariable("CMAKE_CXX_COMPILER", toolchain.GetFirstTool(KnownToolchainTool.GXX, true).Replace('\\', '/')));
+                        context.CacheVariables.Add(new CMakeConfiguration.CMakeVariable("CMAKE_C_COMPILER", toolchain.GetFirstTool(KnownToolchainTool.GCC, true).Replace('\\', '/')));
+                        context.CacheVariables.Add(new CMakeConfiguration.CMakeVariable("CMAKE_CXX_COMPILER", toolchain.GetFirstTool(KnownToolchainTool.GXX, true).Replace('\\', '/')));
                         // A static-library try-compile avoids linking test programs, which can
                         // fail for a bare-metal target.
-                        context.CMakeSettings.Add(new CMakeConfiguration.CMakeVariable("CMAKE_TRY_COMPILE_TARGET_TYPE", "STATIC_LIBRARY")); //Just in case
+                        context.CacheVariables.Add(new CMakeConfiguration.CMakeVariable("CMAKE_TRY_COMPILE_TARGET_TYPE", "STATIC_LIBRARY")); //Just in case
                     }
 
-                    context.CMakeSettings.Add(new CMakeConfiguration.CMakeVariable("ELF2UF2_FOUND", "1")); //Prebuilt binaries for tools are delivered as part of the main SDK
-                    context.CMakeSettings.Add(new CMakeConfiguration.CMakeVariable("Pioasm_FOUND", "1")); //It will fail with an incomprehensible error if we do not override it.
+                    context.CacheVariables.Add(new CMakeConfiguration.CMakeVariable("ELF2UF2_FOUND", "1")); //Prebuilt binaries for tools are delivered as part of the main SDK
+                    context.CacheVariables.Add(new CMakeConfiguration.CMakeVariable("Pioasm_FOUND", "1")); //It will fail with an incomprehensible error if we do not override it.
 
                     // Prefers the prebuilt tool directory next to the SDK and falls back to the
                     // native package location only when it is absent.
@@ -220,10 +220,10 @@ class PicoSDKSubsystem : EmbeddedProjectBase2, ISubsystemWithLoadedSettings, IPr
             }
 
             if (path.Count > 0)
-                context.EnvironmentVariables.Add(new CMakeConfiguration.CMakeVariable("PATH", string.Join(";", path.ToArray()) + ";%PATH%"));
+                context.RuntimeVariables.Add(new CMakeConfiguration.CMakeVariable("PATH", string.Join(";", path.ToArray()) + ";%PATH%"));
 
             if (settings.UnoptimizeDebugBuilds)
-                context.CMakeSettings.Add(new CMakeConfiguration.CMakeVariable("PICO_DEOPTIMIZED_DEBUG", "1"));
+                context.CacheVariables.Add(new CMakeConfiguration.CMakeVariable("PICO_DEOPTIMIZED_DEBUG", "1"));
 
             // A framework file is generated only when at least one framework is referenced and the
             // device description loads.
@@ -231,25 +231,25 @@ class PicoSDKSubsystem : EmbeddedProjectBase2, ISubsystemWithLoadedSettings, IPr
             {
                 // CMake receives the path under the binary directory, while the file is written
                 // under the project save directory.
-                var frameworksPath = context.f.BinaryDirectory + "/DravidorFrameworks.cmake";
+                var frameworksPath = context.Settings.BinaryDirectory + "/DravidorFrameworks.cmake";
                 var model = context.Project.FindSubsystemSettingsSource<PicoSDKSubsystem>()?.LoadConfiguredMcu(context.Project, null);
                 if (model != null)
                 {
                     var cmake = context.ProjectSaveDirectory + "/DravidorFrameworks.cmake";
                     new ProfilerLinkFramework().PopulateFrameworksFile(model, settings.ReferencedFrameworks, cmake);
-                    context.CMakeSettings.Add(new CMakeConfiguration.CMakeVariable("DRAVIDOR_FRAMEWORKS_FILE", frameworksPath));
+                    context.CacheVariables.Add(new CMakeConfiguration.CMakeVariable("DRAVIDOR_FRAMEWORKS_FILE", frameworksPath));
                 }
             }
 
             // Board and Wi-Fi values are passed only when set, so SDK defaults apply otherwise.
             if (settings.Configuration.Board.IsNonTrivial())
-                context.CMakeSettings.Add(new CMakeConfiguration.CMakeVariable("PICO_BOARD", settings.Configuration.Board));
+                context.CacheVariables.Add(new CMakeConfiguration.CMakeVariable("PICO_BOARD", settings.Configuration.Board));
 
             if (settings.Configuration.SSID.IsNonTrivial())
-                context.CMakeSettings.Add(new CMakeConfiguration.CMakeVariable("WIFI_SSID", settings.Configuration.SSID));
+                context.CacheVariables.Add(new CMakeConfiguration.CMakeVariable("WIFI_SSID", settings.Configuration.SSID));
 
             if (settings.Configuration.Password.IsNonTrivial())
-                context.CMakeSettings.Add(new CMakeConfiguration.CMakeVariable("WIFI_PASSWORD", settings.Configuration.Password));
+                context.CacheVariables.Add(new CMakeConfiguration.CMakeVariable("WIFI_PASSWORD", settings.Configuration.Password));
         }
     }
 
