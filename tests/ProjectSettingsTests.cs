@@ -107,6 +107,27 @@ public class ProjectSettingsTests
         Assert.NotSame(settings.Project, none.Project);
         Assert.Null(settings.Project.Extension);
     }
+
+    [Fact]
+    public void MergeableBuildExtensionsOfAllMatchingEntriesAreKeptInOrder()
+    {
+        var forConfiguration = new MergeableBuildSubsystemSettingsExtensionBase();
+        var forPlatform = new MergeableBuildSubsystemSettingsExtensionBase();
+        var forBoth = new MergeableBuildSubsystemSettingsExtensionBase();
+        var settings = new VisualGDBProjectSettings2
+        {
+            Build = new BuildSubsystemSettingsBase(),
+            Configurations = new List<VisualGDBConfiguration>
+            {
+                new VisualGDBConfiguration { Name = "Release", PlatformName = "Sim", MergeableBuildSettingsExtension = forBoth },
+                new VisualGDBConfiguration { PlatformName = "Sim", MergeableBuildSettingsExtension = forPlatform },
+                new VisualGDBConfiguration { Name = "Release", MergeableBuildSettingsExtension = forConfiguration },
+            },
+        };
+
+        Assert.Equal(new[] { forConfiguration, forPlatform, forBoth }, ProjectContext4.ApplyConfiguration(settings, "Release", "Sim").Build.Extensions);
+        Assert.Equal(new[] { forPlatform }, ProjectContext4.ApplyConfiguration(settings, "Debug", "Sim").Build.Extensions);
+    }
     [Fact]
     public void CustomShortcutsKeepTheirActionKinds()
     {

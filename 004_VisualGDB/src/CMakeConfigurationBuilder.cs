@@ -57,7 +57,7 @@ class CMakeConfigurationBuilder
 
         // Build type overrides from merged extensions win over the configuration name, the last
         // extension having the final say; their extra definitions are added before anything else.
-        foreach (var ext in ((ProjectContext4)m_Properties).BuildSubsystem.MergedSettings.Extensions.EnsureNotNull().OfType<MergeableCMakeBuildSubsystemSettingsExtension>())
+        foreach (var ext in m_Properties.Configuration.Build.Extensions.EnsureNotNull().OfType<MergeableCMakeBuildSubsystemSettingsExtension>())
         {
             if (ext.BuildTypeOverride != null)
                 expectedConfigurationType = ext.BuildTypeOverride;
@@ -276,7 +276,7 @@ class CMakeConfigurationBuilder
 
         m_Properties.GetSubsystem<ICMakeBuildSubsystemCallback>(false)?.PopulateDebugEntries(m_Properties, cacheVariables, runtimeVariables);
 
-        var nrfExtension = ((ProjectContext4)m_Properties).BuildSubsystem.MergedSettings.Extension as NRFConnectCMakeBuildSubsystemSettingsExtension;
+        var nrfExtension = m_Properties.Configuration.Build.Extension as NRFConnectCMakeBuildSubsystemSettingsExtension;
         if (nrfExtension != null && !string.IsNullOrEmpty(nrfExtension.ConfigurationFile))
             cacheVariables.Add(new CMakeVariable("CONF_FILE", nrfExtension.ConfigurationFile));
     }

@@ -76,6 +76,7 @@ public abstract class ProjectContext4 : IDisposable
 		ProjectSubsystemSettingsExtensionBase projectExtension = null;
 		BuildSubsystemSettingsExtensionBase buildExtension = null;
 		DebugSubsystemSettingsExtensionBase debugExtension = null;
+		var mergeableExtensions = new List<MergeableBuildSubsystemSettingsExtensionBase>();
 		foreach (var cfg in entries)
 		{
 			if (cfg.ProjectSettingsOverride != null)
@@ -87,12 +88,16 @@ public abstract class ProjectContext4 : IDisposable
 			projectExtension = cfg.ProjectSettingsExtension ?? projectExtension;
 			buildExtension = cfg.BuildSettingsExtension ?? buildExtension;
 			debugExtension = cfg.DebugSettingsExtension ?? debugExtension;
+			if (cfg.MergeableBuildSettingsExtension != null)
+				mergeableExtensions.Add(cfg.MergeableBuildSettingsExtension);
 		}
 
 		if (result.Project != null && projectExtension != null)
 			result.Project.Extension = projectExtension;
 		if (result.Build != null && buildExtension != null)
 			result.Build.Extension = buildExtension;
+		if (result.Build != null)
+			result.Build.Extensions = mergeableExtensions.ToArray();
 		if (result.Debug != null && debugExtension != null)
 			result.Debug.Extension = debugExtension;
 		return result;
