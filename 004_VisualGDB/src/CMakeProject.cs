@@ -123,7 +123,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     public System.Windows.Forms.ImageList IconImageList => Service.Pages.Images;
     public Guid ProjectGuid { get; private set; }
-    public Type[] ExportedTypes { get; } = new Type[] { typeof(CommandId), typeof(gk) };
+    public Type[] ExportedTypes { get; } = new Type[] { typeof(CommandId), typeof(ProjectTreeCommand) };
 
     public void StartDebugSession(bool a, string b = null)
     {
