@@ -57,7 +57,7 @@ class CMakeConfigurationBuilder
 
         // Build type overrides from merged extensions win over the configuration name, the last
         // extension having the final say; their extra definitions are added before anything else.
-        foreach (var ext in ((ProjectContext4)m_Properties).BuildSubsystem.MergedSettings.Extensions.EnsureNotNull().OfType<MergeableCMakeBuildSubsystemSettingsExtension>())
+        foreach (var ext in m_Properties.Configuration.Build.Extensions.EnsureNotNull().OfType<MergeableCMakeBuildSubsystemSettingsExtension>())
         {
             if (ext.BuildTypeOverride != null)
                 expectedConfigurationType = ext.BuildTypeOverride;
@@ -274,9 +274,9 @@ class CMakeConfigurationBuilder
             cacheVariables.Add(new CMakeVariable("SDKCONFIG_DEFAULTS", sdkConfig + ".defaults"));
         }
 
-        m_Properties.GetSubsystem<ExtensionHooks>(false)?.AdjustCacheVariables(m_Properties, cacheVariables, runtimeVariables);
+        m_Properties.GetSubsystem<ICMakeBuildSubsystemCallback>(false)?.PopulateDebugEntries(m_Properties, cacheVariables, runtimeVariables);
 
-        var nrfExtension = ((ProjectContext4)m_Properties).BuildSubsystem.MergedSettings.Extension as NRFConnectCMakeBuildSubsystemSettingsExtension;
+        var nrfExtension = m_Properties.Configuration.Build.Extension as NRFConnectCMakeBuildSubsystemSettingsExtension;
         if (nrfExtension != null && !string.IsNullOrEmpty(nrfExtension.ConfigurationFile))
             cacheVariables.Add(new CMakeVariable("CONF_FILE", nrfExtension.ConfigurationFile));
     }
@@ -510,7 +510,7 @@ class CMakeConfigurationBuilder
         }
 
         var setupContext = new ToolchainSetupContext { Project = m_Properties, Settings = m_Settings, Extension = settings, CacheVariables = AllEnv, RuntimeVariables = RuntimeEnv, SetupEnvironment = setupCommandExecutor, LocalSourcesDirectory = localSourcesDirectory };
-        m_Properties.GetSubsystem<ExtensionHooks>(false)?.AdjustBootstrappingVariables(setupContext);
+        m_Properties.GetSubsystem<ICMakeBuildSubsystemCallback>(false)?.AddCMakeSettings(setupContext);
         setupCommandExecutor = setupContext.SetupEnvironment;
         writeRuntimeEnvironment = setupContext.WriteRuntimeEnvironment;
         return toolchainFile;
