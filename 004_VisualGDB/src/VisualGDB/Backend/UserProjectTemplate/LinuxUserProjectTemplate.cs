@@ -1,4 +1,5 @@
 using BSPEngine;
+using VisualGDB.Backend.Subsystems.Debugging;
 using VisualGDB.Backend.Subsystems.Project;
 
 namespace VisualGDB.Backend.UserProjectTemplate
@@ -12,5 +13,6 @@ namespace VisualGDB.Backend.UserProjectTemplate
 		public LinuxProjectSubsystemSettings ProjectSettings;
 		public ToolchainKey ToolchainID;
 		public string DeploymentDir;
+		public RemoteDebugSubsystemSettings DebugSettings;
 	}
 }

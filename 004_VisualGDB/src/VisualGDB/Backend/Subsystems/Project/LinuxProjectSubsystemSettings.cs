@@ -18,5 +18,10 @@ namespace VisualGDB.Backend.Subsystems.Project
         /// Directories uploaded to the build or deployment machine, each at its own triggers.
         /// </summary>
         public SynchronizedDirectory[] SynchronizedDirectories;
+        /// <summary>
+        /// Where the sysroot comes from when it is not the toolchain's own (the project's
+        /// ISysrootProvider); null keeps the toolchain's.
+        /// </summary>
+        public SysrootSource AlternateSysrootSource;
     }
 }
