@@ -10,6 +10,7 @@ using Xunit;
 /// finds the built program from the Makefile and the configuration's flags file, and the
 /// configuration's build settings write discovered include directories back to that flags file.
 /// </summary>
+[Collection("AppHost")]
 public class MakeBuildSubsystemTests
 {
     [Fact]

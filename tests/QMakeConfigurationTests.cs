@@ -6,6 +6,7 @@ using VisualGDB.Backend.Subsystems.Build.QMake;
 using VisualGDB.Backend.Subsystems.Project;
 using Xunit;
 
+[Collection("AppHost")]
 public class QMakeConfigurationTests
 {
     [Fact]
