@@ -76,6 +76,16 @@ public static partial class AppHost
 	public static string GetHelperFilePath(string fileName) => Path.Combine(InstallDirectory, fileName);
 
 	/// <summary>
+	/// A tool that ships with the program beside its assemblies (the make of Android builds);
+	/// without it, the bare file name, which the command finds through PATH.
+	/// </summary>
+	public static string FindTool(string fileName)
+	{
+		string bundled = GetHelperFilePath(fileName);
+		return File.Exists(bundled) ? bundled : fileName;
+	}
+
+	/// <summary>
 	/// The machine's data folder for the program: downloaded SDKs, packs, toolchains and keys.
 	/// </summary>
 	public static string DataDirectory => Path.Combine(LocalAppDataDirectory, "VisualGDB");

@@ -15,6 +15,11 @@ internal class BuildFlagDefinition
 	public readonly LinkerFlags Linker = new LinkerFlags();
 
 	/// <summary>
+	/// The tool flags, sources, include directories and macros that the definition adds.
+	/// </summary>
+	public ProjectSettingsBundle Settings;
+
+	/// <summary>
 	/// The target's structured properties that the flags set (by name, to a string or bool).
 	/// </summary>
 	public PropertyList Properties;

@@ -11,4 +11,16 @@ internal class BuildManager
 	public BuildTarget3 Target;
 	public IProjectEditContext EditContext;
 	public string Configuration;
+
+	/// <summary>
+	/// Adds the files (relative to the project directory) to the project's file list; null adds
+	/// none.
+	/// </summary>
+	public void AddFiles(string[] files)
+	{
+		if (files == null)
+			return;
+		foreach (string file in files)
+			EditContext.AddFile(file);
+	}
 }

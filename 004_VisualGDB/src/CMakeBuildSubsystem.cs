@@ -202,7 +202,7 @@ internal class CMakeBuildSubsystem : IProjectConfigurator, BuildSettingsProvider
 		CommandRunner2 runner = projectContext.BuildRunner;
 		string workingDirectory = runner == null ? "/tmp" : runner.WorkingDirectory;
 
-		var query = new ConfigureOptions(projectContext.Configuration, runner, projectContext.BuildEnv, toolchain, buildSettings, workingDirectory, projectContext.VirtualizationRequest, null, null, !projectContext.IsRemote);
+		var query = new ConfigureOptions(runner, runner, projectContext.BuildEnv, toolchain, buildSettings, workingDirectory, projectContext.VirtualizationRequest, null, null, !projectContext.IsRemote);
 		RawGCCSpecs result = buildEngine.ReadGccSpecs(query);
 		// The entries are already in marker form, and mapping them again leaves them unchanged.
 		result?.AppendRelativeIncludeDirsFromList(buildSettings.IncludeDirectories?.Select(ToSysrootMarker));
@@ -298,7 +298,7 @@ internal class CMakeBuildSubsystem : IProjectConfigurator, BuildSettingsProvider
 
 		if (data.TargetOverrides != null)
 		{
-			var project = manager.Project.GetProject() as CMakeProject;
+			var project = manager.Target.GetExposedObject() as CMakeProject;
 			if (project != null)
 			{
 				foreach (var kv in data.TargetOverrides)
@@ -322,7 +322,7 @@ internal class CMakeBuildSubsystem : IProjectConfigurator, BuildSettingsProvider
 		if (data.LoadCMakePresets.HasValue)
 		{
 			cmakeSettings.LoadCMakePresets = data.LoadCMakePresets.GetValueOrDefault();
-			var project = manager.Project?.GetProject() as CMakeProject;
+			var project = manager.Target?.GetExposedObject() as CMakeProject;
 			if (project != null)
 			{
 				// A loaded project applies the preset change at once. Otherwise the user is told
@@ -520,7 +520,7 @@ internal class CMakeBuildSubsystem : IProjectConfigurator, BuildSettingsProvider
 
 	public LinkerFlagsSnapshot GetLinkerFlags(BuildTarget3 buildTarget, string targetID)
 	{
-		var project = buildTarget.GetProject() as CMakeProject;
+		var project = buildTarget.GetExposedObject() as CMakeProject;
 		// Projects that are not CMake projects fall back to the parsed flags. An unknown target
 		// gives a default snapshot.
 		if (project == null)

@@ -371,11 +371,11 @@ class CMakeConfigurationBuilder
                 AllEnv.Add(new CMakeVariable("ESP_PLATFORM", "1"));
                 AllEnv.Add(new CMakeVariable("CCACHE_ENABLE", es.UseCCache ? "1" : "0"));
 
-                EspIdfSdk idfToolsHandle = m_Properties.Toolchain?.Sdk as EspIdfSdk;
+                EspIdfLocations idfToolsHandle = m_Properties.Toolchain?.Sdk as EspIdfLocations;
 
                 if (idfToolsHandle != null)
                 {
-                    RuntimeEnv.Add(new CMakeVariable("IDF_TOOLS_PATH", idfToolsHandle.Location));
+                    RuntimeEnv.Add(new CMakeVariable("IDF_TOOLS_PATH", idfToolsHandle.EffectiveBaseDirectory));
 
                     if (!string.IsNullOrEmpty(es.IDFCheckout.Version))
                     {

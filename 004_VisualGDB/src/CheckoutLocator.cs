@@ -22,6 +22,30 @@ partial class CheckoutLocator
 	}
 
 	/// <summary>
+	/// The chip that a device ID names as the checkout's ESP-IDF calls it (IDF_TARGET): the
+	/// longest of the checkout's targets (its components/soc/&lt;target&gt; folders) that the
+	/// device ID starts with, ignoring case, '-' and '_'; "ESP32-S3-WROOM-1" gives "esp32s3" where
+	/// the checkout has it. Null when the checkout has no such target.
+	/// </summary>
+	public static string GetIDFTargetFromDeviceID(string deviceID, string idfPath)
+	{
+		if (string.IsNullOrEmpty(deviceID) || idfPath == null)
+			return null;
+		string socDir = System.IO.Path.Combine(idfPath, "components", "soc");
+		if (!System.IO.Directory.Exists(socDir))
+			return null;
+		string normalizedID = deviceID.ToLowerInvariant().Replace("-", "").Replace("_", "");
+		string result = null;
+		foreach (string dir in System.IO.Directory.GetDirectories(socDir))
+		{
+			string target = System.IO.Path.GetFileName(dir).ToLowerInvariant();
+			if (target.StartsWith("esp") && normalizedID.StartsWith(target) && (result == null || target.Length > result.Length))
+				result = target;
+		}
+		return result;
+	}
+
+	/// <summary>
 	/// The ESP-IDF environment of the project's toolchain for a checkout: the toolchain's folder
 	/// (its shell), the checkout's folder exported as IDF_PATH (ADF_PATH for ESP-ADF) and the
 	/// project's folder with '/' separators as the shell takes them, and the sdkconfig file and

@@ -113,6 +113,16 @@ public class EspIdfLocations : BuildCommand
 		return result.ToArray();
 	}
 
+	/// <summary>
+	/// Where the tool of that name (e.g. "idf-git") that suits the ESP-IDF version is installed;
+	/// null when none of its versions is.
+	/// </summary>
+	public string GetKnownToolPath(string toolName, string idfVersion)
+	{
+		var tool = GetCompatibleTools(idfVersion).FirstOrDefault(t => t.Identity.Name == toolName);
+		return tool?.Installs?.FirstOrDefault(i => i.InstallPath != null)?.InstallPath;
+	}
+
 	public ToolsDefinitionCache LoadToolsDefinition(string idfPath)
 	{
 		string toolsFile = Path.Combine(idfPath ?? throw new Exception("ESP-IDF path not specified"), ToolsJsonPath);

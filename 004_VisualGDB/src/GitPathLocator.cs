@@ -22,6 +22,24 @@ public static class GitPathLocator
 	}
 
 	/// <summary>
+	/// What of an ESP-IDF installation GetIDFInstallationPrefix gives: Install, the git that its
+	/// setup and builds run (IDF_GIT_DIR is its folder).
+	/// </summary>
+	public enum InstallationRootType
+	{
+		Install,
+	}
+
+	/// <summary>
+	/// The git executable of the ESP-IDF installation; the user is asked to locate it when it is
+	/// not found (see GetToolPath).
+	/// </summary>
+	public static string GetIDFInstallationPrefix(InstallationRootType type)
+	{
+		return GetToolPath(Tool.Git);
+	}
+
+	/// <summary>
 	/// The output callback of a checkout's steps: a line where git reports an error ("fatal: ..."
 	/// or "error: ...") becomes the text of the current step, so the progress shows why it fails.
 	/// </summary>

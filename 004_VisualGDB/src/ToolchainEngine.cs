@@ -34,6 +34,16 @@ public class ToolchainInfo : Toolchain2
     private string? _VersionRequirementsExplanation;
     public string? DisplayName;
     public string[]? ExtraPaths;
+    /// <summary>
+    /// A CMake toolchain file that comes with the toolchain, given to CMake where the project
+    /// names none of its own; null for none.
+    /// </summary>
+    public string? DefaultToolchainFile;
+    /// <summary>
+    /// NAME=value CMake variables that the toolchain needs; a configure run passes each one that
+    /// the project does not set itself.
+    /// </summary>
+    public string[]? InternalToolchainCMakeVariables;
     private bool _NoCustomEnvironment;
 
     public ToolchainContext CreateContext()
@@ -372,6 +382,18 @@ public class ToolchainInfo : Toolchain2
     }
 
     string? Toolchain2.ToolchainID => ToolchainBinding?.Toolchain?.ToolchainID;
+
+    /// <summary>
+    /// The toolchain's compilers are reached through what it brings into the build environment
+    /// (the Pico SDK toolchain), not named by a toolchain file of ours under its directory.
+    /// </summary>
+    public bool UseCompilerWrapper => Identity is VisualGDB.Backend.NewToolchainEngine.Hardcoded.Environment.IEnvironmentModifierToolchain;
+
+    /// <summary>
+    /// The SDK whose tools come with the toolchain: the ESP-IDF tools of a toolchain of the
+    /// Espressif tools; null for other toolchains.
+    /// </summary>
+    public object? Sdk => Identity is EspressifToolchain ? AppHost.FrameworkCatalog?.SdkManager : null;
 
     public ModifiedEnvirionment? GetEnvironment() => _Environment;
 
