@@ -20,6 +20,24 @@ public static partial class AppHost
 			}
 		}
 
+		RemoteHostServices _Remote;
+
+		/// <summary>
+		/// Over the same pool as Connections, made on first use.
+		/// </summary>
+		public RemoteHostServices Remote
+		{
+			get
+			{
+				lock (this)
+				{
+					if (_Remote == null)
+						_Remote = new RemoteHostServices(Connections);
+					return _Remote;
+				}
+			}
+		}
+
 		SettingsStores _Stores;
 
 		public SettingsStores Stores

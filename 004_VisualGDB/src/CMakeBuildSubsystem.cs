@@ -314,7 +314,7 @@ internal class CMakeBuildSubsystem : IProjectConfigurator, BuildSettingsProvider
 					if (target == null)
 						throw new Exception("Could not find a target object for " + kv.Key);
 
-					project.Engine.ApplyTargetFlags(target.Target, kv.Value);
+					project.EditManager.ApplyLinkerSettings(target.Target, kv.Value);
 				}
 			}
 		}

@@ -56,6 +56,11 @@ public partial class GuiServiceHost : ProjectWizardComponent, System.IDisposable
     {
         get { return m_cache; }
     }
+    RemoteHostServices m_remote;
+    public RemoteHostServices Remote
+    {
+        get { return m_remote ?? (m_remote = new RemoteHostServices(m_cache)); }
+    }
     SettingsStores m_stores;
     public SettingsStores Stores
     {

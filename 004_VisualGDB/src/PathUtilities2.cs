@@ -77,6 +77,17 @@ public class PathUtilities2 : ITokenizationService
 		CodeJumps = new CodeJumpsService(this);
 	}
 
+	CppProjectEngine.Settings.CompilerFlagFactory _FlagFactory;
+
+	/// <summary>
+	/// The filter of the flags that the code-sense engine takes from a compiler command line (the
+	/// relevant flags of its tuning data), as its projects filter theirs.
+	/// </summary>
+	public CppProjectEngine.Settings.CFLAGSFilters GetCppCodeSenseService()
+	{
+		return (_FlagFactory ?? (_FlagFactory = new CppProjectEngine.Settings.CompilerFlagFactory(this))).CreateFilter();
+	}
+
 	public void AddDocumentationLocator(ISymbolDocumentationLocator locator)
 	{
 		Documentation.Add(locator);
