@@ -17,6 +17,8 @@ internal partial class PathSegments
 {
 	LinuxProjectSubsystemSettings LinuxProject => Configuration.Project as LinuxProjectSubsystemSettings;
 
+	public bool IsLinuxProject => LinuxProject != null;
+
 	/// <summary>
 	/// The machine that builds the project: a Linux project's build host; null when the project is
 	/// built on this computer.

@@ -91,7 +91,7 @@ class WindowsProjectSubsystem : ITemplateProvider, IBuildSettingsProvider, IDisp
 
 	public UserProjectTemplate CreateProjectTemplate(BuildConfig setup, BuildSettingsProvider buildSettingsGenerator, TemplateOptions transactionContext)
 	{
-		return new LinuxUserProjectTemplate(((ProjectContext4)_Backend).HostRoot)
+		return new LinuxUserProjectTemplate(((ProjectContext4)_Backend).ProjectDirectory)
 		{
 			DebugSettings = (object)((ProjectContext4)_Backend).Configuration.Debug as RemoteDebugSubsystemSettings,
 			ProjectSettings = ProjectSettings,

@@ -6,7 +6,7 @@ namespace VisualGDB.Backend.UserProjectTemplate
 {
 	/// <summary>
 	/// A template exported from a Linux project: where it was built and deployed, the toolchain it
-	/// used and the directory its program went to.
+	/// used, the directory its program went to and the project directory it came from.
 	/// </summary>
 	public class LinuxUserProjectTemplate : UserProjectTemplate
 	{
@@ -14,5 +14,19 @@ namespace VisualGDB.Backend.UserProjectTemplate
 		public ToolchainKey ToolchainID;
 		public string DeploymentDir;
 		public RemoteDebugSubsystemSettings DebugSettings;
+		/// <summary>
+		/// The directory of the project the template was exported from, that its relative paths
+		/// start from.
+		/// </summary>
+		public string SourceProjectDirectory;
+
+		public LinuxUserProjectTemplate()
+		{
+		}
+
+		public LinuxUserProjectTemplate(string sourceProjectDirectory)
+		{
+			SourceProjectDirectory = sourceProjectDirectory;
+		}
 	}
 }

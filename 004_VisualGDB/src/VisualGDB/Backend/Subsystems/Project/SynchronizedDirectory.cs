@@ -12,6 +12,10 @@ namespace VisualGDB.Backend.Subsystems.Project
 		/// Tells one entry from another when a list of them is updated.
 		/// </summary>
 		public string UniqueID;
+		/// <summary>
+		/// Whether the entry is the project's own or comes from the device it targets.
+		/// </summary>
+		public SyncSourceTypes Source;
 		public DirectorySyncTriggers Triggers;
 		/// <summary>
 		/// The upload itself; null uploads nothing.
