@@ -11,4 +11,18 @@ internal class BuildManager
 	public BuildTarget3 Target;
 	public IProjectEditContext EditContext;
 	public string Configuration;
+
+	/// <summary>
+	/// Hands the test framework that the build settings chose to the project subsystem of the
+	/// configuration: an embedded project keeps it in its profile, which is saved here; a null
+	/// choice, or a project subsystem that keeps no test framework, changes nothing.
+	/// </summary>
+	public void SetBuildInfo(ProjectBuildInfo info)
+	{
+		if (info == null)
+			return;
+		var project = (Context as ProjectConfiguration)?.GetSubsystemData(SubsystemKind.Project);
+		if (project is VisualGDB.Backend.Subsystems.Project.EmbeddedFrameworkTool)
+			project.ApplyState(this, new VisualGDB.Backend.Subsystems.Project.EmbeddedFrameworkChanges { BuildInfo = info });
+	}
 }

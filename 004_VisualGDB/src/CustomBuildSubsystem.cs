@@ -42,9 +42,10 @@ internal class CustomBuildSubsystem : BuildSubsystemBase
 	public IBuildSubsystemSupport CreateBuildSteps(PathSegments context) => throw new NotSupportedException("A custom-build project is built by its own commands in the IDE, not by VisualGDB");
 
 	/// <summary>
-	/// VisualGDB makes no build settings for the user's commands, so there is no runner.
+	/// The build settings of the configuration: only the toolchain and the test framework, since the
+	/// user's commands do the rest.
 	/// </summary>
-	public BuildSettingsProvider CreateRunner(PathSegments context, ITemplateProvider projectSubsystem, object settings) => null;
+	public BuildSettingsProvider CreateRunner(PathSegments context, ITemplateProvider projectSubsystem, object settings) => new CustomProjectBuildSubsystem(_Settings);
 
 	/// <summary>
 	/// The build directory is the user's own, so no directory is registered.

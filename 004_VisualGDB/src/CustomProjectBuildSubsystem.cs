@@ -49,7 +49,7 @@ internal class CustomProjectBuildSubsystem : BuildSettingsProvider, IBuildSettin
 		manager.SetBuildInfo(info);
 		// Custom projects build only what the user's scripts list, so a test framework cannot be
 		// added for them and the user is warned instead.
-		if (info != null && info.TestFramework != null)
+		if (info != null && info.TestFrameworkID != null)
 			Dialogs2.ShowWarning("Custom projects do not automatically control which files are built. Please ensure that your project actually builds the test framework sources.");
 	}
 
