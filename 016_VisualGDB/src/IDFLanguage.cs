@@ -14,29 +14,42 @@ class PioTokenizer : ITokenizer
     /// </summary>
     const int MultilineBlockMask = 1 << 30;
 
-    static NativeTokenInfo MakeToken(TokenCategory category, int start, int end, TokenKind tokenColor)
+    /// <summary>
+    /// A token's colour: the 1-based index of its item in PioLanguageService's ColorableItems
+    /// (Identifier, Keyword, Comment, String, User Types).
+    /// </summary>
+    enum TokenCategory : uint
+    {
+        Operand = 1,
+        Keyword = 2,
+        Comment = 3,
+        Directive = 4,
+        Label = 5,
+    }
+
+    static NativeTokenInfo MakeToken(TokenCategory category, int start, int end, TokenClass tokenColor)
     {
         // End is exclusive here and stored inclusive, so a token from 4 to 6 covers columns 4 and
         // 5.
-        return new NativeTokenInfo { type = (uint)category, startIndex = start, endIndex = end - 1, color = tokenColor };
+        return new NativeTokenInfo { Color = (uint)category, StartIndex = start, EndIndex = end - 1, Type = tokenColor };
     }
 
-    LineScanner customScanner;
-    LineScanner defaultScanner = new LineScanner(null, false);
+    Lexer customScanner;
+    Lexer defaultScanner = new Lexer(null, false);
 
     /// <summary>
     /// Built once from the completion service's user types; stays null while that list is
     /// unavailable, and any failure is ignored so the next call retries.
     /// </summary>
-    LineScanner GetCustomScanner()
+    Lexer GetCustomScanner()
     {
         if (customScanner == null)
         {
             try
             {
-                string[] userTypes = VisualGDB.VSPackage.VisualGDBPackageCommon.ProvideActiveInstance(true)?.GetCppLanguageServiceInstance()?.InnerService?.GetUserTypes();
+                string[] userTypes = VisualGDB.VSPackage.VisualGDBPackageCommon.ProvideActiveInstance(true)?.GetCppLanguageServiceInstance()?.InnerService?.GetLexerSettings();
                 if (userTypes != null)
-                    customScanner = new LineScanner(userTypes, false);
+                    customScanner = new Lexer(userTypes, false);
             }
             catch
             {
@@ -49,8 +62,8 @@ class PioTokenizer : ITokenizer
     {
         List<NativeTokenInfo> retTokens = new List<NativeTokenInfo>();
 
-        CharClassifier.TokenType tokenType = CharClassifier.TokenType.Normal;
-        CharClassifier.Token[] Tokens = defaultScanner.ReadTokensFromText(line, ref tokenType, false);
+        Lexer2.TokenType tokenType = Lexer2.TokenType.Whitespace;
+        Lexer2.Token[] Tokens = defaultScanner.GetPreprocessorTokens(line, ref tokenType, false);
         string tokenOnIndex0 = null;
 
         if ((localState & MultilineBlockMask) != 0)
@@ -59,43 +72,44 @@ class PioTokenizer : ITokenizer
             {
                 int blockEnd = line.IndexOf("%}");
                 if (blockEnd >= 0)
-                    retTokens.Add(MakeToken(TokenCategory.Keyword, blockEnd, blockEnd + 2, TokenKind.Keyword));
+                    retTokens.Add(MakeToken(TokenCategory.Keyword, blockEnd, blockEnd + 2, TokenClass.Keyword));
                 // Clearing the state ends the block so the next line is scanned normally.
                 localState = 0;
             }
             else
             {
                 var scanner = GetCustomScanner();
-                tokenType = (CharClassifier.TokenType)(localState & 0xFFFF);
+                tokenType = (Lexer2.TokenType)(localState & 0xFFFF);
                 // Without the user-type scanner the block line gets no tokens but the block state
                 // is kept.
                 if(scanner != null)
                 {
-                    Tokens = scanner.ReadTokensFromText(line, ref tokenType, true);
+                    Tokens = scanner.GetPreprocessorTokens(line, ref tokenType, true);
                     foreach (var inToken in Tokens)
                     {
-                        NativeTokenInfo newToken = new NativeTokenInfo { startIndex = inToken.StartPos, endIndex = inToken.EndPos - 1, state = ((int)tokenType) << 24 };
+                        NativeTokenInfo newToken = new NativeTokenInfo { StartIndex = inToken.Start, EndIndex = inToken.End - 1, State = ((int)tokenType) << 24 };
 
-                        switch (inToken.ThisType)
+                        switch (inToken.Type)
                         {
-                            case CharClassifier.TokenType.Comment:
-                                newToken.color = TokenKind.Comment;
-                                newToken.type = 3u;
+                            case Lexer2.TokenType.Comment:
+                                newToken.Type = TokenClass.Comment;
+                                newToken.Color = 3u;
                                 break;
-                            case CharClassifier.TokenType.Preprocessor:
-                            case CharClassifier.TokenType.Directive:
-                            case CharClassifier.TokenType.Constant:
-                                newToken.color = TokenKind.Preprocessor;
-                                newToken.type = 4u;
+                            case Lexer2.TokenType.PreprocessorDirective:
+                            case Lexer2.TokenType.IncludeDirectiveArgument:
+                            case Lexer2.TokenType.StringLiteral:
+                            case Lexer2.TokenType.CharacterLiteral:
+                                newToken.Type = TokenClass.Preprocessor;
+                                newToken.Color = 4u;
                                 break;
-                            case CharClassifier.TokenType.Keyword:
-                            case CharClassifier.TokenType.UserType:
-                                newToken.color = TokenKind.Keyword;
-                                newToken.type = 2u;
+                            case Lexer2.TokenType.Keyword:
+                            case Lexer2.TokenType.PreprocessorMacro:
+                                newToken.Type = TokenClass.Keyword;
+                                newToken.Color = 2u;
                                 break;
                             default:
-                                newToken.color = TokenKind.Text;
-                                newToken.type = 1u;
+                                newToken.Type = TokenClass.Text;
+                                newToken.Color = 1u;
                                 break;
                         }
                         retTokens.Add(newToken);
@@ -109,13 +123,13 @@ class PioTokenizer : ITokenizer
             for (int j = 0; j < Tokens.Length; j++)
             {
                 var basicToken = Tokens[j];
-                var tokenText = basicToken.GetUntrimmedText(line);
+                var tokenText = basicToken.GetText(line);
 
                 if (j == 0)
                     tokenOnIndex0 = tokenText;
                 if (tokenText == ";")  // This is a single-line comment
                 {
-                    retTokens.Add(MakeToken(TokenCategory.Comment, Tokens[j].StartPos, line.Length, TokenKind.Comment));
+                    retTokens.Add(MakeToken(TokenCategory.Comment, Tokens[j].Start, line.Length, TokenClass.Comment));
                     break;
                 }
                 else if (tokenText == ":")
@@ -123,33 +137,33 @@ class PioTokenizer : ITokenizer
                     // A ':' makes the line a label: earlier tokens are dropped and one token
                     // covers the line from column 0 to the colon.
                     retTokens.Clear();
-                    retTokens.Add(MakeToken(TokenCategory.Label, 0, Tokens[j].EndPos, TokenKind.Identifier));
+                    retTokens.Add(MakeToken(TokenCategory.Label, 0, Tokens[j].End, TokenClass.Identifier));
                 }
                 else if (tokenText == "." && j < Tokens.Length - 1)
                 {
                     // A '.' consumes the following token too, and the directive token spans from
                     // column 0 through it.
                     j++;
-                    retTokens.Add(MakeToken(TokenCategory.Directive, 0, Tokens[j].EndPos, TokenKind.Identifier));
+                    retTokens.Add(MakeToken(TokenCategory.Directive, 0, Tokens[j].End, TokenClass.Identifier));
                 }
-                else if (j == 0 && tokenText == "%" && line.Substring(basicToken.EndPos).TrimStart().ToLower().StartsWith("c-sdk"))
+                else if (j == 0 && tokenText == "%" && line.Substring(basicToken.End).TrimStart().ToLower().StartsWith("c-sdk"))
                 {
-                    int cSdkIndex = line.IndexOf("c-sdk", basicToken.EndPos, StringComparison.InvariantCultureIgnoreCase);
+                    int cSdkIndex = line.IndexOf("c-sdk", basicToken.End, StringComparison.InvariantCultureIgnoreCase);
                     if (cSdkIndex < 0)
                         continue;
                     
                     // 5 is the length of "c-sdk", so the keyword token ends just after it.
-                    retTokens.Add(MakeToken(TokenCategory.Keyword, basicToken.StartPos, cSdkIndex + 5, TokenKind.Keyword));
+                    retTokens.Add(MakeToken(TokenCategory.Keyword, basicToken.Start, cSdkIndex + 5, TokenClass.Keyword));
                     localState = MultilineBlockMask;
                     break;
                 }
                 else if (j == 0)
                 {
-                    retTokens.Add(MakeToken(TokenCategory.Keyword, Tokens[j].StartPos, Tokens[j].EndPos, TokenKind.Keyword));
+                    retTokens.Add(MakeToken(TokenCategory.Keyword, Tokens[j].Start, Tokens[j].End, TokenClass.Keyword));
                 }
                 else
                 {
-                    retTokens.Add(MakeToken(TokenCategory.Operand, Tokens[j].StartPos, Tokens[j].EndPos, TokenKind.Identifier));
+                    retTokens.Add(MakeToken(TokenCategory.Operand, Tokens[j].Start, Tokens[j].End, TokenClass.Identifier));
                 }
             }
 
@@ -159,9 +173,9 @@ class PioTokenizer : ITokenizer
                 for (int j = retTokens.Count - 1; j >= 0; j--)
                 {
                     var token = retTokens[j];
-                    if (token.type == 1u)
+                    if (token.Color == 1u)
                     {
-                        token.type = 5u;
+                        token.Color = 5u;
                         retTokens[j] = token;
                         break;
                     }
