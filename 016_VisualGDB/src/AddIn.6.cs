@@ -764,7 +764,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
         public IProjectEditContext CreateEditContext(string description = null)
         {
-            return new ProjectEditContext(this, description);
+            return new VsProjectEditContext(this, description);
         }
 
         public IDisposable BeginBatchUpdate()

@@ -112,18 +112,18 @@ class VsProjectEditContext : IProjectEditContext, IDisposable
     /// </summary>
     bool TouchedFoldersDiffer()
     {
-        var timer = new fp3();
+        var timer = new ElapsedTimer();
         var cache = new Dictionary<VirtualFolder, GenericVCProjectGroup>();
         foreach (var folder in m_TouchedFolders)
         {
             var group = folder.GetProjectStructure(cache);
             if (group == null)
                 return true;
-            if (timer.e() > 300)
+            if (timer.ElapsedMilliseconds > 300)
                 return true;
 
             var items = group.Items;
-            if (timer.e() > 300)
+            if (timer.ElapsedMilliseconds > 300)
                 return true;
 
             // A differing item count already shows the folder needs rewriting, so individual files
@@ -293,7 +293,7 @@ class VsProjectEditContext : IProjectEditContext, IDisposable
     /// One node of the pending change tree. Files are keyed by file name, ignoring case, so a later
     /// add or remove of the same name replaces the earlier entry.
     /// </summary>
-    class VirtualFolder : IProjectFolderEditContext
+    class VirtualFolder : IProjectFolderEditContext, GalleRio.IProjectFolderEditContext
     {
         VsProjectEditContext parent;
         public Dictionary<string, AddedFile> FilesToAdd = new Dictionary<string, AddedFile>(StringComparer.InvariantCultureIgnoreCase);
@@ -334,7 +334,7 @@ class VsProjectEditContext : IProjectEditContext, IDisposable
                 if (Path.IsPathRooted(path))
                 {
                     FullPath = path;
-                    ShortPath = TextUtilities.q(baseDir, path, false);
+                    ShortPath = NativePath.GetRelativePath2(baseDir, path, false);
                     return;
                 }
                 FullPath = Path.Combine(baseDir, path);
@@ -382,6 +382,8 @@ class VsProjectEditContext : IProjectEditContext, IDisposable
                 result.Filter = filter;
             return result;
         }
+
+        GalleRio.IProjectFolderEditContext GalleRio.IProjectFolderEditContext.AddFolder(string name, string filter) => (VirtualFolder)AddFolder(name, filter);
 
         /// <summary>
         /// The short path is set to the name exactly as given, so the remove matches an existing
