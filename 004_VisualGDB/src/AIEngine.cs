@@ -46,6 +46,12 @@ public class AIEngine
 	/// </summary>
 	public Dravidor.GUI.Portable.Services.PortableInvoker Dispatcher => Editor?.GUIService.Invoker;
 
+	/// <summary>
+	/// The IDE's host of the AI tool windows (the regex testing window), set by the IDE that
+	/// shows them; null when the engine runs without one.
+	/// </summary>
+	public ObroVex.GUI.ToolWindows.IAIToolWindowHost ToolWindowRoot { get; set; }
+
 	public AIEngine(string dataDirectory, string workspaceRulesDirectory, GardaTec.IGenericIDEWithGUI editor = null)
 	{
 		Editor = editor;

@@ -880,7 +880,7 @@ public class RegexEditorViewModel : ObservableBase
 			if (!string.IsNullOrEmpty(rule?.RegularExpression) && string.IsNullOrEmpty(AIInstructions))
 				throw new Exception("Please provide for changing the regex");
 
-			_runningTask = p.TaskController.RunBackgroundTaskWithInvokedCompleter<RegexAIAssistant.Result>(k =>
+			_runningTask = p.Dispatcher.RunBackgroundTaskWithInvokedCompleter<RegexAIAssistant.Result>(k =>
 			{
 				using (var assistant = new RegexAIAssistant(parser, _regexModel._linesModel.GetAllContent(false), p, model, instructions))
 				{

@@ -1,0 +1,10 @@
+namespace ObroVex.GUI.ToolWindows
+{
+	/// <summary>
+	/// The tool windows that the AI editors ask the IDE to show (AIEngine.ToolWindowRoot).
+	/// </summary>
+	public enum AIToolWindowType
+	{
+		RegexTesting,
+	}
+}
