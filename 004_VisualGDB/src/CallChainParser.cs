@@ -67,6 +67,10 @@ public static class CallChainParser
 		{
 			return GetText(false);
 		}
+		public override string Format(bool rejectCalls)
+		{
+			return GetText(rejectCalls);
+		}
 	}
 
 	static ChainPart ParsePart(SyntaxSessions.SourceText source, IEnumerator<SyntaxSessions.ScanToken> enumerator, out bool done)

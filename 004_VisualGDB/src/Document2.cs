@@ -30,6 +30,11 @@ public class Document2
 		public SymbolKind Kind;
 
 		/// <summary>
+		/// The unique name, as the engine's symbol lookups name the entity (SymbolInfo.Name).
+		/// </summary>
+		public string SymbolKey => k;
+
+		/// <summary>
 		/// The name without its scope ("f" for "ns::A::f", "~A" for a destructor).
 		/// </summary>
 		public string ShortName => Localizer.t(h)?.Segments.LastOrDefault().Name;

@@ -52,6 +52,21 @@ public class EditorContext : SourceTree
 	public readonly CodeActionSet Actions;
 
 	/// <summary>
+	/// The outline of the file's last check parse and the references last highlighted in it.
+	/// </summary>
+	public readonly SourceFileTracker Tracker = new SourceFileTracker();
+
+	/// <summary>
+	/// The editor buffer and text version that the last check parse was reported to.
+	/// </summary>
+	public readonly EditorContentTracker ContentTracker = new EditorContentTracker();
+
+	/// <summary>
+	/// Hears of each outline reported to the editor; null when nothing listens.
+	/// </summary>
+	public IOutlineListener OutlineListener;
+
+	/// <summary>
 	/// How the editor indents the file: a tab until the editor says otherwise.
 	/// </summary>
 	public IndentOptions Indentation = new IndentOptions(4, true);
@@ -172,6 +187,16 @@ public class EditorContext : SourceTree
 	public SymbolQuery FindOverloads(ZalmeZa.Editor.Coordinates.SourceCoordinates position, ImmediateCompletionData immediateCompletionData)
 	{
 		return CodeSense.GetArgumentHints(Handle, FilePath, position.Line, position.CharOffset, immediateCompletionData);
+	}
+
+	/// <summary>
+	/// The virtual methods of the base classes that the class at a position of the file can
+	/// override, as the engine finds them for the file's translation unit at that byte offset.
+	/// </summary>
+	public SymbolTableData GetOverridableMethods(ZalmeZa.Editor.Coordinates.SourceCoordinates position)
+	{
+		int offset = CodeSense.ReadSourceText(FilePath).GetOffset(position);
+		return CodeSense.GetDataBlock(Handle, FilePath, offset);
 	}
 
 	/// <summary>

@@ -4,4 +4,9 @@
 /// </summary>
 public abstract class ExpressionBase
 {
+	/// <summary>
+	/// The expression's text; null when it cannot be given (with rejectCalls, when it calls a
+	/// function).
+	/// </summary>
+	public abstract string Format(bool rejectCalls);
 }

@@ -35,6 +35,17 @@ public interface ISemanticOutline
 	DependencyReader.ParseResults Results { get; }
 
 	/// <summary>
+	/// The entities that the engine exported for the file; null when it exported none.
+	/// </summary>
+	ParsedDocument Document { get; }
+
+	/// <summary>
+	/// The errors and warnings of the parse, as the editor's markers and the error list show them
+	/// for the file open in the buffer.
+	/// </summary>
+	MemberInfo[] GetEntries(EditorContext file, EditorSession buffer);
+
+	/// <summary>
 	/// The task comments of the parsed text.
 	/// </summary>
 	ParserDiagnostic[] SectionList { get; }

@@ -14,6 +14,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using EditGesture = CompletionCommitHandler.EditGesture;
 using SuggestedHeaderFile = GalleRio.CppEngine.SuggestedHeaderFile;
+using ParsedOverridableMethodHierarchy = SymbolTableData;
 
 public class ParseRequestHandler : ISourceParseRequestSink
 {
@@ -360,7 +361,7 @@ public class ParseRequestHandler : ISourceParseRequestSink
 					unit.GetTarget();
 					// Only the first candidate is used. It is mapped to a document entity through
 					// its symbol key.
-					var entry = unit.Owner.Document.Entities.FirstOrDefault(e => e.Value.SymbolKey == candidates[0].Key);
+					var entry = unit.Owner.Document.Entities.FirstOrDefault(e => e.Value.SymbolKey == candidates[0].Name);
 					var declaration = unit.Owner.Document.GetDeclaration(entry.Key);
 					string[] directories = file.CodeSense.Host.GetSourceDirectories();
 					// A scope id of uint.MaxValue marks a declaration without scope. That case,
@@ -1250,7 +1251,7 @@ public class ParseRequestHandler : ISourceParseRequestSink
 				var newPos = new SourceCoordinates(range.InclusiveStart.Line, range.InclusiveStart.CharOffset + text.Length);
 				context.TextBuffer.Coordinates = newPos;
 				handled = true;
-				if (item is PartialCodeSuggestion pcs)
+				if (item is ISuggestionCommit pcs)
 					pcs.Commit(context, SourceRange.MakeSingleLine(newPos.Line, 0, newPos.CharOffset));
 			}
 		}

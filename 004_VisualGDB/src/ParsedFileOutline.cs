@@ -19,6 +19,7 @@ public class ParsedFileOutline : ISemanticOutline
 	public readonly FileHandle Handle;
 	NavigationInfo.NavigationNode _Navigation;
 	bool _NavigationRead;
+	ParsedDocument _Document;
 
 	public ParsedFileOutline(ProjectCodeSense project, string file, SourceText text, DependencyReader.ParseResults results, bool outlineCurlyBrackets, FileHandle handle, ILogger logger)
 	{
@@ -140,6 +141,32 @@ public class ParsedFileOutline : ISemanticOutline
 			}
 			return _Navigation;
 		}
+	}
+
+	public ParsedDocument Document
+	{
+		get
+		{
+			if (_Document == null && _Results.EntityData != null)
+				_Document = new ParsedDocument(Document2.y(_Results.EntityData), _Text);
+			return _Document;
+		}
+	}
+
+	/// <summary>
+	/// The engine's diagnostics of the parse: severity 0 is an error, 1 a warning, anything else a
+	/// note. The engine gives no position with them, so they carry no range.
+	/// </summary>
+	public MemberInfo[] GetEntries(EditorContext file, EditorSession buffer)
+	{
+		var path = file.CodeSense.ToDocumentPath(FilePath);
+		return (_Results.Errors ?? new EngineMessage.Diagnostic[0]).Select(e => new MemberInfo
+		{
+			Severity = e.Severity == 0 ? ParseSeverity.Error : e.Severity == 1 ? ParseSeverity.Warning : ParseSeverity.Note,
+			Range = SourceRange.Invalid,
+			File = path,
+			Text = e.Text,
+		}).ToArray();
 	}
 
 	public int ToOffset(SourceCoordinates coordinates, SnapSupport.MappingMode mode)

@@ -4,4 +4,8 @@
 /// </summary>
 public interface EditorSession
 {
+	/// <summary>
+	/// The version of the buffer's text: it changes with every edit.
+	/// </summary>
+	int Version { get; }
 }

@@ -104,6 +104,23 @@ namespace ZalmeZa.Parsing
 		}
 
 		/// <summary>
+		/// The analysis of an expression of the file (a watch or a tooltip expression): the
+		/// handler answers with the context to evaluate it in, at the scope of the declaration
+		/// of the symbol at the caret; null when there is none.
+		/// </summary>
+		public class AnalyzeExpression : Core
+		{
+			public readonly ExpressionBase Expression;
+			public EditorContracts.IEditorHost Result;
+
+			public AnalyzeExpression(SourceTree source, ParseInputData context, ParseHandler editor, ViewRange immediate, IScopeCollector optionalBraceSink, ExpressionBase expression)
+				: base(source, context, editor, immediate, optionalBraceSink)
+			{
+				Expression = expression;
+			}
+		}
+
+		/// <summary>
 		/// The background check of the file: its markers, errors and hidden regions.
 		/// </summary>
 		public class Check : Core
