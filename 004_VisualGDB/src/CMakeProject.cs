@@ -589,7 +589,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             if (IsRemoteBuild)
             {
                 a.FirstDependentArtifactIsPrimaryTarget = true;
-                a.DeploymentDirectory = m_ModeSettings.DeploymentDirectory ?? m_Context?.Icons?.f2 ?? "/tmp";
+                a.DeploymentDirectory = m_ModeSettings.DeploymentDirectory ?? PathUtil2.ParentDirectory((m_Context?.Configuration.Debug as RemoteDebugSubsystemSettings)?.DeploymentTargetPath) ?? "/tmp";
             }
 
             var librariesForLDLibraryPath = new List<string>();
@@ -643,7 +643,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
                     if (!settings.Deployment.DoNotDeployVersionedBinaries)
                     {
-                        foreach (var af in t.Target.v.EnsureNotNull())
+                        foreach (var af in t.Target.MergedPaths.EnsureNotNull())
                         {
                             var rt2 = rt.Clone();
                             rt2.BuildPath = af;
@@ -651,7 +651,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                             a.DependentArtifacts.Add(rt2);
                         }
 
-                        foreach(var loc in t.Target.b.EnsureNotNull())
+                        foreach(var loc in t.Target.UnresolvedPaths.EnsureNotNull())
                         {
                             try
                             {
@@ -1412,13 +1412,13 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     protected static IEnumerable<CMakeTargetItem> EnumerateTargets(AnalysisResult a)
     {
-        // A CMakeTargetItem ends the descent unless it is a ur2, whose children may hold more
+        // A CMakeTargetItem ends the descent unless it is an EspIdfMainItem, whose children may hold more
         // targets.
         var target = a as CMakeTargetItem;
         if (target != null)
         {
             yield return target;
-            if (!(target is ur2))
+            if (!(target is EspIdfMainItem))
                 yield break;
         }
 
@@ -1520,7 +1520,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     public override ProjectConfiguration CreateProjectEditor()
     {
-        return new ProjectConfiguration(this.ProjectSettings, null, GetPropertyEditingInfo(null), false, null, by1.c);
+        return new ProjectConfiguration(this.ProjectSettings, null, GetPropertyEditingInfo(null), false, null, ContextFlags.Default);
     }
 
     public virtual string MatchesTarget(ProjectModel2.ProjectTarget a, string c, bool b)
@@ -2120,7 +2120,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         {
             if (m_Context?.IsRemote == true && this.RemoteFileSystem == null)
             {
-                if (!(this.m_Context.x1?.x1 is xe2))
+                if (!(this.m_Context.BuildRunner?.target is LocalFileSystem))
                 {
                     m_Watcher?.WriteMessage("Uploading " + ch.LocalPath + " to " + ch.Path + "...");
                     if (!this.m_Context.GetCommandRunner(this.m_Context.BuildHost, false).UploadFile(ch.Path, ch.LocalPath, null))

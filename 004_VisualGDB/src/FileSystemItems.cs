@@ -126,7 +126,7 @@ internal class FolderItem : TreeItemBase<CMakeProject, CMakeImageIndex, ProjectM
     /// </summary>
     protected override void InitializeFrom(SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.GroupNode group)
     {
-        Path2 = project.BuildDirectoryPattern(group.FilePath, group.Target, group.Provider);
+        Path2 = project.GetBrowseSettings(group.FilePath);
         if (group.Target != null)
         {
             var handler = new CommandHandlerBase<CMakeProject, ProjectModel2.ProjectTarget>(project, group.Target, group.LastSegment);
