@@ -15,8 +15,8 @@ using CppProjectEngine.Reconstructed;
 
 class AndroidNdkProject : CMakeProject
 {
-    public AndroidNdkProject(SolutionContext context, VisualGDBProjectSettings2 settings, CMakeBuildSubsystemSettings.AndroidSettings androidSettings)
-        : base(context, settings, null)
+    public AndroidNdkProject(CMakeProjectService context, VisualGDBProjectSettings2 settings, CMakeBuildSubsystemSettings.AndroidSettings androidSettings)
+        : base(context, settings)
     {
         _AndroidSettings = androidSettings;
         _NDKFolderFilter = new IgnoredSubfolderSet(AppHost.ActionRunner.Settings.CMake.IngoredCMakeSubfolders);
@@ -62,7 +62,7 @@ class AndroidNdkProject : CMakeProject
         }
     }
 
-    protected override void ResolveDebugTarget(CMakeTargetItem target, BuildConfigurationBase configuration, IDELevelProjectInfoForDebugging config)
+    protected override void FillLaunchInfo(CMakeTargetItem target, BuildConfigurationBase configuration, IDELevelProjectInfoForDebugging config)
     {
         ConfigureBuildInfo(config, configuration);
     }
