@@ -409,7 +409,7 @@ class CMakeConfigurationBuilder
                         }
                         RuntimeEnv.Add(new CMakeVariable("IDF_GIT_DIR", gitDir));
 
-                        RuntimeEnv.Add(new CMakeVariable("IDF_PYTHON_DIR", ((PythonClientSubsystem)p).PythonDirectory));
+                        RuntimeEnv.Add(new CMakeVariable("IDF_PYTHON_DIR", ((PythonClientSubsystem)p).PythonLocation));
                         RuntimeEnv.Add(new CMakeVariable("IDF_PYTHON_ENV_PATH", p.InstallPath));
 
                         setupCommandExecutor = IDFCheckoutManager.ProvideVirtualPythonEnvironment(idfInfo, idfPath, MeldeTia.Settings.YesNoAsk.Ask, p, false);

@@ -123,6 +123,43 @@ public class EspIdfLocations : BuildCommand
 		return tool?.Installs?.FirstOrDefault(i => i.InstallPath != null)?.InstallPath;
 	}
 
+	/// <summary>
+	/// The Python that the builds of an ESP-IDF checkout run, as IdfCheckout.BuildEnvironment sets
+	/// it up: the idf-python tool that suits the checkout's version, and the virtual environment
+	/// named after the two versions under the tools directory ("idf5.1_py3.11_env").
+	/// </summary>
+	public IdfPythonClient GetPythonClient(VisualGDB.WPF.Embedded.IDFCheckoutDatabase.IDFCheckout checkout, string idfPath)
+	{
+		string idfVersion = DetectVersion(idfPath);
+		var python = GetCompatibleTools(idfVersion).OfType<InstallItems.IdfToolItem>().FirstOrDefault(t => t.Identity.Name == "idf-python") ?? throw new Exception("Missing Python definition");
+		string envName = InstallItems.PythonEnvItem.PythonEnvName(idfVersion, python.Installs[0].Version);
+		return new IdfPythonClient(checkout, python.InstallPath, Path.Combine(Path.Combine(EffectiveBaseDirectory, PythonEnvDirName), envName));
+	}
+
+	/// <summary>
+	/// The Python of a checkout's builds (GetPythonClient): the folder of its python.exe
+	/// (PythonLocation, which the user does not choose here) and its virtual environment
+	/// (InstallPath).
+	/// </summary>
+	public class IdfPythonClient : PythonClientSubsystem.IdfCheckoutSource
+	{
+		readonly string _PythonDirectory;
+		public readonly string InstallPath;
+
+		public IdfPythonClient(VisualGDB.WPF.Embedded.IDFCheckoutDatabase.IDFCheckout checkout, string pythonDirectory, string installPath)
+			: base(checkout)
+		{
+			_PythonDirectory = pythonDirectory;
+			InstallPath = installPath;
+		}
+
+		public override string PythonLocation
+		{
+			get => _PythonDirectory;
+			set { }
+		}
+	}
+
 	public ToolsDefinitionCache LoadToolsDefinition(string idfPath)
 	{
 		string toolsFile = Path.Combine(idfPath ?? throw new Exception("ESP-IDF path not specified"), ToolsJsonPath);
