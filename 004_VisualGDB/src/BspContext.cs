@@ -473,6 +473,8 @@ internal partial class BspContext : EmbeddedProject, ISubsystem, INodeProcessor,
 	}
 	public string RemoteHostUnused => null;
 
+	public ToolchainType TargetPlatform => ToolchainType.Embedded;
+
 	public void Dispose()
 	{
 	}

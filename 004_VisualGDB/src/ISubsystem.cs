@@ -17,6 +17,12 @@ internal interface ISubsystem : INodeProcessor, IDisposable
 	string MainSourceDirectoryExpression { get; }
 
 	/// <summary>
+	/// The kind of system that the project's programs run on, as the kind of toolchain that builds
+	/// them (Windows, Linux, Embedded).
+	/// </summary>
+	ToolchainType TargetPlatform { get; }
+
+	/// <summary>
 	/// The host that builds the project; null when it is built on this machine.
 	/// </summary>
 	RemoteHostSettings RemoteHostSettings { get; }

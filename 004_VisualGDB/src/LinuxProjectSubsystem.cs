@@ -24,6 +24,8 @@ internal class LinuxProjectSubsystem : ISubsystem
 
 	public string MainSourceDirectoryExpression => "$(ProjectDir)";
 
+	public ToolchainType TargetPlatform => ToolchainType.Linux;
+
 	public RemoteHostSettings RemoteHostSettings => Settings.BuildHost;
 
 	/// <summary>

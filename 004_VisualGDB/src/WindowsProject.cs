@@ -16,6 +16,8 @@ internal class WindowsProject : ISubsystem
 
 	public string MainSourceDirectoryExpression => "$(ProjectDir)";
 
+	public ToolchainType TargetPlatform => ToolchainType.Windows;
+
 	public RemoteHostSettings RemoteHostSettings => null;
 
 	public RemoteHostSettings SecondaryRemoteHostSettings => null;

@@ -37,6 +37,8 @@ internal abstract class EmbeddedProjectBase2 : EmbeddedProject, ISubsystem, INod
         PropertyPageGuard.AddPages(pages);
     }
 
+    public ToolchainType TargetPlatform => ToolchainType.Embedded;
+
     public string MainSourceDirectoryExpression
     {
         get
