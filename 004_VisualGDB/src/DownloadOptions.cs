@@ -46,6 +46,6 @@ public class DownloadOptions
 		string name;
 		using (var sha = SHA1.Create())
 			name = BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(key))).Replace("-", "");
-		return new TransferSession(Path.Combine(CacheDirectory, name, CommandRunner2.CacheFileName), mode == g.b);
+		return new TransferSession(Path.Combine(CacheDirectory, name, CommandRunner2.CacheFileName), mode == g.b) { LocalDirectory = Path.GetFullPath(localDirectory) };
 	}
 }

@@ -45,5 +45,16 @@ public struct FileEntry3
 		return decision ?? !anyInclusion;
 	}
 
+	/// <summary>
+	/// One rule for each mask; with exclude set, each rule leaves the files it matches out.
+	/// </summary>
+	public static FileEntry3[] CreateMasks(string[] masks, bool exclude)
+	{
+		var result = new FileEntry3[masks.Length];
+		for (int i = 0; i < masks.Length; i++)
+			result[i] = new FileEntry3(exclude ? "-" + masks[i] : masks[i]);
+		return result;
+	}
+
 	public override string ToString() => Mask;
 }

@@ -196,6 +196,20 @@ public class FileTransfer
 		return prefix == "" || relativePath.Equals(prefix, StringComparison.InvariantCultureIgnoreCase) || relativePath.StartsWith(prefix + "/", StringComparison.InvariantCultureIgnoreCase);
 	}
 
+	/// <summary>
+	/// Records the files of a local directory (inside the session's local directory) as copied
+	/// with their present size and time, so that an upload with the LocalCache trigger does not
+	/// send back files that were just downloaded there; with includeSubdirectories also the files
+	/// of its subdirectories.
+	/// </summary>
+	public static void WaitSync(TransferSession session, PathUtilities directory, bool includeSubdirectories)
+	{
+		string root = session.LocalDirectory.TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
+		foreach (var file in new DirectoryInfo(directory.a).GetFiles("*", includeSubdirectories ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly))
+			if (file.FullName.StartsWith(root, StringComparison.OrdinalIgnoreCase))
+				session.RecordCopy(file.FullName.Substring(root.Length).Replace('\\', '/'), file.Length, file.LastWriteTimeUtc);
+	}
+
 	static bool NeedsCopy(QuickSyncOverwriteTrigger trigger, TransferSession session, string relativePath, FileState source, bool exists, FileState target)
 	{
 		switch (trigger)

@@ -118,6 +118,17 @@ internal partial class PathSegments : ProjectContext4
 	}
 
 	/// <summary>
+	/// Runs a command of the build and waits for it: the project's variables are expanded in it
+	/// (with expandEnvironment also in its environment), and it runs on its own host, or on the
+	/// build host when it names none; false when it cannot start or fails.
+	/// </summary>
+	public bool RunCommandAndWait(CommandLineAction action, BuildMessages2 messages, VisualGDBExtensibility.CommandFlags flags, bool expandEnvironment)
+	{
+		var expanded = action.ExpandVariables(BuildEnv, expandEnvironment);
+		return ProjectBuilder.RunTool(this, GetCommandRunner(expanded.RemoteHost ?? BuildHost, false), expanded, flags);
+	}
+
+	/// <summary>
 	/// Held while a build runs in a directory that other builds can run in too (a library that
 	/// several projects build): waits for them, and stops waiting when the user stops this work.
 	/// </summary>

@@ -97,6 +97,12 @@ public interface SettingsFileFilter
 	/// loads itself keeps them in its project file); null when the solution has none.
 	/// </summary>
 	BuildTarget3 FindProject(string settingsFile);
+	/// <summary>
+	/// Tells the IDE's language service that the configuration of the project (by its project
+	/// file) changed (for example, a build generated headers that it includes), so that it reads
+	/// it again.
+	/// </summary>
+	void InvalidateProjectConfiguration2(string project);
 
 	/// <summary>
 	/// The projects of the open solution.

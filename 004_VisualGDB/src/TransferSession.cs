@@ -15,6 +15,11 @@ public class TransferSession : IDisposable
 	bool _Changed;
 
 	/// <summary>
+	/// The local directory of the pair (full path); the recorded paths are relative to it.
+	/// </summary>
+	public string LocalDirectory;
+
+	/// <summary>
 	/// Reads the record from the file, unless it is to start empty (or there is none yet).
 	/// </summary>
 	public TransferSession(string file, bool startEmpty)

@@ -175,7 +175,7 @@ internal class QMakeBuildSubsystemBase : BuildSubsystemBase, INodeProcessor, IDi
 			fullTempLocation = NativePath.GetShortPath(fullTempLocation);
 		}
 		else
-			fullTempLocation = session.SystemDrive + "/VisualGDB/VisualGDBQtMakefileTesting";
+			fullTempLocation = session.WorkingDirectory + "/VisualGDB/VisualGDBQtMakefileTesting";
 		CommandRunner2 localSession = CommandRunner2.CreateLocal();
 		// The include line and the echo rule must match the directory qmake writes to and the
 		// target name passed to make below.
@@ -205,7 +205,7 @@ internal class QMakeBuildSubsystemBase : BuildSubsystemBase, INodeProcessor, IDi
 			session.TryRemoveFile(fullTmpMakeFile);
 			session.DeleteDirectoryNow(fullTempLocation);
 			localSession.TryRemoveFile(makefile);
-			throw new BuildCommandException(qmakeCommand, session.CurrentComputer, "Failed building temporary makefile", qmakeOutput.ToArray(), qmakeResult.ExitCode, new BuildErrorEntry[0]);
+			throw new BuildCommandException(qmakeCommand, session.HostSettings, "Failed building temporary makefile", qmakeOutput.ToArray(), qmakeResult.ExitCode, new BuildErrorEntry[0]);
 		}
 		if (session.IsLocal)
 		{
@@ -218,14 +218,14 @@ internal class QMakeBuildSubsystemBase : BuildSubsystemBase, INodeProcessor, IDi
 			makeCommandTemplate.Arguments = string.Format("-f {0} {1}", session.WorkingDirectory + "/VisualGDBQtTestMakefile", "testVisualGDBflags");
 
 		BuildLogSink makeMerger = new BuildLogSink();
-		makeCommandTemplate = makeMerger.Merge(makeCommandTemplate, true);
+		makeCommandTemplate = makeCommandTemplate.ExpandVariables(makeMerger, true);
 		// Falls back to the temp directory when the template's working directory is missing on the
 		// target machine.
 		if (!session.FileExists(makeCommandTemplate.WorkingDirectory))
 			makeCommandTemplate.WorkingDirectory = session.WorkingDirectory;
 		CommandResult2 result = session.RunCommand(makeCommandTemplate.Command, makeCommandTemplate.Arguments, makeCommandTemplate.WorkingDirectory, makeCommandTemplate.Environment, -1, CommandFlags.None, null);
 		if (!result.Success)
-			throw new BuildCommandException(makeCommandTemplate, session.CurrentComputer, "Failed building temporary makefile", result.OutputLines?.ToArray(), result.ExitCode, new BuildErrorEntry[0]);
+			throw new BuildCommandException(makeCommandTemplate, session.HostSettings, "Failed building temporary makefile", result.OutputLines?.ToArray(), result.ExitCode, new BuildErrorEntry[0]);
 		// Cleanup runs only after make succeeds; when make throws, these files stay in place.
 		session.TryRemoveFile(fullTmpMakeFile);
 		session.DeleteDirectoryNow(fullTempLocation);
@@ -241,7 +241,7 @@ internal class QMakeBuildSubsystemBase : BuildSubsystemBase, INodeProcessor, IDi
 
 	public BuildSettingsProvider CreateRunner(PathSegments caller, ITemplateProvider sequenceTracker, object additionalData)
 	{
-		return new QMakeCommandRunner(caller, Settings, sequenceTracker, this, additionalData as BuildOwner);
+		return new QMakeCommandRunner(caller, Settings, sequenceTracker, this, additionalData as IToolchainResolvedEnvironment);
 	}
 }
 
@@ -278,7 +278,7 @@ internal class QMakeBuildRunner : BuildActionBase, IBuildSubsystemSupport, IDisp
 		{
 			try
 			{
-				string makefile = QMakeCommandRunner.ResolvePath(currentEnvironment.OperationalSourceRoot, settings.MakeFilePathRelativeToSourceDir, currentEnvironment.CurrentSourceDirMapping);
+				string makefile = QMakeCommandRunner.ResolvePath(currentEnvironment.GetSubsystem<ISubsystem>(true).MainSourceDirectoryExpression, settings.MakeFilePathRelativeToSourceDir, currentEnvironment.BuildEnv);
 				if (!File.Exists(makefile))
 					throw new Exception("Missing makefile: " + makefile);
 				string flagsFile = QMakeCommandRunner.ResolveRelativePath(Path.GetDirectoryName(makefile), settings.MakeConfigurationName);
@@ -290,24 +290,24 @@ internal class QMakeBuildRunner : BuildActionBase, IBuildSubsystemSupport, IDisp
 				buildDir = buildDir.Trim();
 				// The build directory is turned into a forward-slash path under $(BuildDir) on the
 				// remote machine, then mapped to the matching local directory.
-				string remoteDir = currentEnvironment.CurrentSourceDirMapping.ExpandBuildPath("$(BuildDir)/" + buildDir.Replace('\\', '/'));
-				string localDir = currentEnvironment.CurrentBackend.GDBSourcePathToLocalSourcePath(remoteDir, currentEnvironment.CurrentSourceDirMapping, true, true);
+				string remoteDir = currentEnvironment.BuildEnv.ExpandVariables("$(BuildDir)/" + buildDir.Replace('\\', '/'));
+				string localDir = currentEnvironment.CurrentSourceDirMapping.GDBSourcePathToLocalSourcePath(remoteDir, currentEnvironment.BuildEnv, true, true);
 				if (localDir == null)
 					throw new Exception("Failed to find a local directory " + remoteDir);
 				currentEnvironment.ReportLine("Downloading generated headers from " + remoteDir + "...", OutputLineType.Raw);
 				Directory.CreateDirectory(localDir);
-				QuickSyncRequest request = new QuickSyncRequest() { Source = ProfileSource.Remote, Path = remoteDir, Name = localDir, Outputs = FileEntry3.CreateMasks(new string[] { "*.c", "*.cpp", "*.h" }, false) };
-				currentEnvironment.CurrentUploader.SyncFiles(new QuickSyncRequest[] { request }, currentEnvironment.CreateCancellation(), null, DownloadOptions.Flags.Overwrite, null);
-				AppHost.ActionRunner.ActiveSession?.UpdateCoverage(AppHost.ActionRunner.ActiveSession?.FindProject(((ProjectContext4)currentEnvironment).Document.SavedFileName)?.Coverage);
+				QuickSyncRequest request = new QuickSyncRequest() { Source = ProfileSource.a, Path = remoteDir, Name = localDir, Outputs = FileEntry3.CreateMasks(new string[] { "*.c", "*.cpp", "*.h" }, false) };
+				currentEnvironment.BuildRunner.SyncDirectoriesReported(new QuickSyncRequest[] { request }, currentEnvironment.Output, null, DownloadOptions.g.b, null);
+				AppHost.ActionRunner.ActiveSession?.InvalidateProjectConfiguration2(AppHost.ActionRunner.ActiveSession?.FindProject(((ProjectContext4)currentEnvironment).ProjectSettings.SavedFileName)?.ProjectFilePath);
 				{
-					LinuxProjectSubsystemSettings linuxSettings = ((ProjectContext4)currentEnvironment).Configuration.Settings as LinuxProjectSubsystemSettings;
+					LinuxProjectSubsystemSettings linuxSettings = ((ProjectContext4)currentEnvironment).Configuration.Project as LinuxProjectSubsystemSettings;
 					// When the main source transfer uses a local cache, the cache is synced with
 					// the downloaded directory as well.
 					if (linuxSettings != null && linuxSettings.MountInfo == null && linuxSettings.MainSourceTransferCommand != null && linuxSettings.MainSourceTransferCommand.UsesLocalCache && currentEnvironment.VolatileCache != null)
 					{
-						VisualGDBProjectHelpers.SourceTransferAction transferCommand = currentEnvironment.CurrentSourceDirMapping.GetTransferCommand(linuxSettings.MainSourceTransferCommand);
-						using (TransferSession task = currentEnvironment.VolatileCache.CreateTransferTask(transferCommand.LocalDirectory, transferCommand.RemoteDirectory, DownloadOptions.Flags.None))
-							FileTransfer.WaitSync(task, PathUtilities.MakeReferenceToFixedFile(localDir), false);
+						VisualGDBProjectHelpers.SourceTransferAction transferCommand = linuxSettings.MainSourceTransferCommand.ExpandVariables(currentEnvironment.BuildEnv);
+						using (TransferSession task = currentEnvironment.VolatileCache.a(transferCommand.LocalDirectory, transferCommand.RemoteDirectory, DownloadOptions.g.c))
+							FileTransfer.WaitSync(task, PathUtilities.f(localDir), false);
 					}
 				}
 			}
@@ -333,7 +333,7 @@ internal class QMakeBuildRunner : BuildActionBase, IBuildSubsystemSupport, IDisp
 		{
 			deleteCommand = new CommandLineAction() { Command = "cmd", Arguments = "/c rmdir /s /q", WorkingDirectory = "$(BuildDir)" };
 		}
-		string buildDir = QMakeBuildSubsystemBase.ReadBuildFlags(QMakeCommandRunner.ResolveRelativePath(Path.GetDirectoryName(QMakeCommandRunner.ResolvePath(currentEnvironment.OperationalSourceRoot, settings.MakeFilePathRelativeToSourceDir, currentEnvironment.CurrentSourceDirMapping)), settings.MakeConfigurationName));
+		string buildDir = QMakeBuildSubsystemBase.ReadBuildFlags(QMakeCommandRunner.ResolveRelativePath(Path.GetDirectoryName(QMakeCommandRunner.ResolvePath(currentEnvironment.GetSubsystem<ISubsystem>(true).MainSourceDirectoryExpression, settings.MakeFilePathRelativeToSourceDir, currentEnvironment.BuildEnv)), settings.MakeConfigurationName));
 		// Returns false without running anything if the directory is empty or contains a quote or
 		// backtick, since the path is placed inside double quotes on the command line.
 		if (string.IsNullOrEmpty(buildDir))

@@ -23,5 +23,15 @@ namespace VisualGDB.Backend.Subsystems.Project
         /// ISysrootProvider); null keeps the toolchain's.
         /// </summary>
         public SysrootSource AlternateSysrootSource;
+        /// <summary>
+        /// How the project's sources reach the build host when they are uploaded to it (null when
+        /// they are not).
+        /// </summary>
+        public VisualGDBProjectHelpers.SourceTransferAction MainSourceTransferCommand;
+        /// <summary>
+        /// The folder that this computer and the build host share for the sources (null when the
+        /// sources are not reached through a shared folder).
+        /// </summary>
+        public VisualGDB.Wizard.Linux.MountedDirectoryEntry MountInfo;
     }
 }
