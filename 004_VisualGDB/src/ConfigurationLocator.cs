@@ -34,10 +34,20 @@ internal static class ConfigurationLocator
 	/// </summary>
 	public static _Ty Locate<_Ty>(object settings, bool throwIfMissing) where _Ty : class
 	{
+		// Settings of a derived type (QMake settings are make settings too) go to the plug-in of
+		// the most derived type that they are.
+		object best = null;
+		Type bestType = null;
 		if (settings != null)
 			foreach (var plugin in GetPlugins(typeof(_Ty)))
-				if (((IConverterInfo)plugin).SupportedTypes?.Any(t => t != null && t.IsInstanceOfType(settings)) == true)
-					return (_Ty)plugin;
+				foreach (var t in ((IConverterInfo)plugin).SupportedTypes ?? new Type[0])
+					if (t != null && t.IsInstanceOfType(settings) && (bestType == null || bestType.IsAssignableFrom(t)))
+					{
+						best = plugin;
+						bestType = t;
+					}
+		if (best != null)
+			return (_Ty)best;
 
 		if (throwIfMissing)
 			throw new Exception(settings == null ? "Missing subsystem settings" : "No subsystem plugin supports " + settings.GetType().Name);

@@ -5,6 +5,7 @@ using VisualGDB;
 using VisualGDB.Backend.Subsystems.Build.CMake;
 using VisualGDB.Backend.Subsystems.Build.Make;
 using VisualGDB.Backend.Subsystems.Build.MSBuild;
+using VisualGDB.Backend.Subsystems.Build.QMake;
 using VisualGDB.Builder;
 using VisualGDBExtensibility;
 using ZalmeZa.Building;
@@ -77,6 +78,8 @@ internal class ProjectBuilder : IDisposable
 				context.BuildEnv.SetVariableValue("SourceDir", context.ProjectDirectory);
 
 			var buildSettings = context.Configuration.Build;
+			if (buildSettings is QMakeBuildSubsystemSettings qmake)
+				return RunQMake(context, qmake, clean, build);
 			if (buildSettings is MakeBuildSubsystemSettings make)
 				return RunMake(context, make, clean, build);
 			if (buildSettings is CMakeBuildSubsystemSettings cmake)
@@ -126,6 +129,19 @@ internal class ProjectBuilder : IDisposable
 	bool RunMake(PathSegments context, MakeBuildSubsystemSettings settings, bool clean, bool build)
 	{
 		using (var steps = new MakeBuildSupport(context, settings))
+			return (!clean || steps.Clean(context.StopEvent)) && (!build || steps.Build(false, context.StopEvent));
+	}
+
+	/// <summary>
+	/// The QMake project's build steps (QMakeBuildRunner): qmake, then make in the build directory,
+	/// which is the project directory when none is set.
+	/// </summary>
+	bool RunQMake(PathSegments context, QMakeBuildSubsystemSettings settings, bool clean, bool build)
+	{
+		if (context.BuildEnv.ExpandVariables("$(BuildDir)") == "$(BuildDir)")
+			context.BuildEnv.SetVariableValue("BuildDir", context.ProjectDirectory);
+		using (var subsystem = new QMakeBuildSubsystemBase(context, settings, null))
+		using (var steps = subsystem.CreateBuildSteps(context))
 			return (!clean || steps.Clean(context.StopEvent)) && (!build || steps.Build(false, context.StopEvent));
 	}
 

@@ -8,6 +8,7 @@ namespace VisualGDB.Backend.Subsystems.Build.QMake
     /// make builds it as for a Makefile project (the inherited settings name the Makefile, its
     /// configuration and the make command).
     /// </summary>
+    [System.Xml.Serialization.XmlType("com.visualgdb.build.qmake")]
     public class QMakeBuildSubsystemSettings : MakeBuildSubsystemSettings
     {
         public CommandLineAction QMakeCommand;
