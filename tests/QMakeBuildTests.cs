@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using VisualGDB;
+using VisualGDB.Backend.Subsystems;
 using VisualGDB.Backend.Subsystems.Build.Make;
 using VisualGDB.Backend.Subsystems.Build.QMake;
 using VisualGDB.Builder;
@@ -47,6 +48,27 @@ public class QMakeBuildTests
         Assert.True(runner.BuildProject(settingsFile, BuildMode.BuildOnly, new ProjectBuilder.BuildSettings { Configuration = "Debug", WorkingDirectory = dir }), string.Join("\n", sink.Lines));
         Assert.Equal("app.pro CONFIG+=debug", File.ReadAllText(Path.Combine(dir, "qmake-args.txt")).Trim());
         Assert.Equal("built", File.ReadAllText(Path.Combine(dir, "built.txt")).Trim());
+    }
+
+    [Fact]
+    public void OutputPathComesFromTheMakefileTargetAndTheConfigurationsBinaryDirectory()
+    {
+        string dir = Path.Combine(Path.GetTempPath(), "qmakeout-" + Path.GetRandomFileName());
+        Directory.CreateDirectory(dir);
+        File.WriteAllText(Path.Combine(dir, "Makefile"), "TARGETNAME := app\n");
+        File.WriteAllText(Path.Combine(dir, "Debug.pro"), "BINARYDIR := Debug\n");
+        File.WriteAllText(Path.Combine(dir, "Release.pro"), "DEFINES += NDEBUG\n");
+        var settings = new VisualGDBProjectSettings2(Path.Combine(dir, "app.vgdbsettings")) { Project = new VisualGDB.Backend.Subsystems.Project.WindowsProjectSubsystemSettings() };
+        using (var context = new PathSegments(settings, null, null, PathSegments.ContextKind.Default, ContextFlags.None, null))
+        {
+            var project = new WindowsSubsystemFactory().CreateSubsystem(context, ContextFlags.None);
+            var debug = new QMakeBuildSubsystemBase(context, new QMakeBuildSubsystemSettings { MakeFilePathRelativeToSourceDir = "Makefile", MakeConfigurationName = "Debug.pro" }, project);
+            Assert.Equal("$(BuildDir)/Debug/app", debug.GetBuildOutputPath(project, context.BuildEnv, null, null));
+
+            var release = new QMakeBuildSubsystemBase(context, new QMakeBuildSubsystemSettings { MakeFilePathRelativeToSourceDir = "Makefile", MakeConfigurationName = "Release.pro" }, project);
+            var ex = Assert.Throws<System.Exception>(() => release.GetBuildOutputPath(project, context.BuildEnv, null, null));
+            Assert.Equal("Missing BINARYDIR definition in " + Path.Combine(dir, "Release.pro"), ex.Message);
+        }
     }
 
     [Fact]
