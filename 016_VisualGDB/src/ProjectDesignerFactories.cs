@@ -81,7 +81,7 @@ internal class LinuxKernelProjectDesignerFactory : ProjectDesignerFactoryBase
 
 internal class ProjectPropertiesPane : DocumentDataPane, IProjectSettingsEditor
 {
-	private readonly InnerProjectPropertiesControl _control;
+	private readonly VisualGDB.Common_GUI.WPF.ProjectPropertiesControl3 _control;
 	private readonly EnvDTE.DTE _dte;
 	private System.Windows.Forms.IWin32Window _window;
 	private PresetsService _presets;
@@ -89,7 +89,7 @@ internal class ProjectPropertiesPane : DocumentDataPane, IProjectSettingsEditor
 	public ProjectPropertiesPane(System.IServiceProvider serviceProvider, PresetsService presets, Type factoryType, string extension)
 		: base(serviceProvider, factoryType, extension)
 	{
-		_control = new InnerProjectPropertiesControl();
+		_control = new VisualGDB.Common_GUI.WPF.ProjectPropertiesControl3();
 		_dte = (EnvDTE.DTE)serviceProvider.GetService(typeof(EnvDTE.DTE));
 		_presets = presets;
 		var model = new ProjectPropertiesEditModel(_presets, null);
@@ -104,7 +104,7 @@ internal class ProjectPropertiesPane : DocumentDataPane, IProjectSettingsEditor
 
 	bool IProjectSettingsEditor.HasUnsavedChanges()
 	{
-		return _control.Model.IsModified();
+		return _control.Model.Unsaved;
 	}
 
 	protected override void OnClose()

@@ -11,12 +11,12 @@ using VisualGDB.VSPackage;
 /// </summary>
 internal class ProjectSettingsEditorPane : DocumentDataPane
 {
-	VisualGDB.GUI.Portable.Common.InnerProjectPropertiesControl control;
+	VisualGDB.Common_GUI.WPF.ProjectPropertiesControl3 control;
 	const string SettingsExtension = ".vgdbsettings";
 
 	public ProjectSettingsEditorPane(System.IServiceProvider serviceProvider, VisualGDBPackageCommon packageCommon) : base(serviceProvider, typeof(ViewerEditorFactory), SettingsExtension)
 	{
-		control = new VisualGDB.GUI.Portable.Common.InnerProjectPropertiesControl();
+		control = new VisualGDB.Common_GUI.WPF.ProjectPropertiesControl3();
 		dte = (DTE)serviceProvider.GetService(typeof(DTE));
 		package = packageCommon;
 		Content = control;
@@ -50,7 +50,7 @@ internal class ProjectSettingsEditorPane : DocumentDataPane
 	/// <summary>
 	/// A missing control or model counts as clean.
 	/// </summary>
-	public override int IsDocDataDirty(out int dirty) { var isDirty = control?.Model?.a(); dirty = isDirty.GetValueOrDefault() ? 1 : 0; return 0; }
+	public override int IsDocDataDirty(out int dirty) { var isDirty = control?.Model?.Unsaved; dirty = isDirty.GetValueOrDefault() ? 1 : 0; return 0; }
 	
 	private void SaveSettings(string fileName)
 	{
@@ -58,7 +58,7 @@ internal class ProjectSettingsEditorPane : DocumentDataPane
 		if (projectInfo == null)
 			return;
 		
-		control?.Model?.t(false, null, fileName, null);
+		control?.Model?.Save(false, null, fileName, null);
 		AppHost.o1.r_2().r1_2(projectInfo.FullName);
 	}
 	
