@@ -5,13 +5,9 @@ using VisualGDB;
 using VisualGDB.Dialogs;
 using VisualGDBExtensibility;
 using System.IO;
-using VisualGDB.Dialogs.SystemSettings;
 using MeldeTia.Tools;
-using VisualGDB.PropertyPages;
 using System.Windows.Controls;
-using VisualGDB.Dialogs.ProjectWizard;
 using System.Windows.Threading;
-using VsCodeEditors;
 
 static class LaunchOptionsResolver
 {
@@ -39,11 +35,11 @@ static class LaunchOptionsResolver
 
         // A project with an existing main project file takes priority. The Android checks only
         // apply when it has none.
-        if (!string.IsNullOrEmpty(evd.MainProjectFile) && File.Exists(evd.MainProjectFile))
+        if (!string.IsNullOrEmpty(evd.settingsFilePath) && File.Exists(evd.settingsFilePath))
         {
-            launchOptions = new GDBSessionLaunchOptions(LaunchSettingsFactory.Create(app.GetGDBSessionOptionsForProject(proj, true), ProjectFileHelper.ToUNIXStylePath(LaunchSettings.GetMainSettingsFile(evd))))
+            launchOptions = new GDBSessionLaunchOptions(LaunchSettingsFactory.Create(app.GetGDBSessionOptionsForProject(proj, true), ProjectFileHelper.ToUNIXStylePath(LaunchSettings.ToSettingsFileInfo(evd))))
             {
-                MainSettingsFile = LaunchSettings.GetMainSettingsFile(evd)
+                MainSettingsFile = LaunchSettings.ToSettingsFileInfo(evd)
             };
         }
         else if (evd.ProjectTypeID == "Android")
@@ -56,10 +52,10 @@ static class LaunchOptionsResolver
             {
                 ExternalAndroidProjectFile = proj.FullName
             };
-        else if (evd.MainProjectFile == null)
+        else if (evd.settingsFilePath == null)
             throw new Exception("Cannot find a VisualGDB-based project.\n Please create a project with VisualGDB wizard and set it as a startup project.");
-        else if (!File.Exists(evd.MainProjectFile))
-            throw new Exception(evd.MainProjectFile + " does not exist!");
+        else if (!File.Exists(evd.settingsFilePath))
+            throw new Exception(evd.settingsFilePath + " does not exist!");
         else
             throw new Exception("Unexpected error while locating launch options");
 
