@@ -5,6 +5,19 @@ public abstract partial class PathSegment
 	/// </summary>
 	public abstract string Text { get; }
 
+	/// <summary>
+	/// The name under which the segment hangs in its parent node of a path tree, and that node
+	/// (null while the segment is in no tree).
+	/// </summary>
+	internal string name;
+	internal PathSegment parent;
+
+	internal void SetParent(PathSegment parent, string name)
+	{
+		this.parent = parent;
+		this.name = name;
+	}
+
 	public class DotSegment : PathSegment
 	{
 		readonly string Name;
