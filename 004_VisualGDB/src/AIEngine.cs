@@ -52,6 +52,12 @@ public class AIEngine
 	/// </summary>
 	public ObroVex.GUI.ToolWindows.IAIToolWindowHost ToolWindowRoot { get; set; }
 
+	/// <summary>
+	/// The node of the object tree that the engine's editors are made under (the program's
+	/// services node).
+	/// </summary>
+	public DocumentHost SystematicNode => AppHost.Core.GetServices();
+
 	public AIEngine(string dataDirectory, string workspaceRulesDirectory, GardaTec.IGenericIDEWithGUI editor = null)
 	{
 		Editor = editor;
