@@ -28,7 +28,7 @@ public class MultiStepProgress : ObservableBase, OutputSink
 			_Outstanding.Add(provider);
 		// The change notice is posted to the UI dispatcher at background priority, after the lock
 		// is released.
-		_Dispatcher.SafeEnqueue(RaiseTasksChanged, DispatchPriority.Background);
+		_Dispatcher.InvokeAsync(RaiseTasksChanged, DispatchPriority.Background);
 	}
 
 	public bool IsCancelled { get { return _AllTasksCanceled; } }
