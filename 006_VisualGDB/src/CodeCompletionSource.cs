@@ -418,6 +418,8 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
 
         private ITextSnapshot Snapshot => textView.TextSnapshot;
 
+        public int Version => Snapshot.Version.VersionNumber;
+
         public SourceCoordinates Coordinates
         {
             get
