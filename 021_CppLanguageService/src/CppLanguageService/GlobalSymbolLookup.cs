@@ -831,11 +831,11 @@ namespace CppLanguageService
                 _PersistenceManager.SymbolFlagsChanged += _PersistenceManager_SymbolFlagsChanged;
         }
 
-        private void _PersistenceManager_SymbolFlagsChanged(object sender, GlobalSymbolFlagsChangedArgs e)
+        private void _PersistenceManager_SymbolFlagsChanged(object sender, SymbolFlagsChangedArgs e)
         {
             // Changes made through SymbolItem.IsFavorite pass the item as the tag and have already
             // raised their own notification.
-            if ((e.Tag is SymbolItem))
+            if ((e.Requestor is SymbolItem))
                 return;
             foreach (var i in DisplayedItems.EnsureNotNull().OfType<SymbolItem>())
                 i.RefreshFavorite();
