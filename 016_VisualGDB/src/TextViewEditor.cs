@@ -36,6 +36,11 @@ class TextViewEditor : TextBufferEditor, ISourceFileEditorWithSnippets, EditorSe
         src.ExpansionRequested += OnExpansionRequested;
     }
 
+    /// <summary>
+    /// The buffer's change count (CodeSource.ChangeCount, the parse requests' timestamp).
+    /// </summary>
+    public int Version => view?.ChangeCount ?? 0;
+
     public SourceCoordinates Coordinates
     {
         get
