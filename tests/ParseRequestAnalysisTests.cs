@@ -70,6 +70,13 @@ public class ParseRequestAnalysisTests
         Assert.Equal(new SourceCoordinates(0, 0), apply.ScopeRange.InclusiveStart);
         Assert.Equal(3, apply.ScopeRange.ExclusiveEnd.Line);
 
+        // Ids carry the access level: a private nested struct is found as the scope all the same.
+        const string nested = "class Outer {\n  struct Inner { void f(); };\n};\n";
+        var nestedDocument = new ParsedDocument(Document2.y(ClangEngine.EntityExport.Export(nested)), new SourceText(nested));
+        var f = nestedDocument.GetDeclaration(nestedDocument.Entities.First(e => e.Value.h == "Outer::Inner::f").Key);
+        Assert.Equal(nestedDocument.Entities.First(e => e.Value.h == "Outer::Inner").Key, f.ScopeId);
+        Assert.Equal(new SourceCoordinates(1, 2), f.ScopeRange.InclusiveStart);
+
         // A global has no scope, and an id that the export does not name no declaration.
         var main = document.GetDeclaration(Id("main"));
         Assert.True(main.IsValid);

@@ -8,8 +8,6 @@ using ZalmeZa.Editor.Coordinates;
 /// </summary>
 public class ParsedDocument
 {
-	const uint AccessBits = 0xC0000000u;
-
 	readonly Document2 _Document;
 	readonly SourceText _Text;
 
@@ -56,7 +54,7 @@ public class ParsedDocument
 
 		if (result.ScopeId != uint.MaxValue && _Document.t != null)
 			foreach (var range in _Document.t.Ranges)
-				if ((range.Address & ~AccessBits) == result.ScopeId)
+				if (range.Address == result.ScopeId)
 				{
 					result.ScopeRange = new SourceRange(ToCoordinates(range.StartOffset), ToCoordinates(range.EndOffset + 1));
 					break;
