@@ -45,6 +45,11 @@ public class ParseRequestAnalysisTests
         Assert.True(generator.HandleKey(new CompletionSession2(view, item, '\t')));
         Assert.Equal("    const char * describe(int verbosity) override;", view.Line);
         Assert.Equal(4 + "const char * describe(int verbosity) override".Length, view.Coordinates.CharOffset);
+
+        // The caret at the end of the line, nothing typed after the keyword yet.
+        view = new LineView { Line = "\toverride ", Coordinates = new SourceCoordinates(0, 10) };
+        Assert.True(generator.HandleKey(new CompletionSession2(view, item, '\r')));
+        Assert.Equal("\tconst char * describe(int verbosity) override", view.Line);
     }
 
     [Fact]

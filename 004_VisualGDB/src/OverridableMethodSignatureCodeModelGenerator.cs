@@ -64,7 +64,7 @@ class OverridableMethodSignatureCodeModelGenerator : CompletionProviderBase, ICo
 			int caret = System.Math.Min(cursor.CharOffset, line.Length);
 			// The keyword that opened the list is the last one before the caret; without it there
 			// is nothing to replace.
-			int start = line.LastIndexOf(OverrideKeyword, caret, caret, System.StringComparison.Ordinal);
+			int start = line.Substring(0, caret).LastIndexOf(OverrideKeyword, System.StringComparison.Ordinal);
 			if (start == -1)
 				return false;
 			// The name typed after the keyword is replaced up to its end, past the caret.
