@@ -45,6 +45,11 @@ public class ParseRequestAnalysisTests
         Assert.True(generator.HandleKey(new CompletionSession2(view, item, '\t')));
         Assert.Equal("    const char * describe(int verbosity) override;", view.Line);
         Assert.Equal(4 + "const char * describe(int verbosity) override".Length, view.Coordinates.CharOffset);
+
+        // The caret at the end of the line, nothing typed after the keyword yet.
+        view = new LineView { Line = "\toverride ", Coordinates = new SourceCoordinates(0, 10) };
+        Assert.True(generator.HandleKey(new CompletionSession2(view, item, '\r')));
+        Assert.Equal("\tconst char * describe(int verbosity) override", view.Line);
     }
 
     [Fact]
@@ -69,6 +74,13 @@ public class ParseRequestAnalysisTests
         Assert.Equal(Id("Config"), apply.ScopeId);
         Assert.Equal(new SourceCoordinates(0, 0), apply.ScopeRange.InclusiveStart);
         Assert.Equal(3, apply.ScopeRange.ExclusiveEnd.Line);
+
+        // Ids carry the access level: a private nested struct is found as the scope all the same.
+        const string nested = "class Outer {\n  struct Inner { void f(); };\n};\n";
+        var nestedDocument = new ParsedDocument(Document2.y(ClangEngine.EntityExport.Export(nested)), new SourceText(nested));
+        var f = nestedDocument.GetDeclaration(nestedDocument.Entities.First(e => e.Value.h == "Outer::Inner::f").Key);
+        Assert.Equal(nestedDocument.Entities.First(e => e.Value.h == "Outer::Inner").Key, f.ScopeId);
+        Assert.Equal(new SourceCoordinates(1, 2), f.ScopeRange.InclusiveStart);
 
         // A global has no scope, and an id that the export does not name no declaration.
         var main = document.GetDeclaration(Id("main"));
