@@ -41,9 +41,10 @@ namespace ObroVex.Engine
 
 		/// <summary>
 		/// The regex and the field of each capture group: FieldMappings[i] is the field of group
-		/// i + 1, null when the group fills no field of the schema.
+		/// i + 1, null when the group fills no field of the schema. A failed request completes with
+		/// the default value, whose FieldMappings is null (the editor's completer checks that).
 		/// </summary>
-		public class Result
+		public struct Result
 		{
 			public string FixedRegex;
 			public string[] FieldMappings;
