@@ -26,7 +26,7 @@ public class AugmentationEditorHostTests
 			Groups = new[] { new ItemTree<AITechniqueBody>.TreeGroup { Name = "Style", Items = new[] { Technique("Naming", null, "names") } } },
 		};
 		engine.WorkspaceSettings.Techniques.Data.Root = new ItemTree<AITechniqueBody>.TreeGroup { Items = new[] { Technique("Workspace log", "LOG", "workspace log") } };
-		var host = new AugmentationEditorHost(engine);
+		var host = engine.Augmentations;
 
 		// The tag wins over the label, without its '@', case-insensitively, and the workspace
 		// sheet's technique of the same tag replaces the global one; a technique with neither is

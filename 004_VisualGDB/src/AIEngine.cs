@@ -41,6 +41,12 @@ public class AIEngine
 	public readonly ObroVex.Engine.LanguageModelStore ModelStore;
 
 	/// <summary>
+	/// The editors of the sheets (guidelines, techniques, quick-edit templates, build-message
+	/// regexes) and the technique and template lookups made from them.
+	/// </summary>
+	public readonly AugmentationEditorHost Augmentations;
+
+	/// <summary>
 	/// The IDE's GUI thread, that the sessions report to and run their model steps from; null
 	/// when the engine runs without an IDE.
 	/// </summary>
@@ -68,6 +74,7 @@ public class AIEngine
 		Workspace = new WorkspaceInfo(workspaceRulesDirectory);
 		if (workspaceRulesDirectory != null)
 			WorkspaceSettings = new AISheetSet(workspaceRulesDirectory);
+		Augmentations = new AugmentationEditorHost(this);
 	}
 
 	/// <summary>
