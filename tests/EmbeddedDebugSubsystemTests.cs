@@ -21,6 +21,7 @@ public class EmbeddedDebugSubsystemTests
         public LoadedBSP.ConfiguredMCU LoadConfiguredMcu(PathSegments context, object toolSettings) => MCU;
         public IRemoteHostingContext GetDefaultConnectionParametersForEmbedded(DebugLaunchContext context) => null;
         public string MainSourceDirectoryExpression => null;
+        public ToolchainType TargetPlatform => ToolchainType.Embedded;
         public ZalmeZa.Commands.RemoteHostSettings RemoteHostSettings => null;
         public ZalmeZa.Commands.RemoteHostSettings SecondaryRemoteHostSettings => null;
         public void OnPrepare(TestFrameworkSettings testFramework, VisualGDBProjectHelpers.SourceDirMapping sourceDirMapping) { }
