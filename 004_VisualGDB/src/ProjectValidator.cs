@@ -18,9 +18,11 @@ internal static class ProjectValidator
 	{
 		if (oldBaseDir == null || newBaseDir == null || relativePath == null)
 			return;
-		if (File.Exists(Path.Combine(newBaseDir, relativePath)))
+		// "\CMakeLists.txt" (an empty directory before it) is still relative to the base.
+		string path = relativePath.TrimStart('\\', '/');
+		if (File.Exists(Path.Combine(newBaseDir, path)))
 			return;
-		string oldFile = Path.GetFullPath(Path.Combine(oldBaseDir, relativePath));
+		string oldFile = Path.GetFullPath(Path.Combine(oldBaseDir, path));
 		if (File.Exists(oldFile))
 			adjustedPath = NativePath.GetRelativePath2(newBaseDir, oldFile, false);
 	}
