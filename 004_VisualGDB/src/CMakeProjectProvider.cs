@@ -197,7 +197,7 @@ class CMakeProjectProvider : IBuildConfiguration
 		// With ninja the build runs in $(BuildDir) on the build machine, with no arguments.
 		if (_ninja != null)
 			return new CommandLineAction { Command = _ninja, WorkingDirectory = "$(BuildDir)",  Arguments = "", RemoteHost = RemoteHostSettings.BuildMachineShortcut};
-		return toolchain.ComputedToolchain.GenerateMakeTemplate();
+		return toolchain.ComputedToolchain.GenerateMakeCommand("");
 	}
 
 	private void UpdateOrCreateToolchainFile(IProjectEditContext ctx, IMakeConfiguration config, ManagedToolchain	 
@@ -209,7 +209,7 @@ class CMakeProjectProvider : IBuildConfiguration
 		{
 			var path = Path.Combine(_root, CMakeConfigurationFactory.GetToolchainFileName(config?.Name, false));
 
-			CMakeConfigurationFactory.UpdateOrCreateToolchainFile(path, toolchain, toolchainType, xfer, null, false, null);
+			CMakeConfigurationFactory.WriteCMakeToolchainFile(path, toolchain, toolchainType, xfer, null, false, null);
 			try { if (ctx != null) ctx.RootFolder.AddFolder(CMakeFolderName, null).AddFileByFullPath(path, null); } catch { }
 		}
 	}
@@ -279,7 +279,7 @@ class CMakeProjectProvider : IBuildConfiguration
 			{
 				if (!debugRunner.RunCommand("cmake", "--version", null, null, -1, CommandFlags.None, null).Success)
 				{
-					var root = debugRunner.RunCommand("echo", "${CMAKE_ROOT}", null, null, -1, CommandFlags.None, null).OutputLines;
+					var root = debugRunner.RunCommand("echo", "${CMAKE_ROOT}", null, null, -1, CommandFlags.None, null).OnlyMeaningfullStdOutLine;
 					if (!string.IsNullOrEmpty(root))
 					{
 						var guess = root + "/../../bin/cmake";
