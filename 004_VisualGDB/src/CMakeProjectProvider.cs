@@ -139,7 +139,7 @@ class CMakeProjectProvider : IBuildConfiguration
 		var writer = ctx as CMakeProjectWriter;
 		// CMakeLists.txt is only opened when there is something to write: a standard flag, test
 		// framework flags, or a project writer supplying sources.
-		if (cflags != null || cxxflags != null || testFramework?.FlagsSource != null || writer != null)
+		if (cflags != null || cxxflags != null || testFramework?.Configuration != null || writer != null)
 			try
 			{
 				var file = new CMakeFile(cmakePath, null);
@@ -161,7 +161,7 @@ class CMakeProjectProvider : IBuildConfiguration
 						file.WriteTargetSettings(mainTarget, cflags, cxxflags);
 					}
 				}
-				if (testFramework?.FlagsSource != null)
+				if (testFramework?.Configuration != null)
 				{
 					// With a writer, default flags are disabled instead of rewriting object
 					// definitions.
