@@ -18,7 +18,6 @@ public class EmbeddedDebugSubsystemTests
     {
         public LoadedBSP.ConfiguredMCU MCU;
         public CodeCoverageMode EmbeddedContextTypes => CodeCoverageMode.RealTimeWatchSupport;
-        public ToolchainType TargetPlatform => ToolchainType.Embedded;
         public LoadedBSP.ConfiguredMCU LoadConfiguredMcu(PathSegments context, object toolSettings) => MCU;
         public IRemoteHostingContext GetDefaultConnectionParametersForEmbedded(DebugLaunchContext context) => null;
         public string MainSourceDirectoryExpression => null;
