@@ -2120,7 +2120,8 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         {
             if (m_Context?.IsRemote == true && this.RemoteFileSystem == null)
             {
-                if (!(this.m_Context.BuildRunner?.target is LocalFileSystem))
+                // A WSL build machine reads the file where it is (its mapped path is the same file).
+                if (!(this.m_Context.BuildRunner?.target is CommandRunnerBase))
                 {
                     m_Watcher?.WriteMessage("Uploading " + ch.LocalPath + " to " + ch.Path + "...");
                     if (!this.m_Context.GetCommandRunner(this.m_Context.BuildHost, false).UploadFile(ch.Path, ch.LocalPath, null))
