@@ -194,10 +194,10 @@ internal class EspIdfMainItem : StaticLibraryItem, IImageSelectable
 						Project.Stop();
 						return;
 					case CommandId.Build:
-						Project.StartBuildAction(CMakeProject.BuildAction.Build, null);
+						Project.BuildTarget(null, VisualGDB.ProjectEngine.VirtualProjectBuildType.Build);
 						return;
 					case CommandId.Rebuild:
-						Project.StartBuildAction(CMakeProject.BuildAction.Rebuild, null);
+						Project.BuildTarget(null, VisualGDB.ProjectEngine.VirtualProjectBuildType.Rebuild);
 						return;
 					case CommandId.CollapseAll:
 						// The returned object is disposed at once, so only the collapse itself is
