@@ -64,7 +64,7 @@ class AndroidNdkProject : CMakeProject
 
     protected override void FillLaunchInfo(CMakeTargetItem target, BuildConfigurationBase configuration, IDELevelProjectInfoForDebugging config)
     {
-        ConfigureBuildInfo(config, configuration);
+        FillProjectInfo(config, configuration);
     }
 
     internal void AddGdbServerLauncher(BuildManager manager)
@@ -73,7 +73,7 @@ class AndroidNdkProject : CMakeProject
         {
             // Only shared libraries qualify, and the launcher always goes into the first one
             // found, in the order Targets lists them.
-            var executables = Targets.Where(c => c.TargetType == "SHARED_LIBRARY").ToArray();
+            var executables = TargetNodes.Where(c => c.Target.RawModel.type == "SHARED_LIBRARY").ToArray();
             if (executables.Length == 0)
                 throw new Exception("The project does not contain any shared libraries. gdbserver launcher cannot be added.");
             var launchInTarget = executables[0];
@@ -83,10 +83,10 @@ class AndroidNdkProject : CMakeProject
             if (!File.Exists(localFile))
                 File.Copy(Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "gdbserver_launcher.c"), localFile);
 
-            using (var progress = new BackgroundProgress())
-                Model.AddSourceFiles(launchInTarget.Target, new ComponentEntry[] { new FolderInfo(launchInTarget.Target.SourceDirectory, PathKind.Absolute).CreateEntry("gdbserver_launcher.c") }, progress, null, SourceAddMode.Default);
+            using (var progress = new ChangeBatch())
+                EditManager.AddSourceFolders(launchInTarget.Target, new ComponentEntry[] { new FolderInfo(launchInTarget.Target.SourceDirectory, PathKind.Absolute).CreateEntry("gdbserver_launcher.c") }, progress, null, SourceAdditionOptions.Default);
             // The source file relies on this macro being defined for its target.
-            Model.AddPreprocessorMacros(launchInTarget.Target, new string[] { "LAUNCH_GDBSERVER_FROM_APP" });
+            EditManager.AddCompileDefinitions(launchInTarget.Target, new string[] { "LAUNCH_GDBSERVER_FROM_APP" });
             // The dialog is sent through AppHost.Invoke, which puts it on the UI thread whatever
             // thread this runs on.
             AppHost.Invoke(() => Dialogs2.ShowInformation("Added gdbserver_launcher.c to the " + launchInTarget.Label + ". Please ensure it is included in your main library."));
@@ -99,19 +99,19 @@ class AndroidNdkProject : CMakeProject
 
     SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.ContainerNode CreateAndroidFilesSection()
     {
-        var src = new SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.ContainerNode(new FolderInfo(AndroidTools?.NDKPath, PathKind.Absolute).CreateEntry("."), null, null)
+        var src = new SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.ContainerNode(new FolderInfo(AppHost.ActionRunner.Settings.Android.Tools?.NDKPath, PathKind.Absolute).CreateEntry("."), null, null)
         {
             Resolver = new SubfolderFilter(this),
             ExpandedIcon = CMakeImageIndex.Android,
             Tooltip = "Android Files"
         };
-        InitializeSection(src, true);
+        RefreshNode<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>(src, true);
         return src;
     }
 
     public override IEnumerable<IIdentifiable> GetExtraProjectSections()
     {
-        string ndkPath = AndroidTools?.NDKPath;
+        string ndkPath = AppHost.ActionRunner.Settings.Android.Tools?.NDKPath;
         IEnumerable<IIdentifiable> baseResult = base.GetExtraProjectSections();
         // Without an NDK path the Android section is left out instead of pointing at a null root.
         if (ndkPath != null)
@@ -152,7 +152,7 @@ class AndroidNdkProject : CMakeProject
 
     protected override void FillDebugInfo(IDELevelProjectInfoForDebugging config, BuildConfigurationBase configuration, CMakeTargetItem target)
     {
-        ConfigureBuildInfo(config, configuration);
+        FillProjectInfo(config, configuration);
     }
 
     class BuildConfiguration : BuildConfigurationBase
