@@ -734,7 +734,7 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 	/// </summary>
 	public void Complete()
 	{
-		AppHost.ActionRunner.ActiveSession.OpenTerminal(ProjectSettings.DeviceTerminalSettings, ProjectSettings, null, null);
+		AppHost.ActionRunner.ActiveSession.OpenDeviceTerminal(ProjectSettings.DeviceTerminalSettings, ProjectSettings, null, null);
 	}
 
 	public override CMakeTargetItem[] TargetNodes

@@ -144,6 +144,12 @@ public interface SettingsFileFilter
 	void ShowTerminal(ZalmeZa.Commands.RemoteHostSettings settings, RemoteHostSettingsSource workingDir, VisualGDB.VisualGDBProjectSettings2 projSettings = null);
 
 	/// <summary>
+	/// Opens the IDE's raw terminal on the device with the terminal settings of the project (its
+	/// port and line settings); the name given to the terminal and its profile are optional.
+	/// </summary>
+	void OpenDeviceTerminal(VisualTTY.DeviceTerminal.DeviceTerminalSettings consoleSettings, VisualGDB.VisualGDBProjectSettings2 ownerProject, string terminalName, TerminalProfile? options);
+
+	/// <summary>
 	/// The user resumed the target from the GDB session window (a "continue", "step" or "signal"
 	/// typed there): the IDE resumes its debugger, and the debug engine sends this command to GDB in
 	/// place of its own resume command.
