@@ -72,7 +72,7 @@ internal class PicoSDKProjectSubsystem : CMakeProject
         base.OnBeforeBuild(configuration, environment);
         // The SDK path comes from the PICO_SDK_PATH CMake variable and is reset on each build,
         // becoming null when that variable is missing.
-        string sdkPath = configuration.Variables?.FirstOrDefault(x => x.Name == "PICO_SDK_PATH").Value;
+        string sdkPath = configuration.Variables?.FirstOrDefault(x => x.VariableName == "PICO_SDK_PATH").Value;
         if (sdkPath != null)
             sdkPath = NativePath.GetFullPathOrNull(sdkPath);
         SdkDirectory = sdkPath;
@@ -121,9 +121,9 @@ internal class PicoSDKProjectSubsystem : CMakeProject
             items.Add(new AddNewProjectItemWindow.Item
             {
                 Name = "Raspberry Pi PIO File",
-                FileNameBase = Path.GetFileNameWithoutExtension(target.Definition.name) + ".pio",
+                FileNameBase = Path.GetFileNameWithoutExtension(target.RawModel.name) + ".pio",
                 Type = AddNewProjectItemWindow.ItemType.GenericFile,
-                Tag = new FileTemplate { Contents = ".program " + target.Definition.name + "\r\nloop:\r\n\tjmp loop\r\n\r\n% c-sdk {\r\n //TODO: Add C/C++ code here that should be copied to the generated header file\r\n%}\r\n" }
+                Tag = new FileTemplate { Contents = ".program " + target.RawModel.name + "\r\nloop:\r\n\tjmp loop\r\n\r\n% c-sdk {\r\n //TODO: Add C/C++ code here that should be copied to the generated header file\r\n%}\r\n" }
             });
         }
     }
@@ -144,7 +144,7 @@ internal class PicoSDKProjectSubsystem : CMakeProject
         }
     }
 
-    public IEnumerable<PioHeaderGenerator> PioFiles => CodeModelTargets.Select(x => x.Data).OfType<PioHeaderGenerator>();
+    public IEnumerable<PioHeaderGenerator> PioFiles => CodeModelTargets.Select(x => x.State).OfType<PioHeaderGenerator>();
 
     public override string FileFilter => base.FileFilter + "|PIO Files|*.pio";
 
@@ -220,9 +220,9 @@ internal class PicoSDKProjectSubsystem : CMakeProject
         // and the second is zero.
         int cmake = 0, pio = 0;
         foreach (var p in ParsedData.Targets)
-            if (p.Data is PicoSDKDefaults)
+            if (p.State is PicoSDKDefaults)
                 pio++;
-            else if (p.Data is PioHeaderGenerator)
+            else if (p.State is PioHeaderGenerator)
                 ++cmake;
 
         if (cmake == 0 && pio > 0)
@@ -256,7 +256,7 @@ internal class PicoSDKProjectSubsystem : CMakeProject
     {
         // The startup target's output path must exist, and the .uf2 file written next to it under
         // the same name is what gets flashed, so a file such as app.elf maps to app.uf2.
-        var startupTarget = StartupTargetNode?.Path2.FullPath;
+        var startupTarget = GetStartupTarget(false)?.Path2.LocalPath;
         if (startupTarget == null)
             throw new Exception("No startup target defined");
 
@@ -268,12 +268,12 @@ internal class PicoSDKProjectSubsystem : CMakeProject
         if (!File.Exists(uf2Path))
             throw new Exception($"{uf2Path} does not exist. Please build the project first.");
 
-        AppHost.WindowManager.ShowModelBasedWindow<bool>(new FLASHProgrammingDialog.ModelImpl(uf2Path));
+        AppHost.GUIService.ShowModelBasedWindow<bool>(new FLASHProgrammingDialog.ModelImpl(uf2Path));
     }
 
     private SmartTerminalToolWindow.ModelImpl OpenPicoTool(string CommandLine = null)
     {
-        if (Context?.GetSubsystem<PicoSDKMcuSubsystem>() == null)
+        if (Context?.GetSubsystem<PicoSDKMcuSubsystem>(false) == null)
             throw new Exception("Failed to locate PicoSDK project subsystem");
 
         var build = Context?.GetSubsystem<EnvironmentService>(false);
