@@ -21,5 +21,10 @@ namespace VisualGDB.VisualGDBUserPreferences
 		/// The catchpoints that the user set in the GDB session window.
 		/// </summary>
 		public CatchpointSummary CatchpointConfiguration;
+
+		/// <summary>
+		/// The real-time watch window's watches, as it last saved them.
+		/// </summary>
+		public VisualGDB.Backend.AdvancedAnalysis.RealTimeWatchPreferences RealTimeWatchPreferences;
 	}
 }
