@@ -11,6 +11,7 @@ using GDBController;
 using System.Threading;
 using VisualGDB.GUI.AdvancedAnalysis.RealTimeWatch.Backend;
 using Dravidor.GUI.Portable.SmartTextEditors;
+using Dravidor.GUI.WPF.SmartTextEditors;
 using MeldeTia.Tools;
 using VisualGDBExtensibility;
 using LanlaLix.Logic;
@@ -396,7 +397,7 @@ internal class RealTimeWatchBackend : IRealTimeWatchBackend, DebugOption, IBasic
 		throw new Exception(@"Real-time watch only supports tracking function calls.");
 	}
 
-	public void ReceiveData(int tag, byte[] data, int start, int length)
+	public void WriteChannelData(int tag, byte[] data, int start, int length)
 	{
 		if (tag != DataProtocolTagEmbeddedRTWPacket)
 			return;
@@ -405,6 +406,10 @@ internal class RealTimeWatchBackend : IRealTimeWatchBackend, DebugOption, IBasic
 		if (_DataSource != null)
 			return;
 		_ProcessData(data, start, length);
+	}
+
+	public void Flush()
+	{
 	}
 
 	private void _ProcessData(byte[] data, int start, int length)

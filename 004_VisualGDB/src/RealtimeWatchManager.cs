@@ -281,8 +281,8 @@ class RealtimeWatchManager
 
             // Slots are handled as 4-byte values matching the uint addresses, so any other pointer
             // size is rejected.
-            if (session.PrimitiveTypes.h != 4)
-                throw new Exception("Unexpected pointer size: " + session.PrimitiveTypes.h);
+            if (session.PrimitiveTypes.PointerSize != 4)
+                throw new Exception("Unexpected pointer size: " + session.PrimitiveTypes.PointerSize);
 
             int countOfSlots = data.Length / 4;
             if (enable)
@@ -340,8 +340,8 @@ class RealtimeWatchManager
 
             // The count is set to one past the highest used slot; for example, slots 0 to 2 in use
             // give a count of 3.
-            var res = session.ka(string.Format("-gdb-set {0} = {1}", tblMode.SlotCountExpression, lastIndex + 1), default(CommandOptions2));
-            if (res?.c != true)
+            var res = session.ExecuteMi(string.Format("-gdb-set {0} = {1}", tblMode.SlotCountExpression, lastIndex + 1), default(CommandOptions2));
+            if (res?.Succeeded != true)
                 throw new Exception("Failed to update " + tblMode.SlotCountExpression);
         }
     }
