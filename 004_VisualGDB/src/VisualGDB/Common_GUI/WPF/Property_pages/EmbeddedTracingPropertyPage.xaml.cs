@@ -20,6 +20,7 @@ using System.Linq.Expressions;
 using System.Windows.Forms;
 using MeldeTia.Tools;
 using VisualGDB.Backend.Subsystems;
+using VisualGDB.Backend.Subsystems.Project;
 using VisualGDB.Common_GUI.WPF.Property_pages;
 using Dravidor.GUI.WPF.Basics;
 using FilterItemEventArgs = Dravidor.GUI.WPF.Controls.ComboBoxes.SearchableComboBox.FilterItemEventArgs;

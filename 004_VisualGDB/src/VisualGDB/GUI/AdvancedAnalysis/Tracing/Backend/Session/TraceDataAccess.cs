@@ -319,13 +319,13 @@ public class TracepointCache
             var untracked = new Dictionary<PersistentTracepointLocation, PersistentTracepointCollection.TracepointRecord>();
             foreach (var record in KnownTracepoints)
             {
-                if (FileKey.PathsEqual(record.Value.Cache.FileName, sourceFile))
+                if (PathUtil.PathsEqual(record.Value.Cache.FileName, sourceFile))
                 {
                     foreach (var update in updates)
                         update.Updater(ref record.Value.Cache.Line);
                 }
 
-                if (TraceableFunctionGroup.TryParseLocation(record.Value.Tracepoint.Location, out var dl, out var fid) && FileKey.PathsEqual(dl.FileName, sourceFile))
+                if (TraceableFunctionGroup.TryParseLocation(record.Value.Tracepoint.Location, out var dl, out var fid) && PathUtil.PathsEqual(dl.FileName, sourceFile))
                 {
                     int col = dl.Line - 1;
                     foreach (var update in updates)
