@@ -66,17 +66,17 @@ internal class RealTimeWatchBackend : IRealTimeWatchBackend, DebugOption, IBasic
 		e.e_4(DataProtocolTagEmbeddedRTWPacket, this);
 
 		// A custom data source runs its own read loop on a dedicated thread.
-		_DataSource = (a.e2.h as IVisualGDBEmbeddedDebugExtension)?.RealTimeWatchDataSource;
+		_DataSource = (a.Context.h as IVisualGDBEmbeddedDebugExtension)?.RealTimeWatchDataSource;
 		if (_DataSource != null)
 		{
 			_ProcessingThread = new Thread(RunCustomDataSource);
 			_ProcessingThread.Start();
 		}
 
-		a.p.StopReceived += _OnStopReceived;
-		((ResponseSession)a.p).CommandSending += _OnCommandSending;
-		a.p.SessionEnded += _OnSessionEnded;
-		a.p.StopPrepared += _OnStopPrepared;
+		a.Session.StopReceived += _OnStopReceived;
+		((ResponseSession)a.Session).CommandSending += _OnCommandSending;
+		a.Session.SessionEnded += _OnSessionEnded;
+		a.Session.StopPrepared += _OnStopPrepared;
 		a.i3 += _OnSavingPreferences;
 		if (CustomTimingUnit != null)
 		{
@@ -113,9 +113,9 @@ internal class RealTimeWatchBackend : IRealTimeWatchBackend, DebugOption, IBasic
 		_InferiorLocker l = new _InferiorLocker { Backend = this, Process = process };
 		// This only runs when the stop is a signal inside the scheduler-starting hook. The work
 		// runs on a separate thread holding the lock.
-		if (b.b == GDBController.KnownStopReason.SignalReceived && b.a?.a?.b(@"frame.func") == @"DravidorRTOSHooks_FreeRTOS_SchedulerStarting")
+		if (b.Reason == GDBController.KnownStopReason.SignalReceived && b.Notification?.Results?.GetString(@"frame.func") == @"DravidorRTOSHooks_FreeRTOS_SchedulerStarting")
 		{
-			l.Lock = b.g.b_2(true);
+			l.Lock = b.Session.CreateHold(true);
 			new Thread(l.Callback).Start();
 		}
 	}
@@ -173,7 +173,7 @@ internal class RealTimeWatchBackend : IRealTimeWatchBackend, DebugOption, IBasic
 
 	public bool RealTimeWatchEnabled => CustomTimingUnit != null || _DataReceived;
 
-	public bool IsSoftwareTracingEnabled => (_Process?.e2?.q as MbedSettingsBase)?.t2 != null;
+	public bool IsSoftwareTracingEnabled => (_Process?.Context?.q as MbedSettingsBase)?.t2 != null;
 
 	public string TimeUnitName => @"ticks";
 
@@ -186,24 +186,24 @@ internal class RealTimeWatchBackend : IRealTimeWatchBackend, DebugOption, IBasic
 	public event EventHandler InitCompleted;
 	public event ReparseFailedWatchesHandler ReparseFailedWatches;
 
-	ProfilerContext CustomTimingUnit => (_Process?.e2?.q as MbedSettingsBase)?.x2;
+	ProfilerContext CustomTimingUnit => (_Process?.Context?.q as MbedSettingsBase)?.x2;
 
 	public RealTimeWatchPreferences Preferences
 	{
 		get
 		{
-			return (_Process?.e2?.c?.b_2(false) as DebugPreferencesBase)?.RealTimeWatchPreferences;
+			return (_Process?.Context?.Preferences?.GetValue(false) as DebugPreferencesBase)?.RealTimeWatchPreferences;
 		}
 
 		set
 		{
-			DebugPreferencesBase pp = _Process?.e2?.c?.b_2(true) as DebugPreferencesBase;
+			DebugPreferencesBase pp = _Process?.Context?.Preferences?.GetValue(true) as DebugPreferencesBase;
 
 			if (pp == null)
 				return;
 
 			pp.RealTimeWatchPreferences = value;
-			_Process.e2.c.a_2();
+			_Process.Context.Preferences.Save();
 		}
 	}
 
@@ -301,13 +301,13 @@ internal class RealTimeWatchBackend : IRealTimeWatchBackend, DebugOption, IBasic
 		var s = CustomTimingUnit?.f(a) ?? default(ElfSymbol);
 
 		// Anything that is not a function symbol is resolved through GDB as a variable.
-		if (s.f == null || (s.h != StepCode.Function2 && s.h != StepCode.FunctionAlias))
+		if (s.Name == null || (s.Type != StepCode.ValueTwo && s.Type != StepCode.ValueTenAlt))
 		{
 			var frame = AppHost.ActionRunner.ActiveSession.r2;
-			var res = _Process.p.RunCommandByKind(a, frame.b, frame.a, out _, null);
+			var res = _Process.Session.RunCommandByKind(a, frame.b, frame.a, out _, null);
 			if (res != null)
 			{
-				var type = _Process.p.GetVariableType(res);
+				var type = _Process.Session.GetVariableType(res);
 				if (type != null)
 				{
 					RTOSObject matchedObject = default(RTOSObject);
@@ -320,8 +320,8 @@ internal class RealTimeWatchBackend : IRealTimeWatchBackend, DebugOption, IBasic
 						throw new Exception("Don't know how to trace " + a + " of type '" + type + "'. Please ensure that you have all tracing options enabled on the Dynamic Analysis page of project properties");
 					// The value is tried first, for pointers; otherwise the address of the
 					// expression itself is used.
-					if (!GDBWorkaroundDatabase.ParseAddr(_Process.p.GetVariableValue(res), out var val))
-						if (!GDBWorkaroundDatabase.ParseAddr(_Process.p.EvaluateExpression("&(" + a + ")", frame.b, frame.a, true), out val))
+					if (!GDBWorkaroundDatabase.ParseAddr(_Process.Session.GetVariableValue(res), out var val))
+						if (!GDBWorkaroundDatabase.ParseAddr(_Process.Session.EvaluateExpression("&(" + a + ")", frame.b, frame.a, true), out val))
 							throw new Exception(@"Failed to determine the address of " + a);
 					
 					// Transformations adjust the address before either provider kind uses it.
@@ -329,7 +329,7 @@ internal class RealTimeWatchBackend : IRealTimeWatchBackend, DebugOption, IBasic
 						trans.Apply(ref val);
 
 					if (transportMode != RealTimeWatchMonitor.WatchType.Unknown)
-						return _ObjectParser.CreateProvider(_Process.p, a, (uint) val, transportMode);
+						return _ObjectParser.CreateProvider(_Process.Session, a, (uint) val, transportMode);
 
 					// The null check applies only to RTOS objects; ParseWatchType providers return
 					// above.
@@ -346,7 +346,7 @@ internal class RealTimeWatchBackend : IRealTimeWatchBackend, DebugOption, IBasic
 						if (f.Expression != null)
 						{
 							if (!evaluatedForms.TryGetValue(f.Expression, out var result))
-								evaluatedForms[f.Expression] = result = _Process.p.EvaluateExpression(string.Format(f.Expression, val), frame.b, frame.a, true);
+								evaluatedForms[f.Expression] = result = _Process.Session.EvaluateExpression(string.Format(f.Expression, val), frame.b, frame.a, true);
 
 							// A form matches if the result equals Value or any OtherValues entry.
 							// A form without an Expression always matches, so form order decides.
@@ -360,7 +360,7 @@ internal class RealTimeWatchBackend : IRealTimeWatchBackend, DebugOption, IBasic
 					}
 					if (chosenForm == null)
 						throw new Exception(@"Could not detect the presentation form for the RTOS object");
-					return _RTOSPresetObjectProvider.CreateProvider(_Process.p, a, (uint) val, matchedObject, chosenForm);
+					return _RTOSPresetObjectProvider.CreateProvider(_Process.Session, a, (uint) val, matchedObject, chosenForm);
 				}
 			}
 			if (originalRequest is RealtimeWatchRequest.ByName)
@@ -368,7 +368,7 @@ internal class RealTimeWatchBackend : IRealTimeWatchBackend, DebugOption, IBasic
 			throw new Exception(a + @" is not a global symbol and cannot be analyzed with real-time watch.");
 
 		}
-		if (s.h == StepCode.Function2 || s.h == StepCode.FunctionAlias)
+		if (s.Type == StepCode.ValueTwo || s.Type == StepCode.ValueTenAlt)
 		{
 			var func = CustomTimingUnit.p2(a);
 			if (func == null)
