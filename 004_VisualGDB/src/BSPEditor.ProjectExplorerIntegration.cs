@@ -95,7 +95,7 @@ internal class BspProjectNode : FileItemBase, ITargetHolder<ProjectModel2.Projec
                         BSPRetargetWindow.Run(project, _Node._Group.Target);
                         return;
                     case CommandId.ManageFrameworks:
-                        EmbeddedFrameworkListControl.RunForProject(project, _Node._Group.Target);
+                        ManageFrameworkReferencesWindow.Run(project, _Node._Group.Target);
                         return;
                     case CommandId.MakeBspStandalone:
                         project.ProjectView.MakeStandalone(_Node._Group.Target);

@@ -39,12 +39,12 @@ namespace VisualGDB.Common_GUI.WPF.Embedded.Classic
             }
         }
 
-        public static void Run(ProjectContext prj, ExtendedCodeModel.BspTarget bspTarget)
+        public static void Run(BspCMakeProject prj, ProjectModel2.ProjectTarget bspTarget)
         {
-            prj.c1.w(bspTarget, (profile, mcu) =>
+            prj.ProjectView.EditProfileIfConfirmed(bspTarget, (profile, mcu) =>
             {
                 var window = new ManageFrameworkReferencesWindow();
-                window.Controller.MCU = mcu;
+                window.Controller.MCU = mcu?.MCU;
                 window.Controller.Configuration = new VisualGDB.Backend.Subsystems.Project.ConfiguredFrameworkSet()
                 {
                     IDs = profile.ReferencedFrameworks,
