@@ -259,7 +259,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Build
 		public void OnSettingsPropertyChanged(string name)
 		{
 			OnPropertyChanged(name);
-			SettingsChanged?.Invoke(this, EventArgsHolder.Empty);
+			SettingsChanged?.Invoke(this, EventArgs.Empty);
 		}
 
 		public event SettingsChangedHandler SettingsChanged;
@@ -312,7 +312,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Build
 				LoadTargetSettings(projectData.Target);
 
 				LoadConfigSettings(projectData.Options);
-				CommonPreprocessorMacros = projectData.Toolchain.MacroDefinitions;
+				CommonPreprocessorMacros = projectData.Toolchain.PreprocessorMacros;
 				CommonIncludeDirectories = projectData.Toolchain.IncludeDirectories?.Select(CMakeBuildSubsystem.ToSysrootMarker).ToArray();
 
 				var cfg = pendingChanges?.ConfigurationType ?? tool.BuildSettings.ConfigurationType;
