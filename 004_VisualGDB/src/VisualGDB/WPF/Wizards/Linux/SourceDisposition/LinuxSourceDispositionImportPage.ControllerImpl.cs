@@ -236,7 +236,7 @@ namespace VisualGDB.WPF.Wizards.Linux.SourceDisposition
 							}
 							if (HasSpecificSubdirectories)
 							{
-								rq.Inputs = FileEntry3.CreateList((SpecificSubdirectories ?? "").Split(new string[] { ";" }, StringSplitOptions.None), false);
+								rq.Inputs = FileEntry3.CreateMasks((SpecificSubdirectories ?? "").Split(new string[] { ";" }, StringSplitOptions.None), false);
 							}
 
 							// A handler can perform the copy itself and set handled to skip the
@@ -295,7 +295,7 @@ namespace VisualGDB.WPF.Wizards.Linux.SourceDisposition
 					// Windows folder maps to MappedSambaMount and Linux folder to
 					// SambaShareInLinux. Any other mode, such as custom paths, maps to
 					// BindFromWindows.
-					rs.MountRecord = new MountedDirectoryEntry() { LocalDirectory = localDir, RemoteDirectory = _VerifiedRemoteDirectory, Mode = MountWindowsFolder ? MountMode.MappedSambaMount : MountLinuxFolder ? MountMode.SambaShareInLinux : MountMode.BindFromWindows, RemoteHost = _RemoteHost };
+					rs.MountRecord = new MountedDirectoryEntry() { LocalDirectory = localDir, RemoteDirectory = _VerifiedRemoteDirectory, Mode = MountWindowsFolder ? MountMode.SharedWindowsDirectory : MountLinuxFolder ? MountMode.SharedUnixDirectory : MountMode.UserProvidedMount, RemoteHost = _RemoteHost };
 				}
 
 				return rs;
