@@ -1,4 +1,4 @@
-using CppProjectEngine.Completion;
+using CppProjectEngine.Parser;
 using CppProjectEngine;
 using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.Package;

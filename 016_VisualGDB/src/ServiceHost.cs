@@ -345,6 +345,13 @@ internal class ServiceHost : ProjectWizardComponent, IDisposable
 
 	public ConnectionPool Connections => _sshManager;
 
+	RemoteHostServices _remote;
+
+	/// <summary>
+	/// Over the same pool as Connections, made on first use.
+	/// </summary>
+	public RemoteHostServices Remote => _remote ?? (_remote = new RemoteHostServices(_sshManager));
+
 	/// <summary>
 	/// The add-in's live-watch engine is not joined to the program's live-watch host yet: a
 	/// session that asks for it is told that this host has none.
