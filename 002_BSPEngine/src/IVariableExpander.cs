@@ -1,11 +1,13 @@
 namespace BSPEngine
 {
     /// <summary>
-    /// Only the Makefile variable syntax is defined.
+    /// The Makefile variable syntax, and %NAME% with no path transformers (what the host's
+    /// project import service expands).
     /// </summary>
     public enum VariableExpansionSyntax
     {
-        Makefile
+        Makefile,
+        PercentSignsWithoutPathTransformers
     }
 
     /// <summary>

@@ -165,6 +165,12 @@ public static partial class AppHost
 	public static PortableGUIService GUIService => PortableGUIService.LocateOnce(null, false);
 
 	/// <summary>
+	/// The message boxes that the program gives a plug-in that looks for an outside tool
+	/// (ProjectReconfigurationTool.TryDetectLocation).
+	/// </summary>
+	public static BSPEngine.IBasicGUIService o1() => new MessageBoxService();
+
+	/// <summary>
 	/// Runs the action on the UI thread and waits for it; without a GUI service it runs at once.
 	/// </summary>
 	public static void Invoke(Action action)

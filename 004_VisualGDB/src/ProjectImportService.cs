@@ -55,6 +55,6 @@ class ProjectImportService : IProjectImportService
 	{
 		private readonly BuildLogSink expander;
 		public VariableExpanderWrapper(BuildLogSink expander) { this.expander = expander; }
-		public string ExpandVariables(string text) { return expander.ExpandVariables(text); }
+		public string ExpandVariables(string text) { return VariableExpander.Expand(text, VariableExpander.PercentSyntax, expander.BuiltinSubstitutionVariables); }
 	}
 }

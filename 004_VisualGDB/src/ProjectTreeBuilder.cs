@@ -85,7 +85,7 @@ internal class ProjectTreeBuilder : ProjectItem2
         {
         }
 
-        public override bool? CanExecuteCommand(object command)
+        public override bool? QueryCommandState(object command)
         {
             if (command is CommandId id)
             {
@@ -94,7 +94,7 @@ internal class ProjectTreeBuilder : ProjectItem2
                 if (id == CommandId.AddSimulationPlatform)
                     return EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false) && !((BspCMakeProject)Project).HasWindowsConfiguration;
             }
-            return base.CanExecuteCommand(command);
+            return base.QueryCommandState(command);
         }
 
         public override void ExecuteCommand(ICommandSource args, object command)
