@@ -8,7 +8,8 @@ namespace BSPEngine
         Wizard,
         ProjectUpdate,
         AdvancedProjectLoad,
-        ManualReconfiguration
+        ManualReconfiguration,
+        ProjectSynchronizationCheck
     }
 
     public enum ProjectReconfigurationReason
