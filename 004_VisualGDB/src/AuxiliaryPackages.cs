@@ -1196,6 +1196,8 @@ internal class PackageInstaller
 
             if (downloadMissingPackage == CcacheOptions.LocateMode.ThrowIfMissing)
                 throw new Exception($"Could not locate {DisplayName}");
+            if (downloadMissingPackage == CcacheOptions.LocateMode.Browse)
+                return BrowseForLocation();
 
             if (AppHost.ActionRunner.IsInteractive && downloadMissingPackage != CcacheOptions.LocateMode.DownloadAutomatically)
             {

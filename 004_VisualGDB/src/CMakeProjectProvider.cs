@@ -244,7 +244,7 @@ class CMakeProjectProvider : IBuildConfiguration
 		/// </summary>
 		public bool IsValid(CommandRunner2 debugRunner, CommandRunner2 releaseRunner, ToolchainDefinition toolchain)
 		{
-			using (var dlg = new CMakeSettingsDialog(debugRunner?.Environment) { CMakePath = _global.UserCMakePath })
+			using (var dlg = new CMakeSettingsDialog(debugRunner?.HostSettings) { CMakePath = _global.UserCMakePath })
 			{
 				if (dlg.ShowSettingsDialog() != DialogResult.OK)
 					return false;
@@ -267,7 +267,7 @@ class CMakeProjectProvider : IBuildConfiguration
 					GdbSettings.CMakePackage,
 					new TestableLinuxPackage { UserFriendlyName = "CMake", DefaultPackageName = "cmake", BinaryToCheck = "cmake" },
 				};
-				new LinuxPackageHelper(debugRunner.Environment, AppHost.ActionRunner.Connections).ValidateLinuxPackages(extra, invoker);
+				new LinuxPackageManager(debugRunner.HostSettings, AppHost.ActionRunner.Connections).ValidateLinuxPackages(extra, invoker);
 			}
 
 			// Lookup order is the user path first, then cmake on PATH, then
@@ -292,7 +292,7 @@ class CMakeProjectProvider : IBuildConfiguration
 						throw new Exception("Cannot detect CMake location. Please specify it via CMake settings.");
 				}
 			}
-			else if (toolchainInfo != null && toolchainInfo.Family == ToolchainInfo.FamilyType.Linux)
+			else if (toolchainInfo != null && toolchainInfo.Host == PathMode2.LinuxSubsystem)
 			{
 				source = invoker.InvokeGUIAction(new ResultCallback2<string>(BrowseForCMake));
 				_global.UserCMakePath = "$(DRAVIDOR_CMAKE_PATH)";
@@ -304,7 +304,7 @@ class CMakeProjectProvider : IBuildConfiguration
 
 		private string BrowseForCMake()
 		{
-			return CcacheOptions.Locate(_cmakeOnlySourceImport ? CcacheOptions.ToolKind.SourceOnly : CcacheOptions.ToolKind.Default, CcacheOptions.LocateMode.Browse);
+			return CcacheOptions.GetCMakePath(_cmakeOnlySourceImport ? CcacheOptions.CMakeLocatorFlag.Dedicated : CcacheOptions.CMakeLocatorFlag.None, CcacheOptions.LocateMode.Browse);
 		}
 	}
 

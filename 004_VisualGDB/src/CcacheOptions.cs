@@ -13,11 +13,20 @@ public static class CcacheOptions
 		Prompt,
 		ThrowIfMissing,
 		DownloadAutomatically,
+		/// <summary>
+		/// A missing tool is browsed for by the user.
+		/// </summary>
+		Browse,
 	}
 
 	public enum CMakeLocatorFlag
 	{
 		None,
+		/// <summary>
+		/// The CMake that the CMake project subsystem uses (a project whose sources only CMake
+		/// describes).
+		/// </summary>
+		Dedicated,
 	}
 
 	/// <summary>

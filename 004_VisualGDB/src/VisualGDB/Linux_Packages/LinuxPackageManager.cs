@@ -44,6 +44,20 @@ namespace VisualGDB.Linux_Packages
 		}
 
 		/// <summary>
+		/// Checks that the packages are installed; when some are not, asks the user (on the GUI
+		/// thread) whether to install them, and installs them if so.
+		/// </summary>
+		public void ValidateLinuxPackages(TestableLinuxPackage[] packages, IGuiThreadInvoker invoker)
+		{
+			var missing = packages.Where(p => p != null && !IsInstalled(p, out _)).ToArray();
+			if (missing.Length == 0)
+				return;
+			string question = "The following packages are missing on " + (_Host?.HostName ?? "the build machine") + ":\n" + string.Join("\n", missing.Select(p => p.ToString())) + "\nDo you want to install them now?";
+			if (invoker.InvokeGUIAction(() => Dialogs2.AskYesNo(question)))
+				Install(missing, null);
+		}
+
+		/// <summary>
 		/// Installs the packages with the first package manager that the machine has; throws with
 		/// the package manager's output when it fails.
 		/// </summary>
