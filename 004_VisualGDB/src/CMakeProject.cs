@@ -29,6 +29,8 @@ using ColoredTextBlock = LanguageServiceInterfaces.ColoredTextBlock;
 using CodeModelEntry = Dravidor.ProjectSystems.CodeModel.Reconstructed.CodeModelEntry;
 using DocumentPath = ZalmeZa.Documents.DocumentPath;
 using CFLAGSFilters = CppProjectEngine.Settings.CFLAGSFilters;
+using ITopSourceBarModel = CppProjectEngine.Interfaces.ITopSourceBarModel;
+using RawGCCSpecs = CppProjectEngine.Reconstructed.RawGCCSpecs;
 
 internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, cy2, ut, z9, ITargetMatcher<ProjectModel2.ProjectTarget>, IAdvancedProjectWithHeaderDiscoverySupport, CppProjectEngine.Interfaces.IBuildSettingsAccesor, b2, ma2, yu
 {
@@ -710,6 +712,55 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
     }
 
     protected virtual void OnBeforeBuild(CMakeConfiguration b, BuildEnvironment2 a) { }
+
+    /// <summary>
+    /// The directories of the toolchain that builds the configuration: the base takes the
+    /// context's toolchain directory (a kind of project that knows the compiler CMake chose
+    /// returns that compiler's toolchain root).
+    /// </summary>
+    public virtual string[] GetToolchainDirectories(ProjectConfiguration configuration)
+    {
+        var directory = configuration?.Toolchain?.ToolchainDirectory;
+        return directory == null ? new string[0] : new[] { directory };
+    }
+
+    /// <summary>
+    /// The compiler's built-in settings for the configuration, read with the given flags: the base
+    /// asks the configuration's project subsystem; a kind of project that locates the compiler
+    /// itself (forceCPP: the C++ driver) probes that one.
+    /// </summary>
+    public virtual RawGCCSpecs GetCompilerSpecs(ProjectConfiguration configuration, ConfigureOptions options, bool forceCPP)
+        => configuration.BuildSubsystem?.ReadGccSpecs(options);
+
+    /// <summary>
+    /// Lets a kind of project change how the headers of a target are looked for (the mode and the
+    /// directories searched; directory: the target's source directory); the base keeps what the
+    /// settings give.
+    /// </summary>
+    protected virtual void OnHeaderDiscoveryTarget(ProjectModel2.ProjectTarget target, string directory, ref CMakeBuildSubsystemSettings.TargetHeaderDiscoveryMode mode, ref string[] directories) { }
+
+    /// <summary>
+    /// The kinds of new file that Add->New Item offers on a node of the project (node: the target
+    /// or folder it is run on): the base offers the source and header files of a target; a kind
+    /// of project adds its own.
+    /// </summary>
+    public virtual void AddNewItemSources(object node, List<AddNewProjectItemWindow.Item> items)
+    {
+        if (node is ProjectModel2.ProjectTarget target)
+            CollectNewItemTemplates(target, items);
+    }
+
+    /// <summary>
+    /// The bar shown above the project's source files for the code model just received; the base
+    /// shows none (a kind of project offers a fix it recognizes in the targets).
+    /// </summary>
+    protected virtual ITopSourceBarModel CreateTopSourceBarModel(ProjectModel2 ParsedData) => null;
+
+    /// <summary>
+    /// The filter that a kind of project puts on the build messages of the configuration whose
+    /// context was just made (environment: the configure log); the base puts none.
+    /// </summary>
+    protected virtual Func<BuildOptions, bool> CreateBuildMessageFilter(PathSegments segments, BuildEnvironment2 environment) => null;
 
     public void Reconfigure(ReloadMode b = ReloadMode.ReloadModeDefault, int a = 0)
     {
@@ -1839,6 +1890,8 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                         foreach (var r in settings.ResourceDirectories.EnsureNotNull())
                             discoverySpecs.Add(new RegexHeaderDiscovery(b, r, target));
                     }
+
+                    OnHeaderDiscoveryTarget(target, target.SourceDirectory, ref headerDiscoveryMode, ref wellKnownIncludeDirectories);
 
                     // Automatic discovery runs only for explicit modes; None and an unresolved
                     // AsGlobalSettings add nothing, while resource-directory regexes still apply.
