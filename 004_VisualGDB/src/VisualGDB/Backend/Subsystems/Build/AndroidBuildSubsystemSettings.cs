@@ -18,5 +18,23 @@ namespace VisualGDB.Backend.Subsystems.Build
 		/// Builds only the native (JNI) code; the Java part and the APK are left to another build.
 		/// </summary>
 		public bool JNIOnlyBuild;
+		/// <summary>
+		/// The user's commands that run before the build, after the native build, after the build and
+		/// after a clean.
+		/// </summary>
+		public VisualGDBProjectHelpers.AndroidCustomActions CustomActions;
+		/// <summary>
+		/// The keystore that signs a release APK (with the project's variables); empty leaves it
+		/// unsigned.
+		/// </summary>
+		public string KeystorePath;
+		/// <summary>
+		/// Appended to each Ant run after the target (with the project's variables).
+		/// </summary>
+		public string AdditionalANTArguments;
+		/// <summary>
+		/// Whether a clean also removes the Ant files of the project.
+		/// </summary>
+		public bool DeleteANTFilesOnClean;
 	}
 }
