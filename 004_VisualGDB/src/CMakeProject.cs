@@ -1381,7 +1381,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                 {
                     AppHost.BeginInvoke(() =>
                     {
-                        DialogService.i(ex);
+                        Dialogs2.ShowError(ex);
                         if (!(ex is OperationCanceledException))
                             AppHost.ShowDialog(new DebuggingFailedWindow(ex, runner?.r));
                     });
