@@ -991,7 +991,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         if (ProjectSettings.Build is BuildSubsystemSettingsWithToolchain w)
             if (w.Toolchain != null && w.ToolchainID.ID == null)
             {
-                w.ToolchainID = AppHost.FrameworkCatalog.Toolchains.x(ctx.BuildHost, w.Toolchain, ctx.o1);
+                w.ToolchainID = AppHost.FrameworkCatalog.Toolchains.x(ctx.BuildHost, w.Toolchain, ctx.ToolchainType);
                 n();
                 ctx = new PathSegments(ProjectSettings, AppHost.ActionRunner.Connections, null, PathSegments.ContextKind.Configuration, ContextFlags.Default, a);
             }
