@@ -778,7 +778,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             RefreshProjectContext(jd);
             w1(m_Context, u1);
 
-            m_WorkDirectory = ((fb1)m_Context)?.h;
+            m_WorkDirectory = ((ProjectContext4)m_Context)?.BuildIntermediateDir;
             Directory.CreateDirectory(m_WorkDirectory);
             var ffa = new GenerationOptions(ProjectItemSettings.RedundantTargetMode, ProjectItemSettings.SortTargetsByName);
             var cz = new CMakeReplyLoader(m_WorkDirectory, ffa, m_Context, Diagnostics2.Log, VisualGDB.Backend.RegularExpressionCollection.Instance.BuildMessages.CMake);
