@@ -1372,9 +1372,9 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                 {
                     using (runner = new rj(ProjectSettings, AppHost.ActionRunner.Connections, flo, null, true))
                     {
-                        var waiter = new kh();
-                        runner.r.g = waiter;
-                        runner.a(waiter);
+                        var waiter = new ProgrammingLogCollector();
+                        runner.GDB.OutputStreamListener = waiter;
+                        runner.ExecuteProgramming(waiter);
                     }
                 }
                 catch (Exception ex)
@@ -1383,7 +1383,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                     {
                         Dialogs2.ShowError(ex);
                         if (!(ex is OperationCanceledException))
-                            AppHost.ShowDialog(new DebuggingFailedWindow(ex, runner?.r));
+                            AppHost.ShowDialog(new DebuggingFailedWindow(ex, runner?.GDB));
                     });
                 }
             }).Start();
