@@ -778,7 +778,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             RefreshProjectContext(jd);
             w1(m_Context, u1);
 
-            m_WorkDirectory = ((fb1)m_Context)?.h;
+            m_WorkDirectory = ((ProjectContext4)m_Context)?.BuildIntermediateDir;
             Directory.CreateDirectory(m_WorkDirectory);
             var ffa = new GenerationOptions(ProjectItemSettings.RedundantTargetMode, ProjectItemSettings.SortTargetsByName);
             var cz = new CMakeReplyLoader(m_WorkDirectory, ffa, m_Context, Diagnostics2.Log, VisualGDB.Backend.RegularExpressionCollection.Instance.BuildMessages.CMake);
@@ -991,7 +991,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         if (ProjectSettings.Build is BuildSubsystemSettingsWithToolchain w)
             if (w.Toolchain != null && w.ToolchainID.ID == null)
             {
-                w.ToolchainID = CommandRunner.h3.t.x(ctx.BuildHost, w.Toolchain, ctx.o1);
+                w.ToolchainID = AppHost.FrameworkCatalog.Toolchains.x(ctx.BuildHost, w.Toolchain, ctx.ToolchainType);
                 n();
                 ctx = new PathSegments(ProjectSettings, AppHost.ActionRunner.Connections, null, PathSegments.ContextKind.Configuration, ContextFlags.Default, a);
             }
@@ -1372,18 +1372,18 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                 {
                     using (runner = new rj(ProjectSettings, AppHost.ActionRunner.Connections, flo, null, true))
                     {
-                        var waiter = new kh();
-                        runner.r.g = waiter;
-                        runner.a(waiter);
+                        var waiter = new ProgrammingLogCollector();
+                        runner.GDB.OutputStreamListener = waiter;
+                        runner.ExecuteProgramming(waiter);
                     }
                 }
                 catch (Exception ex)
                 {
                     AppHost.BeginInvoke(() =>
                     {
-                        DialogService.i(ex);
+                        Dialogs2.ShowError(ex);
                         if (!(ex is OperationCanceledException))
-                            AppHost.ShowDialog(new DebuggingFailedWindow(ex, runner?.r));
+                            AppHost.ShowDialog(new DebuggingFailedWindow(ex, runner?.GDB));
                     });
                 }
             }).Start();
