@@ -12,7 +12,7 @@ using ZalmeZa.Commands;
 /// archiver, its sysroot and flags and, for a project with unit tests, the test framework's
 /// include directories and macros.
 /// </summary>
-internal static class CMakeConfigurationFactory
+internal static partial class CMakeConfigurationFactory
 {
 	/// <summary>
 	/// The toolchain file kept with the project: one a configuration where the IDE keeps the

@@ -142,16 +142,16 @@ class CMakeProjectProvider : IBuildConfiguration
 		if (cflags != null || cxxflags != null || testFramework?.Configuration != null || writer != null)
 			try
 			{
-				var file = new CMakeFile(cmakePath, null);
+				var file = new CMakeScriptReader(cmakePath, null);
 				if (config != null)
 				{
 					string cfg = isDebug ? "DEBUG" : "RELEASE";
-					file.WriteToolFlagsFromCMake(null, cfg, new CMakeFile.ToolFlags { CFLAGS = cflags, CXXFLAGS = cxxflags }, null, null);
+					file.ApplyOverrides(null, cfg, new CMakeScriptReader.ConfigFlags { CFLAGS = cflags, CXXFLAGS = cxxflags }, null, null);
 				}
 
 				if (writer != null)
 				{
-					var mainTarget = file.FindMainTarget(null);
+					var mainTarget = file.FindTarget(null);
 					if (mainTarget != null)
 					{
 						// Only source files and Qt .ui files are listed in the main target.
@@ -168,7 +168,7 @@ class CMakeProjectProvider : IBuildConfiguration
 					if (writer != null)
 						file.DisableDefaultFlags();
 					else
-						file.UpdateObjectDefinitions(testFramework, (x, y, z) => GetModifiedTestFWSources(x, y, z, remoteHost));
+						file.SetPathRewriter(testFramework, (x, y, z) => GetModifiedTestFWSources(x, y, z, remoteHost));
 				}
 
 				file.Save(true);

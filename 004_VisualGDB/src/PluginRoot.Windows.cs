@@ -325,7 +325,7 @@ public class MinGwProjectWizard : ProjectWizardBase2
 		}
 		else if (state.NewProjectTemplate.BuildSystem == ExternalBuildSystemType.CMake)
 		{
-			return CMakeConfigurationFactory.CreateFileBuilder(context, state.VSProjectDirectory, projectFileName, state.MakefileTargetType, state.ExtraFlags, state.EffectiveNinjaPath, CMakeConfigurationFactory.CMakeGeneratorKind.DontOverride);
+			return CMakeConfigurationFactory.CreateProject(context, state.VSProjectDirectory, projectFileName, state.MakefileTargetType, state.ExtraFlags, state.EffectiveNinjaPath, CMakeConfigurationFactory.CMakeGeneratorKind.DontOverride);
 		}
 		else
 			return null;

@@ -202,6 +202,43 @@ namespace VisualGDB.Backend.Subsystems.Build.CMake
 			}
 		}
 
+		static readonly string[] TargetKeywords = { "WIN32", "MACOSX_BUNDLE", "EXCLUDE_FROM_ALL", "STATIC", "SHARED", "MODULE", "OBJECT" };
+
+		/// <summary>
+		/// Makes the given files the target's sources, after its name and keywords (STATIC,
+		/// EXCLUDE_FROM_ALL, ...); a file under the script's directory is written relative to it.
+		/// </summary>
+		public void UpdateSourceFiles(Target target, List<string> sources)
+		{
+			var tg = FindTarget(target.Name);
+			string dir = Path.GetDirectoryName(Path.GetFullPath(_FileName)).Replace('\\', '/').TrimEnd('/') + "/";
+			var args = new List<string> { tg.Name };
+			args.AddRange(tg.Command.Arguments.Skip(1).Select(a => a.Text).Where(a => TargetKeywords.Contains(a)));
+			foreach (var src in sources)
+			{
+				string path = src.Replace('\\', '/');
+				if (path.StartsWith(dir, StringComparison.InvariantCultureIgnoreCase))
+					path = path.Substring(dir.Length);
+				args.Add(path);
+			}
+			ReplaceOrAdd(tg.Command, tg.Command.Name, args);
+		}
+
+		/// <summary>
+		/// Gives the target's C and C++ files the given flags (the language standard) through
+		/// target_compile_options; the target's other options stay, an earlier -std= flag goes.
+		/// </summary>
+		public void WriteTargetSettings(Target target, string cflags, string cxxflags)
+		{
+			var existing = Commands("target_compile_options").FirstOrDefault(c => c.Arguments.Count > 0 && c.Arguments[0].Text == target.Name);
+			var options = existing?.Arguments.Skip(1).Select(a => a.Text).Where(a => a != "PRIVATE" && !a.Contains("-std=")).ToList() ?? new List<string>();
+			if (cflags != null)
+				options.Add("$<$<COMPILE_LANGUAGE:C>:" + cflags + ">");
+			if (cxxflags != null)
+				options.Add("$<$<COMPILE_LANGUAGE:CXX>:" + cxxflags + ">");
+			ReplaceCommand("target_compile_options", target.Name, options.Count == 0 ? null : new[] { "PRIVATE" }.Concat(options));
+		}
+
 		/// <summary>
 		/// On Save, the include directories are passed through the rewriter with the script's
 		/// variables and the test framework.
@@ -277,9 +314,10 @@ namespace VisualGDB.Backend.Subsystems.Build.CMake
 			}
 			else
 			{
-				// New statements go before the first target, so targets see them.
+				// New statements go before the first target, so targets see them; a target's own
+				// settings go after it.
 				var firstTarget = GetTargets().FirstOrDefault();
-				int at = name == "target_link_libraries" || firstTarget == null ? _Lines.Count : firstTarget.Command.StartLine;
+				int at = name.StartsWith("target_") || firstTarget == null ? _Lines.Count : firstTarget.Command.StartLine;
 				if (at == _Lines.Count && _Lines.Count > 0 && _Lines[_Lines.Count - 1] == "")
 					at--;
 				_Lines.InsertRange(at, writer.GetLines());
