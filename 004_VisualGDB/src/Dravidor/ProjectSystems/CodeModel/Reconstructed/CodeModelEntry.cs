@@ -8,7 +8,7 @@ namespace Dravidor.ProjectSystems.CodeModel.Reconstructed
 	/// An entry of a project's code model: what the code-sense engine must know to parse its
 	/// sources (the preprocessor macros among it).
 	/// </summary>
-	public class CodeModelEntry
+	public partial class CodeModelEntry
 	{
 		/// <summary>
 		/// The flags that code sense takes over from a compiler command line; null keeps every
