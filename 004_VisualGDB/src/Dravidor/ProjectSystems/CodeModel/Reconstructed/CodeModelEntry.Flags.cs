@@ -175,13 +175,25 @@ namespace Dravidor.ProjectSystems.CodeModel.Reconstructed
 
 			/// <summary>
 			/// The file's flags that the defaults do not have, in their order: what a per-file
-			/// configuration adds on top of the defaults (no set where it adds nothing).
+			/// configuration adds on top of the defaults (no set where it adds nothing). A path
+			/// option written as two arguments ("-I", "inc") is compared and kept as one.
 			/// </summary>
 			public CompilerFlagsForCodeSense GetText(CompilerFlagChunkForCodeSense defaults)
 			{
-				var known = new HashSet<string>(defaults?.Flags ?? new string[0]);
-				var extra = Flags.Flags.Where(f => !known.Contains(f)).ToArray();
+				var known = new HashSet<string>(Units(defaults?.Flags ?? new string[0]).Select(u => string.Join("\n", u)));
+				var extra = Units(Flags.Flags).Where(u => !known.Contains(string.Join("\n", u))).SelectMany(u => u).ToArray();
 				return extra.Length == 0 ? new CompilerFlagsForCodeSense() : new CompilerFlagsForCodeSense(new CompilerFlagChunkForCodeSense(extra));
+			}
+
+			static IEnumerable<string[]> Units(string[] flags)
+			{
+				for (int i = 0; i < flags.Length; i++)
+				{
+					if (PathOptions.Contains(flags[i]) && i + 1 < flags.Length)
+						yield return new[] { flags[i], flags[++i] };
+					else
+						yield return new[] { flags[i] };
+				}
 			}
 		}
 	}
