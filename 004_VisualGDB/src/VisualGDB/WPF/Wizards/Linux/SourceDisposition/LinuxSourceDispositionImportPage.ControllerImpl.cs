@@ -10,7 +10,6 @@ using System.Linq;
 using VisualGDB.Wizard;
 using VisualGDB.Wizard.Linux;
 using VisualGDBProjectHelpers;
-using WslHelper = AppHost.ActionRunner.WslHelper;
 
 namespace VisualGDB.WPF.Wizards.Linux.SourceDisposition
 {
@@ -22,6 +21,7 @@ namespace VisualGDB.WPF.Wizards.Linux.SourceDisposition
 		/// </summary>
 		public class ControllerImpl : LinuxSourceDispositionPageControllerBase
 		{
+			static RemoteHostServices WslHelper => AppHost.ActionRunner.Remote;
 			bool _DeleteDisappearedFiles;
 			public ControllerImpl(System.Windows.UIElement control, bool deleteDisappearedFiles=false)
 				: base(control, "Source code access")
