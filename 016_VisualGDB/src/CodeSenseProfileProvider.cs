@@ -274,7 +274,7 @@ public partial class CodeSenseProfileProvider
         private readonly object vsProject;
         private IBuildSettingsAccesor buildSettingsAccessor;
         private bool fixDatabaseLoaded;
-        private e51.f fixDatabase;
+        private FrameworkFixProvider.FrameworkFixDatabase fixDatabase;
 
         public ProjectSettingsAccessor(ProjectSettingsFileInfo settingsFile, object vsProject)
         {
@@ -395,7 +395,7 @@ public partial class CodeSenseProfileProvider
             try
             {
                 fa1 database = ((ProjectSettingsBase)this.context)?.c<fa1>();
-                this.fixDatabase = e51.f.f(database, (ProjectSettingsBase)this.context);
+                this.fixDatabase = FrameworkFixProvider.FrameworkFixDatabase.TryLoad(database, (ProjectSettingsBase)this.context);
             }
             catch (Exception ex)
             {
@@ -414,7 +414,7 @@ public partial class CodeSenseProfileProvider
             {
                 return null;
             }
-            HashSet<e51.e> entries = new HashSet<e51.e>();
+            HashSet<FrameworkFixProvider.FragmentReference> entries = new HashSet<FrameworkFixProvider.FragmentReference>();
             // The loop runs backwards so that RemoveAt does not shift entries still to be visited.
             // Matched directories are removed from the caller's list.
             for (int i = directories.Count - 1; i >= 0; i--)
@@ -422,9 +422,9 @@ public partial class CodeSenseProfileProvider
                 ConfigurationFixDatabase.ObjectEntry entry;
                 // The lookup key is the full path, so relative inputs resolve against the
                 // process's current directory.
-                if (this.fixDatabase.j.TryGetValue(Path.GetFullPath(directories[i]), out entry))
+                if (this.fixDatabase.IncludeDirectoriesByName.TryGetValue(Path.GetFullPath(directories[i]), out entry))
                 {
-                    entries.Add(new e51.e(entry));
+                    entries.Add(new FrameworkFixProvider.FragmentReference(entry));
                     directories.RemoveAt(i);
                 }
             }
@@ -432,7 +432,7 @@ public partial class CodeSenseProfileProvider
             {
                 return null;
             }
-            e51.c[] actions = this.fixDatabase.k(entries);
+            FrameworkFixProvider.FrameworkFix[] actions = this.fixDatabase.GetFixes(entries);
             ConfigurationChange[] changes;
             if (actions == null)
             {
@@ -440,7 +440,7 @@ public partial class CodeSenseProfileProvider
             }
             else
             {
-                changes = DataExtensions.ArraySelect<e51.c, ConfigurationChange>(actions, action => new ConfigurationChange(action));
+                changes = DataExtensions.ArraySelect<FrameworkFixProvider.FrameworkFix, ConfigurationChange>(actions, action => new ConfigurationChange(action));
             }
             return changes;
         }
@@ -479,7 +479,7 @@ public partial class CodeSenseProfileProvider
             HashSet<string> projectHeaders = null;
             // A failed or missing fix database gives an empty array, so only the known-header
             // fixes are returned.
-            ConfigurationFixDatabase.ConfigurationFileEntry[] fileEntries = this.fixDatabase?.g?.ConfigurationFileEntries ?? new ConfigurationFixDatabase.ConfigurationFileEntry[0];
+            ConfigurationFixDatabase.ConfigurationFileEntry[] fileEntries = this.fixDatabase?.Database?.ConfigurationFileEntries ?? new ConfigurationFixDatabase.ConfigurationFileEntry[0];
             foreach (ConfigurationFixDatabase.ConfigurationFileEntry entry in fileEntries)
             {
                 string[] providedSymbols = entry.ProvidedSymbols;
@@ -565,7 +565,7 @@ public partial class CodeSenseProfileProvider
 
         private partial class ConfigurationChange : SuggestedConfigurationChange
         {
-            public readonly e51.c FixAction;
+            public readonly FrameworkFixProvider.FrameworkFix FixAction;
 
             /// <summary>
             /// Two changes match when their fix action keys are equal, regardless of whether they
