@@ -164,6 +164,7 @@ public class MethodTipBase
 
 	public DelimiterOptions GetDeclarationSource()
 	{
-		return BracketKind == BracketType.Angle ? new DelimiterOptions { b = '<', c = '>' } : new DelimiterOptions { b = '(', c = ')' };
+		var position = new SourceCoordinates(OpenBracket.Line, OpenBracket.Offset);
+		return BracketKind == BracketType.Angle ? new DelimiterOptions { b = '<', c = '>', Position = position } : new DelimiterOptions { b = '(', c = ')', Position = position };
 	}
 }

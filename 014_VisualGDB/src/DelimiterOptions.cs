@@ -5,4 +5,8 @@ public struct DelimiterOptions
 {
 	public char b;	//Open bracket
 	public char c;	//Close bracket
+	/// <summary>
+	/// Where the call's bracket opens: the place of the call that its signature tip belongs to.
+	/// </summary>
+	public ZalmeZa.Editor.Coordinates.SourceCoordinates Position;
 }

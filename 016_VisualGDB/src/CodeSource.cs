@@ -600,11 +600,11 @@ internal class CodeSource : Source, GalleRio.IUniversalSmartTagBackendClient
             // already showing.
             if (a.Timestamp == base.ChangeCount && methodData != null)
             {
-                if (a.Scope.GetMethods(a.Line, a.Col, null) is MethodCollection methods)
+                if (a.Scope.GetMethods(a.Line, a.Col, null) is MethodOverloadList methods)
                 {
                     if (methods.GetCount() > 0)
                     {
-                        methodData.Refresh(a.View, methods, methods.e, TextLinesExtensions.ToTextSpan(methods.b.c));
+                        methodData.Refresh(a.View, methods, methods.ContextId, TextLinesExtensions.ToTextSpan(methods.options.Position));
                         return;
                     }
                 }
