@@ -362,7 +362,7 @@ partial class MbedBuildSystem : ProjectBuildBase
 			f => new CodeModel2.ItemTreeNode
 			{
 				IsLibrary = true,
-				Source = new LibrarySource(folder.GetEntry(f.Name).ToFolder()) { BuildFilePath = f.IsFile ? f.FilePath : null },
+				Source = new LibrarySource(folder.GetEntry(f.Name).ToFolder()) { ReferenceFile = f.IsFile ? f.FilePath : null },
 				Location = folder.GetEntry(f.FilePath)
 			},
 			StringComparer.InvariantCultureIgnoreCase);
@@ -431,7 +431,7 @@ partial class MbedBuildSystem : ProjectBuildBase
 				// Shared flag sets are parsed once per node. Unshared ones are parsed for every
 				// input.
 				var processedFlagSets = new HashSet<CodeModel2.HeaderEntry>();
-				var baseFolder = kv.Value?.Source?.Folder ?? folder;
+				var baseFolder = (kv.Value?.Source as LibrarySourceBase)?.BaseFolder ?? folder;
 
 				foreach (var input in kv.Value.Inputs)
 				{

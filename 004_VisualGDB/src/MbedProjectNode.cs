@@ -20,7 +20,7 @@ partial class MbedProjectNode : ComponentModelBase
 	{
 		RequireConfigured();
 
-		var rootDir = (target.Node?.Source as LibrarySourceBase)?.RootDirectory ?? throw new Exception("Unknown root source directory for target");
+		var rootDir = (target.Node?.Source as LibrarySourceBase)?.BaseFolder ?? throw new Exception("Unknown root source directory for target");
 		string checkoutDir = GetProjectItemPath(target);
 
 		List<ComponentEntry> checkedOut = new List<ComponentEntry>(), outsideCheckedOut = new List<ComponentEntry>(), mbedIgnored = new List<ComponentEntry>();
@@ -226,12 +226,12 @@ partial class MbedProjectNode : ComponentModelBase
 					// from the tree before mbed has finished.
 					data.LibrariesToRemove = m_LibrariesToRemove.ToArray();
 
-					if (data.TestTargets != null)
+					if (data.TestCases != null)
 					{
-						for (int i = 0; i < data.TestTargets.Count; i++)
+						for (int i = 0; i < data.TestCases.Count; i++)
 						{
-							if (m_DeletedTests.Contains(data.TestTargets[i].Folder.Name ?? ""))
-								data.TestTargets.RemoveAt(i--);
+							if (m_DeletedTests.Contains(data.TestCases[i].TestCase.Name ?? ""))
+								data.TestCases.RemoveAt(i--);
 						}
 					}
 				}

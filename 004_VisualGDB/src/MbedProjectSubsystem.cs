@@ -354,12 +354,12 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 				var tests = new List<BuiltTestBinary>();
 				foreach (var node in (((ProjectAnalysisResult)path).CodeModel?.Targets?.Values).EnsureNotNull())
 				{
-					if (node.ger is LibrarySourceBase lib && lib.a != null)
+					if (node.Source is LibrarySourceBase lib && lib.TestCases != null)
 					{
-						foreach (ProjectEntry3 entry in lib.a)
+						foreach (ProjectEntry3 entry in lib.TestCases)
 						{
-							if (entry.c != null)
-								tests.Add(new BuiltTestBinary { FullPath = entry.c.FullPath, SourceDirectory = entry.b.FullPath });
+							if (entry.Node != null)
+								tests.Add(new BuiltTestBinary { FullPath = entry.Node.FullPath, SourceDirectory = entry.TestCase.FullPath });
 						}
 					}
 				}

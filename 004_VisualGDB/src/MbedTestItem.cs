@@ -69,7 +69,7 @@ internal class MbedTestItem : SourceItemNode, EditableNode
                 ProjectEntry3 entry = file.b;
                 if (entry == null)
                     return null;
-                return entry.b.Name;
+                return entry.TestCase.Name;
             }
         }
     }
