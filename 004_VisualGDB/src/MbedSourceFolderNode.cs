@@ -19,7 +19,7 @@ class MbedSourceFolderNode : SourceItemNode
 	{
 		get
 		{
-			return Target?.TreeNode?.Payload as LibraryBuildData;
+			return Target?.Node?.Source as LibraryBuildData;
 		}
 	}
 
@@ -89,7 +89,7 @@ class MbedSourceFolderNode : SourceItemNode
 					case ProjectTreeCommand.CloneTarget:
 						// Cloning is enabled only for targets that have a name, because
 						// CloneMbedTarget needs it.
-						return m_Target?.TargetName != null;
+						return m_Target?.TargetDirectory != null;
 					case ProjectTreeCommand.ManagePlatforms:
 						// Platform management is always available from this node.
 						return true;
@@ -106,7 +106,7 @@ class MbedSourceFolderNode : SourceItemNode
 				switch (id)
 				{
 					case ProjectTreeCommand.CloneTarget:
-						m_Subsystem.CloneMbedTarget(m_Target.TargetName, m_Target.TargetPath);
+						m_Subsystem.CloneMbedTarget(m_Target.TargetDirectory, m_Target.ProjectDirectory);
 						return;
 					case ProjectTreeCommand.ManagePlatforms:
 						m_Subsystem.CodeModel.ManageMbedPlatforms();
@@ -132,7 +132,7 @@ class MbedSourceFolderNode : SourceItemNode
 		{
 			get
 			{
-				return ((MbedSourceFolderNode)owner).Target?.Location?.Directory;
+				return ((MbedSourceFolderNode)owner).Target?.TargetDirectory;
 			}
 		}
 
