@@ -11,7 +11,7 @@ class MbedLibraryNode : SourceItemNode, EditableNode
 		{
 			// If the item is not an MbedLibraryItem, the cast yields null and accessing TreeNode
 			// throws NullReferenceException.
-			return (base.SourceItem as MbedLibraryItem).TreeNode?.Payload as LibrarySource;
+			return (base.SourceItem as MbedLibraryItem).Node?.Source as LibrarySource;
 		}
 	}
 
@@ -126,7 +126,7 @@ class MbedLibraryNode : SourceItemNode, EditableNode
 			{
 				// A payload that is not a LibrarySource raises an error instead of passing null
 				// on.
-				m_Subsystem.CodeModel.UpdateLibraryVersion(m_Item.TreeNode.Payload as LibrarySource ?? throw new Exception("Invalid mbed library"));
+				m_Subsystem.CodeModel.UpdateLibraryVersion(m_Item.Node.Source as LibrarySource ?? throw new Exception("Invalid mbed library"));
 				return;
 			}
 
