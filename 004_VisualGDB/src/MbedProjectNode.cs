@@ -404,14 +404,14 @@ partial class MbedProjectNode : ComponentModelBase
 
 	public void RemoveTest(ProjectFileNode test)
 	{
-		var dir = test?.Test.Folder.FullPath;
+		var dir = test?.Test.TestCase.FullPath;
 		if (dir == null || !Directory.Exists(dir))
 			throw new Exception("Unable to locate the test folder");
 
 		PackageInstaller.CleanupPackageFolder(dir);
 		// The folder name is recorded so the test stays hidden even if the next analysis still
 		// reports it.
-		m_DeletedTests.Add(test.Test.Folder.Name);
+		m_DeletedTests.Add(test.Test.TestCase.Name);
 
 		RequireEmbeddedConfigInstalled();
 		Subsystem.Reload(false, null);

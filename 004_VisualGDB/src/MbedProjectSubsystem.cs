@@ -107,8 +107,8 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 		var dir = ProjectLocation.Path;
 		// A file node with a known path uses that path as the base instead of the project
 		// directory.
-		if (c is ProjectFileNode f && f.b.b.FullPath != null)
-			dir = f.b.b.FullPath;
+		if (c is ProjectFileNode f && f.Test.TestCase.FullPath != null)
+			dir = f.Test.TestCase.FullPath;
 
 		if (string.IsNullOrEmpty(sSubPath))
 			return dir;

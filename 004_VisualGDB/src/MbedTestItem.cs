@@ -66,7 +66,7 @@ internal class MbedTestItem : SourceItemNode, EditableNode
                 ProjectFileNode file = _MbedItem.HasError;
                 if (file == null)
                     return null;
-                ProjectEntry3 entry = file.b;
+                ProjectEntry3 entry = file.Test;
                 if (entry == null)
                     return null;
                 return entry.TestCase.Name;
@@ -85,7 +85,7 @@ internal class MbedTestItem : SourceItemNode, EditableNode
             {
                 // With no entry for the file, this falls back to the default test case instead of
                 // throwing.
-                return _File.b?.b ?? default(MbedTestCase);
+                return _File.Test?.TestCase ?? default(MbedTestCase);
             }
         }
 
