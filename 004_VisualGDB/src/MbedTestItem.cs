@@ -18,8 +18,8 @@ internal class MbedTestItem : SourceItemNode, EditableNode
     public MbedTestItem(MbedProjectSubsystem project, ProjectFileNode file)
         : base(project, file, true, false)
     {
-        m_2 = dh2.ExternalProjectImageIndex.Test;
-        g_2 = new MbedTestCaseItem(project, file);
+        IconIndex = ExternalProjectImages.ExternalProjectImageIndex.Test;
+        Commands = new MbedTestCaseItem(project, file);
     }
 
     protected override IIdentifiable[] GetExtraNodes()
@@ -29,7 +29,7 @@ internal class MbedTestItem : SourceItemNode, EditableNode
 
     protected override object CreateBrowseObject()
     {
-        return new BrowseObjectImpl((MbedProjectSubsystem)dbs, this);
+        return new BrowseObjectImpl((MbedProjectSubsystem)project, this);
     }
 
     public override DeleteFlags GetSupportedDeleteFlags()
@@ -42,7 +42,7 @@ internal class MbedTestItem : SourceItemNode, EditableNode
     /// </summary>
     public override void Delete(bool force)
     {
-        ((MbedProjectNode)dbs.Matcher).RemoveTest(HasError);
+        ((MbedProjectNode)project.Matcher).RemoveTest(HasError);
     }
 
     public class BrowseObjectImpl : SourceItemNode.BrowseObject

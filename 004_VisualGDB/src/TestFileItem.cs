@@ -13,15 +13,15 @@ internal class TestFileItem : EmbeddedTreeNode
         // path with the excluded icon.
         if (info.c)
         {
-            m_2 = dh2.ExternalProjectImageIndex.Test;
-            j1 = info.d.Name + " (loading...)";
+            IconIndex = ExternalProjectImages.ExternalProjectImageIndex.Test;
+            ShortName = info.d.Name + " (loading...)";
         }
         else
         {
-            m_2 = dh2.ExternalProjectImageIndex.ExcludedTest;
-            j1 = PathUtil2.Canonicalize(info.d.FullPath);
+            IconIndex = ExternalProjectImages.ExternalProjectImageIndex.ExcludedTest;
+            ShortName = PathUtil2.Canonicalize(info.d.FullPath);
         }
-        g_2 = new TestFileItemState(project, info);
+        Commands = new TestFileItemState(project, info);
     }
 
     public override bool UpdateFilter(object item)
