@@ -20,7 +20,7 @@ partial class MbedProjectNode : ComponentModelBase
 	{
 		RequireConfigured();
 
-		var rootDir = (target.Node?.Source as LibrarySourceBase)?.RootDirectory ?? throw new Exception("Unknown root source directory for target");
+		var rootDir = (target.Node?.Source as LibrarySourceBase)?.BaseFolder ?? throw new Exception("Unknown root source directory for target");
 		string checkoutDir = GetProjectItemPath(target);
 
 		List<ComponentEntry> checkedOut = new List<ComponentEntry>(), outsideCheckedOut = new List<ComponentEntry>(), mbedIgnored = new List<ComponentEntry>();
@@ -226,12 +226,12 @@ partial class MbedProjectNode : ComponentModelBase
 					// from the tree before mbed has finished.
 					data.LibrariesToRemove = m_LibrariesToRemove.ToArray();
 
-					if (data.TestTargets != null)
+					if (data.TestCases != null)
 					{
-						for (int i = 0; i < data.TestTargets.Count; i++)
+						for (int i = 0; i < data.TestCases.Count; i++)
 						{
-							if (m_DeletedTests.Contains(data.TestTargets[i].Folder.Name ?? ""))
-								data.TestTargets.RemoveAt(i--);
+							if (m_DeletedTests.Contains(data.TestCases[i].TestCase.Name ?? ""))
+								data.TestCases.RemoveAt(i--);
 						}
 					}
 				}
@@ -404,14 +404,14 @@ partial class MbedProjectNode : ComponentModelBase
 
 	public void RemoveTest(ProjectFileNode test)
 	{
-		var dir = test?.Test.Folder.FullPath;
+		var dir = test?.Test.TestCase.FullPath;
 		if (dir == null || !Directory.Exists(dir))
 			throw new Exception("Unable to locate the test folder");
 
 		PackageInstaller.CleanupPackageFolder(dir);
 		// The folder name is recorded so the test stays hidden even if the next analysis still
 		// reports it.
-		m_DeletedTests.Add(test.Test.Folder.Name);
+		m_DeletedTests.Add(test.Test.TestCase.Name);
 
 		RequireEmbeddedConfigInstalled();
 		Subsystem.Reload(false, null);

@@ -107,8 +107,8 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 		var dir = ProjectLocation.Path;
 		// A file node with a known path uses that path as the base instead of the project
 		// directory.
-		if (c is ProjectFileNode f && f.b.b.FullPath != null)
-			dir = f.b.b.FullPath;
+		if (c is ProjectFileNode f && f.Test.TestCase.FullPath != null)
+			dir = f.Test.TestCase.FullPath;
 
 		if (string.IsNullOrEmpty(sSubPath))
 			return dir;
@@ -354,12 +354,12 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 				var tests = new List<BuiltTestBinary>();
 				foreach (var node in (((ProjectAnalysisResult)path).CodeModel?.Targets?.Values).EnsureNotNull())
 				{
-					if (node.ger is LibrarySourceBase lib && lib.a != null)
+					if (node.Source is LibrarySourceBase lib && lib.TestCases != null)
 					{
-						foreach (ProjectEntry3 entry in lib.a)
+						foreach (ProjectEntry3 entry in lib.TestCases)
 						{
-							if (entry.c != null)
-								tests.Add(new BuiltTestBinary { FullPath = entry.c.FullPath, SourceDirectory = entry.b.FullPath });
+							if (entry.Node != null)
+								tests.Add(new BuiltTestBinary { FullPath = entry.Node.FullPath, SourceDirectory = entry.TestCase.FullPath });
 						}
 					}
 				}

@@ -18,8 +18,8 @@ internal class MbedTestItem : SourceItemNode, EditableNode
     public MbedTestItem(MbedProjectSubsystem project, ProjectFileNode file)
         : base(project, file, true, false)
     {
-        m_2 = dh2.ExternalProjectImageIndex.Test;
-        g_2 = new MbedTestCaseItem(project, file);
+        IconIndex = ExternalProjectImages.ExternalProjectImageIndex.Test;
+        Commands = new MbedTestCaseItem(project, file);
     }
 
     protected override IIdentifiable[] GetExtraNodes()
@@ -29,7 +29,7 @@ internal class MbedTestItem : SourceItemNode, EditableNode
 
     protected override object CreateBrowseObject()
     {
-        return new BrowseObjectImpl((MbedProjectSubsystem)dbs, this);
+        return new BrowseObjectImpl((MbedProjectSubsystem)project, this);
     }
 
     public override DeleteFlags GetSupportedDeleteFlags()
@@ -42,7 +42,7 @@ internal class MbedTestItem : SourceItemNode, EditableNode
     /// </summary>
     public override void Delete(bool force)
     {
-        ((MbedProjectNode)dbs.Matcher).RemoveTest(HasError);
+        ((MbedProjectNode)project.Matcher).RemoveTest(HasError);
     }
 
     public class BrowseObjectImpl : SourceItemNode.BrowseObject
@@ -66,10 +66,10 @@ internal class MbedTestItem : SourceItemNode, EditableNode
                 ProjectFileNode file = _MbedItem.HasError;
                 if (file == null)
                     return null;
-                ProjectEntry3 entry = file.b;
+                ProjectEntry3 entry = file.Test;
                 if (entry == null)
                     return null;
-                return entry.b.Name;
+                return entry.TestCase.Name;
             }
         }
     }
@@ -85,7 +85,7 @@ internal class MbedTestItem : SourceItemNode, EditableNode
             {
                 // With no entry for the file, this falls back to the default test case instead of
                 // throwing.
-                return _File.b?.b ?? default(MbedTestCase);
+                return _File.Test?.TestCase ?? default(MbedTestCase);
             }
         }
 
