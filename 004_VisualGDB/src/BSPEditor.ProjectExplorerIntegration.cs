@@ -35,7 +35,7 @@ internal class BspProjectNode : FileItemBase, ITargetHolder<ProjectModel2.Projec
         ShortName = group.Alias;
 
         CMakeImageIndex? image = null;
-        if (group.Target.Data is FrameworkKinds.BspData bsp)
+        if (group.Target.State is FrameworkKinds.BspData bsp)
         {
             // The inactive suffix takes priority over the stand-alone suffix and the device-name
             // suffix.
@@ -109,7 +109,7 @@ internal class BspProjectNode : FileItemBase, ITargetHolder<ProjectModel2.Projec
                     case CommandId.UpdateVendorBsp:
                         // Only the first update task from the provider is run; having no
                         // translator or no task does nothing.
-                        BspTranslator translator = (_Node._Group.Target.Data as FrameworkKinds.BspData)?.Translator;
+                        BspTranslator translator = (_Node._Group.Target.State as FrameworkKinds.BspData)?.Translator;
                         if (translator != null)
                         {
                             var buildContext = project.CreateBuildContext(translator);
@@ -134,7 +134,7 @@ internal class BspProjectNode : FileItemBase, ITargetHolder<ProjectModel2.Projec
         {
             if (command is CommandId id)
             {
-                var data = _Node._Group.Target.Data;
+                var data = _Node._Group.Target.State;
                 switch (id)
                 {
                     case CommandId.RetargetBsp:
@@ -176,7 +176,7 @@ internal class BspProjectNode : FileItemBase, ITargetHolder<ProjectModel2.Projec
 
         public string Alias => _Item._Group.Alias;
 
-        private FrameworkKinds.BspData Extension => _Item._Group.Target?.Data as FrameworkKinds.BspData;
+        private FrameworkKinds.BspData Extension => _Item._Group.Target?.State as FrameworkKinds.BspData;
 
         public string ID => Extension?.Package?.BSP?.PackageID;
 

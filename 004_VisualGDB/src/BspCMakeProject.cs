@@ -172,7 +172,7 @@ internal class BspCMakeProject : CMakeProject
 		// dependency. Changing a resource then causes a rebuild.
 		List<string> deps = new List<string>();
 		foreach (pu t in Targets)
-			if (t.Target.n1 is FrameworkKinds.BspFramework framework)
+			if (t.Target.State is FrameworkKinds.BspFramework framework)
 				if (framework.a != null)
 					foreach (ResourceEntry resource in framework.a)
 						deps.Add(resource.b.k);
@@ -190,13 +190,13 @@ internal class BspCMakeProject : CMakeProject
 			if (o2?.Target?.r?.b != null)
 			{
 				ext.StartupTargetReference = new CMakeTargetReference(o2.Target);
-				if (o2.Target?.n1 is FrameworkKinds.CMakeProjectData project)
+				if (o2.Target?.State is FrameworkKinds.CMakeProjectData project)
 				{
 					ProjectModel2.ProjectTarget bspTarget = ((FrameworkKinds.BspFramework)project).b;
 					if (bspTarget != null)
 					{
 						ext.BSPReference = new CMakeTargetReference(bspTarget);
-						if (bspTarget.n1 is FrameworkKinds.BspData bsp)
+						if (bspTarget.State is FrameworkKinds.BspData bsp)
 							ext.Resolved = new ResolvedBSPParameters() { Device = bsp.j, Reference = bsp.c };
 					}
 					if (project.b != null)
@@ -207,7 +207,7 @@ internal class BspCMakeProject : CMakeProject
 
 		// The linker script comes from the LINKER_SCRIPT cache entry of a bsp_exe target. Empty
 		// values were already turned into null when the model was built.
-		if (o2?.Target?.n1 is FrameworkKinds.CMakeProjectData inst && !string.IsNullOrEmpty(inst.dux))
+		if (o2?.Target?.State is FrameworkKinds.CMakeProjectData inst && !string.IsNullOrEmpty(inst.dux))
 			ex.KnownLinkerScript = new LinkerScriptInfo(inst.dux, null);
 	}
 
@@ -237,7 +237,7 @@ internal class BspCMakeProject : CMakeProject
     {
 		// Coverage is a property of the BSP target that the startup target links to, not of the
 		// executable itself.
-		ProjectModel2.ProjectTarget p = (GetStartupTarget(true).Target?.n1 as FrameworkKinds.BspFramework)?.b;
+		ProjectModel2.ProjectTarget p = (GetStartupTarget(true).Target?.State as FrameworkKinds.BspFramework)?.b;
 		if (p == null)
 			throw new Exception("Failed to locate the BSP target for the startup target");
 
@@ -267,7 +267,7 @@ internal class BspCMakeProject : CMakeProject
 	/// </summary>
 	public override string GetSourceDisplayPath(ProjectModel2.ProjectTarget target, ComponentEntry source, bool flag = false)
 	{
-		if (target?.n1 is FrameworkKinds.BspData inst && inst.b)
+		if (target?.State is FrameworkKinds.BspData inst && inst.b)
 		{
 			string fullPath = System.IO.Path.GetFullPath(source.k);
 			string bspRoot = System.IO.Path.GetFullPath(inst.m);
@@ -340,15 +340,15 @@ internal class BspCMakeProject : CMakeProject
 							bspCache.ResolveBspInfo(dby?.m2?.k1, id, bsp, managedFrom, projectProfile);
 					        bsp.c = id;
                         }
-                        g.n1 = bsp;
+                        g.State = bsp;
                         break;
                     case "testfw":
 						FrameworkKinds.TestFrameworkData testFramework = new FrameworkKinds.TestFrameworkData() { a = KeyNameExtensions.ComposeKeySeparated(CMakeCache, name, "FRAMEWORK_ID") };
 						testFramework.d = AppHost.j4(testFramework.a, out testFramework.b);
-						g.n1 = testFramework;
+						g.State = testFramework;
 						break;
-                    case "bsp_exe": g.n1 = new FrameworkKinds.CMakeProjectData() { dux = KeyNameExtensions.ComposeKey(CMakeCache, name, "LINKER_SCRIPT")?.NullIfEmpty(), a = KeyNameExtensions.ComposeKey(CMakeCache, name, "EXPLICIT_LINKER_SCRIPT")?.NullIfEmpty() }; break;
-                    case "bsp_lib": g.n1 = new FrameworkKinds.d(); break;
+                    case "bsp_exe": g.State = new FrameworkKinds.CMakeProjectData() { dux = KeyNameExtensions.ComposeKey(CMakeCache, name, "LINKER_SCRIPT")?.NullIfEmpty(), a = KeyNameExtensions.ComposeKey(CMakeCache, name, "EXPLICIT_LINKER_SCRIPT")?.NullIfEmpty() }; break;
+                    case "bsp_lib": g.State = new FrameworkKinds.d(); break;
                     case "bsp_framework":
 						ProjectModel2.ProjectTarget frameworkTarget = g;
 						FrameworkKinds.FrameworkData framework = new FrameworkKinds.FrameworkData()
@@ -358,7 +358,7 @@ internal class BspCMakeProject : CMakeProject
 						};
 						EmbeddedFrameworkType? frameworkType = EnumNameLookup<EmbeddedFrameworkType>.Parse(KeyNameExtensions.ComposeKeySeparated(CMakeCache, name, "FRAMEWORK_TYPE"));
                         framework.c = frameworkType.GetValueOrDefault();
-						frameworkTarget.n1 = framework;
+						frameworkTarget.State = framework;
 						break;
                     case "standalone_framework":
 						ProjectModel2.ProjectTarget packageTarget = g;
@@ -366,20 +366,20 @@ internal class BspCMakeProject : CMakeProject
 						((FrameworkKinds.FrameworkData)package).a = KeyNameExtensions.ComposeKeySeparated(CMakeCache, name, "FRAMEWORK_ID");
 						package.b = KeyNameExtensions.ComposeKeySeparated(CMakeCache, name, "FRAMEWORK_CAPTION");
 						package.a = KeyNameExtensions.ComposeKeySeparated(CMakeCache, name, "FRAMEWORK_LOCATION");
-						packageTarget.n1 = package;
+						packageTarget.State = package;
 						break;
-                    case "auxiliary_exe_output": g.n1 = new FrameworkKinds.e(); break;
-                    case "resource_header": g.n1 = new FrameworkKinds.f(); break;
-                    case "resource_object": g.n1 = new FrameworkKinds.h(); break;
-                    case "embedded_target": g.n1 = new FrameworkKinds.ResourceOwnerData() { b = KeyNameExtensions.ComposeKeyPair(CMakeCache, name, "SOURCE_TARGET") }; break;
+                    case "auxiliary_exe_output": g.State = new FrameworkKinds.e(); break;
+                    case "resource_header": g.State = new FrameworkKinds.f(); break;
+                    case "resource_object": g.State = new FrameworkKinds.h(); break;
+                    case "embedded_target": g.State = new FrameworkKinds.ResourceOwnerData() { b = KeyNameExtensions.ComposeKeyPair(CMakeCache, name, "SOURCE_TARGET") }; break;
                 }
                 // Runs for every kind of BSP-based data, after the switch has set it.
-                if (g.n1 is FrameworkKinds.BspFramework pw8)
+                if (g.State is FrameworkKinds.BspFramework pw8)
 					pw8.c = KeyNameExtensions.ComposeKey(CMakeCache, name, "IS_DUMMY") == "1";
             }
             foreach (ProjectModel2.ProjectTarget h in targets)
             {
-                if (h.n1 is FrameworkKinds.BspFramework i)
+                if (h.State is FrameworkKinds.BspFramework i)
                 {
 					if (h?.r?.b != null)
 					{
@@ -387,13 +387,13 @@ internal class BspCMakeProject : CMakeProject
 						{
                             // A BSP reference becomes the target's BSP. Frameworks are also
                             // recorded on that BSP, so the BSP knows which frameworks use it.
-                            if (w.d?.n1 is FrameworkKinds.BspData referencedBsp)
+                            if (w.d?.State is FrameworkKinds.BspData referencedBsp)
 							{
                                 i.b = w.d;
                                 if (i is FrameworkKinds.FrameworkData)
                                     referencedBsp.f.Add(h);
                             }
-							else if (w.d?.n1 is FrameworkKinds.TestFrameworkData)
+							else if (w.d?.State is FrameworkKinds.TestFrameworkData)
 							{
                                 if (i is FrameworkKinds.CMakeProjectData inst)
                                     inst.b = w.d;
@@ -411,7 +411,7 @@ internal class BspCMakeProject : CMakeProject
                         FrameworkKinds.FrameworkData framework = i as FrameworkKinds.FrameworkData;
                         if (framework != null)
 						{
-							FrameworkKinds.BspData ii8 = i.b?.n1 as FrameworkKinds.BspData;
+							FrameworkKinds.BspData ii8 = i.b?.State as FrameworkKinds.BspData;
 							if (ii8 != null && framework.a != null)
 							{
                                 if (framework.c == EmbeddedFrameworkType.BSP)
@@ -441,7 +441,7 @@ internal class BspCMakeProject : CMakeProject
                             i.a = l_2.ToArray();
                     }
                 }
-                if (h.n1 is FrameworkKinds.ResourceOwnerData u && !string.IsNullOrEmpty(u.b))
+                if (h.State is FrameworkKinds.ResourceOwnerData u && !string.IsNullOrEmpty(u.b))
                     u.a = targetsByName.GetOrDefault(u.b);
             }
             // The existing tree builder is kept when it accepts the new model. Otherwise a new one
@@ -467,8 +467,8 @@ internal class BspCMakeProject : CMakeProject
     public void ReconfigureProject(bool flag, ProjectModel2.ProjectTarget a = null)
 	{
         if (a == null)
-            a = CodeModelTargets.FirstOrDefault(o => o.n1 is FrameworkKinds.LibraryData);
-        FrameworkKinds.LibraryData ex = a.n1 as FrameworkKinds.LibraryData ?? throw new Exception("Failed to load the externally configurable project information");
+            a = CodeModelTargets.FirstOrDefault(o => o.State is FrameworkKinds.LibraryData);
+        FrameworkKinds.LibraryData ex = a.State as FrameworkKinds.LibraryData ?? throw new Exception("Failed to load the externally configurable project information");
 		(AppHost.ActionRunner.r_2.f(ex.a) ?? throw new Exception("Failed to locate the external configurator")).d(ex, flag);
 		ResetProjectState(false);
 		Dialogs2.j("The project structure has been updated successfully.");
@@ -480,9 +480,9 @@ internal class BspCMakeProject : CMakeProject
             return false;
         if (a.Owner is ProjectModel2.ProjectTarget b)
         {
-            if (b.n1 is FrameworkKinds.BspData c)
+            if (b.State is FrameworkKinds.BspData c)
                 return c.b;
-            if (b.n1 is FrameworkKinds.FrameworkData)
+            if (b.State is FrameworkKinds.FrameworkData)
                 return false;
         }
         return true;
@@ -495,9 +495,9 @@ internal class BspCMakeProject : CMakeProject
     {
         if (a is ProjectModel2.ProjectTarget b)
         {
-            if (b.n1 is FrameworkKinds.FrameworkData && !(b.n1 is FrameworkKinds.PackageData))
+            if (b.State is FrameworkKinds.FrameworkData && !(b.State is FrameworkKinds.PackageData))
             {
-                if (!(b.n1 is FrameworkKinds.BspData d) || !d.b)
+                if (!(b.State is FrameworkKinds.BspData d) || !d.b)
                     return false;
             }
         }
@@ -528,11 +528,11 @@ internal class BspCMakeProject : CMakeProject
     /// </summary>
     public override string MatchesTarget(ProjectModel2.ProjectTarget c, string a, bool b)
     {
-        if (c.n1 is FrameworkKinds.BspData c1 && c1.b)
+        if (c.State is FrameworkKinds.BspData c1 && c1.b)
             return c1.m;
-        if (c.n1 is FrameworkKinds.PackageData c11)
+        if (c.State is FrameworkKinds.PackageData c11)
             return c11.a ?? throw new Exception("Could not locate the directory for " + c.y.name);
-        if (c.n1 is FrameworkKinds.CMakeProjectData || c.n1 is FrameworkKinds.d)
+        if (c.State is FrameworkKinds.CMakeProjectData || c.State is FrameworkKinds.d)
             if (c.u?.d.a != null)
                 return System.IO.Path.GetDirectoryName(c.u.d.a);
         return base.MatchesTarget(c, a, b);
@@ -542,7 +542,7 @@ internal class BspCMakeProject : CMakeProject
     {
         if (a.Owner is ProjectModel2.ProjectTarget r)
         {
-            if (r.n1 is FrameworkKinds.BspData || r.n1 is FrameworkKinds.FrameworkData)
+            if (r.State is FrameworkKinds.BspData || r.State is FrameworkKinds.FrameworkData)
                 return true;
         }
         return false;
@@ -555,10 +555,10 @@ internal class BspCMakeProject : CMakeProject
     /// </summary>
     public override void ApplyOperation(SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.FileNode a)
 	{
-		ProjectModel2.ProjectTarget bspTarget = ((a.Owner as ProjectModel2.ProjectTarget)?.n1 as FrameworkKinds.BspFramework)?.b;
+		ProjectModel2.ProjectTarget bspTarget = ((a.Owner as ProjectModel2.ProjectTarget)?.State as FrameworkKinds.BspFramework)?.b;
 		if (bspTarget == null)
 			throw new Exception("Failed to locate the BSP corresponding to " + a.DisplayName);
-		ProjectModel2.ProjectTarget tg = CodeModelTargets.FirstOrDefault(o => o.n1 is FrameworkKinds.CMakeProjectData exe && ((FrameworkKinds.BspFramework)exe).b == bspTarget) ?? throw new Exception("No executables reference " + bspTarget.y.name);
+		ProjectModel2.ProjectTarget tg = CodeModelTargets.FirstOrDefault(o => o.State is FrameworkKinds.CMakeProjectData exe && ((FrameworkKinds.BspFramework)exe).b == bspTarget) ?? throw new Exception("No executables reference " + bspTarget.y.name);
 		string targetDir = System.IO.Path.GetFullPath(tg.b1);
 		string targetFile = System.IO.Path.Combine(targetDir, a.SourcePath.b);
 		string overwriteWarning = null;
@@ -604,7 +604,7 @@ internal class BspCMakeProject : CMakeProject
                 return new BspProjectNode(project, projectItem);
             if (item is ProjectModel2.ProjectTarget target)
             {
-                ProjectModel2.ItemData data = target.n1;
+                ProjectModel2.ItemData data = target.State;
                 if (data is FrameworkKinds.PackageData)
                     return new pt(bspProject, target);
                 if (data is FrameworkKinds.FrameworkData)

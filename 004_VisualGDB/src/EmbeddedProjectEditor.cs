@@ -149,7 +149,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 	{
 		var reference = new CMakeTargetReference(target);
 		profile = xp.j(default(CMakeTargetReference), reference, default(CMakeTargetReference));
-		var bspData = target.n1 as FrameworkKinds.BspData;
+		var bspData = target.State as FrameworkKinds.BspData;
 		var toolchain = (bspData?.h.a) ?? throw new Exception("Missing toolchain object");
 		mcu = BspContext.ResolveMCU(toolchain, null/*Configuration can be inferred from the profile*/, profile, System.IO.Path.GetDirectoryName(reference.Location.RawFilePath), null, ContextFlags.ProjectLoad);
 	}
@@ -202,7 +202,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 		// Linker flags flagged by a?.b are redirected to the BSP target behind the framework. This
 		// throws if the target is not a BspFramework.
 		if (flag.a?.b ?? false)
-			target = ((target.n1 as FrameworkKinds.BspFramework)?.b) ?? throw new Exception($"Could not find a BSP target for {target.y?.name}");
+			target = ((target.State as FrameworkKinds.BspFramework)?.b) ?? throw new Exception($"Could not find a BSP target for {target.y?.name}");
 
 		base.ApplyLinkerSettings(target, flag);
 	}
@@ -295,7 +295,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 
 		foreach (var r in references.a)
 		{
-			var data = (r.Tag as ProjectModel2.ProjectTarget)?.n1;
+			var data = (r.Tag as ProjectModel2.ProjectTarget)?.State;
 			if (data is FrameworkKinds.TestFrameworkData tf)
 			{
 				fws.Add(r);
@@ -346,7 +346,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 			if (rr.TestFrameworks.FirstOrDefault(t => t.HasChanged) != null)
 			{
 				var sel = rr.TestFrameworks.SingleOrDefault(t => t.IsSelected)?.Tag as ProjectModel2.ProjectTarget;
-				if (target.n1 is FrameworkKinds.CMakeProjectData)
+				if (target.State is FrameworkKinds.CMakeProjectData)
 					PropertyExtensions.SetBool(record.b.f("tests.enable", true), sel != null);
 				PropertyExtensions.SetString(record.b.f("tests.alias", true), sel?.y?.name == "TESTFW" ? "" : sel?.y?.name);
 				changed = true;
@@ -457,7 +457,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 
 
 		}
-		catch (Exception ex) { Dialogs2.n1(ex, true); }
+		catch (Exception ex) { Dialogs2.State(ex, true); }
 	}
 
 	public void CopyTargetUnderSourceControl(ProjectModel2.ProjectTarget target)
@@ -467,7 +467,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 			if (!EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false))
 				return;
 
-			if (target.n1 is FrameworkKinds.BspData k)
+			if (target.State is FrameworkKinds.BspData k)
 			{
 				if (string.IsNullOrEmpty(k.a.Directory))
 					throw new Exception("Invalid BSP directory");
@@ -483,7 +483,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 
 				PropertyExtensions.SetString(GetTargetProperties(target).f("bsp.explicit_path", true), NativePath.GetRelativePath2(project.ActiveSourceDocument.q, dir, false).Replace('\\', '/'));
 			}
-			else if (target.n1 is FrameworkKinds.TestFrameworkData g)
+			else if (target.State is FrameworkKinds.TestFrameworkData g)
 			{
 				if (string.IsNullOrEmpty(g.b))
 					throw new Exception("Invalid test framework directory");
@@ -500,7 +500,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 				throw new Exception("Don't know how to copy this type of target under source control");
 			project.ReloadConfigurationState();
 		}
-		catch (Exception ex) { Dialogs2.n1(ex, true); }
+		catch (Exception ex) { Dialogs2.State(ex, true); }
 	}
 
 	class BspCopier
@@ -549,7 +549,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 				return;
 
 			LoadProfile(target, out VisualGDB.Backend.Subsystems.Project.EmbeddedProfile source, out BSPEngine.LoadedBSP.ConfiguredMCU mcu);
-			var f = target.n1 as FrameworkKinds.BspData;
+			var f = target.State as FrameworkKinds.BspData;
 			if (string.IsNullOrEmpty(f?.m))
 				throw new Exception("Unknown stand-alone BSP directory");
 
@@ -558,13 +558,13 @@ class EmbeddedProjectEditor : CMakeEditManager
 
 			BspExporter.ExportBsp(source, mcu, f.m, args);
 		}
-		catch (Exception ex) { Dialogs2.n1(ex, true); }
+		catch (Exception ex) { Dialogs2.State(ex, true); }
 	}
 
 
 	public override void AddSourceFolders(ProjectModel2.ProjectTarget target, ComponentEntry[] entries, ChangeBatch options, VirtualSourceFolder folder, SourceAdditionOptions mode = SourceAdditionOptions.Default)
 	{
-		if (target.n1 is FrameworkKinds.PackageData fw)
+		if (target.State is FrameworkKinds.PackageData fw)
 		{
 			var root = fw.a ?? throw new Exception($"Unknown base directory for {target.y.name}");
 			var sources = new List<string>();
@@ -745,7 +745,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 	/// </summary>
 	public override NodeResult RenameSourceFile(ProjectModel2.ProjectTarget target, SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.FileNode node, string newName)
 	{
-		if (target.n1 is FrameworkKinds.PackageData fw)
+		if (target.State is FrameworkKinds.PackageData fw)
 		{
 			var root = fw.a ?? throw new Exception($"Unknown base directory for {target.y.name}");
 			var relativePath = NativePath.GetRelativePath2(root, node.DisplayName, false);
@@ -817,7 +817,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 		// Uses the project's TESTFW target if there is one. Otherwise it falls back to
 		// TinyEmbeddedTest, installing it from the catalog if needed, and adds a
 		// find_test_framework statement in the directory.
-		var fw = (project.Targets.FirstOrDefault(v => v.Target.y.name == "TESTFW")?.Target?.n1 as FrameworkKinds.TestFrameworkData)?.d;
+		var fw = (project.Targets.FirstOrDefault(v => v.Target.y.name == "TESTFW")?.Target?.State as FrameworkKinds.TestFrameworkData)?.d;
 
 		if (fw == null)
 		{
@@ -918,7 +918,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 	{
 		// Only other CMake project targets can act as the source, and a target cannot embed its
 		// own output.
-		var cpy = project.CodeModelTargets.Where(t => (t.n1 is FrameworkKinds.CMakeProjectData) && t != target).ToArray();
+		var cpy = project.CodeModelTargets.Where(t => (t.State is FrameworkKinds.CMakeProjectData) && t != target).ToArray();
 		if (cpy.IsNullOrEmpty())
 			throw new Exception("The project does not contain other executable targets. Please add it via project context menu first.");
 
@@ -946,7 +946,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 
 	public void CopyLinkerScriptLocally(ProjectModel2.ProjectTarget target)
 	{
-		var file = (target.n1 as FrameworkKinds.CMakeProjectData)?.dux;
+		var file = (target.State as FrameworkKinds.CMakeProjectData)?.dux;
 		if (string.IsNullOrEmpty(file))
 			throw new Exception($"Unknown linker script for {target.y.name}");
 		if (!File.Exists(file))
@@ -992,7 +992,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 			// Applies only to frameworks of a BSP whose flag r is set. Any file path counts as
 			// ignored. For a whole target, the result compares membership in l with the expected
 			// state. Errors yield false.
-			if (owner is ProjectModel2.ProjectTarget h && h.n1 is FrameworkKinds.BspFramework r && r.b?.n1 is FrameworkKinds.BspData fb && fb.r)
+			if (owner is ProjectModel2.ProjectTarget h && h.State is FrameworkKinds.BspFramework r && r.b?.State is FrameworkKinds.BspData fb && fb.r)
 			{
 				if (path != null)
 					return true;
@@ -1005,7 +1005,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 
 	public override void ApplyReferenceChange(IItemOwner owner, bool include, string path)
 	{
-		if (owner is ProjectModel2.ProjectTarget h && h.n1 is FrameworkKinds.BspFramework r && r.b?.n1 is FrameworkKinds.BspData fb && fb.r)
+		if (owner is ProjectModel2.ProjectTarget h && h.State is FrameworkKinds.BspFramework r && r.b?.State is FrameworkKinds.BspData fb && fb.r)
 		{
 			var t = GetTargetProperties(r.b);
 

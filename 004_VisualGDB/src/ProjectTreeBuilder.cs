@@ -21,11 +21,11 @@ internal class ProjectTreeBuilder : ProjectItem2
     {
         int insertIndex = 0;
         VirtualFolderObject hiddenFolder = new VirtualFolderObject(new VirtualProjectItemFolder(), null);
-        ProjectModel2.ProjectTarget[] cmakeTargets = DataExtensions.ArrayWhere(model.Targets.ToArray(), t => t.Data is FrameworkKinds.CMakeProjectData);
+        ProjectModel2.ProjectTarget[] cmakeTargets = DataExtensions.ArrayWhere(model.Targets.ToArray(), t => t.State is FrameworkKinds.CMakeProjectData);
 
         foreach (ProjectModel2.ProjectTarget target in model.Targets)
         {
-            if (target.Data is FrameworkKinds.BspData bsp)
+            if (target.State is FrameworkKinds.BspData bsp)
             {
                 BspTargetGroup group = new BspTargetGroup(new VirtualProjectItemFolder(), target, bsp.Frameworks.Where(IsFrameworkTarget));
 
@@ -33,7 +33,7 @@ internal class ProjectTreeBuilder : ProjectItem2
                 // CMake project and that project points back to this BSP.
                 if (bsp is FrameworkKinds.LibraryData && cmakeTargets.Length == 1)
                 {
-                    if (cmakeTargets[0].Data is FrameworkKinds.CMakeProjectData cmakeData && ((FrameworkKinds.BspFramework)cmakeData).BspTarget == target)
+                    if (cmakeTargets[0].State is FrameworkKinds.CMakeProjectData cmakeData && ((FrameworkKinds.BspFramework)cmakeData).BspTarget == target)
                     {
                         group.IsMergedWithProject = true;
                         cmakeData.HasMergedBsp = true;
@@ -51,7 +51,7 @@ internal class ProjectTreeBuilder : ProjectItem2
                 else
                     items.Insert(insertIndex++, group);
             }
-            else if (target.Data is FrameworkKinds.ImportedSdkData || target.Data is FrameworkKinds.ToolchainData || target.Data is FrameworkKinds.SimulationData)
+            else if (target.State is FrameworkKinds.ImportedSdkData || target.State is FrameworkKinds.ToolchainData || target.State is FrameworkKinds.SimulationData)
             {
                 target.Folder = hiddenFolder;
             }
@@ -63,7 +63,7 @@ internal class ProjectTreeBuilder : ProjectItem2
     /// </summary>
     private bool IsFrameworkTarget(ProjectModel2.ProjectTarget target)
     {
-        if (target.Data is FrameworkKinds.FrameworkData framework)
+        if (target.State is FrameworkKinds.FrameworkData framework)
         {
             if (framework is FrameworkKinds.TestFrameworkData)
                 return false;

@@ -49,13 +49,13 @@ internal class FrameworkReferenceItem : ReferenceItem
   return DeleteFlags.None;
  }
 
- private object HandlerSource => Reference.Target.Extension;
+ private object HandlerSource => Reference.Target.State;
 
  public override BrowseNode CreateProperties()
  {
   // A null Reference yields null data here and falls back to the base property page.
   // HandlerSource, by contrast, dereferences Reference directly.
-  var data = Reference?.Target.Extension;
+  var data = Reference?.Target.State;
   BrowseNode node;
   if (data is FrameworkKinds.BspData)
    node = new PropertyBag(new BSPBrowseObject(this), Label, "BSP Reference");
@@ -121,7 +121,7 @@ internal class EmbeddedResourceItem : FileItemBase, ITargetHolder<ProjectModel2.
  /// Set only when the linked target's extension records an owning target. Such resources take the
  /// owner's name and cannot be edited.
  /// </summary>
- public ProjectModel2.ProjectTarget OwnerNode => (Resource?.LinkedTarget?.Extension as FrameworkKinds.ResourceOwnerData)?.Owner;
+ public ProjectModel2.ProjectTarget OwnerNode => (Resource?.LinkedTarget?.State as FrameworkKinds.ResourceOwnerData)?.Owner;
 
  public override bool UpdateFilter(object obj)
  {

@@ -15,8 +15,8 @@ internal partial class EmbeddedTargetItem : CMakeTargetItem
  {
   get
   {
-   var bsp = Target?.Extension as FrameworkKinds.BspFramework;
-   return bsp != null && bsp.IsPlainBsp;
+   var bsp = Target?.State as FrameworkKinds.BspFramework;
+   return bsp != null && bsp.IsInactive;
   }
  }
 
@@ -29,7 +29,7 @@ internal partial class EmbeddedTargetItem : CMakeTargetItem
    // Headers the BSP already supplies appear under the resource category added by
    // PrependExtraNodes, so they are removed here to avoid listing each header twice. Paths are
    // compared after normalization and ignoring case.
-   var bsp = Target.Extension as FrameworkKinds.BspFramework;
+   var bsp = Target.State as FrameworkKinds.BspFramework;
    if (bsp != null && bsp.ProvidedHeaders != null)
    {
     var headers = bsp.ProvidedHeaders.Select(h => NativePath.GetFullPathOrNull(h.File.FullPath)).ToHashSet2(StringComparer.InvariantCultureIgnoreCase);
@@ -39,7 +39,7 @@ internal partial class EmbeddedTargetItem : CMakeTargetItem
 
   // The project's own CMakeLists file is hidden from the source list; a node with a null
   // DisplayName is dropped as well.
-  var core = Target.Extension as FrameworkKinds.CMakeProjectData;
+  var core = Target.State as FrameworkKinds.CMakeProjectData;
   if (core != null && core.ListsFilePath != null)
    targets = targets.ArrayWhere(z => z.DisplayName != null && !NativePath.IsSamePath(z.DisplayName, core.ListsFilePath));
 
@@ -64,12 +64,12 @@ internal partial class EmbeddedTargetItem : CMakeTargetItem
   }
   else
   {
-   var bsp = Target.Extension as FrameworkKinds.BspFramework;
+   var bsp = Target.State as FrameworkKinds.BspFramework;
    if (bsp != null && bsp.ProvidedHeaders != null)
     children = children.AppendSlow<IIdentifiable>(new EmbeddedResourceCategory(Target, bsp.ProvidedHeaders));
   }
 
-  var core = Target.Extension as FrameworkKinds.CMakeProjectData;
+  var core = Target.State as FrameworkKinds.CMakeProjectData;
   if (core != null)
    children = children.AppendSlow<IIdentifiable>(new LinkerScriptCategory(Target, Target, core));
  }
@@ -164,7 +164,7 @@ internal class CoreTargetItem : EmbeddedTargetItem, ITopLevelTargetNode
  protected override void PrependExtraNodes(ref IEnumerable<IIdentifiable> children)
  {
   base.PrependExtraNodes(ref children);
-  var core = Target.Extension as FrameworkKinds.CMakeProjectData;
+  var core = Target.State as FrameworkKinds.CMakeProjectData;
   // IsBsp must be true before the cast to BspFramework is attempted.
   if (core != null && core.IsBsp && ((FrameworkKinds.BspFramework)core).BspTarget != null)
   {
@@ -192,7 +192,7 @@ internal class FrameworkTargetItem : EmbeddedTargetItem
 
  public BSPEngine.LoadedBSP IsExecutable
  {
-  get { return (((FrameworkKinds.BspFramework)framework)?.BspTarget?.Extension as FrameworkKinds.BspData)?.LoadedBsp; }
+  get { return (((FrameworkKinds.BspFramework)framework)?.BspTarget?.State as FrameworkKinds.BspData)?.LoadedBsp; }
  }
 
  public bool IsBspPackage
@@ -238,7 +238,7 @@ internal class FrameworkTargetItem : EmbeddedTargetItem
  /// </summary>
  public override bool UpdateFilter(object obj)
  {
-  var data = (obj as ProjectModel2.ProjectTarget)?.Extension as FrameworkKinds.FrameworkData;
+  var data = (obj as ProjectModel2.ProjectTarget)?.State as FrameworkKinds.FrameworkData;
   if (framework != null)
   {
    if (data?.FrameworkKey != framework?.FrameworkKey)
@@ -251,7 +251,7 @@ internal class FrameworkTargetItem : EmbeddedTargetItem
    return false;
 
   // Library targets get a fixed name and icon and never receive the BSP suffix.
-  if (Target.Extension is FrameworkKinds.LibraryData)
+  if (Target.State is FrameworkKinds.LibraryData)
   {
    IconIndex = CMakeImageIndex.IXVIRO32CubeMX;
    ShortName = "IXVIRO32CubeMX Files";
@@ -388,7 +388,7 @@ internal class PackageTargetItem : EmbeddedTargetItem
 
  public BSPEngine.LoadedBSP IsBspFlagged
  {
-  get { return (((FrameworkKinds.BspFramework)framework)?.BspTarget?.Extension as FrameworkKinds.BspData)?.LoadedBsp; }
+  get { return (((FrameworkKinds.BspFramework)framework)?.BspTarget?.State as FrameworkKinds.BspData)?.LoadedBsp; }
  }
 
  protected BspCMakeProject ProjectServices
@@ -415,7 +415,7 @@ internal class PackageTargetItem : EmbeddedTargetItem
  /// </summary>
  public override bool UpdateFilter(object obj)
  {
-  var data = (obj as ProjectModel2.ProjectTarget)?.Extension as FrameworkKinds.FrameworkData;
+  var data = (obj as ProjectModel2.ProjectTarget)?.State as FrameworkKinds.FrameworkData;
   if (framework != null)
   {
    if (data?.FrameworkKey != framework?.FrameworkKey)
@@ -517,7 +517,7 @@ internal class FrameworkReferencesFolderItem : ReferencesFolderItem
    var target = (item as ProjectModel2.ReferenceEntry)?.Target;
    if (target != null)
    {
-    var data = target.Extension;
+    var data = target.State;
     if (data is FrameworkKinds.BspData)
     {
      bsps.Add(item);

@@ -1,0 +1,124 @@
+using System.Collections.Generic;
+using BSPEngine;
+using VisualGDB.Backend.Embedded.CMake;
+using VisualGDB.TestEngine;
+
+/// <summary>
+/// The kinds of data the embedded CMake project keeps on each target (ProjectModel2.ProjectTarget.State),
+/// chosen by the target's type in the CMake cache: BSPs, libraries, projects, frameworks, packages,
+/// test frameworks and resource owners.
+/// </summary>
+internal static class FrameworkKinds
+{
+	/// <summary>
+	/// Data of a target that can reference a BSP.
+	/// </summary>
+	public abstract class BspFramework
+	{
+		/// <summary>
+		/// The BSP target this one references; null when it references none.
+		/// </summary>
+		public ProjectModel2.ProjectTarget BspTarget;
+
+		/// <summary>
+		/// Set from the target's IS_DUMMY cache entry: such a target shows none of its own nodes.
+		/// </summary>
+		public bool IsInactive;
+	}
+
+	/// <summary>
+	/// A framework target ("bsp_framework"): FRAMEWORK_ID, FRAMEWORK_CAPTION and FRAMEWORK_TYPE from the cache.
+	/// </summary>
+	public class FrameworkData : BspFramework
+	{
+		public string FrameworkKey;
+		public string Caption;
+		public EmbeddedFrameworkType Type;
+
+		/// <summary>
+		/// The framework's definition, looked up through its BSP or the framework catalog; null when not found.
+		/// </summary>
+		public EmbeddedFramework Definition;
+
+		public string Directory;
+	}
+
+	/// <summary>
+	/// A BSP target ("bsp" or "standalone_bsp").
+	/// </summary>
+	public class BspData : FrameworkData
+	{
+		public LoadedBSP LoadedBsp;
+		public BspTranslator Translator;
+		public bool IsStandalone;
+		public string DeviceName;
+
+		/// <summary>
+		/// The project that manages this BSP (MANAGED_FROM); empty for a BSP of its own.
+		/// </summary>
+		public string LinkedProject;
+
+		/// <summary>
+		/// The framework targets that reference this BSP.
+		/// </summary>
+		public List<ProjectModel2.ProjectTarget> Frameworks = new List<ProjectModel2.ProjectTarget>();
+	}
+
+	/// <summary>
+	/// A BSP configured by an external configurator (a non-empty CONFIGURABLE_PROJECT).
+	/// </summary>
+	public class LibraryData : BspData
+	{
+	}
+
+	/// <summary>
+	/// A test framework target ("testfw").
+	/// </summary>
+	public class TestFrameworkData : FrameworkData
+	{
+		public TestFrameworkDefinition Framework;
+	}
+
+	/// <summary>
+	/// A stand-alone framework target ("standalone_framework") loaded from its FRAMEWORK_LOCATION.
+	/// </summary>
+	public class PackageData : FrameworkData
+	{
+	}
+
+	/// <summary>
+	/// An embedded executable ("bsp_exe") with its linker script.
+	/// </summary>
+	public class CMakeProjectData : BspFramework
+	{
+		public string LinkerScript;
+		public string BaseDirectory;
+		public string ListsFilePath;
+		public bool IsBsp;
+
+		/// <summary>
+		/// Set when the project's only BSP is a library BSP shown merged into the project node.
+		/// </summary>
+		public bool HasMergedBsp;
+	}
+
+	/// <summary>
+	/// An embedded resource target ("embedded_target") and the target it is taken from (SOURCE_TARGET).
+	/// </summary>
+	public class ResourceOwnerData
+	{
+		public ProjectModel2.ProjectTarget Owner;
+	}
+
+	public class ImportedSdkData
+	{
+	}
+
+	public class ToolchainData
+	{
+	}
+
+	public class SimulationData
+	{
+	}
+}
