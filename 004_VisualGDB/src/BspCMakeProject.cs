@@ -10,10 +10,11 @@ using VisualGDB;
 using VisualGDB.Backend.Embedded.CMake;
 using VisualGDB.Backend.Subsystems;
 using VisualGDB.Backend.Subsystems.Build.CMake;
-using VisualGDB.Backend.Subsystems.CMakeSpecificIDEInfo;
+using static VisualGDB.Backend.Subsystems.CMakeSpecificIDEInfo;
 using VisualGDB.Backend.Subsystems.Debugging;
 using VisualGDB.Backend.Subsystems.Project;
 using VisualGDB.CMakeClient;
+using VisualGDB.Common_GUI.WPF;
 using VisualGDB.Common_GUI.WPF.Embedded.Classic;
 using VisualGDB.GUI.Portable.Embedded.Dialogs;
 
@@ -52,7 +53,7 @@ internal class BspCMakeProject : CMakeProject
         ProjectSettingsList = new NodeFactory();
     }
 
-    protected override CMakeEditManager CreateModelBuilder() { return new EmbeddedProjectEditor(this); }
+    protected override CMakeEditManager CreateTargetTracker() { return new EmbeddedProjectEditor(this); }
 
     public EmbeddedProjectEditor ProjectView { get { return (EmbeddedProjectEditor)l; } }
 
@@ -158,24 +159,24 @@ internal class BspCMakeProject : CMakeProject
 	/// Returns null for a null target. A non-null target with no matching object throws instead of
 	/// returning null.
 	/// </summary>
-	public pu FindTargetObject(ProjectModel2.ProjectTarget a)
+	public CMakeTargetItem FindTargetObject(ProjectModel2.ProjectTarget a)
 	{
 		if (a == null) return null;
 		return Targets.FirstOrDefault(o => o.Target.UniqueID == a.UniqueID) ?? throw new Exception("Could not find a target object for " + a.UniqueID);
 	}
 
-	protected override void ConfigureBuildInfo(IDELevelProjectInfoForBuilding ex, lc1 b)
+	protected override void ConfigureBuildInfo(IDELevelProjectInfoForBuilding ex, BuildConfigurationBase b)
 	{
 		base.ConfigureBuildInfo(ex, b);
 
 		// Every resource source file used by a BSP-based target is added as an extra build
 		// dependency. Changing a resource then causes a rebuild.
 		List<string> deps = new List<string>();
-		foreach (pu t in Targets)
+		foreach (CMakeTargetItem t in Targets)
 			if (t.Target.State is FrameworkKinds.BspFramework framework)
-				if (framework.a != null)
-					foreach (ResourceEntry resource in framework.a)
-						deps.Add(resource.b.k);
+				if (framework.ProvidedHeaders != null)
+					foreach (ResourceEntry resource in framework.ProvidedHeaders)
+						deps.Add(resource.File.k);
 
 		if (ex.CMakeInfo != null)
 		{
@@ -211,7 +212,7 @@ internal class BspCMakeProject : CMakeProject
 			ex.KnownLinkerScript = new LinkerScriptInfo(inst.dux, null);
 	}
 
-	protected override void FillDebugInfo(IDELevelProjectInfoForDebugging a, lc1 b, pu c)
+	protected override void FillDebugInfo(IDELevelProjectInfoForDebugging a, BuildConfigurationBase b, CMakeTargetItem c)
 	{
 		base.FillDebugInfo(a, b, c);
 		if (c.Target?.r?.b != null)
@@ -296,7 +297,7 @@ internal class BspCMakeProject : CMakeProject
     /// targets that may appear later in the list. Any exception falls back to the base model, so a
     /// bad cache entry degrades the view instead of failing the load.
     /// </summary>
-    protected override pu UpdateTargetModel(ProjectModel2 model, bool flag, ProjectStateData state, CMakeConfiguration configuration)
+    protected override CMakeTargetItem UpdateTargetModel(ProjectModel2 model, bool flag, ProjectStateData state, CMakeConfiguration configuration)
     {
         try
         {
@@ -433,12 +434,12 @@ internal class BspCMakeProject : CMakeProject
                             ResourceEntry p8 = null;
 							string sourceFile = KeyNameExtensions.ComposeKeyPair(CMakeCache, s, "SOURCE_FILE");
                             if (!string.IsNullOrEmpty(sourceFile))
-                                p8 = new ResourceEntry() { d = s, b = folder.c(NativePath.GetFullPathOrNull(sourceFile)), c = h, e = targetsByName.GetOrDefault(s), f = KeyNameExtensions.ComposeKeyPair(CMakeCache, s, "RESOURCE_HEADER"), a = KeyNameExtensions.ComposeKeyPair(CMakeCache, s, "SECTION") };
-                            if (p8?.c != null)
+                                p8 = new ResourceEntry() { Name = s, File = folder.c(NativePath.GetFullPathOrNull(sourceFile)), Target = h, LinkedTarget = targetsByName.GetOrDefault(s), Header = KeyNameExtensions.ComposeKeyPair(CMakeCache, s, "RESOURCE_HEADER"), Section = KeyNameExtensions.ComposeKeyPair(CMakeCache, s, "SECTION") };
+                            if (p8?.Target != null)
                                 l_2.Add(p8);
                         }
                         if (l_2.Count > 0)
-                            i.a = l_2.ToArray();
+                            i.ProvidedHeaders = l_2.ToArray();
                     }
                 }
                 if (h.State is FrameworkKinds.ResourceOwnerData u && !string.IsNullOrEmpty(u.b))
@@ -491,7 +492,7 @@ internal class BspCMakeProject : CMakeProject
     /// <summary>
     /// Framework targets are hidden, except packages and BspData whose flag is set.
     /// </summary>
-    public override bool IsTargetAllowed(BuildTarget a)
+    public override bool CanModifyTarget(BuildTarget a)
     {
         if (a is ProjectModel2.ProjectTarget b)
         {
@@ -501,7 +502,7 @@ internal class BspCMakeProject : CMakeProject
                     return false;
             }
         }
-        return base.IsTargetAllowed(a);
+        return base.CanModifyTarget(a);
     }
 
     public override AddNewProjectItemWindow.Item[] GetAddNewItemTemplates()
@@ -575,7 +576,7 @@ internal class BspCMakeProject : CMakeProject
 	public void ShowBspConversionDialog()
     {
     	// Uses the startup target, or else the first target whose value is "EXECUTABLE".
-    	pu primary = o2 ?? Targets.FirstOrDefault(o => o.b1 == "EXECUTABLE") ?? throw new Exception("Could not find the primary executable for the project");
+    	CMakeTargetItem primary = o2 ?? Targets.FirstOrDefault(o => o.b1 == "EXECUTABLE") ?? throw new Exception("Could not find the primary executable for the project");
     	ManagedBSPConversionDialog.ModelImpl t = new ManagedBSPConversionDialog.ModelImpl(new BspConversion.BspConversionRequest(ActiveSourceDocument.q, primary, ProjectSettings, null));
         if (AppHost.GUIService.ShowModelBasedWindow<bool>(t))
         {

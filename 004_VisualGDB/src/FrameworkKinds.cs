@@ -24,6 +24,11 @@ internal static class FrameworkKinds
 		/// Set from the target's IS_DUMMY cache entry: such a target shows none of its own nodes.
 		/// </summary>
 		public bool IsInactive;
+
+		/// <summary>
+		/// The embedded resources the target references (REFERENCED_RESOURCES); null when it references none.
+		/// </summary>
+		public ResourceEntry[] ProvidedHeaders;
 	}
 
 	/// <summary>
