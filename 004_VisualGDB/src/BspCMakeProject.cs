@@ -47,7 +47,7 @@ internal class BspCMakeProject : CMakeProject
 
     private readonly BspCache bspCache;
 
-    public BspCMakeProject(s25 host, VisualGDBProjectSettings2 settings, k63 services) : base(host, settings, services)
+    public BspCMakeProject(CMakeProjectService host, VisualGDBProjectSettings2 settings, k63 services) : base(host, settings, services)
     {
         bspCache = new BspCache();
         ProjectSettingsList = new NodeFactory();
@@ -193,7 +193,7 @@ internal class BspCMakeProject : CMakeProject
 				ext.StartupTargetReference = new CMakeTargetReference(o2.Target);
 				if (o2.Target?.State is FrameworkKinds.CMakeProjectData project)
 				{
-					ProjectModel2.ProjectTarget bspTarget = ((FrameworkKinds.BspFramework)project).b;
+					ProjectModel2.ProjectTarget bspTarget = ((FrameworkKinds.BspFramework)project).BspTarget;
 					if (bspTarget != null)
 					{
 						ext.BSPReference = new CMakeTargetReference(bspTarget);
@@ -208,8 +208,8 @@ internal class BspCMakeProject : CMakeProject
 
 		// The linker script comes from the LINKER_SCRIPT cache entry of a bsp_exe target. Empty
 		// values were already turned into null when the model was built.
-		if (o2?.Target?.State is FrameworkKinds.CMakeProjectData inst && !string.IsNullOrEmpty(inst.dux))
-			ex.KnownLinkerScript = new LinkerScriptInfo(inst.dux, null);
+		if (o2?.Target?.State is FrameworkKinds.CMakeProjectData inst && !string.IsNullOrEmpty(inst.LinkerScript))
+			ex.KnownLinkerScript = new LinkerScriptInfo(inst.LinkerScript, null);
 	}
 
 	protected override void FillDebugInfo(IDELevelProjectInfoForDebugging a, BuildConfigurationBase b, CMakeTargetItem c)
@@ -238,7 +238,7 @@ internal class BspCMakeProject : CMakeProject
     {
 		// Coverage is a property of the BSP target that the startup target links to, not of the
 		// executable itself.
-		ProjectModel2.ProjectTarget p = (GetStartupTarget(true).Target?.State as FrameworkKinds.BspFramework)?.b;
+		ProjectModel2.ProjectTarget p = (GetStartupTarget(true).Target?.State as FrameworkKinds.BspFramework)?.BspTarget;
 		if (p == null)
 			throw new Exception("Failed to locate the BSP target for the startup target");
 
@@ -268,7 +268,7 @@ internal class BspCMakeProject : CMakeProject
 	/// </summary>
 	public override string GetSourceDisplayPath(ProjectModel2.ProjectTarget target, ComponentEntry source, bool flag = false)
 	{
-		if (target?.State is FrameworkKinds.BspData inst && inst.b)
+		if (target?.State is FrameworkKinds.BspData inst && inst.IsStandalone)
 		{
 			string fullPath = System.IO.Path.GetFullPath(source.k);
 			string bspRoot = System.IO.Path.GetFullPath(inst.m);
@@ -328,7 +328,7 @@ internal class BspCMakeProject : CMakeProject
 						bsp.l = KeyNameExtensions.ComposeUnderscoredKey(CMakeCache, name, "TARGETS_EXCLUDED_FROM_COVERAGE")?.Split(new[] { ';' });
 						bsp.j = KeyNameExtensions.ComposeUnderscoredKey(CMakeCache, name, "MCU");
 
-                        ((FrameworkKinds.BspFramework)bsp).b = g;
+                        ((FrameworkKinds.BspFramework)bsp).BspTarget = g;
 						bsp.h = (dby?.m2?.j()).GetValueOrDefault();
 						VisualGDB.Common_GUI.IDAndVersion id = new VisualGDB.Common_GUI.IDAndVersion(KeyNameExtensions.ComposeUnderscoredKey(CMakeCache, name, "ID"), KeyNameExtensions.ComposeUnderscoredKey(CMakeCache, name, "VERSION"));
                         // BSP details are resolved only when an ID is present. Without one, the
@@ -344,39 +344,39 @@ internal class BspCMakeProject : CMakeProject
                         g.State = bsp;
                         break;
                     case "testfw":
-						FrameworkKinds.TestFrameworkData testFramework = new FrameworkKinds.TestFrameworkData() { a = KeyNameExtensions.ComposeKeySeparated(CMakeCache, name, "FRAMEWORK_ID") };
-						testFramework.d = AppHost.j4(testFramework.a, out testFramework.b);
+						FrameworkKinds.TestFrameworkData testFramework = new FrameworkKinds.TestFrameworkData() { FrameworkKey = KeyNameExtensions.ComposeKeySeparated(CMakeCache, name, "FRAMEWORK_ID") };
+						testFramework.Framework = AppHost.FindTestFramework(testFramework.FrameworkKey, out testFramework.Directory);
 						g.State = testFramework;
 						break;
-                    case "bsp_exe": g.State = new FrameworkKinds.CMakeProjectData() { dux = KeyNameExtensions.ComposeKey(CMakeCache, name, "LINKER_SCRIPT")?.NullIfEmpty(), a = KeyNameExtensions.ComposeKey(CMakeCache, name, "EXPLICIT_LINKER_SCRIPT")?.NullIfEmpty() }; break;
+                    case "bsp_exe": g.State = new FrameworkKinds.CMakeProjectData() { LinkerScript = KeyNameExtensions.ComposeKey(CMakeCache, name, "LINKER_SCRIPT")?.NullIfEmpty(), a = KeyNameExtensions.ComposeKey(CMakeCache, name, "EXPLICIT_LINKER_SCRIPT")?.NullIfEmpty() }; break;
                     case "bsp_lib": g.State = new FrameworkKinds.d(); break;
                     case "bsp_framework":
 						ProjectModel2.ProjectTarget frameworkTarget = g;
 						FrameworkKinds.FrameworkData framework = new FrameworkKinds.FrameworkData()
 						{
-							a = KeyNameExtensions.ComposeKeySeparated(CMakeCache, name, "FRAMEWORK_ID"),
-							b = KeyNameExtensions.ComposeKeySeparated(CMakeCache, name, "FRAMEWORK_CAPTION")
+							FrameworkKey = KeyNameExtensions.ComposeKeySeparated(CMakeCache, name, "FRAMEWORK_ID"),
+							Caption = KeyNameExtensions.ComposeKeySeparated(CMakeCache, name, "FRAMEWORK_CAPTION")
 						};
 						EmbeddedFrameworkType? frameworkType = EnumNameLookup<EmbeddedFrameworkType>.Parse(KeyNameExtensions.ComposeKeySeparated(CMakeCache, name, "FRAMEWORK_TYPE"));
-                        framework.c = frameworkType.GetValueOrDefault();
+                        framework.Type = frameworkType.GetValueOrDefault();
 						frameworkTarget.State = framework;
 						break;
                     case "standalone_framework":
 						ProjectModel2.ProjectTarget packageTarget = g;
 						FrameworkKinds.PackageData package = new FrameworkKinds.PackageData();
-						((FrameworkKinds.FrameworkData)package).a = KeyNameExtensions.ComposeKeySeparated(CMakeCache, name, "FRAMEWORK_ID");
-						package.b = KeyNameExtensions.ComposeKeySeparated(CMakeCache, name, "FRAMEWORK_CAPTION");
-						package.a = KeyNameExtensions.ComposeKeySeparated(CMakeCache, name, "FRAMEWORK_LOCATION");
+						((FrameworkKinds.FrameworkData)package).FrameworkKey = KeyNameExtensions.ComposeKeySeparated(CMakeCache, name, "FRAMEWORK_ID");
+						package.Caption = KeyNameExtensions.ComposeKeySeparated(CMakeCache, name, "FRAMEWORK_CAPTION");
+						package.Directory = KeyNameExtensions.ComposeKeySeparated(CMakeCache, name, "FRAMEWORK_LOCATION");
 						packageTarget.State = package;
 						break;
                     case "auxiliary_exe_output": g.State = new FrameworkKinds.e(); break;
                     case "resource_header": g.State = new FrameworkKinds.f(); break;
                     case "resource_object": g.State = new FrameworkKinds.h(); break;
-                    case "embedded_target": g.State = new FrameworkKinds.ResourceOwnerData() { b = KeyNameExtensions.ComposeKeyPair(CMakeCache, name, "SOURCE_TARGET") }; break;
+                    case "embedded_target": g.State = new FrameworkKinds.ResourceOwnerData() { SourceTarget = KeyNameExtensions.ComposeKeyPair(CMakeCache, name, "SOURCE_TARGET") }; break;
                 }
                 // Runs for every kind of BSP-based data, after the switch has set it.
                 if (g.State is FrameworkKinds.BspFramework pw8)
-					pw8.c = KeyNameExtensions.ComposeKey(CMakeCache, name, "IS_DUMMY") == "1";
+					pw8.IsInactive = KeyNameExtensions.ComposeKey(CMakeCache, name, "IS_DUMMY") == "1";
             }
             foreach (ProjectModel2.ProjectTarget h in targets)
             {
@@ -390,9 +390,9 @@ internal class BspCMakeProject : CMakeProject
                             // recorded on that BSP, so the BSP knows which frameworks use it.
                             if (w.d?.State is FrameworkKinds.BspData referencedBsp)
 							{
-                                i.b = w.d;
+                                i.BspTarget = w.d;
                                 if (i is FrameworkKinds.FrameworkData)
-                                    referencedBsp.f.Add(h);
+                                    referencedBsp.Frameworks.Add(h);
                             }
 							else if (w.d?.State is FrameworkKinds.TestFrameworkData)
 							{
@@ -405,20 +405,20 @@ internal class BspCMakeProject : CMakeProject
                     // A package with a location loads its definition from disk. Other frameworks
                     // look theirs up through their BSP, or through the catalog, depending on the
                     // framework type.
-                    if (inst1 != null && !inst1.a.IsNullOrEmpty())
-                        inst1.d = bspCache.LoadFrameworkDefinition(inst1.a);
+                    if (inst1 != null && !inst1.Directory.IsNullOrEmpty())
+                        inst1.Definition = bspCache.LoadFrameworkDefinition(inst1.Directory);
                     else
                     {
                         FrameworkKinds.FrameworkData framework = i as FrameworkKinds.FrameworkData;
                         if (framework != null)
 						{
-							FrameworkKinds.BspData ii8 = i.b?.State as FrameworkKinds.BspData;
-							if (ii8 != null && framework.a != null)
+							FrameworkKinds.BspData ii8 = i.BspTarget?.State as FrameworkKinds.BspData;
+							if (ii8 != null && framework.FrameworkKey != null)
 							{
-                                if (framework.c == EmbeddedFrameworkType.BSP)
-                                    framework.d = ii8.a?.BSP?.Frameworks?.FirstOrDefault(f => f.ClassID == framework.a || f.ID == framework.a);
-                                else if (framework.c == EmbeddedFrameworkType.EFP)
-                                    framework.d = AppHost.FrameworkCatalog.FindEmbeddedFramework(framework.a);
+                                if (framework.Type == EmbeddedFrameworkType.BSP)
+                                    framework.Definition = ii8.a?.BSP?.Frameworks?.FirstOrDefault(f => f.ClassID == framework.FrameworkKey || f.ID == framework.FrameworkKey);
+                                else if (framework.Type == EmbeddedFrameworkType.EFP)
+                                    framework.Definition = AppHost.FrameworkCatalog.FindEmbeddedFramework(framework.FrameworkKey);
 							}
 						}
                     }
@@ -442,8 +442,8 @@ internal class BspCMakeProject : CMakeProject
                             i.ProvidedHeaders = l_2.ToArray();
                     }
                 }
-                if (h.State is FrameworkKinds.ResourceOwnerData u && !string.IsNullOrEmpty(u.b))
-                    u.a = targetsByName.GetOrDefault(u.b);
+                if (h.State is FrameworkKinds.ResourceOwnerData u && !string.IsNullOrEmpty(u.SourceTarget))
+                    u.Owner = targetsByName.GetOrDefault(u.SourceTarget);
             }
             // The existing tree builder is kept when it accepts the new model. Otherwise a new one
             // is created.
@@ -498,7 +498,7 @@ internal class BspCMakeProject : CMakeProject
         {
             if (b.State is FrameworkKinds.FrameworkData && !(b.State is FrameworkKinds.PackageData))
             {
-                if (!(b.State is FrameworkKinds.BspData d) || !d.b)
+                if (!(b.State is FrameworkKinds.BspData d) || !d.IsStandalone)
                     return false;
             }
         }
@@ -529,7 +529,7 @@ internal class BspCMakeProject : CMakeProject
     /// </summary>
     public override string MatchesTarget(ProjectModel2.ProjectTarget c, string a, bool b)
     {
-        if (c.State is FrameworkKinds.BspData c1 && c1.b)
+        if (c.State is FrameworkKinds.BspData c1 && c1.IsStandalone)
             return c1.m;
         if (c.State is FrameworkKinds.PackageData c11)
             return c11.a ?? throw new Exception("Could not locate the directory for " + c.y.name);
@@ -556,10 +556,10 @@ internal class BspCMakeProject : CMakeProject
     /// </summary>
     public override void ApplyOperation(SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.FileNode a)
 	{
-		ProjectModel2.ProjectTarget bspTarget = ((a.Owner as ProjectModel2.ProjectTarget)?.State as FrameworkKinds.BspFramework)?.b;
+		ProjectModel2.ProjectTarget bspTarget = ((a.Owner as ProjectModel2.ProjectTarget)?.State as FrameworkKinds.BspFramework)?.BspTarget;
 		if (bspTarget == null)
 			throw new Exception("Failed to locate the BSP corresponding to " + a.DisplayName);
-		ProjectModel2.ProjectTarget tg = CodeModelTargets.FirstOrDefault(o => o.State is FrameworkKinds.CMakeProjectData exe && ((FrameworkKinds.BspFramework)exe).b == bspTarget) ?? throw new Exception("No executables reference " + bspTarget.y.name);
+		ProjectModel2.ProjectTarget tg = CodeModelTargets.FirstOrDefault(o => o.State is FrameworkKinds.CMakeProjectData exe && ((FrameworkKinds.BspFramework)exe).BspTarget == bspTarget) ?? throw new Exception("No executables reference " + bspTarget.y.name);
 		string targetDir = System.IO.Path.GetFullPath(tg.b1);
 		string targetFile = System.IO.Path.Combine(targetDir, a.SourcePath.b);
 		string overwriteWarning = null;

@@ -202,7 +202,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 		// Linker flags flagged by a?.b are redirected to the BSP target behind the framework. This
 		// throws if the target is not a BspFramework.
 		if (flag.a?.b ?? false)
-			target = ((target.State as FrameworkKinds.BspFramework)?.b) ?? throw new Exception($"Could not find a BSP target for {target.y?.name}");
+			target = ((target.State as FrameworkKinds.BspFramework)?.BspTarget) ?? throw new Exception($"Could not find a BSP target for {target.y?.name}");
 
 		base.ApplyLinkerSettings(target, flag);
 	}
@@ -397,7 +397,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 			src = Path.Combine(project.ActiveSourceDocument.q, "CMakeLists.txt");
 		VisualGDB.Backend.Subsystems.Project.EmbeddedProfile source;
 		BSPEngine.LoadedBSP.ConfiguredMCU mcu;
-		LoadProfile(((FrameworkKinds.BspFramework)framework).b, out source, out mcu);
+		LoadProfile(((FrameworkKinds.BspFramework)framework).BspTarget, out source, out mcu);
 		var cw = StandaloneFrameworkWindow.Run(mcu, framework.a, Path.GetDirectoryName(src));
 		if (cw.d == null)
 			return;
@@ -411,10 +411,10 @@ class EmbeddedProjectEditor : CMakeEditManager
 		// slashes, as CMake expects.
 		var item = new List<string> { "NAME", cw.b, "PATH", NativePath.GetRelativePath2(Path.GetDirectoryName(src), cw.d, false).Replace('\\', '/') };
 
-		if(((FrameworkKinds.BspFramework)framework).b.y.name != "BSP")
+		if(((FrameworkKinds.BspFramework)framework).BspTarget.y.name != "BSP")
 		{	//Preserve user-requested BSP target name (and hence the default frameworks and properties)
 			item.Add("BSP_ALIAS");
-			item.Add(((FrameworkKinds.BspFramework)framework).b.y.name);
+			item.Add(((FrameworkKinds.BspFramework)framework).BspTarget.y.name);
 		}
 
 		foreach (var pair in cw.c.EnsureNotNull())
@@ -580,7 +580,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 
 			// Distinct() keeps repeated additions of the same file from duplicating entries in
 			// EFP.xml.
-			UpdateFrameworkPackage(root, ((FrameworkKinds.FrameworkData)fw).a, v => v.AdditionalSourceFiles = v.AdditionalSourceFiles.EnsureNotNull().Concat(sources).Distinct().ToArray());
+			UpdateFrameworkPackage(root, ((FrameworkKinds.FrameworkData)fw).FrameworkKey, v => v.AdditionalSourceFiles = v.AdditionalSourceFiles.EnsureNotNull().Concat(sources).Distinct().ToArray());
 			GetOrCreateTargetRecord(ref target, ResolveMode.b, UpdateFlags.a).h.AddRange(entries.Select(v => v.k));
 			if (folder != null)
 			{
@@ -617,7 +617,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 
 		// Cancelling the customize window throws before EFP.xml is saved, so the package file is
 		// left unchanged.
-		UpdateFrameworkPackage(fw.a, ((FrameworkKinds.FrameworkData)fw).a, d => { if (!CustomizeStandaloneFrameworkWindow.Run(d, fw.a)) throw new OperationCanceledException(); });
+		UpdateFrameworkPackage(fw.a, ((FrameworkKinds.FrameworkData)fw).FrameworkKey, d => { if (!CustomizeStandaloneFrameworkWindow.Run(d, fw.a)) throw new OperationCanceledException(); });
 		project.ResetProjectState(false);
 	}
 
@@ -632,7 +632,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 			cfgProp = GetTargetProperties(target).f("self.configuration", true);
 		else
 		{
-			var lib = ((FrameworkKinds.BspFramework)framework).b ?? throw new Exception($"Failed to locate the BSP");
+			var lib = ((FrameworkKinds.BspFramework)framework).BspTarget ?? throw new Exception($"Failed to locate the BSP");
 			cfgProp = GetTargetProperties(lib).f("bsp.frameworks.configuration", true);
 		}
 

@@ -112,6 +112,11 @@ internal static class FrameworkKinds
 	/// </summary>
 	public class ResourceOwnerData
 	{
+		/// <summary>
+		/// The SOURCE_TARGET cache entry: the name of the owning target.
+		/// </summary>
+		public string SourceTarget;
+
 		public ProjectModel2.ProjectTarget Owner;
 	}
 

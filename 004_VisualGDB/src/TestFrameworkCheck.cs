@@ -15,15 +15,15 @@ class TestFrameworkCheck : IResolver2
 			return CheckOutcome.Skipped;
 		// The project's own build configuration takes precedence; the restored BSP's test
 		// framework is the fallback.
-		string tfpref = ((ProjectContext4)context.ConfigurationHost)?.BuildConfiguration?.TestFrameworkID;
+		string tfpref = ((ProjectContext4)context.Project)?.BuildConfiguration?.TestFrameworkID;
 		if (tfpref == null)
-			tfpref = context.ConfigurationHost?.GetComponent<BspContext>()?.RestoredBSP?.TestFrameworkID;
+			tfpref = context.Project?.GetSubsystem<BspContext>(false)?.RestoredBSP?.TestFrameworkID;
 		string testFrameworkID = tfpref;
 
 		if (string.IsNullOrEmpty(testFrameworkID))
 			return CheckOutcome.Done;
 		// The package prompt is raised only while the host has no project plugins loaded.
-		if (context.ConfigurationHost.ProjectPlugins == null)
+		if (context.Project.ProjectPlugins == null)
 		{
 			var error = context.Packages.QueryPackageByID<DownloadablePackageCatalog.TFPSummary>(testFrameworkID);
 			// An ID unknown to the package catalog is an error, not a silent skip.
