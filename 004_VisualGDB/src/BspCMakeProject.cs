@@ -10,10 +10,11 @@ using VisualGDB;
 using VisualGDB.Backend.Embedded.CMake;
 using VisualGDB.Backend.Subsystems;
 using VisualGDB.Backend.Subsystems.Build.CMake;
-using VisualGDB.Backend.Subsystems.CMakeSpecificIDEInfo;
+using static VisualGDB.Backend.Subsystems.CMakeSpecificIDEInfo;
 using VisualGDB.Backend.Subsystems.Debugging;
 using VisualGDB.Backend.Subsystems.Project;
 using VisualGDB.CMakeClient;
+using VisualGDB.Common_GUI.WPF;
 using VisualGDB.Common_GUI.WPF.Embedded.Classic;
 using VisualGDB.GUI.Portable.Embedded.Dialogs;
 
@@ -46,13 +47,13 @@ internal class BspCMakeProject : CMakeProject
 
     private readonly BspCache bspCache;
 
-    public BspCMakeProject(s25 host, VisualGDBProjectSettings2 settings, k63 services) : base(host, settings, services)
+    public BspCMakeProject(CMakeProjectService host, VisualGDBProjectSettings2 settings, k63 services) : base(host, settings, services)
     {
         bspCache = new BspCache();
         ProjectSettingsList = new NodeFactory();
     }
 
-    protected override CMakeEditManager CreateModelBuilder() { return new EmbeddedProjectEditor(this); }
+    protected override CMakeEditManager CreateTargetTracker() { return new EmbeddedProjectEditor(this); }
 
     public EmbeddedProjectEditor ProjectView { get { return (EmbeddedProjectEditor)l; } }
 
@@ -158,24 +159,24 @@ internal class BspCMakeProject : CMakeProject
 	/// Returns null for a null target. A non-null target with no matching object throws instead of
 	/// returning null.
 	/// </summary>
-	public pu FindTargetObject(ProjectModel2.ProjectTarget a)
+	public CMakeTargetItem FindTargetObject(ProjectModel2.ProjectTarget a)
 	{
 		if (a == null) return null;
 		return Targets.FirstOrDefault(o => o.Target.UniqueID == a.UniqueID) ?? throw new Exception("Could not find a target object for " + a.UniqueID);
 	}
 
-	protected override void ConfigureBuildInfo(IDELevelProjectInfoForBuilding ex, lc1 b)
+	protected override void ConfigureBuildInfo(IDELevelProjectInfoForBuilding ex, BuildConfigurationBase b)
 	{
 		base.ConfigureBuildInfo(ex, b);
 
 		// Every resource source file used by a BSP-based target is added as an extra build
 		// dependency. Changing a resource then causes a rebuild.
 		List<string> deps = new List<string>();
-		foreach (pu t in Targets)
-			if (t.Target.n1 is FrameworkKinds.BspFramework framework)
-				if (framework.a != null)
-					foreach (ResourceEntry resource in framework.a)
-						deps.Add(resource.b.k);
+		foreach (CMakeTargetItem t in Targets)
+			if (t.Target.State is FrameworkKinds.BspFramework framework)
+				if (framework.ProvidedHeaders != null)
+					foreach (ResourceEntry resource in framework.ProvidedHeaders)
+						deps.Add(resource.File.k);
 
 		if (ex.CMakeInfo != null)
 		{
@@ -190,13 +191,13 @@ internal class BspCMakeProject : CMakeProject
 			if (o2?.Target?.r?.b != null)
 			{
 				ext.StartupTargetReference = new CMakeTargetReference(o2.Target);
-				if (o2.Target?.n1 is FrameworkKinds.CMakeProjectData project)
+				if (o2.Target?.State is FrameworkKinds.CMakeProjectData project)
 				{
-					ProjectModel2.ProjectTarget bspTarget = ((FrameworkKinds.BspFramework)project).b;
+					ProjectModel2.ProjectTarget bspTarget = ((FrameworkKinds.BspFramework)project).BspTarget;
 					if (bspTarget != null)
 					{
 						ext.BSPReference = new CMakeTargetReference(bspTarget);
-						if (bspTarget.n1 is FrameworkKinds.BspData bsp)
+						if (bspTarget.State is FrameworkKinds.BspData bsp)
 							ext.Resolved = new ResolvedBSPParameters() { Device = bsp.j, Reference = bsp.c };
 					}
 					if (project.b != null)
@@ -207,11 +208,11 @@ internal class BspCMakeProject : CMakeProject
 
 		// The linker script comes from the LINKER_SCRIPT cache entry of a bsp_exe target. Empty
 		// values were already turned into null when the model was built.
-		if (o2?.Target?.n1 is FrameworkKinds.CMakeProjectData inst && !string.IsNullOrEmpty(inst.dux))
-			ex.KnownLinkerScript = new LinkerScriptInfo(inst.dux, null);
+		if (o2?.Target?.State is FrameworkKinds.CMakeProjectData inst && !string.IsNullOrEmpty(inst.LinkerScript))
+			ex.KnownLinkerScript = new LinkerScriptInfo(inst.LinkerScript, null);
 	}
 
-	protected override void FillDebugInfo(IDELevelProjectInfoForDebugging a, lc1 b, pu c)
+	protected override void FillDebugInfo(IDELevelProjectInfoForDebugging a, BuildConfigurationBase b, CMakeTargetItem c)
 	{
 		base.FillDebugInfo(a, b, c);
 		if (c.Target?.r?.b != null)
@@ -237,7 +238,7 @@ internal class BspCMakeProject : CMakeProject
     {
 		// Coverage is a property of the BSP target that the startup target links to, not of the
 		// executable itself.
-		ProjectModel2.ProjectTarget p = (GetStartupTarget(true).Target?.n1 as FrameworkKinds.BspFramework)?.b;
+		ProjectModel2.ProjectTarget p = (GetStartupTarget(true).Target?.State as FrameworkKinds.BspFramework)?.BspTarget;
 		if (p == null)
 			throw new Exception("Failed to locate the BSP target for the startup target");
 
@@ -267,7 +268,7 @@ internal class BspCMakeProject : CMakeProject
 	/// </summary>
 	public override string GetSourceDisplayPath(ProjectModel2.ProjectTarget target, ComponentEntry source, bool flag = false)
 	{
-		if (target?.n1 is FrameworkKinds.BspData inst && inst.b)
+		if (target?.State is FrameworkKinds.BspData inst && inst.IsStandalone)
 		{
 			string fullPath = System.IO.Path.GetFullPath(source.k);
 			string bspRoot = System.IO.Path.GetFullPath(inst.m);
@@ -296,7 +297,7 @@ internal class BspCMakeProject : CMakeProject
     /// targets that may appear later in the list. Any exception falls back to the base model, so a
     /// bad cache entry degrades the view instead of failing the load.
     /// </summary>
-    protected override pu UpdateTargetModel(ProjectModel2 model, bool flag, ProjectStateData state, CMakeConfiguration configuration)
+    protected override CMakeTargetItem UpdateTargetModel(ProjectModel2 model, bool flag, ProjectStateData state, CMakeConfiguration configuration)
     {
         try
         {
@@ -327,7 +328,7 @@ internal class BspCMakeProject : CMakeProject
 						bsp.l = KeyNameExtensions.ComposeUnderscoredKey(CMakeCache, name, "TARGETS_EXCLUDED_FROM_COVERAGE")?.Split(new[] { ';' });
 						bsp.j = KeyNameExtensions.ComposeUnderscoredKey(CMakeCache, name, "MCU");
 
-                        ((FrameworkKinds.BspFramework)bsp).b = g;
+                        ((FrameworkKinds.BspFramework)bsp).BspTarget = g;
 						bsp.h = (dby?.m2?.j()).GetValueOrDefault();
 						VisualGDB.Common_GUI.IDAndVersion id = new VisualGDB.Common_GUI.IDAndVersion(KeyNameExtensions.ComposeUnderscoredKey(CMakeCache, name, "ID"), KeyNameExtensions.ComposeUnderscoredKey(CMakeCache, name, "VERSION"));
                         // BSP details are resolved only when an ID is present. Without one, the
@@ -340,46 +341,46 @@ internal class BspCMakeProject : CMakeProject
 							bspCache.ResolveBspInfo(dby?.m2?.k1, id, bsp, managedFrom, projectProfile);
 					        bsp.c = id;
                         }
-                        g.n1 = bsp;
+                        g.State = bsp;
                         break;
                     case "testfw":
-						FrameworkKinds.TestFrameworkData testFramework = new FrameworkKinds.TestFrameworkData() { a = KeyNameExtensions.ComposeKeySeparated(CMakeCache, name, "FRAMEWORK_ID") };
-						testFramework.d = AppHost.j4(testFramework.a, out testFramework.b);
-						g.n1 = testFramework;
+						FrameworkKinds.TestFrameworkData testFramework = new FrameworkKinds.TestFrameworkData() { FrameworkKey = KeyNameExtensions.ComposeKeySeparated(CMakeCache, name, "FRAMEWORK_ID") };
+						testFramework.Framework = AppHost.FindTestFramework(testFramework.FrameworkKey, out testFramework.Directory);
+						g.State = testFramework;
 						break;
-                    case "bsp_exe": g.n1 = new FrameworkKinds.CMakeProjectData() { dux = KeyNameExtensions.ComposeKey(CMakeCache, name, "LINKER_SCRIPT")?.NullIfEmpty(), a = KeyNameExtensions.ComposeKey(CMakeCache, name, "EXPLICIT_LINKER_SCRIPT")?.NullIfEmpty() }; break;
-                    case "bsp_lib": g.n1 = new FrameworkKinds.d(); break;
+                    case "bsp_exe": g.State = new FrameworkKinds.CMakeProjectData() { LinkerScript = KeyNameExtensions.ComposeKey(CMakeCache, name, "LINKER_SCRIPT")?.NullIfEmpty(), a = KeyNameExtensions.ComposeKey(CMakeCache, name, "EXPLICIT_LINKER_SCRIPT")?.NullIfEmpty() }; break;
+                    case "bsp_lib": g.State = new FrameworkKinds.d(); break;
                     case "bsp_framework":
 						ProjectModel2.ProjectTarget frameworkTarget = g;
 						FrameworkKinds.FrameworkData framework = new FrameworkKinds.FrameworkData()
 						{
-							a = KeyNameExtensions.ComposeKeySeparated(CMakeCache, name, "FRAMEWORK_ID"),
-							b = KeyNameExtensions.ComposeKeySeparated(CMakeCache, name, "FRAMEWORK_CAPTION")
+							FrameworkKey = KeyNameExtensions.ComposeKeySeparated(CMakeCache, name, "FRAMEWORK_ID"),
+							Caption = KeyNameExtensions.ComposeKeySeparated(CMakeCache, name, "FRAMEWORK_CAPTION")
 						};
 						EmbeddedFrameworkType? frameworkType = EnumNameLookup<EmbeddedFrameworkType>.Parse(KeyNameExtensions.ComposeKeySeparated(CMakeCache, name, "FRAMEWORK_TYPE"));
-                        framework.c = frameworkType.GetValueOrDefault();
-						frameworkTarget.n1 = framework;
+                        framework.Type = frameworkType.GetValueOrDefault();
+						frameworkTarget.State = framework;
 						break;
                     case "standalone_framework":
 						ProjectModel2.ProjectTarget packageTarget = g;
 						FrameworkKinds.PackageData package = new FrameworkKinds.PackageData();
-						((FrameworkKinds.FrameworkData)package).a = KeyNameExtensions.ComposeKeySeparated(CMakeCache, name, "FRAMEWORK_ID");
-						package.b = KeyNameExtensions.ComposeKeySeparated(CMakeCache, name, "FRAMEWORK_CAPTION");
-						package.a = KeyNameExtensions.ComposeKeySeparated(CMakeCache, name, "FRAMEWORK_LOCATION");
-						packageTarget.n1 = package;
+						((FrameworkKinds.FrameworkData)package).FrameworkKey = KeyNameExtensions.ComposeKeySeparated(CMakeCache, name, "FRAMEWORK_ID");
+						package.Caption = KeyNameExtensions.ComposeKeySeparated(CMakeCache, name, "FRAMEWORK_CAPTION");
+						package.Directory = KeyNameExtensions.ComposeKeySeparated(CMakeCache, name, "FRAMEWORK_LOCATION");
+						packageTarget.State = package;
 						break;
-                    case "auxiliary_exe_output": g.n1 = new FrameworkKinds.e(); break;
-                    case "resource_header": g.n1 = new FrameworkKinds.f(); break;
-                    case "resource_object": g.n1 = new FrameworkKinds.h(); break;
-                    case "embedded_target": g.n1 = new FrameworkKinds.ResourceOwnerData() { b = KeyNameExtensions.ComposeKeyPair(CMakeCache, name, "SOURCE_TARGET") }; break;
+                    case "auxiliary_exe_output": g.State = new FrameworkKinds.e(); break;
+                    case "resource_header": g.State = new FrameworkKinds.f(); break;
+                    case "resource_object": g.State = new FrameworkKinds.h(); break;
+                    case "embedded_target": g.State = new FrameworkKinds.ResourceOwnerData() { SourceTarget = KeyNameExtensions.ComposeKeyPair(CMakeCache, name, "SOURCE_TARGET") }; break;
                 }
                 // Runs for every kind of BSP-based data, after the switch has set it.
-                if (g.n1 is FrameworkKinds.BspFramework pw8)
-					pw8.c = KeyNameExtensions.ComposeKey(CMakeCache, name, "IS_DUMMY") == "1";
+                if (g.State is FrameworkKinds.BspFramework pw8)
+					pw8.IsInactive = KeyNameExtensions.ComposeKey(CMakeCache, name, "IS_DUMMY") == "1";
             }
             foreach (ProjectModel2.ProjectTarget h in targets)
             {
-                if (h.n1 is FrameworkKinds.BspFramework i)
+                if (h.State is FrameworkKinds.BspFramework i)
                 {
 					if (h?.r?.b != null)
 					{
@@ -387,13 +388,13 @@ internal class BspCMakeProject : CMakeProject
 						{
                             // A BSP reference becomes the target's BSP. Frameworks are also
                             // recorded on that BSP, so the BSP knows which frameworks use it.
-                            if (w.d?.n1 is FrameworkKinds.BspData referencedBsp)
+                            if (w.d?.State is FrameworkKinds.BspData referencedBsp)
 							{
-                                i.b = w.d;
+                                i.BspTarget = w.d;
                                 if (i is FrameworkKinds.FrameworkData)
-                                    referencedBsp.f.Add(h);
+                                    referencedBsp.Frameworks.Add(h);
                             }
-							else if (w.d?.n1 is FrameworkKinds.TestFrameworkData)
+							else if (w.d?.State is FrameworkKinds.TestFrameworkData)
 							{
                                 if (i is FrameworkKinds.CMakeProjectData inst)
                                     inst.b = w.d;
@@ -404,20 +405,20 @@ internal class BspCMakeProject : CMakeProject
                     // A package with a location loads its definition from disk. Other frameworks
                     // look theirs up through their BSP, or through the catalog, depending on the
                     // framework type.
-                    if (inst1 != null && !inst1.a.IsNullOrEmpty())
-                        inst1.d = bspCache.LoadFrameworkDefinition(inst1.a);
+                    if (inst1 != null && !inst1.Directory.IsNullOrEmpty())
+                        inst1.Definition = bspCache.LoadFrameworkDefinition(inst1.Directory);
                     else
                     {
                         FrameworkKinds.FrameworkData framework = i as FrameworkKinds.FrameworkData;
                         if (framework != null)
 						{
-							FrameworkKinds.BspData ii8 = i.b?.n1 as FrameworkKinds.BspData;
-							if (ii8 != null && framework.a != null)
+							FrameworkKinds.BspData ii8 = i.BspTarget?.State as FrameworkKinds.BspData;
+							if (ii8 != null && framework.FrameworkKey != null)
 							{
-                                if (framework.c == EmbeddedFrameworkType.BSP)
-                                    framework.d = ii8.a?.BSP?.Frameworks?.FirstOrDefault(f => f.ClassID == framework.a || f.ID == framework.a);
-                                else if (framework.c == EmbeddedFrameworkType.EFP)
-                                    framework.d = AppHost.FrameworkCatalog.FindEmbeddedFramework(framework.a);
+                                if (framework.Type == EmbeddedFrameworkType.BSP)
+                                    framework.Definition = ii8.a?.BSP?.Frameworks?.FirstOrDefault(f => f.ClassID == framework.FrameworkKey || f.ID == framework.FrameworkKey);
+                                else if (framework.Type == EmbeddedFrameworkType.EFP)
+                                    framework.Definition = AppHost.FrameworkCatalog.FindEmbeddedFramework(framework.FrameworkKey);
 							}
 						}
                     }
@@ -433,16 +434,16 @@ internal class BspCMakeProject : CMakeProject
                             ResourceEntry p8 = null;
 							string sourceFile = KeyNameExtensions.ComposeKeyPair(CMakeCache, s, "SOURCE_FILE");
                             if (!string.IsNullOrEmpty(sourceFile))
-                                p8 = new ResourceEntry() { d = s, b = folder.c(NativePath.GetFullPathOrNull(sourceFile)), c = h, e = targetsByName.GetOrDefault(s), f = KeyNameExtensions.ComposeKeyPair(CMakeCache, s, "RESOURCE_HEADER"), a = KeyNameExtensions.ComposeKeyPair(CMakeCache, s, "SECTION") };
-                            if (p8?.c != null)
+                                p8 = new ResourceEntry() { Name = s, File = folder.c(NativePath.GetFullPathOrNull(sourceFile)), Target = h, LinkedTarget = targetsByName.GetOrDefault(s), Header = KeyNameExtensions.ComposeKeyPair(CMakeCache, s, "RESOURCE_HEADER"), Section = KeyNameExtensions.ComposeKeyPair(CMakeCache, s, "SECTION") };
+                            if (p8?.Target != null)
                                 l_2.Add(p8);
                         }
                         if (l_2.Count > 0)
-                            i.a = l_2.ToArray();
+                            i.ProvidedHeaders = l_2.ToArray();
                     }
                 }
-                if (h.n1 is FrameworkKinds.ResourceOwnerData u && !string.IsNullOrEmpty(u.b))
-                    u.a = targetsByName.GetOrDefault(u.b);
+                if (h.State is FrameworkKinds.ResourceOwnerData u && !string.IsNullOrEmpty(u.SourceTarget))
+                    u.Owner = targetsByName.GetOrDefault(u.SourceTarget);
             }
             // The existing tree builder is kept when it accepts the new model. Otherwise a new one
             // is created.
@@ -467,8 +468,8 @@ internal class BspCMakeProject : CMakeProject
     public void ReconfigureProject(bool flag, ProjectModel2.ProjectTarget a = null)
 	{
         if (a == null)
-            a = CodeModelTargets.FirstOrDefault(o => o.n1 is FrameworkKinds.LibraryData);
-        FrameworkKinds.LibraryData ex = a.n1 as FrameworkKinds.LibraryData ?? throw new Exception("Failed to load the externally configurable project information");
+            a = CodeModelTargets.FirstOrDefault(o => o.State is FrameworkKinds.LibraryData);
+        FrameworkKinds.LibraryData ex = a.State as FrameworkKinds.LibraryData ?? throw new Exception("Failed to load the externally configurable project information");
 		(AppHost.ActionRunner.r_2.f(ex.a) ?? throw new Exception("Failed to locate the external configurator")).d(ex, flag);
 		ResetProjectState(false);
 		Dialogs2.j("The project structure has been updated successfully.");
@@ -480,9 +481,9 @@ internal class BspCMakeProject : CMakeProject
             return false;
         if (a.Owner is ProjectModel2.ProjectTarget b)
         {
-            if (b.n1 is FrameworkKinds.BspData c)
+            if (b.State is FrameworkKinds.BspData c)
                 return c.b;
-            if (b.n1 is FrameworkKinds.FrameworkData)
+            if (b.State is FrameworkKinds.FrameworkData)
                 return false;
         }
         return true;
@@ -491,17 +492,17 @@ internal class BspCMakeProject : CMakeProject
     /// <summary>
     /// Framework targets are hidden, except packages and BspData whose flag is set.
     /// </summary>
-    public override bool IsTargetAllowed(BuildTarget a)
+    public override bool CanModifyTarget(BuildTarget a)
     {
         if (a is ProjectModel2.ProjectTarget b)
         {
-            if (b.n1 is FrameworkKinds.FrameworkData && !(b.n1 is FrameworkKinds.PackageData))
+            if (b.State is FrameworkKinds.FrameworkData && !(b.State is FrameworkKinds.PackageData))
             {
-                if (!(b.n1 is FrameworkKinds.BspData d) || !d.b)
+                if (!(b.State is FrameworkKinds.BspData d) || !d.IsStandalone)
                     return false;
             }
         }
-        return base.IsTargetAllowed(a);
+        return base.CanModifyTarget(a);
     }
 
     public override AddNewProjectItemWindow.Item[] GetAddNewItemTemplates()
@@ -528,11 +529,11 @@ internal class BspCMakeProject : CMakeProject
     /// </summary>
     public override string MatchesTarget(ProjectModel2.ProjectTarget c, string a, bool b)
     {
-        if (c.n1 is FrameworkKinds.BspData c1 && c1.b)
+        if (c.State is FrameworkKinds.BspData c1 && c1.IsStandalone)
             return c1.m;
-        if (c.n1 is FrameworkKinds.PackageData c11)
+        if (c.State is FrameworkKinds.PackageData c11)
             return c11.a ?? throw new Exception("Could not locate the directory for " + c.y.name);
-        if (c.n1 is FrameworkKinds.CMakeProjectData || c.n1 is FrameworkKinds.d)
+        if (c.State is FrameworkKinds.CMakeProjectData || c.State is FrameworkKinds.d)
             if (c.u?.d.a != null)
                 return System.IO.Path.GetDirectoryName(c.u.d.a);
         return base.MatchesTarget(c, a, b);
@@ -542,7 +543,7 @@ internal class BspCMakeProject : CMakeProject
     {
         if (a.Owner is ProjectModel2.ProjectTarget r)
         {
-            if (r.n1 is FrameworkKinds.BspData || r.n1 is FrameworkKinds.FrameworkData)
+            if (r.State is FrameworkKinds.BspData || r.State is FrameworkKinds.FrameworkData)
                 return true;
         }
         return false;
@@ -555,10 +556,10 @@ internal class BspCMakeProject : CMakeProject
     /// </summary>
     public override void ApplyOperation(SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.FileNode a)
 	{
-		ProjectModel2.ProjectTarget bspTarget = ((a.Owner as ProjectModel2.ProjectTarget)?.n1 as FrameworkKinds.BspFramework)?.b;
+		ProjectModel2.ProjectTarget bspTarget = ((a.Owner as ProjectModel2.ProjectTarget)?.State as FrameworkKinds.BspFramework)?.BspTarget;
 		if (bspTarget == null)
 			throw new Exception("Failed to locate the BSP corresponding to " + a.DisplayName);
-		ProjectModel2.ProjectTarget tg = CodeModelTargets.FirstOrDefault(o => o.n1 is FrameworkKinds.CMakeProjectData exe && ((FrameworkKinds.BspFramework)exe).b == bspTarget) ?? throw new Exception("No executables reference " + bspTarget.y.name);
+		ProjectModel2.ProjectTarget tg = CodeModelTargets.FirstOrDefault(o => o.State is FrameworkKinds.CMakeProjectData exe && ((FrameworkKinds.BspFramework)exe).BspTarget == bspTarget) ?? throw new Exception("No executables reference " + bspTarget.y.name);
 		string targetDir = System.IO.Path.GetFullPath(tg.b1);
 		string targetFile = System.IO.Path.Combine(targetDir, a.SourcePath.b);
 		string overwriteWarning = null;
@@ -575,7 +576,7 @@ internal class BspCMakeProject : CMakeProject
 	public void ShowBspConversionDialog()
     {
     	// Uses the startup target, or else the first target whose value is "EXECUTABLE".
-    	pu primary = o2 ?? Targets.FirstOrDefault(o => o.b1 == "EXECUTABLE") ?? throw new Exception("Could not find the primary executable for the project");
+    	CMakeTargetItem primary = o2 ?? Targets.FirstOrDefault(o => o.b1 == "EXECUTABLE") ?? throw new Exception("Could not find the primary executable for the project");
     	ManagedBSPConversionDialog.ModelImpl t = new ManagedBSPConversionDialog.ModelImpl(new BspConversion.BspConversionRequest(ActiveSourceDocument.q, primary, ProjectSettings, null));
         if (AppHost.GUIService.ShowModelBasedWindow<bool>(t))
         {
@@ -604,7 +605,7 @@ internal class BspCMakeProject : CMakeProject
                 return new BspProjectNode(project, projectItem);
             if (item is ProjectModel2.ProjectTarget target)
             {
-                ProjectModel2.ItemData data = target.n1;
+                ProjectModel2.ItemData data = target.State;
                 if (data is FrameworkKinds.PackageData)
                     return new pt(bspProject, target);
                 if (data is FrameworkKinds.FrameworkData)
