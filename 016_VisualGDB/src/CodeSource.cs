@@ -97,7 +97,7 @@ internal class CodeSource : Source, GalleRio.IUniversalSmartTagBackendClient
                     region.iType = 1;
                     region.pszBanner = item.collapsed;
                     region.tsHiddenText = VsTextExtensions.ToTextSpan(item.source_range);
-                    region.dwClient = Owner.HiddenRegionCookie;
+                    region.dwClient = (IntPtr)Owner.HiddenRegionCookie;
                     AddHiddenRegion(region);
                     // Only regions flagged included are remembered as definitions; CollapseToDefinitions
                     // acts on these spans alone.
@@ -228,7 +228,7 @@ internal class CodeSource : Source, GalleRio.IUniversalSmartTagBackendClient
     public void CollapseToDefinitions()
     {
         TextSpan[] array = new TextSpan[1] { GetDocumentSpan() };
-        ErrorHandler.ThrowOnFailure(GetHiddenTextSession().EnumHiddenRegions(1u, HiddenRegionCookie, array, out IVsEnumHiddenRegions ppenum));
+        ErrorHandler.ThrowOnFailure(GetHiddenTextSession().EnumHiddenRegions(1u, (IntPtr)HiddenRegionCookie, array, out IVsEnumHiddenRegions ppenum));
         IVsHiddenRegion[] rgelt = new IVsHiddenRegion[1];
         // All state changes are grouped into one compound action so a single undo restores every
         // region.
@@ -567,7 +567,7 @@ internal class CodeSource : Source, GalleRio.IUniversalSmartTagBackendClient
                 return;
             }
         }
-        if (Language?.Configuration2?.ShouldCancelParse(c) == true)
+        if (Language?.Configuration2?.ShouldCancelParse((Dravidor.LanguageServices.Interfaces.ParseReasonWrapper)c) == true)
         {
             return;
         }
@@ -927,7 +927,7 @@ internal class CodeSource : Source, GalleRio.IUniversalSmartTagBackendClient
             region.iType = 1;
             region.pszBanner = item.collapsed;
             region.tsHiddenText = VsTextExtensions.ToTextSpan(item.source_range);
-            region.dwClient = HiddenRegionCookie;
+            region.dwClient = (IntPtr)HiddenRegionCookie;
             source.AddHiddenRegion(region);
             if (item.included)
             {
