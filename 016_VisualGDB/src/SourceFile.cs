@@ -168,19 +168,19 @@ class SourceFile : IDisposable, IDocumentHandle2
         if (text != null)
             text = text.TrimEnd('\0');
 
-        NativeTokenInfo info = extension.AnalyzeLine(new TokenColorState(_service, buffer), text);
-        info.Triggers |= extraTriggers;
+        NativeTokenInfo info = extension.ClassifyToken(new TokenColorState(_service, buffer), text);
+        info.Trigger |= extraTriggers;
 
         // Member selection takes precedence; when it fires, parameter tips are not shown for the
         // same keystroke.
-        if ((info.Triggers & CommandStatus.MemberSelect) != 0)
+        if ((info.Trigger & CommandStatus.MemberSelect) != 0)
         {
             _service.SetSourceSession(pending.View, pending);
             view.Completion(pending.View, TokenConversions.ToTokenInfo(info), ParseReason.DisplayMemberList);
             return;
         }
 
-        if ((info.Triggers & CommandStatus.ParameterInfo) != 0)
+        if ((info.Trigger & CommandStatus.ParameterInfo) != 0)
         {
             _service.SetSourceSession(pending.View, pending);
             view.MethodTip(pending.View, line, column, TokenConversions.ToTokenInfo(info));
