@@ -429,7 +429,7 @@ internal class CodeSource : Source, GalleRio.IUniversalSmartTagBackendClient
         Interlocked.Exchange(ref Session, null);
         if (suggestedActionsSink != null)
         {
-            suggestedActionsSink.m_2();
+            suggestedActionsSink.DetachProvider();
             suggestedActionsSink = null;
         }
         base.Dispose();
