@@ -140,7 +140,7 @@ internal class MbedTestItem : SourceItemNode, EditableNode
                 // returned providers report which handlers took the command.
                 ITestCaseProvider[] providers = handlers.OfType<ITestCaseProvider>().ToArray();
                 _Project.SetTestCaseStates(DataExtensions.ArraySelect(providers, p => p.TestCase), MbedTestCaseState.Disabled);
-                result = providers;
+                result = providers.OfType<ICommandHandler>().ToArray();
                 return;
             }
 

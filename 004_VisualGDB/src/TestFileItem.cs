@@ -9,17 +9,17 @@ internal class TestFileItem : EmbeddedTreeNode
     public TestFileItem(MbedProjectSubsystem project, TestFileInfo info)
         : base(project, false)
     {
-        // When c is set the node shows the test name as loading; otherwise it shows the canonical
+        // When the test is enabled the node shows the test name as loading; otherwise it shows the canonical
         // path with the excluded icon.
-        if (info.c)
+        if (info.IsEnabled)
         {
             IconIndex = ExternalProjectImages.ExternalProjectImageIndex.Test;
-            ShortName = info.d.Name + " (loading...)";
+            ShortName = info.TestCase.Name + " (loading...)";
         }
         else
         {
             IconIndex = ExternalProjectImages.ExternalProjectImageIndex.ExcludedTest;
-            ShortName = PathUtil2.Canonicalize(info.d.FullPath);
+            ShortName = PathUtil2.Canonicalize(info.TestCase.FullPath);
         }
         Commands = new TestFileItemState(project, info);
     }
@@ -30,13 +30,13 @@ internal class TestFileItem : EmbeddedTreeNode
         if (info == null)
             return false;
 
-        // Once a state is bound, only an item with the same test name and the same c flag may
+        // Once a state is bound, only an item with the same test name and the same enabled flag may
         // replace it; the first item is always accepted.
         if (CurrentState != null)
         {
-            if (CurrentState.d.Name != info.d.Name)
+            if (CurrentState.TestCase.Name != info.TestCase.Name)
                 return false;
-            if (CurrentState.c != info.c)
+            if (CurrentState.IsEnabled != info.IsEnabled)
                 return false;
         }
 
@@ -62,7 +62,7 @@ internal class TestFileItem : EmbeddedTreeNode
         {
             get
             {
-                return _Info.d;
+                return _Info.TestCase;
             }
         }
 
@@ -98,7 +98,7 @@ internal class TestFileItem : EmbeddedTreeNode
             {
                 ITestCaseProvider[] providers = handlers.OfType<ITestCaseProvider>().ToArray();
                 _Project.SetTestCaseStates(DataExtensions.ArraySelect(providers, p => p.TestCase), MbedTestCaseState.Enabled);
-                result = providers;
+                result = providers.OfType<ICommandHandler>().ToArray();
             }
         }
     }
