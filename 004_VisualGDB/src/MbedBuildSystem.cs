@@ -120,7 +120,7 @@ partial class MbedBuildSystem : ProjectBuildBase
 	{
 		buildProgress.ReportProgress(this, new StatusReport("Analyzing project structure...", -1));
 		var project = Context ?? throw new Exception("Missing project context");
-		var handle = project.GetService<MbedService>(true).OpenProject(project, true);
+		var handle = project.GetSubsystem<MbedService>(true).OpenProject(project, true);
 		string frameworkPath = Path.Combine(((ProjectContext4)project).BuildIntermediateDir, TargetFrameworkDirName);
 		string dumpResultsFile = Path.Combine(frameworkPath, SourceDirectoryBaseName);
 		// If the dumper produced no results file, there is nothing to analyze. A null return also
@@ -514,7 +514,7 @@ partial class MbedBuildSystem : ProjectBuildBase
 	protected override BuildSession StartCodeModelQuery(ILineListener output)
 	{
 		var project = Context ?? throw new Exception("Missing project context");
-		var handle = project.GetService<MbedService>(true).OpenProject(project, true);
+		var handle = project.GetSubsystem<MbedService>(true).OpenProject(project, true);
 		string frameworkPath = Path.Combine(((ProjectContext4)project).BuildIntermediateDir, TargetFrameworkDirName);
 		Directory.CreateDirectory(frameworkPath);
 

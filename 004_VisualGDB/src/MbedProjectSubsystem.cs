@@ -429,7 +429,7 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 	public ty1 GetBuildSettingsSubsystem()
 	{
 		MbedBuildSubsystemSettingsExtension spec;
-		return ProjectContext.s4<MbedService>(true).e(ProjectContext, out spec);
+		return ProjectContext.GetSubsystem<MbedService>(true).e(ProjectContext, out spec);
 	}
 
 	protected override void ResetBuildTimestamp(CodeModelEntry.FileConfiguration a)
