@@ -62,15 +62,15 @@ partial class MbedBuildSystem : ProjectBuildBase
 		{
 			var writer = new BuildSystemBase.SnapshotWriter(new MbedProjectSubsystem.MbedFileClassifier());
 			SaveSettingsToSnapshot(writer);
-			string projectDir = Context.ProjectDir;
+			string projectDir = Context.ProjectDirectory;
 			if (Directory.Exists(projectDir))
 			{
 				string buildSubdir = null;
 				string codeDBFolder = AppHost.ActionRunner.ActiveSession?.GetLanguageService()?.InnerService?.Settings.Indexing.Other.CodeDBFolderName;
 				// Only a build folder inside the project folder is excluded. Its first path
 				// segment under the project folder is the directory that gets skipped.
-				if (Context.BuildDir.StartsWith(projectDir + "\\", StringComparison.InvariantCultureIgnoreCase))
-					buildSubdir = KeyValueSplitter.GetPrefix(Context.BuildDir.Substring(projectDir.Length + 1), '\\', null);
+				if (Context.BuildDirectory.StartsWith(projectDir + "\\", StringComparison.InvariantCultureIgnoreCase))
+					buildSubdir = KeyValueSplitter.GetPrefix(Context.BuildDirectory.Substring(projectDir.Length + 1), '\\', null);
 
 				var excludedDirs = DataExtensions.ToHashSet(new string[] { buildSubdir, codeDBFolder, ".visualgdb" }.WhereNotNull(), StringComparer.InvariantCultureIgnoreCase);
 				foreach (string dir in Directory.GetDirectories(projectDir))
@@ -87,9 +87,9 @@ partial class MbedBuildSystem : ProjectBuildBase
 			if (results.FirstOrDefault() is ExternalDirectoryResult extraDir && !string.IsNullOrEmpty(extraDir.Directory) && Directory.Exists(extraDir.Directory))
 				writer.AddDirectory(extraDir.Directory, true);
 
-			writer.AddFile(Context.BuildDir + "\\DravidorFrameworks\\FrameworkProfile.xml");
-			writer.AddFile(Context.BuildDir + "\\AdditionalFlags.json");
-			writer.AddFile(Context.BuildDir + "\\PatchedProfile.json");
+			writer.AddFile(Context.BuildDirectory + "\\DravidorFrameworks\\FrameworkProfile.xml");
+			writer.AddFile(Context.BuildDirectory + "\\AdditionalFlags.json");
+			writer.AddFile(Context.BuildDirectory + "\\PatchedProfile.json");
 
 			var mbedSettings = ((ProjectContext4)Context).Subsystems.BuildSettings as MbedBuildSubsystemSettings;
 			// A null settings object or a null list gives an empty loop. An entry that fails to
@@ -98,7 +98,7 @@ partial class MbedBuildSystem : ProjectBuildBase
 			{
 				try
 				{
-					string fullDir = Path.Combine(Context.ProjectDir, Context.Variables.ExpandVariables(dir));
+					string fullDir = Path.Combine(Context.ProjectDirectory, Context.Variables.ExpandVariables(dir));
 					writer.AddDirectory(Path.GetFullPath(fullDir), true);
 				}
 				catch
@@ -129,8 +129,8 @@ partial class MbedBuildSystem : ProjectBuildBase
 			return null;
 
 		var reader = new ProjectFileReader(dumpResultsFile);
-		string relativeBuildDir = NativePath.GetRelativePath2(project.ProjectDir, project.BuildDir, false);
-		string relativeDumpDir = NativePath.GetRelativePath2(project.ProjectDir, frameworkPath, false);
+		string relativeBuildDir = NativePath.GetRelativePath2(project.ProjectDirectory, project.BuildDirectory, false);
+		string relativeDumpDir = NativePath.GetRelativePath2(project.ProjectDirectory, frameworkPath, false);
 		var result = new ProjectTreeReader(reader, handle).Read(relativeBuildDir, relativeDumpDir, frameworkPath);
 
 		if (result?.CodeModel?.Targets != null)
