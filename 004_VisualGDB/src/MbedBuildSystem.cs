@@ -138,15 +138,15 @@ partial class MbedBuildSystem : ProjectBuildBase
 			// Items is keyed by Location. Nodes are first copied out, then re-inserted under their
 			// rewritten locations, because the keys change while iterating.
 			var nodes = result.CodeModel.Targets.Values.ToArray();
-			result.CodeModel.Targets = new Dictionary<ComponentEntry, CodeModel2.ItemTreeNode>();
+			result.CodeModel.Targets.Clear();
 			foreach (var node in nodes)
 			{
 				// Paths recorded under the dump folder are mapped onto the build folder. For
 				// example, with relativeDumpDir "obj\fw" and relativeBuildDir "build",
 				// "obj\fw\x.o" becomes "build\x.o".
-				if (node.Location.RelativePath.StartsWith(relativeDumpDir + "\\"))
-					node.Location = new ComponentEntry(node.Location.Root, relativeBuildDir + node.Location.RelativePath.Substring(relativeDumpDir.Length));
-				result.CodeModel.Targets[node.Location] = node;
+				if (node.Output.RelativePath.StartsWith(relativeDumpDir + "\\"))
+					node.Output = new ComponentEntry(node.Output.Root, relativeBuildDir + node.Output.RelativePath.Substring(relativeDumpDir.Length));
+				result.CodeModel.Targets[node.Output] = node;
 			}
 		}
 
@@ -168,7 +168,7 @@ partial class MbedBuildSystem : ProjectBuildBase
 				{
 					IsLibrary = true,
 					Source = new LibrarySource(folder.GetEntry(dir).ToFolder()) { LibraryDirectory = dir },
-					Location = folder.GetEntry(dir)
+					Output = folder.GetEntry(dir)
 				};
 			}
 
@@ -206,8 +206,8 @@ partial class MbedBuildSystem : ProjectBuildBase
 
 		foreach (var node in testModel.Targets.Values)
 		{
-			if (node.Location.RelativePath.StartsWith(relativeDumpDir + "\\"))
-				node.Location = new ComponentEntry(node.Location.Root, relativeBuildDir + node.Location.RelativePath.Substring(relativeDumpDir.Length));
+			if (node.Output.RelativePath.StartsWith(relativeDumpDir + "\\"))
+				node.Output = new ComponentEntry(node.Output.Root, relativeBuildDir + node.Output.RelativePath.Substring(relativeDumpDir.Length));
 		}
 
 		foreach (var entry in MatchTestCases(testCaseList, testModel))
@@ -248,7 +248,7 @@ partial class MbedBuildSystem : ProjectBuildBase
 		// Keys are compared case-insensitively. If two test cases report the same path, the later
 		// one replaces the earlier.
 		var testCases = testCaseList.AllTestCases.ToOverridingDictionary(tc => StripLeadingDot(tc.ReportedPath), tc => new ProjectEntry3 { TestCase = tc }, StringComparer.InvariantCultureIgnoreCase);
-		foreach (var kv in testModel.Items)
+		foreach (var kv in testModel.Targets)
 		{
 			bool found = false;
 			string[] components = kv.Key.FullPath.Split('\\', '/');
@@ -363,7 +363,7 @@ partial class MbedBuildSystem : ProjectBuildBase
 			{
 				IsLibrary = true,
 				Source = new LibrarySource(folder.GetEntry(f.Name).ToFolder()) { ReferenceFile = f.IsFile ? f.FilePath : null },
-				Location = folder.GetEntry(f.FilePath)
+				Output = folder.GetEntry(f.FilePath)
 			},
 			StringComparer.InvariantCultureIgnoreCase);
 
@@ -374,7 +374,7 @@ partial class MbedBuildSystem : ProjectBuildBase
 	{
 		try
 		{
-			foreach (var node in model.Items.Values)
+			foreach (var node in model.Targets.Values)
 			{
 				if (node.IsLibrary)
 					continue;
@@ -400,12 +400,12 @@ partial class MbedBuildSystem : ProjectBuildBase
 				}
 			}
 
-			var mainBuildData = model.Items.Values.FirstOrDefault(n => !n.IsLibrary)?.Source as LibraryBuildData;
+			var mainBuildData = model.Targets.Values.FirstOrDefault(n => !n.IsLibrary)?.Source as LibraryBuildData;
 			foreach (var library in libraries.Values)
 			{
 				// Every candidate library is added to the model and to the main node, even one
 				// that received no inputs.
-				model.Items[library.Location] = library;
+				model.Targets[library.Output] = library;
 				mainBuildData?.Libraries?.Add(library);
 			}
 		}
@@ -420,7 +420,7 @@ partial class MbedBuildSystem : ProjectBuildBase
 		try
 		{
 			var ignoreMatcher = new IgnoreFileMatcher(".mbedignore");
-			foreach (var kv in model.Items.EnsureNotNull())
+			foreach (var kv in model.Targets.EnsureNotNull())
 			{
 				if (kv.Value.Source == null)
 					kv.Value.Source = new LibraryBuildData(folder);
