@@ -1,0 +1,20 @@
+using System.Collections.Generic;
+
+/// <summary>
+/// The mbed project that the code-model handler edits, and what it hides from the tree until the
+/// next analysis: the libraries whose removal is still running and the tests deleted since.
+/// </summary>
+partial class MbedProjectNode
+{
+	readonly MbedProjectSubsystem Subsystem;
+
+	readonly List<string> m_LibrariesToRemove = new List<string>();
+
+	readonly HashSet<string> m_DeletedTests = new HashSet<string>();
+
+	public MbedProjectNode(MbedProjectSubsystem subsystem)
+		: base(subsystem)
+	{
+		Subsystem = subsystem;
+	}
+}
