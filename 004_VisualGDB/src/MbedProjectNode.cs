@@ -107,9 +107,9 @@ partial class MbedProjectNode : ComponentModelBase
 		{
 			// Configurations without mbed settings or without an MCU name are skipped, so the old
 			// list holds only known platforms.
-			string[] oldSelectedPlatforms = Subsystem.Settings.Configurations.Select(c => (c.BuildSettingsExtension as MbedBuildSubsystemSettingsExtension)?.MCUName).WhereNotNull().ToArray();
+			string[] oldSelectedPlatforms = Subsystem.ProjectSettings.Configurations.Select(c => (c.BuildSettingsExtension as MbedBuildSubsystemSettingsExtension)?.MCUName).WhereNotNull().ToArray();
 
-			string defaultRepository = PackagePaths.Expand((Subsystem?.Settings.Build as MbedBuildSubsystemSettings)?.SharedCheckout, Subsystem.ProjectLocation.LocalPath);
+			string defaultRepository = PackagePaths.Expand((Subsystem?.ProjectSettings.Build as MbedBuildSubsystemSettings)?.SharedCheckout, Subsystem.ProjectLocation.LocalPath);
 			var wnd = new EmbeddedPlatformsWindow(new MbedPlatformList(Subsystem.ProjectLocation.LocalPath, defaultRepository, oldSelectedPlatforms));
 
 			if (AppHost.ShowDialog(wnd).GetValueOrDefault())
@@ -253,7 +253,7 @@ partial class MbedProjectNode : ComponentModelBase
 		if (MbedLibraryVersionWindow.RunOrThrow(library.ReferenceFile, CreatePythonClient()))
 		{
 			RequireEmbeddedConfigInstalled();
-			Subsystem.Reload(false, null);
+			Subsystem.ReloadCodeModel(false, null);
 		}
 	}
 
@@ -282,7 +282,7 @@ partial class MbedProjectNode : ComponentModelBase
 		}
 
 		RequireEmbeddedConfigInstalled();
-		Subsystem.Reload(false, null);
+		Subsystem.ReloadCodeModel(false, null);
 	}
 
 	public void AddLibrary()
@@ -346,7 +346,7 @@ partial class MbedProjectNode : ComponentModelBase
 		// The flag pool is flushed before the settings change so cached flag values are not
 		// reused.
 		mbedFlagsPool.Flush();
-		var settings = Subsystem.Settings.Build as MbedBuildSubsystemSettings
+		var settings = Subsystem.ProjectSettings.Build as MbedBuildSubsystemSettings
 					?? throw new Exception("Failed to locate mbed build settings object");
 		// The flags delta is created lazily and stored back into the settings, so later calls add
 		// to the same object.
@@ -399,7 +399,7 @@ partial class MbedProjectNode : ComponentModelBase
 		File.WriteAllText(fn, sample.Replace("$$TESTMETHODNAME$$", result.TestName));
 		GetLibraryModel(GetProjectItemPath(target)).GetOrCreate<MbedTestGroup>().TestCaseNames.Add(result.TestName);
 		RequireEmbeddedConfigInstalled();
-		Subsystem.Reload(false, null);
+		Subsystem.ReloadCodeModel(false, null);
 	}
 
 	public void RemoveTest(ProjectFileNode test)
@@ -414,7 +414,7 @@ partial class MbedProjectNode : ComponentModelBase
 		m_DeletedTests.Add(test.Test.TestCase.Name);
 
 		RequireEmbeddedConfigInstalled();
-		Subsystem.Reload(false, null);
+		Subsystem.ReloadCodeModel(false, null);
 	}
 
 	class CommandRunListener : ILineListener
@@ -442,7 +442,7 @@ partial class MbedProjectNode : ComponentModelBase
 			{
 				// Both outcomes run on the GUI thread because the callback and the view updates
 				// touch the UI.
-				AppHost.Invoke(() => { m_Callback?.Invoke(); m_Project.Subsystem.Reload(false, null); });
+				AppHost.Invoke(() => { m_Callback?.Invoke(); m_Project.Subsystem.ReloadCodeModel(false, null); });
 				return;
 			}
 
