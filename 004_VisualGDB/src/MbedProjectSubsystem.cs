@@ -93,7 +93,7 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 	{
 		get
 		{
-			string dir = ProjectContext?.n4 ?? Path.GetDirectoryName(x);
+			string dir = ProjectContext?.n4 ?? Path.GetDirectoryName(ProjectFilePath);
 			return new BrowseSettings(dir, dir, false);
 		}
 	}
@@ -213,7 +213,7 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 		foreach (var c in cfgsAdded.Select(c => c.c).Distinct())
 			AppHost.ActionRunner.ActiveSession?.j2_2.a_2(c, null, false);
 
-		Dialogs2.j($"Successfully created the '{result.SelectedTargetName}' platform. You can switch to it via Visual Studio Configuration Manager.");
+		Dialogs2.ShowMessage($"Successfully created the '{result.SelectedTargetName}' platform. You can switch to it via Visual Studio Configuration Manager.");
 	}
 
 	protected override bool IsComponentFile(SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FileNode a)
@@ -534,7 +534,7 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 		// Restore is offered only when no source directory is set, the project dir exists, mbed-os
 		// is absent, and mbed-os.lib is present to restore from.
 		if (projectSettings.SourceDirectory == null && Directory.Exists(ProjectLocation.LocalPath) && !Directory.Exists((Path.Combine(ProjectLocation.LocalPath, @"mbed-os"))) && File.Exists(Path.Combine(ProjectLocation.LocalPath, @"mbed-os.lib")))
-			if (Dialogs2.f($"{PathUtil2.Canonicalize(x)} is missing the mbed OS checkout. Would you like to try restoring it using mbed tools?"))
+			if (Dialogs2.AskYesNo($"{PathUtil2.Canonicalize(ProjectFilePath)} is missing the mbed OS checkout. Would you like to try restoring it using mbed tools?"))
 				ReloadCodeModel(false, new RestoreMbedOsRequest());
 	}
 
