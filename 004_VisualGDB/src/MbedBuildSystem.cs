@@ -62,15 +62,15 @@ partial class MbedBuildSystem : ProjectBuildBase
 		{
 			var writer = new BuildSystemBase.SnapshotWriter(new MbedProjectSubsystem.MbedFileClassifier());
 			SaveSettingsToSnapshot(writer);
-			string projectDir = Context.ProjectDir;
+			string projectDir = Context.ProjectDirectory;
 			if (Directory.Exists(projectDir))
 			{
 				string buildSubdir = null;
 				string codeDBFolder = AppHost.ActionRunner.ActiveSession?.GetLanguageService()?.InnerService?.Settings.Indexing.Other.CodeDBFolderName;
 				// Only a build folder inside the project folder is excluded. Its first path
 				// segment under the project folder is the directory that gets skipped.
-				if (Context.BuildDir.StartsWith(projectDir + "\\", StringComparison.InvariantCultureIgnoreCase))
-					buildSubdir = KeyValueSplitter.GetPrefix(Context.BuildDir.Substring(projectDir.Length + 1), '\\', null);
+				if (Context.BuildDirectory.StartsWith(projectDir + "\\", StringComparison.InvariantCultureIgnoreCase))
+					buildSubdir = KeyValueSplitter.GetPrefix(Context.BuildDirectory.Substring(projectDir.Length + 1), '\\', null);
 
 				var excludedDirs = DataExtensions.ToHashSet(new string[] { buildSubdir, codeDBFolder, ".visualgdb" }.WhereNotNull(), StringComparer.InvariantCultureIgnoreCase);
 				foreach (string dir in Directory.GetDirectories(projectDir))
@@ -87,9 +87,9 @@ partial class MbedBuildSystem : ProjectBuildBase
 			if (results.FirstOrDefault() is ExternalDirectoryResult extraDir && !string.IsNullOrEmpty(extraDir.Directory) && Directory.Exists(extraDir.Directory))
 				writer.AddDirectory(extraDir.Directory, true);
 
-			writer.AddFile(Context.BuildDir + "\\DravidorFrameworks\\FrameworkProfile.xml");
-			writer.AddFile(Context.BuildDir + "\\AdditionalFlags.json");
-			writer.AddFile(Context.BuildDir + "\\PatchedProfile.json");
+			writer.AddFile(Context.BuildDirectory + "\\DravidorFrameworks\\FrameworkProfile.xml");
+			writer.AddFile(Context.BuildDirectory + "\\AdditionalFlags.json");
+			writer.AddFile(Context.BuildDirectory + "\\PatchedProfile.json");
 
 			var mbedSettings = ((ProjectContext4)Context).Subsystems.BuildSettings as MbedBuildSubsystemSettings;
 			// A null settings object or a null list gives an empty loop. An entry that fails to
@@ -98,7 +98,7 @@ partial class MbedBuildSystem : ProjectBuildBase
 			{
 				try
 				{
-					string fullDir = Path.Combine(Context.ProjectDir, Context.Variables.ExpandVariables(dir));
+					string fullDir = Path.Combine(Context.ProjectDirectory, Context.Variables.ExpandVariables(dir));
 					writer.AddDirectory(Path.GetFullPath(fullDir), true);
 				}
 				catch
@@ -120,7 +120,7 @@ partial class MbedBuildSystem : ProjectBuildBase
 	{
 		buildProgress.ReportProgress(this, new StatusReport("Analyzing project structure...", -1));
 		var project = Context ?? throw new Exception("Missing project context");
-		var handle = project.GetService<MbedService>(true).OpenProject(project, true);
+		var handle = project.GetSubsystem<MbedService>(true).OpenProject(project, true);
 		string frameworkPath = Path.Combine(((ProjectContext4)project).BuildIntermediateDir, TargetFrameworkDirName);
 		string dumpResultsFile = Path.Combine(frameworkPath, SourceDirectoryBaseName);
 		// If the dumper produced no results file, there is nothing to analyze. A null return also
@@ -129,8 +129,8 @@ partial class MbedBuildSystem : ProjectBuildBase
 			return null;
 
 		var reader = new ProjectFileReader(dumpResultsFile);
-		string relativeBuildDir = NativePath.GetRelativePath2(project.ProjectDir, project.BuildDir, false);
-		string relativeDumpDir = NativePath.GetRelativePath2(project.ProjectDir, frameworkPath, false);
+		string relativeBuildDir = NativePath.GetRelativePath2(project.ProjectDirectory, project.BuildDirectory, false);
+		string relativeDumpDir = NativePath.GetRelativePath2(project.ProjectDirectory, frameworkPath, false);
 		var result = new ProjectTreeReader(reader, handle).Read(relativeBuildDir, relativeDumpDir, frameworkPath);
 
 		if (result?.CodeModel?.Targets != null)
@@ -138,15 +138,15 @@ partial class MbedBuildSystem : ProjectBuildBase
 			// Items is keyed by Location. Nodes are first copied out, then re-inserted under their
 			// rewritten locations, because the keys change while iterating.
 			var nodes = result.CodeModel.Targets.Values.ToArray();
-			result.CodeModel.Targets = new Dictionary<ComponentEntry, CodeModel2.ItemTreeNode>();
+			result.CodeModel.Targets.Clear();
 			foreach (var node in nodes)
 			{
 				// Paths recorded under the dump folder are mapped onto the build folder. For
 				// example, with relativeDumpDir "obj\fw" and relativeBuildDir "build",
 				// "obj\fw\x.o" becomes "build\x.o".
-				if (node.Location.RelativePath.StartsWith(relativeDumpDir + "\\"))
-					node.Location = new ComponentEntry(node.Location.Root, relativeBuildDir + node.Location.RelativePath.Substring(relativeDumpDir.Length));
-				result.CodeModel.Targets[node.Location] = node;
+				if (node.Output.RelativePath.StartsWith(relativeDumpDir + "\\"))
+					node.Output = new ComponentEntry(node.Output.Root, relativeBuildDir + node.Output.RelativePath.Substring(relativeDumpDir.Length));
+				result.CodeModel.Targets[node.Output] = node;
 			}
 		}
 
@@ -168,7 +168,7 @@ partial class MbedBuildSystem : ProjectBuildBase
 				{
 					IsLibrary = true,
 					Source = new LibrarySource(folder.GetEntry(dir).ToFolder()) { LibraryDirectory = dir },
-					Location = folder.GetEntry(dir)
+					Output = folder.GetEntry(dir)
 				};
 			}
 
@@ -206,8 +206,8 @@ partial class MbedBuildSystem : ProjectBuildBase
 
 		foreach (var node in testModel.Targets.Values)
 		{
-			if (node.Location.RelativePath.StartsWith(relativeDumpDir + "\\"))
-				node.Location = new ComponentEntry(node.Location.Root, relativeBuildDir + node.Location.RelativePath.Substring(relativeDumpDir.Length));
+			if (node.Output.RelativePath.StartsWith(relativeDumpDir + "\\"))
+				node.Output = new ComponentEntry(node.Output.Root, relativeBuildDir + node.Output.RelativePath.Substring(relativeDumpDir.Length));
 		}
 
 		foreach (var entry in MatchTestCases(testCaseList, testModel))
@@ -248,7 +248,7 @@ partial class MbedBuildSystem : ProjectBuildBase
 		// Keys are compared case-insensitively. If two test cases report the same path, the later
 		// one replaces the earlier.
 		var testCases = testCaseList.AllTestCases.ToOverridingDictionary(tc => StripLeadingDot(tc.ReportedPath), tc => new ProjectEntry3 { TestCase = tc }, StringComparer.InvariantCultureIgnoreCase);
-		foreach (var kv in testModel.Items)
+		foreach (var kv in testModel.Targets)
 		{
 			bool found = false;
 			string[] components = kv.Key.FullPath.Split('\\', '/');
@@ -363,7 +363,7 @@ partial class MbedBuildSystem : ProjectBuildBase
 			{
 				IsLibrary = true,
 				Source = new LibrarySource(folder.GetEntry(f.Name).ToFolder()) { ReferenceFile = f.IsFile ? f.FilePath : null },
-				Location = folder.GetEntry(f.FilePath)
+				Output = folder.GetEntry(f.FilePath)
 			},
 			StringComparer.InvariantCultureIgnoreCase);
 
@@ -374,7 +374,7 @@ partial class MbedBuildSystem : ProjectBuildBase
 	{
 		try
 		{
-			foreach (var node in model.Items.Values)
+			foreach (var node in model.Targets.Values)
 			{
 				if (node.IsLibrary)
 					continue;
@@ -400,12 +400,12 @@ partial class MbedBuildSystem : ProjectBuildBase
 				}
 			}
 
-			var mainBuildData = model.Items.Values.FirstOrDefault(n => !n.IsLibrary)?.Source as LibraryBuildData;
+			var mainBuildData = model.Targets.Values.FirstOrDefault(n => !n.IsLibrary)?.Source as LibraryBuildData;
 			foreach (var library in libraries.Values)
 			{
 				// Every candidate library is added to the model and to the main node, even one
 				// that received no inputs.
-				model.Items[library.Location] = library;
+				model.Targets[library.Output] = library;
 				mainBuildData?.Libraries?.Add(library);
 			}
 		}
@@ -420,7 +420,7 @@ partial class MbedBuildSystem : ProjectBuildBase
 		try
 		{
 			var ignoreMatcher = new IgnoreFileMatcher(".mbedignore");
-			foreach (var kv in model.Items.EnsureNotNull())
+			foreach (var kv in model.Targets.EnsureNotNull())
 			{
 				if (kv.Value.Source == null)
 					kv.Value.Source = new LibraryBuildData(folder);
@@ -514,7 +514,7 @@ partial class MbedBuildSystem : ProjectBuildBase
 	protected override BuildSession StartCodeModelQuery(ILineListener output)
 	{
 		var project = Context ?? throw new Exception("Missing project context");
-		var handle = project.GetService<MbedService>(true).OpenProject(project, true);
+		var handle = project.GetSubsystem<MbedService>(true).OpenProject(project, true);
 		string frameworkPath = Path.Combine(((ProjectContext4)project).BuildIntermediateDir, TargetFrameworkDirName);
 		Directory.CreateDirectory(frameworkPath);
 
