@@ -16,10 +16,10 @@ using VisualGDB.Backend.UserProjectTemplate;
 /// </summary>
 internal class MakeBuildProcess : BuildSettingsProvider, IBuildSettingsProvider, IDisposable
 {
-	readonly PathSegments _Context;
+	protected readonly PathSegments _Context;
 	readonly MakeBuildSubsystem _Subsystem;
-	readonly MakeBuildSubsystemSettings _Settings;
-	readonly IToolchainResolvedEnvironment _Pending;
+	protected readonly MakeBuildSubsystemSettings _Settings;
+	protected readonly IToolchainResolvedEnvironment _Pending;
 
 	public MakeBuildProcess(PathSegments context, MakeBuildSubsystem subsystem, MakeBuildSubsystemSettings settings, IToolchainResolvedEnvironment pending)
 	{
@@ -37,7 +37,7 @@ internal class MakeBuildProcess : BuildSettingsProvider, IBuildSettingsProvider,
 		return Path.Combine(Path.GetDirectoryName(makefile), (configurationName ?? "").ToLower() + ".mak");
 	}
 
-	string FlagsFilePath
+	protected virtual string FlagsFilePath
 	{
 		get
 		{
@@ -49,7 +49,7 @@ internal class MakeBuildProcess : BuildSettingsProvider, IBuildSettingsProvider,
 	/// <summary>
 	/// The flags as the flags file has them, with the pending ones in their place.
 	/// </summary>
-	ToolFlagsExtendedLinkerGroups ReadFlags()
+	protected virtual ToolFlagsExtendedLinkerGroups ReadFlags()
 	{
 		return _Pending?.Flags ?? new Makefile(FlagsFilePath, null).ReadToolFlags();
 	}
@@ -132,7 +132,7 @@ internal class MakeBuildProcess : BuildSettingsProvider, IBuildSettingsProvider,
 	/// Writes the pending flags and the tools of the pending toolchain to the flags file, and
 	/// records the toolchain in the build settings.
 	/// </summary>
-	public void ApplyState(BuildManager manager, object state)
+	public virtual void ApplyState(BuildManager manager, object state)
 	{
 		var pending = SettingsCaster.Cast<PendingChanges>(state);
 		if (pending.Flags == null && pending.Toolchain == null)

@@ -16,17 +16,11 @@ using VisualGDB.Backend.UserProjectTemplate;
 /// the pending state until ApplyState writes them. It also resolves the paths of the project's
 /// makefiles.
 /// </summary>
-internal class QMakeCommandRunner : BuildSettingsProvider, IBuildSettingsProvider, IDisposable
+internal class QMakeCommandRunner : MakeBuildProcess
 {
-	readonly PathSegments _Context;
-	readonly QMakeBuildSubsystemSettings _Settings;
-	readonly IToolchainResolvedEnvironment _Pending;
-
 	public QMakeCommandRunner(PathSegments context, QMakeBuildSubsystemSettings settings, ITemplateProvider projectSubsystem, QMakeBuildSubsystemBase subsystem, IToolchainResolvedEnvironment pending)
+		: base(context, null, settings, pending)
 	{
-		_Context = context;
-		_Settings = settings;
-		_Pending = pending;
 	}
 
 	/// <summary>
@@ -48,7 +42,7 @@ internal class QMakeCommandRunner : BuildSettingsProvider, IBuildSettingsProvide
 		return Path.GetFullPath(Path.Combine(baseDirectory, path));
 	}
 
-	string FlagsFilePath
+	protected override string FlagsFilePath
 	{
 		get
 		{
@@ -60,7 +54,7 @@ internal class QMakeCommandRunner : BuildSettingsProvider, IBuildSettingsProvide
 	/// <summary>
 	/// The flags as the configuration file has them, with the pending ones in their place.
 	/// </summary>
-	ToolFlagsExtendedLinkerGroups ReadFlags()
+	protected override ToolFlagsExtendedLinkerGroups ReadFlags()
 	{
 		if (_Pending?.Flags != null)
 			return _Pending.Flags;
@@ -79,86 +73,11 @@ internal class QMakeCommandRunner : BuildSettingsProvider, IBuildSettingsProvide
 		};
 	}
 
-	public ManagedToolchain Toolchain => _Pending?.Toolchain ?? _Context.Toolchain?.Identity as ManagedToolchain;
-
-	public bool SupportsManagedToolchain => true;
-
-	/// <summary>
-	/// The compiler's include directories and macros, as the project subsystem reads them from the
-	/// toolchain with the configuration's flags; null without a toolchain.
-	/// </summary>
-	public RawGCCSpecs ReadGccSpecs(ITemplateProvider templates)
-	{
-		ToolchainInfo toolchain = _Context.Toolchain;
-		if (toolchain == null || templates == null)
-			return null;
-		CommandRunner2 runner = _Context.BuildRunner;
-		return templates.ReadGccSpecs(new ConfigureOptions(runner, runner, _Context.BuildEnv, toolchain, ReadFlags(), runner == null ? _Context.ProjectDirectory : runner.WorkingDirectory, null, null, null, !_Context.IsRemote));
-	}
-
-	public CompilerInfo GetCompilerInfo() => null;
-
-	/// <summary>
-	/// The configuration file is what the code model depends on: a change to it makes the flags
-	/// stale.
-	/// </summary>
-	public BuildState GetDefaultBuildState()
-	{
-		return BuildState.Create(ReadFlags(), new[] { FlagsFilePath });
-	}
-
-	public BuildSettingsTemplate CreateBuildSettings(BuildConfig config, TemplateOptions options)
-	{
-		return new MakeBuildSettingsTemplate { Flags = ReadFlags(), BuildSettings = _Settings };
-	}
-
-	public ConfigurationExport GetToolFlagsInfo()
-	{
-		return new ConfigurationExport { Flags = ReadFlags() };
-	}
-
-	public object CreateState()
-	{
-		return new MakeBuildProcess.PendingChanges();
-	}
-
-	static MakeBuildProcess.PendingChanges GetPendingChanges(ref object state)
-	{
-		if (!(state is MakeBuildProcess.PendingChanges))
-			state = new MakeBuildProcess.PendingChanges();
-		return (MakeBuildProcess.PendingChanges)state;
-	}
-
-	/// <summary>
-	/// The discovered include directories are added to those of the configuration file; ones it
-	/// has already are not added twice.
-	/// </summary>
-	public void AddBuildFlagValues(IEnumerable<string> values, ref object state)
-	{
-		var pending = GetPendingChanges(ref state);
-		var flags = pending.Flags ?? (pending.Flags = ReadFlags());
-		var existing = new HashSet<string>(flags.IncludeDirectories ?? new string[0]);
-		flags.IncludeDirectories = LoadedBSP.Combine(flags.IncludeDirectories, values.Where(v => existing.Add(v)).ToArray());
-	}
-
-	/// <summary>
-	/// The linker inputs, library directories and libraries of the definition are added to the
-	/// configuration file's.
-	/// </summary>
-	public void AddBuildFlags(BuildFlagDefinition flag, string value, ref object state)
-	{
-		var pending = GetPendingChanges(ref state);
-		var flags = pending.Flags ?? (pending.Flags = ReadFlags());
-		flags.AdditionalLinkerInputs = LoadedBSP.Combine(flags.AdditionalLinkerInputs, flag.Linker.Inputs ?? new string[0]);
-		flags.AdditionalLibraryDirectories = LoadedBSP.Combine(flags.AdditionalLibraryDirectories, flag.Linker.Directories ?? new string[0]);
-		flags.AdditionalLibraries = LoadedBSP.Combine(flags.AdditionalLibraries, flag.Linker.Libraries ?? new string[0]);
-	}
-
 	/// <summary>
 	/// Writes the pending flags to the configuration file as qmake variables, and records the
 	/// pending toolchain in the build settings.
 	/// </summary>
-	public void ApplyState(BuildManager manager, object state)
+	public override void ApplyState(BuildManager manager, object state)
 	{
 		var pending = SettingsCaster.Cast<MakeBuildProcess.PendingChanges>(state);
 		if (pending.Flags != null)
@@ -169,9 +88,5 @@ internal class QMakeCommandRunner : BuildSettingsProvider, IBuildSettingsProvide
 		}
 		if (pending.Toolchain != null)
 			_Settings.ToolchainID = pending.Toolchain.Key;
-	}
-
-	public void Dispose()
-	{
 	}
 }
