@@ -9,7 +9,7 @@ public abstract partial class UiDispatcher
 	/// Work that runs on a background thread while a view shows its status: progress reports and
 	/// the end of the work reach the view through the dispatcher's thread.
 	/// </summary>
-	public abstract class BackgroundTask : IRunningTask
+	public abstract class BackgroundTask : IRunningTask, BuildOptions
 	{
 		readonly UiDispatcher _Dispatcher;
 		readonly ManualResetEvent _Finished = new ManualResetEvent(false);
@@ -80,6 +80,8 @@ public abstract partial class UiDispatcher
 				OnProgressReport(report);
 			});
 		}
+
+		void BuildOptions.ReportStatus(StatusReport status) => ReportProgress(status);
 
 		/// <summary>
 		/// Ends the task with the final status; null when there is nothing to show.

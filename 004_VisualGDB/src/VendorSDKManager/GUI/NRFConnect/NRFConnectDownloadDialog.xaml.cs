@@ -217,7 +217,7 @@ namespace VendorSDKManager.GUI.NRFConnect
 			public UserControl ConfigureWindowAndCreateControl(PortableGUIService service, ModalContentWindow window, BottomButtonBar bar)
 			{
 				_Service = service;
-				FetchTask = service.Invoker.RunOnUIThreadAsynchronously(LoadSDKList, new StatusReport("Loading...", -1));
+				FetchTask = service.Invoker.RunAsync(LoadSDKList, new StatusReport("Loading...", -1));
 				return new NRFConnectDownloadDialog(service, this);
 			}
 
@@ -228,7 +228,7 @@ namespace VendorSDKManager.GUI.NRFConnect
 
 				if (!File.Exists(nrfutil))
 				{
-					context.SetProgress(new StatusReport("Downloading NRFUtil...", -1));
+					context.ReportStatus(new StatusReport("Downloading NRFUtil...", -1));
 
 					WebClient wc = _Mgr.Services.Downloader.GetClient();
 
@@ -243,7 +243,7 @@ namespace VendorSDKManager.GUI.NRFConnect
 					if (data == null)
 						throw new Exception("Failed to download NRFUtil");
 
-					context.SetProgress(new StatusReport("Extracting NRFUtil...", -1));
+					context.ReportStatus(new StatusReport("Extracting NRFUtil...", -1));
 
 					var context1 = new ExtractionContext(target, StripFirstTwoComponents, null, null);
 					using (var ms = new MemoryStream(data))
@@ -253,7 +253,7 @@ namespace VendorSDKManager.GUI.NRFConnect
 				bool nrfutilSdkManagerInstalled = File.Exists(Path.Combine(target, "bin/nrfutil-sdk-manager.exe"));
 				if (!nrfutilSdkManagerInstalled)
 				{
-					context.SetProgress(new StatusReport("Installing SDK manager...", -1));
+					context.ReportStatus(new StatusReport("Installing SDK manager...", -1));
 
 					ExtractorDirectory mgr = new ExtractorDirectory();
 
@@ -266,7 +266,7 @@ namespace VendorSDKManager.GUI.NRFConnect
 						throw new Exception("NRFUtil failed to install sdk-manager");
 				}
 
-				context.SetProgress(new StatusReport("Querying SDK list from NRFUtil...", -1));
+				context.ReportStatus(new StatusReport("Querying SDK list from NRFUtil...", -1));
 
 				ExtractorDirectory mgr2 = new ExtractorDirectory();
 
@@ -310,7 +310,7 @@ namespace VendorSDKManager.GUI.NRFConnect
 				ManualResetEvent done = new ManualResetEvent(false);
 				client.DownloadProgressChanged += (sender, e) =>
 				{
-					context.SetProgress(new StatusReport("Downloading NRFUtil...", e.ProgressPercentage / 100.0));
+					context.ReportStatus(new StatusReport("Downloading NRFUtil...", e.ProgressPercentage / 100.0));
 				};
 
 				client.DownloadDataCompleted += (s, e) =>
