@@ -991,8 +991,8 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         if (ProjectSettings.Build is BuildSubsystemSettingsWithToolchain w)
             if (w.Toolchain != null && w.ToolchainID.ID == null)
             {
-                w.ToolchainID = AppHost.FrameworkCatalog.Toolchains.x(ctx.BuildHost, w.Toolchain, ctx.ToolchainType);
-                n();
+                w.ToolchainID = AppHost.FrameworkCatalog.Toolchains.RegisterToolchain(ctx.BuildHost, w.Toolchain, ctx.ToolchainType);
+                CommitSettingsChange();
                 ctx = new PathSegments(ProjectSettings, AppHost.ActionRunner.Connections, null, PathSegments.ContextKind.Configuration, ContextFlags.Default, a);
             }
 
@@ -1313,10 +1313,10 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         var jd = b as BuildConfigurationBase;
 
         var settings = new VisualGDB.Backend.Subsystems.IDELevelProjectInfoForDebugging();
-        if (base.f)
+        if (base.SettingsChangePending)
         {
-            n();
-            base.f = false;
+            CommitSettingsChange();
+            base.SettingsChangePending = false;
         }
 
         FillLaunchInfo(d, jd, settings);
@@ -1331,7 +1331,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                 && Dialogs2.Confirm("The project debug settings are not configured to debug the startup or selected target. Do you want to fix the debug settings?"))
             {
                 mpt.DebuggedProgram = "$(TargetPath)";
-                n();
+                CommitSettingsChange();
             }
 
             if (dsssb.LaunchGDBSettings is GDBLaunchParametersNewInstance mpt2
@@ -1347,13 +1347,13 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                     mpt2.WorkingDirectory = "$(SelectedCMakeTargetLaunchDir)";
                     mpt2.ProgramArguments = "$(SelectedCMakeTargetArgs)";
                     SaveSettings();
-                    n();
+                    CommitSettingsChange();
                 }
                 else if (amb.CheckBoxIsChecked)
                 {
                     dsssb.SuppressArgumentVariablesCheck = true;
                     SaveSettings();
-                    n();
+                    CommitSettingsChange();
                 }
             }
 

@@ -200,6 +200,22 @@ internal abstract class CMakeProjectModel : IProjectContext, IResolverContext
 	public virtual void SaveSettings() => SaveSettingsAs(ProjectSettings.SavedFileName, true);
 
 	/// <summary>
+	/// Set where the project's settings were changed in memory and not written; the next debug
+	/// launch writes them before it reads them.
+	/// </summary>
+	protected bool SettingsChangePending;
+
+	/// <summary>
+	/// Writes the project's settings after a change made to them in memory (a debug setting put
+	/// right, the key of a toolchain that the project file held); the change is no longer pending.
+	/// </summary>
+	protected void CommitSettingsChange()
+	{
+		SettingsChangePending = false;
+		SaveSettings();
+	}
+
+	/// <summary>
 	/// The locator that finds missing headers on the machine the project is built on; none (null)
 	/// for a project whose files are all on this computer, and none is made for the others here
 	/// either (the header discovery bar then offers no remote repair).

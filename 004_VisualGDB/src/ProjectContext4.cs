@@ -33,6 +33,13 @@ public abstract class ProjectContext4 : IDisposable
 
 	public bool IsDisposed { get; private set; }
 
+	/// <summary>
+	/// The local directory of the project's intermediate files for the active configuration and
+	/// platform (the cached code model of a CMake project, the framework dump of an Mbed project):
+	/// obj\<platform>\<configuration> under the project directory.
+	/// </summary>
+	public string BuildIntermediateDir => Path.Combine(ProjectDirectory, "obj", IdeInfo?.ExplicitPlatformName ?? "", Configuration.ConfigurationName ?? Path.GetFileNameWithoutExtension(ProjectSettings.SavedFileName));
+
 	protected ProjectContext4(VisualGDBProjectSettings2 settings, IDELevelProjectInfoForDebugging ideInfo, string configurationName, string platformName)
 	{
 		ProjectSettings = settings ?? throw new ArgumentNullException(nameof(settings));

@@ -45,6 +45,24 @@ public class ToolchainResolver
 	}
 
 	/// <summary>
+	/// The key under which a toolchain whose definition a project file holds itself (older project
+	/// files) is known on the build host: the known toolchain with the definition's ID (of its GCC
+	/// version, when the definition names one, and of the given type, unless that is Unknown);
+	/// else the definition's own ID and version, or, for a definition without an ID, an ID made from
+	/// its name on that host. The project saves the key it gets; a key that names no known
+	/// toolchain makes it report the toolchain as missing.
+	/// </summary>
+	public ToolchainKey RegisterToolchain(ZalmeZa.Commands.RemoteHostSettings host, Toolchain toolchain, ToolchainType type)
+	{
+		var known = AllToolchains.FirstOrDefault(t => t.BSPToolchain != null && t.UniqueID == toolchain.ToolchainID
+			&& (string.IsNullOrEmpty(toolchain.GCCVersion) || t.Key.Version == toolchain.GCCVersion)
+			&& (type == ToolchainType.Unknown || t.BSPToolchain.Toolchain.ToolchainType == type));
+		if (known != null)
+			return known.Key;
+		return new ToolchainKey(toolchain.ToolchainID ?? GetGenericGUID(toolchain.ToolchainName, host), toolchain.GCCVersion);
+	}
+
+	/// <summary>
 	/// The toolchain package with the ID, in any version; null when none of the known toolchains
 	/// has that ID.
 	/// </summary>
