@@ -48,7 +48,7 @@ namespace BSPEngine
         /// The entries as a map (keys compared by the comparer; null: ordinal); a later entry with
         /// the same key replaces an earlier one.
         /// </summary>
-        public Dictionary<string, string> ToDictionary(IEqualityComparer<string> comparer)
+        public Dictionary<string, string> ToDictionary(IEqualityComparer<string> comparer = null)
         {
             var result = new Dictionary<string, string>(comparer);
             foreach (var kv in Entries ?? new KeyValue[0])

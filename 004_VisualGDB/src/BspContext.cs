@@ -70,7 +70,7 @@ internal partial class BspContext : EmbeddedProject, ISubsystem, INodeProcessor,
 			Profile.ToolchainID = refs.ID;
 			Profile.ToolchainVersion = refs.Version;
 
-			var translator = AppHost.TranslatorEngine.FindTranslatorByID(Profile.BSPTranslatorID);
+			var translator = AppHost.TranslatorEngine.FindProvider(Profile.BSPTranslatorID);
 			if (translator != null)
 			{
 				try
@@ -80,12 +80,12 @@ internal partial class BspContext : EmbeddedProject, ISubsystem, INodeProcessor,
 					// the src folder under the project directory. A null expression means the
 					// project directory itself.
 					var dir = Path.GetFullPath(Path.Combine(_projectDir, MainSourceDirectoryExpression?.Replace("$(ProjectDir)", ".") ?? "."));
-					var translation = translator.TryTranslateProject(dir);
+					var translation = translator.AnalyzeImportableDirectory(dir);
 					// The translator is attached only on success. A failed translation leaves
 					// ExternalBSPTranslator unset and the cloned profile still usable.
-					if (translation.Success != null)
+					if (translation.ProjectFile != null)
 					{
-						var ippi = new FilePathInfo(translation.Success, null);
+						var ippi = new FilePathInfo(translation.ProjectFile, null);
 						Profile.ExternalBSPTranslator = new BspTranslator(translator, ippi, null);
 					}
 				}

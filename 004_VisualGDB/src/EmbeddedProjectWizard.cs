@@ -190,7 +190,7 @@ public partial class EmbeddedProjectWizard : IProjectWizard, IImportingProjectWi
         BspEngine bestSample = null;
         ProjectMatchResult bestResult = default(ProjectMatchResult);
 
-        foreach (BspEngine e in AppHost.Engine.Entries)
+        foreach (BspEngine e in AppHost.TranslatorEngine.Providers)
         {
             var m = e.AnalyzeImportableDirectory(path.FullPath);
             if (m.SampleMatch > bestMatch)

@@ -47,11 +47,11 @@ class FrameworkFixProvider
 	{
 		using (var configuration = new ProjectConfiguration(context.ProjectSettings, null, context.IdeInfo as IDELevelProjectInfoForPropertyEditing, false, null, ContextFlags.Default, null))
 		{
-			var projectInfo = configuration.BuildSubsystem as oi;
-			var properties = projectInfo.a_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2() as eo;
-			(projectInfo as LicenseDataBlock)?.a1(properties as sz1, null);
+			var projectInfo = configuration.BuildSubsystem as EmbeddedFrameworkTool;
+			var properties = configuration.BuildSubsystem.CreateState() as EmbeddedFrameworkChanges;
+			(projectInfo as LicenseDataBlock)?.ApplyProjectConfigurationChanges(properties, null);
 
-			var settings = PropertyDictionary.ReadPropertyDictionary(projectInfo.b_6?.Config);
+			var settings = PropertyDictionary.ReadPropertyDictionary(projectInfo.FrameworkSettings?.Config);
 			foreach (var sv in newSettings)
 				settings[sv.Key] = sv.Value;
 			// Minimal values only fill in keys that are still missing after the requested settings
@@ -64,9 +64,9 @@ class FrameworkFixProvider
 
 			// Framework IDs already in the project are kept, and Distinct drops duplicates of
 			// newly added ones.
-			properties.f_2 = new ConfiguredFrameworkSet
+			properties.Configuration = new ConfiguredFrameworkSet
 			{
-				IDs = (projectInfo.b_6?.IDs).EnsureNotNull().Concat(frameworks).Distinct().ToArray(),
+				IDs = (projectInfo.FrameworkSettings?.IDs).EnsureNotNull().Concat(frameworks).Distinct().ToArray(),
 				Config = PropertyDictionary.MakePropertyDictionary(settings)
 			};
 			configuration.Settings.First = properties;

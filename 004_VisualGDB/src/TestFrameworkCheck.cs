@@ -17,7 +17,7 @@ class TestFrameworkCheck : IResolver2
 		// framework is the fallback.
 		string tfpref = ((ProjectContext4)context.Project)?.BuildConfiguration?.TestFrameworkID;
 		if (tfpref == null)
-			tfpref = context.Project?.GetSubsystem<BspContext>(false)?.RestoredBSP?.TestFrameworkID;
+			tfpref = context.Project?.GetSubsystem<BspContext>(false)?.Profile?.TestFrameworkID;
 		string testFrameworkID = tfpref;
 
 		if (string.IsNullOrEmpty(testFrameworkID))
@@ -25,7 +25,7 @@ class TestFrameworkCheck : IResolver2
 		// The package prompt is raised only while the host has no project plugins loaded.
 		if (context.Project.ProjectPlugins == null)
 		{
-			var error = context.Packages.QueryPackageByID<DownloadablePackageCatalog.TFPSummary>(testFrameworkID);
+			var error = new DownloadablePackageCatalog.PackageCatalog().Find<DownloadablePackageCatalog.TFPSummary>(testFrameworkID);
 			// An ID unknown to the package catalog is an error, not a silent skip.
 			if (error == null)
 				throw new Exception("Don't know how to install " + testFrameworkID);
