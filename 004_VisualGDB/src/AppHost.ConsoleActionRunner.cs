@@ -25,6 +25,11 @@ public static partial class AppHost
 		public bool IsInteractive => false;
 
 		/// <summary>
+		/// Packages are downloaded through AppHost.Downloader in this host as well.
+		/// </summary>
+		public bool CanDownloadToolchains => true;
+
+		/// <summary>
 		/// Each action runs at once; nothing is queued.
 		/// </summary>
 		public bool HasPendingActions => false;

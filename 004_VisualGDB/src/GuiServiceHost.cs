@@ -44,6 +44,10 @@ public partial class GuiServiceHost : ProjectWizardComponent, System.IDisposable
     {
         get { return true; }
     }
+    public bool CanDownloadToolchains
+    {
+        get { return true; }
+    }
     public bool HasPendingActions
     {
         get { return false; }

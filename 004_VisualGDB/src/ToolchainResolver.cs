@@ -54,6 +54,20 @@ public class ToolchainResolver
 	}
 
 	/// <summary>
+	/// The key of the toolchain that a project naming a missing toolchain can use instead: the one
+	/// it names where that is known here, else another version of the same ID, else a toolchain of
+	/// the same type; a key without an ID when there is none. All known toolchains run on this
+	/// computer, so the host does not narrow the choice.
+	/// </summary>
+	public ToolchainKey FindToolchain(ToolchainKey key, ZalmeZa.Commands.RemoteHostSettings host, ToolchainType type, VisualGDB.Backend.Subsystems.IDELevelProjectInfoForDebugging ideInfo)
+	{
+		var found = CreateToolchainByID(host, ideInfo, key, type, ContextFlags.None)
+			?? AllToolchains.FirstOrDefault(t => key.ID != null && t.UniqueID == key.ID)
+			?? (type == ToolchainType.Unknown ? null : AllToolchains.FirstOrDefault(t => t.BSPToolchain?.Toolchain.ToolchainType == type));
+		return found?.Key ?? default(ToolchainKey);
+	}
+
+	/// <summary>
 	/// The toolchains of each host that has some. All toolchains known here run on this computer,
 	/// so they are listed under its name.
 	/// </summary>

@@ -18,9 +18,9 @@ internal class ToolchainRepairCheck : IResolver2
 			// raised.
 			foreach (var config in ((ProjectContext4)settings).ProjectSettings.Configurations ?? new List<VisualGDB.VisualGDBConfiguration>())
 				if (config.ProjectSettingsOverride == null)
-					if (config.BuildSettingsOverride is VisualGDB.Backend.Subsystems.BuildSubsystemSettingsWithToolchain creatorConfig && AppHost.FrameworkCatalog.Toolchains.CreateToolchainByID(settings.RemoteHost, null, creatorConfig.ToolchainID, default(BSPEngine.ToolchainType), ContextFlags.None) == null)
+					if (config.BuildSettingsOverride is VisualGDB.Backend.Subsystems.BuildSubsystemSettingsWithToolchain creatorConfig && AppHost.FrameworkCatalog.Toolchains.CreateToolchainByID(settings.BuildHost, null, creatorConfig.ToolchainID, default(BSPEngine.ToolchainType), ContextFlags.None) == null)
 					{
-						var info = new ToolchainTarget(creatorConfig.ToolchainID, settings.RemoteHost, settings.ToolchainType);
+						var info = new ToolchainTarget(creatorConfig.ToolchainID, settings.BuildHost, settings.ToolchainType);
 						ctx.Bind(info, MessageKind.Warning, new MissingToolchainAction(info, creatorConfig), MessageOptions.None);
 					}
 		}
@@ -32,9 +32,9 @@ internal class ToolchainRepairCheck : IResolver2
 
 		// A non-null initial toolchain means the project's toolchain was found, so no
 		// project-level warning is needed.
-		if (settings.InitialToolchain != null)
+		if (settings.Toolchain != null)
 			return CheckOutcome.Done;
-		var target = new ToolchainTarget(settings.ToolchainID, settings.RemoteHost, settings.ToolchainType);
+		var target = new ToolchainTarget(settings.ToolchainID, settings.BuildHost, settings.ToolchainType);
 		ctx.Bind(target, MessageKind.Warning, new MissingToolchainAction(target, null), MessageOptions.None);
 		return CheckOutcome.Done;
 	}
@@ -125,14 +125,14 @@ internal class ToolchainRepairCheck : IResolver2
 				// Downloading is refused when the host settings are valid.
 				if (ZalmeZa.Commands.RemoteHostSettings.IsValid(info.Host))
 					throw new Exception("Missing toolchain:" + info.Key.ToString());
-				var items = ctx.Packages.FindPackage<VisualGDB.Backend.Packages.DownloadablePackageCatalog.ToolchainSummary>(info.Key.ID, info.Key.Version.ToString());
+				var items = new DownloadablePackageCatalog.PackageCatalog().FindVersion<VisualGDB.Backend.Packages.DownloadablePackageCatalog.ToolchainSummary>(info.Key.ID, info.Key.Version);
                 if (items == null)
                     throw new Exception($"Don't know how to install {info.Key.ToString()}");
                 // Exactly one installed item counts as success; any other count is treated as
                 // cancellation.
-                if (PackageInstaller.UpdateInstalledTools(new SingleItemList3<VisualGDB.Backend.Packages.DownloadablePackageCatalog.PackageSummary>(items), false).Count != 1)
+                if (PackageInstaller.UpdateInstalledTools(new SingleItemList2<VisualGDB.Backend.Packages.DownloadablePackageCatalog.PackageSummary>(items), false).Count != 1)
 					throw new OperationCanceledException();
-				key = new BSPEngine.ToolchainKey(items.PackageID, BSPEngine.ToolchainVersion.TryParse(items.PackageVersion));
+				key = new BSPEngine.ToolchainKey(items.PackageID, items.PackageVersion);
             }
             else
                 key = AppHost.FrameworkCatalog.Toolchains.FindToolchain(info.Key, info.Host, info.Kind, null);
@@ -149,10 +149,10 @@ internal class ToolchainRepairCheck : IResolver2
                     // The order matters: the creator override is updated first, then either the
                     // remote host override or the build settings, and the project type is rejected
                     // if neither is present.
-                    settings.TryGet<ToolchainCreatorOverride>()?.SetToolchain(key);
-                    var hostOverride = settings.GetOverride<RemoteHostOverride>(false);
+                    settings.GetSubsystem<ToolchainCreatorOverride>(false)?.SetToolchain(key);
+                    var hostOverride = settings.GetSubsystem<RemoteHostOverride>(false);
                     if (hostOverride != null)
-                        hostOverride.SubstituteDefaultRemoteToolchainID(ctx.ProjectFile, info.Key, key);
+                        hostOverride.SubstituteDefaultRemoteToolchainID(ctx.Source?.ProjectFilePath, info.Key, key);
                     else
                     {
                         var thisConfig = ((ProjectContext4)settings).ProjectSettings.Build as VisualGDB.Backend.Subsystems.BuildSubsystemSettingsWithToolchain;

@@ -343,6 +343,8 @@ internal class ServiceHost : ProjectWizardComponent, IDisposable
 	/// </summary>
 	public bool IsInteractive => true;
 
+	public bool CanDownloadToolchains => true;
+
 	public ConnectionPool Connections => _sshManager;
 
 	RemoteHostServices _remote;
