@@ -1,11 +1,37 @@
 using VisualGDB.WPF.Embedded;
 
 /// <summary>
-/// Finds where the ESP-IDF (or ESP-ADF) checkout that a project names stands for the project's
-/// toolchain.
+/// The ESP-IDF project subsystem (ESPIDFProjectSubsystem creates it for a project): finds where
+/// the ESP-IDF (or ESP-ADF) checkout that a project names stands for the project's toolchain, and
+/// the project's device on it.
 /// </summary>
-partial class CheckoutLocator
+partial class CheckoutLocator : EmbeddedProjectBase2
 {
+	/// <summary>
+	/// The BSP ID that the device of an ESP-IDF project carries (the project subsystem's name).
+	/// </summary>
+	public const string BSPID = "com.visualgdb.project.external.esp-idf";
+
+	public CheckoutLocator(ProjectContext4 context, ContextFlags buildContext)
+		: base(context)
+	{
+	}
+
+	/// <summary>
+	/// The device that the project's ESP-IDF settings name (its device ID, else its IDF target),
+	/// on the checkout's folder with the project's toolchain. Null for a project whose CMake
+	/// settings carry no ESP-IDF extension.
+	/// </summary>
+	public override BSPEngine.LoadedBSP.ConfiguredMCU LoadConfiguredMcu(PathSegments project, object settings)
+	{
+		var es = (((ProjectContext4)project).Configuration.Build as VisualGDB.Backend.Subsystems.Build.CMake.CMakeBuildSubsystemSettings)?.ProjectModeSettings?.ESPIDFExtension;
+		if (es == null)
+			return null;
+
+		var mcu = new BSPEngine.MCU { ID = es.DeviceID ?? es.IDFTarget, MCUDefinitionFile = GetMcuDefinitionPath(project) };
+		return BspConfigurator.CreateConfiguredMcu(mcu, project.Toolchain?.ToolchainBinding, new BSPEngine.PropertyDictionary(), GetIDFPath(project, es.IDFCheckout), null, BSPID, null);
+	}
+
 	/// <summary>
 	/// The checkout's folder: under the Espressif checkout root for a toolchain of the Espressif
 	/// tools, else under the toolchain's own folder. Null without a toolchain, a checkout or its
