@@ -15,10 +15,10 @@ public struct FileEntry3
 	}
 
 	/// <summary>
-	/// Whether the rules select the file. The last rule that matches decides; a file that no rule
-	/// matches is selected only when there is no including rule (so no rules select everything,
-	/// and exclusions alone leave out only what they match). Paths use '/' and the case of
-	/// letters does not matter.
+	/// Whether the rules select the file. The first rule that matches decides (the source import
+	/// page lists its exclusions before IncludeEverything); a file that no rule matches is selected
+	/// only when there is no including rule (so no rules select everything, and exclusions alone
+	/// leave out only what they match). Paths use '/' and the case of letters does not matter.
 	/// </summary>
 	public static bool IsSelected(FileEntry3[] rules, string relativePath)
 	{
@@ -39,7 +39,7 @@ public struct FileEntry3
 			anyInclusion |= include;
 			Regex regex = WildcardHelper.WildcardToRegex(mask.Replace('\\', '/'), true);
 			// A mask without '/' applies to the file name; one with '/' to the whole path.
-			if (regex.IsMatch(mask.Contains("/") ? path : name))
+			if (decision == null && regex.IsMatch(mask.Contains("/") ? path : name))
 				decision = include;
 		}
 		return decision ?? !anyInclusion;
@@ -55,6 +55,17 @@ public struct FileEntry3
 			result[i] = new FileEntry3(exclude ? "-" + masks[i] : masks[i]);
 		return result;
 	}
+
+	/// <summary>
+	/// The rule that selects every file; put after exclusions, it takes in all they leave.
+	/// </summary>
+	public static readonly FileEntry3 IncludeEverything = new FileEntry3("*");
+
+	/// <summary>
+	/// One rule as the user typed it (a leading '-' makes it an exclusion); with exclude set, it
+	/// leaves the files it matches out, as CreateMasks does.
+	/// </summary>
+	public static FileEntry3 CreateManualExclusion(string mask, bool exclude) => new FileEntry3(exclude ? "-" + mask : mask);
 
 	public override string ToString() => Mask;
 }

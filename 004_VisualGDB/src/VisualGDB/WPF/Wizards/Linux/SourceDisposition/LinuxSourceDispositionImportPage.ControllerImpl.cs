@@ -220,7 +220,7 @@ namespace VisualGDB.WPF.Wizards.Linux.SourceDisposition
 						{
 							var rq = new QuickSyncRequest()
 							{
-								Source = ProfileSource.ShowConfirmationsAndProgress,
+								Source = ProfileSource.a,
 								Name = _LocalSourceDirectory,
 								Path = LinuxSourceDirectory,
 								Trigger = QuickSyncOverwriteTrigger.Always,
