@@ -77,7 +77,7 @@ namespace VisualGDB.WPF.Wizards.Linux.SourceDisposition
 			{
 				try
 				{
-					var profile = AppHost.BuildDatabases.Get(host, HostKinds.PlatformKind.Linux);
+					var profile = host?.Transport == TransportType.LinuxSubsystem ? new ExecutionContext(host.HostName) : null;
 					DirectSSHModeSupported = supportsDirectAccess;
 					string newHost = RemoteHostSettings.GetUserFriendlyComputerName(host);
 					// Stops each property setter below from rescanning against half-assigned
@@ -115,7 +115,7 @@ namespace VisualGDB.WPF.Wizards.Linux.SourceDisposition
 						UseCustomPaths = true;
 						// The manual path may end up null when no build profile exists for the
 						// host.
-						ManualLocalPath = profile?.VariableAwareMap(remoteSourceDir);
+						ManualLocalPath = profile?.LinuxToWindowsPath(ExpandUnixStyleProjectDir(remoteSourceDir, vsProjectFileDir));
 					}
 				}
 				finally
