@@ -118,7 +118,7 @@ public class DocumentRenderer : j1, Dravidor.GUI.Portable.AdvancedEditor.ITextBu
 		{
 			var tokens = tokenizer?.TokenizeLine(new TokenizationRequest { LineIndex = i, SourceString = lines[i] }, ref state)?.ToArray() ?? new LineToken[0];
 			result[i] = new TextBufferLine(this, i, lines[i], tokens);
-			_Backend?.OnLineTokenized(new LineTokenizedContext(i, lines[i], tokens));
+			_Backend?.OnLineTokenized(new LineTokenizedContext(i, lines[i], tokens, this));
 		}
 		return result;
 	}
@@ -142,15 +142,17 @@ public class DocumentRenderer : j1, Dravidor.GUI.Portable.AdvancedEditor.ITextBu
 	/// <summary>
 	/// A line of the text buffer, numbered from 0, with its text split as DefaultTokenizer does.
 	/// </summary>
-	sealed class TextBufferLine : LineModel.CollectionItem
+	sealed class TextBufferLine : LineModel.CollectionItem, EditorLine
 	{
 		readonly List<TokenMark> _Tokens = new List<TokenMark>();
+		readonly DocumentRenderer _Document;
 
 		/// <summary>
 		/// The text that no token covers is plain (a token without a kind).
 		/// </summary>
 		public TextBufferLine(DocumentRenderer document, int lineNumber, string text, LineToken[] tokens)
 		{
+			_Document = document;
 			LineNumber = lineNumber;
 			var covered = new List<LineToken>();
 			int position = 0;
@@ -172,6 +174,11 @@ public class DocumentRenderer : j1, Dravidor.GUI.Portable.AdvancedEditor.ITextBu
 		}
 
 		public override IList<TokenMark> GetElements() => _Tokens;
+
+		/// <summary>
+		/// The anchors that the document keeps on this line.
+		/// </summary>
+		public IEnumerable<AnnotationEntry> GetTokens() => _Document.GetAnnotations(LineNumber);
 	}
 
 	internal LineModel.CollectionItem GetLine(int index)

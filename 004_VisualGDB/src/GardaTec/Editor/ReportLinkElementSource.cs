@@ -67,7 +67,7 @@ namespace GardaTec.Editor
 			{
 				// Only classifications that are TokenSpan become links; other classifications on
 				// the line are ignored.
-				var refs = (ctx.Line as EditorLine).GetOccurringClassificationRanges()?.Select(r => r.Classification)?.OfType<TokenSpan>()?.ToArray();
+				var refs = (ctx.Line as EditorLine).GetTokens()?.Where(r => r.EventType == ItemKind.Primary)?.Select(r => r.Value)?.OfType<TokenSpan>()?.ToArray();
 				if (refs.IsNullOrEmpty())
 					return null;
 
@@ -77,8 +77,8 @@ namespace GardaTec.Editor
 
 				foreach (var r in refs.EnsureNotNull())
 				{
-					var start = ctx.Line.GetTokenAt(r.Start.Position.CharOffset, OffsetSide.Start);
-					var end = ctx.Line.GetTokenAt(r.End.Position.CharOffset, OffsetSide.End);
+					var start = ctx.Line.GetTokenAt(r.StartAnchor.Coordinates.CharOffset, OffsetSide.Start);
+					var end = ctx.Line.GetTokenAt(r.EndAnchor.Coordinates.CharOffset, OffsetSide.End);
 					// Ranges whose offsets cannot be mapped into this line are skipped rather than
 					// failing the whole line.
 					if (!start.IsValid || !end.IsValid)
