@@ -1018,8 +1018,8 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
         var a = new IDELevelProjectInfoForBuilding();
         FillProjectInfo(a, ActiveConfigurationInfo);
-        using var bu = new bu(ProjectSettings, AppHost.ActionRunner.Connections, a, u1?.Output);
-        bu.c.c_2(false, out _);
+        using var bu = new SourceUploadContext(ProjectSettings, AppHost.ActionRunner.Connections, a, u1?.Output);
+        bu.Uploader.UploadSources(false, out _);
         return true;
     }
 
