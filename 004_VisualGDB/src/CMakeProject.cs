@@ -153,12 +153,12 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         {
             // With direct SSH access, the local mirror prefix is replaced by "/". Example: prefix
             // "C:\\m\\" and "C:\\m\\src/a.c" give "/src/a.c".
-            if (!b.StartsWith(RemoteFileSystem.e1))
+            if (!b.StartsWith(RemoteFileSystem.LocalMirrorPrefix))
             {
                 Dialogs2.ShowError("Not a valid remote path: " + b);
                 return;
             }
-            b = "/" + b.Substring(RemoteFileSystem.e1.Length);
+            b = "/" + b.Substring(RemoteFileSystem.LocalMirrorPrefix.Length);
         }
         else if (m_Context?.IsRemote ?? false)
             b = m_Context.CurrentSourceDirMapping.LocalSourcePathToGDBSourcePath(b, m_Context.BuildEnv, false);
@@ -2159,10 +2159,10 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
     }
 
     private string[] ListRemoteFilesRecursive(SearchDirectoryKey a)
-        => RemoteFileSystem.a1(a.a);
+        => RemoteFileSystem.ListFilesRecursive(a.a);
 
     private string[] ListRemoteFiles(SearchDirectoryKey a)
-        => RemoteFileSystem.i1(new[] { RemoteFileSystem.n + "/" + a.a })[0].b.EnsureNotNull().ArraySelect(e => e.g);
+        => RemoteFileSystem.ListDirectories(new[] { RemoteFileSystem.RemoteRoot + "/" + a.a })[0].Entries.EnsureNotNull().ArraySelect(e => e.Name);
 
     #endregion
 

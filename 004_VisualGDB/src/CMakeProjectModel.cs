@@ -462,11 +462,12 @@ internal abstract class CMakeProjectModel : IProjectContext, IResolverContext
 	public abstract BrowseSettings ProjectLocation { get; }
 
 	/// <summary>
-	/// The file system that the project's remote paths are deleted and moved through (the tree's
-	/// file nodes use it for a path that is not on this computer); null while the project's files
-	/// are on this computer.
+	/// The file system of a project whose files stay on its build machine, reached there over SSH:
+	/// the project's remote paths are deleted and moved through it (the tree's file nodes use it
+	/// for a path that is not on this computer); null while the project's files are on this
+	/// computer.
 	/// </summary>
-	public IFileTransferer RemoteFileSystem { get; protected set; }
+	public DirectSSHFileSystem RemoteFileSystem { get; protected set; }
 
 	/// <summary>
 	/// The files that a build or a configure step read, with their write times, kept beside its
