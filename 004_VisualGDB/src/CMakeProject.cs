@@ -2317,6 +2317,12 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         readonly ProjectModel2 a;
         readonly PathSegments d;
 
+        /// <summary>
+        /// The build machine's remote source cache (the local copies of its headers), for a project
+        /// built on another machine; null otherwise.
+        /// </summary>
+        readonly string g;
+
         public IntelliSenseSetupProvider(CMakeProject c, ProjectModel2 a, PathSegments b)
         {
             this.f = c;
@@ -2327,7 +2333,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                 try
                 {
                     if (RemoteHostSettings.ExtractHostName(b.BuildHost, out var hostname))
-                        this.g = new n4().d(hostname, true);
+                        this.g = SourceMappingContext.GetCacheDirectory(b.BuildHost, true);
                 }
                 catch
                 {
@@ -2392,7 +2398,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         }
 
         public bool ShouldSkipFile(string a)
-            => d?.w3(a, this.g) == true;
+            => d?.IsRemoteSourceCacheFile(a, this.g) == true;
 
         public ProjectModel BuildCodeModel(CFLAGSFilters b, SourceFileSet a, Dictionary<string, bool> d, IntelliSenseSetupProgressObject e, CodeSenseProfile c)
         {

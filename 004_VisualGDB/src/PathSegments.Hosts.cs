@@ -70,6 +70,20 @@ internal partial class PathSegments
 	/// </summary>
 	public bool IsUnixHost => IsRemote || !Platform2.IsPrimaryPlatform;
 
+	/// <summary>
+	/// True for a file that is a local copy in the build machine's remote source cache
+	/// (cacheDirectory, as SourceMappingContext.GetCacheDirectory gives it): code sense reads such a
+	/// copy as a header of that machine and leaves it out of the project's own files. Nothing is
+	/// left out without a cache directory (a project built on this computer).
+	/// </summary>
+	public bool IsRemoteSourceCacheFile(string file, string cacheDirectory)
+	{
+		if (string.IsNullOrEmpty(file) || string.IsNullOrEmpty(cacheDirectory))
+			return false;
+		string root = cacheDirectory.TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
+		return Path.GetFullPath(file).StartsWith(root, System.StringComparison.OrdinalIgnoreCase);
+	}
+
 	SourceDirMapping _SourceDirMapping;
 
 	/// <summary>
