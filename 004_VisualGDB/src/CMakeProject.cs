@@ -1363,14 +1363,14 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
         if (c)
         {
-            rj runner = null;
+            DebugLaunchContext runner = null;
             // Runs the launcher on a worker thread; failures are shown on the UI thread, with the
             // failure window skipped for cancellation.
             new Thread(() =>
             {
                 try
                 {
-                    using (runner = new rj(ProjectSettings, AppHost.ActionRunner.Connections, flo, null, true))
+                    using (runner = new DebugLaunchContext(ProjectSettings, AppHost.ActionRunner.Connections, flo, null, LaunchMode.Default, PathSegments.ContextKind.Default))
                     {
                         var waiter = new ProgrammingLogCollector();
                         runner.GDB.OutputStreamListener = waiter;

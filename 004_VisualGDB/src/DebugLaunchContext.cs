@@ -103,6 +103,17 @@ internal class DebugLaunchContext : PathSegments
 	}
 
 	/// <summary>
+	/// Loads and runs the project's program without debugging (an embedded session programs the
+	/// device first): the session starts, the program runs with the default settings, and the call
+	/// returns when the session has ended. The consoles' lines go to log meanwhile.
+	/// </summary>
+	public void ExecuteProgramming(ProgrammingLogCollector log)
+	{
+		GDB.OutputStreamListener = log;
+		d1(null);
+	}
+
+	/// <summary>
 	/// A project whose debug settings run GDB on this machine (LocalDebugSubsystemSettings) gets a
 	/// DebugSessionBase; an embedded project (EmbeddedDebugSubsystemSettings) the session of its
 	/// EmbeddedDebugSubsystem. Linux projects (RemoteDebugSubsystemSettings: RemoteGdbSession,
