@@ -83,6 +83,11 @@ public class CMakeStatement : FileStatement<CMakeArgument.CMakeCommand, CMakeDoc
 
 	public string Name => rawStatement.Name;
 
+	/// <summary>
+	/// True for a call of the named command (CMake command names are not case-sensitive).
+	/// </summary>
+	public bool IsCommand(string name) => string.Equals(Name, name, StringComparison.OrdinalIgnoreCase);
+
 	public override string Text => Name;
 
 	/// <summary>

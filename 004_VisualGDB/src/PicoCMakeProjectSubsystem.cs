@@ -87,7 +87,7 @@ internal partial class PicoCMakeProjectSubsystem : CMakeEditManager
 		{
 			if (s.IsCommand("include"))
 			{
-				if (s.Arguments.FirstOrDefault()?.Value == DefinesFileName)
+				if (s.Arguments.FirstOrDefault()?.Text == DefinesFileName)
 					return;
 			}
 
@@ -98,10 +98,10 @@ internal partial class PicoCMakeProjectSubsystem : CMakeEditManager
 		}
 
 		if (statementToAppendAfter == null)
-			throw new Exception(updater.Name + " doesn't contain the 'project' statement");
+			throw new Exception(updater.FileName + " doesn't contain the 'project' statement");
 
-		updater.InsertStatementAfter(InsertPosition.After, statementToAppendAfter,
-				new BuildRequest { Command = "include", Arguments = new[] { DefinesFileName } },
+		updater.InsertStatement2(InsertPosition.After, statementToAppendAfter,
+				new BuildRequest { Name = "include", Arguments = new[] { DefinesFileName } },
 				out _);
 	}
 
@@ -112,7 +112,7 @@ internal partial class PicoCMakeProjectSubsystem : CMakeEditManager
 		Dictionary<string, ProjectModel2.ProjectTarget> dictionaryToCaptureResult = new Dictionary<string, ProjectModel2.ProjectTarget>();
 		foreach (var t2 in model.Targets)
 		{
-			dictionaryToCaptureResult[t2.Description.name ?? ""] = t2;
+			dictionaryToCaptureResult[t2.RawModel.name ?? ""] = t2;
 			if (t2.CapturedReferenceResults is PioOutputGroup pr)
 				pr.HeaderTargets?.Clear();
 		}
@@ -124,9 +124,9 @@ internal partial class PicoCMakeProjectSubsystem : CMakeEditManager
 			var pioStatement = t2.BacktraceFramesInAllModules?.FirstOrDefault(t4 => t4.StatementName == "pico_generate_pio_header");
 			if (pioStatement?.StatementName != null)
 			{
-				var inputFile = projectContext.CMakeCache?.GetValue(t2.Description.name + "_INPUT_FILE");
-				var outputFile = projectContext.CMakeCache?.GetValue(t2.Description.name + "_OUTPUT_FILE");
-				var targetID = projectContext.CMakeCache?.GetValue(t2.Description.name + "_CONTAINING_TARGET");
+				var inputFile = projectContext.CMakeCache?.GetValue(t2.RawModel.name + "_INPUT_FILE");
+				var outputFile = projectContext.CMakeCache?.GetValue(t2.RawModel.name + "_OUTPUT_FILE");
+				var targetID = projectContext.CMakeCache?.GetValue(t2.RawModel.name + "_CONTAINING_TARGET");
 				// If any of the three variables is missing, the target gets SDK defaults instead
 				// of a header generator.
 				if (inputFile != null && outputFile != null && targetID != null)
@@ -183,7 +183,7 @@ internal partial class PicoCMakeProjectSubsystem : CMakeEditManager
 		public string Label2
 		{
 			// Argument 1 holds the .pio path; argument 0 is the target name.
-			get { return cmakeStatement.Arguments[1].Value; }
+			get { return cmakeStatement.Arguments[1].Text; }
 			set
 			{
 				cmakeStatement.Arguments[1] = new CMakeArgument.CMakeArgumentValue(value, true, lineContext);
@@ -209,7 +209,7 @@ internal partial class PicoCMakeProjectSubsystem : CMakeEditManager
 			var backtrace = GetTargetInfo(t).Backtrace;
 			var statement = backtrace == null ? default(TargetBacktraceEntry) : backtrace.FirstOrDefault();
 			if (statement.RawFilePath == null)
-				throw new Exception("Could not find the definition of " + t.Description?.name);
+				throw new Exception("Could not find the definition of " + t.RawModel?.name);
 			var file = GetProjectFile(statement.RawFilePath);
 			var s = new { RelativePath = "${CMAKE_CURRENT_LIST_DIR}/" + containerPath.ToString(), statement.LineNumber };
 			// If a matching header statement already exists, the file is left for normal handling.
@@ -217,7 +217,7 @@ internal partial class PicoCMakeProjectSubsystem : CMakeEditManager
 				return false;
 			// Backtrace line numbers start at 1 and statement indexes at 0, hence the -1.
 			var line = file.Statements.FirstOrDefault(t4 => t4.Index == s.LineNumber - 1);
-			file.InsertStatementAfter(InsertPosition.After, line, PioHeaderGenerator.CreateGenerateHeaderCommand(t.Description.name, s.RelativePath), out _);
+			file.InsertStatement2(InsertPosition.After, line, PioHeaderGenerator.CreateGenerateHeaderCommand(t.RawModel.name, s.RelativePath), out _);
 			// Returning true keeps the base code from adding the .pio file as a regular source as
 			// well.
 			return true;
@@ -234,7 +234,7 @@ internal partial class PicoCMakeProjectSubsystem : CMakeEditManager
 			var backtrace = GetTargetInfo(t).Backtrace;
 			var statement = backtrace == null ? default(TargetBacktraceEntry) : backtrace.FirstOrDefault();
 			if (statement.RawFilePath == null)
-				throw new Exception("Could not find the definition of " + t.Description?.name);
+				throw new Exception("Could not find the definition of " + t.RawModel?.name);
 			var file = GetProjectFile(statement.RawFilePath);
 
 			var generatedGuidStatement = file.Statements.FirstOrDefault(t2 => StringComparer.InvariantCultureIgnoreCase.Compare(PioHeaderGenerator.TryCreate(t2)?.Name, cmakeReference) == 0);
@@ -276,7 +276,7 @@ internal partial class PicoCMakeProjectSubsystem : CMakeEditManager
 			}
 		}
 
-		foreach (var p in projectContext.Targets.Where(t => t.Target?.Description?.type == "EXECUTABLE"))
+		foreach (var p in projectContext.Targets.Where(t => t.Target?.RawModel?.type == "EXECUTABLE"))
 		{
 			var filePath = p.Target?.BacktraceFramesInAllModules?.FirstOrDefault().RawFilePath;
 
@@ -332,7 +332,7 @@ internal partial class PicoCMakeProjectSubsystem : CMakeEditManager
 			{
 				// The scan stops once the include is found, so a later pico_sdk_init is not needed
 				// in that case.
-				if (s.Arguments.ElementAtOrDefault(0)?.Value == "${DRAVIDOR_FRAMEWORKS_FILE}")
+				if (s.Arguments.ElementAtOrDefault(0)?.Text == "${DRAVIDOR_FRAMEWORKS_FILE}")
 				{
 					frameworkIncludePresent = true;
 					break;
@@ -361,7 +361,7 @@ internal partial class PicoCMakeProjectSubsystem : CMakeEditManager
 			// Each statement is inserted directly after pico_sdk_init, so inserting in reverse
 			// order leaves them as if, include, endif.
 			foreach (var s in patchStatements.Reverse())
-				updater.InsertStatementAfter(InsertPosition.After, picoInit, s, out _);
+				updater.InsertStatement2(InsertPosition.After, picoInit, s, out _);
 		}
 	}
 
