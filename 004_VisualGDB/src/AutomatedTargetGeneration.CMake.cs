@@ -45,6 +45,12 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
 
     readonly CMakeProject m_Project;
     readonly CMakeFileContext m_FileContext;
+
+    /// <summary>
+    /// The project's CMake files opened for editing (a kind of project edits its own statements
+    /// through them).
+    /// </summary>
+    protected CMakeFileContext FileContext => m_FileContext;
     readonly Dictionary<string, TargetRecord> m_TargetRecords = new Dictionary<string, TargetRecord>();
     readonly Thread m_GUIThread = Thread.CurrentThread;
 

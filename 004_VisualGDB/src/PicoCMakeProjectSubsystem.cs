@@ -14,6 +14,12 @@ internal partial class PicoCMakeProjectSubsystem : CMakeEditManager
 {
 	readonly PicoSDKProjectSubsystem projectContext;
 
+	/// <summary>
+	/// The command of the definitions file whose -D arguments are the definitions (WriteDefinitions
+	/// writes one add_definitions() for each).
+	/// </summary>
+	const string ConfigSectionName = "add_definitions";
+
 	public PicoCMakeProjectSubsystem(PicoSDKProjectSubsystem project) : base(project, AppHost.GetMetaProjectMarker(), new CMakeDiscoveryOptions())
 	{
 		projectContext = project;
@@ -31,7 +37,7 @@ internal partial class PicoCMakeProjectSubsystem : CMakeEditManager
 		{
 			try
 			{
-				var parts = FileContext.ParseStatements(path, File.ReadAllLines(path));
+				var parts = CMakeArgument.ParseCommands(File.ReadAllLines(path));
 
 				// CMake command names are case-insensitive, so the section name is matched
 				// ignoring case.
@@ -39,7 +45,7 @@ internal partial class PicoCMakeProjectSubsystem : CMakeEditManager
 				{
 					foreach (var d in stmt.Arguments)
 					{
-						var define = d.Value;
+						var define = d.Text;
 						// Only arguments starting with "-D" are taken; other flags in the same
 						// statement are ignored.
 						if (define != null && define.StartsWith("-D"))
