@@ -28,7 +28,7 @@ internal partial class CMakeEditManager
         /// model's own dependencies (CodeModel) or an entry of a reference property (Property).
         /// </summary>
         public readonly ReferenceSource Source;
-        public string Name { get; }
+        public string Name { get; set; }
         public bool IsEditable { get; set; }
         public readonly bool WasSelectedInitially;
         bool _IsSelected;

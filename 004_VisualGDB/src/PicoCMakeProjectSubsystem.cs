@@ -20,7 +20,7 @@ internal partial class PicoCMakeProjectSubsystem : CMakeEditManager
 	/// </summary>
 	const string ConfigSectionName = "add_definitions";
 
-	public PicoCMakeProjectSubsystem(PicoSDKProjectSubsystem project) : base(project, AppHost.GetMetaProjectMarker(), new CMakeDiscoveryOptions())
+	public PicoCMakeProjectSubsystem(PicoSDKProjectSubsystem project) : base(project)
 	{
 		projectContext = project;
 	}
@@ -377,7 +377,7 @@ internal partial class PicoCMakeProjectSubsystem : CMakeEditManager
 		// Each SDK component that is already referenced is removed from this dictionary; what
 		// remains is offered as a new reference.
 		var components = PicoSDKRules.Instance.SDKComponents.ToOverridingDictionary(s => s.TargetName, null);
-		foreach (var currentRef in references.Items)
+		foreach (var currentRef in references.References)
 		{
 			if (currentRef.Token?.Key is string s2 && components.TryGetValue(s2, out var com))
 			{
@@ -388,6 +388,6 @@ internal partial class PicoCMakeProjectSubsystem : CMakeEditManager
 			}
 		}
 
-		references.Items = references.Items.Concat(components.Select(s => new CMakeEditManager.EditableTargetReference(s.Value.TargetName, "(" + s.Value.TargetName + ")", false, new ReferenceKey { Name = s.Value.TargetName }) { Name = s.Value.UserFriendlyName, Icon = ProjectReferenceIcon.RaspberryPi, IsEditable = true })).ToArray();
+		references.References = references.References.Concat(components.Select(s => new CMakeEditManager.EditableTargetReference(s.Value.TargetName, "(" + s.Value.TargetName + ")", false, new ReferenceKey { Name = s.Value.TargetName }) { Name = s.Value.UserFriendlyName, Icon = ProjectReferenceIcon.RaspberryPi, IsEditable = true })).ToArray();
 	}
 }
