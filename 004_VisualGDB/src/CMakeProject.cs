@@ -153,12 +153,12 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         {
             // With direct SSH access, the local mirror prefix is replaced by "/". Example: prefix
             // "C:\\m\\" and "C:\\m\\src/a.c" give "/src/a.c".
-            if (!b.StartsWith(RemoteFileSystem.e1))
+            if (!b.StartsWith(RemoteFileSystem.LocalMirrorPrefix))
             {
                 Dialogs2.ShowError("Not a valid remote path: " + b);
                 return;
             }
-            b = "/" + b.Substring(RemoteFileSystem.e1.Length);
+            b = "/" + b.Substring(RemoteFileSystem.LocalMirrorPrefix.Length);
         }
         else if (m_Context?.IsRemote ?? false)
             b = m_Context.CurrentSourceDirMapping.LocalSourcePathToGDBSourcePath(b, m_Context.BuildEnv, false);
@@ -1018,8 +1018,8 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
         var a = new IDELevelProjectInfoForBuilding();
         FillProjectInfo(a, ActiveConfigurationInfo);
-        using var bu = new bu(ProjectSettings, AppHost.ActionRunner.Connections, a, u1?.Output);
-        bu.c.c_2(false, out _);
+        using var bu = new SourceUploadContext(ProjectSettings, AppHost.ActionRunner.Connections, a, u1?.Output);
+        bu.Uploader.UploadSources(false, out _);
         return true;
     }
 
@@ -1363,14 +1363,14 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
         if (c)
         {
-            rj runner = null;
+            DebugLaunchContext runner = null;
             // Runs the launcher on a worker thread; failures are shown on the UI thread, with the
             // failure window skipped for cancellation.
             new Thread(() =>
             {
                 try
                 {
-                    using (runner = new rj(ProjectSettings, AppHost.ActionRunner.Connections, flo, null, true))
+                    using (runner = new DebugLaunchContext(ProjectSettings, AppHost.ActionRunner.Connections, flo, null, LaunchMode.Default, PathSegments.ContextKind.Default))
                     {
                         var waiter = new ProgrammingLogCollector();
                         runner.GDB.OutputStreamListener = waiter;
@@ -2159,10 +2159,10 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
     }
 
     private string[] ListRemoteFilesRecursive(SearchDirectoryKey a)
-        => RemoteFileSystem.a1(a.a);
+        => RemoteFileSystem.ListFilesRecursive(a.a);
 
     private string[] ListRemoteFiles(SearchDirectoryKey a)
-        => RemoteFileSystem.i1(new[] { RemoteFileSystem.n + "/" + a.a })[0].b.EnsureNotNull().ArraySelect(e => e.g);
+        => RemoteFileSystem.ListDirectories(new[] { RemoteFileSystem.RemoteRoot + "/" + a.a })[0].Entries.EnsureNotNull().ArraySelect(e => e.Name);
 
     #endregion
 
@@ -2317,6 +2317,12 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         readonly ProjectModel2 a;
         readonly PathSegments d;
 
+        /// <summary>
+        /// The build machine's remote source cache (the local copies of its headers), for a project
+        /// built on another machine; null otherwise.
+        /// </summary>
+        readonly string g;
+
         public IntelliSenseSetupProvider(CMakeProject c, ProjectModel2 a, PathSegments b)
         {
             this.f = c;
@@ -2327,7 +2333,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                 try
                 {
                     if (RemoteHostSettings.ExtractHostName(b.BuildHost, out var hostname))
-                        this.g = new n4().d(hostname, true);
+                        this.g = SourceMappingContext.GetCacheDirectory(b.BuildHost, true);
                 }
                 catch
                 {
@@ -2392,7 +2398,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         }
 
         public bool ShouldSkipFile(string a)
-            => d?.w3(a, this.g) == true;
+            => d?.IsRemoteSourceCacheFile(a, this.g) == true;
 
         public ProjectModel BuildCodeModel(CFLAGSFilters b, SourceFileSet a, Dictionary<string, bool> d, IntelliSenseSetupProgressObject e, CodeSenseProfile c)
         {
