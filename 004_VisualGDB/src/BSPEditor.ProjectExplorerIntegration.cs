@@ -65,7 +65,7 @@ internal class BspProjectNode : FileItemBase, ITargetHolder<ProjectModel2.Projec
         return new PropertyBag(new BrowseObject(this), Label, "BSP Properties") { Actions = project.Builder.GetBuildActions(this, null, out ruleInfo) };
     }
 
-    public ModifierKeys2 CheckSelectionState(IEnumerable<DragItem> items)
+    public ModifierKeys2 GetAllowedEffects(IEnumerable<DragItem> items)
     {
         // Dragging is allowed only when every selected item is a BSP node.
         if (items.FirstOrDefault(item => !(item is BspProjectNode)) != null)
@@ -82,7 +82,7 @@ internal class BspProjectNode : FileItemBase, ITargetHolder<ProjectModel2.Projec
             _Node = node;
         }
 
-        public object ItemTag => CommandId.BspContextMenu;
+        public object CommandGroupId => CommandId.BspContextMenu;
 
         public void ExecuteCommand(ICommandSource args, object command)
         {
@@ -130,7 +130,7 @@ internal class BspProjectNode : FileItemBase, ITargetHolder<ProjectModel2.Projec
                 _Node.project.ShowTargetBacktrace(_Node._Group.Target);
         }
 
-        public bool? CanExecuteCommand(object command)
+        public bool? QueryCommandState(object command)
         {
             if (command is CommandId id)
             {

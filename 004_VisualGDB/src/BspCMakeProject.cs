@@ -165,9 +165,9 @@ internal class BspCMakeProject : CMakeProject
 		return Targets.FirstOrDefault(o => o.Target.UniqueID == a.UniqueID) ?? throw new Exception("Could not find a target object for " + a.UniqueID);
 	}
 
-	protected override void ConfigureBuildInfo(IDELevelProjectInfoForBuilding ex, BuildConfigurationBase b)
+	protected override void FillProjectInfo(IDELevelProjectInfoForDebugging ex, BuildConfigurationBase b)
 	{
-		base.ConfigureBuildInfo(ex, b);
+		base.FillProjectInfo(ex, b);
 
 		// Every resource source file used by a BSP-based target is added as an extra build
 		// dependency. Changing a resource then causes a rebuild.
@@ -601,7 +601,7 @@ internal class BspCMakeProject : CMakeProject
         public override AnalysisResult CreateItem(CMakeProject project, IIdentifiable item)
         {
             BspCMakeProject bspProject = (BspCMakeProject)project;
-            if (item is li1 projectItem)
+            if (item is BspTargetGroup projectItem)
                 return new BspProjectNode(project, projectItem);
             if (item is ProjectModel2.ProjectTarget target)
             {

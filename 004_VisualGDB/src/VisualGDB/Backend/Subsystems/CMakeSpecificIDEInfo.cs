@@ -23,6 +23,11 @@ namespace VisualGDB.Backend.Subsystems
 		/// environment the build runs in gets these variables (ESP-IDF's port and baud rate).
 		/// </summary>
 		public bool ShowMemoryUsageOutput;
+		/// <summary>
+		/// Files besides the CMake files whose change makes the project build again (the resources
+		/// that an embedded project's targets embed, a Pico SDK project's PIO programs).
+		/// </summary>
+		public string[] ExtraDependencies;
 		public ZalmeZa.Commands.ModifiedEnvirionment ExtraBuildEnvironment;
 
 		/// <summary>
@@ -83,6 +88,20 @@ namespace VisualGDB.Backend.Subsystems
 			/// The device and BSP that the BSP target resolved to when the project was loaded.
 			/// </summary>
 			public ResolvedBSPParameters Resolved;
+			/// <summary>
+			/// The targets that the debugged target references, each by its output file and type.
+			/// </summary>
+			public SimplifiedCMakeReference[] AllReferences;
+		}
+
+		/// <summary>
+		/// A target that another target references, as the debugger is told of it: its output file
+		/// (FullPath) and its CMake target type (EXECUTABLE, STATIC_LIBRARY, ...).
+		/// </summary>
+		public class SimplifiedCMakeReference
+		{
+			public string FullPath;
+			public string Type;
 		}
 
 		/// <summary>
