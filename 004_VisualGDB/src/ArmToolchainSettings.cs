@@ -8,4 +8,14 @@ public class ArmToolchainSettings : VisualGDB.Backend.Subsystems.Project.Embedde
 {
 	public CMakeTargetReference BSPReference;
 	public ResolvedBSPParameters ResolvedParameters;
+	/// <summary>
+	/// The test framework target whose properties hold the test framework's ID and configuration
+	/// (EmbeddedProjectEditor.CommitEmbeddedProfile writes them there when it is set).
+	/// </summary>
+	public CMakeTargetReference TestFWReference;
+	/// <summary>
+	/// The memory list file of the startup target (its target.memlist_file property), where the
+	/// profile's extra memories are saved.
+	/// </summary>
+	public string MemoryListFile;
 }

@@ -75,12 +75,12 @@ class EmbeddedProjectEditor : CMakeEditManager
 		var settings = profile as ArmToolchainSettings;
 		if (settings == null) throw new Exception("Cannot commit embedded profile that was not derived from CMake");
 
-		var bspTarget = FindTarget(settings.b, "bsp", "standalone_bsp");
+		var bspTarget = FindTarget(settings.BSPReference, "bsp", "standalone_bsp");
 		if (bspTarget == null)
-			throw new Exception($"No BSP target matches {settings.b.Location.RawFilePath}:{settings.b.Location.LineNumber}");
+			throw new Exception($"No BSP target matches {settings.BSPReference.Location.RawFilePath}:{settings.BSPReference.Location.LineNumber}");
 
 		var bspProperties = CreateSession(bspTarget, null);
-		xp.u1(bspProperties, profile, project.ActiveSourceDocument.d().d, GetProjectFile);
+		ImportToolsUtilities.u1(bspProperties, profile, project.ActiveSourceDocument.d().d, GetProjectFile);
 
 		var startupTarget = project.GetStartupTarget(false);
 
@@ -91,10 +91,10 @@ class EmbeddedProjectEditor : CMakeEditManager
 			PropertyExtensions.SetString(startupProperties.f("ld.script", true), profile.EditableLinkerScriptFile);
 
 		if (startupProperties != null)
-			PropertyExtensions.SetString(startupProperties.f("target.memlist_file", true), settings.f);
+			PropertyExtensions.SetString(startupProperties.f("target.memlist_file", true), settings.MemoryListFile);
 
-		if (profile.ExtraMemories != null && settings.f != null)
-			BSPEngine.XmlTools.SaveObject(settings.ExtraMemories, xp.h1(settings));
+		if (profile.ExtraMemories != null && settings.MemoryListFile != null)
+			BSPEngine.XmlTools.SaveObject(settings.ExtraMemories, ImportToolsUtilities.h1(settings));
 
 		if (profile.TestFrameworkID == null)
 		{
@@ -110,9 +110,9 @@ class EmbeddedProjectEditor : CMakeEditManager
 			// framework target is invalid or cannot be found.
 			var configProperties = startupProperties; //Try to use the explicit config file from the test framework
 
-			if (settings.e.IsValid)
+			if (settings.TestFWReference.IsValid)
 			{
-				var fw = FindTarget(settings.e, "testfw");
+				var fw = FindTarget(settings.TestFWReference, "testfw");
 				if (fw != null)
 					configProperties = CreateSession(fw, null);
 			}
@@ -123,7 +123,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 				using (configProperties.o())
 				{
 					PropertyExtensions.SetString(configProperties.f("tests.fwref.id", true), profile.TestFrameworkID);
-					PropertyExtensions.SetList(configProperties.f("tests.fwref.configuration", true), xp.q1(profile.TestFrameworkProperties));
+					PropertyExtensions.SetList(configProperties.f("tests.fwref.configuration", true), ImportToolsUtilities.q1(profile.TestFrameworkProperties));
 				}
 			}
 		}
@@ -148,7 +148,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 	private static void LoadProfile(ProjectModel2.ProjectTarget target, out VisualGDB.Backend.Subsystems.Project.EmbeddedProfile profile, out BSPEngine.LoadedBSP.ConfiguredMCU mcu)
 	{
 		var reference = new CMakeTargetReference(target);
-		profile = xp.j(default(CMakeTargetReference), reference, default(CMakeTargetReference));
+		profile = ImportToolsUtilities.CreateProjectProfile(default(CMakeTargetReference), reference, default(CMakeTargetReference));
 		var bspData = target.State as FrameworkKinds.BspData;
 		var toolchain = (bspData?.h.a) ?? throw new Exception("Missing toolchain object");
 		mcu = BspContext.ResolveMCU(toolchain, null/*Configuration can be inferred from the profile*/, profile, System.IO.Path.GetDirectoryName(reference.Location.RawFilePath), null, ContextFlags.ProjectLoad);
@@ -189,7 +189,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 	{
 		// Handles the path produced by the custom factory when its b flag is set, and falls back
 		// to the base handler otherwise.
-		var result = xp.j1.a.o3_2_2_2_2_2_2(path);
+		var result = ImportToolsUtilities.j1.a.o3_2_2_2_2_2_2(path);
 		if (result.b)
 			return result;
 		return base.CreateFileHandle(path);
