@@ -394,8 +394,8 @@ public partial class CodeSenseProfileProvider
             this.fixDatabaseLoaded = true;
             try
             {
-                fa1 database = ((ProjectSettingsBase)this.context)?.c<fa1>();
-                this.fixDatabase = FrameworkFixProvider.FrameworkFixDatabase.TryLoad(database, (ProjectSettingsBase)this.context);
+                BspContext database = this.context?.GetSubsystem<BspContext>(false);
+                this.fixDatabase = FrameworkFixProvider.FrameworkFixDatabase.TryLoad(database, this.context);
             }
             catch (Exception ex)
             {
@@ -454,7 +454,7 @@ public partial class CodeSenseProfileProvider
             while (pendingActions.Count > 0)
             {
                 FixableBuildErrors.FixAction action = pendingActions.First();
-                action.Apply((ProjectSettingsBase)this.context, project, pendingActions);
+                action.Apply(this.context, project, pendingActions);
                 pendingActions.Remove(action);
             }
         }
