@@ -126,11 +126,11 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
             // detectPort is true here, so a missing COM port is auto-detected and stored rather
             // than raising an error.
             ApplySerialPort(ref terminalSettings, ProjectSettings, true);
-            var info = new IDELevelProjectInfoForDebugging();
+            var info = new IDELevelProjectInfoForBuilding();
             ApplyBuildInfo(null, info);
             // The build info supplies the board-specific reset sequence sent when the terminal
             // opens.
-            AppHost.ActionRunner.ActiveSession.OpenTerminal(terminalSettings, ProjectSettings, info.RawTerminalResetSequence, ProjectContext?.Host);
+            AppHost.ActionRunner.ActiveSession.OpenDeviceTerminal(terminalSettings, ProjectSettings, info.RawTerminalResetSequence, null);
         }
         catch (Exception ex)
         {
@@ -158,7 +158,7 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
             if (buildFirst.HasValue)
                 result = buildFirst.Value ? CommonDialogResult.Yes : CommonDialogResult.No;
             else
-                result = Dialogs2.AskYesNoCancel(Path.GetFileNameWithoutExtension(ProjectFilePath) + " has changed since last build. Do you want to build it before programming?");
+                result = ErrorReporter.AskYesNoCancel(Path.GetFileNameWithoutExtension(ProjectFilePath) + " has changed since last build. Do you want to build it before programming?");
 
             switch (result)
             {
@@ -187,7 +187,7 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
             uploader.Prepare();
             // The terminal on the upload port is suspended during the upload, so the port is free
             // for the uploader and then restored.
-            using (AppHost.ActionRunner.ActiveSession?.SuspendTerminal(uploader.ComPort))
+            using (AppHost.ActionRunner.ActiveSession?.PauseTerminalSession(uploader.ComPort))
             {
                 ProgramRunner.ExecuteAndCaptureOutput(uploader.BuildCommand(true), "Uploading sketch file...", "Failed to upload the compiled sketch", null);
             }
@@ -210,10 +210,10 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
     public void AddLibraryDirectory(string directory)
     {
         string relativePath = NativePath.GetRelativePath2(NativePath.GetDirectoryPart(ProjectFilePath), directory, false);
-        var buildSettings = (ArduinoBuildSubsystemSettings)EffectiveSettings.Build;
+        var buildSettings = (ArduinoBuildSubsystemSettings)ProjectSettings.Build;
         // The directory is stored relative to the project file so the project can be moved.
         buildSettings.AdditionalLibraryDirectories = buildSettings.AdditionalLibraryDirectories.EnsureNotNull().AppendSlow(relativePath).ToArray();
-        SaveProject();
+        SaveSettings();
     }
 
     public string MainSketchFilePath
@@ -396,7 +396,7 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
         try
         {
             if (ProjectContext != null)
-                return UpToDateChecker.IsChecklistUpToDate(((ProjectContext4)ProjectContext).BuildDirectory);
+                return UpToDateChecker.IsChecklistUpToDate(ProjectContext.BuildDirectory);
         }
         catch (Exception ex)
         {
@@ -735,7 +735,7 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
             // Global library directories come first, then the project's own additional ones;
             // entries that cannot be resolved become null.
             return settings.LibraryDirectories.Select(d => context.Host.TranslatePath(d))
-                .Concat(((ArduinoBuildSubsystemSettings)EffectiveSettings.Build).AdditionalLibraryDirectories.EnsureNotNull().Select(d => ImageBuilder.TranslateLibraryPath(context, d)))
+                .Concat(((ArduinoBuildSubsystemSettings)ProjectSettings.Build).AdditionalLibraryDirectories.EnsureNotNull().Select(d => ImageBuilder.TranslateLibraryPath(context, d)))
                 .Select(d => NativePath.GetFullPathOrNull(d))
                 .ToArray();
         }
@@ -762,7 +762,7 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
 
         var uploader = ArduinoUploader.Create(ProjectContext, properties);
         uploader.Prepare();
-        using (AppHost.ActionRunner.ActiveSession?.SuspendTerminal(uploader.ComPort))
+        using (AppHost.ActionRunner.ActiveSession?.PauseTerminalSession(uploader.ComPort))
         {
             CommandLineAction command = uploader.BuildCommand(true);
             // The image offset is passed as lower-case hex with a "0x" prefix, for example
@@ -822,7 +822,7 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
 
             Add(new ArduinoConfiguration(cfg, true), added);
             Add(new ArduinoConfiguration(cfg, false), added);
-            project.SaveProject();
+            project.SaveSettings();
         }
 
         public void RemoveBoard(string boardId, List<ConfigurationIdentifier> removed)
@@ -836,7 +836,7 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
                 {
                     configurations.Remove(cfg);
                     project.ProjectSettings.Configurations.Remove(cfg.configuration);
-                    project.SaveProject();
+                    project.SaveSettings();
                     StatusChanged?.Invoke(this, new SourceEventArgs { Message = cfg.Name, Source = EventOwner.Removed });
                     removed.Add(cfg.Key);
                 }
@@ -950,7 +950,7 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
                         checklist.AddFile(Path.Combine(projectContext.ProjectDirectory, file), false, null);
                 }
 
-                checklist.Save(Path.Combine(projectContext.BuildDirectory, "UpToDateChecklist.db"), false, true);
+                checklist.Save(Path.Combine(context.BuildDirectory, "UpToDateChecklist.db"), false, true);
             }
             catch
             {
@@ -1052,7 +1052,7 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
         {
             this.owner = owner;
             spiffsSettings = owner.ProjectContext.GetSubsystem<ImageBuilder>(false) ?? throw new Exception("Unexpected build subsystem for the advanced Arduino project");
-            codeModelPath = ((ProjectContext4)Context).BuildDirectory + "\\CodeModel.json";
+            codeModelPath = Context.BuildDirectory + "\\CodeModel.json";
         }
 
         protected override ProjectAnalysisResult[] ParseCodeModel(IEnumerable<string> compilerOutput)
@@ -1335,7 +1335,7 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
         private List<CodeModel2.InputInfo> CreateSketchInputs(FolderInfo rootFolder, ArduinoCodeModel.GCCInvocation mainInvocation, ArduinoCodeModel model)
         {
             var inputs = new List<CodeModel2.InputInfo>();
-            string buildDirectory = ((ProjectContext4)Context).BuildDirectory;
+            string buildDirectory = Context.BuildDirectory;
             var prototypeHeader = Path.Combine(buildDirectory, "GeneratedPrototypes.h");
 
             using (var pch = new StringWriter())
@@ -1431,7 +1431,7 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
         /// </summary>
         protected override ProjectBuildBase.BuildSession StartCodeModelQuery(ILineListener listener)
         {
-            Directory.CreateDirectory(((ProjectContext4)Context).BuildDirectory);
+            Directory.CreateDirectory(Context.BuildDirectory);
             CommandLineAction command = spiffsSettings.CreateCodeModelCommand(Context, codeModelPath, true);
             command = Context.Host.WrapCommand(command, true);
             var executor = new RunOptions(command, listener, (string)null, RunOptions.Flags.None, (ConsoleSignals.IWarningReporter)null);
@@ -1639,7 +1639,7 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
                 // Adding "-ggdb" makes sketch invocations carry a "-g" flag, so after the reload
                 // the debug-info bar is no longer shown.
                 buildSettings.ExtraCompilerFlags = buildSettings.ExtraCompilerFlags.EnsureNotNull().AppendSlow("-ggdb").ToArray();
-                project.SaveProject();
+                project.SaveSettings();
                 project.ReloadCodeModel(false, null);
             }
             catch (Exception ex)

@@ -156,6 +156,12 @@ public interface SettingsFileFilter
 	void OpenDeviceTerminal(VisualTTY.DeviceTerminal.DeviceTerminalSettings consoleSettings, VisualGDB.VisualGDBProjectSettings2 ownerProject, string terminalName, TerminalProfile? options);
 
 	/// <summary>
+	/// Disconnects the IDE's raw terminal from the connection (a COM port) while another tool uses
+	/// it; disposing the result reconnects it. Null when no terminal was connected to it.
+	/// </summary>
+	System.IDisposable PauseTerminalSession(string connectionString);
+
+	/// <summary>
 	/// The user resumed the target from the GDB session window (a "continue", "step" or "signal"
 	/// typed there): the IDE resumes its debugger, and the debug engine sends this command to GDB in
 	/// place of its own resume command.

@@ -21,6 +21,11 @@ namespace VisualGDB.Backend.Subsystems
 		/// </summary>
 		public string AdditionalEmbeddedVariables;
 		/// <summary>
+		/// What the device terminal sends to reset the board when it opens (the Arduino board's
+		/// reset sequence); null for none.
+		/// </summary>
+		public string RawTerminalResetSequence;
+		/// <summary>
 		/// The configuration and platform the IDE has selected; null leaves the project's own.
 		/// </summary>
 		public string ConfigurationNameOverride;
