@@ -96,14 +96,14 @@ class PicoSDKSubsystem : EmbeddedProjectBase2, ISubsystemWithLoadedSettings, IPr
 
         // The debugger override is passed as a system variable only for the SDK-managed toolchain,
         // so other toolchains keep their own GDB.
-        if (toolchain?.Toolchain is PicoSdkToolchainProvider.PicoSdkManagedToolchain && debugOverride != null)
+        if (toolchain?.Identity is PicoSdkToolchainProvider.PicoSdkManagedToolchain && debugOverride != null)
         {
             mcu.AdditionalSystemVars = new BSPEngine.SysVarEntry[] {
                 new BSPEngine.SysVarEntry() { Key = "com.dravidor.visualgdb.gdb_override", Value = debugOverride}
             };
         }
 
-        LoadedToolchain tc = toolchain?.ToolchainInfo;
+        LoadedToolchain tc = toolchain?.ToolchainBinding;
 
         // The toolchain is cloned before retargeting so the shared toolchain object keeps its
         // original target ID. The device ID gains a suffix, so "rp2350" becomes "rp2350_RISCV".
@@ -114,7 +114,7 @@ class PicoSDKSubsystem : EmbeddedProjectBase2, ISubsystemWithLoadedSettings, IPr
             mcu.ID = mcu.ID + "_RISCV";
         }
 
-        return iu1.b(mcu, tc, new Dravidor.ProjectSystems.BaseTypes.PropertyDictionary(), sdkDir, null, PicoSDKRules.Instance.BSPID, null);
+        return BspConfigurator.CreateConfiguredMcu(mcu, tc, new BSPEngine.PropertyDictionary(), sdkDir, null, PicoSDKRules.Instance.BSPID, null);
     }
 
     public override LoadedBSP.ConfiguredMCU LoadConfiguredMcu(PathSegments project, object settings)
@@ -129,7 +129,7 @@ class PicoSDKSubsystem : EmbeddedProjectBase2, ISubsystemWithLoadedSettings, IPr
 
     public override string GetMcuDefinitionPath(PathSegments project)
     {
-        return LoadConfiguredMcu(project, null)?.MCUDefinitionFile;
+        return LoadConfiguredMcu(project, null)?.MCU?.MCUDefinitionFile;
     }
 
     public override void Process(PropertyPageList lst)
@@ -176,10 +176,10 @@ class PicoSDKSubsystem : EmbeddedProjectBase2, ISubsystemWithLoadedSettings, IPr
                 if (embeddedSdk != null)
                 {
                     var sdkPath = PicoSdkToolchainProvider.GetPicoSdkPath(context.Project.Toolchain);
-                    BuildEnvironment3 swFile = embeddedSdk.gxc(settings.PicoPlatform, sdkPath);
+                    BuildEnvironment3 swFile = embeddedSdk.BuildCMakeEnvironment(settings.PicoPlatform, sdkPath);
                     // The software file supplies its own make program, so any earlier value is
                     // dropped to avoid two conflicting entries.
-                    context.CacheVariables.RemoveAll(x => x.Name == "CMAKE_MAKE_PROGRAM");
+                    context.CacheVariables.RemoveAll(x => x.VariableName == "CMAKE_MAKE_PROGRAM");
                     context.PopulateSDKReferenceFromSoftwareFile(swFile, path);
                 }
                 else
@@ -191,8 +191,8 @@ class PicoSDKSubsystem : EmbeddedProjectBase2, ISubsystemWithLoadedSettings, IPr
                     var toolchain = context.Project.Toolchain;
                     if (toolchain != null)
                     {
-                        context.CacheVariables.Add(new CMakeConfiguration.CMakeVariable("CMAKE_C_COMPILER", toolchain.GetFirstTool(KnownToolchainTool.GCC, true).Replace('\\', '/')));
-                        context.CacheVariables.Add(new CMakeConfiguration.CMakeVariable("CMAKE_CXX_COMPILER", toolchain.GetFirstTool(KnownToolchainTool.GXX, true).Replace('\\', '/')));
+                        context.CacheVariables.Add(new CMakeConfiguration.CMakeVariable("CMAKE_C_COMPILER", toolchain.GetToolPath(KnownToolchainTool.GCC, true).Replace('\\', '/')));
+                        context.CacheVariables.Add(new CMakeConfiguration.CMakeVariable("CMAKE_CXX_COMPILER", toolchain.GetToolPath(KnownToolchainTool.GXX, true).Replace('\\', '/')));
                         // A static-library try-compile avoids linking test programs, which can
                         // fail for a bare-metal target.
                         context.CacheVariables.Add(new CMakeConfiguration.CMakeVariable("CMAKE_TRY_COMPILE_TARGET_TYPE", "STATIC_LIBRARY")); //Just in case
@@ -213,7 +213,7 @@ class PicoSDKSubsystem : EmbeddedProjectBase2, ISubsystemWithLoadedSettings, IPr
                             path.Add(native);
                     }
 
-                    var swfs = PythonLocator.Instance.EnsurePython(new PythonClientSubsystem.g(settings?.SDK.Version));
+                    var swfs = PythonLocator.Instance.EnsurePython(new PicoSdkPythonClient(settings?.SDK.Version));
                     if (swfs != null)
                         path.Add(swfs.RootPath);
                 }
@@ -227,15 +227,15 @@ class PicoSDKSubsystem : EmbeddedProjectBase2, ISubsystemWithLoadedSettings, IPr
 
             // A framework file is generated only when at least one framework is referenced and the
             // device description loads.
-            if (!ArrayComparer.a<string>(settings.ReferencedFrameworks?.IDs))
+            if (!ArrayComparer.IsNullOrEmpty<string>(settings.ReferencedFrameworks?.IDs))
             {
                 // CMake receives the path under the binary directory, while the file is written
                 // under the project save directory.
                 var frameworksPath = context.Settings.BinaryDirectory + "/DravidorFrameworks.cmake";
-                var model = context.Project.FindSubsystemSettingsSource<PicoSDKSubsystem>()?.LoadConfiguredMcu(context.Project, null);
+                var model = context.Project.GetSubsystem<PicoSDKSubsystem>(false)?.LoadConfiguredMcu(context.Project, null);
                 if (model != null)
                 {
-                    var cmake = context.ProjectSaveDirectory + "/DravidorFrameworks.cmake";
+                    var cmake = context.LocalSourcesDirectory + "/DravidorFrameworks.cmake";
                     new ProfilerLinkFramework().PopulateFrameworksFile(model, settings.ReferencedFrameworks, cmake);
                     context.CacheVariables.Add(new CMakeConfiguration.CMakeVariable("DRAVIDOR_FRAMEWORKS_FILE", frameworksPath));
                 }

@@ -22,4 +22,18 @@ class ToolchainSetupContext
 	/// </summary>
 	public string LocalSourcesDirectory;
 	public bool WriteRuntimeEnvironment;
+
+	/// <summary>
+	/// Takes the environment that an SDK gives its projects' builds (as the SDK's
+	/// BuildCMakeEnvironment makes it): its variables go into CMake's environment, its CMake
+	/// parameters onto the command line, and its tool directories onto the PATH list given.
+	/// </summary>
+	public void PopulateSDKReferenceFromSoftwareFile(BuildEnvironment3 environment, List<string> path)
+	{
+		foreach (var record in environment.Variables.Records)
+			RuntimeVariables.Add(new CMakeVariable(record.VariableName, record.Value));
+		foreach (var record in environment.AdditionalParameters.Records)
+			CacheVariables.Add(new CMakeVariable(record.VariableName, record.Value));
+		path.AddRange(environment.AdditionalPaths);
+	}
 }

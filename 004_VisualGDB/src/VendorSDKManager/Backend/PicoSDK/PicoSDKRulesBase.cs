@@ -28,6 +28,23 @@ namespace VendorSDKManager.Backend.PicoSDK
 		/// Matches the tags of the tool releases; the primary group is the SDK version they are for.
 		/// </summary>
 		public SerializableRegex ToolReleaseTagRegex;
+		/// <summary>
+		/// The devices that a board header can name: the first whose regex matches a line of the
+		/// board's header is the board's device; one without a regex gives the SVD file to fall
+		/// back on.
+		/// </summary>
+		public PicoDeviceReference[] Devices;
+
+		/// <summary>
+		/// A device of the SDK's boards: the regex that recognizes it in a board header, its SVD file
+		/// (relative to the SDK directory) and the device ID that projects on it get.
+		/// </summary>
+		public struct PicoDeviceReference
+		{
+			public SerializableRegex ConfigFileRegex;
+			public string SVDFile;
+			public string DeviceID;
+		}
 
 		/// <summary>
 		/// A value that differs between the host platforms.

@@ -31,5 +31,27 @@ namespace VisualGDB.Integration.RaspberryPi.Project
 		/// The version built from the values of the version file, as $(name).
 		/// </summary>
 		public string VersionFormat;
+		/// <summary>
+		/// The BSP ID that the devices of PicoSDK projects carry.
+		/// </summary>
+		public string BSPID;
+		/// <summary>
+		/// The device that a PicoSDK project's device is made from (its ID and SVD file are then
+		/// taken from the board's header, see Devices).
+		/// </summary>
+		public BSPEngine.MCU MCUTemplate;
+		/// <summary>
+		/// The directory of the board headers (&lt;board&gt;.h), relative to the SDK directory.
+		/// </summary>
+		public string BoardSubdirectory;
+		/// <summary>
+		/// The functions that code coverage must not instrument in PicoSDK projects.
+		/// </summary>
+		public NonInstrumentableFunctionCollection NonInstrumentableFunctions;
+		/// <summary>
+		/// The SDK libraries that a project referencing the semihosting and profiler framework
+		/// links in addition.
+		/// </summary>
+		public string ProfilerReferences;
 	}
 }
