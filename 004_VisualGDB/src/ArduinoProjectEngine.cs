@@ -956,7 +956,7 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
             {
                 // On any failure the checklist is deleted, so a partial checklist can never report
                 // the build as up to date.
-                DeleteChecklist(((ProjectContext4)context).BuildDirectory);
+                DeleteChecklist(context.BuildDirectory);
             }
         }
 

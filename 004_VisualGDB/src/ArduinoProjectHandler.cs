@@ -245,13 +245,13 @@ internal class ArduinoProjectHandler : ComponentModelBase
 					Project.Boards.RemoveBoard(board.Value.FQN, removedConfigurations);
 			}
 
-			// A configuration added for several boards is reloaded only once.
-			foreach (string name in addedConfigurations.Select(c => c.Name).Distinct())
-				AppHost.ActionRunner.ActiveSession?.ConfigurationCache.Reload(name, null, false);
+			// A board's platform is added to the solution once, for both of its configurations.
+			foreach (string name in addedConfigurations.Select(c => c.Platform).Distinct())
+				AppHost.ActionRunner.ActiveSession?.AddSolutionPlatform(name, null, false);
 
-			HashSet<string> removedNames = MeldeTia.Tools.DataExtensions.ToHashSet<string>(removedConfigurations.Select(c => c.Name), StringComparer.InvariantCultureIgnoreCase);
-			// Configurations are purged by name, ignoring case. CsvService may be null, and then
-			// nothing is reloaded or purged.
+			HashSet<string> removedNames = MeldeTia.Tools.DataExtensions.ToHashSet<string>(removedConfigurations.Select(c => c.Platform), StringComparer.InvariantCultureIgnoreCase);
+			// The removed boards' platforms are removed from the solution, ignoring case. Without
+			// an IDE session nothing is added or removed.
 			AppHost.ActionRunner.ActiveSession?.PurgeConfigurations(new Predicate<string>(removedNames.Contains));
 		}
 	}

@@ -104,10 +104,12 @@ internal class ArduinoSketchNode : SourceItemNode
 
 	class CommandHandler : SourceItemNode.SourceItemCommands
 	{
+		readonly ArduinoProject arduinoProject;
+
 		public CommandHandler(ArduinoProject project, BuildTarget2 target)
 			: base(project, target, default(ProjectTreeCommand?))
 		{
-			a = project;
+			arduinoProject = project;
 		}
 
 		public override bool? GetCommandState(object command)
@@ -137,7 +139,7 @@ internal class ArduinoSketchNode : SourceItemNode
 		{
 			if (command is CommandId && (CommandId)command == CommandId.Refresh)
 			{
-				a.CodeModelSource.e();
+				arduinoProject.CodeModelSource.e();
 				return;
 			}
 
@@ -146,15 +148,15 @@ internal class ArduinoSketchNode : SourceItemNode
 				switch ((ProjectTreeCommand)command)
 				{
 					case ProjectTreeCommand.ProgramFlash:
-						a.ProgramWithPrompt(true);
+						arduinoProject.ProgramWithPrompt(true);
 						return;
 
 					case ProjectTreeCommand.OpenSerialTerminal:
-						a.OpenDeviceTerminal();
+						arduinoProject.OpenDeviceTerminal();
 						return;
 
 					case ProjectTreeCommand.ShowConfigurationLog:
-						a.CodeModelSource.h();
+						arduinoProject.CodeModelSource.h();
 						return;
 				}
 			}
@@ -177,11 +179,11 @@ internal class ArduinoSketchNode : SourceItemNode
 			get { return _Project.AdvancedModeSettings.GroupSourcesByTypes; }
 			set
 			{
-				// Returning early when the value is unchanged avoids a needless j5_2_2_2 call.
+				// Returning early when the value is unchanged avoids a needless remaking of the tree.
 				if (_Project.AdvancedModeSettings.GroupSourcesByTypes == value)
 					return;
 				_Project.AdvancedModeSettings.GroupSourcesByTypes = value;
-				_Project.j5_2_2_2();
+				_Project.ReloadSources();
 			}
 		}
 
@@ -193,7 +195,7 @@ internal class ArduinoSketchNode : SourceItemNode
 				if (_Project.AdvancedModeSettings.GroupSourcesByPaths == value)
 					return;
 				_Project.AdvancedModeSettings.GroupSourcesByPaths = value;
-				_Project.j5_2_2_2();
+				_Project.ReloadSources();
 			}
 		}
 	}

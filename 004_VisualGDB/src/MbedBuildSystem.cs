@@ -10,6 +10,7 @@ using System.Threading;
 using VisualGDB.Backend;
 using VisualGDB.Backend.Subsystems.Project;
 using VisualGDB.ExternalProjectSubsystems.Embedded.mbed;
+using CodeModelEntry = Dravidor.ProjectSystems.CodeModel.Reconstructed.CodeModelEntry;
 
 partial class MbedBuildSystem : ProjectBuildBase
 {
@@ -91,14 +92,14 @@ partial class MbedBuildSystem : ProjectBuildBase
 			writer.AddFile(Context.BuildDirectory + "\\AdditionalFlags.json");
 			writer.AddFile(Context.BuildDirectory + "\\PatchedProfile.json");
 
-			var mbedSettings = ((ProjectContext4)Context).Subsystems.BuildSettings as MbedBuildSubsystemSettings;
+			var mbedSettings = ((ProjectContext4)Context).Configuration.Build as MbedBuildSubsystemSettings;
 			// A null settings object or a null list gives an empty loop. An entry that fails to
 			// expand or resolve is skipped without affecting the others.
 			foreach (string dir in mbedSettings?.ExtraSourceDirectories.EnsureNotNull())
 			{
 				try
 				{
-					string fullDir = Path.Combine(Context.ProjectDirectory, Context.Variables.ExpandVariables(dir));
+					string fullDir = Path.Combine(Context.ProjectDirectory, Context.BuildEnv.ExpandVariables(dir));
 					writer.AddDirectory(Path.GetFullPath(fullDir), true);
 				}
 				catch

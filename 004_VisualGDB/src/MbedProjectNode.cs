@@ -124,18 +124,17 @@ partial class MbedProjectNode : ComponentModelBase
 				List<ConfigurationIdentifier> libsToDereference = new List<ConfigurationIdentifier>();
 
 				foreach (var platform in addedPlatforms)
-					Subsystem.LibraryIndex.CollectLibrariesForPlatform(platform, libsToReference);
+					Subsystem.Platforms.AddPlatform(platform, libsToReference);
 				foreach (var platform in deselectedPlatforms)
-					Subsystem.LibraryIndex.CollectObsoleteLibraries(platform, libsToDereference);
+					Subsystem.Platforms.RemovePlatform(platform, libsToDereference);
 
-				// Two added platforms can share a library, so duplicate URLs are added only once.
-				foreach (var url in libsToReference.Select(l => l.Value).Distinct())
-					AppHost.ActionRunner.ActiveSession?.Libraries.Add(url, null, false);
+				// A platform is added to the solution once, for both of its configurations.
+				foreach (var url in libsToReference.Select(l => l.Platform).Distinct())
+					AppHost.ActionRunner.ActiveSession?.AddSolutionPlatform(url, null, false);
 
-				// Library names are compared without regard to case when deciding which ones to
-				// remove.
-				var namesToRemove = libsToDereference.Select(l => l.Value).ToHashSet(StringComparer.InvariantCultureIgnoreCase);
-				AppHost.ActionRunner.ActiveSession?.RemoveLibraries(name => namesToRemove.Contains(name));
+				// The platforms of the removed configurations are removed from the solution, ignoring case.
+				var namesToRemove = libsToDereference.Select(l => l.Platform).ToHashSet(StringComparer.InvariantCultureIgnoreCase);
+				AppHost.ActionRunner.ActiveSession?.PurgeConfigurations(name => namesToRemove.Contains(name));
 			}
 		}
 		catch (Exception ex)
@@ -272,7 +271,7 @@ partial class MbedProjectNode : ComponentModelBase
 		// The library name is hidden right away and is put back by CommandRunListener if the mbed
 		// command fails.
 		m_LibrariesToRemove.Add(name);
-		Subsystem.InvalidateView();
+		Subsystem.ReloadSources();
 
 		if (arguments != null)
 		{
@@ -451,7 +450,7 @@ partial class MbedProjectNode : ComponentModelBase
 				// On failure the library is taken out of the pending list so it shows up in the
 				// tree again.
 				m_Project.m_LibrariesToRemove.Remove(m_Name);
-				m_Project.Subsystem.InvalidateView();
+				m_Project.Subsystem.ReloadSources();
 				Dialogs2.ShowError("Mbed-cli exited with code " + exitCode, m_Log);
 			});
 		}

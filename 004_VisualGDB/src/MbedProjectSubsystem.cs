@@ -2,6 +2,7 @@ using BSPEngine;
 using CppProjectEngine.Interfaces;
 using DiscoveredHeaderDirectoryAddContext = GalleRio.CppEngine.DiscoveredHeaderDirectoryAddContext;
 using AutoDiscoveredDirectory = GalleRio.CppEngine.AutoDiscoveredDirectory;
+using CodeModelEntry = Dravidor.ProjectSystems.CodeModel.Reconstructed.CodeModelEntry;
 using MeldeTia.Tools;
 using ZalmeZa.FileFormats;
 using System;
@@ -61,7 +62,7 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 		}
 
 		platformConfigurations = new MbedPlatformConfigurations(this);
-		u2 = platformConfigurations;
+		configurationSource = platformConfigurations;
 
 		codeModel = new MbedProjectNode(this);
 	}
@@ -79,7 +80,7 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 	{
 		// Writes a placeholder, so the file exists but holds no usable profile until a build
 		// regenerates it.
-		File.WriteAllText(ProjectContext.c + @"\PatchedProfile.json", "#This file must be regenerated before the build");
+		File.WriteAllText(ProjectContext.BuildDirectory + @"\PatchedProfile.json", "#This file must be regenerated before the build");
 	}
 
 	private static string StripQuotes(string sPath)
@@ -89,11 +90,16 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 
 	public MbedProjectNode CodeModel => (MbedProjectNode)codeModel;
 
+	/// <summary>
+	/// The mbed platforms of the project, each with its configurations.
+	/// </summary>
+	public MbedPlatformConfigurations Platforms => platformConfigurations;
+
 	public override BrowseSettings ProjectLocation
 	{
 		get
 		{
-			string dir = ProjectContext?.n4 ?? Path.GetDirectoryName(ProjectFilePath);
+			string dir = ProjectContext?.ProjectDirectory ?? Path.GetDirectoryName(ProjectFilePath);
 			return new BrowseSettings(dir, dir, false);
 		}
 	}
@@ -210,8 +216,8 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 
 		var cfgsAdded = new List<ConfigurationIdentifier>();
 		platformConfigurations.AddPlatform(result.SelectedTargetName, cfgsAdded);
-		foreach (var c in cfgsAdded.Select(c => c.c).Distinct())
-			AppHost.ActionRunner.ActiveSession?.j2_2.a_2(c, null, false);
+		foreach (var c in cfgsAdded.Select(c => c.Platform).Distinct())
+			AppHost.ActionRunner.ActiveSession?.AddSolutionPlatform(c, null, false);
 
 		Dialogs2.ShowMessage($"Successfully created the '{result.SelectedTargetName}' platform. You can switch to it via Visual Studio Configuration Manager.");
 	}
@@ -270,7 +276,7 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 	{
 		base.ApplyBuildInfo(buildConfiguration, a);
 
-		var path = cyg?.OfType<h21>()?.FirstOrDefault();
+		var path = AnalysisResults?.OfType<h21>()?.FirstOrDefault();
 		if (path != null)
 		{
 			if (path.e?.h != null)
@@ -324,7 +330,7 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 				if (linkerScript != null && !Path.IsPathRooted(linkerScript) && ProjectContext != null)
 				{
 					linkerScript = linkerScript.Replace(path.b.Replace('\\', '/'), path.c);
-					linkerScript = Path.Combine(ProjectContext.n4, linkerScript);
+					linkerScript = Path.Combine(ProjectContext.ProjectDirectory, linkerScript);
 				}
 
 				// Macros are taken from the first source file of this target. If it has none, the
@@ -434,18 +440,18 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 
 	protected override void ResetBuildTimestamp(CodeModelEntry.FileConfiguration a)
 	{
-		if (a?.d != null)
+		if (a?.PreprocessorMacros != null)
 		{
-			for (int i = 0; i < a.d.Count; i++)
+			for (int i = 0; i < a.PreprocessorMacros.Count; i++)
 			{
 				// Forcing MBED_BUILD_TIMESTAMP to "0" keeps the macro value from changing between
 				// builds. The entry is read, changed and written back, which supports the list
 				// holding value-type items.
-				if (a.d[i].Key == "MBED_BUILD_TIMESTAMP")
+				if (a.PreprocessorMacros[i].Key == "MBED_BUILD_TIMESTAMP")
 				{
-					var m = a.d[i];
+					var m = a.PreprocessorMacros[i];
 					m.Value = "0";
-					a.d[i] = m;
+					a.PreprocessorMacros[i] = m;
 				}
 			}
 		}
@@ -458,7 +464,7 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 		var mbedIDE = result?.ProjectSpecificInfo as MbedProjectIDEInfo;
 
 		var mbed = mode as MbedPlatformConfiguration;
-		var sourceFile = cyg?.OfType<TestCaseListProvider>()?.FirstOrDefault();
+		var sourceFile = AnalysisResults?.OfType<TestCaseListProvider>()?.FirstOrDefault();
 
 		// An explicit test build request takes precedence over the configuration's test mode and
 		// the active test case list.
@@ -509,7 +515,7 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 			// Null names share the empty key, so their states overwrite each other.
 			MbedModeSettings.TestCaseStateDictionary[t.Name ?? ""] = state;
 		}
-		q();
+		SaveSettings();
 		base.k();
 		ReloadCodeModel(false, null);
 	}
@@ -517,9 +523,9 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 	public void BuildUnitTests(MbedTestCase[] tests, MbedUnitTestBuildContext.UnitTestMode mode)
 	{
 		var mbedMode = new MbedTestBuildRequest { Context = new MbedUnitTestBuildContext { Mode = mode, SelectedTestCases = tests } };
-		mbedMode.a = true;
+		mbedMode.OnlyNeedImportedPaths = true;
 
-		w4(mbedMode);
+		RebuildProjectAsync(mbedMode);
 	}
 
 	public override DeleteFlags GetFolderDeleteFlags()
@@ -590,7 +596,7 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 			project.ProjectSettings.Configurations.Add(npi);
 			foreach (var cfg in EnumerateConfigurations(npi))
 				AddConfiguration(cfg, addedConfigs);
-			project.q();
+			project.SaveSettings();
 		}
 
 		public void RemovePlatform(string mcuName, List<ConfigurationIdentifier> removedConfigs)
@@ -603,7 +609,7 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 				{
 					configurationList.Remove(m);
 					project.ProjectSettings.Configurations.Remove(m.Configuration);
-					project.q();
+					project.SaveSettings();
 					StatusChanged?.Invoke(this, new SourceEventArgs { Message = m.ConfigurationKey, Source = EventOwner.Removed });
 					removedConfigs.Add(m.ConfigurationIdentity);
 				}

@@ -151,7 +151,7 @@ class MbedSourceFolderNode : SourceItemNode
 					return;
 
 				_Project.AdvancedModeSettings.GroupSourcesByPaths = value;
-				_Project.InvalidateView();
+				_Project.ReloadSources();
 			}
 		}
 
@@ -167,7 +167,7 @@ class MbedSourceFolderNode : SourceItemNode
 					return;
 
 				_Project.AdvancedModeSettings.GroupSourcesByTypes = value;
-				_Project.InvalidateView();
+				_Project.ReloadSources();
 			}
 		}
 	}

@@ -41,7 +41,7 @@ internal class ReferenceCleanupNode : FilterFolderNode, ISymbolMapper
 		foreach (MainSketchNode node in items.OfType<MainSketchNode>())
 		{
 			// Items with no display path are skipped and leave the root sketch folder untouched.
-			string path = project.GetItemDisplayName(node.Target);
+			string path = project.GetItemDisplayName(node.Descriptor);
 			if (path != null)
 			{
 				VisualGDB.Backend.AdvancedProjectHelpers.VirtualSourceFolder rootFolder = (project as ArduinoProject).ProjectModeSettings.RootSketchFolder;

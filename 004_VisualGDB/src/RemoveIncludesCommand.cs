@@ -29,7 +29,7 @@ class RemoveIncludesCommand : SourceItemNode, EditableNode
         {
             // Passes null as the first argument and the library's source directory as the only
             // entry; the cast assumes the wrapped item is always a LibraryNode.
-            if(Dialogs2.ShowMessageBox("This will remove all #include<> statements for headers from '" + Label + "'. Proceed?"))
+            if(Dialogs2.AskYesNo("This will remove all #include<> statements for headers from '" + Label + "'. Proceed?"))
             arduinoProject.CodeModelSource.AddLibraryIncludes(null, new string[] { ((LibraryNode)SourceItem).Extension.Library.SourceDirectory });
         }
         catch(Exception ex)

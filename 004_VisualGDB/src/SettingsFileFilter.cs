@@ -121,6 +121,19 @@ public interface SettingsFileFilter
 	void UpdateSolutionConfigurations(string[] addedPlatforms, string[] addedConfigurations, string[] removedPlatforms, string[] removedConfigurations);
 
 	/// <summary>
+	/// Adds the platform to the open solution (after a project added configurations on it), with
+	/// the configurations given (null: none beyond those the solution has); false when the
+	/// solution already has the platform.
+	/// </summary>
+	bool AddSolutionPlatform(string platform, System.Collections.Generic.IEnumerable<string> configurations, bool replaceExisting);
+
+	/// <summary>
+	/// Removes from the open solution the platforms that shouldRemove picks (after a project
+	/// removed its configurations on them).
+	/// </summary>
+	void PurgeConfigurations(System.Predicate<string> shouldRemove);
+
+	/// <summary>
 	/// Called before a report file is deleted or rewritten, so that the IDE closes its view of the
 	/// report (and reopens it when reopen is set).
 	/// </summary>

@@ -883,9 +883,14 @@ internal partial class DebugIntegration : SettingsFileFilter, ISolutionManager, 
 		return null;
 	}
 
-	public void SetSourceFilter(Predicate<string> filter)
+	public void PurgeConfigurations(Predicate<string> filter)
 	{
 		SolutionConfigurationHelper.RemoveUnwantedPlatforms(addIn.Dte2, filter);
+	}
+
+	public bool AddSolutionPlatform(string platform, IEnumerable<string> configurations, bool replaceExisting)
+	{
+		return SolutionConfigurationHelper.TryAddSolutionConfiguration(addIn.Dte2, platform, configurations, replaceExisting);
 	}
 
 	public NotifyEngineThreadManager ThreadManager => threadManager;
