@@ -1314,7 +1314,7 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
         private string GetDefaultOutputFile()
         {
             var buildSettings = ((ProjectContext4)Context).Configuration.Build as ArduinoBuildSubsystemSettings ?? throw new Exception("The project configuration is missing the Arduino build settings");
-            string outputDirectory = Path.Combine(((ProjectContext4)Context).ProjectDirectory, Context.Host.TranslatePath(buildSettings.OutputSubdirectory));
+            string outputDirectory = Path.Combine(((ProjectContext4)Context).ProjectDirectory, Context.BuildEnv.ExpandVariables(buildSettings.OutputSubdirectory));
             string mainSketch = owner.ProjectModeSettings.MainSketchFile;
             // The default output is "<main sketch>.elf" in the output subdirectory, or
             // "output.elf" when no main sketch is set.
@@ -1433,7 +1433,7 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
         {
             Directory.CreateDirectory(Context.BuildDirectory);
             CommandLineAction command = spiffsSettings.CreateCodeModelCommand(Context, codeModelPath, true);
-            command = Context.Host.WrapCommand(command, true);
+            command = command.ExpandVariables(Context.BuildEnv, true);
             var executor = new RunOptions(command, listener, (string)null, RunOptions.Flags.None, (ConsoleSignals.IWarningReporter)null);
 
             var output = Log?.StartCommandOutput(command, null);

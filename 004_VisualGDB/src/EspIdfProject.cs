@@ -9,6 +9,9 @@ using System.Windows;
 using System.Windows.Controls;
 using CppProjectEngine.Interfaces;
 using DiscoveredHeaderDirectoryAddContext = GalleRio.CppEngine.DiscoveredHeaderDirectoryAddContext;
+using AutoDiscoveredDirectory = GalleRio.CppEngine.AutoDiscoveredDirectory;
+using MissingHeaderFile = GalleRio.CppEngine.MissingHeaderFile;
+using AddNewProjectItemWindow = VisualGDB.Common_GUI.WPF.AddNewProjectItemWindow;
 using CppProjectEngine.Interfaces.Categories.BuildEnvironments;
 using GardaTec;
 using ZalmeZa;
@@ -79,7 +82,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
             this.owner.ProjectSettings.Configurations.Add(configuration);
             this.entries.Add(new ConfigurationEntry2(configuration));
             this.StatusChanged?.Invoke(this, new SourceEventArgs() { Source = EventOwner.Added, Message = matcher.targetName });
-            ((CMakeProjectModel)this.owner).q();
+            ((CMakeProjectModel)this.owner).SaveSettings();
         }
 
         public void RemoveConfiguration(string name)
@@ -130,7 +133,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
 
             this.entries.RemoveAll(filter.MatchesEntryName);
             this.StatusChanged?.Invoke(this, new SourceEventArgs() { Source = EventOwner.Removed, Message = filter.configName });
-            ((CMakeProjectModel)this.owner).q();
+            ((CMakeProjectModel)this.owner).SaveSettings();
         }
 
         [Serializable]
@@ -155,7 +158,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
 
             internal bool MatchesTargetName(ConfigurationEntry2 entry)
             {
-                return entry.ConfigName == this.targetName;
+                return entry.ImplicitConfigurationName == this.targetName;
             }
         }
 
@@ -175,7 +178,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
 
             internal bool MatchesEntryName(ConfigurationEntry2 entry)
             {
-                return entry.ConfigName == this.configName;
+                return entry.ImplicitConfigurationName == this.configName;
             }
         }
     }
@@ -191,7 +194,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
             this.providerName = "VisualGDB";
         }
 
-        public string ConfigName
+        public string ImplicitConfigurationName
         {
             get
             {
@@ -199,7 +202,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
             }
         }
 
-        public string ProviderName
+        public string ImplicitPlatformName
         {
             get
             {
@@ -214,7 +217,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
                 // This is a heuristic based only on the name. Any configuration whose lowercased
                 // name contains "debug" counts as a debug configuration, and a null name yields
                 // false.
-                return this.ConfigName?.ToLower()?.Contains("debug") ?? false;
+                return this.ImplicitConfigurationName?.ToLower()?.Contains("debug") ?? false;
             }
         }
     }
@@ -253,7 +256,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
             this.owner = project;
             // Only the settings provider type fetched here is supported. Any other build subsystem
             // fails at construction time rather than later, when the code model is queried.
-            this.buildEnvironment = project.ProjectContext.s4<SettingsProvider>(false) ?? throw new Exception("Unexpected build subsystem for the advanced ESP-IDF project");
+            this.buildEnvironment = project.ProjectContext.GetSubsystem<SettingsProvider>(false) ?? throw new Exception("Unexpected build subsystem for the advanced ESP-IDF project");
         }
 
         protected override BuildResult BuildSnapshot(ProjectAnalysisResult[] results, string snapshotFile)
@@ -495,7 +498,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
         protected override BuildSession StartCodeModelQuery(ILineListener listener)
         {
             var context = this.owner.ProjectContext ?? throw new Exception("Missing project context");
-            var remoteDir = context.h.LocalSourcePathToGDBSourcePath(((ProjectContext4)context).f, context.g3, false);
+            var remoteDir = context.CurrentSourceDirMapping.LocalSourcePathToGDBSourcePath(((ProjectContext4)context).f, context.BuildEnv, false);
             var projectDir = context.c;
             var toolchain = this.buildEnvironment.d(Context);
             var sdkConfig = Path.Combine(projectDir, toolchain.SdkConfigName);
@@ -506,7 +509,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
             if (!File.Exists(sdkConfig))
             {
                 command = toolchain.CreateShellCommand("make defconfig " + toolchain.BuildMakeArguments(remoteDir + "/CodeSenseDir", null));
-                command = context.g3.i(command, true);
+                command = command.ExpandVariables(context.BuildEnv, true);
                 this.cya?.g_2($"Regenerating {sdkConfig}....", false, command);
                 context.o(command, BuildMessages2.b, (VisualGDBExtensibility.CommandFlags)0, true);
             }
@@ -542,7 +545,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
             // CodeSenseDir, so the normal build folder is never touched.
             var dryRunCommand = "make -n -k " + toolchain.BuildMakeArguments(remoteDir + "/CodeSenseDir", remoteDir + "/sdkconfig");
             var queryCommand = toolchain.CreateShellCommand(partitionTableCommand + " && " + dryRunCommand);
-            queryCommand = context.g3.i(queryCommand, true);
+            queryCommand = queryCommand.ExpandVariables(context.BuildEnv, true);
 
             this.cya?.g_2("Querying code model....", false, queryCommand);
             var executor = new RunOptions(queryCommand, listener, null, RunOptions.Flags.NoWindow, null);
@@ -673,7 +676,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
             return PathUtil2.ParentDirectory(file.Entry.FullPath);
         }
 
-        internal bool IsSdkConfigHeader(CppProjectEngine.Interfaces.MissingHeaderFile file)
+        internal bool IsSdkConfigHeader(MissingHeaderFile file)
         {
             return PathUtil2.ToFullPath(file.Name).ToLower() == "sdkconfig.h";
         }
@@ -751,7 +754,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
         {
             var directories = new List<string>();
 
-            foreach (var result in this.cyg.EnsureNotNull())
+            foreach (var result in this.AnalysisResults.EnsureNotNull())
             {
                 if (result.CodeModel?.Targets != null)
                 {
@@ -782,6 +785,18 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
         }
     }
 
+    /// <summary>
+    /// The project's folder (where its Makefile and sdkconfig are).
+    /// </summary>
+    public override BrowseSettings ProjectLocation
+    {
+        get
+        {
+            string dir = ProjectContext?.ProjectDirectory ?? Path.GetDirectoryName(ProjectFilePath);
+            return new BrowseSettings(dir, dir, false);
+        }
+    }
+
     public ESPIDFProjectModeSettings ProjectModeSettings
     {
         get
@@ -792,13 +807,13 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
 
     private string ToGdbPathChecked(string path)
     {
-        var context = ProjectContext ?? throw new Exception("Missing project context for " + this.x);
-        return context.h.LocalSourcePathToGDBSourcePath(path, context.g3, false);
+        var context = ProjectContext ?? throw new Exception("Missing project context for " + ProjectFilePath);
+        return context.CurrentSourceDirMapping.LocalSourcePathToGDBSourcePath(path, context.BuildEnv, false);
     }
 
     public  string ToGdbPath(string path)
     {
-        return ProjectContext.h.LocalSourcePathToGDBSourcePath(path, ProjectContext.g3, false);
+        return ProjectContext.CurrentSourceDirMapping.LocalSourcePathToGDBSourcePath(path, ProjectContext.BuildEnv, false);
     }
 
     protected override ProjectBuildBase CreateCodeModelBuilder( DeviceInfo configuration, BuildEnvironment2 environment, BuildSystemBase.BuildRequest options )
@@ -937,7 +952,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
 
     public override void ExecuteCommand( ProjectTreeCommand command, BuildTarget2 target, string subPath )
     {
-        var provider = ProjectContext?.s4<SettingsProvider>(false) ?? throw new Exception("Failed to determine build environment");
+        var provider = ProjectContext?.GetSubsystem<SettingsProvider>(false) ?? throw new Exception("Failed to determine build environment");
         var toolchain = provider.d(ProjectContext ?? throw new Exception("No valid project context"));
         var path = target?.Folder?.Path;
 
@@ -972,7 +987,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
                 this.k5.o1_2(browseSettings.d(), false);
                 return;
             case ProjectTreeCommand.OpenMapFile:
-                var mapDir = Path.Combine(ProjectContext.c, toolchain.BuildDirName);
+                var mapDir = Path.Combine(ProjectContext.BuildDirectory, toolchain.BuildDirName);
                 var mapFile = Directory.GetFiles(mapDir, "*.map").FirstOrDefault() ?? throw new Exception("No map files in " + mapDir + ". Please build your project first.");
                 this.k5.o1_2(new FileLocation(mapFile, ItemType2.d), false);
                 return;
@@ -1004,7 +1019,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
             }
             else
             {
-                result = Dialogs2.j1(Path.GetFileNameWithoutExtension(this.x) + " has changed since last build. Do you want to build it before programming?");
+                result = ErrorReporter.AskYesNoCancel(Path.GetFileNameWithoutExtension(ProjectFilePath) + " has changed since last build. Do you want to build it before programming?");
             }
 
             switch (result)
@@ -1022,15 +1037,23 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
         this.ProgramFlash();
     }
 
+    /// <summary>
+    /// Opens the IDE's raw terminal on the device with the project's terminal settings.
+    /// </summary>
+    public void Complete()
+    {
+        AppHost.ActionRunner.ActiveSession.OpenDeviceTerminal(ProjectSettings.DeviceTerminalSettings, ProjectSettings, null, null);
+    }
+
     private void ProgramFlash()
     {
         try
         {
-            // The scope from i1_2 is held for the whole flash run and disposed even when the run
-            // throws.
-            using (AppHost.ActionRunner.ActiveSession?.i1_2(null))
+            // The device terminal stays paused for the whole flash run and is resumed even when the
+            // run throws.
+            using (AppHost.ActionRunner.ActiveSession?.PauseTerminalSession(null))
             {
-                var provider = ProjectContext?.s4<SettingsProvider>(false) ?? throw new Exception("Failed to determine build environment");
+                var provider = ProjectContext?.GetSubsystem<SettingsProvider>(false) ?? throw new Exception("Failed to determine build environment");
                 var toolchain = provider.d(ProjectContext ?? throw new Exception("No valid project context"));
                 ProgramRunner.ExecuteAndCaptureOutput(toolchain.CreateShellCommand("make flash " + toolchain.BuildMakeArguments(null, null)), "Programming FLASH memory", "FLASH programming failed", new Nullable<HelpTopics.HelpTopic>());
             }
@@ -1044,9 +1067,9 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
     override public IDELevelProjectInfoForDebugging GetDebugInfo( DeviceInfo configuration )
     {
         var info = base.GetDebugInfo(configuration);
-        var provider = ProjectContext?.s4<SettingsProvider>(false) ?? throw new Exception("Failed to determine build environment");
+        var provider = ProjectContext?.GetSubsystem<SettingsProvider>(false) ?? throw new Exception("Failed to determine build environment");
         var toolchain = provider.d(ProjectContext ?? throw new Exception("No valid project context"));
-        info.AdditionalEmbeddedVariables = (this.cyg?.FirstOrDefault() as tx3)?.a?.f(ProjectContext ?? throw new Exception("Project context not set for ESP-IDF project"), toolchain, true);
+        info.AdditionalEmbeddedVariables = (this.AnalysisResults?.FirstOrDefault() as tx3)?.a?.f(ProjectContext ?? throw new Exception("Project context not set for ESP-IDF project"), toolchain, true);
         return info;
     }
 
@@ -1061,7 +1084,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
         // Components that fail to convert, or that have no discovery data, are skipped. The
         // component owning the given source file is preselected, compared as full paths without
         // regard to case.
-        foreach (var entry in cyg?.FirstOrDefault()?.c?.f?.EnsureNotNull())
+        foreach (var entry in AnalysisResults?.FirstOrDefault()?.c?.f?.EnsureNotNull())
         {
             try
             {
