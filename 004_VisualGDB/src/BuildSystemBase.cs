@@ -362,6 +362,7 @@ internal abstract class BuildSystemBase : CMakeProjectModel, ITargetMatcher<Buil
 
 	void RunCodeModelQuery(ProjectBuildBase query, string snapshotFile, ProjectAnalysisResult[] previous)
 	{
+		ReportProgress(this, new StatusReport(QueryingStatusText));
 		try
 		{
 			ProjectAnalysisResult[] results;
@@ -405,6 +406,26 @@ internal abstract class BuildSystemBase : CMakeProjectModel, ITargetMatcher<Buil
 			}
 			OfferMbedOsRestore(ex);
 		}
+		finally
+		{
+			ReportProgress(this, null);
+		}
+	}
+
+	/// <summary>
+	/// Shows what the code-model query is doing (QueryingStatusText when it starts, then the steps
+	/// that its builder reports) in the IDE's status bar, with its progress where it is known; a
+	/// null report clears it when the query ends.
+	/// </summary>
+	public void ReportProgress(object sender, StatusReport report)
+	{
+		var session = AppHost.ActionRunner?.ActiveSession;
+		if (report == null)
+			session?.ReportProgress(null, 0, 0);
+		else if (report.IsIndeterminate)
+			session?.ReportProgress(report.Text, 0, 1);
+		else
+			session?.ReportProgress(report.Text, (int)(report.Progress * 100), 100);
 	}
 
 	/// <summary>

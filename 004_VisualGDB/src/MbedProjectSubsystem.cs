@@ -344,13 +344,13 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 						.FirstOrDefault();
 				}
 
-				var macros = new List<PreprocessorMacro>();
+				var macros = new List<CodeModelEntry.PreprocessorMacro>();
 				if (sourceFile != null)
 				{
 					foreach (var header in sourceFile.e)
 						foreach (var flag in header.d.EnsureNotNull())
 							if (flag.StartsWith("-DTARGET_"))
-								macros.Add(PreprocessorMacro.FromAEqualsBForm(flag.Substring(2), false));
+								macros.Add(CodeModelEntry.PreprocessorMacro.FromAEqualsBForm(flag.Substring(2), false));
 				}
 
 				// Regions that lack a start address or have zero size are left out of the memory

@@ -37,7 +37,7 @@ class MbedSourceFolderNode : SourceItemNode
 	{
 		get
 		{
-			return new FileLocation(project.FilePath);
+			return new FileLocation(project.ProjectFilePath);
 		}
 	}
 
