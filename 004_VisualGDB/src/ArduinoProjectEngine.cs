@@ -165,7 +165,7 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
                 case CommonDialogResult.No:
                     break;
                 case CommonDialogResult.Yes:
-                    AppHost.ActionRunner.ActiveSession.Builder.RunAfterBuild(UploadSketch);
+                    AppHost.ActionRunner.ActiveSession.BuildSolution(UploadSketch);
                     return;
                 case CommonDialogResult.Cancel:
                     return;

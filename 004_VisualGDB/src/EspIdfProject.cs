@@ -1029,7 +1029,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
                 case CommonDialogResult.Cancel:
                     return;
                 case CommonDialogResult.Yes:
-                    AppHost.ActionRunner.ActiveSession.j2_2.l(new Action(this.ProgramFlash));
+                    AppHost.ActionRunner.ActiveSession.BuildSolution(new Action(this.ProgramFlash));
                     return;
             }
         }
@@ -1064,9 +1064,9 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
         }
     }
 
-    override public IDELevelProjectInfoForDebugging GetDebugInfo( DeviceInfo configuration )
+    override public IDELevelProjectInfoForDebugging GetDebuggingInfo()
     {
-        var info = base.GetDebugInfo(configuration);
+        var info = base.GetDebuggingInfo();
         var provider = ProjectContext?.GetSubsystem<SettingsProvider>(false) ?? throw new Exception("Failed to determine build environment");
         var toolchain = provider.d(ProjectContext ?? throw new Exception("No valid project context"));
         info.AdditionalEmbeddedVariables = (this.AnalysisResults?.FirstOrDefault() as tx3)?.a?.f(ProjectContext ?? throw new Exception("Project context not set for ESP-IDF project"), toolchain, true);
@@ -1154,12 +1154,12 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
         return base.TryGetHighLevelHeaderDiscoveryTip(files, interactive);
     }
 
-    override protected void OnProjectUnloaded(un1 args)
+    public override void OnConfigurationInvalidated(GalleRio.CppEngine.ConfigurationInvalidatedProjectArgs args)
     {
-        // The tip is reset through AppHost.Invoke instead of inline, and only then does base unloading
-        // continue.
+        // A new code model may hold sdkconfig.h now: the tip is reset through AppHost.Invoke (on
+        // the GUI thread) instead of inline, and the args go on as the base hands them.
         AppHost.Invoke(new Action(this.ResetDiscoveryTip));
-        base.OnProjectUnloaded(args);
+        base.OnConfigurationInvalidated(args);
     }
 
     private void ResetDiscoveryTip()

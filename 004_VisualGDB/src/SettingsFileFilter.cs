@@ -134,6 +134,12 @@ public interface SettingsFileFilter
 	void PurgeConfigurations(System.Predicate<string> shouldRemove);
 
 	/// <summary>
+	/// Starts the build of the open solution; onBuildFinished runs when it ends (a device is
+	/// programmed after the build that the user asked for first).
+	/// </summary>
+	void BuildSolution(System.Action onBuildFinished);
+
+	/// <summary>
 	/// Called before a report file is deleted or rewritten, so that the IDE closes its view of the
 	/// report (and reopens it when reopen is set).
 	/// </summary>

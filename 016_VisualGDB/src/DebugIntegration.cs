@@ -888,6 +888,8 @@ internal partial class DebugIntegration : SettingsFileFilter, ISolutionManager, 
 		SolutionConfigurationHelper.RemoveUnwantedPlatforms(addIn.Dte2, filter);
 	}
 
+	public void BuildSolution(Action onBuildFinished) => solutionInfo.BuildSolution(onBuildFinished);
+
 	public bool AddSolutionPlatform(string platform, IEnumerable<string> configurations, bool replaceExisting)
 	{
 		return SolutionConfigurationHelper.TryAddSolutionConfiguration(addIn.Dte2, platform, configurations, replaceExisting);
