@@ -141,7 +141,7 @@ class PicoSDKSubsystem : EmbeddedProjectBase2, ISubsystemWithLoadedSettings, IPr
 
     public override ITemplateProvider CreateProjectInstance(PathSegments project, object settings)
     {
-        return new xp1(this, LoadConfiguredMcu(project, settings), project, settings);
+        return new EmbeddedMemoryContext(this, LoadConfiguredMcu(project, settings), project);
     }
 
     public IAdvancedProjectDebugContext GetAdvancedDebugContext()
