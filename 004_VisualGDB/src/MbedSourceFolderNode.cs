@@ -37,7 +37,7 @@ class MbedSourceFolderNode : SourceItemNode
 	{
 		get
 		{
-			return new FileLocation(project.FilePath);
+			return new FileLocation(project.ProjectFilePath);
 		}
 	}
 
@@ -151,7 +151,7 @@ class MbedSourceFolderNode : SourceItemNode
 					return;
 
 				_Project.AdvancedModeSettings.GroupSourcesByPaths = value;
-				_Project.InvalidateView();
+				_Project.ReloadSources();
 			}
 		}
 
@@ -167,7 +167,7 @@ class MbedSourceFolderNode : SourceItemNode
 					return;
 
 				_Project.AdvancedModeSettings.GroupSourcesByTypes = value;
-				_Project.InvalidateView();
+				_Project.ReloadSources();
 			}
 		}
 	}

@@ -121,6 +121,25 @@ public interface SettingsFileFilter
 	void UpdateSolutionConfigurations(string[] addedPlatforms, string[] addedConfigurations, string[] removedPlatforms, string[] removedConfigurations);
 
 	/// <summary>
+	/// Adds the platform to the open solution (after a project added configurations on it), with
+	/// the configurations given (null: none beyond those the solution has); false when the
+	/// solution already has the platform.
+	/// </summary>
+	bool AddSolutionPlatform(string platform, System.Collections.Generic.IEnumerable<string> configurations, bool replaceExisting);
+
+	/// <summary>
+	/// Removes from the open solution the platforms that shouldRemove picks (after a project
+	/// removed its configurations on them).
+	/// </summary>
+	void PurgeConfigurations(System.Predicate<string> shouldRemove);
+
+	/// <summary>
+	/// Starts the build of the open solution; onBuildFinished runs when it ends (a device is
+	/// programmed after the build that the user asked for first).
+	/// </summary>
+	void BuildSolution(System.Action onBuildFinished);
+
+	/// <summary>
 	/// Called before a report file is deleted or rewritten, so that the IDE closes its view of the
 	/// report (and reopens it when reopen is set).
 	/// </summary>
@@ -154,6 +173,12 @@ public interface SettingsFileFilter
 	/// port and line settings); the name given to the terminal and its profile are optional.
 	/// </summary>
 	void OpenDeviceTerminal(VisualTTY.DeviceTerminal.DeviceTerminalSettings consoleSettings, VisualGDB.VisualGDBProjectSettings2 ownerProject, string terminalName, TerminalProfile? options);
+
+	/// <summary>
+	/// Disconnects the IDE's raw terminal from the connection (a COM port) while another tool uses
+	/// it; disposing the result reconnects it. Null when no terminal was connected to it.
+	/// </summary>
+	System.IDisposable PauseTerminalSession(string connectionString);
 
 	/// <summary>
 	/// The user resumed the target from the GDB session window (a "continue", "step" or "signal"
