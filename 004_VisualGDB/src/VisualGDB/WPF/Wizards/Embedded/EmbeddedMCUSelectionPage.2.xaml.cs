@@ -206,7 +206,7 @@ namespace VisualGDB.WPF.Wizards.Embedded
 						result = m.a.e_2(AppHost.GUIService, new NamedOptionSet(_ProjectDir, _ProjectName, null, cfg));
 					}
 
-					BSPEngine.MCU mcu = m.a.a_2(new FilePathInfo(result.ProjectFile, null));
+					BSPEngine.MCU mcu = m.a.LoadMCU(new FilePathInfo(result.ProjectFile, null));
 					BSPEngine.LoadedBSP.LoadedMCU lm = new LoadedBSP.LoadedMCU()
 					{
 						ExpandedMCU = mcu,

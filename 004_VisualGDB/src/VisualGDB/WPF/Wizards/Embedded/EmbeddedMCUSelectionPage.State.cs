@@ -75,6 +75,12 @@ namespace VisualGDB.WPF.Wizards.Embedded
 
 			public bool IsAdvancedCMake => _Subsystem == NewEmbeddedProjectSubsystem.CMake;
 
+			/// <summary>
+			/// The selected toolchain is the Cosmic STM8 compiler (ToolchainSubtype.CXSTM8), which
+			/// only MSBuild projects build.
+			/// </summary>
+			bool IsIXVIRO8 => _SelectedToolchain?.BSPToolchain?.Toolchain?.Subtype == ToolchainSubtype.CXSTM8;
+
 			public ToolchainSelectionController ToolchainController
 			{
 				get => _ToolchainController;

@@ -10,6 +10,7 @@ using VisualGDB.Common_GUI.WPF;
 using VisualGDB.Wizard;
 using Dravidor.GUI.Portable.Dialogs;
 using VisualGDB.Wizard.Windows;
+using VisualGDB.Backend.UserProjectTemplate;
 
 namespace VisualGDB.WPF.Wizards.Embedded
 {
@@ -86,7 +87,7 @@ namespace VisualGDB.WPF.Wizards.Embedded
 	                // still be loaded.
 	                try
 	                {
-                        BspContext.CheckIfTemplateNeedsGHS(projectTemplate);
+                        BspContext.CheckTemplateRequirements(projectTemplate);
                     }
 	                catch
 	                {
