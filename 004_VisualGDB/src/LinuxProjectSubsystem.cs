@@ -73,7 +73,7 @@ internal class LinuxProjectSubsystem : ISubsystem
 	/// Tests the toolchain on the build host (gcc, g++, gdb and make) and reads the compiler's
 	/// built-in specs, as the project's code model and the toolchain checks need them.
 	/// </summary>
-	internal static CompilerSpecsProvider.ToolchainTestResult Internal(ConfigureOptions options)
+	internal static CompilerSpecsProvider.ToolchainTestResult TryToDetermineToolchainToolsAndMcuNonCached(ConfigureOptions options)
 	{
 		var provider = new CompilerSpecsProvider(options.BuildHost, options.Environment, options.Toolchain, options.Flags);
 		return CompilerSpecsProvider.RunToolchainTestAction(new ItemizedAction<CompilerSpecsProvider.ToolchainTestResult>(progress =>

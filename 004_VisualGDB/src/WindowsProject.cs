@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using BSPEngine;
 using VisualGDB.Backend.Subsystems.Project;
 using ZalmeZa.Commands;
+using VisualGDB.Backend.NewToolchainEngine;
 
 /// <summary>
 /// The subsystem of a project built and run on this Windows machine (WindowsSubsystemFactory): no
@@ -60,6 +61,29 @@ internal class WindowsProject : ISubsystem
 	public IEnumerable<ProjectTarget2> GetEmptyDescriptors(PathSegments context)
 	{
 		return null;
+	}
+
+	static readonly Dictionary<string, CompilerSpecsProvider.ToolchainTestResult> _TestedToolchains = new Dictionary<string, CompilerSpecsProvider.ToolchainTestResult>();
+
+	/// <summary>
+	/// The toolchain test of a toolchain of this computer (as LinuxProjectSubsystem runs it on its
+	/// build host) with the compiler's specs, run once for each compiler, flags and language: a
+	/// test that gave specs is kept and returned again; one that gave none runs again next time.
+	/// </summary>
+	internal static CompilerSpecsProvider.ToolchainTestResult ParseAndCacheToolchainToolsAndMCU(ConfigureOptions options)
+	{
+		string key = options.Toolchain?.GetToolPath(KnownToolchainTool.GCC, false) + "|" + options.Flags?.GetEffectiveCXXFLAGS(true) + "|" + options.Language;
+		lock (_TestedToolchains)
+		{
+			if (_TestedToolchains.TryGetValue(key, out var cached))
+				return cached;
+		}
+
+		var result = LinuxProjectSubsystem.TryToDetermineToolchainToolsAndMcuNonCached(options);
+		if (result?.RawSpecs != null)
+			lock (_TestedToolchains)
+				_TestedToolchains[key] = result;
+		return result;
 	}
 
 	public void Dispose()

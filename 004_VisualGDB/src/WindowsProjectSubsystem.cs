@@ -24,7 +24,7 @@ class WindowsProjectSubsystem : ITemplateProvider, IBuildSettingsProvider, IDisp
 
 	public RawGCCSpecs ReadGccSpecs(ConfigureOptions options)
 	{
-		return LinuxProjectSubsystem.Internal(options).RawSpecs;
+		return LinuxProjectSubsystem.TryToDetermineToolchainToolsAndMcuNonCached(options).RawSpecs;
 	}
 
 	public object CreateState()

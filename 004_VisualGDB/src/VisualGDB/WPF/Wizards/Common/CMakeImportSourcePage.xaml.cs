@@ -75,7 +75,7 @@ namespace VisualGDB.WPF.Wizards.Common
 				{
 					// The UI shows the located path, but Settings stores the macro default unless
 					// CMakeOverridden is set.
-					CMakeLocation = CcacheOptions.GetCMakePath(useCmakeProjectSubsystem ? CcacheOptions.CMakeLocatorFlag.Dedicated : CcacheOptions.CMakeLocatorFlag.None, CcacheOptions.LocateMode.DefaultSource);
+					CMakeLocation = CcacheOptions.GetCMakePath(useCmakeProjectSubsystem ? CcacheOptions.CMakeLocatorFlag.Dedicated : CcacheOptions.CMakeLocatorFlag.None, CcacheOptions.LocateMode.Prompt);
 					CMakeLocationDefault = "$(DRAVIDOR_CMAKE_PATH)";
 					_UseLocalCMake = true;
 				}
@@ -256,11 +256,11 @@ namespace VisualGDB.WPF.Wizards.Common
 					// the Linux path, and the Windows parser is used only when both hosts are
 					// local.
 					if(EmbeddedMCU != null)
-						return BspContext.TryToDetermineToolchainToolsAndMCU(new ConfigureOptions(buildConn, deployConn, resolver, toolchain, new ToolFlags(), _DeployDir, null, null, null, true), null, EmbeddedMCU)?.GCCSpecs;
+						return BspContext.RunToolchainTest(new ConfigureOptions(buildConn, deployConn, resolver, toolchain, new ToolFlags(), _DeployDir, null, null, null, true), null, EmbeddedMCU)?.RawSpecs;
 					else if(RemoteHostSettings.IsValid(_BuildHost) || RemoteHostSettings.IsValid(_DeployHost))
-						return LinuxProjectSubsystem.TryToDetermineToolchainToolsAndMcuNonCached(new ConfigureOptions(buildConn, deployConn, resolver, toolchain, new ToolFlags(), _DeployDir, null, null, null, true))?.GCCSpecs;
+						return LinuxProjectSubsystem.TryToDetermineToolchainToolsAndMcuNonCached(new ConfigureOptions(buildConn, deployConn, resolver, toolchain, new ToolFlags(), _DeployDir, null, null, null, true))?.RawSpecs;
 					else
-						return WindowsProject.ParseAndCacheToolchainToolsAndMCU(new ConfigureOptions(buildConn, deployConn, resolver, toolchain, new ToolFlags(), _DeployDir, null, null, null, true))?.GCCSpecs;
+						return WindowsProject.ParseAndCacheToolchainToolsAndMCU(new ConfigureOptions(buildConn, deployConn, resolver, toolchain, new ToolFlags(), _DeployDir, null, null, null, true))?.RawSpecs;
 				}
 			}
 
