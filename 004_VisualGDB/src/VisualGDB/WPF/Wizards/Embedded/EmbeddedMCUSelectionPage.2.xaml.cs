@@ -10,6 +10,7 @@ using MeldeTia.Tools;
 using VisualGDB.Backend.Packages;
 using VisualGDB.Wizard.Portable.Embedded;
 using BSPEngine;
+using VisualGDB.GUI.Portable.Embedded.Dialogs;
 using static VisualGDB.GUI.Portable.Embedded.Dialogs.BSPTranslatorModel;
 using Dravidor.GUI.Portable;
 using VisualGDB.GUI.Portable.Embedded;
@@ -87,7 +88,7 @@ namespace VisualGDB.WPF.Wizards.Embedded
 
 				_CurrentToolchain = initialToolchain;
 				_ImportingPreconfiguredProject = projectAlreadySupportsTargetDevice;
-				BSPTranslators = BSPTranslatorModel.h(null);
+				BSPTranslators = BSPTranslatorModel.CreateList(AppHost.TranslatorEngine.Providers);
 				// With no stored preference this defaults to true, but it is always false when
 				// importing a preconfigured project.
 				UseDravidorCMakeFramework = CanUseDravidorCMakeFramework && (_Preferences?.Current?.UseDravidorCMakeFramework ?? true);
@@ -155,7 +156,7 @@ namespace VisualGDB.WPF.Wizards.Embedded
 				try
 				{
 					ManagedToolchain toolchain = _CurrentToolchain ?? throw new Exception("Please select a toolchain first");
-					BspTranslator t = new BspTranslator(_SelectedBSPTranslator.a, new FilePathInfo(null, null), null);
+					BspTranslator t = new BspTranslator(_SelectedBSPTranslator.Translator, new FilePathInfo(null, null), null);
 
 					var run = t.a(toolchain, null, null);
 					ManagedPropertyList = run.a;
@@ -196,17 +197,17 @@ namespace VisualGDB.WPF.Wizards.Embedded
 					ProjectMatchResult result;
 					if (_ImportingPreconfiguredProject)
 					{
-						result = m.a.AnalyzeImportableDirectory(_ProjectDir);
+						result = m.Translator.AnalyzeImportableDirectory(_ProjectDir);
 						result.ThrowIfNotFound();
 					}
 					else
 					{
-						m.a.d_2.b_2(cfg);
+						m.Translator.d_2.b_2(cfg);
 						Directory.CreateDirectory(_ProjectDir);
-						result = m.a.e_2(AppHost.GUIService, new NamedOptionSet(_ProjectDir, _ProjectName, null, cfg));
+						result = m.Translator.e_2(AppHost.GUIService, new NamedOptionSet(_ProjectDir, _ProjectName, null, cfg));
 					}
 
-					BSPEngine.MCU mcu = m.a.LoadMCU(new FilePathInfo(result.ProjectFile, null));
+					BSPEngine.MCU mcu = m.Translator.LoadMCU(new FilePathInfo(result.ProjectFile, null));
 					BSPEngine.LoadedBSP.LoadedMCU lm = new LoadedBSP.LoadedMCU()
 					{
 						ExpandedMCU = mcu,
@@ -261,7 +262,7 @@ namespace VisualGDB.WPF.Wizards.Embedded
 			{
 				return new SmartConfiguratorRunResult()
 				{
-					Translator = SelectedBSPTranslator?.a,
+					Translator = SelectedBSPTranslator?.Translator,
 					UsingEmbeddedFrameworkWithSmartConfigurator = UseDravidorCMakeFramework,
 					FinalDirectory = _ProjectDir
 				};
@@ -286,7 +287,7 @@ namespace VisualGDB.WPF.Wizards.Embedded
 			{
 				// Repairs only when there is a fatal error, then reruns the configurator to
 				// refresh the status.
-				FatalError?.a(AppHost.GUIService);
+				FatalError?.Repair(AppHost.GUIService);
 				ApplySelectedTranslator();
 			}
 
@@ -297,7 +298,7 @@ namespace VisualGDB.WPF.Wizards.Embedded
 
 			internal void ShowHelp()
 			{
-				PortableGUIService.OpenURLOrDirectory($"https://docs.example/documentation/configurators/" + FatalError.h);
+				PortableGUIService.OpenURLOrDirectory($"https://docs.example/documentation/configurators/" + FatalError.HelpTopic);
 			}
 		}
 	}

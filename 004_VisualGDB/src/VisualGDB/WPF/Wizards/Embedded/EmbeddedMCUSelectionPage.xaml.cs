@@ -140,12 +140,11 @@ namespace VisualGDB.WPF.Wizards.Embedded
 
                 var translator = importedLocationSummary?.MatchedProject;
                 // A matched project from the imported location overrides the remembered view mode
-                // and preselects the translator whose LocationRelativeToProject equals the matched
-                // one.
+                // and preselects the translator whose ID equals the matched one.
                 if(translator != null)
                 {
                     SelectedMCUSource = VisualGDB.GUI.Portable.Embedded.MCUViewMode.SmartConfigurators;
-                    SmartConfigurators.SelectedBSPTranslator = SmartConfigurators.BSPTranslators.FirstOrDefault(t => t.Key.LocationRelativeToProject == translator.LocationRelativeToProject);
+                    SmartConfigurators.SelectedBSPTranslator = SmartConfigurators.BSPTranslators.FirstOrDefault(t => t.Translator.ID == translator.ID);
                 }
                 else
                     SelectedMCUSource = mcuViewMode;
