@@ -25,6 +25,11 @@ public class CommandResult2
 	public bool Success => ExitCode == 0 && OutputLines != null;
 
 	/// <summary>
+	/// The output lines as one text, one line a line; null when the command gave no output.
+	/// </summary>
+	public string OutputText => OutputLines == null ? null : string.Join("\n", OutputLines);
+
+	/// <summary>
 	/// The one non-empty line that the command printed, trimmed; null when it printed none or
 	/// several.
 	/// </summary>

@@ -69,6 +69,21 @@ public static class Dialogs2
 	/// </summary>
 	public static bool Confirm(string question) => Ask(question, CommonMessageBoxImageType.Warning);
 
+	/// <summary>
+	/// Asks a question with Yes, No and Cancel and returns the button chosen. Without a GUI nobody
+	/// can choose: the question is logged and the answer is Cancel.
+	/// </summary>
+	public static CommonDialogResult AskYesNoCancel(string question)
+	{
+		var service = AppHost.GUIService;
+		if (service == null)
+		{
+			Diagnostics2.Log.Warning(question);
+			return CommonDialogResult.Cancel;
+		}
+		return service.MessageBoxes.Show(new AdvancedMessageBoxRequest(question, CommonMessageBoxButtons.YesNoCancel, CommonMessageBoxImageType.Question), null);
+	}
+
 	public static void ShowInfo(string message) => ShowMessage(message);
 
 	/// <summary>

@@ -1,4 +1,4 @@
-internal interface IUserInterfaceHost : Dravidor.GUI.Portable.Legacy.IGuiThreadInvoker
+internal interface IUserInterfaceHost : IGuiThreadInvoker
 {
 	string GetText(string key);
 	void SetText(string key, string value);
@@ -9,7 +9,7 @@ internal interface IUserInterfaceHost : Dravidor.GUI.Portable.Legacy.IGuiThreadI
 	/// <summary>
 	/// Defaults give a non-cancelable, non-warning dialog with no extra options.
 	/// </summary>
-	DialogResultKind ShowDialog(string text, string caption, string details = null, bool allowCancel = false, bool isWarning = false, DialogOptions options = null);
+	CommandResult2 ShowDialog(string text, string caption, string details = null, bool allowCancel = false, bool isWarning = false, DialogOptions options = null);
 	void ShowError(string message);
 	void SetBusy(bool busy);
 	void Refresh();

@@ -197,21 +197,7 @@ public class MountPointResolver
 		parentShare = null;
 		try
 		{
-			var shares = new List<SharedUnixFolder>();
-			using (var runner = AppHost.ActionRunner.Connections.Connect(host, ConnectionMode.Lightweight, null))
-			{
-				var result = runner.RunCommand("testparm", "-s", null, null, -1, CommandFlags.IgnoreStdErr, null);
-				SharedUnixFolder current = null;
-				foreach (string line in result.OutputLines ?? new List<string>())
-				{
-					var section = SambaSection.Match(line);
-					if (section.Success)
-						shares.Add(current = new SharedUnixFolder { ShareName = section.Groups[1].Value });
-					var path = SambaPath.Match(line);
-					if (path.Success && current != null)
-						current.FolderPath = path.Groups[1].Value.Trim().TrimEnd('/');
-				}
-			}
+			var shares = ReadSambaShares(host);
 
 			var containing = shares.Where(sh => !string.IsNullOrEmpty(sh.FolderPath) && IsUnder(linuxPath, sh.FolderPath, '/', StringComparison.Ordinal)).OrderByDescending(sh => sh.FolderPath.Length).FirstOrDefault();
 			if (containing == null)
@@ -257,6 +243,30 @@ public class MountPointResolver
 			output?.Invoke(ex.Message, OutputLineType.Error);
 			return false;
 		}
+	}
+
+	/// <summary>
+	/// The Samba shares of the host ('testparm -s'): each section's name and the folder its 'path'
+	/// names (none for a section without one, such as [global]).
+	/// </summary>
+	public static List<SharedUnixFolder> ReadSambaShares(RemoteHostSettings host)
+	{
+		var shares = new List<SharedUnixFolder>();
+		using (var runner = AppHost.ActionRunner.Connections.Connect(host, ConnectionMode.Lightweight, null))
+		{
+			var result = runner.RunCommand("testparm", "-s", null, null, -1, CommandFlags.IgnoreStdErr, null);
+			SharedUnixFolder current = null;
+			foreach (string line in result.OutputLines ?? new List<string>())
+			{
+				var section = SambaSection.Match(line);
+				if (section.Success)
+					shares.Add(current = new SharedUnixFolder { ShareName = section.Groups[1].Value });
+				var path = SambaPath.Match(line);
+				if (path.Success && current != null)
+					current.FolderPath = path.Groups[1].Value.Trim().TrimEnd('/');
+			}
+		}
+		return shares;
 	}
 
 	static readonly Regex SambaSection = new Regex(@"^\s*\[([^\]]+)\]\s*$");

@@ -28,7 +28,7 @@ internal class SambaShareManager
                 return 0;
             },
             "Mounting a Samba share",
-            new[] { new ActionStep2("Mounting share", null) });
+            new[] { new ActionStep("Mounting share", null) });
         }
     }
 
@@ -134,9 +134,9 @@ internal class SambaShareManager
             if (p == null)
                 throw new Exception("Cannot launch smbpasswd");
 
-            p.WriteLineToStdIn(password);
-            p.WriteLineToStdIn(password);
-            if (!p.WaitForFinish(3000))
+            p.Append(password);
+            p.Append(password);
+            if (!p.Accept(3000))
                 throw new Exception("Failed to change SMB password with smbpasswd");
 
             if (p.ExitCode == 0)
@@ -148,9 +148,9 @@ internal class SambaShareManager
             if (p == null)
                 throw new Exception("Cannot launch smbpasswd");
 
-            p.WriteLineToStdIn(password);
-            p.WriteLineToStdIn(password);
-            if (!p.WaitForFinish(3000))
+            p.Append(password);
+            p.Append(password);
+            if (!p.Accept(3000))
                 throw new Exception("Failed to change SMB password with smbpasswd");
 
             if (p.ExitCode != 0)
@@ -217,7 +217,7 @@ internal class SambaShareManager
 
             if (!wh.WaitOne(1000, false))
             {
-                switch (Dialogs2.YesNoCancel($"Timed out while trying to connect to {server}. Do you want to try configuring remote firewall to enable incoming SMB connections? Select 'No' to continue waiting."))
+                switch (Dialogs2.AskYesNoCancel($"Timed out while trying to connect to {server}. Do you want to try configuring remote firewall to enable incoming SMB connections? Select 'No' to continue waiting."))
                 {
                     case CommonDialogResult.Yes:
                         throw new DialogException(CommonDialogResult.Yes, new TimeoutException());
@@ -240,7 +240,7 @@ internal class SambaShareManager
         }
         catch (Exception ex)
         {
-            if (!Dialogs2.YesNo("Cannot connect to " + server + ": " + ex.Message + ". Do you want to try configuring remote firewall to enable incoming SMB connections?"))
+            if (!Dialogs2.AskYesNo("Cannot connect to " + server + ": " + ex.Message + ". Do you want to try configuring remote firewall to enable incoming SMB connections?"))
                 throw new OperationCanceledException();
             updateConfiguration = true;
         }
