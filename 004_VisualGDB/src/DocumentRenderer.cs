@@ -75,6 +75,11 @@ public class DocumentRenderer : j1, Dravidor.GUI.Portable.AdvancedEditor.ITextBu
 	}
 
 	/// <summary>
+	/// Makes provider the backend (Backend), which tokenizes the lines again with it.
+	/// </summary>
+	public void UpdateParsingProvider(IEditorBackend provider) => Backend = provider;
+
+	/// <summary>
 	/// The tokenizer of the lines: the backend's, else the language's; null leaves the text plain.
 	/// </summary>
 	FormatterState Tokenizer => ((_Backend as FormatterState) ?? (Root as FormatterState))?.Tokenizer;

@@ -6,7 +6,8 @@
 /// file name, empty without one), which raises Changed when the solution or its projects change.
 /// LoadedUserSettings gives the chunks of the user's settings as loaded for this IDE instance.
 /// GetConnectionManager gives the consoles of the IDE's debug sessions, which the combined output
-/// window shows.
+/// window shows. CurrentActiveSolution is the open solution as the trace comment window reads it
+/// (null without one, or when the solution keeps no trace comments).
 /// </summary>
 public interface IProjectServiceHostFeatures
 {
@@ -14,5 +15,6 @@ public interface IProjectServiceHostFeatures
 	IServiceRegistry Services { get; }
 	IChunkFactory LoadedUserSettings { get; }
 	DebugSessionModel Debugger { get; }
+	IActiveSolution CurrentActiveSolution { get; }
 	VisualGDB.Add_In.ConsoleManager GetConnectionManager();
 }

@@ -800,6 +800,12 @@ internal partial class AddIn : StartupProjectController, IDisposable
 			get { return AppHost.GUIService.ThemingEngine.CommonColors; }
 		}
 
+		/// <summary>
+		/// The IDE's trace views, once they hand themselves in; until then clicks on the references
+		/// of saved trace comments are ignored.
+		/// </summary>
+		public GardaTec.Debugging.Tracing.ITracingGUI TracingGUI { get; set; }
+
 		public void FocusOnActiveDocument()
 		{
 			dte.ActiveDocument?.Activate();

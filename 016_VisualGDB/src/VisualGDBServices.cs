@@ -35,6 +35,11 @@ internal class VisualGDBServices : IProjectServiceHostFeatures
 		get { return _Solution; }
 	}
 
+	/// <summary>
+	/// The open solution when it keeps the comments of a recorded trace, else null.
+	/// </summary>
+	public IActiveSolution CurrentActiveSolution => _Solution as IActiveSolution;
+
 	public string ProductName
 	{
 		get { return "VisualGDB"; }

@@ -6,13 +6,15 @@ namespace GardaTec
 {
 	/// <summary>
 	/// The IDE as the portable tool windows see it: its GUI service, its own services (IDE), the
-	/// token colors of its editor, and opening a file in its editor. The IDE package hands it in.
+	/// token colors of its editor, its trace views (TracingGUI, null when it has none), and opening
+	/// a file in its editor. The IDE package hands it in.
 	/// </summary>
 	public interface IGenericIDEWithGUI
 	{
 		PortableGUIService GUIService { get; }
 		IProjectServiceHostFeatures IDE { get; }
 		IEnumColorManager TokenColors { get; }
+		Debugging.Tracing.ITracingGUI TracingGUI { get; }
 
 		/// <summary>
 		/// Opens the file in the IDE's editor at line and column (-1: no position). options is

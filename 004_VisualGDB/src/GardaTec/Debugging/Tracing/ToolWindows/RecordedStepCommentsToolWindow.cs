@@ -100,7 +100,7 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
                     _Comment = value;
                     // The setter always raises the change notification, even when the value is
                     // unchanged, so bound views redraw on every refresh.
-                    Changed(nameof(Comment));
+                    OnPropertyChanged(nameof(Comment));
                 }
             }
             StepComment _Comment;
