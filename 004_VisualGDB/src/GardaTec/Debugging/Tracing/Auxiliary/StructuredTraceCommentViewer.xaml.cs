@@ -120,7 +120,7 @@ namespace GardaTec.Debugging.Tracing.Auxiliary
 				// provider. The comment is registered with the tag provider before the text is
 				// updated.
 				var document = new DocumentRenderer(null, _InnerDocument, false, null, null) { Backend = _DynamicTagProvider };
-				document.Backend = _DynamicTagProvider;
+				document.UpdateParsingProvider(_DynamicTagProvider);
 				_DynamicTagProvider.RegisterComment(cm);
 				// The combined elements are joined with newlines into a single comment-formatted
 				// run.
