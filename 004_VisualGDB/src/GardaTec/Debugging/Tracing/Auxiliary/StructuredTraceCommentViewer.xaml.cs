@@ -65,9 +65,9 @@ namespace GardaTec.Debugging.Tracing.Auxiliary
 		/// </summary>
 		public class ModelImpl : ObservableBase
 		{
-			Dravidor.GUI.Portable.AdvancedEditor.ITextBuffer _Document;
+			ITextBuffer _Document;
 
-			public Dravidor.GUI.Portable.AdvancedEditor.ITextBuffer Document
+			public ITextBuffer Document
 			{
 				get => _Document;
 				private set
@@ -119,8 +119,8 @@ namespace GardaTec.Debugging.Tracing.Auxiliary
 				// Every rebuild creates a new renderer but reuses the same inner document and tag
 				// provider. The comment is registered with the tag provider before the text is
 				// updated.
-				var document = new DocumentRenderer(null, _InnerDocument, false, null, null) { Backend = _DynamicTagProvider };
-				document.Backend = _DynamicTagProvider;
+				var document = new DocumentRenderer(null, _InnerDocument, false, null, null) { InnerDocumentParser = _DynamicTagProvider };
+				document.UpdateParsingProvider(_DynamicTagProvider);
 				_DynamicTagProvider.RegisterComment(cm);
 				// The combined elements are joined with newlines into a single comment-formatted
 				// run.
