@@ -24,7 +24,7 @@ internal class PromptReferenceLinkSource : TagBasedLinkSource
 		return references == null || references.Count == 0;
 	}
 
-	protected override void HandleClick(TokenSpan tag)
+	protected override void HandleClick(GardaTec.Editor.TokenSpan tag)
 	{
 		var resolver = tag as ReferenceResolver;
 		if (resolver != null)

@@ -133,7 +133,7 @@ public partial class PromptViewModel : PromptViewModelBase
         set
         {
             promptData.Text = value;
-            RaisePropertyChanged(nameof(Prompt));
+            OnPropertyChanged(nameof(Prompt));
         }
     }
 
@@ -170,7 +170,7 @@ public partial class PromptViewModel : PromptViewModelBase
         else
             ExpandedPromptAlternatives = null;
         this.Prompt = prompt;
-        RaisePropertyChanged(nameof(IsPlanningMode));
+        OnPropertyChanged(nameof(IsPlanningMode));
     }
 
     public SplitButtonOptionList ExpandedPromptAlternatives
@@ -179,7 +179,7 @@ public partial class PromptViewModel : PromptViewModelBase
         set
         {
             expandedPromptSplitButtonSource = value;
-            RaisePropertyChanged(nameof(ExpandedPromptAlternatives));
+            OnPropertyChanged(nameof(ExpandedPromptAlternatives));
         }
     }
 
@@ -189,7 +189,7 @@ public partial class PromptViewModel : PromptViewModelBase
         set
         {
             allErrorSets = value;
-            RaisePropertyChanged(nameof(AllErrorSets));
+            OnPropertyChanged(nameof(AllErrorSets));
         }
     }
 
@@ -208,8 +208,8 @@ public partial class PromptViewModel : PromptViewModelBase
         // Resetting the count makes IncludedErrorSummary drop the number until
         // SetIncludedErrorCount reports one for the new set.
         errorFromContext = -1;
-        RaisePropertyChanged(nameof(SelectedErrorSet));
-        RaisePropertyChanged(nameof(IncludedErrorSummary));
+        OnPropertyChanged(nameof(SelectedErrorSet));
+        OnPropertyChanged(nameof(IncludedErrorSummary));
         if (saveToSession && hasChanges)
         {
             var v = s?.Text;
@@ -227,7 +227,7 @@ public partial class PromptViewModel : PromptViewModelBase
         private set
         {
             reusedErrorFixingPrompt = value;
-            RaisePropertyChanged(nameof(ReusedErrorFixingPrompt));
+            OnPropertyChanged(nameof(ReusedErrorFixingPrompt));
         }
     }
 

@@ -63,7 +63,7 @@ public partial class PromptViewModel
     internal void SetIncludedErrorCount(int count)
     {
         errorFromContext = count;
-        RaisePropertyChanged(nameof(IncludedErrorSummary));
+        OnPropertyChanged(nameof(IncludedErrorSummary));
     }
 
     public void ClearPrompt()
@@ -107,7 +107,7 @@ public partial class PromptViewModel
         private set
         {
             modalReplyStatus = value;
-            RaisePropertyChanged(nameof(ModalReplyStatus));
+            OnPropertyChanged(nameof(ModalReplyStatus));
         }
     }
 
@@ -137,10 +137,10 @@ public partial class PromptViewModel
         {
             foreach (var v in line.Tokens.EnsureNotNull())
             {
-                if (v.Tag is PromptTagData tag)
+                if (v.Kind is PromptTagData tag)
                 {
-                    var model = new ReferenceResolver(tag.Reference, line, v.SourceRange, v.Text, tag);
-                    if (model.Item is PromptBasedReference.TechniqueReference)
+                    var model = new ReferenceResolver(tag.Reference, line, v.Start, v.End, tag);
+                    if (model.Reference is PromptBasedReference.TechniqueReference)
                     {
                         var glyph = ZalmeZa.Tools.CommonVectorGlyph.Steps;
                         line.RegisterSymbolIconForString(v.SourceRange, _this.documentHandle, new TokenMark[] { new TagMark(glyph, TagMarkKind.Glyph, tag) });
@@ -224,7 +224,7 @@ public partial class PromptViewModel
         {
             // A fence line toggles the fenced state: it opens a block when outside one and closes
             // it when inside, and it gets no tokens itself.
-            if (PromptParser.IsFenceLine(request.Text))
+            if (PromptParser.IsFenceLine(request.SourceString))
             {
                 if (state is ContinuationState)
                     state = null;
@@ -237,7 +237,7 @@ public partial class PromptViewModel
             if (state is ContinuationState)
                 return null;
 
-            List<PromptParser.ParsedReference> parsedReferences = PromptParser.ParseReferences(request.Text);
+            List<PromptParser.ParsedReference> parsedReferences = PromptParser.ParseReferences(request.SourceString);
             if (parsedReferences.IsNullOrEmpty())
                 return null;
 
@@ -249,11 +249,11 @@ public partial class PromptViewModel
                 if (owner.allReferences.TryGetValue(parsed.Key, out PromptBasedReference reference))
                 {
                     if (reference is PromptBasedReference.TechniqueReference)
-                        tokens.Add(new LineToken(new PromptTagData(PromptTagType.Technique, reference), parsed.Start, parsed.End, request.Text));
+                        tokens.Add(new LineToken(new PromptTagData(PromptTagType.Technique, reference), parsed.Start, parsed.End, request.SourceString));
                     else if (reference is PromptBasedReference.FileReference)
-                        tokens.Add(new LineToken(new PromptTagData(PromptTagType.File, reference), parsed.Start, parsed.End, request.Text));
+                        tokens.Add(new LineToken(new PromptTagData(PromptTagType.File, reference), parsed.Start, parsed.End, request.SourceString));
                     else if (reference is PromptBasedReference.SymbolReference)
-                        tokens.Add(new LineToken(new PromptTagData(PromptTagType.Symbol, reference), parsed.Start, parsed.End, request.Text));
+                        tokens.Add(new LineToken(new PromptTagData(PromptTagType.Symbol, reference), parsed.Start, parsed.End, request.SourceString));
                 }
             }
             return tokens;

@@ -1,19 +1,19 @@
 using ObroVex.Session;
 
-public class ReferenceResolver : PromptNode, ITrackedObject, TokenSpan
+public class ReferenceResolver : PromptNode, ITrackedObject, GardaTec.Editor.TokenSpan
 {
     public PromptBasedReference Reference { get; }
-    public AnnotationEntry PrimaryValue { get; }
-    public AnnotationEntry SecondaryValue { get; }
-    public IColorMappable Parent { get; }
+    public AnnotationEntry StartAnchor { get; }
+    public AnnotationEntry EndAnchor { get; }
+    public IColorMappable ClassificationKey { get; }
 
     public ReferenceResolver(PromptBasedReference data, LineTokenizedContext prompt, int startLine, int endLine, IColorMappable referrerTask)
     {
         this.Reference = data;
-        this.Parent = referrerTask;
+        this.ClassificationKey = referrerTask;
         // Reference and Parent are assigned first, so both are already set when this object is
         // handed to AddRegion.
-        this.PrimaryValue = prompt.AddRegion(startLine, ItemKind.Primary, this);
-        this.SecondaryValue = prompt.AddRegion(endLine, ItemKind.Secondary, this);
+        this.StartAnchor = prompt.AddRegion(startLine, ItemKind.Primary, this);
+        this.EndAnchor = prompt.AddRegion(endLine, ItemKind.Secondary, this);
     }
 }
