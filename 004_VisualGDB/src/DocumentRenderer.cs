@@ -10,7 +10,7 @@ using ZalmeZa.Editor.Coordinates;
 /// (u1). A detached copy (t1) keeps lines of its own, so an augmentation set can put the view's
 /// lines into it (k1) while the view shows others.
 /// </summary>
-public class DocumentRenderer : j1, Dravidor.GUI.Portable.AdvancedEditor.ITextBuffer, Dravidor.GUI.Portable.AdvancedEditor.ILanguageInformation
+public class DocumentRenderer : j1, Dravidor.GUI.Portable.AdvancedEditor.ITextBuffer, Dravidor.GUI.Portable.AdvancedEditor.ILanguageInformation, IDisposable
 {
 	/// <summary>
 	/// How many line elements were made for this document.
@@ -126,6 +126,14 @@ public class DocumentRenderer : j1, Dravidor.GUI.Portable.AdvancedEditor.ITextBu
 	void OnContentChanged(TextBuffer buffer, EditorEventArgs args)
 	{
 		InvalidateLayout();
+	}
+
+	/// <summary>
+	/// Stops following the text buffer (the buffer outlives the documents shown over it).
+	/// </summary>
+	public void Dispose()
+	{
+		MergedDocument?.ContentChanged.TryUnsubscribe(OnContentChanged);
 	}
 
 	/// <summary>

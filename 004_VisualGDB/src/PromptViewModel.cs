@@ -28,13 +28,13 @@ public partial class PromptViewModel : PromptViewModelBase
     {
         this.resultSink = resultSink;
         forPlanning = forPlan;
-        PromptDocument = new DocumentRenderer(this, promptData, false, null, null) { CompletionHost = new CompletionEditorHost(this) };
+        PromptDocument = new DocumentRenderer(this, promptData, false, null, null) { Root = new CompletionEditorHost(this) };
 
         // Every line edit bumps the revision and restarts the timer, so reference resolution waits
         // until typing has paused for the 200 ms interval.
-        PromptDocument.Buffer.ContentChanged.Subscribe(PromptDocument_LineChanged, HandlerOptions.UIThread);
+        PromptDocument.MergedDocument.ContentChanged.Subscribe(PromptDocument_LineChanged, HandlerOptions.UIThread);
         documentHandle = PromptDocument.CreateHandle();
-        PromptDocument.RegisterHandler(new TagHighlighter(this));
+        PromptDocument.Backend = new TagHighlighter(this);
 
         _engine = engine;
         this.targetFile = targetFile;
@@ -98,7 +98,7 @@ public partial class PromptViewModel : PromptViewModelBase
         if (client.generation != referenceCompletionRevision)
             activeModelCreationClient = new PromptParseJob(this, referenceCompletionRevision);
         else
-            resultSink?.AddReferencesIfAny(refs);
+            resultSink?.ApplyPromptReferences(refs);
     }
 
     void OnCompletionPopupClosed(object sender, EventArgs e)

@@ -23,7 +23,7 @@ public partial class PromptViewModel
             if (PromptDocument.GetLineState(currentPosition.Line) is ContinuationState)
                 return;
 
-            string expression = PromptDocument.Buffer.GetLine(currentPosition.Line).Text.Substring(0, currentPosition.CharOffset);
+            string expression = PromptDocument.MergedDocument.GetLine(currentPosition.Line).Text.Substring(0, currentPosition.CharOffset);
             string filter = null;
             if (typedChar != '@')
             {
@@ -49,7 +49,7 @@ public partial class PromptViewModel
                 currentPosition = e.Edit.Range.InclusiveStart;
 
             // Get the final expression to query
-            expression = PromptDocument.Buffer.GetLine(currentPosition.Line).Text.Substring(0, currentPosition.CharOffset);
+            expression = PromptDocument.MergedDocument.GetLine(currentPosition.Line).Text.Substring(0, currentPosition.CharOffset);
             // Only offered at the start of a line or after whitespace, so text like "a@b" does not
             // open the popup.
             if (string.IsNullOrEmpty(expression) || char.IsWhiteSpace(expression[expression.Length - 1]))
