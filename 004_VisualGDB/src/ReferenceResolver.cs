@@ -11,7 +11,7 @@ public class ReferenceResolver : PromptNode, ITrackedObject, GardaTec.Editor.Tok
     {
         this.Reference = data;
         this.ClassificationKey = referrerTask;
-        // Reference and Parent are assigned first, so both are already set when this object is
+        // Reference and ClassificationKey are assigned first, so both are already set when this object is
         // handed to AddRegion.
         this.StartAnchor = prompt.AddRegion(startLine, ItemKind.Primary, this);
         this.EndAnchor = prompt.AddRegion(endLine, ItemKind.Secondary, this);
