@@ -65,9 +65,9 @@ namespace GardaTec.Debugging.Tracing.Auxiliary
 		/// </summary>
 		public class ModelImpl : ObservableBase
 		{
-			ITextBuffer _Document;
+			Dravidor.GUI.Portable.AdvancedEditor.ITextBuffer _Document;
 
-			public ITextBuffer Document
+			public Dravidor.GUI.Portable.AdvancedEditor.ITextBuffer Document
 			{
 				get => _Document;
 				private set
@@ -119,7 +119,7 @@ namespace GardaTec.Debugging.Tracing.Auxiliary
 				// Every rebuild creates a new renderer but reuses the same inner document and tag
 				// provider. The comment is registered with the tag provider before the text is
 				// updated.
-				var document = new DocumentRenderer(null, _InnerDocument, false, null, null) { InnerDocumentParser = _DynamicTagProvider };
+				var document = new DocumentRenderer(null, _InnerDocument, false, null, null) { Backend = _DynamicTagProvider };
 				document.UpdateParsingProvider(_DynamicTagProvider);
 				_DynamicTagProvider.RegisterComment(cm);
 				// The combined elements are joined with newlines into a single comment-formatted
