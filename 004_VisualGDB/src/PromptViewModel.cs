@@ -28,13 +28,13 @@ public partial class PromptViewModel : PromptViewModelBase
     {
         this.resultSink = resultSink;
         forPlanning = forPlan;
-        PromptDocument = new DocumentRenderer(this, promptData, false, null, null) { CompletionHost = new CompletionEditorHost(this) };
+        PromptDocument = new DocumentRenderer(this, promptData, false, null, null) { Root = new CompletionEditorHost(this) };
 
         // Every line edit bumps the revision and restarts the timer, so reference resolution waits
         // until typing has paused for the 200 ms interval.
-        PromptDocument.Buffer.ContentChanged.Subscribe(PromptDocument_LineChanged, HandlerOptions.UIThread);
+        PromptDocument.MergedDocument.ContentChanged.Subscribe(PromptDocument_LineChanged, HandlerOptions.UIThread);
         documentHandle = PromptDocument.CreateHandle();
-        PromptDocument.RegisterHandler(new TagHighlighter(this));
+        PromptDocument.Backend = new TagHighlighter(this);
 
         _engine = engine;
         this.targetFile = targetFile;
@@ -98,7 +98,7 @@ public partial class PromptViewModel : PromptViewModelBase
         if (client.generation != referenceCompletionRevision)
             activeModelCreationClient = new PromptParseJob(this, referenceCompletionRevision);
         else
-            resultSink?.AddReferencesIfAny(refs);
+            resultSink?.ApplyPromptReferences(refs);
     }
 
     void OnCompletionPopupClosed(object sender, EventArgs e)
@@ -133,7 +133,7 @@ public partial class PromptViewModel : PromptViewModelBase
         set
         {
             promptData.Text = value;
-            RaisePropertyChanged(nameof(Prompt));
+            OnPropertyChanged(nameof(Prompt));
         }
     }
 
@@ -170,7 +170,7 @@ public partial class PromptViewModel : PromptViewModelBase
         else
             ExpandedPromptAlternatives = null;
         this.Prompt = prompt;
-        RaisePropertyChanged(nameof(IsPlanningMode));
+        OnPropertyChanged(nameof(IsPlanningMode));
     }
 
     public SplitButtonOptionList ExpandedPromptAlternatives
@@ -179,7 +179,7 @@ public partial class PromptViewModel : PromptViewModelBase
         set
         {
             expandedPromptSplitButtonSource = value;
-            RaisePropertyChanged(nameof(ExpandedPromptAlternatives));
+            OnPropertyChanged(nameof(ExpandedPromptAlternatives));
         }
     }
 
@@ -189,7 +189,7 @@ public partial class PromptViewModel : PromptViewModelBase
         set
         {
             allErrorSets = value;
-            RaisePropertyChanged(nameof(AllErrorSets));
+            OnPropertyChanged(nameof(AllErrorSets));
         }
     }
 
@@ -208,8 +208,8 @@ public partial class PromptViewModel : PromptViewModelBase
         // Resetting the count makes IncludedErrorSummary drop the number until
         // SetIncludedErrorCount reports one for the new set.
         errorFromContext = -1;
-        RaisePropertyChanged(nameof(SelectedErrorSet));
-        RaisePropertyChanged(nameof(IncludedErrorSummary));
+        OnPropertyChanged(nameof(SelectedErrorSet));
+        OnPropertyChanged(nameof(IncludedErrorSummary));
         if (saveToSession && hasChanges)
         {
             var v = s?.Text;
@@ -227,7 +227,7 @@ public partial class PromptViewModel : PromptViewModelBase
         private set
         {
             reusedErrorFixingPrompt = value;
-            RaisePropertyChanged(nameof(ReusedErrorFixingPrompt));
+            OnPropertyChanged(nameof(ReusedErrorFixingPrompt));
         }
     }
 
