@@ -181,37 +181,37 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
         // Parsing runs on the thread pool so the editor thread is not blocked while the parser
         // computes suggestions.
         await Task.Run(() => { parser.k(cc); });
-        // A null parse result falls back to a default ParseResult, whose null list makes the
+        // A null parse result falls back to a default CompletionResult, whose null list makes the
         // method return an empty context.
-        var intellisense = cc.Result?.d_2(src, new SourceCoordinates(coords.LineNumber, coords.StartColumn)) ?? default(ParseResult);
-        if (intellisense.c == null)
+        var intellisense = cc.Result?.GetResult(src, new SourceCoordinates(coords.LineNumber, coords.StartColumn)) ?? default(CompletionResult);
+        if (intellisense.Properties == null)
         {
             logger?.Log($"GetCompletionContextAsync({coords}) -> empty");
             return CompletionContext.Empty;
         }
 
-        var loff = intellisense.a;
+        var loff = intellisense.CaretPosition;
         try
         {
-            SnippetInfo snippet = intellisense.d;
-            // When the parser supplies both texts, the text just before the word is rewritten (g
-            // to h) before the list is shown, and all stored positions shift by the length
+            TriggerState snippet = intellisense.State;
+            // When the parser supplies both texts, the text just before the word is rewritten (CaretChar
+            // to BufferChar) before the list is shown, and all stored positions shift by the length
             // difference.
-            if (snippet.g != null && snippet.h != null)
+            if (snippet.CaretChar != null && snippet.BufferChar != null)
             {
-                int delta = snippet.h.Length - snippet.g.Length;
-                var span = new Microsoft.VisualStudio.Text.Span(coords.Start - snippet.g.Length, snippet.g.Length);
+                int delta = snippet.BufferChar.Length - snippet.CaretChar.Length;
+                var span = new Microsoft.VisualStudio.Text.Span(coords.Start - snippet.CaretChar.Length, snippet.CaretChar.Length);
                 // The replacement happens only if the buffer still holds the expected text, since
                 // the user may have typed while parsing ran.
-                if (session.TextView.TextBuffer.CurrentSnapshot.GetText(span) == snippet.g)
+                if (session.TextView.TextBuffer.CurrentSnapshot.GetText(span) == snippet.CaretChar)
                 {
-                    session.TextView.TextBuffer.Replace(span, snippet.h);
+                    session.TextView.TextBuffer.Replace(span, snippet.BufferChar);
                     coords.Start += delta;
                     coords.End += delta;
                     // The line is refetched from the new snapshot because the stored line object
                     // belongs to the snapshot before the replacement.
                     coords.Line = session.TextView.TextSnapshot.GetLineFromLineNumber(coords.Line.LineNumber);
-                    snippet.e(ref loff);
+                    snippet.AdjustCaret(ref loff);
                 }
             }
         }
@@ -219,7 +219,7 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
         {
         }
 
-        SuggestionSession completionListWrapper = new SuggestionSession(new SuggestionList(intellisense));
+        SuggestionSession completionListWrapper = new SuggestionSession(new CompletionSearcher(intellisense));
         (engine.u.m_2 as fk4)?.BindSessionParametersToPersistentSettings(completionListWrapper);
 
         logger?.Log("GetCompletionContextAsync() before switch to GUI thread");
@@ -227,7 +227,7 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
         logger?.Log("GetCompletionContextAsync() switched to GUI thread");
         // Attaching stores the session in the completion session properties; the later callbacks
         // find it there and bail out if it is missing.
-        new CompletionSession(session, completionListWrapper, coords, engine, engine.u, src, intellisense.b, loff).Attach();
+        new CompletionSession(session, completionListWrapper, coords, engine, engine.u, src, intellisense.Committer, loff).Attach();
 
         // These placeholder items only size the initial list; the real items are built in
         // UpdateCompletionListAsync, which maps by index into the suggestion list.
@@ -261,7 +261,7 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
         return state;
     }
 
-    private CompletionItemWithHighlight MakeCompletionItem(SuggestionItem suggestion, int index)
+    private CompletionItemWithHighlight MakeCompletionItem(ILimitBase suggestion, int index)
     {
         string displayText = suggestion?.n_2() ?? "???";
         var item = new CompletionItem(displayText, this, imageCache.GetImageElement(suggestion != null ? suggestion.m_2() : default(EnumSelection)));
@@ -282,7 +282,7 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
     }
 
 
-    private class CompletionSession : CodeSource.y1
+    private class CompletionSession : CodeSource.IBusyState
     {
         public readonly SuggestionSession sessionData;
         public readonly TextViewAdapter textViewAdapter;
@@ -292,7 +292,7 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
         public CompletionPoint triggerPosition;
         private CodeSource engine;
         private IDisposable topLevelBarSuppression;
-        public readonly SessionSettings settings;
+        public readonly ZalmeZa.ExtensibilityLinkage.Editors.ICompletionInserter settings;
         public readonly SourceCoordinates caretCoordinates;
 
         public bool IsActive
@@ -305,7 +305,7 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
 
         private bool isActive = true;
 
-        public CompletionSession(IAsyncCompletionSession session, SuggestionSession sessionData, CompletionPoint coords, CodeSource engine, LanguageService languageService, TextViewAdapter adapter, SessionSettings settings, SourceCoordinates caretCoordinates)
+        public CompletionSession(IAsyncCompletionSession session, SuggestionSession sessionData, CompletionPoint coords, CodeSource engine, LanguageService languageService, TextViewAdapter adapter, ZalmeZa.ExtensibilityLinkage.Editors.ICompletionInserter settings, SourceCoordinates caretCoordinates)
         {
             completionSession = session;
             this.sessionData = sessionData;
@@ -320,7 +320,7 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
             session.Dismissed += OnDismissed;
             session.ItemCommitted += OnItemCommitted;
             this.engine = engine;
-            engine.a3 = this;
+            engine.busyState = this;
             // Top-level bar updates are suppressed while the list is open; Close disposes the
             // suppression handle.
             topLevelBarSuppression = languageService?.m_2?.SuppressTopLevelBarChanges();
@@ -333,7 +333,7 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
 
             // The engine's current-session slot is cleared only if it still points to this
             // session, so a newer session that replaced it is left intact.
-            Interlocked.CompareExchange(ref engine.a3, null, this);
+            Interlocked.CompareExchange(ref engine.busyState, null, this);
         }
 
         void OnItemCommitted(object sender, CompletionItemEventArgs e)
@@ -642,7 +642,7 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
 
             string filter = ctx.GetSearchText();
             // Without session settings, any non-identifier character commits.
-            bool result = ctx.settings?.c_2(filter, ctx.selectedIndex, typedChar) ?? !CharClassifier.g(typedChar);
+            bool result = ctx.settings?.IsCommitChar(filter, ctx.selectedIndex, typedChar) ?? !CharClassifier.g(typedChar);
 
 
             logger?.Log($"ShouldCommitCompletion('{typedChar}', {token.IsCancellationRequested}) -> {result}");

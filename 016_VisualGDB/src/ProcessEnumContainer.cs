@@ -5,7 +5,7 @@ using static VisualGDB.ComHelperBase;
 internal class ProcessEnumContainer : HostContext
 {
     // enumerator for processes
-    private class ProcessEnumerator : c<IDebugProcess2, ProcessSnapshot, IEnumDebugProcesses2>, IEnumDebugProcesses2
+    private class ProcessEnumerator : c<IDebugProcess2, DebugHostBase, IEnumDebugProcesses2>, IEnumDebugProcesses2
     {
         /// <summary>
         /// Each explicit member forwards to the enumerator base (ComHelperBase.c) method of the same name, which supplies
