@@ -219,9 +219,9 @@ namespace CppLanguageService
             return _Initialized ? _FileList.FullyQualifiedNameToEntryID(fullyQualifiedName) : uint.MaxValue;
         }
         NameFormatFlags FormatOptions =>
-            (_HierarchicalView ? NameFormatFlags.OmitParentScopes : 0) |
-            ((ViewSettings?.ShowFunctionArgs == false) ? NameFormatFlags.ExcludeFunctionArgs : 0) |
-            ((ViewSettings?.ShowTemplateArgs == false) ? NameFormatFlags.ExcludeTemplateArgs : 0);
+            (_HierarchicalView ? NameFormatFlags.HideScopes : 0) |
+            ((ViewSettings?.ShowFunctionArgs == false) ? NameFormatFlags.HideFunctionArgs : 0) |
+            ((ViewSettings?.ShowTemplateArgs == false) ? NameFormatFlags.HideTemplateArgs : 0);
 
         /// <summary>
         /// This prefers the project that contains the file, then one that defines the path, then
