@@ -33,7 +33,7 @@ internal class RenamePreview : IVsPreviewChangesEngine, IVsTextMarkerClient
         m_NewShortName = Request.NewShortName;
         m_Backend = Request.Backend;
         m_Service = Service;
-        ImageList = Service.ServiceWrapper.m_IconHandler;
+        ImageList = Service.ServiceWrapper.ImageList;
     }
 
     /// <summary>
@@ -55,7 +55,7 @@ internal class RenamePreview : IVsPreviewChangesEngine, IVsTextMarkerClient
             // The parser's recursive-acquire count is raised for the duration of ApplyLocked and
             // lowered in finally, so an exception cannot leave it raised.
             Interlocked.Increment(ref m_Backend.m_Parser.m_AccessLock.RecursiveAcquires);
-            m_RR.ApplyLocked(m_Backend.m_Parser, m_NewShortName);
+            m_RR.ApplyLocked(m_Backend.CodeSense, m_NewShortName);
         }
         finally
         {
@@ -142,10 +142,10 @@ internal class RenamePreview : IVsPreviewChangesEngine, IVsTextMarkerClient
         // here, before the buffer is overwritten, and the list is emptied so that only markers for
         // the current file remain.
         foreach (var kw in m_DisplayedOccurences)
-            ActionDisposable.DisposeAndNull(ref kw.Marker);
+            ActionDisposable.DisposeAndClear(ref kw.Marker);
         m_DisplayedOccurences.Clear();
         
-        var file = m_Backend.m_Parser.FetchContent(path);
+        var file = m_Backend.CodeSense.ReadSourceText(path);
         if (file == null)
             throw new Exception("Cannot fetch contents for " + path);
 
@@ -156,7 +156,7 @@ internal class RenamePreview : IVsPreviewChangesEngine, IVsTextMarkerClient
         // The whole buffer is replaced, from (0,0) to the end of the last line. The line count is
         // at least one even for an empty buffer, so lineCount - 1 is never negative.
         lines.GetLengthOfLine(lineCount - 1, out int lastLineLength);
-        VsTextExtensions.ReplaceText(lines, new SourceCoordinates(0, 0), new SourceCoordinates(lineCount - 1, lastLineLength), file.Contents);
+        VsTextExtensions.ReplaceText(lines, new SourceCoordinates(0, 0), new SourceCoordinates(lineCount - 1, lastLineLength), file.Text);
         m_DisplayedPath = path;
 
         if (m_RR.OccurencesInFile.TryGetValue(path, out var arr))
@@ -561,7 +561,7 @@ internal class RenamePreview : IVsPreviewChangesEngine, IVsTextMarkerClient
             get
             {
                 SpecialCategoryIcon icon = m_Entry.IsNameMismatch ? SpecialCategoryIcon.Warning : SpecialCategoryIcon.Reference;
-                return m_Engine.m_Service.ServiceWrapper.m_IconHandler.GetIndexOfKnownImage(new ImageReference(icon));
+                return m_Engine.m_Service.ServiceWrapper.ImageList.GetIndexOfKnownImage(new EnumSelection(icon));
             }
         }
 
@@ -614,7 +614,7 @@ internal class RenamePreview : IVsPreviewChangesEngine, IVsTextMarkerClient
 
         public string ToolTipText => PathUtilities2.HumanFriendlyTrimmedPath(m_File.Key);
 
-        public int ImageIndex => m_Engine.m_Service.ServiceWrapper.m_IconHandler.GetIndexOfKnownImage(new ImageReference(SpecialCategoryIcon.File));
+        public int ImageIndex => m_Engine.m_Service.ServiceWrapper.ImageList.GetIndexOfKnownImage(new EnumSelection(SpecialCategoryIcon.File));
 
         public __PREVIEWCHANGESITEMCHECKSTATE CheckState => __PREVIEWCHANGESITEMCHECKSTATE.PCCS_None;
 
@@ -665,7 +665,7 @@ internal class RenamePreview : IVsPreviewChangesEngine, IVsTextMarkerClient
 
         public string ToolTipText => null;
 
-        public int ImageIndex => m_Engine.m_Service.ServiceWrapper.m_IconHandler.GetIndexOfKnownImage(new ImageReference(SymbolKindMapper.ToSpecialCategory(m_Source.Kind)));
+        public int ImageIndex => m_Engine.m_Service.ServiceWrapper.ImageList.GetIndexOfKnownImage(new EnumSelection(m_Source.Kind));
 
         public __PREVIEWCHANGESITEMCHECKSTATE CheckState => __PREVIEWCHANGESITEMCHECKSTATE.PCCS_None;
 
@@ -675,7 +675,7 @@ internal class RenamePreview : IVsPreviewChangesEngine, IVsTextMarkerClient
         {
             // Selecting a symbol row shows the file where the rename started, not one of the files
             // the symbol owns.
-            m_Engine.RenderPreview(shownView, m_Engine.m_Backend.FullPath, false);
+            m_Engine.RenderPreview(shownView, m_Engine.m_Backend.FilePath, false);
         }
 
         public _VSTREESTATECHANGEREFRESH ToggleCheck()
