@@ -15,6 +15,7 @@ using VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer;
 using VisualGDBExtensibility;
 using CppProjectEngine.CodeExplorer;
 using Dravidor.GUI.WPF.Basics;
+using Dravidor.ObjectSystem.Keyboard;
 
 namespace CppLanguageService
 {
@@ -191,17 +192,17 @@ namespace CppLanguageService
             }
         }
 
-        public VisualGDBExtensibility.FileAndLine GetItemDefinitionLocation(uint internalID)
+        public SourceLocations.SourceLocation GetItemDefinitionLocation(uint internalID)
         {
             int line = 0;
             // uint.MaxValue is the "no entry" id returned by LookupEntryByName. The stored line is
             // mapped through the owning project's line dimensions and stays 0 when no project or
             // mapping is found.
             if (internalID == uint.MaxValue)
-                return new FileAndLine();
+                return default(SourceLocations.SourceLocation);
             var info = _FileList.GetEntryLocation(internalID);
             if (info.File == null)
-                return new FileAndLine();
+                return default(SourceLocations.SourceLocation);
 
             CppLanguageServiceProject project = FindProject(info.File);
             if (project != null)
@@ -211,7 +212,7 @@ namespace CppLanguageService
                     line = dims.Value.Line;
             }
 
-            return new FileAndLine(info.File, line);
+            return new SourceLocations.SourceLocation(info.File, line);
         }
 
         public uint LookupEntryByName(string fullyQualifiedName)
@@ -858,23 +859,24 @@ namespace CppLanguageService
             _ExpandMatchedItems = true;
         }
 
-        public void PreviewKeyDown(KeyEventArgs e)
+        public bool PreviewKeyDown(KeyShortcut key)
         {
+            bool handled = false;
             int topIndex = (_SelectedItem as SymbolItem)?.Index ?? -1;
 
-            switch (e.Key)
+            switch (key.Code)
             {
-                case Key.Home:
-                    e.Handled = true;
+                case PortableKeyCode.Home:
+                    handled = true;
                     Scroll(ScrollType.Absolute, 0);
                     SetSelectedItem(DisplayedItems.FirstOrDefault(), false);
                     break;
-                case Key.End:
-                    e.Handled = true;
+                case PortableKeyCode.End:
+                    handled = true;
                     Scroll(ScrollType.Absolute, int.MaxValue);
                     SetSelectedItem(DisplayedItems.LastOrDefault(), false);
                     break;
-                case Key.Up:
+                case PortableKeyCode.Up:
                     // Arrow keys move the selection within the page. At an edge they scroll one
                     // row and select the new edge row. They are left unhandled so the list can
                     // process them too.
@@ -884,30 +886,31 @@ namespace CppLanguageService
                         SelectItemAt(0);
                     }
                     break;
-                case Key.Down:
+                case PortableKeyCode.Down:
                     if (!SelectItemAt(topIndex + 1))
                     {
                         Scroll(ScrollType.Relative, 1);
                         SelectItemAt(DisplayedItems.Count - 1);
                     }
                     break;
-                case Key.PageUp:
-                    e.Handled = true;
+                case PortableKeyCode.PageUp:
+                    handled = true;
                     // Page keys scroll a full viewport and keep the selection at the same
                     // on-screen row.
                     Scroll(ScrollType.Relative, -(int)_ScrollBarViewport);
                     SelectItemAt(topIndex);
                     break;
-                case Key.PageDown:
-                    e.Handled = true;
+                case PortableKeyCode.PageDown:
+                    handled = true;
                     Scroll(ScrollType.Relative, +(int)_ScrollBarViewport);
                     SelectItemAt(topIndex);
                     break;
-                case Key.Left:
+                case PortableKeyCode.Left:
                     break;
-                case Key.Right:
+                case PortableKeyCode.Right:
                     break;
             }
+            return handled;
         }
 
         private bool SelectItemAt(int index)
