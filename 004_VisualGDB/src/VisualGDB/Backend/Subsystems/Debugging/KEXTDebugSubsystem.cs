@@ -148,7 +148,7 @@ class KextDebugSession : IDebugCustomizationService, IDisposable
 
 		// The archive is built on the pipe host and relayed through a local temp file, because the
 		// debug host can be a different machine.
-		if (!pipeConnection.TryRunScript(targetFile, localTempOutput, "cjhf", out errors, vcConfig.AddToBuildConsole))
+		if (!pipeConnection.TryRunScript(targetFile, localTempOutput, "cjhf", out errors, vcConfig.ReportLine))
 			throw new Exception("Cannot download built KEXT: " + errors);
 
 		try
@@ -178,13 +178,13 @@ class KextDebugSession : IDebugCustomizationService, IDisposable
 			debugConnection.RunCommand("rm", '"' + remoteTempArchive + '"', null, null, -1, CommandFlags.None, null);
 		}
 
-		GDBEngine gdb = new GDBEngine(S.KDPSettings, target, this, S.AdditionalGDBSettings, vcConfig.SolutionFolder, targetFile);
+		GDBEngine gdb = new GDBEngine(S.KDPSettings, target, this, S.AdditionalGDBSettings, vcConfig.ProjectSourceDirectory, targetFile);
 		gdb.WriteToDebugLog += GdbDebugSession_WriteToDebugLog;
 		// Subscribers receive the engine before it is connected.
 		StateChanged?.Invoke(gdb);
 
 		if (S.KDPSettings.GDBServerTarget != null)
-			gdb.AddInbandSession(new KDPGDBSchellListener());
+			gdb.AddInbandSession(new TransportInterruptHandler());
 		else
 			gdb.AddInbandSession(new UdpKeepAliveClient(target));
 
@@ -215,6 +215,12 @@ class KextDebugSession : IDebugCustomizationService, IDisposable
 	public CommandRunner2 Transport { get { return pipeConnection; } }
 	public string ProfileName { get { return null; } }
 
+	/// <summary>
+	/// Starts the kernel extension without the debugger: kextutil loads it on the debugged Mac,
+	/// where ApplySettings has put it.
+	/// </summary>
+	public void LoadProfile(DebugSessionBase.LaunchRequest profile) => LoadKext(line => vcConfig.ReportLine(line, ZalmeZa.Building.OutputLineType.Info));
+
 	public void Disconnect() { }
 	public void Dispose() { }
 
@@ -241,6 +247,6 @@ class KextDebugSession : IDebugCustomizationService, IDisposable
 
 	private void GdbDebugSession_WriteToDebugLog(CommandArgs2 e)
 	{
-		vcConfig.BuildOperations.AddLogEntry(GdbLogSink.LogSource.Debugger, GdbLogSink.LogLevel.Verbose, e, null);
+		vcConfig.LogSink.AddSource(GdbLogSink.LogSource.Debugger, GdbLogSink.LogLevel.Verbose, e, null);
 	}
 }
