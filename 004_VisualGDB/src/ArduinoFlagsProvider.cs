@@ -1,6 +1,6 @@
 using System.Linq;
 
-class ArduinoFlagsProvider : StatementRouter<un3, un3.c>
+class ArduinoFlagsProvider : StatementRouter<ArduinoRules, ArduinoRules.Entry>
 {
  public ArduinoFlagsProvider() : base(null)
  {
@@ -8,7 +8,7 @@ class ArduinoFlagsProvider : StatementRouter<un3, un3.c>
  Register(new ArduinoFlagsProvider.ArduinoFlagsCategory(false));
  Register(new ArduinoFlagsProvider.ArduinoFlagsCategory(true));
  }
- private class ArduinoFlagsCategory : IStatementRewriter<un3, un3.c>
+ private class ArduinoFlagsCategory : IStatementRewriter<ArduinoRules, ArduinoRules.Entry>
  {
  private bool linkerFlags;
  public ArduinoFlagsCategory(bool linkerFlags)
@@ -24,7 +24,7 @@ class ArduinoFlagsProvider : StatementRouter<un3, un3.c>
  return "arduino_ldflags";
  }
  }
- public VariableModel.IVariableSource Rewrite(IStatementFactory<un3, un3.c> factory, BuildLog2 log, CommandArguments args, IRewriteLogger logger, bool flag)
+ public VariableModel.IVariableSource Rewrite(IStatementFactory<ArduinoRules, ArduinoRules.Entry> factory, BuildLog2 log, CommandArguments args, IRewriteLogger logger, bool flag)
  {
  // The factory statement is cast directly; a different statement type would throw.
  var statement = (pd3)factory.CreateStatement(null);

@@ -21,6 +21,11 @@ internal class ArduinoProjectHandler : ComponentModelBase
 {
 	readonly ArduinoProject Project;
 
+	/// <summary>
+	/// The statement rules of the sketch's property rules (arduino_cflags, arduino_ldflags).
+	/// </summary>
+	readonly ArduinoFlagsProvider RuleContext = new ArduinoFlagsProvider();
+
 	public ArduinoProjectHandler(ArduinoProject project)
 		: base(project)
 	{

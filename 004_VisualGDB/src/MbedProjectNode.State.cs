@@ -12,6 +12,11 @@ partial class MbedProjectNode
 
 	readonly HashSet<string> m_DeletedTests = new HashSet<string>();
 
+	/// <summary>
+	/// The statement rules of the mbed property rules (the "mbed" profile flags and "app_json").
+	/// </summary>
+	readonly MbedDescriptors m_PropertyCache = new MbedDescriptors();
+
 	public MbedProjectNode(MbedProjectSubsystem subsystem)
 		: base(subsystem)
 	{
