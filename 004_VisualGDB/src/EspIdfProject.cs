@@ -699,7 +699,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
 
     private readonly ESPIDFProjectSubsystemSettings espIdfSettings;
     private readonly ConfigurationCollection2 configurationStore;
-    private CMakeProjectModel.f4 discoveryTip;
+    private SdkConfigHeaderTip discoveryTip;
 
     protected override string QueryingStatusText
     {
@@ -1145,7 +1145,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
             // One tip instance is created lazily and reused for every missing sdkconfig.h report.
             if (this.discoveryTip == null)
             {
-                this.discoveryTip = new CMakeProjectModel.f4(this);
+                this.discoveryTip = new SdkConfigHeaderTip(this);
             }
 
             return this.discoveryTip;
@@ -1164,6 +1164,6 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
 
     private void ResetDiscoveryTip()
     {
-        this.discoveryTip?.b();
+        this.discoveryTip?.Refresh();
     }
 }
