@@ -42,7 +42,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
         }
     }
 
-    private class ConfigurationCollection2 : q21, IStatusNotifier, ConfigurationSet
+    private class ConfigurationCollection2 : IEditableConfigurationManager, IStatusNotifier, ConfigurationSet
     {
         private readonly EspIdfProject owner;
         private readonly List<ConfigurationEntry2> entries;

@@ -97,15 +97,15 @@ internal class ConfigProvider : IVsCfgProvider2, IVsCfgProvider, IVsProjectCfgPr
 	}
 
 	/// <summary>
-	/// Supported only when the configuration manager also implements ConfigWriter; otherwise
+	/// Supported only when the configuration manager is an IEditableConfigurationManager; otherwise
 	/// E_FAIL. fPrivate is ignored.
 	/// </summary>
 	public int AddCfgsOfCfgName(string pszCfgName, string pszCloneCfgName, int fPrivate)
 	{
-		ConfigWriter writer = project.BusinessObject.u() as ConfigWriter;
+		IEditableConfigurationManager writer = project.BusinessObject.u() as IEditableConfigurationManager;
 		if (writer != null)
 		{
-			writer.g(pszCfgName, pszCloneCfgName);
+			writer.AddConfiguration(pszCfgName, pszCloneCfgName);
 			return VSConstants.S_OK;
 		}
 		return VSConstants.E_FAIL;
@@ -113,11 +113,11 @@ internal class ConfigProvider : IVsCfgProvider2, IVsCfgProvider, IVsProjectCfgPr
 
 	public int DeleteCfgsOfCfgName(string pszCfgName)
 	{
-		// Same rule as adding: only a ConfigWriter manager can delete, otherwise E_FAIL.
-		ConfigWriter writer = project.BusinessObject.u() as ConfigWriter;
+		// Same rule as adding: only an IEditableConfigurationManager can delete, otherwise E_FAIL.
+		IEditableConfigurationManager writer = project.BusinessObject.u() as IEditableConfigurationManager;
 		if (writer != null)
 		{
-			writer.d(pszCfgName);
+			writer.RemoveConfiguration(pszCfgName);
 			return VSConstants.S_OK;
 		}
 		return VSConstants.E_FAIL;
@@ -153,12 +153,12 @@ internal class ConfigProvider : IVsCfgProvider2, IVsCfgProvider, IVsProjectCfgPr
 		switch ((__VSCFGPROPID)propid)
 		{
 			case __VSCFGPROPID.VSCFGPROPID_SupportsCfgAdd:
-				// Add and delete are advertised only when the manager implements ConfigWriter,
+				// Add and delete are advertised only when the manager is an IEditableConfigurationManager,
 				// matching AddCfgsOfCfgName and DeleteCfgsOfCfgName.
-				value = project.BusinessObject.u() is ConfigWriter;
+				value = project.BusinessObject.u() is IEditableConfigurationManager;
 				break;
 			case __VSCFGPROPID.VSCFGPROPID_SupportsCfgDelete:
-				value = project.BusinessObject.u() is ConfigWriter;
+				value = project.BusinessObject.u() is IEditableConfigurationManager;
 				break;
 			case __VSCFGPROPID.VSCFGPROPID_SupportsCfgRename:
 				value = false;
