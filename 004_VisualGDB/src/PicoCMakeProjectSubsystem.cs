@@ -379,7 +379,7 @@ internal partial class PicoCMakeProjectSubsystem : CMakeEditManager
 		var components = PicoSDKRules.Instance.SDKComponents.ToOverridingDictionary(s => s.TargetName, null);
 		foreach (var currentRef in references.References)
 		{
-			if (currentRef.Token?.Key is string s2 && components.TryGetValue(s2, out var com))
+			if (currentRef.Token?.Label2 is string s2 && components.TryGetValue(s2, out var com))
 			{
 				currentRef.Icon = ProjectReferenceIcon.RaspberryPi;
 				currentRef.Name = com.UserFriendlyName;

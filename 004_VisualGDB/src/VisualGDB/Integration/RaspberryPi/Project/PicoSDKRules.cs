@@ -31,5 +31,41 @@ namespace VisualGDB.Integration.RaspberryPi.Project
 		/// The version built from the values of the version file, as $(name).
 		/// </summary>
 		public string VersionFormat;
+		/// <summary>
+		/// The SDK's libraries that a target can reference (offered by the reference editor of a
+		/// Pico project's target).
+		/// </summary>
+		public SDKComponent[] SDKComponents;
+		/// <summary>
+		/// The edits of SDK files that a Pico project can apply to its SDK checkout, by ID.
+		/// </summary>
+		public SDKPatch[] SDKPatches;
+
+		public class SDKComponent
+		{
+			/// <summary>
+			/// The CMake target of the library (the name target_link_libraries takes).
+			/// </summary>
+			public string TargetName;
+			public string UserFriendlyName;
+		}
+
+		/// <summary>
+		/// Lines inserted around the first line of File (relative to the SDK directory) that is Line
+		/// or AlternateLine (compared without the indentation); the inserted lines take that line's
+		/// indentation. KeyLine picks the inserted line whose presence shows that the patch is
+		/// applied: an index into LinesAfter, or, when negative, counted back from the end of
+		/// LinesBefore.
+		/// </summary>
+		public struct SDKPatch
+		{
+			public string ID;
+			public string File;
+			public string Line;
+			public string AlternateLine;
+			public int KeyLine;
+			public string[] LinesBefore;
+			public string[] LinesAfter;
+		}
 	}
 }
