@@ -366,7 +366,7 @@ internal partial class PicoCMakeProjectSubsystem : CMakeEditManager
 
 			// Each statement is inserted directly after pico_sdk_init, so inserting in reverse
 			// order leaves them as if, include, endif.
-			foreach (var s in patchStatements.Reverse())
+			foreach (var s in Enumerable.Reverse(patchStatements))
 				updater.InsertStatement2(InsertPosition.After, picoInit, s, out _);
 		}
 	}
