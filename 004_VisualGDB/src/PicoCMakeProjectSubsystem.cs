@@ -1,4 +1,5 @@
 using BSPEngine;
+using Dravidor.PropertyEngine;
 using MeldeTia.Tools;
 using GardaTec.Dialogs;
 using ZalmeZa.CodeModel;
@@ -119,7 +120,7 @@ internal partial class PicoCMakeProjectSubsystem : CMakeEditManager
 		foreach (var t2 in model.Targets)
 		{
 			dictionaryToCaptureResult[t2.RawModel.name ?? ""] = t2;
-			if (t2.CapturedReferenceResults is PioOutputGroup pr)
+			if (t2.ExternalOwner is PioOutputGroup pr)
 				pr.HeaderTargets?.Clear();
 		}
 
@@ -127,7 +128,7 @@ internal partial class PicoCMakeProjectSubsystem : CMakeEditManager
 		// by the cache variables <name>_INPUT_FILE, _OUTPUT_FILE and _CONTAINING_TARGET.
 		foreach (var t2 in model.Targets)
 		{
-			var pioStatement = t2.BacktraceFramesInAllModules?.FirstOrDefault(t4 => t4.StatementName == "pico_generate_pio_header");
+			var pioStatement = t2.BacktraceEntries?.FirstOrDefault(t4 => t4.StatementName == "pico_generate_pio_header");
 			if (pioStatement?.StatementName != null)
 			{
 				var inputFile = projectContext.CMakeCache?.GetValue(t2.RawModel.name + "_INPUT_FILE");
@@ -137,17 +138,17 @@ internal partial class PicoCMakeProjectSubsystem : CMakeEditManager
 				// of a header generator.
 				if (inputFile != null && outputFile != null && targetID != null)
 				{
-					t2.CapturedReferenceResults = new PioHeaderGenerator(inputFile, outputFile, targetID);
+					t2.ExternalOwner = new PioHeaderGenerator(inputFile, outputFile, targetID);
 					if (dictionaryToCaptureResult.TryGetValue(targetID, out var containingTarget))
 					{
-						if (!(containingTarget.CapturedReferenceResults is PioOutputGroup pr))
-							containingTarget.CapturedReferenceResults = pr = new PioOutputGroup();
+						if (!(containingTarget.ExternalOwner is PioOutputGroup pr))
+							containingTarget.ExternalOwner = pr = new PioOutputGroup();
 						pr.HeaderTargets.Add(t2);
 					}
 				}
 				else
 				{
-					t2.CapturedReferenceResults = new PicoSDKDefaults();
+					t2.ExternalOwner = new PicoSDKDefaults();
 				}
 			}
 		}
@@ -156,11 +157,11 @@ internal partial class PicoCMakeProjectSubsystem : CMakeEditManager
 		// refreshes keep one entry per header.
 		foreach (var t2 in model.Targets)
 		{
-			if (t2.CapturedReferenceResults is PioOutputGroup pr && pr.HeaderTargets.Count != 0)
+			if (t2.ExternalOwner is PioOutputGroup pr && pr.HeaderTargets.Count != 0)
 			{
 				var folder = new FolderInfo(t2.SourceDirectory, PathKind.Default);
-				var captured = pr.Headers.ArraySelect(n => new ProjectModel2.BuildConfig.CMakeSourceFile(folder.Resolve(n.Name), null, null, false, false) { OriginalMacro = n });
-				t2.ConfiguredTargetReferences.Sources = t2.ConfiguredTargetReferences.Sources.EnsureNotNull().Where(t => !(t.OriginalMacro is PioHeaderGenerator)).Concat(captured).ToArray();
+				var captured = pr.Headers.ArraySelect(n => new ProjectModel2.BuildConfig.CMakeSourceFile(folder.Resolve(n.Name), null, null, false, false) { Data = n });
+				t2.BuildData.Sources = t2.BuildData.Sources.EnsureNotNull().Where(t => !(t.Data is PioHeaderGenerator)).Concat(captured).ToArray();
 			}
 		}
 
