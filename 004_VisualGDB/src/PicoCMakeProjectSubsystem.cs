@@ -211,7 +211,7 @@ internal partial class PicoCMakeProjectSubsystem : CMakeEditManager
 		if (base.ShouldSkipHeader(containerPath, t, record, settings))
 			return true;
 		// A .pio file is added as a pico_generate_pio_header call instead of a plain source.
-		if (containerPath.FilePath.EndsWith(".pio", StringComparison.InvariantCultureIgnoreCase))
+		if (containerPath.LocalPath.EndsWith(".pio", StringComparison.InvariantCultureIgnoreCase))
 		{
 			var backtrace = GetTargetInfo(t).Backtrace;
 			var statement = backtrace == null ? default(TargetBacktraceEntry) : backtrace.FirstOrDefault();
@@ -223,7 +223,7 @@ internal partial class PicoCMakeProjectSubsystem : CMakeEditManager
 			if (file.Statements.FirstOrDefault(t4 => StringComparer.InvariantCultureIgnoreCase.Compare(PioHeaderGenerator.TryCreate(t4)?.Name, s.RelativePath) == 0) != null)
 				return false;
 			// Backtrace line numbers start at 1 and statement indexes at 0, hence the -1.
-			var line = file.Statements.FirstOrDefault(t4 => t4.Index == s.LineNumber - 1);
+			var line = file.Statements.FirstOrDefault(t4 => t4.Range.InclusiveStart.Line == s.LineNumber - 1);
 			file.InsertStatement2(InsertPosition.After, line, PioHeaderGenerator.CreateGenerateHeaderCommand(t.RawModel.name, s.RelativePath), out _);
 			// Returning true keeps the base code from adding the .pio file as a regular source as
 			// well.
