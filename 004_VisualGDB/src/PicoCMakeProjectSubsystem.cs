@@ -270,7 +270,7 @@ internal partial class PicoCMakeProjectSubsystem : CMakeEditManager
 
 		if (configuredMCU?.BSP?.Toolchain != null)
 		{
-			foreach (var fr in AppHost.FrameworkCatalog.GetAllSuitableFrameworkDescriptions(configuredMCU.BSP.Toolchain))
+			foreach (var fr in AppHost.FrameworkCatalog.EnumerateEmbeddedFrameworks(configuredMCU.BSP.Toolchain))
 			{
 				if (fr.IsCompatibleWithMCU(configuredMCU.ExpandedMCU?.ID))
 				{
@@ -283,9 +283,9 @@ internal partial class PicoCMakeProjectSubsystem : CMakeEditManager
 			}
 		}
 
-		foreach (var p in projectContext.Targets.Where(t => t.Target?.RawModel?.type == "EXECUTABLE"))
+		foreach (var p in projectContext.TargetNodes.Where(t => t.Target?.RawModel?.type == "EXECUTABLE"))
 		{
-			var filePath = p.Target?.BacktraceFramesInAllModules?.FirstOrDefault().RawFilePath;
+			var filePath = p.Target?.BacktraceEntries?.FirstOrDefault().RawFilePath;
 
 			// Only executables defined in the active CMakeLists.txt are edited.
 			if (NativePath.ArePathsEqual(filePath, projectContext.ProjectLocation.Path))
