@@ -290,7 +290,7 @@ internal partial class PicoCMakeProjectSubsystem : CMakeEditManager
 			// Only executables defined in the active CMakeLists.txt are edited.
 			if (NativePath.ArePathsEqual(filePath, projectContext.ProjectLocation.Path))
 			{
-				var dir = GetReferencedProperties(p.Target).Registries;
+				var dir = GetReferencedProperties(p.Target).Properties;
 				List<string> moduleNamesMentioned = new List<string>();
 
 				if (!dir.IsNullOrEmpty())
