@@ -1,4 +1,5 @@
 using BSPEngine;
+using Dravidor.PropertyEngine;
 using MeldeTia.Tools;
 using GardaTec.Dialogs;
 using ZalmeZa.CodeModel;
@@ -119,7 +120,7 @@ internal partial class PicoCMakeProjectSubsystem : CMakeEditManager
 		foreach (var t2 in model.Targets)
 		{
 			dictionaryToCaptureResult[t2.RawModel.name ?? ""] = t2;
-			if (t2.CapturedReferenceResults is PioOutputGroup pr)
+			if (t2.ExternalOwner is PioOutputGroup pr)
 				pr.HeaderTargets?.Clear();
 		}
 
@@ -127,7 +128,7 @@ internal partial class PicoCMakeProjectSubsystem : CMakeEditManager
 		// by the cache variables <name>_INPUT_FILE, _OUTPUT_FILE and _CONTAINING_TARGET.
 		foreach (var t2 in model.Targets)
 		{
-			var pioStatement = t2.BacktraceFramesInAllModules?.FirstOrDefault(t4 => t4.StatementName == "pico_generate_pio_header");
+			var pioStatement = t2.BacktraceEntries?.FirstOrDefault(t4 => t4.StatementName == "pico_generate_pio_header");
 			if (pioStatement?.StatementName != null)
 			{
 				var inputFile = projectContext.CMakeCache?.GetValue(t2.RawModel.name + "_INPUT_FILE");
@@ -137,17 +138,17 @@ internal partial class PicoCMakeProjectSubsystem : CMakeEditManager
 				// of a header generator.
 				if (inputFile != null && outputFile != null && targetID != null)
 				{
-					t2.CapturedReferenceResults = new PioHeaderGenerator(inputFile, outputFile, targetID);
+					t2.ExternalOwner = new PioHeaderGenerator(inputFile, outputFile, targetID);
 					if (dictionaryToCaptureResult.TryGetValue(targetID, out var containingTarget))
 					{
-						if (!(containingTarget.CapturedReferenceResults is PioOutputGroup pr))
-							containingTarget.CapturedReferenceResults = pr = new PioOutputGroup();
+						if (!(containingTarget.ExternalOwner is PioOutputGroup pr))
+							containingTarget.ExternalOwner = pr = new PioOutputGroup();
 						pr.HeaderTargets.Add(t2);
 					}
 				}
 				else
 				{
-					t2.CapturedReferenceResults = new PicoSDKDefaults();
+					t2.ExternalOwner = new PicoSDKDefaults();
 				}
 			}
 		}
@@ -156,11 +157,11 @@ internal partial class PicoCMakeProjectSubsystem : CMakeEditManager
 		// refreshes keep one entry per header.
 		foreach (var t2 in model.Targets)
 		{
-			if (t2.CapturedReferenceResults is PioOutputGroup pr && pr.HeaderTargets.Count != 0)
+			if (t2.ExternalOwner is PioOutputGroup pr && pr.HeaderTargets.Count != 0)
 			{
 				var folder = new FolderInfo(t2.SourceDirectory, PathKind.Default);
-				var captured = pr.Headers.ArraySelect(n => new ProjectModel2.BuildConfig.CMakeSourceFile(folder.Resolve(n.Name), null, null, false, false) { OriginalMacro = n });
-				t2.ConfiguredTargetReferences.Sources = t2.ConfiguredTargetReferences.Sources.EnsureNotNull().Where(t => !(t.OriginalMacro is PioHeaderGenerator)).Concat(captured).ToArray();
+				var captured = pr.Headers.ArraySelect(n => new ProjectModel2.BuildConfig.CMakeSourceFile(folder.Resolve(n.Name), null, null, false, false) { Data = n });
+				t2.BuildData.Sources = t2.BuildData.Sources.EnsureNotNull().Where(t => !(t.Data is PioHeaderGenerator)).Concat(captured).ToArray();
 			}
 		}
 
@@ -210,7 +211,7 @@ internal partial class PicoCMakeProjectSubsystem : CMakeEditManager
 		if (base.ShouldSkipHeader(containerPath, t, record, settings))
 			return true;
 		// A .pio file is added as a pico_generate_pio_header call instead of a plain source.
-		if (containerPath.FilePath.EndsWith(".pio", StringComparison.InvariantCultureIgnoreCase))
+		if (containerPath.LocalPath.EndsWith(".pio", StringComparison.InvariantCultureIgnoreCase))
 		{
 			var backtrace = GetTargetInfo(t).Backtrace;
 			var statement = backtrace == null ? default(TargetBacktraceEntry) : backtrace.FirstOrDefault();
@@ -222,7 +223,7 @@ internal partial class PicoCMakeProjectSubsystem : CMakeEditManager
 			if (file.Statements.FirstOrDefault(t4 => StringComparer.InvariantCultureIgnoreCase.Compare(PioHeaderGenerator.TryCreate(t4)?.Name, s.RelativePath) == 0) != null)
 				return false;
 			// Backtrace line numbers start at 1 and statement indexes at 0, hence the -1.
-			var line = file.Statements.FirstOrDefault(t4 => t4.Index == s.LineNumber - 1);
+			var line = file.Statements.FirstOrDefault(t4 => t4.Range.InclusiveStart.Line == s.LineNumber - 1);
 			file.InsertStatement2(InsertPosition.After, line, PioHeaderGenerator.CreateGenerateHeaderCommand(t.RawModel.name, s.RelativePath), out _);
 			// Returning true keeps the base code from adding the .pio file as a regular source as
 			// well.
@@ -269,7 +270,7 @@ internal partial class PicoCMakeProjectSubsystem : CMakeEditManager
 
 		if (configuredMCU?.BSP?.Toolchain != null)
 		{
-			foreach (var fr in AppHost.FrameworkCatalog.GetAllSuitableFrameworkDescriptions(configuredMCU.BSP.Toolchain))
+			foreach (var fr in AppHost.FrameworkCatalog.EnumerateEmbeddedFrameworks(configuredMCU.BSP.Toolchain))
 			{
 				if (fr.IsCompatibleWithMCU(configuredMCU.ExpandedMCU?.ID))
 				{
@@ -282,14 +283,14 @@ internal partial class PicoCMakeProjectSubsystem : CMakeEditManager
 			}
 		}
 
-		foreach (var p in projectContext.Targets.Where(t => t.Target?.RawModel?.type == "EXECUTABLE"))
+		foreach (var p in projectContext.TargetNodes.Where(t => t.Target?.RawModel?.type == "EXECUTABLE"))
 		{
-			var filePath = p.Target?.BacktraceFramesInAllModules?.FirstOrDefault().RawFilePath;
+			var filePath = p.Target?.BacktraceEntries?.FirstOrDefault().RawFilePath;
 
 			// Only executables defined in the active CMakeLists.txt are edited.
 			if (NativePath.ArePathsEqual(filePath, projectContext.ProjectLocation.Path))
 			{
-				var dir = GetReferencedProperties(p.Target).Registries;
+				var dir = GetReferencedProperties(p.Target).Properties;
 				List<string> moduleNamesMentioned = new List<string>();
 
 				if (!dir.IsNullOrEmpty())
@@ -366,7 +367,7 @@ internal partial class PicoCMakeProjectSubsystem : CMakeEditManager
 
 			// Each statement is inserted directly after pico_sdk_init, so inserting in reverse
 			// order leaves them as if, include, endif.
-			foreach (var s in patchStatements.Reverse())
+			foreach (var s in Enumerable.Reverse(patchStatements))
 				updater.InsertStatement2(InsertPosition.After, picoInit, s, out _);
 		}
 	}
@@ -379,7 +380,7 @@ internal partial class PicoCMakeProjectSubsystem : CMakeEditManager
 		var components = PicoSDKRules.Instance.SDKComponents.ToOverridingDictionary(s => s.TargetName, null);
 		foreach (var currentRef in references.References)
 		{
-			if (currentRef.Token?.Key is string s2 && components.TryGetValue(s2, out var com))
+			if (currentRef.Token?.Label2 is string s2 && components.TryGetValue(s2, out var com))
 			{
 				currentRef.Icon = ProjectReferenceIcon.RaspberryPi;
 				currentRef.Name = com.UserFriendlyName;
