@@ -55,7 +55,7 @@ internal class BspCMakeProject : CMakeProject
 
     protected override CMakeEditManager CreateTargetTracker() { return new EmbeddedProjectEditor(this); }
 
-    public EmbeddedProjectEditor ProjectView { get { return (EmbeddedProjectEditor)l; } }
+    public EmbeddedProjectEditor ProjectView { get { return (EmbeddedProjectEditor)EditManager; } }
 
     /// <summary>
     /// Handle to a BSP alias read from the CMake cache. The default value has no project, so its
@@ -121,11 +121,11 @@ internal class BspCMakeProject : CMakeProject
 			// adding.
 			if (cfg.Count == 0)
 			{
-				mainPlatformName = w6;
-				if (n.NewMainPlatformName != null && n.NewMainPlatformName != w6)
+				mainPlatformName = DefaultConfigurationName;
+				if (n.NewMainPlatformName != null && n.NewMainPlatformName != DefaultConfigurationName)
 				{
 					mainPlatformName = n.NewMainPlatformName;
-					removals.Add(w6);
+					removals.Add(DefaultConfigurationName);
 					renames.Add(n.NewMainPlatformName);
 				}
 				cfg.Add(new VisualGDBConfiguration() { PlatformName = mainPlatformName });
@@ -188,10 +188,10 @@ internal class BspCMakeProject : CMakeProject
 			// The BSP and test framework references come from the startup target only. Without a
 			// startup target that has references, the extension carries just the memory usage and
 			// dependency settings.
-			if (o2?.Target?.r?.b != null)
+			if (GetStartupTarget(false)?.Target?.r?.b != null)
 			{
-				ext.StartupTargetReference = new CMakeTargetReference(o2.Target);
-				if (o2.Target?.State is FrameworkKinds.CMakeProjectData project)
+				ext.StartupTargetReference = new CMakeTargetReference(GetStartupTarget(false).Target);
+				if (GetStartupTarget(false).Target?.State is FrameworkKinds.CMakeProjectData project)
 				{
 					ProjectModel2.ProjectTarget bspTarget = ((FrameworkKinds.BspFramework)project).BspTarget;
 					if (bspTarget != null)
@@ -208,7 +208,7 @@ internal class BspCMakeProject : CMakeProject
 
 		// The linker script comes from the LINKER_SCRIPT cache entry of a bsp_exe target. Empty
 		// values were already turned into null when the model was built.
-		if (o2?.Target?.State is FrameworkKinds.CMakeProjectData inst && !string.IsNullOrEmpty(inst.LinkerScript))
+		if (GetStartupTarget(false)?.Target?.State is FrameworkKinds.CMakeProjectData inst && !string.IsNullOrEmpty(inst.LinkerScript))
 			ex.KnownLinkerScript = new LinkerScriptInfo(inst.LinkerScript, null);
 	}
 
@@ -282,12 +282,12 @@ internal class BspCMakeProject : CMakeProject
 
 	public j4 CreateBuildContext(BspTranslator a)
 	{
-		return new j4(CMakeCache, a.h, a.e, o2?.h_8.q);
+		return new j4(CMakeCache, a.h, a.e, GetStartupTarget(false)?.h_8.q);
 	}
 
 	public ToolchainSubtype ToolchainSubtype => dby?.m2?.p ?? 0;
     public string ToolchainName => dby?.m2?.l1;
-	public bool HasWindowsConfiguration => ((CMakeProjectModel)this).w2.Configurations?.FirstOrDefault(o => o.ProjectSettingsOverride is WindowsProjectSubsystemSettings) != null;
+	public bool HasWindowsConfiguration => ((CMakeProjectModel)this).ProjectSettings.Configurations?.FirstOrDefault(o => o.ProjectSettingsOverride is WindowsProjectSubsystemSettings) != null;
 
 	public bool HasImportedProjectProfile => (ProjectSettings?.Project as EmbeddedProjectSubsystemSettings)?.ImportedProjectProfile != null;
 
@@ -576,7 +576,7 @@ internal class BspCMakeProject : CMakeProject
 	public void ShowBspConversionDialog()
     {
     	// Uses the startup target, or else the first target whose value is "EXECUTABLE".
-    	CMakeTargetItem primary = o2 ?? Targets.FirstOrDefault(o => o.b1 == "EXECUTABLE") ?? throw new Exception("Could not find the primary executable for the project");
+    	CMakeTargetItem primary = GetStartupTarget(false) ?? Targets.FirstOrDefault(o => o.b1 == "EXECUTABLE") ?? throw new Exception("Could not find the primary executable for the project");
     	ManagedBSPConversionDialog.ModelImpl t = new ManagedBSPConversionDialog.ModelImpl(new BspConversion.BspConversionRequest(ActiveSourceDocument.q, primary, ProjectSettings, null));
         if (AppHost.GUIService.ShowModelBasedWindow<bool>(t))
         {

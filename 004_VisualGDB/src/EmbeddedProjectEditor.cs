@@ -451,7 +451,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 			else
 				throw new Exception("Failed to locate target extension");
 
-			using (var p = new ProjectConfiguration(((CMakeProjectModel)project).w2, null, source, false, null, ContextFlags.Default))
+			using (var p = new ProjectConfiguration(((CMakeProjectModel)project).ProjectSettings, null, source, false, null, ContextFlags.Default))
 				(p.BuildSubsystem as LicenseDataBlock).h1(null, args.CopyFiles, args.BSPSubdirectory, project);
 			project.ReloadConfigurationState();
 
