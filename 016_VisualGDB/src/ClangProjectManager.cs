@@ -114,7 +114,7 @@ internal class ClangProjectManager : IDisposable, IVsUpdateSolutionEvents, CppPr
 	}
 
 
-	private void OnProjectRenamed(ProjectItem sender, string oldName)
+	private void OnProjectRenamed(EnvDTE.ProjectItem sender, string oldName)
 	{
 		try
 		{
@@ -458,7 +458,7 @@ internal class ClangProjectManager : IDisposable, IVsUpdateSolutionEvents, CppPr
 		lock (PendingProjects)
 		{
 			if (PendingProjects.Count > 0)
-				LogHelpers.LogWarning(_Log, string.Format("Found {0} pending projects while closing solution", PendingProjects.Count));
+				_Log.Log(string.Format("Found {0} pending projects while closing solution", PendingProjects.Count), Constants.Warning);
 			PendingProjects.Clear();
 		}
 		ProjectsChanged?.Invoke(this, EventArgs.Empty);
@@ -520,7 +520,7 @@ internal class ClangProjectManager : IDisposable, IVsUpdateSolutionEvents, CppPr
 		lock (PendingProjects)
 		{
 			if (PendingProjects.Remove(hierarchy))
-				LogHelpers.LogWarning(_Log, "A project closed while still pending active configuration determination");
+				_Log.Log("A project closed while still pending active configuration determination", Constants.Warning);
 		}
 
 		List<string> openedFiles = null;
@@ -534,12 +534,12 @@ internal class ClangProjectManager : IDisposable, IVsUpdateSolutionEvents, CppPr
 			if (project_dte is global::EnvDTE.Project VSProject)
 				fullName = VSProject.FullName;
 			else
-				LogHelpers.LogWarning(_Log, "Unsupported project object in OnBeforeCloseProject");
+				_Log.Log("Unsupported project object in OnBeforeCloseProject", Constants.Warning);
 		}
 		else if (hierarchy is CppProjectEngine.Interfaces.IClangCodeSenseCompatibleProjectHost)
 		{
 			if (hierarchy is IVsProject vsProject && ErrorHandler.Failed(vsProject.GetMkDocument(VSConstants.VSITEMID_ROOT, out fullName)))
-				LogHelpers.LogWarning(_Log, "Failed to extract project name from custom project object in OnBeforeCloseProject");
+				_Log.Log("Failed to extract project name from custom project object in OnBeforeCloseProject", Constants.Warning);
 		}
 
 		if (fullName != null)
@@ -733,7 +733,7 @@ internal class ClangProjectManager : IDisposable, IVsUpdateSolutionEvents, CppPr
 
 					// Overrides are keyed by full path without regard to case, so they match files
 					// in SourceFiles regardless of letter case.
-					fileOverrides[ovPath] = ov.CompilerArgumentsOverride?.GetArguments();
+					fileOverrides[ovPath] = ov.CompilerArgumentsOverride?.AllFlags;
 				}
 			}
 
@@ -742,7 +742,7 @@ internal class ClangProjectManager : IDisposable, IVsUpdateSolutionEvents, CppPr
 				var sf = new GalleRio.CppEngine.ProjectSnapshot.FileSnapshot
 				{
 					FullPath = f.Path.FullPath,
-					IncludedInBuild = f.IncludedInBuild
+					IncludedInBuild = f.IsEnabled
 				};
 				sf.ArgsOverride = fileOverrides.GetOrDefault(sf.FullPath);
 				rs.AllFiles.Add(sf);
@@ -1180,14 +1180,14 @@ internal class ClangProjectManager : IDisposable, IVsUpdateSolutionEvents, CppPr
 			// request is enough to trigger the reattach, and only the last reason is logged.
 			if (!object.Equals(newProfile.DefaultCFLAGS, Profile.DefaultCFLAGS) || !object.Equals(newProfile.DefaultCXXFLAGS, Profile.DefaultCXXFLAGS))
 			{
-				Backend.UpdateDefaultFlags(newProfile.DefaultCFLAGS, newProfile.DefaultCXXFLAGS);
+				Backend.ApplyCompilerFlags(newProfile.DefaultCFLAGS, newProfile.DefaultCXXFLAGS);
 				PendingReattach = new ReattachRequest(ReattachReason.DefaultCFlagsUpdated, newProfile, files);
 			}
 
-			if (Backend.UpdateSettings(newProfile.Settings))
+			if (Backend.ApplySettings(newProfile.Settings))
 				PendingReattach = new ReattachRequest(ReattachReason.ProjectSettingsUpdated, newProfile, files);
 
-			if (!ArrayComparer.ArraysEqual<string>(newProfile.ExternalSourceSetFiles, Profile.ExternalSourceSetFiles, null))
+			if (!ArrayComparer.ArraysEqual<string>(newProfile.ExternalSourceSetFiles, Profile.ExternalSourceSetFiles, (IEqualityComparer<string>)null))
 				PendingReattach = new ReattachRequest(ReattachReason.ExternalSourcesUpdated, newProfile, files);
 
 			var updates = CodeSenseProfileComparer.ComputePendingFileUpdates(Path.GetDirectoryName(projectPath), Profile, newProfile);
@@ -1276,7 +1276,7 @@ internal class ClangProjectManager : IDisposable, IVsUpdateSolutionEvents, CppPr
 			{
 				if (sourceFiles.ContainsFile(new DocumentPath(path), out _))
 				{
-					LogHelpers.LogWarning(owner._Log, path + " already belongs to " + projectPath);
+					owner._Log.Log(path + " already belongs to " + projectPath, Constants.Warning);
 					return;
 				}
 
@@ -1294,7 +1294,7 @@ internal class ClangProjectManager : IDisposable, IVsUpdateSolutionEvents, CppPr
 			{
 				if (!sourceFiles.RemoveFile(new DocumentPath(path)))
 				{
-					LogHelpers.LogWarning(owner._Log, "removed " + path + " does not belong to " + projectPath);
+					owner._Log.Log("removed " + path + " does not belong to " + projectPath, Constants.Warning);
 					return;
 				}
 
@@ -1399,7 +1399,7 @@ internal class ClangProjectManager : IDisposable, IVsUpdateSolutionEvents, CppPr
 					{
 						bool wasIncluded;
 						if (!sourceFiles.ContainsFile(new DocumentPath(path), out wasIncluded))
-							LogHelpers.LogWarning(owner._Log, "OnPropertyChanged(): " + path + " does not belong to " + projectPath);
+							owner._Log.Log("OnPropertyChanged(): " + path + " does not belong to " + projectPath, Constants.Warning);
 						else if (wasIncluded == includedInBuild)
 							return VSConstants.S_OK;
 
@@ -1487,7 +1487,7 @@ internal class ClangProjectManager : IDisposable, IVsUpdateSolutionEvents, CppPr
 				{
 					PendingReattach = new ReattachRequest(ReattachReason.TooManyFilesChanged, args.Profile, args.AllFiles)
 					{
-						ForceRebuild = args.ActionForPreviouslyOpenedFiles != PreviouslyOpenedFilesAction.None
+						ForceRebuild = args.ActionForPreviouslyOpenedFiles != ExistingFileReattachingMode.Never
 					};
 				}
 				else
@@ -1512,8 +1512,8 @@ internal class ClangProjectManager : IDisposable, IVsUpdateSolutionEvents, CppPr
 					}
 
 					bool needsEngineRefresh = false;
-					if (args.ActionForPreviouslyOpenedFiles == PreviouslyOpenedFilesAction.Always ||
-						removedFiles.Length + addedFiles.Length > 0 && args.ActionForPreviouslyOpenedFiles == PreviouslyOpenedFilesAction.IfFilesChanged)
+					if (args.ActionForPreviouslyOpenedFiles == ExistingFileReattachingMode.Always ||
+						removedFiles.Length + addedFiles.Length > 0 && args.ActionForPreviouslyOpenedFiles == ExistingFileReattachingMode.WhenSourceFilesChanged)
 						needsEngineRefresh = true;
 
 					if (needsEngineRefresh || args.ReparseOpenFiles)

@@ -117,10 +117,37 @@ namespace GalleRio.CppEngine
     }
 
     /// <summary> Collection of source files. Bool "true" means "file is whitelisted", and "false" means "to exclude from project sources". </summary>
-    public class SourceFileCollection : Dictionary<string, bool>
+    public class SourceFileCollection : Dictionary<string, bool>, SourceFileSet
     {
         // ReSharper disable once UnusedMember.Global
         public SourceFileCollection() : base(StringComparer.InvariantCultureIgnoreCase) { }
+
+        // The project's file set as the code-sense side reads it (ClangProjectManager compares the
+        // files of a new configuration with its own set and takes their flags from here): the
+        // path is the key, the flag its value.
+        public SourceFileEntry[] EnumerateAllSourceFilesFromAnyThread()
+        {
+            lock (this)
+                return this.Select(f => new SourceFileEntry(new ZalmeZa.Documents.DocumentPath(f.Key), f.Value)).ToArray();
+        }
+
+        public bool ContainsFile(ZalmeZa.Documents.DocumentPath path, out bool isValid)
+        {
+            lock (this)
+                return TryGetValue(path.FullPath, out isValid);
+        }
+
+        public void AddFile(ZalmeZa.Documents.DocumentPath path, bool isValid)
+        {
+            lock (this)
+                this[path.FullPath] = isValid;
+        }
+
+        public bool RemoveFile(ZalmeZa.Documents.DocumentPath path)
+        {
+            lock (this)
+                return Remove(path.FullPath);
+        }
     };
 
     /// <summary> Arguments for project configuration updating events. </summary>
