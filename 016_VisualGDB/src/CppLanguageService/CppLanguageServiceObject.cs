@@ -372,13 +372,13 @@ namespace CppLanguageService
 
 		EditorContext DoCreateSource(IDocumentHandle2 context)
 		{
-			if (context == null || context.GetPath().FullPath == null)
+			if (context == null || context.Path.FullPath == null)
 				return null;
-			var overrides = InnerService.AdvancedSettings.LookupOverridesForSource(context.GetPath().FullPath);
-			var proj = LookupProject(context.GetPath().FullPath, overrides);
+			var overrides = InnerService.AdvancedSettings.LookupOverridesForSource(context.Path.FullPath);
+			var proj = LookupProject(context.Path.FullPath, overrides);
 			if (proj == null)
 			{
-				LogManager.WriteEntryAt(EntryLogger.EntryType.Error, EntryLogger.Component.ProjectLifetimeTracker, "Cannot find a project that can handle the source file (" + context.GetPath() + ")", DateTime.Now);
+				LogManager.WriteEntryAt(EntryLogger.EntryType.Error, EntryLogger.Component.ProjectLifetimeTracker, "Cannot find a project that can handle the source file (" + context.Path + ")", DateTime.Now);
 				return null;
 			}
 
