@@ -970,7 +970,7 @@ internal class ClangProjectManager : IDisposable, IVsUpdateSolutionEvents, CppPr
 
 		public IEditableCodeSenseProjectSettings GetEditableProjectSettings(bool forWriting)
 		{
-			IProjectInfo project = AppHost.ProjectManager.GetProjectRegistry().FindProject(Path.FullPath);
+			IProjectInfo project = AppHost.ActionRunner.SolutionManager.FindAssociatedVisualGDBProject(Path.FullPath);
 			if (project == null)
 				throw new Exception("Could not find " + Path.ToString());
 

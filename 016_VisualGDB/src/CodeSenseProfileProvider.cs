@@ -92,7 +92,7 @@ public partial class CodeSenseProfileProvider
         {
             throw new Exception("Cannot find " + settingsFile);
         }
-        selection.Settings = ProjectFileHelper.d(new ProjectSettingsFileInfo(settingsFile, project.FullName));
+        selection.Settings = ProjectFileHelper.LoadSettings(new ProjectSettingsFileInfo(settingsFile, project.FullName));
         bool useClang;
         // A tri-state value of 1 forces code sense off and 2 forces it on. Any other value follows
         // the global EnableClangIntelliSenseByDefault option.
@@ -112,7 +112,7 @@ public partial class CodeSenseProfileProvider
         {
             // Even when Clang is off, a native profile is kept if the version value is below 14.
             // Native IntelliSense cannot handle custom MSBuild platforms there.
-            if (selection.Kind == ProfileKind.NativeProfile && AppHost.o1.v_2() < 14)
+            if (selection.Kind == ProfileKind.NativeProfile && AppHost.ActionRunner.IdeVersion < 14)
             {
                 c.ReportLogLine(false, "Native VS IntelliSense only supports custom MSBuild platforms starting from VS2015. Using Clang IntelliSense for " + selection.Project.Name2 + " instead.");
             }
@@ -197,13 +197,13 @@ public partial class CodeSenseProfileProvider
         {
             // All settings-file handling sits inside a catch-all. If any of it fails, the profile
             // still comes back with only the define added.
-            ProjectSettingsFileInfo projectSettingsFileInfo = LaunchSettings.a(ProjectLocator.GetLaunchSettings((EnvDTE.Project)(object)selection.Project.NativeProject, false, null));
+            ProjectSettingsFileInfo projectSettingsFileInfo = LaunchSettings.ToSettingsFileInfo(ProjectLocator.GetLaunchSettings((EnvDTE.Project)(object)selection.Project.NativeProject, false, null));
             if (projectSettingsFileInfo.SettingsFileExists)
             {
                 // The settings path is stored here so that HasSettingsFile and
                 // CreateSettingsAccessor can find it later.
                 codeSenseProfile.ProviderSpecificTag = projectSettingsFileInfo.SettingsFile;
-                VisualGDBProjectSettings2 projectSettings = ProjectFileHelper.d(projectSettingsFileInfo);
+                VisualGDBProjectSettings2 projectSettings = ProjectFileHelper.LoadSettings(projectSettingsFileInfo);
                 using (PathSegments context = new PathSegments(projectSettings, null, null, PathSegments.ContextKind.Default, default(ContextFlags), null, null))
                 {
                     context.d1(codeSenseProfile);
@@ -290,9 +290,9 @@ public partial class CodeSenseProfileProvider
         {
             if (this.context == null)
             {
-                VisualGDBProjectSettings2 settings = ProjectFileHelper.d(this.settingsFile);
+                VisualGDBProjectSettings2 settings = ProjectFileHelper.LoadSettings(this.settingsFile);
                 this.context = new PathSegments(settings, null, null, PathSegments.ContextKind.Default, default(ContextFlags), this.vsProject as IDELevelProjectInfoForPropertyEditing, null);
-                IProjectInfo project = AppHost.o1.r_2().g2_2(this.settingsFile.ProjectFilePath);
+                IProjectInfo project = AppHost.ActionRunner.SolutionManager.FindAssociatedVisualGDBProject(this.settingsFile.ProjectFilePath);
                 this.buildSettingsAccessor = (project != null ? (object)project.NativeProject : null) as IBuildSettingsAccesor;
             }
         }
@@ -337,11 +337,11 @@ public partial class CodeSenseProfileProvider
             IProjectInfo project = null;
             if (addContext is DiscoveredHeaderDirectoryAddContext.IntelliSense)
             {
-                project = AppHost.o1.r_2().g2_2(this.settingsFile.ProjectFilePath);
+                project = AppHost.ActionRunner.SolutionManager.FindAssociatedVisualGDBProject(this.settingsFile.ProjectFilePath);
                 this.context.i1(directories, project.GetConfiguration(project.ActiveConfiguration, true), addContext is DiscoveredHeaderDirectoryAddContext.BuildAndIntelliSense);
                 this.context.i(project, (ConfigurationBase)null);
             }
-            AppHost.o1.r_2().r1_2(project.FullName);
+            AppHost.ActionRunner.SolutionManager.ReloadProject(project.FullName);
         }
 
         public IRemoteFileLocator TryCreateRemoteFileLocator()
@@ -349,7 +349,7 @@ public partial class CodeSenseProfileProvider
             try
             {
                 EnsureLoaded();
-                IProjectInfo project = AppHost.o1.r_2().g2_2(this.settingsFile.ProjectFilePath);
+                IProjectInfo project = AppHost.ActionRunner.SolutionManager.FindAssociatedVisualGDBProject(this.settingsFile.ProjectFilePath);
                 if (project == null)
                 {
                     throw new Exception("Could not find the project for " + this.settingsFile.ProjectFilePath);
@@ -448,7 +448,7 @@ public partial class CodeSenseProfileProvider
         public void ApplyConfigurationChanges(IEnumerable<SuggestedConfigurationChange> changes)
         {
             HashSet<FixableBuildErrors.FixAction> pendingActions = DataExtensions.ToHashSet<FixableBuildErrors.FixAction>(changes.OfType<ConfigurationChange>().Select(change => change.FixAction).Cast<FixableBuildErrors.FixAction>(), null);
-            IProjectInfo project = AppHost.o1.r_2().g2_2(this.settingsFile.ProjectFilePath) ?? throw new Exception("Could not find the project object");
+            IProjectInfo project = AppHost.ActionRunner.SolutionManager.FindAssociatedVisualGDBProject(this.settingsFile.ProjectFilePath) ?? throw new Exception("Could not find the project object");
             // Each action gets the pending set and may change it. The loop takes the first item
             // each time and stops when the set is empty.
             while (pendingActions.Count > 0)
@@ -490,7 +490,7 @@ public partial class CodeSenseProfileProvider
                     // the symbol.
                     if (projectHeaders == null)
                     {
-                        IProjectInfo project = AppHost.o1.r_2().g2_2(this.settingsFile.ProjectFilePath);
+                        IProjectInfo project = AppHost.ActionRunner.SolutionManager.FindAssociatedVisualGDBProject(this.settingsFile.ProjectFilePath);
                         string[] headerFiles = project?.GetPropertyValues(".h");
                         projectHeaders = headerFiles == null ? null : DataExtensions.ToHashSet2<string>(headerFiles.Select(file => TextUtilities.n(file)), StringComparer.InvariantCultureIgnoreCase);
                     }
@@ -511,9 +511,9 @@ public partial class CodeSenseProfileProvider
 
         private static void ApplyConfigurationFileEntry(ProjectSettingsFileInfo settingsFile, object vsProject, ConfigurationFixDatabase.ConfigurationFileEntry entry)
         {
-            using (PathSegments context = new PathSegments(ProjectFileHelper.d(settingsFile), null, null, PathSegments.ContextKind.Default, default(ContextFlags), vsProject as IDELevelProjectInfoForPropertyEditing, null))
+            using (PathSegments context = new PathSegments(ProjectFileHelper.LoadSettings(settingsFile), null, null, PathSegments.ContextKind.Default, default(ContextFlags), vsProject as IDELevelProjectInfoForPropertyEditing, null))
             {
-                IProjectInfo project = AppHost.o1.r_2().g2_2(settingsFile.ProjectFilePath);
+                IProjectInfo project = AppHost.ActionRunner.SolutionManager.FindAssociatedVisualGDBProject(settingsFile.ProjectFilePath);
                 if (project == null)
                 {
                     throw new Exception("Failed to locate the project object");
@@ -532,7 +532,7 @@ public partial class CodeSenseProfileProvider
 
         public string ProvideCodingAssistanceOnlyPCHFile(string sourceFile)
         {
-            IProjectInfo project = AppHost.o1.r_2().g2_2(this.settingsFile.ProjectFilePath);
+            IProjectInfo project = AppHost.ActionRunner.SolutionManager.FindAssociatedVisualGDBProject(this.settingsFile.ProjectFilePath);
             if (project == null)
             {
                 throw new Exception("Could not find " + this.settingsFile.ProjectFilePath);
@@ -552,7 +552,7 @@ public partial class CodeSenseProfileProvider
 
         public void EnableLightWeightReferenceAnalysis()
         {
-            IProjectInfo project = AppHost.o1.r_2().g2_2(this.settingsFile.ProjectFilePath);
+            IProjectInfo project = AppHost.ActionRunner.SolutionManager.FindAssociatedVisualGDBProject(this.settingsFile.ProjectFilePath);
             if (project == null)
             {
                 throw new Exception("Could not find " + this.settingsFile.ProjectFilePath);
