@@ -330,9 +330,9 @@ internal class VisualGdbLanguageService : LanguageService, IServiceHost, IVsImme
             if (index > 0 && index <= _Backend.ColorableItems.Length)
             {
                 var sourceItem = _Backend.ColorableItems[index - 1];
-                item = new ThemedColorableItem(sourceItem.DisplayName, sourceItem.Category, sourceItem.ForegroundRole, sourceItem.BackgroundRole,
+                item = new ThemedColorableItem(sourceItem.DisplayName, sourceItem.Category, (COLORINDEX)sourceItem.ForegroundRole, (COLORINDEX)sourceItem.BackgroundRole,
                     sourceItem.ForegroundColor, sourceItem.BackgroundColor,
-                    sourceItem.Style, sourceItem.Tooltip, sourceItem.Alias, _UIShell);
+                    (FONTFLAGS)sourceItem.Style, sourceItem.Tooltip, sourceItem.Alias, _UIShell);
                 return VSConstants.S_OK;
             }
             item = null;
@@ -548,7 +548,7 @@ internal class VisualGdbLanguageService : LanguageService, IServiceHost, IVsImme
     public override ParseRequest CreateParseRequest(Microsoft.VisualStudio.Package.Source source, int line, int col, TokenInfo info, string text, string stopToken, ParseReason reason, IVsTextView view)
     {
         // Throwing here cancels the request before the base class creates it.
-        if (_Backend.ShouldCancelParse(reason))
+        if (_Backend.ShouldCancelParse((Dravidor.LanguageServices.Interfaces.ParseReasonWrapper)reason))
             throw new OperationCanceledException();
 
         ParseRequest request = base.CreateParseRequest(source, line, col, info, text, stopToken, reason, view);
@@ -1122,7 +1122,7 @@ internal class VisualGdbLanguageService : LanguageService, IServiceHost, IVsImme
                     break;
                 case ParseSeverity.Warning:
                     category = TaskErrorCategory.Warning;
-                    markerType = MARKERTYPE.MARKER_WARNING;
+                    markerType = (MARKERTYPE)MARKERTYPE2.MARKER_WARNING;
                     break;
                 default:
                     category = TaskErrorCategory.Error;
