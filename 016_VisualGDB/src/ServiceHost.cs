@@ -309,7 +309,7 @@ internal class ServiceHost : ProjectWizardComponent, IDisposable
 
 	public void RunOnGuiThread(string message)
 	{
-		AppHost.BeginInvoke(() => ErrorReporter.ReportException(message));
+		AppHost.BeginInvoke(() => ErrorReporter.ShowError(message));
 	}
 
 	/// <summary>
