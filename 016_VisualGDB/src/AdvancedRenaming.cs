@@ -593,7 +593,7 @@ internal class RenamePreview : IVsPreviewChangesEngine, IVsTextMarkerClient
             m_Engine.ApplyReferenceEdit(m_OwningPath, m_Entry);
             // A toggle can change how the parent rows look, so the tree is asked to refresh both
             // parents and children.
-            return _VSTREESTATECHANGEREFRESH.TSCR_PARENTS_CHILDREN;
+            return _VSTREESTATECHANGEREFRESH.TSCR_PARENTSCHILDREN;
         }
     }
 

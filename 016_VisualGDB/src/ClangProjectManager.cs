@@ -410,7 +410,7 @@ internal class ClangProjectManager : IDisposable, IVsUpdateSolutionEvents, CppPr
 				ProjectWrapper bestMatch;
 				if (bestMatch_exact != null && bestMatch_secondary != null)
 				{
-					if (_AssistDatabase.Settings.Other.MultipleMatchMode == CppProjectEngine.Settings.CppLanguageServiceSettings.MultipleMatchMode.ExactFirst)
+					if (_AssistDatabase.Settings.Other.MultipleMatchMode == CppProjectEngine.Settings.CppLanguageServiceSettings.MultipleMatchMode.PreferClangCodingAssistance)
 						bestMatch = bestMatch_exact;
 					else
 						bestMatch = bestMatch_secondary;
