@@ -1,12 +1,10 @@
 namespace ZalmeZa.PortableCrashDumps.CrossPlatformDebuggerAPI.Breakpoints
 {
 	/// <summary>
-	/// How the timeline shows the timestamps of tracepoint events: as the raw ticks that the
-	/// target recorded, or as time, converted with the workspace's TicksPerSecond.
+	/// How the timeline shows the timestamps of tracepoint events (the comments tool window keeps
+	/// one; no caller names a format yet).
 	/// </summary>
 	public enum TracepointTimestampFormat
 	{
-		Ticks,
-		Seconds,
 	}
 }
