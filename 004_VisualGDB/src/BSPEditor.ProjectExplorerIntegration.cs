@@ -178,13 +178,13 @@ internal class BspProjectNode : FileItemBase, ITargetHolder<ProjectModel2.Projec
 
         private FrameworkKinds.BspData Extension => _Item._Group.Target?.State as FrameworkKinds.BspData;
 
-        public string ID => Extension?.Package?.BSP?.PackageID;
+        public string ID => Extension?.LoadedBsp?.BSP?.PackageID;
 
-        public string Name => Extension?.Package?.BSP?.PackageDescription;
+        public string Name => Extension?.LoadedBsp?.BSP?.PackageDescription;
 
-        public string Version => Extension?.Package?.BSP?.PackageVersion;
+        public string Version => Extension?.LoadedBsp?.BSP?.PackageVersion;
 
-        public string Location => Extension?.Package?.Directory;
+        public string Location => Extension?.LoadedBsp?.Directory;
 
         public string DeviceName => Extension?.DeviceName;
     }

@@ -198,7 +198,7 @@ internal class BspCMakeProject : CMakeProject
 					{
 						ext.BSPReference = new CMakeTargetReference(bspTarget);
 						if (bspTarget.State is FrameworkKinds.BspData bsp)
-							ext.Resolved = new ResolvedBSPParameters() { Device = bsp.j, Reference = bsp.c };
+							ext.Resolved = new ResolvedBSPParameters() { Device = bsp.DeviceName, Reference = bsp.Reference };
 					}
 					if (project.b != null)
 						ext.TestFWReference = new CMakeTargetReference(project.b);
@@ -326,7 +326,7 @@ internal class BspCMakeProject : CMakeProject
 						bsp.r = KeyNameExtensions.ComposeUnderscoredKey(CMakeCache, name, "COVERAGE_ENABLED") == "1";
 						// CMake lists are separated by ';'. A missing entry leaves the list null.
 						bsp.l = KeyNameExtensions.ComposeUnderscoredKey(CMakeCache, name, "TARGETS_EXCLUDED_FROM_COVERAGE")?.Split(new[] { ';' });
-						bsp.j = KeyNameExtensions.ComposeUnderscoredKey(CMakeCache, name, "MCU");
+						bsp.DeviceName = KeyNameExtensions.ComposeUnderscoredKey(CMakeCache, name, "MCU");
 
                         ((FrameworkKinds.BspFramework)bsp).BspTarget = g;
 						bsp.h = (dby?.m2?.j()).GetValueOrDefault();
@@ -339,7 +339,7 @@ internal class BspCMakeProject : CMakeProject
 							string projectProfile = KeyNameExtensions.ComposeUnderscoredKey(CMakeCache, name, "GENERATED_PROJECT_PROFILE");
 
 							bspCache.ResolveBspInfo(dby?.m2?.k1, id, bsp, managedFrom, projectProfile);
-					        bsp.c = id;
+					        bsp.Reference = id;
                         }
                         g.State = bsp;
                         break;
@@ -416,7 +416,7 @@ internal class BspCMakeProject : CMakeProject
 							if (ii8 != null && framework.FrameworkKey != null)
 							{
                                 if (framework.Type == EmbeddedFrameworkType.BSP)
-                                    framework.Definition = ii8.a?.BSP?.Frameworks?.FirstOrDefault(f => f.ClassID == framework.FrameworkKey || f.ID == framework.FrameworkKey);
+                                    framework.Definition = ii8.LoadedBsp?.BSP?.Frameworks?.FirstOrDefault(f => f.ClassID == framework.FrameworkKey || f.ID == framework.FrameworkKey);
                                 else if (framework.Type == EmbeddedFrameworkType.EFP)
                                     framework.Definition = AppHost.FrameworkCatalog.FindEmbeddedFramework(framework.FrameworkKey);
 							}
@@ -665,18 +665,18 @@ internal class BspCMakeProject : CMakeProject
             BspTranslator d2;
             if (!string.IsNullOrEmpty(e) && !string.IsNullOrEmpty(b))
             {
-                d2 = translators.GetOrInsert(d, key => new BspTranslator(AppHost.a1.g(d.ID), new FilePathInfo(e, System.IO.Path.GetDirectoryName(b)), d.Version));
+                d2 = translators.GetOrInsert(d, key => new BspTranslator(AppHost.TranslatorEngine.FindProvider(d.ID), new FilePathInfo(e, System.IO.Path.GetDirectoryName(b)), d.Version));
                 if (d2 == null) return;
-                c.lkw = d2;
-                c.g = d2.d(p);
-                c.a = c.g?.BSP;
+                c.Translator = d2;
+                c.LoadedMcu = d2.GetTranslatedMCU(p);
+                c.LoadedBsp = c.LoadedMcu?.BSP;
                 return;
             }
 			LoadedBSP loadedBsp = loadedBsps.GetOrInsert(d, key => AppHost.FrameworkCatalog.FindBsp(p, d.ID, d.Version));
 			if (loadedBsp == null)
 				return;
-			c.a = loadedBsp;
-			c.g = loadedBsp.FindMCUByID(c.j);
+			c.LoadedBsp = loadedBsp;
+			c.LoadedMcu = loadedBsp.FindMCUByID(c.DeviceName);
         }
 
 		/// <summary>

@@ -469,7 +469,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 
 			if (target.State is FrameworkKinds.BspData k)
 			{
-				if (string.IsNullOrEmpty(k.a.Directory))
+				if (string.IsNullOrEmpty(k.LoadedBsp.Directory))
 					throw new Exception("Invalid BSP directory");
 
 				// The suggested destination is a BSP folder next to the source directory (the
@@ -478,7 +478,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 				var dir = BSPCopyWindow.Run(Path.GetFullPath(project.ActiveSourceDocument.q + @"\..\BSP"));
 				Directory.CreateDirectory(dir);
 
-				var oper = new BspCopier(k.a.Directory, dir);
+				var oper = new BspCopier(k.LoadedBsp.Directory, dir);
 				AppHost.f1(oper.CopyFiles, "Copying BSP", "Copying BSP...", true, oper.CancelCopy);
 
 				PropertyExtensions.SetString(GetTargetProperties(target).f("bsp.explicit_path", true), NativePath.GetRelativePath2(project.ActiveSourceDocument.q, dir, false).Replace('\\', '/'));

@@ -54,6 +54,15 @@ internal static class FrameworkKinds
 	public class BspData : FrameworkData
 	{
 		public LoadedBSP LoadedBsp;
+		/// <summary>
+		/// The device of the BSP that the target's MCU entry names (or the device its vendor
+		/// configurator's project gives); null when the BSP has no such device.
+		/// </summary>
+		public LoadedBSP.LoadedMCU LoadedMcu;
+		/// <summary>
+		/// The BSP's ID and version from the target's ID and VERSION cache entries.
+		/// </summary>
+		public VisualGDB.Common_GUI.IDAndVersion Reference;
 		public BspTranslator Translator;
 		public bool IsStandalone;
 		public string DeviceName;
