@@ -321,11 +321,11 @@ internal class BspCMakeProject : CMakeProject
 							bsp = new FrameworkKinds.LibraryData()
 							{ duw = configurableProject, a = KeyNameExtensions.ComposeUnderscoredKey(CMakeCache, name, "CONFIGURATOR_ID"), c = KeyNameExtensions.ComposeUnderscoredKey(CMakeCache, name, "GENERATED_PROJECT_PROFILE") };
 						else
-							bsp = new FrameworkKinds.BspData() { m = KeyNameExtensions.ComposeUnderscoredKey(CMakeCache, name, "SOURCE"), d = KeyNameExtensions.ComposeUnderscoredKey(CMakeCache, name, "EXPLICIT_LOCATION") };
+							bsp = new FrameworkKinds.BspData() { Source = KeyNameExtensions.ComposeUnderscoredKey(CMakeCache, name, "SOURCE"), ExplicitLocation = KeyNameExtensions.ComposeUnderscoredKey(CMakeCache, name, "EXPLICIT_LOCATION") };
 
-						bsp.r = KeyNameExtensions.ComposeUnderscoredKey(CMakeCache, name, "COVERAGE_ENABLED") == "1";
+						bsp.CoverageEnabled = KeyNameExtensions.ComposeUnderscoredKey(CMakeCache, name, "COVERAGE_ENABLED") == "1";
 						// CMake lists are separated by ';'. A missing entry leaves the list null.
-						bsp.l = KeyNameExtensions.ComposeUnderscoredKey(CMakeCache, name, "TARGETS_EXCLUDED_FROM_COVERAGE")?.Split(new[] { ';' });
+						bsp.TargetsExcludedFromCoverage = KeyNameExtensions.ComposeUnderscoredKey(CMakeCache, name, "TARGETS_EXCLUDED_FROM_COVERAGE")?.Split(new[] { ';' });
 						bsp.DeviceName = KeyNameExtensions.ComposeUnderscoredKey(CMakeCache, name, "MCU");
 
                         ((FrameworkKinds.BspFramework)bsp).BspTarget = g;

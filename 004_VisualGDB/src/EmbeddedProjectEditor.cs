@@ -301,7 +301,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 				fws.Add(r);
 				r.Icon = ProjectReferenceIcon.TestFramework;
 				r.UsesSpecialSyntax = r.IsEditable = true;
-				r.PathHint = " (" + tf.d?.Name + ")";
+				r.PathHint = " (" + tf.Framework?.Name + ")";
 			}
 			else if(data is FrameworkKinds.BspData e)
 			{
@@ -312,7 +312,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 			}
 			else if(data is FrameworkKinds.FrameworkData f)
 			{
-				if (f.c != EmbeddedFrameworkType.StandaloneEFP)
+				if (f.Type != EmbeddedFrameworkType.StandaloneEFP)
 					continue;
 				r.Icon = ProjectReferenceIcon.StandAloneFramework;
 				r.PathHint = $" ({f.b})";
@@ -550,13 +550,13 @@ class EmbeddedProjectEditor : CMakeEditManager
 
 			LoadProfile(target, out VisualGDB.Backend.Subsystems.Project.EmbeddedProfile source, out BSPEngine.LoadedBSP.ConfiguredMCU mcu);
 			var f = target.State as FrameworkKinds.BspData;
-			if (string.IsNullOrEmpty(f?.m))
+			if (string.IsNullOrEmpty(f?.Source))
 				throw new Exception("Unknown stand-alone BSP directory");
 
 			var args = BSPExportWindow.Run(mcu, target, project.Targets.ArraySelect(r => r.Target), exportSessionHint);
 			exportSessionHint = args;
 
-			BspExporter.ExportBsp(source, mcu, f.m, args);
+			BspExporter.ExportBsp(source, mcu, f.Source, args);
 		}
 		catch (Exception ex) { Dialogs2.State(ex, true); }
 	}
@@ -992,11 +992,11 @@ class EmbeddedProjectEditor : CMakeEditManager
 			// Applies only to frameworks of a BSP whose flag r is set. Any file path counts as
 			// ignored. For a whole target, the result compares membership in l with the expected
 			// state. Errors yield false.
-			if (owner is ProjectModel2.ProjectTarget h && h.State is FrameworkKinds.BspFramework r && r.b?.State is FrameworkKinds.BspData fb && fb.r)
+			if (owner is ProjectModel2.ProjectTarget h && h.State is FrameworkKinds.BspFramework r && r.BspTarget?.State is FrameworkKinds.BspData fb && fb.CoverageEnabled)
 			{
 				if (path != null)
 					return true;
-				return (fb.l.EnsureNotNull().Contains(h.y.name)) == expected;
+				return (fb.TargetsExcludedFromCoverage.EnsureNotNull().Contains(h.y.name)) == expected;
 			}
 		}
 		catch { }
@@ -1005,9 +1005,9 @@ class EmbeddedProjectEditor : CMakeEditManager
 
 	public override void ApplyReferenceChange(IItemOwner owner, bool include, string path)
 	{
-		if (owner is ProjectModel2.ProjectTarget h && h.State is FrameworkKinds.BspFramework r && r.b?.State is FrameworkKinds.BspData fb && fb.r)
+		if (owner is ProjectModel2.ProjectTarget h && h.State is FrameworkKinds.BspFramework r && r.BspTarget?.State is FrameworkKinds.BspData fb && fb.CoverageEnabled)
 		{
-			var t = GetTargetProperties(r.b);
+			var t = GetTargetProperties(r.BspTarget);
 
 			VariableModel.IPropertyContainer prop;
 			string val;

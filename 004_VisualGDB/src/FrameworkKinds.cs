@@ -64,6 +64,21 @@ internal static class FrameworkKinds
 		/// </summary>
 		public VisualGDB.Common_GUI.IDAndVersion Reference;
 		public BspTranslator Translator;
+		/// <summary>
+		/// The folder of a stand-alone BSP (the target's SOURCE cache entry), which its export copies.
+		/// </summary>
+		public string Source;
+		/// <summary>
+		/// The folder that the project names for the BSP (EXPLICIT_LOCATION), as a copy put under
+		/// source control sets it.
+		/// </summary>
+		public string ExplicitLocation;
+		/// <summary>
+		/// Code coverage is built into the BSP's frameworks (COVERAGE_ENABLED), except for the
+		/// targets listed in TargetsExcludedFromCoverage (TARGETS_EXCLUDED_FROM_COVERAGE).
+		/// </summary>
+		public bool CoverageEnabled;
+		public string[] TargetsExcludedFromCoverage;
 		public bool IsStandalone;
 		public string DeviceName;
 
