@@ -8,7 +8,7 @@ internal class AndroidBuildSubsystem : NdkBuildSubsystemBase, IBuildSubsystemSup
     private VisualGDB.Backend.Subsystems.Build.AndroidBuildSubsystemSettings mSettings;
     private readonly AndroidBuildContext GradleProject;
     private readonly string ANTDirectory;
-    public AndroidBuildSubsystem(PathSegments a_project, VisualGDB.Backend.Subsystems.Build.AndroidBuildSubsystemSettings settings, AndroidBuildContext a_build) : base(a_project, settings, a_build.GetNativeBuildSettings(a_project.Expander))
+    public AndroidBuildSubsystem(PathSegments a_project, VisualGDB.Backend.Subsystems.Build.AndroidBuildSubsystemSettings settings, AndroidBuildContext a_build) : base(a_project, settings, a_build.GetNativeBuildSettings(a_project.BuildEnv))
     {
         this.mSettings = settings;
         this.ANTDirectory = a_project.ProjectDirectory;
@@ -29,7 +29,7 @@ internal class AndroidBuildSubsystem : NdkBuildSubsystemBase, IBuildSubsystemSup
         // A stand-alone application has no Java part, so for it the manifest, Ant, signing and
         // aligning steps are all skipped.
         bool bIsStandalone = this.GradleProject.FindStandaloneApplication(Project) != null;
-        if (this.mSettings.CustomActions.PreBuildAction != null && !Project.RunAction(this.mSettings.CustomActions.PreBuildAction, BuildMessages2.Default, (VisualGDBExtensibility.CommandFlags)0, true))
+        if (this.mSettings.CustomActions.PreBuildAction != null && !Project.RunCommandAndWait(this.mSettings.CustomActions.PreBuildAction, BuildMessages2.Normal, (VisualGDBExtensibility.CommandFlags)0, true))
         {
             return false;
         }
@@ -43,7 +43,7 @@ internal class AndroidBuildSubsystem : NdkBuildSubsystemBase, IBuildSubsystemSup
         {
             return false;
         }
-        if (this.mSettings.CustomActions.PostNDKAction != null && !Project.RunAction(this.mSettings.CustomActions.PostNDKAction, BuildMessages2.Default, (VisualGDBExtensibility.CommandFlags)0, true))
+        if (this.mSettings.CustomActions.PostNDKAction != null && !Project.RunCommandAndWait(this.mSettings.CustomActions.PostNDKAction, BuildMessages2.Normal, (VisualGDBExtensibility.CommandFlags)0, true))
         {
             return false;
         }
@@ -110,7 +110,7 @@ internal class AndroidBuildSubsystem : NdkBuildSubsystemBase, IBuildSubsystemSup
                 Project.ReportLine("Skipping signing and aligning the app as a keystore is not specified. This should be done manually before deploying the app.", ZalmeZa.Building.OutputLineType.Warning);
             }
         }
-        if (this.mSettings.CustomActions.PostBuildAction != null && !Project.RunAction(this.mSettings.CustomActions.PostBuildAction, BuildMessages2.Default, (VisualGDBExtensibility.CommandFlags)0, true))
+        if (this.mSettings.CustomActions.PostBuildAction != null && !Project.RunCommandAndWait(this.mSettings.CustomActions.PostBuildAction, BuildMessages2.Normal, (VisualGDBExtensibility.CommandFlags)0, true))
         {
             return false;
         }
@@ -156,7 +156,7 @@ internal class AndroidBuildSubsystem : NdkBuildSubsystemBase, IBuildSubsystemSup
                 return false;
             }
         }
-        if (this.mSettings.CustomActions.PostCleanAction != null && !Project.RunAction(this.mSettings.CustomActions.PostCleanAction, BuildMessages2.Default, (VisualGDBExtensibility.CommandFlags)0, true))
+        if (this.mSettings.CustomActions.PostCleanAction != null && !Project.RunCommandAndWait(this.mSettings.CustomActions.PostCleanAction, BuildMessages2.Normal, (VisualGDBExtensibility.CommandFlags)0, true))
         {
             return false;
         }
@@ -188,7 +188,7 @@ internal class AndroidBuildSubsystem : NdkBuildSubsystemBase, IBuildSubsystemSup
         {
             a_project.ReportLine("Cannot find " + updateAction.Command, ZalmeZa.Building.OutputLineType.Info);
         }
-        if (a_project.RunAction(updateAction, BuildMessages2.Default, (VisualGDBExtensibility.CommandFlags)0, true) && System.IO.File.Exists(buildXml) && System.IO.File.Exists(ANTLocalSettings))
+        if (a_project.RunCommandAndWait(updateAction, BuildMessages2.Normal, (VisualGDBExtensibility.CommandFlags)0, true) && System.IO.File.Exists(buildXml) && System.IO.File.Exists(ANTLocalSettings))
         {
             return true;
         }
@@ -239,7 +239,7 @@ internal class AndroidBuildSubsystem : NdkBuildSubsystemBase, IBuildSubsystemSup
         // rebuild.
         a_project.ReportLine("Default build failed. Trying to force target to " + apiLevel + " . Please rebuild the project.", ZalmeZa.Building.OutputLineType.Error);
         updateAction.AppendArguments("--target " + apiLevel);
-        return a_project.RunAction(updateAction, BuildMessages2.Default, (VisualGDBExtensibility.CommandFlags)0, true);
+        return a_project.RunCommandAndWait(updateAction, BuildMessages2.Normal, (VisualGDBExtensibility.CommandFlags)0, true);
     }
     /// <summary>
     /// Runs a single Ant target from the project directory. JAVA_HOME, ANT_HOME and
@@ -258,13 +258,13 @@ internal class AndroidBuildSubsystem : NdkBuildSubsystemBase, IBuildSubsystemSup
         // Extra arguments are expanded for variables and appended after the target name.
         if (!string.IsNullOrEmpty(this.mSettings.AdditionalANTArguments))
         {
-            antAction.AppendArguments(Project.Expander.ExpandVariables(this.mSettings.AdditionalANTArguments));
+            antAction.AppendArguments(Project.BuildEnv.ExpandVariables(this.mSettings.AdditionalANTArguments));
         }
         if (!System.IO.File.Exists(antAction.Command))
         {
             Project.ReportLine("Cannot find " + antAction.Command, ZalmeZa.Building.OutputLineType.Error);
         }
-        return Project.RunAction(antAction, BuildMessages2.Default, (VisualGDBExtensibility.CommandFlags)0, true);
+        return Project.RunCommandAndWait(antAction, BuildMessages2.Normal, (VisualGDBExtensibility.CommandFlags)0, true);
     }
     private bool DeleteAdditionalDirectories()
     {
@@ -275,7 +275,7 @@ internal class AndroidBuildSubsystem : NdkBuildSubsystemBase, IBuildSubsystemSup
         // The setting is a list separated by ';', and each entry is relative to the project
         // directory. Empty entries and entries containing ".." are skipped, so deletion stays
         // inside the project tree.
-        foreach (string filePath in Project.Expander.ExpandVariables(this.mSettings.AdditionalDirectoriesToDeleteOnClean).Split(new char[]
+        foreach (string filePath in Project.BuildEnv.ExpandVariables(this.mSettings.AdditionalDirectoriesToDeleteOnClean).Split(new char[]
         {
             ';'
         }))
@@ -381,7 +381,7 @@ internal class AndroidBuildSubsystem : NdkBuildSubsystemBase, IBuildSubsystemSup
         {
             return true;
         }
-        string keystorePath = Project.Expander.ExpandVariables(this.mSettings.KeystorePath);
+        string keystorePath = Project.BuildEnv.ExpandVariables(this.mSettings.KeystorePath);
         Project.ReportLine("Signing app with keystore at " + keystorePath + ".", ZalmeZa.Building.OutputLineType.Info);
         if (!System.IO.File.Exists(keystorePath))
         {
@@ -459,7 +459,7 @@ internal class AndroidBuildSubsystem : NdkBuildSubsystemBase, IBuildSubsystemSup
         }
         // The jarsigner result is ignored, so signing always reports success once it reaches this
         // point.
-        Project.RunAction(signer, BuildMessages2.Default, (VisualGDBExtensibility.CommandFlags)0, true);
+        Project.RunCommandAndWait(signer, BuildMessages2.Normal, (VisualGDBExtensibility.CommandFlags)0, true);
         return true;
     }
     private bool AlignApp()
@@ -482,7 +482,7 @@ internal class AndroidBuildSubsystem : NdkBuildSubsystemBase, IBuildSubsystemSup
         // Aligns on 4-byte boundaries. -f overwrites an existing "-release" package. When verbose
         // logging is off, {2} is empty and leaves an extra space.
         aligner.Arguments = string.Format("-f {2} 4 {0} {1}", QuoteArgument(this.GetApkPath(ApkKind.ReleaseUnsigned)), QuoteArgument(this.GetApkPath(ApkKind.Release)), (Diagnostics4.VerboseLogging) ? "-v" : "");
-        return Project.RunAction(aligner, BuildMessages2.Default, (VisualGDBExtensibility.CommandFlags)0, true);
+        return Project.RunCommandAndWait(aligner, BuildMessages2.Normal, (VisualGDBExtensibility.CommandFlags)0, true);
     }
     public void Dispose()
     {

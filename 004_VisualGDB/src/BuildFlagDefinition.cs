@@ -24,6 +24,12 @@ internal class BuildFlagDefinition
 	/// </summary>
 	public PropertyList Properties;
 
+	/// <summary>
+	/// The same flags as the MSBuild properties that set them (MSBuildSubsystem.AddBuildFlags); null
+	/// when they have no MSBuild equivalent.
+	/// </summary>
+	public MSBuildSettings.PropertyUpdate[] SolutionSpecificFlags;
+
 	public class PropertyList
 	{
 		public PropertyAssignment[] Items;

@@ -60,7 +60,7 @@ class MSBuildSubsystem : ProjectSubsystemBase, BuildSettingsProvider, IBuildSett
 		{
 			var activeConfiguration = config.Target.ActiveConfiguration;
 			// The explicitly requested configuration wins over the active one.
-			var vc = config.Target.Project.Configurations.FirstOrDefault(z => z.NameIncludingPlatform == (config.Configuration ?? activeConfiguration));
+			var vc = config.Target.VCProject.Configurations.FirstOrDefault(z => z.NameIncludingPlatform == (config.Configuration ?? activeConfiguration));
 			if (vc == null)
 				return null;
 			var ld = vc.GetCustomPropertyValue("Ld", "LinkerScript", false);
@@ -76,21 +76,21 @@ class MSBuildSubsystem : ProjectSubsystemBase, BuildSettingsProvider, IBuildSett
 	{
 		var settings = SettingsCaster.Cast<MSBuildSettings>(settingsObject);
 		var activeConfiguration = manager.Target.ActiveConfiguration;
-		var config = manager.Target.Project.Configurations.FirstOrDefault(z => z.NameIncludingPlatform == (manager.Configuration ?? activeConfiguration));
+		var config = manager.Target.VCProject.Configurations.FirstOrDefault(z => z.NameIncludingPlatform == (manager.Configuration ?? activeConfiguration));
 		if (config == null)
 			throw new Exception("Failed to obtain a project configuration object for " + manager.Target.ProjectFilePath);
 
 		if (settings.Manager != null)
 		{
-			ApplyConfigurationSettings(manager.Target, config, settings.Manager, manager.Context.CommandRunner, ((PathSegments)manager.Context).ActiveRemoteHost, manager.Context.BuildEnvironment);
+			ApplyConfigurationSettings(manager.Target, config, settings.Manager, manager.Context.GetCommandRunner(((PathSegments)manager.Context).BuildHost, false), ((PathSegments)manager.Context).BuildHost, manager.Context.BuildEnv);
 			// Only for this license type are the toolchain settings also copied to every other
 			// configuration with the same platform.
 			if (manager.Context.License is LicenseDataBlock)
 			{
-				foreach (var otherConfig in manager.Target.Project.Configurations)
+				foreach (var otherConfig in manager.Target.VCProject.Configurations)
 				{
 					if (otherConfig.PlatformName == config.PlatformName && otherConfig.Name != config.Name)
-						ApplyConfigurationSettings(manager.Target, otherConfig, settings.Manager, manager.Context.CommandRunner, ((PathSegments)manager.Context).ActiveRemoteHost, manager.Context.BuildEnvironment);
+						ApplyConfigurationSettings(manager.Target, otherConfig, settings.Manager, manager.Context.GetCommandRunner(((PathSegments)manager.Context).BuildHost, false), ((PathSegments)manager.Context).BuildHost, manager.Context.BuildEnv);
 				}
 			}
 		}
@@ -131,10 +131,10 @@ class MSBuildSubsystem : ProjectSubsystemBase, BuildSettingsProvider, IBuildSett
 			}
 		}
 
-		if (((CustomBuildSettings)settings).TestFramework != null)
+		if (((CustomBuildSettings)settings).BuildInfo != null)
 		{
-			manager.SetTestFramework(((CustomBuildSettings)settings).TestFramework);
-			WriteTestFrameworkFiles(ProjectContext.TestFramework, manager.Target.ProjectFilePath, config, ProjectContext.BuildHost, ((ProjectContext4)ProjectContext).TestSettings?.TestFrameworkSubdirectory);
+			manager.SetBuildInfo(((CustomBuildSettings)settings).BuildInfo);
+			WriteTestFrameworkFiles(ProjectContext.TestFramework, manager.Target.ProjectFilePath, config, ProjectContext.BuildHost, ((ProjectContext4)ProjectContext).ProjectSettings?.TestFrameworkSubdirectory);
 		}
 
 		if (settings.DefaultRemoteHostSettings != null)
@@ -284,7 +284,7 @@ class MSBuildSubsystem : ProjectSubsystemBase, BuildSettingsProvider, IBuildSett
 	{
 		var result = new MSBuildSettingsTemplate();
 		var activeConfiguration = dataset.Target.ActiveConfiguration;
-		var vcp = dataset.Target.Project;
+		var vcp = dataset.Target.VCProject;
 		var cfg = vcp.Configurations.FirstOrDefault(i => i.NameIncludingPlatform == activeConfiguration);
 		if (cfg == null)
 			throw new Exception("Failed to get the active configuration object");
@@ -333,7 +333,7 @@ class MSBuildSubsystem : ProjectSubsystemBase, BuildSettingsProvider, IBuildSett
 				result.Rules = rules.ToArray();
 		}
 
-		result.Flags = ProjectValidator.Normalize(ReadToolFlags(cfg));
+		result.Flags = ProjectValidator.NormalizePaths(ReadToolFlags(cfg));
 
 		return result;
 	}
@@ -466,8 +466,8 @@ class MSBuildSubsystem : ProjectSubsystemBase, BuildSettingsProvider, IBuildSett
 		// Runs through AppHost.Invoke, so configuration access happens on the host's thread.
 		return AppHost.Invoke(() =>
 		{
-			var configurationId = vcp.ConfigurationId;
-			var descriptor = vcp.Descriptors.FirstOrDefault(d => ConfigurationIdentifier.Matches(d.Config, configurationId));
+			var configurationId = ConfigurationIdentifier.Parse(vcp.ActiveConfiguration);
+			var descriptor = vcp.Configurations.FirstOrDefault(d => ConfigurationIdentifier.Matches(d.Config, configurationId));
 			var cfg = descriptor?.Configuration;
 			if (cfg == null)
 				throw new Exception("Failed to obtain active configuration");
@@ -563,7 +563,7 @@ class MSBuildSubsystem : ProjectSubsystemBase, BuildSettingsProvider, IBuildSett
 				// The compiler is Clang when the GCC tool path ends in clang or clang++; a missing
 				// path counts as GCC.
 				bool isClang = compilerPath != null && (compilerPath.EndsWith("clang") || compilerPath.EndsWith("clang++"));
-				string prefix = toolchainInfo.GetCompilerInfo().Prefix;
+				string prefix = toolchainInfo.GetDetectedPrefix().Prefix;
 				config.SetCustomPropertyValue("RemoteBuild", "GNUToolchainPrefix", prefix ?? "");
 				config.SetCustomPropertyValue("RemoteBuild", "GNUCompilerType", isClang ? "Clang" : "GCC");
 				if (_useNinja)
