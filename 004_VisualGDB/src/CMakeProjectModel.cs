@@ -493,7 +493,7 @@ internal abstract class CMakeProjectModel : IProjectContext, IResolverContext
 	/// Holds back the project's reaction to changes of the given files (the project's own edits:
 	/// files it creates, renames or deletes) until the result is disposed.
 	/// </summary>
-	public IDisposable SuppressChangeNotifications(Priority3 priority, string[] paths)
+	public virtual IDisposable SuppressChangeNotifications(Priority3 priority, string[] paths)
 	{
 		string[] fullPaths = paths.EnsureNotNull().Select(p => Path.GetFullPath(p)).ToArray();
 		lock (m_SuppressedPaths)
@@ -515,7 +515,7 @@ internal abstract class CMakeProjectModel : IProjectContext, IResolverContext
 	/// A file of the project that its tree node is about to rename on disk: both names are held
 	/// back from change notifications until the returned handle is disposed.
 	/// </summary>
-	public IDisposable RenameLocalFile(string oldPath, string newPath) => SuppressChangeNotifications(Priority3.Medium, new[] { oldPath, newPath });
+	public virtual IDisposable RenameLocalFile(string oldPath, string newPath) => SuppressChangeNotifications(Priority3.Medium, new[] { oldPath, newPath });
 
 	/// <summary>
 	/// Files of the project that are about to be deleted (see RenameLocalFile).

@@ -157,6 +157,18 @@ class WicedProject : BuildSystemBase
 
     protected override string QueryingStatusText => "Querying WICED code model...";
 
+    /// <summary>
+    /// The directory of the project file, where the WICED project's sources are.
+    /// </summary>
+    public override BrowseSettings ProjectLocation
+    {
+        get
+        {
+            string dir = Path.GetDirectoryName(ProjectFilePath);
+            return new BrowseSettings(dir, dir, false);
+        }
+    }
+
     public WicedProject(ExternalProjectImages images, VisualGDBProjectSettings2 settings) : base(images, settings)
     {
         projectSettings = ProjectSettings.Project as WICEDProjectSubsystemSettings;
@@ -373,14 +385,15 @@ class WicedProject : BuildSystemBase
     }
 
     /// <summary>
-    /// No extra environment or build scope is created for these projects, so callers get null.
+    /// These projects hold back no change notifications of their files (for edits or renames), so
+    /// callers get null.
     /// </summary>
-    public override IDisposable CreateEnvironment(Priority3 priority, params string[] arguments)
+    public override IDisposable SuppressChangeNotifications(Priority3 priority, params string[] arguments)
     {
         return null;
     }
 
-    public override IDisposable CreateBuildScope(string arguments, string workingDir)
+    public override IDisposable RenameLocalFile(string arguments, string workingDir)
     {
         return null;
     }
@@ -455,14 +468,14 @@ class WicedProject : BuildSystemBase
             name = isDebug ? "Debug" : "Release";
         }
 
-        public string Name => name;
-        public string Platform => rawConfiguration.PlatformName;
+        public string ImplicitConfigurationName => name;
+        public string ImplicitPlatformName => rawConfiguration.PlatformName;
 
         /// <summary>
         /// Debug is decided from the name alone, so only the "Debug" configuration made above
         /// counts as a debug build.
         /// </summary>
-        public bool? IsDebug => Name?.ToLower()?.Contains("debug") ?? false;
+        public bool? IsDebug => ImplicitConfigurationName?.ToLower()?.Contains("debug") ?? false;
     }
 
     public class WicedFileClassifier : BuildSystemBase.FileClassifier
