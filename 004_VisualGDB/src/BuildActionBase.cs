@@ -6,6 +6,11 @@ internal abstract class BuildActionBase
 {
 	protected readonly PathSegments currentEnvironment;
 
+	/// <summary>
+	/// The project context that the action runs in (the launch sessions read it under this name).
+	/// </summary>
+	protected PathSegments Context => currentEnvironment;
+
 	protected BuildActionBase(PathSegments context)
 	{
 		currentEnvironment = context;
