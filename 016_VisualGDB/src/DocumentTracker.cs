@@ -627,7 +627,7 @@ public class DocumentTracker : DocumentSourceBase, IDisposable
 		public void ApplyEdit(TextChange change)
 		{
 			string text = change.NewText ?? "";
-			if (change.LineEndings == LineEndingMode.Normalize)
+			if (change.LineEndings == TextChange.LineEndingMode.Normalize)
 			{
 				string lineEnding = null;
 				try
