@@ -43,20 +43,20 @@ static partial class NrfConnectSdk
     /// </summary>
     static SdkState GetInstallationState(SdkLocation descriptor, String version)
     {
-        if (!descriptor.k || !Directory.Exists(descriptor.j))
+        if (!descriptor.IsValid || !Directory.Exists(descriptor.Path))
             return SdkState.None;
         var state = SdkState.None;
 
-        if (Directory.Exists(descriptor.d))
+        if (Directory.Exists(descriptor.PythonEnvironmentDirectory))
         {
-            var environment = PythonLocator.Instance.FindEnvironment(new PythonClientSubsystem.afq(version));
+            var environment = PythonLocator.Instance.FindEnvironment(new NrfConnectPythonClient(version));
             // The environment must initialize against the checkout; if no environment exists or
             // initializing yields null, the checkout is not counted as present.
-            if (environment?.Initialize(descriptor.d, descriptor.g, PythonEnvironment.InitializeMode.None) != null)
+            if (environment?.Initialize(descriptor.PythonEnvironmentDirectory, descriptor.RequirementsManifest, PythonEnvironment.InitializeMode.None) != null)
                 state |= SdkState.CheckoutPresent;
         }
 
-        var verPath = Path.Combine(descriptor.j, ProductVersionsListFile);
+        var verPath = Path.Combine(descriptor.Path, ProductVersionsListFile);
         if (File.Exists(verPath) && File.ReadAllText(verPath) == version)
             state |= SdkState.VersionMatches;
         return state;
@@ -64,7 +64,7 @@ static partial class NrfConnectSdk
 
     public static string GetSdkSummary(bool force)
     {
-        return PackageInstaller.AuxiliaryPackages.GPerf.c(force, false, PathMode.a);
+        return PackageInstaller.AuxiliaryPackages.GPerf.Resolve(force, false, PackageInstaller.PathMode.Executable);
     }
 
     /// <summary>
@@ -125,37 +125,37 @@ static partial class NrfConnectSdk
             if (mode != InstallMode.Reinstall)
                 return default(SdkLocation);
 
-            var handler = PythonLocator.Instance.EnsurePython(new PythonClientSubsystem.afq(desiredVersion)).Initialize(dst.d, dst.f, PythonEnvironment.InitializeMode.Skip);
+            var handler = PythonLocator.Instance.EnsurePython(new NrfConnectPythonClient(desiredVersion)).Initialize(dst.PythonEnvironmentDirectory, dst.InitialManifest, PythonEnvironment.InitializeMode.Skip);
             var steps = new List<ActionStep>();
 
-            steps.AddRange(handler.b());
+            steps.AddRange(handler.GetRepairAction());
 
             // The marker lets a retried install skip west init, which would fail on an already
             // initialized folder, while the update step still runs every time.
-            string westInitCompleted = Path.Combine(dst.j, "WestInitCompleted.txt");
+            string westInitCompleted = Path.Combine(dst.Path, "WestInitCompleted.txt");
             if (!File.Exists(westInitCompleted))
             {
                 // Quotes are stripped from the version so it cannot end the quoted --mr argument
                 // early.
-                var init = handler.o("west", "init -m " + RepositoryUrl + " --mr \"" + desiredVersion.Replace("\"", "") + "\"", dst.j, null);
+                var init = handler.ScriptCommand("west", "init -m " + RepositoryUrl + " --mr \"" + desiredVersion.Replace("\"", "") + "\"", dst.Path, null);
                 steps.Add(new ActionStep("Initializing west repository", init)
                 {
-                    a = progress => File.WriteAllText(westInitCompleted, "done")
+                    OnCompleted = progress => File.WriteAllText(westInitCompleted, "done")
                 });
             }
-            var update = handler.o("west", "update", dst.j, null);
+            var update = handler.ScriptCommand("west", "update", dst.Path, null);
             steps.Add(new ActionStep("Checking out files", update)
             {
-                a = progress => GetSdkSummary(true)
+                OnCompleted = progress => GetSdkSummary(true)
             });
 
-            var manifest = dst.g;
-            steps.AddRange(handler.e(manifest));
-            ProgramRunner.InstallPackages(steps, "Cloning the NRFConnect SDK", "Failed to clone the NRFConnect SDK", true, GitPathLocator.b, null);
+            var manifest = dst.RequirementsManifest;
+            steps.AddRange(handler.GetRequirementActions(manifest));
+            ProgramRunner.InstallPackages(steps, "Cloning the NRFConnect SDK", "Failed to clone the NRFConnect SDK", true, GitPathLocator.ReportError, null);
             // The version file is written last, so a failed clone leaves no record and the SDK is
             // never reported Complete.
-            handler.g(manifest);
-            File.WriteAllText(Path.Combine(dst.j, ProductVersionsListFile), desiredVersion);
+            handler.SaveCacheAfterInitialization(manifest);
+            File.WriteAllText(Path.Combine(dst.Path, ProductVersionsListFile), desiredVersion);
 
             return dst;
         }
@@ -163,10 +163,17 @@ static partial class NrfConnectSdk
 
     private partial class MissingPythonPrompt : RepairPromptBase
     {
-        private readonly PythonClientSubsystem.afq toolchain;
+        private readonly NrfConnectPythonClient toolchain;
         private readonly ProjectRepairPrompt prompt;
 
-        public MissingPythonPrompt(PythonClientSubsystem.afq toolchain)
+        /// <summary>
+        /// The key of the missing-Python report: the same for every load, so that it stands once.
+        /// </summary>
+        public struct PromptKind
+        {
+        }
+
+        public MissingPythonPrompt(NrfConnectPythonClient toolchain)
         {
             prompt = new ProjectRepairPrompt.Alternative(ProjectRepairPromptIcon.Package,
                 "The this computer is missing a Python installation required to build this project.", "Install", "Ignore");
@@ -188,7 +195,7 @@ static partial class NrfConnectSdk
                 return;
 
             PythonLocator.Instance.DownloadPython(toolchain);
-            context.SetResult(PromptResult.a);
+            context.SetResult(PromptResult.Retry);
         }
         #endregion ProjectRepairPrompt
     }
@@ -221,7 +228,7 @@ static partial class NrfConnectSdk
                 return;
 
             NrfConnectSdk.GetOrInstallSdk(version, testingPackage, InstallMode.Reinstall);
-            context.SetResult(PromptResult.a);
+            context.SetResult(PromptResult.Retry);
         }
         #endregion ProjectRepairPrompt
 
@@ -242,13 +249,13 @@ static partial class NrfConnectSdk
                 return CheckOutcome.Skipped;
 
             VisualGDB.Backend.Subsystems.Build.CMake.CMakeBuildSubsystemSettings.NRFConnectSettings settings =
-(((ProjectContext4)context.c_4).Configuration.Build as VisualGDB.Backend.Subsystems.Build.CMake.CMakeBuildSubsystemSettings)?.ProjectModeSettings.EffectiveExtension as VisualGDB.Backend.Subsystems.Build.CMake.CMakeBuildSubsystemSettings.NRFConnectSettings;
+(((ProjectContext4)context.Project).Configuration.Build as VisualGDB.Backend.Subsystems.Build.CMake.CMakeBuildSubsystemSettings)?.ProjectModeSettings.EffectiveExtension as VisualGDB.Backend.Subsystems.Build.CMake.CMakeBuildSubsystemSettings.NRFConnectSettings;
 
             // settings can be null here if the project is not in NRFConnect mode, and this
             // dereference would then throw; the null-conditional below does not guard this line.
             string originalVersion = settings.SDKVersion;
 
-            if (context.c_4.m2?.e1 is kx2.bkl)
+            if (context.Project.Toolchain?.Identity is kx2.bkl)
             {
                 if (originalVersion != null)
                 {
@@ -260,7 +267,7 @@ static partial class NrfConnectSdk
                     }
                     catch (Exception)
                     {
-                        context.Bind(new MissingSdkPrompt.SdkVersionArgs() { Version = originalVersion }, MessageKind.i, new MissingSdkPrompt(originalVersion, true), MessageOptions.c);
+                        context.Bind(new MissingSdkPrompt.SdkVersionArgs() { Version = originalVersion }, MessageKind.Warning, new MissingSdkPrompt(originalVersion, true), MessageOptions.Default);
                     }
                 }
             }
@@ -268,10 +275,10 @@ static partial class NrfConnectSdk
             {
                 // A missing Python environment is reported separately, so both the Python and the
                 // SDK prompt can appear at once.
-                var defaultToolchain = new PythonClientSubsystem.afq(settings?.SDKVersion);
+                var defaultToolchain = new NrfConnectPythonClient(settings?.SDKVersion);
 
                 if (PythonLocator.Instance.FindEnvironment(defaultToolchain) == null)
-                    context.Bind(default(MissingPythonPrompt.a), MessageKind.i, new MissingPythonPrompt(defaultToolchain), MessageOptions.c);
+                    context.Bind(default(MissingPythonPrompt.PromptKind), MessageKind.Warning, new MissingPythonPrompt(defaultToolchain), MessageOptions.Default);
 
                 if (originalVersion != null)
                 {
@@ -280,7 +287,7 @@ static partial class NrfConnectSdk
                     if (GetInstallationState(GetSourceDescriptor(originalVersion), originalVersion) != SdkState.Complete)
                     {
                         context.Bind(new MissingSdkPrompt.SdkVersionArgs()
-                        { Version = originalVersion }, MessageKind.i, new MissingSdkPrompt(originalVersion, false), MessageOptions.c);
+                        { Version = originalVersion }, MessageKind.Warning, new MissingSdkPrompt(originalVersion, false), MessageOptions.Default);
                     }
                 }
             }

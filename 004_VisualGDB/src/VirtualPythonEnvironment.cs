@@ -54,6 +54,16 @@ class VirtualPythonEnvironment : PythonEnvironment
 	}
 
 	/// <summary>
+	/// The steps that install every requirement file of the given manifest into the environment;
+	/// a file that is still missing when its step comes is skipped, so the steps can be made before
+	/// a checkout brings the files.
+	/// </summary>
+	public ActionStep[] GetRequirementActions(DependencyManifest manifest)
+	{
+		return manifest.FilePaths.Select(f => new ActionStep("Installing " + Path.GetFileName(f), PipInstallCommand(f)) { IsAlreadyDone = progress => !File.Exists(f) }).ToArray();
+	}
+
+	/// <summary>
 	/// Records that the environment now matches the manifest (the one it was made for when null).
 	/// </summary>
 	public void SaveCacheAfterInitialization(DependencyManifest manifest)
