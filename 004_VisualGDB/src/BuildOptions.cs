@@ -9,4 +9,9 @@ public interface BuildOptions
 	/// Shows the status of the running work (a text and its progress).
 	/// </summary>
 	void ReportStatus(StatusReport status);
+
+	/// <summary>
+	/// Set once the work is no longer wanted; the work checks it and stops.
+	/// </summary>
+	bool CancellationToken { get; }
 }

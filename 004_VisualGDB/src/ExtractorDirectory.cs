@@ -10,4 +10,15 @@ public class ExtractorDirectory
 	{
 		Path = path;
 	}
+
+	/// <summary>
+	/// Starts the command line with this directory first on its PATH.
+	/// </summary>
+	public RunningProcess Start(LaunchSpec spec, ProcessOptions options)
+	{
+		var process = ExtractorRunner.CreateProcess(this, spec, out _);
+		var result = new RunningProcess(process, options);
+		process.Start();
+		return result;
+	}
 }

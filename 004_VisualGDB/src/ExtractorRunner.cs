@@ -15,13 +15,8 @@ public static class ExtractorRunner
 	/// </summary>
 	public static int Run(ExtractorDirectory directory, LaunchSpec spec, ProgressContext progress, Action<string> lineHandler, bool ignoreExitCode, Action started)
 	{
-		SplitCommandLine(spec.CommandText, out string executable, out string arguments);
-		var env = spec.Environment?.Clone() ?? new ModifiedEnvirionment();
-		if (!string.IsNullOrEmpty(directory?.Path))
-			env.Records.Insert(0, new ModifiedEnvirionment.Record("PATH", directory.Path + System.IO.Path.PathSeparator + "%PATH%"));
-
 		progress?.Log("> " + spec.CommandText);
-		using (var process = new RunOptions(executable, arguments, spec.WorkingDirectory, env, null, null, RunOptions.OutputFraming.Lines, null, null))
+		using (var process = CreateProcess(directory, spec, out string executable))
 		{
 			process.LineReceived += (state, line) =>
 			{
@@ -36,6 +31,38 @@ public static class ExtractorRunner
 				throw new Exception(executable + " exited with code " + exitCode);
 			return exitCode;
 		}
+	}
+
+	/// <summary>
+	/// Runs the command like Run, turning each output line into a progress update that is shown as
+	/// the status of the task.
+	/// </summary>
+	public static int RunWhileHandlingNotifications(ExtractorDirectory directory, LaunchSpec spec, ProgressContext progress, Func<string, MeldeTia.Tasks.ProgressUpdate> lineParser, bool ignoreExitCode, Action started)
+	{
+		return Run(directory, spec, progress, line =>
+		{
+			var update = lineParser(line);
+			if (update.Text != null || update.Progress != null)
+				progress?.TaskInstance?.SetStatus(new StatusReport(update.Text, update.Progress ?? -1));
+		}, ignoreExitCode, started);
+	}
+
+	/// <summary>
+	/// Hands each output line of a process started with ProcessOptions.CaptureOutput to the handler
+	/// on the calling thread, until the process has ended.
+	/// </summary>
+	public static void ObserveOutputLinesWhileHandlingNotifications(RunningProcess process, Action<SwitchState, string> handler)
+	{
+		process.DeliverLines(handler);
+	}
+
+	internal static RunOptions CreateProcess(ExtractorDirectory directory, LaunchSpec spec, out string executable)
+	{
+		SplitCommandLine(spec.CommandText, out executable, out string arguments);
+		var env = spec.Environment?.Clone() ?? new ModifiedEnvirionment();
+		if (!string.IsNullOrEmpty(directory?.Path))
+			env.Records.Insert(0, new ModifiedEnvirionment.Record("PATH", directory.Path + System.IO.Path.PathSeparator + "%PATH%"));
+		return new RunOptions(executable, arguments, spec.WorkingDirectory, env, null, null, RunOptions.OutputFraming.Lines, null, null);
 	}
 
 	/// <summary>

@@ -82,15 +82,15 @@ static partial class NrfConnectSdk
             var manager = AppHost.FrameworkCatalog.NrfTools;
             try
             {
-                return new SdkLocation(manager.u(desiredVersion));
+                return new SdkLocation(manager.GetSdkDirectory(desiredVersion));
             }
             catch (Exception)
             {
                 // For packaged SDKs the first lookup failure is retried once, after the reinstall
                 // call in Reinstall mode; a second failure propagates to the caller.
                 if (mode == InstallMode.Reinstall)
-                    manager.k(desiredVersion);
-                return new SdkLocation(manager.u(desiredVersion));
+                    manager.InstallSdk(desiredVersion);
+                return new SdkLocation(manager.GetSdkDirectory(desiredVersion));
             }
         }
         else
@@ -263,7 +263,7 @@ static partial class NrfConnectSdk
 
                     try
                     {
-                        manager.u(originalVersion);
+                        manager.GetSdkDirectory(originalVersion);
                     }
                     catch (Exception)
                     {

@@ -93,6 +93,10 @@ public partial class PromptViewModel
         /// Reports ready once the owner is disposed.
         /// </summary>
         public bool IsReady => owner.IsDisposed;
+        /// <summary>
+        /// A job of a disposed prompt is no longer wanted.
+        /// </summary>
+        public bool CancellationToken => owner.IsDisposed;
         public UiDispatcher Dispatcher => owner._engine.CodeModel.Dispatcher;
 
         void DoWork()

@@ -35,6 +35,8 @@ public abstract partial class UiDispatcher
 		/// </summary>
 		public bool CancelRequested { get; private set; }
 
+		bool BuildOptions.CancellationToken => CancelRequested;
+
 		public void Cancel()
 		{
 			CancelRequested = true;

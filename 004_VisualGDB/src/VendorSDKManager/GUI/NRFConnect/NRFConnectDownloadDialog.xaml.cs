@@ -95,7 +95,7 @@ namespace VendorSDKManager.GUI.NRFConnect
         {
 			public IRunningTask FetchTask { get; private set; }
 
-			private readonly SdkManagerSettings _Mgr;
+			private readonly NrfConnectManager _Mgr;
 			private readonly string _VersionHint;
 
 			private PortableGUIService _Service;
@@ -155,7 +155,7 @@ namespace VendorSDKManager.GUI.NRFConnect
 				}
 			}
 
-			public ModelImpl(SdkManagerSettings mgr, string versionHint = null)
+			public ModelImpl(NrfConnectManager mgr, string versionHint = null)
 			{
 				_Mgr = mgr;
 				_VersionHint = versionHint;
@@ -164,7 +164,7 @@ namespace VendorSDKManager.GUI.NRFConnect
 
 			public string CompleteOrThrow(ModalDialogButtonClickedEventArgs args)
 			{
-				string targetDir = Environment.ExpandEnvironmentVariables(_Mgr.Configuration.Settings.NRFUtilTargetDir);
+				string targetDir = Environment.ExpandEnvironmentVariables(_Mgr.Rules.Value.NRFUtilTargetDir);
 				string nrfutil = Path.Combine(targetDir, "bin/nrfutil.exe");
 
 				if (args.CommonButton != CommonBarButton.OK)
@@ -223,7 +223,7 @@ namespace VendorSDKManager.GUI.NRFConnect
 
 			private void LoadSDKList(BuildOptions context)
 			{
-				string target = Environment.ExpandEnvironmentVariables(_Mgr.Configuration.Settings.NRFUtilTargetDir);
+				string target = Environment.ExpandEnvironmentVariables(_Mgr.Rules.Value.NRFUtilTargetDir);
 				string nrfutil = Path.Combine(target, "bin/nrfutil.exe");
 
 				if (!File.Exists(nrfutil))
@@ -232,7 +232,7 @@ namespace VendorSDKManager.GUI.NRFConnect
 
 					WebClient wc = _Mgr.Services.Downloader.GetClient();
 
-					JSONObject json = JsonReader.ParseDocument(wc.DownloadString(_Mgr.Configuration.Settings.NRFUtilPackageURL));
+					JSONObject json = JsonReader.ParseDocument(wc.DownloadString(_Mgr.Rules.Value.NRFUtilPackageURL));
 
 					string downloadURL = (((json as JSONObject.Dictionary)
 						?.TryLookupByPath("nrfutil_core_tarball_urls.x86_64-pc-windows-msvc") as JSONObject.String)?.Value);
@@ -247,7 +247,7 @@ namespace VendorSDKManager.GUI.NRFConnect
 
 					var context1 = new ExtractionContext(target, StripFirstTwoComponents, null, null);
 					using (var ms = new MemoryStream(data))
-						StreamWrappers.ReadFromTarGz(ms, context1, null, _Mgr.Services.ExtractorDirectory);
+						StreamWrappers.ExtractTarGz(ms, context1);
 				}
 
 				bool nrfutilSdkManagerInstalled = File.Exists(Path.Combine(target, "bin/nrfutil-sdk-manager.exe"));
