@@ -34,7 +34,7 @@ using VisualGDB.ExternalProjectSubsystems;
 using VisualGDB.ExternalProjectSubsystems.Embedded.Arduino;
 using VisualGDB.Wizard.Toolchains;
 
-internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvider, IBuildSettingsAccesor, IArduinoProjectHooks, IProjectWithNoHeaderDiscovery
+internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvider, IBuildSettingsAccesor, ICustomProgrammingProject, IProjectWithNoHeaderDiscovery
 {
     readonly Dictionary<string, ArduinoDependencyCollection.Dependency> dependencyCache;
     readonly ArduinoProjectSubsystemSettings arduinoSettings;
@@ -380,11 +380,12 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
         return Path.Combine(directory, subdirectory);
     }
 
-    public override void AddNewItems(object context, List<AddNewProjectItemWindow.Item> items)
+    public void AddNewItems(object context, List<AddNewProjectItemWindow.Item> items)
     {
         if (context is SketchTarget)
             items.Insert(0, new AddNewProjectItemWindow.Item { Name = "Arduino Sketch File", FileNameBase = "Sketch.ino", Type = AddNewProjectItemWindow.ItemType.ArduinoFile });
-        base.AddNewItems(context, items);
+        if (context is BuildTarget target)
+            CollectNewItemTemplates(target, items);
     }
 
     /// <summary>
@@ -678,13 +679,13 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
         return true;
     }
 
-    public override void WaitForCodeModelThenBuild(VirtualProjectBuildType buildType, DeviceInfo configuration, IBuildOutput output, WaitHandle cancelEvent, EntryBase entry)
+    public override void WaitForCodeModelThenBuild(VirtualProjectBuildType buildType, DeviceInfo configuration, ActionRunnerBase output, WaitHandle cancelEvent, EntryBase entry)
     {
         // Builds wait for a running code model update, polling every 100 ms; signalling the cancel
         // event aborts the wait with OperationCanceledException.
         if (IsCodeModelUpdateInProgress)
         {
-            output.ReportLine("Waiting for code model update to complete...", OutputLineType.Raw, null);
+            output.LogMessage("Waiting for code model update to complete...", OutputLineType.Raw, null);
             while (IsCodeModelUpdateInProgress)
             {
                 if (cancelEvent.WaitOne(100))

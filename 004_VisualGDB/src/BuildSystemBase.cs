@@ -236,6 +236,27 @@ internal abstract class BuildSystemBase : CMakeProjectModel, ITargetMatcher<Buil
 	}
 
 	/// <summary>
+	/// Builds, rebuilds or cleans the configuration with its build subsystem, reporting to output
+	/// (the IDE's build log); a kind of project first waits for what it needs (the Arduino project
+	/// for a running code-model query). A failed build throws.
+	/// </summary>
+	public virtual void WaitForCodeModelThenBuild(ZalmeZa.Building.VirtualProjectBuildType buildType, DeviceInfo configuration, ActionRunnerBase output, System.Threading.WaitHandle cancelEvent, EntryBase entry)
+	{
+		IDELevelProjectInfoForBuilding info = GetBuildInfo(configuration, entry);
+		using (var context = new PathSegments(ProjectSettings, AppHost.ActionRunner?.Connections, output, PathSegments.ContextKind.Default, ContextFlags.Default, info, null))
+		using (var steps = context.GetSubsystem<BuildSubsystemBase>(true).CreateBuildSteps(context))
+		{
+			var stopEvent = cancelEvent as System.Threading.EventWaitHandle ?? context.StopEvent;
+			bool succeeded = buildType == ZalmeZa.Building.VirtualProjectBuildType.Clean
+				? steps.Clean(stopEvent)
+				: steps.Build(buildType == ZalmeZa.Building.VirtualProjectBuildType.Rebuild, stopEvent);
+			output?.SetBuildType(buildType, succeeded);
+			if (!succeeded)
+				throw new Exception("Build failed");
+		}
+	}
+
+	/// <summary>
 	/// Fills what the IDE hands to the build and the debugger for the configuration: its names and
 	/// the file the code model's target builds; each kind of project adds its own.
 	/// </summary>

@@ -718,7 +718,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
             throw new Exception(ProjectSettings.SavedFileName + " is not an ESP-IDF-based project");
         }
 
-        this.adapter = new o12(this);
+        this.adapter = new ArduinoHeaderDiscovery(this);
 
         // A project without a GUID gets a new one, which is saved right away so that the value
         // stays stable across reloads.

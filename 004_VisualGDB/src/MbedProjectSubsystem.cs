@@ -32,7 +32,7 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 	{
 		projectSettings = (ProjectSettings.Project as MbedProjectSubsystemSettings) ?? throw new Exception($"{ProjectSettings.SavedFileName} is not an Mbed-based project");
 
-		y1 = new o12(this);
+		y1 = new ArduinoHeaderDiscovery(this);
 
 		// A missing settings block or an all-default GUID both get a fresh GUID, and the change is
 		// saved at once.
