@@ -15,6 +15,7 @@ using Dravidor.GUI.WPF.Basics;
 using VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer;
 using CppProjectEngine.CodeExplorer;
 using Dravidor.GUI.WPF.FilesAndLists;
+using Dravidor.GUI.Portable.Converters;
 
 namespace CppLanguageService.CodeExplorer
 {
@@ -59,7 +60,7 @@ namespace CppLanguageService.CodeExplorer
             _log = owner.LogManager.CreateScope(EntryLogger.Component.CodeExplorer);
             _viewSettings = new ViewSettingsAdapter(owner, symbolDatabase);
             _symbolDatabase = symbolDatabase;
-            this._detailNodes = new OutlineTree(this);
+            this._detailNodes = new LinearTreePresenterWithEvents(this);
 
             this._filter = new GlobalFilterController(this, symbolDatabase);
             this._detailFilter = new DetailFilterController(this.DetailNodes, this, symbolDatabase);
@@ -77,7 +78,7 @@ namespace CppLanguageService.CodeExplorer
             if (sender != (object)_symbolDatabase)
                 return;
 
-            foreach (var item in this.DetailNodes.b1().OfType<IRefreshableNode>())
+            foreach (var item in this.DetailNodes.GetAllNodesRecursively().OfType<IRefreshableNode>())
                 item.RaiseFavoriteChangedEvent();
 
             // The global list is refiltered only when a favorite flag on a symbol node changed
@@ -230,8 +231,8 @@ namespace CppLanguageService.CodeExplorer
             get => this._detailFilter.tokenFilterSource;
         }
 
-        public OutlineTree DetailNodes => this._detailNodes;
-        readonly OutlineTree _detailNodes;
+        public LinearTreePresenterWithEvents DetailNodes => this._detailNodes;
+        readonly LinearTreePresenterWithEvents _detailNodes;
 
         public bool DetailsLoaded
         {
@@ -626,7 +627,7 @@ namespace CppLanguageService.CodeExplorer
             {
                 this._owner.Settings.CodeExplorer.ExpandTopLevelDetailNodes = value;
                 this._owner.Settings.Save();
-                var refs = this.DetailNodes.k.OfType<OutlineItem>().ToArray();
+                var refs = this.DetailNodes.RootItems.OfType<OutlineItem>().ToArray();
                 // When there is exactly one top-level detail node, the setting applies to its
                 // children instead, so the single node stays as it is.
                 if (refs.Length == 1)
@@ -663,7 +664,7 @@ namespace CppLanguageService.CodeExplorer
 
         void RefreshDetailNames()
         {
-            foreach (var item in this.DetailNodes.b1().OfType<IRefreshableNode>())
+            foreach (var item in this.DetailNodes.GetAllNodesRecursively().OfType<IRefreshableNode>())
                 item.RaiseNameChangedEvent();
         }
 
@@ -691,16 +692,16 @@ namespace CppLanguageService.CodeExplorer
 
         private void ShowCommonRoots(SymbolGraphNode[] roots)
         {
-            using (this.DetailNodes.a(0))
+            using (this.DetailNodes.EnterBatchScope(0))
             {
-                this.DetailNodes.k.Clear();
+                this.DetailNodes.RootItems.Clear();
 
                 foreach (var match in roots)
                 {
                     var root = match.CreateNode(this, new PassCounter());
                     if (root == null)
                         continue;
-                    DetailNodes.k.Add(root);
+                    DetailNodes.RootItems.Add(root);
                 }
 
                 _detailFilter.RebuildFilters();
@@ -709,7 +710,7 @@ namespace CppLanguageService.CodeExplorer
 
         private void ShowDetailResults(SymbolDetailNode[] details, global::fg3.r1[] results)
         {
-            using (this.DetailNodes.a(0))
+            using (this.DetailNodes.EnterBatchScope(0))
             {
                 this.RemoveRedundantResults(ref results);
 
@@ -766,7 +767,7 @@ namespace CppLanguageService.CodeExplorer
 
         private void LoadDetailSubNodes(SymbolDetailNode match, global::fg3.r1[] results)
         {
-            OutlineItem.ChildCollection collection = ((OutlineItem)match)?.b ?? this.DetailNodes.k;
+            OutlineItem.ChildCollection collection = ((OutlineItem)match)?.b ?? this.DetailNodes.RootItems;
             collection.Clear();
 
             // When only one node is expanded and there is exactly one result, the result node is
@@ -914,7 +915,7 @@ namespace CppLanguageService.CodeExplorer
         {
             // Only nodes that still carry an expand command are expanded. Expanded nodes have that
             // command set to null.
-            this.LoadDetails(this.DetailNodes.b1().OfType<SymbolDetailNode>().Where(i => i.o != null).ToArray());
+            this.LoadDetails(this.DetailNodes.GetAllNodesRecursively().OfType<SymbolDetailNode>().Where(i => i.o != null).ToArray());
         }
 
         public event EventHandler<VisibilityChangedEventArgs> IsVisibleChanged;
@@ -1055,7 +1056,7 @@ namespace CppLanguageService.CodeExplorer
             public readonly KindFilterCollection tokenFilterSource;
             public readonly CodeExplorerDetailTypeFilters typeFilters;
             private global::j62<SymbolDetailNode, CodeExplorerRelationType> relationFilter;
-            private readonly OutlineTree nodes;
+            private readonly LinearTreePresenterWithEvents nodes;
             private readonly CodeExplorerGlobalsView owner;
             private HashSet<TokenKind> allowedTokenKinds;
 

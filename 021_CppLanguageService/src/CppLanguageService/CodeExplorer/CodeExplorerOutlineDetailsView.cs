@@ -13,6 +13,7 @@ using CppProjectEngine.CodeExplorer;
 using CppProjectEngine.Settings;
 using Dravidor.GUI.WPF.FilesAndLists;
 using Dravidor.GUI.WPF.SmartTextEditors;
+using Dravidor.GUI.Portable.Converters;
 
 namespace CppLanguageService.CodeExplorer
 {
@@ -31,13 +32,13 @@ namespace CppLanguageService.CodeExplorer
         {
             this.owner = owner;
             log = owner.LogManager.CreateScope(EntryLogger.Component.CodeExplorer);
-            DetailNodes = new OutlineTree(this);
+            DetailNodes = new LinearTreePresenterWithEvents(this);
             filterController = new FilterController(DetailNodes, this, symbolDatabase);
         }
 
         public bool DetailsLoaded => true;
 
-        public OutlineTree DetailNodes { get; }
+        public LinearTreePresenterWithEvents DetailNodes { get; }
 
         /// <summary>
         /// Assigning an item that is not a SemanticTreeNode clears the selection.
@@ -163,7 +164,7 @@ namespace CppLanguageService.CodeExplorer
                 currentDocument.Parsed += OnHighlightingAnalysisUpdated;
 
             // The tree stays empty until the next parse or cursor change rebuilds it.
-            DetailNodes.Items.Clear();
+            DetailNodes.RootItems.Clear();
         }
 
         private void OnHighlightingAnalysisUpdated(object sender, ParseEventArgs e)
@@ -451,20 +452,20 @@ namespace CppLanguageService.CodeExplorer
                 return;
             try
             {
-                using (DetailNodes.DelayUpdates(0))
+                using (DetailNodes.EnterBatchScope(0))
                 {
-                    DetailNodes.Items.Clear();
+                    DetailNodes.RootItems.Clear();
                     if (Mode == CodeExplorerOutlineViewMode.AllReferences)
                     {
                         foreach (var node in BuildGlobalItemTreeList())
-                            DetailNodes.Items.Add(node);
+                            DetailNodes.RootItems.Add(node);
                     }
                     else if (!TrackTargetEntities)
                     {
                         OutlineNode node = BuildTreeNodeForToken(lastCursorOffset, ExpandLevel.Children, 0, default(LookupContext), NameFormat.Simple);
                         if (node == null)
                             return;
-                        DetailNodes.Items.Add(node);
+                        DetailNodes.RootItems.Add(node);
                     }
                     else
                     {
@@ -473,7 +474,7 @@ namespace CppLanguageService.CodeExplorer
                             OutlineNode node = BuildTreeNodeForToken(target.SymbolId, ExpandLevel.Children, 0, target.Context, NameFormat.Simple);
                             if (node == null)
                                 return;
-                            DetailNodes.Items.Add(node);
+                            DetailNodes.RootItems.Add(node);
                         }
                     }
                     filterController.ApplyFilterState(false);
@@ -482,7 +483,7 @@ namespace CppLanguageService.CodeExplorer
 
                 // Runs after the delayed-update scope has ended, once the rebuilt items are in
                 // place.
-                if (Mode == CodeExplorerOutlineViewMode.AllReferences && DetailNodes.Items.Count > 0)
+                if (Mode == CodeExplorerOutlineViewMode.AllReferences && DetailNodes.RootItems.Count > 0)
                     ScrollMatchingNodeIntoView();
             }
             catch (Exception ex)
@@ -528,7 +529,7 @@ namespace CppLanguageService.CodeExplorer
         {
             // This does not recurse endlessly. RebuildNodes calls back here only when it produced
             // items, and this call rebuilds only when there are none.
-            if (DetailNodes.Items.Count == 0)
+            if (DetailNodes.RootItems.Count == 0)
                 RebuildNodes();
 
             uint refID;
@@ -540,7 +541,7 @@ namespace CppLanguageService.CodeExplorer
             if (refID == uint.MaxValue)
                 return;
 
-            var node = DetailNodes.Items.OfType<OutlineNode>().FirstOrDefault(n => n.internalId == refID);
+            var node = DetailNodes.RootItems.OfType<OutlineNode>().FirstOrDefault(n => n.internalId == refID);
             if (node != null)
             {
                 SelectedDetailNode = node;
@@ -573,7 +574,7 @@ namespace CppLanguageService.CodeExplorer
 
         private partial class FilterController : AdvancedFilterControllerBase, ICodeExplorerFilterController, IFilterController, INotifyPropertyChanged
         {
-            private OutlineTree tree;
+            private LinearTreePresenterWithEvents tree;
             private CodeExplorerOutlineDetailsView view;
             public readonly SymbolFilterCollection symbolFilters;
             public readonly KindFilterCollection kindFilters;
@@ -622,7 +623,7 @@ namespace CppLanguageService.CodeExplorer
                 tree.ApplyVisibility(GetVisibility, false);
                 if (refreshNames)
                 {
-                    foreach (var node in tree.GetAllItems().OfType<OutlineNode>())
+                    foreach (var node in tree.GetAllNodesRecursively().OfType<OutlineNode>())
                         node.RefreshName();
                 }
             }

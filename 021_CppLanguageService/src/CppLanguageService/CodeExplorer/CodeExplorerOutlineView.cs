@@ -11,6 +11,7 @@ using CppProjectEngine.CodeExplorer;
 using CppProjectEngine.Settings;
 using Dravidor.GUI.WPF.FilesAndLists;
 using ZalmeZa.Editor.Coordinates;
+using Dravidor.GUI.Portable.Converters;
 
 namespace CppLanguageService.CodeExplorer
 {
@@ -20,7 +21,7 @@ namespace CppLanguageService.CodeExplorer
 		{
 			ThePlugin = thePlugin;
 			this.Cache = cache;
-			m_Nodes = new OutlineTree(this);
+			m_Nodes = new LinearTreePresenterWithEvents(this);
 			m_FilterController = new CodeExplorerFilterController(Nodes, this, cache);
 			m_ViewSettings = new OutlineViewSettingsAdapter(this);
 			SetSourceFile(sourceProvider?.ActiveFile);
@@ -34,7 +35,7 @@ namespace CppLanguageService.CodeExplorer
 			// Flag changes raised by other caches are ignored.
 			if (sender != Cache)
 				return;
-			foreach (var node in Nodes.AllNodes().OfType<OutlineNode>())
+			foreach (var node in Nodes.GetAllNodesRecursively().OfType<OutlineNode>())
 				node.RaiseFavoriteChanged();
 		}
 
@@ -88,7 +89,7 @@ namespace CppLanguageService.CodeExplorer
 		public void CopyNodesToClipboard()
 		{
 			var formatter = new ClipboardTextBuilder();
-			foreach (var node in Nodes.Root.OfType<OutlineNode>())
+			foreach (var node in Nodes.RootItems.OfType<OutlineNode>())
 				node.AppendTreeText(formatter);
 
 			var txt = formatter.Done();
@@ -119,7 +120,7 @@ namespace CppLanguageService.CodeExplorer
 			}
 		}
 
-		public OutlineTree Nodes { get { return m_Nodes; } }
+		public LinearTreePresenterWithEvents Nodes { get { return m_Nodes; } }
 
 		public bool ShowFavoritesOnly
 		{
@@ -195,7 +196,7 @@ namespace CppLanguageService.CodeExplorer
 				if (n is OutlineNode treeNode)
 					itemsToKeepExpanded.Add(treeNode);
 
-			using (Nodes.SuspendNotifications(0))
+			using (Nodes.EnterBatchScope(0))
 			using (m_AutoCollapseState.Push())
 				foreach (var item in m_RootTableNode)
 					if (TokenClassifier.IsFunction(item.TokenType) && !m_ExpandedNodes.Contains(item.FQN2))
@@ -394,7 +395,7 @@ namespace CppLanguageService.CodeExplorer
 						for (; matchingNode != null; matchingNode = matchingNode.GetParent() as OutlineNode)
 							if (matchingNode.ContainsPosition(coords))
 								break;
-						IEnumerable<OutlineNode> lookInto = matchingNode != null ? new[] { matchingNode } : Nodes.Root.OfType<OutlineNode>();
+						IEnumerable<OutlineNode> lookInto = matchingNode != null ? new[] { matchingNode } : Nodes.RootItems.OfType<OutlineNode>();
 						var leafNode = GetNodeAtCoordinates(lookInto, coords, true);
 						if (leafNode != null)
 							SetSelection(leafNode, false);
@@ -528,23 +529,23 @@ namespace CppLanguageService.CodeExplorer
 					// Others means the target's siblings without the target itself. Similar
 					// searches only the top level of the tree, not nested nodes.
 					include = x => x != targetNode;
-					destinationTable = targetNode.GetParent()?.Children ?? Nodes.Root;
+					destinationTable = targetNode.GetParent()?.Children ?? Nodes.RootItems;
 					break;
 				case OutlineItemCommand.CollapseSiblings:
 				case OutlineItemCommand.ExpandSiblings:
-					destinationTable = targetNode.GetParent()?.Children ?? Nodes.Root;
+					destinationTable = targetNode.GetParent()?.Children ?? Nodes.RootItems;
 					break;
 				case OutlineItemCommand.ToggleSiblings:
 					collapse = !targetNode.IsCollapsed();
-					destinationTable = targetNode.GetParent()?.Children ?? Nodes.Root;
+					destinationTable = targetNode.GetParent()?.Children ?? Nodes.RootItems;
 					break;
 				case OutlineItemCommand.CollapseSimilar:
 				case OutlineItemCommand.ExpandSimilar:
-					destinationTable = Nodes.Root;
+					destinationTable = Nodes.RootItems;
 					include = x => x != targetNode && matcher.IsSameNodeType(x);
 					break;
 				case OutlineItemCommand.ExpandAll:
-					destinationTable = Nodes.Root;
+					destinationTable = Nodes.RootItems;
 					includeRecursive = true;
 					break;
 				case OutlineItemCommand.ExpandRecursively:
@@ -575,7 +576,7 @@ namespace CppLanguageService.CodeExplorer
 		/// </summary>
 		void SetCollapsedAboveOrBelow(OutlineItem node, bool collapse, bool above)
 		{
-			var siblings = node.GetParent()?.Children ?? Nodes.Root;
+			var siblings = node.GetParent()?.Children ?? Nodes.RootItems;
 			bool before = true;
 			foreach (var sibling in siblings.OfType<OutlineItem>())
 			{
@@ -592,7 +593,7 @@ namespace CppLanguageService.CodeExplorer
 
 		void ChangeExpansionStatus(ChildCollection table, bool collapse, bool includeRecursive, Predicate<OutlineItem> include, OutlineItem parent)
 		{
-			using (Nodes.SuspendNotifications(0))
+			using (Nodes.EnterBatchScope(0))
 			{
 				// All changes are batched under one suspended notification scope. The recursion
 				// nests further scopes with the same argument.
@@ -625,7 +626,7 @@ namespace CppLanguageService.CodeExplorer
 			// After the format flags change, every existing node name is rebuilt so the tree shows
 			// the new format without a full rebuild.
 			m_FieldFlags = new SemanticFormatOptions(flags, !ViewSettings.ShowScopes, ViewSettings.ShowTags);
-			foreach (var node in Nodes.AllNodes().OfType<OutlineNode>())
+			foreach (var node in Nodes.GetAllNodesRecursively().OfType<OutlineNode>())
 				node.RefreshName();
 		}
 
@@ -641,7 +642,7 @@ namespace CppLanguageService.CodeExplorer
 			// While m_UpdateState is active, selection changes caused by the rebuild set
 			// reactToSingleClick to false. They scroll into view instead of previewing the code.
 			using (m_UpdateState.Push())
-			using (Nodes.SuspendNotifications(0))
+			using (Nodes.EnterBatchScope(0))
 			{
 				try
 				{
@@ -658,7 +659,7 @@ namespace CppLanguageService.CodeExplorer
 						m_HashFavorites = m_FilterController.categories.SelectedKinds.ToHashSet(null);
 
 					Status = null;
-					Nodes.Root.Clear();
+					Nodes.RootItems.Clear();
 
 					var index = m_SourceFile?.Index;
 					m_FileIndex = index;
@@ -679,7 +680,7 @@ namespace CppLanguageService.CodeExplorer
 					var filtered = index?.BuildSemanticTree(queryFlags);
 					List<OutlineNode> allVisibleNodeList = new List<OutlineNode>();
 					if (filtered != null)
-						Apply(allVisibleNodeList, Nodes.Root, index, filtered.Nodes, this.ThePlugin.Settings.CodeExplorer, ref m_SelectedNode, null, OutlineNodeFlags.None);
+						Apply(allVisibleNodeList, Nodes.RootItems, index, filtered.Nodes, this.ThePlugin.Settings.CodeExplorer, ref m_SelectedNode, null, OutlineNodeFlags.None);
 					m_RootTableNode = allVisibleNodeList.ToArray();
 					// Re-applies the text and favourite filters to the new tree without touching
 					// the selection or reformatting the names.
@@ -880,7 +881,7 @@ namespace CppLanguageService.CodeExplorer
 		bool m_SuspendUpdates;
 		ICodeExplorerOutlineScopeItem[] m_Scope;
 		CodeExplorerStatusMessage m_Status;
-		readonly OutlineTree m_Nodes;
+		readonly LinearTreePresenterWithEvents m_Nodes;
 		bool m_ShowFavoritesOnly;
 		OutlineItem m_SelectedNode;
 		CodeExplorerState m_CodeExplorerState;
@@ -898,13 +899,13 @@ namespace CppLanguageService.CodeExplorer
 
 		class CodeExplorerFilterController : AdvancedFilterControllerBase, ICodeExplorerFilterController
 		{
-			readonly OutlineTree m_Nodes;
+			readonly LinearTreePresenterWithEvents m_Nodes;
 			public readonly KindFilterCollection categories;
 			readonly CodeExplorerOutlineView View;
 
 			public ICodeExplorerFilterCollection DropDownCategories => categories;
 
-			public CodeExplorerFilterController(OutlineTree nodes, CodeExplorerOutlineView parent, ISymbolDatabase cache) : base(cache.KnownSymbolCategories)
+			public CodeExplorerFilterController(LinearTreePresenterWithEvents nodes, CodeExplorerOutlineView parent, ISymbolDatabase cache) : base(cache.KnownSymbolCategories)
 			{
 				m_Nodes = nodes;
 				categories = new KindFilterCollection(cache.SymbolCategoryPreferences, true);
@@ -1246,7 +1247,7 @@ namespace CppLanguageService.CodeExplorer
 						// then used instead.
 						var quote = PathHelper.GetFileName(inc.FileName.Trim(new char[] { '<', '>', '"' }));
 						bool reachedStop = false;
-						includedFile = FindIncludedFile(parent.Nodes.Root, this, quote, ref reachedStop) ?? throw new Exception(quote + " was not included while parsing this file");
+						includedFile = FindIncludedFile(parent.Nodes.RootItems, this, quote, ref reachedStop) ?? throw new Exception(quote + " was not included while parsing this file");
 					}
 
 					parent.NavigateToDocument(includedFile.UniquePath, 0);
