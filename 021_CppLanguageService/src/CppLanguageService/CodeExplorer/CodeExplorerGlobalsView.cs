@@ -322,7 +322,7 @@ namespace CppLanguageService.CodeExplorer
                     return;
 
                 var categories = this._detailFilter.categories;
-                qu3[] queries = null;
+                SymbolReference2[] queries = null;
 
                 if (details != null)
                     queries = details.ArraySelect(i => i.PrimaryMatch.j(uint.MaxValue));
@@ -374,7 +374,7 @@ namespace CppLanguageService.CodeExplorer
                 }
                 else
                 {
-                    z43.RunBackgroundOpWithInvokedCompleter<global::fg3.r1[]>(this._dispatcher, () => lookup.PerformSemanticSearch(flags, queries),
+                    z43.RunBackgroundOpWithInvokedCompleter<SemanticSearch.SemanticSearchMatch[]>(this._dispatcher, () => lookup.PerformSemanticSearch(flags, queries),
                         results => ShowDetailResults(details, results), null, callback);
                 }
             }
@@ -391,7 +391,7 @@ namespace CppLanguageService.CodeExplorer
             this._loadStartTime = DateTime.MinValue;
         }
 
-        private SymbolGraphNode[] FindCommonRoots(IGlobalSymbolLookup lookup, x02 flags, x02 rootFlags, qu3[] queries)
+        private SymbolGraphNode[] FindCommonRoots(IGlobalSymbolLookup lookup, x02 flags, x02 rootFlags, SymbolReference2[] queries)
         {
             var roots = this.CollectRootCandidates(lookup, rootFlags, queries);
             // Null means the first query returned nothing, so an empty array is shown.
@@ -437,12 +437,12 @@ namespace CppLanguageService.CodeExplorer
                 root.RegisterNode(index);
 
             foreach (var result in lookup.PerformSemanticSearch(flags, index.Values.ArraySelect(i => i.CreateQuery())))
-                index.GetOrDefault(result.a ?? "")?.SetResult(result);
+                index.GetOrDefault(result.Name ?? "")?.SetResult(result);
 
             return roots.ToArray();
         }
 
-        List<SymbolGraphNode> CollectRootCandidates(IGlobalSymbolLookup lookup, x02 flags, qu3[] queries)
+        List<SymbolGraphNode> CollectRootCandidates(IGlobalSymbolLookup lookup, x02 flags, SymbolReference2[] queries)
         {
             var diag = this._log.IsActive ? this._log : null;
             var results = lookup.PerformSemanticSearch(flags, queries);
@@ -457,12 +457,12 @@ namespace CppLanguageService.CodeExplorer
                 diag.c_2();
                 diag.h("Starting common root search for the following nodes:");
                 foreach (var r in results)
-                    diag.h("\t" + SymbolNameFormatter.c(r.a, NameFormatFlags.None));
+                    diag.h("\t" + SymbolNameFormatter.c(r.Name, NameFormatFlags.None));
             }
 
             // Graph nodes are keyed by name, and a later duplicate overrides an earlier one.
             // Results without a name get no node, and their lookups in the loop below are skipped.
-            var pass0 = results.Where(i => i.a != null).ToOverridingDictionary(i => i.a, i => new SymbolGraphNode(i.a, i.c(), 0));
+            var pass0 = results.Where(i => i.Name != null).ToOverridingDictionary(i => i.Name, i => new SymbolGraphNode(i.Name, i.c(), 0));
             var currentResult = new List<SymbolGraphNode>();
 
             // Each pass climbs one level toward the parents. The loop stops when a pass creates no
@@ -475,19 +475,19 @@ namespace CppLanguageService.CodeExplorer
 
                 foreach (var result in results)
                 {
-                    if (!pass0.TryGetValue(result.a, out var resultNode))
+                    if (!pass0.TryGetValue(result.Name, out var resultNode))
                     {
-                        diag?.h("*** could not find " + SymbolNameFormatter.c(result.a, NameFormatFlags.None) + " ***");
+                        diag?.h("*** could not find " + SymbolNameFormatter.c(result.Name, NameFormatFlags.None) + " ***");
                         continue;
                     }
 
-                    diag?.h($"{SymbolNameFormatter.c(result.a, NameFormatFlags.None)}: {result.e?.Length} nodes");
+                    diag?.h($"{SymbolNameFormatter.c(result.Name, NameFormatFlags.None)}: {result.e?.Length} nodes");
                     if (result.e.IsNullOrEmpty())
                     {
                         // A result without parents in the first pass is a root in itself. In later
                         // passes such a result was already a candidate, so it is not added again.
-                        if (pass == 0 && pass0.TryGetValue(result.a, out var leafNode))
-                            newRoots[result.a] = leafNode;
+                        if (pass == 0 && pass0.TryGetValue(result.Name, out var leafNode))
+                            newRoots[result.Name] = leafNode;
 
                         continue;
                     }
@@ -495,7 +495,7 @@ namespace CppLanguageService.CodeExplorer
                     foreach (var r in result.e)
                     {
                         // A parent entry without a name cannot be keyed and is skipped.
-                        if (result.a == null || r.f == null)
+                        if (result.Name == null || r.f == null)
                             continue;
 
                         if (!pass0.TryGetValue(r.f, out var parentNode))
@@ -536,7 +536,7 @@ namespace CppLanguageService.CodeExplorer
                 {
                     if (diag != null)
                     {
-                        diag.h(SymbolNameFormatter.c(r.a, NameFormatFlags.None) ?? "");
+                        diag.h(SymbolNameFormatter.c(r.Name, NameFormatFlags.None) ?? "");
                         foreach (var x in r.e.EnsureNotNull())
                             diag.h("=> " + SymbolNameFormatter.c(x.f, NameFormatFlags.None));
                     }
@@ -544,8 +544,8 @@ namespace CppLanguageService.CodeExplorer
                     // A new root whose own query returned parents is not final. It drops out of
                     // this pass's result and is climbed again in the next pass. Roots with no
                     // parents stay in the result.
-                    if (r.a != null && !r.e.IsNullOrEmpty() && newRoots.Remove(r.a))
-                        diag?.h("# Removed " + SymbolNameFormatter.c(r.a, NameFormatFlags.None) + " from root node list");
+                    if (r.Name != null && !r.e.IsNullOrEmpty() && newRoots.Remove(r.Name))
+                        diag?.h("# Removed " + SymbolNameFormatter.c(r.Name, NameFormatFlags.None) + " from root node list");
                 }
 
                 if (diag != null)
@@ -708,7 +708,7 @@ namespace CppLanguageService.CodeExplorer
             }
         }
 
-        private void ShowDetailResults(SymbolDetailNode[] details, global::fg3.r1[] results)
+        private void ShowDetailResults(SymbolDetailNode[] details, SemanticSearch.SemanticSearchMatch[] results)
         {
             using (this.DetailNodes.EnterBatchScope(0))
             {
@@ -731,14 +731,14 @@ namespace CppLanguageService.CodeExplorer
                     var cache = new Dictionary<string, ResultGroup>();
                     foreach (var d in details)
                     {
-                        var parent = d.PrimaryMatch.j(uint.MaxValue).a;
+                        var parent = d.PrimaryMatch.j(uint.MaxValue).Name;
                         if (!string.IsNullOrEmpty(parent))
                             cache.GetOrInsertNew(parent).details.Add(d);
                     }
 
                     foreach (var result in results)
                     {
-                        var info = cache.GetOrDefault(result.a ?? "") ?? cache.GetOrDefault(result.h());
+                        var info = cache.GetOrDefault(result.Name ?? "") ?? cache.GetOrDefault(result.h());
                         if (info == null)
                             continue;
 
@@ -765,7 +765,7 @@ namespace CppLanguageService.CodeExplorer
             }
         }
 
-        private void LoadDetailSubNodes(SymbolDetailNode match, global::fg3.r1[] results)
+        private void LoadDetailSubNodes(SymbolDetailNode match, SemanticSearch.SemanticSearchMatch[] results)
         {
             OutlineItem.ChildCollection collection = ((OutlineItem)match)?.b ?? this.DetailNodes.RootItems;
             collection.Clear();
@@ -789,7 +789,7 @@ namespace CppLanguageService.CodeExplorer
             }
         }
 
-        private void RemoveRedundantResults(ref global::fg3.r1[] results)
+        private void RemoveRedundantResults(ref SemanticSearch.SemanticSearchMatch[] results)
         {
             // A result is dropped only when some other result has a non-empty name under the i
             // field and this result's own name matches one of those. The result is kept if it has
@@ -798,7 +798,7 @@ namespace CppLanguageService.CodeExplorer
             var names = results.Select(i => i.i).Where(i => !string.IsNullOrEmpty(i)).ToHashSet();
             if (names.Count > 0)
                 results = results.ArrayWhere(i =>
-                    !string.IsNullOrEmpty(i.i) || !i.e.IsNullOrEmpty() || !names.Contains(i.a ?? "")
+                    !string.IsNullOrEmpty(i.i) || !i.e.IsNullOrEmpty() || !names.Contains(i.Name ?? "")
                 );
         }
 
@@ -1226,14 +1226,14 @@ namespace CppLanguageService.CodeExplorer
                     ch.RegisterNode(index);
             }
 
-            public qu3 CreateQuery()
+            public SymbolReference2 CreateQuery()
             {
-                return new qu3(uint.MaxValue, default(k12), Name);
+                return new SymbolReference2(uint.MaxValue, default(ReferenceKinds), Name);
             }
 
-            private global::fg3.r1 result;
+            private SemanticSearch.SemanticSearchMatch result;
 
-            public global::fg3.r1 Result
+            public SemanticSearch.SemanticSearchMatch Result
             {
                 get => result;
                 private set => result = value;
@@ -1241,7 +1241,7 @@ namespace CppLanguageService.CodeExplorer
 
             public SymbolGraphNode SingleChild => children.Count == 1 ? children[0] : null;
 
-            public void SetResult(global::fg3.r1 result)
+            public void SetResult(SemanticSearch.SemanticSearchMatch result)
             {
                 this.Result = result;
             }
@@ -1258,7 +1258,7 @@ namespace CppLanguageService.CodeExplorer
                 var node = new SymbolDetailNode(owner, matches ?? new global::fg3.a[] { this.entry }, this);
                 counter.Increment();
 
-                if (this.Result.a != null)
+                if (this.Result.Name != null)
                 {
                     // A node expands inline only outside a recursive expansion and while fewer
                     // than MaximumNodesPerPass nodes have been created in this pass. Otherwise it
@@ -1278,7 +1278,7 @@ namespace CppLanguageService.CodeExplorer
 
             private void ExpandChildren(SymbolDetailNode node, PassCounter counter)
             {
-                if (Result.a == null)
+                if (Result.Name == null)
                     return;
 
                 try
@@ -1414,9 +1414,9 @@ namespace CppLanguageService.CodeExplorer
         /// </summary>
         class SemanticResultNode : SymbolTreeNodeBase
         {
-            public global::fg3.r1 result;
+            public SemanticSearch.SemanticSearchMatch result;
 
-            public SemanticResultNode(CodeExplorerGlobalsView owner, global::fg3.r1 result, bool single) : base(owner, result.a, result.c())
+            public SemanticResultNode(CodeExplorerGlobalsView owner, SemanticSearch.SemanticSearchMatch result, bool single) : base(owner, result.Name, result.c())
             {
                 this.result = result;
 
@@ -1428,7 +1428,7 @@ namespace CppLanguageService.CodeExplorer
                 base.d(!single && !owner.ExpandTopLevelDetailNodes);
             }
 
-            public static IEnumerable<SemanticTreeNode> CreateChildNodes(CodeExplorerGlobalsView owner, global::fg3.r1 result)
+            public static IEnumerable<SemanticTreeNode> CreateChildNodes(CodeExplorerGlobalsView owner, SemanticSearch.SemanticSearchMatch result)
             {
                 var groups = result.e.EnsureNotNull().GroupBy(i => i.c()).ToArray();
                 // A single group whose category passes the filter is shown flat by name. Otherwise
@@ -1459,9 +1459,9 @@ namespace CppLanguageService.CodeExplorer
         class ResultGroup
         {
             public readonly List<SymbolDetailNode> details = new List<SymbolDetailNode>();
-            public List<global::fg3.r1> results = new List<global::fg3.r1>();
+            public List<SemanticSearch.SemanticSearchMatch> results = new List<SemanticSearch.SemanticSearchMatch>();
 
-            public void AddResult(global::fg3.r1 result)
+            public void AddResult(SemanticSearch.SemanticSearchMatch result)
             {
                 this.results.Add(result);
             }
