@@ -43,7 +43,7 @@ namespace CppLanguageService.CodeExplorer
         }
 
         private readonly CppLanguageServiceObject _owner;
-        private readonly ISymbolDatabase _symbolDatabase;
+        private readonly GlobalSymbolPersistence _symbolDatabase;
         private readonly IGlobalSymbolViewSettings _viewSettings;
         private readonly ILogger _log;
         private readonly DispatcherTimer _refreshTimer;
@@ -54,7 +54,7 @@ namespace CppLanguageService.CodeExplorer
         bool _hierarchicalMode = true;
         GridLength _detailPaneHeight = new GridLength(1.0, GridUnitType.Star);
 
-        public CodeExplorerGlobalsView(CppLanguageServiceObject owner, ISymbolDatabase symbolDatabase)
+        public CodeExplorerGlobalsView(CppLanguageServiceObject owner, GlobalSymbolPersistence symbolDatabase)
         {
             this._owner = owner;
             _log = owner.LogManager.CreateScope(EntryLogger.Component.CodeExplorer);
@@ -943,8 +943,8 @@ namespace CppLanguageService.CodeExplorer
         private sealed class ViewSettingsAdapter : NotifyPropertyChangedImpl, IGlobalSymbolViewSettings
         {
             private CppLanguageServiceObject owner;
-            private ISymbolDatabase symbolDatabase;
-            public ViewSettingsAdapter(CppLanguageServiceObject owner, ISymbolDatabase symbolDatabase)
+            private GlobalSymbolPersistence symbolDatabase;
+            public ViewSettingsAdapter(CppLanguageServiceObject owner, GlobalSymbolPersistence symbolDatabase)
             {
                 this.owner = owner;
                 this.symbolDatabase = symbolDatabase;
@@ -1162,10 +1162,10 @@ namespace CppLanguageService.CodeExplorer
                 this.lookup?.ExpandPathToFilterMatches();
             }
 
-            public GlobalFilterController(CodeExplorerGlobalsView owner, ISymbolDatabase symbolDatabase)
+            public GlobalFilterController(CodeExplorerGlobalsView owner, GlobalSymbolPersistence symbolDatabase)
             {
                 this.owner = owner;
-                this.suggestions = symbolDatabase.o;
+                this.suggestions = symbolDatabase.SuggestionManager;
             }
 
             string textFilter;

@@ -28,7 +28,7 @@ namespace CppLanguageService.CodeExplorer
         private SourceFile currentDocument;
         private bool isViewVisible;
 
-        public CodeExplorerOutlineDetailsView(CppLanguageServiceObject owner, ISymbolDatabase symbolDatabase)
+        public CodeExplorerOutlineDetailsView(CppLanguageServiceObject owner, GlobalSymbolPersistence symbolDatabase)
         {
             this.owner = owner;
             log = owner.LogManager.CreateScope(EntryLogger.Component.CodeExplorer);

@@ -17,7 +17,7 @@ namespace CppLanguageService.CodeExplorer
 {
 	class CodeExplorerOutlineView : NotifyPropertyChangedImpl, ICodeExplorerHost, ICodeExplorerView, IDisposable, ICodeExplorerOutlineView, ICodeExplorerOutlineHost, IRefactorScriptRunner
 	{
-		public CodeExplorerOutlineView(CppLanguageServiceObject thePlugin, ActiveSourceProvider sourceProvider, ISymbolDatabase cache)
+		public CodeExplorerOutlineView(CppLanguageServiceObject thePlugin, ActiveSourceProvider sourceProvider, GlobalSymbolPersistence cache)
 		{
 			ThePlugin = thePlugin;
 			this.Cache = cache;
@@ -209,7 +209,7 @@ namespace CppLanguageService.CodeExplorer
 		/// </summary>
 		void SaveExpandState(string fqn, bool collapsed, bool isIncludeTreeNode)
 		{
-			m_ExpandedFQNSummary.Set(fqn, collapsed, isIncludeTreeNode);
+			m_ExpandedFQNSummary.SetFilterState(fqn, collapsed, isIncludeTreeNode);
 			if (!m_AutoCollapseState.IsActive())
 				m_ExpandedNodes.Add(fqn);
 		}
@@ -873,7 +873,7 @@ namespace CppLanguageService.CodeExplorer
 		}
 
 		readonly CppLanguageServiceObject ThePlugin;
-		readonly ISymbolDatabase Cache;
+		readonly GlobalSymbolPersistence Cache;
 		readonly CodeExplorerOutlineDetailsView m_Details;
 		readonly CodeExplorerFilterController m_FilterController;
 		readonly IOutlineViewSettings m_ViewSettings;
@@ -890,7 +890,7 @@ namespace CppLanguageService.CodeExplorer
 		SemanticFormatOptions m_FieldFlags;
 		int m_UpdateVersion;
 		FileIndex m_FileIndex;
-		ISymbolDatabase.ExpandedState m_ExpandedFQNSummary;
+		GlobalSymbolPersistence.FileFilterState m_ExpandedFQNSummary;
 		HashSet<TokenKind> m_HashFavorites;
 		bool m_IsEnabled = true;
 		NestedActionGuard m_AutoCollapseState = new NestedActionGuard();
@@ -905,10 +905,10 @@ namespace CppLanguageService.CodeExplorer
 
 			public ICodeExplorerFilterCollection DropDownCategories => categories;
 
-			public CodeExplorerFilterController(LinearTreePresenterWithEvents nodes, CodeExplorerOutlineView parent, ISymbolDatabase cache) : base(cache.KnownSymbolCategories)
+			public CodeExplorerFilterController(LinearTreePresenterWithEvents nodes, CodeExplorerOutlineView parent, GlobalSymbolPersistence cache) : base(cache.SuggestionManager)
 			{
 				m_Nodes = nodes;
-				categories = new KindFilterCollection(cache.SymbolCategoryPreferences, true);
+				categories = new KindFilterCollection(cache.LocalFilterSet, true);
 				View = parent;
 				categories.OptionsChanged += OnOptionsChanged;
 			}
@@ -1140,7 +1140,7 @@ namespace CppLanguageService.CodeExplorer
 				this.FQN2 = sourceFQN;
 				// The initial state comes from the saved summary. Setting it here calls
 				// OnCollapsedOrExpanded, which writes back into the same summary.
-				SetCollapsed(parent.m_ExpandedFQNSummary.IsCollapsed(this.FQN2, m_HasIncludeTree));
+				SetCollapsed(parent.m_ExpandedFQNSummary.GetFilterState(this.FQN2, m_HasIncludeTree));
 			}
 
 			protected override void OnCollapsedOrExpanded(bool isCollapsed)
@@ -1340,7 +1340,7 @@ namespace CppLanguageService.CodeExplorer
 				m_Node = node;
 				// Include nodes are keyed by file name alone, so every include of the same header
 				// shares one expand state.
-				SetCollapsed(view.m_ExpandedFQNSummary.IsCollapsed(DisplayPath, true));
+				SetCollapsed(view.m_ExpandedFQNSummary.GetFilterState(DisplayPath, true));
 
 				// The whole nested include tree is built eagerly, whatever its collapsed state.
 				foreach (var ch in node.IncludedFiles)
@@ -1350,7 +1350,7 @@ namespace CppLanguageService.CodeExplorer
 			protected override void OnCollapsedOrExpanded(bool isCollapsed)
 			{
 				base.OnCollapsedOrExpanded(isCollapsed);
-				m_Parent.m_ExpandedFQNSummary.Set(DisplayPath, isCollapsed, true);
+				m_Parent.m_ExpandedFQNSummary.SetFilterState(DisplayPath, isCollapsed, true);
 			}
 
 			public void GoTo(GoToType gotoType)
