@@ -73,8 +73,8 @@ public class ItemOpener : IDisposable
         // notifications remove by cookie regardless of which project raised them.
         if (Remote != null)
         {
-            if (Remote.Context.Project == HostedProject)
-               HookedDocuments[Args.Payload.Cookie] = new DocumentEntry(Args.Payload.File.FullPath, Remote.Context.ItemId, Args.Payload.Cookie);
+            if (Remote.Context.Hierarchy == HostedProject)
+               HookedDocuments[Args.Payload.Cookie] = new DocumentEntry(Args.Payload.Path.FullPath, Remote.Context.ItemId, Args.Payload.Cookie);
         }
         else
         {
@@ -186,7 +186,7 @@ public class ItemOpener : IDisposable
         if (OpenDocumentShell3 != null && MarkAsNew)
         {
             Guid F = typeof(ItemOpener).GUID;
-            context = OpenDocumentShell3.SetNewDocumentState((uint)__NEWDOCUMENTSTATE.NDS_Provisional, ref F);
+            context = OpenDocumentShell3.SetNewDocumentState((uint)__VSNEWDOCUMENTSTATE.NDS_Provisional, ref F);
         }
 
         try
@@ -272,7 +272,7 @@ public class ItemOpener : IDisposable
                     // project can associate the open window with Session.Index.
                     ErrorHandler.ThrowOnFailure(OpenedFrame.GetProperty((int)__VSFPROPID.VSFPROPID_DocCookie, out PersistLongValue));
                     IntValue = Convert.ToInt32(PersistLongValue);
-                    Session.Owner.MapOpenDocument(Session.Index, IntValue);
+                    Session.Owner.SetItemHandle(Session.Index, IntValue);
 
                     if (Behavior == WindowShowMode.Activate)
                         OpenedFrame.Show();
@@ -340,7 +340,7 @@ public class ItemOpener : IDisposable
     public void SetWindowCaption(IntPtr DocData, string NewTitle)
     {
         IEnumWindowFrames Frames;
-        ErrorHandler.ThrowOnFailure(HostedProject.GetService<SVsUIShell, IVsUIShell>().GetDocumentWindowEnum(out Frames));
+        ErrorHandler.ThrowOnFailure(HostedProject.GetService2<SVsUIShell, IVsUIShell>().GetDocumentWindowEnum(out Frames));
         IVsWindowFrame[] FrameData = new IVsWindowFrame[1];
         uint ReturnedFrames;
 
