@@ -311,7 +311,7 @@ internal partial class AndroidLauncher
                 VisualGDBProjectSettings2 project = VisualGDB.VisualGDBProjectSettings2.Load(projectInfo);
                 if (project != null && project.Build is VisualGDB.Backend.Subsystems.Build.AndroidBuildSubsystemSettings)
                 {
-                    if (SettingsCaster.a<VisualGDB.Backend.Subsystems.Build.AndroidBuildSubsystemSettings>(project.Build).IsDebugConfiguration)
+                    if (SettingsCaster.Cast<VisualGDB.Backend.Subsystems.Build.AndroidBuildSubsystemSettings>(project.Build).IsDebugConfiguration)
                         isDebugGradleBuild = TriState.True;
                     else
                         isDebugGradleBuild = TriState.False;
@@ -339,7 +339,7 @@ internal partial class AndroidLauncher
         string startupActivity = null;
         try
         {
-            var debugSettings = SettingsCaster.a<AndroidDebugSubsystemSettings>(VisualGDB.VisualGDBProjectSettings2.Load(projectInfo).Debug);
+            var debugSettings = SettingsCaster.Cast<AndroidDebugSubsystemSettings>(VisualGDB.VisualGDBProjectSettings2.Load(projectInfo).Debug);
             if (!string.IsNullOrEmpty(debugSettings.StartupActivity))
                 startupActivity = debugSettings.StartupActivity;
         }
