@@ -346,7 +346,7 @@ internal class AndroidLaunchSession : BuildActionBase, IDebugCustomizationServic
 		{
 			return;
 		}
-		if (!target.VersionInfo.IsKnown || target.VersionInfo.IsLldb || target.VersionInfo.Major * 1000 + target.VersionInfo.Minor >= 7005)
+		if (!target.VersionInfo.IsValid || target.VersionInfo.IsLldb || target.VersionInfo.Major * 1000 + target.VersionInfo.Minor >= 7005)
 		{
 			return;
 		}
@@ -548,10 +548,10 @@ internal class AndroidLaunchSession : BuildActionBase, IDebugCustomizationServic
 		}
 		string logPath = ProjectContext4.CreateSessionLogPath(true);
 		target.LogNotice(action.CommandLine);
-		RunOptions.RunFlags flags = RunOptions.RunFlags.Default;
+		RunOptions.Flags flags = RunOptions.Flags.Default;
 		if (AppHost.ActionRunner.Settings.Common.Debug.RunGDBInJobObjects)
 		{
-			flags |= RunOptions.RunFlags.UseJobObject;
+			flags |= RunOptions.Flags.UseJobObject;
 		}
 		RunOptions runner = new RunOptions(Context.Variables.ExpandAction(action, true), (ILineListener)target, logPath, flags, (ConsoleSignals.IWarningReporter)(Context as DebugLaunchContext)?.WarningReporter);
 		IDisposable runnerToDispose = runner;
@@ -1055,7 +1055,7 @@ internal class AndroidLaunchSession : BuildActionBase, IDebugCustomizationServic
 		{
 			throw new global::System.Exception("Failed to execute -target-detach command");
 		}
-		if (!result.IsSuccessful)
+		if (!result.Succeeded)
 		{
 			throw new global::System.Exception("Detaching failed: " + result.ErrorMessage);
 		}
