@@ -6,7 +6,7 @@ using VisualGDBExtensibility;
 
 namespace VisualGDB.Backend.Subsystems.Debugging
 {
-	public struct ApkDeploymentStatus
+	public class ApkDeploymentStatus
 	{
 		public string ApkFile;
 		public string DeviceID;
