@@ -745,8 +745,8 @@ namespace CppLanguageService
 
         GalleRio.IntelliSense.ColoredTextBlockCollection FormatItem(GlobalSymbolHandler.Entry entry)
         {
-            var completion = SymbolNameFormatter.Parse(entry.FQN);
-            string original = completion?.Format(FormatOptions);
+            var completion = SymbolNameFormatter.FromString(entry.FQN);
+            string original = completion?.ToString(FormatOptions);
 
             string parentType = null;
             try

@@ -457,7 +457,7 @@ namespace CppLanguageService.CodeExplorer
                 diag.c_2();
                 diag.h("Starting common root search for the following nodes:");
                 foreach (var r in results)
-                    diag.h("\t" + SymbolNameFormatter.c(r.Name, NameFormatFlags.None));
+                    diag.h("\t" + SymbolNameFormatter.FormatName(r.Name, NameFormatFlags.None));
             }
 
             // Graph nodes are keyed by name, and a later duplicate overrides an earlier one.
@@ -477,11 +477,11 @@ namespace CppLanguageService.CodeExplorer
                 {
                     if (!pass0.TryGetValue(result.Name, out var resultNode))
                     {
-                        diag?.h("*** could not find " + SymbolNameFormatter.c(result.Name, NameFormatFlags.None) + " ***");
+                        diag?.h("*** could not find " + SymbolNameFormatter.FormatName(result.Name, NameFormatFlags.None) + " ***");
                         continue;
                     }
 
-                    diag?.h($"{SymbolNameFormatter.c(result.Name, NameFormatFlags.None)}: {result.e?.Length} nodes");
+                    diag?.h($"{SymbolNameFormatter.FormatName(result.Name, NameFormatFlags.None)}: {result.e?.Length} nodes");
                     if (result.e.IsNullOrEmpty())
                     {
                         // A result without parents in the first pass is a root in itself. In later
@@ -500,7 +500,7 @@ namespace CppLanguageService.CodeExplorer
 
                         if (!pass0.TryGetValue(r.f, out var parentNode))
                         {
-                            diag?.h("# Created node for " + SymbolNameFormatter.c(r.f, NameFormatFlags.None));
+                            diag?.h("# Created node for " + SymbolNameFormatter.FormatName(r.f, NameFormatFlags.None));
 
                             // A parent seen for the first time gets a node with depth pass + 1. It
                             // becomes a root candidate for this pass and is registered so later
@@ -509,7 +509,7 @@ namespace CppLanguageService.CodeExplorer
                             parentNode = newRoots[r.f] = pass0[r.f] = new SymbolGraphNode(r.f, r.i(), pass + 1);
                         }
 
-                        diag?.h(SymbolNameFormatter.c(parentNode.Name, NameFormatFlags.None) + " => " + SymbolNameFormatter.c(resultNode.Name, NameFormatFlags.None));
+                        diag?.h(SymbolNameFormatter.FormatName(parentNode.Name, NameFormatFlags.None) + " => " + SymbolNameFormatter.FormatName(resultNode.Name, NameFormatFlags.None));
                         parentNode.AddChild(resultNode);
                     }
                 }
@@ -536,23 +536,23 @@ namespace CppLanguageService.CodeExplorer
                 {
                     if (diag != null)
                     {
-                        diag.h(SymbolNameFormatter.c(r.Name, NameFormatFlags.None) ?? "");
+                        diag.h(SymbolNameFormatter.FormatName(r.Name, NameFormatFlags.None) ?? "");
                         foreach (var x in r.e.EnsureNotNull())
-                            diag.h("=> " + SymbolNameFormatter.c(x.f, NameFormatFlags.None));
+                            diag.h("=> " + SymbolNameFormatter.FormatName(x.f, NameFormatFlags.None));
                     }
 
                     // A new root whose own query returned parents is not final. It drops out of
                     // this pass's result and is climbed again in the next pass. Roots with no
                     // parents stay in the result.
                     if (r.Name != null && !r.e.IsNullOrEmpty() && newRoots.Remove(r.Name))
-                        diag?.h("# Removed " + SymbolNameFormatter.c(r.Name, NameFormatFlags.None) + " from root node list");
+                        diag?.h("# Removed " + SymbolNameFormatter.FormatName(r.Name, NameFormatFlags.None) + " from root node list");
                 }
 
                 if (diag != null)
                 {
                     diag.h($"# Adding {newRoots.Values.Count} nodes to top-level results:");
                     foreach (var nr in newRoots.Values)
-                        diag.h("\t" + SymbolNameFormatter.c(nr.Name, NameFormatFlags.None));
+                        diag.h("\t" + SymbolNameFormatter.FormatName(nr.Name, NameFormatFlags.None));
                 }
 
                 currentResult.AddRange(newRoots.Values);
@@ -672,7 +672,7 @@ namespace CppLanguageService.CodeExplorer
 
         private string FormatName(string name, bool useDetailFlags)
         {
-            return SymbolNameFormatter.c(name, useDetailFlags ? _detailNameFlags : NameFormatFlags.None);
+            return SymbolNameFormatter.FormatName(name, useDetailFlags ? _detailNameFlags : NameFormatFlags.None);
         }
 
         public string OutdatedMessage
