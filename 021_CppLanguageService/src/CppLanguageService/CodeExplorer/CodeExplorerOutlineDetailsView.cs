@@ -765,9 +765,9 @@ namespace CppLanguageService.CodeExplorer
                 sourceFile?.NavigateTo(qualifiedName, internalId, target);
             }
 
-            protected override void DoCopy(ClipboardTextBuilder clipboard, object sender)
+            protected override void DoCopy(IndentedTextBuilder clipboard, object sender)
             {
-                clipboard.Append(symbolName.ToString());
+                clipboard.WriteLine(symbolName.ToString());
             }
 
             public uint GetInternalID()

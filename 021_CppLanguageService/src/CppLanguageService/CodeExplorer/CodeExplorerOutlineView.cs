@@ -88,11 +88,11 @@ namespace CppLanguageService.CodeExplorer
 
 		public void CopyNodesToClipboard()
 		{
-			var formatter = new ClipboardTextBuilder();
+			var formatter = new IndentedTextBuilder();
 			foreach (var node in Nodes.RootItems.OfType<OutlineNode>())
 				node.AppendTreeText(formatter);
 
-			var txt = formatter.Done();
+			var txt = formatter.ToString();
 
 			try
 			{
@@ -1267,12 +1267,12 @@ namespace CppLanguageService.CodeExplorer
 				return false;
 			}
 
-			protected void AppendNodeName(ClipboardTextBuilder fmt)
+			protected void AppendNodeName(IndentedTextBuilder fmt)
 			{
-				fmt.Append(Name);
+				fmt.WriteLine(Name);
 			}
 
-			public void AppendTreeText(ClipboardTextBuilder fmt)
+			public void AppendTreeText(IndentedTextBuilder fmt)
 			{
 				AppendNodeName(fmt);
 				if (this.Children.Count > 0)
