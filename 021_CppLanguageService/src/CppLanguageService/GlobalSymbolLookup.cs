@@ -123,11 +123,11 @@ namespace CppLanguageService
             {
                 get
                 {
-                    return ((_Owner._PersistenceManager?.GetFlags(FQN) ?? 0) & GlobalSymbolFlags.Favorites) != 0;
+                    return ((_Owner._PersistenceManager?.GetFlags(FQN) ?? 0) & GlobalSymbolFlags.IsFavorite) != 0;
                 }
                 set
                 {
-                    _Owner._PersistenceManager?.UpdateFlags(FQN, GlobalSymbolFlags.Favorites, value, this);
+                    _Owner._PersistenceManager?.UpdateFlags(FQN, GlobalSymbolFlags.IsFavorite, value, this);
                     OnPropertyChanged(nameof(IsFavorite));
                 }
             }

@@ -1328,10 +1328,10 @@ namespace CppLanguageService.CodeExplorer
 
             public override bool b
             {
-                get { return (this.owner._symbolDatabase.GetFlags(this.FQN) & GlobalSymbolFlags.Favorite) != 0; }
+                get { return (this.owner._symbolDatabase.GetFlags(this.FQN) & GlobalSymbolFlags.IsFavorite) != 0; }
                 set
                 {
-                    this.owner._symbolDatabase.UpdateFlags(this.FQN, GlobalSymbolFlags.Favorite, value, this);
+                    this.owner._symbolDatabase.UpdateFlags(this.FQN, GlobalSymbolFlags.IsFavorite, value, this);
                 }
             }
 

@@ -30,7 +30,7 @@ namespace CppLanguageService.CodeExplorer
 			m_Details = new CodeExplorerOutlineDetailsView(thePlugin, cache);
 		}
 
-		void OnSymbolFlagsUpdated(object sender, SymbolFlagsChangedEventArgs e)
+		void OnSymbolFlagsUpdated(object sender, SymbolFlagsChangedArgs e)
 		{
 			// Flag changes raised by other caches are ignored.
 			if (sender != Cache)
@@ -1067,11 +1067,11 @@ namespace CppLanguageService.CodeExplorer
 			{
 				// The favourite state lives in the shared symbol cache under the symbol FQN. The
 				// cache raises SymbolFlagsChanged, which refreshes every node.
-				get => (parent.Cache.GetFlags(this.FQN) & GlobalSymbolFlags.Favorite) != 0;
+				get => (parent.Cache.GetFlags(this.FQN) & GlobalSymbolFlags.IsFavorite) != 0;
 
 				set
 				{
-					parent.Cache.UpdateFlags(this.FQN, GlobalSymbolFlags.Favorite, value, this);
+					parent.Cache.UpdateFlags(this.FQN, GlobalSymbolFlags.IsFavorite, value, this);
 				}
 			}
 
