@@ -19,7 +19,7 @@ using Dravidor.GUI.Portable.Converters;
 
 namespace CppLanguageService.CodeExplorer
 {
-    partial class CodeExplorerGlobalsView : NotifyPropertyChangedImpl, ICodeExplorerGlobalView, ICodeExplorerHost, IDisposable, ICodeExplorerGlobalDetailsView, ICodeExplorerDetailsView, ICodeExplorerOutlineHost
+    partial class CodeExplorerGlobalsView : NotifyPropertyChangedImpl, ICodeExplorerGlobalView, ICodeExplorerHost, IDisposable, ICodeExplorerGlobalDetailsView, ICodeExplorerDetailsView, IProjectReportController
     {
         internal void OnCursorMoved(ParseEventArgs args)
         {

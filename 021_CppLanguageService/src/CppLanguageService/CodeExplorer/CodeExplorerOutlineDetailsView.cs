@@ -17,7 +17,7 @@ using Dravidor.GUI.Portable.Converters;
 
 namespace CppLanguageService.CodeExplorer
 {
-    partial class CodeExplorerOutlineDetailsView : NotifyPropertyChangedImpl, ICodeExplorerOutlineDetailsView, ICodeExplorerDetailsView, ICodeExplorerOutlineHost
+    partial class CodeExplorerOutlineDetailsView : NotifyPropertyChangedImpl, ICodeExplorerOutlineDetailsView, ICodeExplorerDetailsView, IProjectReportController
     {
         private readonly CppLanguageServiceObject owner;
         private readonly ILogger log;

@@ -15,7 +15,7 @@ using Dravidor.GUI.Portable.Converters;
 
 namespace CppLanguageService.CodeExplorer
 {
-	class CodeExplorerOutlineView : NotifyPropertyChangedImpl, ICodeExplorerHost, ICodeExplorerView, IDisposable, ICodeExplorerOutlineView, ICodeExplorerOutlineHost, IRefactorScriptRunner
+	class CodeExplorerOutlineView : NotifyPropertyChangedImpl, ICodeExplorerHost, ICodeExplorerView, IDisposable, ICodeExplorerOutlineView, IProjectReportController, IRefactorScriptRunner
 	{
 		public CodeExplorerOutlineView(CppLanguageServiceObject thePlugin, ActiveSourceProvider sourceProvider, GlobalSymbolPersistence cache)
 		{
