@@ -17,7 +17,7 @@ using Dravidor.GUI.Portable.Converters;
 
 namespace CppLanguageService.CodeExplorer
 {
-    partial class CodeExplorerOutlineDetailsView : NotifyPropertyChangedImpl, ICodeExplorerOutlineDetailsView, ICodeExplorerDetailsView, ICodeExplorerOutlineHost
+    partial class CodeExplorerOutlineDetailsView : NotifyPropertyChangedImpl, ICodeExplorerOutlineDetailsView, ICodeExplorerDetailsView, IProjectReportController
     {
         private readonly CppLanguageServiceObject owner;
         private readonly ILogger log;
@@ -765,9 +765,9 @@ namespace CppLanguageService.CodeExplorer
                 sourceFile?.NavigateTo(qualifiedName, internalId, target);
             }
 
-            protected override void DoCopy(ClipboardTextBuilder clipboard, object sender)
+            protected override void DoCopy(IndentedTextBuilder clipboard, object sender)
             {
-                clipboard.Append(symbolName.ToString());
+                clipboard.WriteLine(symbolName.ToString());
             }
 
             public uint GetInternalID()

@@ -15,7 +15,7 @@ using Dravidor.GUI.Portable.Converters;
 
 namespace CppLanguageService.CodeExplorer
 {
-	class CodeExplorerOutlineView : NotifyPropertyChangedImpl, ICodeExplorerHost, ICodeExplorerView, IDisposable, ICodeExplorerOutlineView, ICodeExplorerOutlineHost, IRefactorScriptRunner
+	class CodeExplorerOutlineView : NotifyPropertyChangedImpl, ICodeExplorerHost, ICodeExplorerView, IDisposable, ICodeExplorerOutlineView, IProjectReportController, IRefactorScriptRunner
 	{
 		public CodeExplorerOutlineView(CppLanguageServiceObject thePlugin, ActiveSourceProvider sourceProvider, GlobalSymbolPersistence cache)
 		{
@@ -30,7 +30,7 @@ namespace CppLanguageService.CodeExplorer
 			m_Details = new CodeExplorerOutlineDetailsView(thePlugin, cache);
 		}
 
-		void OnSymbolFlagsUpdated(object sender, SymbolFlagsChangedEventArgs e)
+		void OnSymbolFlagsUpdated(object sender, SymbolFlagsChangedArgs e)
 		{
 			// Flag changes raised by other caches are ignored.
 			if (sender != Cache)
@@ -88,11 +88,11 @@ namespace CppLanguageService.CodeExplorer
 
 		public void CopyNodesToClipboard()
 		{
-			var formatter = new ClipboardTextBuilder();
+			var formatter = new IndentedTextBuilder();
 			foreach (var node in Nodes.RootItems.OfType<OutlineNode>())
 				node.AppendTreeText(formatter);
 
-			var txt = formatter.Done();
+			var txt = formatter.ToString();
 
 			try
 			{
@@ -1067,11 +1067,11 @@ namespace CppLanguageService.CodeExplorer
 			{
 				// The favourite state lives in the shared symbol cache under the symbol FQN. The
 				// cache raises SymbolFlagsChanged, which refreshes every node.
-				get => (parent.Cache.GetFlags(this.FQN) & GlobalSymbolFlags.Favorite) != 0;
+				get => (parent.Cache.GetFlags(this.FQN) & GlobalSymbolFlags.IsFavorite) != 0;
 
 				set
 				{
-					parent.Cache.UpdateFlags(this.FQN, GlobalSymbolFlags.Favorite, value, this);
+					parent.Cache.UpdateFlags(this.FQN, GlobalSymbolFlags.IsFavorite, value, this);
 				}
 			}
 
@@ -1267,12 +1267,12 @@ namespace CppLanguageService.CodeExplorer
 				return false;
 			}
 
-			protected void AppendNodeName(ClipboardTextBuilder fmt)
+			protected void AppendNodeName(IndentedTextBuilder fmt)
 			{
-				fmt.Append(Name);
+				fmt.WriteLine(Name);
 			}
 
-			public void AppendTreeText(ClipboardTextBuilder fmt)
+			public void AppendTreeText(IndentedTextBuilder fmt)
 			{
 				AppendNodeName(fmt);
 				if (this.Children.Count > 0)
