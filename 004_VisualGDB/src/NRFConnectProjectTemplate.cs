@@ -12,6 +12,9 @@ using VisualGDB.Backend.Subsystems.Debugging;
 using VisualGDB.ExternalProjectSubsystems.Embedded.NRFConnect;
 using VisualGDB.GUI.Portable.Embedded.Models;
 using VisualGDB.Common_GUI.WPF.Embedded;
+using VisualGDB.WPF.Wizards.Common;
+using VisualGDB.WPF.Wizards.Embedded;
+using CommonTools = VisualGDB.WPF.Wizards.Controls.CommonTools;
 using BSPEngine;
 
 public class NRFConnectProjectTemplate : ProjectWizardBase3<NrfWizardPageData>
@@ -71,7 +74,7 @@ public class NRFConnectProjectTemplate : ProjectWizardBase3<NrfWizardPageData>
 					{
 						BoardName = input.SelectedBoard,
 					},
-					DebugSettingsOverride = input.DebugMethod.ToJSONObject(null)
+					DebugSettingsOverride = input.DebugMethod.Export(null)
 
 				},
 				new VisualGDBConfiguration
@@ -91,7 +94,7 @@ public class NRFConnectProjectTemplate : ProjectWizardBase3<NrfWizardPageData>
 		};
 
 		// A null debug configuration counts as tracing being off.
-		if (input.DebugMethod.Configuration?.TraceWhileDebugging ?? false)
+		if (input.DebugMethod.TracingSettings?.TraceWhileDebugging ?? false)
 		{
 			string cmakeListsFile = Path.Combine(input.VSProjectDirectory, "CMakeLists.txt");
 			// If no CMakeLists.txt is present, for example because nothing was copied, the linker
@@ -162,20 +165,14 @@ public class NRFConnectProjectTemplate : ProjectWizardBase3<NrfWizardPageData>
 		};
 		debugController.ExportData += page => project.DebugMethod = debugController.SelectedDebugMethod;
 
-		var wizardController = new WizardWindow(AppHost.DeploymentSettingsControlBacking, "New NRFConnect Project", new WizardPageController[] { projectTypeController, toolchainController, sampleController, debugController })
-		{
-			Width = 870,
-			Height = 700,
-		};
-
-		var wizard = wizardController.Controller;
+		var wizard = new WizardController("New NRFConnect Project", new WizardPageController[] { projectTypeController, toolchainController, sampleController, debugController }, host.GUIService, 870, 700);
 		// The sample page is only shown when a new project is being created.
 		wizard.UpdatePageVisibility += (s, a) => sampleController.PageEnabled = projectTypeController.NewProject;
 
 		// Raising the event once applies the initial page visibility before the dialog opens.
 		wizard.RaiseUpdatePageVisibilityEvent();
 
-		return AppHost.ShowDialog(wizardController);
+		return wizard.TryRun();
 	}
 
 }
