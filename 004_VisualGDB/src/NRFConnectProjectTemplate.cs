@@ -24,7 +24,7 @@ public class NRFConnectProjectTemplate : ProjectWizardBase3<NrfWizardPageData>
 		// The copy runs first so that the trace edit further down finds the sample's
 		// CMakeLists.txt in the project directory. Other sample options do not copy anything here.
 		if (input.sampleOptoin == SampleOption.SimpleCopy)
-			Cleaner.CopyDirectory(input.ExampleTarget, input.VSProjectDirectory, null);
+			Cleaner.CopyDirectoryTree(input.ExampleTarget, input.VSProjectDirectory, null);
 
 		var settings = new VisualGDB.VisualGDBProjectSettings2
 		{
