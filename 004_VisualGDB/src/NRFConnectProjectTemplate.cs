@@ -156,7 +156,7 @@ public class NRFConnectProjectTemplate : ProjectWizardBase3<NrfWizardPageData>
 		sampleController.ConfigurePage += page => sampleController.LoadSamples(new NRFConnectSampleList(AppHost.FrameworkCatalog.Instance.Paths.SampleCacheDirectory, project.SDKPath, project.SelectedBoard), true);
 		sampleController.ExportData += page => project.ExampleTarget = sampleController.SelectedSampleObject?.Directory;
 
-		var debugController = new EmbeddedDebugSettingsPage(((IChunkFactory)host.Preferences).CreateChunk<EmbeddedWizardDebugPreferences>()).Controller;
+		var debugController = new EmbeddedDebugSettingsPage().Controller;
 		debugController.ConfigurePage += page =>
 		{
 			// This uses the Toolchain and BoardDirectory exported by the toolchain page.
