@@ -200,8 +200,8 @@ internal class BspCMakeProject : CMakeProject
 						if (bspTarget.State is FrameworkKinds.BspData bsp)
 							ext.Resolved = new ResolvedBSPParameters() { Device = bsp.DeviceName, Reference = bsp.Reference };
 					}
-					if (project.b != null)
-						ext.TestFWReference = new CMakeTargetReference(project.b);
+					if (project.TestFramework != null)
+						ext.TestFWReference = new CMakeTargetReference(project.TestFramework);
 				}
 			}
 		}
@@ -348,8 +348,8 @@ internal class BspCMakeProject : CMakeProject
 						testFramework.Framework = AppHost.FindTestFramework(testFramework.FrameworkKey, out testFramework.Directory);
 						g.State = testFramework;
 						break;
-                    case "bsp_exe": g.State = new FrameworkKinds.CMakeProjectData() { LinkerScript = KeyNameExtensions.ComposeKey(CMakeCache, name, "LINKER_SCRIPT")?.NullIfEmpty(), a = KeyNameExtensions.ComposeKey(CMakeCache, name, "EXPLICIT_LINKER_SCRIPT")?.NullIfEmpty() }; break;
-                    case "bsp_lib": g.State = new FrameworkKinds.d(); break;
+                    case "bsp_exe": g.State = new FrameworkKinds.CMakeProjectData() { LinkerScript = KeyNameExtensions.ComposeKey(CMakeCache, name, "LINKER_SCRIPT")?.NullIfEmpty(), ExplicitLinkerScript = KeyNameExtensions.ComposeKey(CMakeCache, name, "EXPLICIT_LINKER_SCRIPT")?.NullIfEmpty() }; break;
+                    case "bsp_lib": g.State = new FrameworkKinds.BspLibraryData(); break;
                     case "bsp_framework":
 						ProjectModel2.ProjectTarget frameworkTarget = g;
 						FrameworkKinds.FrameworkData framework = new FrameworkKinds.FrameworkData()
@@ -369,9 +369,9 @@ internal class BspCMakeProject : CMakeProject
 						package.Directory = KeyNameExtensions.ComposeKeySeparated(CMakeCache, name, "FRAMEWORK_LOCATION");
 						packageTarget.State = package;
 						break;
-                    case "auxiliary_exe_output": g.State = new FrameworkKinds.e(); break;
-                    case "resource_header": g.State = new FrameworkKinds.f(); break;
-                    case "resource_object": g.State = new FrameworkKinds.h(); break;
+                    case "auxiliary_exe_output": g.State = new FrameworkKinds.AuxiliaryOutputData(); break;
+                    case "resource_header": g.State = new FrameworkKinds.ResourceHeaderData(); break;
+                    case "resource_object": g.State = new FrameworkKinds.ResourceObjectData(); break;
                     case "embedded_target": g.State = new FrameworkKinds.ResourceOwnerData() { SourceTarget = KeyNameExtensions.ComposeKeyPair(CMakeCache, name, "SOURCE_TARGET") }; break;
                 }
                 // Runs for every kind of BSP-based data, after the switch has set it.
@@ -397,7 +397,7 @@ internal class BspCMakeProject : CMakeProject
 							else if (w.d?.State is FrameworkKinds.TestFrameworkData)
 							{
                                 if (i is FrameworkKinds.CMakeProjectData inst)
-                                    inst.b = w.d;
+                                    inst.TestFramework = w.d;
 							}
 						}
 					}
@@ -530,10 +530,10 @@ internal class BspCMakeProject : CMakeProject
     public override string MatchesTarget(ProjectModel2.ProjectTarget c, string a, bool b)
     {
         if (c.State is FrameworkKinds.BspData c1 && c1.IsStandalone)
-            return c1.m;
+            return c1.Source;
         if (c.State is FrameworkKinds.PackageData c11)
-            return c11.a ?? throw new Exception("Could not locate the directory for " + c.y.name);
-        if (c.State is FrameworkKinds.CMakeProjectData || c.State is FrameworkKinds.d)
+            return c11.Directory ?? throw new Exception("Could not locate the directory for " + c.y.name);
+        if (c.State is FrameworkKinds.CMakeProjectData || c.State is FrameworkKinds.BspLibraryData)
             if (c.u?.d.a != null)
                 return System.IO.Path.GetDirectoryName(c.u.d.a);
         return base.MatchesTarget(c, a, b);
@@ -605,7 +605,7 @@ internal class BspCMakeProject : CMakeProject
                 return new BspProjectNode(project, projectItem);
             if (item is ProjectModel2.ProjectTarget target)
             {
-                ProjectModel2.ItemData data = target.State;
+                object data = target.State;
                 if (data is FrameworkKinds.PackageData)
                     return new pt(bspProject, target);
                 if (data is FrameworkKinds.FrameworkData)

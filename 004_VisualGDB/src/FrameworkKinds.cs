@@ -121,6 +121,15 @@ internal static class FrameworkKinds
 	public class CMakeProjectData : BspFramework
 	{
 		public string LinkerScript;
+		/// <summary>
+		/// The linker script that the target names itself (EXPLICIT_LINKER_SCRIPT); null when it
+		/// uses the BSP's.
+		/// </summary>
+		public string ExplicitLinkerScript;
+		/// <summary>
+		/// The test framework target ("testfw") that the executable references; null for none.
+		/// </summary>
+		public ProjectModel2.ProjectTarget TestFramework;
 		public string BaseDirectory;
 		public string ListsFilePath;
 		public bool IsBsp;
@@ -142,6 +151,35 @@ internal static class FrameworkKinds
 		public string SourceTarget;
 
 		public ProjectModel2.ProjectTarget Owner;
+	}
+
+	/// <summary>
+	/// A library built on a BSP ("bsp_lib", add_bsp_based_library); it references its BSP as an
+	/// executable does.
+	/// </summary>
+	public class BspLibraryData : BspFramework
+	{
+	}
+
+	/// <summary>
+	/// An additional output of an executable ("auxiliary_exe_output").
+	/// </summary>
+	public class AuxiliaryOutputData
+	{
+	}
+
+	/// <summary>
+	/// The header that an embedded resource is declared in ("resource_header").
+	/// </summary>
+	public class ResourceHeaderData
+	{
+	}
+
+	/// <summary>
+	/// The object file that an embedded resource is built into ("resource_object").
+	/// </summary>
+	public class ResourceObjectData
+	{
 	}
 
 	public class ImportedSdkData
