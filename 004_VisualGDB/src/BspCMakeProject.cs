@@ -319,7 +319,7 @@ internal class BspCMakeProject : CMakeProject
 						// looks for later.
 						if (configurableProject != null && configurableProject != "")
 							bsp = new FrameworkKinds.LibraryData()
-							{ duw = configurableProject, a = KeyNameExtensions.ComposeUnderscoredKey(CMakeCache, name, "CONFIGURATOR_ID"), c = KeyNameExtensions.ComposeUnderscoredKey(CMakeCache, name, "GENERATED_PROJECT_PROFILE") };
+							{ ConfigurableProject = configurableProject, ConfiguratorID = KeyNameExtensions.ComposeUnderscoredKey(CMakeCache, name, "CONFIGURATOR_ID"), GeneratedProjectProfile = KeyNameExtensions.ComposeUnderscoredKey(CMakeCache, name, "GENERATED_PROJECT_PROFILE") };
 						else
 							bsp = new FrameworkKinds.BspData() { Source = KeyNameExtensions.ComposeUnderscoredKey(CMakeCache, name, "SOURCE"), ExplicitLocation = KeyNameExtensions.ComposeUnderscoredKey(CMakeCache, name, "EXPLICIT_LOCATION") };
 

@@ -98,6 +98,13 @@ internal static class FrameworkKinds
 	/// </summary>
 	public class LibraryData : BspData
 	{
+		/// <summary>
+		/// The vendor configurator's project (CONFIGURABLE_PROJECT), the configurator
+		/// (CONFIGURATOR_ID) and the project profile generated from it (GENERATED_PROJECT_PROFILE).
+		/// </summary>
+		public string ConfigurableProject;
+		public string ConfiguratorID;
+		public string GeneratedProjectProfile;
 	}
 
 	/// <summary>
