@@ -55,6 +55,12 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
     /// </summary>
     const string DependenciesFileExtension = ".adeps";
 
+    /// <summary>
+    /// The build property that names the directory of the SPIFFS image tool (mkspiffs) of the
+    /// board's platform.
+    /// </summary>
+    const string SpiffsDirectoryVariable = "runtime.tools.mkspiffs.path";
+
     protected override string QueryingStatusText
     {
         get { return "Querying Arduino code model..."; }
@@ -312,8 +318,8 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
 
     public void SetMainSketch(string sketchPath)
     {
-        HasPendingChanges = true;
-        // HasPendingChanges is set even when the path is not a sketch of this project, in which
+        SettingsChangePending = true;
+        // SettingsChangePending is set even when the path is not a sketch of this project, in which
         // case nothing else changes.
         string sketch = ProjectModeSettings.GetAllSketchFiles().FirstOrDefault(f => IsSameFile(f, sketchPath));
         if (sketch == null)

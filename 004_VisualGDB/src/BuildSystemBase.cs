@@ -335,6 +335,16 @@ internal abstract class BuildSystemBase : CMakeProjectModel, ITargetMatcher<Buil
 	}
 
 	/// <summary>
+	/// Writes the settings changed in memory (the change is no longer pending) and reads the code
+	/// model again with them; clean discards the last code model (see ReloadCodeModel).
+	/// </summary>
+	protected void UpdateProjectSettings(bool clean)
+	{
+		CommitSettingsChange();
+		ReloadCodeModel(clean);
+	}
+
+	/// <summary>
 	/// Reads the code model again in the background (a query still running is cancelled). Without
 	/// clean, a query whose snapshot shows that nothing changed since the last one keeps the
 	/// model it has. The code model is read for the active configuration.

@@ -12,6 +12,11 @@ class FolderNode2 : FolderNode<BuildSystemBase, ExternalProjectImages.ExternalPr
         Commands = new FolderCommandTarget(this);
     }
 
+    /// <summary>
+    /// The image node that the folder shows (the base keeps it as a plain container).
+    /// </summary>
+    public new ImageFileNode Source { get; private set; }
+
     public override bool UpdateFilter(object key)
     {
         if (!base.UpdateFilter(key))
@@ -53,17 +58,17 @@ class FolderNode2 : FolderNode<BuildSystemBase, ExternalProjectImages.ExternalPr
             get
             {
                 // Reads false when the build settings are not Arduino settings.
-                return (_Item.project.Settings.BuildSettings as ArduinoBuildSubsystemSettings)?.AutoBuildSPIFFSPartition ?? false;
+                return (_Item.project.ProjectSettings.Build as ArduinoBuildSubsystemSettings)?.AutoBuildSPIFFSPartition ?? false;
             }
             set
             {
-                ArduinoBuildSubsystemSettings settings = _Item.project.Settings.BuildSettings as ArduinoBuildSubsystemSettings;
+                ArduinoBuildSubsystemSettings settings = _Item.project.ProjectSettings.Build as ArduinoBuildSubsystemSettings;
                 if (settings != null)
                 {
                     settings.AutoBuildSPIFFSPartition = value;
                     // Saves at once, so the change persists without a separate save; when the
                     // settings are not Arduino settings the value is silently dropped.
-                    _Item.project.Save();
+                    _Item.project.SaveSettings();
                 }
             }
         }
@@ -72,17 +77,17 @@ class FolderNode2 : FolderNode<BuildSystemBase, ExternalProjectImages.ExternalPr
         {
             get
             {
-                return (_Item.project.Settings.ProjectSettings as ArduinoProjectSubsystemSettings)?.AutoProgramSPIFFSPartition ?? false;
+                return (_Item.project.ProjectSettings.Project as ArduinoProjectSubsystemSettings)?.AutoProgramSPIFFSPartition ?? false;
             }
             set
             {
-                ArduinoProjectSubsystemSettings settings = _Item.project.Settings.ProjectSettings as ArduinoProjectSubsystemSettings;
+                ArduinoProjectSubsystemSettings settings = _Item.project.ProjectSettings.Project as ArduinoProjectSubsystemSettings;
                 if (settings != null)
                 {
                     settings.AutoProgramSPIFFSPartition = value;
                     // Same rule as above, but stored in the project settings rather than the build
                     // settings.
-                    _Item.project.Save();
+                    _Item.project.SaveSettings();
                 }
             }
         }
