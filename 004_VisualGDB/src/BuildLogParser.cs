@@ -20,6 +20,7 @@ public class BuildLogParser : ActionRunnerBase, IDisposable
 	readonly IPathResolver _Resolver;
 	readonly List<IPathTranslator> _Translators;
 	readonly List<IScopeRecognizer> _ScopeRecognizers;
+	readonly List<IRecordReader> _RecordReaders = new List<IRecordReader>();
 
 	IBuildLogSource _Scope;
 	ILifetimeHandle _ScopeHandle;
@@ -55,6 +56,13 @@ public class BuildLogParser : ActionRunnerBase, IDisposable
 	public void ParseAndFormatBuildLogLine(string line, OutputLineType type, CommandLineAction action)
 	{
 		line = line ?? "";
+		// The project's own readers may rewrite the line; a line that only reported progress is
+		// left out of the log.
+		var progress = default(ProgressInfo);
+		foreach (var reader in _RecordReaders)
+			reader.Read(ref line, ref progress);
+		if (progress.Handled)
+			return;
 		UpdateScope(line);
 
 		if (_Session != null)
@@ -201,6 +209,15 @@ public class BuildLogParser : ActionRunnerBase, IDisposable
 		FinishSession(true);
 		if (title != null)
 			ProcessScopedLine(title, OutputLineType.Info, scope, action);
+	}
+
+	/// <summary>
+	/// Adds a reader of the output lines of a kind of project (its progress lines), which sees each
+	/// line before the message parsers.
+	/// </summary>
+	public void AddRecordReader(IRecordReader reader)
+	{
+		_RecordReaders.Add(reader);
 	}
 
 	/// <summary>

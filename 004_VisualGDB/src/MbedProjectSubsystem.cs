@@ -429,7 +429,7 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 	protected override void RegisterOutputFilters(BuildLogParser a)
 	{
 		base.RegisterOutputFilters(a);
-		a.a(new MbedBuildProgressParser());
+		a.AddRecordReader(new MbedBuildProgressParser());
 	}
 
 	public ty1 GetBuildSettingsSubsystem()
