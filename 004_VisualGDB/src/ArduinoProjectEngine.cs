@@ -1443,10 +1443,10 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
             command = command.ExpandVariables(Context.BuildEnv, true);
             var executor = new RunOptions(command, listener, (string)null, RunOptions.Flags.None, (ConsoleSignals.IWarningReporter)null);
 
-            var output = Log?.StartCommandOutput(command, null);
+            var output = Log?.BeginScope(command, null);
             if (output != null)
             {
-                executor.LineReceived += (state, line) => output.AppendLine(line, state == SwitchState.Off);
+                executor.LineReceived += (state, line) => output.WriteOutput(line, state == SwitchState.Off);
                 // The output section is disposed when the process exits, which closes this
                 // command's log block.
                 executor.Exited += exitCode => output.Dispose();

@@ -18,4 +18,9 @@ public interface BuildEnvironment2 : IDisposable
 	void WriteLine(string line, bool isError, CommandLineAction action = null);
 
 	void ReportException(Exception ex, string title, bool createMessage, ILifetimeHandle scope = null);
+	/// <summary>
+	/// Opens the block of the step's log that a command's output goes into (title, when given, is
+	/// its first line); disposing it closes the block. Null where the log makes no block.
+	/// </summary>
+	VisualGDB.Backend.AdvancedBuildLogs.IOutputScope BeginScope(CommandLineAction action, string title = null);
 }
