@@ -55,6 +55,12 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
     /// </summary>
     const string DependenciesFileExtension = ".adeps";
 
+    /// <summary>
+    /// The build property that names the directory of the SPIFFS image tool (mkspiffs) of the
+    /// board's platform.
+    /// </summary>
+    const string SpiffsDirectoryVariable = "runtime.tools.mkspiffs.path";
+
     protected override string QueryingStatusText
     {
         get { return "Querying Arduino code model..."; }
@@ -312,8 +318,8 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
 
     public void SetMainSketch(string sketchPath)
     {
-        HasPendingChanges = true;
-        // HasPendingChanges is set even when the path is not a sketch of this project, in which
+        SettingsChangePending = true;
+        // SettingsChangePending is set even when the path is not a sketch of this project, in which
         // case nothing else changes.
         string sketch = ProjectModeSettings.GetAllSketchFiles().FirstOrDefault(f => IsSameFile(f, sketchPath));
         if (sketch == null)
@@ -1437,10 +1443,10 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
             command = command.ExpandVariables(Context.BuildEnv, true);
             var executor = new RunOptions(command, listener, (string)null, RunOptions.Flags.None, (ConsoleSignals.IWarningReporter)null);
 
-            var output = Log?.StartCommandOutput(command, null);
+            var output = Log?.BeginScope(command, null);
             if (output != null)
             {
-                executor.LineReceived += (state, line) => output.AppendLine(line, state == SwitchState.Off);
+                executor.LineReceived += (state, line) => output.WriteOutput(line, state == SwitchState.Off);
                 // The output section is disposed when the process exits, which closes this
                 // command's log block.
                 executor.Exited += exitCode => output.Dispose();
