@@ -762,6 +762,21 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
     /// </summary>
     protected virtual Func<BuildOptions, bool> CreateBuildMessageFilter(PathSegments segments, BuildEnvironment2 environment) => null;
 
+    /// <summary>
+    /// The filter that the kind of project put on the build messages of the configuration whose
+    /// context was refreshed last (null where it put none); each refresh replaces it.
+    /// </summary>
+    public Func<BuildOptions, bool> BuildMessageFilter { get; private set; }
+
+    /// <summary>
+    /// Makes the kind of project's build-message filter for the configuration whose context was
+    /// just refreshed and keeps it for the project's builds.
+    /// </summary>
+    void UpdateBuildMessageFilter(PathSegments a, BuildEnvironment2 b)
+    {
+        BuildMessageFilter = CreateBuildMessageFilter(a, b);
+    }
+
     public void Reconfigure(ReloadMode b = ReloadMode.ReloadModeDefault, int a = 0)
     {
         try
@@ -776,7 +791,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             GetProjectWatcher(true);
 
             RefreshProjectContext(jd);
-            w1(m_Context, u1);
+            UpdateBuildMessageFilter(m_Context, u1);
 
             m_WorkDirectory = ((ProjectContext4)m_Context)?.BuildIntermediateDir;
             Directory.CreateDirectory(m_WorkDirectory);
@@ -1211,6 +1226,12 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         }
     }
 
+    /// <summary>
+    /// A target that the check for targets defined by macros leaves out (a kind of project knows
+    /// targets of its own statements that are not meant to be edited); the base leaves none out.
+    /// </summary>
+    protected virtual bool IsTargetExcludedFromAmbiguity(ProjectModel2.ProjectTarget target) => false;
+
     private void CheckForMacroDefinedTargets(IEnumerable<ProjectModel2.ProjectTarget> a)
     {
         int total = 0;
@@ -1219,7 +1240,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         foreach (var target in a.EnsureNotNull())
         {
             var type = target.RawModel?.type;
-            if (type == null)
+            if (type == null || IsTargetExcludedFromAmbiguity(target))
                 continue;
 
             if (type == "STATIC_LIBRARY" || type == "SHARED_LIBRARY" || type == "EXECUTABLE")
