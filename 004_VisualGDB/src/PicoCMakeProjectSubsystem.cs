@@ -21,6 +21,12 @@ internal partial class PicoCMakeProjectSubsystem : CMakeEditManager
 	/// </summary>
 	const string ConfigSectionName = "add_definitions";
 
+	/// <summary>
+	/// The definitions file that WriteDefinitions writes next to the active CMakeLists.txt and
+	/// includes from it right after its project() statement.
+	/// </summary>
+	const string DefinesFileName = "DravidorDefinitions.cmake";
+
 	public PicoCMakeProjectSubsystem(PicoSDKProjectSubsystem project) : base(project)
 	{
 		projectContext = project;
@@ -193,16 +199,15 @@ internal partial class PicoCMakeProjectSubsystem : CMakeEditManager
 			get { return cmakeStatement.Arguments[1].Text; }
 			set
 			{
-				cmakeStatement.Arguments[1] = new CMakeArgument.CMakeArgumentValue(value, true, lineContext);
-				// Clearing the raw text makes the statement be re-serialized from its arguments
-				// when saved.
-				cmakeStatement.SetRawRepresentation(null);
+				// Setting the argument marks the statement changed, so it is re-serialized from its
+				// arguments when saved.
+				cmakeStatement.Arguments[1] = new CMakeArgument.CMakeArgumentValue(value, true);
 			}
 		}
 
 		public void Run()
 		{
-			cmakeStatement.SaveToFile();
+			cmakeStatement.SetValue(null);
 		}
 	}
 
@@ -320,8 +325,8 @@ internal partial class PicoCMakeProjectSubsystem : CMakeEditManager
 			}
 		}
 
-		projectContext.SaveAndRefresh();
-		projectContext.ResetProjectState(false);
+		projectContext.OnProjectLoaded();
+		projectContext.CompleteLoad(false);
 	}
 
 	void EnsureFrameworkListInitialized()

@@ -10,10 +10,6 @@ using VendorSDKManager.Backend.PicoSDK;
 using VisualGDB.Backend.NewToolchainEngine;
 using VisualGDB.Backend.Subsystems;
 using VisualGDB.Backend.Subsystems.Build.CMake;
-using VisualGDB.Backend.Subsystems.IDE;
-using VisualGDB.Backend.Subsystems.IDE.PropertyPages;
-using VisualGDB.Backend.Subsystems.IDE.TabbedUserControls;
-using VisualGDB.Backend.Subsystems.Profiler;
 using VisualGDB.Backend.Subsystems.Project;
 using VisualGDB.GUI.Portable.PropertyPages.Embedded;
 using VisualGDB.Integration.RaspberryPi.GUI.RaspberryPi.PropertyPages;
@@ -26,7 +22,7 @@ using VisualGDB.Integration.RaspberryPi.Tools;
 /// board header, feeds CMake variables and PATH entries to the build, and adds the SDK property
 /// pages.
 /// </summary>
-class PicoSDKSubsystem : EmbeddedProjectBase2, ISubsystemWithLoadedSettings, IProjectPropertyPageProvider, ISubsystem, INodeProcessor, IDisposable, DebugSessionProvider, ICMakeBuildSubsystemCallback
+class PicoSDKSubsystem : EmbeddedProjectBase2, EmbeddedProject, ITestFrameworkSource, ISubsystem, INodeProcessor, IDisposable, DebugSessionProvider, ICMakeBuildSubsystemCallback
 {
     public readonly PicoSDKProjectSubsystemSettings Settings;
     public const string SdkPathVariable = "PICO_SDK_PATH";

@@ -35,7 +35,7 @@ internal class PicoSDKProjectSubsystem : CMakeProject
 
     public static bool IsPicoSdkProject(ProjectModel2.CMakeConfig Type)
     {
-        return Type?.Kind == "pico_sdk";
+        return Type?.Name == "pico_sdk";
     }
 
     protected override CMakeTargetItem UpdateTargetModel(ProjectModel2 Project, bool allowExecutables, ProjectStateData LoadingInfo, CMakeConfiguration cmakeCache)
@@ -46,11 +46,11 @@ internal class PicoSDKProjectSubsystem : CMakeProject
             RootNode = new RaspberryPiFolder(this, Project);
 
         var srh = RootNode as RaspberryPiFolder;
-        if (srh.IsExecutableSupported != allowExecutables)
-            srh.IsExecutableSupported = allowExecutables;
+        if (srh.IsFailed != allowExecutables)
+            srh.IsFailed = allowExecutables;
 
         // Targets whose config kind is the SDK's own are never offered as the startup target.
-        var candidates = GetTargetsFromItems(RootNode).Where(x => !IsPicoSdkProject(x.Target?.Config)).ToArray();
+        var candidates = EnumerateTargets(RootNode).Where(x => !IsPicoSdkProject(x.Target?.Project)).ToArray();
 
         // A saved startup target wins by name; if none matches, the first executable is used, and
         // the result is null when neither exists.
@@ -96,7 +96,7 @@ internal class PicoSDKProjectSubsystem : CMakeProject
 
             // Folders compare case-insensitively, matching Windows path semantics, so the same
             // folder is not listed twice.
-            var sdkDirectories = target.Components.Where(x => IsSdkEntry(x)).Select(x => Path.GetDirectoryName(x.FilePath)).Distinct(StringComparer.InvariantCultureIgnoreCase).ToArray();
+            var sdkDirectories = target.SourceFilePaths.Where(x => IsSdkEntry(x)).Select(x => Path.GetDirectoryName(x.FilePath)).Distinct(StringComparer.InvariantCultureIgnoreCase).ToArray();
             directories = directories.EnsureNotNull().Concat(sdkDirectories).Distinct(StringComparer.InvariantCultureIgnoreCase).ToArray();
         }
     }
@@ -136,12 +136,29 @@ internal class PicoSDKProjectSubsystem : CMakeProject
 
         // The GDB override is applied only for the managed Pico SDK toolchain, and only when a GDB
         // executable is found.
-        if (Context?.ActiveConfiguration?.Toolchain is PicoSdkToolchainProvider.PicoSdkManagedToolchain)
+        if (Context?.Toolchain?.Identity is PicoSdkToolchainProvider.PicoSdkManagedToolchain)
         {
             string gdbPath = FindGdbPath();
             if (gdbPath != null)
                 info.GDBExecutableOverride = gdbPath;
         }
+    }
+
+    /// <summary>
+    /// The GDB beside the C compiler that CMake configured the project with (the SDK toolchain's,
+    /// as PICO_TOOLCHAIN_PATH gave it): "arm-none-eabi-gcc.exe" gives "arm-none-eabi-gdb.exe".
+    /// Null before the project is configured, or where that GDB is missing.
+    /// </summary>
+    string FindGdbPath()
+    {
+        var compiler = CMakeCache?.GetValue("CMAKE_C_COMPILER");
+        if (string.IsNullOrEmpty(compiler))
+            return null;
+        var name = Path.GetFileNameWithoutExtension(compiler);
+        if (!name.EndsWith("gcc", StringComparison.InvariantCultureIgnoreCase))
+            return null;
+        var gdb = Path.Combine(Path.GetDirectoryName(compiler), name.Substring(0, name.Length - 3) + "gdb" + Path.GetExtension(compiler));
+        return File.Exists(gdb) ? gdb : null;
     }
 
     public IEnumerable<PioHeaderGenerator> PioFiles => CodeModelTargets.Select(x => x.State).OfType<PioHeaderGenerator>();
@@ -273,7 +290,7 @@ internal class PicoSDKProjectSubsystem : CMakeProject
 
     private SmartTerminalToolWindow.ModelImpl OpenPicoTool(string CommandLine = null)
     {
-        if (Context?.GetSubsystem<PicoSDKMcuSubsystem>(false) == null)
+        if (Context?.GetSubsystem<PicoSDKSubsystem>(false) == null)
             throw new Exception("Failed to locate PicoSDK project subsystem");
 
         var build = Context?.GetSubsystem<EnvironmentService>(false);
@@ -314,8 +331,8 @@ internal class PicoSDKProjectSubsystem : CMakeProject
             project = subsystem;
             buttons = new ITopBarControl[]
             {
-                new SimpleTopBarButton("Patch SDK",PatchSDK),
-                new SimpleTopBarButton("Read More",()=>HelpTopics.OpenHelpTopic(HelpTopics.HelpTopic.PicoSdkPatching)),
+                new GalleRio.CppEngine.SimpleTopBarButton("Patch SDK",PatchSDK),
+                new GalleRio.CppEngine.SimpleTopBarButton("Read More",()=>HelpTopics.OpenHelpTopic(HelpTopics.HelpTopic.PicoSdkPatching)),
             };
         }
 
@@ -329,7 +346,7 @@ internal class PicoSDKProjectSubsystem : CMakeProject
             // its PIO files. The success message is shown even when the patch failed, because
             // ApplySdkPatches handles its own errors.
             project.ApplySdkPatches("pio.cmake");
-            project.ResetProjectState(false);
+            project.CompleteLoad(false);
             Dialogs2.ShowMessage("The SDK has been patched successfully.");
         }
 
