@@ -65,7 +65,7 @@ internal class EmbeddedProjectSubsystemDescriptor : IProjectSubsystem, IConverte
     public IResolver2[] ResolveSettings(VisualGDB.VisualGDBProjectSettings2 project)
     {
         return new IResolver2[] {
-            new ImportedProjectSynchronizer(), new EmbeddedPackageCheck(), new TestFrameworkCheck(), new ProjectTemplateCustom(),
+            new ImportedProjectSynchronizer(), new EmbeddedPackageCheck(), new TestFrameworkCheck(), new ToolchainProfileCheck(),
         };
     }
 }

@@ -22,8 +22,8 @@ class TestFrameworkCheck : IResolver2
 
 		if (string.IsNullOrEmpty(testFrameworkID))
 			return CheckOutcome.Done;
-		// The package prompt is raised only while the host has no project plugins loaded.
-		if (context.Project.ProjectPlugins == null)
+		// The package prompt is raised only while the project's framework cannot be made (it is not installed).
+		if (context.Project.TestFramework == null)
 		{
 			var error = new DownloadablePackageCatalog.PackageCatalog().Find<DownloadablePackageCatalog.TFPSummary>(testFrameworkID);
 			// An ID unknown to the package catalog is an error, not a silent skip.
