@@ -50,7 +50,7 @@ internal class BspCMakeProject : CMakeProject
     public BspCMakeProject(CMakeProjectService host, VisualGDBProjectSettings2 settings, k63 services) : base(host, settings, services)
     {
         bspCache = new BspCache();
-        ProjectSettingsList = new NodeFactory();
+        SourceFileSettings = new NodeFactory();
     }
 
     protected override CMakeEditManager CreateTargetTracker() { return new EmbeddedProjectEditor(this); }
@@ -91,7 +91,7 @@ internal class BspCMakeProject : CMakeProject
 	/// </summary>
 	public BspAliasHandle FindBspAlias(ProjectModel2.ProjectTarget target)
 	{
-		string n = target?.y?.name;
+		string n = target?.RawModel?.name;
 		if (n == null) return new BspAliasHandle();
 		string e = KeyNameExtensions.ComposeKey(CMakeCache, n, "BSP_ALIAS");
 		if (e == null)
@@ -145,13 +145,13 @@ internal class BspCMakeProject : CMakeProject
 			// UpdateConfigurations, so its platform list matches the saved configurations.
 			renames.Add(n.PlatformName);
 			UpdateConfigurations(cfg);
-			AppHost.ActionRunner.ActiveSession.j2_2.m(renames.ToArray(), null, removals.ToArray(), null);
+			AppHost.ActionRunner.ActiveSession.UpdateSolutionConfigurations(renames.ToArray(), null, removals.ToArray(), null);
 
-			Dialogs2.j("Added the '" + n.PlatformName + "' platform. Use Visual Studio Configuration Manager to select it.");
+			Dialogs2.ShowMessage("Added the '" + n.PlatformName + "' platform. Use Visual Studio Configuration Manager to select it.");
 		}
 		catch (Exception ex)
 		{
-			Dialogs2.i1(ex);
+			Dialogs2.ShowError(ex);
 		}
 	}
 
@@ -162,7 +162,7 @@ internal class BspCMakeProject : CMakeProject
 	public CMakeTargetItem FindTargetObject(ProjectModel2.ProjectTarget a)
 	{
 		if (a == null) return null;
-		return Targets.FirstOrDefault(o => o.Target.UniqueID == a.UniqueID) ?? throw new Exception("Could not find a target object for " + a.UniqueID);
+		return TargetNodes.FirstOrDefault(o => o.Target.UniqueID == a.UniqueID) ?? throw new Exception("Could not find a target object for " + a.UniqueID);
 	}
 
 	protected override void FillProjectInfo(IDELevelProjectInfoForDebugging ex, BuildConfigurationBase b)
@@ -172,7 +172,7 @@ internal class BspCMakeProject : CMakeProject
 		// Every resource source file used by a BSP-based target is added as an extra build
 		// dependency. Changing a resource then causes a rebuild.
 		List<string> deps = new List<string>();
-		foreach (CMakeTargetItem t in Targets)
+		foreach (CMakeTargetItem t in TargetNodes)
 			if (t.Target.State is FrameworkKinds.BspFramework framework)
 				if (framework.ProvidedHeaders != null)
 					foreach (ResourceEntry resource in framework.ProvidedHeaders)
@@ -188,7 +188,7 @@ internal class BspCMakeProject : CMakeProject
 			// The BSP and test framework references come from the startup target only. Without a
 			// startup target that has references, the extension carries just the memory usage and
 			// dependency settings.
-			if (GetStartupTarget(false)?.Target?.r?.b != null)
+			if (GetStartupTarget(false)?.Target?.Links?.Dependencies != null)
 			{
 				ext.StartupTargetReference = new CMakeTargetReference(GetStartupTarget(false).Target);
 				if (GetStartupTarget(false).Target?.State is FrameworkKinds.CMakeProjectData project)
@@ -215,10 +215,10 @@ internal class BspCMakeProject : CMakeProject
 	protected override void FillDebugInfo(IDELevelProjectInfoForDebugging a, BuildConfigurationBase b, CMakeTargetItem c)
 	{
 		base.FillDebugInfo(a, b, c);
-		if (c.Target?.r?.b != null)
+		if (c.Target?.Links?.Dependencies != null)
 		{
 			if (a.CMakeInfo?.Extension is EmbeddedCMakeExtension ext)
-				ext.AllReferences = c.Target.r.b.Where(o => o.d?.FullPath != null).Select(o => new SimplifiedCMakeReference() { FullPath = o.d.FullPath, Type = o.d.y?.type }).ToArray();
+				ext.AllReferences = c.Target.Links.Dependencies.Where(o => o.Target?.FullPath != null).Select(o => new SimplifiedCMakeReference() { FullPath = o.Target.FullPath, Type = o.Target.RawModel?.type }).ToArray();
 		}
 	}
 
@@ -227,7 +227,7 @@ internal class BspCMakeProject : CMakeProject
 	/// </summary>
 	protected override bool IsTargetExcludedFromAmbiguity(ProjectModel2.ProjectTarget target)
     {
-		return target?.u?.b.a.StatementName == "find_bsp";
+		return target?.BuildRule?.Statement.Backtrace.StatementName == "find_bsp";
 	}
 
     /// <summary>
@@ -244,7 +244,7 @@ internal class BspCMakeProject : CMakeProject
 
 		ProjectModel2.ProjectTarget t = p;
 		PropertySet se = ProjectView.GetTargetProperties(t);
-		VariableModel.IPropertyContainer w = se.f("cc.instrumentation.coverage", true);
+		VariableModel.IPropertyContainer w = se.FindProperty("cc.instrumentation.coverage", true);
 		if (w is VariableModel.IDisplayable os)
 			a = os.Title == "1";
 		else
@@ -271,7 +271,7 @@ internal class BspCMakeProject : CMakeProject
 		if (target?.State is FrameworkKinds.BspData inst && inst.IsStandalone)
 		{
 			string fullPath = System.IO.Path.GetFullPath(source.k);
-			string bspRoot = System.IO.Path.GetFullPath(inst.m);
+			string bspRoot = System.IO.Path.GetFullPath(inst.Source);
 			if (fullPath.StartsWith(bspRoot, StringComparison.InvariantCultureIgnoreCase))
 			{
 				return "${BSP_ROOT}" + fullPath.Substring(bspRoot.Length).Replace('\\', '/');
@@ -301,14 +301,14 @@ internal class BspCMakeProject : CMakeProject
     {
         try
         {
-            ProjectModel2.ProjectTarget[] targets = model.z.ToArray();
+            ProjectModel2.ProjectTarget[] targets = model.Targets.ToArray();
             Dictionary<string, ProjectModel2.ProjectTarget> targetsByName = new Dictionary<string, ProjectModel2.ProjectTarget>();
             foreach (ProjectModel2.ProjectTarget g in targets)
             {
                 // If a name appears twice, the later target wins in the map.
-                targetsByName[g.y.name] = g;
-				string name = g.y.name;
-                switch (g.u.gfe?.f.n)
+                targetsByName[g.RawModel.name] = g;
+				string name = g.RawModel.name;
+                switch (g.BuildRule.Definition?.Name)
                 {
                     case "bsp":
                     case "standalone_bsp":
@@ -382,22 +382,22 @@ internal class BspCMakeProject : CMakeProject
             {
                 if (h.State is FrameworkKinds.BspFramework i)
                 {
-					if (h?.r?.b != null)
+					if (h?.Links?.Dependencies != null)
 					{
-						foreach (ProjectModel2.ReferenceEntry w in h.r.b)
+						foreach (ProjectModel2.ReferenceEntry w in h.Links.Dependencies)
 						{
                             // A BSP reference becomes the target's BSP. Frameworks are also
                             // recorded on that BSP, so the BSP knows which frameworks use it.
-                            if (w.d?.State is FrameworkKinds.BspData referencedBsp)
+                            if (w.Target?.State is FrameworkKinds.BspData referencedBsp)
 							{
-                                i.BspTarget = w.d;
+                                i.BspTarget = w.Target;
                                 if (i is FrameworkKinds.FrameworkData)
                                     referencedBsp.Frameworks.Add(h);
                             }
-							else if (w.d?.State is FrameworkKinds.TestFrameworkData)
+							else if (w.Target?.State is FrameworkKinds.TestFrameworkData)
 							{
                                 if (i is FrameworkKinds.CMakeProjectData inst)
-                                    inst.TestFramework = w.d;
+                                    inst.TestFramework = w.Target;
 							}
 						}
 					}
@@ -424,10 +424,10 @@ internal class BspCMakeProject : CMakeProject
                     }
                     // Resource names form a ';'-separated list. Entries without a SOURCE_FILE are
                     // skipped, and the list is only assigned when at least one entry remains.
-                    string resources = KeyNameExtensions.ComposeKey(CMakeCache, h.y.name, "REFERENCED_RESOURCES")?.Trim().NullIfEmpty();
+                    string resources = KeyNameExtensions.ComposeKey(CMakeCache, h.RawModel.name, "REFERENCED_RESOURCES")?.Trim().NullIfEmpty();
                     if (resources != null)
                     {
-                        FolderInfo folder = new FolderInfo(h.b1, PathKind.d);
+                        FolderInfo folder = new FolderInfo(h.SourceDirectory, PathKind.d);
                         List<ResourceEntry> l_2 = new List<ResourceEntry>();
                         foreach (string s in resources.Split(new [] { ';' }))
                         {
@@ -470,9 +470,9 @@ internal class BspCMakeProject : CMakeProject
         if (a == null)
             a = CodeModelTargets.FirstOrDefault(o => o.State is FrameworkKinds.LibraryData);
         FrameworkKinds.LibraryData ex = a.State as FrameworkKinds.LibraryData ?? throw new Exception("Failed to load the externally configurable project information");
-		(AppHost.ActionRunner.r_2.f(ex.a) ?? throw new Exception("Failed to locate the external configurator")).d(ex, flag);
+		(AppHost.ActionRunner.r_2.f(ex.ConfiguratorID) ?? throw new Exception("Failed to locate the external configurator")).d(ex, flag);
 		ResetProjectState(false);
-		Dialogs2.j("The project structure has been updated successfully.");
+		Dialogs2.ShowMessage("The project structure has been updated successfully.");
 	}
 
     public override bool HasItemTarget(SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.FileNode a)
@@ -482,7 +482,7 @@ internal class BspCMakeProject : CMakeProject
         if (a.Owner is ProjectModel2.ProjectTarget b)
         {
             if (b.State is FrameworkKinds.BspData c)
-                return c.b;
+                return c.IsStandalone;
             if (b.State is FrameworkKinds.FrameworkData)
                 return false;
         }
@@ -532,10 +532,10 @@ internal class BspCMakeProject : CMakeProject
         if (c.State is FrameworkKinds.BspData c1 && c1.IsStandalone)
             return c1.Source;
         if (c.State is FrameworkKinds.PackageData c11)
-            return c11.Directory ?? throw new Exception("Could not locate the directory for " + c.y.name);
+            return c11.Directory ?? throw new Exception("Could not locate the directory for " + c.RawModel.name);
         if (c.State is FrameworkKinds.CMakeProjectData || c.State is FrameworkKinds.BspLibraryData)
-            if (c.u?.d.a != null)
-                return System.IO.Path.GetDirectoryName(c.u.d.a);
+            if (c.BuildRule?.Location.RawFilePath != null)
+                return System.IO.Path.GetDirectoryName(c.BuildRule.Location.RawFilePath);
         return base.MatchesTarget(c, a, b);
     }
 
@@ -559,24 +559,24 @@ internal class BspCMakeProject : CMakeProject
 		ProjectModel2.ProjectTarget bspTarget = ((a.Owner as ProjectModel2.ProjectTarget)?.State as FrameworkKinds.BspFramework)?.BspTarget;
 		if (bspTarget == null)
 			throw new Exception("Failed to locate the BSP corresponding to " + a.DisplayName);
-		ProjectModel2.ProjectTarget tg = CodeModelTargets.FirstOrDefault(o => o.State is FrameworkKinds.CMakeProjectData exe && ((FrameworkKinds.BspFramework)exe).BspTarget == bspTarget) ?? throw new Exception("No executables reference " + bspTarget.y.name);
-		string targetDir = System.IO.Path.GetFullPath(tg.b1);
+		ProjectModel2.ProjectTarget tg = CodeModelTargets.FirstOrDefault(o => o.State is FrameworkKinds.CMakeProjectData exe && ((FrameworkKinds.BspFramework)exe).BspTarget == bspTarget) ?? throw new Exception("No executables reference " + bspTarget.RawModel.name);
+		string targetDir = System.IO.Path.GetFullPath(tg.SourceDirectory);
 		string targetFile = System.IO.Path.Combine(targetDir, a.SourcePath.b);
 		string overwriteWarning = null;
 		if (System.IO.File.Exists(targetFile))
 			overwriteWarning = "\r\nTHE ORIGINAL CONTENTS OF " + targetFile + " WILL BE OVERWRITTEN.";
-		if (!Dialogs2.o1(a.SourcePath.b + " will be copied to " + targetDir + " and added directly to " + tg.y.name + " so that you can edit it." + overwriteWarning + "\r\nThe original file will be excluded from building. Proceed?"))
+		if (!Dialogs2.AskYesNo(a.SourcePath.b + " will be copied to " + targetDir + " and added directly to " + tg.RawModel.name + " so that you can edit it." + overwriteWarning + "\r\nThe original file will be excluded from building. Proceed?"))
 			throw new OperationCanceledException();
 		System.IO.File.Copy(a.DisplayName, targetFile, true);
 		using (ChangeBatch c = new ChangeBatch())
-			ProjectView.AddSourceFolders(tg, new ComponentEntry[] { new FolderInfo(tg.b1, PathKind.a).c(a.SourcePath.b) }, c, null, SourceAdditionOptions.Default);
-		AppHost.ActionRunner.ActiveSession.l3(targetFile, -1, -1, CsvOpenMode.c);
+			ProjectView.AddSourceFolders(tg, new ComponentEntry[] { new FolderInfo(tg.SourceDirectory, PathKind.a).c(a.SourcePath.b) }, c, null, SourceAdditionOptions.Default);
+		AppHost.ActionRunner.ActiveSession.Open(targetFile, -1, -1, CsvOpenMode.OpenInEditor);
 	}
 
 	public void ShowBspConversionDialog()
     {
     	// Uses the startup target, or else the first target whose value is "EXECUTABLE".
-    	CMakeTargetItem primary = GetStartupTarget(false) ?? Targets.FirstOrDefault(o => o.b1 == "EXECUTABLE") ?? throw new Exception("Could not find the primary executable for the project");
+    	CMakeTargetItem primary = GetStartupTarget(false) ?? TargetNodes.FirstOrDefault(o => o.IsExecutable) ?? throw new Exception("Could not find the primary executable for the project");
     	ManagedBSPConversionDialog.ModelImpl t = new ManagedBSPConversionDialog.ModelImpl(new BspConversion.BspConversionRequest(ActiveSourceDocument.q, primary, ProjectSettings, null));
         if (AppHost.GUIService.ShowModelBasedWindow<bool>(t))
         {
@@ -607,21 +607,21 @@ internal class BspCMakeProject : CMakeProject
             {
                 object data = target.State;
                 if (data is FrameworkKinds.PackageData)
-                    return new pt(bspProject, target);
+                    return new PackageTargetItem(bspProject, target);
                 if (data is FrameworkKinds.FrameworkData)
-                    return new ja4(bspProject, target);
+                    return new FrameworkTargetItem(bspProject, target);
                 if (data is FrameworkKinds.CMakeProjectData)
-                    return new uh1(bspProject, target, false);
-                return new ns5(project, target, false);
+                    return new CoreTargetItem(bspProject, target, false);
+                return new EmbeddedTargetItem(project, target, false);
             }
             if (item is ProjectModel2.CMakeSource source)
-                return new ix2(project, source);
+                return new FrameworkReferencesFolderItem(project, source);
             if (item is ProjectModel2.ReferenceEntry reference)
-                return new kp5(project, reference);
+                return new FrameworkReferenceItem(project, reference);
             if (item is EmbeddedResourceCategory resourceCategory)
                 return new ResourceInitializer(project, resourceCategory, this);
             if (item is ResourceEntry resource)
-                return new ir3(bspProject, resource);
+                return new EmbeddedResourceItem(bspProject, resource);
             if (item is LinkerScriptCategory linkerScripts)
                 return new LinkerScriptInitializer(project, linkerScripts, this);
             if (item is tk1 other)

@@ -215,7 +215,7 @@ internal class EmbeddedResourceItem : FileItemBase, ITargetHolder<ProjectModel2.
    this.resourceItem = item;
   }
 
-  public object DefaultCommand => CommandId.OpenResource;
+  public object CommandGroupId => CommandId.OpenResource;
 
   public void ExecuteCommand(ICommandSource args, object command)
   {
@@ -248,7 +248,7 @@ internal class EmbeddedResourceItem : FileItemBase, ITargetHolder<ProjectModel2.
    }
   }
 
-  public bool? GetCommandState(object command)
+  public bool? QueryCommandState(object command)
   {
    if (command is CommandId id)
    {
