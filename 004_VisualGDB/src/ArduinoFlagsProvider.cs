@@ -27,10 +27,10 @@ class ArduinoFlagsProvider : StatementRouter<ArduinoRules, ArduinoRules.Entry>
  public VariableModel.IVariableSource Rewrite(IStatementFactory<ArduinoRules, ArduinoRules.Entry> factory, BuildLog2 log, CommandArguments args, IRewriteLogger logger, bool flag)
  {
  // The factory statement is cast directly; a different statement type would throw.
- var statement = (pd3)factory.CreateStatement(null);
+ var statement = (ArduinoRules.StatementList)factory.CreateStatement(null);
  // Uses the first entry, or null when there is none, and picks the linker or compiler flag value
  // by mode.
- return new DescriptorResult(statement.c_4.FirstOrDefault(), linkerFlags ? statement.g : statement.b);
+ return new DescriptorResult(statement.Statements.FirstOrDefault(), linkerFlags ? statement.LinkerFlags : statement.CompilerFlags);
  }
  }
 }

@@ -741,7 +741,7 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
         {
             // Global library directories come first, then the project's own additional ones;
             // entries that cannot be resolved become null.
-            return settings.LibraryDirectories.Select(d => context.Host.TranslatePath(d))
+            return settings.LibraryDirectories.Select(d => context.BuildEnv.ExpandVariables(d))
                 .Concat(((ArduinoBuildSubsystemSettings)ProjectSettings.Build).AdditionalLibraryDirectories.EnsureNotNull().Select(d => ImageBuilder.TranslateLibraryPath(context, d)))
                 .Select(d => NativePath.GetFullPathOrNull(d))
                 .ToArray();

@@ -26,10 +26,16 @@ internal class ArduinoProjectHandler : ComponentModelBase
 	/// </summary>
 	readonly ArduinoFlagsProvider RuleContext = new ArduinoFlagsProvider();
 
+	/// <summary>
+	/// The statements that those rules read and edit: the project's Arduino build settings.
+	/// </summary>
+	readonly ArduinoRules.Source RuleSource;
+
 	public ArduinoProjectHandler(ArduinoProject project)
 		: base(project)
 	{
 		Project = project;
+		RuleSource = new ArduinoRules.Source(project);
 	}
 
 	private static bool IsSourceFile(string fileName)
@@ -45,7 +51,7 @@ internal class ArduinoProjectHandler : ComponentModelBase
 
 		if (target is SketchTarget)
 		{
-			Project.SaveSketchModel();
+			Project.SaveSettings();
 			FolderInfo projectDirectory = new FolderInfo(Path.GetDirectoryName(Project.MainSketchFilePath), PathKind.Absolute);
 			FolderInfo sketchDirectory = new FolderInfo(Project.ProjectLocation.Path, PathKind.Absolute);
 
@@ -124,7 +130,7 @@ internal class ArduinoProjectHandler : ComponentModelBase
 		AddSourcesToModel(targetPath, addedFiles);
 		// Apply runs even when every file was rejected. Only the warning depends on the Quiet
 		// flag.
-		Project.ApplySketchChanges();
+		Project.ReloadSources();
 
 		if (rejectedFiles.Count > 0 && (flags & SourceAdditionOptions.DoNotOutputConfirmation) == 0)
 		{
@@ -134,7 +140,7 @@ internal class ArduinoProjectHandler : ComponentModelBase
 
 	protected override void RenameProjectFolder(SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.GroupNode group, string oldName, string newName, ComponentEntry[] files, bool recursive)
 	{
-		string folderPath = Project.LocateFolder(group.FilePath).FullPath;
+		string folderPath = Project.GetBrowseSettings(group.FilePath).LocalPath;
 		// A null new name means the folder is being removed rather than renamed.
 		if (newName == null)
 		{
@@ -203,7 +209,7 @@ internal class ArduinoProjectHandler : ComponentModelBase
 
 			// The model is updated here, but the rename is still reported as unhandled.
 			handled = false;
-			Project.SaveSketchModel();
+			Project.SaveSettings();
 		}
 		else if (owner is LibraryNode)
 		{
@@ -302,7 +308,7 @@ internal class ArduinoProjectHandler : ComponentModelBase
 				Project.AddLibraryDirectory(controller.ParentDirectory);
 
 			AddLibraryIncludes(new ArduinoCodeModel.BasicKnownLibrary[] { new ArduinoCodeModel.BasicKnownLibrary { Folder = controller.FinalDirectory, SrcFolder = srcFolder } }, null);
-			Project.Editors.OpenFile(new FileLocation(headerFile), true);
+			Project.QueryBuilder.Append(new FileLocation(headerFile), true);
 		}
 	}
 
@@ -347,8 +353,8 @@ internal class ArduinoProjectHandler : ComponentModelBase
 
 	public void AddLibraryIncludes(IEnumerable<ArduinoCodeModel.BasicKnownLibrary> librariesToAdd, IEnumerable<string> removedLibraryDirectories)
 	{
-		FileLocation mainSketch = Project.LocateFolder(Project.MainSketchFilePath).GetLocation();
-		IEditorState editor = Project.Editors.GetEditor(mainSketch);
+		FileLocation mainSketch = Project.GetBrowseSettings(Project.MainSketchFilePath).GetLocation();
+		IEditorState editor = Project.QueryBuilder.Compile(mainSketch);
 		Lexer lexer = new Lexer(null, true);
 		Lexer2.TokenType state = Lexer2.TokenType.Whitespace;
 		int removedLines = 0;

@@ -54,12 +54,12 @@ internal class ArduinoSketchNode : SourceItemNode
 			{
 				ImageBuilder.ImageDescriptor spiffsInfo = ((ArduinoProject)(object)project).CreateSpiffsBuildInfo();
 
-				// The image node is added only when the descriptor's i member is set; otherwise no
-				// SPIFFS node appears.
-				if (spiffsInfo.i != null)
+				// The image node is added only when the board has a SPIFFS partition (the descriptor
+				// names its image tool); otherwise no SPIFFS node appears.
+				if (spiffsInfo.ToolPath != null)
 				{
 					var spiffs = new ImageFileNode(spiffsInfo);
-					project.b5<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>(spiffs, true);
+					project.RefreshNode<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>(spiffs, true);
 					nodes.Add(spiffs);
 				}
 			}
@@ -139,7 +139,7 @@ internal class ArduinoSketchNode : SourceItemNode
 		{
 			if (command is CommandId && (CommandId)command == CommandId.Refresh)
 			{
-				arduinoProject.CodeModelSource.e();
+				arduinoProject.ReloadCodeModel(true, null);
 				return;
 			}
 

@@ -1194,12 +1194,14 @@ internal class PackageInstaller
             if (TryLocate(out var p))
                 return p;
 
+            if (downloadMissingPackage == CcacheOptions.LocateMode.FindExisting)
+                return null;
             if (downloadMissingPackage == CcacheOptions.LocateMode.ThrowIfMissing)
                 throw new Exception($"Could not locate {DisplayName}");
             if (downloadMissingPackage == CcacheOptions.LocateMode.Browse)
                 return BrowseForLocation();
 
-            if (AppHost.ActionRunner.IsInteractive && downloadMissingPackage != CcacheOptions.LocateMode.DownloadAutomatically)
+            if (AppHost.ActionRunner.IsInteractive && downloadMissingPackage != CcacheOptions.LocateMode.DownloadAutomatically && downloadMissingPackage != CcacheOptions.LocateMode.Install)
             {
                 var dlg = new AdvancedMessageBox(AppHost.GUIService, $"VisualGDB could not locate {DisplayName} on this computer. Please select its location manually,\nor click 'Download' to download and install it under %LOCALAPPDATA% automatically.",
                     "VisualGDB",

@@ -345,6 +345,17 @@ internal abstract class BuildSystemBase : CMakeProjectModel, ITargetMatcher<Buil
 	}
 
 	/// <summary>
+	/// A context of the active configuration (with its build info) for work done outside a build or
+	/// query: its variables, paths and subsystems. The caller disposes it.
+	/// </summary>
+	public PathSegments CreateBuildContext()
+	{
+		var info = new IDELevelProjectInfoForBuilding();
+		ApplyBuildInfo(ActiveConfiguration, info);
+		return new PathSegments(ProjectSettings, AppHost.ActionRunner?.Connections, null, PathSegments.ContextKind.Default, ContextFlags.Default, info, null);
+	}
+
+	/// <summary>
 	/// Reads the code model again in the background (a query still running is cancelled). Without
 	/// clean, a query whose snapshot shows that nothing changed since the last one keeps the
 	/// model it has. The code model is read for the active configuration.

@@ -17,6 +17,14 @@ public static class CcacheOptions
 		/// A missing tool is browsed for by the user.
 		/// </summary>
 		Browse,
+		/// <summary>
+		/// Only a tool that is already there is given; a missing one gives null.
+		/// </summary>
+		FindExisting,
+		/// <summary>
+		/// A missing tool is installed without asking (the user already chose to install it).
+		/// </summary>
+		Install,
 	}
 
 	public enum CMakeLocatorFlag

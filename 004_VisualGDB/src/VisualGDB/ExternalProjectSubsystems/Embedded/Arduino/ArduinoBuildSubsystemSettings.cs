@@ -25,6 +25,11 @@ namespace VisualGDB.ExternalProjectSubsystems.Embedded.Arduino
 
         public string[] ExtraCompilerFlags;
 
+        /// <summary>
+        /// Passed to the link of the sketch (the arduino_ldflags property rule edits them).
+        /// </summary>
+        public string[] ExtraLinkerFlags;
+
         public bool AutoBuildSPIFFSPartition;
     }
 }
