@@ -413,7 +413,7 @@ internal class AIEditSession : SessionBase
         if (sessionKind == SavedAISessionKind.Debugging && _DebugController != null)
         {
             var state = _DebugController.LoadCurrentState(_DocumentResolver, numPreviouslyAddedMessages);
-            var useDebuggerState = forceFetchCurrentCode || !state.BreakpointExpressions.IsNullOrEmpty();
+            var useDebuggerState = forceFetchCurrentCode || !state.RecordedStates.IsNullOrEmpty();
             if (state.Generation > numPreviouslyAddedMessages)
                 numPreviouslyAddedMessages = state.Generation;
 

@@ -47,6 +47,12 @@ public class AIEngine
 	public readonly AugmentationEditorHost Augmentations;
 
 	/// <summary>
+	/// The record of the editing sessions: each session reports its steps and its end to its
+	/// observer.
+	/// </summary>
+	internal readonly SessionTracking Observers = new SessionTracking();
+
+	/// <summary>
 	/// The IDE's GUI thread, that the sessions report to and run their model steps from; null
 	/// when the engine runs without an IDE.
 	/// </summary>

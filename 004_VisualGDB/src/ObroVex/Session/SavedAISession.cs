@@ -58,6 +58,11 @@ namespace ObroVex.Session
 			/// The generation of the debugger state that the step's prompt included (0: none).
 			/// </summary>
 			public int DebuggerStateGeneration;
+			/// <summary>
+			/// The build errors that the step was asked about and that its reply did not rewrite
+			/// (ErrorSetContext.Messages); null when the step had none.
+			/// </summary>
+			public BuildMessage[] AttachedErrors;
 
 			public bool HadToolCalls => ToolCallCount > 0;
 

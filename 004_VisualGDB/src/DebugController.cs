@@ -1,0 +1,21 @@
+using System;
+
+/// <summary>
+/// A debugging AI session's hold on the IDE's debugger (the IDE control's StartControlling): it
+/// gives the state of the debugged program for the step's prompt and is stopped when the step's
+/// progress is cleared; disposing it ends the control.
+/// </summary>
+internal interface DebugController : IDisposable
+{
+	/// <summary>
+	/// Stops what the controller runs for the current step (breakpoint recording, a pending
+	/// continue).
+	/// </summary>
+	void Stop();
+
+	/// <summary>
+	/// The stops recorded since the given generation and the program's current state, their
+	/// source files named through the resolver.
+	/// </summary>
+	GDBExecutionState LoadCurrentState(DocumentResolver resolver, int knownGeneration);
+}

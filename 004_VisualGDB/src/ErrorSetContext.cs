@@ -1,0 +1,68 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using ObroVex.Templates;
+
+/// <summary>
+/// The build errors that one AI step is asked about (AIEditSession.StartEdit): the messages of the
+/// error set that the prompt selected, of which the step keeps those that lie in the snippets it
+/// sends (Attach); the ones in code that the AI's reply rewrote count as fixed and are dropped
+/// (ExcludeFixed). What is left is reported with the step (its attached errors).
+/// </summary>
+internal class ErrorSetContext
+{
+	readonly BuildMessage[] _ErrorSet;
+	List<BuildMessage> _Attached = new List<BuildMessage>();
+
+	/// <summary>
+	/// The template of the step that the errors are attached for.
+	/// </summary>
+	public readonly AdvancedPromptTemplate Template;
+
+	/// <summary>
+	/// The errors attached to the step; empty until Attach finds any.
+	/// </summary>
+	public BuildMessage[] Messages => _Attached.ToArray();
+
+	public ErrorSetContext(AIEngine host, AdvancedPromptTemplate template, BuildMessage[] errorSet)
+	{
+		Template = template;
+		_ErrorSet = errorSet ?? new BuildMessage[0];
+	}
+
+	/// <summary>
+	/// Keeps the messages of the error set that lie in one of the outgoing snippets (in its
+	/// relevant lines, or anywhere in it when it quotes the whole file).
+	/// </summary>
+	public void Attach(Document[] outgoing)
+	{
+		_Attached = _ErrorSet.Where(m => outgoing?.Any(d => Covers(d, m)) == true).ToList();
+	}
+
+	/// <summary>
+	/// Drops the attached messages that lie in the code that the AI's reply replaced.
+	/// </summary>
+	public void ExcludeFixed(List<Document> updatedFiles)
+	{
+		if (updatedFiles == null || updatedFiles.Count == 0)
+			return;
+		_Attached.RemoveAll(m => updatedFiles.Any(d => Covers(d, m)));
+	}
+
+	static bool Covers(Document document, BuildMessage message)
+	{
+		if (document == null || string.IsNullOrEmpty(document.FileName) || !message.Location.IsValid)
+			return false;
+
+		// Snippets name their file by its full path or by its name alone.
+		var path = message.Location.Path.FullPath;
+		if (!StringComparer.InvariantCultureIgnoreCase.Equals(document.FileName, path) &&
+			!StringComparer.InvariantCultureIgnoreCase.Equals(document.FileName, Path.GetFileName(path)))
+			return false;
+
+		if (document.RelevantRange is ZalmeZa.Editor.Coordinates.SourceRange range)
+			return message.Location.Line >= range.InclusiveStart.Line && message.Location.Line <= range.ExclusiveEnd.Line;
+		return true;
+	}
+}
