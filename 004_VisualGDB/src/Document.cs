@@ -11,4 +11,10 @@ public class Document
     public string Language;
     public string[] Lines;
     public SourceRange? RelevantRange;
+
+    /// <summary>
+    /// The name that the snippet is sent under (its file's name), by which SnippetParser matches
+    /// the reply's snippets to the sent ones.
+    /// </summary>
+    public string Key => FileName;
 }
