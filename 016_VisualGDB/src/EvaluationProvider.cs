@@ -2,6 +2,7 @@ using System;
 using CommonAIClients;
 using Microsoft.Win32;
 using ObroVex.Interfaces;
+using ZalmeZa.FileFormats;
 
 public class EvaluationProvider : IChatProvider, IEvaluationProvider
 {
@@ -65,7 +66,7 @@ public class EvaluationProvider : IChatProvider, IEvaluationProvider
 		return new EvaluationDriver(context, parameters);
 	}
 
-	class EvaluationDriver : EvaluationDriverBase
+	class EvaluationDriver : ProfileChatClient
 	{
 		string _GUID;
 		string _KeyID;
@@ -88,13 +89,13 @@ public class EvaluationProvider : IChatProvider, IEvaluationProvider
 			}
 		}
 
-		protected override void ApplyRequestOptions(RequestBuilder.QueryParameters queryParameters, ref ChatCompletionServiceParameters parameters)
+		protected override void ApplyCustomParameters(JSONObject.Dictionary queryParameters, ref ChatCompletionServiceParameters parameters)
 		{
 			// Streaming is forced on regardless of the caller's settings, so replies are always
 			// parsed line by line with the "data: " prefix.
 			parameters.UseStreamingMode = true;
-			queryParameters.Add("KeyID", _KeyID);
-			queryParameters.Add("SeatID", _GUID);
+			queryParameters["KeyID"] = _KeyID;
+			queryParameters["SeatID"] = _GUID;
 		}
 	}
 }
