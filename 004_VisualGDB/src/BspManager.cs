@@ -1016,6 +1016,39 @@ internal class BspManager : IDisposable
 		return result;
 	}
 
+	/// <summary>
+	/// The SDK importers of the importer plug-ins (each makes a BSP from a vendor's SDK; the
+	/// embedded wizard's device page offers them), found as LoadExternalImporters finds the
+	/// project importers.
+	/// </summary>
+	public List<ISDKImporter> LoadSDKImporters()
+	{
+		LoadedBSP.LoadedDebugMethod.InstallAssemblyResolver();
+		var result = new List<ISDKImporter>();
+		try
+		{
+			foreach (var file in Directory.GetFiles(AppHost.LocateBSPFolder("ProjectImporters"), "*.dll"))
+			{
+				try
+				{
+					var asm = Assembly.LoadFile(file);
+					foreach (var type in asm.GetTypes())
+						if (typeof(ISDKImporter).IsAssignableFrom(type))
+							result.Add((ISDKImporter)type.GetConstructor(new Type[0]).Invoke(null));
+				}
+				catch (Exception ex)
+				{
+					Diagnostics2.Log.Error(ex, "failed to load " + file);
+				}
+			}
+		}
+		catch (Exception ex)
+		{
+			Diagnostics2.Log.Error(ex, "failed to create a list of SDK importers");
+		}
+		return result;
+	}
+
 	static List<string> EnumerateSubdirsOrLinks(string dir)
 	{
 		// Link files hold a target directory path. Targets that do not exist are ignored, and

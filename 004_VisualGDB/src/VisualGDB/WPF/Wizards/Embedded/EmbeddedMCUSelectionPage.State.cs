@@ -146,6 +146,23 @@ namespace VisualGDB.WPF.Wizards.Embedded
 
 			public bool UsingSmartConfigurator => SelectedMCUSource == MCUViewMode.SmartConfigurators;
 
+			ISDKImporter[] _AllImporters;
+
+			/// <summary>
+			/// The SDK importers that can make a BSP for the selected toolchain (the plug-ins are
+			/// loaded once for the page).
+			/// </summary>
+			public ExternalImporterWrapper[] Importers
+			{
+				get
+				{
+					if (_AllImporters == null)
+						_AllImporters = AppHost.FrameworkCatalog.LoadSDKImporters().ToArray();
+					var toolchain = _SelectedToolchain?.BSPToolchain;
+					return _AllImporters.Where(i => toolchain == null || i.IsCompatibleWithToolchain(toolchain)).Select(i => new ExternalImporterWrapper(i)).ToArray();
+				}
+			}
+
 			/// <summary>
 			/// Only devices whose ID matches (an imported project names the devices it supports).
 			/// </summary>

@@ -51,7 +51,11 @@ namespace VisualGDB.Wizard.Portable.Embedded
             }
 
             var sdk = Importer.GenerateBSPForSDK(location, new ImportHost());
-            return sdk.Directory != null;
+            if (sdk.Directory == null)
+                return false;
+            // The made BSP is loaded with the installed ones from now on (under the importer's target).
+            AppHost.FrameworkCatalog.RegisterImportedBsp(Importer.Target, sdk.BSPID, sdk.Directory);
+            return true;
         }
     }
 }
