@@ -64,11 +64,11 @@ namespace BSPEngine
         /// Reads an object of the given type from an element written by SaveObjectToNode; the
         /// element's own name is taken as the root name.
         /// </summary>
-        public static object LoadObject(XmlElement element, Type type)
+        public static object LoadObject(XmlElement element, Type type, Type[] extraTypes = null)
         {
             if (element == null)
                 return null;
-            var ser = new XmlSerializer(type, new XmlRootAttribute(element.LocalName) { Namespace = element.NamespaceURI });
+            var ser = new XmlSerializer(type, null, extraTypes ?? new Type[0], new XmlRootAttribute(element.LocalName) { Namespace = element.NamespaceURI }, null);
             using (var reader = new XmlNodeReader(element))
                 return ser.Deserialize(reader);
         }

@@ -425,7 +425,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages
 				string familyID = _MCU?.ExpandedMCU?.FamilyID;
 				// The catalog entry is shallow-cloned so setting AutoStart below does not change
 				// the shared catalog instance.
-				EmbeddedSoftwareTracingSettings settings = DefaultTracingCatalog.DefaultTracingLibrary.AllSettings.FirstOrDefault(x => x.IsMatch(_FoundSymbolNames, familyID))?.Settings?.ShallowClone() ?? new EmbeddedSoftwareTracingSettings();
+				EmbeddedSoftwareTracingSettings settings = KnownDataFiles.SoftwareTracing.Value.AllSettings.FirstOrDefault(x => x.IsMatch(_FoundSymbolNames, familyID))?.Settings?.ShallowClone() ?? new EmbeddedSoftwareTracingSettings();
 				settings.AutoStart = true;
 
 				if (settings.WorkArea == null)
@@ -451,7 +451,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages
 					// modified. The flag is reset in the finally block, even when import throws.
 					_SettingsImportInProgress = true;
 					EmbeddedDebugSubsystemSettings settings = SettingsCaster.Cast<EmbeddedDebugSubsystemSettings>(settingsObject);
-					string[] endOfStackSymbols = EmbeddedDebugTool.GetEndOfStackSymbols(settings, _MCU?.ExpandedMCU);
+					string[] endOfStackSymbols = MbedSettingsBase.GetEndOfStackSymbols(settings, _MCU?.ExpandedMCU);
 
 					// These defaults are set first so the combo boxes have a selection even when
 					// the stored placement mode uses a different field. The mode-specific branches
@@ -667,7 +667,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages
 
 					using (ElfBase image = new ElfBase(outputFile))
 					{
-						Drivers = DialogService.DriverRegistry.DriverLoader.LoadDrivers(image, out _DefaultDriver);
+						Drivers = AppHost.ActionRunner.DriverLoader.LoadDrivers(image, out _DefaultDriver);
 
 						HashSet<int> relocatableSymbols = new HashSet<int>();
 						try
@@ -755,15 +755,15 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages
 					newContext.ApplyConfiguration(icfg.Configuration, null);
 				}));
 
-				Logger.LogMessage("Project properties updated. Please build your project and reopen this window.", new object[0]);
+				Dialogs2.ShowInformation("Project properties updated. Please build your project and reopen this window.", new object[0]);
 			}
 
 			internal void ComputeLayout()
 			{
 				IDELevelProjectInfoForDebugging debuggingInfo = _DebuggingInfo;
-				using (DebugSession session = new DebugSession(_Settings, DialogService.DriverRegistry.Instance, new GDBSessionLaunchOptions(debuggingInfo), null, true))
+				using (DebugLaunchContext session = new DebugLaunchContext(_Settings, AppHost.ActionRunner.Connections, new GDBSessionLaunchOptions(debuggingInfo), null, LaunchMode.Default, PathSegments.ContextKind.Default))
 				{
-					EmbeddedDebugTool tool = session.Tool as EmbeddedDebugTool ?? throw new Exception("Expected an embedded debug tool");
+					MbedSettingsBase tool = session.q as MbedSettingsBase ?? throw new Exception("Expected an embedded debug tool");
 					tool.ComputeTracingLayout(_TracingSettings);
 				}
 			}
