@@ -34,7 +34,7 @@ public partial class EmbeddedProjectWizard : IProjectWizard, IImportingProjectWi
         // Preferences chunk shared by the project type page and the settings store; the MCU page
         // creates its own chunk.
         var prefs = ((IChunkFactory)host.Preferences).CreateChunk<EmbeddedProjectWizardPreferences>();
-        var projectSettings = new EmbeddedProjectSettings { ProjectName = request.FinalName, Preferences = new PreferencesStore2(prefs) };
+        var projectSettings = new EmbeddedProjectSettings { ProjectName = request.FinalName, Preferences = new WizardDeviceHistory() };
         var pages = new List<WizardPageController>();
         // An import uses the chosen folder as is; a new project gets a subfolder named after the
         // project.
@@ -93,7 +93,7 @@ public partial class EmbeddedProjectWizard : IProjectWizard, IImportingProjectWi
             };
         pages.Add(bspController);
 
-        var debugController = new EmbeddedDebugSettingsPage(((IChunkFactory)host.Preferences).CreateChunk<EmbeddedWizardDebugPreferences>()).Controller;
+        var debugController = new EmbeddedDebugSettingsPage().Controller;
         debugController.ConfigurePage += (c) => { debugController.ApplyState(projectSettings.MCUSettings.SelectedMCU, projectSettings.Loaders, null); };
         debugController.ExportData += (c) => { projectSettings.CustomDebugMethod = debugController.SelectedDebugMethod; };
         pages.Add(debugController);
@@ -102,7 +102,7 @@ public partial class EmbeddedProjectWizard : IProjectWizard, IImportingProjectWi
         controller.WizardFinishing += (o, e) =>
         {
             projectSettings.Complete();
-            projectSettings.Preferences.SelectMCU(projectSettings.MCUSettings.SelectedMCU, null);
+            projectSettings.Preferences.RecordUsage(projectSettings.MCUSettings.SelectedMCU, null);
         };
         controller.UpdatePageVisibility += (o, e) =>
         {

@@ -27,15 +27,15 @@ public class Ixviro32CubeMxProjectWizard : ProjectWizardBase
         state.AddCMakeProjectName = true;
         state.AddToConfigurations = false;
 
-        var debugOptions = new EmbeddedDebugSettingsPage(((IChunkFactory)host.Preferences).CreateChunk<EmbeddedWizardDebugPreferences>()).Controller;
+        var debugOptions = new EmbeddedDebugSettingsPage().Controller;
         // Debug options depend on the chip chosen earlier and are rebuilt each time this page is
         // configured.
         debugOptions.ConfigurePage += x => debugOptions.ApplyState(state.MCUSettings.SelectedMCU, state.DefaultDebuggingDevice, null);
         debugOptions.ExportData += x => state.DebugMethod = debugOptions.SelectedDebugMethod;
 
-        var window = new WizardWindow(AppHost.MainWindow, "New IXVIRO32CubeMX Project", new WizardPageController[] { page, debugOptions }) { Width = 900, Height = 700 };
-        window.Controller.WizardFinishing += (s, o) => state.Complete();
-        return AppHost.RunWizardWindow(window);
+        var controller = new WizardController("New IXVIRO32CubeMX Project", new WizardPageController[] { page, debugOptions }, host.GUIService, 900, 700);
+        controller.WizardFinishing += (s, o) => state.Complete();
+        return controller.TryRun();
     }
 
     protected override void WriteCMakeListsFile(string projectDir, string safeName, EmbeddedWizardState state, VisualGDB.VisualGDBProjectSettings2 settings, string suffix, CMakeProjectWriter projectWriter, EmbeddedProfile profile)
