@@ -62,7 +62,18 @@ namespace VisualGDB.WPF.CMake
 					return;
 
 				string root = System.IO.Path.GetFullPath(sourceDirectory).TrimEnd('\\', '/') + System.IO.Path.DirectorySeparatorChar;
-				foreach (var file in Directory.EnumerateFiles(root, "*", SearchOption.AllDirectories))
+				AddFiles(root, root, listed);
+			}
+
+			/// <summary>
+			/// The source and header files of the directory and its subdirectories that the list
+			/// does not name; a CMake build directory (one with a CMakeCache.txt) is left out.
+			/// </summary>
+			void AddFiles(string root, string directory, HashSet<string> listed)
+			{
+				if (directory != root && File.Exists(System.IO.Path.Combine(directory, "CMakeCache.txt")))
+					return;
+				foreach (var file in Directory.GetFiles(directory).OrderBy(f => f, StringComparer.InvariantCultureIgnoreCase))
 				{
 					if (!CMakeProjectModel.IsSourceFile(file) && !CMakeProjectModel.IsHeaderFile(file))
 						continue;
@@ -70,6 +81,8 @@ namespace VisualGDB.WPF.CMake
 					if (!listed.Contains(relativePath))
 						Entries.Add(new Entry { Path = relativePath, ExistsOnDisk = true });
 				}
+				foreach (var subdirectory in Directory.GetDirectories(directory).OrderBy(d => d, StringComparer.InvariantCultureIgnoreCase))
+					AddFiles(root, subdirectory, listed);
 			}
 
 			public UserControl ConfigureWindowAndCreateControl(PortableGUIService service, ModalContentWindow window, BottomButtonBar bar)
