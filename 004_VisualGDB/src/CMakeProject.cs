@@ -1000,7 +1000,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
     private PathSegments CreateProjectContext(IDELevelProjectInfoForBuilding a)
     {
         u1?.Dispose();
-        u1 = AppHost.ActionRunner.ActiveSession.OpenBuildLog(BuildLogSinkFactory.CreateBuildLogSink(AdvancedBuildLogSinkRequestType.Configure, ProjectSettings, ProjectFilePath));
+        u1 = CreateLogSink();
 
         var ctx = new PathSegments(ProjectSettings, AppHost.ActionRunner.Connections, u1?.Output, PathSegments.ContextKind.Configuration, ContextFlags.ProjectLoad, a);
         if (ProjectSettings.Build is BuildSubsystemSettingsWithToolchain w)
@@ -1019,6 +1019,13 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         }
         return ctx;
     }
+
+    /// <summary>
+    /// Opens a configure log of the project in the IDE's build logs, for work that changes the
+    /// project's structure outside a build (loading it, a vendor BSP update).
+    /// </summary>
+    public BuildEnvironment2 CreateLogSink()
+        => AppHost.ActionRunner.ActiveSession.OpenBuildLog(BuildLogSinkFactory.CreateBuildLogSink(AdvancedBuildLogSinkRequestType.Configure, ProjectSettings, ProjectFilePath));
 
     protected virtual void OnBeforeStateApplied(PathSegments a, CMakeConfiguration c, NodeMode b) { }
 
@@ -1273,6 +1280,15 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         if (root.IsFailed != b)
             root.IsFailed = b;
 
+        return FindStartupTarget();
+    }
+
+    /// <summary>
+    /// The target of the tree that the project starts: the one saved as the startup target, else
+    /// the first executable (null when there is neither).
+    /// </summary>
+    protected CMakeTargetItem FindStartupTarget()
+    {
         var targets = EnumerateTargets(m_RootNode).ToArray();
         var startup = targets.FirstOrDefault(IsStartupTarget);
         if (startup == null)
@@ -1764,15 +1780,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
     public void ApplySolutionChanges(List<VisualGDBConfiguration> a)
     {
         CollectPlatformsAndConfigurations(configurationSource.Configurations, out var initialPlatforms, out var initialConfigurations);
-        // An empty list from the manager is stored as null, which makes CreateConfigurations
-        // fall back to the default set.
-        if (a.IsNullOrEmpty())
-            ProjectSettings.Configurations = null;
-        else
-            ProjectSettings.Configurations = a;
-
-        m_Configurations.Update(CreateConfigurations());
-        SaveSettings();
+        UpdateConfigurations(a);
 
         CollectPlatformsAndConfigurations(configurationSource.Configurations, out var newPlatforms, out var newConfigs);
 
@@ -1795,6 +1803,23 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             if (Dialogs2.Confirm($"Do you want to apply the following changes to the solution:\r\n{string.Join("\r\n", strs.ToArray())}"))
                 AppHost.ActionRunner.ActiveSession.UpdateSolutionConfigurations(addedPlatforms, addedConfigs, removedPlatforms, removedConfigs);
         }
+    }
+
+    /// <summary>
+    /// Stores the project's configurations and saves the project (the solution's configurations
+    /// are left as they are).
+    /// </summary>
+    protected void UpdateConfigurations(List<VisualGDBConfiguration> a)
+    {
+        // An empty list from the manager is stored as null, which makes CreateConfigurations
+        // fall back to the default set.
+        if (a.IsNullOrEmpty())
+            ProjectSettings.Configurations = null;
+        else
+            ProjectSettings.Configurations = a;
+
+        m_Configurations.Update(CreateConfigurations());
+        SaveSettings();
     }
 
     protected virtual List<VisualGDBConfiguration> ShowConfigurationDialog(RuntimeConfigurationSet a, out bool b)
