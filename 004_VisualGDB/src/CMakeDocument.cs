@@ -49,6 +49,177 @@ public class CMakeDocument : StatementContainer<CMakeStatement, BuildRequest>, I
 		insertionOffset = line;
 		return new CMakeStatement(this, command, SourceRange.Make(line, 0, line, text.Length), null, editor);
 	}
+
+	/// <summary>
+	/// The values of the file's set(name ...) statement (the first one outside an if() block,
+	/// else the first one). A missing statement is made when the first value is added (with
+	/// createNow, at once), next to the first afterCommand() statement (null: at the start or the
+	/// end of the file).
+	/// </summary>
+	public VariableModel.IRegistry GetOrCreateVariable(string name, string afterCommand, InsertPosition position, bool createNow)
+	{
+		var statements = Statements.Where(s => !s.IsDeleted && s.IsCommand("set") && s.Arguments.Count > 0 && s.Arguments[0].Text == name).ToArray();
+		var result = new VariableValues(this, name, statements.FirstOrDefault(s => s.Condition == null) ?? statements.FirstOrDefault(), afterCommand, position);
+		if (createNow)
+			result.GetOrCreateStatement();
+		return result;
+	}
+
+	/// <summary>
+	/// The values of one set() statement, in order; the CACHE and PARENT_SCOPE parts after them
+	/// are not values. Removing the last value deletes the statement.
+	/// </summary>
+	public class VariableValues : VariableModel.IRegistry
+	{
+		readonly CMakeDocument _File;
+		readonly string _Name;
+		readonly string _AfterCommand;
+		readonly InsertPosition _Position;
+		internal CMakeStatement Statement;
+
+		public VariableValues(CMakeDocument file, string name, CMakeStatement statement, string afterCommand, InsertPosition position)
+		{
+			_File = file;
+			_Name = name;
+			Statement = statement;
+			_AfterCommand = afterCommand;
+			_Position = position;
+		}
+
+		internal CMakeStatement GetOrCreateStatement()
+		{
+			if (Statement == null || Statement.IsDeleted)
+			{
+				var anchor = _AfterCommand == null ? null : _File.Statements.FirstOrDefault(s => !s.IsDeleted && s.IsCommand(_AfterCommand));
+				Statement = _File.InsertStatement2(_Position, anchor, new BuildRequest("set", _Name), out _);
+			}
+			return Statement;
+		}
+
+		/// <summary>
+		/// Where the values end: before CACHE or PARENT_SCOPE, else at the end of the statement.
+		/// </summary>
+		internal int ValuesEnd
+		{
+			get
+			{
+				int end = 1;
+				while (end < Statement.Arguments.Count && Statement.Arguments[end].Text != "CACHE" && Statement.Arguments[end].Text != "PARENT_SCOPE")
+					end++;
+				return end;
+			}
+		}
+
+		public IEnumerable<VariableModel.INamed> Entries
+		{
+			get
+			{
+				if (Statement == null || Statement.IsDeleted)
+					return new VariableModel.INamed[0];
+				var result = new List<VariableModel.INamed>();
+				for (int i = 1; i < ValuesEnd; i++)
+					result.Add(new VariableValue(this, Statement.Arguments[i]));
+				return result;
+			}
+		}
+
+		public string[] Keys => Entries.Select(e => e.Label2).ToArray();
+
+		/// <summary>
+		/// Adds a value next to the given one, else at the end of the values (the start for
+		/// Before).
+		/// </summary>
+		public VariableModel.INamed Find(VariableModel.INamed item, InsertPosition position, string name)
+		{
+			var statement = GetOrCreateStatement();
+			int index = (item as VariableValue)?.Index ?? -1;
+			if (index < 0)
+				index = position == InsertPosition.After ? ValuesEnd : 1;
+			else if (position == InsertPosition.After)
+				index++;
+
+			statement.Arguments.Insert(index, name);
+			statement.SetValue(null);
+			return new VariableValue(this, statement.Arguments[index]);
+		}
+
+		/// <summary>
+		/// Removes the value (the name is the interface's); false when it is not one of these.
+		/// </summary>
+		public bool Contains(VariableModel.INamed item)
+		{
+			if (!(item is VariableValue value) || value.List != this)
+				return false;
+			int index = value.Index;
+			if (index < 0)
+				return false;
+
+			Statement.Arguments.RemoveAt(index);
+			if (ValuesEnd == 1)
+				Statement.Delete();
+			else
+				Statement.SetValue(null);
+			return true;
+		}
+
+		/// <summary>
+		/// Makes the statement hold the given values: values no longer listed are removed where
+		/// they stand, the new ones added at the end.
+		/// </summary>
+		public void Load(string[] keys)
+		{
+			var added = new List<string>(keys.EnsureNotNull());
+			foreach (var entry in Entries.ToArray())
+			{
+				if (!added.Remove(entry.Label2))
+					Contains(entry);
+			}
+			foreach (var value in added)
+				Find(null, InsertPosition.After, value);
+		}
+	}
+
+	/// <summary>
+	/// One value of a set() statement; renaming it writes the statement back, and a null name
+	/// removes it.
+	/// </summary>
+	public class VariableValue : VariableModel.INamed
+	{
+		public readonly VariableValues List;
+		CMakeArgument _Argument;
+
+		public VariableValue(VariableValues list, CMakeArgument argument)
+		{
+			List = list;
+			_Argument = argument;
+		}
+
+		/// <summary>
+		/// Where the value stands in its statement now; -1 once it was removed.
+		/// </summary>
+		public int Index => List.Statement?.Arguments.IndexOf(a => ReferenceEquals(a, _Argument)) ?? -1;
+
+		public string Label2
+		{
+			get => _Argument.Text;
+			set
+			{
+				if (value == null)
+				{
+					List.Contains(this);
+					return;
+				}
+				int index = Index;
+				if (index < 0)
+					throw new Exception(_Argument.Text + " is no longer in " + List.Statement);
+				_Argument = new CMakeArgument.CMakeArgumentValue(value, true);
+				List.Statement.Arguments[index] = _Argument;
+				List.Statement.SetValue(null);
+			}
+		}
+
+		public override string ToString() => _Argument.Text;
+	}
 }
 
 /// <summary>
