@@ -44,7 +44,7 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 
 	protected override Func<BuildOptions, bool> CreateBuildMessageFilter(PathSegments segments, BuildEnvironment2 environment)
 	{
-		if (Platform2.IsPrimaryPlatform && segments.d == null)
+		if (Platform2.IsPrimaryPlatform && segments.BuildHost == null)
 			return null;
 
 		var cmakeSettings = segments.GetSubsystem<EnvironmentService>(false) ?? throw new Exception("Failed to obtain CMake build subsystem");
@@ -74,8 +74,8 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 	}
 
 	/// <summary>
-	/// Inserts an UnresolvedComponentTarget in front of each configuration for which md4.l returns
-	/// null. The extra i++ skips past the configuration that just moved forward, so each original
+	/// Inserts an UnresolvedComponentTarget in front of each configuration that is no test
+	/// configuration. The extra i++ skips past the configuration that just moved forward, so each original
 	/// entry is checked only once and nothing is inserted twice.
 	/// </summary>
 	protected override DeviceInfo[] CreateConfigurations()
@@ -86,7 +86,7 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 		{
 			for (int i = 0; i < result.Count; i++)
 			{
-				if (md4.l(result[i].ImplicitConfigurationName) == null)
+				if (ConfigurationNames.GetMainConfigurationName(result[i].ImplicitConfigurationName) == null)
 				{
 					result.Insert(i, new UnresolvedComponentTarget(this, result[i].ImplicitConfigurationName));
 					i++;
@@ -228,7 +228,7 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 		if (Context?.Toolchain?.Sdk is EspIdfLocations sdk)
 			return sdk;
 
-		if (Context?.d != null)
+		if (Context?.BuildHost != null)
 			return AppHost.FrameworkCatalog.SdkManager;
 
 		return null;
@@ -804,7 +804,7 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 	private class UnresolvedComponentTarget : BuildConfigurationBase
 	{
 		public UnresolvedComponentTarget(CMakeProject project, string path)
-			: base(project, md4.k(path), (string)null)
+			: base(project, ConfigurationNames.GetTestConfigurationName(path), (string)null)
 		{
 		}
 	}

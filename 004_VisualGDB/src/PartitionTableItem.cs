@@ -117,7 +117,7 @@ partial class PartitionTableItem : FileItemBase
 		if (targetDirectory != null)
 		{
 			Project.ModelBuilder.CreateSpiffsImage(record.Name, targetDirectory, autoProgram);
-			AppHost.ActionRunner.ActiveSession.NotifyChanged(ProjectChangeKind.Targets);
+			AppHost.ActionRunner.ActiveSession.SaveAllDocuments();
 		}
 		PartitionTableReload();
 	}

@@ -140,6 +140,12 @@ public interface SettingsFileFilter
 	void BuildSolution(System.Action onBuildFinished);
 
 	/// <summary>
+	/// Saves every document open in the IDE (edits that a command made through its editors, such
+	/// as a partition table's CSV and a CMakeLists.txt); CloseAll also closes them.
+	/// </summary>
+	void SaveAllDocuments(SaveOptions options = SaveOptions.None);
+
+	/// <summary>
 	/// Called before a report file is deleted or rewritten, so that the IDE closes its view of the
 	/// report (and reopens it when reopen is set).
 	/// </summary>

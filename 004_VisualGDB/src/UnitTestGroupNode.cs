@@ -97,7 +97,7 @@ partial class UnitTestGroupNode : ItemNodeBase
 						var ct = currentProject.Key;
 						// The test configuration name is derived from the active configuration and
 						// keeps its platform.
-						var tct = new SolutionConfigurationRef(TestConfigurationNames.GetTestConfigurationName(ct.Name), ct.PlatformID);
+						var tct = new SolutionConfigurationRef(ConfigurationNames.GetTestConfigurationName(ct.Name), ct.PlatformID);
 						if (!Dialogs2.Confirm($"This will switch the active solution configuration to '{tct.Name}'.\nTo get back to building/debugging the main project, switch the solution configuration back to '{currentProject.Key.Name}'.\nProceed?"))
 							return;
 
