@@ -80,7 +80,7 @@ internal partial class EspIdfComponentHandler : ComponentModelBase
         var dirName = PathUtil2.ParentDirectory(baseDir);
         if (dirName != "components" && !extraDirValues.Contains(dirName))
         {
-            var varDef = makefile.UpdateVariable("SRCDIRS", Makefile.AssignmentOperator.Append, true, null, InsertPosition.AtEnd);
+            var varDef = makefile.UpdateVariable("SRCDIRS", Makefile.AssignmentOperator.Append, true, null, InsertPosition.After);
             varDef.Variables = varDef.Variables.WithAdded(new[] { baseDir });
         }
         // Remembered so that ProcessItems can report it as a known source location after the
@@ -133,7 +133,7 @@ internal partial class EspIdfComponentHandler : ComponentModelBase
         {
             // This runs in both modes, so after a physical delete a stale SRCDIRS entry is dropped
             // too.
-            var varDef = parsed.UpdateVariable("SRCDIRS", Makefile.AssignmentOperator.Append, true, null, InsertPosition.AtEnd);
+            var varDef = parsed.UpdateVariable("SRCDIRS", Makefile.AssignmentOperator.Append, true, null, InsertPosition.After);
             varDef.Variables = varDef.Variables.WithoutValues(new[] { relativeTargetMakefile });
         }
 
@@ -142,7 +142,7 @@ internal partial class EspIdfComponentHandler : ComponentModelBase
         _Project.SaveAndReloadProject(true);
     }
 
-    public SettingNode GetMakefileVariable(BrowseSettings makefile, string name, string value = null, Makefile.AssignmentOperator op = Makefile.AssignmentOperator.Append, InsertPosition position = InsertPosition.Default)
+    public SettingNode GetMakefileVariable(BrowseSettings makefile, string name, string value = null, Makefile.AssignmentOperator op = Makefile.AssignmentOperator.Append, InsertPosition position = InsertPosition.After)
     {
         return LoadMakefile(makefile).UpdateVariable(name, op, true, value, position);
     }
@@ -247,7 +247,7 @@ internal partial class EspIdfComponentHandler : ComponentModelBase
             {
                 // The checkbox accepts the cleanup, so the directory leaves COMPONENT_SRCDIRS and
                 // no extra entry is needed.
-                var varDef = GetMakefileVariable(idfContext.PropertiesFile, "COMPONENT_SRCDIRS", null, Makefile.AssignmentOperator.Append, InsertPosition.Default);
+                var varDef = GetMakefileVariable(idfContext.PropertiesFile, "COMPONENT_SRCDIRS", null, Makefile.AssignmentOperator.Append, InsertPosition.After);
                 varDef.Variables = varDef.Variables.WithoutValues(new[] { relativeDescriptorDir });
                 return;
             }
@@ -281,7 +281,7 @@ internal partial class EspIdfComponentHandler : ComponentModelBase
             throw new Exception("Cannot remove directories outside the project directory. Please remove individual files instead.");
 
         var idfContext = GetComponentInfo(oldDirectoryDescriptor.Target);
-        var varDef = GetMakefileVariable(idfContext.PropertiesFile, "COMPONENT_SRCDIRS", null, Makefile.AssignmentOperator.Append, InsertPosition.Default);
+        var varDef = GetMakefileVariable(idfContext.PropertiesFile, "COMPONENT_SRCDIRS", null, Makefile.AssignmentOperator.Append, InsertPosition.After);
         var fullPath = _Project.GetEntry(oldDirectoryDescriptor.FilePath).FullPath;
 
         // The disk change happens before the variable is rewritten. If the move throws, the list
@@ -370,7 +370,7 @@ internal partial class EspIdfComponentHandler : ComponentModelBase
             string componentDir = Path.GetDirectoryName(x.PropertiesFile.Path);
             var srcSubdirs = dirsWithOrphanedSources.Select(d => MakeRelativePath(componentDir, d)).ToArray();
 
-            var varDef = GetMakefileVariable(x.PropertiesFile, "COMPONENT_SRCDIRS", null, Makefile.AssignmentOperator.Append, InsertPosition.Default);
+            var varDef = GetMakefileVariable(x.PropertiesFile, "COMPONENT_SRCDIRS", null, Makefile.AssignmentOperator.Append, InsertPosition.After);
             // New directories are stored relative to the component.mk folder, for example
             // "src/util".
             varDef.Variables = ItemValue.Combine(varDef.Variables, srcSubdirs);

@@ -1,5 +1,4 @@
 using Dravidor;
-using Dravidor.CS;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -12,15 +11,12 @@ using DiscoveredHeaderDirectoryAddContext = GalleRio.CppEngine.DiscoveredHeaderD
 using AutoDiscoveredDirectory = GalleRio.CppEngine.AutoDiscoveredDirectory;
 using MissingHeaderFile = GalleRio.CppEngine.MissingHeaderFile;
 using AddNewProjectItemWindow = VisualGDB.Common_GUI.WPF.AddNewProjectItemWindow;
-using CppProjectEngine.Interfaces.Categories.BuildEnvironments;
 using GardaTec;
 using ZalmeZa;
 using ZalmeZa.Commands;
 using VisualGDB;
 using VisualGDB.ExternalProjectSubsystems;
 using VisualGDB.ExternalProjectSubsystems.Embedded.ESPIDF;
-using VisualGDB.ExternalProjectSubsystems.Embedded.GPIOHelpers.BSP.IO;
-using VisualGDBExtensibility.Extensions;
 using MeldeTia.Tools;
 using Dravidor.GUI.Portable.Dialogs;
 using GardaTec.Dialogs;
@@ -893,9 +889,10 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
         return PathUtil2.Combine( baseDir, relativePath );
     }
 
-    override public void AddNewItems( object context, List<AddNewProjectItemWindow.Item> items )
+    public void AddNewItems( object context, List<AddNewProjectItemWindow.Item> items )
     {
-        base.AddNewItems( context, items );
+        if (context is BuildTarget target)
+            CollectNewItemTemplates(target, items);
         items.Add( new AddNewProjectItemWindow.Item() { Name = "Make file", FileNameBase = "component.mk", Type = AddNewProjectItemWindow.ItemType.GenericFile, Tag = "" } );
     }
 
@@ -1131,7 +1128,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
         mapper.target = target.discovery;
         // Directories are appended to COMPONENT_PRIV_INCLUDEDIRS as paths relative to the
         // component and written with forward slashes, which is the form make expects.
-        var setting = handler.GetMakefileVariable(mapper.target.b, "COMPONENT_PRIV_INCLUDEDIRS", null, Makefile.AssignmentOperator.Append, InsertPosition.a);
+        var setting = handler.GetMakefileVariable(mapper.target.b, "COMPONENT_PRIV_INCLUDEDIRS", null, Makefile.AssignmentOperator.Append, InsertPosition.Before);
         setting.Variables = setting.Variables.b(directories.ArraySelect(mapper.ToRelativeIncludePath));
 
         this.f(true);

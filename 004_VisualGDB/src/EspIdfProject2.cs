@@ -52,7 +52,7 @@ internal partial class EspIdfProject2 : SourceItemNode, EditableNode
         var mpi = HasError.Assignment?.MakefileDir ?? throw new Exception("Failed to locate the primary makefile for the current target");
         var makefile = project.GetEntry(mpi.BaseDir + "/Makefile");
         // A simple assignment placed at the end replaces the name rather than appending to it.
-        var v = ((EspIdfComponentHandler)project.ComponentHandler).GetMakefileVariable(makefile, "PROJECT_NAME", null, Makefile.AssignmentOperator.Simple, InsertPosition.AtEnd);
+        var v = ((EspIdfComponentHandler)project.ComponentHandler).GetMakefileVariable(makefile, "PROJECT_NAME", null, Makefile.AssignmentOperator.Simple, InsertPosition.After);
         v.Variables = ItemValue.FromString(name);
         ShortName = name;
     }

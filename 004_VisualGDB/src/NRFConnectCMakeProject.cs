@@ -71,7 +71,7 @@ partial class NRFConnectCMakeProject : CMakeProject, IHighLevelHeaderDiscoveryTi
 	private static TargetSet collectFileInfo(ProjectModel2 model)
 	{
 		var ret = new TargetSet();
-		var rules = AppHost.FrameworkCatalog.Current.VendorRules.NRFConnectRules;
+		var rules = AppHost.FrameworkCatalog.NrfTools.Rules.Value;
 
 		foreach (var conf in model.Projects)
 		{
@@ -171,7 +171,7 @@ partial class NRFConnectCMakeProject : CMakeProject, IHighLevelHeaderDiscoveryTi
 	{
 		base.OnBeforeBuild(configuration, environment);
 		m_BuildDirectory = configuration.BuildDirectory;
-		m_OverwrittenFiles = AppHost.FrameworkCatalog.Current.VendorRules.NRFConnectRules.ExcessivelyOverwrittenFiles
+		m_OverwrittenFiles = AppHost.FrameworkCatalog.NrfTools.Rules.Value.ExcessivelyOverwrittenFiles
 			.Select(f => new CMakeProjectModel.FileSnapshot(Path.Combine(configuration.BuildDirectory, f)))
 			.ToArray();
 	}
