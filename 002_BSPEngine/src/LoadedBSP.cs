@@ -271,6 +271,14 @@ namespace BSPEngine
             public LoadedBSP BSP => MCU?.BSP;
 
             /// <summary>
+            /// The Pico SDK of the toolchain that brings the SDK's build environment itself (the
+            /// Pico SDK subsystem then leaves its own SDK and compiler setup out); null where the
+            /// project sets that environment up. No toolchain of the tree brings one
+            /// (IEnvironmentModifierToolchain has no members), so none is set.
+            /// </summary>
+            public ToolchainBase.EmbeddedSdkInfo EmbeddedSDK;
+
+            /// <summary>
             /// Whether the device definition gives a memory layout (its memory map, or its FLASH and
             /// RAM regions), so that no linker script has to be read for one.
             /// </summary>

@@ -34,6 +34,12 @@ internal partial class PathSegments
 	public virtual TestFrameworkSettings TestFramework => (ProjectSubsystem as ITestFrameworkSource)?.CreateTestFramework(this, null, null);
 
 	/// <summary>
+	/// The device of an embedded project as its project subsystem configures it with the saved
+	/// settings; null for a project that is not embedded.
+	/// </summary>
+	public BSPEngine.LoadedBSP.ConfiguredMCU ConfiguredMCU => (ProjectSubsystem as EmbeddedProject)?.LoadConfiguredMcu(this, null);
+
+	/// <summary>
 	/// The first of the project, build and debug subsystems that is a _Ty; the later ones are made
 	/// only when the earlier ones are not. Without one, null, or an exception with throwIfMissing.
 	/// </summary>
