@@ -355,9 +355,10 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 
 		try
 		{
-			n62 nodeUpdater = new n62(dbx, Context);
-			nodeUpdater.q<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>(
-				DataExtensions.WhereNotNullArray(projectInfo.Projects.Values.Select(p => p.Node)));
+			// Each image folder's contents are read into its node; the SPIFFS item that shows it
+			// follows through the node's ChildrenLoaded.
+			foreach (var node in DataExtensions.WhereNotNullArray(projectInfo.Projects.Values.Select(p => p.Node)))
+				RefreshNode<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>(node, false);
 		}
 		catch
 		{
