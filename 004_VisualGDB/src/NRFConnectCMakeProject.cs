@@ -193,7 +193,7 @@ partial class NRFConnectCMakeProject : CMakeProject, IHighLevelHeaderDiscoveryTi
 	/// </summary>
 	protected override bool CanReuseCache(CodeModelResult snapshot, CMakeConfiguration configuration, BuildConfigurationBase context)
 	{
-		if (snapshot == null || !CheckCacheConsistency(false, context))
+		if (snapshot == null || !IsUpToDate(false, context))
 			return false;
 
 		try
