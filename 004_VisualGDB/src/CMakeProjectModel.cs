@@ -9,7 +9,7 @@ using MeldeTia.Tools;
 /// work on (CMake projects, Vitis workspaces, and through BuildSystemBase the embedded projects
 /// that read their code model from a build).
 /// </summary>
-internal abstract class CMakeProjectModel : IProjectContext, IResolverContext
+internal abstract partial class CMakeProjectModel : IProjectContext, IResolverContext
 {
 	/// <summary>
 	/// The project file's settings (SavedFileName is the project file).
