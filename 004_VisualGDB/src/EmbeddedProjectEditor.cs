@@ -44,7 +44,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 	{
 		CMakeTargetItem match = null;
 
-		foreach (var item in project.Targets)
+		foreach (var item in project.TargetNodes)
 		{
 			if (reference.Name != null && item.Target.y.name == reference.Name)
 				return item;
@@ -88,10 +88,10 @@ class EmbeddedProjectEditor : CMakeEditManager
 		// An empty linker script path leaves the existing ld.script value untouched rather than
 		// clearing it.
 		if (!string.IsNullOrEmpty(profile.EditableLinkerScriptFile) && startupProperties != null)
-			PropertyExtensions.SetString(startupProperties.f("ld.script", true), profile.EditableLinkerScriptFile);
+			PropertyExtensions.SetString(startupProperties.FindProperty("ld.script", true), profile.EditableLinkerScriptFile);
 
 		if (startupProperties != null)
-			PropertyExtensions.SetString(startupProperties.f("target.memlist_file", true), settings.MemoryListFile);
+			PropertyExtensions.SetString(startupProperties.FindProperty("target.memlist_file", true), settings.MemoryListFile);
 
 		if (profile.ExtraMemories != null && settings.MemoryListFile != null)
 			BSPEngine.XmlTools.SaveObject(settings.ExtraMemories, ImportToolsUtilities.h1(settings));
@@ -99,12 +99,12 @@ class EmbeddedProjectEditor : CMakeEditManager
 		if (profile.TestFrameworkID == null)
 		{
 			if (startupProperties != null)
-				PropertyExtensions.SetBool(startupProperties.f("tests.enable", true), false);
+				PropertyExtensions.SetBool(startupProperties.FindProperty("tests.enable", true), false);
 		}
 		else
 		{
 			if (startupProperties != null)
-				PropertyExtensions.SetBool(startupProperties.f("tests.enable", true), true);
+				PropertyExtensions.SetBool(startupProperties.FindProperty("tests.enable", true), true);
 
 			// Test framework settings fall back to the startup target when the referenced
 			// framework target is invalid or cannot be found.
@@ -120,10 +120,10 @@ class EmbeddedProjectEditor : CMakeEditManager
 			{
 				// Both framework properties are written inside one scope opened by o(), so the ID
 				// and its configuration change together.
-				using (configProperties.o())
+				using (configProperties.BeginUpdate())
 				{
-					PropertyExtensions.SetString(configProperties.f("tests.fwref.id", true), profile.TestFrameworkID);
-					PropertyExtensions.SetList(configProperties.f("tests.fwref.configuration", true), ImportToolsUtilities.q1(profile.TestFrameworkProperties));
+					PropertyExtensions.SetString(configProperties.FindProperty("tests.fwref.id", true), profile.TestFrameworkID);
+					PropertyExtensions.SetList(configProperties.FindProperty("tests.fwref.configuration", true), ImportToolsUtilities.q1(profile.TestFrameworkProperties));
 				}
 			}
 		}
@@ -137,7 +137,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 		if(!confirm(profile, mcu))
 			return;
 		CommitEmbeddedProfile(profile, null);
-		project.ReloadConfigurationState();
+		project.ReloadConfigurations();
 	}
 
 	/// <summary>
@@ -169,11 +169,11 @@ class EmbeddedProjectEditor : CMakeEditManager
 			return;
 
 		var properties = GetConfigurationFor(item);
-		using (properties.o())
+		using (properties.BeginUpdate())
 		{
 			foreach (var pair in values)
 			{
-				var val = properties.f(pair.Key, true);
+				var val = properties.FindProperty(pair.Key, true);
 				var value = pair.Value;
 				if (value is bool)
 				{
@@ -202,7 +202,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 		// Linker flags flagged by a?.b are redirected to the BSP target behind the framework. This
 		// throws if the target is not a BspFramework.
 		if (flag.a?.b ?? false)
-			target = ((target.State as FrameworkKinds.BspFramework)?.BspTarget) ?? throw new Exception($"Could not find a BSP target for {target.y?.name}");
+			target = ((target.State as FrameworkKinds.BspFramework)?.BspTarget) ?? throw new Exception($"Could not find a BSP target for {target.RawModel?.name}");
 
 		base.ApplyLinkerSettings(target, flag);
 	}
@@ -252,7 +252,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 	{
 		var properties = GetTargetProperties(target);
 		var platformName = platform ?? (project.ActiveConfiguration?.o) ?? throw new Exception("Could not determine the active platform name");
-		var list = (properties.f("target.excluded_platforms", false) as VariableModel.IRegistry) ?? throw new Exception($"This target type does not support per-platform flags.");
+		var list = (properties.FindProperty("target.excluded_platforms", false) as VariableModel.IRegistry) ?? throw new Exception($"This target type does not support per-platform flags.");
 		var excluded = PropertyExtensions.GetList(list).Contains(platformName);
 		var shouldExclude = !enabled;
 		if (excluded != shouldExclude)
@@ -272,7 +272,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 					}
 				}
 			}
-			project.ReloadConfigurationState();
+			project.ReloadConfigurations();
 		}
 	}
 
@@ -293,7 +293,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 		var fws = new List<EditableTargetReference>();
 		var other = new List<EditableTargetReference>();
 
-		foreach (var r in references.a)
+		foreach (var r in references.References)
 		{
 			var data = (r.Tag as ProjectModel2.ProjectTarget)?.State;
 			if (data is FrameworkKinds.TestFrameworkData tf)
@@ -324,7 +324,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 
 		// The subtype keeps the BSP and test framework lists so that ApplyReferenceChanges can
 		// find them after the user edits the list.
-		references = new TargetReferenceSet() { a = bsps.Concat(fws).Concat(other).ToArray(), Bsps = bsps, TestFrameworks = fws };
+		references = new TargetReferenceSet() { References = bsps.Concat(fws).Concat(other).ToArray(), Bsps = bsps, TestFrameworks = fws };
 	}
 
 	protected override void ApplyReferenceChanges(ProjectModel2.ProjectTarget target, TargetRecord record, TargetState state, BuildTargetInfo2 info, EditableReferenceSet references, ref bool changed)
@@ -339,7 +339,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 				var sel = rr.Bsps.SingleOrDefault(t => t.IsSelected)?.Tag as ProjectModel2.ProjectTarget ?? throw new Exception("Failed to locate new BSP");
 				// The default target names "BSP" and "TESTFW" are stored as an empty alias, and
 				// any other name is stored explicitly.
-				PropertyExtensions.SetString(record.b.f("bsp.alias", true), sel.y.name == "BSP" ? "" : sel.y.name);
+				PropertyExtensions.SetString(record.Properties.FindProperty("bsp.alias", true), sel.RawModel.name == "BSP" ? "" : sel.RawModel.name);
 				changed = true;
 			}
 
@@ -347,8 +347,8 @@ class EmbeddedProjectEditor : CMakeEditManager
 			{
 				var sel = rr.TestFrameworks.SingleOrDefault(t => t.IsSelected)?.Tag as ProjectModel2.ProjectTarget;
 				if (target.State is FrameworkKinds.CMakeProjectData)
-					PropertyExtensions.SetBool(record.b.f("tests.enable", true), sel != null);
-				PropertyExtensions.SetString(record.b.f("tests.alias", true), sel?.y?.name == "TESTFW" ? "" : sel?.y?.name);
+					PropertyExtensions.SetBool(record.Properties.FindProperty("tests.enable", true), sel != null);
+				PropertyExtensions.SetString(record.Properties.FindProperty("tests.alias", true), sel?.RawModel?.name == "TESTFW" ? "" : sel?.RawModel?.name);
 				changed = true;
 
 			}
@@ -392,7 +392,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 		// statement. Without a startup target it goes into the top-level CMakeLists.txt at the
 		// default position.
 		var tp = project.GetStartupTarget(false)?.Target;
-		var src = tp?.u?.d.a;
+		var src = tp?.BuildRule?.Location.RawFilePath;
 		if (src == null)
 			src = Path.Combine(project.ActiveSourceDocument.q, "CMakeLists.txt");
 		VisualGDB.Backend.Subsystems.Project.EmbeddedProfile source;
@@ -404,17 +404,17 @@ class EmbeddedProjectEditor : CMakeEditManager
 
 		var doc = GetProjectFile(src) ?? throw new Exception($"Failed to start editing {src}. Try saving all files.");
 		CMakeStatement anch = null;
-		if (tp != null && tp.u?.d.a != null)
-			anch = doc.d_4(tp.u.d.b - 1);
+		if (tp != null && tp.BuildRule?.Location.RawFilePath != null)
+			anch = doc.d_4(tp.BuildRule.Location.LineNumber - 1);
 
 		// The framework path is made relative to the CMake file's directory and uses forward
 		// slashes, as CMake expects.
 		var item = new List<string> { "NAME", cw.b, "PATH", NativePath.GetRelativePath2(Path.GetDirectoryName(src), cw.d, false).Replace('\\', '/') };
 
-		if(((FrameworkKinds.BspFramework)framework).BspTarget.y.name != "BSP")
+		if(((FrameworkKinds.BspFramework)framework).BspTarget.RawModel.name != "BSP")
 		{	//Preserve user-requested BSP target name (and hence the default frameworks and properties)
 			item.Add("BSP_ALIAS");
-			item.Add(((FrameworkKinds.BspFramework)framework).BspTarget.y.name);
+			item.Add(((FrameworkKinds.BspFramework)framework).BspTarget.RawModel.name);
 		}
 
 		foreach (var pair in cw.c.EnsureNotNull())
@@ -432,7 +432,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 		// appended to that target's first referenced property list.
 		if (tp != null && cw.e)
 			base.GetReferencedProperties(tp).b[0].Find(null, InsertPosition.a, cw.b);
-		project.ReloadConfigurationState();
+		project.ReloadConfigurations();
 
 	}
 
@@ -443,7 +443,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 			if (!EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false))
 				return;
 
-			var args = StandaloneProjectConversionWindow.Run(target.y.name);
+			var args = StandaloneProjectConversionWindow.Run(target.RawModel.name);
 
 			var source = project.GetPropertyEditingInfo(null);
 			if (source.CMakeInfo?.Extension is EmbeddedCMakeExtension e)
@@ -453,11 +453,11 @@ class EmbeddedProjectEditor : CMakeEditManager
 
 			using (var p = new ProjectConfiguration(((CMakeProjectModel)project).ProjectSettings, null, source, false, null, ContextFlags.Default))
 				(p.BuildSubsystem as LicenseDataBlock).h1(null, args.CopyFiles, args.BSPSubdirectory, project);
-			project.ReloadConfigurationState();
+			project.ReloadConfigurations();
 
 
 		}
-		catch (Exception ex) { Dialogs2.State(ex, true); }
+		catch (Exception ex) { Dialogs2.ReportException(ex, true); }
 	}
 
 	public void CopyTargetUnderSourceControl(ProjectModel2.ProjectTarget target)
@@ -481,7 +481,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 				var oper = new BspCopier(k.LoadedBsp.Directory, dir);
 				AppHost.f1(oper.CopyFiles, "Copying BSP", "Copying BSP...", true, oper.CancelCopy);
 
-				PropertyExtensions.SetString(GetTargetProperties(target).f("bsp.explicit_path", true), NativePath.GetRelativePath2(project.ActiveSourceDocument.q, dir, false).Replace('\\', '/'));
+				PropertyExtensions.SetString(GetTargetProperties(target).FindProperty("bsp.explicit_path", true), NativePath.GetRelativePath2(project.ActiveSourceDocument.q, dir, false).Replace('\\', '/'));
 			}
 			else if (target.State is FrameworkKinds.TestFrameworkData g)
 			{
@@ -494,13 +494,13 @@ class EmbeddedProjectEditor : CMakeEditManager
 				var oper = new BspCopier(g.b, dir);
 				AppHost.f1(oper.CopyFiles, "Copying Test Framework", "Copying Test Framework...", true, oper.CancelCopy);
 
-				PropertyExtensions.SetString(GetTargetProperties(target).f("tests.fwref.explicit_path", true), NativePath.GetRelativePath2(project.ActiveSourceDocument.q, dir, false).Replace('\\', '/'));
+				PropertyExtensions.SetString(GetTargetProperties(target).FindProperty("tests.fwref.explicit_path", true), NativePath.GetRelativePath2(project.ActiveSourceDocument.q, dir, false).Replace('\\', '/'));
 			}
 			else
 				throw new Exception("Don't know how to copy this type of target under source control");
-			project.ReloadConfigurationState();
+			project.ReloadConfigurations();
 		}
-		catch (Exception ex) { Dialogs2.State(ex, true); }
+		catch (Exception ex) { Dialogs2.ReportException(ex, true); }
 	}
 
 	class BspCopier
@@ -553,12 +553,12 @@ class EmbeddedProjectEditor : CMakeEditManager
 			if (string.IsNullOrEmpty(f?.Source))
 				throw new Exception("Unknown stand-alone BSP directory");
 
-			var args = BSPExportWindow.Run(mcu, target, project.Targets.ArraySelect(r => r.Target), exportSessionHint);
+			var args = BSPExportWindow.Run(mcu, target, project.TargetNodes.ArraySelect(r => r.Target), exportSessionHint);
 			exportSessionHint = args;
 
 			BspExporter.ExportBsp(source, mcu, f.Source, args);
 		}
-		catch (Exception ex) { Dialogs2.State(ex, true); }
+		catch (Exception ex) { Dialogs2.ReportException(ex, true); }
 	}
 
 
@@ -566,7 +566,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 	{
 		if (target.State is FrameworkKinds.PackageData fw)
 		{
-			var root = fw.a ?? throw new Exception($"Unknown base directory for {target.y.name}");
+			var root = fw.a ?? throw new Exception($"Unknown base directory for {target.RawModel.name}");
 			var sources = new List<string>();
 			foreach (var r in entries)
 			{
@@ -629,11 +629,11 @@ class EmbeddedProjectEditor : CMakeEditManager
 
 		VariableModel.IPropertyContainer cfgProp;
 		if (framework is FrameworkKinds.PackageData)
-			cfgProp = GetTargetProperties(target).f("self.configuration", true);
+			cfgProp = GetTargetProperties(target).FindProperty("self.configuration", true);
 		else
 		{
 			var lib = ((FrameworkKinds.BspFramework)framework).BspTarget ?? throw new Exception($"Failed to locate the BSP");
-			cfgProp = GetTargetProperties(lib).f("bsp.frameworks.configuration", true);
+			cfgProp = GetTargetProperties(lib).FindProperty("bsp.frameworks.configuration", true);
 		}
 
 		var vals = PropertyExtensions.GetList(cfgProp).Select(s => KeyValueSplitter.SplitAtNearestSeparator(s, '=', s, "")).ToOverridingDictionary(t => t.Key, t => t.Value);
@@ -697,7 +697,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 				if (all.TryGetValue(id, out var t))
 					sb.AppendLine("\t" + t.UserFriendlyName);
 			}
-			if (!Dialogs2.o1($"Removing this framework will also remove the following frameworks from all projects using this BSP:\r\n{sb}Proceed?"))
+			if (!Dialogs2.AskYesNo($"Removing this framework will also remove the following frameworks from all projects using this BSP:\r\n{sb}Proceed?"))
 				throw new OperationCanceledException();
 		}
 
@@ -709,7 +709,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 				refs.Contains(r);
 		}
 
-		project.ReloadConfigurationState();
+		project.ReloadConfigurations();
 	}
 
 
@@ -747,7 +747,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 	{
 		if (target.State is FrameworkKinds.PackageData fw)
 		{
-			var root = fw.a ?? throw new Exception($"Unknown base directory for {target.y.name}");
+			var root = fw.a ?? throw new Exception($"Unknown base directory for {target.RawModel.name}");
 			var relativePath = NativePath.GetRelativePath2(root, node.DisplayName, false);
 			if (Path.IsPathRooted(relativePath) || relativePath.StartsWith(".."))
 				throw new Exception($"Embedded Frameworks can only contain sources inside the framework directory (i.e. {root})");
@@ -817,7 +817,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 		// Uses the project's TESTFW target if there is one. Otherwise it falls back to
 		// TinyEmbeddedTest, installing it from the catalog if needed, and adds a
 		// find_test_framework statement in the directory.
-		var fw = (project.Targets.FirstOrDefault(v => v.Target.y.name == "TESTFW")?.Target?.State as FrameworkKinds.TestFrameworkData)?.d;
+		var fw = (project.TargetNodes.FirstOrDefault(v => v.Target.RawModel.name == "TESTFW")?.Target?.State as FrameworkKinds.TestFrameworkData)?.d;
 
 		if (fw == null)
 		{
@@ -879,10 +879,10 @@ class EmbeddedProjectEditor : CMakeEditManager
 
 	public void GetReferencedProperties(ProjectModel2.ProjectTarget target)
 	{
-		var files = project.t2(project.h1(target.b1), "All Files|*.*", project.h1(project.MatchesTarget(target, null, false)), out string[] fil);
+		var files = project.t2(project.h1(target.SourceDirectory), "All Files|*.*", project.h1(project.MatchesTarget(target, null, false)), out string[] fil);
 		if (files.IsNullOrEmpty())
 			return;
-		var doc = GetProjectFile(target.u.d.a) ?? throw new Exception($"Failed to start editing CMakeLists.txt file: {target.u.d.a}");
+		var doc = GetProjectFile(target.BuildRule.Location.RawFilePath) ?? throw new Exception($"Failed to start editing CMakeLists.txt file: {target.BuildRule.Location.RawFilePath}");
 		var nam = new HashSet<string>(project.CodeModel?.c?.z?.Select(t => t.y.name ?? "")?.ToHashSet() ?? new HashSet<string>());
 		foreach (var file in files)
 		{
@@ -910,7 +910,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 			doc.b_2(InsertPosition.a, null, cmd, out var lineNo);
 			// The project is reloaded after each resource is inserted, so that every file is added
 			// to the already updated document.
-			project.ReloadConfigurationState();
+			project.ReloadConfigurations();
 		}
 	}
 
@@ -922,25 +922,25 @@ class EmbeddedProjectEditor : CMakeEditManager
 		if (cpy.IsNullOrEmpty())
 			throw new Exception("The project does not contain other executable targets. Please add it via project context menu first.");
 
-		var res = EmbedTargetOutputWindow.Run(cpy.ArraySelect(t => t.y.name), target.y.name);
-		var doc = GetProjectFile(target.u.d.a) ?? throw new Exception($"Failed to start editing CMakeLists.txt file: {target.u.d.a}");
+		var res = EmbedTargetOutputWindow.Run(cpy.ArraySelect(t => t.RawModel.name), target.RawModel.name);
+		var doc = GetProjectFile(target.BuildRule.Location.RawFilePath) ?? throw new Exception($"Failed to start editing CMakeLists.txt file: {target.BuildRule.Location.RawFilePath}");
 		var cmd = new BuildRequest("embed_target_output", "FROM_TARGET", res.SourceTarget ?? throw new Exception("Missing source target"),
 			"IN_TARGETS", GetTargetName(target),
 			"SECTION", res.SectionName)
 		{ d = true };
 		doc.b_2(InsertPosition.a, null, cmd, out var lineNo);
-		project.ReloadConfigurationState();
+		project.ReloadConfigurations();
 	}
 
 
 	public void AddLinkerScript(ProjectModel2.ProjectTarget target)
 	{
-		var files = project.t2(project.h1(target.b1), "Linker Scripts|*.ld;*.lds", project.h1(project.MatchesTarget(target, null, false)), out string[] fil);
+		var files = project.t2(project.h1(target.SourceDirectory), "Linker Scripts|*.ld;*.lds", project.h1(project.MatchesTarget(target, null, false)), out string[] fil);
 		var file = files.FirstOrDefault()?.e;
 		if (file != null)
 		{
-			PropertyExtensions.SetString(GetTargetProperties(target).f("ld.script", true), file);
-			project.ReloadConfigurationState();
+			PropertyExtensions.SetString(GetTargetProperties(target).FindProperty("ld.script", true), file);
+			project.ReloadConfigurations();
 		}
 	}
 
@@ -948,7 +948,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 	{
 		var file = (target.State as FrameworkKinds.CMakeProjectData)?.dux;
 		if (string.IsNullOrEmpty(file))
-			throw new Exception($"Unknown linker script for {target.y.name}");
+			throw new Exception($"Unknown linker script for {target.RawModel.name}");
 		if (!File.Exists(file))
 			throw new Exception($"Missing {file}");
 		var dst = Path.Combine(GetTargetPath(target), Path.GetFileName(file));
@@ -980,8 +980,8 @@ class EmbeddedProjectEditor : CMakeEditManager
 		File.WriteAllText(dst, File.ReadAllText(file));
 		// The ld.script property stores the bare file name, which relies on the copy being placed
 		// in the target's own directory.
-		PropertyExtensions.SetString(GetTargetProperties(target).f("ld.script", true), Path.GetFileName(dst));
-		project.ReloadConfigurationState();
+		PropertyExtensions.SetString(GetTargetProperties(target).FindProperty("ld.script", true), Path.GetFileName(dst));
+		project.ReloadConfigurations();
 	}
 
 
@@ -996,7 +996,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 			{
 				if (path != null)
 					return true;
-				return (fb.TargetsExcludedFromCoverage.EnsureNotNull().Contains(h.y.name)) == expected;
+				return (fb.TargetsExcludedFromCoverage.EnsureNotNull().Contains(h.RawModel.name)) == expected;
 			}
 		}
 		catch { }
@@ -1015,13 +1015,13 @@ class EmbeddedProjectEditor : CMakeEditManager
 			{
 				// A null path toggles the whole target in the coverage exclusions, and a non-null
 				// path toggles a single source file reference.
-				prop = t.f("bsp.coverage.exclude.targets", true);
-				val = h.y.name;
+				prop = t.FindProperty("bsp.coverage.exclude.targets", true);
+				val = h.RawModel.name;
 			}
 			else
 			{
-				prop = t.f("bsp.coverage.exclude.files", true);
-				var source = new FolderInfo(h.b1, PathKind.c).c(path);
+				prop = t.FindProperty("bsp.coverage.exclude.files", true);
+				var source = new FolderInfo(h.SourceDirectory, PathKind.c).c(path);
 				val = GetSourceReference(h, source, false);
 			}
 
