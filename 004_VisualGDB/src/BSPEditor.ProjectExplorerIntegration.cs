@@ -98,13 +98,13 @@ internal class BspProjectNode : FileItemBase, ITargetHolder<ProjectModel2.Projec
                         ManageFrameworkReferencesWindow.Run(project, _Node._Group.Target);
                         return;
                     case CommandId.MakeBspStandalone:
-                        project.ProjectView.MakeStandalone(_Node._Group.Target);
+                        project.ProjectView.ConvertToStandaloneProject(_Node._Group.Target);
                         return;
                     case CommandId.RevertBspToShared:
                         project.ProjectView.RevertToShared(_Node._Group.Target);
                         return;
                     case CommandId.ExportBspProject:
-                        project.ProjectView.ExportProject(_Node._Group.Target);
+                        project.ProjectView.ExportBspCopy(_Node._Group.Target);
                         return;
                     case CommandId.UpdateVendorBsp:
                         // Only the first update task from the provider is run; having no

@@ -762,7 +762,7 @@ internal partial class BspContext : EmbeddedProject, ISubsystem, INodeProcessor,
 					// Paths must be relative to the project root, so the "$(ProjectDir)" prefix
 					// and any leading separator are dropped.
 					Profile.MCUDefinitionFile = Profile.MCUDefinitionFile.Replace("$(ProjectDir)", "").TrimStart('\\', '/');	//Paths must be relative to the project root
-					proj.ProjectView.ProjectCreated(Profile, null);
+					proj.ProjectView.CommitEmbeddedProfile(Profile, null);
 				}
 			}
 			else

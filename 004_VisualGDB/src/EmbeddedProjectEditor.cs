@@ -46,19 +46,19 @@ class EmbeddedProjectEditor : CMakeEditManager
 
 		foreach (var item in project.TargetNodes)
 		{
-			if (reference.Name != null && item.Target.y.name == reference.Name)
+			if (reference.Name != null && item.Target.RawModel.name == reference.Name)
 				return item;
-			var rule = item.Target.u;
+			var rule = item.Target.BuildRule;
 			if (rule == null)
 				continue;
 			{
 				// When a rule name is given, statements of any other rule (or of the alternative
 				// name) are skipped. A null alternative only matters if the rule name itself is
 				// null.
-				if (ruleName != null && rule.gfe?.f.n != ruleName && rule.gfe?.f.n != alternativeRuleName)
+				if (ruleName != null && rule.Definition?.Name != ruleName && rule.Definition?.Name != alternativeRuleName)
 					continue;
 			}
-			if (rule.b.a.LineNumber == reference.Location.LineNumber && NativePath.IsSamePath(rule.b.a.RawFilePath, reference.Location.RawFilePath))
+			if (rule.Statement.Backtrace.LineNumber == reference.Location.LineNumber && NativePath.IsSamePath(rule.Statement.Backtrace.RawFilePath, reference.Location.RawFilePath))
 				match = item;
 		}
 
@@ -251,7 +251,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 	public void SetExcludedPlatform(ProjectModel2.ProjectTarget target, bool enabled, string platform = null)
 	{
 		var properties = GetTargetProperties(target);
-		var platformName = platform ?? (project.ActiveConfiguration?.o) ?? throw new Exception("Could not determine the active platform name");
+		var platformName = platform ?? (project.ActiveConfiguration?.ImplicitPlatformName) ?? throw new Exception("Could not determine the active platform name");
 		var list = (properties.FindProperty("target.excluded_platforms", false) as VariableModel.IRegistry) ?? throw new Exception($"This target type does not support per-platform flags.");
 		var excluded = PropertyExtensions.GetList(list).Contains(platformName);
 		var shouldExclude = !enabled;
@@ -315,7 +315,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 				if (f.Type != EmbeddedFrameworkType.StandaloneEFP)
 					continue;
 				r.Icon = ProjectReferenceIcon.StandAloneFramework;
-				r.PathHint = $" ({f.b})";
+				r.PathHint = $" ({f.Caption})";
 				other.Add(r);
 			}
 			else
@@ -398,7 +398,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 		VisualGDB.Backend.Subsystems.Project.EmbeddedProfile source;
 		BSPEngine.LoadedBSP.ConfiguredMCU mcu;
 		LoadProfile(((FrameworkKinds.BspFramework)framework).BspTarget, out source, out mcu);
-		var cw = StandaloneFrameworkWindow.Run(mcu, framework.a, Path.GetDirectoryName(src));
+		var cw = StandaloneFrameworkWindow.Run(mcu, framework.FrameworkKey, Path.GetDirectoryName(src));
 		if (cw.d == null)
 			return;
 
@@ -431,7 +431,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 		// e marks that the new framework should also be referenced from the startup target. It is
 		// appended to that target's first referenced property list.
 		if (tp != null && cw.e)
-			base.GetReferencedProperties(tp).b[0].Find(null, InsertPosition.a, cw.b);
+			base.GetReferencedProperties(tp).Properties[0].Find(null, InsertPosition.a, cw.b);
 		project.ReloadConfigurations();
 
 	}
@@ -485,13 +485,13 @@ class EmbeddedProjectEditor : CMakeEditManager
 			}
 			else if (target.State is FrameworkKinds.TestFrameworkData g)
 			{
-				if (string.IsNullOrEmpty(g.b))
+				if (string.IsNullOrEmpty(g.Directory))
 					throw new Exception("Invalid test framework directory");
 
 				var dir = BSPCopyWindow.Run(Path.GetFullPath(project.ActiveSourceDocument.q + @"\..\TestFW"));
 				Directory.CreateDirectory(dir);
 
-				var oper = new BspCopier(g.b, dir);
+				var oper = new BspCopier(g.Directory, dir);
 				AppHost.f1(oper.CopyFiles, "Copying Test Framework", "Copying Test Framework...", true, oper.CancelCopy);
 
 				PropertyExtensions.SetString(GetTargetProperties(target).FindProperty("tests.fwref.explicit_path", true), NativePath.GetRelativePath2(project.ActiveSourceDocument.q, dir, false).Replace('\\', '/'));
@@ -566,7 +566,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 	{
 		if (target.State is FrameworkKinds.PackageData fw)
 		{
-			var root = fw.a ?? throw new Exception($"Unknown base directory for {target.RawModel.name}");
+			var root = fw.Directory ?? throw new Exception($"Unknown base directory for {target.RawModel.name}");
 			var sources = new List<string>();
 			foreach (var r in entries)
 			{
@@ -617,13 +617,13 @@ class EmbeddedProjectEditor : CMakeEditManager
 
 		// Cancelling the customize window throws before EFP.xml is saved, so the package file is
 		// left unchanged.
-		UpdateFrameworkPackage(fw.a, ((FrameworkKinds.FrameworkData)fw).FrameworkKey, d => { if (!CustomizeStandaloneFrameworkWindow.Run(d, fw.a)) throw new OperationCanceledException(); });
+		UpdateFrameworkPackage(fw.Directory, ((FrameworkKinds.FrameworkData)fw).FrameworkKey, d => { if (!CustomizeStandaloneFrameworkWindow.Run(d, fw.Directory)) throw new OperationCanceledException(); });
 		project.ResetProjectState(false);
 	}
 
 	public void ConfigureFrameworkProperties(ProjectModel2.ProjectTarget target, FrameworkKinds.FrameworkData framework)
 	{
-		var fw = framework.d ?? throw new Exception($"Unknown framework");
+		var fw = framework.Definition ?? throw new Exception($"Unknown framework");
 		if ((fw.ConfigurableProperties?.PropertyGroups?.Count ?? 0) == 0)
 			throw new Exception($"The framework does not define any configurable properties");
 
@@ -644,7 +644,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 
 	public void RemoveFramework(ProjectModel2.ProjectTarget target, FrameworkKinds.FrameworkData framework)
 	{
-		var lib = ((FrameworkKinds.BspFramework)framework).b ?? throw new Exception($"Failed to locate the BSP");
+		var lib = ((FrameworkKinds.BspFramework)framework).BspTarget ?? throw new Exception($"Failed to locate the BSP");
 		LoadProfile(lib, out VisualGDB.Backend.Subsystems.Project.EmbeddedProfile source, out BSPEngine.LoadedBSP.ConfiguredMCU mcu);
 
 		var all = new Dictionary<string, BSPEngine.EmbeddedFramework>();
@@ -663,7 +663,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 				all[u.ID] = all[u.ClassID ?? ""] = u;
 		}
 
-		var f = all.GetOrDefault(framework.a) ?? throw new Exception($"Failed to locate framework");
+		var f = all.GetOrDefault(framework.FrameworkKey) ?? throw new Exception($"Failed to locate framework");
 
 		var list = new HashSet<string>() { f.IDForReferenceList };
 
@@ -701,7 +701,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 				throw new OperationCanceledException();
 		}
 
-		var refs = GetTargetProperties(lib).f("bsp.frameworks", true) as VariableModel.IRegistry ?? throw new Exception($"Framework references are not a list property");
+		var refs = GetTargetProperties(lib).FindProperty("bsp.frameworks", true) as VariableModel.IRegistry ?? throw new Exception($"Framework references are not a list property");
 		// The entries are copied into an array because entries are removed while iterating.
 		foreach (var r in refs.Entries.ToArray())
 		{
@@ -747,13 +747,13 @@ class EmbeddedProjectEditor : CMakeEditManager
 	{
 		if (target.State is FrameworkKinds.PackageData fw)
 		{
-			var root = fw.a ?? throw new Exception($"Unknown base directory for {target.RawModel.name}");
+			var root = fw.Directory ?? throw new Exception($"Unknown base directory for {target.RawModel.name}");
 			var relativePath = NativePath.GetRelativePath2(root, node.DisplayName, false);
 			if (Path.IsPathRooted(relativePath) || relativePath.StartsWith(".."))
 				throw new Exception($"Embedded Frameworks can only contain sources inside the framework directory (i.e. {root})");
 			var frameworkPath = "$$SYS:FRAMEWORK_ROOT$$/" + relativePath.Replace('\\', '/');
 
-			UpdateFrameworkPackage(root, ((FrameworkKinds.FrameworkData)fw).a, v => { ReplaceFileReference(ref v.AdditionalSourceFiles, frameworkPath, newName); ReplaceFileReference(ref v.AdditionalHeaderFiles, frameworkPath, newName); });
+			UpdateFrameworkPackage(root, ((FrameworkKinds.FrameworkData)fw).FrameworkKey, v => { ReplaceFileReference(ref v.AdditionalSourceFiles, frameworkPath, newName); ReplaceFileReference(ref v.AdditionalHeaderFiles, frameworkPath, newName); });
 			var record = GetOrCreateTargetRecord(ref target, ResolveMode.b, UpdateFlags.a);
 			var source = BrowseSettings.f(node.DisplayName);
 
@@ -817,7 +817,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 		// Uses the project's TESTFW target if there is one. Otherwise it falls back to
 		// TinyEmbeddedTest, installing it from the catalog if needed, and adds a
 		// find_test_framework statement in the directory.
-		var fw = (project.TargetNodes.FirstOrDefault(v => v.Target.RawModel.name == "TESTFW")?.Target?.State as FrameworkKinds.TestFrameworkData)?.d;
+		var fw = (project.TargetNodes.FirstOrDefault(v => v.Target.RawModel.name == "TESTFW")?.Target?.State as FrameworkKinds.TestFrameworkData)?.Framework;
 
 		if (fw == null)
 		{
@@ -877,7 +877,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 			srcs.ToArray(), null, CMakeEditManager.b1.c);
 	}
 
-	public void GetReferencedProperties(ProjectModel2.ProjectTarget target)
+	public void AddEmbeddedResources(ProjectModel2.ProjectTarget target)
 	{
 		var files = project.t2(project.h1(target.SourceDirectory), "All Files|*.*", project.h1(project.MatchesTarget(target, null, false)), out string[] fil);
 		if (files.IsNullOrEmpty())
@@ -946,7 +946,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 
 	public void CopyLinkerScriptLocally(ProjectModel2.ProjectTarget target)
 	{
-		var file = (target.State as FrameworkKinds.CMakeProjectData)?.dux;
+		var file = (target.State as FrameworkKinds.CMakeProjectData)?.LinkerScript;
 		if (string.IsNullOrEmpty(file))
 			throw new Exception($"Unknown linker script for {target.RawModel.name}");
 		if (!File.Exists(file))

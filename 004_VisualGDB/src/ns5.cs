@@ -360,10 +360,10 @@ internal class FrameworkTargetItem : EmbeddedTargetItem
      // Edit and remove return without reaching the base. Regenerate and test configuration fall
      // through to it.
      case CommandId.EditBsp:
-      frameworkItem.ProjectServices.ProjectView.EditBsp(frameworkItem.Target, frameworkItem.framework);
+      frameworkItem.ProjectServices.ProjectView.EditStandaloneFramework(frameworkItem.Target, frameworkItem.framework);
       return;
      case CommandId.EditPackage:
-      frameworkItem.ProjectServices.ProjectView.EditPackage(frameworkItem.Target, frameworkItem.framework);
+      frameworkItem.ProjectServices.ProjectView.AddStandaloneFramework(frameworkItem.Target, frameworkItem.framework);
       return;
      case CommandId.RemoveFramework:
       frameworkItem.ProjectServices.ProjectView.RemoveFramework(frameworkItem.Target, frameworkItem.framework);
@@ -479,7 +479,7 @@ internal class PackageTargetItem : EmbeddedTargetItem
     switch (id)
     {
      case CommandId.EditPackage:
-      packageItem.ProjectServices.ProjectView.EditPackage(packageItem.Target, packageItem.framework);
+      packageItem.ProjectServices.ProjectView.AddStandaloneFramework(packageItem.Target, packageItem.framework);
       return;
      case CommandId.RemoveFramework:
       packageItem.ProjectServices.ProjectView.RemoveFramework(packageItem.Target, packageItem.framework);

@@ -44,6 +44,11 @@ namespace MeldeTia.Tools
 			return text != null && text.IndexOf(part, StringComparison.InvariantCultureIgnoreCase) >= 0;
 		}
 
+		public static bool EqualsInsensitive(this string text, string other)
+		{
+			return string.Equals(text, other, StringComparison.InvariantCultureIgnoreCase);
+		}
+
 		/// <summary>
 		/// The count with the noun, plural unless the count is 1 ("1 package", "3 packages").
 		/// </summary>
