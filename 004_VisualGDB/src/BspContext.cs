@@ -774,7 +774,7 @@ internal partial class BspContext : EmbeddedProject, ISubsystem, INodeProcessor,
 					var target = AppHost.ActionRunner.ActiveSession.FindProject(((ProjectContext4)configData).ProjectSettings.SavedFileName);
 					if (target?.GetExposedObject() is BspCMakeProject proj)
 					{
-						var settings = proj.SubsystemSettings.Project as EmbeddedProjectSubsystemSettings;
+						var settings = proj.ProjectSettings.Project as EmbeddedProjectSubsystemSettings;
 						if (settings?.ImportedProjectProfile != null)
 							settings.ImportedProjectProfile.MCUDefinitionFile = mcuFileName;
 						target.Save();

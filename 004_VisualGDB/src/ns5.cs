@@ -103,7 +103,7 @@ internal partial class EmbeddedTargetItem : CMakeTargetItem
 
   private BspCMakeProject BspProject
   {
-   get { return (BspCMakeProject)Workspace; }
+   get { return (BspCMakeProject)Project; }
   }
 
   /// <summary>
