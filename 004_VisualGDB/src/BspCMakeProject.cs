@@ -577,7 +577,7 @@ internal class BspCMakeProject : CMakeProject
     {
     	// Uses the startup target, or else the first target whose value is "EXECUTABLE".
     	CMakeTargetItem primary = GetStartupTarget(false) ?? TargetNodes.FirstOrDefault(o => o.IsExecutable) ?? throw new Exception("Could not find the primary executable for the project");
-    	ManagedBSPConversionDialog.ModelImpl t = new ManagedBSPConversionDialog.ModelImpl(new BspConversion.BspConversionRequest(ActiveSourceDocument.q, primary, ProjectSettings, null));
+    	ManagedBSPConversionDialog.ModelImpl t = new ManagedBSPConversionDialog.ModelImpl(new BspConversion.BspConversionRequest(ProjectLocation.Path, primary, ProjectSettings, null));
         if (AppHost.GUIService.ShowModelBasedWindow<bool>(t))
         {
         	// Runs only when the dialog reports success. The project state is then reset so the

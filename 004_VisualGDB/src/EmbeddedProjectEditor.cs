@@ -394,7 +394,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 		var tp = project.GetStartupTarget(false)?.Target;
 		var src = tp?.BuildRule?.Location.RawFilePath;
 		if (src == null)
-			src = Path.Combine(project.ActiveSourceDocument.q, "CMakeLists.txt");
+			src = Path.Combine(project.ProjectLocation.Path, "CMakeLists.txt");
 		VisualGDB.Backend.Subsystems.Project.EmbeddedProfile source;
 		BSPEngine.LoadedBSP.ConfiguredMCU mcu;
 		LoadProfile(((FrameworkKinds.BspFramework)framework).BspTarget, out source, out mcu);
@@ -475,26 +475,26 @@ class EmbeddedProjectEditor : CMakeEditManager
 				// The suggested destination is a BSP folder next to the source directory (the
 				// parent of q). The stored explicit path is relative to q and uses forward
 				// slashes.
-				var dir = BSPCopyWindow.Run(Path.GetFullPath(project.ActiveSourceDocument.q + @"\..\BSP"));
+				var dir = BSPCopyWindow.Run(Path.GetFullPath(project.ProjectLocation.Path + @"\..\BSP"));
 				Directory.CreateDirectory(dir);
 
 				var oper = new BspCopier(k.LoadedBsp.Directory, dir);
 				AppHost.f1(oper.CopyFiles, "Copying BSP", "Copying BSP...", true, oper.CancelCopy);
 
-				PropertyExtensions.SetString(GetTargetProperties(target).FindProperty("bsp.explicit_path", true), NativePath.GetRelativePath2(project.ActiveSourceDocument.q, dir, false).Replace('\\', '/'));
+				PropertyExtensions.SetString(GetTargetProperties(target).FindProperty("bsp.explicit_path", true), NativePath.GetRelativePath2(project.ProjectLocation.Path, dir, false).Replace('\\', '/'));
 			}
 			else if (target.State is FrameworkKinds.TestFrameworkData g)
 			{
 				if (string.IsNullOrEmpty(g.Directory))
 					throw new Exception("Invalid test framework directory");
 
-				var dir = BSPCopyWindow.Run(Path.GetFullPath(project.ActiveSourceDocument.q + @"\..\TestFW"));
+				var dir = BSPCopyWindow.Run(Path.GetFullPath(project.ProjectLocation.Path + @"\..\TestFW"));
 				Directory.CreateDirectory(dir);
 
 				var oper = new BspCopier(g.Directory, dir);
 				AppHost.f1(oper.CopyFiles, "Copying Test Framework", "Copying Test Framework...", true, oper.CancelCopy);
 
-				PropertyExtensions.SetString(GetTargetProperties(target).FindProperty("tests.fwref.explicit_path", true), NativePath.GetRelativePath2(project.ActiveSourceDocument.q, dir, false).Replace('\\', '/'));
+				PropertyExtensions.SetString(GetTargetProperties(target).FindProperty("tests.fwref.explicit_path", true), NativePath.GetRelativePath2(project.ProjectLocation.Path, dir, false).Replace('\\', '/'));
 			}
 			else
 				throw new Exception("Don't know how to copy this type of target under source control");
@@ -755,12 +755,12 @@ class EmbeddedProjectEditor : CMakeEditManager
 
 			UpdateFrameworkPackage(root, ((FrameworkKinds.FrameworkData)fw).FrameworkKey, v => { ReplaceFileReference(ref v.AdditionalSourceFiles, frameworkPath, newName); ReplaceFileReference(ref v.AdditionalHeaderFiles, frameworkPath, newName); });
 			var record = GetOrCreateTargetRecord(ref target, ResolveMode.b, UpdateFlags.a);
-			var source = BrowseSettings.f(node.DisplayName);
+			var source = new BrowseSettings(node.DisplayName);
 
 			NodeResult e;
 			if (!string.IsNullOrEmpty(newName))
 			{
-				var header = BrowseSettings.f(PathUtil2.ReplaceFileName(node.DisplayName, newName));
+				var header = new BrowseSettings(PathUtil2.ReplaceFileName(node.DisplayName, newName));
 				string dir = PathUtil2.ReplaceFileName(node.FileExtension, newName);
 
 				((TargetState)record).f.GetOrInsertNew(node.FileExtension).c = dir;
@@ -779,7 +779,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 				e = new NodeResult
 				{
 					OldPath = source,
-					Handle = project.e5(Priority3.Medium, new[] { source.q })
+					Handle = project.SuppressChangeNotifications(Priority3.Medium, new[] { source.Path })
 				};
 			}
 
@@ -836,7 +836,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 				fw = whd.Key ?? throw new Exception("Failed to download TinyEmbeddedTest");
 			}
 
-			LinkTargetReference(project.h1(directory), "", $"find_test_framework(ID {fw.ID})", null, null, CMakeEditManager.b1.c);
+			LinkTargetReference(project.GetBrowseSettings(directory), "", $"find_test_framework(ID {fw.ID})", null, null, CMakeEditManager.b1.c);
 		}
 
 		StringBuilder sb = new StringBuilder();
@@ -873,17 +873,17 @@ class EmbeddedProjectEditor : CMakeEditManager
 
 
 
-		LinkTargetReference(project.h1(directory), targetName, "add_bsp_based_executable(NAME $$TARGETNAME$$\r\n\tSOURCES $$TARGETSOURCES$$\r\n\tGENERATE_BIN\r\n\tGENERATE_MAP\r\n\tBUILD_UNIT_TESTS)",
+		LinkTargetReference(project.GetBrowseSettings(directory), targetName, "add_bsp_based_executable(NAME $$TARGETNAME$$\r\n\tSOURCES $$TARGETSOURCES$$\r\n\tGENERATE_BIN\r\n\tGENERATE_MAP\r\n\tBUILD_UNIT_TESTS)",
 			srcs.ToArray(), null, CMakeEditManager.b1.c);
 	}
 
 	public void AddEmbeddedResources(ProjectModel2.ProjectTarget target)
 	{
-		var files = project.t2(project.h1(target.SourceDirectory), "All Files|*.*", project.h1(project.MatchesTarget(target, null, false)), out string[] fil);
+		var files = project.BrowseForFiles(project.GetBrowseSettings(target.SourceDirectory), "All Files|*.*", project.GetBrowseSettings(project.MatchesTarget(target, null, false)), out string[] fil);
 		if (files.IsNullOrEmpty())
 			return;
 		var doc = GetProjectFile(target.BuildRule.Location.RawFilePath) ?? throw new Exception($"Failed to start editing CMakeLists.txt file: {target.BuildRule.Location.RawFilePath}");
-		var nam = new HashSet<string>(project.CodeModel?.c?.z?.Select(t => t.y.name ?? "")?.ToHashSet() ?? new HashSet<string>());
+		var nam = new HashSet<string>(project.CurrentCodeModel?.Model?.Targets?.Select(t => t.RawModel.name ?? "")?.ToHashSet() ?? new HashSet<string>());
 		foreach (var file in files)
 		{
 			var nm = NativePath.SanitizeName(file.b, NativePath.SanitizeOptions.Identifier);
@@ -935,7 +935,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 
 	public void AddLinkerScript(ProjectModel2.ProjectTarget target)
 	{
-		var files = project.t2(project.h1(target.SourceDirectory), "Linker Scripts|*.ld;*.lds", project.h1(project.MatchesTarget(target, null, false)), out string[] fil);
+		var files = project.BrowseForFiles(project.GetBrowseSettings(target.SourceDirectory), "Linker Scripts|*.ld;*.lds", project.GetBrowseSettings(project.MatchesTarget(target, null, false)), out string[] fil);
 		var file = files.FirstOrDefault()?.e;
 		if (file != null)
 		{
