@@ -399,7 +399,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 		BSPEngine.LoadedBSP.ConfiguredMCU mcu;
 		LoadProfile(((FrameworkKinds.BspFramework)framework).BspTarget, out source, out mcu);
 		var cw = StandaloneFrameworkWindow.Run(mcu, framework.FrameworkKey, Path.GetDirectoryName(src));
-		if (cw.d == null)
+		if (cw.Directory == null)
 			return;
 
 		var doc = GetProjectFile(src) ?? throw new Exception($"Failed to start editing {src}. Try saving all files.");
@@ -409,7 +409,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 
 		// The framework path is made relative to the CMake file's directory and uses forward
 		// slashes, as CMake expects.
-		var item = new List<string> { "NAME", cw.b, "PATH", NativePath.GetRelativePath2(Path.GetDirectoryName(src), cw.d, false).Replace('\\', '/') };
+		var item = new List<string> { "NAME", cw.TargetName, "PATH", NativePath.GetRelativePath2(Path.GetDirectoryName(src), cw.Directory, false).Replace('\\', '/') };
 
 		if(((FrameworkKinds.BspFramework)framework).BspTarget.RawModel.name != "BSP")
 		{	//Preserve user-requested BSP target name (and hence the default frameworks and properties)
@@ -417,7 +417,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 			item.Add(((FrameworkKinds.BspFramework)framework).BspTarget.RawModel.name);
 		}
 
-		foreach (var pair in cw.c.EnsureNotNull())
+		foreach (var pair in cw.Configuration.EnsureNotNull())
 			item.Add($"{pair.Key}={pair.Value}");
 
 		var cmd = new BuildRequest("import_framework", item.ToArray());
@@ -425,13 +425,13 @@ class EmbeddedProjectEditor : CMakeEditManager
 
 		// The imported framework is removed from the BSP's reference list by both ID and class ID,
 		// so it is no longer pulled in twice through the BSP.
-		source.ReferencedFrameworks = source.ReferencedFrameworks?.Except(new[] { cw.a.ID ?? "", cw.a.ClassID ?? "" }).ToArray();
+		source.ReferencedFrameworks = source.ReferencedFrameworks?.Except(new[] { cw.Framework.ID ?? "", cw.Framework.ClassID ?? "" }).ToArray();
 
 		CommitEmbeddedProfile(source);
 		// e marks that the new framework should also be referenced from the startup target. It is
 		// appended to that target's first referenced property list.
-		if (tp != null && cw.e)
-			base.GetReferencedProperties(tp).Properties[0].Find(null, InsertPosition.a, cw.b);
+		if (tp != null && cw.ReferenceFromStartupTarget)
+			base.GetReferencedProperties(tp).Properties[0].Find(null, InsertPosition.a, cw.TargetName);
 		project.ReloadConfigurations();
 
 	}
