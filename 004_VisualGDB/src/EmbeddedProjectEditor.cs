@@ -258,14 +258,14 @@ class EmbeddedProjectEditor : CMakeEditManager
 		if (excluded != shouldExclude)
 		{	//State changes
 			if (shouldExclude)
-				list.Find(null, InsertPosition.a, platformName);
+				list.Find(null, InsertPosition.After, platformName);
 			else
 			{
 				// Only the first matching entry is handled, so duplicate entries of the same
 				// platform would remain.
 				foreach (var val in list.Entries)
 				{
-					if (val.f == platformName)
+					if (val.Label2 == platformName)
 					{
 						list.Contains(val);
 						break;
@@ -405,7 +405,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 		var doc = GetProjectFile(src) ?? throw new Exception($"Failed to start editing {src}. Try saving all files.");
 		CMakeStatement anch = null;
 		if (tp != null && tp.BuildRule?.Location.RawFilePath != null)
-			anch = doc.d_4(tp.BuildRule.Location.LineNumber - 1);
+			anch = doc.GetStatement(tp.BuildRule.Location.LineNumber - 1);
 
 		// The framework path is made relative to the CMake file's directory and uses forward
 		// slashes, as CMake expects.
@@ -421,7 +421,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 			item.Add($"{pair.Key}={pair.Value}");
 
 		var cmd = new BuildRequest("import_framework", item.ToArray());
-		doc.b_2(anch == null ? InsertPosition.a : InsertPosition.c, anch, cmd, out int lineNo);
+		doc.InsertStatement2(anch == null ? InsertPosition.After : InsertPosition.Before, anch, cmd, out int lineNo);
 
 		// The imported framework is removed from the BSP's reference list by both ID and class ID,
 		// so it is no longer pulled in twice through the BSP.
@@ -431,7 +431,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 		// e marks that the new framework should also be referenced from the startup target. It is
 		// appended to that target's first referenced property list.
 		if (tp != null && cw.ReferenceFromStartupTarget)
-			base.GetReferencedProperties(tp).Properties[0].Find(null, InsertPosition.a, cw.TargetName);
+			base.GetReferencedProperties(tp).Properties[0].Find(null, InsertPosition.After, cw.TargetName);
 		project.ReloadConfigurations();
 
 	}
@@ -479,7 +479,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 				Directory.CreateDirectory(dir);
 
 				var oper = new BspCopier(k.LoadedBsp.Directory, dir);
-				AppHost.f1(oper.CopyFiles, "Copying BSP", "Copying BSP...", true, oper.CancelCopy);
+				AppHost.RunWithProgress(oper.CopyFiles, "Copying BSP", "Copying BSP...", true, oper.CancelCopy);
 
 				PropertyExtensions.SetString(GetTargetProperties(target).FindProperty("bsp.explicit_path", true), NativePath.GetRelativePath2(project.ProjectLocation.Path, dir, false).Replace('\\', '/'));
 			}
@@ -492,7 +492,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 				Directory.CreateDirectory(dir);
 
 				var oper = new BspCopier(g.Directory, dir);
-				AppHost.f1(oper.CopyFiles, "Copying Test Framework", "Copying Test Framework...", true, oper.CancelCopy);
+				AppHost.RunWithProgress(oper.CopyFiles, "Copying Test Framework", "Copying Test Framework...", true, oper.CancelCopy);
 
 				PropertyExtensions.SetString(GetTargetProperties(target).FindProperty("tests.fwref.explicit_path", true), NativePath.GetRelativePath2(project.ProjectLocation.Path, dir, false).Replace('\\', '/'));
 			}
@@ -527,7 +527,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 		}
 		public void CopyFiles()
 		{
-			Cleaner.v(sourceDirectory, targetDirectory, CheckCancelled);
+			Cleaner.CopyDirectoryTree(sourceDirectory, targetDirectory, CheckCancelled);
 		}
 		public void CancelCopy()
 		{
@@ -705,7 +705,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 		// The entries are copied into an array because entries are removed while iterating.
 		foreach (var r in refs.Entries.ToArray())
 		{
-			if (list.Contains(r.f ?? ""))
+			if (list.Contains(r.Label2 ?? ""))
 				refs.Contains(r);
 		}
 
@@ -907,7 +907,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 				"SOURCE", file.e.Replace('\\', '/'),
 				"TARGETS", GetTargetName(target))
 			{ d = true };
-			doc.b_2(InsertPosition.a, null, cmd, out var lineNo);
+			doc.InsertStatement2(InsertPosition.After, null, cmd, out var lineNo);
 			// The project is reloaded after each resource is inserted, so that every file is added
 			// to the already updated document.
 			project.ReloadConfigurations();
@@ -928,7 +928,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 			"IN_TARGETS", GetTargetName(target),
 			"SECTION", res.SectionName)
 		{ d = true };
-		doc.b_2(InsertPosition.a, null, cmd, out var lineNo);
+		doc.InsertStatement2(InsertPosition.After, null, cmd, out var lineNo);
 		project.ReloadConfigurations();
 	}
 
