@@ -455,7 +455,7 @@ internal class ArduinoProjectHandler : ComponentModelBase
 		}
 
 		// Only the main sketch is reanalysed, matched by path ignoring case.
-		Project.Editors.RefreshAnalysis(r => r.Location.Path?.ToLower() == mainSketch.Path.ToLower());
+		Project.QueryBuilder.Filter(r => r.GetCanonicalName().Path?.ToLower() == mainSketch.Path.ToLower());
 	}
 
 	protected override PropertyDescriptorSet Resolve(ITargetHolder<BuildTarget2> holder, ComponentEntry entry, out NodeHelper helper)

@@ -156,7 +156,7 @@ internal class ArduinoSketchNode : SourceItemNode
 						return;
 
 					case ProjectTreeCommand.ShowConfigurationLog:
-						arduinoProject.CodeModelSource.h();
+						arduinoProject.ReloadCodeModel(true, null, true);
 						return;
 				}
 			}

@@ -358,14 +358,16 @@ internal abstract class BuildSystemBase : CMakeProjectModel, ITargetMatcher<Buil
 	/// <summary>
 	/// Reads the code model again in the background (a query still running is cancelled). Without
 	/// clean, a query whose snapshot shows that nothing changed since the last one keeps the
-	/// model it has. The code model is read for the active configuration.
+	/// model it has. The code model is read for the active configuration. With showLog the query
+	/// reports to a configure log that the IDE's build-log window shows.
 	/// </summary>
-	public void ReloadCodeModel(bool clean, BuildRequest request = null)
+	public void ReloadCodeModel(bool clean, BuildRequest request = null, bool showLog = false)
 	{
 		DeviceInfo configuration = ActiveConfiguration;
 		var info = new IDELevelProjectInfoForBuilding();
 		ApplyBuildInfo(configuration, info);
-		var context = new PathSegments(ProjectSettings, AppHost.ActionRunner?.Connections, null, PathSegments.ContextKind.Configuration, ContextFlags.Default, info, null);
+		BuildEnvironment2 log = showLog ? AppHost.ActionRunner?.ActiveSession?.OpenBuildLog(BuildLogSinkFactory.CreateBuildLogSink(VisualGDB.AdvancedBuildLogSinkRequestType.Configure, ProjectSettings, ProjectFilePath)) : null;
+		var context = new PathSegments(ProjectSettings, AppHost.ActionRunner?.Connections, log?.Output, PathSegments.ContextKind.Configuration, ContextFlags.Default, info, null);
 
 		ProjectBuildBase query;
 		ProjectAnalysisResult[] previous;
@@ -373,13 +375,13 @@ internal abstract class BuildSystemBase : CMakeProjectModel, ITargetMatcher<Buil
 		{
 			_RunningQuery?.Cancel();
 			ProjectContext = context;
-			LoadMbedSettings(context, null);
-			query = _RunningQuery = CreateCodeModelBuilder(configuration, null, request);
+			LoadMbedSettings(context, log);
+			query = _RunningQuery = CreateCodeModelBuilder(configuration, log, request);
 			previous = clean ? null : AnalysisResults;
 		}
 
 		string snapshotFile = Path.Combine(context.BuildDirectory, CodeModelSnapshotFileName);
-		new System.Threading.Thread(() => RunCodeModelQuery(query, snapshotFile, previous)) { IsBackground = true, Name = "Code model query" }.Start();
+		new System.Threading.Thread(() => RunCodeModelQuery(query, snapshotFile, previous, log)) { IsBackground = true, Name = "Code model query" }.Start();
 	}
 
 	/// <summary>
@@ -402,7 +404,7 @@ internal abstract class BuildSystemBase : CMakeProjectModel, ITargetMatcher<Buil
 
 	const string CodeModelSnapshotFileName = "CodeModelSnapshot.txt";
 
-	void RunCodeModelQuery(ProjectBuildBase query, string snapshotFile, ProjectAnalysisResult[] previous)
+	void RunCodeModelQuery(ProjectBuildBase query, string snapshotFile, ProjectAnalysisResult[] previous, BuildEnvironment2 log)
 	{
 		ReportProgress(this, new StatusReport(QueryingStatusText));
 		try
@@ -434,6 +436,7 @@ internal abstract class BuildSystemBase : CMakeProjectModel, ITargetMatcher<Buil
 				_LastSnapshot = snapshot;
 				_RunningQuery = null;
 			}
+			log?.Complete();
 		}
 		catch (OperationCanceledException)
 		{
@@ -441,6 +444,7 @@ internal abstract class BuildSystemBase : CMakeProjectModel, ITargetMatcher<Buil
 		catch (Exception ex)
 		{
 			Diagnostics2.Log.Error(ex, "failed to read the code model of " + ProjectFilePath);
+			log?.ReportException(ex, "Failed to read the code model", false);
 			lock (_CodeModelLock)
 			{
 				if (_RunningQuery == query)
@@ -450,6 +454,7 @@ internal abstract class BuildSystemBase : CMakeProjectModel, ITargetMatcher<Buil
 		}
 		finally
 		{
+			log?.Dispose();
 			ReportProgress(this, null);
 		}
 	}

@@ -57,11 +57,11 @@ internal class FileGroupHandler : ProjectSettingsBase<FileGroupNode>
                 // without error.
                 if (group == CommandGroup.ReloadLibraries)
                 {
-                    ((ArduinoProject)(object)this.owner.project).CodeModelSource.Reload();
+                    ((ArduinoProject)(object)this.owner.project).ReloadCodeModel(true, null);
                 }
                 else if (group == CommandGroup.RefreshLibraries)
                 {
-                    ((ArduinoProject)(object)this.owner.project).CodeModelSource.Refresh();
+                    ((ArduinoProject)(object)this.owner.project).ReloadCodeModel(false, null);
                 }
             }
         }
