@@ -362,7 +362,7 @@ internal class ImageBuilder : BuildSubsystemBase
 
     /// <summary>
     /// Builds the sketch with the builder, then records what the build read (the up-to-date
-    /// checklist) and, when the settings ask for it, makes the SPIFFS image; cleaning deletes the
+    /// checklist, from the compiler's dependency files) and, when the settings ask for it, makes the SPIFFS image; cleaning deletes the
     /// build directory.
     /// </summary>
     class SketchBuild : ProjectBuildBase2
@@ -388,7 +388,9 @@ internal class ImageBuilder : BuildSubsystemBase
             if (!_Context.RunCommandAndWait(_Builder.CreateCodeModelCommand(_Context, codeModelFile, false), BuildMessages2.Normal, CommandFlags.None, true))
                 return false;
 
-            ArduinoProject.UpToDateChecker.CreateUpToDateChecklist(_Builder.GetSketchDirectory(_Context), _Context);
+            // The compiler's dependency files (*.d) in the build directory name every source and
+            // header that the build read.
+            ArduinoProject.UpToDateChecker.CreateUpToDateChecklist(BuildDirectory, _Context);
             if (!_Builder.Settings.AutoBuildSPIFFSPartition)
                 return true;
 
