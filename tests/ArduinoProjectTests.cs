@@ -64,6 +64,33 @@ public class ArduinoProjectTests : IDisposable
 	}
 
 	[Fact]
+	public void TheSketchFlagRulesEditTheProjectsExtraCompilerAndLinkerFlags()
+	{
+		Directory.CreateDirectory(_Dir);
+		var settings = new VisualGDBProjectSettings2
+		{
+			Project = new ArduinoProjectSubsystemSettings { ProjectModeSettings = new ArduinoProjectModeSettings { MainSketchFile = "Blink.ino" } },
+			Build = new ArduinoBuildSubsystemSettings { ExtraCompilerFlags = new[] { "-ggdb" } },
+		};
+		settings.SavedFileName = Path.Combine(_Dir, "Blink.vgdbproj");
+		var project = new ArduinoProject(new ExternalProjectImages(), settings);
+		Assert.Equal(new[] { "Debug|Arduino Uno", "Release|Arduino Uno" }, project.Boards.Configurations.Cast<ArduinoProject.ArduinoConfiguration>().Select(c => c.Name));
+
+		var router = new ArduinoFlagsProvider();
+		var source = new ArduinoRules.Source(project);
+		var cflags = (VariableModel.IArrayHolder)router.GetStatement("arduino_cflags").Rewrite(source, null, new CommandArguments(), default(IRewriteLogger), false).GetVariables(null);
+		var ldflags = (VariableModel.IArrayHolder)router.GetStatement("arduino_ldflags").Rewrite(source, null, new CommandArguments(), default(IRewriteLogger), false).GetVariables(null);
+		Assert.Equal(new[] { "-ggdb" }, cflags.Items);
+		Assert.Empty(ldflags.Items);
+
+		ldflags.Items = new[] { "-Wl,--gc-sections" };
+		var saved = (ArduinoBuildSubsystemSettings)settings.Build;
+		Assert.Equal(new[] { "-Wl,--gc-sections" }, saved.ExtraLinkerFlags);
+		Assert.Equal(new[] { "-ggdb" }, saved.ExtraCompilerFlags);
+		Assert.Contains("-Wl,--gc-sections", File.ReadAllText(settings.SavedFileName));
+	}
+
+	[Fact]
 	public void TheSpiffsImageTakesItsPlaceFromTheBoardOrFromThePartitionTable()
 	{
 		using (var context = CreateContext())
