@@ -96,7 +96,7 @@ class ArduinoPackageProvider : PMUIBase
     public IEnumerable<IPackageItem> PackageItems => m_Packages.Cast<IPackageItem>();
     List<ArduinoPlatformItem> m_Packages = new List<ArduinoPlatformItem>();
 
-    public class ArduinoPlatformItem : ObservableBase, IPackageItem, ICheckedPackage, IUpdatablePackageWithHiddenUpdates
+    public class ArduinoPlatformItem : ObservableBase, IPackageItem, ICheckedPackage, IUpdatablePackageWithHiddenUpdates, VisualGDB.UI.ArduinoInstallableList.InstallableItem
     {
         public bool IsReadOnly => false;
         public readonly ArduinoPlatform platform, updatedPlatform;

@@ -3,6 +3,7 @@ using System.Linq;
 using VisualGDB.UI;
 using VisualGDB.Backend;
 using VisualGDB.Backend.Arduino;
+using ArduinoPackageTypes = VisualGDB.Backend.Arduino.ArduinoPackageTypes;
 using System.IO;
 using BSPEngine;
 using VisualGDB.Backend.ProjectLoadChecks;
@@ -23,7 +24,7 @@ internal class ArduinoPackageRepairCheck : IResolver2
             return CheckOutcome.Skipped;
 
         ArduinoProject source = output.Target as ArduinoProject;
-        string intermediateFolder = source?.IntermediateFolder;
+        string intermediateFolder = source?.ProjectFilePath;
 
         // A target that is not an ArduinoProject, or has no intermediate folder, has nothing
         // recorded to check.
@@ -39,8 +40,8 @@ internal class ArduinoPackageRepairCheck : IResolver2
 
         ArduinoDependencyCollection dependencies = BSPEngine.XmlTools.LoadObject<ArduinoDependencyCollection>(fileName);
 
-        ArduinoPackageDatabase packageDatabase = Environment_Inner.PackageDatabase;
-        packageDatabase.Load(false);
+        VisualGDB.Backend.Arduino.PackageService.ArduinoCore packageDatabase = ArduinoEnvironment.Packages;
+        packageDatabase.Refresh(false);
 
         ArduinoLibraryDatabase libraryDatabase = null;
         ArduinoPackageProvider knownLibraries = null;
@@ -48,12 +49,12 @@ internal class ArduinoPackageRepairCheck : IResolver2
 
         foreach (var dependency in dependencies.Dependencies)
         {
-            if (dependency.Type == ArduinoDependencyCollection.DependencyType.Package)
+            if (dependency.Type == ArduinoDependencyCollection.DependencyType.Platform)
             {
                 // A dependency counts as installed on an exact key match, or failing that on a
                 // match by packager and name alone, so an installed package of another version is
                 // accepted.
-                if (packageDatabase.GetPackage(dependency.Key) != null)
+                if (packageDatabase.TryGetLocationForTool(dependency.Key) != null)
                     continue;
 
                 if (packageDatabase.Packages.FirstOrDefault(x => x.Key.IsPartialMatch(dependency.Key, ArduinoPackageTypes.PackageKey.PartialMatchKind.PackagerAndName)).Value != null)
@@ -64,7 +65,7 @@ internal class ArduinoPackageRepairCheck : IResolver2
                 if (knownLibraries == null)
                 {
                     knownLibraries = new ArduinoPackageProvider(packageDatabase, null);
-                    knownLibraries.ApplyPackageIndexes(output.Settings.UrlExpander.Expand(Environment_Inner.GetArduinoSettings().EffectivePackageIndexURLs), true);
+                    knownLibraries.ApplyPackageIndexes(output.Settings.UrlExpander.Expand(ArduinoEnvironment.LoadSettings().EffectivePackageIndexURLs), true);
                 }
 
                 // An exact key match in the index is preferred; otherwise any current (not old)
@@ -93,7 +94,7 @@ internal class ArduinoPackageRepairCheck : IResolver2
                 if (!bLibraryDatabaseDownloaded)
                 {
                     bLibraryDatabaseDownloaded = true;
-                    libraryDatabase.LoadLibraryListFromURLs(output.Settings.UrlExpander.Expand(Environment_Inner.GetArduinoSettings().LibraryIndexURLs), true);
+                    libraryDatabase.LoadLibraryListFromURLs(output.Settings.UrlExpander.Expand(ArduinoEnvironment.LoadSettings().LibraryIndexURLs), true);
                 }
 
                 var library = libraryDatabase.KnownLibraries.OfType<ArduinoInstallableList.InstallableItem>().FirstOrDefault(x => x.Key.Equals(dependency.Key)) ??
