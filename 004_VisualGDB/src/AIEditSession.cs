@@ -46,7 +46,7 @@ internal class AIEditSession : SessionBase
         : base(host)
     {
         _DocumentHost = documentHost;
-        if (Host.Editor?.IDE?.Model?.IsDebugContext ?? false)
+        if (Host.Editor?.IDE?.Debugger?.IsDebugContext ?? false)
             sessionKind = SavedAISessionKind.Debugging;
 
         _DocumentResolver = new DocumentResolver(host.Dispatcher);
@@ -1182,11 +1182,11 @@ internal class AIEditSession : SessionBase
                 // References reported by the merge become new tabs holding the whole generated
                 // file as a single replace edit; an existing entry for the same path is
                 // overwritten.
-                var doc = new DocumentPath(x.Reference.FilePath);
+                var doc = new DocumentPath(x.Reference.FileName);
                 _VirtualTabInfo[doc] = new EditedFile(doc, true)
                 {
                     IsNewFile = true,
-                    SuggestedEdits = new[] { CoarseTextEdit.ReplaceEntireFile(doc, x.Reference.Code) }
+                    SuggestedEdits = new[] { CoarseTextEdit.ReplaceEntireFile(doc, x.Reference.Lines) }
                 };
             }
 

@@ -57,6 +57,12 @@ public class DebugSessionModel
 	public IDebugStopModel LastStopModel => _LastStop;
 
 	/// <summary>
+	/// Whether the program is stopped in the debugger, so that the IDE is in a debug context
+	/// (an AI session started now debugs instead of editing).
+	/// </summary>
+	public bool IsDebugContext => _LastStop != null;
+
+	/// <summary>
 	/// Reads and writes memory through the session of the last stop (else the first session); null
 	/// without a session.
 	/// </summary>
