@@ -3,10 +3,10 @@ using ZalmeZa.Documents;
 using ZalmeZa.Editor;
 
 /// <summary>
-/// One file's tab in an AI editing session (AIEditSession keeps one per edited path): the step
-/// that last changed the file, the undo states before and after that step's edits (to go back,
-/// and to tell whether the user edited the file after the AI did), and whether the AI's changes
-/// in it are shown or were rejected.
+/// One file's tab in an AI editing session (AIEditSession keeps one per edited path): the file's
+/// document as the session's host opened it, the step that last changed the file, the undo
+/// states before and after that step's edits (to go back, and to tell whether the user edited
+/// the file after the AI did), and whether the AI's changes in it are shown or were rejected.
 /// </summary>
 internal class FileEditState : ObservableBase, IDisposable
 {
@@ -25,11 +25,17 @@ internal class FileEditState : ObservableBase, IDisposable
 	/// </summary>
 	public readonly int SequentialIndex;
 
+	/// <summary>
+	/// The file's document as the session's document host opened it for editing.
+	/// </summary>
+	public readonly OpenResult Document;
+
 	public FileEditState(SessionBase session, DocumentPath path, IDocumentHost host, int sequentialIndex)
 	{
 		_Session = session;
 		Path = path;
 		SequentialIndex = sequentialIndex;
+		Document = host?.OpenDocument(path, null);
 	}
 
 	public enum SingleFileChangesState
