@@ -3,17 +3,18 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using ObroVex.Templates;
+using ZalmeZa.Parsing.SemanticOutline;
 
 /// <summary>
-/// The build errors that one AI step is asked about (AIEditSession.StartEdit): the messages of the
-/// error set that the prompt selected, of which the step keeps those that lie in the snippets it
-/// sends (Attach); the ones in code that the AI's reply rewrote count as fixed and are dropped
-/// (ExcludeFixed). What is left is reported with the step (its attached errors).
+/// The errors that one AI step is asked about (AIEditSession.StartEdit): the entries of the error
+/// set that the prompt selected (ErrorSetLookup), of which the step keeps those that lie in the
+/// snippets it sends (Attach); the ones in code that the AI's reply rewrote count as fixed and are
+/// dropped (ExcludeFixed). What is left is reported with the step (its attached errors).
 /// </summary>
 internal class ErrorSetContext
 {
-	readonly BuildMessage[] _ErrorSet;
-	List<BuildMessage> _Attached = new List<BuildMessage>();
+	readonly ActionableReference[] _ErrorSet;
+	List<ActionableReference> _Attached = new List<ActionableReference>();
 
 	/// <summary>
 	/// The template of the step that the errors are attached for.
@@ -23,17 +24,17 @@ internal class ErrorSetContext
 	/// <summary>
 	/// The errors attached to the step; empty until Attach finds any.
 	/// </summary>
-	public BuildMessage[] Messages => _Attached.ToArray();
+	public ActionableReference[] Messages => _Attached.ToArray();
 
-	public ErrorSetContext(AIEngine host, AdvancedPromptTemplate template, BuildMessage[] errorSet)
+	public ErrorSetContext(AIEngine host, AdvancedPromptTemplate template, ActionableReference[] errorSet)
 	{
 		Template = template;
-		_ErrorSet = errorSet ?? new BuildMessage[0];
+		_ErrorSet = errorSet ?? new ActionableReference[0];
 	}
 
 	/// <summary>
-	/// Keeps the messages of the error set that lie in one of the outgoing snippets (in its
-	/// relevant lines, or anywhere in it when it quotes the whole file).
+	/// Keeps the errors of the set that lie in one of the outgoing snippets (in its relevant
+	/// lines, or anywhere in it when it quotes the whole file).
 	/// </summary>
 	public void Attach(Document[] outgoing)
 	{
@@ -41,7 +42,7 @@ internal class ErrorSetContext
 	}
 
 	/// <summary>
-	/// Drops the attached messages that lie in the code that the AI's reply replaced.
+	/// Drops the attached errors that lie in the code that the AI's reply replaced.
 	/// </summary>
 	public void ExcludeFixed(List<Document> updatedFiles)
 	{
@@ -50,19 +51,19 @@ internal class ErrorSetContext
 		_Attached.RemoveAll(m => updatedFiles.Any(d => Covers(d, m)));
 	}
 
-	static bool Covers(Document document, BuildMessage message)
+	static bool Covers(Document document, ActionableReference message)
 	{
-		if (document == null || string.IsNullOrEmpty(document.FileName) || !message.Location.IsValid)
+		if (document == null || string.IsNullOrEmpty(document.FileName) || string.IsNullOrEmpty(message?.FilePath))
 			return false;
 
 		// Snippets name their file by its full path or by its name alone.
-		var path = message.Location.Path.FullPath;
+		var path = message.FilePath;
 		if (!StringComparer.InvariantCultureIgnoreCase.Equals(document.FileName, path) &&
 			!StringComparer.InvariantCultureIgnoreCase.Equals(document.FileName, Path.GetFileName(path)))
 			return false;
 
 		if (document.RelevantRange is ZalmeZa.Editor.Coordinates.SourceRange range)
-			return message.Location.Line >= range.InclusiveStart.Line && message.Location.Line <= range.ExclusiveEnd.Line;
+			return message.Range.InclusiveStart.Line <= range.ExclusiveEnd.Line && message.Range.ExclusiveEnd.Line >= range.InclusiveStart.Line;
 		return true;
 	}
 }

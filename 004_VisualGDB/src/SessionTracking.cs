@@ -2,11 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using ObroVex.Session;
+using ZalmeZa.Parsing.SemanticOutline;
 
 /// <summary>
 /// The AI engine's record of its editing sessions (AIEngine.Observers): each session gets an
 /// observer when it is made, which counts the steps that the session started and finished and the
-/// build errors that were attached to them, and which adds its figures to the totals here when the
+/// errors that were attached to them, and which adds its figures to the totals here when the
 /// session ends (kept when the session ended with AI edits that the user did not reject).
 /// </summary>
 internal class SessionTracking
@@ -100,7 +101,7 @@ internal class SessionTracking
 			Session = session;
 		}
 
-		public void OnStepStarted(ScopedAIEditingRequest request, BuildMessage[] attachedErrors)
+		public void OnStepStarted(ScopedAIEditingRequest request, ActionableReference[] attachedErrors)
 		{
 			LastRequest = request;
 			StartedSteps++;

@@ -59,10 +59,10 @@ namespace ObroVex.Session
 			/// </summary>
 			public int DebuggerStateGeneration;
 			/// <summary>
-			/// The build errors that the step was asked about and that its reply did not rewrite
+			/// The errors that the step was asked about and that its reply did not rewrite
 			/// (ErrorSetContext.Messages); null when the step had none.
 			/// </summary>
-			public BuildMessage[] AttachedErrors;
+			public ActionableReference[] AttachedErrors;
 
 			public bool HadToolCalls => ToolCallCount > 0;
 
