@@ -50,6 +50,12 @@ public class DocumentRenderer : j1, Dravidor.GUI.Portable.AdvancedEditor.ITextBu
 
 	public TextEditorBase View { get; }
 
+	/// <summary>
+	/// A new augmentation set of the document's view: what it attaches to the lines goes away
+	/// when it is disposed.
+	/// </summary>
+	public PromptDocumentHandle CreateHandle() => ((ih1)View).CreateAugmentation(this);
+
 	public CopyRange Selection { get; set; }
 
 	public CompletionBase Root { get; set; }

@@ -30,7 +30,7 @@ public partial class PromptViewModel
 
             IOutlineNode selected = null;
 
-            if (_engine.Scope is NamedScope namedScope && namedScope.Source != null)
+            if (_engine.Scope is ScopeBase.NamedScope namedScope && namedScope.Source != null)
             {
                 // The branch condition already ensures Source is non-null, so the fallback to the
                 // first error set is never taken here.
