@@ -1227,7 +1227,7 @@ internal class AIEditSession : SessionBase
                 if (modalResponse != null)
                 {
                     _Session.ClearProgress();
-                    _Session.View.PromptModel.ShowModalResponse(modalResponse);
+                    _Session.View.PromptModel.SetModalResponse(modalResponse);
                     return;
                 }
 

@@ -53,6 +53,11 @@ public class AIEngine
 	internal readonly SessionTracking Observers = new SessionTracking();
 
 	/// <summary>
+	/// The user's preferences of the editing sessions, from the IDE's preference store.
+	/// </summary>
+	public PreferencesBase<ObroVex.Settings.AIEditingPreferences> Preferences => AppHost.GetDiagnostics().b<ObroVex.Settings.AIEditingPreferences>();
+
+	/// <summary>
 	/// The IDE's GUI thread, that the sessions report to and run their model steps from; null
 	/// when the engine runs without an IDE.
 	/// </summary>

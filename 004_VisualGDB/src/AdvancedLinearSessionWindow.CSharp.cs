@@ -36,9 +36,9 @@ internal class PromptReferenceLinkSource : TagBasedLinkSource
 			if (reference is PromptBasedReference.TechniqueReference techRef)
 				_model.SessionModel.Host.RunQuery(new TagQuery(techRef));
 			else if (reference is PromptBasedReference.FileReference fileRef && fileRef.FullPath.IsValid)
-				_model.SessionModel.Host.DocumentManager.OpenFile(fileRef.FullPath, -1, -1);
+				_model.SessionModel.Host.Editor.OpenFile(fileRef.FullPath, -1, -1);
 			else if (reference is PromptBasedReference.SymbolReference symbolRef)
-				_model.SessionModel.RequestContext.NavigateToSymbol(symbolRef.ToPersistentScope().ComputeKey());
+				_model.SessionModel.RequestContext.NavigateToScope(symbolRef.ToPersistentScope().ComputeKey());
 		}
 	}
 }

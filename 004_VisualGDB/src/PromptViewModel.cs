@@ -217,7 +217,7 @@ public partial class PromptViewModel : PromptViewModelBase
             // relaunched.
             if (v != null)
                 _engine.CodeModel.Solution.Sessions.GetOrCreateSavedSession().PreferredErrorSource = v;
-            _engine.RequestContext.LaunchAICheck(false, null, null);
+            _engine.RequestContext.RunAnalysis(false, null, null);
         }
     }
 

@@ -66,8 +66,8 @@ public class Workspace2 : ObservableBase, ResultSink
 		{
 			m_PrimaryScopeAnnotationText = value;
 			OnPropertyChanged(nameof(PrimaryScopeAnnotationText));
-			foreach (IScopeWatcher s in context.m)
-				s.t();
+			foreach (IScopeWatcher s in context.ScopeWatchers)
+				s.OnAnnotationChanged();
 		}
 	}
 
@@ -86,13 +86,13 @@ public class Workspace2 : ObservableBase, ResultSink
 		if (!string.IsNullOrEmpty(size))
 			size = " " + size + ".";
 
-		if (context.w2 > 0)
-			size += $" Ready for step {context.w2 + 1}.";
+		if (context.StepCount > 0)
+			size += $" Ready for step {context.StepCount + 1}.";
 
 		PrimaryScopeAnnotationText = $"Primary item in the context window{suffix}.{size}";
 
-		foreach (IScopeWatcher s in context.m)
-			s.t();
+		foreach (IScopeWatcher s in context.ScopeWatchers)
+			s.OnAnnotationChanged();
 	}
 
 	public void SetPromptState(PromptMetrics metrics, string promptText)
@@ -167,25 +167,25 @@ public class Workspace2 : ObservableBase, ResultSink
 
 	/// <summary>
 	/// A null item is broadcast to every watcher. Otherwise only persistent items with a root node
-	/// are sent, and only to watchers whose s.g.q equals the item's FilePath. The annotation is
+	/// are sent, and only to watchers whose FilePath equals the item's FilePath. The annotation is
 	/// updated in every case.
 	/// </summary>
 	internal void NotifyScopeChanged(AuxiliaryScopeItem item, ScopeChangeKind kind)
 	{
 		if (item == null)
 		{
-			foreach (IScopeWatcher s in context.m)
-				s.r(item, kind);
+			foreach (IScopeWatcher s in context.ScopeWatchers)
+				s.OnScopeChanged(item, kind);
 		}
 		else
 		{
 			var persistentItem = item as AuxiliaryScopeItem.PersistentScopeItem;
 			if (persistentItem != null && persistentItem.RootNode != null)
 			{
-				foreach (IScopeWatcher s in context.m)
+				foreach (IScopeWatcher s in context.ScopeWatchers)
 				{
-					if (s.g.q == persistentItem.FilePath)
-						s.r(item, kind);
+					if (s.FilePath == persistentItem.FilePath)
+						s.OnScopeChanged(item, kind);
 				}
 			}
 		}
@@ -328,7 +328,7 @@ public class Workspace2 : ObservableBase, ResultSink
 
 	public void AddScopeFromNode(OutlineScope scope, ReferencedNodeQuotingMode mode)
 	{
-		var persistentScope = scope.ToPersistentScope(mode, context.w2);
+		var persistentScope = scope.ToPersistentScope(mode, context.StepCount);
 		var key = persistentScope.ComputeKey();
 		// The primary scope is never also listed as an auxiliary item.
 		if (key == m_SelectedEditingScope?.ScopeKey)
@@ -456,7 +456,7 @@ public class Workspace2 : ObservableBase, ResultSink
 			if (state.Origin == null || !tagType.IsAssignableFrom(state.Origin.GetType()))
 				continue;
 
-			if (state.AddedAtStep != context.w2)
+			if (state.AddedAtStep != context.StepCount)
 			{
 				newScopes.Remove(state.Key);
 				continue;
@@ -514,7 +514,7 @@ public class Workspace2 : ObservableBase, ResultSink
 	{
 		if (m_AuxiliaryScopes.TryGetValue(key, out var item))
 		{
-			item.GoTo(context.w1.c);
+			item.GoTo(context.Host.Editor);
 			return true;
 		}
 
@@ -523,10 +523,10 @@ public class Workspace2 : ObservableBase, ResultSink
 
 	public FullQuotingModeParameters PrimaryScopeParameters
 	{
-		get => m_Host.t2.a.g_2.PrimaryScopeParameters;
+		get => m_Host.Preferences.CurrentPreferences.PrimaryScopeParameters;
 		set
 		{
-			m_Host.t2.a.a_2_2().PrimaryScopeParameters = value;
+			m_Host.Preferences.BeginEditing().PrimaryScopeParameters = value;
 		}
 	}
 
@@ -714,7 +714,7 @@ public class Workspace2 : ObservableBase, ResultSink
 
 	public EditingScopeItem[] EditingScopes { get => m_EditingScopes; private set { m_EditingScopes = value; OnPropertyChanged(nameof(EditingScopes)); } }
 
-	public bool IsInitialStep => context.w2 == 0;
+	public bool IsInitialStep => context.StepCount == 0;
 
 	public void OnStepStateChanged(RefreshFlags value)
 	{
@@ -751,7 +751,7 @@ public class Workspace2 : ObservableBase, ResultSink
 	{
 		// Prompt tags missing from values are removed because they are merged without
 		// preserveExisting.
-		var states = values.EnsureNotNull().Select(s => s.ToPersistentScope(context.w2)).ToOverridingDictionary(p => p.ComputeKey(), p => new ScopeWithNode(p, null));
+		var states = values.EnsureNotNull().Select(s => s.ToPersistentScope(context.StepCount)).ToOverridingDictionary(p => p.ComputeKey(), p => new ScopeWithNode(p, null));
 		if (AddReferencedScopes(typeof(PersistentScopeOrigin.PromptTag), states, false))
 		{
 			UpdateAuxiliaryScopeView();
