@@ -289,6 +289,23 @@ public class PathUtilities2 : ITokenizationService
 
 	static readonly string[] CodeSenseableExtensions = { ".c", ".cpp", ".cc", ".cxx", ".c++", ".ino", ".cu", ".h", ".hpp", ".hxx", ".hh", ".inl", ".ipp", ".tcc" };
 
+	/// <summary>
+	/// The extensions that the IDE's text manager gives to the code sense as C++ files (the headers
+	/// among them) and as C files.
+	/// </summary>
+	public static readonly string[] CppExtensions = { ".cpp", ".cc", ".cxx", ".c++", ".ino", ".cu", ".h", ".hpp", ".hxx", ".hh", ".inl", ".ipp", ".tcc" };
+	public static readonly string[] CExtensions = { ".c" };
+
+	static readonly string[] SourceFileExtensions = { ".c", ".cpp", ".cc", ".cxx", ".c++", ".ino", ".cu" };
+
+	/// <summary>
+	/// Whether files of the extension are compiled on their own (sources), not included (headers).
+	/// </summary>
+	public bool IsSourceFileExtension(string extensionWithDot)
+	{
+		return !string.IsNullOrEmpty(extensionWithDot) && SourceFileExtensions.Contains(extensionWithDot, StringComparer.InvariantCultureIgnoreCase);
+	}
+
 	public string ResolveFullPath(DocumentPath path) => path.FullPath;
 
 	public DocumentPath MakeDocumentPath(string path) => new DocumentPath(path, null, null);

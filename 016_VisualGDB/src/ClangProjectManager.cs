@@ -726,7 +726,7 @@ internal class ClangProjectManager : IDisposable, IVsUpdateSolutionEvents, CppPr
 				foreach (var ov in prof.PerFileConfigurations)
 				{
 					string ovPath;
-					if (PathUtilities2.IsAbsolutePath(ov.FilePathRelativeToProject))
+					if (!PathUtil2.IsRelative(ov.FilePathRelativeToProject))
 						ovPath = ov.FilePathRelativeToProject;
 					else
 						ovPath = Path.GetFullPath(Path.Combine(dir, ov.FilePathRelativeToProject));

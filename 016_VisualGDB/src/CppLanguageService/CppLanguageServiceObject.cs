@@ -293,7 +293,7 @@ namespace CppLanguageService
 			}
 		}
 
-		public bool IsSupportedFileExtension(string extensionWithDot) => InnerService.IsSupportedFileExtension(extensionWithDot);
+		public bool IsSupportedFileExtension(string extensionWithDot) => InnerService.IsCodeSenseableExtension(extensionWithDot);
 		public bool IsSourceFileExtension(string extensionWithDot) => InnerService.IsSourceFileExtension(extensionWithDot);
 
 		public IParser Parser { get; }
@@ -956,7 +956,7 @@ namespace CppLanguageService
 				return false;
 			try
 			{
-				return PathTools.PathsEqual(Path.GetFullPath(path),Path.GetFullPath(ClangFormatSettingsSynchronizer.SettingsFile));
+				return PathUtil.PathsEqual(Path.GetFullPath(path),Path.GetFullPath(ClangFormatSettingsSynchronizer.SettingsFile));
 			}
 			catch
 			{
@@ -1226,7 +1226,7 @@ namespace CppLanguageService
 				// visible.
 				if (!fullPath.EndsWith("gcc_compat.h", StringComparison.InvariantCultureIgnoreCase))
 					return false;
-				if (PathUtilities2.PathsEqual(fullPath, AppHost.LocateBSPFolder("gcc_compat.h")))
+				if (PathUtil.PathsEqual(fullPath, AppHost.LocateBSPFolder("gcc_compat.h")))
 					return true;
 				return false;
 			}
