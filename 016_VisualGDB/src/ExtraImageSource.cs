@@ -105,14 +105,15 @@ public struct CommentSettings
 }
 
 /// <summary>
-/// Plain fields with no validation: nothing here keeps MinimumDelay below MaximumDelay or
-/// SmallEditThreshold below LargeEditThreshold.
+/// Plain fields with no validation, in the order of the settings' AdaptiveReparseSettings
+/// (ParseTimeMultiplier, MinInterval, MinDelayAfterTyping, ExtraDelay) that the C/C++ service
+/// fills them from and the language service's background reparse reads them as.
 /// </summary>
 public struct AdaptiveReparseOptions
 {
     public bool Enabled;
-    public int MinimumDelay;
-    public int MaximumDelay;
-    public int SmallEditThreshold;
-    public int LargeEditThreshold;
+    public int Ratio;
+    public int AbsoluteDelayThreshold;
+    public int ModificationIdleTimeout;
+    public int MinCheckDelayMs;
 }

@@ -263,9 +263,9 @@ class PioLanguageService : ExtraImageSource, IDisposable, ILanguageServiceExtens
     
     readonly ColorableItem2[] colorableItems = new ColorableItem2[]
         {
-            new ColorableItem2("Identifier", ColorRole.Text, ColorRole.Background), new ColorableItem2("Keyword", ColorRole.Text, ColorRole.Background),
-            new ColorableItem2("Comment", ColorRole.Text, ColorRole.Background),    new ColorableItem2("String", ColorRole.Text, ColorRole.Background),
-            new ColorableItem2("User Types", ColorRole.Text, ColorRole.Background),
+            new ColorableItem2("Identifier", ColorRole.Automatic, ColorRole.Background), new ColorableItem2("Keyword", ColorRole.Automatic, ColorRole.Background),
+            new ColorableItem2("Comment", ColorRole.Automatic, ColorRole.Background),    new ColorableItem2("String", ColorRole.Automatic, ColorRole.Background),
+            new ColorableItem2("User Types", ColorRole.Automatic, ColorRole.Background),
         };
 
     readonly ILogger debugLogger = Logger.DevNull;

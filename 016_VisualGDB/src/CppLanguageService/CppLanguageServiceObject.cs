@@ -217,40 +217,40 @@ namespace CppLanguageService
 			ErrorImageListProvider = new ErrorImageProvider();
 			// Colors must be registered before the table is handed out through ColorableItems; any
 			// slot not registered stays null.
-			RegisterColor(CppTokenColor.Identifier, "Identifier", ColorRole.BrandedUI, ColorRole.Background);
-			RegisterColor(CppTokenColor.Keyword, "Keyword", ColorRole.Keyword, ColorRole.Background);
-			RegisterColor(CppTokenColor.PreprocessorKeyword, "Preprocessor Keyword", ColorRole.Keyword, ColorRole.Background);
-			RegisterColor(CppTokenColor.XMLDocComment, "XML Doc Comment", ColorRole.Comment, ColorRole.Background);
-			RegisterColor(CppTokenColor.Number, "Number", ColorRole.BrandedUI, ColorRole.Background);
-			RegisterColor(CppTokenColor.Comment, "Comment", ColorRole.Comment, ColorRole.Background);
-			RegisterColor(CppTokenColor.String, "String", ColorRole.String, ColorRole.Background);
-			RegisterColor(CppTokenColor.Operator, "Operator", ColorRole.BrandedUI, ColorRole.Background);
-			RegisterColor(CppTokenColor.ExcludedCode, "Excluded Code", ColorRole.UserTextDisabledFg, ColorRole.Background);
+			RegisterColor(CppTokenColor.Identifier, "Identifier", ColorRole.PlainTextForeground, ColorRole.Background);
+			RegisterColor(CppTokenColor.Keyword, "Keyword", ColorRole.Blue, ColorRole.Background);
+			RegisterColor(CppTokenColor.PreprocessorKeyword, "Preprocessor Keyword", ColorRole.Blue, ColorRole.Background);
+			RegisterColor(CppTokenColor.XMLDocComment, "XML Doc Comment", ColorRole.DarkGreen, ColorRole.Background);
+			RegisterColor(CppTokenColor.Number, "Number", ColorRole.PlainTextForeground, ColorRole.Background);
+			RegisterColor(CppTokenColor.Comment, "Comment", ColorRole.DarkGreen, ColorRole.Background);
+			RegisterColor(CppTokenColor.String, "String", ColorRole.Maroon, ColorRole.Background);
+			RegisterColor(CppTokenColor.Operator, "Operator", ColorRole.PlainTextForeground, ColorRole.Background);
+			RegisterColor(CppTokenColor.ExcludedCode, "Excluded Code", ColorRole.DarkGray, ColorRole.Background);
 			
-			RegisterMergingCppColor(CppTokenColor.ClassTemplate, "CppClassTemplateSemanticTokenFormat", "C++ Class Templates", ColorRole.UserType);
+			RegisterMergingCppColor(CppTokenColor.ClassTemplate, "CppClassTemplateSemanticTokenFormat", "C++ Class Templates", ColorRole.Aquamarine);
 			RegisterMergingCppColor(CppTokenColor.Enum, "CppEnumSemanticTokenFormat", "C++ Enumerators");
 			RegisterMergingCppColor(CppTokenColor.Field, "CppMemberFieldSemanticTokenFormat", "C++ Fields");
-			RegisterMergingCppColor(CppTokenColor.FunctionTemplate, "CppFunctionTemplateSemanticTokenFormat", "C++ Function Templates", ColorRole.String);
-			RegisterMergingCppColor(CppTokenColor.Function, "CppFunctionSemanticTokenFormat", "C++ Functions", ColorRole.String);
+			RegisterMergingCppColor(CppTokenColor.FunctionTemplate, "CppFunctionTemplateSemanticTokenFormat", "C++ Function Templates", ColorRole.Maroon);
+			RegisterMergingCppColor(CppTokenColor.Function, "CppFunctionSemanticTokenFormat", "C++ Functions", ColorRole.Maroon);
 			RegisterMergingCppColor(CppTokenColor.Label, "CppLabelSemanticTokenFormat", "C++ Labels");
 			RegisterMergingCppColor(CppTokenColor.LocalVariable, "CppLocalVariableSemanticTokenFormat", "C++ Local Variables");
-			RegisterMergingCppColor(CppTokenColor.Macro, "CppMacroSemanticTokenFormat", "C++ Macros", ColorRole.Macro);
-			RegisterMergingCppColor(CppTokenColor.MemberFunction, "CppMemberFunctionSemanticTokenFormat", "C++ Member Functions", ColorRole.String);
-			RegisterMergingCppColor(CppTokenColor.MemberOperator, "CppMemberOperatorSemanticTokenFormat", "C++ Member Operator Functions", ColorRole.UserType, backupColor: "CppTypeSemanticTokenFormat");
+			RegisterMergingCppColor(CppTokenColor.Macro, "CppMacroSemanticTokenFormat", "C++ Macros", ColorRole.Purple);
+			RegisterMergingCppColor(CppTokenColor.MemberFunction, "CppMemberFunctionSemanticTokenFormat", "C++ Member Functions", ColorRole.Maroon);
+			RegisterMergingCppColor(CppTokenColor.MemberOperator, "CppMemberOperatorSemanticTokenFormat", "C++ Member Operator Functions", ColorRole.Aquamarine, backupColor: "CppTypeSemanticTokenFormat");
 			RegisterMergingCppColor(CppTokenColor.Namespace, "CppNamespaceSemanticTokenFormat", "C++ Namespaces");
-			RegisterMergingCppColor(CppTokenColor.Parameter, "CppParameterSemanticTokenFormat", "C++ Parameters", ColorRole.UserTextDisabledFg);
+			RegisterMergingCppColor(CppTokenColor.Parameter, "CppParameterSemanticTokenFormat", "C++ Parameters", ColorRole.DarkGray);
 			RegisterMergingCppColor(CppTokenColor.StaticField, "CppStaticMemberFieldSemanticTokenFormat", "C++ Static Fields");
-			RegisterMergingCppColor(CppTokenColor.StaticFunction, "CppStaticMemberFunctionSemanticTokenFormat", "C++ Static Member Functions", ColorRole.String);
-			RegisterMergingCppColor(CppTokenColor.Type, "CppTypeSemanticTokenFormat", "C++ User Types", ColorRole.UserType);
+			RegisterMergingCppColor(CppTokenColor.StaticFunction, "CppStaticMemberFunctionSemanticTokenFormat", "C++ Static Member Functions", ColorRole.Maroon);
+			RegisterMergingCppColor(CppTokenColor.Type, "CppTypeSemanticTokenFormat", "C++ User Types", ColorRole.Aquamarine);
 			RegisterMergingCppColor(CppTokenColor.GlobalVariable, "CppGlobalVariableSemanticTokenFormat", "C++ Variables");
-			RegisterColor(CppTokenColor.Structor, "DravidorCppStructors", "C++ Constructors and Destructors", ColorRole.String, ColorRole.Background, "CppFunctionSemanticTokenFormat");
-			RegisterColor(CppTokenColor.TypeParam, "DravidorCppTypeParams", "C++ Template Type Parameters", ColorRole.UserType, ColorRole.Background, "CppParameterSemanticTokenFormat");
-			RegisterColor(CppTokenColor.ValueParam, "DravidorCppNonTypeParams", "C++ Template Non-Type Parameters", ColorRole.UserTextDisabledFg, ColorRole.Background, "CppParameterSemanticTokenFormat");
+			RegisterColor(CppTokenColor.Structor, "DravidorCppStructors", "C++ Constructors and Destructors", ColorRole.Maroon, ColorRole.Background, "CppFunctionSemanticTokenFormat");
+			RegisterColor(CppTokenColor.TypeParam, "DravidorCppTypeParams", "C++ Template Type Parameters", ColorRole.Aquamarine, ColorRole.Background, "CppParameterSemanticTokenFormat");
+			RegisterColor(CppTokenColor.ValueParam, "DravidorCppNonTypeParams", "C++ Template Non-Type Parameters", ColorRole.DarkGray, ColorRole.Background, "CppParameterSemanticTokenFormat");
 			// The reference highlight colors give a full background so highlights show even
 			// without a themed role color.
-			RegisterColor(CppTokenColor.NormalRef, NormalReferenceColorableItem, "Code reference", ColorRole.BrandedUI, ColorRole.Highlight, fullBackColor:Color.FromArgb(253,251,172));
-			RegisterColor(CppTokenColor.WriteRef, WriteReferenceColorableItem, "Code reference (write)", ColorRole.BrandedUI, ColorRole.Red, fullBackColor: Color.FromArgb(253, 174, 172));
-			RegisterColor(CppTokenColor.MacroRef, MacroReferenceColorableItem, "Code reference (C/C++ macro)", ColorRole.BrandedUI, ColorRole.UserTextDisabledFg, fullBackColor: Color.FromArgb(212, 212, 212));
+			RegisterColor(CppTokenColor.NormalRef, NormalReferenceColorableItem, "Code reference", ColorRole.PlainTextForeground, ColorRole.Yellow, fullBackColor:Color.FromArgb(253,251,172));
+			RegisterColor(CppTokenColor.WriteRef, WriteReferenceColorableItem, "Code reference (write)", ColorRole.PlainTextForeground, ColorRole.Red, fullBackColor: Color.FromArgb(253, 174, 172));
+			RegisterColor(CppTokenColor.MacroRef, MacroReferenceColorableItem, "Code reference (C/C++ macro)", ColorRole.PlainTextForeground, ColorRole.DarkGray, fullBackColor: Color.FromArgb(212, 212, 212));
 
 			ProjectManager = new ClangProjectManager(this, DTE, new CodeSenseProfileProvider(package.Host), this);
 			ProjectManager.ProjectsChanged += delegate { _InnerHost.NotifyChanged(new ServerEventArgs.EmptyEventArgs()); };
@@ -565,7 +565,7 @@ namespace CppLanguageService
 
 		public bool SupportsSecondaryParsingThread => true;
 
-		public AdaptiveReparseOptions AdaptiveReparseSettings => new AdaptiveReparseOptions { DelayAfterTyping = Settings.AdaptiveReparse.MinDelayAfterTyping, ExpectedParseTimeMultiplier = Settings.AdaptiveReparse.ParseTimeMultiplier, ExtraDelay = Settings.AdaptiveReparse.ExtraDelay, MinInterval = Settings.AdaptiveReparse.MinInterval, Enabled = Settings.AdaptiveReparse.Enabled};
+		public AdaptiveReparseOptions AdaptiveReparseSettings => new AdaptiveReparseOptions { ModificationIdleTimeout = Settings.AdaptiveReparse.MinDelayAfterTyping, Ratio = Settings.AdaptiveReparse.ParseTimeMultiplier, MinCheckDelayMs = Settings.AdaptiveReparse.ExtraDelay, AbsoluteDelayThreshold = Settings.AdaptiveReparse.MinInterval, Enabled = Settings.AdaptiveReparse.Enabled};
 
 		IObservableLanguageServiceStatus ICppLanguageService.ObservableStatus => Status;
 		public readonly ObservableEngineStatus Status;
