@@ -77,13 +77,13 @@ internal class CodeSenseProjectWrapper : ICompilerFlagsCodeSense, IDisposable
 
                 if (document.LanguageService is ToolWindowMarker)
                 {
-                    backend.Logger.Log(string.Format("Replacing VC++ language service for {0}", document.Path), Constants.Info);
+                    backend.logger.Log(string.Format("Replacing VC++ language service for {0}", document.Path), Constants.Info);
                     if (document is IDebugSessionSink sink)
                         sink.Extensions = _Service;
                 }
                 else if (document.LanguageService is EditorFactoryMarker)
                 {
-                    backend.Logger.Log(string.Format("Replacing VisualGDB language service for {0}", document.Path), Constants.Info);
+                    backend.logger.Log(string.Format("Replacing VisualGDB language service for {0}", document.Path), Constants.Info);
                     if (document is IDebugSessionSink sink)
                         sink.Extensions = _Service;
                 }
@@ -92,7 +92,7 @@ internal class CodeSenseProjectWrapper : ICompilerFlagsCodeSense, IDisposable
                     IDocumentHandle2 editorDocument = document.Annotation;
                     if (editorDocument != null && (editorDocument.GetBackendInfo() as EditorContext)?.Backend != backend)
                     {
-                        backend.Logger.Log(string.Format("Recreating source backend for {0}", document.Path), Constants.Info);
+                        backend.logger.Log(string.Format("Recreating source backend for {0}", document.Path), Constants.Info);
                         editorDocument.ResetBackend(SourceBackendResetMode.Recreate);
                     }
                 }
@@ -102,7 +102,7 @@ internal class CodeSenseProjectWrapper : ICompilerFlagsCodeSense, IDisposable
         {
             // Any failure here is logged as a warning and is not rethrown, so creating the project
             // still continues.
-            backend.Logger.LogException(ex, "while trying to hook previously open files belonging to " + BackendProjectPath);
+            backend.logger.LogException(ex, "while trying to hook previously open files belonging to " + BackendProjectPath);
         }
     }
 

@@ -1988,8 +1988,8 @@ internal partial class DebugIntegration : SettingsFileFilter, ISolutionManager, 
 			shell = owner.package.GetService<SVsShell, IVsShell>();
 			if (AppHost.GUIService is Dravidor.GUI.WPF.GUIService guiService)
 				guiService.LocateMainApplicationWindow += OnLocateMainApplicationWindow;
-			AppHost.GUIService.OutputDebugLine += Logger.Log2.OutputDebugLine;
-			AppHost.GUIService.OutputExceptionLog += Logger.Log2.OutputException;
+			AppHost.GUIService.OutputDebugLine += Diagnostics2.Log.Info;
+			AppHost.GUIService.OutputExceptionLog += Diagnostics2.Log.Error;
 			AppHost.GUIService.TopLevelWindowChanged += OnTopLevelWindowChanged;
 		}
 

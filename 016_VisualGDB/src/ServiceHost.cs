@@ -40,7 +40,7 @@ internal class ServiceHost : ProjectWizardComponent, IDisposable
 	{
 		_settings = new VisualGDBSettings(true);
 		UiDispatcher invoker = new PortableCrossThreadInvoker();
-		invoker.SetLogger(Logger.EngineLog);
+		invoker.SetLogger(Diagnostics2.Log);
 		_uiInvoker = invoker;
 		_initGuard = new ReentrancyGuard();
 		_deferredActions = new List<Action>();

@@ -40,7 +40,7 @@ namespace CyraTecImpl.CMake
             _ColorableItems[(int)color - 1] = new ColorableItem2(name, name, foreground, background, fullForeColor, fullBackColor, fontFlags, sourceVsColor, null, null);
         }
 
-        public ILogger DebugLogger { get; } = Logger.Log2;
+        public ILogger DebugLogger { get; } = Diagnostics2.Log;
 
         public CMakeLanguageService(bool isDarkTheme)
         {

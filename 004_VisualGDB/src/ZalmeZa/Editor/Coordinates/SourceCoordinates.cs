@@ -46,6 +46,14 @@ namespace ZalmeZa.Editor.Coordinates
 			return WithCharDelta(count);
 		}
 
+		/// <summary>
+		/// The range of length characters on this line that starts here (empty for 0).
+		/// </summary>
+		public SourceRange ToRange(int length = 0)
+		{
+			return new SourceRange(this, WithCharDelta(length));
+		}
+
 		public int CompareTo(SourceCoordinates other)
 		{
 			if (Line != other.Line)

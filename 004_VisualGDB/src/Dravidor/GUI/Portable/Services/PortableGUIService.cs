@@ -48,6 +48,12 @@ namespace Dravidor.GUI.Portable.Services
 		/// </summary>
 		public event Action<string> OutputDebugLine;
 
+		/// <summary>
+		/// Exceptions that the service logs (LogException), with the hint of what failed; while the
+		/// host listens here, they go here instead of to OutputDebugLine.
+		/// </summary>
+		public event Action<Exception, string> OutputExceptionLog;
+
 		protected PortableGUIService(string productName, Assembly primaryAssembly, string defaultWindowIconURL)
 		{
 			ProductName = productName;
@@ -139,7 +145,11 @@ namespace Dravidor.GUI.Portable.Services
 		{
 			var text = hint == null ? ex.ToString() : hint + ": " + ex;
 			Trace.WriteLine(text);
-			_Instance?.LogLine(text);
+			var exceptionLog = _Instance?.OutputExceptionLog;
+			if (exceptionLog != null)
+				exceptionLog(ex, hint ?? "error");
+			else
+				_Instance?.LogLine(text);
 		}
 
 		/// <summary>
