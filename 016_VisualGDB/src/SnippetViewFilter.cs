@@ -170,12 +170,12 @@ internal partial class SnippetViewFilter : ViewFilter
 	{
 		ISourceFile sourceFile = service.Host.Extension;
 		// A status of 3 is OLECMDF_SUPPORTED | OLECMDF_ENABLED.
-		if (guidCmdGroup == new Guid("6cd672f5-9c1a-11d1-ade3-00c04fb6be4c") && id == 35113 && sourceFile != null && sourceFile.CanExecuteExpansion(ExpansionCommand.Refactor, CurrentEditor))
+		if (guidCmdGroup == new Guid("6cd672f5-9c1a-11d1-ade3-00c04fb6be4c") && id == 35113 && sourceFile != null && sourceFile.CanExecuteExpansion(ExpansionCommand.SwitchHeaderSource, CurrentEditor))
 			return 3;
 
 		if (guidCmdGroup == VSConstants.VSStd2K)
 		{
-			if (id == 138 && sourceFile != null && sourceFile.CanExecuteExpansion(ExpansionCommand.Expand, CurrentEditor))
+			if (id == 138 && sourceFile != null && sourceFile.CanExecuteExpansion(ExpansionCommand.OpenIncludeFile, CurrentEditor))
 				return 3;
 			if (id == 150)
 				return 3;
@@ -184,7 +184,7 @@ internal partial class SnippetViewFilter : ViewFilter
 				if (sourceFile != null && sourceFile.LanguageGuid != Guid.Empty)
 					return 3;
 			}
-			if (id == 1550 && sourceFile != null && sourceFile.CanExecuteExpansion(ExpansionCommand.QuickAction, CurrentEditor))
+			if (id == 1550 && sourceFile != null && sourceFile.CanExecuteExpansion(ExpansionCommand.Rename, CurrentEditor))
 				return 3;
 			if (id == 133)
 				return 3;
@@ -211,7 +211,7 @@ internal partial class SnippetViewFilter : ViewFilter
 				// same action.
 				if (snippetCommandQueried && !service.Language.IsCodeMapEnabled)
 					return 0;
-				if (sourceFile != null && sourceFile.CanExecuteExpansion(ExpansionCommand.InsertSnippet, CurrentEditor))
+				if (sourceFile != null && sourceFile.CanExecuteExpansion(ExpansionCommand.AddToCodeMap, CurrentEditor))
 					return 3;
 				return 0;
 			}
@@ -229,7 +229,7 @@ internal partial class SnippetViewFilter : ViewFilter
 		if (guidCmdGroup == ExtensionCommandSetGuid && id == CF_SNIPPET)
 		{
 			snippetCommandQueried = true;
-			if (sourceFile != null && sourceFile.CanExecuteExpansion(ExpansionCommand.InsertSnippet, CurrentEditor))
+			if (sourceFile != null && sourceFile.CanExecuteExpansion(ExpansionCommand.AddToCodeMap, CurrentEditor))
 				return 3;
 		}
 		else if (guidCmdGroup == typeof(VSConstants.VSStd97CmdID).GUID)
@@ -311,13 +311,13 @@ internal partial class SnippetViewFilter : ViewFilter
 
 			if (sourceFile != null && guidCmdGroup == new Guid("6cd672f5-9c1a-11d1-ade3-00c04fb6be4c") && id == 35113)
 			{
-				sourceFile.ExecuteExpansion(ExpansionCommand.Refactor, CurrentEditor, null);
+				sourceFile.ExecuteExpansion(ExpansionCommand.SwitchHeaderSource, CurrentEditor, null);
 				return 0;
 			}
 
 			if (guidCmdGroup == VSConstants.VSStd2K && id == 138 && sourceFile != null)
 			{
-				sourceFile.ExecuteExpansion(ExpansionCommand.Expand, CurrentEditor, null);
+				sourceFile.ExecuteExpansion(ExpansionCommand.OpenIncludeFile, CurrentEditor, null);
 				return 0;
 			}
 
@@ -329,7 +329,7 @@ internal partial class SnippetViewFilter : ViewFilter
 
 			if (guidCmdGroup == VSConstants.VSStd2K && id == 1550 && sourceFile != null)
 			{
-				sourceFile.ExecuteExpansion(ExpansionCommand.QuickAction, CurrentEditor, null);
+				sourceFile.ExecuteExpansion(ExpansionCommand.Rename, CurrentEditor, null);
 				return 0;
 			}
 
@@ -377,7 +377,7 @@ internal partial class SnippetViewFilter : ViewFilter
 					GalleRio.ICodeMapProvider options = service.Language.CodeMapSession;
 					if (options != null)
 					{
-						sourceFile.ExecuteExpansion(ExpansionCommand.InsertSnippet, CurrentEditor, options);
+						sourceFile.ExecuteExpansion(ExpansionCommand.AddToCodeMap, CurrentEditor, options);
 						return 0;
 					}
 				}
