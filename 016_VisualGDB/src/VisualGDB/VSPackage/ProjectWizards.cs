@@ -1,7 +1,5 @@
 using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.Shell.Interop;
-using Microsoft.WindowsAPICodePack.Dialogs.Controls;
-using Microsoft.WindowsAPICodePack.Taskbar;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 #if VSTUDIO
@@ -17,10 +15,6 @@ using JetBrains.Annotations;
 using EnvDTE;
 using VisualGDB.Interfaces.Plugins;
 using GardaTec;
-using VisualGDB.Connectivity.ETWLite;
-using Dravidor.GUI.Language.ExamplesLibrary;
-using VisualGDB.ConnectivityService.SmartServices.ProjectService.Client;
-using VisualGDB.Connectivity.ProcessIO;
 using VisualGDB.VSPackage.Wizard.IXVIRO32CubeMX;
 using VisualGDB.VSPackage.Wizard.Xilinx;
 using System.ComponentModel.Design;
