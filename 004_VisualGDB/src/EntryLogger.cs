@@ -142,6 +142,12 @@ public class EntryLogger
     private readonly System.IO.StreamWriter writer;
     private ILogBackend backend;
 
+    /// <summary>
+    /// Put in front of each line written to the log file, which the code sense may share with the
+    /// rest of the program (the C/C++ service sets "[Clang IntelliSense] "); null for none.
+    /// </summary>
+    public string LinePrefix;
+
     public ILogBackend Backend
     {
         get { return backend; }
@@ -159,7 +165,7 @@ public class EntryLogger
                 try
                 {
                     foreach (string line in lines)
-                        writer.WriteLine(line);
+                        writer.WriteLine(LinePrefix + line);
                 }
                 catch {}
             }
@@ -174,7 +180,7 @@ public class EntryLogger
                try
                {
                    foreach (string line in lines)
-                      writer.WriteLine(line);
+                      writer.WriteLine(LinePrefix + line);
                } catch {}
                
            }

@@ -119,6 +119,34 @@ public class PathUtilities2 : ITokenizationService
 	}
 
 	/// <summary>
+	/// The text that the code-sense log puts in front of its lines in the log file.
+	/// </summary>
+	public void SetLogPrefix(string prefix) => Log.LinePrefix = prefix;
+
+	/// <summary>
+	/// The host ends with the package's language service: the engine factory that it made for
+	/// the projects' sessions goes with it.
+	/// </summary>
+	public void Dispose()
+	{
+		lock (_OpenFiles)
+		{
+			_Context?.Dispose();
+			_Context = null;
+		}
+	}
+
+	/// <summary>
+	/// The open file of the editors with that path (the one opened last when several editors show
+	/// it); null when no editor has it open.
+	/// </summary>
+	public EditorContext GetSource(string fileName)
+	{
+		lock (_OpenFiles)
+			return _OpenFiles.LastOrDefault(f => PathUtil.PathsEqual(f.FilePath, fileName));
+	}
+
+	/// <summary>
 	/// A lookup of the translation unit for a file shows its progress window only where there is
 	/// an IDE to show it; a command-line run waits for the result.
 	/// </summary>
