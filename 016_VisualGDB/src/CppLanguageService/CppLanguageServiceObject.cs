@@ -1102,7 +1102,7 @@ namespace CppLanguageService
 									//Should be fine
 								}
 							}
-							var mb2 = new Dialogs.AdvancedMessageBox(AppHost.GUIService, "MEF cache has been reset. Please restart Visual Studio. If it doesn't help, please try resetting it manually.", "VisualGDB", Dialogs.CommonMessageBoxImageType.Information, null,new []{(Dialogs.AdvancedMessageBox.ButtonDescription)Dialogs.CommonDialogResult.OK});
+							var mb2 = new Dialogs.AdvancedMessageBox(AppHost.GUIService, "MEF cache has been reset. Please restart Visual Studio. If it doesn't help, please try resetting it manually.", "VisualGDB", Dialogs.CommonMessageBoxImageType.Info, null,new []{(Dialogs.AdvancedMessageBox.ButtonDescription)Dialogs.CommonDialogResult.OK});
 							mb2.SetDetailProvider("Read more about MEF cache issues",()=> { TelemetryReporter2.Report(TelemetryReporter2.TelemetryEvent.MefCacheIssues); return null; }, false);
 							AppHost.ShowDialog(mb2);
 						}

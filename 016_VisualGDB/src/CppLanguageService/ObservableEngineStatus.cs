@@ -198,9 +198,9 @@ namespace CppLanguageService
                 if ((DateTime.Now - _LastErrorTime).TotalMilliseconds < 500)
                     state = EngineState.Error;
                 else if (_ActiveParseOps == 0)
-                    state = EngineState.Ready;
+                    state = EngineState.Inactive;
                 else
-                    state = EngineState.Busy;
+                    state = EngineState.Active;
 
                 // The getter records what it returned. RefreshStatus compares against this value
                 // to decide whether to raise a change for State.
