@@ -81,12 +81,12 @@ class CodingAssistanceSettingsModel : ObservableBase, IGlobalCodingAssistanceSet
     }
     public bool EnableClangFormat
     {
-        get => Settings.FormattingEngine.DefaultFormattingEngine == CppCodeFormattingEngine.Clang;
+        get => Settings.FormattingEngine.DefaultFormattingEngine == CppCodeFormattingEngine.ClangFormat;
         set
         {
             // Turning this off selects the Default engine rather than restoring whatever engine
             // was chosen before.
-            Settings.FormattingEngine.DefaultFormattingEngine = value ? CppCodeFormattingEngine.Clang : CppCodeFormattingEngine.Default;
+            Settings.FormattingEngine.DefaultFormattingEngine = value ? CppCodeFormattingEngine.ClangFormat : CppCodeFormattingEngine.DravidorFormat;
             OnPropertyChanged(nameof(EnableClangFormat));
         }
     }
