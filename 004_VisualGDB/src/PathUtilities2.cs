@@ -119,6 +119,34 @@ public class PathUtilities2 : ITokenizationService
 	}
 
 	/// <summary>
+	/// The text that the code-sense log puts in front of its lines in the log file.
+	/// </summary>
+	public void SetLogPrefix(string prefix) => Log.LinePrefix = prefix;
+
+	/// <summary>
+	/// The host ends with the package's language service: the engine factory that it made for
+	/// the projects' sessions goes with it.
+	/// </summary>
+	public void Dispose()
+	{
+		lock (_OpenFiles)
+		{
+			_Context?.Dispose();
+			_Context = null;
+		}
+	}
+
+	/// <summary>
+	/// The open file of the editors with that path (the one opened last when several editors show
+	/// it); null when no editor has it open.
+	/// </summary>
+	public EditorContext GetSource(string fileName)
+	{
+		lock (_OpenFiles)
+			return _OpenFiles.LastOrDefault(f => PathUtil.PathsEqual(f.FilePath, fileName));
+	}
+
+	/// <summary>
 	/// A lookup of the translation unit for a file shows its progress window only where there is
 	/// an IDE to show it; a command-line run waits for the result.
 	/// </summary>
@@ -288,6 +316,23 @@ public class PathUtilities2 : ITokenizationService
 	public IPreviewGenerator CreatePreviewGenerator() => null;
 
 	static readonly string[] CodeSenseableExtensions = { ".c", ".cpp", ".cc", ".cxx", ".c++", ".ino", ".cu", ".h", ".hpp", ".hxx", ".hh", ".inl", ".ipp", ".tcc" };
+
+	/// <summary>
+	/// The extensions that the IDE's text manager gives to the code sense as C++ files (the headers
+	/// among them) and as C files.
+	/// </summary>
+	public static readonly string[] CppExtensions = { ".cpp", ".cc", ".cxx", ".c++", ".ino", ".cu", ".h", ".hpp", ".hxx", ".hh", ".inl", ".ipp", ".tcc" };
+	public static readonly string[] CExtensions = { ".c" };
+
+	static readonly string[] SourceFileExtensions = { ".c", ".cpp", ".cc", ".cxx", ".c++", ".ino", ".cu" };
+
+	/// <summary>
+	/// Whether files of the extension are compiled on their own (sources), not included (headers).
+	/// </summary>
+	public bool IsSourceFileExtension(string extensionWithDot)
+	{
+		return !string.IsNullOrEmpty(extensionWithDot) && SourceFileExtensions.Contains(extensionWithDot, StringComparer.InvariantCultureIgnoreCase);
+	}
 
 	public string ResolveFullPath(DocumentPath path) => path.FullPath;
 
