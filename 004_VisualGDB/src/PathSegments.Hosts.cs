@@ -157,6 +157,13 @@ internal partial class PathSegments
 	public string ShortProjectName => Path.GetFileNameWithoutExtension(ProjectSettings.SavedFileName);
 
 	/// <summary>
+	/// The MSBuild project file that builds the project (its MSBuild build settings, relative to the
+	/// project directory), which holds the configurations itself; null for a project that its
+	/// settings alone describe, with the overrides of each configuration in them.
+	/// </summary>
+	public string ProjectFile => (Configuration.Build as VisualGDB.Backend.Subsystems.Build.MSBuild.MSBuildSubsystemSettings)?.ProjectFile;
+
+	/// <summary>
 	/// Runs commands on the build host; null when the project is built on this computer.
 	/// </summary>
 	public CommandRunner2 BuildRunner => IsRemote ? GetCommandRunner(BuildHost, false) : null;

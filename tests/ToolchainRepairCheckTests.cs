@@ -1,0 +1,77 @@
+using System.Collections.Generic;
+using VisualGDB;
+using VisualGDB.Backend.Subsystems;
+using VisualGDB.Backend.Subsystems.Build.Make;
+using VisualGDB.Backend.Subsystems.Build.MSBuild;
+using VisualGDB.Backend.Subsystems.Project;
+using Xunit;
+
+[Collection("AppHost")]
+public class ToolchainRepairCheckTests
+{
+	class LoadContext : IDataSourceContext
+	{
+		public readonly List<RepairPromptBase> Prompts = new List<RepairPromptBase>();
+		public BuildTarget3 Source => null;
+		public PathSegments Project { get; set; }
+		public CMakeProjectModel Target => null;
+		public void Bind(object value, MessageKind kind, RepairPromptBase prompt, MessageOptions options = MessageOptions.None) => Prompts.Add(prompt);
+		public _Ty Create<_Ty>() where _Ty : DataSourceItem, new() => new _Ty();
+	}
+
+	static List<RepairPromptBase> Check(VisualGDBProjectSettings2 settings)
+	{
+		var previousRunner = AppHost.ActionRunner;
+		AppHost.ActionRunner = new AppHost.ConsoleActionRunner(null, new VisualGDBSettings());
+		try
+		{
+			using (var project = new PathSegments(settings, null, null, PathSegments.ContextKind.Default, ContextFlags.None, null))
+			{
+				var context = new LoadContext { Project = project };
+				Assert.Equal(CheckOutcome.Done, new ToolchainRepairCheck().Resolve(context));
+				return context.Prompts;
+			}
+		}
+		finally
+		{
+			AppHost.ActionRunner = previousRunner;
+		}
+	}
+
+	static VisualGDBConfiguration ReleaseOnMissingToolchain() => new VisualGDBConfiguration
+	{
+		Name = "Release",
+		BuildSettingsOverride = new MakeBuildSubsystemSettings { ToolchainID = new BSPEngine.ToolchainKey("com.example.no-such-release-toolchain", null) },
+	};
+
+	// A Linux project checked on load through its project plug-in's checks: a make project whose
+	// toolchain is not installed gets one warning for the project and one for the configuration
+	// that overrides the toolchain with another missing one.
+	[Fact]
+	public void AMissingToolchainIsReportedForTheProjectAndForEachConfigurationOverride()
+	{
+		var settings = new VisualGDBProjectSettings2
+		{
+			Project = new LinuxProjectSubsystemSettings(),
+			Build = new MakeBuildSubsystemSettings { ToolchainID = new BSPEngine.ToolchainKey("com.example.no-such-toolchain", null) },
+			Configurations = new List<VisualGDBConfiguration> { ReleaseOnMissingToolchain() },
+		};
+		var prompts = Check(settings);
+		Assert.Equal(2, prompts.Count);
+		Assert.All(prompts, p => Assert.Equal("Missing toolchain", p.Title));
+	}
+
+	// An MSBuild project keeps its configurations in its own project file, so the configuration
+	// overrides of its settings are not scanned, and without a toolchain there is nothing to report.
+	[Fact]
+	public void AnMSBuildProjectsConfigurationOverridesAreNotScanned()
+	{
+		var settings = new VisualGDBProjectSettings2
+		{
+			Project = new LinuxProjectSubsystemSettings(),
+			Build = new MSBuildSubsystemSettings { ProjectFile = "app.vcxproj" },
+			Configurations = new List<VisualGDBConfiguration> { ReleaseOnMissingToolchain() },
+		};
+		Assert.Empty(Check(settings));
+	}
+}
