@@ -27,6 +27,18 @@ public static partial class AppHost
 		}
 
 		/// <summary>
+		/// The distribution in which a host of the Linux subsystem (named by its host name) runs the
+		/// given kind of work, which sees this computer's files under /mnt; null for any other host,
+		/// whose paths are not this computer's.
+		/// </summary>
+		public static ExecutionContext GetExecutionContext(ZalmeZa.Commands.RemoteHostSettings host, HostKinds.PlatformKind kind)
+		{
+			if (host?.Transport != ZalmeZa.Commands.TransportType.LinuxSubsystem)
+				return null;
+			return new ExecutionContext(host.HostName);
+		}
+
+		/// <summary>
 		/// Every registered distribution; the default one only when <paramref name="includeDefault"/>
 		/// is set. Empty where the program runs on Linux.
 		/// </summary>

@@ -12,7 +12,6 @@ using VisualGDB.Backend;
 using VisualGDB.Backend.NewToolchainEngine;
 using ZalmeZa;
 using ZalmeZa.Commands;
-using VisualGDB.Interfaces.Managed;
 using VisualGDB.Backend.Subsystems;
 using VisualGDB.Wizard.Toolchains;
 using VisualGDB.Backend.Subsystems.Build;
@@ -85,7 +84,7 @@ class MSBuildSubsystem : ProjectSubsystemBase, BuildSettingsProvider, IBuildSett
 			ApplyConfigurationSettings(manager.Target, config, settings.Manager, manager.Context.GetCommandRunner(((PathSegments)manager.Context).BuildHost, false), ((PathSegments)manager.Context).BuildHost, manager.Context.BuildEnv);
 			// Only for this license type are the toolchain settings also copied to every other
 			// configuration with the same platform.
-			if (manager.Context.License is LicenseDataBlock)
+			if ((manager.Context as ProjectConfiguration)?.BuildSubsystem is LicenseDataBlock)
 			{
 				foreach (var otherConfig in manager.Target.VCProject.Configurations)
 				{
@@ -190,7 +189,7 @@ class MSBuildSubsystem : ProjectSubsystemBase, BuildSettingsProvider, IBuildSett
 		// The property path is fixed to $(ProjectDir)TestFramework.props, which matches the file
 		// written below next to the project file.
 		config.SetCustomPropertyValue("ConfigurationGeneral", "TestFrameworkPropertyListFile", "$(ProjectDir)TestFramework.props");
-		var unittestContext = AppHost.Hosts.GetExecutionContext(rhs, HostKinds.PlatformKind.UnitTest);
+		var unittestContext = AppHost.k2.GetExecutionContext(rhs, HostKinds.PlatformKind.UnitTest);
 
 		using (var writer = new PropsFileWriter(testProps, new string[0]))
 		{
@@ -214,7 +213,7 @@ class MSBuildSubsystem : ProjectSubsystemBase, BuildSettingsProvider, IBuildSett
 					// otherwise, on a valid remote host, the local framework path is swapped for
 					// the remote test subdirectory.
 					if (unittestContext != null)
-						dirs = dirs.Select(d => unittestContext.MapPath(d) ?? d);
+						dirs = dirs.Select(d => unittestContext.WindowsToLinuxPath(d) ?? d);
 					else if (RemoteHostSettings.IsValid(rhs))
 					{
 						// The remote swap needs a target directory; a null subdirectory here would
@@ -435,7 +434,7 @@ class MSBuildSubsystem : ProjectSubsystemBase, BuildSettingsProvider, IBuildSett
 	{
 		if (!(payloadObj is MSBuildSettings))
 			payloadObj = new MSBuildSettings();
-		(payloadObj as MSBuildSettings).PropertyList = new MSBuildPropertyList() { Values = orderedSourceFiles.ToArray() }.Update((payloadObj as MSBuildSettings).PropertyList);
+		(payloadObj as MSBuildSettings).PropertyList = new MSBuildPropertyList() { IncludeDirectories = orderedSourceFiles.ToArray() }.Update((payloadObj as MSBuildSettings).PropertyList);
 	}
 
 	public void AddBuildFlags(BuildFlagDefinition update, string cfg, ref object payloadObj)
