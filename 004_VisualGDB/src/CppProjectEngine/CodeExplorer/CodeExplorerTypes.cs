@@ -142,7 +142,7 @@ namespace CppProjectEngine.CodeExplorer
 		ICommand[] GlobalCommands { get; }
 	}
 
-	public interface ICodeExplorerFilterController : IFilterController, INotifyPropertyChanged
+	public interface ICodeExplorerFilterController : Dravidor.GUI.WPF.SmartTextEditors.IFilterController, INotifyPropertyChanged
 	{
 		ICodeExplorerFilterCollection DropDownCategories { get; }
 	}

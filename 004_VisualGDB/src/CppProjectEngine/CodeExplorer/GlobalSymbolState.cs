@@ -6,10 +6,17 @@ namespace CppProjectEngine.CodeExplorer
 	/// </summary>
 	public class GlobalSymbolState
 	{
+		/// <summary>
+		/// UpToDate: the cache holds the solution's symbols; Pending: it is out of date and an
+		/// update waits; Paused: updates are held (the Code Explorer shows it as paused);
+		/// NeedRefresh: not polled yet; Failed: the last poll threw, and polling stops.
+		/// </summary>
 		public enum DatabaseState
 		{
 			NeedRefresh,
-			Ready,
+			UpToDate,
+			Pending,
+			Paused,
 			Failed,
 		}
 

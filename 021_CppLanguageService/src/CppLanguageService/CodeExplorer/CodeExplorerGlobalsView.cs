@@ -29,7 +29,7 @@ namespace CppLanguageService.CodeExplorer
                 // The cursor is followed only while the view is Ready and updates are not paused.
                 // Any selection error is swallowed so that cursor moves never throw.
                 if (result != null
-                    && !result.a.IsNullOrEmpty() && _state == CodeExplorerState.Ready && _updateState != p32.Paused)
+                    && !result.a.IsNullOrEmpty() && _state == CodeExplorerState.Ready && _updateState != GlobalSymbolState.DatabaseState.Paused)
                 {
                     try
                     {
@@ -71,7 +71,7 @@ namespace CppLanguageService.CodeExplorer
             UpdateDetailNameFlags();
         }
 
-        private void OnSymbolFlagsChanged(object sender, kp1 e)
+        private void OnSymbolFlagsChanged(object sender, SymbolFlagsChangedArgs e)
         {
             // The database can raise this event for other senders too. Only changes from this
             // view's database are handled.
@@ -83,8 +83,8 @@ namespace CppLanguageService.CodeExplorer
 
             // The global list is refiltered only when a favorite flag on a symbol node changed
             // while the favorites-only filter is active.
-            if (e.b is SymbolTreeNodeBase && this.ShowFavoritesOnly && _activeLookup != null)
-                _activeLookup.SetGlobalFilters(this._symbolDatabase?.r());
+            if (e.Requestor is SymbolTreeNodeBase && this.ShowFavoritesOnly && _activeLookup != null)
+                _activeLookup.SetGlobalFilters(this._symbolDatabase?.GetFavoriteSymbols());
         }
 
         public CodeExplorerDetailTypeFilters TypeBasedFilters => this._detailFilter.typeFilters;
@@ -116,7 +116,7 @@ namespace CppLanguageService.CodeExplorer
                 {
                     // A new lookup starts with the current favorites filter and view settings. It
                     // does not inherit anything from the previous lookup.
-                    _activeLookup.SetGlobalFilters(this.ShowFavoritesOnly ? _symbolDatabase?.r() : null);
+                    _activeLookup.SetGlobalFilters(this.ShowFavoritesOnly ? _symbolDatabase?.GetFavoriteSymbols() : null);
                     _activeLookup.ViewSettings = this.ViewSettings;
                     _activeLookup.PropertyChanged += OnLookupPropertyChanged;
                 }
@@ -193,7 +193,7 @@ namespace CppLanguageService.CodeExplorer
                 this._filter.TextFilter = oldFilter;
 
                 if (_activeLookup != null)
-                    _activeLookup.SetGlobalFilters((value ? this._symbolDatabase?.r() : null));
+                    _activeLookup.SetGlobalFilters((value ? this._symbolDatabase?.GetFavoriteSymbols() : null));
             }
         }
 
@@ -807,16 +807,16 @@ namespace CppLanguageService.CodeExplorer
             IsEnabled = false;
         }
 
-        p32 _updateState;
+        GlobalSymbolState.DatabaseState _updateState;
         CodeExplorerState _state;
 
         private void UpdateLookupState()
         {
             // Without a lookup, the state counts as Paused.
-            _updateState = ActiveLookup?.UpdateState().b ?? p32.Paused;
-            if (_updateState == p32.Pending)
+            _updateState = ActiveLookup?.UpdateState().State ?? GlobalSymbolState.DatabaseState.Paused;
+            if (_updateState == GlobalSymbolState.DatabaseState.Pending)
                 this.OutdatedMessage = "The symbol cache is out of date.";
-            else if (_updateState == p32.Paused && this.ViewSettings.FollowCursor)
+            else if (_updateState == GlobalSymbolState.DatabaseState.Paused && this.ViewSettings.FollowCursor)
                 this.OutdatedMessage = "Code Explorer is paused.";
         }
 
@@ -836,10 +836,10 @@ namespace CppLanguageService.CodeExplorer
 
                 this.UpdateLookupState();
 
-                if (_updateState == p32.UpToDate)
+                if (_updateState == GlobalSymbolState.DatabaseState.UpToDate)
                     return;
 
-                if (_updateState == p32.Pending && !ViewSettings.UpdateAutomatically)
+                if (_updateState == GlobalSymbolState.DatabaseState.Pending && !ViewSettings.UpdateAutomatically)
                 {
                     this.OutdatedMessage = "The symbol cache is out of date.";
                     return;
@@ -907,7 +907,7 @@ namespace CppLanguageService.CodeExplorer
         {
             // A click on a disabled or outdated view forces a Ready transition, which may reload
             // the view.
-            if (!_isEnabled || this._updateState != p32.UpToDate)
+            if (!_isEnabled || this._updateState != GlobalSymbolState.DatabaseState.UpToDate)
                 OnStateChanged(CodeExplorerState.Ready);
         }
 
