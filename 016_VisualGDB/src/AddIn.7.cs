@@ -622,7 +622,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
                 {
                     // Defaults are filled into the local copy of the settings, passed by ref,
                     // before the bundle is built from it.
-                    ArduinoProject.ApplyDefaultTerminalSettings(ref terminalSettings, session.GetDeviceSettings(), false);
+                    ArduinoProject.ApplySerialPort(ref terminalSettings, session.GetDeviceSettings(), false);
                     var settingsBundle = new TerminalSettingsBundle(
                         terminalSettings,
                         session?.GetDeviceSettings(),

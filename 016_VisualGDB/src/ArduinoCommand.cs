@@ -5,8 +5,6 @@ partial class AddIn
     ///  </summary>
     public partial class ArduinoCommand : CommandBase3
     {
-        readonly System.Action<ArduinoProject> _Action;
-
         public ArduinoCommand(AddIn parent, CommandGroup id, System.Action<ArduinoProject> action)
             : base(parent, CommandBase3.VisibilityRule.SpecificProjectKind, false, id, "{D0E4DEEC-1B53-4CDA-8559-D454583AD23B}")
         {

@@ -54,7 +54,7 @@ partial class AddIn
                     terminal = settings.DeviceTerminalSettings;
                     // The terminal settings are filled in before programming starts, so the
                     // terminal can open as soon as programming succeeds.
-                    ArduinoProject.FillMissingTerminalPortSettings(ref terminal, settings, false);
+                    ArduinoProject.ApplySerialPort(ref terminal, settings, false);
                 }
 
                 AppHost.Instance.RunWithProgress<int>(reporter =>
