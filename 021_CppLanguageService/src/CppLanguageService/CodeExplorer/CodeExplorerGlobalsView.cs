@@ -903,7 +903,7 @@ namespace CppLanguageService.CodeExplorer
             _activeLookup?.ExpandPathToFilterMatches();
         }
 
-        public void PreviewMouseDown(MouseButtonEventArgs e)
+        public void PreviewMouseDown()
         {
             // A click on a disabled or outdated view forces a Ready transition, which may reload
             // the view.

@@ -847,7 +847,7 @@ namespace CppLanguageService.CodeExplorer
 			}
 		}
 
-		public void PreviewMouseDown(MouseButtonEventArgs e)
+		public void PreviewMouseDown()
 		{
 			if (!IsEnabled)
 			{
