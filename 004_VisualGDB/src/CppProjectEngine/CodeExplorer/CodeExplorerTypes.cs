@@ -40,6 +40,12 @@ namespace CppProjectEngine.CodeExplorer
 	{
 		Visible,
 		Hidden,
+		// The names the views and the language service copies use for the same two states: the
+		// globals view refreshes while Ready, the outline view updates while Active; 016's
+		// language service passes Unknown where 021's older copy passes Hidden.
+		Ready = Visible,
+		Active = Visible,
+		Unknown = Hidden,
 	}
 
 	public enum CodeExplorerViewIcon
