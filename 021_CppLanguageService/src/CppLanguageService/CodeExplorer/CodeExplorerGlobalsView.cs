@@ -340,7 +340,7 @@ namespace CppLanguageService.CodeExplorer
                 if (queries.IsNullOrEmpty())
                     return;
 
-                var flags = default(x02);
+                var flags = default(SemanticSearchParameters);
                 foreach (var item in categories.m)
                     this.AddFilterFlags(ref flags, item);
 
@@ -362,7 +362,7 @@ namespace CppLanguageService.CodeExplorer
 
                 if (findCommonRoots)
                 {
-                    var rootFlags = default(x02);
+                    var rootFlags = default(SemanticSearchParameters);
                     this.AddFilterFlags(ref rootFlags, categories.m[0].e());
 
                     // The search runs off the UI thread. ShowCommonRoots, ShowDetailResults and
@@ -391,7 +391,7 @@ namespace CppLanguageService.CodeExplorer
             this._loadStartTime = DateTime.MinValue;
         }
 
-        private SymbolGraphNode[] FindCommonRoots(IGlobalSymbolLookup lookup, x02 flags, x02 rootFlags, SymbolReference2[] queries)
+        private SymbolGraphNode[] FindCommonRoots(IGlobalSymbolLookup lookup, SemanticSearchParameters flags, SemanticSearchParameters rootFlags, SymbolReference2[] queries)
         {
             var roots = this.CollectRootCandidates(lookup, rootFlags, queries);
             // Null means the first query returned nothing, so an empty array is shown.
@@ -442,7 +442,7 @@ namespace CppLanguageService.CodeExplorer
             return roots.ToArray();
         }
 
-        List<SymbolGraphNode> CollectRootCandidates(IGlobalSymbolLookup lookup, x02 flags, SymbolReference2[] queries)
+        List<SymbolGraphNode> CollectRootCandidates(IGlobalSymbolLookup lookup, SemanticSearchParameters flags, SymbolReference2[] queries)
         {
             var diag = this._log.IsActive ? this._log : null;
             var results = lookup.PerformSemanticSearch(flags, queries);
@@ -561,7 +561,7 @@ namespace CppLanguageService.CodeExplorer
             return currentResult;
         }
 
-        private void AddFilterFlags(ref x02 flags, ProjectItem item)
+        private void AddFilterFlags(ref SemanticSearchParameters flags, ProjectItem item)
         {
             // Include items set the c bits and exclude items set the b bits. Both kinds add their
             // a flags.
@@ -1139,7 +1139,7 @@ namespace CppLanguageService.CodeExplorer
                 return OutlineItem.VisibilityState.NoMatch;
             }
 
-            public void SetFlags(x02 flags)
+            public void SetFlags(SemanticSearchParameters flags)
             {
                 this.relationFilter.q(flags);
             }
