@@ -115,6 +115,12 @@ public interface SettingsFileFilter
 	DeviceInfo[] SolutionConfigurations { get; }
 
 	/// <summary>
+	/// The configuration of the open solution with the name and platform (a null platform: any;
+	/// the default identifier: the active one); null when the solution has none.
+	/// </summary>
+	SolutionConfigItem FindSolutionConfiguration(ConfigurationIdentifier key);
+
+	/// <summary>
 	/// Adds platforms and configurations to the open solution and removes others (after a project
 	/// changed its own list); null stands for none.
 	/// </summary>

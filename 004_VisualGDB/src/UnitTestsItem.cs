@@ -97,18 +97,18 @@ internal class UnitTestsItem : FileItemBase
 				switch (id)
 				{
 					case CommandId.SwitchToTestConfiguration:
-						var activeConfiguration = AppHost.ActionRunner.ActiveSession.SolutionConfigurations.Find(default(ConfigurationIdentifier)) ?? throw new Exception("Unable to locate active solution configuration");
-						ConfigurationIdentifier testConfiguration = activeConfiguration.Identifier;
+						var activeConfiguration = AppHost.ActionRunner.ActiveSession.FindSolutionConfiguration(default(ConfigurationIdentifier)) ?? throw new Exception("Unable to locate active solution configuration");
+						ConfigurationIdentifier testConfiguration = activeConfiguration.Key;
 						// The test configuration keeps the active platform and only changes the
 						// name.
 						testConfiguration = new ConfigurationIdentifier(ConfigurationNames.GetTestConfigurationName(testConfiguration.Name), testConfiguration.Platform);
-						if (!Dialogs2.Confirm("This will switch the active solution configuration to '" + testConfiguration.Name + "'.\nTo get back to building/debugging the main project, switch the solution configuration back to '" + activeConfiguration.Identifier.Name + "'.\nProceed?"))
+						if (!Dialogs2.Confirm("This will switch the active solution configuration to '" + testConfiguration.Name + "'.\nTo get back to building/debugging the main project, switch the solution configuration back to '" + activeConfiguration.Key.Name + "'.\nProceed?"))
 							return;
 
 						// The test configuration is prepared before it is looked up. If it still
 						// cannot be found, an exception is thrown.
 						IdfNames.PrepareTestConfiguration(model, out bool created);
-						(AppHost.ActionRunner.ActiveSession.SolutionConfigurations.Find(testConfiguration) ?? throw new Exception("Could not locate the '" + testConfiguration.Name + "' solution configuration. Please try deleting the .sln file and opening the project file directly. This will re-create the missing test configuration.")).Activate();
+						(AppHost.ActionRunner.ActiveSession.FindSolutionConfiguration(testConfiguration) ?? throw new Exception("Could not locate the '" + testConfiguration.Name + "' solution configuration. Please try deleting the .sln file and opening the project file directly. This will re-create the missing test configuration.")).Activate2();
 						return;
 					case CommandId.EnableUnitTests:
 						// Passes only this handler, so a direct call enables tests for this

@@ -1205,6 +1205,8 @@ internal partial class DebugIntegration : SettingsFileFilter, ISolutionManager, 
 
 	DeviceInfo[] SettingsFileFilter.SolutionConfigurations => (solutionInfo?.Configurations ?? new ConfigurationIdentifier[0]).Select(c => (DeviceInfo)new SolutionConfigurationName(c)).ToArray();
 
+	SolutionConfigItem SettingsFileFilter.FindSolutionConfiguration(ConfigurationIdentifier key) => solutionInfo?.FindConfiguration(key);
+
 	void SettingsFileFilter.UpdateSolutionConfigurations(string[] addedPlatforms, string[] addedConfigurations, string[] removedPlatforms, string[] removedConfigurations)
 	{
 		solutionInfo.CheckProjects(addedPlatforms, addedConfigurations, removedPlatforms, removedConfigurations);
