@@ -29,6 +29,7 @@ public class SemanticOutlineTests
         public SourceRange EntireRange { get; }
         public SourceCoordinates PrimaryLocation { get; }
         public ISemanticOutlineNode[] ChildNodes { get; }
+        public OptionItemBase CreateScopeEditor() => null;
     }
 
     class Editor : ICaretHost

@@ -26,5 +26,11 @@ namespace ZalmeZa.Parsing.SemanticOutline
 		SourceCoordinates PrimaryLocation { get; }
 
 		ISemanticOutlineNode[] ChildNodes { get; }
+
+		/// <summary>
+		/// The maker of the editor of how the node is quoted in an AI request (its scope editor);
+		/// null for a node whose quoting cannot be adjusted.
+		/// </summary>
+		OptionItemBase CreateScopeEditor();
 	}
 }

@@ -44,6 +44,12 @@ namespace ZalmeZa.Parsing.SemanticOutline
 		public RootedOutlineNodeCollection ChildNodes => _ChildNodes ?? (_ChildNodes = new RootedOutlineNodeCollection(this, InnerNode.ChildNodes, OptionalOutline));
 
 		/// <summary>
+		/// The scope editor of the node (ISemanticOutlineNode.CreateScopeEditor); null when its
+		/// quoting cannot be adjusted.
+		/// </summary>
+		public OptionItemBase CreateScopeEditor() => InnerNode.CreateScopeEditor();
+
+		/// <summary>
 		/// The reference that LookupNode resolves to this node in this or a later outline.
 		/// </summary>
 		public VisitableNodeReference ToLookup()
