@@ -6,7 +6,7 @@ using System.Collections.Generic;
 /// kept in the workspace's rules folder when the workspace has one, and the languages that
 /// snippets can be limited to.
 /// </summary>
-public class AIEngine
+public class AIEngine : ILineProvider
 {
 	public readonly AISheetSet GlobalSettings;
 
@@ -68,6 +68,12 @@ public class AIEngine
 	/// shows them; null when the engine runs without one.
 	/// </summary>
 	public ObroVex.GUI.ToolWindows.IAIToolWindowHost ToolWindowRoot { get; set; }
+
+	/// <summary>
+	/// The IDE's source of the error sets that the prompt offers to fix (its AI host), set by the
+	/// IDE; null when the engine runs without one.
+	/// </summary>
+	public ErrorSetProvider ErrorSetProvider { get; set; }
 
 	/// <summary>
 	/// The node of the object tree that the engine's editors are made under (the program's

@@ -216,7 +216,7 @@ public partial class PromptViewModel : PromptViewModelBase
             // A set without text is not stored as the preferred source, but the AI check is still
             // relaunched.
             if (v != null)
-                _engine.CodeModel.Solution.Sessions.GetOrCreateSavedSession().PreferredErrorSource = v;
+                _engine.Host.Solution.Sessions.GetOrCreateSavedSession().PreferredErrorSource = v;
             _engine.RequestContext.RunAnalysis(false, null, null);
         }
     }

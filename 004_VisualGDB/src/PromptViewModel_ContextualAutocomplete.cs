@@ -54,7 +54,7 @@ public partial class PromptViewModel
             // open the popup.
             if (string.IsNullOrEmpty(expression) || char.IsWhiteSpace(expression[expression.Length - 1]))
             {
-                ModelImpl completionModel = new ModelImpl(currentPosition, PromptDocument, this._engine.CodeModel, this.targetFile, filter);
+                ModelImpl completionModel = new ModelImpl(currentPosition, PromptDocument, this._engine.Host, this.targetFile, filter);
                 activeModel = completionModel;
                 completionModel.ReferenceCommitted += OnReferenceCommitted;
                 completionModel.Dismissed += OnCompletionPopupClosed;
@@ -97,7 +97,7 @@ public partial class PromptViewModel
         /// A job of a disposed prompt is no longer wanted.
         /// </summary>
         public bool CancellationToken => owner.IsDisposed;
-        public UiDispatcher Dispatcher => owner._engine.CodeModel.Dispatcher;
+        public UiDispatcher Dispatcher => owner._engine.Host.Dispatcher;
 
         void DoWork()
         {
@@ -116,7 +116,7 @@ public partial class PromptViewModel
                 if (symbolsToResolve.Length > 0)
                 {
                     var resolved = symbolsToResolve.ArraySelect(x => new SymbolResolution(x));
-                    owner._engine.CodeModel.ErrorSetProvider.ResolveSymbols(this, new ResolvedSymbols(resolved));
+                    owner._engine.Host.ErrorSetProvider.ResolveSymbols(this, new ResolvedSymbols(resolved));
 
                     foreach (var r in resolved)
                         r.ApplyResolution();
@@ -124,13 +124,13 @@ public partial class PromptViewModel
             }
             catch (Exception ex)
             {
-                LoggerExtensions.LogError(owner._engine.CodeModel, ex, "failed to parse the prompt");
+                LoggerExtensions.LogError(owner._engine.Host, ex, "failed to parse the prompt");
             }
             finally
             {
                 // Posted back to the UI thread in finally so that activeModelCreationClient is
                 // always cleared, even after a failure, and later edits can start new jobs.
-                owner._engine.CodeModel.Dispatcher.BeginInvoke(() => owner.OnActiveModelCreated(this, compileCommandFilesToResolve.ToArray()), DispatchPriority.NonInteractive);
+                owner._engine.Host.Dispatcher.InvokeAsync(() => owner.OnActiveModelCreated(this, compileCommandFilesToResolve.ToArray()), DispatchPriority.NonInteractive);
             }
         }
 

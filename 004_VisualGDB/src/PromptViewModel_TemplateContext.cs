@@ -23,10 +23,10 @@ public partial class PromptViewModel
     {
         if (ErrorSetContext.HandlesBuildErrorFixing(template))
         {
-            ErrorSetProvider errorSetProvider = _engine.CodeModel.ErrorSetProvider;
+            ErrorSetProvider errorSetProvider = _engine.Host.ErrorSetProvider;
 
             var errorSets = errorSetProvider.GetErrorSets(default(ErrorSetQuery), host.Options.Path);
-            var preferredSource = _engine.CodeModel.Solution.Sessions.SavedSession.PreferredErrorSource;
+            var preferredSource = _engine.Host.Solution.Sessions.SavedSession.PreferredErrorSource;
 
             IOutlineNode selected = null;
 
@@ -39,7 +39,7 @@ public partial class PromptViewModel
                 // The scope's source may be absent from the provider's list; it is appended so
                 // that the selection is always one of AllErrorSets.
                 if (selected != null && errorSets?.Contains(selected) != true)
-                    errorSets = errorSets.AppendSlow(selected);
+                    errorSets = errorSets.AppendSlow(selected).ToArray();
             }
             else
             {
