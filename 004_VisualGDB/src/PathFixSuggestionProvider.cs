@@ -32,7 +32,7 @@ internal class PathFixSuggestionProvider : SuggestionProviderBase, IResultResolv
         _host = host;
         // Either link in the chain may be null, so there may be no subscription, and Dispose then
         // does nothing.
-        _eventSubscription = AppHost.ActionRunner.ActiveSession?.Events?.Subscribe(this);
+        _eventSubscription = AppHost.ActionRunner.ActiveSession?.DocumentBar?.AttachDocument(this);
     }
 
     /// <summary>
@@ -106,9 +106,9 @@ internal class PathFixSuggestionProvider : SuggestionProviderBase, IResultResolv
         // File names are matched case-insensitively, so "Main.c" and "main.c" count as the same
         // file.
         foreach (var bp in breakpoints)
-            if (StringComparer.InvariantCultureIgnoreCase.Compare(bp.FileName, fileName) == 0)
+            if (StringComparer.InvariantCultureIgnoreCase.Compare(bp.Request2.File, fileName) == 0)
             {
-                if (bp.IsBound)
+                if (bp.HasLocations)
                     boundMatches++;
                 else
                     unboundMatches++;

@@ -203,4 +203,10 @@ public interface SettingsFileFilter
 	/// The GDB session of the IDE's debugger; null when none is running.
 	/// </summary>
 	GdbCompletionHost FindAnyDebugSessionWrapper();
+
+	/// <summary>
+	/// The bars that the IDE shows above its document windows; a provider attached to it gets a
+	/// bar on each open document until the attachment is disposed.
+	/// </summary>
+	DocumentBarSource DocumentBar { get; }
 }
