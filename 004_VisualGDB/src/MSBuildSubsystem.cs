@@ -517,7 +517,7 @@ class MSBuildSubsystem : ProjectSubsystemBase, BuildSettingsProvider, IBuildSett
 				config.SetCustomPropertyValue("ConfigurationGeneral", RemoteBuildHostProperty, cfg2);
 				resetSolutionSpecificFiles = true;
 			}
-			ProjectSynchronizer.UpdateRemoteBuildSettingsFromToolchain(_toolchain, _variableValues, _loadedBSP, false);
+			ProjectSynchronizer.SynchronizeToolchain(_toolchain, _variableValues, _loadedBSP, false);
 			ToolchainSettingsStore.ApplyToolchainKey(config, _toolchain.Key);
 			if (_disableLinkerOptimizations)
 			{
