@@ -12,6 +12,34 @@ using ZalmeZa.Commands;
 static class HostResolver
 {
 	/// <summary>
+	/// The host that the settings stand for: an alias is replaced by its target (an unknown alias
+	/// throws), and a host of the Linux subsystem that names no distribution is the default one.
+	/// </summary>
+	public static RemoteHostSettings Resolve(RemoteHostSettings host)
+	{
+		var resolved = AppHost.ActionRunner.Stores.AliasStore.MakeCopy(host, true);
+		if (resolved?.Transport == TransportType.LinuxSubsystem && string.IsNullOrEmpty(resolved.HostName))
+			resolved.HostName = AppHost.k2.f().Name;
+		return resolved;
+	}
+
+	/// <summary>
+	/// The host as an MSBuild project names it in its RemoteBuildHost property (Id): a distribution
+	/// of the Linux subsystem by its name (as the test framework paths that BspManager writes are
+	/// chosen by it), any other host as user@host.
+	/// </summary>
+	public static HostDescription Describe(RemoteHostSettings host)
+	{
+		var resolved = Resolve(host);
+		return new HostDescription { Id = resolved.Transport == TransportType.LinuxSubsystem ? resolved.HostName : resolved.ToString() };
+	}
+
+	public class HostDescription
+	{
+		public string Id;
+	}
+
+	/// <summary>
 	/// A Quick Debug preset for this machine that names its toolchain by ID alone would follow
 	/// whichever version of it is installed; the version found now is written into the settings,
 	/// so that the preset keeps debugging with it. True when the settings were changed that way
