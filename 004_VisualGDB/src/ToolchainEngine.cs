@@ -486,7 +486,7 @@ public class ToolchainInfo : Toolchain2
     {
         settings.SetVariableValue("ToolchainDir", this.ToolchainDirectory);
         settings.SetVariableValue("ToolchainID", k.ID);
-        settings.SetVariableValue("ToolchainVersion", k.Version.ToString());
+        settings.SetVariableValue("ToolchainVersion", k.Version ?? "");
         settings.SetVariableValue("ToolchainMake", GetToolPath(KnownToolchainTool.Make));
         string? ninja = GetToolPath(KnownToolchainTool.Ninja, false);
         if (ninja != null)
