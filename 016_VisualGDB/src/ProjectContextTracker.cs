@@ -27,7 +27,7 @@ internal class ProjectContextTracker : IDisposable
         DateTime fileDate;
         DateTime lastSettingsReadTime;
         protected bool settingsStale;
-        PathSegments cachedContext;
+        ProjectConfiguration cachedContext;
         DateTime lastAliasUpdateTime;
         string cachedName;
         ProjectSettingsFileInfo settingsFileInfo;
@@ -66,7 +66,7 @@ internal class ProjectContextTracker : IDisposable
             return settings;
         }
 
-        public PathSegments GetBuildContext(bool computeIDEInfoIfNeeded = false)
+        public ProjectConfiguration GetBuildContext(bool computeIDEInfoIfNeeded = false)
         {
             var settings = GetSettings();
             
@@ -106,8 +106,8 @@ internal class ProjectContextTracker : IDisposable
 
                 // Remembers which alias table version this context was built against.
                 lastAliasUpdateTime = AppHost.Instance.GetGDBAliasManager().Aliases.GetTimestamp();
-                cachedContext = new PathSegments(settings, null, null, PathSegments.ContextKind.Configuration, ContextFlags.None,
-                    ide ?? LaunchSettingsFactory.ComputeIDEInfo(projectInfo, true), null);
+                cachedContext = new ProjectConfiguration(settings, null,
+                    ide ?? LaunchSettingsFactory.ComputeIDEInfo(projectInfo, true), true, null, ContextFlags.None);
             }
             else if (ide != null)
             {
@@ -288,7 +288,7 @@ internal class ProjectContextTracker : IDisposable
                 var proj = GetBuildContext(false);
                 var artifacts = new List<ProjectLevelSmartTerminalContext.IProjectLevelArtifact>();
 
-                proj.EnumerateArtifacts(artifacts);
+                proj.CollectBuildArtifacts(artifacts);
 
                 // The context is cached until the settings are invalidated.
                 return _context = new ProjectLevelSmartTerminalContext(artifacts)

@@ -33,14 +33,14 @@ class ShortcutCommandProvider
 		readonly string projectSuffix;
 		int index;
 		string name;
-		readonly PathSegments projectContext;
+		readonly ProjectConfiguration projectContext;
 
-		public ShortcutCommand(ProjectContextTracker.ProjectContext entry, int index, PathSegments projectContext, string projectSuffix)
+		public ShortcutCommand(ProjectContextTracker.ProjectContext entry, int index, ProjectConfiguration projectContext, string projectSuffix)
 		{
 			Entry = entry;
 			this.projectSuffix = projectSuffix;
 			this.index = index;
-			this.name = projectContext.t1.a(index);
+			this.name = projectContext.Shortcuts.GetShortcutName(index);
 			this.projectContext = projectContext;
 		}
 
@@ -49,13 +49,13 @@ class ShortcutCommandProvider
 		/// index. Fails when the name is gone or appears more than once, to avoid running the wrong
 		/// shortcut.
 		/// </summary>
-		public bool TryResolveShortcut(PathSegments ctx, out string error)
+		public bool TryResolveShortcut(ProjectConfiguration ctx, out string error)
 		{
-			if (ctx.t1.a(index) != name)
+			if (ctx.Shortcuts.GetShortcutName(index) != name)
 			{
 				int foundAt = -1;
-				for (int i = 0, c = ctx.t1.f(); i < c; i++)
-					if (ctx.t1.a(i) == name)
+				for (int i = 0, c = ctx.Shortcuts.ShortcutCount; i < c; i++)
+					if (ctx.Shortcuts.GetShortcutName(i) == name)
 					{
 						if (foundAt >= 0)
 						{
@@ -85,7 +85,7 @@ class ShortcutCommandProvider
 			string error;
 			if (!TryResolveShortcut(ctx, out error))
 				throw new Exception(error);
-			ctx.t1.h(index);
+			ctx.Shortcuts.RunShortcut(index);
 		}
 
 		public bool CanExecute
@@ -209,7 +209,7 @@ class ShortcutCommandProvider
 
 		foreach (var p in contexts.EnsureNotNull())
 		{
-			PathSegments ctx = null;
+			ProjectConfiguration ctx = null;
 			int count = 0;
 			if (!p.HasProjectCustomization)
 				continue;
@@ -217,7 +217,7 @@ class ShortcutCommandProvider
 			try
 			{
 				ctx = p.GetBuildContext(false);
-				count = ctx?.t1?.f() ?? 0;
+				count = ctx?.Shortcuts?.ShortcutCount ?? 0;
 			}
 			catch (Exception ex)
 			{
