@@ -136,7 +136,7 @@ public partial class CodeSenseProfileProvider
         {
             return this.CreateFallbackProfile(selection);
         }
-        using (PathSegments context = new PathSegments(selection.Settings, null, null, PathSegments.ContextKind.Default, default(ContextFlags), LaunchSettingsFactory.d(selection.Project, false), null))
+        using (ProjectConfiguration context = new ProjectConfiguration(selection.Settings, null, LaunchSettingsFactory.d(selection.Project, false), false, null, default(ContextFlags)))
         {
             CodeSenseProfile codeSenseProfile;
             if (selection.Kind == ProfileKind.NativeProfile)
@@ -145,7 +145,7 @@ public partial class CodeSenseProfileProvider
             }
             else
             {
-                codeSenseProfile = context.p(selection.Configuration, languageService);
+                codeSenseProfile = context.BuildCodeSenseProfile(selection.Configuration, languageService);
             }
             if (codeSenseProfile == null)
             {
@@ -174,8 +174,8 @@ public partial class CodeSenseProfileProvider
             }
             // These two calls run after the flags are patched, so they work on the final profile
             // and do so before the context is disposed.
-            context.w(codeSenseProfile, languageService);
-            context.d1(codeSenseProfile);
+            context.UpdateCodeSense(codeSenseProfile, languageService);
+            context.ApplyCodeSenseFlags(codeSenseProfile);
             return codeSenseProfile;
         }
     }
@@ -204,9 +204,9 @@ public partial class CodeSenseProfileProvider
                 // CreateSettingsAccessor can find it later.
                 codeSenseProfile.ProviderSpecificTag = projectSettingsFileInfo.SettingsFile;
                 VisualGDBProjectSettings2 projectSettings = ProjectFileHelper.LoadSettings(projectSettingsFileInfo);
-                using (PathSegments context = new PathSegments(projectSettings, null, null, PathSegments.ContextKind.Default, default(ContextFlags), null, null))
+                using (ProjectConfiguration context = new ProjectConfiguration(projectSettings, null, null, false, null, default(ContextFlags)))
                 {
-                    context.d1(codeSenseProfile);
+                    context.ApplyCodeSenseFlags(codeSenseProfile);
                 }
                 TriState enabled = projectSettings.CodeSense.Enabled;
                 // A tri-state value of 1 disables code sense for this project. A value of 0 falls
@@ -269,7 +269,7 @@ public partial class CodeSenseProfileProvider
 
     private partial class ProjectSettingsAccessor : IProjectSettingsAccessor, IDisposable, IBuildSettingsAccesor
     {
-        private PathSegments context;
+        private ProjectConfiguration context;
         private readonly ProjectSettingsFileInfo settingsFile;
         private readonly object vsProject;
         private IBuildSettingsAccesor buildSettingsAccessor;
@@ -291,7 +291,7 @@ public partial class CodeSenseProfileProvider
             if (this.context == null)
             {
                 VisualGDBProjectSettings2 settings = ProjectFileHelper.LoadSettings(this.settingsFile);
-                this.context = new PathSegments(settings, null, null, PathSegments.ContextKind.Default, default(ContextFlags), this.vsProject as IDELevelProjectInfoForPropertyEditing, null);
+                this.context = new ProjectConfiguration(settings, null, this.vsProject as IDELevelProjectInfoForPropertyEditing, false, null, default(ContextFlags));
                 IProjectInfo project = AppHost.ActionRunner.SolutionManager.FindAssociatedVisualGDBProject(this.settingsFile.ProjectFilePath);
                 this.buildSettingsAccessor = (project != null ? (object)project.NativeProject : null) as IBuildSettingsAccesor;
             }
@@ -317,7 +317,7 @@ public partial class CodeSenseProfileProvider
         public AutoDiscoveredDirectory MapDirectoryPath(string path)
         {
             EnsureLoaded();
-            return this.context.b(path);
+            return this.context.DiscoverDirectory(path);
         }
 
         public DiscoveredHeaderDirectoryAddContext[] GetSupportedAddContexts(string path)
@@ -338,7 +338,7 @@ public partial class CodeSenseProfileProvider
             if (addContext is DiscoveredHeaderDirectoryAddContext.IntelliSense)
             {
                 project = AppHost.ActionRunner.SolutionManager.FindAssociatedVisualGDBProject(this.settingsFile.ProjectFilePath);
-                this.context.i1(directories, project.GetConfiguration(project.ActiveConfiguration, true), addContext is DiscoveredHeaderDirectoryAddContext.BuildAndIntelliSense);
+                this.context.SaveDiscoveredDirectories(directories, project.GetConfiguration(project.ActiveConfiguration, true), addContext is DiscoveredHeaderDirectoryAddContext.BuildAndIntelliSense);
                 this.context.i(project, (ConfigurationBase)null);
             }
             AppHost.ActionRunner.SolutionManager.ReloadProject(project.FullName);
@@ -511,7 +511,7 @@ public partial class CodeSenseProfileProvider
 
         private static void ApplyConfigurationFileEntry(ProjectSettingsFileInfo settingsFile, object vsProject, ConfigurationFixDatabase.ConfigurationFileEntry entry)
         {
-            using (PathSegments context = new PathSegments(ProjectFileHelper.LoadSettings(settingsFile), null, null, PathSegments.ContextKind.Default, default(ContextFlags), vsProject as IDELevelProjectInfoForPropertyEditing, null))
+            using (ProjectConfiguration context = new ProjectConfiguration(ProjectFileHelper.LoadSettings(settingsFile), null, vsProject as IDELevelProjectInfoForPropertyEditing, false, null, default(ContextFlags)))
             {
                 IProjectInfo project = AppHost.ActionRunner.SolutionManager.FindAssociatedVisualGDBProject(settingsFile.ProjectFilePath);
                 if (project == null)
