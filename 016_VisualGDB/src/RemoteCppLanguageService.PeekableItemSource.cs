@@ -13,6 +13,9 @@ using static Microsoft.VisualStudio.VSConstants;
 [SupportsStandaloneFiles(true)]
 public partial class PeekableItemSourceProvider : IPeekableItemSourceProvider
 {
+	[Import]
+	internal IPeekResultFactory PeekResultFactory { get; set; }
+
 	/// <summary>
 	/// Creates a peek source only for buffers of this content type that carry a CodeSource in their
 	/// properties; every other case returns null.
@@ -53,6 +56,7 @@ partial class PeekableItemSource : IPeekableItemSource
 {
 	private CodeSource _model;
 	readonly Microsoft.VisualStudio.Text.ITextBuffer _subjectBuffer;
+	readonly IPeekResultFactory _PeekResultFactory;
 
 	public PeekableItemSource(CodeSource language, Microsoft.VisualStudio.Text.ITextBuffer textBuffer, IPeekResultFactory peekResultFactory)
 	{
@@ -86,6 +90,7 @@ partial class PeekableItemSource : IPeekableItemSource
 	{
 		CodeAuthoringScope scope;
 		IEnumerable<IPeekRelationship> relationships;
+		readonly IPeekResultFactory PeekResultFactory;
 
 		public PeekItem(CodeAuthoringScope scope, string relationshipName, IPeekResultFactory resultFactory)
 		{
