@@ -114,7 +114,7 @@ public partial class CodeSenseProfileProvider
             // Native IntelliSense cannot handle custom MSBuild platforms there.
             if (selection.Kind == ProfileKind.NativeProfile && AppHost.ActionRunner.IdeVersion < 14)
             {
-                c.ReportLogLine(false, "Native VS IntelliSense only supports custom MSBuild platforms starting from VS2015. Using Clang IntelliSense for " + selection.Project.Name2 + " instead.");
+                languageService.ReportLogLine(false, "Native VS IntelliSense only supports custom MSBuild platforms starting from VS2015. Using Clang IntelliSense for " + selection.Project.Name2 + " instead.");
             }
             else
             {

@@ -732,6 +732,7 @@ internal partial class SnippetViewFilter : ViewFilter
 	{
 		private readonly Guid languageGuid;
 		private readonly TextSpan span;
+		private readonly IVsExpansion k;
 		IVsExpansionSession session;
 		CodeSource source;
 		IVsTextView textView;
