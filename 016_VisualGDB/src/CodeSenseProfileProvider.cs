@@ -492,7 +492,7 @@ public partial class CodeSenseProfileProvider
                     {
                         IProjectInfo project = AppHost.ActionRunner.SolutionManager.FindAssociatedVisualGDBProject(this.settingsFile.ProjectFilePath);
                         string[] headerFiles = project?.GetPropertyValues(".h");
-                        projectHeaders = headerFiles == null ? null : DataExtensions.ToHashSet2<string>(headerFiles.Select(file => TextUtilities.n(file)), StringComparer.InvariantCultureIgnoreCase);
+                        projectHeaders = headerFiles == null ? null : DataExtensions.ToHashSet2<string>(headerFiles.Select(file => Path.GetFileName(file)), StringComparer.InvariantCultureIgnoreCase);
                     }
                     // An entry is skipped only when the header list is known and lacks the file.
                     // If the list is null, every matching entry is offered.

@@ -852,7 +852,7 @@ internal partial class DebugIntegration : SettingsFileFilter, ISolutionManager, 
 	public void RemoveBreakpoint(string filePath, int lineNumber)
 	{
 		foreach (Breakpoint bp in addIn.Dte2.Debugger.Breakpoints)
-			if (TextUtilities.PathsEqual(bp.File, filePath) && bp.FileLine == lineNumber)
+			if (PathUtil.PathsEqual(bp.File, filePath) && bp.FileLine == lineNumber)
 			{
 				bp.Delete();
 				break;
