@@ -93,7 +93,7 @@ internal class CodeSenseProjectWrapper : ICompilerFlagsCodeSense, IDisposable
                     if (editorDocument != null && (editorDocument.GetBackendInfo() as EditorContext)?.Backend != backend)
                     {
                         backend.logger.Log(string.Format("Recreating source backend for {0}", document.Path), Constants.Info);
-                        editorDocument.ResetBackend(SourceBackendResetMode.Recreate);
+                        editorDocument.Update(UpdateKinds.Full);
                     }
                 }
             }
