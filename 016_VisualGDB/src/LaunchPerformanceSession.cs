@@ -106,7 +106,7 @@ partial class AddIn
                     ProfilingHelpers.SaveProfilingSettingsToProject(iprj, options.ProfilingSettings);
                     // On-device profiling with auto download takes its own launch path; every
                     // other mode starts a normal GDB session with profiling options.
-                    if (newSettings.Linux?.Mode == LinuxProfilingMode.OnDeviceWithAutoDownload)
+                    if (newSettings.Linux?.Mode == LinuxProfilingMode.ProfileWithoutDebugging)
                         CommonProfilingCommands.ProfileOnDeviceAndDownload(settings.ProjectSettings, options);
                     else
                         Instance.launchGDBPlatformsDebuggerHost(options, false);
