@@ -462,7 +462,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
 			// hint is an extension without the dot. For example, "natvis" matches both "a.natvis"
 			// and "B.NATVIS".
-			var ret = prj.AllFileObjects.Where(f => f.IncludedPath.EndsWith("." + hint, StringComparison.InvariantCultureIgnoreCase)).Select(f => f.IncludedPath).ToArray();
+			var ret = prj.AllFileObjects.Where(f => f.FullPath.EndsWith("." + hint, StringComparison.InvariantCultureIgnoreCase)).Select(f => f.FullPath).ToArray();
 			Diagnostics2.Log.Info("Found " + ret.Length + " .natvis files in the current project");
 			return ret;
 		}
