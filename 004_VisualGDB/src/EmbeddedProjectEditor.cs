@@ -581,7 +581,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 			// Distinct() keeps repeated additions of the same file from duplicating entries in
 			// EFP.xml.
 			UpdateFrameworkPackage(root, ((FrameworkKinds.FrameworkData)fw).FrameworkKey, v => v.AdditionalSourceFiles = v.AdditionalSourceFiles.EnsureNotNull().Concat(sources).Distinct().ToArray());
-			GetOrCreateTargetRecord(ref target, ResolveMode.b, UpdateFlags.a).h.AddRange(entries.Select(v => v.k));
+			GetOrCreateTargetRecord(ref target, ResolveMode.b, UpdateFlags.a).AddedSources.AddRange(entries.Select(v => v.k));
 			if (folder != null)
 			{
 				foreach (var r in entries)
@@ -763,19 +763,19 @@ class EmbeddedProjectEditor : CMakeEditManager
 				var header = new BrowseSettings(PathUtil2.ReplaceFileName(node.DisplayName, newName));
 				string dir = PathUtil2.ReplaceFileName(node.FileExtension, newName);
 
-				((TargetState)record).f.GetOrInsertNew(node.FileExtension).c = dir;
+				((TargetState)record).Overrides.GetOrInsertNew(node.FileExtension).NewName = dir;
 				node.ApplySegment(dir, true);
-				record.eha.Add(dir);
+				record.RenamedFiles.Add(dir);
 				e = new NodeResult
 				{
 					NewPath = header,
 					OldPath = source,
-					Handle = project.x1(source.q, header.q)
+					Handle = project.RenameLocalFile(source.Path, header.Path)
 				};
 			}
 			else
 			{
-				((TargetState)record).f.GetOrInsertNew(node.FileExtension).a = true;
+				((TargetState)record).Overrides.GetOrInsertNew(node.FileExtension).IsDeleted = true;
 				e = new NodeResult
 				{
 					OldPath = source,
@@ -825,7 +825,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 			fw = whd.Key;
 			if (fw == null)
 			{
-				var pkg = PackageCatalogProvider.j(false, PackageCatalogProvider.c.c);
+				var pkg = PackageCatalogProvider.GetCatalog(false, PackageCatalogProvider.CatalogSource.Cached);
 				var pac = pkg?.Packages?.OfType<DownloadablePackageCatalog.TFPSummary>().FirstOrDefault(v => v.PackageID == "com.dravidor.unittest.tinyembtest");
 				if (pac == null)
 					throw new Exception($"Could not locate TinyEmbeddedTest package");
@@ -836,7 +836,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 				fw = whd.Key ?? throw new Exception("Failed to download TinyEmbeddedTest");
 			}
 
-			LinkTargetReference(project.GetBrowseSettings(directory), "", $"find_test_framework(ID {fw.ID})", null, null, CMakeEditManager.b1.c);
+			LinkTargetReference(project.GetBrowseSettings(directory), "", $"find_test_framework(ID {fw.ID})", null, null, CMakeEditManager.LinkOptions.OpenFile);
 		}
 
 		StringBuilder sb = new StringBuilder();
@@ -855,8 +855,8 @@ class EmbeddedProjectEditor : CMakeEditManager
 		sb.AppendLine("\treturn 0;");
 		sb.AppendLine("}");
 
-		var srcs = new List<n2>();
-		srcs.Add(new n2 { b = $"$$TARGETNAME$$.cpp", a = sb.ToString() });
+		var srcs = new List<FileTemplate>();
+		srcs.Add(new FileTemplate { FileName = $"$$TARGETNAME$$.cpp", Contents = sb.ToString() });
 
 		// Only the first sample's files are copied, and files that do not exist are skipped
 		// silently.
@@ -867,14 +867,14 @@ class EmbeddedProjectEditor : CMakeEditManager
 			{
 				var src = rf.Replace("$$SYS:TESTFW_BASE$$", AppHost.p1);
 				if (File.Exists(src))
-					srcs.Add(new n2 { b = Path.GetFileName(src).Replace("$$PROJECTNAME$$", u1), a = File.ReadAllText(src) });
+					srcs.Add(new FileTemplate { FileName = Path.GetFileName(src).Replace("$$PROJECTNAME$$", u1), Contents = File.ReadAllText(src) });
 			}
 		}
 
 
 
 		LinkTargetReference(project.GetBrowseSettings(directory), targetName, "add_bsp_based_executable(NAME $$TARGETNAME$$\r\n\tSOURCES $$TARGETSOURCES$$\r\n\tGENERATE_BIN\r\n\tGENERATE_MAP\r\n\tBUILD_UNIT_TESTS)",
-			srcs.ToArray(), null, CMakeEditManager.b1.c);
+			srcs.ToArray(), null, CMakeEditManager.LinkOptions.OpenFile);
 	}
 
 	public void AddEmbeddedResources(ProjectModel2.ProjectTarget target)
