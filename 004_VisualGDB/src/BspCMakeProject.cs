@@ -450,8 +450,8 @@ internal class BspCMakeProject : CMakeProject
             if ((y1 as ProjectTreeBuilder)?.UpdateFilter(model) != true)
                 y1 = new ProjectTreeBuilder(this, model);
             ProjectTreeBuilder treeBuilder = y1 as ProjectTreeBuilder;
-            if (treeBuilder.d != flag)
-				treeBuilder.d = flag;
+            if (treeBuilder.IsFailed != flag)
+				treeBuilder.IsFailed = flag;
             return FindStartupTarget();
         }
         catch (Exception x_1)
@@ -510,15 +510,15 @@ internal class BspCMakeProject : CMakeProject
         List<AddNewProjectItemWindow.Item> items = new List<AddNewProjectItemWindow.Item>()
         {
              new AddNewProjectItemWindow.Item(){  Name = "Embedded Executable", FileNameBase = "Executable", Type = AddNewProjectItemWindow.ItemType.Executable,
-                 Tag = new ki2(){ c = "add_bsp_based_executable(NAME $$TARGETNAME$$\r\n\tSOURCES $$TARGETSOURCES$$\r\n\tGENERATE_BIN\r\n\tGENERATE_MAP)", a = "int main()\n{\n\tasm(\"nop\");\n\t//TODO: add your logic here\n\treturn 0;\n}\n" } },
+                 Tag = new SimpleTargetTemplate(){ CMakeStatement = "add_bsp_based_executable(NAME $$TARGETNAME$$\r\n\tSOURCES $$TARGETSOURCES$$\r\n\tGENERATE_BIN\r\n\tGENERATE_MAP)", SourceText = "int main()\n{\n\tasm(\"nop\");\n\t//TODO: add your logic here\n\treturn 0;\n}\n" } },
              new AddNewProjectItemWindow.Item(){  Name = "Embedded Static Library", FileNameBase = "StaticLibrary", Type = AddNewProjectItemWindow.ItemType.StaticLibrary,
-                 Tag = new ki2(){ c = "add_bsp_based_library(NAME $$TARGETNAME$$\r\n\tSOURCES $$TARGETSOURCES$$)", a = "int $$TARGETNAME$$Function()\n{\n\treturn 123;\n}\n", b = "#pragma once\r\n\r\n#ifdef __cplusplus\r\nextern \"C\"\r\n{\r\n#endif\r\n\r\nint $$TARGETNAME$$Function();\r\n\r\n#ifdef __cplusplus\r\n}\r\n#endif\r\n\r\n" } }
+                 Tag = new SimpleTargetTemplate(){ CMakeStatement = "add_bsp_based_library(NAME $$TARGETNAME$$\r\n\tSOURCES $$TARGETSOURCES$$)", SourceText = "int $$TARGETNAME$$Function()\n{\n\treturn 123;\n}\n", HeaderText = "#pragma once\r\n\r\n#ifdef __cplusplus\r\nextern \"C\"\r\n{\r\n#endif\r\n\r\nint $$TARGETNAME$$Function();\r\n\r\n#ifdef __cplusplus\r\n}\r\n#endif\r\n\r\n" } }
         };
 
         items.AddRange(CreateBuiltInItems());
         if (EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false))
             items.Add(new AddNewProjectItemWindow.Item() { Name = "Unit Test Executable", FileNameBase = "TestExecutable", Type = AddNewProjectItemWindow.ItemType.UnitTest,
-                Tag = new uy2(OnUnitTestProjectCreated) });
+                Tag = new CustomItemTemplate(OnUnitTestProjectCreated) });
 
         return items.ToArray();
     }
