@@ -29,7 +29,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 
 	protected override ComponentLocation GetBaseDefinitions()
 	{
-		return new ComponentLocation(Path.Combine(project.r.c.e, "embedded"), Diagnostics2.Log, base.GetBaseDefinitions());
+		return new ComponentLocation(Path.Combine(project.TargetDefinitions.Directory, "embedded"), Diagnostics2.Log, base.GetBaseDefinitions());
 	}
 
 	public EmbeddedProjectEditor(BspCMakeProject bspProject) : base(bspProject, AppHost.y3(), new CMakeDiscoveryOptions()) { project = bspProject; }
