@@ -11,6 +11,12 @@ internal partial class EmbeddedTargetItem : CMakeTargetItem
  {
  }
 
+ /// <summary>
+ /// The label suffix of a target that the BSP marks inactive on this platform (IS_DUMMY), as
+ /// the BSP node shows it.
+ /// </summary>
+ protected const string BspSuffix = " (inactive)";
+
  protected bool IsBspFlagged
  {
   get
@@ -274,7 +280,7 @@ internal class FrameworkTargetItem : EmbeddedTargetItem
    if (base.IsBspFlagged && ShortName != null)
     ShortName = ShortName + BspSuffix;
 
-   IconIndex = IsTestFramework ? CMakeImageIndex.UnitTestingFramework : CMakeImageIndex.BSP;
+   IconIndex = IsTestFramework ? CMakeImageIndex.UnitTest : CMakeImageIndex.Chip;
   }
 
   return true;
@@ -340,9 +346,9 @@ internal class FrameworkTargetItem : EmbeddedTargetItem
      case CommandId.RegenerateProject:
       return frameworkItem.framework is FrameworkKinds.LibraryData;
      case CommandId.MoveDown:
-      return Workspace.Services.CanMoveItems(SelectedItems, false, null);
+      return Project.Services.CanMoveItems(SelectedItems, false, null);
      case CommandId.MoveUp:
-      return Workspace.Services.CanMoveItems(SelectedItems, true, null);
+      return Project.Services.CanMoveItems(SelectedItems, true, null);
      case CommandId.ConfigureTestFramework:
       return frameworkItem.framework is FrameworkKinds.TestFrameworkData;
     }
