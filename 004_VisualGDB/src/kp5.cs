@@ -224,7 +224,7 @@ internal class EmbeddedResourceItem : FileItemBase, ITargetHolder<ProjectModel2.
     switch (id)
     {
      case CommandId.OpenResourceHeader:
-      AppHost.ActionRunner.ActiveSession.OpenSolutionRelativePath(NativePath.GetFullPathOrThrow(resourceItem.Resource.Header), -1, -1, CsvOpenMode.Editor);
+      AppHost.ActionRunner.ActiveSession.OpenSolutionRelativePath(NativePath.GetFullPathOrThrow(resourceItem.Resource.Header), -1, -1, CsvOpenMode.OpenInEditor);
       return;
      // When no symbol navigator service is available, nothing happens and no warning is shown. A
      // failed lookup warns because an unused resource may not be linked into the output.
