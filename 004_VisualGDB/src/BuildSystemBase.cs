@@ -345,6 +345,26 @@ internal abstract class BuildSystemBase : CMakeProjectModel, ITargetMatcher<Buil
 	}
 
 	/// <summary>
+	/// The build settings were changed in memory (flags added to the project): what the last build
+	/// derived from them is thrown away (WritePatchedProfile), the settings are written and the code
+	/// model read again with them.
+	/// </summary>
+	public void RefreshView()
+	{
+		WritePatchedProfile();
+		UpdateProjectSettings(false);
+	}
+
+	/// <summary>
+	/// Replaces the build profile that the last build patched with the project's flags, which the
+	/// changed settings make stale, so the next build writes it again; the base keeps no such file
+	/// (the Mbed project does).
+	/// </summary>
+	protected virtual void WritePatchedProfile()
+	{
+	}
+
+	/// <summary>
 	/// A context of the active configuration (with its build info) for work done outside a build or
 	/// query: its variables, paths and subsystems. The caller disposes it.
 	/// </summary>

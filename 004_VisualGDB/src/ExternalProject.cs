@@ -4,6 +4,7 @@ partial class ExternalProject : ComponentReference
 {
     private readonly string _assignedPath;
     public readonly MbedConfiguration Configuration;
+    readonly MbedProjectSubsystem collector;
 
     /// <summary>
     /// The name is the path the project was assigned at construction.

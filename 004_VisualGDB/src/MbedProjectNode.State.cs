@@ -17,9 +17,15 @@ partial class MbedProjectNode
 	/// </summary>
 	readonly MbedDescriptors m_PropertyCache = new MbedDescriptors();
 
+	/// <summary>
+	/// The statement list of the project's flag changes that the mbed property rules edit.
+	/// </summary>
+	readonly MbedConfiguration.Pool mbedFlagsPool;
+
 	public MbedProjectNode(MbedProjectSubsystem subsystem)
 		: base(subsystem)
 	{
 		Subsystem = subsystem;
+		mbedFlagsPool = new MbedConfiguration.Pool(subsystem);
 	}
 }

@@ -5,7 +5,7 @@ namespace VisualGDB.ExternalProjectSubsystems.Embedded.mbed
     /// <summary>
     /// The build settings of an mbed project: the mbed OS checkout that several projects share
     /// (null for the project's own mbed-os folder) and the source directories built beside the
-    /// project's own.
+    /// project's own, and the changes it makes to the profile's flags.
     /// </summary>
     public class MbedBuildSubsystemSettings : BuildSubsystemSettingsBase
     {
@@ -14,5 +14,10 @@ namespace VisualGDB.ExternalProjectSubsystems.Embedded.mbed
         /// </summary>
         public string SharedCheckout;
         public string[] ExtraSourceDirectories;
+
+        /// <summary>
+        /// The project's changes to the mbed profile's flags (null: none).
+        /// </summary>
+        public MbedProfile.FlagsDelta BuildFlags;
     }
 }
