@@ -36,6 +36,14 @@ public class CodeModel2
 	}
 
 	/// <summary>
+	/// What a kind of project keeps with one target's edits until the next query (the tests added
+	/// to an mbed target); one of each type a target, made on first use (TargetEdits.GetOrCreate).
+	/// </summary>
+	public abstract class Annotation
+	{
+	}
+
+	/// <summary>
 	/// One compiled source: the file, the object file built from it and the compiler arguments.
 	/// </summary>
 	public class SourceFileInfo

@@ -326,13 +326,27 @@ internal abstract class ComponentModelBase : TargetResolver<BuildTarget2, NodeHe
 
 	/// <summary>
 	/// The edits made in the project tree to one target's sources since the last query: the
-	/// sources added, and the sources renamed (Replacement) or removed (Replacement null) by full
-	/// path.
+	/// sources added, the sources renamed (Replacement) or removed (Replacement null) by full
+	/// path, and what the kind of project keeps with them (annotations).
 	/// </summary>
 	public class TargetEdits
 	{
 		public readonly List<ComponentEntry> AddedSources = new List<ComponentEntry>();
 		public readonly Dictionary<string, SourceOverride> Overrides = new Dictionary<string, SourceOverride>(StringComparer.InvariantCultureIgnoreCase);
+		readonly Dictionary<Type, CodeModel2.Annotation> _Annotations = new Dictionary<Type, CodeModel2.Annotation>();
+
+		/// <summary>
+		/// The target's annotation of the type, made on first use.
+		/// </summary>
+		public T GetOrCreate<T>() where T : CodeModel2.Annotation, new()
+		{
+			lock (_Annotations)
+			{
+				if (!_Annotations.TryGetValue(typeof(T), out var annotation))
+					_Annotations[typeof(T)] = annotation = new T();
+				return (T)annotation;
+			}
+		}
 	}
 
 	public class SourceOverride

@@ -396,7 +396,7 @@ partial class MbedProjectNode : ComponentModelBase
 		var fn = Path.Combine(newDir, result.BinaryName + ".cpp");
 		var sample = File.ReadAllText(AppHost.GetToolPath(@"ProjectTemplates\mbed\test.cpp"));
 		File.WriteAllText(fn, sample.Replace("$$TESTMETHODNAME$$", result.TestName));
-		GetLibraryModel(GetProjectItemPath(target)).GetOrCreate<MbedTestGroup>().TestCaseNames.Add(result.TestName);
+		GetModelEntry(GetProjectItemPath(target)).GetOrCreate<MbedTestGroup>().TestCaseNames.Add(result.TestName);
 		RequireEmbeddedConfigInstalled();
 		Subsystem.ReloadCodeModel(false, null);
 	}
@@ -464,6 +464,8 @@ partial class MbedProjectNode : ComponentModelBase
 
 	public class MbedTestGroup : CodeModel2.Annotation
 	{
+		public HashSet<string> TestCaseNames;
+
 		public MbedTestGroup()
 		{
 			TestCaseNames = new HashSet<string>();
