@@ -523,7 +523,7 @@ partial class MbedBuildSystem : ProjectBuildBase
 		// folder itself.
 		Download.AddToCleanupList(Path.GetDirectoryName(frameworkPath));
 
-		string dumperDir = AppHost.GetPath("GCCCommandDumper");
+		string dumperDir = AppHost.LocateBSPFolder("GCCCommandDumper");
 		ClearMbedGlobalSettings(Path.Combine(handle.ProjectDirectory, ".mbed"));
 		ClearMbedGlobalSettings(Path.Combine(Environment.GetEnvironmentVariable("USERPROFILE"), @".mbed\.mbed"));
 		if (deployBeforeBuild)
@@ -582,7 +582,7 @@ partial class MbedBuildSystem : ProjectBuildBase
 		var executor = new RunOptions(command, listener, ProjectContext4.GetCommandLineEncoding(false), RunOptions.Flags.Default, null);
 		if (output != null)
 		{
-			executor.OutputReceived += (kind, text) => output.AppendLine(text, kind == SwitchState.Off);
+			executor.LineReceived += (kind, text) => output.AppendLine(text, kind == SwitchState.Off);
 			executor.Exited += exitCode => output.Dispose();
 		}
 

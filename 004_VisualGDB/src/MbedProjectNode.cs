@@ -242,7 +242,7 @@ partial class MbedProjectNode : ComponentModelBase
 
 	MbedPythonClient CreatePythonClient()
 	{
-		return new MbedPythonClient(Subsystem.ToolSettings.PythonPath, Subsystem.ProjectLocation.LocalPath);
+		return new MbedPythonClient(Subsystem.ProjectSettings.Build, Subsystem.ProjectLocation.LocalPath);
 	}
 
 	public void UpdateLibraryVersion(LibrarySource library)
@@ -394,7 +394,7 @@ partial class MbedProjectNode : ComponentModelBase
 		var newDir = Path.Combine(rootLibraryDir, result.Subdir);
 		Directory.CreateDirectory(newDir);
 		var fn = Path.Combine(newDir, result.BinaryName + ".cpp");
-		var sample = File.ReadAllText(AppHost.GetToolPath(@"ProjectTemplates\mbed\test.cpp"));
+		var sample = File.ReadAllText(AppHost.GetHelperFilePath(@"ProjectTemplates\mbed\test.cpp"));
 		File.WriteAllText(fn, sample.Replace("$$TESTMETHODNAME$$", result.TestName));
 		GetModelEntry(GetProjectItemPath(target)).GetOrCreate<MbedTestGroup>().TestCaseNames.Add(result.TestName);
 		RequireEmbeddedConfigInstalled();
@@ -424,12 +424,12 @@ partial class MbedProjectNode : ComponentModelBase
 			m_Project = project;
 			m_Name = name;
 			m_Callback = callback;
-			m_Logger = AppHost.ActionRunner.ActiveSession?.CreateLogger(NodeExpansionMode.Collapsed, true);
+			m_Logger = AppHost.ActionRunner.ActiveSession?.CreateOutputSink(NodeExpansionMode.Collapsed, true);
 		}
 
 		public void LineReceived(CommandChannel session, SwitchState stream, string line)
 		{
-			m_Logger?.LogLine(line);
+			m_Logger?.WriteMessage(line);
 			Diagnostics2.Progress.OnOutputLine(line);
 			m_Log.Add(line);
 		}
@@ -459,7 +459,7 @@ partial class MbedProjectNode : ComponentModelBase
 		private readonly MbedProjectNode m_Project;
 		private readonly string m_Name;
 		private readonly Action m_Callback;
-		private readonly ILogger m_Logger;
+		private readonly ILineSink m_Logger;
 	}
 
 	public class MbedTestGroup : CodeModel2.Annotation

@@ -25,6 +25,7 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 	private MbedProjectSubsystemSettings projectSettings;
 	private MbedPlatformConfigurations platformConfigurations;
 	private bool isTestBuild;
+	readonly ArduinoHeaderDiscovery headerDiscovery;
 
 	protected override string QueryingStatusText => "Querying mbed code model...";
 
@@ -32,7 +33,7 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 	{
 		projectSettings = (ProjectSettings.Project as MbedProjectSubsystemSettings) ?? throw new Exception($"{ProjectSettings.SavedFileName} is not an Mbed-based project");
 
-		y1 = new ArduinoHeaderDiscovery(this);
+		headerDiscovery = new ArduinoHeaderDiscovery(this);
 
 		// A missing settings block or an all-default GUID both get a fresh GUID, and the change is
 		// saved at once.
