@@ -182,6 +182,22 @@ namespace CppEngine.BuildMessageParsers
 			/// </summary>
 			public SerializableRegex MajorVersion;
 			public SerializableRegex MinorVersion;
+			/// <summary>
+			/// The line that starts a test case of mbed's test list.
+			/// </summary>
+			public SerializableRegex TestCase;
+			/// <summary>
+			/// 1 the test case's name, on its line of the test list.
+			/// </summary>
+			public SerializableRegex TestCaseName;
+			/// <summary>
+			/// 1 the test case's directory (relative to where mbed ran), on its line of the test list.
+			/// </summary>
+			public SerializableRegex TestCasePath;
+			/// <summary>
+			/// The macro of the mbed configuration that holds the baud rate of the standard I/O serial port.
+			/// </summary>
+			public string StdioBaudRateMacro;
 		}
 	}
 }
