@@ -550,7 +550,7 @@ partial class MbedBuildSystem : ProjectBuildBase
 			buildProgress.ReportProgress(this, new StatusReport("Locating unit tests...", -1));
 			var testCases = LocateUnitTestBinaries(handle, frameworkPath, dumperDir);
 			if (testCases.Length == 0)
-				BuildConsole?.PostMessage("Warning: mbed did not report any test cases", false, null);
+				Log?.WriteLine("Warning: mbed did not report any test cases", false, null);
 			var testCaseList = new MbedTestCaseList();
 			foreach (var testCase in testCases)
 			{
@@ -577,12 +577,12 @@ partial class MbedBuildSystem : ProjectBuildBase
 		// The same GUID is passed to the dumper server. Compiler calls from this command are then
 		// recorded by this server instance and not by another one.
 		command.Environment.Records.Add(new ModifiedEnvirionment.Record("DRAVIDOR_GCC_COMMAND_DUMPER_INSTANCE", commandLineDumperGuid));
-		var output = BuildConsole?.BeginCommandOutput(command, null);
+		var output = Log?.BeginScope(command, null);
 
 		var executor = new RunOptions(command, listener, ProjectContext4.GetCommandLineEncoding(false), RunOptions.Flags.Default, null);
 		if (output != null)
 		{
-			executor.LineReceived += (kind, text) => output.AppendLine(text, kind == SwitchState.Off);
+			executor.LineReceived += (kind, text) => output.WriteOutput(text, kind == SwitchState.Off);
 			executor.Exited += exitCode => output.Dispose();
 		}
 
@@ -594,10 +594,10 @@ partial class MbedBuildSystem : ProjectBuildBase
 		var printFeedback = new DeployHandler();
 		var command = handle.CreateCommand(frameworkPath, MbedService.CreateCommandEnvironment(Context.Toolchain), null, false);
 		command.Arguments = "deploy";
-		var output = BuildConsole?.BeginCommandOutput(command, null);
+		var output = Log?.BeginScope(command, null);
 		try
 		{
-			printFeedback.OutputLine += (channel, kind, text) => output?.AppendLine(text, kind == SwitchState.Off);
+			printFeedback.OutputLine += (channel, kind, text) => output?.WriteOutput(text, kind == SwitchState.Off);
 			using (var proc = new RunOptions(command, printFeedback, ProjectContext4.GetCommandLineEncoding(false), RunOptions.Flags.Default, null))
 			{
 				proc.Start();
@@ -623,10 +623,10 @@ partial class MbedBuildSystem : ProjectBuildBase
 		var testCommand = handle.CreateCommand(frameworkPath, new CommandEnvironment(default(ToolchainSubtype), dumperDir), ctx, false);
 		var theCapture = new DeployHandler();
 
-		var output = BuildConsole?.BeginCommandOutput(testCommand, null);
+		var output = Log?.BeginScope(testCommand, null);
 		try
 		{
-			theCapture.OutputLine += (channel, kind, text) => output?.AppendLine(text, kind == SwitchState.Off);
+			theCapture.OutputLine += (channel, kind, text) => output?.WriteOutput(text, kind == SwitchState.Off);
 			using (var proc = new RunOptions(testCommand, theCapture, ProjectContext4.GetCommandLineEncoding(false), RunOptions.Flags.Default, null))
 			{
 				proc.Start();
