@@ -53,13 +53,14 @@ public class CMakeDocument : StatementContainer<CMakeStatement, BuildRequest>, I
 	/// <summary>
 	/// The values of the file's set(name ...) statement (the first one outside an if() block,
 	/// else the first one). A missing statement is made when the first value is added (with
-	/// createNow, at once), next to the first afterCommand() statement (null: at the start or the
-	/// end of the file).
+	/// createNow, at once): before the first beforeCommand() statement (the variables that
+	/// ESP-IDF's project.cmake reads are set before it is included), else at the start or the
+	/// end of the file as position says.
 	/// </summary>
-	public VariableModel.IRegistry GetOrCreateVariable(string name, string afterCommand, InsertPosition position, bool createNow)
+	public VariableModel.IRegistry GetOrCreateVariable(string name, string beforeCommand, InsertPosition position, bool createNow)
 	{
 		var statements = Statements.Where(s => !s.IsDeleted && s.IsCommand("set") && s.Arguments.Count > 0 && s.Arguments[0].Text == name).ToArray();
-		var result = new VariableValues(this, name, statements.FirstOrDefault(s => s.Condition == null) ?? statements.FirstOrDefault(), afterCommand, position);
+		var result = new VariableValues(this, name, statements.FirstOrDefault(s => s.Condition == null) ?? statements.FirstOrDefault(), beforeCommand, position);
 		if (createNow)
 			result.GetOrCreateStatement();
 		return result;
@@ -73,16 +74,16 @@ public class CMakeDocument : StatementContainer<CMakeStatement, BuildRequest>, I
 	{
 		readonly CMakeDocument _File;
 		readonly string _Name;
-		readonly string _AfterCommand;
+		readonly string _BeforeCommand;
 		readonly InsertPosition _Position;
 		internal CMakeStatement Statement;
 
-		public VariableValues(CMakeDocument file, string name, CMakeStatement statement, string afterCommand, InsertPosition position)
+		public VariableValues(CMakeDocument file, string name, CMakeStatement statement, string beforeCommand, InsertPosition position)
 		{
 			_File = file;
 			_Name = name;
 			Statement = statement;
-			_AfterCommand = afterCommand;
+			_BeforeCommand = beforeCommand;
 			_Position = position;
 		}
 
@@ -90,8 +91,8 @@ public class CMakeDocument : StatementContainer<CMakeStatement, BuildRequest>, I
 		{
 			if (Statement == null || Statement.IsDeleted)
 			{
-				var anchor = _AfterCommand == null ? null : _File.Statements.FirstOrDefault(s => !s.IsDeleted && s.IsCommand(_AfterCommand));
-				Statement = _File.InsertStatement2(_Position, anchor, new BuildRequest("set", _Name), out _);
+				var anchor = _BeforeCommand == null ? null : _File.Statements.FirstOrDefault(s => !s.IsDeleted && s.IsCommand(_BeforeCommand));
+				Statement = _File.InsertStatement2(anchor == null ? _Position : InsertPosition.Before, anchor, new BuildRequest("set", _Name), out _);
 			}
 			return Statement;
 		}
