@@ -47,7 +47,7 @@ internal class BspCMakeProject : CMakeProject
 
     private readonly BspCache bspCache;
 
-    public BspCMakeProject(CMakeProjectService host, VisualGDBProjectSettings2 settings, k63 services) : base(host, settings, services)
+    public BspCMakeProject(CMakeProjectService host, VisualGDBProjectSettings2 settings) : base(host, settings)
     {
         bspCache = new BspCache();
         SourceFileSettings = new NodeFactory();
