@@ -130,7 +130,7 @@ internal class BspCMakeProject : CMakeProject
 				}
 				cfg.Add(new VisualGDBConfiguration() { PlatformName = mainPlatformName });
 			}
-			CMakeBuildSubsystemSettings build = (((ProjectContext4)dby).ProjectSettings.Build as CMakeBuildSubsystemSettings)?.Clone();
+			CMakeBuildSubsystemSettings build = (((ProjectContext4)Context).ProjectSettings.Build as CMakeBuildSubsystemSettings)?.Clone();
 			if (build == null)
 				throw new Exception("Failed to load CMake build settings");
 			build.ToolchainID = n.Toolchain.Key;
@@ -285,8 +285,8 @@ internal class BspCMakeProject : CMakeProject
 		return new j4(CMakeCache, a.h, a.e, GetStartupTarget(false)?.h_8.q);
 	}
 
-	public ToolchainSubtype ToolchainSubtype => dby?.m2?.p ?? 0;
-    public string ToolchainName => dby?.m2?.l1;
+	public ToolchainSubtype ToolchainSubtype => Context?.Toolchain?.Subtype ?? 0;
+    public string ToolchainName => Context?.Toolchain?.l1;
 	public bool HasWindowsConfiguration => ((CMakeProjectModel)this).ProjectSettings.Configurations?.FirstOrDefault(o => o.ProjectSettingsOverride is WindowsProjectSubsystemSettings) != null;
 
 	public bool HasImportedProjectProfile => (ProjectSettings?.Project as EmbeddedProjectSubsystemSettings)?.ImportedProjectProfile != null;
@@ -329,7 +329,7 @@ internal class BspCMakeProject : CMakeProject
 						bsp.DeviceName = KeyNameExtensions.ComposeUnderscoredKey(CMakeCache, name, "MCU");
 
                         ((FrameworkKinds.BspFramework)bsp).BspTarget = g;
-						bsp.h = (dby?.m2?.j()).GetValueOrDefault();
+						bsp.h = (Context?.Toolchain?.j()).GetValueOrDefault();
 						VisualGDB.Common_GUI.IDAndVersion id = new VisualGDB.Common_GUI.IDAndVersion(KeyNameExtensions.ComposeUnderscoredKey(CMakeCache, name, "ID"), KeyNameExtensions.ComposeUnderscoredKey(CMakeCache, name, "VERSION"));
                         // BSP details are resolved only when an ID is present. Without one, the
                         // target keeps just the values read from the cache.
@@ -338,7 +338,7 @@ internal class BspCMakeProject : CMakeProject
                             string managedFrom = KeyNameExtensions.ComposeUnderscoredKey(CMakeCache, name, "MANAGED_FROM");
 							string projectProfile = KeyNameExtensions.ComposeUnderscoredKey(CMakeCache, name, "GENERATED_PROJECT_PROFILE");
 
-							bspCache.ResolveBspInfo(dby?.m2?.k1, id, bsp, managedFrom, projectProfile);
+							bspCache.ResolveBspInfo(Context?.Toolchain?.ToolchainBinding, id, bsp, managedFrom, projectProfile);
 					        bsp.Reference = id;
                         }
                         g.State = bsp;
@@ -447,9 +447,9 @@ internal class BspCMakeProject : CMakeProject
             }
             // The existing tree builder is kept when it accepts the new model. Otherwise a new one
             // is created.
-            if ((y1 as ProjectTreeBuilder)?.UpdateFilter(model) != true)
-                y1 = new ProjectTreeBuilder(this, model);
-            ProjectTreeBuilder treeBuilder = y1 as ProjectTreeBuilder;
+            if ((RootNode as ProjectTreeBuilder)?.UpdateFilter(model) != true)
+                RootNode = new ProjectTreeBuilder(this, model);
+            ProjectTreeBuilder treeBuilder = RootNode as ProjectTreeBuilder;
             if (treeBuilder.IsFailed != flag)
 				treeBuilder.IsFailed = flag;
             return FindStartupTarget();
@@ -471,7 +471,7 @@ internal class BspCMakeProject : CMakeProject
             a = CodeModelTargets.FirstOrDefault(o => o.State is FrameworkKinds.LibraryData);
         FrameworkKinds.LibraryData ex = a.State as FrameworkKinds.LibraryData ?? throw new Exception("Failed to load the externally configurable project information");
 		(AppHost.ActionRunner.r_2.f(ex.ConfiguratorID) ?? throw new Exception("Failed to locate the external configurator")).d(ex, flag);
-		ResetProjectState(false);
+		CompleteLoad(false);
 		Dialogs2.ShowMessage("The project structure has been updated successfully.");
 	}
 
@@ -583,7 +583,7 @@ internal class BspCMakeProject : CMakeProject
         	// Runs only when the dialog reports success. The project state is then reset so the
         	// converted BSP is picked up.
         	k();
-            ResetProjectState(true);
+            CompleteLoad(true);
         }
     }
 
