@@ -624,7 +624,7 @@ internal class BspCMakeProject : CMakeProject
                 return new EmbeddedResourceItem(bspProject, resource);
             if (item is LinkerScriptCategory linkerScripts)
                 return new LinkerScriptInitializer(project, linkerScripts, this);
-            if (item is tk1 other)
+            if (item is LinkerScriptItem other)
                 return new zx3(bspProject, other);
             return base.CreateItem(project, item);
         }
