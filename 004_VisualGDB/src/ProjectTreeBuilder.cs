@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using MeldeTia.Tools;
 using ZalmeZa.CodeModel;
+using VirtualProjectItemFolder = VisualGDB.Backend.Subsystems.Build.CMake.CMakeBuildSubsystemSettings.VirtualProjectItemFolder;
 
 internal class ProjectTreeBuilder : ProjectItem2
 {
@@ -37,12 +38,12 @@ internal class ProjectTreeBuilder : ProjectItem2
                     {
                         group.IsMergedWithProject = true;
                         cmakeData.HasMergedBsp = true;
-                        target.Folder = group;
+                        target.VirtualFolder = group;
                     }
                 }
 
                 foreach (ProjectModel2.ProjectTarget child in group.Targets)
-                    child.Folder = group;
+                    child.VirtualFolder = group;
 
                 // Groups whose folder name matches a virtual folder go into that folder and do not
                 // consume an insertion slot.
@@ -53,7 +54,7 @@ internal class ProjectTreeBuilder : ProjectItem2
             }
             else if (target.State is FrameworkKinds.ImportedSdkData || target.State is FrameworkKinds.ToolchainData || target.State is FrameworkKinds.SimulationData)
             {
-                target.Folder = hiddenFolder;
+                target.VirtualFolder = hiddenFolder;
             }
         }
     }
