@@ -203,5 +203,17 @@ namespace VisualGDB.Backend.Subsystems.Build.CMake
 
 		[XmlIgnore]
 		public bool IsNinja => CMakeMakefileType == "Ninja";
+
+		/// <summary>
+		/// A copy that shares no command with this one (the embedded CMake project gives the copy
+		/// another toolchain for a platform configuration's build settings).
+		/// </summary>
+		public CMakeBuildSubsystemSettings Clone()
+		{
+			var result = (CMakeBuildSubsystemSettings)MemberwiseClone();
+			result.CMakeCommand = CMakeCommand?.Clone();
+			result.MakeCommandTemplate = MakeCommandTemplate?.Clone();
+			return result;
+		}
 	}
 }
