@@ -286,7 +286,7 @@ internal class BspCMakeProject : CMakeProject
 	}
 
 	public ToolchainSubtype ToolchainSubtype => Context?.Toolchain?.Subtype ?? 0;
-    public string ToolchainName => Context?.Toolchain?.l1;
+    public string ToolchainName => Context?.Toolchain?.GnuTargetId;
 	public bool HasWindowsConfiguration => ((CMakeProjectModel)this).ProjectSettings.Configurations?.FirstOrDefault(o => o.ProjectSettingsOverride is WindowsProjectSubsystemSettings) != null;
 
 	public bool HasImportedProjectProfile => (ProjectSettings?.Project as EmbeddedProjectSubsystemSettings)?.ImportedProjectProfile != null;
