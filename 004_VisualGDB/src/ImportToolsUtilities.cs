@@ -1,0 +1,77 @@
+using System;
+using System.IO;
+using BSPEngine;
+using VisualGDB.Backend.Subsystems.Project;
+using static VisualGDB.Backend.Subsystems.CMakeSpecificIDEInfo;
+
+/// <summary>
+/// The profile of an embedded project that has no profile file and is read from its CMake data
+/// instead (BspContext): from the BSP, startup and test framework targets of the CMake project
+/// (ArmToolchainSettings), or, where the project names none, a profile for the CMake source
+/// directory itself.
+/// </summary>
+internal static class ImportToolsUtilities
+{
+	/// <summary>
+	/// The BSP of a CMake project whose device is not known (BspContext's placeholder profile).
+	/// </summary>
+	public const string UnknownCMakeBSPID = "com.dravidor.cmake.unknown";
+
+	/// <summary>
+	/// The profile of the targets: the BSP target gives the BSP and device (as it resolved when
+	/// the project was loaded), the test framework target the test settings. The references are
+	/// kept in the profile, so that EmbeddedProjectEditor.CommitEmbeddedProfile can write it back.
+	/// </summary>
+	public static ArmToolchainSettings CreateProjectProfile(CMakeTargetReference startupTargetReference, CMakeTargetReference bspReference, CMakeTargetReference testFWReference, ResolvedBSPParameters resolved = null)
+	{
+		if (!bspReference.IsValid)
+			throw new Exception("The project references no BSP target");
+
+		var profile = new ArmToolchainSettings
+		{
+			BSPReference = bspReference,
+			TestFWReference = testFWReference,
+			ResolvedParameters = resolved,
+		};
+
+		if (resolved != null)
+		{
+			profile.BspID = resolved.Reference.ID;
+			profile.BspVersion = resolved.Reference.Version;
+			profile.McuID = resolved.Device;
+		}
+
+		return profile;
+	}
+
+	/// <summary>
+	/// A profile for a CMake project that references no BSP target: its sources stand in the
+	/// main source directory (relative to the project directory), which must hold a CMakeLists.txt.
+	/// </summary>
+	public static EmbeddedProfile GenerateCMakeBasedEmbeddedProfile(string projectDir, string mainSourceDir)
+	{
+		string subdir = string.IsNullOrEmpty(mainSourceDir) ? "." : mainSourceDir;
+		string listsFile = Path.Combine(Path.GetFullPath(Path.Combine(projectDir, subdir)), "CMakeLists.txt");
+		if (!File.Exists(listsFile))
+			throw new FileNotFoundException("No CMakeLists.txt in the main source directory", listsFile);
+
+		return new EmbeddedProfile
+		{
+			BspID = UnknownCMakeBSPID,
+			BSPSubdirectory = subdir,
+			InPlaceMCU = new MCU { ID = "UNKNOWN" },
+		};
+	}
+
+	/// <summary>
+	/// The BSP version of a CMake-based profile (BspContext.UpdateBspVersion) goes into the
+	/// parameters that its BSP target resolved to.
+	/// </summary>
+	public static void UpdateSolutionProfile(ArmToolchainSettings profile)
+	{
+		if (profile.ResolvedParameters == null)
+			profile.ResolvedParameters = new ResolvedBSPParameters { Device = profile.McuID };
+
+		profile.ResolvedParameters.Reference = new VisualGDB.Common_GUI.IDAndVersion(profile.BspID, profile.BspVersion);
+	}
+}
