@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using BSPEngine;
 using VisualGDB.Backend.Subsystems.Project;
 using static VisualGDB.Backend.Subsystems.CMakeSpecificIDEInfo;
@@ -73,5 +74,27 @@ internal static class ImportToolsUtilities
 			profile.ResolvedParameters = new ResolvedBSPParameters { Device = profile.McuID };
 
 		profile.ResolvedParameters.Reference = new VisualGDB.Common_GUI.IDAndVersion(profile.BspID, profile.BspVersion);
+	}
+
+	/// <summary>
+	/// The file that the profile's extra memories are saved to (EmbeddedProjectEditor.CommitEmbeddedProfile):
+	/// the startup target's memory list file, relative to the CMakeLists.txt of the BSP target
+	/// unless it is absolute.
+	/// </summary>
+	public static string h1(ArmToolchainSettings settings)
+	{
+		string listsFile = settings.BSPReference.Location.RawFilePath;
+		if (listsFile == null)
+			return settings.MemoryListFile;
+		return Path.Combine(Path.GetDirectoryName(listsFile), settings.MemoryListFile);
+	}
+
+	/// <summary>
+	/// A property dictionary as the list property of a CMake target holds it (tests.fwref.configuration):
+	/// one "KEY=VALUE" item an entry (PropertyDictionary.KeyValue.FromString reads them back).
+	/// </summary>
+	public static string[] q1(PropertyDictionary dict)
+	{
+		return dict?.Entries?.Select(kv => kv.ToString()).ToArray() ?? new string[0];
 	}
 }
