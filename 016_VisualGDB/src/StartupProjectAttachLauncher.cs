@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using Microsoft.VisualStudio.Debugger.Interop;
 using VisualGDB;
-using VisualGDBExtensibility.Debugger;
 using VisualGDBProjectHelpers;
 using ZalmeZa.Commands;
 using VisualGDB.Backend.Subsystems.Debugging;
@@ -12,10 +11,8 @@ using VisualGDB.Backend.Subsystems.Project;
 using VisualGDB.Backend.Subsystems.Build;
 using BSPEngine;
 using Dravidor.GUI.Portable.Dialogs;
-using VisualGDB.Platform;
-using VisualGDB.UI.SettingsSerialization;
 
-partial class StartupProjectAttachLauncher : DebugHostBase
+partial class StartupProjectAttachLauncher : LaunchSessionBase
 {
     public StartupProjectAttachLauncher(ProcessListContainer parameters, string executableWindowsPath, int processID, string initialCommand, string title = null, string exePath = null)
         :
@@ -155,12 +152,12 @@ partial class StartupProjectAttachLauncher : DebugHostBase
         return new SessionLaunchContext((IDELevelProjectInfoForDebugging)null) { CookedSettings = customSettings, BeforeLaunch = ReportAttachErrorAndClose };
     }
 
-    private void ReportAttachErrorAndClose(DebugEvent2 obj)
+    private void ReportAttachErrorAndClose(GdbSession2 obj)
     {
         string error;
         // Reports a failed attach but does not stop the session; the message varies with whether
         // GDB gave error text.
-        if (!((IProcessAttachable)obj).AttachToProcess(m_ProcessID, out error, false))
+        if (!obj.Attach(m_ProcessID, out error, false))
         {
             if (!string.IsNullOrEmpty(error))
                 ErrorReporter.ShowError(string.Format("Cannot attach to the process. GDB has reported the following error:\n{0}\nPlease ensure that you have sufficient security permissions.", error));
