@@ -14,6 +14,13 @@ using Dravidor.GUI.Portable.Dialogs;
 
 partial class StartupProjectAttachLauncher : LaunchSessionBase
 {
+    readonly string m_ExecutableLinuxPath;
+    readonly int m_ProcessID;
+    readonly ProcessListContainer m_RDP;
+    readonly string m_InitialCommand;
+    readonly string m_Title;
+    readonly string m_ExePath;
+
     public StartupProjectAttachLauncher(ProcessListContainer parameters, string executableWindowsPath, int processID, string initialCommand, string title = null, string exePath = null)
         :
         base(parameters)
@@ -55,7 +62,7 @@ partial class StartupProjectAttachLauncher : LaunchSessionBase
                 IProjectInfo linuxProject = solution.QueryProjectInfo(solution.GetStartupProjectPath());
                 if (linuxProject == null)
                     throw new Exception($"Could not find startup project: {solution.GetStartupProjectPath()}");
-                var settings = ProjectFileHelper.LoadFrom(linuxProject.GetSettingsFileInfo((ConfigurationBase)null));
+                var settings = ProjectFileHelper.LoadSettings(linuxProject.GetSettingsFileInfo((ConfigurationBase)null));
                 var linuxProjectSettings = settings.Project as LinuxProjectSubsystemSettings;
                 if (linuxProjectSettings == null)
                     throw new Exception("Startup project is not a Linux project");
@@ -94,7 +101,7 @@ partial class StartupProjectAttachLauncher : LaunchSessionBase
                         // original parameters have them; the port defaults to 2000.
                         debugSettings.LaunchGDBSettings = new VisualGDBProjectHelpers.GDBLaunchParametersAttach()
                         {
-                            AttachMode = AutoAttachMode.EnablePersistent,
+                            AttachMode = AutoAttachMode.AttachByPID,
                             AutoAttachPID = m_ProcessID,
                             DebuggedProgram = (debugParameters as GDBLaunchParametersWithMainEXE)?.DebuggedProgram,
                             GDBEnvironment = debugParameters.GDBEnvironment,
