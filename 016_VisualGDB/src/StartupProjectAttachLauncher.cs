@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using Microsoft.VisualStudio.Debugger.Interop;
 using VisualGDB;
-using VisualGDBExtensibility.Debugger;
 using VisualGDBProjectHelpers;
 using ZalmeZa.Commands;
 using VisualGDB.Backend.Subsystems.Debugging;
@@ -12,11 +11,16 @@ using VisualGDB.Backend.Subsystems.Project;
 using VisualGDB.Backend.Subsystems.Build;
 using BSPEngine;
 using Dravidor.GUI.Portable.Dialogs;
-using VisualGDB.Platform;
-using VisualGDB.UI.SettingsSerialization;
 
-partial class StartupProjectAttachLauncher : DebugHostBase
+partial class StartupProjectAttachLauncher : LaunchSessionBase
 {
+    readonly string m_ExecutableLinuxPath;
+    readonly int m_ProcessID;
+    readonly ProcessListContainer m_RDP;
+    readonly string m_InitialCommand;
+    readonly string m_Title;
+    readonly string m_ExePath;
+
     public StartupProjectAttachLauncher(ProcessListContainer parameters, string executableWindowsPath, int processID, string initialCommand, string title = null, string exePath = null)
         :
         base(parameters)
@@ -58,7 +62,7 @@ partial class StartupProjectAttachLauncher : DebugHostBase
                 IProjectInfo linuxProject = solution.QueryProjectInfo(solution.GetStartupProjectPath());
                 if (linuxProject == null)
                     throw new Exception($"Could not find startup project: {solution.GetStartupProjectPath()}");
-                var settings = ProjectFileHelper.LoadFrom(linuxProject.GetSettingsFileInfo((ConfigurationBase)null));
+                var settings = ProjectFileHelper.LoadSettings(linuxProject.GetSettingsFileInfo((ConfigurationBase)null));
                 var linuxProjectSettings = settings.Project as LinuxProjectSubsystemSettings;
                 if (linuxProjectSettings == null)
                     throw new Exception("Startup project is not a Linux project");
@@ -97,7 +101,7 @@ partial class StartupProjectAttachLauncher : DebugHostBase
                         // original parameters have them; the port defaults to 2000.
                         debugSettings.LaunchGDBSettings = new VisualGDBProjectHelpers.GDBLaunchParametersAttach()
                         {
-                            AttachMode = AutoAttachMode.EnablePersistent,
+                            AttachMode = AutoAttachMode.AttachByPID,
                             AutoAttachPID = m_ProcessID,
                             DebuggedProgram = (debugParameters as GDBLaunchParametersWithMainEXE)?.DebuggedProgram,
                             GDBEnvironment = debugParameters.GDBEnvironment,
@@ -155,12 +159,12 @@ partial class StartupProjectAttachLauncher : DebugHostBase
         return new SessionLaunchContext((IDELevelProjectInfoForDebugging)null) { CookedSettings = customSettings, BeforeLaunch = ReportAttachErrorAndClose };
     }
 
-    private void ReportAttachErrorAndClose(DebugEvent2 obj)
+    private void ReportAttachErrorAndClose(GdbSession2 obj)
     {
         string error;
         // Reports a failed attach but does not stop the session; the message varies with whether
         // GDB gave error text.
-        if (!((IProcessAttachable)obj).AttachToProcess(m_ProcessID, out error, false))
+        if (!obj.Attach(m_ProcessID, out error, false))
         {
             if (!string.IsNullOrEmpty(error))
                 ErrorReporter.ShowError(string.Format("Cannot attach to the process. GDB has reported the following error:\n{0}\nPlease ensure that you have sufficient security permissions.", error));
