@@ -13,4 +13,11 @@ internal partial class CMakeProject
         get => m_RootNode;
         set => m_RootNode = value;
     }
+
+    /// <summary>
+    /// Set by the embedded kinds (ESP-IDF, nRF Connect, Pico SDK) when they are made; the copies
+    /// of the kinds name it ForceBuildBeforeDebug (nRF Connect), UsePIO (Pico SDK) and b4
+    /// (ESP-IDF); no file in any part reads it.
+    /// </summary>
+    protected bool ForceBuildBeforeDebug;
 }
