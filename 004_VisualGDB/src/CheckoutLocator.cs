@@ -91,4 +91,13 @@ partial class CheckoutLocator : EmbeddedProjectBase2
 			ExtraMakeArgs = extraMakeArgs,
 		};
 	}
+
+	/// <summary>
+	/// The project instance of an ESP-IDF configuration is the McuCommandHandler, which applies
+	/// the edits of the device configuration that the build subsystems hand it.
+	/// </summary>
+	public override ITemplateProvider CreateProjectInstance(PathSegments project, object settings)
+	{
+		return new McuCommandHandler(this, LoadConfiguredMcu(project, settings), project);
+	}
 }

@@ -2,10 +2,10 @@ using BSPEngine;
 
 /// <summary>
 /// A project instance (ITemplateProvider) that keeps a device configuration of its own: a build
-/// subsystem hands it the device and its property values that an edit of the configuration set
-/// (CMakeBuildSubsystem.ApplyState).
+/// subsystem hands it the edit of the device configuration (the ESP-IDF project's sdkconfig values)
+/// that the configuration pages made (CMakeBuildSubsystem.ApplyState).
 /// </summary>
 internal interface IMcuHandler
 {
-	void ApplyMcuConfiguration(LoadedBSP.ConfiguredMCU mcu);
+	void ApplyMcuConfiguration(McuMessage configuration);
 }

@@ -25,7 +25,7 @@ namespace VisualGDB.Backend.Subsystems.Build.CMake
 		public Dictionary<string, BuildFlagDefinition> TargetOverrides;
 		public bool? LoadCMakePresets;
 		public ManagedToolchain Toolchain;
-		public LoadedBSP.ConfiguredMCU McuConfiguration;
+		public McuMessage McuConfiguration;
 		public string[] AddedFiles;
 	}
 }
