@@ -186,7 +186,7 @@ internal partial class EspIdfComponentHandler : ComponentModelBase
     public ComponentInfo CreateComponentInfo(CodeModel2.ItemTreeNode node)
     {
         var itemModel = node.Model as ComponentRecord ?? throw new Exception("Could not locate an IDF component record");
-        var mainDir = itemModel.ImportingProject.BaseDir;
+        var mainDir = itemModel.ImportingProject.Path;
         // The per-component properties file is always component.mk in the importing project's base
         // directory, whether or not it exists yet.
         var propsFile = _Project.GetEntry(PathUtil2.Combine(mainDir, "component.mk"));

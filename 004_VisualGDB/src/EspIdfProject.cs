@@ -287,9 +287,9 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
                                 writer.AddDirectory(Path.GetDirectoryName(this.owner.GetBrowseSettings(input.Source.Entry.FullPath).LocalPath), false);
                             }
 
-                            if (node.Model is kd5 component)
+                            if (node.Model is ComponentRecord component)
                             {
-                                writer.AddDirectory(this.owner.GetBrowseSettings(component.f.b).LocalPath, false);
+                                writer.AddDirectory(this.owner.GetBrowseSettings(component.ImportingProject.Path).LocalPath, false);
                             }
                         }
                     }
@@ -369,16 +369,16 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
             foreach (var node in ((ProjectAnalysisResult)model).CodeModel.Targets.Values)
             {
                 var mapper = new ComponentFileMapper();
-                mapper.component = node.ger as kd5;
+                mapper.component = node.Model as ComponentRecord;
 
                 if (mapper.component != null)
                 {
-                    if (mapper.component.f != null)
+                    if (mapper.component.ImportingProject != null)
                     {
                         // Every component starts out marked as a primary component here. The flag
                         // is cleared again below for components that either executable already
                         // links.
-                        mapper.component.a = true;
+                        mapper.component.IsPrimaryComponent = true;
 
                         if (this.owner.espIdfSettings.ProjectModeSettings.HeaderScanMode != HeaderScanMode.Disabled)
                         {
@@ -386,7 +386,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
                             {
                                 var enumerator = new HeaderFileEnumerator();
 
-                                var componentDir = this.owner.GetBrowseSettings(mapper.component.f.b).LocalPath;
+                                var componentDir = this.owner.GetBrowseSettings(mapper.component.ImportingProject.Path).LocalPath;
                                 string[] searchDirs;
                                 // RootComponentDir mode scans the whole component tree
                                 // recursively. The other mode scans only the top level of each
@@ -407,8 +407,8 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
                                 // Paths matched by f1 are dropped, and the remaining paths are
                                 // converted to GDB paths and then resolved to entries under the
                                 // component's folder.
-                                mapper.component.d_2 = searchDirs.SelectMany(enumerator.EnumerateHeaders).Where(ModelFilters.Instance2.IsNonPrivateHeaderDir).Select(this.ConvertToGdbPath).Select(mapper.ResolveFile).ToArray();
-                                Diagnostics2.Log.Info(string.Format("Found {0} header files for {1}:  ", mapper.component.d_2.Length, PathUtil2.ToFullPath(node.FullPath)) + string.Join("; ", mapper.component.d_2.Select(ModelFilters.Instance2.GetFilePath).ToArray()));
+                                mapper.component.Headers = searchDirs.SelectMany(enumerator.EnumerateHeaders).Where(ModelFilters.Instance2.IsNonPrivateHeaderDir).Select(this.ConvertToGdbPath).Select(mapper.ResolveFile).ToArray();
+                                Diagnostics2.Log.Info(string.Format("Found {0} header files for {1}:  ", mapper.component.Headers.Length, PathUtil2.ToFullPath(node.FullPath)) + string.Join("; ", mapper.component.Headers.Select(ModelFilters.Instance2.GetFilePath).ToArray()));
                             }
                             catch (Exception ex)
                             {
@@ -448,7 +448,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
 
             Diagnostics2.Log.Info(string.Format("Found {0} potential primary targets. Picked {1}.", candidates.Length, model.e.FullPath));
 
-            if (bootloader?.ger is q63 bootloaderTarget)
+            if (bootloader?.Model is q63 bootloaderTarget)
             {
                 bootloaderTarget.a = bootloaderTarget.d.EnsureNotNull().FirstOrDefault(ModelFilters.Instance2.IsLibmainTarget);
             }
@@ -458,13 +458,13 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
             // dependencies below.
             foreach (var target in new[] { bootloader, model.e })
             {
-                if (target?.ger is q63 executable)
+                if (target?.Model is q63 executable)
                 {
                     foreach (var dependency in executable.d.EnsureNotNull())
                     {
-                        if (dependency.ger is kd5 component)
+                        if (dependency.Model is ComponentRecord component)
                         {
-                            component.a = false;
+                            component.IsPrimaryComponent = false;
                         }
                     }
                 }
@@ -612,17 +612,17 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
 
             internal bool IsPrimaryComponent(CodeModel2.ItemTreeNode node)
             {
-                return (node.Model as kd5)?.a ?? false;
+                return (node.Model as ComponentRecord)?.IsPrimaryComponent ?? false;
             }
         }
 
         private sealed class ComponentFileMapper
         {
-            public kd5 component;
+            public ComponentRecord component;
 
             internal ComponentEntry ResolveFile(string path)
             {
-                return this.component.f.c(path);
+                return this.component.ImportingProject.c(path);
             }
         }
 
@@ -756,9 +756,9 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
                 {
                     foreach (var node in result.CodeModel.Targets.Values)
                     {
-                        if (node.ger is kd5 component)
+                        if (node.Model is ComponentRecord component)
                         {
-                            directories.Add(this.GetBrowseSettings(component.f.b).LocalPath);
+                            directories.Add(this.GetBrowseSettings(component.ImportingProject.Path).LocalPath);
                         }
                     }
                 }
