@@ -22,7 +22,7 @@ internal class ZephyrTarget : CMakeEditManager
         Project = project;
     }
 
-    protected override ComponentLocation GetBaseDefinitions() { return new ComponentLocation(Path.Combine(Project.Environment.Settings.SDKDirectory, "nrfconnect"), Diagnostics2.Log, base.GetBaseDefinitions()); }
+    protected override ComponentLocation GetBaseDefinitions() { return new ComponentLocation(Path.Combine(Project.TargetDefinitions.Directory, "nrfconnect"), Diagnostics2.Log, base.GetBaseDefinitions()); }
 
     public override void PrepareTarget(ref ProjectModel2.ProjectTarget target, CMakeEditManager.ResolveMode mode)
     {
