@@ -280,9 +280,9 @@ internal class BspCMakeProject : CMakeProject
 		return CMakeCache?.RootEncoder?.Encode(source.k) ?? base.GetSourceDisplayPath(target, source, flag);
 	}
 
-	public j4 CreateBuildContext(BspTranslator a)
+	public BspUpdateContext CreateBuildContext(BspTranslator a)
 	{
-		return new j4(CMakeCache, a.h, a.e, GetStartupTarget(false)?.h_8.q);
+		return new BspUpdateContext(CMakeCache, a.Output, a.Version, GetStartupTarget(false)?.Target.FullPath);
 	}
 
 	public ToolchainSubtype ToolchainSubtype => Context?.Toolchain?.Subtype ?? 0;
@@ -329,7 +329,7 @@ internal class BspCMakeProject : CMakeProject
 						bsp.DeviceName = KeyNameExtensions.ComposeUnderscoredKey(CMakeCache, name, "MCU");
 
                         ((FrameworkKinds.BspFramework)bsp).BspTarget = g;
-						bsp.h = (Context?.Toolchain?.j()).GetValueOrDefault();
+						bsp.Toolchain = (Context?.Toolchain?.CreateContext()).GetValueOrDefault();
 						VisualGDB.Common_GUI.IDAndVersion id = new VisualGDB.Common_GUI.IDAndVersion(KeyNameExtensions.ComposeUnderscoredKey(CMakeCache, name, "ID"), KeyNameExtensions.ComposeUnderscoredKey(CMakeCache, name, "VERSION"));
                         // BSP details are resolved only when an ID is present. Without one, the
                         // target keeps just the values read from the cache.
@@ -625,7 +625,7 @@ internal class BspCMakeProject : CMakeProject
             if (item is LinkerScriptCategory linkerScripts)
                 return new LinkerScriptInitializer(project, linkerScripts, this);
             if (item is LinkerScriptItem other)
-                return new zx3(bspProject, other);
+                return new LinkerScriptNode(bspProject, other);
             return base.CreateItem(project, item);
         }
     }

@@ -81,6 +81,10 @@ internal static class FrameworkKinds
 		public string[] TargetsExcludedFromCoverage;
 		public bool IsStandalone;
 		public string DeviceName;
+		/// <summary>
+		/// The project's toolchain (its directory and binding) that the BSP was loaded for.
+		/// </summary>
+		public ToolchainContext Toolchain;
 
 		/// <summary>
 		/// The project that manages this BSP (MANAGED_FROM); empty for a BSP of its own.
