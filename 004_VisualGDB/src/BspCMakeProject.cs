@@ -582,7 +582,7 @@ internal class BspCMakeProject : CMakeProject
         {
         	// Runs only when the dialog reports success. The project state is then reset so the
         	// converted BSP is picked up.
-        	k();
+        	SaveSettings();
             CompleteLoad(true);
         }
     }
