@@ -62,7 +62,7 @@ internal class BspProjectNode : FileItemBase, ITargetHolder<ProjectModel2.Projec
     public override BrowseNode CreateProperties()
     {
         BuildTools.BuildRuleInfo ruleInfo;
-        return new PropertyBag(new BrowseObject(this), Label, "BSP Properties") { Actions = project.Builder.GetBuildActions(this, null, out ruleInfo) };
+        return new PropertyBag(new BrowseObject(this), Label, "BSP Properties") { Pages = project.EditManager.GetItems(this, null, out ruleInfo) };
     }
 
     public ModifierKeys2 GetAllowedEffects(IEnumerable<DragItem> items)
