@@ -54,7 +54,12 @@ internal partial class CMakeEditManager
         /// A property entry that is not a plain name (a variable or a generator expression): the
         /// dialog's ticks do not add or remove it.
         /// </summary>
-        public bool UsesSpecialSyntax => Token != null && Name != null && (Name.Contains("${") || Name.Contains("$<"));
+        public bool UsesSpecialSyntax
+        {
+            get => _UsesSpecialSyntax ?? (Token != null && Name != null && (Name.Contains("${") || Name.Contains("$<")));
+            set => _UsesSpecialSyntax = value;
+        }
+        bool? _UsesSpecialSyntax;
 
         public EditableTargetReference(ProjectTarget target, ReferenceSource source, bool isSelected)
         {

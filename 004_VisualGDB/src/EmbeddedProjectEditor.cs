@@ -32,7 +32,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 		return new ComponentLocation(Path.Combine(project.TargetDefinitions.Directory, "embedded"), Diagnostics2.Log, base.GetBaseDefinitions());
 	}
 
-	public EmbeddedProjectEditor(BspCMakeProject bspProject) : base(bspProject, AppHost.y3(), new CMakeDiscoveryOptions()) { project = bspProject; }
+	public EmbeddedProjectEditor(BspCMakeProject bspProject) : base(bspProject) { project = bspProject; }
 
 
 	/// <summary>
@@ -150,7 +150,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 		var reference = new CMakeTargetReference(target);
 		profile = ImportToolsUtilities.CreateProjectProfile(default(CMakeTargetReference), reference, default(CMakeTargetReference));
 		var bspData = target.State as FrameworkKinds.BspData;
-		var toolchain = (bspData?.h.a) ?? throw new Exception("Missing toolchain object");
+		var toolchain = (bspData?.LoadedBsp.Toolchain) ?? throw new Exception("Missing toolchain object");
 		mcu = BspContext.ResolveMCU(toolchain, null/*Configuration can be inferred from the profile*/, profile, System.IO.Path.GetDirectoryName(reference.Location.RawFilePath), null, ContextFlags.ProjectLoad);
 	}
 
@@ -581,7 +581,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 			// Distinct() keeps repeated additions of the same file from duplicating entries in
 			// EFP.xml.
 			UpdateFrameworkPackage(root, ((FrameworkKinds.FrameworkData)fw).FrameworkKey, v => v.AdditionalSourceFiles = v.AdditionalSourceFiles.EnsureNotNull().Concat(sources).Distinct().ToArray());
-			GetOrCreateTargetRecord(ref target, ResolveMode.b, UpdateFlags.a).AddedSources.AddRange(entries.Select(v => v.k));
+			GetOrCreateTargetRecord(ref target, ResolveMode.AddSources, UpdateFlags.SkipLoad).AddedSources.AddRange(entries.Select(v => v.k));
 			if (folder != null)
 			{
 				foreach (var r in entries)
@@ -754,7 +754,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 			var frameworkPath = "$$SYS:FRAMEWORK_ROOT$$/" + relativePath.Replace('\\', '/');
 
 			UpdateFrameworkPackage(root, ((FrameworkKinds.FrameworkData)fw).FrameworkKey, v => { ReplaceFileReference(ref v.AdditionalSourceFiles, frameworkPath, newName); ReplaceFileReference(ref v.AdditionalHeaderFiles, frameworkPath, newName); });
-			var record = GetOrCreateTargetRecord(ref target, ResolveMode.b, UpdateFlags.a);
+			var record = GetOrCreateTargetRecord(ref target, ResolveMode.AddSources, UpdateFlags.SkipLoad);
 			var source = new BrowseSettings(node.DisplayName);
 
 			NodeResult e;
@@ -865,7 +865,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 		{
 			foreach (var rf in sml.Files)
 			{
-				var src = rf.Replace("$$SYS:TESTFW_BASE$$", AppHost.p1);
+				var src = rf.Replace("$$SYS:TESTFW_BASE$$", AppHost.TestFrameworksDirectory);
 				if (File.Exists(src))
 					srcs.Add(new FileTemplate { FileName = Path.GetFileName(src).Replace("$$PROJECTNAME$$", u1), Contents = File.ReadAllText(src) });
 			}

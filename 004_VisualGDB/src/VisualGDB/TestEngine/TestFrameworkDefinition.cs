@@ -85,12 +85,13 @@ namespace VisualGDB.TestEngine
 		}
 
 		/// <summary>
-		/// The lines a test program's main file gets, merged from the platforms in order.
+		/// The lines a test program's main file gets and the samples it may copy, merged from the platforms in order.
 		/// </summary>
 		public class TestPlatformBuild
 		{
 			public List<string> IncludeLines = new List<string>();
 			public List<string> InitializationLines = new List<string>();
+			public List<TestFrameworkSample> Samples = new List<TestFrameworkSample>();
 
 			public void MergeWith(TestPlatform platform)
 			{
@@ -100,6 +101,8 @@ namespace VisualGDB.TestEngine
 					IncludeLines.AddRange(platform.IncludeLines);
 				if (platform.InitializationLines != null)
 					InitializationLines.AddRange(platform.InitializationLines);
+				if (platform.Samples != null)
+					Samples.AddRange(platform.Samples);
 			}
 		}
 	}
