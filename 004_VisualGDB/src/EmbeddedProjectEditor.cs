@@ -618,7 +618,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 		// Cancelling the customize window throws before EFP.xml is saved, so the package file is
 		// left unchanged.
 		UpdateFrameworkPackage(fw.Directory, ((FrameworkKinds.FrameworkData)fw).FrameworkKey, d => { if (!CustomizeStandaloneFrameworkWindow.Run(d, fw.Directory)) throw new OperationCanceledException(); });
-		project.ResetProjectState(false);
+		project.CompleteLoad(false);
 	}
 
 	public void ConfigureFrameworkProperties(ProjectModel2.ProjectTarget target, FrameworkKinds.FrameworkData framework)
