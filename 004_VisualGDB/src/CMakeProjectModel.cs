@@ -186,6 +186,24 @@ internal abstract partial class CMakeProjectModel : IProjectContext, IResolverCo
 	}
 
 	/// <summary>
+	/// The counterpart of RefreshNode for a folder node that the tree no longer shows: what was
+	/// read of it is let go (with recursive, of its subfolders too, first), and the nodes that
+	/// show it are told.
+	/// </summary>
+	public void DetachNode<_ProjectType, _IconIndexType, _TargetType>(SourceNodeBase<_ProjectType, _IconIndexType, _TargetType>.ContainerNode container, bool recursive)
+		where _ProjectType : CMakeProjectModel
+		where _IconIndexType : Enum
+		where _TargetType : BuildTarget
+	{
+		if (container?.Children == null)
+			return;
+		if (recursive)
+			foreach (var child in container.Children.OfType<SourceNodeBase<_ProjectType, _IconIndexType, _TargetType>.ContainerNode>())
+				DetachNode(child, true);
+		container.SetChildren(null, null);
+	}
+
+	/// <summary>
 	/// Writes the project's settings to the file (with updateSavedFileName, later saves go there
 	/// too); a project that keeps state of its own in the settings stores it first.
 	/// </summary>

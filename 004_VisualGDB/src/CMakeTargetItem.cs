@@ -926,7 +926,7 @@ internal class CMakeTargetItem : FileItemBase, EditableNode, DragItem, ITargetHo
                     case CommandId.AddResourceDirectory:
                         Project.EditManager.AddResourceDirectory(_Item.Target);
                         break;
-                    case CommandId.k:
+                    case CommandId.DebugTargetProperties:
                         Project.EditManager.OnTargetSelected(_Item.Target);
                         break;
                     case CommandId.StepIntoTargetDefinition:

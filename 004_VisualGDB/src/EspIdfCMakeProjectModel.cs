@@ -37,7 +37,7 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 	{
 		_settings = IDFSettings;
 		SourceFileSettings = new PartitionNodeFactory();
-		b4 = true;
+		ForceBuildBeforeDebug = true;
 	}
 
 	protected override CMakeEditManager CreateTargetTracker() => new EspIdfProject3(this);

@@ -249,6 +249,16 @@ namespace VisualGDB.Backend.Subsystems.Build.CMake
 			_PathRewriter = rewriter;
 		}
 
+		/// <summary>
+		/// Removes the flags that apply to all build types (CMAKE_C_FLAGS, CMAKE_CXX_FLAGS), so that
+		/// only the per-configuration and per-target flags stay.
+		/// </summary>
+		public void DisableDefaultFlags()
+		{
+			ReplaceCommand("set", "CMAKE_C_FLAGS", null);
+			ReplaceCommand("set", "CMAKE_CXX_FLAGS", null);
+		}
+
 		public void Save(bool force)
 		{
 			if (_PathRewriter != null)
