@@ -254,7 +254,7 @@ internal class ComponentGroupItem : FolderItemBase<ComponentInfo>
 	{
 		// Labels come first, then visible targets. Null labels give no label nodes.
 		return info.Labels.EnsureNotNull()
-			.Select<string, IIdentifiable>(label => new LabelNode(label))
+			.Select<string, IIdentifiable>(label => new PendingPackage { Name = label, UniqueID = label })
 			.Concat(info.Targets.Where(IsVisible).Cast<IIdentifiable>());
 	}
 

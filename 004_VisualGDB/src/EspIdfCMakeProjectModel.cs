@@ -308,8 +308,8 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 			{
 				// The prerequisite check runs only in unit test mode. It may set
 				// SuppressTestPrerequisiteChecks so it is not repeated.
-				if (IsUnitTestMode && ProjectInfo != null && c_4.c && !_settings.SuppressTestPrerequisiteChecks)
-					IdfNames.b(this, out _settings.SuppressTestPrerequisiteChecks);
+				if (IsUnitTestMode && ProjectInfo != null && Options.AllowCheckingRequiredIDFPackages && !_settings.SuppressTestPrerequisiteChecks)
+					EspIdfTestPrerequisites.Check(this, out _settings.SuppressTestPrerequisiteChecks);
 			}
 			catch (Exception ex)
 			{
