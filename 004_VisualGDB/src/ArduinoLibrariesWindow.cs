@@ -35,18 +35,9 @@ internal class ArduinoLibrariesWindow : Window
         view.Columns.Add(new GridViewColumn { Header = "Location", Width = 420, DisplayMemberBinding = new System.Windows.Data.Binding("Library.Folder") });
         var list = new ListView { View = view, ItemsSource = Controller.Libraries };
 
-        var ok = new Button { Content = "OK", IsDefault = true, MinWidth = 75, Margin = new Thickness(0, 0, 5, 0) };
+        var ok = new Button { Content = "OK", IsDefault = true, MinWidth = 75 };
         ok.Click += (s, e) => DialogResult = true;
-        var cancel = new Button { Content = "Cancel", IsCancel = true, MinWidth = 75 };
-        var buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 5, 0, 0) };
-        buttons.Children.Add(ok);
-        buttons.Children.Add(cancel);
-
-        var panel = new DockPanel { Margin = new Thickness(10) };
-        DockPanel.SetDock(buttons, Dock.Bottom);
-        panel.Children.Add(buttons);
-        panel.Children.Add(list);
-        Content = panel;
+        Content = ListDialogLayout.Build(list, ok);
     }
 
     /// <summary>

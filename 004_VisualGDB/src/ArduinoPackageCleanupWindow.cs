@@ -40,18 +40,9 @@ internal class ArduinoPackageCleanupWindow : Window
 		view.Columns.Add(new GridViewColumn { Header = "Newer version", Width = 220, DisplayMemberBinding = new System.Windows.Data.Binding(nameof(PackageRow.SupersededHint)) });
 		var list = new ListView { View = view, ItemsSource = _Rows };
 
-		var delete = new Button { Content = "Delete selected", IsDefault = true, MinWidth = 100, Margin = new Thickness(0, 0, 5, 0) };
+		var delete = new Button { Content = "Delete selected", IsDefault = true, MinWidth = 100 };
 		delete.Click += (s, e) => DeleteSelected();
-		var cancel = new Button { Content = "Cancel", IsCancel = true, MinWidth = 75 };
-		var buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 5, 0, 0) };
-		buttons.Children.Add(delete);
-		buttons.Children.Add(cancel);
-
-		var panel = new DockPanel { Margin = new Thickness(10) };
-		DockPanel.SetDock(buttons, Dock.Bottom);
-		panel.Children.Add(buttons);
-		panel.Children.Add(list);
-		Content = panel;
+		Content = ListDialogLayout.Build(list, delete);
 	}
 
 	/// <summary>

@@ -36,18 +36,9 @@ internal class ArduinoPlatformsWindow : Window
         view.Columns.Add(new GridViewColumn { Header = "ID", Width = 260, DisplayMemberBinding = new System.Windows.Data.Binding(nameof(ControllerImpl.BoardWrapper.FQN)) });
         var list = new ListView { View = view, ItemsSource = Controller.Boards };
 
-        var ok = new Button { Content = "OK", IsDefault = true, MinWidth = 75, Margin = new Thickness(0, 0, 5, 0) };
+        var ok = new Button { Content = "OK", IsDefault = true, MinWidth = 75 };
         ok.Click += (s, e) => DialogResult = true;
-        var cancel = new Button { Content = "Cancel", IsCancel = true, MinWidth = 75 };
-        var buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 5, 0, 0) };
-        buttons.Children.Add(ok);
-        buttons.Children.Add(cancel);
-
-        var panel = new DockPanel { Margin = new Thickness(10) };
-        DockPanel.SetDock(buttons, Dock.Bottom);
-        panel.Children.Add(buttons);
-        panel.Children.Add(list);
-        Content = panel;
+        Content = ListDialogLayout.Build(list, ok);
     }
 
     public class ControllerImpl
