@@ -2,6 +2,8 @@ using System.IO;
 using VisualGDB.Common_GUI;
 using Xunit;
 
+// The preferences file lies in the process-wide data folder that other tests move.
+[Collection("AppHost")]
 public class GuiPreferencesTests
 {
     [Fact]
