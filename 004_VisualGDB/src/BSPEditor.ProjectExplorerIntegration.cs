@@ -115,7 +115,7 @@ internal class BspProjectNode : FileItemBase, ITargetHolder<ProjectModel2.Projec
                             var buildContext = project.CreateBuildContext(translator);
                             using (var logSink = project.CreateLogSink())
                             {
-                                var task = translator.Provider.GetUpdateTasks(AppHost.MainWindow, buildContext, UpdateMode.Interactive, logSink).FirstOrDefault();
+                                var task = translator.Provider.GetUpdateTasks(AppHost.MainWindow, buildContext, BspUpdateMode.Interactive, logSink).FirstOrDefault();
                                 task?.Action?.Invoke();
                             }
                         }

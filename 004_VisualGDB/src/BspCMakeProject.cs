@@ -470,7 +470,7 @@ internal class BspCMakeProject : CMakeProject
         if (a == null)
             a = CodeModelTargets.FirstOrDefault(o => o.State is FrameworkKinds.LibraryData);
         FrameworkKinds.LibraryData ex = a.State as FrameworkKinds.LibraryData ?? throw new Exception("Failed to load the externally configurable project information");
-		(AppHost.ActionRunner.r_2.f(ex.ConfiguratorID) ?? throw new Exception("Failed to locate the external configurator")).d(ex, flag);
+		(AppHost.ActionRunner.ExternalConfigurators.Find(ex.ConfiguratorID) ?? throw new Exception("Failed to locate the external configurator")).Reconfigure(ex, flag);
 		CompleteLoad(false);
 		Dialogs2.ShowMessage("The project structure has been updated successfully.");
 	}

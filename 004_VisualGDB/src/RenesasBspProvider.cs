@@ -111,4 +111,30 @@ public class RenesasBspProvider : BspEngine
 	{
 		return Enumerable.Empty<KeyValuePair<string, string>>();
 	}
+
+	/// <summary>
+	/// Interactively, the .scfg file is opened in the program it belongs to (the Smart
+	/// Configurator) and the task waits until the user closes it; a project without its .scfg file
+	/// has nothing to update.
+	/// </summary>
+	public override IEnumerable<BspUpdateTask> GetUpdateTasks(System.Windows.Window owner, BspUpdateContext context, BspUpdateMode mode, BuildEnvironment2 log)
+	{
+		string file = context.VendorProject.FilePath;
+		if (mode != BspUpdateMode.Interactive || file == null || !File.Exists(file))
+			yield break;
+
+		yield return new BspUpdateTask
+		{
+			Action = () =>
+			{
+				log.WriteLine("Opening " + file + " in the Smart Configurator...", false);
+				using (var process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(file) { UseShellExecute = true }))
+				{
+					if (process != null)
+						AppHost.RunWithProgress(process.WaitForExit, "Smart Configurator", "Waiting for the Smart Configurator to close...", false, null);
+				}
+				log.WriteLine("The Smart Configurator has closed.", false);
+			}
+		};
+	}
 }

@@ -372,6 +372,8 @@ internal class ServiceHost : ProjectWizardComponent, IDisposable
 	/// </summary>
 	public IVendorToolsProvider VendorTools { get; } = new VendorToolsProvider();
 
+	public ExternalConfiguratorRegistry ExternalConfigurators { get; } = new ExternalConfiguratorRegistry();
+
 	SettingsStores _stores;
 
 	public SettingsStores Stores => _stores ?? (_stores = new SettingsStores(_sshManager.SshSettingsStore));

@@ -9,5 +9,12 @@ namespace BSPEngine
 		string UniqueID { get; }
 
 		ProjectReconfigurationTool[] ReconfigurationTools { get; }
+
+		/// <summary>
+		/// The outside program that makes, regenerates or edits (context.Reason) the configuration
+		/// project context.ProjectFile, given the locations of the ReconfigurationTools by ID; null
+		/// when nothing needs to run.
+		/// </summary>
+		ReconfigurationToolInvocation? GetReconfigurationToolInvocation(ProjectReconfigurationContext context, System.Collections.Generic.Dictionary<string, string> toolLocations);
 	}
 }

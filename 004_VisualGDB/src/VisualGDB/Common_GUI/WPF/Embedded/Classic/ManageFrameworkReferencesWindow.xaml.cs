@@ -15,7 +15,7 @@ namespace VisualGDB.Common_GUI.WPF.Embedded.Classic
             // controller when they are first evaluated.
             Controller = new ControllerImpl();
             InitializeComponent();
-            CommonGUIPreferences.ManageWindowLocation(this, WindowLocationKeys.e, WindowLocationSettings.a);
+            CommonGUIPreferences.ManageWindowLocation(this, WindowLocationManager.WindowSizeLimits.DefaultSizeLimits, VisualGDB.Common_GUI.Tools.BasicWindowSettings.None);
         }
 
         public ControllerImpl Controller { get; }

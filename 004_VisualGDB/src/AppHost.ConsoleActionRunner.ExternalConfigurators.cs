@@ -1,0 +1,10 @@
+public static partial class AppHost
+{
+	public partial class ConsoleActionRunner
+	{
+		/// <summary>
+		/// The same importer plug-ins as in the GUI hosts.
+		/// </summary>
+		public ExternalConfiguratorRegistry ExternalConfigurators { get; } = new ExternalConfiguratorRegistry();
+	}
+}

@@ -1,0 +1,4 @@
+public partial class GuiServiceHost
+{
+    public ExternalConfiguratorRegistry ExternalConfigurators { get; } = new ExternalConfiguratorRegistry();
+}
