@@ -24,7 +24,7 @@ internal class PicoSDKProjectSubsystem : CMakeProject
         : base(host, VisualGDBProjectSettings)
     {
         RPiSettings = rpi;
-        UsePIO = true;
+        ForceBuildBeforeDebug = true;
         SourceFileSettings = new NodeRendererFactory();
     }
 
