@@ -26,7 +26,7 @@ internal class ImportedProjectSynchronizer : IResolver2
 		if (!AppHost.ActionRunner.Settings.Common.ProjectLoadChecks.CheckImportedProjects)
 			return CheckOutcome.Skipped;
 
-		var bsp = context.NativeProjectAccessor?.TryGetSubsystem<BspContext>();
+		var bsp = context.Project?.GetSubsystem<BspContext>(false);
 		if (bsp == null)
 			return CheckOutcome.Done;
 
@@ -117,7 +117,7 @@ internal class ImportedProjectSynchronizer : IResolver2
 			// If the old profile had no configuration, the old settings are null and the merge
 			// treats the previous values as empty.
 			var oldBase = oldProject.Configurations.FirstOrDefault();
-			foreach (var cfg in embedded.AllConfigurations)
+			foreach (var cfg in embedded.Configurations)
 			{
 				SyncCommonSettings(globalMacros, projectDirectory, embedded, cfg, oldBase?.Settings, newProject.Configurations[0].Settings);
 			}
@@ -240,12 +240,12 @@ internal class ImportedProjectSynchronizer : IResolver2
 
 			OverrideArray(ref st.IncludeDirectories, oldTool.IncludeDirectories, newTool.IncludeDirectories);
 			OverrideArray(ref st.PreprocessorMacros, oldTool.PreprocessorMacros, newTool.PreprocessorMacros);
-			OverrideArray(ref st.AdditionalLibraryDirectories, oldTool.AdditionalLibraryDirectories, newTool.AdditionalLibraryDirectories);
-			OverrideArray(ref st.AdditionalLibraries, oldTool.AdditionalLibraries, newTool.AdditionalLibraries);
+			OverrideArray(ref st.LibraryDirectories, oldTool.LibraryDirectories, newTool.LibraryDirectories);
+			OverrideArray(ref st.LibraryNames, oldTool.LibraryNames, newTool.LibraryNames);
 			OverrideArray(ref st.AdditionalLinkerInputs, oldTool.AdditionalLinkerInputs, newTool.AdditionalLinkerInputs);
-			OverrideArray(ref st.AdditionalLibraries, oldTool.AdditionalLibraries, newTool.AdditionalLibraries);
-			OverrideString(ref st.AdditionalCompilerFlags, oldTool.AdditionalCompilerFlags, newTool.AdditionalCompilerFlags);
-			OverrideString(ref st.AdditionalLinkerFlags, oldTool.AdditionalLinkerFlags, newTool.AdditionalLinkerFlags);
+			OverrideArray(ref st.LibraryNames, oldTool.LibraryNames, newTool.LibraryNames);
+			OverrideString(ref st.ExtraCFLAGS, oldTool.ExtraCFLAGS, newTool.ExtraCFLAGS);
+			OverrideString(ref st.ExtraLDFLAGS, oldTool.ExtraLDFLAGS, newTool.ExtraLDFLAGS);
 
 			// The link options are changed only when the import itself changed them, so a choice
 			// the user made by hand survives.
@@ -310,12 +310,12 @@ internal class ImportedProjectSynchronizer : IResolver2
 			if (res == PromptChoice.Skip)
 				return;
 
-			var project = ctx.Project;
+			var project = ctx.Source;
 			if (project == null)
 				return;
 
-			var native = ctx.NativeProjectAccessor;
-			var bsp = native?.TryGetSubsystem<BspContext>();
+			var native = ctx.Project;
+			var bsp = native?.GetSubsystem<BspContext>(false);
 			if (bsp == null)
 				return;
 
@@ -326,14 +326,14 @@ internal class ImportedProjectSynchronizer : IResolver2
 				return;
 			}
 
-			var projectDir = Path.GetDirectoryName(project.ProjectFile);
+			var projectDir = Path.GetDirectoryName(project.ProjectFilePath);
 			var embedded = bsp.Profile;
-			Diagnostics2.Log.Info("Updating " + project.ProjectFile + "...");
+			Diagnostics2.Log.Info("Updating " + project.ProjectFilePath + "...");
 
 			// The new import is read before anything is changed, so a failing importer throws
 			// before the project is touched.
 			var replacement = ReimportProject(projectDir, embedded.ImportedProject);
-			Diagnostics2.Log.Info("Applying changes to " + project.ProjectFile + "...");
+			Diagnostics2.Log.Info("Applying changes to " + project.ProjectFilePath + "...");
 
 			using (var upd = new ProjectConfiguration(((ProjectContext4)native).ProjectSettings, null, ((ProjectContext4)native).IdeInfo as IDELevelProjectInfoForPropertyEditing, false, null, ContextFlags.Default, null))
 			{
@@ -352,7 +352,7 @@ internal class ImportedProjectSynchronizer : IResolver2
 
 		protected BSPEngine.ImportedExternalProject ReimportProject(string projectDir, VisualGDB.Backend.Subsystems.Project.ImportedProjectProfile info)
 		{
-			var importers = AppHost.FrameworkCatalog.AllProjectImporters();
+			var importers = AppHost.FrameworkCatalog.LoadExternalImporters();
 			var imp = importers.FirstOrDefault(i => i.UniqueID == info.ImporterID);
 			if (imp == null)
 				throw new Exception("Failed to find a project importer plugin: " + info.ImporterID);
@@ -409,9 +409,9 @@ internal class ImportedProjectSynchronizer : IResolver2
 
 			string projectDir = Path.GetDirectoryName(_Descriptor.FullPath);
 			var replacement = ReimportProject(projectDir, _Descriptor.Profile);
-			var cmake = ctx.Project?.GetImplementation() as BspCMakeProject ?? throw new Exception("Failed to get an embedded CMake project");
+			var cmake = ctx.Source?.GetImplementation() as BspCMakeProject ?? throw new Exception("Failed to get an embedded CMake project");
 
-			var native = ctx.NativeProjectAccessor;
+			var native = ctx.Project;
 			using (var upd = new ProjectConfiguration(((ProjectContext4)native).ProjectSettings, null, ((ProjectContext4)native).IdeInfo as IDELevelProjectInfoForPropertyEditing, false, null, ContextFlags.Default, null))
 			{
 				var synchronizer = new CMakeImportSynchronizer((upd.BuildSubsystem as LicenseDataBlock).GlobalExecutableMacros,
@@ -468,9 +468,9 @@ internal class ImportedProjectSynchronizer : IResolver2
 			int level = 1;
 			foreach (CMakeStatement cmd in originalSection.Statements)
 			{
-				if (cmd.CommandName == "register_imported_project")
+				if (cmd.Name == "register_imported_project")
 				{
-					var args = cmd.Arguments.Select(a => a.TokenText).WhereNotNull().ToList();
+					var args = cmd.Arguments.Select(a => a.Text).WhereNotNull().ToList();
 					var name = args.IndexOf(a => a.ToUpper() == "NAME") ?? -1;
 					if (name != -1 && StringComparer.InvariantCultureIgnoreCase.Compare(args.TryGet(name + 1), _InclusionPath) == 0)
 					{
@@ -478,7 +478,7 @@ internal class ImportedProjectSynchronizer : IResolver2
 						if (int.TryParse(args.TryGet(lvl + 1), out var v))
 						{
 							level = v + 1;
-							Diagnostics2.Log.Info($"Found a {cmd.CommandName} statement with level {v}");
+							Diagnostics2.Log.Info($"Found a {cmd.Name} statement with level {v}");
 						}
 					}
 				}
@@ -510,7 +510,7 @@ internal class ImportedProjectSynchronizer : IResolver2
 				cur = cur.Except(_Removed).Concat(_Added).Distinct().ToArray();
 				PropertyExtensions.SetList(sources, cur);
 			}
-			_Cmake.Save();
+			_Cmake.SaveSettings();
 		}
 
 		private void Sync(BSPEngine.VirtualDirectorySnapshot original, BSPEngine.ImportedExternalProject.VirtualDirectory replacement, VirtualSourceFolder folder, PathConverter conv)

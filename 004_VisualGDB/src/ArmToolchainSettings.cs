@@ -18,4 +18,9 @@ public class ArmToolchainSettings : VisualGDB.Backend.Subsystems.Project.Embedde
 	/// profile's extra memories are saved.
 	/// </summary>
 	public string MemoryListFile;
+	/// <summary>
+	/// The startup target (the executable) whose CMake file registers the projects imported from
+	/// other tools (the imported-project check reads them from that file).
+	/// </summary>
+	public CMakeTargetReference Stub;
 }

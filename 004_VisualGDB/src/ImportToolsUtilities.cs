@@ -32,6 +32,7 @@ internal static class ImportToolsUtilities
 		{
 			BSPReference = bspReference,
 			TestFWReference = testFWReference,
+			Stub = startupTargetReference,
 			ResolvedParameters = resolved,
 		};
 

@@ -54,6 +54,13 @@ internal class LicenseDataBlock : ITemplateProvider, EmbeddedFrameworkTool
 	public Dictionary<string, string> MCUConfiguration => Mcu?.Configuration;
 
 	/// <summary>
+	/// The $$...$$ variables of the configured device (its BSP's system variables, the package
+	/// folders and the device's property values), which the settings of a project imported from
+	/// another tool are expanded with.
+	/// </summary>
+	public Dictionary<string, string> GlobalExecutableMacros => Mcu?.BuildSystemDictionary(AppHost.FrameworkCatalog.Directories) ?? new Dictionary<string, string>();
+
+	/// <summary>
 	/// The frameworks as the pages left them, else as the profile references them.
 	/// </summary>
 	public ConfiguredFrameworkSet FrameworkSettings => _PendingChanges?.Configuration ?? new ConfiguredFrameworkSet { IDs = _Profile.ReferencedFrameworks, Config = _Profile.FrameworkProperties };
