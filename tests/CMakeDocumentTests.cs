@@ -162,4 +162,29 @@ public class CMakeDocumentTests
 			File.Delete(file);
 		}
 	}
+
+	[Fact]
+	public void MultiLineStatementsPutEachKeywordOnALineOfItsOwn()
+	{
+		string file = Path.GetTempFileName();
+		try
+		{
+			File.WriteAllText(file, "add_executable(app main.c)\n");
+			var document = new CMakeDocument(new FileDocumentServices(), new FileLocation(file));
+			CMakeStatement statement = document.InsertStatement2(InsertPosition.After, null,
+				new BuildRequest("add_embedded_resource", "NAME", "logo", "SOURCE", "img/logo 1.png", "TARGETS", "app") { MultiLine = true }, out int line);
+
+			Assert.Equal(1, line);
+			Assert.Equal("add_executable(app main.c)\nadd_embedded_resource(NAME logo\n\tSOURCE \"img/logo 1.png\"\n\tTARGETS app)\n", File.ReadAllText(file).Replace("\r\n", "\n"));
+			Assert.Equal(new[] { "NAME", "logo", "SOURCE", "img/logo 1.png", "TARGETS", "app" }, statement.Arguments.Select(x => x.Text));
+
+			// A statement of one keyword and its value stays on one line.
+			document.InsertStatement2(InsertPosition.After, null, new BuildRequest("include", "x.cmake") { MultiLine = true }, out line);
+			Assert.EndsWith("\tTARGETS app)\ninclude(x.cmake)\n", File.ReadAllText(file).Replace("\r\n", "\n"));
+		}
+		finally
+		{
+			File.Delete(file);
+		}
+	}
 }

@@ -10,6 +10,12 @@ internal class BuildFlagDefinition
 		public string[] Inputs;
 		public string[] Directories;
 		public string[] Libraries;
+
+		/// <summary>
+		/// The flags belong to the BSP behind a framework target rather than to the target itself
+		/// (EmbeddedProjectEditor.ApplyLinkerSettings writes them to the BSP target).
+		/// </summary>
+		public bool ApplyToBspTarget;
 	}
 
 	public readonly LinkerFlags Linker = new LinkerFlags();

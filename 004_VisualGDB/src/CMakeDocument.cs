@@ -43,11 +43,23 @@ public class CMakeDocument : StatementContainer<CMakeStatement, BuildRequest>, I
 
 	protected override CMakeStatement CreateStatement(ParseContext2 context, BuildRequest request, int line, out int insertionOffset)
 	{
-		string text = request.Name + "(" + string.Join(" ", request.Arguments.EnsureNotNull().Select(x => new CMakeArgument.CMakeArgumentValue(x, true).RawText)) + ")";
-		var command = CMakeArgument.ParseCommands(new[] { text }, line)[0];
-		CommandOptions editor = context.InsertLines(line, new[] { text });
+		string[] arguments = request.Arguments.EnsureNotNull().Select(x => new CMakeArgument.CMakeArgumentValue(x, true).RawText).ToArray();
+		string[] lines;
+		if (request.MultiLine && arguments.Length > 2)
+		{
+			// NAME x, then "\tKEYWORD value" a line: the arguments go in pairs.
+			var pairs = Enumerable.Range(0, (arguments.Length + 1) / 2).Select(i => string.Join(" ", arguments.Skip(i * 2).Take(2))).ToArray();
+			lines = pairs.Select((p, i) => i == 0 ? request.Name + "(" + p : "\t" + p).ToArray();
+			lines[lines.Length - 1] += ")";
+		}
+		else
+			lines = new[] { request.Name + "(" + string.Join(" ", arguments) + ")" };
+
+		var command = CMakeArgument.ParseCommands(lines, line)[0];
+		CommandOptions editor = context.InsertLines(line, lines);
 		insertionOffset = line;
-		return new CMakeStatement(this, command, SourceRange.Make(line, 0, line, text.Length), null, editor);
+		int lastLine = line + lines.Length - 1;
+		return new CMakeStatement(this, command, SourceRange.Make(line, 0, lastLine, lines[lines.Length - 1].Length), null, editor);
 	}
 
 	/// <summary>

@@ -80,7 +80,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 			throw new Exception($"No BSP target matches {settings.BSPReference.Location.RawFilePath}:{settings.BSPReference.Location.LineNumber}");
 
 		var bspProperties = CreateSession(bspTarget, null);
-		ImportToolsUtilities.u1(bspProperties, profile, project.ActiveSourceDocument.d().d, GetProjectFile);
+		ImportToolsUtilities.u1(bspProperties, profile, project.ProjectLocation.Path, GetProjectFile);
 
 		var startupTarget = project.GetStartupTarget(false);
 
@@ -189,7 +189,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 	{
 		// Handles the path produced by the custom factory when its b flag is set, and falls back
 		// to the base handler otherwise.
-		var result = ImportToolsUtilities.j1.a.o3_2_2_2_2_2_2(path);
+		var result = ImportToolsUtilities.CheckBuildFrameworkFile(path);
 		if (result.b)
 			return result;
 		return base.CreateFileHandle(path);
@@ -199,9 +199,9 @@ class EmbeddedProjectEditor : CMakeEditManager
 	public override void ApplyLinkerSettings(ProjectModel2.ProjectTarget target, BuildFlagDefinition flag)
 	{
 
-		// Linker flags flagged by a?.b are redirected to the BSP target behind the framework. This
+		// Linker flags flagged ApplyToBspTarget are redirected to the BSP target behind the framework. This
 		// throws if the target is not a BspFramework.
-		if (flag.a?.b ?? false)
+		if (flag.Linker?.ApplyToBspTarget ?? false)
 			target = ((target.State as FrameworkKinds.BspFramework)?.BspTarget) ?? throw new Exception($"Could not find a BSP target for {target.RawModel?.name}");
 
 		base.ApplyLinkerSettings(target, flag);
@@ -308,7 +308,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 				bsps.Add(r);
 				r.Icon = ProjectReferenceIcon.BSP;
 				r.UsesSpecialSyntax = r.IsEditable = true;
-				r.PathHint = $" ({e.o})";
+				r.PathHint = $" ({e.DeviceName})";
 			}
 			else if(data is FrameworkKinds.FrameworkData f)
 			{
@@ -867,7 +867,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 			{
 				var src = rf.Replace("$$SYS:TESTFW_BASE$$", AppHost.TestFrameworksDirectory);
 				if (File.Exists(src))
-					srcs.Add(new FileTemplate { FileName = Path.GetFileName(src).Replace("$$PROJECTNAME$$", u1), Contents = File.ReadAllText(src) });
+					srcs.Add(new FileTemplate { FileName = Path.GetFileName(src).Replace("$$PROJECTNAME$$", targetName), Contents = File.ReadAllText(src) });
 			}
 		}
 
@@ -906,7 +906,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 				"NAME", nm,
 				"SOURCE", file.e.Replace('\\', '/'),
 				"TARGETS", GetTargetName(target))
-			{ d = true };
+			{ MultiLine = true };
 			doc.InsertStatement2(InsertPosition.After, null, cmd, out var lineNo);
 			// The project is reloaded after each resource is inserted, so that every file is added
 			// to the already updated document.
@@ -927,7 +927,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 		var cmd = new BuildRequest("embed_target_output", "FROM_TARGET", res.SourceTarget ?? throw new Exception("Missing source target"),
 			"IN_TARGETS", GetTargetName(target),
 			"SECTION", res.SectionName)
-		{ d = true };
+		{ MultiLine = true };
 		doc.InsertStatement2(InsertPosition.After, null, cmd, out var lineNo);
 		project.ReloadConfigurations();
 	}

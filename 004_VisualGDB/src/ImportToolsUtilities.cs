@@ -97,4 +97,50 @@ internal static class ImportToolsUtilities
 	{
 		return dict?.Entries?.Select(kv => kv.ToString()).ToArray() ?? new string[0];
 	}
+
+	/// <summary>
+	/// Writes the BSP part of a profile into the properties of its BSP target
+	/// (EmbeddedProjectEditor.CommitEmbeddedProfile), in one update: the BSP and its version, the
+	/// device with its configuration, and the referenced frameworks with theirs (KEY=VALUE items,
+	/// as ConfigureFrameworkProperties reads them back). A BSP that stands in a folder of the
+	/// project goes to bsp.explicit_path, relative to the project directory with forward slashes,
+	/// as CopyTargetUnderSourceControl writes it.
+	/// </summary>
+	public static void u1(PropertySet bspProperties, EmbeddedProfile profile, string projectDirectory, Func<string, CMakeDocument> getProjectFile)
+	{
+		using (bspProperties.BeginUpdate())
+		{
+			PropertyExtensions.SetString(bspProperties.FindProperty("bsp.id", true), profile.BspID);
+			PropertyExtensions.SetString(bspProperties.FindProperty("bsp.version", true), profile.BspVersion);
+			PropertyExtensions.SetString(bspProperties.FindProperty("bsp.mcu", true), profile.McuID);
+			PropertyExtensions.SetList(bspProperties.FindProperty("bsp.configuration", true), q1(profile.MCUProperties));
+			PropertyExtensions.SetList(bspProperties.FindProperty("bsp.frameworks", true), profile.ReferencedFrameworks ?? new string[0]);
+			PropertyExtensions.SetList(bspProperties.FindProperty("bsp.frameworks.configuration", true), q1(profile.FrameworkProperties));
+
+			if (!string.IsNullOrEmpty(profile.RelativeBSPPath))
+			{
+				string dir = Path.GetFullPath(Path.Combine(projectDirectory, profile.RelativeBSPPath));
+				PropertyExtensions.SetString(bspProperties.FindProperty("bsp.explicit_path", true), NativePath.GetRelativePath2(projectDirectory, dir, false).Replace('\\', '/'));
+			}
+		}
+	}
+
+	/// <summary>
+	/// The build framework's own CMake files are not edited (EmbeddedProjectEditor.CreateFileHandle):
+	/// those of the program (its CMake folder, with the target definitions) and those of the
+	/// installed BSPs, embedded framework packages and test frameworks.
+	/// </summary>
+	public static BuildStatement CheckBuildFrameworkFile(string path)
+	{
+		var directories = new[]
+		{
+			Path.Combine(AppHost.InstallDirectory, "CMake"),
+			AppHost.FrameworkCatalog.SdkBaseDirectory,
+			AppHost.FrameworkCatalog.Directories.EFPBase,
+			AppHost.TestFrameworksDirectory,
+		};
+
+		string fullPath = NativePath.GetFullPathOrNull(path);
+		return new BuildStatement { b = fullPath != null && directories.Any(d => d != null && new BrowseSettings(fullPath).IsWithin(new BrowseSettings(d))) };
+	}
 }

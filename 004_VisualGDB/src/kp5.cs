@@ -134,7 +134,7 @@ internal class EmbeddedResourceItem : FileItemBase, ITargetHolder<ProjectModel2.
 
    if (OwnerNode != null)
    {
-    ShortName = OwnerNode.Descriptor.name;
+    ShortName = OwnerNode.RawModel.name;
     IconIndex = CMakeImageIndex.File_Application;
    }
    else

@@ -138,16 +138,16 @@ internal partial class EmbeddedTargetItem : CMakeTargetItem
      // Both BSP flag commands return without reaching the base handler. The build include and
      // exclude commands fall through so the base can also handle them.
      case CommandId.UnmarkBspTarget:
-      BspProject.ProjectView.UpdateBspTargets(SelectedItems, true, null);
+      BspProject.ProjectView.SetExcludedPlatform(Target, true, null);
       return;
      case CommandId.MarkBspTarget:
-      BspProject.ProjectView.UpdateBspTargets(SelectedItems, false, null);
+      BspProject.ProjectView.SetExcludedPlatform(Target, false, null);
       return;
      case CommandId.ExcludeFromBuild:
-      BspProject.ProjectView.ExcludeTargets(SelectedItems);
+      BspProject.ProjectView.CopyLinkerScriptLocally(Target);
       break;
      case CommandId.IncludeInBuild:
-      BspProject.ProjectView.IncludeTargets(SelectedItems);
+      BspProject.ProjectView.AddLinkerScript(Target);
       break;
     }
    }
@@ -303,7 +303,7 @@ internal class FrameworkTargetItem : EmbeddedTargetItem
  /// </summary>
  public override void Delete(bool enable)
  {
-  ProjectServices.ProjectView.DetachFramework(Target, framework);
+  ProjectServices.ProjectView.RemoveFramework(Target, framework);
  }
 
  protected class FrameworkCommandHandler : EmbeddedTargetItem.CommandHandler
@@ -345,10 +345,10 @@ internal class FrameworkTargetItem : EmbeddedTargetItem
       return !(frameworkItem.framework is FrameworkKinds.BspData);
      case CommandId.RegenerateProject:
       return frameworkItem.framework is FrameworkKinds.LibraryData;
-     case CommandId.MoveDown:
-      return Project.Services.CanMoveItems(SelectedItems, false, null);
-     case CommandId.MoveUp:
-      return Project.Services.CanMoveItems(SelectedItems, true, null);
+     case CommandId.DisableCodeCoverage:
+      return Project.EditManager.IsSourceIgnored(Target, false, null);
+     case CommandId.EnableCodeCoverage:
+      return Project.EditManager.IsSourceIgnored(Target, true, null);
      case CommandId.ConfigureTestFramework:
       return frameworkItem.framework is FrameworkKinds.TestFrameworkData;
     }
@@ -434,7 +434,7 @@ internal class PackageTargetItem : EmbeddedTargetItem
    return false;
 
   string name = framework.Definition?.UserFriendlyName ?? framework.Directory ?? ShortName;
-  string targetName = (obj as ProjectModel2.ProjectTarget)?.Descriptor?.name;
+  string targetName = (obj as ProjectModel2.ProjectTarget)?.RawModel?.name;
 
   ShortName = targetName + " (" + name + ")";
   return true;
