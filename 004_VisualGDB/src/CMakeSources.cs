@@ -16,6 +16,11 @@ internal class ReferenceItem : FileItemBase, EditableNode
 {
     private ProjectModel2.ReferenceEntry _DirectReference;
 
+    /// <summary>
+    /// The linked-library entry the node shows (the newest one UpdateFilter took).
+    /// </summary>
+    protected ProjectModel2.ReferenceEntry Reference => _DirectReference;
+
     public ReferenceItem(CMakeProject hostingProject, ProjectModel2.ReferenceEntry reference) : base(hostingProject, false)
     {
         Style = DefaultFolderKind.Reference;

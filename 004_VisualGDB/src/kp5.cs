@@ -25,17 +25,17 @@ internal class FrameworkReferenceItem : ReferenceItem
    // A stand-alone BSP takes precedence over the device name. With neither, the base ShortName
    // stays.
    if (bsp.IsStandalone)
-    ShortName = Reference.Name + " (Stand-alone)";
+    ShortName = Reference.TargetName + " (Stand-alone)";
    else if (!string.IsNullOrEmpty(bsp.DeviceName))
-    ShortName = Reference.Name + " (" + bsp.DeviceName + ")";
+    ShortName = Reference.TargetName + " (" + bsp.DeviceName + ")";
    isFrameworkReference = true;
-   Path2 = new BrowseSettings("ref://bsp/" + Reference.Name);
+   Path2 = new BrowseSettings("ref://bsp/" + Reference.TargetName);
   }
   else if (source is FrameworkKinds.TestFrameworkData test)
   {
    IconIndex = CMakeImageIndex.UnitTest;
-   ShortName = test.Framework?.Name ?? Reference.Name;
-   Path2 = new BrowseSettings("ref://testfw/" + Reference.Name);
+   ShortName = test.Framework?.Name ?? Reference.TargetName;
+   Path2 = new BrowseSettings("ref://testfw/" + Reference.TargetName);
    isFrameworkReference = true;
   }
 
@@ -141,12 +141,12 @@ internal class EmbeddedResourceItem : FileItemBase, ITargetHolder<ProjectModel2.
    {
     IconIndex = CMakeImageIndex.File_Generic;
 
-    // The display setting decides between the resource's Name in Relative mode and the file's
+    // The display setting decides between the resource's Name in SymbolName mode and the file's
     // StoredName otherwise.
-    if (AppHost.ActionRunner.Settings.CMake.ResourceDisplayMode == LocalResourceDisplayMode.Relative)
+    if (AppHost.ActionRunner.Settings.CMake.ResourceDisplayMode == ResourceDisplayMode.SymbolName)
      ShortName = pk.Name;
     else
-     ShortName = pk.File.StoredName;
+     ShortName = pk.File.Name;
    }
    return true;
   }
@@ -169,7 +169,7 @@ internal class EmbeddedResourceItem : FileItemBase, ITargetHolder<ProjectModel2.
  /// </summary>
  public void Delete(bool deleteFile)
  {
-  project.Services.RemoveResource(Resource?.LinkedTarget, false);
+  project.EditManager.RemoveTarget(Resource?.LinkedTarget, false);
 
   if (deleteFile)
    System.IO.File.Delete(Resource.File.FullPath);
@@ -182,7 +182,7 @@ internal class EmbeddedResourceItem : FileItemBase, ITargetHolder<ProjectModel2.
 
  public void Rename(string name)
  {
-  project.Services.SetResourceSection(Resource?.LinkedTarget, name);
+  project.EditManager.RenameTarget(Resource?.LinkedTarget, name);
  }
 
  public void OnSavedAs(string name)
@@ -192,7 +192,7 @@ internal class EmbeddedResourceItem : FileItemBase, ITargetHolder<ProjectModel2.
  public override BrowseNode CreateProperties()
  {
   BuildTools.BuildRuleInfo info;
-  return new PropertyBag(new BrowseObject(this), Label, "Resource Properties") { CustomProperties = project.Services.GetCustomProperties(this, null, out info) };
+  return new PropertyBag(new BrowseObject(this), Label, "Resource Properties") { Pages = project.EditManager.GetItems(this, null, out info) };
  }
 
  public class BrowseObject

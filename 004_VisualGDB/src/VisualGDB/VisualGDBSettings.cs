@@ -387,6 +387,10 @@ namespace VisualGDB
 			/// </summary>
 			public int CMakeDebuggerPort = 2020;
 			public string MinimumVersion = "3.15";
+			/// <summary>
+			/// How the embedded resources of a target are named in the project tree.
+			/// </summary>
+			public ResourceDisplayMode ResourceDisplayMode;
 		}
 
 		public class XilinxSettings

@@ -13,6 +13,10 @@ namespace VisualGDB.TestEngine
 		public string ID;
 		public string Name;
 		/// <summary>
+		/// The version of the framework's package (shown on its reference node's properties).
+		/// </summary>
+		public string Version;
+		/// <summary>
 		/// What every platform shares; a platform's own settings are merged after it.
 		/// </summary>
 		public TestPlatform Common;
