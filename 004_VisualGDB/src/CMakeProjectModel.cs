@@ -121,6 +121,20 @@ internal abstract partial class CMakeProjectModel : IProjectContext, IResolverCo
 	public object Host { get; set; }
 
 	/// <summary>
+	/// What the project's loads may do beyond reading the project (its project system sets it).
+	/// </summary>
+	public class ProjectOptions
+	{
+		/// <summary>
+		/// Whether a model update may look for the ESP-IDF packages that the project's unit tests
+		/// need and offer to install them.
+		/// </summary>
+		public bool AllowCheckingRequiredIDFPackages = true;
+	}
+
+	public ProjectOptions Options { get; set; } = new ProjectOptions();
+
+	/// <summary>
 	/// The IDE's document service for the project's files (its project system sets it): the
 	/// editable file caches read and edit the CMake files and makefiles through it.
 	/// </summary>

@@ -1,10 +1,16 @@
 using System.Linq;
 
 /// <summary>
-/// Helpers of the ESP-IDF CMake projects' unit tests.
+/// Helpers of the ESP-IDF CMake projects' unit tests and of their toolchain's component folder.
 /// </summary>
 internal static class IdfNames
 {
+	/// <summary>
+	/// The folder name that a toolchain's name gives (path separators and the characters that file
+	/// names cannot hold replaced).
+	/// </summary>
+	public static string ToFolderName(string name) => NativePath.SanitizeName(name, NativePath.SanitizeOptions.Default);
+
 	/// <summary>
 	/// Adds to the open solution the test configurations (ConfigurationNames' twins) of those of
 	/// its configurations that have none yet, so that the project's test configurations can be

@@ -27,6 +27,15 @@ public struct EspressifToolchainInfo
 	/// compatible ESP-IDF versions (CompatibleIDFVersions.txt).
 	/// </summary>
 	public string VisualGDBUserDataDirectory => EspressifCheckoutDirectory ?? ToolchainDir;
+	/// <summary>
+	/// The toolchain's name as the toolchain list shows it.
+	/// </summary>
+	public readonly string Name;
+	/// <summary>
+	/// The folder that a consolidated toolchain keeps the extra components of its projects in (one
+	/// subfolder per toolchain, see IdfNames.ToFolderName); null for other toolchains.
+	/// </summary>
+	public string ComponentsRoot => IsConsolidated ? Path.Combine(EspressifCheckoutDirectory, "components") : null;
 
 	public string GetCheckoutDirectory(IDFCheckoutDatabase.IDFCheckout checkout)
 	{
@@ -38,6 +47,7 @@ public struct EspressifToolchainInfo
     {
 			IsCygwin = false;
 			ToolchainDir = location;
+			Name = toolchain?.Name;
 			if(toolchain is EspressifToolchain tsc)
 			{
 				// Toolchains of this type always get every modern capability and take checkout
