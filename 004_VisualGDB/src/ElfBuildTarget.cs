@@ -16,6 +16,11 @@ internal class ElfBuildTarget : BuildTarget2
 
 	readonly ElfRecord _Record;
 
+	/// <summary>
+	/// The record of the image (null when the node's source is none).
+	/// </summary>
+	public ElfRecord Record => _Record;
+
 	ElfBuildTarget(ProjectAnalysisResult context, CodeModel2.ItemTreeNode node)
 		: base(context, node)
 	{

@@ -8,27 +8,59 @@ using ZalmeZa.CodeModel;
 using Dravidor.GUI.Portable.Dialogs;
 using VisualGDB.ExternalProjectSubsystems.Embedded.ESPIDF;
 using VisualGDB.Backend.AdvancedProjectHelpers;
+using AddNewProjectItemWindow = VisualGDB.Common_GUI.WPF.AddNewProjectItemWindow;
 
 internal partial class EspIdfComponentHandler : ComponentModelBase
 {
+    readonly EspIdfProject _Project;
+
+    /// <summary>
+    /// The project's makefiles (its Makefile and the components' component.mk files) as the tree
+    /// edits them.
+    /// </summary>
+    readonly EditableFileCache<SourceTokenProvider, SettingNode, BuildEnvironment4> m_Project;
+
+    /// <summary>
+    /// The statement rules that put a component's properties into its component.mk.
+    /// </summary>
+    readonly ComponentEditors m_COI = new ComponentEditors();
+
+    /// <summary>
+    /// The folders of the components added since the last load (ProcessItems hands them to the
+    /// loaded groups).
+    /// </summary>
+    readonly List<string> m_KnownProjectItems = new List<string>();
+
+    /// <summary>
+    /// The property rules of a component (component.prop), read on first use.
+    /// </summary>
+    PropertyDescriptorSet m_CompilerOptionsProvider;
+
+    public EspIdfComponentHandler(EspIdfProject project)
+        : base(project)
+    {
+        _Project = project;
+        m_Project = new EditableFileCache<SourceTokenProvider, SettingNode, BuildEnvironment4>(project, (builder, location) => new SourceTokenProvider(builder, location));
+    }
+
     /// <summary>
     /// Adds a component to the main target, either by creating a new folder with a component.mk and
     /// a stub .cpp or by importing an existing component.mk. The project is saved and reloaded at
     /// the end so the new component shows up.
     /// </summary>
-    public void AddComponent(ExecutableTarget target, bool createNew)
+    public void AddComponent(ElfBuildTarget target, bool createNew)
     {
-        var primeMakefile = target.Assignment?.MakefileDir;
+        var primeMakefile = target.Record?.MakefileDir;
         if (primeMakefile == null)
             throw new Exception("Failed to locate the primary makefile for the current target");
 
         // Only ESP-IDF groups carry a targets view, and only the group's own model counts as the
         // main target. Any other assignment is rejected before the Makefile is touched.
-        var espGroup = target.Group as EspIdfGroup ?? throw new Exception("Not an ESP-IDF target group");
-        if (!ReferenceEquals(target.Assignment, espGroup.TargetsView?.Model))
+        var espGroup = target.Context as EspIdfGroup ?? throw new Exception("Not an ESP-IDF target group");
+        if (!ReferenceEquals(target.Record, espGroup.PrimaryTarget?.Source))
             throw new Exception("Can only add new components to the main target");
-        var makefile = LoadMakefile(_Project.GetEntry(primeMakefile.GetChildPath("Makefile")));
-        var extraDirs = makefile.GrabVariable("EXTRA_COMPONENT_DIRS");
+        var makefile = LoadMakefile(_Project.GetBrowseSettings(primeMakefile.Combine("Makefile").FullPath));
+        var extraDirs = makefile.GetItemValue("EXTRA_COMPONENT_DIRS");
         var extraDirValues = extraDirs.GetValues();
         ComponentEntry b;
 
@@ -38,10 +70,10 @@ internal partial class EspIdfComponentHandler : ComponentModelBase
             // disk. Entries containing "$" are skipped because they are make expressions rather
             // than literal paths. If none exist, it falls back to the "components" folder next to
             // the primary Makefile.
-            var defaultExtraDir = extraDirValues.Where(x => !x.Contains("$")).Select(x => _Project.GetEntry(primeMakefile.GetChildPath(x)).FullPath).FirstOrDefault(DirectoryExists) ??
-                _Project.GetEntry(primeMakefile.GetChildPath("components")).FullPath;
+            var defaultExtraDir = extraDirValues.Where(x => !x.Contains("$")).Select(x => _Project.GetBrowseSettings(primeMakefile.Combine(x).FullPath).LocalPath).FirstOrDefault(DirectoryExists) ??
+                _Project.GetBrowseSettings(primeMakefile.Combine("components").FullPath).LocalPath;
 
-            var r = AddNewProjectItemWindow.Run(AppHost.MainWindow, new[] {new AddNewProjectItemWindow.Item()
+            var r = AddNewProjectItemWindow.Run(AppHost.GUIService, new[] {new AddNewProjectItemWindow.Item()
                 {
                     Name = "ESP-IDF Component",
                     Type = AddNewProjectItemWindow.ItemType.StaticLibrary,
@@ -61,13 +93,13 @@ internal partial class EspIdfComponentHandler : ComponentModelBase
             File.WriteAllText(fn, "#Created by VisualGDB. Right-click on the component in Solution Explorer to edit properties using convenient GUI.\n\n");
             // The entry is relative to the primary Makefile's directory, so the SRCDIRS check
             // below works with project-relative paths.
-            b = primeMakefile.CreateEntry(MakeRelativePath(_Project.GetEntry(primeMakefile.BaseDir).FullPath, fn));
+            b = primeMakefile.CreateEntry(MakeRelativePath(_Project.GetBrowseSettings(primeMakefile.Path).LocalPath, fn));
         }
         else
         {
             // Cancelling the file prompt, or selecting nothing, surfaces as
             // OperationCanceledException rather than as an error.
-            var x = _Project.PromptForFiles(_Project.GetEntry(primeMakefile.GetChildPath("components")), "ESP-IDF Component Makefiles|component.mk", _Project.GetEntry(primeMakefile.BaseDir), out string[] allDirs);
+            var x = _Project.BrowseForFiles(_Project.GetBrowseSettings(primeMakefile.Combine("components").FullPath), "ESP-IDF Component Makefiles|component.mk", _Project.GetBrowseSettings(primeMakefile.Path), out string[] allDirs);
             var first = x?.FirstOrDefault();
             if (first == null)
                 throw new OperationCanceledException();
@@ -80,8 +112,8 @@ internal partial class EspIdfComponentHandler : ComponentModelBase
         var dirName = PathUtil2.ParentDirectory(baseDir);
         if (dirName != "components" && !extraDirValues.Contains(dirName))
         {
-            var varDef = makefile.UpdateVariable("SRCDIRS", Makefile.AssignmentOperator.Append, true, null, InsertPosition.After);
-            varDef.Variables = varDef.Variables.WithAdded(new[] { baseDir });
+            var varDef = makefile.FindOrCreateItem("SRCDIRS", Makefile.AssignmentOperator.Append, true, null, InsertPosition.After);
+            varDef.Variables = ItemValue.Append(varDef.Variables, new[] { baseDir });
         }
         // Remembered so that ProcessItems can report it as a known source location after the
         // reload.
@@ -108,19 +140,19 @@ internal partial class EspIdfComponentHandler : ComponentModelBase
     /// Removes a component from SRCDIRS, and optionally deletes its folder first. Makefile-backed
     /// nodes are refused.
     /// </summary>
-    public void RemoveComponent(ComponentNode node, bool deletePhysically)
+    public void RemoveComponent(ComponentTarget node, bool deletePhysically)
     {
-        if (node.IsMakefile())
+        if (IsIdfComponent(node))
             throw new Exception("Cannot delete internal ESP-IDF components.");
 
-        var primeMakefile = (node?.Group?.TargetsView?.Model as EspIdfTargetModel)?.MakefileDir;
+        var primeMakefile = ((node?.Context as EspIdfGroup)?.PrimaryTarget?.Source as ElfRecord)?.MakefileDir;
         if (primeMakefile == null)
             throw new Exception("Failed to locate the primary makefile for the current target");
-        var parsed = LoadMakefile(_Project.GetEntry(primeMakefile.GetChildPath("Makefile")));
+        var parsed = LoadMakefile(_Project.GetBrowseSettings(primeMakefile.Combine("Makefile").FullPath));
 
-        var targetMakefile = _Project.GetEntry(node.Binding.Descriptor.FullPath).FullPath;
-        var relativeTargetMakefile = MakeRelativePath(_Project.GetEntry(primeMakefile.BaseDir).FullPath, targetMakefile);
-        var extraDirs = parsed.GrabVariable("SRCDIRS");
+        var targetMakefile = _Project.GetBrowseSettings((node.Node?.Model as ComponentRecord)?.ImportingProject?.Path).LocalPath;
+        var relativeTargetMakefile = MakeRelativePath(_Project.GetBrowseSettings(primeMakefile.Path).LocalPath, targetMakefile);
+        var extraDirs = parsed.GetItemValue("SRCDIRS");
 
         // Without physical deletion, the removal only has an effect if SRCDIRS lists the
         // component. Otherwise it fails with a hint instead of silently doing nothing.
@@ -133,8 +165,8 @@ internal partial class EspIdfComponentHandler : ComponentModelBase
         {
             // This runs in both modes, so after a physical delete a stale SRCDIRS entry is dropped
             // too.
-            var varDef = parsed.UpdateVariable("SRCDIRS", Makefile.AssignmentOperator.Append, true, null, InsertPosition.After);
-            varDef.Variables = varDef.Variables.WithoutValues(new[] { relativeTargetMakefile });
+            var varDef = parsed.FindOrCreateItem("SRCDIRS", Makefile.AssignmentOperator.Append, true, null, InsertPosition.After);
+            varDef.Variables = ItemValue.Remove(varDef.Variables, relativeTargetMakefile);
         }
 
         // Lets the container rebind its descriptors once the reload has rebuilt the tree.
@@ -142,14 +174,25 @@ internal partial class EspIdfComponentHandler : ComponentModelBase
         _Project.SaveAndReloadProject(true);
     }
 
-    public SettingNode GetMakefileVariable(BrowseSettings makefile, string name, string value = null, Makefile.AssignmentOperator op = Makefile.AssignmentOperator.Append, InsertPosition position = InsertPosition.After)
+    /// <summary>
+    /// A component of the ESP-IDF checkout itself (under the IDF_PATH that the project was built
+    /// with) rather than one of the project's.
+    /// </summary>
+    static bool IsIdfComponent(ComponentTarget node)
     {
-        return LoadMakefile(makefile).UpdateVariable(name, op, true, value, position);
+        string idfRoot = (node?.Context as EspIdfGroup)?.IdfRoot?.Path;
+        string dir = (node?.Node?.Model as ComponentRecord)?.ImportingProject?.Path;
+        return idfRoot != null && new BrowseSettings(dir).IsWithin(new BrowseSettings(idfRoot));
     }
 
-    public MakefileDocument LoadMakefile(BrowseSettings makefile)
+    public SettingNode GetMakefileVariable(BrowseSettings makefile, string name, string value = null, Makefile.AssignmentOperator op = Makefile.AssignmentOperator.Append, InsertPosition position = InsertPosition.After)
     {
-        return m_Project.GetMakefile(makefile);
+        return LoadMakefile(makefile).FindOrCreateItem(name, op, true, value, position);
+    }
+
+    public SourceTokenProvider LoadMakefile(BrowseSettings makefile)
+    {
+        return m_Project.GetFile(makefile);
     }
 
     /// <summary>
@@ -189,7 +232,7 @@ internal partial class EspIdfComponentHandler : ComponentModelBase
         var mainDir = itemModel.ImportingProject.Path;
         // The per-component properties file is always component.mk in the importing project's base
         // directory, whether or not it exists yet.
-        var propsFile = _Project.GetEntry(PathUtil2.Combine(mainDir, "component.mk"));
+        var propsFile = _Project.GetBrowseSettings(PathUtil2.Combine(mainDir, "component.mk"));
         return new ComponentInfo() { Target = node, Record = itemModel, MainDir = mainDir, PropertiesFile = propsFile };
     }
 
@@ -224,14 +267,14 @@ internal partial class EspIdfComponentHandler : ComponentModelBase
 
         if (orphaningSources.Length == 0 && File.Exists(idfContext.PropertiesFile.Path))
         {
-            relativeDescriptorDir = MakeRelativePath(_Project.GetEntry(mainDir).FullPath, _Project.GetEntry(descriptorDir).FullPath);
+            relativeDescriptorDir = MakeRelativePath(_Project.GetBrowseSettings(mainDir).LocalPath, _Project.GetBrowseSettings(descriptorDir).LocalPath);
 
             // "." is the component root itself, which is never offered for removal.
             if (relativeDescriptorDir != ".")
                 suggestedPropertiesCleanup = "Remove '" + relativeDescriptorDir + "' from source directory list in component.mk";
         }
 
-        var d = new AdvancedMessageBox(AppHost.MainWindow, $"'{context.DisplayName}' will be deleted permanently.", "VisualGDB", Dravidor.GUI.Portable.Dialogs.CommonMessageBoxImageType.Question, suggestedPropertiesCleanup,
+        var d = new AdvancedMessageBox(AppHost.GUIService, $"'{context.DisplayName}' will be deleted permanently.", "VisualGDB", Dravidor.GUI.Portable.Dialogs.CommonMessageBoxImageType.Question, suggestedPropertiesCleanup,
             Dravidor.GUI.Portable.Dialogs.CommonDialogResult.OK,
             Dravidor.GUI.Portable.Dialogs.CommonDialogResult.Cancel);
         AppHost.ShowDialog(d);
@@ -240,7 +283,7 @@ internal partial class EspIdfComponentHandler : ComponentModelBase
 
         // Deletion happens only after the user confirms with OK. Any other result cancels before
         // anything on disk changes.
-        File.Delete(_Project.GetEntry(context.DisplayName).FullPath);
+        File.Delete(_Project.GetBrowseSettings(context.DisplayName).LocalPath);
         if (suggestedPropertiesCleanup != null)
         {
             if (d.CheckBoxIsChecked)
@@ -248,7 +291,7 @@ internal partial class EspIdfComponentHandler : ComponentModelBase
                 // The checkbox accepts the cleanup, so the directory leaves COMPONENT_SRCDIRS and
                 // no extra entry is needed.
                 var varDef = GetMakefileVariable(idfContext.PropertiesFile, "COMPONENT_SRCDIRS", null, Makefile.AssignmentOperator.Append, InsertPosition.After);
-                varDef.Variables = varDef.Variables.WithoutValues(new[] { relativeDescriptorDir });
+                varDef.Variables = ItemValue.Remove(varDef.Variables, relativeDescriptorDir);
                 return;
             }
             // If the cleanup is declined, the now-empty directory is kept visible as an extra
@@ -282,7 +325,7 @@ internal partial class EspIdfComponentHandler : ComponentModelBase
 
         var idfContext = GetComponentInfo(oldDirectoryDescriptor.Target);
         var varDef = GetMakefileVariable(idfContext.PropertiesFile, "COMPONENT_SRCDIRS", null, Makefile.AssignmentOperator.Append, InsertPosition.After);
-        var fullPath = _Project.GetEntry(oldDirectoryDescriptor.FilePath).FullPath;
+        var fullPath = _Project.GetBrowseSettings(oldDirectoryDescriptor.FilePath).LocalPath;
 
         // The disk change happens before the variable is rewritten. If the move throws, the list
         // stays unchanged.
@@ -343,7 +386,7 @@ internal partial class EspIdfComponentHandler : ComponentModelBase
         var rootDir = targetNode.Folder ?? throw new Exception("Unknown root source directory for target: " + targetNode.FullPath);
         // This holds the directories that contain the target's existing subfolder entries. Files
         // outside them are "orphaned", meaning no source dir covers them yet.
-        HashSet<string> existingDirs = targetNode.SourceFiles.EnsureNotNull().Select(x => _Project.GetEntry(x.Entry.FullPath).FullPath).Select(x => Path.GetDirectoryName(x)).ToHashSet(StringComparer.InvariantCultureIgnoreCase);
+        HashSet<string> existingDirs = targetNode.SourceFiles.EnsureNotNull().Select(x => _Project.GetBrowseSettings(x.Entry.FullPath).LocalPath).Select(x => Path.GetDirectoryName(x)).ToHashSet(StringComparer.InvariantCultureIgnoreCase);
 
         var orphanedSources = files.Where(x => existingDirs.Contains(Path.GetDirectoryName(x.FullPath)) == false).Select(x => x.FullPath).ToArray();
         IEnumerable<string> filesToUse;
@@ -446,7 +489,7 @@ internal partial class EspIdfComponentHandler : ComponentModelBase
             {
                 Backtrace = new TargetBacktraceEntry[] { entry },
                 Origin = new BacktraceInfo { Entry = entry, IsPrimary = true },
-                BaseDirectory = _Project.GetEntry(context2.MainDir).FullPath
+                BaseDirectory = _Project.GetBrowseSettings(context2.MainDir).LocalPath
             };
 
             context.StructuredProperties = settings.CreateStructuredProperties<SettingNode, BuildEnvironment4>(

@@ -101,7 +101,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
             // step with the settings.
             try
             {
-                var projectDir = this.owner.ProjectContext?.c;
+                var projectDir = this.owner.ProjectContext?.ProjectDirectory;
                 foreach (var configuration in removed)
                 {
                     var sdkConfigFile = (configuration.BuildSettingsExtension as ESPIDFBuildSubsystemSettingsExtension)?.SDKConfigFile;
@@ -359,11 +359,11 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
         protected override ProjectAnalysisResult[] ParseCodeModel(IEnumerable<string> lines)
         {
             var model = new jv4().g(lines);
-            if (model.c != null)
+            if (model.IdfRoot != null)
             {
                 // The components folder beneath the reported root is exposed as the extra search
                 // location for this model.
-                model.g = new string[] { this.owner.GetBrowseSettings(model.c?.ToString() + "/components").LocalPath };
+                model.ExtraComponentDirectories = new string[] { this.owner.GetBrowseSettings(model.IdfRoot?.ToString() + "/components").LocalPath };
             }
 
             foreach (var node in ((ProjectAnalysisResult)model).CodeModel.Targets.Values)
@@ -380,7 +380,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
                         // links.
                         mapper.component.IsPrimaryComponent = true;
 
-                        if (this.owner.espIdfSettings.ProjectModeSettings.HeaderScanMode != HeaderScanMode.Disabled)
+                        if (this.owner.espIdfSettings.ProjectModeSettings.HeaderScanMode != HeaderScanMode.None)
                         {
                             try
                             {
@@ -399,7 +399,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
                                 }
                                 else
                                 {
-                                    searchDirs = node.a.Select(this.GetInputDirectory).Concat(new[] { componentDir }).Concat(this.GetSourceDirectories(componentDir)).Distinct(System.StringComparer.InvariantCultureIgnoreCase).ToArray();
+                                    searchDirs = node.Inputs.Select(this.GetInputDirectory).Concat(new[] { componentDir }).Concat(this.GetSourceDirectories(componentDir)).Distinct(System.StringComparer.InvariantCultureIgnoreCase).ToArray();
                                     Diagnostics2.Log.Info(string.Format("Will search for headers for {0} in {1} directories: ", PathUtil2.ToFullPath(node.FullPath), searchDirs.Length) + string.Join("; ", searchDirs));
                                     enumerator.searchOption = SearchOption.TopDirectoryOnly;
                                 }
@@ -422,7 +422,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
             Diagnostics2.Log.Info(string.Format("ESP-IDF code model: found {0} targets: ", ((ProjectAnalysisResult)model).CodeModel.Targets.Count));
             foreach (var entry in ((ProjectAnalysisResult)model).CodeModel.Targets)
             {
-                Diagnostics2.Log.Info(string.Format("    {0}: {1} inputs, IsStaticLibrary={2}", entry.Value.e, entry.Value.a?.Count, entry.Value.c));
+                Diagnostics2.Log.Info(string.Format("    {0}: {1} inputs, IsStaticLibrary={2}", entry.Value.Entry, entry.Value.Inputs?.Count, entry.Value.IsStaticLibrary));
             }
 
             var executables = ((ProjectAnalysisResult)model).CodeModel.Targets.Values.Where(ModelFilters.Instance2.IsNotStaticLibrary).ToArray();
@@ -437,30 +437,30 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
 
             if (candidates.Length == 1)
             {
-                model.e = candidates[0];
+                model.PrimaryTarget = candidates[0];
             }
             else
             {
                 // When several candidates remain, one ending in .elf is preferred. Without one,
                 // the first candidate in dictionary order wins.
-                model.e = candidates.FirstOrDefault(ModelFilters.Instance2.IsElfTarget) ?? candidates[0];
+                model.PrimaryTarget = candidates.FirstOrDefault(ModelFilters.Instance2.IsElfTarget) ?? candidates[0];
             }
 
-            Diagnostics2.Log.Info(string.Format("Found {0} potential primary targets. Picked {1}.", candidates.Length, model.e.FullPath));
+            Diagnostics2.Log.Info(string.Format("Found {0} potential primary targets. Picked {1}.", candidates.Length, model.PrimaryTarget.FullPath));
 
-            if (bootloader?.Model is q63 bootloaderTarget)
+            if (bootloader?.Source is ElfRecord bootloaderTarget)
             {
-                bootloaderTarget.a = bootloaderTarget.d.EnsureNotNull().FirstOrDefault(ModelFilters.Instance2.IsLibmainTarget);
+                bootloaderTarget.MainComponent = bootloaderTarget.Components.EnsureNotNull().FirstOrDefault(ModelFilters.Instance2.IsLibmainTarget);
             }
 
             // Components linked into the bootloader or the primary executable lose the primary
             // flag. Only the components left unlinked are appended to the primary target's
             // dependencies below.
-            foreach (var target in new[] { bootloader, model.e })
+            foreach (var target in new[] { bootloader, model.PrimaryTarget })
             {
-                if (target?.Model is q63 executable)
+                if (target?.Source is ElfRecord executable)
                 {
-                    foreach (var dependency in executable.d.EnsureNotNull())
+                    foreach (var dependency in executable.Components.EnsureNotNull())
                     {
                         if (dependency.Model is ComponentRecord component)
                         {
@@ -470,22 +470,22 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
                 }
             }
 
-            if (model.e.ger is q63 primary)
+            if (model.PrimaryTarget.Source is ElfRecord primary)
             {
-                primary.a = primary.d.EnsureNotNull().FirstOrDefault(ModelFilters.Instance2.IsLibmainArchive);
-                primary.b = bootloader;
+                primary.MainComponent = primary.Components.EnsureNotNull().FirstOrDefault(ModelFilters.Instance2.IsLibmainArchive);
+                primary.Bootloader = bootloader;
                 var toolchain = this.buildEnvironment.d(Context);
                 var projectFolder = new FolderInfo(this.owner.ToGdbPathChecked(toolchain.ProjectDir), PathKind.d);
-                primary.c = projectFolder;
+                primary.MakefileDir = projectFolder;
                 // The Makefile and sdkconfig are attached to the primary target as project-level
                 // files, matching the two files tracked in the snapshot.
-                primary.e = new ComponentEntry[] { projectFolder.c("Makefile"), projectFolder.c(toolchain.SdkConfigName) };
-                primary.d = primary.d.Concat(((ProjectAnalysisResult)model).CodeModel.Targets.Values.Where(ModelFilters.Instance2.IsPrimaryComponent)).ToArray();
-                model.f = primary.a?.a.FirstOrDefault().a?.h;
+                primary.ProjectFiles = new ComponentEntry[] { projectFolder.c("Makefile"), projectFolder.c(toolchain.SdkConfigName) };
+                primary.Components = primary.Components.Concat(((ProjectAnalysisResult)model).CodeModel.Targets.Values.Where(ModelFilters.Instance2.IsPrimaryComponent)).ToArray();
+                model.f = primary.MainComponent?.Inputs.FirstOrDefault().Source?.h;
             }
             else
             {
-                throw new Exception($"{model.e} is not an ELF file");
+                throw new Exception($"{model.PrimaryTarget} is not an ELF file");
             }
 
             return new[] { model };
@@ -494,8 +494,8 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
         protected override BuildSession StartCodeModelQuery(ILineListener listener)
         {
             var context = this.owner.ProjectContext ?? throw new Exception("Missing project context");
-            var remoteDir = context.CurrentSourceDirMapping.LocalSourcePathToGDBSourcePath(((ProjectContext4)context).f, context.BuildEnv, false);
-            var projectDir = context.c;
+            var remoteDir = context.CurrentSourceDirMapping.LocalSourcePathToGDBSourcePath(context.BuildDirectory, context.BuildEnv, false);
+            var projectDir = context.ProjectDirectory;
             var toolchain = this.buildEnvironment.d(Context);
             var sdkConfig = Path.Combine(projectDir, toolchain.SdkConfigName);
 
@@ -506,11 +506,11 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
             {
                 command = toolchain.CreateShellCommand("make defconfig " + toolchain.BuildMakeArguments(remoteDir + "/CodeSenseDir", null));
                 command = command.ExpandVariables(context.BuildEnv, true);
-                this.cya?.g_2($"Regenerating {sdkConfig}....", false, command);
-                context.o(command, BuildMessages2.b, (VisualGDBExtensibility.CommandFlags)0, true);
+                Log?.WriteLine($"Regenerating {sdkConfig}....", false, command);
+                context.RunCommandAndWait(command, BuildMessages2.Normal, (VisualGDBExtensibility.CommandFlags)0, true);
             }
 
-            var workingSdkConfig = Path.Combine(((ProjectContext4)context).f, "sdkconfig");
+            var workingSdkConfig = Path.Combine(context.BuildDirectory, "sdkconfig");
 
             var upToDate = false;
 
@@ -543,7 +543,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
             var queryCommand = toolchain.CreateShellCommand(partitionTableCommand + " && " + dryRunCommand);
             queryCommand = queryCommand.ExpandVariables(context.BuildEnv, true);
 
-            this.cya?.g_2("Querying code model....", false, queryCommand);
+            Log?.WriteLine("Querying code model....", false, queryCommand);
             var executor = new RunOptions(queryCommand, listener, null, RunOptions.Flags.NoWindow, null);
             // These three pseudo lines are injected ahead of the make output, so the parser knows
             // the temporary and normal build folders and the SDK root before any real line
@@ -648,7 +648,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
 
         public override string ToString()
         {
-            return PathUtil2.ToFullPath(this.discovery.d.FullPath);
+            return PathUtil2.ToFullPath(this.discovery.Target.FullPath);
         }
     }
 
@@ -689,7 +689,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
 
         internal string ToRelativeIncludePath(AutoDiscoveredDirectory directory)
         {
-            return NativePath.GetRelativePath2(this.owner.GetBrowseSettings(this.target.a).LocalPath, directory.OriginalDirectory, false).Replace('\\', '/');
+            return NativePath.GetRelativePath2(this.owner.GetBrowseSettings(this.target.MainDir).LocalPath, directory.OriginalDirectory, false).Replace('\\', '/');
         }
     }
 
@@ -822,12 +822,12 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
         // Only results that carry a primary executable count. When none has one, the method throws
         // rather than building a target model from nothing.
         var result = results.FirstOrDefault(Filters2.Instance2.HasBuildOutput) ?? throw new Exception("ESP-IDF code model did not report any ELF targets");
-        return zf5.g(result, result.PrimaryTarget, false);
+        return ElfBuildTarget.Create(result, result.PrimaryTarget);
     }
 
     override protected SourceItemNode CreateTargetNode( BuildTarget2 target )
     {
-        if (target is zf5 elfTarget)
+        if (target is ElfBuildTarget elfTarget)
         {
             return new EspIdfProject2(this, elfTarget, true);
         }
@@ -839,11 +839,13 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
     {
         switch (item)
         {
-            case ps2 psTarget:
-                return new f21(this, psTarget, psTarget.b);
-            case zf5 elfTarget:
+            case FolderNodeSource components:
+                return new ComponentsNode(this, components);
+            case SpecialTargetsSource specialTargets:
+                return new SpecialTargetsNode(this, specialTargets);
+            case ElfBuildTarget elfTarget:
                 return new EspIdfProject2(this, elfTarget, false);
-            case mo1 componentTarget:
+            case ComponentTarget componentTarget:
                 return new e65(this, componentTarget);
         }
 
@@ -928,7 +930,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
             case ProjectTreeCommand.OpenSmartTerminal:
                 return true;
             case ProjectTreeCommand.ProgramFlash:
-                if (target is zf5 && subPath == null)
+                if (target is ElfBuildTarget && subPath == null)
                 {
                     return true;
                 }
@@ -939,7 +941,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
                 return ProjectSettings.DeviceTerminalSettings != null && EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false);
 
             case ProjectTreeCommand.OpenComponentMakefile:
-                return target is mo1;
+                return target is ComponentTarget;
             case ProjectTreeCommand.RescanFolder:
                 return false;
         }
@@ -960,7 +962,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
 
         // A path is never passed for the ELF target itself, so the shell opens at its default
         // location.
-        if (target is zf5 && subPath == null)
+        if (target is ElfBuildTarget && subPath == null)
         {
             path = null;
         }
@@ -974,7 +976,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
                 this.OnValue(false);
                 return;
             case ProjectTreeCommand.OpenComponentMakefile:
-                var componentMakefile = (target as mo1)?.b.f?.g("component.mk");
+                var componentMakefile = ((target as ComponentTarget)?.Node?.Model as ComponentRecord)?.ImportingProject?.Combine("component.mk").FullPath;
                 if (componentMakefile == null)
                 {
                     throw new Exception("Failed to locate component.mk");
@@ -1057,7 +1059,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
         }
         catch ( Exception ex )
         {
-            Dialogs2.i1( ex );
+            Dialogs2.ShowException( ex );
         }
     }
 
@@ -1066,7 +1068,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
         var info = base.GetDebuggingInfo();
         var provider = ProjectContext?.GetSubsystem<SettingsProvider>(false) ?? throw new Exception("Failed to determine build environment");
         var toolchain = provider.d(ProjectContext ?? throw new Exception("No valid project context"));
-        info.AdditionalEmbeddedVariables = (this.AnalysisResults?.FirstOrDefault() as tx3)?.a?.f(ProjectContext ?? throw new Exception("Project context not set for ESP-IDF project"), toolchain, true);
+        info.AdditionalEmbeddedVariables = (this.AnalysisResults?.FirstOrDefault() as EspIdfGroup)?.a?.f(ProjectContext ?? throw new Exception("Project context not set for ESP-IDF project"), toolchain, true);
         return info;
     }
 
@@ -1081,21 +1083,21 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
         // Components that fail to convert, or that have no discovery data, are skipped. The
         // component owning the given source file is preselected, compared as full paths without
         // regard to case.
-        foreach (var entry in AnalysisResults?.FirstOrDefault()?.c?.f?.EnsureNotNull())
+        foreach (var entry in AnalysisResults?.FirstOrDefault()?.CodeModel?.Targets?.EnsureNotNull())
         {
             try
             {
                 var componentInfo = handler.CreateComponentInfo(entry.Value);
-                if (componentInfo.d == null)
+                if (componentInfo.Target == null)
                 {
                     continue;
                 }
 
                 var target = new AddContextTarget(componentInfo);
-                foreach (var input in entry.Value.a)
+                foreach (var input in entry.Value.Inputs)
                 {
-                    var file = this.GetBrowseSettings(input.a.h.k);
-                    if (System.StringComparer.InvariantCultureIgnoreCase.Compare(file.q, path) == 0)
+                    var file = this.GetBrowseSettings(input.Source.Entry.FullPath);
+                    if (System.StringComparer.InvariantCultureIgnoreCase.Compare(file.LocalPath, path) == 0)
                     {
                         selected = target;
                         break;
@@ -1119,7 +1121,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
         mapper.owner = this;
 
         var target = (context as DiscoveredHeaderDirectoryAddContext.SpecificTarget)?.SelectedTarget as AddContextTarget;
-        if (target?.discovery.d == null)
+        if (target?.discovery.Target == null)
         {
             return;
         }
@@ -1128,8 +1130,8 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
         mapper.target = target.discovery;
         // Directories are appended to COMPONENT_PRIV_INCLUDEDIRS as paths relative to the
         // component and written with forward slashes, which is the form make expects.
-        var setting = handler.GetMakefileVariable(mapper.target.b, "COMPONENT_PRIV_INCLUDEDIRS", null, Makefile.AssignmentOperator.Append, InsertPosition.Before);
-        setting.Variables = setting.Variables.b(directories.ArraySelect(mapper.ToRelativeIncludePath));
+        var setting = handler.GetMakefileVariable(mapper.target.PropertiesFile, "COMPONENT_PRIV_INCLUDEDIRS", null, Makefile.AssignmentOperator.Append, InsertPosition.Before);
+        setting.Variables = ItemValue.Combine(setting.Variables, directories.ArraySelect(mapper.ToRelativeIncludePath));
 
         this.f(true);
     }

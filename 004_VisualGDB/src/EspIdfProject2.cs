@@ -6,17 +6,20 @@ using VisualGDB.ExternalProjectSubsystems.Embedded.ESPIDF;
 
 internal partial class EspIdfProject2 : SourceItemNode, EditableNode
 {
+    readonly EspIdfProject m_ESPIDFCOI;
+    readonly bool FIsComponentMode;
+
     /// <summary>
-    /// Despite the name, this is the underlying ExecutableTarget.
+    /// Despite the name, this is the underlying ELF target.
     /// </summary>
-    public ExecutableTarget HasError => (ExecutableTarget)SourceItem;
+    public ElfBuildTarget HasError => (ElfBuildTarget)SourceItem;
     public bool IsComponentTarget => FIsComponentMode;
 
     /// <summary>
     /// Component mode shows the node as a single-group link, with source-item commands and the
     /// component browse object. Otherwise it gets a properties editor command.
     /// </summary>
-    public EspIdfProject2(EspIdfProject coi, ExecutableTarget node, bool forceComponentMode = false) : base(coi, node, true, true)
+    public EspIdfProject2(EspIdfProject coi, ElfBuildTarget node, bool forceComponentMode = false) : base(coi, node, true, true)
     {
         m_ESPIDFCOI = coi;
         FIsComponentMode = forceComponentMode;
@@ -35,8 +38,8 @@ internal partial class EspIdfProject2 : SourceItemNode, EditableNode
     {
         try
         {
-            var mpi = HasError.Assignment?.MakefileDir ?? throw new Exception("Failed to locate the primary makefile for the current target");
-            var makefile = new Makefile(project.GetEntry(mpi.BaseDir).FullPath + "\\Makefile", (string[])null);
+            var mpi = HasError.Record?.MakefileDir ?? throw new Exception("Failed to locate the primary makefile for the current target");
+            var makefile = new Makefile(project.GetBrowseSettings(mpi.Path).LocalPath + "\\Makefile", (string[])null);
             var name = makefile.GetValue("PROJECT_NAME", 0, -1);
             if (!string.IsNullOrEmpty(name))
                 return name;
@@ -49,17 +52,17 @@ internal partial class EspIdfProject2 : SourceItemNode, EditableNode
 
     public override void Rename(string name)
     {
-        var mpi = HasError.Assignment?.MakefileDir ?? throw new Exception("Failed to locate the primary makefile for the current target");
-        var makefile = project.GetEntry(mpi.BaseDir + "/Makefile");
+        var mpi = HasError.Record?.MakefileDir ?? throw new Exception("Failed to locate the primary makefile for the current target");
+        var makefile = project.GetBrowseSettings(mpi.Path + "/Makefile");
         // A simple assignment placed at the end replaces the name rather than appending to it.
-        var v = ((EspIdfComponentHandler)project.ComponentHandler).GetMakefileVariable(makefile, "PROJECT_NAME", null, Makefile.AssignmentOperator.Simple, InsertPosition.After);
+        var v = ((EspIdfComponentHandler)project.CodeModelEditor).GetMakefileVariable(makefile, "PROJECT_NAME", null, Makefile.AssignmentOperator.Simple, InsertPosition.After);
         v.Variables = ItemValue.FromString(name);
         ShortName = name;
     }
 
     protected override IIdentifiable[] GetExtraNodes()
     {
-        return new IIdentifiable[] { HasError.Icon, new ComponentIcon(HasError, false), new ComponentIcon(HasError, true) }.WhereNotNull().ToArray();
+        return new IIdentifiable[] { HasError.Icon, new FolderNodeSource(HasError), new SpecialTargetsSource(HasError) }.WhereNotNull().ToArray();
     }
 
     protected override object CreateBrowseObject()
@@ -76,12 +79,14 @@ internal partial class EspIdfProject2 : SourceItemNode, EditableNode
 
     private partial class BrowseProperties : SourceItemNode.BrowseObject
     {
+        readonly EspIdfProject m_COI;
+
         public BrowseProperties(EspIdfProject coi, SourceItemNode project) : base(coi, project)
         {
             m_COI = coi;
         }
 
-        public string ComponentPath => ((EspIdfProject2)owner).HasError?.Root?.BaseDir;
+        public string ComponentPath => ((EspIdfProject2)owner).HasError?.Folder?.Path;
 
         public bool GroupSourcesByPaths
         {

@@ -1,0 +1,20 @@
+/// <summary>
+/// What the code-model query of a make-built ESP-IDF project found (the dry run of its make
+/// build): besides the code model and its primary executable, the ESP-IDF checkout it was built
+/// with, the folders that its components are searched in, and the source folders of the components
+/// added in the project tree since the project was last loaded.
+/// </summary>
+internal class EspIdfGroup : ProjectAnalysisResult
+{
+	/// <summary>
+	/// The ESP-IDF checkout (IDF_PATH) that the build used.
+	/// </summary>
+	public FolderInfo IdfRoot;
+
+	/// <summary>
+	/// The folders (other than the project's own) that hold components: ESP-IDF's components folder.
+	/// </summary>
+	public string[] ExtraComponentDirectories;
+
+	public string[] KnownSourceFiles;
+}
