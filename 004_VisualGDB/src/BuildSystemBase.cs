@@ -517,6 +517,16 @@ internal abstract class BuildSystemBase : CMakeProjectModel, ITargetMatcher<Buil
 	}
 
 	/// <summary>
+	/// A setting of how the tree shows the sources (grouping by paths or types) changed: the
+	/// project settings are written and the tree is made anew from the code model it has.
+	/// </summary>
+	public void SaveSettingsAndReloadSources()
+	{
+		SaveSettings();
+		ReloadSources();
+	}
+
+	/// <summary>
 	/// Stops the running code-model query; the model read before stays.
 	/// </summary>
 	public void CancelCodeModelUpdate()

@@ -8,6 +8,7 @@ using ZalmeZa.CodeModel;
 using Dravidor.GUI.Portable.Dialogs;
 using VisualGDB.ExternalProjectSubsystems.Embedded.ESPIDF;
 using VisualGDB.Backend.AdvancedProjectHelpers;
+using Dravidor.PropertyEngine;
 using AddNewProjectItemWindow = VisualGDB.Common_GUI.WPF.AddNewProjectItemWindow;
 
 internal partial class EspIdfComponentHandler : ComponentModelBase
@@ -35,6 +36,21 @@ internal partial class EspIdfComponentHandler : ComponentModelBase
     /// The property rules of a component (component.prop), read on first use.
     /// </summary>
     PropertyDescriptorSet m_CompilerOptionsProvider;
+
+    /// <summary>
+    /// What the editor keeps with one target until the next query (see ComponentModelBase's
+    /// TargetEdits): whether the target's nodes are to be bound again once the project has
+    /// loaded, the folders shown under it though none of its sources is there, and its property
+    /// session.
+    /// </summary>
+    class ComponentEdits : CodeModel2.Annotation
+    {
+        public bool RebindDescriptorsAfterProjectLoad;
+        public readonly List<ComponentEntry> ExtraEntries = new List<ComponentEntry>();
+        public object StructuredProperties;
+    }
+
+    ComponentEdits FindContainer(string targetPath) => GetModelEntry(targetPath).GetOrCreate<ComponentEdits>();
 
     public EspIdfComponentHandler(EspIdfProject project)
         : base(project)
@@ -89,7 +105,7 @@ internal partial class EspIdfComponentHandler : ComponentModelBase
                 throw new Exception(fn + " already exists");
             var cpp = Path.Combine(fullDirName, r.FinalName + ".cpp");
             File.WriteAllText(cpp, "//TODO: add code for your component here");
-            _Project.FileSystem.Append(new FileLocation(cpp), true);
+            _Project.QueryBuilder.Append(new FileLocation(cpp), true);
             File.WriteAllText(fn, "#Created by VisualGDB. Right-click on the component in Solution Explorer to edit properties using convenient GUI.\n\n");
             // The entry is relative to the primary Makefile's directory, so the SRCDIRS check
             // below works with project-relative paths.
@@ -308,7 +324,7 @@ internal partial class EspIdfComponentHandler : ComponentModelBase
     {
         var rel = NativePath.GetRelativePath2(a, b, false);
         if (Path.IsPathRooted(rel))
-            return _Project.GetRelativePath(rel);
+            return _Project.ToGdbPath(rel);
         return rel.Replace('\\', '/');
     }
 
@@ -408,7 +424,7 @@ internal partial class EspIdfComponentHandler : ComponentModelBase
             filesToUse = files.Select(f => f.FullPath).Concat(newFiles);
 
             var x = GetComponentInfo(targetNode);
-            ((IDocumentServices)_Project.FileSystem).ModifyReferencedEntitiesDuringOrBeforeFileEventProcessing(x.PropertiesFile.GetStandardDescriptor(), false);
+            ((IDocumentServices)_Project.QueryBuilder).ModifyReferencedEntitiesDuringOrBeforeFileEventProcessing(x.PropertiesFile.GetStandardDescriptor(), false);
 
             string componentDir = Path.GetDirectoryName(x.PropertiesFile.Path);
             var srcSubdirs = dirsWithOrphanedSources.Select(d => MakeRelativePath(componentDir, d)).ToArray();
@@ -422,7 +438,7 @@ internal partial class EspIdfComponentHandler : ComponentModelBase
             filesToUse = files.Select(f => f.FullPath);
 
         var rootDirRelative = GetProjectItemPath(targetNode);
-        base.AddSourcesToModel(rootDirRelative, filesToUse.Select(f => rootDir.CreateEntry(_Project.GetRelativePath(f))));
+        base.AddSourcesToModel(rootDirRelative, filesToUse.Select(f => rootDir.CreateEntry(_Project.ToGdbPath(f))));
 
         // A plain file add is saved and reloaded. When component.mk changed, pending batch
         // operations are flushed and the project refreshed instead.
@@ -462,7 +478,7 @@ internal partial class EspIdfComponentHandler : ComponentModelBase
         if (m_CompilerOptionsProvider?.IsValid != true)
         {
             var internalAssignments = new HashSet<string> { "ESPIDF", "STATIC_LIBRARY", "GCC" };
-            m_CompilerOptionsProvider = new PropertyTreeParser(internalAssignments, new BuildLogSink(), false)
+            m_CompilerOptionsProvider = new PropertyTreeParser(internalAssignments, new PassThroughVariableResolver(), false)
                 .ParseText(AppHost.LoadRules("Rules\\PropertyEngine\\ESPIDF\\component.prop"));
         }
 
@@ -488,12 +504,12 @@ internal partial class EspIdfComponentHandler : ComponentModelBase
             var state = new IRewriteLogger
             {
                 Backtrace = new TargetBacktraceEntry[] { entry },
-                Origin = new BacktraceInfo { Entry = entry, IsPrimary = true },
+                Statement = new StatementReference { Backtrace = entry, IsPrimary = true },
                 BaseDirectory = _Project.GetBrowseSettings(context2.MainDir).LocalPath
             };
 
-            context.StructuredProperties = settings.CreateStructuredProperties<SettingNode, BuildEnvironment4>(
-                state, m_Project, null, m_COI, this, ProjectAnalysisOptions.None) ?? throw new Exception("Failed to instantiate structured properties for " + node.FullPath);
+            context.StructuredProperties = settings.CreateProperties(
+                state, m_Project, null, m_COI, null) ?? throw new Exception("Failed to instantiate structured properties for " + node.FullPath);
         }
 
         return context.StructuredProperties as PropertySet;

@@ -100,7 +100,7 @@ internal partial class EspIdfProject2 : SourceItemNode, EditableNode
                 if (_Project.AdvancedModeSettings.GroupSourcesByPaths == value)
                     return;
                 _Project.AdvancedModeSettings.GroupSourcesByPaths = value;
-                _Project.AdviseNeedsReextraction();
+                _Project.SaveSettingsAndReloadSources();
             }
         }
 
@@ -115,7 +115,7 @@ internal partial class EspIdfProject2 : SourceItemNode, EditableNode
                 if (_Project.AdvancedModeSettings.GroupSourcesByTypes == value)
                     return;
                 _Project.AdvancedModeSettings.GroupSourcesByTypes = value;
-                _Project.AdviseNeedsReextraction();
+                _Project.SaveSettingsAndReloadSources();
             }
         }
 
@@ -132,8 +132,8 @@ internal partial class EspIdfProject2 : SourceItemNode, EditableNode
                 if (m_COI.ProjectModeSettings.HeaderScanMode == value)
                     return;
                 m_COI.ProjectModeSettings.HeaderScanMode = value;
-                _Project.SaveDisplayFilterSettings();
-                _Project.AdviseCodeModelNeedsReextraction(false, null);
+                _Project.SaveSettings();
+                _Project.ReloadCodeModel(false, null);
             }
         }
     }
