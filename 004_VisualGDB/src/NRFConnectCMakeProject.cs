@@ -229,7 +229,7 @@ partial class NRFConnectCMakeProject : CMakeProject, IHighLevelHeaderDiscoveryTi
 			// Board names of existing platform configurations are given to the dialog so it can
 			// show them as already chosen.
 			var oldPlatforms = ProjectSettings.Configurations.Where(c => c.PlatformName != null).Select(c => (c.ProjectSettingsExtension as NRFConnectProjectSubsystemSettingsExtension)?.BoardName).WhereNotNull().ToArray();
-			var nrf = NRFConnectHelpers.GetSdkInfo(Context).InstallDir ?? throw new Exception("Could not locate the NRFConnect SDK directory");
+			var nrf = NRFConnectHelpers.GetSdkInfo(Context).Path ?? throw new Exception("Could not locate the NRFConnect SDK directory");
 
 			string workspaceDir = null;
 			// A relative BoardRoot is expanded and resolved against the project directory; it is

@@ -255,7 +255,7 @@ static partial class NrfConnectSdk
             // dereference would then throw; the null-conditional below does not guard this line.
             string originalVersion = settings.SDKVersion;
 
-            if (context.Project.Toolchain?.Identity is kx2.bkl)
+            if (context.Project.Toolchain?.Identity is ToolchainList.SdkToolchain)
             {
                 if (originalVersion != null)
                 {

@@ -715,6 +715,13 @@ public partial class ProjectModel2 : IIdentifiable
 
 		public string UniqueID => "prj:" + Name + ":" + BuildDirectory;
 
+		/// <summary>
+		/// The library files that the project's targets link and that no target of the model
+		/// builds (prebuilt libraries: the linker's libraries fragments that resolved to no
+		/// target and name an existing file; flags such as -lc are left out).
+		/// </summary>
+		public string[] link_libraries => Targets.EnsureNotNull().SelectMany(t => t.UnresolvedPaths.EnsureNotNull()).Where(File.Exists).Distinct().ToArray();
+
 		public CMakeConfig(ProjectModel2 owner, CMakeServerCodeModel.Project project)
 		{
 			Owner = owner;
