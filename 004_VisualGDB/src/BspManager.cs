@@ -813,6 +813,11 @@ internal class BspManager : IDisposable
 	/// </summary>
 	public string SdkBaseDirectory => Directories.Base;
 
+	/// <summary>
+	/// Where the sample lists of SDKs (the nRF Connect SDK's) are kept once scanned.
+	/// </summary>
+	public string SampleCacheDirectory => Path.Combine(SdkBaseDirectory, "SampleCache");
+
 	DateTime GetDetectionTimestamp(string filename)
 	{
 		try

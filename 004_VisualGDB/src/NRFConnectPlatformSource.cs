@@ -58,7 +58,7 @@ internal class NRFConnectPlatformSource : IEmbeddedPlatformSource
 	/// Board names by their directories: a board directory (one level under an architecture
 	/// directory) may define several boards, one _defconfig file each.
 	/// </summary>
-	static IEnumerable<KeyValuePair<string, string>> FindBoards(string boardsDirectory)
+	internal static IEnumerable<KeyValuePair<string, string>> FindBoards(string boardsDirectory)
 	{
 		if (!Directory.Exists(boardsDirectory))
 			yield break;
@@ -75,7 +75,7 @@ internal class NRFConnectPlatformSource : IEmbeddedPlatformSource
 	/// <summary>
 	/// The "name:" entry of the board's &lt;board&gt;.yaml; null when there is none.
 	/// </summary>
-	static string ReadBoardName(string boardDirectory, string board)
+	internal static string ReadBoardName(string boardDirectory, string board)
 	{
 		string yaml = Path.Combine(boardDirectory, board + ".yaml");
 		if (!File.Exists(yaml))

@@ -153,7 +153,7 @@ public class NRFConnectProjectTemplate : ProjectWizardBase3<NrfWizardPageData>
 		var sampleController = new GenericSampleSelectionPage().Controller;
 		// This depends on SDKPath, which the toolchain page sets, and on SelectedBoard, which that
 		// page exports. The sample page therefore has to come after it.
-		sampleController.ConfigurePage += page => sampleController.LoadSamples(new NRFConnectSampleList(AppHost.FrameworkCatalog.Instance.Paths.SampleCacheDirectory, project.SDKPath, project.SelectedBoard), true);
+		sampleController.ConfigurePage += page => sampleController.LoadSamples(new NRFConnectSampleList(AppHost.FrameworkCatalog.SampleCacheDirectory, project.SDKPath, project.SelectedBoard), true);
 		sampleController.ExportData += page => project.ExampleTarget = sampleController.SelectedSampleObject?.Directory;
 
 		var debugController = new EmbeddedDebugSettingsPage().Controller;
