@@ -19,7 +19,16 @@ partial class MbedBuildSystem : ProjectBuildBase
 	private readonly bool scanTests;
 	private readonly MbedService mbedService;
 
-	public MbedBuildSystem(MbedProjectSubsystem subsystem, BuildEnvironment2 environment, PathSegments context, ProjectFileLocator locator, bool scanTests, bool deployBeforeBuild)
+	/// <summary>
+	/// The folder (in the build intermediate directory) of the query's files: the command dumps of
+	/// the main and the test build and the list of the test cases.
+	/// </summary>
+	const string TargetFrameworkDirName = "MbedCodeModel";
+	const string SourceDirectoryBaseName = "CommandDump.txt";
+	const string TestedSourceDirectoryBaseName = "TestCommandDump.txt";
+	const string TestCaseListRelativePath = "TestCases.xml";
+
+	public MbedBuildSystem(MbedProjectSubsystem subsystem, BuildEnvironment2 environment, PathSegments context, bool scanTests, bool deployBeforeBuild)
 		: base(context, environment)
 	{
 		buildProgress = subsystem;
@@ -573,7 +582,7 @@ partial class MbedBuildSystem : ProjectBuildBase
 			XmlTools.SaveObject(testCaseList, filename);
 		}
 
-		var command = handle.CreateCommand(frameworkPath, new CommandEnvironment(default(ToolchainSubtype), dumperDir), testCaseCtx, false);
+		var command = handle.CreateCommand(frameworkPath, new MbedService.CommandEnvironment(default(ToolchainSubtype), dumperDir), testCaseCtx, false);
 		// The same GUID is passed to the dumper server. Compiler calls from this command are then
 		// recorded by this server instance and not by another one.
 		command.Environment.Records.Add(new ModifiedEnvirionment.Record("DRAVIDOR_GCC_COMMAND_DUMPER_INSTANCE", commandLineDumperGuid));
@@ -620,7 +629,7 @@ partial class MbedBuildSystem : ProjectBuildBase
 	MbedTestCase[] LocateUnitTestBinaries(MbedService.MbedProjectHandle handle, string frameworkPath, string dumperDir)
 	{
 		var ctx = new MbedUnitTestBuildContext() { Mode = MbedUnitTestBuildContext.UnitTestMode.ListTests };
-		var testCommand = handle.CreateCommand(frameworkPath, new CommandEnvironment(default(ToolchainSubtype), dumperDir), ctx, false);
+		var testCommand = handle.CreateCommand(frameworkPath, new MbedService.CommandEnvironment(default(ToolchainSubtype), dumperDir), ctx, false);
 		var theCapture = new DeployHandler();
 
 		var output = Log?.BeginScope(testCommand, null);

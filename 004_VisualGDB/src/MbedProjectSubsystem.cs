@@ -26,6 +26,7 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 	private MbedPlatformConfigurations platformConfigurations;
 	private bool isTestBuild;
 	readonly ArduinoHeaderDiscovery headerDiscovery;
+	MbedService.MbedProjectHandle mbedProject;
 
 	protected override string QueryingStatusText => "Querying mbed code model...";
 
@@ -136,7 +137,7 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 		IsTestBuild = testMode;
 
 		// A RestoreMbedOsRequest tag makes this build context restore the OS checkout.
-		return new MbedBuildSystem(this, mSrc, ProjectContext, ProjectHost, testMode, tag is RestoreMbedOsRequest);
+		return new MbedBuildSystem(this, mSrc, ProjectContext, testMode, tag is RestoreMbedOsRequest);
 	}
 
 	protected override BuildTarget2 CreateCodeModelTarget(ProjectAnalysisResult[] scenarioMatch)
@@ -150,12 +151,12 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 
 		string targetDirectory = null;
 		// Without both values, no target directory is searched for and null is passed on.
-		if (!string.IsNullOrEmpty(b1.i) && !string.IsNullOrEmpty(b1.l))
+		if (!string.IsNullOrEmpty(mbedProject.TargetName) && !string.IsNullOrEmpty(mbedProject.MbedOSDirectory))
 		{
-			var baseTargetsDir = Path.GetFullPath(Path.Combine(b1.l, "targets"));
+			var baseTargetsDir = Path.GetFullPath(Path.Combine(mbedProject.MbedOSDirectory, "targets"));
 			// Marker with backslashes on both sides, so only a whole "TARGET_<name>" folder
 			// component matches, not a longer name that starts with the same text.
-			var targetMarker = "\\TARGET_" + b1.i + "\\";
+			var targetMarker = "\\TARGET_" + mbedProject.TargetName + "\\";
 			var targetsFound = new HashSet<string>(StringComparer.InvariantCultureIgnoreCase);
 			foreach (var kv in selectedTargetStuff.CodeModel.Targets.EnsureNotNull())
 				foreach (var cm in kv.Value.a)
@@ -186,7 +187,7 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 			}
 		}
 
-		return new MbedTarget(selectedTargetStuff, selectedTargetStuff.PrimaryTarget, targetDirectory, b1.h);
+		return new MbedTarget(selectedTargetStuff, selectedTargetStuff.PrimaryTarget, targetDirectory, mbedProject.ProjectDirectory);
 	}
 
 	public void CloneMbedTarget(string current, string projectDir)
@@ -195,20 +196,20 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 		{
 			CurrentTargetDirectory = current,
 			ProjectDirectory = projectDir,
-			CurrentTargetName = b1.i,
+			CurrentTargetName = mbedProject.TargetName,
 		});
 
-		string customTargetsPath = Path.Combine(b1.h, "custom_targets.json");
+		string customTargetsPath = Path.Combine(mbedProject.ProjectDirectory, "custom_targets.json");
 
 		var oldCustomTargets = new JSONObject.Dictionary();
 		if (File.Exists(customTargetsPath))
 			oldCustomTargets = JsonReader.ParseDocument(File.ReadAllText(customTargetsPath)) as JSONObject.Dictionary ?? throw new Exception($"Failed to parse {customTargetsPath}");
 
-		var officialTargetsPath = Path.Combine(b1.l, @"targets\targets.json");
+		var officialTargetsPath = Path.Combine(mbedProject.MbedOSDirectory, @"targets\targets.json");
 		if (!File.Exists(officialTargetsPath))
 			throw new Exception($"Missing {officialTargetsPath}");
 		var officialTargets = JsonReader.ParseDocument(File.ReadAllText(officialTargetsPath)) as JSONObject.Dictionary ?? throw new Exception($"Failed to parse {officialTargetsPath}");
-		var targetToDuplicate = officialTargets.Contents.GetOrDefault(b1.i) ?? throw new Exception($"No definition for {b1.i} in {officialTargetsPath}.");
+		var targetToDuplicate = officialTargets.Contents.GetOrDefault(mbedProject.TargetName) ?? throw new Exception($"No definition for {mbedProject.TargetName} in {officialTargetsPath}.");
 
 		// A name already present in custom_targets.json is overwritten with a copy of the current
 		// target's official definition.
@@ -433,10 +434,10 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 		a.AddRecordReader(new MbedBuildProgressParser());
 	}
 
-	public ty1 GetBuildSettingsSubsystem()
+	public MbedBuildSubsystemSettings GetBuildSettingsSubsystem()
 	{
 		MbedBuildSubsystemSettingsExtension spec;
-		return ProjectContext.GetSubsystem<MbedService>(true).e(ProjectContext, out spec);
+		return ProjectContext.GetSubsystem<MbedService>(true).GetSettings(ProjectContext, out spec);
 	}
 
 	protected override void ResetBuildTimestamp(CodeModelEntry.FileConfiguration a)
@@ -488,18 +489,18 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 		base.LoadMbedSettings(a, b);
 		var mcuProvider = a.GetSubsystem<MbedService>(true);
 
-		this.b1 = mcuProvider.m(a, true);
+		this.mbedProject = mcuProvider.OpenProject(a, true);
 	}
 
 	public MbedTestCaseState GetTestCaseState(MbedTestCase a)
 	{
 		// A stored user choice wins. Otherwise, tests without a path are hidden, tests under the
-		// b1.l directory are disabled and all others are enabled. A null name is stored under the
+		// mbedProject.MbedOSDirectory directory are disabled and all others are enabled. A null name is stored under the
 		// empty key.
 		if (MbedModeSettings.TestCaseStateDictionary.TryGetValue(a.Name ?? "", out MbedTestCaseState mbedTestCaseState))
 			return mbedTestCaseState;
 
-		var assetsDirPrefix = b1.l + "\\";
+		var assetsDirPrefix = mbedProject.MbedOSDirectory + "\\";
 		if (a.FullPath == null)
 			return MbedTestCaseState.Hidden;
 
