@@ -22,6 +22,16 @@ partial class MbedProjectNode
 	/// </summary>
 	readonly MbedConfiguration.Pool mbedFlagsPool;
 
+	/// <summary>
+	/// Before a command that runs mbed (itself, or through the code-model query that follows): the
+	/// project's Python environment with the mbed scripts (MbedPythonClient installs them when the
+	/// user agrees).
+	/// </summary>
+	void RequireEmbeddedConfigInstalled()
+	{
+		PythonLocator.Instance.EnsurePython(CreatePythonClient());
+	}
+
 	public MbedProjectNode(MbedProjectSubsystem subsystem)
 		: base(subsystem)
 	{

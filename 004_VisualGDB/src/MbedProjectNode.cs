@@ -18,7 +18,7 @@ partial class MbedProjectNode : ComponentModelBase
 	/// </summary>
 	public override void AddSourceFolders(BuildTarget2 target, ComponentEntry[] files, ChangeBatch context, VirtualSourceFolder rootFolder, SourceAdditionOptions flags = SourceAdditionOptions.None)
 	{
-		RequireConfigured();
+		BeginSourceUpdate();
 
 		var rootDir = (target.Node?.Source as LibrarySourceBase)?.BaseFolder ?? throw new Exception("Unknown root source directory for target");
 		string checkoutDir = GetProjectItemPath(target);
@@ -74,15 +74,15 @@ partial class MbedProjectNode : ComponentModelBase
 				checkedOut = checkedOut.Except(mbedIgnored).ToList();
 		}
 
-		AddFilesToDirectory(checkoutDir, checkedOut);
+		AddSourcesToModel(checkoutDir, checkedOut);
 		// A rescan is needed so the new files and any edited .mbedignore rules show up in the
 		// tree.
-		Subsystem.RequestRescan();
+		Subsystem.ReloadSources();
 	}
 
 	protected override void RenameProjectFolder(SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.GroupNode node, string packagesFolder, string newName, ComponentEntry[] entries, bool deleteFolder)
 	{
-		var dir = Subsystem.ResolveFolder(node.FilePath).FullPath;
+		var dir = Subsystem.GetBrowseSettings(node.FilePath).LocalPath;
 
 		// A non-null newName means this is a rename. The directory is moved, and nothing is
 		// deleted or ignored.
@@ -247,7 +247,7 @@ partial class MbedProjectNode : ComponentModelBase
 
 	public void UpdateLibraryVersion(LibrarySource library)
 	{
-		RequireConfigured();
+		BeginSourceUpdate();
 
 		if (MbedLibraryVersionWindow.RunOrThrow(library.ReferenceFile, CreatePythonClient()))
 		{
@@ -258,7 +258,7 @@ partial class MbedProjectNode : ComponentModelBase
 
 	public void RemoveLibrary(string libraryName, bool deleteFiles)
 	{
-		RequireConfigured();
+		BeginSourceUpdate();
 		RequireEmbeddedConfigInstalled();
 
 		MbedCommands.StartMbedProcess(PythonLocator.Instance.EnsurePython(CreatePythonClient()),
@@ -267,7 +267,7 @@ partial class MbedProjectNode : ComponentModelBase
 
 	void RunConoleCommand(string name, string arguments, Action callback)
 	{
-		RequireConfigured();
+		BeginSourceUpdate();
 		// The library name is hidden right away and is put back by CommandRunListener if the mbed
 		// command fails.
 		m_LibrariesToRemove.Add(name);
@@ -286,7 +286,7 @@ partial class MbedProjectNode : ComponentModelBase
 
 	public void AddLibrary()
 	{
-		RequireConfigured();
+		BeginSourceUpdate();
 
 		try
 		{
@@ -356,7 +356,7 @@ partial class MbedProjectNode : ComponentModelBase
 
 	public void AddTest(BuildTarget2 target)
 	{
-		RequireConfigured();
+		BeginSourceUpdate();
 		var rootLibraryDir = Path.Combine(target?.Folder?.Path ?? Subsystem.ProjectLocation.LocalPath, "TESTS");
 
 		string currentGroupName = null;
@@ -430,7 +430,7 @@ partial class MbedProjectNode : ComponentModelBase
 		public void LineReceived(CommandChannel session, SwitchState stream, string line)
 		{
 			m_Logger?.WriteMessage(line);
-			Diagnostics2.Progress.OnOutputLine(line);
+			Diagnostics2.Log.Info(line);
 			m_Log.Add(line);
 		}
 
