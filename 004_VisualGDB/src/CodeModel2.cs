@@ -74,6 +74,49 @@ public class CodeModel2
 			Source = source;
 			Entry = source?.Entry;
 		}
+
+		/// <summary>
+		/// How the input was compiled: its location (Entry) and the argument sets of its compiler
+		/// command line.
+		/// </summary>
+		public CompilationInfo Compilation => new CompilationInfo(this);
+	}
+
+	public class CompilationInfo
+	{
+		readonly InputInfo _Input;
+
+		public CompilationInfo(InputInfo input)
+		{
+			_Input = input;
+		}
+
+		public ComponentEntry Location
+		{
+			get => _Input.Entry;
+			set => _Input.Entry = value;
+		}
+
+		/// <summary>
+		/// The argument sets of the compiler command line: the source's own arguments, a set that no
+		/// other input shares (none without a source).
+		/// </summary>
+		public HeaderEntry[] FlagSets => _Input.Source == null ? new HeaderEntry[0] : new[] { new HeaderEntry(_Input.Source.Arguments, false) };
+	}
+
+	/// <summary>
+	/// A set of compiler arguments of one or (IsShared) several inputs.
+	/// </summary>
+	public class HeaderEntry
+	{
+		public readonly string[] CommandLine;
+		public readonly bool IsShared;
+
+		public HeaderEntry(string[] commandLine, bool isShared)
+		{
+			CommandLine = commandLine ?? new string[0];
+			IsShared = isShared;
+		}
 	}
 
 	/// <summary>

@@ -588,7 +588,7 @@ partial class MbedBuildSystem : ProjectBuildBase
 		command.Environment.Records.Add(new ModifiedEnvirionment.Record("DRAVIDOR_GCC_COMMAND_DUMPER_INSTANCE", commandLineDumperGuid));
 		var output = Log?.BeginScope(command, null);
 
-		var executor = new RunOptions(command, listener, ProjectContext4.GetCommandLineEncoding(false), RunOptions.Flags.Default, null);
+		var executor = new RunOptions(command, listener, ProjectContext4.CreateSessionLogPath(false), RunOptions.Flags.Default, null);
 		if (output != null)
 		{
 			executor.LineReceived += (kind, text) => output.WriteOutput(text, kind == SwitchState.Off);
@@ -607,7 +607,7 @@ partial class MbedBuildSystem : ProjectBuildBase
 		try
 		{
 			printFeedback.OutputLine += (channel, kind, text) => output?.WriteOutput(text, kind == SwitchState.Off);
-			using (var proc = new RunOptions(command, printFeedback, ProjectContext4.GetCommandLineEncoding(false), RunOptions.Flags.Default, null))
+			using (var proc = new RunOptions(command, printFeedback, ProjectContext4.CreateSessionLogPath(false), RunOptions.Flags.Default, null))
 			{
 				proc.Start();
 				WaitHandle[] wh = new ManualResetEvent[] { printFeedback.Finished, CancelEvent }.WhereNotNullArray();
@@ -636,7 +636,7 @@ partial class MbedBuildSystem : ProjectBuildBase
 		try
 		{
 			theCapture.OutputLine += (channel, kind, text) => output?.WriteOutput(text, kind == SwitchState.Off);
-			using (var proc = new RunOptions(testCommand, theCapture, ProjectContext4.GetCommandLineEncoding(false), RunOptions.Flags.Default, null))
+			using (var proc = new RunOptions(testCommand, theCapture, ProjectContext4.CreateSessionLogPath(false), RunOptions.Flags.Default, null))
 			{
 				proc.Start();
 				WaitHandle[] wh = new ManualResetEvent[] { theCapture.Finished, CancelEvent }.WhereNotNullArray();
@@ -694,7 +694,7 @@ partial class MbedBuildSystem : ProjectBuildBase
 		private readonly string InstanceId;
 		private readonly RunOptions OwnerSession;
 		private readonly Process DumperProcess;
-		private readonly JobObject ServerHandle;
+		private readonly IDisposable ServerHandle;
 
 		private Process StartCommandLineDumper(string arguments)
 		{

@@ -159,12 +159,12 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 			var targetMarker = "\\TARGET_" + mbedProject.TargetName + "\\";
 			var targetsFound = new HashSet<string>(StringComparer.InvariantCultureIgnoreCase);
 			foreach (var kv in selectedTargetStuff.CodeModel.Targets.EnsureNotNull())
-				foreach (var cm in kv.Value.a)
+				foreach (var cm in kv.Value.Inputs)
 				{
-					if (cm.a?.h == null) continue;
-					if (Path.GetFullPath(cm.a.h.k).StartsWith(baseTargetsDir, StringComparison.InvariantCultureIgnoreCase))
+					if (cm.Compilation.Location == null) continue;
+					if (Path.GetFullPath(cm.Compilation.Location.FullPath).StartsWith(baseTargetsDir, StringComparison.InvariantCultureIgnoreCase))
 					{
-						var fullName = cm.a.h.k;
+						var fullName = cm.Compilation.Location.FullPath;
 						// The search starts at the length of the targets dir, so the marker must
 						// lie below that directory.
 						var targetPos = fullName.IndexOf(targetMarker, baseTargetsDir.Length, StringComparison.InvariantCultureIgnoreCase);
@@ -278,10 +278,10 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 	{
 		base.ApplyBuildInfo(buildConfiguration, a);
 
-		var path = AnalysisResults?.OfType<h21>()?.FirstOrDefault();
+		var path = AnalysisResults?.OfType<ExternalDirectoryResult>()?.FirstOrDefault();
 		if (path != null)
 		{
-			if (path.e?.h != null)
+			if (path.PrimaryTarget?.LinkerArguments != null)
 			{
 				Dictionary<string, MCUMemory> mems = new Dictionary<string, MCUMemory>();
 				// Matches memory macros such as -DMBED_RAM1_SIZE=0x10000, giving name "RAM1" and
@@ -289,7 +289,7 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 				Regex rxMem = new Regex(@"-DMBED_(ROM|RAM)([0-9]*)_(START|SIZE)=0x([0-9a-fA-F]+)");
 				string linkerScript = null;
 				bool nextLinkerScript = false;
-				foreach (var arg in path.e.h)
+				foreach (var arg in path.PrimaryTarget.LinkerArguments)
 				{
 					// Set by a bare "-T" argument on the previous pass, so this argument is taken
 					// as the linker script path.
@@ -331,17 +331,17 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 				//We use Replace() here because the linker script usually resides in the project dir, while the rest of paths are to the shared layer
 				if (linkerScript != null && !Path.IsPathRooted(linkerScript) && ProjectContext != null)
 				{
-					linkerScript = linkerScript.Replace(path.b.Replace('\\', '/'), path.c);
+					linkerScript = linkerScript.Replace(path.RelativeDumpDirectory.Replace('\\', '/'), path.RelativeBuildDirectory);
 					linkerScript = Path.Combine(ProjectContext.ProjectDirectory, linkerScript);
 				}
 
 				// Macros are taken from the first source file of this target. If it has none, the
 				// first file of any other node is used instead.
-				var sourceFile = path.e.a.FirstOrDefault().a;
+				var sourceFile = path.PrimaryTarget.Inputs.FirstOrDefault()?.Compilation;
 				if (sourceFile == null)
 				{
 					sourceFile = ((ProjectAnalysisResult)path).CodeModel.Targets.EnsureNotNull()
-						.Select(kv => kv.Value.a == null ? null : kv.Value.a.FirstOrDefault().a)
+						.Select(kv => kv.Value.Inputs == null ? null : kv.Value.Inputs.FirstOrDefault()?.Compilation)
 						.WhereNotNull()
 						.FirstOrDefault();
 				}
@@ -349,8 +349,8 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 				var macros = new List<CodeModelEntry.PreprocessorMacro>();
 				if (sourceFile != null)
 				{
-					foreach (var header in sourceFile.e)
-						foreach (var flag in header.d.EnsureNotNull())
+					foreach (var header in sourceFile.FlagSets)
+						foreach (var flag in header.CommandLine.EnsureNotNull())
 							if (flag.StartsWith("-DTARGET_"))
 								macros.Add(CodeModelEntry.PreprocessorMacro.FromAEqualsBForm(flag.Substring(2), false));
 				}
@@ -382,7 +382,7 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 				ide.Tests = tests.ToArray();
 
 				// If the macro is missing or not an integer, TryParse leaves SerialBaudRate at 0.
-				int.TryParse(path.d?.GetOrDefault(RegularExpressionCollection.Instance.BuildMessages.Mbed.StdioBaudRateMacro), out ide.SerialBaudRate);
+				int.TryParse(path.Macros?.GetOrDefault(RegularExpressionCollection.Instance.BuildMessages.Mbed.StdioBaudRateMacro), out ide.SerialBaudRate);
 
 				// The "ROM" entry is marked as default FLASH inside mems itself. That entry is
 				// also part of memories, unless it was filtered out above. FLASH and RAM sizes are
@@ -518,7 +518,7 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 			MbedModeSettings.TestCaseStateDictionary[t.Name ?? ""] = state;
 		}
 		SaveSettings();
-		base.k();
+		base.ReloadSources();
 		ReloadCodeModel(false, null);
 	}
 
@@ -660,7 +660,7 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 				// Test variants get a distinct build type name, so their ConfigurationKey differs
 				// from the plain Debug or Release one.
 				if (TestMode)
-					return md4.k(type);
+					return ConfigurationNames.GetTestConfigurationName(type);
 				return type;
 			}
 		}
