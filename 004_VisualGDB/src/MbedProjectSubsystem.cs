@@ -26,6 +26,7 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 	private MbedPlatformConfigurations platformConfigurations;
 	private bool isTestBuild;
 	readonly ArduinoHeaderDiscovery headerDiscovery;
+	MbedService.MbedProjectHandle mbedProject;
 
 	protected override string QueryingStatusText => "Querying mbed code model...";
 
@@ -136,7 +137,7 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 		IsTestBuild = testMode;
 
 		// A RestoreMbedOsRequest tag makes this build context restore the OS checkout.
-		return new MbedBuildSystem(this, mSrc, ProjectContext, ProjectHost, testMode, tag is RestoreMbedOsRequest);
+		return new MbedBuildSystem(this, mSrc, ProjectContext, testMode, tag is RestoreMbedOsRequest);
 	}
 
 	protected override BuildTarget2 CreateCodeModelTarget(ProjectAnalysisResult[] scenarioMatch)
@@ -150,20 +151,20 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 
 		string targetDirectory = null;
 		// Without both values, no target directory is searched for and null is passed on.
-		if (!string.IsNullOrEmpty(b1.i) && !string.IsNullOrEmpty(b1.l))
+		if (!string.IsNullOrEmpty(mbedProject.TargetName) && !string.IsNullOrEmpty(mbedProject.MbedOSDirectory))
 		{
-			var baseTargetsDir = Path.GetFullPath(Path.Combine(b1.l, "targets"));
+			var baseTargetsDir = Path.GetFullPath(Path.Combine(mbedProject.MbedOSDirectory, "targets"));
 			// Marker with backslashes on both sides, so only a whole "TARGET_<name>" folder
 			// component matches, not a longer name that starts with the same text.
-			var targetMarker = "\\TARGET_" + b1.i + "\\";
+			var targetMarker = "\\TARGET_" + mbedProject.TargetName + "\\";
 			var targetsFound = new HashSet<string>(StringComparer.InvariantCultureIgnoreCase);
 			foreach (var kv in selectedTargetStuff.CodeModel.Targets.EnsureNotNull())
-				foreach (var cm in kv.Value.a)
+				foreach (var cm in kv.Value.Inputs)
 				{
-					if (cm.a?.h == null) continue;
-					if (Path.GetFullPath(cm.a.h.k).StartsWith(baseTargetsDir, StringComparison.InvariantCultureIgnoreCase))
+					if (cm.Compilation.Location == null) continue;
+					if (Path.GetFullPath(cm.Compilation.Location.FullPath).StartsWith(baseTargetsDir, StringComparison.InvariantCultureIgnoreCase))
 					{
-						var fullName = cm.a.h.k;
+						var fullName = cm.Compilation.Location.FullPath;
 						// The search starts at the length of the targets dir, so the marker must
 						// lie below that directory.
 						var targetPos = fullName.IndexOf(targetMarker, baseTargetsDir.Length, StringComparison.InvariantCultureIgnoreCase);
@@ -186,7 +187,7 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 			}
 		}
 
-		return new MbedTarget(selectedTargetStuff, selectedTargetStuff.PrimaryTarget, targetDirectory, b1.h);
+		return new MbedTarget(selectedTargetStuff, selectedTargetStuff.PrimaryTarget, targetDirectory, mbedProject.ProjectDirectory);
 	}
 
 	public void CloneMbedTarget(string current, string projectDir)
@@ -195,20 +196,20 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 		{
 			CurrentTargetDirectory = current,
 			ProjectDirectory = projectDir,
-			CurrentTargetName = b1.i,
+			CurrentTargetName = mbedProject.TargetName,
 		});
 
-		string customTargetsPath = Path.Combine(b1.h, "custom_targets.json");
+		string customTargetsPath = Path.Combine(mbedProject.ProjectDirectory, "custom_targets.json");
 
 		var oldCustomTargets = new JSONObject.Dictionary();
 		if (File.Exists(customTargetsPath))
 			oldCustomTargets = JsonReader.ParseDocument(File.ReadAllText(customTargetsPath)) as JSONObject.Dictionary ?? throw new Exception($"Failed to parse {customTargetsPath}");
 
-		var officialTargetsPath = Path.Combine(b1.l, @"targets\targets.json");
+		var officialTargetsPath = Path.Combine(mbedProject.MbedOSDirectory, @"targets\targets.json");
 		if (!File.Exists(officialTargetsPath))
 			throw new Exception($"Missing {officialTargetsPath}");
 		var officialTargets = JsonReader.ParseDocument(File.ReadAllText(officialTargetsPath)) as JSONObject.Dictionary ?? throw new Exception($"Failed to parse {officialTargetsPath}");
-		var targetToDuplicate = officialTargets.Contents.GetOrDefault(b1.i) ?? throw new Exception($"No definition for {b1.i} in {officialTargetsPath}.");
+		var targetToDuplicate = officialTargets.Contents.GetOrDefault(mbedProject.TargetName) ?? throw new Exception($"No definition for {mbedProject.TargetName} in {officialTargetsPath}.");
 
 		// A name already present in custom_targets.json is overwritten with a copy of the current
 		// target's official definition.
@@ -277,10 +278,10 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 	{
 		base.ApplyBuildInfo(buildConfiguration, a);
 
-		var path = AnalysisResults?.OfType<h21>()?.FirstOrDefault();
+		var path = AnalysisResults?.OfType<ExternalDirectoryResult>()?.FirstOrDefault();
 		if (path != null)
 		{
-			if (path.e?.h != null)
+			if (path.PrimaryTarget?.LinkerArguments != null)
 			{
 				Dictionary<string, MCUMemory> mems = new Dictionary<string, MCUMemory>();
 				// Matches memory macros such as -DMBED_RAM1_SIZE=0x10000, giving name "RAM1" and
@@ -288,7 +289,7 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 				Regex rxMem = new Regex(@"-DMBED_(ROM|RAM)([0-9]*)_(START|SIZE)=0x([0-9a-fA-F]+)");
 				string linkerScript = null;
 				bool nextLinkerScript = false;
-				foreach (var arg in path.e.h)
+				foreach (var arg in path.PrimaryTarget.LinkerArguments)
 				{
 					// Set by a bare "-T" argument on the previous pass, so this argument is taken
 					// as the linker script path.
@@ -330,17 +331,17 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 				//We use Replace() here because the linker script usually resides in the project dir, while the rest of paths are to the shared layer
 				if (linkerScript != null && !Path.IsPathRooted(linkerScript) && ProjectContext != null)
 				{
-					linkerScript = linkerScript.Replace(path.b.Replace('\\', '/'), path.c);
+					linkerScript = linkerScript.Replace(path.RelativeDumpDirectory.Replace('\\', '/'), path.RelativeBuildDirectory);
 					linkerScript = Path.Combine(ProjectContext.ProjectDirectory, linkerScript);
 				}
 
 				// Macros are taken from the first source file of this target. If it has none, the
 				// first file of any other node is used instead.
-				var sourceFile = path.e.a.FirstOrDefault().a;
+				var sourceFile = path.PrimaryTarget.Inputs.FirstOrDefault()?.Compilation;
 				if (sourceFile == null)
 				{
 					sourceFile = ((ProjectAnalysisResult)path).CodeModel.Targets.EnsureNotNull()
-						.Select(kv => kv.Value.a == null ? null : kv.Value.a.FirstOrDefault().a)
+						.Select(kv => kv.Value.Inputs == null ? null : kv.Value.Inputs.FirstOrDefault()?.Compilation)
 						.WhereNotNull()
 						.FirstOrDefault();
 				}
@@ -348,8 +349,8 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 				var macros = new List<CodeModelEntry.PreprocessorMacro>();
 				if (sourceFile != null)
 				{
-					foreach (var header in sourceFile.e)
-						foreach (var flag in header.d.EnsureNotNull())
+					foreach (var header in sourceFile.FlagSets)
+						foreach (var flag in header.CommandLine.EnsureNotNull())
 							if (flag.StartsWith("-DTARGET_"))
 								macros.Add(CodeModelEntry.PreprocessorMacro.FromAEqualsBForm(flag.Substring(2), false));
 				}
@@ -381,7 +382,7 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 				ide.Tests = tests.ToArray();
 
 				// If the macro is missing or not an integer, TryParse leaves SerialBaudRate at 0.
-				int.TryParse(path.d?.GetOrDefault(RegularExpressionCollection.Instance.BuildMessages.Mbed.StdioBaudRateMacro), out ide.SerialBaudRate);
+				int.TryParse(path.Macros?.GetOrDefault(RegularExpressionCollection.Instance.BuildMessages.Mbed.StdioBaudRateMacro), out ide.SerialBaudRate);
 
 				// The "ROM" entry is marked as default FLASH inside mems itself. That entry is
 				// also part of memories, unless it was filtered out above. FLASH and RAM sizes are
@@ -433,10 +434,10 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 		a.AddRecordReader(new MbedBuildProgressParser());
 	}
 
-	public ty1 GetBuildSettingsSubsystem()
+	public MbedBuildSubsystemSettings GetBuildSettingsSubsystem()
 	{
 		MbedBuildSubsystemSettingsExtension spec;
-		return ProjectContext.GetSubsystem<MbedService>(true).e(ProjectContext, out spec);
+		return ProjectContext.GetSubsystem<MbedService>(true).GetSettings(ProjectContext, out spec);
 	}
 
 	protected override void ResetBuildTimestamp(CodeModelEntry.FileConfiguration a)
@@ -488,18 +489,18 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 		base.LoadMbedSettings(a, b);
 		var mcuProvider = a.GetSubsystem<MbedService>(true);
 
-		this.b1 = mcuProvider.m(a, true);
+		this.mbedProject = mcuProvider.OpenProject(a, true);
 	}
 
 	public MbedTestCaseState GetTestCaseState(MbedTestCase a)
 	{
 		// A stored user choice wins. Otherwise, tests without a path are hidden, tests under the
-		// b1.l directory are disabled and all others are enabled. A null name is stored under the
+		// mbedProject.MbedOSDirectory directory are disabled and all others are enabled. A null name is stored under the
 		// empty key.
 		if (MbedModeSettings.TestCaseStateDictionary.TryGetValue(a.Name ?? "", out MbedTestCaseState mbedTestCaseState))
 			return mbedTestCaseState;
 
-		var assetsDirPrefix = b1.l + "\\";
+		var assetsDirPrefix = mbedProject.MbedOSDirectory + "\\";
 		if (a.FullPath == null)
 			return MbedTestCaseState.Hidden;
 
@@ -517,7 +518,7 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 			MbedModeSettings.TestCaseStateDictionary[t.Name ?? ""] = state;
 		}
 		SaveSettings();
-		base.k();
+		base.ReloadSources();
 		ReloadCodeModel(false, null);
 	}
 
@@ -659,7 +660,7 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 				// Test variants get a distinct build type name, so their ConfigurationKey differs
 				// from the plain Debug or Release one.
 				if (TestMode)
-					return md4.k(type);
+					return ConfigurationNames.GetTestConfigurationName(type);
 				return type;
 			}
 		}
