@@ -95,6 +95,12 @@ public class AIEngine : ILineProvider
 	}
 
 	/// <summary>
+	/// Opens the techniques editor with the technique that a prompt's @-tag names selected (a click
+	/// on the tag in the AI session window).
+	/// </summary>
+	public void RunQuery(TagQuery query) => Augmentations.ShowSnippetDialog(ContentTypeFlags.Techniques, query);
+
+	/// <summary>
 	/// The kinds of snippets that the sheets hold, as the snippet editors are opened for them.
 	/// </summary>
 	[System.Flags]

@@ -38,7 +38,7 @@ internal class PromptReferenceLinkSource : TagBasedLinkSource
 			else if (reference is PromptBasedReference.FileReference fileRef && fileRef.FullPath.IsValid)
 				_model.SessionModel.Host.Editor.OpenFile(fileRef.FullPath, -1, -1);
 			else if (reference is PromptBasedReference.SymbolReference symbolRef)
-				_model.SessionModel.RequestContext.NavigateToScope(symbolRef.ToPersistentScope().ComputeKey());
+				_model.SessionModel.RequestContext.NavigateToScope(symbolRef.ToPersistentScope(_model.SessionModel.StepCount).ComputeKey());
 		}
 	}
 }

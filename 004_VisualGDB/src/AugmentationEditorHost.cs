@@ -74,7 +74,7 @@ public partial class AugmentationEditorHost : EditorHostBase, IEditorHost2
         _Techniques = null;
     }
 
-    public void ShowSnippetDialog(AIEngine.ContentTypeFlags flags)
+    public void ShowSnippetDialog(AIEngine.ContentTypeFlags flags, TagQuery query = null)
     {
         SnippetEditorBase node;
         if (flags == AIEngine.ContentTypeFlags.Guidelines)
@@ -84,7 +84,11 @@ public partial class AugmentationEditorHost : EditorHostBase, IEditorHost2
             node = panel;
         }
         else if (flags == AIEngine.ContentTypeFlags.Techniques)
-            node = new TechniqueEditor(this, TechniquesPath, new AITechniquesTree(_Access));
+        {
+            var techniques = new AITechniquesTree(_Access);
+            techniques.SelectTechnique(query);
+            node = new TechniqueEditor(this, TechniquesPath, techniques);
+        }
         else
             throw new NotSupportedException("Unsupported snippet type: " + flags);
 

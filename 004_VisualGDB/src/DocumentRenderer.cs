@@ -19,6 +19,7 @@ public class DocumentRenderer : j1, Dravidor.GUI.Portable.AdvancedEditor.ITextBu
 
 	readonly LineList _Lines = new LineList();
 	readonly List<AnnotationEntry> _Annotations = new List<AnnotationEntry>();
+	TokenizerState[] _LineStates = new TokenizerState[0];
 
 	internal bu4 Lines => _Lines;
 
@@ -123,15 +124,28 @@ public class DocumentRenderer : j1, Dravidor.GUI.Portable.AdvancedEditor.ITextBu
 	{
 		var lines = MergedDocument.GetAllContent(false);
 		var result = new LineModel.CollectionItem[lines.Length];
+		var states = new TokenizerState[lines.Length];
 		var tokenizer = Tokenizer;
 		TokenizerState state = null;
 		for (int i = 0; i < lines.Length; i++)
 		{
+			states[i] = state;
 			var tokens = tokenizer?.TokenizeLine(new TokenizationRequest { LineIndex = i, SourceString = lines[i] }, ref state)?.ToArray() ?? new LineToken[0];
 			result[i] = new TextBufferLine(this, i, lines[i], tokens);
 			_Backend?.OnLineTokenized(new LineTokenizedContext(i, lines[i], tokens, this));
 		}
+		_LineStates = states;
 		return result;
+	}
+
+	/// <summary>
+	/// The tokenizer's state that a line was tokenized from (the state that the lines before it
+	/// left); null for the first line, a line past the end, or a tokenizer that keeps none.
+	/// </summary>
+	public TokenizerState GetLineState(int line)
+	{
+		var states = _LineStates;
+		return line >= 0 && line < states.Length ? states[line] : null;
 	}
 
 	void OnContentChanged(TextBuffer buffer, EditorEventArgs args)

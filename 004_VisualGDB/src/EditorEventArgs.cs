@@ -10,8 +10,20 @@ public class EditorEventArgs : EventArgs
 	/// </summary>
 	public InsertInfo Source { get; }
 
+	/// <summary>
+	/// The last range that the edit replaced and the text put there; null when the caller named
+	/// none.
+	/// </summary>
+	public AppliedEdit Edit { get; }
+
 	public EditorEventArgs()
 	{
+	}
+
+	public EditorEventArgs(InsertInfo source, AppliedEdit edit)
+	{
+		Source = source;
+		Edit = edit;
 	}
 
 	public EditorEventArgs(InsertInfo source)

@@ -33,6 +33,12 @@ internal class ErrorSetContext
 	}
 
 	/// <summary>
+	/// Whether the steps of the template are offered error sets to fix: only editing steps change
+	/// the code that the errors are in (context discovery and auxiliary steps do not).
+	/// </summary>
+	public static bool HandlesBuildErrorFixing(AdvancedPromptTemplate template) => template.Timeline == AISessionTimelineType.Editing;
+
+	/// <summary>
 	/// Keeps the errors of the set that lie in one of the outgoing snippets (in its relevant
 	/// lines, or anywhere in it when it quotes the whole file).
 	/// </summary>

@@ -76,17 +76,36 @@ public class TextBuffer
 	/// </summary>
 	public void SetContent(InsertInfo source, DocumentRun[] runs)
 	{
+		AppliedEdit edit = null;
 		lock (TextLock)
 		{
 			foreach (var run in runs)
 			{
 				string text = string.Concat(_Lines.Select(l => l.RawText));
 				int start = GetOffset(run.Range.InclusiveStart), end = Math.Max(start, GetOffset(run.Range.ExclusiveEnd));
+				var replaced = new ZalmeZa.Editor.Coordinates.SourceRange(GetCoordinates(start), GetCoordinates(end));
 				_Lines.Clear();
 				Split(text.Substring(0, start) + run.Text + text.Substring(end), _Lines);
+				edit = new AppliedEdit(replaced, run.Text, GetCoordinates(start + (run.Text ?? "").Length));
 			}
 		}
-		ContentChanged.Raise(this, new EditorEventArgs(source));
+		ContentChanged.Raise(this, new EditorEventArgs(source, edit));
+	}
+
+	/// <summary>
+	/// The line and column of an offset into the text (GetOffset's inverse); an offset past the
+	/// end gives the end of the text.
+	/// </summary>
+	private ZalmeZa.Editor.Coordinates.SourceCoordinates GetCoordinates(int offset)
+	{
+		for (int i = 0; i < _Lines.Count; i++)
+		{
+			int length = _Lines[i].RawText.Length;
+			if (offset <= _Lines[i].Text.Length || i == _Lines.Count - 1)
+				return new ZalmeZa.Editor.Coordinates.SourceCoordinates(i, Math.Max(0, Math.Min(offset, _Lines[i].Text.Length)));
+			offset -= length;
+		}
+		return new ZalmeZa.Editor.Coordinates.SourceCoordinates(0, 0);
 	}
 
 	private int GetOffset(ZalmeZa.Editor.Coordinates.SourceCoordinates position)
