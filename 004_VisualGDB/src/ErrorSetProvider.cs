@@ -12,4 +12,10 @@ public interface ErrorSetProvider
 	/// The error sets that concern the file; empty when there are none.
 	/// </summary>
 	IOutlineNode[] GetErrorSets(ErrorSetQuery query, DocumentPath path);
+
+	/// <summary>
+	/// Starts a search for the solution's files and the file's symbols by name (the prompt's
+	/// @-completion; part 016's SymbolSearchSession).
+	/// </summary>
+	ZalmeZa.Editor.Interfaces.SymbolSearchBase CreateSession(ZalmeZa.Editor.Interfaces.DocumentOpenRequest request);
 }
