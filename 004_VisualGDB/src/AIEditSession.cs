@@ -776,7 +776,7 @@ internal class AIEditSession : SessionBase
                         gitLFSMap[scope.FilePath] = File.ReadAllText(scope.FilePath.FullPath);
                 }
 
-            var root = Host.Editor.IDE.WorkspaceLoader.Workspace.TopLevelFolderPath;
+            var root = Host.Editor.IDE.Solution.Source.Directory;
 
             foreach (var kv in gitLFSMap)
             {

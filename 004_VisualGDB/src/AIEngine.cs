@@ -81,9 +81,15 @@ public class AIEngine : ILineProvider
 	/// </summary>
 	public DocumentHost SystematicNode => AppHost.Core.GetServices();
 
+	/// <summary>
+	/// The folder of the engine's data: its models, and the chunks that AI steps write out.
+	/// </summary>
+	public readonly string ProjectDataFolder;
+
 	public AIEngine(string dataDirectory, string workspaceRulesDirectory, GardaTec.IGenericIDEWithGUI editor = null)
 	{
 		Editor = editor;
+		ProjectDataFolder = dataDirectory;
 		var transport = new ObroVex.Interfaces.HttpTransport();
 		ChatLog = new ObroVex.Engine.ChatLog(transport);
 		ModelStore = new ObroVex.Engine.LanguageModelStore(System.IO.Path.Combine(dataDirectory, "Models"), Providers, transport);

@@ -13,6 +13,12 @@ public class Document
     public SourceRange? RelevantRange;
 
     /// <summary>
+    /// The file and edit target that the snippet was made from; null for a snippet of the AI's
+    /// reply.
+    /// </summary>
+    public SnippetSource Source;
+
+    /// <summary>
     /// The name that the snippet is sent under (its file's name), by which SnippetParser matches
     /// the reply's snippets to the sent ones.
     /// </summary>

@@ -63,6 +63,27 @@ namespace Dravidor.GUI.Portable.Services
 			return remember.IsChecked;
 		}
 
+		/// <summary>
+		/// Shows a box with the caller's buttons (over owner when it is a window, else over the
+		/// window that the service finds) and returns the result of the button pressed; closing
+		/// the box otherwise gives the result of its cancel button (null without one).
+		/// </summary>
+		public object ShowAdvanced(string message, object owner, CommonMessageBoxImageType icon, params AdvancedMessageBox.ButtonDescription[] buttons)
+		{
+			return _Service.Invoker.Invoke(() =>
+			{
+				var box = new AdvancedMessageBox(_Service, message, null, icon, null, buttons);
+				if (owner is System.Windows.Window window)
+				{
+					box.Owner = window;
+					box.ShowDialog();
+				}
+				else
+					_Service.ShowModalWindowSync(box);
+				return box.PressedButtonIndex >= 0 ? box.PressedButtonResult : Array.Find(buttons ?? new AdvancedMessageBox.ButtonDescription[0], b => b.IsCancel)?.Result;
+			});
+		}
+
 		public void ShowException(Exception ex)
 		{
 			ExceptionReportHook?.Invoke(ex);
