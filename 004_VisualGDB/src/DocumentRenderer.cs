@@ -131,8 +131,9 @@ public class DocumentRenderer : j1, Dravidor.GUI.Portable.AdvancedEditor.ITextBu
 		{
 			states[i] = state;
 			var tokens = tokenizer?.TokenizeLine(new TokenizationRequest { LineIndex = i, SourceString = lines[i] }, ref state)?.ToArray() ?? new LineToken[0];
-			result[i] = new TextBufferLine(this, i, lines[i], tokens);
-			_Backend?.OnLineTokenized(new LineTokenizedContext(i, lines[i], tokens, this));
+			var line = new TextBufferLine(this, i, lines[i], tokens);
+			result[i] = line;
+			_Backend?.OnLineTokenized(new LineTokenizedContext(i, lines[i], tokens, this, line.InsertMarks));
 		}
 		_LineStates = states;
 		return result;
@@ -207,6 +208,18 @@ public class DocumentRenderer : j1, Dravidor.GUI.Portable.AdvancedEditor.ITextBu
 		}
 
 		public override IList<TokenMark> GetElements() => _Tokens;
+
+		/// <summary>
+		/// Puts the marks before the first element that starts at or after the column (at the end
+		/// when none does); they take no characters, so the columns of the text stay.
+		/// </summary>
+		public void InsertMarks(int column, TokenMark[] marks)
+		{
+			int index = 0, offset = 0;
+			while (index < _Tokens.Count && offset < column)
+				offset += _Tokens[index++].Length;
+			_Tokens.InsertRange(index, marks ?? new TokenMark[0]);
+		}
 
 		/// <summary>
 		/// The anchors that the document keeps on this line.

@@ -14,12 +14,29 @@ public class LineTokenizedContext
 	/// </summary>
 	public readonly DocumentRenderer Document;
 
-	public LineTokenizedContext(int lineIndex, string text, LineToken[] tokens, DocumentRenderer document = null)
+	/// <summary>
+	/// Takes the marks that a backend puts among the line's text (RegisterSymbolIconForString);
+	/// null when the line is not shown.
+	/// </summary>
+	readonly System.Action<int, TokenMark[]> _AddMarks;
+
+	public LineTokenizedContext(int lineIndex, string text, LineToken[] tokens, DocumentRenderer document = null, System.Action<int, TokenMark[]> addMarks = null)
 	{
 		LineIndex = lineIndex;
 		Text = text;
 		Tokens = tokens;
 		Document = document;
+		_AddMarks = addMarks;
+	}
+
+	/// <summary>
+	/// Shows the marks (glyphs, taking no characters) before the text of the range on this line,
+	/// as part of the view's augmentation set; they stay until the line is tokenized again.
+	/// </summary>
+	public void RegisterSymbolIconForString(ZalmeZa.Editor.Coordinates.SourceRange range, PromptDocumentHandle handle, TokenMark[] marks)
+	{
+		if (range.InclusiveStart.Line == LineIndex)
+			_AddMarks?.Invoke(range.InclusiveStart.CharOffset, marks);
 	}
 
 	/// <summary>

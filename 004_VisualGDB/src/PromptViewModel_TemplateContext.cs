@@ -143,7 +143,7 @@ public partial class PromptViewModel
                     if (model.Reference is PromptBasedReference.TechniqueReference)
                     {
                         var glyph = ZalmeZa.Tools.CommonVectorGlyph.Steps;
-                        line.RegisterSymbolIconForString(v.SourceRange, _this.documentHandle, new TokenMark[] { new TagMark(glyph, TagMarkKind.Glyph, tag) });
+                        line.RegisterSymbolIconForString(SourceRange.MakeSingleLine(line.LineIndex, v.Start, v.End), _this.documentHandle, new TokenMark[] { new TagMark(glyph, TagMarkKind.Glyph, tag) });
                     }
                 }
             }

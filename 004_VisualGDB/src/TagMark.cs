@@ -13,6 +13,17 @@ public class TagMark : TokenMark
 	}
 
 	/// <summary>
+	/// A mark of the given kind with no space around it.
+	/// </summary>
+	public TagMark(object glyph, TagMarkKind kind, IColorMappable color)
+		: this(glyph, color, 0, 0)
+	{
+		Kind = kind;
+	}
+
+	public TagMarkKind Kind { get; }
+
+	/// <summary>
 	/// The glyph's enum value, looked up in the glyph library.
 	/// </summary>
 	public object Glyph { get; }
