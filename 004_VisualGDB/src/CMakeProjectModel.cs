@@ -75,6 +75,12 @@ internal abstract partial class CMakeProjectModel : IProjectContext, IResolverCo
 	protected ConfigurationSet configurationSource;
 
 	/// <summary>
+	/// The configurations the IDE's configuration provider lists for the project (and edits, where
+	/// the set is an IEditableConfigurationManager).
+	/// </summary>
+	public ConfigurationSet GetConfigurationManager() => configurationSource;
+
+	/// <summary>
 	/// A fixed set of configurations, for a project whose configurations stay as they were made
 	/// while it is open (the Vitis project's Debug and Release of each saved configuration).
 	/// </summary>

@@ -488,7 +488,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 			AndroidLauncher androidLauncher = null;
 			try
 			{
-				if (af.Platform == "Android")
+				if (af.platform == "Android")
 					androidLauncher = new AndroidLauncher(null, Path.GetDirectoryName(dteProj.FullName));
 			}
 			catch { }
@@ -503,19 +503,19 @@ internal partial class AddIn : StartupProjectController, IDisposable
 						settings = new CommandArguments(SessionFactory.ImportJavaProject(dteProj.FullName), AppHost.Instance.GetSystemStatus(), new GDBSessionLaunchOptions(null), null, DebugFlags.None, ProjectSettingsBase.SettingsPurpose.Android);
 					else
 					{
-						if (af.ProjectFile == null)
+						if (af.settingsFilePath == null)
 						{
 							ErrorReporter.ShowMessage("Cannot find a VisualGDB-based project. Please create a project with VisualGDB wizard and set it as a startup project.");
 							return;
 						}
 
-						if (!File.Exists(af.ProjectFile))
+						if (!File.Exists(af.settingsFilePath))
 						{
-							ErrorReporter.ShowMessage(af.ProjectFile + " does not exist!");
+							ErrorReporter.ShowMessage(af.settingsFilePath + " does not exist!");
 							return;
 						}
 
-						VisualGDBProjectSettings2 dbpSettings = ProjectFileHelper.LoadProjectSettings(LaunchSettings.GetSettingsFile(af));
+						VisualGDBProjectSettings2 dbpSettings = ProjectFileHelper.LoadProjectSettings(LaunchSettings.ToSettingsFileInfo(af));
 						settings = new CommandArguments(dbpSettings, AppHost.Instance.GetSystemStatus(), new GDBSessionLaunchOptions(LaunchSettingsFactory.CreateProjectInfo(Instance.WrapProject(dteProj, true), dbpSettings)), null, DebugFlags.None, ProjectSettingsBase.SettingsPurpose.Android);
 					}
 
@@ -528,7 +528,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 							throw new Exception("Manifest file does not exist");
 					}
 				}
-				DoExecuteOrThrowException(androidLauncher, LaunchSettings.GetSettingsFile(af));
+				DoExecuteOrThrowException(androidLauncher, LaunchSettings.ToSettingsFileInfo(af));
 			}
 			catch (OperationCanceledException) { }
 			catch (Exception e) { ErrorReporter.ReportException(e); }

@@ -223,7 +223,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             try
             {
                 var project = ProjectLocator.GetLaunchSettings(obj as EnvDTE.Project, false, null);
-                var buildPath = project.SettingsFilePath;
+                var buildPath = project.settingsFilePath;
                 if (buildPath == null)
                     return;
                 // The build log is expected next to the settings file, with the same name and a
@@ -249,7 +249,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             try
             {
                 var project = ProjectLocator.GetLaunchSettings(contextObj as EnvDTE.Project, false, null);
-                var buildPath = project.SettingsFilePath;
+                var buildPath = project.settingsFilePath;
                 if (buildPath == null)
                     return false;
                 return File.Exists(Path.ChangeExtension(buildPath, ".log"));
@@ -286,12 +286,12 @@ internal partial class AddIn : StartupProjectController, IDisposable
                 var project = contextObj as EnvDTE.Project;
                 var psFile = ProjectLocator.GetLaunchSettings(project, false, null);
 
-                if (psFile.SettingsFilePath == null)
+                if (psFile.settingsFilePath == null)
                     return false;
 
                 CacheEntry ce;
 
-                if (_VisibilityCache.TryGetValue(psFile.SettingsFilePath, out ce))
+                if (_VisibilityCache.TryGetValue(psFile.settingsFilePath, out ce))
                 {
                     var diff = DateTime.Now - ce.CheckTime;
                     // An entry checked less than 10 seconds ago is reused as-is. Settings changes
@@ -311,7 +311,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
                 }
                 catch { }
 
-                _VisibilityCache[psFile.SettingsFilePath] = new CacheEntry() { IsVisible = isVisible, CheckTime = DateTime.Now };
+                _VisibilityCache[psFile.settingsFilePath] = new CacheEntry() { IsVisible = isVisible, CheckTime = DateTime.Now };
                 return isVisible;
             }
             catch { return false; }

@@ -1113,7 +1113,7 @@ internal class CodeSource : Source, GalleRio.IUniversalSmartTagBackendClient
     {
         bool HasSession { get; }
 
-        void SetActive(bool a);
+        void SetUndoEnabled(bool a);
 
         IValueProvider GetState2(int a);
     }

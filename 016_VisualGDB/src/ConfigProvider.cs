@@ -26,7 +26,7 @@ internal class ConfigProvider : IVsCfgProvider2, IVsCfgProvider, IVsProjectCfgPr
 		// Built once and cached; OnConfigurationsChanged clears the cache so the next call
 		// rebuilds it from the configuration manager.
 		if (cfgs == null)
-			cfgs = project.BusinessObject.u().a_2().Select(source => new ProjectCfg(this, source)).ToArray();
+			cfgs = project.BusinessObject.GetConfigurationManager().Configurations.Select(source => new ProjectCfg(this, source)).ToArray();
 		return cfgs;
 	}
 
@@ -39,7 +39,7 @@ internal class ConfigProvider : IVsCfgProvider2, IVsCfgProvider, IVsProjectCfgPr
 	{
 		this.project = project;
 		this.owner = owner;
-		ConfigurationSet manager = this.project.BusinessObject.u();
+		ConfigurationSet manager = this.project.BusinessObject.GetConfigurationManager();
 		if (manager == null)
 			throw new Exception("No configuration manager found for " + project);
 
@@ -102,7 +102,7 @@ internal class ConfigProvider : IVsCfgProvider2, IVsCfgProvider, IVsProjectCfgPr
 	/// </summary>
 	public int AddCfgsOfCfgName(string pszCfgName, string pszCloneCfgName, int fPrivate)
 	{
-		IEditableConfigurationManager writer = project.BusinessObject.u() as IEditableConfigurationManager;
+		IEditableConfigurationManager writer = project.BusinessObject.GetConfigurationManager() as IEditableConfigurationManager;
 		if (writer != null)
 		{
 			writer.AddConfiguration(pszCfgName, pszCloneCfgName);
@@ -114,7 +114,7 @@ internal class ConfigProvider : IVsCfgProvider2, IVsCfgProvider, IVsProjectCfgPr
 	public int DeleteCfgsOfCfgName(string pszCfgName)
 	{
 		// Same rule as adding: only an IEditableConfigurationManager can delete, otherwise E_FAIL.
-		IEditableConfigurationManager writer = project.BusinessObject.u() as IEditableConfigurationManager;
+		IEditableConfigurationManager writer = project.BusinessObject.GetConfigurationManager() as IEditableConfigurationManager;
 		if (writer != null)
 		{
 			writer.RemoveConfiguration(pszCfgName);
@@ -155,10 +155,10 @@ internal class ConfigProvider : IVsCfgProvider2, IVsCfgProvider, IVsProjectCfgPr
 			case __VSCFGPROPID.VSCFGPROPID_SupportsCfgAdd:
 				// Add and delete are advertised only when the manager is an IEditableConfigurationManager,
 				// matching AddCfgsOfCfgName and DeleteCfgsOfCfgName.
-				value = project.BusinessObject.u() is IEditableConfigurationManager;
+				value = project.BusinessObject.GetConfigurationManager() is IEditableConfigurationManager;
 				break;
 			case __VSCFGPROPID.VSCFGPROPID_SupportsCfgDelete:
-				value = project.BusinessObject.u() is IEditableConfigurationManager;
+				value = project.BusinessObject.GetConfigurationManager() is IEditableConfigurationManager;
 				break;
 			case __VSCFGPROPID.VSCFGPROPID_SupportsCfgRename:
 				value = false;
@@ -249,7 +249,7 @@ internal class ConfigProvider : IVsCfgProvider2, IVsCfgProvider, IVsProjectCfgPr
 		private IVsOutputWindowPane pane;
 		private IVsOutputWindowPane2 pane2;
 		private readonly string projectName;
-		private readonly BuildHandle buildHandle;
+		private readonly ActionRunnerBase buildHandle;
 		private int completionPending;
 		private readonly Queue<QueuedMessage> queue = new Queue<QueuedMessage>();
 		private readonly EntryBase parameters;
@@ -265,7 +265,7 @@ internal class ConfigProvider : IVsCfgProvider2, IVsCfgProvider, IVsProjectCfgPr
 			dispatcher = Dispatcher.CurrentDispatcher ?? throw new Exception("Dispatcher is not available");
 			this.parameters = parameters;
 			this.pane = pane;
-			projectName = project.a1();
+			projectName = project.GetCurrentProjectName();
 			this.project = project;
 			this.runner = runner;
 			this.source = source;
@@ -382,12 +382,12 @@ internal class ConfigProvider : IVsCfgProvider2, IVsCfgProvider, IVsProjectCfgPr
 					try
 					{
 						VSTASKPRIORITY priority;
-						ParsedBuildMessageType type = message.info.e;
+						ParsedBuildMessageType type = message.info.Type;
 						// Only errors and warnings for which the location check passes become task
 						// items. Everything else is written to the pane as plain text.
-						if (type == ParsedBuildMessageType.Error && message.info.l.e())
+						if (type == ParsedBuildMessageType.Error && message.info.Location.IsValid)
 							priority = VSTASKPRIORITY.TP_HIGH;
-						else if (type == ParsedBuildMessageType.Warning && message.info.l.e())
+						else if (type == ParsedBuildMessageType.Warning && message.info.Location.IsValid)
 							priority = VSTASKPRIORITY.TP_NORMAL;
 						else
 						{
@@ -395,7 +395,7 @@ internal class ConfigProvider : IVsCfgProvider2, IVsCfgProvider, IVsProjectCfgPr
 							continue;
 						}
 
-						Diagnostics2.Log.Info(string.Format("ReportQueuedMessages() - reporting: {0}:{1} - {2} ({3})", message.info.l.c.FullPath, message.info.l.a, message.info.d, projectName));
+						Diagnostics2.Log.Info(string.Format("ReportQueuedMessages() - reporting: {0}:{1} - {2} ({3})", message.info.Location.Document.FullPath, message.info.Location.Position, message.info.Message, projectName));
 						// When special reporting is on and the project accepts the task itself,
 						// only the pane text is written. Otherwise the pane creates the task item
 						// from the location.
@@ -403,8 +403,8 @@ internal class ConfigProvider : IVsCfgProvider2, IVsCfgProvider, IVsProjectCfgPr
 							pane.OutputString(message.text);
 						else
 						{
-							LogLocation location = message.info.l;
-							pane2.OutputTaskItemStringEx2(message.text + "\r\n", priority, (VSTASKCATEGORY)10, null, -1, location.c.FullPath, (uint)location.a.Line, (uint)location.a.CharOffset, projectName, message.info.d, "");
+							LogSource location = message.info.Location;
+							pane2.OutputTaskItemStringEx2(message.text + "\r\n", priority, (VSTASKCATEGORY)10, null, -1, location.Document.FullPath, (uint)location.Position.Line, (uint)location.Position.CharOffset, projectName, message.info.Message, "");
 						}
 						// Counts only messages that became tasks. A message whose call throws is
 						// logged and skipped.
@@ -473,7 +473,7 @@ internal class ConfigProvider : IVsCfgProvider2, IVsCfgProvider, IVsProjectCfgPr
 			try
 			{
 				// Completion is reported as successful only when no exception was stored.
-				buildHandle?.o1_2(buildType, error == null);
+				buildHandle?.SetBuildType(buildType, error == null);
 				((IDisposable)buildHandle)?.Dispose();
 			}
 			catch

@@ -483,7 +483,7 @@ internal partial class DebugIntegration : SettingsFileFilter, ISolutionManager, 
 
 	public void PresentSymbolResults(ISearchProvider result)
 	{
-		addIn.findSymbolResultsWindow.Post(SymbolResultsActivationReason.ShowResults, (ToolWindowHost<GardaTec.Search.SymbolResultsToolWindow.ModelImpl> w) => { w.InnerControl?.PresentOperation(result, true); });
+		addIn.findSymbolResultsWindow.ActivateWithReason(SymbolResultsActivationReason.ShowResults, (ToolWindowHost<GardaTec.Search.SymbolResultsToolWindow.ModelImpl> w) => { w.InnerControl?.PresentOperation(result, true); });
 	}
 
 	public void SelectStackFrame(int row)
@@ -494,7 +494,7 @@ internal partial class DebugIntegration : SettingsFileFilter, ISolutionManager, 
 
 	public void AddLiveWatch(string title, string expression, ulong address, ScalarVariableType scalarType)
 	{
-		addIn.liveWatchWindow?.Post(VisualGDB.GUI.AdvancedAnalysis.LiveWatch.LiveWatchActivationReason.VisualizeWatchCommandInvoked, (LiveWatchToolControl w) => { w.Controller.AddLiveVariable(title, expression, address, scalarType); });
+		addIn.liveWatchWindow?.ActivateWithReason(VisualGDB.GUI.AdvancedAnalysis.LiveWatch.LiveWatchActivationReason.VisualizeWatchCommandInvoked, (LiveWatchToolControl w) => { w.Controller.AddLiveVariable(title, expression, address, scalarType); });
 	}
 
 	public void SetStatusText(string text)
@@ -573,13 +573,13 @@ internal partial class DebugIntegration : SettingsFileFilter, ISolutionManager, 
 	{
 		get
 		{
-			return addIn.gdbSessionWindow?.GetExistingControl()?.InnerControl?.Progress;
+			return addIn.gdbSessionWindow?.GetControl()?.InnerControl?.Progress;
 		}
 	}
 
 	public void ActivateWatchVariable(string expression, int format = -1, ScalarVariableType scalarType = ScalarVariableType.Unknown)
 	{
-		addIn.visualWatchWindow.Post(VisualWatchActivationReason.VisualizeWatchCommandInvoked, (VisualWatchToolControl w) => { w.Controller.AddVisualWatch(expression, format, scalarType); });
+		addIn.visualWatchWindow.ActivateWithReason(VisualWatchActivationReason.VisualizeWatchCommandInvoked, (VisualWatchToolControl w) => { w.Controller.AddVisualWatch(expression, format, scalarType); });
 	}
 
 	/// <summary>
@@ -601,13 +601,13 @@ internal partial class DebugIntegration : SettingsFileFilter, ISolutionManager, 
 		};
 
 		if (IsThisMainThread)
-			addIn.RealTimeWatchWindow.Post(RealTimeWatchActivationReason.WatchAdded, toolControlCallback);
+			addIn.RealTimeWatchWindow.ActivateWithReason(RealTimeWatchActivationReason.WatchAdded, toolControlCallback);
 		else
 			AppHost.Invoke<int>(delegate
 			{
 				try
 				{
-					addIn.RealTimeWatchWindow.Post(RealTimeWatchActivationReason.WatchAdded, toolControlCallback);
+					addIn.RealTimeWatchWindow.ActivateWithReason(RealTimeWatchActivationReason.WatchAdded, toolControlCallback);
 				}
 				catch (Exception ex)
 				{
@@ -682,9 +682,9 @@ internal partial class DebugIntegration : SettingsFileFilter, ISolutionManager, 
 	public void ActivateGdbSession(GDBSessionActivationReason? reason)
 	{
 		if (reason != null)
-			addIn.gdbSessionWindow.Post(reason.Value, null);
+			addIn.gdbSessionWindow.ActivateWithReason(reason.Value, null);
 		else
-			addIn.gdbSessionWindow.ActivateAndRun(null, true);
+			addIn.gdbSessionWindow.ShowWindow(null, true);
 	}
 
 	/// <summary>
@@ -702,7 +702,7 @@ internal partial class DebugIntegration : SettingsFileFilter, ISolutionManager, 
 
 	public void ShowTerminal(RemoteHostSettings settings, RemoteHostSettingsSource workingDir, VisualGDBProjectSettings2 projSettings = null)
 	{
-		addIn.smartTerminalWindow.ExecuteSafeTransaction((ToolWindowHost<GardaTec.Terminal.SmartTerminalToolWindow.ModelImpl> m) =>
+		addIn.smartTerminalWindow.ActivateWindow((ToolWindowHost<GardaTec.Terminal.SmartTerminalToolWindow.ModelImpl> m) =>
 		{
 			var tw = m.InnerControl;
 			if (tw != null)
@@ -714,7 +714,7 @@ internal partial class DebugIntegration : SettingsFileFilter, ISolutionManager, 
 				else
 					tw.CurrentDirectory = DocumentPathConverter.TranslatePath(settings, @"/");
 			}
-		}, ToolWindowActivationMode.ActivateAndAlwaysForceExternalExceptionsToGUIThread);
+		}, ToolWindowActivationMode.EnsureVisible);
 	}
 
 	public IDisposable SuspendBreakpoints()
@@ -733,23 +733,23 @@ internal partial class DebugIntegration : SettingsFileFilter, ISolutionManager, 
 		switch (window)
 		{
 			case ToolWindowKind.MemoryExplorer:
-				addIn.MemoryExplorerWindow.ExecuteSafeTransaction((MemoryExplorerToolControl w) => { toolControl = w.Controller; }, ToolWindowActivationMode.ActivateAndAlwaysForceExternalExceptionsToGUIThread);
+				addIn.MemoryExplorerWindow.ActivateWindow((MemoryExplorerToolControl w) => { toolControl = w.Controller; }, ToolWindowActivationMode.EnsureVisible);
 				break;
 
 			case ToolWindowKind.Chronometer:
-				addIn.chronometerWindow.ExecuteSafeTransaction((ChronometerToolControl w) => { toolControl = w; }, ToolWindowActivationMode.ActivateAndAlwaysForceExternalExceptionsToGUIThread);
+				addIn.chronometerWindow.ActivateWindow((ChronometerToolControl w) => { toolControl = w; }, ToolWindowActivationMode.EnsureVisible);
 				break;
 
 			case ToolWindowKind.CoverageReports:
-				addIn.CodeCoverageWindow.ExecuteSafeTransaction((CoverageReportsToolControl w) => { toolControl = w; }, ToolWindowActivationMode.ActivateAndAlwaysForceExternalExceptionsToGUIThread);
+				addIn.CodeCoverageWindow.ActivateWindow((CoverageReportsToolControl w) => { toolControl = w; }, ToolWindowActivationMode.EnsureVisible);
 				break;
 
 			case ToolWindowKind.LiveTracing:
-				addIn.liveTracingWindow.ExecuteSafeTransaction((LiveTracingToolControl w) => { toolControl = w; }, ToolWindowActivationMode.ActivateAndAlwaysForceExternalExceptionsToGUIThread);
+				addIn.liveTracingWindow.ActivateWindow((LiveTracingToolControl w) => { toolControl = w; }, ToolWindowActivationMode.EnsureVisible);
 				break;
 
 			case ToolWindowKind.LiveWatch:
-				addIn.liveWatchWindow.ExecuteSafeTransaction((LiveWatchToolControl w) => { toolControl = w; }, ToolWindowActivationMode.ActivateAndAlwaysForceExternalExceptionsToGUIThread);
+				addIn.liveWatchWindow.ActivateWindow((LiveWatchToolControl w) => { toolControl = w; }, ToolWindowActivationMode.EnsureVisible);
 				break;
 
 			case ToolWindowKind.Disassembly:
@@ -767,11 +767,11 @@ internal partial class DebugIntegration : SettingsFileFilter, ISolutionManager, 
 				}
 
 			case ToolWindowKind.CodeExplorer:
-				addIn.codeExplorerWindow.ExecuteSafeTransaction((CodeExplorerToolControl w) => { toolControl = w; }, ToolWindowActivationMode.ActivateAndAlwaysForceExternalExceptionsToGUIThread);
+				addIn.codeExplorerWindow.ActivateWindow((CodeExplorerToolControl w) => { toolControl = w; }, ToolWindowActivationMode.EnsureVisible);
 				break;
 
 			case ToolWindowKind.SmartTerminal:
-				addIn.smartTerminalWindow.ExecuteSafeTransaction((ToolWindowHost<GardaTec.Terminal.SmartTerminalToolWindow.ModelImpl> w) => { toolControl = w; }, ToolWindowActivationMode.ActivateAndAlwaysForceExternalExceptionsToGUIThread);
+				addIn.smartTerminalWindow.ActivateWindow((ToolWindowHost<GardaTec.Terminal.SmartTerminalToolWindow.ModelImpl> w) => { toolControl = w; }, ToolWindowActivationMode.EnsureVisible);
 				break;
 		}
 
@@ -802,10 +802,10 @@ internal partial class DebugIntegration : SettingsFileFilter, ISolutionManager, 
 		Diagnostics2.Log.Info("Loading " + title + "...");
 		try
 		{
-			var wnd = addIn.CodeCoverageWindow.ExecuteSafeTransaction((CoverageReportsToolControl w) =>
+			var wnd = addIn.CodeCoverageWindow.ActivateWindow((CoverageReportsToolControl w) =>
 			{
 				w.ShowReport(title, filePath);
-			}, ToolWindowActivationMode.ActivateAndAlwaysForceExternalExceptionsToGUIThread);
+			}, ToolWindowActivationMode.EnsureVisible);
 			if (wnd == null)
 				Diagnostics2.Log.Info("Warning: no coverage report tool window");
 		}
@@ -862,7 +862,7 @@ internal partial class DebugIntegration : SettingsFileFilter, ISolutionManager, 
 	public void OpenDeviceTerminal(DeviceTerminalSettings consoleSettings, VisualGDBProjectSettings2 ownerProject, string terminalName, TerminalProfile? options)
 	{
 		var bundle = new TerminalSettingsBundle(consoleSettings, ownerProject, terminalName, options);
-		addIn.RawTerminalWindow.ExecuteSafeTransaction((ToolWindowHost<GardaTec.Terminal.LowLevel.LowLevelTerminalToolControl.ModelImpl> w) => { w.InnerControl?.Initialize(bundle); }, ToolWindowActivationMode.ActivateAndAlwaysForceExternalExceptionsToGUIThread);
+		addIn.RawTerminalWindow.ActivateWindow((ToolWindowHost<GardaTec.Terminal.LowLevel.LowLevelTerminalToolControl.ModelImpl> w) => { w.InnerControl?.Initialize(bundle); }, ToolWindowActivationMode.EnsureVisible);
 	}
 
 	/// <summary>
@@ -873,7 +873,7 @@ internal partial class DebugIntegration : SettingsFileFilter, ISolutionManager, 
 	public IDisposable PauseTerminalSession(string connectionString)
 	{
 		bool switched = false;
-		addIn.RawTerminalWindow.RunIfCreated((ToolWindowHost<GardaTec.Terminal.LowLevel.LowLevelTerminalToolControl.ModelImpl> w) =>
+		addIn.RawTerminalWindow.ScheduleControlAction((ToolWindowHost<GardaTec.Terminal.LowLevel.LowLevelTerminalToolControl.ModelImpl> w) =>
 		{
 			switched = w.InnerControl.InnerController?.Disconnect(connectionString) ?? false;
 		});
@@ -1090,14 +1090,14 @@ internal partial class DebugIntegration : SettingsFileFilter, ISolutionManager, 
 
 	public void CloseCoverageReport()
 	{
-		addIn.CodeCoverageWindow.GetExistingControl()?.Controller?.CloseActiveReport();
+		addIn.CodeCoverageWindow.GetControl()?.Controller?.CloseActiveReport();
 	}
 
 	public void ShowXsctSession(XsctSession session, bool activate = false)
 	{
 		AppHost.Invoke(() =>
 		{
-			addIn.xsctSessionWindow.ActivateAndRun((ToolWindowHost<VisualGDB.GUI.Portable.ToolWindows.XSCTSessionToolControl.ControllerImpl> w) => { w.InnerControl.AttachSession(session); }, activate);
+			addIn.xsctSessionWindow.ShowWindow((ToolWindowHost<VisualGDB.GUI.Portable.ToolWindows.XSCTSessionToolControl.ControllerImpl> w) => { w.InnerControl.AttachSession(session); }, activate);
 		});
 	}
 
@@ -1107,7 +1107,7 @@ internal partial class DebugIntegration : SettingsFileFilter, ISolutionManager, 
 
 	public void ShowConsole()
 	{
-		addIn.advancedBuildLogWindow.ExecuteSafeTransaction(null, ToolWindowActivationMode.ActivateAndAlwaysForceExternalExceptionsToGUIThread);
+		addIn.advancedBuildLogWindow.ActivateWindow(null, ToolWindowActivationMode.EnsureVisible);
 	}
 
 	public bool HasRunningGdbSession => debugSession.CurrentSession?.Engine?.GetSession()?.GetStatus().ActiveSession != null;
@@ -1967,7 +1967,7 @@ internal partial class DebugIntegration : SettingsFileFilter, ISolutionManager, 
 
 		private void Reconnect()
 		{
-			addIn.RawTerminalWindow.Post(GardaTec.Terminal.LowLevel.RawTerminalActivationReason.Reconnect, (ToolWindowHost<GardaTec.Terminal.LowLevel.LowLevelTerminalToolControl.ModelImpl> w) => { w.InnerControl.InnerController.Reconnect(true, 0); });
+			addIn.RawTerminalWindow.ActivateWithReason(GardaTec.Terminal.LowLevel.RawTerminalActivationReason.Reconnect, (ToolWindowHost<GardaTec.Terminal.LowLevel.LowLevelTerminalToolControl.ModelImpl> w) => { w.InnerControl.InnerController.Reconnect(true, 0); });
 		}
 	}
 

@@ -54,7 +54,7 @@ internal class DebugSessionHandler : IDebugSessionHandler, IProjectReportViewer
 	{
 		if (File.Exists(report.FullPath))
 		{
-			_addIn.ProfilingReportsWindow?.Activate(ProjectReportsActivationReason.ReportCreated, control => control.Controller.OnProfilingReportCreated(report));
+			_addIn.ProfilingReportsWindow?.ActivateWithReason(ProjectReportsActivationReason.ReportCreated, control => control.Controller.OnProfilingReportCreated(report));
 			if (openInEditor)
 				((ServiceHost)AppHost.ActionRunner).GetBackend().OpenDocument(report.FullPath, -1, -1, OpenDocumentFlags.None);
 		}
@@ -62,7 +62,7 @@ internal class DebugSessionHandler : IDebugSessionHandler, IProjectReportViewer
 
 	public void RefreshRegisterView()
 	{
-		_addIn.embeddedRegistersWindow?.RunIfCreated(host => host.InnerControl?.ResetCacheAndUpdateView());
+		_addIn.embeddedRegistersWindow?.ScheduleControlAction(host => host.InnerControl?.ResetCacheAndUpdateView());
 	}
 
 	private void OnSessionClosed(GdbCompletionHost result)
@@ -184,7 +184,7 @@ internal class DebugSessionHandler : IDebugSessionHandler, IProjectReportViewer
 		// The console is restored only if it was redirected and the ended session had a terminal.
 		_addIn.OnDebugSessionEnded(_restoreConsole, _consoleRedirected && _hasTerminal);
 		if (_keepTerminalOpen)
-			_addIn.RawTerminalWindow.Show(null, ToolWindowActivationMode.Default);
+			_addIn.RawTerminalWindow.ActivateWindow(null, ToolWindowActivationMode.Implicit);
 		// Reset so the next session starts without stale redirection state.
 		_restoreConsole = _consoleRedirected = false;
 	}

@@ -42,7 +42,7 @@ static class LaunchOptionsResolver
                 MainSettingsFile = LaunchSettings.ToSettingsFileInfo(evd)
             };
         }
-        else if (evd.ProjectTypeID == "Android")
+        else if (evd.platform == "Android")
             launchOptions = new GDBSessionLaunchOptions
             {
                 ExternalAndroidProjectFile = proj.FullName

@@ -85,7 +85,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, IVirtualProj
 
         try
         {
-            Dravidor.GUI.WPF.Basics.BasicStatusMessage status = BusinessObject.c_2().b;
+            Dravidor.GUI.WPF.Basics.BasicStatusMessage status = BusinessObject.LoadState.Status;
             // An existing bar is reused when there is a new status. A null status makes
             // TrySetStatus return false, so the bar is disposed below and no new one is made.
             if (statusBarElement != null && statusBarElement.TrySetStatus(status))
@@ -302,11 +302,11 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, IVirtualProj
 
     public void SaveProjectElement()
     {
-        var itemId = e.u(BusinessObject.y());
+        var itemId = e.u(BusinessObject.ProjectFilePath);
         IVsSolution iVsSolution = (IVsSolution)serviceProvider.GetService(typeof(SVsSolution));
         // If the solution refuses to save this element, the project file is saved directly.
         if (ErrorHandler.Failed(iVsSolution.SaveSolutionElement(0u, this, itemId)))
-            Save(BusinessObject.y(), 1, 0u);
+            Save(BusinessObject.ProjectFilePath, 1, 0u);
     }
 
     private static bool IsRemotePath(string path)
@@ -385,9 +385,9 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, IVirtualProj
             case __VSHPROPID.VSHPROPID_BrowseObject:
                 return ConfigProvider;
             case __VSHPROPID.VSHPROPID_Caption:
-                return Path.GetFileNameWithoutExtension(BusinessObject.y());
+                return Path.GetFileNameWithoutExtension(BusinessObject.ProjectFilePath);
             case __VSHPROPID.VSHPROPID_ProjectDir:
-                return Path.GetDirectoryName(BusinessObject.y());
+                return Path.GetDirectoryName(BusinessObject.ProjectFilePath);
             default:
                 return null;
         }
@@ -440,7 +440,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, IVirtualProj
         {
             // The trace runs in finally, so it also records calls that end in an exception.
             if (Logger.i.d_2())
-                Diagnostics2.Log.Info($"IsDocumentInProject(\"{BusinessObject.y()}\", \"{pszMkDocument}\") -> {pfFound}/{pdwPriority?.FirstOrDefault()}/{pitemid}");
+                Diagnostics2.Log.Info($"IsDocumentInProject(\"{BusinessObject.ProjectFilePath}\", \"{pszMkDocument}\") -> {pfFound}/{pdwPriority?.FirstOrDefault()}/{pitemid}");
         }
     }
 
@@ -651,7 +651,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, IVirtualProj
 
     public int GetCurFile(out string ppszFilename, out uint pnFormatIndex)
     {
-        ppszFilename = BusinessObject.y();
+        ppszFilename = BusinessObject.ProjectFilePath;
         pnFormatIndex = 0u;
         return 0;
     }
@@ -672,7 +672,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, IVirtualProj
     {
         if (itemid == RootItemId)
         {
-            OpenDocumentEditor(BusinessObject.y(), 0u, ref rguidEditorType, pszPhysicalView, ref rguidLogicalView, punkDocDataExisting, out ppWindowFrame);
+            OpenDocumentEditor(BusinessObject.ProjectFilePath, 0u, ref rguidEditorType, pszPhysicalView, ref rguidLogicalView, punkDocDataExisting, out ppWindowFrame);
             return 0;
         }
 
@@ -924,7 +924,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, IVirtualProj
     {
         IVsSolutionBuildManager buildManager = GetService2<SVsSolutionBuildManager, IVsSolutionBuildManager>();
         if (ErrorHandler.Succeeded(buildManager.get_StartupProject(out var ppHierProject)) && ppHierProject != this && ErrorReporter.AskYesNo(
-            "Do you also want to set " + Path.GetFileNameWithoutExtension(BusinessObject.y()) + " as a startup project on the solution level?"))
+            "Do you also want to set " + Path.GetFileNameWithoutExtension(BusinessObject.ProjectFilePath) + " as a startup project on the solution level?"))
             ErrorHandler.ThrowOnFailure(buildManager.set_StartupProject(this));
     }
 
@@ -979,7 +979,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, IVirtualProj
         }
         catch (Exception ex)
         {
-            Diagnostics2.Log.Error(ex, "failed to update the active project configuration for " + BusinessObject?.y());
+            Diagnostics2.Log.Error(ex, "failed to update the active project configuration for " + BusinessObject?.ProjectFilePath);
         }
     }
 

@@ -389,7 +389,7 @@ internal partial class SnippetViewFilter : ViewFilter
 					ExecCommandId commandId = ((ExecCommandId)(int)id);
 					if ((int)commandId == 4101 || (int)commandId == 4102)
 					{
-						service.StateProvider?.a((int)commandId == 4102);
+						service.StateProvider?.SetUndoEnabled((int)commandId == 4102);
 						return 0;
 					}
 					if (sourceFile != null)

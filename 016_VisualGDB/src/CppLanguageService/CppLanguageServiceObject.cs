@@ -1285,7 +1285,7 @@ namespace CppLanguageService
 			{
 				var addin = _Service._Package.EnsureAddInIsInitialized(true);
 				_Service.SymbolOperationHostAdapter.InstallAuxiliaryIndexingOperation(progressOperation);
-				addin.findSymbolResultsWindow.Activate(reason, (ToolWindowHost<SymbolResultsToolWindow.ModelImpl> w) => w.InnerControl?.PresentOperation(search, true));
+				addin.findSymbolResultsWindow.ActivateWithReason(reason, (ToolWindowHost<SymbolResultsToolWindow.ModelImpl> w) => w.InnerControl?.PresentOperation(search, true));
 			}
 
 			private class EntityWrapper : ISimpleSelectableEntity
