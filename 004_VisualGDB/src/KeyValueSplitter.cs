@@ -460,6 +460,18 @@ public static class KeyValueSplitter
     }
 
     /// <summary>
+    /// Splits "key=value" at the last separator (a trace view's "file\view" name, whose file path
+    /// has separators of its own). Without a separator the pair is (keyIfMissing, valueIfMissing).
+    /// </summary>
+    public static KeyValuePair<string, string> SplitAtLastSeparator(string text, char separator, string keyIfMissing, string valueIfMissing)
+    {
+        int index = text == null ? -1 : text.LastIndexOf(separator);
+        if (index == -1)
+            return new KeyValuePair<string, string>(keyIfMissing, valueIfMissing);
+        return new KeyValuePair<string, string>(text.Substring(0, index), text.Substring(index + 1));
+    }
+
+    /// <summary>
     /// Splits "key=>value" at the first occurrence of the separator. Without it the pair is
     /// (keyIfMissing, valueIfMissing).
     /// </summary>

@@ -264,7 +264,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
 			internal IDisposable AttachController(string path, TraceDataViewToolControl.ControllerImpl controller)
 			{
-				KeyValuePair<string, string> parts = AddressParser.SplitAtLastSeparator(path, '\\', null, null);
+				KeyValuePair<string, string> parts = KeyValueSplitter.SplitAtLastSeparator(path, '\\', null, null);
 				if (parts.Key != null)
 				{
 					if (StringComparer.InvariantCultureIgnoreCase.Compare(((ISimplifiedTraceViewingSession)session)?.TraceFilePath, parts.Key) == 0)

@@ -354,7 +354,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
                 using (var ctx = new ProjectSettingsBase(ProjectFileHelper.LoadSettings(LaunchSettings.ToSettingsFileInfo(project)), AppHost.Services.GetHostServices(), null, ProjectSettingsBase.LoadMode.Default, ContextFlags.CreationOnly, null, null, null))
                 {
                     if (ctx.IsRemote())
-                        file = AppHost.ShowRemoteFileDialog(ctx.GetRemoteHost().Connection, null, FileExtensionHelper.GetDirectoryName(ctx.GetSettingsFilePath()), null, FileDialogType.Open);
+                        file = AppHost.ShowRemoteFileDialog(ctx.GetRemoteHost().Connection, null, UnixPath.GetDirectoryName(ctx.GetSettingsFilePath()), null, FileDialogType.Open);
                     else
                     {
                         var dlg = new OpenFileDialog();

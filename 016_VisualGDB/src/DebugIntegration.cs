@@ -579,7 +579,7 @@ internal partial class DebugIntegration : SettingsFileFilter, ISolutionManager, 
 
 	public void ActivateWatchVariable(string expression, int format = -1, ScalarVariableType scalarType = ScalarVariableType.Unknown)
 	{
-		addIn.visualWatchWindow.ActivateWithReason(VisualWatchActivationReason.VisualizeWatchCommandInvoked, (VisualWatchToolControl w) => { w.Controller.AddVisualWatch(expression, format, scalarType); });
+		addIn.visualWatchWindow.ActivateWithReason(VisualWatchActivationReason.WatchAdded, (VisualWatchToolControl w) => { w.Controller.AddVisualWatch(expression, format, scalarType); });
 	}
 
 	/// <summary>
@@ -2011,7 +2011,7 @@ internal partial class DebugIntegration : SettingsFileFilter, ISolutionManager, 
 			if (!owner.IsThisMainThread)
 				return;
 
-			if (e.TopLevelWindow != null && e.Operation == WindowOperation.Opened && !modelessDisabled)
+			if (e.TopLevelWindow != null && e.Operation == WindowOperation.WindowShown && !modelessDisabled)
 			{
 				if (!IsShellModal())
 				{

@@ -184,7 +184,7 @@ class SolutionConfigurationHelper
             var removedConfigurations = configurationsToRemove.EnsureNotNull().ToHashSet(null);
             for (int i = sln.globalSectionLines.Count - 1; i >= 0; i--)
             {
-                var pair = AddressParser.SplitPair(sln.globalSectionLines[i].Key, '|', null, null);
+                var pair = KeyValueSplitter.SplitAtNearestSeparator(sln.globalSectionLines[i].Key, '|', null, null);
                 if (pair.Key != null && pair.Value != null)
                 {
                     if (removedConfigurations.Contains(pair.Key) || removedPlatforms.Contains(pair.Value))

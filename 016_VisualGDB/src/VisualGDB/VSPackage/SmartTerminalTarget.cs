@@ -60,7 +60,7 @@ public class PackageTerminalTarget : ISmartTerminalTarget
 
 	public DocumentPath ActiveDocumentPath
 	{
-		get { return DocumentPathConverter.FromLocalPath(_Package.DTE.ActiveDocument?.FullName); }
+		get { return DocumentPathHelper.ToDocumentPath(_Package.DTE.ActiveDocument?.FullName); }
 	}
 
 	public ISmartTerminalProject[] Projects
@@ -101,7 +101,7 @@ public class PackageTerminalTarget : ISmartTerminalTarget
 	public void OpenFileInEditor(DocumentPath path, SourceCoordinates? coordinates = null)
 	{
 		// -1 for line and offset opens the file without moving the caret.
-		AppHost.Instance.OpenDocument(DocumentPathConverter.ToLocalPath(path),
+		AppHost.Instance.OpenDocument(DocumentPathHelper.GetFullPath(path),
 			coordinates.HasValue ? coordinates.Value.Line : -1,
 			coordinates.HasValue ? coordinates.Value.CharOffset : -1,
 			OpenDocumentFlags.None);
