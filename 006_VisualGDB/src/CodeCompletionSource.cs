@@ -97,12 +97,12 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
 
         // The image cache is stored on the shared language service object so every completion
         // source reuses one cache and its registered image handles instead of adding images again.
-        var ds = engine.u ?? throw new Exception("Failed to locate the language service object");
+        var ds = engine.Language ?? throw new Exception("Failed to locate the language service object");
         imageCache = ds.y1 as ImageCache;
         if (imageCache == null)
             ds.y1 = imageCache = new ImageCache(ds.r_2);
 
-        logger = engine.u.m_2.DebugLogger;
+        logger = engine.Language.Configuration2.DebugLogger;
     }
 
     public IEnumerable<char> PotentialCommitCharacters { get; }
@@ -170,7 +170,7 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
         logger?.Log("GetCompletionContextAsync() - starting");
         var coords = GetCompletionPoint(cp);
 
-        var parser = (ParserHost)engine.u.m_2.Parser;
+        var parser = (ParserHost)engine.Language.Configuration2.Parser;
         // Only typing counts as automatic; deletion, backspace and explicit invocation are all
         // treated as manual requests.
         bool isManual = trigger.Reason != CompletionTriggerReason.Insertion;
@@ -220,14 +220,14 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
         }
 
         SuggestionSession completionListWrapper = new SuggestionSession(new CompletionSearcher(intellisense));
-        (engine.u.m_2 as fk4)?.BindSessionParametersToPersistentSettings(completionListWrapper);
+        (engine.Language.Configuration2 as fk4)?.BindSessionParametersToPersistentSettings(completionListWrapper);
 
         logger?.Log("GetCompletionContextAsync() before switch to GUI thread");
 
         logger?.Log("GetCompletionContextAsync() switched to GUI thread");
         // Attaching stores the session in the completion session properties; the later callbacks
         // find it there and bail out if it is missing.
-        new CompletionSession(session, completionListWrapper, coords, engine, engine.u, src, intellisense.Committer, loff).Attach();
+        new CompletionSession(session, completionListWrapper, coords, engine, engine.Language, src, intellisense.Committer, loff).Attach();
 
         // These placeholder items only size the initial list; the real items are built in
         // UpdateCompletionListAsync, which maps by index into the suggestion list.
@@ -305,7 +305,7 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
 
         private bool isActive = true;
 
-        public CompletionSession(IAsyncCompletionSession session, SuggestionSession sessionData, CompletionPoint coords, CodeSource engine, LanguageService languageService, TextViewAdapter adapter, ZalmeZa.ExtensibilityLinkage.Editors.ICompletionInserter settings, SourceCoordinates caretCoordinates)
+        public CompletionSession(IAsyncCompletionSession session, SuggestionSession sessionData, CompletionPoint coords, CodeSource engine, VisualGdbLanguageService languageService, TextViewAdapter adapter, ZalmeZa.ExtensibilityLinkage.Editors.ICompletionInserter settings, SourceCoordinates caretCoordinates)
         {
             completionSession = session;
             this.sessionData = sessionData;
@@ -323,7 +323,7 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
             engine.busyState = this;
             // Top-level bar updates are suppressed while the list is open; Close disposes the
             // suppression handle.
-            topLevelBarSuppression = languageService?.m_2?.SuppressTopLevelBarChanges();
+            topLevelBarSuppression = languageService?.Configuration2?.SuppressTopLevelBarChanges();
         }
 
         void Close()

@@ -515,7 +515,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 							return;
 						}
 
-						VisualGDBProjectSettings2 dbpSettings = ProjectFileHelper.LoadProjectSettings(LaunchSettings.ToSettingsFileInfo(af));
+						VisualGDBProjectSettings2 dbpSettings = ProjectFileHelper.LoadSettings(LaunchSettings.ToSettingsFileInfo(af));
 						settings = new CommandArguments(dbpSettings, AppHost.Instance.GetSystemStatus(), new GDBSessionLaunchOptions(LaunchSettingsFactory.CreateProjectInfo(Instance.WrapProject(dteProj, true), dbpSettings)), null, DebugFlags.None, ProjectSettingsBase.SettingsPurpose.Android);
 					}
 

@@ -52,7 +52,7 @@ internal class CodeMapCommandProvider : ICodeMapBackend
             // from other services are skipped, and false tells the host nothing was handled.
             if (node.LanguageID == typeof(CppLanguageServiceObject).GUID)
             {
-                CodeSenseProjectWrapper project = service.ProjectManager.GetActiveNonClosingEngine() as CodeSenseProjectWrapper;
+                CodeSenseProjectWrapper project = service.ProjectManager.GetActiveBackend() as CodeSenseProjectWrapper;
                 if (project == null) return false;
                 EntityModel.EntityKey key = ToNodeKey(node);
 
@@ -319,7 +319,7 @@ internal class RelatedNodesCommand : ReferenceSearchBase, ICodeMapCommand
             // Stays true until some selected node yields at least one result that the user agrees
             // to show; only then is "No items found" skipped.
             bool hasEntry = true;
-            CodeSenseProjectWrapper project = provider.service.ProjectManager.GetActiveNonClosingEngine() as CodeSenseProjectWrapper;
+            CodeSenseProjectWrapper project = provider.service.ProjectManager.GetActiveBackend() as CodeSenseProjectWrapper;
             if (project == null) return;
 
             bool isEnabled;
@@ -487,7 +487,7 @@ internal abstract class CodeMapCommandBase : ReferenceSearchBase, ICodeMapComman
                 if (node.LanguageID != typeof(CppLanguageServiceObject).GUID || !ArrayComparer.ContainsValue<CodeMapNodeType>(kinds, node.Type))
                     continue;
 
-                CodeSenseProjectWrapper project = provider.service.ProjectManager.GetActiveNonClosingEngine() as CodeSenseProjectWrapper;
+                CodeSenseProjectWrapper project = provider.service.ProjectManager.GetActiveBackend() as CodeSenseProjectWrapper;
                 // With no active project the whole command stops, even if earlier nodes have
                 // already been processed.
                 if (project == null) return;

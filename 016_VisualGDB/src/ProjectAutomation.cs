@@ -45,8 +45,8 @@ public partial class ProjectAutomation : EnvDTE.Project, ISupportVSProperties
 		throw new UnimplementedException();
 	}
 
-	public string Name { get => Path.GetFileNameWithoutExtension(impl.ProjectFile.GetPath()); set => throw new UnimplementedException(); }
-	public string FileName { get => Path.GetFileName(impl.ProjectFile.GetPath()); }
+	public string Name { get => Path.GetFileNameWithoutExtension(impl.BusinessObject.ProjectFilePath); set => throw new UnimplementedException(); }
+	public string FileName { get => Path.GetFileName(impl.BusinessObject.ProjectFilePath); }
 
 	/// <summary>
 	/// IsDirty and Saved both come from IsPersistent and are always opposites.
@@ -79,7 +79,7 @@ public partial class ProjectAutomation : EnvDTE.Project, ISupportVSProperties
 	public object ExtenderNames => null;
 
 	public string ExtenderCATID => null;
-	public string FullName => impl.ProjectFile.GetPath();
+	public string FullName => impl.BusinessObject.ProjectFilePath;
 
 	public bool Saved { get => !impl.IsPersistent; set => throw new UnimplementedException(); }
 
