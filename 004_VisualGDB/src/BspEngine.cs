@@ -37,9 +37,10 @@ public abstract class BspEngine
 
 	/// <summary>
 	/// What the translator can do to bring the BSP of the project in the context up to date, in
-	/// that mode (the output goes to log); none for a translator that has nothing to do.
+	/// that mode (the output goes to log); none for a translator that has nothing to do. owner is the
+	/// window that asks (an object, so that the class loads where the WPF assemblies are absent).
 	/// </summary>
-	public virtual System.Collections.Generic.IEnumerable<BspUpdateTask> GetUpdateTasks(System.Windows.Window owner, BspUpdateContext context, BspUpdateMode mode, BuildEnvironment2 log)
+	public virtual System.Collections.Generic.IEnumerable<BspUpdateTask> GetUpdateTasks(object owner, BspUpdateContext context, BspUpdateMode mode, BuildEnvironment2 log)
 	{
 		return new BspUpdateTask[0];
 	}
