@@ -356,6 +356,16 @@ internal abstract class BuildSystemBase : CMakeProjectModel, ITargetMatcher<Buil
 	}
 
 	/// <summary>
+	/// The flags of a file of the code model as code sense is to get them: a kind of project resets
+	/// the values that change with every build (the Mbed build timestamp macro), so that a new build
+	/// does not make every file's configuration look changed; the base keeps them all. (What hands
+	/// the code model of these projects to code sense, and calls this, is in no part yet.)
+	/// </summary>
+	protected virtual void ResetBuildTimestamp(Dravidor.ProjectSystems.CodeModel.Reconstructed.CodeModelEntry.FileConfiguration configuration)
+	{
+	}
+
+	/// <summary>
 	/// Replaces the build profile that the last build patched with the project's flags, which the
 	/// changed settings make stale, so the next build writes it again; the base keeps no such file
 	/// (the Mbed project does).

@@ -76,7 +76,7 @@ partial class MbedBuildSystem : ProjectBuildBase
 			if (Directory.Exists(projectDir))
 			{
 				string buildSubdir = null;
-				string codeDBFolder = AppHost.ActionRunner.ActiveSession?.GetLanguageService()?.InnerService?.Settings.Indexing.Other.CodeDBFolderName;
+				string codeDBFolder = AppHost.ActionRunner.ActiveSession?.GetCppLanguageService()?.InnerService?.Settings.Indexing.Other.CodeDBFolderName;
 				// Only a build folder inside the project folder is excluded. Its first path
 				// segment under the project folder is the directory that gets skipped.
 				if (Context.BuildDirectory.StartsWith(projectDir + "\\", StringComparison.InvariantCultureIgnoreCase))
@@ -238,9 +238,10 @@ partial class MbedBuildSystem : ProjectBuildBase
 			if (entry.Node != null)
 			{
 				var testFolder = new FolderInfo(entry.TestCase.FullPath ?? target.BaseFolder.Path, PathKind.Absolute);
-				entry.Node.Source = new FileReferenceSource(testFolder)
+				entry.Node.Source = new ComponentFolderItem
 				{
-					HeaderFiles = BuildSystemBase.EnumerateFiles(entry.TestCase.FullPath, "*", SearchOption.AllDirectories)
+					Folder = testFolder,
+					Components = BuildSystemBase.EnumerateFiles(entry.TestCase.FullPath, "*", SearchOption.AllDirectories)
 						.Where(CMakeProjectModel.IsSourceFile)
 						.ArraySelect(f => testFolder.GetEntry(f))
 				};

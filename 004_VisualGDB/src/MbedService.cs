@@ -204,6 +204,11 @@ internal class MbedService : BuildSubsystemBase
 		public readonly string TargetName;
 
 		/// <summary>
+		/// The project directory (the paths of the program's code model are relative to it).
+		/// </summary>
+		public readonly string BaseDirectory;
+
+		/// <summary>
 		/// The folder of the mbed program (where mbed runs, and where custom_targets.json and the
 		/// .mbed settings file are).
 		/// </summary>
@@ -230,6 +235,7 @@ internal class MbedService : BuildSubsystemBase
 			_Context = context;
 			_Settings = settings;
 			TargetName = targetName;
+			BaseDirectory = context.ProjectDirectory;
 			ProjectDirectory = projectDirectory;
 			LibraryPath = PackagePaths.Expand(settings.SharedCheckout, context.ProjectDirectory);
 			MbedOSDirectory = LibraryPath ?? Path.Combine(projectDirectory, "mbed-os");

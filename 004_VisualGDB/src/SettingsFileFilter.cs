@@ -103,6 +103,11 @@ public interface SettingsFileFilter
 	/// it again.
 	/// </summary>
 	void InvalidateProjectConfiguration2(string project);
+	/// <summary>
+	/// The IDE's C/C++ language service (with its code-sense settings, such as the folder of the
+	/// code database); null when none is loaded.
+	/// </summary>
+	CppProjectEngine.Interfaces.ICppLanguageService GetCppLanguageService();
 
 	/// <summary>
 	/// The projects of the open solution.
