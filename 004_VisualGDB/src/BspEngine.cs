@@ -39,7 +39,7 @@ public abstract class BspEngine
 	/// What the translator can do to bring the BSP of the project in the context up to date, in
 	/// that mode (the output goes to log); none for a translator that has nothing to do.
 	/// </summary>
-	public virtual System.Collections.Generic.IEnumerable<BspUpdateTask> GetUpdateTasks(System.Windows.Window owner, BspUpdateContext context, BspUpdateMode mode, BuildEnvironment2 log)
+	public virtual System.Collections.Generic.IEnumerable<BspUpdateTask> GetUpdateTasks(System.Windows.Forms.IWin32Window owner, BspUpdateContext context, BspUpdateMode mode, BuildEnvironment2 log)
 	{
 		return new BspUpdateTask[0];
 	}

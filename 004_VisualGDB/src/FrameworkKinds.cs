@@ -79,7 +79,11 @@ internal static class FrameworkKinds
 		/// </summary>
 		public bool CoverageEnabled;
 		public string[] TargetsExcludedFromCoverage;
-		public bool IsStandalone;
+		/// <summary>
+		/// A "standalone_bsp" target (a BSP kept in the project) rather than a "bsp" target of a
+		/// shared BSP.
+		/// </summary>
+		public bool IsStandalone => BspTarget?.BuildRule?.Definition?.Name == "standalone_bsp";
 		public string DeviceName;
 		/// <summary>
 		/// The project's toolchain (its directory and binding) that the BSP was loaded for.

@@ -117,7 +117,7 @@ public class RenesasBspProvider : BspEngine
 	/// Configurator) and the task waits until the user closes it; a project without its .scfg file
 	/// has nothing to update.
 	/// </summary>
-	public override IEnumerable<BspUpdateTask> GetUpdateTasks(System.Windows.Window owner, BspUpdateContext context, BspUpdateMode mode, BuildEnvironment2 log)
+	public override IEnumerable<BspUpdateTask> GetUpdateTasks(System.Windows.Forms.IWin32Window owner, BspUpdateContext context, BspUpdateMode mode, BuildEnvironment2 log)
 	{
 		string file = context.VendorProject.FilePath;
 		if (mode != BspUpdateMode.Interactive || file == null || !File.Exists(file))
