@@ -503,6 +503,34 @@ class EmbeddedProjectEditor : CMakeEditManager
 		catch (Exception ex) { Dialogs2.ReportException(ex, true); }
 	}
 
+	/// <summary>
+	/// Points a stand-alone BSP target back at the shared BSP that its package was made from (the
+	/// newest installed version of the originating BSP), as a retarget does, once the user agrees;
+	/// the files kept in the project stay where they are.
+	/// </summary>
+	public void RevertToShared(ProjectModel2.ProjectTarget target)
+	{
+		try
+		{
+			if (!EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false))
+				return;
+
+			EditProfileIfConfirmed(target, (profile, mcu) =>
+			{
+				var bsp = (target.State as FrameworkKinds.BspData)?.LoadedBsp ?? throw new Exception("The BSP of this target is not loaded");
+				string id = bsp.OriginatingBSP ?? throw new Exception("This BSP was not made from a shared BSP");
+				var shared = AppHost.FrameworkCatalog.FindBsp(bsp.Toolchain, id, null) ?? throw new Exception("The shared BSP " + id + " is not installed");
+				if (!Dialogs2.AskYesNo($"Use the shared BSP {shared.BSP.PackageDescription} {shared.BSP.PackageVersion} instead of the stand-alone one kept in the project?"))
+					return false;
+				profile.BspID = shared.BSP.PackageID;
+				profile.BspVersion = shared.BSP.PackageVersion;
+				profile.RelativeBSPPath = null;
+				return true;
+			});
+		}
+		catch (Exception ex) { Dialogs2.ReportException(ex, true); }
+	}
+
 	class BspCopier
 	{
 		readonly string sourceDirectory;
