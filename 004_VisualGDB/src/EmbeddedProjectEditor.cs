@@ -642,26 +642,6 @@ class EmbeddedProjectEditor : CMakeEditManager
 			PropertyExtensions.SetList(cfgProp, res.Select(v => $"{v.Key}={v.Value}").ToArray());
 	}
 
-	/// <summary>
-	/// The test framework's configurable properties (its embedded platform's over the common ones)
-	/// are edited as a framework's are; the values stay in the test framework target's
-	/// tests.fwref.configuration list (KEY=VALUE items), where CommitEmbeddedProfile writes them.
-	/// </summary>
-	public void ConfigureTestFramework(ProjectModel2.ProjectTarget target)
-	{
-		var fw = (target.State as FrameworkKinds.TestFrameworkData)?.Framework ?? throw new Exception($"Unknown test framework");
-		var platform = fw.Embedded == null ? fw.Common : TestFrameworkDefinition.TestPlatform.Merge(fw.Common, fw.Embedded);
-		if ((platform?.ConfigurableProperties?.PropertyGroups?.Count ?? 0) == 0)
-			throw new Exception($"The test framework does not define any configurable properties");
-
-		var cfgProp = GetTargetProperties(target).FindProperty("tests.fwref.configuration", true);
-		var vals = PropertyExtensions.GetList(cfgProp).Select(s => KeyValueSplitter.SplitAtNearestSeparator(s, '=', s, "")).ToOverridingDictionary(t => t.Key, t => t.Value);
-		var definition = new BSPEngine.EmbeddedFramework { ID = fw.ID, UserFriendlyName = fw.Name, ConfigurableProperties = platform.ConfigurableProperties };
-		var res = VisualGDB.Common_GUI.WPF.Embedded.Classic.EditFrameworkPropertiesWindow.Run(definition, vals);
-		if (res != null)
-			PropertyExtensions.SetList(cfgProp, res.Select(v => $"{v.Key}={v.Value}").ToArray());
-	}
-
 	public void RemoveFramework(ProjectModel2.ProjectTarget target, FrameworkKinds.FrameworkData framework)
 	{
 		var lib = ((FrameworkKinds.BspFramework)framework).BspTarget ?? throw new Exception($"Failed to locate the BSP");

@@ -1,6 +1,7 @@
 /// <summary>
-/// Goes to a symbol of the project's built program in the IDE (the embedded resource node's "go to
-/// symbol": the resource is only there when the program links it in).
+/// A tool window that can show a symbol of the project's built program (the memory explorer, which
+/// the embedded resource node's "Go To Memory Explorer" opens at the resource's symbol; the
+/// resource is only there when the program links it in).
 /// </summary>
 public interface ISymbolNavigator
 {

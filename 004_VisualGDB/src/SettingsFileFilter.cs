@@ -221,10 +221,4 @@ public interface SettingsFileFilter
 	/// bar on each open document until the attachment is disposed.
 	/// </summary>
 	DocumentBarSource DocumentBar { get; }
-
-	/// <summary>
-	/// A service of the IDE session of that kind (SymbolNavigator: an ISymbolNavigator); null when
-	/// the IDE offers none.
-	/// </summary>
-	object GetService(ServiceKind kind);
 }

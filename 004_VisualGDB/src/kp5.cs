@@ -228,8 +228,8 @@ internal class EmbeddedResourceItem : FileItemBase, ITargetHolder<ProjectModel2.
       return;
      // When no symbol navigator service is available, nothing happens and no warning is shown. A
      // failed lookup warns because an unused resource may not be linked into the output.
-     case CommandId.GoToResourceSymbol:
-      var navigator = AppHost.ActionRunner.ActiveSession.GetService(ServiceKind.SymbolNavigator) as ISymbolNavigator;
+     case CommandId.GoToMemoryExplorer:
+      var navigator = AppHost.ActionRunner.ActiveSession.OpenToolWindow(ToolWindowKind.MemoryExplorer) as ISymbolNavigator;
       if (navigator != null && !navigator.NavigateToSymbol(resourceItem.Resource.Name, 0UL))
       {
        Dialogs2.ShowWarning("Could not find the '" + resourceItem.Resource.Name + "' symbol in the project output. Make sure the code explicitly uses the resource, or enable the 'Link When not Used' option.");
@@ -252,7 +252,7 @@ internal class EmbeddedResourceItem : FileItemBase, ITargetHolder<ProjectModel2.
   {
    if (command is CommandId id)
    {
-    if (id == CommandId.OpenResourceHeader || id == CommandId.GoToResourceSymbol)
+    if (id == CommandId.OpenResourceHeader || id == CommandId.GoToMemoryExplorer)
      return true;
    }
    else if (command is CommandGroup group)

@@ -120,10 +120,10 @@ internal partial class EmbeddedTargetItem : CMakeTargetItem
   {
    if (command is CommandId id)
    {
-    if (id == CommandId.ExcludeFromBuild || id == CommandId.IncludeInBuild || id == CommandId.MarkBspTarget)
+    if (id == CommandId.ExcludeFromBuild || id == CommandId.IncludeInBuild || id == CommandId.DisableForCurrentPlatform)
      return !targetItem.IsBspFlagged;
 
-    if (id == CommandId.UnmarkBspTarget)
+    if (id == CommandId.EnableForCurrentPlatform)
      return targetItem.IsBspFlagged;
    }
    return base.GetCommandState(command);
@@ -137,10 +137,10 @@ internal partial class EmbeddedTargetItem : CMakeTargetItem
     {
      // Both BSP flag commands return without reaching the base handler. The build include and
      // exclude commands fall through so the base can also handle them.
-     case CommandId.UnmarkBspTarget:
+     case CommandId.EnableForCurrentPlatform:
       BspProject.ProjectView.SetExcludedPlatform(Target, true, null);
       return;
-     case CommandId.MarkBspTarget:
+     case CommandId.DisableForCurrentPlatform:
       BspProject.ProjectView.SetExcludedPlatform(Target, false, null);
       return;
      case CommandId.ExcludeFromBuild:
@@ -335,21 +335,21 @@ internal class FrameworkTargetItem : EmbeddedTargetItem
     {
      case CommandId.ShowProperties:
       return true;
-     case CommandId.EditBsp:
+     case CommandId.ConvertToStandaloneFramework:
       // Editing a BSP or a package also requires the Ultimate edition.
       return frameworkItem.framework.Type == EmbeddedFrameworkType.BSP && EditionChecker.IsAvailable(EditionChecker.Edition.Ultimate, false);
-     case CommandId.EditPackage:
+     case CommandId.CustomizeEmbeddedFramework:
       return frameworkItem.framework is FrameworkKinds.PackageData && EditionChecker.IsAvailable(EditionChecker.Edition.Ultimate, false);
-     case CommandId.RemoveFramework:
-      // The core BSP cannot be removed from here; every other framework kind can.
+     case CommandId.EditFrameworkProperties:
+      // The BSP's own properties are not edited from here; every other framework kind's are.
       return !(frameworkItem.framework is FrameworkKinds.BspData);
-     case CommandId.RegenerateProject:
+     case CommandId.ConfigureWithIxviro32CubeMX:
       return frameworkItem.framework is FrameworkKinds.LibraryData;
      case CommandId.DisableCodeCoverage:
       return Project.EditManager.IsSourceIgnored(Target, false, null);
      case CommandId.EnableCodeCoverage:
       return Project.EditManager.IsSourceIgnored(Target, true, null);
-     case CommandId.ConfigureTestFramework:
+     case CommandId.CopyUnderSourceControl:
       return frameworkItem.framework is FrameworkKinds.TestFrameworkData;
     }
    }
@@ -363,22 +363,22 @@ internal class FrameworkTargetItem : EmbeddedTargetItem
    {
     switch (id)
     {
-     // Edit and remove return without reaching the base. Regenerate and test configuration fall
-     // through to it.
-     case CommandId.EditBsp:
+     // Converting, customizing and editing properties return without reaching the base. The
+     // configurator and the copy under source control fall through to it.
+     case CommandId.ConvertToStandaloneFramework:
       frameworkItem.ProjectServices.ProjectView.EditStandaloneFramework(frameworkItem.Target, frameworkItem.framework);
       return;
-     case CommandId.EditPackage:
+     case CommandId.CustomizeEmbeddedFramework:
       frameworkItem.ProjectServices.ProjectView.AddStandaloneFramework(frameworkItem.Target, frameworkItem.framework);
       return;
-     case CommandId.RemoveFramework:
-      frameworkItem.ProjectServices.ProjectView.RemoveFramework(frameworkItem.Target, frameworkItem.framework);
+     case CommandId.EditFrameworkProperties:
+      frameworkItem.ProjectServices.ProjectView.ConfigureFrameworkProperties(frameworkItem.Target, frameworkItem.framework);
       return;
-     case CommandId.RegenerateProject:
+     case CommandId.ConfigureWithIxviro32CubeMX:
       frameworkItem.ProjectServices.ReconfigureProject(true, frameworkItem.Target);
       break;
-     case CommandId.ConfigureTestFramework:
-      frameworkItem.ProjectServices.ProjectView.ConfigureTestFramework(frameworkItem.Target);
+     case CommandId.CopyUnderSourceControl:
+      frameworkItem.ProjectServices.ProjectView.CopyTargetUnderSourceControl(frameworkItem.Target);
       break;
     }
    }
@@ -469,8 +469,8 @@ internal class PackageTargetItem : EmbeddedTargetItem
     switch (id)
     {
      case CommandId.ShowProperties:
-     case CommandId.EditPackage:
-     case CommandId.RemoveFramework:
+     case CommandId.CustomizeEmbeddedFramework:
+     case CommandId.EditFrameworkProperties:
       return true;
     }
    }
@@ -484,11 +484,11 @@ internal class PackageTargetItem : EmbeddedTargetItem
    {
     switch (id)
     {
-     case CommandId.EditPackage:
+     case CommandId.CustomizeEmbeddedFramework:
       packageItem.ProjectServices.ProjectView.AddStandaloneFramework(packageItem.Target, packageItem.framework);
       return;
-     case CommandId.RemoveFramework:
-      packageItem.ProjectServices.ProjectView.RemoveFramework(packageItem.Target, packageItem.framework);
+     case CommandId.EditFrameworkProperties:
+      packageItem.ProjectServices.ProjectView.ConfigureFrameworkProperties(packageItem.Target, packageItem.framework);
       return;
     }
    }
