@@ -178,6 +178,12 @@ public class CMakeDocumentTests
 			Assert.Equal("add_executable(app main.c)\nadd_embedded_resource(NAME logo\n\tSOURCE \"img/logo 1.png\"\n\tTARGETS app)\n", File.ReadAllText(file).Replace("\r\n", "\n"));
 			Assert.Equal(new[] { "NAME", "logo", "SOURCE", "img/logo 1.png", "TARGETS", "app" }, statement.Arguments.Select(x => x.Text));
 
+			// The inserted statement is edited in its own lines (a resource renamed).
+			statement.Arguments.Remove("logo");
+			statement.Arguments.Insert(1, "banner");
+			statement.SetValue(null);
+			Assert.Equal("add_executable(app main.c)\nadd_embedded_resource(NAME banner\n\tSOURCE \"img/logo 1.png\"\n\tTARGETS app)\n", File.ReadAllText(file).Replace("\r\n", "\n"));
+
 			// A statement of one keyword and its value stays on one line.
 			document.InsertStatement2(InsertPosition.After, null, new BuildRequest("include", "x.cmake") { MultiLine = true }, out line);
 			Assert.EndsWith("\tTARGETS app)\ninclude(x.cmake)\n", File.ReadAllText(file).Replace("\r\n", "\n"));
