@@ -694,6 +694,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
     }
 
     private readonly ESPIDFProjectSubsystemSettings espIdfSettings;
+    private readonly ArduinoHeaderDiscovery adapter;
     private readonly ConfigurationCollection2 configurationStore;
     private SdkConfigHeaderTip discoveryTip;
 
@@ -846,7 +847,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
             case ElfBuildTarget elfTarget:
                 return new EspIdfProject2(this, elfTarget, false);
             case ComponentTarget componentTarget:
-                return new e65(this, componentTarget);
+                return new EspIdfMakeComponentNode(this, componentTarget);
         }
 
         return base.CreateNodeFor(item, serializer);
@@ -983,12 +984,12 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
                 }
 
                 var browseSettings = this.GetBrowseSettings(componentMakefile);
-                this.k5.o1_2(browseSettings.d(), false);
+                AppHost.ActionRunner.ActiveSession.Open(browseSettings.LocalPath, -1, -1, CsvOpenMode.OpenInEditor);
                 return;
             case ProjectTreeCommand.OpenMapFile:
                 var mapDir = Path.Combine(ProjectContext.BuildDirectory, toolchain.BuildDirName);
                 var mapFile = Directory.GetFiles(mapDir, "*.map").FirstOrDefault() ?? throw new Exception("No map files in " + mapDir + ". Please build your project first.");
-                this.k5.o1_2(new FileLocation(mapFile, ItemType2.d), false);
+                AppHost.ActionRunner.ActiveSession.Open(mapFile, -1, -1, CsvOpenMode.OpenInEditor);
                 return;
 
             case ProjectTreeCommand.OpenSerialTerminal:
