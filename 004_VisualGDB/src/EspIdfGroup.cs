@@ -17,4 +17,9 @@ internal class EspIdfGroup : ProjectAnalysisResult
 	public string[] ExtraComponentDirectories;
 
 	public string[] KnownSourceFiles;
+
+	/// <summary>
+	/// The first source file of the main component (libmain) of the primary executable.
+	/// </summary>
+	public ComponentEntry MainSourceFile;
 }

@@ -358,7 +358,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
 
         protected override ProjectAnalysisResult[] ParseCodeModel(IEnumerable<string> lines)
         {
-            var model = new jv4().g(lines);
+            var model = new EspIdfMakeLogParser().Parse(lines);
             if (model.IdfRoot != null)
             {
                 // The components folder beneath the reported root is exposed as the extra search
@@ -481,7 +481,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
                 // files, matching the two files tracked in the snapshot.
                 primary.ProjectFiles = new ComponentEntry[] { projectFolder.c("Makefile"), projectFolder.c(toolchain.SdkConfigName) };
                 primary.Components = primary.Components.Concat(((ProjectAnalysisResult)model).CodeModel.Targets.Values.Where(ModelFilters.Instance2.IsPrimaryComponent)).ToArray();
-                model.f = primary.MainComponent?.Inputs.FirstOrDefault().Source?.h;
+                model.MainSourceFile = primary.MainComponent?.Inputs.FirstOrDefault().Source?.Entry;
             }
             else
             {
