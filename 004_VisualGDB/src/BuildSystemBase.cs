@@ -338,7 +338,7 @@ internal abstract class BuildSystemBase : CMakeProjectModel, ITargetMatcher<Buil
 	/// Writes the settings changed in memory (the change is no longer pending) and reads the code
 	/// model again with them; clean discards the last code model (see ReloadCodeModel).
 	/// </summary>
-	protected void UpdateProjectSettings(bool clean)
+	public void UpdateProjectSettings(bool clean)
 	{
 		CommitSettingsChange();
 		ReloadCodeModel(clean);

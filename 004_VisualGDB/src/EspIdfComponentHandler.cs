@@ -134,7 +134,7 @@ internal partial class EspIdfComponentHandler : ComponentModelBase
         // Remembered so that ProcessItems can report it as a known source location after the
         // reload.
         m_KnownProjectItems.Add(PathUtil2.ToFullPath(baseDir));
-        _Project.SaveAndReloadProject(true);
+        _Project.UpdateProjectSettings(true);
     }
 
     /// <summary>
@@ -187,7 +187,7 @@ internal partial class EspIdfComponentHandler : ComponentModelBase
 
         // Lets the container rebind its descriptors once the reload has rebuilt the tree.
         FindContainer(GetProjectItemPath(node)).RebindDescriptorsAfterProjectLoad = true;
-        _Project.SaveAndReloadProject(true);
+        _Project.UpdateProjectSettings(true);
     }
 
     /// <summary>
@@ -443,7 +443,7 @@ internal partial class EspIdfComponentHandler : ComponentModelBase
         // A plain file add is saved and reloaded. When component.mk changed, pending batch
         // operations are flushed and the project refreshed instead.
         if (orphanedSources.Length == 0)
-            _Project.SaveAndReloadProject(true);
+            _Project.UpdateProjectSettings(true);
         else
             _Project.FlushFileBatchOperationsAndRefresh();
     }

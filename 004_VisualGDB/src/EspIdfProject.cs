@@ -1134,7 +1134,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
         var setting = handler.GetMakefileVariable(mapper.target.PropertiesFile, "COMPONENT_PRIV_INCLUDEDIRS", null, Makefile.AssignmentOperator.Append, InsertPosition.Before);
         setting.Variables = ItemValue.Combine(setting.Variables, directories.ArraySelect(mapper.ToRelativeIncludePath));
 
-        this.f(true);
+        UpdateProjectSettings(true);
     }
 
     public override IHighLevelHeaderDiscoveryTip TryGetHighLevelHeaderDiscoveryTip(MissingHeaderFile[] files, bool interactive)
