@@ -424,7 +424,7 @@ internal partial class EspIdfComponentHandler : ComponentModelBase
             filesToUse = files.Select(f => f.FullPath).Concat(newFiles);
 
             var x = GetComponentInfo(targetNode);
-            ((IDocumentServices)_Project.QueryBuilder).ModifyReferencedEntitiesDuringOrBeforeFileEventProcessing(x.PropertiesFile.GetStandardDescriptor(), false);
+            AppHost.ActionRunner.ActiveSession?.QueryEditFile(x.PropertiesFile.LocalPath, null);
 
             string componentDir = Path.GetDirectoryName(x.PropertiesFile.Path);
             var srcSubdirs = dirsWithOrphanedSources.Select(d => MakeRelativePath(componentDir, d)).ToArray();
@@ -445,7 +445,7 @@ internal partial class EspIdfComponentHandler : ComponentModelBase
         if (orphanedSources.Length == 0)
             _Project.UpdateProjectSettings(true);
         else
-            _Project.FlushFileBatchOperationsAndRefresh();
+            _Project.ReloadCodeModel(true);
     }
 
     public override bool TryGetItemState(SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FileNode node, out DeleteFlags reason)
