@@ -40,6 +40,20 @@ internal class ElfBuildTarget : BuildTarget2
 	public override CodeModel2.SourceFileInfo[] SourceFiles => ModelInfo?.SourceFiles ?? base.SourceFiles;
 
 	/// <summary>
+	/// The node of the image's configuration file, shown above its components: a make-built ESP-IDF
+	/// project's sdkconfig (the last of its project files, after the Makefile); null for an image
+	/// without one.
+	/// </summary>
+	public IIdentifiable ConfigurationNode
+	{
+		get
+		{
+			var file = _Record?.ProjectFiles?.LastOrDefault();
+			return file == null ? null : new SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FileNode(file, this);
+		}
+	}
+
+	/// <summary>
 	/// The components linked into the image other than the main one.
 	/// </summary>
 	public IEnumerable<IIdentifiable> GetComponents()

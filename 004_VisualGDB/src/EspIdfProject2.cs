@@ -62,7 +62,7 @@ internal partial class EspIdfProject2 : SourceItemNode, EditableNode
 
     protected override IIdentifiable[] GetExtraNodes()
     {
-        return new IIdentifiable[] { HasError.Icon, new FolderNodeSource(HasError), new SpecialTargetsSource(HasError) }.WhereNotNull().ToArray();
+        return new IIdentifiable[] { HasError.ConfigurationNode, new FolderNodeSource(HasError), new SpecialTargetsSource(HasError) }.WhereNotNull().ToArray();
     }
 
     protected override object CreateBrowseObject()
