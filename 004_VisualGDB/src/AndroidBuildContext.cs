@@ -9,4 +9,27 @@ internal interface AndroidBuildContext
 	/// project itself does.
 	/// </summary>
 	CMakeProjectModel GetAssociatedProject(ProjectConfiguration context);
+
+	/// <summary>
+	/// Where the project's native code is built (the NDK and the NDK project directory), with the
+	/// environment's variables expanded.
+	/// </summary>
+	NdkBuildSubsystemBase.NativeBuildSettings GetNativeBuildSettings(BuildEnvironment environment);
+
+	/// <summary>
+	/// The NDK modules the build makes; null or empty for all modules of Android.mk.
+	/// </summary>
+	VisualGDB.Android.AndroidModule[] NativeTargets { get; }
+
+	/// <summary>
+	/// The frameworks the project references (their Java library projects are built with it);
+	/// null for none.
+	/// </summary>
+	VisualGDB.Android.Frameworks.AndroidFramework[] Frameworks { get; }
+
+	/// <summary>
+	/// The executable of a stand-alone native application (one without Java code, started from a
+	/// shell); null for an ordinary app.
+	/// </summary>
+	string FindStandaloneApplication(PathSegments project);
 }

@@ -198,7 +198,7 @@ internal class AndroidBuildSubsystem : NdkBuildSubsystemBase, IBuildSubsystemSup
         {
             return false;
         }
-        AndroidManifestInfo info = new AndroidManifestInfo(a_project_path, true);
+        ManifestActivityReader info = new ManifestActivityReader(a_project_path, true);
         int nMinApiLevel = info.MinSdkVersion;
         System.Collections.Generic.List<int> availablePlatforms = new System.Collections.Generic.List<int>();
         // An unreadable or missing SDK platforms directory leaves the list empty, and the code
