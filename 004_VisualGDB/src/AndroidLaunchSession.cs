@@ -17,6 +17,7 @@ using VisualGDB.Backend.Subsystems;
 using VisualGDB.Backend.Subsystems.Debugging;
 using VisualGDB.Backend.Subsystems.Settings;
 using VisualGDB.Common_GUI;
+using VisualGDB.Common_GUI.WPF;
 using VisualGDBExtensibility;
 
 internal class AndroidLaunchSession : BuildActionBase, IDebugCustomizationService, IDisposable
@@ -202,7 +203,7 @@ internal class AndroidLaunchSession : BuildActionBase, IDebugCustomizationServic
 				string[] gDBStartupCommands = settings.AdditionalStartupCommands.GDBStartupCommands;
 				foreach (string command in gDBStartupCommands)
 				{
-					session.ExecuteUserInput(Context.Variables.Expand(command));
+					session.ExecuteUserInput(Context.BuildEnv.ExpandVariables(command));
 				}
 			}
 			((GdbDebugger)session).ExitCommands = settings.AdditionalStartupCommands.GDBFinalizationCommands;
@@ -292,7 +293,7 @@ internal class AndroidLaunchSession : BuildActionBase, IDebugCustomizationServic
 				Dialogs2.ShowWarning("You need the Ultimate edition to debug stand-alone executable projects.");
 				throw new global::System.OperationCanceledException();
 			}
-			result = launcher.PrepareExecutableDebugging(report.Output, new AndroidLauncher.StandaloneExeOptions(standaloneExecutable, Context.Variables.Expand(settings.StandaloneExeSettings.DeploymentDirectory), Context.Variables.Expand(settings.StandaloneExeSettings.WorkingDirectory), Context.Variables.Expand(settings.StandaloneExeSettings.CommandLineArguments), Context.Variables.ExpandEnvironment(settings.StandaloneExeSettings.Environment, false), flag2, settings.GDBServer, settings.StandaloneExeSettings.RunAsPackage, userId, settings.StandaloneExeSettings.LaunchMode, settings.StandaloneExeSettings.StartGDBServerAsRoot, GetToolchainPrefix)
+			result = launcher.PrepareExecutableDebugging(report.Output, new AndroidLauncher.StandaloneExeOptions(standaloneExecutable, Context.BuildEnv.ExpandVariables(settings.StandaloneExeSettings.DeploymentDirectory), Context.BuildEnv.ExpandVariables(settings.StandaloneExeSettings.WorkingDirectory), Context.BuildEnv.ExpandVariables(settings.StandaloneExeSettings.CommandLineArguments), Context.BuildEnv.ExpandVariables(settings.StandaloneExeSettings.Environment), flag2, settings.GDBServer, settings.StandaloneExeSettings.RunAsPackage, userId, settings.StandaloneExeSettings.LaunchMode, settings.StandaloneExeSettings.StartGDBServerAsRoot, GetToolchainPrefix)
 			{
 				UseLldbServer = settings.UseLLDB
 			});
@@ -553,12 +554,12 @@ internal class AndroidLaunchSession : BuildActionBase, IDebugCustomizationServic
 		{
 			flags |= RunOptions.Flags.UseJobObject;
 		}
-		RunOptions runner = new RunOptions(Context.Variables.ExpandAction(action, true), (ILineListener)target, logPath, flags, (ConsoleSignals.IWarningReporter)(Context as DebugLaunchContext)?.WarningReporter);
+		RunOptions runner = new RunOptions(action.ExpandVariables(Context.BuildEnv, true), (ILineListener)target, logPath, flags, (ConsoleSignals.IWarningReporter)(Context as DebugLaunchContext)?.WarningReporter);
 		IDisposable runnerToDispose = runner;
 		try
 		{
 			runner.Start();
-			IInterruptHandler interruptHandler = new SignalInterruptHandler();
+			IInterruptHandler interruptHandler = new GdbInterruptHandler(target);
 			if (interruptHandler != null)
 			{
 				target.SwapInterruptHandler(interruptHandler);
@@ -647,7 +648,7 @@ internal class AndroidLaunchSession : BuildActionBase, IDebugCustomizationServic
 					string[] gDBPreStartupCommands = settings.AdditionalStartupCommands.GDBPreStartupCommands;
 					foreach (string command in gDBPreStartupCommands)
 					{
-						target.ExecuteUserInput(Context.Variables.Expand(command));
+						target.ExecuteUserInput(Context.BuildEnv.ExpandVariables(command));
 					}
 				}
 				ConnectToGdbServer(target, launchResult, report);
@@ -733,7 +734,7 @@ internal class AndroidLaunchSession : BuildActionBase, IDebugCustomizationServic
 						};
 						using (OperationWaitContext operationWaitContext = waitContext)
 						{
-							AppHost.RunOperation(operationWaitContext);
+							AppHost.WaitFor(operationWaitContext);
 						}
 						DownloadablePackage[] packages = XmlTools.LoadObjectFromString<DownloadablePackage[]>(packageListText);
 						if (packages == null || packages.Length < 1)
@@ -921,7 +922,7 @@ internal class AndroidLaunchSession : BuildActionBase, IDebugCustomizationServic
 			}
 			if (!string.IsNullOrEmpty(settings.AdditionalSearchPath))
 			{
-				searchPaths.AddRange(Context.Variables.Expand(settings.AdditionalSearchPath).Split(';'));
+				searchPaths.AddRange(Context.BuildEnv.ExpandVariables(settings.AdditionalSearchPath).Split(';'));
 			}
 			if (target.VersionInfo.IsLldb)
 			{
@@ -941,13 +942,13 @@ internal class AndroidLaunchSession : BuildActionBase, IDebugCustomizationServic
 			{
 				if (launchResult.GdbServerProcess != null && !launchResult.GdbServerProcess.IsRunning)
 				{
-					throw new DebugStartException("Cannot start debugging session: GDBSERVER terminated unexpectedly.");
+					throw new DebugSessionException("Cannot start debugging session: GDBSERVER terminated unexpectedly.");
 				}
 				if (target.GdbExited)
 				{
-					throw new DebugStartException("GDB has exited unexpectedly. If you are using a 64-bit version of NDK, consider trying a 32-bit one.");
+					throw new DebugSessionException("GDB has exited unexpectedly. If you are using a 64-bit version of NDK, consider trying a 32-bit one.");
 				}
-				throw new DebugStartException("Cannot connect to gdbserver. Please start debugging again. If the problem persists, increase additional gdbserver startup delay in VisualGDB project settings.");
+				throw new DebugSessionException("Cannot connect to gdbserver. Please start debugging again. If the problem persists, increase additional gdbserver startup delay in VisualGDB project settings.");
 			}
 		}
 		finally
@@ -1012,13 +1013,13 @@ internal class AndroidLaunchSession : BuildActionBase, IDebugCustomizationServic
 			adb.PushFile(Path.Combine(libDirectory, standaloneExecutable), remotePath, null, null);
 			// Mode 777 makes the pushed file executable for the launch script.
 			adb.ChangeMode(remotePath, "777");
-			string deploymentDirectory = Context.Variables.Expand(settings.StandaloneExeSettings.DeploymentDirectory);
-			string workingDirectory = Context.Variables.Expand(settings.StandaloneExeSettings.WorkingDirectory);
-			string arguments = Context.Variables.Expand(settings.StandaloneExeSettings.CommandLineArguments);
-			ModifiedEnvirionment environment = Context.Variables.ExpandEnvironment(settings.StandaloneExeSettings.Environment, false);
+			string deploymentDirectory = Context.BuildEnv.ExpandVariables(settings.StandaloneExeSettings.DeploymentDirectory);
+			string workingDirectory = Context.BuildEnv.ExpandVariables(settings.StandaloneExeSettings.WorkingDirectory);
+			string arguments = Context.BuildEnv.ExpandVariables(settings.StandaloneExeSettings.CommandLineArguments);
+			ModifiedEnvirionment environment = Context.BuildEnv.ExpandVariables(settings.StandaloneExeSettings.Environment);
 			string scriptPath = AndroidLauncher.CreateLaunchScript(adb, standaloneExecutable, deploymentDirectory, workingDirectory, arguments, environment, null, false);
 			string adbArguments = "-s " + adb.SelectedDevice.Serial + " shell sh " + scriptPath;
-			Context.ReportOutput(SdkTools.AdbPath + " " + adbArguments, OutputLineType.Raw);
+			Context.ReportLine(SdkTools.AdbPath + " " + adbArguments, OutputLineType.Raw);
 			Process.Start(new ProcessStartInfo
 			{
 				FileName = SdkTools.AdbPath,
@@ -1040,7 +1041,7 @@ internal class AndroidLaunchSession : BuildActionBase, IDebugCustomizationServic
 			// rethrown.
 			foreach (string line in output)
 			{
-				Context.ReportOutput(line, OutputLineType.Raw);
+				Context.ReportLine(line, OutputLineType.Raw);
 			}
 			throw;
 		}

@@ -48,7 +48,7 @@ internal partial class AndroidLauncher
     public AndroidLauncher(PathSegments info, bool noDevice = false)
     {
         _ProjectFileName = ((ProjectContext4)info).ProjectSettings.SavedFileName;
-        _ProjectDir = info.c;
+        _ProjectDir = info.ProjectDirectory;
         _ProjectSettings = ((ProjectContext4)info).ProjectSettings;
         ApkLocator locator = info.w;
         string[] libraryDirs = locator?.GetLibraryDirectories(info);

@@ -41,4 +41,18 @@ public static class BuildEnvironmentExtensions
 			return null;
 		return new ZalmeZa.Commands.RemoteHostSettings { HostName = host.HostName == null ? null : env.ExpandVariables(host.HostName), UserName = host.UserName == null ? null : env.ExpandVariables(host.UserName), Transport = host.Transport };
 	}
+
+	/// <summary>
+	/// A copy of the environment with the variables in its values expanded (a launch passes the
+	/// user's environment of the program with the project's variables in it); null stays null.
+	/// </summary>
+	public static ZalmeZa.Commands.ModifiedEnvirionment ExpandVariables(this BuildEnvironment env, ZalmeZa.Commands.ModifiedEnvirionment environment)
+	{
+		if (environment == null)
+			return null;
+		var result = environment.Clone();
+		foreach (var record in result.Records)
+			record.Value = env.ExpandVariables(record.Value);
+		return result;
+	}
 }
