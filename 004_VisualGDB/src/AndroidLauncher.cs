@@ -50,15 +50,15 @@ internal partial class AndroidLauncher
         _ProjectFileName = ((ProjectContext4)info).ProjectSettings.SavedFileName;
         _ProjectDir = info.ProjectDirectory;
         _ProjectSettings = ((ProjectContext4)info).ProjectSettings;
-        ApkLocator locator = info.w;
+        ApkLocator locator = info.ApkLocator;
         string[] libraryDirs = locator?.GetLibraryDirectories(info);
         _AltLibraryDirectory = libraryDirs?.FirstOrDefault();
         _AndroidSettings = ((ProjectContext4)info).ProjectSettings.Debug as AndroidDebugSubsystemSettings;
         if (_AndroidSettings == null)
             throw new Exception("Android project launcher requires an Android project");
-        _BinaryDir = info.BuildEnv.ExpandVariables(info.w.BinaryDirectory);
-        _ReadManifest(info.w.GetManifestPath(info.BuildEnv), noDevice);
-        _LogSink = ((object)info as ProjectContext)?.a;
+        _BinaryDir = info.BuildEnv.ExpandVariables(info.ApkLocator.BinaryDirectory);
+        _ReadManifest(info.ApkLocator.GetManifestPath(info.BuildEnv), noDevice);
+        _LogSink = (info as DebugLaunchContext)?.LogSink;
     }
 
     public bool HasManifest { get { return _APKFile != null; } }
@@ -1201,11 +1201,11 @@ internal partial class AndroidLauncher
                         // every local one. Only a warning is shown.
                         if (installedAbi == null)
                         {
-                            AppHost.ActionRunner.o_2_2_2_2_2("Warning: you are trying to debug an older version of the app. Please reinstall the app on the device.");
+                            AppHost.ActionRunner.Log("Warning: you are trying to debug an older version of the app. Please reinstall the app on the device.");
                         }
                         else if (installedAbi != abi)
                         {
-                            AppHost.ActionRunner.o_2_2_2_2_2(string.Format("Warning: due to a bug in Android App installer the {0} version of {2} was installed instead of {1}. VisualGDB will load the symbols for {0}. Please leave only one EABI in Application.mk to fix it.", installedAbi, abi, Path.GetFileName(smallestLibrary)));
+                            AppHost.ActionRunner.Log(string.Format("Warning: due to a bug in Android App installer the {0} version of {2} was installed instead of {1}. VisualGDB will load the symbols for {0}. Please leave only one EABI in Application.mk to fix it.", installedAbi, abi, Path.GetFileName(smallestLibrary)));
                             abi = installedAbi;
                         }
                     }
@@ -1237,7 +1237,7 @@ internal partial class AndroidLauncher
     /// </summary>
     private static string _FindPrebuiltBinary(string abi, string baseDir, string relativePath)
     {
-        AndroidEABIInfo abiInfo = Enumerable.FirstOrDefault<AndroidEABIInfo>(AndroidResourcePaths.AbiRegistryData.a_2, info => info.Regex.IsMatch(abi));
+        AndroidEABIInfo abiInfo = Enumerable.FirstOrDefault<AndroidEABIInfo>(AndroidResourcePaths.AndroidEabisResource.Value, info => info.Regex.IsMatch(abi));
         foreach (string folder in DataExtensions.EnsureNotNull<string>(abiInfo.FolderNames))
         {
             string path = Path.Combine(Path.Combine(baseDir, folder), relativePath);
