@@ -8,6 +8,17 @@ public class DebugSession3
 	/// </summary>
 	public readonly VisualGDB.Backend.NewToolchainEngine.ManagedToolchain Toolchain;
 
+	/// <summary>
+	/// The project's directory, which relative source paths that GDB reports are taken from.
+	/// </summary>
+	public string ProjectPath;
+
+	/// <summary>
+	/// Older NDKs build the sources under paths such as project//jni/file.c; with this set, the
+	/// double slash is taken as one when such a path is matched with the project's files.
+	/// </summary>
+	public bool DoubleSlashWorkaround;
+
 	public DebugSession3(VisualGDB.Backend.NewToolchainEngine.ManagedToolchain toolchain)
 	{
 		Toolchain = toolchain;
