@@ -1360,7 +1360,7 @@ internal partial class AndroidLauncher
                 // Retry means relaunch and Ignore means attach. Any other answer abandons the
                 // launch. "Remember" stores the choice, including the chosen service process for
                 // attach.
-                DialogResult choice = ((IGuiThreadInvoker)progress.progressReporter).InvokeGUIAction(() => DebugDecisionPrompt.n(_APKFile.PackageName, result.MainProcess != null, out rememberDecision, result.ServiceProcesses, out result.ServiceProcessName));
+                DialogResult choice = ((IGuiThreadInvoker)progress.progressReporter).InvokeGUIAction(() => DebugDecisionPrompt.Ask(_APKFile.PackageName, result.MainProcess != null, out rememberDecision, result.ServiceProcesses, out result.ServiceProcessName));
 
                 if (choice == DialogResult.Retry)
                 {
