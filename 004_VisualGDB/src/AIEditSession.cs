@@ -1142,8 +1142,8 @@ internal class AIEditSession : SessionBase
                 }
                 else if (_OriginalRequest.MergingStrategy is CodeMergingStrategy.FallbackDiff)
                 {
-                    var merger = new FallbackDiffMerger(g.ToArray(), _Session._DocumentHost);
-                    merger.Merge(_CurrentStep, updatedFiles.ToArray(), patches, out rejectedOldEdits);
+                    var merger = new DiffPatcher(g.ToArray(), _Session._DocumentHost);
+                    merger.ApplyEdits(_CurrentStep, updatedFiles.ToArray(), patches, out rejectedOldEdits);
                 }
                 else if (_OriginalRequest.MergingStrategy is CodeMergingStrategy.InteractiveDiff)
                 {

@@ -12,9 +12,9 @@ using MeldeTia.Tools;
 public class DiffPatcher
 {
     public Document[] Files;
-    public PatchSettings Context;
+    public IDocumentHost Context;
 
-    public DiffPatcher(Document[] files, PatchSettings context)
+    public DiffPatcher(Document[] files, IDocumentHost context)
     {
         Files = files;
         Context = context;
@@ -26,12 +26,12 @@ public class DiffPatcher
     /// </summary>
     public void ApplyEdits(int excerptLines, Document[] documents, EventContext context, out RejectedEdit[] RejectedEdits)
     {
-        var patchFiles = EditMapper.c(documents, context, Files);
+        var patchFiles = EditMapper.MapPatches(documents, Files);
         var rejectedEdits = new List<RejectedEdit>();
 
         // Patch files with the same grouping key are handled together, so their hunks are combined
         // into one list before edits are built.
-        foreach (var currentFile in patchFiles.GroupBy(t => ((DocumentBase)t).d))
+        foreach (var currentFile in patchFiles.GroupBy(t => t.Source?.Path ?? default(DocumentPath)))
         {
             var hunksInFile = new List<MappedHunk>();
             bool shouldSkipFile = false;
@@ -56,7 +56,7 @@ public class DiffPatcher
                 // from every file in the group.
                 foreach (var edit in CreateCoarseTextEdits(currentFile.First(), hunksInFile))
                 {
-                    context.b(edit);
+                    context.AddEdit(edit);
                 }
             }
         }
@@ -101,7 +101,7 @@ public class DiffPatcher
                             // because it has no original lines to anchor on.
                             if (partialMatch.MissingLines.Length == 0)
                                 message += " All original lines are found in the file, but not one after another.";
-                            else if (((DocumentBase)file).e != null)
+                            else if (file.RelevantRange != null)
                                 message += string.Format(" {0} hunk lines were not found in the original file excerpt.", partialMatch.MissingLines.Length);
                             else
                                 message += string.Format(" {0} hunk lines do not exist in the original file.", partialMatch.MissingLines.Length);
@@ -123,14 +123,14 @@ public class DiffPatcher
     /// <summary>
     /// Takes in a list of already mapped unified diff hunks and converts them into a list of replacement line ranges
     /// </summary>
-    private static List<CoarseTextEdit> CreateCoarseTextEdits(DocumentBase document, List<MappedHunk> HunksWithLocations)
+    private static List<CoarseTextEdit> CreateCoarseTextEdits(PatchFile document, List<MappedHunk> HunksWithLocations)
     {
         var edits = new List<CoarseTextEdit>();
         var indentOptions = new IndentOptions(4, false);
-        foreach (var hunk in HunksWithLocations.OrderBy(t => t.StartLine.h))
+        foreach (var hunk in HunksWithLocations.OrderBy(t => t.StartLine.Value))
         {
             IndentationInfo indentation = hunk.IndentDelta;
-            int currentLine = document.h(hunk.StartLine, false);
+            int currentLine = hunk.StartLine.Value;
             int startLine = -1;
             int endLine = -1;
             var newLines = new List<TaggedLine>();
@@ -142,7 +142,7 @@ public class DiffPatcher
             {
                 if (startLine >= 0)
                 {
-                    edits.Add(new CoarseTextEdit(document.d, startLine, endLine, newLines.ToArray()));
+                    edits.Add(new CoarseTextEdit(document.Source?.Path ?? default(DocumentPath), startLine, endLine, newLines.ToArray()));
                     startLine = -1;
                     endLine = -1;
                     newLines = new List<TaggedLine>();
@@ -155,7 +155,7 @@ public class DiffPatcher
                 {
                     // Re-checks each original line against the document. Both ends are trimmed
                     // because the hunk may have been located with indentation ignored.
-                    string actualLine = DataExtensions.TryGet<string>(document.g, currentLine) ?? "";
+                    string actualLine = DataExtensions.TryGet<string>(document.Lines, currentLine) ?? "";
                     if (actualLine.Trim() != line.Text.Trim())
                         throw new Exception(string.Format("Internal patcher error: mismatchign line #{0}. Expected: '{1}', got: '{2}'", currentLine + 1, line.Text, actualLine));
                 }
@@ -164,13 +164,13 @@ public class DiffPatcher
                 {
                     case DiffHunk.LineKind.Context:
                         FlushPendingEdit();
-                        currentLine = document.b(currentLine);
+                        currentLine++;
                         break;
                     case DiffHunk.LineKind.Removed:
                         if (startLine < 0)
                             startLine = currentLine;
                         endLine = currentLine + 1;
-                        currentLine = document.b(currentLine);
+                        currentLine++;
                         break;
                     case DiffHunk.LineKind.Added:
                         // An added line with no pending removal opens a zero-length range at the
@@ -181,7 +181,7 @@ public class DiffPatcher
                             startLine = currentLine;
                             endLine = currentLine;
                         }
-                        string text = indentation.e ? indentation.b(line.Text, indentOptions) : line.Text;
+                        string text = indentation.IsShifted ? indentation.Apply(line.Text, indentOptions) : line.Text;
                         newLines.Add(new TaggedLine { Text = text, Kind = TaggedLineKind.New });
                         break;
                 }
@@ -313,14 +313,14 @@ public class DiffPatcher
             if (originalLines.Length == 0)
                 return new MappedHunkResult.PartialMatch(new string[0], new string[0]);
 
-            int fileLineCount = file.f;
+            int fileLineCount = file.Lines.Length;
             int hunkLineCount = originalLines.Length;
             var matches = new List<LineIndex>();
             IndentationInfo indentation = default(IndentationInfo);
 
             string[] fileLines = DataExtensions.ArraySelect<int, string>(Enumerable.Range(0, fileLineCount), i =>
             {
-                string text = file.i(new LineIndex(i))?.TrimEnd() ?? "";
+                string text = file.Lines[i]?.TrimEnd() ?? "";
                 return ignoreIndentation ? text.TrimStart() : text;
             });
 
@@ -346,7 +346,7 @@ public class DiffPatcher
                         if (offset == 0)
                         {
                             candidateIndentation = new IndentationInfo(Indentation.GetLeadingWhitespace(expected),
-                                Indentation.GetLeadingWhitespace(file.i(new LineIndex(start + offset))?.TrimEnd() ?? ""));
+                                Indentation.GetLeadingWhitespace(file.Lines[start + offset]?.TrimEnd() ?? ""));
                         }
                     }
                     else if (fileLines[start + offset] != expected)

@@ -16,6 +16,7 @@ public class Document
     /// The file and edit target that the snippet was made from; null for a snippet of the AI's
     /// reply.
     /// </summary>
+    [System.Xml.Serialization.XmlIgnore]
     public SnippetSource Source;
 
     /// <summary>

@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 
-public class PatchFile : DocumentBase
+public class PatchFile : Document
 {
 	public string[] Sources;
 	public string[] Targets;
@@ -20,7 +20,7 @@ public class PatchFile : DocumentBase
 	public override string ToString()
 	{
 		// Shows the title followed by the document's file name after " @".
-		return Title + " @" + d.FileName;
+		return Title + " @" + FileName;
 	}
 
 	public PatchFile()
