@@ -7,7 +7,7 @@ public static class NullSafeEquality
     {
         if (left == null || right == null)
             return (object)left == (object)right;
-        return left.IsSameAs(right);
+        return left.IsSameState(right);
     }
 
     public static bool AreEqualValues(IColorMappable left, IColorMappable right)

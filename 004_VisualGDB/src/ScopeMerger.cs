@@ -17,7 +17,7 @@ public static class ScopeMerger
 		var mergedOverride = Enumerable.Range(0, scope.SecondaryScopes?.Length ?? 0).ToOverridingDictionary(x => merged[x].ComputeKey());
 
 		foreach (var rs in requestedScopes)
-			if (!DiscoveredSymbol.h(rs.ComputeKey(), scope.PrimaryScope.ComputeKey()))
+			if (rs.ComputeKey() != scope.PrimaryScope.ComputeKey())
 			{
 				// An already listed scope keeps its position and gets the higher of both quoting
 				// modes.
