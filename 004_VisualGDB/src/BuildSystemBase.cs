@@ -10,7 +10,7 @@ using VisualGDB.ExternalProjectSubsystems;
 /// The base of the embedded projects (Arduino, WICED, ESP-IDF, Mbed) whose code model is read from
 /// a build of the project.
 /// </summary>
-internal abstract class BuildSystemBase : CMakeProjectModel, ITargetMatcher<BuildTarget2>, IResolverContext
+internal abstract class BuildSystemBase : CMakeProjectModel, ITargetMatcher<BuildTarget2>, IResolverContext, BuildRunner
 {
 	/// <summary>
 	/// The text shown while the code model is read from the build.
@@ -218,6 +218,25 @@ internal abstract class BuildSystemBase : CMakeProjectModel, ITargetMatcher<Buil
 	protected virtual void RegisterOutputFilters(BuildLogParser parser)
 	{
 	}
+
+	/// <summary>
+	/// The parser of the build's log, with the project's own readers, writing to the IDE's sink.
+	/// </summary>
+	public ActionRunnerBase CreateBuildOutput(VisualGDB.Builder.IFormattedBuildLogLineSink sink, ZalmeZa.Building.VirtualProjectBuildType buildType, System.Threading.WaitHandle cancelEvent, IBuildEvents events)
+	{
+		var requestType = buildType == ZalmeZa.Building.VirtualProjectBuildType.Clean ? VisualGDB.AdvancedBuildLogSinkRequestType.Clean
+			: buildType == ZalmeZa.Building.VirtualProjectBuildType.Rebuild ? VisualGDB.AdvancedBuildLogSinkRequestType.Rebuild
+			: VisualGDB.AdvancedBuildLogSinkRequestType.Build;
+		var parser = new BuildLogParser(sink, BuildLogSinkFactory.CreateBuildLogSink(requestType, ProjectSettings), null, events);
+		RegisterOutputFilters(parser);
+		return parser;
+	}
+
+	/// <summary>
+	/// A build waits while the project is being configured (its code model read), as a
+	/// configuration waits for the one before it.
+	/// </summary>
+	public System.Threading.Mutex GetBuildMutex() => ConfigurationMutex;
 
 	/// <summary>
 	/// Whether the last build is still current. Without a quick check of its own a project cannot

@@ -270,7 +270,7 @@ internal class ConfigProvider : IVsCfgProvider2, IVsCfgProvider, IVsProjectCfgPr
 			this.runner = runner;
 			this.source = source;
 			this.buildType = buildType;
-			buildHandle = runner.d_4(this, buildType, cancelEvent, null);
+			buildHandle = runner.CreateBuildOutput(this, buildType, cancelEvent, null);
 			pane2 = (IVsOutputWindowPane2)pane;
 			// Raises Tick every 500 ms on the dispatcher until the worker finishes.
 			tickTimer = new DispatcherTimer(TimeSpan.FromMilliseconds(500), DispatcherPriority.Normal, OnTimerTick, dispatcher);
@@ -313,7 +313,7 @@ internal class ConfigProvider : IVsCfgProvider2, IVsCfgProvider, IVsProjectCfgPr
 		{
 			try
 			{
-				Mutex mutex = runner.g_6();
+				Mutex mutex = runner.GetBuildMutex();
 				// Waits 500 ms quietly; if the mutex is still held, it reports the wait once and
 				// then blocks with no timeout.
 				if (mutex != null && !mutex.WaitOne(500))
@@ -323,7 +323,7 @@ internal class ConfigProvider : IVsCfgProvider2, IVsCfgProvider, IVsProjectCfgPr
 				}
 				try
 				{
-					runner.f_4(buildType, source, buildHandle, cancelEvent, parameters);
+					runner.WaitForCodeModelThenBuild(buildType, source, buildHandle, cancelEvent, parameters);
 				}
 				finally
 				{
@@ -661,16 +661,16 @@ internal class ConfigProvider : IVsCfgProvider2, IVsCfgProvider, IVsProjectCfgPr
 			// The NoDebug flag starts the program without the debugger; any other flags start a
 			// debug session.
 			if ((flags & __VSDBGLAUNCHFLAGS.DBGLAUNCH_NoDebug) == __VSDBGLAUNCHFLAGS.DBGLAUNCH_NoDebug)
-				launcher.b_12_2(Source, true);
+				launcher.StartDebugSession(Source, true);
 			else
-				launcher.b_12_2(Source, false);
+				launcher.StartDebugSession(Source, false);
 			return VSConstants.S_OK;
 		}
 
 		public int QueryDebugLaunch(uint grfLaunch, out int pfCanLaunch)
 		{
 			// Reports 0 when the project is not a DebugLaunchProvider.
-			pfCanLaunch = ((provider.project.BusinessObject as DebugLaunchProvider)?.a_10(Source) ?? false) ? 1 : 0;
+			pfCanLaunch = ((provider.project.BusinessObject as DebugLaunchProvider)?.IsConfigurationSupported(Source) ?? false) ? 1 : 0;
 			return VSConstants.S_OK;
 		}
 
@@ -800,7 +800,7 @@ internal class ConfigProvider : IVsCfgProvider2, IVsCfgProvider, IVsProjectCfgPr
 			// the request.
 			if (cfg.provider.project.PeekBuildRequest()?.FullRebuildBeforeReturning ?? false)
 				return VSConstants.E_FAIL;
-			if (!runner.j_2(pIVsOutputWindowPane == null, cfg.Source))
+			if (!runner.IsUpToDate(pIVsOutputWindowPane == null, cfg.Source))
 				return VSConstants.E_FAIL;
 
 			cfg.provider.project.ExchangeBuildRequest();
