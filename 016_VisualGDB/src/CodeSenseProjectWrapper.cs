@@ -20,13 +20,13 @@ internal class CodeSenseProjectWrapper : ICompilerFlagsCodeSense, IDisposable
 
     public CppLanguageServiceObject Service => _Service;
 
-    private string BackendProjectPath => backend.GetProjectPath();
+    private string BackendProjectPath => backend.ProjectPath;
 
-    public IRemoteFSServerStatisticsObject RemoteStatistics => backend.RemoteStatistics;
+    public IRemoteFSServerStatisticsObject RemoteStatistics => backend.statistics;
 
     public bool ContainsFile(string path)
     {
-        return backend.ContainsFile(path);
+        return backend.IsFileInProject(path);
     }
 
     public CodeSenseProjectWrapper(CppLanguageServiceObject service, IProjectRef project, SourceFileSet context, CodeSenseProfile profile)
@@ -39,12 +39,12 @@ internal class CodeSenseProjectWrapper : ICompilerFlagsCodeSense, IDisposable
 
     public void ApplyCompilerFlags(CompilerFlagChunkForCodeSense first, CompilerFlagChunkForCodeSense second)
     {
-        backend.ApplyCompilerFlags(first, second);
+        backend.SetCompilerFlags(first, second);
     }
 
     public void RefreshProject()
     {
-        backend.Refresh();
+        backend.RefreshAfterFlagChange();
     }
 
     public void UpdateDefines(List<KeyValuePair<string, PreprocessorMacro>> defines)
@@ -59,7 +59,7 @@ internal class CodeSenseProjectWrapper : ICompilerFlagsCodeSense, IDisposable
 
     public void ClearFileState(string path)
     {
-        backend.ClearFileState(path);
+        backend.RemoveFile(path);
     }
 
     public void HookOpenFiles(List<string> files)
@@ -72,7 +72,7 @@ internal class CodeSenseProjectWrapper : ICompilerFlagsCodeSense, IDisposable
             // their source backend recreated if it is not this backend.
             foreach (DocumentBase document in _Service.ServiceWrapper.DocumentManager.Documents)
             {
-                if (!backend.OwnsFile(document.Path.FullPath))
+                if (!backend.IsFileInProject(document.Path.FullPath))
                     continue;
 
                 if (document.LanguageService is ToolWindowMarker)
@@ -118,14 +118,14 @@ internal class CodeSenseProjectWrapper : ICompilerFlagsCodeSense, IDisposable
 
     public void SetFileFlag(string path, bool value)
     {
-        backend.SetFileFlag(path, value);
+        backend.AttachFile(path, value);
     }
 
     public string ProjectPath => BackendProjectPath;
 
     public bool IsVcppBased => _IsVcppBased;
 
-    public string[] SourceFiles => backend.GetSourceFiles();
+    public string[] SourceFiles => backend.GetSourceFilePaths();
 
     public List<string> GetIncludedFiles()
     {

@@ -272,7 +272,7 @@ public class CppBuildErrorTracker : ErrorSourceBase
         {
 			// A failed scan is logged and skipped, so any build errors collected above are still
 			// returned.
-			cppService.InnerService.b3(e, "failed to compute actionable errors");
+			cppService.InnerService.ReportException(e, "failed to compute actionable errors");
         }
 
 		return rs.ToArray();

@@ -741,7 +741,7 @@ namespace CppLanguageService
 
 			public DocumentationSummary LookupDocumentationURL(ProjectCodeSense project, Localizer fqn, SymbolKind tokenType)
 			{
-				ProjectTypeSummary profile = project?.GetProjectType();
+				ProjectTypeSummary profile = project?.ProjectType;
 				if (fqn == null || profile == null || profile.PrimaryTargetID==null)
 					return new DocumentationSummary();
 
