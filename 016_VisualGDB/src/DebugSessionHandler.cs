@@ -156,18 +156,18 @@ internal class DebugSessionHandler : IDebugSessionHandler, IProjectReportViewer
 		// Both flags start equal; _restoreConsole outlives the reset of _consoleRedirected until
 		// design mode.
 		_restoreConsole = _consoleRedirected = result?.Arguments?.Target?.IsConsoleRedirected() ?? false;
-		_keepTerminalOpen = result?.GetProjectSettings()?.DeviceTerminalSettings?.KeepOpenAfterExit ?? false;
+		_keepTerminalOpen = result?.Context?.ProjectSettings?.DeviceTerminalSettings?.KeepOpenAfterExit ?? false;
 
 		var languageService = _package.GetCppLanguageServiceInstance();
 		if (languageService != null && result != null)
 		{
 			// The language service is told which project is being debugged only when the settings
 			// have a saved file name.
-			if (result.GetProjectSettings()?.SavedFileName != null)
+			if (result.Context?.ProjectSettings?.SavedFileName != null)
 			{
 				try
 				{
-					EnvDTE.Project project = ProjectLocator.FindProjectByName(_addIn.Dte2, result.GetProjectSettings().SavedFileName);
+					EnvDTE.Project project = ProjectLocator.FindProjectByName(_addIn.Dte2, result.Context.ProjectSettings.SavedFileName);
 					languageService.SetCurrentlyDebuggedProject(project == null ? null : project.FullName);
 				}
 				catch

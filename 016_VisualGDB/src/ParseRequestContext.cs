@@ -59,7 +59,7 @@ public class ParseRequestContext : IParseRequest
         isStandalone = (Sink != null && Sink.IsMatching);
         this._vsRequest = vsRequest;
         // The tree stays null whenever any link from the sink to the source file is missing.
-        _context = (vsRequest.Sink as CodeSource.ParseSink)?.Owner?.Host?.SourceFile?.Tree;
+        _context = (vsRequest.Sink as CodeSource.ParseSink)?.Owner?.Host?.Extension?.Tree;
         // Position and token come from the VS request; a null request throws here despite the null
         // check on the sink above.
         _parseData = new ParseInputData(_vsRequest.FileName, _vsRequest.Text, new SourceCoordinates(_vsRequest.Line, _vsRequest.Col), TokenConversions.ToTokenSpan(vsRequest.TokenInfo), isStandalone);
@@ -104,7 +104,7 @@ public class ParseRequestContext : IParseRequest
             if (source == null)
                 return null;
             // Owner and Host are not null-checked here, unlike the tree lookup in the constructor.
-            return source.Owner.Host.SourceFile;
+            return source.Owner.Host.Extension;
         }
     }
 
@@ -121,7 +121,7 @@ public class ParseRequestContext : IParseRequest
     /// </summary>
     public ParseReasonWrapper Reason
     {
-        get { return _vsRequest.Reason; }
+        get { return (ParseReasonWrapper)_vsRequest.Reason; }
     }
 
     /// <summary>        

@@ -106,7 +106,7 @@ internal static class ProjectWizardHelper
 				object[] customparams = { };
 				wizardResult result = wizardResult.wizardResultCancel;
 
-				wizard.Execute(pkg.DTE, 0, ref args, ref customparams, ref result);
+				wizard.Execute(pkg.DTE, IntPtr.Zero, ref args, ref customparams, ref result);
 			}
 		}
 	}
