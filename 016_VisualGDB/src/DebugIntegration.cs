@@ -137,7 +137,7 @@ internal partial class DebugIntegration : SettingsFileFilter, ISolutionManager, 
 				// After one lookup has timed out, annotationLookupFailed makes later calls try
 				// only once instead of waiting again, so a service that never appears costs 500 ms
 				// only the first time.
-				if (sw.GetElapsed() > 500 || annotationLookupFailed)
+				if (sw.ElapsedMilliseconds > 500 || annotationLookupFailed)
 				{
 					annotationLookupFailed = true;
 					break;
@@ -293,7 +293,7 @@ internal partial class DebugIntegration : SettingsFileFilter, ISolutionManager, 
 
 	public string GetActiveConfigName()
 	{
-		return addIn.GetActiveConfiguration().GetName();
+		return addIn.GetActiveConfiguration().Name;
 	}
 
 	/// <summary>
@@ -494,7 +494,7 @@ internal partial class DebugIntegration : SettingsFileFilter, ISolutionManager, 
 
 	public void AddLiveWatch(string title, string expression, ulong address, ScalarVariableType scalarType)
 	{
-		addIn.liveWatchWindow?.ActivateWithReason(VisualGDB.GUI.AdvancedAnalysis.LiveWatch.LiveWatchActivationReason.VisualizeWatchCommandInvoked, (LiveWatchToolControl w) => { w.Controller.AddLiveVariable(title, expression, address, scalarType); });
+		addIn.liveWatchWindow?.ActivateWithReason(VisualGDB.GUI.AdvancedAnalysis.LiveWatch.LiveWatchActivationReason.LiveWatchAdded, (LiveWatchToolControl w) => { w.Controller.AddLiveVariable(title, expression, address, scalarType); });
 	}
 
 	public void SetStatusText(string text)

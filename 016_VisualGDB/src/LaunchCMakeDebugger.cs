@@ -17,10 +17,10 @@ partial class AddIn
                 var prxy = startupPrj.Object as ProjectNode;
                 // Only advanced CMake projects support the CMake debugger; other projects produce
                 // a message for the user.
-                var impl = prxy?.BusinessObject as AdvancedCMakeProject ?? throw new Exception("The startup project is not an advanced CMake project");
-                // The false and null arguments are passed to SwitchToDebugMode unchanged; their
-                // meaning is defined by that method.
-                impl.SwitchToDebugMode(false, null);
+                var impl = prxy?.BusinessObject as CMakeProject ?? throw new Exception("The startup project is not an advanced CMake project");
+                // The project is reconfigured under the CMake debugger without a clean, and no
+                // initial breakpoint is set.
+                impl.StartDebugSession(false, null);
             }
             catch (Exception ex)
             {

@@ -67,7 +67,7 @@ public class ParseRequestContext : IParseRequest
 
         if (vsRequest.View != null)
         {
-            PendingCommand pending = languageService.GetSourceSession(vsRequest.View);
+            CommandFilter.PendingCommand pending = languageService.GetSourceSession(vsRequest.View);
             if (pending != null)
             {
                 SourceRange range = SourceRange.Invalid;
