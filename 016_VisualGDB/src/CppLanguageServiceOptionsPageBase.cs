@@ -10,7 +10,7 @@ public abstract class CppLanguageServiceOptionsPageBase : OptionsDialogPage
     {
         get
         {
-            AppHost.ActionRunner.GetIde()?.EnsureLanguageServiceLoaded();
+            AppHost.Instance?.EnsureLanguageServiceLoaded();
             if (CppLanguageService.CppLanguageServiceObject.ActiveService == null)
                 throw new Exception("CppLanguageService not active");
             return CppLanguageService.CppLanguageServiceObject.ActiveService.Settings;

@@ -182,7 +182,7 @@ public class ProjectWizardBase : IWizardContext
             string pathToOpen = fileToOpen.FullPath;
             // An unset DocumentPath gives a null FullPath, so no document is opened.
             if (pathToOpen != null)
-                AppHost.ActionRunner.GetIde().OpenDocument(pathToOpen, -1, -1, OpenDocumentFlags.None);
+                AppHost.Instance.OpenDocument(pathToOpen, -1, -1, OpenDocumentFlags.None);
         }
     }
 }

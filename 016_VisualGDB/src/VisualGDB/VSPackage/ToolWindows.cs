@@ -70,7 +70,7 @@ namespace VisualGDB.VSPackage {
         {
             // Null when either there is no IDE component or the IDE has no engine yet; both cases
             // hit the throw below.
-            var engine = AppHost.ActionRunner.GetIde()?.GetAIEngine();
+            var engine = AppHost.Instance?.GetAIEngine();
             if (engine == null)
                 throw new Exception("AI engine has not been initialized");
 
