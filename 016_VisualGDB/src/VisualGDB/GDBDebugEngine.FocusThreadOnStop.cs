@@ -103,11 +103,11 @@ namespace VisualGDB
 
                 if (hr2 != null)
                 {
-                    var t51 = hr2.Breakpoint as t51;
-                    if (t51 != null)
+                    var ownBreakpoint = hr2.Breakpoint as t51;
+                    if (ownBreakpoint != null)
                     {
                         var notification = new BreakpointEvent(thread);
-                        notification.boundBreakpoints = new IDebugBoundBreakpoint2[] { t51 };
+                        notification.boundBreakpoints = new IDebugBoundBreakpoint2[] { ownBreakpoint };
                         SendEvent(notification, false);
                         return;
                     }
