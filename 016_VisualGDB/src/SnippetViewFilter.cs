@@ -634,7 +634,7 @@ internal partial class SnippetViewFilter : ViewFilter
 		service.Host.viewRegistry.Unregister(this);
 		service.Language?.QueueDispatcherCallback(this, StateFlag.Closed);
 		base.Close();
-		ActionDisposable.c(ref expansionSession);
+		ActionDisposable.DisposeAndClear(ref expansionSession);
 	}
 	public override int GetDataTipText(TextSpan[] span, out string resultText)
 	{
