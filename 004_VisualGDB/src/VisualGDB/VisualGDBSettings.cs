@@ -422,7 +422,19 @@ namespace VisualGDB
 			public string ExtraCCacheEnvironment;
 		}
 
+		/// <summary>
+		/// The Advanced Build options page (the page reflects on the field AdvancedBuild): the build
+		/// log mode of the IDE, and the milliseconds after a build before the advanced build log
+		/// window turns to its page again (0: it does not).
+		/// </summary>
+		public class AdvancedBuildSettings
+		{
+			public Backend.Subsystems.ProjectBuildLogMode BuildLogMode;
+			public int BuildWindowReactivationTimeout;
+		}
+
 		public CommonSettings Common = new CommonSettings();
+		public AdvancedBuildSettings AdvancedBuild = new AdvancedBuildSettings();
 		public AndroidSettings Android = new AndroidSettings();
 		public EmbeddedSettings Embedded = new EmbeddedSettings();
 		public TracingSettings Tracing = new TracingSettings();
