@@ -279,7 +279,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
         AppHost.ActionRunner.Settings.UpdateVSEnvironment();
         // The field is read through reflection by name. If the field is renamed or is not an int,
         // this line throws during construction.
-        DebugEvent2.e6 = (int)AppHost.ActionRunner.Settings.Common.Debug.GetType().GetField("MinimalPauseBetweenResumeAndBreakIn").GetValue(AppHost.ActionRunner.Settings.Common.Debug);
+        ResponseSession.BreakInDelayMs = (int)AppHost.ActionRunner.Settings.Common.Debug.GetType().GetField("MinimalPauseBetweenResumeAndBreakIn").GetValue(AppHost.ActionRunner.Settings.Common.Debug);
         // The static flag keeps the launch patcher to one install per process, even if several
         // AddIn instances are created.
         if (!AddIn.launchPatcherInstalled && this.Dte != null && AppHost.ActionRunner.Settings.Common.Debug.EnableLaunchPatcher)

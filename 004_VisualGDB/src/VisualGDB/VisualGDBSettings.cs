@@ -84,6 +84,11 @@ namespace VisualGDB
 				public bool EnableControllingTerminalWorkaround;
 				public bool EnableLaunchPatcher = true;
 				public bool LocateMissingSourceFiles = true;
+				/// <summary>
+				/// Milliseconds that GDB is left running after a resume before a break-in is sent
+				/// (the IDE package reads this field by name into ResponseSession.BreakInDelayMs).
+				/// </summary>
+				public int MinimalPauseBetweenResumeAndBreakIn = 300;
 				public bool RunGDBInJobObjects = true;
 				public bool ShowHexAndDecValues;
 				public bool ShowNoRegisterGroupsWarning = true;
