@@ -84,6 +84,11 @@ namespace VisualGDB
 				public bool EnableControllingTerminalWorkaround;
 				public bool EnableLaunchPatcher = true;
 				public bool LocateMissingSourceFiles = true;
+				/// <summary>
+				/// Milliseconds that GDB is left running after a resume before a break-in is sent
+				/// (the IDE package reads this field by name into ResponseSession.BreakInDelayMs).
+				/// </summary>
+				public int MinimalPauseBetweenResumeAndBreakIn = 300;
 				public bool RunGDBInJobObjects = true;
 				public bool ShowHexAndDecValues;
 				public bool ShowNoRegisterGroupsWarning = true;
@@ -426,7 +431,19 @@ namespace VisualGDB
 			public string ExtraCCacheEnvironment;
 		}
 
+		/// <summary>
+		/// The Advanced Build options page (the page reflects on the field AdvancedBuild): the build
+		/// log mode of the IDE, and the milliseconds after a build before the advanced build log
+		/// window turns to its page again (0: it does not).
+		/// </summary>
+		public class AdvancedBuildSettings
+		{
+			public Backend.Subsystems.ProjectBuildLogMode BuildLogMode;
+			public int BuildWindowReactivationTimeout;
+		}
+
 		public CommonSettings Common = new CommonSettings();
+		public AdvancedBuildSettings AdvancedBuild = new AdvancedBuildSettings();
 		public AndroidSettings Android = new AndroidSettings();
 		public EmbeddedSettings Embedded = new EmbeddedSettings();
 		public TracingSettings Tracing = new TracingSettings();
