@@ -3,7 +3,7 @@ using System.Diagnostics;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Animation;
-using DynamicSyntaxHighlighting.Infrastructure;
+using Dravidor.GUI.Portable.Abstractions;
 using Dravidor.GUI.Portable.Controls.Basic;
 using Dravidor.GUI.Portable.Services;
 using BSPEngine;
@@ -22,9 +22,9 @@ namespace OpenOCDPackage.GUI
 		LoadedBSP.LoadedDebugMethod _Method;
 		IBSPConfiguratorHost _Host;
 		readonly OpenOCDDebugController _Controller;
-		public OpenOCDSettingsEditor Editor { get => EditorProperty.Get(this); set => EditorProperty.Set(this, value); }
+		public OpenOCDSettingsEditor Editor { get => EditorProperty.GetValue(this); set => EditorProperty.SetValue(this, value); }
 
-		public static readonly DependencyProperty<OpenOCDSettingsEditor> EditorProperty = DependencyPropertyHelper<OpenOCDSettingsEditor>.Register<PortableOpenOCDSettingsControl>(nameof(Editor), null);
+		public static readonly StyledProperty<OpenOCDSettingsEditor> EditorProperty = PortablePropertyFactory<OpenOCDSettingsEditor>.Register<PortableOpenOCDSettingsControl>(nameof(Editor), null);
 
 		public PortableOpenOCDSettingsControl(LoadedBSP.LoadedDebugMethod method, IBSPConfiguratorHost host, OpenOCDDebugController controller)
 		{
@@ -133,17 +133,17 @@ namespace OpenOCDPackage.GUI
 			}
 			catch (Exception ex)
 			{
-				this.GetMessageService().AlertException(ex);
+				PortableGUIService.ReportException(this, ex);
 			}
 		}
 		private void BrowseForOpenOCD_Click(object sender, RoutedEventArgs e)
 		{
 			try
 			{
-				var dlg = new FileDialogConfig(FileDialogType.OpenFileDialog, "Locate OpenOCD executable", "OpenOCD|openocd.*");
-				string path = (this.GetWpfWindowContext() as ISimpleWindowContext2)?.ShowFileDialog2(dlg);
+				var dlg = new FileBrowseRequest(FileDialogType.Open, "Locate OpenOCD executable", "OpenOCD|openocd.*");
+				string path = PortableGUIService.LocateOnce(this, false)?.CommonDialogs.ShowFileDialog(dlg);
 
-				// Null means the dialog was cancelled or the window context lacks ShowFileDialog2;
+				// Null means the dialog was cancelled or no GUI service is installed;
 				// the current path is left as it is.
 				if (path == null)
 					return;
@@ -151,7 +151,7 @@ namespace OpenOCDPackage.GUI
 			}
 			catch (Exception ex)
 			{
-				this.GetMessageService().AlertException(ex);
+				PortableGUIService.ReportException(this, ex);
 			}
 		}
 	}

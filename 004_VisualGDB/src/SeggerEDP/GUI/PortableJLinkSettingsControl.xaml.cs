@@ -1,5 +1,6 @@
 using BSPEngine;
 using Dravidor.GUI.Portable;
+using Dravidor.GUI.Portable.Abstractions;
 using System;
 using System.ComponentModel;
 using System.Windows;
@@ -19,11 +20,11 @@ namespace SeggerEDP.GUI
         private LoadedBSP.LoadedDebugMethod _Method;
         private IBSPConfiguratorHost _Host;
 
-        public static readonly ContextProperty<SeggerDebugSettingsEditor> EditorProperty = ContextProperty<SeggerDebugSettingsEditor>.Register(nameof(Editor), null, typeof(PortableJLinkSettingsControl));
+        public static readonly StyledProperty<SeggerDebugSettingsEditor> EditorProperty = PortablePropertyFactory<SeggerDebugSettingsEditor>.Register<PortableJLinkSettingsControl>(nameof(Editor), null);
         public SeggerDebugSettingsEditor Editor
         {
-            get => EditorProperty.Get(this);
-            set => EditorProperty.Set(this, value);
+            get => EditorProperty.GetValue(this);
+            set => EditorProperty.SetValue(this, value);
         }
 
         internal PortableJLinkSettingsControl(SeggerDebugController controller, LoadedBSP.LoadedDebugMethod method, IBSPConfiguratorHost host)
@@ -90,7 +91,7 @@ namespace SeggerEDP.GUI
 
         private void Browse_Click(object sender, RoutedEventArgs e)
         {
-            _Editor.Browse(this.GetOwnerWindow());
+            _Editor.Browse(Window.GetWindow(this));
         }
 
         private void Download_Click(object sender, RoutedEventArgs e)
