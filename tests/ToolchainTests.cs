@@ -5,6 +5,8 @@ using BSPEngine;
 using Microsoft.Win32;
 using Xunit;
 
+// Toolchain links lie in the process-wide data folder that other tests move.
+[Collection("AppHost")]
 public class ToolchainTests : IDisposable
 {
     readonly string _Dir = Path.Combine(Path.GetTempPath(), "s08-tc-" + Guid.NewGuid().ToString("N"));
