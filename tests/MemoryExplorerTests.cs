@@ -31,7 +31,7 @@ public class MemoryExplorerTests : IDisposable
 	/// <summary>
 	/// An object of the interface whose every call is answered by the handler (by method name).
 	/// </summary>
-	class Answering<T> : RealProxy
+	internal class Answering<T> : RealProxy
 	{
 		readonly Func<string, object[], object> _Handler;
 

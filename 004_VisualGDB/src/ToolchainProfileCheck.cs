@@ -68,7 +68,7 @@ class ToolchainProfileCheck : IResolver2
                     isMissing = true;
 
 
-                var host = context.ConfigurationHost;
+                var host = context.Project;
                 // Without a resolved toolchain the repair prompt cannot be built, so the check
                 // reports it could not finish.
                 if (host.Toolchain == null)
@@ -79,8 +79,8 @@ class ToolchainProfileCheck : IResolver2
                     Diagnostics2.Log.Info("Found a missing toolchain profile. Expanded var snapshot: " + string.Join("\n", expanded));
                     var info = new ToolchainRepairState
                     {
-                        ProjectKey = context.ConfigurationHost.ToolchainKey,
-                        HostSettings = context.ConfigurationHost.RemoteHostSettings
+                        ProjectKey = host.ToolchainID,
+                        HostSettings = host.BuildHost
                     };
 
                     context.Bind(info,
@@ -143,7 +143,7 @@ class ToolchainProfileCheck : IResolver2
             if (option != null && !option.Value)
                 return;
 
-            var host = context.ConfigurationHost;
+            var host = context.Project;
             string configurationName = context?.Source?.ActiveConfiguration;
             IVCConfiguration cfg = context?.Source?.VCProject.Configurations.FirstOrDefault(c => c.NameIncludingPlatform == configurationName);
             if (host == null || cfg == null)
@@ -151,13 +151,14 @@ class ToolchainProfileCheck : IResolver2
 
             // Under the Linux subsystem a "localhost" build host is replaced with the resolved
             // host name before the profile is regenerated.
-            if (host.RemoteHostSettings?.Transport == TransportType.LinuxSubsystem && cfg.ExpandMacros("$(RemoteBuildHost)") == "localhost")
-                cfg.SetCustomPropertyValue("ConfigurationGeneral", "RemoteBuildHost", HostResolver.Resolve(host.RemoteHostSettings).HostName);
+            if (host.BuildHost?.Transport == TransportType.LinuxSubsystem && cfg.ExpandMacros("$(RemoteBuildHost)") == "localhost")
+                cfg.SetCustomPropertyValue("ConfigurationGeneral", "RemoteBuildHost", HostResolver.Resolve(host.BuildHost).HostName);
 
             // Only managed toolchains can be regenerated, so any other toolchain fails the repair
             // with an exception.
-            var toolchain = host.Toolchain?.Typed as ManagedToolchain ?? throw new Exception("Could not locate the original toolchain definition");
-            ProjectSynchronizer.RepairMissingToolchain(toolchain, host.ClonedBuildConfiguration, host.PlatformHost, true);
+            var key = host.ToolchainID;
+            var toolchain = AppHost.FrameworkCatalog.Toolchains.AllToolchains.FirstOrDefault(t => t.UniqueID == key.ID && (string.IsNullOrEmpty(key.Version) || t.Key.Version == key.Version)) ?? throw new Exception("Could not locate the original toolchain definition");
+            ProjectSynchronizer.SynchronizeToolchain(toolchain, host.BuildRunner, host.BuildEnv, true);
             context.SetResult(PromptResult.Repaired);
         }
     }
