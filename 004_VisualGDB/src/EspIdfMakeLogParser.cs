@@ -14,7 +14,8 @@ using System.Text.RegularExpressions;
 /// library, made of the sources of its objects and recorded with the component's folder (the one
 /// holding its component.mk); a compiler command without -c links an executable, whose record
 /// lists the component libraries it links (-L directories with -l names, or the archives named
-/// directly). Paths in the temporary build directory are given as those in the normal one, so that
+/// directly); the echoed esptool write_flash command gives the images that programming the device
+/// writes. Paths in the temporary build directory are given as those in the normal one, so that
 /// the targets name the files that the real build makes.
 /// </summary>
 internal class EspIdfMakeLogParser
@@ -69,6 +70,15 @@ internal class EspIdfMakeLogParser
 			var args = KeyValueSplitter.SplitArguments(line).Select(KeyValueSplitter.UnescapeArgument).ToList();
 			if (args.Count < 2)
 				continue;
+
+			// The line that tells how to program the device (echoed by the build): the last one
+			// counts.
+			int writeFlash = args.IndexOf("write_flash");
+			if (writeFlash > 0)
+			{
+				result.FlashArguments = ParseFlashArguments(args, writeFlash);
+				continue;
+			}
 
 			string tool = Path.GetFileNameWithoutExtension(args[0].Replace('\\', '/').Split('/').Last()).ToLower();
 			if (tool == "make" || tool.EndsWith("-make"))
@@ -203,6 +213,26 @@ internal class EspIdfMakeLogParser
 			.Where(model.Targets.ContainsKey)
 			.Select(e => model.Targets[e])
 			.Distinct();
+	}
+
+	/// <summary>
+	/// The arguments after write_flash: an offset (0x...) is followed by its image; anything else is
+	/// an option or an option's value.
+	/// </summary>
+	EspIdfFlashArguments ParseFlashArguments(List<string> args, int writeFlashIndex)
+	{
+		var result = new EspIdfFlashArguments();
+		for (int i = writeFlashIndex + 1; i < args.Count; i++)
+		{
+			if (Regex.IsMatch(args[i], "^0x[0-9a-fA-F]+$") && i + 1 < args.Count)
+			{
+				result.Images.Add(new KeyValuePair<string, string>(args[i], MapToNormalBuildDir(Resolve(args[i + 1]))));
+				i++;
+			}
+			else
+				result.Options.Add(args[i]);
+		}
+		return result;
 	}
 
 	static string GetOptionValue(List<string> args, string option)

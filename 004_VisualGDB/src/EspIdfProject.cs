@@ -1069,7 +1069,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
         var info = base.GetDebuggingInfo();
         var provider = ProjectContext?.GetSubsystem<SettingsProvider>(false) ?? throw new Exception("Failed to determine build environment");
         var toolchain = provider.d(ProjectContext ?? throw new Exception("No valid project context"));
-        info.AdditionalEmbeddedVariables = (this.AnalysisResults?.FirstOrDefault() as EspIdfGroup)?.a?.f(ProjectContext ?? throw new Exception("Project context not set for ESP-IDF project"), toolchain, true);
+        info.AdditionalEmbeddedVariables = (this.AnalysisResults?.FirstOrDefault() as EspIdfGroup)?.FlashArguments?.GetCommandLine(ProjectContext ?? throw new Exception("Project context not set for ESP-IDF project"), toolchain, true);
         return info;
     }
 
