@@ -1686,10 +1686,10 @@ internal partial class AndroidLauncher
             }
             if (pid == 0)
             {
-                OutputLine selected = ((IGuiThreadInvoker)progress.progressReporter).InvokeGUIAction(() => ProcessSourceFactory.r(new DeviceProcessProvider(adb)));
+                ProcessEntry selected = ((IGuiThreadInvoker)progress.progressReporter).InvokeGUIAction(() => ProcessPickerForm.SelectProcess(new DeviceProcessProvider(adb)));
                 if (selected == null)
                     throw new OperationCanceledException();
-                pid = selected.b;
+                pid = selected.ProcessId;
             }
             gdbServerArguments = "--attach " + pid.ToString();
         }
@@ -2179,7 +2179,7 @@ internal partial class AndroidLauncher
         }
     }
 
-    private class DeviceProcessProvider : CommandBase
+    private class DeviceProcessProvider : IProcessSource
     {
         private AdbClient adb;
 
@@ -2188,9 +2188,9 @@ internal partial class AndroidLauncher
             this.adb = adb;
         }
 
-        public IEnumerable<OutputLine> b_2()
+        public IEnumerable<ProcessEntry> GetProcesses()
         {
-            return ArrayComparer.SelectLazy<AdbClient.ProcessInfo, OutputLine>(adb.GetProcesses(), p => new OutputLine(p.Name, p.ProcessId));
+            return ArrayComparer.SelectLazy<AdbClient.ProcessInfo, ProcessEntry>(adb.GetProcesses(), p => new ProcessEntry(p.Name, p.ProcessId));
         }
     }
 
