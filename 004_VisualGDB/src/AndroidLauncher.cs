@@ -992,7 +992,7 @@ internal partial class AndroidLauncher
                         }
                     }
                     return 0;
-                }, "Testing toolchain debuggability", ErrorHandler.a, new[] { "Building a test project", "Debugging a test project" });
+                }, "Testing toolchain debuggability", default(ErrorHandler), new[] { "Building a test project", "Debugging a test project" });
                 return 0;
             });
 
