@@ -1326,7 +1326,7 @@ namespace CppLanguageService.CodeExplorer
                 this.owner = owner;
             }
 
-            public override bool b
+            public override bool IsFavorite
             {
                 get { return (this.owner._symbolDatabase.GetFlags(this.FQN) & GlobalSymbolFlags.IsFavorite) != 0; }
                 set

@@ -792,7 +792,7 @@ namespace CppLanguageService.CodeExplorer
             private readonly FileIndex fileIndex;
             private readonly NavigableSymbol symbol;
 
-            public override ColoredTextBlockCollection ColoredBlocks => ColoredTextRenderer.Render(symbol, ColorScheme.Default, null);
+            public override MeldeTia.Text.ColoredTextBlockCollection ColoredBlocks => ColoredTextRenderer.Render(symbol, ColorScheme.Default, null);
 
             /// <summary>
             /// A missing preview text becomes an empty label.

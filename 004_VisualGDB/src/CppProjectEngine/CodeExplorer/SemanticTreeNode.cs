@@ -1,0 +1,110 @@
+using Dravidor.GUI.WPF.TreeView;
+using MeldeTia.Text;
+
+namespace CppProjectEngine.CodeExplorer
+{
+	/// <summary>
+	/// A node of the Code Explorer trees (symbols, include files, references, group headers):
+	/// the label and its filter highlighting, the symbol icon, whether it can be (and is) a
+	/// favorite, the secondary text shown after the label, the frame and highlight marks, and its
+	/// collapsed state.
+	/// </summary>
+	public class SemanticTreeNode : HighlightableTreeNode
+	{
+		ColoredTextBlockCollection _NameBlocks;
+		bool _IsFavorite;
+		bool _IsBold;
+		bool _ShowFrame;
+		string _SecondaryText;
+		SemanticTreeNodeHighlight _Highlight;
+
+		public SemanticTreeNode(string text, GlobalSymbolIcon icon, bool canFavorite) : base(text)
+		{
+			Icon = icon;
+			CanFavorite = canFavorite;
+		}
+
+		public GlobalSymbolIcon Icon { get; }
+
+		/// <summary>
+		/// Symbol nodes can be marked as favorites; group, file and reference nodes cannot.
+		/// </summary>
+		public bool CanFavorite { get; }
+
+		/// <summary>
+		/// Symbol nodes keep this in the symbol database and override it.
+		/// </summary>
+		public virtual bool IsFavorite
+		{
+			get => _IsFavorite;
+			set { _IsFavorite = value; OnPropertyChanged(nameof(IsFavorite)); }
+		}
+
+		public bool IsBold
+		{
+			get => _IsBold;
+			set { _IsBold = value; OnPropertyChanged(nameof(IsBold)); }
+		}
+
+		public string SecondaryText
+		{
+			get => _SecondaryText;
+			set { _SecondaryText = value; OnPropertyChanged(nameof(SecondaryText)); }
+		}
+
+		public bool ShowFrame
+		{
+			get => _ShowFrame;
+			set { _ShowFrame = value; OnPropertyChanged(nameof(ShowFrame)); }
+		}
+
+		public SemanticTreeNodeHighlight Highlight
+		{
+			get => _Highlight;
+			set { _Highlight = value; OnPropertyChanged(nameof(Highlight)); }
+		}
+
+		/// <summary>
+		/// The blocks given with the last UpdateName; before that, the highlighting of the last
+		/// filter applied to the tree.
+		/// </summary>
+		public override ColoredTextBlockCollection ColoredBlocks => _NameBlocks ?? base.ColoredBlocks;
+
+		/// <summary>
+		/// A new label (the name format or the filter changed) with its highlighted blocks.
+		/// </summary>
+		public void UpdateName(string text, ColoredTextBlockCollection blocks)
+		{
+			Text = text;
+			_NameBlocks = blocks;
+			OnPropertyChanged(nameof(Text));
+			OnPropertyChanged(nameof(ColoredBlocks));
+		}
+
+		public bool IsCollapsed() => !IsExpanded;
+
+		public void SetCollapsed(bool collapsed)
+		{
+			if (IsExpanded != collapsed)
+				return;
+			IsExpanded = !collapsed;
+			OnPropertyChanged(nameof(IsExpanded));
+			OnCollapsedOrExpanded(collapsed);
+		}
+
+		/// <summary>
+		/// Called after SetCollapsed changed the state; the outline's nodes remember it per file.
+		/// </summary>
+		protected virtual void OnCollapsedOrExpanded(bool isCollapsed)
+		{
+		}
+
+		/// <summary>
+		/// Writes the node to the text that the copy command puts on the clipboard: its label.
+		/// </summary>
+		protected virtual void DoCopy(IndentedTextBuilder clipboard, object sender)
+		{
+			clipboard.WriteLine(Text);
+		}
+	}
+}
