@@ -271,9 +271,9 @@ namespace CppLanguageService.CodeExplorer
             }
         }
 
-        public OutlineItem SelectedNode
+        public GridItem SelectedNode
         {
-            get => ActiveLookup?.SelectedItem as OutlineItem;
+            get => ActiveLookup?.SelectedItem as GridItem;
             set { }
         }
 

@@ -43,7 +43,7 @@ namespace CppLanguageService.CodeExplorer
         /// <summary>
         /// Assigning an item that is not a SemanticTreeNode clears the selection.
         /// </summary>
-        public OutlineItem SelectedNode { get => SelectedDetailNode; set => SelectedDetailNode = value as SemanticTreeNode; }
+        public GridItem SelectedNode { get => SelectedDetailNode; set => SelectedDetailNode = value as SemanticTreeNode; }
 
         public SemanticTreeNode SelectedDetailNode { get => selectedDetailNode; set { selectedDetailNode = value; OnPropertyChanged(nameof(SelectedDetailNode)); } }
 

@@ -959,29 +959,29 @@ namespace CppLanguageService.CodeExplorer
 					m_Owner = owner;
 				}
 
-				public VisibilityState Matches(OutlineItem item)
+				public OutlineItem.VisibilityState Matches(OutlineItem item)
 				{
 					if (m_Owner.View.m_ShowFavoritesOnly)
 					{
 						// With favourites only, non-favourite OutlineNodes are hidden. Other item
 						// kinds give null here and pass on to the text filter.
 						if ((item as OutlineNode)?.IsFavorite == false)
-							return VisibilityState.Hidden;
+							return OutlineItem.VisibilityState.Hidden;
 					}
 
 					var filter = m_Owner.GetFilter();
 					if (filter == null)
-						return VisibilityState.Visible;
+						return OutlineItem.VisibilityState.Visible;
 
 					// A null search text is treated as empty, so the filter still gets a string.
 					string text = item.SearchText ?? "";
 					if (filter.IsMatch(text))
 					{
 						matchedNodes.Add(item);
-						return VisibilityState.Visible;
+						return OutlineItem.VisibilityState.Visible;
 					}
 
-					return VisibilityState.Hidden;
+					return OutlineItem.VisibilityState.Hidden;
 				}
 			}
 		}
