@@ -70,6 +70,27 @@ public class GridItem : IChangeNotifier2
 
 	public bool IsExpanded { get; set; } = true;
 
+	public bool IsCollapsed() => !IsExpanded;
+
+	/// <summary>
+	/// Collapses or expands the item; a change of the state calls OnCollapsedOrExpanded.
+	/// </summary>
+	public void SetCollapsed(bool collapsed)
+	{
+		if (IsExpanded != collapsed)
+			return;
+		IsExpanded = !collapsed;
+		OnCollapsedOrExpanded(collapsed);
+	}
+
+	/// <summary>
+	/// Called after SetCollapsed changed the state (the Code Explorer outline's nodes remember it
+	/// per file).
+	/// </summary>
+	protected virtual void OnCollapsedOrExpanded(bool isCollapsed)
+	{
+	}
+
 	/// <summary>
 	/// Set while a filter hides the item.
 	/// </summary>

@@ -6,8 +6,7 @@ namespace CppProjectEngine.CodeExplorer
 	/// <summary>
 	/// A node of the Code Explorer trees (symbols, include files, references, group headers):
 	/// the label and its filter highlighting, the symbol icon, whether it can be (and is) a
-	/// favorite, the secondary text shown after the label, the frame and highlight marks, and its
-	/// collapsed state.
+	/// favorite, the secondary text shown after the label and the frame and highlight marks.
 	/// </summary>
 	public class SemanticTreeNode : HighlightableTreeNode
 	{
@@ -79,24 +78,6 @@ namespace CppProjectEngine.CodeExplorer
 			_NameBlocks = blocks;
 			OnPropertyChanged(nameof(Text));
 			OnPropertyChanged(nameof(ColoredBlocks));
-		}
-
-		public bool IsCollapsed() => !IsExpanded;
-
-		public void SetCollapsed(bool collapsed)
-		{
-			if (IsExpanded != collapsed)
-				return;
-			IsExpanded = !collapsed;
-			OnPropertyChanged(nameof(IsExpanded));
-			OnCollapsedOrExpanded(collapsed);
-		}
-
-		/// <summary>
-		/// Called after SetCollapsed changed the state; the outline's nodes remember it per file.
-		/// </summary>
-		protected virtual void OnCollapsedOrExpanded(bool isCollapsed)
-		{
 		}
 
 		/// <summary>

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Linq;
 using System.Windows;
@@ -627,11 +628,11 @@ namespace CppLanguageService.CodeExplorer
             {
                 this._owner.Settings.CodeExplorer.ExpandTopLevelDetailNodes = value;
                 this._owner.Settings.Save();
-                var refs = this.DetailNodes.RootItems.OfType<OutlineItem>().ToArray();
+                var refs = this.DetailNodes.RootItems.OfType<GridItem>().ToArray();
                 // When there is exactly one top-level detail node, the setting applies to its
                 // children instead, so the single node stays as it is.
                 if (refs.Length == 1)
-                    refs = refs[0].b.OfType<OutlineItem>().ToArray();
+                    refs = refs[0].Children.OfType<GridItem>().ToArray();
                 foreach (var node in refs)
                     node.d(!value);
             }
@@ -767,7 +768,7 @@ namespace CppLanguageService.CodeExplorer
 
         private void LoadDetailSubNodes(SymbolDetailNode match, SemanticSearch.SemanticSearchMatch[] results)
         {
-            OutlineItem.ChildCollection collection = ((OutlineItem)match)?.b ?? this.DetailNodes.RootItems;
+            Collection<GridItem> collection = ((GridItem)match)?.Children ?? this.DetailNodes.RootItems;
             collection.Clear();
 
             // When only one node is expanded and there is exactly one result, the result node is
@@ -1108,14 +1109,14 @@ namespace CppLanguageService.CodeExplorer
                 this.owner.DetailFilterResetCommand = cmd;
             }
 
-            private OutlineItem.VisibilityState MatchFavoriteFilter(OutlineItem item)
+            private OutlineItem.VisibilityState MatchFavoriteFilter(GridItem item)
             {
                 if (this.owner.ShowFavoritesOnlyInDetail && item is SymbolTreeNodeBase node && !node.IsFavorite)
                     return OutlineItem.VisibilityState.NoMatch;
                 return OutlineItem.VisibilityState.Neutral;
             }
 
-            private OutlineItem.VisibilityState MatchTextFilter(OutlineItem item)
+            private OutlineItem.VisibilityState MatchTextFilter(GridItem item)
             {
                 // Group nodes never match the text on their own, so they are visible only through
                 // matching children.
@@ -1126,7 +1127,7 @@ namespace CppLanguageService.CodeExplorer
                 return (base.i()?.b_2(name) ?? true) ? OutlineItem.VisibilityState.Match : OutlineItem.VisibilityState.NoMatch;
             }
 
-            private OutlineItem.VisibilityState MatchDetailFilters(OutlineItem item)
+            private OutlineItem.VisibilityState MatchDetailFilters(GridItem item)
             {
                 if (item is SymbolDetailNode node)
                 {
@@ -1270,7 +1271,7 @@ namespace CppLanguageService.CodeExplorer
                         ExpandChildren(node, counter);
                     }
                     else
-                        node.o = new DelegateCommand((OutlineItem item) => ExpandChildren(node, new PassCounter()));
+                        node.o = new DelegateCommand((GridItem item) => ExpandChildren(node, new PassCounter()));
                 }
 
                 return node;
@@ -1294,12 +1295,12 @@ namespace CppLanguageService.CodeExplorer
                         {
                             if (child.CreateNode(node.owner2, counter, grp.ToArray()) is SymbolDetailNode childNode)
                             {
-                                ((OutlineItem)node).b.Add(childNode);
+                                node.Children.Add(childNode);
                                 continue;
                             }
                         }
 
-                        ((OutlineItem)node).b.Add(new SymbolDetailNode(node.owner2, grp.ToArray()));
+                        node.Children.Add(new SymbolDetailNode(node.owner2, grp.ToArray()));
                     }
                 }
                 finally
@@ -1381,7 +1382,7 @@ namespace CppLanguageService.CodeExplorer
                 return owner._activeLookup?.LookupEntryByName(PrimaryMatch.s()) ?? uint.MaxValue;
             }
 
-            void ExpandDetails(OutlineItem item)
+            void ExpandDetails(GridItem item)
             {
                 this.owner.LoadDetails(new SymbolDetailNode[] { this });
             }
@@ -1402,7 +1403,7 @@ namespace CppLanguageService.CodeExplorer
 
                 foreach (var i in matches.GroupBy(i => i.f))
                 {
-                    ((OutlineItem)this).b.Add(new SymbolDetailNode(this.owner, i.ToArray()));
+                    this.Children.Add(new SymbolDetailNode(this.owner, i.ToArray()));
                 }
 
                 base.d(false);
@@ -1422,7 +1423,7 @@ namespace CppLanguageService.CodeExplorer
 
                 foreach (var newNode in SemanticResultNode.CreateChildNodes(owner, result))
                 {
-                    ((OutlineItem)this).b.Add(newNode);
+                    this.Children.Add(newNode);
                 }
 
                 base.d(!single && !owner.ExpandTopLevelDetailNodes);

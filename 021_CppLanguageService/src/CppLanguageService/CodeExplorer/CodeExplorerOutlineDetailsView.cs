@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading;
 using MeldeTia.Tools;
@@ -330,7 +331,7 @@ namespace CppLanguageService.CodeExplorer
 
                         foreach (var group in groups)
                         {
-                            OutlineItem.ChildCollection collection;
+                            Collection<GridItem> collection;
                             // With one group, or for the ungrouped bucket, references go straight
                             // under the root with no extra group node.
                             if (group.anchor == null || groups.Count == 1)
@@ -407,7 +408,7 @@ namespace CppLanguageService.CodeExplorer
                     {
                         var grouped = references.GroupBy(r => r.SymbolId).ToArray();
 
-                        OutlineItem.ChildCollection collection;
+                        Collection<GridItem> collection;
 
                         // A single selected kind needs no section node, so children attach
                         // directly.
@@ -562,12 +563,12 @@ namespace CppLanguageService.CodeExplorer
             RebuildNodes();
         }
 
-        private void LoadScopeChildren(OutlineItem item)
+        private void LoadScopeChildren(GridItem item)
         {
             PropagateSubitemsRecursively((OutlineNode)item, ExpandLevel.Recursive);
         }
 
-        private void LoadReferenceChildren(OutlineItem item)
+        private void LoadReferenceChildren(GridItem item)
         {
             AddChildReferences((OutlineNode)item);
         }
@@ -595,7 +596,7 @@ namespace CppLanguageService.CodeExplorer
                 }
             }
 
-            private OutlineItem.VisibilityState GetVisibility(OutlineItem item)
+            private OutlineItem.VisibilityState GetVisibility(GridItem item)
             {
                 IAdvancedFilter state = ParsedFilter;
                 if (state == null)

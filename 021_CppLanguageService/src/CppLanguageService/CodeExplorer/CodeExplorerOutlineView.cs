@@ -2,6 +2,7 @@ using MeldeTia.Tools;
 using ZalmeZa;
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.Linq;
 using System.Windows.Input;
 using VisualGDB;
@@ -139,7 +140,7 @@ namespace CppLanguageService.CodeExplorer
 
 		public bool CanShowDetails { get { return true; } }
 
-		public OutlineItem SelectedNode
+		public GridItem SelectedNode
 		{
 			get
 			{
@@ -150,7 +151,7 @@ namespace CppLanguageService.CodeExplorer
 			set { SetSelection(value, !m_UpdateState.IsActive()); }
 		}
 
-		void SetSelection(OutlineItem value, bool reactToSingleClick)
+		void SetSelection(GridItem value, bool reactToSingleClick)
 		{
 			// The early return compares the value before it is lifted to a collapsed ancestor.
 			// Selecting a hidden child of the current pick therefore still goes through the rest.
@@ -192,7 +193,7 @@ namespace CppLanguageService.CodeExplorer
 			var itemsToKeepExpanded = new HashSet<OutlineNode>();
 			// Every ancestor of the selection stays expanded, so the selected item is never hidden
 			// inside a collapsed function.
-			for (var n = m_SelectedNode; n != null; n = n.GetParent())
+			for (var n = m_SelectedNode; n != null; n = n.Parent)
 				if (n is OutlineNode treeNode)
 					itemsToKeepExpanded.Add(treeNode);
 
@@ -220,9 +221,9 @@ namespace CppLanguageService.CodeExplorer
 				RequestScrollItemIntoView?.Invoke(this, new ItemEventArgs<IFileOutlineItem>(node));
 		}
 
-		OutlineItem GetTopLevelSelection(OutlineItem value)
+		GridItem GetTopLevelSelection(GridItem value)
 		{
-			for (var p = value?.GetParent(); p != null; p = p.GetParent())
+			for (var p = value?.Parent; p != null; p = p.Parent)
 			{
 				if (p.IsCollapsed())
 					value = p;
@@ -239,7 +240,7 @@ namespace CppLanguageService.CodeExplorer
 				// The cursor ID comes from the selected node, or from the nearest ancestor whose
 				// token has an ID. uint.MaxValue means none was found.
 				var minIDWillReset = (m_SelectedNode as OutlineNode)?.GetInternalID() ?? uint.MaxValue;
-				for (var p = m_SelectedNode?.GetParent() as OutlineNode; p != null; p = p.GetParent() as OutlineNode)
+				for (var p = m_SelectedNode?.Parent as OutlineNode; p != null; p = p.Parent as OutlineNode)
 				{
 					if (minIDWillReset == uint.MaxValue)
 						minIDWillReset = p.GetInternalID();
@@ -271,7 +272,7 @@ namespace CppLanguageService.CodeExplorer
 		{
 			get
 			{
-				for (var n = m_SelectedNode; n != null; n = n.GetParent())
+				for (var n = m_SelectedNode; n != null; n = n.Parent)
 				{
 					var fqn = (n as OutlineNode)?.FQN;
 					if (!string.IsNullOrEmpty(fqn))
@@ -309,7 +310,7 @@ namespace CppLanguageService.CodeExplorer
 			get { return ThePlugin.Features.EnableRefactorScript ? this : null; }
 		}
 
-		public IEnumerable<OutlineItem> AllSelectedNodes { get; set; }
+		public IEnumerable<GridItem> AllSelectedNodes { get; set; }
 
 		public ICodeExplorerFilterController Filter { get { return m_FilterController; } }
 
@@ -392,7 +393,7 @@ namespace CppLanguageService.CodeExplorer
 						// the cursor, falling back to the whole tree. A cursor move inside the
 						// current scope then searches only that scope.
 						var matchingNode = SelectedNode as OutlineNode;
-						for (; matchingNode != null; matchingNode = matchingNode.GetParent() as OutlineNode)
+						for (; matchingNode != null; matchingNode = matchingNode.Parent as OutlineNode)
 							if (matchingNode.ContainsPosition(coords))
 								break;
 						IEnumerable<OutlineNode> lookInto = matchingNode != null ? new[] { matchingNode } : Nodes.RootItems.OfType<OutlineNode>();
@@ -453,9 +454,9 @@ namespace CppLanguageService.CodeExplorer
 		/// before the given node are considered. reachedStop carries the stop out of nested calls
 		/// so the outer loops end too.
 		/// </summary>
-		static IncludedFileLocationTreeNode FindIncludedFile(ChildCollection children, OutlineNode stopAt, string fileName, ref bool reachedStop)
+		static IncludedFileLocationTreeNode FindIncludedFile(Collection<GridItem> children, OutlineNode stopAt, string fileName, ref bool reachedStop)
 		{
-			foreach (var item in children.OfType<OutlineItem>())
+			foreach (var item in children.OfType<GridItem>())
 			{
 				if (item == stopAt)
 				{
@@ -508,12 +509,12 @@ namespace CppLanguageService.CodeExplorer
 			ThePlugin.GoTo(document, targetLine, -1);
 		}
 
-		private void RunCommand(OutlineItemCommand command, OutlineItem targetNode, ISameNodeTypeMatcher matcher)
+		private void RunCommand(OutlineItemCommand command, GridItem targetNode, ISameNodeTypeMatcher matcher)
 		{
-			ChildCollection destinationTable;
+			Collection<GridItem> destinationTable;
 			bool includeRecursive = false;
-			Predicate<OutlineItem> include = null;
-			OutlineItem self = null;
+			Predicate<GridItem> include = null;
+			GridItem self = null;
 			// This relies on every Collapse* command being declared before ExpandAll.
 			// ToggleSiblings overrides the value below.
 			bool collapse = command < OutlineItemCommand.ExpandAll;
@@ -529,15 +530,15 @@ namespace CppLanguageService.CodeExplorer
 					// Others means the target's siblings without the target itself. Similar
 					// searches only the top level of the tree, not nested nodes.
 					include = x => x != targetNode;
-					destinationTable = targetNode.GetParent()?.Children ?? Nodes.RootItems;
+					destinationTable = targetNode.Parent?.Children ?? Nodes.RootItems;
 					break;
 				case OutlineItemCommand.CollapseSiblings:
 				case OutlineItemCommand.ExpandSiblings:
-					destinationTable = targetNode.GetParent()?.Children ?? Nodes.RootItems;
+					destinationTable = targetNode.Parent?.Children ?? Nodes.RootItems;
 					break;
 				case OutlineItemCommand.ToggleSiblings:
 					collapse = !targetNode.IsCollapsed();
-					destinationTable = targetNode.GetParent()?.Children ?? Nodes.RootItems;
+					destinationTable = targetNode.Parent?.Children ?? Nodes.RootItems;
 					break;
 				case OutlineItemCommand.CollapseSimilar:
 				case OutlineItemCommand.ExpandSimilar:
@@ -574,11 +575,11 @@ namespace CppLanguageService.CodeExplorer
 		/// its own siblings, up to the root. The node and its ancestors themselves are never
 		/// changed.
 		/// </summary>
-		void SetCollapsedAboveOrBelow(OutlineItem node, bool collapse, bool above)
+		void SetCollapsedAboveOrBelow(GridItem node, bool collapse, bool above)
 		{
-			var siblings = node.GetParent()?.Children ?? Nodes.RootItems;
+			var siblings = node.Parent?.Children ?? Nodes.RootItems;
 			bool before = true;
-			foreach (var sibling in siblings.OfType<OutlineItem>())
+			foreach (var sibling in siblings.OfType<GridItem>())
 			{
 				if (sibling == node)
 					before = false;
@@ -586,12 +587,12 @@ namespace CppLanguageService.CodeExplorer
 					sibling.SetCollapsed(collapse);
 			}
 
-			var parent = node.GetParent();
+			var parent = node.Parent;
 			if (parent != null)
 				SetCollapsedAboveOrBelow(parent, collapse, above);
 		}
 
-		void ChangeExpansionStatus(ChildCollection table, bool collapse, bool includeRecursive, Predicate<OutlineItem> include, OutlineItem parent)
+		void ChangeExpansionStatus(Collection<GridItem> table, bool collapse, bool includeRecursive, Predicate<GridItem> include, GridItem parent)
 		{
 			using (Nodes.EnterBatchScope(0))
 			{
@@ -599,7 +600,7 @@ namespace CppLanguageService.CodeExplorer
 				// nests further scopes with the same argument.
 				if (parent != null)
 					parent.SetCollapsed(collapse);
-				foreach (OutlineItem child in table)
+				foreach (GridItem child in table)
 				{
 					if (include == null || include(child))
 						child.SetCollapsed(collapse);
@@ -695,7 +696,7 @@ namespace CppLanguageService.CodeExplorer
 			}
 		}
 
-		private void Apply(List<OutlineNode> allVisibleNodes, ChildCollection parentList, FileIndex index, IEnumerable<SemanticNode> parsedArray, CppLanguageServiceSettings.CodeExplorerSettings curSettings, ref OutlineItem lastSelectedNode, string parentFQN = null, OutlineNodeFlags parentFlags = OutlineNodeFlags.None)
+		private void Apply(List<OutlineNode> allVisibleNodes, Collection<GridItem> parentList, FileIndex index, IEnumerable<SemanticNode> parsedArray, CppLanguageServiceSettings.CodeExplorerSettings curSettings, ref GridItem lastSelectedNode, string parentFQN = null, OutlineNodeFlags parentFlags = OutlineNodeFlags.None)
 		{
 			HashSet<string> documents = new HashSet<string>();
 
@@ -883,7 +884,7 @@ namespace CppLanguageService.CodeExplorer
 		CodeExplorerStatusMessage m_Status;
 		readonly LinearTreePresenterWithEvents m_Nodes;
 		bool m_ShowFavoritesOnly;
-		OutlineItem m_SelectedNode;
+		GridItem m_SelectedNode;
 		CodeExplorerState m_CodeExplorerState;
 		SourceFile m_SourceFile;
 		OutlineNode[] m_RootTableNode;
@@ -952,14 +953,14 @@ namespace CppLanguageService.CodeExplorer
 			class NodeMatcher
 			{
 				CodeExplorerFilterController m_Owner;
-				public List<OutlineItem> matchedNodes = new List<OutlineItem>();
+				public List<GridItem> matchedNodes = new List<GridItem>();
 
 				public NodeMatcher(CodeExplorerFilterController owner)
 				{
 					m_Owner = owner;
 				}
 
-				public OutlineItem.VisibilityState Matches(OutlineItem item)
+				public OutlineItem.VisibilityState Matches(GridItem item)
 				{
 					if (m_Owner.View.m_ShowFavoritesOnly)
 					{
@@ -1257,7 +1258,7 @@ namespace CppLanguageService.CodeExplorer
 					parent.RunCommand(cmd, this, this);
 			}
 
-			public bool IsSameNodeType(OutlineItem n)
+			public bool IsSameNodeType(GridItem n)
 			{
 				var node = n as OutlineNode;
 				// Nodes are of the same type when they share the same icon, so all functions or
@@ -1374,7 +1375,7 @@ namespace CppLanguageService.CodeExplorer
 				m_Parent.RunCommand(cmd, this, this);
 			}
 
-			public bool IsSameNodeType(OutlineItem n)
+			public bool IsSameNodeType(GridItem n)
 			{
 				if (n is IncludeNode)
 					return true;
@@ -1755,7 +1756,7 @@ namespace CppLanguageService.CodeExplorer
 
 		private interface ISameNodeTypeMatcher
 		{
-			bool IsSameNodeType(OutlineItem n);
+			bool IsSameNodeType(GridItem n);
 		}
 
 		[Flags]
