@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading;
 using MeldeTia.Tools;
@@ -43,7 +44,7 @@ namespace CppLanguageService.CodeExplorer
         /// <summary>
         /// Assigning an item that is not a SemanticTreeNode clears the selection.
         /// </summary>
-        public OutlineItem SelectedNode { get => SelectedDetailNode; set => SelectedDetailNode = value as SemanticTreeNode; }
+        public GridItem SelectedNode { get => SelectedDetailNode; set => SelectedDetailNode = value as SemanticTreeNode; }
 
         public SemanticTreeNode SelectedDetailNode { get => selectedDetailNode; set { selectedDetailNode = value; OnPropertyChanged(nameof(SelectedDetailNode)); } }
 
@@ -330,7 +331,7 @@ namespace CppLanguageService.CodeExplorer
 
                         foreach (var group in groups)
                         {
-                            OutlineItem.ChildCollection collection;
+                            Collection<GridItem> collection;
                             // With one group, or for the ungrouped bucket, references go straight
                             // under the root with no extra group node.
                             if (group.anchor == null || groups.Count == 1)
@@ -407,7 +408,7 @@ namespace CppLanguageService.CodeExplorer
                     {
                         var grouped = references.GroupBy(r => r.SymbolId).ToArray();
 
-                        OutlineItem.ChildCollection collection;
+                        Collection<GridItem> collection;
 
                         // A single selected kind needs no section node, so children attach
                         // directly.
@@ -562,12 +563,12 @@ namespace CppLanguageService.CodeExplorer
             RebuildNodes();
         }
 
-        private void LoadScopeChildren(OutlineItem item)
+        private void LoadScopeChildren(GridItem item)
         {
             PropagateSubitemsRecursively((OutlineNode)item, ExpandLevel.Recursive);
         }
 
-        private void LoadReferenceChildren(OutlineItem item)
+        private void LoadReferenceChildren(GridItem item)
         {
             AddChildReferences((OutlineNode)item);
         }
@@ -595,7 +596,7 @@ namespace CppLanguageService.CodeExplorer
                 }
             }
 
-            private OutlineItem.VisibilityState GetVisibility(OutlineItem item)
+            private OutlineItem.VisibilityState GetVisibility(GridItem item)
             {
                 IAdvancedFilter state = ParsedFilter;
                 if (state == null)
@@ -792,7 +793,7 @@ namespace CppLanguageService.CodeExplorer
             private readonly FileIndex fileIndex;
             private readonly NavigableSymbol symbol;
 
-            public override ColoredTextBlockCollection ColoredBlocks => ColoredTextRenderer.Render(symbol, ColorScheme.Default, null);
+            public override MeldeTia.Text.ColoredTextBlockCollection ColoredBlocks => ColoredTextRenderer.Render(symbol, ColorScheme.Default, null);
 
             /// <summary>
             /// A missing preview text becomes an empty label.
