@@ -1056,7 +1056,7 @@ namespace CppLanguageService.CodeExplorer
             public readonly SymbolFilterCollection categories;
             public readonly KindFilterCollection tokenFilterSource;
             public readonly CodeExplorerDetailTypeFilters typeFilters;
-            private global::j62<SymbolDetailNode, CodeExplorerRelationType> relationFilter;
+            private NodeTypeFilter<SymbolDetailNode, CodeExplorerRelationType> relationFilter;
             private readonly LinearTreePresenterWithEvents nodes;
             private readonly CodeExplorerGlobalsView owner;
             private HashSet<TokenKind> allowedTokenKinds;
@@ -1096,12 +1096,12 @@ namespace CppLanguageService.CodeExplorer
                                 base.TextFilter = null;
                                 RebuildFilters();
                             });
-                    else if (this.relationFilter.a)
+                    else if (this.relationFilter.IsFilteredOut)
                         cmd = new ResetFilterCommand(
                             "All results are filtered out via auxiliary filters.", "Reset auxiliary filters.",
                             () =>
                             {
-                                this.relationFilter.x();
+                                this.relationFilter.EnableAll();
                                 RebuildFilters();
                             });
                 }
@@ -1131,7 +1131,7 @@ namespace CppLanguageService.CodeExplorer
             {
                 if (item is SymbolDetailNode node)
                 {
-                    if (node.RelationMask != CodeExplorerRelationType.None && !this.relationFilter.t(node))
+                    if (node.RelationMask != CodeExplorerRelationType.None && !this.relationFilter.Passes(node))
                         return OutlineItem.VisibilityState.NoMatch;
                     if (allowedTokenKinds?.Contains(node.TokenType) == false)
                         return OutlineItem.VisibilityState.NoMatch;
@@ -1142,12 +1142,12 @@ namespace CppLanguageService.CodeExplorer
 
             public void SetFlags(SemanticSearchParameters flags)
             {
-                this.relationFilter.q(flags);
+                this.relationFilter.SetCurrentKey(flags);
             }
 
             public void UpdateNodes(SymbolDetailNode[] details)
             {
-                this.relationFilter.v(details);
+                this.relationFilter.UpdateFromNodes(details);
             }
         }
 
