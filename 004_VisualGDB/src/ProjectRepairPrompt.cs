@@ -57,7 +57,7 @@ internal class ArduinoPackageRepairCheck : IResolver2
                 if (packageDatabase.TryGetLocationForTool(dependency.Key) != null)
                     continue;
 
-                if (packageDatabase.Packages.FirstOrDefault(x => x.Key.IsPartialMatch(dependency.Key, ArduinoPackageTypes.PackageKey.PartialMatchKind.PackagerAndName)).Value != null)
+                if (packageDatabase.InstalledPlatforms.FirstOrDefault(x => x.Key.IsPartialMatch(dependency.Key, ArduinoPackageTypes.PackageKey.PartialMatchKind.PackagerAndName)).Value != null)
                     continue;
 
                 // The online package index is only loaded for the first package that is missing
