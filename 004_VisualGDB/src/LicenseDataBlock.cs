@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using BSPEngine;
 using CppProjectEngine.Reconstructed;
@@ -7,6 +9,7 @@ using VisualGDB.Backend.NewToolchainEngine;
 using VisualGDB.Backend.Subsystems.Debugging;
 using VisualGDB.Backend.Subsystems.Project;
 using VisualGDB.Backend.UserProjectTemplate;
+using VisualGDB.Interfaces.Plugins;
 
 /// <summary>
 /// The project subsystem of one configuration of an embedded project (BspContext.CreateProjectInstance):
@@ -141,6 +144,51 @@ internal class LicenseDataBlock : ITemplateProvider, EmbeddedFrameworkTool
 				.Select(p => p.PackageID).Distinct().ToArray(),
 			BuildSettings = buildSubsystem?.CreateBuildSettings(config, debugSubsystem),
 		};
+	}
+
+	/// <summary>
+	/// Makes the BSP of the configuration a stand-alone one kept with the project
+	/// (EmbeddedProjectEditor.ConvertToStandaloneProject, after the edition check): the BSP's files
+	/// are copied into the project's bspSubdirectory, or with copyFiles false stay where they are and
+	/// are only referenced. An MSBuild project's profile gets the in-place BSP (its device kept in the
+	/// profile, the BSP it was made from remembered) and the VC configuration, where given, its BSP
+	/// properties; a CMake project's BSP target gets the folder as its explicit path.
+	/// </summary>
+	public void h1(IVCConfiguration configuration, bool copyFiles, string bspSubdirectory, BspCMakeProject project)
+	{
+		var mcu = Mcu;
+		var bsp = mcu?.BSP ?? throw new Exception("The BSP of this configuration is not loaded");
+		if (string.IsNullOrEmpty(bsp.Directory))
+			throw new Exception("Invalid BSP directory");
+
+		string projectDir = project != null ? project.ProjectLocation.Path : ((ProjectContext4)_Context).ProjectDirectory;
+		string dir = bsp.Directory;
+		if (copyFiles)
+		{
+			dir = Path.GetFullPath(Path.Combine(projectDir, bspSubdirectory));
+			Directory.CreateDirectory(dir);
+			string source = bsp.Directory;
+			AppHost.RunWithProgress(() => Cleaner.CopyDirectoryTree(source, dir, null), "Copying BSP", "Copying BSP...", false, null);
+		}
+
+		string relativeDir = NativePath.GetRelativePath2(projectDir, dir, false);
+		_Profile.OriginatingBSP = bsp.OriginatingBSP ?? bsp.BSP?.PackageID;
+
+		if (project != null)
+		{
+			_Profile.RelativeBSPPath = relativeDir;
+			(project.EditManager as EmbeddedProjectEditor ?? throw new Exception("The project has no embedded editor")).CommitEmbeddedProfile(_Profile);
+			return;
+		}
+
+		_Profile.BspID = BspConfigurator.DefaultBspId;
+		_Profile.BspVersion = null;
+		_Profile.RelativeBSPPath = null;
+		_Profile.BSPSubdirectory = relativeDir;
+		_Profile.InPlaceMCU = mcu.ExpandedMCU;
+		if (configuration != null)
+			_Project.ApplyBspProperties(configuration, _Profile);
+		_Project.SaveProfileInformation();
 	}
 
 	public void Dispose()
