@@ -442,8 +442,21 @@ namespace VisualGDB
 			public int BuildWindowReactivationTimeout;
 		}
 
+		/// <summary>
+		/// The AI options page (the page reflects on the field AI): the size limit of the code that one
+		/// request to the AI may carry, and the ';'-separated symbols left out of the code it is
+		/// shown (the C/C++ error tracker turns both into the code trimming settings).
+		/// </summary>
+		public class AISettings
+		{
+			public int CodeSizeLimitPerRequest;
+			public string ExcludedSymbols;
+		}
+
 		public CommonSettings Common = new CommonSettings();
 		public AdvancedBuildSettings AdvancedBuild = new AdvancedBuildSettings();
+		public GardaTec.Terminal.GlobalSmartTerminalPreferences SmartTerminal = new GardaTec.Terminal.GlobalSmartTerminalPreferences();
+		public AISettings AI = new AISettings();
 		public AndroidSettings Android = new AndroidSettings();
 		public EmbeddedSettings Embedded = new EmbeddedSettings();
 		public TracingSettings Tracing = new TracingSettings();
@@ -485,6 +498,9 @@ namespace VisualGDB
 			}
 
 			Common = stored.Common ?? Common;
+			AdvancedBuild = stored.AdvancedBuild ?? AdvancedBuild;
+			SmartTerminal = stored.SmartTerminal ?? SmartTerminal;
+			AI = stored.AI ?? AI;
 			Android = stored.Android ?? Android;
 			Embedded = stored.Embedded ?? Embedded;
 			Tracing = stored.Tracing ?? Tracing;
