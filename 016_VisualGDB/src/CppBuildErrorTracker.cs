@@ -14,6 +14,7 @@ using ObroVex.GUI.Models.PromptEditor;
 using ObroVex.Settings;
 using ZalmeZa.Documents;
 using ZalmeZa.Editor.Coordinates;
+using ZalmeZa.Editor.Interfaces;
 using ZalmeZa.Parsing.BuildLog;
 using ZalmeZa.Parsing.SemanticOutline;
 using VisualGDB.VSPackage;
@@ -22,7 +23,7 @@ using VisualGDB.VSPackage;
 /// Collects build and background-scan errors for the AI engine and tracks documents that are
 /// awaiting edits but have no open editor yet.
 /// </summary>
-public class CppBuildErrorTracker : ErrorSourceBase
+public class CppBuildErrorTracker : ErrorSetProvider
 {
 	internal readonly CppLanguageService.CppLanguageServiceObject cppService;
 	public readonly EnvDTE.DTE Dte;
@@ -241,13 +242,13 @@ public class CppBuildErrorTracker : ErrorSourceBase
 			TelemetryReporter2.Report(TelemetryReporter2.TelemetryEvent.ChangeReviewPerOperationEnabled);
 	}
 
-	public IOutlineNode[] GetActionableErrors(ScanOptions configuration,
+	public IOutlineNode[] GetErrorSets(ErrorSetQuery configuration,
 	    DocumentPath path)
 	{
 		List<IOutlineNode> rs = new List<IOutlineNode>();
-		// Build errors are skipped when configuration.a is set, and only the background scan is
-		// considered.
-		if (!configuration.a)
+		// Build errors are skipped when configuration.SkipBuildErrors is set, and only the
+		// background scan is considered.
+		if (!configuration.SkipBuildErrors)
 		{
 			var ap = GetBuildErrors();
 			if (ap != null)

@@ -96,7 +96,7 @@ public class GlobalSymbolList
 			}
 
 			// Kept sorted by primary name so searches run over a stable order.
-			result.Sort((a, b) => a.Name.PrimaryName.CompareTo(b.Name.PrimaryName));
+			result.Sort((a, b) => a.Name.RawName.CompareTo(b.Name.RawName));
 			Symbols = result.ToArray();
 		}
 	}
