@@ -122,7 +122,7 @@ public class CppBuildErrorTracker : ErrorSetProvider
 	{
 		foreach (var group in editorFiles.Where(f=>!f.i()).GroupBy(f=>f.a))
 		{
-			if(cancellationCheck!=null && cancellationCheck.a_4())
+			if(cancellationCheck!=null && cancellationCheck.IsCancellationRequested())
 				return;
 			ErrorReporter2 reporter=new ErrorReporter2(cppService.InnerService);
 			reporter.c(group.ToArray(), updatedFiles, cancellationCheck);
