@@ -103,7 +103,7 @@ public class CppBuildErrorTracker : ErrorSetProvider
 		throw new NotSupportedException();
 	}
 
-	public LanguageInfo[] GetSupportedLanguages()=>new []{new LanguageInfo("cpp","C/C++")};
+	public LanguageFilter[] GetSupportedLanguages()=>new []{new LanguageFilter("cpp","C/C++")};
 
 	public ObroVex.GUI.DialogWindows.AgreementDialog.AgreementSummary AgreementInfo => new ObroVex.GUI.DialogWindows.AgreementDialog.AgreementSummary { Title = "Evaluation Model Access", URL = "https://vendor.example/ai/models/terms.xml" };
 	private GlobalSymbolList session;
