@@ -1,8 +1,28 @@
 /// <summary>
-/// The icons of the nodes that external (non-MSBuild) embedded projects show in the project tree.
+/// The icons of the nodes that external (non-MSBuild) embedded projects show in the project tree,
+/// and the property pages that the IDE package hands to each such project it opens (one for all
+/// of them; part 016's project factory names it CodeModelProjectService).
 /// </summary>
 public class ExternalProjectImages
 {
+    /// <summary>
+    /// The editor factory of the project's properties window and the types of its settings and
+    /// debug pages.
+    /// </summary>
+    public class Settings
+    {
+        public System.Type DesignerFactoryType;
+        public System.Type SettingsPageType;
+        public System.Type DebugPageType;
+    }
+
+    public readonly Settings Pages;
+
+    public ExternalProjectImages(Settings settings = null)
+    {
+        Pages = settings;
+    }
+
     public enum ExternalProjectImageIndex
     {
         None,

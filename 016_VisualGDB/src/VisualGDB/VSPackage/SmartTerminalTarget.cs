@@ -495,7 +495,7 @@ namespace VisualGDB.VSPackage
     {
         private readonly VisualGDBPackageCommon _Package;
         private CMakeProjectService _CmakeService;
-        private CodeModelProjectService _CodeModelProjectService;
+        private ExternalProjectImages _CodeModelProjectService;
 
         public AdvancedProjectFactory(VisualGDBPackageCommon package)
         {
@@ -528,7 +528,7 @@ namespace VisualGDB.VSPackage
             {
                 // Created on first use and shared by every later project this factory opens.
                 if (_CodeModelProjectService == null)
-                    _CodeModelProjectService = new CodeModelProjectService(new CodeModelProjectService.Settings
+                    _CodeModelProjectService = new ExternalProjectImages(new ExternalProjectImages.Settings
                     {
                         DesignerFactoryType = typeof (LinuxKernelProjectDesignerFactory),
                         SettingsPageType = typeof (ExportedSettingsPage),
