@@ -2,7 +2,7 @@ using ZalmeZa.Documents;
 
 /// <summary>
 /// Where the AI prompt gets the error sets that it offers to fix (the IDE's AI host; part 016's
-/// CppBuildErrorTracker gives them as GetActionableErrors): each set is an outline node with the
+/// CppBuildErrorTracker implements it): each set is an outline node with the
 /// errors as its actionable references (the last build's errors, the background scan of the
 /// file's project).
 /// </summary>
