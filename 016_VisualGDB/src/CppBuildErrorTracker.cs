@@ -14,6 +14,7 @@ using ObroVex.GUI.Models.PromptEditor;
 using ObroVex.Settings;
 using ZalmeZa.Documents;
 using ZalmeZa.Editor.Coordinates;
+using ZalmeZa.Editor.Interfaces;
 using ZalmeZa.Parsing.BuildLog;
 using ZalmeZa.Parsing.SemanticOutline;
 using VisualGDB.VSPackage;
@@ -22,7 +23,7 @@ using VisualGDB.VSPackage;
 /// Collects build and background-scan errors for the AI engine and tracks documents that are
 /// awaiting edits but have no open editor yet.
 /// </summary>
-public class CppBuildErrorTracker : ErrorSourceBase
+public class CppBuildErrorTracker : ErrorSetProvider
 {
 	internal readonly CppLanguageService.CppLanguageServiceObject cppService;
 	public readonly EnvDTE.DTE Dte;
@@ -102,7 +103,7 @@ public class CppBuildErrorTracker : ErrorSourceBase
 		throw new NotSupportedException();
 	}
 
-	public LanguageInfo[] GetSupportedLanguages()=>new []{new LanguageInfo("cpp","C/C++")};
+	public LanguageFilter[] GetSupportedLanguages()=>new []{new LanguageFilter("cpp","C/C++")};
 
 	public ObroVex.GUI.DialogWindows.AgreementDialog.AgreementSummary AgreementInfo => new ObroVex.GUI.DialogWindows.AgreementDialog.AgreementSummary { Title = "Evaluation Model Access", URL = "https://vendor.example/ai/models/terms.xml" };
 	private GlobalSymbolList session;
@@ -121,7 +122,7 @@ public class CppBuildErrorTracker : ErrorSourceBase
 	{
 		foreach (var group in editorFiles.Where(f=>!f.i()).GroupBy(f=>f.a))
 		{
-			if(cancellationCheck!=null && cancellationCheck.a_4())
+			if(cancellationCheck!=null && cancellationCheck.IsCancellationRequested())
 				return;
 			ErrorReporter2 reporter=new ErrorReporter2(cppService.InnerService);
 			reporter.c(group.ToArray(), updatedFiles, cancellationCheck);
@@ -241,13 +242,13 @@ public class CppBuildErrorTracker : ErrorSourceBase
 			TelemetryReporter2.Report(TelemetryReporter2.TelemetryEvent.ChangeReviewPerOperationEnabled);
 	}
 
-	public IOutlineNode[] GetActionableErrors(ScanOptions configuration,
+	public IOutlineNode[] GetErrorSets(ErrorSetQuery configuration,
 	    DocumentPath path)
 	{
 		List<IOutlineNode> rs = new List<IOutlineNode>();
-		// Build errors are skipped when configuration.a is set, and only the background scan is
-		// considered.
-		if (!configuration.a)
+		// Build errors are skipped when configuration.SkipBuildErrors is set, and only the
+		// background scan is considered.
+		if (!configuration.SkipBuildErrors)
 		{
 			var ap = GetBuildErrors();
 			if (ap != null)
