@@ -15,7 +15,7 @@ class TestFrameworkCheck : IResolver2
 			return CheckOutcome.Skipped;
 		// The project's own build configuration takes precedence; the restored BSP's test
 		// framework is the fallback.
-		string tfpref = ((ProjectContext4)context.Project)?.BuildConfiguration?.TestFrameworkID;
+		string tfpref = ((ProjectContext4)context.Project)?.ProjectSettings?.TestFrameworkID;
 		if (tfpref == null)
 			tfpref = context.Project?.GetSubsystem<BspContext>(false)?.Profile?.TestFrameworkID;
 		string testFrameworkID = tfpref;

@@ -44,6 +44,11 @@ namespace VisualGDB
 		/// </summary>
 		public string TestFrameworkSubdirectory;
 		/// <summary>
+		/// The unit test framework the project is set up with, as kept in its settings file: the
+		/// project-load check (TestFrameworkCheck) offers its package while it is not installed.
+		/// </summary>
+		public string TestFrameworkID;
+		/// <summary>
 		/// Program arguments used before, the most recent first.
 		/// </summary>
 		public List<string> ProgramArgumentsSuggestions;
