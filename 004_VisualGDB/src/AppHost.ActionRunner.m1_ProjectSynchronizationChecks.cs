@@ -231,7 +231,7 @@ internal class ImportedProjectSynchronizer : IResolver2
 	{
 		// Configurations of this subsystem keep their settings in an MSBuild property list. All
 		// other configurations go through the toolchain editor below.
-		if (cfg.Config.SubsystemId == "VisualGDB")
+		if (cfg.Config.Platform == "VisualGDB")
 		{
 			var st = MSBuildPropertyList.Load(cfg.Configuration, false);
 
