@@ -22,4 +22,8 @@ public interface ActionRunnerBase
 	/// Reports that a build of the given kind has ended, and whether it succeeded.
 	/// </summary>
 	void SetBuildType(VirtualProjectBuildType buildType, bool succeeded);
+	/// <summary>
+	/// Clears the output shown so far, as a clean does before it starts.
+	/// </summary>
+	void ClearOutput();
 }

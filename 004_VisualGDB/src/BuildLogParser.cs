@@ -252,6 +252,12 @@ public class BuildLogParser : ActionRunnerBase, IDisposable
 	}
 
 	/// <summary>
+	/// Lines already given to the sink stay there (a console cannot take them back); the message
+	/// and scope still open are ended, so that the output after it starts afresh.
+	/// </summary>
+	public void ClearOutput() => Dispose();
+
+	/// <summary>
 	/// Ends the message that is still open, as the end of the output ends it.
 	/// </summary>
 	public void Dispose()

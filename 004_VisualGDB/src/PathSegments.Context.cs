@@ -92,6 +92,11 @@ internal partial class PathSegments : ProjectContext4
 		Output?.LogMessage(text, type, null);
 	}
 
+	public void ClearOutput()
+	{
+		Output?.ClearOutput();
+	}
+
 	/// <summary>
 	/// The folders of a ';'-separated search path (such as the linker script include path of an
 	/// embedded project) with the project's variables expanded; a relative folder is taken from the

@@ -732,6 +732,11 @@ internal class ProcessSignals : ActionRunnerBase, IDisposable
     _ctx?.Output?.SetBuildType(buildType, flag);
   }
 
+  public void ClearOutput()
+  {
+    _ctx?.Output?.ClearOutput();
+  }
+
   readonly PathSegments _ctx;
   readonly bool _allowDisabledActionLists;
   readonly ActionPathContext mFilePathResolver;
