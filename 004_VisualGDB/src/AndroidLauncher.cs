@@ -1910,15 +1910,15 @@ internal partial class AndroidLauncher
         /// </summary>
         public void LineReceived(CommandChannel channel, SwitchState stream, string line)
         {
-            using (ConstantsHolder.a log = Diagnostics2.DebugLog.p())
+            var log = Diagnostics2.DebugLog;
             {
-                log?.ejj(string.Format("[gdbserver launcher client ({0})] line: ", state) + line);
+                log?.Info(string.Format("[gdbserver launcher client ({0})] line: ", state) + line);
                 if (state == State.Initial)
                 {
                     if (line.Contains(divider))
                     {
-                        log?.ejj("[gdbserver launcher client] found divider");
-                        log?.ejj(string.Format("[gdbserver launcher client] expected PID: {0}", expectedPid));
+                        log?.Info("[gdbserver launcher client] found divider");
+                        log?.Info(string.Format("[gdbserver launcher client] expected PID: {0}", expectedPid));
                         state = State.DividerFound;
                         return;
                     }
@@ -1943,7 +1943,7 @@ internal partial class AndroidLauncher
                         if (protocolVersion < 2 && requiresLldbSupport)
                             throw new Exception("You are using an old version of the gdbserver launcher that does not support LLDB. Please replace it with the latest gdbserver_launcher.c file from the VisualGDB directory.");
 
-                        log?.ejj(string.Format("[gdbserver launcher client] found PID {0}, expected PID {1}", match.Groups[1].Value, expectedPid));
+                        log?.Info(string.Format("[gdbserver launcher client] found PID {0}, expected PID {1}", match.Groups[1].Value, expectedPid));
                         int pid = int.Parse(match.Groups[1].Value);
                         bool pidMatches = pid == expectedPid || alternativePid != 0 && pid == alternativePid;
                         // A report from a different PID is normally ignored, so the client keeps
@@ -1952,19 +1952,19 @@ internal partial class AndroidLauncher
                         if (!pidMatches && (Control.ModifierKeys & Keys.Shift) != Keys.None)
                         {
                             pidMatches = true;
-                            log?.ejj("[gdbserver launcher client] shift held, bypassing the PID check");
+                            log?.Info("[gdbserver launcher client] shift held, bypassing the PID check");
                         }
                         if (pidMatches)
                         {
                             state = State.Completed;
-                            log?.ejj("[gdbserver launcher client] found launch report");
+                            log?.Info("[gdbserver launcher client] found launch report");
                             int controlPort = int.Parse(match.Groups[2].Value);
-                            log?.ejj(string.Format("[gdbserver launcher client] control port = {0}", controlPort));
+                            log?.Info(string.Format("[gdbserver launcher client] control port = {0}", controlPort));
                             try
                             {
                                 AdbClient adb = new AdbClient(SdkTools.AdbPath, null);
                                 adb.SelectedDevice = device;
-                                log?.ejj("[gdbserver launcher client] creating local listener");
+                                log?.Info("[gdbserver launcher client] creating local listener");
                                 // Port 0 lets the OS pick a free local port. The listener is
                                 // stopped again right away, and only the number is kept as the
                                 // local end of the adb forward.
@@ -1972,11 +1972,11 @@ internal partial class AndroidLauncher
                                 listener.Start();
                                 int localPort = (listener.LocalEndpoint as IPEndPoint).Port;
                                 listener.Stop();
-                                log?.ejj(string.Format("[gdbserver launcher client] local port: {0}. starting forwarding", localPort));
+                                log?.Info(string.Format("[gdbserver launcher client] local port: {0}. starting forwarding", localPort));
                                 adb.ForwardTcpPort(localPort, controlPort);
-                                log?.ejj(string.Format("Connecting to port {0}...", localPort));
+                                log?.Info(string.Format("Connecting to port {0}...", localPort));
                                 TcpClient client = new TcpClient("localhost", localPort);
-                                log?.ejj("sending control block (gdbserver=" + gdbServerPath + ")...");
+                                log?.Info("sending control block (gdbserver=" + gdbServerPath + ")...");
                                 // Version 2 and later launchers get the layout with the secondary
                                 // port. Older ones get the legacy layout. The block goes out
                                 // behind a 4-byte length prefix in host byte order.
@@ -1984,12 +1984,12 @@ internal partial class AndroidLauncher
                                 client.GetStream().Write(BitConverter.GetBytes(block.Length), 0, 4);
                                 client.GetStream().Write(block, 0, block.Length);
                                 controlClient = client;
-                                log?.ejj("control block sent...");
+                                log?.Info("control block sent...");
                                 return;
                             }
                             catch (Exception ex)
                             {
-                                log?.ejj("[gdbserver launcher client] error: " + ex.Message);
+                                log?.Info("[gdbserver launcher client] error: " + ex.Message);
                                 return;
                             }
                         }

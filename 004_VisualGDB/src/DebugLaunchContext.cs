@@ -7,7 +7,7 @@ using VisualGDB.Backend.Subsystems.Settings;
 /// The context of one debug launch of a project (/launch, /trace, unit test runs): the project
 /// context with the launch options, and the debug session it starts.
 /// </summary>
-internal class DebugLaunchContext : PathSegments
+internal class DebugLaunchContext : PathSegments, ConsoleSignals.IWarningReporter
 {
 	public readonly GDBSessionLaunchOptions LaunchOptions;
 	public readonly LaunchMode Driver;
@@ -27,6 +27,16 @@ internal class DebugLaunchContext : PathSegments
 	/// is no failure to report.
 	/// </summary>
 	public volatile bool StopRequested;
+
+	/// <summary>
+	/// Told by the signal monitor of a program that the session runs (ConsoleSignals) when the
+	/// program does not answer a break signal as expected; the warning goes to the project's output.
+	/// </summary>
+	public ConsoleSignals.IWarningReporter WarningReporter => this;
+
+	string ConsoleSignals.IWarningReporter.ProjectName => VisualGDBVersion.Constants.ProductName;
+
+	void ConsoleSignals.IWarningReporter.ReportWarning(ConsoleSignals.WarningKind kind, string message) => ReportLine(message, ZalmeZa.Building.OutputLineType.Warning);
 
 	public DebugLaunchContext(VisualGDBProjectSettings2 settings, ConnectionPool connections, GDBSessionLaunchOptions options, ActionRunnerBase output, LaunchMode driver, ContextKind kind)
 		: base(settings, connections, output, kind, ContextFlags.Default, options?.ProjectInfo)

@@ -10,6 +10,12 @@ internal static class Diagnostics2
 	public static readonly DiagnosticLog Log = new DiagnosticLog();
 
 	/// <summary>
+	/// The log of the detailed traces (each line the gdbserver launcher client reads): null when
+	/// diagnostic output is off, so that they cost nothing then.
+	/// </summary>
+	public static DiagnosticLog DebugLog => Diagnostics4.ShowDiagnosticOutput ? Log : null;
+
+	/// <summary>
 	/// Runs the action on the GUI thread of the application and waits for it; at once where there
 	/// is no application or the caller is on that thread.
 	/// </summary>

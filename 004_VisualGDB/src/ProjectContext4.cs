@@ -40,6 +40,13 @@ public abstract class ProjectContext4 : IDisposable
 	/// </summary>
 	public string BuildIntermediateDir => Path.Combine(ProjectDirectory, "obj", IdeInfo?.ExplicitPlatformName ?? "", Configuration.ConfigurationName ?? Path.GetFileNameWithoutExtension(ProjectSettings.SavedFileName));
 
+	/// <summary>
+	/// Where the program keeps what it remembers of the project between launches (an Android
+	/// app's deployment status, the device files pulled for debugging): .visualgdb under the
+	/// project directory; null for a project that has no file yet.
+	/// </summary>
+	public string StateDirectory => ProjectDirectory == null ? null : Path.Combine(ProjectDirectory, ".visualgdb");
+
 	protected ProjectContext4(VisualGDBProjectSettings2 settings, IDELevelProjectInfoForDebugging ideInfo, string configurationName, string platformName)
 	{
 		ProjectSettings = settings ?? throw new ArgumentNullException(nameof(settings));
