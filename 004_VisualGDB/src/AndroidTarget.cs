@@ -17,4 +17,10 @@ internal class AndroidTarget : GdbSession2
 	{
 		x = device;
 	}
+
+	/// <summary>
+	/// Connects GDB to the gdbserver through the local end of the port that adb forwards; false
+	/// when GDB does not report the connection.
+	/// </summary>
+	public bool ConnectToPort(int localPort) => ExecuteMi(string.Format("-target-select remote :{0}", localPort), default(CommandOptions2))?.ResultClass == "^connected";
 }
