@@ -65,18 +65,7 @@ internal class CloneMbedTargetWindow : Window
 		Grid.SetColumnSpan(_CopySources, 2);
 		grid.Children.Add(_CopySources);
 
-		var ok = new Button { Content = "OK", IsDefault = true, MinWidth = 75, Margin = new Thickness(0, 0, 5, 0) };
-		ok.Click += (s, e) => Accept();
-		var cancel = new Button { Content = "Cancel", IsCancel = true, MinWidth = 75 };
-		var buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 10, 0, 0) };
-		buttons.Children.Add(ok);
-		buttons.Children.Add(cancel);
-
-		var panel = new DockPanel { Margin = new Thickness(0, 0, 0, 10) };
-		DockPanel.SetDock(buttons, Dock.Bottom);
-		panel.Children.Add(buttons);
-		panel.Children.Add(grid);
-		Content = panel;
+		Content = FormDialogLayout.Build(grid, (s, e) => Accept());
 	}
 
 	string TargetSourceDirectory => Path.Combine(_Parameters.ProjectDirectory, "TARGET_" + _Name.Text.Trim());

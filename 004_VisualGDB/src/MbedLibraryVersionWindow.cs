@@ -29,24 +29,13 @@ internal class MbedLibraryVersionWindow : Window
 		_Revision = new TextBox { Text = revision ?? "", Margin = new Thickness(0, 2, 0, 2) };
 		AddRow(grid, "Revision:", _Revision);
 
-		var ok = new Button { Content = "OK", IsDefault = true, MinWidth = 75, Margin = new Thickness(0, 0, 5, 0) };
-		ok.Click += (s, e) =>
+		Content = FormDialogLayout.Build(grid, (s, e) =>
 		{
 			if (string.IsNullOrWhiteSpace(_Revision.Text))
 				Dialogs2.ReportException(new Exception("Please specify the revision"));
 			else
 				DialogResult = true;
-		};
-		var cancel = new Button { Content = "Cancel", IsCancel = true, MinWidth = 75 };
-		var buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 10, 0, 0) };
-		buttons.Children.Add(ok);
-		buttons.Children.Add(cancel);
-
-		var panel = new DockPanel { Margin = new Thickness(0, 0, 0, 10) };
-		DockPanel.SetDock(buttons, Dock.Bottom);
-		panel.Children.Add(buttons);
-		panel.Children.Add(grid);
-		Content = panel;
+		});
 	}
 
 	static void AddRow(Grid grid, string label, FrameworkElement control)
