@@ -21,6 +21,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Build
 		{
 			Model = model;
 			InitializeComponent();
+			LegacySettings.Model = model.LegacySettings;
 		}
 
 		public class ModelImpl : ObservableBase, IComponentHost2
@@ -38,6 +39,20 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Build
 			public ModelImpl()
 			{
 				_Page = new CMakeBuildPropertyPage(this);
+				LegacySettings.SettingsChanged += (s, e) => SettingsChanged?.Invoke(_Page, EventArgs.Empty);
+			}
+
+			/// <summary>
+			/// The flags, macros and linker inputs that the CMake build subsystem keeps in the
+			/// CMakeLists files; shown once the page knows the configuration's CMake build subsystem.
+			/// </summary>
+			public LegacyCMakeBuildSettingsModel LegacySettings { get; } = new LegacyCMakeBuildSettingsModel();
+			CMakeOverrides _PendingChanges;
+			bool _LegacySettingsLoaded;
+			public bool LegacySettingsLoaded
+			{
+				get { return _LegacySettingsLoaded; }
+				set { _LegacySettingsLoaded = value; OnPropertyChanged(nameof(LegacySettingsLoaded)); }
 			}
 
 			public PropertyPageAutoSizeMode AutoSizeMode => PropertyPageAutoSizeMode.DockOnTopAndPlaceInsideScrollViewer;
@@ -150,6 +165,8 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Build
 				settings.LoadCMakePresets = _LoadCMakePresets;
 				string[] variables = (_ExtraVariables ?? "").Split('\n').Select(v => v.Trim()).Where(v => v != "").ToArray();
 				settings.ExtraConfigurationVariables = variables.Length == 0 ? null : variables;
+				if (LegacySettingsLoaded)
+					LegacySettings.ExportSettings(settings, ectx);
 			}
 
 			public void ImportSettings(object settingsObject, object pendingChanges)
@@ -168,12 +185,19 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Build
 				_UseCCache = settings.UseCCache;
 				_LoadCMakePresets = settings.LoadCMakePresets;
 				_ExtraVariables = string.Join("\n", settings.ExtraConfigurationVariables ?? new string[0]);
+				_PendingChanges = pendingChanges as CMakeOverrides;
+				LegacySettings.ImportSettings(settings);
 				foreach (var name in new[] { nameof(ConfigurationType), nameof(RelativeSourceDirectory), nameof(BinaryDirectory), nameof(CMakeExecutable), nameof(CMakeArguments), nameof(Generator), nameof(MainTarget), nameof(ExistingToolchainFile), nameof(DisableToolchainFile), nameof(ExportCompileCommands), nameof(UseCCache), nameof(LoadCMakePresets), nameof(ExtraVariables) })
 					OnPropertyChanged(name);
 			}
 
 			public bool TryUpdateProjectContext(ProjectConfiguration newProjectContext, RouteEntry ctx2)
 			{
+				if (newProjectContext?.DebugSubsystem is CMakeBuildSubsystem tool)
+				{
+					LegacySettings.TryUpdateProjectContext(tool, _PendingChanges);
+					LegacySettingsLoaded = true;
+				}
 				return true;
 			}
 
