@@ -1,0 +1,34 @@
+using System.Collections.Generic;
+using VisualGDB.Backend.Subsystems.Build.CMake;
+using VisualGDB.Common_GUI.WPF.Property_pages.Build;
+using Xunit;
+
+public class LegacyCMakeBuildSettingsTests
+{
+    [Fact]
+    public void OnlyMacrosInBothFlagListsBecomeSharedMacros()
+    {
+        var cflags = new List<string> { "-O2", "-DA", "-DB" };
+        var cxxflags = new List<string> { "-DA" };
+        new LegacyCMakeBuildSettingsModel().ExtractAndRemoveMacrosFromFlags(cflags, cxxflags, out var macros);
+        Assert.Equal(new[] { "A" }, macros);
+        Assert.Equal(new[] { "-O2", "-DB" }, cflags);
+        Assert.Empty(cxxflags);
+    }
+
+    [Fact]
+    public void ImportedSettingsAreNotWrittenBackAsEdits()
+    {
+        var model = new LegacyCMakeBuildSettingsModel();
+        model.ImportSettings(new CMakeBuildSubsystemSettings { ExplicitDebugTarget = "app" });
+        Assert.True(model.DebugCustomProgram);
+        Assert.Equal("app", model.DebuggedProgram);
+
+        var exported = new CMakeBuildSubsystemSettings { MainCMakeTarget = "main" };
+        var ectx = new BuildEventArgs();
+        model.ExportSettings(exported, ectx);
+        Assert.Equal("app", exported.ExplicitDebugTarget);
+        Assert.Equal("main", exported.MainCMakeTarget);
+        Assert.Empty(ectx.PendingChanges);
+    }
+}
