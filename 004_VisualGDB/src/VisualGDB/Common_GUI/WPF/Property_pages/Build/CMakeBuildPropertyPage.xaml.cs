@@ -44,7 +44,8 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Build
 
 			/// <summary>
 			/// The flags, macros and linker inputs that the CMake build subsystem keeps in the
-			/// CMakeLists files; shown once the page knows the configuration's CMake build subsystem.
+			/// CMakeLists files; shown when the configuration's CMake build subsystem uses the legacy
+			/// settings (no project-mode settings).
 			/// </summary>
 			public LegacyCMakeBuildSettingsModel LegacySettings { get; } = new LegacyCMakeBuildSettingsModel();
 			CMakeOverrides _PendingChanges;
@@ -193,11 +194,10 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Build
 
 			public bool TryUpdateProjectContext(ProjectConfiguration newProjectContext, RouteEntry ctx2)
 			{
-				if (newProjectContext?.DebugSubsystem is CMakeBuildSubsystem tool)
-				{
+				var tool = newProjectContext?.DebugSubsystem as CMakeBuildSubsystem;
+				if (tool != null && tool.UsesLegacySettings)
 					LegacySettings.TryUpdateProjectContext(tool, _PendingChanges);
-					LegacySettingsLoaded = true;
-				}
+				LegacySettingsLoaded = tool != null && tool.UsesLegacySettings;
 				return true;
 			}
 
