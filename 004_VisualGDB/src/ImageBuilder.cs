@@ -407,21 +407,8 @@ internal class ImageBuilder : BuildSubsystemBase
 
         public override bool CleanProject(EventWaitHandle cancelEvent)
         {
-            try
-            {
-                ArduinoProject.UpToDateChecker.DeleteChecklist(BuildDirectory);
-                if (Directory.Exists(BuildDirectory))
-                {
-                    _Context.ReportLine("Deleting " + BuildDirectory + "...", OutputLineType.Raw);
-                    Directory.Delete(BuildDirectory, true);
-                }
-                return true;
-            }
-            catch (Exception ex)
-            {
-                _Context.ReportLine(ex.Message, OutputLineType.Error);
-                return false;
-            }
+            ArduinoProject.UpToDateChecker.DeleteChecklist(BuildDirectory);
+            return DeleteBuildDirectory(_Context, BuildDirectory);
         }
     }
 }

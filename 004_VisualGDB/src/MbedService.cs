@@ -371,22 +371,6 @@ internal class MbedService : BuildSubsystemBase
 			return _Context.RunCommandAndWait(command, BuildMessages2.Normal, CommandFlags.None, true);
 		}
 
-		public override bool CleanProject(EventWaitHandle cancelEvent)
-		{
-			try
-			{
-				if (Directory.Exists(BuildDirectory))
-				{
-					_Context.ReportLine("Deleting " + BuildDirectory + "...", OutputLineType.Raw);
-					Directory.Delete(BuildDirectory, true);
-				}
-				return true;
-			}
-			catch (Exception ex)
-			{
-				_Context.ReportLine(ex.Message, OutputLineType.Error);
-				return false;
-			}
-		}
+		public override bool CleanProject(EventWaitHandle cancelEvent) => DeleteBuildDirectory(_Context, BuildDirectory);
 	}
 }

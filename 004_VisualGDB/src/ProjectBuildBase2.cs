@@ -1,6 +1,7 @@
 using System;
 using System.Threading;
 using VisualGDBExtensibility;
+using ZalmeZa.Building;
 
 /// <summary>
 /// The build steps of a project that its own code builds and cleans (the Vitis workspace builder)
@@ -18,6 +19,28 @@ internal abstract class ProjectBuildBase2 : IBuildSubsystemSupport
 	public bool Clean(EventWaitHandle cancelEvent) => CleanProject(cancelEvent);
 
 	public bool ShouldUpdateSources => false;
+
+	/// <summary>
+	/// Cleaning a project that builds into a directory of its own: the directory is deleted; false
+	/// (with the reason in the project's output) when it cannot be.
+	/// </summary>
+	protected static bool DeleteBuildDirectory(PathSegments context, string directory)
+	{
+		try
+		{
+			if (System.IO.Directory.Exists(directory))
+			{
+				context.ReportLine("Deleting " + directory + "...", OutputLineType.Raw);
+				System.IO.Directory.Delete(directory, true);
+			}
+			return true;
+		}
+		catch (Exception ex)
+		{
+			context.ReportLine(ex.Message, OutputLineType.Error);
+			return false;
+		}
+	}
 
 	public IMakeFileUpdater CreateMakeFileUpdater(string makefile) => null;
 
