@@ -430,6 +430,8 @@ internal abstract class BuildSystemBase : CMakeProjectModel, ITargetMatcher<Buil
 		}
 
 		string snapshotFile = Path.Combine(context.BuildDirectory, CodeModelSnapshotFileName);
+		Directory.CreateDirectory(context.BuildDirectory);
+		HandleFilePath(context.BuildDirectory);
 		new System.Threading.Thread(() => RunCodeModelQuery(query, snapshotFile, previous, log)) { IsBackground = true, Name = "Code model query" }.Start();
 	}
 
@@ -439,6 +441,15 @@ internal abstract class BuildSystemBase : CMakeProjectModel, ITargetMatcher<Buil
 	/// itself, a kind of project loads its own settings from it (the Mbed targets).
 	/// </summary>
 	protected virtual void LoadMbedSettings(PathSegments context, BuildEnvironment2 environment)
+	{
+	}
+
+	/// <summary>
+	/// The configuration's build directory, where the code-model query and the builds write, was
+	/// made (before each code-model query); the base leaves it as it is, the Mbed project marks it
+	/// hidden as its query does with the folder of its dumps.
+	/// </summary>
+	internal virtual void HandleFilePath(string directory)
 	{
 	}
 

@@ -14,7 +14,7 @@ class LibrariesFolderNode : ProjectSettingsBase<MbedProjectSettings>
 	{
         Path2 = new BrowseSettings("mbed:libraries");
         UpdateFilter(a);
-		CommandTarget = new LibraryCommands(this);
+		Commands = new LibraryCommands(this);
 	}
 
     protected override string GetItemName(MbedProjectSettings a)
@@ -24,13 +24,12 @@ class LibrariesFolderNode : ProjectSettingsBase<MbedProjectSettings>
 
     protected override IEnumerable<IIdentifiable> GetChildren(MbedProjectSettings a)
     {
-        // Platform libraries are wrapped as ImplicitLibraryNode, while referenced ones go through
-        // CreateLibraryNode.
-        var implicit_libraries = a.Platform?.SystemLibraries.EnsureNotNull().Select(x => new ImplicitLibraryNode(x)).Cast<IIdentifiable>().ToArray();
-        // Built-in platform libraries always come first, then referenced libraries sorted by
-        // lowercased name so ordering ignores case; a null library list yields no referenced
-        // entries.
-        return implicit_libraries.Concat(BuildContext.LibraryData?.Libraries?.OrderBy(x => x.Definition.Name.ToLower()).Select(x => CreateLibraryNode(x))?.ToArray() ?? new IIdentifiable[0]).ToArray();
+        // Libraries that mbed is still adding are shown as loading placeholders (MbedPackageInfo),
+        // while the built ones go through CreateLibraryNode.
+        var implicit_libraries = a.LoadingLibraries.EnsureNotNull().Select(x => new MbedPackageInfo(x, a.UniqueID + "/" + x)).Cast<IIdentifiable>().ToArray();
+        // The loading placeholders always come first, then the built libraries sorted by
+        // lowercased name so ordering ignores case.
+        return implicit_libraries.Concat(a.BuildData.Children?.Select(x => CreateLibraryNode(x)).OrderBy(x => x.DisplayName.ToLower())?.ToArray() ?? new IIdentifiable[0]).ToArray();
     }
 
     public override bool UpdateFilter(object aa)
@@ -38,9 +37,9 @@ class LibrariesFolderNode : ProjectSettingsBase<MbedProjectSettings>
         return base.UpdateFilter(aa);
     }
 
-    private LibraryNode CreateLibraryNode(CodeModel2.ItemTreeNode lib)
+    private MbedLibraryItem CreateLibraryNode(CodeModel2.ItemTreeNode lib)
     {
-        return new LibraryNode(BuildContext.Settings, lib);
+        return new MbedLibraryItem(UnderlyingObject.Context, lib);
     }
 
     private class LibraryCommands : ICommandHandler
@@ -66,7 +65,7 @@ class LibrariesFolderNode : ProjectSettingsBase<MbedProjectSettings>
                 var mp = (CommandGroup)dg;
                 if (mp == CommandGroup.OpenOnline)
                 {
-                    ((MbedProjectSubsystem)(object)owner.Subsystem).CodeModel.OpenLibrariesOnline();
+                    ((MbedProjectSubsystem)(object)owner.project).CodeModel.AddOnlineLibrary();
                     return;
                 }
             }
@@ -75,7 +74,7 @@ class LibrariesFolderNode : ProjectSettingsBase<MbedProjectSettings>
                 var mq = (ProjectTreeCommand)dg;
                 if (mq == ProjectTreeCommand.UpdateLibraries)
                 {
-                    ((MbedProjectSubsystem)(object)owner.Subsystem).CodeModel.UpdateLibraries();
+                    ((MbedProjectSubsystem)(object)owner.project).CodeModel.AddLibrary();
                     return;
                 }
             }

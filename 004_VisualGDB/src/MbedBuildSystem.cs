@@ -529,9 +529,9 @@ partial class MbedBuildSystem : ProjectBuildBase
 		string frameworkPath = Path.Combine(((ProjectContext4)project).BuildIntermediateDir, TargetFrameworkDirName);
 		Directory.CreateDirectory(frameworkPath);
 
-		// The parent of the framework folder is registered for cleanup, not only the framework
+		// The parent of the framework folder is marked hidden, not only the framework
 		// folder itself.
-		Download.AddToCleanupList(Path.GetDirectoryName(frameworkPath));
+		DirectoryUtils.MarkHidden(Path.GetDirectoryName(frameworkPath));
 
 		string dumperDir = AppHost.LocateBSPFolder("GCCCommandDumper");
 		ClearMbedGlobalSettings(Path.Combine(handle.ProjectDirectory, ".mbed"));

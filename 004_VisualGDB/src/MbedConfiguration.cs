@@ -87,7 +87,8 @@ class MbedConfiguration : IStatementList<ExternalProject, ExternalProject.Projec
     /// <summary>
     /// Gives the mbed property rules their statement list, made once and kept until Flush (before
     /// the settings are changed elsewhere, so that no list of the old settings is handed out). The
-    /// rules read the project-wide settings, so the file name is not used.
+    /// profile flags rule reads the project-wide settings and names no file; the mbed_app.json
+    /// rule names that file and gets its own list, read from the file on each access.
     /// </summary>
     public class Pool : IStatementFactory<ExternalProject, ExternalProject.ProjectOptions>
     {
@@ -99,7 +100,7 @@ class MbedConfiguration : IStatementList<ExternalProject, ExternalProject.Projec
             _Project = project;
         }
 
-        public IStatementList<ExternalProject, ExternalProject.ProjectOptions> CreateStatement(string text) => _Configuration ?? (_Configuration = new MbedConfiguration(_Project));
+        public IStatementList<ExternalProject, ExternalProject.ProjectOptions> CreateStatement(string text) => text == "mbed_app.json" ? new MbedAppJson(_Project) : _Configuration ?? (_Configuration = new MbedConfiguration(_Project));
 
         public void Flush()
         {

@@ -240,8 +240,8 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 	{
 		if (a is MbedProjectSettings libraries)
 			return new LibrariesFolderNode(this, libraries);
-		else if (a is gq3 folder)
-			return new vk3(this, folder);
+		else if (a is MbedTestsFolder folder)
+			return new MbedTestsFolderNode(this, folder);
 		else if (a is MbedPackageInfo loading)
 			return new MbedLoadingNode(this, loading);
 		else if (a is MbedLibraryItem library)
@@ -409,7 +409,7 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 
 	internal override void HandleFilePath(string sExecutablePath)
 	{
-		f6.d(sExecutablePath);
+		DirectoryUtils.MarkHidden(sExecutablePath);
 		base.HandleFilePath(sExecutablePath);
 	}
 
