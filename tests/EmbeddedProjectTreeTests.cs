@@ -73,7 +73,7 @@ public class EmbeddedProjectTreeTests
 		}
 	}
 
-	class Leaf : AnalysisResult
+	internal class Leaf : AnalysisResult
 	{
 		public Leaf(string label) { Label = label; }
 		public string Label { get; }
