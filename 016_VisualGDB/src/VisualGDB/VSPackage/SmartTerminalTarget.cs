@@ -543,7 +543,7 @@ namespace VisualGDB.VSPackage
                 else if (settings.Project is VisualGDB.ExternalProjectSubsystems.Embedded.Arduino.ArduinoProjectSubsystemSettings)
                     factory = new ArduinoProject(_CodeModelProjectService, settings);
                 else if (settings.Project is VisualGDB.ExternalProjectSubsystems.Embedded.mbed.MbedProjectSubsystemSettings)
-                    factory = new MbedProject(_CodeModelProjectService, settings);
+                    factory = new MbedProjectSubsystem(_CodeModelProjectService, settings);
                 else if (settings.Project is VisualGDB.ExternalProjectSubsystems.Embedded.WICED.WICEDProjectSubsystemSettings)
                     factory = new WICEDProject(_CodeModelProjectService, settings);
                 else if (settings.Project is VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.XilinxVitisProjectSubsystemSettings)
