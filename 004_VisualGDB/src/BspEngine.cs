@@ -1,4 +1,7 @@
+using System.Collections.Generic;
 using BSPEngine;
+using Dravidor.GUI.Portable.Services;
+using VisualGDB.Backend.NewToolchainEngine;
 
 /// <summary>
 /// A translator of a vendor's device configuration tool (a smart configurator): it finds the
@@ -43,6 +46,26 @@ public abstract class BspEngine
 	{
 		return new BspUpdateTask[0];
 	}
+
+	/// <summary>
+	/// The values of the vendor tool's properties that the user set for earlier projects (the
+	/// device page remembers them before it generates a project; a new query starts from them).
+	/// </summary>
+	public abstract ConfiguratorDefaults Defaults { get; }
+
+	/// <summary>
+	/// The vendor tool's configurable properties for a new project built with the toolchain, the
+	/// values they have (values, or the remembered ones when null), and the state of the tool; a
+	/// missing tool is reported in the result, not thrown.
+	/// </summary>
+	public abstract ConfiguratorQueryResult QueryConfigurator(ManagedToolchain toolchain, Dictionary<string, string> values, BuildEnvironment2 log);
+
+	/// <summary>
+	/// Makes a new configuration project of the vendor tool in options.Label (the project
+	/// directory) for the project named options.Location with the property values
+	/// options.Properties, and returns the project found there afterwards.
+	/// </summary>
+	public abstract ProjectMatchResult GenerateProject(PortableGUIService gui, NamedOptionSet options);
 
 	public struct TranslationResult
 	{

@@ -43,6 +43,15 @@ public class BspTranslator
 	}
 
 	/// <summary>
+	/// The translator's configurable properties for a new project with the toolchain (values: the
+	/// values they have; null for the remembered ones), as BspEngine.QueryConfigurator gives them.
+	/// </summary>
+	public ConfiguratorQueryResult QueryConfigurator(VisualGDB.Backend.NewToolchainEngine.ManagedToolchain toolchain, System.Collections.Generic.Dictionary<string, string> values, BuildEnvironment2 log)
+	{
+		return Translator.QueryConfigurator(toolchain, values, log);
+	}
+
+	/// <summary>
 	/// The register definition file of the translated device; null when the device is another one.
 	/// </summary>
 	public string GetMcuDefinitionFile(string mcuID)

@@ -113,6 +113,93 @@ public class RenesasBspProvider : BspEngine
 	}
 
 	/// <summary>
+	/// The full ID of the one property of a new configuration project: the device (the part
+	/// number that the .scfg file names).
+	/// </summary>
+	public const string DevicePropertyID = TranslatorID + ".device";
+
+	ConfiguratorDefaults _Defaults;
+
+	public override ConfiguratorDefaults Defaults => _Defaults ?? (_Defaults = new ConfiguratorDefaults(_ChunkFactory.CreateChunk<ConfiguratorDefaults.StoredValues>()));
+
+	/// <summary>
+	/// The Smart Configurator is the program that opens .scfg files: without one, no configuration
+	/// project can be generated (or updated later).
+	/// </summary>
+	static bool IsConfiguratorInstalled()
+	{
+		using (var key = Microsoft.Win32.Registry.ClassesRoot.OpenSubKey(".scfg"))
+			return key != null;
+	}
+
+	/// <summary>
+	/// The device to make the project for (by default the one remembered from the last project);
+	/// a missing Smart Configurator is reported as the tool to repair.
+	/// </summary>
+	public override ConfiguratorQueryResult QueryConfigurator(VisualGDB.Backend.NewToolchainEngine.ManagedToolchain toolchain, Dictionary<string, string> values, BuildEnvironment2 log)
+	{
+		var properties = new PropertyList();
+		properties.PropertyGroups.Add(new PropertyGroup
+		{
+			Name = "Smart Configurator",
+			UniqueID = TranslatorID + ".",
+			Properties = new List<PropertyEntry> { new PropertyEntry.String { Name = "Device", UniqueID = "device", Description = "The part number of the device that the configuration project is made for" } }
+		});
+
+		var result = new ConfiguratorQueryResult
+		{
+			Properties = properties,
+			Values = (values ?? Defaults.Values).Where(kv => kv.Key.StartsWith(TranslatorID + ".")).ToDictionary(kv => kv.Key, kv => kv.Value),
+		};
+
+		if (IsConfiguratorInstalled())
+			result.Status = new StatusReport(MeldeTia.StatusReportType.Checkmark, "The Smart Configurator is installed.");
+		else
+		{
+			const string message = "The Renesas Smart Configurator is not installed (no program opens .scfg files).";
+			result.Status = new StatusReport(MeldeTia.StatusReportType.Error, message);
+			result.MissingTool = new VisualGDB.GUI.Portable.Embedded.Dialogs.BSPTranslatorModel.ToolError(message, "renesas", null);
+		}
+
+		log?.WriteLine(result.Status.Text, result.MissingTool != null);
+		return result;
+	}
+
+	/// <summary>
+	/// Writes &lt;project name&gt;.scfg for the chosen device into the project directory (an
+	/// existing one is kept) and opens it in the Smart Configurator, waiting until the user has
+	/// generated the code and closed it.
+	/// </summary>
+	public override ProjectMatchResult GenerateProject(Dravidor.GUI.Portable.Services.PortableGUIService gui, NamedOptionSet options)
+	{
+		string directory = options.Label, name = options.Location;
+		string device = null;
+		options.Properties?.TryGetValue(DevicePropertyID, out device);
+		if (string.IsNullOrEmpty(device))
+			throw new Exception("Please specify the device for the Smart Configurator project");
+
+		string file = Path.Combine(directory, name + ".scfg");
+		if (!File.Exists(file))
+		{
+			var doc = new XmlDocument();
+			var root = doc.AppendChild(doc.CreateElement("smc"));
+			var general = root.AppendChild(doc.CreateElement("general"));
+			var platform = (XmlElement)general.AppendChild(doc.CreateElement("platform"));
+			platform.SetAttribute("id", device);
+			doc.Save(file);
+		}
+
+		gui.MessageBoxes.Show("The Smart Configurator will now open " + Path.GetFileName(file) + ". Please generate the code there and close it to continue.", Dravidor.GUI.Portable.Dialogs.CommonMessageBoxImageType.Info);
+		using (var process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(file) { UseShellExecute = true }))
+		{
+			if (process != null)
+				AppHost.RunWithProgress(process.WaitForExit, "Smart Configurator", "Waiting for the Smart Configurator to close...", false, null);
+		}
+
+		return AnalyzeImportableDirectory(directory);
+	}
+
+	/// <summary>
 	/// Interactively, the .scfg file is opened in the program it belongs to (the Smart
 	/// Configurator) and the task waits until the user closes it; a project without its .scfg file
 	/// has nothing to update.

@@ -158,11 +158,11 @@ namespace VisualGDB.WPF.Wizards.Embedded
 					ManagedToolchain toolchain = _CurrentToolchain ?? throw new Exception("Please select a toolchain first");
 					BspTranslator t = new BspTranslator(_SelectedBSPTranslator.Translator, new FilePathInfo(null, null), null);
 
-					var run = t.a(toolchain, null, null);
-					ManagedPropertyList = run.a;
-					ManagedPropertyValues = run.d;
-					Status = run.j;
-					FatalError = run.g;
+					var run = t.QueryConfigurator(toolchain, null, null);
+					ManagedPropertyList = run.Properties;
+					ManagedPropertyValues = run.Values;
+					Status = run.Status;
+					FatalError = run.MissingTool;
 				}
 				catch (Exception ex)
 				{
@@ -202,9 +202,9 @@ namespace VisualGDB.WPF.Wizards.Embedded
 					}
 					else
 					{
-						m.Translator.d_2.b_2(cfg);
+						m.Translator.Defaults.Remember(cfg);
 						Directory.CreateDirectory(_ProjectDir);
-						result = m.Translator.e_2(AppHost.GUIService, new NamedOptionSet(_ProjectDir, _ProjectName, null, cfg));
+						result = m.Translator.GenerateProject(AppHost.GUIService, new NamedOptionSet(_ProjectDir, _ProjectName, null, cfg));
 					}
 
 					BSPEngine.MCU mcu = m.Translator.LoadMCU(new FilePathInfo(result.ProjectFile, null));
