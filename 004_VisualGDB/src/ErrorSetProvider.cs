@@ -18,4 +18,10 @@ public interface ErrorSetProvider
 	/// @-completion; part 016's SymbolSearchSession).
 	/// </summary>
 	ZalmeZa.Editor.Interfaces.SymbolSearchBase CreateSession(ZalmeZa.Editor.Interfaces.DocumentOpenRequest request);
+
+	/// <summary>
+	/// Finds the symbols in the code model on the job's thread, adding the places found to each
+	/// symbol's Results (the prompt's @-symbols that have no file yet).
+	/// </summary>
+	void ResolveSymbols(ParseJobInterface job, ResolvedSymbols symbols);
 }
