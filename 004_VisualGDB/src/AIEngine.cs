@@ -76,6 +76,12 @@ public class AIEngine : ILineProvider
 	public ErrorSetProvider ErrorSetProvider { get; set; }
 
 	/// <summary>
+	/// The IDE's control of its debugger that debugging sessions take hold of, set by the IDE;
+	/// null when the engine runs without one.
+	/// </summary>
+	internal IDEControlProvider IDEControl { get; set; }
+
+	/// <summary>
 	/// The node of the object tree that the engine's editors are made under (the program's
 	/// services node).
 	/// </summary>
@@ -101,6 +107,64 @@ public class AIEngine : ILineProvider
 	}
 
 	/// <summary>
+	/// The open solution's AI state, kept in the solution's own preferences (nothing is kept while
+	/// no solution that keeps preferences is open).
+	/// </summary>
+	public SolutionInfo Solution => new SolutionInfo(Editor?.IDE?.Solution as IWorkspaceWithPreferences);
+
+	/// <summary>
+	/// Releases a closed session (AIEditSession.CloseSession): its observer no longer counts as
+	/// active; a session that ended with steps has already added its figures.
+	/// </summary>
+	internal void EndSession(SessionBase session) => Observers.Forget(session);
+
+	static readonly HashSet<string> KnownLanguages = new HashSet<string>(System.StringComparer.OrdinalIgnoreCase)
+	{
+		"c", "h", "cpp", "c++", "cc", "cxx", "hpp", "hxx", "objc", "asm", "s", "cmake", "make", "makefile", "python", "py", "cs", "csharp", "java", "rust", "go", "js", "javascript", "ts", "typescript", "sh", "bash", "json", "xml", "ld", "diff", "patch",
+	};
+
+	/// <summary>
+	/// Whether a fenced block's language tag (the text after the opening fence) names a
+	/// programming language, i.e. the reply quotes code rather than plain text; an empty tag does
+	/// not.
+	/// </summary>
+	public static bool IsKnownLanguage(string languageTag) => KnownLanguages.Contains((languageTag ?? "").Trim());
+
+	readonly ToolRegistry _Tools = new ToolRegistry();
+
+	/// <summary>
+	/// The tools that a step offers the model, as its template allows them; null when it allows
+	/// none. The whole-file request is left out when the step quotes whole files already.
+	/// </summary>
+	public IContextSource2<ItemDescriptor> CreateToolSet(ObroVex.Templates.AIToolSets allowed, EditMode mode)
+	{
+		if (allowed == ObroVex.Templates.AIToolSets.None)
+			return null;
+
+		var registrar = _Tools.CreateRegistrar<ItemDescriptor>();
+		if ((allowed & ObroVex.Templates.AIToolSets.Source) != 0)
+		{
+			registrar.AddFactory(c => new SourceRequests.SymbolDefinitionRequest(c));
+			registrar.AddFactory(c => new SourceRequests.FunctionSourceRequest(c));
+			if (mode != EditMode.PreferFullFiles)
+				registrar.AddFactory(c => new SourceRequests.FileContentsRequest(c));
+		}
+		if ((allowed & ObroVex.Templates.AIToolSets.Debugger) != 0)
+		{
+			registrar.AddFactory(c => new DebuggerRequests.InstrumentBreakRequest(c));
+			registrar.AddFactory(c => new DebuggerRequests.InstrumentRemoveRequest(c));
+			registrar.AddFactory(c => new DebuggerRequests.ThreadIndexRequest(c));
+			registrar.AddFactory(c => new DebuggerRequests.AllThreadsRequest(c));
+			registrar.AddFactory(c => new DebuggerRequests.ThreadCountRequest(c));
+			registrar.AddFactory(c => new DebuggerRequests.EvaluateRequest(c));
+			registrar.AddFactory(c => new DebuggerRequests.StepRequest(c));
+		}
+		if ((allowed & ObroVex.Templates.AIToolSets.EditRequest) != 0)
+			registrar.AddFactory(c => new EditRequestSource(c));
+		return registrar.GetRoot();
+	}
+
+	/// <summary>
 	/// Opens the techniques editor with the technique that a prompt's @-tag names selected (a click
 	/// on the tag in the AI session window).
 	/// </summary>
@@ -114,6 +178,49 @@ public class AIEngine : ILineProvider
 	{
 		Guidelines = 1,
 		Techniques = 2,
+	}
+
+	public class SolutionInfo
+	{
+		public readonly SessionStore Sessions;
+
+		public SolutionInfo(IWorkspaceWithPreferences workspace)
+		{
+			Sessions = new SessionStore(workspace?.LoadPreferences<SavedSolutionSession>());
+		}
+	}
+
+	/// <summary>
+	/// The AI sessions' state that the solution keeps.
+	/// </summary>
+	public class SessionStore
+	{
+		readonly IEntityContainer<SavedSolutionSession> _Preferences;
+
+		public SessionStore(IEntityContainer<SavedSolutionSession> preferences)
+		{
+			_Preferences = preferences;
+		}
+
+		/// <summary>
+		/// The state saved for the solution; an empty one when the solution keeps none.
+		/// </summary>
+		public SavedSolutionSession SavedSession => _Preferences?.Item ?? new SavedSolutionSession();
+
+		/// <summary>
+		/// The state to change: the solution's own (which it saves), or, without a solution that
+		/// keeps preferences, a new one that is not kept.
+		/// </summary>
+		public SavedSolutionSession GetOrCreateSavedSession() => _Preferences?.Item ?? new SavedSolutionSession();
+	}
+
+	public class SavedSolutionSession
+	{
+		/// <summary>
+		/// The name of the error set that the prompt selected last (AIEngine.Solution's sessions;
+		/// the prompt selects it again for the next template that fixes build errors).
+		/// </summary>
+		public string PreferredErrorSource;
 	}
 
 	public class WorkspaceInfo

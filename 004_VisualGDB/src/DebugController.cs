@@ -18,4 +18,10 @@ internal interface DebugController : IDisposable
 	/// source files named through the resolver.
 	/// </summary>
 	GDBExecutionState LoadCurrentState(DocumentResolver resolver, int knownGeneration);
+
+	/// <summary>
+	/// Begins the session in which the AI runs the debugger through the IDE, naming the source
+	/// files of its stops through the resolver.
+	/// </summary>
+	DebugSessionHandle BeginIDEControlSession(DocumentResolver resolver, DebugSessionOptions options);
 }

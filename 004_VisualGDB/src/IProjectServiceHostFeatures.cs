@@ -7,7 +7,8 @@
 /// LoadedUserSettings gives the chunks of the user's settings as loaded for this IDE instance.
 /// GetConnectionManager gives the consoles of the IDE's debug sessions, which the combined output
 /// window shows. CurrentActiveSolution is the open solution as the trace comment window reads it
-/// (null without one, or when the solution keeps no trace comments).
+/// (null without one, or when the solution keeps no trace comments). MainForm is the IDE's main
+/// window, the owner of the message boxes that the portable code shows over the IDE.
 /// </summary>
 public interface IProjectServiceHostFeatures
 {
@@ -17,4 +18,5 @@ public interface IProjectServiceHostFeatures
 	DebugSessionModel Debugger { get; }
 	IActiveSolution CurrentActiveSolution { get; }
 	VisualGDB.Add_In.ConsoleManager GetConnectionManager();
+	object MainForm { get; }
 }

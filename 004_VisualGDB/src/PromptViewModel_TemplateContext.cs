@@ -78,7 +78,7 @@ public partial class PromptViewModel
     /// <param name="cmd">Execution context</param>
     public void ShowPromptLookup(AIEngine cmd)
     {
-        var selectedPrompt = PromptLookupDialog.Run(cmd.Context.GUIService, cmd.PromptModel, cmd.Context.IDE.SolutionExtensions.PerIDEProductDirectory);
+        var selectedPrompt = PromptLookupDialog.Run(cmd.Editor.GUIService, cmd.PromptModel, cmd.Editor.IDE.SolutionExtensions.PerIDEProductDirectory);
         if (selectedPrompt != null)
         {
             Prompt = selectedPrompt;

@@ -53,6 +53,16 @@ internal class SessionTracking
 		return observer;
 	}
 
+	/// <summary>
+	/// Drops the observer of a session that was closed without ending it (a session that ran no
+	/// step): it leaves the active sessions and adds nothing to the totals.
+	/// </summary>
+	public void Forget(SessionBase session)
+	{
+		lock (_Sync)
+			_ActiveSessions.RemoveAll(o => o.Session == session);
+	}
+
 	void OnSessionEnded(SessionObserver observer)
 	{
 		lock (_Sync)

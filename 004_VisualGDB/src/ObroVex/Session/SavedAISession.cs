@@ -156,6 +156,30 @@ namespace ObroVex.Session
 		 XmlInclude(typeof(ExpandedInstructions)), XmlInclude(typeof(PulledContext)), XmlInclude(typeof(PulledContextWithPlan)), XmlInclude(typeof(IDEControlSummary))]
 		public abstract class PostprocessingResults
 		{
+			/// <summary>
+			/// The category of the result as a flag, so that steps can be counted by categories
+			/// (AIEditSession.CountStepsWithFlags): Primary for edits to the files, Secondary for a
+			/// request to start editing, Tertiary for a chat reply or report, Quaternary for pulled
+			/// context, Quinary for the other results that change no file.
+			/// </summary>
+			public ProcessingOptions Classify()
+			{
+				switch (this)
+				{
+					case RegularEdit _:
+						return ProcessingOptions.Primary;
+					case EditRequest _:
+						return ProcessingOptions.Secondary;
+					case RawReply _:
+					case StructuredReport _:
+						return ProcessingOptions.Tertiary;
+					case PulledContext _:
+						return ProcessingOptions.Quaternary;
+					default:
+						return ProcessingOptions.Quinary;
+				}
+			}
+
 			public class RawReply : PostprocessingResults
 			{
 			}

@@ -13,6 +13,11 @@ namespace ObroVex.Templates
 		public bool AllowEditingAllSnippets;
 
 		/// <summary>
+		/// The tools that the model may call in the template's steps.
+		/// </summary>
+		public AIToolSets AllowedToolSets;
+
+		/// <summary>
 		/// How the reply is read: as plain chat (ForcedRaw), as a report, as alternative
 		/// instructions between marker lines (ExpandInstructions), or as edits whose impact on
 		/// other symbols is analyzed. No request reads the reply as edits.
