@@ -258,23 +258,23 @@ internal class ImportedProjectSynchronizer : IResolver2
 			return;
 		}
 
-		using (var configuration = new ProjectConfiguration(ConfigurationLocator.Resolve(embedded.GetConfigurationData(cfg)), null, null, false, null, ContextFlags.Default, null))
+		using (var configuration = new ProjectConfiguration(VisualGDB.VisualGDBProjectSettings2.Load(embedded.GetSettingsFileInfo(cfg.Name)), null, null, false, null, ContextFlags.Default, null))
 		{
 			var oldFlags = ImportedProjectConverter.GetToolFlags(oldp, globalMacros, projectDirectory, true);
 			var newFlags = ImportedProjectConverter.GetToolFlags(newp, globalMacros, projectDirectory, true);
-			var editor = configuration.ToolchainEditor as GccToolchainEditor;
+			var editor = configuration.DebugSubsystem as MakeBuildProcess;
 			if (editor != null)
 			{
-				var flags = editor.GetToolFlags();
-				var toolchain = editor.GetSettings() as GccToolchainSettings;
+				var flags = (ToolFlagsExtendedLinkerGroups)editor.GetToolFlagsInfo().Flags;
+				var toolchain = editor.CreateState() as IToolchainResolvedEnvironment;
 				OverrideToolFlags(ref flags, oldFlags, newFlags);
 				toolchain.Flags = flags;
-				configuration.Settings.Toolchain = toolchain;
+				configuration.Settings.Second = toolchain;
 				var configurationContext = IConfigurationContext.Load(cfg);
 				configuration.ApplyIncludeSettings(configurationContext, out List<string> errors);
 				configurationContext.Save(cfg);
 			}
-			configuration.Save(embedded, cfg);
+			configuration.EditProject(embedded, cfg);
 		}
 	}
 
@@ -409,7 +409,7 @@ internal class ImportedProjectSynchronizer : IResolver2
 
 			string projectDir = Path.GetDirectoryName(_Descriptor.FullPath);
 			var replacement = ReimportProject(projectDir, _Descriptor.Profile);
-			var cmake = ctx.Source?.GetImplementation() as BspCMakeProject ?? throw new Exception("Failed to get an embedded CMake project");
+			var cmake = ctx.Source?.GetExposedObject() as BspCMakeProject ?? throw new Exception("Failed to get an embedded CMake project");
 
 			var native = ctx.Project;
 			using (var upd = new ProjectConfiguration(((ProjectContext4)native).ProjectSettings, null, ((ProjectContext4)native).IdeInfo as IDELevelProjectInfoForPropertyEditing, false, null, ContextFlags.Default, null))
@@ -502,7 +502,7 @@ internal class ImportedProjectSynchronizer : IResolver2
 
 			if(_Added.Count > 0 || _Removed.Count > 0)
 			{
-				var sources = addWin32Executable.GetOrCreateChild("target.sources", true);
+				var sources = addWin32Executable.FindProperty("target.sources", true);
 				var cur = PropertyExtensions.GetList(sources);
 
 				// Files the user added by hand stay in the list. Only paths that the import

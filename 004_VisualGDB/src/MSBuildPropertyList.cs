@@ -22,6 +22,12 @@ public class MSBuildPropertyList
 	/// </summary>
 	public string CStandard;
 	public string CXXStandard;
+	/// <summary>
+	/// The link options of an imported project: linking against the shared libraries and linking
+	/// libgcc statically (the project synchronization changes them only when the import did).
+	/// </summary>
+	public bool DynamicLink;
+	public bool LinkWithStaticLibGCC;
 
 	/// <summary>
 	/// The values of the configuration's Gcc and Ld rules (a list without its empty entries and
