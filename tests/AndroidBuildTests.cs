@@ -20,6 +20,7 @@ public class AndroidBuildTests
         public VisualGDB.Android.AndroidModule[] NativeTargets => null;
         public VisualGDB.Android.Frameworks.AndroidFramework[] Frameworks => null;
         public string FindStandaloneApplication(PathSegments project) => null;
+        public IBuildSettingsProvider CreateEditor(PathSegments project, BuildSettingsProvider buildSettings, TemplateOptions debugSettings) => new NdkProjectEditor(_Directory);
     }
 
     [Fact]

@@ -32,4 +32,10 @@ internal interface AndroidBuildContext
 	/// shell); null for an ordinary app.
 	/// </summary>
 	string FindStandaloneApplication(PathSegments project);
+
+	/// <summary>
+	/// The editor of the project's NDK makefiles (an NdkProjectEditor) for the project's context;
+	/// the build and debug settings of the configuration being edited, or null for the saved ones.
+	/// </summary>
+	IBuildSettingsProvider CreateEditor(PathSegments project, BuildSettingsProvider buildSettings, TemplateOptions debugSettings);
 }

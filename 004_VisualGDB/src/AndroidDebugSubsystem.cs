@@ -4,12 +4,29 @@ using VisualGDB.Backend.Subsystems.Debugging;
 /// <summary>
 /// The debug subsystem of an Android project (made by AndroidDebugSubsystemFactory for the
 /// project's Android debug settings): it adds the Android debug settings page after the pages that
-/// every GDB-based subsystem shares. The APK launch itself is AndroidLaunchSession's.
+/// every GDB-based subsystem shares, and starts the debug session of the project's APK (or of its
+/// stand-alone executable) as an AndroidLaunchSession.
 /// </summary>
 class AndroidDebugSubsystem : DebugSubsystemBase, INodeProcessor, IDisposable
 {
+	readonly AndroidDebugSubsystemSettings _Settings;
+
 	public AndroidDebugSubsystem(ProjectContext4 context, AndroidDebugSubsystemSettings settings, ISubsystem projectSubsystem, BuildSubsystemBase buildSubsystem)
 	{
+		_Settings = settings;
+	}
+
+	/// <summary>
+	/// The launch session of the project: its APK comes from the project's ApkLocator, the
+	/// executable of a stand-alone native application from its Android subsystem; an external
+	/// (vs-android) project is launched from its project file.
+	/// </summary>
+	public IDebugCustomizationService StartDebugSession(DebugLaunchContext context, VisualGDB.GDBSessionLaunchOptions launchOptions)
+	{
+		var apkLocator = context.ApkLocator ?? throw new Exception("Cannot debug " + context.ProjectDirectory + ": the project builds no Android package");
+		string standaloneExecutable = (apkLocator as AndroidBuildContext)?.FindStandaloneApplication(context);
+		var target = new LaunchTarget { ProjectPath = launchOptions?.ExternalAndroidProjectFile ?? context.ProjectDirectory };
+		return new AndroidLaunchSession(context, _Settings, launchOptions, target, apkLocator, standaloneExecutable, 0);
 	}
 
 	public void Process(PropertyPageList pages)

@@ -250,10 +250,11 @@ internal class AndroidLaunchSession : BuildActionBase, IDebugCustomizationServic
 	private GdbSession2 Launch(LaunchDiagnostics.Report report, ref GdbServerSession serverSession)
 	{
 		Diagnostics2.Log.Info("Launching Android project...");
-		// A pending attach forces startup debugging and a relaunch of an already running app. The
-		// relaunch decision is written into the settings object itself.
-		bool flag = AppHost.ActionRunner.Settings.Android.Debug.DebugAppStartup || (Context.PendingAttach != null);
-		if (Context.PendingAttach != null)
+		// A launch that starts by stepping into the program forces startup debugging and a
+		// relaunch of an already running app. The relaunch decision is written into the settings
+		// object itself.
+		bool flag = AppHost.ActionRunner.Settings.Android.Debug.DebugAppStartup || Context.StartsWithStepInto;
+		if (Context.StartsWithStepInto)
 		{
 			settings.AlreadyRunningDecision = VisualGDBProjectHelpers.AlreadyRunningDecision.Relaunch;
 		}
@@ -303,7 +304,7 @@ internal class AndroidLaunchSession : BuildActionBase, IDebugCustomizationServic
 			result = launcher.PrepareForDebugging(report.Output, new AndroidLauncher.LaunchOptions(flag, flag2, launchAMStartParameters, startupActivity, reinstallMode, settings.GDBServer, settings.AppProcess, GetToolchainPrefix, settings.EnableRunAsWorkaround)
 			{
 				AllowNonDebuggable = apkLocator.AllowNonDebuggable,
-				AllowUninstall = AppHost.ActionRunner.RefreshAfterRemove,
+				AllowUninstall = !AppHost.ActionRunner.IsInteractive,
 				UseLldb = settings.UseLLDB
 			});
 		}
@@ -390,9 +391,9 @@ internal class AndroidLaunchSession : BuildActionBase, IDebugCustomizationServic
 						item.Flags.CFLAGS += " -gdwarf-2";
 						item.Flags.CXXFLAGS += " -gdwarf-2";
 					}
-					SaveModulesCommand saveCommand = (SaveModulesCommand)editor.CreateSaveCommand();
+					SaveModulesCommand saveCommand = (SaveModulesCommand)editor.CreateState();
 					saveCommand.Modules = modules;
-					editor.ExecuteCommand(new BuildManager(), saveCommand);
+					editor.ApplyState(new BuildManager(), saveCommand);
 					AppHost.Invoke(delegate
 					{
 						Dialogs2.ShowMessage("Settings updated. Please build your project and start debugging again.");

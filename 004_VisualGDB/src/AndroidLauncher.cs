@@ -948,19 +948,19 @@ internal partial class AndroidLauncher
 
             Diagnostics2.Log.Info("Testing toolchain compatibility...");
             ToolchainTests.ToolchainOptions testOptions = default(ToolchainTests.ToolchainOptions);
-            testOptions.d = _PreferredDevice;
-            testOptions.a = abi;
-            testOptions.b = "android-" + sdkVersion;
+            testOptions.Device = _PreferredDevice;
+            testOptions.Abi = abi;
+            testOptions.Platform = "android-" + sdkVersion;
             // Both values come from the device SDK string. int.Parse throws if it is not a number.
-            testOptions.c = "android-" + catalog.GetNdkVersion(int.Parse(sdkVersion), true).ToString();
+            testOptions.NdkPlatform = "android-" + catalog.GetNdkVersion(int.Parse(sdkVersion), true).ToString();
             ToolchainTests.ToolchainCheck check = new ToolchainTests.ToolchainCheck(new[] { toolchainName }, false, testOptions, cache);
-            check.b1();
+            check.Start();
 
             gui.InvokeGUIAction(() =>
             {
                 AppHost.ActionRunner.RunItemized<int>(reporter =>
                 {
-                    reporter.Aborted += () => check.f();
+                    reporter.Aborted += () => check.Abort();
                     reporter.ThrowIfCanceled = true;
 
                     bool taskCompletionReported = false;
@@ -969,13 +969,13 @@ internal partial class AndroidLauncher
                     // Streams only the part of each log that was added since the last poll. It
                     // polls every 200 ms until the check finishes, and reports the first stage as
                     // done once it is reached.
-                    while (!check.x(200))
+                    while (!check.WaitForCompletion(200))
                     {
                         ToolchainTests.TestResult state;
                         string activity;
 
-                        var toolchainRecord = ArrayComparer.ToArrayCopy<ToolchainTests.ToolchainCheck.ToolchainRecordHolder>(check.a)[0].b_2(true, out state, out activity);
-                        if (state == ToolchainTests.TestResult.h && !taskCompletionReported)
+                        var toolchainRecord = ArrayComparer.ToArrayCopy<ToolchainTests.ToolchainCheck.ToolchainRecordHolder>(check.Toolchains)[0].GetRecord(true, out state, out activity);
+                        if (state == ToolchainTests.TestResult.Debugging && !taskCompletionReported)
                         {
                             reporter.ReportTaskCompletion(true);
                             taskCompletionReported = true;
@@ -998,10 +998,10 @@ internal partial class AndroidLauncher
 
             ToolchainTests.TestResult finalState;
             string finalActivity;
-            record = ArrayComparer.ToArrayCopy<ToolchainTests.ToolchainCheck.ToolchainRecordHolder>(check.a)[0].b_2(false, out finalState, out finalActivity);
+            record = ArrayComparer.ToArrayCopy<ToolchainTests.ToolchainCheck.ToolchainRecordHolder>(check.Toolchains)[0].GetRecord(false, out finalState, out finalActivity);
             // Only a valid record with the successful final state is accepted. Anything else gives
             // Disabled.
-            if (!record.Valid || finalState != ToolchainTests.TestResult.e)
+            if (!record.Valid || finalState != ToolchainTests.TestResult.Succeeded)
             {
                 gui.InvokeGUIAction(() =>
                 {
@@ -1235,7 +1235,7 @@ internal partial class AndroidLauncher
     /// Uses the first ABI registry entry whose pattern matches abi. Its folder names are tried in
     /// order under baseDir, and the first existing file wins. Returns null when none exists.
     /// </summary>
-    private static string _FindPrebuiltBinary(string abi, string baseDir, string relativePath)
+    internal static string FindPrebuiltBinary(string abi, string baseDir, string relativePath)
     {
         AndroidEABIInfo abiInfo = Enumerable.FirstOrDefault<AndroidEABIInfo>(AndroidResourcePaths.AndroidEabisResource.Value, info => info.Regex.IsMatch(abi));
         foreach (string folder in DataExtensions.EnsureNotNull<string>(abiInfo.FolderNames))
@@ -1252,13 +1252,13 @@ internal partial class AndroidLauncher
         if (useLldb)
         {
             string error;
-            string lldbDir = NdkLocator.c(out error);
+            string lldbDir = NdkLocator.LocateLldbServerDirectory(out error);
             if (lldbDir == null)
                 return null;
-            return _FindPrebuiltBinary(abi, lldbDir, "lldb-server");
+            return FindPrebuiltBinary(abi, lldbDir, "lldb-server");
         }
         // Example layout: <NDK>\prebuilt\<folder>\gdbserver\gdbserver.
-        return _FindPrebuiltBinary(abi, Path.Combine(AppHost.ActionRunner.Settings.Android.Tools.NDKPath, "prebuilt"), "gdbserver\\gdbserver");
+        return FindPrebuiltBinary(abi, Path.Combine(AppHost.ActionRunner.Settings.Android.Tools.NDKPath, "prebuilt"), "gdbserver\\gdbserver");
     }
 
     /// <summary>
@@ -1635,10 +1635,10 @@ internal partial class AndroidLauncher
             if (string.IsNullOrEmpty(options.GdbServerPath))
             {
                 string error;
-                string lldbDir = NdkLocator.c(out error);
+                string lldbDir = NdkLocator.LocateLldbServerDirectory(out error);
                 if (lldbDir == null)
                     throw new Exception(error ?? "Failed to locate lldb-server");
-                NdkLocator.g(Path.GetDirectoryName(libDir), lldbDir, "lldb-server", "lldb-server", "", progress.LogMessage);
+                NdkLocator.CopyPrebuiltBinaries(Path.GetDirectoryName(libDir), lldbDir, "lldb-server", "lldb-server", "", progress.LogMessage);
                 options.GdbServerPath = Path.Combine(libDir, "lldb-server");
             }
             remoteGdbServer = options.DeviceDirectory + "/lldb-server";
@@ -1836,7 +1836,7 @@ internal partial class AndroidLauncher
         {
             if (AppHost.Invoke<bool>(() => Dialogs2.AskYesNo("Android SDK path is not set correctly. Do you want to set it now?")))
             {
-                new ToolsInstaller().o();
+                new ToolsInstaller().Run();
             }
             return;
         }

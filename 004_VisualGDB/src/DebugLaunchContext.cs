@@ -126,7 +126,8 @@ internal class DebugLaunchContext : PathSegments, ConsoleSignals.IWarningReporte
 	/// <summary>
 	/// A project whose debug settings run GDB on this machine (LocalDebugSubsystemSettings) gets a
 	/// DebugSessionBase; an embedded project (EmbeddedDebugSubsystemSettings) the session of its
-	/// EmbeddedDebugSubsystem. Linux projects (RemoteDebugSubsystemSettings: RemoteGdbSession,
+	/// EmbeddedDebugSubsystem; an Android project (AndroidDebugSubsystemSettings) the
+	/// AndroidLaunchSession of its AndroidDebugSubsystem. Linux projects (RemoteDebugSubsystemSettings: RemoteGdbSession,
 	/// started through RemoteDebugSession with its edition check) and other sessions are not in
 	/// this build yet.
 	/// </summary>
@@ -138,6 +139,8 @@ internal class DebugLaunchContext : PathSegments, ConsoleSignals.IWarningReporte
 			return new DebugSessionBase(this, local, LaunchOptions);
 		if (base.Configuration.Debug is VisualGDB.Backend.Subsystems.Debugging.EmbeddedDebugSubsystemSettings)
 			return GetSubsystem<EmbeddedDebugSubsystem>(true).StartDebugSession(this, LaunchOptions);
+		if (base.Configuration.Debug is VisualGDB.Backend.Subsystems.Debugging.AndroidDebugSubsystemSettings)
+			return GetSubsystem<AndroidDebugSubsystem>(true).StartDebugSession(this, LaunchOptions);
 		throw new NotSupportedException("Cannot start a debug session for " + ProjectDirectory + ": this build has no GDB session launcher for the project's debug settings");
 	}
 

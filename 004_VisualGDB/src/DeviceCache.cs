@@ -57,6 +57,18 @@ internal class DeviceCache
 		return LoadDeviceData().Toolchains.EnsureNotNull().FirstOrDefault(t => t.Valid && t.ToolchainName == toolchainName);
 	}
 
+	/// <summary>
+	/// Records the test of a toolchain on this device (ToolchainTests), in place of an earlier
+	/// record of the same toolchain.
+	/// </summary>
+	public void SaveToolchainRecord(DeviceData.ToolchainRecord record)
+	{
+		var data = LoadDeviceData();
+		data.Toolchains = data.Toolchains.EnsureNotNull().Where(t => t.ToolchainName != record.ToolchainName).Concat(new[] { record }).ToArray();
+		Directory.CreateDirectory(CacheDirectory);
+		XmlTools.SaveObject(data, Path.Combine(CacheDirectory, DeviceDataFileName));
+	}
+
 	DeviceData LoadDeviceData()
 	{
 		string file = Path.Combine(CacheDirectory, DeviceDataFileName);

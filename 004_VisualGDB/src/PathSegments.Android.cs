@@ -9,4 +9,10 @@ internal partial class PathSegments
 	/// null for a project that builds no APK.
 	/// </summary>
 	public ApkLocator ApkLocator => GetSubsystem<ApkLocator>(false) ?? GetSubsystem<EnvironmentService>(false)?.GetAndroidProvider();
+
+	/// <summary>
+	/// The debug launch asked to stop at the very start of the program (the IDE's Step Into to
+	/// start debugging): an Android app then has to be started anew under the debugger.
+	/// </summary>
+	public bool StartsWithStepInto => this is DebugLaunchContext launch && (launch.LaunchOptions?.SpecialStartMode == ZalmeZa.Debugging.DebugSessionStartMode.StepInto || launch.LaunchOptions?.SpecialStartMode == ZalmeZa.Debugging.DebugSessionStartMode.StepIntoEntry);
 }

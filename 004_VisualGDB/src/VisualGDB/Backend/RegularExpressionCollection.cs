@@ -102,6 +102,17 @@ namespace VisualGDB.Backend
 			/// message in groups 1 to 7.
 			/// </summary>
 			public SerializableRegex LogcatLine;
+			/// <summary>
+			/// The logcat report of the gdbserver launcher built into an app (AndroidLauncher's
+			/// GdbServerLauncherClient), after the session's divider: the app's PID in group 1 and
+			/// the port it takes the control block on in group 2 (launchers of protocol version 1).
+			/// </summary>
+			public SerializableRegex GDBServerLaunchedManually;
+			/// <summary>
+			/// The same report of later launchers: PID, control port and protocol version in groups
+			/// 1 to 3.
+			/// </summary>
+			public SerializableRegex GDBServerLaunchedManually2;
 		}
 
 		static RegularExpressionCollection _Instance;

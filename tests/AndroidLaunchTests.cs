@@ -1,0 +1,42 @@
+using System;
+using System.IO;
+using VisualGDB;
+using VisualGDB.Backend.Subsystems;
+using VisualGDB.Backend.Subsystems.Debugging;
+using VisualGDB.Backend.Subsystems.Project;
+using VisualGDB.Backend.Subsystems.Settings;
+using Xunit;
+
+/// <summary>
+/// The debug launch of an Android app (AndroidLaunchSession): without a licence for it the launch
+/// ends as a cancellation before a device is looked for or GDB is started.
+/// </summary>
+public class AndroidLaunchTests
+{
+    class App : ApkLocator
+    {
+        public bool IsApplication => true;
+        public TriState ReinstallMode => TriState.True;
+        public bool AllowNonDebuggable => false;
+        public string[] LibrarySearchPaths => null;
+        public string BinaryDirectory => "$(ProjectDir)/bin";
+        public string GetManifestPath(BuildEnvironment environment) => null;
+        public string[] GetLibraryDirectories(PathSegments project) => null;
+    }
+
+    [Fact]
+    public void AnAndroidLaunchStopsAtTheEditionCheckBeforeADeviceIsUsed()
+    {
+        string dir = Path.Combine(Path.GetTempPath(), "androidlaunch-" + Path.GetRandomFileName());
+        Directory.CreateDirectory(dir);
+        var debug = new AndroidDebugSubsystemSettings();
+        var settings = new VisualGDBProjectSettings2(Path.Combine(dir, "app.vgdbsettings")) { Project = new WindowsProjectSubsystemSettings(), Debug = debug };
+
+        using (var context = new DebugLaunchContext(settings, null, new GDBSessionLaunchOptions(), null, LaunchMode.Default, PathSegments.ContextKind.Default))
+        using (var session = new AndroidLaunchSession(context, debug, context.LaunchOptions, new LaunchTarget { ProjectPath = "$(ProjectDir)" }, new App(), null, 0))
+        {
+            Assert.Throws<OperationCanceledException>(() => session.ApplySettings(new DebugCustomizationSettings(), false));
+            Assert.Null(session.Profile);
+        }
+    }
+}
