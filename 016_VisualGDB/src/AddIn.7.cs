@@ -569,7 +569,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
         {
             if (EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false))
             {
-                var testRun = session?.GetTestRun() as IntegrationTestRun;
+                var testRun = session?.GetTestRun() as EmbeddedTestRunner;
                 if (testRun != null)
                     addIn.integrationTestWindow.ActivateWithReason(IntegrationTestActivationReason.PlaybackSessionStarted, control => control.OnSessionStarted(testRun));
                 else if (session?.TestFramework != null)
