@@ -74,4 +74,36 @@ public class ImportedProjectSynchronizerTests : IDisposable
 			Assert.Empty(context.Prompts);
 		}
 	}
+
+	// Without the CMake stub, the profile keeps one imported project, its files relative to the
+	// project file's directory; a file that the import read and that is gone since is no change.
+	[Fact]
+	public void OnlyAnImportedFileWrittenSinceIsAChangeNotAMissingOne()
+	{
+		string original = Path.Combine(_Dir, "app.ewp");
+		File.WriteAllText(original, "<project/>");
+		long now = File.GetLastWriteTime(original).ToFileTimeUtc();
+		var imported = new ImportedProjectProfile
+		{
+			RelativeProjectPath = "app.ewp",
+			AllDependencies = new[]
+			{
+				new ImportedProjectProfile.Dependency { RelativePath = "gone.h", Timestamp = now - 1 },
+				new ImportedProjectProfile.Dependency { RelativePath = "app.ewp", Timestamp = now },
+			}
+		};
+		var profile = new EmbeddedProfile { BspID = "com.example.bsp", InPlaceMCU = new MCU { ID = "EXAMPLE_MCU" }, ImportedProject = imported };
+		var settings = new VisualGDBProjectSettings2 { Project = new EmbeddedProjectSubsystemSettings { QuickDebugProfile = profile }, SavedFileName = Path.Combine(_Dir, "app-Debug.vgdbsettings") };
+		using (var project = new PathSegments(settings, null, null, PathSegments.ContextKind.Default, ContextFlags.ProjectLoad, null))
+		{
+			var context = new LoadContext { Project = project, Source = new BuildTarget3(Path.Combine(_Dir, "app.vcxproj")) };
+			var check = new ImportedProjectSynchronizer();
+			Assert.Equal(CheckOutcome.Done, check.Resolve(context));
+			Assert.Empty(context.Prompts);
+
+			imported.AllDependencies[1].Timestamp = now - 10000000;
+			Assert.Equal(CheckOutcome.Done, check.Resolve(context));
+			Assert.Contains("'app.ewp'", Assert.Single(context.Prompts).Prompt.Text);
+		}
+	}
 }
