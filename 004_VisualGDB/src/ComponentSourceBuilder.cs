@@ -262,7 +262,7 @@ class WicedProject : BuildSystemBase
 
     public string ToGdbSourcePath(string path)
     {
-        return BuildSystem.PathConverter.LocalSourcePathToGDBSourcePath(path, BuildSystem.GDBBackend, false);
+        return ProjectContext.CurrentSourceDirMapping.LocalSourcePathToGDBSourcePath(path, ProjectContext.BuildEnv, false);
     }
 
     protected override ProjectBuildBase CreateCodeModelBuilder(DeviceInfo configuration, BuildEnvironment2 environment, BuildSystemBase.BuildRequest context)
@@ -316,8 +316,8 @@ class WicedProject : BuildSystemBase
     {
         try
         {
-            if (BuildSystem != null)
-                return new QuickUpToDateChecker(BuildSystem).IsUpToDate();
+            if (ProjectContext != null)
+                return new QuickUpToDateChecker(ProjectContext).IsUpToDate();
         }
         catch (Exception ex)
         {
@@ -365,10 +365,10 @@ class WicedProject : BuildSystemBase
 
     public override void ExecuteCommand(ProjectTreeCommand command, BuildTarget2 target, string externalSourcePath)
     {
-        WicedBuildSubsystem subsystem = BuildSystem?.GetService<WicedBuildSubsystem>(false);
+        WicedBuildSubsystem subsystem = ProjectContext?.GetSubsystem<WicedBuildSubsystem>(false);
         if (subsystem == null)
             throw new Exception("Failed to determine build environment");
-        WicedEnvironment environment = subsystem.GetEnvironment(BuildSystem ?? throw new Exception("No valid project context"));
+        WicedEnvironment environment = subsystem.GetEnvironment(ProjectContext ?? throw new Exception("No valid project context"));
 
         switch (command)
         {
@@ -400,7 +400,7 @@ class WicedProject : BuildSystemBase
 
     void RunDownload()
     {
-        ExecuteAction(new DownloadAction { Args = "download" });
+        RebuildProjectAsync(new DownloadAction { Args = "download" });
     }
 
     protected override IDELevelProjectInfoForBuilding GetBuildInfo(DeviceInfo configuration, EntryBase action)
@@ -495,10 +495,10 @@ class WicedProject : BuildSystemBase
         private readonly WicedProject project;
         private readonly WicedBuildSubsystem subsystem;
 
-        public WicedCodeModelProvider(WicedProject project, BuildEnvironment2 environment) : base(project.BuildSystem, environment)
+        public WicedCodeModelProvider(WicedProject project, BuildEnvironment2 environment) : base(project.ProjectContext, environment)
         {
             this.project = project;
-            subsystem = project.BuildSystem.GetService<WicedBuildSubsystem>(false) ?? throw new Exception("Unexpected build subsystem for the advanced WICED project");
+            subsystem = project.ProjectContext.GetSubsystem<WicedBuildSubsystem>(false) ?? throw new Exception("Unexpected build subsystem for the advanced WICED project");
         }
 
         protected override ProjectAnalysisResult[] ParseCodeModel(IEnumerable<string> builtFiles)
@@ -631,7 +631,7 @@ class WicedProject : BuildSystemBase
 
         protected override ProjectBuildBase.BuildSession StartCodeModelQuery(ILineListener listener)
         {
-            if (project.BuildSystem == null)
+            if (project.ProjectContext == null)
                 throw new Exception("Missing project context");
 
             WicedEnvironment environment = subsystem.GetEnvironment(Context);
@@ -763,8 +763,8 @@ class BrowseItemNode : SourceItemNode
                 if (_ESP32Project.ProjectModeSettings.HeaderScanMode == value)
                     return;
                 _ESP32Project.ProjectModeSettings.HeaderScanMode = value;
-                _Project.RegenerateMakefiles();
-                _Project.ReloadProjectFromFileAndRestoreAdvancedState(false, null);
+                _Project.SaveSettings();
+                _Project.ReloadCodeModel(false, null);
             }
         }
     }
