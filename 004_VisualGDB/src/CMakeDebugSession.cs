@@ -1,47 +1,41 @@
 using System;
 using System.Linq;
 using System.Net.Sockets;
-using VisualGDBCore;
-using VisualGDBCore.Debugging;
 using ZalmeZa.Commands;
-using VisualGDBCore.SourceNavigation;
 using VisualGDBExtensibility;
 using MeldeTia.Tools;
 using VisualGDBExpressions;
-using MeldeTia.Tools.CoreSight;
 using VisualGDBExtensibility.PersistentBreakpoints;
-using VisualGDBExpressions.DataTypes;
 using System.Runtime.CompilerServices;
-using VisualGDBExtensibility.BSP;
-using VisualGDB.Add_In.Auto_Integration;
+using VisualGDB.Backend.CMakeDebugger;
 using VisualGDB.VisualGDBUserPreferences;
 using System.IO;
 
-internal partial class CMakeDebugSession : GdbSessionBase
+internal partial class CMakeDebugSession : HldpDebugSession
 {
 	readonly string m_Host;
 	readonly int m_Port;
-	readonly DebugSession m_Session;
+	readonly DebugLaunchContext m_Session;
 	readonly string m_InitialCommand;
-	GdbCommandResult m_InitialCommandResult;
+	IBreakpointItem m_InitialCommandResult;
 
 	/// <summary>
 	/// CMake sessions talk to the debug server over TCP at the host and port given to the
 	/// constructor.
 	/// </summary>
-	protected override DebugConnection CreateConnection()
+	protected override HldpTransport CreateSession()
 	{
 		return new TcpConnection(m_Host, m_Port);
 	}
 
-	protected override bool ShouldBreakInitially()
+	protected override bool ShouldBreakOnInitialStop()
 	{
 		// An initial break is skipped when an initial command is given, since that command drives
 		// the session instead.
-		return AppServices.Host.Settings.CMake.InitialBreakForCMakeSessions && string.IsNullOrEmpty(m_InitialCommand);
+		return AppHost.ActionRunner.Settings.CMake.InitialBreakForCMakeSessions && string.IsNullOrEmpty(m_InitialCommand);
 	}
 
-	public CMakeDebugSession(DebugSession session, string host, int port, string initialCommand)
+	public CMakeDebugSession(DebugLaunchContext session, string host, int port, string initialCommand)
 	{
 		m_Host = host;
 		m_Port = port;
@@ -49,21 +43,21 @@ internal partial class CMakeDebugSession : GdbSessionBase
 		m_InitialCommand = initialCommand;
 	}
 
-	public override string ResolveSourcePath(RawSourceFilePath path)
+	public override string GetPathString(RawSourceFilePath path)
 	{
-		return m_Session.PathMapper.MapToLocalPath(path.Path, m_Session.ProjectDirectory, m_Session.PathMappings, SourcePathMapping.Default.Options);
+		return m_Session.CurrentSourceDirMapping.GDBSourcePathToLocalSourcePath(path.Path, m_Session.BuildEnv, m_Session.IsRemote, false);
 	}
 
-	public override DebugLanguageInfo LanguageInfo => new DebugLanguageInfo("CMake", new Guid("0B2BFC6E-BEAA-47D9-9AF0-8207B55E6950"));
+	public override DebugLanguageInfo Language3 => new DebugLanguageInfo("CMake", new Guid("0B2BFC6E-BEAA-47D9-9AF0-8207B55E6950"));
 
 	public override RawSourceFilePath ToRawSourcePath(string path)
 	{
 		// Local non-Cygwin targets only need forward slashes; remote or Cygwin targets go through
 		// the session path mappings.
-		if (!RemoteHostSettings.IsValid(m_Session.RemoteHost) && m_Session.DebugSettings.PathStyle != VisualGDBProjectHelpers.GDBPathStyle.CygwinCygdrive)
+		if (!RemoteHostSettings.IsValid(m_Session.BuildHost) && m_Session.CurrentSourceDirMapping.PathStyle != VisualGDBProjectHelpers.GDBPathStyle.CygwinCygdrive)
 			return new RawSourceFilePath(path?.Replace('\\', '/'));
 
-		return new RawSourceFilePath(m_Session.PathMapper.MapToRemotePath(path, m_Session.PathMappings));
+		return new RawSourceFilePath(m_Session.CurrentSourceDirMapping.LocalSourcePathToGDBSourcePath(path, m_Session.BuildEnv, false));
 	}
 
 	public event Action Initialized;
@@ -87,7 +81,7 @@ internal partial class CMakeDebugSession : GdbSessionBase
 		base.Dispose();
 		try
 		{
-			DebugPreferencesBase preferences = m_Session.UserPreferences.Get(true) as DebugPreferencesBase;
+			DebugPreferencesBase preferences = m_Session.Preferences.GetValue(true) as DebugPreferencesBase;
 			if (preferences != null)
 			{
 				// A missing provider or stored list is treated as empty, so an empty set equal to
@@ -96,7 +90,7 @@ internal partial class CMakeDebugSession : GdbSessionBase
 				if (!breakpoints.SequenceEqual(preferences.CMakeBreakpoints ?? new CMakeBreakpoint[0]))
 				{
 					preferences.CMakeBreakpoints = breakpoints;
-					m_Session.UserPreferences.Save();
+					m_Session.Preferences.Save();
 					m_Session.OnPreferencesSaved();
 				}
 			}
@@ -110,20 +104,20 @@ internal partial class CMakeDebugSession : GdbSessionBase
 	public CMakeBreakpoint[] LoadBreakpoints()
 	{
 		// Returns null when no preferences exist or none have been stored yet.
-		return (m_Session.UserPreferences.Get(false) as DebugPreferencesBase)?.CMakeBreakpoints;
+		return (m_Session.Preferences.GetValue(false) as DebugPreferencesBase)?.CMakeBreakpoints;
 	}
 
-	protected override void RaiseOutput(int kind, string text)
+	protected override void OnDebugMessage(int kind, string text)
 	{
 		OutputReceived?.Invoke(this, new OutputEventArgs { Text = text });
 	}
 
-	public GdbCommandResult SendCommand(CommandKind kind, string argument)
+	public IBreakpointItem SendCommand(CommandKind kind, string argument)
 	{
-		return SendRequest(new CommandRequest { Kind = kind, Argument = argument });
+		return CreateDomainBreakpoint(new CommandRequest { Kind = kind, Argument = argument });
 	}
 
-	class TcpConnection : DebugConnection, IDisposable
+	class TcpConnection : HldpTransport, IDisposable
 	{
 		readonly TcpClient m_Client;
 
@@ -159,9 +153,10 @@ internal partial class CMakeDebugSession : GdbSessionBase
 		/// Fills the whole buffer, stopping early at end of stream; throws unless exactly count
 		/// bytes were read, so count should equal the buffer length.
 		/// </summary>
-		public void ReadExactly(byte[] buffer, int count, int timeout)
+		public void Read(byte[] buffer, int count, int timeout)
 		{
-			m_Client.ReceiveTimeout = timeout;
+			// -1 (no limit) is passed as 0, the same infinite wait, which Mono's sockets accept.
+			m_Client.ReceiveTimeout = Math.Max(timeout, 0);
 			int total = 0;
 			while (total < buffer.Length)
 			{
@@ -175,7 +170,7 @@ internal partial class CMakeDebugSession : GdbSessionBase
 				throw new Exception(string.Format("Failed to read {0} bytes from socket", count));
 		}
 
-		public void WriteBytes(byte[] data)
+		public void Write(byte[] data)
 		{
 			m_Client.GetStream().Write(data, 0, data.Length);
 		}

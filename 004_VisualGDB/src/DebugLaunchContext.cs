@@ -97,6 +97,14 @@ internal class DebugLaunchContext : PathSegments, ConsoleSignals.IWarningReporte
 	public VisualGDB.VisualGDBUserPreferences.PreferencesStore Preferences => ProjectSettings?.Preferences;
 
 	/// <summary>
+	/// Raised when a session of this context has saved the user preferences (OnPreferencesSaved:
+	/// the CMake debugger's breakpoints), so that what shows them can read them again.
+	/// </summary>
+	public event EventHandler PreferencesSaved;
+
+	public void OnPreferencesSaved() => PreferencesSaved?.Invoke(this, EventArgs.Empty);
+
+	/// <summary>
 	/// Waits up to timeout milliseconds for the session's program to end; true when it has ended
 	/// or no session was started.
 	/// </summary>

@@ -1,5 +1,6 @@
 using VisualGDB;
-using VisualGDB.Backend.CMakeDebugger.HLDP;
+using VisualGDB.Backend.CMakeDebugger;
+using static VisualGDB.Backend.CMakeDebugger.HLDP;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -33,8 +34,8 @@ abstract class HldpDebugSession : ILifecycle, IDisposable, IDebugSession
 	public RegisterSet Registers => null;
 
 #pragma warning disable 0067
-	public event EventHandler<StopEventArgs> Stopped;
-	public event EventHandler<SessionStateEventArgs> SessionStateChanged;
+	public event EventHandler<SessionStoppedEventArgs> Stopped;
+	public event EventHandler<SessionEndRequestedEventArgs> SessionStateChanged;
 	public event EventHandler<OutputEventArgs> OutputReceived;
 	public event EventHandler<ModuleEventArgs> ModuleLoaded;
 #pragma warning restore 0067
@@ -87,7 +88,7 @@ abstract class HldpDebugSession : ILifecycle, IDisposable, IDebugSession
 		{
 			mCurrentStopInfo = ExpectPacket<Packets.StopReply>(PacketType.scTargetStopped) ?? throw new Exception("Failed to receive stop info");
 
-			StopInfo stopState;
+			StopReason stopState;
 			switch (mCurrentStopInfo.StopReason)
 			{
 				case TargetStopReason.Breakpoint:
@@ -97,26 +98,26 @@ abstract class HldpDebugSession : ILifecycle, IDisposable, IDebugSession
 					lock (Breakpoints)
 						bp = Breakpoints.GetOrDefault(mCurrentStopInfo.BreakpointID);
 
-					stopState = new StopInfo.BreakpointStop(1, BreakpointStopKind.Software, mCurrentStopInfo.BreakpointID, bp?.Tag, null);
+					stopState = new StopReason.BreakpointHit(1, bp?.Tag, null);
 					break;
 				case TargetStopReason.Exception:
-					stopState = new StopInfo.ExceptionStop(1, ExceptionKind.Unknown, mCurrentStopInfo.StopReasonText, GDBController.KnownStopReason.Breakpoint);
+					stopState = new StopReason.Signal(1, mCurrentStopInfo.StopReasonText);
 					break;
 				case TargetStopReason.InitialBreakIn:
 					// When ShouldBreakOnInitialStop returns true, the initial break-in is reported
 					// as an ordinary stop rather than an InitialStop.
 					if (ShouldBreakOnInitialStop())
-						stopState = new StopInfo.UnknownStop(1);
+						stopState = new StopReason.Break(1);
 					else
-						stopState = new StopInfo.InitialStop(1);
+						stopState = new StopReason.EntryPoint(1);
 					break;
 				default:
-					stopState = new StopInfo.UnknownStop(1);
+					stopState = new StopReason.Break(1);
 					break;
 			}
 
 			State = DebugState.Stopped;
-			Stopped?.Invoke(this, new StopEventArgs(stopState, null));
+			Stopped?.Invoke(this, new SessionStoppedEventArgs(stopState));
 		}
 		catch (Exception ex)
 		{
@@ -133,7 +134,7 @@ abstract class HldpDebugSession : ILifecycle, IDisposable, IDebugSession
 		Diagnostics2.Log.Error(ex, "Fatal HLDP excepion");
 		State = DebugState.Failed;
 		if (Interlocked.Exchange(ref FatalErrorReported, 1) == 0)
-			SessionStateChanged?.Invoke(this, new SessionStateEventArgs(false));
+			SessionStateChanged?.Invoke(this, new SessionEndRequestedEventArgs(false));
 	}
 
 	public void Continue()
@@ -177,11 +178,11 @@ abstract class HldpDebugSession : ILifecycle, IDisposable, IDebugSession
 	/// <summary>
 	/// The protocol exposes a single thread, matching ThreadID and ThreadCount.
 	/// </summary>
-	public ThreadInfo[] GetThreads(CommandOptions2 flags)
+	public ThreadDescriptor[] GetThreads(CommandOptions2 flags)
 	{
-		return new ThreadInfo[]
+		return new ThreadDescriptor[]
 		{
-			new ThreadInfo(ThreadID, "Main", "CMake", "", null),
+			new ThreadDescriptor(ThreadID, "Main", "CMake", "", null),
 		};
 	}
 
@@ -214,16 +215,16 @@ abstract class HldpDebugSession : ILifecycle, IDisposable, IDebugSession
 		if (mConnection == null)
 		{
 			State = DebugState.Exited;
-			SessionStateChanged?.Invoke(this, new SessionStateEventArgs(true));
+			SessionStateChanged?.Invoke(this, new SessionEndRequestedEventArgs(true));
 			return;
 		}
 
 		// The target is broken in before the detach request is sent.
 		SendPacket(PacketType.csBreakIn, null);
-		SendPacket(resumeTarget ? PacketType.csDetachAndResume : PacketType.csDetach, null);
+		SendPacket(resumeTarget ? PacketType.csDetach : PacketType.csTerminate, null);
 	}
 
-	public void Start()
+	public virtual void Start()
 	{
 		if (mConnection != null)
 			throw new DebugSessionException("The HLDP session is already started");
@@ -351,7 +352,7 @@ abstract class HldpDebugSession : ILifecycle, IDisposable, IDebugSession
 		{
 			RawBlockReader.Deserialize<Packets.TargetExitedReply>(packetData, 0, RawBlockWriter.SerializeOptions.None);
 			mTargetExited = true;
-			SessionStateChanged?.Invoke(this, new SessionStateEventArgs(false));
+			SessionStateChanged?.Invoke(this, new SessionEndRequestedEventArgs(false));
 			throw new TargetExitedException();
 		}
 
@@ -483,7 +484,7 @@ abstract class HldpDebugSession : ILifecycle, IDisposable, IDebugSession
 		{
 			if (map != null)
 				return;
-			var reply = mOwner.ExecuteCommand<Packets.ExpressionChildrenReply>(PacketType.csExpandExpression, new Packets.BreakpointIdPacket() { ID = evaluationID }, PacketType.scExpressionChildrenQueried);
+			var reply = mOwner.ExecuteCommand<Packets.ExpressionChildrenReply>(PacketType.csQueryExpressionChildren, new Packets.BreakpointIdPacket() { ID = evaluationID }, PacketType.scExpressionChildrenQueried);
 			map = reply?.Children ?? new Packets.ExpressionChild[0];
 		}
 

@@ -14,5 +14,10 @@ namespace VisualGDBExpressions
         /// A property shown through its getter.
         /// </summary>
         Getter,
+        /// <summary>
+        /// A value that can be read and set but has no C++ access section (a CMake script
+        /// variable of HldpDebugSession).
+        /// </summary>
+        ReadWrite,
     }
 }

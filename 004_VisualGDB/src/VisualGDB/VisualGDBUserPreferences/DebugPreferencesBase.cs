@@ -26,5 +26,10 @@ namespace VisualGDB.VisualGDBUserPreferences
 		/// The real-time watch window's watches, as it last saved them.
 		/// </summary>
 		public VisualGDB.Backend.AdvancedAnalysis.RealTimeWatchPreferences RealTimeWatchPreferences;
+
+		/// <summary>
+		/// The breakpoints of the CMake debugger, as the last CMake debug session left them.
+		/// </summary>
+		public VisualGDBExtensibility.PersistentBreakpoints.CMakeBreakpoint[] CMakeBreakpoints;
 	}
 }
