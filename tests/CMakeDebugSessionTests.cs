@@ -46,6 +46,12 @@ public class CMakeDebugSessionTests : IDisposable
     struct Frame { public int Level; public string FunctionName; public string ArgumentsHint; public string FilePath; public int Line; }
     class BreakpointIdPacket { public int ID; }
     class CreateBreakpointRequest { public string File; public int Line; }
+    struct ExpressionChild { public int EvaluationID; public string Name; public string Type; public string Value; public int Flags; public int ChildCount; }
+    class CreateExpressionRequest { public int FrameLevel; public string Expression; }
+    class CreateExpressionReply { public ExpressionChild Expression; }
+    class ExpressionChildrenReply { public ExpressionChild[] Children; }
+    class SetExpressionValueRequest { public int EvaluationID; public string Value; }
+    class ErrorReply { public string Message; }
 
     string SaveProject()
     {
@@ -83,13 +89,13 @@ public class CMakeDebugSessionTests : IDisposable
         return Read(BitConverter.ToInt32(header, 4));
     }
 
-    void Accept()
+    void Accept(string pathSeparator = ".")
     {
         peer = new NetworkStream(listener.AcceptSocket(), true);
         peer.ReadTimeout = 5000;
         var banner = Encoding.UTF8.GetBytes(HLDP.Banner + "\0");
         peer.Write(banner, 0, banner.Length);
-        Send(HLDP.PacketType.scHandshake, new HandshakeReply { Version = HLDP.ProtocolVersion, PathSeparator = "." });
+        Send(HLDP.PacketType.scHandshake, new HandshakeReply { Version = HLDP.ProtocolVersion, PathSeparator = pathSeparator });
         Expect(HLDP.PacketType.csHandshake);
     }
 
@@ -157,5 +163,50 @@ public class CMakeDebugSessionTests : IDisposable
         session.Dispose();
         using (var reopened = Open(project))
             Assert.Equal(new[] { new CMakeBreakpoint { File = "/src/CMakeLists.txt", Line = 7 } }, new CMakeDebugSession(reopened, "127.0.0.1", 0, null).LoadBreakpoints());
+    }
+
+    [Fact]
+    public void ExpandsAVariableUnderTheServersPathSeparatorAndReportsTheServersRefusal()
+    {
+        var stops = new BlockingCollection<SessionStoppedEventArgs>();
+        var session = new CMakeDebugSession(Open(SaveProject()), "127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port, null);
+        session.Stopped += (s, e) => stops.Add(e);
+        var server = new Thread(() =>
+        {
+            Accept("::");
+            Send(HLDP.PacketType.scTargetStopped, StopAt(HLDP.TargetStopReason.InitialBreakIn, 0, 4));
+        });
+        server.Start();
+        session.Start();
+        Assert.True(server.Join(5000));
+        // The setting is off: the first stop is the entry.
+        Assert.True(stops.TryTake(out var first, 5000));
+        Assert.IsType<StopReason.EntryPoint>(first.Reason);
+
+        var frame = session.SelectThread(1).GetStackFrames(PermissionFlags2.None, 0, 1, default(CommandOptions2))[0];
+        server = new Thread(() =>
+        {
+            var request = RawBlockReader.Deserialize<CreateExpressionRequest>(Expect(HLDP.PacketType.csCreateExpression));
+            Assert.Equal("SOURCES", request.Expression);
+            Send(HLDP.PacketType.scExpressionCreated, new CreateExpressionReply { Expression = new ExpressionChild { EvaluationID = 5, Name = "SOURCES", Type = "list", Value = "", ChildCount = 2 } });
+            Assert.Equal(5, RawBlockReader.Deserialize<BreakpointIdPacket>(Expect(HLDP.PacketType.csQueryExpressionChildren)).ID);
+            Send(HLDP.PacketType.scExpressionChildrenQueried, new ExpressionChildrenReply { Children = new[] { new ExpressionChild { EvaluationID = 6, Name = "0", Value = "main.c" }, new ExpressionChild { EvaluationID = 7, Name = "1", Value = "util.c" } } });
+            var set = RawBlockReader.Deserialize<SetExpressionValueRequest>(Expect(HLDP.PacketType.csSetExpressionValue));
+            Assert.Equal(7, set.EvaluationID);
+            Assert.Equal("other.c", set.Value);
+            Send(HLDP.PacketType.scError, new ErrorReply { Message = "SOURCES is read-only here" });
+        });
+        server.Start();
+        var list = ((VisualGDBExpressions.FrameEvaluator)session.CreateFrameEvaluator(frame)).CreateExpressionWithContext("SOURCES", 10, null, null);
+        // An empty value shows as one space; the children's names follow the server's separator.
+        Assert.Equal(" ", list.Value.ToString());
+        Assert.Equal(2, list.Children.QueryChildrenCount(out _));
+        var second = list.Children.QueryChildren(1, 5).Children.Single();
+        Assert.Equal("SOURCES::1", second.FullNameForEvaluator);
+        Assert.Equal("util.c", second.Value.ToString());
+        Assert.False(second.TrySetValue("other.c", out var error));
+        Assert.Equal("SOURCES is read-only here", error);
+        Assert.True(server.Join(5000));
+        session.Dispose();
     }
 }
