@@ -67,6 +67,15 @@ internal class DebugLaunchContext : PathSegments, ConsoleSignals.IWarningReporte
 	public string ElfFilePath => IdeInfo?.TargetPath;
 
 	/// <summary>
+	/// Makes path the program that the session debugs (ElfFilePath): a test run of a project with
+	/// several test binaries (an mbed project's greentea tests) debugs the binary of its tests.
+	/// </summary>
+	public void SetPrimaryExecutable(string path)
+	{
+		IdeInfo.TargetPath = path;
+	}
+
+	/// <summary>
 	/// The directory that relative source paths of the debugged program are taken from: the
 	/// project's directory, where it is built.
 	/// </summary>

@@ -7,7 +7,7 @@ using VisualGDB.ExternalProjectSubsystems.Embedded.mbed;
 /// target's memory macros give (MbedProjectIDEInfo, which MbedProjectSubsystem.ApplyBuildInfo
 /// fills from the code model), on the mbed OS checkout that the program builds with.
 /// </summary>
-internal class MbedEmbeddedProject : EmbeddedProjectBase2
+internal class MbedEmbeddedProject : EmbeddedProjectBase2, IBuildTestRunner
 {
 	/// <summary>
 	/// The BSP ID that the device of an mbed project carries (the project subsystem's name).
@@ -40,5 +40,14 @@ internal class MbedEmbeddedProject : EmbeddedProjectBase2
 			MCUDefinitionFile = GetMcuDefinitionPath(project),
 		};
 		return BspConfigurator.CreateConfiguredMcu(mcu, project.Toolchain?.ToolchainBinding, new PropertyDictionary(), handle.MbedOSDirectory, null, BSPID, null);
+	}
+
+	/// <summary>
+	/// A test run of the project's greentea tests reads their report from the board's serial port
+	/// (ProjectTestRunnerFactory); null for a test framework with another selection.
+	/// </summary>
+	public ISnapshotSource CreateTestRun(DebugLaunchContext context, VisualGDB.TestEngine.TestFrameworkDefinition.TestPlatform platform, System.Collections.Generic.IEnumerable<CallFrame> frames)
+	{
+		return ProjectTestRunnerFactory.Create(context, platform, frames);
 	}
 }

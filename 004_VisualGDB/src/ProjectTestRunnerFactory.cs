@@ -77,7 +77,7 @@ class ProjectTestRunnerFactory : ISnapshotSource
 
         // A missing configuration or IDE info gives zero, which is rejected the same as an
         // explicit zero.
-        var baudRate = (((ProjectContext4)m_segment).ActiveConfiguration?.ProjectSpecificInfo as MbedProjectIDEInfo)?.SerialBaudRate ?? 0;
+        var baudRate = (((ProjectContext4)m_segment).IdeInfo?.ProjectSpecificInfo as MbedProjectIDEInfo)?.SerialBaudRate ?? 0;
         if (baudRate == 0)
             throw new Exception("Unknown baud rate for the mbed project");
 
@@ -87,10 +87,10 @@ class ProjectTestRunnerFactory : ISnapshotSource
         DeviceTerminal connection = new DeviceTerminal(serialPort, new VisualTTY.DeviceTerminal.DeviceTerminalSettings.ConnectionSettings.Serial.AdvancedSerialPortSettings() { BaudRate = baudRate });
 
         MbedUnitTestSettings unittestSettings = (((ProjectContext4)m_segment).Configuration.Project as MbedProjectSubsystemSettings)?.TestSettings;
-        string resetCommand = (m_segment.TargetInfo as MbedSettingsBase)?.ResetCommand;
+        string resetCommand = (m_segment.q as MbedSettingsBase)?.ResetCommand;
         // Each call builds a new connection and executor and replaces the previous one, so Reset
         // and ItemChanged then act on the newest one.
-        m_executor = new GreenteaTestRunner(connection, m_segment.TargetInfo.BSP, m_segment, activeTestSet, selection, greentea, unittestSettings, resetCommand);
+        m_executor = new GreenteaTestRunner(connection, m_segment.q.Profile, m_segment, activeTestSet, selection, greentea, unittestSettings, resetCommand);
 
         // Progress subscribers go through m_processStarted, so they stay attached across
         // executors.

@@ -5,7 +5,7 @@ namespace VisualGDB.TestEngine
 	/// <summary>
 	/// How the test program sends its reports (see TestReportingProtocolReader) to the runner.
 	/// </summary>
-	[XmlInclude(typeof(SemihostingBasedTestChannel)), XmlInclude(typeof(PipeBasedTestChannelWithEnv)), XmlInclude(typeof(LocalSocketTestChannelWithEnv)), XmlInclude(typeof(LocalSocketTestChannelWithHook)), XmlInclude(typeof(ESPIDFTestReportingChannel))]
+	[XmlInclude(typeof(SemihostingBasedTestChannel)), XmlInclude(typeof(PipeBasedTestChannelWithEnv)), XmlInclude(typeof(LocalSocketTestChannelWithEnv)), XmlInclude(typeof(LocalSocketTestChannelWithHook)), XmlInclude(typeof(ESPIDFTestReportingChannel)), XmlInclude(typeof(GreenteaTestReportingChannel))]
 	public abstract class TestReportChannelBase
 	{
 		/// <summary>

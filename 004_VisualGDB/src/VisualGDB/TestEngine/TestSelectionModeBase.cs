@@ -6,7 +6,7 @@ namespace VisualGDB.TestEngine
 	/// <summary>
 	/// How the tests chosen for a run are passed to the test program.
 	/// </summary>
-	[XmlInclude(typeof(ArgumentBasedTestSelection)), XmlInclude(typeof(HookBasedTestSelection)), XmlInclude(typeof(HookBasedTestSelectionViaNames)), XmlInclude(typeof(ESPIDFTestSelection))]
+	[XmlInclude(typeof(ArgumentBasedTestSelection)), XmlInclude(typeof(HookBasedTestSelection)), XmlInclude(typeof(HookBasedTestSelectionViaNames)), XmlInclude(typeof(ESPIDFTestSelection)), XmlInclude(typeof(GreenteaTestSelection))]
 	public abstract class TestSelectionModeBase
 	{
 		public enum TestIDType
