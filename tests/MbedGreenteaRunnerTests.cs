@@ -5,6 +5,7 @@ using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
+using VisualGDB;
 using VisualGDB.TestEngine;
 using Xunit;
 
@@ -96,6 +97,34 @@ public class MbedGreenteaRunnerTests
 			// Once synced, the watchdog's call sends nothing more.
 			runner.CancelTestExecution();
 			Assert.Matches(@"^\{\{__sync;[0-9a-f-]{36}\}\}\n$", board.Received.ToString());
+		}
+	}
+
+	/// <summary>
+	/// A run of greentea tests debugs the binary of the first suite among them (tests without a
+	/// suite are left out); its report needs the project's COM port. Other test selections are not
+	/// the runner's.
+	/// </summary>
+	[Fact]
+	public void ARunDebugsTheBinaryOfTheFirstSuiteAndNeedsTheComPort()
+	{
+		var settings = new VisualGDBProjectSettings2 { Project = new VisualGDB.ExternalProjectSubsystems.Embedded.mbed.MbedProjectSubsystemSettings() };
+		var ideInfo = new VisualGDB.Backend.Subsystems.IDELevelProjectInfoForDebugging { TargetPath = "BUILD/app.elf" };
+		var tests = new[]
+		{
+			new CallFrame { TestID = "loose", Name = "loose" },
+			new CallFrame { TestID = "Timer ticks", Name = "Timer ticks", SuiteName = "BUILD/tests/timer.bin" },
+			new CallFrame { TestID = "UART echo", Name = "UART echo", SuiteName = "BUILD/tests/uart.bin" },
+		};
+		using (var context = new DebugLaunchContext(settings, null, new GDBSessionLaunchOptions(ideInfo), null, LaunchMode.Default, PathSegments.ContextKind.Default))
+		{
+			Assert.Null(ProjectTestRunnerFactory.Create(context, new TestFrameworkDefinition.TestPlatform { TestSelection = new ESPIDFTestSelection() }, tests));
+			Assert.Equal("BUILD/app.elf", context.ElfFilePath);
+
+			var platform = new TestFrameworkDefinition.TestPlatform { TestSelection = new GreenteaTestSelection(), TestReportChannel = new GreenteaTestReportingChannel() };
+			var run = ProjectTestRunnerFactory.Create(context, platform, tests);
+			Assert.Equal("BUILD/tests/timer.bin", context.ElfFilePath);
+			Assert.StartsWith("Unspecified COM port", Assert.Throws<Exception>(() => run.CaptureSnapshot()).Message);
 		}
 	}
 }
