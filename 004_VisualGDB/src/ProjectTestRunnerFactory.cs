@@ -46,8 +46,9 @@ class ProjectTestRunnerFactory : ISnapshotSource
 
     public void Reset()
     {
-        // Throws if called before CaptureSnapshot, since the executor only exists after it.
-        m_executor.CancelTestExecution();
+        // The test session's watchdog calls this every second, also while the debug session starts
+        // between Execute and OpenStream, before CaptureSnapshot has made the executor.
+        m_executor?.CancelTestExecution();
     }
 
     /// <summary>
