@@ -90,7 +90,7 @@ class MbedSourceFolderNode : SourceItemNode
 						// Cloning is enabled only for targets that have a name, because
 						// CloneMbedTarget needs it.
 						return m_Target?.TargetDirectory != null;
-					case ProjectTreeCommand.ManagePlatforms:
+					case ProjectTreeCommand.ManageMbedBoards:
 						// Platform management is always available from this node.
 						return true;
 				}
@@ -108,7 +108,7 @@ class MbedSourceFolderNode : SourceItemNode
 					case ProjectTreeCommand.CloneTarget:
 						m_Subsystem.CloneMbedTarget(m_Target.TargetDirectory, m_Target.ProjectDirectory);
 						return;
-					case ProjectTreeCommand.ManagePlatforms:
+					case ProjectTreeCommand.ManageMbedBoards:
 						m_Subsystem.CodeModel.ManageMbedPlatforms();
 						return;
 				}
