@@ -10,7 +10,7 @@ using VisualGDB.Interfaces.Plugins;
 /// target of CMakeLists.txt (CMakeProjectProvider.CreateBuildSettings). Folders have no meaning
 /// there, so a file only remembers the folder it was added to, for removals.
 /// </summary>
-internal class CMakeProjectWriter : IProjectEditContext, IDisposable
+public class CMakeProjectWriter : IProjectEditContext, IDisposable
 {
 	readonly string _ProjectDir;
 	readonly List<KeyValuePair<string, GalleRio.FlexibleFileReference>> _Files = new List<KeyValuePair<string, GalleRio.FlexibleFileReference>>();

@@ -30,8 +30,8 @@ public class Ixviro32CubeMxProjectWizard : ProjectWizardBase
         var debugOptions = new EmbeddedDebugSettingsPage().Controller;
         // Debug options depend on the chip chosen earlier and are rebuilt each time this page is
         // configured.
-        debugOptions.ConfigurePage += x => debugOptions.ApplyState(state.MCUSettings.SelectedMCU, state.DefaultDebuggingDevice, null);
-        debugOptions.ExportData += x => state.DebugMethod = debugOptions.SelectedDebugMethod;
+        debugOptions.ConfigurePage += x => debugOptions.ApplyState(state.MCUSettings.SelectedMCU, state.ProjectTemplate, null);
+        debugOptions.ExportData += x => state.SelectedDebugMethod = debugOptions.SelectedDebugMethod;
 
         var controller = new WizardController("New IXVIRO32CubeMX Project", new WizardPageController[] { page, debugOptions }, host.GUIService, 900, 700);
         controller.WizardFinishing += (s, o) => state.Complete();

@@ -17,6 +17,7 @@ namespace VisualGDB.Wizard.Embedded
     using VisualGDB.TestEngine;
     using VisualGDB.WPF.Wizards.Embedded;
     using VisualGDB.Wizard.Linux;
+    using VisualGDB.Wizard.Portable.Embedded;
     using VisualGDB.Wizard.Windows;
     using VSVersionAdapter;
     using DownloadablePackageCatalog = VisualGDB.Backend.Packages.DownloadablePackageCatalog;
@@ -78,7 +79,7 @@ namespace VisualGDB.Wizard.Embedded
             if (wizardState.VSProjectDirectory != null)
                 directory = wizardState.VSProjectDirectory;
 
-            bool useCMakeProjectSystem = wizardState.UseCMakeProjectSystem;
+            bool useCMakeProjectSystem = wizardState.CMakeProjectSystemEnabled;
             // The CMake project system creates no VS project: settings go into a .vgdbcmake file
             // added to the solution, and null is returned as the project.
             if (useCMakeProjectSystem)
@@ -301,7 +302,7 @@ namespace VisualGDB.Wizard.Embedded
                     }
                 }
 
-                if (state.ProjectType == EmbeddedProjectType.NewExecutable || state.ProjectType == EmbeddedProjectType.NewStaticLibrary)
+                if (state.ProjectType == EmbeddedProjectType.NewELF || state.ProjectType == EmbeddedProjectType.NewStaticLibrary)
                 {
                     var sample = state.SelectedSample?.Sample?.Sample;
                     if (sample != null)
@@ -409,7 +410,7 @@ namespace VisualGDB.Wizard.Embedded
                     }
                     // For these project types MSBuild generates its own build settings, so no
                     // Makefile is written.
-                    if (state.ProjectType == EmbeddedProjectType.NewExecutable || state.ProjectType == EmbeddedProjectType.NewStaticLibrary
+                    if (state.ProjectType == EmbeddedProjectType.NewELF || state.ProjectType == EmbeddedProjectType.NewStaticLibrary
                         || state.ProjectType == EmbeddedProjectType.Imported3rdParty || state.ProjectType == EmbeddedProjectType.ImportIntoNewMakefile
                         || state.ProjectType == EmbeddedProjectType.FromTemplate)
                     {
@@ -639,7 +640,7 @@ namespace VisualGDB.Wizard.Embedded
                 state.Imported3rdPartyProject = typePage.ImportedProject;
                 // Moving or renaming applies only to 3rd-party imports; otherwise the directory
                 // and name stay as passed to the wizard.
-                if (state.Imported3rdPartyProject != null && state.ProjectType == VisualGDB.Wizard.Embedded.EmbeddedProjectType.Imported3rdParty)
+                if (state.Imported3rdPartyProject != null && state.ProjectType == EmbeddedProjectType.Imported3rdParty)
                 {
                     if (typePage.MoveImportedProject)
                         state.VSProjectDirectory = Path.GetDirectoryName(state.Imported3rdPartyProject.OriginalProjectFile);
