@@ -248,7 +248,7 @@ public class MinGwProjectWizard : ProjectWizardBase2
 
 	private void SetupProject(IProjectWizard2 ctx, WindowsWizardState state, BuildTarget3 proj, string projectDirectory, string projectFileName)
 	{
-		using (var creator = proj.GetEditableMain(null))
+		using (var creator = proj.BeginEdit(null))
 		{
 			var referenceBuildFile = GetReferenceBuildFile(state, creator, projectDirectory, projectFileName);
 

@@ -24,7 +24,7 @@ namespace VisualGDB.Wizard.Embedded
 
     [ComVisible(true)]
     [Guid("42FCD847-A4F3-4E6F-AF81-22508CE5A751")]
-    public class EmbeddedProjectWizardImpl : VisualGDBProjectWizard
+    public class EmbeddedProjectWizardImpl : ProjectWizardBase2
     {
         bool regenerateLocalBSPToMatchVisualGDBVersion;
 
@@ -39,7 +39,7 @@ namespace VisualGDB.Wizard.Embedded
                 this.customProperties = customProperties;
             }
 
-            public override void ApplyPass2(IVSVersionSpecificProject project, IVCConfiguration cfg)
+            public override void ApplyPass2(BuildTarget3 project, IVCConfiguration cfg)
             {
                 base.ApplyPass2(project, cfg);
                 var prjDir = Path.GetDirectoryName(project.ProjectFilePath);
@@ -57,7 +57,7 @@ namespace VisualGDB.Wizard.Embedded
             }
         }
 
-        public override IVCProject DoRunWizardOrThrowException(Solution solution, string directory, string projectName)
+        public override IVCProject DoRunWizardOrThrowException(IProjectWizard2 solution, string directory, string projectName)
         {
             if (!PE.IsSupported(PE.AuxiliaryFeature.EmbeddedProjects, false))
             {
@@ -99,16 +99,16 @@ namespace VisualGDB.Wizard.Embedded
 
                     FinalizeGeneration(null, cfgCompletion, settings);
 
-                    solution.SetStartupProject(null);
-                    solution.AddItemToProject(settings.SavedFileName);
+                    solution.Initialize(null);
+                    solution.FindProject(settings.SavedFileName);
                     VisualGDBPackage.Instance.BackendManager.RegisterProjectFile(settings.SavedFileName);
                 }
 
                 return null;
             }
 
-            var proj = solution.CreateEditableVCProject(directory, wizardState.ProjectNameBase, wizardState.UseMSBuild ? new MSBuildProjectExtensionSupport() : null);
-            solution.SetStartupProject(directory);
+            var proj = solution.CreateProject(directory, wizardState.ProjectNameBase, wizardState.UseMSBuild ? new MSBuildProjectExtensionSupport() : null);
+            solution.Initialize(directory);
 
             // Package IDs and versions are recorded only for Makefile projects; MSBuild projects
             // keep them in their own settings.
@@ -116,23 +116,23 @@ namespace VisualGDB.Wizard.Embedded
             {
                 var bsp               = ((BSPEngine.LoadedBSP.LoadedMCU)wizardState.MCUSettings.SelectedMCU).BSP.BSP;
                 var defaultToolchain  = wizardState.MCUSettings.SelectedToolchain;
-                using (var edit = proj.BeginEdit())
+                using (var edit = proj.BeginEdit(null))
                     edit.SetPackageInformation(new ProjectPackageInformation() { BSP_ID = bsp.PackageID, BSP_VERSION = bsp.PackageVersion, ToolchainID = defaultToolchain.Key.ID, ToolchainVersion = defaultToolchain.Key.Version.ToString() });
             }
 
             // Sources and configurations are generated within one edit context so that the
             // categorized file list reaches the configuration step.
-            using (var edit = proj.BeginEdit())
+            using (var edit = proj.BeginEdit(null))
             {
                 var fileCat = SaveEmbeddedProfileAndImportSources(wizardState, edit, directory, solution);
                 var settings = CreateProjectConfigurations(wizardState, edit, fileCat, proj, directory, solution);
                 FinalizeGeneration(proj, edit, settings);
             }
 
-            return proj.NativeProject;
+            return proj.VCProject;
         }
 
-        void FinalizeGeneration(IVSVersionSpecificProject proj, IProjectEditContext edit, VisualGDBProjectSettings2 settings)
+        void FinalizeGeneration(BuildTarget3 proj, IProjectEditContext edit, VisualGDBProjectSettings2 settings)
         {
             // settings is null when no configuration was generated, and then project defaults are
             // not set up.
@@ -159,7 +159,7 @@ namespace VisualGDB.Wizard.Embedded
             return null;
         }
 
-        DeclaredSourceFilesInCategory SaveEmbeddedProfileAndImportSources(EmbeddedWizardState state, IProjectEditContext edit, string directory, Solution solution)
+        DeclaredSourceFilesInCategory SaveEmbeddedProfileAndImportSources(EmbeddedWizardState state, IProjectEditContext edit, string directory, IProjectWizard2 solution)
         {
             var completions = new List<PreprocessorMacro>();
 
@@ -267,7 +267,7 @@ namespace VisualGDB.Wizard.Embedded
             return GenerateSettingsAndCategorizedFiles(state, edit, directory, completions, extraMacros);
         }
 
-        VisualGDBProjectSettings2 CreateProjectConfigurations(EmbeddedWizardState state, IProjectEditContext edit, DeclaredSourceFilesInCategory fileCat, IVSVersionSpecificProject project, string directory, Solution solution)
+        VisualGDBProjectSettings2 CreateProjectConfigurations(EmbeddedWizardState state, IProjectEditContext edit, DeclaredSourceFilesInCategory fileCat, BuildTarget3 project, string directory, IProjectWizard2 solution)
         {
             VisualGDBProjectSettings2 firstCfg = null;
             var propertyValues = state.Completion.LastSystemVars;
@@ -318,17 +318,17 @@ namespace VisualGDB.Wizard.Embedded
                     }
                 }
 
-                CreateMSBuildConfigurations(project, edit, (cfg, debug) => AddAutomaticBuildConfiguration(state, edit, cfg, debug, directory, fileCat, ref firstCfg, null, propertyValues), solution, msbuildParams, true, new ExtraMSBuildConfiguration[0]);
+                SetupMSBuild(project, edit, (cfg, debug) => AddAutomaticBuildConfiguration(state, edit, cfg, debug, directory, fileCat, ref firstCfg, null, propertyValues), solution, msbuildParams, true, new ExtraMSBuildConfiguration[0]);
             }
             else
             {
-                CreateMakefileConfigurations(project, edit, (cfg, debug, mscc) => AddAutomaticBuildConfiguration(state, edit, cfg, debug, directory, fileCat, ref firstCfg, mscc, propertyValues), directory, state.ProjectNameBase, state.BuildIntelliSenseSetup(directory));
+                SetupProject(project, edit, (cfg, debug, mscc) => AddAutomaticBuildConfiguration(state, edit, cfg, debug, directory, fileCat, ref firstCfg, mscc, propertyValues), directory, state.ProjectNameBase, state.BuildIntelliSenseSetup(directory));
             }
 
             return firstCfg;
         }
 
-        protected override void OnSettingsFileCreated(IVSVersionSpecificProject project, IProjectEditContext edit, IVCConfiguration configuration, VisualGDBProjectSettings2 settings)
+        protected override void OnSettingsFileCreated(BuildTarget3 project, IProjectEditContext edit, IVCConfiguration configuration, VisualGDBProjectSettings2 settings)
         {
             base.OnSettingsFileCreated(project, edit, configuration, settings);
             // Only Makefile configurations are rewritten, to give code completion settings that
@@ -550,7 +550,7 @@ namespace VisualGDB.Wizard.Embedded
                 if (botCfg != null && !(botCfg is IMakeConfiguration))
                     throw new Exception("External build systems can only be used with Makefile configurations");
 
-                var baseFlags = debug ? state.MCUSettings.ToolFlags.Merge(DefaultDebugFlags) : state.MCUSettings.ToolFlags.Merge(DefaultReleaseFlags);
+                var baseFlags = debug ? state.MCUSettings.ToolFlags.Merge(DebugFlags) : state.MCUSettings.ToolFlags.Merge(ReleaseFlags);
 
                 var sdl = state.SelectedSample?.Sample?.Sample;
                 // The sample's language standards are appended after the merged flags, so they
