@@ -15,14 +15,13 @@ using JetBrains.Annotations;
 using EnvDTE;
 using VisualGDB.Interfaces.Plugins;
 using GardaTec;
-using VisualGDB.VSPackage.Wizard.IXVIRO32CubeMX;
 using VisualGDB.VSPackage.Wizard.Xilinx;
 using System.ComponentModel.Design;
 
 namespace VisualGDB.VSPackage {
     [ComVisible(true)]
     [System.Runtime.InteropServices.Guid("197A6A0A-F713-44E8-85C3-026069FE37D4")]
-    public class AndroidProjectWizard : DteWizard<AndroidProjectTemplate>
+    public class AndroidProjectWizard : DteWizard<global::AndroidProjectWizard>
     {
 
 	}
@@ -37,7 +36,7 @@ namespace VisualGDB.VSPackage {
 	
 	[ComVisible(true)]
     [System.Runtime.InteropServices.Guid("42FCD847-A4F3-4E6F-AF81-22508CE5A751")]
-    public class EmbeddedProjectWizard : DteWizard<EmbeddedProjectTemplate>
+    public class EmbeddedProjectWizard : DteWizard<VisualGDB.Wizard.Embedded.EmbeddedProjectWizardImpl>
     {
 
 	}
@@ -45,7 +44,7 @@ namespace VisualGDB.VSPackage {
 
 	[ComVisible(true)]
     [System.Runtime.InteropServices.Guid("70840D14-6B6E-4946-B131-776D142E3136")]
-    public class IXVIRO32CubeMXProjectWizard : DteWizard<IXVIRO32CubeMXProjectTemplate>
+    public class IXVIRO32CubeMXProjectWizard : DteWizard<Ixviro32CubeMxProjectWizard>
     {
 
 	}
@@ -59,7 +58,7 @@ namespace VisualGDB.VSPackage {
 
 	[ComVisible(true)]
     [System.Runtime.InteropServices.Guid("27D7376D-F486-42C9-97A3-43F8C8C47E72")]
-    public class WindowsProjectWizard : DteWizard<WindowsProjectTemplate>
+    public class WindowsProjectWizard : DteWizard<MinGwProjectWizard>
     {
 
 	}
