@@ -94,7 +94,7 @@ public partial class EmbeddedProjectWizard : IProjectWizard, IImportingProjectWi
         pages.Add(bspController);
 
         var debugController = new EmbeddedDebugSettingsPage().Controller;
-        debugController.ConfigurePage += (c) => { debugController.ApplyState(projectSettings.MCUSettings.SelectedMCU, projectSettings.Loaders, null); };
+        debugController.ConfigurePage += (c) => { debugController.ApplyState(projectSettings.MCUSettings.SelectedMCU, projectSettings.ProjectTemplate, null); };
         debugController.ExportData += (c) => { projectSettings.CustomDebugMethod = debugController.SelectedDebugMethod; };
         pages.Add(debugController);
 
@@ -144,7 +144,7 @@ public partial class EmbeddedProjectWizard : IProjectWizard, IImportingProjectWi
             {
                 Project = model.GetGlobalActivatedProject(parentDir),
                 Build = model.GetBuildSettings(),
-                Debug = model.CustomDebugMethod.PrepareDebugSettings(null)
+                Debug = model.CustomDebugMethod.Export(null)
             };
 
             string mainFile = null;
