@@ -6,5 +6,7 @@ public static partial class AppHost
 		/// The same importer plug-ins as in the GUI hosts.
 		/// </summary>
 		public ExternalConfiguratorRegistry ExternalConfigurators { get; } = new ExternalConfiguratorRegistry();
+
+		public DebuggingDriverLoader DriverLoader { get; } = new DebuggingDriverLoader();
 	}
 }

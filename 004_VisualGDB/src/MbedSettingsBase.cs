@@ -52,6 +52,91 @@ internal class MbedSettingsBase : DebugSessionBase, ISimpleGDBSession
 	public LoadedBSP.ConfiguredMCU MCU => Project?.LoadConfiguredMcu(Context, null);
 
 	/// <summary>
+	/// The linker symbols that the startup code of the devices' SDKs put at the end of the stack
+	/// (the top of RAM): STM32 and SAM (_estack), CMSIS-based SDKs (__StackTop), newlib's default
+	/// (__stack), NXP LPC (_vStackTop).
+	/// </summary>
+	static readonly string[] KnownEndOfStackSymbols = { "_estack", "__StackTop", "__stack", "_vStackTop" };
+
+	/// <summary>
+	/// The names of the symbols that can mark the end of the stack in the program of the project,
+	/// below which the tracing work area is placed "at end of RAM": the one the settings already
+	/// name first, then the known ones of the SDKs.
+	/// </summary>
+	public static string[] GetEndOfStackSymbols(EmbeddedDebugSubsystemSettings settings, MCU mcu)
+	{
+		var result = new List<string>();
+		string chosen = (settings?.SoftwareTracingSettings?.WorkArea as EmbeddedSoftwareTracingSettings.WorkAreaPlacement.AtEndOfRAM)?.EndOfStackSymbol;
+		if (chosen != null)
+			result.Add(chosen);
+		result.AddRange(KnownEndOfStackSymbols.Where(s => s != chosen));
+		return result.ToArray();
+	}
+
+	/// <summary>
+	/// Places the tracing work area and the static trace programs in the debugged program as the
+	/// settings say and reports the addresses to the session's output; throws when a symbol or
+	/// section that the settings name is not in the program or the dynamic program area does not
+	/// fit into the work area.
+	/// </summary>
+	public void ComputeTracingLayout(EmbeddedSoftwareTracingSettings settings)
+	{
+		if (settings?.WorkArea == null)
+			throw new Exception("The tracing work area is not configured");
+
+		using (ElfBase image = new ElfBase(Context.ElfFilePath ?? DebuggedProgram))
+		{
+			ElfSymbol[] symbols = image.LoadSymbols(ResolverOptions.Default, false) ?? new ElfSymbol[0];
+			ulong start, size;
+			if (settings.WorkArea is EmbeddedSoftwareTracingSettings.WorkAreaPlacement.WithinSpecificSymbol within)
+			{
+				ElfSymbol symbol = FindTracingSymbol(symbols, within.SymbolName);
+				start = symbol.Address;
+				size = symbol.Size;
+			}
+			else if (settings.WorkArea is EmbeddedSoftwareTracingSettings.WorkAreaPlacement.AtEndOfRAM atEnd)
+			{
+				// The work area takes the top of RAM and the stack is moved down below it.
+				size = (ulong)atEnd.WorkAreaSize;
+				start = FindTracingSymbol(symbols, atEnd.EndOfStackSymbol).Address - size;
+			}
+			else if (settings.WorkArea is EmbeddedSoftwareTracingSettings.WorkAreaPlacement.AfterData afterData)
+			{
+				ElfBase.SectionInfo section = FindTracingSection(image, afterData.LastSectionName);
+				start = section.Address + section.Size;
+				size = (ulong)afterData.WorkAreaSize;
+			}
+			else
+				throw new Exception("Unsupported tracing work area placement: " + settings.WorkArea);
+
+			if (settings.DynamicProgramAreaSize > 0 && (ulong)settings.DynamicProgramAreaSize > size)
+				throw new Exception(string.Format("The dynamic trace program area ({0} bytes) does not fit into the tracing work area ({1} bytes)", settings.DynamicProgramAreaSize, size));
+
+			Context.ReportLine(string.Format("Tracing work area: 0x{0:x8} - 0x{1:x8} ({2} bytes, {3} of them for dynamic trace programs)", start, start + size, size, Math.Max(settings.DynamicProgramAreaSize, 0)), OutputLineType.Info);
+			if (settings.StaticTracePrograms is AdditionalAreaPlacement.AfterSection afterSection)
+			{
+				ElfBase.SectionInfo section = FindTracingSection(image, afterSection.SectionName);
+				Context.ReportLine(string.Format("Static trace programs: after {0} at 0x{1:x8}", section.Name, section.Address + section.Size), OutputLineType.Info);
+			}
+			else
+				Context.ReportLine("Static trace programs: inside the tracing work area", OutputLineType.Info);
+		}
+	}
+
+	static ElfSymbol FindTracingSymbol(ElfSymbol[] symbols, string name)
+	{
+		ElfSymbol symbol = symbols.FirstOrDefault(s => s.Name == name);
+		if (symbol.Name == null)
+			throw new Exception("The program has no symbol called " + name);
+		return symbol;
+	}
+
+	static ElfBase.SectionInfo FindTracingSection(ElfBase image, string name)
+	{
+		return image.Sections.FirstOrDefault(s => s.Name == name) ?? throw new Exception("The program has no section called " + name);
+	}
+
+	/// <summary>
 	/// The debug method that the settings name (DebugMethodReference.ID), with the project's
 	/// settings of it, as the subsystem finds it (EmbeddedDebugSubsystem.FindConfiguredDebugMethod:
 	/// the device's BSP, the system BSP, the project subsystem, the debug packages, the host).

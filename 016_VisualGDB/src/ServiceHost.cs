@@ -374,6 +374,8 @@ internal class ServiceHost : ProjectWizardComponent, IDisposable
 
 	public ExternalConfiguratorRegistry ExternalConfigurators { get; } = new ExternalConfiguratorRegistry();
 
+	public DebuggingDriverLoader DriverLoader { get; } = new DebuggingDriverLoader();
+
 	SettingsStores _stores;
 
 	public SettingsStores Stores => _stores ?? (_stores = new SettingsStores(_sshManager.SshSettingsStore));
