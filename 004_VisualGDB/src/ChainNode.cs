@@ -124,6 +124,66 @@ public abstract class ChainNode
 	}
 
 	/// <summary>
+	/// Records Size bytes at the current offset of the enclosing block and moves past them.
+	/// </summary>
+	public class CopyNode : ChainNode
+	{
+		public readonly uint Size;
+
+		public CopyNode(uint size)
+		{
+			Size = size;
+		}
+	}
+
+	/// <summary>
+	/// Moves the current offset of the enclosing block Size bytes on without recording them.
+	/// </summary>
+	public class SkipNode : ChainNode
+	{
+		public readonly uint Size;
+
+		public SkipNode(uint size)
+		{
+			Size = size;
+		}
+	}
+
+	/// <summary>
+	/// Opens a block for each of Count elements, the first at Offset into the enclosing block and
+	/// the others Stride bytes apart; the nodes up to its EndNode are run once per element.
+	/// </summary>
+	public class RepeatNode : ChainNode
+	{
+		public readonly uint Stride;
+		public readonly uint Offset;
+		public readonly uint Count;
+
+		public RepeatNode(uint stride, uint offset, uint count)
+		{
+			Stride = stride;
+			Offset = offset;
+			Count = count;
+		}
+	}
+
+	/// <summary>
+	/// Records the zero-terminated string at Offset into the enclosing block, at most MaxLength
+	/// bytes (a negative MaxLength takes ReadSettings.MaxStringLength).
+	/// </summary>
+	public class StringNode : ChainNode
+	{
+		public readonly uint Offset;
+		public readonly int MaxLength;
+
+		public StringNode(uint offset, int maxLength)
+		{
+			Offset = offset;
+			MaxLength = maxLength;
+		}
+	}
+
+	/// <summary>
 	/// Closes the innermost open block; a Register terminator ends a chain that takes a register
 	/// as it is.
 	/// </summary>

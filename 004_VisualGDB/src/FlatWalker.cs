@@ -64,12 +64,12 @@ internal class FlatWalker
                     throw new System.Exception("Invalid context");
                 }
                 // Only the bytes the call reports are appended, which may be fewer than requested.
-                int count = this.reader.c(frame.Address + frame.Offset, this.GetBuffer((int)copy.a), 0, (int)copy.a);
+                int count = this.reader.ReadMemory(frame.Address + frame.Offset, this.GetBuffer((int)copy.Size), 0, (int)copy.Size);
                 for (int k = 0; k < count; k++)
                 {
                     this.output.Add(this.buffer[k]);
                 }
-                frame.Offset += copy.a;
+                frame.Offset += copy.Size;
             }
             else if (node is ChainNode.SkipNode skip)
             {
@@ -77,7 +77,7 @@ internal class FlatWalker
                 {
                     throw new System.Exception("Invalid context");
                 }
-                frame.Offset += skip.a;
+                frame.Offset += skip.Size;
             }
             else if (node is ChainNode.RepeatNode repeat)
             {
@@ -86,12 +86,12 @@ internal class FlatWalker
                 // step at the loop's end moves past it.
                 int nextInstruction = ++this.position;
                 uint j;
-                for (j = 0u; j < repeat.c; j++)
+                for (j = 0u; j < repeat.Count; j++)
                 {
                     this.position = nextInstruction;
                     // Frame is a struct, so offset changes in a child never reach the parent.
                     Frame child = frame;
-                    child.Address = frame.Address + repeat.b + repeat.a * j;
+                    child.Address = frame.Address + repeat.Offset + repeat.Stride * j;
                     child.Offset = 0u;
                     this.Walk(child);
                 }
@@ -101,13 +101,13 @@ internal class FlatWalker
                 this.position++;
                 // Pointer width may be under 8 bytes. Zeroing the rest lets ToUInt64 read a
                 // narrower pointer, so a 4-byte width leaves the top 4 bytes zero.
-                this.reader.c(frame.Address + pointer.d, this.buffer, 0, this.settings.a);
-                for (int i = this.settings.a; i < 8; i++)
+                this.reader.ReadMemory(frame.Address + pointer.Offset, this.buffer, 0, this.settings.PointerSize);
+                for (int i = this.settings.PointerSize; i < 8; i++)
                 {
                     this.buffer[i] = 0;
                 }
                 ulong num = System.BitConverter.ToUInt64(this.buffer, 0);
-                if (this.reader.e(num + (uint)pointer.b.b, pointer.b.c - pointer.b.b))
+                if (this.reader.IsReadable(num + (uint)pointer.Context.Start, pointer.Context.End - pointer.Context.Start))
                 {
                     // A flag byte of 1 or 0 comes before any pointee data, so a reader of the
                     // output can tell whether the nested bytes follow.
@@ -130,7 +130,7 @@ internal class FlatWalker
                 this.position++;
                 this.Walk(new Frame
                 {
-                    Address = offset.c
+                    Address = offset.Address
                 });
             }
             else if (node is ChainNode.StringNode str)
@@ -138,11 +138,11 @@ internal class FlatWalker
                 uint num2 = 0u;
                 bool terminated = false;
                 // A negative limit means the limit from the settings is used.
-                while ((long)num2 != ((str.hji < 0) ? this.settings.b : str.hji))
+                while ((long)num2 != ((str.MaxLength < 0) ? this.settings.MaxStringLength : str.MaxLength))
                 {
-                    if (this.reader.c(frame.Address + str.d + num2, this.buffer, 0, 1) != 1)
+                    if (this.reader.ReadMemory(frame.Address + str.Offset + num2, this.buffer, 0, 1) != 1)
                     {
-                        throw new System.Exception(string.Format("Failed to read memory at 0x{0:x8}", frame.Address + str.d + num2));
+                        throw new System.Exception(string.Format("Failed to read memory at 0x{0:x8}", frame.Address + str.Offset + num2));
                     }
                     this.output.Add(this.buffer[0]);
                     if (this.buffer[0] == 0)

@@ -8,10 +8,10 @@ using MeldeTia.Tools;
 /// </summary>
 public class MemoryDumpSerializer
 {
-	private IMemoryReader _Memory;
+	private MemoryReader _Memory;
 	private readonly ReadSettings _Settings;
 
-	public MemoryDumpSerializer(IMemoryReader memory, ReadSettings settings)
+	public MemoryDumpSerializer(MemoryReader memory, ReadSettings settings)
 	{
 		_Memory = memory;
 		_Settings = settings;

@@ -98,6 +98,8 @@ public abstract partial class TraceOperand
 		readonly ulong value;
 		readonly bool asValue;
 
+		public ulong Value => value;
+
 		public ConstantOperand(ulong value, bool asValue = false)
 		{
 			this.value = value;

@@ -1,0 +1,12 @@
+/// <summary>
+/// One node of a memory dump (MemoryDumpSerializer): the data its Descriptor says, then its
+/// children, read from the node's address.
+/// </summary>
+public class DumpNode
+{
+	public string Name;
+	public TraceDetails Descriptor;
+	public DumpNode[] Children;
+
+	public override string ToString() => Name;
+}
