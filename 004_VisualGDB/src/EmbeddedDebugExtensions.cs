@@ -5,8 +5,8 @@ using BSPEngine;
 /// What a host adds to the embedded debug subsystem (ProjectWizardComponent.Current): the property
 /// pages of its analysis tools, which an embedded project gets with the real-time watch edition,
 /// and debug methods that it brings for a device beyond those of the installed debug packages.
-/// The command-line program and the GUI host outside the IDE add neither; the software tracing
-/// page (EmbeddedTracingPropertyPage) is the IDE's, and comes here once it compiles.
+/// The command-line program and the GUI host outside the IDE add neither; the IDE's
+/// (IdeEmbeddedDebugExtensions) adds the software tracing page (EmbeddedTracingPropertyPage).
 /// </summary>
 public class EmbeddedDebugExtensions
 {

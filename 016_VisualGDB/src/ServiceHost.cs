@@ -360,7 +360,7 @@ internal class ServiceHost : ProjectWizardComponent, IDisposable
 	/// </summary>
 	public ILiveWatchHost LiveWatch => null;
 
-	public EmbeddedDebugExtensions Current { get; } = new EmbeddedDebugExtensions();
+	public EmbeddedDebugExtensions Current { get; } = new IdeEmbeddedDebugExtensions();
 
 	/// <summary>
 	/// No GDB commands of the IDE are declared in any part for a test run to register.
