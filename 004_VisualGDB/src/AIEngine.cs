@@ -41,6 +41,18 @@ public class AIEngine : ILineProvider
 	public readonly ObroVex.Engine.LanguageModelStore ModelStore;
 
 	/// <summary>
+	/// The settings of the code merging strategies, kept in the MergingStrategies folder of the
+	/// data directory.
+	/// </summary>
+	public readonly ObroVex.Engine.MergingStrategyStore MergingStrategies;
+
+	/// <summary>
+	/// The prompt templates that requests name, kept in the Templates folder of the data
+	/// directory.
+	/// </summary>
+	public readonly KeyedFileStore<string, ObroVex.Templates.AdvancedPromptTemplate> Templates;
+
+	/// <summary>
 	/// The editors of the sheets (guidelines, techniques, quick-edit templates, build-message
 	/// regexes) and the technique and template lookups made from them.
 	/// </summary>
@@ -99,6 +111,8 @@ public class AIEngine : ILineProvider
 		var transport = new ObroVex.Interfaces.HttpTransport();
 		ChatLog = new ObroVex.Engine.ChatLog(transport);
 		ModelStore = new ObroVex.Engine.LanguageModelStore(System.IO.Path.Combine(dataDirectory, "Models"), Providers, transport);
+		MergingStrategies = new ObroVex.Engine.MergingStrategyStore(System.IO.Path.Combine(dataDirectory, "MergingStrategies"));
+		Templates = new KeyedFileStore<string, ObroVex.Templates.AdvancedPromptTemplate>(System.IO.Path.Combine(dataDirectory, "Templates"), ".xml", t => t.ID);
 		GlobalSettings = new AISheetSet(dataDirectory);
 		Workspace = new WorkspaceInfo(workspaceRulesDirectory);
 		if (workspaceRulesDirectory != null)
@@ -129,6 +143,54 @@ public class AIEngine : ILineProvider
 	/// not.
 	/// </summary>
 	public static bool IsKnownLanguage(string languageTag) => KnownLanguages.Contains((languageTag ?? "").Trim());
+
+	/// <summary>
+	/// The template that the request names; a request that names none gets a plain editing
+	/// template that may read more source.
+	/// </summary>
+	public ObroVex.Templates.AdvancedPromptTemplate GetPromptTemplate(ObroVex.Session.ScopedAIEditingRequest request)
+	{
+		if (string.IsNullOrEmpty(request.TemplateID))
+			return new ObroVex.Templates.AdvancedPromptTemplate { Timeline = ObroVex.Templates.AISessionTimelineType.Editing, AllowedToolSets = ObroVex.Templates.AIToolSets.Source };
+		return Templates.GetByKey(request.TemplateID)?.Current ?? throw new System.Exception("Unknown prompt template: " + request.TemplateID);
+	}
+
+	/// <summary>
+	/// The files that a step sends, one target per file of the scopes and of the primary files, in
+	/// that order: a file may be changed when it is a primary file or one of its scopes is not
+	/// read-only; its generation is the last step that changed it (editedFileIndices); its name is
+	/// the one the resolver gives it, which the debugger's reports use too.
+	/// </summary>
+	public EditTarget[] CreateEditTargets(IEnumerable<ZalmeZa.Parsing.SemanticOutline.PersistentScope> scopes, ZalmeZa.Parsing.SemanticOutline.CodeMergingStrategy mergingStrategy, IEnumerable<ZalmeZa.Documents.DocumentPath> primaryFiles, Dictionary<ZalmeZa.Documents.DocumentPath, int> editedFileIndices, DocumentResolver resolver)
+	{
+		var targets = new Dictionary<ZalmeZa.Documents.DocumentPath, EditTarget>();
+		var order = new List<EditTarget>();
+		var primary = new HashSet<ZalmeZa.Documents.DocumentPath>(primaryFiles ?? new ZalmeZa.Documents.DocumentPath[0]);
+
+		void Add(ZalmeZa.Documents.DocumentPath path, bool writable)
+		{
+			if (!path.IsValid)
+				return;
+			if (!targets.TryGetValue(path, out var target))
+			{
+				resolver?.EnsureRegistered(path);
+				targets[path] = target = new EditTarget(path, null)
+				{
+					Name = resolver?.GetDisplayName(path) ?? path.FileName,
+					IsWritable = false,
+					Generation = editedFileIndices != null && editedFileIndices.TryGetValue(path, out var generation) ? generation : 0,
+				};
+				order.Add(target);
+			}
+			target.IsWritable |= writable || primary.Contains(path);
+		}
+
+		foreach (var scope in scopes ?? new ZalmeZa.Parsing.SemanticOutline.PersistentScope[0])
+			Add(scope.FilePath, !scope.IsReadOnly);
+		foreach (var path in primary)
+			Add(path, true);
+		return order.ToArray();
+	}
 
 	readonly ToolRegistry _Tools = new ToolRegistry();
 

@@ -8,6 +8,16 @@ namespace ObroVex.Templates
 	/// </summary>
 	public class AdvancedPromptTemplate
 	{
+		/// <summary>
+		/// The ID that requests name the template by (ScopedAIEditingRequest.TemplateID).
+		/// </summary>
+		public string ID;
+
+		/// <summary>
+		/// The template's own instructions, put before the user's prompt (null: none).
+		/// </summary>
+		public string Instructions;
+
 		public AISessionTimelineType Timeline;
 		public PostprocessingRequest Postprocessor;
 		public bool AllowEditingAllSnippets;
@@ -16,6 +26,30 @@ namespace ObroVex.Templates
 		/// The tools that the model may call in the template's steps.
 		/// </summary>
 		public AIToolSets AllowedToolSets;
+
+		/// <summary>
+		/// The first user message of the template's timeline: the template's instructions, the
+		/// user's prompt (or the instructions that an earlier step expanded it into), how the reply
+		/// is to be written for the merging strategy, and the snippets.
+		/// </summary>
+		public string ComputeInitialPrompt(ChunkRequest request)
+		{
+			var sb = new ContextBuilder();
+			if (!string.IsNullOrEmpty(Instructions))
+				sb.AddLines(Instructions);
+
+			var prompt = request.ExpandedInstructions ?? request.Request?.ParsedPrompt.Text ?? request.Request?.OriginalUserPrompt;
+			if (!string.IsNullOrEmpty(prompt))
+				sb.AddLines(prompt);
+			if (!string.IsNullOrEmpty(request.Request?.RefinementHint))
+				sb.AddLines(request.Request.RefinementHint);
+			if (!string.IsNullOrEmpty(request.MergingStrategy?.ReplyFormatInstructions))
+				sb.AddLines(request.MergingStrategy.ReplyFormatInstructions);
+
+			foreach (var doc in request.Documents ?? new Document[0])
+				sb.AddSnippet(doc, request.RelativePathType);
+			return sb.GetText();
+		}
 
 		/// <summary>
 		/// How the reply is read: as plain chat (ForcedRaw), as a report, as alternative

@@ -12,6 +12,12 @@ namespace ZalmeZa.Parsing.SemanticOutline
 	[XmlInclude(typeof(AnnotatingSlicer))]
 	public abstract class CodeMergingStrategy
 	{
+		/// <summary>
+		/// The key of the strategy's settings in the AI engine's merging strategies
+		/// (AIEngine.MergingStrategies): the strategy's kind.
+		/// </summary>
+		public string GetMergingStrategyReference() => GetType().Name;
+
 		public class FallbackDiff : CodeMergingStrategy
 		{
 		}
