@@ -22,4 +22,10 @@ public interface OpenResult
 	/// Forgets the undo states saved for the AI's edits of the file (the step was reverted).
 	/// </summary>
 	void ClearFileLevelCheckpoints();
+
+	/// <summary>
+	/// Computes the AI's edits of the document (their line numbers refer to the text that the
+	/// outline was taken from) without making them yet: the result makes them.
+	/// </summary>
+	PendingEdit ApplyEdits(CoarseEditSet edits, ZalmeZa.Parsing.SemanticOutline.RootedSemanticOutlineNode[] outline);
 }
