@@ -42,6 +42,17 @@ public class AIChatView : ObservableBase
 	public List<IScopeWatcher> ScopeWatchers { get; } = new List<IScopeWatcher>();
 
 	/// <summary>
+	/// Runs the analyses of what the next step would send (RequestContext.RunAnalysis).
+	/// </summary>
+	internal DependencyAnalyzer DependencyAnalyzer { get; }
+
+	/// <summary>
+	/// The scopes are edited by the fallback editor (FallbackScopeConfigurator): without the IDE's
+	/// code model the scopes' outline nodes, which make the editors of their own, are not known.
+	/// </summary>
+	internal bool UseFallbackScopeEditor => Host.ErrorSetProvider == null;
+
+	/// <summary>
 	/// The scope that the session was started from (the document host's).
 	/// </summary>
 	public ScopeBase Scope => _DocumentHost.Provider;
@@ -51,6 +62,7 @@ public class AIChatView : ObservableBase
 		Host = host;
 		_DocumentHost = documentHost;
 		_Session = session;
+		DependencyAnalyzer = new DependencyAnalyzer(host.Dispatcher, () => RequestContext);
 		RequestContext = new Workspace2(host, this, documentHost.Options, session);
 		PromptModel = new PromptViewModel(LoggerExtensions.ResolveVariable(host.SystematicNode, "AIPromptEditor"), this, documentHost.RootPath, RequestContext, false);
 	}

@@ -53,6 +53,11 @@ public class AIEngine : ILineProvider
 	public readonly KeyedFileStore<string, ObroVex.Templates.AdvancedPromptTemplate> Templates;
 
 	/// <summary>
+	/// The prompts that the user sent before (the prompt lookup and the error-fixing prompt).
+	/// </summary>
+	public readonly ObroVex.Engine.PromptModel PromptModel;
+
+	/// <summary>
 	/// The editors of the sheets (guidelines, techniques, quick-edit templates, build-message
 	/// regexes) and the technique and template lookups made from them.
 	/// </summary>
@@ -118,6 +123,7 @@ public class AIEngine : ILineProvider
 		if (workspaceRulesDirectory != null)
 			WorkspaceSettings = new AISheetSet(workspaceRulesDirectory);
 		Augmentations = new AugmentationEditorHost(this);
+		PromptModel = new ObroVex.Engine.PromptModel(this);
 	}
 
 	/// <summary>

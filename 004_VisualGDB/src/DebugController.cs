@@ -23,5 +23,11 @@ internal interface DebugController : IDisposable
 	/// Begins the session in which the AI runs the debugger through the IDE, naming the source
 	/// files of its stops through the resolver.
 	/// </summary>
+	/// <summary>
+	/// Reads the model's reply of a debugging step (its debugger requests and report); null when
+	/// the reply is left to the session's own post-processing.
+	/// </summary>
+	ObroVex.Session.SavedAISession.PostprocessingResults ProcessReply(ProjectSnapshot2 snapshot);
+
 	DebugSessionHandle BeginIDEControlSession(DocumentResolver resolver, DebugSessionOptions options);
 }

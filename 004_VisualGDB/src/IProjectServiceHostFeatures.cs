@@ -8,7 +8,8 @@
 /// GetConnectionManager gives the consoles of the IDE's debug sessions, which the combined output
 /// window shows. CurrentActiveSolution is the open solution as the trace comment window reads it
 /// (null without one, or when the solution keeps no trace comments). MainForm is the IDE's main
-/// window, the owner of the message boxes that the portable code shows over the IDE.
+/// window, the owner of the message boxes that the portable code shows over the IDE;
+/// SolutionExtensions names the product's folders for this IDE.
 /// </summary>
 public interface IProjectServiceHostFeatures
 {
@@ -19,4 +20,5 @@ public interface IProjectServiceHostFeatures
 	IActiveSolution CurrentActiveSolution { get; }
 	VisualGDB.Add_In.ConsoleManager GetConnectionManager();
 	object MainForm { get; }
+	SolutionExtensionInfo SolutionExtensions { get; }
 }

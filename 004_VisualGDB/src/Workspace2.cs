@@ -286,7 +286,7 @@ public class Workspace2 : ObservableBase, ResultSink
 		try
 		{
 			// The primary scope is also re-resolved when no editing scopes exist yet.
-			var request = new i1(context,
+			var request = new DependencyAnalysisRequest(context,
 				m_SelectedEditingScope?.ToPersistentScope() ?? default(PersistentScope),
 				m_AuxiliaryScopes.Values.OfType<AuxiliaryScopeItem.PersistentScopeItem>().ToArray(),
 				m_RequestInfo,
@@ -294,7 +294,7 @@ public class Workspace2 : ObservableBase, ResultSink
 				dirtyFiles,
 				symbolData);
 
-			context.i2.x(request);
+			context.DependencyAnalyzer.Run(request);
 		}
 		catch (Exception ex)
 		{
@@ -607,7 +607,7 @@ public class Workspace2 : ObservableBase, ResultSink
 		{
 			_owner = owner;
 			_config = config;
-			if (owner.context.p5)
+			if (owner.context.UseFallbackScopeEditor)
 				_provider = new FallbackScopeConfigurator(owner.context);
 			else
 				_provider = source?.Node?.CreateScopeEditor();
