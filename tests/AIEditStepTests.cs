@@ -43,3 +43,60 @@ public class AIEditStepTests
 		Assert.Contains("overlapping", ex.Message);
 	}
 }
+
+public class AIReplyMergerTests
+{
+	static Document Sent(string name, int firstLine, params string[] lines)
+	{
+		var path = new DocumentPath("/src/" + name);
+		return new Document
+		{
+			FileName = name,
+			Lines = lines,
+			RelevantRange = firstLine < 0 ? (ZalmeZa.Editor.Coordinates.SourceRange?)null : ZalmeZa.Editor.Coordinates.SourceRange.MakeSingleLine(firstLine, 0, 0),
+			Source = new SnippetSource(path, true, 0, new EditTarget(path, null)),
+		};
+	}
+
+	static Document Reply(string name, params string[] lines) => new Document { FileName = name, Lines = lines };
+
+	[Fact]
+	public void AnInteractiveDiffEditsOnlyTheChangedLinesAtTheExcerptsPlace()
+	{
+		var sent = Sent("main.c", 10, "int f()", "{", "    return 0;", "}");
+		var patches = new SemanticPatchSet();
+
+		new InteractiveDiffMerger(new[] { sent }, null).Merge(1, new[] { Reply("main.c", "int f()", "{", "    return 1;", "}") }, patches, out var rejected);
+
+		Assert.Empty(rejected);
+		var edit = Assert.Single(Assert.Single(patches.FileEdits).Edits);
+		Assert.Equal(12, edit.Start);
+		Assert.Equal(13, edit.Limit);
+		Assert.Equal(new[] { "    return 1;" }, edit.NewLines);
+	}
+
+	[Fact]
+	public void AnInteractiveDiffOfAFileThatWasNotSentIsRejected()
+	{
+		var patches = new SemanticPatchSet();
+
+		new InteractiveDiffMerger(new[] { Sent("main.c", -1, "x") }, null).Merge(1, new[] { Reply("other.c", "y") }, patches, out var rejected);
+
+		Assert.Equal("other.c", Assert.Single(rejected).EditID);
+		Assert.Empty(patches.FileEdits);
+	}
+
+	[Fact]
+	public void ARewrittenChunkReplacesTheSentFileAndAnUnsentOneBecomesANewFile()
+	{
+		var sent = Sent("main.c", -1, "a", "b");
+		var patches = new SemanticPatchSet();
+
+		new DefaultChunkMerger(new[] { sent }, null).Merge(1, new[] { Reply("main.c", "a", "c"), Reply("new.h", "#pragma once") }, patches);
+
+		var edit = Assert.Single(Assert.Single(patches.FileEdits).Edits);
+		Assert.Equal(int.MaxValue, edit.Limit);
+		Assert.Equal(new[] { "a", "c" }, edit.NewLines);
+		Assert.Equal("new.h", Assert.Single(patches.References).Reference.FileName);
+	}
+}
