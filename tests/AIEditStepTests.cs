@@ -1,0 +1,102 @@
+using System;
+using ZalmeZa.Documents;
+using ZalmeZa.Parsing.SemanticOutline.Patcher;
+using ObroVex.Templates;
+using Xunit;
+
+public class AIEditStepTests
+{
+	[Fact]
+	public void AnExpandInstructionsReplyGivesItsOptionsWithTheMostLikelyOneFirst()
+	{
+		var request = new AdvancedPromptTemplate.PostprocessingRequest.ExpandInstructions
+		{
+			BeginLine = "--- begin ---",
+			EndLine = "--- end ---",
+			TitlePrefix = "Title:",
+			MostLikelyOptionNumber = "Best:",
+		};
+		var reply = new[]
+		{
+			"---BEGIN---", "Title: Rename", "Rename foo to bar", "--- end ---",
+			"--- begin ---", "Title: Inline", "Inline foo", "--- end ---",
+			"Best: 2",
+		};
+
+		var result = (ObroVex.Session.SavedAISession.PostprocessingResults.ExpandedInstructions)new ExpandedInstructionsParser(null, request).ParseOptions(reply, null, 0);
+
+		Assert.Equal(new[] { "Inline", "Rename" }, Array.ConvertAll(result.Options, o => o.Title));
+		Assert.Equal("Inline foo\n", result.Options[0].Instructions);
+	}
+
+	[Fact]
+	public void OverlappingEditsOfOneFileAreRefused()
+	{
+		var path = new DocumentPath("/src/a.c");
+		var edits = new CoarseEditSet(new[]
+		{
+			new CoarseTextEdit(path, 0, 2, new[] { "x" }),
+			new CoarseTextEdit(path, 1, 3, new[] { "y" }),
+		});
+
+		var ex = Assert.Throws<Exception>(() => edits.ApplyToText("a\nb\nc\nd", "a.c"));
+		Assert.Contains("overlapping", ex.Message);
+	}
+}
+
+public class AIReplyMergerTests
+{
+	static Document Sent(string name, int firstLine, params string[] lines)
+	{
+		var path = new DocumentPath("/src/" + name);
+		return new Document
+		{
+			FileName = name,
+			Lines = lines,
+			RelevantRange = firstLine < 0 ? (ZalmeZa.Editor.Coordinates.SourceRange?)null : ZalmeZa.Editor.Coordinates.SourceRange.MakeSingleLine(firstLine, 0, 0),
+			Source = new SnippetSource(path, true, 0, new EditTarget(path, null)),
+		};
+	}
+
+	static Document Reply(string name, params string[] lines) => new Document { FileName = name, Lines = lines };
+
+	[Fact]
+	public void AnInteractiveDiffEditsOnlyTheChangedLinesAtTheExcerptsPlace()
+	{
+		var sent = Sent("main.c", 10, "int f()", "{", "    return 0;", "}");
+		var patches = new SemanticPatchSet();
+
+		new InteractiveDiffMerger(new[] { sent }, null).Merge(1, new[] { Reply("main.c", "int f()", "{", "    return 1;", "}") }, patches, out var rejected);
+
+		Assert.Empty(rejected);
+		var edit = Assert.Single(Assert.Single(patches.FileEdits).Edits);
+		Assert.Equal(12, edit.Start);
+		Assert.Equal(13, edit.Limit);
+		Assert.Equal(new[] { "    return 1;" }, edit.NewLines);
+	}
+
+	[Fact]
+	public void AnInteractiveDiffOfAFileThatWasNotSentIsRejected()
+	{
+		var patches = new SemanticPatchSet();
+
+		new InteractiveDiffMerger(new[] { Sent("main.c", -1, "x") }, null).Merge(1, new[] { Reply("other.c", "y") }, patches, out var rejected);
+
+		Assert.Equal("other.c", Assert.Single(rejected).EditID);
+		Assert.Empty(patches.FileEdits);
+	}
+
+	[Fact]
+	public void ARewrittenChunkReplacesTheSentFileAndAnUnsentOneBecomesANewFile()
+	{
+		var sent = Sent("main.c", -1, "a", "b");
+		var patches = new SemanticPatchSet();
+
+		new DefaultChunkMerger(new[] { sent }, null).Merge(1, new[] { Reply("main.c", "a", "c"), Reply("new.h", "#pragma once") }, patches);
+
+		var edit = Assert.Single(Assert.Single(patches.FileEdits).Edits);
+		Assert.Equal(int.MaxValue, edit.Limit);
+		Assert.Equal(new[] { "a", "c" }, edit.NewLines);
+		Assert.Equal("new.h", Assert.Single(patches.References).Reference.FileName);
+	}
+}
