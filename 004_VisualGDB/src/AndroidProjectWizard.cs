@@ -1,4 +1,5 @@
 using BSPEngine;
+using SourceAndHeaderFolders = GalleRio.SourceAndHeaderFolders;
 using Dravidor.GUI.Portable.Legacy;
 using ZalmeZa.Commands;
 using System;

@@ -190,7 +190,7 @@ internal class ProjectSourcePage : SourcePageBase
         {
             AndroidFrameworkCatalog catalog = new AndroidFrameworkCatalog(frameworksDir);
             cbFramework.Items.Clear();
-            foreach (AndroidFramework framework in catalog.b())
+            foreach (AndroidFramework framework in catalog.GetFrameworks())
             {
                 // Frameworks with no samples are left out, since the page can only create projects
                 // from a sample.
@@ -723,7 +723,7 @@ internal class ProjectSourcePage : SourcePageBase
                 // branch.
                 cbFramework.SelectedIndex = -1;
 
-                if (string.IsNullOrEmpty(bitem.frameworks.f))
+                if (string.IsNullOrEmpty(bitem.frameworks.Directory))
                 {
                     if (!Dialogs2.f("The framework directory is not defined. Do you want to define it now?"))
                         return;

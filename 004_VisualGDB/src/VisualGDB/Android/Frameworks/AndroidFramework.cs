@@ -19,6 +19,18 @@ namespace VisualGDB.Android.Frameworks
 		public string[] JavaModuleDirectories;
 
 		/// <summary>
+		/// The sample projects that a new project can be made from (the Android project wizard's
+		/// framework page); null for none.
+		/// </summary>
+		public AdvancedProjectTemplate[] Samples;
+
+		/// <summary>
+		/// How a Windows port of a sample is built in Visual Studio beside the Android build; null
+		/// when the framework has no Windows port.
+		/// </summary>
+		public WindowsPortSettings WindowsPort;
+
+		/// <summary>
 		/// The definition file the framework was read from (not stored in it).
 		/// </summary>
 		[XmlIgnore]
@@ -43,5 +55,41 @@ namespace VisualGDB.Android.Frameworks
 		}
 
 		public override string ToString() => UniqueID;
+
+		/// <summary>
+		/// The MSBuild settings of the Windows port, with folders relative to the framework's
+		/// definition file.
+		/// </summary>
+		public class WindowsPortSettings
+		{
+			public string[] IncludeDirectories;
+			public string[] PreprocessorMacros;
+			public string AdditionalDependencies;
+			public string[] AdditionalLibraryDirectories;
+			public ReferencedProject[] ReferencedProjects;
+			/// <summary>
+			/// Output folders of the configurations under the solution directory; null keeps the
+			/// default.
+			/// </summary>
+			public string DebugDirectoryName, ReleaseDirectoryName;
+			/// <summary>
+			/// The folder under the project directory that the port is started in.
+			/// </summary>
+			public string LaunchSubdirectory;
+			/// <summary>
+			/// A file of the framework copied into the project and built only by the Windows port.
+			/// </summary>
+			public string InitFile;
+		}
+
+		/// <summary>
+		/// A Visual Studio project of the framework that the Windows port references, for the
+		/// Visual Studio versions from MinVSVersion to MaxVSVersion.
+		/// </summary>
+		public class ReferencedProject
+		{
+			public string RelativePath;
+			public int MinVSVersion, MaxVSVersion;
+		}
 	}
 }
