@@ -1836,7 +1836,8 @@ internal partial class AndroidLauncher
         {
             if (AppHost.Invoke<bool>(() => Dialogs2.AskYesNo("Android SDK path is not set correctly. Do you want to set it now?")))
             {
-                new ToolsInstaller().Run();
+                using (var form = new AndroidSettingsForm())
+                    form.ShowDialog();
             }
             return;
         }

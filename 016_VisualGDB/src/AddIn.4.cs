@@ -431,7 +431,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
 		public override void Execute()
 		{
-			AndroidLauncher.StartSDKSetup();
+			AndroidLauncher.StartAndroidTool();
 		}
 	}
 
@@ -473,12 +473,12 @@ internal partial class AddIn : StartupProjectController, IDisposable
 				ErrorReporter.ShowMessage("Your edition of VisualGDB does not support Android projects!");
 				return;
 			}
-			if (!AndroidLocations.Default.ArePathsValid())
+			if (!AndroidToolchainDetector.Instance.HasNdk)
 			{
 				if (ErrorReporter.AskYesNo("Android SDK/NDK paths are not set correctly. Do you want to set them now?"))
 					((DpiAwareForm)new AndroidSettingsForm()).ShowDialogTracked();
 
-				if (!AndroidLocations.Default.ArePathsValid())
+				if (!AndroidToolchainDetector.Instance.HasNdk)
 					return;
 			}
 
@@ -520,7 +520,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 					}
 
 					androidLauncher = new AndroidLauncher(settings, true);
-					if (!androidLauncher.IsAndroidManifestPresent())
+					if (!androidLauncher.HasManifest)
 					{
 						if (settings.IsCommandLineExecutable())
 							throw new Exception("This command is not supported for command-line Android executables");
@@ -541,7 +541,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
 		protected override void DoExecuteOrThrowException(AndroidLauncher launcher, ProjectSettingsFileInfo settingsFile)
 		{
-			launcher.Deploy(settingsFile);
+			launcher.ReadDebugMode(settingsFile);
 			ErrorReporter.ShowMessage("The application has been deployed successfully.");
 		}
 	}
@@ -552,7 +552,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
 		protected override void DoExecuteOrThrowException(AndroidLauncher launcher, ProjectSettingsFileInfo settingsFile)
 		{
-			launcher.Remove();
+			launcher.UninstallPackage();
 			ErrorReporter.ShowMessage("The app has been uninstalled successfully.");
 		}
 	}
@@ -563,7 +563,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
 		protected override void DoExecuteOrThrowException(AndroidLauncher launcher, ProjectSettingsFileInfo settingsFile)
 		{
-			launcher.Launch(settingsFile);
+			launcher.ReadStartupActivity(settingsFile);
 			ErrorReporter.ShowMessage("The application has been started successfully. Please check the screen of your device.");
 		}
 	}
@@ -582,12 +582,12 @@ internal partial class AddIn : StartupProjectController, IDisposable
 				return;
 			}
 
-			if (!AndroidLocations.Default.ArePathsValid())
+			if (!AndroidToolchainDetector.Instance.HasNdk)
 			{
 				if (ErrorReporter.AskYesNo("Android SDK/NDK paths are not set correctly. Do you want to set them now?"))
 					((DpiAwareForm)new AndroidSettingsForm()).ShowDialogTracked();
 
-				if (!AndroidLocations.Default.ArePathsValid())
+				if (!AndroidToolchainDetector.Instance.HasNdk)
 					return;
 			}
 
@@ -649,12 +649,12 @@ internal partial class AddIn : StartupProjectController, IDisposable
 				return;
 			}
 
-			if (!AndroidLocations.Default.ArePathsValid())
+			if (!AndroidToolchainDetector.Instance.HasNdk)
 			{
 				if (ErrorReporter.AskYesNo("Android SDK/NDK paths are not set correctly. Do you want to set them now?"))
 					((DpiAwareForm)new AndroidSettingsForm()).ShowDialogTracked();
 
-				if (!AndroidLocations.Default.ArePathsValid())
+				if (!AndroidToolchainDetector.Instance.HasNdk)
 					return;
 			}
 
@@ -676,12 +676,12 @@ internal partial class AddIn : StartupProjectController, IDisposable
 				return;
 			}
 
-			if (!AndroidLocations.Default.ArePathsValid())
+			if (!AndroidToolchainDetector.Instance.HasNdk)
 			{
 				if (ErrorReporter.AskYesNo("Android SDK/NDK paths are not set correctly. Do you want to set them now?"))
 					((DpiAwareForm)new AndroidSettingsForm()).ShowDialogTracked();
 
-				if (!AndroidLocations.Default.ArePathsValid())
+				if (!AndroidToolchainDetector.Instance.HasNdk)
 					return;
 			}
 
@@ -705,16 +705,16 @@ internal partial class AddIn : StartupProjectController, IDisposable
 					return;
 				}
 
-				if (!AndroidLocations.Default.ArePathsValid())
+				if (!AndroidToolchainDetector.Instance.HasNdk)
 				{
 					if (ErrorReporter.AskYesNo("Android SDK/NDK paths are not set correctly. Do you want to set them now?"))
 						((DpiAwareForm)new AndroidSettingsForm()).ShowDialogTracked();
 
-					if (!AndroidLocations.Default.ArePathsValid())
+					if (!AndroidToolchainDetector.Instance.HasNdk)
 						return;
 				}
 
-				AndroidLauncher.OpenShell();
+				AndroidLauncher.ShowDevices();
 			}
 			catch (Exception e)
 			{

@@ -3,13 +3,14 @@ using System.Windows.Forms;
 
 /// <summary>
 /// Lets the user set where the Android tools are (the SDK, NDK, JDK and Ant folders of the
-/// Android settings) when a launch finds them missing (AndroidLauncher); OK saves the settings.
+/// Android settings): the Android settings command, and a launch that finds them missing
+/// (AndroidLauncher); closing it with OK saves the settings.
 /// </summary>
-internal class ToolsInstaller : Form
+internal class AndroidSettingsForm : Form
 {
 	readonly TextBox _SDK = new TextBox(), _NDK = new TextBox(), _JDK = new TextBox(), _Ant = new TextBox();
 
-	public ToolsInstaller()
+	public AndroidSettingsForm()
 	{
 		var tools = AppHost.ActionRunner.Settings.Android.Tools;
 		Text = "Android tool locations";
@@ -53,22 +54,16 @@ internal class ToolsInstaller : Form
 		table.Controls.Add(browse);
 	}
 
-	/// <summary>
-	/// Shows the window; true when the user pressed OK and the locations were saved.
-	/// </summary>
-	public bool Run()
+	protected override void OnFormClosed(FormClosedEventArgs e)
 	{
-		using (this)
-		{
-			if (ShowDialog() != DialogResult.OK)
-				return false;
-			var settings = AppHost.ActionRunner.Settings;
-			settings.Android.Tools.SDKPath = _SDK.Text;
-			settings.Android.Tools.NDKPath = _NDK.Text;
-			settings.Android.Tools.JDKPath = _JDK.Text;
-			settings.Android.Tools.ANTPath = _Ant.Text;
-			settings.Save();
-			return true;
-		}
+		base.OnFormClosed(e);
+		if (DialogResult != DialogResult.OK)
+			return;
+		var settings = AppHost.ActionRunner.Settings;
+		settings.Android.Tools.SDKPath = _SDK.Text;
+		settings.Android.Tools.NDKPath = _NDK.Text;
+		settings.Android.Tools.JDKPath = _JDK.Text;
+		settings.Android.Tools.ANTPath = _Ant.Text;
+		settings.Save();
 	}
 }
