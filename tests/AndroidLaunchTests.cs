@@ -9,7 +9,8 @@ using Xunit;
 
 /// <summary>
 /// The debug launch of an Android app (AndroidLaunchSession): without a licence for it the launch
-/// ends as a cancellation before a device is looked for or GDB is started.
+/// ends as a cancellation before a device is looked for or GDB is started; the launcher's choice
+/// of the project's library folder for the device's ABI.
 /// </summary>
 public class AndroidLaunchTests
 {
@@ -38,5 +39,14 @@ public class AndroidLaunchTests
             Assert.Throws<OperationCanceledException>(() => session.ApplySettings(new DebugCustomizationSettings(), false));
             Assert.Null(session.Profile);
         }
+    }
+
+    [Fact]
+    public void TheLibraryFolderOfAnAbiFallsBackToItsBaseNameAndForArm64ToTheLegacyArmFolders()
+    {
+        Assert.Equal(new[] { "armeabi" }, AndroidLauncher.GetAbiFallbacks("armeabi-v7a", true));
+        Assert.Equal(new[] { "arm64" }, AndroidLauncher.GetAbiFallbacks("arm64-v8a", false));
+        Assert.Equal(new[] { "arm64", "armeabi-v7a", "armeabi" }, AndroidLauncher.GetAbiFallbacks("arm64-v8a", true));
+        Assert.Empty(AndroidLauncher.GetAbiFallbacks("x86", true));
     }
 }
