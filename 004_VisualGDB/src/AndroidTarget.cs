@@ -91,18 +91,26 @@ internal class AndroidTarget : GdbSession2
 			UpdateThreadNames();
 	}
 
+	/// <summary>
+	/// The stop is recorded on the thread that reads GDB's output, which cannot wait for GDB's
+	/// answers: the names are read on a pool thread.
+	/// </summary>
 	protected override void OnTargetStopped(ItemEventArgs args, StopContext context)
 	{
 		if (_StartupComplete && _WatchThreadNames && !GdbExited)
 		{
-			try
+			ThreadPool.QueueUserWorkItem(_ =>
 			{
-				UpdateThreadNames();
-			}
-			catch (Exception ex)
-			{
-				Diagnostics2.Log.Error(ex, "Failed to read the thread names from the device");
-			}
+				try
+				{
+					lock (_NamedThreads)
+						UpdateThreadNames();
+				}
+				catch (Exception ex)
+				{
+					Diagnostics2.Log.Error(ex, "Failed to read the thread names from the device");
+				}
+			});
 		}
 		base.OnTargetStopped(args, context);
 	}
