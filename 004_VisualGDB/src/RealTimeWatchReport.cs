@@ -20,6 +20,132 @@ class RealTimeWatchReport : IDisposable
 		mSourceEndTimestamp = sourceEndTimestamp;
 	}
 
+	/// <summary>
+	/// Opens a saved report for viewing (the .rtw report viewer): the header, the stream
+	/// descriptors, the string table and each stream's records as Save wrote them. The file is
+	/// read completely here, so nothing keeps it open.
+	/// </summary>
+	public RealTimeWatchReport(string filePath)
+	{
+		mFilePath = filePath;
+		using (var fs = new FileStream(filePath, FileMode.Open, FileAccess.Read))
+		{
+			var reader = new BinaryReader(fs);
+			if (Encoding.ASCII.GetString(reader.ReadBytes(Signature.Length)) != Signature || reader.ReadByte() != 0)
+				throw new Exception(filePath + " is not a real-time watch report");
+			reader.ReadInt32();
+			int version = reader.ReadInt32();
+			if (version != FormatVersion)
+				throw new Exception("Unsupported real-time watch report format " + version + " in " + filePath);
+			int streamCount = reader.ReadInt32();
+			uint stringsPos = reader.ReadUInt32();
+			uint stringsLength = reader.ReadUInt32();
+			mSourceEndTimestamp = reader.ReadInt64();
+
+			var streams = new SavedStream[streamCount];
+			var dataRanges = new long[streamCount, 2];
+			for (int i = 0; i < streamCount; i++)
+			{
+				var kind = (WatchSourceKind)reader.ReadInt32();
+				int nameLength = reader.ReadInt32();
+				int expressionLength = reader.ReadInt32();
+				int settingsLength = reader.ReadInt32();
+				dataRanges[i, 0] = reader.ReadInt64();
+				dataRanges[i, 1] = reader.ReadInt64();
+				var stream = streams[i] = new SavedStream
+				{
+					Kind = kind,
+					Name = Encoding.UTF8.GetString(reader.ReadBytes(nameLength)),
+					Expression = Encoding.UTF8.GetString(reader.ReadBytes(expressionLength)),
+				};
+				var settings = new BinaryReader(new MemoryStream(reader.ReadBytes(settingsLength)));
+				stream.Bounds = new TimeBounds(settings.ReadUInt64(), settings.ReadUInt64());
+				if (kind == WatchSourceKind.Scalar)
+				{
+					stream.MinimumValue = settings.ReadDouble();
+					stream.MaximumValue = settings.ReadDouble();
+					stream.DisplayStyle = (ScalarDataDisplayStyle)settings.ReadByte();
+				}
+			}
+
+			fs.Position = stringsPos;
+			byte[] strings = reader.ReadBytes((int)stringsLength);
+
+			for (int i = 0; i < streamCount; i++)
+			{
+				var stream = streams[i];
+				fs.Position = dataRanges[i, 0];
+				long end = dataRanges[i, 0] + dataRanges[i, 1];
+				switch (stream.Kind)
+				{
+					case WatchSourceKind.Occupancy:
+						var intervals = new List<ResourceOccupancyRecord>();
+						while (fs.Position + 20 <= end)
+							intervals.Add(new ResourceOccupancyRecord { Start = reader.ReadUInt64(), Length = reader.ReadUInt64(), Tag = ReadString(strings, reader.ReadUInt32()) });
+						stream.OccupancyRecords = intervals.ToArray();
+						break;
+					case WatchSourceKind.Scalar:
+						var samples = new List<ScalarRealtimeRecord>();
+						while (fs.Position + 20 <= end)
+							samples.Add(new ScalarRealtimeRecord { Timestamp = reader.ReadUInt64(), Value = reader.ReadDouble(), OptionalValueMessage = ReadString(strings, reader.ReadUInt32()) });
+						stream.ScalarRecords = samples.ToArray();
+						break;
+					case WatchSourceKind.Event:
+						var events = new List<RealtimeEventRecord>();
+						while (fs.Position + 12 <= end)
+							events.Add(new RealtimeEventRecord { Timestamp = reader.ReadUInt64(), Message = ReadString(strings, reader.ReadUInt32()) });
+						stream.EventRecords = events.ToArray();
+						break;
+					default:
+						throw new Exception("Unknown real-time data stream kind " + stream.Kind + " in " + filePath);
+				}
+			}
+			SavedStreams = streams;
+		}
+	}
+
+	/// <summary>
+	/// The time (in the session's ticks) up to which the report's data was collected.
+	/// </summary>
+	public long SourceEndTimestamp => mSourceEndTimestamp;
+
+	/// <summary>
+	/// The watches of a report that was opened for viewing, with what they recorded; empty for a
+	/// report that is being written.
+	/// </summary>
+	public SavedStream[] SavedStreams { get; private set; } = new SavedStream[0];
+
+	/// <summary>
+	/// One watch of an opened report. Name is the watch expression and Expression the source path,
+	/// as AddStream stored them; only the records of the stream's kind are set.
+	/// </summary>
+	public class SavedStream
+	{
+		public string Name;
+		public string Expression;
+		public WatchSourceKind Kind;
+		public TimeBounds Bounds;
+		public double MinimumValue, MaximumValue;
+		public ScalarDataDisplayStyle DisplayStyle;
+		public ResourceOccupancyRecord[] OccupancyRecords;
+		public ScalarRealtimeRecord[] ScalarRecords;
+		public RealtimeEventRecord[] EventRecords;
+	}
+
+	/// <summary>
+	/// A string of the report's table: offset 0 stands for a null or empty string, others end at
+	/// the next zero byte.
+	/// </summary>
+	static string ReadString(byte[] table, uint offset)
+	{
+		if (offset == 0 || offset >= table.Length)
+			return null;
+		int end = Array.IndexOf(table, (byte)0, (int)offset);
+		if (end < 0)
+			end = table.Length;
+		return Encoding.UTF8.GetString(table, (int)offset, end - (int)offset);
+	}
+
 	List<WatchStream> mStreams = new List<WatchStream>();
 
 	public void AddStream(string expression, IRealTimeWatchDataSource dataSource, string sourcePath)

@@ -92,6 +92,41 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.RealTimeWatch
 			AddWatch(request, null);
 		}
 
+		/// <summary>
+		/// Shows a saved real-time watch report (RealTimeWatchEditor, the .rtw viewer): each watch
+		/// with what it recorded. The rows keep only text, so the report can be closed at once.
+		/// </summary>
+		internal void DisplayFixedReport(RealTimeWatchReport report)
+		{
+			OnSessionStarted(null);
+			foreach (var stream in report.SavedStreams)
+				_Watches.Items.Add(Describe(stream));
+			_Status.Text = "Saved report: " + report.SavedStreams.Length + " watch(es)";
+		}
+
+		static string Describe(RealTimeWatchReport.SavedStream stream)
+		{
+			string text = stream.Name + " (" + stream.Kind + "): ";
+			switch (stream.Kind)
+			{
+				case RealTimeWatchReport.WatchSourceKind.Scalar:
+					var samples = stream.ScalarRecords;
+					text += samples.Length + " samples";
+					if (samples.Length > 0)
+						text += string.Format(", last {0}{1}, range {2} to {3}", samples[samples.Length - 1].Value, samples[samples.Length - 1].OptionalValueMessage == null ? "" : " (" + samples[samples.Length - 1].OptionalValueMessage + ")", stream.MinimumValue, stream.MaximumValue);
+					break;
+				case RealTimeWatchReport.WatchSourceKind.Event:
+					text += stream.EventRecords.Length + " events";
+					if (stream.EventRecords.Length > 0)
+						text += ", last: " + stream.EventRecords[stream.EventRecords.Length - 1].Message;
+					break;
+				case RealTimeWatchReport.WatchSourceKind.Occupancy:
+					text += stream.OccupancyRecords.Length + " intervals";
+					break;
+			}
+			return text;
+		}
+
 		void AddWatch(RealtimeWatchRequest request, string dataSourceName)
 		{
 			var provider = _Backend.ParseExpression(request, _Running);
