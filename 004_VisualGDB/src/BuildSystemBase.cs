@@ -10,7 +10,7 @@ using VisualGDB.ExternalProjectSubsystems;
 /// The base of the embedded projects (Arduino, WICED, ESP-IDF, Mbed) whose code model is read from
 /// a build of the project.
 /// </summary>
-internal abstract class BuildSystemBase : CMakeProjectModel, ITargetMatcher<BuildTarget2>, IResolverContext, BuildRunner
+internal abstract class BuildSystemBase : CMakeProjectModel, ITargetMatcher<BuildTarget2>, IResolverContext, BuildRunner, PresetsService
 {
 	/// <summary>
 	/// The text shown while the code model is read from the build.
@@ -193,6 +193,13 @@ internal abstract class BuildSystemBase : CMakeProjectModel, ITargetMatcher<Buil
 		throw new NotSupportedException("A device terminal is not supported for " + Path.GetFileName(ProjectFilePath ?? ""));
 	}
 
+	void PresetsService.Close() => OpenDeviceTerminal();
+
+	/// <summary>
+	/// The project's settings are edited in the designer that the project service names.
+	/// </summary>
+	protected override Type PropertiesDesignerType => Images?.Pages?.DesignerFactoryType;
+
 	/// <summary>
 	/// The language extension that code sense parses the project's files with (the Arduino
 	/// sketches); plain C and C++ projects need none.
@@ -360,6 +367,7 @@ internal abstract class BuildSystemBase : CMakeProjectModel, ITargetMatcher<Buil
 	public void UpdateProjectSettings(bool clean)
 	{
 		CommitSettingsChange();
+		OnSettingsReloaded();
 		ReloadCodeModel(clean);
 	}
 

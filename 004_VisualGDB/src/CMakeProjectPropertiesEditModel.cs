@@ -3,8 +3,8 @@ using VisualGDB.Common_GUI.Configuration_editors;
 
 class CMakeProjectPropertiesEditModel : ProjectPropertiesEditModel
 {
-    public CMakeProjectPropertiesEditModel(IProjectDescriptor descriptor, bool isClonedConfiguration, VisualGDB.Interfaces.Plugins.IProjectEditContext context)
-    : base(descriptor, isClonedConfiguration, context, null, null)
+    public CMakeProjectPropertiesEditModel(IProjectDescriptor descriptor, bool isClonedConfiguration, VisualGDB.Interfaces.Plugins.IProjectEditContext context, Type initialPageType = null)
+    : base(descriptor, isClonedConfiguration, context, null, initialPageType)
     {
         // Build-system changes are blocked for this editor.
         this.isSubsystemChangeAllowed = false;

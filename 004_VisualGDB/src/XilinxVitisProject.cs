@@ -27,7 +27,7 @@ using Dravidor.ProjectSystems.CodeModel.Reconstructed;
 using VisualGDB.Backend.Subsystems.Build.CMake;
 using GalleRio.CppEngine;
 
-partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, ICPPHeaderDirectoryListProject, IDisposable, IHeaderDiscoveryTipSource, ICodeModelProvider, IReloadableProject, IAdvancedProjectWithHeaderDiscoverySupport, IBuildSettingsAccesor, IHighLevelHeaderDiscoveryTipProvider, DebugLaunchProvider
+partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, ICPPHeaderDirectoryListProject, IDisposable, IHeaderDiscoveryTipSource, ICodeModelProvider, IReloadableProject, IAdvancedProjectWithHeaderDiscoverySupport, IBuildSettingsAccesor, IHighLevelHeaderDiscoveryTipProvider, DebugLaunchProvider, PresetsService
 {
     public XilinxVitisProject(ExternalProjectImages loadingContext, VisualGDBProjectSettings2 settings) : base(settings)
     {
@@ -238,6 +238,16 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
     public Type[] SupportedTypes => new Type[] { typeof(ProjectTreeCommand), typeof(CommandId) };
 
     public ExternalProjectImages HostSettings => host;
+
+    /// <summary>
+    /// The project's settings are edited in the designer that the project service names.
+    /// </summary>
+    protected override Type PropertiesDesignerType => host?.Pages?.DesignerFactoryType;
+
+    /// <summary>
+    /// A Vitis workspace names no single device whose terminal could be opened.
+    /// </summary>
+    void PresetsService.Close() => throw new NotSupportedException("A device terminal is not supported for " + Path.GetFileName(ProjectFilePath ?? ""));
 
     public virtual Type ProjectType
     {

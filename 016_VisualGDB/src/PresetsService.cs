@@ -48,5 +48,9 @@ internal interface PresetsService
 	/// </summary>
 	void SetActiveEditor(IProjectSettingsEditor editor);
 
+	/// <summary>
+	/// Opens the terminal of the device the project is programmed to (the Arduino menu's serial
+	/// monitor command calls it): BuildSystemBase.OpenDeviceTerminal.
+	/// </summary>
 	void Close();
 }
