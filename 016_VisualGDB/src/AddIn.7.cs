@@ -384,8 +384,8 @@ internal partial class AddIn : StartupProjectController, IDisposable
         }
 
         /// <summary>
-        /// Despite the name, this closes the project through the PresetsService cast; it does not
-        /// only hide it.
+        /// Despite the name, this opens the device terminal (the serial monitor command) through
+        /// the PresetsService cast (BuildSystemBase.OpenDeviceTerminal).
         /// </summary>
         internal void StopProjectWindow(ArduinoProject project)
         {
@@ -399,7 +399,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
         internal void CloseReportControl(EspIdfProject project)
         {
-            project.Close();
+            project.Complete();
         }
 
         internal void RunToolWindow(AddIn addIn)

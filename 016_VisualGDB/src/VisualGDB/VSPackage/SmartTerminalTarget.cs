@@ -539,15 +539,15 @@ namespace VisualGDB.VSPackage
                 // The order of these checks decides which loader wins if a settings type matched
                 // more than one.
                 if (settings.Project is VisualGDB.ExternalProjectSubsystems.Embedded.ESPIDF.ESPIDFProjectSubsystemSettings)
-                    factory = new ESPIDFProject(_CodeModelProjectService, settings);
+                    factory = new EspIdfProject(_CodeModelProjectService, settings);
                 else if (settings.Project is VisualGDB.ExternalProjectSubsystems.Embedded.Arduino.ArduinoProjectSubsystemSettings)
                     factory = new ArduinoProject(_CodeModelProjectService, settings);
                 else if (settings.Project is VisualGDB.ExternalProjectSubsystems.Embedded.mbed.MbedProjectSubsystemSettings)
                     factory = new MbedProjectSubsystem(_CodeModelProjectService, settings);
                 else if (settings.Project is VisualGDB.ExternalProjectSubsystems.Embedded.WICED.WICEDProjectSubsystemSettings)
-                    factory = new WICEDProject(_CodeModelProjectService, settings);
+                    factory = new WicedProject(_CodeModelProjectService, settings);
                 else if (settings.Project is VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.XilinxVitisProjectSubsystemSettings)
-                    factory = new VitisProject(_CodeModelProjectService, settings);
+                    factory = new XilinxVitisProject(_CodeModelProjectService, settings);
                 else
                     throw new Exception("Unknown project settings type: " + settings.Project?.GetType());
             }
