@@ -89,6 +89,14 @@ internal class VisualGDBServices : IProjectServiceHostFeatures
 		get { return _Package.PortableDebugger; }
 	}
 
+	/// <summary>
+	/// The IDE's main window (the shell's WPF main window), read on the main thread.
+	/// </summary>
+	public object MainForm
+	{
+		get { return AppHost.Invoke(() => System.Windows.Application.Current?.MainWindow); }
+	}
+
 	public VisualGDB.Add_In.ConsoleManager GetConnectionManager()
 	{
 		return _Consoles;
