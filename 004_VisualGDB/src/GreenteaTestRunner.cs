@@ -91,7 +91,7 @@ class GreenteaTestRunner : GreenteaReportChannel
 	/// Text as it came from the port: the whole lines are looked at for the sync answer and the
 	/// timeout, and all of it goes to the report.
 	/// </summary>
-	internal void ReceiveText(string text)
+	void ReceiveText(string text)
 	{
 		foreach (char ch in text)
 		{
