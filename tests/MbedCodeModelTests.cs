@@ -60,4 +60,72 @@ public class MbedCodeModelTests
 			AppHost.ActionRunner = previousRunner;
 		}
 	}
+
+	/// <summary>
+	/// MbedBuildSystem's snapshot as the project takes it to decide whether the code model is to be
+	/// read again: exposed for the test.
+	/// </summary>
+	class SnapshotProbe : MbedBuildSystem
+	{
+		public SnapshotProbe(MbedProjectSubsystem subsystem, PathSegments context) : base(subsystem, null, context, false, false)
+		{
+		}
+
+		public void Save(string file) => BuildSnapshot(new ProjectAnalysisResult[0], file);
+	}
+
+	[Fact]
+	public void TheModelIsReadAgainWhenAFileThatMbedReadsChangesButNotForOtherFiles()
+	{
+		string dir = Path.Combine(Path.GetTempPath(), "MbedSnapshotTests");
+		if (Directory.Exists(dir))
+			Directory.Delete(dir, true);
+		Directory.CreateDirectory(Path.Combine(dir, "lib"));
+		string[] files = { "main.cpp", "mbed_app.json", "README.md", "lib/driver.h", "lib/notes.txt", "mbed-os.lib" };
+		foreach (var f in files)
+		{
+			File.WriteAllText(Path.Combine(dir, f), "");
+			File.SetLastWriteTimeUtc(Path.Combine(dir, f), new System.DateTime(2020, 1, 1, 0, 0, 0, System.DateTimeKind.Utc));
+		}
+
+		var settings = new VisualGDBProjectSettings2
+		{
+			Project = new MbedProjectSubsystemSettings(),
+			Build = new MbedBuildSubsystemSettings(),
+			SavedFileName = Path.Combine(dir, "app.vgdbproj"),
+		};
+		var previousRunner = AppHost.ActionRunner;
+		AppHost.ActionRunner = new AppHost.ConsoleActionRunner(null, new VisualGDBSettings());
+		try
+		{
+			var project = new MbedProjectSubsystem(new ExternalProjectImages(), settings);
+			var info = new VisualGDB.Backend.Subsystems.IDELevelProjectInfoForBuilding { ExplicitPlatformName = "K64F", ConfigurationNameOverride = "Debug" };
+			using (var context = new PathSegments(settings, null, null, PathSegments.ContextKind.Default, ContextFlags.None, info))
+			{
+				var query = new SnapshotProbe(project, context);
+				string snapshot = Path.Combine(dir, "snapshot.txt");
+				query.Save(snapshot);
+				var results = new ProjectAnalysisResult[0];
+				Assert.True(query.IsSnapshotCurrent(results, snapshot, default));
+
+				foreach (var other in new[] { "README.md", "lib/notes.txt" })
+					File.SetLastWriteTimeUtc(Path.Combine(dir, other), new System.DateTime(2021, 1, 1, 0, 0, 0, System.DateTimeKind.Utc));
+				Assert.True(query.IsSnapshotCurrent(results, snapshot, default));
+
+				foreach (var read in new[] { "mbed_app.json", "lib/driver.h", "mbed-os.lib" })
+				{
+					File.SetLastWriteTimeUtc(Path.Combine(dir, read), new System.DateTime(2021, 1, 1, 0, 0, 0, System.DateTimeKind.Utc));
+					Assert.False(query.IsSnapshotCurrent(results, snapshot, default));
+					query.Save(snapshot);
+				}
+
+				File.WriteAllText(Path.Combine(dir, "lib", "new.c"), "");
+				Assert.False(query.IsSnapshotCurrent(results, snapshot, default));
+			}
+		}
+		finally
+		{
+			AppHost.ActionRunner = previousRunner;
+		}
+	}
 }
