@@ -21,6 +21,7 @@ namespace VisualGDB.Wizard.Embedded
     using VisualGDB.Wizard.Windows;
     using VSVersionAdapter;
     using DownloadablePackageCatalog = VisualGDB.Backend.Packages.DownloadablePackageCatalog;
+    using PreprocessorMacro = Dravidor.ProjectSystems.CodeModel.Reconstructed.CodeModelEntry.PreprocessorMacro;
 
     [ComVisible(true)]
     [Guid("42FCD847-A4F3-4E6F-AF81-22508CE5A751")]
