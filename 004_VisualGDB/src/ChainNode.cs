@@ -157,9 +157,9 @@ public abstract class ChainNode
 	{
 		public readonly uint Stride;
 		public readonly uint Offset;
-		public readonly uint Count;
+		public readonly int Count;
 
-		public RepeatNode(uint stride, uint offset, uint count)
+		public RepeatNode(uint stride, uint offset, int count)
 		{
 			Stride = stride;
 			Offset = offset;
