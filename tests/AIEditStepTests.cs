@@ -100,3 +100,27 @@ public class AIReplyMergerTests
 		Assert.Equal("new.h", Assert.Single(patches.References).Reference.FileName);
 	}
 }
+
+public class AISourceRequestTests
+{
+	static ComponentContext Call() => new ComponentContext(null);
+
+	[Fact]
+	public void AFileRequestByAShownNameIsAnsweredAndPulledAndOtherRequestsAreLeft()
+	{
+		var resolver = new DocumentResolver(null);
+		var shown = new DocumentPath("/src/util.c");
+		resolver.EnsureRegistered(shown);
+		var fileRequest = new SourceRequests.FileContentsRequest(Call()) { FileName = "util.c" };
+		var unknownRequest = new SourceRequests.FileContentsRequest(Call()) { FileName = "missing.c" };
+		var debuggerRequest = new DebuggerRequests.AllThreadsRequest(Call());
+
+		var found = new SymbolLocationResolver(new Document[0], resolver, null)
+			.ResolveRequests(null, null, new IContextSource<ItemDescriptor>[] { fileRequest, unknownRequest, debuggerRequest }, out var remaining);
+
+		Assert.Equal(shown, Assert.Single(found).FilePath);
+		Assert.Contains("shown with the next message", fileRequest.Source.Response);
+		Assert.StartsWith("Could not find", unknownRequest.Source.Response);
+		Assert.Same(debuggerRequest, Assert.Single(remaining));
+	}
+}
