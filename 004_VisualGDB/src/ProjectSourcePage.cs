@@ -728,14 +728,14 @@ internal class ProjectSourcePage : SourcePageBase
                     if (!Dialogs2.f("The framework directory is not defined. Do you want to define it now?"))
                         return;
 
-                    wu2 dlg = new wu2(null);
-                    if (dlg.o() != DialogResult.OK)
+                    AndroidFrameworksSelection dlg = new AndroidFrameworksSelection(null);
+                    if (dlg.ShowDialog() != DialogResult.OK)
                         return;
 
-                    AppHost.ActionRunner.Settings.Android.Integration.FrameworksDir = dlg.b;
+                    AppHost.ActionRunner.Settings.Android.Integration.FrameworksDir = dlg.FrameworksDirectory;
                     AppHost.ActionRunner.Settings.Save();
 
-                    bitem.frameworks = new AndroidFrameworkCatalog(dlg.b);
+                    bitem.frameworks = new AndroidFrameworkCatalog(dlg.FrameworksDirectory);
                 }
                 // The catalog is reloaded from the stored setting only when this call returns
                 // true.
