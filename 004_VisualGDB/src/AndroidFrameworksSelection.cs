@@ -7,7 +7,7 @@ using VisualGDB.Android.Frameworks;
 /// found in it (AndroidFrameworkCatalog): the Android menu's frameworks command, and the Android
 /// project wizard's page when no folder is set yet. Closing it with OK saves the folder.
 /// </summary>
-internal class AndroidFrameworksSelection : Form
+internal class AndroidFrameworksSelection : DpiAwareForm
 {
 	readonly TextBox _Directory = new TextBox { Dock = DockStyle.Fill };
 	readonly ListView _Frameworks = new ListView { Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true };

@@ -1837,7 +1837,7 @@ internal partial class AndroidLauncher
             if (AppHost.Invoke<bool>(() => Dialogs2.AskYesNo("Android SDK path is not set correctly. Do you want to set it now?")))
             {
                 using (var form = new AndroidSettingsForm())
-                    form.ShowDialog();
+                    form.ShowDialogTracked();
             }
             return;
         }

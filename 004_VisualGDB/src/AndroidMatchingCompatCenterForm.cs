@@ -10,7 +10,7 @@ using VisualGDB.Backend.Subsystems.Debugging;
 /// its ABI with the recorded results of testing them on it (DeviceCache), and a test of the
 /// checked ones (ToolchainTests) that records the linker breakpoint workaround that works.
 /// </summary>
-internal class AndroidMatchingCompatCenterForm : Form
+internal class AndroidMatchingCompatCenterForm : DpiAwareForm
 {
 	readonly ListView _Toolchains = new ListView { Dock = DockStyle.Fill, View = View.Details, CheckBoxes = true, FullRowSelect = true };
 	readonly Label _DeviceLabel = new Label { Dock = DockStyle.Top, AutoSize = true, Padding = new Padding(0, 0, 0, 5) };

@@ -6,7 +6,7 @@ using System.Windows.Forms;
 /// Android settings): the Android settings command, and a launch that finds them missing
 /// (AndroidLauncher); closing it with OK saves the settings.
 /// </summary>
-internal class AndroidSettingsForm : Form
+internal class AndroidSettingsForm : DpiAwareForm
 {
 	readonly TextBox _SDK = new TextBox(), _NDK = new TextBox(), _JDK = new TextBox(), _Ant = new TextBox();
 

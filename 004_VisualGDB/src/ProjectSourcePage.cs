@@ -729,7 +729,7 @@ internal class ProjectSourcePage : SourcePageBase
                         return;
 
                     AndroidFrameworksSelection dlg = new AndroidFrameworksSelection(null);
-                    if (dlg.ShowDialog() != DialogResult.OK)
+                    if (dlg.ShowDialogTracked() != DialogResult.OK)
                         return;
 
                     AppHost.ActionRunner.Settings.Android.Integration.FrameworksDir = dlg.FrameworksDirectory;
