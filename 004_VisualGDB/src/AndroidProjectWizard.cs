@@ -307,7 +307,7 @@ public class AndroidProjectWizard : ProjectWizardBase2
                 releaseMSBuildConfiguration.AdditionalLibraryDirectories += string.Join(";", libraryDirsAbsolute);
             }
 
-            int visualStudioVersion = AppHost.ActionRunner.VisualStudioVersion;
+            int visualStudioVersion = AppHost.ActionRunner.IdeVersion;
             Dictionary<string, bool> v2ProjectsAsIs = new Dictionary<string, bool>(StringComparer.InvariantCultureIgnoreCase);
             if (settings.ReferencedProjects != null)
             {

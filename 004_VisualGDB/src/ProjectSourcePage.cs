@@ -85,7 +85,7 @@ internal class ProjectSourcePage : SourcePageBase
     private ColumnHeader columnHeader4;
     private Label label1;
     private OpenFileDialog dlgBrowseNativeSources;
-    private SourceFileListBox lecSourceFiles;
+    private StringListControl lecSourceFiles;
     private ComboBox comboBox1;
     private Label label2;
     private TextBox txtNdkBuildArgs;
@@ -353,7 +353,7 @@ internal class ProjectSourcePage : SourcePageBase
                 // source list is cleared.
                 if (!File.Exists(filePath))     //gradle multi-project
                 {
-                    filePath = ps1.k(fsProjectPath.Text, "app");
+                    filePath = GradleProject.FindManifest(fsProjectPath.Text, "app");
                     if (filePath != null)
                     {
                         subProjectDir = "app";
@@ -391,7 +391,7 @@ internal class ProjectSourcePage : SourcePageBase
                 new System.Threading.Thread(sources_proc).Start(fsProjectPath.Text);
             }
             else
-                lecSourceFiles.t = null;
+                lecSourceFiles.Values = null;
         }
         catch
         {
@@ -402,9 +402,9 @@ internal class ProjectSourcePage : SourcePageBase
     void UpdateSourceFiles(List<string> files)
     {
         if (files != null)
-            lecSourceFiles.t = files.ToArray();
+            lecSourceFiles.Values = files.ToArray();
         else
-            lecSourceFiles.t = null;
+            lecSourceFiles.Values = null;
     }
 
     /// <summary>
@@ -473,7 +473,7 @@ internal class ProjectSourcePage : SourcePageBase
         get
         {
             List<string> result = new List<string>();
-            foreach (var i in lecSourceFiles.t)
+            foreach (var i in lecSourceFiles.Values)
                 if (i != null)
                     result.Add(i);
             return result;
@@ -653,7 +653,7 @@ internal class ProjectSourcePage : SourcePageBase
 
                     // A failed or throwing probe asks the user. Declining throws
                     // OperationCanceledException, which aborts creation.
-                    if (!ok && !Dialogs2.f("Could not detect the compiler version from your make file. You may need to specify additional build arguments (e.g. NDK_MODULE_PATH). Ignore and continue?"))
+                    if (!ok && !Dialogs2.Confirm("Could not detect the compiler version from your make file. You may need to specify additional build arguments (e.g. NDK_MODULE_PATH). Ignore and continue?"))
                         throw new OperationCanceledException();
                 }
             }
@@ -664,7 +664,7 @@ internal class ProjectSourcePage : SourcePageBase
                 {
                     // Creation stops with an error when this value is outside the framework's
                     // MinVSVersion..MaxVSVersion range, bounds included.
-                    int nextVersion = AppHost.ActionRunner.a_2;
+                    int nextVersion = AppHost.ActionRunner.IdeVersion;
                     if (nextVersion < framework.WindowsPort.MinVSVersion)
                         throw new Exception("Creating Windows ports for this framework requires Visual Studio " + GetVSVersionByRevision(framework.WindowsPort.MinVSVersion).ToString() + " or later.");
                     if (nextVersion > framework.WindowsPort.MaxVSVersion)
@@ -725,7 +725,7 @@ internal class ProjectSourcePage : SourcePageBase
 
                 if (string.IsNullOrEmpty(bitem.frameworks.Directory))
                 {
-                    if (!Dialogs2.f("The framework directory is not defined. Do you want to define it now?"))
+                    if (!Dialogs2.AskYesNo("The framework directory is not defined. Do you want to define it now?"))
                         return;
 
                     AndroidFrameworksSelection dlg = new AndroidFrameworksSelection(null);
@@ -861,7 +861,7 @@ internal class ProjectSourcePage : SourcePageBase
         this.comboBox1 = new System.Windows.Forms.ComboBox();
         this.label2 = new System.Windows.Forms.Label();
         this.lblProjectPath = new System.Windows.Forms.Label();
-        this.lecSourceFiles = new SourceFileListBox();
+        this.lecSourceFiles = new StringListControl();
         this.fsProjectPath = new FileSelector();
         this.label1 = new System.Windows.Forms.Label();
         this.lblSourceFileHandling = new System.Windows.Forms.Label();
@@ -1081,11 +1081,11 @@ internal class ProjectSourcePage : SourcePageBase
         this.lecSourceFiles.Anchor = ((System.Windows.Forms.AnchorStyles)((((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Bottom)
                     | System.Windows.Forms.AnchorStyles.Left)
                     | System.Windows.Forms.AnchorStyles.Right)));
-        this.lecSourceFiles.f = false;
+        this.lecSourceFiles.EndAddPath = false;
         this.lecSourceFiles.Location = new System.Drawing.Point(6, 163);
         this.lecSourceFiles.MinimumSize = new System.Drawing.Size(200, 54);
         this.lecSourceFiles.Name = "lecSourceFiles";
-        this.lecSourceFiles.b = true;
+        this.lecSourceFiles.NoDriveLetters = true;
         this.lecSourceFiles.Size = new System.Drawing.Size(468, 253);
         this.lecSourceFiles.TabIndex = 5;
         // 
@@ -1093,13 +1093,13 @@ internal class ProjectSourcePage : SourcePageBase
         // 
         this.fsProjectPath.Anchor = ((System.Windows.Forms.AnchorStyles)(((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left)
                     | System.Windows.Forms.AnchorStyles.Right)));
-        ((ControlBase2)this.fsProjectPath).l = false;
+        ((ControlBase2)this.fsProjectPath).CheckFileExistence = false;
         this.fsProjectPath.Filter = "AndroidManifest.xml or gradlew.bat|AndroidManifest.xml;gradlew.bat|All files (*.*" +
             ")|*.*";
         this.fsProjectPath.Location = new System.Drawing.Point(9, 46);
         this.fsProjectPath.MinimumSize = new System.Drawing.Size(300, 20);
         this.fsProjectPath.SelectorName = "fsProjectPath";
-        ((ControlBase2)this.fsProjectPath).g = null;
+        ((ControlBase2)this.fsProjectPath).RootFolder = null;
         this.fsProjectPath.Size = new System.Drawing.Size(465, 24);
         this.fsProjectPath.TabIndex = 1;
         this.fsProjectPath.FilePathChanged += new FileSelector.FilePathChangedHandler(this.fsProjectPath_ActualPathChanged);

@@ -80,6 +80,11 @@ namespace VisualGDB.Android.Frameworks
 			/// A file of the framework copied into the project and built only by the Windows port.
 			/// </summary>
 			public string InitFile;
+			/// <summary>
+			/// The Visual Studio versions (revisions: 10 for 2010, 15 for 2017) that the port can be
+			/// made for.
+			/// </summary>
+			public int MinVSVersion, MaxVSVersion;
 		}
 
 		/// <summary>
