@@ -735,7 +735,7 @@ internal class ConfigProvider : IVsCfgProvider2, IVsCfgProvider, IVsProjectCfgPr
 					if (error is ReviewPresetsException)
 					{
 						if (ErrorReporter.AskYesNo(error.Message + ".\r\nWould you like to review and configure the CMake presets for the current project?"))
-							(cfg.provider.project.BusinessObject as PresetsService).s3(null, true);
+							(cfg.provider.project.BusinessObject as PresetsService).ShowProjectPropertiesPage(null, true);
 					}
 					else
 						ErrorReporter.ReportException(error);
