@@ -60,6 +60,13 @@ partial class CMakeProjectModel
 	/// </summary>
 	protected virtual Type PropertiesDesignerType => null;
 
+	/// <summary>
+	/// The GUID of the editor factory of that designer, as the IDE's project node reports it for
+	/// the project's designer editor (what the IDE opens for the project's Properties command);
+	/// empty for a project without a designer of its own.
+	/// </summary>
+	public Guid GetPropertiesDesignerEditor() => PropertiesDesignerType?.GUID ?? Guid.Empty;
+
 	Type _RequestedPropertiesPage;
 
 	/// <summary>

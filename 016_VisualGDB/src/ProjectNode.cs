@@ -369,7 +369,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, IVirtualProj
     {
         if (propid == -2059)
         {
-            pguid = BusinessObject.q_2();
+            pguid = BusinessObject.GetPropertiesDesignerEditor();
             return 0;
         }
 
