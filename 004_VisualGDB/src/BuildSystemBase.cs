@@ -198,7 +198,7 @@ internal abstract class BuildSystemBase : CMakeProjectModel, ITargetMatcher<Buil
 	/// <summary>
 	/// The project's settings are edited in the designer that the project service names.
 	/// </summary>
-	protected override Type PropertiesDesignerType => Images?.Pages?.DesignerFactoryType;
+	public override Type PropertiesDesignerType => Images?.Pages?.DesignerFactoryType;
 
 	/// <summary>
 	/// The language extension that code sense parses the project's files with (the Arduino

@@ -56,9 +56,10 @@ partial class CMakeProjectModel
 	/// <summary>
 	/// The editor factory of the project's properties designer: the DesignerFactoryType of the
 	/// service the IDE's project factory made the project with; null for a project the IDE edits
-	/// through its own property pages.
+	/// through its own property pages. The IDE's project node reports it as the project's designer
+	/// (ProjectHierarchy.ProjectType: SupportsProjectDesigner, ProjectDesignerEditor).
 	/// </summary>
-	protected virtual Type PropertiesDesignerType => null;
+	public virtual Type PropertiesDesignerType => null;
 
 	/// <summary>
 	/// The GUID of the editor factory of that designer, as the IDE's project node reports it for

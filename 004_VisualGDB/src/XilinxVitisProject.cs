@@ -242,7 +242,7 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
     /// <summary>
     /// The project's settings are edited in the designer that the project service names.
     /// </summary>
-    protected override Type PropertiesDesignerType => host?.Pages?.DesignerFactoryType;
+    public override Type PropertiesDesignerType => host?.Pages?.DesignerFactoryType;
 
     /// <summary>
     /// A Vitis workspace names no single device whose terminal could be opened.

@@ -361,7 +361,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, IVirtualProj
     {
         get
         {
-            return BusinessObject?.d1_2();
+            return BusinessObject?.PropertiesDesignerType;
         }
     }
 
