@@ -648,6 +648,38 @@ internal partial class AddIn : StartupProjectController, IDisposable
             return false;
         }
 
+        /// <summary>
+        /// The Live Watch window follows an embedded session (its live watch engine reads the
+        /// running target's memory); it opens by itself as its watches are kept or not.
+        /// </summary>
+        internal bool ActivateCodeExplorerDetailsOrLiveWatch(SessionContext context, ActivationContext arguments, GdbCompletionHost session)
+        {
+            if (context != null && session?.Settings?.Subsystem is EmbeddedSubsystem)
+            {
+                var initializer = new IProjectContext { liveWatchTarget = session };
+                bool hasVariables = addIn.liveWatchWindow.GetControl()?.Controller.Variables.Count > 0;
+                addIn.liveWatchWindow.ActivateWithReason(hasVariables ? VisualGDB.GUI.AdvancedAnalysis.LiveWatch.LiveWatchActivationReason.SessionStartingWithVariables : VisualGDB.GUI.AdvancedAnalysis.LiveWatch.LiveWatchActivationReason.SessionStartingWithNoVariables, initializer.InitializeLiveWatch);
+                return true;
+            }
+            return false;
+        }
+
+        /// <summary>
+        /// The Visual Watch window follows every session that can evaluate expressions; it opens
+        /// by itself as its watches are kept or not.
+        /// </summary>
+        internal bool ActivateVisualWatch(SessionContext context, ActivationContext arguments, GdbCompletionHost session)
+        {
+            if (context != null && session != null)
+            {
+                var initializer = new VisualWatchInitializer { visualWatchTarget = session };
+                bool hasWatches = addIn.visualWatchWindow.GetControl()?.Controller.Watches.Count > 0;
+                addIn.visualWatchWindow.ActivateWithReason(hasWatches ? VisualWatchActivationReason.SessionStartedWithWatches : VisualWatchActivationReason.SessionStartedWithNoWatches, initializer.InitializeVisualWatch);
+                return true;
+            }
+            return false;
+        }
+
         internal bool ActivateSshConsole(SessionContext context, ActivationContext arguments, GdbCompletionHost session)
         {
             if (session == null)

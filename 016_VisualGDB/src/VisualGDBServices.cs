@@ -47,12 +47,12 @@ internal class VisualGDBServices : IProjectServiceHostFeatures
 
 	public string ProductVersion
 	{
-		get { return AppHost.GetProductVersion(); }
+		get { return VisualGDBVersion.Constants.AssemblyVersion; }
 	}
 
 	public UiDispatcher Dispatcher
 	{
-		get { return AppHost.Current.GetInvoker(); }
+		get { return AppHost.GUIService.Invoker; }
 	}
 
 	public DocumentSourceBase Documents
