@@ -528,7 +528,7 @@ internal partial class DebugIntegration : SettingsFileFilter, ISolutionManager, 
 	{
 		addIn.Package.CppLanguageServiceEnabledByDefault?.OnValueChanged();
 		addIn.Package.InvalidateLangaugeServiceSettingsForProject(null);
-		addIn.InvalidateAllLanguageServices();
+		addIn.RefreshState();
 	}
 
 	public CppProjectEngine.Interfaces.ICppLanguageService GetCppLanguageService()

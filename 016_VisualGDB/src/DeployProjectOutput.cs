@@ -41,11 +41,11 @@ partial class AddIn
 
             try
             {
-                VisualGDBProjectSettings2 settings = SessionFactory.MergeOptionsIntoSettings(options);
+                VisualGDBProjectSettings2 settings = LaunchSettingsFactory.CreateProjectSettings(options);
                 // There is no progress window here, so the reporter sink is built with a null
                 // reporter.
-                using (var updater = new FormattedLogLineBuildOperationStatus(new LogLineSinks.ReporterSink(null), LogLineFormat.Plain, null, null))
-                using (var sharedContext = new CommandArguments(settings, AppHost.Instance.GetRuleDataCache(), options, updater, SharedContextPurpose.Deployment, ProjectSettingsBase.ContextFeatures.All))
+                using (var updater = new BuildLogParser(new BuildLogSinks.ProgressBuildLogSink(null), BuildLogContext.Default, null, null))
+                using (var sharedContext = new DebugLaunchContext(settings, AppHost.ActionRunner.Connections, options, updater, LaunchMode.Default, PathSegments.ContextKind.Default))
                     sharedContext.DeployProjectRules();
                 // The confirmation appears only if every rule deployed without an exception.
                 ErrorReporter.ShowMessage("The project output(s) have been deployed.", ref AppHost.ActionRunner.Settings.Common.Other.ConfirmTargetDeployment);

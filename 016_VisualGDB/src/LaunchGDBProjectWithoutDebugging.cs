@@ -35,13 +35,13 @@ partial class AddIn
                 return;
             }
 
-            DebugSessionManager mgr = null;
+            GdbLogSink mgr = null;
             DeviceTerminalSettings terminal = null;
 
             VisualGDBProjectSettings2 settings = null;
             try
             {
-                settings = SessionFactory.MergeOptionsIntoSettings(options);
+                settings = LaunchSettingsFactory.CreateProjectSettings(options);
                 // Projects with their own programming logic handle the device themselves; when
                 // ProgramDevice returns true the generic flow below is skipped, including the
                 // success message and terminal.
@@ -57,20 +57,20 @@ partial class AddIn
                     ArduinoProject.ApplySerialPort(ref terminal, settings, false);
                 }
 
-                AppHost.Instance.RunWithProgress<int>(reporter =>
+                AppHost.ActionRunner.RunItemized<int>(reporter =>
                 {
                     // Passing -1 for both values shows indeterminate progress, since programming
                     // has no known step count.
                     reporter.ReportTaskProgress(-1, -1, null);
-                    using (var updater = new FormattedLogLineBuildOperationStatus(new LogLineSinks.ReporterSink(reporter), LogLineFormat.Plain, null, null))
-                    using (var sharedContext = new CommandArguments(settings, AppHost.Instance.GetRuleDataCache(), options, updater, SharedContextPurpose.Programming, ProjectSettingsBase.ContextFeatures.All))
+                    using (var updater = new BuildLogParser(new BuildLogSinks.ProgressBuildLogSink(reporter), BuildLogContext.Default, null, null))
+                    using (var sharedContext = new DebugLaunchContext(settings, AppHost.ActionRunner.Connections, options, updater, LaunchMode.Default, PathSegments.ContextKind.Default))
                     {
                         var logger = new ProgrammingLogCollector();
 
-                        sharedContext.SessionManager.ProgrammingLog = logger;
+                        sharedContext.GDB.OutputStreamListener = logger;
                         // Captured outside the lambda so the failure window below can show session
                         // details if programming throws.
-                        mgr = sharedContext.SessionManager;
+                        mgr = sharedContext.GDB;
                         // Aborting from the progress window disposes the context to interrupt the
                         // programming that is running.
                         reporter.Aborted += () => ((ProjectContext4)sharedContext)?.Dispose();
@@ -86,10 +86,10 @@ partial class AddIn
                         sharedContext.ExecuteProgramming(logger);
                     }
                     return 0;
-                }, "Programming target memory", default(ProgressWindowOptions), new[] { "Programming memory" });
+                }, "Programming target memory", default(Dravidor.GUI.Portable.Legacy.ErrorHandler), new[] { "Programming memory" });
                 ErrorReporter.ShowMessage("The device has been programmed successfully.", ref AppHost.ActionRunner.Settings.Embedded.Other.ConfirmMemoryProgramming);
             }
-            catch (EmbeddedDebugEngine.ConfigurationException ex)
+            catch (DebugSessionConfigException ex)
             {
                 ErrorReporter.ShowError(ex.Message);
             }
