@@ -10,7 +10,7 @@ public interface IDocumentHost: li
 	/// <summary>
 	/// codeElementKind defaults to Placement.Default, so callers may omit it.
 	/// </summary>
-	OpenResult OpenDocument(DocumentPath documentPath, OpenOptions line, Placement codeElementKind = Placement.Default);
+	OpenResult OpenDocument(DocumentPath documentPath, CreateOptions line, Placement codeElementKind = Placement.Default);
 	/// <summary>
 	/// Both parameters are optional: name defaults to null and under to default(DocumentPath).
 	/// </summary>

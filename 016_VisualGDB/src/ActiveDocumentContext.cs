@@ -6,21 +6,23 @@ using Microsoft.VisualStudio.TextManager.Interop;
 using ZalmeZa.Documents;
 using ZalmeZa.Editor.Coordinates;
 
-class ActiveDocumentContext : ContextBase, IDocumentContext
+class ActiveDocumentContext : li, IDocumentHost
 {
 	public CppBuildErrorTracker Host;
 	readonly ScopeBase _ContentSource;
-	readonly DocumentLocation _Location;
+	readonly RequestInfo _Location;
 
-	public ScopeBase ContentSource => _ContentSource;
+	public ScopeBase Provider => _ContentSource;
 
 	public ActiveDocumentContext(CppBuildErrorTracker host, SourceCoordinates coordinates, ScopeBase contentSource)
 	{
-		// _Location stays default when no document is active.
+		// _Location keeps the default path and coordinates when no document is active.
 		Host = host;
 		_ContentSource = contentSource;
 		Document activeDocument = Host.Dte.ActiveDocument;
-		if (activeDocument != null)
+		if (activeDocument == null)
+			_Location = new RequestInfo(default(DocumentPath), default(SourceCoordinates));
+		else
 		{
 			// Invalid coordinates fall back to the caret; DTE lines and columns are 1-based, so 1
 			// is subtracted from each.
@@ -29,11 +31,11 @@ class ActiveDocumentContext : ContextBase, IDocumentContext
 				TextSelection selection = (TextSelection)activeDocument.Selection;
 				coordinates = new SourceCoordinates(selection.CurrentLine - 1, selection.CurrentColumn - 1);
 			}
-			_Location = new DocumentLocation(DocumentPathHelper.ToDocumentPath(activeDocument.FullName), coordinates);
+			_Location = new RequestInfo(DocumentPathHelper.ToDocumentPath(activeDocument.FullName), coordinates);
 		}
 	}
 
-	public DocumentPath ActiveDocumentPath
+	public DocumentPath RootPath
 	{
 		get
 		{
@@ -45,15 +47,15 @@ class ActiveDocumentContext : ContextBase, IDocumentContext
 		}
 	}
 
-	public string Language => "cpp";
+	public string Caption => "cpp";
 
-	public DocumentLocation Location => _Location;
+	public RequestInfo Options => _Location;
 
-	public bool IsEnabled => true;
+	public bool IsOpen => true;
 
-	public event EventHandler<DocumentEventArgs2> ContextChanged;
+	public event EventHandler<NotificationEventArgs2> Changed;
 
-	public SelectionResult GetSelection(DocumentPath path)
+	public CompletionRequest GetSelection(DocumentPath path)
 	{
 		string fullPath = DocumentPathHelper.GetFullPath(path);
 		var serviceProvider = new ServiceProvider((Microsoft.VisualStudio.OLE.Interop.IServiceProvider)Host.Dte);
@@ -75,20 +77,20 @@ class ActiveDocumentContext : ContextBase, IDocumentContext
 					var settings = fileInfo?.GetIndentSettings() ?? default(IndentSettings);
 					// A zero indent size is treated as unknown, giving the default result.
 					if (settings.Size > 0)
-						return new SelectionResult { Settings = settings };
+						return new CompletionRequest { Indentation = new CompletionRequest.IndentationOptions { UseTabs = settings.UseTabs, TabSize = settings.Size } };
 				}
 			}
 		}
 
-		return default(SelectionResult);
+		return default(CompletionRequest);
 	}
 
-	public DocumentHandle Lookup(DocumentPath path, CreateOptions options, EditOptions editOptions = default(EditOptions))
+	public OpenResult OpenDocument(DocumentPath path, CreateOptions options, Placement editOptions = Placement.Default)
 	{
 		return Host.CreateDocumentHandle(path, options, editOptions);
 	}
 
-	public DocumentPath ResolveDocumentPath(string name = null, DocumentPath basePath = default(DocumentPath))
+	public DocumentPath CreateDocument(string name = null, DocumentPath basePath = default(DocumentPath))
 	{
 		// Always returns the default path, whatever the input.
 		return default(DocumentPath);

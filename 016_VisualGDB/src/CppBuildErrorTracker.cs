@@ -166,7 +166,7 @@ public class CppBuildErrorTracker : ErrorSetProvider
 		return new SemanticOutlineSource(fx, this.cppService.InnerService.l3,ta , p, outline);
 	}
 	
-	internal DocumentHandle CreateDocumentHandle(DocumentPath doc_path, CreateOptions monitor, EditOptions pc)
+	internal OpenResult CreateDocumentHandle(DocumentPath doc_path, CreateOptions monitor, Placement pc)
 	{
 		string fileName=DocumentPathHelper.GetFullPath(doc_path);
 
@@ -217,7 +217,7 @@ public class CppBuildErrorTracker : ErrorSetProvider
 	}
 
 	
-	public ContextBase CreateOutlineNodeView(RootedSemanticOutlineNode item, ScopeBase buffer)
+	public li CreateOutlineNodeView(RootedSemanticOutlineNode item, ScopeBase buffer)
 	{
 		return new ActiveDocumentContext
 			(this, item?.PrimaryLocation ?? SourceCoordinates.Invalid, buffer);

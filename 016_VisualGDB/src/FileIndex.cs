@@ -213,7 +213,7 @@ public class SymbolSearchSession : SymbolSearchBase, IDisposable
 
 }
 
-class EditableDocument : DocumentHandle, IDisposable
+class EditableDocument : OpenResult, IDisposable
 {
 	readonly CppBuildErrorTracker tracker;
 	Microsoft.VisualStudio.Text.Editor.IWpfTextView textView;
@@ -221,15 +221,15 @@ class EditableDocument : DocumentHandle, IDisposable
 	readonly bool keepOpen;
 	private readonly DocumentPath path;
 	private readonly CreateOptions createOptions;
-	private readonly EditOptions editOptions;
+	private readonly Placement editOptions;
 
-	public EditableDocument(CppBuildErrorTracker tracker, DocumentPath path, CreateOptions createOptions, EditOptions editOptions, Microsoft.VisualStudio.Text.Editor.IWpfTextView view)
+	public EditableDocument(CppBuildErrorTracker tracker, DocumentPath path, CreateOptions createOptions, Placement editOptions, Microsoft.VisualStudio.Text.Editor.IWpfTextView view)
 	{
 		this.tracker = tracker;
 		this.path = path;
 		this.createOptions = createOptions;
 		this.editOptions = editOptions;
-		keepOpen = (editOptions & EditOptions.KeepOpen) != 0;
+		keepOpen = (editOptions & Placement.Custom) != 0;
 		SetTextView(view);
 	}
 
@@ -248,9 +248,9 @@ class EditableDocument : DocumentHandle, IDisposable
 			mgr.GetUndoManager(out undoManager);
 	}
 
-	public bool KeepOpen => keepOpen;
+	public bool IsReadOnly => keepOpen;
 
-	public EditSession ApplyEdits(EditScript document, ZalmeZa.Parsing.SemanticOutline.RootedSemanticOutlineNode[] modifications)
+	public PendingEdit ApplyEdits(CoarseEditSet document, ZalmeZa.Parsing.SemanticOutline.RootedSemanticOutlineNode[] modifications)
 	{
 		if (textView == null)
 		{
@@ -268,7 +268,7 @@ class EditableDocument : DocumentHandle, IDisposable
 			// A positive indent width from the file overrides the edit script's own indentation.
 			var overview = (doc?.Host?.Document?.Source as EditorContext)?.GetIndentSettings() ?? default(IndentSettings);
 			if (overview.Size > 0)
-				document.ApplySettings(new SelectionResult() { Indent = overview });
+				document.ApplyInlineEdits(new CompletionRequest() { Indentation = new CompletionRequest.IndentationOptions { UseTabs = overview.UseTabs, TabSize = overview.Size } });
 		}
 
 		// All ranges are resolved against this one snapshot and applied in a single edit, so
@@ -277,7 +277,7 @@ class EditableDocument : DocumentHandle, IDisposable
 
 		var fileText = snapshot.GetText();
 
-		var parseResult = document.Parse(fileText, path.FullPath);
+		var parseResult = document.ApplyToText(fileText, path.FullPath);
 
 		var ranges = parseResult.GetChanges();
 
@@ -285,7 +285,7 @@ class EditableDocument : DocumentHandle, IDisposable
 		if (ranges.Length == 0)
 			return null;
 
-		var changes = tracker.changesetAdorner.BeginSession(textView, parseResult, createOptions);
+		var changes = tracker.changesetAdorner.GetAdornmentTagger(textView, parseResult, createOptions);
 
 		using (var edit = textView.TextBuffer.CreateEdit())
 		{
@@ -448,7 +448,7 @@ class EditableDocument : DocumentHandle, IDisposable
 			source.Host?.Reparse(ParseReason.Forced);
 	}
 
-	private class ApplyEditResult : EditSession, CodeSource.IParseState
+	private class ApplyEditResult : PendingEdit, CodeSource.IParseState
 	{
 		private readonly EditableDocument owner;
 		private readonly CodeSource codeSource;
@@ -519,7 +519,7 @@ class EditableDocument : DocumentHandle, IDisposable
 			Finished?.Invoke(this, reason);
 		}
 
-		public void Complete()
+		public void Apply()
 		{
 			session.NavigateToNextEdit();
 		}
