@@ -124,3 +124,21 @@ public class AISourceRequestTests
 		Assert.Same(debuggerRequest, Assert.Single(remaining));
 	}
 }
+
+public class AIToolSetTests
+{
+	static ComponentContext Call(string json) => new ComponentContext((ZalmeZa.FileFormats.JSONObject.Dictionary)JsonReader.ParseDocument(json));
+
+	[Fact]
+	public void AStepOffersOnlyTheToolsItsTemplateAllows()
+	{
+		var dataDir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "ai-tools-" + Guid.NewGuid().ToString("N"));
+		var tools = new AIEngine(dataDir, null).CreateToolSet(AIToolSets.Source, EditMode.Default);
+
+		var request = tools.CreateContext(Call("{\"id\": \"c1\", \"function\": {\"name\": \"FileContentsRequest\", \"arguments\": \"{\\\"FileName\\\": \\\"main.c\\\"}\"}}"));
+
+		Assert.Equal("main.c", Assert.IsType<SourceRequests.FileContentsRequest>(request).FileName);
+		Assert.Null(tools.CreateContext(Call("{\"id\": \"c2\", \"function\": {\"name\": \"AllThreadsRequest\", \"arguments\": \"{}\"}}")));
+		Assert.Null(new AIEngine(dataDir, null).CreateToolSet(AIToolSets.None, EditMode.Default));
+	}
+}
