@@ -7,8 +7,8 @@ using VisualGDB.ExternalProjectSubsystems.Embedded.mbed;
 using Xunit;
 
 /// <summary>
-/// The project tree of an mbed program: the target's Libraries folder and the Tests folder of the
-/// target, as MbedProjectSubsystem makes their nodes.
+/// The project tree of an mbed program (the target's Libraries folder and the Tests folder of the
+/// target, as MbedProjectSubsystem makes their nodes) and its property rules.
 /// </summary>
 public class MbedProjectTreeTests : IDisposable
 {
@@ -108,5 +108,26 @@ public class MbedProjectTreeTests : IDisposable
 
 		Assert.Equal("Tests", folder.Label);
 		Assert.Equal(new[] { "blinky", "uart (loading...)", PathUtil2.Canonicalize(Path.Combine(_Dir, "TESTS", "basic", "timer")) }, folder.Children2.Select(c => c.Label));
+	}
+
+	/// <summary>
+	/// The mbed property rules: 'mbed' gives the flags that the project adds to the GCC_ARM profile
+	/// (no other toolchain), 'app_json' the macros of the program's mbed_app.json.
+	/// </summary>
+	[Fact]
+	public void ThePropertyRulesGiveTheProfileFlagsAndTheMacrosOfMbedAppJson()
+	{
+		var project = CreateProject();
+		((MbedBuildSubsystemSettings)project.ProjectSettings.Build).BuildFlags = new MbedProfile.FlagsDelta { AddedFlags = new MbedProfile.Flags() };
+		((MbedBuildSubsystemSettings)project.ProjectSettings.Build).BuildFlags.AddedFlags.Set(MbedFlagsType.cxx, new[] { "-fno-rtti" });
+		File.WriteAllText(Path.Combine(_Dir, "mbed_app.json"), "{ \"macros\": [ \"MBED_TRACE=1\", \"NDEBUG\" ], \"target_overrides\": { \"*\": { \"platform.stdio-baud-rate\": 115200 } } }");
+
+		var rules = new MbedDescriptors();
+		var pool = new MbedConfiguration.Pool(project);
+		string[] Items(VariableModel.IVariableSource source) => ((VariableModel.IArrayHolder)source.Registers.Single().Value).Items;
+
+		Assert.Equal(new[] { "-fno-rtti" }, Items(rules.GetStatement("mbed").Rewrite(pool, null, new CommandArguments { Values = new[] { "GCC_ARM", "cxx" } }, default, false)));
+		Assert.Throws<Exception>(() => rules.GetStatement("mbed").Rewrite(pool, null, new CommandArguments { Values = new[] { "ARMC6", "cxx" } }, default, false));
+		Assert.Equal(new[] { "MBED_TRACE=1", "NDEBUG" }, Items(rules.GetStatement("app_json").Rewrite(pool, null, new CommandArguments(), default, false)));
 	}
 }
