@@ -88,7 +88,8 @@ partial class CMakeProjectModel
 	public void ShowProjectPropertiesPage(Type pageType, bool modal)
 	{
 		Type designer = PropertiesDesignerType ?? throw new NotSupportedException(System.IO.Path.GetFileName(ProjectFilePath ?? "") + " has no properties designer of its own");
-		_RequestedPropertiesPage = pageType;
+		// A designer that is open already keeps the page it shows; the request is for a new one.
+		_RequestedPropertiesPage = ActiveEditor == null ? pageType : null;
 		VsShellUtilities.OpenDocumentWithSpecificEditor(ServiceProvider.GlobalProvider, ProjectFilePath, designer.GUID, VSConstants.LOGVIEWID_Primary, out _, out _, out var frame);
 		frame?.Show();
 	}
