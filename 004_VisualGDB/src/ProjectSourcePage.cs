@@ -631,7 +631,7 @@ internal class ProjectSourcePage : SourcePageBase
 
                 if (UsesCMake)
                 {
-                    CcacheOptions.b(CcacheOptions.CMakeLocatorFlag.b, CcacheOptions.LocateMode.DefaultSource);
+                    CcacheOptions.GetCMakePath(CcacheOptions.CMakeLocatorFlag.Dedicated, CcacheOptions.LocateMode.Prompt);
                 }
                 else
                 {
