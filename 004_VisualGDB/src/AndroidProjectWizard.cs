@@ -13,6 +13,7 @@ using VisualGDB.Android;
 using VisualGDB.Android.Frameworks;
 using VisualGDB.Backend.Subsystems.Build;
 using VisualGDB.Backend.Subsystems.Build.CMake;
+using VisualGDB.Backend.Subsystems.Debugging;
 using VisualGDB.Backend.Subsystems.Project;
 using VisualGDB.Interfaces.Plugins;
 using static VisualGDB.TestEngine.TestFrameworkDefinition;
@@ -43,25 +44,25 @@ public class AndroidProjectWizard : ProjectWizardBase2
             // is still reported.
             try { toolsInstalled = AndroidToolchainDetector.Instance.HasNdk && AndroidToolchainDetector.Instance.HasAnt; } catch { }
             if (toolsInstalled)
-                Telemetry.ReportEvent("acancel");
+                Telemetry.LogSuccess("acancel");
             else
-                Telemetry.ReportEvent("acancel_notools");
+                Telemetry.LogSuccess("acancel_notools");
             throw new OperationCanceledException();
         }
         // Only four modes report a telemetry event; the other modes fall through with no event.
         switch (selections.ModePage.Mode)
         {
             case ProjectMode.NewProject:
-                Telemetry.ReportEvent("anew");
+                Telemetry.LogSuccess("anew");
                 break;
             case ProjectMode.FromSample:
-                Telemetry.ReportEvent("andk");
+                Telemetry.LogSuccess("andk");
                 break;
             case ProjectMode.JNIOnly:
-                Telemetry.ReportEvent("aimp");
+                Telemetry.LogSuccess("aimp");
                 break;
             case ProjectMode.NewLibrary:
-                Telemetry.ReportEvent("anewlib");
+                Telemetry.LogSuccess("anewlib");
                 break;
         }
         IVCProject project;
@@ -509,7 +510,7 @@ public class AndroidProjectWizard : ProjectWizardBase2
             case ProjectMode.FromSample:
                 {
                     string sampleDirectory = selections.ProjectPage.SourceLocation.Directory;
-                    Cleaner.CopyDirectory(sampleDirectory, projectDirectory, null);
+                    Cleaner.CopyDirectoryTree(sampleDirectory, projectDirectory, null);
                     ApplyCommonAndroidSettings(projectEditContext, projectDirectory);
                     ApplyJNIOnlySettings(projectDirectory, selections.PlatformPage.Platform, selections.PlatformPage.UpdateAndroidMk, selections.PlatformPage.AppAbi);
                     break;
@@ -521,7 +522,7 @@ public class AndroidProjectWizard : ProjectWizardBase2
                     // returned source directory.
                     if (selections.ProjectPage.CopyToProjectDirectory)
                     {
-                        Cleaner.CopyDirectory(importedDirectory, projectDirectory, null);
+                        Cleaner.CopyDirectoryTree(importedDirectory, projectDirectory, null);
                         ApplyCommonAndroidSettings(projectEditContext, projectDirectory, selections.ProjectPage.AppSubdirectory);
                         // CMake imports skip the NDK makefile and properties edits.
                         if (!selections.ProjectPage.UseCMake)
@@ -637,7 +638,7 @@ public class AndroidProjectWizard : ProjectWizardBase2
     void CreateFrameworkPortProject(string projectDirectory, AndroidFramework framework, AdvancedProjectTemplate template, Dictionary<string, string> variables)
     {
         string templateRoot = Path.Combine(Path.GetDirectoryName(framework.XMLFilePath), template.ProjectRoot);
-        Cleaner.CopyDirectory(templateRoot, projectDirectory, null);
+        Cleaner.CopyDirectoryTree(templateRoot, projectDirectory, null);
         if (template.AdditionalSetupActions != null)
         {
             foreach (AdvancedProjectTemplate.SetupAction action in template.AdditionalSetupActions)

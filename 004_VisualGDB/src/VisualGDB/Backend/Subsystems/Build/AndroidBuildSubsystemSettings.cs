@@ -36,5 +36,10 @@ namespace VisualGDB.Backend.Subsystems.Build
 		/// Whether a clean also removes the Ant files of the project.
 		/// </summary>
 		public bool DeleteANTFilesOnClean;
+		/// <summary>
+		/// The Android frameworks (by their UniqueID) whose Java projects the project builds with;
+		/// null for none.
+		/// </summary>
+		public AndroidFrameworkReference[] ReferencedFrameworks;
 	}
 }
