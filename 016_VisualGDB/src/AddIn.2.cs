@@ -162,9 +162,9 @@ internal partial class AddIn : StartupProjectController, IDisposable
 		toolItems.Add(pioDebuggerWindow);
 
 		// The follow-up initialization runs only after all windows above exist and are registered.
-		InitTracepointControllerPhase2(common);
-		InitializeAdditionalToolWindows(common);
-		CompleteToolWindowInitialization(common);
+		RegisterCommands(common);
+		RegisterContextCommands(common);
+		RegisterToolbarCommands(common);
 	}
 
 	public void ActivateConsoles(bool programConsole, bool gdbServerConsole)

@@ -159,7 +159,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 			// re-activated.
 			Guid activePaneId = Guid.Empty;
 			(outputWindow as IVsOutputWindow2)?.GetActivePaneGUID(out activePaneId);
-			ConsoleFocusService.e(status != ProjectStatus.None);
+			ConsoleFocusService.ShowOutputPanes(status != ProjectStatus.None);
 			IVsOutputWindowPane pane;
 			// Re-activates the pane that was active before the console focus change, so the user
 			// keeps seeing that output pane.
@@ -287,7 +287,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 		{
 			ProjectSettingsFileInfo settingsFile = LaunchSettings.ToSettingsFileInfo(ProjectLocator.GetLaunchSettings(project, true, null));
 			if (settingsFile.SettingsFileExists)
-				return new PathSegments(ProjectFileHelper.d(settingsFile), null, null, PathSegments.ContextKind.Default, default(ContextFlags), LaunchSettingsFactory.d(WrapProject(project, true), false), null);
+				return new PathSegments(ProjectFileHelper.LoadSettings(settingsFile), null, null, PathSegments.ContextKind.Default, default(ContextFlags), LaunchSettingsFactory.d(WrapProject(project, true), false), null);
 		}
 		catch (Exception ex)
 		{
@@ -720,28 +720,28 @@ internal partial class AddIn : StartupProjectController, IDisposable
 							continue;
 
 						BuildMessage message = default(BuildMessage);
-						item[0].get_Text(out message.d);
+						item[0].get_Text(out message.Message);
 						string document;
 						item[0].Document(out document);
 						int line;
 						item[0].Line(out line);
 						int column;
 						item[0].Column(out column);
-						message.l = new LogLocation(new DocumentPath(document, null, null), document, line, column);
+						message.Location = new LogSource(new DocumentPath(document, null, null), document, line, column);
 
 						item[0].get_Priority(priority);
-						// Priority decides the message type. Any other priority leaves e at its
+						// Priority decides the message type. Any other priority leaves Type at its
 						// default value.
 						switch (priority[0])
 						{
 							case VSTASKPRIORITY.TP_HIGH:
-								message.e = ParsedBuildMessageType.Error;
+								message.Type = ParsedBuildMessageType.Error;
 								break;
 							case VSTASKPRIORITY.TP_NORMAL:
-								message.e = ParsedBuildMessageType.Warning;
+								message.Type = ParsedBuildMessageType.Warning;
 								break;
 							case VSTASKPRIORITY.TP_LOW:
-								message.e = ParsedBuildMessageType.Note;
+								message.Type = ParsedBuildMessageType.Note;
 								break;
 						}
 						messages.Add(message);
@@ -860,9 +860,9 @@ internal partial class AddIn : StartupProjectController, IDisposable
 			// The request carries its activation mode. Only trace points and trace data views
 			// have a window; any other view kind is ignored.
 			if (view.Kind == ToolWindowKind.Tracepoints)
-				Owner.tracepointListWindow.ActivateWindow(control => control.ShowView(view), view.ActivationMode);
+				Owner.tracepointListWindow.ActivateWindow(control => control.ShowView((VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.Tracing.ToolControls.ShowTracepointsWindowEventArgs)view), view.ActivationMode);
 			else if (view.Kind == ToolWindowKind.TraceData)
-				Owner.traceDataWindow.ActivateWindow(control => control.ShowView(view), view.ActivationMode);
+				Owner.traceDataWindow.ActivateWindow(control => control.ShowView((VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.Tracing.ToolControls.ShowTraceDataWindowEventArgs)view), view.ActivationMode);
 		}
 
 		public void GoToLocation(VisualGDBExtensibility.FileAndLine location, VisualGDB.Backend.Subsystems.GoToLocationMode navigation)

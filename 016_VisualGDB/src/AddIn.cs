@@ -288,7 +288,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             AddIn.launchPatcherInstalled = true;
         }
         this.commandHandlers = new CommandHandlers(this);
-        base.Package.DocumentManager.j();
+        base.Package.DocumentManager.Initialize();
         base.Package.RegisterLanguageServices(dte);
         base.Package.CheckoutFeaturesAndShowWelcomeMessages();
         using (Diagnostics2.Log.Measure("Checking fonts/colors", -1))
@@ -322,11 +322,11 @@ internal partial class AddIn : StartupProjectController, IDisposable
         }
         if (visualGDBSettings.Common.Output.EnableVerboseOutput)
         {
-            vs5.h(true, true);
+            Diagnostics4.EnableVerboseOutput(true, true);
         }
         if (!visualGDBSettings.Common.Files.BackupMakefiles)
         {
-            vs5.a(false, true);
+            Diagnostics4.EnableMakefileBackups(false, true);
         }
         // This step runs only when t2 is set and the major version parsed above is 14 or higher.
         if (t2 && vsMajorVersion >= 14)
