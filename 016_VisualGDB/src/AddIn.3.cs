@@ -405,7 +405,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 		// Open documents are saved before the project action runs, so it works on the edited
 		// sources.
 		Dte.Documents.SaveAll();
-		project.l(true);
+		project.ProgramWithPrompt(true);
 	}
 
 	private void SaveAllAndRunEspIdfProject(EspIdfProject project)

@@ -490,7 +490,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             // Synchronous activation makes the callback run before this method returns, so
             // lensControl has been set. It can still be null if activation does not invoke the
             // callback.
-            addIn.PreprocessorLensWindow.ActivateWindow(host => lensControl = host.LensControl, ToolWindowActivationMode.Explicit);
+            addIn.PreprocessorLensWindow.ActivateWindow(host => lensControl = host.HostedControl, ToolWindowActivationMode.Explicit);
             return lensControl;
         }
 
@@ -686,7 +686,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
                 return false;
 
             // The session's own connection is checked first. Only when that is not plain SSH does
-            // the project's remote host decide, and that branch also accepts tunneled SSH.
+            // the project's remote host decide, and that branch also accepts a WSL host.
             if (session.GetConnection()?.GetConnectionSettings()?.Transport == TransportType.SSH)
             {
                 addIn.sshChannelWindow.ActivateWithReason(SSHConsoleActivationReason.SessionStarting, channel => channel.ConnectSession(session.GetConnection().GetConnectionSettings(), session.GetDeviceSettings(), (RemoteHostSettingsSource)null));
@@ -694,7 +694,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             }
 
             var transport = ((ProjectSettingsBase)session.Settings)?.GetRemoteHost()?.GetConnectionSettings()?.Transport;
-            if (transport == TransportType.SSH || transport == TransportType.TunneledSSH)
+            if (transport == TransportType.SSH || transport == TransportType.LinuxSubsystem)
             {
                 addIn.sshChannelWindow.ActivateWithReason(SSHConsoleActivationReason.SessionStarting, channel => channel.ConnectSession(((ProjectSettingsBase)session.Settings).GetRemoteHost().GetConnectionSettings(), session.GetDeviceSettings(), (RemoteHostSettingsSource)null));
                 return true;

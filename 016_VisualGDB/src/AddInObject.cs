@@ -599,7 +599,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
         }
         public override void Execute()
         {
-            AboutBox.Display();
+            AboutWindowPresenter.ShowAbout();
         }
     }
 
