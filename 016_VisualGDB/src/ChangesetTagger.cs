@@ -235,14 +235,14 @@ class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTextAdornme
 				grid.ColumnDefinitions.Add(new ColumnDefinition() { Width = GridLength.Auto });
 				grid.ColumnDefinitions.Add(new ColumnDefinition() { Width = GridLength.Auto });
 				barGrid = grid;
-				SetBarElements(options.s1());
+				SetBarElements(options.BarElements);
 				var navigationBar = new ChangesetNavigationBar(navigationModel, true);
 				Grid.SetColumn(navigationBar, 2);
 				grid.Children.Add(navigationBar);
 
 				barMargin.Initialize();
 				barMargin.Content = new UserControl() { Content = barGrid, Style = barMargin.TryFindResource("DockedTopBar") as Style };
-				options.c2(OnBarElementsChanged);
+				options.BarElementsChanged += OnBarElementsChanged;
 			}
 
 			if (outliningManager != null && tagger.view.Properties.TryGetProperty(typeof(ChangesetLineStatusMarginProvider), out statusMargin))
@@ -336,19 +336,19 @@ class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTextAdornme
 			}
 		}
 
-		void SetBarElements(wq3 elements)
+		void SetBarElements(ReviewBarElements elements)
 		{
 			if (leftBarElement != null)
 				barGrid.Children.Remove(leftBarElement);
 			if (rightBarElement != null)
 				barGrid.Children.Remove(rightBarElement);
-			leftBarElement = elements.b as UIElement;
+			leftBarElement = elements.Left as UIElement;
 			if (leftBarElement != null)
 			{
 				barGrid.Children.Add(leftBarElement);
 				Grid.SetColumn(leftBarElement, 0);
 			}
-			rightBarElement = elements.a as UIElement;
+			rightBarElement = elements.Right as UIElement;
 			if (rightBarElement != null)
 			{
 				barGrid.Children.Add(rightBarElement);
@@ -356,7 +356,7 @@ class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTextAdornme
 			}
 		}
 
-		void OnBarElementsChanged(object sender, EventArgs e) => SetBarElements(options.s1());
+		void OnBarElementsChanged(object sender, EventArgs e) => SetBarElements(options.BarElements);
 
 		public void Dispose()
 		{
@@ -370,7 +370,8 @@ class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTextAdornme
 			}
 			if (statusMargin != null)
 				statusMargin.Content = null;
-			options?.b(OnBarElementsChanged);
+			if (options != null)
+				options.BarElementsChanged -= OnBarElementsChanged;
 			SetBarElements(default);
 			if (barMargin?.Content != null)
 				barMargin.Content = null;

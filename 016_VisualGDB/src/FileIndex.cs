@@ -442,7 +442,11 @@ class EditableDocument : OpenResult, IDisposable
 			textView.Close();
 	}
 
-	public void RequestReparse()
+	/// <summary>
+	/// OpenResult's member: the AI session calls it after putting the document back to a saved
+	/// undo state; the code source then parses the reverted text again.
+	/// </summary>
+	public void ClearFileLevelCheckpoints()
 	{
 		if (textView != null && textView.TextBuffer.Properties.TryGetProperty(typeof(CodeSource), out CodeSource source) && source != null)
 			source.Host?.Reparse(ParseReason.Forced);
