@@ -97,6 +97,23 @@ internal class VisualGDBServices : IProjectServiceHostFeatures
 		get { return AppHost.Invoke(() => System.Windows.Application.Current?.MainWindow); }
 	}
 
+	/// <summary>
+	/// The product's folder inside the IDE's own per-user data folder (the shell's AppDataDir,
+	/// which each IDE version and instance has apart), read on the main thread.
+	/// </summary>
+	public SolutionExtensionInfo SolutionExtensions
+	{
+		get
+		{
+			return AppHost.Invoke(() =>
+			{
+				var shell = (Microsoft.VisualStudio.Shell.Interop.IVsShell)Microsoft.VisualStudio.Shell.Package.GetGlobalService(typeof(Microsoft.VisualStudio.Shell.Interop.SVsShell));
+				shell.GetProperty((int)Microsoft.VisualStudio.Shell.Interop.__VSSPROPID.VSSPROPID_AppDataDir, out object appDataDir);
+				return new SolutionExtensionInfo(Path.Combine((string)appDataDir, ProductName));
+			});
+		}
+	}
+
 	public VisualGDB.Add_In.ConsoleManager GetConnectionManager()
 	{
 		return _Consoles;
