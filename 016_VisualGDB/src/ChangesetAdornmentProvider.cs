@@ -66,7 +66,7 @@ public class ChangesetAdornmentProvider : IViewTaggerProvider
 	/// GetOrDefault gives null for a view with no tagger, and calling StartSession on it then
 	/// throws.
 	/// </summary>
-	internal ChangesetTagger.ChangesetSession GetAdornmentTagger(IWpfTextView view, ParseResult2 r, CreateOptions keyRange) 
+	internal ChangesetTagger.ChangesetSession GetAdornmentTagger(IWpfTextView view, ChangeSet r, CreateOptions keyRange) 
 		=> taggers.GetOrDefault(view).StartSession(r, keyRange);
 	internal readonly bm2 presenterState = new bm2();
 }

@@ -174,7 +174,7 @@ class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTextAdornme
 		session?.AddLineAdornmentsForLine(line, line.Start.GetContainingLine().LineNumber);
 	}
 
-	public ChangesetSession StartSession(ParseResult2 parseResult, CreateOptions options)
+	public ChangesetSession StartSession(ChangeSet parseResult, CreateOptions options)
 	{
 		// The old session is disposed before the replacement is stored, so its own Dispose sees
 		// that it is still current and resets the tagger. The new session then subscribes again.
@@ -188,7 +188,7 @@ class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTextAdornme
 	public class ChangesetSession : IDisposable
 	{
 		ChangesetTagger tagger;
-		readonly ParseResult2 parseResult;
+		readonly ChangeSet parseResult;
 		readonly CreateOptions options;
 		readonly IOutliningManager outliningManager;
 		readonly int tabSize;
@@ -211,7 +211,7 @@ class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTextAdornme
 		public event Action<po2> SecondaryActionRaised;
 		void OnSecondaryActionRaised(po2 action) => SecondaryActionRaised?.Invoke(action);
 
-		public ChangesetSession(ChangesetTagger tagger, ParseResult2 parseResult, CreateOptions options, IOutliningManager outliningManager)
+		public ChangesetSession(ChangesetTagger tagger, ChangeSet parseResult, CreateOptions options, IOutliningManager outliningManager)
 		{
 			this.tagger = tagger;
 			this.parseResult = parseResult;
@@ -400,60 +400,60 @@ class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTextAdornme
 		public void BuildEdits()
 		{
 			List<EditBase> result = new List<EditBase>();
-			foreach (ParseResult2.y item in parseResult.u)
+			foreach (ChangeSet.Change item in parseResult.Changes)
 			{
 				item.q_2_2_2();
-				if (item is ParseResult2.r lineChange)
+				if (item is ChangeSet.LineChange lineChange)
 				{
-					var info = lineChange.h;
+					var info = lineChange.Lines;
 					// Removed original lines appear as a LineEdit under the line before the change
 					// point. A change at line 0 has no line before it, so it appears above line 0
 					// instead.
-					if (info.b != 0)
+					if (info.OldEnd - info.OldStart != 0)
 					{
-						var removedLines = parseResult.k.b.Slice(info.g, info.b)
+						var removedLines = parseResult.k.b.Slice(info.OldStart, info.OldEnd - info.OldStart)
 							.ArraySelect(FormatLine);
-						if (info.i > 0)
+						if (info.NewStart > 0)
 						{
 							var edit = new EditBase.LineEdit(lineChange, removedLines, this);
-							GetOrCreateLine(info.i - 1).AttachEdit(edit, false);
+							GetOrCreateLine(info.NewStart - 1).AttachEdit(edit, false);
 							result.Add(edit);
 						}
 						else
 						{
 							var edit = new EditBase.LineEdit(lineChange, removedLines, this);
-							GetOrCreateLine(info.i).AttachEdit(edit, true);
+							GetOrCreateLine(info.NewStart).AttachEdit(edit, true);
 							result.Add(edit);
 						}
 					}
 
-					if (info.h > 0)
+					if (info.NewEnd - info.NewStart > 0)
 					{
 						// Added lines form one block that spans from the change start to the last
 						// line inserted, and every line in between points to that block.
-						EditBase.BlockEdit block = new EditBase.BlockEdit(lineChange, GetOrCreateLine(info.i), GetOrCreateLine(info.i + info.h - 1), this);
+						EditBase.BlockEdit block = new EditBase.BlockEdit(lineChange, GetOrCreateLine(info.NewStart), GetOrCreateLine(info.NewEnd - 1), this);
 						result.Add(block);
-						for (int offset = 0; offset < info.h; offset++)
-							GetOrCreateLine(info.i + offset).Block = block;
+						for (int offset = 0; offset < info.NewEnd - info.NewStart; offset++)
+							GetOrCreateLine(info.NewStart + offset).Block = block;
 					}
 				}
-				else if (item is ParseResult2.f lineDiff)
+				else if (item is ChangeSet.ChangeGroup lineDiff)
 				{
-					LineState state = GetOrCreateLine(lineDiff.a);
+					LineState state = GetOrCreateLine(lineDiff.NewLine);
 
 					state.SourceDiff = lineDiff;
-					ParseResult2.j format = default;
-					foreach (ParseResult2.f.l segment in lineDiff.p)
+					ChangeSet.ChangeInfo format = default;
+					foreach (ChangeSet.Hunk segment in lineDiff.Hunks)
 					{
-						if (segment.d(ref format))
+						if (segment.IsWhitespaceOnly(out format))
 						{
 							state.ApplyFormatting(format);
 							continue;
 						}
-						var segmentInfo = segment.b;
+						var segmentInfo = segment.Columns;
 						string removedText = null;
-						if (segmentInfo.b != 0)
-							removedText = parseResult.k.b[lineDiff.h].g(parseResult.k.e, w05.Plain).Substring(segmentInfo.g, segmentInfo.b);
+						if (segmentInfo.OldEnd - segmentInfo.OldStart != 0)
+							removedText = parseResult.k.b[lineDiff.OldLine].g(parseResult.k.e, w05.Plain).Substring(segmentInfo.OldStart, segmentInfo.OldEnd - segmentInfo.OldStart);
 						var charEdit = new EditBase.CharEdit(segment, removedText, state, this);
 						state.AddCharEdit(charEdit);
 						result.Add(charEdit);
@@ -825,7 +825,7 @@ class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTextAdornme
 					if (before == 0 && after == 0)
 						return default;
 
-					var diffs = new List<ParseResult2.f>();
+					var diffs = new List<ChangeSet.ChangeGroup>();
 
 					var diffLines = new List<SimpleDiffPopup.DiffLine>();
 
@@ -948,7 +948,7 @@ class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTextAdornme
 				set => index = value;
 			}
 
-			public void ApplyFormatting(ParseResult2.j format)
+			public void ApplyFormatting(ChangeSet.ChangeInfo format)
 			{
 			}
 
@@ -1026,7 +1026,7 @@ class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTextAdornme
 					edit.Remove();
 			}
 
-			public ParseResult2.f SourceDiff { get; set; }
+			public ChangeSet.ChangeGroup SourceDiff { get; set; }
 
 			int collapseGeneration = -1, collapseCount;
 
@@ -1377,7 +1377,7 @@ class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTextAdornme
 
 		abstract class EditBase : ao4
 		{
-			public EditBase(d22 source, ChangesetSession owner)
+			public EditBase(ChangeSet.Change source, ChangesetSession owner)
 			{
 				this.source = source;
 				this.owner = owner;
@@ -1385,8 +1385,8 @@ class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTextAdornme
 			}
 			protected readonly ChangesetSession owner;
 
-			public d22 SourceDocument => source;
-			readonly d22 source;
+			public ChangeSet.Change SourceDocument => source;
+			readonly ChangeSet.Change source;
 			bool isDisposed;
 			public bool IsDisposed
 			{
@@ -1425,7 +1425,7 @@ class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTextAdornme
 
 			public class BlockEdit : EditBase
 			{
-				public BlockEdit(d22 source, LineState startLine, LineState endLine, ChangesetSession owner) : base(source, owner)
+				public BlockEdit(ChangeSet.Change source, LineState startLine, LineState endLine, ChangesetSession owner) : base(source, owner)
 				{
 					StartLine = startLine;
 					EndLine = endLine;
@@ -1446,7 +1446,7 @@ class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTextAdornme
 			public class LineEdit : EditBase
 			{
 				public readonly string[] Lines;
-				public LineEdit(d22 source, string[] lines, ChangesetSession owner) : base(source, owner)
+				public LineEdit(ChangeSet.Change source, string[] lines, ChangesetSession owner) : base(source, owner)
 				{
 					Lines = lines;
 				}
@@ -1477,12 +1477,12 @@ class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTextAdornme
 				LineState line;
 				public LineState Line { get => line; set => line = value; }
 
-				public CharEdit(ParseResult2.f.l segment, string text, LineState line, ChangesetSession owner) : base(segment, owner)
+				public CharEdit(ChangeSet.Hunk segment, string text, LineState line, ChangesetSession owner) : base(segment, owner)
 				{
-					var info = segment.b;
-					Offset = info.i;
-					length = info.b;
-					Length = info.h;
+					var info = segment.Columns;
+					Offset = info.NewStart;
+					length = info.OldEnd - info.OldStart;
+					Length = info.NewEnd - info.NewStart;
 					Line = line;
 					Text = text;
 				}

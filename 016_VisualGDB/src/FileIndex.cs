@@ -459,9 +459,9 @@ class EditableDocument : OpenResult, IDisposable
 		private readonly ChangesetTagger.ChangesetSession session;
 		private UndoCheckpoint checkpoint;
 		private bool finished;
-		private readonly ParseResult2 parseResult;
+		private readonly ChangeSet parseResult;
 
-		public ApplyEditResult(EditableDocument owner, ParseResult2 parseResult, CodeSource codeSource, ChangesetTagger.ChangesetSession session)
+		public ApplyEditResult(EditableDocument owner, ChangeSet parseResult, CodeSource codeSource, ChangesetTagger.ChangesetSession session)
 		{
 			this.owner = owner;
 			this.parseResult = parseResult;
@@ -488,7 +488,7 @@ class EditableDocument : OpenResult, IDisposable
 				throw new OperationCanceledException();
 		}
 
-		public ParseResult2 Outline => parseResult;
+		public ChangeSet Outline => parseResult;
 
 		public bool HasSession { get; private set; } = true;
 
