@@ -442,7 +442,11 @@ class EditableDocument : OpenResult, IDisposable
 			textView.Close();
 	}
 
-	public void RequestReparse()
+	/// <summary>
+	/// OpenResult's member: the AI session calls it after putting the document back to a saved
+	/// undo state; the code source then parses the reverted text again.
+	/// </summary>
+	public void ClearFileLevelCheckpoints()
 	{
 		if (textView != null && textView.TextBuffer.Properties.TryGetProperty(typeof(CodeSource), out CodeSource source) && source != null)
 			source.Host?.Reparse(ParseReason.Forced);
@@ -455,9 +459,9 @@ class EditableDocument : OpenResult, IDisposable
 		private readonly ChangesetTagger.ChangesetSession session;
 		private UndoCheckpoint checkpoint;
 		private bool finished;
-		private readonly ParseResult2 parseResult;
+		private readonly ChangeSet parseResult;
 
-		public ApplyEditResult(EditableDocument owner, ParseResult2 parseResult, CodeSource codeSource, ChangesetTagger.ChangesetSession session)
+		public ApplyEditResult(EditableDocument owner, ChangeSet parseResult, CodeSource codeSource, ChangesetTagger.ChangesetSession session)
 		{
 			this.owner = owner;
 			this.parseResult = parseResult;
@@ -484,7 +488,7 @@ class EditableDocument : OpenResult, IDisposable
 				throw new OperationCanceledException();
 		}
 
-		public ParseResult2 Outline => parseResult;
+		public ChangeSet Outline => parseResult;
 
 		public bool HasSession { get; private set; } = true;
 
