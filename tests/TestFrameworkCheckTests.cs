@@ -13,6 +13,7 @@ public class TestFrameworkCheckTests
 		public BuildTarget3 Source => null;
 		public PathSegments Project { get; set; }
 		public CMakeProjectModel Target => null;
+		public ProjectLoadCheckSettings Settings => null;
 		public void Bind(object value, MessageKind kind, RepairPromptBase prompt, MessageOptions options = MessageOptions.None) => Prompts++;
 		public _Ty Create<_Ty>() where _Ty : DataSourceItem, new() => new _Ty();
 	}

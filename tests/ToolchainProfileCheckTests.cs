@@ -12,6 +12,7 @@ public class ToolchainProfileCheckTests
 		public BuildTarget3 Source { get; set; }
 		public PathSegments Project => null;
 		public CMakeProjectModel Target => null;
+		public ProjectLoadCheckSettings Settings => null;
 		public void Bind(object value, MessageKind kind, RepairPromptBase prompt, MessageOptions options = MessageOptions.None) => Prompts.Add(prompt);
 		public _Ty Create<_Ty>() where _Ty : DataSourceItem, new() => new _Ty();
 	}

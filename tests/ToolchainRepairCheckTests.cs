@@ -15,6 +15,7 @@ public class ToolchainRepairCheckTests
 		public BuildTarget3 Source => null;
 		public PathSegments Project { get; set; }
 		public CMakeProjectModel Target => null;
+		public ProjectLoadCheckSettings Settings => null;
 		public void Bind(object value, MessageKind kind, RepairPromptBase prompt, MessageOptions options = MessageOptions.None) => Prompts.Add(prompt);
 		public _Ty Create<_Ty>() where _Ty : DataSourceItem, new() => new _Ty();
 	}

@@ -3,9 +3,11 @@ using VisualGDB.ExternalProjectSubsystems.Embedded.Arduino;
 
 /// <summary>
 /// Plug-in for the project subsystem of Arduino projects (ArduinoProjectSubsystemSettings): makes
-/// the ArduinoProjectSubsystem that the project context gives as its project subsystem.
+/// the ArduinoProjectSubsystem that the project context gives as its project subsystem, and
+/// checks on load that the board packages and libraries the sketch uses are present
+/// (ArduinoPackageRepairCheck).
 /// </summary>
-internal class ArduinoProjectSubsystemPlugin : IProjectSubsystem, IConverterInfo
+internal class ArduinoProjectSubsystemPlugin : IProjectSubsystem, IConverterInfo, ISettingsResolver
 {
 	public string Name => ArduinoProjectSubsystem.BSPID;
 
@@ -20,5 +22,10 @@ internal class ArduinoProjectSubsystemPlugin : IProjectSubsystem, IConverterInfo
 		if (!(context.Configuration.Project is ArduinoProjectSubsystemSettings))
 			throw new Exception("Invalid VisualGDB settings - expected " + typeof(ArduinoProjectSubsystemSettings).Name);
 		return new ArduinoProjectSubsystem(context);
+	}
+
+	public IResolver2[] ResolveSettings(VisualGDB.VisualGDBProjectSettings2 settings)
+	{
+		return new IResolver2[] { new ArduinoPackageRepairCheck() };
 	}
 }

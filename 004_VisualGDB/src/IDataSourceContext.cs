@@ -10,6 +10,11 @@ internal interface IDataSourceContext : IDataContextBase
     CMakeProjectModel Target { get; }
 
     /// <summary>
+    /// What the checks read from this context (the expander of the index locations they download).
+    /// </summary>
+    ProjectLoadCheckSettings Settings { get; }
+
+    /// <summary>
     /// options defaults to MessageOptions.None.
     /// </summary>
     void Bind(object value, MessageKind kind, RepairPromptBase prompt, MessageOptions options = MessageOptions.None);

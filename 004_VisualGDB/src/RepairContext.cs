@@ -13,6 +13,16 @@ internal class RepairContext : IDataContextBase
 
 	public PromptResult Result { get; private set; }
 
+	/// <summary>
+	/// The Arduino platforms and libraries that repairs queued for installing.
+	/// </summary>
+	public readonly System.Collections.Generic.List<VisualGDB.UI.ArduinoInstallableList.InstallableItem> ObjectsToInstall = new System.Collections.Generic.List<VisualGDB.UI.ArduinoInstallableList.InstallableItem>();
+
+	public void AddObjectToInstall(VisualGDB.UI.ArduinoInstallableList.InstallableItem item)
+	{
+		ObjectsToInstall.Add(item);
+	}
+
 	public void SetResult(PromptResult result)
 	{
 		Result |= result;

@@ -34,6 +34,8 @@ namespace VisualGDB.Add_In
 
 		public abstract CMakeProjectModel Target { get; }
 
+		public ProjectLoadCheckSettings Settings => new ProjectLoadCheckSettings(Project);
+
 		/// <summary>
 		/// Runs the checks; one that throws is logged, and the others still run.
 		/// </summary>
