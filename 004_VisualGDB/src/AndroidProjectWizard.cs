@@ -208,8 +208,8 @@ public class AndroidProjectWizard : ProjectWizardBase2
                 {
                     List<string> taskLines = AppHost.ActionRunner.RunItemized<List<string>>(reporter =>
                     {
-                        ToolProcess gradleProcess = new ToolProcess(Path.Combine(gradleProjectDirectory, "gradlew.bat"), "tasks", gradleProjectDirectory, null, (source, line) => reporter.AppendLogLine(line), false);
-                        return gradleProcess.RunAndCollectOutput(true, false);
+                        CapturedProcess gradleProcess = new CapturedProcess(Path.Combine(gradleProjectDirectory, "gradlew.bat"), "tasks", gradleProjectDirectory, null, (source, line) => reporter.AppendLogLine(line), false);
+                        return gradleProcess.RunToCompletion(true, false);
                     }, "Querying Gradle flavors", default(ErrorHandler), new string[] { "Querying Gradle flavors" });
 
                     // Matches task lines from "gradlew tasks", so "assembleFreeDebug - Assembles
