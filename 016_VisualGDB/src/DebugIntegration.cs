@@ -1669,7 +1669,7 @@ internal partial class DebugIntegration : SettingsFileFilter, ISolutionManager, 
 				yield break;
 			}
 
-			foreach (ProjectItem item in project.ProjectItems)
+			foreach (EnvDTE.ProjectItem item in project.ProjectItems)
 			{
 				if (!(item.Object is Project))
 					continue;

@@ -84,7 +84,7 @@ partial class StartupProjectAttachLauncher : LaunchSessionBase
                         // Yes or No.
                         case VisualGDBSettings.YesNoAsk.Ask:
                             bool dontAskAgain = false;
-                            reuse = AdvancedMessageBox.Show(AppHost.GetPackage(), $"Do you want to inherit path mappings and other settings from {Path.GetFileNameWithoutExtension(linuxProject.FullName)}?", "VisualGDB", CommonMessageBoxImageType.Question, 
+                            reuse = AdvancedMessageBox.Show(AppHost.GUIService, $"Do you want to inherit path mappings and other settings from {Path.GetFileNameWithoutExtension(linuxProject.FullName)}?", "VisualGDB", CommonMessageBoxImageType.Question, 
                                 "Do not show this message again", ref dontAskAgain, CommonDialogResult.Yes, CommonDialogResult.No) == CommonDialogResult.Yes;
                             if (dontAskAgain)
                             {

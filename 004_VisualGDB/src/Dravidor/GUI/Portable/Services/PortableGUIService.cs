@@ -190,17 +190,37 @@ namespace Dravidor.GUI.Portable.Services
 		// Keyed by object so that the class loads where WPF is missing (the command line under Mono).
 		private readonly ConditionalWeakTable<object, WindowWrapper> _Wrappers = new ConditionalWeakTable<object, WindowWrapper>();
 
+		/// <summary>
+		/// Raised when one of the service's windows is shown (TopLevelWindow: that window) and when
+		/// one closes (TopLevelWindow: the open window left last, null when none is left), on the
+		/// thread that shows or closes it. The IDE turns its shell's modeless state off while a
+		/// window of the service is up.
+		/// </summary>
+		public event EventHandler<Dravidor.GUI.WPF.TopLevelWindowChangedEventArgs> TopLevelWindowChanged;
+
 		internal void RegisterOpenWindow(WindowWrapper wrapper)
 		{
+			bool added = false;
 			lock (_OpenWindows)
 				if (!_OpenWindows.Contains(wrapper))
+				{
 					_OpenWindows.Add(wrapper);
+					added = true;
+				}
+			if (added)
+				TopLevelWindowChanged?.Invoke(this, new Dravidor.GUI.WPF.TopLevelWindowChangedEventArgs(wrapper.Window, Dravidor.GUI.WPF.WindowOperation.WindowShown));
 		}
 
 		internal void UnregisterWindow(WindowWrapper wrapper)
 		{
+			Window left;
 			lock (_OpenWindows)
-				_OpenWindows.Remove(wrapper);
+			{
+				if (!_OpenWindows.Remove(wrapper))
+					return;
+				left = _OpenWindows.LastOrDefault()?.Window;
+			}
+			TopLevelWindowChanged?.Invoke(this, new Dravidor.GUI.WPF.TopLevelWindowChangedEventArgs(left, Dravidor.GUI.WPF.WindowOperation.WindowClosed));
 		}
 
 		protected WindowWrapper ProvideWindowMonitor(Window window) => _Wrappers.GetValue(window, w => CreateWindowWrapper((Window)w));
