@@ -203,13 +203,13 @@ class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTextAdornme
 		bool indexesValid;
 		ITextDocument document;
 		public bool IsInitialized { get; private set; }
-		public event Action<po2> ActionRaised;
-		void OnActionRaised(po2 action)
+		public event Action<SessionEndReason> ActionRaised;
+		void OnActionRaised(SessionEndReason action)
 		{
 			ActionRaised?.Invoke(action);
 		}
-		public event Action<po2> SecondaryActionRaised;
-		void OnSecondaryActionRaised(po2 action) => SecondaryActionRaised?.Invoke(action);
+		public event Action<SessionEndReason> SecondaryActionRaised;
+		void OnSecondaryActionRaised(SessionEndReason action) => SecondaryActionRaised?.Invoke(action);
 
 		public ChangesetSession(ChangesetTagger tagger, ChangeSet parseResult, CreateOptions options, IOutliningManager outliningManager)
 		{
@@ -332,7 +332,7 @@ class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTextAdornme
 				}
 
 				if (confirmAll == YesNoAsk.yes)
-					navigationModel.RaiseAction(oz1.a);
+					navigationModel.RaiseAction(SessionEndReason.Completed);
 			}
 		}
 
@@ -1222,7 +1222,7 @@ class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTextAdornme
 				// Reverting the last remaining edit raises the same action as confirming all on
 				// save.
 				if (EditCount == 0)
-					RaiseAction(oz1.a);
+					RaiseAction(SessionEndReason.Completed);
 			}
 
 			void SelectNextAfter(int index)
@@ -1241,7 +1241,7 @@ class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTextAdornme
 				}
 			}
 
-			public void RaiseAction(po2 action) => session?.OnActionRaised(action);
+			public void RaiseAction(SessionEndReason action) => session?.OnActionRaised(action);
 
 			public void NavigateTo(bool backwards, SourceCoordinates? position = null)
 			{
@@ -1311,7 +1311,7 @@ class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTextAdornme
 
 			private EditBase[] GetActiveEdits() => session.edits?.ArrayWhere(edit => !edit.IsDisposed);
 
-			public void RaiseSecondaryAction(po2 action) => session.OnSecondaryActionRaised(action);
+			public void RaiseSecondaryAction(SessionEndReason action) => session.OnSecondaryActionRaised(action);
 		}
 
 		private class HighlightProvider : LogicalModel<DiffOverlayType>, IHighlighter<DiffOverlayType>
