@@ -200,7 +200,7 @@ internal class PathFixSuggestionProvider : SuggestionProviderBase, IResultResolv
 
         public void Execute()
         {
-            _provider._host.ShowPathTroubleshootingWindow(path);
+            _provider._host.OnVerifyBreakpointsRequested(path);
         }
 
         public void Hide(bool inPermanently)
