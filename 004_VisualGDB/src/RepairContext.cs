@@ -1,3 +1,4 @@
+using System.Linq;
 /// <summary>
 /// What the host of the project-load checks passes to a repair: the project, and the results the
 /// repair reports (combined over all of its SetResult calls).
@@ -21,6 +22,34 @@ internal class RepairContext : IDataContextBase
 	public void AddObjectToInstall(VisualGDB.UI.ArduinoInstallableList.InstallableItem item)
 	{
 		ObjectsToInstall.Add(item);
+	}
+
+	/// <summary>
+	/// Installs what the repairs queued and empties the queue: a board platform's downloads (the
+	/// tools it needs first), a library's archive under its name (spaces as '_') in the first library
+	/// directory of the Arduino settings. Each archive holds one top folder, which is stripped.
+	/// </summary>
+	public void InstallQueuedObjects()
+	{
+		var items = ObjectsToInstall.ToArray();
+		ObjectsToInstall.Clear();
+		foreach (var item in items)
+		{
+			if (item is VisualGDB.Backend.IUP.ICheckedPackage package)
+			{
+				foreach (var download in package.GetPackageActions())
+					PackageInstaller.InstallPackage(download.Summary, BSPEngine.URLWithParameters.FromSingleURL(download.DownloadURL), 0L, null, 1, download.InstallationPath, true, PackageInstaller.ExtractionMode.SelfExtracting, 1);
+			}
+			else if (item is VisualGDB.Backend.Arduino.ArduinoLibraryDatabase.KnownLibrary library)
+			{
+				string directory = VisualGDB.Backend.Arduino.ArduinoEnvironment.LoadSettings().LibraryDirectories?.FirstOrDefault(d => !string.IsNullOrEmpty(d));
+				if (directory == null)
+					throw new System.Exception("No Arduino library directory is specified in Arduino settings.");
+				directory = Project?.BuildEnv.ExpandVariables(directory) ?? directory;
+				var summary = new VisualGDB.Backend.Packages.TrackablePackageActionSummary { PackageType = "ArduinoLibrary", PackageID = library.Entry.name, PackageVersion = library.Entry.version };
+				PackageInstaller.InstallPackage(summary, BSPEngine.URLWithParameters.FromSingleURL(library.Entry.url), library.Entry.size, null, 1, System.IO.Path.Combine(directory, library.Entry.name.Replace(' ', '_')), true, PackageInstaller.ExtractionMode.SelfExtracting, 1);
+			}
+		}
 	}
 
 	public void SetResult(PromptResult result)
