@@ -220,7 +220,7 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
         }
 
         SuggestionSession completionListWrapper = new SuggestionSession(new CompletionSearcher(intellisense));
-        (engine.Language.Configuration2 as fk4)?.BindSessionParametersToPersistentSettings(completionListWrapper);
+        (engine.Language.Configuration2 as EditorHost)?.BindSessionParametersToPersistentSettings(completionListWrapper);
 
         logger?.Log("GetCompletionContextAsync() before switch to GUI thread");
 

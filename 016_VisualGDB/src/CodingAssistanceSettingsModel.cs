@@ -52,8 +52,8 @@ class CodingAssistanceSettingsModel : ObservableBase, IGlobalCodingAssistanceSet
         {
             // The Tooltip style is offered only when the VS major version is 16 or higher.
             if (_Service.VSVersion >= 16)
-                return new object[] { CppLanguageServiceSettings.SuggestionListGUIType.Dropdown, CppLanguageServiceSettings.SuggestionListGUIType.IntelliSensePlusFlyout, CppLanguageServiceSettings.SuggestionListGUIType.Tooltip };
-            return new object[] { CppLanguageServiceSettings.SuggestionListGUIType.Dropdown, CppLanguageServiceSettings.SuggestionListGUIType.IntelliSensePlusFlyout };
+                return new object[] { CppLanguageServiceSettings.SuggestionListGUIType.Regular, CppLanguageServiceSettings.SuggestionListGUIType.Advanced, CppLanguageServiceSettings.SuggestionListGUIType.VS2019Async };
+            return new object[] { CppLanguageServiceSettings.SuggestionListGUIType.Regular, CppLanguageServiceSettings.SuggestionListGUIType.Advanced };
         }
     }
 

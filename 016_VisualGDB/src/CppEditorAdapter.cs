@@ -534,7 +534,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
     public Guid LanguageGuid { get { return typeof(ToolWindowMarker).GUID; } }
 
     public IFileEncodingManager EncodingManager { set => EditorContext.s(value); }
-    public bool IsLoaded { get { return this.Service.EffectiveSuggestionListGUI == CppLanguageServiceSettings.SuggestionListGUIType.VisualStudio2019; } }
+    public bool IsLoaded { get { return this.Service.EffectiveSuggestionListGUI == CppLanguageServiceSettings.SuggestionListGUIType.VS2019Async; } }
 
     public SourceTree Tree { get { return EditorContext; } }
 

@@ -97,6 +97,15 @@ internal class VisualGDBServices : IProjectServiceHostFeatures
 		get { return AppHost.Invoke(() => System.Windows.Application.Current?.MainWindow); }
 	}
 
+	/// <summary>
+	/// The product's folder for this IDE: the product's data folder, one subfolder per IDE
+	/// instance (the name of its registry root, e.g. 17.0_1a2b3c4d).
+	/// </summary>
+	public SolutionExtensionInfo SolutionExtensions
+	{
+		get { return new SolutionExtensionInfo(Path.Combine(AppHost.DataDirectory, Path.GetFileName(AppHost.Invoke(() => _Package.DTE.RegistryRoot)))); }
+	}
+
 	public VisualGDB.Add_In.ConsoleManager GetConnectionManager()
 	{
 		return _Consoles;

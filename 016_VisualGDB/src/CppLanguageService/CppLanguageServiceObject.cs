@@ -486,10 +486,10 @@ namespace CppLanguageService
 				var rq = Settings.CodeCompletion.SuggestionListGUI;
 				// The Smart list needs major version 16 or later; older IDEs fall back to the
 				// native list.
-				if (rq == CppLanguageServiceSettings.SuggestionListGUIType.Smart)
+				if (rq == CppLanguageServiceSettings.SuggestionListGUIType.VS2019Async)
 				{
 					if (VSVersion < 16)
-						rq = CppLanguageServiceSettings.SuggestionListGUIType.Native;
+						rq = CppLanguageServiceSettings.SuggestionListGUIType.Advanced;
 				}
 				return rq;
 			}
@@ -874,7 +874,7 @@ namespace CppLanguageService
 			CppLanguageServiceObject _Service;
 			private readonly ResourceDictionary _CppProjectGUIStyles = AppHost.LoadStyleDictionary();
 
-			public bool IsEnabled => _Service.EffectiveSuggestionListGUI == CppLanguageServiceSettings.SuggestionListGUIType.Native;
+			public bool IsEnabled => _Service.EffectiveSuggestionListGUI == CppLanguageServiceSettings.SuggestionListGUIType.Advanced;
 
 			public SuggestionPresenterFactory(CppLanguageServiceObject service)
 			{
@@ -1256,7 +1256,7 @@ namespace CppLanguageService
 				// accepted on request, then the progress window is shown and null is returned.
 				if (currentSession != null)
 				{
-					if (currentSession.GetState() == AISessionState.WaitingForReview && AppHost.GUIService.MessageBoxes.Ask("Cannot add new scopes while still reviewing AI edits. Accept all edits and switch to adding scopes?", Dialogs.CommonMessageBoxImageType.Warning))
+					if (currentSession.GetState() == AISessionState.Reviewing && AppHost.GUIService.MessageBoxes.Ask("Cannot add new scopes while still reviewing AI edits. Accept all edits and switch to adding scopes?", Dialogs.CommonMessageBoxImageType.Warning))
 					{
 						currentSession.Accept();
 					}
