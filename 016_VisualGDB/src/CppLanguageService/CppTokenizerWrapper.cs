@@ -22,7 +22,7 @@ public class CppTokenizerWrapper
 	/// their own); with autoGenerateTokenSpans the gaps between tokens come out as plain text
 	/// tokens, so that the tokens cover the whole line.
 	/// </summary>
-	public TokenizedLine Tokenize(TokenizationRequest request, ref int state, ICollection<NativeTokenInfo> output, bool autoGenerateTokenSpans)
+	public TokenizedLine Tokenize(TokenizationRequest request, ref int state, ICollection<NativeTokenInfo> output = null, bool autoGenerateTokenSpans = false)
 	{
 		var tokens = output ?? new List<NativeTokenInfo>();
 		string text = request.SourceString ?? "";
