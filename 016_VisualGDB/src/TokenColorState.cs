@@ -9,10 +9,12 @@ using ZalmeZa.Editor.Coordinates;
 class TokenColorState : ITextBuffer2
 {
     readonly IVsTextLines _Buffer;
+    readonly VisualGdbLanguageService _LanguageService;
 
     public TokenColorState(VisualGdbLanguageService languageService, IVsTextLines buffer)
     {
         _Buffer = buffer;
+        _LanguageService = languageService;
     }
 
     public object Content => _Buffer;
@@ -40,5 +42,10 @@ class TokenColorState : ITextBuffer2
     public string GetRangeText(SourceRange range)
     {
         return _Buffer.GetText(range, true);
+    }
+
+    public string GetDocumentPath()
+    {
+        return _LanguageService.GetSource(_Buffer)?.GetFilePath();
     }
 }
