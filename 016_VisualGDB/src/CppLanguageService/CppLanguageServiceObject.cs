@@ -1295,7 +1295,7 @@ namespace CppLanguageService
 				public EntityWrapper(EntityReferences r, ILanguageServiceImageList imageList)
 				{
 					Refs = r;
-					System.Drawing.Image bitmap = imageList.ToWinformsBitmap(r.Entity.IconType);
+					System.Drawing.Image bitmap = imageList.ToWinformsBitmap(r.Entity.Kind);
 					Icon = bitmap == null ? null : WPFTools.ToWPFImage(bitmap);
 				}
 
