@@ -162,36 +162,36 @@ public class MinGwProjectWizard : ProjectWizardBase2
 	{
 		var templateSet = new TemplateInstantiator(projectName);
 
-		if (state.ProjectType == WindowsProjectType.NewApplication)
+		if (state.ProjectType == WindowsProjectType.NewApp)
 		{
 			if (state.GenerateCPPFiles)
 			{
-				foreach (var tpl in ((ITemplateCatalog)templateSet).Templates)
+				foreach (var tpl in templateSet.Templates)
 					if (tpl.App && tpl.Name.Contains("C++") && tpl.MainPythonScript == null)
 						return templateSet.GetTemplate(tpl);
 			}
 			else
 			{
-				foreach (var tpl in ((ITemplateCatalog)templateSet).Templates)
+				foreach (var tpl in templateSet.Templates)
 					if (tpl.App && tpl.Name.Contains("Plain C") && tpl.MainPythonScript == null)
 						return templateSet.GetTemplate(tpl);
 			}
 		}
 		else if (state.ProjectType == WindowsProjectType.NewDynamicLibrary)
 		{
-			foreach (var tpl in ((ITemplateCatalog)templateSet).Templates)
+			foreach (var tpl in templateSet.Templates)
 				if (tpl.DynamicLib && tpl.MainPythonScript == null)
 					return templateSet.GetTemplate(tpl);
 		}
 		else if (state.ProjectType == WindowsProjectType.NewStaticLibrary)
 		{
-			foreach (var tpl in ((ITemplateCatalog)templateSet).Templates)
+			foreach (var tpl in templateSet.Templates)
 				if (tpl.StaticLib && tpl.MainPythonScript == null)
 					return templateSet.GetTemplate(tpl);
 		}
 		else if (state.ProjectType == WindowsProjectType.PythonModule)
 		{
-			foreach (var tpl in ((ITemplateCatalog)templateSet).Templates)
+			foreach (var tpl in templateSet.Templates)
 				if (tpl.MainPythonScript != null && tpl.Name.Contains(state.BuildSubsystem != WindowsProjectTypePage.BuildSystemType.Make ? "(CMake)" : "(GNU Make)"))
 					return templateSet.GetTemplate(tpl);
 		}
