@@ -14,7 +14,7 @@ using VisualGDB.Wizard.Linux;
 
 public class MinGwProjectWizard : ProjectWizardBase2
 {
-	WizardWindow PrepareWindowsWindow(WindowsWizardState state, string projectName, string vsProjectDirectory)
+	WizardController PrepareWindowsWindow(WindowsWizardState state, string projectName, string vsProjectDirectory)
 	{
 		state.VSProjectDirectory = vsProjectDirectory;
 
@@ -105,18 +105,18 @@ public class MinGwProjectWizard : ProjectWizardBase2
 			// A spec override from the CMake page replaces the detected target specs, which later
 			// feed the mapped include directories in FinishWizardState.
 			if (state.ToolchainTestResult != null && cmakeController.SpecsOverride != null)
-				state.ToolchainTestResult.DefaultTargetSpecs = cmakeController.SpecsOverride;
+				state.ToolchainTestResult.RawSpecs = cmakeController.SpecsOverride;
 		};
 
-		var wnd = new WizardWindow(AppHost.Image_32bpp_MinGW_Project, "New MinGW/Cygwin Project", new WizardPageController[] { projectTypeController, toolchainController, pythonController, localSourceController, localBuildController, cmakeController });
-		wnd.Controller.WizardFinishing += (s, e) =>
+		var wnd = new WizardController("New MinGW/Cygwin Project", new WizardPageController[] { projectTypeController, toolchainController, pythonController, localSourceController, localBuildController, cmakeController }, AppHost.GUIService, 870, 700);
+		wnd.WizardFinishing += (s, e) =>
 		{
 			FinishWizardState(ref state, projectName);
 		};
 		// The import pages are mutually exclusive: plain source import pages show only when
 		// importing an existing non-CMake project, the CMake page only for CMake import, and the
 		// Python page only for Python modules.
-		wnd.Controller.UpdatePageVisibility += (s, e) =>
+		wnd.UpdatePageVisibility += (s, e) =>
 		{
 			localSourceController.PageEnabled = !projectTypeController.CreateNewProject && !projectTypeController.ImportCMake;
 			localBuildController.PageEnabled = !projectTypeController.CreateNewProject && !projectTypeController.ImportCMake;
@@ -125,7 +125,7 @@ public class MinGwProjectWizard : ProjectWizardBase2
 		};
 		// Raised once up front so the initial page set matches the default project type before the
 		// user changes anything.
-		wnd.Controller.RaiseUpdatePageVisibilityEvent();
+		wnd.RaiseUpdatePageVisibilityEvent();
 		return wnd;
 	}
 
@@ -150,8 +150,8 @@ public class MinGwProjectWizard : ProjectWizardBase2
 			state.DebugWorkingDir = "";
 		}
 
-		if (state.ToolchainTestResult != null && state.ToolchainTestResult.DefaultTargetSpecs != null)
-			state.MappedIncludeDirs = ToolchainDefinition.MapDetectedIncludeDirs(state.SelectedToolchain.ComputedToolchain.SourceDirMapping, state.ToolchainTestResult.DefaultTargetSpecs, null, null);
+		if (state.ToolchainTestResult != null && state.ToolchainTestResult.RawSpecs != null)
+			state.MappedIncludeDirs = ToolchainDefinition.MapDetectedIncludeDirs(state.SelectedToolchain.ComputedToolchain.SourceDirMapping, state.ToolchainTestResult.RawSpecs, null, null);
 	}
 
 	/// <summary>
@@ -210,7 +210,7 @@ public class MinGwProjectWizard : ProjectWizardBase2
 
 		// A closed or cancelled window gives a null or false result; both are treated as
 		// cancellation.
-		if (!AppHost.ShowWizard(PrepareWindowsWindow(state, projectFileName, projectDirectory)).GetValueOrDefault())
+		if (!PrepareWindowsWindow(state, projectFileName, projectDirectory).TryRun().GetValueOrDefault())
 		{
 			Telemetry.ReportEvent("wcancel");
 			throw new OperationCanceledException();

@@ -11,4 +11,12 @@ internal static class Telemetry
 	{
 		Diagnostics2.Log.Info("Feature used: " + feature);
 	}
+
+	/// <summary>
+	/// Records an event of a feature (a wizard cancelled, a kind of project created).
+	/// </summary>
+	public static void ReportEvent(string eventName)
+	{
+		Diagnostics2.Log.Info("Feature event: " + eventName);
+	}
 }
