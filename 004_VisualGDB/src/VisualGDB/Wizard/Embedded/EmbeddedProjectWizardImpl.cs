@@ -19,7 +19,7 @@ namespace VisualGDB.Wizard.Embedded
     using VisualGDB.Wizard.Linux;
     using VisualGDB.Wizard.Portable.Embedded;
     using VisualGDB.Wizard.Windows;
-    using VSVersionAdapter;
+    using VisualGDB.Interfaces.Plugins;
     using DownloadablePackageCatalog = VisualGDB.Backend.Packages.DownloadablePackageCatalog;
     using PreprocessorMacro = Dravidor.ProjectSystems.CodeModel.Reconstructed.CodeModelEntry.PreprocessorMacro;
 
