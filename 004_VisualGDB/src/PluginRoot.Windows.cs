@@ -11,6 +11,7 @@ using VisualGDB.WPF.Wizards.Common;
 using VisualGDB.WPF.Wizards.Windows;
 using VisualGDB.Wizard.Toolchains;
 using VisualGDB.Wizard.Linux;
+using VirtualDirRecord = GalleRio.VirtualDirRecord;
 
 public class MinGwProjectWizard : ProjectWizardBase2
 {

@@ -253,6 +253,16 @@ namespace GalleRio
             DoMergeIntoEditableDirectoryRecursively(folders, keepTree);
         }
 
+        /// <summary>
+        /// The same merge into an edit of the plug-in project interfaces (BuildTarget3.BeginEdit),
+        /// whose folders are also the folders of this namespace.
+        /// </summary>
+        public void MergeIntoEditableProject(VisualGDB.Interfaces.Plugins.IProjectEditContext ectx, bool keepTree, bool bypassRootFilters = false)
+        {
+            var folders = bypassRootFilters ? new SourceAndHeaderFolders((IProjectFolderEditContext)ectx.RootFolder, (IProjectFolderEditContext)ectx.RootFolder) : ectx.CategorizedFolders;
+            DoMergeIntoEditableDirectoryRecursively(folders, keepTree);
+        }
+
         void DoMergeIntoEditableDirectoryRecursively(SourceAndHeaderFolders folders, bool keepTree)
         {
             foreach (var fi in SourceFiles)

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using BSPEngine;
-using VSVersionAdapter;
+using VirtualDirRecord = GalleRio.VirtualDirRecord;
 
 namespace VisualGDB.Wizard.Windows
 {

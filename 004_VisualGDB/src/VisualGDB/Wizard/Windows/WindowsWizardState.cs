@@ -14,7 +14,7 @@ using VisualGDB.Wizard.Common;
 using VisualGDB.Wizard.Linux;
 using VisualGDB.WPF.Wizards.Windows;
 using VisualGDBProjectHelpers;
-using VSVersionAdapter;
+using VirtualDirRecord = GalleRio.VirtualDirRecord;
 using ZalmeZa.Commands;
 
 namespace VisualGDB.Wizard.Windows
