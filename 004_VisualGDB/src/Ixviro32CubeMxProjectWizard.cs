@@ -11,7 +11,7 @@ using VisualGDBExtensibility;
 /// Wizard that collects chip and debugger settings and creates a CMake project with no
 /// configurations added.
 /// </summary>
-public class Ixviro32CubeMxProjectWizard : ProjectWizardBase
+public class Ixviro32CubeMxProjectWizard : EmbeddedCMakeProjectWizardBase
 {
     internal override bool? RunProjectWizard(EmbeddedWizardState state, string safeName, string directory, IProjectWizardHost host)
     {

@@ -60,6 +60,15 @@ public static class ErrorReporter
 		return MessageBox.Show(question, "Question", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes;
 	}
 
+	/// <summary>
+	/// Asks with the given caption, buttons and icon; true means OK or Yes.
+	/// </summary>
+	public static bool Confirm(string question, string caption, MessageBoxButtons buttons, MessageBoxIcon icon)
+	{
+		DialogResult result = MessageBox.Show(question, caption, buttons, icon);
+		return result == DialogResult.OK || result == DialogResult.Yes;
+	}
+
 	public static CommonDialogResult AskYesNoCancel(string question)
 	{
 		switch (MessageBox.Show(question, "Question", MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question))

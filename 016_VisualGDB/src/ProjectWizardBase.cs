@@ -250,7 +250,7 @@ public class DteWizard<_WizardClass> : ProjectWizardBase, IDTWizard, IWizardCont
             solutionName = (string)contextParams[5];
 
             // Declining the warning backs out of the wizard instead of failing it.
-            if (localDirectory.Contains(" ") && !ErrorReporter.AskYesNo("The project path contains spaces.\nGDB does not support paths with spaces correctly. Some of your breakpoints will not work.\nDo you want to proceed with the current path nonetheless?.", new object[] { "VisualGDB", MessageBoxButtons.OKCancel, MessageBoxIcon.Exclamation }))
+            if (localDirectory.Contains(" ") && !ErrorReporter.Confirm("The project path contains spaces.\nGDB does not support paths with spaces correctly. Some of your breakpoints will not work.\nDo you want to proceed with the current path nonetheless?.", "VisualGDB", MessageBoxButtons.OKCancel, MessageBoxIcon.Exclamation))
             {
                 retval = wizardResult.wizardResultBackOut;
                 return;

@@ -16,7 +16,7 @@ using ZalmeZa.Documents;
 /// one): its pages fill an EmbeddedWizardState, from which a CMake project (.vgdbcmake) for the
 /// chosen device is made, with the CMakeLists.txt that the wizard writes.
 /// </summary>
-public abstract class ProjectWizardBase : WizardRunnerBase
+public abstract class EmbeddedCMakeProjectWizardBase : WizardRunnerBase
 {
 	/// <summary>
 	/// Shows the wizard's pages for a project named safeName in directory; true when the user
