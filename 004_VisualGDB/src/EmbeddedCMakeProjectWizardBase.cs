@@ -34,7 +34,7 @@ public abstract class EmbeddedCMakeProjectWizardBase : WizardRunnerBase
 	/// The project is added to the solution through the wizard host, so nothing is returned;
 	/// cancelling throws OperationCanceledException.
 	/// </summary>
-	public override IVCProject DoRunWizardOrThrowException(IWizardContext context, string localDirectory, string projectName)
+	public override IVCProject DoRunWizardOrThrowException(IProjectWizard2 context, string localDirectory, string projectName)
 	{
 		if (!EditionChecker.IsAvailable(EditionChecker.Edition.EmbeddedProjects, false))
 		{
@@ -42,7 +42,7 @@ public abstract class EmbeddedCMakeProjectWizardBase : WizardRunnerBase
 			throw new OperationCanceledException();
 		}
 
-		var host = context.CreateWizardHost();
+		var host = context.GetHost();
 		host.ProvideGlobalComponent<ProjectWizardComponent>();
 
 		var state = new EmbeddedWizardState();

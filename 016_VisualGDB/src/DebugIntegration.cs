@@ -651,7 +651,7 @@ internal partial class DebugIntegration : SettingsFileFilter, ISolutionManager, 
 		}
 	}
 
-	public IWizardContext CreateWizardContext()
+	public IProjectWizard2 CreateWizardContext()
 	{
 		return new ProjectWizardBase(addIn, false);
 	}

@@ -10,7 +10,7 @@ using GardaTec.Abstractions;
 using ZalmeZa.Documents;
 using VisualGDB.Interfaces.Plugins;
 
-public class ProjectWizardBase : IWizardContext
+public class ProjectWizardBase : IProjectWizard2
 {
     /// <summary>
     /// Raw solution property id passed to IVsSolution.GetProperty and SetProperty in
@@ -106,6 +106,46 @@ public class ProjectWizardBase : IWizardContext
         return addIn.WrapProject((Project)project.Object, true);
     }
 
+    /// <summary>
+    /// The classic wizards (IProjectWizard2) edit the project that they create or add as a
+    /// BuildTarget3 over its VC project.
+    /// </summary>
+    BuildTarget3 IProjectWizard2.CreateProject(string name, string directory, PlaceholderType2 type)
+    {
+        return ToBuildTarget(CreateProject(name, directory, type));
+    }
+
+    BuildTarget3 IProjectWizard2.FindProject(string projectFile)
+    {
+        IProjectInfo project = AddProjectFromFile2(projectFile);
+        return project == null ? null : ToBuildTarget(project);
+    }
+
+    private BuildTarget3 ToBuildTarget(IProjectInfo project)
+    {
+        return new BuildTarget3(project.FullName, new VcProjectFactory().WrapExistingProject(dte.Solution, (Project)project.NativeProject));
+    }
+
+    void IProjectWizard2.SetOptions(string configurationName, Dictionary<string, bool> projectsToBuild)
+    {
+        AddSolutionConfiguration(configurationName, projectsToBuild);
+    }
+
+    bool IProjectWizard2.HasAnyMatch(string configurationName, IEnumerable<string> platforms)
+    {
+        return RunWizardStep(configurationName, platforms);
+    }
+
+    void IProjectWizard2.Initialize(string directory)
+    {
+        SaveSolution(directory);
+    }
+
+    IProjectWizardHost IProjectWizard2.GetHost()
+    {
+        return CreateWizardHost();
+    }
+
     public static int BuildFlags
     {
         get { return SolutionConfigurationHelper.OpenOperationCount; }
@@ -188,7 +228,7 @@ public class ProjectWizardBase : IWizardContext
 }
 
 [System.Runtime.InteropServices.ComVisible(true)]
-public class DteWizard<_WizardClass> : ProjectWizardBase, IDTWizard, IWizardContext where _WizardClass : WizardRunnerBase, new()
+public class DteWizard<_WizardClass> : ProjectWizardBase, IDTWizard, IProjectWizard2 where _WizardClass : WizardRunnerBase, new()
 {
     private string localDirectory;
     private string solutionName;
@@ -309,11 +349,11 @@ public class ProjectWizardAdapter<TInnerWizard> : WizardRunnerBase where TInnerW
 {
     private TInnerWizard innerWizard = new TInnerWizard();
 
-    public override IVCProject DoRunWizardOrThrowException(IWizardContext context, string localDirectory, string projectName)
+    public override IVCProject DoRunWizardOrThrowException(IProjectWizard2 context, string localDirectory, string projectName)
     {
         // The inner wizard adds its projects itself through the host, so nothing is returned to
         // DteWizard.
-        innerWizard.Run(context.CreateWizardHost(), WizardRunnerBase.CreateWizardArguments(localDirectory, projectName));
+        innerWizard.Run(context.GetHost(), WizardRunnerBase.CreateWizardArguments(localDirectory, projectName));
         return null;
     }
 }

@@ -13,7 +13,7 @@ public abstract class WizardRunnerBase
 	/// Returns the created project, or null when the wizard added its projects to the solution
 	/// itself; cancelling throws OperationCanceledException.
 	/// </summary>
-	public abstract IVCProject DoRunWizardOrThrowException(IWizardContext context, string localDirectory, string projectName);
+	public abstract IVCProject DoRunWizardOrThrowException(IProjectWizard2 context, string localDirectory, string projectName);
 
 	/// <summary>
 	/// The request of a portable wizard for the project that the dialog named: the dialog's
