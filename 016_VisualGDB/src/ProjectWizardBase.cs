@@ -123,7 +123,9 @@ public class ProjectWizardBase : IProjectWizard2
 
     private BuildTarget3 ToBuildTarget(IProjectInfo project)
     {
-        return new BuildTarget3(project.FullName, new VcProjectFactory().WrapExistingProject(dte.Solution, (Project)project.NativeProject));
+        // A project that is no IDE project object (a CMake project model) has no VC project.
+        Project dteProject = project.NativeProject as Project;
+        return new BuildTarget3(project.FullName, dteProject == null ? null : new VcProjectFactory().WrapExistingProject(dte.Solution, dteProject));
     }
 
     void IProjectWizard2.SetOptions(string configurationName, Dictionary<string, bool> projectsToBuild)
