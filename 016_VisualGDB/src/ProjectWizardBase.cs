@@ -10,7 +10,7 @@ using GardaTec.Abstractions;
 using ZalmeZa.Documents;
 using VisualGDB.Interfaces.Plugins;
 
-public class ProjectWizardBase : IWizardContext
+public class ProjectWizardBase : IProjectWizard2
 {
     /// <summary>
     /// Raw solution property id passed to IVsSolution.GetProperty and SetProperty in
@@ -106,6 +106,48 @@ public class ProjectWizardBase : IWizardContext
         return addIn.WrapProject((Project)project.Object, true);
     }
 
+    /// <summary>
+    /// The classic wizards (IProjectWizard2) edit the project that they create or add as a
+    /// BuildTarget3 over its VC project.
+    /// </summary>
+    BuildTarget3 IProjectWizard2.CreateProject(string name, string directory, PlaceholderType2 type)
+    {
+        return ToBuildTarget(CreateProject(name, directory, type));
+    }
+
+    BuildTarget3 IProjectWizard2.FindProject(string projectFile)
+    {
+        IProjectInfo project = AddProjectFromFile2(projectFile);
+        return project == null ? null : ToBuildTarget(project);
+    }
+
+    private BuildTarget3 ToBuildTarget(IProjectInfo project)
+    {
+        // A project that is no IDE project object (a CMake project model) has no VC project.
+        Project dteProject = project.NativeProject as Project;
+        return new BuildTarget3(project.FullName, dteProject == null ? null : new VcProjectFactory().WrapExistingProject(dte.Solution, dteProject));
+    }
+
+    void IProjectWizard2.SetOptions(string configurationName, Dictionary<string, bool> projectsToBuild)
+    {
+        AddSolutionConfiguration(configurationName, projectsToBuild);
+    }
+
+    bool IProjectWizard2.HasAnyMatch(string configurationName, IEnumerable<string> platforms)
+    {
+        return RunWizardStep(configurationName, platforms);
+    }
+
+    void IProjectWizard2.Initialize(string directory)
+    {
+        SaveSolution(directory);
+    }
+
+    IProjectWizardHost IProjectWizard2.GetHost()
+    {
+        return CreateWizardHost();
+    }
+
     public static int BuildFlags
     {
         get { return SolutionConfigurationHelper.OpenOperationCount; }
@@ -188,7 +230,7 @@ public class ProjectWizardBase : IWizardContext
 }
 
 [System.Runtime.InteropServices.ComVisible(true)]
-public class DteWizard<_WizardClass> : ProjectWizardBase, IDTWizard, IWizardContext where _WizardClass : WizardRunnerBase, new()
+public class DteWizard<_WizardClass> : ProjectWizardBase, IDTWizard, IProjectWizard2 where _WizardClass : WizardRunnerBase, new()
 {
     private string localDirectory;
     private string solutionName;
@@ -250,7 +292,7 @@ public class DteWizard<_WizardClass> : ProjectWizardBase, IDTWizard, IWizardCont
             solutionName = (string)contextParams[5];
 
             // Declining the warning backs out of the wizard instead of failing it.
-            if (localDirectory.Contains(" ") && !ErrorReporter.AskYesNo("The project path contains spaces.\nGDB does not support paths with spaces correctly. Some of your breakpoints will not work.\nDo you want to proceed with the current path nonetheless?.", new object[] { "VisualGDB", MessageBoxButtons.OKCancel, MessageBoxIcon.Exclamation }))
+            if (localDirectory.Contains(" ") && !ErrorReporter.Confirm("The project path contains spaces.\nGDB does not support paths with spaces correctly. Some of your breakpoints will not work.\nDo you want to proceed with the current path nonetheless?.", "VisualGDB", MessageBoxButtons.OKCancel, MessageBoxIcon.Exclamation))
             {
                 retval = wizardResult.wizardResultBackOut;
                 return;
@@ -309,11 +351,11 @@ public class ProjectWizardAdapter<TInnerWizard> : WizardRunnerBase where TInnerW
 {
     private TInnerWizard innerWizard = new TInnerWizard();
 
-    public override IVCProject DoRunWizardOrThrowException(IWizardContext context, string localDirectory, string projectName)
+    public override IVCProject DoRunWizardOrThrowException(IProjectWizard2 context, string localDirectory, string projectName)
     {
         // The inner wizard adds its projects itself through the host, so nothing is returned to
         // DteWizard.
-        innerWizard.Run(context.CreateWizardHost(), WizardRunnerBase.CreateWizardArguments(localDirectory, projectName));
+        innerWizard.Run(context.GetHost(), WizardRunnerBase.CreateWizardArguments(localDirectory, projectName));
         return null;
     }
 }

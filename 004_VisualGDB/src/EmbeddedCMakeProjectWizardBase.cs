@@ -16,7 +16,7 @@ using ZalmeZa.Documents;
 /// one): its pages fill an EmbeddedWizardState, from which a CMake project (.vgdbcmake) for the
 /// chosen device is made, with the CMakeLists.txt that the wizard writes.
 /// </summary>
-public abstract class ProjectWizardBase : WizardRunnerBase
+public abstract class EmbeddedCMakeProjectWizardBase : WizardRunnerBase
 {
 	/// <summary>
 	/// Shows the wizard's pages for a project named safeName in directory; true when the user
@@ -34,7 +34,7 @@ public abstract class ProjectWizardBase : WizardRunnerBase
 	/// The project is added to the solution through the wizard host, so nothing is returned;
 	/// cancelling throws OperationCanceledException.
 	/// </summary>
-	public override IVCProject DoRunWizardOrThrowException(IWizardContext context, string localDirectory, string projectName)
+	public override IVCProject DoRunWizardOrThrowException(IProjectWizard2 context, string localDirectory, string projectName)
 	{
 		if (!EditionChecker.IsAvailable(EditionChecker.Edition.EmbeddedProjects, false))
 		{
@@ -42,7 +42,7 @@ public abstract class ProjectWizardBase : WizardRunnerBase
 			throw new OperationCanceledException();
 		}
 
-		var host = context.CreateWizardHost();
+		var host = context.GetHost();
 		host.ProvideGlobalComponent<ProjectWizardComponent>();
 
 		var state = new EmbeddedWizardState();
