@@ -25,6 +25,21 @@ internal static class ConfigurationLocator
 	}
 
 	static readonly Dictionary<Type, object[]> _Plugins = new Dictionary<Type, object[]>();
+	static readonly Dictionary<Type, object> _Kinds = new Dictionary<Type, object>();
+
+	/// <summary>
+	/// The one instance of a kind of build configuration (MakeConfigurationKind makes the Makefile
+	/// of a new project).
+	/// </summary>
+	public static _Ty Get<_Ty>() where _Ty : class, new()
+	{
+		lock (_Kinds)
+		{
+			if (!_Kinds.TryGetValue(typeof(_Ty), out var kind))
+				_Kinds[typeof(_Ty)] = kind = new _Ty();
+			return (_Ty)kind;
+		}
+	}
 
 	/// <summary>
 	/// The subsystem plug-in of the kind _Ty (IProjectSubsystem for the project settings,

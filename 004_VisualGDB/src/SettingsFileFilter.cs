@@ -97,6 +97,12 @@ public interface SettingsFileFilter
 	/// loads itself keeps them in its project file); null when the solution has none.
 	/// </summary>
 	BuildTarget3 FindProject(string settingsFile);
+
+	/// <summary>
+	/// Has the IDE open the project file (a new .vgdbcmake project) in the open solution, so that
+	/// it starts loading it; false when the IDE could not open it.
+	/// </summary>
+	bool TryStartOpening(string projectFile);
 	/// <summary>
 	/// Tells the IDE's language service that the configuration of the project (by its project
 	/// file) changed (for example, a build generated headers that it includes), so that it reads

@@ -1195,6 +1195,17 @@ internal partial class DebugIntegration : SettingsFileFilter, ISolutionManager, 
 		return new BuildTarget3(project.FullName, VcProjectFactory.WrapProject(project.DTE.Solution, project));
 	}
 
+	/// <summary>
+	/// A project already in the solution is open; another is added to it from its file, which
+	/// makes the IDE load it.
+	/// </summary>
+	bool SettingsFileFilter.TryStartOpening(string projectFile)
+	{
+		if (ProjectLocator.FindProjectByFullPath(addIn.Dte2, projectFile) != null)
+			return true;
+		return addIn.Dte2.Solution.AddFromFile(projectFile, false) != null;
+	}
+
 	ISolutionManager SettingsFileFilter.ProjectManager => this;
 
 	/// <summary>
