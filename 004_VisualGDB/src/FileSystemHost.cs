@@ -83,6 +83,23 @@ public class FileSystemHost : ConnectionTarget
 		return Start(listener, null, command, arguments, workingDirectory, environment, flags);
 	}
 
+	/// <summary>
+	/// The terminal that programs started in a pseudo-terminal get (ShellCommandBuilder asks for the
+	/// same type for RunInTerminal commands).
+	/// </summary>
+	public ProcessTerminalSettings GetTerminalSettings() => new ProcessTerminalSettings("xterm");
+
+	/// <summary>
+	/// Starts the command line in a pseudo-terminal of its own channel, in the working directory and
+	/// with the environment's setup files and records; its output is read from the terminal's
+	/// OutputStream, so the listener gets no lines.
+	/// </summary>
+	public PseudoTerminal StartPseudoTerminal(ILineListener listener, string commandLine, ZalmeZa.Documents.DocumentPath workingDirectory, ExpandedEnvironment environment, CommandFlags flags)
+	{
+		var channel = Connection.OpenChannel(BuildCommandLine(commandLine, null, workingDirectory.FullPath, environment, flags), GetTerminalSettings().TerminalType, ChannelOptions.Merge);
+		return new PseudoTerminal(channel);
+	}
+
 	public IPipedProcess StartPipeProcess(DeviceTarget target, string command, string arguments, string workingDirectory, ExpandedEnvironment environment, CommandFlags flags)
 	{
 		return Start(null, target, command, arguments, workingDirectory, environment, flags);

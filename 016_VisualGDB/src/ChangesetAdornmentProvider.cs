@@ -68,5 +68,5 @@ public class ChangesetAdornmentProvider : IViewTaggerProvider
 	/// </summary>
 	internal ChangesetTagger.ChangesetSession GetAdornmentTagger(IWpfTextView view, ChangeSet r, CreateOptions keyRange) 
 		=> taggers.GetOrDefault(view).StartSession(r, keyRange);
-	internal readonly bm2 presenterState = new bm2();
+	internal readonly ColorTable presenterState = new ColorTable();
 }

@@ -411,7 +411,7 @@ class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTextAdornme
 					// instead.
 					if (info.OldEnd - info.OldStart != 0)
 					{
-						var removedLines = parseResult.k.b.Slice(info.OldStart, info.OldEnd - info.OldStart)
+						var removedLines = parseResult.OldLines.Slice(info.OldStart, info.OldEnd - info.OldStart)
 							.ArraySelect(FormatLine);
 						if (info.NewStart > 0)
 						{
@@ -453,7 +453,7 @@ class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTextAdornme
 						var segmentInfo = segment.Columns;
 						string removedText = null;
 						if (segmentInfo.OldEnd - segmentInfo.OldStart != 0)
-							removedText = parseResult.k.b[lineDiff.OldLine].g(parseResult.k.e, w05.Plain).Substring(segmentInfo.OldStart, segmentInfo.OldEnd - segmentInfo.OldStart);
+							removedText = parseResult.OldLines[lineDiff.OldLine].Substring(segmentInfo.OldStart, segmentInfo.OldEnd - segmentInfo.OldStart);
 						var charEdit = new EditBase.CharEdit(segment, removedText, state, this);
 						state.AddCharEdit(charEdit);
 						result.Add(charEdit);
@@ -468,11 +468,11 @@ class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTextAdornme
 			tagger.RebuildAdornments();
 		}
 
-		Rectangle CreateRectangle(ki4 kind, double left, double top, double width, double height)
+		Rectangle CreateRectangle(MarkerKind kind, double left, double top, double width, double height)
 		{
 			var rectangle = new Rectangle()
 			{
-				Fill = tagger.provider.presenterState.b(kind),
+				Fill = tagger.provider.presenterState.GetBrush(kind),
 				Width = width,
 				Height = height
 			};
@@ -487,7 +487,7 @@ class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTextAdornme
 
 			if (state?.Block?.IsDisposed == false)
 			{
-				var rectangle = CreateRectangle(ki4.AddedLinesBackground, viewLine.Left, viewLine.Top, tagger.view.ViewportWidth, viewLine.Height);
+				var rectangle = CreateRectangle(MarkerKind.AddedLinesBackground, viewLine.Left, viewLine.Top, tagger.view.ViewportWidth, viewLine.Height);
 				var span = new SnapshotSpan(viewLine.Start, viewLine.End);
 				tagger.adornmentLayer.AddAdornment(span, lines[lineNumber], rectangle);
 				return;
@@ -504,7 +504,7 @@ class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTextAdornme
 						var span = new SnapshotSpan(viewLine.Start + edit.Offset, viewLine.Start + edit.Offset + edit.Length);
 						// The constructor length is the original removed length. If it is nonzero,
 						// the text was replaced; if it is zero, the text was only inserted.
-						var rectangle = CreateTextRectangle(edit.length > 0 ? ki4.ModifiedTextBackground : ki4.InsertedTextBackground, viewLine.GetNormalizedTextBounds(span).FirstOrDefault());
+						var rectangle = CreateTextRectangle(edit.length > 0 ? MarkerKind.ModifiedTextBackground : MarkerKind.InsertedTextBackground, viewLine.GetNormalizedTextBounds(span).FirstOrDefault());
 						tagger.adornmentLayer.AddAdornment(span, edit, rectangle);
 					}
 					catch (Exception ex)
@@ -515,7 +515,7 @@ class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTextAdornme
 			}
 		}
 
-		Rectangle CreateTextRectangle(ki4 kind, TextBounds bounds) => CreateRectangle(kind, bounds.Left, bounds.TextTop, bounds.Width, bounds.TextHeight);
+		Rectangle CreateTextRectangle(MarkerKind kind, TextBounds bounds) => CreateRectangle(kind, bounds.Left, bounds.TextTop, bounds.Width, bounds.TextHeight);
 
 		internal void AddInterLineTags(int lineNumber, List<ITagSpan<InterLineAdornmentTag>> result)
 		{
@@ -879,7 +879,7 @@ class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTextAdornme
 			return max;
 		}
 
-		string FormatLine(va5 line) => line.g(parseResult.k.e, w05.WithLineEnding);
+		string FormatLine(string line) => line + Environment.NewLine;
 
 		class LineState
 		{
@@ -1112,7 +1112,7 @@ class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTextAdornme
 			}
 		}
 
-		class NavigationModel : j55
+		class NavigationModel : IChangesetNavigation
 		{
 			ChangesetSession session;
 			public NavigationModel(ChangesetSession session)
@@ -1375,7 +1375,7 @@ class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTextAdornme
 			}
 		}
 
-		abstract class EditBase : ao4
+		abstract class EditBase : IReviewableEdit
 		{
 			public EditBase(ChangeSet.Change source, ChangesetSession owner)
 			{
@@ -1398,14 +1398,14 @@ class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTextAdornme
 					if (isDisposed)
 						return;
 					isDisposed = value;
-					changed?.Invoke(this, new je4());
+					changed?.Invoke(this, new EditStateEventArgs());
 					owner?.Invalidate();
 				}
 			}
 
-			SenderEventHandler<ao4, je4> changed;
+			SenderEventHandler<IReviewableEdit, EditStateEventArgs> changed;
 
-			public event SenderEventHandler<ao4, je4> Changed
+			public event SenderEventHandler<IReviewableEdit, EditStateEventArgs> Changed
 			{
 				add
 				{
@@ -1418,7 +1418,7 @@ class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTextAdornme
 			}
 			public abstract EditRange GetRange();
 
-			public sf3 CreateDetail() => throw new NotSupportedException();
+			public IReviewableEditCopy CreateDetail() => throw new NotSupportedException();
 
 			public void Release() => IsDisposed = true;
 			public void Remove() => IsDisposed = true;
@@ -1536,7 +1536,7 @@ class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTextAdornme
 			{
 				Width = view.ViewportWidth,
 				Height = lineHeight * lines.Length,
-				Background = tagger.provider.presenterState.b(ki4.DeletedTextBackground),
+				Background = tagger.provider.presenterState.GetBrush(MarkerKind.DeletedTextBackground),
 				TextDecorations = TextDecorations.Strikethrough,
 				Foreground = GUITools.ToBrush(tagger.EditorFont.SourceCode.NormalText, 128),
 				Text = string.Join("\n", lines),
@@ -1564,7 +1564,7 @@ class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTextAdornme
 			var typeface = tagger.EditorFont.SourceCode.FontData;
 			var textBlock = new TextBlock()
 			{
-				Background = this.tagger.provider.presenterState.b(ki4.DeletedTextBackground),
+				Background = this.tagger.provider.presenterState.GetBrush(MarkerKind.DeletedTextBackground),
 				TextDecorations = TextDecorations.Strikethrough,
 				Foreground = GUITools.ToBrush(this.tagger.EditorFont.SourceCode.NormalText, 128),
 				Text = text,

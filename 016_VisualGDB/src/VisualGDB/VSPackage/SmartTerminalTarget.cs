@@ -70,12 +70,12 @@ public class PackageTerminalTarget : ISmartTerminalTarget
 
 	public event SenderEventHandler<ISmartTerminalTarget, SmartTerminalEvent> TerminalEvent;
 
-	public IBuildLogParser CreateBuildLogParser(TerminalProcessRequest request, LaunchOptions options)
+	public BuildLogParser CreateBuildLogParser(TerminalProcessRequest request, BuildLogContext options)
 	{
 		return null;
 	}
 
-	public void InsertCommandExportingCommands(ITerminalCommandRunSummary summary, List<ExportedCommand> commands)
+	public void InsertCommandExportingCommands(TerminalSessionSetup summary, List<ZalmeZa.Commands.CommandLineAction> commands)
 	{
 	}
 
@@ -107,7 +107,7 @@ public class PackageTerminalTarget : ISmartTerminalTarget
 			OpenDocumentFlags.None);
 	}
 
-	public void PublishBuildErrors(BuildErrorReport report, Action<BuildErrorEntry> callback)
+	public void PublishBuildErrors(BuildCommandException report, Action<BuildErrorEntry> callback)
 	{
 		throw new NotSupportedException();
 	}
@@ -123,7 +123,7 @@ public class PackageTerminalTarget : ISmartTerminalTarget
 			RemoteHostSettings host = RemoteHostSettings.TryParseURL("vgdb", targetID, out unused) ?? throw new Exception("Unknown target: " + targetID);
 			CommandRunner2 connection = AppHost.ActionRunner.Connections.Connect(host, ConnectionMode.Terminal, null);
 
-			if (connection.Target is ShellCommandTarget shellTarget)
+			if (connection.target is FileSystemHost shellTarget)
 			{
 				ExpandedEnvironment environment = new ExpandedEnvironment();
 				environment.Records = request.ProcessRequest.Environment?.Records;
