@@ -29,7 +29,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
         path = h.FilePath;
     }
 
-    public SymbolLocation ActiveSnapshot { get { return this.EditorContext.y5(); } }
+    public FileHandle ActiveSnapshot { get { return this.EditorContext.Handle; } }
 
     public ILogger ErrorLog { get { return this.EditorContext.Logger; } }
     bool disposalCompleted;
@@ -42,11 +42,11 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
     public void Dispose()
     {
         this.EditorContext.Close();
-        this.EditorContext.CodeSense.w1(ActiveSnapshot, EditorContext);
+        this.EditorContext.CodeSense.OnSourceFileClosed(ActiveSnapshot, EditorContext);
         disposalCompleted = true;
     }
 
-    public ILogger MessageSink { get { return this.EditorContext.g2(); } }
+    public ILogger MessageSink { get { return this.EditorContext.Logger; } }
 
     public void RequestCompletion(EditorSession filePath, SourceChange changes, CompletionCallback logWriter)
     {
@@ -70,14 +70,14 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
     /// Returns the default entity when the cursor is invalid or when any part of the synchronized
     /// chain is null, so callers get an empty value instead of an exception.
     /// </summary>
-    private de5 GetEntityAtCursor(EditorSession filePath)
+    private LineStatus GetEntityAtCursor(EditorSession filePath)
     {
         var cursor = ((EditorView)filePath).Coordinates;
         if (!cursor.Valid)
-            return default(de5);
-        TokenSpan token = ((ParseContext)filePath).e_2(cursor);
-        using (var sync = this.EditorContext.m3(false, false))
-            return (sync?.a()?.b?.d1(cursor.WithCharOffset(token.b))).GetValueOrDefault();
+            return default(LineStatus);
+        TokenSpan token = ((ISourceDocument)filePath).GetTokenInfo(cursor);
+        using (var sync = this.EditorContext.AcquireParseResult(false, false))
+            return (sync?.Target?.Owner?.GetLineStatus(cursor.WithCharOffset(token.Start))).GetValueOrDefault();
     }
 
     public int QueryCommandStatus(EditorSession filePath, ExecCommandId command)
@@ -92,7 +92,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
                 var filter = dk3.o;
                 // The live watch command is enabled only when the entity kind passes the filter
                 // and the debugger service reports that it can add watches.
-                if (filter.q(entity.c) && AppHost.o1.r_2().i2_2())
+                if (filter.q(entity.Kind) && AppHost.o1.r_2().i2_2())
                     return CommandEnabled;
                 return 0;
             case ExecCommandId.Walk_Disassembly_Here:
@@ -118,7 +118,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
             {
                 case ExecCommandId.Add_to_CodeMap:
                     EditorContext.CodeSense.FlushUnsavedContents();
-                    EditorContext.CodeSense.l3(ActiveSnapshot, path, EditorContext, filePath.a_4(), null);
+                    EditorContext.CodeSense.PreprocessSelection(ActiveSnapshot, path, EditorContext, filePath.a_4(), null);
                     break;
                 case ExecCommandId.Add_Realtime_Watch:
                     // GetEntityReferencesForCommand throws rather than returning an empty array,
@@ -150,8 +150,8 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
     private EntityReferences[] GetEntityReferencesForCommand(EditorSession filePath)
     {
         var entity = ((EditorView)filePath).Coordinates;
-        TokenSpan token = ((ParseContext)filePath).e_2(entity);
-        var r = EditorContext.r2(entity.WithCharOffset(token.b), CharClassifier.TokenType.Identifier, null, true, gj5.Any, lf5.None, true, EditorContext.p2.Symbol);
+        TokenSpan token = ((ISourceDocument)filePath).GetTokenInfo(entity);
+        var r = EditorContext.FindReferences(entity.WithCharOffset(token.Start), Lexer2.TokenType.Identifier, null, true, ReferenceFilter.Default, default(FindOptions), true, EditorContext.ReferenceMode.IncludeReferencingFile);
         if (r == null || r.Length == 0)
             throw new Exception("Cannot locate entity at cursor location");
         return r;
@@ -162,7 +162,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
         if (ServiceObject.InnerService.c3)
         {
             EditorContext.CodeSense.FlushUnsavedContents();
-            EditorContext.CodeSense.w3(ActiveSnapshot, path, filePath.a_4(), EditorContext);
+            EditorContext.CodeSense.SchedulePreprocessing(ActiveSnapshot, path, filePath.a_4(), EditorContext);
         }
         (AppHost.o1.r_2()?.r2() as r92)?.a?.Disassembly?.OnActiveDocumentLineChanged(path, caret);
     }
@@ -245,18 +245,18 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
             case ExpansionCommand.AddToCodeMap:
                 // The command is enabled only when the cursor entity maps to a non-zero code map
                 // node kind.
-                return i2.a(GetEntityAtCursor(filePath).c) != 0;
+                return i2.a(GetEntityAtCursor(filePath).Kind) != 0;
             case ExpansionCommand.OpenIncludeFile:
                 var cursor = ((EditorView)filePath).Coordinates;
                 if (!cursor.Valid)
                     return false;
-                return v32.b(((ParseContext)filePath).e_2(cursor).a) == CharClassifier.TokenType.IncludePath;
+                return v32.b(((ISourceDocument)filePath).GetTokenInfo(cursor).a) == CharClassifier.TokenType.IncludePath;
             case ExpansionCommand.SwitchHeaderSource:
                 return true;
             case ExpansionCommand.Rename:
                 try
                 {
-                    using (var a = EditorContext.m3(false, false))
+                    using (var a = EditorContext.AcquireParseResult(false, false))
                         if (a?.a()?.b?.s != null)
                         {
                             var at = ((EditorView)filePath).Coordinates;
@@ -372,7 +372,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
             case ExpansionCommand.Rename:
                 try
                 {
-                    using (var sync = EditorContext.m3(false, false))
+                    using (var sync = EditorContext.AcquireParseResult(false, false))
                     {
                         if (sync?.a()?.b?.s != null)
                         {
@@ -427,9 +427,9 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
         try
         {
             var cursor = ((EditorView)filePath).Coordinates;
-            TokenSpan token = ((ParseContext)filePath).e_2(cursor);
+            TokenSpan token = ((ISourceDocument)filePath).GetTokenInfo(cursor);
             EditorContext.CodeSense.FlushUnsavedContents();
-            var entities = EditorContext.r2(cursor.WithCharOffset(token.b), CharClassifier.TokenType.Identifier, null, true, gj5.Any, lf5.None, true, EditorContext.p2.Symbol);
+            var entities = EditorContext.FindReferences(cursor.WithCharOffset(token.Start), Lexer2.TokenType.Identifier, null, true, ReferenceFilter.Default, default(FindOptions), true, EditorContext.ReferenceMode.IncludeReferencingFile);
             if (entities == null || entities.Length == 0)
                 throw new Exception("Cannot locate entity at cursor location");
             var map = options.CreateOrGetCodeMapForCurrentProject().BeginTransaction();
@@ -456,7 +456,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
         }
         catch (Exception ex)
         {
-            EditorContext.h3.LogException(ex, "while trying to add entity on code map");
+            EditorContext.Logger.LogException(ex, "while trying to add entity on code map");
             // A MissingMethodException is taken as a sign that the host is too old for the code
             // map API, so it gets a specific message.
             if (ex is MissingMethodException)
@@ -493,7 +493,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
 
     public bool AdjustSnippetSpan(ISourceFileEditorWithSnippets source, ref TextSpan r, bool start)
     {
-        var lc = ((ParseContext)source).g();
+        var lc = ((TextDocument2)source).LineCount;
         var cmds = new List<TextChange>();
         // A selection ending at column 0 of a line does not include that line.
         int end = r.iEndLine;
