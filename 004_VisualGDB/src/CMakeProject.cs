@@ -32,7 +32,7 @@ using CFLAGSFilters = CppProjectEngine.Settings.CFLAGSFilters;
 using ITopSourceBarModel = CppProjectEngine.Interfaces.ITopSourceBarModel;
 using RawGCCSpecs = CppProjectEngine.Reconstructed.RawGCCSpecs;
 
-internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, cy2, ut, z9, ITargetMatcher<ProjectModel2.ProjectTarget>, IAdvancedProjectWithHeaderDiscoverySupport, CppProjectEngine.Interfaces.IBuildSettingsAccesor, b2, ma2, yu
+internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, cy2, ut, z9, ITargetMatcher<ProjectModel2.ProjectTarget>, IAdvancedProjectWithHeaderDiscoverySupport, CppProjectEngine.Interfaces.IBuildSettingsAccesor, b2, ma2, yu, BuildableDocument
 {
 
     // The project's state: its CMake context and client, the code model last received and the

@@ -30,6 +30,12 @@ public static class ErrorReporter
 		ShowError(string.Format(format, ex.Message));
 	}
 
+	/// <summary>
+	/// An exception that an IDE component survives (016 CodeMapController reports its failures here
+	/// with nonFatal set): shown like any other.
+	/// </summary>
+	public static void ReportError(Exception ex, bool nonFatal) => ReportException(ex);
+
 	public static void ShowError(string message)
 	{
 		MessageBox.Show(message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);

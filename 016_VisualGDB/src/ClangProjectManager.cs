@@ -56,6 +56,45 @@ internal class ClangProjectManager : IDisposable, IVsUpdateSolutionEvents, CppPr
 	string _FrontendProjectName;
 	string _SolutionPath;
 
+	/// <summary>
+	/// Follows the solution through the service's project load monitor (projects opened and
+	/// closed, the solution opened and closed), the project items' renames and the solution's build
+	/// configuration changes; a background thread refreshes the projects' compiler flags every
+	/// second until Dispose.
+	/// </summary>
+	public ClangProjectManager(CppLanguageService.CppLanguageServiceObject service, DTE dte, CodeSenseProfileProvider frontendFactory, ICodeSenseProjectHost projectHost)
+	{
+		_AssistDatabase = service;
+		_DTE = dte;
+		_ProjectFrontendFactory = frontendFactory;
+		_ProjectHost = projectHost;
+		_Log = service.DebugLogger;
+		_VCAutomation = new VcProjectFactory();
+		_Solution = service.GetService<SVsSolution, IVsSolution>();
+		_SolutionBuildManager = service.GetService<SVsSolutionBuildManager, IVsSolutionBuildManager>();
+		_SolutionBuildManager?.AdviseUpdateSolutionEvents(this, out _SolutionBuildEventsCookie);
+
+		_ProjectItemEvents = (dte.Events as EnvDTE80.Events2)?.ProjectItemsEvents;
+		if (_ProjectItemEvents != null)
+			_ProjectItemEvents.ItemRenamed += OnProjectRenamed;
+
+		// The already loaded projects are enumerated (LoadSolutionProjects) and the configuration
+		// changes followed only while the IDE's project events reach this manager.
+		var monitor = service.ProjectLoadMonitor;
+		_EnablePerFrameStateUpdate = monitor != null;
+		if (monitor != null)
+		{
+			monitor.HierarchyOpened += OnProjectOpened;
+			monitor.HierarchyClosed += OnProjectClosing;
+			monitor.BuildStarted += OnSolutionLoaded;
+			monitor.BuildFinished += OnSolutionClosed;
+		}
+
+		Thread_StopEvent = new ManualResetEvent(false);
+		Thread = new System.Threading.Thread(RegularUpdate) { IsBackground = true, Name = "Clang IntelliSense project updater" };
+		Thread.Start();
+	}
+
 	public void UpdateClangEngineState(bool clangEngineIsRunning)
 	{
 		// The engine is notified only when the running state actually changes.

@@ -194,7 +194,7 @@ internal partial class SnippetViewFilter : ViewFilter
 				BuildableDocument supportsSingleFileBuilds = service.Language.GetProjectDocument(filePath) as BuildableDocument;
 				if (supportsSingleFileBuilds != null)
 				{
-					if (supportsSingleFileBuilds.b_10_2(filePath, ZalmeZa.BaseTypes.SingleFileBuildMode.Compile))
+					if (supportsSingleFileBuilds.CanBuildSourceFile(filePath, VisualGDB.ProjectEngine.SingleFileBuildMode.Compile))
 						return 3;
 				}
 				else
@@ -339,7 +339,7 @@ internal partial class SnippetViewFilter : ViewFilter
 				BuildableDocument supportsSingleFileBuilds = service.Language.GetProjectDocument(filePath) as BuildableDocument;
 				if (supportsSingleFileBuilds != null)
 				{
-					supportsSingleFileBuilds.a_8_2(filePath, ZalmeZa.BaseTypes.SingleFileBuildMode.Compile);
+					supportsSingleFileBuilds.BuildSourceFile(filePath, VisualGDB.ProjectEngine.SingleFileBuildMode.Compile);
 					return 0;
 				}
 				else

@@ -82,8 +82,8 @@ internal class VisualGdbLanguageService : LanguageService, IServiceHost, IVsImme
             try
             {
                 CodeMapSession = new CodeMapController(Site, _Backend.GetType().GUID, codeMap, new NonFatalExceptionHandler(ErrorReporter.ReportError));
-                CodeMapFlags = codeMap.CurrentRequestID;
-                IsCodeMapEnabled = codeMap.NeedsReparse;
+                CodeMapFlags = codeMap.CommandId;
+                IsCodeMapEnabled = codeMap.AlwaysShowBackup;
             }
             catch (Exception)
             {
@@ -857,7 +857,7 @@ internal class VisualGdbLanguageService : LanguageService, IServiceHost, IVsImme
             {
                 var project = hierarchy as ProjectNode;
                 if (project != null)
-                    return project.ProjectObject;
+                    return project.BusinessObject;
             }
             return null;
         }
