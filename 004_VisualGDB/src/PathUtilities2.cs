@@ -58,6 +58,11 @@ public class PathUtilities2 : ITokenizationService
 	/// </summary>
 	public readonly DocumentationLocatorList Documentation = new DocumentationLocatorList();
 
+	/// <summary>
+	/// The state of the language server, handed on to the status views (016 ObservableEngineStatus).
+	/// </summary>
+	public readonly CppProjectEngine.LanguageServerMonitor LanguageServerMonitor = new CppProjectEngine.LanguageServerMonitor();
+
 	readonly List<EditorContext> _OpenFiles = new List<EditorContext>();
 	readonly List<ProjectCodeSense> _Projects = new List<ProjectCodeSense>();
 	EngineFactory _Context;

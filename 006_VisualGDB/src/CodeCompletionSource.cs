@@ -487,7 +487,7 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
         {
             // A negative offset asks for the line-level token rather than a token at a column.
             if (coords.CharOffset < 0)
-                return new TokenSpan(engine.o2(coords.Line), 0, 0);
+                return new TokenSpan(engine.GetColorStateAtLineStart(coords.Line), 0, 0);
 
             TokenInfo token = engine.GetTokenInfo(coords.Line, coords.CharOffset);
             return new TokenSpan(token.Token, token.StartIndex, token.EndIndex);

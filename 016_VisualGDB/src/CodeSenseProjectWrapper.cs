@@ -34,7 +34,7 @@ internal class CodeSenseProjectWrapper : ICompilerFlagsCodeSense, IDisposable
         advancedProject = (project.Project as ICppProjectFrontend)?.AdvancedProject;
         _IsVcppBased = profile.IsVCPPBased;
         _Service = service;
-        backend = service.InnerService.CreateProjectBackend(project, context, profile);
+        backend = new ProjectCodeSense(service.InnerService, project, context, profile);
     }
 
     public void ApplyCompilerFlags(CompilerFlagChunkForCodeSense first, CompilerFlagChunkForCodeSense second)
@@ -66,7 +66,7 @@ internal class CodeSenseProjectWrapper : ICompilerFlagsCodeSense, IDisposable
     {
         try
         {
-            backend.SetOpenFiles(files);
+            backend.AddSuppressedFiles(files);
             // Re-points documents that were already open and belong to this project. Documents on
             // the VC++ or VisualGDB service are switched to this service. Other documents have
             // their source backend recreated if it is not this backend.
@@ -90,7 +90,7 @@ internal class CodeSenseProjectWrapper : ICompilerFlagsCodeSense, IDisposable
                 else
                 {
                     IDocumentHandle2 editorDocument = document.Annotation;
-                    if (editorDocument != null && (editorDocument.GetBackendInfo() as EditorContext)?.Backend != backend)
+                    if (editorDocument != null && _Service.InnerService.GetSource(document.Path.FullPath)?.CodeSense != backend)
                     {
                         backend.logger.Log(string.Format("Recreating source backend for {0}", document.Path), Constants.Info);
                         editorDocument.Update(UpdateKinds.Full);
@@ -106,7 +106,7 @@ internal class CodeSenseProjectWrapper : ICompilerFlagsCodeSense, IDisposable
         }
     }
 
-    public SourceTree[] ProjectItems => backend.GetSourceTrees();
+    public SourceTree[] ProjectItems => backend.ActiveFilesSnapshot;
 
     public void Dispose()
     {
@@ -129,11 +129,11 @@ internal class CodeSenseProjectWrapper : ICompilerFlagsCodeSense, IDisposable
 
     public List<string> GetIncludedFiles()
     {
-        return backend.GetIncludedFiles();
+        return backend.GetSuppressedFiles();
     }
 
     public bool ApplySettings(PerProjectCodeSenseSettings settings)
     {
-        return backend.ApplySettings(settings);
+        return backend.UpdateSettings(settings);
     }
 }

@@ -126,7 +126,7 @@ class TextBufferEditor : TextDocument2, ISourceDocument, ILineSource, IPositionP
             // A negative offset asks for the state of the last token on the line, with an empty
             // span.
             if (pos.CharOffset < 0)
-                return new TokenSpan(view.LastTokenInfo(pos.Line), 0, 0);
+                return new TokenSpan(view.GetColorStateAtLineStart(pos.Line), 0, 0);
 
             var pti = view.GetTokenInfo(pos.Line, pos.CharOffset);
             return new TokenSpan(pti.Token, pti.StartIndex, pti.EndIndex);

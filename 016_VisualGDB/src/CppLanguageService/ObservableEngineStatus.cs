@@ -253,7 +253,7 @@ namespace CppLanguageService
 
         public void ReattachToAllProjects()
         {
-            _Service.InnerService.ReattachToAllProjects();
+            _Service.InnerHost.ReattachToAllProjects();
         }
 
         public void RefreshStatus()
