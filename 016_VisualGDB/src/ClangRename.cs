@@ -465,7 +465,7 @@ internal abstract class CodeMapCommandBase : ReferenceSearchBase, ICodeMapComman
 
     public abstract string GetName(ICodeMapNode[] nodes);
 
-    protected abstract ICodeMapNode[] CollectResults(ICodeMapNode node, ProjectCodeSense project, SymbolLocation location, uint key, CallGraph graph, ICodeMapTransaction context, ICodeMapProgress progress);
+    protected abstract ICodeMapNode[] CollectResults(ICodeMapNode node, ProjectCodeSense project, FileHandle location, uint key, CallGraph graph, ICodeMapTransaction context, ICodeMapProgress progress);
 
     public abstract string ProgressOpName { get; }
 
@@ -507,7 +507,7 @@ internal abstract class CodeMapCommandBase : ReferenceSearchBase, ICodeMapComman
                     ReferenceSearch.Progress status = search.WaitForResult(500);
                     if (status.Completed)
                     {
-                        SymbolLocation location = default(SymbolLocation);
+                        FileHandle location = default(FileHandle);
                         ProjectCodeSense searchProject = search.GetProject();
                         if (searchProject != null && query.Results != null && query.Results.Length != 0)
                         {
@@ -518,14 +518,14 @@ internal abstract class CodeMapCommandBase : ReferenceSearchBase, ICodeMapComman
                                 string path = result.Entity.FilePath;
                                 if (!string.IsNullOrEmpty(path) && File.Exists(path))
                                 {
-                                    location = searchProject.LocateSymbol(path, false, default(SymbolLocation), ref locationOutdated);
-                                    if (location.IsValid())
+                                    location = searchProject.ResolveCompletion(path, false, default(FileHandle), out locationOutdated);
+                                    if (location.i)
                                         break;
                                 }
                             }
                         }
 
-                        if (!location.IsValid() || searchProject == null)
+                        if (!location.i || searchProject == null)
                             break;
 
                         // Nesting and entity tables are requested because the subclasses read
@@ -602,7 +602,7 @@ internal partial class ShowContainingTypeCommand : CodeMapCommandBase
         get { return "Searching for containing type"; }
     }
 
-    protected override ICodeMapNode[] CollectResults(ICodeMapNode node, ProjectCodeSense project, SymbolLocation location, uint key, CallGraph graph, ICodeMapTransaction context, ICodeMapProgress progress)
+    protected override ICodeMapNode[] CollectResults(ICodeMapNode node, ProjectCodeSense project, FileHandle location, uint key, CallGraph graph, ICodeMapTransaction context, ICodeMapProgress progress)
     {
         if (graph == null || graph.Nesting == null || graph.Entities == null)
             return null;
@@ -685,7 +685,7 @@ internal class AddToWatchCommand : CodeMapCommandBase
         get { return "Adding to real-time watch"; }
     }
 
-    protected override ICodeMapNode[] CollectResults(ICodeMapNode node, ProjectCodeSense project, SymbolLocation location, uint key, CallGraph graph, ICodeMapTransaction context, ICodeMapProgress progress)
+    protected override ICodeMapNode[] CollectResults(ICodeMapNode node, ProjectCodeSense project, FileHandle location, uint key, CallGraph graph, ICodeMapTransaction context, ICodeMapProgress progress)
     {
         CallGraph.Entity entity;
         // Without the entity no watch request can be built; the exception ends up in the base
@@ -724,7 +724,7 @@ internal class ShowTypeContentsCommand : CodeMapCommandBase
         get { return "Searching for type contents"; }
     }
 
-    protected override ICodeMapNode[] CollectResults(ICodeMapNode node, ProjectCodeSense project, SymbolLocation location, uint key, CallGraph graph, ICodeMapTransaction context, ICodeMapProgress progress)
+    protected override ICodeMapNode[] CollectResults(ICodeMapNode node, ProjectCodeSense project, FileHandle location, uint key, CallGraph graph, ICodeMapTransaction context, ICodeMapProgress progress)
     {
         if (graph == null || graph.Nesting == null || graph.Entities == null)
             return null;

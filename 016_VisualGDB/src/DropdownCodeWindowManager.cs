@@ -194,7 +194,7 @@ internal class DropdownCodeWindowManager : Microsoft.VisualStudio.Package.CodeWi
             combos = rows;
             imageList = images;
             foreach (var row in rows)
-                row.b_2(OnEntriesChanged);
+                row.EntriesChanged += OnEntriesChanged;
         }
 
         public int SetDropdownBar(Microsoft.VisualStudio.TextManager.Interop.IVsDropdownBar pDropdownBar)
@@ -207,14 +207,14 @@ internal class DropdownCodeWindowManager : Microsoft.VisualStudio.Package.CodeWi
         {
             puEntryType = (uint)(Microsoft.VisualStudio.TextManager.Interop.DROPDOWNENTRYTYPE.ENTRY_TEXT | Microsoft.VisualStudio.TextManager.Interop.DROPDOWNENTRYTYPE.ENTRY_IMAGE);
             // A missing combo or entry list reports 0 entries.
-            pcEntries = (uint)(combos.TryGet(iCombo)?.a_2()?.Length ?? 0);
+            pcEntries = (uint)(combos.TryGet(iCombo)?.Entries?.Length ?? 0);
             phImageList = imageList.RawHandle;
             return Microsoft.VisualStudio.VSConstants.S_OK;
         }
 
         public int GetEntryText(int iCombo, int iIndex, out string ppszText)
         {
-            ppszText = combos.TryGet(iCombo)?.a_2()?.TryGet(iIndex)?.a_2();
+            ppszText = combos.TryGet(iCombo)?.Entries?.TryGet(iIndex)?.Text;
             return Microsoft.VisualStudio.VSConstants.S_OK;
         }
 
@@ -228,12 +228,12 @@ internal class DropdownCodeWindowManager : Microsoft.VisualStudio.Package.CodeWi
         }
 
         /// <summary>
-        /// A missing entry still yields an ImageReference, and GetIndexOfKnownImage returns -1 for
+        /// A missing entry still yields an EnumSelection, and GetIndexOfKnownImage returns -1 for
         /// it.
         /// </summary>
         public int GetEntryImage(int iCombo, int iIndex, out int piImageIndex)
         {
-            piImageIndex = imageList.GetIndexOfKnownImage(new ImageReference(combos.TryGet(iCombo)?.a_2()?.TryGet(iIndex)?.d()));
+            piImageIndex = imageList.GetIndexOfKnownImage(new EnumSelection(combos.TryGet(iCombo)?.Entries?.TryGet(iIndex)?.Icon));
             return Microsoft.VisualStudio.VSConstants.S_OK;
         }
 
@@ -242,7 +242,7 @@ internal class DropdownCodeWindowManager : Microsoft.VisualStudio.Package.CodeWi
             for (int i = 0; i < combos.Length; i++)
             {
                 if (combos[i] == sender && i != selectingCombo)
-                    dropdownBar?.RefreshCombo(i, combos[i].f_2());
+                    dropdownBar?.RefreshCombo(i, combos[i].SelectedIndex);
             }
         }
 
@@ -258,7 +258,7 @@ internal class DropdownCodeWindowManager : Microsoft.VisualStudio.Package.CodeWi
                 try
                 {
                     selectingCombo = iCombo;
-                    target.g_2(iIndex);
+                    target.Select(iIndex);
                 }
                 finally
                 {
@@ -281,7 +281,7 @@ internal class DropdownCodeWindowManager : Microsoft.VisualStudio.Package.CodeWi
 
         public int GetComboTipText(int iCombo, out string pbstrText)
         {
-            pbstrText = combos.TryGet(iCombo)?.j_2();
+            pbstrText = combos.TryGet(iCombo)?.ToolTip;
             return Microsoft.VisualStudio.VSConstants.S_OK;
         }
     }

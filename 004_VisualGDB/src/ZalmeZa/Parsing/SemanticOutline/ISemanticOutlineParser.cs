@@ -6,5 +6,6 @@ namespace ZalmeZa.Parsing.SemanticOutline
 	/// </summary>
 	public interface ISemanticOutlineParser
 	{
+		IReconstructedSemanticOutline ComputeSemanticOutline(OutlineInput input, ErrorReportingContext errorContext);
 	}
 }
