@@ -48,7 +48,7 @@ public class TraceDataViewFactory : EditorFactoryBase
 		protected override void LoadDocument(string fileName)
 		{
 			// The returned handle must live as long as the pane; OnClose disposes it.
-			_tab = _commands.Context.GetTraceHost(fileName, editorControl.Controller);
+			_tab = _commands.Context.AttachController(fileName, editorControl.Controller);
 		}
 
 	    protected override void OnClose()
