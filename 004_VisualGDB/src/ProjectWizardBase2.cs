@@ -13,7 +13,7 @@ using VisualGDB.Interfaces.Plugins;
 /// configurations into Makefile configurations that build through the command-line runner
 /// (SetupProject) or into MSBuild configurations (SetupMSBuild), with one settings file each.
 /// </summary>
-public abstract class ProjectWizardBase2
+public abstract class ProjectWizardBase2 : WizardRunnerBase
 {
 	/// <summary>
 	/// The flags that a Debug configuration adds to the toolchain's own: debug information and no
@@ -38,7 +38,7 @@ public abstract class ProjectWizardBase2
 	/// (null when the wizard opened a project of its own kind instead) or throws
 	/// OperationCanceledException when the user cancelled.
 	/// </summary>
-	public abstract IVCProject DoRunWizardOrThrowException(IProjectWizard2 solution, string projectDirectory, string projectName);
+	public abstract override IVCProject DoRunWizardOrThrowException(IProjectWizard2 solution, string projectDirectory, string projectName);
 
 	/// <summary>
 	/// Called after the settings file of a configuration was written, before its IntelliSense
