@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Windows.Forms;
 using Dravidor.GUI.Portable.Dialogs;
@@ -28,6 +29,45 @@ public static class ErrorReporter
 
 		Trace.TraceError(ex.ToString());
 		ShowError(string.Format(format, ex.Message));
+	}
+
+	static readonly List<Exception> _PendingReports = new List<Exception>();
+
+	/// <summary>
+	/// Whether errors wait to be shown (QueueReport) until the operation that met them is over.
+	/// </summary>
+	public static bool HasPendingReports
+	{
+		get { lock (_PendingReports) return _PendingReports.Count > 0; }
+	}
+
+	/// <summary>
+	/// Keeps an error of work that must not stop for a message box (a wizard creating a project)
+	/// until ShowPendingReports shows it.
+	/// </summary>
+	public static void QueueReport(Exception ex)
+	{
+		if (ex == null || ex is OperationCanceledException)
+			return;
+		Trace.TraceError(ex.ToString());
+		lock (_PendingReports)
+			_PendingReports.Add(ex);
+	}
+
+	/// <summary>
+	/// Shows the queued errors in one message, one line each, and forgets them.
+	/// </summary>
+	public static void ShowPendingReports()
+	{
+		Exception[] reports;
+		lock (_PendingReports)
+		{
+			reports = _PendingReports.ToArray();
+			_PendingReports.Clear();
+		}
+		if (reports.Length == 0)
+			return;
+		ShowError(string.Join("\r\n", Array.ConvertAll(reports, ex => ex.Message)));
 	}
 
 	public static void ShowError(string message)

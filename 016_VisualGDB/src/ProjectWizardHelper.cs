@@ -113,7 +113,7 @@ internal static class ProjectWizardHelper
 
 	public static void RunImportProjectWizard(VisualGDBPackageCommon pkg)
 	{
-		var model = new ImportProjectDialog.ModelImpl(new IImportingProjectWizard[] { new ImportingWizard(new ProjectWizardConstructionContext()) });
+		var model = new ImportProjectDialog.ModelImpl(new IImportingProjectWizard[] { new EmbeddedProjectWizard(new ProjectWizardConstructionContext()) });
 		var result = AppHost.GUIService.ShowModelBasedWindow<ImportProjectDialog.WizardSelectionResult>(model);
 
 		// No wizard selected is reported as cancellation rather than returning silently.

@@ -19,7 +19,7 @@ namespace VisualGDB.Common_GUI.WPF
     /// Kinds of entries offered in the item list; BuiltinItemType further qualifies an Item and
     /// defaults to None.
     /// </summary>
-    public enum ItemType { GenericFile, CPlusPlusFile, Executable, StaticLibrary, SharedLibrary, ArduinoFile, ImportedFolder, UnitTest, Qt, Custom };
+    public enum ItemType { GenericFile, CPlusPlusFile, Executable, StaticLibrary, SharedLibrary, ArduinoFile, ImportedFolder, UnitTest, Qt, Custom, VisualGDBWizard };
     public enum BuiltinItemType { None, CPPSource, CSource, CPPHeader };
 
     public interface INewProjectWindowItemCallbacks
