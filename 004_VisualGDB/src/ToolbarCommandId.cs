@@ -25,4 +25,8 @@ public enum ToolbarCommandId : int
     Command16 = 4114,
     Command17 = 4115,
     Command18 = 4116,
+    // The two toolbar buttons that MenuCommandManager registers for the SSH host and source-cache
+    // managers; the ids are those that part 014's copy gives the same two commands.
+    ManageSourceCacheButton = 274,
+    ManageSavedHostsButton = 278,
 }

@@ -531,6 +531,6 @@ internal partial class AddIn : StartupProjectController, IDisposable
 		// param must be a boxed bool; any other type makes the cast throw. Nothing happens while
 		// AndroidLogCommand is null.
 		if (AndroidLogCommand != null)
-			AndroidLogCommand.IsCacheEnabled = (bool)param;
+			AndroidLogCommand.IsEnabled = (bool)param;
 	}
 }

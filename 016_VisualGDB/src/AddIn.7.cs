@@ -532,7 +532,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
                 }
                 // Posted to the GUI synchronisation context so the Android windows update on the
                 // UI thread, after the current activation work has finished.
-                addIn.guiSyncContext.Post(addIn.UpdateAndroidToolWindows, true);
+                addIn.guiSyncContext.Post(addIn.updateVisualAssistCacheState, true);
                 return true;
             }
             return false;
@@ -542,7 +542,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
         {
             if (session != null && context != null && session.Settings.Subsystem is EmbeddedSubsystem)
             {
-                addIn.embeddedRegistersWindow.ActivateWithReason(HardwareRegistersActivationReason.SessionStarting, null);
+                addIn.embeddedRegistersWindow.ActivateWithReason(HardwareRegistersActivationReason.SessionStarting, host => host.InnerControl?.AttachSession(session));
                 return true;
             }
             return false;

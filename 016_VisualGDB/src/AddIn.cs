@@ -139,7 +139,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
     private string CheckActivation()
     {
         string text = null;
-        ap3 keyStore = new ap3();
+        LicenseChecker keyStore = new LicenseChecker();
         DateTime expirationDate = cv2.k();
         string name = "SOFTWARE\\Dravidor\\VisualGDB\\Settings";
         // A missing key or a non-int value yields 0, which counts as not being in floating mode
@@ -155,10 +155,10 @@ internal partial class AddIn : StartupProjectController, IDisposable
                 bool checkKey = true;
                 try
                 {
-                    // Reading the stored key is skipped only if activation.key exists, both
-                    // ServiceLocator flags are false, and the user declines the update prompt. Any
+                    // Reading the stored key is skipped only if activation.key exists, the host
+                    // can ask its user (not silent or automated), and the user declines the update prompt. Any
                     // exception during this test leaves checkKey true, so the key is still read.
-                    if (!AppHost.o1.q1() && !AppHost.o1.j1() && File.Exists(Path.Combine(directory, "activation.key")) && !ErrorReporter.AskYesNo(AddIn.ExpectedValue))
+                    if (AppHost.ActionRunner.IsInteractive && File.Exists(Path.Combine(directory, "activation.key")) && !ErrorReporter.AskYesNo(AddIn.ExpectedValue))
                     {
                         checkKey = false;
                     }
@@ -168,7 +168,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
                 }
                 if (checkKey)
                 {
-                    key = keyStore.e();
+                    key = keyStore.CheckLicense();
                     // A key that is not null but empty would throw on key[0].
                     if (key != null && (key[0] == 'w' || key[0] == 'e'))
                     {
@@ -178,12 +178,12 @@ internal partial class AddIn : StartupProjectController, IDisposable
             }
             else if (expirationDate != DateTime.MinValue && !cv2.g && text == null)
             {
-                if (AppHost.o1.q1() || ErrorReporter.AskYesNo(AddIn.SecondaryCheckValue))
+                if (!AppHost.ActionRunner.IsInteractive || ErrorReporter.AskYesNo(AddIn.SecondaryCheckValue))
                 {
                     TelemetryEvents.q.o(out key, out days, null);
                     if (key != null)
                     {
-                        a11.a(key);
+                        MessageDisplay.ShowMessage(key);
                     }
                     TelemetryEvents.q.h(null);
                     // The new expiry is set from now plus the days returned above, even when no
@@ -275,7 +275,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
         catch
         {
         }
-        this.c6();
+        this.ValidateEnvironment();
         AppHost.ActionRunner.Settings.UpdateVSEnvironment();
         // The field is read through reflection by name. If the field is renamed or is not an int,
         // this line throws during construction.
@@ -284,7 +284,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
         // AddIn instances are created.
         if (!AddIn.launchPatcherInstalled && this.Dte != null && AppHost.ActionRunner.Settings.Common.Debug.EnableLaunchPatcher)
         {
-            this.u();
+            this.RegisterVisualGDBDebugEngine();
             AddIn.launchPatcherInstalled = true;
         }
         this.commandHandlers = new CommandHandlers(this);
@@ -304,7 +304,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
         }
         if (activationKey != null)
         {
-            a11.a(activationKey);
+            MessageDisplay.ShowMessage(activationKey);
         }
         VisualGDBSettings visualGDBSettings = AppHost.ActionRunner.Settings;
         if (visualGDBSettings.Common.Build.EnableInlineBuilder)
@@ -328,15 +328,15 @@ internal partial class AddIn : StartupProjectController, IDisposable
         {
             Diagnostics4.EnableMakefileBackups(false, true);
         }
-        // This step runs only when t2 is set and the major version parsed above is 14 or higher.
-        if (t2 && vsMajorVersion >= 14)
+        // This step runs only when Android is enabled and the major version parsed above is 14 or higher.
+        if (AddIn.AssumeAndroidIsEnabled && vsMajorVersion >= 14)
         {
-            this.t4(visualGDBSettings);
+            this.SetupAndroidPaths(visualGDBSettings);
         }
         this.toolCommands = new ToolCommandSet(this);
         this.guiHost = new GuiHostImpl(Dte2, Package, new VisualGDBServices(Package));
         Package.CommandManager.StartupProjectChanged += new Action<MenuCommandManager.StartupProjectInfo>(this.HandleProjectChange);
-        if (pe3.l() && pe3.c() && !AppHost.o1.q1())
+        if (pe3.l() && pe3.c() && AppHost.ActionRunner.IsInteractive)
         {
             pe3.j();
         }
@@ -390,7 +390,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
     /// </summary>
     public void OnCommandsReady()
     {
-        this.l5(base.Package);
+        this.InitializeToolWindows(base.Package);
         this.HandleProjectChange(base.Package.CommandManager.CurrentStartupProject);
     }
 

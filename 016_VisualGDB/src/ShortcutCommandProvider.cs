@@ -174,7 +174,7 @@ class ShortcutCommandProvider
 				var options = LaunchOptionsResolver.GetLaunchOptions(addIn, context.Project, commandName);
 				if (setup.EmbeddedAttach)
 					options.SpecialStartMode = ZalmeZa.Debugging.DebugSessionStartMode.Attach;
-				addIn.n2(options, false);
+				addIn.launchGDBPlatformsDebuggerHost(options, false);
 			}
 			catch (Exception ex)
 			{

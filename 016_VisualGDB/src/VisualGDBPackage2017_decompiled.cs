@@ -180,7 +180,7 @@ internal class MenuCommandManager : IVsSelectionEvents, IDisposable
         // is. For example, a decoded value of 2 enables only the lower tier, and 4 enables both.
         bool lowerTier = ((int)r & 7) != 0;
         bool higherTier = ((int)r & 4) != 0;
-        bool preview = AddIn.t2;
+        bool preview = AddIn.AssumeAndroidIsEnabled;
         lowerTierEnabled = lowerTier;
         higherTierEnabled = higherTier;
         previewCommandsEnabled = preview;
