@@ -53,7 +53,7 @@ internal class MenuCommandManager : IVsSelectionEvents, IDisposable
 
         public override void Execute()
         {
-            action(agi);
+            action(Instance);
         }
     }
 
