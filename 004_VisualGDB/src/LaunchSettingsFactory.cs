@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using VisualGDB;
+using VisualGDB.Backend.Subsystems;
+using VisualGDB.Interfaces.Plugins;
 using VisualGDB.Backend.Subsystems.Build;
 using VisualGDB.Backend.Subsystems.Debugging;
 using VisualGDB.Backend.Subsystems.Project;
@@ -347,5 +349,72 @@ static class LaunchSettingsFactory
         // Cleared after any preset override, the same as in ProcessQuickDebugPreset.
         ret.Debug.AdditionalGDBSettings.StepIntoNewInstanceEntry = null;
         return ret;
+    }
+
+    /// <summary>
+    /// What the IDE tells a session about one of its projects, from the project alone: the
+    /// configuration and platform the IDE has selected and, for a VisualGDB-platform configuration
+    /// that is not a makefile one, its target file, solution and linker script as the project
+    /// property pages see them (DebugInfoBuilder.GetPropertyEditingInfo's rule). forDebugging also
+    /// collects the project's .natvis files for the debugger.
+    /// </summary>
+    public static IDELevelProjectInfoForDebugging CreateProjectInfo(IProjectInfo project, bool forDebugging)
+    {
+        var info = new IDELevelProjectInfoForDebugging { SolutionFile = AppHost.ActionRunner?.SolutionManager?.SolutionFilePath };
+        FillFromProject(info, project, forDebugging);
+        return info;
+    }
+
+    /// <summary>
+    /// What the IDE tells a session about a project launched with these settings:
+    /// DebugInfoBuilder.GetDebuggingInfo's (the build system's and debugger's parts, referenced
+    /// projects, coverage) over the project's file, then what the project itself gives
+    /// (CreateProjectInfo) where those left a gap.
+    /// </summary>
+    public static IDELevelProjectInfoForDebugging CreateProjectInfo(IProjectInfo project, VisualGDBProjectSettings2 settings)
+    {
+        var info = DebugInfoBuilder.GetDebuggingInfo(new BuildTarget3(project.FullName, project.NativeProject as IVCProject), settings);
+        FillFromProject(info, project, true);
+        return info;
+    }
+
+    static void FillFromProject(IDELevelProjectInfoForDebugging info, IProjectInfo project, bool forDebugging)
+    {
+        ConfigurationIdentifier selected = project.ActiveConfiguration;
+        if (info.ConfigurationNameOverride == null)
+            info.ConfigurationNameOverride = selected.Name;
+        if (info.ExplicitPlatformName == null)
+            info.ExplicitPlatformName = selected.Platform;
+
+        IVCConfiguration configuration = project.GetConfiguration(selected, false)?.Configuration;
+        if (configuration != null && !configuration.IsMakefileConfiguration && configuration.PlatformName == "VisualGDB")
+        {
+            if (info.TargetPath == null)
+                info.TargetPath = configuration.ExpandMacros("$(TargetPath)");
+            if (string.IsNullOrEmpty(info.SolutionFile))
+                info.SolutionFile = configuration.ExpandMacros("$(SolutionPath)");
+            // As on the property pages, a linker script that cannot be resolved is left out.
+            if (info.KnownLinkerScript.Equals(default(LinkerScriptInfo)))
+            {
+                try
+                {
+                    string linkerScript = configuration.GetCustomPropertyValue("Ld", "LinkerScript", true);
+                    if (string.IsNullOrEmpty(linkerScript))
+                        linkerScript = configuration.ExpandMacros("$(DefaultLinkerScript)");
+                    if (!string.IsNullOrEmpty(linkerScript))
+                    {
+                        if (!Path.IsPathRooted(linkerScript))
+                            linkerScript = Path.Combine(Path.GetDirectoryName(project.FullName), linkerScript);
+                        info.KnownLinkerScript = new LinkerScriptInfo(linkerScript, null);
+                    }
+                }
+                catch
+                {
+                }
+            }
+        }
+
+        if (forDebugging && (info.AllNatvisFiles?.Length ?? 0) == 0)
+            info.AllNatvisFiles = project.GetPropertyValues("natvis");
     }
 }

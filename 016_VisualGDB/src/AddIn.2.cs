@@ -380,7 +380,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 				return false;
 
 			string tmpFile = AppHost.GetTempFileName();
-			XmlTools.SaveObject(LaunchSettingsFactory.CreateLaunchInformation(loadProjectConfiguration(project, true), ProjectFileHelper.Normalize(new ProjectSettingsFileInfo(projectFile))), tmpFile);
+			XmlTools.SaveObject(LaunchSettingsFactory.CreateProjectInfo(WrapProject(project, true), ProjectFileHelper.LoadSettings(new ProjectSettingsFileInfo(projectFile))), tmpFile);
 			generatedPath = tmpFile;
 			return true;
 		}

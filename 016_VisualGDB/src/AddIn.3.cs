@@ -201,9 +201,9 @@ internal partial class AddIn : StartupProjectController, IDisposable
 		projectInfo = null;
 		try
 		{
-			// Report windows apply only to projects of type zn3. Other project types reset the
+			// Report windows apply only to Linux projects. Other project types reset the
 			// reports controller before disabling the window, so no stale reports stay listed.
-			if (initializer.coverageProject?.Project is zn3)
+			if (initializer.coverageProject?.Project is LinuxProjectSubsystemSettings)
 			{
 				bool hasReports = false;
 				// Problems while probing for reports are ignored. The window is still activated,
@@ -287,7 +287,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 		{
 			ProjectSettingsFileInfo settingsFile = LaunchSettings.ToSettingsFileInfo(ProjectLocator.GetLaunchSettings(project, true, null));
 			if (settingsFile.SettingsFileExists)
-				return new PathSegments(ProjectFileHelper.LoadSettings(settingsFile), null, null, PathSegments.ContextKind.Default, default(ContextFlags), LaunchSettingsFactory.d(WrapProject(project, true), false), null);
+				return new PathSegments(ProjectFileHelper.LoadSettings(settingsFile), null, null, PathSegments.ContextKind.Default, default(ContextFlags), LaunchSettingsFactory.CreateProjectInfo(WrapProject(project, true), false), null);
 		}
 		catch (Exception ex)
 		{
@@ -301,7 +301,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 			Build = new DummyBuildSubsystemSettings(),
 			Debug = new LocalDebugSubsystemSettings()
 		};
-		return new PathSegments(fallbackSettings, null, null, PathSegments.ContextKind.Default, default(ContextFlags), LaunchSettingsFactory.d(WrapProject(project, true), false), null);
+		return new PathSegments(fallbackSettings, null, null, PathSegments.ContextKind.Default, default(ContextFlags), LaunchSettingsFactory.CreateProjectInfo(WrapProject(project, true), false), null);
 	}
 
 	private void RunLoadTimeChecks(EnvDTE.Project project, CMakeProjectModel presets, oo1 checkContext)

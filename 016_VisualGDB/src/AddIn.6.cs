@@ -759,7 +759,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             if (presets != null)
                 return presets.GetPropertyValues(settingName);
 
-            return addIn.CollectProjectSettings(Project2, settingName);
+            return addIn.GetProjectNatvisFiles(Project2, settingName);
         }
 
         public IProjectEditContext CreateEditContext(string description = null)

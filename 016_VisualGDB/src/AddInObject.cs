@@ -59,7 +59,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
                 {
                     try
                     {
-                        using (var ctx = new PathSegments(ProjectFileHelper.LoadSettings(psFile), null, null, PathSegments.ContextKind.Default, ContextFlags.None, LaunchSettingsFactory.Create(wrapper, false), null))
+                        using (var ctx = new PathSegments(ProjectFileHelper.LoadSettings(psFile), null, null, PathSegments.ContextKind.Default, ContextFlags.None, LaunchSettingsFactory.CreateProjectInfo(wrapper, false), null))
                         {
                             loadedHostSettings = ctx.BuildHost;
                         }
@@ -144,7 +144,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
                         if (ps.SettingsFileExists)
                         {
-                            using (var ctx = new PathSegments(ProjectFileHelper.LoadSettings(ps), null, null, PathSegments.ContextKind.Default, ContextFlags.None, LaunchSettingsFactory.Create(wrapper, false), null))
+                            using (var ctx = new PathSegments(ProjectFileHelper.LoadSettings(ps), null, null, PathSegments.ContextKind.Default, ContextFlags.None, LaunchSettingsFactory.CreateProjectInfo(wrapper, false), null))
                             {
                                 // Paths collected from the import tree are virtual and are mapped
                                 // through this build context before being added, so each
