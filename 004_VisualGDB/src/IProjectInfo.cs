@@ -50,4 +50,10 @@ public interface IProjectInfo
 	/// with that extension.
 	/// </summary>
 	string[] GetPropertyValues(string settingName);
+
+	/// <summary>
+	/// Drops what the wrapper has cached of the IDE's project object, after the IDE closed and
+	/// reopened the solution, so that the next use looks the project up again.
+	/// </summary>
+	void UpdatePathCaches();
 }

@@ -415,6 +415,6 @@ static class LaunchSettingsFactory
         }
 
         if (forDebugging && (info.AllNatvisFiles?.Length ?? 0) == 0)
-            info.AllNatvisFiles = project.GetPropertyValues("natvis");
+            info.AllNatvisFiles = project.GetPropertyValues(".natvis");
     }
 }

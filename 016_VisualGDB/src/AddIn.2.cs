@@ -85,7 +85,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 		sshChannelWindow = new ToolWindowController<SshChannelToolControl, SSHChannelToolWindow, SSHConsoleActivationReason>(
 			guiDispatcher, common, CommandGroup.SSHChannelWindow, false);
 		cppEngineStatusWindow = new ToolWindowController<ClangIntellISenseDiagnosticsToolControl, CppEngineStatusToolWindow, NoActivationReason>(guiDispatcher, common);
-		findSymbolResultsWindow = new ToolWindowPane2<SymbolResultsToolWindow.ModelImpl, FindSymbolResultsToolWindow, SymbolResultsActivationReason>(
+		findSymbolResultsWindow = new ToolWindowPane2<SymbolResultsToolWindow.ModelImpl, FindSymbolResultsToolWindow, ReferenceSearchWindow.ActivationReason>(
 			guiDispatcher, common, default(CommandGroup?), ToolWindowFlags.DefaultFlags);
 		PreprocessorLensWindow = new ToolWindowController<PreprocessorLensHost, PreprocessorLensToolWindow, NoActivationReason>(guiDispatcher, common);
 		tracepointListWindow = new ToolWindowController<TracePointsToolControl, TracepointListWindow, SoftwareTracingActivationReason>(

@@ -161,6 +161,15 @@ internal partial class AddIn : StartupProjectController, IDisposable
 			SetViewSlot(ViewSlot.Project3, null);
 		}
 
+		/// <summary>
+		/// Forgets the debug session's trace view (DebugIntegration.ResetDebugSession); the windows
+		/// fall back to a replayed trace or the startup project's tracepoints.
+		/// </summary>
+		public void Reset()
+		{
+			SetViewSlot(ViewSlot.Explorer, null);
+		}
+
 		internal void FlushTracepointStorage()
 		{
 			var session = viewSlots[(int)ViewSlot.Project3] as ITracepointCreatingSession;

@@ -492,6 +492,11 @@ internal partial class AddIn : StartupProjectController, IDisposable
             }
         }
 
+        public void UpdatePathCaches()
+        {
+            cachedProject = null;
+        }
+
         public bool IsProjectMissing()
         {
             return ProjectLocator.FindProjectByFullPath(addIn.Dte, projectFullName) == null;
@@ -759,7 +764,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             if (presets != null)
                 return presets.GetPropertyValues(settingName);
 
-            return addIn.GetProjectNatvisFiles(Project2, settingName);
+            return addIn.GetProjectNatvisFiles(Project2, settingName.TrimStart('.'));
         }
 
         public IProjectEditContext CreateEditContext(string description = null)

@@ -59,7 +59,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
     internal ToolWindowController<CodeExplorerToolControl, CodeExplorerToolWindow, CodeExplorerActivationReason> codeExplorerWindow;
     private ToolWindowController<CodeExplorerDetailsToolControl, CodeExplorerDetailsToolWindow, NoActivationReason> codeExplorerDetailsWindow;
     private ToolWindowController<ClangIntellISenseDiagnosticsToolControl, CppEngineStatusToolWindow, NoActivationReason> cppEngineStatusWindow;
-    internal ToolWindowPane2<GardaTec.Search.SymbolResultsToolWindow.ModelImpl, FindSymbolResultsToolWindow, SymbolResultsActivationReason> findSymbolResultsWindow;
+    internal ToolWindowPane2<GardaTec.Search.SymbolResultsToolWindow.ModelImpl, FindSymbolResultsToolWindow, ReferenceSearchWindow.ActivationReason> findSymbolResultsWindow;
     private ToolWindowController<PreprocessorLensHost, PreprocessorLensToolWindow, NoActivationReason> PreprocessorLensWindow;
     internal ToolWindowController<TracePointsToolControl, TracepointListWindow, SoftwareTracingActivationReason> tracepointListWindow;
     internal ToolWindowController<TraceDataToolControl, TraceDataWindow, SoftwareTracingActivationReason> traceDataWindow;

@@ -70,7 +70,7 @@ namespace VisualGDB.VSPackage {
         {
             // Null when either there is no IDE component or the IDE has no engine yet; both cases
             // hit the throw below.
-            var engine = AppHost.Instance?.GetAIEngine();
+            var engine = AppHost.Instance?.ProjectPropertiesSource;
             if (engine == null)
                 throw new Exception("AI engine has not been initialized");
 
