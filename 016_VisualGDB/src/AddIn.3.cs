@@ -214,11 +214,14 @@ internal partial class AddIn : StartupProjectController, IDisposable
 					if (project != null)
 					{
 						projectInfo = WrapProject(project, true);
+						// The report locators take the project as its build target (the project file
+						// and its VC project), as DebugIntegration's FindProject makes it.
+						var target = new BuildTarget3(project.FullName, VcProjectFactory.WrapProject(project.DTE.Solution, project));
 						// The search stops at the first locator that reports anything. Only the
 						// yes/no answer matters, not the number of reports.
 						foreach (IProjectReportLocator locator in DataExtensions.EnsureNotNull<IProjectReportLocator>(AppHost.ActionRunner.SolutionManager.ActiveProjectReportLocators))
 						{
-							if (locator.HasReportsForProject(projectInfo))
+							if (locator.HasReportsForProject(target))
 							{
 								hasReports = true;
 								break;
@@ -257,7 +260,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 				try
 				{
 					ConfigurationIdentifier key = projectInfo.ActiveConfiguration;
-					debugSettings = bc2.l(initializer.coverageProject, key.Name, key.Platform, null).b;
+					debugSettings = ProjectContext4.ApplyConfiguration(initializer.coverageProject, key.Name, key.Platform).Debug;
 				}
 				catch
 				{
@@ -265,7 +268,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 			}
 			// A tracing session is attached only when the debug settings allow it and
 			// AdvancedAnalysis is enabled. Otherwise passing nulls detaches any earlier session.
-			if ((ProjectFileHelper.g<iq>(debugSettings, true)?.a_2(debugSettings) ?? false) && EditionChecker.IsAvailable(EditionChecker.Edition.AdvancedAnalysis, false))
+			if ((ConfigurationLocator.Locate<ITraceParameterFactory>(debugSettings, false)?.Validate(debugSettings) ?? false) && EditionChecker.IsAvailable(EditionChecker.Edition.AdvancedAnalysis, false))
 				toolCommands.AttachProjectSession(initializer.coverageProject, projectInfo);
 			else
 				toolCommands.AttachProjectSession(null, null);
@@ -378,8 +381,8 @@ internal partial class AddIn : StartupProjectController, IDisposable
 		if (node != null)
 		{
 			CMakeProjectModel loadedProject = node.BusinessObject;
-			u4 context = loadedProject?.s1();
-			IProjectInfo wrapped = context == null ? null : sb.a(context);
+			var coreProject = loadedProject?.GetCoreProject();
+			IProjectInfo wrapped = coreProject == null ? null : ProjectInfoAdapter.Create(coreProject);
 			if (wrapped != null)
 				return wrapped;
 		}
