@@ -27,6 +27,18 @@ internal partial class PathSegments
 	protected DebugSubsystemBase DebugSubsystemInstance => _DebugSubsystem ?? (_DebugSubsystem = DebugSubsystemPlugin?.CreateSubsystem(this, ProjectSubsystem, BuildSubsystemInstance));
 
 	/// <summary>
+	/// The directory that the debug subsystem writes the project's coverage reports to (for an
+	/// embedded project, the code coverage's or else the trace's), with the build variables
+	/// expanded; null when its kind of debugging writes none (the IDE's coverage viewer).
+	/// </summary>
+	public string GetCoverageOrTraceReportDirectory()
+	{
+		var debug = DebugSubsystemInstance;
+		string directory = (debug as RemoteDebugSession)?.CoverageReportDirectory ?? (debug as EmbeddedDebugSubsystem)?.CoverageReportDirectory;
+		return directory == null ? null : BuildEnv.ExpandVariables(directory);
+	}
+
+	/// <summary>
 	/// The project's unit test framework as its project subsystem selects it with the saved
 	/// settings (a configuration being edited selects it with its pending ones); null for none or a
 	/// subsystem without test frameworks.

@@ -375,9 +375,9 @@ internal partial class AddIn : StartupProjectController, IDisposable
 		{
 			try
 			{
-				DeveloperLog.LogWarning("This should not get called every 500 msec when the coverage viewer is active");
+				Diagnostics2.DebugLog?.Warning("This should not get called every 500 msec when the coverage viewer is active");
 
-				using (var debugGen = new ProjectSettingsBase(_Settings, AppHost.Instance.GetSystemStatus(), null, ProjectSettingsBase.SettingsPurpose.Default, BuildFlags.None, null, null, null))
+				using (var debugGen = new PathSegments(_Settings, AppHost.ActionRunner.Connections, null, PathSegments.ContextKind.Default, ContextFlags.Default, null))
 					return debugGen.GetCoverageOrTraceReportDirectory();
 			}
 			catch
@@ -506,10 +506,10 @@ internal partial class AddIn : StartupProjectController, IDisposable
 			{
 				if (androidLauncher == null)
 				{
-					CommandArguments settings;
+					DebugLaunchContext settings;
 
 					if (dteProj.FullName != null && StringComparer.InvariantCultureIgnoreCase.Compare(Path.GetExtension(dteProj.FullName), ".androidproj") == 0)
-						settings = new CommandArguments(SessionFactory.ImportJavaProject(dteProj.FullName), AppHost.Instance.GetSystemStatus(), new GDBSessionLaunchOptions(null), null, DebugFlags.None, ProjectSettingsBase.SettingsPurpose.Android);
+						settings = new DebugLaunchContext(LaunchSettingsFactory.CreateFromAndroidProjectFile(dteProj.FullName), AppHost.ActionRunner.Connections, new GDBSessionLaunchOptions(null), null, LaunchMode.Default, PathSegments.ContextKind.Default);
 					else
 					{
 						if (af.settingsFilePath == null)
@@ -525,13 +525,14 @@ internal partial class AddIn : StartupProjectController, IDisposable
 						}
 
 						VisualGDBProjectSettings2 dbpSettings = ProjectFileHelper.LoadSettings(LaunchSettings.ToSettingsFileInfo(af));
-						settings = new CommandArguments(dbpSettings, AppHost.Instance.GetSystemStatus(), new GDBSessionLaunchOptions(LaunchSettingsFactory.CreateProjectInfo(Instance.WrapProject(dteProj, true), dbpSettings)), null, DebugFlags.None, ProjectSettingsBase.SettingsPurpose.Android);
+						settings = new DebugLaunchContext(dbpSettings, AppHost.ActionRunner.Connections, new GDBSessionLaunchOptions(LaunchSettingsFactory.CreateProjectInfo(Instance.WrapProject(dteProj, true), dbpSettings)), null, LaunchMode.Default, PathSegments.ContextKind.Default);
 					}
 
 					androidLauncher = new AndroidLauncher(settings, true);
 					if (!androidLauncher.HasManifest)
 					{
-						if (settings.IsCommandLineExecutable())
+						// A stand-alone native executable of the project's Android build has no manifest.
+						if ((settings.ApkLocator as AndroidBuildContext)?.FindStandaloneApplication(settings) != null)
 							throw new Exception("This command is not supported for command-line Android executables");
 						else
 							throw new Exception("Manifest file does not exist");
