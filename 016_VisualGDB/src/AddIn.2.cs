@@ -85,7 +85,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 		sshChannelWindow = new ToolWindowController<SshChannelToolControl, SSHChannelToolWindow, SSHConsoleActivationReason>(
 			guiDispatcher, common, CommandGroup.SSHChannelWindow, false);
 		cppEngineStatusWindow = new ToolWindowController<ClangIntellISenseDiagnosticsToolControl, CppEngineStatusToolWindow, NoActivationReason>(guiDispatcher, common);
-		findSymbolResultsWindow = new ToolWindowPane2<SymbolResultsToolWindow.ModelImpl, FindSymbolResultsToolWindow, SymbolResultsActivationReason>(
+		findSymbolResultsWindow = new ToolWindowPane2<SymbolResultsToolWindow.ModelImpl, FindSymbolResultsToolWindow, ReferenceSearchWindow.ActivationReason>(
 			guiDispatcher, common, default(CommandGroup?), ToolWindowFlags.DefaultFlags);
 		PreprocessorLensWindow = new ToolWindowController<PreprocessorLensHost, PreprocessorLensToolWindow, NoActivationReason>(guiDispatcher, common);
 		tracepointListWindow = new ToolWindowController<TracePointsToolControl, TracepointListWindow, SoftwareTracingActivationReason>(
@@ -380,7 +380,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 				return false;
 
 			string tmpFile = AppHost.GetTempFileName();
-			XmlTools.SaveObject(LaunchSettingsFactory.CreateLaunchInformation(loadProjectConfiguration(project, true), ProjectFileHelper.Normalize(new ProjectSettingsFileInfo(projectFile))), tmpFile);
+			XmlTools.SaveObject(LaunchSettingsFactory.CreateProjectInfo(WrapProject(project, true), ProjectFileHelper.LoadSettings(new ProjectSettingsFileInfo(projectFile))), tmpFile);
 			generatedPath = tmpFile;
 			return true;
 		}
@@ -531,6 +531,6 @@ internal partial class AddIn : StartupProjectController, IDisposable
 		// param must be a boxed bool; any other type makes the cast throw. Nothing happens while
 		// AndroidLogCommand is null.
 		if (AndroidLogCommand != null)
-			AndroidLogCommand.IsCacheEnabled = (bool)param;
+			AndroidLogCommand.IsEnabled = (bool)param;
 	}
 }

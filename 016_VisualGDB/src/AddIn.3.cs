@@ -201,9 +201,9 @@ internal partial class AddIn : StartupProjectController, IDisposable
 		projectInfo = null;
 		try
 		{
-			// Report windows apply only to projects of type zn3. Other project types reset the
+			// Report windows apply only to Linux projects. Other project types reset the
 			// reports controller before disabling the window, so no stale reports stay listed.
-			if (initializer.coverageProject?.Project is zn3)
+			if (initializer.coverageProject?.Project is LinuxProjectSubsystemSettings)
 			{
 				bool hasReports = false;
 				// Problems while probing for reports are ignored. The window is still activated,
@@ -214,11 +214,14 @@ internal partial class AddIn : StartupProjectController, IDisposable
 					if (project != null)
 					{
 						projectInfo = WrapProject(project, true);
+						// The report locators take the project as its build target (the project file
+						// and its VC project), as DebugIntegration's FindProject makes it.
+						var target = new BuildTarget3(project.FullName, VcProjectFactory.WrapProject(project.DTE.Solution, project));
 						// The search stops at the first locator that reports anything. Only the
 						// yes/no answer matters, not the number of reports.
 						foreach (IProjectReportLocator locator in DataExtensions.EnsureNotNull<IProjectReportLocator>(AppHost.ActionRunner.SolutionManager.ActiveProjectReportLocators))
 						{
-							if (locator.HasReportsForProject(projectInfo))
+							if (locator.HasReportsForProject(target))
 							{
 								hasReports = true;
 								break;
@@ -257,7 +260,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 				try
 				{
 					ConfigurationIdentifier key = projectInfo.ActiveConfiguration;
-					debugSettings = bc2.l(initializer.coverageProject, key.Name, key.Platform, null).b;
+					debugSettings = ProjectContext4.ApplyConfiguration(initializer.coverageProject, key.Name, key.Platform).Debug;
 				}
 				catch
 				{
@@ -265,7 +268,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 			}
 			// A tracing session is attached only when the debug settings allow it and
 			// AdvancedAnalysis is enabled. Otherwise passing nulls detaches any earlier session.
-			if ((ProjectFileHelper.g<iq>(debugSettings, true)?.a_2(debugSettings) ?? false) && EditionChecker.IsAvailable(EditionChecker.Edition.AdvancedAnalysis, false))
+			if ((ConfigurationLocator.Locate<ITraceParameterFactory>(debugSettings, false)?.Validate(debugSettings) ?? false) && EditionChecker.IsAvailable(EditionChecker.Edition.AdvancedAnalysis, false))
 				toolCommands.AttachProjectSession(initializer.coverageProject, projectInfo);
 			else
 				toolCommands.AttachProjectSession(null, null);
@@ -287,7 +290,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 		{
 			ProjectSettingsFileInfo settingsFile = LaunchSettings.ToSettingsFileInfo(ProjectLocator.GetLaunchSettings(project, true, null));
 			if (settingsFile.SettingsFileExists)
-				return new PathSegments(ProjectFileHelper.LoadSettings(settingsFile), null, null, PathSegments.ContextKind.Default, default(ContextFlags), LaunchSettingsFactory.d(WrapProject(project, true), false), null);
+				return new PathSegments(ProjectFileHelper.LoadSettings(settingsFile), null, null, PathSegments.ContextKind.Default, default(ContextFlags), LaunchSettingsFactory.CreateProjectInfo(WrapProject(project, true), false), null);
 		}
 		catch (Exception ex)
 		{
@@ -301,7 +304,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 			Build = new DummyBuildSubsystemSettings(),
 			Debug = new LocalDebugSubsystemSettings()
 		};
-		return new PathSegments(fallbackSettings, null, null, PathSegments.ContextKind.Default, default(ContextFlags), LaunchSettingsFactory.d(WrapProject(project, true), false), null);
+		return new PathSegments(fallbackSettings, null, null, PathSegments.ContextKind.Default, default(ContextFlags), LaunchSettingsFactory.CreateProjectInfo(WrapProject(project, true), false), null);
 	}
 
 	private void RunLoadTimeChecks(EnvDTE.Project project, CMakeProjectModel presets, oo1 checkContext)
@@ -378,8 +381,8 @@ internal partial class AddIn : StartupProjectController, IDisposable
 		if (node != null)
 		{
 			CMakeProjectModel loadedProject = node.BusinessObject;
-			u4 context = loadedProject?.s1();
-			IProjectInfo wrapped = context == null ? null : sb.a(context);
+			var coreProject = loadedProject?.GetCoreProject();
+			IProjectInfo wrapped = coreProject == null ? null : ProjectInfoAdapter.Create(coreProject);
 			if (wrapped != null)
 				return wrapped;
 		}
