@@ -96,6 +96,26 @@ public class GdbCompletionHost
 	/// </summary>
 	public event System.EventHandler ResetDeviceRequested;
 
+	/// <summary>
+	/// The handler runs once the session's GDB has ended.
+	/// </summary>
+	public void AddClosedHandler(System.EventHandler handler)
+	{
+		Session.SessionEnded += s => handler(this, System.EventArgs.Empty);
+	}
+
+	GdbProgramContext _CommandContext;
+
+	/// <summary>
+	/// The context of the debugged program while GDB runs; null once GDB has ended.
+	/// </summary>
+	internal SessionContext GetCommandContext()
+	{
+		if (Session.GdbExited)
+			return null;
+		return _CommandContext ?? (_CommandContext = new GdbProgramContext(Session));
+	}
+
 	public void OnEditMappingsRequested() => EditMappingsRequested?.Invoke(this, System.EventArgs.Empty);
 
 	public void OnVerifyBreakpointsRequested(string file) => VerifyBreakpointsRequested?.Invoke(this, file);

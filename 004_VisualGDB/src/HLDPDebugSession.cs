@@ -12,7 +12,7 @@ using VisualGDBExpressions;
 using VisualGDBExtensibility;
 using MeldeTia.Tools;
 
-abstract class HldpDebugSession : ILifecycle, IDisposable, IDebugSession
+abstract class HldpDebugSession : DebugSessionWrapper, ILifecycle, IDisposable, IDebugSession
 {
 	const int ThreadID = 1;
 
@@ -161,7 +161,7 @@ abstract class HldpDebugSession : ILifecycle, IDisposable, IDebugSession
 		throw new Exception("Unexpected frame type: " + frame);
 	}
 
-	public virtual void Dispose()
+	public override void Dispose()
 	{
 		// Set before the connection is dropped, so that Breakpoint2.Reset no longer sends delete
 		// commands.

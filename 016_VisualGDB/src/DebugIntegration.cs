@@ -776,7 +776,7 @@ internal partial class DebugIntegration : SettingsFileFilter, ISolutionManager, 
 		}
 
 		if (toolControl is IActivationProvider activationProvider)
-			toolControl = activationProvider.GetController();
+			toolControl = activationProvider.GetValue();
 		return toolControl;
 	}
 
@@ -1568,8 +1568,8 @@ internal partial class DebugIntegration : SettingsFileFilter, ISolutionManager, 
 					this.set = set;
 					this.frame = frame;
 					this.host = host;
-					if (set.Provider is ISourceBarChangeNotifier notifier)
-						notifier.SubscribeToChanges(OnProviderChanged);
+					if (set.Provider is SuggestionProviderBase notifier)
+						notifier.SuggestionChanged += OnProviderChanged;
 					Refresh();
 				}
 
@@ -1918,7 +1918,7 @@ internal partial class DebugIntegration : SettingsFileFilter, ISolutionManager, 
 	{
 		private AddIn addIn;
 		private object window;
-		private readonly TestSession session;
+		private readonly SessionAdapter session;
 
 		private bool IsWindowVisible()
 		{

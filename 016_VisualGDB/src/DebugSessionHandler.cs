@@ -40,7 +40,7 @@ internal class DebugSessionHandler : IDebugSessionHandler, IProjectReportViewer
 
 	public event Action SessionChanged;
 
-	public TestSession CurrentSession
+	public SessionAdapter CurrentSession
 	{
 		get;
 		private set;
@@ -113,7 +113,7 @@ internal class DebugSessionHandler : IDebugSessionHandler, IProjectReportViewer
 
 	public void OnDebugStateChanged(DebugSessionWrapper session)
 	{
-		TestSession testSession = session as TestSession;
+		SessionAdapter testSession = session as SessionAdapter;
 		GdbCompletionHost result = testSession?.Result;
 		CurrentSession = testSession;
 		SessionChanged?.Invoke();
@@ -127,7 +127,7 @@ internal class DebugSessionHandler : IDebugSessionHandler, IProjectReportViewer
 		for (int i = 0; i < 4; i++)
 		{
 			AdvancedMemoryToolWindow memoryWindow = _package.FindToolWindow(typeof(AdvancedMemoryToolWindow), i, false) as AdvancedMemoryToolWindow;
-			// A null accessor detaches the window when the session is not a TestSession.
+			// A null accessor detaches the window when the session is not a SessionAdapter.
 			if (memoryWindow != null)
 				memoryWindow.GetControl(true).AttachMemoryAccessor(i, memoryAccessor);
 		}
@@ -209,7 +209,7 @@ internal class DebugSessionHandler : IDebugSessionHandler, IProjectReportViewer
 
 	public void OnDebugStarted(DebugSessionWrapper session)
 	{
-		TestSession testSession = session as TestSession;
+		SessionAdapter testSession = session as SessionAdapter;
 		if (testSession != null)
 		{
 			_addIn.gdbSessionWindow.ActivateWithReason(GDBSessionActivationReason.SessionStarting, host => host.InnerControl?.OnSessionStarting(testSession));

@@ -54,6 +54,24 @@ public class DebugSessionWrapper : IDisposable
 		session.Options.BreakpointsUpdated += OnBreakpointsUpdated;
 	}
 
+	/// <summary>
+	/// A session of the IDE's debugger that is not over GDB (004's HldpDebugSession: the CMake
+	/// script debugger): the engine attaches only GDB sessions (ITestHost), so the GDB members are
+	/// not used on it; the session handler tells the kinds apart.
+	/// </summary>
+	protected DebugSessionWrapper()
+	{
+	}
+
+	/// <summary>
+	/// A session over the GDB that the launch started (SessionAdapter).
+	/// </summary>
+	internal DebugSessionWrapper(DebugLaunchContext launch)
+		: this(launch.q.Profile)
+	{
+		m_Launch = launch;
+	}
+
 	public GdbSession2 Session => m_Session;
 
 	/// <summary>
@@ -73,7 +91,7 @@ public class DebugSessionWrapper : IDisposable
 		try
 		{
 			launch.q.ApplySettings(null, false);
-			return new DebugSessionWrapper(launch.q.Profile) { m_Launch = launch };
+			return new SessionAdapter(launch);
 		}
 		catch
 		{
@@ -361,12 +379,14 @@ public class DebugSessionWrapper : IDisposable
 
 	void OnThreadExited(ResponseSession session, int id, string groupId) => m_ThreadEvent?.Invoke(this, new ThreadEventArgs(ThreadEventKind.ThreadExited, id, groupId));
 
-	public void Dispose()
+	public virtual void Dispose()
 	{
 		if (m_Disposed)
 			return;
 
 		m_Disposed = true;
+		if (m_Session == null)
+			return;
 		m_Session.StopReceived -= OnStopReceived;
 		m_Session.SessionEnded -= OnSessionEnded;
 		m_Session.ThreadCreated -= OnThreadCreated;

@@ -5,6 +5,13 @@ using static VisualGDB.ComHelperBase;
 
 internal class ProcessListContainer : HostContext
 {
+    /// <summary>
+    /// A port of the engine (HostContext) whose processes are attached to by StartupProjectAttachLauncher.
+    /// </summary>
+    public ProcessListContainer(string name, IDebugPortSupplier2 supplier, IDebugPortNotify2 notify) : base(name, supplier, notify)
+    {
+    }
+
     private class ProcessListEnumerator : c<IDebugProcess2, StartupProjectAttachLauncher, IEnumDebugProcesses2>, IEnumDebugProcesses2
     {
         /// <summary>

@@ -238,6 +238,6 @@ partial class TestHostSession : DebugHostBase, ITestHost
                 $"Consider increasing the test process setup timeout via settings.");
 
         var launchOptions = new SessionLaunchContext(obj.LaunchOptions) { MainSettingsFile = new ProjectSettingsFileInfo(obj.CookedSettingsFile), TestCommand = obj };
-        return new TestSession(launchOptions, SessionFactory.CreateGDBDescriptor(launchOptions), null);
+        return DebugSessionWrapper.Launch(launchOptions);
     }
 }

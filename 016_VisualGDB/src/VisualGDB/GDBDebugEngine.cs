@@ -194,7 +194,7 @@ namespace VisualGDB
 
         private static DebugSessionHandler GetCurrentUI()
         {
-            return VSPackage.VisualGDBPackageCommon.ProvideActiveInstance(false, null)?.EnsureAddInIsInitialized(false)?.t1?.r1;
+            return VSPackage.VisualGDBPackageCommon.ProvideActiveInstance(false, null)?.EnsureAddInIsInitialized(false)?.ConsoleFocusService?.debugSession;
         }
 
         void RunOnGDBSTAThread(ThreadStart start)

@@ -471,7 +471,7 @@ namespace VisualGDB.GUI.Portable.Debugging
 					HandleGDBLineFromWorkerThread(GdbStreamKind.Notice, GdbEventTarget.Primary, text, null, DateTime.MinValue);
 				}
 
-				adapter.Session.GDB.OutputStreamListener = LogModel;
+				adapter.LaunchContext.GDB.OutputStreamListener = LogModel;
 				// Log handlers are attached to each new session object as the adapter reports it.
 				adapter.SessionObjectChanged += (session) =>
 				{
