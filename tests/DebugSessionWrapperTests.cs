@@ -147,6 +147,65 @@ int main(void)
         }
     }
 
+    /// <summary>
+    /// A memory window on the session (its accessor) reads the program's variable at the address
+    /// its expression gives, names the address by its symbol, and writes a new value that GDB then
+    /// reads in the variable.
+    /// </summary>
+    [Fact]
+    public void MemoryWindowAccessorReadsAndWritesTheStoppedProgramsMemory()
+    {
+        string file = SaveSettings();
+        var stops = new BlockingCollection<StopReason>();
+        using (var session = (SessionAdapter)DebugSessionWrapper.Launch(new GDBSessionLaunchOptions(null) { MainSettingsFile = new ProjectSettingsFileInfo(file) }))
+        {
+            session.Stopped += (s, e) => stops.Add(e.Reason);
+            session.PrepareForEngineInitialization();
+            session.CreateBreakpoint(new BindLocation.SourceLineLocation(new RawSourceLocation(session.TranslateLocalPath("prog.c"), 9), "prog.c"));
+            session.StartSession(false);
+            Assert.IsType<StopReason.BreakpointHit>(Next(stops));
+
+            var accessor = session.Result.GetMemoryAccessor();
+            Assert.True(accessor.IsContentsReadable(false));
+            ulong address = accessor.EvaluateAddressExpression("counter", true);
+            Assert.Equal("counter", accessor.AnnotateAddress(address));
+
+            var read = accessor.ReadAsync(address, 4, false, false);
+            read.RunSynchronously();
+            Assert.Equal(42, BitConverter.ToInt32(read.Result, 0));
+
+            accessor.WriteSync(address, BitConverter.GetBytes(45), false);
+            Assert.Equal("45", session.Session.EvaluateExpression("counter"));
+            session.Terminate(false);
+        }
+    }
+
+    /// <summary>
+    /// A resume asked to stop at a location (the IDE's continue to a line) stops there, at a
+    /// breakpoint that GDB then deletes.
+    /// </summary>
+    [Fact]
+    public void ResumeWithTemporaryBreakpointStopsAtItsLocation()
+    {
+        string file = SaveSettings();
+        var stops = new BlockingCollection<StopReason>();
+        using (var session = (SessionAdapter)DebugSessionWrapper.Launch(new GDBSessionLaunchOptions(null) { MainSettingsFile = new ProjectSettingsFileInfo(file) }))
+        {
+            session.Stopped += (s, e) => stops.Add(e.Reason);
+            session.PrepareForEngineInitialization();
+            session.CreateBreakpoint(new BindLocation.SourceLineLocation(new RawSourceLocation(session.TranslateLocalPath("prog.c"), 6), "prog.c"));
+            session.StartSession(false);
+            var hit = Assert.IsType<StopReason.BreakpointHit>(Next(stops));
+
+            session.Engine.TemporaryBreakpoint = "prog.c:9";
+            session.Resume();
+            session.Engine.TemporaryBreakpoint = null;
+            Next(stops);
+            Assert.Equal(9, GdbStackFrame.ListFrames(session.Session, hit.ThreadId)[0].FileAndLine.OneBasedLine);
+            session.Terminate(false);
+        }
+    }
+
     string SaveSettings()
     {
         var settings = new VisualGDBProjectSettings2

@@ -104,6 +104,30 @@ public class GdbCompletionHost
 		Session.SessionEnded += s => handler(this, System.EventArgs.Empty);
 	}
 
+	/// <summary>
+	/// The GDB session that the IDE's commands act on (014: GetCommandScope).
+	/// </summary>
+	public GdbSession2 GetSession() => Session;
+
+	/// <summary>
+	/// Where the program is to stop when the IDE next resumes it (DebugIntegration.Continue sets it
+	/// for the length of the IDE's Go): the resume places a temporary breakpoint there
+	/// (SessionAdapter), which GDB deletes once it is hit; null resumes plainly.
+	/// </summary>
+	public string TemporaryBreakpoint { get; set; }
+
+	int _InstructionStepPending;
+
+	/// <summary>
+	/// The next step that the IDE requests steps one instruction (DebugIntegration.StepInto).
+	/// </summary>
+	public void PrepareInstructionStep() => System.Threading.Interlocked.Exchange(ref _InstructionStepPending, 1);
+
+	/// <summary>
+	/// Whether the step being made was prepared as an instruction step; the request is used up.
+	/// </summary>
+	internal bool TakeInstructionStep() => System.Threading.Interlocked.Exchange(ref _InstructionStepPending, 0) != 0;
+
 	GdbProgramContext _CommandContext;
 
 	/// <summary>
@@ -115,6 +139,51 @@ public class GdbCompletionHost
 			return null;
 		return _CommandContext ?? (_CommandContext = new GdbProgramContext(Session));
 	}
+
+	GdbMemoryAccessor _MemoryAccessor;
+
+	/// <summary>
+	/// The program's memory as the memory windows read and write it.
+	/// </summary>
+	public VisualGDB.Interfaces.Plugins.IBackgroundMemoryAccessorEx GetMemoryAccessor() => _MemoryAccessor ?? (_MemoryAccessor = new GdbMemoryAccessor(this));
+
+	/// <summary>
+	/// A range of memory that a memory window asked to watch: in the visual watch (Count values of
+	/// the width), or as a live variable (one value).
+	/// </summary>
+	public class MemoryWatchRequest
+	{
+		public readonly ulong Start;
+		public readonly int Count;
+		public readonly VisualGDB.Interfaces.Plugins.MemoryWindowDataWidth DataWidth;
+		public readonly VisualGDB.Interfaces.Plugins.MemoryWindowDataFormat DataFormat;
+		public readonly bool Live;
+
+		public MemoryWatchRequest(ulong start, int count, VisualGDB.Interfaces.Plugins.MemoryWindowDataWidth dataWidth, VisualGDB.Interfaces.Plugins.MemoryWindowDataFormat dataFormat, bool live)
+		{
+			Start = start;
+			Count = count;
+			DataWidth = dataWidth;
+			DataFormat = dataFormat;
+			Live = live;
+		}
+	}
+
+	/// <summary>
+	/// A memory window asked to watch a range; the IDE adds it to the visual watch or the live
+	/// variables.
+	/// </summary>
+	public event System.EventHandler<MemoryWatchRequest> MemoryWatchRequested;
+
+	/// <summary>
+	/// A memory window asked to show where a region of the program comes from (its symbol); the IDE
+	/// goes there.
+	/// </summary>
+	public event System.Action<GdbCompletionHost, GalleRio.AnnotatedMemoryRegion> GoToMemoryRegionRequested;
+
+	public void OnMemoryWatchRequested(MemoryWatchRequest request) => MemoryWatchRequested?.Invoke(this, request);
+
+	public void OnGoToMemoryRegionRequested(GalleRio.AnnotatedMemoryRegion region) => GoToMemoryRegionRequested?.Invoke(this, region);
 
 	public void OnEditMappingsRequested() => EditMappingsRequested?.Invoke(this, System.EventArgs.Empty);
 

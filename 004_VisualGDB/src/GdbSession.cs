@@ -214,7 +214,11 @@ public abstract partial class GdbSession : GdbDebugger
             // A reply was received, so its parse result may be cached even when no symbol name was
             // found.
             doNotCache = false;
-            return workarounds.FindSymbolByAddr.Parse(address, text, out symbolAddress);
+            // Parse gives the address's offset into the symbol; the symbol starts that much
+            // before it.
+            string name = workarounds.FindSymbolByAddr.Parse(address, text, out ulong offset);
+            symbolAddress = address - offset;
+            return name;
         }
         catch (System.Exception)
         {

@@ -24,9 +24,44 @@ public class SessionAdapter : DebugSessionWrapper
 	public GdbCompletionHost Result { get; }
 
 	/// <summary>
+	/// The session as the IDE's commands drive it (a resume to a location, a memory window's
+	/// accessor): the same object as Result, which 014 calls DebugSession in both uses.
+	/// </summary>
+	public GdbCompletionHost Engine => Result;
+
+	/// <summary>
+	/// A resume places the temporary breakpoint that the IDE's command asked for (Result's
+	/// TemporaryBreakpoint), so the program stops there.
+	/// </summary>
+	protected override void OnResuming()
+	{
+		string location = Result.TemporaryBreakpoint;
+		if (string.IsNullOrEmpty(location))
+			return;
+		string error;
+		if (Session.Options.TrySetBreakpoint(location, out error, false, true) == null)
+			throw new Exception(error ?? "GDB could not set a temporary breakpoint at " + location);
+	}
+
+	/// <summary>
 	/// Set when a memory view is opened on the session: values are to be shown in hex.
 	/// </summary>
 	public bool UseHexMode { get; set; }
+
+	/// <summary>
+	/// A step that the IDE's command prepared as an instruction step (Result's
+	/// PrepareInstructionStep) steps one instruction.
+	/// </summary>
+	protected override GdbDebugger.StepKind OnStepping(GdbDebugger.StepKind kind)
+	{
+		if (!Result.TakeInstructionStep())
+			return kind;
+		if (kind == GdbDebugger.StepKind.StepInto)
+			return GdbDebugger.StepKind.StepInstruction;
+		if (kind == GdbDebugger.StepKind.Next)
+			return GdbDebugger.StepKind.NextInstruction;
+		return kind;
+	}
 
 	/// <summary>
 	/// Runs the callback with the debugged program's context once the program has stopped for the

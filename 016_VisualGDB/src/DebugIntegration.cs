@@ -632,7 +632,7 @@ internal partial class DebugIntegration : SettingsFileFilter, ISolutionManager, 
 				if (engine == null)
 					throw new Exception("No GDB session is active");
 
-				using (((DebugEvent2)engine.GetSession()).LockForTransaction())
+				using (engine.GetSession().BeginCommandScope())
 				{
 					addIn.Dte2.Debugger.Break(true);
 					addIn.Dte2.Debugger.Breakpoints.Add("", "", 1, 1, "", dbgBreakpointConditionType.dbgBreakpointConditionTypeWhenTrue, "", String.Format("0x{0:x8}", address), 1, "", 0, dbgHitCountType.dbgHitCountTypeNone);
@@ -819,12 +819,12 @@ internal partial class DebugIntegration : SettingsFileFilter, ISolutionManager, 
 	/// The session is prepared for a single instruction step before the step is requested. Does
 	/// nothing outside break mode.
 	/// </summary>
-	public void StepInto(CommandResult engine)
+	public void StepInto(GdbCompletionHost engine)
 	{
 		if (addIn.Dte2.Debugger.CurrentMode != dbgDebugMode.dbgBreakMode)
 			return;
 
-		((DebugEvent2)engine.GetSession()).PrepareInstructionStep();
+		engine.PrepareInstructionStep();
 		addIn.Dte2.Debugger.StepInto(true);
 	}
 
@@ -1110,7 +1110,7 @@ internal partial class DebugIntegration : SettingsFileFilter, ISolutionManager, 
 		addIn.advancedBuildLogWindow.ActivateWindow(null, ToolWindowActivationMode.EnsureVisible);
 	}
 
-	public bool HasRunningGdbSession => debugSession.CurrentSession?.Engine?.GetSession()?.GetStatus().ActiveSession != null;
+	public bool HasRunningGdbSession => debugSession.CurrentSession?.Engine?.GetSession()?.GdbExited == false;
 
 	public ActivationService EnvironmentState => addIn.guiDispatcher;
 

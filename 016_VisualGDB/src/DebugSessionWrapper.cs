@@ -155,17 +155,30 @@ public class DebugSessionWrapper : IDisposable
 
 	public void Resume()
 	{
+		OnResuming();
 		SetRunning();
 		string error;
 		if (!m_Session.TryContinue(out error))
 			throw new Exception(error ?? "GDB could not resume the program");
 	}
 
+	/// <summary>
+	/// Called before the program is resumed; GDB is still stopped, so commands can be sent.
+	/// </summary>
+	protected virtual void OnResuming()
+	{
+	}
+
+	/// <summary>
+	/// The kind of step that GDB makes for the one the engine asks for.
+	/// </summary>
+	protected virtual GdbDebugger.StepKind OnStepping(GdbDebugger.StepKind kind) => kind;
+
 	public void Step(GdbDebugger.StepKind kind, int threadId)
 	{
 		SetRunning();
 		string error;
-		if (!m_Session.Step(kind, threadId, false, out error))
+		if (!m_Session.Step(OnStepping(kind), threadId, false, out error))
 			throw new Exception(error ?? "GDB could not step the program");
 	}
 
