@@ -54,6 +54,24 @@ public class DebugSessionWrapper : IDisposable
 		session.Options.BreakpointsUpdated += OnBreakpointsUpdated;
 	}
 
+	/// <summary>
+	/// A session of the IDE's debugger that is not over GDB (004's HldpDebugSession: the CMake
+	/// script debugger): the engine attaches only GDB sessions (ITestHost), so the GDB members are
+	/// not used on it; the session handler tells the kinds apart.
+	/// </summary>
+	protected DebugSessionWrapper()
+	{
+	}
+
+	/// <summary>
+	/// A session over the GDB that the launch started (SessionAdapter).
+	/// </summary>
+	internal DebugSessionWrapper(DebugLaunchContext launch)
+		: this(launch.q.Profile)
+	{
+		m_Launch = launch;
+	}
+
 	public GdbSession2 Session => m_Session;
 
 	/// <summary>
@@ -73,7 +91,7 @@ public class DebugSessionWrapper : IDisposable
 		try
 		{
 			launch.q.ApplySettings(null, false);
-			return new DebugSessionWrapper(launch.q.Profile) { m_Launch = launch };
+			return new SessionAdapter(launch);
 		}
 		catch
 		{
@@ -137,17 +155,30 @@ public class DebugSessionWrapper : IDisposable
 
 	public void Resume()
 	{
+		OnResuming();
 		SetRunning();
 		string error;
 		if (!m_Session.TryContinue(out error))
 			throw new Exception(error ?? "GDB could not resume the program");
 	}
 
+	/// <summary>
+	/// Called before the program is resumed; GDB is still stopped, so commands can be sent.
+	/// </summary>
+	protected virtual void OnResuming()
+	{
+	}
+
+	/// <summary>
+	/// The kind of step that GDB makes for the one the engine asks for.
+	/// </summary>
+	protected virtual GdbDebugger.StepKind OnStepping(GdbDebugger.StepKind kind) => kind;
+
 	public void Step(GdbDebugger.StepKind kind, int threadId)
 	{
 		SetRunning();
 		string error;
-		if (!m_Session.Step(kind, threadId, false, out error))
+		if (!m_Session.Step(OnStepping(kind), threadId, false, out error))
 			throw new Exception(error ?? "GDB could not step the program");
 	}
 
@@ -361,12 +392,14 @@ public class DebugSessionWrapper : IDisposable
 
 	void OnThreadExited(ResponseSession session, int id, string groupId) => m_ThreadEvent?.Invoke(this, new ThreadEventArgs(ThreadEventKind.ThreadExited, id, groupId));
 
-	public void Dispose()
+	public virtual void Dispose()
 	{
 		if (m_Disposed)
 			return;
 
 		m_Disposed = true;
+		if (m_Session == null)
+			return;
 		m_Session.StopReceived -= OnStopReceived;
 		m_Session.SessionEnded -= OnSessionEnded;
 		m_Session.ThreadCreated -= OnThreadCreated;
