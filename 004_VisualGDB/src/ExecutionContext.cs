@@ -63,6 +63,16 @@ public class ExecutionContext
 	public override string ToString() => Name;
 
 	/// <summary>
+	/// The command line that runs the script file with bash in this distribution from a local
+	/// shell (the smart terminal runs a remote command of a WSL target this way).
+	/// </summary>
+	public string BuildCommandLine(string scriptFile)
+	{
+		var startInfo = ShellLauncher.CreateStartInfo("bash " + ShellLauncher.QuoteArgument(WindowsToLinuxPath(scriptFile) ?? scriptFile), this);
+		return ShellLauncher.QuoteArgument(startInfo.FileName) + " " + startInfo.Arguments;
+	}
+
+	/// <summary>
 	/// The distribution as a host that commands and toolchains are looked up on.
 	/// </summary>
 	public ZalmeZa.Commands.RemoteHostSettings GetHostSettings() => new ZalmeZa.Commands.RemoteHostSettings { HostName = Name, Transport = ZalmeZa.Commands.TransportType.LinuxSubsystem };

@@ -133,9 +133,9 @@ public class PackageTerminalTarget : ISmartTerminalTarget
 				return new TerminalSession(this, connection, shellTarget.GetTerminalSettings(), request, terminal);
 			}
 
-			if (connection.Target is CommandTarget commandTarget)
+			if (connection.target is ShellCommandProvider commandTarget)
 			{
-				CommandEnvironment commandEnvironment = ((ProcessTargetInfo)commandTarget).Environment;
+				var commandEnvironment = commandTarget.Distro;
 				if (commandEnvironment != null)
 				{
 					// The command is written to a temporary script and run locally through the
@@ -143,7 +143,7 @@ public class PackageTerminalTarget : ISmartTerminalTarget
 					// file can be deleted afterwards.
 					PathHolder holder = new PathHolder();
 					holder.path = AppHost.GetTempFileName();
-					CommandTarget.WriteCommandScript(request.ProcessRequest.CommandLine, request.ProcessRequest.WorkingDirectory, request.ProcessRequest.Environment, CommandFlags.None, holder.path, ref unused);
+					ShellCommandProvider.WriteEnvironmentScript(request.ProcessRequest.CommandLine, request.ProcessRequest.WorkingDirectory.FullPath, request.ProcessRequest.Environment, CommandFlags.None, holder.path, out unused);
 					return LocalTerminalSession.Start(
 						new TerminalCommandRequest(new TerminalProcessRequest(commandEnvironment.BuildCommandLine(holder.path), new DocumentPath(Environment.CurrentDirectory, null, null), null), request.TerminalSize),
 						holder.OpenPath,
@@ -267,8 +267,8 @@ public class PackageTerminalTarget : ISmartTerminalTarget
 				{
 					// The remote shell expands PATH, so the list reflects the remote login
 					// environment rather than the local one.
-					CommandResult result = connection.RunCommand("echo", "${PATH}", null, null, -1, CommandFlags.None, null);
-					string pathVariable = result.GetOutput();
+					CommandResult2 result = connection.RunCommand("echo", "${PATH}", null, null, -1, CommandFlags.None, null);
+					string pathVariable = result.OnlyMeaningfullStdOutLine;
 					if (pathVariable != null)
 					{
 						// Empty PATH segments, as produced by "a::b" or a trailing colon, are
@@ -295,7 +295,7 @@ public class PackageTerminalTarget : ISmartTerminalTarget
 				{
 					try
 					{
-						foreach (RemoteDirectoryListing.Entry entry in ((IRemoteFileSystem)connection.FileSystem).ListDirectory(directory.Location.FullPath, RemoteDirectoryListing.ListFlags.None))
+						foreach (Renci.SshNet.Sftp.ISftpFile entry in ((FileSystemHost)connection.target).Connection.ListDirectory(directory.Location.FullPath))
 						{
 							if (((ErrorReportingContext)request.Cancellation)?.IsCancellationRequested() ?? false)
 								throw new OperationCanceledException();
@@ -306,7 +306,7 @@ public class PackageTerminalTarget : ISmartTerminalTarget
 								continue;
 
 							SmartTerminalSuggestionKind kind;
-							if (entry.Kind == RemoteDirectoryListing.EntryKind.Directory)
+							if (entry.IsDirectory)
 							{
 								// Subdirectories of PATH entries are never suggested; only the
 								// request directory contributes directory suggestions.
@@ -320,10 +320,9 @@ public class PackageTerminalTarget : ISmartTerminalTarget
 									continue;
 								if (executablesOnly)
 								{
-									// A missing mode becomes -1, which has every bit set, so
-									// entries with unknown permissions are kept as executables
-									// rather than dropped.
-									if ((entry.Mode.GetValueOrDefault(-1) & 73) == 0)
+									// Any of the three execute bits (mask 73, octal 111) makes
+									// the entry a command.
+									if (!entry.OwnerCanExecute && !entry.GroupCanExecute && !entry.OthersCanExecute)
 										continue;
 									kind = SmartTerminalSuggestionKind.Command;
 								}
