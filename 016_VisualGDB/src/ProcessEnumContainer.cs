@@ -4,6 +4,11 @@ using static VisualGDB.ComHelperBase;
 
 internal class ProcessEnumContainer : HostContext
 {
+    public ProcessEnumContainer(string name, IDebugPortSupplier2 supplier, IDebugPortNotify2 notify)
+        : base(name, supplier, notify)
+    {
+    }
+
     // enumerator for processes
     private class ProcessEnumerator : c<IDebugProcess2, DebugHostBase, IEnumDebugProcesses2>, IEnumDebugProcesses2
     {

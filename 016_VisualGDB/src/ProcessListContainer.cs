@@ -1,10 +1,25 @@
 using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.Debugger.Interop;
+using ZalmeZa.Commands;
 using static VisualGDB.ComHelperBase;
 
 
 internal class ProcessListContainer : HostContext
 {
+    /// <summary>
+    /// The command that reaches the remote host whose processes the port lists (its RemoteHost);
+    /// an attach from this port debugs with it, under sudo when UseSudo is set.
+    /// </summary>
+    public readonly CommandLineAction Action;
+    public readonly bool UseSudo;
+
+    public ProcessListContainer(string name, IDebugPortSupplier2 supplier, IDebugPortNotify2 notify, CommandLineAction action, bool useSudo)
+        : base(name, supplier, notify)
+    {
+        Action = action;
+        UseSudo = useSudo;
+    }
+
     private class ProcessListEnumerator : c<IDebugProcess2, StartupProjectAttachLauncher, IEnumDebugProcesses2>, IEnumDebugProcesses2
     {
         /// <summary>

@@ -58,10 +58,10 @@ partial class StartupProjectAttachLauncher : LaunchSessionBase
             if (AppHost.ActionRunner.Settings.Common.Debug.UseProjectSettingsWhenAttaching != VisualGDBSettings.YesNoAsk.No)
             {
                 Diagnostics2.Log.Info("Checking if we can reuse startup project settings while attaching...");
-                DebugSessionBase solution = AppHost.Instance.Solution;
-                IProjectInfo linuxProject = solution.QueryProjectInfo(solution.GetStartupProjectPath());
+                DebugIntegration solution = AppHost.Instance;
+                IProjectInfo linuxProject = solution.FindAssociatedVisualGDBProject(solution.ActiveProjectPath);
                 if (linuxProject == null)
-                    throw new Exception($"Could not find startup project: {solution.GetStartupProjectPath()}");
+                    throw new Exception($"Could not find startup project: {solution.ActiveProjectPath}");
                 var settings = ProjectFileHelper.LoadSettings(linuxProject.GetSettingsFileInfo((ConfigurationBase)null));
                 var linuxProjectSettings = settings.Project as LinuxProjectSubsystemSettings;
                 if (linuxProjectSettings == null)
@@ -72,7 +72,7 @@ partial class StartupProjectAttachLauncher : LaunchSessionBase
                 var debugParameters = debugSettings.LaunchGDBSettings;
                 // Reuse only happens when the project's deployment host, or its effective build
                 // host if none is set, names the same host as the attach action's remote host.
-                if ((linuxProjectSettings.DeploymentHost ?? AppHost.Instance.HostManager.GetEffectiveHostSettings(linuxProjectSettings.BuildHost, true))?.HostName == ((CustomActionWithSingleHost)m_RDP.Action).RemoteHost.HostName)
+                if ((linuxProjectSettings.DeploymentHost ?? AppHost.ActionRunner.Stores.AliasStore.MakeCopy(linuxProjectSettings.BuildHost, true))?.HostName == m_RDP.Action.RemoteHost.HostName)
                 {
                     bool reuse = false;
                     switch (AppHost.ActionRunner.Settings.Common.Debug.UseProjectSettingsWhenAttaching)
@@ -118,7 +118,7 @@ partial class StartupProjectAttachLauncher : LaunchSessionBase
                                 sudoSettings.RunGDBUnderSudo = true;
 
                         }
-                        return new SessionLaunchContext(LaunchSettingsFactory.BuildSessionLaunchOptions(linuxProject, settings)) { CookedSettings = settings };
+                        return new SessionLaunchContext(LaunchSettingsFactory.Create(linuxProject, settings)) { CookedSettings = settings };
                     }
                 }
             }
@@ -136,7 +136,7 @@ partial class StartupProjectAttachLauncher : LaunchSessionBase
         {
             Project = new LinuxProjectSubsystemSettings()
             {
-                BuildHost = ((CustomActionWithSingleHost)m_RDP.Action).RemoteHost,
+                BuildHost = m_RDP.Action.RemoteHost,
             },
             Build = new DummyBuildSubsystemSettings()
             {
@@ -150,7 +150,7 @@ partial class StartupProjectAttachLauncher : LaunchSessionBase
         };
 
         var parameters = (DirectDebugSubsystemSettingsBase)customSettings.Debug;
-        parameters.LaunchGDBSettings = GDBLaunchParametersCustom.FromCommandLineAction(m_RDP.Action, SessionStartMode.UserInitiated);
+        parameters.LaunchGDBSettings = GDBLaunchParametersCustom.FromCommandLineAction(m_RDP.Action, SessionStartMode.NoAutoStart);
         // Cleared so this session does not carry over the step-into entry from the additional GDB
         // settings.
         customSettings.Debug.AdditionalGDBSettings.StepIntoNewInstanceEntry = null;
