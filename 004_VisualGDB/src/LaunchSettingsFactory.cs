@@ -42,15 +42,6 @@ static class LaunchSettingsFactory
         return VisualGDBProjectSettings2.Load(options.MainSettingsFile);
     }
 
-    /// <summary>
-    /// What the IDE passes on about a solution project to a session, a profiler run or a test run
-    /// that uses the settings (DebugInfoBuilder.GetDebuggingInfo over the project).
-    /// </summary>
-    public static VisualGDB.Backend.Subsystems.IDELevelProjectInfoForDebugging Create(IProjectInfo project, VisualGDBProjectSettings2 settings)
-    {
-        return DebugInfoBuilder.GetDebuggingInfo(new BuildTarget3(project.FullName, project.NativeProject as VisualGDB.Interfaces.Plugins.IVCProject), settings);
-    }
-
 
 
     private static VisualGDBProjectSettings2 ProcessQuickDebugPreset(VisualGDB.Add_In.QuickDebugPreset options)

@@ -37,7 +37,7 @@ static class LaunchOptionsResolver
         // apply when it has none.
         if (!string.IsNullOrEmpty(evd.settingsFilePath) && File.Exists(evd.settingsFilePath))
         {
-            launchOptions = new GDBSessionLaunchOptions(LaunchSettingsFactory.Create(app.WrapProject(proj, true), ProjectFileHelper.LoadSettings(LaunchSettings.ToSettingsFileInfo(evd))))
+            launchOptions = new GDBSessionLaunchOptions(LaunchSettingsFactory.CreateProjectInfo(app.WrapProject(proj, true), ProjectFileHelper.LoadSettings(LaunchSettings.ToSettingsFileInfo(evd))))
             {
                 MainSettingsFile = LaunchSettings.ToSettingsFileInfo(evd)
             };

@@ -57,7 +57,7 @@ partial class AddIn
             using (var settings = iprj.OpenSettings(false))
                 try
                 {
-                    using (var ctx = new PathSegments(settings.ProjectSettings, null, null, PathSegments.ContextKind.Default, ContextFlags.Default, LaunchSettingsFactory.Create(iprj, settings.ProjectSettings), null))
+                    using (var ctx = new PathSegments(settings.ProjectSettings, null, null, PathSegments.ContextKind.Default, ContextFlags.Default, LaunchSettingsFactory.CreateProjectInfo(iprj, settings.ProjectSettings), null))
                     {
                         // Embedded toolchains are checked first; a project with neither an
                         // embedded nor a Linux setup is rejected below.

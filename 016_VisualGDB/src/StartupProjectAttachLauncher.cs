@@ -118,7 +118,7 @@ partial class StartupProjectAttachLauncher : LaunchSessionBase
                                 sudoSettings.RunGDBUnderSudo = true;
 
                         }
-                        return new SessionLaunchContext(LaunchSettingsFactory.Create(linuxProject, settings)) { CookedSettings = settings };
+                        return new SessionLaunchContext(LaunchSettingsFactory.CreateProjectInfo(linuxProject, settings)) { CookedSettings = settings };
                     }
                 }
             }

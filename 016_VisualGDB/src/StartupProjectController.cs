@@ -57,8 +57,8 @@ class StartupProjectController
 		Dte = dte;
 		this.Package = package;
 		var mon = package.GetService<SVsShellMonitorSelection, IVsMonitorSelection>();
-		debugModeContextFlag = new UiContextCookie(mon, typeof(DebugModeContext).GUID);
-		cppModeContextFlag = new UiContextCookie(mon, typeof(CppModeContext).GUID);
+		debugModeContextFlag = new UiContextCookie(mon, typeof(ArduinoProjectContext).GUID);
+		cppModeContextFlag = new UiContextCookie(mon, typeof(EspIdfProjectContext).GUID);
 	}
 
 	public ConfigurationIdentifier GetActiveConfiguration()
@@ -88,8 +88,8 @@ class StartupProjectController
 	/// </summary>
 	protected void HandleProjectChange(MenuCommandManager.StartupProjectInfo info)
 	{
-		StartupProject = info.b;
-		startupHierarchy = info.a;
+		StartupProject = info.Project;
+		startupHierarchy = info.Hierarchy;
 		RefreshState();
 	}
 
