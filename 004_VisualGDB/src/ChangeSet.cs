@@ -125,6 +125,21 @@ public class ChangeSet
 		{
 			Owner = owner;
 		}
+
+		readonly List<object> _Edits = new List<object>();
+
+		/// <summary>
+		/// The edits that the review shows for this change (part 016's ChangesetTagger attaches
+		/// each one it makes).
+		/// </summary>
+		public IReadOnlyList<object> Edits => _Edits;
+
+		public void AttachEdit(object edit) => _Edits.Add(edit);
+
+		/// <summary>
+		/// Forgets the edits of an earlier pass before the review makes them again.
+		/// </summary>
+		public void Prepare() => _Edits.Clear();
 	}
 
 	/// <summary>
@@ -169,6 +184,36 @@ public class ChangeSet
 				suffix++;
 			// The span's ends are columns here.
 			Hunks = new[] { new Hunk(owner, new LineSpan { OldStart = prefix, OldEnd = oldText.Length - suffix, NewStart = prefix, NewEnd = newText.Length - suffix }, oldText, newText) };
+		}
+
+		/// <summary>
+		/// The line in the old or the new version.
+		/// </summary>
+		public string GetText(bool oldVersion) => oldVersion ? Owner.OldLines[OldLine] : Owner.NewLines[NewLine];
+
+		/// <summary>
+		/// The line's text (as GetText gives it) without its first trim characters, as blocks typed
+		/// by DiffTextKind: the changed characters Removed in the old version and New in the new
+		/// one, the rest Normal. "int a = 1;" against "int a = 2;" gives "int a = ", "1", ";".
+		/// </summary>
+		public MeldeTia.Text.ColoredTextBlockCollection ToColoredText(string text, bool oldVersion, int trim)
+		{
+			var kind = (int)(oldVersion ? ZalmeZa.Tools.DiffTextKind.Removed : ZalmeZa.Tools.DiffTextKind.New);
+			var blocks = new List<MeldeTia.Text.ColoredTextBlock>();
+			int position = Math.Min(trim, text.Length);
+			foreach (var hunk in Hunks)
+			{
+				int start = Math.Max(position, Math.Min(text.Length, oldVersion ? hunk.Columns.OldStart : hunk.Columns.NewStart));
+				int end = Math.Max(start, Math.Min(text.Length, oldVersion ? hunk.Columns.OldEnd : hunk.Columns.NewEnd));
+				if (start > position)
+					blocks.Add(new MeldeTia.Text.ColoredTextBlock(text.Substring(position, start - position), (int)ZalmeZa.Tools.DiffTextKind.Normal));
+				if (end > start)
+					blocks.Add(new MeldeTia.Text.ColoredTextBlock(text.Substring(start, end - start), kind));
+				position = end;
+			}
+			if (position < text.Length)
+				blocks.Add(new MeldeTia.Text.ColoredTextBlock(text.Substring(position), (int)ZalmeZa.Tools.DiffTextKind.Normal));
+			return new MeldeTia.Text.ColoredTextBlockCollection(typeof(ZalmeZa.Tools.DiffTextKind), blocks.ToArray());
 		}
 	}
 

@@ -19,7 +19,7 @@ class ActiveDocumentContext : li, IDocumentHost
 		// _Location keeps the default path and coordinates when no document is active.
 		Host = host;
 		_ContentSource = contentSource;
-		Document activeDocument = Host.Dte.ActiveDocument;
+		EnvDTE.Document activeDocument = Host.Dte.ActiveDocument;
 		if (activeDocument == null)
 			_Location = new RequestInfo(default(DocumentPath), default(SourceCoordinates));
 		else
@@ -71,10 +71,10 @@ class ActiveDocumentContext : li, IDocumentHost
 			var codeSource = new ReflectedPropertyAccessor(lines).ReadProperty(typeof(CodeSource)) as CodeSource;
 			if (codeSource != null)
 			{
-				var fileInfo = codeSource.Host?.Parser?.SourceFile as EditorContext;
+				var fileInfo = codeSource.Host?.Navigation as EditorContext;
 				if (fileInfo != null)
 				{
-					var settings = fileInfo?.GetIndentSettings() ?? default(IndentSettings);
+					var settings = fileInfo?.Indentation is IndentOptions indentation ? new IndentSettings(indentation.TabSize, indentation.UseTabs) : default(IndentSettings);
 					// A zero indent size is treated as unknown, giving the default result.
 					if (settings.Size > 0)
 						return new CompletionRequest { Indentation = new CompletionRequest.IndentationOptions { UseTabs = settings.UseTabs, TabSize = settings.Size } };

@@ -218,7 +218,7 @@ class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTextAdornme
 			this.options = options;
 			this.outliningManager = outliningManager;
 			tabSize = this.tagger.view.Options.GetOptionValue(DefaultOptions.TabSizeOptionId);
-			lines.AddRange(new LineState[parseResult.d.h()]);
+			lines.AddRange(new LineState[parseResult.NewLines.Length]);
 
 			if (this.tagger.view.TextBuffer.Properties.TryGetProperty(typeof(ITextDocument), out ITextDocument textDocument))
 			{
@@ -331,7 +331,7 @@ class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTextAdornme
 					tagger.provider.ReviewPreferences.SaveIfModified();
 				}
 
-				if (confirmAll == YesNoAsk.yes)
+				if (confirmAll == YesNoAsk.Yes)
 					navigationModel.RaiseAction(SessionEndReason.Completed);
 			}
 		}
@@ -402,7 +402,7 @@ class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTextAdornme
 			List<EditBase> result = new List<EditBase>();
 			foreach (ChangeSet.Change item in parseResult.Changes)
 			{
-				item.q_2_2_2();
+				item.Prepare();
 				if (item is ChangeSet.LineChange lineChange)
 				{
 					var info = lineChange.Lines;
@@ -524,18 +524,18 @@ class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTextAdornme
 				return;
 			var lineStart = tagger.view.TextSnapshot.GetLineFromLineNumber(lineNumber).Start;
 
-			var formatter = new SelectionResult(tabSize, false);
+			var formatter = new MeldeTia.Text.TabExpander(tabSize);
 
 			if (state?.LeadingEdit is { } leading)
 			{
 				if (!leading.IsDisposed)
-					result.Add(new InterLineTagSpan(tagger, lineStart, leading.Lines.ArraySelect(text => formatter.g(text)), true));
+					result.Add(new InterLineTagSpan(tagger, lineStart, leading.Lines.ArraySelect(text => formatter.Expand(text)), true));
 			}
 
 			if (state?.TrailingEdit is { } trailing)
 			{
 				if (!trailing.IsDisposed)
-					result.Add(new InterLineTagSpan(tagger, lineStart, trailing.Lines.ArraySelect(text => formatter.g(text)), false));
+					result.Add(new InterLineTagSpan(tagger, lineStart, trailing.Lines.ArraySelect(text => formatter.Expand(text)), false));
 			}
 		}
 
@@ -816,7 +816,7 @@ class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTextAdornme
 
 		public CodeSource.IValueProvider CreatePopup(int line)
 		{
-			return AppHost.GUIService.Invoker.e<DiffPopupContent>(() =>
+			return AppHost.GUIService.Invoker.Invoke<DiffPopupContent>(() =>
 				{
 					if (lines.TryGet(line) == null)
 						return default;
@@ -839,13 +839,13 @@ class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTextAdornme
 
 					// The common prefix is computed over all lines in the window, so the popup
 					// trims the same indentation from every line and keeps the columns aligned.
-					var originalPrefix = qu.a(KeyValueSplitter.GetCommonPrefix(diffs.Select(diff => diff.e(parseResult, true)), false));
-					var modifiedPrefix = qu.a(KeyValueSplitter.GetCommonPrefix(diffs.Select(diff => diff.e(parseResult, false)), false));
+					var originalPrefix = Indentation.GetLeadingWhitespace(KeyValueSplitter.GetCommonPrefix(diffs.Select(diff => diff.GetText(true)), false));
+					var modifiedPrefix = Indentation.GetLeadingWhitespace(KeyValueSplitter.GetCommonPrefix(diffs.Select(diff => diff.GetText(false)), false));
 					foreach (var diff in diffs)
 					{
-						var originalText = diff.e(parseResult, true);
-						var modifiedText = diff.e(parseResult, false);
-						diffLines.Add(new SimpleDiffPopup.DiffLine(diff.c(originalText, true, originalPrefix.Length), diff.c(modifiedText, false, modifiedPrefix.Length)));
+						var originalText = diff.GetText(true);
+						var modifiedText = diff.GetText(false);
+						diffLines.Add(new SimpleDiffPopup.DiffLine(diff.ToColoredText(originalText, true, originalPrefix.Length), diff.ToColoredText(modifiedText, false, modifiedPrefix.Length)));
 					}
 
 					return new DiffPopupContent(diffLines, diffBrushes ??= CreateDiffBrushes());
@@ -856,13 +856,14 @@ class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTextAdornme
 
 		ColoredTextBlockBrushes CreateDiffBrushes()
 		{
-			// The array is sized to cover every index up to Unchanged and also Deleted, so both
+			// The array is sized to cover every index up to Normal and also Removed, so both
 			// brush assignments stay within its bounds.
-			var brushes = new ColoredTextBlockBrushes(typeof(DiffTextKind), (int)DiffTextKind.Unchanged + 1 + Math.Max(1, (int)DiffTextKind.Deleted));
-			brushes.BrushesByType[(int)DiffTextKind.Added] = new(null,
-				new SolidColorBrush(rv.b()));
-			brushes.BrushesByType[(int)DiffTextKind.Deleted] = new(null,
-				new SolidColorBrush(rv.l()));
+			var brushes = new ColoredTextBlockBrushes(typeof(DiffTextKind), (int)DiffTextKind.Normal + 1 + Math.Max(1, (int)DiffTextKind.Removed));
+			// The theme's diff colors (ThemeColorRegistrar's New and Removed).
+			brushes.BrushesByType[(int)DiffTextKind.New] = new(null,
+				new SolidColorBrush(Dravidor.GUI.Portable.Tools.GUITools.ColorFromRGB(0x45A73B)));
+			brushes.BrushesByType[(int)DiffTextKind.Removed] = new(null,
+				new SolidColorBrush(Dravidor.GUI.Portable.Tools.GUITools.ColorFromRGB(0xE83942)));
 			return brushes;
 		}
 
@@ -1297,9 +1298,9 @@ class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTextAdornme
 				var line = textView.TextBuffer.CurrentSnapshot.GetLineFromLineNumber(range.startLine.Index);
 				var offset = range.startChar;
 				// A whole-line edit places the caret at the first column of the line that the
-				// value returned by qu.a measures, instead of at column zero.
+				// value returned by Indentation.GetLeadingWhitespace measures, instead of at column zero.
 				if (range.isWholeLine && offset == 0)
-					offset = qu.a(line.GetText())?.Length ?? 0;
+					offset = Indentation.GetLeadingWhitespace(line.GetText())?.Length ?? 0;
 
 				textView.Caret.MoveTo(line.Start + offset, PositionAffinity.Successor);
 				if (focus)
@@ -1381,7 +1382,7 @@ class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTextAdornme
 			{
 				this.source = source;
 				this.owner = owner;
-				source.a_2(this);
+				source.AttachEdit(this);
 			}
 			protected readonly ChangesetSession owner;
 

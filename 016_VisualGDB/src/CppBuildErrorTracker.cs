@@ -151,7 +151,7 @@ public class CppBuildErrorTracker : ErrorSetProvider
 			pointer?.GetBuffer(out fi );
 			var fa=new ReflectedPropertyAccessor(fi).ReadProperty(typeof(CodeSource)) as CodeSource;
 			if(fa!=null)
-				f=(fa.Host?.w?.i1 as EditorContext);
+				f=(fa.Host?.Navigation as EditorContext);
 			var tx=fi==null ? null : VsTextExtensions.GetText(fi, SourceRange.EntireDocument, false);
 			if(tx!=null)
 				semanticOutline=new DocumentContent(tx);

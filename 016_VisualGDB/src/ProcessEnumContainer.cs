@@ -4,8 +4,10 @@ using static VisualGDB.ComHelperBase;
 
 internal class ProcessEnumContainer : HostContext
 {
-    public ProcessEnumContainer(string name, IDebugPortSupplier2 supplier, IDebugPortNotify2 notify)
-        : base(name, supplier, notify)
+    /// <summary>
+    /// A port of the engine (HostContext) that lists its launched processes.
+    /// </summary>
+    public ProcessEnumContainer(string name, IDebugPortSupplier2 supplier, IDebugPortNotify2 notify) : base(name, supplier, notify)
     {
     }
 

@@ -1,23 +1,15 @@
 using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.Debugger.Interop;
-using ZalmeZa.Commands;
 using static VisualGDB.ComHelperBase;
 
 
 internal class ProcessListContainer : HostContext
 {
     /// <summary>
-    /// The command that reaches the remote host whose processes the port lists (its RemoteHost);
-    /// an attach from this port debugs with it, under sudo when UseSudo is set.
+    /// A port of the engine (HostContext) whose processes are attached to by StartupProjectAttachLauncher.
     /// </summary>
-    public readonly CommandLineAction Action;
-    public readonly bool UseSudo;
-
-    public ProcessListContainer(string name, IDebugPortSupplier2 supplier, IDebugPortNotify2 notify, CommandLineAction action, bool useSudo)
-        : base(name, supplier, notify)
+    public ProcessListContainer(string name, IDebugPortSupplier2 supplier, IDebugPortNotify2 notify) : base(name, supplier, notify)
     {
-        Action = action;
-        UseSudo = useSudo;
     }
 
     private class ProcessListEnumerator : c<IDebugProcess2, StartupProjectAttachLauncher, IEnumDebugProcesses2>, IEnumDebugProcesses2
@@ -32,4 +24,12 @@ internal class ProcessListContainer : HostContext
         int IEnumDebugProcesses2.Clone(out IEnumDebugProcesses2 ppEnum) => Clone(out ppEnum);
         int IEnumDebugProcesses2.GetCount(out uint pcelt) => GetCount(out pcelt);
     }
+
+    /// <summary>
+    /// The command that reaches the remote host whose processes the port lists (its RemoteHost);
+    /// an attach from this port debugs with it, under sudo when UseSudo is set. Set by the port's
+    /// maker.
+    /// </summary>
+    public ZalmeZa.Commands.CommandLineAction Action;
+    public bool UseSudo;
 }

@@ -34,6 +34,12 @@ namespace ZalmeZa.Editor.Coordinates
 			return new SourceRange(position, position);
 		}
 
+		/// <summary>
+		/// The range with its ends swapped when it ends before it starts (a selection made
+		/// backwards).
+		/// </summary>
+		public SourceRange OrderAscending() => ExclusiveEnd < InclusiveStart ? new SourceRange(ExclusiveEnd, InclusiveStart) : this;
+
 		public bool IsValid
 		{
 			get { return InclusiveStart.IsValid && ExclusiveEnd.IsValid; }
