@@ -85,7 +85,7 @@ public class VisualGDBTestContainerDiscoverer : ITestContainerDiscoverer
 	[ImportingConstructor]
 	public VisualGDBTestContainerDiscoverer()
 	{
-		_DTE = InteropTools.GetActiveWindow() as DTE;
+		_DTE = Microsoft.VisualStudio.Shell.ServiceProvider.GlobalProvider.GetService(typeof(DTE)) as DTE;
 		var events = _DTE.Events as EnvDTE80.Events2;
 		if (events != null)
 			_buildEvents = events.BuildEvents; //Keep a strong reference
@@ -113,19 +113,19 @@ public class VisualGDBTestContainerDiscoverer : ITestContainerDiscoverer
 			try
 			{
 				var timer = DateTime.Now;
-				foreach (var project in AppHost.o1.r_2().m_2().s(true))
+				foreach (var project in AppHost.Instance.SolutionInfo.EnumerateProjects(true))
 				{
-					var testSetSearchDirs = project.l1("").EnsureNotNull().Where(x => File.Exists(x)).ToArray();
+					var testSetSearchDirs = project.GetPropertyValues("").EnsureNotNull().Where(x => File.Exists(x)).ToArray();
 					try
 					{
-						var settingsFile = project.x((ConfigurationBase)null);
+						var settingsFile = project.GetSettingsFileInfo((ConfigurationBase)null);
 						bool hasIntegrationTests = testSetSearchDirs.Length > 0;
-						var settings = yo1.i2(settingsFile, hasIntegrationTests);
+						var settings = VisualGDBProjectConfiguration.LoadSettings(settingsFile);
 
 						if (settings == null)
 							continue;
 
-						var projectInfo = LaunchSettingsFactory.b(project, settings);
+						var projectInfo = LaunchSettingsFactory.CreateProjectInfo(project, settings);
 
 						var baseContainer = new VisualGDBTestContainer
 						{
@@ -141,9 +141,9 @@ public class VisualGDBTestContainerDiscoverer : ITestContainerDiscoverer
 						}
 
 
-						if (project.n_2() is kd4 multiTarget)
+						if (project.NativeProject is IVCUnitTestTargetProvider multiTarget)
 						{
-							var targets = multiTarget.t6();
+							var targets = multiTarget.GetUnitTestTargets();
 							if (targets != null && targets.Length > 0)
 							{
 								foreach (var target in targets)
@@ -174,20 +174,20 @@ public class VisualGDBTestContainerDiscoverer : ITestContainerDiscoverer
 	void CreateTestContainerForTarget(List<ITestContainer> result, IProjectInfo project, VisualGDBProjectSettings2 settings, VisualGDBTestContainer baseContainer, UnitTestTargetInfo target)
 	{
 		baseContainer.Target = target;
-		using (var diag = yo1.d2(settings, baseContainer, true, (BuildHandle)null))
+		using (var diag = VisualGDBProjectConfiguration.WeakAcquire(settings, baseContainer, true))
 		{
 			if (diag != null)
 			{
-				var diagFile = Path.Combine(diag.c1(), project.Name2 + target?.Suffix + (baseContainer.TestSetFiles.IsNullOrEmpty() ? "" : "_integration") + ".vgdbtestcontainer");
-				var bytes = baseContainer.SaveObjectToByteArray();
+				var diagFile = Path.Combine(diag.CachedInfoDirectory, project.Name2 + target?.Suffix + (baseContainer.TestSetFiles.IsNullOrEmpty() ? "" : "_integration") + ".vgdbtestcontainer");
+				var bytes = XmlTools.SaveObjectToByteArray(baseContainer);
 
 				if (!File.Exists(diagFile) || !File.ReadAllBytes(diagFile).SequenceEqual(bytes))
 				{
-					Directory.CreateDirectory(Path.GetDirectoryName(diag.c1()));
+					Directory.CreateDirectory(Path.GetDirectoryName(diag.CachedInfoDirectory));
 					File.WriteAllBytes(diagFile, bytes);
 				}
 
-				result.Add(new DiscoveredTestContainer(this, diag.p, diagFile, baseContainer.TestSetFiles));
+				result.Add(new DiscoveredTestContainer(this, diag.Timestamp, diagFile, baseContainer.TestSetFiles));
 			}
 		}
 	}
