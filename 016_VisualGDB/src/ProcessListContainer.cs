@@ -24,4 +24,12 @@ internal class ProcessListContainer : HostContext
         int IEnumDebugProcesses2.Clone(out IEnumDebugProcesses2 ppEnum) => Clone(out ppEnum);
         int IEnumDebugProcesses2.GetCount(out uint pcelt) => GetCount(out pcelt);
     }
+
+    /// <summary>
+    /// The command that reaches the remote host whose processes the port lists (its RemoteHost);
+    /// an attach from this port debugs with it, under sudo when UseSudo is set. Set by the port's
+    /// maker.
+    /// </summary>
+    public ZalmeZa.Commands.CommandLineAction Action;
+    public bool UseSudo;
 }
