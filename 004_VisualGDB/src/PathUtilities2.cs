@@ -295,6 +295,25 @@ public class PathUtilities2 : ITokenizationService
 	}
 
 	/// <summary>
+	/// The extensions of the files that the projects hand to the engine, each mapped to true (an
+	/// extension that is not listed is not parsed), as the code-sense compatible projects take them
+	/// (IClangCodeSenseCompatibleProject.Initialize, called by 016 ClangProjectManager).
+	/// </summary>
+	public Dictionary<string, bool> EngineCallbacks
+	{
+		get
+		{
+			var result = new Dictionary<string, bool>(StringComparer.InvariantCultureIgnoreCase);
+			foreach (string extension in CodeSenseableExtensions)
+				result[extension] = true;
+			foreach (string extension in (Settings.Other.HeaderExtensionsForSymbolSearch ?? "").Split(';').Select(e => e.Trim()))
+				if (extension != "" && extension != ".")
+					result[extension] = true;
+			return result;
+		}
+	}
+
+	/// <summary>
 	/// The preprocessor directives that the completion list offers after a `#`.
 	/// </summary>
 	public string[] GetPreprocessorDirectives() => PreprocessorDirectives;

@@ -178,15 +178,15 @@ class CMakeCompletionSource : SemanticTokenSet, ISourceLocator, IGoToProvider
                 // Variables from the project take priority. Without a project, names assigned by
                 // set() calls in this file are offered instead. Built-in variables are offered in
                 // both cases.
-                CMakeVariableSet data = (_Service.TryGetProjectForCMakeFile(_FileName) as CMakeProject)?.GetVariables();
+                BSPEngine.PropertyDictionary.KeyValue[] data = (_Service.TryGetProjectForCMakeFile(_FileName) as CMakeProject)?.CacheEntries;
 
                 if (data != null)
                 {
-                    foreach (var v in data.GetAllVariables())
+                    foreach (var v in data)
                     {
-                        CompletionItemBase item = new CompletionItemBase(prefix + v.Identifier + suffix, iconType);
-                        item.SetFilterText(v.Identifier);
-                        item.SetToolTip(v.Identifier + " = " + v.Value);
+                        CompletionItemBase item = new CompletionItemBase(prefix + v.Key + suffix, iconType);
+                        item.SetFilterText(v.Key);
+                        item.SetToolTip(v.Key + " = " + v.Value);
                         items.Add(item);
                     }
                 }
@@ -205,7 +205,7 @@ class CMakeCompletionSource : SemanticTokenSet, ISourceLocator, IGoToProvider
                     }
                 }
 
-                CMakeData allData = CMake.Default.TryGetCMakeData();
+                CMakeData allData = KnownDataFiles.CMakeData.Value;
                 if (allData != null && allData.BuiltInVariables != null)
                 {
                     foreach (CMakeData.Variable var in allData.BuiltInVariables)
@@ -222,7 +222,7 @@ class CMakeCompletionSource : SemanticTokenSet, ISourceLocator, IGoToProvider
             // Command names are offered only at top level and away from a "(".
             if (_RecursionDepthAtTokenIndex == 0)
             {
-                CMakeData allData = CMake.Default.TryGetCMakeData();
+                CMakeData allData = KnownDataFiles.CMakeData.Value;
 
                 if (allData != null && allData.Commands != null)
                 {
@@ -316,7 +316,7 @@ class CMakeCompletionSource : SemanticTokenSet, ISourceLocator, IGoToProvider
 
     public KeyValuePair<string, SourceRange> LocateSource(IPositionProvider codeFiles)
     {
-        CMakeVariableSet data = (_Service.TryGetProjectForCMakeFile(_FileName) as CMakeProject)?.GetVariables();
+        BSPEngine.PropertyDictionary.KeyValue[] data = (_Service.TryGetProjectForCMakeFile(_FileName) as CMakeProject)?.CacheEntries;
 
         if (data != null)
         {
@@ -325,12 +325,12 @@ class CMakeCompletionSource : SemanticTokenSet, ISourceLocator, IGoToProvider
             {
                 // Here FirstOrDefault gives a default struct when nothing matches, so a null
                 // Identifier means not found.
-                CMakeVariable variableData = data.GetAllVariables().FirstOrDefault(variable => variable.Identifier?.ToLower() == variableName);
-                if (variableData.Identifier != null)
+                BSPEngine.PropertyDictionary.KeyValue variableData = data.FirstOrDefault(variable => variable.Key?.ToLower() == variableName);
+                if (variableData.Key != null)
                 {
                     SourceCoordinates sourceCoordinates = ((IPositionProvider)codeFiles).GetCoordinates(_Tokens[_TokenIndexAfterPosition].Start);
                     string value = (variableData.Value ?? "(undefined)");
-                    return new KeyValuePair<string, SourceRange>(variableData.Identifier + " = " + value, sourceCoordinates.ToRange(_Tokens[_TokenIndexAfterPosition].Length()));
+                    return new KeyValuePair<string, SourceRange>(variableData.Key + " = " + value, sourceCoordinates.ToRange(_Tokens[_TokenIndexAfterPosition].Length()));
                 }
             }
         }

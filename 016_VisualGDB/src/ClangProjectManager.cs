@@ -340,7 +340,7 @@ internal class ClangProjectManager : IDisposable, IVsUpdateSolutionEvents, CppPr
 				{
 					// The connection call uses ?. on _AssistDatabase, but the very next argument
 					// dereferences it without a check.
-					ch2.Initialize(_AssistDatabase?.InnerService.CreateAssistDatabaseConnection(), _AssistDatabase.InnerService.EngineCallbacks);
+					ch2.Initialize(_AssistDatabase?.InnerService.GetCppCodeSenseService(), _AssistDatabase.InnerService.EngineCallbacks);
 					var profile = request?.Profile ?? ch2.BuildInitialCodeSenseProfile();
 					SourceFileSet sources = request?.Files ?? ch2.GetAllSourceFiles(false);
 					ICompilerFlagsCodeSense indexer = null;
@@ -719,7 +719,7 @@ internal class ClangProjectManager : IDisposable, IVsUpdateSolutionEvents, CppPr
 			// Reattaching is deferred to the work queue. isReattaching stops the same wrapper from
 			// being queued twice before it is replaced, since a new wrapper starts with the flag
 			// cleared.
-			AppHost.WorkQueue.Enqueue(() =>
+			AppHost.BeginInvoke(() =>
 			{
 				foreach (var entry in entries)
 				{
@@ -1233,7 +1233,7 @@ internal class ClangProjectManager : IDisposable, IVsUpdateSolutionEvents, CppPr
 			// Per-file updates are applied only when no reattach is pending, because a reattach
 			// rebuilds the backend and would discard them.
 			if (updates.Count > 0 && PendingReattach == null)
-				AppHost.WorkQueue.Enqueue(() => Backend.ApplyFileUpdates(updates));
+				AppHost.BeginInvoke(() => Backend.ApplyFileUpdates(updates));
 
 			// The new profile becomes current even when a reattach is pending, so the next
 			// comparison starts from it and does not raise the same change twice.

@@ -10,6 +10,7 @@ namespace ZalmeZa.Editor.Suggestions
     {
         string _InsertionText;
         string _FilterText;
+        string _ToolTip;
 
         public CompletionItemBase(string text, Enum icon)
         {
@@ -50,11 +51,20 @@ namespace ZalmeZa.Editor.Suggestions
         }
 
         /// <summary>
-        /// The description shown beside the entry when it is selected; a plain entry has none.
+        /// The text shown beside the entry when it is selected (a CMake variable's value).
+        /// </summary>
+        public void SetToolTip(string text)
+        {
+            _ToolTip = text;
+        }
+
+        /// <summary>
+        /// The description shown beside the entry when it is selected: the tooltip text when one is
+        /// set; a plain entry has none.
         /// </summary>
         public virtual CompletionDescription BuildDescription(CompletionContext context)
         {
-            return null;
+            return _ToolTip == null ? null : RichTextLine.FromPlainText(_ToolTip);
         }
     }
 }
