@@ -1233,7 +1233,7 @@ internal class ClangProjectManager : IDisposable, IVsUpdateSolutionEvents, CppPr
 			// Per-file updates are applied only when no reattach is pending, because a reattach
 			// rebuilds the backend and would discard them.
 			if (updates.Count > 0 && PendingReattach == null)
-				AppHost.BeginInvoke(() => Backend.ApplyFileUpdates(updates));
+				AppHost.BeginInvoke(() => Backend.UpdateDefines(updates));
 
 			// The new profile becomes current even when a reattach is pending, so the next
 			// comparison starts from it and does not raise the same change twice.

@@ -47,9 +47,9 @@ internal class CodeSenseProjectWrapper : ICompilerFlagsCodeSense, IDisposable
         backend.RefreshAfterFlagChange();
     }
 
-    public void UpdateDefines(List<KeyValuePair<string, PreprocessorMacro>> defines)
+    public void UpdateDefines(List<KeyValuePair<string, CompilerFlagsForCodeSense>> defines)
     {
-        backend.UpdateDefines(defines);
+        backend.UpdateCompilerArguments(defines);
     }
 
     public void SetPrecompiledHeader(string path, bool enabled)

@@ -17,7 +17,7 @@ internal interface ICompilerFlagsCodeSense : IDisposable
     /// A list of pairs, unlike a dictionary, can hold the same macro name more than once and keeps
     /// the given order.
     /// </summary>
-    void UpdateDefines(List<KeyValuePair<string, PreprocessorMacro>> defines);
+    void UpdateDefines(List<KeyValuePair<string, CompilerFlagsForCodeSense>> defines);
 
     void SetFileFlag(string path, bool value);
 
