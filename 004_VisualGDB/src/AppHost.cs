@@ -103,9 +103,9 @@ public static partial class AppHost
 	/// <summary>
 	/// A web client that goes through the system's proxy with the user's credentials.
 	/// </summary>
-	public static WebClient CreateWebClient()
+	public static SafeWebClient CreateWebClient()
 	{
-		var client = new WebClient();
+		var client = new SafeWebClient();
 		client.Proxy = SystemProxy;
 		return client;
 	}

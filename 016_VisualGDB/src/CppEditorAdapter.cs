@@ -355,7 +355,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
                     var s = j8.u(this.EditorContext, (ParseContext)filePath, ((EditorView)filePath).Coordinates);
                     // The resolved include path is opened if the engine recognizes it or if it
                     // exists on disk; otherwise the user gets a status bar hint.
-                    if (!string.IsNullOrEmpty(s) && (PathUtilities2.j(s) || File.Exists(s)))
+                    if (!string.IsNullOrEmpty(s) && (PathUtilities2.IsUnixPath(s) || File.Exists(s)))
                         ServiceObject.ServiceWrapper.OpenSourceFile(s, SourceRange.Invalid, true, false);
                     else
                     {

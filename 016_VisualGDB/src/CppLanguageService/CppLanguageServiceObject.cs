@@ -952,7 +952,7 @@ namespace CppLanguageService
 		public bool IsMainClangFormatSettingsFile(string path)
 		{
 			// Neighbor paths are never treated as the main style file.
-			if (PathUtilities2.IsNeighborPath(path))
+			if (PathUtilities2.IsUnixPath(path))
 				return false;
 			try
 			{
