@@ -231,7 +231,7 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
 
         // These placeholder items only size the initial list; the real items are built in
         // UpdateCompletionListAsync, which maps by index into the suggestion list.
-        CompletionItem[] items = new CompletionItem[completionListWrapper.d().f_2().Length];
+        CompletionItem[] items = new CompletionItem[completionListWrapper.GetEntries().Length];
         for (int i = 0; i < items.Length; i++)
             items[i] = new CompletionItem("#" + i, this);
 
@@ -519,7 +519,7 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
 
             // The description popup is created through PackageServices, and an empty string is
             // returned when the index has no data.
-            PopupTarget itemData = data.sessionData.g.t(itemIndex, pi1.Default);
+            ZalmeZa.ExtensibilityLinkage.Editors.CompletionDescription itemData = data.sessionData.Searcher.DescribeAt(itemIndex);
             if (itemData == null)
                 return "";
 
@@ -597,10 +597,10 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
             ctx.SetFilterChecked(f.Filter.DisplayText, f.IsSelected);
 
         logger?.Log("UpdateCompletionListAsync() UpdateList starting");
-        var completionList = ctx.sessionData.m(filter);
+        var completionList = ctx.sessionData.UpdateList(filter);
         logger?.Log("UpdateCompletionListAsync() UpdateList done");
 
-        var items = completionList.b.d.EnsureNotNull().Select(e => MakeCompletionItem(ctx.sessionData.d().f_2().TryGet(e.c), e.c)).ToArray();
+        var items = completionList.Items.EnsureNotNull().Select(e => MakeCompletionItem(ctx.sessionData.GetEntries().TryGet(e.Index), e.Index)).ToArray();
 
         logger?.Log("UpdateCompletionListAsync() created items");
 
@@ -674,12 +674,12 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
         string filter = ctx.GetSearchText();
 
         // The suggestion is notified before the edit is applied.
-        ctx.sessionData.d().f_2().TryGet(itemIndex)?.h_2();
+        ctx.sessionData.GetEntries().TryGet(itemIndex)?.h_2();
         bool confirmed = true;
 
         if (ctx.settings is CommitHandler facade)
         {
-            CommitContext editInfo = new CommitArguments(engine, textView, ctx.sessionData.g, ctx.textViewAdapter, ctx.caretCoordinates, filter, itemIndex, confirmed, typedChar);
+            CommitContext editInfo = new CommitArguments(engine, textView, ctx.sessionData.Searcher, ctx.textViewAdapter, ctx.caretCoordinates, filter, itemIndex, confirmed, typedChar);
             // If the handler does not perform the edit, the item text replaces the applicable span
             // directly.
             if (!facade.g_2_2_2_2_2_2(editInfo))

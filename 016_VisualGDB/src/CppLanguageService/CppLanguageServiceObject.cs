@@ -881,7 +881,7 @@ namespace CppLanguageService
 				_Service = service;
 			}
 
-			public void ShowCompletionPopupForSession(CompletionSession session, IPopupSession wpfHost)
+			public void ShowCompletionPopupForSession(SuggestionSession session, IPopupSession wpfHost)
 			{
 				if (wpfHost != null)
 				{
