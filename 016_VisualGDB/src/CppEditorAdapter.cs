@@ -124,11 +124,11 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
                     // GetEntityReferencesForCommand throws rather than returning an empty array,
                     // so indexing [0] is reached only when there is at least one match.
                     entities = GetEntityReferencesForCommand(filePath);
-                    AppHost.o1.r_2().m1_2(new RealtimeWatchRequest.ByClangID() { ClangGlobalID = entities[0].Entity.b, DemangledName = ec.b(entities[0].Entity) });
+                    AppHost.Instance.ActivateRealTimeWatch(new RealtimeWatchRequest.ByClangID() { ClangGlobalID = entities[0].Entity.Name, DemangledName = ec.b(entities[0].Entity) });
                     break;
                 case ExecCommandId.Go_To_Code_Explorer:
                     entities = GetEntityReferencesForCommand(filePath);
-                    ServiceObject.InnerService.d5.OpenCodeExplorer(true, entities[0].Entity.b);
+                    ServiceObject.InnerService.Services.OpenCodeExplorer(true, entities[0].Entity.Name);
                     break;
                 case ExecCommandId.Walk_Disassembly_Here:
                     EditorContext.i4();
@@ -433,7 +433,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
             if (entities == null || entities.Length == 0)
                 throw new Exception("Cannot locate entity at cursor location");
             var map = options.CreateOrGetCodeMapForCurrentProject().BeginTransaction();
-            CodeMapCommandProvider.GetOrCreateNode(map, ec.e(entities[0].Entity), i2.a(entities[0].Entity.e), this.Service.Settings.CodeMap.StripScopeFromNodeNames);
+            CodeMapCommandProvider.GetOrCreateNode(map, ec.e(entities[0].Entity), i2.a(entities[0].Entity.Kind), this.Service.Settings.CodeMap.StripScopeFromNodeNames);
             if (this.Service.Settings.CodeMap.FetchConnectionsToExistingNodes)
             {
                 GalleRio.ICodeMapNode[] nodes = map.GetAllGraphNodes();
