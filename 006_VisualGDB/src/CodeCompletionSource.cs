@@ -263,13 +263,13 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
 
     private CompletionItemWithHighlight MakeCompletionItem(ILimitBase suggestion, int index)
     {
-        string displayText = suggestion?.n_2() ?? "???";
+        string displayText = suggestion?.Text ?? "???";
         var item = new CompletionItem(displayText, this, imageCache.GetImageElement(suggestion != null ? suggestion.m_2() : default(EnumSelection)));
         // The index ties the editor item back to the suggestion list entry; descriptions and
         // commits look it up through this key.
         item.Properties[itemIndexKey] = index;
         // Bit 1 of the flags marks an item whose whole display text is highlighted as a match.
-        if (suggestion != null && ((int)suggestion.f_2() & 1) != 0)
+        if (suggestion != null && ((int)suggestion.Flags & 1) != 0)
             return new CompletionItemWithHighlight(item, ImmutableArray.Create(new Span(0, displayText.Length)));
         return new CompletionItemWithHighlight(item);
     }

@@ -502,7 +502,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
         // for later lines do not shift the ranges of earlier ones.
         for (int i = Math.Min(end, lc - 1); i >= r.iStartLine; i--)
         {
-            var l = TextEditHelper.e((ITextSource)source, i);
+            var l = TextEditHelper.GetLineText((ITextSource)source, i);
             if (l != null)
             {
                 if (start)
@@ -525,7 +525,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
             }
         }
         // All changes are applied in one batch.
-        CodeFormatter.d((EditorSession)source, cmds, null, null);
+        CodeFormatter.ApplyChangeSet((EditorSession)source, cmds, null, null);
         return true;
     }
 

@@ -441,8 +441,8 @@ internal partial class SnippetViewFilter : ViewFilter
 			{
 				using (VariantHolder var = new VariantHolder())
 				{
-					Marshal.GetNativeVariantForObject(scope.Tag, var.a);
-					this.execCmd(VSConstants.VSStd2KCmdID.TYPECHAR, var.a);
+					Marshal.GetNativeVariantForObject(scope.Tag, var.Pointer);
+					this.execCmd(VSConstants.VSStd2KCmdID.TYPECHAR, var.Pointer);
 				}
 			}
 			if (scope.IsActive)
@@ -450,7 +450,7 @@ internal partial class SnippetViewFilter : ViewFilter
 				this.execCmd(VSConstants.VSStd2KCmdID.SHOWMEMBERLIST, default(IntPtr?));
 			}
 			// When the scope data says so, default post-processing and formatting are skipped.
-			if (scope.Data.c)
+			if (scope.Data.SuppressInput)
 				return;
 		}
 		base.HandlePostExec(ref guidCmdGroup, id, nCmdexecopt, args, ptr2, bufferWasChanged);
@@ -466,7 +466,7 @@ internal partial class SnippetViewFilter : ViewFilter
 				{
 					var edits = sourceFile.Format(CurrentEditor, VsTextExtensions.ToSourceRange(new TextSpan { iStartLine = changes[0].iStartLine, iStartIndex = changes[0].iStartIndex, iEndLine = changes[0].iNewEndLine, iEndIndex = changes[0].iNewEndIndex }), FormatMode.AfterPaste, out SourceRange? range);
 					if (edits != null)
-						CodeFormatter.d(CurrentEditor, edits, range, null);
+						CodeFormatter.ApplyChangeSet(CurrentEditor, edits, range, null);
 				}
 
 			}
@@ -766,7 +766,7 @@ internal partial class SnippetViewFilter : ViewFilter
 					var editor = source.GetBufferInfo(textView);
 					if (editor == null)
 						return VSConstants.S_OK;
-					CodeFormatter.d(editor, edit, range, null);
+					CodeFormatter.ApplyChangeSet(editor, edit, range, null);
 				}
 			}
 			return VSConstants.S_OK;
