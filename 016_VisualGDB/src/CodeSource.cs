@@ -67,7 +67,7 @@ internal class CodeSource : Source, GalleRio.IUniversalSmartTagBackendClient
             // The spans are validated and collected on a queued callback rather than inline;
             // matchSpans stays null until at least one valid span arrives, which is how
             // OnBraceMatchParsed tells that there is nothing to highlight.
-            AppHost.o1.s_2().n(() => AddValidSpans(a));
+            AppHost.BeginInvoke(() => AddValidSpans(a));
         }
 
         internal void SetTags(MemberInfo[] a)

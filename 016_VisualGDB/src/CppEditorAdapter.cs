@@ -124,7 +124,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
                     // GetEntityReferencesForCommand throws rather than returning an empty array,
                     // so indexing [0] is reached only when there is at least one match.
                     entities = GetEntityReferencesForCommand(filePath);
-                    AppHost.Instance.ActivateRealTimeWatch(new RealtimeWatchRequest.ByClangID() { ClangGlobalID = entities[0].Entity.Name, DemangledName = ec.b(entities[0].Entity) });
+                    AppHost.Instance.ActivateRealTimeWatch(new RealtimeWatchRequest.ByClangID() { ClangGlobalID = entities[0].Entity.Name, DemangledName = entities[0].Entity.ToDisplayString() });
                     break;
                 case ExecCommandId.Go_To_Code_Explorer:
                     entities = GetEntityReferencesForCommand(filePath);
@@ -151,7 +151,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
     {
         var entity = ((EditorView)filePath).Coordinates;
         TokenSpan token = ((ISourceDocument)filePath).GetTokenInfo(entity);
-        var r = EditorContext.FindReferences(entity.WithCharOffset(token.Start), Lexer2.TokenType.Identifier, null, true, ReferenceFilter.Default, default(FindOptions), true, EditorContext.ReferenceMode.IncludeReferencingFile);
+        var r = EditorContext.FindReferences(entity.WithCharOffset(token.Start), Lexer2.TokenType.Identifier, null, true, ReferenceFilter.None, default(FindOptions), true, EditorContext.ReferenceMode.IncludeReferencingFile);
         if (r == null || r.Length == 0)
             throw new Exception("Cannot locate entity at cursor location");
         return r;
@@ -250,7 +250,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
                 var cursor = ((EditorView)filePath).Coordinates;
                 if (!cursor.Valid)
                     return false;
-                return v32.b(((ISourceDocument)filePath).GetTokenInfo(cursor).a) == CharClassifier.TokenType.IncludePath;
+                return SourceRangeHelpers.ToTokenType(((ISourceDocument)filePath).GetTokenInfo(cursor).Token) == Lexer2.TokenType.IncludeDirectiveArgument;
             case ExpansionCommand.SwitchHeaderSource:
                 return true;
             case ExpansionCommand.Rename:
@@ -429,7 +429,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
             var cursor = ((EditorView)filePath).Coordinates;
             TokenSpan token = ((ISourceDocument)filePath).GetTokenInfo(cursor);
             EditorContext.CodeSense.FlushUnsavedContents();
-            var entities = EditorContext.FindReferences(cursor.WithCharOffset(token.Start), Lexer2.TokenType.Identifier, null, true, ReferenceFilter.Default, default(FindOptions), true, EditorContext.ReferenceMode.IncludeReferencingFile);
+            var entities = EditorContext.FindReferences(cursor.WithCharOffset(token.Start), Lexer2.TokenType.Identifier, null, true, ReferenceFilter.None, default(FindOptions), true, EditorContext.ReferenceMode.IncludeReferencingFile);
             if (entities == null || entities.Length == 0)
                 throw new Exception("Cannot locate entity at cursor location");
             var map = options.CreateOrGetCodeMapForCurrentProject().BeginTransaction();
@@ -446,7 +446,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
                     query.a = ArrayComparer.SelectToArray<GalleRio.ICodeMapNode, om1.h3>(nodes, node => CodeMapCommandProvider.BuildNodeInfo(node));
                     var request = query.c(null);
                     var search = new ReferenceSearch(EditorContext.CodeSense, ServiceObject.Settings.Indexing.Search.FindReferencesScope, dq2.g, new ReferenceSearch.o[] { request });
-                    z85.c(search, ec.b(entities[0].Entity));
+                    z85.c(search, entities[0].Entity.ToDisplayString());
                     // Relations are applied only when the first search request succeeded.
                     if (search.s(0).b)
                         CodeMapCommandProvider.ApplyRelations(map, nodes, request.d);

@@ -539,8 +539,8 @@ namespace CppLanguageService
 					}
 				}
 
-				var refs = source.GetReferencesAtPosition(new SourceCoordinates(line, col), CharClassifier.TokenType.PostfixIdentifier, null, true, ReferenceScope.All, ReferenceFilter.None, true, EditorContext.LookupMode.Blocking);
-				return refs?.Length > 0 ? EntityNameFormatter.GetFullName(refs[0].Entity) : null;
+				var refs = source.FindReferences(new SourceCoordinates(line, col), CharClassifier.TokenType.PostfixIdentifier, null, true, ReferenceFilter.None, default(FindOptions), true, EditorContext.ReferenceMode.IncludeReferencingFile);
+				return refs?.Length > 0 ? refs[0].Entity.ToDisplayString() : null;
 			}
 			catch (Exception ex)
 			{
@@ -1059,7 +1059,7 @@ namespace CppLanguageService
 
 			public void ReportCommentTasksForProject(string fullPath, CommentBasedTaskCollection[] tasks)
 			{
-				AppTask.RunInBackground(() => _Service.ServiceWrapper.ReportCommentTasks(fullPath, tasks), TaskRunMode.UI);
+				AppHost.BeginInvoke(() => _Service.ServiceWrapper.ReportCommentTasks(fullPath, tasks));
 			}
 
 			private bool _SmartTagWarningShown;
@@ -1301,7 +1301,7 @@ namespace CppLanguageService
 
 				public System.Windows.Media.Imaging.BitmapImage Icon { get; }
 
-				public string Text => EntityNameFormatter.GetFullName(Refs.Entity);
+				public string Text => Refs.Entity.ToDisplayString();
 			}
 		}
 
