@@ -121,7 +121,7 @@ class CMakeCompletionSource : SemanticTokenSet, ISourceLocator, IGoToProvider
         if (_TokenIndexAfterPosition == -1)
             return default(CompletionResult);
 
-        GeneralizedSymbolType iconType = SymbolKindMapper.GetSymbolType(SymbolKind.Keyword);
+        GeneralizedSymbolType iconType = SymbolKind.Keyword.ToSymbolType();
 
         // recDepth ends up as the index of the command name when the caret is on its "(" (depth 0)
         // or just after it (depth 1). It stays -1 elsewhere.
