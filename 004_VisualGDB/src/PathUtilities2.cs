@@ -314,6 +314,15 @@ public class PathUtilities2 : ITokenizationService
 	}
 
 	/// <summary>
+	/// The formatting styles that the engine knows by name, each with its configuration text (the
+	/// built-in styles that 016's clang-format editor offers).
+	/// </summary>
+	public KeyValuePair<string, string>[] ListBuiltInClangFormatStyles()
+	{
+		return ClangEngine.NativeEngine.BuiltinStyles.Select(style => new KeyValuePair<string, string>(style, ClangEngine.NativeEngine.GetStyleConfiguration(style))).ToArray();
+	}
+
+	/// <summary>
 	/// The preprocessor directives that the completion list offers after a `#`.
 	/// </summary>
 	public string[] GetPreprocessorDirectives() => PreprocessorDirectives;
@@ -368,6 +377,12 @@ public class PathUtilities2 : ITokenizationService
 	/// </summary>
 	public string FormatPreprocessedValue(string value, string file, int line, EditorContext context, bool expandAll)
 	{
+		// A debugger expression at a stack frame (016 StackFrameProperties) comes without an
+		// editor: the file's open editor gives the parse result; with the file not open there is
+		// nothing to expand the macros with (null).
+		context = context ?? GetSource(file);
+		if (context == null)
+			return null;
 		using (SharedResource.ResourceHandle resource = context.AcquireParseResult(false, false))
 		{
 			var tokens = context.CodeSense.PreprocessRange(resource?.Target, file, new SourceText(value), ZalmeZa.Editor.Coordinates.SourceRange.Invalid, new ProjectCodeSense.FileLocation { file = file, line = line }, expandAll);

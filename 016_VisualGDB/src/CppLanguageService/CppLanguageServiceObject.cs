@@ -888,7 +888,7 @@ namespace CppLanguageService
 					((ISessionEvents)session).GetLogger().Log("Showing custom completion popup", Constants.Info);
 
 					var list = new SmartSuggestionListPopup(session, _Service.InnerService.DelayedCallbackTrigger, _Service.Settings.CodeCompletion.SuggestionTooltipDelay);
-					wpfHost.ShowCompletionPopup(new CompletionRequest((CompletionPresenter)list.Controller, null));
+					wpfHost.ShowCompletionPopup(new CompletionPopupRequest((CompletionPresenter)list.Controller, default(SourceCoordinates)));
 				}
 			}
 		}
@@ -1143,7 +1143,7 @@ namespace CppLanguageService
 								controller.SelectedViewMode = controller.ViewModes.Last(m => m.View is ICodeExplorerGlobalView);
 								if (controller.ActiveView is ICodeExplorerGlobalView view)
 								{
-									(view as global::CppLanguageService.CodeExplorer.CodeExplorerGlobalsView)?.OnStateChanged(CodeExplorerState.Unknown);
+									(view as ICodeExplorerHost)?.OnStateChanged(CodeExplorerState.Unknown);
 									if (selectionFQN != null)
 										((ICodeExplorerView)view).SelectionFQN = selectionFQN;
 								}
