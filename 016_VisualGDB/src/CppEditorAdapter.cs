@@ -124,11 +124,11 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
                     // GetEntityReferencesForCommand throws rather than returning an empty array,
                     // so indexing [0] is reached only when there is at least one match.
                     entities = GetEntityReferencesForCommand(filePath);
-                    AppHost.o1.r_2().m1_2(new RealtimeWatchRequest.ByClangID() { ClangGlobalID = entities[0].Entity.b, DemangledName = ec.b(entities[0].Entity) });
+                    AppHost.Instance.ActivateRealTimeWatch(new RealtimeWatchRequest.ByClangID() { ClangGlobalID = entities[0].Entity.Name, DemangledName = entities[0].Entity.ToDisplayString() });
                     break;
                 case ExecCommandId.Go_To_Code_Explorer:
                     entities = GetEntityReferencesForCommand(filePath);
-                    ServiceObject.InnerService.d5.OpenCodeExplorer(true, entities[0].Entity.b);
+                    ServiceObject.InnerService.Services.OpenCodeExplorer(true, entities[0].Entity.Name);
                     break;
                 case ExecCommandId.Walk_Disassembly_Here:
                     EditorContext.i4();
@@ -151,7 +151,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
     {
         var entity = ((EditorView)filePath).Coordinates;
         TokenSpan token = ((ISourceDocument)filePath).GetTokenInfo(entity);
-        var r = EditorContext.FindReferences(entity.WithCharOffset(token.Start), Lexer2.TokenType.Identifier, null, true, ReferenceFilter.Default, default(FindOptions), true, EditorContext.ReferenceMode.IncludeReferencingFile);
+        var r = EditorContext.FindReferences(entity.WithCharOffset(token.Start), Lexer2.TokenType.Identifier, null, true, ReferenceFilter.None, default(FindOptions), true, EditorContext.ReferenceMode.IncludeReferencingFile);
         if (r == null || r.Length == 0)
             throw new Exception("Cannot locate entity at cursor location");
         return r;
@@ -250,7 +250,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
                 var cursor = ((EditorView)filePath).Coordinates;
                 if (!cursor.Valid)
                     return false;
-                return v32.b(((ISourceDocument)filePath).GetTokenInfo(cursor).a) == CharClassifier.TokenType.IncludePath;
+                return SourceRangeHelpers.ToTokenType(((ISourceDocument)filePath).GetTokenInfo(cursor).Token) == Lexer2.TokenType.IncludeDirectiveArgument;
             case ExpansionCommand.SwitchHeaderSource:
                 return true;
             case ExpansionCommand.Rename:
@@ -355,7 +355,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
                     var s = j8.u(this.EditorContext, (ParseContext)filePath, ((EditorView)filePath).Coordinates);
                     // The resolved include path is opened if the engine recognizes it or if it
                     // exists on disk; otherwise the user gets a status bar hint.
-                    if (!string.IsNullOrEmpty(s) && (PathUtilities2.j(s) || File.Exists(s)))
+                    if (!string.IsNullOrEmpty(s) && (PathUtilities2.IsUnixPath(s) || File.Exists(s)))
                         ServiceObject.ServiceWrapper.OpenSourceFile(s, SourceRange.Invalid, true, false);
                     else
                     {
@@ -429,11 +429,11 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
             var cursor = ((EditorView)filePath).Coordinates;
             TokenSpan token = ((ISourceDocument)filePath).GetTokenInfo(cursor);
             EditorContext.CodeSense.FlushUnsavedContents();
-            var entities = EditorContext.FindReferences(cursor.WithCharOffset(token.Start), Lexer2.TokenType.Identifier, null, true, ReferenceFilter.Default, default(FindOptions), true, EditorContext.ReferenceMode.IncludeReferencingFile);
+            var entities = EditorContext.FindReferences(cursor.WithCharOffset(token.Start), Lexer2.TokenType.Identifier, null, true, ReferenceFilter.None, default(FindOptions), true, EditorContext.ReferenceMode.IncludeReferencingFile);
             if (entities == null || entities.Length == 0)
                 throw new Exception("Cannot locate entity at cursor location");
             var map = options.CreateOrGetCodeMapForCurrentProject().BeginTransaction();
-            CodeMapCommandProvider.GetOrCreateNode(map, ec.e(entities[0].Entity), i2.a(entities[0].Entity.e), this.Service.Settings.CodeMap.StripScopeFromNodeNames);
+            CodeMapCommandProvider.GetOrCreateNode(map, ec.e(entities[0].Entity), i2.a(entities[0].Entity.Kind), this.Service.Settings.CodeMap.StripScopeFromNodeNames);
             if (this.Service.Settings.CodeMap.FetchConnectionsToExistingNodes)
             {
                 GalleRio.ICodeMapNode[] nodes = map.GetAllGraphNodes();
@@ -446,7 +446,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
                     query.a = ArrayComparer.SelectToArray<GalleRio.ICodeMapNode, om1.h3>(nodes, node => CodeMapCommandProvider.BuildNodeInfo(node));
                     var request = query.c(null);
                     var search = new ReferenceSearch(EditorContext.CodeSense, ServiceObject.Settings.Indexing.Search.FindReferencesScope, dq2.g, new ReferenceSearch.o[] { request });
-                    z85.c(search, ec.b(entities[0].Entity));
+                    z85.c(search, entities[0].Entity.ToDisplayString());
                     // Relations are applied only when the first search request succeeded.
                     if (search.s(0).b)
                         CodeMapCommandProvider.ApplyRelations(map, nodes, request.d);
@@ -502,7 +502,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
         // for later lines do not shift the ranges of earlier ones.
         for (int i = Math.Min(end, lc - 1); i >= r.iStartLine; i--)
         {
-            var l = TextEditHelper.e((ITextSource)source, i);
+            var l = TextEditHelper.GetLineText((ITextSource)source, i);
             if (l != null)
             {
                 if (start)
@@ -525,7 +525,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
             }
         }
         // All changes are applied in one batch.
-        CodeFormatter.d((EditorSession)source, cmds, null, null);
+        CodeFormatter.ApplyChangeSet((EditorSession)source, cmds, null, null);
         return true;
     }
 

@@ -539,8 +539,8 @@ namespace CppLanguageService
 					}
 				}
 
-				var refs = source.GetReferencesAtPosition(new SourceCoordinates(line, col), CharClassifier.TokenType.PostfixIdentifier, null, true, ReferenceScope.All, ReferenceFilter.None, true, EditorContext.LookupMode.Blocking);
-				return refs?.Length > 0 ? EntityNameFormatter.GetFullName(refs[0].Entity) : null;
+				var refs = source.FindReferences(new SourceCoordinates(line, col), CharClassifier.TokenType.PostfixIdentifier, null, true, ReferenceFilter.None, default(FindOptions), true, EditorContext.ReferenceMode.IncludeReferencingFile);
+				return refs?.Length > 0 ? refs[0].Entity.ToDisplayString() : null;
 			}
 			catch (Exception ex)
 			{
@@ -881,14 +881,14 @@ namespace CppLanguageService
 				_Service = service;
 			}
 
-			public void ShowCompletionPopupForSession(CompletionSession session, IPopupSession wpfHost)
+			public void ShowCompletionPopupForSession(SuggestionSession session, IPopupSession wpfHost)
 			{
 				if (wpfHost != null)
 				{
 					((ISessionEvents)session).GetLogger().Log("Showing custom completion popup", Constants.Info);
 
 					var list = new SmartSuggestionListPopup(session, _Service.InnerService.DelayedCallbackTrigger, _Service.Settings.CodeCompletion.SuggestionTooltipDelay);
-					wpfHost.ShowCompletionPopup(new CompletionRequest((CompletionPresenter)list.Controller, null));
+					wpfHost.ShowCompletionPopup(new CompletionPopupRequest((CompletionPresenter)list.Controller, default(SourceCoordinates)));
 				}
 			}
 		}
@@ -952,7 +952,7 @@ namespace CppLanguageService
 		public bool IsMainClangFormatSettingsFile(string path)
 		{
 			// Neighbor paths are never treated as the main style file.
-			if (PathUtilities2.IsNeighborPath(path))
+			if (PathUtilities2.IsUnixPath(path))
 				return false;
 			try
 			{
@@ -1059,7 +1059,7 @@ namespace CppLanguageService
 
 			public void ReportCommentTasksForProject(string fullPath, CommentBasedTaskCollection[] tasks)
 			{
-				AppTask.RunInBackground(() => _Service.ServiceWrapper.ReportCommentTasks(fullPath, tasks), TaskRunMode.UI);
+				AppHost.BeginInvoke(() => _Service.ServiceWrapper.ReportCommentTasks(fullPath, tasks));
 			}
 
 			private bool _SmartTagWarningShown;
@@ -1143,7 +1143,7 @@ namespace CppLanguageService
 								controller.SelectedViewMode = controller.ViewModes.Last(m => m.View is ICodeExplorerGlobalView);
 								if (controller.ActiveView is ICodeExplorerGlobalView view)
 								{
-									(view as global::CppLanguageService.CodeExplorer.CodeExplorerGlobalsView)?.OnStateChanged(CodeExplorerState.Unknown);
+									(view as ICodeExplorerHost)?.OnStateChanged(CodeExplorerState.Unknown);
 									if (selectionFQN != null)
 										((ICodeExplorerView)view).SelectionFQN = selectionFQN;
 								}
@@ -1301,7 +1301,7 @@ namespace CppLanguageService
 
 				public System.Windows.Media.Imaging.BitmapImage Icon { get; }
 
-				public string Text => EntityNameFormatter.GetFullName(Refs.Entity);
+				public string Text => Refs.Entity.ToDisplayString();
 			}
 		}
 
