@@ -1,10 +1,7 @@
-using ZalmeZa.BlockDatabase;
-using ZalmeZa.Indexing;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using MeldeTia.Tools;
-using VisualGDBExtensibility.Editors.Common;
 using VisualGDBExtensibility;
 using ZalmeZa.ExtensibilityLinkage.Editors;
 
@@ -44,11 +41,11 @@ public class CompletionSearcher
     {
         Observer = observer;
         Source = source;
-        Logger = logger ?? new ActivityLog();
+        Logger = logger ?? Diagnostics2.Log;
     }
 
-    public CompletionSearcher(ICompletionListOptions options)
-        : this(options.Core, options.Options, options.Log)
+    public CompletionSearcher(CompletionResult result)
+        : this(new CompletionList(result.Properties), null, result.Logger)
     {
     }
 
@@ -82,7 +79,7 @@ public class CompletionSearcher
 
     int GetPriority(int id)
     {
-        return Source.Blocks[id].Priority;
+        return Source.GetPriority(id);
     }
 
     bool IsPreferred(int id)
@@ -170,7 +167,7 @@ public class CompletionSearcher
         }
         catch (Exception ex)
         {
-            Logger.HandleException(ex, "while trying to pre-sort suggestion list indicies");
+            Logger.LogException(ex, "while trying to pre-sort suggestion list indicies");
             return Enumerable.Range(0, count);
         }
     }
@@ -251,14 +248,14 @@ public class CompletionSearcher
         int matchingEntries = 0;
 
         var defaultCategory = Source.DefaultCategory;
-        uint defaultKind = (defaultCategory == null) ? 0 : (uint)defaultCategory.Kind;
+        uint defaultKind = (defaultCategory == null) ? 0 : defaultCategory.Kind;
 
         if (Source.ExcludeSpacesFromStringMatching && searchString.IndexOf(' ') != -1)
             searchString = searchString.Replace(" ", "");
 
         try
         {
-            using (Logger.PerformanceCheckpoint("Searching completion set for \"" + searchString + "\""))
+            using (Logger.BeginOperation("Searching completion set for \"" + searchString + "\""))
             {
                 int count = Source.Blocks.Length;
                 int searchUnderscoreCount = UnderscorePrefixComparer.CountLeadingUnderscores(searchString);
@@ -306,7 +303,7 @@ public class CompletionSearcher
                     if (matchType <= MatchType.CaseInsensitivePrefix)
                         matchingEntries++;
 
-                    uint entryKind = Source.Blocks[i].Kind;
+                    uint entryKind = Source.GetKind(i);
                     if (entryKind == 0)
                         entryKind = defaultKind;
                     // Kinds are collected before the mask test, so CombinedFlags reports every
@@ -328,14 +325,14 @@ public class CompletionSearcher
                     }
                 }
 
-                Logger.Info($"Found {rv.Count} items matching {searchString} out of {count}, main index = {bestMatchLength}");
+                Logger.Log($"Found {rv.Count} items matching {searchString} out of {count}, main index = {bestMatchLength}", Constants.Info);
                 // IsPrefixMatch is false for an empty search even though every item is then Best.
                 return new SearchResult(searchString, options, rv, bestMatchLength, matchingEntries == 1, (searchString != "" && bestMatch <= MatchType.CaseInsensitivePrefix), kindFilter);
             }
         }
         catch (Exception ex)
         {
-            Logger.HandleException(ex, "while trying to search within a completion list");
+            Logger.LogException(ex, "while trying to search within a completion list");
             // On failure every item is shown unfiltered with no selection, so the list still
             // opens.
             return new SearchResult(searchString, options, Enumerable.Range(0, Source.Blocks.Length).Select(i => new MatchEntry(i, MatchType.None)).ToList(), -1, false, false, 0);

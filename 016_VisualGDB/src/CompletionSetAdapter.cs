@@ -12,7 +12,7 @@ using ZalmeZa.Editor.Coordinates;
 /// </summary>
 class CompletionSetAdapter : CompletionSet
 {
-    CompletionSession _Session;
+    SuggestionSession _Session;
     readonly CodeSource _Opener;
     SessionFactoryBase _SessionFactory;
     SuggestionDeclarations _Declarations;
@@ -26,7 +26,7 @@ class CompletionSetAdapter : CompletionSet
     int _UpdatingOnCommit;
     bool _Committed;
 
-    public CompletionSession Session
+    public SuggestionSession Session
     {
         get => _Session;
         private set
@@ -78,7 +78,7 @@ class CompletionSetAdapter : CompletionSet
         if (_UseCustomPresenter)
         {
             handler.session = new PresenterSession(pView, this, decls?.Anchor ?? default(SourceCoordinates), collection.Logger);
-            var sess = new CompletionSession(collection, handler.session);
+            var sess = new SuggestionSession(collection, handler.session);
 
             host?.BindSessionParametersToPersistentSettings(sess);
 
@@ -325,12 +325,12 @@ class CompletionSetAdapter : CompletionSet
     class ViewProxy : IVsTextView
     {
         public readonly IVsTextView innerView;
-        readonly CompletionSession _Session;
+        readonly SuggestionSession _Session;
         readonly CustomPresenterFactory _presenterFactory;
         readonly CompletionSetAdapter _Owner;
         bool _Shown;
 
-        public ViewProxy(IVsTextView view, CompletionSetAdapter owner, CompletionSession session, CustomPresenterFactory presenterFactory)
+        public ViewProxy(IVsTextView view, CompletionSetAdapter owner, SuggestionSession session, CustomPresenterFactory presenterFactory)
         {
             _Owner = owner;
             innerView = view;

@@ -5,5 +5,5 @@ public interface CustomPresenterFactory
 {
     bool IsEnabled { get; }
 
-    void ShowCompletionPopupForSession(CompletionSession session, IPopupSession host);
+    void ShowCompletionPopupForSession(SuggestionSession session, IPopupSession host);
 }

@@ -3,6 +3,7 @@ using Microsoft.VisualStudio.Package;
 using Microsoft.VisualStudio.TextManager.Interop;
 using MeldeTia.Tools;
 using ZalmeZa.Editor.Coordinates;
+using ZalmeZa.ExtensibilityLinkage.Editors;
 
 /// <summary>
 /// Supplies the package completion window with items, glyphs and descriptions from a
@@ -49,39 +50,39 @@ class SuggestionDeclarations : Declarations
 
     public override string GetName(int dwIndex)
     {
-        return Collection.Items.TryGet<ILimitBase>(dwIndex)?.GetName();
+        return Collection.Items.TryGet<ILimitBase>(dwIndex)?.Text;
     }
 
     public override int GetGlyph(int dwIndex)
     {
-        return _Provider.ImageList.GetIndexOfKnownImage(Collection.Items.TryGet<ILimitBase>(dwIndex)?.GetImage() ?? default(EnumSelection));
+        return _Provider.ImageList.GetIndexOfKnownImage(new EnumSelection((Collection.Items.TryGet<ILimitBase>(dwIndex) as ZalmeZa.Editor.Suggestions.CompletionItemBase)?.Icon));
     }
 
     public override string GetDisplayText(int dwIndex)
     {
-        return Collection.Items.TryGet<ILimitBase>(dwIndex)?.GetDisplayText();
+        return Collection.Items.TryGet<ILimitBase>(dwIndex)?.Text;
     }
 
     public override string GetDescription(int dwIndex)
     {
-        var sugg = Collection.GetItemDescription(dwIndex, InfoKind.Detailed);
-        string txt = sugg?.GetFormattedDescription();
+        var sugg = Collection.DescribeAt(dwIndex) as IDescriptionHost;
+        string txt = sugg?.Description;
         if (DataExtensions.IsNullOrEmpty(txt))
             return null;
-        // The commit reason and delta text are added after a blank line, and only when the main
+        // The extra text and action text are added after a blank line, and only when the main
         // description is not empty.
-        if (sugg.GetCommitReason() != null || sugg.GetDeltaDescription() != null)
-            txt += "\r\n\r\n" + sugg.GetCommitReason() + sugg.GetDeltaDescription();
+        if (sugg.ExtraText != null || sugg.ActionText != null)
+            txt += "\r\n\r\n" + sugg.ExtraText + sugg.ActionText;
 
         return txt;
     }
 
     public override void GetBestMatch(string szWord, out int pIndex, out bool pfBestMatch)
     {
-        var mode = CompletionSearcher.MatchMode.Filter;
-        var match = Collection.CheckBestMatch(szWord, mode);
-        pIndex = match.MatchedSuggestion.Index;
-        pfBestMatch = match.IsFirstMatch;
+        var mode = CompletionSearcher.SearchOptions.Default;
+        var match = Collection.Search(szWord, mode);
+        pIndex = match.Selected.Index;
+        pfBestMatch = match.IsUnique;
     }
 
     public override void Dispose()
@@ -144,7 +145,7 @@ class SuggestionDeclarations : Declarations
             _Collection = new CompletionSearcher(dataSource);
         }
         else
-            _Collection = new CompletionSearcher(new SegregatedSortedSuggestionCollection(new ILimitBase[0]), null, null);
+            _Collection = new CompletionSearcher(new CompletionList(new ILimitBase[0]), null, null);
         return _Collection;
     }
 }
