@@ -2,12 +2,12 @@ using System;
 
 /// <summary>
 /// What a source file's adornment can do with the code window view it is placed in: reach the
-/// view's text buffer, attach a WPF bar above or below the text, give the view the focus and add
+/// view's editor session, attach a WPF bar above or below the text, give the view the focus and add
 /// the classic navigation drop-down bars.
 /// </summary>
 public interface AdornmentViewBase
 {
-    TextBuffer Buffer { get; }
+    EditorSession Buffer { get; }
 
     /// <summary>
     /// Attaches the WPF element as a bar of the view; disposing the result removes it.

@@ -212,13 +212,13 @@ internal class CompletionSessionProvider : SessionFactoryBase
         /// Shows the completion window.
         /// </summary>
         /// <param name="request">The completion request.</param>
-        public void ShowCompletionPopup(CompletionRequest request)
+        public void ShowCompletionPopup(CompletionPopupRequest request)
         {
             //Close the current session before showing the new one
             CloseSession();
 
             //Getting the stored position in source code
-            var session2 = request.Presenter;
+            var session2 = request.Model;
             // Uses the position stored by GetPopupSession, not the live caret, so the popup
             // anchors where the request was made.
             var point = _textView.TextSnapshot.GetLineFromLineNumber(this.SourcePosition.Line).Start + this.SourcePosition.CharOffset;

@@ -106,7 +106,7 @@ internal class DropdownCodeWindowManager : Microsoft.VisualStudio.Package.CodeWi
     /// </summary>
     internal void UpdateDropdown(ISourceFile file)
     {
-        ActionDisposable.c<Adornment>(ref adornment);
+        ActionDisposable.DisposeAndClear<Adornment>(ref adornment);
         if (file != null && !IsNestedCodeWindow())
         {
             var wpfTextView = GetView();
@@ -139,7 +139,7 @@ internal class DropdownCodeWindowManager : Microsoft.VisualStudio.Package.CodeWi
         private DropdownCodeWindowManager manager;
         private GalleRio.IntelliSense.IEditorBarManager adornmentHost;
         private readonly Microsoft.VisualStudio.TextManager.Interop.IVsTextView textView;
-        readonly TextBuffer buffer;
+        readonly EditorSession buffer;
 
         public CodeWindowView(DropdownCodeWindowManager owner, SnippetViewFilter filter, GalleRio.IntelliSense.IEditorBarManager textEditorAdapter, Microsoft.VisualStudio.TextManager.Interop.IVsTextView textView)
         {
@@ -149,7 +149,7 @@ internal class DropdownCodeWindowManager : Microsoft.VisualStudio.Package.CodeWi
             buffer = filter.viewContext;
         }
 
-        public TextBuffer Buffer => buffer;
+        public EditorSession Buffer => buffer;
 
         public System.IDisposable CreateAdornment(object a, bool v)
         {

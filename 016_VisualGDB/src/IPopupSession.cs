@@ -4,4 +4,9 @@
 /// </summary>
 public interface IPopupSession
 {
+    /// <summary>
+    /// Closes the popup shown before and opens the request's, anchored where GetPopupSession was
+    /// asked for.
+    /// </summary>
+    void ShowCompletionPopup(CompletionPopupRequest request);
 }

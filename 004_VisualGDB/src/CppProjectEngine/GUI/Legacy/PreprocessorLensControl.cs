@@ -32,14 +32,7 @@ namespace CppProjectEngine.GUI.Legacy
 		public void DisplayResults(IEnumerable<LexerExtensions.TokenInfo> tokens, FontColorTheme colors, PathUtilities2 host)
 		{
 			FontColorTheme.CodeColors code = colors.SourceCode;
-			_Text.BackColor = ToColor(code.TextEditorBackground, SystemColors.Window);
-			if (code.FontData != null || code.Size > 0)
-			{
-				string family = code.FontData?.FontFamily?.Source ?? _Text.Font.FontFamily.Name;
-				// WPF sizes are in device-independent pixels (1/96 inch), Windows Forms sizes in points.
-				float size = code.Size > 0 ? (float)(code.Size * 72 / 96) : _Text.Font.Size;
-				_Text.Font = new Font(family, size);
-			}
+			ApplyColors(code);
 
 			_Text.Clear();
 			bool first = true;
@@ -60,6 +53,29 @@ namespace CppProjectEngine.GUI.Legacy
 				_Text.SelectionLength = 0;
 				_Text.SelectionColor = ToColor(GetColor(code, token.Token.Type), SystemColors.WindowText);
 				_Text.AppendText(prefix + token.Value);
+			}
+		}
+
+		/// <summary>
+		/// Takes the editor's background and font from the language service's theme, so that the
+		/// window looks like the editor before the first results arrive; no host leaves the defaults.
+		/// </summary>
+		public void ApplyTheme(PathUtilities2 host)
+		{
+			if (host?.Services == null)
+				return;
+			ApplyColors(host.Services.GetTheme().Colors.SourceCode);
+		}
+
+		void ApplyColors(FontColorTheme.CodeColors code)
+		{
+			_Text.BackColor = ToColor(code.TextEditorBackground, SystemColors.Window);
+			if (code.FontData != null || code.Size > 0)
+			{
+				string family = code.FontData?.FontFamily?.Source ?? _Text.Font.FontFamily.Name;
+				// WPF sizes are in device-independent pixels (1/96 inch), Windows Forms sizes in points.
+				float size = code.Size > 0 ? (float)(code.Size * 72 / 96) : _Text.Font.Size;
+				_Text.Font = new Font(family, size);
 			}
 		}
 
