@@ -19,7 +19,10 @@ public class CallGraph
 
         public string GetDemangledName() => DemangledName ?? Name ?? GlobalID;
 
-        public EntityModel.EntityKey ToKey() => new EntityModel.EntityKey(GlobalID, !string.IsNullOrEmpty(Name), Name);
+        /// <summary>
+        /// The code map's key of the entity: its global ID, with the name when it has one.
+        /// </summary>
+        public CppSession.SourceDescriptor ToKey() => new CppSession.SourceDescriptor(GlobalID, !string.IsNullOrEmpty(Name), Name);
     }
 
     public class NestingTable

@@ -54,16 +54,16 @@ internal class CodeMapCommandProvider : ICodeMapBackend
             {
                 CodeSenseProjectWrapper project = service.ProjectManager.GetActiveBackend() as CodeSenseProjectWrapper;
                 if (project == null) return false;
-                EntityModel.EntityKey key = ToNodeKey(node);
+                CppSession.SourceDescriptor key = ToNodeKey(node);
 
-                ReferenceSearch.Query query = new ReferenceSearch.Query(new ReferenceSearch.QuerySpec { Entity = key, Kind = SearchKind.Definition }, null);
-                ReferenceSearch search = new ReferenceSearch(project.backend, project.Service.Settings.Indexing.Search.FindDefinitionScope, SearchPurpose.GotoDefinition, new ReferenceSearch.Query[] { query });
+                ReferenceSearch.Request query = new ReferenceSearch.Request(new ReferenceSearch.Query { Descriptor = key, Category = (CursorCategory)SearchKind.Definition }, null);
+                ReferenceSearch search = new ReferenceSearch(project.backend, project.Service.Settings.Indexing.Search.FindDefinitionScope, SearchMode.Default, new ReferenceSearch.Request[] { query });
                 // Navigation is marshalled through the service's BeginInvoke and not run directly,
                 // so this method returns true before navigation has happened.
                 project.Service.BeginInvoke(new ThreadStart(delegate
                 {
-                    EntityReference reference = new EntityReference { ID = key.ID, Kind = key.HasName ? EntityReferenceKind.Named : EntityReferenceKind.Unnamed };
-                    project.Service.InnerService.Navigator.NavigateTo(project.backend, search, reference, query, NavigationManager.ActivationReason.CodeMap, false);
+                    SymbolInfo reference = new SymbolInfo { Name = key.path, Size = key.isVirtual ? ItemSize.Medium : ItemSize.Normal };
+                    project.Service.InnerService.Navigator.ShowDefinition(project.backend, search, reference, query, ReferenceSearchWindow.ActivationReason.CodeMap, false);
                 }));
                 return true;
             }
@@ -97,7 +97,7 @@ internal class CodeMapCommandProvider : ICodeMapBackend
         get { return 4099; }
     }
 
-    public static EntityModel.EntityKey ToNodeKey(ICodeMapNode node)
+    public static CppSession.SourceDescriptor ToNodeKey(ICodeMapNode node)
     {
         // "???" is the placeholder GetOrCreateNode stores for a named entity with an empty name.
         // It still counts as named here (hasName is computed first) but is passed on as a null
@@ -106,10 +106,10 @@ internal class CodeMapCommandProvider : ICodeMapBackend
         bool hasName = !string.IsNullOrEmpty(name);
         if (name == "???") name = null;
 
-        return new EntityModel.EntityKey(node.UniqueID, hasName, name);
+        return new CppSession.SourceDescriptor(node.UniqueID, hasName, name);
     }
 
-    internal static ICodeMapNode GetOrCreateNode(ICodeMapTransaction context, EntityModel.EntityKey key, CodeMapNodeType kind, bool stripScope)
+    internal static ICodeMapNode GetOrCreateNode(ICodeMapTransaction context, CppSession.SourceDescriptor key, CodeMapNodeType kind, bool stripScope)
     {
         // CodeMapNodeType.Unknown means the entity kind has no code map equivalent; callers treat null as
         // "skip this result".
@@ -118,40 +118,40 @@ internal class CodeMapCommandProvider : ICodeMapBackend
 
         // Reuses an existing node with the same ID so repeated searches add links to one node and
         // never duplicate it.
-        ICodeMapNode node = context.FindNode(key.ID);
+        ICodeMapNode node = context.FindNode(key.path);
         if (node == null)
         {
-            node = context.CreateNode(key.ID);
+            node = context.CreateNode(key.path);
             if (stripScope)
             {
                 // With scope stripping the short name is shown and the qualified name is kept as
                 // the full name.
-                node.Name = SymbolNameParser.StripScope(key.ID, NameFormat.Unqualified);
-                node.Description = key.GetDisplayName();
+                node.Name = Localizer.Format(key.path, MemberFlags.OmitScope);
+                node.Description = key.EffectivePath;
             }
             else
-                node.Name = key.GetDisplayName();
+                node.Name = key.EffectivePath;
 
             node.Type = kind;
             // An empty symbol name would make ToNodeKey treat the node as unnamed, so "???" is
-            // stored to keep HasName true.
-            if (key.HasName)
-                node.IDForLocationSearches = string.IsNullOrEmpty(key.Name) ? "???" : key.Name;
+            // stored to keep isVirtual (the named flag) true.
+            if (key.isVirtual)
+                node.IDForLocationSearches = string.IsNullOrEmpty(key.alternatePath) ? "???" : key.alternatePath;
         }
         return node;
     }
 
-    internal static EntityModel.RelationQueryNode BuildNodeInfo(ICodeMapNode node)
+    internal static CppSession.SearchRequest BuildNodeInfo(ICodeMapNode node)
     {
-        EntityModel.EntityKey key = ToNodeKey(node);
-        EntityModel.RelationQueryNode info = new EntityModel.RelationQueryNode { HasName = key.HasName, ID = key.ID };
+        CppSession.SourceDescriptor key = ToNodeKey(node);
+        CppSession.SearchRequest info = new CppSession.SearchRequest { HasAlternate = key.isVirtual, Name = key.path };
         CodeMapNodeType kind = node.Type;
         // Functions ask for call, override and data-use edges and types for inheritance edges; any
-        // other kind leaves Kinds at its default.
+        // other kind leaves Scope at its default.
         if (kind == CodeMapNodeType.Method)
-            info.Kinds = EdgeKind.Call | EdgeKind.Override | EdgeKind.DataUse;
+            info.Scope = DisplayFormat.CallTree | DisplayFormat.OverrideTree | DisplayFormat.DataUses;
         else if (kind == CodeMapNodeType.Type)
-            info.Kinds = EdgeKind.Inheritance;
+            info.Scope = DisplayFormat.InheritanceTree;
         return info;
     }
 
@@ -249,27 +249,27 @@ internal class ReferenceSearchBase
         ICodeMapNode[] nodes = context.GetAllGraphNodes();
         if (nodes != null)
         {
-            ReferenceSearch.QuerySpec spec = default(ReferenceSearch.QuerySpec);
-            spec.Kind = SearchKind.Relations;
-            spec.Nodes = ArrayComparer.SelectToArray<ICodeMapNode, EntityModel.RelationQueryNode>(nodes, CodeMapCommandProvider.BuildNodeInfo);
-            ReferenceSearch.Query query = spec.CreateQuery(null);
-            ReferenceSearch search = new ReferenceSearch(project.backend, project.Service.Settings.Indexing.Search.FindReferencesScope, SearchPurpose.FindReferences, new ReferenceSearch.Query[] { query });
+            ReferenceSearch.Query spec = default(ReferenceSearch.Query);
+            spec.Category = (CursorCategory)SearchKind.Relations;
+            spec.Relations = ArrayComparer.SelectToArray<ICodeMapNode, CppSession.SearchRequest>(nodes, CodeMapCommandProvider.BuildNodeInfo);
+            ReferenceSearch.Request query = spec.ToRequest(null);
+            ReferenceSearch search = new ReferenceSearch(project.backend, project.Service.Settings.Indexing.Search.FindReferencesScope, SearchMode.ReportProgress, new ReferenceSearch.Request[] { query });
             activeSearch = search;
 
             // Polls in 500 ms steps so progress can be reported while the search runs; the loop
             // only ends once the search says it is complete, cancelled or not.
             for (; ; )
             {
-                ReferenceSearch.Progress status = search.WaitForResult(500);
-                if (status.Completed)
+                ReferenceSearch.ProgressInfo status = search.Advance(500);
+                if (status.IsDone)
                 {
                     // Relation indices refer to this same nodes array, so it must be the one
                     // passed to BuildNodeInfo above.
-                    CodeMapCommandProvider.ApplyRelations(context, nodes, query.Relations);
+                    CodeMapCommandProvider.ApplyRelations(context, nodes, query.Keys);
                     break;
                 }
                 if (progress != null)
-                    progress.ReportProgress(status.Description, status.Percentage);
+                    progress.ReportProgress(status.Text, status.Fraction);
             }
             activeSearch = null;
         }
@@ -333,17 +333,17 @@ internal class RelatedNodesCommand : ReferenceSearchBase, ICodeMapCommand
                 if (node.LanguageID != typeof(CppLanguageServiceObject).GUID || node.Type != sourceKind)
                     continue;
 
-                ReferenceSearch.QuerySpec spec = default(ReferenceSearch.QuerySpec);
-                spec.Entity = CodeMapCommandProvider.ToNodeKey(node);
-                spec.Kind = searchKind;
-                ReferenceSearch.Query query = spec.CreateQuery(null);
-                ReferenceSearch search = new ReferenceSearch(project.backend, project.Service.Settings.Indexing.Search.FindReferencesScope, SearchPurpose.FindReferences, new ReferenceSearch.Query[] { query });
+                ReferenceSearch.Query spec = default(ReferenceSearch.Query);
+                spec.Descriptor = CodeMapCommandProvider.ToNodeKey(node);
+                spec.Category = (CursorCategory)searchKind;
+                ReferenceSearch.Request query = spec.ToRequest(null);
+                ReferenceSearch search = new ReferenceSearch(project.backend, project.Service.Settings.Indexing.Search.FindReferencesScope, SearchMode.ReportProgress, new ReferenceSearch.Request[] { query });
                 activeSearch = search;
 
                 for (; ; )
                 {
-                    ReferenceSearch.Progress status = search.WaitForResult(500);
-                    if (status.Completed)
+                    ReferenceSearch.ProgressInfo status = search.Advance(500);
+                    if (status.IsDone)
                     {
                         if (query.Results == null || query.Results.Length == 0)
                             break;
@@ -378,7 +378,7 @@ internal class RelatedNodesCommand : ReferenceSearchBase, ICodeMapCommand
                         hasEntry = false;
                         foreach (ReferenceSearch.Result result in query.Results)
                         {
-                            EntityModel.EntityKey key = result.Entity.ToKey();
+                            CppSession.SourceDescriptor key = result.Location.ToSourceDescriptor();
                             ICodeMapNode target = CodeMapCommandProvider.GetOrCreateNode(context, key, targetKind, provider.service.Settings.CodeMap.StripScopeFromNodeNames);
                             // A null target means the result's kind maps to nothing, so no link is
                             // added.
@@ -393,7 +393,7 @@ internal class RelatedNodesCommand : ReferenceSearchBase, ICodeMapCommand
                         break;
                     }
                     if (progress != null)
-                        progress.ReportProgress(status.Description, status.Percentage);
+                        progress.ReportProgress(status.Text, status.Fraction);
                 }
                 activeSearch = null;
             }
@@ -442,7 +442,7 @@ internal class RelatedNodesCommand : ReferenceSearchBase, ICodeMapCommand
         {
             // Any failure is passed to the service's fatal error reporting and never reaches the
             // code map host.
-            provider.service.InnerService.ReportFatalError(e);
+            provider.service.InnerService.ReportException(e);
         }
     }
 
@@ -492,30 +492,30 @@ internal abstract class CodeMapCommandBase : ReferenceSearchBase, ICodeMapComman
                 // already been processed.
                 if (project == null) return;
 
-                EntityModel.EntityKey target = CodeMapCommandProvider.ToNodeKey(node);
-                ReferenceSearch.QuerySpec spec = default(ReferenceSearch.QuerySpec);
-                spec.Entity = target;
-                spec.Kind = SearchKind.Definition;
-                ReferenceSearch.Query query = spec.CreateQuery(null);
+                CppSession.SourceDescriptor target = CodeMapCommandProvider.ToNodeKey(node);
+                ReferenceSearch.Query spec = default(ReferenceSearch.Query);
+                spec.Descriptor = target;
+                spec.Category = (CursorCategory)SearchKind.Definition;
+                ReferenceSearch.Request query = spec.ToRequest(null);
                 // Looks up the selected entity's definition and not its references, because the
                 // call graph has to be built from a source location.
-                ReferenceSearch search = new ReferenceSearch(project.backend, project.Service.Settings.Indexing.Search.FindReferencesScope, SearchPurpose.GotoDefinition, new ReferenceSearch.Query[] { query });
+                ReferenceSearch search = new ReferenceSearch(project.backend, project.Service.Settings.Indexing.Search.FindReferencesScope, SearchMode.Default, new ReferenceSearch.Request[] { query });
                 activeSearch = search;
 
                 for (; ; )
                 {
-                    ReferenceSearch.Progress status = search.WaitForResult(500);
-                    if (status.Completed)
+                    ReferenceSearch.ProgressInfo status = search.Advance(500);
+                    if (status.IsDone)
                     {
                         FileHandle location = default(FileHandle);
-                        ProjectCodeSense searchProject = search.GetProject();
+                        ProjectCodeSense searchProject = search.Root;
                         if (searchProject != null && query.Results != null && query.Results.Length != 0)
                         {
                             // Uses the first result whose file exists and gives a valid location;
                             // results in files that are not on disk are skipped.
                             foreach (ReferenceSearch.Result result in query.Results)
                             {
-                                string path = result.Entity.FilePath;
+                                string path = result.Location.Name;
                                 if (!string.IsNullOrEmpty(path) && File.Exists(path))
                                 {
                                     location = searchProject.ResolveCompletion(path, false, default(FileHandle), out locationOutdated);
@@ -539,7 +539,7 @@ internal abstract class CodeMapCommandBase : ReferenceSearchBase, ICodeMapComman
                         // is skipped.
                         KeyValuePair<uint, CallGraph.Entity> entry = ArrayComparer.FirstOrDefaultWhere<KeyValuePair<uint, CallGraph.Entity>>(
                             graph.Entities,
-                            new ArrayComparer.PredicateFunc<KeyValuePair<uint, CallGraph.Entity>, bool>(p => p.Value.GlobalID == target.ID),
+                            new ArrayComparer.PredicateFunc<KeyValuePair<uint, CallGraph.Entity>, bool>(p => p.Value.GlobalID == target.path),
                             default(KeyValuePair<uint, CallGraph.Entity>));
                         if (entry.Value.GlobalID == null)
                             break;
@@ -555,7 +555,7 @@ internal abstract class CodeMapCommandBase : ReferenceSearchBase, ICodeMapComman
                         break;
                     }
                     if (progress != null)
-                        progress.ReportProgress(status.Description, status.Percentage);
+                        progress.ReportProgress(status.Text, status.Fraction);
                 }
 
                 // Unlike RelatedNodesCommand, the message and the follow-up relation search run
@@ -575,7 +575,7 @@ internal abstract class CodeMapCommandBase : ReferenceSearchBase, ICodeMapComman
         }
         catch (Exception e)
         {
-            provider.service.InnerService.ReportFatalError(e);
+            provider.service.InnerService.ReportException(e);
         }
     }
 }
@@ -626,11 +626,11 @@ internal partial class ShowContainingTypeCommand : CodeMapCommandBase
                 if (!graph.Entities.TryGetValue(scope.Value.EntityKey, out container))
                     break;
 
-                EntityReference reference = project.ResolveEntity(location, container.GlobalID, scope.Value.EntityKey, false);
-                if (reference.ID == null)
+                SymbolInfo reference = project.ResolveEntity(location, container.GlobalID, scope.Value.EntityKey, false);
+                if (reference.Name == null)
                     break;
 
-                ICodeMapNode containerNode = CodeMapCommandProvider.GetOrCreateNode(context, EntityReferenceConverter.ToKey(reference), NodeKindMapper.FromEntityKind(scope.Value.Kind), provider.service.Settings.CodeMap.StripScopeFromNodeNames);
+                ICodeMapNode containerNode = CodeMapCommandProvider.GetOrCreateNode(context, new CppSession.SourceDescriptor(reference.Name, reference.Size == ItemSize.Medium, null), NodeKindMapper.FromEntityKind(scope.Value.Kind), provider.service.Settings.CodeMap.StripScopeFromNodeNames);
                 if (containerNode == null)
                     break;
 

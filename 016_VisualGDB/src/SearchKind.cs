@@ -1,19 +1,20 @@
 using System;
 
 /// <summary>
-/// What a reference search of the code map looks for from an entity: its definition, the
-/// relations among given nodes, or the entities related by one kind of edge (the edge bits are
-/// EdgeKind's). Reverse searches the edge from the other end (callers instead of callees, derived
-/// instead of base types).
+/// What a reference search of the code map looks for from an entity. The values are the
+/// CursorCategory that the search's ReferenceSearch.Query carries: the definition, the relations
+/// among the given nodes (Unknown: the query's Relations say what to find), or the entities related
+/// by one kind of edge. Reverse searches the edge from the other end (callers instead of callees,
+/// derived instead of base types); it is a bit above the categories and their flags.
 /// </summary>
 [Flags]
 public enum SearchKind
 {
-    Definition = 0,
-    Calls = 1,
-    Overrides = 2,
-    BaseTypes = 4,
-    DataUses = 8,
-    Relations = 16,
-    Reverse = 0x100,
+    Relations = (int)CursorCategory.Unknown,
+    BaseTypes = (int)CursorCategory.Inheritance,
+    Overrides = (int)CursorCategory.Overrides,
+    Calls = (int)CursorCategory.Calls,
+    DataUses = (int)CursorCategory.CodeData,
+    Definition = (int)CursorCategory.Definition,
+    Reverse = 0x100000,
 }
