@@ -119,6 +119,46 @@ internal abstract class BuildSystemBase : CMakeProjectModel, ITargetMatcher<Buil
 	/// </summary>
 	public BuildTarget2 CodeModelTarget { get; private set; }
 
+	SourceItemNode _TargetNode;
+	CodeModelStatusNode _StatusNode;
+
+	/// <summary>
+	/// The node of the code model's target (CreateTargetNode), made again when the target is
+	/// replaced; before a code model is read, a node that says it is being read.
+	/// </summary>
+	public override AnalysisResult CurrentConfigurationNode
+	{
+		get
+		{
+			var target = CodeModelTarget;
+			if (target == null)
+				return _StatusNode ?? (_StatusNode = new CodeModelStatusNode(this));
+			if (_TargetNode?.SourceItem != target)
+				_TargetNode = CreateTargetNode(target);
+			return _TargetNode;
+		}
+	}
+
+	public override Type IconIndexType => typeof(ExternalProjectImages.ExternalProjectImageIndex);
+
+	/// <summary>
+	/// The top of the tree while the project's code model has not been read.
+	/// </summary>
+	class CodeModelStatusNode : EmbeddedTreeNode
+	{
+		public CodeModelStatusNode(BuildSystemBase project) : base(project, false)
+		{
+			Path2 = new BrowseSettings(project.ProjectFilePath);
+			ShortName = "Reading the project structure...";
+			IconIndex = ExternalProjectImages.ExternalProjectImageIndex.Tree;
+		}
+
+		/// <summary>
+		/// The node shows no item of the code model, so it takes none.
+		/// </summary>
+		public override bool UpdateFilter(object value) => false;
+	}
+
 	readonly object _CodeModelLock = new object();
 	ProjectBuildBase _RunningQuery;
 	ProjectBuildBase.BuildResult _LastSnapshot;
@@ -306,7 +346,7 @@ internal abstract class BuildSystemBase : CMakeProjectModel, ITargetMatcher<Buil
 	/// <summary>
 	/// Makes the configuration active and reads its code model.
 	/// </summary>
-	public void SetActiveConfiguration(DeviceInfo configuration)
+	public override void SetActiveConfiguration(DeviceInfo configuration)
 	{
 		if (configuration == null || configuration == _ActiveConfiguration)
 			return;

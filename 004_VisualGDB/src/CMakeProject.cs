@@ -125,7 +125,8 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     public System.Windows.Forms.ImageList IconImageList => Service.Pages.Images;
     public Guid ProjectGuid { get; private set; }
-    public Type[] ExportedTypes { get; } = new Type[] { typeof(CommandId), typeof(ProjectTreeCommand) };
+    public override Type[] ExportedTypes { get; } = new Type[] { typeof(CommandId), typeof(ProjectTreeCommand) };
+    public override Type IconIndexType => typeof(CMakeImageIndex);
 
     public void StartDebugSession(bool a, string b = null)
     {
@@ -451,7 +452,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         return true;
     }
 
-    public void SetActiveConfiguration(DeviceInfo a)
+    public override void SetActiveConfiguration(DeviceInfo a)
     {
         if (!(a is BuildConfigurationBase jd))
             return;
@@ -1547,7 +1548,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
     /// The project's node in the tree: the project-wide folders under it (CMake files, natvis
     /// files) are told apart by its label.
     /// </summary>
-    public AnalysisResult CurrentConfigurationNode => m_RootNode;
+    public override AnalysisResult CurrentConfigurationNode => m_RootNode;
 
     ProjectModel2.ProjectTarget CreateDebugOnlyTarget(ProjectModel2.CMakeConfig b, DebugOnlyTarget a)
     {

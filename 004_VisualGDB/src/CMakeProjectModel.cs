@@ -566,6 +566,29 @@ internal abstract partial class CMakeProjectModel : IProjectContext, IResolverCo
 	public abstract DeviceInfo ActiveConfiguration { get; }
 
 	/// <summary>
+	/// The IDE made another configuration of the project active (its solution configuration
+	/// changed): the project reads that configuration's code model.
+	/// </summary>
+	public abstract void SetActiveConfiguration(DeviceInfo configuration);
+
+	/// <summary>
+	/// The node at the top of the project's tree (what the IDE's project node shows under the
+	/// project): the project's own node, or one that says the project is still being read.
+	/// </summary>
+	public abstract AnalysisResult CurrentConfigurationNode { get; }
+
+	/// <summary>
+	/// The enum whose values the nodes of the project's tree name as their icons (IconPair).
+	/// </summary>
+	public abstract Type IconIndexType { get; }
+
+	/// <summary>
+	/// The command enums that the tree's nodes handle beyond the shell's standard commands (none
+	/// unless the project kind has its own).
+	/// </summary>
+	public virtual Type[] ExportedTypes => null;
+
+	/// <summary>
 	/// What a build of the configuration is started with (request, when given, is the build that
 	/// asked for it: a test build, a download, a target of the project).
 	/// </summary>

@@ -329,6 +329,8 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
         return false;
     }
 
+    public override void SetActiveConfiguration(DeviceInfo configuration) => ChangeConfiguration(configuration);
+
     public void ChangeConfiguration(DeviceInfo requestedConfig)
     {
         var newConfig = requestedConfig as BuildConfiguration;
@@ -690,6 +692,9 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
     XsctSession m_XSCT;
     ILineSink m_ExistentialToken;
     AnalysisResult m_ConfigBuilder;
+
+    public override AnalysisResult CurrentConfigurationNode => m_ConfigBuilder;
+    public override Type IconIndexType => typeof(ExternalProjectImages.ExternalProjectImageIndex);
     BuildConfiguration m_LastRequestedConfig;
     PathSegments m_ConfigurationContext;
     VitisWorkspaceScanner m_WorkspaceLoader;

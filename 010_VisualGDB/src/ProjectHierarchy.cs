@@ -118,7 +118,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 
 	public AnalysisResult RootNode => _rootItem.Node;
 
-	public ProjectHierarchy(AnalysisResult rootNode, IconSet icons, Guid projectGuid, Type[] commandSetTypes, VisualGDBPackageCommon package)
+	public ProjectHierarchy(AnalysisResult rootNode, HierarchyIconSet icons, Guid projectGuid, Type[] commandSetTypes, VisualGDBPackageCommon package)
 	{
 		this.package = package;
 		// The site is set before ItemOpener is created, because the manager is given

@@ -638,7 +638,7 @@ internal class ConfigProvider : IVsCfgProvider2, IVsCfgProvider, IVsProjectCfgPr
 			{
 				if (source != null)
 				{
-					pages = source.GetConfigurationPages(Source);
+					pages = source.GetPages();
 					pageSource = source;
 				}
 			}
@@ -676,7 +676,7 @@ internal class ConfigProvider : IVsCfgProvider2, IVsCfgProvider, IVsProjectCfgPr
 
 		public void NotifyUpdate()
 		{
-			provider.project.BusinessObject.c1_2(Source);
+			provider.project.BusinessObject.SetActiveConfiguration(Source);
 		}
 	}
 
@@ -715,7 +715,7 @@ internal class ConfigProvider : IVsCfgProvider2, IVsCfgProvider, IVsProjectCfgPr
 		{
 			// Any subscriber that sets continueBuild to 0 aborts the start with
 			// OperationCanceledException before a job exists.
-			cfg.provider.project.e.f();
+			cfg.provider.project.documentTracker.SaveAllDocuments();
 			int continueBuild = 1;
 			foreach (IVsBuildStatusCallback callback in callbacks.Callbacks)
 			{

@@ -316,7 +316,7 @@ public class ProjectConfigurationNode : ObjectDescriptor, ISpecifyPropertyPages,
 			private void EnsurePages()
 			{
 				if (_PropertyPages == null)
-					_PropertyPages = _pageSource.GetConfigurationPages(_inner.Source);
+					_PropertyPages = _pageSource.GetPages();
 			}
 
 			public void GetPages(CAUUID[] a)

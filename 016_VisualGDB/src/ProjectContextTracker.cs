@@ -89,7 +89,7 @@ internal class ProjectContextTracker : IDisposable
                 }
 
                 // The alias table changed since the context was built, so the context is rebuilt.
-                if (lastAliasUpdateTime != AppHost.Instance.GetGDBAliasManager().Aliases.GetTimestamp())
+                if (lastAliasUpdateTime != AppHost.ActionRunner.Stores.AliasStore.GetTimestamp())
                     cachedContext = null;
             }
 
@@ -105,7 +105,7 @@ internal class ProjectContextTracker : IDisposable
                     projectInfo = tracker._Controller.WrapProject(dteProject, true);
 
                 // Remembers which alias table version this context was built against.
-                lastAliasUpdateTime = AppHost.Instance.GetGDBAliasManager().Aliases.GetTimestamp();
+                lastAliasUpdateTime = AppHost.ActionRunner.Stores.AliasStore.GetTimestamp();
                 cachedContext = new ProjectConfiguration(settings, null,
                     ide ?? LaunchSettingsFactory.ComputeIDEInfo(projectInfo, true), true, null, ContextFlags.None);
             }
@@ -263,7 +263,7 @@ internal class ProjectContextTracker : IDisposable
                 try
                 {
                     var context = GetBuildContext(false);
-                    return DocumentPathConverter.ToDocumentPath(context.ProjectDirectory, context.CreateExpansionContext());
+                    return RemotePathHelpers.CreateDocumentPath(context.BuildHost, context.BuildDirectory);
                 }
                 catch (Exception ex)
                 {

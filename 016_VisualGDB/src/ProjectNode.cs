@@ -51,6 +51,22 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, IVirtualProj
     private CanonicalDocumentPath[] canonicalFilePaths;
     private readonly NullServiceProvider itemContextProvider;
 
+    /// <summary>
+    /// The IDE project of a project model that the package loads itself (its project factory):
+    /// the tree under the model's top node with the icons its nodes name, the model's build
+    /// requests started as solution builds, and the model's host (SetAsStartupProject).
+    /// </summary>
+    public ProjectNode(CMakeProjectModel model, Guid projectGuid, VisualGDB.VSPackage.VisualGDBPackageCommon package)
+        : base(model.CurrentConfigurationNode, HierarchyIconSet.Get(model.IconIndexType), projectGuid, model.ExportedTypes, package)
+    {
+        package.EditableFileManager.RegisterProject(this, true);
+        BusinessObject = model;
+        model.Host = this;
+        model.BuildRequested += StartBuild;
+        ConfigProvider = new ConfigProvider(this, new ConfigurationSource(this));
+        itemContextProvider = new NullServiceProvider(this);
+    }
+
     private class NullServiceProvider : OLE.IServiceProvider
     {
         private readonly ProjectNode project;
@@ -302,7 +318,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, IVirtualProj
 
     public void SaveProjectElement()
     {
-        var itemId = e.u(BusinessObject.ProjectFilePath);
+        var itemId = documentTracker.GetDocumentCookie(BusinessObject.ProjectFilePath);
         IVsSolution iVsSolution = (IVsSolution)serviceProvider.GetService(typeof(SVsSolution));
         // If the solution refuses to save this element, the project file is saved directly.
         if (ErrorHandler.Failed(iVsSolution.SaveSolutionElement(0u, this, itemId)))
@@ -354,7 +370,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, IVirtualProj
 
     public void ReportProjectDirectory()
     {
-        base.w(BusinessObject.u1());
+        ReplaceRootNode(BusinessObject.CurrentConfigurationNode);
     }
 
     protected override Type ProjectType
@@ -439,7 +455,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, IVirtualProj
         finally
         {
             // The trace runs in finally, so it also records calls that end in an exception.
-            if (Logger.i.d_2())
+            if (Diagnostics2.DebugLog != null)
                 Diagnostics2.Log.Info($"IsDocumentInProject(\"{BusinessObject.ProjectFilePath}\", \"{pszMkDocument}\") -> {pfFound}/{pdwPriority?.FirstOrDefault()}/{pitemid}");
         }
     }
@@ -763,7 +779,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, IVirtualProj
     public int SccGlyphChanged(int cResources, uint[] rgpszFullPaths, VsStateIcon[] rgdwSccStatus, uint[] pdwSccStatus)
     {
         for (int i = 0; i < cResources; i++)
-            l1(rgpszFullPaths[i], rgdwSccStatus[i], pdwSccStatus[i]);
+            RaiseIconChanged(rgpszFullPaths[i], rgdwSccStatus[i], pdwSccStatus[i]);
 
         return 0;
     }

@@ -30,6 +30,7 @@ namespace ZalmeZa.Commands
 
         readonly string _FileName;
         readonly AliasList _List;
+        DateTime _Timestamp = DateTime.UtcNow;
 
         public AliasDatabase(string fileName)
         {
@@ -51,6 +52,12 @@ namespace ZalmeZa.Commands
         public IEnumerable<AliasRecord> GetAllAliases() => _List.Aliases.ToArray();
 
         /// <summary>
+        /// When the aliases last changed (or were read): what was built against the aliases
+        /// before this time follows an old target.
+        /// </summary>
+        public DateTime GetTimestamp() => _Timestamp;
+
+        /// <summary>
         /// Replaces the alias of the same name (case does not matter); one with a new name is
         /// added only when addIfMissing is set.
         /// </summary>
@@ -61,6 +68,7 @@ namespace ZalmeZa.Commands
                 _List.Aliases[index] = alias;
             else if (addIfMissing)
                 _List.Aliases.Add(alias);
+            _Timestamp = DateTime.UtcNow;
         }
 
         /// <summary>
