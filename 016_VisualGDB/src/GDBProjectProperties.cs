@@ -6,7 +6,7 @@ partial class AddIn
     internal class GDBProjectProperties : CommandBase3
     {
         public GDBProjectProperties(AddIn parent) :
-             base(parent, CommandBase3.VisibilityRule.VisualGDBProject, false, ProjectMenuCommand.Properties, "{F1536EF8-92EC-443C-9ED7-FDADF150DA82}")
+             base(parent, CommandBase3.VisibilityRule.VisualGDBProject, false, CommandGroup.EditProperties, "{F1536EF8-92EC-443C-9ED7-FDADF150DA82}")
         {
         }
 

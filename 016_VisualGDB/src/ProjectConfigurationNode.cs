@@ -55,7 +55,7 @@ public class ProjectConfigurationNode : ObjectDescriptor, ISpecifyPropertyPages,
 	/// </summary>
 	public int GetCfgProvider(out IVsCfgProvider p)
 	{
-		var parentNode = _node.Owner.RootEntry;
+		var parentNode = _node.Owner.ActiveItemReference;
 		if (!(parentNode.Owner is ProjectNode csProject))
 			throw new Exception($"Cannot get configuration provider for a hierarchy node that does not have a valid associated ProjectNode");
 
@@ -64,7 +64,7 @@ public class ProjectConfigurationNode : ObjectDescriptor, ISpecifyPropertyPages,
 		else
 		{
 			if (_configurationProvider == null)
-				_configurationProvider = new ConfigProvider(csProject.ConfigurationManager, this);
+				_configurationProvider = new ConfigProvider(csProject.ConfigProvider, this);
 
 			p = _configurationProvider;
 			return 0;

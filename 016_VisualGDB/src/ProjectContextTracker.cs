@@ -357,7 +357,10 @@ internal class ProjectContextTracker : IDisposable
         }
     }
 
-    public event EventHandler SettingsChanged;
+    /// <summary>
+    /// The solution was opened or closed: the list of its projects changed.
+    /// </summary>
+    public event EventHandler ProjectsChanged;
 
     public ProjectContextTracker(AddIn controller)
     {
@@ -503,12 +506,12 @@ internal class ProjectContextTracker : IDisposable
 
     private void OnSolutionClosing()
     {
-        SettingsChanged?.Invoke(this, EventArgs.Empty);
+        ProjectsChanged?.Invoke(this, EventArgs.Empty);
     }
 
     private void OnModificationsReverted()
     {
-        SettingsChanged?.Invoke(this, EventArgs.Empty);
+        ProjectsChanged?.Invoke(this, EventArgs.Empty);
     }
 
     void ClearCachedState()

@@ -32,7 +32,7 @@ internal class ProjectItemAutomation : EnvDTE.ProjectItem
 	public Window Open(string ViewKind = EnvDTE.Constants.vsViewKindPrimary)
 	{
 		var project = (ProjectNode)ContainingProject.Object;
-		var window = project.ProjectItemOpenHandler.Open(new HierarchyNode2(project, ((ProjectHierarchy)project).GetIDFromFile(_file)), _file.GetFilePath(), ItemOpener.LogicalViews.Primary, false, new System.Guid(ViewKind.Trim('{', '}')), null);
+		var window = project.documentTracker.OpenDocument(new HierarchyNode2(project, ((ProjectHierarchy)project).GetItemId(_file)), _file.GetCanonicalName(), ItemOpener.WindowShowMode.Activate, false, new System.Guid(ViewKind.Trim('{', '}')), null);
 		return Microsoft.VisualStudio.Shell.VsShellUtilities.GetWindowObject(window);
 	}
 
@@ -63,7 +63,7 @@ internal class ProjectItemAutomation : EnvDTE.ProjectItem
 	/// </summary>
 	public string get_FileNames(short index)
 	{
-		return _file.GetFilePath().FullPath;
+		return _file.GetCanonicalName().Path;
 	}
 
 	public short FileCount => 1;
@@ -75,7 +75,7 @@ internal class ProjectItemAutomation : EnvDTE.ProjectItem
 
 	public DTE DTE => ContainingProject.DTE;
 
-	public string Kind => _file.GetKind().ToString();
+	public string Kind => _file.GetItemType().ToString();
 
 	EnvDTE.ProjectItems _subItems;
 	/// <summary>

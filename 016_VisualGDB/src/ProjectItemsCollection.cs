@@ -64,7 +64,7 @@ class ProjectItemsCollection : ProjectItems
 
 	public DTE DTE => _project.DTE;
 
-	public string Kind => _file.GetKind().ToString();
+	public string Kind => _file.GetItemType().ToString();
 
 	public Project ContainingProject => _project;
 }

@@ -42,7 +42,7 @@ internal class ProjectSettingsEditorPane : DocumentDataPane
 		projectInfo = package.EnsureAddInIsInitialized(false).WrapProject(location.Project, true);
 		
 		var configuration = projectInfo.GetConfiguration(new ConfigurationIdentifier(location.Configuration.ConfigurationName, location.Configuration.PlatformName), true);
-		control.Model = new VisualGDB.Common_GUI.Configuration_editors.ProjectPropertiesEditModel(configuration, false, null, null, null);
+		control.Model = new VisualGDB.Common_GUI.Configuration_editors.ProjectPropertiesEditModel(new BuildTarget3(projectInfo.FullName, projectInfo.NativeProject as VisualGDB.Interfaces.Plugins.IVCProject).GetProjectDescriptor(configuration.Configuration.NameIncludingPlatform, true), false, null, null, null);
 		
 		settingsFile = fileName;
 	}
@@ -59,7 +59,7 @@ internal class ProjectSettingsEditorPane : DocumentDataPane
 			return;
 		
 		control?.Model?.Save(false, null, fileName, null);
-		AppHost.o1.r_2().r1_2(projectInfo.FullName);
+		AppHost.ActionRunner.ActiveSession?.InvalidateProjectConfiguration2(projectInfo.FullName);
 	}
 	
 	public override int Save(string fileName, int remember, uint format) { SaveSettings(fileName); return 0; }

@@ -14,7 +14,7 @@ using VisualGDB.VSPackage;
 /// Builds Visual C++ projects from a template file, adds the three default filters and wraps the
 /// result in a VCProjectAdapter.
 /// </summary>
-public class VcProjectFactory : ProjectProviderBase
+public class VcProjectFactory : ProjectProviderBase, IVCProjectResolver
 {
 	public string ProjectExtension
 	{
@@ -157,6 +157,8 @@ public class VcProjectFactory : ProjectProviderBase
 		}
 		return new VCProjectAdapter(solution, vCProject, project.FullName);
 	}
+
+	IVCProject IVCProjectResolver.GetVCProject(Solution solution, Project project) => WrapExistingProject(solution, project);
 
 	public IVCProject WrapExistingProject(Solution solution, Project project)
 	{
