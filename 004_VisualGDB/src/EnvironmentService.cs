@@ -78,7 +78,7 @@ internal class EnvironmentService : BuildSubsystemBase, INodeProcessor, IDisposa
 			}
 			else
 			{
-				string buildDir = preset.TargetBuildPresetDirectory ?? throw new BuildConfigurationException("The " + preset.Name + " preset does not specify a build directory");
+				string buildDir = preset.TargetBuildPresetDirectory ?? throw new ReviewPresetsException("The " + preset.Name + " preset does not specify a build directory");
 				string relativeBuildDir = PathUtil2.MakeRelative(configuration.SourceDirectory, buildDir, true);
 				hooks.AppendLeadingArguments(cmd);
 				cmd.AppendArguments(relativeBuildDir);

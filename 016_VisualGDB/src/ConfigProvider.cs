@@ -729,7 +729,7 @@ internal class ConfigProvider : IVsCfgProvider2, IVsCfgProvider, IVsProjectCfgPr
 			{
 				// User cancellation is not reported as an error, but subscribers still get
 				// BuildEnd with 0.
-				if (error != null && !(error is UserCancelException))
+				if (error != null && !(error is OperationCanceledException))
 				{
 					AppHost.Invoke(new Action(() => pane.OutputStringThreadSafe(error.Message + "\r\n")));
 					if (error is ReviewPresetsException)
