@@ -307,7 +307,7 @@ internal class ProjectContextTracker : IDisposable
         public void OpenEnvironmentSetEditor()
         {
             SaveSettings(TerminalProjectSaveFlags.SkipSavingFiles);
-            AppHost.Instance.GetProjectPropertiesController().OpenProjectProperties(Settings.SavedFileName, true, typeof(SmartTerminalSettingsPage.Stub));
+            AppHost.Instance.OpenProjectProperties(Settings.SavedFileName, true, typeof(SmartTerminalSettingsPage.Stub));
         }
 
         public override void SaveSettings(TerminalProjectSaveFlags saveFlags)
