@@ -65,9 +65,20 @@ internal abstract partial class CMakeProjectModel : IProjectContext, IResolverCo
 
 	/// <summary>
 	/// Where the project stands in loading its structure (the tree and the configure and build
-	/// commands follow it).
+	/// commands follow it). The IDE's project node that hosts the project shows each new state
+	/// (IVirtualProjectHost.ShowLoadStatus).
 	/// </summary>
-	public ProjectLoadState LoadState { get; protected set; }
+	public ProjectLoadState LoadState
+	{
+		get => _LoadState;
+		protected set
+		{
+			_LoadState = value;
+			(Host as Dravidor.ProjectSystems.BaseTypes.IVirtualProjectHost)?.ShowLoadStatus();
+		}
+	}
+
+	ProjectLoadState _LoadState;
 
 	/// <summary>
 	/// The configurations the project offers; each kind of project sets its own.

@@ -11,5 +11,11 @@ namespace Dravidor.ProjectSystems.BaseTypes
 		/// asks for it after its own startup target or app changed).
 		/// </summary>
 		void SetAsStartupProject();
+
+		/// <summary>
+		/// The model's load state changed (CMakeProjectModel.LoadState): the node shows its status
+		/// (the load status bar) on its own thread; the model may call from any thread.
+		/// </summary>
+		void ShowLoadStatus();
 	}
 }
