@@ -65,9 +65,20 @@ internal abstract partial class CMakeProjectModel : IProjectContext, IResolverCo
 
 	/// <summary>
 	/// Where the project stands in loading its structure (the tree and the configure and build
-	/// commands follow it).
+	/// commands follow it). The IDE's project node that hosts the project shows each new state
+	/// (IVirtualProjectHost.ShowLoadStatus).
 	/// </summary>
-	public ProjectLoadState LoadState { get; protected set; }
+	public ProjectLoadState LoadState
+	{
+		get => _LoadState;
+		protected set
+		{
+			_LoadState = value;
+			(Host as Dravidor.ProjectSystems.BaseTypes.IVirtualProjectHost)?.ShowLoadStatus();
+		}
+	}
+
+	ProjectLoadState _LoadState;
 
 	/// <summary>
 	/// The configurations the project offers; each kind of project sets its own.
@@ -564,6 +575,29 @@ internal abstract partial class CMakeProjectModel : IProjectContext, IResolverCo
 	/// The configuration that the IDE has made active (null until it sets one).
 	/// </summary>
 	public abstract DeviceInfo ActiveConfiguration { get; }
+
+	/// <summary>
+	/// The IDE made another configuration of the project active (its solution configuration
+	/// changed): the project reads that configuration's code model.
+	/// </summary>
+	public abstract void SetActiveConfiguration(DeviceInfo configuration);
+
+	/// <summary>
+	/// The node at the top of the project's tree (what the IDE's project node shows under the
+	/// project): the project's own node, or one that says the project is still being read.
+	/// </summary>
+	public abstract AnalysisResult CurrentConfigurationNode { get; }
+
+	/// <summary>
+	/// The enum whose values the nodes of the project's tree name as their icons (IconPair).
+	/// </summary>
+	public abstract Type IconIndexType { get; }
+
+	/// <summary>
+	/// The command enums that the tree's nodes handle beyond the shell's standard commands (none
+	/// unless the project kind has its own).
+	/// </summary>
+	public virtual Type[] ExportedTypes => null;
 
 	/// <summary>
 	/// What a build of the configuration is started with (request, when given, is the build that

@@ -89,7 +89,7 @@ internal class ProjectContextTracker : IDisposable
                 }
 
                 // The alias table changed since the context was built, so the context is rebuilt.
-                if (lastAliasUpdateTime != AppHost.Instance.GetGDBAliasManager().Aliases.GetTimestamp())
+                if (lastAliasUpdateTime != AppHost.ActionRunner.Stores.AliasStore.GetTimestamp())
                     cachedContext = null;
             }
 
@@ -105,9 +105,9 @@ internal class ProjectContextTracker : IDisposable
                     projectInfo = tracker._Controller.WrapProject(dteProject, true);
 
                 // Remembers which alias table version this context was built against.
-                lastAliasUpdateTime = AppHost.Instance.GetGDBAliasManager().Aliases.GetTimestamp();
+                lastAliasUpdateTime = AppHost.ActionRunner.Stores.AliasStore.GetTimestamp();
                 cachedContext = new ProjectConfiguration(settings, null,
-                    ide ?? LaunchSettingsFactory.ComputeIDEInfo(projectInfo, true), true, null, ContextFlags.None);
+                    ide ?? DebugInfoBuilder.GetPropertyEditingInfo(projectInfo == null ? null : new BuildTarget3(projectInfo.FullName, projectInfo.NativeProject as VisualGDB.Interfaces.Plugins.IVCProject) { ActiveConfiguration = projectInfo.ActiveConfiguration.NameIncludingPlatform }, true), true, null, ContextFlags.None);
             }
             else if (ide != null)
             {
@@ -263,7 +263,7 @@ internal class ProjectContextTracker : IDisposable
                 try
                 {
                     var context = GetBuildContext(false);
-                    return DocumentPathConverter.ToDocumentPath(context.ProjectDirectory, context.CreateExpansionContext());
+                    return RemotePathHelpers.CreateDocumentPath(context.BuildHost, context.BuildDirectory);
                 }
                 catch (Exception ex)
                 {
@@ -307,7 +307,7 @@ internal class ProjectContextTracker : IDisposable
         public void OpenEnvironmentSetEditor()
         {
             SaveSettings(TerminalProjectSaveFlags.SkipSavingFiles);
-            AppHost.Instance.GetProjectPropertiesController().OpenProjectProperties(Settings.SavedFileName, true, typeof(SmartTerminalSettingsPage.Stub));
+            AppHost.Instance.OpenProjectProperties(Settings.SavedFileName, true, typeof(SmartTerminalSettingsPage.Stub));
         }
 
         public override void SaveSettings(TerminalProjectSaveFlags saveFlags)
@@ -357,7 +357,10 @@ internal class ProjectContextTracker : IDisposable
         }
     }
 
-    public event EventHandler SettingsChanged;
+    /// <summary>
+    /// The solution was opened or closed: the list of its projects changed.
+    /// </summary>
+    public event EventHandler ProjectsChanged;
 
     public ProjectContextTracker(AddIn controller)
     {
@@ -503,12 +506,12 @@ internal class ProjectContextTracker : IDisposable
 
     private void OnSolutionClosing()
     {
-        SettingsChanged?.Invoke(this, EventArgs.Empty);
+        ProjectsChanged?.Invoke(this, EventArgs.Empty);
     }
 
     private void OnModificationsReverted()
     {
-        SettingsChanged?.Invoke(this, EventArgs.Empty);
+        ProjectsChanged?.Invoke(this, EventArgs.Empty);
     }
 
     void ClearCachedState()
