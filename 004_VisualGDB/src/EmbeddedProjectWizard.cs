@@ -15,6 +15,7 @@ using VisualGDB.Wizard.Portable.CMake;
 using BSPEngine;
 using System.Text.RegularExpressions;
 using VisualGDB.Interfaces.Plugins;
+using GalleRio;
 
 [VisibleProjectWizard("wizards.embedded")]
 public partial class EmbeddedProjectWizard : IProjectWizard, IImportingProjectWizard
@@ -80,9 +81,8 @@ public partial class EmbeddedProjectWizard : IProjectWizard, IImportingProjectWi
         var bspController = new EmbeddedBSPSamplePage().Controller;
         bspController.ConfigurePage += (c) =>
             {
-                // The cast assumes the selected MCU is a LoadedBSP.LoadedMCU; the null check only
-                // covers a null MCU.
-                bspController.ApplyState(((LoadedBSP.LoadedMCU)projectSettings.MCUSettings.SelectedMCU)?.BSP, projectSettings.MCUSettings.SelectedMCU, projectSettings.TestFramework);
+                // The selected device's BSP; a null MCU gives no BSP and so no samples.
+                bspController.ApplyState(projectSettings.MCUSettings.SelectedMCU?.BSP, projectSettings.MCUSettings.SelectedMCU, projectSettings.TestFramework);
             };
 
         bspController.ExportData += (c) =>

@@ -6,7 +6,7 @@ namespace VisualGDB.Wizard.Portable.Embedded
     /// What the embedded project wizard remembers between runs (a chunk of the user's preferences).
     /// </summary>
     [ClassLabel("Wizards/Embedded")]
-    public class EmbeddedProjectWizardPreferences
+    public class EmbeddedProjectWizardPreferences : ToolchainAwareWizardPreferences
     {
         /// <summary>
         /// Whether a project made by a smart configurator references the embedded CMake framework.
