@@ -50,10 +50,18 @@ internal class ArduinoPlatformsWindow : Window
         /// by name; a board is checked when a configuration of the project builds for it.
         /// </summary>
         public ControllerImpl(ArduinoProject project)
-        {
-            var usedBoards = new HashSet<string>(project.ProjectSettings.Configurations.EnsureNotNull()
+            : this(project.ProjectSettings.Configurations.EnsureNotNull()
                 .Select(c => (c.BuildSettingsExtension as ArduinoBuildSubsystemSettingsExtension)?.BoardID)
-                .Where(id => id != null), StringComparer.InvariantCultureIgnoreCase);
+                .Where(id => id != null))
+        {
+        }
+
+        /// <summary>
+        /// The same boards, checked for the given board IDs (none for a new project's board page).
+        /// </summary>
+        public ControllerImpl(IEnumerable<string> usedBoardIDs)
+        {
+            var usedBoards = new HashSet<string>(usedBoardIDs, StringComparer.InvariantCultureIgnoreCase);
 
             var boards = new List<BoardWrapper>();
             var packages = ArduinoEnvironment.Packages;
