@@ -29,7 +29,7 @@ class ProfilingReportLocator: IProjectReportLocator, IStartSessionCommand
 				// unreadable or foreign files in the folder never abort the listing.
 				try
 				{
-					string name = ProfilerReportFile.w(file);
+					string name = ProfilerReportFile.GetReportName(file);
 					result.Add(new ProjectReportFileInfo(ProjectReportType.Profiling, file, name));
 				}
 				catch { }

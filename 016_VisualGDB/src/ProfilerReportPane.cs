@@ -10,11 +10,7 @@ using LanlaLix.Logic;
 using System;
 using System.Runtime.Versioning;
 using VisualGDB;
-using VisualGDB.TCPIP.SSHIP;
-using VisualGDB.VSCommons.GUI.FileDialogHelper;
 using VisualGDB.VSPackage;
-using VisualGDB.VSPackage.MiscTools;
-using VisualGDB.WPF.EDPViewer;
 
 internal class ProfilerReportPane: AutoCreateControlPane<VisualGDB.WPF.Profiler.ProfilingReportViewerControl>
 {
@@ -34,7 +30,7 @@ internal class ProfilerReportPane: AutoCreateControlPane<VisualGDB.WPF.Profiler.
 		if(!string.IsNullOrEmpty(Location.SourceFile))
 			try
 			{
-				zy.o1.r_2()?.u1_2(Location.SourceFile, Location.LineNumber + 1, -1, OpenDocumentFlags.None);
+				((ServiceHost)AppHost.ActionRunner).GetBackend()?.OpenDocument(Location.SourceFile, Location.LineNumber + 1, -1, OpenDocumentFlags.None);
 			}
 			catch{}
 
