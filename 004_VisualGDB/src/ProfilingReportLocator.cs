@@ -14,7 +14,7 @@ class ProfilingReportLocator: IProjectReportLocator, IStartSessionCommand
 	//Find report files for the project
 	public ProjectReportFileInfo[] GetReportsForProject(BuildTarget3 Project, out string ReportsRoot)
 	{
-		ReportsRoot = wj1.d(Project);
+		ReportsRoot = ProfilingHelpers.GetDefaultSessionStorageFolder(Project);
 		// A null root means the project has no reports location; callers get null rather than an
 		// empty array.
 		if (ReportsRoot == null)
@@ -40,13 +40,13 @@ class ProfilingReportLocator: IProjectReportLocator, IStartSessionCommand
 
 	public bool HasReportsForProject(BuildTarget3 Project)
 	{
-		string reportDir = wj1.d(Project);
+		string reportDir = ProfilingHelpers.GetDefaultSessionStorageFolder(Project);
 		// Exists is checked first so GetFiles is never called on a missing folder.
 		return Directory.Exists(reportDir) && Directory.GetFiles(reportDir).Length!=0;
 	}
 
 	public void Run(BuildTarget3 Project)
 	{
-		Project.d1();
+		AddIn.LaunchPerformanceSession.CommandInstance.DoExecute(Project.GetExposedObject() as EnvDTE.Project);
 	}
 }
