@@ -8,4 +8,9 @@ using VisualGDB;
 public interface IVisualGDBPackageWrapper : IDisposable
 {
 	VisualGDBProjectSettings2 ProjectSettings { get; }
+
+	/// <summary>
+	/// Makes the wrapper save the settings when it is disposed, even if it was opened read-only.
+	/// </summary>
+	void MarkDirty();
 }

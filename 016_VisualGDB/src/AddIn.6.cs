@@ -392,7 +392,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
         public override void Execute(object obj)
         {
-            string expr = Editor.GetExpressionUnderCursor(obj);
+            string expr = Package.GetExpressionUnderCursor(obj);
             if (expr != null)
             {
                 // Index -1 and the default scalar type are passed when adding from the editor
@@ -422,7 +422,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
         public override void Execute(object obj)
         {
-            string expr = Editor.GetExpressionUnderCursor(obj);
+            string expr = Package.GetExpressionUnderCursor(obj);
             if (expr != null)
             {
                 _AddIn.liveWatchWindow.ActivateWithReason(LiveWatchActivationReason.LiveWatchAdded, (LiveWatchToolControl w) =>

@@ -35,7 +35,7 @@ partial class AddIn
                         if (port.AutoOpen)
                         {
                             settings.ProjectSettings.DeviceTerminalSettings = mode;
-                            settings.SaveNow();
+                            settings.MarkDirty();
                         }
                         else
                             associated = null;
