@@ -347,8 +347,8 @@ internal partial class AddIn : StartupProjectController, IDisposable
 		{
 			Microsoft.VisualStudio.Shell.ServiceProvider serviceProvider = new Microsoft.VisualStudio.Shell.ServiceProvider((Microsoft.VisualStudio.OLE.Interop.IServiceProvider)Dte);
 			Microsoft.VisualStudio.Shell.Interop.IVsDebugger debugger = (Microsoft.VisualStudio.Shell.Interop.IVsDebugger)serviceProvider.GetService(typeof(Microsoft.VisualStudio.Shell.Interop.SVsShellDebugger));
-			settingsStore = new SettingsStore(shouldRedirectToVisualGDB);
-			sessionState = new SessionState(queryProjectInformation);
+			settingsStore = new ModernGDBDebugEngineWatcher.SettingsStore(shouldRedirectToVisualGDB);
+			sessionState = new ModernGDBDebugEngineWatcher.SessionState(queryProjectInformation);
 			// The redirect and project-query callbacks are wired into the engine watcher. They
 			// decide when normal launches are routed to this engine.
 			ModernGDBDebugEngineWatcher.GetInstance().Initialize(

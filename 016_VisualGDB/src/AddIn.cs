@@ -82,8 +82,8 @@ internal partial class AddIn : StartupProjectController, IDisposable
     internal readonly ActivationService guiDispatcher;
     private static bool launchPatcherInstalled;
     private InlineBuilder WindowHost;
-    private SettingsStore settingsStore;
-    private SessionState sessionState;
+    private ModernGDBDebugEngineWatcher.SettingsStore settingsStore;
+    private ModernGDBDebugEngineWatcher.SessionState sessionState;
     private int LoadSuppressionCount;
     private CommandHandlers commandHandlers;
     internal AddLiveVariableCmd AddLiveVariableCommand;
@@ -220,7 +220,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
         // fails here.
         IVsSolutionBuildManager buildManager = package.GetService<SVsSolutionBuildManager, IVsSolutionBuildManager>() ?? throw new Exception("Could not get solution build manager");
         this.buildManagerHook = new BuildManagerHook(buildManager, this);
-        base.Package.ProjectLoadMonitor.BuildFinished += new Action(this.projectLoadHandler.g1);
+        base.Package.ProjectLoadMonitor.BuildFinished += new Action(this.projectLoadHandler.ClearAll);
         this.ConsoleFocusService = new DebugIntegration(package, this, globalComponent);
         this.solutionEventSink = new ProjectContextTracker(this);
         this.sessionMonitor = new ShortcutCommandProvider(this.solutionEventSink, this);
