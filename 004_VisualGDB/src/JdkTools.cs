@@ -1,4 +1,6 @@
+using System;
 using System.IO;
+using Microsoft.Win32;
 
 public class JdkTools
 {
@@ -58,5 +60,31 @@ public class JdkTools
         {
             return null;
         }
+    }
+
+    /// <summary>
+    /// The home directory of the installed JDK, as its installer registers it: the CurrentVersion
+    /// under JavaSoft\JDK (JDK 9 and later) or JavaSoft\Java Development Kit, in the 64-bit view
+    /// first. Throws when no registered JDK home exists (the add-in then leaves JDKPath empty).
+    /// </summary>
+    public static string GetJDKPath()
+    {
+        foreach (var hive in new[] { AppHost.GetLocalMachine64Key(), Registry.LocalMachine })
+        {
+            foreach (var keyName in new[] { @"SOFTWARE\JavaSoft\JDK", @"SOFTWARE\JavaSoft\Java Development Kit" })
+            {
+                using (var key = hive?.OpenSubKey(keyName))
+                {
+                    if (!(key?.GetValue("CurrentVersion") is string version))
+                        continue;
+                    using (var versionKey = key.OpenSubKey(version))
+                    {
+                        if (versionKey?.GetValue("JavaHome") is string home && Directory.Exists(home))
+                            return home;
+                    }
+                }
+            }
+        }
+        throw new Exception("No Java JDK is registered on this machine");
     }
 }

@@ -302,7 +302,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 			{
 				try
 				{
-					settings.Android.Tools.JDKPath = JavaSetup.GetJDKPath();
+					settings.Android.Tools.JDKPath = JdkTools.GetJDKPath();
 					changed = true;
 				}
 				catch
