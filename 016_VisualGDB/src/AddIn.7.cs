@@ -436,7 +436,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
         internal ICodeJumpsPopup GetCodeJumpPopup(CodeJumpContext source)
         {
             CppLanguageServiceSettings.CodeJumpSettings codeJumps = settings3.Settings.CodeJumps;
-            return new CodeJumpPopup(settings3.InnerService.ThemeProvider.GetTheme(), source, new CodeJumpPopup.Bounds
+            return new CodeJumpPopup(settings3.InnerService.Services.GetTheme(), source, new CodeJumpPopup.Bounds
             {
                 MinWidth = codeJumps.MinimumPopupWidth,
                 MinHeight = codeJumps.MinimumPopupHeight,
