@@ -185,6 +185,16 @@ internal partial class AddIn : StartupProjectController, IDisposable
 			combinedConsoleWindow.ActivateWithReason(ConsoleActivationReason.ConsoleChanged, null);
 	}
 
+	/// <summary>
+	/// Shows the package's output panes, which ApplyProjectState hides while the startup project is
+	/// not a VisualGDB one, before a command starts a session of its own (a custom GDB session, a
+	/// quick CMake debug, a tracing session) that writes to them.
+	/// </summary>
+	internal void EnsureOutputPaneAccess()
+	{
+		ConsoleFocusService.ShowOutputPanes(true);
+	}
+
 	public static bool AssumeAndroidIsEnabled
 	{
 		get
