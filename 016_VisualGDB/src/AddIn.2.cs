@@ -185,6 +185,16 @@ internal partial class AddIn : StartupProjectController, IDisposable
 			combinedConsoleWindow.ActivateWithReason(ConsoleActivationReason.ConsoleChanged, null);
 	}
 
+	/// <summary>
+	/// Shows the package's output panes, which ApplyProjectState hides while the startup project is
+	/// not a VisualGDB one, before a command starts a session of its own (a custom GDB session, a
+	/// quick CMake debug, a tracing session) that writes to them.
+	/// </summary>
+	internal void EnsureOutputPaneAccess()
+	{
+		ConsoleFocusService.ShowOutputPanes(true);
+	}
+
 	public static bool AssumeAndroidIsEnabled
 	{
 		get
@@ -302,7 +312,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 			{
 				try
 				{
-					settings.Android.Tools.JDKPath = JavaSetup.GetJDKPath();
+					settings.Android.Tools.JDKPath = JdkTools.GetJDKPath();
 					changed = true;
 				}
 				catch
@@ -347,8 +357,8 @@ internal partial class AddIn : StartupProjectController, IDisposable
 		{
 			Microsoft.VisualStudio.Shell.ServiceProvider serviceProvider = new Microsoft.VisualStudio.Shell.ServiceProvider((Microsoft.VisualStudio.OLE.Interop.IServiceProvider)Dte);
 			Microsoft.VisualStudio.Shell.Interop.IVsDebugger debugger = (Microsoft.VisualStudio.Shell.Interop.IVsDebugger)serviceProvider.GetService(typeof(Microsoft.VisualStudio.Shell.Interop.SVsShellDebugger));
-			settingsStore = new SettingsStore(shouldRedirectToVisualGDB);
-			sessionState = new SessionState(queryProjectInformation);
+			settingsStore = new ModernGDBDebugEngineWatcher.SettingsStore(shouldRedirectToVisualGDB);
+			sessionState = new ModernGDBDebugEngineWatcher.SessionState(queryProjectInformation);
 			// The redirect and project-query callbacks are wired into the engine watcher. They
 			// decide when normal launches are routed to this engine.
 			ModernGDBDebugEngineWatcher.GetInstance().Initialize(
