@@ -148,23 +148,24 @@ public class GdbCompletionHost
 	public VisualGDB.Interfaces.Plugins.IBackgroundMemoryAccessorEx GetMemoryAccessor() => _MemoryAccessor ?? (_MemoryAccessor = new GdbMemoryAccessor(this));
 
 	/// <summary>
-	/// A range of memory that a memory window asked to watch: in the visual watch (Count values of
-	/// the width), or as a live variable (one value).
+	/// A range of memory that a memory window asked to watch: in the visual watch (Count values,
+	/// one array), or as a live variable (one value); Expression is the C expression of the range
+	/// and ScalarType the type of its values.
 	/// </summary>
 	public class MemoryWatchRequest
 	{
 		public readonly ulong Start;
 		public readonly int Count;
-		public readonly VisualGDB.Interfaces.Plugins.MemoryWindowDataWidth DataWidth;
-		public readonly VisualGDB.Interfaces.Plugins.MemoryWindowDataFormat DataFormat;
+		public readonly string Expression;
+		public readonly VisualGDBExtensibility.LiveWatch.ScalarVariableType ScalarType;
 		public readonly bool Live;
 
-		public MemoryWatchRequest(ulong start, int count, VisualGDB.Interfaces.Plugins.MemoryWindowDataWidth dataWidth, VisualGDB.Interfaces.Plugins.MemoryWindowDataFormat dataFormat, bool live)
+		public MemoryWatchRequest(ulong start, int count, string expression, VisualGDBExtensibility.LiveWatch.ScalarVariableType scalarType, bool live)
 		{
 			Start = start;
 			Count = count;
-			DataWidth = dataWidth;
-			DataFormat = dataFormat;
+			Expression = expression;
+			ScalarType = scalarType;
 			Live = live;
 		}
 	}

@@ -2,19 +2,25 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using VisualGDB.Interfaces.Plugins;
+using VisualGDBExtensibility.LiveWatch;
 
 /// <summary>
 /// The memory of the program that a GDB session debugs, as the memory windows read and write it
-/// (GdbCompletionHost.GetMemoryAccessor): reads run on a pool thread while the program is stopped,
-/// the contents are invalid after each stop, and addresses are named by the program's symbols.
-/// Adding a range to a watch window or going to a region is the IDE's job: the accessor asks for it
-/// through its session's requests.
+/// (GdbCompletionHost.GetMemoryAccessor): reads run on a pool thread, through the session while the
+/// program is stopped and through its live watch engine while it runs; the contents are invalid
+/// after each stop, and addresses are named by the program's symbols. Adding a range to a watch
+/// window or going to a region is the IDE's job: the accessor asks for it through its session's
+/// requests (GdbCompletionHost.MemoryWatchRequested, GoToMemoryRegionRequested).
 /// </summary>
 internal class GdbMemoryAccessor : IBackgroundMemoryAccessorEx
 {
 	readonly GdbCompletionHost m_Host;
 	readonly GdbSession2 m_Session;
-	readonly Dictionary<int, GalleRio.MemoryWindowPreferences> m_Preferences = new Dictionary<int, GalleRio.MemoryWindowPreferences>();
+	/// <summary>
+	/// The memory windows' preferences by window number, kept while the IDE runs, so a new session
+	/// shows each window as it was left.
+	/// </summary>
+	static readonly Dictionary<int, GalleRio.MemoryWindowPreferences> m_Preferences = new Dictionary<int, GalleRio.MemoryWindowPreferences>();
 
 	public event EventHandler ContentsInvalidated;
 	public event EventHandler ContentsReadableChanged;
@@ -29,19 +35,20 @@ internal class GdbMemoryAccessor : IBackgroundMemoryAccessorEx
 			ContentsReadableChanged?.Invoke(this, EventArgs.Empty);
 			ContentsInvalidated?.Invoke(this, EventArgs.Empty);
 		};
+		m_Session.CommandSending += (s, state) => ContentsReadableChanged?.Invoke(this, EventArgs.Empty);
 		m_Session.SessionEnded += s => SessionExiting?.Invoke(this, EventArgs.Empty);
 	}
 
 	/// <summary>
-	/// GDB reads memory only while the program is stopped; there is no live (running) reader.
+	/// The session's live watch engine reads the memory while the program runs.
 	/// </summary>
-	public bool SupportsLiveMode => false;
+	public bool SupportsLiveMode => true;
 
 	public bool SupportsAnnotation => true;
 
 	public int AddressSizeInBytes => m_Session.PrimitiveTypes?.PointerSize > 0 ? m_Session.PrimitiveTypes.PointerSize : 4;
 
-	public bool IsContentsReadable(bool useLiveMode) => !useLiveMode && !m_Session.GdbExited && !m_Session.IsRunning;
+	public bool IsContentsReadable(bool useLiveMode) => !m_Session.GdbExited && (useLiveMode || !m_Session.IsRunning);
 
 	/// <summary>
 	/// The address that the expression gives; in take-address mode, the address of what it names.
@@ -78,14 +85,62 @@ internal class GdbMemoryAccessor : IBackgroundMemoryAccessorEx
 		m_Session.RequestBreakIn();
 	}
 
+	/// <summary>
+	/// count values of the given width at start, as one array, in the Visual Watch window.
+	/// </summary>
 	public void AddToVisualWatch(ulong start, int count, MemoryWindowDataWidth dataWidth, MemoryWindowDataFormat dataFormat)
 	{
-		m_Host.OnMemoryWatchRequested(new GdbCompletionHost.MemoryWatchRequest(start, count, dataWidth, dataFormat, false));
+		string expression = string.Format("*({0}(*)[{1}])0x{2:x}", GetCType(dataWidth, dataFormat), count, start);
+		m_Host.OnMemoryWatchRequested(new GdbCompletionHost.MemoryWatchRequest(start, count, expression, GetScalarType(dataWidth, dataFormat), false));
 	}
 
+	/// <summary>
+	/// The value of the given width at start in the Live Watch window.
+	/// </summary>
 	public void AddToLiveVariables(ulong start, MemoryWindowDataWidth dataWidth, MemoryWindowDataFormat dataFormat)
 	{
-		m_Host.OnMemoryWatchRequested(new GdbCompletionHost.MemoryWatchRequest(start, 1, dataWidth, dataFormat, true));
+		string expression = string.Format("*({0}*)0x{1:x}", GetCType(dataWidth, dataFormat), start);
+		m_Host.OnMemoryWatchRequested(new GdbCompletionHost.MemoryWatchRequest(start, 1, expression, GetScalarType(dataWidth, dataFormat), true));
+	}
+
+	static string GetCType(MemoryWindowDataWidth width, MemoryWindowDataFormat format)
+	{
+		bool signed = format == MemoryWindowDataFormat.Signed;
+		switch (width)
+		{
+			case MemoryWindowDataWidth.TwoBytes:
+				return signed ? "short" : "unsigned short";
+			case MemoryWindowDataWidth.FourBytes:
+				return signed ? "int" : "unsigned int";
+			case MemoryWindowDataWidth.EightBytes:
+				return signed ? "long long" : "unsigned long long";
+			case MemoryWindowDataWidth.Float:
+				return "float";
+			case MemoryWindowDataWidth.Double:
+				return "double";
+			default:
+				return signed ? "signed char" : "unsigned char";
+		}
+	}
+
+	static ScalarVariableType GetScalarType(MemoryWindowDataWidth width, MemoryWindowDataFormat format)
+	{
+		bool signed = format == MemoryWindowDataFormat.Signed;
+		switch (width)
+		{
+			case MemoryWindowDataWidth.TwoBytes:
+				return signed ? ScalarVariableType.SignedInteger16 : ScalarVariableType.UnsignedInteger16;
+			case MemoryWindowDataWidth.FourBytes:
+				return signed ? ScalarVariableType.SignedInteger32 : ScalarVariableType.UnsignedInteger32;
+			case MemoryWindowDataWidth.EightBytes:
+				return signed ? ScalarVariableType.SignedInteger64 : ScalarVariableType.UnsignedInteger64;
+			case MemoryWindowDataWidth.Float:
+				return ScalarVariableType.Float32;
+			case MemoryWindowDataWidth.Double:
+				return ScalarVariableType.Float64;
+			default:
+				return signed ? ScalarVariableType.SignedInteger8 : ScalarVariableType.UnsignedInteger8;
+		}
 	}
 
 	public void GoToLocation(GalleRio.AnnotatedMemoryRegion annotation)
@@ -123,8 +178,8 @@ internal class GdbMemoryAccessor : IBackgroundMemoryAccessorEx
 	}
 
 	/// <summary>
-	/// One read: GDB reads the range on a pool thread; a range GDB cannot read comes back as
-	/// skipped bytes.
+	/// One read: the range is read on a pool thread (GDB cannot answer on the thread that reports
+	/// its events); a range that cannot be read comes back as skipped bytes.
 	/// </summary>
 	class ReadOperation : IMemoryReadOperation
 	{
@@ -165,7 +220,11 @@ internal class GdbMemoryAccessor : IBackgroundMemoryAccessorEx
 			byte[] data = null;
 			try
 			{
-				if (m_Owner.IsContentsReadable(m_UseLiveEngine))
+				if (!m_Owner.IsContentsReadable(m_UseLiveEngine))
+					data = null;
+				else if (m_UseLiveEngine)
+					data = m_Owner.m_Host.GetLiveWatchEngine().ReadMemory(Address, RequestedLength).Value;
+				else
 				{
 					uint bytesRead;
 					data = m_Owner.m_Session.ReadMemory(Address, RequestedLength, out bytesRead);

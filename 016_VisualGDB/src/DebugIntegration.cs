@@ -300,6 +300,25 @@ internal partial class DebugIntegration : SettingsFileFilter, ISolutionManager, 
 	/// byName chooses lookup by project name or by full path. prj may be null when nothing matches,
 	/// and it is passed on unchecked.
 	/// </summary>
+	/// <summary>
+	/// The add-in's AI engine; null while it is not made.
+	/// </summary>
+	public AIEngine GetAIEngine() => addIn.aiEngine;
+
+	/// <summary>
+	/// Opens the properties window of the project whose configuration uses the settings file, on
+	/// the page of the given type. Modal: shown now, returning when the window closes; otherwise it
+	/// is posted to the main thread and the caller goes on.
+	/// </summary>
+	public void OpenProjectProperties(string settingsFile, bool modal, Type pageType)
+	{
+		var project = ProjectLocator.FindProjectBySettingsFile(addIn.Dte2, settingsFile).Project ?? throw new Exception("No project of the solution uses " + settingsFile);
+		if (modal)
+			AddIn.GDBProjectProperties.ExecuteForProject(addIn, project, pageType);
+		else
+			AppHost.BeginInvoke(() => AddIn.GDBProjectProperties.ExecuteForProject(addIn, project, pageType));
+	}
+
 	public void ExecuteForProject(string projectPath, bool byName, Type expectedPropertyType)
 	{
 		Project prj;

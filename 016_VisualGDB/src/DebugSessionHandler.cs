@@ -207,6 +207,24 @@ internal class DebugSessionHandler : IDebugSessionHandler, IProjectReportViewer
 		}
 	}
 
+	private void OnMemoryWatchRequested(object sender, GdbCompletionHost.MemoryWatchRequest request)
+	{
+		if (request.Live)
+			_debugIntegration.AddLiveWatch(string.Format("0x{0:x}", request.Start), request.Expression, request.Start, request.ScalarType);
+		else
+			_debugIntegration.ActivateWatchVariable(request.Expression, scalarType: request.ScalarType);
+	}
+
+	/// <summary>
+	/// Opens the source line of an annotated region (its Line is zero-based, as the editor's); a
+	/// region without a file has no location.
+	/// </summary>
+	private void OnGoToMemoryRegionRequested(GdbCompletionHost session, GalleRio.AnnotatedMemoryRegion region)
+	{
+		if (!string.IsNullOrEmpty(region?.File))
+			_debugIntegration.OpenDocument(region.File, region.Line, -1, OpenDocumentFlags.None);
+	}
+
 	public void OnDebugStarted(DebugSessionWrapper session)
 	{
 		SessionAdapter testSession = session as SessionAdapter;
@@ -220,6 +238,9 @@ internal class DebugSessionHandler : IDebugSessionHandler, IProjectReportViewer
 			// context is needed first.
 			testSession.WhenReady(context => AttachCallStack(testSession.Result, context));
 			testSession.Result.AddClosedHandler((sender, e) => OnSessionClosed(testSession.Result));
+			// The memory windows' watch and go-to requests are served by the IDE's windows.
+			testSession.Result.MemoryWatchRequested += OnMemoryWatchRequested;
+			testSession.Result.GoToMemoryRegionRequested += OnGoToMemoryRegionRequested;
 			// The debugger model follows the session's stops, resumes and end from here on.
 			_package.PortableDebugger.Attach(testSession.Result.Session);
 		}

@@ -314,7 +314,7 @@ partial class ExpressionProperty : ComHelperBase,
     {
         // The licence check runs on about one call in five (Next(5) == 3), or whenever the service
         // locator's condition holds.
-        if (RandomSource.a.Next(5) == 3 || AppHost.o1.q1())
+        if (RandomSource.a.Next(5) == 3 || !AppHost.ActionRunner.IsInteractive)
             TelemetryReporter.a(TelemetryEvents.q);
 
         // An integral value is taken directly as the address.

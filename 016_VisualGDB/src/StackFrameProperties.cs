@@ -333,7 +333,7 @@ class StackFrameProperties : ComHelperBase, IDebugStackFrame2, IDebugExpressionC
 		}
 
 
-		return cppLanguageServiceObject.InnerService.ResolveBraceSymbols(text, m_CurrentFileName, m_CurrentLineNumber, null, true);
+		return cppLanguageServiceObject.InnerService.FormatPreprocessedValue(text, m_CurrentFileName, m_CurrentLineNumber, null, true);
 	}
 
 	/// <summary>

@@ -51,7 +51,7 @@ namespace VisualGDB
                 {
                     // For v_2 values 8 and 9, the hint is shown only when the Registers tool
                     // window is actually visible.
-                    if (AppHost.o1.v_2() == 8 || AppHost.o1.v_2() == 9)
+                    if (AppHost.ActionRunner.IdeVersion == 8 || AppHost.ActionRunner.IdeVersion == 9)
                     {
                         //Do not show this warning if the Registers window is not open
                         if (!(VSPackage.VisualGDBPackageCommon.ProvideActiveInstance(true, null)?.IsToolWindowVisible("{CA4B8FF5-BFC7-11D2-9929-00C04F68FDAF}") ?? false))

@@ -336,7 +336,7 @@ namespace VisualGDB
                     AppHost.Invoke(delegate()
                     {
                         if (ErrorReporter.AskYesNo("Failed to auto-detect the tracing settings for the project. Would you like to review them manually?"))
-                            AppHost.o1.r_2().o_2(se.SettingsFilePath, true, typeof(VisualGDB.Common_GUI.WPF.Property_pages.EmbeddedTracingPropertyPage.Stub));
+                            AppHost.Instance.OpenProjectProperties(se.SettingsFilePath, true, typeof(VisualGDB.Common_GUI.WPF.Property_pages.EmbeddedTracingPropertyPage.Stub));
                     });
 
                     return true;

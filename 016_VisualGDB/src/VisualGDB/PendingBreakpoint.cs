@@ -189,7 +189,7 @@ namespace VisualGDB
             // The licence check runs on about one breakpoint in 13, or on every one while the host's
             // condition holds; the constructor then registers this pending breakpoint with the
             // target, so the target can reach it later.
-            if (RandomSource.a.Next(13) == 7 || AppHost.o1.q1())
+            if (RandomSource.a.Next(13) == 7 || !AppHost.ActionRunner.IsInteractive)
                 TelemetryReporter.a(TelemetryEvents.q);
 
             target.Tag = this;
