@@ -103,7 +103,7 @@ namespace VisualGDB
 
                 if (hr2 != null)
                 {
-                    var ownBreakpoint = hr2.Breakpoint as t51;
+                    var ownBreakpoint = hr2.Breakpoint as UnmanagedPendingBreakpoint;
                     if (ownBreakpoint != null)
                     {
                         var notification = new BreakpointEvent(thread);

@@ -409,12 +409,12 @@ namespace VisualGDB
                 var bp = session.CreateBreakpoint(location) ?? throw new Exception("Failed to create the breakpoint");
 
                 // Breakpoints that GDB sets get the full pending wrapper; every
-                // other kind uses t51, which OnSessionStopped also reports as its own bound
+                // other kind uses UnmanagedPendingBreakpoint, which OnSessionStopped also reports as its own bound
                 // breakpoint.
                 if (bp is GdbSession2.BreakpointManager.Breakpoint2 target)
                     ppPendingBp = new PendingBreakpoint(bpRequest, target, this, session, host?.Process);
                 else
-                    ppPendingBp = new t51(this, host?.Process, bpRequest, bp, session);
+                    ppPendingBp = new UnmanagedPendingBreakpoint(this, host?.Process, bpRequest, bp, session);
 
                 ppPendingBp.SetCondition(bpRequestInfo[0].bpCondition);
                 ppPendingBp.SetPassCount(bpRequestInfo[0].bpPassCount);
