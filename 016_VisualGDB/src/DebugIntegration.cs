@@ -301,6 +301,16 @@ internal partial class DebugIntegration : SettingsFileFilter, ISolutionManager, 
 	/// and it is passed on unchecked.
 	/// </summary>
 	/// <summary>
+	/// Makes sure that the package's C/C++ language service exists (the C/C++ options pages read its
+	/// settings): the add-in registers the package's language services when it starts.
+	/// </summary>
+	public void EnsureLanguageServiceLoaded()
+	{
+		if (package.GetCppLanguageServiceInstance() == null)
+			package.EnsureAddInIsInitialized(true);
+	}
+
+	/// <summary>
 	/// The add-in's AI engine; null while it is not made.
 	/// </summary>
 	public AIEngine GetAIEngine() => addIn.aiEngine;
