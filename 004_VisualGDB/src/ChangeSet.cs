@@ -100,6 +100,68 @@ public class ChangeSet
 	}
 
 	/// <summary>
+	/// One edit of the old text toward the new one: the range of the old text (lines and columns as
+	/// OldLines numbers them) and the text that replaces it, lines ended by "\n".
+	/// </summary>
+	public struct BufferEdit
+	{
+		public SourceRange Range;
+		public string Text;
+		public ModificationKind Kind;
+	}
+
+	/// <summary>
+	/// The edits that turn the old text into the new one, in the order of the text and without
+	/// overlaps, so that an editor can apply them all against one snapshot of the old text. A run
+	/// of lines is replaced up to the start of the line after it; a run that reaches the end of
+	/// the text is replaced from the end of the line before it (or from the start of the text).
+	/// </summary>
+	public BufferEdit[] GetChanges()
+	{
+		var result = new List<BufferEdit>();
+		foreach (var change in Changes)
+		{
+			if (change is LineChange lineChange)
+			{
+				var span = lineChange.Lines;
+				var newLines = NewLines.Skip(span.NewStart).Take(span.NewEnd - span.NewStart).ToArray();
+				SourceRange range;
+				string text;
+				if (span.OldEnd < OldLines.Length)
+				{
+					range = SourceRange.Make(span.OldStart, 0, span.OldEnd, 0);
+					text = string.Concat(newLines.Select(l => l + "\n"));
+				}
+				else if (span.OldStart > 0)
+				{
+					range = SourceRange.Make(span.OldStart - 1, OldLines[span.OldStart - 1].Length, OldLines.Length - 1, OldLines[OldLines.Length - 1].Length);
+					text = string.Concat(newLines.Select(l => "\n" + l));
+				}
+				else
+				{
+					range = SourceRange.Make(0, 0, OldLines.Length - 1, OldLines[OldLines.Length - 1].Length);
+					text = string.Join("\n", newLines);
+				}
+				result.Add(new BufferEdit { Range = range, Text = text, Kind = ModificationKind.Text });
+			}
+			else if (change is ChangeGroup group)
+			{
+				foreach (var hunk in group.Hunks)
+				{
+					var columns = hunk.Columns;
+					result.Add(new BufferEdit
+					{
+						Range = SourceRange.MakeSingleLine(group.OldLine, columns.OldStart, columns.OldEnd),
+						Text = NewLines[group.NewLine].Substring(columns.NewStart, columns.NewEnd - columns.NewStart),
+						Kind = hunk.IsWhitespaceOnly(out _) ? ModificationKind.Whitespace : ModificationKind.Text,
+					});
+				}
+			}
+		}
+		return result.ToArray();
+	}
+
+	/// <summary>
 	/// Approves (revert false) or reverts the changes; the owner of the edit applies the result.
 	/// </summary>
 	public void Complete(Change[] changes, bool revert)

@@ -301,7 +301,7 @@ public class CppBuildErrorTracker : ErrorSetProvider
 	}
 
 	BuildLog2 lastBuildReport;
-	public void OnBuildLogUpdated(BuildLogManager.SummaryChangedEventArgs report)
+	public void OnBuildLogsUpdated(BuildLogManager.SummaryChangedEventArgs report)
 	{
 		// Only build-category entries replace the stored log, and entries of other categories
 		// leave it unchanged.

@@ -266,7 +266,7 @@ class EditableDocument : OpenResult, IDisposable
 		if (textView.TextBuffer.Properties.TryGetProperty(typeof(CodeSource), out CodeSource doc))
 		{
 			// A positive indent width from the file overrides the edit script's own indentation.
-			var overview = (doc?.Host?.Document?.Source as EditorContext)?.GetIndentSettings() ?? default(IndentSettings);
+			var overview = (doc?.Host?.Navigation as EditorContext)?.Indentation is IndentOptions indentation ? new IndentSettings(indentation.TabSize, indentation.UseTabs) : default(IndentSettings);
 			if (overview.Size > 0)
 				document.ApplyInlineEdits(new CompletionRequest() { Indentation = new CompletionRequest.IndentationOptions { UseTabs = overview.UseTabs, TabSize = overview.Size } });
 		}
@@ -449,7 +449,7 @@ class EditableDocument : OpenResult, IDisposable
 	public void ClearFileLevelCheckpoints()
 	{
 		if (textView != null && textView.TextBuffer.Properties.TryGetProperty(typeof(CodeSource), out CodeSource source) && source != null)
-			source.Host?.Reparse(ParseReason.Forced);
+			source.Host?.Reparse(ReparseKind.Force);
 	}
 
 	private class ApplyEditResult : PendingEdit, CodeSource.IParseState
@@ -636,7 +636,7 @@ class EditableDocument : OpenResult, IDisposable
 				else
 				{
 					// Undo continues until the unit holding the checkpoint is on top of the stack.
-					var scope = stack.Reverse().OfType<IOleParentUndoUnit>().FirstOrDefault(IsCheckpointScope);
+					var scope = Enumerable.Reverse(stack).OfType<IOleParentUndoUnit>().FirstOrDefault(IsCheckpointScope);
 					if (scope == null)
 						throw new Exception("Cannot locate the saved undo checkpoint in the undo stack");
 					if (scope == stack.LastOrDefault())
