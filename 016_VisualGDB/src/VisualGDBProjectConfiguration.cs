@@ -57,9 +57,10 @@ internal sealed class VisualGDBProjectConfiguration : IDisposable
 	}
 
 	/// <summary>
-	/// The project's state folder (.visualgdb), where its test container files are written.
+	/// The project's state folder (.visualgdb), where its test container files are written; it
+	/// ends with a separator, so the discoverer's Path.GetDirectoryName of it is the folder itself.
 	/// </summary>
-	public string CachedInfoDirectory => _Context.StateDirectory;
+	public string CachedInfoDirectory => _Context.StateDirectory == null ? null : _Context.StateDirectory + Path.DirectorySeparatorChar;
 
 	/// <summary>
 	/// When the project's test program was last built (the settings file's time while there is
