@@ -79,7 +79,7 @@ public class GlobalSymbolList
 				{
 					var id = SymbolNameParser.Parse(decl);
 					stableID = SymbolNameParser.GetStableID(decl);
-					name = id.Format(NameFormat.NameOnly);
+					name = id.Format(NameFormat.Short);
 
 					// Only qualified names get a scope; e.g. a::b::f gets scope "in a::b".
 					if (id.Components?.Length > 1)
@@ -92,7 +92,7 @@ public class GlobalSymbolList
 
 				// Only unscoped symbols are marked as primary.
 				isPrimaryProperty = scope == null;
-				result.Add(new SymbolLocation2.SymbolEntry(new DocumentPath(depIndex, null), stableID, SymbolKindMapper.Map(type), "cpp", name, scope, isPrimaryProperty));
+				result.Add(new SymbolLocation2.SymbolEntry(new DocumentPath(depIndex, null), stableID, type.ToSymbolType(), "cpp", name, scope, isPrimaryProperty));
 			}
 
 			// Kept sorted by primary name so searches run over a stable order.
