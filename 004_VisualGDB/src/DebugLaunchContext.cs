@@ -141,6 +141,17 @@ internal class DebugLaunchContext : PathSegments, ConsoleSignals.IWarningReporte
 	}
 
 	/// <summary>
+	/// Copies the project's built files to the machines they run on, as a Linux project's session
+	/// deploys them before it starts (its RemoteDebugSession makes the session, with its edition
+	/// check), without starting GDB; a project without that debug subsystem throws.
+	/// </summary>
+	public void DeployProjectRules()
+	{
+		var session = (DebugSessionBase)GetSubsystem<RemoteDebugSession>(true).CreateLaunchSession(this, LaunchOptions);
+		session.DeployAllArtifacts();
+	}
+
+	/// <summary>
 	/// A project whose debug settings run GDB on this machine (LocalDebugSubsystemSettings) gets a
 	/// DebugSessionBase; an embedded project (EmbeddedDebugSubsystemSettings) the session of its
 	/// EmbeddedDebugSubsystem; an Android project (AndroidDebugSubsystemSettings) the

@@ -198,7 +198,7 @@ internal class DebugSessionBase : da5, IDisposable
 	/// <summary>
 	/// Copies every file of CollectDeployedArtifacts to where it runs.
 	/// </summary>
-	protected void DeployAllArtifacts()
+	protected internal void DeployAllArtifacts()
 	{
 		var targets = CollectDeployedArtifacts(false);
 		if (targets == null)
