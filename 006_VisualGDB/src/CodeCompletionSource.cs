@@ -98,9 +98,9 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
         // The image cache is stored on the shared language service object so every completion
         // source reuses one cache and its registered image handles instead of adding images again.
         var ds = engine.Language ?? throw new Exception("Failed to locate the language service object");
-        imageCache = ds.y1 as ImageCache;
+        imageCache = ds.CoreIconCache as ImageCache;
         if (imageCache == null)
-            ds.y1 = imageCache = new ImageCache(ds.r_2);
+            ds.CoreIconCache = imageCache = new ImageCache(ds.ImageList);
 
         logger = engine.Language.Configuration2.DebugLogger;
     }

@@ -807,6 +807,12 @@ internal class VisualGdbLanguageService : LanguageService, IServiceHost, IVsImme
 
     public ILanguageServiceImageList ImageList => _ImageList;
 
+    /// <summary>
+    /// The icon cache of the completion lists over ImageList (006 CodeCompletionSource's
+    /// ImageCache), kept here so that every completion source of the language shares one.
+    /// </summary>
+    public object CoreIconCache { get; set; }
+
     public object Tag
     {
         get { return _Tag; }
