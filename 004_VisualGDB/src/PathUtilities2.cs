@@ -274,6 +274,16 @@ public class PathUtilities2 : ITokenizationService
 	}
 
 	/// <summary>
+	/// A failure that ends an operation the user started (016's code map commands): logged, and
+	/// shown to the user unless the operation was cancelled.
+	/// </summary>
+	public void ReportFatalError(Exception ex)
+	{
+		ReportException(ex);
+		Dialogs2.ReportException(ex, true);
+	}
+
+	/// <summary>
 	/// The lexer's preset keywords: the extra C++ keywords of the completion settings.
 	/// </summary>
 	public string[] GetLexerSettings()
