@@ -441,15 +441,15 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
                 // has nothing to connect to.
                 if (nodes != null && nodes.Length > 1)
                 {
-                    var query = new ReferenceSearch.h();
-                    query.d = SearchKind.Relations;
-                    query.a = ArrayComparer.SelectToArray<GalleRio.ICodeMapNode, om1.h3>(nodes, node => CodeMapCommandProvider.BuildNodeInfo(node));
-                    var request = query.c(null);
-                    var search = new ReferenceSearch(EditorContext.CodeSense, ServiceObject.Settings.Indexing.Search.FindReferencesScope, dq2.g, new ReferenceSearch.o[] { request });
+                    var query = default(ReferenceSearch.Query);
+                    query.Category = (CursorCategory)SearchKind.Relations;
+                    query.Relations = ArrayComparer.SelectToArray<GalleRio.ICodeMapNode, CppSession.SearchRequest>(nodes, node => CodeMapCommandProvider.BuildNodeInfo(node));
+                    var request = query.ToRequest(null);
+                    var search = new ReferenceSearch(EditorContext.CodeSense, ServiceObject.Settings.Indexing.Search.FindReferencesScope, SearchMode.ReportProgress, new ReferenceSearch.Request[] { request });
                     z85.c(search, entities[0].Entity.ToDisplayString());
                     // Relations are applied only when the first search request succeeded.
                     if (search.s(0).b)
-                        CodeMapCommandProvider.ApplyRelations(map, nodes, request.d);
+                        CodeMapCommandProvider.ApplyRelations(map, nodes, request.Keys);
                 }
             }
             map.Complete();
