@@ -257,12 +257,12 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
                 try
                 {
                     using (var a = EditorContext.AcquireParseResult(false, false))
-                        if (a?.a()?.b?.s != null)
+                        if (a?.Target?.Owner?.s != null)
                         {
                             var at = ((EditorView)filePath).Coordinates;
                             if (!at.Valid)
                                 return false;
-                            var be = a.a().b?.s.d(at);
+                            var be = a.Target.Owner?.s.d(at);
                             if (be?.c != null)
                                 return true;
                         }
@@ -374,19 +374,19 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
                 {
                     using (var sync = EditorContext.AcquireParseResult(false, false))
                     {
-                        if (sync?.a()?.b?.s != null)
+                        if (sync?.Target?.Owner?.s != null)
                         {
                             var baseCoordinates = ((EditorView)filePath).Coordinates;
                             // An invalid cursor silently ends the rename without a message.
                             if (!baseCoordinates.Valid)
                                 break;
-                            var entity = sync.a().b?.s.d(baseCoordinates) ?? default(ja4.i);
+                            var entity = sync.Target.Owner?.s.d(baseCoordinates) ?? default(ja4.i);
                             if (entity.c == null)
                                 throw new Exception("Invalid rename trigger");
                             // The entity start is translated into the current snapshot because the
                             // parsed tree can lag behind edits; a failed translation aborts so the
                             // wrong text is not renamed.
-                            var translatedPosition = sync.a().b.a_2(entity.a.InclusiveStart, AdornmentTracker.PositionBias.Left);
+                            var translatedPosition = sync.Target.Owner.a_2(entity.a.InclusiveStart, AdornmentTracker.PositionBias.Left);
                             if (!translatedPosition.Valid)
                                 throw new Exception("Failed to locate the token in the updated file. Please save your code and retry.");
 
@@ -510,17 +510,17 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
                     int skip = 0;
                     // With this style the "//" goes after the leading whitespace; otherwise it
                     // goes at column 0.
-                    if (ServiceObject.Settings.TypingAssist.CommentingStyle == CppLanguageServiceSettings.CommentingStyle.WhitespacePrefixAfterCommentPrefix)
-                        skip = qu.a(l).Length;
-                    cmds.Add(new TextChange(SourceRange.MakeSingleLine(i, skip, skip), "//", co5.Original));
+                    if (ServiceObject.Settings.TypingAssist.CommentingStyle == CppLanguageServiceSettings.CommentingStyle.StartOfText)
+                        skip = Indentation.GetLeadingWhitespace(l).Length;
+                    cmds.Add(new TextChange(SourceRange.MakeSingleLine(i, skip, skip), "//", TextChange.LineEndingMode.Original));
                 }
                 else
                 {
-                    int skip = (qu.a(l) ?? "").Length;
+                    int skip = (Indentation.GetLeadingWhitespace(l) ?? "").Length;
                     // Uncommenting removes "//" only when it follows the leading whitespace
                     // directly; lines without it are left as they are.
                     if (l.Length >= skip + 2 && l[skip] == '/' && l[skip + 1] == '/')
-                        cmds.Add(new TextChange(SourceRange.MakeSingleLine(i, skip, skip + 2), "", co5.Original));
+                        cmds.Add(new TextChange(SourceRange.MakeSingleLine(i, skip, skip + 2), "", TextChange.LineEndingMode.Original));
                 }
             }
         }
