@@ -198,7 +198,7 @@ namespace CppLanguageService
 			try
 			{
 				var key = Registry.CurrentUser.CreateSubKey("SOFTWARE\\Dravidor\\VisualGDB\\Settings\\CppEngine");
-				SettingsPersistence.LoadSettings(Settings, key, typeof(CppEngine.Statements.StatementFormattingSettings).Assembly);
+				RegistryPersistence.LoadFromRegistry(Settings, key, typeof(CppEngine.Statements.StatementFormattingSettings).Assembly);
 				// From major version 14 the IDE keeps C/C++ settings under the roaming
 				// private-settings key; older versions use the language-services key.
 				if (VSVersion >= 14)
