@@ -473,7 +473,7 @@ namespace CppLanguageService
 		{
 			get
 			{
-				return new ExtraImageEnum[] { FixImageTypes.NativeFix(), FixImageTypes.ClangTidy() };
+				return new ExtraImageEnum[] { IconCatalog.SpecialCategoryImages(), IconCatalog.OverlayImages() };
 			}
 		}
 
