@@ -59,6 +59,14 @@ public class PathUtilities2 : ITokenizationService
 	public readonly DocumentationLocatorList Documentation = new DocumentationLocatorList();
 
 	/// <summary>
+	/// Told when the Code Explorer becomes available (a project with code was loaded) or goes away
+	/// (CodeExplorerStateEventArgs.Controller null): the package shows its window then (016 AddIn).
+	/// </summary>
+	public event EventHandler<CppProjectEngine.CodeExplorer.CodeExplorerStateEventArgs> CodeExplorerStateChanged;
+
+	public void SubscribeCodeExplorerRequests(EventHandler<CppProjectEngine.CodeExplorer.CodeExplorerStateEventArgs> handler) => CodeExplorerStateChanged += handler;
+
+	/// <summary>
 	/// The state of the language server, handed on to the status views (016 ObservableEngineStatus).
 	/// </summary>
 	public readonly CppProjectEngine.LanguageServerMonitor LanguageServerMonitor = new CppProjectEngine.LanguageServerMonitor();
