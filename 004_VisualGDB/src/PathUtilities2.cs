@@ -59,6 +59,14 @@ public class PathUtilities2 : ITokenizationService
 	public readonly DocumentationLocatorList Documentation = new DocumentationLocatorList();
 
 	/// <summary>
+	/// Told when the Code Explorer becomes available (a project with code was loaded) or goes away
+	/// (CodeExplorerStateEventArgs.Controller null): the package shows its window then (016 AddIn).
+	/// </summary>
+	public event EventHandler<CppProjectEngine.CodeExplorer.CodeExplorerStateEventArgs> CodeExplorerStateChanged;
+
+	public void SubscribeCodeExplorerRequests(EventHandler<CppProjectEngine.CodeExplorer.CodeExplorerStateEventArgs> handler) => CodeExplorerStateChanged += handler;
+
+	/// <summary>
 	/// The state of the language server, handed on to the status views (016 ObservableEngineStatus).
 	/// </summary>
 	public readonly CppProjectEngine.LanguageServerMonitor LanguageServerMonitor = new CppProjectEngine.LanguageServerMonitor();
@@ -271,6 +279,16 @@ public class PathUtilities2 : ITokenizationService
 	public void ReportException(Exception ex, string context = null)
 	{
 		Log.WriteEntryAt(EntryLogger.EntryType.Error, EntryLogger.Component.ProjectBackend, "Exception " + (context ?? "") + ": " + ex, DateTime.Now);
+	}
+
+	/// <summary>
+	/// A failure that ends an operation the user started (016's code map commands): logged, and
+	/// shown to the user unless the operation was cancelled.
+	/// </summary>
+	public void ReportFatalError(Exception ex)
+	{
+		ReportException(ex);
+		Dialogs2.ReportException(ex, true);
 	}
 
 	/// <summary>
