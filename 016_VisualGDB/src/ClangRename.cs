@@ -465,7 +465,7 @@ internal abstract class CodeMapCommandBase : ReferenceSearchBase, ICodeMapComman
 
     public abstract string GetName(ICodeMapNode[] nodes);
 
-    protected abstract ICodeMapNode[] CollectResults(ICodeMapNode node, ProjectCodeSense project, FileHandle location, uint key, CallGraph graph, ICodeMapTransaction context, ICodeMapProgress progress);
+    protected abstract ICodeMapNode[] CollectResults(ICodeMapNode node, ProjectCodeSense project, FileHandle location, uint key, Document2 graph, ICodeMapTransaction context, ICodeMapProgress progress);
 
     public abstract string ProgressOpName { get; }
 
@@ -530,18 +530,18 @@ internal abstract class CodeMapCommandBase : ReferenceSearchBase, ICodeMapComman
 
                         // Nesting and entity tables are requested because the subclasses read
                         // scope membership and entity IDs from them.
-                        CallGraph graph = searchProject.BuildCallGraph(location, null, CallGraphOptions.IncludeNesting | CallGraphOptions.IncludeEntities, true);
-                        if (graph == null || graph.Entities == null)
+                        Document2 graph = searchProject.GetExtendedRdbData(location, null, DependencyFlags.q | DependencyFlags.h, true);
+                        if (graph == null || graph.a == null)
                             break;
 
                         // Finds the graph-local key of the selected entity by matching its global
-                        // ID; if none matches, the default pair has a null GlobalID and this node
+                        // ID; if none matches, the default pair has no entity and this node
                         // is skipped.
-                        KeyValuePair<uint, CallGraph.Entity> entry = ArrayComparer.FirstOrDefaultWhere<KeyValuePair<uint, CallGraph.Entity>>(
-                            graph.Entities,
-                            new ArrayComparer.PredicateFunc<KeyValuePair<uint, CallGraph.Entity>, bool>(p => p.Value.GlobalID == target.path),
-                            default(KeyValuePair<uint, CallGraph.Entity>));
-                        if (entry.Value.GlobalID == null)
+                        KeyValuePair<uint, Document2.EntityEntry> entry = ArrayComparer.FirstOrDefaultWhere<KeyValuePair<uint, Document2.EntityEntry>>(
+                            graph.a,
+                            new ArrayComparer.PredicateFunc<KeyValuePair<uint, Document2.EntityEntry>, bool>(p => p.Value.SymbolKey == target.path),
+                            default(KeyValuePair<uint, Document2.EntityEntry>));
+                        if (entry.Value?.SymbolKey == null)
                             break;
 
                         ICodeMapNode[] results = CollectResults(node, searchProject, location, entry.Key, graph, context, progress);
@@ -602,46 +602,46 @@ internal partial class ShowContainingTypeCommand : CodeMapCommandBase
         get { return "Searching for containing type"; }
     }
 
-    protected override ICodeMapNode[] CollectResults(ICodeMapNode node, ProjectCodeSense project, FileHandle location, uint key, CallGraph graph, ICodeMapTransaction context, ICodeMapProgress progress)
+    protected override ICodeMapNode[] CollectResults(ICodeMapNode node, ProjectCodeSense project, FileHandle location, uint key, Document2 graph, ICodeMapTransaction context, ICodeMapProgress progress)
     {
-        if (graph == null || graph.Nesting == null || graph.Entities == null)
+        if (graph == null || graph.d1 == null || graph.a == null)
             return null;
 
         List<ICodeMapNode> results = new List<ICodeMapNode>();
         // Searches every scope for one that lists the selected entity as a member; that scope's
         // entity is the container.
-        foreach (KeyValuePair<uint, CallGraph.NestingTable.Scope> scope in graph.Nesting.Scopes)
+        foreach (KeyValuePair<uint, Document2.EntityDetails.MemberDetails> scope in graph.d1.b)
         {
-            if (scope.Value.Members == null)
+            if (scope.Value.c == null)
                 continue;
 
-            foreach (CallGraph.NestingTable.Scope.Member member in scope.Value.Members)
+            foreach (Document2.EntityDetails.MemberDetails.MemberRelation member in scope.Value.c)
             {
-                if (member.EntityKey != key)
+                if (member.e != key)
                     continue;
 
-                CallGraph.Entity container;
+                Document2.EntityEntry container;
                 // A container that is missing from the entity table or cannot be resolved ends the
                 // search in this scope only; the outer loop goes on to the next scope.
-                if (!graph.Entities.TryGetValue(scope.Value.EntityKey, out container))
+                if (!graph.a.TryGetValue(scope.Value.e, out container))
                     break;
 
-                SymbolInfo reference = project.ResolveEntity(location, container.GlobalID, scope.Value.EntityKey, false);
+                SymbolInfo reference = project.GetTranslationUnitId(location, container.SymbolKey, scope.Value.e, false);
                 if (reference.Name == null)
                     break;
 
-                ICodeMapNode containerNode = CodeMapCommandProvider.GetOrCreateNode(context, new CppSession.SourceDescriptor(reference.Name, reference.Size == ItemSize.Medium, null), NodeKindMapper.FromEntityKind(scope.Value.Kind), provider.service.Settings.CodeMap.StripScopeFromNodeNames);
+                ICodeMapNode containerNode = CodeMapCommandProvider.GetOrCreateNode(context, new CppSession.SourceDescriptor(reference.Name, reference.Size == ItemSize.Medium, null), NodeKindMapper.FromEntityKind(scope.Value.f), provider.service.Settings.CodeMap.StripScopeFromNodeNames);
                 if (containerNode == null)
                     break;
 
                 // Also links the container to members that are already on the map, so existing
                 // nodes show their containment too.
-                foreach (CallGraph.NestingTable.Scope.Member sibling in scope.Value.Members)
+                foreach (Document2.EntityDetails.MemberDetails.MemberRelation sibling in scope.Value.c)
                 {
-                    CallGraph.Entity entity;
-                    if (graph.Entities.TryGetValue(sibling.EntityKey, out entity))
+                    Document2.EntityEntry entity;
+                    if (graph.a.TryGetValue(sibling.e, out entity))
                     {
-                        ICodeMapNode siblingNode = context.FindNode(entity.GlobalID);
+                        ICodeMapNode siblingNode = context.FindNode(entity.SymbolKey);
                         if (siblingNode != null)
                             context.CreateLinkIfMissing(containerNode, siblingNode, CodeMapLinkType.Contains);
                     }
@@ -685,18 +685,18 @@ internal class AddToWatchCommand : CodeMapCommandBase
         get { return "Adding to real-time watch"; }
     }
 
-    protected override ICodeMapNode[] CollectResults(ICodeMapNode node, ProjectCodeSense project, FileHandle location, uint key, CallGraph graph, ICodeMapTransaction context, ICodeMapProgress progress)
+    protected override ICodeMapNode[] CollectResults(ICodeMapNode node, ProjectCodeSense project, FileHandle location, uint key, Document2 graph, ICodeMapTransaction context, ICodeMapProgress progress)
     {
-        CallGraph.Entity entity;
+        Document2.EntityEntry entity;
         // Without the entity no watch request can be built; the exception ends up in the base
         // Execute handler.
-        if (!graph.Entities.TryGetValue(key, out entity))
+        if (!graph.a.TryGetValue(key, out entity))
             throw new Exception("Failed to retireve entity name");
 
         AppHost.Instance.ActivateRealTimeWatch(new RealtimeWatchRequest.ByClangID
         {
-            ClangGlobalID = entity.GlobalID,
-            DemangledName = entity.GetDemangledName(),
+            ClangGlobalID = entity.SymbolKey,
+            DemangledName = entity.h,
         });
         return null;
     }
@@ -724,24 +724,24 @@ internal class ShowTypeContentsCommand : CodeMapCommandBase
         get { return "Searching for type contents"; }
     }
 
-    protected override ICodeMapNode[] CollectResults(ICodeMapNode node, ProjectCodeSense project, FileHandle location, uint key, CallGraph graph, ICodeMapTransaction context, ICodeMapProgress progress)
+    protected override ICodeMapNode[] CollectResults(ICodeMapNode node, ProjectCodeSense project, FileHandle location, uint key, Document2 graph, ICodeMapTransaction context, ICodeMapProgress progress)
     {
-        if (graph == null || graph.Nesting == null || graph.Entities == null)
+        if (graph == null || graph.d1 == null || graph.a == null)
             return null;
 
         List<ICodeMapNode> results = new List<ICodeMapNode>();
-        CallGraph.NestingTable.Scope scope;
+        Document2.EntityDetails.MemberDetails.MemberRelation[] members = graph.d1.e(key);
         // The type's own graph key names its scope; a type without a nesting entry or members
         // gives an empty result.
-        if (graph.Nesting.Scopes.TryGetValue(key, out scope) && scope.Members != null)
+        if (members != null)
         {
-            foreach (CallGraph.NestingTable.Scope.Member member in scope.Members)
+            foreach (Document2.EntityDetails.MemberDetails.MemberRelation member in members)
             {
-                CallGraph.Entity entity;
-                if (graph.Entities.TryGetValue(member.EntityKey, out entity))
+                Document2.EntityEntry entity;
+                if (graph.a.TryGetValue(member.e, out entity))
                 {
                     // Members whose kind maps to no node kind come back null and are left out.
-                    ICodeMapNode memberNode = CodeMapCommandProvider.GetOrCreateNode(context, entity.ToKey(), NodeKindMapper.FromEntityKind(member.Kind), provider.service.Settings.CodeMap.StripScopeFromNodeNames);
+                    ICodeMapNode memberNode = CodeMapCommandProvider.GetOrCreateNode(context, new CppSession.SourceDescriptor(entity.SymbolKey, !string.IsNullOrEmpty(entity.h), entity.h), NodeKindMapper.FromEntityKind(member.lcj), provider.service.Settings.CodeMap.StripScopeFromNodeNames);
                     if (memberNode != null)
                     {
                         results.Add(memberNode);
