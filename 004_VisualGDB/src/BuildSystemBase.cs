@@ -117,7 +117,18 @@ internal abstract class BuildSystemBase : CMakeProjectModel, ITargetMatcher<Buil
 	/// <summary>
 	/// The target that the project tree shows, made from AnalysisResults.
 	/// </summary>
-	public BuildTarget2 CodeModelTarget { get; private set; }
+	public BuildTarget2 CodeModelTarget
+	{
+		get => _CodeModelTarget;
+		private set
+		{
+			_CodeModelTarget = value;
+			// The tree's top node is the target's node (CurrentConfigurationNode).
+			OnRootNodeReplaced();
+		}
+	}
+
+	BuildTarget2 _CodeModelTarget;
 
 	SourceItemNode _TargetNode;
 	CodeModelStatusNode _StatusNode;

@@ -11,7 +11,11 @@ internal partial class CMakeProject
     protected AnalysisResult RootNode
     {
         get => m_RootNode;
-        set => m_RootNode = value;
+        set
+        {
+            m_RootNode = value;
+            OnRootNodeReplaced();
+        }
     }
 
     /// <summary>

@@ -1219,7 +1219,10 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         else
         {
             if (!(m_RootNode is CMakeGroupNode))
+            {
                 m_RootNode = new CMakeGroupNode(this);
+                OnRootNodeReplaced();
+            }
             (m_RootNode as CMakeGroupNode)?.BuildChildren(state);
         }
 
@@ -1275,7 +1278,10 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
     protected virtual CMakeTargetItem UpdateTargetModel(ProjectModel2 a, bool b, ProjectStateData c, CMakeConfiguration d)
     {
         if ((m_RootNode as ProjectItem2)?.UpdateFilter(a) != true)
+        {
             m_RootNode = new ProjectItem2(this, a);
+            OnRootNodeReplaced();
+        }
 
         var root = m_RootNode as ProjectItem2;
         if (root.IsFailed != b)

@@ -589,6 +589,14 @@ internal abstract partial class CMakeProjectModel : IProjectContext, IResolverCo
 	public abstract AnalysisResult CurrentConfigurationNode { get; }
 
 	/// <summary>
+	/// The project replaced CurrentConfigurationNode: its IDE node is told on the GUI thread.
+	/// </summary>
+	protected void OnRootNodeReplaced()
+	{
+		AppHost.BeginInvoke(() => (Host as Dravidor.ProjectSystems.BaseTypes.IVirtualProjectHost)?.ReportProjectDirectory());
+	}
+
+	/// <summary>
 	/// The enum whose values the nodes of the project's tree name as their icons (IconPair).
 	/// </summary>
 	public abstract Type IconIndexType { get; }

@@ -727,7 +727,10 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
             // and rebuilt otherwise.
             var workspaceItem = m_ConfigBuilder as VitisWorkspaceItem;
             if (workspaceItem == null || !workspaceItem.UpdateFilter(workspace))
+            {
                 m_ConfigBuilder = workspaceItem = new VitisWorkspaceItem(this, workspace);
+                OnRootNodeReplaced();
+            }
 
             // Library apps are left out of the application list; targets that are not AppView are
             // always kept. The list depends on the shape of the workspace tree item built just
@@ -742,7 +745,10 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
             return;
         }
         if (!(m_ConfigBuilder is WorkspaceStatusItem))
+        {
             m_ConfigBuilder = new WorkspaceStatusItem(this);
+            OnRootNodeReplaced();
+        }
 
         (m_ConfigBuilder as WorkspaceStatusItem)?.ReportState(LoadState.Mode);
     }

@@ -17,5 +17,12 @@ namespace Dravidor.ProjectSystems.BaseTypes
 		/// (the load status bar) on its own thread; the model may call from any thread.
 		/// </summary>
 		void ShowLoadStatus();
+
+		/// <summary>
+		/// The model replaced the node at the top of its tree (CMakeProjectModel.
+		/// CurrentConfigurationNode): the IDE's node shows the tree under the new one. Called on the
+		/// GUI thread.
+		/// </summary>
+		void ReportProjectDirectory();
 	}
 }
