@@ -175,7 +175,11 @@ public class EmbeddedProjectSettings
 				writer.AppendLine(")");
 			}
 			writer.AppendLine();
-			writer.AppendLine(MainTargetStatement(result.AdditionalItems, "$$TARGETSOURCES$$"));
+			// A new project's sources are listed by CreateAdditionalProjectElements, which the
+			// wizard runs only for it; an import lists the sources found now, and a smart
+			// configurator's project gets its sources from the configurator's project.
+			string sources = translator != null ? null : IsImport ? string.Join(" ", result.CreatedFiles.Where(f => CMakeProjectModel.IsSourceFile(f)).Select(f => NativePath.GetRelativePath2(projectDir, f, false).Replace('\\', '/'))) : "$$TARGETSOURCES$$";
+			writer.AppendLine(MainTargetStatement(result.AdditionalItems, sources));
 			File.WriteAllText(cmakeFile, writer.ToString());
 		}
 		return result;
@@ -184,7 +188,8 @@ public class EmbeddedProjectSettings
 	string MainTargetStatement(IEnumerable<string> additionalItems, string sources)
 	{
 		var text = new StringBuilder(IsLibrary ? $"add_bsp_based_library(NAME {SafeName}" : $"add_bsp_based_executable(NAME {SafeName}");
-		text.Append("\r\n\tSOURCES " + sources);
+		if (sources != null)
+			text.Append("\r\n\tSOURCES " + sources);
 		foreach (var item in additionalItems)
 			text.Append("\r\n\t" + item);
 		text.Append(")");
