@@ -83,9 +83,21 @@ namespace VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Session
 
 		public void StopSession()
 		{
+			bool wasRecording = _Recording;
 			_Recording = false;
 			_Session.RawLineReceived -= OnRawLineReceived;
+			if (wasRecording)
+				_Stopped?.Invoke(this, EventArgs.Empty);
 		}
+
+		ITracingGUIHost _Host;
+		EventHandler _Stopped;
+
+		public ITracingGUIHost GetHost() => _Host;
+
+		public void SetHost(ITracingGUIHost host) => _Host = host;
+
+		public void AddStoppedHandler(EventHandler handler) => _Stopped += handler;
 
 		/// <summary>
 		/// GDB prints the lines of a dynamic printf before the records that follow them, and the
