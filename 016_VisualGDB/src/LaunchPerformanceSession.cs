@@ -61,7 +61,7 @@ partial class AddIn
                     {
                         // Embedded toolchains are checked first; a project with neither an
                         // embedded nor a Linux setup is rejected below.
-                        if (ctx.GetSetup<EmbeddedToolchainSetup>() != null)
+                        if (ctx.GetSubsystem<EmbeddedProject>(false) != null)
                         {
                             if (!ProfilingHelpers.VerifyRemoteExecutableAccessibility(ctx, iprj, settings, out sessionDir))
                                 return;
@@ -85,7 +85,7 @@ partial class AddIn
                                 return;
                             newSettings = wnd.Controller.Settings;
                         }
-                        else if (ctx.GetSetup<LinuxToolchainSetup>() != null)
+                        else if (ctx.GetSubsystem<LinuxProjectSubsystem>(false) != null)
                         {
                             var wnd = new NewLinuxProfilingSessionWindow(ProfilingHelpers.UploadExtraSamplesIfNeeded(iprj, false) ?? new LanlaLixSettings());
                             if (AppHost.ShowDialog(wnd) != true)
