@@ -73,7 +73,7 @@ partial class AddIn
                             wnd.HandleNoRelocationsFound += () =>
                             {
                               ctx.SetRebasingMode(RebasingMode.DetectAutomatically, null);
-                              settings.SaveNow();
+                              settings.MarkDirty();
                               ctx.Cleanup(iprj, null);
                               ErrorReporter.ShowMessage("Project settings changed. Please build your project again.");
                               return true;
