@@ -35,4 +35,16 @@ public class ChangeSetBufferEditTests
         Assert.Equal(ModificationKind.Whitespace, Assert.Single(edits).Kind);
         Assert.Equal(ModificationKind.Text, Assert.Single(new ChangeSet("f(1);", "f(2);").GetChanges()).Kind);
     }
+
+    [Fact]
+    public void ThePopupLineTypesTheChangedCharactersAndDropsTheCommonIndentation()
+    {
+        var group = Assert.IsType<ChangeSet.ChangeGroup>(Assert.Single(new ChangeSet("  int a = 1;", "  int a = 22;").Changes));
+        var oldLine = group.ToColoredText(group.GetText(true), true, 2);
+        Assert.Equal(new[] { "int a = ", "1", ";" }, oldLine.Blocks.Select(b => b.Text).ToArray());
+        Assert.Equal(new[] { ZalmeZa.Tools.DiffTextKind.Normal, ZalmeZa.Tools.DiffTextKind.Removed, ZalmeZa.Tools.DiffTextKind.Normal }, oldLine.Blocks.Select(b => (ZalmeZa.Tools.DiffTextKind)b.Type).ToArray());
+        var newLine = group.ToColoredText(group.GetText(false), false, 2);
+        Assert.Equal("22", newLine.Blocks[1].Text);
+        Assert.Equal(ZalmeZa.Tools.DiffTextKind.New, (ZalmeZa.Tools.DiffTextKind)newLine.Blocks[1].Type);
+    }
 }
