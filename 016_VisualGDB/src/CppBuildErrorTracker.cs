@@ -259,9 +259,9 @@ public class CppBuildErrorTracker : ErrorSetProvider
 		{
 			// Stops at the first project file that matches the path, so the scan action is added
 			// at most once.
-			foreach (var file in cppService.InnerService.b5().SelectMany(p => p.v4()))
+			foreach (var file in cppService.InnerService.GetProjects().SelectMany(p => p.ActiveFilesSnapshot))
 			{
-				if (PathUtilities2.m2(file.l, path.FullPath))
+				if (NativePath.ArePathsEqual(file.FilePath, path.FullPath))
 				{
 					if (BackgroundScanAction.CollectReferences(file).Length > 0)
 						rs.Add(backgroundScan);
@@ -353,7 +353,7 @@ public class CppBuildErrorTracker : ErrorSetProvider
 				var msgs=new List<ActionableReference>();
 				// Covers every file in every project, not just one path. A file that throws is
 				// skipped so that the rest are still reported.
-				foreach(var p in owner.cppService.InnerService.b5().SelectMany(project=>project.v4()))
+				foreach(var p in owner.cppService.InnerService.GetProjects().SelectMany(project=>project.ActiveFilesSnapshot))
 				{
 					try
 					{
@@ -378,7 +378,7 @@ public class CppBuildErrorTracker : ErrorSetProvider
 			using (var analysis = p.m3(false, false))
 			{
 				return (analysis?.a()?.b?.g2).EnsureNotNull()
-					.ArrayWhere(it => it.a.d == ReferenceKind.Errors && PathUtilities2.m2(it.a.f, p.l))
+					.ArrayWhere(it => it.a.d == ReferenceKind.Errors && NativePath.ArePathsEqual(it.a.f, p.FilePath))
 					.ArraySelect(it => it.d());
 			}
 		}
