@@ -160,7 +160,7 @@ public class CppBuildErrorTracker : ErrorSetProvider
 		var fx = new OutlineContext(file, f, relative_to_file);
 		// Text source order: open editor buffer, then the project's copy, then a disk read. The
 		// disk read throws if the file is missing.
-		var ta = semanticOutline??(p?.h2(fileName) ?? new DocumentContent(System.IO.File.ReadAllText(fileName)));
+		var ta = semanticOutline??((p?.ReadSourceText(fileName) is SourceText projectText ? new DocumentContent(projectText.Text) : null) ?? new DocumentContent(System.IO.File.ReadAllText(fileName)));
 
 		var outline = f?.s5();
 		return new SemanticOutlineSource(fx, this.cppService.InnerService.l3,ta , p, outline);
