@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using LanlaLix;
+using VisualGDB.VisualGDBUserPreferences;
 
 /// <summary>
 /// What the profiling commands share about a project's profiling sessions.
@@ -15,6 +17,39 @@ public static class ProfilingHelpers
 	public static string GetDefaultSessionStorageFolder(BuildTarget3 project) => GetFolder(project?.ProjectFilePath);
 
 	public static string GetDefaultSessionStorageFolder(IProjectInfo project) => GetFolder(project?.FullName);
+
+	/// <summary>
+	/// The settings of the project's last profiling session of the kind asked for (an embedded one
+	/// has no Linux part, a Linux one has), which the profile command's dialog starts from; null
+	/// when there are none. They are kept in the project's user preferences (part 014 names this
+	/// GetLastProfilingSettings).
+	/// </summary>
+	public static LanlaLixSettings UploadExtraSamplesIfNeeded(IProjectInfo project, bool embedded)
+	{
+		using (var wrapper = project.OpenSettings(false))
+		{
+			var last = wrapper?.ProjectSettings?.Preferences?.Debug?.LastProfilingSettings;
+			if (last == null || (last.Linux == null) != embedded)
+				return null;
+			return last;
+		}
+	}
+
+	/// <summary>
+	/// Keeps the settings of the profiling session that starts in the project's user preferences
+	/// (part 014: StoreLastProfilingSettings).
+	/// </summary>
+	public static void SaveProfilingSettingsToProject(IProjectInfo project, LanlaLixSettings settings)
+	{
+		using (var wrapper = project.OpenSettings(false))
+		{
+			var store = wrapper?.ProjectSettings?.Preferences;
+			if (store == null)
+				return;
+			((DebugPreferencesBase)store.GetValue(true)).LastProfilingSettings = settings;
+			store.Save();
+		}
+	}
 
 	static string GetFolder(string projectFile)
 	{

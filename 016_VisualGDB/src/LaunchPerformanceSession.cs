@@ -107,7 +107,7 @@ partial class AddIn
                     // On-device profiling with auto download takes its own launch path; every
                     // other mode starts a normal GDB session with profiling options.
                     if (newSettings.Linux?.Mode == LinuxProfilingMode.ProfileWithoutDebugging)
-                        CommonProfilingCommands.ProfileOnDeviceAndDownload(settings.ProjectSettings, options);
+                        CallgrindProfiler.RunProfiling(settings.ProjectSettings, options);
                     else
                         Instance.launchGDBPlatformsDebuggerHost(options, false);
 

@@ -31,5 +31,11 @@ namespace VisualGDB.VisualGDBUserPreferences
 		/// The breakpoints of the CMake debugger, as the last CMake debug session left them.
 		/// </summary>
 		public VisualGDBExtensibility.PersistentBreakpoints.CMakeBreakpoint[] CMakeBreakpoints;
+
+		/// <summary>
+		/// The settings of the project's last profiling session, as the profile command saved them
+		/// (ProfilingHelpers), offered again the next time.
+		/// </summary>
+		public LanlaLix.LanlaLixSettings LastProfilingSettings;
 	}
 }
