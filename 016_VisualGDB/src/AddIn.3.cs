@@ -414,7 +414,8 @@ internal partial class AddIn : StartupProjectController, IDisposable
 	private void SaveAllAndRunEspIdfProject(EspIdfProject project)
 	{
 		Dte.Documents.SaveAll();
-		project.r1_2(true);
+		// Programs the FLASH memory, building the project first when it changed since its last build.
+		project.OnValue(true);
 	}
 
 	internal class ConsoleWindowHost<WindowType> : ToolWindowController<ControlHost<ProgramConsoleControl>, WindowType, ConsoleActivationReason> where WindowType : ControlToolWindowBase<ControlHost<ProgramConsoleControl>>
