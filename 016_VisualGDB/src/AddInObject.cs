@@ -543,13 +543,13 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
             // Paths are checked again after the setup dialog. If they are still wrong, the command
             // stops quietly without a further error.
-            if (!GDBSettingsObject.Instance.AndroidPathsAreCorrect())
+            if (!AndroidToolchainDetector.Instance.HasNdk)
             {
                 if (ErrorReporter.AskYesNo("Android SDK/NDK paths are not set correctly. Do you want to set them now?"))
                 {
-                    ((DpiAwareForm)new AndroidSetupPage()).ShowDialogTracked();
+                    ((DpiAwareForm)new AndroidSettingsForm()).ShowDialogTracked();
                 }
-                if (!GDBSettingsObject.Instance.AndroidPathsAreCorrect())
+                if (!AndroidToolchainDetector.Instance.HasNdk)
                     return;
             }
 
