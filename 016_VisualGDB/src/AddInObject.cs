@@ -889,7 +889,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
                 return;
             }
 
-            QemuVMSubsystem.Instance.Settings.Show(null);
+            VisualGDB.WPF.Qemu.QemuVMListWindow.Run(AppSettingsHost.Instance.Settings, null);
         }
     }
 
