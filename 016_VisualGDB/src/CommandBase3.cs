@@ -47,6 +47,11 @@ internal abstract class CommandBase3 : CommandBase2
 	public bool IsSupported = true;
 	public bool ShowInToolbar = true;
 	/// <summary>
+	/// Set by a command that must stay available whatever the edition tier allows (About, through
+	/// which a licence is entered): MenuCommandManager's clearing of IsSupported does not hide it.
+	/// </summary>
+	public bool AlwaysEnabled;
+	/// <summary>
 	/// Set by commands that act on whichever project is the startup project when they run,
 	/// rather than on a project fixed when they were created.
 	/// </summary>
@@ -97,7 +102,7 @@ internal abstract class CommandBase3 : CommandBase2
 		}
 	}
 
-	protected override bool UpdateState() => IsSupported && ShowInToolbar && m_VisibleForProject;
+	protected override bool UpdateState() => (IsSupported || AlwaysEnabled) && ShowInToolbar && m_VisibleForProject;
 
 	protected override void Invoke() => Execute();
 }
