@@ -39,6 +39,19 @@ public class GdbCompletionHost
 	/// </summary>
 	internal DebugLaunchContext Context { get; }
 
+	/// <summary>
+	/// The launch of the session as the IDE's tool windows read it (014: the session's Launch): the
+	/// project's contexts (ProjectContext4, PathSegments) and its debug session object (q).
+	/// </summary>
+	internal DebugLaunchContext Settings => Context;
+
+	/// <summary>
+	/// The project's settings with the launched configuration applied (ProjectContext4.Configuration),
+	/// whose device terminal and hosts the session's terminal windows use; null for a session made
+	/// over a GDB that was started otherwise.
+	/// </summary>
+	public VisualGDB.VisualGDBProjectSettings2 GetDeviceSettings() => ((ProjectContext4)Context)?.Configuration;
+
 	LiveWatchEngine _LiveWatchEngine;
 
 	/// <summary>
