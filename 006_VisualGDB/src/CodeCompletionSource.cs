@@ -159,7 +159,7 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
         // End stays at the caret; Start walks back over identifier characters, so the span covers
         // the partially typed word. For "foo.ba|", Start moves back 2 to the 'b'.
         int startPos = pos, endPos = pos;
-        for (int i = txt.Length - 1; i >= 0 && CharClassifier.g(txt[i]); i--)
+        for (int i = txt.Length - 1; i >= 0 && Lexer2.IsIdentifierChar(txt[i]); i--)
             startPos--;
 
         return new CompletionPoint { Start = startPos, End = endPos, Line = line };
@@ -245,7 +245,7 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
             return false;
         foreach (var ch in filter.ToCharArray())
         {
-            if (!CharClassifier.g(ch))
+            if (!Lexer2.IsIdentifierChar(ch))
                 return true;
         }
 
@@ -642,7 +642,7 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
 
             string filter = ctx.GetSearchText();
             // Without session settings, any non-identifier character commits.
-            bool result = ctx.settings?.IsCommitChar(filter, ctx.selectedIndex, typedChar) ?? !CharClassifier.g(typedChar);
+            bool result = ctx.settings?.IsCommitChar(filter, ctx.selectedIndex, typedChar) ?? !Lexer2.IsIdentifierChar(typedChar);
 
 
             logger?.Log($"ShouldCommitCompletion('{typedChar}', {token.IsCancellationRequested}) -> {result}");
