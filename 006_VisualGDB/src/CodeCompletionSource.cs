@@ -328,7 +328,7 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
 
         void Close()
         {
-            lm2.c(ref topLevelBarSuppression);
+            ActionDisposable.DisposeAndClear(ref topLevelBarSuppression);
             IsActive = false;
 
             // The engine's current-session slot is cleared only if it still points to this
