@@ -245,7 +245,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
             case ExpansionCommand.AddToCodeMap:
                 // The command is enabled only when the cursor entity maps to a non-zero code map
                 // node kind.
-                return NodeKindMapper.FromEntityKind(GetEntityAtCursor(filePath).Kind.ToSymbolType()) != 0;
+                return NodeKindMapper.FromEntityKind(GetEntityAtCursor(filePath).Kind) != 0;
             case ExpansionCommand.OpenIncludeFile:
                 var cursor = ((EditorView)filePath).Coordinates;
                 if (!cursor.Valid)
@@ -433,7 +433,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
             if (entities == null || entities.Length == 0)
                 throw new Exception("Cannot locate entity at cursor location");
             var map = options.CreateOrGetCodeMapForCurrentProject().BeginTransaction();
-            CodeMapCommandProvider.GetOrCreateNode(map, new CppSession.SourceDescriptor(entities[0].Entity.Name, entities[0].Entity.Size == ItemSize.Medium, null), NodeKindMapper.FromEntityKind(entities[0].Entity.Kind.ToSymbolType()), this.Service.Settings.CodeMap.StripScopeFromNodeNames);
+            CodeMapCommandProvider.GetOrCreateNode(map, new CppSession.SourceDescriptor(entities[0].Entity.Name, entities[0].Entity.Size == ItemSize.Medium, null), NodeKindMapper.FromEntityKind(entities[0].Entity.Kind), this.Service.Settings.CodeMap.StripScopeFromNodeNames);
             if (this.Service.Settings.CodeMap.FetchConnectionsToExistingNodes)
             {
                 GalleRio.ICodeMapNode[] nodes = map.GetAllGraphNodes();
