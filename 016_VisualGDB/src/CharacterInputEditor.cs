@@ -40,7 +40,7 @@ class CharacterInputEditor : CompletionSession2
                 return;
             }
 
-            SnippetViewFilter filter = _view.ActiveViews.GetActive()?.Filter;
+            SnippetViewFilter filter = _view.Host.viewRegistry.GetContext(null);
             if (filter != null)
             {
                 // With an active filter the snippet runs at once instead of waiting for a
