@@ -67,13 +67,14 @@ public class CompletionList
 	public int GetPriority(int index) => GetPriority(Blocks[index]);
 
 	/// <summary>
-	/// The kind bits of the entry: the engine's entity kind for its completions, else 0 (the list's
-	/// DefaultCategory then stands for it).
+	/// The kind bit of the entry, which a search's FlagMask selects: for the engine's completions the
+	/// bit numbered by their entity kind (kinds 0-31), else 0 (the list's DefaultCategory then
+	/// stands for it).
 	/// </summary>
 	public uint GetKind(int index)
 	{
-		if (Blocks[index] is CompletionResultSet.CompletionItem item)
-			return (uint)item.Info.Kind;
+		if (Blocks[index] is CompletionResultSet.CompletionItem item && (int)item.Info.Kind >= 0 && (int)item.Info.Kind < 32)
+			return 1u << (int)item.Info.Kind;
 		return 0;
 	}
 }
