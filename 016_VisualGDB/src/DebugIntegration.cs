@@ -1112,9 +1112,9 @@ internal partial class DebugIntegration : SettingsFileFilter, ISolutionManager, 
 		ActionDisposable.DisposeAndClear(ref sourceBarHost);
 	}
 
-	public ICodeAnnotation CreateCodeAnnotation(CodeAnnotationRequest request)
+	public BuildEnvironment2 CreateCodeAnnotation(BuildLogContext request)
 	{
-		return addIn.projectLoadHandler.CreateAnnotation(request, BeginPaneScope(PaneKind.General, false));
+		return addIn.projectLoadHandler.BeginConfigure(request, (OutputPaneScope)BeginPaneScope(PaneKind.General, false));
 	}
 
 	public void CloseCoverageReport()
