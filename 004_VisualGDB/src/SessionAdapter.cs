@@ -4,19 +4,33 @@ using System;
 /// The GDB debug session of the IDE's debugger (016 names it TestSession, 014 GdbSession; the
 /// engine gets it from DebugSessionWrapper.Launch): the launch (LaunchContext: the project, its
 /// debug session and the log of its consoles) and each GDB session object that the launch makes
-/// (SessionObjectChanged: anew when the session restarts), so that the GDB session window follows
-/// GDB's log; Result is the session as the tool windows and commands see it.
+/// (SessionObjectChanged: the running one, then anew when the session restarts), so that the GDB
+/// session window follows GDB's log; Result is the session as the tool windows and commands see it.
 /// </summary>
 public class SessionAdapter : DebugSessionWrapper
 {
 	internal SessionAdapter(DebugLaunchContext session)
 		: base(session)
 	{
-		session.q.StateChanged += s => SessionObjectChanged?.Invoke(s);
+		session.q.StateChanged += s => m_SessionObjectChanged?.Invoke(s);
 		Result = new GdbCompletionHost(Session, session);
 	}
 
-	public event Action<ResponseSession> SessionObjectChanged;
+	Action<ResponseSession> m_SessionObjectChanged;
+
+	/// <summary>
+	/// GDB runs before the session is made (DebugSessionWrapper.Launch), so a new handler is first
+	/// given the running GDB session, then each one the launch makes anew.
+	/// </summary>
+	public event Action<ResponseSession> SessionObjectChanged
+	{
+		add
+		{
+			m_SessionObjectChanged += value;
+			value?.Invoke(Session);
+		}
+		remove { m_SessionObjectChanged -= value; }
+	}
 
 	/// <summary>
 	/// The session as the IDE's tool windows and commands attach to it.
