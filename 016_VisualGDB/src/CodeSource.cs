@@ -631,7 +631,7 @@ internal class CodeSource : Source, GalleRio.IUniversalSmartTagBackendClient
 
     public override void MatchBraces(IVsTextView d, int c, int a, TokenInfo b)
     {
-        if (Host.Extension != null && Host.Extension.o1)
+        if (Host.Extension != null && Host.Extension.HandlesCommands)
         {
             BraceMatch match = lastBraceMatch;
             // The cached highlight is shown at once when the same token on the same line is
