@@ -1792,6 +1792,16 @@ public partial class ProjectCodeSense : IDisposable
         return true;
     }
 
+    object _SupportAssemblies;
+
+    /// <summary>
+    /// A slot that the host keeps per project for what it computed once for the project (016's
+    /// documentation lookup keeps the project's matching documentation sets here); null until set.
+    /// </summary>
+    public object GetSupportAssemblies() => _SupportAssemblies;
+
+    public void SetSupportAssemblies(object value) => _SupportAssemblies = value;
+
     public List<string> GetSuppressedFiles()
     {
         return new List<string>(_SuppressedFiles.Keys);
