@@ -106,7 +106,7 @@ namespace CppProjectEngine.CodeJumps
 			layout.Children.Add(_Results);
 			Content = layout;
 
-			ShowPlane(starter.InitialPlane ?? starter.QuickInfoPlane);
+			ShowPlane(starter.InitialPlane ?? starter.QuickInfoPlane, false);
 		}
 
 		protected override void OnVisualParentChanged(DependencyObject oldParent)
@@ -115,7 +115,11 @@ namespace CppProjectEngine.CodeJumps
 			VisualParentChanged?.Invoke(VisualParent);
 		}
 
-		void ShowPlane(ICodeJumpPlane plane)
+		/// <summary>
+		/// chosen: the user picked the plane (choosing quick info is then passed on to the starter,
+		/// which makes later popups open on it again); the initial plane is only shown.
+		/// </summary>
+		void ShowPlane(ICodeJumpPlane plane, bool chosen = true)
 		{
 			if (_Search != null)
 			{
@@ -129,7 +133,8 @@ namespace CppProjectEngine.CodeJumps
 			_Filter.Visibility = Visibility.Collapsed;
 			if (plane == null || plane.IsQuickInfo)
 			{
-				_Context.SearchStarter.StartSearch(plane);
+				if (chosen)
+					_Context.SearchStarter.StartSearch(plane);
 				var doc = _Context.DocumentationSummary;
 				_Status.Text = doc.LongLabel ?? doc.ShortLabel ?? "";
 				if (doc.URL != null)
