@@ -98,7 +98,7 @@ public class CppBuildErrorTracker : ErrorSetProvider
 
 	public SymbolSearchBase CreateSession(DocumentOpenRequest language)=>new SymbolSearchSession(this,language);
 
-	public DocumentItem ResolveDocument(string key)
+	public DocumentPath ResolveDocument(string key)
 	{
 		throw new NotSupportedException();
 	}
@@ -110,23 +110,35 @@ public class CppBuildErrorTracker : ErrorSetProvider
 	
 	internal GlobalSymbolList Session { get => session; set => session = value; }
 	
-	public void Refresh(FileChange items)
+	public void Refresh(DocumentPath items)
 	{
 	}
 
 	/// <summary>
-	/// Files for which i() is true are skipped, and the rest are grouped by their a value, with one
-	/// reporter per group. Cancellation is checked only between groups.
+	/// Symbols of a language that the code model does not read are skipped, and the rest are looked
+	/// up as definitions in one search, from the first project over the projects that the
+	/// find-definition scope names. The job can stop the search; what was found by then is added.
 	/// </summary>
-	public void ReportErrors(SourceDocument[] editorFiles, ToolSettings[] updatedFiles, ErrorReportingContext cancellationCheck)
+	public void ResolveSymbols(ParseJobInterface job, ResolvedSymbols symbols)
 	{
-		foreach (var group in editorFiles.Where(f=>!f.i()).GroupBy(f=>f.a))
+		var toResolve = symbols.Symbols.Where(f => f.Language != LanguageRegistry.Unsupported && f.CanonicalId.IsValid).ToArray();
+		var project = cppService.InnerService.GetProjects().FirstOrDefault();
+		if (toResolve.Length == 0 || project == null)
+			return;
+
+		var requests = toResolve.Select(f => new ReferenceSearch.Request(new ReferenceSearch.Query { Descriptor = new CppSession.SourceDescriptor(f.CanonicalId.ToDriverSpecificID().RawName), Category = CursorCategory.Definition }, null)).ToArray();
+		ReferenceSearch search = new ReferenceSearch(project, project.Host.Settings.Indexing.Search.FindDefinitionScope, SearchMode.Default, requests);
+		using (job.ScheduleWork(search.Cancel))
 		{
-			if(cancellationCheck!=null && cancellationCheck.IsCancellationRequested())
-				return;
-			ErrorReporter2 reporter=new ErrorReporter2(cppService.InnerService);
-			reporter.c(group.ToArray(), updatedFiles, cancellationCheck);
+			while (!search.Advance(500).IsDone)
+			{
+			}
 		}
+
+		// A definition search gives definitions only: each hit names the file of one.
+		for (int i = 0; i < requests.Length; i++)
+			foreach (var hit in requests[i].Results.EnsureNotNull().Where(h => h.Location.Name != null))
+				toResolve[i].Results.Add(new SymbolResolutionBase.Location { IsValidDefinitionRange = true, File = new SymbolResolutionBase.FileLocation { FileName = new DocumentPath(hit.Location.Name) } });
 	}
 
 	public SemanticOutlineProviderBase CreateCodeContext(DocumentPath file, bool abort_if_file_not_in_project, DocumentPath relative_to_file)
@@ -289,25 +301,26 @@ public class CppBuildErrorTracker : ErrorSetProvider
 		var log = lastBuildReport;
 		if (log != null)
 		{
-			// Only Error and Fatal messages count, so a log with nothing but warnings gives null.
-			var messages = log.AllMessages?.ArrayWhere(m =>
-				m.Record.e == ParsedBuildMessageType.Error || m.Record.e == ParsedBuildMessageType.Fatal);
+			// Only Error messages count (fatal errors are read as Error), so a log with nothing but
+			// warnings gives null. The messages are the IDE error list's that the build's log completed with.
+			var messages = log.CompletionDetails?.TaskItems?.ArrayWhere(m =>
+				m.Type == ParsedBuildMessageType.Error);
 
 			if (messages?.Length > 0)
-				return new BuildErrorsAction(LastBuildName, messages.ArraySelect(m => m.Record.i()));
+				return new BuildErrorsAction(LastBuildName, messages.ArraySelect(BuildErrorsAction.FromBuildMessage));
 		}
 
 		return null;
 	}
 
-	BuildLog2 lastBuildReport;
+	VisualGDB.Backend.AdvancedBuildLogs.AdvancedBuildLog lastBuildReport;
 	public void OnBuildLogsUpdated(BuildLogManager.SummaryChangedEventArgs report)
 	{
 		// Only build-category entries replace the stored log, and entries of other categories
 		// leave it unchanged.
 		if (report.Category == BuildLogCategory.Build)
 		{
-			if (report.Changed is BuildLog2 vr)
+			if (report.Changed is VisualGDB.Backend.AdvancedBuildLogs.AdvancedBuildLog vr)
 				lastBuildReport = vr;
 		}
 	}
