@@ -73,17 +73,17 @@ public class GlobalSymbolList
 				if ((first1 & unchecked((int)0xC0000000)) == unchecked((int)0xC0000000)) //Special symbol marked by a driver
 				{
 					name = decl;
-					stableID = SymbolNameParser.ParseDriverSpecificID(decl);
+					stableID = new ZalmeZa.Parsing.SemanticOutline.DriverSpecificSymbolID { RawName = decl };
 				}
 				else
 				{
-					var id = SymbolNameParser.Parse(decl);
-					stableID = SymbolNameParser.GetStableID(decl);
-					name = id.Format(NameFormat.Short);
+					var id = Localizer.t(decl);
+					stableID = new ZalmeZa.Parsing.SemanticOutline.DriverSpecificSymbolID { RawName = id.q(MemberFlags.c) };
+					name = id.q(MemberFlags.h);
 
 					// Only qualified names get a scope; e.g. a::b::f gets scope "in a::b".
-					if (id.Components?.Length > 1)
-						scope = "in " + id.GetParent().Format(NameFormat.Qualified);
+					if (id.Segments?.Length > 1)
+						scope = "in " + id.GetScope().q(MemberFlags.Qualified);
 				}
 
 				// Names starting with '<' are skipped, so they never count toward the symbol list.
