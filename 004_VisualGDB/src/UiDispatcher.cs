@@ -39,9 +39,19 @@ public abstract partial class UiDispatcher
 	/// </summary>
 	public T InvokeSync<T>(Func<T> func) => (T)Invoke(() => func());
 
+	ILogger _Logger;
+
+	/// <summary>
+	/// The log that takes the failures of background actions nobody else handles.
+	/// </summary>
+	public void SetLogger(ILogger logger)
+	{
+		_Logger = logger;
+	}
+
 	/// <summary>
 	/// Runs the action on a pool thread and returns at once; an exception that the action throws
-	/// goes to onError.
+	/// goes to onError (to the dispatcher's log where there is none).
 	/// </summary>
 	public void RunInBackground(Action action, Action<Exception> onError)
 	{
@@ -53,7 +63,10 @@ public abstract partial class UiDispatcher
 			}
 			catch (Exception ex)
 			{
-				onError?.Invoke(ex);
+				if (onError != null)
+					onError(ex);
+				else
+					_Logger?.LogException(ex, "a background action failed");
 			}
 		});
 	}
