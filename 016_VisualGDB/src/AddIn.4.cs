@@ -59,7 +59,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 			var viewingSession = session as ITraceViewingSession;
 			if (viewingSession != null)
 			{
-				if (viewingSession is LiveTraceSession)
+				if (viewingSession is TraceViewingSession)
 					Owner.tracepointListWindow.ActivateWithReason(SoftwareTracingActivationReason.SessionStarted, (TracePointsToolControl ctl) => ctl.Initialize(viewingSession));
 				else
 					Owner.tracepointListWindow.ActivateWithReason(SoftwareTracingActivationReason.SessionStarted, (TracePointsToolControl ctl) => ctl.Initialize(viewingSession));
