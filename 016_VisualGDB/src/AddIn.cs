@@ -210,7 +210,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
         // Activation is checked first but applied only near the end (see activationKey below),
         // after settings, fonts and language services are set up.
         string activationKey = this.CheckActivation();
-        cp2.b();
+        AppHost.Initialize(null, null, null);
         ProjectFileHelper.j();
         int vsMajorVersion;
         // Only the part of the DTE version before the first '.' is parsed. If parsing fails,
