@@ -345,6 +345,17 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
     }
 
     /// <summary>
+    /// Adds an integration test set file (the Record Integration Test command's new .vgdbtests
+    /// file) to the extra files kept in the project's settings, where GetFilesWithExtension finds it.
+    /// </summary>
+    internal void SetTestSettingsFile(string fullPath)
+    {
+        var extraFiles = new SettingsFileSource(Path.GetDirectoryName(ProjectSettings.SavedFileName), m_ModeSettings.ExtraFiles);
+        extraFiles.AddFiles(new[] { fullPath });
+        SetExtraFiles(extraFiles);
+    }
+
+    /// <summary>
     /// The project-wide sections shown after the targets: the CMake files and the extra files
     /// kept in the project's settings (a project kind adds its own).
     /// </summary>

@@ -801,7 +801,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 					if (!File.Exists(settingsFile))
 						BSPEngine.XmlTools.SaveObject(new VisualGDBTestSet(), settingsFile);
 
-					var memProject = adder.GetProjectExtension() as MemoryBasedProjectWrapper;
+					var memProject = adder.GetProjectExtension() as CMakeProject;
 					if (memProject != null)
 						memProject.SetTestSettingsFile(settingsFile);
 					else
