@@ -791,7 +791,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 			var actualTestSettingsFile = explicitTestSettingsFile;
 			if (actualTestSettingsFile == null)
 			{
-				string[] settings = adder.GetPropertyValues("");
+				string[] settings = adder.GetPropertyValues(".vgdbtests");
 				if (settings == null || settings.Length == 0)
 				{
 					if (!ErrorReporter.AskYesNo(adder.Name2 + " does not include any files defining integration tests. Do you want to create one?"))
@@ -810,7 +810,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 							ctx.RootFolder.AddFolder("Integration Tests", ".vgdbtests".TrimStart('.')).AddFileByFullPath(settingsFile, null);
 					}
 
-					settings = adder.GetPropertyValues("");
+					settings = adder.GetPropertyValues(".vgdbtests");
 					if (settings == null || settings.Length == 0)
 					{
 						ErrorReporter.ShowMessage("Failed to add " + settingsFile + " to the project. Please add it manually via Add->Existing Item.");
