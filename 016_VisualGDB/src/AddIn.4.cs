@@ -59,7 +59,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 			var viewingSession = session as ITraceViewingSession;
 			if (viewingSession != null)
 			{
-				if (viewingSession is LiveTraceSession)
+				if (viewingSession is TraceViewingSession)
 					Owner.tracepointListWindow.ActivateWithReason(SoftwareTracingActivationReason.SessionStarted, (TracePointsToolControl ctl) => ctl.Initialize(viewingSession));
 				else
 					Owner.tracepointListWindow.ActivateWithReason(SoftwareTracingActivationReason.SessionStarted, (TracePointsToolControl ctl) => ctl.Initialize(viewingSession));
@@ -791,7 +791,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 			var actualTestSettingsFile = explicitTestSettingsFile;
 			if (actualTestSettingsFile == null)
 			{
-				string[] settings = adder.GetPropertyValues("");
+				string[] settings = adder.GetPropertyValues(".vgdbtests");
 				if (settings == null || settings.Length == 0)
 				{
 					if (!ErrorReporter.AskYesNo(adder.Name2 + " does not include any files defining integration tests. Do you want to create one?"))
@@ -801,7 +801,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 					if (!File.Exists(settingsFile))
 						BSPEngine.XmlTools.SaveObject(new VisualGDBTestSet(), settingsFile);
 
-					var memProject = adder.GetProjectExtension() as MemoryBasedProjectWrapper;
+					var memProject = adder.GetProjectExtension() as CMakeProject;
 					if (memProject != null)
 						memProject.SetTestSettingsFile(settingsFile);
 					else
@@ -810,7 +810,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 							ctx.RootFolder.AddFolder("Integration Tests", ".vgdbtests".TrimStart('.')).AddFileByFullPath(settingsFile, null);
 					}
 
-					settings = adder.GetPropertyValues("");
+					settings = adder.GetPropertyValues(".vgdbtests");
 					if (settings == null || settings.Length == 0)
 					{
 						ErrorReporter.ShowMessage("Failed to add " + settingsFile + " to the project. Please add it manually via Add->Existing Item.");
