@@ -21,6 +21,11 @@ internal class AndroidTarget : GdbSession2
 	/// </summary>
 	public readonly AdbClient.Device x;
 
+	/// <summary>
+	/// The process on the device that GDB debugs; 0 when the session was not made by a launch.
+	/// </summary>
+	public int ProcessId => _LaunchResult?.ProcessId ?? 0;
+
 	readonly AndroidLauncher.LaunchResult _LaunchResult;
 	readonly bool _WatchThreadNames;
 	readonly AndroidDebugSubsystemSettings.LinkerWorkaroundMode _LinkerMode;

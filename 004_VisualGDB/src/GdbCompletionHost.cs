@@ -150,7 +150,7 @@ public class GdbCompletionHost
 	{
 		if (Session.GdbExited)
 			return null;
-		return _CommandContext ?? (_CommandContext = new GdbProgramContext(Session));
+		return _CommandContext ?? (_CommandContext = Session is AndroidTarget android ? new AndroidDebugContext(android) : new GdbProgramContext(Session));
 	}
 
 	GdbMemoryAccessor _MemoryAccessor;

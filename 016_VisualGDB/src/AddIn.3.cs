@@ -440,7 +440,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 		/// Program console requests also clear the build pane and show it. The cached state is
 		/// reset before the lookup, so a null result leaves nothing pending.
 		/// </summary>
-		private bool HandleStateChanged(SessionContext context, ActivationContext args, GdbCompletionHost result)
+		private bool HandleStateChanged(SessionContext context, DebugLaunchContext args, GdbCompletionHost result)
 		{
 			if (consoleKind == ConsoleManager.ConsoleType.Program)
 				owner.ConsoleFocusService.ClearAndShowBuildPane();

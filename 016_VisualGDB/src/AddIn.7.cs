@@ -499,7 +499,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
         /// its tool window for this session. Several of them also return true when they disable
         /// their window, as long as the feature is available.
         /// </summary>
-        internal bool ActivateGdbSession(SessionContext context, ActivationContext arguments, GdbCompletionHost session)
+        internal bool ActivateGdbSession(SessionContext context, DebugLaunchContext arguments, GdbCompletionHost session)
         {
             if (session != null)
             {
@@ -509,12 +509,12 @@ internal partial class AddIn : StartupProjectController, IDisposable
             return false;
         }
 
-        internal bool ActivateLiveTracing(SessionContext context, ActivationContext arguments, GdbCompletionHost session)
+        internal bool ActivateLiveTracing(SessionContext context, DebugLaunchContext arguments, GdbCompletionHost session)
         {
             var androidContext = context as AndroidDebugContext;
-            if (androidContext != null && arguments != null && arguments.Target is AndroidLaunchSettings)
+            if (androidContext != null && arguments != null && arguments.Configuration is AndroidLaunchSession)
             {
-                if ((arguments.Target as AndroidLaunchSettings).ShowLogCatOnStart())
+                if ((arguments.Configuration as AndroidLaunchSession).LogCatEnabled)
                 {
                     addIn.logCatWindow.ActivateWindow(logCat =>
                     {
@@ -538,9 +538,9 @@ internal partial class AddIn : StartupProjectController, IDisposable
             return false;
         }
 
-        internal bool ActivateHardwareRegisters(SessionContext context, ActivationContext arguments, GdbCompletionHost session)
+        internal bool ActivateHardwareRegisters(SessionContext context, DebugLaunchContext arguments, GdbCompletionHost session)
         {
-            if (session != null && context != null && session.Settings.Subsystem is EmbeddedSubsystem)
+            if (session != null && context != null && session.Settings.Configuration is MbedSettingsBase)
             {
                 addIn.embeddedRegistersWindow.ActivateWithReason(HardwareRegistersActivationReason.SessionStarting, host => host.InnerControl?.AttachSession(session));
                 return true;
@@ -548,11 +548,11 @@ internal partial class AddIn : StartupProjectController, IDisposable
             return false;
         }
 
-        internal bool ActivateRealTimeWatch(SessionContext context, ActivationContext arguments, GdbCompletionHost session)
+        internal bool ActivateRealTimeWatch(SessionContext context, DebugLaunchContext arguments, GdbCompletionHost session)
         {
-            if (context != null && session?.GetExpressionEvaluator() != null)
+            if (context != null && session?.GetSession() != null)
             {
-                var embedded = session?.Settings?.Subsystem as EmbeddedSubsystem;
+                var embedded = session?.Settings?.Configuration as MbedSettingsBase;
                 if (embedded != null && EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false))
                 {
                     var backend = new RealTimeWatchBackend(session, embedded);
@@ -565,7 +565,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             return false;
         }
 
-        internal bool ActivateIntegrationTests(SessionContext context, ActivationContext arguments, GdbCompletionHost session)
+        internal bool ActivateIntegrationTests(SessionContext context, DebugLaunchContext arguments, GdbCompletionHost session)
         {
             if (EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false))
             {
@@ -573,7 +573,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
                 if (testRun != null)
                     addIn.integrationTestWindow.ActivateWithReason(IntegrationTestActivationReason.PlaybackSessionStarted, control => control.OnSessionStarted(testRun));
                 else if (session?.TestFramework != null)
-                    addIn.integrationTestWindow.ActivateWithReason(IntegrationTestActivationReason.RecordingSessionStarted, control => control.OnSessionStarted(session.TestFramework, (session.Settings.Subsystem as EmbeddedSubsystem)?.GetTimestampManager()));
+                    addIn.integrationTestWindow.ActivateWithReason(IntegrationTestActivationReason.RecordingSessionStarted, control => control.OnSessionStarted(session.TestFramework, (session.Settings.Configuration as IDebugController)?.Settings));
                 else
                     addIn.integrationTestWindow.DisableWindow();
                 return true;
@@ -581,13 +581,13 @@ internal partial class AddIn : StartupProjectController, IDisposable
             return false;
         }
 
-        internal bool ActivateChronometer(SessionContext context, ActivationContext arguments, GdbCompletionHost session)
+        internal bool ActivateChronometer(SessionContext context, DebugLaunchContext arguments, GdbCompletionHost session)
         {
             if (EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false))
             {
-                var embedded = session?.Settings.Subsystem as EmbeddedSubsystem;
-                if (embedded != null && embedded.GetTimestampManager() != null)
-                    addIn.chronometerWindow.ActivateWithReason(ChronometerActivationReason.SessionStarted, control => control.AttachTimestampManager(session, embedded.GetTimestampManager()));
+                var embedded = session?.Settings.Configuration as MbedSettingsBase;
+                if (embedded != null && (embedded as IDebugController)?.Settings != null)
+                    addIn.chronometerWindow.ActivateWithReason(ChronometerActivationReason.SessionStarted, control => control.AttachTimestampManager(session, (embedded as IDebugController)?.Settings));
                 else
                     addIn.chronometerWindow.DisableWindow();
                 return true;
@@ -595,11 +595,11 @@ internal partial class AddIn : StartupProjectController, IDisposable
             return false;
         }
 
-        internal bool ActivateHardwareTracing(SessionContext context, ActivationContext arguments, GdbCompletionHost session)
+        internal bool ActivateHardwareTracing(SessionContext context, DebugLaunchContext arguments, GdbCompletionHost session)
         {
             if (EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false))
             {
-                var embedded = session?.Settings.Subsystem as EmbeddedSubsystem;
+                var embedded = session?.Settings.Configuration as MbedSettingsBase;
                 if (embedded != null && embedded.GetTracingClient() != null)
                     addIn.liveTracingWindow.ActivateWithReason(HardwareTracingActivationReason.SessionStarted, control => control.AttachTracingClient(session, embedded.GetTracingClient()));
                 else
@@ -609,7 +609,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             return false;
         }
 
-        internal bool ActivateRawTerminal(SessionContext context, ActivationContext arguments, GdbCompletionHost session)
+        internal bool ActivateRawTerminal(SessionContext context, DebugLaunchContext arguments, GdbCompletionHost session)
         {
             if (session?.GetDeviceSettings()?.DeviceTerminalSettings != null)
             {
@@ -617,7 +617,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
                 // A project extension gets the first chance to open the terminal. A missing
                 // extension gives null, which counts as not handled, and the default raw terminal
                 // is opened then.
-                bool? handled = ((ProjectSettingsBase)session.Settings)?.GetExtension<IRawTerminalHandler>()?.TryOpenTerminal(session, terminalSettings);
+                bool? handled = session.Settings?.GetSubsystem<IRawTerminalHandler>(false)?.TryOpenTerminal(session, terminalSettings);
                 if (!handled.GetValueOrDefault())
                 {
                     // Defaults are filled into the local copy of the settings, passed by ref,
@@ -626,7 +626,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
                     var settingsBundle = new TerminalSettingsBundle(
                         terminalSettings,
                         session?.GetDeviceSettings(),
-                        session.GetBSP()?.ProjectInfo?.RawTerminalResetSequence,
+                        session.Settings?.LaunchOptions?.ProjectInfo?.RawTerminalResetSequence,
                         (TerminalProfile?)((ProjectSettingsBase)session?.Settings)?.TerminalSettings);
                     addIn.RawTerminalWindow.ActivateWithReason(RawTerminalActivationReason.SessionStarting, host => host.InnerControl?.Initialize((ITerminalSettings)settingsBundle));
                     return true;
@@ -635,12 +635,12 @@ internal partial class AddIn : StartupProjectController, IDisposable
             return false;
         }
 
-        internal bool ActivateProfiler(SessionContext context, ActivationContext arguments, GdbCompletionHost session)
+        internal bool ActivateProfiler(SessionContext context, DebugLaunchContext arguments, GdbCompletionHost session)
         {
             // A profiler is shown either for embedded subsystems with a profiler backend or for
             // subsystems that expose the profiler extension.
-            if ((session?.Settings?.Subsystem as EmbeddedSubsystem)?.GetProfilerBackend() != null ||
-                ((SubsystemExtensionHost)(session?.Settings.Subsystem as ISubsystemExtensionHost))?.GetExtension<IProfilerExtension>() != null)
+            if ((session?.Settings?.Configuration as MbedSettingsBase)?.GetProfilerBackend() != null ||
+                ((SubsystemExtensionHost)(session?.Settings.Configuration as ISubsystemExtensionHost))?.GetExtension<IProfilerSource>() != null)
             {
                 addIn.profilerWindow.ActivateWithReason(ProfilerActivationReason.SessionStarted, profiler => profiler.StartSession(session));
                 return true;
@@ -652,9 +652,9 @@ internal partial class AddIn : StartupProjectController, IDisposable
         /// The Live Watch window follows an embedded session (its live watch engine reads the
         /// running target's memory); it opens by itself as its watches are kept or not.
         /// </summary>
-        internal bool ActivateCodeExplorerDetailsOrLiveWatch(SessionContext context, ActivationContext arguments, GdbCompletionHost session)
+        internal bool ActivateCodeExplorerDetailsOrLiveWatch(SessionContext context, DebugLaunchContext arguments, GdbCompletionHost session)
         {
-            if (context != null && session?.Settings?.Subsystem is EmbeddedSubsystem)
+            if (context != null && session?.Settings?.Configuration is MbedSettingsBase)
             {
                 var initializer = new IProjectContext { liveWatchTarget = session };
                 bool hasVariables = addIn.liveWatchWindow.GetControl()?.Controller.Variables.Count > 0;
@@ -668,7 +668,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
         /// The Visual Watch window follows every session that can evaluate expressions; it opens
         /// by itself as its watches are kept or not.
         /// </summary>
-        internal bool ActivateVisualWatch(SessionContext context, ActivationContext arguments, GdbCompletionHost session)
+        internal bool ActivateVisualWatch(SessionContext context, DebugLaunchContext arguments, GdbCompletionHost session)
         {
             if (context != null && session != null)
             {
@@ -680,23 +680,23 @@ internal partial class AddIn : StartupProjectController, IDisposable
             return false;
         }
 
-        internal bool ActivateSshConsole(SessionContext context, ActivationContext arguments, GdbCompletionHost session)
+        internal bool ActivateSshConsole(SessionContext context, DebugLaunchContext arguments, GdbCompletionHost session)
         {
             if (session == null)
                 return false;
 
             // The session's own connection is checked first. Only when that is not plain SSH does
             // the project's remote host decide, and that branch also accepts a WSL host.
-            if (session.GetConnection()?.GetConnectionSettings()?.Transport == TransportType.SSH)
+            if (session.Settings?.Configuration?.Transport?.HostSettings?.Transport == TransportType.SSH)
             {
-                addIn.sshChannelWindow.ActivateWithReason(SSHConsoleActivationReason.SessionStarting, channel => channel.ConnectSession(session.GetConnection().GetConnectionSettings(), session.GetDeviceSettings(), (RemoteHostSettingsSource)null));
+                addIn.sshChannelWindow.ActivateWithReason(SSHConsoleActivationReason.SessionStarting, channel => channel.ConnectSession(session.Settings.Configuration.Transport.HostSettings, session.GetDeviceSettings(), (RemoteHostSettingsSource)null));
                 return true;
             }
 
-            var transport = ((ProjectSettingsBase)session.Settings)?.GetRemoteHost()?.GetConnectionSettings()?.Transport;
+            var transport = session.Settings?.BuildHost?.Transport;
             if (transport == TransportType.SSH || transport == TransportType.LinuxSubsystem)
             {
-                addIn.sshChannelWindow.ActivateWithReason(SSHConsoleActivationReason.SessionStarting, channel => channel.ConnectSession(((ProjectSettingsBase)session.Settings).GetRemoteHost().GetConnectionSettings(), session.GetDeviceSettings(), (RemoteHostSettingsSource)null));
+                addIn.sshChannelWindow.ActivateWithReason(SSHConsoleActivationReason.SessionStarting, channel => channel.ConnectSession(session.Settings.BuildHost, session.GetDeviceSettings(), (RemoteHostSettingsSource)null));
                 return true;
             }
             return false;
@@ -735,7 +735,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             }
         }
 
-        internal bool ActivateCombinedConsole(SessionContext context, ActivationContext arguments, GdbCompletionHost session)
+        internal bool ActivateCombinedConsole(SessionContext context, DebugLaunchContext arguments, GdbCompletionHost session)
         {
             // With separate consoles, returning false leaves activation to the individual console
             // handlers.
@@ -760,7 +760,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             addIn.launchState.ActivateAll(ConsoleActivationReason.MultiWindowModeChanged);
         }
 
-        internal bool ActivatePioDebugger(SessionContext context, ActivationContext arguments, GdbCompletionHost session)
+        internal bool ActivatePioDebugger(SessionContext context, DebugLaunchContext arguments, GdbCompletionHost session)
         {
             if (EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false))
             {
@@ -770,7 +770,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
                 if (session == null)
                     subsystemSettings = null;
                 else
-                    subsystemSettings = ((ProjectContext4)session.Settings).BuildConfiguration.SubsystemSettings;
+                    subsystemSettings = ((ProjectContext4)session.Settings).Configuration.Project;
 
                 if (subsystemSettings is PicoSDKProjectSubsystemSettings)
                     addIn.pioDebuggerWindow.ActivateWithReason(PIODebuggerActivationReason.SessionStarted, control => control.AttachDebugSession(session));

@@ -351,10 +351,10 @@ internal partial class AddIn : StartupProjectController, IDisposable
                 // The settings context is opened only to decide whether the project is remote and
                 // to find the settings file's directory. The dump file is chosen through a remote
                 // browser or a local dialog accordingly.
-                using (var ctx = new ProjectSettingsBase(ProjectFileHelper.LoadSettings(LaunchSettings.ToSettingsFileInfo(project)), AppHost.Services.GetHostServices(), null, ProjectSettingsBase.LoadMode.Default, ContextFlags.CreationOnly, null, null, null))
+                using (var ctx = new PathSegments(ProjectFileHelper.LoadSettings(LaunchSettings.ToSettingsFileInfo(project)), AppHost.ActionRunner.Connections, null, PathSegments.ContextKind.Default, ContextFlags.CreationOnly, null))
                 {
-                    if (ctx.IsRemote())
-                        file = AppHost.ShowRemoteFileDialog(ctx.GetRemoteHost().Connection, null, UnixPath.GetDirectoryName(ctx.GetSettingsFilePath()), null, FileDialogType.Open);
+                    if (ctx.IsRemote)
+                        file = AppHost.ShowRemoteFileDialog(ctx.BuildRunner, null, UnixPath.GetDirectoryName(ctx.CurrentSourceDirMapping.LocalSourcePathToGDBSourcePath(ctx.ProjectSettings.SavedFileName, ctx.BuildEnv, true)), null, FileDialogType.Open);
                     else
                     {
                         var dlg = new OpenFileDialog();
@@ -700,7 +700,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
             AppHost.ShowDialog(new TeamSettingsWindow());
             // Settings are saved and broadcast even if the team settings window was cancelled.
-            AppHost.SaveAndBroadcastSettings();
+            AppHost.ActionRunner.Settings.Save();
         }
     }
 

@@ -43,7 +43,7 @@ internal interface ControllerBase
 {
     void ShowExistingWindow();
 
-    bool QueryCommandStatus(SessionContext context, ActivationContext arguments, GdbCompletionHost result);
+    bool QueryCommandStatus(SessionContext context, DebugLaunchContext arguments, GdbCompletionHost result);
 
     void DisableWindow();
 

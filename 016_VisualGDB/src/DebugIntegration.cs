@@ -512,7 +512,7 @@ internal partial class DebugIntegration : SettingsFileFilter, ISolutionManager, 
 
 	public void PresentSymbolResults(ISearchProvider result)
 	{
-		addIn.findSymbolResultsWindow.ActivateWithReason(SymbolResultsActivationReason.ShowResults, (ToolWindowHost<GardaTec.Search.SymbolResultsToolWindow.ModelImpl> w) => { w.InnerControl?.PresentOperation(result, true); });
+		addIn.findSymbolResultsWindow.ActivateWithReason(ReferenceSearchWindow.ActivationReason.ShowResults, (ToolWindowHost<GardaTec.Search.SymbolResultsToolWindow.ModelImpl> w) => { w.InnerControl?.PresentOperation(result, true); });
 	}
 
 	public void SelectStackFrame(int row)

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using VisualGDB.Add_In;
 using VisualGDB.Add_In.Tool_Windows.WPF;
 using VisualGDB.Backend;
@@ -69,7 +70,7 @@ internal class DebugSessionHandler : IDebugSessionHandler, IProjectReportViewer
 	{
 		// Recorded before the session is dropped, because OnEnterDesignMode later needs to know
 		// whether a terminal existed.
-		_hasTerminal = result.GetTargetInfo()?.GetComponent(TargetComponentSet.ComponentType.Terminal).Instance != null;
+		_hasTerminal = result.Consoles.All.Any(c => c.Type == ConsoleManager.ConsoleType.Program && c.State != null);
 		CurrentSession = null;
 		try
 		{
@@ -119,7 +120,7 @@ internal class DebugSessionHandler : IDebugSessionHandler, IProjectReportViewer
 		SessionChanged?.Invoke();
 
 		SessionContext context = result?.GetCommandContext();
-		ActivationContext arguments = result?.Arguments;
+		DebugLaunchContext arguments = result?.Context;
 		var memoryAccessor = result?.GetMemoryAccessor();
 
 		// Up to four memory windows (instances 0 to 3) are updated; instances not yet created are
@@ -149,7 +150,7 @@ internal class DebugSessionHandler : IDebugSessionHandler, IProjectReportViewer
 		}
 
 		_addIn.AddVisualWatchCommand.Available = context != null;
-		_addIn.AddLiveVariableCommand.Available = arguments?.Target is LiveMemoryTarget;
+		_addIn.AddLiveVariableCommand.Available = arguments?.Configuration is MbedSettingsBase;
 		_addIn.StepOverInterruptsCommand.SessionWrapper = result;
 		_addIn.RestartDeviceCommand.SessionWrapper = result;
 

@@ -12,13 +12,13 @@ partial class AddIn
         public override void Execute(object obj)
         {
             // Does nothing when no session wrapper has been assigned.
-            SessionWrapper?.RestartEmbeddedDevice();
+            SessionWrapper?.OnResetDevice();
         }
 
         protected override bool IsVisible(object contextObj, ref bool enabled)
         {
             // Shown only while the active session runs on the embedded debug engine.
-            return SessionWrapper?.DebugSession?.DebugEngineInstance is EmbeddedDebugEngine;
+            return SessionWrapper?.Context?.Configuration is MbedSettingsBase;
         }
     }
 }

@@ -32,8 +32,8 @@ partial class AddIn
 
         protected override bool IsVisible(object contextObj, ref bool enabled)
         {
-            // Shown only when the debug engine reports a set of non-interruptable breakpoints.
-            return SessionWrapper?.DebugSession?.DebugEngineInstance?.GetNonInterruptableBreakpoints() != null;
+            // Shown only when the debug session says how to keep interrupts from running (its StepContext).
+            return SessionWrapper?.Context?.Configuration?.StepContext != null;
         }
     }
 }

@@ -203,7 +203,7 @@ class ToolWindowController<TControlClass, TWindowClass, TActivationReasonEnum> :
     /// </summary>
     public bool IsHidden => Frame != null && !Frame.IsDormant;
 
-    public bool QueryCommandStatus(SessionContext context, ActivationContext arguments, GdbCompletionHost result)
+    public bool QueryCommandStatus(SessionContext context, DebugLaunchContext arguments, GdbCompletionHost result)
     {
         var window = Frame;
         if (window == null)
@@ -278,7 +278,7 @@ class ToolWindowController<TControlClass, TWindowClass, TActivationReasonEnum> :
         }
     }
 
-    public delegate bool QueryHandler(SessionContext context, ActivationContext arguments, GdbCompletionHost result);
+    public delegate bool QueryHandler(SessionContext context, DebugLaunchContext arguments, GdbCompletionHost result);
 
     enum WindowState
     {
