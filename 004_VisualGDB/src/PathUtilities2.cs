@@ -126,9 +126,88 @@ public class PathUtilities2 : ITokenizationService
 		lock (_OpenFiles)
 		{
 			if (_Context == null && create)
+			{
 				_Context = new EngineFactory(Services == null ? EngineFactory.HostMode.Standalone : EngineFactory.HostMode.IDE);
+				ApplyEngineCustomizations();
+			}
 			return _Context;
 		}
+	}
+
+	readonly List<Action<CppEngineProxy>> _EngineCustomizations = new List<Action<CppEngineProxy>>();
+
+	/// <summary>
+	/// The action runs on the engine each time it is started (016 CppLanguageServiceObject: the
+	/// crash-dump collection); an engine already running gets it at once.
+	/// </summary>
+	public void ConfigureCrashDumpReporting(Action<CppEngineProxy> customization)
+	{
+		lock (_OpenFiles)
+		{
+			_EngineCustomizations.Add(customization);
+			if (_Context == null)
+				return;
+		}
+		using (var engine = new CppEngineProxy())
+			customization(engine);
+	}
+
+	void ApplyEngineCustomizations()
+	{
+		if (_EngineCustomizations.Count == 0)
+			return;
+		using (var engine = new CppEngineProxy())
+			foreach (var customization in _EngineCustomizations)
+				customization(engine);
+	}
+
+	/// <summary>
+	/// The solution's projects started (running) or stopped using the engine. The engine runs inside
+	/// this process and starts with the first project's session, so the change is only logged.
+	/// </summary>
+	public void TryNotifyStartStopCppEngine(bool running, string solutionPath)
+	{
+		Log.WriteEntry(EntryLogger.EntryType.Info, EntryLogger.Component.CppEngine, (running ? "C/C++ engine in use for " : "C/C++ engine no longer used for ") + solutionPath);
+	}
+
+	/// <summary>
+	/// Every open project drops its cached engine results and its open files are analyzed again.
+	/// </summary>
+	public void RefreshEngine()
+	{
+		Interlocked.Increment(ref _ChangeCounter);
+		foreach (var project in GetProjects())
+			project.RefreshAfterFlagChange();
+		ProjectChangeNotifier.Notify();
+	}
+
+	/// <summary>
+	/// The open projects are reported to the solution model again (016: the project manager then
+	/// reports all their files anew).
+	/// </summary>
+	public void ReattachAllProjects()
+	{
+		RefreshEngine();
+		RunOnMainThread(SolutionModel.OnChanged);
+	}
+
+	/// <summary>
+	/// The memory the engine takes: it runs inside this process, so its usage is the process's
+	/// private memory while the engine is loaded (0: not loaded); one code database per open project.
+	/// </summary>
+	public EngineMemoryStatistics GetMemStatistics()
+	{
+		if (GetContext(false) == null)
+			return new EngineMemoryStatistics();
+		using (var process = System.Diagnostics.Process.GetCurrentProcess())
+			return new EngineMemoryStatistics { TotalUsage = process.PrivateMemorySize64, Is64Bit = Environment.Is64BitProcess, LoadedRdbCount = GetProjects().Length };
+	}
+
+	public struct EngineMemoryStatistics
+	{
+		public long TotalUsage;
+		public bool Is64Bit;
+		public int LoadedRdbCount;
 	}
 
 	/// <summary>

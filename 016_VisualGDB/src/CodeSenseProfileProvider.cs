@@ -539,12 +539,12 @@ public partial class CodeSenseProfileProvider
             }
             using (IVisualGDBPackageWrapper settingsEditor = project.OpenSettings(true))
             {
-                string pchFile = settingsEditor.ProjectSettings.CodeSense.ExtraSettings.CodingAssistanceOnlyPCH;
+                string pchFile = settingsEditor.ProjectSettings.CodeSense.ExtraSettings.IntelliSenseOnlyPCH;
                 if (DataExtensions.IsNullOrEmpty(pchFile))
                 {
                     // Writes a default file name into the settings when none is set, so callers
                     // always receive a non-empty name.
-                    settingsEditor.ProjectSettings.CodeSense.ExtraSettings.CodingAssistanceOnlyPCH = pchFile = "CodeSensePCH.h";
+                    settingsEditor.ProjectSettings.CodeSense.ExtraSettings.IntelliSenseOnlyPCH = pchFile = "CodeSensePCH.h";
                 }
                 return pchFile;
             }

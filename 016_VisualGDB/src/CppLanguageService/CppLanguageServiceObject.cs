@@ -539,7 +539,7 @@ namespace CppLanguageService
 					}
 				}
 
-				var refs = source.FindReferences(new SourceCoordinates(line, col), CharClassifier.TokenType.PostfixIdentifier, null, true, ReferenceFilter.None, default(FindOptions), true, EditorContext.ReferenceMode.IncludeReferencingFile);
+				var refs = source.FindReferences(new SourceCoordinates(line, col), Lexer2.TokenType.Identifier, null, true, ReferenceFilter.None, default(FindOptions), true, EditorContext.ReferenceMode.IncludeReferencingFile);
 				return refs?.Length > 0 ? refs[0].Entity.ToDisplayString() : null;
 			}
 			catch (Exception ex)
@@ -770,7 +770,7 @@ namespace CppLanguageService
 				if (sets == null)
 					project.SetSupportAssemblies(sets = catalog.GetMatchingSets(profile));
 
-				var key = new DocumentedSymbolCatalog.SymbolKey(fqn.ToString(NameFormat.Selector), (int)tokenType);
+				var key = new DocumentedSymbolCatalog.SymbolKey(fqn.q(MemberFlags.OmitParameters | MemberFlags.OmitReturnType), (int)tokenType);
 				string url = null;
 				foreach (var set in sets)
 				{
@@ -986,7 +986,7 @@ namespace CppLanguageService
 
 		public void StartErrorFixingSession()
 		{
-			var reason = new ScopeBase.ErrorWindowReason { Context = _Package.EnsureAddInIsInitialized(false).aiHost.GetContext(), ForceStart = true };
+			var reason = new ScopeBase.NamedScope { Source = _Package.EnsureAddInIsInitialized(false).aiHost.GetBuildErrors(), HasName = true };
 			InnerHost.InitiateAIEdit(default(SymbolId), default(SourceCoordinates), reason);
 		}
 
