@@ -203,6 +203,25 @@ public class PathUtilities2 : ITokenizationService
 			return new EngineMemoryStatistics { TotalUsage = process.PrivateMemorySize64, Is64Bit = Environment.Is64BitProcess, LoadedRdbCount = GetProjects().Length };
 	}
 
+	/// <summary>
+	/// The static analyzer's checkers that the project's own compiler flags enable (016: the
+	/// defaults of the code analyzer settings); the flags handed to the analyzer ("-Xanalyzer" and
+	/// the argument after it) are left out.
+	/// </summary>
+	public CppEngineProxy.AnalyzerFlagSet GetKnownCodeAnalyzerSettings(ProjectCodeSense project)
+	{
+		var args = (project.DefaultCxxFlags ?? new string[0]).ToList();
+		for (int i = 0; i < args.Count; i++)
+			if (args[i] == "-Xanalyzer")
+			{
+				args.RemoveRange(i, 2);
+				i--;
+			}
+
+		using (var engine = new CppEngineProxy())
+			return engine.ParseAnalyzerFlags(args.ToArray());
+	}
+
 	public struct EngineMemoryStatistics
 	{
 		public long TotalUsage;

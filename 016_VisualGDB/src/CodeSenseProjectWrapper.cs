@@ -16,6 +16,8 @@ internal class CodeSenseProjectWrapper : ICompilerFlagsCodeSense, IDisposable
     private readonly CppLanguageServiceObject _Service;
     public readonly IClangCodeSenseCompatibleProject advancedProject;
     public readonly ProjectCodeSense backend;
+
+    public ProjectCodeSense Project => backend;
     private readonly bool _IsVcppBased;
 
     public CppLanguageServiceObject Service => _Service;

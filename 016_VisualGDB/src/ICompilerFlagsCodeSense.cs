@@ -14,6 +14,11 @@ internal interface ICompilerFlagsCodeSense : IDisposable
     void ApplyCompilerFlags(CompilerFlagChunkForCodeSense first, CompilerFlagChunkForCodeSense second);
 
     /// <summary>
+    /// The project's code sense in the engine host.
+    /// </summary>
+    ProjectCodeSense Project { get; }
+
+    /// <summary>
     /// A list of pairs, unlike a dictionary, can hold the same macro name more than once and keeps
     /// the given order.
     /// </summary>
