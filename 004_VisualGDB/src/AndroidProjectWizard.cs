@@ -37,7 +37,7 @@ public class AndroidProjectWizard : ProjectWizardBase2
             throw new OperationCanceledException();
         }
         WizardSelections selections = new WizardSelections(projectDirectory, projectName);
-        if (new NewProjectDialog("New Android Project", new WizardPageContent[] { selections.ModePage, selections.ProjectPage, selections.PlatformPage }) { ExceptionHandler = Dialogs2.ReportException, Icon = VisualGDB.Properties.Resources.hammer, LogoImage = VisualGDB.Properties.Resources.mainIcon }.RunDialog() != DialogResult.OK)
+        if (new NewProjectDialog("New Android Project", new SourcePageBase[] { selections.ModePage, selections.ProjectPage, selections.PlatformPage }) { ExceptionHandler = Dialogs2.ReportException, Icon = VisualGDB.Properties.Resources.hammer, LogoImage = VisualGDB.Properties.Resources.mainIcon }.RunDialog() != DialogResult.OK)
         {
             bool toolsInstalled = false;
             // Tool detection may throw; any failure counts as tools missing, so the cancel event
@@ -68,7 +68,7 @@ public class AndroidProjectWizard : ProjectWizardBase2
         IVCProject project;
         // The CMake path writes a settings file and returns null, while the other path returns the
         // created project.
-        if (selections.ProjectPage.UseCMake)
+        if (selections.ProjectPage.UsesCMake)
         {
             string projectFile = Path.Combine(projectDirectory, projectName + ".vgdbcmake");
 
@@ -92,7 +92,7 @@ public class AndroidProjectWizard : ProjectWizardBase2
                     ProjectModeSettings = new CMakeBuildSubsystemSettings.CMakeProjectModeSettings
                     {
                         ProjectGUID = Guid.NewGuid(),
-                        AndroidExtension = new CMakeBuildSubsystemSettings.AndroidSettings { AppSubdirectory = selections.ProjectPage.AppSubdirectory, OutputSubdirectory = @"build\outputs\apk\$(GradleBuildName)", CMakeListsSubdirectory = selections.ProjectPage.CMakeListsSubdirectory },
+                        AndroidExtension = new CMakeBuildSubsystemSettings.AndroidSettings { AppSubdirectory = selections.ProjectPage.SubProjectDir, OutputSubdirectory = @"build\outputs\apk\$(GradleBuildName)", CMakeListsSubdirectory = selections.ProjectPage.CmakeSourceDir },
                     },
                     CMakeCommand = new CommandLineAction { Command = "$(DRAVIDOR_CMAKE_PATH)" }
                 };
@@ -186,7 +186,7 @@ public class AndroidProjectWizard : ProjectWizardBase2
 
         // A Windows port replaces the two configurations with MSBuild ones and adds new Android
         // make configurations in their place.
-        if (selections.ModePage.Mode == ProjectMode.WindowsPort && selections.ProjectPage.Framework != null && selections.ProjectPage.CreateWindowsConfigurations && nativeProject != null)
+        if (selections.ModePage.Mode == ProjectMode.WindowsPort && selections.ProjectPage.SelectedFramework != null && selections.ProjectPage.UsesWindowsPort && nativeProject != null)
         {
             ReplaceQtAndroidProject(projectEngineInstance, selections, nativeProject, projectEditContext, projectDirectory, ref debugConfiguration, ref releaseConfiguration);
         }
@@ -198,12 +198,12 @@ public class AndroidProjectWizard : ProjectWizardBase2
 
         // Gradle flavors are only queried for non-CMake projects that have an app subdirectory and
         // a build.gradle mentioning productFlavors.
-        if (selections.ProjectPage.AppSubdirectory != null && !selections.ProjectPage.UseCMake)
+        if (selections.ProjectPage.SubProjectDir != null && !selections.ProjectPage.UsesCMake)
         {
             try
             {
-                string gradleProjectDirectory = selections.ProjectPage.SourceLocation.Directory;
-                string buildGradleFile = Path.Combine(Path.Combine(gradleProjectDirectory, selections.ProjectPage.AppSubdirectory), "build.gradle");
+                string gradleProjectDirectory = selections.ProjectPage.SelectedManifest.projectDirectory;
+                string buildGradleFile = Path.Combine(Path.Combine(gradleProjectDirectory, selections.ProjectPage.SubProjectDir), "build.gradle");
                 if (File.Exists(buildGradleFile) && File.ReadAllText(buildGradleFile).Contains("productFlavors"))
                 {
                     List<string> taskLines = AppHost.ActionRunner.RunItemized<List<string>>(reporter =>
@@ -275,7 +275,7 @@ public class AndroidProjectWizard : ProjectWizardBase2
             debugMSBuildConfiguration.SetBasicSettings(true);
             releaseMSBuildConfiguration.SetBasicSettings(false);
 
-            AndroidFramework framework = selections.ProjectPage.Framework;
+            AndroidFramework framework = selections.ProjectPage.SelectedFramework;
             AndroidFramework.WindowsPortSettings settings = framework.WindowsPort;
             string frameworkDirectory = Path.GetDirectoryName(framework.XMLFilePath);
 
@@ -362,9 +362,9 @@ public class AndroidProjectWizard : ProjectWizardBase2
             releaseConfiguration = nativeProject.AddMakeConfiguration(null, "Release (Android)");
             projectEngineInstance.SetOptions(releaseConfiguration.Name, v2ProjectsAsIs);
 
-            if (selections.ProjectPage.AdvancedTemplate.NonPortableFiles != null)
+            if (selections.ProjectPage.SelectedTemplate.NonPortableFiles != null)
             {
-                foreach (string NonPortableFile in selections.ProjectPage.AdvancedTemplate.NonPortableFiles)
+                foreach (string NonPortableFile in selections.ProjectPage.SelectedTemplate.NonPortableFiles)
                 {
                     IProjectFile fileInProject = nativeProject.TryGetFileByName(NonPortableFile);
                     if (fileInProject != null)
@@ -509,7 +509,7 @@ public class AndroidProjectWizard : ProjectWizardBase2
         {
             case ProjectMode.FromSample:
                 {
-                    string sampleDirectory = selections.ProjectPage.SourceLocation.Directory;
+                    string sampleDirectory = selections.ProjectPage.SelectedManifest.projectDirectory;
                     Cleaner.CopyDirectoryTree(sampleDirectory, projectDirectory, null);
                     ApplyCommonAndroidSettings(projectEditContext, projectDirectory);
                     ApplyJNIOnlySettings(projectDirectory, selections.PlatformPage.Platform, selections.PlatformPage.UpdateAndroidMk, selections.PlatformPage.AppAbi);
@@ -517,26 +517,26 @@ public class AndroidProjectWizard : ProjectWizardBase2
                 }
             case ProjectMode.JNIOnly:
                 {
-                    string importedDirectory = selections.ProjectPage.SourceLocation.Directory;
+                    string importedDirectory = selections.ProjectPage.SelectedManifest.projectDirectory;
                     // Without copying, the sources stay in the imported directory and become the
                     // returned source directory.
-                    if (selections.ProjectPage.CopyToProjectDirectory)
+                    if (selections.ProjectPage.CopySourcesChecked)
                     {
                         Cleaner.CopyDirectoryTree(importedDirectory, projectDirectory, null);
-                        ApplyCommonAndroidSettings(projectEditContext, projectDirectory, selections.ProjectPage.AppSubdirectory);
+                        ApplyCommonAndroidSettings(projectEditContext, projectDirectory, selections.ProjectPage.SubProjectDir);
                         // CMake imports skip the NDK makefile and properties edits.
-                        if (!selections.ProjectPage.UseCMake)
+                        if (!selections.ProjectPage.UsesCMake)
                             ApplyJNIOnlySettings(projectDirectory, selections.PlatformPage.Platform, selections.PlatformPage.UpdateAndroidMk, selections.PlatformPage.AppAbi);
                     }
                     else
                     {
-                        ApplyCommonAndroidSettings(projectEditContext, importedDirectory, selections.ProjectPage.AppSubdirectory);
-                        if (!selections.ProjectPage.UseCMake)
+                        ApplyCommonAndroidSettings(projectEditContext, importedDirectory, selections.ProjectPage.SubProjectDir);
+                        if (!selections.ProjectPage.UsesCMake)
                             ApplyJNIOnlySettings(importedDirectory, selections.PlatformPage.Platform, selections.PlatformPage.UpdateAndroidMk, selections.PlatformPage.AppAbi);
                         sourceDirectory = importedDirectory;
                     }
                     string projectDir = Path.GetDirectoryName(projectEditContext.FullProjectPath);
-                    List<string> additionalSourceFiles = selections.ProjectPage.AdditionalSourceFiles;
+                    List<string> additionalSourceFiles = selections.ProjectPage.SourceFilesToImport;
                     if (additionalSourceFiles != null)
                     {
                         foreach (string file in additionalSourceFiles)
@@ -551,10 +551,10 @@ public class AndroidProjectWizard : ProjectWizardBase2
             case ProjectMode.TestProject:
                 {
                     string templateName;
-                    switch (selections.ProjectPage.TemplateKind)
+                    switch (selections.ProjectPage.SourceKind)
                     {
                         case ProjectMode.NewProject:
-                            if (selections.ProjectPage.UseGradle)
+                            if (!selections.ProjectPage.useSdkManifest)
                                 templateName = AndroidTemplatePaths.GradleTemplate;
                             else
                                 templateName = AndroidTemplatePaths.DefaultTemplate;
@@ -569,11 +569,11 @@ public class AndroidProjectWizard : ProjectWizardBase2
                         default:
                             throw new InvalidOperationException();
                     }
-                    AndroidTemplatePaths template = new AndroidTemplatePaths(selections.PlatformPage.ExpandVariables(selections.ProjectPage.GetTemplateVariables()));
+                    AndroidTemplatePaths template = new AndroidTemplatePaths(selections.PlatformPage.ExpandVariables(selections.ProjectPage.BuildTemplateReplacements()));
                     template.TestPlatform = selections.ModePage.TestPlatform;
                     template.ExpandTemplate(projectDirectory, templateName, null);
                     ApplyCommonAndroidSettings(projectEditContext, projectDirectory);
-                    if (selections.ProjectPage.TemplateKind == ProjectMode.TestProject)
+                    if (selections.ProjectPage.SourceKind == ProjectMode.TestProject)
                     {
                         ProcessSampleFiles(selections, projectDirectory, projectName, projectEditContext);
                     }
@@ -582,7 +582,7 @@ public class AndroidProjectWizard : ProjectWizardBase2
                 }
             case ProjectMode.WindowsPort:
                 {
-                    CreateFrameworkPortProject(projectDirectory, selections.ProjectPage.Framework, selections.ProjectPage.AdvancedTemplate, selections.ProjectPage.GetTemplateVariables());
+                    CreateFrameworkPortProject(projectDirectory, selections.ProjectPage.SelectedFramework, selections.ProjectPage.SelectedTemplate, selections.ProjectPage.BuildTemplateReplacements());
                     ApplyCommonAndroidSettings(projectEditContext, projectDirectory);
                     // Passing a null ABI keeps the framework template's application.mk as it is.
                     ApplyJNIOnlySettings(projectDirectory, selections.PlatformPage.Platform, selections.PlatformPage.UpdateAndroidMk, null);
@@ -670,13 +670,13 @@ public class AndroidProjectWizard : ProjectWizardBase2
         settings.Project = new AndroidProjectSubsystemSettings();
         settings.Project.CustomSourceDirectories.PathStyle = GDBPathStyle.MinGWWindowsSlash;
 
-        if (selections.ModePage.Mode == ProjectMode.JNIOnly && !selections.ProjectPage.CopyToProjectDirectory)
+        if (selections.ModePage.Mode == ProjectMode.JNIOnly && !selections.ProjectPage.CopySourcesChecked)
         {
-            string android = NativePath.GetRelativePath2(projectDirectory, selections.ProjectPage.SourceLocation.Directory, false);
+            string android = NativePath.GetRelativePath2(projectDirectory, selections.ProjectPage.SelectedManifest.projectDirectory, false);
             // A rooted relative path means another drive, so the absolute directory is stored
             // instead of one under "$(ProjectDir)".
             if (Path.IsPathRooted(android))
-                ((AndroidProjectSubsystemSettings)settings.Project).AndroidProjectPath = selections.ProjectPage.SourceLocation.Directory;
+                ((AndroidProjectSubsystemSettings)settings.Project).AndroidProjectPath = selections.ProjectPage.SelectedManifest.projectDirectory;
             else
                 ((AndroidProjectSubsystemSettings)settings.Project).AndroidProjectPath = @"$(ProjectDir)\" + android;
         }
@@ -685,8 +685,8 @@ public class AndroidProjectWizard : ProjectWizardBase2
         if (selections.ModePage.Mode == ProjectMode.NewLibrary)
             buildNative = true;
         else if (selections.ModePage.Mode == ProjectMode.JNIOnly)
-            buildNative = selections.ProjectPage.BuildNativeCode;
-        string gradleProjectDir = selections.ProjectPage.AppSubdirectory;
+            buildNative = selections.ProjectPage.IsNativeOnly;
+        string gradleProjectDir = selections.ProjectPage.SubProjectDir;
 
         // Imported Gradle projects use Gradle build settings; all other modes use NDK build
         // settings.
@@ -696,11 +696,11 @@ public class AndroidProjectWizard : ProjectWizardBase2
         }
         else
         {
-            AndroidBuildSubsystemSettings buildsettings = new AndroidBuildSubsystemSettings { IsDebugConfiguration = debug, AdditionalDirectoriesToDeleteOnClean = selections.PlatformPage.DirectoriesToDeleteOnClean, AndroidPlatform = selections.PlatformPage.Platform.NDKDirectoryName, AdditionalBuildArguments = selections.ProjectPage.AdditionalBuildArguments, JNIOnlyBuild = buildNative };
+            AndroidBuildSubsystemSettings buildsettings = new AndroidBuildSubsystemSettings { IsDebugConfiguration = debug, AdditionalDirectoriesToDeleteOnClean = selections.PlatformPage.DirectoriesToDeleteOnClean, AndroidPlatform = selections.PlatformPage.Platform.NDKDirectoryName, AdditionalBuildArguments = selections.ProjectPage.NdkBuildArguments, JNIOnlyBuild = buildNative };
             settings.Build = buildsettings;
             if (selections.ModePage.Mode == ProjectMode.WindowsPort)
             {
-                buildsettings.ReferencedFrameworks = new AndroidFrameworkReference[] { new AndroidFrameworkReference { FrameworkID = selections.ProjectPage.Framework.UniqueID } };
+                buildsettings.ReferencedFrameworks = new AndroidFrameworkReference[] { new AndroidFrameworkReference { FrameworkID = selections.ProjectPage.SelectedFramework.UniqueID } };
             }
         }
 

@@ -53,7 +53,7 @@ internal class ProjectSourcePage : SourcePageBase
         }
     };
 
-    ze4.ProjectSourceKind sourceKind;
+    ProjectMode sourceKind;
     ManifestProject manifestProject;
     string subProjectDir;
     internal bool useSdkManifest = false;
@@ -151,7 +151,7 @@ internal class ProjectSourcePage : SourcePageBase
         }
     }
 
-    public ze4.ProjectSourceKind SourceKind
+    public ProjectMode SourceKind
     {
         get
         {
@@ -162,17 +162,17 @@ internal class ProjectSourcePage : SourcePageBase
         {
             sourceKind = value;
 
-            pnlNDKSample.Visible = (value == ze4.ProjectSourceKind.h);
-            pnlExistingProject.Visible = (value == ze4.ProjectSourceKind.c);
-            pnlNewProject.Visible = (value == ze4.ProjectSourceKind.d || value == ze4.ProjectSourceKind.a || value == ze4.ProjectSourceKind.i
-                || value == ze4.ProjectSourceKind.f);
-            pnlFramework.Visible = value == ze4.ProjectSourceKind.e;
+            pnlNDKSample.Visible = (value == ProjectMode.FromSample);
+            pnlExistingProject.Visible = (value == ProjectMode.JNIOnly);
+            pnlNewProject.Visible = (value == ProjectMode.NewProject || value == ProjectMode.NewLibrary || value == ProjectMode.TestProject
+                || value == ProjectMode.TestExecutable);
+            pnlFramework.Visible = value == ProjectMode.WindowsPort;
 
             // Kind a keeps only the library name editable. The app, package and activity fields
             // are disabled but still fill in from the app name.
             txtAppName.Enabled = txtMainActivityName.Enabled = txtPackageName.Enabled =
                 lblAppName.Enabled = lblMainActivity.Enabled = lblPackageName.Enabled =
-                    (value != ze4.ProjectSourceKind.a);
+                    (value != ProjectMode.NewLibrary);
         }
     }
 
@@ -219,12 +219,12 @@ internal class ProjectSourcePage : SourcePageBase
     {
         switch (sourceKind)
         {
-            case ze4.ProjectSourceKind.h:
+            case ProjectMode.FromSample:
                 if (SelectedManifest == null)
                     return "Please select a sample to clone";
                 else
                     return null;
-            case ze4.ProjectSourceKind.c:
+            case ProjectMode.JNIOnly:
                 // The native-only check requires jni\Android.mk under the chosen path. An
                 // exception while checking counts as missing.
                 if (IsNativeOnly)
@@ -245,18 +245,18 @@ internal class ProjectSourcePage : SourcePageBase
                     return "AndroidManifest.xml not found or could not be loaded";
                 return null;
 
-            case ze4.ProjectSourceKind.d:
-            case ze4.ProjectSourceKind.i:
+            case ProjectMode.NewProject:
+            case ProjectMode.TestProject:
                 if (txtAppName.Text == "")
                     return "Missing app name";
                 return null;
 
-            case ze4.ProjectSourceKind.a:
+            case ProjectMode.NewLibrary:
                 if (txtLibraryName.Text == "")
                     return "Missing library name";
                 return null;
 
-            case ze4.ProjectSourceKind.e:
+            case ProjectMode.WindowsPort:
                 if (!(cbFramework.SelectedItem is AndroidFramework))
                     return "No Android Framework Selected";
                 if (!(cbFrameworkTemplate.SelectedItem is AdvancedProjectTemplate))
@@ -277,7 +277,7 @@ internal class ProjectSourcePage : SourcePageBase
     {
         get
         {
-            if (sourceKind == ze4.ProjectSourceKind.c)
+            if (sourceKind == ProjectMode.JNIOnly)
             {
                 if (IsNativeOnly)
                     return new ManifestProject()
@@ -288,7 +288,7 @@ internal class ProjectSourcePage : SourcePageBase
                 return manifestProject;
             }
 
-            if (sourceKind == default(ze4.ProjectSourceKind))
+            if (sourceKind == default(ProjectMode))
             {
                 if (useSdkManifest)
                     return new ManifestProject(Path.Combine(AndroidTemplatePaths.DefaultTemplate, "AndroidManifest.xml"));
@@ -296,7 +296,7 @@ internal class ProjectSourcePage : SourcePageBase
                     return new ManifestProject(Path.Combine(AndroidTemplatePaths.GradleTemplate, "app\\src\\main\\AndroidManifest.xml"));
             }
 
-            if (sourceKind == ze4.ProjectSourceKind.e)
+            if (sourceKind == ProjectMode.WindowsPort)
             {
                 AndroidFramework framework = SelectedFramework;
                 AdvancedProjectTemplate tmpl = SelectedTemplate;
@@ -426,7 +426,7 @@ internal class ProjectSourcePage : SourcePageBase
             {
                 // Only the last line of ndk-build output is parsed. If there is no output, the
                 // control is never updated.
-                string[] lines = sa2.a(output[output.Count - 1], true);
+                string[] lines = KeyValueSplitter.SplitArguments(output[output.Count - 1]).ToArray();
                 files = new List<string>();
 
                 string path = (string)obj;
@@ -570,7 +570,7 @@ internal class ProjectSourcePage : SourcePageBase
     {
         get
         {
-            if (sourceKind == ze4.ProjectSourceKind.c)
+            if (sourceKind == ProjectMode.JNIOnly)
                 return txtNdkBuildArgs.Text;
             return null;
         }
@@ -613,7 +613,7 @@ internal class ProjectSourcePage : SourcePageBase
             UsesCMake = false;  //Reset to default value
             CmakeSourceDir = "src/main/cpp";
 
-            if (sourceKind == ze4.ProjectSourceKind.c) //Autodetect CMake project and default paths
+            if (sourceKind == ProjectMode.JNIOnly) //Autodetect CMake project and default paths
             {
                 if (!string.IsNullOrEmpty(subProjectDir))
                 {
@@ -657,7 +657,7 @@ internal class ProjectSourcePage : SourcePageBase
                         throw new OperationCanceledException();
                 }
             }
-            else if (sourceKind == ze4.ProjectSourceKind.e)
+            else if (sourceKind == ProjectMode.WindowsPort)
             {
                 var framework = SelectedFramework;
                 if (framework != null && framework.WindowsPort != null && cbMakeWindowsConfigs.Checked)
@@ -671,7 +671,7 @@ internal class ProjectSourcePage : SourcePageBase
                         throw new Exception("Creating Windows ports for this framework requires Visual Studio " + GetVSVersionByRevision(framework.WindowsPort.MaxVSVersion).ToString() + " or earlier.");
                 }
             }
-            else if (sourceKind == default(ze4.ProjectSourceKind))
+            else if (sourceKind == default(ProjectMode))
             {
                 // For the default kind, CMake use follows useSdkManifest, matching the template
                 // choice in SelectedManifest.
