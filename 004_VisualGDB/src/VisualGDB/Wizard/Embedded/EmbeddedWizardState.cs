@@ -83,6 +83,11 @@ namespace VisualGDB.Wizard.Embedded
 		public DebugMethodWithAdditionalSettings SelectedDebugMethod;
 
 		/// <summary>
+		/// The classic wizard's code completion data, gathered when it finishes.
+		/// </summary>
+		public EmbeddedCompletionData Completion;
+
+		/// <summary>
 		/// Called when the wizard finishes: a project whose pages gave no project directory or name
 		/// goes to the directory and under the name that the wizard was started with.
 		/// </summary>
