@@ -81,4 +81,32 @@ public class MemoryExplorerTests : IDisposable
 		controller.Refresh(false);
 		Assert.Equal(before, changes);
 	}
+
+	/// <summary>
+	/// Tracing stopped for want of relocation records: the fix asks the linker for them in the
+	/// configuration whose settings file it was (named by the project's default pattern), and in no
+	/// other; a settings file of no open project is not fixed.
+	/// </summary>
+	[Fact]
+	public void RelocationRecordsAreEnabledInTheConfigurationOfTheSettingsFile()
+	{
+		string projectFile = Path.Combine(dir, "prog.vcxproj");
+		File.WriteAllText(projectFile, "<Project xmlns=\"http://schemas.microsoft.com/developer/msbuild/2003\"><PropertyGroup /></Project>");
+		var set = new System.Collections.Generic.List<string>();
+		IVCConfiguration Configuration(string name) => Answering<IVCConfiguration>.Make((n, a) =>
+		{
+			if (n == "get_NameIncludingPlatform")
+				return name;
+			if (n == "SetCustomPropertyValue")
+				set.Add(name + ": " + a[0] + "." + a[1] + "=" + a[2]);
+			return null;
+		});
+		var vcProject = Answering<IVCProject>.Make((n, a) => n == "get_Configurations" ? new[] { Configuration("Debug|VisualGDB"), Configuration("Release|VisualGDB") } : null);
+		var session = Answering<SettingsFileFilter>.Make((n, a) => n == "FindProject" && (string)a[0] != "none.vgdbsettings" ? new BuildTarget3(projectFile, vcProject) : null);
+		AppHost.ActionRunner = Answering<ProjectWizardComponent>.Make((n, a) => n == "get_ActiveSession" ? session : null);
+
+		Assert.True(MemoryExplorerController.FixRelocationRecords(Path.Combine(dir, "prog-Release.vgdbsettings"), null, null));
+		Assert.Equal(new[] { "Release|VisualGDB: Ld.EmitRelocations=true" }, set);
+		Assert.False(MemoryExplorerController.FixRelocationRecords("none.vgdbsettings", null, null));
+	}
 }

@@ -1,5 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using VisualGDB.Common_GUI.WPF.Property_pages;
+using VisualGDB.Interfaces.Plugins;
 
 namespace VisualGDB.Backend.Embedded.MemoryExplorer
 {
@@ -109,6 +113,28 @@ namespace VisualGDB.Backend.Embedded.MemoryExplorer
 			var configuration = project?.GetConfiguration(project.ActiveConfiguration, false)?.Configuration;
 			string target = configuration?.ExpandMacros("$(TargetPath)");
 			return string.IsNullOrEmpty(target) ? null : target;
+		}
+
+		/// <summary>
+		/// Makes the linker keep the relocation records that tracing reads (Ld.EmitRelocations, as the
+		/// tracing page's button does) in configuration, or, when it is null, in the configuration of
+		/// the open project that keeps its settings in settingsFilePath, and in otherConfigurations
+		/// (null for none). False when no such configuration is open. The program has them once it is
+		/// rebuilt.
+		/// </summary>
+		public static bool FixRelocationRecords(string settingsFilePath, IVCConfiguration configuration, IEnumerable<IVCConfiguration> otherConfigurations)
+		{
+			if (configuration == null)
+			{
+				var project = AppHost.ActionRunner?.ActiveSession?.FindProject(settingsFilePath);
+				configuration = project?.VCProject?.Configurations?.FirstOrDefault(c => NativePath.ArePathsEqual(project.GetSettingsFileInfo(c.NameIncludingPlatform).SettingsFile, settingsFilePath));
+				if (configuration == null)
+					return false;
+			}
+			var edit = new ProjectContext();
+			edit.SetProperty(ProjectPropertyKeys.EmitRelocations, null);
+			edit.ApplyConfiguration(configuration, otherConfigurations);
+			return true;
 		}
 	}
 }
