@@ -380,7 +380,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
         internal void DisableWindow(ArduinoProject project)
         {
-            project.SetVisible(false);
+            project.CodeModelSource.ManageLibraries();
         }
 
         /// <summary>
