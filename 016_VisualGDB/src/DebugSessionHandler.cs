@@ -156,7 +156,7 @@ internal class DebugSessionHandler : IDebugSessionHandler, IProjectReportViewer
 
 		// Both flags start equal; _restoreConsole outlives the reset of _consoleRedirected until
 		// design mode.
-		_restoreConsole = _consoleRedirected = result?.Arguments?.Target?.IsConsoleRedirected() ?? false;
+		_restoreConsole = _consoleRedirected = result?.Context?.Configuration?.IsConsoleRedirected() ?? false;
 		_keepTerminalOpen = result?.Context?.ProjectSettings?.DeviceTerminalSettings?.KeepOpenAfterExit ?? false;
 
 		var languageService = _package.GetCppLanguageServiceInstance();
