@@ -1,3 +1,5 @@
+// Stand-in for the live profiler view: the embedded profiler's backend and sample stream are in no
+// part, so this window counts the functions in which the session stopped.
 using System;
 using System.Collections.Generic;
 using System.Linq;
