@@ -401,7 +401,7 @@ public class AndroidProjectWizard : ProjectWizardBase2
         {
             string fullPath = file;
             string ext = Path.GetExtension(file).ToLower();
-            IProjectFolderEditContext addTo = (ext == @".h" || ext == @".hpp") ? destFolders.Headers : destFolders.Sources;
+            GalleRio.IProjectFolderEditContext addTo = (ext == @".h" || ext == @".hpp") ? destFolders.Headers : destFolders.Sources;
             bool addAsProjectFile = false;
             if (filesToAvoidGenerating != null)
             {
@@ -450,7 +450,7 @@ public class AndroidProjectWizard : ProjectWizardBase2
         string javaSourceDir = Path.Combine(androidProjectDir, @"src");
         if (Directory.Exists(javaSourceDir))
         {
-            IProjectFolderEditContext javaSourceFolder = projectEditContext.RootFolder.AddFolder("Java Source Files", @"java");
+            GalleRio.IProjectFolderEditContext javaSourceFolder = (GalleRio.IProjectFolderEditContext)projectEditContext.RootFolder.AddFolder("Java Source Files", @"java");
             AddJavaAndNativeFilesRecursively(projectEditContext, projectDir, new SourceAndHeaderFolders(javaSourceFolder, javaSourceFolder), javaSourceDir, null);
         }
 
@@ -728,10 +728,10 @@ public class AndroidProjectWizard : ProjectWizardBase2
                 // configuration that adds the test framework subsystem.
                 if (testPlatform != null)
                 {
-                    projectConfiguration.Subsystems.TestFramework = projectConfiguration.SubsystemFactory.CreateTestFrameworkSubsystem();
-                    CustomBuildSettings testFrameworkSettings = projectConfiguration.Subsystems.TestFramework as CustomBuildSettings;
+                    projectConfiguration.Settings.First = projectConfiguration.BuildSubsystem.CreateState();
+                    CustomBuildSettings testFrameworkSettings = projectConfiguration.Settings.First as CustomBuildSettings;
                     if (testFrameworkSettings != null)
-                        testFrameworkSettings.TestPlatformSettings = new ProjectBuildInfo() { PlatformID = selections.ModePage.TestFramework.ID, PropertyValueTable = testPlatform.ConfigurableProperties?.GetDefaultPropertyValues() };
+                        testFrameworkSettings.BuildInfo = new ProjectBuildInfo() { TestFrameworkID = selections.ModePage.TestFramework.ID, TestFrameworkProperties = testPlatform.ConfigurableProperties?.GetDefaultPropertyValues() };
                     using (ProjectConfiguration testConfiguration = new ProjectConfiguration(projectConfiguration.ProjectSettings, projectConfiguration, DebugInfoBuilder.GetPropertyEditingInfo(buildTarget, false), false, null, ContextFlags.Default, null))
                     {
                         testConfiguration.ApplyProjectEdit(buildTarget, projectEditContext, null);

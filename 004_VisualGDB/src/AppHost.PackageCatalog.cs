@@ -27,12 +27,15 @@ public static partial class AppHost
 	public enum VariableScope
 	{
 		System,
+		SampleSources,
+		ProjectFiles,
 	}
 
 	/// <summary>
 	/// The variables that the program defines for a scope. System: where the embedded framework
 	/// packages and the test frameworks are installed (SYS:EFP_BASE, SYS:TESTFW_BASE), as package
-	/// files and project settings name them.
+	/// files and project settings name them; SampleSources and ProjectFiles (the files of a test
+	/// framework's sample, and those it adds to a project) name the same folders.
 	/// </summary>
 	public static Dictionary<string, string> GetVariables(VariableScope scope)
 	{

@@ -45,4 +45,23 @@ internal static class ProjectValidator
 	}
 
 	static string ToForwardSlashes(string path) => path?.Replace('\\', '/');
+
+	/// <summary>
+	/// Adds a template's files (paths with $$VARIABLES$$, e.g. a test framework's sources) to a
+	/// project folder, relative to the project directory. A file named by one of the conditions is
+	/// added only when its condition holds for the variables (and conditionVariables).
+	/// </summary>
+	public static void AddTemplateFiles(GalleRio.IProjectFolderEditContext folder, System.Collections.Generic.Dictionary<string, string> variables, string[] files, string projectDirectory, FileCondition[] conditions, System.Collections.Generic.IDictionary<string, string> conditionVariables)
+	{
+		if (files == null)
+			return;
+		foreach (string file in files)
+		{
+			FileCondition condition = conditions?.FirstOrDefault(c => c.FilePath == file);
+			if (condition?.ConditionToInclude != null && !condition.ConditionToInclude.IsTrue(variables, conditionVariables))
+				continue;
+			string fullPath = VariableHelper.ExpandVariables(file, variables, null);
+			folder.AddFile(NativePath.GetRelativePath2(projectDirectory, fullPath, false), null, false);
+		}
+	}
 }

@@ -24,6 +24,10 @@ namespace VisualGDB.TestEngine
 		public TestPlatform Linux;
 		public TestPlatform Windows;
 		public TestPlatform Android;
+		/// <summary>
+		/// The framework's files that are added to a project only when their condition holds.
+		/// </summary>
+		public FileCondition[] FileConditions;
 
 		/// <summary>
 		/// How the tests of one kind of target are built, selected and reported.
@@ -33,6 +37,7 @@ namespace VisualGDB.TestEngine
 			public string[] IncludeLines;
 			public string[] InitializationLines;
 			public string[] AdditionalSourceFiles;
+			public string[] AdditionalHeaderFiles;
 			public string[] AdditionalIncludeDirs;
 			public string[] AdditionalPreprocessorMacros;
 			public string[] AdditionalLibraries;
@@ -61,6 +66,7 @@ namespace VisualGDB.TestEngine
 					IncludeLines = Join(common.IncludeLines, platform.IncludeLines),
 					InitializationLines = Join(common.InitializationLines, platform.InitializationLines),
 					AdditionalSourceFiles = Join(common.AdditionalSourceFiles, platform.AdditionalSourceFiles),
+					AdditionalHeaderFiles = Join(common.AdditionalHeaderFiles, platform.AdditionalHeaderFiles),
 					AdditionalIncludeDirs = Join(common.AdditionalIncludeDirs, platform.AdditionalIncludeDirs),
 					AdditionalPreprocessorMacros = Join(common.AdditionalPreprocessorMacros, platform.AdditionalPreprocessorMacros),
 					AdditionalLibraries = Join(common.AdditionalLibraries, platform.AdditionalLibraries),
