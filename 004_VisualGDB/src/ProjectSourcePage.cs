@@ -740,7 +740,7 @@ internal class ProjectSourcePage : SourcePageBase
                 // The catalog is reloaded from the stored setting only when this call returns
                 // true.
                 if (a01.f(bitem.frameworks))
-                    this.GetFrameworks(null);
+                    this.GetFrameworks(AppHost.ActionRunner.Settings.Android.Integration.FrameworksDir);
             }
             else
             {
