@@ -222,6 +222,20 @@ public class PathUtilities2 : ITokenizationService
 			return engine.ParseAnalyzerFlags(args.ToArray());
 	}
 
+	/// <summary>
+	/// The suggestion list filters and orders as the persistent code-completion preferences say:
+	/// only names matching the typed text (FilterByName), without the entries hidden from the
+	/// filter (HideInaccessibleEntries), the preferred (non-inherited) entries first and the better
+	/// ranked (type-matching) entries first.
+	/// </summary>
+	public void BindSessionParametersToPersistentSettings(ISessionEvents session)
+	{
+		if (!(session is SuggestionSession suggestions))
+			return;
+		var preferences = Settings.CodeCompletion.Preferences;
+		suggestions.Options = new CompletionSearcher.SearchOptions(preferences.FilterByName, preferences.HideInaccessibleEntries, preferences.PrioritizeNonInherited, preferences.PrioritizeTypeMatch, suggestions.Options.FlagMask);
+	}
+
 	public struct EngineMemoryStatistics
 	{
 		public long TotalUsage;
