@@ -394,6 +394,49 @@ public class EditorContext : SourceTree
 		CodeSense.OnSourceFileClosed(Handle, this);
 	}
 
+	/// <summary>
+	/// Runs clang-format over a range of the editor's text (the whole text for a default range)
+	/// and gives its edits, the last first so that they can be applied in order; null when the
+	/// formatter gives no result. Flag 2 is passed when formatting reaches the end of the file. The
+	/// formatter works on UTF-8 bytes: the offsets are turned into bytes and back.
+	/// </summary>
+	public static System.Collections.Generic.List<TextChange> FormatSourceFile(RemoteTextBuffer formatter, string filePath, EditorSession editor, ZalmeZa.Editor.Coordinates.SourceRange range, bool toEnd)
+	{
+		var document = (ISourceDocument)editor;
+		string text = document.TextInRange(ZalmeZa.Editor.Coordinates.SourceRange.EntireDocument, false) ?? "";
+		int start = 0, end = text.Length;
+		if (!range.Equals(default(ZalmeZa.Editor.Coordinates.SourceRange)))
+		{
+			start = document.GetPositionOf(range.InclusiveStart);
+			end = document.GetPositionOf(range.ExclusiveEnd);
+		}
+		if (end < start)
+		{
+			int swap = end;
+			end = start;
+			start = swap;
+		}
+
+		var encoding = System.Text.Encoding.UTF8;
+		byte[] bytes = encoding.GetBytes(text);
+		int byteStart = encoding.GetByteCount(text.Substring(0, start));
+		int byteEnd = byteStart + encoding.GetByteCount(text.Substring(start, end - start));
+		int cursor = 0;
+		byte[] replacementData = null;
+		byte[] result = formatter.Format(filePath, bytes, byteStart, byteEnd - byteStart, ref cursor, ref replacementData, toEnd ? 2 : 0);
+		if (result == null)
+			return null;
+
+		var edits = new System.Collections.Generic.List<TextChange>();
+		foreach (var replacement in System.Linq.Enumerable.OrderByDescending(RemoteTextBuffer.DecodeReplacements(result, replacementData ?? new byte[0]), r => r.Offset))
+		{
+			var from = document.GetCoordinates(encoding.GetCharCount(bytes, 0, replacement.Offset));
+			var to = document.GetCoordinates(encoding.GetCharCount(bytes, 0, replacement.End()));
+			edits.Add(new TextChange(new ZalmeZa.Editor.Coordinates.SourceRange(from, to), replacement.Text, TextChange.LineEndingMode.Original));
+		}
+		return edits;
+	}
+
 	public override string ToString()
 	{
 		return FilePath;

@@ -236,6 +236,17 @@ public class PathUtilities2 : ITokenizationService
 		suggestions.Options = new CompletionSearcher.SearchOptions(preferences.FilterByName, preferences.HideInaccessibleEntries, preferences.PrioritizeNonInherited, preferences.PrioritizeTypeMatch, suggestions.Options.FlagMask);
 	}
 
+	/// <summary>
+	/// A clang-format session of the engine over the given .clang-format text (016: a style the user
+	/// edits, applied to the open file through EditorContext.FormatSourceFile).
+	/// </summary>
+	public RemoteTextBuffer CreateCustomFormattingEngine(string styleContents)
+	{
+		var formatter = new CppEngineProxy().CreateTextBuffer();
+		formatter.SetText(styleContents);
+		return formatter;
+	}
+
 	public struct EngineMemoryStatistics
 	{
 		public long TotalUsage;
