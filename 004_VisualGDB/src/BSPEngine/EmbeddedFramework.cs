@@ -28,6 +28,10 @@ namespace BSPEngine
 		public string[] AdditionalIncludeDirs;
 		public string[] AdditionalPreprocessorMacros;
 		/// <summary>
+		/// Build variables that the framework defines for the projects using it.
+		/// </summary>
+		public SysVarEntry[] AdditionalSystemVars;
+		/// <summary>
 		/// Headers included before every source file of the project.
 		/// </summary>
 		public string[] AdditionalForcedIncludes;

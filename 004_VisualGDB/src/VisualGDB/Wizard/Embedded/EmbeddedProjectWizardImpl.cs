@@ -160,7 +160,7 @@ namespace VisualGDB.Wizard.Embedded
             return null;
         }
 
-        DeclaredSourceFilesInCategory SaveEmbeddedProfileAndImportSources(EmbeddedWizardState state, IProjectEditContext edit, string directory, IProjectWizard2 solution)
+        IBuildConfiguration SaveEmbeddedProfileAndImportSources(EmbeddedWizardState state, IProjectEditContext edit, string directory, IProjectWizard2 solution)
         {
             var completions = new List<PreprocessorMacro>();
 
@@ -268,7 +268,7 @@ namespace VisualGDB.Wizard.Embedded
             return GenerateSettingsAndCategorizedFiles(state, edit, directory, completions, extraMacros);
         }
 
-        VisualGDBProjectSettings2 CreateProjectConfigurations(EmbeddedWizardState state, IProjectEditContext edit, DeclaredSourceFilesInCategory fileCat, BuildTarget3 project, string directory, IProjectWizard2 solution)
+        VisualGDBProjectSettings2 CreateProjectConfigurations(EmbeddedWizardState state, IProjectEditContext edit, IBuildConfiguration fileCat, BuildTarget3 project, string directory, IProjectWizard2 solution)
         {
             VisualGDBProjectSettings2 firstCfg = null;
             var propertyValues = state.Completion.LastSystemVars;
@@ -339,17 +339,17 @@ namespace VisualGDB.Wizard.Embedded
                 var cfgMake = configuration as IMakeConfiguration;
                 if (cfgMake != null)
                 {
-                    using (var msbuildCompletion = new Common.VSInteroperation(settings, null, VisualGDBVSAdapter.GetExtensibility(project), false, null, InteroperationPurpose.ProjectCreation))
+                    using (var msbuildCompletion = new ProjectConfiguration(settings, null, DebugInfoBuilder.GetPropertyEditingInfo(project, false), false, null, ContextFlags.Default, null))
                     {
-                        var ccSetting = MSBuildCCSettings.FromProject(project, cfgMake, out var ccFile);
-                        msbuildCompletion.TryApplyMSBuildSettings(ccSetting, out var warnings);
-                        ccSetting.WriteUnlessEmpty(project, cfgMake);
+                        var ccSetting = IConfigurationContext.Load(project.GetProjectDescriptor(cfgMake.NameIncludingPlatform, true), out var ccFile);
+                        msbuildCompletion.ApplyIncludeSettings(ccSetting, out var warnings);
+                        ccSetting.ApplyTo(project, cfgMake);
                     }
                 }
             }
         }
 
-        DeclaredSourceFilesInCategory GenerateSettingsAndCategorizedFiles(EmbeddedWizardState state, IProjectEditContext edit, string directory, List<PreprocessorMacro> macros, Dictionary<string, string> propertyValues)
+        IBuildConfiguration GenerateSettingsAndCategorizedFiles(EmbeddedWizardState state, IProjectEditContext edit, string directory, List<PreprocessorMacro> macros, Dictionary<string, string> propertyValues)
         {
             switch (state.ProjectType)
             {
@@ -541,7 +541,7 @@ namespace VisualGDB.Wizard.Embedded
                     ImportBSPSourcesFor(s, dir, propertyValues, baseDir);
         }
 
-        VisualGDBProjectSettings2 AddAutomaticBuildConfiguration(EmbeddedWizardState state, IProjectEditContext proj, IVCConfiguration botCfg, bool debug, string baseDir, DeclaredSourceFilesInCategory fileCat,ref VisualGDBProjectSettings2 firstCfg, MSBuildCCSettings mscc, Dictionary<string, string> propertyValues)
+        VisualGDBProjectSettings2 AddAutomaticBuildConfiguration(EmbeddedWizardState state, IProjectEditContext proj, IVCConfiguration botCfg, bool debug, string baseDir, IBuildConfiguration fileCat,ref VisualGDBProjectSettings2 firstCfg, IConfigurationContext mscc, Dictionary<string, string> propertyValues)
         {
             var tbbSettings = state.GenerateProjectSettings(botCfg, debug, baseDir, state.ProjectNameBase);
             if (fileCat != null)
@@ -581,31 +581,28 @@ namespace VisualGDB.Wizard.Embedded
                 }
 
                 var tlc = state.MCUSettings.SelectedToolchain;
-                tbbSettings.Build = fileCat.MakefileParamsToBuild(proj, (IMakeConfiguration)botCfg, debug, tlc, baseFlags, state.MCUSettings.ToolchainTestResult, ToolchainType.Embedded, null, mscc, null, null);
+                tbbSettings.Build = fileCat.CreateBuildSettings(proj, (IMakeConfiguration)botCfg, debug, tlc, baseFlags, state.MCUSettings.ToolchainTestResult, ToolchainType.Embedded, null, mscc, null, null);
             }
 
-            if (mscc?.IntelliSense != null)
+            if (mscc != null)
             {
                 // Completion data from the wizard is added first; include directories and macros
                 // from the first imported configuration follow regardless of which configuration
                 // is built.
-                mscc.IntelliSense.PreprocessorMacros.AddRange(state.Completion.PreprocessorMacros);
-                mscc.IntelliSense.RawIncludeDirs.AddRange(state.Completion.HostStandardHeaders.Select(x => x.sourceDir));
-                mscc.RequiredIncludeDirs.AddRange(state.Completion.HostStandardHeaders.Select(x => x.targetDir));
+                mscc.Macros.AddRange(state.Completion.PreprocessorMacros);
+                mscc.IncludeDirs.AddRange(state.Completion.HostStandardHeaders.Select(x => x.sourceDir));
                 var first3rdPartyCfg = state.Imported3rdPartyProject?.Configurations?.FirstOrDefault();
 
                 if (first3rdPartyCfg?.Settings?.IncludeDirectories != null)
                 {
                     var dirs = first3rdPartyCfg.Settings.IncludeDirectories.Select(x => PathTools.GetRelativePath(baseDir, VariableHelper.ExpandVariables(x, propertyValues), false)).ToArray();
-                    mscc.IntelliSense.AppendRelativeIncludeDirsFromList(dirs);
-                    mscc.RequiredIncludeDirs.AddRange(dirs);
+                    mscc.IncludeDirs.AddRange(dirs);
                 }
 
                 if (first3rdPartyCfg?.Settings?.PreprocessorMacros != null)
                 {
                     var macros = first3rdPartyCfg.Settings.PreprocessorMacros.Select(x => PreprocessorMacro.FromAEqualsBForm(VariableHelper.ExpandVariables(x, propertyValues), false)).ToArray();
-                    mscc.IntelliSense.PreprocessorMacros.AddRange(macros);
-                    mscc.ExtraDefinitions.AddRange(macros);
+                    mscc.Macros.AddRange(macros);
                 }
             }
 

@@ -88,6 +88,11 @@ namespace VisualGDB.Wizard.Embedded
 		public EmbeddedCompletionData Completion;
 
 		/// <summary>
+		/// The sample that the classic wizard makes the project from (none for an empty project).
+		/// </summary>
+		public ConfiguredSample SelectedSample;
+
+		/// <summary>
 		/// Called when the wizard finishes: a project whose pages gave no project directory or name
 		/// goes to the directory and under the name that the wizard was started with.
 		/// </summary>

@@ -53,6 +53,22 @@ namespace VisualGDB.WPF.Wizards.Embedded
 			public string Directory { get; }
 			public EmbeddedProjectSample Sample { get; }
 
+			/// <summary>
+			/// The sample's files are copied without their $$...$$ references expanded.
+			/// </summary>
+			public bool AllFilesCopiedAsIs;
+
+			/// <summary>
+			/// The sample's folder is not copied; only the files it lists explicitly come in.
+			/// </summary>
+			public bool NoImplicitCopy;
+
+			/// <summary>
+			/// The test framework's sample (TestFrameworkDefinition.TestFrameworkSample) whose files a
+			/// unit test project made from this sample also gets.
+			/// </summary>
+			public object RelatedTestSample;
+
 			public BSPSample(string bspDirectory, string relativePath, EmbeddedProjectSample sample)
 			{
 				RelativePath = relativePath;
