@@ -115,7 +115,7 @@ namespace VisualGDB.Wizard.Embedded
             // keep them in their own settings.
             if (!wizardState.UseMSBuild)
             {
-                var bsp               = ((BSPEngine.LoadedBSP.LoadedMCU)wizardState.MCUSettings.SelectedMCU).BSP.BSP;
+                var bsp               = (wizardState.MCUSettings.SelectedMCU?.MCU).BSP.BSP;
                 var defaultToolchain  = wizardState.MCUSettings.SelectedToolchain;
                 using (var edit = proj.BeginEdit(null))
                     edit.SetPackageInformation(new ProjectPackageInformation() { BSP_ID = bsp.PackageID, BSP_VERSION = bsp.PackageVersion, ToolchainID = defaultToolchain.Key.ID, ToolchainVersion = defaultToolchain.Key.Version.ToString() });
@@ -139,7 +139,7 @@ namespace VisualGDB.Wizard.Embedded
             // not set up.
             if (settings != null)
             {
-                using (var vs = new Common.VSInteroperation(settings, null, proj == null ? null : VisualGDBVSAdapter.GetExtensibility(proj), false, null, InteroperationPurpose.ProjectCreation))
+                using (var vs = new ProjectConfiguration(settings, null, proj == null ? null : DebugInfoBuilder.GetPropertyEditingInfo(proj, false), false, null, ContextFlags.Default, null))
                 {
                     var toolchainDefinition = vs.CurrentToolchainDefinition as EmbeddedToolchainDefinition;
                     if (toolchainDefinition != null)
@@ -218,7 +218,7 @@ namespace VisualGDB.Wizard.Embedded
                     if (frameworkProps == null)
                         frameworkProps = new Dictionary<string, string>();
 
-                    var map = VisualGDBPackage.BSPManager.GetEmbeddedFrameworks(((LoadedBSP.LoadedMCU)state.MCUSettings.SelectedMCU).BSP.Toolchain).ToDictionary(x => x.ID, x => x);
+                    var map = VisualGDBPackage.BSPManager.GetEmbeddedFrameworks((state.MCUSettings.SelectedMCU?.MCU).BSP.Toolchain).ToDictionary(x => x.ID, x => x);
 
                     foreach (var reqFw in testFrameworks)
                     {
@@ -278,7 +278,7 @@ namespace VisualGDB.Wizard.Embedded
                 var toolchain = state.MCUSettings.SelectedToolchain;
                 var msbuildParams = default(MSBuildProjectParameters);
                 var toolset = new MSBuildWizardToolset(toolchain, new ToolFlagExpander(new MCFamilyExpander()), null, new DefaultBuildCustomizationSettings(), propertyValues);
-                var mcu = (LoadedBSP.LoadedMCU)state.MCUSettings.SelectedMCU;
+                var mcu = state.MCUSettings.SelectedMCU?.MCU;
                 toolset.RequiresMinimalOptimization = mcu != null && ((MCUFamily)mcu.ExpandedMCU)?.Bugs?.RequiresMinimalOptimization == true;
                 toolset.importedProject = state.Imported3rdPartyProject;
                 msbuildParams.Toolset = toolset;
@@ -664,7 +664,7 @@ namespace VisualGDB.Wizard.Embedded
             };
 
             var buildCommandsPage = new CustomBuildCommandsPage(false);
-            buildCommandsPage.LoadData += p => buildCommandsPage.Configure(ToolchainDefinitionFactory.Create(((LoadedBSP.LoadedMCU)state.MCUSettings.SelectedMCU).BSP.Toolchain, false), state.ImportSourceDir);
+            buildCommandsPage.LoadData += p => buildCommandsPage.Configure(ToolchainDefinitionFactory.Create((state.MCUSettings.SelectedMCU?.MCU).BSP.Toolchain, false), state.ImportSourceDir);
             buildCommandsPage.ExportData += p =>
             {
                 state.ImportBuildCommand = buildCommandsPage.BuildCommand;
@@ -674,7 +674,7 @@ namespace VisualGDB.Wizard.Embedded
             };
 
             var sampleSelector = new EmbeddedSampleSelectionPage();
-            sampleSelector.LoadData += p => sampleSelector.LoadSamples(state.MCUSettings.SelectedMCU == null ? null : ((LoadedBSP.LoadedMCU)state.MCUSettings.SelectedMCU).BSP, state.MCUSettings.SelectedMCU, state.TestFrameworkObject);
+            sampleSelector.LoadData += p => sampleSelector.LoadSamples(state.MCUSettings.SelectedMCU == null ? null : (state.MCUSettings.SelectedMCU?.MCU).BSP, state.MCUSettings.SelectedMCU, state.TestFrameworkObject);
             sampleSelector.ExportData += p =>
             {
                 state.SelectedSample = sampleSelector.SelectedSample;
@@ -759,7 +759,7 @@ namespace VisualGDB.Wizard.Embedded
 
             if (state.TestFrameworkObject?.Embedded?.RequiredFrameworks?.Length > 0)
             {
-                var frameworkMap = VisualGDBPackage.BSPManager.GetEmbeddedFrameworks(((LoadedBSP.LoadedMCU)state.MCUSettings.SelectedMCU).BSP.Toolchain).ToDictionary(x => x.ID, x => x);
+                var frameworkMap = VisualGDBPackage.BSPManager.GetEmbeddedFrameworks((state.MCUSettings.SelectedMCU?.MCU).BSP.Toolchain).ToDictionary(x => x.ID, x => x);
                 bool requiresFreshPackageList = false;
                 var missingFrameworks = new Dictionary<string, bool>(); //True=resolved
                 foreach (var fw in state.TestFrameworkObject.Embedded.RequiredFrameworks)
@@ -859,19 +859,19 @@ namespace VisualGDB.Wizard.Embedded
             // Both keys let sample paths and file names expand to the project name.
             mcuStaticConfig["SYS:PRJWIZARD:PROJECTNAMEBASE"] = state.ProjectNameBase;
             mcuStaticConfig["PROJECTNAME"] = state.ProjectNameBase;
-            if (((LoadedBSP.LoadedMCU)state.MCUSettings.SelectedMCU)?.BSP?.BSP?.VendorSampleDirectoryPath != null)
-                mcuStaticConfig["SYS:VSAMPLE_DIR"] = Path.Combine(((LoadedBSP.LoadedMCU)state.MCUSettings.SelectedMCU).BSP.Directory, ((LoadedBSP.LoadedMCU)state.MCUSettings.SelectedMCU)?.BSP?.BSP?.VendorSampleDirectoryPath).Replace('\\', '/');
+            if ((state.MCUSettings.SelectedMCU?.MCU)?.BSP?.BSP?.VendorSampleDirectoryPath != null)
+                mcuStaticConfig["SYS:VSAMPLE_DIR"] = Path.Combine((state.MCUSettings.SelectedMCU?.MCU).BSP.Directory, (state.MCUSettings.SelectedMCU?.MCU)?.BSP?.BSP?.VendorSampleDirectoryPath).Replace('\\', '/');
             completion.LastSystemVars = mcuStaticConfig;
             if (effectiveFrameworks != null)
             {
                 foreach (var fw in effectiveFrameworks)
                     completion.Append(fw.AdditionalIncludeDirs, fw.AdditionalPreprocessorMacros, mcuStaticConfig, effectiveFrameworkProperties);
-                if(((LoadedBSP.LoadedMCU)state.MCUSettings.SelectedMCU).BSP.BSP.ConditionalFlags != null)
+                if((state.MCUSettings.SelectedMCU?.MCU).BSP.BSP.ConditionalFlags != null)
                 {
                     var fwMap = EmbeddedProfileHelper.FrameworkListToDictionary(effectiveFrameworks);
                     // BSP conditional flags add completion paths and macros only when their
                     // condition holds for the chosen MCU and frameworks.
-                    foreach (var cf in ((LoadedBSP.LoadedMCU)state.MCUSettings.SelectedMCU).BSP.BSP.ConditionalFlags)
+                    foreach (var cf in (state.MCUSettings.SelectedMCU?.MCU).BSP.BSP.ConditionalFlags)
                         if (cf.FlagCondition.IsTrue(mcuStaticConfig, effectiveFrameworkProperties, fwMap))
                             completion.Append(cf.Flags?.IncludeDirectories, cf.Flags?.PreprocessorMacros, mcuStaticConfig, effectiveFrameworkProperties);
                 }
