@@ -115,7 +115,7 @@ namespace VisualGDB.Wizard.Embedded
             // keep them in their own settings.
             if (!wizardState.UseMSBuild)
             {
-                var bsp               = ((BSPEngine.LoadedBSP.LoadedMCU)wizardState.MCUSettings.SelectedMCU).BSP.BSP;
+                var bsp               = (wizardState.MCUSettings.SelectedMCU?.MCU).BSP.BSP;
                 var defaultToolchain  = wizardState.MCUSettings.SelectedToolchain;
                 using (var edit = proj.BeginEdit(null))
                     edit.SetPackageInformation(new ProjectPackageInformation() { BSP_ID = bsp.PackageID, BSP_VERSION = bsp.PackageVersion, ToolchainID = defaultToolchain.Key.ID, ToolchainVersion = defaultToolchain.Key.Version.ToString() });
@@ -139,7 +139,7 @@ namespace VisualGDB.Wizard.Embedded
             // not set up.
             if (settings != null)
             {
-                using (var vs = new Common.VSInteroperation(settings, null, proj == null ? null : VisualGDBVSAdapter.GetExtensibility(proj), false, null, InteroperationPurpose.ProjectCreation))
+                using (var vs = new ProjectConfiguration(settings, null, proj == null ? null : DebugInfoBuilder.GetPropertyEditingInfo(proj, false), false, null, ContextFlags.Default, null))
                 {
                     var toolchainDefinition = vs.CurrentToolchainDefinition as EmbeddedToolchainDefinition;
                     if (toolchainDefinition != null)
@@ -160,7 +160,7 @@ namespace VisualGDB.Wizard.Embedded
             return null;
         }
 
-        DeclaredSourceFilesInCategory SaveEmbeddedProfileAndImportSources(EmbeddedWizardState state, IProjectEditContext edit, string directory, IProjectWizard2 solution)
+        IBuildConfiguration SaveEmbeddedProfileAndImportSources(EmbeddedWizardState state, IProjectEditContext edit, string directory, IProjectWizard2 solution)
         {
             var completions = new List<PreprocessorMacro>();
 
@@ -218,7 +218,7 @@ namespace VisualGDB.Wizard.Embedded
                     if (frameworkProps == null)
                         frameworkProps = new Dictionary<string, string>();
 
-                    var map = VisualGDBPackage.BSPManager.GetEmbeddedFrameworks(((LoadedBSP.LoadedMCU)state.MCUSettings.SelectedMCU).BSP.Toolchain).ToDictionary(x => x.ID, x => x);
+                    var map = VisualGDBPackage.BSPManager.GetEmbeddedFrameworks((state.MCUSettings.SelectedMCU?.MCU).BSP.Toolchain).ToDictionary(x => x.ID, x => x);
 
                     foreach (var reqFw in testFrameworks)
                     {
@@ -268,7 +268,7 @@ namespace VisualGDB.Wizard.Embedded
             return GenerateSettingsAndCategorizedFiles(state, edit, directory, completions, extraMacros);
         }
 
-        VisualGDBProjectSettings2 CreateProjectConfigurations(EmbeddedWizardState state, IProjectEditContext edit, DeclaredSourceFilesInCategory fileCat, BuildTarget3 project, string directory, IProjectWizard2 solution)
+        VisualGDBProjectSettings2 CreateProjectConfigurations(EmbeddedWizardState state, IProjectEditContext edit, IBuildConfiguration fileCat, BuildTarget3 project, string directory, IProjectWizard2 solution)
         {
             VisualGDBProjectSettings2 firstCfg = null;
             var propertyValues = state.Completion.LastSystemVars;
@@ -278,7 +278,7 @@ namespace VisualGDB.Wizard.Embedded
                 var toolchain = state.MCUSettings.SelectedToolchain;
                 var msbuildParams = default(MSBuildProjectParameters);
                 var toolset = new MSBuildWizardToolset(toolchain, new ToolFlagExpander(new MCFamilyExpander()), null, new DefaultBuildCustomizationSettings(), propertyValues);
-                var mcu = (LoadedBSP.LoadedMCU)state.MCUSettings.SelectedMCU;
+                var mcu = state.MCUSettings.SelectedMCU?.MCU;
                 toolset.RequiresMinimalOptimization = mcu != null && ((MCUFamily)mcu.ExpandedMCU)?.Bugs?.RequiresMinimalOptimization == true;
                 toolset.importedProject = state.Imported3rdPartyProject;
                 msbuildParams.Toolset = toolset;
@@ -339,17 +339,17 @@ namespace VisualGDB.Wizard.Embedded
                 var cfgMake = configuration as IMakeConfiguration;
                 if (cfgMake != null)
                 {
-                    using (var msbuildCompletion = new Common.VSInteroperation(settings, null, VisualGDBVSAdapter.GetExtensibility(project), false, null, InteroperationPurpose.ProjectCreation))
+                    using (var msbuildCompletion = new ProjectConfiguration(settings, null, DebugInfoBuilder.GetPropertyEditingInfo(project, false), false, null, ContextFlags.Default, null))
                     {
-                        var ccSetting = MSBuildCCSettings.FromProject(project, cfgMake, out var ccFile);
-                        msbuildCompletion.TryApplyMSBuildSettings(ccSetting, out var warnings);
-                        ccSetting.WriteUnlessEmpty(project, cfgMake);
+                        var ccSetting = IConfigurationContext.Load(project.GetProjectDescriptor(cfgMake.NameIncludingPlatform, true), out var ccFile);
+                        msbuildCompletion.ApplyIncludeSettings(ccSetting, out var warnings);
+                        ccSetting.ApplyTo(project, cfgMake);
                     }
                 }
             }
         }
 
-        DeclaredSourceFilesInCategory GenerateSettingsAndCategorizedFiles(EmbeddedWizardState state, IProjectEditContext edit, string directory, List<PreprocessorMacro> macros, Dictionary<string, string> propertyValues)
+        IBuildConfiguration GenerateSettingsAndCategorizedFiles(EmbeddedWizardState state, IProjectEditContext edit, string directory, List<PreprocessorMacro> macros, Dictionary<string, string> propertyValues)
         {
             switch (state.ProjectType)
             {
@@ -541,7 +541,7 @@ namespace VisualGDB.Wizard.Embedded
                     ImportBSPSourcesFor(s, dir, propertyValues, baseDir);
         }
 
-        VisualGDBProjectSettings2 AddAutomaticBuildConfiguration(EmbeddedWizardState state, IProjectEditContext proj, IVCConfiguration botCfg, bool debug, string baseDir, DeclaredSourceFilesInCategory fileCat,ref VisualGDBProjectSettings2 firstCfg, MSBuildCCSettings mscc, Dictionary<string, string> propertyValues)
+        VisualGDBProjectSettings2 AddAutomaticBuildConfiguration(EmbeddedWizardState state, IProjectEditContext proj, IVCConfiguration botCfg, bool debug, string baseDir, IBuildConfiguration fileCat,ref VisualGDBProjectSettings2 firstCfg, IConfigurationContext mscc, Dictionary<string, string> propertyValues)
         {
             var tbbSettings = state.GenerateProjectSettings(botCfg, debug, baseDir, state.ProjectNameBase);
             if (fileCat != null)
@@ -581,31 +581,28 @@ namespace VisualGDB.Wizard.Embedded
                 }
 
                 var tlc = state.MCUSettings.SelectedToolchain;
-                tbbSettings.Build = fileCat.MakefileParamsToBuild(proj, (IMakeConfiguration)botCfg, debug, tlc, baseFlags, state.MCUSettings.ToolchainTestResult, ToolchainType.Embedded, null, mscc, null, null);
+                tbbSettings.Build = fileCat.CreateBuildSettings(proj, (IMakeConfiguration)botCfg, debug, tlc, baseFlags, state.MCUSettings.ToolchainTestResult, ToolchainType.Embedded, null, mscc, null, null);
             }
 
-            if (mscc?.IntelliSense != null)
+            if (mscc != null)
             {
                 // Completion data from the wizard is added first; include directories and macros
                 // from the first imported configuration follow regardless of which configuration
                 // is built.
-                mscc.IntelliSense.PreprocessorMacros.AddRange(state.Completion.PreprocessorMacros);
-                mscc.IntelliSense.RawIncludeDirs.AddRange(state.Completion.HostStandardHeaders.Select(x => x.sourceDir));
-                mscc.RequiredIncludeDirs.AddRange(state.Completion.HostStandardHeaders.Select(x => x.targetDir));
+                mscc.Macros.AddRange(state.Completion.PreprocessorMacros);
+                mscc.IncludeDirs.AddRange(state.Completion.HostStandardHeaders.Select(x => x.sourceDir));
                 var first3rdPartyCfg = state.Imported3rdPartyProject?.Configurations?.FirstOrDefault();
 
                 if (first3rdPartyCfg?.Settings?.IncludeDirectories != null)
                 {
                     var dirs = first3rdPartyCfg.Settings.IncludeDirectories.Select(x => PathTools.GetRelativePath(baseDir, VariableHelper.ExpandVariables(x, propertyValues), false)).ToArray();
-                    mscc.IntelliSense.AppendRelativeIncludeDirsFromList(dirs);
-                    mscc.RequiredIncludeDirs.AddRange(dirs);
+                    mscc.IncludeDirs.AddRange(dirs);
                 }
 
                 if (first3rdPartyCfg?.Settings?.PreprocessorMacros != null)
                 {
                     var macros = first3rdPartyCfg.Settings.PreprocessorMacros.Select(x => PreprocessorMacro.FromAEqualsBForm(VariableHelper.ExpandVariables(x, propertyValues), false)).ToArray();
-                    mscc.IntelliSense.PreprocessorMacros.AddRange(macros);
-                    mscc.ExtraDefinitions.AddRange(macros);
+                    mscc.Macros.AddRange(macros);
                 }
             }
 
@@ -667,7 +664,7 @@ namespace VisualGDB.Wizard.Embedded
             };
 
             var buildCommandsPage = new CustomBuildCommandsPage(false);
-            buildCommandsPage.LoadData += p => buildCommandsPage.Configure(ToolchainDefinitionFactory.Create(((LoadedBSP.LoadedMCU)state.MCUSettings.SelectedMCU).BSP.Toolchain, false), state.ImportSourceDir);
+            buildCommandsPage.LoadData += p => buildCommandsPage.Configure(ToolchainDefinitionFactory.Create((state.MCUSettings.SelectedMCU?.MCU).BSP.Toolchain, false), state.ImportSourceDir);
             buildCommandsPage.ExportData += p =>
             {
                 state.ImportBuildCommand = buildCommandsPage.BuildCommand;
@@ -677,7 +674,7 @@ namespace VisualGDB.Wizard.Embedded
             };
 
             var sampleSelector = new EmbeddedSampleSelectionPage();
-            sampleSelector.LoadData += p => sampleSelector.LoadSamples(state.MCUSettings.SelectedMCU == null ? null : ((LoadedBSP.LoadedMCU)state.MCUSettings.SelectedMCU).BSP, state.MCUSettings.SelectedMCU, state.TestFrameworkObject);
+            sampleSelector.LoadData += p => sampleSelector.LoadSamples(state.MCUSettings.SelectedMCU == null ? null : (state.MCUSettings.SelectedMCU?.MCU).BSP, state.MCUSettings.SelectedMCU, state.TestFrameworkObject);
             sampleSelector.ExportData += p =>
             {
                 state.SelectedSample = sampleSelector.SelectedSample;
@@ -762,7 +759,7 @@ namespace VisualGDB.Wizard.Embedded
 
             if (state.TestFrameworkObject?.Embedded?.RequiredFrameworks?.Length > 0)
             {
-                var frameworkMap = VisualGDBPackage.BSPManager.GetEmbeddedFrameworks(((LoadedBSP.LoadedMCU)state.MCUSettings.SelectedMCU).BSP.Toolchain).ToDictionary(x => x.ID, x => x);
+                var frameworkMap = VisualGDBPackage.BSPManager.GetEmbeddedFrameworks((state.MCUSettings.SelectedMCU?.MCU).BSP.Toolchain).ToDictionary(x => x.ID, x => x);
                 bool requiresFreshPackageList = false;
                 var missingFrameworks = new Dictionary<string, bool>(); //True=resolved
                 foreach (var fw in state.TestFrameworkObject.Embedded.RequiredFrameworks)
@@ -862,19 +859,19 @@ namespace VisualGDB.Wizard.Embedded
             // Both keys let sample paths and file names expand to the project name.
             mcuStaticConfig["SYS:PRJWIZARD:PROJECTNAMEBASE"] = state.ProjectNameBase;
             mcuStaticConfig["PROJECTNAME"] = state.ProjectNameBase;
-            if (((LoadedBSP.LoadedMCU)state.MCUSettings.SelectedMCU)?.BSP?.BSP?.VendorSampleDirectoryPath != null)
-                mcuStaticConfig["SYS:VSAMPLE_DIR"] = Path.Combine(((LoadedBSP.LoadedMCU)state.MCUSettings.SelectedMCU).BSP.Directory, ((LoadedBSP.LoadedMCU)state.MCUSettings.SelectedMCU)?.BSP?.BSP?.VendorSampleDirectoryPath).Replace('\\', '/');
+            if ((state.MCUSettings.SelectedMCU?.MCU)?.BSP?.BSP?.VendorSampleDirectoryPath != null)
+                mcuStaticConfig["SYS:VSAMPLE_DIR"] = Path.Combine((state.MCUSettings.SelectedMCU?.MCU).BSP.Directory, (state.MCUSettings.SelectedMCU?.MCU)?.BSP?.BSP?.VendorSampleDirectoryPath).Replace('\\', '/');
             completion.LastSystemVars = mcuStaticConfig;
             if (effectiveFrameworks != null)
             {
                 foreach (var fw in effectiveFrameworks)
                     completion.Append(fw.AdditionalIncludeDirs, fw.AdditionalPreprocessorMacros, mcuStaticConfig, effectiveFrameworkProperties);
-                if(((LoadedBSP.LoadedMCU)state.MCUSettings.SelectedMCU).BSP.BSP.ConditionalFlags != null)
+                if((state.MCUSettings.SelectedMCU?.MCU).BSP.BSP.ConditionalFlags != null)
                 {
                     var fwMap = EmbeddedProfileHelper.FrameworkListToDictionary(effectiveFrameworks);
                     // BSP conditional flags add completion paths and macros only when their
                     // condition holds for the chosen MCU and frameworks.
-                    foreach (var cf in ((LoadedBSP.LoadedMCU)state.MCUSettings.SelectedMCU).BSP.BSP.ConditionalFlags)
+                    foreach (var cf in (state.MCUSettings.SelectedMCU?.MCU).BSP.BSP.ConditionalFlags)
                         if (cf.FlagCondition.IsTrue(mcuStaticConfig, effectiveFrameworkProperties, fwMap))
                             completion.Append(cf.Flags?.IncludeDirectories, cf.Flags?.PreprocessorMacros, mcuStaticConfig, effectiveFrameworkProperties);
                 }
