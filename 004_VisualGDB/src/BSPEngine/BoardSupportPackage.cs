@@ -43,6 +43,11 @@ namespace BSPEngine
 		/// </summary>
 		public string[] Examples;
 		public string[] TestExamples;
+		/// <summary>
+		/// The folder (relative to the BSP's) holding the device vendor's own samples.
+		/// </summary>
+		public string VendorSampleDirectoryPath;
+		public ConditionalToolFlags[] ConditionalFlags;
 
 		public override string ToString() => PackageID;
 	}

@@ -36,6 +36,10 @@ namespace VisualGDB.TestEngine
 			public string[] AdditionalIncludeDirs;
 			public string[] AdditionalPreprocessorMacros;
 			public string[] AdditionalLibraries;
+			/// <summary>
+			/// The embedded frameworks the tests need, as "ID" or "ID@minimum version".
+			/// </summary>
+			public string[] RequiredFrameworks;
 			public TestFrameworkSample[] Samples;
 			public PropertyList ConfigurableProperties;
 			public TestSelectionModeBase TestSelection;
@@ -64,6 +68,7 @@ namespace VisualGDB.TestEngine
 					AdditionalIncludeDirs = Join(common.AdditionalIncludeDirs, platform.AdditionalIncludeDirs),
 					AdditionalPreprocessorMacros = Join(common.AdditionalPreprocessorMacros, platform.AdditionalPreprocessorMacros),
 					AdditionalLibraries = Join(common.AdditionalLibraries, platform.AdditionalLibraries),
+					RequiredFrameworks = Join(common.RequiredFrameworks, platform.RequiredFrameworks),
 					Samples = Join(common.Samples, platform.Samples),
 					TestHooks = Join(common.TestHooks, platform.TestHooks),
 					ConfigurableProperties = platform.ConfigurableProperties ?? common.ConfigurableProperties,
