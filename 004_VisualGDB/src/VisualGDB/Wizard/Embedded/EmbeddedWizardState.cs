@@ -92,6 +92,22 @@ namespace VisualGDB.Wizard.Embedded
 		/// </summary>
 		public ConfiguredSample SelectedSample;
 
+		GalleRio.VirtualDirRecord _AllSourceFiles;
+
+		/// <summary>
+		/// The source and header files of the imported directory (with its subdirectories), in
+		/// its folder layout, scanned as the Windows wizard does; null before a directory is chosen.
+		/// </summary>
+		public GalleRio.VirtualDirRecord AllSourceFiles
+		{
+			get
+			{
+				if (_AllSourceFiles == null && ImportSourceDir != null && System.IO.Directory.Exists(ImportSourceDir))
+					_AllSourceFiles = WindowsWizardState.ScanSources(ImportSourceDir);
+				return _AllSourceFiles;
+			}
+		}
+
 		/// <summary>
 		/// Called when the wizard finishes: a project whose pages gave no project directory or name
 		/// goes to the directory and under the name that the wizard was started with.

@@ -102,7 +102,7 @@ namespace VisualGDB.Wizard.Windows
 			}
 		}
 
-		static VirtualDirRecord ScanSources(string directory)
+		internal static VirtualDirRecord ScanSources(string directory)
 		{
 			var record = new VirtualDirRecord { ShortName = Path.GetFileName(directory) };
 			foreach (var file in Directory.GetFiles(directory).OrderBy(f => f))
