@@ -10,7 +10,7 @@ using VisualGDB.ExternalProjectSubsystems.Embedded;
 using VisualGDB.TestEngine;
 using VisualGDBProjectHelpers;
 
-internal abstract class EmbeddedProjectBase2 : EmbeddedProject, ISubsystem, INodeProcessor, IDisposable, ITestFrameworkSource
+internal abstract class EmbeddedProjectBase2 : EmbeddedProject, ISubsystem, INodeProcessor, IDisposable, ITestFrameworkSource, TrivialProjectWrapper
 {
     /// <summary>
     /// Starts as the $(ProjectDir) macro, not an expanded path; subclasses may replace it through

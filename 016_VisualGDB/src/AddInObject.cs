@@ -144,13 +144,14 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
                         if (ps.SettingsFileExists)
                         {
-                            using (var ctx = new PathSegments(ProjectFileHelper.LoadSettings(ps), null, null, PathSegments.ContextKind.Default, ContextFlags.None, LaunchSettingsFactory.CreateProjectInfo(wrapper, false), null))
+                            var target = new BuildTarget3(wrapper.FullName, wrapper.VcProject);
+                            using (var ctx = new ProjectConfiguration(ProjectFileHelper.LoadSettings(ps), null, DebugInfoBuilder.GetPropertyEditingInfo(target), false, null, ContextFlags.None, null))
                             {
                                 // Paths collected from the import tree are virtual and are mapped
                                 // through this build context before being added, so each
                                 // configuration gets paths in its own form.
-                                ctx.AddAutoDiscoveredDirectories(allDirs.Keys.Select(d => ctx.FromVirtualPath(d)), cfg, true);
-                                ctx.Save(wrapper, null);
+                                ctx.SaveDiscoveredDirectories(allDirs.Keys.Select(d => ctx.DiscoverDirectory(d)), target.GetProjectDescriptor(cfg.Store.NameIncludingPlatform, true), true);
+                                ctx.EditProject(target, null);
                             }
                         }
                     }
@@ -815,8 +816,8 @@ internal partial class AddIn : StartupProjectController, IDisposable
                     }
                 }
 
-                if (AppHost.Services.IsConsoleVisible())
-                    ErrorReporter.ActivateConsole();
+                if (AppHost.ActionRunner.HasPendingErrorReports())
+                    ErrorReporter.ShowPendingReports();
             }
             catch (Exception ex)
             {
@@ -864,8 +865,8 @@ internal partial class AddIn : StartupProjectController, IDisposable
                     }
                 }
 
-                if (AppHost.Services.IsConsoleVisible())
-                    ErrorReporter.ActivateConsole();
+                if (AppHost.ActionRunner.HasPendingErrorReports())
+                    ErrorReporter.ShowPendingReports();
             }
             catch (Exception ex)
             {
@@ -911,7 +912,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
                 // Only projects whose extension is a CMakeProjectExtension support opening remote
                 // files. Anything else, including a null project, gets this error.
-                var cmake = Instance.GetEditableLoadedProject(project, true)?.GetProjectExtension() as CMakeProjectExtension;
+                var cmake = Instance.GetEditableLoadedProject(project, true)?.GetProjectExtension() as CMakeProject;
                 if (cmake == null)
                     throw new Exception("This command is only supported for Advanced CMake Projects");
                 cmake.OpenRemoteFile();
@@ -1030,8 +1031,8 @@ internal partial class AddIn : StartupProjectController, IDisposable
                 var model = GetLaunchSettings();
                 if (model == null)
                     return null;
-                if (model.loadedProject is UserFriendlyVCLogicalProject supportingObject)
-                    return supportingObject.GetIntroducedRuntimeStringValue();
+                if (model.loadedProject is CMakeProject supportingObject)
+                    return supportingObject.GetProgramArguments();
                 else
                     return ReadProgramArguments(model.Settings);
             }
@@ -1049,9 +1050,9 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
                 string oldValue = null;
                 
-                if (model.loadedProject is UserFriendlyVCLogicalProject supportingObject)
+                if (model.loadedProject is CMakeProject supportingObject)
                 {
-                    if (!supportingObject.OverwriteRuntimeString(convertedString, ref oldValue))
+                    if (!supportingObject.TrySetProgramArguments(convertedString, out oldValue))
                         return;
                 }
                 else

@@ -33,6 +33,11 @@ namespace VisualGDB.Common_GUI.WPF
 			public string ExtraNodeName;
 			public string CMakeTargetName;
 			public bool AutoAddIncludes;
+			/// <summary>
+			/// Sources and headers go into the project's own folders rather than under its Source
+			/// Files/Header Files filters (VirtualDirRecord.MergeIntoEditableProject).
+			/// </summary>
+			public bool BypassRootFilters;
 		}
 
 		public FolderImportWindow(ControllerImpl controller)
@@ -66,6 +71,7 @@ namespace VisualGDB.Common_GUI.WPF
 				ExtraNodeName = controller.PutUnderFolder && cmake == null ? controller.FolderName : null,
 				CMakeTargetName = controller.TargetName,
 				AutoAddIncludes = controller.AutoAddIncludes && !(cmake?.HideIncludeSetting ?? false),
+				BypassRootFilters = controller.BypassRootFilters && cmake == null,
 			};
 		}
 
@@ -98,7 +104,7 @@ namespace VisualGDB.Common_GUI.WPF
 			readonly RemoteHostSettings _Host;
 			readonly CMakeContext _CMake;
 			string _Folder, _FolderName, _TargetName;
-			bool _PutUnderFolder, _AutoAddIncludes = true;
+			bool _PutUnderFolder, _AutoAddIncludes = true, _BypassRootFilters;
 
 			public ControllerImpl(RemoteHostSettings host, string folder, string pathInProject, CMakeContext cmake)
 			{
@@ -145,6 +151,12 @@ namespace VisualGDB.Common_GUI.WPF
 			{
 				get { return _AutoAddIncludes; }
 				set { _AutoAddIncludes = value; OnPropertyChanged(nameof(AutoAddIncludes)); }
+			}
+
+			public bool BypassRootFilters
+			{
+				get { return _BypassRootFilters; }
+				set { _BypassRootFilters = value; OnPropertyChanged(nameof(BypassRootFilters)); }
 			}
 
 			public Visibility VirtualFolderVisibility => _CMake == null ? Visibility.Visible : Visibility.Collapsed;
