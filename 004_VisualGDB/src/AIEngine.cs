@@ -303,4 +303,38 @@ public class AIEngine : ILineProvider
 			DownloadedWorkspaceRules = downloadedWorkspaceRules;
 		}
 	}
+
+	/// <summary>
+	/// Whether the engine takes requests (the package's Start/Stop commands set it).
+	/// </summary>
+	public enum EngineMode
+	{
+		Inactive,
+		Active,
+	}
+
+	/// <summary>
+	/// The engine's mode, switched by the package's commands.
+	/// </summary>
+	public readonly AIEngineController Controller = new AIEngineController();
+
+	/// <summary>
+	/// The package's Reset command: the record of the sessions starts again from nothing and the
+	/// engine is active again.
+	/// </summary>
+	public void Reset()
+	{
+		Observers.Clear();
+		Controller.SetMode(EngineMode.Active);
+	}
+
+	/// <summary>
+	/// The solution was closed (the package's project load monitor): the sessions still open
+	/// belonged to it, so their observers are dropped without adding to the totals.
+	/// </summary>
+	public void m1()
+	{
+		foreach (var observer in Observers.ActiveSessions)
+			Observers.Forget(observer.Session);
+	}
 }

@@ -1,3 +1,5 @@
+using System.Linq;
+
 /// <summary>
 /// The IDE's wrapper of one running GDB debug session. When a session starts or changes state,
 /// the tool windows (GDB session, registers, real-time watch, profiler, terminals) are handed
@@ -204,4 +206,25 @@ public class GdbCompletionHost
 	public void OnVerifyBreakpointsRequested(string file) => VerifyBreakpointsRequested?.Invoke(this, file);
 
 	public void OnResetDevice() => ResetDeviceRequested?.Invoke(this, System.EventArgs.Empty);
+
+	/// <summary>
+	/// Before the generic report of a failed session (GDB crashed, or no breakpoint was hit): a
+	/// failure whose cause the GDB log names and that has a help article of its own is explained by
+	/// that article instead, which the user may open. True when such help was offered; the generic
+	/// report is then not shown.
+	/// </summary>
+	public static bool TryShowFailureHelp(GdbLogSink log, ZalmeZa.Commands.RemoteHostSettings host, VisualGDB.VisualGDBProjectSettings2 settings)
+	{
+		var lines = log?.GetLogLines(GdbLogSink.LogSource.Debugger);
+		if (lines == null || host == null)
+			return false;
+
+		// A program on a remote host whose symbols GDB could not read stops at no breakpoint.
+		if (!lines.Any(l => l.Contains("no debugging symbols found") || l.Contains("No symbol table is loaded")))
+			return false;
+
+		if (Dialogs2.AskYesNo("GDB could not load the debugging symbols of the program on " + host.HostName + ", so breakpoints cannot be set. Do you want to see how to fix it?"))
+			HelpTopics.OpenHelpTopic(HelpTopics.HelpTopic.LinuxSymbolsLoad);
+		return true;
+	}
 }

@@ -63,6 +63,18 @@ internal class SessionTracking
 			_ActiveSessions.RemoveAll(o => o.Session == session);
 	}
 
+	/// <summary>
+	/// Starts the record again: no active sessions and all totals zero (AIEngine.Reset).
+	/// </summary>
+	public void Clear()
+	{
+		lock (_Sync)
+		{
+			_ActiveSessions.Clear();
+			EndedSessions = SessionsWithKeptEdits = StartedSteps = CompletedSteps = AttachedErrors = 0;
+		}
+	}
+
 	void OnSessionEnded(SessionObserver observer)
 	{
 		lock (_Sync)

@@ -186,6 +186,17 @@ internal partial class AddIn : StartupProjectController, IDisposable
 	}
 
 	/// <summary>
+	/// The IDE returned to design mode after a session (DebugSessionHandler): when the session had
+	/// its program console redirected to the package's console and that console had a terminal,
+	/// the program console is shown again so that the program's last output stays in view.
+	/// </summary>
+	internal void OnDebugSessionEnded(bool consoleWasRedirected, bool restoreTerminal)
+	{
+		if (consoleWasRedirected && restoreTerminal)
+			ActivateConsoles(true, false);
+	}
+
+	/// <summary>
 	/// Shows the package's output panes, which ApplyProjectState hides while the startup project is
 	/// not a VisualGDB one, before a command starts a session of its own (a custom GDB session, a
 	/// quick CMake debug, a tracing session) that writes to them.

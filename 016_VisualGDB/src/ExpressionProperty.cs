@@ -725,7 +725,7 @@ partial class ExpressionProperty : ComHelperBase,
 
         // After a successful write the service locator is notified, so other views can refresh.
         // The plain SetValueAsString does not do this.
-        AppHost.o1?.k_2()?.s();
+        (AppHost.ActionRunner?.ReportViewer as DebugSessionHandler)?.RefreshRegisterView();
 
         return 0;
     }

@@ -15,4 +15,14 @@ internal static class ProjectFileHelper
 			return null;
 		return VisualGDBProjectSettings2.Load(settingsFile);
 	}
+
+	/// <summary>
+	/// Readies the loader at the package's start: the subsystem and extension types that a
+	/// settings file can hold are gathered once here (a scan of the library's types), so that the
+	/// first project that opens does not wait for it.
+	/// </summary>
+	public static void j()
+	{
+		_ = VisualGDBProjectSettings2.SerializationTypes;
+	}
 }

@@ -519,6 +519,28 @@ namespace VisualGDB
 		}
 
 		/// <summary>
+		/// Puts the proxy of the Other settings into the environment of this process (the IDE),
+		/// which the tools it starts inherit: http_proxy and/or https_proxy as ProxyVariable says,
+		/// with the credentials when a user name is set. No proxy or None leaves the environment as
+		/// it is.
+		/// </summary>
+		public void UpdateVSEnvironment()
+		{
+			var other = Common.Other;
+			if (string.IsNullOrEmpty(other.Proxy) || other.ProxyVariable == ProxyExportMode.None)
+				return;
+
+			string proxy = other.Proxy;
+			if (!string.IsNullOrEmpty(other.ProxyUserName))
+				proxy = other.ProxyUserName + ":" + other.ProxyPassword + "@" + proxy;
+
+			if (other.ProxyVariable == ProxyExportMode.Both || other.ProxyVariable == ProxyExportMode.HTTP)
+				Environment.SetEnvironmentVariable("http_proxy", proxy);
+			if (other.ProxyVariable == ProxyExportMode.Both || other.ProxyVariable == ProxyExportMode.HTTPS)
+				Environment.SetEnvironmentVariable("https_proxy", proxy);
+		}
+
+		/// <summary>
 		/// The options pages (Tools > Options) show every settings field.
 		/// </summary>
 		public bool ShouldSkipReflectingField(System.Reflection.FieldInfo fld) => false;

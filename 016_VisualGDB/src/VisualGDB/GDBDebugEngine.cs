@@ -851,8 +851,8 @@ namespace VisualGDB
             // cleared and saved when the user ticks the box.
             if (gdbCrashed ? AppHost.ActionRunner.Settings.Common.Debug.WarnIfGDBCrashes : AppHost.ActionRunner.Settings.Common.Debug.WarnIfNoBreakpointsAreHit)
             {
-                // When n3 returns true, the dialog is not shown.
-                if (CommandResult.n3(debugTarget, hostSettings, projectSettings))
+                // When TryShowFailureHelp returns true, the dialog is not shown.
+                if (GdbCompletionHost.TryShowFailureHelp(debugTarget, hostSettings, projectSettings))
                     return;
 
                 var window = new VisualGDB.GUI.WPF.DebuggingFailedWindow(gdbCrashed, debugTarget);
