@@ -9,7 +9,7 @@ using MeldeTia.Tools;
 /// the project's active files until it is closed. It is the source tree of the parse requests
 /// about the file (SourceParseRequest.Source, CppEditorAdapter.Tree).
 /// </summary>
-public class EditorContext : SourceTree
+public partial class EditorContext : SourceTree
 {
 	public readonly ProjectCodeSense CodeSense;
 	public readonly IDocumentHandle2 Document;

@@ -10,7 +10,7 @@ using ZalmeZa.Documents;
 /// <summary>
 /// The C/C++ code-sense host: the path rules its projects and editors share.
 /// </summary>
-public class PathUtilities2 : ITokenizationService
+public partial class PathUtilities2 : ITokenizationService
 {
 	/// <summary>
 	/// The code-sense settings the host was made with (formatting, naming).

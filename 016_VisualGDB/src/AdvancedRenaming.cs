@@ -52,14 +52,14 @@ internal class RenamePreview : IVsPreviewChangesEngine, IVsTextMarkerClient
     {
         try
         {
-            // The parser's recursive-acquire count is raised for the duration of ApplyLocked and
-            // lowered in finally, so an exception cannot leave it raised.
-            Interlocked.Increment(ref m_Backend.m_Parser.m_AccessLock.RecursiveAcquires);
+            // The file's count of renames in progress is raised for the duration of ApplyLocked
+            // and lowered in finally, so an exception cannot leave it raised.
+            Interlocked.Increment(ref m_Backend.RenamesInProgress);
             m_RR.ApplyLocked(m_Backend.CodeSense, m_NewShortName);
         }
         finally
         {
-            Interlocked.Decrement(ref m_Backend.m_Parser.m_AccessLock.RecursiveAcquires);
+            Interlocked.Decrement(ref m_Backend.RenamesInProgress);
         }
         return 0;
     }

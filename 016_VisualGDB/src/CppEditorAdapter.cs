@@ -52,7 +52,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
     {
         try
         {
-            this.EditorContext.n(filePath, changes, logWriter);
+            this.EditorContext.OnTextChanged(filePath, changes, logWriter);
         }
         catch(Exception ex)
         {
@@ -89,19 +89,19 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
                 return CommandEnabled;
             case ExecCommandId.Add_Realtime_Watch:
                 var entity = GetEntityAtCursor(filePath);
-                var filter = dk3.o;
-                // The live watch command is enabled only when the entity kind passes the filter
-                // and the debugger service reports that it can add watches.
-                if (filter.q(entity.Kind) && AppHost.o1.r_2().i2_2())
+                var filter = ReferenceKind.CodeData;
+                // The live watch command is enabled only for entities whose data uses are indexed
+                // (variables, fields, functions) and when the edition has the real-time watch.
+                if (filter.AppliesTo(entity.Kind) && EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false))
                     return CommandEnabled;
                 return 0;
             case ExecCommandId.Walk_Disassembly_Here:
                 return CommandEnabled;
             case ExecCommandId.AI_Edit:
                 var engine = ServiceObject.AIEngine;
-                // AI edit stays disabled while the engine is missing or while d() reports a
-                // non-null state.
-                if (engine == null || engine.d() != null)
+                // AI edit stays disabled while the engine is missing or while it runs an editing
+                // session already.
+                if (engine == null || engine.GetCurrentSession() != null)
                     return 0;
                 return CommandEnabled;
             default:
@@ -118,7 +118,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
             {
                 case ExecCommandId.Add_to_CodeMap:
                     EditorContext.CodeSense.FlushUnsavedContents();
-                    EditorContext.CodeSense.PreprocessSelection(ActiveSnapshot, path, EditorContext, filePath.a_4(), null);
+                    EditorContext.CodeSense.PreprocessSelection(ActiveSnapshot, path, EditorContext, SelectionOf(filePath), null);
                     break;
                 case ExecCommandId.Add_Realtime_Watch:
                     // GetEntityReferencesForCommand throws rather than returning an empty array,
@@ -131,10 +131,10 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
                     ServiceObject.InnerService.Services.OpenCodeExplorer(true, entities[0].Entity.Name);
                     break;
                 case ExecCommandId.Walk_Disassembly_Here:
-                    EditorContext.i4();
+                    EditorContext.ToggleAnnotations();
                     break;
                 case ExecCommandId.AI_Edit:
-                    ServiceObject.InnerHost.InitiateAIEdit(default(e85), SourceCoordinates.Invalid, null);
+                    ServiceObject.InnerHost.InitiateAIEdit(default(SymbolId), SourceCoordinates.Invalid, null);
                     break;
             }
         }
@@ -159,12 +159,12 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
 
     public void OnCaretLineChanged(EditorSession filePath, int caret)
     {
-        if (ServiceObject.InnerService.c3)
+        if (ServiceObject.InnerService.IsPreprocessorLensShown)
         {
             EditorContext.CodeSense.FlushUnsavedContents();
-            EditorContext.CodeSense.SchedulePreprocessing(ActiveSnapshot, path, filePath.a_4(), EditorContext);
+            EditorContext.CodeSense.SchedulePreprocessing(ActiveSnapshot, path, SelectionOf(filePath), EditorContext);
         }
-        (AppHost.o1.r_2()?.r2() as r92)?.a?.Disassembly?.OnActiveDocumentLineChanged(path, caret);
+        ProfilerDisassembly.OnActiveDocumentLineChanged(path, caret);
     }
 
     public NativeTokenInfo ClassifyToken(ITextBuffer2 parserOptions, string text)
@@ -193,10 +193,10 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
     {
         try
         {
-            var rv = EditorContext.t5(filePath, cursor, how);
+            var rv = EditorContext.GetAutoExpressions(filePath, cursor, how);
             // The pseudo-expression for the returned value is added only when the debugger says
             // one is available.
-            if (AppHost.o1.r_2().g1_2())
+            if (HasReturnedValue())
                 rv.Add("[returned value]");
             return rv.ToArray();
         }
@@ -210,33 +210,29 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
 
     public SourceRange GetWordRange(EditorSession filePath, SourceCoordinates atPos)
     {
-        return ServiceObject.InnerService.h3(
-            filePath,
-            atPos,
-            EditorContext?.a_2() ?? false
-        )?.a() ?? SourceRange.Invalid;
+        return EditorContext?.FindExpressionAt(filePath, atPos) ?? SourceRange.Invalid;
     }
 
     public void OnCharTyped(EditorSession filePath, char proposedChar, ref bool handled)
     {
-        EditorContext.r4(filePath, proposedChar, ref handled);
+        EditorContext.OnCharTyped(filePath, proposedChar, ref handled);
     }
 
     public void OnSnippetCharTyped(ISourceFileEditorWithSnippets source, char cCh)
     {
-        this.EditorContext.e1((EditorSession)source, cCh);
+        this.EditorContext.OnCharInserted((EditorSession)source, cCh);
     }
 
     public string GetLineIndent(EditorSession filePath, int pos, out string typeName)
     {
-        return this.EditorContext.v(filePath, pos, out typeName);
+        return this.EditorContext.GetNewLineIndentation(filePath, pos, out typeName);
     }
 
     public GalleRio.IUniversalSmartTagManager Features { get { return EditorContext.Actions; } }
 
-    public AnnotationSource Annotations { get { return EditorContext.a5; } }
+    public AnnotationSource Annotations { get { return EditorContext.Annotations; } }
 
-    public Adornment CreateAdornment(ICodeWindowView snapshot) => EditorContext.d(snapshot);
+    public Adornment CreateAdornment(ICodeWindowView snapshot) => EditorContext.CreateNavigationBar(snapshot);
 
     public bool CanExecuteExpansion(ExpansionCommand command, EditorSession filePath)
     {
@@ -257,13 +253,13 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
                 try
                 {
                     using (var a = EditorContext.AcquireParseResult(false, false))
-                        if (a?.Target?.Owner?.s != null)
+                        if (a?.Target?.Owner != null)
                         {
                             var at = ((EditorView)filePath).Coordinates;
                             if (!at.Valid)
                                 return false;
-                            var be = a.Target.Owner?.s.d(at);
-                            if (be?.c != null)
+                            var be = EditorContext.FindRenameTarget(a.Target, filePath, at);
+                            if (be?.Name != null)
                                 return true;
                         }
                 }
@@ -352,7 +348,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
             case ExpansionCommand.OpenIncludeFile:
                 try
                 {
-                    var s = j8.u(this.EditorContext, (ParseContext)filePath, ((EditorView)filePath).Coordinates);
+                    var s = EditorContext.FindIncludedFile(filePath, ((EditorView)filePath).Coordinates);
                     // The resolved include path is opened if the engine recognizes it or if it
                     // exists on disk; otherwise the user gets a status bar hint.
                     if (!string.IsNullOrEmpty(s) && (PathUtilities2.IsUnixPath(s) || File.Exists(s)))
@@ -374,28 +370,28 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
                 {
                     using (var sync = EditorContext.AcquireParseResult(false, false))
                     {
-                        if (sync?.Target?.Owner?.s != null)
+                        if (sync?.Target?.Owner != null)
                         {
                             var baseCoordinates = ((EditorView)filePath).Coordinates;
                             // An invalid cursor silently ends the rename without a message.
                             if (!baseCoordinates.Valid)
                                 break;
-                            var entity = sync.Target.Owner?.s.d(baseCoordinates) ?? default(ja4.i);
-                            if (entity.c == null)
+                            var entity = EditorContext.FindRenameTarget(sync.Target, filePath, baseCoordinates) ?? default(EditorContext.RenameTarget);
+                            if (entity.Name == null)
                                 throw new Exception("Invalid rename trigger");
                             // The entity start is translated into the current snapshot because the
                             // parsed tree can lag behind edits; a failed translation aborts so the
                             // wrong text is not renamed.
-                            var translatedPosition = sync.Target.Owner.a_2(entity.a.InclusiveStart, AdornmentTracker.PositionBias.Left);
+                            var translatedPosition = EditorContext.TranslateToCurrentText(sync.Target, entity.Range.InclusiveStart);
                             if (!translatedPosition.Valid)
                                 throw new Exception("Failed to locate the token in the updated file. Please save your code and retry.");
 
                             // RenameSymbolGlobally is passed by ref so the user's choice is
                             // remembered across renames in this editor.
-                            var newName = RenameWindow.Ask(entity.c, entity.d.m(), ref RenameSymbolGlobally);
+                            var newName = RenameWindow.Ask(entity.Name, entity.KindName, ref RenameSymbolGlobally);
                             // A cancelled dialog or an unchanged name skips the rename.
-                            if (newName != null && newName != entity.c)
-                                z93.o(EditorContext, filePath, entity, translatedPosition, newName, !RenameSymbolGlobally, null);
+                            if (newName != null && newName != entity.Name)
+                                SymbolRenamer.Rename(EditorContext, filePath, entity, translatedPosition, newName, !RenameSymbolGlobally);
                         }
                     }
                 }
@@ -408,6 +404,41 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
     }
 
     bool RenameSymbolGlobally;
+
+    /// <summary>
+    /// The selection of the editor's view; an invalid range for an editor that has no view.
+    /// </summary>
+    static SourceRange SelectionOf(EditorSession editor)
+    {
+        return (editor as TextViewEditor)?.Selection ?? SourceRange.Invalid;
+    }
+
+    /// <summary>
+    /// The debug session stopped after a function returned and holds the value it returned (the
+    /// session's last result variable), which the Autos window shows as "[returned value]".
+    /// </summary>
+    static bool HasReturnedValue()
+    {
+        var session = AppHost.Instance?.debugSession?.CurrentSession?.Engine?.GetSession() as ResponseSession;
+        return session != null && session.LastResultVariable.Name != null;
+    }
+
+    /// <summary>
+    /// Runs a reference search to its end under the IDE's wait dialog (cancelling the dialog
+    /// cancels the search); without the dialog it runs on this thread.
+    /// </summary>
+    static void RunSearchWithProgress(ReferenceSearch search, string entityName)
+    {
+        System.Threading.ThreadStart run = () =>
+        {
+            while (!search.Advance(500).IsDone)
+            {
+            }
+        };
+        var host = AppHost.Instance;
+        if (host == null || !host.RunWithWaitDialog(run, "Code Map", "Looking up the relations of " + entityName + "...", true, search.Cancel))
+            run();
+    }
 
     public event EventHandler StateChanged;
 
@@ -446,9 +477,9 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
                     query.Relations = ArrayComparer.SelectToArray<GalleRio.ICodeMapNode, CppSession.SearchRequest>(nodes, node => CodeMapCommandProvider.BuildNodeInfo(node));
                     var request = query.ToRequest(null);
                     var search = new ReferenceSearch(EditorContext.CodeSense, ServiceObject.Settings.Indexing.Search.FindReferencesScope, SearchMode.ReportProgress, new ReferenceSearch.Request[] { request });
-                    z85.c(search, entities[0].Entity.ToDisplayString());
+                    RunSearchWithProgress(search, entities[0].Entity.ToDisplayString());
                     // Relations are applied only when the first search request succeeded.
-                    if (search.s(0).b)
+                    if (search.Advance(0).IsDone)
                         CodeMapCommandProvider.ApplyRelations(map, nodes, request.Keys);
                 }
             }
@@ -470,7 +501,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
     {
         try
         {
-            result = vz3.c(IntPtr.Zero);
+            result = ClipboardHelper.GetText(IntPtr.Zero);
         }
         catch
         {
@@ -529,11 +560,11 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
         return true;
     }
 
-    public IEnumerable<TextChange> Format(EditorSession filePath, SourceRange changedSpan, FormatMode c, out SourceRange? selectionAfterFormatting) => EditorContext.q1(filePath, changedSpan, c, out selectionAfterFormatting);
+    public IEnumerable<TextChange> Format(EditorSession filePath, SourceRange changedSpan, FormatMode c, out SourceRange? selectionAfterFormatting) => EditorContext.FormatRange(filePath, changedSpan, c, out selectionAfterFormatting);
 
     public Guid LanguageGuid { get { return typeof(ToolWindowMarker).GUID; } }
 
-    public IFileEncodingManager EncodingManager { set => EditorContext.s(value); }
+    public IFileEncodingManager EncodingManager { set => EditorContext.SetEncodingManager(value); }
     public bool IsLoaded { get { return this.Service.EffectiveSuggestionListGUI == CppLanguageServiceSettings.SuggestionListGUIType.VS2019Async; } }
 
     public SourceTree Tree { get { return EditorContext; } }

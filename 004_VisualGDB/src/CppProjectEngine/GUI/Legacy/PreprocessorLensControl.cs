@@ -20,8 +20,24 @@ namespace CppProjectEngine.GUI.Legacy
 
 		readonly RichTextBox _Text = new RichTextBox { Dock = DockStyle.Fill, ReadOnly = true, WordWrap = false, BorderStyle = BorderStyle.None, ScrollBars = RichTextBoxScrollBars.Both };
 
+		/// <summary>
+		/// The control of the tool window is shown: the selection's expansion follows the caret
+		/// (PathUtilities2.IsPreprocessorLensShown).
+		/// </summary>
+		public static bool IsShown
+		{
+			get
+			{
+				PreprocessorLensControl control = _Last;
+				return control != null && !control.IsDisposed && control.Visible;
+			}
+		}
+
+		static PreprocessorLensControl _Last;
+
 		public PreprocessorLensControl()
 		{
+			_Last = this;
 			Text = "Preprocessor Lens";
 			Controls.Add(_Text);
 		}

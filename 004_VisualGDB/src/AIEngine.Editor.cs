@@ -1,0 +1,13 @@
+using System.Linq;
+
+/// <summary>
+/// What the editors ask the AI engine (016 CppEditorAdapter's AI edit command).
+/// </summary>
+public partial class AIEngine
+{
+	/// <summary>
+	/// The editing session that the engine runs now: the last started of those that have not ended;
+	/// null when none runs (a new AI edit may start then).
+	/// </summary>
+	internal SessionBase GetCurrentSession() => Observers.ActiveSessions.LastOrDefault()?.Session;
+}
