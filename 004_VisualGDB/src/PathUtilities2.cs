@@ -634,4 +634,85 @@ public class PathUtilities2 : ITokenizationService
 			StateChanged?.Invoke(project, state);
 		}
 	}
+
+	/// <summary>
+	/// The code map view now active; the code-map commands follow it (016 ClangRename).
+	/// </summary>
+	public readonly CodeMapViewTracker CodeMapViews = new CodeMapViewTracker();
+
+	int _EditBlocks;
+
+	/// <summary>
+	/// True while an edit block is open: the top source bars are not updated until the last block
+	/// is closed (a multi-step edit would otherwise refresh them at each step).
+	/// </summary>
+	public bool TopBarUpdatesHeldBack => Volatile.Read(ref _EditBlocks) > 0;
+
+	/// <summary>
+	/// Opens an edit block (see TopBarUpdatesHeldBack); disposing it closes the block. Blocks nest.
+	/// </summary>
+	public IDisposable CreateEditBlock()
+	{
+		Interlocked.Increment(ref _EditBlocks);
+		return new ActionDisposable(() => Interlocked.Decrement(ref _EditBlocks));
+	}
+
+	/// <summary>
+	/// Runs the callback once, on the main thread, after the delay; disposing the result before then
+	/// cancels it (the completion list's tooltip waits so while the selection keeps moving).
+	/// </summary>
+	public IDisposable DelayedCallbackTrigger(int delayInMilliseconds, Action callback)
+	{
+		Timer timer = null;
+		timer = new Timer(_ =>
+		{
+			if (Interlocked.Exchange(ref timer, null) is Timer t)
+			{
+				t.Dispose();
+				RunOnMainThread(callback);
+			}
+		}, null, Timeout.Infinite, Timeout.Infinite);
+		timer.Change(Math.Max(0, delayInMilliseconds), Timeout.Infinite);
+		return new ActionDisposable(() => Interlocked.Exchange(ref timer, null)?.Dispose());
+	}
+
+	/// <summary>
+	/// Per-source settings that override how a source file is opened (CppLanguageServiceObject reads
+	/// them before it picks the file's project).
+	/// </summary>
+	public readonly SourceOverrideSettings AdvancedSettings = new SourceOverrideSettings();
+
+	/// <summary>
+	/// The open options set for single source files by full path: the project that must open the
+	/// file and the source it was reached from. A file with no entry is opened the normal way.
+	/// </summary>
+	public class SourceOverrideSettings
+	{
+		readonly Dictionary<string, OpenOptions> _Overrides = new Dictionary<string, OpenOptions>(StringComparer.InvariantCultureIgnoreCase);
+
+		/// <summary>
+		/// Null when nothing is set for the file.
+		/// </summary>
+		public OpenOptions LookupOverridesForSource(string fullPath)
+		{
+			if (fullPath == null)
+				return null;
+			lock (_Overrides)
+				return _Overrides.TryGetValue(fullPath, out var options) ? options : null;
+		}
+
+		/// <summary>
+		/// Null removes the file's entry.
+		/// </summary>
+		public void SetOverridesForSource(string fullPath, OpenOptions options)
+		{
+			lock (_Overrides)
+			{
+				if (options == null)
+					_Overrides.Remove(fullPath);
+				else
+					_Overrides[fullPath] = options;
+			}
+		}
+	}
 }

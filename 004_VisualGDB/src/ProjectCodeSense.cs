@@ -941,6 +941,22 @@ public partial class ProjectCodeSense : IDisposable
     }
 
     /// <summary>
+    /// Points the session at the coding-assistance-only precompiled header (the same engine value
+    /// that ApplyCoreSettings sets from the project settings), or clears it when disabled.
+    /// </summary>
+    public void SetPrecompiledHeader(string path, bool enabled)
+    {
+        try
+        {
+            _Session.SetWorkingDirectory(enabled ? path : null);
+        }
+        catch (Exception ex)
+        {
+            logger.LogException(ex, "while trying to set the precompiled header", ProbeOptions.None);
+        }
+    }
+
+    /// <summary>
     /// The session's cached results are cleared first; open editors are then re-analyzed on the
     /// main thread, which owns their documents.
     /// </summary>

@@ -1276,9 +1276,9 @@ internal class ClangProjectManager : IDisposable, IVsUpdateSolutionEvents, CppPr
 			// disposed, so views can tell the backend is gone.
 			foreach (var tree in (Backend?.ProjectItems).EnsureNotNull())
 			{
-				var node = tree.GetView()?.GetRoot() as ToolWindowNode;
+				var node = ((tree as EditorContext)?.Document as SourceFile)?.Buffer as IDebugSessionSink;
 				if (node != null)
-					node.Marker = ToolWindowMarker.Instance;
+					node.Extensions = ToolWindowMarker.Instance;
 			}
 
 			base.Dispose();

@@ -1374,6 +1374,25 @@ internal class VisualGdbLanguageService : LanguageService, IServiceHost, IVsImme
         }
     }
 
+    /// <summary>
+    /// The code-sense backend each open project registered under its path. Clearing a project's
+    /// backend (null, after it was disposed) also drops the comment tasks it reported.
+    /// </summary>
+    private readonly Dictionary<string, ProjectCodeSense> _ProjectBackends = new Dictionary<string, ProjectCodeSense>(StringComparer.InvariantCultureIgnoreCase);
+
+    public void SetProjectBackend(string projectPath, ProjectCodeSense backend)
+    {
+        if (projectPath == null)
+            return;
+        if (backend != null)
+        {
+            _ProjectBackends[projectPath] = backend;
+            return;
+        }
+        _ProjectBackends.Remove(projectPath);
+        ReportCommentTasks(projectPath, null);
+    }
+
     public class StatementKeyEventArgs : EventArgs
     {
         public readonly PortableKeyCode KeyCode;

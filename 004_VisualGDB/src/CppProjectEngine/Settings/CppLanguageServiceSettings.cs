@@ -1082,5 +1082,22 @@ namespace CppProjectEngine.Settings
             [FormattingException("Insert Braces Around Indented Statements", "If enabled, typing '{' before of an indented statement will surround the statement with '{}'.")]
             public bool InsertBracesAroundIndentedStatements;
         }
+
+        /// <summary>
+        /// The disassembly view's annotations (by instruction address) that the over-line adornments
+        /// show; null while no source of them is set. Handlers hear each replacement.
+        /// </summary>
+        AdornmentSettings _AdornmentSettings;
+        event Action<AdornmentSettings> AdornmentSettingsChanged;
+
+        public void AddAdornmentSettingsHandler(Action<AdornmentSettings> handler) => AdornmentSettingsChanged += handler;
+
+        public AdornmentSettings GetAdornmentSettings() => _AdornmentSettings;
+
+        public void SetAdornmentSettings(AdornmentSettings settings)
+        {
+            _AdornmentSettings = settings;
+            AdornmentSettingsChanged?.Invoke(settings);
+        }
     }
 }
