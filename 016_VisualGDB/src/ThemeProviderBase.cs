@@ -5,4 +5,9 @@
 public interface ThemeProviderBase
 {
 	FontColorTheme GetFontColorTheme();
+
+	/// <summary>
+	/// The editor's text colours (Data: plain text, Selection) and the memory windows' colours and font.
+	/// </summary>
+	CppProjectEngine.Interfaces.EditorTheme GetMemoryViewTheme();
 }

@@ -1040,13 +1040,11 @@ namespace CppLanguageService
 				// host.
 				if (!_Theme.HasValue)
 				{
-					var sysColors = _Service.ServiceWrapper.FontsAndColors.GetFontColorTheme();
-					var textColors = _Service.ServiceWrapper.FontsAndColors.GetEditorTheme();
-					_Theme = new EditorTheme
-					{
-						SysColors = sysColors.SystemColors,
-						TextColors = new TextColorPair { Normal = textColors.GetNormalColor(), Selection = textColors.GetSelectionColor() }
-					};
+					// The editor text's colours (normal text = Data, Selection) come with the memory
+					// view theme; the IDE's colours go in Colors.
+					var theme = _Service.ServiceWrapper.FontsAndColors.GetMemoryViewTheme();
+					theme.Colors = _Service.ServiceWrapper.FontsAndColors.GetFontColorTheme();
+					_Theme = theme;
 				}
 
 				return _Theme.Value;
