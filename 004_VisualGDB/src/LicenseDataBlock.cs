@@ -69,6 +69,13 @@ internal class LicenseDataBlock : ITemplateProvider, EmbeddedFrameworkTool
 	public ConfiguredFrameworkSet FrameworkSettings => _PendingChanges?.Configuration ?? new ConfiguredFrameworkSet { IDs = _Profile.ReferencedFrameworks, Config = _Profile.FrameworkProperties };
 
 	/// <summary>
+	/// The BSP and framework descriptions that the embedded profile references list no editable
+	/// configuration headers (a framework's GeneratedConfigurationFiles are regenerated from its
+	/// property values), so there are none, as for EmbeddedMemoryContext.
+	/// </summary>
+	public IEnumerable<ConfigurationFileTemplate> GetConfigurationFiles() => null;
+
+	/// <summary>
 	/// Puts the changed frameworks, device property values, test framework and toolchain into the
 	/// profile; the profile file is written when the changes are applied (ApplyState).
 	/// </summary>

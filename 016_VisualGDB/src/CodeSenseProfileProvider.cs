@@ -11,6 +11,8 @@ using VisualGDB.Backend.AdvancedBuildLogs.Repair;
 using static VisualGDB.Backend.KnownHeaderCollection;
 using VisualGDB.Backend.Subsystems;
 using VisualGDB.Interfaces.Plugins;
+using VisualGDB.Backend.Subsystems.Project;
+using VisualGDBProjectHelpers;
 using CodeSenseProfile = GalleRio.CppEngine.CodeSenseProfile;
 using AutoDiscoveredDirectory = GalleRio.CppEngine.AutoDiscoveredDirectory;
 using DiscoveredHeaderDirectoryAddContext = GalleRio.CppEngine.DiscoveredHeaderDirectoryAddContext;
@@ -136,16 +138,16 @@ public partial class CodeSenseProfileProvider
         {
             return this.CreateFallbackProfile(selection);
         }
-        using (ProjectConfiguration context = new ProjectConfiguration(selection.Settings, null, LaunchSettingsFactory.d(selection.Project, false), false, null, default(ContextFlags)))
+        using (ProjectConfiguration context = new ProjectConfiguration(selection.Settings, null, DebugInfoBuilder.GetPropertyEditingInfo(ToBuildTarget(selection.Project), false), false, null, default(ContextFlags)))
         {
             CodeSenseProfile codeSenseProfile;
             if (selection.Kind == ProfileKind.NativeProfile)
             {
-                codeSenseProfile = nc5.d(selection.Configuration, context, languageService);
+                codeSenseProfile = VCConfigurationCodeSense.ForVisualGDBPlatform(ToDescriptor(selection.Project, selection.Configuration), context, languageService);
             }
             else
             {
-                codeSenseProfile = context.BuildCodeSenseProfile(selection.Configuration, languageService);
+                codeSenseProfile = context.BuildCodeSenseProfile(ToDescriptor(selection.Project, selection.Configuration), languageService);
             }
             if (codeSenseProfile == null)
             {
@@ -168,7 +170,7 @@ public partial class CodeSenseProfileProvider
                         // Only a path ending in ".c" counts as C. A null path also yields false,
                         // so files without a path get the C flags.
                         bool isCppCode = perFileConfiguration.FilePathRelativeToProject?.EndsWith(".c", StringComparison.InvariantCultureIgnoreCase) == false;
-                        perFileConfiguration.CompilerArgumentsOverride = perFileConfiguration.CompilerArgumentsOverride.g(isCppCode ? cfch2 : cfch);
+                        perFileConfiguration.CompilerArgumentsOverride = perFileConfiguration.CompilerArgumentsOverride.Concat(isCppCode ? cfch2 : cfch);
                     }
                 }
             }
@@ -188,7 +190,7 @@ public partial class CodeSenseProfileProvider
         {
             return null;
         }
-        CodeSenseProfile codeSenseProfile = (selection.Kind == ProfileKind.ClangProfile) ? bf5.c(selection.Project.e_2(), selection.Configuration.Configuration) : ql5.c(selection.Project.e_2(), selection.Configuration.Configuration);
+        CodeSenseProfile codeSenseProfile = (selection.Kind == ProfileKind.ClangProfile) ? VCConfigurationCodeSense.ForAndroidPlatform(selection.Project.FullName, selection.Configuration.Configuration) : VCConfigurationCodeSense.ForAndroidApplication(selection.Project.FullName, selection.Configuration.Configuration);
         if (codeSenseProfile == null)
         {
             return null;
@@ -324,7 +326,7 @@ public partial class CodeSenseProfileProvider
         {
             EnsureLoaded();
             // A null context counts as false, so both add contexts are offered.
-            if (((ProjectSettingsBase)this.context)?.c2() ?? false)
+            if (((PathSegments)this.context)?.CodeSenseDirectoriesAreBuildDirectories ?? false)
             {
                 return new DiscoveredHeaderDirectoryAddContext[] { new DiscoveredHeaderDirectoryAddContext.BuildAndIntelliSense() };
             }
@@ -338,8 +340,8 @@ public partial class CodeSenseProfileProvider
             if (addContext is DiscoveredHeaderDirectoryAddContext.IntelliSense)
             {
                 project = AppHost.ActionRunner.SolutionManager.FindAssociatedVisualGDBProject(this.settingsFile.ProjectFilePath);
-                this.context.SaveDiscoveredDirectories(directories, project.GetConfiguration(project.ActiveConfiguration, true), addContext is DiscoveredHeaderDirectoryAddContext.BuildAndIntelliSense);
-                this.context.i(project, (ConfigurationBase)null);
+                this.context.SaveDiscoveredDirectories(directories, ToDescriptor(project, project.GetConfiguration(project.ActiveConfiguration, true)), addContext is DiscoveredHeaderDirectoryAddContext.BuildAndIntelliSense);
+                this.context.EditProject(ToBuildTarget(project), null);
             }
             AppHost.ActionRunner.SolutionManager.ReloadProject(project.FullName);
         }
@@ -357,7 +359,7 @@ public partial class CodeSenseProfileProvider
                 ConfigurationBase configuration = project.GetConfiguration(project.ActiveConfiguration, true) ?? throw new Exception("Could not find active configuration for " + this.settingsFile.ProjectFilePath);
                 string[] includeDirectories = configuration.GetIntelliSenseDirectories();
                 ZalmeZa.Commands.RemoteHostSettings hostSettings;
-                ProjectSettingsBase.s1[] mappings;
+                SourceDirMappingEntry[] mappings;
                 if (includeDirectories == null || includeDirectories.Length == 0)
                 {
                     string[] makeIncludeDirectories = (configuration.Configuration as IMakeConfiguration)?.IncludePaths?.Split(new char[] { ';' });
@@ -365,17 +367,17 @@ public partial class CodeSenseProfileProvider
                     {
                         return null;
                     }
-                    mappings = ((ProjectSettingsBase)this.context).u4(makeIncludeDirectories, out hostSettings, true);
+                    mappings = ((PathSegments)this.context).MapCodeSenseDirectories(makeIncludeDirectories, out hostSettings, true);
                 }
                 else
                 {
-                    mappings = ((ProjectSettingsBase)this.context).u4(includeDirectories, out hostSettings, false);
+                    mappings = ((PathSegments)this.context).MapCodeSenseDirectories(includeDirectories, out hostSettings, false);
                 }
                 if (mappings == null || hostSettings == null)
                 {
                     return null;
                 }
-                return new ts2(hostSettings, mappings, (ProjectSettingsBase)this.context);
+                return new RemoteHeaderLocator(hostSettings, mappings, (PathSegments)this.context);
             }
             catch (Exception ex)
             {
@@ -454,7 +456,7 @@ public partial class CodeSenseProfileProvider
             while (pendingActions.Count > 0)
             {
                 FixableBuildErrors.FixAction action = pendingActions.First();
-                action.Apply(this.context, project, pendingActions);
+                action.Apply(this.context, ToBuildTarget(project), pendingActions);
                 pendingActions.Remove(action);
             }
         }
@@ -518,14 +520,14 @@ public partial class CodeSenseProfileProvider
                 {
                     throw new Exception("Failed to locate the project object");
                 }
-                z52 bsp = context.z() as z52;
-                ConfigurationFileTemplate template = (bsp.c_4() ?? throw new Exception("Failed to locate a configuration file template for " + entry.File)).FirstOrDefault(t => t.TargetFileName == entry.File);
+                EmbeddedFrameworkTool bsp = context.BuildSubsystem as EmbeddedFrameworkTool;
+                ConfigurationFileTemplate template = (bsp.GetConfigurationFiles() ?? throw new Exception("Failed to locate a configuration file template for " + entry.File)).FirstOrDefault(t => t.TargetFileName == entry.File);
                 // The target file is matched by name, ignoring case, against the project's .h
                 // files.
                 string file = (project.GetPropertyValues(".h") ?? new string[0]).FirstOrDefault(f => StringComparer.InvariantCultureIgnoreCase.Compare(Path.GetFileName(f), template.TargetFileName) == 0) ?? throw new Exception("Could not locate " + template.TargetFileName);
-                cg1 editor = new cg1(file, template);
-                editor.a[entry.Name] = entry.Value;
-                editor.c();
+                ConfigurationHeaderEditor editor = new ConfigurationHeaderEditor(file, template);
+                editor.Values[entry.Name] = entry.Value;
+                editor.Save();
                 ErrorReporter.ShowMessage("Successfully updated " + Path.GetFileName(file) + ". Please save all files to apply the changes.");
             }
         }
@@ -568,6 +570,16 @@ public partial class CodeSenseProfileProvider
             public readonly FrameworkFixProvider.FrameworkFix FixAction;
 
             /// <summary>
+            /// The suggested change shows the fix as the build-error repair does: its summary and
+            /// the settings it would change.
+            /// </summary>
+            public ConfigurationChange(FrameworkFixProvider.FrameworkFix action)
+                : base(action.ToString(), DataExtensions.ArraySelect<FixableBuildErrors.FixDetail, Detail>(action.ComputeDetails(), d => new Detail { Name = d.Name, Value = d.Value, IsBoolean = d.IsBoolean, BooleanValue = d.BooleanValue }))
+            {
+                this.FixAction = action;
+            }
+
+            /// <summary>
             /// Two changes match when their fix action keys are equal, regardless of whether they
             /// are the same instance.
             /// </summary>
@@ -577,6 +589,20 @@ public partial class CodeSenseProfileProvider
                 return change != null && ((object)((FixableBuildErrors.FixAction)change.FixAction).Key).Equals(((FixableBuildErrors.FixAction)this.FixAction).Key);
             }
         }
+    }
+
+    /// <summary>
+    /// The backend's view of a wrapped project: its file, the IDE's VC project and the
+    /// configuration the IDE has selected (as ProjectContextTracker makes it).
+    /// </summary>
+    static BuildTarget3 ToBuildTarget(IProjectInfo project)
+    {
+        return new BuildTarget3(project.FullName, project.NativeProject as IVCProject) { ActiveConfiguration = project.ActiveConfiguration.NameIncludingPlatform };
+    }
+
+    static IProjectDescriptor ToDescriptor(IProjectInfo project, ConfigurationBase configuration)
+    {
+        return ToBuildTarget(project).GetProjectDescriptor(configuration.Configuration.NameIncludingPlatform, true);
     }
 
     public enum ProfileKind : int

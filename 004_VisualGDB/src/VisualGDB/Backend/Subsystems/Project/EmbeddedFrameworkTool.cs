@@ -21,5 +21,11 @@ namespace VisualGDB.Backend.Subsystems.Project
 		/// Stores the edited framework references and properties in the project's settings.
 		/// </summary>
 		void ApplyProjectConfigurationChanges(EmbeddedFrameworkChanges changes, object context);
+
+		/// <summary>
+		/// The configuration headers of the project's SDK that can be edited in place (a missing
+		/// symbol's fix enables a value in one); null when the subsystem knows none.
+		/// </summary>
+		System.Collections.Generic.IEnumerable<ConfigurationFileTemplate> GetConfigurationFiles();
 	}
 }
