@@ -170,17 +170,17 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
         logger?.Log("GetCompletionContextAsync() - starting");
         var coords = GetCompletionPoint(cp);
 
-        var parser = (ParserHost)engine.Language.Configuration2.Parser;
+        var parser = (ISourceParseRequestSink)engine.Language.Configuration2.Parser;
         // Only typing counts as automatic; deletion, backspace and explicit invocation are all
         // treated as manual requests.
         bool isManual = trigger.Reason != CompletionTriggerReason.Insertion;
-        var parseContext = new ParseContext(engine.y2, null, coords.ToCoordinates(), qk.k(engine.GetTokenInfo(coords.LineNumber, coords.StartColumn)), engine.q(coords.LineNumber, coords.EndColumn, isManual));
+        var parseContext = new ParseInputData(engine.FilePath, null, coords.ToCoordinates(), TokenConversions.ToTokenSpan(engine.GetTokenInfo(coords.LineNumber, coords.StartColumn)), engine.IsWordStart(coords.LineNumber, coords.EndColumn, isManual));
         var src = new TextViewAdapter(session.TextView, engine);
-        SourceParseRequest.CodeComplete cc = new SourceParseRequest.CodeComplete(engine.w.w.i1, parseContext, src, null, null, isManual);
+        SourceParseRequest.CodeComplete cc = new SourceParseRequest.CodeComplete(engine.Host.Extension?.Tree, parseContext, src, null, null, isManual);
 
         // Parsing runs on the thread pool so the editor thread is not blocked while the parser
         // computes suggestions.
-        await Task.Run(() => { parser.k(cc); });
+        await Task.Run(() => { parser.Submit(cc); });
         // A null parse result falls back to a default CompletionResult, whose null list makes the
         // method return an empty context.
         var intellisense = cc.Result?.GetResult(src, new SourceCoordinates(coords.LineNumber, coords.StartColumn)) ?? default(CompletionResult);
@@ -264,7 +264,7 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
     private CompletionItemWithHighlight MakeCompletionItem(ILimitBase suggestion, int index)
     {
         string displayText = suggestion?.Text ?? "???";
-        var item = new CompletionItem(displayText, this, imageCache.GetImageElement(suggestion != null ? suggestion.m_2() : default(EnumSelection)));
+        var item = new CompletionItem(displayText, this, imageCache.GetImageElement(suggestion != null ? new EnumSelection((suggestion as CompletionItemBase)?.Icon) : default(EnumSelection)));
         // The index ties the editor item back to the suggestion list entry; descriptions and
         // commits look it up through this key.
         item.Properties[itemIndexKey] = index;
@@ -312,7 +312,7 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
             textViewAdapter = adapter;
             this.settings = settings;
             this.caretCoordinates = caretCoordinates;
-            filterButtons = sessionData.x(true);
+            filterButtons = sessionData.GetPredefinedSuggestionFilters(true);
             // Buttons are indexed by their text because the editor reports selected filters by
             // display text.
             filtersByName = filterButtons.EnsureNotNull().ToOverridingDictionary(b => b.Text, null);
@@ -523,7 +523,8 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
             if (itemData == null)
                 return "";
 
-            return PackageServices.h1(() => new SuggestionDescriptionPopup(PackageServices.c(), itemData, null));
+            var descriptionHost = itemData as ZalmeZa.ExtensibilityLinkage.Editors.IDescriptionHost;
+            return AppHost.Invoke(() => new VisualGDB.WPF.Adornments.SuggestionDescriptionPopup(descriptionHost?.Description ?? itemData.ToString(), descriptionHost?.ExtraText, descriptionHost?.ActionText, descriptionHost?.ActionText == null ? null : (EventHandler)((sender, e) => descriptionHost.Execute())));
         }
         catch
         {
@@ -537,7 +538,7 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
         try
         {
             // Completion is offered only when the engine reports it is enabled.
-            if (!engine.s)
+            if (engine.Host?.Extension?.HandlesCommands != true)
                 return new CompletionStartData(CompletionParticipation.DoesNotProvideItems, default(SnapshotSpan));
 
             switch (t.Reason)
@@ -604,11 +605,11 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
 
         logger?.Log("UpdateCompletionListAsync() created items");
 
-        var ci = completionList.e();
+        var ci = completionList;
         // A negative selected index from the list means nothing selected; the editor receives 0,
         // while the real value is kept for commit decisions.
-        int selected = Math.Max(0, ci.b);
-        ctx.selectedIndex = ci.b;
+        int selected = Math.Max(0, ci.SelectedIndex);
+        ctx.selectedIndex = ci.SelectedIndex;
 
         logger?.Log($"UpdateCompletionListAsync(\"{filter}\") -> {items.Length} results");
 
@@ -627,7 +628,7 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
 
         // A confirmed selection is hard-selected; otherwise it is soft-selected so typing a commit
         // character does not insert it.
-        var result = new FilteredCompletionModel(ImmutableArray.Create(items), selected, ctx.filterButtons.Where(f => f.IsVisible).Select(ToFilterState).ToImmutableArray(), ci.a ? UpdateSelectionHint.Selected : UpdateSelectionHint.SoftSelected, false, null);
+        var result = new FilteredCompletionModel(ImmutableArray.Create(items), selected, ctx.filterButtons.Where(f => f.IsVisible).Select(ToFilterState).ToImmutableArray(), ci.IsPrefixMatch ? UpdateSelectionHint.Selected : UpdateSelectionHint.SoftSelected, false, null);
         logger?.Log("UpdateCompletionListAsync() returning");
         return result;
     }
@@ -674,54 +675,54 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
         string filter = ctx.GetSearchText();
 
         // The suggestion is notified before the edit is applied.
-        ctx.sessionData.GetEntries().TryGet(itemIndex)?.h_2();
+        (ctx.sessionData.GetEntries().TryGet(itemIndex) as ICommitObserver)?.OnCommitted();
         bool confirmed = true;
 
-        if (ctx.settings is CommitHandler facade)
+        if (ctx.settings is ZalmeZa.ExtensibilityLinkage.Editors.ICompletionInserter facade)
         {
-            CommitContext editInfo = new CommitArguments(engine, textView, ctx.sessionData.Searcher, ctx.textViewAdapter, ctx.caretCoordinates, filter, itemIndex, confirmed, typedChar);
+            ZalmeZa.ExtensibilityLinkage.Editors.CompletionSession2 editInfo = new CharacterInputEditor(engine, textView, ctx.sessionData.Searcher, ctx.textViewAdapter, ctx.caretCoordinates, filter, itemIndex, confirmed, typedChar);
             // If the handler does not perform the edit, the item text replaces the applicable span
             // directly.
-            if (!facade.g_2_2_2_2_2_2(editInfo))
+            if (!facade.HandleKey(editInfo))
             {
-                logger?.Log($"TryCommit(): fallback commit of '{editInfo.a}'");
-                if (!editInfo.a.IsNullOrEmpty())
-                    b.Replace(session.ApplicableToSpan.GetSpan(b.CurrentSnapshot).Span, editInfo.a);
+                logger?.Log($"TryCommit(): fallback commit of '{editInfo.TextToInsert}'");
+                if (!editInfo.TextToInsert.IsNullOrEmpty())
+                    b.Replace(session.ApplicableToSpan.GetSpan(b.CurrentSnapshot).Span, editInfo.TextToInsert);
             }
         }
 
-        var finishState = CommitDecision.a(typedChar, confirmed);
-        var st = engine.v.a();
+        var finishState = CommitFollowUp.Decision.Create(typedChar, confirmed);
+        var st = CommitFollowUp.GetCurrent(engine);
         if (st != null)
         {
-            st.e = finishState;
+            st.Flags = finishState;
             var origAtCaret = session.TextView.Selection.Start;
             try
             {
                 // Argument hint state is set when the caret follows an opening parenthesis or a
                 // comma was typed.
                 if (origAtCaret.Position.Position > 0 && origAtCaret.Position.Snapshot.GetText()[origAtCaret.Position.Position - 1] == '(' || typedChar == ',')
-                    st.i = true;
+                    st.ShowParameterInfo = true;
             }
             catch
             {
             }
 
-            if (!finishState.c)
+            if (!finishState.Finished)
             {
                 // Committing with an opening bracket still counts as finished, and the bracket is
                 // recorded for the follow-up handling.
                 if (typedChar == '(' || typedChar == '<' || typedChar == '[')
                 {
-                    st.e.c = true;
-                    st.f = typedChar;
+                    st.Flags.Finished = true;
+                    st.TriggerChar = typedChar;
                 }
             }
         }
 
         // When the finish state is set, Return and Tab are passed on to later command handlers as
         // well.
-        return new CommitResult(true, st != null && st.e.c ? CommitBehavior.RaiseFurtherReturnKeyAndTabKeyCommandHandlers : CommitBehavior.None);
+        return new CommitResult(true, st != null && st.Flags.Finished ? CommitBehavior.RaiseFurtherReturnKeyAndTabKeyCommandHandlers : CommitBehavior.None);
     }
 
     private readonly ILogger logger;

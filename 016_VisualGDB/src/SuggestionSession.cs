@@ -98,6 +98,13 @@ public class SuggestionSession : ISessionEvents
     public ILogger GetLogger() => Searcher.Logger;
 
     /// <summary>
+    /// The category filter buttons the popup shows above the list (with includeHidden, also the
+    /// ones it keeps hidden). No part describes a predefined category of the C/C++ suggestion
+    /// list, so there are none and the list is filtered by the typed text alone.
+    /// </summary>
+    public ZalmeZa.Editor.Suggestions.ICategoryFilterButton[] GetPredefinedSuggestionFilters(bool includeHidden) => new ZalmeZa.Editor.Suggestions.ICategoryFilterButton[0];
+
+    /// <summary>
     /// Runs once; the holders are told through the invalidation event.
     /// </summary>
     public void Dispose()
