@@ -499,10 +499,12 @@ internal abstract partial class CMakeProjectModel : IProjectContext, IResolverCo
 	}
 
 	/// <summary>
-	/// Releases what the project holds when the IDE closes it.
+	/// Releases what the project holds when the IDE closes it. The load state tells the project's
+	/// node first that it is unloading.
 	/// </summary>
 	public virtual void Dispose()
 	{
+		LoadState = ProjectLoadState.Unloading(LoadState.Mode);
 	}
 
 	/// <summary>
@@ -517,6 +519,12 @@ internal abstract partial class CMakeProjectModel : IProjectContext, IResolverCo
 	/// computer.
 	/// </summary>
 	public DirectSSHFileSystem RemoteFileSystem { get; protected set; }
+
+	/// <summary>
+	/// Opens and saves the project's files that stay on its build machine, for the IDE's project
+	/// node (the documents it names with a "://" path); null when the project has none.
+	/// </summary>
+	public virtual IRemoteFileAccessManager RemoteFileAccessManager => RemoteFileSystem;
 
 	/// <summary>
 	/// The files that a build or a configure step read, with their write times, kept beside its

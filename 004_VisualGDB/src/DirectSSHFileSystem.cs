@@ -7,9 +7,10 @@ using System.Linq;
 /// directly over SSH: files are tested, deleted and moved through the machine's command runner
 /// (as RemoteFileController does), and its directories are listed for the project's header
 /// discovery. The project names such a file locally as LocalMirrorPrefix followed by its path
-/// under the machine's root.
+/// under the machine's root. The project's IDE node opens and saves such files through it
+/// (IRemoteFileAccessManager).
 /// </summary>
-public class DirectSSHFileSystem : RemoteFileController, IDisposable
+public class DirectSSHFileSystem : RemoteFileController, IDisposable, IRemoteFileAccessManager
 {
 	readonly CommandRunner2 _Runner;
 
@@ -56,6 +57,30 @@ public class DirectSSHFileSystem : RemoteFileController, IDisposable
 			result.Add(new SourceBundle { Label = directory, Entries = entries.ToArray() });
 		}
 		return result.ToArray();
+	}
+
+	/// <summary>
+	/// Whether the path is the project's name of a file on the machine.
+	/// </summary>
+	public bool Handles(string remotePath) => remotePath != null && remotePath.StartsWith(LocalMirrorPrefix);
+
+	/// <summary>
+	/// The machine's path of a file that the project names LocalMirrorPrefix + path.
+	/// </summary>
+	string ToMachinePath(string remotePath)
+	{
+		if (!Handles(remotePath))
+			throw new Exception("Not a valid remote path: " + remotePath);
+		return "/" + remotePath.Substring(LocalMirrorPrefix.Length);
+	}
+
+	public void DownloadFile(string remotePath, string localPath) => _Runner.DownloadFileChecked(ToMachinePath(remotePath), localPath);
+
+	public void UploadFile(string localPath, string remotePath)
+	{
+		string machinePath = ToMachinePath(remotePath);
+		if (!_Runner.UploadFile(machinePath, localPath))
+			throw new Exception("Failed to upload " + localPath + " to " + machinePath);
 	}
 
 	/// <summary>

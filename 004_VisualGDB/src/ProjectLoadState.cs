@@ -11,11 +11,18 @@ public struct ProjectLoadState
     public readonly BasicStatusMessage Status;
     public readonly bool IsModelUpdate;
 
+    /// <summary>
+    /// Set while the IDE closes the project (CMakeProjectModel.Dispose): the project node then
+    /// creates no more items on demand.
+    /// </summary>
+    public readonly bool IsUnloading;
+
     public ProjectLoadState(NodeMode mode, BasicStatusMessage status)
     {
         Mode = mode;
         Status = status;
         IsModelUpdate = false;
+        IsUnloading = false;
     }
 
     public ProjectLoadState(NodeMode mode, bool isModelUpdate)
@@ -23,7 +30,19 @@ public struct ProjectLoadState
         Mode = mode;
         Status = null;
         IsModelUpdate = isModelUpdate;
+        IsUnloading = false;
     }
 
     public static ProjectLoadState Create(NodeMode mode) => new ProjectLoadState(mode, false);
+
+    ProjectLoadState(NodeMode mode, BasicStatusMessage status, bool isUnloading)
+        : this(mode, status)
+    {
+        IsUnloading = isUnloading;
+    }
+
+    /// <summary>
+    /// The state of a project that is being closed: its mode stays, no status is shown.
+    /// </summary>
+    public static ProjectLoadState Unloading(NodeMode mode) => new ProjectLoadState(mode, null, true);
 }

@@ -87,7 +87,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, IVirtualProj
     {
         // Once set, this flag is never cleared here. While it is set, ParseCanonicalName stops
         // creating items on demand.
-        if (BusinessObject.c_2().d)
+        if (BusinessObject.LoadState.IsUnloading)
             itemCreationSuspended = true;
 
         // Calls from other threads are re-posted to the UI thread and return at once, so the
@@ -430,7 +430,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, IVirtualProj
                 return 0;
             }
 
-            if (BusinessObject.t2()?.Handles(pszMkDocument) ?? false)
+            if (BusinessObject.RemoteFileAccessManager?.Handles(pszMkDocument) ?? false)
             {
                 pfFound = 1;
                 pitemid = GetOrAddItemId(new DocumentRef(pszMkDocument, DocumentKind.Remote));
@@ -593,7 +593,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, IVirtualProj
 
     public bool IsPersistent => (BusinessObject as IVirtualProjectPathLoader)?.IsDirty() ?? false;
 
-    public override IRemoteFileAccessManager RemoteFileAccessManager => BusinessObject.t2();
+    public override IRemoteFileAccessManager RemoteFileAccessManager => BusinessObject.RemoteFileAccessManager;
 
     public string SolutionFilePath => AppHost.Invoke<string>(GetSolutionFilePath);
 
@@ -890,7 +890,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, IVirtualProj
             bool isRemote = IsRemotePath(name);
             // Local paths are always accepted. Remote paths are accepted only if the remote access
             // manager recognises them.
-            if (!isRemote || (BusinessObject.t2()?.Handles(name) ?? false))
+            if (!isRemote || (BusinessObject.RemoteFileAccessManager?.Handles(name) ?? false))
                 item = GetOrAddItemId(new DocumentRef(name, isRemote ? DocumentKind.Remote : DocumentKind.Local));
         }
 

@@ -34,6 +34,11 @@ namespace VisualGDB
 		public CodeSenseSettings CodeSense;
 		public CodedTracepointSettings CodedTracepoints;
 		public DeviceTerminalSettingsEx DeviceTerminalSettings;
+		/// <summary>
+		/// The project's smart terminal settings (its Smart Terminal page; the terminal context of
+		/// ProjectContextTracker carries them).
+		/// </summary>
+		public GardaTec.Terminal.ProjectSmartTerminalSettings SmartTerminalSettings;
 		public AlternateDebuggerSetup[] DebuggerSetups;
 		public string SelectedDebuggerSetupName;
 		public string BuildMessageTemplateFile;

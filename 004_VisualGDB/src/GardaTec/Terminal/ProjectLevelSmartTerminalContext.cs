@@ -59,6 +59,16 @@ namespace GardaTec.Terminal
 
 		public readonly List<IProjectLevelArtifact> Artifacts;
 
+		/// <summary>
+		/// The project's shared terminal settings, as its settings file holds them.
+		/// </summary>
+		public ProjectSmartTerminalSettings Settings;
+
+		/// <summary>
+		/// The user's own terminal preferences for the project, as its .user preferences hold them.
+		/// </summary>
+		public LocalSmartTerminalPreferences LocalPreferences;
+
 		public ProjectLevelSmartTerminalContext(List<IProjectLevelArtifact> artifacts)
 		{
 			Artifacts = artifacts ?? new List<IProjectLevelArtifact>();

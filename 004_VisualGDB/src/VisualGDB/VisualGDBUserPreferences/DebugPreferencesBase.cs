@@ -37,5 +37,10 @@ namespace VisualGDB.VisualGDBUserPreferences
 		/// (ProfilingHelpers), offered again the next time.
 		/// </summary>
 		public LanlaLix.LanlaLixSettings LastProfilingSettings;
+
+		/// <summary>
+		/// The user's smart terminal preferences for the project (PreferencesStore.Terminal).
+		/// </summary>
+		public GardaTec.Terminal.LocalSmartTerminalPreferences SmartTerminal;
 	}
 }

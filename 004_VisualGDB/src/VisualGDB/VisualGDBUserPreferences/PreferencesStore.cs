@@ -47,6 +47,20 @@ namespace VisualGDB.VisualGDBUserPreferences
 		public DebugPreferencesBase Debug => GetValue(false) as DebugPreferencesBase;
 
 		/// <summary>
+		/// The user's smart terminal preferences for the project, kept with the debug preferences in
+		/// the same file (made when there are none yet); Save writes them.
+		/// </summary>
+		public GardaTec.Terminal.LocalSmartTerminalPreferences Terminal
+		{
+			get => (GetValue(true) as DebugPreferencesBase)?.SmartTerminal;
+			set
+			{
+				if (GetValue(true) is DebugPreferencesBase preferences)
+					preferences.SmartTerminal = value;
+			}
+		}
+
+		/// <summary>
 		/// Writes the preferences back; nothing is written when they were never read or made.
 		/// </summary>
 		public void Save()
