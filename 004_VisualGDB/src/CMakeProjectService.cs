@@ -22,6 +22,12 @@ internal class CMakeProjectService
 		public Type AdvancedPageType;
 		public Type DeploymentPageType;
 		public ImageList Images;
+
+		/// <summary>
+		/// The property page types that the IDE package registers, by name (part 006's
+		/// PageRegistry.PageTypesByName).
+		/// </summary>
+		public System.Collections.Generic.Dictionary<string, Type> PageRegistry;
 	}
 
 	public readonly Settings Pages;

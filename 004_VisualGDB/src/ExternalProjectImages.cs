@@ -14,6 +14,12 @@ public class ExternalProjectImages
         public System.Type DesignerFactoryType;
         public System.Type SettingsPageType;
         public System.Type DebugPageType;
+
+        /// <summary>
+        /// The property page types that the IDE package registers, by name (part 006's
+        /// PageRegistry.PageTypesByName).
+        /// </summary>
+        public System.Collections.Generic.Dictionary<string, System.Type> PageRegistry;
     }
 
     public readonly Settings Pages;

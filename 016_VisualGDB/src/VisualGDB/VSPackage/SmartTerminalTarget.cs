@@ -532,7 +532,7 @@ namespace VisualGDB.VSPackage
                         DesignerFactoryType = typeof (LinuxKernelProjectDesignerFactory),
                         SettingsPageType = typeof (ExportedSettingsPage),
                         DebugPageType = typeof (DebugPage),
-                        PageRegistry = PropertyPageRegistry.Default,
+                        PageRegistry = global::PageRegistry.PageTypesByName,
                     });
 
                 // The order of these checks decides which loader wins if a settings type matched
@@ -560,7 +560,7 @@ namespace VisualGDB.VSPackage
                         HeadersPageType = typeof (HeadersExplorerPage),
                         AdvancedPageType = typeof (AdvancedPage),
                         DeploymentPageType = typeof (DeploymentPage),
-                        PageRegistry = PropertyPageRegistry.Default,
+                        PageRegistry = global::PageRegistry.PageTypesByName,
                     });
                 // A plain CMake load is tried first; when it yields null, the MSBuild-hosted CMake
                 // loader is used.
