@@ -580,6 +580,13 @@ internal abstract partial class CMakeProjectModel : IProjectContext, IResolverCo
 	public IDisposable DeleteLocalFiles(Priority3 priority, string[] paths) => SuppressChangeNotifications(priority, paths);
 
 	/// <summary>
+	/// The project as the package's commands wrap it (ProjectInfoAdapter.Create) while an IDE
+	/// project node hosts it (its Host is the node's hierarchy); null before that, when callers go
+	/// through the IDE's automation object instead.
+	/// </summary>
+	public CMakeProjectModel GetCoreProject() => Host is Microsoft.VisualStudio.Shell.Interop.IVsHierarchy ? this : null;
+
+	/// <summary>
 	/// The configuration that the IDE has made active (null until it sets one).
 	/// </summary>
 	public abstract DeviceInfo ActiveConfiguration { get; }
