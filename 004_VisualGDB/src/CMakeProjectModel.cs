@@ -499,10 +499,12 @@ internal abstract partial class CMakeProjectModel : IProjectContext, IResolverCo
 	}
 
 	/// <summary>
-	/// Releases what the project holds when the IDE closes it.
+	/// Releases what the project holds when the IDE closes it. The load state tells the project's
+	/// node first that it is unloading.
 	/// </summary>
 	public virtual void Dispose()
 	{
+		LoadState = ProjectLoadState.Unloading(LoadState.Mode);
 	}
 
 	/// <summary>
@@ -517,6 +519,12 @@ internal abstract partial class CMakeProjectModel : IProjectContext, IResolverCo
 	/// computer.
 	/// </summary>
 	public DirectSSHFileSystem RemoteFileSystem { get; protected set; }
+
+	/// <summary>
+	/// Opens and saves the project's files that stay on its build machine, for the IDE's project
+	/// node (the documents it names with a "://" path); null when the project has none.
+	/// </summary>
+	public virtual IRemoteFileAccessManager RemoteFileAccessManager => RemoteFileSystem;
 
 	/// <summary>
 	/// The files that a build or a configure step read, with their write times, kept beside its
@@ -570,6 +578,13 @@ internal abstract partial class CMakeProjectModel : IProjectContext, IResolverCo
 	/// Files of the project that are about to be deleted (see RenameLocalFile).
 	/// </summary>
 	public IDisposable DeleteLocalFiles(Priority3 priority, string[] paths) => SuppressChangeNotifications(priority, paths);
+
+	/// <summary>
+	/// The project as the package's commands wrap it (ProjectInfoAdapter.Create) while an IDE
+	/// project node hosts it (its Host is the node's hierarchy); null before that, when callers go
+	/// through the IDE's automation object instead.
+	/// </summary>
+	public CMakeProjectModel GetCoreProject() => Host is Microsoft.VisualStudio.Shell.Interop.IVsHierarchy ? this : null;
 
 	/// <summary>
 	/// The configuration that the IDE has made active (null until it sets one).
