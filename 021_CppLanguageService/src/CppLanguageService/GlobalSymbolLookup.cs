@@ -111,7 +111,7 @@ namespace CppLanguageService
             }
 
             public string Name => SymbolNameFormatter.FormatName(Data.FQN, _Owner.FormatOptions) ?? "???";
-            public ColoredTextBlockCollection ColoredBlocks => _Owner.FormatItem(Data);
+            public MeldeTia.Text.ColoredTextBlockCollection ColoredBlocks => _Owner.FormatItem(Data);
             public string FQN => Data.FQN;
 
             public uint GetInternalID() => Data.ID;
@@ -233,14 +233,14 @@ namespace CppLanguageService
             CppLanguageServiceProject preferred = null, match = null;
             foreach (var fn in _SourceFilters)
             {
-                var project = _LanguageService.ProjectManager.LookupProject(fn, false);
-                if (!(project?.UnderlyingProject is CppLanguageServiceProject c))
+                var project = _LanguageService.ProjectManager.GetProjectWrapper(fn, false);
+                if (!(project?.Backend is CppLanguageServiceProject c))
                     continue;
 
                 if (preferred == null)
                     preferred = c;
 
-                if (project.HasFile(normalizedPath))
+                if (project.ContainsFile2(normalizedPath))
                     return c;
                 else if (c.HasDefinitionOfPath(normalizedPath))
                     match = c;
@@ -251,7 +251,7 @@ namespace CppLanguageService
 
         CppLanguageServiceProject LoadProject(string projectFile)
         {
-            return _LanguageService.ProjectManager.FindProject(projectFile, true) as CppLanguageServiceProject;
+            return _LanguageService.ProjectManager.GetBackend(projectFile, true) as CppLanguageServiceProject;
         }
 
         void NotifyPropertyChanged(string p) { PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(p)); }
@@ -319,9 +319,9 @@ namespace CppLanguageService
                 // An EntryCount of 0 from the update is logged as a freshly built list with
                 // timings. Otherwise the cached list is logged as loaded.
                 if (stats.EntryCount == 0)
-                    _LanguageService.LogEvent($"Created a list of {stats.TotalSolutionEntriesCount} solution symbols. Detailed timing:export={stats.ExportDuration}/sort={stats.SortDuration}/build={stats.IndexBuildDuration}/save={stats.SerializeDuration}");
+                    _LanguageService.LogManager.WriteEntry(EntryLogger.EntryType.Info, EntryLogger.Component.CodeExplorer, $"Created a list of {stats.TotalSolutionEntriesCount} solution symbols. Detailed timing:export={stats.ExportDuration}/sort={stats.SortDuration}/build={stats.IndexBuildDuration}/save={stats.SerializeDuration}", null, null);
                 else
-                    _LanguageService.LogEvent($"Loaded a cached list of {stats.TotalSolutionEntriesCount} solution symbols.");
+                    _LanguageService.LogManager.WriteEntry(EntryLogger.EntryType.Info, EntryLogger.Component.CodeExplorer, $"Loaded a cached list of {stats.TotalSolutionEntriesCount} solution symbols.", null, null);
 
                 if (stats.TotalSolutionEntriesCount > 0)
                     FoundSymbolsLabel = "Found " + DravidorCodeConvert.CommaSeparatedInt64(stats.TotalSolutionEntriesCount, false) + " symbols:";
@@ -743,7 +743,7 @@ namespace CppLanguageService
             ApplyFilter(LookupFlags.None);
         }
 
-        GalleRio.IntelliSense.ColoredTextBlockCollection FormatItem(GlobalSymbolHandler.Entry entry)
+        MeldeTia.Text.ColoredTextBlockCollection FormatItem(GlobalSymbolHandler.Entry entry)
         {
             var completion = SymbolNameFormatter.FromString(entry.FQN);
             string original = completion?.ToString(FormatOptions);
@@ -758,7 +758,7 @@ namespace CppLanguageService
 
                 var l = _Filter;
                 if (string.IsNullOrEmpty(l) || string.IsNullOrEmpty(original))
-                    return ColoredTextBlockCollection.MakeSimple(parentType + original);
+                    return MeldeTia.Text.ColoredTextBlockCollection.MakeSimple(parentType + original);
 
                 // The parsed matcher is cached per filter text. If it fails or returns null, plain
                 // case-insensitive substring highlighting is used.
@@ -767,18 +767,18 @@ namespace CppLanguageService
                     if (_FilterMatcherHolder?.Filter2 != l)
                         _FilterMatcherHolder = new FilterMatcherHolder(l);
 
-                    var r = _FilterMatcherHolder?.Matcher?.Colorize(original, parentType);
+                    var r = _FilterMatcherHolder?.Matcher?.TryComputeHighlights(original, typeof(HighlightBrushType), (int)HighlightBrushType.Normal, parentType);
                     if (r != null)
                         return r;
                 }
                 catch
                 {
                 }
-                return ColoredTextBlockCollection.HighlightAll(original, l, StringComparison.InvariantCultureIgnoreCase, parentType, null, HighlightBrushType.Transient);
+                return MeldeTia.Text.ColoredTextBlockCollection.HighlightAll(original, l, StringComparison.InvariantCultureIgnoreCase, HighlightBrushType.Normal, parentType, null);
             }
             catch
             {
-                return ColoredTextBlockCollection.MakeSimple(parentType + original);
+                return MeldeTia.Text.ColoredTextBlockCollection.MakeSimple(parentType + original);
             }
         }
 
@@ -813,7 +813,7 @@ namespace CppLanguageService
             _FilterCollection = new KindFilterCollection(pm.GlobalFilters, false);
 
             _FileList = ls.CodeDBFactory.Open<GlobalSymbolHandler>(manager => manager.OpenProjectDB(ls.ProjectManager.OpenSolutionOptions), CodeDBKind.GlobalSymbols);
-            _SourceFilters = ls.ProjectManager.GetProjectFilters();
+            _SourceFilters = ls.ProjectManager.GetProjectPaths();
 
             _Timer = new DispatcherTimer(DispatcherPriority.Normal);
             _Timer.Interval = TimeSpan.FromMilliseconds(100);

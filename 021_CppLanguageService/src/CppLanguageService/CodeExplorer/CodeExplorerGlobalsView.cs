@@ -691,6 +691,11 @@ namespace CppLanguageService.CodeExplorer
 
         public IRefactorScriptRunner RefactorScriptRunner => null;
 
+        // The globals view has no view presets: the list is empty and there is nothing to configure.
+        public ICodeExplorerViewPreset[] Presets => new ICodeExplorerViewPreset[0];
+        public ICodeExplorerViewPreset SelectedPreset { get; set; }
+        public void ConfigurePresets() { }
+
         private void ShowCommonRoots(SymbolGraphNode[] roots)
         {
             using (this.DetailNodes.EnterBatchScope(0))

@@ -691,7 +691,7 @@ namespace CppLanguageService.CodeExplorer
                 this.symbolName = symbolName;
             }
 
-            public override INavigableItem[] Children
+            public new INavigableItem[] Children
             {
                 get
                 {

@@ -312,6 +312,11 @@ namespace CppLanguageService.CodeExplorer
 
 		public IEnumerable<GridItem> AllSelectedNodes { get; set; }
 
+		// The outline has no view presets: the list is empty and there is nothing to configure.
+		public ICodeExplorerViewPreset[] Presets => new ICodeExplorerViewPreset[0];
+		public ICodeExplorerViewPreset SelectedPreset { get; set; }
+		public void ConfigurePresets() { }
+
 		public ICodeExplorerFilterController Filter { get { return m_FilterController; } }
 
 		public override string ToString()

@@ -87,5 +87,8 @@ namespace ZalmeZa.Editor.Coordinates
 		{
 			return InclusiveStart + " - " + ExclusiveEnd;
 		}
+
+		public SourceCoordinates Start => InclusiveStart;
+		public SourceCoordinates End => ExclusiveEnd;
 	}
 }

@@ -1,0 +1,16 @@
+using System;
+using CppProjectEngine.CodeExplorer;
+
+namespace CppLanguageService
+{
+	/// <summary>
+	/// The Code Explorer icon of a symbol kind: the GlobalSymbolIcon of the same name, or None.
+	/// </summary>
+	public static class IconProvider
+	{
+		public static GlobalSymbolIcon GetIcon(TokenKind kind)
+		{
+			return Enum.TryParse(kind.ToString(), out GlobalSymbolIcon icon) ? icon : GlobalSymbolIcon.None;
+		}
+	}
+}
