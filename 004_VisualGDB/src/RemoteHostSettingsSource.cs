@@ -48,4 +48,31 @@ public abstract class RemoteHostSettingsSource
 		/// </summary>
 		public override string Text => (string.IsNullOrEmpty(WorkingDirectory) ? "" : "cd " + QuotePath(WorkingDirectory) + " && ") + _CommandLine + "\n";
 	}
+
+	/// <summary>
+	/// A shell with the environment of a toolchain (the project's, as it runs on that host): each
+	/// variable that the toolchain sets is exported; without a toolchain, a plain shell.
+	/// </summary>
+	public class ToolchainBased : RemoteHostSettingsSource
+	{
+		public ToolchainInfo Toolchain { get; }
+
+		public ToolchainBased(ToolchainInfo toolchain)
+		{
+			Toolchain = toolchain;
+		}
+
+		public override string Text
+		{
+			get
+			{
+				var result = new System.Text.StringBuilder();
+				var records = Toolchain?.GetFullEnvironment()?.Records;
+				if (records != null)
+					foreach (var record in records)
+						result.Append("export " + record.VariableName + "=" + QuotePath(record.Value ?? "") + "\n");
+				return result.ToString();
+			}
+		}
+	}
 }

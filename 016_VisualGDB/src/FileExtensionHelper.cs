@@ -1,4 +1,6 @@
 using System.Text;
+using VisualGDB.Backend.NewToolchainEngine;
+using ZalmeZa.Commands;
 
 public static class FileExtensionHelper
 {
@@ -18,5 +20,16 @@ public static class FileExtensionHelper
 			result.Append(c);
 		}
 		return result.ToString();
+	}
+
+	/// <summary>
+	/// A Linux project's toolchain as it runs on the machine of the setup (its transport decides
+	/// the form of the paths); null when the project has no managed toolchain.
+	/// </summary>
+	internal static ToolchainInfo ToToolchain(PathSegments.LinuxToolchainSetup setup)
+	{
+		if (setup?.Toolchain == null)
+			return null;
+		return setup.Toolchain.Evaluate(setup.Environment, new EvaluationContext2(RemoteHostSettings.IsValid(setup.Host) ? setup.Host.Transport : default(TransportType)));
 	}
 }
