@@ -117,6 +117,25 @@ internal class DebugLaunchContext : PathSegments, ConsoleSignals.IWarningReporte
 	/// Waits up to timeout milliseconds for the session's program to end; true when it has ended
 	/// or no session was started.
 	/// </summary>
+	/// <summary>
+	/// The progress window of a run without debugging (LaunchGDBProjectWithoutDebugging); null
+	/// otherwise.
+	/// </summary>
+	public Dravidor.GUI.Portable.Legacy.IItemizedProgressReporter ProgressReporter { get; set; }
+
+	/// <summary>
+	/// The test run that drives this session's program (set by the runner when it is made); null
+	/// for a session that runs no tests.
+	/// </summary>
+	public TestRunnerBase TestRun { get; internal set; }
+
+	SessionCommandEvents _CommandEvents;
+
+	/// <summary>
+	/// The commands that the session starts, as their consoles are registered in GDB's log.
+	/// </summary>
+	public SessionCommandEvents CommandEvents => _CommandEvents ?? (_CommandEvents = new SessionCommandEvents(LogSink));
+
 	public bool Sync(int timeout) => Host?.WaitForEnd(timeout) ?? true;
 
 	/// <summary>

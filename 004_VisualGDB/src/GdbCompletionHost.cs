@@ -227,4 +227,15 @@ public class GdbCompletionHost
 			HelpTopics.OpenHelpTopic(HelpTopics.HelpTopic.LinuxSymbolsLoad);
 		return true;
 	}
+
+	/// <summary>
+	/// The test run that drives the session (the integration tests it replays); null for a
+	/// session that runs no tests.
+	/// </summary>
+	internal TestRunnerBase GetTestRun() => Context?.TestRun;
+
+	/// <summary>
+	/// The test framework of the session's project; null when the project has none.
+	/// </summary>
+	public TestFrameworkSettings TestFramework => Context?.TestFramework;
 }

@@ -312,6 +312,20 @@ internal class MbedSettingsBase : DebugSessionBase, ISimpleGDBSession
 	}
 
 	/// <summary>
+	/// Trace engine boundary: the client of the session's instruction trace, which the Live Tracing
+	/// window reads. The instruction-trace engine (EmbeddedTraceClient and the tracer under it) is
+	/// not in this build, so an embedded session has none: null.
+	/// </summary>
+	public ICoverageFunctionFinder GetTracingClient() => null;
+
+	/// <summary>
+	/// Profiler engine boundary: the embedded profiler's backend that the Live Profiling window
+	/// follows. The embedded profiler (its sampling backend and sample stream) is not in this
+	/// build, so an embedded session has none: null.
+	/// </summary>
+	public IProfilerSource GetProfilerBackend() => null;
+
+	/// <summary>
 	/// The progress of a programming sequence, written to the session's output.
 	/// </summary>
 	class LoadProgress : ILoadProgressReporter

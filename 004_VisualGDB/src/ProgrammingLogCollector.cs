@@ -27,4 +27,13 @@ public class ProgrammingLogCollector : IConsoleSink
 				return _Lines.ToArray();
 		}
 	}
+
+	/// <summary>
+	/// A line that one of the commands of the run printed (SessionCommandEvents' log sink).
+	/// </summary>
+	public void OnLogLine(GdbLogSink.LogSource source, CommandArgs2 console, GdbLogSink.LogLevel level, string line, object tag, DateTime timestamp)
+	{
+		lock (_Lines)
+			_Lines.Add(line);
+	}
 }

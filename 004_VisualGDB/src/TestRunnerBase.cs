@@ -16,6 +16,8 @@ internal abstract class TestRunnerBase : System.IDisposable {
     /// </summary>
     public TestRunnerBase(DebugLaunchContext session, int timeout, System.Collections.Generic.IEnumerable<CallFrame> handlers) {
         Session = session;
+        if (session != null)
+            session.TestRun = this;
         this.timeout = timeout;
         Handlers = System.Linq.Enumerable.ToArray(handlers);
         new System.Threading.Thread(new System.Threading.ThreadStart(this.WatchdogLoop)).Start();

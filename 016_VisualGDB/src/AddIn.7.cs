@@ -627,7 +627,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
                         terminalSettings,
                         session?.GetDeviceSettings(),
                         session.Settings?.LaunchOptions?.ProjectInfo?.RawTerminalResetSequence,
-                        (TerminalProfile?)((ProjectSettingsBase)session?.Settings)?.TerminalSettings);
+                        (session?.Settings as ITerminalSettingsProvider)?.TerminalSettings);
                     addIn.RawTerminalWindow.ActivateWithReason(RawTerminalActivationReason.SessionStarting, host => host.InnerControl?.Initialize((ITerminalSettings)settingsBundle));
                     return true;
                 }
@@ -640,7 +640,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             // A profiler is shown either for embedded subsystems with a profiler backend or for
             // subsystems that expose the profiler extension.
             if ((session?.Settings?.Configuration as MbedSettingsBase)?.GetProfilerBackend() != null ||
-                ((SubsystemExtensionHost)(session?.Settings.Configuration as ISubsystemExtensionHost))?.GetExtension<IProfilerSource>() != null)
+                session?.Settings?.GetSubsystem<IProfilerSource>(false) != null)
             {
                 addIn.profilerWindow.ActivateWithReason(ProfilerActivationReason.SessionStarted, profiler => profiler.StartSession(session));
                 return true;

@@ -52,6 +52,16 @@ namespace VisualGDB.WPF.IntegrationTests
 			ShowRun();
 		}
 
+		/// <summary>
+		/// A debug session of a project with a test framework that replays no tests: the window
+		/// shows the framework, and that steps of an integration test can be recorded in it.
+		/// </summary>
+		internal void OnSessionStarted(TestFrameworkSettings framework, DebugSettings2 timestamps)
+		{
+			OnSessionStarted((EmbeddedTestRunner)null);
+			Dispatcher.BeginInvoke(new Action(() => _Status.Text = "Debugging a project with the " + (framework?.Definition?.Name ?? framework?.Definition?.ID) + " test framework: no integration tests are being replayed."));
+		}
+
 		void OnCurrentTestChanged()
 		{
 			Dispatcher.BeginInvoke(new Action(ShowRun));
