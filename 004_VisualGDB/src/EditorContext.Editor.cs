@@ -272,11 +272,12 @@ public partial class EditorContext
 	}
 
 	/// <summary>
-	/// The indentation of a new line (005 GetSuggestion): inside a multi-line comment the previous
-	/// line's "*" prefix continues when the settings ask for it; otherwise the previous non-empty
-	/// line's indentation, one level deeper after an opening brace. When the new line starts with
-	/// the brace that closes that block, closingIndent is the indentation that the brace keeps on
-	/// its own line; otherwise null.
+	/// The indentation of a line (005 GetSuggestion; CodeSource.AutoIndent puts it in front of the
+	/// caret's line): inside a multi-line comment the previous line's "*" prefix continues when the
+	/// settings ask for it; otherwise the previous non-empty line's indentation, one level deeper
+	/// after an opening brace and one level less for a closing one. Between "{" and "}" the line
+	/// (the brace's) keeps the block's indentation and closingIndent is the deeper indentation of
+	/// the new line that AutoIndent opens above it; otherwise closingIndent is null.
 	/// </summary>
 	public string GetNewLineIndentation(EditorSession editor, int line, out string closingIndent)
 	{
@@ -305,13 +306,19 @@ public partial class EditorContext
 
 		string baseText = GetLine(editor, baseLine);
 		string indent = global::Indentation.GetLeadingWhitespace(baseText) ?? "";
-		if (baseText.TrimEnd().EndsWith("{") && settings.Formatting.Indentation.IndentBlockContents)
+		bool opens = baseText.TrimEnd().EndsWith("{") && settings.Formatting.Indentation.IndentBlockContents;
+		bool closes = (GetLine(editor, line) ?? "").TrimStart().StartsWith("}");
+		if (opens && closes)
 		{
-			string current = GetLine(editor, line) ?? "";
-			if (current.TrimStart().StartsWith("}"))
-				closingIndent = indent;
-			return indent + Indentation.Prefix;
+			// Return between "{" and "}": the brace keeps the block's indentation on the line
+			// below, the new line between them gets one level more.
+			closingIndent = indent + Indentation.Prefix;
+			return indent;
 		}
+		if (opens)
+			return indent + Indentation.Prefix;
+		if (closes && indent.EndsWith(Indentation.Prefix))
+			return indent.Substring(0, indent.Length - Indentation.Prefix.Length);
 		return indent;
 	}
 
@@ -432,8 +439,6 @@ public partial class EditorContext
 					continue;
 				string ignored;
 				string indent = GetNewLineIndentation(editor, line, out ignored);
-				if (text.TrimStart().StartsWith("}") && indent.Length >= Indentation.Prefix.Length && indent.EndsWith(Indentation.Prefix))
-					indent = indent.Substring(0, indent.Length - Indentation.Prefix.Length);
 				string current = global::Indentation.GetLeadingWhitespace(text) ?? "";
 				if (current != indent)
 					result.Add(new TextChange(SourceRange.MakeSingleLine(line, 0, current.Length), indent, TextChange.LineEndingMode.Original));
