@@ -6,7 +6,7 @@ using System.Collections.Generic;
 /// kept in the workspace's rules folder when the workspace has one, and the languages that
 /// snippets can be limited to.
 /// </summary>
-public partial class AIEngine : ILineProvider
+public class AIEngine : ILineProvider
 {
 	public readonly AISheetSet GlobalSettings;
 

@@ -494,7 +494,7 @@ public partial class EditorContext
 		if (offset < 0 || now == null)
 			return SourceCoordinates.Invalid;
 		parse.Owner.AdjustOffset(FilePath, ref offset, now);
-		SourceRange range = CodeSense.GetSourceRangeForOffset(FilePath, now.ToCharOffset(offset));
+		SourceRange range = CodeSense.GetSourceRangeForOffset(FilePath, offset);
 		return range.InclusiveStart;
 	}
 
