@@ -102,6 +102,14 @@ public class EditorAnnotationSource : AnnotationSource
 
 	void OnProvidersChanged()
 	{
+		// A closed file's annotations are shown nowhere any more: it stops listening.
+		if (_File.IsDisposed)
+		{
+			_File.CodeSense.Host.AnnotationProvidersChanged -= OnProvidersChanged;
+			lock (_ChangedHandlers)
+				Subscribe(new IAnnotationProvider2[0]);
+			return;
+		}
 		lock (_ChangedHandlers)
 			if (_ChangedHandlers.Count != 0)
 				Subscribe(_File.CodeSense.Host.AnnotationProviders);
