@@ -715,4 +715,23 @@ public class PathUtilities2 : ITokenizationService
 			}
 		}
 	}
+
+	CppProjectEngine.CodeExplorer.ICodeExplorerController _CodeExplorerController;
+
+	/// <summary>
+	/// The Code Explorer's controller while there is something to explore; null otherwise.
+	/// </summary>
+	public CppProjectEngine.CodeExplorer.ICodeExplorerController GetCodeExplorerController() => _CodeExplorerController;
+
+	/// <summary>
+	/// Whoever makes the Code Explorer's controller hands it over here (null when it goes away);
+	/// the subscribers of CodeExplorerStateChanged hear of each change.
+	/// </summary>
+	public void SetCodeExplorerController(CppProjectEngine.CodeExplorer.ICodeExplorerController controller)
+	{
+		if (controller == _CodeExplorerController)
+			return;
+		_CodeExplorerController = controller;
+		CodeExplorerStateChanged?.Invoke(this, new CppProjectEngine.CodeExplorer.CodeExplorerStateEventArgs(controller));
+	}
 }
