@@ -1280,6 +1280,13 @@ internal class AIEditSession : SessionBase
         }
     }
 
+    public AISessionState GetState() => SessionState;
+
+    /// <summary>
+    /// Keeps all edits and ends the session (the "Accept All" of ResolveChanges).
+    /// </summary>
+    public void Accept() => CloseSession();
+
     public class ReplayStep2
     {
         public readonly LinearAIEditingStep Current;

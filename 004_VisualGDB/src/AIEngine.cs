@@ -303,4 +303,55 @@ public class AIEngine : ILineProvider
 			DownloadedWorkspaceRules = downloadedWorkspaceRules;
 		}
 	}
+
+	/// <summary>
+	/// The AI editing session that is open (the last one started and not closed yet); null when
+	/// there is none.
+	/// </summary>
+	internal AIEditSession GetCurrentSession()
+	{
+		AIEditSession current = null;
+		foreach (var observer in Observers.ActiveSessions)
+			if (observer.Session is AIEditSession session)
+				current = session;
+		return current;
+	}
+
+	/// <summary>
+	/// Opens an AI editing session on the document that the context names (the code sense's
+	/// InitiateAIEdit) and gives its view; the session counts as open until it is closed.
+	/// </summary>
+	public AIChatView StartSession(IDocumentHost context)
+	{
+		var session = new AIEditSession(this, context);
+		session.Activate();
+		return session.View;
+	}
+
+	/// <summary>
+	/// Brings up the AI session window with the open session (the IDE host shows the window that
+	/// AIToolWindowType.Session names).
+	/// </summary>
+	public void ShowProgressWindow()
+	{
+		if (ToolWindowRoot?.ShowToolWindow(ObroVex.GUI.ToolWindows.AIToolWindowType.Session, GardaTec.ToolWindowActivationFlags.Activate) is ObroVex.GUI.ToolWindows.AdvancedLinearSessionWindow.ModelImpl window)
+			window.SessionModel = GetCurrentSession()?.View;
+	}
+
+	/// <summary>
+	/// The AI-edit button of an editor showing the document (the code sense only holds it).
+	/// </summary>
+	public Dravidor.Editor.DataModel.StructuredEditButton CreateStructuredEditButton(ZalmeZa.Documents.DocumentPath documentPath) => new DocumentEditButton(this, documentPath);
+
+	public class DocumentEditButton : Dravidor.Editor.DataModel.StructuredEditButton
+	{
+		public readonly AIEngine Engine;
+		public readonly ZalmeZa.Documents.DocumentPath Document;
+
+		public DocumentEditButton(AIEngine engine, ZalmeZa.Documents.DocumentPath document)
+		{
+			Engine = engine;
+			Document = document;
+		}
+	}
 }

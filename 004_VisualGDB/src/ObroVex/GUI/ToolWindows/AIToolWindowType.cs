@@ -6,5 +6,9 @@ namespace ObroVex.GUI.ToolWindows
 	public enum AIToolWindowType
 	{
 		RegexTesting,
+		/// <summary>
+		/// The AI session window (AdvancedLinearSessionWindow) that shows the open session.
+		/// </summary>
+		Session,
 	}
 }
