@@ -1264,7 +1264,7 @@ namespace CppLanguageService
 				}
 
 				var model = ai.StartSession(new ActiveDocumentContext(addin.aiHost, primaryCoordinates, attachment));
-				return new SessionViewModel(ai, model, null);
+				return new EditingSessionProgressModel(ai, model, null);
 			}
 
 			/// <summary>
