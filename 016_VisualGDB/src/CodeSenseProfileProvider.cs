@@ -592,12 +592,15 @@ public partial class CodeSenseProfileProvider
     }
 
     /// <summary>
-    /// The backend's view of a wrapped project: its file, the IDE's VC project and the
+    /// The backend's view of a wrapped project: its file, the IDE's VC project (the package's
+    /// wrapper holds the IDE's automation project, wrapped as DebugIntegration does) and the
     /// configuration the IDE has selected (as ProjectContextTracker makes it).
     /// </summary>
     static BuildTarget3 ToBuildTarget(IProjectInfo project)
     {
-        return new BuildTarget3(project.FullName, project.NativeProject as IVCProject) { ActiveConfiguration = project.ActiveConfiguration.NameIncludingPlatform };
+        EnvDTE.Project dteProject = project.NativeProject as EnvDTE.Project;
+        IVCProject vcProject = project.NativeProject as IVCProject ?? (dteProject == null ? null : VcProjectFactory.WrapProject(dteProject.DTE.Solution, dteProject));
+        return new BuildTarget3(project.FullName, vcProject) { ActiveConfiguration = project.ActiveConfiguration.NameIncludingPlatform };
     }
 
     static IProjectDescriptor ToDescriptor(IProjectInfo project, ConfigurationBase configuration)
