@@ -49,10 +49,13 @@ internal class RemoteHeaderLocator : IRemoteFileLocator
 	/// </summary>
 	public RemoteFileLocatorHint Hint => null;
 
+	/// <summary>
+	/// The change is announced on the UI thread, where the header discovery bar binds to it.
+	/// </summary>
 	void SetProperty<T>(ref T field, T value, string name)
 	{
 		field = value;
-		PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
+		AppHost.BeginInvoke(() => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name)));
 	}
 
 	/// <summary>
@@ -156,7 +159,7 @@ internal class RemoteHeaderLocator : IRemoteFileLocator
 			SetProperty(ref _RepairStatus, null, nameof(RepairStatus));
 			lock (_Lock)
 				_MissingHeaders = new string[0];
-			BackgroundRepairCompleted?.Invoke(this, new BackgroundRepairCompleteEventArgs { ReattachToProject = false });
+			AppHost.BeginInvoke(() => BackgroundRepairCompleted?.Invoke(this, new BackgroundRepairCompleteEventArgs { ReattachToProject = false }));
 		});
 	}
 
