@@ -42,7 +42,7 @@ internal static class VCConfigurationCodeSense
 	}
 
 	/// <summary>
-	/// A configuration of the IDE's own Android platform (clang): the IDE's compiler rule (CL).
+	/// A configuration of the IDE's own Android platform (clang): the IDE's compiler tool (the CL rule).
 	/// </summary>
 	public static CodeSenseProfile ForAndroidPlatform(string projectPath, IVCConfiguration configuration) => FromCompilerRule(projectPath, configuration);
 
@@ -51,13 +51,18 @@ internal static class VCConfigurationCodeSense
 	/// </summary>
 	public static CodeSenseProfile ForAndroidApplication(string projectPath, IVCConfiguration configuration) => FromCompilerRule(projectPath, configuration);
 
+	/// <summary>
+	/// An MSBuild configuration's compiler tool gives the two lists (IMSBuildConfiguration); other
+	/// configurations are read through the rule's properties.
+	/// </summary>
 	static CodeSenseProfile FromCompilerRule(string projectPath, IVCConfiguration configuration)
 	{
 		if (configuration == null)
 			return null;
+		var msbuild = configuration as IMSBuildConfiguration;
 		return FromFlags(projectPath, configuration,
-			SplitList(configuration.GetCustomPropertyValue("CL", "AdditionalIncludeDirectories", false)),
-			SplitList(configuration.GetCustomPropertyValue("CL", "PreprocessorDefinitions", false)));
+			SplitList(msbuild != null ? msbuild.IncludeDirectories : configuration.GetCustomPropertyValue("CL", "AdditionalIncludeDirectories", false)),
+			SplitList(msbuild != null ? msbuild.PreprocessorMacros : configuration.GetCustomPropertyValue("CL", "PreprocessorDefinitions", false)));
 	}
 
 	static string[] SplitList(string value) => (value ?? "").Split(';').Select(s => s.Trim()).Where(s => s != "" && !s.StartsWith("%(")).ToArray();
