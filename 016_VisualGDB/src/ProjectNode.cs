@@ -819,7 +819,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, IVirtualProj
 
         // The parent directory is reported to source control before the glyph query.
         this.ReportDirectoryToScc(file.Path);
-        i2.n_2();
+        i2.UpdateState();
         VsStateIcon[] array = new VsStateIcon[1];
         uint[] array2 = new uint[1];
         if (ErrorHandler.Succeeded(manager.GetSccGlyph(1, new string[1] { file.Path }, array, array2)))
