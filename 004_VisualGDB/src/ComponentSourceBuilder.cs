@@ -14,8 +14,7 @@ class ComponentSourceBuilder : ComponentModelBase
     private readonly WicedProject _Host;
     private readonly EditableFileCache<SourceTokenProvider, SettingNode, BuildEnvironment4> _MakefileCache;
 
-    public ComponentSourceBuilder(WicedProject host) : base(host,
-        new CMakeDiscoveryOptions())
+    public ComponentSourceBuilder(WicedProject host) : base(host)
     {
         _Host = host;
         _MakefileCache = new EditableFileCache<SourceTokenProvider, SettingNode, BuildEnvironment4>(host, (builder, location) => new SourceTokenProvider(builder, location));
@@ -155,6 +154,11 @@ class WicedProject : BuildSystemBase
     private readonly WICEDProjectSubsystemSettings projectSettings;
     private readonly ConfigurationCollection2 configurationList;
 
+    /// <summary>
+    /// The items of the project's drop-down menu.
+    /// </summary>
+    public WICEDDropdownMenuItemsHost DropdownMenuItems { get; }
+
     protected override string QueryingStatusText => "Querying WICED code model...";
 
     /// <summary>
@@ -208,7 +212,7 @@ class WicedProject : BuildSystemBase
         var target = AnalysisResults?.OfType<LinkerInfo>()?.FirstOrDefault();
         if (target != null)
         {
-            if (target.PrimaryTarget?.LinkerFlags != null)
+            if (target.PrimaryTarget?.LinkerArguments != null)
             {
                 string linkerScript = null;
                 // Linker flags are read in order. A flag given alone ("-T", "-Wl,-T", "-L") means
@@ -216,7 +220,7 @@ class WicedProject : BuildSystemBase
                 // app.ld, and "-Tapp.ld" gives the same result directly.
                 bool nextIsScript = false, nextIsFolder = false;
                 List<string> folders = new List<string>();
-                foreach(var entry in target.PrimaryTarget.LinkerFlags)
+                foreach(var entry in target.PrimaryTarget.LinkerArguments)
                 {
                     // The value entry is consumed here, but it still goes through the flag checks
                     // below. A value that itself starts with "-T" would therefore replace the
@@ -232,7 +236,7 @@ class WicedProject : BuildSystemBase
                         // Relative paths are resolved against the makefile. Without a makefile
                         // they are kept as they are.
                         if (value != null && !Path.IsPathRooted(value) && target.MakefileFile != null)
-                            value = target.MakefileFile.RelativePathToAbsolutePath(value);
+                            value = target.MakefileFile.GetEntry(value).FullPath;
                         folders.Add(value);
                         nextIsFolder = false;
                     }
@@ -245,7 +249,7 @@ class WicedProject : BuildSystemBase
                 }
                 // When several -T flags appear, the last one wins.
                 if (linkerScript != null && !Path.IsPathRooted(linkerScript) && target.MakefileFile != null)
-                    linkerScript = target.MakefileFile.RelativePathToAbsolutePath(linkerScript);
+                    linkerScript = target.MakefileFile.GetEntry(linkerScript).FullPath;
 
                 projectInfoForBuilding.KnownLinkerScript = new LinkerScriptInfo(linkerScript, folders.ToArray());
             }
@@ -334,7 +338,7 @@ class WicedProject : BuildSystemBase
         // one folder. Otherwise it goes in the target folder.
         if (mustBeWritable)
         {
-            string [] folders = target.SourceFiles.Select(o => PathUtil2.ParentDirectory(o.Entry.LocalPath)).Distinct().ToArray();
+            string [] folders = target.SourceFiles.Select(o => PathUtil2.ParentDirectory(o.Entry.FullPath)).Distinct().ToArray();
             if (folders.Length == 1)
                 original = folders[0];
         }
@@ -505,7 +509,7 @@ class WicedProject : BuildSystemBase
         {
             WicedEnvironment environment = subsystem.GetEnvironment(Context);
             LinkerInfo result = new WicedLogParser(environment.RootDirectory).Parse(builtFiles);
-            CodeModel2 model = result.Model;
+            CodeModel2 model = result.CodeModel;
             result.Toolchain = environment.GetToolchain();
 
             foreach (CodeModel2.ItemTreeNode target in model.Targets.Values)
