@@ -38,4 +38,12 @@ public enum TokenKind
 	Asterisk = 32,
 	Slash = 32,
 	Backslash = 33,
+	/// <summary>
+	/// Symbol kinds of the Code Explorer (ILanguageEntityItem.TokenType): no kind, a function, a
+	/// variable, a built-in symbol.
+	/// </summary>
+	None = Unknown,
+	Function = 34,
+	Variable = 35,
+	BuiltIn = 36,
 }

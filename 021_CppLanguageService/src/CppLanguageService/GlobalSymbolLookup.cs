@@ -812,7 +812,7 @@ namespace CppLanguageService
 
             _FilterCollection = new KindFilterCollection(pm.GlobalFilters, false);
 
-            _FileList = ls.CodeDBFactory.Open<GlobalSymbolHandler>(manager => manager.OpenProjectDB(ls.ProjectManager.OpenSolutionOptions), CodeDBKind.GlobalSymbols);
+            _FileList = ls.CodeDBFactory.Open<GlobalSymbolHandler>(manager => manager.OpenProjectDB(ls.ProjectManager.SolutionPath), CodeDBKind.GlobalSymbols);
             _SourceFilters = ls.ProjectManager.GetProjectPaths();
 
             _Timer = new DispatcherTimer(DispatcherPriority.Normal);

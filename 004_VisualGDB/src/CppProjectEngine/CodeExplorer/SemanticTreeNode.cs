@@ -87,5 +87,38 @@ namespace CppProjectEngine.CodeExplorer
 		{
 			clipboard.WriteLine(Text);
 		}
+
+		/// <summary>
+		/// The node's children (the Code Explorer details views name them so).
+		/// </summary>
+		public System.Collections.ObjectModel.Collection<GridItem> ChildItems => Children;
+
+		/// <summary>
+		/// Runs once, with the node, the first time a load-on-demand node is expanded: it adds the children.
+		/// </summary>
+		public System.Windows.Input.ICommand LoadCommand { get; set; }
+
+		bool _LoadOnDemand;
+
+		/// <summary>
+		/// A load-on-demand node starts collapsed and gets its children from LoadCommand when it is first
+		/// expanded; a node that is fully populated is not.
+		/// </summary>
+		public void SetLoadOnDemand(bool loadOnDemand)
+		{
+			_LoadOnDemand = loadOnDemand;
+			if (loadOnDemand)
+				SetCollapsed(true);
+		}
+
+		protected override void OnCollapsedOrExpanded(bool isCollapsed)
+		{
+			base.OnCollapsedOrExpanded(isCollapsed);
+			if (!isCollapsed && _LoadOnDemand)
+			{
+				_LoadOnDemand = false;
+				LoadCommand?.Execute(this);
+			}
+		}
 	}
 }

@@ -650,6 +650,42 @@ namespace CppProjectEngine.Settings
 
             [FormattingException("Display 'show automatically' checkbox", "Shows the 'show window automatically' checkbox at the bottom of the Code Explorer window")]
             public bool DisplayHideCheckBox;
+
+            public bool ShowOutlineScopes;
+
+            public bool ShowOutlineScopeBar;
+
+            public bool ShowOutlineTemplateArgs;
+
+            public bool ShowOutlineFunctionArgs;
+
+            public bool ShowOutlineTags;
+
+            public bool ShowOutlineVariables;
+
+            public bool ShowIncludedFilesInOutline;
+
+            public bool ShowFunctionBlocksInOutline;
+
+            public bool ShowVariableBlocksInOutline;
+
+            public bool ShowNonFunctionBlocksInOutline;
+
+            public bool ShowOnlyBlocksWithStatements;
+
+            public bool ShowOtherBlockLikeEntities;
+
+            public bool GroupMethodsByScope;
+
+            public bool ShowIncludeDirectivesInOutline;
+
+            public bool ShowPreprocessorMacrosInOutline;
+
+            public bool AutoCollapseOutlineFunctions;
+
+            public bool ShowOutlineDetails;
+
+            public bool ShowGlobalDetails;
         }
 
         public struct CodeMapSettings

@@ -142,7 +142,7 @@ namespace CppLanguageService.CodeExplorer
             // updates instead.
             if (!TrackTargetEntities)
             {
-                if (Mode == CodeExplorerOutlineViewMode.AllReferences)
+                if (Mode == CodeExplorerOutlineViewMode.List)
                     ScrollMatchingNodeIntoView();
                 else
                     RebuildNodes();
@@ -178,7 +178,7 @@ namespace CppLanguageService.CodeExplorer
                 lastOutlineReferences = details.Targets;
                 if (TrackTargetEntities)
                 {
-                    if (Mode == CodeExplorerOutlineViewMode.AllReferences)
+                    if (Mode == CodeExplorerOutlineViewMode.List)
                         ScrollMatchingNodeIntoView();
                     else
                         RebuildNodes();
@@ -242,7 +242,7 @@ namespace CppLanguageService.CodeExplorer
             var rv = new OutlineNode(this, index, destSymbolID, cur.QualifiedName, type, SymbolNameFormatter.FromString(cur.QualifiedName), flags, depth);
             if (expand != ExpandLevel.None)
             {
-                if (Mode == CodeExplorerOutlineViewMode.RelatedTokens)
+                if (Mode == CodeExplorerOutlineViewMode.Structure)
                 {
                     // Recursive defers the children until the node is expanded, through
                     // LoadCommand. Children builds them now.
@@ -254,7 +254,7 @@ namespace CppLanguageService.CodeExplorer
                     else
                         PropagateSubitemsRecursively(rv, expand);
                 }
-                else if (Mode == CodeExplorerOutlineViewMode.RelatedEntities && type != TokenKind.BuiltIn)
+                else if (Mode == CodeExplorerOutlineViewMode.Relations && type != TokenKind.BuiltIn)
                 {
                     if (expand == ExpandLevel.Recursive)
                     {
@@ -264,7 +264,7 @@ namespace CppLanguageService.CodeExplorer
                     else
                         AddChildReferences(rv);
                 }
-                else if (Mode == CodeExplorerOutlineViewMode.FileReferences)
+                else if (Mode == CodeExplorerOutlineViewMode.References)
                 {
                     // Without a caller-supplied context, one is created from the symbol id for the
                     // reference search.
@@ -456,7 +456,7 @@ namespace CppLanguageService.CodeExplorer
                 using (DetailNodes.EnterBatchScope(0))
                 {
                     DetailNodes.RootItems.Clear();
-                    if (Mode == CodeExplorerOutlineViewMode.AllReferences)
+                    if (Mode == CodeExplorerOutlineViewMode.List)
                     {
                         foreach (var node in BuildGlobalItemTreeList())
                             DetailNodes.RootItems.Add(node);
@@ -484,7 +484,7 @@ namespace CppLanguageService.CodeExplorer
 
                 // Runs after the delayed-update scope has ended, once the rebuilt items are in
                 // place.
-                if (Mode == CodeExplorerOutlineViewMode.AllReferences && DetailNodes.RootItems.Count > 0)
+                if (Mode == CodeExplorerOutlineViewMode.List && DetailNodes.RootItems.Count > 0)
                     ScrollMatchingNodeIntoView();
             }
             catch (Exception ex)
@@ -494,7 +494,7 @@ namespace CppLanguageService.CodeExplorer
         }
 
         /// <summary>
-        /// Used in <see cref="CodeExplorerOutlineViewMode.AllReferences"/> mode
+        /// Used in <see cref="CodeExplorerOutlineViewMode.List"/> mode
         /// </summary>
         IEnumerable<OutlineNode> BuildGlobalItemTreeList()
         {
@@ -586,9 +586,9 @@ namespace CppLanguageService.CodeExplorer
                 {
                     switch (view.Mode)
                     {
-                        case CodeExplorerOutlineViewMode.RelatedEntities:
+                        case CodeExplorerOutlineViewMode.Relations:
                             return symbolFilters;
-                        case CodeExplorerOutlineViewMode.AllReferences:
+                        case CodeExplorerOutlineViewMode.List:
                             return kindFilters;
                         default:
                             return null;
@@ -677,7 +677,7 @@ namespace CppLanguageService.CodeExplorer
             private uint referenceTargetId = uint.MaxValue;
 
             public OutlineNode(CodeExplorerOutlineDetailsView view, FileIndex fileIndex, uint internalId, string qualifiedName, TokenKind tokenKind, SymbolNameFormatter symbolName, NameFormat format, int depth) :
-                base(view.GetTokenParts(symbolName, format), IconProvider.GetTokenIcon(tokenKind), false)
+                base(view.GetTokenParts(symbolName, format), IconProvider.GetIcon(tokenKind), false)
             {
                 HasExplicitDefinition = true;
                 this.format = format;
@@ -758,7 +758,7 @@ namespace CppLanguageService.CodeExplorer
             public void GoTo(GoToType go)
             {
                 NavigationTarget target;
-                if (go == GoToType.ItemDeclaration)
+                if (go == GoToType.Declaration)
                     target = NavigationTarget.Declaration;
                 else
                     target = NavigationTarget.Definition;

@@ -171,7 +171,7 @@ namespace CppLanguageService.CodeExplorer
 					try
 					{
 						if (m_ViewSettings.SingleClickNavigation)
-							items.GoTo(GoToType.Preview);
+							items.GoTo(GoToType.SelectionUpdated);
 					}
 					catch { }
 				}
@@ -526,12 +526,12 @@ namespace CppLanguageService.CodeExplorer
 
 			switch (command)
 			{
-				case OutlineItemCommand.CollapseChildren:
-				case OutlineItemCommand.ExpandChildren:
+				case OutlineItemCommand.CollapseDirectChildren:
+				case OutlineItemCommand.ExpandDirectChildren:
 					destinationTable = targetNode.Children;
 					break;
-				case OutlineItemCommand.CollapseOthers:
-				case OutlineItemCommand.ExpandOthers:
+				case OutlineItemCommand.CollapseLevel:
+				case OutlineItemCommand.ExpandLevel:
 					// Others means the target's siblings without the target itself. Similar
 					// searches only the top level of the tree, not nested nodes.
 					include = x => x != targetNode;
@@ -541,12 +541,12 @@ namespace CppLanguageService.CodeExplorer
 				case OutlineItemCommand.ExpandSiblings:
 					destinationTable = targetNode.Parent?.Children ?? Nodes.RootItems;
 					break;
-				case OutlineItemCommand.ToggleSiblings:
+				case OutlineItemCommand.ToggleLevelCollapse:
 					collapse = !targetNode.IsCollapsed();
 					destinationTable = targetNode.Parent?.Children ?? Nodes.RootItems;
 					break;
-				case OutlineItemCommand.CollapseSimilar:
-				case OutlineItemCommand.ExpandSimilar:
+				case OutlineItemCommand.CollapseType:
+				case OutlineItemCommand.ExpandType:
 					destinationTable = Nodes.RootItems;
 					include = x => x != targetNode && matcher.IsSameNodeType(x);
 					break;
@@ -1237,7 +1237,7 @@ namespace CppLanguageService.CodeExplorer
 
 			public void RunCommand(OutlineItemCommand cmd)
 			{
-				if (cmd == OutlineItemCommand.NavigateToIncludedFile)
+				if (cmd == OutlineItemCommand.OpenIncludedFile)
 				{
 					var inc = (m_Info as SemanticTree.IncludeDirectiveNode)?.Directive;
 					if (inc == null)
@@ -1369,7 +1369,7 @@ namespace CppLanguageService.CodeExplorer
 
 			public void RunCommand(OutlineItemCommand cmd)
 			{
-				if (cmd == OutlineItemCommand.NavigateToIncludedFile)
+				if (cmd == OutlineItemCommand.OpenIncludedFile)
 				{
 					// An unresolved include path makes the command fail with a message instead of
 					// navigating.
