@@ -107,4 +107,11 @@ public class GridItem : IChangeNotifier2
 	}
 
 	public override string ToString() => Text;
+
+	/// <summary>
+	/// The label as the Code Explorer filters match it (its name, and the text searched).
+	/// </summary>
+	public string Name => Text;
+
+	public string SearchText => Text;
 }

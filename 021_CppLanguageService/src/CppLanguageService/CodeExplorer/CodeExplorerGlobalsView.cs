@@ -456,9 +456,9 @@ namespace CppLanguageService.CodeExplorer
             if (diag != null)
             {
                 diag.c_2();
-                diag.h("Starting common root search for the following nodes:");
+                diag.Log("Starting common root search for the following nodes:");
                 foreach (var r in results)
-                    diag.h("\t" + SymbolNameFormatter.FormatName(r.Name, NameFormatFlags.None));
+                    diag.Log("\t" + SymbolNameFormatter.FormatName(r.Name, NameFormatFlags.None));
             }
 
             // Graph nodes are keyed by name, and a later duplicate overrides an earlier one.
@@ -471,18 +471,18 @@ namespace CppLanguageService.CodeExplorer
             // two or more, their parents are queried in the next pass.
             for (int pass = 0; ; pass++)
             {
-                diag?.h($"=== pass {pass} ===");
+                diag?.Log($"=== pass {pass} ===");
                 var newRoots = new Dictionary<string, SymbolGraphNode>();
 
                 foreach (var result in results)
                 {
                     if (!pass0.TryGetValue(result.Name, out var resultNode))
                     {
-                        diag?.h("*** could not find " + SymbolNameFormatter.FormatName(result.Name, NameFormatFlags.None) + " ***");
+                        diag?.Log("*** could not find " + SymbolNameFormatter.FormatName(result.Name, NameFormatFlags.None) + " ***");
                         continue;
                     }
 
-                    diag?.h($"{SymbolNameFormatter.FormatName(result.Name, NameFormatFlags.None)}: {result.e?.Length} nodes");
+                    diag?.Log($"{SymbolNameFormatter.FormatName(result.Name, NameFormatFlags.None)}: {result.e?.Length} nodes");
                     if (result.e.IsNullOrEmpty())
                     {
                         // A result without parents in the first pass is a root in itself. In later
@@ -501,7 +501,7 @@ namespace CppLanguageService.CodeExplorer
 
                         if (!pass0.TryGetValue(r.f, out var parentNode))
                         {
-                            diag?.h("# Created node for " + SymbolNameFormatter.FormatName(r.f, NameFormatFlags.None));
+                            diag?.Log("# Created node for " + SymbolNameFormatter.FormatName(r.f, NameFormatFlags.None));
 
                             // A parent seen for the first time gets a node with depth pass + 1. It
                             // becomes a root candidate for this pass and is registered so later
@@ -510,11 +510,11 @@ namespace CppLanguageService.CodeExplorer
                             parentNode = newRoots[r.f] = pass0[r.f] = new SymbolGraphNode(r.f, r.i(), pass + 1);
                         }
 
-                        diag?.h(SymbolNameFormatter.FormatName(parentNode.Name, NameFormatFlags.None) + " => " + SymbolNameFormatter.FormatName(resultNode.Name, NameFormatFlags.None));
+                        diag?.Log(SymbolNameFormatter.FormatName(parentNode.Name, NameFormatFlags.None) + " => " + SymbolNameFormatter.FormatName(resultNode.Name, NameFormatFlags.None));
                         parentNode.AddChild(resultNode);
                     }
                 }
-                diag?.h($"Added {newRoots.Count} nodes in pass {pass}");
+                diag?.Log($"Added {newRoots.Count} nodes in pass {pass}");
 
                 if (newRoots.Count == 0)
                     break;
@@ -531,29 +531,29 @@ namespace CppLanguageService.CodeExplorer
                 results = lookup.PerformSemanticSearch(flags, newQueries);
                 RemoveRedundantResults(ref results);
 
-                diag?.h($"Got {results.Length} results for the next pass:");
+                diag?.Log($"Got {results.Length} results for the next pass:");
 
                 foreach (var r in results)
                 {
                     if (diag != null)
                     {
-                        diag.h(SymbolNameFormatter.FormatName(r.Name, NameFormatFlags.None) ?? "");
+                        diag.Log(SymbolNameFormatter.FormatName(r.Name, NameFormatFlags.None) ?? "");
                         foreach (var x in r.e.EnsureNotNull())
-                            diag.h("=> " + SymbolNameFormatter.FormatName(x.f, NameFormatFlags.None));
+                            diag.Log("=> " + SymbolNameFormatter.FormatName(x.f, NameFormatFlags.None));
                     }
 
                     // A new root whose own query returned parents is not final. It drops out of
                     // this pass's result and is climbed again in the next pass. Roots with no
                     // parents stay in the result.
                     if (r.Name != null && !r.e.IsNullOrEmpty() && newRoots.Remove(r.Name))
-                        diag?.h("# Removed " + SymbolNameFormatter.FormatName(r.Name, NameFormatFlags.None) + " from root node list");
+                        diag?.Log("# Removed " + SymbolNameFormatter.FormatName(r.Name, NameFormatFlags.None) + " from root node list");
                 }
 
                 if (diag != null)
                 {
-                    diag.h($"# Adding {newRoots.Values.Count} nodes to top-level results:");
+                    diag.Log($"# Adding {newRoots.Values.Count} nodes to top-level results:");
                     foreach (var nr in newRoots.Values)
-                        diag.h("\t" + SymbolNameFormatter.FormatName(nr.Name, NameFormatFlags.None));
+                        diag.Log("\t" + SymbolNameFormatter.FormatName(nr.Name, NameFormatFlags.None));
                 }
 
                 currentResult.AddRange(newRoots.Values);

@@ -275,7 +275,7 @@ namespace CppLanguageService.CodeExplorer
                     // Searches all files, then keeps only references in the current file, ordered
                     // by their sort key.
                     NavigableSymbol[] symbols = currentDocument.FindReferences(exactLocation, SearchScope.AllFiles).Symbols.EnsureNotNull()
-                        .Where(s => PathHelper.PathsEqual(s.FileName, searchFileName))
+                        .Where(s => PathUtil.PathsEqual(s.FileName, searchFileName))
                         .Select(s => new NavigableSymbol(s))
                         .OrderBy(s => s.GetSortKey())
                         .ToArray();
@@ -752,7 +752,7 @@ namespace CppLanguageService.CodeExplorer
             public void RefreshName()
             {
                 string baseName = view.GetTokenParts(symbolName, format);
-                UpdateName(baseName, view.filterController.GetHighlighting(baseName));
+                UpdateName(baseName, view.filterController.ComputeHighlights(baseName, GalleRio.IntelliSense.HighlightBrushType.Normal));
             }
 
             public void GoTo(GoToType go)

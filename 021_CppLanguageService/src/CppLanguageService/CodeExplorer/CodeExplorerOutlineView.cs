@@ -474,7 +474,7 @@ namespace CppLanguageService.CodeExplorer
 					var includedFile = holder.IncludeTreeNode;
 					// Matching is by file name only, so two headers with the same name in
 					// different folders cannot be told apart.
-					if (includedFile != null && !string.IsNullOrEmpty(includedFile.UniquePath) && PathHelper.GetFileName(includedFile.UniquePath) == fileName)
+					if (includedFile != null && !string.IsNullOrEmpty(includedFile.UniquePath) && System.IO.Path.GetFileName(includedFile.UniquePath) == fileName)
 						return includedFile;
 				}
 
@@ -657,7 +657,7 @@ namespace CppLanguageService.CodeExplorer
 					m_UpdateVersion++;
 					// This must be loaded before any node is created, because the OutlineNode and
 					// IncludeNode constructors read it to set their initial collapsed state.
-					m_ExpandedFQNSummary = Cache.GetExpandedState(m_SourceFile?.FilePath);
+					m_ExpandedFQNSummary = Cache.GetOrCreateFileState(m_SourceFile?.FilePath, default(CodeArtifactType));
 
 					if (m_FilterController.categories.IsEmpty())
 						m_HashFavorites = null;
@@ -975,13 +975,13 @@ namespace CppLanguageService.CodeExplorer
 							return OutlineItem.VisibilityState.Hidden;
 					}
 
-					var filter = m_Owner.GetFilter();
+					var filter = m_Owner.ParsedFilter;
 					if (filter == null)
 						return OutlineItem.VisibilityState.Visible;
 
 					// A null search text is treated as empty, so the filter still gets a string.
 					string text = item.SearchText ?? "";
-					if (filter.IsMatch(text))
+					if (filter.MatchesString(text))
 					{
 						matchedNodes.Add(item);
 						return OutlineItem.VisibilityState.Visible;
@@ -1116,7 +1116,7 @@ namespace CppLanguageService.CodeExplorer
 					else if (block.Block is BlockInfo.Macro)
 						return GlobalSymbolIcon.PreprocessorMacro;
 					else if (block.Block is BlockInfo.Class)
-						return GlobalSymbolIcon.Class;
+						return GlobalSymbolIcon.Type;
 					else
 						return GlobalSymbolIcon.CodeBlock;
 				}
@@ -1222,7 +1222,7 @@ namespace CppLanguageService.CodeExplorer
 			public void RefreshName()
 			{
 				var name = m_Info.BuildName(parent.m_FieldFlags);
-				UpdateName(name, parent.m_FilterController.HighlightMatches(name));
+				UpdateName(name, parent.m_FilterController.ComputeHighlights(name, GalleRio.IntelliSense.HighlightBrushType.Normal));
 			}
 
 			public SourceRange GetSourceRange(SourcePositionKind kind)
@@ -1251,7 +1251,7 @@ namespace CppLanguageService.CodeExplorer
 						// Without a resolved included file, the directive text is stripped of <, >
 						// and quotes. An earlier include-tree entry with the same file name is
 						// then used instead.
-						var quote = PathHelper.GetFileName(inc.FileName.Trim(new char[] { '<', '>', '"' }));
+						var quote = System.IO.Path.GetFileName(inc.FileName.Trim(new char[] { '<', '>', '"' }));
 						bool reachedStop = false;
 						includedFile = FindIncludedFile(parent.Nodes.RootItems, this, quote, ref reachedStop) ?? throw new Exception(quote + " was not included while parsing this file");
 					}
@@ -1334,13 +1334,13 @@ namespace CppLanguageService.CodeExplorer
 
 			public IncludedFileLocationTreeNode IncludeTreeNode => m_Node;
 
-			public string DisplayPath => PathHelper.GetFileName(IncludeTreeNode.UniquePath);
+			public string DisplayPath => System.IO.Path.GetFileName(IncludeTreeNode.UniquePath);
 
 			public bool IsGrayedOut => false;
 
 			public IDynamicTooltip Tooltip => new StaticTooltip(IncludeTreeNode.UniquePath);
 
-			public IncludeNode(CodeExplorerOutlineView view, IncludedFileLocationTreeNode node) : base(PathHelper.GetFileName(node.UniquePath), GlobalSymbolIcon.IncludedFile, false)
+			public IncludeNode(CodeExplorerOutlineView view, IncludedFileLocationTreeNode node) : base(System.IO.Path.GetFileName(node.UniquePath), GlobalSymbolIcon.File, false)
 			{
 				m_Parent = view;
 				m_Node = node;

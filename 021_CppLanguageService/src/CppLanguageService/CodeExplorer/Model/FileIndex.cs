@@ -31,5 +31,10 @@ namespace CppLanguageService.CodeExplorer
 		public SourceCoordinates GetJumpTarget(SourceCoordinates position, SourceKind kind) => position;
 
 		public SourceCoordinates GetCoordinates(SourceCoordinates position, SourceKind kind) => position;
+
+		/// <summary>
+		/// The semantic tree of the file for the outline (empty: no engine parsed the file).
+		/// </summary>
+		public SemanticTree BuildSemanticTree(OutlineQueryFlags flags) => new SemanticTree();
 	}
 }

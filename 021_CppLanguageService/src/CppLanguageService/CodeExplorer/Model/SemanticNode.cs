@@ -8,27 +8,37 @@ namespace CppLanguageService.CodeExplorer
 {
 	/// <summary>
 	/// A node of the semantic tree that the code-database engine builds for a parsed file (a symbol, a
-	/// block, an include directive or a macro), as the outline shows it.
+	/// block, an include directive or a macro), as the outline shows it: its name, the name that tells it
+	/// apart from its siblings, its ranges and its children.
 	/// </summary>
-	public abstract class SemanticNode
+	public class SemanticNode
 	{
 		public readonly List<SemanticNode> Children = new List<SemanticNode>();
+
+		public string Name;
+		public string HintFQN;
+		/// <summary>
+		/// The range of the entity itself; DeclarationRange is its declaration (for a block, the block).
+		/// </summary>
+		public SourceRange EntityRange;
+		public SourceRange DeclarationRange;
+		/// <summary>
+		/// The range in which the node is visible, including its leading comments and trailing parts.
+		/// </summary>
+		public SourceRange VisibilityRange;
 
 		/// <summary>
 		/// The name shown in the outline, formatted as the options say.
 		/// </summary>
-		public abstract string BuildName(SemanticFormatOptions options);
+		public virtual string BuildName(SemanticFormatOptions options) => Name;
 
 		/// <summary>
 		/// A name that tells the node apart from its siblings across rebuilds (null when it has none).
 		/// </summary>
-		public abstract string GetHintFQN();
+		public string GetHintFQN() => HintFQN;
 
-		public abstract SourceRange GetRange(SourcePositionKind kind);
+		public SourceRange GetRange(SourcePositionKind kind) => kind == SourcePositionKind.Entity ? EntityRange : DeclarationRange;
 
-		/// <summary>
-		/// The range in which the node is visible, including its leading comments and trailing parts.
-		/// </summary>
-		public abstract SourceRange GetFullVisibilityScope();
+		public SourceRange GetFullVisibilityScope() => VisibilityRange;
 	}
 }

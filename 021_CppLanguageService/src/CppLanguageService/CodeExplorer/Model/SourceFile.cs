@@ -40,6 +40,11 @@ namespace CppLanguageService.CodeExplorer
 
 		public void RaiseChanged(ParseEventArgs args) => Changed?.Invoke(this, args);
 
+		/// <summary>
+		/// The current text of the file on disk.
+		/// </summary>
+		public DocumentText GetText() => DocumentText.Load(FilePath);
+
 		public void GoTo(SourceCoordinates position) => NavigateTo(position);
 
 		public void NavigateTo(SourceCoordinates position) => _GoTo?.Invoke(FilePath, position.Line, position.CharOffset);
