@@ -734,4 +734,27 @@ public class PathUtilities2 : ITokenizationService
 		_CodeExplorerController = controller;
 		CodeExplorerStateChanged?.Invoke(this, new CppProjectEngine.CodeExplorer.CodeExplorerStateEventArgs(controller));
 	}
+
+	/// <summary>
+	/// The C/C++ outline parser that the AI host reads source files with (016 CppBuildErrorTracker).
+	/// </summary>
+	public readonly ZalmeZa.Parsing.SemanticOutline.SemanticOutlineParser OutlineParser = new ZalmeZa.Parsing.SemanticOutline.CppSemanticOutlineParser();
+
+	/// <summary>
+	/// The factories that make the presenters of code annotations, first registered first asked.
+	/// </summary>
+	public readonly Dravidor.GUI.Portable.AdvancedEditor.CodeAnnotations.CombinedCodeAnnotationPresenterFactory AnnotationPresenters = new Dravidor.GUI.Portable.AdvancedEditor.CodeAnnotations.CombinedCodeAnnotationPresenterFactory();
+
+	/// <summary>
+	/// The code model of the open projects as the code sense knows them: each project's source
+	/// files (without the object files and flags that a build-log model has).
+	/// </summary>
+	public CodeModel2 GetCodeModel()
+	{
+		var model = new CodeModel2 { Sources = new List<CodeModel2.SourceFileInfo>() };
+		foreach (var project in GetProjects())
+			foreach (var file in project.GetSourceFilePaths() ?? new string[0])
+				model.Sources.Add(new CodeModel2.SourceFileInfo(new ComponentEntry(null, file), null, null));
+		return model;
+	}
 }

@@ -80,12 +80,13 @@ public class CppBuildErrorTracker : ErrorSetProvider
 	{
 		if (e.KeyCode == PortableKeyCode.Return)
 		{
-			addIn.aiEngine?.d()?.g2();
+			// A new line in an edited file changes the open AI session's file states.
+			addIn.aiEngine?.GetCurrentSession()?.RefreshView();
 		}
 	}
 
-	public CodeModel2 CppCodeModel {get{ return Package.GetCppLanguageServiceInstance()?.InnerService?.p();}}
-	public ICodeAnnotationPresenterFactoryCollection AnnotationPresenters { get { return this.cppService.InnerService.q(); } }
+	public CodeModel2 CppCodeModel {get{ return Package.GetCppLanguageServiceInstance()?.InnerService?.GetCodeModel();}}
+	public ICodeAnnotationPresenterFactoryCollection AnnotationPresenters { get { return this.cppService.InnerService.AnnotationPresenters; } }
 	public IEnumColorManager ColorManager => colorManager;
 
 	/// <summary>
@@ -146,7 +147,7 @@ public class CppBuildErrorTracker : ErrorSetProvider
 		// The project is resolved from the full path, and it may be null for files outside any
 		// project.
 		var p=cppService.InnerHost.FindProjectForSourceFile(DocumentPathHelper.GetFullPath(file));
-		p?.k();
+		p?.FlushUnsavedContents();
 		var fileName=DocumentPathHelper.GetFullPath(file);
 
 		EditorContext f=null;
@@ -174,8 +175,9 @@ public class CppBuildErrorTracker : ErrorSetProvider
 		// disk read throws if the file is missing.
 		var ta = semanticOutline??((p?.ReadSourceText(fileName) is SourceText projectText ? new DocumentContent(projectText.Text) : null) ?? new DocumentContent(System.IO.File.ReadAllText(fileName)));
 
-		var outline = f?.s5();
-		return new SemanticOutlineSource(fx, this.cppService.InnerService.l3,ta , p, outline);
+		// The editor keeps no outline of its own: the source computes it with the parser.
+		WrappedSemanticOutline outline = null;
+		return new SemanticOutlineSource(fx, this.cppService.InnerService.OutlineParser,ta , p, outline);
 	}
 	
 	internal OpenResult CreateDocumentHandle(DocumentPath doc_path, CreateOptions monitor, Placement pc)
@@ -386,14 +388,9 @@ public class CppBuildErrorTracker : ErrorSetProvider
 
 		public static ActionableReference[] CollectReferences(EditorContext p)
 		{
-			// The analysis is disposed after use. A null analysis, or one without results, gives
-			// an empty array.
-			using (var analysis = p.m3(false, false))
-			{
-				return (analysis?.a()?.b?.g2).EnsureNotNull()
-					.ArrayWhere(it => it.a.d == ReferenceKind.Errors && NativePath.ArePathsEqual(it.a.f, p.FilePath))
-					.ArraySelect(it => it.d());
-			}
+			// The file's last parse errors (EditorContext.GetParseErrors), those of the file itself.
+			return p.GetParseErrors().EnsureNotNull()
+				.ArrayWhere(it => NativePath.ArePathsEqual(it.FilePath, p.FilePath));
 		}
 	}
 }
