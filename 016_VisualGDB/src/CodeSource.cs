@@ -521,6 +521,12 @@ internal class CodeSource : Source, GalleRio.IUniversalSmartTagBackendClient
                 extension.OnSnippetCharTyped(GetBufferInfo(b), '\n');
             }
         }
+        // A completion commit made while the command runs leaves what is to follow it here (006
+        // CodeCompletionSource.TryCommit); it is read once the command is done.
+        CommitFollowUp followUp = null;
+        IDisposable followUpScope = null;
+        if (c == VSConstants.VSStd2KCmdID.TYPECHAR || c == VSConstants.VSStd2KCmdID.TAB || c == VSConstants.VSStd2KCmdID.RETURN)
+            followUpScope = CommitFollowUp.Begin(this, out followUp);
         try
         {
             if (c == VSConstants.VSStd2KCmdID.TYPECHAR)
@@ -543,7 +549,17 @@ internal class CodeSource : Source, GalleRio.IUniversalSmartTagBackendClient
         finally
         {
             lastTypedChar = '\0';
+            followUpScope?.Dispose();
         }
+
+        if (followUp == null)
+            return;
+        // The committed entry asks for its parameters to be shown at the caret.
+        if (followUp.ShowParameterInfo && ErrorHandler.Succeeded(b.GetCaretPos(out int line, out int column)))
+            MethodTip(b, line, column, new TokenInfo());
+        // The commit took over an opening bracket: it is typed now, the normal way.
+        if (followUp.Flags.Finished && followUp.TriggerChar != '\0')
+            OnCommand(b, VSConstants.VSStd2KCmdID.TYPECHAR, followUp.TriggerChar);
     }
 
     public override void Completion(IVsTextView a, TokenInfo b, Microsoft.VisualStudio.Package.ParseReason c)

@@ -1303,6 +1303,12 @@ namespace CppLanguageService
 			}
 		}
 
+		/// <summary>
+		/// Opens the code databases of the solution's projects (the Code Explorer's global symbol
+		/// list reads them).
+		/// </summary>
+		internal readonly CodeDBFactory CodeDBFactory = new CodeDBFactory();
+
 		public interface IClangFormatSettingsSynchronizer
 		{
 			string SettingsFile { get; }
