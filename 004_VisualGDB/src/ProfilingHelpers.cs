@@ -51,39 +51,6 @@ public static class ProfilingHelpers
 		}
 	}
 
-	/// <summary>
-	/// Before an embedded project is profiled: the program that the session profiles must be there
-	/// to be read (its local file must exist; a path on the build machine is reached by the debug
-	/// session itself), and sessionDir is the folder that the session's report goes to (made when
-	/// missing). False, after telling the user, when the program is not built or the project names
-	/// none; the profile command then stops.
-	/// </summary>
-	internal static bool VerifyRemoteExecutableAccessibility(PathSegments context, IProjectInfo project, IVisualGDBPackageWrapper settings, out string sessionDir)
-	{
-		sessionDir = GetDefaultSessionStorageFolder(project);
-		string target = context?.IdeInfo?.TargetPath;
-		if (string.IsNullOrEmpty(target))
-		{
-			Dialogs2.ShowError("Cannot determine the executable file of " + (project?.FullName ?? "the project") + ". Please build the project first.");
-			return false;
-		}
-
-		if (!PathUtilities2.IsUnixPath(target) && !File.Exists(target))
-		{
-			Dialogs2.ShowError(target + " does not exist. Please build the project before profiling it.");
-			return false;
-		}
-
-		if (sessionDir == null)
-		{
-			Dialogs2.ShowError("Cannot determine where to store the profiling reports of " + (project?.FullName ?? "the project"));
-			return false;
-		}
-
-		Directory.CreateDirectory(sessionDir);
-		return true;
-	}
-
 	static string GetFolder(string projectFile)
 	{
 		string directory = string.IsNullOrEmpty(projectFile) ? null : Path.GetDirectoryName(projectFile);
