@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using Dravidor.GUI.Portable.Filters;
+using Dravidor.GUI.WPF.SmartTextEditors;
 using CppProjectEngine.CodeExplorer;
 using System.IO;
 using MeldeTia.Tools;

@@ -110,6 +110,9 @@ namespace CppProjectEngine.CodeExplorer
 		ClassAlt,
 		Beam,
 		Folder,
+		ConditionalBlock,
+		ConditionalBranch,
+		ConditionalPreprocessorBlock,
 	}
 
 	/// <summary>

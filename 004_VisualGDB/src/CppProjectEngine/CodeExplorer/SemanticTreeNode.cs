@@ -94,6 +94,11 @@ namespace CppProjectEngine.CodeExplorer
 		public System.Collections.ObjectModel.Collection<GridItem> ChildItems => Children;
 
 		/// <summary>
+		/// Set for a symbol node whose definition is known (a details view's symbol nodes).
+		/// </summary>
+		public bool HasExplicitDefinition { get; set; }
+
+		/// <summary>
 		/// Runs once, with the node, the first time a load-on-demand node is expanded: it adds the children.
 		/// </summary>
 		public System.Windows.Input.ICommand LoadCommand { get; set; }

@@ -442,7 +442,7 @@ namespace CppLanguageService.CodeExplorer
             }
             catch (Exception ex)
             {
-                owner.ReportException(ex);
+                owner.LogException(ex, "while trying to list the references of a Code Explorer node");
             }
         }
 

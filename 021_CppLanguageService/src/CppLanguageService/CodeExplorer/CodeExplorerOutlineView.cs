@@ -307,7 +307,7 @@ namespace CppLanguageService.CodeExplorer
 		public IRefactorScriptRunner RefactorScriptRunner
 		{
 			// A null runner hides the refactoring feature when it is disabled.
-			get { return ThePlugin.Features.EnableRefactorScript ? this : null; }
+			get { return ThePlugin.InnerHost.Features.EnableRefactorScript ? this : null; }
 		}
 
 		public IEnumerable<GridItem> AllSelectedNodes { get; set; }

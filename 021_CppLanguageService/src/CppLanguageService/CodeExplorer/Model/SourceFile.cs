@@ -45,6 +45,42 @@ namespace CppLanguageService.CodeExplorer
 		/// </summary>
 		public DocumentText GetText() => DocumentText.Load(FilePath);
 
+		/// <summary>
+		/// The refactoring scripts the language service offers for this document (null when it offers none).
+		/// </summary>
+		public IScriptManager ScriptManager { get; set; }
+
+		/// <summary>
+		/// Resolves the code quotes of a refactoring script against the current text of the file.
+		/// </summary>
+		public IInlineNavigableQuoteResolver CreateQuoteResolver() => new TextQuoteResolver(this);
+
+		class TextQuoteResolver : IInlineNavigableQuoteResolver
+		{
+			readonly SourceFile _File;
+
+			public TextQuoteResolver(SourceFile file)
+			{
+				_File = file;
+			}
+
+			/// <summary>
+			/// The range of the first line that contains the quote (SourceRange.Invalid when no line does).
+			/// </summary>
+			public SourceRange ResolveQuote(string quote)
+			{
+				if (string.IsNullOrEmpty(quote))
+					return SourceRange.Invalid;
+				foreach (var line in _File.GetText().GetLines())
+				{
+					int index = line.Text.IndexOf(quote, StringComparison.Ordinal);
+					if (index >= 0)
+						return SourceRange.MakeSingleLine(line.Number, index, index + quote.Length);
+				}
+				return SourceRange.Invalid;
+			}
+		}
+
 		public void GoTo(SourceCoordinates position) => NavigateTo(position);
 
 		public void NavigateTo(SourceCoordinates position) => _GoTo?.Invoke(FilePath, position.Line, position.CharOffset);

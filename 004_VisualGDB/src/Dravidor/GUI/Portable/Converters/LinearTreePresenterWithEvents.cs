@@ -108,6 +108,27 @@ namespace Dravidor.GUI.Portable.Converters
         }
 
         /// <summary>
+        /// Filters the tree by each node's visibility: a Hidden node is hidden with its subtree, a
+        /// Visible one stays (its children are evaluated in turn), any other state shows the node only
+        /// when a descendant is visible; expandMatches expands the nodes shown for a descendant.
+        /// </summary>
+        public void ApplyVisibility(Func<GridItem, OutlineItem.VisibilityState> visibility, bool expandMatches)
+        {
+            ApplyFilterRecursivelyEx(item =>
+            {
+                switch (visibility(item))
+                {
+                    case OutlineItem.VisibilityState.Hidden:
+                        return ProgressPhase.Connect;
+                    case OutlineItem.VisibilityState.Visible:
+                        return ProgressPhase.Finish;
+                    default:
+                        return ProgressPhase.Build;
+                }
+            }, expandMatches);
+        }
+
+        /// <summary>
         /// Every node, parents before their children.
         /// </summary>
         public IEnumerable<GridItem> GetAllNodesRecursively()
