@@ -12,5 +12,10 @@ namespace CppLanguageService
 		{
 			return Enum.TryParse(kind.ToString(), out GlobalSymbolIcon icon) ? icon : GlobalSymbolIcon.None;
 		}
+
+		/// <summary>
+		/// The icon of a relation of the details pane: references to the left for the inverse direction.
+		/// </summary>
+		public static GlobalSymbolIcon GetItemIcon(CodeExplorer.ProjectItem relation) => relation.Inverse ? GlobalSymbolIcon.ReferenceLeft : GlobalSymbolIcon.ReferenceRight;
 	}
 }

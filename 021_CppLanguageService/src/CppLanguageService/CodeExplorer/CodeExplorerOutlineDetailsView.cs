@@ -15,6 +15,7 @@ using CppProjectEngine.Settings;
 using Dravidor.GUI.WPF.FilesAndLists;
 using Dravidor.GUI.WPF.SmartTextEditors;
 using Dravidor.GUI.Portable.Converters;
+using ZalmeZa.Editor.Coordinates;
 
 namespace CppLanguageService.CodeExplorer
 {
@@ -155,7 +156,7 @@ namespace CppLanguageService.CodeExplorer
             if (doc == currentDocument)
                 return;
 
-            FileName = PathHelper.GetFileName(doc?.FilePath);
+            FileName = System.IO.Path.GetFileName(doc?.FilePath);
 
             // Detach from the old document so its later parses no longer reach this view.
             if (currentDocument != null)

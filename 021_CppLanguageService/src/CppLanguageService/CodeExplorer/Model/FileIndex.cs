@@ -18,7 +18,17 @@ namespace CppLanguageService.CodeExplorer
 		public FileIndex(string filePath)
 		{
 			FilePath = filePath;
+			Annotator = new SymbolAnnotator(Symbols);
 		}
+
+		public readonly SymbolIndex Symbols = new SymbolIndex();
+
+		/// <summary>
+		/// The enclosing entities of the file in position order.
+		/// </summary>
+		public ScopeInfo[] Scopes = new ScopeInfo[0];
+
+		public readonly SymbolAnnotator Annotator;
 
 		/// <summary>
 		/// Moves the coordinates to the start of the entity found at them; false when there is none.

@@ -83,6 +83,36 @@ namespace CppLanguageService.CodeExplorer
 
 		public void GoTo(SourceCoordinates position) => NavigateTo(position);
 
+		/// <summary>
+		/// Finds a symbol of the file index by its id (the name is what the caller knows it by).
+		/// </summary>
+		public LookupContext LookupSymbol(uint symbolId, string qualifiedName, bool exact)
+		{
+			if (Index == null)
+				return default(LookupContext);
+			return Index.Symbols.GetCursor(symbolId).CreateContext(symbolId, exact);
+		}
+
+		/// <summary>
+		/// STAND-IN at the boundary of the code-database engine: a reference search runs in the engine
+		/// (in no part), so it finds no reference.
+		/// </summary>
+		public ReferenceSearchResult FindReferences(LookupContext context, SearchScope scope) => new ReferenceSearchResult { Symbols = new NavigableSymbol[0] };
+
+		/// <summary>
+		/// Goes to the definition (or the declaration) of a symbol of the file index; the definition
+		/// falls back to the declaration when it is not known.
+		/// </summary>
+		public void NavigateTo(string qualifiedName, uint symbolId, NavigationTarget target)
+		{
+			var info = Index?.Symbols.GetSymbolInfo(symbolId);
+			if (info == null)
+				return;
+			var position = (target == NavigationTarget.Definition && info.DefinitionPosition.IsValid) ? info.DefinitionPosition : info.DeclarationPosition;
+			if (position.IsValid)
+				NavigateTo(position);
+		}
+
 		public void NavigateTo(SourceCoordinates position) => _GoTo?.Invoke(FilePath, position.Line, position.CharOffset);
 
 		/// <summary>

@@ -7,8 +7,8 @@ using Dravidor.GUI.WPF.Controls.Specialized;
 namespace CppLanguageService.CodeExplorer
 {
 	/// <summary>
-	/// The details panes' drop-down of reference kinds: one on/off filter per kind of SymbolReference2,
-	/// kept by name in the given persistence manager; SelectedItems lists the kinds that are on.
+	/// The details panes' drop-down of relations (ProjectItem.All): one on/off filter per relation, kept
+	/// by name in the given persistence manager; SelectedItems lists the relations that are on.
 	/// </summary>
 	public class SymbolFilterCollection : ICodeExplorerFilterCollection
 	{
@@ -20,7 +20,7 @@ namespace CppLanguageService.CodeExplorer
 		public SymbolFilterCollection(IFilterPersistenceManager persistence)
 		{
 			_Persistence = persistence;
-			_Filters = Enum.GetValues(typeof(ReferenceKinds)).Cast<ReferenceKinds>().Distinct().Select(k => new ReferenceFilter(this, k)).ToArray();
+			_Filters = ProjectItem.All.Select(k => new ReferenceFilter(this, k)).ToArray();
 		}
 
 		public ICategoryBasedFilter[] Filters => _Filters;
@@ -29,20 +29,20 @@ namespace CppLanguageService.CodeExplorer
 
 		public ICommand[] GlobalCommands => null;
 
-		public ReferenceKinds[] SelectedItems => _Filters.Where(f => f.IsEnabled != false).Select(f => f.Kind).ToArray();
+		public ProjectItem[] SelectedItems => _Filters.Where(f => f.IsEnabled != false).Select(f => f.Kind).ToArray();
 
 		class ReferenceFilter : ObservableBase, ICategoryBasedFilter
 		{
 			readonly SymbolFilterCollection _Owner;
-			public readonly ReferenceKinds Kind;
+			public readonly ProjectItem Kind;
 
-			public ReferenceFilter(SymbolFilterCollection owner, ReferenceKinds kind)
+			public ReferenceFilter(SymbolFilterCollection owner, ProjectItem kind)
 			{
 				_Owner = owner;
 				Kind = kind;
 			}
 
-			public string Name => Kind.ToString();
+			public string Name => Kind.Name;
 
 			public bool? IsEnabled
 			{
@@ -50,7 +50,7 @@ namespace CppLanguageService.CodeExplorer
 				set => SetEnabled(value == true, true);
 			}
 
-			public object Icon => GlobalSymbolIcon.Reference;
+			public object Icon => IconProvider.GetItemIcon(Kind);
 
 			public int Indent => 0;
 

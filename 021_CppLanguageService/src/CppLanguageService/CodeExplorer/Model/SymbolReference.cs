@@ -15,6 +15,13 @@ namespace CppLanguageService.CodeExplorer
 		public uint SymbolId;
 		public uint TargetId;
 		public int Flags;
+		/// <summary>
+		/// Where the reference is.
+		/// </summary>
+		public string FileName;
+		public SourceCoordinates Position;
+
+		public NavigableSymbol ToNavigableSymbol(LookupContext context) => new NavigableSymbol { FileName = FileName, Position = Position, SymbolId = TargetId };
 
 		public uint GetTargetId() => TargetId;
 	}
