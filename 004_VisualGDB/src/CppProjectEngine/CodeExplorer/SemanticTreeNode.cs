@@ -99,30 +99,47 @@ namespace CppProjectEngine.CodeExplorer
 		public bool HasExplicitDefinition { get; set; }
 
 		/// <summary>
-		/// Runs once, with the node, the first time a load-on-demand node is expanded: it adds the children.
+		/// Adds the node's children when the node is next expanded; it runs once and is then cleared, so a
+		/// node whose LoadCommand is set still has children to load.
 		/// </summary>
 		public System.Windows.Input.ICommand LoadCommand { get; set; }
 
-		bool _LoadOnDemand;
-
 		/// <summary>
-		/// A load-on-demand node starts collapsed and gets its children from LoadCommand when it is first
-		/// expanded; a node that is fully populated is not.
+		/// A node whose children come on demand starts collapsed (LoadCommand adds them when it is
+		/// expanded); a node that is fully populated is shown expanded.
 		/// </summary>
 		public void SetLoadOnDemand(bool loadOnDemand)
 		{
-			_LoadOnDemand = loadOnDemand;
-			if (loadOnDemand)
-				SetCollapsed(true);
+			SetCollapsed(loadOnDemand);
 		}
 
 		protected override void OnCollapsedOrExpanded(bool isCollapsed)
 		{
 			base.OnCollapsedOrExpanded(isCollapsed);
-			if (!isCollapsed && _LoadOnDemand)
+			var load = LoadCommand;
+			if (!isCollapsed && load != null)
 			{
-				_LoadOnDemand = false;
-				LoadCommand?.Execute(this);
+				LoadCommand = null;
+				load.Execute(this);
+			}
+		}
+
+		/// <summary>
+		/// The relations of a details node to the symbol it was found for (null when it has none).
+		/// </summary>
+		public CodeExplorerRelationType[] Relations { get; set; }
+
+		/// <summary>
+		/// All the node's relations in one value.
+		/// </summary>
+		public CodeExplorerRelationType RelationMask
+		{
+			get
+			{
+				var mask = CodeExplorerRelationType.None;
+				foreach (var r in Relations ?? new CodeExplorerRelationType[0])
+					mask |= r;
+				return mask;
 			}
 		}
 	}

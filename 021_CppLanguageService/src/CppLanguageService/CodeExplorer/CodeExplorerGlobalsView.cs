@@ -342,13 +342,13 @@ namespace CppLanguageService.CodeExplorer
                     return;
 
                 var flags = default(SemanticSearchParameters);
-                foreach (var item in categories.m)
+                foreach (var item in categories.SelectedItems)
                     this.AddFilterFlags(ref flags, item);
 
                 // Common roots are searched only for a fresh selection, or when details is null.
                 // They also require exactly one category, the setting to be on, and at least two
                 // queries. Expanding a single node always falls back to a plain semantic search.
-                bool findCommonRoots = refreshDetailFilters && categories.m?.Length == 1 && ViewSettings.FindCommonRoots && queries.Length > 1;
+                bool findCommonRoots = refreshDetailFilters && categories.SelectedItems?.Length == 1 && ViewSettings.FindCommonRoots && queries.Length > 1;
 
                 // Filter flags are reset only for a top-level load, so expanding one node keeps
                 // the current relation filters.
@@ -364,7 +364,7 @@ namespace CppLanguageService.CodeExplorer
                 if (findCommonRoots)
                 {
                     var rootFlags = default(SemanticSearchParameters);
-                    this.AddFilterFlags(ref rootFlags, categories.m[0].e());
+                    this.AddFilterFlags(ref rootFlags, categories.SelectedItems[0].e());
 
                     // The search runs off the UI thread. ShowCommonRoots, ShowDetailResults and
                     // MarkDetailsLoaded run later on the captured dispatcher. The lookup is
@@ -634,7 +634,7 @@ namespace CppLanguageService.CodeExplorer
                 if (refs.Length == 1)
                     refs = refs[0].Children.OfType<GridItem>().ToArray();
                 foreach (var node in refs)
-                    node.d(!value);
+                    node.SetCollapsed(!value);
             }
         }
 
@@ -759,8 +759,8 @@ namespace CppLanguageService.CodeExplorer
                         foreach (var node in info.details)
                         {
                             LoadDetailSubNodes(node, info.results.ToArray());
-                            node.o = null;
-                            node.d(false);
+                            node.LoadCommand = null;
+                            node.SetLoadOnDemand(false);
                             if (node.r()?.h() ?? false)
                                 node.r().d(false);
                         }
@@ -921,7 +921,7 @@ namespace CppLanguageService.CodeExplorer
         {
             // Only nodes that still carry an expand command are expanded. Expanded nodes have that
             // command set to null.
-            this.LoadDetails(this.DetailNodes.GetAllNodesRecursively().OfType<SymbolDetailNode>().Where(i => i.o != null).ToArray());
+            this.LoadDetails(this.DetailNodes.GetAllNodesRecursively().OfType<SymbolDetailNode>().Where(i => i.LoadCommand != null).ToArray());
         }
 
         public event EventHandler<VisibilityChangedEventArgs> IsVisibleChanged;
@@ -1077,7 +1077,7 @@ namespace CppLanguageService.CodeExplorer
 
             public void RebuildFilters()
             {
-                this.allowedTokenKinds = tokenFilterSource.o.ToHashSet();
+                this.allowedTokenKinds = tokenFilterSource.EnabledKinds.ToHashSet();
                 this.nodes.e(MatchTextFilter, MatchDetailFilters, MatchFavoriteFilter);
                 ResetFilterCommand cmd = null;
                 // A reset command is offered only when filtering leaves no visible node. The
@@ -1128,8 +1128,8 @@ namespace CppLanguageService.CodeExplorer
                 if (item is TokenTypeGroupNode)
                     return OutlineItem.VisibilityState.NoMatch;
 
-                var name = item.f;
-                return (base.i()?.b_2(name) ?? true) ? OutlineItem.VisibilityState.Match : OutlineItem.VisibilityState.NoMatch;
+                var name = item.Name;
+                return (ParsedFilter?.MatchesString(name) ?? true) ? OutlineItem.VisibilityState.Match : OutlineItem.VisibilityState.NoMatch;
             }
 
             private OutlineItem.VisibilityState MatchDetailFilters(GridItem item)
@@ -1271,12 +1271,12 @@ namespace CppLanguageService.CodeExplorer
                     // gets a command that expands it later with a fresh counter.
                     if (this.expansionDepth == 0 && counter.Depth < owner._owner.Settings.CodeExplorer.MaximumNodesPerPass)
                     {
-                        node.o = null;
-                        node.d(false);
+                        node.LoadCommand = null;
+                        node.SetLoadOnDemand(false);
                         ExpandChildren(node, counter);
                     }
                     else
-                        node.o = new DelegateCommand((GridItem item) => ExpandChildren(node, new PassCounter()));
+                        node.LoadCommand = new DelegateCommand((GridItem item) => ExpandChildren(node, new PassCounter()));
                 }
 
                 return node;
@@ -1325,7 +1325,7 @@ namespace CppLanguageService.CodeExplorer
 
             protected readonly CodeExplorerGlobalsView owner;
 
-            public SymbolTreeNodeBase(CodeExplorerGlobalsView owner, string title, TokenKind token) : base(owner.FormatName(title, true), IconProvider.a(token), true)
+            public SymbolTreeNodeBase(CodeExplorerGlobalsView owner, string title, TokenKind token) : base(owner.FormatName(title, true), IconProvider.GetIcon(token), true)
             {
                 this.fqn = title;
                 this.tokenKind = token;
@@ -1371,8 +1371,8 @@ namespace CppLanguageService.CodeExplorer
                 this.matches = matches;
                 IsBold = graphNode != null;
 
-                this.o = new DelegateCommand(this.ExpandDetails);
-                base.d(true);
+                this.LoadCommand = new DelegateCommand(this.ExpandDetails);
+                base.SetLoadOnDemand(true);
                 // Matches with a relation of zero contribute no relation. An empty set is stored
                 // as null.
                 base.Relations = matches.Where(i => (uint)i.n() != 0).Select(i => IconProvider.d(i.n())).Distinct().ToArray();
@@ -1401,7 +1401,7 @@ namespace CppLanguageService.CodeExplorer
             private readonly CodeExplorerGlobalsView owner;
             public readonly ProjectItem TokenType2;
 
-            public TokenTypeGroupNode(CodeExplorerGlobalsView owner, ProjectItem item, global::fg3.a[] matches) : base(item.ToString(), IconProvider.c(item), false)
+            public TokenTypeGroupNode(CodeExplorerGlobalsView owner, ProjectItem item, global::fg3.a[] matches) : base(item.ToString(), IconProvider.GetItemIcon(item), false)
             {
                 this.owner = owner;
                 this.TokenType2 = item;
@@ -1411,7 +1411,7 @@ namespace CppLanguageService.CodeExplorer
                     this.Children.Add(new SymbolDetailNode(this.owner, i.ToArray()));
                 }
 
-                base.d(false);
+                base.SetLoadOnDemand(false);
             }
         }
 
@@ -1431,7 +1431,7 @@ namespace CppLanguageService.CodeExplorer
                     this.Children.Add(newNode);
                 }
 
-                base.d(!single && !owner.ExpandTopLevelDetailNodes);
+                base.SetLoadOnDemand(!single && !owner.ExpandTopLevelDetailNodes);
             }
 
             public static IEnumerable<SemanticTreeNode> CreateChildNodes(CodeExplorerGlobalsView owner, SemanticSearch.SemanticSearchMatch result)
@@ -1439,7 +1439,7 @@ namespace CppLanguageService.CodeExplorer
                 var groups = result.e.EnsureNotNull().GroupBy(i => i.c()).ToArray();
                 // A single group whose category passes the filter is shown flat by name. Otherwise
                 // one group node is created per category.
-                if (groups.Length == 1 && owner._detailFilter.categories.o(groups[0].Key))
+                if (groups.Length == 1 && owner._detailFilter.categories.IsSelected(groups[0].Key))
                 {
                     foreach (var kk in groups[0].GroupBy(i => i.f))
                     {

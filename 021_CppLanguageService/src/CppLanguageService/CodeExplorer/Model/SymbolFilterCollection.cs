@@ -31,6 +31,8 @@ namespace CppLanguageService.CodeExplorer
 
 		public ProjectItem[] SelectedItems => _Filters.Where(f => f.IsEnabled != false).Select(f => f.Kind).ToArray();
 
+		public bool IsSelected(ProjectItem relation) => _Filters.Any(f => f.Kind == relation && f.IsEnabled != false);
+
 		class ReferenceFilter : ObservableBase, ICategoryBasedFilter
 		{
 			readonly SymbolFilterCollection _Owner;

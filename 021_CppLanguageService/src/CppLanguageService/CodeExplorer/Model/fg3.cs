@@ -14,6 +14,21 @@ public class fg3
 	{
 		public string f;
 		public byte r;
+		/// <summary>
+		/// The relation through which the entry relates to the match, and its kind.
+		/// </summary>
+		public CppLanguageService.CodeExplorer.ProjectItem Relation;
+		public CodeExplorerRelationType RelationType;
+
+		/// <summary>
+		/// The relation through which the entry relates to the match (the globals view groups by it).
+		/// </summary>
+		public CppLanguageService.CodeExplorer.ProjectItem c() => Relation;
+
+		/// <summary>
+		/// The kind of the entry's relation (None when it has none).
+		/// </summary>
+		public CodeExplorerRelationType n() => RelationType;
 
 		/// <summary>
 		/// The entry's symbol kind.
