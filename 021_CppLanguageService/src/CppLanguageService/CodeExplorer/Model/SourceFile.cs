@@ -45,7 +45,73 @@ namespace CppLanguageService.CodeExplorer
 		/// </summary>
 		public DocumentText GetText() => DocumentText.Load(FilePath);
 
+		/// <summary>
+		/// The refactoring scripts the language service offers for this document (null when it offers none).
+		/// </summary>
+		public IScriptManager ScriptManager { get; set; }
+
+		/// <summary>
+		/// Resolves the code quotes of a refactoring script against the current text of the file.
+		/// </summary>
+		public IInlineNavigableQuoteResolver CreateQuoteResolver() => new TextQuoteResolver(this);
+
+		class TextQuoteResolver : IInlineNavigableQuoteResolver
+		{
+			readonly SourceFile _File;
+
+			public TextQuoteResolver(SourceFile file)
+			{
+				_File = file;
+			}
+
+			/// <summary>
+			/// The range of the first line that contains the quote (SourceRange.Invalid when no line does).
+			/// </summary>
+			public SourceRange ResolveQuote(string quote)
+			{
+				if (string.IsNullOrEmpty(quote))
+					return SourceRange.Invalid;
+				foreach (var line in _File.GetText().GetLines())
+				{
+					int index = line.Text.IndexOf(quote, StringComparison.Ordinal);
+					if (index >= 0)
+						return SourceRange.MakeSingleLine(line.Number, index, index + quote.Length);
+				}
+				return SourceRange.Invalid;
+			}
+		}
+
 		public void GoTo(SourceCoordinates position) => NavigateTo(position);
+
+		/// <summary>
+		/// Finds a symbol of the file index by its id (the name is what the caller knows it by).
+		/// </summary>
+		public LookupContext LookupSymbol(uint symbolId, string qualifiedName, bool exact)
+		{
+			if (Index == null)
+				return default(LookupContext);
+			return Index.Symbols.GetCursor(symbolId).CreateContext(symbolId, exact);
+		}
+
+		/// <summary>
+		/// STAND-IN at the boundary of the code-database engine: a reference search runs in the engine
+		/// (in no part), so it finds no reference.
+		/// </summary>
+		public ReferenceSearchResult FindReferences(LookupContext context, SearchScope scope) => new ReferenceSearchResult { Symbols = new NavigableSymbol[0] };
+
+		/// <summary>
+		/// Goes to the definition (or the declaration) of a symbol of the file index; the definition
+		/// falls back to the declaration when it is not known.
+		/// </summary>
+		public void NavigateTo(string qualifiedName, uint symbolId, NavigationTarget target)
+		{
+			var info = Index?.Symbols.GetSymbolInfo(symbolId);
+			if (info == null)
+				return;
+			var position = (target == NavigationTarget.Definition && info.DefinitionPosition.IsValid) ? info.DefinitionPosition : info.DeclarationPosition;
+			if (position.IsValid)
+				NavigateTo(position);
+		}
 
 		public void NavigateTo(SourceCoordinates position) => _GoTo?.Invoke(FilePath, position.Line, position.CharOffset);
 
