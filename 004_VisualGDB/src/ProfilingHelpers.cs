@@ -51,6 +51,31 @@ public static class ProfilingHelpers
 		}
 	}
 
+	/// <summary>
+	/// Before an embedded profiling session: the program that the session profiles (the project's
+	/// target as this computer reads it) must have been built and, for a project built on another
+	/// machine, be readable here, since its symbols and relocation records are read from it. The
+	/// user is told what is missing and false returned otherwise; executable is the program's path.
+	/// </summary>
+	internal static bool VerifyRemoteExecutableAccessibility(PathSegments context, IProjectInfo project, IVisualGDBPackageWrapper settings, out string executable)
+	{
+		executable = context.IdeInfo?.TargetPath;
+		if (string.IsNullOrEmpty(executable))
+		{
+			Dialogs2.ShowMessage("Cannot determine the program that " + project.Name2 + " builds. Please build the project first.");
+			return false;
+		}
+		if (!File.Exists(executable))
+		{
+			if (context.IsRemote)
+				Dialogs2.ShowMessage(executable + " (built on " + context.BuildHost.HostName + ") cannot be read from this computer. Please build the project and make sure its output directory is mapped to this computer.");
+			else
+				Dialogs2.ShowMessage(executable + " does not exist. Please build the project first.");
+			return false;
+		}
+		return true;
+	}
+
 	static string GetFolder(string projectFile)
 	{
 		string directory = string.IsNullOrEmpty(projectFile) ? null : Path.GetDirectoryName(projectFile);
