@@ -107,7 +107,7 @@ internal class ProjectContextTracker : IDisposable
                 // Remembers which alias table version this context was built against.
                 lastAliasUpdateTime = AppHost.ActionRunner.Stores.AliasStore.GetTimestamp();
                 cachedContext = new ProjectConfiguration(settings, null,
-                    ide ?? DebugInfoBuilder.GetPropertyEditingInfo(projectInfo == null ? null : new BuildTarget3(projectInfo.FullName, projectInfo.NativeProject as VisualGDB.Interfaces.Plugins.IVCProject) { ActiveConfiguration = projectInfo.ActiveConfiguration.NameIncludingPlatform }, true), true, null, ContextFlags.None);
+                    ide ?? DebugInfoBuilder.GetPropertyEditingInfo(projectInfo == null ? null : new BuildTarget3(projectInfo.FullName, VCProjectAdapter.FromNativeProject(projectInfo.NativeProject)) { ActiveConfiguration = projectInfo.ActiveConfiguration.NameIncludingPlatform }, true), true, null, ContextFlags.None);
             }
             else if (ide != null)
             {

@@ -42,7 +42,7 @@ internal class ProjectSettingsEditorPane : DocumentDataPane
 		projectInfo = package.EnsureAddInIsInitialized(false).WrapProject(location.Project, true);
 		
 		var configuration = projectInfo.GetConfiguration(new ConfigurationIdentifier(location.Configuration.ConfigurationName, location.Configuration.PlatformName), true);
-		control.Model = new VisualGDB.Common_GUI.Configuration_editors.ProjectPropertiesEditModel(new BuildTarget3(projectInfo.FullName, projectInfo.NativeProject as VisualGDB.Interfaces.Plugins.IVCProject).GetProjectDescriptor(configuration.Configuration.NameIncludingPlatform, true), false, null, null, null);
+		control.Model = new VisualGDB.Common_GUI.Configuration_editors.ProjectPropertiesEditModel(new BuildTarget3(projectInfo.FullName, VCProjectAdapter.FromNativeProject(projectInfo.NativeProject)).GetProjectDescriptor(configuration.Configuration.NameIncludingPlatform, true), false, null, null, null);
 		
 		settingsFile = fileName;
 	}

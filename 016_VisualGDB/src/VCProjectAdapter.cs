@@ -376,4 +376,17 @@ class VCProjectAdapter : VisualGDB.Interfaces.Plugins.IVCProject
     string projectFilePath;
     
    VCProject project;
+
+    /// <summary>
+    /// The VC project of a project's IDE object (IProjectInfo.NativeProject, the automation
+    /// project whose Object is the VC project), wrapped as VcProjectFactory.WrapProject wraps it;
+    /// the object itself when it is one already; null for a project that is not a Visual C++ one.
+    /// </summary>
+    public static IVCProject FromNativeProject(object nativeProject)
+    {
+        if (nativeProject is IVCProject vcProject)
+            return vcProject;
+        var dteProject = nativeProject as EnvDTE.Project;
+        return dteProject?.Object is VCProject project ? new VCProjectAdapter(dteProject.DTE.Solution, project, dteProject.FullName) : null;
+    }
 }

@@ -101,7 +101,7 @@ namespace VisualGDB.Add_In
 
 			public i(IProjectInfo project, oo1 batch) : base(batch)
 			{
-				_Source = new BuildTarget3(project.FullName, project.NativeProject as IVCProject);
+				_Source = new BuildTarget3(project.FullName, VCProjectAdapter.FromNativeProject(project.NativeProject));
 				using (IVisualGDBPackageWrapper settings = project.OpenSettings(false))
 				{
 					if (settings?.ProjectSettings != null)
