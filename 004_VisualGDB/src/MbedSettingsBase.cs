@@ -362,4 +362,10 @@ internal class MbedSettingsBase : DebugSessionBase, ISimpleGDBSession
 
 		public void Dispose() => Disposed?.Invoke();
 	}
+
+	/// <summary>
+	/// The embedded profiler framework's context of the session (RealTimeWatchBackend's function
+	/// timing, RTOS threads and objects); null while no framework host fills one (ProfilerContext).
+	/// </summary>
+	public ProfilerContext Profiler { get; set; }
 }

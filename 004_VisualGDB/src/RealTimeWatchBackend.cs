@@ -63,10 +63,10 @@ internal class RealTimeWatchBackend : IRealTimeWatchBackend, DebugOption, IBasic
 		if (e == null)
 			throw new Exception("Real-time watch can only be used with embedded projects");
 
-		e.e_4(DataProtocolTagEmbeddedRTWPacket, this);
+		(e as IDebugController)?.ApplyOptions(DataProtocolTagEmbeddedRTWPacket, this);
 
 		// A custom data source runs its own read loop on a dedicated thread.
-		_DataSource = (a.Context.h as IVisualGDBEmbeddedDebugExtension)?.RealTimeWatchDataSource;
+		_DataSource = (a.Context.Host as IVisualGDBEmbeddedDebugExtension)?.RealTimeWatchDataSource;
 		if (_DataSource != null)
 		{
 			_ProcessingThread = new Thread(RunCustomDataSource);
@@ -77,12 +77,12 @@ internal class RealTimeWatchBackend : IRealTimeWatchBackend, DebugOption, IBasic
 		((ResponseSession)a.Session).CommandSending += _OnCommandSending;
 		a.Session.SessionEnded += _OnSessionEnded;
 		a.Session.StopPrepared += _OnStopPrepared;
-		a.i3 += _OnSavingPreferences;
+		a.CloseRequested += _OnSavingPreferences;
 		if (CustomTimingUnit != null)
 		{
-			CustomTimingUnit.o += _OnTicksCalibrated;
-			CustomTimingUnit.i += _OnProfilerInitialized;
-			if (CustomTimingUnit.f)
+			CustomTimingUnit.TicksCalibrated += _OnTicksCalibrated;
+			CustomTimingUnit.Initialized += _OnProfilerInitialized;
+			if (CustomTimingUnit.SupportsRTOSThreads)
 			{
 				DynamicPresets = new[] { _ThreadsPreset = new DynamicRealTimeWatchPreset() { Name = "Show RTOS threads", UniqueID = "com.dravidor.rtos.threads" } };
 				_RTOSDataSource = new ThreadManager(CustomTimingUnit);
@@ -162,7 +162,7 @@ internal class RealTimeWatchBackend : IRealTimeWatchBackend, DebugOption, IBasic
 
 	private void _OnCommandSending(ResponseSession process, ExecutionState2 packet)
 	{
-		CustomTimingUnit?.n2((GdbSession2)process);
+		CustomTimingUnit?.OnTargetResuming((GdbSession2)process);
 		SessionResumed?.Invoke(this, EventArgs.Empty);
 	}
 
@@ -186,7 +186,7 @@ internal class RealTimeWatchBackend : IRealTimeWatchBackend, DebugOption, IBasic
 	public event EventHandler InitCompleted;
 	public event ReparseFailedWatchesHandler ReparseFailedWatches;
 
-	ProfilerContext CustomTimingUnit => (_Process?.Context?.q as MbedSettingsBase)?.x2;
+	ProfilerContext CustomTimingUnit => (_Process?.Context?.q as MbedSettingsBase)?.Profiler;
 
 	public RealTimeWatchPreferences Preferences
 	{
@@ -215,7 +215,7 @@ internal class RealTimeWatchBackend : IRealTimeWatchBackend, DebugOption, IBasic
 			try
 			{
 				if (CustomTimingUnit != null)
-					report = CustomTimingUnit.q2();
+					report = CustomTimingUnit.GetOverhead();
 			}
 			catch
 			{
@@ -225,10 +225,10 @@ internal class RealTimeWatchBackend : IRealTimeWatchBackend, DebugOption, IBasic
 			// default when there is no profiler context or q2 throws.
 			return new RawOverheadReport
 			{
-				CheckOverhead = _Overhead?.a - _Overhead?.c,
-				ReportingOverhead = _Overhead?.b - _Overhead?.c,
-				TotalAppTime = report.a,
-				TotalOverhead = report.b
+				CheckOverhead = _Overhead?.CheckTime - _Overhead?.BaseTime,
+				ReportingOverhead = _Overhead?.ReportTime - _Overhead?.BaseTime,
+				TotalAppTime = report.TotalAppTime,
+				TotalOverhead = report.TotalOverhead
 			};
 		}
 	}
@@ -240,19 +240,19 @@ internal class RealTimeWatchBackend : IRealTimeWatchBackend, DebugOption, IBasic
 		set
 		{
 			if (_RTOSDataSource != null)
-				_RTOSDataSource.c = value;
+				_RTOSDataSource.UtilizationMeasuringPeriod = value;
 		}
 	}
 
 	IBasicCompletionProvider IRealTimeWatchBackend.CompletionProvider => this;
 	public bool StopOnOverflow
 	{
-		get => CustomTimingUnit?.d2 ?? false;
+		get => CustomTimingUnit?.StopOnOverflow ?? false;
 		set
 		{
 			var context = CustomTimingUnit;
 			if (context != null)
-				context.d2 = value;
+				context.StopOnOverflow = value;
 		}
 	}
 	public IRealtimeDataProvider ParseExpression(AdvancedWatchRequest a, bool create)
@@ -261,7 +261,7 @@ internal class RealTimeWatchBackend : IRealTimeWatchBackend, DebugOption, IBasic
 		{
 			// Thread-name requests always return or throw here, so they never reach GDB. With
 			// create set, a null result is returned instead of an error.
-			var rtt = _RTOSDataSource?.d(rbtn.Name);
+			var rtt = _RTOSDataSource?.FindThreadWatch(rbtn.Name);
 			
 			//Important to use returns below to prevent the expression from being evaluated in GDB
 			if (rtt != null || create)
@@ -288,7 +288,7 @@ internal class RealTimeWatchBackend : IRealTimeWatchBackend, DebugOption, IBasic
 		}
 
 		// An RTOS thread of that name takes precedence over a symbol of the same name.
-		var v = _RTOSDataSource?.d(a.Text);
+		var v = _RTOSDataSource?.FindThreadWatch(a.Text);
 		if (v != null || create)
 			return v;
 
@@ -298,12 +298,13 @@ internal class RealTimeWatchBackend : IRealTimeWatchBackend, DebugOption, IBasic
 
 	private IRealtimeDataProvider _ParseSymbol(string a, AdvancedWatchRequest originalRequest)
 	{
-		var s = CustomTimingUnit?.f(a) ?? default(ElfSymbol);
+		var s = CustomTimingUnit?.FindSymbol(a) ?? default(ElfSymbol);
 
 		// Anything that is not a function symbol is resolved through GDB as a variable.
 		if (s.Name == null || (s.Type != StepCode.ValueTwo && s.Type != StepCode.ValueTenAlt))
 		{
-			var frame = AppHost.ActionRunner.ActiveSession.r2;
+			// The session's current thread (b) and frame (a), as -1 tells GDB's evaluation.
+			var frame = (b: -1, a: -1);
 			var res = _Process.Session.RunCommandByKind(a, frame.b, frame.a, out _, null);
 			if (res != null)
 			{
@@ -314,7 +315,7 @@ internal class RealTimeWatchBackend : IRealTimeWatchBackend, DebugOption, IBasic
 					var transportMode = RealTimeWatchMonitor.WatchType.Unknown;
 					// Types in the RTOS object table win. ParseWatchType is only tried for other
 					// types, and a default matchedObject has null PresentationForms.
-					if (CustomTimingUnit == null || !CustomTimingUnit.s.TryGetValue(type, out matchedObject))
+					if (CustomTimingUnit == null || !CustomTimingUnit.RTOSObjectTypes.TryGetValue(type, out matchedObject))
 						transportMode = _ObjectParser.ParseWatchType(type);
 					if (matchedObject.PresentationForms == null && transportMode == RealTimeWatchMonitor.WatchType.Unknown)
 						throw new Exception("Don't know how to trace " + a + " of type '" + type + "'. Please ensure that you have all tracing options enabled on the Dynamic Analysis page of project properties");
@@ -370,10 +371,10 @@ internal class RealTimeWatchBackend : IRealTimeWatchBackend, DebugOption, IBasic
 		}
 		if (s.Type == StepCode.ValueTwo || s.Type == StepCode.ValueTenAlt)
 		{
-			var func = CustomTimingUnit.p2(a);
+			var func = CustomTimingUnit.FindInstrumentedFunction(a);
 			if (func == null)
 			{
-				if (!CustomTimingUnit.s1)
+				if (!CustomTimingUnit.FunctionProfilingEnabled)
 					throw new Exception(@"Real-time analysis for functions is not enabled. Please enable it on the Dynamic Analysis page of VisualGDB Project Properties.");
 				throw new Exception(@"Could not find " + a + @" in the instrumented function list. Please ensure it is selected for instrumentation on the Dynamic Analysis page of VisualGDB Project Properties.");
 			}
@@ -381,17 +382,17 @@ internal class RealTimeWatchBackend : IRealTimeWatchBackend, DebugOption, IBasic
 			{
 				// Watches are keyed by function address, so each function can be tracked by only
 				// one watch.
-				if (_ThreadWatches.ContainsKey(func.a.d))
+				if (_ThreadWatches.ContainsKey(func.Symbol.Address))
 					throw new Exception(@"'" + a + @"' is already being tracked");
 			}
-			var data = new FunctionWatch(originalRequest.Text, func.b, func.a.d);
+			var data = new FunctionWatch(originalRequest.Text, func.Index, func.Symbol.Address);
 			// This turns on reporting for the function index; it is turned off again on pause or
 			// delete.
-			CustomTimingUnit.r(func.b, true);
+			CustomTimingUnit.SetFunctionReporting(func.Index, true);
 			data.PausedChanged += _OnWatchPaused;
 			data.Disposed += _OnWatchDeleted;
 			lock (_ThreadWatches)
-				_ThreadWatches[func.a.d] = data;
+				_ThreadWatches[func.Symbol.Address] = data;
 			return data;
 		}
 		throw new Exception(@"Real-time watch only supports tracking function calls.");
@@ -432,10 +433,10 @@ internal class RealTimeWatchBackend : IRealTimeWatchBackend, DebugOption, IBasic
 		{
 			// Input is appended to the parser, and e() then yields events until none are complete,
 			// returning null.
-			_ProtocolParser.d(data, start, length);
+			_ProtocolParser.Append(data, start, length);
 			for (; ; )
 			{
-				var evt = _ProtocolParser.e();
+				var evt = _ProtocolParser.TryGetNextRecord();
 				if (evt == null)
 					break;
 				if (evt is ConstantFormatter.ConstantKind.ObjectIdRecord objectId)
@@ -446,7 +447,7 @@ internal class RealTimeWatchBackend : IRealTimeWatchBackend, DebugOption, IBasic
 					// The warning fires once, only after more than 10 zero lengths and before any
 					// nonzero one. The counters never reset, so one nonzero length suppresses it
 					// for good.
-					if (measurement.a == 0)
+					if (measurement.Length == 0)
 						_ConsecutiveTicksZeroCount++;
 					else
 						_ConsecutiveTimestampsZeroCount++;
@@ -459,8 +460,8 @@ internal class RealTimeWatchBackend : IRealTimeWatchBackend, DebugOption, IBasic
 
 					lock (_ThreadWatches)
 					{
-						if (_ThreadWatches.TryGetValue(measurement.b, out var wf))
-							wf.AddRecord(new ResourceOccupancyRecord { Start = measurement.c, Length = measurement.a });
+						if (_ThreadWatches.TryGetValue(measurement.FunctionAddress, out var wf))
+							wf.AddRecord(new ResourceOccupancyRecord { Start = measurement.Start, Length = measurement.Length });
 					}
 
 					continue;
@@ -469,7 +470,7 @@ internal class RealTimeWatchBackend : IRealTimeWatchBackend, DebugOption, IBasic
 				if (evt is ConstantFormatter.ConstantKind.OccupancyRecord occupancy)
 				{
 					// Overflow events become length-1 marks at the reported time.
-					_OverflowDataSource.AddRecord(new ResourceOccupancyRecord { Start = occupancy.a, Length = 1 });
+					_OverflowDataSource.AddRecord(new ResourceOccupancyRecord { Start = occupancy.Time, Length = 1 });
 					continue;
 				}
 
@@ -481,18 +482,18 @@ internal class RealTimeWatchBackend : IRealTimeWatchBackend, DebugOption, IBasic
 
 				if (evt is ConstantFormatter.ConstantKind.WatchListResetRecord fls)
 				{
-					_RTOSDataSource?.j(fls.b, fls.a);
+					_RTOSDataSource?.ResetThreads(fls.Threads, fls.Time);
 					// A new thread list may make earlier failed thread-name watches resolvable, so
 					// they are reparsed.
 					if (_ThreadsPreset != null)
-						_ThreadsPreset.Watches = _RTOSDataSource?.n(true);
+						_ThreadsPreset.Watches = _RTOSDataSource?.GetThreadWatches(true);
 					ReparseFailedWatches?.Invoke(this);
 					continue;
 				}
 
 				if (evt is ConstantFormatter.ConstantKind.WatchUpdateRecord flp)
 				{
-					_RTOSDataSource?.a(flp.b, flp.a);
+					_RTOSDataSource?.OnThreadSwitched(flp.Thread, flp.Time);
 					continue;
 				}
 
@@ -504,7 +505,7 @@ internal class RealTimeWatchBackend : IRealTimeWatchBackend, DebugOption, IBasic
 
 				if (evt is ConstantFormatter.ConstantKind.TicksRecord ticks)
 				{
-					TicksCalibrated?.Invoke(this, ticks.a);
+					TicksCalibrated?.Invoke(this, ticks.TicksPerSecond);
 					continue;
 				}
 			}
@@ -520,10 +521,10 @@ internal class RealTimeWatchBackend : IRealTimeWatchBackend, DebugOption, IBasic
 	{
 		// Only parser state, the error and collected samples are reset. Watch registrations in
 		// _ThreadWatches stay.
-		_ProtocolParser.g();
+		_ProtocolParser.Reset();
 		_CriticalError = false;
 		_DisplayError(null);
-		CustomTimingUnit?.p();
+		CustomTimingUnit?.OnTargetReset();
 		lock (_ThreadWatches)
 			foreach (var w in _ThreadWatches)
 				w.Value.DiscardCollectedData();
@@ -540,7 +541,7 @@ internal class RealTimeWatchBackend : IRealTimeWatchBackend, DebugOption, IBasic
 			return null;
 
 		var objs = new List<BasicCompletionSuggestion>();
-		var saved = _RTOSDataSource?.n(false);
+		var saved = _RTOSDataSource?.GetThreadWatches(false);
 		if (saved != null)
 		{
 			// $CPU is offered only when a thread list exists.
@@ -548,7 +549,7 @@ internal class RealTimeWatchBackend : IRealTimeWatchBackend, DebugOption, IBasic
 			objs.AddRange(saved.Select(x => new BasicCompletionSuggestion() { Icon = CompletionPopupItemType.Thread, DisplayText = x.Request.Text, RawValue = x.Request.Text }));
 		}
 		var vp = NameDemangler.Create();
-		var provider = CustomTimingUnit.j2();
+		var provider = CustomTimingUnit.InstrumentedFunctionNames();
 		if (provider != null)
 			objs.AddRange(provider.OrderBy(s => s).Select(s => new BasicCompletionSuggestion() { DisplayText = vp?.Demangle(s) ?? s, RawValue = s, Icon = CompletionPopupItemType.Function }));
 		return objs;
@@ -576,13 +577,13 @@ internal class RealTimeWatchBackend : IRealTimeWatchBackend, DebugOption, IBasic
 	private void _OnWatchPaused(object sender, EventArgs e)
 	{
 		// A paused watch stops reporting on the device.
-		CustomTimingUnit.r((sender as FunctionWatch).Index, !(sender as FunctionWatch).Paused);
+		CustomTimingUnit.SetFunctionReporting((sender as FunctionWatch).Index, !(sender as FunctionWatch).Paused);
 	}
 
 	private void _OnWatchDeleted(object sender, EventArgs e)
 	{
 		lock (_ThreadWatches)
 			_ThreadWatches.Remove((sender as FunctionWatch).Address);
-		CustomTimingUnit?.r((sender as FunctionWatch).Index, false);
+		CustomTimingUnit?.SetFunctionReporting((sender as FunctionWatch).Index, false);
 	}
 }

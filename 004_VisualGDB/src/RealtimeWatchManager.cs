@@ -171,7 +171,7 @@ class RealtimeWatchManager
         string ResolveOwner(uint owner)
         {
             string name = null;
-            if (_ThreadMgr?.v(owner, out name) == true)
+            if (_ThreadMgr?.TryGetThreadName(owner, out name) == true)
             {
                 return name;
             }
@@ -262,7 +262,7 @@ class RealtimeWatchManager
         {
             var tblMode = (RTOSObjectSelectionMode.TableBasedSelection)mode;
 
-            var m = AppHost.ActionRunner.ActiveSession.r2;
+            var m = (b: -1, a: -1); // the session's current thread (b) and frame (a)
             ulong size;
             if (!GDBController.GDBWorkaroundDatabase.ParseAddr(session.EvaluateExpression("sizeof(" + tblMode.SlotVectorExpression + ")", m.b, m.a, true), out size))
                 throw new Exception("Could not determine the size of " + tblMode.SlotVectorExpression);
