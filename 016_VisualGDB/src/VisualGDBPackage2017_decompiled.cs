@@ -46,7 +46,7 @@ internal class MenuCommandManager : IVsSelectionEvents, IDisposable
         private readonly Action<AddIn> action;
 
         public ActionCommandItem(AddIn addIn, CommandGroup command, Action<AddIn> action)
-            : base(addIn, CommandBase3.abr.e, false, command, null)
+            : base(addIn, CommandBase3.CommandPlacement.Tools, false, command, null)
         {
             this.action = action;
         }
@@ -338,11 +338,11 @@ internal class MenuCommandManager : IVsSelectionEvents, IDisposable
             {
                 command.IsSupported = false;
             }
-            else if (command.Category == CommandBase3.abr.c && !lowerTierEnabled)
+            else if (command.Category == CommandBase3.CommandPlacement.Team && !lowerTierEnabled)
             {
                 command.IsSupported = false;
             }
-            else if (command.Category == CommandBase3.abr.j && !higherTierEnabled)
+            else if (command.Category == CommandBase3.CommandPlacement.IntegrationTest && !higherTierEnabled)
             {
                 command.IsSupported = false;
             }
