@@ -38,7 +38,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 			if (viewingSession != null && viewingSession.AnnotationManager != null)
 				viewingSession.AnnotationManager.SuspendAnnotations = !active;
 
-			var creatingSession = session as ITracepointCreatingSession;
+			var creatingSession = session as ProjectTracepointSession;
 			if (creatingSession != null)
 			{
 				if (creatingSession.Storage != null && active)
@@ -172,7 +172,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
 		internal void FlushTracepointStorage()
 		{
-			var session = viewSlots[(int)ViewSlot.Project3] as ITracepointCreatingSession;
+			var session = viewSlots[(int)ViewSlot.Project3] as ProjectTracepointSession;
 			if (session != null)
 				session.Storage.Flush();
 		}
