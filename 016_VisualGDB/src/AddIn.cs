@@ -345,7 +345,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
         try
         {
             this.aiHost = new CppBuildErrorTracker(package, this);
-            this.aiEngine = new AIEngine(Path.Combine(AppHost.DataDirectory, "AIEngine"), null, this.IdeGuiService) { ErrorSetProvider = this.aiHost };
+            this.aiEngine = new AIEngine(Path.Combine(AppHost.DataDirectory, "AIEngine"), null, this.IdeGuiService) { ErrorSetProvider = this.aiHost, ToolWindowRoot = new AIToolWindowHost(this) };
             this.aiEngine.Providers.Register(new EvaluationProvider());
             AddIn.LoadServiceProfiles(this.aiEngine.Providers, Path.Combine(AppHost.DataDirectory, "AIEngine"));
             Package.ProjectLoadMonitor.BuildFinished += new Action(aiEngine.m1);
