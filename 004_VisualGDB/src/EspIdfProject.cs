@@ -1045,6 +1045,28 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
         AppHost.ActionRunner.ActiveSession.OpenDeviceTerminal(ProjectSettings.DeviceTerminalSettings, ProjectSettings, null, null);
     }
 
+    /// <summary>
+    /// The ESP-IDF MenuConfig command: the SDK's configuration editor (make menuconfig) of the
+    /// project runs in a console window of its own, where the user edits sdkconfig; with
+    /// waitForExit the call returns when the editor is closed.
+    /// </summary>
+    public void SetVisible(bool waitForExit)
+    {
+        var provider = ProjectContext?.GetSubsystem<SettingsProvider>(false) ?? throw new Exception("Failed to determine build environment");
+        var toolchain = provider.d(ProjectContext ?? throw new Exception("No valid project context"));
+        var action = toolchain.CreateShellCommand("make menuconfig " + toolchain.BuildMakeArguments(null, null));
+        var startInfo = new System.Diagnostics.ProcessStartInfo(action.Command, action.Arguments) { UseShellExecute = false, CreateNoWindow = false };
+        if (!string.IsNullOrEmpty(action.WorkingDirectory))
+            startInfo.WorkingDirectory = action.WorkingDirectory;
+        foreach (var record in action.Environment?.Records ?? new List<ModifiedEnvirionment.Record>())
+            startInfo.EnvironmentVariables[record.VariableName] = record.Value;
+        using (var process = System.Diagnostics.Process.Start(startInfo))
+        {
+            if (waitForExit)
+                process?.WaitForExit();
+        }
+    }
+
     private void ProgramFlash()
     {
         try
