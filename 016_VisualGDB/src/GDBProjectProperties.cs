@@ -50,7 +50,7 @@ partial class AddIn
                 // to save, so later sessions read the new settings.
                 if (wnd.SaveAttempted)
                 {
-                    addIn.InvalidateCachedSettingsForAllSessions();
+                    addIn.RefreshState();
                     addIn.Package.InvalidateLangaugeServiceSettingsForProject(name);
                     addIn.solutionEventSink.ReleaseProject(prj);
                 }
