@@ -1082,21 +1082,5 @@ namespace CppProjectEngine.Settings
             [FormattingException("Insert Braces Around Indented Statements", "If enabled, typing '{' before of an indented statement will surround the statement with '{}'.")]
             public bool InsertBracesAroundIndentedStatements;
         }
-
-        /// <summary>
-        /// The annotations of the disassembly view that the settings currently carry (found by
-        /// instruction address), handed to each view that shows them; null when there are none.
-        /// Not saved with the settings. No part holds a source of such annotations yet (nothing
-        /// finds them by address), so the settings carry none.
-        /// </summary>
-        AdornmentSettings _AdornmentSettings;
-        event Action<AdornmentSettings> _AdornmentSettingsChanged;
-
-        /// <summary>
-        /// The handler gets the new annotations whenever the settings start carrying others.
-        /// </summary>
-        public void AddAdornmentSettingsHandler(Action<AdornmentSettings> handler) => _AdornmentSettingsChanged += handler;
-
-        public AdornmentSettings GetAdornmentSettings() => _AdornmentSettings;
     }
 }
