@@ -74,7 +74,7 @@ public class EvaluationProvider : IChatProvider, IEvaluationProvider
 		public EvaluationDriver(HttpTransport context, ChatCompletionServiceParameters parameters) : base(context, parameters, _Profile)
 		{
 			// Seat ID is the formatted machine ID, computed once per driver.
-			_GUID = KeyValueSplitter.ByteArrayToHexStringLowerCase(new MachineIdProvider().GetMachineId());
+			_GUID = AddressParser.FormatBytes(new MachineIdProvider().GetMachineId());
 
 			using (RegistryKey myKey = AppHost.OpenRegistryKey(true))
 			{
@@ -84,7 +84,7 @@ public class EvaluationProvider : IChatProvider, IEvaluationProvider
 				{
 					// Only the first 8 of the 12 bytes form the key ID.
 					Array.Resize(ref rawBlob, 8);
-					_KeyID = KeyValueSplitter.ByteArrayToHexStringLowerCase(rawBlob);
+					_KeyID = AddressParser.FormatBytes(rawBlob);
 				}
 			}
 		}
