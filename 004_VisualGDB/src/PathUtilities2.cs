@@ -743,7 +743,9 @@ public partial class PathUtilities2 : ITokenizationService
 	/// <summary>
 	/// The factories that make the presenters of code annotations, first registered first asked.
 	/// </summary>
-	public readonly Dravidor.GUI.Portable.AdvancedEditor.CodeAnnotations.CombinedCodeAnnotationPresenterFactory AnnotationPresenters = new Dravidor.GUI.Portable.AdvancedEditor.CodeAnnotations.CombinedCodeAnnotationPresenterFactory();
+	/// (Made on first use: the factories' WPF signatures stay unloaded until a presenter is asked for.)
+	public Dravidor.GUI.Portable.AdvancedEditor.CodeAnnotations.CombinedCodeAnnotationPresenterFactory AnnotationPresenters => _AnnotationPresenters ?? (_AnnotationPresenters = new Dravidor.GUI.Portable.AdvancedEditor.CodeAnnotations.CombinedCodeAnnotationPresenterFactory());
+	Dravidor.GUI.Portable.AdvancedEditor.CodeAnnotations.CombinedCodeAnnotationPresenterFactory _AnnotationPresenters;
 
 	/// <summary>
 	/// The code model of the open projects as the code sense knows them: each project's source
