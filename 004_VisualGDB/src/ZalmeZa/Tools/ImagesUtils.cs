@@ -18,8 +18,6 @@ namespace ZalmeZa.Tools
 	{
 		None, Template, Field, LocalVariable, FunctionArgument, Method, Type, Typedef, Constant, Namespace, Include, PreprocessorMacro,
 		CodeBlock,Comment, Brace, Module, TextFile, Reference, Event, Unknown,
-		// The kinds that the IDE's image list (016 CommonControls) draws beside the ones above.
-		Function, Property, Struct, Enum, Keyword, Label, Interface,
 	}
 
 	/// <summary>
