@@ -3,8 +3,8 @@ using System.Collections.Generic;
 /// <summary>
 /// The real-time watch stream's records of the profiler framework (RealTimeWatchBackend reads
 /// them) and the parser's input side. Stand-in at the boundary of the framework: the encoding of
-/// these records on the wire is the framework's and stands in no part, so the parser keeps the
-/// bytes it is given and decodes no record from them.
+/// these records on the wire is the framework's and stands in no part, so the parser decodes no
+/// record from the bytes it is given.
 /// </summary>
 public partial class ConstantFormatter
 {
@@ -66,16 +66,12 @@ public partial class ConstantFormatter
 		}
 	}
 
-	readonly List<byte> _Pending = new List<byte>();
-
 	/// <summary>
-	/// Adds bytes of the stream.
+	/// Adds bytes of the stream. As no record can be decoded from them (see the class), they are
+	/// not kept.
 	/// </summary>
 	public void Append(byte[] data, int start, int length)
 	{
-		lock (_Pending)
-			for (int i = 0; i < length; i++)
-				_Pending.Add(data[start + i]);
 	}
 
 	/// <summary>
@@ -85,11 +81,9 @@ public partial class ConstantFormatter
 	public ConstantKind TryGetNextRecord() => null;
 
 	/// <summary>
-	/// The target restarted its stream: the bytes not yet read are dropped.
+	/// The target restarted its stream: nothing of it is kept, so nothing is dropped.
 	/// </summary>
 	public void Reset()
 	{
-		lock (_Pending)
-			_Pending.Clear();
 	}
 }
