@@ -373,7 +373,7 @@ static class LaunchSettingsFactory
     /// </summary>
     public static IDELevelProjectInfoForDebugging CreateProjectInfo(IProjectInfo project, VisualGDBProjectSettings2 settings)
     {
-        var info = DebugInfoBuilder.GetDebuggingInfo(new BuildTarget3(project.FullName, project.NativeProject as IVCProject), settings);
+        var info = DebugInfoBuilder.GetDebuggingInfo(new BuildTarget3(project.FullName, VCProjectAdapter.FromNativeProject(project.NativeProject)), settings);
         FillFromProject(info, project, true);
         return info;
     }
