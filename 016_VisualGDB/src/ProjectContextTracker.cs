@@ -106,8 +106,10 @@ internal class ProjectContextTracker : IDisposable
 
                 // Remembers which alias table version this context was built against.
                 lastAliasUpdateTime = AppHost.ActionRunner.Stores.AliasStore.GetTimestamp();
+                // A project that the package loads itself gives its property-editing info from its model (as DebugIntegration's
+                // project lookup does); the others through their VC project.
                 cachedContext = new ProjectConfiguration(settings, null,
-                    ide ?? DebugInfoBuilder.GetPropertyEditingInfo(projectInfo == null ? null : new BuildTarget3(projectInfo.FullName, VCProjectAdapter.FromNativeProject(projectInfo.NativeProject)) { ActiveConfiguration = projectInfo.ActiveConfiguration.NameIncludingPlatform }, true), true, null, ContextFlags.None);
+                    ide ?? DebugInfoBuilder.GetPropertyEditingInfo(coreProject != null ? new CMakeConfiguration2(coreProject) : projectInfo == null ? null : new BuildTarget3(projectInfo.FullName, VCProjectAdapter.FromNativeProject(projectInfo.NativeProject)) { ActiveConfiguration = projectInfo.ActiveConfiguration.NameIncludingPlatform }, true), true, null, ContextFlags.None);
             }
             else if (ide != null)
             {
