@@ -110,7 +110,7 @@ namespace CppLanguageService.CodeExplorer
 
                 // The old lookup is released through u2.b before the field is overwritten with the
                 // new value.
-                global::u2.b(ref _activeLookup);
+                ActionDisposable.DisposeAndClear(ref _activeLookup);
                 _activeLookup = value;
 
                 if (_activeLookup != null)
@@ -381,7 +381,7 @@ namespace CppLanguageService.CodeExplorer
             }
             catch (Exception ex)
             {
-                global::g72.t1.o(ex, "failed to fetch node details");
+                _log.LogException(ex, "failed to fetch node details");
             }
         }
 
@@ -761,8 +761,8 @@ namespace CppLanguageService.CodeExplorer
                             LoadDetailSubNodes(node, info.results.ToArray());
                             node.LoadCommand = null;
                             node.SetLoadOnDemand(false);
-                            if (node.r()?.h() ?? false)
-                                node.r().d(false);
+                            if (node.Parent?.IsCollapsed() ?? false)
+                                node.Parent.SetCollapsed(false);
                         }
                     }
                 }
@@ -1344,7 +1344,7 @@ namespace CppLanguageService.CodeExplorer
             public void RaiseNameChangedEvent()
             {
                 var nt = owner.FormatName(FQN, true);
-                base.UpdateName(nt, owner._detailFilter.h(nt));
+                base.UpdateName(nt, owner._detailFilter.ComputeHighlights(nt, GalleRio.IntelliSense.HighlightBrushType.Normal));
             }
 
             public void RaiseFavoriteChangedEvent()

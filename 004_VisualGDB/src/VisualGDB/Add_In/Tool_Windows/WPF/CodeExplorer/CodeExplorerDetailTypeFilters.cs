@@ -1,4 +1,4 @@
-using GalleRio.IntelliSense;
+using CppProjectEngine.Interfaces;
 
 namespace VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer
 {
