@@ -1078,12 +1078,12 @@ namespace CppLanguageService.CodeExplorer
             public void RebuildFilters()
             {
                 this.allowedTokenKinds = tokenFilterSource.EnabledKinds.ToHashSet();
-                this.nodes.e(MatchTextFilter, MatchDetailFilters, MatchFavoriteFilter);
+                this.nodes.ApplyVisibility(MatchTextFilter, MatchDetailFilters, MatchFavoriteFilter);
                 ResetFilterCommand cmd = null;
                 // A reset command is offered only when filtering leaves no visible node. The
                 // favorites filter is reported first, then the text filter, then the relation
                 // filters.
-                if (this.nodes.f())
+                if (this.nodes.HasNoVisibleNodes())
                 {
                     if (this.owner.ShowFavoritesOnlyInDetail)
                         cmd = new ResetFilterCommand(

@@ -109,23 +109,50 @@ namespace Dravidor.GUI.Portable.Converters
 
         /// <summary>
         /// Filters the tree by each node's visibility: a Hidden node is hidden with its subtree, a
-        /// Visible one stays (its children are evaluated in turn), any other state shows the node only
-        /// when a descendant is visible; expandMatches expands the nodes shown for a descendant.
+        /// Visible (or Match, or Neutral) one stays (its children are evaluated in turn), any other
+        /// state shows the node only when a descendant is visible; expandMatches expands the nodes
+        /// shown for a descendant.
         /// </summary>
         public void ApplyVisibility(Func<GridItem, OutlineItem.VisibilityState> visibility, bool expandMatches)
         {
-            ApplyFilterRecursivelyEx(item =>
+            ApplyFilterRecursivelyEx(ToFilter(visibility), expandMatches);
+        }
+
+        /// <summary>
+        /// A node stays visible only when all three visibility rules let it (see the overload above).
+        /// </summary>
+        public void ApplyVisibility(Func<GridItem, OutlineItem.VisibilityState> first, Func<GridItem, OutlineItem.VisibilityState> second, Func<GridItem, OutlineItem.VisibilityState> third)
+        {
+            ApplyFilterRecursivelyEx(ToFilter(first), ToFilter(second), ToFilter(third));
+        }
+
+        static Func<GridItem, ProgressPhase> ToFilter(Func<GridItem, OutlineItem.VisibilityState> visibility)
+        {
+            return item =>
             {
                 switch (visibility(item))
                 {
                     case OutlineItem.VisibilityState.Hidden:
                         return ProgressPhase.Connect;
                     case OutlineItem.VisibilityState.Visible:
+                    case OutlineItem.VisibilityState.Match:
+                    case OutlineItem.VisibilityState.Neutral:
                         return ProgressPhase.Finish;
                     default:
                         return ProgressPhase.Build;
                 }
-            }, expandMatches);
+            };
+        }
+
+        /// <summary>
+        /// True when the filters left no node of the tree visible.
+        /// </summary>
+        public bool HasNoVisibleNodes()
+        {
+            foreach (GridItem node in GetAllNodesRecursively())
+                if (!node.IsFilteredOut)
+                    return false;
+            return true;
         }
 
         /// <summary>
