@@ -74,7 +74,7 @@ namespace OpenOCDPackage.GUI
 			// anything else do nothing.
 			try
 			{
-				(((FrameworkElement)sender).DataContext as OpenOCDSettingsEditor.IBrowseableScriptSelector)?.Browse(this.GetWpfWindowContext());
+				(((FrameworkElement)sender).DataContext as OpenOCDSettingsEditor.IBrowseableScriptSelector)?.Browse(this);
 			}
 			catch (Exception ex)
 			{
