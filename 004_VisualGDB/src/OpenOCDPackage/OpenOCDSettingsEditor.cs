@@ -27,12 +27,14 @@ namespace OpenOCDPackage
 		public class ScriptSelector : ObservableBase, IBrowseableScriptSelector
 		{
 			readonly OpenOCDSettingsEditor _Editor;
+			readonly string _PropertyName;
 			readonly string _Title;
 			string _Path;
 
-			public ScriptSelector(OpenOCDSettingsEditor editor, string title, string path)
+			public ScriptSelector(OpenOCDSettingsEditor editor, string propertyName, string title, string path)
 			{
 				_Editor = editor;
+				_PropertyName = propertyName;
 				_Title = title;
 				_Path = path;
 			}
@@ -43,7 +45,7 @@ namespace OpenOCDPackage
 			public string Path
 			{
 				get => _Path;
-				set { _Path = value; OnPropertyChanged(); _Editor.OnPropertyChanged(_Title); }
+				set { _Path = value; OnPropertyChanged(); _Editor.OnPropertyChanged(_PropertyName); }
 			}
 
 			/// <summary>
@@ -60,15 +62,16 @@ namespace OpenOCDPackage
 					path = PortableGUIService.LocateOnce(owner, false)?.CommonDialogs.ShowFileDialog(new FileBrowseRequest(FileDialogType.Open, _Title, filter) { InitialDir = scripts });
 				if (path == null)
 					return;
-				if (scripts != null && path.StartsWith(scripts.TrimEnd('/', '\\') + System.IO.Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
-					path = path.Substring(scripts.TrimEnd('/', '\\').Length + 1).Replace('\\', '/');
+				path = path.Replace('\\', '/');
+				string prefix = scripts?.Replace('\\', '/').TrimEnd('/') + "/";
+				if (scripts != null && path.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
+					path = path.Substring(prefix.Length);
 				Path = path;
 			}
 
 			public override string ToString() => _Path;
 		}
 
-		readonly IBSPConfiguratorHost _Host;
 		readonly string _MethodDirectory;
 		readonly OpenOCDDebugController _Controller;
 		readonly bool _InteropMode;
@@ -87,15 +90,14 @@ namespace OpenOCDPackage
 		/// </summary>
 		public OpenOCDSettingsEditor(IBSPConfiguratorHost host, string methodDirectory, OpenOCDSettings settings, KnownInterfaceInstance probe, OpenOCDDebugController controller, bool interopMode)
 		{
-			_Host = host;
 			_MethodDirectory = methodDirectory;
 			_Controller = controller;
 			_InteropMode = interopMode;
 			_Settings = settings ?? new OpenOCDSettings();
 			if (settings == null && probe?.Interface?.ID != null)
 				_Settings.InterfaceScript = "interface/" + probe.Interface.ID + ".cfg";
-			InterfaceScript = new ScriptSelector(this, "Select the interface script", _Settings.InterfaceScript);
-			TargetScript = new ScriptSelector(this, "Select the target script", _Settings.TargetScript);
+			InterfaceScript = new ScriptSelector(this, nameof(InterfaceScript), "Select the interface script", _Settings.InterfaceScript);
+			TargetScript = new ScriptSelector(this, nameof(TargetScript), "Select the target script", _Settings.TargetScript);
 		}
 
 		protected override void OnPropertyChanged(string name = null)
