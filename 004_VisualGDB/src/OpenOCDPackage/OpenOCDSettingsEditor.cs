@@ -100,7 +100,7 @@ namespace OpenOCDPackage
 			TargetScript = new ScriptSelector(this, nameof(TargetScript), "Select the target script", _Settings.TargetScript);
 		}
 
-		protected override void OnPropertyChanged(string name = null)
+		protected override void OnPropertyChanged([System.Runtime.CompilerServices.CallerMemberName] string name = null)
 		{
 			base.OnPropertyChanged(name);
 			SettingsChanged?.Invoke(this, EventArgs.Empty);
