@@ -17,6 +17,7 @@ namespace VisualGDB.Common_GUI.WPF
 	{
 		readonly ListBox _List = new ListBox { MinWidth = 200, MaxHeight = 300, BorderThickness = new Thickness(1) };
 		ISimpleSelectableEntity _Result;
+		bool _Closing;
 
 		EntitySelectionPopupWindow(Point position, IEnumerable<ISimpleSelectableEntity> entities)
 		{
@@ -49,11 +50,13 @@ namespace VisualGDB.Common_GUI.WPF
 				}
 				else if (e.Key == Key.Escape)
 				{
-					Close();
+					if (!_Closing)
+						Close();
 					e.Handled = true;
 				}
 			};
-			Deactivated += (s, e) => { if (IsVisible) Close(); };
+			Closing += (s, e) => _Closing = true;
+			Deactivated += (s, e) => { if (!_Closing) Close(); };
 			Loaded += (s, e) => _List.Focus();
 			Content = _List;
 		}
@@ -61,7 +64,7 @@ namespace VisualGDB.Common_GUI.WPF
 		void Pick()
 		{
 			_Result = (_List.SelectedItem as FrameworkElement)?.Tag as ISimpleSelectableEntity;
-			if (_Result != null)
+			if (_Result != null && !_Closing)
 				Close();
 		}
 
