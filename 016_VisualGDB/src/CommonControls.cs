@@ -300,27 +300,22 @@ internal static class ImageKeyMapper
     private static ImageKind MapSymbolType(ZalmeZa.Tools.GeneralizedSymbolType symbolType)
     {
         ImageKind kind;
+        // The enum (004 ImagesUtils) has one Method for functions and methods, one Type for classes,
+        // structs and enums, and no property, keyword, label or interface member.
         switch (symbolType)
         {
-            case ZalmeZa.Tools.GeneralizedSymbolType.Function: kind = ImageKind.Function; break;
             case ZalmeZa.Tools.GeneralizedSymbolType.Method: kind = ImageKind.Method; break;
-            case ZalmeZa.Tools.GeneralizedSymbolType.Property: kind = ImageKind.Property; break;
             // Variables use the property image.
             case ZalmeZa.Tools.GeneralizedSymbolType.LocalVariable: kind = ImageKind.Property; break;
             case ZalmeZa.Tools.GeneralizedSymbolType.Field: kind = ImageKind.Field; break;
             case ZalmeZa.Tools.GeneralizedSymbolType.Type: kind = ImageKind.Class; break;
-            case ZalmeZa.Tools.GeneralizedSymbolType.Struct: kind = ImageKind.Struct; break;
-            case ZalmeZa.Tools.GeneralizedSymbolType.Enum: kind = ImageKind.Enum; break;
             case ZalmeZa.Tools.GeneralizedSymbolType.Event: kind = ImageKind.Event; break;
             case ZalmeZa.Tools.GeneralizedSymbolType.Unknown: kind = ImageKind.None; break;
             case ZalmeZa.Tools.GeneralizedSymbolType.Namespace: kind = ImageKind.Namespace; break;
             case ZalmeZa.Tools.GeneralizedSymbolType.PreprocessorMacro: kind = (ImageKind)(-1); break;
             case ZalmeZa.Tools.GeneralizedSymbolType.Typedef: kind = (ImageKind)(-1); break;
             case ZalmeZa.Tools.GeneralizedSymbolType.Template: kind = (ImageKind)(-1); break;
-            case ZalmeZa.Tools.GeneralizedSymbolType.Keyword: kind = ImageKind.None; break;
             case ZalmeZa.Tools.GeneralizedSymbolType.FunctionArgument: kind = (ImageKind)(-1); break;
-            case ZalmeZa.Tools.GeneralizedSymbolType.Label: kind = (ImageKind)(-1); break;
-            case ZalmeZa.Tools.GeneralizedSymbolType.Interface: kind = ImageKind.Interface; break;
             default: kind = (ImageKind)(-1); break;
         }
         return kind;
