@@ -741,9 +741,19 @@ public class PathUtilities2 : ITokenizationService
 	public readonly ZalmeZa.Parsing.SemanticOutline.SemanticOutlineParser OutlineParser = new ZalmeZa.Parsing.SemanticOutline.CppSemanticOutlineParser();
 
 	/// <summary>
-	/// The factories that make the presenters of code annotations, first registered first asked.
+	/// The factories that make the presenters of code annotations, first registered first asked;
+	/// made on first use (the factories are WPF's, which a host without a GUI never loads).
 	/// </summary>
-	public readonly Dravidor.GUI.Portable.AdvancedEditor.CodeAnnotations.CombinedCodeAnnotationPresenterFactory AnnotationPresenters = new Dravidor.GUI.Portable.AdvancedEditor.CodeAnnotations.CombinedCodeAnnotationPresenterFactory();
+	public Dravidor.GUI.Portable.AdvancedEditor.CodeAnnotations.CombinedCodeAnnotationPresenterFactory AnnotationPresenters
+	{
+		get
+		{
+			lock (_OpenFiles)
+				return (Dravidor.GUI.Portable.AdvancedEditor.CodeAnnotations.CombinedCodeAnnotationPresenterFactory)(_AnnotationPresenters ?? (_AnnotationPresenters = new Dravidor.GUI.Portable.AdvancedEditor.CodeAnnotations.CombinedCodeAnnotationPresenterFactory()));
+		}
+	}
+
+	object _AnnotationPresenters;
 
 	/// <summary>
 	/// The code model of the open projects as the code sense knows them: each project's source
