@@ -231,21 +231,30 @@ public partial class EditorContext
 	/// <summary>
 	/// The lexer state at a position: inside a comment, a string or a character literal.
 	/// </summary>
-	bool IsInCommentOrString(EditorSession editor, SourceCoordinates position)
+	bool IsInCommentOrString(EditorSession editor, SourceCoordinates position) => IsInCommentOrString(i => GetLine(editor, i), position);
+
+	bool IsInCommentOrString(Func<int, string> getLine, SourceCoordinates position) => CreateCommentMap(getLine, position.Line)(position);
+
+	/// <summary>
+	/// Tells for positions of the lines up to lastLine whether they are inside a comment, a string
+	/// or a character literal; the lines are tokenized once, from the first.
+	/// </summary>
+	Func<SourceCoordinates, bool> CreateCommentMap(Func<int, string> getLine, int lastLine)
 	{
 		var lexer = new Lexer(CodeSense.Host.GetLexerSettings(), true);
 		Lexer2.TokenType state = Lexer2.TokenType.Whitespace;
-		for (int i = 0; i <= position.Line; i++)
+		var lines = new List<Lexer2.Token[]>();
+		for (int i = 0; i <= lastLine; i++)
+			lines.Add(lexer.Tokenize(getLine(i) ?? "", ref state, false));
+		return position =>
 		{
-			string text = GetLine(editor, i) ?? "";
-			Lexer2.Token[] tokens = lexer.Tokenize(text, ref state, false);
-			if (i != position.Line)
-				continue;
-			foreach (Lexer2.Token token in tokens)
+			if (position.Line < 0 || position.Line >= lines.Count)
+				return false;
+			foreach (Lexer2.Token token in lines[position.Line])
 				if (token.Start <= position.CharOffset && position.CharOffset < token.End)
 					return token.Type == Lexer2.TokenType.Comment || token.Type == Lexer2.TokenType.StringLiteral || token.Type == Lexer2.TokenType.CharacterLiteral;
-		}
-		return false;
+			return false;
+		};
 	}
 
 	/// <summary>
@@ -281,11 +290,17 @@ public partial class EditorContext
 	/// </summary>
 	public string GetNewLineIndentation(EditorSession editor, int line, out string closingIndent)
 	{
+		Func<int, string> getLine = i => GetLine(editor, i);
+		return GetIndentation(getLine, CreateCommentMap(getLine, Math.Max(0, line - 1)), line, out closingIndent);
+	}
+
+	string GetIndentation(Func<int, string> getLine, Func<SourceCoordinates, bool> inComment, int line, out string closingIndent)
+	{
 		closingIndent = null;
 		var settings = CodeSense.Host.Settings;
-		string previous = line > 0 ? GetLine(editor, line - 1) : null;
+		string previous = line > 0 ? getLine(line - 1) : null;
 
-		if (previous != null && settings.Comments.InsertStarForMultilineComments && IsInCommentOrString(editor, new SourceCoordinates(line - 1, Math.Max(0, previous.TrimEnd().Length - 1))))
+		if (previous != null && settings.Comments.InsertStarForMultilineComments && inComment(new SourceCoordinates(line - 1, Math.Max(0, previous.TrimEnd().Length - 1))))
 		{
 			string trimmed = previous.TrimStart();
 			if (trimmed.StartsWith("/*") || trimmed.StartsWith("*"))
@@ -299,15 +314,15 @@ public partial class EditorContext
 		}
 
 		int baseLine = line - 1;
-		while (baseLine >= 0 && string.IsNullOrWhiteSpace(GetLine(editor, baseLine)))
+		while (baseLine >= 0 && string.IsNullOrWhiteSpace(getLine(baseLine)))
 			baseLine--;
 		if (baseLine < 0)
 			return "";
 
-		string baseText = GetLine(editor, baseLine);
+		string baseText = getLine(baseLine);
 		string indent = global::Indentation.GetLeadingWhitespace(baseText) ?? "";
 		bool opens = baseText.TrimEnd().EndsWith("{") && settings.Formatting.Indentation.IndentBlockContents;
-		bool closes = (GetLine(editor, line) ?? "").TrimStart().StartsWith("}");
+		bool closes = (getLine(line) ?? "").TrimStart().StartsWith("}");
 		if (opens && closes)
 		{
 			// Return between "{" and "}": the brace keeps the block's indentation on the line
@@ -431,17 +446,28 @@ public partial class EditorContext
 				return edits;
 			}
 
+			// Top down: each line is indented after the lines above it as they will be, so the
+			// reformatted lines are read in place of the editor's.
 			var result = new List<TextChange>();
-			for (int line = range.ExclusiveEnd.Line; line >= range.InclusiveStart.Line && line > 0; line--)
+			var reindented = new Dictionary<int, string>();
+			Func<int, string> getLine = i => reindented.TryGetValue(i, out string text) ? text : GetLine(editor, i);
+			// Comments and strings stay where they are when lines are re-indented.
+			Func<SourceCoordinates, bool> inComment = CreateCommentMap(i => GetLine(editor, i), range.ExclusiveEnd.Line);
+			for (int line = Math.Max(1, range.InclusiveStart.Line); line <= range.ExclusiveEnd.Line; line++)
 			{
 				string text = GetLine(editor, line);
 				if (string.IsNullOrWhiteSpace(text) || text.TrimStart().StartsWith("#"))
 					continue;
-				string ignored;
-				string indent = GetNewLineIndentation(editor, line, out ignored);
 				string current = global::Indentation.GetLeadingWhitespace(text) ?? "";
-				if (current != indent)
-					result.Add(new TextChange(SourceRange.MakeSingleLine(line, 0, current.Length), indent, TextChange.LineEndingMode.Original));
+				// Comment lines keep their layout.
+				if (inComment(new SourceCoordinates(line, current.Length)))
+					continue;
+				string ignored;
+				string indent = GetIndentation(getLine, inComment, line, out ignored);
+				if (current == indent)
+					continue;
+				reindented[line] = indent + text.Substring(current.Length);
+				result.Add(new TextChange(SourceRange.MakeSingleLine(line, 0, current.Length), indent, TextChange.LineEndingMode.Original));
 			}
 			return result;
 		}
