@@ -44,7 +44,7 @@ using CodeSenseProfile = GalleRio.CppEngine.CodeSenseProfile;
 namespace CppLanguageService
 {
 	[Guid("F92A9961-F535-4F5C-A350-3C929D33C8F8")]
-	internal class CppLanguageServiceObject : EditorHost, ExtraImageSource, IDisposable, ILanguageServiceExtensions, ICodeSenseProjectHost, IVsExpansionEvents, ICppLanguageService, ICFLAGSDisplayer
+	internal partial class CppLanguageServiceObject : EditorHost, ExtraImageSource, IDisposable, ILanguageServiceExtensions, ICodeSenseProjectHost, IVsExpansionEvents, ICppLanguageService, ICFLAGSDisplayer
 	{
 		public const string NormalReferenceColorableItem = "DravidorCppNormalRef";
 		public const string WriteReferenceColorableItem = "DravidorCppWriteRef";

@@ -6,6 +6,7 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Windows.Input;
 using VisualGDB;
+using VisualGDB.WPF;
 using Dravidor.GUI.WPF.Basics;
 using VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer;
 using CppProjectEngine.CodeExplorer;
@@ -875,7 +876,7 @@ namespace CppLanguageService.CodeExplorer
 			}
 
 			var targets = m_SourceFile.GetManipulationTargets(fqns);
-			RefactorScriptWindow.Run(new RefactorScriptContext(m_SourceFile, targets));
+			RefactorScriptWindow.Run(ThePlugin.InnerService, new RefactorScriptContext(m_SourceFile, targets));
 		}
 
 		readonly CppLanguageServiceObject ThePlugin;

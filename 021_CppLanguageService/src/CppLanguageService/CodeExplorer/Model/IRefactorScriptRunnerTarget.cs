@@ -10,7 +10,7 @@ namespace CppLanguageService.CodeExplorer
 	/// What the refactoring script window runs a script on: the entities, how quotes resolve, the
 	/// available scripts, where code goes, and the script chosen in advance (null to let the user pick).
 	/// </summary>
-	public interface IRefactorScriptRunnerTarget
+	public interface IRefactorScriptRunnerTarget : GJobs.Functions.RefactorScriptContext
 	{
 		EntityManipulationSpecification Data { get; }
 		IInlineNavigableQuoteResolver QuoteResolver { get; }
