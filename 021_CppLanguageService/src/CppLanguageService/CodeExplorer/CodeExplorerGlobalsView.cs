@@ -30,11 +30,11 @@ namespace CppLanguageService.CodeExplorer
                 // The cursor is followed only while the view is Ready and updates are not paused.
                 // Any selection error is swallowed so that cursor moves never throw.
                 if (result != null
-                    && !result.a.IsNullOrEmpty() && _state == CodeExplorerState.Ready && _updateState != GlobalSymbolState.DatabaseState.Paused)
+                    && !result.Targets.IsNullOrEmpty() && _state == CodeExplorerState.Ready && _updateState != GlobalSymbolState.DatabaseState.Paused)
                 {
                     try
                     {
-                        ActiveLookup?.SelectItemByFQN(result.a[0].f.i);
+                        ActiveLookup?.SelectItemByFQN(result.Targets[0].FullyQualifiedName);
                     }
                     catch
                     {
@@ -370,12 +370,12 @@ namespace CppLanguageService.CodeExplorer
                     // MarkDetailsLoaded run later on the captured dispatcher. The lookup is
                     // captured locally, so a Reload that swaps ActiveLookup does not change which
                     // lookup a running search uses.
-                    z43.RunBackgroundOpWithInvokedCompleter<SymbolGraphNode[]>(this._dispatcher, () => FindCommonRoots(lookup, flags, rootFlags, queries),
+                    BackgroundOp.RunBackgroundOpWithInvokedCompleter<SymbolGraphNode[]>(this._dispatcher, () => FindCommonRoots(lookup, flags, rootFlags, queries),
                         ShowCommonRoots, null, callback);
                 }
                 else
                 {
-                    z43.RunBackgroundOpWithInvokedCompleter<SemanticSearch.SemanticSearchMatch[]>(this._dispatcher, () => lookup.PerformSemanticSearch(flags, queries),
+                    BackgroundOp.RunBackgroundOpWithInvokedCompleter<SemanticSearch.SemanticSearchMatch[]>(this._dispatcher, () => lookup.PerformSemanticSearch(flags, queries),
                         results => ShowDetailResults(details, results), null, callback);
                 }
             }
@@ -455,8 +455,7 @@ namespace CppLanguageService.CodeExplorer
 
             if (diag != null)
             {
-                diag.c_2();
-                diag.Log("Starting common root search for the following nodes:");
+                diag.Log("Starting common root search for the following nodes:", Constants.ResetRelativeTime);
                 foreach (var r in results)
                     diag.Log("\t" + SymbolNameFormatter.FormatName(r.Name, NameFormatFlags.None));
             }
