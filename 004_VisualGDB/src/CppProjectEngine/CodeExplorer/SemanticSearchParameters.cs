@@ -9,5 +9,14 @@ namespace CppProjectEngine.CodeExplorer
 		public string Pattern;
 		public int MaxResults;
 		public uint Options;
+
+		/// <summary>
+		/// The relation words of a details search, named as the Code Explorer's globals view sets them:
+		/// c the relation bits (CodeExplorerRelationType) the search follows, b those it must not
+		/// follow, a the search option bits the chosen relations add (ProjectItem.b()).
+		/// </summary>
+		public uint a;
+		public uint b;
+		public uint c;
 	}
 }

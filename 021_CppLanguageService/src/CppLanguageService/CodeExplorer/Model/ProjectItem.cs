@@ -27,17 +27,60 @@ namespace CppLanguageService.CodeExplorer
 
 		public override string ToString() => Name;
 
+		/// <summary>
+		/// The search option bit of a relation searched in the inverse direction (who refers to the
+		/// symbol rather than what it refers to).
+		/// </summary>
+		public const uint InverseSearchOption = 1;
+
+		/// <summary>
+		/// The relation's kind (the globals view's name for Type).
+		/// </summary>
+		public RelationType a => Type;
+
+		/// <summary>
+		/// True: the relation's bits are followed by a search; false: they are kept out of it. Every
+		/// relation of All is followed.
+		/// </summary>
+		public bool f() => true;
+
+		/// <summary>
+		/// The search option bits of the relation: InverseSearchOption for an inverse one.
+		/// </summary>
+		public uint b() => Inverse ? InverseSearchOption : 0;
+
+		/// <summary>
+		/// The relation of the other direction, which a common-roots search climbs through (the first
+		/// relation of All whose Inverse differs; this one when there is none).
+		/// </summary>
+		public ProjectItem e() => All.FirstOrDefault(r => r.Inverse != Inverse) ?? this;
+
 		public class RelationType
 		{
 			public readonly bool Direct;
 
-			public RelationType(bool direct)
+			/// <summary>
+			/// The kinds of reference (CodeExplorerRelationType bits) the relation covers.
+			/// </summary>
+			public readonly CodeExplorerRelationType Relations;
+
+			public RelationType(bool direct, CodeExplorerRelationType relations = AnyReference)
 			{
 				Direct = direct;
+				Relations = relations;
 			}
 
 			public bool IsDirect() => Direct;
+
+			/// <summary>
+			/// The relation's bits as a semantic search takes them (SemanticSearchParameters.c/b).
+			/// </summary>
+			public uint a1() => (uint)Relations;
 		}
+
+		const CodeExplorerRelationType AnyReference = CodeExplorerRelationType.Read | CodeExplorerRelationType.Write | CodeExplorerRelationType.Instance |
+			CodeExplorerRelationType.Pointer | CodeExplorerRelationType.SmartPointer | CodeExplorerRelationType.HeapAlloc | CodeExplorerRelationType.HeapFree |
+			CodeExplorerRelationType.StackInstance;
 
 		/// <summary>
 		/// The relations the details pane offers: references in both directions.
