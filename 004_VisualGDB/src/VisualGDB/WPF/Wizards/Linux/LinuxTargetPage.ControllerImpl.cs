@@ -34,6 +34,12 @@ namespace VisualGDB.WPF.Wizards.Linux
 			CompilerSpecsProvider.ToolchainTestResult _ToolchainTestResult;
 			ToolFlags _ToolFlags = ToolFlags.Default;
 
+			/// <summary>
+			/// The result of the toolchain test that the commit ran (or kept), for the wizard's
+			/// project settings.
+			/// </summary>
+			public CompilerSpecsProvider.ToolchainTestResult ToolchainTestResult => _ToolchainTestResult;
+
 			void Set<T>(ref T field, T value, string name)
 			{
 				if (Equals(field, value))
