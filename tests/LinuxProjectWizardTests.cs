@@ -70,4 +70,34 @@ public class LinuxProjectWizardTests : IDisposable
 		Assert.Equal("libapp.so", state.GetTargetFileName("app"));
 		Assert.Equal(VisualGDB.Backend.Subsystems.ProjectTargetType.SharedLibrary, state.MakefileTargetType);
 	}
+
+	// An existing project built on a Linux machine: its own directory is uploaded and mapped to
+	// the upload directory, its own build command builds it, and a program given relative to the
+	// build directory is debugged there.
+	[Fact]
+	public void AnImportBuiltOnLinuxUploadsItsDirectoryAndKeepsItsBuildCommand()
+	{
+		var state = new LinuxWizardState
+		{
+			ProjectType = LinuxProjectType.ImportExistingProject,
+			ImportedDirectory = @"C:\work\tool",
+			BuildHost = new RemoteHostSettings { HostName = "builder" },
+		};
+		state.SourceSettings = state.CreateUploadedSourceSettings();
+		state.Import = new LinuxImportedProjectSettings { BuildCommand = new CommandLineAction { Command = "make", Arguments = "-j4" }, MainExecutable_RelativeToBuild = "out/tool", MainExecutableArgs = "--help" };
+
+		var settings = state.GenerateProjectSettings(true);
+
+		var linux = (LinuxProjectSubsystemSettings)settings.Project;
+		Assert.Equal(@"C:\work\tool", linux.MainSourceTransferCommand.LocalDirectory);
+		var mapping = Assert.Single(linux.CustomSourceDirectories.Directories);
+		Assert.Equal(@"C:\work\tool", mapping.LocalDir);
+		Assert.Equal(LinuxWizardState.DefaultRemoteSourceDirectory, mapping.RemoteDir);
+		var make = (MakeBuildSubsystemSettings)settings.Build;
+		Assert.Equal("-j4", make.MakeCommandTemplate.Arguments);
+		Assert.Null(make.MakeFilePathRelativeToSourceDir);
+		var launch = (VisualGDBProjectHelpers.GDBLaunchParametersNewInstance)((RemoteDebugSubsystemSettings)settings.Debug).LaunchGDBSettings;
+		Assert.Equal("$(BuildDir)/out/tool", launch.DebuggedProgram);
+		Assert.Equal("--help", launch.ProgramArguments);
+	}
 }

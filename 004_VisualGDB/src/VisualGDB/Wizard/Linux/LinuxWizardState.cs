@@ -47,6 +47,22 @@ namespace VisualGDB.Wizard.Linux
 		public CompilerSpecsProvider.ToolchainTestResult ToolchainTestResult;
 
 		/// <summary>
+		/// An imported project: the directory of its sources on this computer, how a Linux build
+		/// machine reaches them (uploaded, or a shared folder), and the commands that build and
+		/// clean it with the program to debug.
+		/// </summary>
+		public string ImportedDirectory;
+		public LinuxSourceDispositionSettings SourceSettings;
+		public LinuxImportedProjectSettings Import;
+
+		public bool IsImport => ProjectType == LinuxProjectType.ImportExistingProject;
+
+		/// <summary>
+		/// The sources of an imported project on this computer.
+		/// </summary>
+		public string LocalSourceDirectory => SourceSettings?.AlternativeSourceDirectory_Local ?? ImportedDirectory;
+
+		/// <summary>
 		/// What the project builds.
 		/// </summary>
 		public ProjectTargetType MakefileTargetType
@@ -82,10 +98,35 @@ namespace VisualGDB.Wizard.Linux
 		}
 
 		/// <summary>
+		/// How a Linux build machine reaches the sources of a project on this computer: uploaded
+		/// from the project directory (or the imported directory) before each build. None for
+		/// WSL, which reaches this computer's files itself.
+		/// </summary>
+		public LinuxSourceDispositionSettings CreateUploadedSourceSettings()
+		{
+			var result = new LinuxSourceDispositionSettings { AlternativeSourceDirectory_Local = ImportedDirectory };
+			if (BuildOnWindows || UseLXSS || BuildHost == null)
+				return result;
+			result.UnexpandedRemoteSourceDirectory = DefaultRemoteSourceDirectory;
+			result.SourceTransferRecord = new SourceTransferAction
+			{
+				RemoteHost = BuildHost,
+				LocalDirectory = ImportedDirectory ?? "$(ProjectDir)",
+				RemoteDirectory = DefaultRemoteSourceDirectory,
+				IncludeSubdirectories = true,
+				FileMasks = { "*.c", "*.cpp", "*.cc", "*.cxx", "*.h", "*.hpp", "*.mak", "Makefile" },
+				TransferNewFilesOnly = true,
+			};
+			return result;
+		}
+
+		/// <summary>
 		/// The settings of the Debug or Release configuration: a Linux project on the chosen
-		/// machines, built with make (the wizard's build file replaces the build settings) and
-		/// debugged on the deployment machine, or on the build machine when there is none. The
-		/// sources of a project built on a Linux machine over the network are uploaded there.
+		/// machines, built with make (the wizard's build file replaces the build settings of a new
+		/// project; an imported one keeps its own build command) and debugged on the deployment
+		/// machine, or on the build machine when there is none. The sources of a new project built
+		/// on a Linux machine over the network are uploaded there; those of an imported one reach
+		/// it as its source settings say.
 		/// </summary>
 		public VisualGDBProjectSettings2 GenerateProjectSettings(bool isDebug)
 		{
@@ -96,32 +137,55 @@ namespace VisualGDB.Wizard.Linux
 				SkipDeploymentTests = SkipDeploymentTests,
 			};
 
-			if (!BuildOnWindows && !UseLXSS && BuildHost != null)
+			string localDir = "$(ProjectDir)", remoteDir = null;
+			if (IsImport)
 			{
-				project.MainSourceTransferCommand = new SourceTransferAction
+				if (!BuildOnWindows && SourceSettings != null)
 				{
-					RemoteHost = BuildHost,
-					LocalDirectory = "$(ProjectDir)",
-					RemoteDirectory = DefaultRemoteSourceDirectory,
-					IncludeSubdirectories = true,
-					FileMasks = { "*.c", "*.cpp", "*.cc", "*.cxx", "*.h", "*.hpp", "*.mak", "Makefile" },
-					TransferNewFilesOnly = true,
-				};
+					project.MainSourceTransferCommand = SourceSettings.SourceTransferRecord;
+					project.MountInfo = SourceSettings.MountRecord;
+					remoteDir = SourceSettings.UnexpandedRemoteSourceDirectory;
+					localDir = SourceSettings.SourceTransferRecord?.LocalDirectory ?? SourceSettings.MountRecord?.LocalDirectory ?? LocalSourceDirectory;
+				}
+			}
+			else
+			{
+				var upload = CreateUploadedSourceSettings();
+				project.MainSourceTransferCommand = upload.SourceTransferRecord;
+				remoteDir = upload.UnexpandedRemoteSourceDirectory;
+			}
+			// GDB on the Linux machine reports the sources under their path there.
+			if (remoteDir != null && localDir != null)
+				project.CustomSourceDirectories.Directories.Add(new SourceDirMappingEntry { LocalDir = localDir, RemoteDir = remoteDir, Source = SourceDirMappingEntry.MappingSource.User });
+
+			var build = new MakeBuildSubsystemSettings { ToolchainID = SelectedToolchain?.Key ?? default(ToolchainKey) };
+			var launch = new GDBLaunchParametersNewInstance { DebuggedProgram = "$(TargetPath)" };
+			if (IsImport)
+			{
+				build.MakeCommandTemplate = Import.BuildCommand;
+				// Without a program ('ask me later') the configuration's target stays.
+				if (!string.IsNullOrEmpty(Import.MainExecutable_RelativeToBuild))
+				{
+					string program = Import.MainExecutable_RelativeToBuild;
+					launch.DebuggedProgram = program.StartsWith("/") || program.StartsWith("$(") || System.IO.Path.IsPathRooted(program) ? program : "$(BuildDir)/" + program;
+					launch.ProgramArguments = Import.MainExecutableArgs;
+					launch.WorkingDirectory = Import.DebugWorkingDir_Encoded;
+				}
+			}
+			else
+			{
+				build.MakeFilePathRelativeToSourceDir = "Makefile";
+				build.MakeConfigurationName = isDebug ? "Debug" : "Release";
 			}
 
 			return new VisualGDBProjectSettings2
 			{
 				Project = project,
-				Build = new MakeBuildSubsystemSettings
-				{
-					ToolchainID = SelectedToolchain?.Key ?? default(ToolchainKey),
-					MakeFilePathRelativeToSourceDir = "Makefile",
-					MakeConfigurationName = isDebug ? "Debug" : "Release",
-				},
+				Build = build,
 				Debug = new RemoteDebugSubsystemSettings
 				{
 					DeploymentTargetPath = DeploymentHost != null ? DeploymentDirectory : null,
-					LaunchGDBSettings = new GDBLaunchParametersNewInstance { DebuggedProgram = "$(TargetPath)" },
+					LaunchGDBSettings = launch,
 				},
 			};
 		}
