@@ -75,8 +75,8 @@ namespace VisualGDB.Wizard.Embedded
 		public string ImportSourceDir;
 		public bool CopyImportedSources;
 		public CMakeImportSettings CMakeImportSettings;
-		public string ImportBuildCommand;
-		public string ImportCleanCommand;
+		public ZalmeZa.Commands.CommandLineAction ImportBuildCommand;
+		public ZalmeZa.Commands.CommandLineAction ImportCleanCommand;
 		public string ImportedExecutableToDebug;
 		public string BuildDirectory;
 
@@ -91,6 +91,17 @@ namespace VisualGDB.Wizard.Embedded
 		/// The sample that the classic wizard makes the project from (none for an empty project).
 		/// </summary>
 		public ConfiguredSample SelectedSample;
+
+		/// <summary>
+		/// The vendor's sample chosen on the sample page; its device property values override the
+		/// selected device's.
+		/// </summary>
+		public VendorSample SelectedVendorSample;
+
+		/// <summary>
+		/// What the classic wizard's advanced pages set.
+		/// </summary>
+		public CommonAdvancedSettings AdvancedSettings;
 
 		GalleRio.VirtualDirRecord _AllSourceFiles;
 
