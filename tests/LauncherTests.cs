@@ -8,7 +8,13 @@ using Xunit;
 /// </summary>
 public class LauncherTests
 {
-    static (int ExitCode, string Output) Run(string workingDirectory, params string[] args)
+    static (int ExitCode, string Output) Run(string workingDirectory, params string[] args) => RunWithHome(null, workingDirectory, args);
+
+    /// <summary>
+    /// With a home folder of its own, the run keeps its registry values (Mono keeps them under
+    /// $HOME/.mono) and data away from the user's.
+    /// </summary>
+    static (int ExitCode, string Output) RunWithHome(string home, string workingDirectory, params string[] args)
     {
         string launcher = Path.Combine(Path.GetDirectoryName(typeof(LauncherTests).Assembly.Location), "Launcher.exe");
         var info = new ProcessStartInfo("mono", "\"" + launcher + "\" " + string.Join(" ", args))
@@ -18,6 +24,8 @@ public class LauncherTests
             RedirectStandardOutput = true,
             RedirectStandardInput = true,
         };
+        if (home != null)
+            info.EnvironmentVariables["HOME"] = home;
         using (var process = Process.Start(info))
         {
             string output = process.StandardOutput.ReadToEnd();
@@ -143,5 +151,51 @@ public class LauncherTests
         Assert.Contains("Stopped in", output);
         Assert.Contains("*** TRACEPOINT ERROR @nosuch.c:3: No source file named nosuch.c.***", output);
         Assert.DoesNotContain("TRACEPOINT ERROR @" + Path.Combine(dir, "prog.c") + ":5", output);
+    }
+
+    [Fact]
+    public void SshKeySwitchDumpsTheStoredPublicKeys()
+    {
+        string home = CreateDirectory();
+        var (_, output) = RunWithHome(home, home, "/dumpsshkey:first.pub");
+        Assert.Contains("Dumped SSH public key to first.pub", output);
+        var lines = File.ReadAllLines(Path.Combine(home, "first.pub"));
+        Assert.StartsWith("ssh-dss AAAAB3NzaC1kc3M", lines[0]);
+        Assert.StartsWith("ssh-rsa AAAAB3NzaC1yc2E", lines[1]);
+        // The key pairs are made on first use and kept: a second dump gives the same keys.
+        RunWithHome(home, home, "/dumpsshkey:second.pub");
+        Assert.Equal(lines, File.ReadAllLines(Path.Combine(home, "second.pub")));
+    }
+
+    [Fact]
+    public void SignatureSwitchPrintsTheMachineSignature()
+    {
+        var (exitCode, output) = Run(CreateDirectory(), "/si");
+        Assert.Equal(0, exitCode);
+        Assert.Matches("^[0-9A-F]{40}$", output.Trim());
+        Assert.Equal(output, Run(CreateDirectory(), "/si").Output);
+    }
+
+    [Fact]
+    public void BreakSwitchSignalsTheAgent()
+    {
+        var (exitCode, output) = Run(CreateDirectory(), "/break", "4242");
+        Assert.Equal(0, exitCode);
+        Assert.Contains("Sent a break request to VisualGDB Agent #4242", output);
+    }
+
+    [Fact]
+    public void SetKeyStoresTheKeyButLicensesNothing()
+    {
+        string home = CreateDirectory();
+        var (exitCode, output) = RunWithHome(home, home, "/setkey:00112233445566778899AABB");
+        Assert.Equal(0, exitCode);
+        Assert.Contains("Key updated", output);
+        string values = Directory.GetFiles(Path.Combine(home, ".mono"), "values.xml", SearchOption.AllDirectories).Single();
+        Assert.Contains("ABEiM0RVZneImaq7", File.ReadAllText(values));
+        // Only a 12-byte key is stored.
+        Assert.Equal(1, RunWithHome(home, home, "/setkey:0011").ExitCode);
+        // The stored key is no licence: a guarded switch still refuses.
+        Assert.Equal(1, RunWithHome(home, home, "/teamsync").ExitCode);
     }
 }
