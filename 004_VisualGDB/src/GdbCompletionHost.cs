@@ -208,6 +208,31 @@ public class GdbCompletionHost
 	public void OnResetDevice() => ResetDeviceRequested?.Invoke(this, System.EventArgs.Empty);
 
 	/// <summary>
+	/// Where the sources of the session's symbols come from (downloaded copies of remote files).
+	/// </summary>
+	public SymbolRegistry SymbolRegistry { get; } = new SymbolRegistry();
+
+	/// <summary>
+	/// Adds the path mapping rule that the path repair wizard made (null when the user cancelled it)
+	/// to the project settings given, or with null to those of the session's project, and saves
+	/// them; the running session maps its files by the rule at once.
+	/// </summary>
+	public void RunImportDownloadedSourceWizard(VisualGDBProjectHelpers.SourceDirMappingEntry rule, VisualGDB.VisualGDBProjectSettings2 settings)
+	{
+		if (rule == null)
+			return;
+		var project = (ProjectContext4)Context;
+		settings = settings ?? project?.ProjectSettings;
+		if (settings?.Project == null)
+			return;
+		settings.Project.CustomSourceDirectories.Directories.Add(rule);
+		settings.SaveOrThrow();
+		var current = project?.Configuration?.Project?.CustomSourceDirectories;
+		if (current != null && current != settings.Project.CustomSourceDirectories)
+			current.Directories.Add(rule);
+	}
+
+	/// <summary>
 	/// Before the generic report of a failed session (GDB crashed, or no breakpoint was hit): a
 	/// failure whose cause the GDB log names and that has a help article of its own is explained by
 	/// that article instead, which the user may open. True when such help was offered; the generic
