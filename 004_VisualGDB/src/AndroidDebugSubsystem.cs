@@ -35,9 +35,32 @@ class AndroidDebugSubsystem : DebugSubsystemBase, INodeProcessor, IDisposable
 		pages.Add(new AndroidDebugPropertyPage.PropertyPageFactory());
 	}
 
+	/// <summary>
+	/// Applies what the Android debug page left pending (AndroidDebugSubsystemPendingChanges) once the
+	/// project's settings are saved.
+	/// </summary>
 	public TemplateOptions CreateDebugInfoProvider(ProjectConfiguration configuration, ITemplateProvider templateProvider, BuildSettingsProvider buildSettings, object controlData)
 	{
-		return null;
+		return new PendingChangesApplier();
+	}
+
+	/// <summary>
+	/// A switch to the gdbserver launcher started by the app adds the launcher's source to the main
+	/// library of an Android CMake project (AndroidNdkProject.AddGdbServerLauncher).
+	/// </summary>
+	class PendingChangesApplier : TemplateOptions
+	{
+		public object CreateState() => new AndroidDebugSubsystemPendingChanges();
+
+		public void ApplyState(BuildManager manager, object state)
+		{
+			if (SettingsCaster.Cast<AndroidDebugSubsystemPendingChanges>(state)?.GdbLauncherAddPending == true)
+				(manager.Target?.GetExposedObject() as AndroidNdkProject)?.AddGdbServerLauncher(manager);
+		}
+
+		public void Dispose()
+		{
+		}
 	}
 
 	public void Dispose()
