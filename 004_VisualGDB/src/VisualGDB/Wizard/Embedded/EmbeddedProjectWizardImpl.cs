@@ -29,20 +29,20 @@ namespace VisualGDB.Wizard.Embedded
     {
         bool regenerateLocalBSPToMatchVisualGDBVersion;
 
-        class MSBuildWizardToolset : EmbeddedToolchainSetup
+        class MSBuildWizardToolset : MSBuildSubsystem.ConfigurationUpdater
         {
             private readonly Dictionary<string, string> customProperties;
             public ImportedExternalProject importedProject; //Used to read MSBuild backend configuration
 
-            public MSBuildWizardToolset(ManagedToolchain toolchain, ToolFlagExpander expander, RemoteHostSettings host, BuildCustomizationSettings customization, Dictionary<string, string> customProperties)
+            public MSBuildWizardToolset(ManagedToolchain toolchain, CommandRunner2 expander, RemoteHostSettings host, BuildEnvironment customization, Dictionary<string, string> customProperties)
                 : base(toolchain, expander, host, customization, false)
             {
                 this.customProperties = customProperties;
             }
 
-            public override void ApplyPass2(BuildTarget3 project, IVCConfiguration cfg)
+            public override void UpdateRemoteBuild(BuildTarget3 project, IVCConfiguration cfg)
             {
-                base.ApplyPass2(project, cfg);
+                base.UpdateRemoteBuild(project, cfg);
                 var prjDir = Path.GetDirectoryName(project.ProjectFilePath);
 
                 if (importedProject?.Configurations != null)
@@ -277,9 +277,9 @@ namespace VisualGDB.Wizard.Embedded
             {
                 var toolchain = state.MCUSettings.SelectedToolchain;
                 var msbuildParams = default(MSBuildProjectParameters);
-                var toolset = new MSBuildWizardToolset(toolchain, new ToolFlagExpander(new MCFamilyExpander()), null, new DefaultBuildCustomizationSettings(), propertyValues);
+                var toolset = new MSBuildWizardToolset(toolchain, CommandRunner2.CreateLocal(), null, new BuildLogSink(), propertyValues);
                 var mcu = state.MCUSettings.SelectedMCU?.MCU;
-                toolset.RequiresMinimalOptimization = mcu != null && ((MCUFamily)mcu.ExpandedMCU)?.Bugs?.RequiresMinimalOptimization == true;
+                toolset.ResetOptimization = mcu != null && ((MCUFamily)mcu.ExpandedMCU)?.Bugs?.RequiresMinimalOptimization == true;
                 toolset.importedProject = state.Imported3rdPartyProject;
                 msbuildParams.Toolset = toolset;
                 // An empty configuration type stands for the default executable.
