@@ -34,6 +34,13 @@ namespace BSPEngine
         public string GNUTargetID;
         public ToolchainSubtype[] SupportedToolchainSubtypes;
 
+        /// <summary>
+        /// The frameworks of the device's BSP that the original project uses (framework IDs), and
+        /// the values of their properties (name to value).
+        /// </summary>
+        public string[] ReferencedFrameworks;
+        public System.Collections.Generic.Dictionary<string, string> FrameworkConfiguration;
+
         public class ImportedConfiguration
         {
             public string Name;

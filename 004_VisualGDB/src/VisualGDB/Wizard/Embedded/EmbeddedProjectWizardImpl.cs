@@ -53,16 +53,16 @@ namespace VisualGDB.Wizard.Embedded
                     // settings.
                     var cfgData = importedProject.Configurations.Length == 1 ? importedProject.Configurations[0] : importedProject.Configurations.FirstOrDefault(x => x.Name == cfgName);
                     if(cfgData?.Settings != null)
-                        cfgData.Settings.ToCompilerSettings(customProperties, prjDir).ApplyTo(cfg);
+                        cfgData.Settings.ToCompilerSettings(customProperties, prjDir).Save(cfg);
                 }
             }
         }
 
         public override IVCProject DoRunWizardOrThrowException(IProjectWizard2 solution, string directory, string projectName)
         {
-            if (!PE.IsSupported(PE.AuxiliaryFeature.EmbeddedProjects, false))
+            if (!EditionChecker.IsAvailable(EditionChecker.Edition.EmbeddedProjects, false))
             {
-                UniversalUserInteractionSupport.Error("Your edition of VisualGDB does not support embedded projects.");
+                Dialogs2.ShowError("Your edition of VisualGDB does not support embedded projects.");
                 throw new System.OperationCanceledException();
             }
 
@@ -72,10 +72,10 @@ namespace VisualGDB.Wizard.Embedded
             form.HeaderIcon = VisualGDB.Properties.Resources.mainIcon;
             if(form.ShowDialog() != DialogResult.OK)
             {
-                GATracking.TrackActivityContinuation("ecancel");
+                Telemetry.ReportEvent("ecancel");
                 throw new OperationCanceledException();
             }
-            GATracking.TrackActivityContinuation("cembedded");
+            Telemetry.ReportEvent("cembedded");
 
             if (wizardState.VSProjectDirectory != null)
                 directory = wizardState.VSProjectDirectory;
@@ -102,13 +102,13 @@ namespace VisualGDB.Wizard.Embedded
 
                     solution.Initialize(null);
                     solution.FindProject(settings.SavedFileName);
-                    VisualGDBPackage.Instance.BackendManager.RegisterProjectFile(settings.SavedFileName);
+                    AppHost.ActionRunner.ActiveSession.TryStartOpening(settings.SavedFileName);
                 }
 
                 return null;
             }
 
-            var proj = solution.CreateProject(directory, wizardState.ProjectNameBase, wizardState.UseMSBuild ? new MSBuildProjectExtensionSupport() : null);
+            var proj = solution.CreateProject(directory, wizardState.ProjectNameBase, wizardState.UseMSBuild ? new PlaceholderType2() : null);
             solution.Initialize(directory);
 
             // Package IDs and versions are recorded only for Makefile projects; MSBuild projects
@@ -154,7 +154,7 @@ namespace VisualGDB.Wizard.Embedded
         /// </summary>
         private static string GetMSBuildOptionFromCStandard(string cStd)
         {
-            foreach (CLanguageStandard opt in VisualGDBC99Flag.Options)
+            foreach (CLanguageStandard opt in KnownDataFiles.LanguageStandards.Value)
                 if (opt.CompilerOption == "-std=" + cStd)
                     return opt.MSBuildOption;
             return null;
@@ -185,7 +185,7 @@ namespace VisualGDB.Wizard.Embedded
             else if (state.ProjectType == EmbeddedProjectType.FromTemplate && state.ProjectTemplate != null)
             {
                 frameworks = state.ProjectTemplate.Profile.ReferencedFrameworks;
-                frameworkProps = VisualGDBProjectHelpers.PropertyDictionary.ReadPropertyDictionary(state.ProjectTemplate.Profile.FrameworkProperties);
+                frameworkProps = PropertyDictionary.ReadPropertyDictionary(state.ProjectTemplate.Profile.FrameworkProperties);
             }
 
             EmbeddedFrameworkSelection frameworkSelection = null;
@@ -207,7 +207,7 @@ namespace VisualGDB.Wizard.Embedded
 
                 // Only the framework ID before '@' is kept here; the minimum version was already
                 // enforced when the package list was checked before finishing the wizard.
-                var testFrameworks = vTestFramework.Embedded.RequiredFrameworks?.Select(fw => TextHelpers.PrefixBefore(fw, '@', fw)).ToArray();
+                var testFrameworks = vTestFramework.Embedded.RequiredFrameworks?.Select(fw => KeyValueSplitter.GetPrefix(fw, '@', fw)).ToArray();
 
                 // Test framework requirements are appended to those of the sample, template or
                 // imported project so the saved profile references both.
@@ -513,9 +513,9 @@ namespace VisualGDB.Wizard.Embedded
                         // Headers are placed by extension alone; every other extension goes to
                         // Sources.
                         if (ext == ".h" || ext == ".hpp")
-                            project.CategorizedFolders.Headers.AddFile(PathTools.GetRelativePath(directory, outPath, false));
+                            project.CategorizedFolders.Headers.AddFile(NativePath.GetRelativePath2(directory, outPath, false));
                         else
-                            project.CategorizedFolders.Sources.AddFile(PathTools.GetRelativePath(directory, outPath, false));
+                            project.CategorizedFolders.Sources.AddFile(NativePath.GetRelativePath2(directory, outPath, false));
                     }
                 }
             }
@@ -532,7 +532,7 @@ namespace VisualGDB.Wizard.Embedded
                 foreach (var s in cfg.Files)
                 {
                     var path = VariableHelper.ExpandVariables(s, propertyValues);
-                    dir.AddFile(PathTools.GetRelativePath(baseDir, path, false));
+                    dir.AddFile(NativePath.GetRelativePath2(baseDir, path, false));
                 }
             }
 
@@ -595,7 +595,7 @@ namespace VisualGDB.Wizard.Embedded
 
                 if (first3rdPartyCfg?.Settings?.IncludeDirectories != null)
                 {
-                    var dirs = first3rdPartyCfg.Settings.IncludeDirectories.Select(x => PathTools.GetRelativePath(baseDir, VariableHelper.ExpandVariables(x, propertyValues), false)).ToArray();
+                    var dirs = first3rdPartyCfg.Settings.IncludeDirectories.Select(x => NativePath.GetRelativePath2(baseDir, VariableHelper.ExpandVariables(x, propertyValues), false)).ToArray();
                     mscc.IncludeDirs.AddRange(dirs);
                 }
 
@@ -767,7 +767,7 @@ namespace VisualGDB.Wizard.Embedded
                     // Entries have the form "id@minVersion" or just "id"; without '@' the whole
                     // entry is the key and the version is null, so any installed version is
                     // accepted.
-                    var spl = TextHelpers.SplitKeyValue(fw, '@', fw, null);
+                    var spl = KeyValueSplitter.SplitAtNearestSeparator(fw, '@', fw, null);
                     if (!frameworkMap.TryGetValue(spl.Key, out var objFW))
                         missingFrameworks[spl.Key] = false;
                     else if (spl.Value != null)
@@ -841,7 +841,7 @@ namespace VisualGDB.Wizard.Embedded
                 if (expander == null)
                     expander = new EmbeddedToolchainDefinition.FrameworkExpander(state.MCUSettings.SelectedMCU);
                 effectiveFrameworks = expander.GetFrameworks(state.ProjectTemplate.Profile.ReferencedFrameworks);
-                effectiveFrameworkProperties = VisualGDBProjectHelpers.PropertyDictionary.ReadPropertyDictionary(state.ProjectTemplate.Profile.FrameworkProperties);
+                effectiveFrameworkProperties = PropertyDictionary.ReadPropertyDictionary(state.ProjectTemplate.Profile.FrameworkProperties);
             }
 
             if (state.TestFrameworkObject?.Embedded?.RequiredFrameworks != null)
@@ -850,7 +850,7 @@ namespace VisualGDB.Wizard.Embedded
                     expander = new EmbeddedToolchainDefinition.FrameworkExpander(state.MCUSettings.SelectedMCU);
                 // Sample or template frameworks are merged with the test framework's, with
                 // duplicates removed.
-                effectiveFrameworks = new IEnumerable<EmbeddedFramework>[] { effectiveFrameworks, expander.GetFrameworks(state.TestFrameworkObject?.Embedded?.RequiredFrameworks.Select(x => TextHelpers.PrefixBefore(x, '@', x))) }.MergeMany().Distinct().ToArray();
+                effectiveFrameworks = new IEnumerable<EmbeddedFramework>[] { effectiveFrameworks, expander.GetFrameworks(state.TestFrameworkObject?.Embedded?.RequiredFrameworks.Select(x => KeyValueSplitter.GetPrefix(x, '@', x))) }.MergeMany().Distinct().ToArray();
             }
 
 
