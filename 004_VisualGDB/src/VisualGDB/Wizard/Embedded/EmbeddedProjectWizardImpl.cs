@@ -188,7 +188,7 @@ namespace VisualGDB.Wizard.Embedded
                 frameworkProps = PropertyDictionary.ReadPropertyDictionary(state.ProjectTemplate.Profile.FrameworkProperties);
             }
 
-            EmbeddedFrameworkSelection frameworkSelection = null;
+            ProjectBuildInfo frameworkSelection = null;
 
             if (state.TestFrameworkObject != null)
             {
@@ -198,10 +198,10 @@ namespace VisualGDB.Wizard.Embedded
                 plist.Import(vTestFramework?.Embedded?.ConfigurableProperties);
 
 
-                frameworkSelection = new EmbeddedFrameworkSelection()
+                frameworkSelection = new ProjectBuildInfo()
                 {
-                    framework = state.TestFrameworkObject.ID,
-                    frameworkParameters = plist.GetDefaultPropertyValues(),
+                    TestFrameworkID = state.TestFrameworkObject.ID,
+                    TestFrameworkProperties = plist.GetDefaultPropertyValues(),
                 };
 
 
@@ -218,7 +218,7 @@ namespace VisualGDB.Wizard.Embedded
                     if (frameworkProps == null)
                         frameworkProps = new Dictionary<string, string>();
 
-                    var map = VisualGDBPackage.BSPManager.GetEmbeddedFrameworks((state.MCUSettings.SelectedMCU?.MCU).BSP.Toolchain).ToDictionary(x => x.ID, x => x);
+                    var map = AppHost.BspManager.EnumerateEmbeddedFrameworks((state.MCUSettings.SelectedMCU?.MCU).BSP.Toolchain).ToDictionary(x => x.ID, x => x);
 
                     foreach (var reqFw in testFrameworks)
                     {
@@ -235,7 +235,7 @@ namespace VisualGDB.Wizard.Embedded
                 }
             }
 
-            var msbuildSettings = EmbeddedProfileHelper.GenerateProfile(state.MCUSettings.SelectedMCU, frameworks, frameworkProps, frameworkSelection);
+            var msbuildSettings = BspContext.CreateProfileFromConfiguredMcu(state.MCUSettings.SelectedMCU, frameworks, frameworkProps, frameworkSelection);
             if (state.Imported3rdPartyProject != null)
                 msbuildSettings.ImportedProject = ImportedProjectConverter.CreateProfile(directory, state.Imported3rdPartyProject);
 
@@ -371,7 +371,7 @@ namespace VisualGDB.Wizard.Embedded
                     var sample = state.SelectedSample;
 
                     if (state.ProjectType == EmbeddedProjectType.Imported3rdParty && state.Imported3rdPartyProject != null)
-                        EmbeddedProfileHelper.ScanSourceDirectory(state.Imported3rdPartyProject.RootDirectory).MergeIntoEditableProject(edit, true, false);
+                        BspContext.ConvertVirtualDirectory(state.Imported3rdPartyProject.RootDirectory).MergeIntoEditableProject(edit, true, false);
                     else if (state.ProjectType == EmbeddedProjectType.ImportIntoNewMakefile)
                     {
                         bool withSubdirs = state.ImportedSourceMode == SourceImportMode.ImportWithSubdirs;
@@ -380,8 +380,8 @@ namespace VisualGDB.Wizard.Embedded
                             // Imported sources are copied into the project directory and then
                             // rescanned, so the project references the copies rather than the
                             // originals.
-                            FilesystemTools.CopyDirectory(state.ImportSourceDir, directory, null);
-                            DirectoryEnumerationWindow.FindSourcesInDir(directory, false, null, null, false).MergeIntoEditableProject(edit, withSubdirs, false);
+                            Cleaner.CopyDirectoryTree(state.ImportSourceDir, directory, null);
+                            WindowsWizardState.ScanSources(directory).MergeIntoEditableProject(edit, withSubdirs, false);
                         }
                         else
                             state.AllSourceFiles.MergeIntoEditableProject(edit, withSubdirs, false);
@@ -742,7 +742,7 @@ namespace VisualGDB.Wizard.Embedded
                 // an unknown ID aborts the wizard.
                 if (state.ProjectTemplate?.Profile?.TestFrameworkID != null && state.TestFrameworkObject == null)
                 {
-                    var matchingFramework = VisualGDBPackage.GetKnownTestFrameworks().FirstOrDefault(x => x.Key.ID == state.ProjectTemplate.Profile.TestFrameworkID);
+                    var matchingFramework = AppHost.InstalledTestFrameworks().FirstOrDefault(x => x.Key.ID == state.ProjectTemplate.Profile.TestFrameworkID);
                     if (matchingFramework.Key == null)
                         throw new Exception("Unknown test framework: " + state.ProjectTemplate.Profile.TestFrameworkID);
                     state.TestFrameworkObject = matchingFramework.Key;
@@ -759,7 +759,7 @@ namespace VisualGDB.Wizard.Embedded
 
             if (state.TestFrameworkObject?.Embedded?.RequiredFrameworks?.Length > 0)
             {
-                var frameworkMap = VisualGDBPackage.BSPManager.GetEmbeddedFrameworks((state.MCUSettings.SelectedMCU?.MCU).BSP.Toolchain).ToDictionary(x => x.ID, x => x);
+                var frameworkMap = AppHost.BspManager.EnumerateEmbeddedFrameworks((state.MCUSettings.SelectedMCU?.MCU).BSP.Toolchain).ToDictionary(x => x.ID, x => x);
                 bool requiresFreshPackageList = false;
                 var missingFrameworks = new Dictionary<string, bool>(); //True=resolved
                 foreach (var fw in state.TestFrameworkObject.Embedded.RequiredFrameworks)
@@ -775,7 +775,7 @@ namespace VisualGDB.Wizard.Embedded
                         // A framework present in an older package version than the "id@version"
                         // requirement counts as missing, and the cached list may predate that
                         // version, so a fresh list is demanded.
-                        if (VersionComparer.CompareVersions(objFW.RelatedEFP?.Package?.PackageVersion, spl.Value) < 0)
+                        if (VersionComparer.Compare(objFW.RelatedEFP?.Package?.PackageVersion, spl.Value, false) < 0)
                         {
                             missingFrameworks[spl.Key] = false;
                             requiresFreshPackageList = true;
@@ -786,7 +786,7 @@ namespace VisualGDB.Wizard.Embedded
                 if (missingFrameworks.Count > 0)
                     for (int retry = 0; retry < 2; retry++) //Forcefully re-download package list on second retry
                     {
-                        var packages = DownloadablePackageListCache.LoadPackageList(requiresFreshPackageList || retry == 1, false);
+                        var packages = PackageCatalogProvider.GetCatalog(requiresFreshPackageList || retry == 1, PackageCatalogProvider.CatalogSource.Cached);
                         var toInstall = new Dictionary<DownloadablePackageCatalog.EFPSummary, bool>();
                         if (packages?.Packages != null)
                             foreach (var p in packages.Packages)
@@ -821,7 +821,7 @@ namespace VisualGDB.Wizard.Embedded
                                 throw new Exception("Package download failed");
                             else
                             {
-                                VisualGDBPackage.RefreshInstalledPackages();
+                                AppHost.Reset2();
                                 break;
                             }
                         }
@@ -855,7 +855,7 @@ namespace VisualGDB.Wizard.Embedded
 
 
             var completion = new EmbeddedCompletionData();
-            var mcuStaticConfig = state.MCUSettings.SelectedMCU != null ? state.MCUSettings.SelectedMCU.BuildSystemDictionary(VisualGDBPackage.BSPManager.BuildEnvironmentConfiguration) : new Dictionary<string, string>();
+            var mcuStaticConfig = state.MCUSettings.SelectedMCU != null ? state.MCUSettings.SelectedMCU.BuildSystemDictionary(AppHost.BspManager.Directories) : new Dictionary<string, string>();
             // Both keys let sample paths and file names expand to the project name.
             mcuStaticConfig["SYS:PRJWIZARD:PROJECTNAMEBASE"] = state.ProjectNameBase;
             mcuStaticConfig["PROJECTNAME"] = state.ProjectNameBase;
@@ -868,7 +868,7 @@ namespace VisualGDB.Wizard.Embedded
                     completion.Append(fw.AdditionalIncludeDirs, fw.AdditionalPreprocessorMacros, mcuStaticConfig, effectiveFrameworkProperties);
                 if((state.MCUSettings.SelectedMCU?.MCU).BSP.BSP.ConditionalFlags != null)
                 {
-                    var fwMap = EmbeddedProfileHelper.FrameworkListToDictionary(effectiveFrameworks);
+                    var fwMap = BspContext.BuildLookupMap(effectiveFrameworks);
                     // BSP conditional flags add completion paths and macros only when their
                     // condition holds for the chosen MCU and frameworks.
                     foreach (var cf in (state.MCUSettings.SelectedMCU?.MCU).BSP.BSP.ConditionalFlags)
