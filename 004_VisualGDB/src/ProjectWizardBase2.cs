@@ -128,8 +128,9 @@ public abstract class ProjectWizardBase2 : WizardRunnerBase
 
 	/// <summary>
 	/// Keeps the Debug and Release configurations MSBuild configurations: each gets the toolchain
-	/// (and, with updateRemoteBuild, the remote build settings) through options.Updater and the C
-	/// language standard of options, then its settings file from createSettings (null: none). The
+	/// (and, with updateRemoteBuild, the remote build settings) through options.Updater, then the
+	/// output kind, the template's properties, the language standards, include directories and
+	/// macros of options, then its settings file from createSettings (null: none). The
 	/// project file is saved afterwards; the solution is told to reload it when the updater
 	/// changed solution-specific settings. extraEntries are entries a wizard would add beyond the
 	/// two configurations; the wizards pass none and none is added.
@@ -141,14 +142,23 @@ public abstract class ProjectWizardBase2 : WizardRunnerBase
 		{
 			var configuration = pair.Key.ConvertToMSBuildConfiguration();
 			configuration.SetBasicSettings(pair.Value);
-			if (options?.Updater != null)
+			if (options.Updater != null)
 			{
 				options.Updater.UpdateConfiguration(project, configuration, ref resetSolutionSpecificFiles);
 				if (updateRemoteBuild)
 					options.Updater.UpdateRemoteBuild(project, configuration);
 			}
-			if (options?.LanguageStandard != null)
+			if (!string.IsNullOrEmpty(options.ConfigurationType))
+				configuration.SetCustomPropertyValue("ConfigurationGeneral", "ConfigurationType", options.ConfigurationType);
+			options.TemplateSettings?.Apply(configuration);
+			if (options.LanguageStandard != null)
 				configuration.SetCustomPropertyValue("Gcc", "CLanguageStandard", options.LanguageStandard);
+			if (options.CPPLanguageStandard != null)
+				configuration.SetCustomPropertyValue("Gcc", "CPPLanguageStandard", options.CPPLanguageStandard);
+			if (options.IncludeDirectories != null)
+				configuration.SetCustomPropertyValue("Gcc", "AdditionalIncludeDirectories", string.Join(";", options.IncludeDirectories.Concat(new[] { "%(ClCompile.AdditionalIncludeDirectories)" })));
+			if (options.PreprocessorMacros != null)
+				configuration.SetCustomPropertyValue("Gcc", "PreprocessorDefinitions", string.Join(";", options.PreprocessorMacros.Concat(new[] { "%(ClCompile.PreprocessorDefinitions)" })));
 
 			var settings = createSettings(configuration, pair.Value);
 			if (settings == null)

@@ -13,6 +13,7 @@ namespace VisualGDB.Wizard.Embedded
     using VisualGDB.Backend.NewToolchainEngine;
     using VisualGDB.Backend.Subsystems;
     using VisualGDB.Backend.Subsystems.Project;
+    using VisualGDB.Backend.UserProjectTemplate;
     using VisualGDB.Common_GUI.WPF;
     using VisualGDB.TestEngine;
     using VisualGDB.WPF.Wizards.Embedded;
@@ -90,7 +91,7 @@ namespace VisualGDB.Wizard.Embedded
                 Directory.CreateDirectory(directory);
 
                 var projectPath = Path.Combine(directory, wizardState.ProjectNameBase + ".vgdbcmake");
-                using (var cfgCompletion = new CompletionGenerator(projectPath))
+                using (var cfgCompletion = new CMakeProjectWriter(projectPath, null))
                 {
                     var fileCat = SaveEmbeddedProfileAndImportSources(wizardState, cfgCompletion, directory, solution);
 
@@ -276,15 +277,15 @@ namespace VisualGDB.Wizard.Embedded
             if (state.UseMSBuild)
             {
                 var toolchain = state.MCUSettings.SelectedToolchain;
-                var msbuildParams = default(MSBuildProjectParameters);
+                var msbuildParams = default(BuildConfigurationOptions);
                 var toolset = new MSBuildWizardToolset(toolchain, CommandRunner2.CreateLocal(), null, new BuildLogSink(), propertyValues);
                 var mcu = state.MCUSettings.SelectedMCU?.MCU;
                 toolset.ResetOptimization = mcu != null && ((MCUFamily)mcu.ExpandedMCU)?.Bugs?.RequiresMinimalOptimization == true;
                 toolset.importedProject = state.Imported3rdPartyProject;
-                msbuildParams.Toolset = toolset;
+                msbuildParams.Updater = toolset;
                 // An empty configuration type stands for the default executable.
                 msbuildParams.ConfigurationType = state.ProjectType != EmbeddedProjectType.NewStaticLibrary ? "" : "StaticLibrary";
-                msbuildParams.CLanguageStandard = state.CLanguageStandardFlags?.MSBuildOption;
+                msbuildParams.LanguageStandard = state.CLanguageStandardFlags?.MSBuildOption;
 
                 if (state.ProjectType == EmbeddedProjectType.FromTemplate)
                 {
@@ -310,7 +311,7 @@ namespace VisualGDB.Wizard.Embedded
                     {
                         // A sample's C/C++ standard overrides the one chosen on the type page only
                         // when it maps to a known MSBuild option.
-                        msbuildParams.CLanguageStandard = GetMSBuildOptionFromCStandard(sample.CLanguageStandard) ?? msbuildParams.CLanguageStandard;
+                        msbuildParams.LanguageStandard = GetMSBuildOptionFromCStandard(sample.CLanguageStandard) ?? msbuildParams.LanguageStandard;
                         msbuildParams.CPPLanguageStandard = GetMSBuildOptionFromCStandard(sample.CPPLanguageStandard) ?? msbuildParams.CPPLanguageStandard;
                         if (sample.AdditionalIncludeDirectories != null)
                             msbuildParams.IncludeDirectories = VariableHelper.ExpandVariables(sample.AdditionalIncludeDirectories, propertyValues);
@@ -319,7 +320,7 @@ namespace VisualGDB.Wizard.Embedded
                     }
                 }
 
-                SetupMSBuild(project, edit, (cfg, debug) => AddAutomaticBuildConfiguration(state, edit, cfg, debug, directory, fileCat, ref firstCfg, null, propertyValues), solution, msbuildParams, true, new ExtraMSBuildConfiguration[0]);
+                SetupMSBuild(project, edit, (cfg, debug) => AddAutomaticBuildConfiguration(state, edit, cfg, debug, directory, fileCat, ref firstCfg, null, propertyValues), solution, msbuildParams, true, new ProjectEntry[0]);
             }
             else
             {
@@ -359,7 +360,7 @@ namespace VisualGDB.Wizard.Embedded
                     if (state.AllSourceFiles != null && state.ImportedSourceMode != SourceImportMode.DoNotImport)
                         state.AllSourceFiles.MergeIntoEditableProject(edit, state.ImportedSourceMode == SourceImportMode.ImportWithSubdirs, false);
                     if (state.ProjectType == EmbeddedProjectType.ImportCMake)
-                        return new ImportedCMakeSource(state.ImportSourceDir, state.CMakeImportSettings);
+                        return new CMakeProjectProvider(state.ImportSourceDir, state.CMakeImportSettings);
                     return null;
                 }
                 default:

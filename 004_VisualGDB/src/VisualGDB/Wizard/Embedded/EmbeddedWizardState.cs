@@ -74,7 +74,7 @@ namespace VisualGDB.Wizard.Embedded
 		public SourceImportMode ImportedSourceMode;
 		public string ImportSourceDir;
 		public bool CopyImportedSources;
-		public CMakeImportSettings CMakeImportSettings;
+		public VisualGDB.Backend.Subsystems.Build.CMake.CMakeProjectSettings CMakeImportSettings;
 		public string ImportBuildCommand;
 		public string ImportCleanCommand;
 		public string ImportedExecutableToDebug;
