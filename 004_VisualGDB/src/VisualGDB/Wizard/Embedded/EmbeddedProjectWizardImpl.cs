@@ -13,6 +13,7 @@ namespace VisualGDB.Wizard.Embedded
     using VisualGDB.Backend.NewToolchainEngine;
     using VisualGDB.Backend.Subsystems;
     using VisualGDB.Backend.Subsystems.Project;
+    using VisualGDB.Backend.UserProjectTemplate;
     using VisualGDB.Common_GUI.WPF;
     using VisualGDB.TestEngine;
     using VisualGDB.WPF.Wizards.Embedded;
@@ -29,20 +30,20 @@ namespace VisualGDB.Wizard.Embedded
     {
         bool regenerateLocalBSPToMatchVisualGDBVersion;
 
-        class MSBuildWizardToolset : EmbeddedToolchainSetup
+        class MSBuildWizardToolset : MSBuildSubsystem.ConfigurationUpdater
         {
             private readonly Dictionary<string, string> customProperties;
             public ImportedExternalProject importedProject; //Used to read MSBuild backend configuration
 
-            public MSBuildWizardToolset(ManagedToolchain toolchain, ToolFlagExpander expander, RemoteHostSettings host, BuildCustomizationSettings customization, Dictionary<string, string> customProperties)
+            public MSBuildWizardToolset(ManagedToolchain toolchain, CommandRunner2 expander, RemoteHostSettings host, BuildEnvironment customization, Dictionary<string, string> customProperties)
                 : base(toolchain, expander, host, customization, false)
             {
                 this.customProperties = customProperties;
             }
 
-            public override void ApplyPass2(BuildTarget3 project, IVCConfiguration cfg)
+            public override void UpdateRemoteBuild(BuildTarget3 project, IVCConfiguration cfg)
             {
-                base.ApplyPass2(project, cfg);
+                base.UpdateRemoteBuild(project, cfg);
                 var prjDir = Path.GetDirectoryName(project.ProjectFilePath);
 
                 if (importedProject?.Configurations != null)
@@ -53,16 +54,16 @@ namespace VisualGDB.Wizard.Embedded
                     // settings.
                     var cfgData = importedProject.Configurations.Length == 1 ? importedProject.Configurations[0] : importedProject.Configurations.FirstOrDefault(x => x.Name == cfgName);
                     if(cfgData?.Settings != null)
-                        cfgData.Settings.ToCompilerSettings(customProperties, prjDir).ApplyTo(cfg);
+                        cfgData.Settings.ToCompilerSettings(customProperties, prjDir).Save(cfg);
                 }
             }
         }
 
         public override IVCProject DoRunWizardOrThrowException(IProjectWizard2 solution, string directory, string projectName)
         {
-            if (!PE.IsSupported(PE.AuxiliaryFeature.EmbeddedProjects, false))
+            if (!EditionChecker.IsAvailable(EditionChecker.Edition.EmbeddedProjects, false))
             {
-                UniversalUserInteractionSupport.Error("Your edition of VisualGDB does not support embedded projects.");
+                Dialogs2.ShowError("Your edition of VisualGDB does not support embedded projects.");
                 throw new System.OperationCanceledException();
             }
 
@@ -72,10 +73,10 @@ namespace VisualGDB.Wizard.Embedded
             form.HeaderIcon = VisualGDB.Properties.Resources.mainIcon;
             if(form.ShowDialog() != DialogResult.OK)
             {
-                GATracking.TrackActivityContinuation("ecancel");
+                Telemetry.ReportEvent("ecancel");
                 throw new OperationCanceledException();
             }
-            GATracking.TrackActivityContinuation("cembedded");
+            Telemetry.ReportEvent("cembedded");
 
             if (wizardState.VSProjectDirectory != null)
                 directory = wizardState.VSProjectDirectory;
@@ -90,7 +91,7 @@ namespace VisualGDB.Wizard.Embedded
                 Directory.CreateDirectory(directory);
 
                 var projectPath = Path.Combine(directory, wizardState.ProjectNameBase + ".vgdbcmake");
-                using (var cfgCompletion = new CompletionGenerator(projectPath))
+                using (var cfgCompletion = new CMakeProjectWriter(projectPath, null))
                 {
                     var fileCat = SaveEmbeddedProfileAndImportSources(wizardState, cfgCompletion, directory, solution);
 
@@ -102,13 +103,13 @@ namespace VisualGDB.Wizard.Embedded
 
                     solution.Initialize(null);
                     solution.FindProject(settings.SavedFileName);
-                    VisualGDBPackage.Instance.BackendManager.RegisterProjectFile(settings.SavedFileName);
+                    AppHost.ActionRunner.ActiveSession.TryStartOpening(settings.SavedFileName);
                 }
 
                 return null;
             }
 
-            var proj = solution.CreateProject(directory, wizardState.ProjectNameBase, wizardState.UseMSBuild ? new MSBuildProjectExtensionSupport() : null);
+            var proj = solution.CreateProject(directory, wizardState.ProjectNameBase, wizardState.UseMSBuild ? new PlaceholderType2() : null);
             solution.Initialize(directory);
 
             // Package IDs and versions are recorded only for Makefile projects; MSBuild projects
@@ -154,7 +155,7 @@ namespace VisualGDB.Wizard.Embedded
         /// </summary>
         private static string GetMSBuildOptionFromCStandard(string cStd)
         {
-            foreach (CLanguageStandard opt in VisualGDBC99Flag.Options)
+            foreach (CLanguageStandard opt in KnownDataFiles.LanguageStandards.Value)
                 if (opt.CompilerOption == "-std=" + cStd)
                     return opt.MSBuildOption;
             return null;
@@ -185,10 +186,10 @@ namespace VisualGDB.Wizard.Embedded
             else if (state.ProjectType == EmbeddedProjectType.FromTemplate && state.ProjectTemplate != null)
             {
                 frameworks = state.ProjectTemplate.Profile.ReferencedFrameworks;
-                frameworkProps = VisualGDBProjectHelpers.PropertyDictionary.ReadPropertyDictionary(state.ProjectTemplate.Profile.FrameworkProperties);
+                frameworkProps = PropertyDictionary.ReadPropertyDictionary(state.ProjectTemplate.Profile.FrameworkProperties);
             }
 
-            EmbeddedFrameworkSelection frameworkSelection = null;
+            ProjectBuildInfo frameworkSelection = null;
 
             if (state.TestFrameworkObject != null)
             {
@@ -198,16 +199,16 @@ namespace VisualGDB.Wizard.Embedded
                 plist.Import(vTestFramework?.Embedded?.ConfigurableProperties);
 
 
-                frameworkSelection = new EmbeddedFrameworkSelection()
+                frameworkSelection = new ProjectBuildInfo()
                 {
-                    framework = state.TestFrameworkObject.ID,
-                    frameworkParameters = plist.GetDefaultPropertyValues(),
+                    TestFrameworkID = state.TestFrameworkObject.ID,
+                    TestFrameworkProperties = plist.GetDefaultPropertyValues(),
                 };
 
 
                 // Only the framework ID before '@' is kept here; the minimum version was already
                 // enforced when the package list was checked before finishing the wizard.
-                var testFrameworks = vTestFramework.Embedded.RequiredFrameworks?.Select(fw => TextHelpers.PrefixBefore(fw, '@', fw)).ToArray();
+                var testFrameworks = vTestFramework.Embedded.RequiredFrameworks?.Select(fw => KeyValueSplitter.GetPrefix(fw, '@', fw)).ToArray();
 
                 // Test framework requirements are appended to those of the sample, template or
                 // imported project so the saved profile references both.
@@ -218,7 +219,7 @@ namespace VisualGDB.Wizard.Embedded
                     if (frameworkProps == null)
                         frameworkProps = new Dictionary<string, string>();
 
-                    var map = VisualGDBPackage.BSPManager.GetEmbeddedFrameworks((state.MCUSettings.SelectedMCU?.MCU).BSP.Toolchain).ToDictionary(x => x.ID, x => x);
+                    var map = AppHost.BspManager.EnumerateEmbeddedFrameworks((state.MCUSettings.SelectedMCU?.MCU).BSP.Toolchain).ToDictionary(x => x.ID, x => x);
 
                     foreach (var reqFw in testFrameworks)
                     {
@@ -235,7 +236,7 @@ namespace VisualGDB.Wizard.Embedded
                 }
             }
 
-            var msbuildSettings = EmbeddedProfileHelper.GenerateProfile(state.MCUSettings.SelectedMCU, frameworks, frameworkProps, frameworkSelection);
+            var msbuildSettings = BspContext.CreateProfileFromConfiguredMcu(state.MCUSettings.SelectedMCU, frameworks, frameworkProps, frameworkSelection);
             if (state.Imported3rdPartyProject != null)
                 msbuildSettings.ImportedProject = ImportedProjectConverter.CreateProfile(directory, state.Imported3rdPartyProject);
 
@@ -276,15 +277,15 @@ namespace VisualGDB.Wizard.Embedded
             if (state.UseMSBuild)
             {
                 var toolchain = state.MCUSettings.SelectedToolchain;
-                var msbuildParams = default(MSBuildProjectParameters);
-                var toolset = new MSBuildWizardToolset(toolchain, new ToolFlagExpander(new MCFamilyExpander()), null, new DefaultBuildCustomizationSettings(), propertyValues);
+                var msbuildParams = default(BuildConfigurationOptions);
+                var toolset = new MSBuildWizardToolset(toolchain, CommandRunner2.CreateLocal(), null, new BuildLogSink(), propertyValues);
                 var mcu = state.MCUSettings.SelectedMCU?.MCU;
-                toolset.RequiresMinimalOptimization = mcu != null && ((MCUFamily)mcu.ExpandedMCU)?.Bugs?.RequiresMinimalOptimization == true;
+                toolset.ResetOptimization = mcu != null && ((MCUFamily)mcu.ExpandedMCU)?.Bugs?.RequiresMinimalOptimization == true;
                 toolset.importedProject = state.Imported3rdPartyProject;
-                msbuildParams.Toolset = toolset;
+                msbuildParams.Updater = toolset;
                 // An empty configuration type stands for the default executable.
                 msbuildParams.ConfigurationType = state.ProjectType != EmbeddedProjectType.NewStaticLibrary ? "" : "StaticLibrary";
-                msbuildParams.CLanguageStandard = state.CLanguageStandardFlags?.MSBuildOption;
+                msbuildParams.LanguageStandard = state.CLanguageStandardFlags?.MSBuildOption;
 
                 if (state.ProjectType == EmbeddedProjectType.FromTemplate)
                 {
@@ -310,7 +311,7 @@ namespace VisualGDB.Wizard.Embedded
                     {
                         // A sample's C/C++ standard overrides the one chosen on the type page only
                         // when it maps to a known MSBuild option.
-                        msbuildParams.CLanguageStandard = GetMSBuildOptionFromCStandard(sample.CLanguageStandard) ?? msbuildParams.CLanguageStandard;
+                        msbuildParams.LanguageStandard = GetMSBuildOptionFromCStandard(sample.CLanguageStandard) ?? msbuildParams.LanguageStandard;
                         msbuildParams.CPPLanguageStandard = GetMSBuildOptionFromCStandard(sample.CPPLanguageStandard) ?? msbuildParams.CPPLanguageStandard;
                         if (sample.AdditionalIncludeDirectories != null)
                             msbuildParams.IncludeDirectories = VariableHelper.ExpandVariables(sample.AdditionalIncludeDirectories, propertyValues);
@@ -319,7 +320,7 @@ namespace VisualGDB.Wizard.Embedded
                     }
                 }
 
-                SetupMSBuild(project, edit, (cfg, debug) => AddAutomaticBuildConfiguration(state, edit, cfg, debug, directory, fileCat, ref firstCfg, null, propertyValues), solution, msbuildParams, true, new ExtraMSBuildConfiguration[0]);
+                SetupMSBuild(project, edit, (cfg, debug) => AddAutomaticBuildConfiguration(state, edit, cfg, debug, directory, fileCat, ref firstCfg, null, propertyValues), solution, msbuildParams, true, new ProjectEntry[0]);
             }
             else
             {
@@ -359,7 +360,7 @@ namespace VisualGDB.Wizard.Embedded
                     if (state.AllSourceFiles != null && state.ImportedSourceMode != SourceImportMode.DoNotImport)
                         state.AllSourceFiles.MergeIntoEditableProject(edit, state.ImportedSourceMode == SourceImportMode.ImportWithSubdirs, false);
                     if (state.ProjectType == EmbeddedProjectType.ImportCMake)
-                        return new ImportedCMakeSource(state.ImportSourceDir, state.CMakeImportSettings);
+                        return new CMakeProjectProvider(state.ImportSourceDir, state.CMakeImportSettings);
                     return null;
                 }
                 default:
@@ -371,7 +372,7 @@ namespace VisualGDB.Wizard.Embedded
                     var sample = state.SelectedSample;
 
                     if (state.ProjectType == EmbeddedProjectType.Imported3rdParty && state.Imported3rdPartyProject != null)
-                        EmbeddedProfileHelper.ScanSourceDirectory(state.Imported3rdPartyProject.RootDirectory).MergeIntoEditableProject(edit, true, false);
+                        BspContext.ConvertVirtualDirectory(state.Imported3rdPartyProject.RootDirectory).MergeIntoEditableProject(edit, true, false);
                     else if (state.ProjectType == EmbeddedProjectType.ImportIntoNewMakefile)
                     {
                         bool withSubdirs = state.ImportedSourceMode == SourceImportMode.ImportWithSubdirs;
@@ -380,8 +381,8 @@ namespace VisualGDB.Wizard.Embedded
                             // Imported sources are copied into the project directory and then
                             // rescanned, so the project references the copies rather than the
                             // originals.
-                            FilesystemTools.CopyDirectory(state.ImportSourceDir, directory, null);
-                            DirectoryEnumerationWindow.FindSourcesInDir(directory, false, null, null, false).MergeIntoEditableProject(edit, withSubdirs, false);
+                            Cleaner.CopyDirectoryTree(state.ImportSourceDir, directory, null);
+                            WindowsWizardState.ScanSources(directory).MergeIntoEditableProject(edit, withSubdirs, false);
                         }
                         else
                             state.AllSourceFiles.MergeIntoEditableProject(edit, withSubdirs, false);
@@ -513,9 +514,9 @@ namespace VisualGDB.Wizard.Embedded
                         // Headers are placed by extension alone; every other extension goes to
                         // Sources.
                         if (ext == ".h" || ext == ".hpp")
-                            project.CategorizedFolders.Headers.AddFile(PathTools.GetRelativePath(directory, outPath, false));
+                            project.CategorizedFolders.Headers.AddFile(NativePath.GetRelativePath2(directory, outPath, false));
                         else
-                            project.CategorizedFolders.Sources.AddFile(PathTools.GetRelativePath(directory, outPath, false));
+                            project.CategorizedFolders.Sources.AddFile(NativePath.GetRelativePath2(directory, outPath, false));
                     }
                 }
             }
@@ -532,7 +533,7 @@ namespace VisualGDB.Wizard.Embedded
                 foreach (var s in cfg.Files)
                 {
                     var path = VariableHelper.ExpandVariables(s, propertyValues);
-                    dir.AddFile(PathTools.GetRelativePath(baseDir, path, false));
+                    dir.AddFile(NativePath.GetRelativePath2(baseDir, path, false));
                 }
             }
 
@@ -595,7 +596,7 @@ namespace VisualGDB.Wizard.Embedded
 
                 if (first3rdPartyCfg?.Settings?.IncludeDirectories != null)
                 {
-                    var dirs = first3rdPartyCfg.Settings.IncludeDirectories.Select(x => PathTools.GetRelativePath(baseDir, VariableHelper.ExpandVariables(x, propertyValues), false)).ToArray();
+                    var dirs = first3rdPartyCfg.Settings.IncludeDirectories.Select(x => NativePath.GetRelativePath2(baseDir, VariableHelper.ExpandVariables(x, propertyValues), false)).ToArray();
                     mscc.IncludeDirs.AddRange(dirs);
                 }
 
@@ -742,7 +743,7 @@ namespace VisualGDB.Wizard.Embedded
                 // an unknown ID aborts the wizard.
                 if (state.ProjectTemplate?.Profile?.TestFrameworkID != null && state.TestFrameworkObject == null)
                 {
-                    var matchingFramework = VisualGDBPackage.GetKnownTestFrameworks().FirstOrDefault(x => x.Key.ID == state.ProjectTemplate.Profile.TestFrameworkID);
+                    var matchingFramework = AppHost.InstalledTestFrameworks().FirstOrDefault(x => x.Key.ID == state.ProjectTemplate.Profile.TestFrameworkID);
                     if (matchingFramework.Key == null)
                         throw new Exception("Unknown test framework: " + state.ProjectTemplate.Profile.TestFrameworkID);
                     state.TestFrameworkObject = matchingFramework.Key;
@@ -759,7 +760,7 @@ namespace VisualGDB.Wizard.Embedded
 
             if (state.TestFrameworkObject?.Embedded?.RequiredFrameworks?.Length > 0)
             {
-                var frameworkMap = VisualGDBPackage.BSPManager.GetEmbeddedFrameworks((state.MCUSettings.SelectedMCU?.MCU).BSP.Toolchain).ToDictionary(x => x.ID, x => x);
+                var frameworkMap = AppHost.BspManager.EnumerateEmbeddedFrameworks((state.MCUSettings.SelectedMCU?.MCU).BSP.Toolchain).ToDictionary(x => x.ID, x => x);
                 bool requiresFreshPackageList = false;
                 var missingFrameworks = new Dictionary<string, bool>(); //True=resolved
                 foreach (var fw in state.TestFrameworkObject.Embedded.RequiredFrameworks)
@@ -767,7 +768,7 @@ namespace VisualGDB.Wizard.Embedded
                     // Entries have the form "id@minVersion" or just "id"; without '@' the whole
                     // entry is the key and the version is null, so any installed version is
                     // accepted.
-                    var spl = TextHelpers.SplitKeyValue(fw, '@', fw, null);
+                    var spl = KeyValueSplitter.SplitAtNearestSeparator(fw, '@', fw, null);
                     if (!frameworkMap.TryGetValue(spl.Key, out var objFW))
                         missingFrameworks[spl.Key] = false;
                     else if (spl.Value != null)
@@ -775,7 +776,7 @@ namespace VisualGDB.Wizard.Embedded
                         // A framework present in an older package version than the "id@version"
                         // requirement counts as missing, and the cached list may predate that
                         // version, so a fresh list is demanded.
-                        if (VersionComparer.CompareVersions(objFW.RelatedEFP?.Package?.PackageVersion, spl.Value) < 0)
+                        if (VersionComparer.Compare(objFW.RelatedEFP?.Package?.PackageVersion, spl.Value, false) < 0)
                         {
                             missingFrameworks[spl.Key] = false;
                             requiresFreshPackageList = true;
@@ -786,7 +787,7 @@ namespace VisualGDB.Wizard.Embedded
                 if (missingFrameworks.Count > 0)
                     for (int retry = 0; retry < 2; retry++) //Forcefully re-download package list on second retry
                     {
-                        var packages = DownloadablePackageListCache.LoadPackageList(requiresFreshPackageList || retry == 1, false);
+                        var packages = PackageCatalogProvider.GetCatalog(requiresFreshPackageList || retry == 1, PackageCatalogProvider.CatalogSource.Cached);
                         var toInstall = new Dictionary<DownloadablePackageCatalog.EFPSummary, bool>();
                         if (packages?.Packages != null)
                             foreach (var p in packages.Packages)
@@ -821,7 +822,7 @@ namespace VisualGDB.Wizard.Embedded
                                 throw new Exception("Package download failed");
                             else
                             {
-                                VisualGDBPackage.RefreshInstalledPackages();
+                                AppHost.Reset2();
                                 break;
                             }
                         }
@@ -841,7 +842,7 @@ namespace VisualGDB.Wizard.Embedded
                 if (expander == null)
                     expander = new EmbeddedToolchainDefinition.FrameworkExpander(state.MCUSettings.SelectedMCU);
                 effectiveFrameworks = expander.GetFrameworks(state.ProjectTemplate.Profile.ReferencedFrameworks);
-                effectiveFrameworkProperties = VisualGDBProjectHelpers.PropertyDictionary.ReadPropertyDictionary(state.ProjectTemplate.Profile.FrameworkProperties);
+                effectiveFrameworkProperties = PropertyDictionary.ReadPropertyDictionary(state.ProjectTemplate.Profile.FrameworkProperties);
             }
 
             if (state.TestFrameworkObject?.Embedded?.RequiredFrameworks != null)
@@ -850,12 +851,12 @@ namespace VisualGDB.Wizard.Embedded
                     expander = new EmbeddedToolchainDefinition.FrameworkExpander(state.MCUSettings.SelectedMCU);
                 // Sample or template frameworks are merged with the test framework's, with
                 // duplicates removed.
-                effectiveFrameworks = new IEnumerable<EmbeddedFramework>[] { effectiveFrameworks, expander.GetFrameworks(state.TestFrameworkObject?.Embedded?.RequiredFrameworks.Select(x => TextHelpers.PrefixBefore(x, '@', x))) }.MergeMany().Distinct().ToArray();
+                effectiveFrameworks = new IEnumerable<EmbeddedFramework>[] { effectiveFrameworks, expander.GetFrameworks(state.TestFrameworkObject?.Embedded?.RequiredFrameworks.Select(x => KeyValueSplitter.GetPrefix(x, '@', x))) }.MergeMany().Distinct().ToArray();
             }
 
 
             var completion = new EmbeddedCompletionData();
-            var mcuStaticConfig = state.MCUSettings.SelectedMCU != null ? state.MCUSettings.SelectedMCU.BuildSystemDictionary(VisualGDBPackage.BSPManager.BuildEnvironmentConfiguration) : new Dictionary<string, string>();
+            var mcuStaticConfig = state.MCUSettings.SelectedMCU != null ? state.MCUSettings.SelectedMCU.BuildSystemDictionary(AppHost.BspManager.Directories) : new Dictionary<string, string>();
             // Both keys let sample paths and file names expand to the project name.
             mcuStaticConfig["SYS:PRJWIZARD:PROJECTNAMEBASE"] = state.ProjectNameBase;
             mcuStaticConfig["PROJECTNAME"] = state.ProjectNameBase;
@@ -868,7 +869,7 @@ namespace VisualGDB.Wizard.Embedded
                     completion.Append(fw.AdditionalIncludeDirs, fw.AdditionalPreprocessorMacros, mcuStaticConfig, effectiveFrameworkProperties);
                 if((state.MCUSettings.SelectedMCU?.MCU).BSP.BSP.ConditionalFlags != null)
                 {
-                    var fwMap = EmbeddedProfileHelper.FrameworkListToDictionary(effectiveFrameworks);
+                    var fwMap = BspContext.BuildLookupMap(effectiveFrameworks);
                     // BSP conditional flags add completion paths and macros only when their
                     // condition holds for the chosen MCU and frameworks.
                     foreach (var cf in (state.MCUSettings.SelectedMCU?.MCU).BSP.BSP.ConditionalFlags)
