@@ -52,6 +52,10 @@ namespace BSPEngine
         /// defaults apply where the project chooses none.
         /// </summary>
         public PropertyList ConfigurableProperties;
+        /// <summary>
+        /// Known defects of the device that builds for it work around (null: none).
+        /// </summary>
+        public MCUBugs Bugs;
 
         /// <summary>
         /// The memory map that the BSP gives, or else one made of the main FLASH and RAM regions;

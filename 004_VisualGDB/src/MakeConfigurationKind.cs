@@ -99,6 +99,56 @@ internal class MakeConfigurationKind
 	}
 
 	/// <summary>
+	/// The Makefile of a new embedded project (the classic embedded wizard): the same Makefile as
+	/// LoadOrCreateMakefile, with the device toolchain's tools (its prefix, such as arm-none-eabi-,
+	/// before gcc, g++, ar and objcopy), a .bin and/or .hex file made from the executable after it
+	/// is linked when asked for, and make running as many jobs at once as the machine has
+	/// processors when multiThreaded is set. A Makefile that the directory already has is kept.
+	/// </summary>
+	public IBuildConfiguration GenerateMakefile(IProjectEditContext context, string projectDirectory, string targetName, LoadedBSP.ConfiguredMCU mcu, ProjectTargetType targetType, bool generateBin, bool generateHex, bool multiThreaded, string makefileName)
+	{
+		string path = Path.Combine(projectDirectory, makefileName);
+		bool exists = File.Exists(path);
+		var result = LoadOrCreateMakefile(context, projectDirectory, targetName, targetType, makefileName);
+		if (exists)
+			return result;
+
+		var toolchain = mcu?.BSP?.Toolchain?.Toolchain;
+		string prefix = toolchain?.Prefix ?? (string.IsNullOrEmpty(toolchain?.GNUTargetID) ? "" : toolchain.GNUTargetID + "-");
+		var text = new StringBuilder(File.ReadAllText(path)
+			.Replace("CC := gcc", "CC := " + prefix + "gcc")
+			.Replace("CXX := g++", "CXX := " + prefix + "g++")
+			.Replace("AR := ar", "AR := " + prefix + "ar")
+			.Replace("OBJCOPY := objcopy", "OBJCOPY := " + prefix + "objcopy"));
+
+		bool executable = targetType == ProjectTargetType.Executable;
+		var images = new System.Collections.Generic.List<string>();
+		if (executable && generateBin)
+			images.Add("bin");
+		if (executable && generateHex)
+			images.Add("ihex");
+		if (images.Count > 0)
+		{
+			text.AppendLine();
+			text.AppendLine("all: " + string.Join(" ", images.Select(f => "$(BINARYDIR)/$(basename $(TARGETNAME))." + (f == "bin" ? "bin" : "hex"))));
+			foreach (var format in images)
+			{
+				string ext = format == "bin" ? "bin" : "hex";
+				text.AppendLine();
+				text.AppendLine("$(BINARYDIR)/$(basename $(TARGETNAME))." + ext + ": $(BINARYDIR)/$(TARGETNAME)");
+				text.AppendLine("	$(OBJCOPY) -O " + (format == "bin" ? "binary" : "ihex") + " $< $@");
+			}
+		}
+		if (multiThreaded)
+		{
+			text.AppendLine();
+			text.AppendLine("MAKEFLAGS += -j" + System.Environment.ProcessorCount);
+		}
+		File.WriteAllText(path, text.ToString());
+		return result;
+	}
+
+	/// <summary>
 	/// The Makefile as the build file of a new project: each configuration gets its flags file
 	/// beside it (kept and updated where it exists) and make settings naming the Makefile and the
 	/// configuration.

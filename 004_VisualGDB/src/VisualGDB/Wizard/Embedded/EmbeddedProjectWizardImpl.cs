@@ -280,7 +280,7 @@ namespace VisualGDB.Wizard.Embedded
                 var msbuildParams = default(BuildConfigurationOptions);
                 var toolset = new MSBuildWizardToolset(toolchain, CommandRunner2.CreateLocal(), null, new BuildLogSink(), propertyValues);
                 var mcu = state.MCUSettings.SelectedMCU?.MCU;
-                toolset.ResetOptimization = mcu != null && ((MCUFamily)mcu.ExpandedMCU)?.Bugs?.RequiresMinimalOptimization == true;
+                toolset.ResetOptimization = mcu != null && mcu.ExpandedMCU?.Bugs?.RequiresMinimalOptimization == true;
                 toolset.importedProject = state.Imported3rdPartyProject;
                 msbuildParams.Updater = toolset;
                 // An empty configuration type stands for the default executable.
@@ -424,7 +424,7 @@ namespace VisualGDB.Wizard.Embedded
                     if(state?.ProjectTemplate?.BuildSettings is CustomBuildSettingsTemplate)
                         return null;
 
-                    return ServiceRegistry.Get<MakefileGenerator>().GenerateMakefile(edit, directory, state.ProjectNameBase + extension, state.MCUSettings.SelectedMCU, state.ProjectType == EmbeddedProjectType.NewStaticLibrary ? ProjectTargetType.StaticLibrary : ProjectTargetType.Executable
+                    return ConfigurationLocator.Get<MakeConfigurationKind>().GenerateMakefile(edit, directory, state.ProjectNameBase + extension, state.MCUSettings.SelectedMCU, state.ProjectType == EmbeddedProjectType.NewStaticLibrary ? ProjectTargetType.StaticLibrary : ProjectTargetType.Executable
                         , state.GenerateBin, state.GenerateIntelHex, state.MultiThreadedBuild, "Makefile");
                 }
             }
@@ -522,7 +522,7 @@ namespace VisualGDB.Wizard.Embedded
             }
         }
 
-        static void ImportBSPSourcesFor(VirtualSourceDir cfg, IProjectFolderEditContext target, Dictionary<string, string> propertyValues, string baseDir)
+        static void ImportBSPSourcesFor(VirtualSourceDir cfg, GalleRio.IProjectFolderEditContext target, Dictionary<string, string> propertyValues, string baseDir)
         {
             // Each virtual directory becomes a Solution Explorer folder, "Shared sources" when
             // unnamed; files are added relative to the project directory and subdirectories
