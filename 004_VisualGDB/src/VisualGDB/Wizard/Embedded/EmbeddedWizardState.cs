@@ -14,7 +14,7 @@ namespace VisualGDB.Wizard.Embedded
 	/// What the embedded project wizards (the classic one and the IXVIRO32CubeMX one) collect on
 	/// their pages; the project is made from it once the wizard finishes.
 	/// </summary>
-	public class EmbeddedWizardState : CommonWizardState
+	public partial class EmbeddedWizardState : CommonWizardState
 	{
 		/// <summary>
 		/// The directory that the project goes to, as the wizard that asked for it left it.
@@ -75,8 +75,8 @@ namespace VisualGDB.Wizard.Embedded
 		public string ImportSourceDir;
 		public bool CopyImportedSources;
 		public VisualGDB.Backend.Subsystems.Build.CMake.CMakeProjectSettings CMakeImportSettings;
-		public string ImportBuildCommand;
-		public string ImportCleanCommand;
+		public ZalmeZa.Commands.CommandLineAction ImportBuildCommand;
+		public ZalmeZa.Commands.CommandLineAction ImportCleanCommand;
 		public string ImportedExecutableToDebug;
 		public string BuildDirectory;
 
