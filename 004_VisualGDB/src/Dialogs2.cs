@@ -87,6 +87,11 @@ public static class Dialogs2
 	public static void ShowInfo(string message) => ShowMessage(message);
 
 	/// <summary>
+	/// Opens the online documentation on a topic (a wizard page's title) in the browser.
+	/// </summary>
+	public static void ShowHelp(string topic) => PortableGUIService.OpenURLOrDirectory("https://docs.example/documentation/?topic=" + Uri.EscapeDataString(topic ?? ""));
+
+	/// <summary>
 	/// Tells the user that actions wait in the host's queue (AppHost.ActionRunner.HasPendingActions),
 	/// so that what they open does not seem to be missing.
 	/// </summary>

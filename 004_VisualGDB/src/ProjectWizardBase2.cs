@@ -49,6 +49,17 @@ public abstract class ProjectWizardBase2 : WizardRunnerBase
 	}
 
 	/// <summary>
+	/// Writes the sample source file of a new project that has no sample (the main file of an
+	/// empty executable or library) to targetPath; the sample files ship beside the core, in its
+	/// Samples folder.
+	/// </summary>
+	protected static void ExtractSampleFile(string sampleName, string targetPath)
+	{
+		Directory.CreateDirectory(Path.GetDirectoryName(targetPath));
+		File.Copy(new ResourcePath(new[] { "Samples", sampleName }).FullPath, targetPath, true);
+	}
+
+	/// <summary>
 	/// Names the settings file of the configuration (&lt;name&gt;-&lt;configuration&gt;.vgdbsettings in
 	/// projectDirectory, as the command-line runner looks it up), saves the settings there and
 	/// points the configuration's build, rebuild and clean commands at the command-line runner.

@@ -142,7 +142,7 @@ namespace VisualGDB.Wizard.Embedded
             {
                 using (var vs = new ProjectConfiguration(settings, null, proj == null ? null : DebugInfoBuilder.GetPropertyEditingInfo(proj, false), false, null, ContextFlags.Default, null))
                 {
-                    var toolchainDefinition = vs.CurrentToolchainDefinition as EmbeddedToolchainDefinition;
+                    var toolchainDefinition = vs.GetSubsystem<BspContext>(false);
                     if (toolchainDefinition != null)
                         toolchainDefinition.SetupProjectDefaults(proj, edit, false);
                 }
@@ -711,7 +711,7 @@ namespace VisualGDB.Wizard.Embedded
 
             var wizCtl = new ConfigurationWizardForm("New Embedded Project", new IWizardPage[] { new WPFWizardPageAdapter(typePage), mcuPage, importPage, buildCommandsPage, sampleSelector, toolchainPage, debugMethodPage, customBuildSettings, msBuildSettings })
             {
-                HelpHandler = UniversalUserInteractionSupport.ShowHelp,
+                HelpHandler = Dialogs2.ShowHelp,
             };
 
             // Completion data is built only on Finish, as it may download and install packages.
@@ -831,7 +831,7 @@ namespace VisualGDB.Wizard.Embedded
 
             IEnumerable<EmbeddedFramework> effectiveFrameworks = null;
             Dictionary<string, string> effectiveFrameworkProperties = null;
-            EmbeddedToolchainDefinition.FrameworkExpander expander = null;
+            BspContext.FrameworkExpander expander = null;
             if (state.SelectedSample?.Frameworks != null)
             {
                 effectiveFrameworks = state.SelectedSample.Frameworks;
@@ -840,7 +840,7 @@ namespace VisualGDB.Wizard.Embedded
             else if (state.ProjectType == EmbeddedProjectType.FromTemplate && state.ProjectTemplate != null)
             {
                 if (expander == null)
-                    expander = new EmbeddedToolchainDefinition.FrameworkExpander(state.MCUSettings.SelectedMCU);
+                    expander = new BspContext.FrameworkExpander(state.MCUSettings.SelectedMCU);
                 effectiveFrameworks = expander.GetFrameworks(state.ProjectTemplate.Profile.ReferencedFrameworks);
                 effectiveFrameworkProperties = PropertyDictionary.ReadPropertyDictionary(state.ProjectTemplate.Profile.FrameworkProperties);
             }
@@ -848,10 +848,10 @@ namespace VisualGDB.Wizard.Embedded
             if (state.TestFrameworkObject?.Embedded?.RequiredFrameworks != null)
             {
                 if (expander == null)
-                    expander = new EmbeddedToolchainDefinition.FrameworkExpander(state.MCUSettings.SelectedMCU);
+                    expander = new BspContext.FrameworkExpander(state.MCUSettings.SelectedMCU);
                 // Sample or template frameworks are merged with the test framework's, with
                 // duplicates removed.
-                effectiveFrameworks = new IEnumerable<EmbeddedFramework>[] { effectiveFrameworks, expander.GetFrameworks(state.TestFrameworkObject?.Embedded?.RequiredFrameworks.Select(x => KeyValueSplitter.GetPrefix(x, '@', x))) }.MergeMany().Distinct().ToArray();
+                effectiveFrameworks = ArrayComparer.ChainSequences(new IEnumerable<EmbeddedFramework>[] { effectiveFrameworks, expander.GetFrameworks(state.TestFrameworkObject?.Embedded?.RequiredFrameworks.Select(x => KeyValueSplitter.GetPrefix(x, '@', x))) }).Distinct().ToArray();
             }
 
 
