@@ -49,20 +49,6 @@ public abstract class ProjectWizardBase2 : WizardRunnerBase
 	}
 
 	/// <summary>
-	/// Adds the folders of a project template (and their files, relative to the project
-	/// directory) under folder; a template without folders adds nothing.
-	/// </summary>
-	protected static void CopyVirtualFoldersToVSProject(IProjectFolderEditContext folder, VirtualSourceDir templateFolder)
-	{
-		if (templateFolder == null)
-			return;
-		foreach (var file in templateFolder.Files ?? new string[0])
-			folder.AddFile(file);
-		foreach (var subdir in templateFolder.Subdirs ?? new VirtualSourceDir[0])
-			CopyVirtualFoldersToVSProject(folder.AddFolder(subdir.Name), subdir);
-	}
-
-	/// <summary>
 	/// A configuration made from a project template that builds with its own commands (a custom
 	/// build template) gets the template's custom build settings in place of the generated ones.
 	/// </summary>
