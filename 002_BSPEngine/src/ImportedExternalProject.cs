@@ -6,6 +6,10 @@ namespace BSPEngine
     public class ImportedExternalProject
     {
         public string OriginalProjectFile;
+        /// <summary>
+        /// The project's name in the other tool; null: the name of its project file.
+        /// </summary>
+        public string ProjectName;
         public VirtualDirectory RootDirectory;
         /// <summary>
         /// The build settings of the original project, one entry per configuration (a single

@@ -665,7 +665,7 @@ namespace VisualGDB.Wizard.Embedded
             };
 
             var buildCommandsPage = new CustomBuildCommandsPage(false);
-            buildCommandsPage.LoadData += p => buildCommandsPage.Configure(ToolchainDefinitionFactory.Create((state.MCUSettings.SelectedMCU?.MCU).BSP.Toolchain, false), state.ImportSourceDir);
+            buildCommandsPage.LoadData += p => buildCommandsPage.Configure(state.MCUSettings.SelectedToolchain, state.ImportSourceDir);
             buildCommandsPage.ExportData += p =>
             {
                 state.ImportBuildCommand = buildCommandsPage.BuildCommand;
@@ -689,7 +689,7 @@ namespace VisualGDB.Wizard.Embedded
             var toolchainPage = new ExternalBuildControllerPage();
             toolchainPage.LoadData += p =>
             {
-                toolchainPage.Configure(state.MakeToolchainDefinition(), state.VSProjectDirectory,
+                toolchainPage.Configure(state.MCUSettings.SelectedToolchain?.ComputedToolchain, state.VSProjectDirectory,
                     null, null, null, null, state.CMakeProjectSystemEnabled);
                 toolchainPage.TargetMCU = state.MCUSettings.SelectedMCU;
             };
@@ -700,7 +700,7 @@ namespace VisualGDB.Wizard.Embedded
                 state.CMakeImportSettings = toolchainPage.CMakeSettings;
 
                 if(state.MCUSettings.ToolchainTestResult != null && toolchainPage.ToolchainInfo != null)
-                    state.MCUSettings.ToolchainTestResult.Info = toolchainPage.ToolchainInfo;
+                    state.MCUSettings.ToolchainTestResult.RawSpecs = toolchainPage.ToolchainInfo;
             };
 
             var customBuildSettings = new CustomBuildSettingsPage();

@@ -92,6 +92,17 @@ namespace VisualGDB.Wizard.Embedded
 		/// </summary>
 		public ConfiguredSample SelectedSample;
 
+		/// <summary>
+		/// The vendor's sample chosen on the sample page; its device property values override the
+		/// selected device's.
+		/// </summary>
+		public VendorSample SelectedVendorSample;
+
+		/// <summary>
+		/// What the classic wizard's advanced pages set.
+		/// </summary>
+		public CommonAdvancedSettings AdvancedSettings;
+
 		GalleRio.VirtualDirRecord _AllSourceFiles;
 
 		/// <summary>
