@@ -1,6 +1,7 @@
 using BSPEngine;
 using CppProjectEngine.Reconstructed;
 using VisualGDB.Backend.NewToolchainEngine;
+using VisualGDB.Backend.Subsystems.Build.CMake;
 using VisualGDB.Wizard.Linux;
 using VisualGDB.Wizard.Toolchains;
 using VisualGDB.WPF.Wizards.Common;
@@ -55,30 +56,8 @@ namespace VisualGDB.Wizard.Embedded
 		public RawGCCSpecs ToolchainInfo => _Controller.SpecsOverride;
 
 		/// <summary>
-		/// The page's CMake settings in the form that the imported CMake project is made from.
+		/// The page's CMake settings, as the imported CMake project is made from them.
 		/// </summary>
-		public CMakeImportSettings CMakeSettings
-		{
-			get
-			{
-				var settings = _Controller.Settings;
-				return new CMakeImportSettings
-				{
-					CMakeCommand = settings.CMakeExecutable,
-					CMakeEnvironment = settings.MakeCommandTemplateEnvironment,
-					DebugBuildType = settings.DebugConfigurationType,
-					DebugSubdir = settings.DebugBuildSettings,
-					ReleaseBuildType = settings.ReleaseConfigurationType,
-					ReleaseSubdir = settings.ReleaseBuildSettings,
-					MainTargetName = settings.MainCMakeTarget,
-					ExportCompileCommands = settings.ExportCompileCommands,
-					RelativeSourceDir = settings.RelativeSourceDirectory,
-					ExistingToolchainFile = settings.ExistingToolchainFile,
-					DisableToolchainFile = settings.DisableToolchainFile,
-					ParsedToolchain = settings.ToolchainOverride,
-					ImportPresets = settings.LoadCMakePresets,
-				};
-			}
-		}
+		public CMakeProjectSettings CMakeSettings => _Controller.Settings;
 	}
 }
