@@ -13,7 +13,7 @@ using VisualGDB.Interfaces.Plugins;
 /// configurations into Makefile configurations that build through the command-line runner
 /// (SetupProject) or into MSBuild configurations (SetupMSBuild), with one settings file each.
 /// </summary>
-public abstract class ProjectWizardBase2 : WizardRunnerBase
+public abstract partial class ProjectWizardBase2 : WizardRunnerBase
 {
 	/// <summary>
 	/// The flags that a Debug configuration adds to the toolchain's own: debug information and no

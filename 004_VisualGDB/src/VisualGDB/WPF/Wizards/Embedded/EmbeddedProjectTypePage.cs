@@ -381,6 +381,7 @@ namespace VisualGDB.WPF.Wizards.Embedded
 						if (!File.Exists(_TemplateFile))
 							throw new Exception(_TemplateFile + " does not exist");
 						ProjectTemplate = XmlTools.LoadObject<EmbeddedUserProjectTemplate>(_TemplateFile);
+						ProjectTemplate.TemplateFile = _TemplateFile;
 					}
 
 					if (IsImported3rdParty && ImportedProject == null)
