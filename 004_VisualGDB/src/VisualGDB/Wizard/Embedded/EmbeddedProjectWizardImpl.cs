@@ -142,7 +142,7 @@ namespace VisualGDB.Wizard.Embedded
             {
                 using (var vs = new ProjectConfiguration(settings, null, proj == null ? null : DebugInfoBuilder.GetPropertyEditingInfo(proj, false), false, null, ContextFlags.Default, null))
                 {
-                    var toolchainDefinition = vs.CurrentToolchainDefinition as EmbeddedToolchainDefinition;
+                    var toolchainDefinition = vs.GetSubsystem<BspContext>(false);
                     if (toolchainDefinition != null)
                         toolchainDefinition.SetupProjectDefaults(proj, edit, false);
                 }
@@ -280,7 +280,7 @@ namespace VisualGDB.Wizard.Embedded
                 var msbuildParams = default(BuildConfigurationOptions);
                 var toolset = new MSBuildWizardToolset(toolchain, CommandRunner2.CreateLocal(), null, new BuildLogSink(), propertyValues);
                 var mcu = state.MCUSettings.SelectedMCU?.MCU;
-                toolset.ResetOptimization = mcu != null && ((MCUFamily)mcu.ExpandedMCU)?.Bugs?.RequiresMinimalOptimization == true;
+                toolset.ResetOptimization = mcu != null && mcu.ExpandedMCU?.Bugs?.RequiresMinimalOptimization == true;
                 toolset.importedProject = state.Imported3rdPartyProject;
                 msbuildParams.Updater = toolset;
                 // An empty configuration type stands for the default executable.
@@ -424,7 +424,7 @@ namespace VisualGDB.Wizard.Embedded
                     if(state?.ProjectTemplate?.BuildSettings is CustomBuildSettingsTemplate)
                         return null;
 
-                    return ServiceRegistry.Get<MakefileGenerator>().GenerateMakefile(edit, directory, state.ProjectNameBase + extension, state.MCUSettings.SelectedMCU, state.ProjectType == EmbeddedProjectType.NewStaticLibrary ? ProjectTargetType.StaticLibrary : ProjectTargetType.Executable
+                    return ConfigurationLocator.Get<MakeConfigurationKind>().GenerateMakefile(edit, directory, state.ProjectNameBase + extension, state.MCUSettings.SelectedMCU, state.ProjectType == EmbeddedProjectType.NewStaticLibrary ? ProjectTargetType.StaticLibrary : ProjectTargetType.Executable
                         , state.GenerateBin, state.GenerateIntelHex, state.MultiThreadedBuild, "Makefile");
                 }
             }
@@ -522,7 +522,7 @@ namespace VisualGDB.Wizard.Embedded
             }
         }
 
-        static void ImportBSPSourcesFor(VirtualSourceDir cfg, IProjectFolderEditContext target, Dictionary<string, string> propertyValues, string baseDir)
+        static void ImportBSPSourcesFor(VirtualSourceDir cfg, GalleRio.IProjectFolderEditContext target, Dictionary<string, string> propertyValues, string baseDir)
         {
             // Each virtual directory becomes a Solution Explorer folder, "Shared sources" when
             // unnamed; files are added relative to the project directory and subdirectories
@@ -711,7 +711,7 @@ namespace VisualGDB.Wizard.Embedded
 
             var wizCtl = new ConfigurationWizardForm("New Embedded Project", new IWizardPage[] { new WPFWizardPageAdapter(typePage), mcuPage, importPage, buildCommandsPage, sampleSelector, toolchainPage, debugMethodPage, customBuildSettings, msBuildSettings })
             {
-                HelpHandler = UniversalUserInteractionSupport.ShowHelp,
+                HelpHandler = Dialogs2.ShowHelp,
             };
 
             // Completion data is built only on Finish, as it may download and install packages.
@@ -831,7 +831,7 @@ namespace VisualGDB.Wizard.Embedded
 
             IEnumerable<EmbeddedFramework> effectiveFrameworks = null;
             Dictionary<string, string> effectiveFrameworkProperties = null;
-            EmbeddedToolchainDefinition.FrameworkExpander expander = null;
+            BspContext.FrameworkExpander expander = null;
             if (state.SelectedSample?.Frameworks != null)
             {
                 effectiveFrameworks = state.SelectedSample.Frameworks;
@@ -840,7 +840,7 @@ namespace VisualGDB.Wizard.Embedded
             else if (state.ProjectType == EmbeddedProjectType.FromTemplate && state.ProjectTemplate != null)
             {
                 if (expander == null)
-                    expander = new EmbeddedToolchainDefinition.FrameworkExpander(state.MCUSettings.SelectedMCU);
+                    expander = new BspContext.FrameworkExpander(state.MCUSettings.SelectedMCU);
                 effectiveFrameworks = expander.GetFrameworks(state.ProjectTemplate.Profile.ReferencedFrameworks);
                 effectiveFrameworkProperties = PropertyDictionary.ReadPropertyDictionary(state.ProjectTemplate.Profile.FrameworkProperties);
             }
@@ -848,10 +848,10 @@ namespace VisualGDB.Wizard.Embedded
             if (state.TestFrameworkObject?.Embedded?.RequiredFrameworks != null)
             {
                 if (expander == null)
-                    expander = new EmbeddedToolchainDefinition.FrameworkExpander(state.MCUSettings.SelectedMCU);
+                    expander = new BspContext.FrameworkExpander(state.MCUSettings.SelectedMCU);
                 // Sample or template frameworks are merged with the test framework's, with
                 // duplicates removed.
-                effectiveFrameworks = new IEnumerable<EmbeddedFramework>[] { effectiveFrameworks, expander.GetFrameworks(state.TestFrameworkObject?.Embedded?.RequiredFrameworks.Select(x => KeyValueSplitter.GetPrefix(x, '@', x))) }.MergeMany().Distinct().ToArray();
+                effectiveFrameworks = ArrayComparer.ChainSequences(new IEnumerable<EmbeddedFramework>[] { effectiveFrameworks, expander.GetFrameworks(state.TestFrameworkObject?.Embedded?.RequiredFrameworks.Select(x => KeyValueSplitter.GetPrefix(x, '@', x))) }).Distinct().ToArray();
             }
 
 
