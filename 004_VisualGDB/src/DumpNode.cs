@@ -7,6 +7,10 @@ public class DumpNode
 	public string Name;
 	public TraceDetails Descriptor;
 	public DumpNode[] Children;
+	/// <summary>
+	/// The traced value the node was made from (its ID, type, view); null for a plain dump node.
+	/// </summary>
+	public ITracedValue Node;
 
 	public override string ToString() => Name;
 }

@@ -29,6 +29,20 @@ public class FdeIndex
 
 		public bool HasDebugInfo => Unit != null;
 
+		public string UserFriendlyName => Name;
+
+		public ulong EndAddress => Address + Size;
+
+		/// <summary>
+		/// A symbol of the index stands for itself: no member or element access wraps it.
+		/// </summary>
+		public Symbol2 LowestLevelVariable => this;
+
+		/// <summary>
+		/// The type of the variable from its unit's debug information; null without one.
+		/// </summary>
+		public Definition VariableObject => Unit?.ExportedTypes?.FindType(Symbol.Function.Type);
+
 		public override string ToString() => string.Format("{0} at 0x{1:x}", Name, Address);
 	}
 
@@ -40,6 +54,11 @@ public class FdeIndex
 	public readonly FdeEntry[] FdeEntries;
 	public readonly ushort Machine;
 	public readonly SectionAddress[] Sections;
+
+	/// <summary>
+	/// The program's variables (not its functions), by address.
+	/// </summary>
+	public IEnumerable<Symbol2> RootLevelSymbols => Symbols.Where(s => !s.IsFunction);
 
 	public FdeIndex(SymbolCollection units, ElfSymbol[] elfSymbols, SymbolSource mode, ushort machine, SectionAddress[] sections, FdeEntry[] fdeEntries, IRangeListProvider rangeLists)
 	{

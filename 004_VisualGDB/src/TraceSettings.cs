@@ -10,6 +10,10 @@ public class TraceSettings
 	public string ID;
 	public VariableTraceMode Mode;
 	public TraceSettings[] Children;
+	/// <summary>
+	/// The ID of the view the item's values are shown in; null for the item's default view.
+	/// </summary>
+	public string View;
 
 	/// <summary>
 	/// True when both lists hold the same items in the same order, with the same modes and the same

@@ -64,6 +64,58 @@ namespace VisualGDB.GUI.AdvancedAnalysis.LiveWatch
 
 		public void RemoveVariable(WatchedVariable variable) => Variables.Remove(variable);
 
+		/// <summary>
+		/// An engine over saved memory and a program's variables, for tests without a debug
+		/// session; it reads nothing once the returned scope is disposed.
+		/// </summary>
+		public static IDisposable MakeEngineForTesting(MemoryReader memory, VariableSource variables, out ILiveWatchEngine engine)
+		{
+			var result = new TestingEngine(memory, variables);
+			engine = result;
+			return result;
+		}
+
+		/// <summary>
+		/// The tree row of a node made by the engine.
+		/// </summary>
+		public static LiveWatchNodeAdapter CreateHighLevelNode(ILiveWatchNode node, IWatchHost host) => new LiveWatchNodeAdapter(node, host);
+
+		class TestingEngine : ILiveWatchEngine, ILiveSymbolParser, ILiveMemoryManager, IDisposable
+		{
+			readonly MemoryReader _Memory;
+			readonly VariableSource _Variables;
+			bool _Disposed;
+
+			public TestingEngine(MemoryReader memory, VariableSource variables)
+			{
+				_Memory = memory;
+				_Variables = variables;
+			}
+
+			public ILiveSymbolParser Symbols => this;
+			public ILiveMemoryManager Memory => this;
+
+			public IPinnedVariable LookupVariable(string name) => _Variables.LookupVariable(name);
+
+			/// <summary>
+			/// The program's variables carry no named types here.
+			/// </summary>
+			public IPinnedVariableType LookupType(string name) => null;
+
+			/// <summary>
+			/// A value that cannot be read in full has no bytes.
+			/// </summary>
+			public LiveVariableValue ReadMemory(ulong address, int size)
+			{
+				if (_Disposed)
+					throw new ObjectDisposedException("live watch test engine");
+				var data = new byte[size];
+				return new LiveVariableValue(DateTime.Now, _Memory.ReadMemory(address, data, 0, size) == size ? data : null);
+			}
+
+			public void Dispose() => _Disposed = true;
+		}
+
 		void Resolve(WatchedVariable variable)
 		{
 			var pinned = _Engine?.Symbols?.LookupVariable(variable.Settings.Expression);

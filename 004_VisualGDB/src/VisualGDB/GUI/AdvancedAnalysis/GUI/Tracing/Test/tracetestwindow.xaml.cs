@@ -11,6 +11,8 @@ using Dravidor.GUI.Portable.Converters;
 using VisualGDB.Backend.Subsystems.Project;
 using VisualGDB.GUI.AdvancedAnalysis.LiveWatch;
 using VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend;
+using VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Formatting;
+using VariableTraceMode = VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.VariableTraceMode;
 using VisualGDBExtensibility.LiveWatch;
 using ZalmeZa.Debugging.Tracing;
 using VisualGDB.Backend.Subsystems.Debugging;
@@ -100,7 +102,7 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.Tracing.Test
                             if (v.UserFriendlyName.StartsWith("_"))
                                 continue;
                             var node = LiveWatchController.CreateHighLevelNode(engine.CreateNodeForPinnedVariable(v), _Host);
-                            _StaticTree.Items.Add(node);
+                            _StaticTree.RootItems.Add(node);
                         }
                 }
             }
@@ -160,11 +162,11 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.Tracing.Test
                 if (Configurator == null)
                     return;
 
-                using (SettingsPreview.HoldUpdates())
+                using (SettingsPreview.EnterBatchScope(0))
                 {
-                    SettingsPreview.Items.Clear();
+                    SettingsPreview.RootItems.Clear();
                     foreach (var s in Configurator.Settings)
-                        SettingsPreview.Items.Add(new SettingsPreviewNode(s));
+                        SettingsPreview.RootItems.Add(new SettingsPreviewNode(s));
                 }
 
                 var settings = Configurator.TopLevelTraceItems;
@@ -172,16 +174,16 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.Tracing.Test
                 // programs are built. The settings preview above still shows the current settings.
                 if (settings.Length == 0)
                 {
-                    TraceSchema.Items.Clear();
+                    TraceSchema.RootItems.Clear();
                     LoadedTrace = null;
                     return;
                 }
 
-                using (TraceSchema.HoldUpdates())
+                using (TraceSchema.EnterBatchScope(0))
                 {
-                    TraceSchema.Items.Clear();
+                    TraceSchema.RootItems.Clear();
                     foreach (var l in settings)
-                        TraceSchema.Items.Add(new TraceSchemaNodeWrapper(l));
+                        TraceSchema.RootItems.Add(new TraceSchemaNodeWrapper(l));
                 }
 
                 var format = new ReadSettings(4, 1024);
@@ -292,13 +294,13 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.Tracing.Test
             private class TraceSchemaNodeWrapper : GridItem
             {
                 public ITracedValue Node { get; }
-                public TraceSchemaNodeWrapper(SymbolRange node) : base($"{node.Node?.Name}")
+                public TraceSchemaNodeWrapper(DumpNode node) : base($"{node.Node?.Name}")
                 {
                     Node = (node).Node;
                     // The wrapper mirrors the schema tree recursively, and null children count as
                     // none.
                     foreach (var ch in (node).Children.EnsureNotNull())
-                        Items.Add(new TraceSchemaNodeWrapper(ch));
+                        Children.Add(new TraceSchemaNodeWrapper(ch));
                 }
             }
 
@@ -309,7 +311,7 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.Tracing.Test
                 {
                     _Settings = settings;
                     foreach (var child in settings.Children.EnsureNotNull())
-                        Items.Add(new SettingsPreviewNode(child));
+                        Children.Add(new SettingsPreviewNode(child));
                 }
 
                 public bool? IsChecked

@@ -1,0 +1,25 @@
+using VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Formatting;
+
+namespace VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend
+{
+    /// <summary>
+    /// Restores the values of a trace schema from a memory dump of it (MemoryDumpSerializer's
+    /// output) rather than from the data its trace programs recorded.
+    /// </summary>
+    public class DirectTracer
+    {
+        readonly VariableReader _Variables;
+        readonly IMemoryReader _Annotator;
+
+        public DirectTracer(VariableReader variables, IMemoryReader annotator)
+        {
+            _Variables = variables;
+            _Annotator = annotator;
+        }
+
+        public RecordedVariableNode[] SynchronizeState(DumpNode[] nodes, byte[] dump)
+        {
+            return new TraceDataDecoder(dump, false, -1, _Annotator).Decode(nodes);
+        }
+    }
+}
