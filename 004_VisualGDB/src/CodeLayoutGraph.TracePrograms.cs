@@ -64,7 +64,8 @@ public partial class CodeLayoutGraph
 
 	/// <summary>
 	/// The values of the schema's nodes from the data its trace programs recorded (FlatWalker's
-	/// output), each formatted by its node's view for event eventNumber.
+	/// output), each formatted by its node's view for event eventNumber. Only the recorded data is
+	/// read: variables, symbols and postprocessors add nothing to the values restored here.
 	/// </summary>
 	public RecordedVariableNode[] RestoreTracedValues(DumpNode[] nodes, byte[] data, VariableReader variables, IMemoryReader annotator, int eventNumber, SymbolResolver symbols, Postprocessor[] postprocessors)
 	{

@@ -4,7 +4,8 @@ namespace VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend
 {
     /// <summary>
     /// Restores the values of a trace schema from a memory dump of it (MemoryDumpSerializer's
-    /// output) rather than from the data its trace programs recorded.
+    /// output) rather than from the data its trace programs recorded; like the restore of recorded
+    /// data it reads the dump alone (the variable reader adds nothing to it).
     /// </summary>
     public class DirectTracer
     {
