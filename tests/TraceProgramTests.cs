@@ -128,4 +128,29 @@ public class TraceProgramTests
         Assert.Empty(lookup.TopLevelTraceItems);
         Assert.Equal(1, changes);
     }
+
+    /// <summary>
+    /// An array is traced as its elements, a stride apart; a char pointer as the string it points to.
+    /// </summary>
+    [Fact]
+    public void ArrayElementsAndTheStringBehindACharPointerAreTraced()
+    {
+        var types = new TypeCollection();
+        var entry = types.AddType(1, new Definition(DwarfConstants.dwarf_tag.DW_TAG_structure_type, "entry", 4, EntityId.Invalid, 0, null, false));
+        var entries = types.AddType(2, new Definition(DwarfConstants.dwarf_tag.DW_TAG_typedef, "entries_t", null, entry.Identity, 0, null, false));
+        var array = types.AddType(3, new Definition(DwarfConstants.dwarf_tag.DW_TAG_array_type, null, null, entries.Identity, 3, null, false));
+        var character = types.AddType(4, new Definition(DwarfConstants.dwarf_tag.DW_TAG_base_type, "char", 1, EntityId.Invalid, 0, null, false));
+        var pointer = types.AddType(5, new Definition(DwarfConstants.dwarf_tag.DW_TAG_pointer_type, null, 4, character.Identity, 0, null, false));
+        var items = new[]
+        {
+            new TraceableItem("table", array, Views, _ => new TraceOperand.ConstantOperand(Base + 0x20), TracingOptions.Default, TraceFlags.None, null, default(SourceLine)).Value,
+            new TraceableItem("name", pointer, Views, _ => new TraceOperand.ConstantOperand(Base + 4), TracingOptions.Default, TraceFlags.None, null, default(SourceLine)).Value,
+        };
+        var schema = new SymbolLookup(items).TopLevelTraceItems;
+
+        var graph = new CodeLayoutGraph(Format);
+        byte[] data = new FlatWalker(new ImageMemory(), Format, graph.BuildTracePrograms(schema, out _)).Flatten();
+
+        Assert.Equal("table={[3]={[0]=1 [1]=2 [2]=3}} name=536870928{*name=\"hello\"}", Text(graph.RestoreTracedValues(schema, data, null, null, -1, null, null)));
+    }
 }
