@@ -16,7 +16,7 @@ using ZalmeZa.Building;
 /// variables, and the method's startup commands connect GDB to it (target remote) and program the
 /// device. The stub's GDB commands are run through this session (ISimpleGDBSession).
 /// </summary>
-internal class MbedSettingsBase : DebugSessionBase, ISimpleGDBSession
+internal class MbedSettingsBase : DebugSessionBase, ISimpleGDBSession, IGdbLaunchSupport
 {
 	public readonly EmbeddedDebugSubsystemSettings Settings;
 	public readonly EmbeddedProject Project;
@@ -382,4 +382,27 @@ internal class MbedSettingsBase : DebugSessionBase, ISimpleGDBSession
 	/// timing, RTOS threads and objects); null while no framework host fills one (ProfilerContext).
 	/// </summary>
 	public ProfilerContext Profiler { get; set; }
+
+	ILegacyMemoryAccessor _LiveMemory;
+
+	/// <summary>
+	/// The debug method's live memory engine (a second connection to the GDB stub), started on first
+	/// use; null when the stub has none.
+	/// </summary>
+	public ILegacyMemoryAccessor LiveMemory
+	{
+		get
+		{
+			if (_LiveMemory == null && _Stub != null)
+			{
+				var evaluator = _Stub.CreateLiveMemoryEvaluator(_StartService);
+				if (evaluator != null)
+				{
+					evaluator.Start();
+					_LiveMemory = new FlashPatcherTester.LiveMemoryRegisterAccessor(evaluator);
+				}
+			}
+			return _LiveMemory;
+		}
+	}
 }

@@ -84,7 +84,7 @@ public partial class PioDebugger : ObservableBase, IPIODebugger, IDisposable
         Interrupts = new InterruptFlags(this, 0);
         _registerDatabase = registerDatabase;
         Name = name;
-        Memory = (host.LaunchContext.Backend as IGdbLaunchSupport).LiveMemory ?? throw new Exception("PIO Debugger requires a live memory engine");
+        Memory = (host.Context.Host as IGdbLaunchSupport).LiveMemory ?? throw new Exception("PIO Debugger requires a live memory engine");
         _gdb = host.Session ?? throw new Exception("PIO Debugger requires a GDB session");
         SignalOverrideSet = overrideSet;
         ((ResponseSession)_gdb).CommandSending += Debugger_CommandSending;
@@ -174,7 +174,7 @@ public partial class PioDebugger : ObservableBase, IPIODebugger, IDisposable
     /// <summary>
     /// BitConverter uses host byte order for the 4 bytes read.
     /// </summary>
-    public uint ReadRegister(int offset) => BitConverter.ToUInt32(Memory.ReadMemory((uint)(Index + offset), 4, false), 0);
+    public uint ReadRegister(int offset) => BitConverter.ToUInt32(Memory.ReadMemory3((uint)(Index + offset), 4, false), 0);
     public void WriteRegister(int offset, uint value) => Memory.WriteMemory((uint)(Index + offset), BitConverter.GetBytes(value));
 
     public uint ReadBits(int offset, int offsetOfLowestBit, uint bitMask) => (ReadRegister(offset) >> offsetOfLowestBit) & bitMask;
@@ -254,16 +254,16 @@ public partial class PioDebugger : ObservableBase, IPIODebugger, IDisposable
     private void Debugger_StopReceived(ResponseSession sender, ItemEventArgs e)
     {
         // The flag is updated at once; the rest of the handling is deferred through
-        // AppHost.RunInSafeContext.
+        // AppHost.BeginInvoke.
         _targetStopped = true;
-        AppHost.RunInSafeContext(OnCPUHalt);
+        AppHost.BeginInvoke(OnCPUHalt);
     }
 
     private void Debugger_CommandSending(ResponseSession sender, ExecutionState2 state)
     {
         // Any command being sent to GDB counts as the CPU being released.
         _targetStopped = false;
-        AppHost.RunInSafeContext(OnCPURelease);
+        AppHost.BeginInvoke(OnCPURelease);
     }
 
     void OnCPUHalt()
@@ -541,7 +541,7 @@ public partial class PioDebugger : ObservableBase, IPIODebugger, IDisposable
             if (!caretMoved && setCaret)
             {
                 caretMoved = true;
-                AppHost.ActionRunner.ActiveSession.ShowSourceCodeLine(pc.File, pc.Line, -1, CsvOpenMode.DefineAsCurrentAndActivateExisting);
+                AppHost.ActionRunner.ActiveSession.OpenSolutionRelativePath(pc.File, pc.Line, -1, CsvOpenMode.OpenInEditor);
             }
         }
         _CPUHighlighting?.SetHighlightedSourceLocations(span.ToArray());

@@ -388,6 +388,8 @@ class RemoteGdbSession : DebugSessionBase, IGdbLaunchSupport, IDebugSessionHost
     /// </summary>
     public bool CodeCoverageEnabled => Settings.CodeCoverage?.Enabled ?? false;
 
+    public ILegacyMemoryAccessor LiveMemory { get; private set; }
+
     protected override void InitializeLiveMemory(out ModifiedEnvirionment Env, out CommandRunner2 DebugConnection)
     {
         base.InitializeLiveMemory(out Env, out DebugConnection);
@@ -395,6 +397,7 @@ class RemoteGdbSession : DebugSessionBase, IGdbLaunchSupport, IDebugSessionHost
         {
             var evaluator = new LiveMemoryAgent(Context, ProcessLauncherInternal, AuxiliaryRunner, Settings.RunLiveMemoryAgentAsRoot);
             LiveMemoryEvaluator = AppHost.ActionRunner.LiveWatch.ConnectEvaluator(ProcessLauncherInternal, evaluator, false);
+            LiveMemory = new FlashPatcherTester.LiveMemoryRegisterAccessor(evaluator);
         }
         catch (Exception Exc)
         {

@@ -533,7 +533,7 @@ public class FlashPatcherTester
 	/// <summary>
 	/// Provides register and memory access through the live memory evaluator.
 	/// </summary>
-	private class LiveMemoryRegisterAccessor : ILowLevelRegisterAccessor, ILegacyMemoryAccessor
+	internal class LiveMemoryRegisterAccessor : ILowLevelRegisterAccessor, ILegacyMemoryAccessor
 	{
 		private ILiveMemoryEvaluator Evaluator;
 

@@ -139,6 +139,15 @@ namespace MeldeTia.Tools
 		}
 
 		/// <summary>
+		/// Sets the element at index; does nothing when the list is null or the index is out of range.
+		/// </summary>
+		public static void TrySet<T>(this IList<T> items, int index, T value)
+		{
+			if (items != null && index >= 0 && index < items.Count)
+				items[index] = value;
+		}
+
+		/// <summary>
 		/// In a list sorted by key, the index of the last element whose key is not above the given
 		/// one (compare gives the element's order against the key); -1 when every element is above it.
 		/// </summary>

@@ -32,7 +32,17 @@ namespace VisualGDB.Backend.Subsystems.Debugging
 			/// One entry per PIO block: [0] for PIO0, [1] for PIO1.
 			/// </summary>
 			public SinglePIOPreferences[] Globals;
+
+			/// <summary>
+			/// The input signal overrides that the user set (PioSignalOverrideSet).
+			/// </summary>
+			public PIOSignalOverride[] SignalOverrides;
 		}
+
+		/// <summary>
+		/// Null before a PIO debugger has saved its settings.
+		/// </summary>
+		public PIOPreferences PIO;
 
 		public class SinglePIOPreferences
 		{
@@ -52,6 +62,16 @@ namespace VisualGDB.Backend.Subsystems.Debugging
 			/// The recorded cycle from which the override applies.
 			/// </summary>
 			public int FirstCycle;
+
+			/// <summary>
+			/// The GPIO whose input is driven.
+			/// </summary>
+			public int Pin;
+
+			/// <summary>
+			/// The levels, '0' or '1', one per cycle from FirstCycle on; the last one holds after them.
+			/// </summary>
+			public string Values;
 		}
 	}
 }

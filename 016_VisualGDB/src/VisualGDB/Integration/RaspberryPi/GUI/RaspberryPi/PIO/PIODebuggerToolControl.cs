@@ -5,6 +5,7 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using GalleRio.GUI;
+using VisualGDB.Backend.Subsystems.Debugging;
 using VisualGDB.Integration.RaspberryPi.PIO;
 
 namespace VisualGDB.Integration.RaspberryPi.GUI.RaspberryPi.PIO
@@ -13,7 +14,9 @@ namespace VisualGDB.Integration.RaspberryPi.GUI.RaspberryPi.PIO
 	/// The PIO Debugger window of a Pico SDK debug session (AddIn hands it the session when one
 	/// starts): for each PIO block of the RP2040, which of its state machines are enabled and where
 	/// each of them stands (its program counter and the instruction it runs), read from the target
-	/// each time the CPU stops. While the CPU runs, the last reading stays.
+	/// each time the CPU stops. While the CPU runs, the last reading stays. Where the session has a
+	/// live memory engine, each block is followed by its PioDebugger (state, state machines, watches);
+	/// else the registers are read here through GDB.
 	/// </summary>
 	public class PIODebuggerToolControl : UserControl, IKeyboardPreviewControl
 	{
@@ -26,6 +29,8 @@ namespace VisualGDB.Integration.RaspberryPi.GUI.RaspberryPi.PIO
 		readonly TextBlock _State = new TextBlock { Margin = new Thickness(4), TextWrapping = TextWrapping.Wrap };
 		readonly ListBox _Blocks = new ListBox { Margin = new Thickness(4) };
 		GdbCompletionHost _Session;
+		PioDebugger[] _Debuggers;
+		PioSignalOverrideSet _Overrides;
 
 		public PIODebuggerToolControl()
 		{
@@ -53,6 +58,25 @@ namespace VisualGDB.Integration.RaspberryPi.GUI.RaspberryPi.PIO
 
 			session.Session.StopReceived += OnStopReceived;
 			session.Session.SessionEnded += OnSessionEnded;
+			try
+			{
+				_Overrides = new PioSignalOverrideSet((session.Context?.Preferences?.Debug as EmbeddedDebugSubsystemPreferences)?.PIO);
+				var registers = new PioRegisterDatabase();
+				_Debuggers = new[]
+				{
+					new PioDebugger(session, "PIO0", PioDebugger.Pio0Base, registers, _Overrides),
+					new PioDebugger(session, "PIO1", PioDebugger.Pio1Base, registers, _Overrides),
+				};
+				foreach (var debugger in _Debuggers)
+					debugger.PropertyChanged += (s, e) => ShowDebuggers();
+				ShowDebuggers();
+				return;
+			}
+			catch (Exception ex)
+			{
+				_Debuggers = null;
+				Diagnostics2.Log.Error(ex, "PIO debugger");
+			}
 			if (session.Session.IsRunning)
 				ShowState("The CPU is running; the PIO blocks are read when it stops.", null);
 			else
@@ -63,6 +87,13 @@ namespace VisualGDB.Integration.RaspberryPi.GUI.RaspberryPi.PIO
 		{
 			var old = _Session;
 			_Session = null;
+			if (_Debuggers != null)
+			{
+				SavePreferences(old);
+				foreach (var debugger in _Debuggers)
+					debugger.Dispose();
+				_Debuggers = null;
+			}
 			if (old?.Session != null)
 			{
 				old.Session.StopReceived -= OnStopReceived;
@@ -74,7 +105,49 @@ namespace VisualGDB.Integration.RaspberryPi.GUI.RaspberryPi.PIO
 		/// GDB cannot answer on the thread that reports the stop, so the registers are read on
 		/// another.
 		/// </summary>
-		void OnStopReceived(ResponseSession session, ItemEventArgs args) => ThreadPool.QueueUserWorkItem(_ => ReadBlocks());
+		void OnStopReceived(ResponseSession session, ItemEventArgs args)
+		{
+			if (_Debuggers == null)
+				ThreadPool.QueueUserWorkItem(_ => ReadBlocks());
+		}
+
+		/// <summary>
+		/// The PIO debuggers' settings and the signal overrides go to the project's preferences.
+		/// </summary>
+		void SavePreferences(GdbCompletionHost session)
+		{
+			var store = session?.Context?.Preferences;
+			if (store == null || _Overrides == null)
+				return;
+			if (store.GetValue(true) is EmbeddedDebugSubsystemPreferences preferences)
+			{
+				preferences.PIO = _Overrides.Save();
+				store.Save();
+			}
+		}
+
+		/// <summary>
+		/// Each block's status line, then its state machines (what each does and where it stood in the
+		/// cycle in view) and its register watches.
+		/// </summary>
+		void ShowDebuggers()
+		{
+			var debuggers = _Debuggers;
+			if (debuggers == null)
+				return;
+			var lines = new List<string>();
+			foreach (var debugger in debuggers)
+			{
+				var status = debugger.State.StatusLine;
+				lines.Add(debugger.PioName + ": " + status.Label1 + status.Label2 + status.Label3);
+				foreach (var sm in debugger.StateMachines)
+					lines.Add(string.Format("    SM{0}: {1}, {2}", sm.SMID, sm.Activity, sm.ExecutionController));
+				foreach (var watch in debugger.Watches.AllItemsRecursively)
+					if (!watch.IsFilteredOut && !(watch.Parent == null && debugger.StateMachines.Any(sm => sm.WatchItem == watch)))
+						lines.Add("    " + watch);
+			}
+			ShowState(debuggers[0].State.CPURunning ? "The CPU is running." : "The CPU is stopped.", lines.ToArray());
+		}
 
 		void OnSessionEnded(ResponseSession session)
 		{
