@@ -230,6 +230,9 @@ internal class MbedSettingsBase : DebugSessionBase, ISimpleGDBSession, IGdbLaunc
 
 	void StopStub()
 	{
+		_LiveMemoryEvaluator?.Dispose();
+		_LiveMemoryEvaluator = null;
+		_LiveMemory = null;
 		_Stub?.Dispose();
 		_Stub = null;
 		_StartService?.Dispose();
@@ -384,6 +387,7 @@ internal class MbedSettingsBase : DebugSessionBase, ISimpleGDBSession, IGdbLaunc
 	public ProfilerContext Profiler { get; set; }
 
 	ILegacyMemoryAccessor _LiveMemory;
+	ILiveMemoryEvaluator _LiveMemoryEvaluator;
 
 	/// <summary>
 	/// The debug method's live memory engine (a second connection to the GDB stub), started on first
@@ -395,11 +399,11 @@ internal class MbedSettingsBase : DebugSessionBase, ISimpleGDBSession, IGdbLaunc
 		{
 			if (_LiveMemory == null && _Stub != null)
 			{
-				var evaluator = _Stub.CreateLiveMemoryEvaluator(_StartService);
-				if (evaluator != null)
+				_LiveMemoryEvaluator = _Stub.CreateLiveMemoryEvaluator(_StartService);
+				if (_LiveMemoryEvaluator != null)
 				{
-					evaluator.Start();
-					_LiveMemory = new FlashPatcherTester.LiveMemoryRegisterAccessor(evaluator);
+					_LiveMemoryEvaluator.Start();
+					_LiveMemory = new FlashPatcherTester.LiveMemoryRegisterAccessor(_LiveMemoryEvaluator);
 				}
 			}
 			return _LiveMemory;

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Threading;
 using GalleRio.GUI;
 using VisualGDB.Backend.Subsystems.Debugging;
 using VisualGDB.Integration.RaspberryPi.PIO;
@@ -31,15 +32,44 @@ namespace VisualGDB.Integration.RaspberryPi.GUI.RaspberryPi.PIO
 		GdbCompletionHost _Session;
 		PioDebugger[] _Debuggers;
 		PioSignalOverrideSet _Overrides;
+		readonly CheckBox _PauseWithCPU = new CheckBox { Content = "Halt the state machines with the CPU", Margin = new Thickness(4), IsEnabled = false };
+		readonly Button _Step = new Button { Content = "Step", Margin = new Thickness(4), Padding = new Thickness(8, 0, 8, 0), IsEnabled = false };
+		// While the CPU runs, the debuggers poll the state machines' enable mask (ProcessPeriodicEvents).
+		readonly DispatcherTimer _Poll = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
 
 		public PIODebuggerToolControl()
 		{
+			var toolbar = new StackPanel { Orientation = Orientation.Horizontal };
+			toolbar.Children.Add(_PauseWithCPU);
+			toolbar.Children.Add(_Step);
+			DockPanel.SetDock(toolbar, Dock.Top);
 			DockPanel.SetDock(_State, Dock.Top);
 			var panel = new DockPanel();
+			panel.Children.Add(toolbar);
 			panel.Children.Add(_State);
 			panel.Children.Add(_Blocks);
 			Content = panel;
 			_State.Text = "No Raspberry Pi Pico debug session is running.";
+			_PauseWithCPU.Click += (s, e) => RunOnDebuggers(d => d.PauseWithCPU = _PauseWithCPU.IsChecked == true);
+			_Step.Click += (s, e) => RunOnDebuggers(d =>
+			{
+				if (d.State.CanStep)
+					d.Step(1);
+			});
+			_Poll.Tick += (s, e) => RunOnDebuggers(d => d.ProcessPeriodicEvents());
+		}
+
+		void RunOnDebuggers(Action<PioDebugger> action)
+		{
+			try
+			{
+				foreach (var debugger in _Debuggers ?? new PioDebugger[0])
+					action(debugger);
+			}
+			catch (Exception ex)
+			{
+				ShowState("PIO debugger: " + ex.Message, null);
+			}
 		}
 
 		/// <summary>
@@ -70,6 +100,7 @@ namespace VisualGDB.Integration.RaspberryPi.GUI.RaspberryPi.PIO
 				foreach (var debugger in _Debuggers)
 					debugger.PropertyChanged += (s, e) => ShowDebuggers();
 				ShowDebuggers();
+				_Poll.Start();
 				return;
 			}
 			catch (Exception ex)
@@ -89,6 +120,11 @@ namespace VisualGDB.Integration.RaspberryPi.GUI.RaspberryPi.PIO
 			_Session = null;
 			if (_Debuggers != null)
 			{
+				Dispatcher.BeginInvoke(new Action(() =>
+				{
+					_Poll.Stop();
+					_PauseWithCPU.IsEnabled = _Step.IsEnabled = false;
+				}));
 				SavePreferences(old);
 				foreach (var debugger in _Debuggers)
 					debugger.Dispose();
@@ -147,6 +183,12 @@ namespace VisualGDB.Integration.RaspberryPi.GUI.RaspberryPi.PIO
 						lines.Add("    " + watch);
 			}
 			ShowState(debuggers[0].State.CPURunning ? "The CPU is running." : "The CPU is stopped.", lines.ToArray());
+			Dispatcher.BeginInvoke(new Action(() =>
+			{
+				_PauseWithCPU.IsEnabled = true;
+				_PauseWithCPU.IsChecked = debuggers[0].PauseWithCPU;
+				_Step.IsEnabled = debuggers.Any(d => d.State.CanStep);
+			}));
 		}
 
 		void OnSessionEnded(ResponseSession session)
