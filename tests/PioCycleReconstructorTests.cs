@@ -76,6 +76,21 @@ public class PioCycleReconstructorTests
 	}
 
 	[Fact]
+	public void AStepLeavesOutTheDelayAndTheJmpKeepsAMandatorySideSetValue()
+	{
+		var pio = new FakePio();
+		// PINCTRL.SIDESET_COUNT = 1 (mandatory, SIDE_EN clear): set pins, 1 side 1 [3].
+		pio.Words[FakePio.Base + 0xdc] = 1u << 29;
+		pio.Program[0] = 0xF301;
+		pio.Words[FakePio.Base + 0xcc] = 31 << 12;
+		var reconstructor = new CycleReconstructor(null, pio, FakePio.Base);
+
+		reconstructor.Step(1, 0x1, null).ToArray();
+
+		Assert.Equal(new uint[] { 0xF001, 0x1001 }, pio.Executed);
+	}
+
+	[Fact]
 	public void AJumpMovesThePCItselfAndAStalledInstructionStaysAsATimeout()
 	{
 		var pio = new FakePio();
