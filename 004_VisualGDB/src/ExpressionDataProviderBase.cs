@@ -18,7 +18,14 @@ public class ExpressionDataProviderBase : IRealtimeDataProvider, IResourceOccupa
 	/// </summary>
 	public string Label = "Resource occupancy";
 	public string DefaultMessage;
-	public Color Color = Colors.Blue;
+	// Kept as ARGB rather than a Color field, so that classes holding a provider load where the WPF
+	// assemblies are missing (the tests under Mono); Colors.Blue at first.
+	uint _Argb = 0xFF0000FF;
+	public Color Color
+	{
+		get => Color.FromArgb((byte)(_Argb >> 24), (byte)(_Argb >> 16), (byte)(_Argb >> 8), (byte)_Argb);
+		set => _Argb = (uint)value.A << 24 | (uint)value.R << 16 | (uint)value.G << 8 | value.B;
+	}
 
 	public ExpressionDataProviderBase(string expression)
 	{

@@ -75,7 +75,7 @@ public partial class PioDebugger : ObservableBase, IPIODebugger, IDisposable
     StateMachineHandling _stateMachineHandling;
     bool _showFavoritesOnly;
     uint _lastKnownEnableMask;
-    readonly SolidColorBrush _savedHighlight, _activeHighlight;
+    SolidColorBrush _savedHighlight => new SolidColorBrush(ColorPalette.YellowWithAlpha(40)); SolidColorBrush _activeHighlight => new SolidColorBrush(ColorPalette.GreenWithOpacity(40));
     #endregion
 
     public PioDebugger(GdbCompletionHost host, string name, uint baseAddress, PioRegisterDatabase registerDatabase, PioSignalOverrideSet overrideSet)
@@ -126,9 +126,6 @@ public partial class PioDebugger : ObservableBase, IPIODebugger, IDisposable
             ShowFavoritesOnly = preferences.ShowFavoritesOnly;
             HandlingWhenTargetRunning = preferences.StateMachineHandling;
         }
-
-        _savedHighlight = new SolidColorBrush(ColorPalette.YellowWithAlpha(40));
-        _activeHighlight = new SolidColorBrush(ColorPalette.GreenWithOpacity(40));
     }
 
     #region Calculated overrides
