@@ -12,12 +12,18 @@ namespace VisualGDB.Integration.RaspberryPi.PIO
         public readonly int SMID;
         readonly StateMachineWatch _WatchItem;
         public PIOWatchItemBase WatchItem => _WatchItem;
-        public readonly ExecutionState ExecutionController = new ExecutionState();
+        public readonly ExecutionState ExecutionController;
+
+        /// <summary>
+        /// The project's PIO programs, to show the program counter as a source line; null for none.
+        /// </summary>
+        public PioProgramMap Programs { get; set; }
 
         public PIOControl(PioDebugger debugger, int smID)
         {
             Debugger = debugger;
             SMID = smID;
+            ExecutionController = new ExecutionState(this);
             _WatchItem = new StateMachineWatch("SM#" + smID);
         }
 
@@ -53,16 +59,32 @@ namespace VisualGDB.Integration.RaspberryPi.PIO
         /// </summary>
         public class ExecutionState
         {
+            readonly PIOControl _Owner;
             public uint PC;
             public uint Instruction;
             public bool Stalled;
 
+            public ExecutionState(PIOControl owner)
+            {
+                _Owner = owner;
+            }
+
             /// <summary>
-            /// The .pio line of the instruction at PC. The PIO's instruction memory cannot be read back
-            /// and no part maps the programs loaded into it to their sources, so this is no location
-            /// (and the debugger marks no line).
+            /// The .pio line of the instruction at PC, found among the owner's Programs by the state
+            /// machine's wrap bounds (SMx_EXECCTRL: WRAP_TOP in bits 16:12, WRAP_BOTTOM in 11:7); no
+            /// location when no program fits.
             /// </summary>
-            public FileAndLine SourceLocation => new FileAndLine(null, -1);
+            public FileAndLine SourceLocation
+            {
+                get
+                {
+                    var programs = _Owner.Programs;
+                    if (programs == null)
+                        return new FileAndLine(null, -1);
+                    uint execCtrl = _Owner.Debugger.ReadRegister(CycleReconstructor.SM0_EXECCTRL + _Owner.SMID * CycleReconstructor.SMStride);
+                    return programs.Locate(PC, (execCtrl >> 7) & 0x1F, (execCtrl >> 12) & 0x1F, Instruction);
+                }
+            }
 
             public override string ToString() => string.Format("PC = {0}, instruction = 0x{1:x4}{2}", PC, Instruction, Stalled ? " (stalled)" : "");
         }

@@ -33,6 +33,7 @@ namespace VisualGDB.Integration.RaspberryPi.GUI.RaspberryPi.PIO
 		PioDebugger[] _Debuggers;
 		PioSignalOverrideSet _Overrides;
 		readonly CheckBox _PauseWithCPU = new CheckBox { Content = "Halt the state machines with the CPU", Margin = new Thickness(4), IsEnabled = false };
+		readonly CheckBox _ShowLines = new CheckBox { Content = "Show the state machines' lines in the .pio files", Margin = new Thickness(4), IsEnabled = false };
 		readonly Button _Step = new Button { Content = "Step", Margin = new Thickness(4), Padding = new Thickness(8, 0, 8, 0), IsEnabled = false };
 		// While the CPU runs, the debuggers poll the state machines' enable mask (ProcessPeriodicEvents).
 		readonly DispatcherTimer _Poll = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
@@ -41,6 +42,7 @@ namespace VisualGDB.Integration.RaspberryPi.GUI.RaspberryPi.PIO
 		{
 			var toolbar = new StackPanel { Orientation = Orientation.Horizontal };
 			toolbar.Children.Add(_PauseWithCPU);
+			toolbar.Children.Add(_ShowLines);
 			toolbar.Children.Add(_Step);
 			DockPanel.SetDock(toolbar, Dock.Top);
 			DockPanel.SetDock(_State, Dock.Top);
@@ -51,6 +53,7 @@ namespace VisualGDB.Integration.RaspberryPi.GUI.RaspberryPi.PIO
 			Content = panel;
 			_State.Text = "No Raspberry Pi Pico debug session is running.";
 			_PauseWithCPU.Click += (s, e) => RunOnDebuggers(d => d.PauseWithCPU = _PauseWithCPU.IsChecked == true);
+			_ShowLines.Click += (s, e) => RunOnDebuggers(d => d.HighlightCodeLocations = _ShowLines.IsChecked == true);
 			_Step.Click += (s, e) => RunOnDebuggers(d =>
 			{
 				if (d.State.CanStep)
@@ -97,8 +100,13 @@ namespace VisualGDB.Integration.RaspberryPi.GUI.RaspberryPi.PIO
 					new PioDebugger(session, "PIO0", PioDebugger.Pio0Base, registers, _Overrides),
 					new PioDebugger(session, "PIO1", PioDebugger.Pio1Base, registers, _Overrides),
 				};
+				var programs = PioProgramMap.LoadFromDirectory(session.Context?.ProjectDirectory);
 				foreach (var debugger in _Debuggers)
+				{
+					foreach (var sm in debugger.StateMachines)
+						sm.Programs = programs;
 					debugger.PropertyChanged += (s, e) => ShowDebuggers();
+				}
 				ShowDebuggers();
 				_Poll.Start();
 				return;
@@ -123,7 +131,7 @@ namespace VisualGDB.Integration.RaspberryPi.GUI.RaspberryPi.PIO
 				Dispatcher.BeginInvoke(new Action(() =>
 				{
 					_Poll.Stop();
-					_PauseWithCPU.IsEnabled = _Step.IsEnabled = false;
+					_PauseWithCPU.IsEnabled = _ShowLines.IsEnabled = _Step.IsEnabled = false;
 				}));
 				SavePreferences(old);
 				foreach (var debugger in _Debuggers)
@@ -185,7 +193,8 @@ namespace VisualGDB.Integration.RaspberryPi.GUI.RaspberryPi.PIO
 			ShowState(debuggers[0].State.CPURunning ? "The CPU is running." : "The CPU is stopped.", lines.ToArray());
 			Dispatcher.BeginInvoke(new Action(() =>
 			{
-				_PauseWithCPU.IsEnabled = true;
+				_PauseWithCPU.IsEnabled = _ShowLines.IsEnabled = true;
+				_ShowLines.IsChecked = debuggers[0].HighlightCodeLocations;
 				_PauseWithCPU.IsChecked = debuggers[0].PauseWithCPU;
 				_Step.IsEnabled = debuggers.Any(d => d.State.CanStep);
 			}));
