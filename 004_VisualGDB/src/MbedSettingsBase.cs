@@ -16,7 +16,7 @@ using ZalmeZa.Building;
 /// variables, and the method's startup commands connect GDB to it (target remote) and program the
 /// device. The stub's GDB commands are run through this session (ISimpleGDBSession).
 /// </summary>
-internal class MbedSettingsBase : DebugSessionBase, ISimpleGDBSession
+internal class MbedSettingsBase : DebugSessionBase, ISimpleGDBSession, IGdbLaunchSupport
 {
 	public readonly EmbeddedDebugSubsystemSettings Settings;
 	public readonly EmbeddedProject Project;
@@ -230,6 +230,9 @@ internal class MbedSettingsBase : DebugSessionBase, ISimpleGDBSession
 
 	void StopStub()
 	{
+		_LiveMemoryEvaluator?.Dispose();
+		_LiveMemoryEvaluator = null;
+		_LiveMemory = null;
 		_Stub?.Dispose();
 		_Stub = null;
 		_StartService?.Dispose();
@@ -382,4 +385,28 @@ internal class MbedSettingsBase : DebugSessionBase, ISimpleGDBSession
 	/// timing, RTOS threads and objects); null while no framework host fills one (ProfilerContext).
 	/// </summary>
 	public ProfilerContext Profiler { get; set; }
+
+	ILegacyMemoryAccessor _LiveMemory;
+	ILiveMemoryEvaluator _LiveMemoryEvaluator;
+
+	/// <summary>
+	/// The debug method's live memory engine (a second connection to the GDB stub), started on first
+	/// use; null when the stub has none.
+	/// </summary>
+	public ILegacyMemoryAccessor LiveMemory
+	{
+		get
+		{
+			if (_LiveMemory == null && _Stub != null)
+			{
+				_LiveMemoryEvaluator = _Stub.CreateLiveMemoryEvaluator(_StartService);
+				if (_LiveMemoryEvaluator != null)
+				{
+					_LiveMemoryEvaluator.Start();
+					_LiveMemory = new FlashPatcherTester.LiveMemoryRegisterAccessor(_LiveMemoryEvaluator);
+				}
+			}
+			return _LiveMemory;
+		}
+	}
 }
