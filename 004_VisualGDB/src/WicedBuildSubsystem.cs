@@ -1,15 +1,16 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Threading;
 using VisualGDB;
 using VisualGDB.ExternalProjectSubsystems.Embedded.WICED;
 
 /// <summary>
 /// Stand-in at the boundary of the WICED SDK build plug-in (in no part): the build subsystem of a
 /// WICED project (WicedProject finds it among its context's subsystems). It knows the project's
-/// build settings and where the application builds in the SDK.
+/// build settings and where the application builds in the SDK; made by WicedBuildSubsystemPlugin.
 /// </summary>
-internal class WicedBuildSubsystem
+internal class WicedBuildSubsystem : BuildSubsystemBase
 {
 	public readonly WICEDBuildSubsystemSettings Settings;
 
@@ -43,5 +44,62 @@ internal class WicedBuildSubsystem
 		string platform = context.IdeInfo?.ExplicitPlatformName;
 		string makefile = Path.Combine(projectDir, Path.GetFileName(projectDir) + ".mk");
 		return new WicedEnvironment(sdk, makefile, platform == null ? application : application + "-" + platform);
+	}
+
+	public BSPEngine.ToolchainKey ToolchainKey => Settings.ToolchainID;
+
+	/// <summary>
+	/// The ELF file that the code model names (the IDE's target path); the build subsystem knows no
+	/// other.
+	/// </summary>
+	public string GetBuildOutputPath(ISubsystem subsystem, BuildEnvironment environment, VisualGDBProjectHelpers.SourceDirMapping mapping, VisualGDB.Backend.Subsystems.IDELevelProjectInfoForBuilding ideInfo) => ideInfo?.TargetPath;
+
+	public void ResolveDebugTarget(BuildEnvironment environment, VisualGDBProjectHelpers.SourceDirMapping mapping, VisualGDB.Backend.Subsystems.IDELevelProjectInfoForBuilding ideInfo, ref string outputPath, out bool retry)
+	{
+		retry = false;
+	}
+
+	public bool SupportsBuild => true;
+
+	public IBuildSubsystemSupport CreateBuildSteps(PathSegments context) => new MakeBuild(context, this);
+
+	public BuildSettingsProvider CreateRunner(PathSegments context, ITemplateProvider projectSubsystem, object settings) => null;
+
+	public void RegisterBuildDirectories(BuildDirectoryRegistry registry)
+	{
+	}
+
+	public void Process(PropertyPageList pages)
+	{
+	}
+
+	public void Dispose()
+	{
+	}
+
+	/// <summary>
+	/// The SDK's make builds the application's target; cleaning deletes the target's build
+	/// directory; a rebuild cleans first.
+	/// </summary>
+	class MakeBuild : ProjectBuildBase2
+	{
+		readonly PathSegments _Context;
+		readonly WicedBuildSubsystem _Subsystem;
+
+		public MakeBuild(PathSegments context, WicedBuildSubsystem subsystem)
+		{
+			_Context = context;
+			_Subsystem = subsystem;
+		}
+
+		public override bool BuildProject(bool rebuild, EventWaitHandle cancelEvent)
+		{
+			if (rebuild && !CleanProject(cancelEvent))
+				return false;
+			var command = _Subsystem.GetEnvironment(_Context).GetMakeCommand(Environment.ProcessorCount, _Subsystem.Settings.ExtraMakeArgs, null, false, false);
+			return _Context.RunCommandAndWait(command, BuildMessages2.Normal, VisualGDBExtensibility.CommandFlags.None, true);
+		}
+
+		public override bool CleanProject(EventWaitHandle cancelEvent) => DeleteBuildDirectory(_Context, _Subsystem.GetEnvironment(_Context).BuildDirectory);
 	}
 }
