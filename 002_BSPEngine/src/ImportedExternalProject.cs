@@ -6,6 +6,10 @@ namespace BSPEngine
     public class ImportedExternalProject
     {
         public string OriginalProjectFile;
+        /// <summary>
+        /// The project's name in the other tool; null: the name of its project file.
+        /// </summary>
+        public string ProjectName;
         public VirtualDirectory RootDirectory;
         /// <summary>
         /// The build settings of the original project, one entry per configuration (a single
@@ -33,6 +37,13 @@ namespace BSPEngine
         /// </summary>
         public string GNUTargetID;
         public ToolchainSubtype[] SupportedToolchainSubtypes;
+
+        /// <summary>
+        /// The frameworks of the device's BSP that the original project uses (framework IDs), and
+        /// the values of their properties (name to value).
+        /// </summary>
+        public string[] ReferencedFrameworks;
+        public System.Collections.Generic.Dictionary<string, string> FrameworkConfiguration;
 
         public class ImportedConfiguration
         {

@@ -14,7 +14,7 @@ namespace VisualGDB.Wizard.Embedded
 	/// What the embedded project wizards (the classic one and the IXVIRO32CubeMX one) collect on
 	/// their pages; the project is made from it once the wizard finishes.
 	/// </summary>
-	public class EmbeddedWizardState : CommonWizardState
+	public partial class EmbeddedWizardState : CommonWizardState
 	{
 		/// <summary>
 		/// The directory that the project goes to, as the wizard that asked for it left it.
@@ -74,9 +74,9 @@ namespace VisualGDB.Wizard.Embedded
 		public SourceImportMode ImportedSourceMode;
 		public string ImportSourceDir;
 		public bool CopyImportedSources;
-		public CMakeImportSettings CMakeImportSettings;
-		public string ImportBuildCommand;
-		public string ImportCleanCommand;
+		public VisualGDB.Backend.Subsystems.Build.CMake.CMakeProjectSettings CMakeImportSettings;
+		public ZalmeZa.Commands.CommandLineAction ImportBuildCommand;
+		public ZalmeZa.Commands.CommandLineAction ImportCleanCommand;
 		public string ImportedExecutableToDebug;
 		public string BuildDirectory;
 
@@ -91,6 +91,17 @@ namespace VisualGDB.Wizard.Embedded
 		/// The sample that the classic wizard makes the project from (none for an empty project).
 		/// </summary>
 		public ConfiguredSample SelectedSample;
+
+		/// <summary>
+		/// The vendor's sample chosen on the sample page; its device property values override the
+		/// selected device's.
+		/// </summary>
+		public VendorSample SelectedVendorSample;
+
+		/// <summary>
+		/// What the classic wizard's advanced pages set.
+		/// </summary>
+		public CommonAdvancedSettings AdvancedSettings;
 
 		GalleRio.VirtualDirRecord _AllSourceFiles;
 
