@@ -43,4 +43,28 @@ public class CustomProjectWizardTests
 		Assert.Equal("$(TargetPath)", launch.DebuggedProgram);
 		Assert.IsType<BasicCustomBuildSubsystemSettings>(settings.Build);
 	}
+
+	// The Makefile configurations run the user's commands instead of the runner's: rebuild is
+	// clean, then build; without a clean command rebuild is the build alone.
+	[Fact]
+	public void TheConfigurationRunsTheUsersCommands()
+	{
+		var set = new System.Collections.Generic.Dictionary<string, string>();
+		var configuration = MemoryExplorerTests.Answering<VisualGDB.Interfaces.Plugins.IMakeConfiguration>.Make((member, args) =>
+		{
+			if (member.StartsWith("set_"))
+				set[member.Substring(4)] = (string)args[0];
+			return null;
+		});
+		var state = new CustomWizardState { BuildCommand = new CommandLineAction { Command = "make" }, CleanCommand = new CommandLineAction { Command = "make", Arguments = "clean" } };
+
+		state.ApplyCommands(configuration);
+		Assert.Equal("make", set["BuildCommand"]);
+		Assert.Equal("make clean", set["CleanCommand"]);
+		Assert.Equal("make clean && make", set["RebuildCommandLine"]);
+
+		state.CleanCommand = null;
+		state.ApplyCommands(configuration);
+		Assert.Equal("make", set["RebuildCommandLine"]);
+	}
 }

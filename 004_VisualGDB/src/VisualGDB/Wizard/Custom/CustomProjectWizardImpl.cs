@@ -76,13 +76,8 @@ namespace VisualGDB.Wizard.Custom
 		/// </summary>
 		protected override void OnSettingsFileCreated(BuildTarget3 project, IProjectEditContext edit, IVCConfiguration configuration, VisualGDBProjectSettings2 settings)
 		{
-			var makeConfiguration = configuration as IMakeConfiguration;
-			if (makeConfiguration == null || _State == null)
-				return;
-			string build = _State.GetCommandLine(_State.BuildCommand), clean = _State.GetCommandLine(_State.CleanCommand);
-			makeConfiguration.BuildCommand = build;
-			makeConfiguration.CleanCommand = clean;
-			makeConfiguration.RebuildCommandLine = string.IsNullOrEmpty(clean) ? build : clean + " && " + build;
+			if (configuration is IMakeConfiguration makeConfiguration)
+				_State?.ApplyCommands(makeConfiguration);
 		}
 	}
 }

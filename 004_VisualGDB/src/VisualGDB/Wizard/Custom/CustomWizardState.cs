@@ -3,6 +3,7 @@ using VisualGDB.Backend.NewToolchainEngine;
 using VisualGDB.Backend.Subsystems.Build;
 using VisualGDB.Backend.Subsystems.Debugging;
 using VisualGDB.Backend.Subsystems.Project;
+using VisualGDB.Interfaces.Plugins;
 using VisualGDB.Wizard.Common;
 using VisualGDBProjectHelpers;
 using ZalmeZa.Commands;
@@ -29,6 +30,18 @@ namespace VisualGDB.Wizard.Custom
 		/// directory, when one was given.
 		/// </summary>
 		public string GetCommandLine(CommandLineAction command) => command == null ? null : CommandLineAction.BuildCommandLine(command.Command, command.Arguments, BuildDirectory, null);
+
+		/// <summary>
+		/// Has the Makefile configuration run the user's commands to build, rebuild (clean, then
+		/// build) and clean it.
+		/// </summary>
+		public void ApplyCommands(IMakeConfiguration configuration)
+		{
+			string build = GetCommandLine(BuildCommand), clean = GetCommandLine(CleanCommand);
+			configuration.BuildCommand = build;
+			configuration.CleanCommand = clean;
+			configuration.RebuildCommandLine = string.IsNullOrEmpty(clean) ? build : clean + " && " + build;
+		}
 
 		/// <summary>
 		/// The settings of a configuration: built by the user's commands (only the toolchain is
