@@ -21,7 +21,8 @@ namespace VisualGDB.Wizard.Embedded
 		/// over the device profile that the wizard saved in projectDirectory, built by MSBuild (an
 		/// MSBuild configuration), by the import's own commands (an import with a custom build),
 		/// else by make with the Makefile of projectDirectory (the wizard's build file replaces
-		/// these build settings where it has one), and debugged with the chosen debug method.
+		/// these build settings where it has one), and debugged with the chosen debug method and
+		/// the GDB commands of the advanced page.
 		/// </summary>
 		public VisualGDBProjectSettings2 GenerateProjectSettings(IVCConfiguration configuration, bool isDebug, string projectDirectory, string projectName)
 		{
@@ -33,18 +34,22 @@ namespace VisualGDB.Wizard.Embedded
 			else
 				build = new MakeBuildSubsystemSettings { ToolchainID = MCUSettings.SelectedToolchain.Key, MakeFilePathRelativeToSourceDir = "Makefile", MakeConfigurationName = isDebug ? "Debug" : "Release" };
 
+			var debug = SelectedDebugMethod.Export(null);
+			if (debug != null && AdvancedSettings.GDBStartup != null)
+				debug.AdditionalStartupCommands = AdvancedSettings.GDBStartup;
+
 			return new VisualGDBProjectSettings2
 			{
 				Project = new EmbeddedProjectSubsystemSettings { EmbeddedProfileFile = MCUSettings.GetEmbeddedProfileFileName() },
 				Build = build,
-				Debug = SelectedDebugMethod.Export(null),
+				Debug = debug,
 			};
 		}
 
 		/// <summary>
 		/// The IntelliSense settings that every Makefile configuration starts from: the include
 		/// directories that the toolchain test found, mapped to this machine's paths (none before
-		/// a test).
+		/// a test), and those given on the advanced page.
 		/// </summary>
 		internal IConfigurationContext BuildIntelliSenseSetup(string projectDirectory)
 		{
@@ -52,6 +57,8 @@ namespace VisualGDB.Wizard.Embedded
 			var specs = MCUSettings.ToolchainTestResult?.RawSpecs;
 			if (specs != null)
 				result.IncludeDirs.AddRange(ToolchainDefinition.MapDetectedIncludeDirs(MCUSettings.SelectedToolchain?.ComputedToolchain?.SourceDirMapping, specs, projectDirectory, null));
+			if (AdvancedSettings.ImportedIncludeDirectories != null)
+				result.IncludeDirs.AddRange(AdvancedSettings.ImportedIncludeDirectories);
 			return result;
 		}
 	}
