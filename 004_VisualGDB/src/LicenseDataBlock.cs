@@ -150,6 +150,23 @@ internal class LicenseDataBlock : ITemplateProvider, EmbeddedFrameworkTool
 				.Where(p => p.Frameworks?.Any(f => frameworkIDs.Contains(f.ID) || (f.ClassID != null && frameworkIDs.Contains(f.ClassID))) == true)
 				.Select(p => p.PackageID).Distinct().ToArray(),
 			BuildSettings = buildSubsystem?.CreateBuildSettings(config, debugSubsystem),
+			RootVirtualFolder = config.Target == null ? null : ToVirtualSourceDir(config.Target.VCProject?.RootPseudofolder, Path.GetDirectoryName(config.Target.ProjectFilePath)),
+		};
+	}
+
+	/// <summary>
+	/// The project's Solution Explorer folders as a template keeps them: file paths relative to
+	/// the project directory.
+	/// </summary>
+	static VirtualSourceDir ToVirtualSourceDir(IProjectFolder folder, string projectDir)
+	{
+		if (folder == null)
+			return null;
+		return new VirtualSourceDir
+		{
+			Name = folder.Name,
+			Files = (folder.Files ?? new IProjectFile[0]).Select(f => NativePath.GetRelativePath2(projectDir, f.FullPath, false)).ToArray(),
+			Subdirs = (folder.Subfolders ?? new IProjectFolder[0]).Select(s => ToVirtualSourceDir(s, projectDir)).ToArray(),
 		};
 	}
 
