@@ -13,7 +13,7 @@ using VisualGDB.Interfaces.Plugins;
 /// configurations into Makefile configurations that build through the command-line runner
 /// (SetupProject) or into MSBuild configurations (SetupMSBuild), with one settings file each.
 /// </summary>
-public abstract class ProjectWizardBase2 : WizardRunnerBase
+public abstract partial class ProjectWizardBase2 : WizardRunnerBase
 {
 	/// <summary>
 	/// The flags that a Debug configuration adds to the toolchain's own: debug information and no
@@ -46,6 +46,27 @@ public abstract class ProjectWizardBase2 : WizardRunnerBase
 	/// </summary>
 	protected virtual void OnSettingsFileCreated(BuildTarget3 project, IProjectEditContext edit, IVCConfiguration configuration, VisualGDBProjectSettings2 settings)
 	{
+	}
+
+	/// <summary>
+	/// A configuration made from a project template that builds with its own commands (a custom
+	/// build template) gets the template's custom build settings in place of the generated ones.
+	/// </summary>
+	protected static void ConfigureFileTransformations(VisualGDBProjectSettings2 settings, VisualGDB.Backend.UserProjectTemplate.UserProjectTemplate template)
+	{
+		if (template.BuildSettings is VisualGDB.Backend.UserProjectTemplate.CustomBuildSettingsTemplate custom && custom.OptionalCustomBuildSettings != null)
+			settings.Build = custom.OptionalCustomBuildSettings;
+	}
+
+	/// <summary>
+	/// Writes the sample source file of a new project that has no sample (the main file of an
+	/// empty executable or library) to targetPath; the sample files ship beside the core, in its
+	/// Samples folder.
+	/// </summary>
+	protected static void ExtractSampleFile(string sampleName, string targetPath)
+	{
+		Directory.CreateDirectory(Path.GetDirectoryName(targetPath));
+		File.Copy(new ResourcePath(new[] { "Samples", sampleName }).FullPath, targetPath, true);
 	}
 
 	/// <summary>
@@ -128,8 +149,9 @@ public abstract class ProjectWizardBase2 : WizardRunnerBase
 
 	/// <summary>
 	/// Keeps the Debug and Release configurations MSBuild configurations: each gets the toolchain
-	/// (and, with updateRemoteBuild, the remote build settings) through options.Updater and the C
-	/// language standard of options, then its settings file from createSettings (null: none). The
+	/// (and, with updateRemoteBuild, the remote build settings) through options.Updater, then the
+	/// output kind, the template's properties, the language standards, include directories and
+	/// macros of options, then its settings file from createSettings (null: none). The
 	/// project file is saved afterwards; the solution is told to reload it when the updater
 	/// changed solution-specific settings. extraEntries are entries a wizard would add beyond the
 	/// two configurations; the wizards pass none and none is added.
@@ -141,14 +163,23 @@ public abstract class ProjectWizardBase2 : WizardRunnerBase
 		{
 			var configuration = pair.Key.ConvertToMSBuildConfiguration();
 			configuration.SetBasicSettings(pair.Value);
-			if (options?.Updater != null)
+			if (options.Updater != null)
 			{
 				options.Updater.UpdateConfiguration(project, configuration, ref resetSolutionSpecificFiles);
 				if (updateRemoteBuild)
 					options.Updater.UpdateRemoteBuild(project, configuration);
 			}
-			if (options?.LanguageStandard != null)
+			if (!string.IsNullOrEmpty(options.ConfigurationType))
+				configuration.SetCustomPropertyValue("ConfigurationGeneral", "ConfigurationType", options.ConfigurationType);
+			options.TemplateSettings?.Apply(configuration);
+			if (options.LanguageStandard != null)
 				configuration.SetCustomPropertyValue("Gcc", "CLanguageStandard", options.LanguageStandard);
+			if (options.CPPLanguageStandard != null)
+				configuration.SetCustomPropertyValue("Gcc", "CPPLanguageStandard", options.CPPLanguageStandard);
+			if (options.IncludeDirectories != null)
+				configuration.SetCustomPropertyValue("Gcc", "AdditionalIncludeDirectories", string.Join(";", options.IncludeDirectories.Concat(new[] { "%(ClCompile.AdditionalIncludeDirectories)" })));
+			if (options.PreprocessorMacros != null)
+				configuration.SetCustomPropertyValue("Gcc", "PreprocessorDefinitions", string.Join(";", options.PreprocessorMacros.Concat(new[] { "%(ClCompile.PreprocessorDefinitions)" })));
 
 			var settings = createSettings(configuration, pair.Value);
 			if (settings == null)
