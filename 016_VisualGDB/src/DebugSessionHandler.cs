@@ -226,6 +226,27 @@ internal class DebugSessionHandler : IDebugSessionHandler, IProjectReportViewer
 			_debugIntegration.OpenDocument(region.File, region.Line, -1, OpenDocumentFlags.None);
 	}
 
+	private void OnEditMappingsRequested(object sender, EventArgs e)
+	{
+		string settingsFile = ((GdbCompletionHost)sender).Context?.ProjectSettings?.SavedFileName;
+		if (settingsFile != null)
+			_debugIntegration.OpenProjectProperties(settingsFile, true, typeof(PathMappingPropertyPage.PathMappingPageProvider));
+	}
+
+	/// <summary>
+	/// Runs the reset command of the embedded debug method (MbedSettingsBase.ResetCommand) with the
+	/// target held, as the session's other commands run while it may be running.
+	/// </summary>
+	private void OnResetDeviceRequested(object sender, EventArgs e)
+	{
+		var host = (GdbCompletionHost)sender;
+		string command = (host.Context?.Configuration as MbedSettingsBase)?.ResetCommand;
+		if (command == null)
+			return;
+		using (host.Session.TryAcquireSession(false))
+			host.Session.ExecuteCommandFormat("{0}", command);
+	}
+
 	public void OnDebugStarted(DebugSessionWrapper session)
 	{
 		SessionAdapter testSession = session as SessionAdapter;
@@ -242,6 +263,13 @@ internal class DebugSessionHandler : IDebugSessionHandler, IProjectReportViewer
 			// The memory windows' watch and go-to requests are served by the IDE's windows.
 			testSession.Result.MemoryWatchRequested += OnMemoryWatchRequested;
 			testSession.Result.GoToMemoryRegionRequested += OnGoToMemoryRegionRequested;
+			// The GDB session window's and the path-fix bar's requests: the project's path mapping
+			// page, and the embedded debug method's reset command.
+			testSession.Result.EditMappingsRequested += OnEditMappingsRequested;
+			testSession.Result.ResetDeviceRequested += OnResetDeviceRequested;
+			// The source bars offer path fixes for the session's files until the session ends.
+			var pathFixes = new PathFixSuggestionProvider(testSession.Result);
+			testSession.Result.AddClosedHandler((sender, e) => pathFixes.Dispose());
 			// The debugger model follows the session's stops, resumes and end from here on.
 			_package.PortableDebugger.Attach(testSession.Result.Session);
 		}
