@@ -167,8 +167,32 @@ class EmbeddedDebugSubsystem : DebugSubsystemBase, INodeProcessor, IDisposable
         return new ConfiguredDebugMethod(method, settings.DebugMethod, cd => new GdbStubDebugMethodController(cd));
     }
 
+    /// <summary>
+    /// Applies what the embedded debug pages left pending (the Dynamic Analysis page's
+    /// EmbeddedFrameworkChanges) once the project's settings are saved.
+    /// </summary>
     public TemplateOptions CreateDebugInfoProvider(ProjectConfiguration configuration, ITemplateProvider templateProvider, BuildSettingsProvider buildSettings, object controlData)
     {
-        return null;
+        return new PendingChangesApplier();
+    }
+
+    /// <summary>
+    /// The framework changes go to the project's framework set, as BuildManager.SetBuildInfo hands
+    /// its test framework on: the embedded project subsystem applies them and saves its profile.
+    /// </summary>
+    class PendingChangesApplier : TemplateOptions
+    {
+        public object CreateState() => new VisualGDB.Backend.Subsystems.Project.EmbeddedFrameworkChanges();
+
+        public void ApplyState(BuildManager manager, object state)
+        {
+            var project = (manager.Context as ProjectConfiguration)?.GetSubsystemData(SubsystemKind.Project);
+            if (project is VisualGDB.Backend.Subsystems.Project.EmbeddedFrameworkTool)
+                project.ApplyState(manager, state);
+        }
+
+        public void Dispose()
+        {
+        }
     }
 }
