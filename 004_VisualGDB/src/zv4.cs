@@ -8,13 +8,14 @@ using VisualTTY;
 internal static class zv4
 {
 	/// <summary>
-	/// Shows a terminal window on the connection and returns when the user closes it.
+	/// Starts the terminal program (part 015, as SessionLauncher starts it) on the connection's
+	/// settings, which it reads from a file named by its /ssh: switch.
 	/// </summary>
 	public static void c(SshConnectionInfo connection, SSHConnectionSettings settings, string initialCommand, bool closeOnExit)
 	{
-		// The terminal window is the separate program of part 015; the core holds no terminal
-		// window of its own.
 		connection?.Dispose();
-		throw new NotSupportedException("Cannot open a terminal to " + settings?.HostName + ": the graphical SSH terminal is not part of this program");
+		settings.FileName = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "SSH-" + Guid.NewGuid().ToString("N") + ".xml");
+		settings.Save();
+		SessionLauncher.LaunchSshSession(settings.FileName);
 	}
 }
