@@ -151,11 +151,7 @@ public class LinuxProjectTemplate : ProjectWizardBase2
 					WindowsWizardState.ScanSources(sourceDir).MergeIntoEditableProject(creator, state.Import.SourceMode == SourceImportMode.ImportWithSubdirs, false);
 			}
 			else
-			{
-				if (state.ProjectType == LinuxProjectType.NewApp)
-					CreateMainSource(creator, projectDirectory, projectFileName);
 				buildFile = ConfigurationLocator.Get<MakeConfigurationKind>().LoadOrCreateMakefile(creator, projectDirectory, state.GetTargetFileName(projectFileName), state.MakefileTargetType, "Makefile");
-			}
 			SetupProject(proj, creator, (config, isDebug, configContext) => CreateProjectSettingsFromState(state, creator, config, isDebug, buildFile), projectDirectory, projectFileName, null);
 			ctx.Initialize(null);
 
@@ -163,20 +159,6 @@ public class LinuxProjectTemplate : ProjectWizardBase2
 			creator.SetPackageInformation(new ProjectPackageInformation() { ToolchainID = toolchain.ID, ToolchainVersion = toolchain.Version.ToString() });
 		}
 		return proj.VCProject;
-	}
-
-	/// <summary>
-	/// The source of a new application (&lt;name&gt;.cpp with its main function), which the new
-	/// Makefile then builds; a directory that already holds it keeps its own.
-	/// </summary>
-	static void CreateMainSource(IProjectEditContext context, string projectDirectory, string projectName)
-	{
-		string fileName = projectName + ".cpp", path = Path.Combine(projectDirectory, fileName);
-		if (File.Exists(path))
-			return;
-		Directory.CreateDirectory(projectDirectory);
-		File.WriteAllText(path, "#include <iostream>\n\nint main(int argc, char *argv[])\n{\n\tstd::cout << \"Hello, world\" << std::endl;\n\treturn 0;\n}\n");
-		context.CategorizedFolders.Sources.AddFile(fileName, null, false);
 	}
 
 	/// <summary>
