@@ -174,9 +174,9 @@ internal class DebugLaunchContext : PathSegments, ConsoleSignals.IWarningReporte
 	/// A project whose debug settings run GDB on this machine (LocalDebugSubsystemSettings) gets a
 	/// DebugSessionBase; an embedded project (EmbeddedDebugSubsystemSettings) the session of its
 	/// EmbeddedDebugSubsystem; an Android project (AndroidDebugSubsystemSettings) the
-	/// AndroidLaunchSession of its AndroidDebugSubsystem. Linux projects (RemoteDebugSubsystemSettings: RemoteGdbSession,
-	/// started through RemoteDebugSession with its edition check) and other sessions are not in
-	/// this build yet.
+	/// AndroidLaunchSession of its AndroidDebugSubsystem; a Linux project (RemoteDebugSubsystemSettings)
+	/// the RemoteGdbSession of its RemoteDebugSession, after that one's edition check. Other sessions
+	/// are not in this build yet.
 	/// </summary>
 	IDebugCustomizationService StartSession()
 	{
@@ -188,6 +188,8 @@ internal class DebugLaunchContext : PathSegments, ConsoleSignals.IWarningReporte
 			return GetSubsystem<EmbeddedDebugSubsystem>(true).StartDebugSession(this, LaunchOptions);
 		if (base.Configuration.Debug is VisualGDB.Backend.Subsystems.Debugging.AndroidDebugSubsystemSettings)
 			return GetSubsystem<AndroidDebugSubsystem>(true).StartDebugSession(this, LaunchOptions);
+		if (base.Configuration.Debug is VisualGDB.Backend.Subsystems.Debugging.RemoteDebugSubsystemSettings)
+			return GetSubsystem<RemoteDebugSession>(true).CreateLaunchSession(this, LaunchOptions);
 		throw new NotSupportedException("Cannot start a debug session for " + ProjectDirectory + ": this build has no GDB session launcher for the project's debug settings");
 	}
 
