@@ -194,4 +194,22 @@ int main(int argc, char **argv)
             Assert.Equal("7", session.EvaluateExpression("lib_value", stop.ThreadId, 0));
         }
     }
+
+    /// <summary>
+    /// /launch of a Linux project goes to its remote session, whose edition check refuses without
+    /// a licence.
+    /// </summary>
+    [Fact]
+    public void LinuxProjectLaunchRefusesWithoutLicence()
+    {
+        LicenseExpiry.MarkExpired();
+        string file = Path.Combine(dir, "remote.vgdbsettings");
+        new VisualGDBProjectSettings2 { Debug = new RemoteDebugSubsystemSettings() }.SaveAsOrThrow(file, true);
+        var loaded = VisualGDBProjectSettings2.Load(new ProjectSettingsFileInfo(file));
+        using (var context = new DebugLaunchContext(loaded, null, new GDBSessionLaunchOptions(null), null, LaunchMode.Default, PathSegments.ContextKind.Default))
+        {
+            var refused = Assert.Throws<OperationCanceledException>(() => context.q);
+            Assert.Contains("RemoteDebugSession.CreateLaunchSession", refused.StackTrace);
+        }
+    }
 }
