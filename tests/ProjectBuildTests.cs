@@ -128,4 +128,21 @@ public class ProjectBuildTests
         Assert.True(Build(settingsFile, BuildMode.BuildOnly, sink), string.Join("\n", sink.Lines));
         Assert.True(File.Exists(Path.Combine(dir, "Debug", "app-Debug")));
     }
+
+    /// <summary>
+    /// /cancelevent: names the event that the MSBuild task sets when the IDE cancels the build.
+    /// </summary>
+    [Fact]
+    public void SetCancelEventStopsTheBuild()
+    {
+        string dir = CreateDirectory();
+        string settingsFile = CreateMakeProject(dir, "int main() { return 0; }\n");
+        string name = "VisualGDB_CancelEvent_" + System.Guid.NewGuid();
+        using (var cancel = new System.Threading.EventWaitHandle(true, System.Threading.EventResetMode.ManualReset, name))
+        {
+            var runner = new VisualGdbBuildRunner(0, true, new Sink());
+            Assert.False(runner.BuildProject(settingsFile, BuildMode.BuildOnly, new ProjectBuilder.BuildSettings { Configuration = "Debug", CancelEvent = name }));
+        }
+        Assert.False(File.Exists(Path.Combine(dir, "Debug", "app")));
+    }
 }

@@ -242,9 +242,12 @@ public class BuildLogParser : ActionRunnerBase, IDisposable
 	}
 
 	/// <summary>
-	/// A parsed log cannot be stopped from here.
+	/// The event that stops the build this log belongs to (the command line's /cancelevent:);
+	/// null when nothing stops it.
 	/// </summary>
-	public System.Threading.EventWaitHandle GetStopEvent() => null;
+	public System.Threading.EventWaitHandle StopEvent;
+
+	public System.Threading.EventWaitHandle GetStopEvent() => StopEvent;
 
 	public void SetBuildType(VirtualProjectBuildType buildType, bool succeeded)
 	{

@@ -61,7 +61,8 @@ internal class ProjectBuilder : IDisposable
 	public bool Build(BuildMode mode)
 	{
 		var logContext = new BuildLogContext(GetRequestType(mode), default(ChannelOptions2), Path.GetFileName(_LaunchInfo.SettingsFile ?? _Settings.SavedFileName), _LaunchInfo.ProjectFile ?? _Settings.SavedFileName, _Settings.Build?.BuildLogMode, _Settings.BuildMessageTemplateFile);
-		using (var log = new BuildLogParser(_Sink, logContext, null, null))
+		string cancelEvent = _LaunchInfo.BuildSettings?.CancelEvent;
+		using (var log = new BuildLogParser(_Sink, logContext, null, null) { StopEvent = cancelEvent == null ? null : System.Threading.EventWaitHandle.OpenExisting(cancelEvent) })
 		using (var context = new PathSegments(_Settings, _Connections, log, PathSegments.ContextKind.Default, _Flags, GetDebuggingInfo(_LaunchInfo)))
 		{
 			bool clean = mode == BuildMode.CleanOnly || mode == BuildMode.MSBuildClean || mode == BuildMode.RebuildOnly;
@@ -244,6 +245,9 @@ internal class ProjectBuilder : IDisposable
 	/// </summary>
 	internal static bool RunTool(PathSegments context, CommandRunner2 runner, CommandLineAction action, CommandFlags flags = CommandFlags.None)
 	{
+		// A build whose cancel event is set (/cancelevent:) starts no further tool.
+		if (context.StopEvent?.WaitOne(0) == true)
+			return false;
 		action.Command = context.BuildEnv.ExpandVariables(action.Command);
 		action.Arguments = context.BuildEnv.ExpandVariables(action.Arguments);
 		action.WorkingDirectory = context.BuildEnv.ExpandVariables(action.WorkingDirectory);
