@@ -105,9 +105,9 @@ internal partial class XilinxSubsystemController
 	/// </summary>
 	public static int n(string workspace, string platform, string domain, string target)
 	{
-		// The command line is defined by XilinxRules.BSPRebuildCommand, which comes from the Vitis
-		// rules that this build does not hold.
-		Console.WriteLine("Cannot rebuild the BSP of " + platform + "/" + domain + ": this build has no Vitis rules (XilinxRules)");
+		// The command line is defined by XilinxRules.BSPRebuildCommand, which the Vitis rules of
+		// this build (XilinxRules.xml) do not name.
+		Console.WriteLine("Cannot rebuild the BSP of " + platform + "/" + domain + ": the Vitis rules (XilinxRules.xml) name no BSP rebuild command");
 		return 1;
 	}
 }
