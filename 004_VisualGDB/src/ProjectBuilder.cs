@@ -87,7 +87,10 @@ internal class ProjectBuilder : IDisposable
 				return RunCMake(context, cmake, clean, build);
 			if (buildSettings is MSBuildSubsystemSettings msbuild)
 				return RunMSBuild(context, msbuild, mode, clean);
-			throw new Exception(string.Format("{0} uses a build subsystem ({1}) that cannot be built from the command line", _LaunchInfo.SettingsFile ?? _Settings.SavedFileName, buildSettings?.GetType().Name ?? "none"));
+			// Any other kind of project is built by the steps of its build subsystem, as in the IDE
+			// (BuildSystemBase.WaitForCodeModelThenBuild).
+			using (var steps = context.GetSubsystem<BuildSubsystemBase>(true).CreateBuildSteps(context))
+				return (!clean || steps.Clean(context.StopEvent)) && (!build || steps.Build(false, context.StopEvent));
 		}
 	}
 
