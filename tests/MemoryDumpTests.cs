@@ -8,13 +8,13 @@ using Xunit;
 /// </summary>
 public class MemoryDumpTests
 {
-    const ulong Base = 0x20000000;
+    internal const ulong Base = 0x20000000;
 
     /// <summary>
     /// A RAM image at Base: a word, a pointer to a string, three halfwords 4 bytes apart and a
     /// pointer into unmapped memory.
     /// </summary>
-    class ImageMemory : MemoryReader
+    internal class ImageMemory : MemoryReader
     {
         readonly byte[] _Image = new byte[0x40];
 

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Text;
 using VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend;
 using VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Formatting;
 using Xunit;
@@ -13,31 +12,7 @@ using ZalmeZa.ELFParser;
 /// </summary>
 public class TraceProgramTests
 {
-    const ulong Base = 0x20000000;
-
-    class ImageMemory : MemoryReader
-    {
-        readonly byte[] _Image = new byte[0x40];
-
-        public ImageMemory()
-        {
-            BitConverter.GetBytes(0x11223344u).CopyTo(_Image, 0);
-            BitConverter.GetBytes((uint)Base + 0x10).CopyTo(_Image, 4);
-            BitConverter.GetBytes(0xDEAD0000u).CopyTo(_Image, 8);
-            Encoding.ASCII.GetBytes("hello\0").CopyTo(_Image, 0x10);
-            for (int i = 0; i < 3; i++)
-                BitConverter.GetBytes((ushort)(i + 1)).CopyTo(_Image, 0x20 + i * 4);
-        }
-
-        public override int ReadMemory(ulong address, byte[] buffer, int offset, int count)
-        {
-            if (address < Base || address >= Base + (ulong)_Image.Length)
-                return 0;
-            int done = Math.Min(count, _Image.Length - (int)(address - Base));
-            Array.Copy(_Image, (int)(address - Base), buffer, offset, done);
-            return done;
-        }
-    }
+    const ulong Base = MemoryDumpTests.Base;
 
     static readonly ISettingsSource Views = new ISettingsSource();
     static readonly ReadSettings Format = new ReadSettings(4, 1024);
@@ -67,12 +42,12 @@ public class TraceProgramTests
     {
         var graph = new CodeLayoutGraph(Format);
         var schema = Schema();
-        byte[] data = new FlatWalker(new ImageMemory(), Format, graph.BuildTracePrograms(schema, out var varMap)).Flatten();
+        byte[] data = new FlatWalker(new MemoryDumpTests.ImageMemory(), Format, graph.BuildTracePrograms(schema, out var varMap)).Flatten();
 
         var restored = graph.RestoreTracedValues(schema, data, null, null, -1, null, null);
 
         Assert.Equal("word=287454020{text={*text=\"hello\"}} table={[3]={[0]=1 [1]=2 [2]=3}}", Text(restored));
-        var fromDump = new DirectTracer(null, null).SynchronizeState(schema, new MemoryDumpSerializer(new ImageMemory(), Format).Serialize(schema));
+        var fromDump = new DirectTracer(null, null).SynchronizeState(schema, new MemoryDumpSerializer(new MemoryDumpTests.ImageMemory(), Format).Serialize(schema));
         Assert.Equal(Text(restored), Text(fromDump));
         Assert.Equal(0, varMap[schema[0]]);
     }
@@ -87,8 +62,8 @@ public class TraceProgramTests
         var readBack = SchemaReader.ReadSchema(ref stream, new ISettingsSource(), new ResourceCodecs.StringTable(strings.GetBytes()));
 
         var graph = new CodeLayoutGraph(Format);
-        byte[] data = new FlatWalker(new ImageMemory(), Format, graph.BuildTracePrograms(schema, out _)).Flatten();
-        Assert.Equal(data, new FlatWalker(new ImageMemory(), Format, graph.BuildTracePrograms(readBack, out _)).Flatten());
+        byte[] data = new FlatWalker(new MemoryDumpTests.ImageMemory(), Format, graph.BuildTracePrograms(schema, out _)).Flatten();
+        Assert.Equal(data, new FlatWalker(new MemoryDumpTests.ImageMemory(), Format, graph.BuildTracePrograms(readBack, out _)).Flatten());
         Assert.Equal(Text(graph.RestoreTracedValues(schema, data, null, null, -1, null, null)), Text(graph.RestoreTracedValues(readBack, data, null, null, -1, null, null)));
         Assert.Equal(stored, SchemaReader.WriteSchema(new ResourceCodecs.HashProvider(), readBack));
     }
@@ -98,7 +73,7 @@ public class TraceProgramTests
     {
         var schema = new[] { Node("bad", "hex:4", new TraceOperand.ConstantOperand(Base + 8), new DataLayout.FixedSizeLayout(4), Node("*bad", "uint:4", new TraceOperand.PointerOperand(), new DataLayout.FixedSizeLayout(4))) };
         var graph = new CodeLayoutGraph(Format);
-        byte[] data = new FlatWalker(new ImageMemory(), Format, graph.BuildTracePrograms(schema, out _)).Flatten();
+        byte[] data = new FlatWalker(new MemoryDumpTests.ImageMemory(), Format, graph.BuildTracePrograms(schema, out _)).Flatten();
 
         Assert.Equal("bad=00 00 AD DE{*bad=<unreadable>}", Text(graph.RestoreTracedValues(schema, data, null, null, -1, null, null)));
     }
@@ -149,7 +124,7 @@ public class TraceProgramTests
         var schema = new SymbolLookup(items).TopLevelTraceItems;
 
         var graph = new CodeLayoutGraph(Format);
-        byte[] data = new FlatWalker(new ImageMemory(), Format, graph.BuildTracePrograms(schema, out _)).Flatten();
+        byte[] data = new FlatWalker(new MemoryDumpTests.ImageMemory(), Format, graph.BuildTracePrograms(schema, out _)).Flatten();
 
         Assert.Equal("table={[3]={[0]=1 [1]=2 [2]=3}} name=536870928{*name=\"hello\"}", Text(graph.RestoreTracedValues(schema, data, null, null, -1, null, null)));
     }
