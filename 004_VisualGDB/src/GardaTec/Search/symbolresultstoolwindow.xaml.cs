@@ -731,10 +731,10 @@ namespace GardaTec.Search
             /// field. Copying it into a local would lose the count, the lazily created dummy node
             /// and later assignments.
             /// </summary>
-            private struct IncrementalNodeAddingContext
+            private class IncrementalNodeAddingContext
             {
-                private readonly Dictionary<DocumentPath, DocumentGroupingNode> _NodesByFullPath;
-                private readonly Dictionary<IResultDetails, SymbolGroupingNode> _NodesBySymbol;
+                private readonly Dictionary<DocumentPath, DocumentGroupingNode> _NodesByFullPath = new Dictionary<DocumentPath, DocumentGroupingNode>();
+                private readonly Dictionary<IResultDetails, SymbolGroupingNode> _NodesBySymbol = new Dictionary<IResultDetails, SymbolGroupingNode>();
                 private SymbolGroupingNode _DummySymbol;
 
                 private class DummySymbolNode : IResultDetails
