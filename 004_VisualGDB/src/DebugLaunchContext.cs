@@ -175,8 +175,9 @@ internal class DebugLaunchContext : PathSegments, ConsoleSignals.IWarningReporte
 	/// DebugSessionBase; an embedded project (EmbeddedDebugSubsystemSettings) the session of its
 	/// EmbeddedDebugSubsystem; an Android project (AndroidDebugSubsystemSettings) the
 	/// AndroidLaunchSession of its AndroidDebugSubsystem; a Linux project (RemoteDebugSubsystemSettings)
-	/// the RemoteGdbSession of its RemoteDebugSession, after that one's edition check. Other sessions
-	/// are not in this build yet.
+	/// the RemoteGdbSession of its RemoteDebugSession, after that one's edition check; a kernel
+	/// extension (KEXTDebugSubsystemSettings) the KextDebugSession of its KextDebugSubsystem, after
+	/// that one's. Other sessions are not in this build yet.
 	/// </summary>
 	IDebugCustomizationService StartSession()
 	{
@@ -190,6 +191,8 @@ internal class DebugLaunchContext : PathSegments, ConsoleSignals.IWarningReporte
 			return GetSubsystem<AndroidDebugSubsystem>(true).StartDebugSession(this, LaunchOptions);
 		if (base.Configuration.Debug is VisualGDB.Backend.Subsystems.Debugging.RemoteDebugSubsystemSettings)
 			return GetSubsystem<RemoteDebugSession>(true).CreateLaunchSession(this, LaunchOptions);
+		if (base.Configuration.Debug is VisualGDB.Backend.Subsystems.Debugging.KEXTDebugSubsystemSettings)
+			return GetSubsystem<KextDebugSubsystem>(true).CreateSession(this, LaunchOptions);
 		throw new NotSupportedException("Cannot start a debug session for " + ProjectDirectory + ": this build has no GDB session launcher for the project's debug settings");
 	}
 
