@@ -56,15 +56,14 @@ int main(void) { return samples[0] + label[0]; }
     }
 
     /// <summary>
-    /// The loader reads type entries only with FileFlags.Execute (see CompilationUnit.Create), so
-    /// it is passed here beside the window's Write | Hidden.
+    /// With the window's Write | Hidden each unit resolves its types into the merged dictionary.
     /// </summary>
     [Fact]
     public void GlobalArrayIsTracedAsItsElementsFromItsDebugType()
     {
         using (var reader = new DwarfReader(Path.Combine(dir, "prog"), null, null, false))
         {
-            var index = reader.BuildSymbols(SymbolSource.DefaultSymbolRoot, FileFlags.Write | FileFlags.Hidden | FileFlags.Execute, ResolverOptions.Default, null, null);
+            var index = reader.BuildSymbols(SymbolSource.DefaultSymbolRoot, FileFlags.Write | FileFlags.Hidden, ResolverOptions.Default, null, null);
             var samples = index.RootLevelSymbols.Single(s => s.UserFriendlyName == "samples");
             Assert.Contains(new VariableSource(index, null).TopLevelVariables, v => v.UserFriendlyName == "samples" && v.Address == samples.Address);
 

@@ -223,8 +223,10 @@ public class CompilationUnit
 
 	/// <summary>
 	/// Loads one unit. Functions are kept with FileFlags.System, variables with FileFlags.Write,
-	/// line-table rows with FileFlags.Read and types with FileFlags.Execute. The collector, if any,
-	/// gets the code range of every function and then the unit's DW_AT_ranges value.
+	/// line-table rows with FileFlags.Read and types with FileFlags.Execute or FileFlags.Hidden;
+	/// with Hidden alone the unit resolves its types into the builder's TypeBuilder itself. The
+	/// collector, if any, gets the code range of every function and then the unit's DW_AT_ranges
+	/// value.
 	/// </summary>
 	internal static CompilationUnit Create(SymbolCollection.SymbolCollectionBuilder builder, DebugInfo unit, Collector collector, int index)
 	{
@@ -261,6 +263,8 @@ public class CompilationUnit
 		TypeCollection types = null;
 		if (builder.HasOption(FileFlags.Execute))
 			types = builder.TypeBuilder != null ? builder.DefinitionIndex : new TypeCollection();
+		else if (builder.TypeBuilder != null)
+			types = new TypeCollection();
 
 		foreach (var entry in tree.Entries.OrderBy(e => e.Offset))
 		{
@@ -292,7 +296,14 @@ public class CompilationUnit
 				types.AddType(entry.Offset, MakeType(tree, entry, reader, fileIndices, builder.Strings));
 		}
 
-		var result = new CompilationUnit(name, compDir, header, index, symbols.ToArray(), program, fileIndices, builder.Strings, builder.TypeBuilder != null ? null : types);
+		var symbolArray = symbols.ToArray();
+		if (builder.TypeBuilder != null && builder.DefinitionIndex == null)
+		{
+			types.Resolve(builder.TypeBuilder);
+			types.RemapTokens(symbolArray);
+		}
+
+		var result = new CompilationUnit(name, compDir, header, index, symbolArray, program, fileIndices, builder.Strings, builder.TypeBuilder != null ? null : types);
 		result._Offset = unit.Offset;
 		collector?.Visit(result, root.Attributes.GetOrDefault(DwarfConstants.dwarf_attribute.DW_AT_ranges) as DebugInfo.DieAttributes.AttributeValue.DwarfAttribute);
 		return result;
