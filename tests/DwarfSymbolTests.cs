@@ -89,6 +89,28 @@ int main(void)
         }
     }
 
+    [Fact]
+    public void WithHiddenAloneEachUnitMapsItsVariablesToTheMergedTypes()
+    {
+        File.WriteAllText(Path.Combine(dir, "point.h"), "typedef struct point { int x, y; } point_t;\n");
+        File.WriteAllText(Path.Combine(dir, "a.c"), "#include \"point.h\"\npoint_t origin;\nint main(void) { return origin.x; }\n");
+        File.WriteAllText(Path.Combine(dir, "b.c"), "#include \"point.h\"\npoint_t corners[2];\n");
+        var process = Process.Start(new ProcessStartInfo("gcc", "-g -O0 -o two a.c b.c") { WorkingDirectory = dir, UseShellExecute = false });
+        process.WaitForExit();
+        Assert.Equal(0, process.ExitCode);
+        using (var reader = new DwarfReader(Path.Combine(dir, "two")))
+        {
+            var index = reader.BuildSymbols(SymbolSource.DefaultSymbolRoot, FileFlags.Write | FileFlags.Hidden, ResolverOptions.Default);
+            var origin = index.RootLevelSymbols.Single(s => s.Name == "origin").VariableObject;
+            var corners = index.RootLevelSymbols.Single(s => s.Name == "corners").VariableObject;
+            Assert.Equal("point_t", origin.Name);
+            Assert.Equal(8, origin.ByteSize);
+            Assert.Equal(16, corners.ByteSize);
+            // The second unit's point_t is merged into the first one's.
+            Assert.Same(origin, index.UnitList.Types.FindType(corners.BaseType.Identity));
+        }
+    }
+
     [Theory]
     [InlineData("-gdwarf-4")]
     [InlineData("-gdwarf-5")]
