@@ -1,3 +1,7 @@
+using System.Diagnostics;
+using System.IO;
+using System.Reflection;
+using BSPEngine;
 using VisualGDB;
 using VisualGDB.ExternalProjectSubsystems.Embedded.ESPIDF;
 using Xunit;
@@ -32,6 +36,51 @@ public class EspIdfMakeBuildTests
 		finally
 		{
 			AppHost.ActionRunner = previousRunner;
+		}
+	}
+
+	/// <summary>
+	/// The IDE's quick up-to-date check of the project (EspIdfProject.IsUpToDate) reads the files
+	/// that a build recorded (ProjectStateTracker.RecordBuildState): after a build that succeeds it
+	/// passes until a source changes.
+	/// </summary>
+	[Fact]
+	public void ASucceededBuildLetsTheQuickUpToDateCheckPassUntilASourceChanges()
+	{
+		string dir = Path.Combine(Path.GetTempPath(), "espidfmake-" + Path.GetRandomFileName());
+		Directory.CreateDirectory(Path.Combine(dir, "bin"));
+		Directory.CreateDirectory(Path.Combine(dir, "main"));
+		// Stands in for the toolchain's shell, in which make runs: it succeeds.
+		string shell = Path.Combine(dir, "bin", "bash.exe");
+		File.WriteAllText(shell, "#!/bin/sh\nexit 0\n");
+		Process.Start("chmod", "+x " + shell).WaitForExit();
+		File.WriteAllText(Path.Combine(dir, "Makefile"), "PROJECT_NAME := app\n");
+		File.WriteAllText(Path.Combine(dir, "main", "main.c"), "void app_main(void) {}\n");
+		var settings = new VisualGDBProjectSettings2(Path.Combine(dir, "app.vgdbsettings")) { Project = new ESPIDFProjectSubsystemSettings(), Build = new ESPIDFBuildSubsystemSettings(), Configurations = SettingsProvider.b() };
+		var previousRunner = AppHost.ActionRunner;
+		AppHost.ActionRunner = new AppHost.ConsoleActionRunner(null, new VisualGDBSettings());
+		try
+		{
+			using (var context = new PathSegments(settings, null, null, PathSegments.ContextKind.Default, ContextFlags.None, new VisualGDB.Backend.Subsystems.IDELevelProjectInfoForDebugging { ConfigurationNameOverride = "Debug" }))
+			{
+				var loaded = new LoadedToolchain(new ToolchainSource.Other(dir), new Toolchain { ToolchainID = "test.esp32", GNUTargetID = "xtensa-esp32-elf" }, false);
+				typeof(PathSegments).GetField("_Toolchain", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(context, new ToolchainInfo(loaded.CreateToolchainDefinition(), dir, null, loaded, null, default(EvaluationContext2)));
+				var subsystem = (CheckoutLocator)ConfigurationLocator.Locate<IProjectSubsystem>(context.Configuration.Project, true).CreateSubsystem(context, ContextFlags.None);
+				var provider = Assert.IsType<SettingsProvider>(ConfigurationLocator.Locate<IPathResolver2>(context.Configuration.Build, true).Resolve(context, subsystem));
+				Assert.False(new EspIdfProject.ProjectStateTracker(context).IsUpToDate());
+
+				using (var steps = provider.CreateBuildSteps(context))
+					Assert.True(steps.Build(false, null));
+				Assert.True(new EspIdfProject.ProjectStateTracker(context).IsUpToDate());
+
+				File.SetLastWriteTime(Path.Combine(dir, "main", "main.c"), System.DateTime.Now.AddMinutes(1));
+				Assert.False(new EspIdfProject.ProjectStateTracker(context).IsUpToDate());
+			}
+		}
+		finally
+		{
+			AppHost.ActionRunner = previousRunner;
+			Directory.Delete(dir, true);
 		}
 	}
 }

@@ -107,7 +107,8 @@ internal class SettingsProvider : BuildSubsystemBase
 
 	/// <summary>
 	/// make (all, or clean) in the project directory with the configuration's BUILD_DIR_BASE and
-	/// SDKCONFIG; a rebuild cleans first.
+	/// SDKCONFIG; a rebuild cleans first. A build that succeeds records the project's files for the
+	/// IDE's quick up-to-date check (EspIdfProject.IsUpToDate reads the record).
 	/// </summary>
 	class MakeBuild : ProjectBuildBase2
 	{
@@ -131,7 +132,10 @@ internal class SettingsProvider : BuildSubsystemBase
 		{
 			if (rebuild && !CleanProject(cancelEvent))
 				return false;
-			return RunMake("all");
+			if (!RunMake("all"))
+				return false;
+			new EspIdfProject.ProjectStateTracker(_Context).RecordBuildState(_Provider.d(_Context));
+			return true;
 		}
 
 		public override bool CleanProject(EventWaitHandle cancelEvent) => RunMake("clean");
