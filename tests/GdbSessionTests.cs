@@ -380,4 +380,40 @@ int main(void)
             Assert.Contains(modules, m => m.Name.StartsWith("libc.so") && m.IsLoaded && m.Size > 0);
         }
     }
+
+    /// <summary>
+    /// The stop awaited through BeginWaitingForBreak (FlashPatchCommand's step, a debug method's
+    /// InterceptFirstStoppedEvent) is consumed, not shown; the next stop is shown again.
+    /// </summary>
+    [Fact]
+    public void StopAwaitedThroughBreakWaiterIsNotShown()
+    {
+        var session = new GdbSession2(new GDBController.GDBSettings(), GdbPatterns());
+        int shown = 0;
+        var stopped = new ManualResetEvent(false);
+        session.StopReceived += (s, e) => { Interlocked.Increment(ref shown); stopped.Set(); };
+
+        using (var channel = StartGdb(session))
+        {
+            Assert.True(session.AttachTransport(channel, true));
+            Assert.True(session.ExecuteMi("-file-exec-and-symbols prog").Succeeded);
+            Assert.NotNull(session.Options.SetBreakpointByLocation("add"));
+            string error;
+            Assert.True(session.Run(out error), error);
+            Assert.True(stopped.WaitOne(20000), "no stop reported");
+
+            shown = 0;
+            stopped.Reset();
+            using (var waiter = session.BeginWaitingForBreak())
+            {
+                Assert.True(session.Step(GdbDebugger.StepKind.StepInstruction, -1, false, out error), error);
+                Assert.True(waiter.WaitOne(20000), "the step did not stop");
+            }
+            Thread.Sleep(500);
+            Assert.Equal(0, shown);
+
+            Assert.True(session.Step(GdbDebugger.StepKind.StepInstruction, -1, false, out error), error);
+            Assert.True(stopped.WaitOne(20000), "the next stop is not shown");
+        }
+    }
 }

@@ -4,23 +4,25 @@ using System.Threading;
 public partial class GdbSession2 : GdbSession
 {
 	/// <summary>
-	/// Waits for the target to stop. Made before the command that lets it run, so that a stop
-	/// that comes at once is not missed; disposing it stops the watching.
+	/// Waits for the target to stop, consuming the stop (ResponseSession.BeginHiddenStep). Made
+	/// before the command that lets it run, so that a stop that comes at once is not missed;
+	/// disposing it stops the watching.
 	/// </summary>
 	public BreakWaiter BeginWaitingForBreak() => new BreakWaiter(this);
 
 	public class BreakWaiter : BSPEngine.IHiddenStopAwaiter
 	{
 		readonly ResponseSession _Session;
-		readonly ManualResetEvent _Stopped = new ManualResetEvent(false);
+		readonly ManualResetEvent _Stopped;
 
+		/// <summary>
+		/// The session's hidden step: the stop sets the event instead of being shown.
+		/// </summary>
 		public BreakWaiter(ResponseSession session)
 		{
 			_Session = session;
-			_Session.StopReceived += OnStopReceived;
+			_Stopped = session.BeginHiddenStep();
 		}
-
-		void OnStopReceived(ResponseSession session, ItemEventArgs args) => _Stopped.Set();
 
 		/// <summary>
 		/// True when the target stopped within timeout milliseconds.
@@ -31,7 +33,8 @@ public partial class GdbSession2 : GdbSession
 
 		public void Dispose()
 		{
-			_Session.StopReceived -= OnStopReceived;
+			if (!_Stopped.WaitOne(0))
+				_Session.CancelHiddenStep();
 		}
 	}
 }
