@@ -238,13 +238,25 @@ public partial class PathUtilities2 : ITokenizationService
 
 	/// <summary>
 	/// A clang-format session of the engine over the given .clang-format text (016: a style the user
-	/// edits, applied to the open file through EditorContext.FormatSourceFile).
+	/// edits, applied to the open file through EditorContext.FormatSourceFile), without the lines
+	/// that the "Ignored clang-format statements" setting filters out (005 FilterIgnoredStatements).
 	/// </summary>
 	public RemoteTextBuffer CreateCustomFormattingEngine(string styleContents)
 	{
 		var formatter = new CppEngineProxy().CreateTextBuffer();
-		formatter.SetText(styleContents);
+		formatter.SetText(FilterIgnoredStatements(styleContents));
 		return formatter;
+	}
+
+	/// <summary>
+	/// Each ';'-separated filter drops any line that contains it (005 ClangIntelliSenseService).
+	/// </summary>
+	string FilterIgnoredStatements(string src)
+	{
+		if (string.IsNullOrEmpty(Settings.FormattingEngine.IgnoredClangFormatStatements?.Trim()))
+			return src;
+		var filters = Settings.FormattingEngine.IgnoredClangFormatStatements.Split(';');
+		return string.Join("\n", src.Split('\n').Where(l => !filters.Any(l.Contains)));
 	}
 
 	public struct EngineMemoryStatistics
