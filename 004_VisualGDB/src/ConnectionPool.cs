@@ -54,7 +54,8 @@ public class ConnectionPool : IDisposable
 	}
 
 	/// <summary>
-	/// A runner for the host: this computer when no host is given, an SSH host otherwise (it must
+	/// A runner for the host: this computer when no host is given, the distribution's runner
+	/// (CommandRunnerBase.CreateForDistro) for a Linux subsystem host, an SSH host otherwise (it must
 	/// be among the stored hosts). Connecting reports its progress to the reporter, if any; a host
 	/// that cannot be reached throws.
 	/// </summary>
@@ -62,6 +63,8 @@ public class ConnectionPool : IDisposable
 	{
 		if (!RemoteHostSettings.IsValid(host))
 			return CommandRunner2.CreateLocal();
+		if (host.Transport == TransportType.LinuxSubsystem)
+			return new CommandRunner2(CommandRunnerBase.CreateForDistro(new ExecutionContext(host.HostName)), host, false);
 		if (host.Transport != TransportType.SSH)
 			throw new NotSupportedException("Connections over " + host.Transport + " are not supported for " + host.HostName);
 
