@@ -17,13 +17,17 @@ class MultiShellCommandProvider : CommandRunnerBase
 	protected override CommandSessionBase CreateLineProcess(ILineListener listener, string command, string arguments, string workingDirectory, ExpandedEnvironment environment, CommandFlags flags)
 	{
 		var action = new CommandLineAction { Command = command, Arguments = arguments, WorkingDirectory = workingDirectory, Environment = environment };
-		return new MultiShellSession(Distro, action, flags, listener);
+		var session = new MultiShellSession(Distro, action, flags, listener);
+		session.HandleSudoPrompt();
+		return session;
 	}
 
 	protected override CommandSessionBase CreatePipeProcess(DeviceTarget target, string command, string arguments, string workingDirectory, ExpandedEnvironment environment, CommandFlags flags)
 	{
 		var action = new CommandLineAction { Command = command, Arguments = arguments, WorkingDirectory = workingDirectory, Environment = environment };
-		return new MultiShellSession(Distro, action, flags, target);
+		var session = new MultiShellSession(Distro, action, flags, target);
+		session.HandleSudoPrompt();
+		return session;
 	}
 
 	public class MultiShellSession : CommandSessionBase

@@ -13,13 +13,17 @@ class ShellCommandProvider : CommandRunnerBase
 	protected override CommandRunnerBase.CommandSessionBase CreatePipeProcess(DeviceTarget target, string command, string arguments, string workingDirectory, ExpandedEnvironment environment, CommandFlags flags)
 	{
 		var action = new CommandLineAction { Command = command, Arguments = arguments, WorkingDirectory = workingDirectory, Environment = environment };
-		return new ShellCommandSession(Distro, action, flags, target, false);
+		var session = new ShellCommandSession(Distro, action, flags, target, false);
+		session.HandleSudoPrompt();
+		return session;
 	}
 
 	protected override CommandRunnerBase.CommandSessionBase CreateLineProcess(ILineListener listener, string command, string arguments, string workingDirectory, ExpandedEnvironment environment, CommandFlags flags)
 	{
 		var action = new CommandLineAction { Command = command, Arguments = arguments, WorkingDirectory = workingDirectory, Environment = environment };
-		return new ShellCommandSession(Distro, action, flags, listener, false);
+		var session = new ShellCommandSession(Distro, action, flags, listener, false);
+		session.HandleSudoPrompt();
+		return session;
 	}
 
 	public static void WriteEnvironmentScript(string commandLine, string workingDirectory, ModifiedEnvirionment environment, CommandFlags flags, string scriptFile, out string sudoCookie)
