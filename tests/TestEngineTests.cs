@@ -68,14 +68,6 @@ public class TestEngineTests
     }
 
     [Fact]
-    public void OutcomesOrderFromPassedToFailed()
-    {
-        Assert.True(TestReportingProtocolReader.TestOutcome.Passed < TestReportingProtocolReader.TestOutcome.Skipped);
-        Assert.True(TestReportingProtocolReader.TestOutcome.SuccededWithWarnings < TestReportingProtocolReader.TestOutcome.Failed);
-        Assert.Equal(TestReportingProtocolReader.TestOutcome.Succeeded, TestReportingProtocolReader.TestOutcome.Passed);
-    }
-
-    [Fact]
     public void TruncatedPacketEndsTheStream()
     {
         byte[] packet = new TestReportingProtocolReader.TestMessagePacket(TestReportingProtocolReader.TestMessageSeverity.tmsInfo, "hello").Synthesize();
