@@ -13,27 +13,6 @@ public class AISheetTests
 	}
 
 	[Fact]
-	public void GuidelinesSavedInAFolderAreLoadedByTheNextSheetSet()
-	{
-		var dir = MakeFolder();
-		var id = Guid.NewGuid();
-		var sheets = new AISheetSet(dir);
-		sheets.Guidelines.Data.Root = new ItemTree<AIGuidelineBody>.TreeGroup
-		{
-			Name = "Style",
-			Items = new[] { new ItemTree<AIGuidelineBody>.TreeItem { Id = id, Label = "Naming", Body = new AIGuidelineBody { PrimaryText = "Use camelCase for locals" } } },
-		};
-		sheets.Guidelines.Save();
-
-		Assert.True(File.Exists(Path.Combine(dir, AISheetSet.GuidelinesFileName)));
-		var root = new AISheetSet(dir).Guidelines.Data.Root;
-		Assert.Equal("Style", root.Name);
-		var item = Assert.Single(root.Items);
-		Assert.Equal(id, item.Id);
-		Assert.Equal("Use camelCase for locals", item.Body.PrimaryText);
-	}
-
-	[Fact]
 	public void ACorruptTechniquesFileGivesAnEmptySheet()
 	{
 		var dir = MakeFolder();

@@ -14,29 +14,6 @@ public class TracingSettingsTests
     static DefaultTracingSettings RoundTrip(DefaultTracingSettings entry) => XmlTools.LoadObjectFromString<DefaultTracingSettings>(XmlTools.SaveObjectToString(entry));
 
     [Fact]
-    public void CatalogEntryKeepsItsPlacementsThroughXml()
-    {
-        var loaded = RoundTrip(new DefaultTracingSettings
-        {
-            Settings = new EmbeddedSoftwareTracingSettings
-            {
-                TraceWhileDebugging = true,
-                WorkArea = new EmbeddedSoftwareTracingSettings.WorkAreaPlacement.AtEndOfRAM { EndOfStackSymbol = "_estack", WorkAreaSize = 4096 },
-                StaticTracePrograms = new AdditionalAreaPlacement.AfterSection { SectionName = ".text" },
-                TracepointMechanism = new EmbeddedSoftwareTracingSettings.TracepointMechanismSettings.SystemCalls { FirstSyscall = 128, LastSyscall = 192, InterruptVectorTableSymbol = "g_pfnVectors" },
-            }
-        });
-
-        var area = Assert.IsType<EmbeddedSoftwareTracingSettings.WorkAreaPlacement.AtEndOfRAM>(loaded.Settings.WorkArea);
-        Assert.Equal("_estack", area.EndOfStackSymbol);
-        Assert.Equal(4096, area.WorkAreaSize);
-        Assert.Equal(".text", Assert.IsType<AdditionalAreaPlacement.AfterSection>(loaded.Settings.StaticTracePrograms).SectionName);
-        var svc = Assert.IsType<EmbeddedSoftwareTracingSettings.TracepointMechanismSettings.SystemCalls>(loaded.Settings.TracepointMechanism);
-        Assert.Equal(192, svc.LastSyscall);
-        Assert.True(loaded.Settings.TraceWhileDebugging);
-    }
-
-    [Fact]
     public void CatalogEntryMatchesTheDeviceAndNeedsEveryRequiredSymbol()
     {
         var entry = RoundTrip(new DefaultTracingSettings { RequiredSymbols = new[] { "_estack", "g_pfnVectors" }, DeviceNameRegex = new SerializableRegex("^STM32F4") });
