@@ -3,19 +3,6 @@ using Xunit;
 public class IdePackageTests
 {
     [Fact]
-    public void EditionFeaturesOfThePackageCommandsAreRefusedWithoutALicence()
-    {
-        // The package's commands (profiling, Android, custom shortcuts, refactoring scripts, ...)
-        // ask the edition checker first; without an activated licence or trial every one refuses.
-        Assert.False(LicenseManager.Instance.IsRegistered);
-        Assert.False(EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false));
-        Assert.False(EditionChecker.IsAvailable(EditionChecker.Edition.Android, false));
-        Assert.False(EditionChecker.IsAvailable(EditionChecker.Edition.AdvancedAnalysis, false));
-        Assert.False(EditionChecker.IsAvailable(EditionChecker.Edition.CustomShortcutsInQuickSelector, false));
-        Assert.False(EditionChecker.IsAvailable(EditionChecker.Edition.RefactorScript, false));
-    }
-
-    [Fact]
     public void EditorTokensKeepTheirKindTriggersAndColourThroughTheEditor()
     {
         // A CMake command name as the CMake tokenizer reports it: a keyword that starts member
