@@ -77,4 +77,82 @@ public class EmbeddedDebugSessionTests
             Directory.Delete(dir, true);
         }
     }
+
+    /// <summary>
+    /// A debug method plug-in whose stub asks for GDB's asynchronous non-stop mode before its
+    /// startup commands connect GDB (ISimpleGDBSession.EnableAsyncMode).
+    /// </summary>
+    class NonStopController : IDebugMethodController
+    {
+        readonly IDebugMethodController _Inner;
+        public NonStopController(IDebugMethodController inner) { _Inner = inner; }
+        public bool SupportsConnectionTesting => _Inner.SupportsConnectionTesting;
+        public IGDBStubInstance StartGDBStub(IDebugStartService host, DebugStartContext context) => new Stub(_Inner.StartGDBStub(host, context));
+
+        class Stub : IGDBStubInstance
+        {
+            readonly IGDBStubInstance _Inner;
+            public Stub(IGDBStubInstance inner) { _Inner = inner; }
+            public IExternalToolInstance Tool => _Inner.Tool;
+            public object LocalGDBEndpoint => _Inner.LocalGDBEndpoint;
+            public bool WaitForToolToStart(ManualResetEvent abortFlag) => _Inner.WaitForToolToStart(abortFlag);
+            public ILiveMemoryEvaluator CreateLiveMemoryEvaluator(IDebugStartService host) => _Inner.CreateLiveMemoryEvaluator(host);
+            public string TryGetMeaningfulErrorMessageFromStubOutput() => _Inner.TryGetMeaningfulErrorMessageFromStubOutput();
+            public IConsoleOutputClassifier OutputClassifier => _Inner.OutputClassifier;
+            public void Dispose() => _Inner.Dispose();
+
+            public void ConnectGDBToStub(IDebugStartService host, ISimpleGDBSession session)
+            {
+                session.EnableAsyncMode(GDBAsyncMode.Enabled, true, false);
+                _Inner.ConnectGDBToStub(host, session);
+            }
+        }
+    }
+
+    /// <summary>
+    /// The mode that the debug method chose is the session's own (TryAcquireSession and
+    /// TryContinue go by it).
+    /// </summary>
+    [Fact]
+    public void AsyncModeThatTheDebugMethodEnablesIsTheSessions()
+    {
+        string dir = Path.Combine(Path.GetTempPath(), "embsession-" + Path.GetRandomFileName());
+        Directory.CreateDirectory(dir);
+        try
+        {
+            File.WriteAllText(Path.Combine(dir, "prog.c"), "int add(int a, int b) { return a + b; }\nint main() { return add(20, 22) == 42 ? 0 : 1; }\n");
+            var gcc = Process.Start(new ProcessStartInfo("gcc", "-g -O0 -o prog prog.c") { WorkingDirectory = dir, UseShellExecute = false });
+            gcc.WaitForExit();
+            Assert.Equal(0, gcc.ExitCode);
+            string program = Path.Combine(dir, "prog");
+
+            var reference = new DebugMethodReference { ID = "gdbserver" };
+            var settings = new EmbeddedDebugSubsystemSettings { DebugMethod = reference };
+            var method = new DebugMethod
+            {
+                ID = "gdbserver",
+                UserFriendlyName = "gdbserver",
+                GDBStubCommand = new CommandLineToolLaunchInfo { Command = "gdbserver", Arguments = "127.0.0.1:$$SYS:GDB_PORT$$ " + program, WorkingDirectory = dir },
+                GDBStartupCommands = new[] { "target remote :$$SYS:GDB_PORT$$" },
+            };
+            var configured = new ConfiguredDebugMethod(new LoadedBSP.LoadedDebugMethod(method, null, dir), reference, cd => new NonStopController(new GdbStubDebugMethodController(cd)));
+
+            var project = new VisualGDBProjectSettings2 { Debug = settings };
+            string file = Path.Combine(dir, "prog.vgdbsettings");
+            project.SaveAsOrThrow(file, true);
+            var loaded = VisualGDBProjectSettings2.Load(new ProjectSettingsFileInfo(file));
+            using (var context = new DebugLaunchContext(loaded, null, new GDBSessionLaunchOptions(new IDELevelProjectInfoForDebugging { TargetPath = program }), null, LaunchMode.Default, PathSegments.ContextKind.Default))
+            using (var session = new GdbServerSession(context, settings, configured))
+            {
+                session.ApplySettings(null, false);
+                var gdb = session.Profile;
+                Assert.True(gdb.AsyncExecutionEnabled);
+                Assert.True(gdb.NonStopEnabled);
+            }
+        }
+        finally
+        {
+            Directory.Delete(dir, true);
+        }
+    }
 }

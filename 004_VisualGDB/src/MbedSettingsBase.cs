@@ -254,8 +254,7 @@ internal class MbedSettingsBase : DebugSessionBase, ISimpleGDBSession, IGdbLaunc
 
 	public void EnableAsyncMode(GDBAsyncMode async, bool nonstop, bool useInterruptToBreak)
 	{
-		Session.ExecuteCommandFormat("set mi-async {0}", async == GDBAsyncMode.Enabled ? "on" : "off");
-		Session.ExecuteCommandFormat("set non-stop {0}", nonstop ? "on" : "off");
+		Session.SetAsyncMode(async == GDBAsyncMode.Enabled, nonstop, false);
 		if (useInterruptToBreak)
 			Session.SwapInterruptHandler(new GdbInterruptHandler(Session));
 	}
