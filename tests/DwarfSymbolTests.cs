@@ -37,7 +37,12 @@ int main(void)
 
     void Build(string dwarfVersion)
     {
-        var process = Process.Start(new ProcessStartInfo("gcc", "-g " + dwarfVersion + " -O0 -o prog prog.c") { WorkingDirectory = dir, UseShellExecute = false });
+        Gcc("-g " + dwarfVersion + " -O0 -o prog prog.c");
+    }
+
+    void Gcc(string arguments)
+    {
+        var process = Process.Start(new ProcessStartInfo("gcc", arguments) { WorkingDirectory = dir, UseShellExecute = false });
         process.WaitForExit();
         Assert.Equal(0, process.ExitCode);
     }
@@ -95,9 +100,7 @@ int main(void)
         File.WriteAllText(Path.Combine(dir, "point.h"), "typedef struct point { int x, y; } point_t;\n");
         File.WriteAllText(Path.Combine(dir, "a.c"), "#include \"point.h\"\npoint_t origin;\nint main(void) { return origin.x; }\n");
         File.WriteAllText(Path.Combine(dir, "b.c"), "#include \"point.h\"\npoint_t corners[2];\n");
-        var process = Process.Start(new ProcessStartInfo("gcc", "-g -O0 -o two a.c b.c") { WorkingDirectory = dir, UseShellExecute = false });
-        process.WaitForExit();
-        Assert.Equal(0, process.ExitCode);
+        Gcc("-g -O0 -o two a.c b.c");
         using (var reader = new DwarfReader(Path.Combine(dir, "two")))
         {
             var index = reader.BuildSymbols(SymbolSource.DefaultSymbolRoot, FileFlags.Write | FileFlags.Hidden, ResolverOptions.Default);
@@ -108,6 +111,31 @@ int main(void)
             Assert.Equal(16, corners.ByteSize);
             // The second unit's point_t is merged into the first one's.
             Assert.Same(origin, index.UnitList.Types.FindType(corners.BaseType.Identity));
+        }
+    }
+
+    [Fact]
+    public void ARowInsideAFunctionGivesItsOwnFileAndLine()
+    {
+        File.WriteAllText(Path.Combine(dir, "body.inc"), "return x * 2;\n");
+        File.WriteAllText(Path.Combine(dir, "inc.c"), "\nint twice(int x)\n{\n#include \"body.inc\"\n}\nint main(void) { return twice(3); }\n");
+        Gcc("-g -O0 -o inc inc.c");
+        using (var reader = new DwarfReader(Path.Combine(dir, "inc")))
+        {
+            // The units as the address resolver (SymbolResolver2) loads them with the line table.
+            var unit = reader.LoadUnits(FileFlags.Write | FileFlags.Hidden | FileFlags.System | FileFlags.Read).Symbols.Single(u => u.Name == "inc.c");
+            var map = new System.Collections.Generic.Dictionary<ulong, SourceLocation3>();
+            unit.AddLineEntries(map);
+
+            var row = map[unit.LineProgram.Lines.Single(l => Path.GetFileName(l.File.FullPath) == "body.inc").Address];
+            Assert.Equal("twice", row.Function.Name);
+            Assert.Equal("body.inc", Path.GetFileName(row.File));
+            Assert.Equal(1, row.Function.Line);
+
+            // The function's entry keeps its declaration.
+            var entry = map[row.Function.Address];
+            Assert.Equal("inc.c", Path.GetFileName(entry.File));
+            Assert.Equal(2, entry.Function.Line);
         }
     }
 

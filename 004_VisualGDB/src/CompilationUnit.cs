@@ -167,7 +167,7 @@ public class CompilationUnit
 
 	/// <summary>
 	/// Maps the entry address of each function, and with the line table loaded the address of
-	/// each row inside a function, to the function and the file.
+	/// each row inside a function, to the function and the file and line (of the row).
 	/// </summary>
 	public void AddLineEntries(Dictionary<ulong, SourceLocation3> result)
 	{
@@ -181,7 +181,12 @@ public class CompilationUnit
 				continue;
 			int i = functions.BinarySearchForLowerBound(line.Address, (f, a) => f.Address.CompareTo(a));
 			if (i >= 0 && line.Address < functions[i].EndAddress)
-				result[line.Address] = new SourceLocation3(functions[i], line.File.FullPath);
+			{
+				// The row's file goes with the row's line (counted from 1), not the declaration's.
+				var row = functions[i];
+				row.Line = line.Line + 1;
+				result[line.Address] = new SourceLocation3(row, line.File.FullPath);
+			}
 		}
 	}
 
