@@ -1,5 +1,7 @@
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using BSPEngine;
 using VisualGDB;
@@ -63,8 +65,7 @@ public class EspIdfMakeBuildTests
 		{
 			using (var context = new PathSegments(settings, null, null, PathSegments.ContextKind.Default, ContextFlags.None, new VisualGDB.Backend.Subsystems.IDELevelProjectInfoForDebugging { ConfigurationNameOverride = "Debug" }))
 			{
-				var loaded = new LoadedToolchain(new ToolchainSource.Other(dir), new Toolchain { ToolchainID = "test.esp32", GNUTargetID = "xtensa-esp32-elf" }, false);
-				typeof(PathSegments).GetField("_Toolchain", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(context, new ToolchainInfo(loaded.CreateToolchainDefinition(), dir, null, loaded, null, default(EvaluationContext2)));
+				SetToolchain(context, dir);
 				var subsystem = (CheckoutLocator)ConfigurationLocator.Locate<IProjectSubsystem>(context.Configuration.Project, true).CreateSubsystem(context, ContextFlags.None);
 				var provider = Assert.IsType<SettingsProvider>(ConfigurationLocator.Locate<IPathResolver2>(context.Configuration.Build, true).Resolve(context, subsystem));
 				Assert.False(new EspIdfProject.ProjectStateTracker(context).IsUpToDate());
@@ -82,5 +83,43 @@ public class EspIdfMakeBuildTests
 			AppHost.ActionRunner = previousRunner;
 			Directory.Delete(dir, true);
 		}
+	}
+
+	/// <summary>
+	/// The project's smart terminal (ProjectConfiguration.CollectBuildArtifacts) offers the shell
+	/// environment of the project's ESP-IDF toolchain (EspIdfToolchain.AddArtifacts).
+	/// </summary>
+	[Fact]
+	public void TheSmartTerminalOfTheProjectOffersTheEspIdfEnvironment()
+	{
+		string dir = Path.Combine(Path.GetTempPath(), "espidfterm-" + Path.GetRandomFileName());
+		Directory.CreateDirectory(dir);
+		var settings = new VisualGDBProjectSettings2(Path.Combine(dir, "app.vgdbsettings")) { Project = new ESPIDFProjectSubsystemSettings(), Build = new ESPIDFBuildSubsystemSettings(), Debug = new VisualGDB.Backend.Subsystems.Debugging.EmbeddedDebugSubsystemSettings(), Configurations = SettingsProvider.b() };
+		var previousRunner = AppHost.ActionRunner;
+		AppHost.ActionRunner = new AppHost.ConsoleActionRunner(null, new VisualGDBSettings());
+		try
+		{
+			using (var configuration = new ProjectConfiguration(settings, null, null))
+			{
+				SetToolchain(configuration, dir);
+				var artifacts = new List<GardaTec.Terminal.ProjectLevelSmartTerminalContext.IProjectLevelArtifact>();
+				configuration.CollectBuildArtifacts(artifacts);
+				Assert.Contains(artifacts.OfType<GardaTec.Terminal.ProjectLevelSmartTerminalContext.NamedEnvironmentWithIcon>(), e => e.Name == "ESP-IDF env");
+			}
+		}
+		finally
+		{
+			AppHost.ActionRunner = previousRunner;
+			Directory.Delete(dir, true);
+		}
+	}
+
+	/// <summary>
+	/// Gives the project an ESP-IDF toolchain installed in dir (no toolchain is registered here).
+	/// </summary>
+	static void SetToolchain(PathSegments context, string dir)
+	{
+		var loaded = new LoadedToolchain(new ToolchainSource.Other(dir), new Toolchain { ToolchainID = "test.esp32", GNUTargetID = "xtensa-esp32-elf" }, false);
+		typeof(PathSegments).GetField("_Toolchain", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(context, new ToolchainInfo(loaded.CreateToolchainDefinition(), dir, null, loaded, null, default(EvaluationContext2)));
 	}
 }

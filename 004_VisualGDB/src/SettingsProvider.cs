@@ -9,6 +9,7 @@ using VisualGDBExtensibility;
 using BSPEngine;
 using VisualGDBProjectHelpers;
 using ZalmeZa.Commands;
+using GardaTec.Terminal;
 
 /// <summary>
 /// The build subsystem of an ESP-IDF project that is built with make (ESPIDFBuildSubsystemSettings;
@@ -17,7 +18,7 @@ using ZalmeZa.Commands;
 /// checkout of the settings as IDF_PATH and the build directory and sdkconfig file of the
 /// configuration (ESPIDFBuildSubsystemSettingsExtension).
 /// </summary>
-internal class SettingsProvider : BuildSubsystemBase
+internal class SettingsProvider : BuildSubsystemBase, TerminalArtifactProvider
 {
 	const string DefaultOutputSubdirectory = "build";
 	const string DefaultSdkConfigFile = "sdkconfig";
@@ -91,6 +92,11 @@ internal class SettingsProvider : BuildSubsystemBase
 	/// The configuration's build settings as the property pages edit them.
 	/// </summary>
 	public BuildSettingsProvider CreateRunner(PathSegments context, ITemplateProvider projectSubsystem, object settings) => new EspIdfEnvironmentSubsystem(context, this, _Locator, projectSubsystem);
+
+	/// <summary>
+	/// The project's smart terminal gets the environment of the ESP-IDF toolchain's shell.
+	/// </summary>
+	public void AddProjectArtifacts(PathSegments project, List<ProjectLevelSmartTerminalContext.IProjectLevelArtifact> artifacts) => d(project).AddArtifacts(artifacts);
 
 	public void RegisterBuildDirectories(BuildDirectoryRegistry registry)
 	{
