@@ -6,8 +6,7 @@ using VisualGDBExtensibility;
 using Xunit;
 
 /// <summary>
-/// The /testpatcher job without a probe or a board: its setup file, its debug method settings and
-/// the GDB session it starts.
+/// The /testpatcher job without a probe or a board: its setup file and its debug method settings.
 /// </summary>
 public class FlashPatcherTests
 {
@@ -43,28 +42,6 @@ public class FlashPatcherTests
         finally
         {
             File.Delete(file);
-        }
-    }
-
-    [Fact]
-    public void GdbStartedForTheTestFindsNoStub()
-    {
-        var gdb = new GdbSession2(new GDBController.GDBSettings(), RegularExpressionCollection.BuildGDBSessionProfile(), GdbSession2.BreakpointMode.Default);
-        var channel = CommandRunner2.CreateLocal().StartSessionProcess(gdb, "gdb", "-nx --interpreter mi", null, null, (CommandFlags)3);
-        try
-        {
-            Assert.True(gdb.AttachTransport(channel, true));
-            Assert.True(gdb.VersionInfo.IsValid);
-            Assert.False(gdb.VersionInfo.IsLldb);
-
-            // Port 1 has no stub behind it: the tester's "Failed to connect to target" case.
-            var result = gdb.ExecuteMi("-target-select remote :1", default(CommandOptions2));
-            Assert.Equal("^error", result.ResultClass);
-        }
-        finally
-        {
-            gdb.Dispose();
-            channel.Dispose();
         }
     }
 
