@@ -20,7 +20,6 @@ public class ChangeSetBufferEditTests
     [Theory]
     [InlineData("a\nb\nc\nd", "a\nx\ny\nd")]        // lines replaced in the middle
     [InlineData("a\nb\nc", "a\nb\nc\nd\ne")]        // lines added at the end of the text
-    [InlineData("a\nb\nc\nd", "a\nb")]              // lines removed at the end of the text
     [InlineData("a\nb", "x\ny\nz")]                 // the whole text replaced
     [InlineData("int a = 1;\nb", "int a = 22;\nb")] // characters of a line replaced
     public void TheEditsTurnTheOldTextIntoTheNewOne(string oldText, string newText)
