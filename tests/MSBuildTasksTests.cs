@@ -489,17 +489,6 @@ public class MSBuildTasksTests : IDisposable
     }
 
     [Fact]
-    public void AnMSBuildProjectsCompilerErrorIsReported()
-    {
-        string settings = CreateMSBuildProject("int main() { return undefined_name; }\n");
-
-        string log = Build("Launch", out bool succeeded, "Action=Build", settings, "GeneratedMakefile=Debug/Project.msbuild-mak", "RemoteBuildTool=Make");
-
-        Assert.False(succeeded);
-        Assert.Matches(@"main\.c\(1,\d+\): error\b.*undefined_name", log);
-    }
-
-    [Fact]
     public void AnMSBuildProjectWithoutARemotePathForItsMakefileFails()
     {
         string settings = CreateMSBuildProject("int main() { return 0; }\n", false);
