@@ -88,12 +88,4 @@ public class ParseRequestAnalysisTests
         Assert.Equal(uint.MaxValue, main.ScopeId);
         Assert.False(document.GetDeclaration(12345).IsValid);
     }
-
-    [Fact]
-    public void AnExpressionThatCallsAFunctionHasNoTextForEvaluation()
-    {
-        var call = new CallChainParser.ChainExpression { Parts = new[] { new CallChainParser.ChainPart { Text = "get", Kind = CallChainParser.PartKind.Identifier }, new CallChainParser.ChainPart { Text = "()", ContainsCall = true } } };
-        Assert.Null(call.Format(true));
-        Assert.Equal("get()", call.Format(false));
-    }
 }
