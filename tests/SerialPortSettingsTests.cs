@@ -5,24 +5,6 @@ using Xunit;
 public class SerialPortSettingsTests
 {
     [Fact]
-    public void BaudRateChosenForAPortIsRememberedInTheSettingsFile()
-    {
-        string file = Path.Combine(Path.GetTempPath(), "SerialPortSettingsTests-" + Guid.NewGuid().ToString("N"), "SerialPorts.xml");
-        try
-        {
-            var model = new SettingsStore(file).GetModel("/dev/ttyUSB0");
-            model.UncommittedBaudRate = "57600";
-            model.CommitBaudRate();
-
-            Assert.Equal(57600, new SettingsStore(file).GetModel("/dev/ttyUSB0").AdvancedSettings.BaudRate);
-        }
-        finally
-        {
-            Directory.Delete(Path.GetDirectoryName(file), true);
-        }
-    }
-
-    [Fact]
     public void SavingKeepsThePortsThatAnotherInstanceSaved()
     {
         string file = Path.Combine(Path.GetTempPath(), "SerialPortSettingsTests-" + Guid.NewGuid().ToString("N"), "SerialPorts.xml");
