@@ -146,7 +146,7 @@ class ProjectTestContainer : TestContainer
 		// Where each test is defined: the first line of its code in the program's line table.
 		using (var reader = new DwarfReader(_TargetPath))
 		{
-			var lines = reader.BuildSymbols(SymbolSource.ElfSymbols, FileFlags.Read, ResolverOptions.Default).UnitList.Symbols.SelectMany(u => u.LineProgram?.Lines ?? new LineInfoDecoder.LineEntry[0]).Where(l => l.HasFile).ToLookup(l => l.Address);
+			var lines = reader.BuildSymbols(SymbolSource.ElfSymbols, FileFlags.Read, ResolverOptions.Default).UnitList.Symbols.SelectMany(u => u.LineProgram?.Lines ?? new LineInfoDecoder.LineEntry[0]).Where(l => l.HasFile && !l.HasFlag(LineInfoDecoder.LineEntryFlags.EndSequence)).ToLookup(l => l.Address);
 			for (int i = 0; i < result.Count; i++)
 			{
 				var line = lines[result[i].ReferenceAddress.Value].FirstOrDefault();
