@@ -32,7 +32,7 @@ using CFLAGSFilters = CppProjectEngine.Settings.CFLAGSFilters;
 using ITopSourceBarModel = CppProjectEngine.Interfaces.ITopSourceBarModel;
 using RawGCCSpecs = CppProjectEngine.Reconstructed.RawGCCSpecs;
 
-internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, cy2, ut, z9, ITargetMatcher<ProjectModel2.ProjectTarget>, IAdvancedProjectWithHeaderDiscoverySupport, CppProjectEngine.Interfaces.IBuildSettingsAccesor, b2, ma2, yu, BuildableDocument
+internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, cy2, ut, z9, ITargetMatcher<ProjectModel2.ProjectTarget>, IAdvancedProjectWithHeaderDiscoverySupport, CppProjectEngine.Interfaces.IBuildSettingsAccesor, b2, ma2, yu, BuildableDocument, DebugLaunchProvider
 {
 
     // The project's state: its CMake context and client, the code model last received and the
@@ -1355,6 +1355,10 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     public void SetConfiguration(DeviceInfo a, bool b)
         => LaunchDebugSession(a, b, false, null);
+
+    // 016 ConfigProvider's QueryDebugLaunch and DebugLaunch (true: without the debugger) reach the two above here.
+    bool DebugLaunchProvider.IsConfigurationSupported(DeviceInfo cfg) => IsCMakeConfiguration(cfg);
+    void DebugLaunchProvider.StartDebugSession(DeviceInfo cfg, bool startupDebugging) => SetConfiguration(cfg, startupDebugging);
 
     public sealed override VisualGDB.Backend.Subsystems.IDELevelProjectInfoForDebugging GetDebuggingInfo()
     {
