@@ -1,10 +1,15 @@
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using System.Threading;
 using BSPEngine;
 using VisualGDB;
 using VisualGDB.Backend.Subsystems;
+using VisualGDB.Backend.Embedded.IntegrationTests;
 using VisualGDB.Backend.Subsystems.Debugging;
+using VisualGDB.TestEngine;
 using Xunit;
 
 /// <summary>
@@ -71,6 +76,81 @@ public class EmbeddedDebugSessionTests
                 Assert.True(stopped.WaitOne(20000), "no stop at the breakpoint");
                 Assert.Equal("42", gdb.EvaluateExpression("a+b", stop.ThreadId, 0));
             }
+        }
+        finally
+        {
+            Directory.Delete(dir, true);
+        }
+    }
+
+    /// <summary>
+    /// An integration test set of two tests on the embedded session: the runner resets the device
+    /// through the session (IDebugController.Enable) before the second test and runs it. The
+    /// gdbserver stub knows no reset, so the program stays where the first test left it.
+    /// </summary>
+    [Fact]
+    public void SecondIntegrationTestRunsAfterTheReset()
+    {
+        string dir = Path.Combine(Path.GetTempPath(), "embsession-" + Path.GetRandomFileName());
+        Directory.CreateDirectory(dir);
+        try
+        {
+            File.WriteAllText(Path.Combine(dir, "prog.c"), "int add(int a, int b)\n{\n    int sum = a + b; // @sum_computed\n    return sum;\n}\nint main(void) { return add(20, 22) == 42 ? 0 : 1; }\n");
+            var gcc = Process.Start(new ProcessStartInfo("gcc", "-g -O0 -o prog prog.c") { WorkingDirectory = dir, UseShellExecute = false });
+            gcc.WaitForExit();
+            Assert.Equal(0, gcc.ExitCode);
+            string program = Path.Combine(dir, "prog");
+
+            var reference = new DebugMethodReference { ID = "gdbserver" };
+            var settings = new EmbeddedDebugSubsystemSettings { DebugMethod = reference };
+            var method = new DebugMethod
+            {
+                ID = "gdbserver",
+                GDBStubCommand = new CommandLineToolLaunchInfo { Command = "gdbserver", Arguments = "127.0.0.1:$$SYS:GDB_PORT$$ " + program, WorkingDirectory = dir },
+                GDBStartupCommands = new[] { "target remote :$$SYS:GDB_PORT$$" },
+            };
+            var configured = new ConfiguredDebugMethod(new LoadedBSP.LoadedDebugMethod(method, null, dir), reference, cd => new GdbStubDebugMethodController(cd));
+            string file = Path.Combine(dir, "prog.vgdbsettings");
+            new VisualGDBProjectSettings2 { Debug = settings }.SaveAsOrThrow(file, true);
+
+            string testFile = Path.Combine(dir, "tests.vgdbtests");
+            var first = new CallFrame { TestID = "First", Name = "First", FilePath = testFile, NumericID = 1, Test = new EmbeddedIntegrationTest { Name = "First", Steps = new EmbeddedIntegrationTest.TestStep[]
+            {
+                new EmbeddedIntegrationTest.TestStep.CreateBreakpoint { BreakpointNumber = 1, BreakpointRequest = new EmbeddedIntegrationTest.BreakpointRequest.CodeTag { RelativeFilePath = "prog.c", Name = "sum_computed" } },
+                new EmbeddedIntegrationTest.TestStep.ResumeExecution { Type = ResumeExecutionType.Continue, ExpectedBreakpoint = 1 },
+            } } };
+            var second = new CallFrame { TestID = "Second", Name = "Second", FilePath = testFile, NumericID = 2, Test = new EmbeddedIntegrationTest { Name = "Second", Steps = new EmbeddedIntegrationTest.TestStep[]
+            {
+                new EmbeddedIntegrationTest.TestStep.CheckCondition { Condition = "a + b == 42" },
+            } } };
+
+            var packets = new List<TestReportingProtocolReader.TestPacket>();
+            var stubOutput = new List<string>();
+            using (var context = new DebugLaunchContext(VisualGDBProjectSettings2.Load(new ProjectSettingsFileInfo(file)), null, new GDBSessionLaunchOptions(new IDELevelProjectInfoForDebugging { TargetPath = program }), null, LaunchMode.Default, PathSegments.ContextKind.Default))
+            {
+                var session = new GdbServerSession(context, settings, configured);
+                // The session that EmbeddedDebugSubsystem.StartDebugSession would give the context.
+                typeof(DebugLaunchContext).GetField("_Session", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(context, session);
+                session.ApplySettings(null, false);
+                session.Profile.LogWritten += (s, target, kind, text, sender, time) => { if (kind == GdbStreamKind.TargetOutput) lock (stubOutput) stubOutput.Add(text); };
+                using (var runner = new EmbeddedTestRunner(context, new[] { first, second }, false))
+                {
+                    runner.Execute();
+                    var stream = runner.OpenStream();
+                    Assert.NotNull(session.Profile.Options.SetBreakpointByLocation("main"));
+                    session.SetLogging(false);
+                    var reader = new TestReportingProtocolReader();
+                    for (var packet = reader.ReadPacket(stream); packet != null; packet = reader.ReadPacket(stream))
+                        packets.Add(packet);
+                }
+            }
+
+            Assert.Equal(new[] { "First", "Second" }, packets.OfType<TestReportingProtocolReader.TestStartingPacket>().Select(p => p.TestName));
+            Assert.Equal(2, packets.OfType<TestReportingProtocolReader.TestEndedPacket>().Count());
+            Assert.DoesNotContain(packets, p => p is TestReportingProtocolReader.TestFailedPacket);
+            // The reset command went to the stub.
+            lock (stubOutput)
+                Assert.Contains(stubOutput, line => line.Contains("Unknown monitor command"));
         }
         finally
         {

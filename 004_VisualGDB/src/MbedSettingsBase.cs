@@ -16,7 +16,7 @@ using ZalmeZa.Building;
 /// variables, and the method's startup commands connect GDB to it (target remote) and program the
 /// device. The stub's GDB commands are run through this session (ISimpleGDBSession).
 /// </summary>
-internal class MbedSettingsBase : DebugSessionBase, ISimpleGDBSession, IGdbLaunchSupport
+internal class MbedSettingsBase : DebugSessionBase, ISimpleGDBSession, IGdbLaunchSupport, IDebugController
 {
 	public readonly EmbeddedDebugSubsystemSettings Settings;
 	public readonly EmbeddedProject Project;
@@ -29,6 +29,7 @@ internal class MbedSettingsBase : DebugSessionBase, ISimpleGDBSession, IGdbLaunc
 
 	RemoteDebugStartService _StartService;
 	IGDBStubInstance _Stub;
+	ConfiguredDebugMethod _DebugMethod;
 
 	public MbedSettingsBase(DebugLaunchContext context, EmbeddedDebugSubsystemSettings settings, EmbeddedProject project, EmbeddedDebugSubsystem subsystem, GDBSessionLaunchOptions launchOptions, IRemoteHostingContext stubHost)
 		: base(context, settings, launchOptions)
@@ -164,6 +165,9 @@ internal class MbedSettingsBase : DebugSessionBase, ISimpleGDBSession, IGdbLaunc
 
 		var mcu = MCU;
 		var method = FindDebugMethod(mcu) ?? throw new Exception("Cannot find the debug method " + (Settings.DebugMethod.ID ?? "(none)") + " of the project");
+		_DebugMethod = method;
+		Session.LogWritten -= OnGdbOutput;
+		Session.LogWritten += OnGdbOutput;
 		int port = FindFreePort();
 		var variables = new Dictionary<string, string>(mcu?.BSP?.SystemVariables ?? new Dictionary<string, string>());
 		variables["SYS:GDB_PORT"] = port.ToString();
@@ -409,4 +413,104 @@ internal class MbedSettingsBase : DebugSessionBase, ISimpleGDBSession, IGdbLaunc
 			return _LiveMemory;
 		}
 	}
+
+	/// <summary>
+	/// The debug method that the session started the stub of (null before ApplySettings).
+	/// </summary>
+	public ConfiguredDebugMethod DebugMethod => _DebugMethod;
+
+	readonly Dictionary<int, DebugOption> _Channels = new Dictionary<int, DebugOption>();
+
+	/// <summary>
+	/// Makes option the receiver of the data that the target writes to the channel (a semihosting
+	/// report channel, the real-time watch packets); it replaces an earlier receiver of the channel.
+	/// </summary>
+	public void ApplyOptions(int index, DebugOption option)
+	{
+		lock (_Channels)
+			_Channels[index] = option;
+	}
+
+	/// <summary>
+	/// The target's output as the stub passes it to GDB (the "@" records: semihosting and other
+	/// output that the stub forwards) goes to the receivers of the channels. The stub delivers one
+	/// stream, so each receiver gets it under the channel it was registered for.
+	/// </summary>
+	void OnGdbOutput(ResponseSession session, GdbEventTarget target, GdbStreamKind kind, string text, object context, DateTime time)
+	{
+		if (kind != GdbStreamKind.TargetOutput || text == null || !text.StartsWith("@\""))
+			return;
+		// GDB prints each byte above 127 as an octal escape, so every unescaped char is one byte.
+		byte[] data = System.Text.Encoding.GetEncoding(28591).GetBytes(KeyValueSplitter.Unescape(text.Substring(1)));
+		lock (_Channels)
+			foreach (var channel in _Channels)
+				channel.Value.WriteChannelData(channel.Key, data, 0, data.Length);
+	}
+
+	/// <summary>
+	/// Called at each stage of a report: waits until the data that is being passed to the receivers
+	/// has reached them and lets them pass on what they hold.
+	/// </summary>
+	public void Start()
+	{
+		lock (_Channels)
+			foreach (var option in _Channels.Values)
+				option.Flush();
+	}
+
+	/// <summary>
+	/// The program's output goes to the terminal (it becomes the program's console of the session).
+	/// </summary>
+	public void Attach(NullTerminal terminal)
+	{
+		SetInferiorTerminal(terminal, GdbLogSink.LogLevel.Program);
+	}
+
+	/// <summary>
+	/// The session attaches to the program already running on the device (it did not start it from
+	/// its entry point).
+	/// </summary>
+	public bool IsAttached() => SessionLaunchOptions?.SpecialStartMode == ZalmeZa.Debugging.DebugSessionStartMode.Attach;
+
+	/// <summary>
+	/// Resets the device through the stub (ResetCommand); with enable the program then runs, else it
+	/// stays stopped for the next test to begin.
+	/// </summary>
+	public void Enable(bool enable)
+	{
+		RunGDBCommand(ResetCommand);
+		string error;
+		if (enable && !Session.TryContinue(out error))
+			throw new Exception("Cannot resume the target after the reset: " + error);
+	}
+
+	/// <summary>
+	/// The chronometer: no debug method or device of this build names a cycle counter to read, so
+	/// the session has none.
+	/// </summary>
+	DebugSettings2 IDebugController.Settings => null;
+
+	/// <summary>
+	/// Ends the passing of the target's output: each receiver passes on what it holds and is
+	/// forgotten.
+	/// </summary>
+	public void Detach()
+	{
+		lock (_Channels)
+		{
+			foreach (var option in _Channels.Values)
+				option.Flush();
+			_Channels.Clear();
+		}
+	}
+
+	/// <summary>
+	/// The names that the controller leaves out; the session excludes none.
+	/// </summary>
+	public HashSet<string> ExcludedNames { get; } = new HashSet<string>();
+
+	/// <summary>
+	/// The session sets no timeout of its own.
+	/// </summary>
+	public int? Timeout => null;
 }
