@@ -44,10 +44,10 @@ public class EspIdfMakeBuildTests
 	/// <summary>
 	/// The IDE's quick up-to-date check of the project (EspIdfProject.IsUpToDate) reads the files
 	/// that a build recorded (ProjectStateTracker.RecordBuildState): after a build that succeeds it
-	/// passes until a source changes.
+	/// passes until a source changes or the project is cleaned.
 	/// </summary>
 	[Fact]
-	public void ASucceededBuildLetsTheQuickUpToDateCheckPassUntilASourceChanges()
+	public void ASucceededBuildLetsTheQuickUpToDateCheckPassUntilASourceChangesOrAClean()
 	{
 		string dir = Path.Combine(Path.GetTempPath(), "espidfmake-" + Path.GetRandomFileName());
 		Directory.CreateDirectory(Path.Combine(dir, "bin"));
@@ -75,6 +75,15 @@ public class EspIdfMakeBuildTests
 				Assert.True(new EspIdfProject.ProjectStateTracker(context).IsUpToDate());
 
 				File.SetLastWriteTime(Path.Combine(dir, "main", "main.c"), System.DateTime.Now.AddMinutes(1));
+				Assert.False(new EspIdfProject.ProjectStateTracker(context).IsUpToDate());
+
+				// A clean makes the project outdated until it is built again.
+				using (var steps = provider.CreateBuildSteps(context))
+				{
+					Assert.True(steps.Build(false, null));
+					Assert.True(new EspIdfProject.ProjectStateTracker(context).IsUpToDate());
+					Assert.True(steps.Clean(null));
+				}
 				Assert.False(new EspIdfProject.ProjectStateTracker(context).IsUpToDate());
 			}
 		}

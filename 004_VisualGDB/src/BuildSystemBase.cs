@@ -876,6 +876,15 @@ internal abstract class BuildSystemBase : CMakeProjectModel, ITargetMatcher<Buil
 		}
 
 		/// <summary>
+		/// Drops the record: after a clean the project is outdated until it is built again.
+		/// </summary>
+		public void Discard()
+		{
+			if (File.Exists(ChecklistFile))
+				File.Delete(ChecklistFile);
+		}
+
+		/// <summary>
 		/// False when nothing was recorded, when a recorded file changed or vanished, or when a
 		/// watched directory holds a file that the record does not know.
 		/// </summary>

@@ -114,7 +114,7 @@ internal class SettingsProvider : BuildSubsystemBase, TerminalArtifactProvider
 	/// <summary>
 	/// make (all, or clean) in the project directory with the configuration's BUILD_DIR_BASE and
 	/// SDKCONFIG; a rebuild cleans first. A build that succeeds records the project's files for the
-	/// IDE's quick up-to-date check (EspIdfProject.IsUpToDate reads the record).
+	/// IDE's quick up-to-date check (EspIdfProject.IsUpToDate reads the record); a clean drops it.
 	/// </summary>
 	class MakeBuild : ProjectBuildBase2
 	{
@@ -144,6 +144,10 @@ internal class SettingsProvider : BuildSubsystemBase, TerminalArtifactProvider
 			return true;
 		}
 
-		public override bool CleanProject(EventWaitHandle cancelEvent) => RunMake("clean");
+		public override bool CleanProject(EventWaitHandle cancelEvent)
+		{
+			new EspIdfProject.ProjectStateTracker(_Context).Discard();
+			return RunMake("clean");
+		}
 	}
 }
