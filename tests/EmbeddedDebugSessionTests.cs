@@ -84,6 +84,37 @@ public class EmbeddedDebugSessionTests
     }
 
     /// <summary>
+    /// Builds the program in dir and starts the embedded session of the context on it, with
+    /// gdbserver as the stub, as EmbeddedDebugSubsystem.StartDebugSession gives it to the context.
+    /// </summary>
+    static DebugLaunchContext StartSession(string dir, out GdbServerSession session)
+    {
+        File.WriteAllText(Path.Combine(dir, "prog.c"), "int add(int a, int b)\n{\n    int sum = a + b; // @sum_computed\n    return sum;\n}\nint main(void) { return add(20, 22) == 42 ? 0 : 1; }\n");
+        var gcc = Process.Start(new ProcessStartInfo("gcc", "-g -O0 -o prog prog.c") { WorkingDirectory = dir, UseShellExecute = false });
+        gcc.WaitForExit();
+        Assert.Equal(0, gcc.ExitCode);
+        string program = Path.Combine(dir, "prog");
+
+        var reference = new DebugMethodReference { ID = "gdbserver" };
+        var settings = new EmbeddedDebugSubsystemSettings { DebugMethod = reference };
+        var method = new DebugMethod
+        {
+            ID = "gdbserver",
+            GDBStubCommand = new CommandLineToolLaunchInfo { Command = "gdbserver", Arguments = "127.0.0.1:$$SYS:GDB_PORT$$ " + program, WorkingDirectory = dir },
+            GDBStartupCommands = new[] { "target remote :$$SYS:GDB_PORT$$" },
+        };
+        var configured = new ConfiguredDebugMethod(new LoadedBSP.LoadedDebugMethod(method, null, dir), reference, cd => new GdbStubDebugMethodController(cd));
+        string file = Path.Combine(dir, "prog.vgdbsettings");
+        new VisualGDBProjectSettings2 { Debug = settings }.SaveAsOrThrow(file, true);
+
+        var context = new DebugLaunchContext(VisualGDBProjectSettings2.Load(new ProjectSettingsFileInfo(file)), null, new GDBSessionLaunchOptions(new IDELevelProjectInfoForDebugging { TargetPath = program }), null, LaunchMode.Default, PathSegments.ContextKind.Default);
+        session = new GdbServerSession(context, settings, configured);
+        typeof(DebugLaunchContext).GetField("_Session", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(context, session);
+        session.ApplySettings(null, false);
+        return context;
+    }
+
+    /// <summary>
     /// An integration test set of two tests on the embedded session: the runner resets the device
     /// through the session (IDebugController.Enable) before the second test and runs it. The
     /// gdbserver stub knows no reset, so the program stays where the first test left it.
@@ -95,24 +126,6 @@ public class EmbeddedDebugSessionTests
         Directory.CreateDirectory(dir);
         try
         {
-            File.WriteAllText(Path.Combine(dir, "prog.c"), "int add(int a, int b)\n{\n    int sum = a + b; // @sum_computed\n    return sum;\n}\nint main(void) { return add(20, 22) == 42 ? 0 : 1; }\n");
-            var gcc = Process.Start(new ProcessStartInfo("gcc", "-g -O0 -o prog prog.c") { WorkingDirectory = dir, UseShellExecute = false });
-            gcc.WaitForExit();
-            Assert.Equal(0, gcc.ExitCode);
-            string program = Path.Combine(dir, "prog");
-
-            var reference = new DebugMethodReference { ID = "gdbserver" };
-            var settings = new EmbeddedDebugSubsystemSettings { DebugMethod = reference };
-            var method = new DebugMethod
-            {
-                ID = "gdbserver",
-                GDBStubCommand = new CommandLineToolLaunchInfo { Command = "gdbserver", Arguments = "127.0.0.1:$$SYS:GDB_PORT$$ " + program, WorkingDirectory = dir },
-                GDBStartupCommands = new[] { "target remote :$$SYS:GDB_PORT$$" },
-            };
-            var configured = new ConfiguredDebugMethod(new LoadedBSP.LoadedDebugMethod(method, null, dir), reference, cd => new GdbStubDebugMethodController(cd));
-            string file = Path.Combine(dir, "prog.vgdbsettings");
-            new VisualGDBProjectSettings2 { Debug = settings }.SaveAsOrThrow(file, true);
-
             string testFile = Path.Combine(dir, "tests.vgdbtests");
             var first = new CallFrame { TestID = "First", Name = "First", FilePath = testFile, NumericID = 1, Test = new EmbeddedIntegrationTest { Name = "First", Steps = new EmbeddedIntegrationTest.TestStep[]
             {
@@ -126,12 +139,9 @@ public class EmbeddedDebugSessionTests
 
             var packets = new List<TestReportingProtocolReader.TestPacket>();
             var stubOutput = new List<string>();
-            using (var context = new DebugLaunchContext(VisualGDBProjectSettings2.Load(new ProjectSettingsFileInfo(file)), null, new GDBSessionLaunchOptions(new IDELevelProjectInfoForDebugging { TargetPath = program }), null, LaunchMode.Default, PathSegments.ContextKind.Default))
+            GdbServerSession session;
+            using (var context = StartSession(dir, out session))
             {
-                var session = new GdbServerSession(context, settings, configured);
-                // The session that EmbeddedDebugSubsystem.StartDebugSession would give the context.
-                typeof(DebugLaunchContext).GetField("_Session", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(context, session);
-                session.ApplySettings(null, false);
                 session.Profile.LogWritten += (s, target, kind, text, sender, time) => { if (kind == GdbStreamKind.TargetOutput) lock (stubOutput) stubOutput.Add(text); };
                 using (var runner = new EmbeddedTestRunner(context, new[] { first, second }, false))
                 {
@@ -151,6 +161,55 @@ public class EmbeddedDebugSessionTests
             // The reset command went to the stub.
             lock (stubOutput)
                 Assert.Contains(stubOutput, line => line.Contains("Unknown monitor command"));
+        }
+        finally
+        {
+            Directory.Delete(dir, true);
+        }
+    }
+
+    /// <summary>
+    /// Keeps what the session passes to a channel.
+    /// </summary>
+    class ChannelRecorder : DebugOption
+    {
+        public readonly List<byte> Data = new List<byte>();
+        public int Channel = -1, Flushes;
+        public void WriteChannelData(int channel, byte[] data, int ofs, int length)
+        {
+            Channel = channel;
+            Data.AddRange(data.Skip(ofs).Take(length));
+        }
+        public void Flush() => Flushes++;
+    }
+
+    /// <summary>
+    /// What the stub sends GDB as the target's output (here the text gdbserver answers a monitor
+    /// command with) reaches the receiver of the channel; once detached, the receiver is flushed
+    /// and gets nothing more.
+    /// </summary>
+    [Fact]
+    public void StubOutputReachesTheChannelReceiverUntilDetached()
+    {
+        string dir = Path.Combine(Path.GetTempPath(), "embsession-" + Path.GetRandomFileName());
+        Directory.CreateDirectory(dir);
+        try
+        {
+            GdbServerSession session;
+            using (var context = StartSession(dir, out session))
+            {
+                var receiver = new ChannelRecorder();
+                session.ApplyOptions(0x43, receiver);
+                session.RunGDBCommand("monitor help");
+                Assert.Equal(0x43, receiver.Channel);
+                Assert.StartsWith("The following monitor commands are supported:\n", System.Text.Encoding.ASCII.GetString(receiver.Data.ToArray()));
+
+                session.Detach();
+                int received = receiver.Data.Count;
+                session.RunGDBCommand("monitor help");
+                Assert.Equal(1, receiver.Flushes);
+                Assert.Equal(received, receiver.Data.Count);
+            }
         }
         finally
         {
