@@ -137,7 +137,16 @@ class CommandHandlerBase<ProjectType, TargetType> : ServiceProvider<ProjectType>
 							startingPath = Project.GetBrowseSettings(RealRealStartingPath).LocalPath;
 						Project.Matcher.AddSource(Target, SourceChangeKind.Manual);
 						List<AddNewProjectItemWindow.Item> templates = new List<AddNewProjectItemWindow.Item>();
-						Project.CollectNewItemTemplates(Target, templates);
+						// The kinds of each project type: the CMake projects' AddNewItemSources (a Pico SDK project adds its PIO file),
+						// the Arduino and ESP-IDF projects' AddNewItems (sketch file, component.mk); other projects offer the base ones.
+						if (Project is CMakeProject cmakeProject)
+							cmakeProject.AddNewItemSources(Target, templates);
+						else if (Project is ArduinoProject arduinoProject)
+							arduinoProject.AddNewItems(Target, templates);
+						else if (Project is EspIdfProject espIdfProject)
+							espIdfProject.AddNewItems(Target, templates);
+						else
+							Project.CollectNewItemTemplates(Target, templates);
 						AddNewProjectItemWindow.RunResult result = AddNewProjectItemWindow.Run(AppHost.GUIService, templates.ToArray(), startingPath, this, null);
 
 						string targetDir = Project.MatchesTarget(Target, null, false);
