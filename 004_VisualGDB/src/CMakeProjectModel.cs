@@ -9,7 +9,7 @@ using MeldeTia.Tools;
 /// work on (CMake projects, Vitis workspaces, and through BuildSystemBase the embedded projects
 /// that read their code model from a build).
 /// </summary>
-internal abstract partial class CMakeProjectModel : IProjectContext, IResolverContext
+internal abstract partial class CMakeProjectModel : IProjectContext, IResolverContext, Dravidor.ProjectSystems.BaseTypes.ISourceControlledProject
 {
 	/// <summary>
 	/// The project file's settings (SavedFileName is the project file).
@@ -632,6 +632,10 @@ internal abstract partial class CMakeProjectModel : IProjectContext, IResolverCo
 	/// The source-control binding stored with the project; assigning it saves the project file.
 	/// </summary>
 	public abstract VisualGDB.Backend.Subsystems.Build.CMake.SccInformation SourceControlInfo { get; set; }
+
+	// 016 ProjectNode registers the project with source control and stores its binding through these.
+	VisualGDB.Backend.Subsystems.Build.CMake.SccInformation Dravidor.ProjectSystems.BaseTypes.ISourceControlledProject.GetSccInformation() => SourceControlInfo;
+	void Dravidor.ProjectSystems.BaseTypes.ISourceControlledProject.SetSccInformation(VisualGDB.Backend.Subsystems.Build.CMake.SccInformation info) => SourceControlInfo = info;
 
 	/// <summary>
 	/// What the debugger is told about the project in its active configuration (the startup
