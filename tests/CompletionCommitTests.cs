@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Runtime.Serialization;
+using System.Text;
 using Xunit;
 using ZalmeZa.Editor.Coordinates;
 using ZalmeZa.Editor.Suggestions;
@@ -115,5 +117,37 @@ public class CompletionCommitTests
         {
             Directory.Delete(root, true);
         }
+    }
+
+    // The C/C++ list's committer over one engine completion of the given kind (clang's cursor kind).
+    static string CommitEngineItem(string line, int caret, string name, int kind, out int newCaret)
+    {
+        var codeSense = (ProjectCodeSense)FormatterServices.GetUninitializedObject(typeof(ProjectCodeSense));
+        typeof(ProjectCodeSense).GetField("Host").SetValue(codeSense, new PathUtilities2());
+        var file = (EditorContext)FormatterServices.GetUninitializedObject(typeof(EditorContext));
+        typeof(EditorContext).GetField("CodeSense").SetValue(file, codeSense);
+        var record = BitConverter.GetBytes(kind).Concat(BitConverter.GetBytes(0)).Concat(BitConverter.GetBytes(name.Length)).ToArray();
+        var list = new CompletionResultSet(new CompletionSession(1, record, Encoding.UTF8.GetBytes(name), default(CompletionContextInfo), default(CompletionMetadata), default(FileHandle)), null, -1, -1);
+        var view = new LineView { Line = line, Coordinates = new SourceCoordinates(0, caret) };
+        var handler = new CompletionCommitHandler(file, list, CompletionCommitHandler.EditGesture.None, DateTime.Now, false, view.Coordinates);
+        Assert.True(handler.HandleKey(new CompletionSession2(view, list.Items[0], '\t')));
+        newCaret = view.Coordinates.CharOffset;
+        return view.Line;
+    }
+
+    [Fact]
+    public void AFunctionIsCommittedWithItsBracketAndAClassTemplateWithBoth()
+    {
+        // Default settings: '(' after functions and methods, "<>" after class templates.
+        Assert.Equal("  x = getValue(", CommitEngineItem("  x = ge", 8, "getValue", 8, out int caret));
+        Assert.Equal(15, caret);
+        Assert.Equal("  v.push_back(", CommitEngineItem("  v.pu", 6, "push_back", 21, out caret));
+        Assert.Equal("  std::vector<>", CommitEngineItem("  std::vec", 10, "vector", 31, out caret));
+        Assert.Equal(14, caret);
+        // A bracket already there, also after a space, is stepped over, not doubled.
+        Assert.Equal("  x = getValue (1);", CommitEngineItem("  x = ge (1);", 8, "getValue", 8, out caret));
+        Assert.Equal(16, caret);
+        // A variable gets none.
+        Assert.Equal("  x = count", CommitEngineItem("  x = co", 8, "count", 9, out caret));
     }
 }
