@@ -120,7 +120,7 @@ public class CompletionCommitTests
     }
 
     // The C/C++ list's committer over one engine completion of the given kind (clang's cursor kind).
-    static string CommitEngineItem(string line, int caret, string name, int kind, out int newCaret)
+    static string CommitEngineItem(string line, int caret, string name, int kind, out int newCaret, ILimitBase replacement = null)
     {
         var codeSense = (ProjectCodeSense)FormatterServices.GetUninitializedObject(typeof(ProjectCodeSense));
         typeof(ProjectCodeSense).GetField("Host").SetValue(codeSense, new PathUtilities2());
@@ -130,7 +130,7 @@ public class CompletionCommitTests
         var list = new CompletionResultSet(new CompletionSession(1, record, Encoding.UTF8.GetBytes(name), default(CompletionContextInfo), default(CompletionMetadata), default(FileHandle)), null, -1, -1);
         var view = new LineView { Line = line, Coordinates = new SourceCoordinates(0, caret) };
         var handler = new CompletionCommitHandler(file, list, CompletionCommitHandler.EditGesture.None, DateTime.Now, false, view.Coordinates);
-        Assert.True(handler.HandleKey(new CompletionSession2(view, list.Items[0], '\t')));
+        Assert.True(handler.HandleKey(new CompletionSession2(view, replacement ?? list.Items[0], '\t')));
         newCaret = view.Coordinates.CharOffset;
         return view.Line;
     }
@@ -149,5 +149,7 @@ public class CompletionCommitTests
         Assert.Equal(16, caret);
         // A variable gets none.
         Assert.Equal("  x = count", CommitEngineItem("  x = co", 8, "count", 9, out caret));
+        // The `defined(` that a condition of #if is offered goes in without its '(', which is then typed.
+        Assert.Equal("#if defined(", CommitEngineItem("#if de", 6, "x", 9, out caret, new CompletionItemBase("defined(", SpecialCategoryIcon.Bulb) { InsertionText = "defined" }));
     }
 }

@@ -79,6 +79,9 @@ public class CompletionCommitHandler : TabKeyHandler, IPreviewGenerator
 		var text = (item as CompletionItemBase)?.InsertionText;
 		var entry = item as CompletionResultSet.CompletionItem;
 		char bracket = entry == null ? '\0' : GetBracket(entry.Info.Kind, session.CommitChar);
+		// A gesture's replacement ending in '(' (`defined(`) is committed without it and the '(' typed after.
+		if (text != null && item.Text.EndsWith("("))
+			bracket = '(';
 		if ((text == null || text == item.Text) && bracket == '\0')
 			return;
 
