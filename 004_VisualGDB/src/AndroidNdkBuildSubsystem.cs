@@ -60,6 +60,8 @@ internal class AndroidNdkBuildSubsystem : BuildSubsystemBase
 		registry.Add("$(ProjectDir)", false);
 	}
 
+	public void AddBuildSteps(BuildStepInfo steps, PathSegments project) { }
+
 	/// <summary>
 	/// No property page edits the Ant build's settings (AndroidPropertyPage is the Gradle-based
 	/// CMake project's), so none is added.

@@ -44,6 +44,12 @@ internal interface BuildSubsystemBase : INodeProcessor, IDisposable
 	void RegisterBuildDirectories(BuildDirectoryRegistry registry);
 
 	/// <summary>
+	/// Called before a build of the project runs: adds the steps that run before it and the
+	/// parsers of its output (CMake's configure run and messages).
+	/// </summary>
+	void AddBuildSteps(BuildStepInfo steps, PathSegments project);
+
+	/// <summary>
 	/// Whether VisualGDB builds the project itself (false where the IDE runs the user's own
 	/// commands); the project properties then show the build subsystem's settings pages.
 	/// </summary>

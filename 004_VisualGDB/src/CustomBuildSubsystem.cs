@@ -54,6 +54,8 @@ internal class CustomBuildSubsystem : BuildSubsystemBase
 	{
 	}
 
+	public void AddBuildSteps(BuildStepInfo steps, PathSegments project) { }
+
 	/// <summary>
 	/// A custom build has no build settings of VisualGDB to edit, so it adds no property page.
 	/// </summary>

@@ -119,6 +119,8 @@ internal class ImageBuilder : BuildSubsystemBase
         registry.Add("$(ProjectDir)/" + OutputSubdirectory, false);
     }
 
+    public void AddBuildSteps(BuildStepInfo steps, PathSegments project) { }
+
     public void Process(PropertyPageList pages)
     {
     }

@@ -51,6 +51,8 @@ internal class MSBuildBuildSubsystem : BuildSubsystemBase
 		registry.Add("$(ProjectDir)", false);
 	}
 
+	public void AddBuildSteps(BuildStepInfo steps, PathSegments project) { }
+
 	/// <summary>
 	/// The IDE's own property pages edit an MSBuild project's settings, so none is added.
 	/// </summary>

@@ -123,7 +123,7 @@ internal class MakeBuildSubsystem : BuildSubsystemBase, INodeProcessor, IDisposa
         registry.Add("$(BuildDir)", false);
     }
 
-    public void PrepareBuild(BuildStepInfo step, PathSegments segments)
+    public void AddBuildSteps(BuildStepInfo step, PathSegments segments)
     {
     }
 

@@ -134,6 +134,8 @@ internal class MbedService : BuildSubsystemBase
 		registry.Add(BuildDirectoryTemplate, false);
 	}
 
+	public void AddBuildSteps(BuildStepInfo steps, PathSegments project) { }
+
 	public void Process(PropertyPageList pages)
 	{
 	}

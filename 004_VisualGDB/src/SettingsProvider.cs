@@ -103,6 +103,8 @@ internal class SettingsProvider : BuildSubsystemBase, TerminalArtifactProvider
 		registry.Add("$(ProjectDir)/" + OutputSubdirectory, false);
 	}
 
+	public void AddBuildSteps(BuildStepInfo steps, PathSegments project) { }
+
 	public void Process(PropertyPageList pages)
 	{
 	}

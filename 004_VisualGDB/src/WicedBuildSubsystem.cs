@@ -69,6 +69,8 @@ internal class WicedBuildSubsystem : BuildSubsystemBase
 	{
 	}
 
+	public void AddBuildSteps(BuildStepInfo steps, PathSegments project) { }
+
 	public void Process(PropertyPageList pages)
 	{
 	}

@@ -60,6 +60,8 @@ internal partial class XilinxSubsystemController : BuildSubsystemBase
 		registry.Add("$(ProjectDir)/VisualGDB/$(ConfigurationName)", false);
 	}
 
+	public void AddBuildSteps(BuildStepInfo steps, PathSegments project) { }
+
 	public void Process(PropertyPageList pages)
 	{
 	}

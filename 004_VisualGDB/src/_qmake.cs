@@ -131,7 +131,7 @@ internal class QMakeBuildSubsystemBase : BuildSubsystemBase, INodeProcessor, IDi
 		registry.Add("$(BuildDir)", false);
 	}
 
-	public void OnBuildStep(BuildStepInfo callback, PathSegments giveUpHandler)
+	public void AddBuildSteps(BuildStepInfo callback, PathSegments giveUpHandler)
 	{
 	}
 

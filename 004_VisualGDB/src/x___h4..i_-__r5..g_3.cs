@@ -76,7 +76,7 @@ internal abstract class ProjectBase : BuildSubsystemBase, INodeProcessor, IDispo
         registry.Add("$(BuildDir)", false);
     }
 
-    public virtual void OnBuildCompleted(BuildStepInfo info, PathSegments segments)
+    public virtual void AddBuildSteps(BuildStepInfo info, PathSegments segments)
     {
     }
 
