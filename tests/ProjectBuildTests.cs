@@ -45,6 +45,19 @@ public class ProjectBuildTests
         return settingsFile;
     }
 
+    static string CreateNinjaCMakeProject(string dir)
+    {
+        File.WriteAllText(Path.Combine(dir, "main.cpp"), "int main() { return 0; }\n");
+        File.WriteAllText(Path.Combine(dir, "CMakeLists.txt"), "cmake_minimum_required(VERSION 3.5)\nproject(app CXX)\nadd_executable(app main.cpp)\n");
+        var settings = new VisualGDBProjectSettings2
+        {
+            Build = new CMakeBuildSubsystemSettings { CMakeMakefileType = "Ninja", BinaryDirectory = "build/$(ConfigurationName)", ConfigurationType = CMakeBuildSubsystemSettings.CMakeBuildType.Debug, CMakeCommand = new ZalmeZa.Commands.CommandLineAction { Command = "cmake" } },
+        };
+        string settingsFile = Path.Combine(dir, "app.vgdbcmake");
+        settings.SaveAsOrThrow(settingsFile, true);
+        return settingsFile;
+    }
+
     static bool Build(string settingsFile, BuildMode mode, Sink sink)
     {
         var runner = new VisualGdbBuildRunner(0, true, sink);
@@ -81,20 +94,31 @@ public class ProjectBuildTests
     public void CMakeProjectIsConfiguredAndBuiltWithNinja()
     {
         string dir = CreateDirectory();
-        File.WriteAllText(Path.Combine(dir, "main.cpp"), "int main() { return 0; }\n");
-        File.WriteAllText(Path.Combine(dir, "CMakeLists.txt"), "cmake_minimum_required(VERSION 3.5)\nproject(app CXX)\nadd_executable(app main.cpp)\n");
-        var settings = new VisualGDBProjectSettings2
-        {
-            Build = new CMakeBuildSubsystemSettings { CMakeMakefileType = "Ninja", BinaryDirectory = "build/$(ConfigurationName)", ConfigurationType = CMakeBuildSubsystemSettings.CMakeBuildType.Debug },
-        };
-        string settingsFile = Path.Combine(dir, "app.vgdbcmake");
-        settings.SaveAsOrThrow(settingsFile, true);
+        string settingsFile = CreateNinjaCMakeProject(dir);
         var sink = new Sink();
 
         Assert.True(Build(settingsFile, BuildMode.RebuildOnly, sink), string.Join("\n", sink.Lines));
         Assert.True(File.Exists(Path.Combine(dir, "build", "Debug", "app")));
         Assert.Contains("CMAKE_BUILD_TYPE:STRING=Debug", File.ReadAllLines(Path.Combine(dir, "build", "Debug", "CMakeCache.txt")));
         Assert.True(File.Exists(Path.Combine(dir, "build", "Debug", "build.ninja")));
+    }
+
+    /// <summary>
+    /// The CMake build subsystem adds a Ninja project's configure run as a step before each build
+    /// (EnvironmentService.AddBuildSteps): a new project is configured once, a configured one again.
+    /// </summary>
+    [Fact]
+    public void NinjaCMakeProjectIsConfiguredBeforeEachBuild()
+    {
+        string dir = CreateDirectory();
+        string settingsFile = CreateNinjaCMakeProject(dir);
+
+        foreach (var sink in new[] { new Sink(), new Sink() })
+        {
+            Assert.True(Build(settingsFile, BuildMode.BuildOnly, sink), string.Join("\n", sink.Lines));
+            Assert.Single(sink.Lines, l => l.StartsWith("-- Build files have been written to"));
+        }
+        Assert.True(File.Exists(Path.Combine(dir, "build", "Debug", "app")));
     }
 
     [Fact]

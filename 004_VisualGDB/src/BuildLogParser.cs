@@ -212,6 +212,17 @@ public class BuildLogParser : ActionRunnerBase, IDisposable
 	}
 
 	/// <summary>
+	/// Adds the parsers that the project's build subsystem adds for its build (BuildStepInfo.Parsers);
+	/// they are tried with the others, by priority.
+	/// </summary>
+	public void AddParsers(IEnumerable<BuildMessageParserBase> parsers)
+	{
+		var translators = _Translators.Concat(parsers.OfType<IPathTranslator>()).OrderByDescending(t => t.Priority).ToList();
+		_Translators.Clear();
+		_Translators.AddRange(translators);
+	}
+
+	/// <summary>
 	/// Adds a reader of the output lines of a kind of project (its progress lines), which sees each
 	/// line before the message parsers.
 	/// </summary>

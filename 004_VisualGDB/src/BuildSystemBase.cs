@@ -324,9 +324,9 @@ internal abstract class BuildSystemBase : CMakeProjectModel, ITargetMatcher<Buil
 		using (var steps = context.GetSubsystem<BuildSubsystemBase>(true).CreateBuildSteps(context))
 		{
 			var stopEvent = cancelEvent as System.Threading.EventWaitHandle ?? context.StopEvent;
-			bool succeeded = buildType == ZalmeZa.Building.VirtualProjectBuildType.Clean
+			bool succeeded = ProjectBuilder.RunPreBuildSteps(context, output as BuildLogParser, buildType != ZalmeZa.Building.VirtualProjectBuildType.Clean) && (buildType == ZalmeZa.Building.VirtualProjectBuildType.Clean
 				? steps.Clean(stopEvent)
-				: steps.Build(buildType == ZalmeZa.Building.VirtualProjectBuildType.Rebuild, stopEvent);
+				: steps.Build(buildType == ZalmeZa.Building.VirtualProjectBuildType.Rebuild, stopEvent));
 			output?.SetBuildType(buildType, succeeded);
 			if (!succeeded)
 				throw new Exception("Build failed");

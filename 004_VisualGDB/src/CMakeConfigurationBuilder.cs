@@ -93,10 +93,9 @@ class CMakeConfigurationBuilder
         // The relative default ".." is replaced only when BinaryDirectory holds a path separator
         // or '$'.
         if (m_Settings.BinaryDirectory != null && m_Settings.BinaryDirectory.IndexOfAny(new char[] { '\\', '/', '$' }) != -1)
-            binarySubdir = PathUtil.GetRelativePath(
+            binarySubdir = PathUtil.MakeAbsolute(
                 PathUtil2.NormalizePath(LocalRootDirectory.Replace('\\', '/')),
                 sourceDirectory,
-                PathUtil.PathSemanticsOptions.Relaxed,
                 PathSemanticsFlags.Default).Replace('\\', '/');
 
         string explicitPrefix = m_Settings.PrefixOnBuildMachine;

@@ -298,7 +298,7 @@ internal class EnvironmentService : BuildSubsystemBase, INodeProcessor, IDisposa
 	{
 		// Trailing separators are trimmed before joining, so the binary directory is not appended
 		// after a doubled slash.
-		return PathUtil.MakeAbsolute(project.BuildEnv.ExpandVariables(project.BuildDirectory.TrimEnd('/', '\\')), project.BuildEnv.ExpandVariables(cmakeSettings.BinaryDirectory), PathSemanticsFlags.Default);
+		return PathUtil.MakeAbsolute(project.BuildEnv.ExpandVariables("$(BuildDir)").TrimEnd('/', '\\'), project.BuildEnv.ExpandVariables(cmakeSettings.BinaryDirectory), PathSemanticsFlags.Default);
 	}
 
 	/// <summary>

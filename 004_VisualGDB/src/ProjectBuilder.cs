@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using VisualGDB;
@@ -77,6 +78,11 @@ internal class ProjectBuilder : IDisposable
 			// The sources of a project built here are in its directory.
 			if (context.BuildEnv.ExpandVariables("$(SourceDir)") == "$(SourceDir)")
 				context.BuildEnv.SetVariableValue("SourceDir", context.ProjectDirectory);
+			if (context.BuildEnv.ExpandVariables("$(BuildDir)") == "$(BuildDir)")
+				context.BuildEnv.SetVariableValue("BuildDir", context.ProjectDirectory);
+
+			if (!RunPreBuildSteps(context, log, build))
+				return false;
 
 			var buildSettings = context.Configuration.Build;
 			if (buildSettings is QMakeBuildSubsystemSettings qmake)
@@ -92,6 +98,26 @@ internal class ProjectBuilder : IDisposable
 			using (var steps = context.GetSubsystem<BuildSubsystemBase>(true).CreateBuildSteps(context))
 				return (!clean || steps.Clean(context.StopEvent)) && (!build || steps.Build(false, context.StopEvent));
 		}
+	}
+
+	/// <summary>
+	/// Lets the project's build subsystem add to the build (BuildSubsystemBase.AddBuildSteps): its
+	/// parsers go to the build log; before a build, its pre-build steps (a Ninja CMake project's
+	/// configure run) run in their directories. False when one of them fails.
+	/// </summary>
+	internal static bool RunPreBuildSteps(PathSegments context, BuildLogParser log, bool build)
+	{
+		var steps = new BuildStepInfo(context);
+		context.GetSubsystem<BuildSubsystemBase>(false)?.AddBuildSteps(steps, context);
+		log?.AddParsers(steps.Parsers);
+		foreach (var step in build ? steps.PreBuildSteps : new List<ConfigureBuildStep>())
+		{
+			var runner = context.GetCommandRunner(step.Command.RemoteHost, false);
+			runner.TryCreateDirectory(step.Command.WorkingDirectory);
+			if (!RunTool(context, runner, step.Command))
+				return false;
+		}
+		return true;
 	}
 
 	/// <summary>
@@ -142,8 +168,6 @@ internal class ProjectBuilder : IDisposable
 	/// </summary>
 	bool RunQMake(PathSegments context, QMakeBuildSubsystemSettings settings, bool clean, bool build)
 	{
-		if (context.BuildEnv.ExpandVariables("$(BuildDir)") == "$(BuildDir)")
-			context.BuildEnv.SetVariableValue("BuildDir", context.ProjectDirectory);
 		using (var subsystem = new QMakeBuildSubsystemBase(context, settings, null))
 		using (var steps = subsystem.CreateBuildSteps(context))
 			return (!clean || steps.Clean(context.StopEvent)) && (!build || steps.Build(false, context.StopEvent));
