@@ -196,6 +196,46 @@ int main(int argc, char **argv)
     }
 
     /// <summary>
+    /// A Linux project's session (RemoteGdbSession) on this machine's gdb, with its commands of
+    /// LinuxDebugger.xml beside the core: turning on the option of keeping the other threads from
+    /// running while stepping locks GDB's scheduler on steps, turning it off sets GDB's default back.
+    /// </summary>
+    [Fact]
+    public void LinuxSessionLocksTheSchedulerWhileStepping()
+    {
+        string file = Path.Combine(dir, "linux.vgdbsettings");
+        new VisualGDBProjectSettings2
+        {
+            Debug = new RemoteDebugSubsystemSettings
+            {
+                SuppressTTYCreation = true,
+                LaunchGDBSettings = new GDBLaunchParametersNewInstance { GDBExe = "gdb", DebuggedProgram = "$(ProjectDir)/prog", WorkingDirectory = "$(ProjectDir)/run", ProgramArguments = "result.txt" },
+            },
+        }.SaveAsOrThrow(file, true);
+        var loaded = VisualGDBProjectSettings2.Load(new ProjectSettingsFileInfo(file));
+        using (var context = new DebugLaunchContext(loaded, null, new GDBSessionLaunchOptions(null), null, LaunchMode.Default, PathSegments.ContextKind.Default))
+        {
+            // The session that RemoteDebugSession.CreateLaunchSession gives the context past its
+            // edition check (which refuses without a licence, see the test below).
+            var launch = new RemoteGdbSession(context, (RemoteDebugSubsystemSettings)loaded.Debug, context.LaunchOptions);
+            typeof(DebugLaunchContext).GetField("_Session", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(context, launch);
+            launch.ApplySettings(null, false);
+            var session = launch.Profile;
+            var stopped = new ManualResetEvent(false);
+            session.StopReceived += (s, e) => stopped.Set();
+            Assert.NotNull(session.Options.SetBreakpointByLocation("add"));
+            launch.SetLogging(false);
+            Assert.True(stopped.WaitOne(20000), "no stop reported");
+
+            var host = new GdbCompletionHost(session, context);
+            host.StepOverInterrupts = true;
+            Assert.Contains("\"step\"", string.Concat(session.ExecuteMiCapturingOutput("show scheduler-locking").ConsoleOutput));
+            host.StepOverInterrupts = false;
+            Assert.Contains("\"replay\"", string.Concat(session.ExecuteMiCapturingOutput("show scheduler-locking").ConsoleOutput));
+        }
+    }
+
+    /// <summary>
     /// /launch of a Linux project goes to its remote session, whose edition check refuses without
     /// a licence.
     /// </summary>
