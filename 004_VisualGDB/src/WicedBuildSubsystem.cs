@@ -13,10 +13,12 @@ using VisualGDB.ExternalProjectSubsystems.Embedded.WICED;
 internal class WicedBuildSubsystem : BuildSubsystemBase
 {
 	public readonly WICEDBuildSubsystemSettings Settings;
+	readonly ProjectContext4 _Context;
 
-	public WicedBuildSubsystem(WICEDBuildSubsystemSettings settings)
+	public WicedBuildSubsystem(WICEDBuildSubsystemSettings settings, ProjectContext4 context = null)
 	{
 		Settings = settings ?? new WICEDBuildSubsystemSettings();
+		_Context = context;
 	}
 
 	/// <summary>
@@ -32,7 +34,7 @@ internal class WicedBuildSubsystem : BuildSubsystemBase
 	/// The application is the project's directory under the SDK's apps folder (its path with dots,
 	/// "snip/scan" giving "snip.scan"), built for the platform of the active configuration.
 	/// </summary>
-	public WicedEnvironment GetEnvironment(PathSegments context)
+	public WicedEnvironment GetEnvironment(ProjectContext4 context)
 	{
 		string sdk = Settings.SDKDirectory ?? throw new Exception("The WICED SDK directory is not set for the project");
 		string projectDir = context.ProjectDirectory;
@@ -65,8 +67,14 @@ internal class WicedBuildSubsystem : BuildSubsystemBase
 
 	public BuildSettingsProvider CreateRunner(PathSegments context, ITemplateProvider projectSubsystem, object settings) => null;
 
+	/// <summary>
+	/// The context's build directory (where the code model's snapshot and the quick up-to-date
+	/// check's record go) is its target's build directory in the SDK.
+	/// </summary>
 	public void RegisterBuildDirectories(BuildDirectoryRegistry registry)
 	{
+		if (_Context != null)
+			registry.Add(GetEnvironment(_Context).BuildDirectory, false);
 	}
 
 	public void Process(PropertyPageList pages)
@@ -79,7 +87,9 @@ internal class WicedBuildSubsystem : BuildSubsystemBase
 
 	/// <summary>
 	/// The SDK's make builds the application's target; cleaning deletes the target's build
-	/// directory; a rebuild cleans first.
+	/// directory; a rebuild cleans first. A build that succeeds records the project's files for the
+	/// IDE's quick up-to-date check (WicedProject.IsUpToDate reads the record, which lies in the
+	/// build directory that a clean deletes).
 	/// </summary>
 	class MakeBuild : ProjectBuildBase2
 	{
@@ -96,8 +106,12 @@ internal class WicedBuildSubsystem : BuildSubsystemBase
 		{
 			if (rebuild && !CleanProject(cancelEvent))
 				return false;
-			var command = _Subsystem.GetEnvironment(_Context).GetMakeCommand(Environment.ProcessorCount, _Subsystem.Settings.ExtraMakeArgs, null, false, false);
-			return _Context.RunCommandAndWait(command, BuildMessages2.Normal, VisualGDBExtensibility.CommandFlags.None, true);
+			var environment = _Subsystem.GetEnvironment(_Context);
+			var command = environment.GetMakeCommand(Environment.ProcessorCount, _Subsystem.Settings.ExtraMakeArgs, null, false, false);
+			if (!_Context.RunCommandAndWait(command, BuildMessages2.Normal, VisualGDBExtensibility.CommandFlags.None, true))
+				return false;
+			new WicedProject.QuickUpToDateChecker(_Context).RunCheck(environment);
+			return true;
 		}
 
 		public override bool CleanProject(EventWaitHandle cancelEvent) => DeleteBuildDirectory(_Context, _Subsystem.GetEnvironment(_Context).BuildDirectory);

@@ -15,7 +15,7 @@ internal class WicedBuildSubsystemPlugin : IPathResolver2, IConverterInfo
         var settings = context.Configuration.Build as WICEDBuildSubsystemSettings;
         if (settings == null)
             throw new Exception("Invalid VisualGDB settings - expected " + typeof(WICEDBuildSubsystemSettings).Name);
-        return new WicedBuildSubsystem(settings);
+        return new WicedBuildSubsystem(settings, context);
     }
 
     public string Name => PluginId;
