@@ -1,5 +1,7 @@
 using System.Collections.Generic;
+using System.IO;
 using VisualGDB;
+using VisualGDB.Backend.ProjectLoadChecks;
 using VisualGDB.Backend.Subsystems;
 using VisualGDB.Backend.Subsystems.Build.Make;
 using VisualGDB.Backend.Subsystems.Build.MSBuild;
@@ -74,5 +76,44 @@ public class ToolchainRepairCheckTests
 			Configurations = new List<VisualGDBConfiguration> { ReleaseOnMissingToolchain() },
 		};
 		Assert.Empty(Check(settings));
+	}
+
+	// An embedded project keeps its toolchain in its profile as well: the repair's choice (the
+	// installed version of the missing toolchain's ID) goes into the build settings and, through
+	// the project subsystem (BspContext.SetToolchainKey), into the profile file.
+	[Fact]
+	public void TheRepairWritesTheChosenToolchainIntoAnEmbeddedProjectsProfile()
+	{
+		string dir = Path.Combine(Path.GetTempPath(), "tcrepair-" + Path.GetRandomFileName());
+		Directory.CreateDirectory(dir);
+		string profileFile = Path.Combine(dir, "mcu.xml");
+		var missing = new BSPEngine.ToolchainKey("host-gcc", "0.0-not-installed");
+		BSPEngine.XmlTools.SaveObject(new EmbeddedProfile { BspID = "com.example.bsp", InPlaceMCU = new BSPEngine.MCU { ID = "EXAMPLE_MCU" }, ToolchainID = missing.ID, ToolchainVersion = missing.Version }, profileFile);
+		var build = new MakeBuildSubsystemSettings { ToolchainID = missing };
+		var settings = new VisualGDBProjectSettings2(Path.Combine(dir, "app.vgdbsettings")) { Project = new EmbeddedProjectSubsystemSettings { EmbeddedProfileFile = "mcu.xml" }, Build = build };
+		var previousRunner = AppHost.ActionRunner;
+		AppHost.ActionRunner = new AppHost.ConsoleActionRunner(null, new VisualGDBSettings());
+		try
+		{
+			using (var project = new PathSegments(settings, null, null, PathSegments.ContextKind.Default, ContextFlags.ProjectLoad, null))
+			{
+				var context = new LoadContext { Project = project };
+				new ToolchainRepairCheck().Resolve(context);
+				var prompt = Assert.Single(context.Prompts);
+				object choice = ((ProjectRepairPrompt.ModalAction)prompt.Prompt).Run(new ProjectRepairPrompt.ModalActionContext());
+				prompt.ApplyResolution(new RepairContext { Project = project }, choice);
+
+				Assert.Equal("host-gcc", build.ToolchainID.ID);
+				Assert.NotEqual(missing.Version, build.ToolchainID.Version);
+				var saved = BSPEngine.XmlTools.LoadObject<EmbeddedProfile>(profileFile);
+				Assert.Equal(build.ToolchainID.ID, saved.ToolchainID);
+				Assert.Equal(build.ToolchainID.Version, saved.ToolchainVersion);
+			}
+		}
+		finally
+		{
+			AppHost.ActionRunner = previousRunner;
+			Directory.Delete(dir, true);
+		}
 	}
 }

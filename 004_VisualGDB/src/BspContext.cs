@@ -30,7 +30,7 @@ using File = System.IO.File;
 using DownloadablePackageCatalog = VisualGDB.Backend.Packages.DownloadablePackageCatalog;
 using PackageCatalog = VisualGDB.Backend.Packages.DownloadablePackageCatalog.PackageCatalog;
 
-internal partial class BspContext : EmbeddedProject, ISubsystem, INodeProcessor, IDisposable, IMemoryMapSource, ITestFrameworkSource, ManagedSubsystem
+internal partial class BspContext : EmbeddedProject, ISubsystem, INodeProcessor, IDisposable, IMemoryMapSource, ITestFrameworkSource, ManagedSubsystem, ToolchainCreatorOverride
 {
 	public readonly EmbeddedProjectSubsystemSettings ProjectSettings;
 	public readonly string profileFilePath;

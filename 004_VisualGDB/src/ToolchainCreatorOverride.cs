@@ -1,9 +1,9 @@
 /// <summary>
 /// A project subsystem that keeps the toolchain of its project itself (rather than in the build
-/// settings' ToolchainID): the missing-toolchain repair (ToolchainRepairCheck) hands it the
-/// toolchain that was downloaded or chosen instead.
+/// settings' ToolchainID; the embedded project's BspContext, in its profile): the missing-toolchain
+/// repair (ToolchainRepairCheck) hands it the toolchain that was downloaded or chosen instead.
 /// </summary>
 internal interface ToolchainCreatorOverride
 {
-	void SetToolchain(BSPEngine.ToolchainKey key);
+	void SetToolchainKey(BSPEngine.ToolchainKey key);
 }

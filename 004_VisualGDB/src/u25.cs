@@ -149,7 +149,7 @@ internal class ToolchainRepairCheck : IResolver2
                     // The order matters: the creator override is updated first, then either the
                     // remote host override or the build settings, and the project type is rejected
                     // if neither is present.
-                    settings.GetSubsystem<ToolchainCreatorOverride>(false)?.SetToolchain(key);
+                    settings.GetSubsystem<ToolchainCreatorOverride>(false)?.SetToolchainKey(key);
                     var hostOverride = settings.GetSubsystem<RemoteHostOverride>(false);
                     if (hostOverride != null)
                         hostOverride.SubstituteDefaultRemoteToolchainID(ctx.Source?.ProjectFilePath, info.Key, key);
