@@ -15,7 +15,7 @@ internal class WicedBuildSubsystem : BuildSubsystemBase
 	public readonly WICEDBuildSubsystemSettings Settings;
 	readonly ProjectContext4 _Context;
 
-	public WicedBuildSubsystem(WICEDBuildSubsystemSettings settings, ProjectContext4 context = null)
+	public WicedBuildSubsystem(WICEDBuildSubsystemSettings settings, ProjectContext4 context)
 	{
 		Settings = settings ?? new WICEDBuildSubsystemSettings();
 		_Context = context;
@@ -73,8 +73,7 @@ internal class WicedBuildSubsystem : BuildSubsystemBase
 	/// </summary>
 	public void RegisterBuildDirectories(BuildDirectoryRegistry registry)
 	{
-		if (_Context != null)
-			registry.Add(GetEnvironment(_Context).BuildDirectory, false);
+		registry.Add(GetEnvironment(_Context).BuildDirectory, false);
 	}
 
 	public void Process(PropertyPageList pages)
