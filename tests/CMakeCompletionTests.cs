@@ -46,4 +46,22 @@ public class CMakeCompletionTests
         var items = result.FileInfo.GetResult(null, caret).Properties.GetItems().Cast<CompletionItemBase>();
         Assert.Equal(new[] { "util", "app" }, items.Select(i => i.Text));
     }
+
+    /// <summary>
+    /// At the start of a line away from any "(" the CMake editor offers CMake's commands, read
+    /// from CMakeData.xml beside the core.
+    /// </summary>
+    [Fact]
+    public void LineStartOffersTheCommandsOfCMake()
+    {
+        var document = new Document { Text = "project(demo)\nadd_e" };
+        var caret = new SourceCoordinates(1, 5);
+        var request = new Request { Input = new ParseInputData("/p/CMakeLists.txt", document.Text, caret, default(TokenSpan), false), Handler = document };
+
+        var result = new CyraTecImpl.CMake.CMakeLanguageService(false).Parser.Parse(request, false);
+
+        var items = result.FileInfo.GetResult(null, caret).Properties.GetItems().Cast<CompletionItemBase>().Select(i => i.Text).ToArray();
+        Assert.Contains("add_executable", items);
+        Assert.Contains("target_link_libraries", items);
+    }
 }
