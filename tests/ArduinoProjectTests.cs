@@ -128,4 +128,26 @@ public class ArduinoProjectTests : IDisposable
 			Assert.False(ImageBuilder.IsSpiffsSupported(new Dictionary<string, string> { ["build.mcu"] = "atmega328p" }));
 		}
 	}
+
+	/// <summary>
+	/// The build and debug settings of an Arduino project take the board's memory limits and its
+	/// compiler from the board properties that ArduinoDeviceIDRules.xml beside the core names.
+	/// </summary>
+	[Fact]
+	public void BoardPropertiesGiveTheMemorySizesAndTheCompiler()
+	{
+		var info = ArduinoProject.CreateProjectIdeInfo(new Dictionary<string, string>
+		{
+			["upload.maximum_size"] = "32256",
+			["upload.maximum_data_size"] = "2048",
+			["compiler.c.cmd"] = "avr-gcc",
+			["compiler.path"] = "{runtime.tools.avr-gcc.path}/bin/",
+			["runtime.tools.avr-gcc.path"] = "/opt/avr",
+		}, null);
+
+		Assert.Equal(32256, info.FLASHSize);
+		Assert.Equal(2048, info.RAMSize);
+		Assert.Equal("avr-", info.ToolchainPrefix);
+		Assert.Equal("/opt/avr/bin/", info.ToolchainBinaryDir);
+	}
 }
