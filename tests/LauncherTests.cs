@@ -25,7 +25,11 @@ public class LauncherTests
             RedirectStandardInput = true,
         };
         if (home != null)
+        {
             info.EnvironmentVariables["HOME"] = home;
+            // The data folder then follows HOME too, not a folder another test has set for itself.
+            info.EnvironmentVariables.Remove("XDG_DATA_HOME");
+        }
         using (var process = Process.Start(info))
         {
             string output = process.StandardOutput.ReadToEnd();
