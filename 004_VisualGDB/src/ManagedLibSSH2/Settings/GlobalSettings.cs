@@ -91,7 +91,10 @@ namespace ManagedLibSSH2.Settings
 		/// </summary>
 		public bool EmulateDirectionKeysWithMouseWheel;
 
-		public string DefaultDownloadDirectory;
+		/// <summary>
+		/// A property, as the settings window binds it.
+		/// </summary>
+		public string DefaultDownloadDirectory { get; set; }
 		public string DefaultUploadDirectory = "~";
 		public bool OpenLocalDirAfterDownload;
 
@@ -169,6 +172,7 @@ namespace ManagedLibSSH2.Settings
 		{
 			foreach (var field in typeof(GlobalSettings).GetFields(BindingFlags.Public | BindingFlags.Instance))
 				field.SetValue(target, field.GetValue(this));
+			target.DefaultDownloadDirectory = DefaultDownloadDirectory;
 		}
 	}
 }
