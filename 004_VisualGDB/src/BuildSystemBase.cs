@@ -10,7 +10,7 @@ using VisualGDB.ExternalProjectSubsystems;
 /// The base of the embedded projects (Arduino, WICED, ESP-IDF, Mbed) whose code model is read from
 /// a build of the project.
 /// </summary>
-internal abstract class BuildSystemBase : CMakeProjectModel, ITargetMatcher<BuildTarget2>, IResolverContext, BuildRunner, PresetsService
+internal abstract class BuildSystemBase : CMakeProjectModel, ITargetMatcher<BuildTarget2>, IResolverContext, PresetsService
 {
 	/// <summary>
 	/// The text shown while the code model is read from the build.
@@ -270,39 +270,6 @@ internal abstract class BuildSystemBase : CMakeProjectModel, ITargetMatcher<Buil
 	protected virtual CppProjectEngine.Interfaces.ITopSourceBarModel GetTopBarModel(ProjectAnalysisResult[] results) => null;
 
 	/// <summary>
-	/// Adds the readers of the project's own build output lines (progress, errors) to the parser of
-	/// the build log; the parser's own readers handle the rest.
-	/// </summary>
-	protected virtual void RegisterOutputFilters(BuildLogParser parser)
-	{
-	}
-
-	/// <summary>
-	/// The parser of the build's log, with the project's own readers, writing to the IDE's sink.
-	/// </summary>
-	public ActionRunnerBase CreateBuildOutput(VisualGDB.Builder.IFormattedBuildLogLineSink sink, ZalmeZa.Building.VirtualProjectBuildType buildType, System.Threading.WaitHandle cancelEvent, IBuildEvents events)
-	{
-		var requestType = buildType == ZalmeZa.Building.VirtualProjectBuildType.Clean ? VisualGDB.AdvancedBuildLogSinkRequestType.Clean
-			: buildType == ZalmeZa.Building.VirtualProjectBuildType.Rebuild ? VisualGDB.AdvancedBuildLogSinkRequestType.Rebuild
-			: VisualGDB.AdvancedBuildLogSinkRequestType.Build;
-		var parser = new BuildLogParser(sink, BuildLogSinkFactory.CreateBuildLogSink(requestType, ProjectSettings), null, events);
-		RegisterOutputFilters(parser);
-		return parser;
-	}
-
-	/// <summary>
-	/// A build waits while the project is being configured (its code model read), as a
-	/// configuration waits for the one before it.
-	/// </summary>
-	public System.Threading.Mutex GetBuildMutex() => ConfigurationMutex;
-
-	/// <summary>
-	/// Whether the last build is still current. Without a quick check of its own a project cannot
-	/// tell, so it is taken as outdated (and built before it is used).
-	/// </summary>
-	public virtual bool IsUpToDate(bool quickCheck, DeviceInfo configuration) => false;
-
-	/// <summary>
 	/// The configuration's info filled by ApplyBuildInfo; the kinds add what their requests ask for.
 	/// </summary>
 	protected override IDELevelProjectInfoForBuilding GetBuildInfo(DeviceInfo configuration, EntryBase request)
@@ -310,27 +277,6 @@ internal abstract class BuildSystemBase : CMakeProjectModel, ITargetMatcher<Buil
 		var info = new IDELevelProjectInfoForBuilding();
 		ApplyBuildInfo(configuration, info);
 		return info;
-	}
-
-	/// <summary>
-	/// Builds, rebuilds or cleans the configuration with its build subsystem, reporting to output
-	/// (the IDE's build log); a kind of project first waits for what it needs (the Arduino project
-	/// for a running code-model query). A failed build throws.
-	/// </summary>
-	public virtual void WaitForCodeModelThenBuild(ZalmeZa.Building.VirtualProjectBuildType buildType, DeviceInfo configuration, ActionRunnerBase output, System.Threading.WaitHandle cancelEvent, EntryBase entry)
-	{
-		IDELevelProjectInfoForBuilding info = GetBuildInfo(configuration, entry);
-		using (var context = new PathSegments(ProjectSettings, AppHost.ActionRunner?.Connections, output, PathSegments.ContextKind.Default, ContextFlags.Default, info, null))
-		using (var steps = context.GetSubsystem<BuildSubsystemBase>(true).CreateBuildSteps(context))
-		{
-			var stopEvent = cancelEvent as System.Threading.EventWaitHandle ?? context.StopEvent;
-			bool succeeded = buildType == ZalmeZa.Building.VirtualProjectBuildType.Clean
-				? steps.Clean(stopEvent)
-				: steps.Build(buildType == ZalmeZa.Building.VirtualProjectBuildType.Rebuild, stopEvent);
-			output?.SetBuildType(buildType, succeeded);
-			if (!succeeded)
-				throw new Exception("Build failed");
-		}
 	}
 
 	/// <summary>

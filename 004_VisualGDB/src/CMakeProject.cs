@@ -436,7 +436,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     #region Utility section
 
-    public bool IsUpToDate(bool a, DeviceInfo b)
+    public override bool IsUpToDate(bool a, DeviceInfo b)
     {
         if (m_WorkDirectory == null)
             return false;

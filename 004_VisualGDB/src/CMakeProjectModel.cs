@@ -9,7 +9,7 @@ using MeldeTia.Tools;
 /// work on (CMake projects, Vitis workspaces, and through BuildSystemBase the embedded projects
 /// that read their code model from a build).
 /// </summary>
-internal abstract partial class CMakeProjectModel : IProjectContext, IResolverContext, Dravidor.ProjectSystems.BaseTypes.ISourceControlledProject
+internal abstract partial class CMakeProjectModel : IProjectContext, IResolverContext, Dravidor.ProjectSystems.BaseTypes.ISourceControlledProject, BuildRunner
 {
 	/// <summary>
 	/// The project file's settings (SavedFileName is the project file).
@@ -627,6 +627,60 @@ internal abstract partial class CMakeProjectModel : IProjectContext, IResolverCo
 	/// asked for it: a test build, a download, a target of the project).
 	/// </summary>
 	protected abstract VisualGDB.Backend.Subsystems.IDELevelProjectInfoForBuilding GetBuildInfo(DeviceInfo configuration, EntryBase request);
+
+	/// <summary>
+	/// Adds the readers of the project's own build output lines (progress, errors) to the parser of
+	/// the build log; the parser's own readers handle the rest.
+	/// </summary>
+	protected virtual void RegisterOutputFilters(BuildLogParser parser)
+	{
+	}
+
+	/// <summary>
+	/// The parser of the build's log, with the project's own readers, writing to the IDE's sink.
+	/// </summary>
+	public ActionRunnerBase CreateBuildOutput(VisualGDB.Builder.IFormattedBuildLogLineSink sink, ZalmeZa.Building.VirtualProjectBuildType buildType, System.Threading.WaitHandle cancelEvent, IBuildEvents events)
+	{
+		var requestType = buildType == ZalmeZa.Building.VirtualProjectBuildType.Clean ? VisualGDB.AdvancedBuildLogSinkRequestType.Clean
+			: buildType == ZalmeZa.Building.VirtualProjectBuildType.Rebuild ? VisualGDB.AdvancedBuildLogSinkRequestType.Rebuild
+			: VisualGDB.AdvancedBuildLogSinkRequestType.Build;
+		var parser = new BuildLogParser(sink, BuildLogSinkFactory.CreateBuildLogSink(requestType, ProjectSettings), null, events);
+		RegisterOutputFilters(parser);
+		return parser;
+	}
+
+	/// <summary>
+	/// A build waits while the project is being configured (its code model read), as a
+	/// configuration waits for the one before it.
+	/// </summary>
+	public System.Threading.Mutex GetBuildMutex() => ConfigurationMutex;
+
+	/// <summary>
+	/// Whether the last build is still current. Without a quick check of its own a project cannot
+	/// tell, so it is taken as outdated (and built before it is used).
+	/// </summary>
+	public virtual bool IsUpToDate(bool quickCheck, DeviceInfo configuration) => false;
+
+	/// <summary>
+	/// Builds, rebuilds or cleans the configuration with its build subsystem, reporting to output
+	/// (the IDE's build log); a kind of project first waits for what it needs (the Arduino project
+	/// for a running code-model query). A failed build throws.
+	/// </summary>
+	public virtual void WaitForCodeModelThenBuild(ZalmeZa.Building.VirtualProjectBuildType buildType, DeviceInfo configuration, ActionRunnerBase output, System.Threading.WaitHandle cancelEvent, EntryBase entry)
+	{
+		VisualGDB.Backend.Subsystems.IDELevelProjectInfoForBuilding info = GetBuildInfo(configuration, entry);
+		using (var context = new PathSegments(ProjectSettings, AppHost.ActionRunner?.Connections, output, PathSegments.ContextKind.Default, ContextFlags.Default, info, null))
+		using (var steps = context.GetSubsystem<BuildSubsystemBase>(true).CreateBuildSteps(context))
+		{
+			var stopEvent = cancelEvent as System.Threading.EventWaitHandle ?? context.StopEvent;
+			bool succeeded = buildType == ZalmeZa.Building.VirtualProjectBuildType.Clean
+				? steps.Clean(stopEvent)
+				: steps.Build(buildType == ZalmeZa.Building.VirtualProjectBuildType.Rebuild, stopEvent);
+			output?.SetBuildType(buildType, succeeded);
+			if (!succeeded)
+				throw new Exception("Build failed");
+		}
+	}
 
 	/// <summary>
 	/// The source-control binding stored with the project; assigning it saves the project file.

@@ -287,6 +287,8 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
         }
     }
 
+    public override bool IsUpToDate(bool quickCheck, DeviceInfo configuration) => CheckQuickUpToDate(quickCheck, configuration);
+
     public bool CheckQuickUpToDate(bool enforceSccPolicy, DeviceInfo requestedConfig)
     {
         try
