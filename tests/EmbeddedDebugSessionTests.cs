@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -41,31 +42,10 @@ public class EmbeddedDebugSessionTests
         Directory.CreateDirectory(dir);
         try
         {
-            File.WriteAllText(Path.Combine(dir, "prog.c"), "int add(int a, int b) { return a + b; }\nint main() { return add(20, 22) == 42 ? 0 : 1; }\n");
-            var gcc = Process.Start(new ProcessStartInfo("gcc", "-g -O0 -o prog prog.c") { WorkingDirectory = dir, UseShellExecute = false });
-            gcc.WaitForExit();
-            Assert.Equal(0, gcc.ExitCode);
-            string program = Path.Combine(dir, "prog");
-
-            var reference = new DebugMethodReference { ID = "gdbserver" };
-            var settings = new EmbeddedDebugSubsystemSettings { DebugMethod = reference };
-            var method = new DebugMethod
+            GdbServerSession session;
+            using (StartSession(dir, out session))
+            using (session)
             {
-                ID = "gdbserver",
-                UserFriendlyName = "gdbserver",
-                GDBStubCommand = new CommandLineToolLaunchInfo { Command = "gdbserver", Arguments = "127.0.0.1:$$SYS:GDB_PORT$$ " + program, WorkingDirectory = dir },
-                GDBStartupCommands = new[] { "target remote :$$SYS:GDB_PORT$$" },
-            };
-            var configured = new ConfiguredDebugMethod(new LoadedBSP.LoadedDebugMethod(method, null, dir), reference, cd => new GdbStubDebugMethodController(cd));
-
-            var project = new VisualGDBProjectSettings2 { Debug = settings };
-            string file = Path.Combine(dir, "prog.vgdbsettings");
-            project.SaveAsOrThrow(file, true);
-            var loaded = VisualGDBProjectSettings2.Load(new ProjectSettingsFileInfo(file));
-            using (var context = new DebugLaunchContext(loaded, null, new GDBSessionLaunchOptions(new IDELevelProjectInfoForDebugging { TargetPath = program }), null, LaunchMode.Default, PathSegments.ContextKind.Default))
-            using (var session = new GdbServerSession(context, settings, configured))
-            {
-                session.ApplySettings(null, false);
                 var gdb = session.Profile;
                 ItemEventArgs stop = null;
                 var stopped = new ManualResetEvent(false);
@@ -125,34 +105,12 @@ public class EmbeddedDebugSessionTests
         Directory.CreateDirectory(dir);
         try
         {
-            File.WriteAllText(Path.Combine(dir, "prog.c"), "int add(int a, int b) { return a + b; }\nint main() { return add(20, 22) == 42 ? 0 : 1; }\n");
-            var gcc = Process.Start(new ProcessStartInfo("gcc", "-g -O0 -o prog prog.c") { WorkingDirectory = dir, UseShellExecute = false });
-            gcc.WaitForExit();
-            Assert.Equal(0, gcc.ExitCode);
-            string program = Path.Combine(dir, "prog");
-
-            var reference = new DebugMethodReference { ID = "gdbserver" };
-            var settings = new EmbeddedDebugSubsystemSettings { DebugMethod = reference };
-            var method = new DebugMethod
+            GdbServerSession session;
+            using (StartSession(dir, out session, inner => new NonStopController(inner)))
+            using (session)
             {
-                ID = "gdbserver",
-                UserFriendlyName = "gdbserver",
-                GDBStubCommand = new CommandLineToolLaunchInfo { Command = "gdbserver", Arguments = "127.0.0.1:$$SYS:GDB_PORT$$ " + program, WorkingDirectory = dir },
-                GDBStartupCommands = new[] { "target remote :$$SYS:GDB_PORT$$" },
-            };
-            var configured = new ConfiguredDebugMethod(new LoadedBSP.LoadedDebugMethod(method, null, dir), reference, cd => new NonStopController(new GdbStubDebugMethodController(cd)));
-
-            var project = new VisualGDBProjectSettings2 { Debug = settings };
-            string file = Path.Combine(dir, "prog.vgdbsettings");
-            project.SaveAsOrThrow(file, true);
-            var loaded = VisualGDBProjectSettings2.Load(new ProjectSettingsFileInfo(file));
-            using (var context = new DebugLaunchContext(loaded, null, new GDBSessionLaunchOptions(new IDELevelProjectInfoForDebugging { TargetPath = program }), null, LaunchMode.Default, PathSegments.ContextKind.Default))
-            using (var session = new GdbServerSession(context, settings, configured))
-            {
-                session.ApplySettings(null, false);
-                var gdb = session.Profile;
-                Assert.True(gdb.AsyncExecutionEnabled);
-                Assert.True(gdb.NonStopEnabled);
+                Assert.True(session.Profile.AsyncExecutionEnabled);
+                Assert.True(session.Profile.NonStopEnabled);
             }
         }
         finally
@@ -163,9 +121,10 @@ public class EmbeddedDebugSessionTests
 
     /// <summary>
     /// Builds the program in dir and starts the embedded session of the context on it, with
-    /// gdbserver as the stub, as EmbeddedDebugSubsystem.StartDebugSession gives it to the context.
+    /// gdbserver as the stub (wrapped by wrap, if given), as EmbeddedDebugSubsystem.StartDebugSession
+    /// gives it to the context.
     /// </summary>
-    static DebugLaunchContext StartSession(string dir, out GdbServerSession session)
+    static DebugLaunchContext StartSession(string dir, out GdbServerSession session, Func<IDebugMethodController, IDebugMethodController> wrap = null)
     {
         File.WriteAllText(Path.Combine(dir, "prog.c"), "int add(int a, int b)\n{\n    int sum = a + b; // @sum_computed\n    return sum;\n}\nint main(void) { return add(20, 22) == 42 ? 0 : 1; }\n");
         var gcc = Process.Start(new ProcessStartInfo("gcc", "-g -O0 -o prog prog.c") { WorkingDirectory = dir, UseShellExecute = false });
@@ -181,7 +140,7 @@ public class EmbeddedDebugSessionTests
             GDBStubCommand = new CommandLineToolLaunchInfo { Command = "gdbserver", Arguments = "127.0.0.1:$$SYS:GDB_PORT$$ " + program, WorkingDirectory = dir },
             GDBStartupCommands = new[] { "target remote :$$SYS:GDB_PORT$$" },
         };
-        var configured = new ConfiguredDebugMethod(new LoadedBSP.LoadedDebugMethod(method, null, dir), reference, cd => new GdbStubDebugMethodController(cd));
+        var configured = new ConfiguredDebugMethod(new LoadedBSP.LoadedDebugMethod(method, null, dir), reference, cd => wrap == null ? new GdbStubDebugMethodController(cd) : wrap(new GdbStubDebugMethodController(cd)));
         string file = Path.Combine(dir, "prog.vgdbsettings");
         new VisualGDBProjectSettings2 { Debug = settings }.SaveAsOrThrow(file, true);
 
