@@ -10,7 +10,7 @@ using VisualGDB.ExternalProjectSubsystems;
 /// The base of the embedded projects (Arduino, WICED, ESP-IDF, Mbed) whose code model is read from
 /// a build of the project.
 /// </summary>
-internal abstract class BuildSystemBase : CMakeProjectModel, ITargetMatcher<BuildTarget2>, IResolverContext, BuildRunner, PresetsService
+internal abstract class BuildSystemBase : CMakeProjectModel, ITargetMatcher<BuildTarget2>, IResolverContext, BuildRunner, PresetsService, DebugLaunchProvider
 {
 	/// <summary>
 	/// The text shown while the code model is read from the build.
@@ -664,6 +664,15 @@ internal abstract class BuildSystemBase : CMakeProjectModel, ITargetMatcher<Buil
 	/// builds.
 	/// </summary>
 	public bool CanStartDebugSession => !IsCodeModelUpdateInProgress && CodeModelTarget?.FullPath != null;
+
+	// 016 ConfigProvider's QueryDebugLaunch and DebugLaunch (true: without the debugger) reach the
+	// project here: a configuration of its own set is made active and launched as above.
+	bool DebugLaunchProvider.IsConfigurationSupported(DeviceInfo cfg) => configurationSource?.Configurations?.Contains(cfg) == true;
+	void DebugLaunchProvider.StartDebugSession(DeviceInfo cfg, bool startupDebugging)
+	{
+		SetActiveConfiguration(cfg);
+		StartDebugSession(startupDebugging);
+	}
 
 	/// <summary>
 	/// A command for each debugger setup that the project's settings list (the custom shortcuts of
