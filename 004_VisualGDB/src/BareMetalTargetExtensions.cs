@@ -206,7 +206,7 @@ internal class EspIdfMainItem : StaticLibraryItem, IImageSelectable
 						return;
 					case CommandId.StartDebugging:
 					case CommandId.StartWithoutDebugging:
-						Project.LaunchDebugSession(Project.ActiveConfiguration, false, id == CommandId.StartDebugging, null);
+						Project.LaunchDebugSession(Project.ActiveConfiguration, false, id == CommandId.StartWithoutDebugging, null);
 						return;
 					case CommandId.AddResourceDirectory:
 						// Resource directories are added to the IDF build target, not to the main

@@ -143,7 +143,7 @@ class MainElfTarget : AppComponentTarget, IImageSelectable
 						return;
 					case CommandId.StartDebugging:
 					case CommandId.StartWithoutDebugging:
-						Project.LaunchDebugSession(Project.ActiveConfiguration, false, id == CommandId.StartDebugging, null);
+						Project.LaunchDebugSession(Project.ActiveConfiguration, false, id == CommandId.StartWithoutDebugging, null);
 						return;
 					case CommandId.Configure:
 						Project.SyncConfigurations();
