@@ -53,10 +53,10 @@ public interface SettingsFileFilter
 	System.Windows.Forms.DialogResult QueryEditFile(string path, System.Windows.Forms.IWin32Window owner);
 
 	/// <summary>
-	/// Starts a GDB session from the given settings in the IDE; withoutDebugging is set for a launch
+	/// Starts a GDB session from the given settings in the IDE; debugging is false for a launch
 	/// without the debugger.
 	/// </summary>
-	void OpenGDBSession(VisualGDB.GDBSessionLaunchOptions options, bool withoutDebugging);
+	void OpenGDBSession(VisualGDB.GDBSessionLaunchOptions options, bool debugging);
 
 	/// <summary>
 	/// The settings of the open solution; null when the IDE has none for it.

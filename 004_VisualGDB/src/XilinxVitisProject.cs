@@ -850,7 +850,7 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
             ProjectInfo = dbgInfo
         };
 
-        AppHost.ActionRunner.ActiveSession.OpenGDBSession(options, !debugging);
+        AppHost.ActionRunner.ActiveSession.OpenGDBSession(options, debugging);
     }
 
     public void NotifyWorkspaceChanged()
