@@ -115,9 +115,96 @@ public class LauncherTests
         Assert.Contains(tokens, t => t.StartsWith("-D__GNUC__="));
     }
 
-    static void CreateTestProject(string dir)
+    /// <summary>
+    /// A test program as the host test framework finds and runs it: test_* functions, the chosen
+    /// tests named on its command line, its reports sent to the socket named in TEST_REPORT_PIPE.
+    /// </summary>
+    const string TestProgram = @"#include <stdint.h>
+#include <stdlib.h>
+#include <string.h>
+#include <sys/socket.h>
+#include <sys/un.h>
+#include <unistd.h>
+
+static int report = -1;
+
+static void send_packet(unsigned char *body, int len)
+{
+    unsigned char header = (unsigned char)len;
+    write(report, &header, 1);
+    write(report, body, len);
+}
+
+static int put_string(unsigned char *p, const char *s)
+{
+    uint32_t len = strlen(s);
+    memcpy(p, &len, 4);
+    memcpy(p + 4, s, len);
+    return 4 + len;
+}
+
+static void report_started(const char *name)
+{
+    unsigned char body[200] = { 1 };
+    /* Test number 0 and no address: the test is known by its name. */
+    send_packet(body, 1 + 4 + 1 + 8 + put_string(body + 14, name));
+}
+
+static void report_failure(const char *summary)
+{
+    unsigned char body[200] = { 4, 1, 0, 0, 0, 1 };
+    send_packet(body, 6 + put_string(body + 6, summary));
+}
+
+static void report_ended(void)
+{
+    unsigned char body[1] = { 2 };
+    send_packet(body, 1);
+}
+
+void test_Addition(void)
+{
+    if (2 + 2 != 4)
+        report_failure(""2 + 2 is not 4"");
+}
+
+void test_Subtraction(void)
+{
+    if (5 - 3 != 3)
+        report_failure(""5 - 3 is not 3"");
+}
+
+static const struct { const char *name; void (*run)(void); } tests[] = {
+    { ""Addition"", test_Addition },
+    { ""Subtraction"", test_Subtraction },
+};
+
+int main(int argc, char **argv)
+{
+    struct sockaddr_un address = { AF_UNIX };
+    strncpy(address.sun_path, getenv(""TEST_REPORT_PIPE""), sizeof(address.sun_path) - 1);
+    report = socket(AF_UNIX, SOCK_STREAM, 0);
+    if (connect(report, (struct sockaddr *)&address, sizeof(address)))
+        return 1;
+    for (int i = 1; i < argc; i++)
+        for (unsigned j = 0; j < sizeof(tests) / sizeof(tests[0]); j++)
+            if (!strcmp(argv[i], tests[j].name))
+            {
+                report_started(tests[j].name);
+                tests[j].run();
+                report_ended();
+            }
+    close(report);
+    return 0;
+}
+";
+
+    /// <summary>
+    /// Builds the test program with its project and test container; returns the container.
+    /// </summary>
+    internal static string CreateTestProject(string dir)
     {
-        File.WriteAllText(Path.Combine(dir, "tests.c"), "void test_Addition(void) { }\nint main(void) { return 0; }\n");
+        File.WriteAllText(Path.Combine(dir, "tests.c"), TestProgram);
         var gcc = Process.Start(new ProcessStartInfo("gcc", "-g -O0 -o tests tests.c") { WorkingDirectory = dir, UseShellExecute = false });
         gcc.WaitForExit();
         Assert.Equal(0, gcc.ExitCode);
@@ -129,20 +216,29 @@ public class LauncherTests
             },
         };
         settings.SaveAsOrThrow(Path.Combine(dir, "tests.vgdbsettings"), true);
+        string container = Path.Combine(dir, "tests.vgdbtestcontainer");
+        BSPEngine.XmlTools.SaveObject(new VisualGDB.Backend.Subsystems.VisualGDBTestContainer
+        {
+            SettingsFile = Path.Combine(dir, "tests.vgdbsettings"),
+            Target = new VisualGDB.Backend.Subsystems.UnitTestTargetInfo { RawPath = Path.Combine(dir, "tests") },
+        }, container);
+        return container;
     }
 
     [Fact]
-    public void TestSwitchesRefuseWithoutALicence()
+    public void TestSwitchesListAndRunTheTestsOfTheProgram()
     {
         string dir = CreateDirectory();
         CreateTestProject(dir);
-        foreach (var mode in new[] { "/listtests", "/runtests" })
-        {
-            var (exitCode, output) = Run(dir, mode, "/targetpath:tests", "/output:report.xml", "tests.vgdbsettings");
-            Assert.Equal(1, exitCode);
-            Assert.Contains("Your edition does not support unit test frameworks (Custom)", output);
-        }
-        Assert.False(File.Exists(Path.Combine(dir, "report.xml")));
+        var (exitCode, output) = Run(dir, "/listtests", "tests.vgdbtestcontainer");
+        Assert.True(exitCode == 0, output);
+        var lines = output.Split('\n').Select(l => l.Trim()).ToArray();
+        Assert.Equal(new[] { "Addition", "Subtraction" }, lines.SkipWhile(l => l != "Discovered the following tests:").Skip(1).Take(2));
+
+        (exitCode, output) = Run(dir, "/runtests", "tests.vgdbtestcontainer");
+        Assert.True(exitCode == 0, output);
+        Assert.Contains("Addition - Passed", output);
+        Assert.Contains("Subtraction - Failed", output);
     }
 
     [Fact]

@@ -18,8 +18,7 @@ using static VisualGDB.TestEngine.TestSelectionModeBase;
 /// debug session of the project with the chosen tests on the command line, their reports read
 /// from a pipe that the program finds in its environment. A test container may name integration
 /// test sets instead: their tests drive the program under the debugger step by step
-/// (EmbeddedTestRunner), from its stop at main. Like every test framework, it needs the Custom
-/// edition.
+/// (EmbeddedTestRunner), from its stop at main.
 /// </summary>
 class ProjectTestContainer : TestContainer
 {
@@ -74,11 +73,6 @@ class ProjectTestContainer : TestContainer
 	/// </summary>
 	internal static TestContainer Create(string file, BuildLogParser log, IDELevelProjectInfoForDebugging ideInfo, UnitTestTargetInfo customTarget)
 	{
-		// A test framework needs the Custom edition, as for the frameworks that projects configure
-		// (BspContext.CreateTestFramework).
-		if (!EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false))
-			throw new Exception("Your edition does not support unit test frameworks (" + EditionChecker.Edition.Custom + ")");
-
 		string settingsFile = file;
 		string[] testSets = null;
 		if (file.EndsWith(".vgdbtestcontainer", StringComparison.InvariantCultureIgnoreCase))
