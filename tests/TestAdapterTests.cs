@@ -11,7 +11,7 @@ using VisualGDBTestExtensionShared;
 using Xunit;
 
 /// <summary>
-/// The test adapter's executor as the test host runs it, without a device.
+/// The test adapter (part 018) as the test platform runs it.
 /// </summary>
 public class TestAdapterTests
 {
@@ -57,5 +57,31 @@ public class TestAdapterTests
             Assert.All(block.ReadData(0, block.LengthInBytes), b => Assert.Equal(0, b));
         }
         File.Delete(Path.Combine(Path.GetTempPath(), name + ".shm"));
+    }
+
+    /// <summary>
+    /// The README's command: the test platform's console from NuGet, under Mono, loads the adapter
+    /// from its folder, discovers the tests of a test container and runs them.
+    /// </summary>
+    [Fact]
+    public void TestPlatformConsoleDiscoversAndRunsTheTestsOfAContainer()
+    {
+        string dir = Path.Combine(Path.GetTempPath(), "adapter-" + Path.GetRandomFileName());
+        Directory.CreateDirectory(dir);
+        string container = LauncherTests.CreateTestProject(dir);
+        string packages = Environment.GetEnvironmentVariable("NUGET_PACKAGES") ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".nuget", "packages");
+        string console = Path.Combine(packages, "microsoft.testplatform", "16.0.1", "tools", "net451", "Common7", "IDE", "Extensions", "TestPlatform", "vstest.console.exe");
+        // The adapter's own output folder, of the configuration that these tests are built in.
+        string bin = Path.GetDirectoryName(typeof(TestAdapterTests).Assembly.Location);
+        string adapter = Path.Combine(bin, "..", "..", "..", "018_VisualGDBTestExtensionShared", "bin", Path.GetFileName(bin));
+        var info = new ProcessStartInfo("mono", $"\"{console}\" /TestAdapterPath:\"{adapter}\" \"{container}\"") { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardOutput = true };
+        using (var process = Process.Start(info))
+        {
+            string text = process.StandardOutput.ReadToEnd();
+            process.WaitForExit();
+            Assert.Contains("Passed   Addition", text);
+            Assert.Contains("Failed   Subtraction", text);
+            Assert.Contains("Total tests: 2. Passed: 1. Failed: 1.", text);
+        }
     }
 }

@@ -1,5 +1,9 @@
 using Microsoft.VisualStudio.TestPlatform.ObjectModel;
+using Microsoft.VisualStudio.TestPlatform.ObjectModel.Adapter;
+using Microsoft.VisualStudio.TestPlatform.ObjectModel.Logging;
 using System;
+using System.Collections.Generic;
+using System.ComponentModel.Composition;
 
 namespace TestTestDiscoverer
 {
@@ -7,9 +11,21 @@ namespace TestTestDiscoverer
     /// Turns the tests of a test container into the test platform's test cases, run by
     /// VisualGDBTestExecutor.
     /// </summary>
-    public class VisualGDBTestDiscoverer
+    [FileExtension(".vgdbtestcontainer")]
+    [DefaultExecutorUri(ExecutorUri)]
+    [Export(typeof(ITestDiscoverer))]
+    public class VisualGDBTestDiscoverer : ITestDiscoverer
     {
         public const string ExecutorUri = "executor://VisualGDB/TestRunner";
+
+        public void DiscoverTests(IEnumerable<string> sources, IDiscoveryContext discoveryContext, IMessageLogger logger, ITestCaseDiscoverySink discoverySink)
+        {
+            foreach (var source in sources)
+                using (new VisualGDBTestExtensionShared.TestRunScope(logger))
+                using (TestContainer cont = TestContainer.CreateForTestContainer(source, null, null, null))
+                    foreach (var test in cont.DiscoverTests())
+                        discoverySink.SendTestCase(BuildTestCase(source, cont, test));
+        }
 
         /// <summary>
         /// The test case of a discovered test; its FullyQualifiedName is the test's ID, by which the
