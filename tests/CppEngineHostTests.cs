@@ -96,6 +96,24 @@ public class CppEngineHostTests
         }
     }
 
+    /// <summary>
+    /// The IDE's part: the package makes the C/C++ language service in its default, out-of-process
+    /// mode (016 CppLanguageServiceObject hands the flag to its engine service); the first
+    /// project's session starts the host beside the core, and the service's end ends it.
+    /// </summary>
+    [Fact]
+    public void LanguageServiceOutOfProcessRunsTheEngineInTheHost()
+    {
+        var service = new PathUtilities2(null, null, null, null, true);
+        service.GetContext(true);
+        var info = service.Engine.Invoke(e => e.GetEngineInfo(), ToggleState.On);
+        Assert.NotEqual(Process.GetCurrentProcess().Id, info.ProcessId);
+        Assert.Contains("CppEngineHost64.exe", System.IO.File.ReadAllText($"/proc/{info.ProcessId}/cmdline"));
+
+        service.Dispose();
+        Assert.True(Ends(info.ProcessId));
+    }
+
     static bool Ends(int processId)
     {
         for (int i = 0; i < 100; i++)

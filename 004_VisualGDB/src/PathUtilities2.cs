@@ -80,7 +80,15 @@ public partial class PathUtilities2 : ITokenizationService
 	{
 	}
 
-	public PathUtilities2(ICppProjectServiceHost host, StreamWriter globalLog, PortableGUIService guiService, CppProjectEngine.Settings.CppLanguageServiceSettings settings)
+	/// <summary>
+	/// The C/C++ engine that the host's calls go to. Out of process (the package's default mode),
+	/// it is the one that the engine host (part 003) publishes, started on first use and again
+	/// after a lost connection (as 005 ClangIntelliSenseService.CreateEngineHost does); in process,
+	/// one made here.
+	/// </summary>
+	public readonly EngineConnection<CppEngineProxy> Engine;
+
+	public PathUtilities2(ICppProjectServiceHost host, StreamWriter globalLog, PortableGUIService guiService, CppProjectEngine.Settings.CppLanguageServiceSettings settings, bool outOfProcMode = false)
 	{
 		Services = host;
 		GUIService = guiService;
@@ -88,6 +96,35 @@ public partial class PathUtilities2 : ITokenizationService
 		Settings = settings ?? new CppProjectEngine.Settings.CppLanguageServiceSettings();
 		Navigator = new NavigationManager(this);
 		CodeJumps = new CodeJumpsService(this);
+		if (outOfProcMode)
+		{
+			var transport = new EngineTransport.RemotingTransport();
+			transport.ConnectionLost += (ex, reconnecting) =>
+			{
+				if (reconnecting && ex != null)
+					Log.WriteEntry(EntryLogger.EntryType.Exception, EntryLogger.Component.RemotingEngine, "Connection to C++ engine host lost: " + ex.Message + ". Attempting to reconnect...", ex);
+			};
+			// A call on the thread that made the host (the IDE's main thread) fails instead of
+			// waiting for a new engine host.
+			var mainThread = Thread.CurrentThread;
+			transport.ThreadCheck += t => t == mainThread;
+			Engine = new EngineConnection<CppEngineProxy>(transport, () => ApplyEngineCustomizations(CreateEngineHost(transport)), false);
+		}
+		else
+			Engine = new EngineConnection<CppEngineProxy>(new EngineTransport.InProcessTransport(), () => ApplyEngineCustomizations(new CppEngineProxy()), true);
+	}
+
+	/// <summary>
+	/// The 64-bit host on a 64-bit system, else the 32-bit one; both lie beside the core library.
+	/// The client channel is registered once per process.
+	/// </summary>
+	static CppEngineProxy CreateEngineHost(EngineTransport.RemotingTransport transport)
+	{
+		lock (typeof(PathUtilities2))
+			if (System.Runtime.Remoting.Channels.ChannelServices.GetChannel("ipc") == null)
+				System.Runtime.Remoting.Channels.ChannelServices.RegisterChannel(new System.Runtime.Remoting.Channels.Ipc.IpcChannel(), false);
+		var process = CppEngineProxy.StartHostProcess("CppEngineHost" + (Environment.Is64BitOperatingSystem ? "64" : "") + ".exe", out string channelUri);
+		return transport.Connect<CppEngineProxy>(process, channelUri);
 	}
 
 	CppProjectEngine.Settings.CompilerFlagFactory _FlagFactory;
@@ -128,7 +165,8 @@ public partial class PathUtilities2 : ITokenizationService
 			if (_Context == null && create)
 			{
 				_Context = new EngineFactory(Services == null ? EngineFactory.HostMode.Standalone : EngineFactory.HostMode.IDE);
-				ApplyEngineCustomizations();
+				// The engine (out of process: its host) starts with the first project's session.
+				Engine.Invoke(engine => engine, ToggleState.Off);
 			}
 			return _Context;
 		}
@@ -142,28 +180,22 @@ public partial class PathUtilities2 : ITokenizationService
 	/// </summary>
 	public void ConfigureCrashDumpReporting(Action<CppEngineProxy> customization)
 	{
-		lock (_OpenFiles)
-		{
+		lock (_EngineCustomizations)
 			_EngineCustomizations.Add(customization);
-			if (_Context == null)
-				return;
-		}
-		using (var engine = new CppEngineProxy())
-			customization(engine);
+		Engine.Invoke(customization, ToggleState.On);
 	}
 
-	void ApplyEngineCustomizations()
+	CppEngineProxy ApplyEngineCustomizations(CppEngineProxy engine)
 	{
-		if (_EngineCustomizations.Count == 0)
-			return;
-		using (var engine = new CppEngineProxy())
+		lock (_EngineCustomizations)
 			foreach (var customization in _EngineCustomizations)
 				customization(engine);
+		return engine;
 	}
 
 	/// <summary>
-	/// The solution's projects started (running) or stopped using the engine. The engine runs inside
-	/// this process and starts with the first project's session, so the change is only logged.
+	/// The solution's projects started (running) or stopped using the engine. The engine starts
+	/// with the first project's session, so the change is only logged.
 	/// </summary>
 	public void TryNotifyStartStopCppEngine(bool running, string solutionPath)
 	{
@@ -192,15 +224,16 @@ public partial class PathUtilities2 : ITokenizationService
 	}
 
 	/// <summary>
-	/// The memory the engine takes: it runs inside this process, so its usage is the process's
-	/// private memory while the engine is loaded (0: not loaded); one code database per open project.
+	/// The memory the engine takes: the private memory of the process that runs it (the engine
+	/// host out of process) while the engine is loaded (0: not loaded); one code database per open project.
 	/// </summary>
 	public EngineMemoryStatistics GetMemStatistics()
 	{
-		if (GetContext(false) == null)
+		var info = GetContext(false) == null ? null : Engine.Invoke(engine => engine.GetEngineInfo(), ToggleState.On);
+		if (info == null)
 			return new EngineMemoryStatistics();
-		using (var process = System.Diagnostics.Process.GetCurrentProcess())
-			return new EngineMemoryStatistics { TotalUsage = process.PrivateMemorySize64, Is64Bit = Environment.Is64BitProcess, LoadedRdbCount = GetProjects().Length };
+		using (var process = System.Diagnostics.Process.GetProcessById(info.ProcessId))
+			return new EngineMemoryStatistics { TotalUsage = process.PrivateMemorySize64, Is64Bit = info.Is64Bit, LoadedRdbCount = GetProjects().Length };
 	}
 
 	/// <summary>
@@ -218,8 +251,7 @@ public partial class PathUtilities2 : ITokenizationService
 				i--;
 			}
 
-		using (var engine = new CppEngineProxy())
-			return engine.ParseAnalyzerFlags(args.ToArray());
+		return Engine.Invoke(engine => engine.ParseAnalyzerFlags(args.ToArray()), ToggleState.Off);
 	}
 
 	/// <summary>
@@ -243,7 +275,7 @@ public partial class PathUtilities2 : ITokenizationService
 	/// </summary>
 	public RemoteTextBuffer CreateCustomFormattingEngine(string styleContents)
 	{
-		var formatter = new CppEngineProxy().CreateTextBuffer();
+		var formatter = Engine.Invoke(engine => engine.CreateTextBuffer(), ToggleState.Off);
 		formatter.SetText(FilterIgnoredStatements(styleContents));
 		return formatter;
 	}
@@ -273,7 +305,7 @@ public partial class PathUtilities2 : ITokenizationService
 
 	/// <summary>
 	/// The host ends with the package's language service: the engine factory that it made for
-	/// the projects' sessions goes with it.
+	/// the projects' sessions and the engine (with its host process) go with it.
 	/// </summary>
 	public void Dispose()
 	{
@@ -282,6 +314,8 @@ public partial class PathUtilities2 : ITokenizationService
 			_Context?.Dispose();
 			_Context = null;
 		}
+		Engine.Close();
+		Engine.Transport.Dispose();
 	}
 
 	/// <summary>

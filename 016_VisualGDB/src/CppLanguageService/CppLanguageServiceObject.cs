@@ -176,7 +176,7 @@ namespace CppLanguageService
 
 			_UIThread = Thread.CurrentThread;
 			_InnerHost = new InnerHostImpl(this, features);
-			InnerService = new PathUtilities2(InnerHost, globalLog, AppHost.GUIService, null);
+			InnerService = new PathUtilities2(InnerHost, globalLog, AppHost.GUIService, null, outOfProcMode);
 			InnerService.SetLogPrefix("[Clang IntelliSense] ");
 			DebugLogger = InnerService.Log.CreateScope(EntryLogger.Component.Editor);
 			if (InnerService.Settings.CodeJumps.ShowOnlineDocumentationLinks)
