@@ -202,4 +202,38 @@ public class LauncherTests
         // The stored key is no licence: a guarded switch still refuses.
         Assert.Equal(1, RunWithHome(home, home, "/teamsync").ExitCode);
     }
+
+    /// <summary>
+    /// The README's /vagrant_ssh: run from the launcher's own folder, with a made Vagrant machine
+    /// (its index under VAGRANT_HOME) and a vagrant on PATH whose ssh-config names a test sshd:
+    /// the launcher connects and starts the terminal program (part 015) from its folder (under
+    /// Mono its WPF entry point cannot load, which it reports on the output it shares).
+    /// </summary>
+    [Fact]
+    public void VagrantSshStartsTheTerminalFromTheLauncherFolder()
+    {
+        using (var server = new SshServerFixture())
+        {
+            string dir = CreateDirectory(), bin = Path.Combine(dir, "bin"), index = Path.Combine(dir, "vagrant.d", "data", "machine-index");
+            Directory.CreateDirectory(bin);
+            Directory.CreateDirectory(index);
+            File.WriteAllText(Path.Combine(index, "index"), "{\"machines\": {\"f00d\": {\"vagrantfile_path\": \"" + dir + "\", \"name\": \"default\", \"state\": \"running\"}}}");
+            File.WriteAllText(Path.Combine(bin, "vagrant.exe"), $"#!/bin/sh\nprintf 'Host default\\n  HostName 127.0.0.1\\n  Port {server.Port}\\n  User {System.Environment.UserName}\\n  IdentityFile {server.KeyFile}\\n'\n");
+            Process.Start("chmod", "+x " + Path.Combine(bin, "vagrant.exe")).WaitForExit();
+
+            string launcher = Path.Combine(Path.GetDirectoryName(typeof(LauncherTests).Assembly.Location), "..", "..", "..", "009_part", "bin", "Debug", "Launcher.exe");
+            var info = new ProcessStartInfo("mono", "\"" + launcher + "\" /vagrant_ssh:f00d") { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardOutput = true };
+            info.EnvironmentVariables["HOME"] = dir;
+            info.EnvironmentVariables.Remove("XDG_DATA_HOME");
+            info.EnvironmentVariables["VAGRANT_HOME"] = Path.Combine(dir, "vagrant.d");
+            // The program splits PATH at ';' when it looks for vagrant.exe.
+            info.EnvironmentVariables["PATH"] = bin + ";" + info.EnvironmentVariables["PATH"];
+            using (var process = Process.Start(info))
+            {
+                string output = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                Assert.True(process.ExitCode == 0 && output.Contains("entry point method could not be loaded due to Could not load file or assembly 'PresentationFramework"), output);
+            }
+        }
+    }
 }
