@@ -2,10 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using BSPEngine;
 using VisualGDB;
+using VisualGDB.Backend.Packages;
 using VisualGDB.Backend.Packages.DownloadablePackageCatalog;
 using Xunit;
+using BSPSummary = VisualGDB.Backend.Packages.DownloadablePackageCatalog.BSPSummary;
 
 /// <summary>
 /// PackageInstaller: installing a package file given on the command line (.vgdbxbsp) and the
@@ -123,6 +126,57 @@ public class PackageInstallerTests
 		}
 		finally
 		{
+			AppHost.ActionRunner = previousRunner;
+			Environment.SetEnvironmentVariable("XDG_DATA_HOME", previousDataHome);
+		}
+	}
+
+	[Fact]
+	public void PackageManagerListsTheCatalogAndInstallsFromLocalArchives()
+	{
+		string dataHome = NewTempDirectory();
+		string previousDataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+		var previousRunner = AppHost.ActionRunner;
+		var settings = new VisualGDBSettings();
+		Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
+		AppHost.ActionRunner = new AppHost.ConsoleActionRunner(new Sink(), settings);
+		AppHost.Reset2();
+		try
+		{
+			string installed = Path.Combine(AppHost.DataDirectory, BspManager.EmbeddedBSPs, "arm-eabi", "com.test.a");
+			Directory.CreateDirectory(installed);
+			XmlTools.SaveObject(new BoardSupportPackage { PackageID = "com.test.a", PackageVersion = "1.0", GNUTargetID = "arm-eabi" }, Path.Combine(installed, "BSP.xml"));
+			string source = NewTempDirectory();
+			XmlTools.SaveObject(new BoardSupportPackage { PackageID = "com.test.b", PackageVersion = "2.0", GNUTargetID = "arm-eabi" }, Path.Combine(source, "BSP.xml"));
+			string archive = Path.Combine(NewTempDirectory(), "b.vgdbxbsp");
+			ZipFile.CreateFromDirectory(source, archive);
+			string catalogFile = Path.Combine(NewTempDirectory(), "catalog.xml");
+			XmlTools.SaveObject(new PackageList { Packages = new List<PackageSummary>
+			{
+				new BSPSummary { PackageID = "com.test.a", PackageVersion = "1.0", InstallSubdirectory = "arm-eabi" },
+				new BSPSummary { PackageID = "com.test.b", PackageVersion = "2.0", InstallSubdirectory = "arm-eabi", URLs = new[] { new Uri(archive).AbsoluteUri } },
+				new EDPSummary { PackageID = "com.test.edp", PackageVersion = "1.0" },
+			} }, catalogFile);
+			settings.Common.Other.PackageCatalogLocation = catalogFile;
+
+			var model = new PackageListModel(VisualGDB.Interfaces.Plugins.FixedPackageFilter.None, ToolchainType.Unknown);
+			model.Reload(false);
+			Assert.Equal(3, model.Packages.FilteredItems.Length);
+			Assert.Equal(new[] { "com.test.a" }, model.Packages.FilteredItems.Where(p => p.Location != null).Select(p => p.UniqueID));
+			model.FixedPackageFilter = VisualGDB.Interfaces.Plugins.FixedPackageFilter.EDPs;
+			Assert.Equal("com.test.edp", Assert.Single(model.Packages.FilteredItems).UniqueID);
+
+			model.FixedPackageFilter = VisualGDB.Interfaces.Plugins.FixedPackageFilter.BSPs;
+			model.Install((PackageListModel.CatalogPackageItem)model.Packages.FilteredItems.Single(p => p.UniqueID == "com.test.b"));
+			Assert.Equal(Path.Combine(AppHost.DataDirectory, BspManager.EmbeddedBSPs, "arm-eabi", "com.test.b"), model.Packages.FilteredItems.Single(p => p.UniqueID == "com.test.b").Location);
+
+			string missing = Path.Combine(dataHome, "missing.vgdbxbsp");
+			var error = Assert.Throws<Exception>(() => model.InstallFromFile(missing, PackageInstaller.PackageKind.Bsp));
+			Assert.Equal(missing + " does not exist!", error.Message);
+		}
+		finally
+		{
+			AppHost.Reset2();
 			AppHost.ActionRunner = previousRunner;
 			Environment.SetEnvironmentVariable("XDG_DATA_HOME", previousDataHome);
 		}

@@ -1,16 +1,16 @@
 using System.Reflection;
 
 /// <summary>
-/// Stand-in: the startup of the package catalog (the installed BSP/toolchain/tool packages and
-/// the online list, over the BSP engine's assembly), which may upgrade the stored packages before
-/// the package manager opens. The catalog is not in this build (PackageManagerWindow says so),
-/// so there is nothing to read or upgrade, and PackageUpgradeHelper.UpgradeCanceledException is
-/// never thrown here.
+/// The start of the package catalog before the package manager opens: the installed BSPs, debug
+/// and framework packages and toolchains are loaded (AppHost.FrameworkCatalog, which also writes
+/// the files that MSBuild and CMake find them by). No upgrade of the stored packages is in this
+/// build, so PackageUpgradeHelper.UpgradeCanceledException is not thrown here.
 /// </summary>
 public static class PackageBootstrapHelper
 {
 	public static void InitializePackage(Assembly engineAssembly)
 	{
-		Diagnostics2.Log.Info("Package engine: " + engineAssembly.GetName().Name + " " + engineAssembly.GetName().Version + " (no package catalog in this build)");
+		Diagnostics2.Log.Info("Package engine: " + engineAssembly.GetName().Name + " " + engineAssembly.GetName().Version);
+		Diagnostics2.Log.Info("Installed packages: " + AppHost.FrameworkCatalog.SdkBaseDirectory);
 	}
 }

@@ -22,6 +22,8 @@ namespace VisualGDB.Backend.Packages.DownloadablePackageCatalog
 			PackageDescription = summary.Name;
 		}
 
+		internal override string DefaultInstallDirectory => PackageInstaller.GetAuxiliaryInstallDirectory(PackageID, PackageVersion);
+
 		public InstalledAuxiliaryPackageSummary ToInstalledSummary() => new InstalledAuxiliaryPackageSummary { PackageID = PackageID, PackageDescription = PackageDescription, PackageVersion = PackageVersion };
 
 		/// <summary>

@@ -7,5 +7,7 @@ namespace VisualGDB.Backend.Packages.DownloadablePackageCatalog
 		/// external build engines name it; plain BSPs leave it empty).
 		/// </summary>
 		public string BuildEngineID;
+
+		internal override string DefaultInstallDirectory => AppHost.FrameworkCatalog.GetDownloadPath(this);
 	}
 }

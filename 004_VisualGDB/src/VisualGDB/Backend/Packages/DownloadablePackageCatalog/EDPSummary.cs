@@ -6,5 +6,7 @@ namespace VisualGDB.Backend.Packages.DownloadablePackageCatalog
 		/// The debug methods that the package offers.
 		/// </summary>
 		public BSPEngine.DebugMethodSummary[] Methods;
+
+		internal override string DefaultInstallDirectory => System.IO.Path.Combine(AppHost.FrameworkCatalog.SdkBaseDirectory, "EmbeddedDebugPackages", PackageID);
 	}
 }

@@ -32,13 +32,19 @@ namespace VisualGDB.Backend.Packages.DownloadablePackageCatalog
 		[XmlIgnore]
 		public ExistingInstallationInfo ExistingInstallation;
 
+		/// <summary>
+		/// Where the package goes when its installation names no folder: where the installed
+		/// packages of its kind are found; null for a kind that has no such place.
+		/// </summary>
+		internal virtual string DefaultInstallDirectory => null;
+
 		internal PackageInstaller.PackageInstallJob ToInstallationJob(string targetDirectory = null, bool replace = false)
 		{
 			return new PackageInstaller.PackageInstallJob(this)
 			{
 				Urls = BuildURLList(),
 				Description = PackageDescription,
-				TargetDirectory = targetDirectory,
+				TargetDirectory = targetDirectory ?? DefaultInstallDirectory,
 				Replace = replace,
 				Hash = PackageHash,
 				Size = PackageSize,

@@ -12,6 +12,11 @@ namespace VisualGDB.Backend.Packages.DownloadablePackageCatalog
 		/// </summary>
 		public string Target;
 		/// <summary>
+		/// The kind of target the toolchain builds for (the package manager opened for one toolchain
+		/// type lists the toolchains of that type).
+		/// </summary>
+		public BSPEngine.ToolchainType Type;
+		/// <summary>
 		/// The folder name under which the toolchain is installed by default; null for the target.
 		/// </summary>
 		public string SuggestedDirectoryName;
