@@ -15,6 +15,7 @@ public class LiveWatchControllerTests
         public string UserFriendlyName => "counter";
         public ulong Address => 0x20000010;
         public int Size => 4;
+        public PinnedVariableType Type => PinnedVariableType.Scalar;
         public IPinnedVariable[] LookupChildren(ulong address) => new IPinnedVariable[0];
         public IPinnedVariable LookupSpecificChild(string name, ulong address = 0, bool throwIfNotFound = false) => null;
     }

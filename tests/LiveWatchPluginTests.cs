@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Diagnostics;
+using System.IO;
 using System.Text;
 using RTXThreadPlugin.LiveWatch;
+using VisualGDB.GUI.AdvancedAnalysis.LiveWatch;
 using VisualGDBExtensibility.LiveWatch;
 using Xunit;
 
@@ -33,6 +36,7 @@ public class LiveWatchPluginTests
         public string UserFriendlyName { get; set; }
         public ulong Address { get; set; }
         public int Size { get; set; }
+        public PinnedVariableType Type => PinnedVariableType.Struct;
         public Dictionary<string, Variable> Children = new Dictionary<string, Variable>();
         public Variable Add(string name, ulong address, int size) => Children[name] = new Variable { UserFriendlyName = name, Address = address, Size = size };
         public IPinnedVariable[] LookupChildren(ulong address) => Children.Values.ToArray();
@@ -155,6 +159,63 @@ public class LiveWatchPluginTests
             Assert.Same(threads, second.Single(n => n.Name == "Threads"));
             Assert.Equal("1 blocks, 64/256 bytes used", Value(second.Single(n => n.Name == "Heap")));
         }
+    }
+
+    [Fact]
+    public void LiveWatchOfAnRtxProgramLoadsThePluginButAnUnofficialBuildRefusesIt()
+    {
+        string dir = Path.Combine(Path.GetTempPath(), "lwplugin-" + Path.GetRandomFileName());
+        Directory.CreateDirectory(dir);
+        var log = new StringWriter();
+        var listener = new TextWriterTraceListener(log);
+        try
+        {
+            File.WriteAllText(Path.Combine(dir, "prog.c"), "struct { int state; } osRtxInfo;\nint main(void) { return osRtxInfo.state; }\n");
+            Process.Start(new ProcessStartInfo("gcc", "-o prog prog.c") { WorkingDirectory = dir, UseShellExecute = false }).WaitForExit();
+            Trace.Listeners.Add(listener);
+            // As the IDE starts the live watch of an embedded session.
+            using (var engine = new LiveWatchEngine(null, Path.Combine(dir, "prog")))
+            {
+                var controller = new LiveWatchController();
+                controller.Initialize(engine, engine.CreateLiveWatchPlugins());
+                Assert.Empty(controller.PluginPages);
+            }
+            listener.Flush();
+            Assert.Contains("failed to load plugin for com.rtx.livewatch: This is not an official build", log.ToString());
+        }
+        finally
+        {
+            Trace.Listeners.Remove(listener);
+            Directory.Delete(dir, true);
+        }
+    }
+
+    [Fact]
+    public void PluginPageShowsTheKernelThreadsAndMutexesOfTheTarget()
+    {
+        var target = MakeTarget();
+        // A second thread, in the block that was free.
+        target.Write32(0x2044, 0x20 | 1);
+        target.Write(0x2048, 0xF1, 1, 0, 0);
+        target.Write32(0x204C, 0x3020);
+        target.Write(0x2050, 8);
+        target.Write(0x3020, Encoding.UTF8.GetBytes("blink\0"));
+
+        var controller = new LiveWatchController();
+        // The plug-in object that the loader makes in an official build.
+        controller.Initialize(target, new ILiveWatchPlugin[] { new RTXLiveWatchPlugin() });
+        var page = controller.PluginPages.Single();
+        controller.ActivePage = page;
+        controller.Refresh();
+
+        var rows = page.Tree.RootItems.Cast<LiveWatchNodeAdapter>().ToArray();
+        Assert.Equal(new[] { "Kernel", "Threads", "Mutexes", "Heap" }, rows.Select(r => r.Text).ToArray());
+        Assert.Equal("Running, tick = 1234", rows[0].Value);
+        rows[1].IsExpanded = rows[2].IsExpanded = true;
+        controller.Refresh();
+        Func<GridItem, string> show = r => r.Text + " = " + ((LiveWatchNodeAdapter)r).Value;
+        Assert.Equal(new[] { "main = Running, priority 24", "blink = Ready, priority 8" }, rows[1].Children.Select(show).ToArray());
+        Assert.Equal(new[] { "uart_lock = 1" }, rows[2].Children.Select(show).ToArray());
     }
 
     [Fact]

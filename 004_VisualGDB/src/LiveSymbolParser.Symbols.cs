@@ -211,6 +211,8 @@ public partial class LiveSymbolParser
 			_Type = type;
 		}
 
+		public PinnedVariableType Type => PinnedVariableType.Scalar;
+
 		public IPinnedVariable[] LookupChildren(ulong address) => new IPinnedVariable[0];
 
 		public IPinnedVariable LookupSpecificChild(string name, ulong address = 0UL, bool throwIfNotFound = false)
@@ -237,6 +239,11 @@ public partial class LiveSymbolParser
 		{
 			_Type = type;
 		}
+
+		/// <summary>
+		/// Shown as a structure is: its elements are its children.
+		/// </summary>
+		public PinnedVariableType Type => PinnedVariableType.Struct;
 
 		public IPinnedVariable[] LookupChildren(ulong address)
 		{

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using VisualGDBExtensibility.LiveWatch;
 
 /// <summary>
@@ -41,6 +43,25 @@ public class LiveWatchEngine : ILiveWatchEngine, ILiveMemoryManager, IDisposable
 	{
 		byte[] data = _Session.ReadMemory(address, size, out uint bytesRead);
 		return new LiveVariableValue(DateTime.Now, data != null && data.Length == size ? data : null);
+	}
+
+	/// <summary>
+	/// Reads go to the session each time: there is no cached memory to drop.
+	/// </summary>
+	public void InvalidateMemory()
+	{
+	}
+
+	/// <summary>
+	/// The live watch plug-ins that fit the program: PatcherFactory loads those whose required
+	/// symbols its ELF symbol table has, for its machine; none when the session names no program.
+	/// </summary>
+	public ILiveWatchPlugin[] CreateLiveWatchPlugins()
+	{
+		if (string.IsNullOrEmpty(_ProgramFile))
+			return new ILiveWatchPlugin[0];
+		using (var elf = new ElfBase(_ProgramFile))
+			return PatcherFactory.CreateLiveWatchPlugins(new HashSet<string>((elf.LoadSymbols(ResolverOptions.Default, false) ?? new ElfSymbol[0]).Select(s => s.Name)), elf.Machine);
 	}
 
 	public void Dispose() => _Symbols?.Dispose();

@@ -44,7 +44,7 @@ public class LiveWatchPluginPage : LiveWatchViewBase, IDisposable
             // Memory is invalidated after the new source is created, so that its first reads are
             // not served from stale cached data.
             _nodeSource = _plugin.CreateNodeSource(_engine);
-            (_engine.Memory as LiveMemory)?.InvalidateMemory();
+            (_engine.Memory as LiveWatchEngine)?.InvalidateMemory();
         }
         // Only sources that implement ILiveWatchNodeSource2 are told whether the page is visible.
         ILiveWatchNodeSource2 nodeSource2 = _nodeSource as ILiveWatchNodeSource2;
@@ -67,7 +67,7 @@ public class LiveWatchPluginPage : LiveWatchViewBase, IDisposable
 
     public override void ClearNodes()
     {
-        Tree.Nodes.Clear();
+        Tree.RootItems.Clear();
         _currentNodes = null;
     }
 
@@ -95,16 +95,16 @@ public class LiveWatchPluginPage : LiveWatchViewBase, IDisposable
             return;
         }
         // The tree is left untouched when the source returns the same nodes as last time.
-        if (_currentNodes != null && ArrayComparer.AreEqual(_currentNodes, array, null))
+        if (_currentNodes != null && ArrayComparer.ArraysEqual(_currentNodes, array))
         {
             base.RefreshNodes();
             return;
         }
-        using (Tree.LockForUpdate(0))
+        using (Tree.EnterBatchScope(0))
         {
             // Maps the new node list onto the existing root nodes under the update lock, wrapping
             // any added nodes in adapters.
-            TreeNodeMapper.ApplyTransformation<GridItem, LiveWatchNodeAdapter>(array, Tree.Nodes, (ILiveWatchNode n) => new LiveWatchNodeAdapter(null, n, base.Controller, null, null));
+            TreeNodeMapper.ApplyTransformation<GridItem, LiveWatchNodeAdapter>(array, Tree.RootItems, (ILiveWatchNode n) => new LiveWatchNodeAdapter(n, Host));
             _currentNodes = array;
         }
         base.RefreshNodes();

@@ -7,6 +7,7 @@ using VisualGDB.Backend.Subsystems.Project;
 using VisualGDB.GUI.AdvancedAnalysis.LiveWatch;
 using VisualGDB.GUI.AdvancedAnalysis.LiveWatch.LiveWatchNodes;
 using VisualGDBExtensibility.LiveWatch;
+using LiveVariable = VisualGDB.Backend.Subsystems.Debugging.LiveVariable;
 
 public class LiveWatchViewBase : ObservableBase
 {
@@ -91,7 +92,7 @@ public class LiveWatchViewBase : ObservableBase
 
         public IDisposable HoldRowUpdating()
         {
-            return _PaneVM.Tree.LockViewUpdates();
+            return _PaneVM.Tree.EnterBatchScope(0);
         }
 
         /// <summary>
@@ -110,7 +111,7 @@ public class LiveWatchViewBase : ObservableBase
             _Controller.OnAnnotationLabelAttached(sender, wasDown);
         }
 
-        public void OnDynamicChildGroupLoaded(DynamicChildrenGroupNode group, WatchEntry[] loadedVariables)
+        public void OnDynamicChildGroupLoaded(DynamicChildGroup group, WatchEntry[] loadedVariables)
         {
             _Controller.OnDynamicChildGroupLoaded(group, loadedVariables);
         }
@@ -130,12 +131,12 @@ public class LiveWatchViewBase : ObservableBase
     /// Depth-first, with each parent yielded before its dependants. Items that are not NodeBase are
     /// skipped along with their subtrees.
     /// </summary>
-    internal static IEnumerable<NodeBase> EnumerateNodes(ItemCache source)
+    internal static IEnumerable<NodeBase> EnumerateNodes(IEnumerable<GridItem> source)
     {
         foreach (var v in source.OfType<NodeBase>())
         {
             yield return v;
-            foreach (var child in EnumerateNodes(v.Dependants))
+            foreach (var child in EnumerateNodes(v.Children))
                 yield return child;
         }
     }
@@ -143,10 +144,10 @@ public class LiveWatchViewBase : ObservableBase
     /// <summary>
     /// A null argument walks the whole tree from the root.
     /// </summary>
-    internal IEnumerable<NodeBase> EnumerateTreeNodes(ItemCache node = null)
+    internal IEnumerable<NodeBase> EnumerateTreeNodes(IEnumerable<GridItem> node = null)
     {
         if (node == null)
-            return EnumerateNodes(Tree.RootNode);
+            return EnumerateNodes(Tree.RootItems);
         return EnumerateNodes(node);
     }
 
@@ -155,16 +156,16 @@ public class LiveWatchViewBase : ObservableBase
         PersistentVariables.Clear();
         // Only top-level nodes are disposed here. They are disposed before the collection is
         // cleared, because clearing drops the references.
-        foreach (var node in Tree.RootNode.OfType<IDisposable>())
+        foreach (var node in Tree.RootItems.OfType<IDisposable>())
             node.Dispose();
-        Tree.RootNode.Clear();
+        Tree.RootItems.Clear();
     }
 
     public virtual void OnActivated() { }
     /// <summary>
     /// ToArray takes a snapshot so that reevaluation never enumerates the live root collection.
     /// </summary>
-    public virtual void ReevaluateAll() => Tree.RootNode.OfType<LiveWatchNodeAdapter>().ToArray().ForEach(n => n.ReevaluateRecursively(LiveWatchChildrenRequestReason.Unspecified));
+    public virtual void ReevaluateAll() => Tree.RootItems.OfType<LiveWatchNodeAdapter>().ToArray().ForEach(n => n.ReevaluateRecursively(LiveWatchChildrenRequestReason.Unspecified));
 
     internal static ILiveWatchNode CreateNode(IPinnedVariable v, ILiveWatchEngine engine, LiveWatchNodeOverrides overrides = new LiveWatchNodeOverrides(), int dynamicArrayElementIndex = 0)
     {
@@ -192,6 +193,18 @@ public class LiveWatchViewBase : ObservableBase
             return new ErrorNode(str, str, ex);
         }
     }
+
+    /// <summary>
+    /// The live watch's periodic update, before RefreshNodes: a pane reads here what it shows next.
+    /// </summary>
+    public virtual void OnBackgroundUpdate() { }
+
+    /// <summary>
+    /// Shows the values of the latest update: every row reads its node again.
+    /// </summary>
+    public virtual void RefreshNodes() => ReevaluateAll();
+
+    public virtual void ClearNodes() => Tree.RootItems.Clear();
 
     public virtual void OnRefreshed() { }
     public virtual void OnLoaded() { }

@@ -786,9 +786,14 @@ internal partial class AddIn : StartupProjectController, IDisposable
     {
         public GdbCompletionHost liveWatchTarget;
 
+        /// <summary>
+        /// The session's engine, and the live watch plug-ins that fit its program, each shown on its
+        /// own page.
+        /// </summary>
         internal void InitializeLiveWatch(LiveWatchToolControl control)
         {
-            control.Controller.Initialize(liveWatchTarget.GetLiveWatchEngine());
+            var engine = liveWatchTarget.GetLiveWatchEngine();
+            control.Controller.Initialize(engine, engine.CreateLiveWatchPlugins());
         }
     }
 

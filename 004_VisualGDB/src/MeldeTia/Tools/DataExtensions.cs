@@ -10,6 +10,12 @@ namespace MeldeTia.Tools
 	/// </summary>
 	public static class DataExtensions
 	{
+		public static void ForEach<T>(this IEnumerable<T> items, Action<T> action)
+		{
+			foreach (var item in items)
+				action(item);
+		}
+
 		public static IEnumerable<T> EnsureNotNull<T>(this IEnumerable<T> items)
 		{
 			return items ?? Enumerable.Empty<T>();

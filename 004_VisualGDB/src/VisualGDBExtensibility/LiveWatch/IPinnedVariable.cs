@@ -8,6 +8,7 @@ namespace VisualGDBExtensibility.LiveWatch
         string UserFriendlyName { get; }
         ulong Address { get; }
         int Size { get; }
+        PinnedVariableType Type { get; }
 
         IPinnedVariable[] LookupChildren(ulong address);
 

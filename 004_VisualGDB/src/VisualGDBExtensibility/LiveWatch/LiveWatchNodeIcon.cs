@@ -16,5 +16,11 @@ namespace VisualGDBExtensibility.LiveWatch
         Queue,
         Heap,
         Block,
+        /// <summary>
+        /// The icons of the live watch window's own panes (all globals, the chosen variables, any other).
+        /// </summary>
+        Globals,
+        Variables,
+        Default,
     }
 }

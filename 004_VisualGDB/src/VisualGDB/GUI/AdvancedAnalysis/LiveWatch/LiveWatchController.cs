@@ -1,6 +1,7 @@
 using System;
 using System.Collections.ObjectModel;
 using System.Linq;
+using Dravidor.GUI.Portable.Converters;
 using VisualGDB.Backend.Subsystems.Debugging;
 using VisualGDBExtensibility.LiveWatch;
 
@@ -12,8 +13,9 @@ namespace VisualGDB.GUI.AdvancedAnalysis.LiveWatch
 	/// through the live watch engine of the debug session while the program runs, and formatted by
 	/// the default formatter of its type (for a variable of unknown type, the first one of its
 	/// size). The variables stay when the session ends; the next session's engine reads them again.
+	/// Beside them, each live watch plug-in loaded for the session has its page.
 	/// </summary>
-	public class LiveWatchController
+	public class LiveWatchController : IProjectReportController
 	{
 		readonly LiveWatchFormatterRegistry _Formatters = new LiveWatchFormatterRegistry();
 		ILiveWatchEngine _Engine;
@@ -21,12 +23,43 @@ namespace VisualGDB.GUI.AdvancedAnalysis.LiveWatch
 		public ObservableCollection<WatchedVariable> Variables { get; } = new ObservableCollection<WatchedVariable>();
 
 		/// <summary>
-		/// The engine of the session that started (null when it ended): variables added by
-		/// expression are looked up again in its symbols.
+		/// The pages of the session's live watch plug-ins, one a plug-in.
 		/// </summary>
-		public void Initialize(ILiveWatchEngine engine)
+		public ObservableCollection<LiveWatchPluginPage> PluginPages { get; } = new ObservableCollection<LiveWatchPluginPage>();
+
+		LiveWatchViewBase _ActivePage;
+
+		/// <summary>
+		/// The page that the window shows (null while it shows the variables): it is activated, and
+		/// each refresh updates its nodes.
+		/// </summary>
+		public LiveWatchViewBase ActivePage
+		{
+			get => _ActivePage;
+			set
+			{
+				if (_ActivePage == value)
+					return;
+				_ActivePage?.OnDeactivated();
+				_ActivePage = value;
+				_ActivePage?.OnActivated();
+			}
+		}
+
+		/// <summary>
+		/// The engine of the session that started (null when it ended): variables added by
+		/// expression are looked up again in its symbols. The pages of the previous session's
+		/// plug-ins go; the given plug-ins (loaded for this session) get theirs.
+		/// </summary>
+		public void Initialize(ILiveWatchEngine engine, ILiveWatchPlugin[] plugins = null)
 		{
 			_Engine = engine;
+			ActivePage = null;
+			foreach (var page in PluginPages)
+				page.Dispose();
+			PluginPages.Clear();
+			foreach (var plugin in plugins ?? new ILiveWatchPlugin[0])
+				PluginPages.Add(new LiveWatchPluginPage(this, engine, plugin));
 			foreach (var variable in Variables)
 				if (variable.ResolveByName)
 					Resolve(variable);
@@ -135,7 +168,56 @@ namespace VisualGDB.GUI.AdvancedAnalysis.LiveWatch
 		{
 			foreach (var variable in Variables.ToArray())
 				Refresh(variable);
+			if (_ActivePage != null)
+			{
+				_ActivePage.OnBackgroundUpdate();
+				_ActivePage.RefreshNodes();
+			}
 		}
+
+		/// <summary>
+		/// The row selected in a page's tree.
+		/// </summary>
+		public GridItem SelectedNode { get; set; }
+
+		/// <summary>
+		/// The rows read values while the session runs.
+		/// </summary>
+		public bool EntryPointReached => _Engine != null;
+
+		/// <summary>
+		/// The window sets no breakpoints on watched values.
+		/// </summary>
+		public BreakpointController BreakpointController => null;
+
+		/// <summary>
+		/// The variables are kept in memory only: there is nothing to save when rows change.
+		/// </summary>
+		public void MarkVariablesAsChanged()
+		{
+		}
+
+		/// <summary>
+		/// The rows here carry no editor annotations, load no children in groups and are not
+		/// edited in place: nothing to do for these.
+		/// </summary>
+		public void OnAnnotationLabelAttached(LiveWatchNodeAdapter node, bool attached)
+		{
+		}
+
+		public void OnDynamicChildGroupLoaded(DynamicChildGroup group, WatchEntry[] children)
+		{
+		}
+
+		public void ReplaceNode(NodeBase node, string name, string expression)
+		{
+		}
+
+		/// <summary>
+		/// The graphs of plotted values: none, as the window has no graph pane (LiveWatchPlotter
+		/// stays out of the build, see the README) and no row here asks to be plotted.
+		/// </summary>
+		public IPlottingController GraphController => null;
 
 		void Refresh(WatchedVariable variable)
 		{

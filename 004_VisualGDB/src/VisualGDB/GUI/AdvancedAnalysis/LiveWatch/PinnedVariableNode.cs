@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using VisualGDBExtensibility.LiveWatch;
+using VisualGDB.GUI.AdvancedAnalysis.LiveWatch.LiveWatchNodes;
 
 namespace VisualGDB.GUI.AdvancedAnalysis.LiveWatch
 {
@@ -18,6 +19,11 @@ namespace VisualGDB.GUI.AdvancedAnalysis.LiveWatch
         {
             _Engine = engine;
             _Variable = variable;
+        }
+
+        public PinnedVariableNode(IPinnedVariable variable, ILiveWatchEngine engine, LiveWatchNodeOverrides overrides)
+            : this(engine, variable)
+        {
         }
 
         public string UniqueID => "var:" + _Variable.UserFriendlyName + "@" + _Variable.Address.ToString("x");

@@ -32,6 +32,7 @@ namespace VisualGDB.GUI.AdvancedAnalysis.LiveWatch
             public string UserFriendlyName => _Symbol.UserFriendlyName;
             public ulong Address => _Symbol.Address;
             public int Size => (int)_Symbol.Size;
+            public PinnedVariableType Type => PinnedVariableType.Scalar;
 
             public IPinnedVariable[] LookupChildren(ulong address) => new IPinnedVariable[0];
 

@@ -13,7 +13,8 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.LiveWatch
 	/// <summary>
 	/// The Live Watch window: the variables of its controller with their values, read again every
 	/// half second while the window is shown. A global is added by name from the box at the top
-	/// (or from the editor); Delete removes the selected ones.
+	/// (or from the editor); Delete removes the selected ones. Each plug-in page of the session is
+	/// a tab beside them, with the tree of its nodes, updated while the tab is shown.
 	/// </summary>
 	public class LiveWatchToolControl : UserControl, IToolWindowBase
 	{
@@ -21,6 +22,7 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.LiveWatch
 
 		readonly ListView _List = new ListView();
 		readonly TextBox _NewExpression = new TextBox { Margin = new Thickness(4), MinWidth = 200 };
+		readonly TabControl _Tabs = new TabControl();
 
 		public LiveWatchToolControl()
 		{
@@ -50,9 +52,53 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.LiveWatch
 			DockPanel.SetDock(top, Dock.Top);
 			panel.Children.Add(top);
 			panel.Children.Add(_List);
-			Content = panel;
+			_Tabs.Items.Add(new TabItem { Header = "Variables", Content = panel });
+			_Tabs.SelectionChanged += (s, e) =>
+			{
+				if (e.Source == _Tabs)
+					Controller.ActivePage = (_Tabs.SelectedItem as TabItem)?.Tag as LiveWatchViewBase;
+			};
+			Controller.PluginPages.CollectionChanged += (s, e) => ShowPluginPages();
+			Content = _Tabs;
 
-			LifetimeBasedTimer.Set(this, RefreshPeriod, Controller.Refresh);
+			LifetimeBasedTimer.Set(this, RefreshPeriod, Refresh);
+		}
+
+		void ShowPluginPages()
+		{
+			while (_Tabs.Items.Count > 1)
+				_Tabs.Items.RemoveAt(1);
+			foreach (var page in Controller.PluginPages)
+				_Tabs.Items.Add(new TabItem { Header = page.ToString(), Tag = page, Content = MakeTree(page) });
+		}
+
+		/// <summary>
+		/// The page's rows as a tree: each row is "name = value", its children below it.
+		/// </summary>
+		static TreeView MakeTree(LiveWatchViewBase page)
+		{
+			var text = new FrameworkElementFactory(typeof(TextBlock));
+			var label = new MultiBinding { StringFormat = "{0} = {1}" };
+			label.Bindings.Add(new Binding(nameof(GridItem.Text)));
+			label.Bindings.Add(new Binding(nameof(LiveWatchNodeAdapter.Value)));
+			text.SetBinding(TextBlock.TextProperty, label);
+			var expansion = new Style(typeof(TreeViewItem));
+			expansion.Setters.Add(new Setter(TreeViewItem.IsExpandedProperty, new Binding(nameof(GridItem.IsExpanded)) { Mode = BindingMode.TwoWay }));
+			return new TreeView
+			{
+				ItemsSource = page.Tree.RootItems,
+				ItemTemplate = new HierarchicalDataTemplate { ItemsSource = new Binding(nameof(GridItem.Children)), VisualTree = text },
+				ItemContainerStyle = expansion,
+			};
+		}
+
+		/// <summary>
+		/// The rows of a page's children are not observable: the shown tree is made again from them.
+		/// </summary>
+		void Refresh()
+		{
+			Controller.Refresh();
+			((_Tabs.SelectedItem as TabItem)?.Content as TreeView)?.Items.Refresh();
 		}
 
 		public LiveWatchController Controller { get; } = new LiveWatchController();
