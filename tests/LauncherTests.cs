@@ -8,13 +8,26 @@ using Xunit;
 /// </summary>
 public class LauncherTests
 {
-    static (int ExitCode, string Output) Run(string workingDirectory, params string[] args) => RunWithHome(null, workingDirectory, args);
+    /// <summary>
+    /// Each run has a new, empty home folder: the program's first run on a new machine.
+    /// </summary>
+    static (int ExitCode, string Output) Run(string workingDirectory, params string[] args) => RunWithHome(CreateDirectory(), workingDirectory, args);
 
     /// <summary>
     /// With a home folder of its own, the run keeps its registry values (Mono keeps them under
-    /// $HOME/.mono) and data away from the user's.
+    /// $HOME/.mono) and data away from the user's and from what other runs left.
     /// </summary>
     static (int ExitCode, string Output) RunWithHome(string home, string workingDirectory, params string[] args)
+    {
+        using (var process = Start(home, workingDirectory, args))
+        {
+            string output = process.StandardOutput.ReadToEnd();
+            process.WaitForExit();
+            return (process.ExitCode, output);
+        }
+    }
+
+    static Process Start(string home, string workingDirectory, params string[] args)
     {
         string launcher = Path.Combine(Path.GetDirectoryName(typeof(LauncherTests).Assembly.Location), "Launcher.exe");
         var info = new ProcessStartInfo("mono", "\"" + launcher + "\" " + string.Join(" ", args))
@@ -24,18 +37,10 @@ public class LauncherTests
             RedirectStandardOutput = true,
             RedirectStandardInput = true,
         };
-        if (home != null)
-        {
-            info.EnvironmentVariables["HOME"] = home;
-            // The data folder then follows HOME too, not a folder another test has set for itself.
-            info.EnvironmentVariables.Remove("XDG_DATA_HOME");
-        }
-        using (var process = Process.Start(info))
-        {
-            string output = process.StandardOutput.ReadToEnd();
-            process.WaitForExit();
-            return (process.ExitCode, output);
-        }
+        info.EnvironmentVariables["HOME"] = home;
+        // The data folder then follows HOME too, not a folder another test has set for itself.
+        info.EnvironmentVariables.Remove("XDG_DATA_HOME");
+        return Process.Start(info);
     }
 
     static string CreateDirectory()

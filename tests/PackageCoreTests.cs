@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Xunit;
 
+[Collection("Environment")]
 public class PackageCoreTests
 {
     class Console : CommandArgs2

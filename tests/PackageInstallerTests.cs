@@ -11,8 +11,17 @@ using Xunit;
 /// PackageInstaller: installing a package file given on the command line (.vgdbxbsp) and the
 /// package catalog that the tool installs come from.
 /// </summary>
-// These tests set the process-wide action runner and data folder, so they do not run side by side.
-[Collection("AppHost")]
+/// <summary>
+/// Tests that change an environment variable of the test process (the data folder, PATH, the
+/// proxy; with the process-wide action runner): they run one at a time, after all other tests,
+/// so that no test beside them sees the changed value.
+/// </summary>
+[CollectionDefinition("Environment", DisableParallelization = true)]
+public class EnvironmentCollection
+{
+}
+
+[Collection("Environment")]
 public class PackageInstallerTests
 {
 	class Sink : ILineSink

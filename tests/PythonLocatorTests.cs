@@ -9,7 +9,7 @@ using Xunit;
 /// PythonLocator: which Python serves an SDK's scripts.
 /// </summary>
 // These tests set the process-wide action runner and data folder, so they do not run side by side.
-[Collection("AppHost")]
+[Collection("Environment")]
 public class PythonLocatorTests
 {
 	class Sink : ILineSink

@@ -125,7 +125,7 @@ public class ToolchainTests : IDisposable
 }
 
 // Sets the process-wide action runner and data folder.
-[Collection("AppHost")]
+[Collection("Environment")]
 public class ToolchainImportTests
 {
     class Sink : ILineSink

@@ -5,7 +5,7 @@ using VisualGDBExtensibility;
 using Xunit;
 using ZalmeZa.Commands;
 
-[Collection("AppHost")]
+[Collection("Environment")]
 public class WslConnectionTests
 {
     [Fact]
