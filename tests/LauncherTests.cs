@@ -120,6 +120,29 @@ public class LauncherTests
         Assert.Contains(tokens, t => t.StartsWith("-D__GNUC__="));
     }
 
+    [Fact]
+    public void LxssTestRunsUnameOverAndOverCountingTheRounds()
+    {
+        string dir = CreateDirectory();
+        using (var process = Start(dir, dir, "/lxsstest"))
+        {
+            // The loop never ends by itself: the test stops it after its second round.
+            try
+            {
+                var reader = process.StandardOutput;
+                Assert.StartsWith("Linux ", reader.ReadLine());
+                Assert.Equal("+[0]", reader.ReadLine());
+                Assert.StartsWith("Linux ", reader.ReadLine());
+                Assert.Equal("+[1]", reader.ReadLine());
+            }
+            finally
+            {
+                process.Kill();
+                process.WaitForExit();
+            }
+        }
+    }
+
     static void CreateTestProject(string dir)
     {
         File.WriteAllText(Path.Combine(dir, "tests.c"), "void test_Addition(void) { }\nint main(void) { return 0; }\n");

@@ -31,6 +31,7 @@ internal class CommandLineRunner
 		if (args.FirstOrDefault()?.StartsWith("/lxsstest") ?? false)
 		{
 			flags |= CommandFlags.LXSSPath;
+			AppHost.ActionRunner = new AppHost.ConsoleActionRunner(new ConsoleOutputSink(), null);
 			int iteration = 0;
 			while (true)
 			{
