@@ -1,3 +1,5 @@
+// Stand-in (named in the README): the parser that /decover runs. No part says what it parses or
+// what its result holds, so a run refuses with a message saying so.
 using System;
 
 /// <summary>

@@ -1,3 +1,5 @@
+// Stand-in (named in the README): the installer of advanced packages (the "XXAD" stream). Its byte
+// layout is in no part, so extracting such a package refuses with a message saying so.
 using System;
 using System.IO;
 using BSPEngine.AdvancedPackages;

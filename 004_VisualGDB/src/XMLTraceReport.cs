@@ -1,3 +1,6 @@
+// Stand-in (named in the README): the XML form of a binary trace report (/trace2xml, and the report
+// of /xmltracereport:). The reader of the report's event records and the XML layout are in no
+// part, so the conversion refuses with a message saying so.
 using System;
 using System.IO;
 

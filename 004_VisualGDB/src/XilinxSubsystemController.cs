@@ -1,3 +1,6 @@
+// Its method n (/vitisbsp) is a stand-in (named in the README): the BSP rebuild command that it
+// would run (XilinxRules.BSPRebuildCommand) is named by no Vitis rules of this build, so it prints
+// why the BSP cannot be rebuilt and returns 1. The rest of the class is the controller itself.
 using System;
 using System.IO;
 using System.Linq;

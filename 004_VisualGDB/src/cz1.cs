@@ -1,3 +1,6 @@
+// Stand-in (named in the README): the conversion of another IDE's project file to CMake
+// (/prj2cmake). No part names that project format or the importer that reads it, so loading the
+// project refuses with a message saying so.
 using System;
 using System.IO;
 

@@ -1,3 +1,6 @@
+// Its RebuildFromInterop is a stand-in (named in the README): reading an imported launch
+// configuration again needs the launch-configuration translation (InteropSettingsConverter's JSON
+// layer), which is in no part, so it refuses with a message saying so.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

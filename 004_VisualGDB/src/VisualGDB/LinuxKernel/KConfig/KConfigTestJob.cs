@@ -1,3 +1,5 @@
+// Stand-in (named in the README): the test job of /testkconfig:. The KConfig reader of the Linux
+// kernel projects that it tests is in no part, so running the job refuses with a message saying so.
 using System;
 
 namespace VisualGDB.LinuxKernel.KConfig

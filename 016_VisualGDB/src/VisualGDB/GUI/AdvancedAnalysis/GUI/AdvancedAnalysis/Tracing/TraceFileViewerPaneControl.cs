@@ -1,3 +1,5 @@
+// Stand-in (named in the README): the viewer of a recorded trace file (.vgdbtrace). The reader of
+// its event records is in no part, so the pane names the file and says why it cannot be replayed.
 using System;
 using System.IO;
 using System.Windows;
