@@ -1,7 +1,51 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Reflection.Metadata;
+using System.Reflection.Metadata.Ecma335;
+using System.Reflection.PortableExecutable;
 using Xunit;
 
 public class IdePackageTests
 {
+    [Fact]
+    public void TheAddInsStartJoinsTheCoreAndRegistersACommandForEveryPlaceholder()
+    {
+        // The add-in's constructor stamps the core's b7.a by reflection before it registers anything.
+        var stamp = (FieldInfo)typeof(CommandResult).Assembly.GetType("b7", false).GetMember("a", BindingFlags.Static | BindingFlags.NonPublic)[0];
+        Assert.Equal(typeof(string), stamp.FieldType);
+
+        // Mono cannot load the add-in (its tool-window fields are WPF), so its command registration
+        // is read from the built core: the ids RegisterCommands hands over itself (ldc.i4) and those
+        // of the commands it creates (newobj, then the id each constructor hands to its base).
+        var ids = new List<int>();
+        using (var pe = new PEReader(File.OpenRead(typeof(CommandResult).Assembly.Location)))
+        {
+            var md = pe.GetMetadataReader();
+            IEnumerable<int> Operands(MethodDefinitionHandle method, byte opcode)
+            {
+                byte[] il = pe.GetMethodBody(md.GetMethodDefinition(method).RelativeVirtualAddress).GetILBytes();
+                for (int i = 0; i + 4 < il.Length; i++)
+                    if (il[i] == opcode)
+                        yield return BitConverter.ToInt32(il, i + 1);
+            }
+
+            var register = md.TypeDefinitions.Select(md.GetTypeDefinition).Single(t => md.GetString(t.Name) == "AddIn")
+                .GetMethods().Single(m => md.GetString(md.GetMethodDefinition(m).Name) == "RegisterCommands");
+            ids.AddRange(Operands(register, 0x20));
+            foreach (int token in Operands(register, 0x73).Where(t => t >> 24 == 0x06 && (t & 0xFFFFFF) <= md.MethodDefinitions.Count))
+                ids.AddRange(Operands(MetadataTokens.MethodDefinitionHandle(token & 0xFFFFFF), 0x20));
+        }
+
+        // Every placeholder of the package that a tier or the Android setup can show is replaced by
+        // one of them, and the tracing session, which has no placeholder, is registered too.
+        foreach (var entry in CodeCategoryTable.Entries.Where(e => e.Scope != VisibilityScope.f && e.Scope != VisibilityScope.g))
+            Assert.Contains((int)(CommandGroup)entry.Command, ids);
+        Assert.Contains((int)CommandGroup.cmdidStartTracingSession, ids);
+    }
+
     [Fact]
     public void EditorTokensKeepTheirKindTriggersAndColourThroughTheEditor()
     {

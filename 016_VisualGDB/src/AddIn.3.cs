@@ -50,6 +50,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 		package.CommandManager.RegisterItem(new CustomGDBSession(this));
 		package.CommandManager.RegisterItem(new QuickDebugCMake(this));
 		package.CommandManager.RegisterItem(new DebugCustomAPKFile(this));
+		package.CommandManager.RegisterItem(new StartTracingSession(this));
 		package.CommandManager.RegisterItem(new AboutVisualGDB(this));
 		package.CommandManager.RegisterItem(new ManageEmbeddedTools(this));
 		package.CommandManager.RegisterItem(new ManageSourceCache(this));
