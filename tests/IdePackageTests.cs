@@ -47,6 +47,23 @@ public class IdePackageTests
     }
 
     [Fact]
+    public void ThePackageRegistersEveryOptionPage()
+    {
+        // The IDE shows a page (and DebugIntegration.OpenOptionsPage opens one by its type's GUID)
+        // only when the package class registers it.
+        var registered = Type.GetType("VisualGDB.VSPackage.VisualGDBPackage, VisualGDBCore").GetCustomAttributesData()
+            .Where(a => a.AttributeType == typeof(Microsoft.VisualStudio.Shell.ProvideOptionPageAttribute) || a.AttributeType == typeof(Microsoft.VisualStudio.Shell.ProvideLanguageEditorOptionPageAttribute))
+            .Select(a => (Type)a.ConstructorArguments[0].Value).ToList();
+        Type[] types;
+        try { types = typeof(OptionsDialogPage).Assembly.GetTypes(); }
+        catch (ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null).ToArray(); }
+
+        // (Mono cannot check the types that derive from WPF ones; none of them is a page.)
+        var pages = types.Where(t => { try { return !t.IsAbstract && t.IsSubclassOf(typeof(OptionsDialogPage)); } catch (TypeLoadException) { return false; } });
+        Assert.Equal(pages.OrderBy(t => t.FullName), registered.OrderBy(t => t.FullName));
+    }
+
+    [Fact]
     public void EditorTokensKeepTheirKindTriggersAndColourThroughTheEditor()
     {
         // A CMake command name as the CMake tokenizer reports it: a keyword that starts member
