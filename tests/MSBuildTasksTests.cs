@@ -1,8 +1,15 @@
 using System;
+using System.Collections.Generic;
+using System.ComponentModel.Composition;
+using System.ComponentModel.Composition.Hosting;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using FenteRel;
+using Microsoft.VisualStudio.ProjectSystem;
+using Microsoft.VisualStudio.ProjectSystem.Build;
 using VisualGDB;
 using Xunit;
 
@@ -188,6 +195,66 @@ public class MSBuildTasksTests : IDisposable
         Assert.Equal(new[] { _SettingsFile, Path.Combine(_Dir, "Debug", "app"), obj }.OrderBy(p => p), records.Keys.OrderBy(p => p));
         foreach (var kv in records)
             Assert.Equal(File.GetLastWriteTime(kv.Key), kv.Value);
+    }
+
+    /// <summary>
+    /// The IDE's project system as it hosts the fast up-to-date check of part 001 (through MEF):
+    /// the configured project is Project.proj, evaluated with the build's database file (by
+    /// Mono's MSBuild, see MonoMSBuild).
+    /// </summary>
+    class HostingProjectSystem : ConfiguredProject, IProjectLockService
+    {
+        public string ProjectFile, Database;
+        UnconfiguredProject ConfiguredProject.UnconfiguredProject => null;
+        Microsoft.VisualStudio.ProjectSystem.ProjectConfiguration ConfiguredProject.ProjectConfiguration => null;
+        public Task<ProjectLockReleaser> ReadLockAsync(CancellationToken cancellationToken = default(CancellationToken))
+        {
+            var properties = new Dictionary<string, string> { { "FastUpToDateCheckDatabaseFile", Database } };
+            var projects = new Microsoft.Build.Evaluation.ProjectCollection();
+            var project = new Microsoft.Build.Evaluation.Project(Microsoft.Build.Construction.ProjectRootElement.Open(ProjectFile, projects), properties, null, projects);
+            return Task.FromResult(new ProjectLockReleaser((p, c) => Task.FromResult(project), null));
+        }
+    }
+
+    bool FastUpToDateCheckPasses(string database)
+    {
+        var host = new HostingProjectSystem { ProjectFile = Path.Combine(_Dir, "Project.proj"), Database = database };
+        using (var container = new CompositionContainer(new TypeCatalog(typeof(FenteRelProvider))))
+        {
+            container.ComposeExportedValue<ConfiguredProject>(host);
+            container.ComposeExportedValue<IProjectLockService>(host);
+            return container.GetExportedValue<IBuildUpToDateCheckProvider>().IsUpToDateAsync(BuildAction.Build, TextWriter.Null).Result;
+        }
+    }
+
+    [Fact]
+    public void GCCCompileBuildsTheProgramOnceAndTheFastUpToDateCheckSeesItsSourcesAndHeaders()
+    {
+        Directory.CreateDirectory(Path.Combine(_Dir, "src"));
+        Directory.CreateDirectory(Path.Combine(_Dir, "inc"));
+        string header = Path.Combine(_Dir, "inc", "util.h"), source = Path.Combine(_Dir, "src", "util.c");
+        File.WriteAllText(header, "int twice(int x);\n");
+        File.WriteAllText(Path.Combine(_Dir, "src", "main.c"), "#include <stdio.h>\n#include \"util.h\"\nint main() { printf(\"%d %d\\n\", twice(FOO), BAR); return 0; }\n");
+        File.WriteAllText(source, "int twice(int x) { return 2 * x; }\n");
+        const string database = "FastUpToDateCheckDatabaseFile=Debug/Project.vgdbdeps";
+
+        string log = Build("Build", database);
+        Assert.Contains("Compiling src/util.c...", log);
+        Assert.Equal("-Iinc -I/usr/include/extra -DFOO=1 -DBAR -O2 -g -Wall -Wextra -c src/main.c -o obj/main.o -MD -MF obj/main.d", File.ReadAllText(Path.Combine(_Dir, "obj", "main.gcc.rsp")));
+        Assert.Equal("2 1\n", Run(Path.Combine(_Dir, "Debug", "app"), "", _Dir, out _));
+        Assert.True(FastUpToDateCheckPasses("Debug/Project.vgdbdeps"));
+
+        // main.c alone read the header.
+        File.SetLastWriteTime(header, DateTime.Now);
+        Assert.False(FastUpToDateCheckPasses("Debug/Project.vgdbdeps"));
+        log = Build("Build", database);
+        Assert.Contains("Compiling src/main.c...", log);
+        Assert.DoesNotContain("Compiling src/util.c", log);
+
+        Assert.DoesNotContain("Compiling", Build("Build", database));
+        Assert.True(FastUpToDateCheckPasses("Debug/Project.vgdbdeps"));
+        File.SetLastWriteTime(source, DateTime.Now);
+        Assert.False(FastUpToDateCheckPasses("Debug/Project.vgdbdeps"));
     }
 
     [Fact]
