@@ -7,9 +7,10 @@ public static partial class AppHost
 	static Type[] _TestContainerSerializer;
 
 	/// <summary>
-	/// The extra types that reading or writing a test container (.vgdbtestcontainer) needs: the
-	/// kinds of project-specific IDE info that its launch information may hold (each kind of
-	/// project derives its own, and the base names only some of them).
+	/// The extra types that reading or writing a test container (.vgdbtestcontainer) or the debug
+	/// launch options (the IDE's launch writes them, GDBDebugEngine.LaunchSuspended reads them)
+	/// needs: the kinds of project-specific IDE info that they may hold (each kind of project
+	/// derives its own, and the base names only some of them).
 	/// </summary>
 	public static Type[] TestContainerSerializer
 	{

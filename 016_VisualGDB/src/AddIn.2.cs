@@ -515,7 +515,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 			info.clsidCustom = GDBDebugEngine.EngineGuid;
 			info.clsidPortSupplier = GDBPortSupplier.Id;
 			info.bstrPortName = "$default";
-			info.bstrOptions = XmlTools.SaveObjectToString(parameters, VisualGDB.VisualGDBProjectSettings2.SerializationTypes);
+			info.bstrOptions = XmlTools.SaveObjectToString(parameters, AppHost.TestContainerSerializer);
 			info.grfLaunch = 0;
 			// DBGLAUNCH_NoDebug starts the target through the same engine without attaching the
 			// debugger.
