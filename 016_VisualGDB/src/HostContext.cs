@@ -1,33 +1,86 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.InteropServices;
 using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.Debugger.Interop;
+using Microsoft.VisualStudio.OLE.Interop;
 using VisualGDB;
 
 /// <summary>
 /// The port that the engine's processes are launched on (GDBDebugEngine.LaunchSuspended takes
-/// only this port): it lists the processes launched on it, and hands a resumed process's program
-/// to the IDE through the notification object of the IDE port it stands for.
+/// only this port; GDBPortSupplier makes it): it lists the processes launched on it, and announces
+/// a resumed process's program (AddProgramNode) to the IDE, which listens to the port's events
+/// (IDebugPortEvents2) and then attaches the engine to the program.
 /// </summary>
-internal class HostContext : ComHelperBase, IDebugPort2
+internal class HostContext : ComHelperBase, IDebugPort2, IDebugPortNotify2, IConnectionPointContainer, IConnectionPoint
 {
 	readonly string m_Name;
 	readonly Guid m_ID = Guid.NewGuid();
 	readonly IDebugPortSupplier2 m_Supplier;
 	readonly List<DebugHostBase> m_Processes = new List<DebugHostBase>();
+	readonly Dictionary<uint, IDebugPortEvents2> m_Listeners = new Dictionary<uint, IDebugPortEvents2>();
+	uint m_LastCookie;
 
-	public HostContext(string name, IDebugPortSupplier2 supplier, IDebugPortNotify2 notify)
+	public HostContext(string name, IDebugPortSupplier2 supplier)
 	{
 		m_Name = name;
 		m_Supplier = supplier;
-		Notify = notify;
 	}
 
 	/// <summary>
 	/// Where a resumed process's program is announced, so that the IDE attaches the engine to it.
 	/// </summary>
-	public IDebugPortNotify2 Notify { get; }
+	public IDebugPortNotify2 Notify => this;
+
+	public int AddProgramNode(IDebugProgramNode2 pProgramNode)
+	{
+		var program = pProgramNode as DebugHostBase;
+		if (program == null)
+			return VSConstants.E_INVALIDARG;
+
+		IDebugPortEvents2[] listeners;
+		lock (m_Listeners)
+			listeners = m_Listeners.Values.ToArray();
+
+		var evt = new ProgramCreateEvent(program);
+		Guid iid = evt.EventInterface.GUID;
+		foreach (var listener in listeners)
+			listener.Event(null, this, program, program, evt, ref iid);
+		return VSConstants.S_OK;
+	}
+
+	public int RemoveProgramNode(IDebugProgramNode2 pProgramNode)
+	{
+		return VSConstants.S_OK;
+	}
+
+	public void FindConnectionPoint(ref Guid riid, out IConnectionPoint ppCP)
+	{
+		if (riid != typeof(IDebugPortEvents2).GUID)
+			throw new COMException("The port sends no events of this kind", unchecked((int)0x80040200));   // CONNECT_E_NOCONNECTION
+		ppCP = this;
+	}
+
+	public void EnumConnectionPoints(out IEnumConnectionPoints ppEnum) => throw new NotImplementedException();
+
+	public void GetConnectionInterface(out Guid pIID) => pIID = typeof(IDebugPortEvents2).GUID;
+
+	public void GetConnectionPointContainer(out IConnectionPointContainer ppCPC) => ppCPC = this;
+
+	public void Advise(object pUnkSink, out uint pdwCookie)
+	{
+		lock (m_Listeners)
+			m_Listeners[pdwCookie = ++m_LastCookie] = (IDebugPortEvents2)pUnkSink;
+	}
+
+	public void Unadvise(uint dwCookie)
+	{
+		lock (m_Listeners)
+			m_Listeners.Remove(dwCookie);
+	}
+
+	public void EnumConnections(out IEnumConnections ppEnum) => throw new NotImplementedException();
 
 	internal void AddProcess(DebugHostBase process)
 	{

@@ -7,7 +7,7 @@ internal class ProcessEnumContainer : HostContext
     /// <summary>
     /// A port of the engine (HostContext) that lists its launched processes.
     /// </summary>
-    public ProcessEnumContainer(string name, IDebugPortSupplier2 supplier, IDebugPortNotify2 notify) : base(name, supplier, notify)
+    public ProcessEnumContainer(string name, IDebugPortSupplier2 supplier) : base(name, supplier)
     {
     }
 

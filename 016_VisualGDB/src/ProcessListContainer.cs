@@ -8,7 +8,7 @@ internal class ProcessListContainer : HostContext
     /// <summary>
     /// A port of the engine (HostContext) whose processes are attached to by StartupProjectAttachLauncher.
     /// </summary>
-    public ProcessListContainer(string name, IDebugPortSupplier2 supplier, IDebugPortNotify2 notify) : base(name, supplier, notify)
+    public ProcessListContainer(string name, IDebugPortSupplier2 supplier) : base(name, supplier)
     {
     }
 
