@@ -20,6 +20,13 @@ namespace VisualGDB.VSPackage
     /// projects hand to the IDE by GUID. The C/C++ service binds no extension: its files reach it
     /// through the text manager hook (DoHookTextManager).
     /// </summary>
+    // The debug engine and the port supplier of its launches, under the ids that the launches name
+    // (AddIn.launchGDBPlatformsDebuggerHost: GDBDebugEngine.EngineGuid, GDBPortSupplier.Id); the
+    // flags are what the engine's breakpoints, exception settings and attach handle.
+    [ProvideObject(typeof(GDBDebugEngine))]
+    [ProvideObject(typeof(GDBPortSupplier))]
+    [ProvideDebugEngine(typeof(GDBDebugEngine), GDBDebugEngine.EngineIdText, GDBPortSupplier.IdText, AddressBP = 1, FunctionBP = 1, DataBP = 1, HitCountBP = 1, Exceptions = 1, Attach = 1)]
+    [ProvidePortSupplier(typeof(GDBPortSupplier), null, GDBPortSupplier.IdText)]
     [PackageRegistration(UseManagedResourcesOnly = true, AllowsBackgroundLoading = true)]
     [Guid(ServiceGuids.ProjectGuidText)]
     [ProvideAutoLoad(UIContextGuids80.SolutionExists, PackageAutoLoadFlags.BackgroundLoad)]
