@@ -10,6 +10,12 @@ using VisualGDB.Backend;
 
 internal class ExceptionEvent : StopScopedEvent, IDebugExceptionEvent2
 {
+    /// <summary>
+    /// The signals that the engine names, as the package registers them (a leading '!' marks
+    /// one that does not stop by default).
+    /// </summary>
+    public const string SignalList = "SIGHUP,SIGQUIT,SIGILL,SIGABRT,SIGEMT,SIGFPE,SIGKILL,SIGBUS,SIGSEGV,SIGSYS,SIGPIPE,!SIGALRM,SIGTERM,!SIGURG,SIGSTOP,SIGTSTP,SIGCONT,!SIGCHLD,SIGTTIN,SIGTTOU,!SIGIO,SIGXCPU,SIGXFSZ,!SIGVTALRM,!SIGPROF,!SIGWINCH,SIGLOST,SIGUSR1,SIGUSR2,SIGPWR,!SIGPOLL,SIGWIND,SIGPHONE,!SIGWAITING,!SIGLWP,SIGDANGER,SIGGRANT,SIGRETRACT,SIGMSG,SIGSOUND,SIGSAK,!SIGPRIO,!SIGCANCEL,SIGINFO";
+
     private readonly DebugContext m_context;
 
     /// <summary>
@@ -49,7 +55,7 @@ internal class ExceptionEvent : StopScopedEvent, IDebugExceptionEvent2
             // Breakpoint signals get no exception name. A leading '!' in the list is stripped
             // before comparing, so for example "!SIGALRM" matches "SIGALRM" and is still named.
             if (!RegularExpressionCollection.Instance.GDB.BreakpointSignal.IsMatch(msg))
-                foreach (string name in "SIGHUP,SIGQUIT,SIGILL,SIGABRT,SIGEMT,SIGFPE,SIGKILL,SIGBUS,SIGSEGV,SIGSYS,SIGPIPE,!SIGALRM,SIGTERM,!SIGURG,SIGSTOP,SIGTSTP,SIGCONT,!SIGCHLD,SIGTTIN,SIGTTOU,!SIGIO,SIGXCPU,SIGXFSZ,!SIGVTALRM,!SIGPROF,!SIGWINCH,SIGLOST,SIGUSR1,SIGUSR2,SIGPWR,!SIGPOLL,SIGWIND,SIGPHONE,!SIGWAITING,!SIGLWP,SIGDANGER,SIGGRANT,SIGRETRACT,SIGMSG,SIGSOUND,SIGSAK,!SIGPRIO,!SIGCANCEL,SIGINFO".Split(','))
+                foreach (string name in SignalList.Split(','))
                 {
                     int skip = name[0] != '!' ? 0 : 1;
                     if (name.Substring(skip) == msg)

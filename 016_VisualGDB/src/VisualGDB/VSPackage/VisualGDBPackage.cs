@@ -27,6 +27,10 @@ namespace VisualGDB.VSPackage
     [ProvideObject(typeof(GDBPortSupplier))]
     [ProvideDebugEngine(typeof(GDBDebugEngine), GDBDebugEngine.EngineIdText, GDBPortSupplier.IdText, AddressBP = 1, FunctionBP = 1, DataBP = 1, HitCountBP = 1, Exceptions = 1, Attach = 1)]
     [ProvidePortSupplier(typeof(GDBPortSupplier), null, GDBPortSupplier.IdText)]
+    // The signals that the engine's exception events name (ExceptionEvent.SignalList, under the
+    // engine's id), and the CMake debugger's language (CMakeDebugSession.Language3) for its frames.
+    [ProvideDebugExceptionList(GDBDebugEngine.EngineIdText, "Signals", ExceptionEvent.SignalList)]
+    [ProvideDebugLanguages(CyraTecImpl.CMake.CMakeLanguageService.ServiceName, GDBDebugEngine.EngineIdText, "0B2BFC6E-BEAA-47D9-9AF0-8207B55E6950", "CMake")]
     [PackageRegistration(UseManagedResourcesOnly = true, AllowsBackgroundLoading = true)]
     [Guid(ServiceGuids.ProjectGuidText)]
     [ProvideAutoLoad(UIContextGuids80.SolutionExists, PackageAutoLoadFlags.BackgroundLoad)]
