@@ -263,10 +263,14 @@ int main(int argc, char **argv)
         var lines = output.Split('\n').Select(l => l.Trim()).ToArray();
         Assert.Equal(new[] { "Addition", "Subtraction" }, lines.SkipWhile(l => l != "Discovered the following tests:").Skip(1).Take(2));
 
-        (exitCode, output) = Run(dir, "/runtests", "tests.vgdbtestcontainer");
+        (exitCode, output) = Run(dir, "/runtests", "/output:report.xml", "tests.vgdbtestcontainer");
         Assert.True(exitCode == 0, output);
         Assert.Contains("Addition - Passed", output);
         Assert.Contains("Subtraction - Failed", output);
+        // Each test's location is counted from 1, as gdb's "info line" gives it: the line of the
+        // function's opening brace, the one after its name.
+        int line = TestProgram.Split('\n').TakeWhile(l => !l.StartsWith("void test_Addition")).Count() + 2;
+        Assert.Contains("<TestLocation>" + Path.Combine(dir, "tests.c") + ":" + line + "</TestLocation>", File.ReadAllText(Path.Combine(dir, "report.xml")));
     }
 
     [Fact]

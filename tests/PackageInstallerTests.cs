@@ -140,6 +140,42 @@ public class PackageInstallerTests
 		}
 	}
 
+	/// <summary>
+	/// The catalog location (a file: URL) saved in the user's settings file by one start is read
+	/// by the next one, and the package manager's list of that start shows the catalog.
+	/// </summary>
+	[Fact]
+	public void SavedCatalogLocationReachesThePackageListOfTheNextStart()
+	{
+		string dataHome = NewTempDirectory();
+		string previousDataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+		var previousRunner = AppHost.ActionRunner;
+		Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
+		AppHost.Reset2();
+		try
+		{
+			string catalogFile = Path.Combine(NewTempDirectory(), "catalog.xml");
+			XmlTools.SaveObject(new PackageList { Packages = new List<PackageSummary> { new EDPSummary { PackageID = "com.test.edp", PackageVersion = "1.0" } } }, catalogFile);
+			var saved = new VisualGDBSettings(true);
+			saved.Common.Other.PackageCatalogLocation = new Uri(catalogFile).AbsoluteUri;
+			saved.Save();
+
+			// /pkgmgr's host reads the settings file and is the action runner while the window is open.
+			using (new GuiServiceHost())
+			{
+				var model = new PackageListModel(VisualGDB.Interfaces.Plugins.FixedPackageFilter.None, ToolchainType.Unknown);
+				model.Reload(false);
+				Assert.Equal("com.test.edp", Assert.Single(model.Packages.FilteredItems).UniqueID);
+			}
+		}
+		finally
+		{
+			AppHost.Reset2();
+			AppHost.ActionRunner = previousRunner;
+			Environment.SetEnvironmentVariable("XDG_DATA_HOME", previousDataHome);
+		}
+	}
+
 	[Fact]
 	public void PackageManagerListsTheCatalogAndInstallsFromLocalArchives()
 	{

@@ -44,7 +44,7 @@ internal static class PackageCatalogProvider
 					client.DownloadFile(uri, tempPath);
 			}
 			else
-				File.Copy(location, tempPath, true);
+				File.Copy(uri?.LocalPath ?? location, tempPath, true);
 
 			if (File.Exists(localPath))
 				File.Delete(localPath);

@@ -148,7 +148,7 @@ class ProjectTestContainer : TestContainer
 					continue;
 				var test = result[i];
 				test.FilePath = line.File.FullPath;
-				test.LineNumber = line.Line;
+				test.LineNumber = line.Line + 1;
 				result[i] = test;
 			}
 		}

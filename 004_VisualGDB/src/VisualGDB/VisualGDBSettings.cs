@@ -270,6 +270,7 @@ namespace VisualGDB
 
 		public class AndroidSettings
 		{
+			[XmlType("AndroidDebugSettings")]
 			public class DebugSettings
 			{
 				public bool CheckLocalGDBServerOnDebugging = true;
@@ -284,6 +285,7 @@ namespace VisualGDB
 				public string VSAndroidDirectoryName = "Android";
 			}
 
+			[XmlType("AndroidToolSettings")]
 			public class ToolSettings
 			{
 				public string ANTPath;
@@ -334,6 +336,7 @@ namespace VisualGDB
 				public string ValueScalingAnchors;
 			}
 
+			[XmlType("EmbeddedOtherSettings")]
 			public class OtherSettings
 			{
 				public bool ActivateOutputPaneWhenProgramming = true;
