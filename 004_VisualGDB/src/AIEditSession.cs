@@ -783,7 +783,7 @@ internal class AIEditSession : SessionBase
                 var relPath = PathUtil.Transform(root, kv.Key.FullPath, PathUtil.PathSemanticsOptions.Relative, PathSemanticsFlags.Default);
                 var path = Path.Combine(dir, relPath);
                 Directory.CreateDirectory(Path.GetDirectoryName(path));
-                File.Copy(kv.Key.FullPath, path);
+                File.WriteAllText(path, kv.Value);
             }
 
             var transcript = new SavedAISession { Steps = _Steps.ToArray(), Kind = sessionKind }.WithPathTransformation(new SessionPathRemapper(root).Rebase);
