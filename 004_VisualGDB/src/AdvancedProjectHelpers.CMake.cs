@@ -68,8 +68,8 @@ internal partial class CMakeTargetItem : ProjectTreeNode, ITargetNode, IBackendO
 		if (sourceFolder == null || sourceFiles == null)
 			return null;
 
-		// Keys are the paths from FindExistingVirtualFilePath, or "" when none is found. Files
-		// without a path therefore collapse onto one "" key, and the last one added wins.
+		// Keys are the paths from FindExistingVirtualFilePath, or the file's own path when none is
+		// found. Files without a virtual path therefore keep separate keys.
 		var initialDictionary = sourceFiles.ToOverridingDictionary(k => PhysicalPath(k), VirtualSourceFolder.PathComparer.Instance);
 		int initialCount = initialDictionary.Count;
 
@@ -381,7 +381,7 @@ internal partial class CMakeTargetItem : ProjectTreeNode, ITargetNode, IBackendO
 			return;
 		}
 
-		Host.Subsystem.DeleteTarget(Target, true);
+		Host.Subsystem.DeleteTarget(Target, prompt);
 	}
 
 	public virtual void Rename(string newName)
@@ -419,7 +419,7 @@ internal partial class CMakeTargetItem : ProjectTreeNode, ITargetNode, IBackendO
 		ExternalFileNode.AddItemsToTarget(Host, Target, "", items);
 	}
 
-	private string PhysicalPath(IndexedItems<BoardKey, CMakeImageIndex, BuildModel.BuildTarget>.SourceFileItem item) => Host.FindExistingVirtualFilePath(item) ?? "";
+	private string PhysicalPath(IndexedItems<BoardKey, CMakeImageIndex, BuildModel.BuildTarget>.SourceFileItem item) => Host.FindExistingVirtualFilePath(item) ?? item.Path;
 
 	/// <summary>
 	/// Target.DebugOnly is dereferenced without a check, so this is only called when DebugOnly is
