@@ -433,7 +433,8 @@ namespace AlviVia
 						Height = Height_16 * 1.5;
 						return;
 					}
-					var pos = (double)(_RawTime - minTime) / (maxTime - minTime);
+					var pos = maxTime > minTime ? (double)(_RawTime - minTime) / (maxTime - minTime) : 0d;
+					pos = Math.Max(0d, Math.Min(1d, pos));
 					Height = Math.Round(Height_16 * 1.5 + Height_16 * 1.5 * pos);
 				}
 				private const double Height_16 = 16d;
