@@ -54,7 +54,7 @@ internal class AndroidDebugPropertyPage : EditorControlBase, IComponentHost2
 			androidDeviceSelector1.PreferredDeviceName = settings.PreferredDevice;
 			cbDefaultInstallDir.Checked = settings.UseDefaultInstallDir;
 			// NumericUpDown throws if the stored value is outside its designer range: ports
-			// 1..65536, timeout and delay 0..3600000.
+			// 1..65535, timeout and delay 0..3600000.
 			numRemotePort.Value = settings.RemotePort;
 			numLocalPort.Value = settings.LocalPort;
 			numTimeout.Value = settings.GDBServerStartupTimeout;
@@ -131,6 +131,16 @@ internal class AndroidDebugPropertyPage : EditorControlBase, IComponentHost2
 					}
 				}
 				catch {}
+			}
+
+			// A saved toolchain is selected even when the list was filled earlier or the NDK
+			// could not be read.
+			if(!string.IsNullOrEmpty(settings.ToolchainWithGDB) && cbGDBToolchain.SelectedIndex < 1)
+			{
+				int idx = cbGDBToolchain.Items.IndexOf(settings.ToolchainWithGDB);
+				if(idx < 1)
+					idx = cbGDBToolchain.Items.Add(settings.ToolchainWithGDB);
+				cbGDBToolchain.SelectedIndex = idx;
 			}
 
 			txtInstallArgs.Text = settings.ExtraInstallFlags;
@@ -535,7 +545,7 @@ internal class AndroidDebugPropertyPage : EditorControlBase, IComponentHost2
             // 
             this.numLocalPort.Location = new System.Drawing.Point(364, 4);
             this.numLocalPort.Maximum = new decimal(new int[] {
-            65536,
+            65535,
             0,
             0,
             0});
@@ -607,7 +617,7 @@ internal class AndroidDebugPropertyPage : EditorControlBase, IComponentHost2
             // 
             this.numRemotePort.Location = new System.Drawing.Point(165, 4);
             this.numRemotePort.Maximum = new decimal(new int[] {
-            65536,
+            65535,
             0,
             0,
             0});
