@@ -436,7 +436,7 @@ internal class AndroidLaunchSession : BuildActionBase, IDebugCustomizationServic
 
 	public AndroidTarget StartGdbProcess(LaunchDiagnostics.Report report, AndroidQuickDebugPreset preset, AndroidLauncher.LaunchResult launchResult, EventWaitHandle cancelEvent = null)
 	{
-		AndroidTarget target = new AndroidTarget((settings == null) ? new GDBController.GDBSettings() : settings.AdditionalGDBSettings, launchResult, settings.EnableThreadNameWatcher && !settings.UseLLDB, !string.IsNullOrEmpty(standaloneExecutable), launchResult.LinkerMode, cancelEvent);
+		AndroidTarget target = new AndroidTarget((settings.AdditionalGDBSettings == null) ? new GDBController.GDBSettings() : settings.AdditionalGDBSettings, launchResult, settings.EnableThreadNameWatcher && !settings.UseLLDB, !string.IsNullOrEmpty(standaloneExecutable), launchResult.LinkerMode, cancelEvent);
 		StateChanged?.Invoke(target);
 		CommandLineAction action = new CommandLineAction();
 		string binDirectory;
@@ -631,7 +631,7 @@ internal class AndroidLaunchSession : BuildActionBase, IDebugCustomizationServic
 				{
 					ConditionWaitContext delayWait = new ConditionWaitContext();
 					delayWait.Text = "Waiting for gdbserver to initialize...";
-					delayWait.IsCompleted = isStarted;
+					delayWait.IsCompleted = () => false;
 					delayWait.TimeLimit = settings.AdditionalGDBServerStartupDelay;
 					using (ConditionWaitContext conditionWaitContext2 = delayWait)
 					{
@@ -1010,7 +1010,7 @@ internal class AndroidLaunchSession : BuildActionBase, IDebugCustomizationServic
 					}
 				}
 			}
-			string remotePath = settings.StandaloneExeSettings.DeploymentDirectory + "/" + standaloneExecutable;
+			string remotePath = Context.BuildEnv.ExpandVariables(settings.StandaloneExeSettings.DeploymentDirectory) + "/" + standaloneExecutable;
 			adb.PushFile(Path.Combine(libDirectory, standaloneExecutable), remotePath, null, null);
 			// Mode 777 makes the pushed file executable for the launch script.
 			adb.ChangeMode(remotePath, "777");
