@@ -256,7 +256,7 @@ public class AndroidProjectWizard : ProjectWizardBase2
                     }
                 }
             }
-            catch { }
+            catch (Exception ex) { Dialogs2.ReportException(ex); }
         }
 
         return sourceDirectory;
@@ -302,10 +302,9 @@ public class AndroidProjectWizard : ProjectWizardBase2
             if (settings.AdditionalLibraryDirectories != null)
             {
                 string[] libraryDirsAbsolute = framework.ConvertDirectoriesToAbsolute(settings.AdditionalLibraryDirectories);
-                // Library directories are appended to the existing value with no separator
-                // inserted.
-                debugMSBuildConfiguration.AdditionalLibraryDirectories += string.Join(";", libraryDirsAbsolute);
-                releaseMSBuildConfiguration.AdditionalLibraryDirectories += string.Join(";", libraryDirsAbsolute);
+                // Library directories are appended to the existing value, separated by ";".
+                debugMSBuildConfiguration.AdditionalLibraryDirectories = (string.IsNullOrEmpty(debugMSBuildConfiguration.AdditionalLibraryDirectories) ? "" : debugMSBuildConfiguration.AdditionalLibraryDirectories + ";") + string.Join(";", libraryDirsAbsolute);
+                releaseMSBuildConfiguration.AdditionalLibraryDirectories = (string.IsNullOrEmpty(releaseMSBuildConfiguration.AdditionalLibraryDirectories) ? "" : releaseMSBuildConfiguration.AdditionalLibraryDirectories + ";") + string.Join(";", libraryDirsAbsolute);
             }
 
             int visualStudioVersion = AppHost.ActionRunner.IdeVersion;
