@@ -14,7 +14,7 @@ public partial class ArchiveReader : IDisposable
 				this.entry = entry;
 			}
 
-			public override long Length2
+			public override long Length
 			{
 				get { return entry.descriptor.StoredSize; }
 			}
