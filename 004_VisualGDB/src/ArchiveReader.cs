@@ -153,7 +153,7 @@ public partial class ArchiveReader : IDisposable
                 if (indexItem.IsSpecialFile && followLinks)
                 {
                     if (indexItem.DataOffset < 0)
-                        yield return null;
+                        continue;
                     indexItem = ReadHashEntry(indexStream, (int)indexItem.DataOffset, indexBuffer);
                 }
 
@@ -309,7 +309,7 @@ public partial class ArchiveReader : IDisposable
         {
             public override bool CanSeek => true;
 
-            public override bool Length => false;
+            public override bool CanWrite => false;
 
             public override void Flush() => throw new NotSupportedException();
 
