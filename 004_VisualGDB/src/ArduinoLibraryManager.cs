@@ -496,10 +496,8 @@ internal class ArduinoLibraryManager : l24
                         if (!foundOtherCode)
                         {
                             // lastIncludeIndex is a post-removal position: i has already been
-                            // stepped back for a removed line, so subtracting removedCount again
-                            // shifts the point of insertion earlier by one line for each include
-                            // removed before it.
-                            lastIncludeIndex = i - removedCount;
+                            // stepped back for a removed line, so it is used as it stands.
+                            lastIncludeIndex = i;
                         }
                     }
                 }
