@@ -102,9 +102,11 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
         // Registry failures are ignored.
         try
         {
-            RegistryKey key = AppHost.OpenRegistryKey(true);
-            if (key.GetValue("LoadArduinoPackageLists") == null)
-                key.SetValue("LoadArduinoPackageLists", 1);
+            using (RegistryKey key = AppHost.OpenRegistryKey(true))
+            {
+                if (key.GetValue("LoadArduinoPackageLists") == null)
+                    key.SetValue("LoadArduinoPackageLists", 1);
+            }
         }
         catch
         {
@@ -484,9 +486,9 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
         try
         {
             string sketchPath = Path.Combine(ProjectLocation.Path, sketchFile);
-            // Full paths are compared case-sensitively, so paths differing only in letter case
-            // count as different files. Invalid paths give false.
-            return StringComparer.InvariantCulture.Compare(Path.GetFullPath(path), Path.GetFullPath(sketchPath)) == 0;
+            // Full paths are compared case-insensitively, so paths differing only in letter case
+            // count as the same file. Invalid paths give false.
+            return StringComparer.InvariantCultureIgnoreCase.Compare(Path.GetFullPath(path), Path.GetFullPath(sketchPath)) == 0;
         }
         catch
         {
