@@ -365,8 +365,9 @@ internal class ArduinoProjectHandler : ComponentModelBase
 		// correctly.
 		for (int lineCount = editor.Count, line = 0; line < lineCount; line++)
 		{
-			int lineLength = editor.Offset(line);
-			string lineText = editor.Describe(SourceRange.MakeSingleLine(line, 0, lineLength));
+			int docLine = line - removedLines;
+			int lineLength = editor.Offset(docLine);
+			string lineText = editor.Describe(SourceRange.MakeSingleLine(docLine, 0, lineLength));
 			Lexer2.Token[] tokens = lexer.Tokenize(lineText, ref state, true);
 			// Lines that yield no tokens are skipped. They neither end the include block nor count
 			// as code.
@@ -402,7 +403,7 @@ internal class ArduinoProjectHandler : ComponentModelBase
 
 					if (isRemoved)
 					{
-						editor.Submit(new DocumentRun(SourceRange.Make(line, 0, line + 1, 0), "", ContentFormat.DefaultEditFlags));
+						editor.Submit(new DocumentRun(SourceRange.Make(docLine, 0, docLine + 1, 0), "", ContentFormat.DefaultEditFlags));
 						removedLines++;
 					}
 
