@@ -513,9 +513,6 @@ public static class ArrayComparer
 					destCollection.RemoveAt(changeInfo.OldStartingIndex);
 					iIndex = changeInfo.NewStartingIndex;
 
-					if (iIndex > changeInfo.OldStartingIndex)
-						iIndex--;
-
 					destCollection.Insert(iIndex, cCachedDest);
 				}
 
