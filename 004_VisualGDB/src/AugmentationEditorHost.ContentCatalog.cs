@@ -46,8 +46,8 @@ public partial class AugmentationEditorHost
     {
         foreach (var r in body.Items ?? new ItemTree<AITechniqueBody>.TreeItem[0])
         {
-            // TagName wins over Label, and items with neither are skipped.
-            string key = r.Body.TagName ?? r.Label;
+            // A non-empty TagName wins over Label, and items with neither are skipped.
+            string key = string.IsNullOrEmpty(r.Body.TagName) ? r.Label : r.Body.TagName;
             if (key != null)
                 dict[key.TrimStart('@')] = new TechniqueEntry(r);
         }

@@ -232,9 +232,8 @@ partial class AITechniquesTree : SnippetTree
 			// the query tag is compared as given.
 			if (_Wrapped.Body.TagName?.TrimStart('@') == query.Tag.Tag)
 				return true;
-			// Only a null tag falls back to the label. An empty string "" stays a tag and matches
-			// only an empty query tag.
-			if (_Wrapped.Body.TagName == null && _Wrapped.Label == query.Tag.Tag)
+			// A null or empty tag falls back to the label.
+			if (string.IsNullOrEmpty(_Wrapped.Body.TagName) && _Wrapped.Label == query.Tag.Tag)
 				return true;		//Empty tag name is equivalent to a tag that matches the friendly name of a technique
 
 			return false;
