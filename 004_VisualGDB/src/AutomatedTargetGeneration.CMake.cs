@@ -725,7 +725,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
     public void LinkTargetReference(BrowseSettings directory, string targetName, string template, FileTemplate[] sourceFiles, FileTemplate[] extraFiles, LinkOptions options = LinkOptions.Default)
     {
         BrowseSettings listFile = directory.GetChild(CMakeListsFileName);
-        PathUtil2.NormalizePath(listFile.Path);
+        string normalizedListFile = PathUtil2.NormalizePath(listFile.Path);
         StringComparer comparer;
         // Paths are compared without case only for Windows paths.
         if (PathUtil.GetPathComparer(listFile.Path) == StringComparison.OrdinalIgnoreCase)
@@ -734,7 +734,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
             comparer = StringComparer.InvariantCulture;
 
         Dictionary<string, FileNode> knownFiles = DataExtensions.ToOverridingDictionary<string, FileNode>(m_Project.CurrentSourceItems, x => PathUtil2.NormalizePath(x.DisplayName), comparer);
-        if (!knownFiles.ContainsKey(listFile.Path))
+        if (!knownFiles.ContainsKey(normalizedListFile))
         {
             bool exists = m_Project.SourceFileExists(listFile);
             BrowseSettings parentListFile = default(BrowseSettings);
