@@ -159,6 +159,7 @@ internal class PackageInstaller
                         catch
                         {
                         }
+                        process?.Dispose();
                     }
                 }
                 else
@@ -469,7 +470,7 @@ internal class PackageInstaller
             };
             client.DownloadFileAsync(new Uri(currentUrl), targetPath);
 
-            while (!completedEvent.WaitOne(300))
+            while (!completedEvent.WaitOne(300) || (reporter != null && reporter.IsAborted))
             {
                 if (reporter != null && reporter.IsAborted)
                 {
@@ -502,7 +503,8 @@ internal class PackageInstaller
 
     private static void ReportFileError(FileErrorKind kind, string url, int threads, int statusCode)
     {
-        AppHost.CreateWebClient().DownloadString(string.Format("http://reports.example/hwsupport/fileerror.php?error={0}&url={1}&threads={2}&code={3}", (int)kind, url, threads, statusCode));
+        using (WebClient client = AppHost.CreateWebClient())
+            client.DownloadString(string.Format("http://reports.example/hwsupport/fileerror.php?error={0}&url={1}&threads={2}&code={3}", (int)kind, Uri.EscapeDataString(url), threads, statusCode));
     }
 
     private static void VerifyDownloadedFile(string url, int threads, long expectedSize, string expectedHash, string path)
