@@ -81,6 +81,7 @@ public class BackgroundJobRunner
     private readonly Action<Exception> exceptionHandler;
     private object queueLock = new object();
     private List<QueuedJob> appendedJobs = new List<QueuedJob>();
+    private bool workerAlive;
 
     public BackgroundJobRunner(UiDispatcher scheduler, Action<Exception> exceptionHandler)
     {
@@ -101,8 +102,8 @@ public class BackgroundJobRunner
     {
         lock (queueLock)
         {
-            // A non-null current job means the worker thread is alive; only the first submission
-            // starts a thread.
+            // A non-null current job means a job is pending or running; a thread starts only when
+            // no worker is alive.
             bool workerRunning = currentJob != null;
             if (workerRunning && mode == JobStartMode.Skip)
             {
@@ -129,8 +130,11 @@ public class BackgroundJobRunner
                 currentJob = newJob;
             }
 
-            if (!workerRunning)
+            if (!workerAlive)
+            {
+                workerAlive = true;
                 new Thread(RunWorker).Start();
+            }
         }
 
         return true;
@@ -162,7 +166,8 @@ public class BackgroundJobRunner
             {
                 try
                 {
-                    job.Job?.Dispose();
+                    if (!(job.Job?.NeedsGUIThreadCompletion ?? false))
+                        job.Job?.Dispose();
                 }
                 catch
                 {
@@ -170,15 +175,15 @@ public class BackgroundJobRunner
             }
         }
 
-        // Runs after every job in the batch has been disposed, so CompleteFromGUIThread receives
-        // disposed jobs.
+        // GUI-completing jobs are disposed on the UI thread after completion, not above.
         var guiJobs = jobs.Where(j => j.Job.NeedsGUIThreadCompletion).ToArray();
         if (guiJobs.Length != 0)
         {
             scheduler.InvokeAsync(() =>
             {
                 foreach (var j in guiJobs)
-                    j.Job.CompleteFromGUIThread();
+                    using (j.Job)
+                        j.Job.CompleteFromGUIThread();
             }, DispatchPriority.Normal);
         }
     }
@@ -231,6 +236,7 @@ public class BackgroundJobRunner
                     // Keeps the worker alive while appended jobs remain, even with no current job.
                     if (appendedJobs.Count != 0)
                         continue;
+                    workerAlive = false;
                     break;
                 }
 
