@@ -150,7 +150,7 @@ public class BitOperations {
 
 		// Writes the most significant bit first; widths above 64 are capped at 64.
 		for (int i = Math.Min (NumBits, 64) - 1; i >= 0; i--) {
-			if ((Value & (1UL << i)) == (1UL << i))
+			if (((Value >> startBit) & (1UL << i)) == (1UL << i))
 				result += "1";
 			else
 				result += "0";
