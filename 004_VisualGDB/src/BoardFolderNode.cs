@@ -20,9 +20,10 @@ internal class BoardFolderNode : FolderNode<CMakeProject, CMakeImageIndex, Proje
             return false;
         // Only BoardTarget items pass the filter. The last accepted board is kept for the copy
         // command.
-        board = o as BoardTarget;
-        if (board == null)
+        var candidate = o as BoardTarget;
+        if (candidate == null)
             return false;
+        board = candidate;
         return true;
     }
 
@@ -41,7 +42,7 @@ internal class BoardFolderNode : FolderNode<CMakeProject, CMakeImageIndex, Proje
         }
     }
 
-    public class BoardFolderCommandTarget : FolderNode<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FolderCommandHandler
+    public class BoardFolderCommandTarget : FolderNode<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.FolderCommandHandler
     {
         readonly BoardFolderNode owner;
 
