@@ -627,7 +627,7 @@ internal partial class BspContext : EmbeddedProject, ISubsystem, INodeProcessor,
 		}
 
 		LoadedToolchain toolchain = AppHost.FrameworkCatalog.Toolchains.FindToolchain(toolchainID);
-		if (toolchainID == null)
+		if (!string.IsNullOrEmpty(toolchainID) && toolchain == null)
 			throw new Exception("Missing toolchain: " + toolchainID);
 
 		var missingPackages = new List<DownloadablePackageCatalog.PackageSummary>();
