@@ -45,7 +45,7 @@ internal class BspManager : IDisposable
 			AppHost.ActionRunner.TeamSettings?.Reload(true, VisualGDB.Backend.TeamSettings.TeamSettingsEngine.EngineMode.Automatic);
 		try
 		{
-			var rk = Microsoft.Win32.Registry.CurrentUser?.OpenSubKey(SettingsRegistryKey);
+			using (var rk = Microsoft.Win32.Registry.CurrentUser?.OpenSubKey(SettingsRegistryKey))
 			if (rk != null)
 			{
 				var val = rk.GetValue(BaseDirectory2) as string;
@@ -63,7 +63,7 @@ internal class BspManager : IDisposable
 
 		try
 		{
-			var rk = Microsoft.Win32.Registry.CurrentUser?.OpenSubKey(SettingsRegistryKey);
+			using (var rk = Microsoft.Win32.Registry.CurrentUser?.OpenSubKey(SettingsRegistryKey))
 			if (rk != null)
 			{
 				var val = rk.GetValue("EFPBaseDirectory") as string;
@@ -212,9 +212,9 @@ internal class BspManager : IDisposable
 				// package has no IDs at all, the condition is "if()".
 				var ids = efp.Package.Frameworks.EnsureNotNull().Select(fw => fw.ID).WhereNotNull();
 				string condition = string.Join(" OR ", ids.Select(id => "(" + ConditionCompiler.DefinedFramework(id) + ")").ToArray());
-				// The same include block is emitted once per framework in the package, so a
-				// package with N frameworks writes N identical blocks.
-				foreach (var fw in efp.Package.Frameworks.EnsureNotNull())
+				// The include block is emitted once per package that declares at least one
+				// framework, however many frameworks it declares.
+				foreach (var fw in efp.Package.Frameworks.EnsureNotNull().Take(1))
 				{
 					writer.WriteLine("if(" + condition + ")");
 					writer.Indent();
@@ -361,8 +361,8 @@ internal class BspManager : IDisposable
 
 		// The key is created when missing. Re-registering the same ID under a target replaces the
 		// previous directory. The constructor picks up the entries the next time it runs.
-		var dir = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Dravidor\VisualGDB\ImportedBSPs\" + target);
-		dir.SetValue(id, directory);
+		using (var dir = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Dravidor\VisualGDB\ImportedBSPs\" + target))
+			dir.SetValue(id, directory);
 	}
 
 	public class DebugPackageEntry
