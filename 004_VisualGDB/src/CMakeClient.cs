@@ -73,20 +73,23 @@ public class CMakeClient2 : ClientBase, IDisposable
     void DoConfigure(EventWaitHandle cancellationToken, object userData)
     {
         var mutex = _mutex;
-        // A free mutex is taken within 500 ms with no message; only a longer wait posts the notice
-        // before the unbounded wait.
-        if (mutex != null && !mutex.WaitOne(500))
-        {
-            ReportMessage("Waiting for the previous configuration run to complete...", false);
-            // WaitAny returns the index of the first handle signalled, so only index 0 (the mutex)
-            // lets the run go on; a cancel or dispose throws instead. Null handles are dropped
-            // first, so the mutex stays at index 0 whenever it is present.
-            if (WaitHandle.WaitAny(DataExtensions.WhereNotNullArray(new WaitHandle[] { mutex, _disposedEvent, cancellationToken })) != 0)
-                throw new OperationCanceledException();
-        }
+        bool mutexHeld = false;
 
         try
         {
+            // A free mutex is taken within 500 ms with no message; only a longer wait posts the notice
+            // before the unbounded wait.
+            if (mutex != null && !mutex.WaitOne(500))
+            {
+                ReportMessage("Waiting for the previous configuration run to complete...", false);
+                // WaitAny returns the index of the first handle signalled, so only index 0 (the mutex)
+                // lets the run go on; a cancel or dispose throws instead. Null handles are dropped
+                // first, so the mutex stays at index 0 whenever it is present.
+                if (WaitHandle.WaitAny(DataExtensions.WhereNotNullArray(new WaitHandle[] { mutex, _disposedEvent, cancellationToken })) != 0)
+                    throw new OperationCanceledException();
+            }
+            mutexHeld = mutex != null;
+
             using (var session = new QuerySession(this, _launcher.CreateSession()))
             {
                 _configurationInProgress = session;
@@ -110,8 +113,9 @@ public class CMakeClient2 : ClientBase, IDisposable
         {
             _configurationInProgress = null;
             // The finally block also runs when the wait above threw, since that throw is inside
-            // the try; the mutex is released only here.
-            mutex?.ReleaseMutex();
+            // the try; the mutex is released only here, and only once it was taken.
+            if (mutexHeld)
+                mutex.ReleaseMutex();
         }
     }
 
@@ -253,7 +257,10 @@ public class CMakeClient2 : ClientBase, IDisposable
         public void Dispose()
         {
             _discardUnwantedResults = true;
+            if (Session != null)
+                Session.g_2 -= OnOutputReceived;
             Session?.Dispose();
+            finished.Dispose();
         }
 
         public string[] Output
