@@ -836,7 +836,7 @@ internal partial class CMakeEditManager : ProjectSettingsBase<ModelTypes.Library
                         if (entry.File != null)
                         {
                             var rename = state.SourceRenames.GetOrDefault(entry.File.RelativePath);
-                            if (rename != null)
+                            if (rename != null && rename.NewPath != null)
                                 entry.File = entry.File.Root.CreateItem(rename.NewPath);
                         }
                     }
