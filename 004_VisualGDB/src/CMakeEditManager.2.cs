@@ -1194,10 +1194,10 @@ internal partial class CMakeEditManager : ProjectSettingsBase<ModelTypes.Library
     public class TargetModificationException : Exception
     {
         /// <summary>
-        /// The message is appended directly, so s must end with its own separator. For example
-        /// "...deletion." becomes "...deletion.Please save your project first."
+        /// The message is followed by a space. For example
+        /// "...deletion." becomes "...deletion. Please save your project first."
         /// </summary>
-        public TargetModificationException(string s) : base(s + "Please save your project first.")
+        public TargetModificationException(string s) : base(s + " Please save your project first.")
         {
         }
     }

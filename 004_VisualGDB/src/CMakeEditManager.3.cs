@@ -969,10 +969,10 @@ internal partial class CMakeEditManager : EditManagerBase<BuildTarget, TargetTyp
 	public class TargetModificationException : Exception
 	{
 		/// <summary>
-		/// The text is appended with no separator, so messages end with a period and no trailing
+		/// The text is followed by a space, so messages end with a period and no trailing
 		/// space.
 		/// </summary>
-		public TargetModificationException(string text) : base(text + "Please save your project first.")
+		public TargetModificationException(string text) : base(text + " Please save your project first.")
 		{
 		}
 	}
@@ -1021,15 +1021,17 @@ internal partial class CMakeEditManager : EditManagerBase<BuildTarget, TargetTyp
 			if (_DirectoryMap.Count != 0)
 			{
 				RelativeFileReference current = file;
+				string rest = file.FileName;
 				// Mapping walks up from the file's directory to the root (""), using the nearest
 				// mapped ancestor; with no match the path is kept unchanged.
 				while (true)
 				{
 					string mappedDir;
 					if (_DirectoryMap.TryGetValue(current.Directory ?? "", out mappedDir))
-						return mappedDir + "/" + current.FileName;
+						return mappedDir + "/" + rest;
 					if (string.IsNullOrEmpty(current.Directory))
 						break;
+					rest = UnixPath.GetFileName(current.Directory) + "/" + rest;
 					current = current.GetParent();
 				}
 			}
