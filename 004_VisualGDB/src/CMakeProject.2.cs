@@ -1249,6 +1249,8 @@ internal partial class CMakeProject : b21, yh2, u61, IDisposable, s6, j3, y2, wi
 	{
 		m_StatusLog?.b_2("Shutting down CMake project for " + blv.SavedFileName + "...");
 		m_CMakeClient?.Dispose();
+		m_BuildLogger?.Dispose();
+		m_BuildLogger = null;
 		blw?.Dispose();
 		blx?.Dispose();
 		m_StatusLog?.Dispose();
