@@ -173,7 +173,10 @@ class CMakeProjectProvider : IBuildConfiguration
 
 				file.Save(true);
 			}
-			catch { }
+			catch (Exception ex)
+			{
+				throw new Exception("Failed to update " + cmakePath + ": " + ex.Message, ex);
+			}
 
 		return r;
 	}
@@ -285,7 +288,7 @@ class CMakeProjectProvider : IBuildConfiguration
 						var guess = root + "/../../bin/cmake";
 
 						if (debugRunner.RunCommand(guess, "--version", null, null, -1, CommandFlags.None, null).Success)
-							source = guess;
+							source = _global.UserCMakePath = guess;
 					}
 
 					if (string.IsNullOrEmpty(source))
