@@ -85,16 +85,16 @@ class CMakeReferenceItem : ItemNodeBase, IEditableItem
 		if (reference == null)
 			throw new Exception("Unable to locate a direct reference to " + _Ref.Text + " among target_link_libraries() statements for " + _Ref.Target.Definition.name);
 
+		var ch = ParentProject.Editor.GetTargetChanges(_Ref.Target);
+		if (ch == null)
+			throw new Exception("Could not locate changes collection for target");
+
 		if (!Dialogs2.ShowYesNo("Remove reference to " + _Ref.Text + "?"))
 			return;
 
 		// Clearing the argument value drops this library from the statement. The change record and
 		// reload below are done only after this.
 		reference.Value = null;
-
-		var ch = ParentProject.Editor.GetTargetChanges(_Ref.Target);
-		if (ch == null)
-			throw new Exception("Could not locate changes collection for target");
 
 		ch.LinkLibraries.Remove(_Ref.Text);
 		ch.AffectedFiles.Add(_Ref.ReferencedTarget.FullPath);
