@@ -284,6 +284,7 @@ internal class CMakeReplyLoader : ErrorSink
 
     public void StoreCodeModel(CMakeServerMessage.Reply.CMakeServerCodeModel codeModel, CMakeServerMessage.Reply.BuildFiles buildFiles, CMakeServerMessage.Reply.Cache cache, object context)
     {
+        var result = CreateServerResult(codeModel, buildFiles, cache, context);
         try
         {
             WriteCacheFile("CodeModel.json", codeModel.OriginalText, verbose: true);
@@ -293,14 +294,14 @@ internal class CMakeReplyLoader : ErrorSink
             // The index is written last, so it names the server form only after the three JSON
             // files have been written. If an earlier write throws, the previous index stays in
             // place.
-            WriteCacheFile(IndexFileName, (new CacheIndex() { usesServer = true }).ToFileContent());
+            WriteCacheFile(IndexFileName, (new CacheIndex() { usesServer = true, toolchain = result?.Toolchain ?? default }).ToFileContent());
         }
         catch (Exception ex)
         {
             logger?.LogException(ex, "Failed to store CMake code model", ProbeOptions.None);
         }
         // Raised even when storing failed, so the caller still gets the freshly received model.
-        CodeModelLoaded?.Invoke(this, CreateServerResult(codeModel, buildFiles, cache, context));
+        CodeModelLoaded?.Invoke(this, result);
     }
 
     private CodeModelResult LoadFileApiModel(string indexPath, int? exitCode, object context, DetectedToolchainPrefix? toolchain = null)
