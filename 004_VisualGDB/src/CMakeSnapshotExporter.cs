@@ -47,9 +47,11 @@ public class CMakeSnapshotExporter
 			};
 			Process process = Process.Start(startInfo);
 			process.WaitForExit();
+			int exitCode = process.ExitCode;
+			process.Dispose();
 
 			// A failed configure is skipped silently; the exit code is always 0.
-			if (process.ExitCode == 0)
+			if (exitCode == 0)
 			{
 				string replyDir = Path.Combine(Path.GetDirectoryName(queryDir), "reply");
 				// Ordering descending takes the newest index file, since reply index names sort by
