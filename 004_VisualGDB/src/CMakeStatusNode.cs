@@ -50,7 +50,7 @@ class CMakeStatusNode : StatusNodeBase
 		{
 			// The object returned by ShowPane is disposed straight away; the call is used only to
 			// bring the output pane forward.
-			using (ShellHost.Instance.OutputWindow.ShowPane(OutputPaneKind.Main, true))
+			using (ShellHost.Instance.OutputWindow?.ShowPane(OutputPaneKind.Main, true))
 			{
 			}
 			return true;
