@@ -581,7 +581,7 @@ partial class CMakeTargetItem : CMakeTargetItemBase, IBuilddableProjectItem, IDe
 
 	public virtual void SetBuildEnabled(bool enabled)
 	{
-		FromParent.BuildSystem.EnableTargetBuild(TargetModel, true);
+		FromParent.BuildSystem.EnableTargetBuild(TargetModel, enabled);
 	}
 
 	public virtual void SetAlternateName(string name)
