@@ -310,7 +310,7 @@ public class CTypeParser
 
             public override string ToString()
             {
-                return string.Format("Reference ({0}/{1})", Length, (int)ElementKind);
+                return string.Format("Array ({0}/{1})", Length, (int)ElementKind);
             }
         }
 
