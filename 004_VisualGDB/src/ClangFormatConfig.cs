@@ -53,6 +53,7 @@ internal class ClangFormatConfig {
     static void ParseSubBlock(string[] lines, ref int idx, string parentBlockPrefix, List<FormatEntry> output) {
         while (idx < lines.Length) {
             string line = lines[idx];
+            string fullLine = line;
 
             int commentPos = line.IndexOf('#');
             if (commentPos >= 0)
@@ -114,7 +115,7 @@ internal class ClangFormatConfig {
                         IsListItem = elementIsListMember,
                         Path = normalizedName
                     };
-                    var valueParts = value;
+                    var valueParts = fullLine.Substring(colonPos + 1).Trim();
 
                     int commentIdx = -1;
                     int numAdjacentSlashes = 0;
@@ -125,15 +126,15 @@ internal class ClangFormatConfig {
                     for (int i = 0; i < valueParts.Length; i++) {
 
                         char ch = valueParts[i];
-                        if (ch == '\\') {
-                            numAdjacentSlashes++;
-                        } else {
-                            numAdjacentSlashes = 0;
-                        }
                         if (ch == '\'' || ch == '\"') {
                             if (numAdjacentSlashes % 2 != 1) {
                                 inString = !inString;
                             }
+                        }
+                        if (ch == '\\') {
+                            numAdjacentSlashes++;
+                        } else {
+                            numAdjacentSlashes = 0;
                         }
                         // With "a # b" the comment starts at index 2, so Value is "a" and Comment
                         // is "# b".
@@ -297,7 +298,7 @@ internal class ClangFormatConfig {
                         issues.Add(new Issue {
                             Line = base.Line,
                             Kind = ChangeKind.Changed,
-                            Text = this.Path + this.Key + ": " + scalar.c + this.Comment
+                            Text = this.Path + this.Key + ": " + scalar.c + (this.Comment == null ? "" : " " + this.Comment)
                         });
                         // A differing value still counts as a match, so the key is consumed and
                         // only a Changed issue is added.
