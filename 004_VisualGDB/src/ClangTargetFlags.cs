@@ -15,7 +15,7 @@ public class ClangTargetFlags
 
         if (macros != null)
         {
-            var map = new Dictionary<string, ClangTargetInfo>();
+            var map = new Dictionary<string, List<ClangTargetInfo>>();
             var targets = new List<ClangTargetInfo>();
             foreach (var knownTarget in ClangEngineTuningInfo.Load(baseDir).KnownTargets)
             {
@@ -23,9 +23,12 @@ public class ClangTargetFlags
 
                 foreach (var m in knownTarget.ExpectedMacros)
                 {
-                    // A macro listed by several targets maps to the last one loaded, so only that
-                    // target counts it.
-                    map[m] = known;
+                    // A macro listed by several targets counts toward each of them.
+                    if (!map.TryGetValue(m, out var list))
+                    {
+                        map[m] = list = new List<ClangTargetInfo>();
+                    }
+                    list.Add(known);
                 }
                 targets.Add(known);
             }
@@ -37,9 +40,12 @@ public class ClangTargetFlags
                     win32 = true;
                 }
 
-                if (macro.Key != null && map.TryGetValue(macro.Key, out var target))
+                if (macro.Key != null && map.TryGetValue(macro.Key, out var matched))
                 {
-                    target.MatchedMacroCount++;
+                    foreach (var t in matched)
+                    {
+                        t.MatchedMacroCount++;
+                    }
                 }
             }
             foreach (var target in targets)
