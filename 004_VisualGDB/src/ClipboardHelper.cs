@@ -52,6 +52,7 @@ public class ClipboardHelper
 	public static string GetText(IntPtr owner)
 	{
 	    IntPtr pointer = IntPtr.Zero;
+	    IntPtr handle = IntPtr.Zero;
 
 		// Another window may hold the clipboard open. Reading then yields null rather than an
 		// exception, so callers must handle null.
@@ -62,7 +63,7 @@ public class ClipboardHelper
 		{
 			// Only the Unicode text format is read. Clipboard content that has no Unicode text
 			// form gives null.
-			IntPtr handle = GetClipboardData((uint)ClipboardFormat.UnicodeText);
+			handle = GetClipboardData((uint)ClipboardFormat.UnicodeText);
 			if(handle == IntPtr.Zero)
 				return null;
 
@@ -73,7 +74,7 @@ public class ClipboardHelper
 		finally
 		{
 			if(pointer != IntPtr.Zero)
-				GlobalUnlock(pointer);
+				GlobalUnlock(handle);
 
 			// This sits in finally so the clipboard is released even when marshalling the string
 			// throws.
