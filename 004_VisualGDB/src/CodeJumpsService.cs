@@ -204,7 +204,7 @@ public class CodeJumpsService
             // dispatcher lets targets that changed during the search be queued afterwards.
             host.Services.Dispatcher.InvokeAsync(new Action(() =>
             {
-                activeSearch = null;
+                if (activeSearch == search) activeSearch = null;
                 search.Complete();
                 StartUpdate();
             }), DispatchPriority.Background);
@@ -513,6 +513,7 @@ public class CodeJumpsService
                 label = primary.Plane2.BuildText(Position.Kind, primary.Results?.Length ?? 0, (fallback?.Results?.Length).GetValueOrDefault(), false);
             }
             isOutdated = primary.IsOutdated;
+            Revision = primary.Revision;
             labelPlane = primary.Plane2;
         }
 
@@ -759,7 +760,7 @@ public class CodeJumpsService
                 // trimmed string. If any Substring argument falls outside the text, the catch
                 // quotes the whole line unhighlighted.
                 string NoPadding = quote.Text.Trim();
-                int TrimCorrection = quote.Column - (quote.Text.Length - NoPadding.Length);
+                int TrimCorrection = quote.Column - (quote.Text.Length - quote.Text.TrimStart().Length);
 
                 return new ColoredTextBlockCollection(typeof(CodeReferenceHighlightKind), lineHeader,
                     CreateTextBlock(": "),

@@ -142,7 +142,7 @@ public class CodeJumpsController
                 {
                     try
                     {
-                        _m_ActiveSearch = null;
+                        if (_m_ActiveSearch == session) _m_ActiveSearch = null;
                         session.Complete();
                         Retrigger();
                     }
@@ -459,6 +459,7 @@ public class CodeJumpsController
             // A partial result is kept but marked outdated, so the next host session searches it
             // again.
             _Outdated = primary.IsPartial;
+            Revision = primary.Version;
             _ResultPlane = primary.Plane2;
         }
 
