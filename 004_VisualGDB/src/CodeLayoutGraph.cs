@@ -41,7 +41,9 @@ public partial class CodeLayoutGraph
 
 			public SectionNode CreateChild(uint offset)
 			{
-				return new SectionNode(this, offset);
+				var child = new SectionNode(this, offset);
+				children.Add(child);
+				return child;
 			}
 
 			public override string ToString()
@@ -72,14 +74,14 @@ public partial class CodeLayoutGraph
 
 			/// <summary>
 			/// Element i is a section at offset i * elementSize. For example, an elementSize of 8
-			/// with 3 elements gives offsets 0, 8 and 16. Each element takes the array's own Size.
+			/// with 3 elements gives offsets 0, 8 and 16. Each element takes elementSize as its size.
 			/// </summary>
 			public ArrayNode(SectionNode parent, uint elementSize, uint count) : base(parent, 0u)
 			{
 				this.elementSize = elementSize;
 				elements = new SectionNode[(int)count];
 				for (uint i = 0u; i < count; i++)
-					elements[(int)i] = new SectionNode(i * elementSize, Size);
+					elements[(int)i] = new SectionNode(i * elementSize, elementSize);
 			}
 
 			public override string ToString()
