@@ -32,7 +32,7 @@ public partial class CodeOutline
                 if (scope == null)
                     return null;
                 Localizer.Segment[] segments = scope.Segments;
-                if (segments == null)
+                if (segments == null || segments.Length == 0)
                     return null;
                 // Calling .Name on LastOrDefault would throw for an empty segment array.
                 return segments.LastOrDefault().Name;
