@@ -96,7 +96,7 @@ internal abstract class CommandRunnerBase : ShellCommandBuilder, ConnectionTarge
 
 			// The session is created with no listener and no flags, so no terminal is requested.
 			using (var copier = CreateLineProcess(null, "sh",
-				"-c \"" + Distro.WindowsToLinuxPath(tempScriptFile) + "\"",
+				"-c \"" + QuoteShellArgument(Distro.WindowsToLinuxPath(tempScriptFile)) + "\"",
 				null, null, 0))
 			{
 				copier.WaitForExit();
