@@ -110,6 +110,9 @@ internal class CompileCommandDatabase
 					throw new Exception("Unexpected end of compile command database");
 				t = tokens.Current;
 				
+				if(commands.Count == 0 && t.Kind == Lexer2.TokenType.Bracket && t.Text == "]")
+					break;
+				
 				if(t.Kind == Lexer2.TokenType.Bracket && t.Text == "{")
 				{}
 				else
@@ -126,9 +129,8 @@ internal class CompileCommandDatabase
 					if(t.Kind != Lexer2.TokenType.StringLiteral)
 						throw new Exception("Expected a string literal in the compile command database");
 					
-					// Quotes are trimmed but escape sequences inside the literal are kept as
-					// written.
-					string k = t.Text.Trim('\"');
+					// The surrounding quotes are removed and escape sequences are decoded.
+					string k = Unquote(t.Text);
 					
 					if(!tokens.MoveNext())
 						throw new Exception("Unexpected end of compile command database");
@@ -144,7 +146,7 @@ internal class CompileCommandDatabase
 					if(t.Kind != Lexer2.TokenType.StringLiteral)
 						throw new Exception("Expected a string literal in the compile command database");
 					
-					string v = t.Text.Trim('\"');
+					string v = Unquote(t.Text);
 					
 					switch(k)
 					{
@@ -182,7 +184,7 @@ internal class CompileCommandDatabase
 					break;
 			}
 			
-			// An empty file yields no commands, but "[]" fails because '{' is required first.
+			// An empty file or an empty array yields no commands.
 			if(t.Text == "]")
 			{}
 			else
@@ -199,6 +201,45 @@ internal class CompileCommandDatabase
 	}
 	
 	private List<CompileCommand> commands = new List<CompileCommand>();
+	
+	private static string Unquote(string text)
+	{
+		if(text.Length >= 2 && text[0] == '\"' && text[text.Length - 1] == '\"')
+			text = text.Substring(1, text.Length - 2);
+		
+		var sb = new System.Text.StringBuilder(text.Length);
+		for(int i = 0; i < text.Length; i++)
+		{
+			char c = text[i];
+			if(c != '\\' || i + 1 >= text.Length)
+			{
+				sb.Append(c);
+				continue;
+			}
+			
+			char e = text[++i];
+			switch(e)
+			{
+			case 'n': sb.Append('\n'); break;
+			case 'r': sb.Append('\r'); break;
+			case 't': sb.Append('\t'); break;
+			case 'b': sb.Append('\b'); break;
+			case 'f': sb.Append('\f'); break;
+			case 'u':
+				ushort code;
+				if(i + 4 < text.Length && ushort.TryParse(text.Substring(i + 1, 4), System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out code))
+				{
+					sb.Append((char)code);
+					i += 4;
+				}
+				else
+					sb.Append("\\u");
+				break;
+			default: sb.Append(e); break;
+			}
+		}
+		return sb.ToString();
+	}
 	
 	private static IEnumerable<Token> Tokenize(string fileName)
 	{
