@@ -96,7 +96,7 @@ class ComponentProject : CommonTargetAccessor
 			string source = TypedProject.BrowseForFiles(TypedProject.ResolvePath(espIDFRoot.Combine("components")), "CMake files|CMakeLists.txt", TypedProject.ResolvePath(espIDFRoot.BaseDirectory), out string[] _)?.FirstOrDefault()?.FullPath;
 			if (source == null)
 				throw new OperationCanceledException();
-			dirToReturn = source;
+			dirToReturn = ToStaticRelativePath(TypedProject.ResolvePath(espIDFRoot.BaseDirectory).FullPath, source);
 			// For an existing component, this is the directory that holds the chosen
 			// CMakeLists.txt.
 			dirToReturn = PathTools.GetDirectoryName(dirToReturn).Replace('\\', '/');

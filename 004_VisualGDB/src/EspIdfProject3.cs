@@ -132,7 +132,7 @@ internal partial class EspIdfProject3 : CMakeEditManager
 			if (exe == null)
 				throw new OperationCanceledException();
 
-			component = exe;
+			component = AppendComponentRefDir(Project.GetBrowseSettings(main.RootPath.FullPath).LocalPath, exe);
 			component = PathUtil2.ParentDirectory(component).Replace('\\', '/');
 		}
 
