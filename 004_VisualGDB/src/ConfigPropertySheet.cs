@@ -165,7 +165,7 @@ public partial class ConfigPropertySheet : ObservablePropertySheet
 		{
 			get
 			{
-				return string.Join(new string(separator, 1), Value);
+				return string.Join(new string(separator, 1), Value ?? new string[0]);
 			}
 			set
 			{
@@ -188,7 +188,7 @@ public partial class ConfigPropertySheet : ObservablePropertySheet
 			}
 		}
 
-		protected override string[] StoredValues
+		protected override string[] StoredValue
 		{
 			get
 			{
