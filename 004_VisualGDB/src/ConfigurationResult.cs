@@ -271,7 +271,7 @@ public class ConfigurationResult : CompilerSpecsProvider, System.IDisposable
         }
 
         var initialResult = this.TestToolchain(reporter);
-        var result = new ProbeState { CpAvailable = initialResult.CpAvailable, GxxAvailable = initialResult.GxxAvailable, DelAvailable = initialResult.DelAvailable };
+        var result = new ProbeState { GccResult = initialResult.GccResult, CpAvailable = initialResult.CpAvailable, GxxAvailable = initialResult.GxxAvailable, DelAvailable = initialResult.DelAvailable };
         // This call can throw when specs cannot be imported. Compile and link failures come back
         // in result.Error instead.
         this.RunTrivialProgramTest(result, reporter, out result.Error);
