@@ -13,8 +13,10 @@ public static class ConsoleSignals
         ManualResetEvent ShutdownEvent = new ManualResetEvent(false);
         bool PingReceived;
         DateTime LastPingTime;
+        readonly object Sync = new object();
         IWarningReporter Reporter;
         public CtrlCMonitor(IWarningReporter Reporter) { this.Reporter = Reporter; new Thread(CheckPing).Start(); }
+        bool IsOverdue() { lock (Sync) return PingReceived && (DateTime.Now - LastPingTime).TotalMilliseconds > CheckTimeoutMs; }
         void CheckPing()
         {
             try
@@ -23,7 +25,7 @@ public static class ConsoleSignals
                 // thread returns after reporting. Worst case it fires about 4 s after an
                 // unanswered signal.
                 while (!ShutdownEvent.WaitOne(1000))
-                    if (PingReceived && (DateTime.Now - LastPingTime).TotalMilliseconds > CheckTimeoutMs)
+                    if (IsOverdue())
                     {
                         Reporter.ReportWarning(WarningKind.CtrlC, "Warning: a process is not responding to the Ctrl-C event sent by " + Reporter.ProjectName + ".\r\nPlease try switching to Ctrl-Break events in " + Reporter.ProjectName + " project properties.");
                         return;
@@ -35,7 +37,7 @@ public static class ConsoleSignals
         /// Each new signal restarts the 3000 ms window; SignalHandled clears it, so only an
         /// unanswered signal is reported.
         /// </summary>
-        public void SignalSent() { PingReceived = true; LastPingTime = DateTime.Now; }    
+        public void SignalSent() { lock (Sync) { LastPingTime = DateTime.Now; PingReceived = true; } }    
         public void Dispose() { ShutdownEvent.Set(); }
         public void AcknowledgeExit() { }
         public void SignalHandled() { PingReceived = false; }
