@@ -36,7 +36,7 @@ public class ContentArchive<ContentTypeEnum> : ContentStoreBase
     {
         // The declared size is the uncompressed length, and the Compressed flag is set so readers
         // know to inflate the entry.
-        using (var s = OpenStream(relativePath, contentType, mode, 0, StreamOptions.EntryFlags.Compressed, content.Length))
+        using (var s = OpenStream(relativePath, contentType, mode, (ushort)StreamOptions.EntryFlags.Compressed, StreamOptions.EntryFlags.Compressed, content.Length))
             using (var gzip = new GZipStream(s, CompressionMode.Compress, true))
                 gzip.Write(content, 0, content.Length);
     }
