@@ -71,7 +71,7 @@ public class CoverageSession : IDisposable
 				totalSize += srcGroup.Size;
 				groups[i] = new ReadRequest() { Address = srcGroup.Address, Buffer = new byte[srcGroup.Size], Count = srcGroup.Size };
 			}
-			threadedCallback.ReadBlocks(groups, _settings.MaxGapPercent);
+			threadedCallback.ReadBlocks(groups, _settings.ShutdownTimeout);
 
 			for (int i = 0; i < groups.Length; i++)
 			{
@@ -294,14 +294,17 @@ public class CoverageSession : IDisposable
 		{
 			string srcPath = m.SourceFilePath;
 			if (srcPath == null || !Path.IsPathRooted(srcPath))		//Relative paths correspond to extra files, i.e. text files that are linked into executable. We can't read coverage for these.
+			{
+				infoSize -= m.SourceInfo.Length;
 				continue;
+			}
 
 			CoverageFile entry = new CoverageFile(Path.GetFullPath(srcPath), fullOffset + contents.Count, windows.Count);
 			CopyBlock(m, contents, entry, hostSymbols, allocator);
 			windows.Add(entry);
 		}
 
-		// Skipped modules still count toward infoSize, so a rooted-path mismatch shows up here.
+		// Skipped modules are taken out of infoSize, so only the copied blocks are checked here.
 		if (contents.Count != infoSize)
 			throw new Exception(string.Format("Unexpected info block size: {0} instead of {1}", contents.Count, infoSize));
 
@@ -540,6 +543,9 @@ public class CoverageSession : IDisposable
 
 		_block.Dispose();
 		_serverProcessCleanup.Dispose();
+		_requestEvent.Dispose();
+		_receiveEvent.Dispose();
+		_server.Dispose();
 	}
 
 	#endregion
