@@ -93,7 +93,6 @@ public class CppDeclaration
 				if (i < 0)
 					return null;
 				item.Initializer = new TokenRange(cursor.tokens, start, i);
-				cursor.Advance();
 			}
 			else 
 			if (
@@ -428,7 +427,7 @@ public class CppDeclaration
 							return -1;
 
 						if (tokens[m_Position] is ExpressionNode)
-							m_Position++;
+							previous = text;
 						else
 							return -1;
 					}
@@ -492,7 +491,7 @@ public class CppDeclaration
 			while (m_Position < tokens.Count)
 			{
 				if (tokens[m_Position] is ExpressionNode)
-					return m_Position++;
+					return m_Position;
 
 				OperatorSpacingRule op = tokens[m_Position] as OperatorSpacingRule;
 				if (op != null)
