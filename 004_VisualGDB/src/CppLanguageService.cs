@@ -169,6 +169,8 @@ public abstract class CppLanguageService : LanguageServiceBase, IProjectSession,
 
         public void ApplyUpdate(CppProjectUpdate update)
             {
+            if (m_CodeSense == null)
+                return;
             // Null added or removed lists are treated as empty.
             foreach (DocumentPath path in update.AddedFiles ?? new DocumentPath[0])
                 m_CodeSense.AttachFile(m_CodeSense.GetFullPath(path), true);
@@ -231,7 +233,7 @@ public abstract class CppLanguageService : LanguageServiceBase, IProjectSession,
 
         public ProjectDocument Project => m_Service.projectDocuments;
 
-        public bool IsCSource => m_Context?.IsEnabled ?? false;
+        public bool IsCSource => m_Context != null ? !m_Context.IsEnabled : Document.Path.FullPath.EndsWith(".c", StringComparison.OrdinalIgnoreCase);
 
         public void Dispose()
             {
@@ -389,6 +391,11 @@ public abstract class CppLanguageService : LanguageServiceBase, IProjectSession,
                 return new[] { new DocumentRun(new SourceRange(new SourceCoordinates(coords.Line, 0), new SourceCoordinates(coords.Line, 0)), indent + statementText, ContentFormat.DefaultEditFlags) };
                 }
 
+            if (m_Context == null)
+                {
+                caret = SourceCoordinates.Invalid;
+                return null;
+                }
             // The file must be parsed before a scan cursor is created, or the statement search
             // below would work on stale or absent syntax.
             m_Context.EnsureParsed(document, null);
