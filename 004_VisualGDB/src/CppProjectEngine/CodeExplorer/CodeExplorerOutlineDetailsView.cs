@@ -398,12 +398,13 @@ namespace CppProjectEngine.CodeExplorer
 						// Related entities are expandable on demand at depth 0, so each one
 						// restarts the depth count.
 						DetailNode node = CreateNode(group.Key, DetailExpandMode.ExpandOnDemand, 0, default(EntityPosition), DetailTextFlags.Full);
-						if (node != null && Service.Settings.CodeExplorer.ShowSemanticQuotes)
+						if (node != null)
 						{
 							// For a reverse relation the search targets the related entity itself,
 							// and the null name falls back to this node's own fqn. For a forward
 							// relation it targets the parent entity under the parent's name.
-							node.SetBindings(group.ToArray(), relation.IsReverse ? group.Key : detailNode.internalId, relation.IsReverse ? null : detailNode.fqn, relation.Info.ListsReferences);
+							if (Service.Settings.CodeExplorer.ShowSemanticQuotes)
+								node.SetBindings(group.ToArray(), relation.IsReverse ? group.Key : detailNode.internalId, relation.IsReverse ? null : detailNode.fqn, relation.Info.ListsReferences);
 							containers.Add(node);
 						}
 					}
@@ -445,7 +446,7 @@ namespace CppProjectEngine.CodeExplorer
 							{
 								var node = CreateNode(entity.InternalID, DetailExpandMode.ExpandRecursive, 0, entity.Entity, DetailTextFlags.Full);
 								if (node == null)
-									return;
+									continue;
 								DetailNodes.Nodes.Add(node);
 							}
 						}

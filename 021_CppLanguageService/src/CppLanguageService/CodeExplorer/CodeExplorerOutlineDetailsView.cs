@@ -425,16 +425,17 @@ namespace CppLanguageService.CodeExplorer
                         foreach (var group in grouped)
                         {
                             var child = BuildTreeNodeForToken(group.Key, ExpandLevel.Recursive, 0, default(LookupContext), NameFormat.Simple);
-                            if (child != null && owner.Settings.CodeExplorer.ShowSemanticQuotes)
+                            if (child != null)
                             {
                                 // For inverse kinds, the grouped symbol is the lookup target, and
                                 // a null name makes LoadChildren fall back to the child's own
                                 // qualified name. Otherwise the parent node's id and name are
                                 // used.
-                                child.SetReferences(group.ToArray(),
-                                    semanticKind.Inverse ? group.Key : node.internalId,
-                                    semanticKind.Inverse ? null : node.qualifiedName,
-                                    semanticKind.Type.IsDirect());
+                                if (owner.Settings.CodeExplorer.ShowSemanticQuotes)
+                                    child.SetReferences(group.ToArray(),
+                                        semanticKind.Inverse ? group.Key : node.internalId,
+                                        semanticKind.Inverse ? null : node.qualifiedName,
+                                        semanticKind.Type.IsDirect());
                                 collection.Add(child);
                             }
                         }
@@ -475,7 +476,7 @@ namespace CppLanguageService.CodeExplorer
                         {
                             OutlineNode node = BuildTreeNodeForToken(target.SymbolId, ExpandLevel.Children, 0, target.Context, NameFormat.Simple);
                             if (node == null)
-                                return;
+                                continue;
                             DetailNodes.RootItems.Add(node);
                         }
                     }
