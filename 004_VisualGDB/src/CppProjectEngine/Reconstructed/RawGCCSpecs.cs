@@ -109,7 +109,7 @@ namespace CppProjectEngine.Reconstructed
 					wr.WriteLine("");
 					wr.WriteLine(IncludeDirectoriesBegin);
 					foreach (var d in RawIncludeDirs)
-						wr.WriteLine(AutoDirPrefix + pathTransformation?.Invoke(d));
+						wr.WriteLine(AutoDirPrefix + (pathTransformation == null ? d : pathTransformation(d)));
 					wr.WriteLine(IncludeDirectoriesEnd);
 					wr.WriteLine("");
 				}
@@ -118,7 +118,7 @@ namespace CppProjectEngine.Reconstructed
 					wr.WriteLine("");
 					wr.WriteLine(LibraryDirectoriesBegin);
 					foreach (var d in RawLibraryPaths)
-						wr.WriteLine(AutoDirPrefix + pathTransformation?.Invoke(d));
+						wr.WriteLine(AutoDirPrefix + (pathTransformation == null ? d : pathTransformation(d)));
 					wr.WriteLine(LibraryDirectoriesEnd);
 					wr.WriteLine("");
 				}
@@ -127,7 +127,7 @@ namespace CppProjectEngine.Reconstructed
 					wr.WriteLine("");
 					wr.WriteLine(ForcedIncludesBegin);
 					foreach (var d in ForcedIncludeFiles)
-						wr.WriteLine(AutoDirPrefix + pathTransformation?.Invoke(d));
+						wr.WriteLine(AutoDirPrefix + (pathTransformation == null ? d : pathTransformation(d)));
 					wr.WriteLine(ForcedIncludesEnd);
 					wr.WriteLine("");
 				}
