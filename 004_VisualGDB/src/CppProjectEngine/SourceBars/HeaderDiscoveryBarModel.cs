@@ -136,7 +136,7 @@ namespace CppProjectEngine.SourceBars
 				{
 					this.IsActiveSearchInProgress = true;
 					string text = "Searching for ";
-					text = ((discoveryState.Files != null && discoveryState.CurrentFileIndex < discoveryState.Files.Length) ? (text + " " + discoveryState.Files[discoveryState.CurrentFileIndex].Name) : (text + "missing files"));
+					text = ((discoveryState.Files != null && discoveryState.CurrentFileIndex < discoveryState.Files.Length) ? (text + discoveryState.Files[discoveryState.CurrentFileIndex].Name) : (text + "missing files"));
 					if (unresolved.Length > 1)
 					{
 						// For example, 3 unresolved gives " and 2 other files", and 2 unresolved
@@ -265,6 +265,10 @@ namespace CppProjectEngine.SourceBars
 						this.DiscoveredDirectories.Directories[index] = suggestedConfigurationChange;
 					}
 					index++;
+				}
+				while (index < this.DiscoveredDirectories.Directories.Count)
+				{
+					this.DiscoveredDirectories.Directories.RemoveAt(index);
 				}
 				// Both calls read MissingHeaders, so they run after it has been rebuilt.
 				this.UpdateRemoteFileLocator();
@@ -436,7 +440,7 @@ namespace CppProjectEngine.SourceBars
 					// when the previous value was null.
 					bool flag = this.DiscoveredRemoteItems != null;
 					this.DiscoveredRemoteItems = ((this._RemoteFileLocator != null) ? this._RemoteFileLocator.DiscoveredFiles : null);
-					if (!flag && this.DiscoveredDirectories != null)
+					if (!flag && this.DiscoveredRemoteItems != null)
 					{
 						this.ViewMode = HeaderDiscoveryViewMode.RemoteItems;
 					}
@@ -498,7 +502,7 @@ namespace CppProjectEngine.SourceBars
 				{
 					f.IncludingLine
 				});
-				SourceLine2? line = (lines != null) ? lines.FirstOrDefault<SourceLine2>() : (SourceLine2?)null;
+				SourceLine2? line = (lines != null) ? lines.Select((SourceLine2 l) => (SourceLine2?)l).FirstOrDefault<SourceLine2?>() : (SourceLine2?)null;
 				if (line != null)
 				{
 					return new MissingHeaderFile.FileInclusionPoint(PathUtil2.Normalize(f.IncludingFile), line.Value.Line);
