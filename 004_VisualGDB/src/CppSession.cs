@@ -521,11 +521,9 @@ public class CppSession : DisposableBase {
 		UnitHandle cpp = null;
 		try {
 			cpp = this.OpenUnit(id);
-			if (cpp == null) {
-				return;
+			if (cpp != null) {
+				cpp.h(true);
 			}
-
-			cpp.h(true);
 		}
 		catch {
 		}
@@ -1233,13 +1231,14 @@ public class CppSession : DisposableBase {
 		}
 
 		/// <summary>
-		/// The iterator field is not cleared, only tracker, so a later GetData or GetSymbols still
-		/// sees it.
+		/// Both the iterator and tracker fields are cleared, so a later GetData or GetSymbols sees
+		/// no iterator.
 		/// </summary>
 		public override void Dispose() {
 			r26.a(this.tracker, true);
 			r26.a(this.iterator, true);
 			this.tracker = null;
+			this.iterator = null;
 		}
 
 		public md2 GetMetadata() {
