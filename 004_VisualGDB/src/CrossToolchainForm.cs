@@ -493,7 +493,7 @@ public class CrossToolchainForm : DpiAwareForm
 		// The batch file sets QMAKESPEC, adds the gcc folder to PATH, and passes all its arguments
 		// to the patched qmake through %*.
 		File.WriteAllText(Path.ChangeExtension(patchedQmake, ".bat"),
-			string.Format("@echo off\r\nset QMAKESPEC={0}\r\nset PATH=%PATH%;{1}\r\n{2} %*\r\n", mkspecDir.Replace('\\', '/'), Path.GetDirectoryName(gccPath), patchedQmake));
+			string.Format("@echo off\r\nset QMAKESPEC={0}\r\nset PATH=%PATH%;{1}\r\n\"{2}\" %*\r\n", mkspecDir.Replace('\\', '/'), Path.GetDirectoryName(gccPath), patchedQmake));
 	}
 
 	private void Copy(object sender, EventArgs e)
@@ -585,6 +585,7 @@ public class CrossToolchainForm : DpiAwareForm
 			return;
 		}
 
+		DialogResult = DialogResult.None;
 		StartPreparation(toolchainDir, txtGcc.Text, sysrootDir, txtTarget.Text, txtLocalFile.Text);
 	}
 
@@ -626,7 +627,10 @@ public class CrossToolchainForm : DpiAwareForm
 		if (btnMake.Enabled)
 			Close();
 		else
+		{
+			DialogResult = DialogResult.None;
 			m_Cancelled = true;
+		}
 	}
 
 	public static string BuildQtPath(string baseDir, int qtVersion)
@@ -710,7 +714,7 @@ public class CrossToolchainForm : DpiAwareForm
 	private void BrowseGccClick(object sender, EventArgs e)
 	{
 		var dlg = new OpenFileDialog();
-		dlg.FileName = txtLocalFile.Text;
+		dlg.FileName = txtGcc.Text;
 		dlg.Filter = "GCC executables|*-gcc.exe";
 		if (dlg.ShowDialog() == DialogResult.OK)
 			txtGcc.Text = dlg.FileName;
