@@ -53,6 +53,9 @@ public class CsvSeriesExporter
         while (pos < length - 1 && series.GetX(pos + 1) <= lastX)
             pos++;
 
+        if (length == 0)
+            return new SampleValue(lastX, null, double.MaxValue);
+
         double nextIndexedX = series.GetX(pos), newX;
         // The series has not started yet at lastX, so the cell stays empty; its first X is
         // reported as the next change.
