@@ -50,7 +50,7 @@ public class DiffPatcher
                 }
             }
 
-            if (rejectedEdits.Count == 0 && !shouldSkipFile)
+            if (!shouldSkipFile)
             {
                 // Edits are generated against the group's first patch file, using hunks collected
                 // from every file in the group.
