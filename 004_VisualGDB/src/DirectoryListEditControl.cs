@@ -57,6 +57,7 @@ public class DirectoryListEditControl : ItemListBase
 			frm.sNote = RelativeToProject ? "Save relatively to project directory" : null;
 			frm.Relative = RelativeToProject;
 			frm.ResultPath = remoteArgumentName;
+			frm.ProjectDirectory = ProjectDirectory;
 			res = frm.StartEditing(out makeRelative, true);
 			inputPath = frm.ResultPath;
 			args = new EditArgs{RelativePath = makeRelative};
@@ -143,8 +144,9 @@ public class DirectoryListEditControl : ItemListBase
 						res = DialogResult.OK;
 				}
 			}
-			catch
+			catch (Exception ex)
 			{
+				MessageBox.Show(ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
 				res = DialogResult.Cancel;
 			}
 		}
