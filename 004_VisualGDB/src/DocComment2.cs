@@ -124,7 +124,7 @@ public class DocComment2
 					{
 						if (kind == DocKind.Summary)
 						{
-							if (result.Lines.Count > 0)
+							if (result.Lines.Count > 1)
 								kind = DocKind.Details;
 						}
 
