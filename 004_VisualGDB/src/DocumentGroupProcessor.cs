@@ -21,10 +21,10 @@ internal class DocumentGroupProcessor
     public void ProcessBuckets(SymbolBucket[] buckets, IReadyState progress)
     {
         // Plain-text buckets keep every entry whatever its flags. Other buckets keep an entry only
-        // when IsIncluded returns false for its reference flags. The query is lazy and is
+        // when IsIncluded returns true for its reference flags. The query is lazy and is
         // enumerated once, by the GroupBy below.
         var allResults = buckets.SelectMany(bucket => DataExtensions.EnsureNotNull<OutlineModel.NodeEntry>(bucket.Entries)
-            .Where(entry => bucket.Descriptor.Category == CursorCategory.Text || !bucket.IsIncluded(SymbolKindExtensions.GetReferenceFlags(entry.Symbol.Flags)))
+            .Where(entry => bucket.Descriptor.Category == CursorCategory.Text || bucket.IsIncluded(SymbolKindExtensions.GetReferenceFlags(entry.Symbol.Flags)))
             .Select(entry => new RawResult(bucket, entry.Project, entry.Symbol)));
 
         Dictionary<string, RawResult[]> fileUrlToSymbols = new Dictionary<string, RawResult[]>();
