@@ -107,7 +107,7 @@ internal static class DoxygenCommentParser
                     TagKind type = IsTag(line, out name, out text);
                     if (type != TagKind.Unknown)
                     {
-                        StringBuilder curValue = new StringBuilder(text);
+                        StringBuilder curValue = new StringBuilder(text).AppendLine();
                         // The tag's text continues over following lines until a blank line or
                         // another tag starts.
                         for (i++; i < c.Lines.Count; i++)
