@@ -227,7 +227,7 @@ public class DpiAwareForm : Form
 		{
 			var bar = s as ToolStrip; if (bar == null) return;
 			// A new Pen is made on every paint.
-			var pen = new Pen(Color.Gray);
+			using (var pen = new Pen(Color.Gray))
 			foreach (ToolStripItem item in bar.Items)
 			{
 				var cbi = item as ToolStripComboBox;
