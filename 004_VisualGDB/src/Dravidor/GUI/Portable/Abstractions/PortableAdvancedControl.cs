@@ -163,7 +163,10 @@ namespace Dravidor.GUI.Portable.Abstractions
 			public void Clear()
 			{
 				foreach(var item in _VisualChildren)
+				{
 					_Control.RemoveVisualChild(item);
+					_Control.RemoveLogicalChild(item);
+				}
 				_VisualChildren.Clear();
 			}
 
@@ -171,6 +174,7 @@ namespace Dravidor.GUI.Portable.Abstractions
 			{
 				_VisualChildren.Remove(visual);
 				_Control.RemoveVisualChild(visual);
+				_Control.RemoveLogicalChild(visual);
 			}
 
 			/// <summary>
@@ -181,7 +185,10 @@ namespace Dravidor.GUI.Portable.Abstractions
 			{
 				_VisualChildren.RemoveAll(x => (x is ChildTy) && items.Contains((ChildTy)x));
 				foreach (var item in items)
+				{
 					_Control.RemoveVisualChild(item);
+					_Control.RemoveLogicalChild(item);
+				}
 			}
 
 			public void AddRange(IEnumerable<Visual> items)
@@ -210,7 +217,10 @@ namespace Dravidor.GUI.Portable.Abstractions
 			public void RemoveRange(int index, int count)
 			{
 				for(int i=0; i<count; i++)
+				{
 					_Control.RemoveVisualChild(_VisualChildren[index + i]);
+					_Control.RemoveLogicalChild(_VisualChildren[index + i]);
+				}
 				_VisualChildren.RemoveRange(index, count);
 			}
 			System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => _VisualChildren.GetEnumerator();
