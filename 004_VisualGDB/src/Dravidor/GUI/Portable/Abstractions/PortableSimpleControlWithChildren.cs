@@ -51,11 +51,11 @@ namespace Dravidor.GUI.Portable.Abstractions
 		}
 
 		/// <summary>
-		/// Asks for the whole space offered and does not measure the children.
+		/// Asks for the whole finite space offered and does not measure the children.
 		/// </summary>
 		protected override System.Windows.Size MeasureOverride(System.Windows.Size constraint)
 		{
-			return constraint;
+			return new System.Windows.Size(double.IsInfinity(constraint.Width) ? 0 : constraint.Width, double.IsInfinity(constraint.Height) ? 0 : constraint.Height);
 		}
 
 		/// <summary>
@@ -88,7 +88,10 @@ namespace Dravidor.GUI.Portable.Abstractions
 			public void Clear()
 			{
 				foreach (var item in _VisualChildren)
+				{
 					_Control.RemoveVisualChild(item);
+					_Control.RemoveLogicalChild(item);
+				}
 				_VisualChildren.Clear();
 			}
 
@@ -96,6 +99,7 @@ namespace Dravidor.GUI.Portable.Abstractions
 			{
 				_VisualChildren.Remove(visual);
 				_Control.RemoveVisualChild(visual);
+				_Control.RemoveLogicalChild(visual);
 			}
 
 			/// <summary>
@@ -106,7 +110,10 @@ namespace Dravidor.GUI.Portable.Abstractions
 			{
 				_VisualChildren.RemoveAll(x => (x is ChildTy) && items.Contains((ChildTy)x));
 				foreach (var item in items)
+				{
 					_Control.RemoveVisualChild(item);
+					_Control.RemoveLogicalChild(item);
+				}
 			}
 
 			public void AddRange(IEnumerable<Visual> items)
@@ -135,7 +142,10 @@ namespace Dravidor.GUI.Portable.Abstractions
 			public void RemoveRange(int index, int count)
 			{
 				for (int i = 0; i < count; i++)
+				{
 					_Control.RemoveVisualChild(_VisualChildren[index + i]);
+					_Control.RemoveLogicalChild(_VisualChildren[index + i]);
+				}
 				_VisualChildren.RemoveRange(index, count);
 			}
 			System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => _VisualChildren.GetEnumerator();
