@@ -377,8 +377,8 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 			public ILineLayoutSummary LastLayoutSummary => _LastLayoutPass;
 
 			/// <summary>
-			/// The order matters. Top and bottom margins are placed first, then inline elements,
-			/// then two-stage adjustments and after-inline sources, which need the final inline
+			/// The order matters. Top margins are placed first, then inline elements and bottom
+			/// margins, then two-stage adjustments and after-inline sources, which need the final inline
 			/// positions. Spanning elements and side bars come next, which need rowHeight, and
 			/// cleanup is last. Returns the x just past the last inline element.
 			/// </summary>
@@ -417,16 +417,6 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 					var height = (int)Math.Round(size.Height);
 					ArrangeElementOnLayer(topMarginPresenter, cx, TranslateRect(new Rect(0, verticalOffset, effectiveWidth, height), topMarginPresenter.Presenter.Destination, clip));
 					verticalOffset += height;
-				}
-
-				// Bottom margins stack starting one base line height below the top margins.
-				// rightVerticalOffset accumulates their total.
-				foreach (var bottomMarginPresenter in cx.AllHolders.Where(h => h.Presenter.LayoutKind == LineElementLayoutKind.BottomMargin))
-				{
-					var size = bottomMarginPresenter.Presenter.Measure(new Size(effectiveWidth, double.MaxValue));
-					var height = (int)Math.Round(size.Height);
-					ArrangeElementOnLayer(bottomMarginPresenter, cx, TranslateRect(new Rect(0, verticalOffset + lineHeight + rightVerticalOffset, effectiveWidth, height), bottomMarginPresenter.Presenter.Destination, clip));
-					rightVerticalOffset += height;
 				}
 
 				int horizontalOffset = (int)clip.ActiveAreaStart;
@@ -477,6 +467,16 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 
 				// Example: a 16-pixel line wrapped twice gives 48.
 				int rowHeight = lineHeight * (sublines + 1);
+
+				// Bottom margins stack starting below all text rows of the line.
+				// rightVerticalOffset accumulates their total.
+				foreach (var bottomMarginPresenter in cx.AllHolders.Where(h => h.Presenter.LayoutKind == LineElementLayoutKind.BottomMargin))
+				{
+					var size = bottomMarginPresenter.Presenter.Measure(new Size(effectiveWidth, double.MaxValue));
+					var height = (int)Math.Round(size.Height);
+					ArrangeElementOnLayer(bottomMarginPresenter, cx, TranslateRect(new Rect(0, verticalOffset + rowHeight + rightVerticalOffset, effectiveWidth, height), bottomMarginPresenter.Presenter.Destination, clip));
+					rightVerticalOffset += height;
+				}
 
 				var selectionRect = new Rect(0, verticalOffset, effectiveWidth + clip.XScrollOffset, rowHeight);
 				cx.OnInlineElementsPositioned(selectionRect, clip, nonWhitespaceStart.GetValueOrDefault(), horizontalOffset, verticalOffset, rightVerticalOffset, new SubLinesSummary(horizontalOffset, subLineBreaks));
