@@ -486,7 +486,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 							{
 								Brush icolor = _Line._Editor.Foreground;
 								if(jck.IconColor != null)
-									icolor = _Line._Editor.DoComputeTokenBrush(jck.IconColor);
+									icolor = _Line._Editor.DoComputeTokenBrush(jck.IconColor) ?? _Line._Editor.Foreground;
 								return new InteractiveLineElementPresenter<InjectedDropDownButtonElement>(_Line._Editor._OverlayLayer, new InjectedDropDownButtonElement(jck.IconKind, icolor), LineElementLayoutKind.Inline);
 							}
 						case CollapsibleBannerElement banner:
