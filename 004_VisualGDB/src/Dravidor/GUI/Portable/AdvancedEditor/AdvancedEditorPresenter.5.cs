@@ -68,10 +68,10 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 
                 if (PlacementTarget.GetScreenRectFromContainingWindow() is Rect screenRect)
                 {
-                    // Compares the popup's bottom edge on screen with the screen rect height.
-                    // Example: anchor at screen Y 700, caret 16 tall, popup 120 tall, rect 800
-                    // high: 836 > 800, so the popup goes 120 above the anchor.
-                    if (PlacementTarget.PointToScreen(point).Y + caretHeight + desiredSize.Height > screenRect.Height)
+                    // Compares the popup's bottom edge on screen with the screen rect bottom.
+                    // Example: anchor at screen Y 700, caret 16 tall, popup 120 tall, rect bottom
+                    // at 800: 836 > 800, so the popup goes 120 above the anchor.
+                    if (PlacementTarget.PointToScreen(point).Y + caretHeight + desiredSize.Height > screenRect.Bottom)
                     {
                         // The flipped position leaves caretHeight out, so the popup's bottom edge
                         // meets the top of the anchor line.
