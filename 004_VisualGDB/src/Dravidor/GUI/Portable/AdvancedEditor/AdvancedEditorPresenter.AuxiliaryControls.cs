@@ -164,7 +164,17 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
         {
             // A glyph without geometry draws nothing but still takes up its measured size.
             if (_Glyph.Geometry != null)
-                context.DrawGeometry(null, new Pen(_Brush, 1) { LineJoin = _Glyph.LineJoin }, _Glyph.Geometry);
+            {
+                context.PushTransform(new TranslateTransform(_LeftMargin, 0));
+                try
+                {
+                    context.DrawGeometry(null, new Pen(_Brush, 1) { LineJoin = _Glyph.LineJoin }, _Glyph.Geometry);
+                }
+                finally
+                {
+                    context.Pop();
+                }
+            }
         }
 
         Vector IMeasureablePresenter.Offset => Offset;
