@@ -236,9 +236,9 @@ namespace Dravidor.GUI.Portable.AdvancedEditor.AuxiliaryControls
 						case BuildPhase.Failed:
 							int contextHeight = 2;
 							// Centres the plus sign and the context line below it within the
-							// height. For example, Height 20 and Width 10 give (20 - 10 - 2 - 2) /
-							// 2 = 3.
-							int startPos = (int)(_Rect.Height - height - thickness - contextHeight) / 2;
+							// height. For example, Height 20 and Width 10 give an offset below Top
+							// of (20 - 10 - 2 - 2) / 2 = 3.
+							int startPos = (int)_Rect.Top + (int)(_Rect.Height - height - thickness - contextHeight) / 2;
 							context.DrawLine(pen, new Point(_Rect.Left, startPos + height / 2), new Point(_Rect.Right, startPos + height / 2));
 							context.DrawLine(pen, new Point(middle, startPos), new Point(middle, startPos + height));
 
