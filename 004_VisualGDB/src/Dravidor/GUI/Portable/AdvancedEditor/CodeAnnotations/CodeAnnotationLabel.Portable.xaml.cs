@@ -116,7 +116,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor.CodeAnnotations
             /// </summary>
             public virtual void OnLinksChanged(AnnotationTag tag)
             {
-                if (IsIrrelevant(Tags?.Any(t => !t.Link.IsNullOrEmpty()) == true))
+                if (IsIrrelevant(Tags?.SelectMany(t => t.Link.EnsureNotNull()).Any(l => !l.Elements.IsNullOrEmpty()) == true))
                 {
                     _Rebuilder?.InvalidateEditorLayout();
                 }
