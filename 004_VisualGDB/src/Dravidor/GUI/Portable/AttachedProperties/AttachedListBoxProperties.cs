@@ -9,7 +9,7 @@ namespace Dravidor.GUI.Portable.AttachedProperties
     /// </summary>
     public class AttachedListBoxProperties
     {
-        public static readonly DependencyProperty OpacityBindingProperty = DependencyProperty.RegisterAttached("OpacityBinding", typeof(Binding), typeof(ModalContentProperties),
+        public static readonly DependencyProperty OpacityBindingProperty = DependencyProperty.RegisterAttached("OpacityBinding", typeof(Binding), typeof(AttachedListBoxProperties),
                 new PropertyMetadata(new PropertyChangedCallback(OpacityBindingChanged)));
 
         public static Binding GetOpacityBinding(DependencyObject obj)
@@ -28,13 +28,17 @@ namespace Dravidor.GUI.Portable.AttachedProperties
         private static void OpacityBindingChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             if (d is ListBox lb)
+            {
+                lb.Loaded -= Lb_Loaded;
                 lb.Loaded += Lb_Loaded;
+            }
         }
 
         private static void Lb_Loaded(object sender, RoutedEventArgs e)
         {
             if (sender is ListBox lb)
             {
+                lb.Loaded -= Lb_Loaded;
                 // Basing the new style on the current ItemContainerStyle keeps its setters. The
                 // binding is read at Loaded time, so its latest value is used.
                 Style containerStyle = new Style(typeof(ListBoxItem), lb.ItemContainerStyle);
