@@ -123,7 +123,10 @@ namespace Dravidor.GUI.Portable.AttachedProperties
 			void AttachToColumn(GridViewColumn col)
 			{
 				if (col is INotifyPropertyChanged inc)
+				{
+					inc.PropertyChanged -= Column_PropertyChanged;
 					inc.PropertyChanged += Column_PropertyChanged;
+				}
 			}
 
 			void Column_PropertyChanged(object sender, PropertyChangedEventArgs e)
@@ -168,6 +171,7 @@ namespace Dravidor.GUI.Portable.AttachedProperties
 				UpdateListViewLayout();
 				if (_ListView.View is GridView view)
 				{
+					view.Columns.CollectionChanged -= Columns_CollectionChanged;
 					view.Columns.CollectionChanged += Columns_CollectionChanged;
 					foreach (var col in view.Columns)
 						AttachToColumn(col);
@@ -179,6 +183,18 @@ namespace Dravidor.GUI.Portable.AttachedProperties
 				_ListView.Loaded -= _ListView_Loaded;
 				_ListView.SizeChanged -= _ListView_SizeChanged;
 				_ListView.IsVisibleChanged -= _ListView_IsVisibleChanged;
+				_ResizeTimer.IsEnabled = false;
+				if (_Presenter != null)
+					_Presenter.SizeChanged -= _Presenter_SizeChanged;
+				if (_ScrollViewer != null)
+					_ScrollViewer.ScrollChanged -= _ScrollViewer_ScrollChanged;
+				if (_ListView.View is GridView view)
+				{
+					view.Columns.CollectionChanged -= Columns_CollectionChanged;
+					foreach (var col in view.Columns)
+						if (col is INotifyPropertyChanged inc)
+							inc.PropertyChanged -= Column_PropertyChanged;
+				}
 			}
 
 			private void _ScrollViewer_ScrollChanged(object sender, ScrollChangedEventArgs e)
