@@ -31,7 +31,7 @@ namespace Dravidor.GUI.Portable.CommonThemeKeys
 
     public static class CodeAnnotation
     {
-        public static object TextBrushKey { get; set; } = PortableSystemColors.ControlBrushKey;
+        public static object TextBrushKey { get; set; } = PortableSystemColors.ControlTextBrushKey;
     }
 
     public static class ComboBox
