@@ -108,6 +108,8 @@ namespace Dravidor.GUI.Portable.Controls.Basic
         {
             if (_LastKnownPopup is Popup popup && popup.IsOpen)
                 popup.IsOpen = false;
+            else if (_LastKnownPopup is ContextMenu menu && menu.IsOpen)
+                menu.IsOpen = false;
         }
 
         public bool TrimPopupPadding { get; set; }
@@ -134,14 +136,17 @@ namespace Dravidor.GUI.Portable.Controls.Basic
                 {
                     cm.PlacementTarget = this;
                     cm.Placement = PlacementMode.Bottom;
-                    cm.Closed += (s, e) =>
+                    RoutedEventHandler onClosed = null;
+                    onClosed = (s, e) =>
                     {
+                        cm.Closed -= onClosed;
                         // A newer presenter may already have replaced this one; only clear the
                         // tracking if it has not.
                         if (_LastKnownPopup == cm)
                             _LastKnownPopup = null;
                         OnDropDownClosed();
                     };
+                    cm.Closed += onClosed;
                     // Raised before the presenter opens, so handlers can still adjust it.
                     DropDownOpening?.Invoke(this, new DropDownOpeningEventArgs(cm));
                     // Set while the counter is raised, so OnPropertyChanged does not call
