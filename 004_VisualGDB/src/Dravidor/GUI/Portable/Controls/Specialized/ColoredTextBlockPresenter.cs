@@ -168,7 +168,7 @@ namespace Dravidor.GUI.Portable.Controls.Specialized
 			}
 
 			foreach (var v in _Blocks)
-				v.Y = Math.Round((v.Text.Height - maxHeight) / 2);
+				v.Y = Math.Round((maxHeight - v.Text.Height) / 2);
 
 			return new Size(x, maxHeight);
 		}
@@ -274,7 +274,7 @@ namespace Dravidor.GUI.Portable.Controls.Specialized
 				if (IsStrikethrough)
 					formatted.SetTextDecorations(System.Windows.TextDecorations.Strikethrough);
 				if (style.IsUnderlined)
-					formatted.SetTextDecorations(System.Windows.TextDecorations.Underline);
+					formatted.SetTextDecorations(IsStrikethrough ? new TextDecorationCollection(System.Windows.TextDecorations.Strikethrough.Concat(System.Windows.TextDecorations.Underline)) : System.Windows.TextDecorations.Underline);
 			}
 			return formatted;
 		}
