@@ -160,8 +160,8 @@ namespace Dravidor.GUI.Portable.Controls.Specialized
 			public PopupResizer(Popup target)
 			{
 				_Target = target;
-				_InitialWidth = target.Width;
-				_InitialHeight = target.Height;
+				_InitialWidth = double.IsNaN(target.Width) ? (target.Child?.RenderSize.Width ?? 0) : target.Width;
+				_InitialHeight = double.IsNaN(target.Height) ? (target.Child?.RenderSize.Height ?? 0) : target.Height;
 			}
 			public void ApplyDelta(Vector delta)
 			{
