@@ -346,7 +346,7 @@ namespace Dravidor.GUI.Portable.Dialogs
 
             bool hasWarnings = hasErrors || hasDuplicatePages;
 
-            if (SelectedPage.AlwaysShowFinishButton())
+            if (SelectedPage?.AlwaysShowFinishButton() == true)
                 hasWarnings = false;
 
             PrevEnabled = !firstEnabledPage;
