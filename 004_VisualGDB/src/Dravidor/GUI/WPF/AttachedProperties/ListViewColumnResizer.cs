@@ -54,8 +54,8 @@ namespace Dravidor.GUI.WPF.AttachedProperties
 
 
 		/// <summary>
-		/// Turning the property off disposes the resizer but leaves it stored, so turning it on
-		/// again later does not create a new one.
+		/// Turning the property off disposes and removes the resizer, so turning it on again later
+		/// creates a new one.
 		/// </summary>
 		static void OnAutoSizedColumnsChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
 		{
@@ -66,7 +66,10 @@ namespace Dravidor.GUI.WPF.AttachedProperties
 					if (lv.GetValue(AutoSizeContextProperty) is ListViewColumnAutoResizer previous)
 					{
 						if (!val)
+						{
 							previous.Dispose();
+							lv.ClearValue(AutoSizeContextProperty);
+						}
 					}
 					else if (val)
 						lv.SetValue(AutoSizeContextProperty, new ListViewColumnAutoResizer(lv));
@@ -110,7 +113,10 @@ namespace Dravidor.GUI.WPF.AttachedProperties
 			private void AttachToColumn(GridViewColumn col)
 			{
 				if (col is INotifyPropertyChanged inpc)
+				{
+					inpc.PropertyChanged -= Column_PropertyChanged;
 					inpc.PropertyChanged += Column_PropertyChanged;
+				}
 			}
 
 			void Column_PropertyChanged(object sender, PropertyChangedEventArgs e)
@@ -156,6 +162,7 @@ namespace Dravidor.GUI.WPF.AttachedProperties
 				UpdateListViewLayout();
 				if (_ListView.View is GridView gv)
 				{
+					gv.Columns.CollectionChanged -= Columns_CollectionChanged;
 					gv.Columns.CollectionChanged += Columns_CollectionChanged;
 					foreach (var col in gv.Columns)
 						AttachToColumn(col);
@@ -163,13 +170,26 @@ namespace Dravidor.GUI.WPF.AttachedProperties
 			}
 
 			/// <summary>
-			/// Column, presenter, scroll viewer and timer handlers stay attached after Dispose.
+			/// Detaches the column, presenter, scroll viewer and timer handlers and stops the timer.
 			/// </summary>
 			public void Dispose()
 			{
 				_ListView.Loaded -= _ListView_Loaded;
 				_ListView.SizeChanged -= _ListView_SizeChanged;
 				_ListView.IsVisibleChanged -= _ListView_IsVisibleChanged;
+				_ResizeTimer.Stop();
+				_ResizeTimer.Tick -= ApplyColumnWidth;
+				if (_Presenter != null)
+					_Presenter.SizeChanged -= _Presenter_SizeChanged;
+				if (_ScrollViewer != null)
+					_ScrollViewer.ScrollChanged -= _ScrollViewer_ScrollChanged;
+				if (_ListView.View is GridView gv)
+				{
+					gv.Columns.CollectionChanged -= Columns_CollectionChanged;
+					foreach (var col in gv.Columns)
+						if (col is INotifyPropertyChanged inpc)
+							inpc.PropertyChanged -= Column_PropertyChanged;
+				}
 			}
 
 			void _ScrollViewer_ScrollChanged(object sender, ScrollChangedEventArgs e)
