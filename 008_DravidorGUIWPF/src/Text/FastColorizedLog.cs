@@ -92,8 +92,10 @@ namespace Dravidor.GUI.WPF.Text
             {
                 lock (_Log._Contents)
                 {
-                    // After Clear the offset can exceed the count, so Skip returns nothing until
-                    // the log grows past the old offset.
+                    // After Clear the offset can exceed the count; reading then starts again
+                    // from the first line.
+                    if (_Offset > _Log._Contents.Count)
+                        _Offset = 0;
                     var result = _Log._Contents.Skip(_Offset).ToArray();
                     _Offset = _Log._Contents.Count;
                     return result;

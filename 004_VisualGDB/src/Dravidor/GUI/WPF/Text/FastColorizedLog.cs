@@ -24,6 +24,8 @@ namespace Dravidor.GUI.WPF.Text
             {
                 lock (_Log._Contents)
                 {
+                    if (_Offset > _Log._Contents.Count)
+                        _Offset = 0;
                     var result = _Log._Contents.Skip(_Offset).ToArray();
                     _Offset = _Log._Contents.Count;
                     return result;
