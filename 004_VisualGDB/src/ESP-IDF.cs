@@ -50,7 +50,7 @@ class EspIdfComponentTarget : BaseCMakeVirtualProjectItem, IFakeProjectSourcePro
 				// A library whose source directory lies under the project directory is the user's
 				// own component; one outside it, such as an ESP-IDF framework component, is shown
 				// as build-generated. The prefix test ignores case.
-				if (root != null && ((this.Target.sourceDirectory != null) && Path.GetFullPath(Target.sourceDirectory).StartsWith(root, StringComparison.InvariantCultureIgnoreCase)))
+				if (root != null && ((this.Target.sourceDirectory != null) && (Path.GetFullPath(Target.sourceDirectory).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar).StartsWith(root.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.InvariantCultureIgnoreCase)))
 					return IsReadOnlyToken.None;
 				return IsReadOnlyToken.BuildGenerated;
 			}
