@@ -272,7 +272,8 @@ internal class BspCMakeProject : CMakeProject
 		{
 			string fullPath = System.IO.Path.GetFullPath(source.k);
 			string bspRoot = System.IO.Path.GetFullPath(inst.Source);
-			if (fullPath.StartsWith(bspRoot, StringComparison.InvariantCultureIgnoreCase))
+			if (fullPath.StartsWith(bspRoot, StringComparison.InvariantCultureIgnoreCase) &&
+				(fullPath.Length == bspRoot.Length || bspRoot.EndsWith("\\") || bspRoot.EndsWith("/") || fullPath[bspRoot.Length] == '\\' || fullPath[bspRoot.Length] == '/'))
 			{
 				return "${BSP_ROOT}" + fullPath.Substring(bspRoot.Length).Replace('\\', '/');
 			}

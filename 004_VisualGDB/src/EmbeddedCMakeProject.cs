@@ -239,9 +239,10 @@ internal class EmbeddedCMakeProject : ProjectItem
 		{
 			var absPath = Path.GetFullPath(f.FullPath);
 			var absBSP = Path.GetFullPath(bspi.SourceLocation);
-			// This is a plain prefix match on the string, so a sibling directory whose name starts
-			// with the BSP path also matches.
-			if (absPath.StartsWith(absBSP, StringComparison.InvariantCultureIgnoreCase))
+			// The prefix must end at a directory boundary, so a sibling directory whose name starts
+			// with the BSP path does not match.
+			if (absPath.StartsWith(absBSP, StringComparison.InvariantCultureIgnoreCase) &&
+				(absPath.Length == absBSP.Length || absBSP.EndsWith("\\") || absBSP.EndsWith("/") || absPath[absBSP.Length] == '\\' || absPath[absBSP.Length] == '/'))
 				return "${BSP_ROOT}" + absPath.Substring(absBSP.Length).Replace('\\', '/');
 		}
 
