@@ -258,9 +258,8 @@ public class NodeFilter<TCommonBase> : ObservableBase, IFilterable<TCommonBase> 
             if (_Text != value)
             {
                 _Text = value;
-                // The event carries the name "Text", not nameof(FilterText), so bindings to
-                // FilterText get no notification from this.
-                OnPropertyChanged("Text");
+                // The event carries nameof(FilterText), so bindings to FilterText are notified.
+                OnPropertyChanged(nameof(FilterText));
                 _FilterChanged?.Invoke(this, EventArgs.Empty);
             }
         }
