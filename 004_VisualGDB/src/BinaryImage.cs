@@ -127,7 +127,7 @@ public partial class BinaryImage : IDisposable
 
                 // Reads ahead in 64 KiB chunks. Each chunk is passed through the q1 hook with its
                 // section offset, then buffered.
-                byte[] chunk = new byte[65536];
+                byte[] chunk = new byte[Math.Max(0L, Math.Min(65536L, Length - e))];
                 long chunkOffset = e;
                 chunkSize = f.i2((long)u.b1 + chunkOffset, chunk, 0, chunk.Length);
                 if (chunkSize < 0)
@@ -231,9 +231,12 @@ public partial class BinaryImage : IDisposable
             List<byte> bytes = new List<byte>();
             while (true)
             {
-                // ReadByte returns -1 at the end, which the cast turns into 255. The stream path
-                // therefore needs a terminator before the end.
-                byte value = (byte)ReadByte();
+                // ReadByte returns -1 at the end; as in cached mode, with no terminator, "" is
+                // returned.
+                int read = ReadByte();
+                if (read < 0)
+                    return "";
+                byte value = (byte)read;
                 if (value == 0)
                     break;
 

@@ -155,7 +155,7 @@ public partial class FileSectionReader : IDisposable
 				if (count == 0)
 					return total;
 
-				byte[] block = new byte[65536];
+				byte[] block = new byte[Math.Max(0L, Math.Min(65536L, Length - sourceOffset))];
 				long blockOffset = sourceOffset;
 				fetched = reader.ReadELFContent((long)section.FileOffset + blockOffset, block, 0, block.Length);
 				if (fetched < 0)
