@@ -181,7 +181,7 @@ internal class EmbeddedPackageCheck : IResolver2 {
 		private object Repair(ProjectRepairPrompt.ModalActionContext context) {
 			var buttons = new List<AdvancedMessageBox.ButtonDescription>();
 			string msg = "Could not locate BSP with ID = " + ep.BspID + " and version = " + ep.BspVersion;
-			VisualGDB.Backend.Packages.DownloadablePackageCatalog.BSPSummary downloadTarget = null;
+			VisualGDB.Backend.Packages.DownloadablePackageCatalog.BSPSummary downloadTarget = bspInfo.downloadSummary;
 			if (bspInfo.downloadSummary != null)
 				buttons.Add(new AdvancedMessageBox.ButtonDescription { Name = "Download BSP", Result = bspInfo.downloadSummary });
 			if (bspInfo.package != null) {
@@ -193,8 +193,8 @@ internal class EmbeddedPackageCheck : IResolver2 {
 			}
 			buttons.Add(new AdvancedMessageBox.ButtonDescription { Name = "Cancel", Result = null });
 			object result;
-			// In this mode no dialog is shown. downloadTarget is never assigned in this method, so
-			// this path always throws.
+			// In this mode no dialog is shown. The available download is chosen, and this path
+			// throws only when there is none.
 			if (!AppHost.ActionRunner.IsInteractive)
 				result = downloadTarget ?? throw new System.Exception("Failed to download " + ep.BspID + " " + ep.BspVersion);
 			else {
@@ -332,6 +332,8 @@ internal class EmbeddedPackageCheck : IResolver2 {
 		public VisualGDB.Backend.ProjectLoadChecks.ProjectRepairPrompt Prompt => alt;
 		private readonly VisualGDB.Backend.ProjectLoadChecks.ProjectRepairPrompt alt;
 		public void ApplyResolution(RepairContext prc, object res) {
+			if (res is YesNoOption d && !d.Value)
+				return;
 			// true makes the rules file be generated even if one already exists.
 			copyAction(package, path, true);
 			prc.SetResult(PromptResult.Completed | PromptResult.ReloadProject);
