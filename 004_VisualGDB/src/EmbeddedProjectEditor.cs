@@ -752,7 +752,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 		{
 			if (files[i].EqualsInsensitive(oldPath))
 			{
-				if (newName == null)
+				if (string.IsNullOrEmpty(newName))
 					files[i] = null;
 				else
 					files[i] = PathUtil2.ReplaceFileName(files[i], newName);
@@ -760,7 +760,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 			}
 		}
 
-		if (found && newName == null)
+		if (found && string.IsNullOrEmpty(newName))
 			files = files.WhereNotNullArray();
 
 		return found;
