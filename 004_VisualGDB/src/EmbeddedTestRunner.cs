@@ -214,6 +214,7 @@ internal class EmbeddedTestRunner : TestRunnerBase
         public void Dispose()
         {
             gdbSession.RemoveStopFilter(this);
+            ((ResponseSession)gdbSession).CommandSending -= OnCommandSending;
             // The filter is removed first so no later stop overwrites the record. If a test
             // failed, the last stop is reported as a received signal carrying the failure message.
             ItemEventArgs lastStopInfo = _StopInfo;
@@ -332,6 +333,7 @@ internal class EmbeddedTestRunner : TestRunnerBase
                                 {
                                     case BreakpointAction.Delete:
                                         _Wrapper.gdbSession.Options.DeleteBreakpoint(bp);
+                                        _KeptBreakpoints.Remove(modify.BreakpointNumber);
                                         break;
                                     case BreakpointAction.Enable:
                                         bp.IsEnabled = true;
