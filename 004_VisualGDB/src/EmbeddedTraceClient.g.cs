@@ -133,7 +133,7 @@ internal class EmbeddedTraceClient : ObservableBase, IDisposable, IEmbeddedCodeC
                 {
                     lineIndex++;
                 }
-                else if (symbolEndAddress < line.Address)
+                else if (symbolEndAddress <= line.Address)
                 {
                     symbolIndexPos++;
                 }
