@@ -35,6 +35,7 @@ public class EntityFilter : ObservableBase
             var ids = (value?.Split(';').ToHashSet(null)) ?? new HashSet<string>();
             foreach (var w in EntityTypeWrappers)
                 w.SetChecked(ids.Contains(w.Description), false);
+            OnPropertyChanged(nameof(SupportedEntityTypeSummary));
 		}
 	}
 	public void RaiseSummaryChanged()
