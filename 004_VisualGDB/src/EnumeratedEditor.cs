@@ -90,7 +90,9 @@ public class EnumeratedEditor : ComboBox, IPropertyEditor
 
     public bool ResetToDefault()
     {
-        SelectedIndex = EnumeratedEntry.DefaultEntryIndex;
+        SelectedIndex = (EnumeratedEntry.SuggestionList != null && EnumeratedEntry.DefaultEntryIndex >= 0)
+            ? Items.IndexOf(EnumeratedEntry.SuggestionList[EnumeratedEntry.DefaultEntryIndex])
+            : EnumeratedEntry.DefaultEntryIndex;
         var si = SelectedItem as PropertyEntry.Enumerated.Suggestion;
         // Text is set too because an editable box may still show typed text after the index
         // changes.
