@@ -23,7 +23,7 @@ internal class DebugSettingsUpdater<SettingsType> : ExtremeOperationPrivateMetad
 
     public void ApplyAndSave()
     {
-        var projectSettings = (PathSegments)_info;
+        var projectSettings = _info as PathSegments;
 
         // A null cast result counts as not external, so the project is saved directly.
         if (projectSettings?.IsExternal ?? false)
