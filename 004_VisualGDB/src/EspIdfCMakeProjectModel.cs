@@ -121,7 +121,7 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 				idfPath = Path.GetFullPath(idfPath);
 			if (idfPath != null && File.Exists(path))
 			{
-				string old = File.ReadAllText(path).Trim();
+				string old = Path.GetFullPath(File.ReadAllText(path).Trim());
 				// Only a change in the cached IDF_PATH (compared case-insensitively) triggers the
 				// wipe. The length check keeps very short paths, such as a drive root, from being
 				// deleted recursively.
@@ -574,7 +574,8 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 		if (sourceFile == null)
 			return;
 
-		python.PythonCommand(string.Format("\"{0}\" {1} write_flash 0x{2:x} 0x{3:x} \"{4}\"", esptool, EsptoolArguments, offset, size, Path.GetFileName(sourceFile)), Path.GetDirectoryName(sourceFile), null);
+		ProgramRunner.ExecuteAndCaptureOutput(python.PythonCommand(string.Format("\"{0}\" {1} write_flash 0x{2:x} \"{3}\"", esptool, EsptoolArguments, offset, Path.GetFileName(sourceFile)), Path.GetDirectoryName(sourceFile), null),
+			"Programming memory", "Failed to program FLASH memory", default(HelpTopics.HelpTopic?));
 		Dialogs2.ShowMessage("Partition contents programmed from " + sourceFile);
 	}
 
