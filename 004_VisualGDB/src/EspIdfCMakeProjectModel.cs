@@ -823,13 +823,13 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 		/// <summary>
 		/// Produces flasher arguments as offset/path pairs followed by write_flash_args. With
 		/// flash_files {"0x1000": "bootloader/bootloader.bin"} and buildDir C:\b, it yields
-		/// "0x1000" followed by the file joined onto "C:/b". An empty path leaves only the offset.
+		/// "0x1000" followed by the file joined onto "C:/b". An empty path drops the whole entry.
 		/// </summary>
 		public string GetCommandLine(string buildDir)
 		{
 			return string.Join(" ",
 				flash_files
-					.EnsureNotNull().SelectMany(
+					.EnsureNotNull().Where(kv => !string.IsNullOrEmpty(kv.Value)).SelectMany(
 						kv => new[] {kv.Key, string.IsNullOrEmpty(kv.Value) ? "" : PathUtil2.Combine(buildDir.Replace('\\', '/'), kv.Value)}).Where(s =>
 							s != "")
 					.Concat(write_flash_args.EnsureNotNull())

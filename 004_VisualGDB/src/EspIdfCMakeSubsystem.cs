@@ -111,7 +111,7 @@ internal partial class EspIdfCMakeSubsystem : CMakeProject, IProjectFeatureProvi
             // with an empty file are dropped together with their offset. For example, {"0x1000":
             // "bootloader/bootloader.bin"} with build folder C:\b gives "0x1000
             // C:/b/bootloader/bootloader.bin".
-            var commandLine = CommandLineArgumentList.FromString(string.Join(" ", config.flash_files.EnsureNotNull().SelectMany(kv => new[] { kv.Key, string.IsNullOrEmpty(kv.Value) ? "" : PathHelper.Combine(cmakeBuildDirectory.Replace('\\', '/'), kv.Value) }).Where(a => a != "").Concat(config.write_flash_args.EnsureNotNull())), "");
+            var commandLine = CommandLineArgumentList.FromString(string.Join(" ", config.flash_files.EnsureNotNull().Where(kv => !string.IsNullOrEmpty(kv.Value)).SelectMany(kv => new[] { kv.Key, string.IsNullOrEmpty(kv.Value) ? "" : PathHelper.Combine(cmakeBuildDirectory.Replace('\\', '/'), kv.Value) }).Where(a => a != "").Concat(config.write_flash_args.EnsureNotNull())), "");
 
             // The flash command is the configured make command with the "flash" target, run in the
             // build folder with the build environment and paths converted for the host.

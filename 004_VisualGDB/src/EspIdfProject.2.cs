@@ -685,9 +685,9 @@ partial class EspIdfProject : BindableElement, IProjectEspIdf
 		public string GetCommandLine(string buildDir)
 		{
 			// Each flash file becomes an offset followed by its path under the build folder with
-			// forward slashes; entries with empty paths contribute only their offset, and
+			// forward slashes; entries with empty paths are dropped with their offset, and
 			// write_flash_args follow the file list.
-			return string.Join(" ", flash_files.EnsureNotNull()
+			return string.Join(" ", flash_files.EnsureNotNull().Where(kv => !string.IsNullOrEmpty(kv.Value))
 				.SelectMany((kv) => new[] { kv.Key, string.IsNullOrEmpty(kv.Value) ? "" : PathNames.g(buildDir.Replace('\\', '/'), kv.Value) })
 				.Where(s => s != "")
 				.Concat(write_flash_args.EnsureNotNull())

@@ -103,10 +103,10 @@ internal partial class EspIdfProject : CMakeProject, IProjectCommandHandler
 			var flasherArgs = (ESPIDFFlasherArgs)JsonObjectMapper.ToObject(typeof(ESPIDFFlasherArgs), JsonParser.Parse(File.ReadAllText(flasherArgFile)), false);
 
 			// Each flash_files entry becomes an offset followed by a POSIX path under the build
-			// directory; an empty file name is dropped rather than joined. For example {"0x1000":
-			// "bootloader/bootloader.bin"} with build dir C:\b gives "0x1000
+			// directory; an entry with an empty file name is dropped with its offset. For example
+			// {"0x1000": "bootloader/bootloader.bin"} with build dir C:\b gives "0x1000
 			// C:/b/bootloader/bootloader.bin", then write_flash_args are appended.
-			var flashArgs = CMakeVariableTemplate.Parse(string.Join(" ", flasherArgs.flash_files.EnsureNotNull().SelectMany(kv => new[] { kv.Key, string.IsNullOrEmpty(kv.Value) ? "" : PathUtils.CombinePosix(buildDir.Replace('\\', '/'), kv.Value) })
+			var flashArgs = CMakeVariableTemplate.Parse(string.Join(" ", flasherArgs.flash_files.EnsureNotNull().Where(kv => !string.IsNullOrEmpty(kv.Value)).SelectMany(kv => new[] { kv.Key, string.IsNullOrEmpty(kv.Value) ? "" : PathUtils.CombinePosix(buildDir.Replace('\\', '/'), kv.Value) })
 				.Where(s => s != "").Concat(flasherArgs.write_flash_args.EnsureNotNull()).ToArray()), "");
 			var cmakeEngine = ProjectContext?.GetOperatingSubsystem<CMakeBuildSubsystemEngine>(false) ?? throw new Exception("Failed to locate CMake build subsystem");
 			// The make command is cloned so appending "flash" does not alter the shared template.
