@@ -259,7 +259,7 @@ internal partial class ESPIDFExtensionContext : ExtensionContext
 			{
 				components[i] = newPath;
 			}
-			else if (components[i].StartsWith(binding.RelativePath + "/"))
+			else if (components[i].StartsWith(oldPath + "/"))
 			{
 				components[i] = newPath == null ? null : newPath + components[i].Substring(oldPath.Length);
 			}

@@ -125,7 +125,7 @@ internal partial class EspIdfComponentHandler : ComponentModelBase
         // This is the folder that contains the component folder, for example "components" for
         // "components/foo/component.mk". Components under "components" or under a listed extra dir
         // are already found, so only other locations are appended to SRCDIRS.
-        var dirName = PathUtil2.ParentDirectory(baseDir);
+        var dirName = MakeRelativePath(_Project.GetBrowseSettings(primeMakefile.Path).LocalPath, PathUtil2.ParentDirectory(baseDir));
         if (dirName != "components" && !extraDirValues.Contains(dirName))
         {
             var varDef = makefile.FindOrCreateItem("SRCDIRS", Makefile.AssignmentOperator.Append, true, null, InsertPosition.After);
@@ -342,6 +342,11 @@ internal partial class EspIdfComponentHandler : ComponentModelBase
         var idfContext = GetComponentInfo(oldDirectoryDescriptor.Target);
         var varDef = GetMakefileVariable(idfContext.PropertiesFile, "COMPONENT_SRCDIRS", null, Makefile.AssignmentOperator.Append, InsertPosition.After);
         var fullPath = _Project.GetBrowseSettings(oldDirectoryDescriptor.FilePath).LocalPath;
+        // UpdateFolder passes the folder's full path and its new name; COMPONENT_SRCDIRS holds
+        // paths relative to the component folder.
+        oldDirectoryRelative = MakeRelativePath(_Project.GetBrowseSettings(idfContext.MainDir).LocalPath, fullPath);
+        if (newDirectoryDescriptorRelative != null)
+            newDirectoryDescriptorRelative = PathUtil2.ReplaceFileName(oldDirectoryRelative, PathUtil2.ToFullPath(newDirectoryDescriptorRelative));
 
         // The disk change happens before the variable is rewritten. If the move throws, the list
         // stays unchanged.
@@ -358,7 +363,7 @@ internal partial class EspIdfComponentHandler : ComponentModelBase
             // "old/sub" becoming "new/sub", keep their suffix after the old prefix length.
             if (s[i] == oldDirectoryRelative)
                 s[i] = newDirectoryDescriptorRelative;
-            else if (s[i].StartsWith(oldDirectoryDescriptor.LastSegment + "/"))
+            else if (s[i].StartsWith(oldDirectoryRelative + "/"))
                 s[i] = newDirectoryDescriptorRelative == null ? null : newDirectoryDescriptorRelative + s[i].Substring(oldDirectoryRelative.Length);
             else
                 continue;

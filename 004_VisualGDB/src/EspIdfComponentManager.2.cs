@@ -298,7 +298,7 @@ internal class EspIdfComponentManager : ComponentManagerBase
 			if (srcDirs[j] == oldRelativePath)
 				srcDirs[j] = newRelativePath;
 
-			else if (srcDirs[j].StartsWith(folderNode.RelativePath + "/"))
+			else if (srcDirs[j].StartsWith(oldRelativePath + "/"))
 				srcDirs[j] = newRelativePath == null ? null : newRelativePath + srcDirs[j].Substring(oldRelativePath.Length);
 			else
 				continue;

@@ -267,16 +267,16 @@ class ESPIDFCodeModelManager : CodeModelBase
 		else
 			System.IO.Directory.Move(absolutePath, PathHelper.ReplaceFileName(absolutePath, PathHelper.GetFileName(newDirName)));
 
-		// Only entries equal to the old directory or starting with the node's short name plus "/"
-		// are rewritten; other entries keep their text and index, and the variable is only
-		// rewritten when at least one matched.
+		// Only entries equal to the old directory or starting with it plus "/" are rewritten;
+		// other entries keep their text and index, and the variable is only rewritten when at
+		// least one matched.
 		var items = kv.Value.ResolvedStringValues();
 		bool modified = false;
 		for (int i = 0; i < items.Length; i++)
 		{
 			if (items[i] == oldDirName)
 				items[i] = newDirName;
-			else if (items[i].StartsWith(nodeToDelete.ShortName + "/"))
+			else if (items[i].StartsWith(oldDirName + "/"))
 				items[i] = newDirName == null ? null : (newDirName + items[i].Substring(oldDirName.Length));
 			else
 				continue;
