@@ -114,7 +114,7 @@ partial class EspIdfComponentManager : ImportedFilesManager
 			// Having no selection is treated as a user cancel, not as an error.
 			if (path == null)
 				throw new OperationCanceledException();
-			path = path.ToRelativeLinuxPath().Replace('\\', '/');
+			path = Path.GetDirectoryName(path).ToRelativeLinuxPath().Replace('\\', '/');
 		}
 
 		string relativePath = path.ToRelativeLinuxPath();
