@@ -271,9 +271,10 @@ public class EspIdfLocations : BuildCommand
 
 				// The directory is recorded only after the value is ready, so the unlocked fast
 				// check never returns a value built for a different directory.
+				var result = new ExportEnvironment(addedEntries.ToArray(), vars);
+				_LastComputedValue = result;
 				_LastProcessedDataDirectory = dataDirectory;
-				_LastComputedValue = new ExportEnvironment(addedEntries.ToArray(), vars);
-				return _LastComputedValue;
+				return result;
 			}
 		}
 
@@ -643,6 +644,9 @@ public class EspIdfLocations : BuildCommand
 			// The chosen CMakeLists.txt only marks the folder; its parent directory is what gets
 			// registered.
 			string esptools = System.IO.Path.GetDirectoryName(result);
+			string stateFile = Path.Combine(EffectiveBaseDirectory, IdfJsonFileName);
+			if (!File.Exists(stateFile))
+				throw new Exception("Missing " + stateFile);
 			RegisterInstallation("esp-idf-", esptools);
 			GuiContext.GUIService.MessageBoxes.Show("Succesfully registered " + esptools, CommonMessageBoxImageType.Info);
 			_knownSDKs = null;
@@ -837,7 +841,7 @@ public class EspIdfLocations : BuildCommand
 
 		var d = installed.ProvideValue<JSONObject.Dictionary>(fullID);
 		d.TrySetByPath("version", ver);
-		d.TrySetByPath("python", Path.Combine(pythonDir, @"Scripts\\python.exe"));
+		d.TrySetByPath("python", Path.Combine(pythonDir, @"Scripts\python.exe"));
 		d.TrySetByPath("path", dir);
 		File.WriteAllText(stateFile, jobj.Format(JSONObject.FormatFlags.None));
 	}
