@@ -185,7 +185,7 @@ partial class EspIdfProject : BindableElement, IProjectEspIdf
 				var idfPath = model.d?.FirstOrDefault(kv => kv.b == "IDF_PATH").a;
 				if (idfPath != null && model.g != null && cacheKind == s41.e)
 				{
-					File.WriteAllText(Path.Combine(model.g, k), idfPath);
+					File.WriteAllText(Path.Combine(model.g, k), Path.GetFullPath(idfPath));
 				}
 			}
 		}
@@ -482,9 +482,9 @@ partial class EspIdfProject : BindableElement, IProjectEspIdf
 		}
 		filename = ToolchainRegistry.y.CommonDialogs.ShowFileDialog(new FileBrowseRequest(FileDialogType.Open, "Program Partition from File", "Binary Files|*.bin"));
 		if (filename == null) return;
-		// Unlike the read path, the write result is not wrapped in a progress or failure report;
-		// the notice below is shown whatever the tool returns.
-		py.r($@"""{path}"" {commonFlashArgs} write_flash 0x{offset:x} 0x{size:x} ""{Path.GetFileName(filename)}""", Path.GetDirectoryName(filename), null);
+		// As on the read path, the tool is run with a progress and failure report, so the notice
+		// below is shown only when it succeeds.
+		r61.b(py.r($@"""{path}"" {commonFlashArgs} write_flash 0x{offset:x} ""{Path.GetFileName(filename)}""", Path.GetDirectoryName(filename), null), "Programming memory", "Failed to program FLASH memory", null);
 		DebugNotice.d("Partition contents programmed from " + filename);
 	}
 
