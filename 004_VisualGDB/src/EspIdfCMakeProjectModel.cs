@@ -494,7 +494,8 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 						targetsByDirectory.TryGetValue(Path.GetDirectoryName(dir), out parent);
 					// When idfPath is null, StartsWith throws. The catch then treats the component
 					// as outside ESP-IDF.
-					isInsideIdf = dir.StartsWith(idfPath, StringComparison.InvariantCultureIgnoreCase);
+					isInsideIdf = dir.StartsWith(idfPath, StringComparison.InvariantCultureIgnoreCase)
+						&& (dir.Length == idfPath.Length || idfPath.EndsWith(Path.DirectorySeparatorChar.ToString()) || dir[idfPath.Length] == Path.DirectorySeparatorChar);
 				}
 				catch (Exception ex)
 				{

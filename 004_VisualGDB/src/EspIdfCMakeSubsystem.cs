@@ -272,7 +272,8 @@ internal partial class EspIdfCMakeSubsystem : CMakeProject, IProjectFeatureProvi
                         // Libraries under the IDF tree are framework dependencies. A null path or
                         // null IDF root throws here, and the handler then treats the target as not
                         // external.
-                        isExternal = path.StartsWith(idfComponentsRoot, StringComparison.InvariantCultureIgnoreCase);
+                        isExternal = path.StartsWith(idfComponentsRoot, StringComparison.InvariantCultureIgnoreCase)
+                            && (path.Length == idfComponentsRoot.Length || idfComponentsRoot.EndsWith(Path.DirectorySeparatorChar.ToString()) || path[idfComponentsRoot.Length] == Path.DirectorySeparatorChar);
                     }
                     catch (Exception ex)
                     {

@@ -408,7 +408,8 @@ partial class EspIdfProject : BindableElement, IProjectEspIdf
 						// Anything under the IDF checkout is treated as an implicit dependency. If
 						// idfPath or path is null this throws and the target falls back to a
 						// regular component.
-						isImplicitDependency = path.StartsWith(idfPath, StringComparison.InvariantCultureIgnoreCase);
+						isImplicitDependency = path.StartsWith(idfPath, StringComparison.InvariantCultureIgnoreCase)
+							&& (path.Length == idfPath.Length || idfPath.EndsWith(Path.DirectorySeparatorChar.ToString()) || path[idfPath.Length] == Path.DirectorySeparatorChar);
 					}
 					catch (Exception ex)
 					{

@@ -219,7 +219,8 @@ internal partial class EspIdfProject : CMakeProject, IProjectCommandHandler
 							folder = Path.GetFullPath(folder);
 						// A library counts as a framework component when its source folder lies
 						// under the framework path, compared case-insensitively.
-						isIDFComponent = folder.StartsWith(sdkDir, StringComparison.InvariantCultureIgnoreCase);
+						isIDFComponent = folder.StartsWith(sdkDir, StringComparison.InvariantCultureIgnoreCase)
+							&& (folder.Length == sdkDir.Length || sdkDir.EndsWith(Path.DirectorySeparatorChar.ToString()) || folder[sdkDir.Length] == Path.DirectorySeparatorChar);
 					}
 					catch (Exception ex)
 					{
