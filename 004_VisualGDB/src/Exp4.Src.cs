@@ -267,7 +267,7 @@ internal class EspIdfComponentProject : of
 		{
 			if (dirs[i] == oldPath)
 				dirs[i] = newPath;
-			else if (dirs[i].StartsWith(folder.e + "/"))
+			else if (dirs[i].StartsWith(oldPath + "/"))
 				dirs[i] = newPath == null ? null : newPath + dirs[i].Substring(oldPath.Length);
 			else
 				continue;
