@@ -22,8 +22,8 @@ public class ExpressionStatement : SyntaxNode
 
             if (rule.FirstToken.Value == "<")
             {
-                start = i;
-                depth++;
+                if (depth++ == 0)
+                    start = i;
             }
             else if (rule.FirstToken.Value == ">")
             {
