@@ -53,7 +53,7 @@ class FileByFileSyncEngine : QuickSyncEngine
 			}
 		}
 		public System.Int32 OpenResult { get { return _InitError; } }
-		public System.Int64 FileSize { get { return new WindowsTimestamp(0, _RemoteFile.ModificationTime).GetModificationTime(); } }
+		public System.Int64 FileSize { get { return _File != null ? _File.Length : 0; } }
 		public void Dispose()
 		{
 			if (_File != null)
@@ -163,7 +163,7 @@ class FileByFileSyncEngine : QuickSyncEngine
 				}
 				catch (System.Exception e)
 				{
-					_ActionManager.OnWarning(new QuickSyncWarning() { Exception = e, Warning = new QuickSyncEngineWarning(warningType, creationProgress[i].Path, 0)} );
+					_ActionManager?.OnWarning(new QuickSyncWarning() { Exception = e, Warning = new QuickSyncEngineWarning(warningType, creationProgress[i].Path, 0)} );
 				}
 			}
 		}
