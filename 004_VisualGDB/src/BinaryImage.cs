@@ -193,7 +193,7 @@ public partial class BinaryImage : IDisposable
                     newPosition = Position + offset;
                     break;
                 case SeekOrigin.End:
-                    newPosition = (long)u.a1 - offset;
+                    newPosition = (long)u.a1 + offset;
                     break;
                 default:
                     throw new ArgumentException("origin");

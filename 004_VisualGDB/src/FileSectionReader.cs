@@ -219,7 +219,7 @@ public partial class FileSectionReader : IDisposable
 					newPosition = Position + offset;
 					break;
 				case SeekOrigin.End:
-					newPosition = (long)section.SectionLength - offset;
+					newPosition = (long)section.SectionLength + offset;
 					break;
 				default:
 					throw new ArgumentException("origin");

@@ -20,8 +20,7 @@ public abstract class SeekableStream : Stream
 				newPosition = Position + offset;
 				break;
 			case SeekOrigin.End:
-				// Measures backwards from the end, so a positive offset here seeks before Length.
-				newPosition = Length - offset;
+				newPosition = Length + offset;
 				break;
 			default:
 				throw new ArgumentException("Invalid seek origin");

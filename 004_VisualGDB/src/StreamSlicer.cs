@@ -70,9 +70,7 @@ public partial class StreamSlicer : IDisposable
                     break;
 
                 case SeekOrigin.End:
-                    // Here End subtracts the offset, unlike Stream's usual convention of adding
-                    // it.
-                    newPosition = Length - offset;
+                    newPosition = Length + offset;
                     break;
 
                 default:
