@@ -81,6 +81,7 @@ public class FlashPatchCommand
 
 			var genuinePatcherSizeAvailable = availableRAM - loader.TotalSize;
 			var maxBufferAvailable = Math.Min(genuinePatcherSizeAvailable, (ulong)maxBufferSize);
+			maxBufferSize = (uint)maxBufferAvailable;
 
 			placementAddress = (lastBackedUpAddress.Value - loader.TotalSize - maxBufferAvailable) & 0xFFFFFFF0UL;
 		}
@@ -341,7 +342,7 @@ public class FlashPatchCommand
 				}
 
 				// Ends the "Saving state" phase. The next reports close erasing (first write or
-				// first completed erase), patching, and restoring.
+				// last completed erase), patching, and restoring.
 				progressReporter?.ReportTaskCompletion(true);
 
 				FlashCommandRequest[] requests;
@@ -1045,7 +1046,7 @@ public class FlashPatchCommand
 				while (reportedRequestIndex < completedCount)
 				{
 					var request = requests.TryGet(reportedRequestIndex++);
-					if (request is FlashCommandRequest.ErasePageRequest && !batchStarted)
+					if (request is FlashCommandRequest.ErasePageRequest && !batchStarted && !(requests.TryGet(reportedRequestIndex) is FlashCommandRequest.ErasePageRequest))
 					{
 						batchStarted = true;
 						_ProgressReporter?.ReportTaskCompletion(true);
