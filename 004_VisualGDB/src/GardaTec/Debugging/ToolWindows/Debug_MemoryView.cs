@@ -20,7 +20,7 @@ namespace GardaTec.Debugging.ToolWindows
 			{
 				// The address size comes from MaxRetries and falls back to 4 bytes when the memory
 				// manager is not an IPageLoader.
-				int addressSize = ((IPageLoader)_Debugger.MemoryManager)?.MaxRetries ?? 4;
+				int addressSize = (_Debugger.MemoryManager as IPageLoader)?.MaxRetries ?? 4;
 				if (addressSize >= 8)
 					return ulong.MaxValue;
 				// C# masks a ulong shift count to six bits, so an 8-byte size must not reach the
@@ -52,7 +52,7 @@ namespace GardaTec.Debugging.ToolWindows
 
 		public int AddressLabelLength => 2 + AddressLabelDigits;
 
-		int AddressLabelDigits => (((IPageLoader)_Debugger.MemoryManager)?.MaxRetries ?? 4) * 2;
+		int AddressLabelDigits => ((_Debugger.MemoryManager as IPageLoader)?.MaxRetries ?? 4) * 2;
 
 		/// <summary>
 		/// With 8 digits the inner format yields "0x{0:X8}", so 0xABCD prints as 0x0000ABCD.
