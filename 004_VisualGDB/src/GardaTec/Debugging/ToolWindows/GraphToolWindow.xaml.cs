@@ -302,7 +302,7 @@ namespace GardaTec.Debugging.ToolWindows
                     // during the loop would otherwise change the collection being enumerated.
                     foreach (var node in _SelectedPreset?.Nodes?.ToArray() ?? new GraphSheetManager.GraphNode[0])
                     {
-                        if (string.IsNullOrEmpty(node.Variable.Expression.Error))
+                        if (!string.IsNullOrEmpty(node.Variable.Expression.Error))
                             node.RemoveFromBand();
                     }
                 }
@@ -400,8 +400,8 @@ namespace GardaTec.Debugging.ToolWindows
 
             private void _Document_VisualStateChanged(object sender, PresentedGraphEventArgs e)
             {
-                // IsZoomedOut is refreshed on data-bounds changes.
-                if (e is PresentedGraphEventArgs.DataBoundsChanged)
+                // IsZoomedOut is refreshed on data-bounds and forced-range changes.
+                if (e is PresentedGraphEventArgs.DataBoundsChanged || e is PresentedGraphEventArgs.ForcedRangeChanged)
                     OnPropertyChanged(nameof(IsZoomedOut));
             }
 
@@ -457,8 +457,7 @@ namespace GardaTec.Debugging.ToolWindows
                     {
                         if (!band.ForcedYRange.IsWide)
                         {
-                            if (!band.VerticalDataBounds.IsWide && band.VerticalDataBounds.Length > 0)
-                                band.ForcedYRange = new ValueRange(double.NaN, double.NaN);
+                            band.ForcedYRange = new ValueRange(double.NaN, double.NaN);
                         }
                     }
                 }
