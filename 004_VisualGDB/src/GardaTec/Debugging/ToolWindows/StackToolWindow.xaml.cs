@@ -478,6 +478,7 @@ namespace GardaTec.Debugging.ToolWindows
 					}, 0, 200);
 
 					SyncFromPreferences();
+					UpdateDetailFlags();
 				}
 
 				private void WorkspacePreferences_ChunkEvent(IEntityContainer<SettingsRoot> sender, ValueEventArgs<SettingsRoot> e)
