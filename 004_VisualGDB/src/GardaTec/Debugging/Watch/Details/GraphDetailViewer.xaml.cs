@@ -103,7 +103,12 @@ namespace GardaTec.Debugging.Watch.Details
 				{
 					var wrapper = detail.CreateGraphDocument();
 					if (wrapper?.Document == null)
+					{
+						Document = null;
+						OverlayHelper = null;
+						OnPropertyChanged(nameof(Document));
 						return;
+					}
 					Document = new PlacedGraphDocument(wrapper.Document, null);
 					OverlayHelper = new ToolWindows.GraphOverlayHelper(wrapper.OverlaysToCopy);
 					_DisposableDocument = wrapper;
