@@ -82,7 +82,7 @@ namespace GardaTec.Debugging.Watch
 
 		void Node_ValidValueLoaded()
 		{
-			HyperListBox.InstallInvalidationWorkaround(this);
+			InstallInvalidationWorkaround = true;
 		}
 
 
