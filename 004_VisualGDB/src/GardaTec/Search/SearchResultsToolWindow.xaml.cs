@@ -270,6 +270,12 @@ namespace GardaTec.Search
 
 			public void Dispose()
 			{
+				ActionDisposable.DisposeAndClear(ref _UpdateTimer);
+				if (_AttachedMultiSearch != null)
+				{
+					_AttachedMultiSearch.Completed -= S2_Completed;
+					_AttachedMultiSearch = null;
+				}
 			}
 
 			public void GoToSelectedItem()
