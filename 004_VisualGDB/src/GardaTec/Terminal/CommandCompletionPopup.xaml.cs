@@ -202,10 +202,9 @@ namespace GardaTec.Terminal
 				{
 					try
 					{
-						// '.' is literal and '*' matches any run, so "*.c" becomes ".*\.c",
-						// unanchored. An invalid pattern throws and falls back to a substring
-						// match.
-						var regex = new Regex(searchText.Replace(".", @"\.").Replace("*", ".*"), _Comparison == StringComparison.OrdinalIgnoreCase ? RegexOptions.IgnoreCase : RegexOptions.None);
+						// Every character but '*' is literal and '*' matches any run, so "*.c"
+						// becomes ".*\.c", unanchored.
+						var regex = new Regex(Regex.Escape(searchText).Replace(@"\*", ".*"), _Comparison == StringComparison.OrdinalIgnoreCase ? RegexOptions.IgnoreCase : RegexOptions.None);
 						filterOperation = new RegexFilterOperation(regex);
 					}
 					catch { }
