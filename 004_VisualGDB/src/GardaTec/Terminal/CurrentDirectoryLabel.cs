@@ -279,7 +279,7 @@ namespace GardaTec.Terminal
 					idxSeparator = i - 1;
 					return true;
 				}
-				newWidth += _Chunks[i].Width;
+				newWidth += _Chunks[i - 1].Width;
 			}
 			return false;
 		}
