@@ -30,10 +30,10 @@ public partial class GdbSession : GdbDebugger
 
     public void Reset()
     {
-        if (this.activeThreadContext != null)
+        GdbSession.Breakpoints.ThreadContext context = System.Threading.Interlocked.Exchange<GdbSession.Breakpoints.ThreadContext>(ref this.activeThreadContext, (GdbSession.Breakpoints.ThreadContext)null);
+        if (context != null)
         {
-            commandRouter.ReleaseThreadContext(this.activeThreadContext);
-            this.activeThreadContext = null;
+            commandRouter.ReleaseThreadContext(context);
         }
     }
 }

@@ -72,9 +72,9 @@ public partial class GdbSession2 : GdbSession
 
     public void ReleaseCurrent() 
     {
-        if (cachedEntry != null)
-            Options.DeleteBreakpoint(cachedEntry);
-        cachedEntry = null;
+        var ak = Interlocked.Exchange(ref cachedEntry, null);
+        if (ak != null)
+            Options.DeleteBreakpoint(ak);
     }
 
 } 
