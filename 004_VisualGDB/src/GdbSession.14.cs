@@ -323,9 +323,9 @@ public partial class GdbSession : GdbDebugger
 				Number = number;
 
 				BreakpointLocation[] locations = other.ActiveLocations;
-				// The getter is used here, so an overridden breakpoint hands null to the other one
-				// rather than its stored locations.
-				other.ActiveLocations = Locations;
+				// The stored locations are exchanged, so an overridden breakpoint still hands its
+				// locations to the other one.
+				other.ActiveLocations = ActiveLocations;
 				ActiveLocations = locations;
 			}
 
