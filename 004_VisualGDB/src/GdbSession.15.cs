@@ -40,7 +40,7 @@ public partial class GdbSession : GdbDebugger
             while (true)
             {
                 int parentRef = result.IndexOf("/..");
-                if (parentRef == -1) break;
+                if (parentRef < 1) break;
                 // Search starts before the "/..", so the slash found is the one opening the
                 // directory being cancelled.
                 int slash = result.LastIndexOf('/', parentRef - 1);
@@ -48,7 +48,7 @@ public partial class GdbSession : GdbDebugger
                 // Removes the "/dir/.." pair and its trailing slash: for "/a/b/../c", parentRef is
                 // 4, slash is 2, and 5 chars go, giving "/a/c". A leading "/.." has no earlier
                 // slash, so resolving stops there.
-                result = result.Remove(slash + 1, parentRef - slash + 3);
+                result = result.Remove(slash + 1, Math.Min(parentRef - slash + 3, result.Length - slash - 1));
             }
         return prefix + result;
     }
@@ -124,14 +124,13 @@ public partial class GdbSession : GdbDebugger
         commandRouter = new GdbSession.Breakpoints(this);
         base.EventReceived += commandRouter.HandleEvent;
 
-        // settings is dereferenced here even though it was null-checked above, so a null argument
-        // throws.
-        if (!settings.DisableSignals)
+        // A null settings argument is treated as signals enabled and smart stepping disabled.
+        if (settings == null || !settings.DisableSignals)
             signalTracker = new GdbSession.SignalTracker(this);
 
         frameCache = new GdbSession.FrameCache(this);
 
-        if (settings.EnableSmartStepping)
+        if (settings != null && settings.EnableSmartStepping)
             steppingHelper = new SteppingHelper();
     }
 

@@ -59,7 +59,7 @@ public partial class GdbSession2 : GdbSession
         Mode = mode;
         Options = new BreakpointManager(this);
         CommandFiltering += Options.InterceptStepCommand;
-        if (settings.EnableSmartStepping)
+        if (Settings.EnableSmartStepping)
             o = new DebugSession();
     }
 
