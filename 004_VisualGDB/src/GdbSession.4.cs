@@ -55,7 +55,7 @@ public partial class GdbSession : GdbDebugger
 		}
 		// Without ranges the debugger returns children from index zero, so the caller's start is
 		// reset through the ref argument.
-		if (evaluationOptions.HasModernArraySlices)
+		if (evaluationOptions.HasModernArraySlices && !CorrectIndices)
 			StartingIndexForArrays = 0;
 
 		var results = new System.Collections.Generic.List<GdbSession.VariableObject>();
