@@ -30,7 +30,7 @@ public partial class GdbSession2 : GdbSession
             // The frame address has its lowest bit cleared before matching, so an address with bit
             // 0 set (e.g. 0x08000101) matches a location at 0x08000100; a zero address never
             // matches.
-            am = bj != 0 && by.Contains(bj & 0xFFFFFFFEUL);
+            am = bj != 0 && by.Contains(bj & ~1UL);
         }
 
         if (!am)
