@@ -324,6 +324,8 @@ public partial class GdbSession2 : GdbSession
 					// created. Duplicate requests reuse the first entry.
 					foreach (var it in Requests)
 					{
+						if (EnabledExpectedCatchpoints.ContainsKey(it))
+							continue;
 						Breakpoint3 NewCatchpoint;
 						if (CXXCatchpoints != null && CXXCatchpoints.TryGetValue(it, out NewCatchpoint))
 							CXXCatchpoints.Remove(it);
@@ -885,13 +887,13 @@ public partial class GdbSession2 : GdbSession
 
 			public void SwapWith(Breakpoint3 other)
 			{
-				// Numbers and locations trade places between the two objects. The other side gets
-				// fresh copies built from the same location info, so BoundLocation objects are
-				// never shared between breakpoints.
+				// Numbers and locations trade places between the two objects. Each side gets
+				// fresh copies built from the same location info, so every BoundLocation belongs
+				// to the breakpoint that holds it.
 				int s6 = other.Number; other.Number = Number; Number = s6;
 				BoundLocation[] p6 = other.Locations;
-				other.Locations = Locations?.ArraySelect(CloneLocation);
-				Locations = p6;
+				other.Locations = Locations?.ArraySelect(other.CloneLocation);
+				Locations = p6?.ArraySelect(CloneLocation);
 			}
 
 			public bool UpdateLocations(BreakpointLocation[] newLocations)
@@ -919,7 +921,7 @@ public partial class GdbSession2 : GdbSession
 				if (Locations != null)
 					foreach (var boundLocation in Locations)
 						OldMap[boundLocation.Address] = boundLocation;
-				bool AreLocationsModified = false;
+				bool AreLocationsModified = Locations.Length != newLocations.Length;
 				for (int i = 0; i < newLocations.Length; i++)
 				{
 					BoundLocation q4;
@@ -1049,6 +1051,8 @@ public partial class GdbSession2 : GdbSession
 						else
 							b = "";
 					}
+					else
+						b = "";
 					if (!SendCondition(b))
 						return false;
 				}
