@@ -89,8 +89,8 @@ public partial class GdbSession2 : GdbSession
         }
 
         // Without range support all children come back from the first, so the caller must index
-        // from 0.
-        if (this.expandState.NoRangeSupport)
+        // from 0; a slice already begins at start.
+        if (this.expandState.NoRangeSupport && !sliced)
             start = 0;
         System.Collections.Generic.List<GdbSession2.VariableObject> list =
             new System.Collections.Generic.List<GdbSession2.VariableObject>();
