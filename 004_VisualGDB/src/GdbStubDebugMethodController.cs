@@ -206,6 +206,7 @@ internal class GdbStubDebugMethodController : IDebugMethodController
                 {
                     try
                     {
+                        currentProgress = 0;
                         foreach (var step in steps)
                         {
 
@@ -235,9 +236,9 @@ internal class GdbStubDebugMethodController : IDebugMethodController
                                             Dictionary<string, string> vars = new Dictionary<string, string>();
                                             vars["RESULT"] = m.Groups[1].Value;
                                             // Only the first matching output line is checked.
-                                            // Without a ResultCheckCondition this line would
-                                            // dereference null.
-                                            failed = !step.ResultCheckCondition.IsTrue(vars);
+                                            // Without a ResultCheckCondition a match counts as
+                                            // success.
+                                            failed = step.ResultCheckCondition != null && !step.ResultCheckCondition.IsTrue(vars);
                                             break;
                                         }
                                     }
@@ -267,7 +268,7 @@ internal class GdbStubDebugMethodController : IDebugMethodController
                             }
                             // Progress grows by each step's weight against the sum of all weights.
                             // With weights 1, 3 and 1 it reports 1/5, 4/5, 5/5. On a retry
-                            // currentProgress is not reset, so it can go past the total.
+                            // currentProgress starts again from zero.
                             currentProgress += step.ProgressWeight;
                             loadReporter.ReportTaskProgress(currentProgress, totalProgress);
                         }
