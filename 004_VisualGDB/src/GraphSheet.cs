@@ -37,6 +37,9 @@ public class GraphSheetManager : ObservableBase
 
 	public void LoadGraphs(DebuggerExpressionGraph[] graph)
 	{
+		foreach (var oldSheet in _Sheets)
+			foreach (var oldNode in oldSheet.Nodes)
+				oldNode.Dispose();
 		_Sheets.Clear();
 		foreach (var sheet in graph ?? new DebuggerExpressionGraph[0])
 		{
@@ -95,7 +98,11 @@ public class GraphSheetManager : ObservableBase
 	public void RemoveSheet(GraphSheet sheet)
 	{
 		if (_Sheets.Remove(sheet))
+		{
+			foreach (var node in sheet.Nodes)
+				node.Dispose();
 			OnPropertyChanged(nameof(Sheets));
+		}
 	}
 
 	private void NormalizeSequence()
