@@ -490,6 +490,7 @@ abstract class HldpDebugSession : DebugSessionWrapper, ILifecycle, IDisposable, 
 
 		public ExpressionChildRange QueryChildren(int firstChildIndex, int count)
 		{
+			LazyInit();
 			ExpressionChildRange range = new ExpressionChildRange();
 
 			range.FirstChildIndex = firstChildIndex;
