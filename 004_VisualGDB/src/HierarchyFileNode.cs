@@ -150,7 +150,7 @@ internal class HierarchyFileNode : HierarchyNode<ProjectHost, CMakeImageIndex, B
                         // A missing Item counts as not shared, which disables Unshare.
                         return IsRealFile && (_Node.Item?.HasFlag(ItemFlags.Shared) ?? false) && _Node.Project.FileServices.CanChangeSharing(_Node.Item.Data, false, _Node.Item.Path);
                     case BuildAction.Share:
-                        return IsRealFile && _Node.Item?.HasFlag(ItemFlags.Shared) == false && _Node.Project.FileServices.CanChangeSharing(_Node.Item.Data, false, _Node.Item.Path);
+                        return IsRealFile && _Node.Item?.HasFlag(ItemFlags.Shared) == false && _Node.Project.FileServices.CanChangeSharing(_Node.Item.Data, true, _Node.Item.Path);
                     case BuildAction.OpenContainingFolder:
                         return true;
                     default:
