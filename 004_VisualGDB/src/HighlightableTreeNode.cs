@@ -50,7 +50,8 @@ public class HighlightableTreeNode<TCommonBase, THighlightEnum> : TreeNodeBase3<
 
 		foreach (var child in ChildNodes)
 		{
-			yield return child;
+			if (!(child is HighlightableTreeNode<TCommonBase, THighlightEnum>))
+				yield return child;
 			var node = child as HighlightableTreeNode<TCommonBase, THighlightEnum>;
 			if (node == null)
 				continue;
