@@ -39,7 +39,7 @@ internal class IarBspSynthesizer
         Diagnostics2.Log.Info("Looking for IAR packages for " + toolchainDir + "...");
         var ret = new List<IarPackageEntry>();
 
-        if (!string.IsNullOrEmpty(toolchainDir) && !Directory.Exists(toolchainDir))
+        if (string.IsNullOrEmpty(toolchainDir) || !Directory.Exists(toolchainDir))
             return ret;
 
         string version = GetToolkitVersion(toolchainDir);
