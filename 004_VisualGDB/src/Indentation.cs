@@ -41,7 +41,7 @@ public static class Indentation
         string str;
         if (line.StartsWith(oldLinePrefix))
         {
-            str = line.Substring(line.Length - oldLinePrefix.Length);
+            str = line.Substring(oldLinePrefix.Length);
             if (newLinePrefix.EndsWith(str))
                 return newLinePrefix.Substring(0, newLinePrefix.Length - str.Length);
         }
