@@ -199,6 +199,7 @@ public class IndexedStorageWriter : IDisposable
         // t is the file's uncompressed start offset within its stream, and p is the stream index.
         // The length e is filled in when the writer is disposed.
         int entryIndex = entries.Add(new StreamOptions.EntryRecord() { a = strings.Intern(path), p = entryStream.index, t = entryStream.BytesWritten, f = lastWriteTime.ToFileTimeUtc() });
+        currentFileIndex = entryIndex;
         return new EntryWriter(this, path, entryIndex, entryStream);
     }
     public void WriteFile(string path, byte[] data, DateTime lastWriteTime, ud5 compression = null, vy3 options = null)
@@ -396,7 +397,16 @@ public class IndexedStorageWriter : IDisposable
 
     public void Dispose()
     {
-        stream.Dispose();
+        try
+        {
+            // Closing any group stream still open releases its temporary stream through the merge.
+            foreach (EntryStream groupStream in groupStreams)
+                groupStream?.Dispose();
+        }
+        finally
+        {
+            stream.Dispose();
+        }
     }
 
     private class EntryStream : cy2, IDisposable
