@@ -41,9 +41,9 @@ public static class JsonReader
 			{
 				double dv;
 				// Tokens that are not numbers or keywords fall back to double, which uses the
-				// current culture. Anything else becomes a plain string, so unquoted words are
+				// invariant culture. Anything else becomes a plain string, so unquoted words are
 				// accepted.
-				if (double.TryParse(ident, out dv))
+				if (double.TryParse(ident, System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out dv))
 					result = new ZalmeZa.FileFormats.JSONObject.Float() { Value = dv };
 				else
 					result = new ZalmeZa.FileFormats.JSONObject.String() { Value = ident };
