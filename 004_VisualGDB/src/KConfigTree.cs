@@ -64,9 +64,9 @@ public partial class KConfigTree : ObservableBase
                     string newEntry = value?.Choice?.Name;
                     Context.WriteConfigString(prevEntry, ConfigValue.FromBool(false));
                     Context.WriteConfigString(newEntry, ConfigValue.FromBool(true));
-                    // Short-circuit: if clearing the previous option already counts as modified,
-                    // the new option's write into _initialValues is skipped.
-                    _isModified = _initialValues.TryWrite(prevEntry, ConfigValue.FromBool(false)) || _initialValues.TryWrite(newEntry, ConfigValue.FromBool(true));
+                    // Both writes into _initialValues always run; either one changing counts
+                    // as modified.
+                    _isModified = _initialValues.TryWrite(prevEntry, ConfigValue.FromBool(false)) | _initialValues.TryWrite(newEntry, ConfigValue.FromBool(true));
                 }
                 // The field is assigned only after the context writes, so prevEntry above still
                 // names the option that was selected before.
