@@ -260,7 +260,7 @@ class KeilBspSynthesizer
 	{
 		// The pack folder is a sibling of the toolchain directory, e.g. "C:\Keil\ARM" gives
 		// "C:\Keil\pack".
-		yield return Path.GetFullPath(Path.Combine(preferredKeilDirectory, @"..\pack"));
+		yield return Path.GetFullPath(Path.Combine(preferredKeilDirectory ?? "", @"..\pack"));
 		yield return Path.Combine(AppHost.DataDirectory, "Arm\\Packs");
 		foreach (var extraDirectory in (AppHost.ActionRunner.Settings.Embedded.Keil.ExtraPackDirectories ?? "").Split(';'))
 		{
