@@ -110,10 +110,14 @@ public class KeyedFileStore<TKey, TValue> where TValue : class, new()
 
         // Default timestamp forces the next Find to reread, unless Add below records the saved
         // time.
-        var newEntry = new FileEntry(this, fileName, key, obj, default(DateTime));
-        this.entriesByFileName[fileName] = newEntry;
-        var res = newEntry;
-        this.entriesByKey[key] = res;
+        FileEntry res;
+        lock (entryLock)
+        {
+            var newEntry = new FileEntry(this, fileName, key, obj, default(DateTime));
+            this.entriesByFileName[fileName] = newEntry;
+            res = newEntry;
+            this.entriesByKey[key] = res;
+        }
         res.Add(obj);
         return res;
     }
