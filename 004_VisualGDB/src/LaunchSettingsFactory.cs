@@ -153,9 +153,9 @@ static class LaunchSettingsFactory
         if (RemoteHostSettings.IsValid(settings.RemoteHost))
         {
             // For a valid remote host, the default toolchain of that host is used. Its GDB is then
-            // replaced by GDBBinaryOverride, which may be null.
+            // replaced by GDBBinaryOverride when one is set.
             toolchain = DefaultToolchainFactory.CreateDefaultToolchain(settings.RemoteHost.HostName, false).Toolchain;
-            toolchain.GDB = settings.GDBBinaryOverride;
+            toolchain.GDB = settings.GDBBinaryOverride ?? toolchain.GDB;
         }
         else
         {
