@@ -369,44 +369,51 @@ internal class LibraryResolver
     private static string[] ReadDefinedSymbols(string path, NameDemangler demangler)
     {
         var stream = new BufferedStream(File.Open(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
-        byte[] header = new byte[16];
-        if (stream.Read(header, 0, header.Length) != header.Length)
-        {
-            stream.Dispose();
-            return null;
-        }
-
         List<ElfSymbol> symbols = null;
-        if (ElfBase.IsElfFile(header))
+        try
         {
-            using (var elf = new ElfBase(stream, ElfBase.LoadCallback.Default, true, null, null, false))
+            byte[] header = new byte[16];
+            if (stream.Read(header, 0, header.Length) != header.Length)
             {
-                if (!elf.IsValid)
-                    return null;
-                symbols = elf.LoadSymbols(ResolverOptions.Default);
+                stream.Dispose();
+                return null;
             }
-        }
-        else if (ArArchive.IsArchive(header))
-        {
-            using (var archive = new ArArchive(stream))
+
+            if (ElfBase.IsElfFile(header))
             {
-                if (archive.IsValid)
+                using (var elf = new ElfBase(stream, ElfBase.LoadCallback.Default, true, null, null, false))
                 {
-                    symbols = new List<ElfSymbol>();
-                    foreach (var member in archive.Members)
+                    if (!elf.IsValid)
+                        return null;
+                    symbols = elf.LoadSymbols(ResolverOptions.Default);
+                }
+            }
+            else if (ArArchive.IsArchive(header))
+            {
+                using (var archive = new ArArchive(stream))
+                {
+                    if (archive.IsValid)
                     {
-                        using (var elf = new ElfBase(member.OpenStream(), ElfBase.LoadCallback.Default, true, null, null, false))
+                        symbols = new List<ElfSymbol>();
+                        foreach (var member in archive.Members)
                         {
-                            if (!elf.IsValid)
-                                continue;
-                            symbols.AddRange(elf.ReadSymbolTable(ResolverOptions.Default, false).EnsureNotNull());
+                            using (var elf = new ElfBase(member.OpenStream(), ElfBase.LoadCallback.Default, true, null, null, false))
+                            {
+                                if (!elf.IsValid)
+                                    continue;
+                                symbols.AddRange(elf.ReadSymbolTable(ResolverOptions.Default, false).EnsureNotNull());
+                            }
                         }
                     }
                 }
             }
+            else
+                stream.Dispose();
         }
-        else
+        finally
+        {
             stream.Dispose();
+        }
 
         if (symbols == null)
             return null;
