@@ -40,7 +40,7 @@ public static class LineInfoDecoder
         if (!rowCollector.Collect)
             return null;
 
-        return new LineSequence(rowCollector.Entries, rowCollector.Files?.FirstOrDefault());
+        return new LineSequence(rowCollector.Entries, rowCollector.Files?.FirstOrDefault(f => f != null));
     }
 
     private static SourceFile checkedGetFile(LineProgram program, List<SourceFile> files, ushort fileRegIdx)
@@ -67,7 +67,7 @@ public static class LineInfoDecoder
             long end = program.End;
             LineStateMachine state = new LineStateMachine(program, handler);
 
-            while (position < end)
+            while (position < end && position < reader.GetLength())
             {
                 byte opcode = reader.ReadByte(ref position);
                 if (opcode == 0)
