@@ -262,6 +262,11 @@ internal partial class CallgrindProfiler : ProfilerSessionBase
         {
             if (logCopyStream != null)
                 logCopyStream.Dispose();
+            if (conversionProcess != null)
+            {
+                conversionProcess.StandardInput.BaseStream.Close();
+                conversionProcess.Dispose();
+            }
         }
     }
 
@@ -363,7 +368,7 @@ internal partial class CallgrindProfiler : ProfilerSessionBase
                     if (!Connection.TryDownloadFile(PathUtil2.Combine(WorkDirectory, newFiles[0]), dumpFile.Path, out error, null))
                         throw new Exception("Failed to fetch " + WorkDirectory + "/" + newFiles[0] + ": " + error);
 
-                    Process converter = CreateLanlaLix(string.Format("\"{0}\"", dumpFile), snapshot.Path);
+                    Process converter = CreateLanlaLix(string.Format("\"{0}\"", dumpFile.Path), snapshot.Path);
                     // Short conversions finish without a window; longer ones show a progress
                     // dialog that can kill the converter.
                     if (!converter.WaitForExit(500))
@@ -422,7 +427,7 @@ internal partial class CallgrindProfiler : ProfilerSessionBase
         try
         {
             // The result and any exception are ignored; this only tries to wake a blocked reader.
-            Connection.RunCommand("echo", "> " + _CallgrindLog, null, null, -1, CommandFlags.None, null);
+            Connection.RunCommand("echo", "> \"" + _CallgrindLog + "\"", null, null, -1, CommandFlags.None, null);
         }
         catch
         {

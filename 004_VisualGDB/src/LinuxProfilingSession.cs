@@ -219,6 +219,11 @@ internal partial class LinuxProfilingSession : ProfilingSessionBase
 		finally
 		{
 			rawCopy?.Dispose();
+			if (converter != null)
+			{
+				converter.StandardInput.BaseStream.Close();
+				converter.Dispose();
+			}
 		}
 	}
 
@@ -359,7 +364,7 @@ internal partial class LinuxProfilingSession : ProfilingSessionBase
 					if (!Target.DownloadFile(PathJoiner.Combine(TargetDirectory, newDumps[0]), rawDump.FilePath, out error, null))
 						throw new Exception("Failed to fetch " + TargetDirectory + "/" + newDumps[0] + ": " + error);
 
-					Process converter = StartReportConverter(string.Format("\"{0}\"", rawDump), snapshot.FilePath);
+					Process converter = StartReportConverter(string.Format("\"{0}\"", rawDump.FilePath), snapshot.FilePath);
 					// Short conversions finish without a progress window; longer ones get a
 					// cancellable one that kills the converter.
 					if (!converter.WaitForExit(500))
@@ -408,7 +413,7 @@ internal partial class LinuxProfilingSession : ProfilingSessionBase
 		try
 		{
 			// Errors are ignored because this only wakes up a blocked reader.
-			Target.RunCommand("echo", "> " + m_LogFilePath, null, null, null, -1, CommandFlags.None);
+			Target.RunCommand("echo", "> \"" + m_LogFilePath + "\"", null, null, null, -1, CommandFlags.None);
 		}
 		catch
 		{
