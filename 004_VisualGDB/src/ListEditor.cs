@@ -172,6 +172,7 @@ public class ListEditor : ControlBase
 
             if (form.ShowDialogTracked() == DialogResult.OK)
                 Text = JoinItems(form.Lines);
+            form.Dispose();
         }
         else if (mode == ListMode.Variables)
         {
@@ -181,6 +182,7 @@ public class ListEditor : ControlBase
 
             if (form.ShowDialogTracked() == DialogResult.OK)
                 Text = JoinItems(form.Items);
+            form.Dispose();
         }
         else if (mode == ListMode.Directories || mode == ListMode.RecursiveDirectories)
         {
@@ -192,6 +194,7 @@ public class ListEditor : ControlBase
             form.HostSettings = remoteHost;
             if (((DpiAwareForm)form).ShowDialogTracked() == DialogResult.OK)
                 Text = JoinItems(form.Items);
+            form.Dispose();
         }
         else if (mode == ListMode.Filters)
         {
@@ -200,6 +203,7 @@ public class ListEditor : ControlBase
             form.Exclusion = SplitItems(text);
             if (form.ShowDialogTracked() == DialogResult.OK)
                 Text = JoinItems(form.Exclusion);
+            form.Dispose();
         }
         else if (mode == ListMode.Files)
         {
@@ -209,6 +213,7 @@ public class ListEditor : ControlBase
 
             if (form.ShowDialogTracked() == DialogResult.OK)
                 Text = JoinItems(form.Lines);
+            form.Dispose();
         }
     }
 
