@@ -150,7 +150,7 @@ public partial class LiveSymbolParser : ILiveSymbolParser, IDisposable, ya1
 				return member;
 			}
 
-			public IPinnedVariableStructMember[] AllMembers => ibg.Values.OrderBy(m => m.Offset).ToArray();
+			public IPinnedVariableStructMember[] AllMembers => ibg == null ? new IPinnedVariableStructMember[0] : ibg.Values.OrderBy(m => m.Offset).ToArray();
 
 			private PinnedStructMember CreateMember(o61.k.bxc member)
 			{
