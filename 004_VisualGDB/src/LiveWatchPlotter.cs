@@ -66,7 +66,8 @@ class LiveWatchPlotter:ObservableBase, IPlottingController,ChartHost
     viewer.ResetLiveState ();
     colorPool.k ();
     colorPool.g = VisualGDBSettings.ParseColorList (AppHost.ActionRunner.Settings.Embedded.LiveVariables.DefaultColors).ToList ();
-    graphs.Clear ();
+    lock (graphs)
+      graphs.Clear ();
     startTime = DateTime.Now;
     totalPausedTime = TimeSpan.Zero;
     pauseStart = DateTime.MinValue;
