@@ -148,6 +148,10 @@ public class LogcatControl : TerminalHostBase, ILineListener
 				return;
 			}
 			this.tscbCurrent.Visible = true;
+			if (this.tscbCurrent.SelectedIndex == 0)
+			{
+				this.ApplyFilter();
+			}
 			this.tscbCurrent.SelectedIndex = 0;
 		}
 	}
