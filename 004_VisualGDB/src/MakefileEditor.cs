@@ -63,7 +63,7 @@ class MakefileEditor
     /// <summary>
     /// Group 2 is everything after the assignment operator; "+=" lines do not match.
     /// </summary>
-    static Regex AppAbiRegex = new Regex(@"^[ \t]*APP_ABI[ \t]+(=|:=)(.*)$");
+    static Regex AppAbiRegex = new Regex(@"^[ \t]*APP_ABI[ \t]*(=|:=)(.*)$");
 
     public static string ReadAppAbi(string path)
     {
