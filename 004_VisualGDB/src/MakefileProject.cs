@@ -75,7 +75,7 @@ internal partial class MakefileProject : BaseActiveMakefileProject, IMakefileMai
             throw new Exception("Failed to locate the primary makefile for the current target");
         }
 
-        DefaultSettings mkFile = t1.g2(primaryEffectiveMakefileForCurrentConfiguration.c + "/Makefile");
+        DefaultSettings mkFile = t1.g2(t1.g2(primaryEffectiveMakefileForCurrentConfiguration.c).d + "\\Makefile");
         t1.a_8.o(mkFile, "PROJECT_NAME", null, gy3.i1.c, kf1.b).g = es.i(a);
         // The cached name is updated only after the makefile write succeeds.
         v1 = a;
