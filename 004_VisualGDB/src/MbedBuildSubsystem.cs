@@ -224,7 +224,9 @@ internal partial class MbedBuildSubsystem : ProjectSubsystemBase
 				}
 			}
 		}
-		foreach (LibraryGraph.LibraryNode node in testGraph.b.Values)
+		LibraryGraph.LibraryNode[] testNodes = testGraph.b.Values.ToArray<LibraryGraph.LibraryNode>();
+		testGraph.b = new Dictionary<SourcePath, LibraryGraph.LibraryNode>();
+		foreach (LibraryGraph.LibraryNode node in testNodes)
 		{
 			// Same output-to-build folder rewrite as for the main graph, done before matching so
 			// test paths agree with the main state.
@@ -232,6 +234,7 @@ internal partial class MbedBuildSubsystem : ProjectSubsystemBase
 			{
 				node.g = new SourcePath(node.g.d, relativeBuildDir + node.g.a.Substring(relativeOutputDir.Length));
 			}
+			testGraph.b[node.g] = node;
 		}
 		TestCaseBinary[] binaries = MatchTestCaseBinaries(testCases, testGraph);
 		for (int index = 0; index < binaries.Length; index++)
@@ -868,9 +871,24 @@ internal partial class MbedBuildSubsystem : ProjectSubsystemBase
 
 		public void Dispose()
 		{
+			Exception error = null;
 			foreach (SessionEntry entry in sessions)
 			{
-				entry.Session.Dispose();
+				try
+				{
+					entry.Session.Dispose();
+				}
+				catch (Exception ex)
+				{
+					if (error == null)
+					{
+						error = ex;
+					}
+				}
+			}
+			if (error != null)
+			{
+				throw error;
 			}
 		}
 

@@ -214,10 +214,13 @@ partial class MbedBuildSystem : ProjectBuildBase
 				librarySources.Add(librarySource);
 		}
 
-		foreach (var node in testModel.Targets.Values)
+		var testNodes = testModel.Targets.Values.ToArray();
+		testModel.Targets.Clear();
+		foreach (var node in testNodes)
 		{
 			if (node.Output.RelativePath.StartsWith(relativeDumpDir + "\\"))
 				node.Output = new ComponentEntry(node.Output.Root, relativeBuildDir + node.Output.RelativePath.Substring(relativeDumpDir.Length));
+			testModel.Targets[node.Output] = node;
 		}
 
 		foreach (var entry in MatchTestCases(testCaseList, testModel))
@@ -809,8 +812,20 @@ partial class MbedBuildSystem : ProjectBuildBase
 		{
 			// Only servers that were queued are disposed, in queue order. The run in progress is
 			// stopped separately through Stop.
+			Exception error = null;
 			foreach (var run in pendingRuns)
-				run.Server.Dispose();
+			{
+				try
+				{
+					run.Server.Dispose();
+				}
+				catch (Exception ex)
+				{
+					error = error ?? ex;
+				}
+			}
+			if (error != null)
+				throw error;
 		}
 
 		public void LineReceived(CommandChannel channel, SwitchState kind, string lineText)
