@@ -837,6 +837,7 @@ internal partial class MbedBuildSubsystem : ProjectSubsystemBase
 					catch
 					{
 					}
+					serverProcessGuard?.Dispose();
 					throw new Exception("Failed to stop the command line dumper server");
 				}
 			}
@@ -853,6 +854,7 @@ internal partial class MbedBuildSubsystem : ProjectSubsystemBase
 					catch
 					{
 					}
+					serverProcessGuard?.Dispose();
 					throw new Exception("Command line dump server did not exit correctly");
 				}
 			}

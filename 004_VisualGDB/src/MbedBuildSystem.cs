@@ -104,7 +104,7 @@ partial class MbedBuildSystem : ProjectBuildBase
 			var mbedSettings = ((ProjectContext4)Context).Configuration.Build as MbedBuildSubsystemSettings;
 			// A null settings object or a null list gives an empty loop. An entry that fails to
 			// expand or resolve is skipped without affecting the others.
-			foreach (string dir in mbedSettings?.ExtraSourceDirectories.EnsureNotNull())
+			foreach (string dir in (mbedSettings?.ExtraSourceDirectories).EnsureNotNull())
 			{
 				try
 				{
@@ -759,6 +759,7 @@ partial class MbedBuildSystem : ProjectBuildBase
 						DumperProcess.Kill();
 					}
 					catch { }
+					ServerHandle?.Dispose();
 					throw new Exception("Failed to stop the command line dumper server");
 				}
 			}
@@ -774,6 +775,7 @@ partial class MbedBuildSystem : ProjectBuildBase
 						DumperProcess.Kill();
 					}
 					catch { }
+					ServerHandle?.Dispose();
 					throw new Exception("Command line dump server did not exit correctly");
 				}
 			}
