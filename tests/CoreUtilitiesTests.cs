@@ -185,6 +185,34 @@ public class CoreUtilitiesTests : IDisposable
         Assert.True(second.Started.WaitOne(0));
     }
 
+    class CountingJob : IWorkItem
+    {
+        public int Runs, Disposals;
+        public bool NeedsGUIThreadCompletion => false;
+        public void Run(IWorkProcessor processor) { Interlocked.Increment(ref Runs); Thread.Sleep(300); }
+        public void CompleteFromGUIThread() => throw new InvalidOperationException();
+        public void Dispose() => Interlocked.Increment(ref Disposals);
+    }
+
+    [Fact]
+    public void BackgroundJobRunnerRunsAJobSubmittedAfterCancelOnce()
+    {
+        var runner = new BackgroundJobRunner(null, ex => throw ex);
+        var first = new BlockingJob(true);
+        Assert.True(runner.Submit(first));
+        Assert.True(first.Started.WaitOne(10000));
+
+        runner.Cancel();
+        var next = new CountingJob();
+        Assert.True(runner.Submit(next));
+
+        Assert.True(first.Disposed.WaitOne(10000));
+        Assert.True(SpinWait.SpinUntil(() => Volatile.Read(ref next.Disposals) != 0, 10000));
+        Thread.Sleep(500);
+        Assert.Equal(1, next.Runs);
+        Assert.Equal(1, next.Disposals);
+    }
+
     [Fact]
     public void VarintsTakeSevenBitsAByteAndSignExtendOnRequest()
     {
