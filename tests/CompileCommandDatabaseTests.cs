@@ -24,4 +24,21 @@ public class CompileCommandDatabaseTests
             File.Delete(file);
         }
     }
+
+    [Fact]
+    public void EscapedBackslashesAndQuotesAreDecoded()
+    {
+        string file = Path.GetTempFileName();
+        File.WriteAllText(file, "[{ \"directory\": \"C:\\\\src\", \"command\": \"gcc -c main.c -DNAME=\\\"x\\\"\", \"file\": \"main.c\" }]\n");
+        try
+        {
+            var command = new CompileCommandDatabase(file).Commands.Single();
+            Assert.Equal("C:\\src", command.Directory);
+            Assert.Equal("gcc -c main.c -DNAME=\"x\"", command.Command);
+        }
+        finally
+        {
+            File.Delete(file);
+        }
+    }
 }
