@@ -263,6 +263,19 @@ public class CodeSenseTests
     }
 
     [Fact]
+    public void ClangFormatValueKeepsAQuotedHashAndAChangedLineKeepsItsComment()
+    {
+        var config = new ClangFormatConfig(new[] { "---", "CommentPragmas: '^ #pragma'", "ColumnLimit: 80 # wide", "..." });
+
+        Assert.Equal("'^ #pragma'", ((dc1.a.b)config.ToDocument().c[0]).c);
+
+        var reference = new dc1();
+        reference.c.Add(Scalar("CommentPragmas", "'^ #pragma'"));
+        reference.c.Add(Scalar("ColumnLimit", "100"));
+        Assert.Equal(new[] { "Changed at line 2 : ColumnLimit: 100 # wide" }, config.Compare(reference).Select(i => i.ToString()).ToArray());
+    }
+
+    [Fact]
     public void OutlineOfAFileWithConditionalBranchesMarksTheSkippedBranchInactive()
     {
         // The engine saw the condition on the #if line and the code of the #else branch.
