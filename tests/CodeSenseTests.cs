@@ -351,6 +351,32 @@ public class CodeSenseTests
         }
     }
 
+    [Fact]
+    public void ClangTargetSharingAMacroWithALaterTargetIsStillPicked()
+    {
+        string dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), System.Guid.NewGuid().ToString());
+        System.IO.Directory.CreateDirectory(dir);
+        try
+        {
+            var info = new CppEngine.ClangEngineTuningInfo
+            {
+                KnownTargets = new[]
+                {
+                    new CppEngine.ClangEngineTuningInfo.KnownTarget { ID = "arm", ExpectedMacros = new[] { "__arm__", "__thumb__" } },
+                    new CppEngine.ClangEngineTuningInfo.KnownTarget { ID = "armv8", ExpectedMacros = new[] { "__arm__", "__ARM_ARCH_8A__" } },
+                }
+            };
+            BSPEngine.XmlTools.SaveObject(info, System.IO.Path.Combine(dir, CppEngine.ClangEngineTuningInfo.FileName));
+
+            Assert.Equal(new[] { "--target=arm" }, ClangTargetFlags.BuildTargetFlags(dir,
+                new[] { "__arm__", "__thumb__" }.Select(n => new Dravidor.ProjectSystems.CodeModel.Reconstructed.CodeModelEntry.PreprocessorMacro { Key = n })).ToArray());
+        }
+        finally
+        {
+            System.IO.Directory.Delete(dir, true);
+        }
+    }
+
     static void PutInt(List<byte> data, int value) => data.AddRange(BitConverter.GetBytes(value));
 
     static void PutString(List<byte> data, string value)
