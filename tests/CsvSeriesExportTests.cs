@@ -36,4 +36,22 @@ public class CsvSeriesExportTests
             File.Delete(path);
         }
     }
+
+    [Fact]
+    public void AnEmptySeriesGivesAnEmptyColumn()
+    {
+        var plain = new ChartSeries2("a");
+        plain.AddPoints(new[] { new DataPoint(0, 1), new DataPoint(2, 3) });
+        string path = Path.GetTempFileName();
+        try
+        {
+            new CsvSeriesExporter(new ChartSeries[] { plain, new ChartSeries2("e") }, new ValueFormattingOptions(10, false)).ExportCsv(path);
+            string separator = System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator == "," ? ";" : ",";
+            Assert.Equal(new[] { "Time,a,e", "0,1,", "2,3," }, File.ReadAllLines(path).Select(l => l.Replace(separator, ",")).ToArray());
+        }
+        finally
+        {
+            File.Delete(path);
+        }
+    }
 }
