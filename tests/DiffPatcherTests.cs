@@ -40,4 +40,19 @@ public class DiffPatcherTests
 		Assert.Contains("ambiguous", Assert.Single(rejected).Reason);
 		Assert.Empty(patches.FileEdits);
 	}
+
+	[Fact]
+	public void ARejectedFileDoesNotStopTheEditsOfTheFilesAfterIt()
+	{
+		var ambiguous = Sent("a.c", "x++;", "y++;", "x++;");
+		var sent = Sent("main.c", "int main()", "{", "    return 0;", "}");
+		var patches = new SemanticPatchSet();
+
+		new DiffPatcher(new[] { ambiguous, sent }, null).ApplyEdits(1, new[] { Reply("a.c", "-x++;", "+x--;"), Reply("main.c", "@@ -1,4 +1,4 @@", " {", "-    return 0;", "+    return 1;", " }") }, patches, out var rejected);
+
+		Assert.Contains("ambiguous", Assert.Single(rejected).Reason);
+		var edit = Assert.Single(Assert.Single(patches.FileEdits).Edits);
+		Assert.Equal(sent.Source.Path, edit.File);
+		Assert.Equal(new[] { "    return 1;" }, edit.NewLines);
+	}
 }
