@@ -95,6 +95,18 @@ int main(void) { return add(20, 22) == 42 ? 0 : 1; }
     }
 
     [Fact]
+    public void ABreakpointDeletedByAStepCanBeCreatedAgain()
+    {
+        var tag = new EmbeddedIntegrationTest.BreakpointRequest.CodeTag { RelativeFilePath = "prog.c", Name = "sum_computed" };
+        var packets = Run(
+            new Step.CreateBreakpoint { BreakpointNumber = 1, BreakpointRequest = tag },
+            new Step.ModifyBreakpoint { BreakpointNumber = 1, Action = BreakpointAction.Delete },
+            new Step.CreateBreakpoint { BreakpointNumber = 1, BreakpointRequest = tag },
+            new Step.ResumeExecution { Type = ResumeExecutionType.Continue, ExpectedBreakpoint = 1 });
+        Assert.DoesNotContain(packets, p => p is TestReportingProtocolReader.TestFailedPacket);
+    }
+
+    [Fact]
     public void FailedConditionIsReported()
     {
         var packets = Run(StopAtTag("sum == 41"));
