@@ -34,8 +34,9 @@ public class GdbStubStartupTests
     {
         public readonly List<string> Commands = new List<string>();
         public string Breakpoint;
+        public string[] Output = new string[0];
         int _Checks;
-        public SimpleGDBCommandResult RunGDBCommand(string command, bool expandSystemVariables = true) { Commands.Add(command); return new SimpleGDBCommandResult { MainStatus = "^done", StubOutput = new string[0] }; }
+        public SimpleGDBCommandResult RunGDBCommand(string command, bool expandSystemVariables = true) { Commands.Add(command); return new SimpleGDBCommandResult { MainStatus = "^done", StubOutput = Output }; }
         public string EvaluateExpression(string expression) => _Checks++ == 0 ? "0" : "1";
         public ILoadProgressReporter CreateScopedProgressReporter(string caption, string[] stages) => new Progress();
         public void RequestInitialBreakpoint(string initialHardBreakpointExpression) => Breakpoint = initialHardBreakpointExpression;
@@ -76,9 +77,26 @@ public class GdbStubStartupTests
         };
     }
 
+    /// <summary>
+    /// One step checked by the stub's output alone ("@" and a regex), with no condition on it.
+    /// </summary>
+    class Verify : ICustomStartupSequenceBuilder
+    {
+        public string ID => "verify";
+        public string Title => "Verifying FLASH";
+        public string FirstStepName => "Preparing";
+        public string SecondStepName => "Verifying";
+        public CustomStartupSequence BuildSequence(string targetPath, Dictionary<string, string> systemVariables, Dictionary<string, string> parameters, LiveMemoryLineHandler logger) => new CustomStartupSequence
+        {
+            Steps = new[] { new CustomStartupSequence.Step { Commands = new[] { "mon verify" }, ResultCheckExpression = @"@^verified (\d+)$" } },
+            InitialHardBreakpointExpression = "main",
+        };
+    }
+
     class Extension : IDebugMethodExtension2
     {
-        public ICustomStartupSequenceBuilder[] StartupSequences => new ICustomStartupSequenceBuilder[] { new Flash() };
+        public ICustomStartupSequenceBuilder Sequence = new Flash();
+        public ICustomStartupSequenceBuilder[] StartupSequences => new ICustomStartupSequenceBuilder[] { Sequence };
         public void AdjustDebugMethod(LoadedBSP.ConfiguredMCU mcu, ConfiguredDebugMethod method) { }
     }
 
@@ -114,5 +132,19 @@ public class GdbStubStartupTests
         session = new Session();
         stub.ConnectGDBToStub(host, session);
         Assert.Equal("mon mode skip", session.Commands[1]);
+    }
+
+    [Fact]
+    public void AcceptsAMatchingStubOutputLineOfAStepWithoutACondition()
+    {
+        var method = new DebugMethod { ID = "test.stub", GDBStubCommand = new CommandLineToolLaunchInfo { Command = "stub", Arguments = "" }, GDBStartupCommands = new[] { "$$verify$$" } };
+        var configured = new ConfiguredDebugMethod(new LoadedBSP.LoadedDebugMethod(method, null, "."), default(DebugMethodReference), m => new GdbStubDebugMethodController(m)) { Extension = new Extension { Sequence = new Verify() } };
+        var host = new Host();
+        var stub = configured.Controller.StartGDBStub(host, new DebugStartContext { Method = configured });
+
+        var session = new Session { Output = new[] { "verified 1" } };
+        stub.ConnectGDBToStub(host, session);
+        Assert.Equal(new[] { "mon verify" }, session.Commands);
+        Assert.Equal("main", session.Breakpoint);
     }
 }
