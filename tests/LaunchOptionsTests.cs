@@ -111,4 +111,21 @@ public class LaunchSettingsFactoryTests
 
         Assert.Throws<System.Exception>(() => LaunchSettingsFactory.CreateProjectSettings(new GDBSessionLaunchOptions { MainSettingsFile = missing }));
     }
+
+    [Fact]
+    public void AQuickDebugPresetOnARemoteHostWithNoGDBGivenRunsTheHostsGDB()
+    {
+        var missing = new ProjectSettingsFileInfo(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".vgdbsettings"));
+        var preset = new VisualGDB.Add_In.QuickDebugPreset
+        {
+            Settings = new VisualGDB.Add_In.ProgramQuickDebugSettings
+            {
+                RemoteHost = new ZalmeZa.Commands.RemoteHostSettings { HostName = "pi", Transport = ZalmeZa.Commands.TransportType.SSH },
+                DebuggedProgram = new ZalmeZa.Commands.CommandLineAction { Command = "/home/pi/app" },
+            },
+        };
+        var settings = LaunchSettingsFactory.CreateProjectSettings(new GDBSessionLaunchOptions { MainSettingsFile = missing, QuickDebugPreset = preset });
+        var gdb = Assert.IsType<GDBLaunchParametersCustom>(Assert.IsType<RemoteDebugSubsystemSettings>(settings.Debug).LaunchGDBSettings);
+        Assert.Equal("gdb", gdb.GDBCommandLine.Command);
+    }
 }
