@@ -209,4 +209,35 @@ public class CMakeDebugSessionTests : IDisposable
         Assert.True(server.Join(5000));
         session.Dispose();
     }
+
+    [Fact]
+    public void ListsAVariablesChildrenWhenTheyAreAskedForBeforeTheirCount()
+    {
+        var stops = new BlockingCollection<SessionStoppedEventArgs>();
+        var session = new CMakeDebugSession(Open(SaveProject()), "127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port, null);
+        session.Stopped += (s, e) => stops.Add(e);
+        var server = new Thread(() =>
+        {
+            Accept();
+            Send(HLDP.PacketType.scTargetStopped, StopAt(HLDP.TargetStopReason.InitialBreakIn, 0, 4));
+        });
+        server.Start();
+        session.Start();
+        Assert.True(server.Join(5000));
+        Assert.True(stops.TryTake(out _, 5000));
+
+        var frame = session.SelectThread(1).GetStackFrames(PermissionFlags2.None, 0, 1, default(CommandOptions2))[0];
+        server = new Thread(() =>
+        {
+            Expect(HLDP.PacketType.csCreateExpression);
+            Send(HLDP.PacketType.scExpressionCreated, new CreateExpressionReply { Expression = new ExpressionChild { EvaluationID = 5, Name = "SOURCES", Type = "list", Value = "", ChildCount = 1 } });
+            Expect(HLDP.PacketType.csQueryExpressionChildren);
+            Send(HLDP.PacketType.scExpressionChildrenQueried, new ExpressionChildrenReply { Children = new[] { new ExpressionChild { EvaluationID = 6, Name = "0", Value = "main.c" } } });
+        });
+        server.Start();
+        var list = ((VisualGDBExpressions.FrameEvaluator)session.CreateFrameEvaluator(frame)).CreateExpressionWithContext("SOURCES", 10, null, null);
+        Assert.Equal("main.c", list.Children.QueryChildren(0, 5).Children.Single().Value.ToString());
+        Assert.True(server.Join(5000));
+        session.Dispose();
+    }
 }
