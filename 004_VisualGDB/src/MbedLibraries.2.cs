@@ -78,7 +78,7 @@ internal partial class MbedLibraries
 
     public void RemoveTest(TestItem test)
     {
-        var testDir = test != null ? test.Entry.Folder.FullPath : null;
+        var testDir = test?.Entry?.Folder?.FullPath;
         if (testDir == null || !Directory.Exists(testDir))
             throw new Exception("Unable to locate the test folder");
 
