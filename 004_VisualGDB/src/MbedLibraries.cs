@@ -92,7 +92,7 @@ internal partial class MbedLibraries : ProjectBackendBase
         string parent = Project.GetTargetLocation(target.Item).FullPath;
 
         if (newName != null)
-            Directory.Move(parent, PathNames.CombineNormalized(parent, PathNames.GetFileName(newName)));
+            Directory.Move(parent, PathNames.CombineNormalized(Path.GetDirectoryName(parent), PathNames.GetFileName(newName)));
         else if (checkForEmptyFolder)
             FileOperations.AutoDeleteEmptyFolder(parent);
         else
