@@ -876,7 +876,7 @@ internal partial class MbedProject : FileSearch, IHighLevelHeaderDiscoveryTipPro
 				double num;
 				// The regex only captures values with a decimal point. For example, "[ 42.5%]"
 				// gives a progress of 0.425.
-				if (double.TryParse(match.Groups[1].Value, out num))
+				if (double.TryParse(match.Groups[1].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out num))
 				{
 					progress = new n63
 					{
