@@ -569,9 +569,17 @@ partial class MbedProjectProvider : ProjectBuildBase
             RunMbedDeploy(settingsFile, projectToWriteTo);
 
         var sessionSequence = new DumperSessionSequence(outputSink, this);
-        sessionSequence.AddSession(CreateSingleQueryObject(sessionSequence, settingsFile, projectToWriteTo, commandDumperRoot, false), "Querying project structure");
-        if(TestsEnabled)
-            sessionSequence.AddSession(CreateSingleQueryObject(sessionSequence, settingsFile, projectToWriteTo, commandDumperRoot, true), "Querying test structure");
+        try
+        {
+            sessionSequence.AddSession(CreateSingleQueryObject(sessionSequence, settingsFile, projectToWriteTo, commandDumperRoot, false), "Querying project structure");
+            if(TestsEnabled)
+                sessionSequence.AddSession(CreateSingleQueryObject(sessionSequence, settingsFile, projectToWriteTo, commandDumperRoot, true), "Querying test structure");
+        }
+        catch
+        {
+            sessionSequence.Dispose();
+            throw;
+        }
         sessionSequence.Start();
         return sessionSequence;
     }
@@ -644,32 +652,39 @@ partial class MbedProjectProvider : ProjectBuildBase
         {
             base.Dispose();
             var proc = StartCommandLineApp("--com_dravidor_stop_dump_server");
-            var waitHandles = new WaitHandle[] { WaitHandleFactory.FromProcess(proc), ServerProcess == null ? null : WaitHandleFactory.FromProcess(ServerProcess) };
-            if (WaitHandle.WaitAny(DataExtensions.WhereNotNullArray(waitHandles), 5000) != 0 || proc.ExitCode != 0)
+            try
             {
-                if (!ServerProcess?.HasExited == true)
+                var waitHandles = new WaitHandle[] { WaitHandleFactory.FromProcess(proc), ServerProcess == null ? null : WaitHandleFactory.FromProcess(ServerProcess) };
+                if (WaitHandle.WaitAny(DataExtensions.WhereNotNullArray(waitHandles), 5000) != 0 || proc.ExitCode != 0)
                 {
-                    try
+                    if (!ServerProcess?.HasExited == true)
                     {
-                        ServerProcess.Kill();
+                        try
+                        {
+                            ServerProcess.Kill();
+                        }
+                        catch { }
+                        throw new Exception("Failed to stop the command line dumper server");
                     }
-                    catch { }
-                    throw new Exception("Failed to stop the command line dumper server");
                 }
+                if (ServerProcess != null)
+                    if (!ServerProcess.WaitForExit(5000) || ServerProcess.ExitCode != 0)
+                    {
+                        try
+                        {
+                            ServerProcess.Kill();
+                        }
+                        catch { }
+                        throw new Exception("Command line dump server did not exit correctly");
+                    }
+                if (IsDebug)
+                    ToolchainRegistry.InvokeOnUIThread(() => DebugNotice.Show("Please confirm that the debug build of the command line dumper has finished processing"));
             }
-            if (ServerProcess != null)
-                if (!ServerProcess.WaitForExit(5000) || ServerProcess.ExitCode != 0)
-                {
-                    try
-                    {
-                        ServerProcess.Kill();
-                    }
-                    catch { }
-                    throw new Exception("Command line dump server did not exit correctly");
-                }
-            if (IsDebug)
-                ToolchainRegistry.InvokeOnUIThread(() => DebugNotice.Show("Please confirm that the debug build of the command line dumper has finished processing"));
-            ServerJob?.Dispose();
+            finally
+            {
+                proc.Dispose();
+                ServerJob?.Dispose();
+            }
         }
     }
 
@@ -705,8 +720,21 @@ partial class MbedProjectProvider : ProjectBuildBase
 
         public void Dispose()
         {
+            Exception firstError = null;
             foreach (var entry in Sessions)
-                entry.Session.Dispose();
+            {
+                try
+                {
+                    entry.Session.Dispose();
+                }
+                catch (Exception ex)
+                {
+                    if (firstError == null)
+                        firstError = ex;
+                }
+            }
+            if (firstError != null)
+                throw firstError;
         }
 
         public void LineReceived(ProcessHandle handle, OutputSource source, string line)
