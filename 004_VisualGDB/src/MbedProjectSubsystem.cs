@@ -472,7 +472,8 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 		// the active test case list.
 		if (overrides is MbedTestBuildRequest overrideCtx)
 		{
-			mbedIDE.TestBuildContext = overrideCtx.Context;
+			if (mbedIDE != null)
+				mbedIDE.TestBuildContext = overrideCtx.Context;
 			return result;
 		}
 
