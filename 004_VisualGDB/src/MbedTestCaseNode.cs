@@ -86,7 +86,7 @@ class MbedTestCaseNode : ProjectTreeItemWithLabelEditing
 		{
 			// A single activation goes through the same path as a multi-selection, with this item
 			// as the only entry.
-			ApplyStateToChildren(_, action, new MbedTestCaseItem[] { this }, out _);
+			ApplyStateToChildren(_, action, new MbedTestCaseItem[] { this }, out ITreeBrowserExec[] affected);
 		}
 
 		public void ApplyStateToChildren(ITreeBrowserSite _, object action, ITreeBrowserExec[] selection, out ITreeBrowserExec[] affected)
