@@ -72,7 +72,7 @@ class MbedTestGroupNode : EditableProjectTreeItem, ITestContainerNode
 					case PropertyTreeViewMessage.DisableTheFile:
 					case PropertyTreeViewMessage.RunTests:
 					case PropertyTreeViewMessage.DebugTests:
-					case PropertyTreeViewMessage.EnableTheFile:
+					case PropertyTreeViewMessage.OpenFile:
 						return true;
 				}
 			}
