@@ -90,9 +90,9 @@ internal class McuDefinitionLoader
                         if (type == null)
                             type = "unsigned";
                         // Builds a dereference of the hex address cast to a pointer, for example
-                        // ((*((unsigned char *)4001)))-style text with the address in hex without
+                        // ((*((unsigned char *)0x4001)))-style text with the address in hex with
                         // a 0x prefix.
-                        expr = string.Format("((*(({0} *){1:x})))", type, reg.Address);
+                        expr = string.Format("((*(({0} *)0x{1:x})))", type, reg.Address);
                         reg.GDBExpression = expr;
                     }
                     string name = set.ExpressionPrefix + reg.Name;
