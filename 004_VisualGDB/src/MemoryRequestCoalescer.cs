@@ -359,7 +359,8 @@ internal class MemoryRequestCoalescer
                 {
                     merge = true;
                 }
-                else if (requests[index].ByteCount != 0 && options.MaxOverheadPercent > 0)
+                else if (requests[index].ByteCount != 0 && options.MaxOverheadPercent > 0
+                    && current.Direction != LiveMemoryIODirection.Write)
                 {
                     ulong gap = requests[index].Address - current.EndAddress;
                     // Overhead is all gap bytes so far over all useful bytes. For example, with no
