@@ -32,13 +32,17 @@ public class MultiStepProgressTests
 		progress.SetRunningTask(step);
 		Assert.True(step.Cancelled);
 
-		// While a step runs, a cancel goes to the step itself.
+		// While a step runs, a cancel goes to the step itself, and the steps set after it are
+		// cancelled too.
 		var next = new Task();
 		var fresh = new MultiStepProgress(new SynchronousDispatcher(null));
 		fresh.SetRunningTask(next);
 		Assert.False(next.Cancelled);
 		fresh.Cancel();
 		Assert.True(next.Cancelled);
-		Assert.False(fresh.IsCancelled);
+		Assert.True(fresh.IsCancelled);
+		var later = new Task();
+		fresh.SetRunningTask(later);
+		Assert.True(later.Cancelled);
 	}
 }

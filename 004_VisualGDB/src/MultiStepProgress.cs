@@ -36,17 +36,16 @@ public class MultiStepProgress : ObservableBase, OutputSink
 	internal void SetRunningTask(IRunningTask task)
 	{
 		this._BackgroundTask = task;
-		// A cancel requested while no task was running is applied as soon as one is set.
+		// A cancel requested earlier is applied to every task set after it.
 		if (_BackgroundTask != null && _AllTasksCanceled)
 			_BackgroundTask.Cancel();
 	}
 
 	internal void Cancel()
 	{
+		_AllTasksCanceled = true;
 		if (_BackgroundTask != null)
 			_BackgroundTask.Cancel();
-		else
-			_AllTasksCanceled = true;
 	}
 
 	void RaiseTasksChanged()
