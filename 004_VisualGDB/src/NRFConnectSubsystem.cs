@@ -351,7 +351,7 @@ internal class NRFConnectSubsystem : ProjectContext3, IHighLevelHeaderDiscoveryT
 
 		// The copy keeps the boards\... layout under BoardRoot, defaulting to the project
 		// directory when BoardRoot is not set.
-		var newDir = Path.Combine(ProjectDeclaration.Macros.Expand(settings.BoardRoot ?? "$(ProjectDir)"), relativeBoarPath);
+		var newDir = Path.Combine(Path.Combine(ProjectDeclaration.ProjectDirectory, ProjectDeclaration.Macros.Expand(settings.BoardRoot ?? "$(ProjectDir)")), relativeBoarPath);
 		if (Directory.Exists(newDir))
 			if (!Dialogs2.Confirm($"{newDir} already exists. Overwrite it?"))
 				throw new OperationCanceledException();
