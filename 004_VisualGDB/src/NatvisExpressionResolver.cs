@@ -318,9 +318,9 @@ internal class NatvisExpressionResolver
             }
             else if (ele.Name == "ExpandedItem")
             {
-                // InnerXml is used as the expression text, and its children are spliced directly
+                // InnerText is used as the expression text, and its children are spliced directly
                 // into this list.
-                string item = ele.InnerXml;
+                string item = ele.InnerText;
                 if (!string.IsNullOrEmpty(item))
                 {
                     IExpression child = eval.CreateExpression(ctx.QualifyExpression(item.ToString()), true);
@@ -600,7 +600,7 @@ internal class NatvisExpressionResolver
                             curArg = "";
                         }
                         else
-                            curArg = str;
+                            curArg += (curArg.Length > 0 && Lexer2.IsIdentifierChar(curArg[curArg.Length - 1]) && str.Length > 0 && Lexer2.IsIdentifierChar(str[0]) ? " " : "") + str;
                     }
                 }
 
@@ -725,8 +725,8 @@ internal class NatvisExpressionResolver
         }
 
         /// <summary>
-        /// Returns numItems even when the range held fewer children. A range that starts after
-        /// startPos yields no items.
+        /// Returns the number of items added, which may be fewer than numItems. A range that starts
+        /// after startPos yields no items.
         /// </summary>
         public int GetChildren(int startPos, int numItems, List<IExpression> items)
         {
@@ -741,7 +741,7 @@ internal class NatvisExpressionResolver
             int numToFetch = Math.Min(Math.Max(0, rng.Children.Count - shift), numItems);
 
             items.AddRange(rng.Children.Skip(shift).Take(numToFetch));
-            return numItems;
+            return numToFetch;
         }
     }
 
