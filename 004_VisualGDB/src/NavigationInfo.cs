@@ -346,7 +346,7 @@ public class NavigationInfo
                 foreach (var relation in relations)
                 {
                     ScopeCandidate dependent;
-                    if (candidates.TryGetValue(relation.e, out dependent))
+                    if (candidates.TryGetValue(relation.e, out dependent) && !dependent.Dependents.Contains(candidate))
                     {
                         candidate.Dependents.Add(dependent);
                         candidates.Remove(relation.e);
@@ -605,7 +605,7 @@ public class NavigationInfo
                             }
                         }
                         else
-                            GetGroup(parent.RawFlags, parent.EntityKind, level, parent.StartOffset, parent.EndOffset, false).Entries.Add(CreateLeaf(scope, true));
+                            GetGroup(parent.RawFlags, parent.EntityKind, level, parent.StartOffset, parent.EndOffset - parent.StartOffset, false).Entries.Add(CreateLeaf(scope, true));
                     }
                     else
                         AddScopes(scope.Children, scope, level + 1);
