@@ -67,9 +67,9 @@ partial class NrfConnectBuildSubsystem : BoardKey, IHighLevelHeaderDiscoveryTipP
 			// otherwise the first other target fills the application node. Later matches of either
 			// kind are ignored.
 			bool ds = r.ZephyrKernelProject.IsMatch(t.f ?? "");
-			if (ds)
+			if (ds && cc.a.e == null)
 				cc.a.e = t.d;
-			else if (cc.d.e == null)
+			else if (!ds && cc.d.e == null)
 				cc.d.e = t.d;
 			foreach (var v in t.b)
 			{
