@@ -251,9 +251,9 @@ static partial class NrfConnectSdk
             VisualGDB.Backend.Subsystems.Build.CMake.CMakeBuildSubsystemSettings.NRFConnectSettings settings =
 (((ProjectContext4)context.Project).Configuration.Build as VisualGDB.Backend.Subsystems.Build.CMake.CMakeBuildSubsystemSettings)?.ProjectModeSettings.EffectiveExtension as VisualGDB.Backend.Subsystems.Build.CMake.CMakeBuildSubsystemSettings.NRFConnectSettings;
 
-            // settings can be null here if the project is not in NRFConnect mode, and this
-            // dereference would then throw; the null-conditional below does not guard this line.
-            string originalVersion = settings.SDKVersion;
+            // settings can be null here if the project is not in NRFConnect mode, and the
+            // version is then null.
+            string originalVersion = settings?.SDKVersion;
 
             if (context.Project.Toolchain?.Identity is ToolchainList.SdkToolchain)
             {
