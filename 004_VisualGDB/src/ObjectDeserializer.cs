@@ -88,6 +88,8 @@ public static class ObjectDeserializer
         var kind = (ValueKind) RawTableRecord.ReadByte(data, ref offset);
         switch (kind)
         {
+            case ValueKind.Null:
+                return null;
             case ValueKind.String2:
                 return new DataValue2.StringValue(RawTableRecord.ReadString(data, ref offset));
             case ValueKind.Reference:
