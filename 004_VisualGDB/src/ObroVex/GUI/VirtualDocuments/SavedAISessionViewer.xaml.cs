@@ -254,10 +254,10 @@ namespace ObroVex.GUI.VirtualDocuments
 								}
 
 								int lineIndex = allLines.Count;
-								// A tool result is stored as a single styled line even if its text
-								// holds line breaks, so line indexes after it can differ from the
-								// editor's line numbers.
-								allLines.Add(new StyledLine(lineColor, displayedText));
+								// A tool result is stored as one styled line per line of its text,
+								// so line indexes after it match the editor's line numbers.
+								foreach (var toolLine in (displayedText ?? "").Split('\n'))
+									allLines.Add(new StyledLine(lineColor, toolLine.TrimEnd()));
 								Children.Add(new ArtifactNode(this, toolTitle, lineIndex, aiType));
 							}
 						}
