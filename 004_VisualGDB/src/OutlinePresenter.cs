@@ -257,6 +257,7 @@ public class OutlinePresenter : IDisposable
 
     public void Dispose()
     {
+        _documentManager.CaretMoved -= OnCaretMoved;
         ActionDisposable.DisposeAndClear(ref _AdjustmentMappings);
     }
 
