@@ -101,7 +101,7 @@ public partial class PackageDescription	// CMSIS package parser
 		foreach (XmlElement child in el.ChildNodes.OfType<XmlElement>())
 		{
 			if (child.Name == "description")
-				result.Description2 = el.InnerText;
+				result.Description2 = child.InnerText;
 			else if (child.Name == "require")
 			{
 				var row = ParseAndRow(result.Id, child);
