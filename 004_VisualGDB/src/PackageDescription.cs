@@ -409,9 +409,9 @@ public partial class PackageDescription	// CMSIS package parser
 			var cond = new ComponentMatch(selectors, context.Inverted);
 			var matched = ComponentsArray?.FirstOrDefault(cond.Matches);
 			bool ok = matched != null;
-			// Unmatched selections are always recorded. Matched ones are recorded only when
+			// Matched selections are always recorded. Unmatched ones are recorded only when
 			// SkipUnmatched is false.
-			if (!ok || !SkipUnmatched)
+			if (ok || !SkipUnmatched)
 				ResolvedSelections?.Add(cond);
 			return ok;
 		}
