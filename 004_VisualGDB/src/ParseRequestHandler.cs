@@ -195,7 +195,7 @@ public class ParseRequestHandler : ISourceParseRequestSink
 						// preceded by whitespace.
 						var substr = line.Substring(0, Math.Min(cpos.Start, line.Length)).Trim();
 						if (substr.EndsWith("goto"))
-							if (substr.Length == 4 || char.IsWhiteSpace(substr[substr.Length - 4]))
+							if (substr.Length == 4 || char.IsWhiteSpace(substr[substr.Length - 5]))
 							{
 								// Any line starting with a word followed by `:` is taken as a
 								// label candidate.
@@ -402,7 +402,7 @@ public class ParseRequestHandler : ISourceParseRequestSink
 				if (advanced && refs != null && refs.Length == 1 && SymbolKindExtensions2.ShouldAnnotate(refs[0].Entity.Kind, Host.Settings, true))
 					symbol = new SymbolId(refs[0].Entity, file.Handle, file.FilePath);
 			}
-			return new DataTipInfo(file.CodeSense, tooltip, SourceRange.MakeSingleLine(location.Line, cpos.Start, cpos.End), symbol);
+			return new DataTipInfo(file.CodeSense, tooltip, SourceRange.MakeSingleLine(location.Line, cpos.Start, cpos.End + 1), symbol);
 		}
 		catch (Exception ex)
 		{
@@ -1175,7 +1175,7 @@ public class ParseRequestHandler : ISourceParseRequestSink
 						items.Add(snippets[snippetIndex++]);
 						keywordIndex++;
 					}
-					else if (StringComparer.InvariantCulture.Compare(snippets[snippetIndex].Text, sortedKeywords[keywordIndex]) < 0)
+					else if (CompareKeywords(snippets[snippetIndex].Text, sortedKeywords[keywordIndex]) < 0)
 						items.Add(snippets[snippetIndex++]);
 					else
 						items.Add(new CompletionItemBase(sortedKeywords[keywordIndex++], PowerState.On));
