@@ -301,7 +301,14 @@ class PartitionEntryPage : ItemNodeBase, IDisplayableItem, IOwnedItem, Reorderab
 				var cmd = (BuildAction)command;
 				// Uses the computed location, not the CSV text, for both programming and erasing.
 				if (cmd == BuildAction.Partition_Program || cmd == BuildAction.Partition_Erase)
+				{
+					if (!_Item.Entry2.Location.IsKnown)
+					{
+						Dialogs2.ShowError(new Exception("Unknown partition offset. Build the project first"));
+						return;
+					}
 					_Item._Project.RunPartitionCommand(cmd, _Item.Entry2.Location.Offset, _Item.Entry2.Location.Size);
+				}
 			}
 		}
 
