@@ -138,6 +138,7 @@ partial class PartitionTableItem : FileItemBase
 			File.Copy(PartitionFile.Csv, customPath, true);
 
 		PartitionFile.Csv = customPath;
+		PartitionFile.Layout = PartitionLayout.Custom;
 		UpdateConfigInComponents(PartitionLayout.Custom);
 		UpdateSConfig("PARTITION_TABLE_CUSTOM_FILENAME", SdkConfigFile.Value.FromString(fileName), false);
 		UpdateSConfig("PARTITION_TABLE_FILENAME", SdkConfigFile.Value.FromString(fileName), false);
