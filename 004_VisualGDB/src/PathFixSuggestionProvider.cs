@@ -116,8 +116,8 @@ internal class PathFixSuggestionProvider : SuggestionProviderBase, IResultResolv
 
         // The diagnosis is offered only when every matching breakpoint failed to bind. A single
         // bound breakpoint means the mapping works for this file. This line reads SymbolRegistry
-        // without a null check, unlike the earlier access.
-        if (unboundMatches > 0 && boundMatches == 0 && !_host.SymbolRegistry.PreventUsageOfDebugVolumesIfPossible)
+        // with a null check, like the earlier access.
+        if (unboundMatches > 0 && boundMatches == 0 && _host.SymbolRegistry?.PreventUsageOfDebugVolumesIfPossible != true)
         {
             if (_pathFixesProposalDocument?.path != fileName)
                 _pathFixesProposalDocument = new DiagnoseFixModel(this, fileName);
