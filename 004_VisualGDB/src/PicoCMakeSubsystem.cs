@@ -190,7 +190,7 @@ internal partial class PicoCMakeSubsystem : TargetSubsystemBase
 			// Paths are made relative to the list file, e.g. "foo.pio" becomes
 			// "${CMAKE_CURRENT_LIST_DIR}/foo.pio". The existing-call check and the call lookup
 			// below use the same form.
-			string relativeSource = "${CMAKE_CURRENT_LIST_DIR}/" + p.ToString();
+			string relativeSource = "${CMAKE_CURRENT_LIST_DIR}/" + p.SourceFile;
 
 			if (targetLocationText.Commands.FirstOrDefault(c => StringComparer.InvariantCultureIgnoreCase.Compare(PioHeaderInfo.FromCommand(c)?.InputFile, relativeSource) == 0) != null)
 				return false;
