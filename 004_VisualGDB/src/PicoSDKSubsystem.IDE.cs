@@ -106,7 +106,7 @@ internal class PicoSDKProjectSubsystem : CMakeProject
         try
         {
             // Errors from path comparison, such as malformed paths, are treated as no match.
-            if (SdkDirectory != null && NativePath.ArePathsEqual(entry.FilePath, SdkDirectory))
+            if (SdkDirectory != null && PathUtil.IsSameOrContainedIn(entry.FilePath, SdkDirectory, PathSemanticsFlags.Default))
                 return true;
         }
         catch { }
@@ -201,17 +201,16 @@ internal class PicoSDKProjectSubsystem : CMakeProject
                         // The key line doubles as a marker: if the file already holds it exactly,
                         // the patch counts as applied and the file is left untouched, which makes
                         // repeated runs harmless.
-                        if (!lines.Contains(keyLine))
+                        if (!lines.Contains(indent + keyLine))
                         {
                             // LinesAfter are inserted first, below the match, so the index i still
                             // points at the matched line when LinesBefore is inserted.
                             if (patch.LinesAfter != null)
                                 lines.InsertRange(i + 1, patch.LinesAfter.Select(x => indent + x));
-                            // LinesBefore go in at i - 1, which places them above the line
-                            // preceding the match; with a match on the first line this index is
-                            // -1.
+                            // LinesBefore go in at i, which places them directly above the
+                            // matched line.
                             if (patch.LinesBefore != null)
-                                lines.InsertRange(i - 1, patch.LinesBefore.Select(x => indent + x));
+                                lines.InsertRange(i, patch.LinesBefore.Select(x => indent + x));
                             File.WriteAllLines(pathToPatch, lines.ToArray());
                         }
                         // Only the first matching line is handled; the result counts as success
