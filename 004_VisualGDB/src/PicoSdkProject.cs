@@ -160,7 +160,10 @@ internal class PicoSdkProject : BoardKey
 
 	public override string FileFilter => base.FileFilter + "|PIO Files|*.pio";
 
-	public void ApplySdkPatches(params string[] patchIDs)
+	/// <summary>
+	/// Reports the first failure instead of rethrowing, and then gives false.
+	/// </summary>
+	public bool ApplySdkPatches(params string[] patchIDs)
 	{
 		try
 		{
@@ -194,7 +197,7 @@ internal class PicoSdkProject : BoardKey
 					// The key line marks a patch that is already present: when the file already
 					// contains it, nothing is inserted or written, yet the patch still counts as
 					// applied, so repeating the call is harmless.
-					if (!lines.Contains(keyLine))
+					if (!lines.Any(l => l.Trim() == keyLine.Trim()))
 					{
 						// Insert the lines after the match first, so that index i still points at
 						// the matched line when the lines before it go in; doing it the other way
@@ -219,7 +222,9 @@ internal class PicoSdkProject : BoardKey
 		catch (Exception ex)
 		{
 			Notifier.ReportError(ex);
+			return false;
 		}
+		return true;
 	}
 
 	protected override ITopSourceBarModel CreateTopBarModel(BuildModel model)
@@ -318,7 +323,8 @@ internal class PicoSdkProject : BoardKey
 			Project = project;
 			Controls = new ITopBarControl[] {
 				new SimpleTopBarButton("Patch SDK", () => {
-					Project.ApplySdkPatches("pio.cmake");
+					if (!Project.ApplySdkPatches("pio.cmake"))
+						return;
 					Project.ReloadProject(false);
 					Notifier.ShowInformation("The SDK has been patched successfully.");
 				}),
