@@ -281,7 +281,7 @@ public partial class PioDebugger : ObservableBase, IPIODebugger, IDisposable
     void OnCPURelease()
     {
         // Resumes under the same two conditions that paused the machines on halt.
-        if (PauseWithCPU && HandlingWhenTargetRunning == StateMachineHandling.Run)
+        if (PauseWithCPU && HandlingWhenTargetRunning == StateMachineHandling.Run && _pausedWith != null)
             UnpauseDebugging();
         OnPIOStateChanged();
     }
@@ -302,7 +302,7 @@ public partial class PioDebugger : ObservableBase, IPIODebugger, IDisposable
             {
                 if (value)
                     OnStateMachineEnableMaskChanged();
-                else
+                else if (_pausedWith != null)
                     UnpauseDebugging();
             }
             OnPropertyChanged(nameof(PauseWithCPU));
@@ -349,7 +349,13 @@ public partial class PioDebugger : ObservableBase, IPIODebugger, IDisposable
 
     #region UI-related properties and callbacks
     public override string ToString() => Name;
-    public void Dispose() { }
+    public void Dispose()
+    {
+        ((ResponseSession)_gdb).CommandSending -= Debugger_CommandSending;
+        _gdb.StopReceived -= Debugger_StopReceived;
+        SignalOverrideSet.PreferencesSaving -= PreferencesController_PreferencesSaving;
+        SignalOverrideSet.PreferencesUpdated -= _preferencesModel_PreferencesUpdated;
+    }
 
     #region Debugger control
     /// <summary>
