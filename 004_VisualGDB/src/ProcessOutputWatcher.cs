@@ -120,7 +120,7 @@ public partial class ProcessOutputWatcher : OutputWatcherBase, IDisposable
 					break;
 				}
 			}
-			if (remainder.Length >= 1 && ulong.TryParse(text, out var result) && result >= firstIndex && result < endIndex)
+			if (results != null && remainder.Length >= 1 && ulong.TryParse(text, out var result) && result >= firstIndex && result < endIndex)
 			{
 				uint num2 = (uint)(result - firstIndex);
 				if (remainder[0] == '^')
