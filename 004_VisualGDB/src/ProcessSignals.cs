@@ -776,6 +776,8 @@ internal class ProcessSignals : ActionRunnerBase, IDisposable
 
     public IDisposable EnterScope(string fileBeingNavigated)
     {
+      if(_activeFiles.Contains(Path.GetFullPath(fileBeingNavigated)))
+        throw new InvalidOperationException("Action list " + fileBeingNavigated + " is already being run");
       return new PathScope(this, fileBeingNavigated);
     }
 
@@ -790,7 +792,7 @@ internal class ProcessSignals : ActionRunnerBase, IDisposable
       public PathScope(ActionPathContext parent, string currentFile)
       {
         _Parent = parent;
-        _CurrentFile = currentFile;
+        _CurrentFile = Path.GetFullPath(currentFile);
         _Parent._activeFiles.Add(_CurrentFile);
 
         _Parent._oldDirectories.Push(_Parent._currentDirectory);
