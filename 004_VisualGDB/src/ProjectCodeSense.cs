@@ -1957,7 +1957,7 @@ public partial class ProjectCodeSense : IDisposable
         for (int i = 0; i < entities.Length; i++)
         {
             CppSession.DependencyData data = resource.GetTarget().CollectReferences(entities[i], file, caseSensitiveMatch, (int)options);
-            result[i] = new EntityReferences(entities[i], data.Version);
+            result[i] = new EntityReferences(entities[i], data == null ? default : data.Version);
             if (data != null)
                 result[i].References = data.ParseIncludes();
         }
@@ -2163,7 +2163,7 @@ public partial class ProjectCodeSense : IDisposable
                             depth++;
                         else if (name[j] == '(')
                         {
-                            if (--depth <= 0)
+                            if (--depth < 0)
                             {
                                 name = name.Substring(0, j);
                                 break;
@@ -2181,7 +2181,7 @@ public partial class ProjectCodeSense : IDisposable
                             depth++;
                         else if (name[j] == '<')
                         {
-                            if (--depth <= 0)
+                            if (--depth < 0)
                             {
                                 name = name.Substring(0, j);
                                 break;
