@@ -58,7 +58,7 @@ public class ProjectDataCodec
                 return offset;
 
             offset = FlagChunks.Count;
-            FlagChunks.AddRange(BitConverter.GetBytes(chunk.Flags.Length));
+            FlagChunks.AddRange(BitConverter.GetBytes(chunk.Flags == null ? 0 : chunk.Flags.Length));
             foreach (string flag in chunk.Flags.EnsureNotNull())
                 FlagChunks.AddRange(BitConverter.GetBytes(AddString(flag)));
 
