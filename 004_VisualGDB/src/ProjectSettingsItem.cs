@@ -18,6 +18,7 @@ internal class ProjectSettingsItem : ProjectItemBase
 		z = ItemStates.b;
 		a_2 = IconCatalog.ImageIndex.CMake;
 		t1 = IconCatalog.ImageIndex.CMake;
+		_Descriptor = descriptor;
 		Load(descriptor);
 	}
 
@@ -27,12 +28,12 @@ internal class ProjectSettingsItem : ProjectItemBase
 		if (group == null)
 			return false;
 
-		_Descriptor = group;
 		// Loading is skipped when the descriptor's source directory does not match this node's
 		// URI, so one node never takes in another subproject's targets.
 		if (!n1.n(group.j))
 			return false;
 
+		_Descriptor = group;
 		_Descriptor.div();
 		c(p(s1.ProjectItemSettings.GroupTargetsByPaths, _Descriptor.j, group.d, null, null));
 		return true;
