@@ -48,14 +48,14 @@ public static class ProjectSnapshotBuilder
 
             if (!knownNonDefaultCpwUuids.TryGetValue(fullStepArgs, out overridenArgs))
             {
-                // Caches the override result before the target flags are appended.
-                knownNonDefaultCpwUuids[fullStepArgs] = overridenArgs = getArgsOverride(allStepArgs.ToArray());
+                // Caches the override result after the target flags are appended.
+                overridenArgs = getArgsOverride(allStepArgs.ToArray());
 
                 // Target flags are built only once, from the "-D" defines of the first argument
                 // set seen, and reused for every later set.
                 if (baseArgsIncludes == null)
                     baseArgsIncludes = ClangTargetFlags.BuildTargetFlags(AppHost.CacheRoot, overridenArgs.Where(t => t.StartsWith("-D")).Select(t => CodeModelEntry.PreprocessorMacro.FromAEqualsBForm(t.Substring(2), false)));
-                overridenArgs = overridenArgs.Concat(baseArgsIncludes).ToArray();
+                knownNonDefaultCpwUuids[fullStepArgs] = overridenArgs = overridenArgs.Concat(baseArgsIncludes).ToArray();
             }
 
             // Argument order is override output, then include objects, then the step's own
