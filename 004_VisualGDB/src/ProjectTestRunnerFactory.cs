@@ -17,6 +17,7 @@ class ProjectTestRunnerFactory : ISnapshotSource
     TestPlatform m_platform;
     GreenteaTestRunner m_executor;
     Action<int> m_processStarted;
+    EventHandler<ItemEventArgs2> m_itemChanged;
 
     public ProjectTestRunnerFactory(DebuggableTestSet converter, DebugLaunchContext segment, TestPlatform platform)
     {
@@ -52,12 +53,12 @@ class ProjectTestRunnerFactory : ISnapshotSource
     }
 
     /// <summary>
-    /// Subscribing before CaptureSnapshot throws, because handlers attach straight to the executor.
+    /// Handlers are kept here and receive progress from the executor built by the latest CaptureSnapshot.
     /// </summary>
     public event EventHandler<ItemEventArgs2> ItemChanged
     {
-        add { m_executor.TestProgress += value; }
-        remove { m_executor.TestProgress -= value; }
+        add { m_itemChanged += value; }
+        remove { m_itemChanged -= value; }
     }
 
     public event Action<int> ProgressChanged
@@ -96,7 +97,13 @@ class ProjectTestRunnerFactory : ISnapshotSource
         // Progress subscribers go through m_processStarted, so they stay attached across
         // executors.
         m_executor.OnProcessStarted += Executor_OnProcessStarted;
+        m_executor.TestProgress += Executor_TestProgress;
         return m_executor;
+    }
+
+    private void Executor_TestProgress(object sender, ItemEventArgs2 e)
+    {
+        m_itemChanged?.Invoke(sender, e);
     }
 
     private void Executor_OnProcessStarted(int processId)
