@@ -12,11 +12,13 @@ public static class ProjectToolLocations
 
     public static Dictionary<string, string> GetToolLocations(IReconfigurableProjectImporter i)
     {
-        var key = OpenImporterSettingsKey(i);
-        Dictionary<string,string> rt = new Dictionary<string,string>();
-        foreach(var t in i.ReconfigurationTools)
-            rt[t.ID] = ResolveToolLocation(t, key);
-        return rt;
+        using (var key = OpenImporterSettingsKey(i))
+        {
+            Dictionary<string,string> rt = new Dictionary<string,string>();
+            foreach(var t in i.ReconfigurationTools)
+                rt[t.ID] = ResolveToolLocation(t, key);
+            return rt;
+        }
     }
 
     public static string ResolveToolLocation(BSPEngine.ProjectReconfigurationTool i, Microsoft.Win32.RegistryKey key)
