@@ -231,7 +231,7 @@ public class PropertyGroupControl : Dravidor.GUI.DpiAwareControl
     {
         int minimumWidth = 0;
         // Reading Handle creates the window handle if there is none yet.
-        var graphics = Graphics.FromHwnd(Handle);
+        using (var graphics = Graphics.FromHwnd(Handle))
         foreach (var property in group.Properties)
         {
             var name = property.Name;
@@ -317,8 +317,9 @@ public class PropertyGroupControl : Dravidor.GUI.DpiAwareControl
     private void eventClickExpand(object sender, EventArgs e)
     {
         // Collapsing hides the property box and shrinks the control to the header.
-        gbProperties.Visible = !gbProperties.Visible;
-        if (gbProperties.Visible == true)
+        bool expand = lblExpanderIcon.ImageIndex != 0;
+        gbProperties.Visible = expand;
+        if (expand)
         {
             Height = gbProperties.Top + ExpandedHeight + 3;
             lblExpanderIcon.ImageIndex = 0;
