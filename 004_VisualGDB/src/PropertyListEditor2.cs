@@ -81,6 +81,7 @@ public class PropertyListEditor2 : DpiAwareControl
 	public void LoadProperties(PropertyList list)
 	{
 		properties = null;
+		layouts.Clear();
 		if (list == null || list.PropertyGroups.Count == 0)
 			return;
 		properties = list;
@@ -265,9 +266,10 @@ public class PropertyListEditor2 : DpiAwareControl
 
 	protected void DrawGroup(Graphics g, PropertyGroup grp, LayoutRegion r, int left, int width, int rangeStart, int rangeEnd)
 	{
+		Bitmap bmp = null;
 		try
 		{
-			Bitmap bmp = new Bitmap(width, r.Height);
+			bmp = new Bitmap(width, r.Height);
 			groupHeader.Size = bmp.Size;
 			groupHeader.Text = grp.Name;
 			groupHeader.DrawToBitmap(bmp, new Rectangle(new Point(), bmp.Size));
@@ -285,12 +287,16 @@ public class PropertyListEditor2 : DpiAwareControl
 				if (r.Top + r.Children[j].Top > rangeEnd)
 					break;
 
-				DrawEntry(bmp, grp.Properties[r.Children[j].Index], r.Children[j], fieldAreaLeft, labelWidth, width - ContentPadding.Left - ContentPadding.Right - labelWidth - ItemSpacing, r.Index == selectedGroup && j == selectedEntry);
+				DrawEntry(bmp, grp.Properties[r.Children[j].Index], r.Children[j], fieldAreaLeft, labelWidth, width - ContentPadding.Left - ContentPadding.Right - labelWidth - ItemSpacing, r.Index == selectedGroup && r.Children[j].Index == selectedEntry);
 			}
 			g.DrawImage(bmp, new Point(left, r.Top - Padding.Top + DisplayRectangle.Y - ClientRectangle.Y));
 		}
 		catch (Exception )
 		{
+		}
+		finally
+		{
+			bmp?.Dispose();
 		}
 	}
 
@@ -355,7 +361,8 @@ public class PropertyListEditor2 : DpiAwareControl
 				if (enm.SuggestionList != null && enm.DefaultEntryIndex >= 0 && enm.DefaultEntryIndex < enm.SuggestionList.Length)
 				{
 					string text = (enm.SuggestionList[enm.DefaultEntryIndex].UserFriendlyName ?? enm.SuggestionList[enm.DefaultEntryIndex].InternalValue);
-					Graphics.FromImage(bmp).DrawString(text, Ctl.Font, Ctl.Enabled ? SystemBrushes.ControlText : SystemBrushes.GrayText, new Rectangle(new Point(left + 2, r.Top + (Ctl.Height - nameLabel.Height) / 2), Ctl.ClientRectangle.Size));
+					using (Graphics gr = Graphics.FromImage(bmp))
+						gr.DrawString(text, Ctl.Font, Ctl.Enabled ? SystemBrushes.ControlText : SystemBrushes.GrayText, new Rectangle(new Point(left + 2, r.Top + (Ctl.Height - nameLabel.Height) / 2), Ctl.ClientRectangle.Size));
 				}
 			}
 			if (highlightControl)
@@ -372,6 +379,8 @@ public class PropertyListEditor2 : DpiAwareControl
 		if(this.isDragging)
 		{
 			DoDragDrop(dragData, DragDropEffects.Copy);
+			isDragging = false;
+			dragData = null;
 		}
 		else
 		{
@@ -434,8 +443,8 @@ public class PropertyListEditor2 : DpiAwareControl
 	/// </summary>
 	private void OnMouseDown(object sender, MouseEventArgs e)
 	{
-		isDragging = true;
 		PrepareDragData(e.Location);
+		isDragging = dragData != null;
 	}
 
 	private void OnMouseLeave(object sender, EventArgs e)
