@@ -270,7 +270,7 @@ public class PropertyTreeParser : ParserBase
     /// Matches "Label(items)" with optional surrounding blanks; the label must be letters, digits
     /// or "_".
     /// </summary>
-    static Regex headerRegex = new Regex("[ \t]*([0-9a-zA-Z_]+)[ \t]*\\((.*)\\)[ \t]*$");
+    static Regex headerRegex = new Regex("^[ \t]*([0-9a-zA-Z_]+)[ \t]*\\((.*)\\)[ \t]*$");
 
     class PropertyGroup2
     {
