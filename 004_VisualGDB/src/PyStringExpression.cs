@@ -31,7 +31,7 @@ internal class PyStringExpression : PointerObjectExpression, IStringExpression, 
         // The raw string value is the text the debugger printed after the pointer, trimmed and
         // converted from its literal form.
         var result = CreateGenericStringFilter(parent, strval, CreateChildProvider());
-        if (result != null)
+        if (result != null && strval.Suffix != null)
             result.RawStringValueOverride = KeyValueSplitter.FromPythonStringLiteral(strval.Suffix.Trim());
         return result;
     }
