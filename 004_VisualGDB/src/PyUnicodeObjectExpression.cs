@@ -60,9 +60,9 @@ class PyUnicodeObjectExpression : PointerObjectExpression, IStringExpression
 					isWideString = true;
 					dataPtr = (m_Evaluator.EvaluateExpression(string.Format("(void *)((PyUnicodeObject *)0x{0:x})->_base._base.wstr", m_Address), "void *") as ExpressionValue.Integral)?.Value ?? 0;
 					len = m_Evaluator.EvaluateExpression(string.Format("(void *)((PyUnicodeObject *)0x{0:x})->_base.wstr_length", m_Address), "int") as ExpressionValue.Integral;
-					// Treated as 1 byte per unit, so only len bytes are read from wstr, e.g. a
-					// wstr_length of 5 reads 5 bytes.
-					charSize = 1;
+					// Treated as 2 bytes per unit, so len * 2 bytes are read from wstr, e.g. a
+					// wstr_length of 5 reads 10 bytes.
+					charSize = 2;
 				}
 			}
 			else
@@ -158,12 +158,11 @@ class PyUnicodeObjectExpression : PointerObjectExpression, IStringExpression
 			// Index 0 is always the raw-members node, so character children are shifted by one.
 			for (int i = 0; i < maxCount; i++)
 			{
-				// This compares i rather than i + startingIndex, so character entries are indexed
-				// from the loop counter.
+				// Character entries are indexed from i + startingIndex, the absolute child index.
 				if (i + startingIndex == 0)
 					result.Children.Add(new StaticExpressionFilter(m_Parent.GetActualFilter()) { ShortNameOverride = "[actual members]" });
-				else if (m_Value != null && i <= m_Value.Length)
-					result.Children.Add(new CharacterChild(i - 1, m_Value[i - 1]));
+				else if (m_Value != null && i + startingIndex <= m_Value.Length)
+					result.Children.Add(new CharacterChild(i + startingIndex - 1, m_Value[i + startingIndex - 1]));
 			}
 			return result;
 		}
