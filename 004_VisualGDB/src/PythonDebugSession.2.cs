@@ -113,7 +113,7 @@ internal partial class PythonDebugSession:CommonGDBLaunchProvider
 						string normPyDeb = sysroot + pyDeb;
 						// The symbol file is needed either already in the sysroot or on the host;
 						// after the optional instructions prompt only the host copy is rechecked,
-						// and it is downloaded again even if a sysroot copy exists.
+						// and it is downloaded only when no sysroot copy exists.
 						if (!fs.FileExists(normPyDeb) && !projectObjects.HostMachine.FileExists(pyDeb))
 						{
 							Regex r = new Regex("python+([0-9]+\\.[0-9]+)$");
@@ -126,7 +126,7 @@ internal partial class PythonDebugSession:CommonGDBLaunchProvider
 
 						fs.MakeDirectoryRecursive(Utils.GetDirectoryFromFullPath(normPyDeb),null);
 						string err;
-						if (!projectObjects.HostMachine.DownloadFile(pyDeb, normPyDeb, out err))
+						if (!fs.FileExists(normPyDeb) && !projectObjects.HostMachine.DownloadFile(pyDeb, normPyDeb, out err))
 							throw new Exception("Cannot download " + pyDeb + " to " + normPyDeb + ": " + err);
 						DiagnosticInformationProvider.LogInfo("Full path of Python symbol file: " + normPyDeb);
 						m_symbols.pySyms = normPyDeb;
@@ -356,14 +356,14 @@ internal partial class PythonDebugSession:CommonGDBLaunchProvider
 		CommandLineAction cmd = CreateGDBLaunchAction(po, launchParameters, workingDirectory);
 		bool mi = ProduceGDBMIOutput(cmd);
 		// When the launch action already produces MI output the interpreter switch is omitted;
-		// otherwise "--args" is needed so the script and its arguments go to the inferior rather
+		// "--args" is always needed so the script and its arguments go to the inferior rather
 		// than to GDB.
 		if (!projectObjects.IsLinux)
 		{
 			if (!string.IsNullOrEmpty(launchParameters.CoreDumpFile))
 				cmd.Arguments = $"{(mi ? "" : "--interpreter mi")} -c \"{launchParameters.CoreDumpFile}\" \"{launchParameters.PythonExecutable}\"";
 			else
-				cmd.Arguments = $"{(mi ? "" : "--interpreter mi --args")} \"{launchParameters.PythonExecutable}\" {breakpointModule.ToQuotedArguments()}{launchParameters.DebuggedProgram} {launchParameters.ProgramArguments}";
+				cmd.Arguments = $"{(mi ? "--args" : "--interpreter mi --args")} \"{launchParameters.PythonExecutable}\" {breakpointModule.ToQuotedArguments()}{launchParameters.DebuggedProgram} {launchParameters.ProgramArguments}";
 		}
 		else
 		{
