@@ -97,12 +97,15 @@ internal partial class PythonDebugSession : DebugSessionBase
                                 throw new Exception("Python symbols for " + id.Revision + " not found. Please try installing the python-dbg package manually.");
                         }
                         
-                        // The symbol file is downloaded even when a sysroot copy exists, so the
-                        // local copy is overwritten from the target.
-                        connection.CreateDirectory(PathConverter.LinuxOrWindowsPathToDirectory(localPath), null);
-                        string sError;
-                        if (!context.TargetConnection.DownloadFile(symFilePath, localPath, out sError, null))
-                            throw new Exception("Cannot download " + symFilePath + " to " + localPath + ": " + sError);
+                        // The symbol file is downloaded from the target only when no sysroot copy
+                        // exists yet.
+                        if (!connection.FileExists(localPath))
+                        {
+                            connection.CreateDirectory(PathConverter.LinuxOrWindowsPathToDirectory(localPath), null);
+                            string sError;
+                            if (!context.TargetConnection.DownloadFile(symFilePath, localPath, out sError, null))
+                                throw new Exception("Cannot download " + symFilePath + " to " + localPath + ": " + sError);
+                        }
                         DebugLog.SafeWriteLine("Full path of Python symbol file: " + localPath);
                         m_PythonSymbols = localPath;
                     }
