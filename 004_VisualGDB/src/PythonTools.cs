@@ -33,10 +33,9 @@ class PythonLocator
 			public CacheKey(string[] archives, DateTime catalogLastWriteTime)
 			{
 				ArchiveVolumes = String.Join(";", archives ?? new string[0]);
-				// Runs after the null check above only for the volume list; a null archives array
-				// is not substituted here, so a failed volume lookup in CaptureCurrent reaches
-				// ArraySelect with null.
-				ArchiveSignatures = String.Join(";", archives.ArraySelect(x => GetPackageTimestamp(x)));
+				// A null archives array, as left by a failed volume lookup in CaptureCurrent, is
+				// treated as empty here as well.
+				ArchiveSignatures = String.Join(";", (archives ?? new string[0]).ArraySelect(x => GetPackageTimestamp(x)));
 				TimeStamp = catalogLastWriteTime;
 			}
 
@@ -372,7 +371,7 @@ class PythonEnvironment
 	public void InstallPackages(string packages, string projectName, HelpTopics.HelpTopic? helpTopic)
 	{
 		var actions = GetBootstrapTasks().AppendSlow(new ActionStep("Installing packages", PythonCommand("-m pip install " + packages)));
-		ProgramRunner.InstallPackages(actions.ToArray(), "Instlaling dependencies", projectName, true, null, default(HelpTopics.HelpTopic?));
+		ProgramRunner.InstallPackages(actions.ToArray(), "Instlaling dependencies", projectName, true, null, helpTopic);
 	}
 
 	public string PackageVersion
