@@ -40,9 +40,12 @@ public class BlockingQueue<Ty> : IDisposable
 
     private void Add(Ty item, bool noWait = false)
     {
-        // With noWait a failed wait is ignored, so TryAdd can enqueue past capacity.
+        // With noWait a failed wait means the queue is full, so TryAdd leaves the item out.
         if(noWait)
-            capacityControl.WaitOne(0);
+        {
+            if (!capacityControl.WaitOne(0))
+                return;
+        }
         else
             capacityControl.WaitOne();
 
