@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
+using System.ComponentModel;
 using System.Linq;
 
 public class RangeObservableCollection<T> : ObservableCollection<T>
@@ -20,6 +21,8 @@ public class RangeObservableCollection<T> : ObservableCollection<T>
 		foreach (var item in ArrayItems)
 			Items.Insert(CurrentPosition++, item);
 
+		OnPropertyChanged(new PropertyChangedEventArgs("Count"));
+		OnPropertyChanged(new PropertyChangedEventArgs("Item[]"));
 		OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, ArrayItems.ToList(), position));
 	}
 
@@ -29,6 +32,8 @@ public class RangeObservableCollection<T> : ObservableCollection<T>
 		var Removed = Items.Skip(position).Take(count).ToArray();
 		for (int i = 0; i < count; i++)
 			Items.RemoveAt(position);
+		OnPropertyChanged(new PropertyChangedEventArgs("Count"));
+		OnPropertyChanged(new PropertyChangedEventArgs("Item[]"));
 		OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Remove, Removed));
 	}
 }
