@@ -7,7 +7,7 @@ public static class RawBlockReader
 {
     public static T Deserialize<T>(byte[] data, int start = 0, RawBlockWriter.SerializeOptions flags = RawBlockWriter.SerializeOptions.None)
     {
-        return (T)DeserializeObject(data, typeof(T), ref start, flags);
+        return (T)DeserializeValue(data, typeof(T), ref start, typeof(T).Assembly, flags);
     }
 
     /// <summary>
@@ -20,8 +20,8 @@ public static class RawBlockReader
             throw new RawBlockCorruptException();
         int length = BitConverter.ToInt32(buffer, position);
         position += 4;
-        // A negative length passes this check and then fails inside GetString.
-        if (position + length > buffer.Length)
+        // A negative or oversized length is rejected before GetString is reached.
+        if (length < 0 || length > buffer.Length - position)
             throw new RawBlockCorruptException();
 
         string retval = Encoding.UTF8.GetString(buffer, position, length);
@@ -63,8 +63,13 @@ public static class RawBlockReader
     /// </summary>
     static object DeserializeObject(byte[] data, System.Type t, ref int position, RawBlockWriter.SerializeOptions flags)
     {
+        return DeserializeObject(data, t, ref position, t.Assembly, flags);
+    }
+
+    static object DeserializeObject(byte[] data, System.Type t, ref int position, System.Reflection.Assembly thisAssembly, RawBlockWriter.SerializeOptions flags)
+    {
         if (t.IsArray)
-            return DeserializeValue(data, t, ref position, t.Assembly, flags);
+            return DeserializeValue(data, t, ref position, thisAssembly, flags);
 
         // The type needs a public parameterless constructor.
         object retval = Activator.CreateInstance(t);
@@ -73,7 +78,7 @@ public static class RawBlockReader
             if (fi.IsStatic)
                 continue;
 
-            fi.SetValue(retval, DeserializeValue(data, fi.FieldType, ref position, t.Assembly, flags));
+            fi.SetValue(retval, DeserializeValue(data, fi.FieldType, ref position, thisAssembly, flags));
         }
 
         return retval;
@@ -136,10 +141,12 @@ public static class RawBlockReader
         if (t.IsArray)
         {
             int size = ReadInt32(data, ref position);
+            if (size < 0 || (t == typeof(byte[]) && size > data.Length - position))
+                throw new RawBlockCorruptException();
             Array retval = (Array)t.GetConstructor(new Type[] { typeof(int) }).Invoke(new object[] { size });
 
-            // Byte arrays are copied in one block; an oversized length makes Array.Copy throw
-            // instead of raising RawBlockCorruptException.
+            // Byte arrays are copied in one block; their length is checked against the remaining
+            // data before allocation.
             if (t == typeof(byte[]))
             {
                 Array.Copy(data, position, retval, 0, size);
@@ -160,7 +167,7 @@ public static class RawBlockReader
         // Nested objects are accepted only when they come from the root type's assembly or are
         // marked [Serializable].
         if (t.Assembly == thisAssembly || t.GetCustomAttributes(typeof(SerializableAttribute), false).FirstOrDefault() != null)
-            return DeserializeObject(data, t, ref position, flags);
+            return DeserializeObject(data, t, ref position, thisAssembly, flags);
 
 
         throw new Exception("Unsupported type: " + t.ToString());
@@ -256,6 +263,12 @@ public class RawBlockWriter
         {
             var ival = (bool)value;
             ixviro.WriteBytes(new byte[] { (byte)(ival ? 1 : 0) });
+            return;
+        }
+
+        if (value is byte)
+        {
+            ixviro.WriteBytes(new byte[] { (byte)value });
             return;
         }
 
