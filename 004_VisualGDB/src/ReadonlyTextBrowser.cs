@@ -550,7 +550,7 @@ public class ReadonlyTextBrowser: DpiAwareControl, IEditorHost
     }
    if (this.maxLineWidth != -1)
     {
-     int t = this.document.GetColumnAt(line, this.document.GetLineText(line).Length - 1, this.TabSize);
+     int t = this.document.GetColumnAt(line, this.document.GetLineText(line).Length, this.TabSize);
      if (t > this.maxLineWidth)
       this.maxLineWidth = t;
     }
@@ -1679,7 +1679,7 @@ public class ReadonlyTextBrowser: DpiAwareControl, IEditorHost
     return;
    if (ln2 < ln1)
     return;
-   this.Invalidate(new Rectangle(this.Left, (int)this.RoundToInt(this.textBounds.Top + ln1 * this.charSize.Height), this.Width, (int)Math.Ceiling((ln2 - ln1 + 1) * this.charSize.Height + 1)));
+   this.Invalidate(new Rectangle(0, (int)this.RoundToInt(this.textBounds.Top + ln1 * this.charSize.Height), this.Width, (int)Math.Ceiling((ln2 - ln1 + 1) * this.charSize.Height + 1)));
   }
 
  protected virtual ColorSpan[] GetLineColoringInfo(int line)
@@ -1738,7 +1738,7 @@ public class ReadonlyTextBrowser: DpiAwareControl, IEditorHost
      string entire = this.document.GetLineText(lineIndex);
      for (int j = charsToTrim; j > 0 ; j--)
       {
-       if (!IsBinaryDigit(entire[j]))
+       if (!IsBinaryDigit(entire[j - 1]))
         break;
        zeroBits++;
       }
@@ -1901,6 +1901,7 @@ public class ReadonlyTextBrowser: DpiAwareControl, IEditorHost
      foreach (KeyValuePair<int, int> ul in underlines)
       g.DrawLine(underlinePen, ul.Key, underlineY - 1, ul.Value, underlineY - 1);
     }
+   underlinePen?.Dispose();
   }
 
  protected virtual void OnLinePainted(Graphics g, int line, int horizOffset, int x, int y, int height)
@@ -2014,6 +2015,8 @@ public class ReadonlyTextBrowser: DpiAwareControl, IEditorHost
  public void SaveToFile(string fileName)
   {
    StreamWriter s = new StreamWriter(fileName, false);
+   try
+    {
    for (int i = 0; i < this.Document.Index; i++)
     {
      if (i < this.Document.Index - 1)
@@ -2022,7 +2025,11 @@ public class ReadonlyTextBrowser: DpiAwareControl, IEditorHost
       s.Write(this.document.GetLineText(i));
 
     }
+    }
+   finally
+    {
    s.Dispose();
+    }
   }
  private void OnScrollBarValueChanged(object sender, EventArgs e)
   {
@@ -2839,8 +2846,8 @@ public class ReadonlyTextBrowser: DpiAwareControl, IEditorHost
    return -1;
   }
  /// <summary>
- /// Outside the view, these fall back to the lines just before and after the visible range that
- /// RebuildLineSlots recorded.
+ /// Outside the view, GetPreviousLine falls back to the line just before the visible range that
+ /// RebuildLineSlots recorded, and GetNextLine steps past the lines folded into the given one.
  /// </summary>
  public int GetPreviousLine(int line)
   {
@@ -2853,6 +2860,8 @@ public class ReadonlyTextBrowser: DpiAwareControl, IEditorHost
  public int GetNextLine(int line)
   {
    int z = this.GetRowOfLine(line);
+   if (z == -1)
+    return line + 1 + this.layoutComposite.GetExtraRows(line);
    while ((++z) < this.visibleLines)
     if (this.lineSlots[z].VirtualLine == null)
      return this.lineSlots[z].LineIndex;
@@ -3051,7 +3060,7 @@ public class ReadonlyTextBrowser: DpiAwareControl, IEditorHost
  /// </summary>
  private Rectangle GetFlashRect(Rectangle inner, Rectangle outer, int step, int steps)
   {
-   int g = Math.Max(inner.Top - outer.Top, outer.Bottom - inner.Bottom);
+   int g = Math.Min(inner.Top - outer.Top, outer.Bottom - inner.Bottom);
    int h = Math.Min(inner.Left - outer.Left, outer.Right - inner.Right);
    h = g = Math.Min(h, g);
    h = h * step / steps;
@@ -3085,6 +3094,7 @@ public class ReadonlyTextBrowser: DpiAwareControl, IEditorHost
    this.flashTimer.Enabled = true;
    Bitmap j = new Bitmap(this.Width, this.Height);
    this.DrawToBitmap(j, this.ClientRectangle);
+   this.flashSnapshot?.Dispose();
    this.flashSnapshot = j;
    int f;
    if (!this.TryGetVisibleRow(this.CursorPosition, out f))
@@ -3096,7 +3106,7 @@ public class ReadonlyTextBrowser: DpiAwareControl, IEditorHost
    if (end.Line == this.CursorPosition.Line)
     f = this.document.GetColumnAt(end.Line, end.Column, this.TabSize);
    else
-    f = this.document.GetColumnAt(end.Line, int.MaxValue, this.TabSize);
+    f = this.document.GetColumnAt(this.CursorPosition.Line, int.MaxValue, this.TabSize);
    int endx = (int)this.GetColumnX(f);
    this.flashRect = new Rectangle(epos.X, epos.Y, endx - epos.X, (int)this.charSize.Height);
   }
@@ -3106,6 +3116,7 @@ public class ReadonlyTextBrowser: DpiAwareControl, IEditorHost
    if (--flashCounter == 0)
     {
      this.flashTimer.Enabled = false;
+     this.flashSnapshot?.Dispose();
      this.flashSnapshot = null;
     }
    this.InvalidateView();
