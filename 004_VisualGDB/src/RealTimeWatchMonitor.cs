@@ -142,9 +142,17 @@ class RealTimeWatchMonitor
 		}
 		public void Dispose()
 		{
-			// Writes 0 to stop the watch on the target. Failures are ignored so the registry entry
-			// is still removed when the session is gone.
-			try { _GDBSession.WriteMemory(_Address, new byte[1], 1); } catch {}
+			// Writes 0 to stop the watch on the target, unless a newer provider now owns the address.
+			// Failures are ignored so the registry entry is still removed when the session is gone.
+			bool isCurrent = false;
+			try
+			{
+				lock (_Monitor.mProvidersByAddress)
+					isCurrent = _Monitor.mProvidersByAddress.TryGetValue(_Address, out var current) && current == this;
+			}
+			catch {}
+			if (isCurrent)
+				try { _GDBSession.WriteMemory(_Address, new byte[1], 1); } catch {}
 			
 			try
 			{
