@@ -174,7 +174,7 @@ class RealTimeWatchReport : IDisposable
 
 		StringTable strings = new StringTable();
 
-		using (FileStream fs = new FileStream(mFilePath, FileMode.OpenOrCreate, FileAccess.ReadWrite))
+		using (FileStream fs = new FileStream(mFilePath, FileMode.Create, FileAccess.ReadWrite))
 		{
 			// Zeros reserve room for the header, so record data starts at expectedHeaderSize. The
 			// real header overwrites them once the offsets are known.
@@ -234,8 +234,8 @@ class RealTimeWatchReport : IDisposable
 			byte[] settings = SerializeBounds();
 
 			ret.AddRange(BitConverter.GetBytes((int)Kind));
-			ret.AddRange(BitConverter.GetBytes(Name.Length));
-			ret.AddRange(BitConverter.GetBytes(Expression.Length));
+			ret.AddRange(BitConverter.GetBytes(Encoding.UTF8.GetByteCount(Name)));
+			ret.AddRange(BitConverter.GetBytes(Encoding.UTF8.GetByteCount(Expression)));
 			ret.AddRange(BitConverter.GetBytes(settings.Length));
 			ret.AddRange(BitConverter.GetBytes(DataOffset));
 			ret.AddRange(BitConverter.GetBytes(DataLength));
