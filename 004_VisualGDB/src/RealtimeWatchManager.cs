@@ -327,11 +327,14 @@ class RealtimeWatchManager
                         foundIndex = i;
                 }
 
-                if (lastIndex != foundIndex)
-                    BitConverter.GetBytes(BitConverter.ToUInt32(data, lastIndex * 4)).CopyTo(data, foundIndex * 4);
-                lastIndex--;
+                if (foundIndex != -1)
+                {
+                    if (lastIndex != foundIndex)
+                        BitConverter.GetBytes(BitConverter.ToUInt32(data, lastIndex * 4)).CopyTo(data, foundIndex * 4);
 
-                BitConverter.GetBytes(0U).CopyTo(data, foundIndex * 4);
+                    BitConverter.GetBytes(0U).CopyTo(data, lastIndex * 4);
+                    lastIndex--;
+                }
             }
 
             if (!session.WriteMemory(addrWorkaround, data, data.Length))
