@@ -32,7 +32,7 @@ internal static class RefactorJobRunner
 		var baseDir = Path.GetDirectoryName(jobsFile);
 		foreach (var line in File.ReadAllLines(jobsFile))
 		{
-			if (line.StartsWith("#"))
+			if (line.StartsWith("#") || string.IsNullOrWhiteSpace(line))
 				continue;
 			// Each job line holds at least five arguments: script, source, an unchanged third
 			// argument, output and an escaped fifth argument; tabs count as spaces.
