@@ -144,19 +144,21 @@ public abstract class RangeCollectionBase<TUnderlyingType> : IDisposable
 			if (idm != null)
 			{
 				bool inserted = false;
+				id.Item = created;
+				id.Position = r.Range.ExclusiveEnd;
 				// The stack is kept ordered by end position, so an entry that outlasts its parent
 				// is placed below it rather than on top.
 				for (int i = idm.Count; i > 0; i--)
 				{
 					if (r.Range.ExclusiveEnd <= idm[i - 1].Position)
 					{
-						idm.Insert(i, new UniqueKeyNode { Item = created, Position = r.Range.ExclusiveEnd });
+						idm.Insert(i, id);
 						inserted = true;
 						break;
 					}
 				}
 				if (!inserted)
-					idm.Insert(0, new UniqueKeyNode { Item = created, Position = r.Range.ExclusiveEnd });
+					idm.Insert(0, id);
 			}
 		}
 
