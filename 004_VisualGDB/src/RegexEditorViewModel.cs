@@ -897,7 +897,7 @@ public class RegexEditorViewModel : ObservableBase
 			}, (k, result, ex) => {
 				if (result.FieldMappings != null)
 				{
-					(_regexModel.Tree.SelectedNode as RuleNode)?.ApplyAIResult(result);
+					node.ApplyAIResult(result);
 					_runningTask = null;
 					RefreshStatus();
 					AIInstructions = "";
