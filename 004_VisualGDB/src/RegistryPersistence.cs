@@ -35,7 +35,8 @@ public static class RegistryPersistence
                     // value-type copies after they are filled recursively.
                     object subkey = f.GetValue(obj);
                     if (subkey != null)
-                        LoadFromRegistry(subkey, key.OpenSubKey(f.Name), currentAssembly);
+                        using (var sk = key.OpenSubKey(f.Name))
+                            LoadFromRegistry(subkey, sk, currentAssembly);
                     f.SetValue(obj, subkey);
                     continue;
                 }
@@ -109,7 +110,8 @@ public static class RegistryPersistence
 
                         // CreateSubKey opens the subkey or creates it, so nested objects always
                         // get their own key even when every value matches the defaults.
-                        SaveToRegistry(subObj, key.CreateSubKey(f.Name), currentAssembly, subDefaultObj);
+                        using (var sk = key.CreateSubKey(f.Name))
+                            SaveToRegistry(subObj, sk, currentAssembly, subDefaultObj);
                         continue;
                     }
                 }
