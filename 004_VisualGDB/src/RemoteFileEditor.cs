@@ -102,8 +102,12 @@ public class RemoteFileEditor : UndoableEditor {
                                                     if (Loaded != null)
                                                         Loaded(this, EventArgs.Empty);
                                                 }
-                                                catch
+                                                catch (Exception ex)
                                                 {
+                                                    NotificationsSuppressed = false;
+                                                    LogException(ex);
+                                                    if (Loaded != null)
+                                                        Loaded(this, EventArgs.Empty);
                                                 }
                                             }));
         }
@@ -179,8 +183,16 @@ public class RemoteFileEditor : UndoableEditor {
             string sudoCmd = "sudo sh -c " + QuoteShellArgument(cmd);
 
             ShellChannel ss = m_Connection.OpenChannel(sudoCmd, "xterm", ChannelOptions.Normal);
-            using (var conv = new ShellCommandScope(ss, sudoCmd))
-                conv.Run();
+            try
+            {
+                using (var conv = new ShellCommandScope(ss, sudoCmd))
+                    conv.Run();
+            }
+            catch
+            {
+                try { ss.Close(); } catch { }
+                throw;
+            }
             
 
             try
@@ -220,6 +232,7 @@ public class RemoteFileEditor : UndoableEditor {
         FilePath = fileName;
         NotificationsSuppressed = true;
         m_InitialPosition = initialPosition;
+        CreateHandle();
         myThread = new Thread(ThreadProc);
         myThread.Start();
         m_GlobalSettings = settings;
