@@ -177,9 +177,21 @@ public class RunLengthMap<TValue>
         }
         else                                                                //We need to merge into somewhere here...
         {
+            //First, we need to move the following elements accordingly.
+            int delta = values.Length - count;
+
+            // Runs from truncationPlace onward are shifted by the change in span length: replacing
+            // 2 keys with 5 values moves them up by 3. When truncationPlace is null, no runs
+            // follow and nothing is shifted.
+            if (delta != 0)
+            {
+                for (LinkedListNode<RunNode> following = truncationPlace; following != null; following = following.Next)
+                    following.Value.Run.Start += delta;
+            }
+
             LinkedListNode<RunNode> newPosition = null;
 
-            //First, we need to add the new ranges to the proper places.
+            //Then we add the new ranges to the proper places and merge.
             foreach (Run2 rng in newRanges)
             {
                 // Only the first new run goes through InsertRangeBefore so it can merge with the
@@ -188,19 +200,6 @@ public class RunLengthMap<TValue>
                     newPosition = InsertRangeBefore(truncationPlace, rng);
                 else
                     newPosition = ranges.AddAfter(newPosition, new RunNode { Run = rng });
-            }
-
-
-            //Now we need to move the following elements accordingly and merge after.
-            int delta = values.Length - count;
-
-            // Runs from truncationPlace onward are shifted by the change in span length: replacing
-            // 2 keys with 5 values moves them up by 3. When truncationPlace is null, no runs
-            // follow and nothing is shifted.
-            if (delta != 0)
-            {
-                for (; truncationPlace != null; truncationPlace = truncationPlace.Next)
-                    truncationPlace.Value.Run.Start += delta;
             }
         }
     }
@@ -273,9 +272,10 @@ public class RunLengthMap<TValue>
         {
             // After merging with the following run, the result may also meet the previous run, so
             // both are collapsed into this node.
-            if (node.Previous != null && TryMergeRanges(node.Previous.Value.Run, mergedRange, out mergedRange))
+            Run2 fullRange;
+            if (node.Previous != null && TryMergeRanges(node.Previous.Value.Run, mergedRange, out fullRange))
             {
-                node.Value.Run = mergedRange;
+                node.Value.Run = fullRange;
                 ranges.Remove(node.Previous);
             }
             else
