@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using System.Threading;
 using MeldeTia.Tasks;
 
 /// <summary>
@@ -19,21 +20,26 @@ public static class RunningTaskExtensions
     {
         if (task == null)
             return null;
-        // If the operation completes between this check and the subscription, StateChanged may
-        // never fire again and the action would not run.
+        // Completion is checked again after subscribing, in case the operation completes between
+        // this check and the subscription.
         if (!task.IsCompleted)
         {
             EventHandler eh = null;
+            int done = 0;
             eh = (s, a) =>
             {
+                if (!task.IsCompleted)
+                    return;
                 // Unsubscribing first makes the action run at most once even if StateChanged is
                 // raised again.
                 task.StateChanged -= eh;
-                // The action runs on any state change, whether or not IsCompleted is true at that
-                // moment.
-                action(task.Result);
+                // The action runs only once IsCompleted is true; earlier state changes are ignored.
+                if (Interlocked.Exchange(ref done, 1) == 0)
+                    action(task.Result);
             };
             task.StateChanged += eh;
+            if (task.IsCompleted)
+                eh(task, EventArgs.Empty);
         }
         else
             action(task.Result);
@@ -67,8 +73,8 @@ public static class RunningTaskExtensions
                 {
                     if (!m_Original.IsCompleted)
                         return default(TNew);
-                    m_HasValue = true;
                     m_Value = m_Converter(m_Original.Result);
+                    m_HasValue = true;
                 }
                 return m_Value;
             }
