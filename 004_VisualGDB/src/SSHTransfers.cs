@@ -681,7 +681,7 @@ public partial class RemoteCopier
             exec.DataReceived += output.Write;
             exec.ReadStdErr = true;
             exec.y.ReadFully = true;
-            RecursiveUpload2(new qk5(staticFilter), exec.y, localDirectory, "", ref fileCount, ref totalBytes, filter, endBlock);
+            RecursiveUpload2(new qk5(staticFilter), exec.k1, localDirectory, "", ref fileCount, ref totalBytes, filter, endBlock);
             // The closing two zero blocks are written after all entries and before the channel is
             // closed.
             exec.k1.Write(endBlock, 0, 1024);
