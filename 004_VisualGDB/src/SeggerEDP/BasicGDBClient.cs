@@ -50,18 +50,25 @@ namespace SeggerEDP
 			if (start != (byte)'$')
 				throw new Exception("Unexpected start of gdb stub reply: " + start);
 			var body = new List<byte>();
+			var raw = new List<byte>();
 			for (; ; )
 			{
-				var cur = (byte)st.ReadByte();
+				int next = st.ReadByte();
+				if (next < 0)
+					throw new Exception("gdb stub closed the connection in the middle of a reply");
+				var cur = (byte)next;
 				// 0x7d escapes the next byte, whose real value is that byte XOR 0x20.
 				if (cur == (byte)0x7d)
 				{
+					raw.Add(cur);
 					cur = (byte)st.ReadByte();
+					raw.Add(cur);
 					body.Add((byte)(cur ^ 0x20));
 					continue;
 				}
 				if (cur == (byte)'#')
 					break;
+				raw.Add(cur);
 				body.Add(cur);
 			}
 			var cs = new byte[2];
@@ -69,8 +76,8 @@ namespace SeggerEDP
 			cs[1] = (byte)st.ReadByte();
 			var checksum = byte.Parse(Encoding.ASCII.GetString(cs), System.Globalization.NumberStyles.AllowHexSpecifier);
 			uint actualChecksum = 0;
-			// The sum is taken over the unescaped bytes.
-			foreach (var b in body)
+			// The sum is taken over the bytes as sent, before unescaping.
+			foreach (var b in raw)
 				actualChecksum += b;
 			if ((actualChecksum & 0xff) != checksum)
 				throw new Exception("Checksum mismatch on " + Encoding.UTF8.GetString(body.ToArray()));
