@@ -14,6 +14,7 @@ public class SemanticOutlineAnnotationSource : IDisposable, IAnnotationSource, I
 	private readonly EditorContext Owner;
     private OutlineAnnotationSet LatestAnnotation;
     private readonly System.Collections.Generic.HashSet<IAnnotationProvider> AnnotationProviders = new System.Collections.Generic.HashSet<IAnnotationProvider>();
+    private bool m_Disposed;
 
     public SemanticOutlineAnnotationSource(EditorContext context)
     {
@@ -42,6 +43,12 @@ public class SemanticOutlineAnnotationSource : IDisposable, IAnnotationSource, I
         // one, never a half-built one.
         Owner.OwnerPackage.LatestVisualStudioHost.UnderlyingHost.Dispatcher.PostAction(() =>
         {
+            if (m_Disposed)
+            {
+                annotation.Dispose();
+                return;
+            }
+
             // The previous set is disposed before it is replaced, which unhooks its annotations
             // from their source nodes and disposes their editors; skipping this would leave old
             // annotations reacting to editor changes.
@@ -84,6 +91,7 @@ public class SemanticOutlineAnnotationSource : IDisposable, IAnnotationSource, I
     {
         // Disposes annotations before unhooking the tracker and clearing the owner's reference to
         // this source.
+        m_Disposed = true;
         ActionDisposable.DisposeAndClear(ref LatestAnnotation);
         Owner.OutlineTracker.Changed -= OnSourceChanged;
         Owner.OutlineAnnotationProvider = null;
@@ -218,7 +226,7 @@ public class SemanticOutlineAnnotationSource : IDisposable, IAnnotationSource, I
                 return;
 
             if (node.OptionalOutline != WrappedOutline)
-                node = WrappedOutline.LookupNode(node.ToLookup());
+                node = WrappedOutline?.LookupNode(node.ToLookup());
         }
 
         public SourceCoordinates ConvertCoordinates(SourceCoordinates coordinates)
@@ -268,6 +276,7 @@ public class SemanticOutlineAnnotationSource : IDisposable, IAnnotationSource, I
                     if (handler != null)
                     {
                         handler.ActiveKeymap = this;
+                        handler.KeyPressed -= OnKeyPressed;
                         handler.KeyPressed += OnKeyPressed;
                         // Replays the handler's last event right away so the surface model gets
                         // the current edit state without waiting for the next key press.
