@@ -294,9 +294,7 @@ public class SemanticOutlineView : ObservableBase, IDisposable
                 // Drains everything the background handler queued since the last pulse. The list
                 // is shared under the same lock as in Run.
                 var foundItems = asrj.TakePending(out selSym);
-                var sel = selSym == null ? null : _result?.FirstOrDefault(i => i.IsSourceOf(selSym));
-                bool selChanged = _selectedItem != sel;
-                _selectedItem = sel;
+                bool resultsChanged = false;
                 if (!foundItems.IsNullOrEmpty())
                 {
                     if (_clearOnNextPulse)
@@ -308,9 +306,12 @@ public class SemanticOutlineView : ObservableBase, IDisposable
                     // Each pulse re-sorts everything gathered so far: bold items first, then by
                     // name.
                     _result = _result.EnsureNotNull().Concat(newItems).OrderBy(i => i.IsBold ? 0 : 1).ThenBy(i => i.Name, UnderscorePrefixComparer.Default).ToArray();
-                    ResultsChanged?.Invoke(this, EventArgs.Empty);
+                    resultsChanged = true;
                 }
-                else if (selChanged)
+                var sel = selSym == null ? null : _result?.FirstOrDefault(i => i.IsSourceOf(selSym));
+                bool selChanged = _selectedItem != sel;
+                _selectedItem = sel;
+                if (resultsChanged || selChanged)
                     ResultsChanged?.Invoke(this, EventArgs.Empty);
             }
         }
