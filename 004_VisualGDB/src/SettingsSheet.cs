@@ -100,6 +100,7 @@ public partial class SettingsSheet : ObservablePropertySheet
                 // to custom text.
                 if (value == SelectedValue?.ToString())
                     return;
+                base.SelectedValue = null;
                 m_ExplicitText = value;
                 Value = value;
             }
@@ -134,7 +135,7 @@ public partial class SettingsSheet : ObservablePropertySheet
 
         public string ValueAsString
         {
-            get => string.Join("" + _separator, Value);
+            get => Value == null ? null : string.Join("" + _separator, Value);
             set
             {
                 // Example: "a;b" gives ["a","b"]. A null string gives null, and "" gives [""]
