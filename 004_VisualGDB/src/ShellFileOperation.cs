@@ -61,10 +61,8 @@ public class ShellFileOperation
             // AllowUndo is always added, so deletions go to the recycle bin where possible.
             fileOp.Flags = FileOpFlags.AllowUndo | flags;
 
-            // The returned status code is discarded: true means only that no exception was thrown,
-            // not that the file was deleted.
-            SHFileOperation(ref fileOp);
-            return true;
+            // True only when the shell call reports success with a zero status code.
+            return SHFileOperation(ref fileOp) == 0;
         }
         catch (Exception)
         {
