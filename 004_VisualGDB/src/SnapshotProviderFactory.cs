@@ -153,10 +153,10 @@ public class SnapshotProviderFactory : ITraceSchemaValue, IPhysicalTracepointHan
 					value = new RawDataValue(node.Data, options, DebugArtifactIcon.Timer, null) { DisplayText = node.DisplayText };
 
 				// When no table is present or the lookup yields nothing, the default snapshot is
-				// used, whose Expression is null, so reading FullName below throws.
+				// used, whose Expression is null, so FullName is left null.
 				ExpressionSnapshotInfo snapshot = snapshots?.Lookup(node.Location) ?? default(ExpressionSnapshotInfo);
 				DataNode[] children = node.Children == null ? null : DataExtensions.ArraySelect(node.Children, child => CreateNode(child, snapshots));
-				return new DebuggerExceptionBase(node.Name, value, children) { FullName = snapshot.Expression.FullName, Type = snapshot.Type };
+				return new DebuggerExceptionBase(node.Name, value, children) { FullName = snapshot.Expression?.FullName, Type = snapshot.Type };
 			}
 
 			public DataNode Resolve(LocalizedString name, ScanOptions options)
