@@ -34,7 +34,7 @@ public abstract partial class SnippetTree : ObservableBase
 		tree.Sort(CompareNodes);
 		if (isRecursive)
 			foreach (var e in tree)
-				if (e.ChildSettings.Count > 1)
+				if (e.ChildSettings.Count > 0)
 					SortNodes(e.ChildSettings, isRecursive);
 	}
 
