@@ -200,7 +200,7 @@ public class SolutionFile
             result.Add(Lines[i]);
         foreach (GlobalSectionLine line in globalSectionLines)
             result.Add(line.Text);
-        for (int i = solutionConfigEnd; i <= projectConfigStart; i++)
+        for (int i = Math.Max(solutionConfigEnd, 0); i <= projectConfigStart; i++)
             result.Add(Lines[i]);
         // Rows are written in dictionary enumeration order, so their order can differ from the
         // original file.
@@ -215,6 +215,8 @@ public class SolutionFile
                 }
             }
         }
+        foreach (string unparsedLine in unparsedLines)
+            result.Add(unparsedLine);
         for (int i = projectConfigEnd; i < Lines.Length; i++)
             result.Add(Lines[i]);
         File.WriteAllLines(solutionPath, result.ToArray());
