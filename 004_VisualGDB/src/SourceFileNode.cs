@@ -151,7 +151,7 @@ internal class SourceFileNode : ProjectNodeBase<ProjectContext3, ProjectIcons.Im
           case FileCommand.MakePrivate:
             return CanModify && _Node.Entry?.HasKind(EntryKind.Public) == true && _Node.Context.BuildSystem.CanSetFileVisibility(_Node.Entry.Owner, false, _Node.Entry.Path);
           case FileCommand.MakePublic:
-            return CanModify && _Node.Entry?.HasKind(EntryKind.Public) == false && _Node.Context.BuildSystem.CanSetFileVisibility(_Node.Entry.Owner, false, _Node.Entry.Path);
+            return CanModify && _Node.Entry?.HasKind(EntryKind.Public) == false && _Node.Context.BuildSystem.CanSetFileVisibility(_Node.Entry.Owner, true, _Node.Entry.Path);
           case FileCommand.ShowFileLocation:
             return true;
           default:
