@@ -561,7 +561,7 @@ public class SourceModel
 					if (scope.Children?.Count == 1 && SymbolKindExtensions.IsTypeLike(scope.Children[0].EntityKind))
 					{
 						bodyScope = scope.Children[0];
-						childScopes = bodyScope.Children.ToArray();
+						childScopes = bodyScope.Children?.ToArray() ?? new ScopeDeclaration[0];
 					}
 				}
 
