@@ -226,7 +226,7 @@ internal abstract class SourceNodeBase<_ProjectType, _IconIndexType, _TargetType
             }
 
             // When nothing matches, a new node is inserted at pos; if the analyzer returns null,
-            // nothing is inserted, yet pos still advances below.
+            // nothing is inserted and pos stays where it is.
             if (!found)
             {
                 var child = _Analyzer.Analyze(project, item);
@@ -234,10 +234,13 @@ internal abstract class SourceNodeBase<_ProjectType, _IconIndexType, _TargetType
                 {
                     _Children.Insert(pos, child);
                 }
+                else
+                {
+                    continue;
+                }
             }
 
-            // pos advances once per item even when no child was inserted for it, so after a null
-            // from the analyzer the following item is matched from one slot further on.
+            // pos advances only when a child now sits at pos for this item.
             pos++;
         }
 
