@@ -32,7 +32,7 @@ public static class SourceTextExtractor
 			else
 			{
 				tcharStart = 0;
-				if (line == lastLine)
+				if (line == range.ExclusiveEnd.Line)
 				{
 					tcharEnd = range.ExclusiveEnd.CharOffset;
 				}
@@ -42,9 +42,9 @@ public static class SourceTextExtractor
 				}
 			}
 
-			// Extraction stops at the first empty line or at an end offset of zero, so a range
+			// Extraction stops at an end offset of zero on the range's end line, so a range
 			// ending at column 0 of a line leaves that line out.
-			if (tcharEnd == 0 || string.IsNullOrEmpty(text))
+			if (line == range.ExclusiveEnd.Line && tcharEnd == 0)
 				break;
 
 			if (tcharStart > text.Length)
