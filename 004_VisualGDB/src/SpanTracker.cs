@@ -290,6 +290,8 @@ public class SpanTracker
     {
         SpanSet unmatched = new SpanSet();
         MatchRange(unmatched, firstLine, lastLine);
+        while (pending.Count > 0)
+            unmatched.Add(pending.TakeOne());
         // A fresh stamp per pass lets FindPair revisit spans tried in earlier passes.
         m_stamp++;
 
@@ -297,12 +299,12 @@ public class SpanTracker
         while (queue.Count > 0)
         {
             Span span = queue.Dequeue();
-            // Spans on invalidated lines (LineNumber -1) are skipped. The first span left without
-            // a pair goes to pending and ends the pass.
+            // Spans on invalidated lines (LineNumber -1) are skipped. A span left without a pair
+            // goes to pending.
             if (span.Pair == null && span.LineNumber != -1 && !FindPair(span, queue))
             {
                 pending.Add(span);
-                return;
+                continue;
             }
         }
     }
