@@ -69,6 +69,11 @@ public class SshChannelToolControl : TerminalHostBase
 
 		public void Dispose()
 		{
+			SshConnectionInfo session = m_Session;
+			if (session != null)
+				session.ConnectionLost -= OnDisconnected;
+			m_Channel = null;
+			m_Helper = null;
 		}
 
 		/// <summary>
@@ -736,6 +741,7 @@ public class SshChannelToolControl : TerminalHostBase
 	/// </summary>
 	static TcpClient FindXServerClient(TcpClient client, IAsyncResult initialResult)
 	{
+		bool cancelled = false;
 		TcpClient returnedClient = AppHost.Invoke(() =>
 		{
 			try
@@ -748,7 +754,10 @@ public class SshChannelToolControl : TerminalHostBase
 					if (res == DialogResult.Ignore && client.Connected)
 						return client;
 					if (res != DialogResult.OK)
+					{
+						cancelled = true;
 						return null;
+					}
 
 					existingLocation = ctrl.XServerLocation;
 					if (!string.IsNullOrEmpty(existingLocation))
@@ -774,6 +783,8 @@ public class SshChannelToolControl : TerminalHostBase
 		{
 			return returnedClient;
 		}
+		if (cancelled)
+			return null;
 
 		return XServerLauncher.LaunchXServer(client, initialResult);
 	}
