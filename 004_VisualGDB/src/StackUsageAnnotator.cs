@@ -37,10 +37,10 @@ internal class StackUsageAnnotator : IAnnotationProvider2, IAnnotationBase
 
 	public bool IsEnabled
 	{
-		get { return _isDisabled; }
+		get { return !_isDisabled; }
 		set
 		{
-			_isDisabled = value;
+			_isDisabled = !value;
 			_onAnnotationsChanged?.Invoke();
 		}
 	}
