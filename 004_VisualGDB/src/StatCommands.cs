@@ -89,7 +89,7 @@ public class StatCommands
     public string BuildListCommand(string folder, bool followSymLinks = false)
     {
         string L = followSymLinks ? "L" : "";
-        string LArg = followSymLinks ? "-L" : "";
+        string LArg = followSymLinks ? "-L " : "";
         string prefix = FileSystemProvider.AttachEnvironmentVariables(m_Environment);
         string escapedFolder = EscapeForDoubleQuotes(folder);
 
@@ -98,14 +98,14 @@ public class StatCommands
             case ShellFlavor.BsdStat:
                 // The trailing "." adds the folder itself to the entries. ls -1A prints one name
                 // per line and skips "." and "..".
-                return prefix + "cd \"" + escapedFolder + "\" && ls -1A" + L + " | xargs -d \"\\n\" stat -" + L + "f \"StatEntryB:|%N|%Dm|%d|%z|%Xp|%Y\" .";
+                return prefix + "cd \"" + escapedFolder + "\" && ls -1A" + L + " | tr \"\\n\" \"\\0\" | xargs -0 stat -" + L + "f \"StatEntryB:|%N|%Dm|%d|%z|%Xp|%Y\" .";
             case ShellFlavor.GnuNullDelimited:
                 // With -print0 and -0, names containing newlines or spaces reach stat intact.
-                return prefix + "cd \"" + escapedFolder + "\" && find . " + LArg + " -maxdepth 1 -print0 | xargs -0 stat -" + L + "c \"StatEntryL:|%N|%Y|%d|%s|%f|%a\"";
+                return prefix + "cd \"" + escapedFolder + "\" && find " + LArg + ". -maxdepth 1 -print0 | xargs -0 stat -" + L + "c \"StatEntryL:|%N|%Y|%d|%s|%f|%a\"";
             case ShellFlavor.PrintFind:
                 // Plain xargs splits on any whitespace and treats quotes specially, so names with
                 // those characters may be lost or split.
-                return prefix + "cd \"" + escapedFolder + "\" && find . " + LArg + " -maxdepth 1 -print | xargs stat -" + L + "c \"StatEntryL:|%N|%Y|%d|%s|%f|%a\"";
+                return prefix + "cd \"" + escapedFolder + "\" && find " + LArg + ". -maxdepth 1 -print | xargs stat -" + L + "c \"StatEntryL:|%N|%Y|%d|%s|%f|%a\"";
             default:
                 // Unknown also uses this GNU form.
                 return prefix + "cd \"" + escapedFolder + "\" && ls -1A" + L + " | xargs -d \"\\n\" stat -" + L + "c \"StatEntryL:|%N|%Y|%d|%s|%f|%a\" .";
