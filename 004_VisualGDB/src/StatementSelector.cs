@@ -54,7 +54,8 @@ public abstract class StatementSelector
             if (entry.RawFilePath == null)
                 return new _Statement[0];
 
-            _Statement statement = factory.CreateStatement(entry.RawFilePath).GetStatement(entry.ZeroBasedLineNumber);
+            var statements = factory.CreateStatement(entry.RawFilePath);
+            _Statement statement = statements == null ? default(_Statement) : statements.GetStatement(entry.ZeroBasedLineNumber);
             if (statement == null)
                 throw new StatementNotFoundException(entry.RawFilePath);
             return new[] { statement };
@@ -111,7 +112,7 @@ public abstract class StatementSelector
 
             // The filter is lazy, so the statement list is enumerated only when the caller
             // iterates the result.
-            return factory.CreateStatement(entry.RawFilePath).Statements.Where(s => s.MappedTo == null);
+            return factory.CreateStatement(entry.RawFilePath)?.Statements.Where(s => s.MappedTo == null) ?? new _Statement[0];
         }
     }
 
