@@ -117,6 +117,8 @@ public class StatusReport
             {
                 foreach (Exception loaderException in loadException.LoaderExceptions)
                 {
+                    if (loaderException == null)
+                        continue;
                     result.AppendLine("------------------ Loader exception ------------------");
                     result.AppendLine(FormatWithTrace(loaderException));
                 }
