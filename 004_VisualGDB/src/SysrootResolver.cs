@@ -127,7 +127,7 @@ internal class SysrootResolver {
             try {
                 filePath = Path.Combine(sysrootFolder, filePath.Substring(2));
                 return true;
-            } catch { return true; }
+            } catch { return false; }
         } else {
             try {
                 // Rooted paths are left as they are and reported as unresolved.
