@@ -274,7 +274,7 @@ internal class TarSyncEngine: SyncEngineBase
                                 tarOutput.Write(emptyData, 0, chunkSize);
 
                                 if (readError)
-                                    this.logger.OnWarning(new SyncWarningEventArgs { Warning = new SyncWarning(QuickSyncWarningType.CannotReadLocalFile, files[queuedAction.argument].sourcePath, 0) });
+                                    this.logger?.OnWarning(new SyncWarningEventArgs { Warning = new SyncWarning(QuickSyncWarningType.CannotReadLocalFile, files[queuedAction.argument].sourcePath, 0) });
                             }
                         }
                         catch (OperationCanceledException)
@@ -289,7 +289,7 @@ internal class TarSyncEngine: SyncEngineBase
                             if (copiedStart)
                                 throw;
 
-                            this.logger.OnWarning(new SyncWarningEventArgs { Exception = e2, Warning = new SyncWarning(t, files[queuedAction.argument].sourcePath, 0) });
+                            this.logger?.OnWarning(new SyncWarningEventArgs { Exception = e2, Warning = new SyncWarning(t, files[queuedAction.argument].sourcePath, 0) });
                         }
 
                         break;
