@@ -61,14 +61,15 @@ public class TemplateNode : SyntaxNode
         {
             // A statement on its own line after the prefix is indented one level unless the
             // settings turn template content indenting off.
+            var e = c;
             if (mStatement.Token.Line != mTemplateKeyword.Line && !a.Indentation.DoNotIndentTemplateContents)
-                c++;
+                e++;
 
-            mStatement.ApplyFormatting(a, c, b);
+            mStatement.ApplyFormatting(a, e, b);
         }
 
-        // Parameter spacing runs after the statement is formatted and uses the level already
-        // raised for it.
+        // Parameter spacing runs after the statement is formatted and uses the level of the
+        // template prefix.
         if (mParameters != null)
             mParameters.AppendListSpacingAndOptionalLineBreaks(this, null, a, c, b);
     }
