@@ -64,7 +64,7 @@ public class TerminalColorBase : ReadonlyTextBrowser
 	public Color TextColor
 	{
 		get { return textBrush.Color; }
-		set { textBrush = new SolidBrush(value); InvalidateView(); }
+		set { var old = textBrush; textBrush = new SolidBrush(value); old?.Dispose(); InvalidateView(); }
 	}
 
 	#region Colors
@@ -81,7 +81,9 @@ public class TerminalColorBase : ReadonlyTextBrowser
 		set
 		{
 			base.BackColor = value;
+			var old = backBrush;
 			backBrush = new SolidBrush(value);
+			old?.Dispose();
 		}
 	}
 	/// <summary>
