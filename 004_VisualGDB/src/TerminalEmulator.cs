@@ -492,8 +492,9 @@ public class TerminalEmulator : TerminalColorBase, IGenericWindow
                 return;
             }
             string text = ClipboardHelper.GetText(this.Handle);
-            if (text != null)
-                text = text.Replace("\r", "");
+            if (text == null)
+                return;
+            text = text.Replace("\r", "");
             SendText(text, ChannelDataArgs.Pasted);
         }
         catch(Exception ex)
@@ -635,6 +636,8 @@ public class TerminalEmulator : TerminalColorBase, IGenericWindow
     {
         if (disposing && (components != null))
             components.Dispose();
+        if (disposing)
+            SetLogFile(null);
         base.Dispose(disposing);
     }
 
