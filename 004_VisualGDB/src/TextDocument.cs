@@ -199,6 +199,7 @@ public class TextDocument : ISourceReference, IEnumerable<string>, IIndexedSourc
                 m1 = m1.Insert(column, with);
             }
 
+            UpdateTabCount();
             return removed;
         }
     }
