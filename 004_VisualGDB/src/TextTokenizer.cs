@@ -35,7 +35,7 @@ public class TextTokenizer
 
 		asciiTable[' '] = asciiTable['\t'] = asciiTable['\r'] = asciiTable['\n'] = TokenKind.Plain;
 
-		foreach (char c in "|")
+		foreach (char c in "|,")
 			asciiTable[c] = TokenKind.Separator;
 
 		foreach (char c in "()[]<>")
