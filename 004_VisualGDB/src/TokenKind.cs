@@ -32,10 +32,10 @@ public enum TokenKind
 	Plus = 29,
 	Minus = 30,
 	/// <summary>
-	/// Asterisk and Slash share the value 32, and 31 is unused; comparing by value cannot tell
+	/// Asterisk and Slash have distinct values, 31 and 32; comparing by value tells
 	/// these two apart.
 	/// </summary>
-	Asterisk = 32,
+	Asterisk = 31,
 	Slash = 32,
 	Backslash = 33,
 	/// <summary>
