@@ -194,6 +194,7 @@ public class ToolchainBase : BuildCommand, SdkLocationSettings
 			if (File.Exists(link))
 				throw new Exception(link + " already exists");
 
+			Directory.CreateDirectory(Path.GetDirectoryName(link));
 			File.WriteAllText(link, path);
 			Context.GUIService.MessageBoxes.Show("Succesfully registered " + path, CommonMessageBoxImageType.Info);
 			// Clearing the cache makes InstalledSdks rescan on next access.
@@ -370,7 +371,7 @@ public class ToolchainBase : BuildCommand, SdkLocationSettings
 		// request. For tags v3.28.0, v3.29.3, v3.30.1 and request "v3.29.0", v3.29.3 is returned.
 		foreach (var release in releases.OrderBy(r => r.tag_name?.TrimStart('v'), new VersionComparer(false)).ToArray())
 		{
-			if (VersionComparer.Compare(release.tag_name, version, false) >= 0)
+			if (VersionComparer.Compare(release.tag_name?.TrimStart('v'), version, false) >= 0)
 				return release;
 		}
 		return null;
