@@ -16,6 +16,7 @@ internal class ToolchainDetector
             var uninstall = AppHost.OpenRegistryKey("ThirdPartyToolchains", false);
             if (uninstall == null)
                 return;
+            using (uninstall)
             foreach (string name in uninstall.GetValueNames())
             {
                 try
@@ -91,13 +92,15 @@ internal class ToolchainDetector
             else
             {
                 if (c.IndexOfAny(new char[] { '*', '?' }) == -1)
-                    LoadToolchainsFromKey(key.OpenSubKey(c), profile, components, componentIndex + 1, outSources);
+                    using (var subkey = key.OpenSubKey(c))
+                        LoadToolchainsFromKey(subkey, profile, components, componentIndex + 1, outSources);
                 else
                 {
                     var re = WildcardHelper.WildcardToRegex(c, true);
                     foreach (var subkeyName in key.GetSubKeyNames())
                         if (re.IsMatch(subkeyName))
-                            LoadToolchainsFromKey(key.OpenSubKey(subkeyName), profile, components, componentIndex + 1, outSources);
+                            using (var subkey = key.OpenSubKey(subkeyName))
+                                LoadToolchainsFromKey(subkey, profile, components, componentIndex + 1, outSources);
                 }
             }
         }
@@ -180,6 +183,7 @@ internal class ToolchainDetector
             if (tk == null)
                 return;
 
+            using (tk)
             foreach (string name in tk.GetValueNames())
             {
                 ToolchainType toolchainType;
@@ -279,6 +283,7 @@ internal class ToolchainDetector
         foreach (var t in LoadedToolchains.Values)
             if (t?.Toolchain?.ToolchainID != null)
                 ToolchainsToLoad[t.Toolchain.ToolchainID] = true;
+        FoundSources.UnionWith(LoadedToolchains.Keys);
 
         if (knownLocationsFile != null)
         {
@@ -289,7 +294,7 @@ internal class ToolchainDetector
                 var dis2 = new Regex(".*gdb-([0-9\\.]+).exe$");
                 foreach (var f in knownToolchains)
                 {
-                    if (ToolchainsToLoad.ContainsKey(f.ToolchainID))
+                    if (f.ToolchainID != null && ToolchainsToLoad.ContainsKey(f.ToolchainID))
                         continue;
                     foreach (var src in FindToolchainPathSources(f).EnsureNotNull())
                     {
@@ -342,7 +347,16 @@ internal class ToolchainDetector
                         }
                         // When f is not a Toolchain, customTarget is null and the source is loaded
                         // without a custom profile.
-                        var t = LoadedToolchain.Load(src, customTarget);
+                        LoadedToolchain t;
+                        try
+                        {
+                            t = LoadedToolchain.Load(src, customTarget);
+                        }
+                        catch (Exception ex)
+                        {
+                            Diagnostics2.Log.Error(ex, "failed to load a toolchain from " + src.Directory);
+                            continue;
+                        }
                         if (t != null)
                         {
                             Diagnostics2.Log.Info("Found a " + f.ToolchainName + " toolchain in " + src.Directory);
@@ -351,8 +365,9 @@ internal class ToolchainDetector
                     }
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                Diagnostics2.Log.Error(ex, "failed to load known toolchain locations");
             }
         }
     }
