@@ -281,7 +281,7 @@ public class ToolchainInfo : Toolchain2
             return false;
         if (fileDetector == null)
             return File.Exists(path);
-        return fileDetector.DirectoryExists(path);
+        return fileDetector.FileExists(path);
     }
 
     public void SetToolOverride(KnownToolchainTool id, string path)
