@@ -184,7 +184,10 @@ internal partial class TraceTarget : IIntegratedTraceTarget, ILowLevelTraceTarge
 				if(offset > wraparound)
 					throw new TraceStateException($"Inconsistent trace buffer state: offset={offset}, len={buffer.Length}, wraparound={wraparound}, rd={localReadPointer}, wr={writePointer}");
 				else if(offset == wraparound)
-					offset = 0;
+				{
+					localReadPointer += (ulong)buffer.Length - wraparound;
+					continue;
+				}
 
 				int topPartLength = (int)(((ulong)buffer.Length) - wraparound);
 
