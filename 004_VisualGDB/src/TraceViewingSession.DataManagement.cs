@@ -350,7 +350,8 @@ public partial class TraceViewManager : ObservableBase, ITraceDataViewManager, I
             {
                 // An unfinished index is not saved. Resetting it to a fresh field makes the next
                 // indexing pass rebuild it from the start.
-                _field = new IndexedTraceField(_field.Field);
+                _field = new IndexedTraceField(_field.Field) { ItemSize = _field.ItemSize };
+                _buffer?.SetLength(0);
                 State = IndexState.Fresh;
             }
         }
@@ -674,8 +675,9 @@ public partial class TraceViewManager : ObservableBase, ITraceDataViewManager, I
             if (position > currentPosition)
                 position--;
             _indexes.RemoveAt(currentPosition);
-            if (position >= 0)
-                _indexes.Insert(position, index);
+            if (position < 0)
+                position = _indexes.Count;
+            _indexes.Insert(position, index);
             MarkChanged();
         }
 
