@@ -186,7 +186,8 @@ public class TraceableFunctionProvider : TraceableBase, ITraceableSource, ITrace
 				break;
 			case DebugRegisterInfo.ArgumentInfo fa:
 				EnsureRegisterMaps(aFrame);
-				int Loc = InterestingObjects.GetBinaryOffset(aFrame, fa.ArgumentIndex);
+				int ArgReg = (m_FunctionArgumentRegIDs?.TryGet2(fa.ArgumentIndex)).GetValueOrDefault(-1);
+				int Loc = ArgReg >= 0 ? InterestingObjects.GetBinaryOffset(aFrame, ArgReg) : -1;
 				if (Loc >= 0)
 					return new TraceOperand.ContextPointerOperand(Loc, fa.Cast, aDebugFrame.IsAtEntry && HasOption(TraceOptions.FastFramePointerHandling));
 				break;
