@@ -232,6 +232,8 @@ public class TracepointController : ObservableBase, IObservableTracingController
 	{
 		bool replaceAll = false;
 		bool forceUpdate = false;
+		if (_Session == null)
+			return;
 		bool waitForLiveMemory = (_Session.q_2 & TraceFlags2.a) != 0;
 		bool reported = false;
 
@@ -737,10 +739,9 @@ public class TracepointController : ObservableBase, IObservableTracingController
 					int bindingCount;
 					KeyValuePair<IProbe, Exception>[] failures;
 					lock (_Entry._Bindings)
-					{
 						bindingCount = _Entry._Bindings.Count;
+					lock (_Entry._Failures)
 						failures = _Entry._Failures.ToArray();
-					}
 
 					if (failures.Length == 0)
 						return null;
@@ -856,12 +857,20 @@ public class TracepointController : ObservableBase, IObservableTracingController
 					// The area is allocated at that size, and the program is then recompiled for
 					// the allocated address. The relocated code must still fit there.
 					binding.subscription = area.a(state.e.Length) ?? throw new Exception($"Failed to allocate {state.e.Length} bytes of trace program area. Consider increasing its size.");
-					state = _Entry._Controller._Compiler.a_2(chain, binding.subscription.e);
-					if (state?.e == null)
-						throw new Exception("Failed to compile the relocated trace program");
-					if (state.e.Length > binding.subscription.b)
-						throw new Exception("Relocated trace program is bigger than the original trace program");
-					binding.subscription.a(state.e);
+					try
+					{
+						state = _Entry._Controller._Compiler.a_2(chain, binding.subscription.e);
+						if (state?.e == null)
+							throw new Exception("Failed to compile the relocated trace program");
+						if (state.e.Length > binding.subscription.b)
+							throw new Exception("Relocated trace program is bigger than the original trace program");
+						binding.subscription.a(state.e);
+					}
+					catch
+					{
+						binding.Cancel();
+						throw;
+					}
 				}
 
 				// Reuses the target-side handle. The new state and binding are attached to it and
