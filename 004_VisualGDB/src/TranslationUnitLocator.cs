@@ -82,7 +82,8 @@ public class TranslationUnitLocator : DisposableBase
                     return false;
                 var statistics = session.GetStatistics();
                 if (statistics.g)
-                    progress = new SearchProgress(SearchStage.Starting, statistics.a, statistics.d, statistics.c);
+                    lock (syncRoot)
+                        progress = new SearchProgress(SearchStage.Starting, statistics.a, statistics.d, statistics.c);
             }
 
             // The last active unit is checked first. A hit there skips the file-table query and
