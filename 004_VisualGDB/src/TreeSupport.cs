@@ -293,6 +293,7 @@ class AppFileNode : BackendFileNode<BackendContext, ImageCatalog.ImageIndex, Par
 	protected override VisualTreeOperationProgress RemoveFile(BackendTreeBase<BackendContext, ImageCatalog.ImageIndex, ParsedVitisWorkspace.ParsedTarget>.TargetNode item, bool connect)
 	{
 		var app = SourceItem?.Payload as ParsedVitisWorkspace.ParsedApp ?? throw new Exception("Failed to locate the app");
+		VisualTreeOperationProgress result = new VisualTreeOperationProgress { SourceTreeID = RootNode.LookupItemTreeID(item.FullPath) };
 		// Linked resources are removed from the project file itself, while in-tree files only get
 		// a pending deletion recorded against their full path.
 		if (item.ExtraInfo is LinkedResourceInfo resource)
@@ -307,7 +308,7 @@ class AppFileNode : BackendFileNode<BackendContext, ImageCatalog.ImageIndex, Par
 		}
 
 		RootNode.RefreshProjectTree();
-		return new VisualTreeOperationProgress { SourceTreeID = RootNode.LookupItemTreeID(item.FullPath) };
+		return result;
 	}
 
 	protected override VisualTreeOperationProgress RenameFile(BackendTreeBase<BackendContext, ImageCatalog.ImageIndex, ParsedVitisWorkspace.ParsedTarget>.TargetNode item, string newName)
