@@ -47,7 +47,7 @@ public class TreeUpdateScheduler<TCommonBase> : SelectionInfo, IContextHolder<TC
             _PendingUpdateRequests.Clear();
         }
 
-        if (notifications.Length == 0)
+        if (notifications.Length == 0 && Volatile.Read(ref _NodeToUpdate) == null)
             return;
 
         lock (Owner)
