@@ -75,6 +75,7 @@ public class TryStatement : SyntaxNode
 
     public override IEnumerable<SyntaxNode> EnumerateChildren()
     {
+        yield return _Block;
         foreach (var c in _CatchRange)
             yield return c;
     }
