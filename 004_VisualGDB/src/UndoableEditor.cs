@@ -370,7 +370,7 @@ public class UndoableEditor : ReadonlyTextBrowser
                 editor.RecalculateLayout();
                 editor.MoveCursorTo(position, ReadonlyTextBrowser.CursorMoveHint.Unspecified);
                 editor.InvalidateView();
-                wasModified = false;
+                editor.selectionActive = false;
             }
 
             public override void Undo(UndoableEditor editor)
@@ -443,7 +443,7 @@ public class UndoableEditor : ReadonlyTextBrowser
                             }
                         }
                         if (position >= text.Length - 2)
-                            position = text.Length - 1 - 2;
+                            position = text.Length - 2;
 
                         // What is stripped is stored per line, because a mix of tabs and spaces
                         // cannot be rebuilt from the amount alone. Undo reinserts it exactly.
