@@ -103,6 +103,8 @@ partial class UnitTestGroupNode : ItemNodeBase
 
 						bool cancelled;
 						SolutionHelper.PrepareForSwitch(m_Context, out cancelled);
+						if (cancelled)
+							return;
 
 						// Throws when the solution lacks the derived test configuration.
 						var cfg = (ShellHost.Instance.Workspace.Configurations.Lookup(tct) ?? throw new Exception("Could not locate the '"+tct.Name+"' solution configuration. Please try deleting the .sln file and opening the project file directly. This will re-create the missing test configuration."));
