@@ -298,7 +298,7 @@ public class FlashPatcherTester
 										UInt32 BSP = BitConverter.ToUInt32(TestStatus, 4);
 										UInt32 Address = BitConverter.ToUInt32(TestStatus, 8);
 										UInt32 Index = BitConverter.ToUInt32(TestStatus, 12);
-										Console.Write(string.Format("[phase={0}, address=0x{1:x8}, sector={2}/{3}]        \r", Phase + BSP, Address, Index, Pages.Length));
+										Console.Write(string.Format("[phase={0}, address=0x{1:x8}, sector={2}/{3}]        \r", Phase, Address, Index, Pages.Length));
 									}
 									Console.Write("                                                                                \r");
 									// Status "0" means the on-device test passed. Any other value,
