@@ -16,7 +16,7 @@ class UsbDeviceLocator
 {
 	Dictionary<string, List<InterfaceBinding>> _devicesByVID = new Dictionary<string, List<InterfaceBinding>>(StringComparer.InvariantCultureIgnoreCase);
 
-	public bool IsEmpty => _devicesByVID.Count == 0;
+	public bool IsEmpty => _devicesByVID.Count == 0 && _cdcInterfaces.Count == 0;
 	public void AddMethodInterfaces(LoadedBSP.LoadedDebugMethod method, object context)
 	{
 		foreach (var iface in method.Method.SupportedInterfaces.EnsureNotNull())
