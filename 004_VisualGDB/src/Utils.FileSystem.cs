@@ -88,13 +88,13 @@ public abstract class FileDataStore<TDataType> where TDataType : new()
                             _LastUpdateConfgTime = File.GetLastWriteTime(FilePath);
                         }
                     }
+                    _TimestampAtLoading = DateTime.Now;
                 }
 
                 var retval = _Chunk;
                 if (retval == null)
                     _Chunk = new TDataType();
 
-                _TimestampAtLoading = DateTime.Now;
                 retval = _Chunk;
                 return retval;
             }
@@ -112,9 +112,12 @@ public abstract class FileDataStore<TDataType> where TDataType : new()
         get
         {
             // Reads _Value to trigger a possible reload before the counter is returned; this runs
-            // outside syncLock.
-            _Value.GetType();
-            return _ReloadCounter;
+            // under syncLock.
+            lock (syncLock)
+            {
+                _Value.GetType();
+                return _ReloadCounter;
+            }
         }
     }
 
