@@ -55,9 +55,9 @@ class AppSourcesFolder : FolderNode<XilinxVitisProject, ExternalProjectImages.Ex
                     // Any resource whose path cannot be resolved falls into the empty catch and is
                     // skipped, so one bad entry does not hide the rest of the folder.
                     var fullPath = Path.GetFullPath(Path.Combine(app.BaseDirectory, r.Name));
-                    // Only entries whose resolved path equals this folder's own path go on; every
+                    // Only entries whose resolved path lies inside this folder go on; every
                     // other entry is skipped.
-                    if (!NativePath.ArePathsEqual(fullPath, projectDir))
+                    if (!fullPath.StartsWith(projectDir + "\\", StringComparison.InvariantCultureIgnoreCase))
                         continue;
 
                     if (!(folder.Resolver?.ShouldInclude(folder, Path.GetFileName(r.Name), false) ?? true))
