@@ -205,7 +205,7 @@ class VagrantHelper
 
 	public static MachineInfo FindMachine(string id, string location)
 	{
-		MachineInfo[] machines = GetMachines();
+		MachineInfo[] machines = GetMachines() ?? new MachineInfo[0];
 		foreach (var m in machines)
 			if (m.Id == id)
 				return m;
