@@ -32,13 +32,13 @@ public static class ValueWrappers
         public override bool Equals(object obj)
         {
             var other = obj as ValueWrapper<Ty>;
-            // A null wrapped value throws here when compared.
-            return other != null && other._value.Equals(_value);
+            // Null wrapped values are compared through the default comparer.
+            return other != null && System.Collections.Generic.EqualityComparer<Ty>.Default.Equals(other._value, _value);
         }
 
         public override int GetHashCode()
         {
-            return _value.GetHashCode();
+            return System.Collections.Generic.EqualityComparer<Ty>.Default.GetHashCode(_value);
         }
     }
 }
