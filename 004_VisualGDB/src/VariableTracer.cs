@@ -35,7 +35,7 @@ public partial class VariableTracer
 					int size = knownSize ?? -1;
 					// A flagged member is named by its type in brackets; a member with no name
 					// falls back to its offset.
-					string name = member.q ? "[" + memberType.s + "]" : member.e;
+					string name = member.q ? "[" + memberType?.s + "]" : member.e;
 					if (name == null)
 						name = string.Format("<anonymous member at offset {0}>", member.c);
 
