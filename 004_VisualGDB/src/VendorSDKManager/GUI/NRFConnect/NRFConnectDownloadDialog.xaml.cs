@@ -307,6 +307,7 @@ namespace VendorSDKManager.GUI.NRFConnect
 			private static byte[] DownloadURL(string url, BuildOptions context, WebClient client)
 			{
 				byte[] result = null;
+				Exception error = null;
 				ManualResetEvent done = new ManualResetEvent(false);
 				client.DownloadProgressChanged += (sender, e) =>
 				{
@@ -316,8 +317,9 @@ namespace VendorSDKManager.GUI.NRFConnect
 				client.DownloadDataCompleted += (s, e) =>
 				{
 					if (e.Error != null)
-						throw new System.Reflection.TargetInvocationException(e.Error); // Simplify the exception handling through an intermediate exception
-					result = e.Result;
+						error = e.Error;
+					else
+						result = e.Result;
 					done.Set();
 				};
 
@@ -331,6 +333,9 @@ namespace VendorSDKManager.GUI.NRFConnect
 						throw new OperationCanceledException();
 					}
 				}
+
+				if (error != null)
+					throw new System.Reflection.TargetInvocationException(error); // Simplify the exception handling through an intermediate exception
 
 				return result;
 			}
