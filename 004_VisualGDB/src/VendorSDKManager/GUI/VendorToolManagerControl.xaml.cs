@@ -719,7 +719,7 @@ namespace VendorSDKManager.GUI
 				{
 					// The type node takes the worst status among its versions. One Missing child
 					// makes the whole type Missing, even when another version is Matched.
-					Status = ChildNodes.OfType<ToolVersionNode>().Max(t => t.Status);
+					Status = ChildNodes.OfType<ToolVersionNode>().Select(t => t.Status).DefaultIfEmpty(ToolStatus.None).Max();
 				}
 
 				public override string PhysicalDirectory { get; }
