@@ -67,7 +67,7 @@ namespace VendorSDKManager.GUI
                 // Any button other than OK leaves the stored settings untouched.
                 if(args.CommonButton == CommonBarButton.OK)
                 {
-                    _Mgr.BaseDirectory = _BaseDirectoryOverride;
+                    _Mgr.BaseDirectory = BaseDirectory;
                     return true;
                 }
                 return false;
