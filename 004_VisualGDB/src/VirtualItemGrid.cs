@@ -189,7 +189,7 @@ public class VirtualItemGrid : DataGridBase, IItemContainer, IItemGrid {
 		if (e.KeyCode == Keys.Left || e.KeyCode == Keys.Right) {
 			GridItem prop = SelectedItem;
 			if (prop != null)
-				prop.IsExpanded = e.KeyCode == Keys.Left;
+				prop.IsExpanded = e.KeyCode == Keys.Right;
 		}
 		base.OnKeyDown(e);
     }
