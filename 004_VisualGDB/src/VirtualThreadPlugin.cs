@@ -31,7 +31,7 @@ class VirtualThreadPlugin : ProjectFileAssociatedMarshalByRefObject, IGlobalExpr
 	private IVirtualThread _CurrentThread;
 	private int? _ActiveThreadId;
 	private bool _ActiveThreadIdInitialized;
-	private Dictionary<string, ulong> _GdbMonitorRegisterBackups = new Dictionary<string, ulong>();
+	private Dictionary<string, ulong> _GdbMonitorRegisterBackups = new Dictionary<string, ulong>(StringComparer.InvariantCultureIgnoreCase);
 
 	public VirtualThreadPlugin(IVirtualThreadProvider provider, GdbSession2 connection, GdbCompletionHost session)
 	{
@@ -144,13 +144,13 @@ class VirtualThreadPlugin : ProjectFileAssociatedMarshalByRefObject, IGlobalExpr
 				return KeyValueSplitter.TryParseNumber(_Connection.EvaluateExpression("$pc", me.CoreNumber, -1, true));
 
 			// No overrides are active, so the live registers belong to the executing code.
-			// Otherwise the backup holds its real PC.
+			// Otherwise the backup holds its real PC if it was overridden.
 			if (_GdbMonitorRegisterBackups.Count == 0)
 				return KeyValueSplitter.TryParseNumber(_Connection.EvaluateExpression("$pc", IsMultiCore ? _CoreIds[0] : -1, -1, true));
 
 			if (!_GdbMonitorRegisterBackups.TryGetValue("pc", out var val))
 				if (!_GdbMonitorRegisterBackups.TryGetValue("r15", out val))
-					return null;
+					return KeyValueSplitter.TryParseNumber(_Connection.EvaluateExpression("$pc", IsMultiCore ? _CoreIds[0] : -1, -1, true));
 			return val;
 		}
 		else
@@ -170,7 +170,7 @@ class VirtualThreadPlugin : ProjectFileAssociatedMarshalByRefObject, IGlobalExpr
 	{
 		// Avoids querying the provider's thread list when the requested thread is already the one
 		// the provider reports as active.
-		if (_Threads == null && _ActiveThreadIdInitialized && _ActiveThreadId.HasValue && ordinal == _ActiveThreadId.Value)
+		if (_Threads == null && _ActiveThreadIdInitialized && _ActiveThreadId.HasValue && ordinal == _ActiveThreadId.Value && _GdbMonitorRegisterBackups.Count == 0)
 			return;
 
 		PopulateThreadsIfNeeded();
@@ -228,11 +228,17 @@ class VirtualThreadPlugin : ProjectFileAssociatedMarshalByRefObject, IGlobalExpr
 						regUpdateCommands.Add($"-gdb-set ${kv.Key}=0x{kv.Value:x}");
 					}
 
-				DisableDispatcherPumping(regUpdateCommands);
+				if (!DisableDispatcherPumping(regUpdateCommands))
+				{
+					_CurrentThread = null;
+					return;
+				}
 			}
 			catch
 			{
-				//We can run into exceptions when the processor does not respond, which is OK, we'll just keep the active thread
+				//We can run into exceptions when the processor does not respond, which is OK, the thread is just not recorded as selected
+				_CurrentThread = null;
+				return;
 			}
 
 		}
