@@ -292,7 +292,7 @@ namespace VisualGDB.GUI.Portable.ToolWindows
 				AppHost.ActionRunner.Settings.Common.GUI.MaxLogLines = value;
 				AppHost.ActionRunner.Settings.Save();
 
-				foreach (var c in AllConsoles)
+				foreach (var c in AllConsoles.EnsureNotNull())
 					c.State.Console.MaximumLines = value;
 
 				// Setting the selection to default and back again makes the console control reload
