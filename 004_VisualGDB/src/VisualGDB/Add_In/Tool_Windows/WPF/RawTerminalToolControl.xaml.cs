@@ -44,6 +44,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 			_Controller.Exception += _Controller_Exception;
 			_Controller.FocusInputField += _Controller_FocusInputField;
 			winFormsHost.Child = _Controller.TerminalControl;
+			_Controller.TerminalControl.MouseClick += Ctl_MouseClick;
 		}
 
 		private void _Controller_FocusInputField(object sender, EventArgs e)
