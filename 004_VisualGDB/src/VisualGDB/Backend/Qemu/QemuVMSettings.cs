@@ -60,7 +60,7 @@ namespace VisualGDB.Backend.Qemu
                     sb.Append(",discard=unmap");
                 // An ".iso" image gets format=raw only when ExtraOptions holds no explicit
                 // "format" key.
-                if(ImageFile?.EndsWith(".iso", StringComparison.InvariantCultureIgnoreCase) == true && ExtraOptions?.Any(o => o.Key == "format") == false)
+                if(ImageFile?.EndsWith(".iso", StringComparison.InvariantCultureIgnoreCase) == true && ExtraOptions?.Any(o => o.Key == "format") != true)
                     sb.Append(",format=raw");
                 // An empty interface or "none" leaves the if= option out entirely.
                 if(!string.IsNullOrEmpty(Interface) && Interface != "none")
