@@ -169,10 +169,10 @@ namespace VisualGDB.CMakeClient
 			 });
 
 			// Values containing "://" are left alone. Other relative results in either absolute
-			// mode are combined with the local base directory.
+			// mode are combined with the base directory of that mode.
 			if (mode == LoadedPreset.VarExpandMode.ExpandAndMakeAbsoluteLocalPath || mode == LoadedPreset.VarExpandMode.ExpandAndMakeAbsoluteTargetPath)
 				if (!value.Contains("://") && PathUtil2.IsRelative(value))
-					value = PathUtil2.Combine(_LocalBaseDirectory, value);
+					value = PathUtil2.Combine(baseDir, value);
 			return value;
 		}
 
@@ -571,9 +571,11 @@ namespace VisualGDB.CMakeClient
 			public void DeleteSelf()
 			{
 				_ContainingList.Contents = _ContainingList.Contents.EnsureNotNull().Except(new[] { _RawUmergedObject }).ToArray();
-				// Removal uses the current Name, which is the key after a rename made through
-				// CreateNewPreset's registration.
-				Collection._Presets[(int)Kind].Remove(Name);
+				// Removal drops every key registered for this preset, which still holds the
+				// original name after a rename made through the Name setter.
+				var registered = Collection._Presets[(int)Kind];
+				foreach (var key in registered.Where(kv => kv.Value == this).Select(kv => kv.Key).ToArray())
+					registered.Remove(key);
 				ContainingFile.MarkDirty();
 			}
 
