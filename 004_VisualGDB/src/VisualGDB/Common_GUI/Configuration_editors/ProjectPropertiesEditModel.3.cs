@@ -25,7 +25,7 @@ namespace VisualGDB.Common_GUI.Configuration_editors
 			{
 				try
 				{
-					newConfig.ToolchainHandler.MigrateBuildSettings(currentConfig.ToolchainID, newConfig.ToolchainID, settings.Build);
+					newConfig.ToolchainHandler.MigrateBuildSettings(oldToolchainID, newConfig.ToolchainID, settings.Build);
 					// Rebuilt so later steps see the migrated build settings. If migration throws,
 					// the configuration built before migration is kept.
 					newConfig = new ProjectConfiguration(settings, newConfig, CollectIDELevelInfo(), false, null, ContextFlags.Default, debuggerSetup);
