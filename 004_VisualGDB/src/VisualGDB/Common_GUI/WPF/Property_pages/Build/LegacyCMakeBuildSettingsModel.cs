@@ -458,7 +458,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Build
 					CFLAGS = CommonCFLAGS,
 					CXXFLAGS = CommonCXXFLAGS,
 					LibraryDirectories = string.Join(" ", allLibDirs),
-					IncludeDirectories = CommonIncludeDirectories.Select(s => s.TrimEnd('\\')).ToArray(),
+					IncludeDirectories = CommonIncludeDirectories?.Select(s => s.TrimEnd('\\')).ToArray(),
 					PreprocessorMacros = CommonPreprocessorMacros,
 				};
 
