@@ -20,7 +20,9 @@ namespace VisualGDB.Common_GUI.WPF
       DoStart();
     }
     public void Dispose()
-    { }
+    {
+      WaitConditionMet?.Dispose();
+    }
 
     protected abstract void DoStart();
 
