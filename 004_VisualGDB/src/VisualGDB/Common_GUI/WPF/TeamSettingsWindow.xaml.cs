@@ -448,6 +448,8 @@ namespace VisualGDB.Common_GUI.WPF
                         if (result.Accepted)
                         {
                             var wasShared = _Conn.IsShared;
+                            var oldHostName = _Conn.HostName;
+                            var oldUserName = _Conn.UserName;
                             _Conn = result.EditedConnection;
                             _Conn.IsShared = IsShared;
                             AppHost.ActionRunner.Stores.SshSettingsStore.UpdateConnection(_Conn, null);
@@ -455,7 +457,7 @@ namespace VisualGDB.Common_GUI.WPF
                             if (wasShared)
                             {
                                 var editor = _Controller.BeginEditing();
-                                var index = editor.Settings.SharedConnections.IndexOf(c => c.Settings.HostName == _Conn.HostName && c.Settings.UserName == _Conn.UserName);
+                                var index = editor.Settings.SharedConnections.IndexOf(c => c.Settings.HostName == oldHostName && c.Settings.UserName == oldUserName);
                                 if (index == null)
                                     throw new Exception("Could not find a shared connection corresponding to the edited connection");
                                 var sc = editor.Settings.SharedConnections[index.Value];
@@ -770,6 +772,7 @@ namespace VisualGDB.Common_GUI.WPF
                                 else
                                     hostSettings.RelatedSettings = null;
                                 _Info.RelatedSettings.IsShared = value;
+                                editor.Save();
                                 AppHost.ActionRunner.Stores.HostDirectoryResolver.UpdateHostSettings(_Info.HostName, _Info.RelatedSettings);
                                 AppHost.ActionRunner.Stores.HostDirectoryResolver.Save();
                             }
