@@ -31,6 +31,7 @@ namespace VisualGDB.Common_GUI.WPF
 
     public KernelSessionSettingsControl()
     {
+      InitializeComponent();
     }
 
     public LinuxKernelSessionSettings Settings
