@@ -96,10 +96,10 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.RealTimeWatch
                 {
                     double x2 = (long)(range.Value.Start + range.Value.Size - span.Start) * _VirtualToScreenRatio;
 
-                    // Nothing more is drawn when the range lies wholly off screen or has no width
-                    // after clamping.
+                    // Nothing more of the range is drawn when it lies wholly off screen or has no
+                    // width after clamping.
                     if (x2 <= x1 || x1 > ActualWidth || x2 < 0)
-                        return;
+                        goto DrawOverflow;
 
                     bool afterEnd = false;
 
@@ -149,20 +149,20 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.RealTimeWatch
                 }
             }
 
+            DrawOverflow:
             if(_OverflowDataSource != null)
             {
                 var p = new Pen(bg, 2);
                 p.DashStyle = DashStyles.Dash;
 
-                double prevX = 0;
+                double prevX = double.NegativeInfinity;
 
                 foreach(var rec in _OverflowDataSource.GetRecords(span.Start, span.Size))
                 {
                     var x = (long)(rec.Start - span.Start) * _VirtualToScreenRatio;
 
                     // Overflow markers off screen, or within 10 px of the last drawn one, are
-                    // skipped. Because prevX starts at 0, markers in the first 10 px are skipped
-                    // too.
+                    // skipped. The first visible marker is always drawn.
                     if (x < 0 || x >= ActualWidth || x - prevX < 10)
                         continue;
 
