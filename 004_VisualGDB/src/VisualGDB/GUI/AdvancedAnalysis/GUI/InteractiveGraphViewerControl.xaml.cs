@@ -356,14 +356,14 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI
                         {
                             double t;
                             // A plain number is used as given. Otherwise the cell may be a
-                            // TimeSpan, which is stored in milliseconds. A row whose first cell is
+                            // TimeSpan, which is stored in seconds. A row whose first cell is
                             // neither is skipped entirely.
                             if (!double.TryParse(cells[0].Trim(), out t))
                             {
                                 TimeSpan ts;
                                 if (!TimeSpan.TryParse(cells[0].Trim(), out ts))
                                     continue;
-                                t = ts.TotalMilliseconds;
+                                t = ts.TotalSeconds;
                             }
 
                             for (int i = 1; i < cells.Length; i++)
