@@ -114,6 +114,8 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.Tracing.Test
                 // The name is null when the selection is not a LiveWatchNodeAdapter.
                 var name = (FixedListClient.SelectedNode as LiveWatchNodeAdapter)?.Name;
                 var match = _SymbolCollection.RootLevelSymbols.FirstOrDefault(v => v.UserFriendlyName == name);
+                if (match == null)
+                    return;
 
                 var lowestLLVar = match.LowestLevelVariable;
                 var definition = lowestLLVar.VariableObject;
