@@ -19,6 +19,7 @@ public class TracepointCache
     readonly string TracepointCollectionFile;
     readonly string TracepointPreferencesFile;
     bool HasModifications;
+    bool TracepointsLoadFailed;
     public RefreshState State;
     DateTime TracepointsTimestamp, PreferencesTimestamp;
 
@@ -128,6 +129,7 @@ public class TracepointCache
 
     void LoadTracepoints()
     {
+        TracepointsLoadFailed = false;
         if (TracepointCollectionFile != null && File.Exists(TracepointCollectionFile))
         {
             try
@@ -141,6 +143,7 @@ public class TracepointCache
             }
             catch
             {
+                TracepointsLoadFailed = true;
             }
         }
     }
@@ -244,7 +247,7 @@ public class TracepointCache
 
     public void Save()
     {
-        if (HasModifications)
+        if (HasModifications && !TracepointsLoadFailed)
         {
             Directory.CreateDirectory(TracingDirectory);
 
@@ -265,6 +268,7 @@ public class TracepointCache
         }
 
         Journal.Save(TracepointPreferencesFile);
+        PreferencesTimestamp = Cleaner.GetLastWriteTimeOrDefault(TracepointPreferencesFile);
     }
 
     internal static TracepointCache CreateFromProject(PathSegments project, string generalCacheDirectory)
