@@ -695,7 +695,7 @@ namespace VisualGDB.GUI.Portable
 							// same original name on the same axis, then the project-wide default,
 							// then any entry on that axis, then any entry at all. The first
 							// non-null match wins.
-							if (originalConfig != null && originalPlatform != null)
+							if (originalConfig != null || originalPlatform != null)
 							{
 								var sourcePlatformName = originalPlatform?.OriginalName ?? cfgObj.PlatformName;
 								var sourceConfigName = originalConfig?.OriginalName ?? cfgObj.Name;
