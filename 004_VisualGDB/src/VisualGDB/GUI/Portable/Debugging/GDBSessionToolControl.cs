@@ -613,16 +613,16 @@ namespace VisualGDB.GUI.Portable.Debugging
 
 					if (i.ChangeKind == ResponseSession.BreakpointChangeKind.Created)
 					{
-						int idx = i.OriginalLocation.IndexOf(':');
+						int idx = i.OriginalLocation.LastIndexOf(':');
 						GdbSession2.BreakpointManager.BreakpointRequest resolved;
 						if (idx != -1 && int.TryParse(i.OriginalLocation.Substring(idx + 1), out var resolvedLine))
 						{
 							string file = i.OriginalLocation.Substring(0, idx);
 							resolved = new GdbSession2.BreakpointManager.BreakpointRequest(file, resolvedLine);
-							// This returns rather than continues, so once a file is not found, any
-							// later entries in bkpts are not processed.
+							// An entry whose file is not found is skipped, and later entries in
+							// bkpts are still processed.
 							if (_SessionWrapper.Context.FullClosureIndex.FindFilesByNameOrFullPath(file, null, _SessionWrapper.Context.LauncherDirectory, DebugSession3.LookupStrictness.Default) == null)
-								return;		//Not a source file - no need to attach
+								continue;		//Not a source file - no need to attach
 						}
 						else
 							resolved = new GdbSession2.BreakpointManager.BreakpointRequest(i.OriginalLocation);
