@@ -102,22 +102,30 @@ namespace VisualGDB.GUI.Portable.Debugging.SettingsEditors
 					if (ep is int)
 					{
 						var tcp = new TcpClient();
-						var ar = tcp.BeginConnect(_RemoteHostName ?? "localhost", (int)ep, null, null);
-						if (_Stub?.Tool?.IsRunning == false)
-							ThrowTestFailedException();
-						// The wait-handle indices are 0 for connected, 1 for cancel and 2 for the
-						// tool's exit event. The optional handle is last, so dropping a null keeps
-						// the indices stable.
-						switch (WaitHandle.WaitAny(new[] { ar.AsyncWaitHandle, _CancelEvent, (_Stub.Tool as AsyncTool)?.Event }.Where(x => x != null).ToArray()))
+						try
 						{
-							case 1:
-								throw new OperationCanceledException();
-							case 2:
+							var ar = tcp.BeginConnect(_RemoteHostName ?? "localhost", (int)ep, null, null);
+							if (_Stub?.Tool?.IsRunning == false)
 								ThrowTestFailedException();
-								break;
+							// The wait-handle indices are 0 for connected, 1 for cancel and 2 for the
+							// tool's exit event. The optional handle is last, so dropping a null keeps
+							// the indices stable.
+							switch (WaitHandle.WaitAny(new[] { ar.AsyncWaitHandle, _CancelEvent, (_Stub.Tool as AsyncTool)?.Event }.Where(x => x != null).ToArray()))
+							{
+								case 1:
+									throw new OperationCanceledException();
+								case 2:
+									ThrowTestFailedException();
+									break;
+							}
+							tcp.EndConnect(ar);
+							stream = tcp.GetStream();
 						}
-						tcp.EndConnect(ar);
-						stream = tcp.GetStream();
+						catch
+						{
+							tcp.Close();
+							throw;
+						}
 					}
 					else if (ep is Stream)
 					{
@@ -144,7 +152,10 @@ namespace VisualGDB.GUI.Portable.Debugging.SettingsEditors
 						// '$' are skipped.
 						for (int remainingBytes = -1; remainingBytes != 0; remainingBytes--)
 						{
-							var ch = (byte)stream.ReadByte();
+							int nextByte = stream.ReadByte();
+							if (nextByte == -1)
+								throw new Exception("The gdb stub closed the connection before sending a complete reply");
+							var ch = (byte)nextByte;
 							if (!startedReply)
 							{
 								if (ch != '$')
