@@ -125,9 +125,9 @@ namespace VisualGDB.GUI.Portable.PropertyPages.Debugging
 			public DebugSubsystem.DeploymentCondition DeploymentMode
 			{
 				get { return _DeploymentMode; }
-				// ShowRegularDeploymentPaths depends on DeploymentMode, so its bound visibility is
-				// refreshed here.
-				set { _DeploymentMode = value; OnPropertyChanged(nameof(DeploymentMode)); OnPropertyChanged(nameof(ShowRegularDeploymentPaths)); }
+				// ShowRegularDeploymentPaths and ShowAdvancedDeploymentSettings depend on
+				// DeploymentMode, so their bound visibility is refreshed here.
+				set { _DeploymentMode = value; OnPropertyChanged(nameof(DeploymentMode)); OnPropertyChanged(nameof(ShowRegularDeploymentPaths)); OnPropertyChanged(nameof(ShowAdvancedDeploymentSettings)); }
 			}
 
 			public string DeploymentTargetPath
