@@ -170,6 +170,8 @@ namespace VisualGDB.GUI.Portable.Wizards
 				get { return _ToolchainController; }
 				set
 				{
+					if (_ToolchainController != null)
+						_ToolchainController.PropertyChanged -= ToolchainController_PropertyChanged;
 					_ToolchainController = value;
 					if (value != null)
 						value.PropertyChanged += ToolchainController_PropertyChanged;
