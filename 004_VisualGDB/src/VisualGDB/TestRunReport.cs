@@ -48,14 +48,15 @@ namespace VisualGDB
 		public XmlDocument ToMSTestReport()
 		{
 			XmlDocument doc = new XmlDocument();
-			XmlElement root = doc.CreateElement("TestRun");
+			const string ns = "http://microsoft.com/schemas/VisualStudio/TeamTest/2010";
+			XmlElement root = doc.CreateElement("TestRun", ns);
 			root.SetAttribute("id", Guid.NewGuid().ToString());
 			root.SetAttribute("name", Name);
-			root.SetAttribute("xmlns", "http://microsoft.com/schemas/VisualStudio/TeamTest/2010");
+			root.SetAttribute("xmlns", ns);
 			doc.AppendChild(root);
 
-			XmlElement summary = doc.CreateElement("ResultSummary");
-			XmlElement counters = doc.CreateElement("Counters");
+			XmlElement summary = doc.CreateElement("ResultSummary", ns);
+			XmlElement counters = doc.CreateElement("Counters", ns);
 			// Any outcome other than Failed counts as passed. E.g. 5 runs with 2 failed give
 			// passed=3, failed=2 and outcome Failed. An empty list gives 0/0 and Passed.
 			int passedCount = TestRuns.Count(r => r.Outcome != TestReportingProtocolReader.TestOutcome.Failed);
@@ -69,21 +70,21 @@ namespace VisualGDB
 
 			Guid testListID = Guid.NewGuid();
 
-			XmlElement definitions = doc.CreateElement("TestDefinitions");
+			XmlElement definitions = doc.CreateElement("TestDefinitions", ns);
 			foreach (TestRun run in TestRuns)
 			{
-				XmlElement unitTest = doc.CreateElement("UnitTest");
+				XmlElement unitTest = doc.CreateElement("UnitTest", ns);
 				unitTest.SetAttribute("name", run.TestName);
 				// These ids must be set here, before the entry and result loops below read them.
 				run.AssignedGUID = Guid.NewGuid();
 				unitTest.SetAttribute("id", run.AssignedGUID.ToString());
 
-				XmlElement execution = doc.CreateElement("Execution");
+				XmlElement execution = doc.CreateElement("Execution", ns);
 				run.AssignedExecutionGUID = Guid.NewGuid();
 				execution.SetAttribute("id", run.AssignedExecutionGUID.ToString());
 				unitTest.AppendChild(execution);
 
-				XmlElement method = doc.CreateElement("TestMethod");
+				XmlElement method = doc.CreateElement("TestMethod", ns);
 				method.SetAttribute("name", run.TestName);
 				method.SetAttribute("className", "");
 				method.SetAttribute("codeBase", run.TestLocation);
@@ -93,10 +94,10 @@ namespace VisualGDB
 			}
 			root.AppendChild(definitions);
 
-			XmlElement entries = doc.CreateElement("TestEntries");
+			XmlElement entries = doc.CreateElement("TestEntries", ns);
 			foreach (TestRun run in TestRuns)
 			{
-				XmlElement entry = doc.CreateElement("TestEntry");
+				XmlElement entry = doc.CreateElement("TestEntry", ns);
 				entry.SetAttribute("testId", run.AssignedGUID.ToString());
 				entry.SetAttribute("executionId", run.AssignedExecutionGUID.ToString());
 				// One shared list id ties every entry and result to the single "All Tests" list.
@@ -105,17 +106,17 @@ namespace VisualGDB
 			}
 			root.AppendChild(entries);
 
-			XmlElement lists = doc.CreateElement("TestLists");
-			XmlElement list = doc.CreateElement("TestList");
+			XmlElement lists = doc.CreateElement("TestLists", ns);
+			XmlElement list = doc.CreateElement("TestList", ns);
 			list.SetAttribute("name", "All Tests");
 			list.SetAttribute("id", testListID.ToString());
 			lists.AppendChild(list);
 			root.AppendChild(lists);
 
-			XmlElement results = doc.CreateElement("Results");
+			XmlElement results = doc.CreateElement("Results", ns);
 			foreach (TestRun run in TestRuns)
 			{
-				XmlElement result = doc.CreateElement("UnitTestResult");
+				XmlElement result = doc.CreateElement("UnitTestResult", ns);
 				result.SetAttribute("executionId", run.AssignedExecutionGUID.ToString());
 				result.SetAttribute("testId", run.AssignedGUID.ToString());
 				result.SetAttribute("testName", run.TestName);
@@ -131,12 +132,12 @@ namespace VisualGDB
 				result.SetAttribute("testType", VisualGDBTestType.ToString());
 				result.SetAttribute("computerName", Environment.MachineName);
 
-				XmlElement output = doc.CreateElement("Output");
-				XmlElement messages = doc.CreateElement("TextMessages");
+				XmlElement output = doc.CreateElement("Output", ns);
+				XmlElement messages = doc.CreateElement("TextMessages", ns);
 				output.AppendChild(messages);
 				foreach (string line in run.Output)
 				{
-					XmlElement message = doc.CreateElement("Message");
+					XmlElement message = doc.CreateElement("Message", ns);
 					message.InnerText = line;
 					messages.AppendChild(message);
 				}
@@ -147,17 +148,17 @@ namespace VisualGDB
 				var callStack = run.Details.OfType<TestReportingProtocolReader.TestFailedPacket.TestObject.CallStack>().FirstOrDefault();
 				if (errorSummary != null || callStack != null)
 				{
-					XmlElement errorInfo = doc.CreateElement("ErrorInfo");
+					XmlElement errorInfo = doc.CreateElement("ErrorInfo", ns);
 					if (errorSummary != null && errorSummary.Summary != null)
 					{
-						XmlElement message = doc.CreateElement("Message");
+						XmlElement message = doc.CreateElement("Message", ns);
 						message.InnerText = errorSummary.Summary;
 						errorInfo.AppendChild(message);
 					}
 
 					if (callStack != null && callStack.Frames != null)
 					{
-						XmlElement stackTrace = doc.CreateElement("StackTrace");
+						XmlElement stackTrace = doc.CreateElement("StackTrace", ns);
 						StringBuilder builder = new StringBuilder();
 						foreach (TestReportingProtocolReader.TestFailedPacket.TestObject.CodeLocation frame in callStack.Frames)
 							builder.AppendLine(string.Format("at {0} in {1}:line {2}", frame.Function, frame.File, frame.Line));
