@@ -130,10 +130,13 @@ namespace VisualGDB.WPF.Adornments
 				{
 					var rcp = PopupContent as IRequestClosePopup;
 
-					// The handler is added on every opening, so content kept between openings
-					// gains one more subscription each time.
+					// Any earlier subscription is removed first, so content kept between openings
+					// holds a single subscription.
 					if (rcp != null)
+					{
+						rcp.RequestClosePopup -= Rcp_RequestClosePopup;
 						rcp.RequestClosePopup += Rcp_RequestClosePopup;
+					}
 
 					popup.IsOpen = true;
 				}
@@ -179,6 +182,9 @@ namespace VisualGDB.WPF.Adornments
 				// disposed.
 				var oldContent = PopupContent;
 				PopupContent = null;
+				var oldRcp = oldContent as IRequestClosePopup;
+				if (oldRcp != null)
+					oldRcp.RequestClosePopup -= Rcp_RequestClosePopup;
 				(oldContent as IDisposable)?.Dispose ();
 			}
 		}
