@@ -124,9 +124,9 @@ namespace VisualGDB.WPF.CMake
 						}
 					}
 				}
-				// Configurations are always null on this path, so Run returns null even after OK
-				// and the overrides are not passed back through the result.
-				return new Result(null, changed);
+				// The override configurations are passed back through the result, so Run returns
+				// them after OK.
+				return new Result(_OverrideManager.ComputeConfigurationObjects(), changed);
 			}
 
 			public object CreateControl()
