@@ -87,7 +87,7 @@ namespace VisualGDB.WPF.Controls
 		{
 			base.OnPropertyChanged(e);
 			// Blocks are in pixels, so they are rebuilt whenever the width changes.
-			if (e.Property == ContentsProperty || e.Property == ActualWidthProperty)
+			if (e.Property == ContentsProperty || e.Property == ActualWidthProperty || e.Property == BackgroundProperty || e.Property == OddBrushProperty || e.Property == EvenBrushProperty || e.Property == RedDeltaBrushProperty || e.Property == GreenDeltaBrushProperty)
 				CreatePlacedBlocks();
 			else if (e.Property == BorderBrushProperty || e.Property == BorderWidthProperty)
 			{
@@ -96,12 +96,14 @@ namespace VisualGDB.WPF.Controls
 				if (BorderBrush != null)
 					_BorderPen = new Pen(BorderBrush, BorderWidth);
 				else _BorderPen = null;
+				InvalidateVisual();
 			}
 			else if (e.Property == HighlightBrushProperty || e.Property == HighlightBorderWidthProperty)
 			{
 				if (HighlightBrush != null)
 					_HighlightPen = new Pen(HighlightBrush, HighlightBorderWidth);
 				else _HighlightPen = null;
+				InvalidateVisual();
 			}
 			else if (e.Property == ExtraHighlightsSourceProperty)
 				InvalidateVisual();
