@@ -176,10 +176,11 @@ namespace VisualGDB.WPF.Embedded
 					if (url == _SDKURL)
 					{
 						Tags = tags.OrderByDescending(t => t, new TagComparer()).ToArray();
-						// Sorting puts release branches first. The first non-master entry replaces
-						// any Tag already set, including a default version passed to the
-						// constructor.
-						Tag = Tags?.FirstOrDefault(t => t != "master");
+						// Sorting puts release branches first. The first non-master entry is used
+						// only when no Tag is set yet, so a default version passed to the
+						// constructor is kept.
+						if (string.IsNullOrEmpty(Tag))
+							Tag = Tags?.FirstOrDefault(t => t != "master");
 					}
 				}
 				catch { }
@@ -313,9 +314,10 @@ namespace VisualGDB.WPF.Embedded
 						break;
 				}
 
-				// Commit mode also names the folder after Tag. With an empty Tag outside Master
-				// mode, the previous location is kept. Example: Master with ESP-IDF gives <user
-				// data>\esp-idf\master.
+				// Commit mode also names the folder after the last part of Tag. With an empty Tag
+				// outside Master mode, the previous location is kept. Example: Master with ESP-IDF
+				// gives <user data>\esp-idf\master, and Tag release/v4.4 gives <user
+				// data>\esp-idf\v4.4.
 				if (CheckoutMode == IDFCheckoutMode.Master)
 					CheckoutLocation = Path.Combine(_Context.VisualGDBUserDataDirectory, $"{subDir}\\master");
 				else if (!string.IsNullOrEmpty(Tag))
