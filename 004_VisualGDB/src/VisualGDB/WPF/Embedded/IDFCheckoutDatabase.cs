@@ -46,6 +46,7 @@ namespace VisualGDB.WPF.Embedded
 				{
 					Version = another.Version;
 					Subdirectory = another.Subdirectory;
+					Type = another.Type;
 				}
 
 				public override string ToString() => Version + " in " + Subdirectory;
@@ -62,14 +63,13 @@ namespace VisualGDB.WPF.Embedded
 				public override bool Equals(object obj)
 				{
 					var another = obj as IDFCheckout;
-					return another != null && Version == another.Version && Subdirectory == another.Subdirectory;
+					return another != null && Version == another.Version && Subdirectory == another.Subdirectory && Type == another.Type;
 				}
 
 				public override int GetHashCode()
 				{
 					int hashCode = -105785817;
-					// Type takes part in the hash but not in Equals; equal objects of different
-					// Type hash differently.
+					// Type takes part in both the hash and Equals.
 					hashCode = hashCode * -1521134295 + EqualityComparer<string>.Default.GetHashCode(Version);
 					hashCode = hashCode * -1521134295 + EqualityComparer<string>.Default.GetHashCode(Subdirectory);
 					hashCode = hashCode * -1521134295 + EqualityComparer<SDKType>.Default.GetHashCode(Type);
