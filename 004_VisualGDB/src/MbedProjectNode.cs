@@ -403,7 +403,7 @@ partial class MbedProjectNode : ComponentModelBase
 
 	public void RemoveTest(ProjectFileNode test)
 	{
-		var dir = test?.Test.TestCase.FullPath;
+		var dir = test?.Test?.TestCase.FullPath;
 		if (dir == null || !Directory.Exists(dir))
 			throw new Exception("Unable to locate the test folder");
 
