@@ -711,7 +711,7 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 		public void Read(ref string line, ref ProgressInfo result)
 		{
 			var m = this.progressPattern.Match(line);
-			if (m.Success && double.TryParse(m.Groups[1].Value, out var pct))
+			if (m.Success && double.TryParse(m.Groups[1].Value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var pct))
 			{
 				result = new ProgressInfo { Fraction = pct / 100, Text = "Building...", HasProgress = true };
 			}
