@@ -545,9 +545,17 @@ partial class MbedBuildSystem : ProjectBuildBase
 		var queue = new DumperSessionQueue(output, this);
 		// Tests are queued after the main structure run. The queue starts the next run only after
 		// the previous one exits with code 0.
-		queue.Enqueue(CreateDumperServer(queue, handle, frameworkPath, dumperDir, false), "Querying project structure");
-		if (scanTests)
-			queue.Enqueue(CreateDumperServer(queue, handle, frameworkPath, dumperDir, true), "Querying test structure");
+		try
+		{
+			queue.Enqueue(CreateDumperServer(queue, handle, frameworkPath, dumperDir, false), "Querying project structure");
+			if (scanTests)
+				queue.Enqueue(CreateDumperServer(queue, handle, frameworkPath, dumperDir, true), "Querying test structure");
+		}
+		catch
+		{
+			queue.Dispose();
+			throw;
+		}
 		queue.StartFirst();
 		return queue;
 	}
@@ -746,7 +754,7 @@ partial class MbedBuildSystem : ProjectBuildBase
 		{
 			base.Dispose();
 
-			var stopProcess = StartCommandLineDumper("--com_dravidor_stop_dump_server");
+			using var stopProcess = StartCommandLineDumper("--com_dravidor_stop_dump_server");
 			WaitHandle[] wh = { stopProcess.ToWaitHandle(), DumperProcess?.ToWaitHandle() };
 			// A stop request that fails, times out after 5 seconds, or exits non-zero kills a
 			// still-running server and throws.
