@@ -336,7 +336,7 @@ partial class NRFConnectCMakeProject : CMakeProject, IHighLevelHeaderDiscoveryTi
 			throw new Exception($"The board directory ({relativeName} under {dir}) doesn't start with 'boards'");
 		// The relative layout is kept under BoardRoot, which defaults to the project directory, so
 		// the build can find the copy the same way.
-		var destination = Path.Combine(Context.BuildEnv.ExpandVariables(ext.BoardRoot ?? "$(ProjectDir)"), relativeName);
+		var destination = Path.Combine(((ProjectContext4)Context).ProjectDirectory, Context.BuildEnv.ExpandVariables(ext.BoardRoot ?? "$(ProjectDir)"), relativeName);
 		if (Directory.Exists(destination) && !Dialogs2.AskYesNo($"{destination} already exists. Overwrite it?"))
 			throw new OperationCanceledException();
 
