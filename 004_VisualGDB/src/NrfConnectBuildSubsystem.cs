@@ -273,7 +273,7 @@ partial class NrfConnectBuildSubsystem : BoardKey, IHighLevelHeaderDiscoveryTipP
 			throw new Exception("The board directory (" + relativePath + " under " + sdkRoot + ") doesn't start with 'boards'");
 		// The copy keeps the same boards\... layout under the board root, defaulting to the
 		// project directory.
-		var targetDirectory = Path.Combine(dax.y3.b_2_2_2_2_2(settings.BoardRoot ?? "$(ProjectDir)"), relativePath);
+		var targetDirectory = Path.Combine(dax.b1, dax.y3.b_2_2_2_2_2(settings.BoardRoot ?? "$(ProjectDir)"), relativePath);
 		if (Directory.Exists(targetDirectory) && !Notifier.c(targetDirectory + " already exists. Overwrite it?"))
 			throw new OperationCanceledException();
 		Directory.CreateDirectory(targetDirectory);
