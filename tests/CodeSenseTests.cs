@@ -418,6 +418,21 @@ public class CodeSenseTests
     }
 
     [Fact]
+    public void ANullValueInTheSymbolDumpIsReadAsNullAndTheRestStillDecodes()
+    {
+        var data = new List<byte>();
+        PutInt(data, 0);                        // no files
+        PutInt(data, 2);                        // two top-level values
+        PutString(data, "empty"); data.Add(0);  // null
+        PutString(data, "name"); data.Add(2); PutString(data, "main");
+
+        var values = ObjectDeserializer.ReadDictionary(data.ToArray(), true);
+
+        Assert.Null(values["empty"]);
+        Assert.Equal("main", ((RefactorScript.DataValue2.StringValue)values["name"]).Value);
+    }
+
+    [Fact]
     public void IncludeDataStopsAtTheFirstTruncatedRecord()
     {
         var data = new List<byte>();
