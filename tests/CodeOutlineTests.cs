@@ -77,6 +77,7 @@ public class CodeOutlineTests
         Assert.Equal(new[] { "ns::Point", "ns::Point", "(global scope)" }, index.Groups.Select(g => g.DisplayName).ToArray());
         Assert.False(index.Groups[0].IsGlobal);
         Assert.Equal(Source.IndexOf("struct"), index.Groups[0].Position);
+        Assert.Equal(Source.IndexOf("};") - Source.IndexOf("struct"), index.Groups[0].Length);
         Assert.True(index.Groups[1].IsGlobal);
         Assert.Equal(new[] { "int Sum(int a, int b)" }, index.Groups[0].Entries.Select(e => e.Label).ToArray());
         Assert.Equal(new[] { "int ns::Point::Sum(int a, int b)" }, index.Groups[1].Entries.Select(e => e.Label).ToArray());
