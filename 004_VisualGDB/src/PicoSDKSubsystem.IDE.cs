@@ -167,9 +167,9 @@ internal class PicoSDKProjectSubsystem : CMakeProject
 
     /// <summary>
     /// Applies each named SDK patch in order and reports the first failure through an error dialog
-    /// instead of rethrowing, so patches before the failing one stay applied on disk.
+    /// instead of rethrowing, so patches before the failing one stay applied on disk; false then.
     /// </summary>
-    public void ApplySdkPatches(params string[] IDs)
+    public bool ApplySdkPatches(params string[] IDs)
     {
         try
         {
@@ -226,7 +226,9 @@ internal class PicoSDKProjectSubsystem : CMakeProject
         catch (Exception ex)
         {
             Dialogs2.ReportException(ex);
+            return false;
         }
+        return true;
     }
 
     protected override ITopSourceBarModel CreateTopSourceBarModel(ProjectModel2 ParsedData)
@@ -342,9 +344,9 @@ internal class PicoSDKProjectSubsystem : CMakeProject
         void PatchSDK()
         {
             // Resetting the project state afterwards forces a reload, so the patched SDK reports
-            // its PIO files. The success message is shown even when the patch failed, because
-            // ApplySdkPatches handles its own errors.
-            project.ApplySdkPatches("pio.cmake");
+            // its PIO files. A failed patch has already been reported by ApplySdkPatches.
+            if (!project.ApplySdkPatches("pio.cmake"))
+                return;
             project.CompleteLoad(false);
             Dialogs2.ShowMessage("The SDK has been patched successfully.");
         }
