@@ -295,7 +295,14 @@ class PartitionItem : FileItemBase, EditableNode, DragItem, ISymbolMapper
 				// Reads or writes the flash range taken from the built layout, not the offset and
 				// size typed into the CSV.
 				if (id == CommandId.ReadPartition || id == CommandId.WritePartition)
+				{
+					if (!item.Entry2.Actual.IsKnown)
+					{
+						Dialogs2.ShowError(new Exception("Unknown partition offset. Build the project first"));
+						return;
+					}
 					item.Project.ReadOrWritePartition(id, item.Entry2.Actual.Offset, item.Entry2.Actual.Size);
+				}
 			}
 		}
 
