@@ -18,6 +18,7 @@ internal partial class CMakeProjectNode : FileItemBase
 		Style = DefaultFolderKind.Project;
 		IconIndex = CMakeImageIndex.CMake;
 		overlayIconIndex = CMakeImageIndex.CMake;
+		descriptor = config;
 		UpdateFilter(config);
 	}
 
@@ -26,11 +27,10 @@ internal partial class CMakeProjectNode : FileItemBase
 		var config = filter as ProjectModel2.CMakeConfig;
 		if (config == null)
 			return false;
-		descriptor = config;
-		// The descriptor is stored before this check, so a rejected config still replaces the one
-		// the property page reads, but the children are not rebuilt.
+		// A config of another source directory is rejected and leaves the node as it was.
 		if (!Path2.Matches(config.SourceDirectory))
 			return false;
+		descriptor = config;
 		descriptor.AssignArtifactDirectories();
 		// Children are rebuilt from the new config each time, grouped by path when the project
 		// setting asks for it.
