@@ -47,8 +47,8 @@ class ProjectImportService : IProjectImportService
 		if (toolOverrides != null)
 			return toolOverrides.GetOrDefault(tool.ID) ?? throw new Exception("Unknown tool: " + tool.ID);
 		// Tool locations come from the importer's settings key in the registry.
-		RegistryKey key = ProjectToolLocations.OpenImporterSettingsKey(tool.Importer);
-		return ProjectToolLocations.ResolveToolLocation(tool, key);
+		using (RegistryKey key = ProjectToolLocations.OpenImporterSettingsKey(tool.Importer))
+			return ProjectToolLocations.ResolveToolLocation(tool, key);
 	}
 
 	private class VariableExpanderWrapper : IVariableExpander
