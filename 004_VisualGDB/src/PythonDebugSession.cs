@@ -343,7 +343,7 @@ internal partial class PythonDebugSession : DebugSessionBase
                 // "--args" must come last among the options so that everything after the
                 // executable goes to the program as its arguments.
                 cmd.Arguments = string.Format("{4} \"{0}\" {1}{2} {3}",
-                    m_Parameters.PythonExecutable, m_Wrapper.ToQuotedArguments(), m_Parameters.DebuggedProgram, m_Parameters.ProgramArguments, mi2 ? "" : "--interpreter mi --args");
+                    m_Parameters.PythonExecutable, m_Wrapper.ToQuotedArguments(), m_Parameters.DebuggedProgram, m_Parameters.ProgramArguments, mi2 ? "--args" : "--interpreter mi --args");
             }
         }
         else
