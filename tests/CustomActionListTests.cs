@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using BSPEngine;
@@ -36,6 +37,23 @@ public class CustomActionListTests
             Assert.Equal("2", ctx.BuildEnv.ExpandVariables("$(VERSION)"));
             Assert.Equal("board", ctx.BuildEnv.ExpandVariables("$(V2)"));
             Assert.NotEqual("board", ctx.BuildEnv.ExpandVariables("$(V3)"));
+        }
+    }
+
+    // A list reached again through its own references would recurse until the stack overflows:
+    // the list being run is not entered a second time, while one that has ended can be.
+    [Fact]
+    public void AnActionListIsNotEnteredAgainWhileItRuns()
+    {
+        string dir = Path.Combine(Path.GetTempPath(), "custom-actions-" + Path.GetRandomFileName());
+        var paths = new ProcessSignals.ActionPathContext(dir);
+        using (paths.EnterScope(Path.Combine(dir, "main.xml")))
+        {
+            using (paths.EnterScope(Path.Combine(dir, "lists", "common.xml")))
+                Assert.Throws<InvalidOperationException>(() => paths.EnterScope(Path.Combine(dir, "lists", "..", "main.xml")));
+        }
+        using (paths.EnterScope(Path.Combine(dir, "lists", "common.xml")))
+        {
         }
     }
 }
