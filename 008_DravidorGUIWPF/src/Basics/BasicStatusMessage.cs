@@ -81,6 +81,8 @@ namespace Dravidor.GUI.WPF.Basics
                 {
                     foreach (var loaderException in loaderExceptions)
                     {
+                        if (loaderException == null)
+                            continue;
                         result.AppendLine("------------------ Loader exception ------------------");
                         result.AppendLine(DumpExceptionDetails(loaderException));
                     }
