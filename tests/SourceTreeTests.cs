@@ -70,8 +70,11 @@ public class SourceTreeTests
 
 	class Analyzer : IProjectAnalyzer<object>
 	{
+		// A folder of this name gets no node, as an analyzer may decline an item.
+		public string Declined;
+
 		public AnalysisResult Analyze(object project, IIdentifiable identity) =>
-			identity is SourceNodeBase<object, Icon, Target>.GroupNode group ? new FolderItem(group, this) : null;
+			identity is SourceNodeBase<object, Icon, Target>.GroupNode group && group.Name != Declined ? new FolderItem(group, this) : null;
 	}
 
 	[Fact]
@@ -86,5 +89,19 @@ public class SourceTreeTests
 
 		Assert.Equal(new[] { "w", "z" }, folder.Children.Select(c => c.Label));
 		Assert.Same(z, folder.Children[1]);
+	}
+
+	[Fact]
+	public void AFolderTheAnalyzerDeclinesLeavesTheFollowingNodesInPlaceWithoutDuplicates()
+	{
+		var before = SourceNodeBase<object, Icon, Target>.CreateNodes(new IIdentifiable[] { File("a/x/1.c"), File("a/y/2.c") }, null);
+		var folder = new FolderItem((SourceNodeBase<object, Icon, Target>.GroupNode)before[0], new Analyzer { Declined = "w" });
+		AnalysisResult x = folder.Children[0];
+
+		var after = SourceNodeBase<object, Icon, Target>.CreateNodes(new IIdentifiable[] { File("a/w/0.c"), File("a/x/1.c"), File("a/y/2.c") }, null);
+		folder.UpdateFilter(after[0]);
+
+		Assert.Equal(new[] { "x", "y" }, folder.Children.Select(c => c.Label));
+		Assert.Same(x, folder.Children[0]);
 	}
 }
