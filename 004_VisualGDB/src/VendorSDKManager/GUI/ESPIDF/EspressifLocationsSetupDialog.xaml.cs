@@ -61,7 +61,7 @@ namespace VendorSDKManager.GUI.ESPIDF
 			{
 				if (args.CommonButton == CommonBarButton.OK)
 				{
-					_Mgr.UpdateLocations(_BaseDirectoryOverride, _CheckoutDirOverride);
+					_Mgr.UpdateLocations(BaseDirectory, CheckoutRootDirectory);
 					return true;
 				}
 				return false;
