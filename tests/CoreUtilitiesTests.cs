@@ -256,4 +256,25 @@ public class CoreUtilitiesTests : IDisposable
         Assert.Equal(new[] { "int main()", "{", "}", "" }, editor.ToArray());
         Assert.Equal("\r\n", editor.GetLineWithEnding(0));
     }
+
+    [Fact]
+    public void SerializedFileStoreSeesAChangedFileWhileItIsReadOftenerThanOnceASecond()
+    {
+        var path = Path.Combine(_Dir, "settings.xml");
+        BSPEngine.XmlTools.SaveObject(new StoredPreset { Name = "a", Value = 1 }, path);
+        var store = new SerializedFileStore<StoredPreset>(path);
+        Assert.Equal(1, store.Data.Value);
+
+        BSPEngine.XmlTools.SaveObject(new StoredPreset { Name = "a", Value = 2 }, path);
+        File.SetLastWriteTime(path, DateTime.Now.AddMinutes(1));
+
+        // Read every 100 ms for 3 s: a check is due once a second, so the new value shows up.
+        int value = 0;
+        for (int i = 0; i < 30 && value != 2; i++)
+        {
+            Thread.Sleep(100);
+            value = store.Data.Value;
+        }
+        Assert.Equal(2, value);
+    }
 }
