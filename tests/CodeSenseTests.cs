@@ -158,6 +158,19 @@ public class CodeSenseTests
     }
 
     [Fact]
+    public void ABreakInsideATryBlockBelongsToTheLoopAroundIt()
+    {
+        string text = "while (x) { try { break; } catch (int e) { } }";
+        var lexer = new Lexer(null, false);
+        var tokens = lexer.EnumerateTokens(lexer.SplitLines(text, 0, text.Length), true, true);
+        using (var reader = new CppEngine.Statements.StatementReader(tokens, true, CppEngine.Statements.StatementFormattingSettings.Default, null, -1, -1))
+        {
+            var block = new SyntaxSessions.ControlBlock(reader.ParseStatement());
+            Assert.Equal(new[] { "while", "break" }, block.Keywords.Select(k => text.Substring(k.InclusiveStart.CharOffset, k.ExclusiveEnd.CharOffset - k.InclusiveStart.CharOffset)).ToArray());
+        }
+    }
+
+    [Fact]
     public void ArduinoPrototypesGoBeforeTheFirstFunction()
     {
         // The comment holds a two-byte character, so the byte offset is one more than the
