@@ -29,6 +29,13 @@ public class QemuSettingsTests
     }
 
     [Fact]
+    public void AnIsoDiskWithoutExtraOptionsIsGivenTheRawFormat()
+    {
+        var disk = new QemuVMSettings.VirtualDisk { ImageFile = "/vm/debian.iso" };
+        Assert.Equal("-drive file=\"/vm/debian.iso\",format=raw,if=virtio", disk.ComputeCommandLineOption());
+    }
+
+    [Fact]
     public void HostAddressFollowsTheGuestNetwork()
     {
         Assert.Equal("10.0.2.2", new QemuVMSettings.NetworkBackend.UserMode().GetHostIPReference());
