@@ -353,9 +353,9 @@ namespace Dravidor.GUI.WPF.Controls.Specialized
         protected override void OnPropertyChanged(DependencyPropertyChangedEventArgs e)
         {
             base.OnPropertyChanged(e);
-			// Only the items and the width rebuild the layout; brush properties are read while
-			// placing, so changing them shows only after the next rebuild.
-			if (e.Property == ContentsProperty || e.Property == ActualWidthProperty)
+			// The items, the width and the block brushes rebuild the layout, since the brushes
+			// are read while placing.
+			if (e.Property == ContentsProperty || e.Property == ActualWidthProperty || e.Property == BackgroundProperty || e.Property == OddBrushProperty || e.Property == EvenBrushProperty || e.Property == RedDeltaBrushProperty || e.Property == GreenDeltaBrushProperty)
 				CreatePlacedBlocks();
             else if (e.Property == BorderBrushProperty || e.Property == BorderWidthProperty)
             {
@@ -363,6 +363,7 @@ namespace Dravidor.GUI.WPF.Controls.Specialized
                     _BorderPen = new Pen(BorderBrush, BorderWidth);
                 else
                     _BorderPen = null;
+                InvalidateVisual();
             }
             else if (e.Property == HighlightBrushProperty || e.Property == HighlightBorderWidthProperty)
             {
@@ -370,6 +371,7 @@ namespace Dravidor.GUI.WPF.Controls.Specialized
                     _HighlightPen = new Pen(HighlightBrush, HighlightBorderWidth);
                 else
                     _HighlightPen = null;
+                InvalidateVisual();
             }
             else if (e.Property == ExtraHighlightsSourceProperty)
                 InvalidateVisual();
