@@ -31,4 +31,19 @@ public class LegacyCMakeBuildSettingsTests
         Assert.Equal("main", exported.MainCMakeTarget);
         Assert.Empty(ectx.PendingChanges);
     }
+
+    [Fact]
+    public void CommonFlagsAreExportedWhenTheToolchainListsNoIncludeDirectories()
+    {
+        // As loaded from a toolchain that reports no include directories: the library list is
+        // empty, the include list null.
+        var model = new LegacyCMakeBuildSettingsModel { CommonLibraryDirectories = new string[0] };
+        model.CommonCFLAGS = "-O2";
+
+        var ectx = new BuildEventArgs();
+        model.ExportSettings(new CMakeBuildSubsystemSettings(), ectx);
+        var common = ectx.GetPendingChangesObject<CMakeOverrides>().CommonSettings;
+        Assert.Equal("-O2", common?.CFLAGS);
+        Assert.Null(common?.IncludeDirectories);
+    }
 }
