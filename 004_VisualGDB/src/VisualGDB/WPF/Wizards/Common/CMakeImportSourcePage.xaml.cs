@@ -136,7 +136,7 @@ namespace VisualGDB.WPF.Wizards.Common
 					if (RemoteHostSettings.IsValid(_BuildHost))
 					{
 						using (var conn = AppHost.ActionRunner.Connections.Connect(_BuildHost, ConnectionMode.Default, null))
-							return conn.DirectoryExists(PathUtil2.Combine(SourceDirectory, "CMakePresets.json")) || conn.DirectoryExists(PathUtil2.Combine(SourceDirectory, "CMakeUserPresets.json"));
+							return conn.FileExists(PathUtil2.Combine(SourceDirectory, "CMakePresets.json")) || conn.FileExists(PathUtil2.Combine(SourceDirectory, "CMakeUserPresets.json"));
 					}
 					else
 					{
