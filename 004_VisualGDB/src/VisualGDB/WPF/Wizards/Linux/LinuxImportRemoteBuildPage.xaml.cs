@@ -277,8 +277,9 @@ namespace VisualGDB.WPF.Wizards.Linux
 			/// <summary>
 			/// An executable is stored relative to the expanded build directory. For a build
 			/// directory, every occurrence of the remote source directory is replaced by the macro,
-			/// e.g. /home/u/proj/build becomes $(SourceDir)/build. Loading joins relative paths
-			/// onto the expanded build directory. On an exception, finally writes back the path as
+			/// e.g. /home/u/proj/build becomes $(SourceDir)/build. Loading expands the macros in a
+			/// build directory and joins relative executable paths onto the expanded build
+			/// directory. On an exception, finally writes back the path as
 			/// it stood.
 			/// </summary>
 			internal void MapPath(MapPathEventArgs e, MappedPath pathType)
@@ -298,9 +299,12 @@ namespace VisualGDB.WPF.Wizards.Linux
 					}
 					else
 					{
-						if (string.IsNullOrEmpty(path) || Path.IsPathRooted(path))
+						if (pathType == MappedPath.BuildDir)
+							path = ReplaceKnownVars(path);
+						else if (string.IsNullOrEmpty(path) || Path.IsPathRooted(path))
 							return;
-						path = Path.Combine(ReplaceKnownVars(BuildDirectory), path);
+						else
+							path = Path.Combine(ReplaceKnownVars(BuildDirectory), path);
 					}
 					return;
 				}
