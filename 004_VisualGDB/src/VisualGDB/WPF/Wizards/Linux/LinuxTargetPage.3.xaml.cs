@@ -82,7 +82,7 @@ namespace VisualGDB.WPF.Wizards.Linux
 					if (!RemoteHostSettings.IsValid(CrossDeploymentComputer))
 						return "Please select a deployment computer";
 
-					else if (string.IsNullOrEmpty(RemoteDeploymentPath))
+					else if (string.IsNullOrEmpty(CrossDeploymentTarget))
 						return "Please specify a deployment directory";
 				}
 
