@@ -246,14 +246,15 @@ namespace VisualGDB.WPF.Wizards.Linux.SourceDisposition
 							if (!handled)
 								target.SyncDirectoriesWithProgress(new[] { rq }, null, "Downloading remote sources", null, false);
 
-							// Recorded only after success. The catch shows the error without
-							// rethrowing, so the commit continues and the next commit retries the
+							// Recorded only after success. The catch shows the error and cancels
+							// the commit, so the wizard stays open and the next commit retries the
 							// copy.
 							_LastCopyResult = new CopyOperationResult() { SourceLinuxDir = LinuxSourceDirectory, DestinationWindowsDir = _LocalSourceDirectory };
 						}
 						catch (Exception ex)
 						{
 							Dialogs2.ShowException(ex);
+							throw new OperationCanceledException();
 						}
 					}
 				}
