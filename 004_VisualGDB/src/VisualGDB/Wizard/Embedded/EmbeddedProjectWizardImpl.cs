@@ -570,12 +570,12 @@ namespace VisualGDB.Wizard.Embedded
                 if (state.Imported3rdPartyProject != null)
                 {
                     ImportedExternalProject.InvariantProjectBuildSettings ipbs = null;
-                    // With several imported configurations botCfg must be non-null, as it is
-                    // dereferenced to match by name.
+                    // With several imported configurations the one matching botCfg by name is
+                    // used; without botCfg no imported settings apply.
                     if (state.Imported3rdPartyProject.Configurations?.Length == 1)
                         ipbs = state.Imported3rdPartyProject.Configurations[0].Settings;
                     else
-                        ipbs = state.Imported3rdPartyProject.Configurations.FirstOrDefault(x => x.Name == botCfg.Name)?.Settings;
+                        ipbs = state.Imported3rdPartyProject.Configurations?.FirstOrDefault(x => botCfg != null && x.Name == botCfg.Name)?.Settings;
 
                     if (ipbs != null)
                         baseFlags = baseFlags.Merge(ImportedProjectConverter.GetToolFlags(ipbs, propertyValues, baseDir, true));
