@@ -211,6 +211,7 @@ namespace VisualTTY
 
 		public void RemoveTab (int index)
 		{
+			_Headers [index].Header.TextChanged -= header_TextChanged;
 			_Headers.RemoveAt (index);
 			RecalculatePositions ();
 		}
