@@ -128,7 +128,7 @@ public class WizardDeviceHistory : DeviceFavoriteStore
     {
         try
         {
-            var id = mcu.BSP.BSP.PackageID + "-" + mcu.ExpandedMCU.ID;
+            var id = NativePath.SanitizeName(mcu.BSP.BSP.PackageID + "-" + mcu.ExpandedMCU.ID, NativePath.SanitizeOptions.Default);
             using (var all = AppHost.OpenRegistryKey(WizardKey, true))
                 all.DeleteSubKey(id);
         }
