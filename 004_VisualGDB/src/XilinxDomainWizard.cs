@@ -27,12 +27,13 @@ static class XilinxDomainWizard
         VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend.VitisTypes.DomainProperties[] existingDomains = null;
         var existingApps = new Dictionary<string, string>();
         string[] allApps = null;
+        Exception analysisError = null;
 
         // Fails before any workspace analysis if the platform name is not among the parsed
         // platforms.
         var platformData = workspace.Platforms.FirstOrDefault(p => p.Name == selectedPlatform) ?? throw new Exception("Unrecognized platform: " + selectedPlatform);
-        // Every lookup failure inside is swallowed, so the wizard still opens with whatever data
-        // was gathered; only a null domain list stops it afterwards.
+        // Every lookup failure inside is caught, so the wizard still opens with whatever data
+        // was gathered; only a null domain list stops it afterwards, reporting the original error.
         tools.ExecuteWithProgress<int>(reporter =>
         {
             try
@@ -62,8 +63,9 @@ static class XilinxDomainWizard
                         }
                     }
             }
-            catch
+            catch (Exception ex)
             {
+                analysisError = ex;
             }
 
             try
@@ -82,7 +84,7 @@ static class XilinxDomainWizard
         // This is reached when loading the platform or querying its domains threw, since the
         // domain list is assigned only on success.
         if (existingDomains == null)
-            throw new Exception("No domains found in the platform. Please create a domain first.");
+            throw analysisError != null ? new Exception(analysisError.Message, analysisError) : new Exception("No domains found in the platform. Please create a domain first.");
 
         string kind = library ? "Library" : "App";
 
