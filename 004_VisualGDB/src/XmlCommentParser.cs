@@ -86,9 +86,9 @@ static class XmlCommentParser
                 var innerElement = node as XmlElement;
                 if (innerElement != null)
                 {
-                    // A para element starts on a new line unless the text built so far already
-                    // ends with one.
-                    if (innerElement.Name == "para" && !ret.ToString().Trim().EndsWith("\n"))
+                    // A para element starts on a new line unless only blanks come before it or
+                    // the text built so far already ends with one.
+                    if (innerElement.Name == "para" && ret.ToString().Trim().Length > 0 && !ret.ToString().TrimEnd(' ', '\t', '\r').EndsWith("\n"))
                         ret.AppendLine();
                     // Nested content keeps its indentation, which is trimmed only once at the
                     // outermost element.
