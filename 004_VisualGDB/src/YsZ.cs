@@ -160,9 +160,8 @@ class ApplicationNode : ProjectNodeBase<ParsedApp>, ITreeItemWithStaticCallback
         // value is kept.
         if (item.CPUInstance != null) p.cpuName = DebuggableCpuName;
         // Falls back to the workspace's first platform when none matches this app; if the
-        // workspace has no platforms at all, reading FSBLDomain here throws a
-        // NullReferenceException.
-        Domain iPerifFSBL = (w.TryLookupPlatformForApp(item) ?? w.Platforms.FirstOrDefault()).FSBLDomain;
+        // workspace has no platforms at all, no FSBL domain is used.
+        Domain iPerifFSBL = (w.TryLookupPlatformForApp(item) ?? w.Platforms.FirstOrDefault())?.FSBLDomain;
         if (iPerifFSBL != null)
             if (iPerifFSBL?.BuiltInApp?.FullPath != null)
             {
@@ -319,16 +318,16 @@ class ImportedApplicationNode : ProjectNodeBase<ImportedApplication>, IProjectNo
     protected override void ReadSelectedAppPath(ParsedVitisWorkspace w, ref ProjectNodeBase<ImportedApplication>.AppSettingsSet a)
     {
         // Falls back to the first platform when the name does not match. With no platforms,
-        // platform is null and the next line throws.
+        // platform is null and no XSA or FSBL path is set.
         ParsedPlatform platform = w.Platforms.FirstOrDefault(p => p.Name == item.Item.PlatformName) ?? w.Platforms.FirstOrDefault();
-        if (platform.XSAFile != null) a.xsaFile = Path.GetFullPath(platform.XSAFile).Replace('\\', '/');
+        if (platform?.XSAFile != null) a.xsaFile = Path.GetFullPath(platform.XSAFile).Replace('\\', '/');
         a.cpuName = DebuggableCpuName;
         // The binary is the imported file itself, made absolute. Unlike the other paths, it keeps
         // backslashes.
         a.binaryFile = Path.GetFullPath(item.FullPath);
     
         // Unlike applications, imported apps take the FSBL domain only from the chosen platform.
-        Domain iPerifFSBL = platform.FSBLDomain;
+        Domain iPerifFSBL = platform?.FSBLDomain;
         if (iPerifFSBL != null)
             if (iPerifFSBL?.BuiltInApp?.FullPath != null)
             {
