@@ -72,7 +72,7 @@ namespace ZalmeZa.Editor.Interfaces
             {
                 int size;
                 if (indent[i] == '\t')
-                    size = TabStopMath.TabsUntilNextMode(col, Indentation.IndentSize);
+                    size = TabStopMath.TabsUntilNextMode(pos, Indentation.IndentSize);
                 else
                     size = 1;
 
