@@ -604,7 +604,7 @@ namespace ZalmeZa.FileFormats
 
 			protected override void DoFormat(Formatter fmt, FormattingContext ctx)
 			{
-				fmt.Write(Value.ToString(), ctx);
+				fmt.Write(Value.ToString(System.Globalization.CultureInfo.InvariantCulture), ctx);
 			}
 		}
 
