@@ -95,6 +95,7 @@ class IncludePathCompletion : CompletionProviderBase, ICompletionInserter
         {
             this.FullPath = fullPath;
             this.IsDirectory = isDirectory;
+            this.IsSecondPass = isSecondPass;
             // Items from the fallback pass and placeholders are shown dimmed; ClearFlag removes
             // the dimming later.
             if (isSecondPass || isPlaceholder)
