@@ -152,16 +152,16 @@ internal class Makefile
     /// <summary>
     /// Maps a physical line number to an index in Lines. Every item covers at least one physical
     /// line, so an item's index never exceeds its StartLine, and the downward scan can begin at
-    /// index = line. Line numbers at or beyond the item count map to Lines.Count, the insertion
-    /// point at the end.
+    /// index = line, capped at the last item. Line numbers past the last line map to Lines.Count,
+    /// the insertion point at the end.
     /// </summary>
     protected int FindLineIndex(int line)
     {
         if (Lines.Count == 0)
             return 0;
-        if (line >= Lines.Count)
+        if (line > LastLineNumber)
             return Lines.Count;
-        for (int index = line; index >= 0; index--)
+        for (int index = Math.Min(line, Lines.Count - 1); index >= 0; index--)
         {
             if (Lines[index].StartLine <= line && Lines[index].EndLine >= line)
             {
@@ -489,7 +489,7 @@ internal class Makefile
     /// </summary>
     public void UpdateAndroidModules(List<AndroidModule> modules)
     {
-        foreach (AndroidModule i in modules)
+        foreach (AndroidModule i in modules.OrderByDescending(m => m.StartLine < 0 || m.Endline < 0 ? -1 : m.StartLine))
             UpdateModule(i);
 
         List<AndroidModule> currentModules = GetAndroidModules();
@@ -506,7 +506,7 @@ internal class Makefile
             if (!found)
                 remove.Add(i);
         }
-        foreach (AndroidModule i in remove)
+        foreach (AndroidModule i in remove.OrderByDescending(m => m.StartLine))
             RemoveModuleBlock(i);
     }
 
@@ -736,7 +736,7 @@ internal class Makefile
 
         if (!SetValue(AndroidVariable, AndroidValue, 0, -1))
         {
-            int insertPos = Lines.Count;
+            int insertPos = Lines.Count == 0 ? 0 : LastLineNumber + 1;
 
             if (AddOnTop)
                 insertPos = Enumerable.Range(0, Lines.Count).FirstOrDefault(IsContentLine);
@@ -866,7 +866,7 @@ internal class Makefile
             return;
 
         if (!SetValue(variable, value, 0, -1))
-            InsertLine(new Assignment(variable, value, type, 0, 0), Lines.Count);
+            InsertLine(new Assignment(variable, value, type, 0, 0), Lines.Count == 0 ? 0 : LastLineNumber + 1);
     }
 
     /// <summary>
