@@ -304,19 +304,19 @@ internal class ProjectUtils
         Dictionary<string, bool> result = new Dictionary<string, bool>(StringComparer.InvariantCultureIgnoreCase);
         try
         {
-            if (string.IsNullOrEmpty(solutionFile) || !File.Exists(solutionFile))
-                return new List<string>(result.Keys);
-
-            SolutionFile solution = new SolutionFile(solutionFile);
-            string solutionDir = Path.GetDirectoryName(solutionFile);
-            SolutionFile.SolutionProject project = solution.FindProjectByPath(projectFile);
-            if (project != null)
+            if (!string.IsNullOrEmpty(solutionFile) && File.Exists(solutionFile))
             {
-                foreach (Guid dependency in project.Dependencies)
+                SolutionFile solution = new SolutionFile(solutionFile);
+                string solutionDir = Path.GetDirectoryName(solutionFile);
+                SolutionFile.SolutionProject project = solution.FindProjectByPath(projectFile);
+                if (project != null)
                 {
-                    SolutionFile.SolutionProject dependencyProject = solution.FindProjectByGuid(dependency);
-                    if (dependencyProject != null)
-                        result[Path.GetFullPath(Path.Combine(solutionDir, dependencyProject.Path))] = true;
+                    foreach (Guid dependency in project.Dependencies)
+                    {
+                        SolutionFile.SolutionProject dependencyProject = solution.FindProjectByGuid(dependency);
+                        if (dependencyProject != null)
+                            result[Path.GetFullPath(Path.Combine(solutionDir, dependencyProject.Path))] = true;
+                    }
                 }
             }
         }
