@@ -156,8 +156,7 @@ public class TokenSignature
 						else
 							lst.Add(new TokenPart() { Text = tok.Value, IsIdentifier = !lastMightBeClass && tok.Token.Type == Lexer2.TokenType.Identifier, Location = location, Leading = tok.Prefix});
 
-						if (s == "::")
-							lastMightBeClass = true;	//This means that class might be next.
+						lastMightBeClass = tok.Value == "::";	//This means that class might be next.
 					}
 				}
 			}
