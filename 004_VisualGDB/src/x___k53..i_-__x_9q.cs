@@ -72,11 +72,14 @@ internal class EspIdfCheckoutBuilder
                 File.WriteAllText(Path.Combine(queryDir, "cmakeFiles-v1"), "");
                 File.WriteAllText(Path.Combine(queryDir, "codemodel-v2"), "");
                 ProcessStartInfo startInfoForBuildEnvironment = GetStartInfoForBuildEnvironment(args, managedToolchain, idfCheckout, projectDir);
+                startInfoForBuildEnvironment.EnvironmentVariables["IDF_TARGET"] = target;
                 Process process = Process.Start(startInfoForBuildEnvironment);
                 process.WaitForExit();
+                int configureExitCode = process.ExitCode;
+                process.Dispose();
                 // If configure fails, the build and the snapshot are skipped and only config.log
                 // remains.
-                if (process.ExitCode == 0)
+                if (configureExitCode == 0)
                 {
                     startInfoForBuildEnvironment.WorkingDirectory = Path.Combine(projectDir, "build");
                     // Reuses the configure environment so ninja sees the same PATH and IDF
@@ -91,6 +94,7 @@ internal class EspIdfCheckoutBuilder
                     {
                         File.WriteAllText(Path.Combine(projectDir, "build.failed"), "build failed");
                     }
+                    process2.Dispose();
                     string path = Path.Combine(Path.GetDirectoryName(queryDir), "reply");
                     // Sorting descending puts the newest index first, since its name carries a
                     // timestamp; with no index file, indexFiles[0] throws.
@@ -133,7 +137,7 @@ internal class EspIdfCheckoutBuilder
         startInfo.EnvironmentVariables["IDF_PYTHON_DIR"] = python.RootPath;
         // The IDF path uses forward slashes, whereas the other paths keep backslashes.
         startInfo.EnvironmentVariables["IDF_PATH"] = idfPath.Replace('\\', '/');
-        // Always esp32, even when the project is built for another target listed in the BSP.
+        // Defaults to esp32; the caller sets the target actually being built.
         startInfo.EnvironmentVariables["IDF_TARGET"] = "esp32";
         string scriptsPath = "";
         if (pythonEnvironment != null)
