@@ -167,7 +167,8 @@ internal class BuildInitializerListForm : DialogBase
         for (int i = 0; i < this.relatedTypeCombo.Length; i++)
         {
             var sel = relatedTypeCombo[i].SelectedItem == null ? null : relatedTypeCombo[i].SelectedItem.ToString();
-            bool selected = false;
+            bool ignored = sel == new IgnoreItem().ToString();
+            bool selected = ignored;
 
             relatedTypeCombo[i].Items.Clear();
             foreach (var e in items)
@@ -211,6 +212,9 @@ internal class BuildInitializerListForm : DialogBase
                 relatedTypeCombo[i].SelectedIndex = relatedTypeCombo[i].Items.Count - 1;
 
             relatedTypeCombo[i].Items.Add(new IgnoreItem());
+
+            if (ignored)
+                relatedTypeCombo[i].SelectedIndex = relatedTypeCombo[i].Items.Count - 1;
         }
 
         // Recalculation here only refreshes the warning marks, so a routing conflict is not an
