@@ -146,8 +146,8 @@ public partial class ClangIntelliSenseService : ILanguageHost, IDisposable, ICod
 
 		try
 		{
-			var rk = Registry.CurrentUser.CreateSubKey("SOFTWARE\\Dravidor\\VisualGDB\\Settings\\CppEngine");
-			XmlSerializationTools.TryLoadFromRegistry(Settings, rk, typeof(CppEngine.Statements.StatementFormattingSettings).Assembly);
+			using (var rk = Registry.CurrentUser.CreateSubKey("SOFTWARE\\Dravidor\\VisualGDB\\Settings\\CppEngine"))
+				XmlSerializationTools.TryLoadFromRegistry(Settings, rk, typeof(CppEngine.Statements.StatementFormattingSettings).Assembly);
 
 			// Version 14 and later keep the C/C++ language service options under
 			// ApplicationPrivateSettings; older versions keep them under Languages\Language
@@ -234,7 +234,7 @@ public partial class ClangIntelliSenseService : ILanguageHost, IDisposable, ICod
 
 		ProjectManager = new CodeSenseProjectRegistry(this, Dte, host.ArgExtractor, this);
 		ProjectManager.SolutionClosed += OnSolutionClosed;
-		SourceExtensionFlags = new Dictionary<string, bool>();
+		SourceExtensionFlags = new Dictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
 		// The message-polling thread starts before the extension table is filled and before
 		// Instance is set, so it must not depend on either.
 		if (StartWorkerThread)
