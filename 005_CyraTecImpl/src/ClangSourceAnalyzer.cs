@@ -251,9 +251,9 @@ internal class ClangSourceAnalyzer : IDisposable
 						}
 						var text = file.Text.Substring(start, end - start);
 						int lineNumber = 0;
-						// Counts newlines from the line start back to the beginning, giving a
-						// 1-based line number.
-						for (int i2 = start; i2 >= 0; i2--)
+						// Counts newlines before the line start, giving a zero-based line number
+						// (the navigation bar adds one for display).
+						for (int i2 = start - 1; i2 >= 0; i2--)
 							if (file.Text[i2] == '\n')
 								lineNumber++;
 
