@@ -167,7 +167,7 @@ internal class CodeAnnotationManager2 : ManagerBase
             }
 
             // Advancing after a match stops two annotations from snapping to the same range.
-            if (j < sortedRanges.Length)
+            if (j < sortedRanges.Length && sortedRanges[j].Start <= i)
                 j++;
         }
     }
