@@ -177,9 +177,9 @@ class RelatedNodesCommand : ReferenceSearchBase, ICodeMapCommand
 
 			bool bShowHint = true;
 			string treeName = null;
-			// The switch uses the exact m_RootType, so reverse variants (with Reverse set) fall to
-			// no case and never show the indexing hint.
-			switch (m_RootType)
+			// The switch ignores the Reverse flag, so reverse variants share the indexing hint of
+			// their forward kind.
+			switch (m_RootType & ~SymbolKind.Reverse)
 			{
 				case SymbolKind.FindCalls:
 					bShowHint = provider.Plugin.Settings.Indexing.GlobalCache.IndexCallTree;
