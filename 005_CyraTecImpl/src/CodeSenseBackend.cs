@@ -112,14 +112,14 @@ partial class CodeSenseBackend : ICodeSenseSession, IDisposable, IViewOptions
 		// Prefixes get a trailing separator so that a plain prefix test cannot match a sibling
 		// directory with a longer name.
 		this.systemDirectoryPrefixes = profile?.SystemTUDirectoryPrefixes?.Select(EnsureTrailingSeparator)?.ToArray();
-		this.isVcppBased = profile.IsVCPPBased;
+		this.isVcppBased = profile?.IsVCPPBased ?? false;
 		ProjectLogger = hostService.Logger.CreateContext(ContextLogger.Component.ProjectBackend, null, false);
 		HeaderDiscoveryLogger = hostService.Logger.CreateContext(ContextLogger.Component.HeaderDiscovery, null, false);
 		CodeGenerationLogger = hostService.Logger.CreateContext(ContextLogger.Component.CodeGeneration, null, false);
 		PreprocessorLogger = hostService.Logger.CreateContext(ContextLogger.Component.Preprocessor, null, false);
 		service = hostService;
 		this.settings = profile == null ? default(PerProjectCodeSenseSettings) : profile.Settings;
-		this.suppressClangMacros = profile.SuppressClangMacros;
+		this.suppressClangMacros = profile?.SuppressClangMacros ?? false;
 
 		cacheDirectory = cacheDir;
 		externalSourceSetFiles = LoadExternalFileList(projectFilePath, profile?.ExternalSourceSetFiles);
@@ -474,13 +474,12 @@ partial class CodeSenseBackend : ICodeSenseSession, IDisposable, IViewOptions
 		var externalSources = LoadExternalSources();
 		SourceFileUtils c = null;
 		// Engine creation is retried up to five times, 100 ms apart, while its status is non-zero.
-		// After the fifth failure the last instance is still used even though it has been
-		// disposed.
+		// After the fifth failure the last instance is kept and used.
 		for (int attempt = 0; attempt < 5; attempt++)
 		{
 			c = host.x(cacheDirectory, cFlags?.Flags, cxxFlags?.Flags, fileServer?.b(), Path.GetFileNameWithoutExtension(projectFile), service.StartWorkerThread, LanguageExtension is DomainSpecificLanguageExtension.Arduino);
 			var status = c.p3();
-			if (status == 0)
+			if (status == 0 || attempt == 4)
 				break;
 			c.Dispose();
 			Thread.Sleep(100);
@@ -1202,7 +1201,7 @@ partial class CodeSenseBackend : ICodeSenseSession, IDisposable, IViewOptions
 							// counting parentheses. Example: "ns::f(int (*)(x))" becomes "ns::f".
 							// The template suffix is stripped the same way below, and then the
 							// qualifier is removed to get the lookup key.
-							for (int j = insertion.Length - 2, n = 0; j >= 0; j--)
+							for (int j = insertion.Length - 2, n = 1; j >= 0; j--)
 								if (insertion[j] == ')')
 									n++;
 								else if (insertion[j] == '(')
@@ -1217,7 +1216,7 @@ partial class CodeSenseBackend : ICodeSenseSession, IDisposable, IViewOptions
 
 						if (insertion.EndsWith(">"))
 						{
-							for (int j = insertion.Length - 2, n = 0; j >= 0; j--)
+							for (int j = insertion.Length - 2, n = 1; j >= 0; j--)
 								if (insertion[j] == '>')
 									n++;
 								else if (insertion[j] == '<')
@@ -1393,7 +1392,7 @@ partial class CodeSenseBackend : ICodeSenseSession, IDisposable, IViewOptions
 				text = null;
 
 			buffer.Value.Session.UpdateEncodingState(text);
-			if (LanguageExtension is DomainSpecificLanguageExtension.Arduino arduino && StringComparer.InvariantCultureIgnoreCase.Compare(NormalizePath(buffer.Key), arduino.MainSketchPath) == 0)
+			if (text != null && LanguageExtension is DomainSpecificLanguageExtension.Arduino arduino && StringComparer.InvariantCultureIgnoreCase.Compare(NormalizePath(buffer.Key), arduino.MainSketchPath) == 0)
 				prototypeInjectionPoint = PrototypeInjectionLocator.FindInjectionPoint(buffer.Key, new SourceText(text), arduino.PrototypeMacroName, ProjectLogger);
 
 			// Empty or unreadable buffers are not pushed to the engine.
