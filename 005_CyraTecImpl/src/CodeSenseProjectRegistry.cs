@@ -221,11 +221,11 @@ internal class CodeSenseProjectRegistry : IDisposable, IVsUpdateSolutionEvents ,
 			foreach (var v in oldOverrides)
 				if (v.Value != null) //A per-file configuration removed
 				{
-					// A removed override is sent with null flags so the backend drops it. Unlike
-					// added overrides, this path is combined but not passed through GetFullPath.
+					// A removed override is sent with null flags so the backend drops it. Its path
+					// is resolved the same way as for added overrides.
 					bHasChanged = true; 
 					overrides.Add(new KeyValuePair<string, CompilerFlagsForCodeSense>(
-						System.IO.Path.Combine(path, v.Key), null));
+						CodeSenseBackend.IsRemotePath(v.Key) ? v.Key : System.IO.Path.GetFullPath(System.IO.Path.Combine(path, v.Key)), null));
 				}
 			// If a reattach is already pending, the new session is built from the whole profile
 			// anyway, so incremental per-file updates are only queued when no reattach is pending.
@@ -441,12 +441,12 @@ internal class CodeSenseProjectRegistry : IDisposable, IVsUpdateSolutionEvents ,
 						bool oldValue;
 						if (!Sources.TryGetValue(path, out oldValue))
 							Owner._Log.Warn("OnPropertyChanged(): {0} does not belong to {1}", path, ProjectPath);
-						else if (oldValue == notBeingBuilt)
+						else if (oldValue == !notBeingBuilt)
 							return VSConstants.S_OK;
-						Sources[path] = notBeingBuilt;
-						Backend?.SetDefineFlag(path, notBeingBuilt);
+						Sources[path] = !notBeingBuilt;
+						Backend?.SetDefineFlag(path, !notBeingBuilt);
 					}
-					Owner._Log.InfoFormat("{0} is now {1} in {2}", path, notBeingBuilt ? "included in build" : "excluded from build", ProjectPath);
+					Owner._Log.InfoFormat("{0} is now {1} in {2}", path, notBeingBuilt ? "excluded from build" : "included in build", ProjectPath);
 					Owner.QueueWrapperReconciliation();
 				}
 			}
