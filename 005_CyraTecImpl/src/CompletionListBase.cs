@@ -704,11 +704,13 @@ public abstract class CompletionListBase : ICompletionSource, IDisposable
 			var ser = m_owner.Search(query);
 			// If the mask hides every entry while some did match, the search is repeated with mask
 			// 0 (widened to all) so the list is never empty because of flags alone.
-			if (ser.Matches.Count == 0 && m_owner.FilterMask != 0 && ser.FlagBits != 0)
+			if (ser.Matches != null && ser.Matches.Count == 0 && m_owner.FilterMask != 0 && ser.FlagBits != 0)
 			{
 				query.FilterMask = 0;
 				ser = m_owner.Search(query);
 			}
+			if (ser.Matches == null)
+				ser.Matches = new List<MatchEntry>();
 			// Records which flags occur among the results; FilterFlagOption.IsMatching reads it to
 			// show only useful flag toggles.
 			m_LookupMask = ser.FlagBits;
