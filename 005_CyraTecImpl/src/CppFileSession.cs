@@ -146,9 +146,19 @@ internal class CppFileSession : IEditSession, IDisposable, ISmartTagLocator
 	/// </summary>
 	private void WaitForMasterUnit(PendingMasterUnit pending)
 	{
-		this.masterUnitLock = new object();
+		if (this.masterUnitLock == null)
+			this.masterUnitLock = new object();
 		this.isBuilt = false;
-		this.pendingMasterUnit = pending;
+		this.masterUnitTimer?.Dispose();
+		lock (this.masterUnitLock)
+		{
+			if (this.pendingMasterUnit != null)
+			{
+				this.pendingMasterUnit.s(100);
+				this.pendingMasterUnit.Dispose();
+			}
+			this.pendingMasterUnit = pending;
+		}
 		this.masterUnitTimer = new System.Windows.Forms.Timer();
 		this.masterUnitTimer.Tick += this.OnMasterUnitTimerTick;
 		this.masterUnitTimer.Enabled = true;
@@ -1496,7 +1506,8 @@ internal class CppFileSession : IEditSession, IDisposable, ISmartTagLocator
 					fresh = this.ReparseFile(null, null, false, !exactLocation);
 				try
 				{
-					matches = this.backend.ResolveSymbolCandidates(unit, this.filePath, fresh.Session, position, kind, text, exactLocation, scope, flags);
+					if (fresh?.Session != null)
+						matches = this.backend.ResolveSymbolCandidates(unit, this.filePath, fresh.Session, position, kind, text, exactLocation, scope, flags);
 				}
 				finally
 				{
