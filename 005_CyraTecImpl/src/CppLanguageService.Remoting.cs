@@ -89,7 +89,9 @@ partial class ClangIntelliSenseService
 		{
 			// A missing value, or one that is not an int, counts as enabled; only a stored 0 turns
 			// it off.
-			object o = GetSettingsKey()?.GetValue("ShowWelcomeMessage");
+			object o;
+			using (var key = GetSettingsKey())
+				o = key?.GetValue("ShowWelcomeMessage");
 			if (o is int)
 			{
 				int num = (int)o;
@@ -100,37 +102,40 @@ partial class ClangIntelliSenseService
 		}
 		set
 		{
-			GetSettingsKey().SetValue("ShowWelcomeMessage", value ? 1 : 0);
+			using (var key = GetSettingsKey())
+				key.SetValue("ShowWelcomeMessage", value ? 1 : 0);
 		}
 	}
 
 	public void CheckVaxWarning(ref bool Semantl, string FontName)
 	{
 		bool showWarn = true;
-		var SIVar = GetSettingsKey();
-		if (SIVar != null)
+		using (var SIVar = GetSettingsKey())
 		{
-			object o = SIVar.GetValue("ShowVAXWarning");
-			// After the warning has been shown once, 0 is stored so it is not shown again.
-			if (o is int q)
-				showWarn = q != 0;
-		}
-		if (WelcomeMessageEnabled)
-		{
-			VisualGDB.WPF.IntelliSense.GlobalIntelliSenseSettingsWindow.Run(new IntelliSenseSettingsModel(this), ref Semantl);
-		}
-
-		//If a VA-X DLL is loaded, display a warning.
-		if (showWarn && GetModuleHandle("va_x.dll") != IntPtr.Zero)
-		{
-			var f = new VAXWarning(FontName);
-			f.Confirmed = Semantl;
-			using (f)
+			if (SIVar != null)
 			{
-				f.ShowScaledDialog();
-				Semantl = f.Confirmed;
-				if (SIVar != null)
-					SIVar.SetValue("ShowVAXWarning", 0);
+				object o = SIVar.GetValue("ShowVAXWarning");
+				// After the warning has been shown once, 0 is stored so it is not shown again.
+				if (o is int q)
+					showWarn = q != 0;
+			}
+			if (WelcomeMessageEnabled)
+			{
+				VisualGDB.WPF.IntelliSense.GlobalIntelliSenseSettingsWindow.Run(new IntelliSenseSettingsModel(this), ref Semantl);
+			}
+
+			//If a VA-X DLL is loaded, display a warning.
+			if (showWarn && GetModuleHandle("va_x.dll") != IntPtr.Zero)
+			{
+				var f = new VAXWarning(FontName);
+				f.Confirmed = Semantl;
+				using (f)
+				{
+					f.ShowScaledDialog();
+					Semantl = f.Confirmed;
+					if (SIVar != null)
+						SIVar.SetValue("ShowVAXWarning", 0);
+				}
 			}
 		}
 	}
