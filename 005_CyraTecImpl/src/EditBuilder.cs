@@ -112,6 +112,8 @@ internal static class EditBuilder
 		string[] declaration = new string[lastDeclarationLine + 1];
 		for (int i = 0; i <= lastDeclarationLine; i++)
 			declaration[i] = lines[i];
+		if (lastDeclarationLine == bodyStart.b.a)
+			declaration[lastDeclarationLine] = declaration[lastDeclarationLine].Substring(0, bodyStart.c.e);
 		declaration[lastDeclarationLine] = declaration[lastDeclarationLine].TrimEnd() + ";";
 
 		int firstBodyLine = 0;
