@@ -272,7 +272,11 @@ static class SourceRangeHelper
 			{
 				KeywordMatch[] tokens;
 				if (line == m_Line)
+				{
 					tokens = m_Tokens;
+					if (includeBoundaries)
+						m_Colorizer.TokenizeLine(GetLineText(line), ref state, m_NotBuilt);
+				}
 				else
 				{
 					// Tokenizer state only carries forward. When walking backward, each line's
@@ -291,7 +295,7 @@ static class SourceRangeHelper
 					tokens = m_Colorizer.TokenizeLine(GetLineText(line), ref state, m_NotBuilt);
 				}
 
-				if (skipPreprocessor && tokens != null && tokens.Length != 0 && tokens[0].Kind == KeywordKind.Preprocessor)
+				if (tokens == null || (skipPreprocessor && tokens.Length != 0 && tokens[0].Kind == KeywordKind.Preprocessor))
 					continue;
 
 				// On the start line, a forward walk skips tokens that begin before the column, and
