@@ -345,7 +345,7 @@ partial class ExpansionCompletionSource : GenericAsyncSuggestionsSource
         // Bit n is set for each item kind n present, e.g. a field and a function set the Field and
         // Function bits. Kind values must stay below 32 for the shift.
         for (int i = 0; i < m_Results.Items.Length; i++)
-            ret |= (1 << GetItemKindValue(i));
+            ret |= (1 << GetItemKindValue(i + m_DeclarationKeywords.Length));
 
         // Bit 0 stands for the synthetic declaration keywords.
         if (m_DeclarationKeywords.Length != 0)
