@@ -54,8 +54,9 @@ public class MakefileDocument
                 lineIndex = MakefileLine.ReadContinuedLine(prevLineIndex, ref lines, out line);
 
                 // Classification order matters: comments and blank lines first, then directives,
-                // variables, rules, recipes. A line such as "export X = 1" is taken as a
-                // directive, not a variable, because the directive test runs first.
+                // variables (but not a recipe line after a rule), rules, recipes. A line such as
+                // "export X = 1" is taken as a directive, not a variable, because the directive
+                // test runs first.
                 if (CommentLine.IsCommentLine(line))
                 {
                     Lines.Add(new CommentLine(line, prevLineIndex, lineIndex));
@@ -64,7 +65,7 @@ public class MakefileDocument
                 {
                     Lines.Add(new DirectiveLine(line, prevLineIndex, lineIndex));
                 }
-                else if (VariableLine.IsVariableLine(line))
+                else if (!(prevLineIsRule && RecipeLine.IsRecipeLine(line, recipePrefix)) && VariableLine.IsVariableLine(line))
                 {
                     VariableLine varLine = new VariableLine(line, prevLineIndex, lineIndex);
                     Lines.Add(varLine);
@@ -115,19 +116,19 @@ public class MakefileDocument
     }
 
     /// <summary>
-    /// Maps a physical line number to an index in Lines. The search starts at index lineNumber
-    /// because each logical line covers at least one physical line, so the entry holding that
+    /// Maps a physical line number to an index in Lines. The search starts at index lineNumber,
+    /// capped at the last entry, because each logical line covers at least one physical line, so the entry holding that
     /// number can never sit at a higher index. Returns Lines.Count (append position) when
-    /// lineNumber is past the count, and 0 when nothing matches.
+    /// lineNumber is past the last line, and 0 when nothing matches.
     /// </summary>
     protected int FindLineIndex(int lineNumber)
     {
         if (Lines.Count == 0)
             return 0;
-        if (lineNumber >= Lines.Count)
+        if (lineNumber > LastLineNumber)
             return Lines.Count;
 
-        for (int i = lineNumber; i >= 0; i--)
+        for (int i = Math.Min(lineNumber, Lines.Count - 1); i >= 0; i--)
         {
             if (Lines[i].StartLine <= lineNumber && Lines[i].EndLine >= lineNumber)
                 return i;
@@ -179,7 +180,7 @@ public class MakefileDocument
         // When no existing assignment is found, the new variable is appended at the end as a
         // simple (:=) assignment.
         if (!UpdateVariable(name, value, 0, -1))
-            InsertLine(new VariableLine(name, value, AssignmentKind.Simple, 0, 0), Lines.Count);
+            InsertLine(new VariableLine(name, value, AssignmentKind.Simple, 0, 0), Lines.Count == 0 ? 0 : LastLineNumber + 1);
     }
 
     public string[] GetWords(string name, string separator = " ", int beginLine = 0, int endLine = -1)
@@ -278,7 +279,7 @@ public class MakefileDocument
         // If the variable exists, its value is replaced and the requested assignment kind is
         // ignored; the existing operator is kept.
         if (!UpdateVariable(name, value, 0, -1))
-            InsertLine(new VariableLine(name, value, assignment, 0, 0), Lines.Count);
+            InsertLine(new VariableLine(name, value, assignment, 0, 0), Lines.Count == 0 ? 0 : LastLineNumber + 1);
     }
 
     protected void AddLineAfterLast(MakefileLine line)
@@ -524,17 +525,19 @@ public class MakefileDocument
             bool movedBack = false;
             int length;
 
-            while (lineNumber - 1 >= 0 && current.EndsWith("\\"))
+            while (lineNumber - 1 >= 0)
             {
+                length = source.GetItem(lineNumber - 1);
+                if (!source.GetDescription(SourceRange.Create(lineNumber - 1, 0, lineNumber - 1, length)).EndsWith("\\"))
+                    break;
                 movedBack = true;
                 lineNumber--;
-                length = source.GetItem(lineNumber);
-                current = source.GetDescription(SourceRange.Create(lineNumber, 0, lineNumber, length));
             }
 
             if (movedBack)
             {
-                firstLine = lineNumber + 1;
+                firstLine = lineNumber;
+                lineNumber--;
                 length = source.GetItem(firstLine);
                 current = source.GetDescription(SourceRange.Create(firstLine, 0, firstLine, length));
                 lastLine = firstLine;
@@ -829,7 +832,7 @@ public class MakefileDocument
                 isSimpleOperator = (line.Substring(0, index).Trim().IndexOf(' ') >= 0);
             }
             //Makefile variable names cannot contain spaces
-            if (index > 0 && !isSimpleOperator && !line.TrimStart().StartsWith("$") && !line.TrimStart().StartsWith("\"") && !line.TrimStart().StartsWith("'"))
+            if (index > 0 && line.Substring(0, index).Trim().Length > 0 && !isSimpleOperator && !line.TrimStart().StartsWith("$") && !line.TrimStart().StartsWith("\"") && !line.TrimStart().StartsWith("'"))
                 //First char cannot be '$' because these are expansions
                 return true;
             return false;
