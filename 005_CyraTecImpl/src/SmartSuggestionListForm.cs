@@ -224,8 +224,8 @@ class SmartSuggestionListForm : DpiHelper
         }
 
         /// <summary>
-        /// Places the popup below the caret, or above it when the current bounds reach the bottom
-        /// of the working area. It then shifts or narrows it to fit horizontally, with at most two
+        /// Places the popup below the caret, or above it when placing it below would reach the
+        /// bottom of the working area. It then shifts or narrows it to fit horizontally, with at most two
         /// adjustments.
         /// </summary>
         public Rectangle GetWindowBounds(Rectangle p, InternalListControl c, int requiredWidth, int heightInUncheckedCategoryControls)
@@ -240,7 +240,7 @@ class SmartSuggestionListForm : DpiHelper
                 Screen scr = Screen.FromPoint(mTopLeft);
                 if (scr != null)
                 {
-                    if (p.Bottom >= scr.WorkingArea.Bottom)
+                    if (mTopLeft.Y + mBottomMargin + size.Height >= scr.WorkingArea.Bottom)
                         p.Y = mTopLeft.Y - size.Height;
                     else
                         p.Y = mTopLeft.Y + mBottomMargin;
