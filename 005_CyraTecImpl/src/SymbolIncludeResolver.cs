@@ -204,7 +204,8 @@ class SymbolIncludeResolver : INode
 			// -1 and the include goes on line 0.
 			int line = firstContentLine + 1;
 			int length;
-			ErrorHandler.ThrowOnFailure(lines.GetLengthOfLine(line, out length));
+			if (line < lineCount)
+				ErrorHandler.ThrowOnFailure(lines.GetLengthOfLine(line, out length));
 
 			SpanFactory.f(lines, line, new[] { "#include " + includeFile.IncludeArgument }, 0, null);
 		}
@@ -561,13 +562,15 @@ class SymbolIncludeResolver : INode
 			private bool SearchTextForDeclaration(string text)
 			{
 				int prev = 0;
+				if (string.IsNullOrEmpty(m_Name))
+					return false;
 				int symbolStart = text.IndexOf(m_Name);
 				while (symbolStart >= 0)
 				{
 					// A match at the very start or at the end of the text is never counted,
 					// because both neighbouring characters must exist before the
 					// identifier-character test can run.
-					if (symbolStart > 0 && symbolStart + m_Name.Length < text.Length - 1)
+					if (symbolStart > 0 && symbolStart + m_Name.Length < text.Length)
 						if (!CharClassifier.e(text[symbolStart - 1]) && !CharClassifier.e(text[symbolStart + m_Name.Length]))
 							return true;
 
