@@ -639,9 +639,9 @@ public class SymbolSearchView
                 try
                 {
                     string stripped = hit.b.Trim();
-                    // Assumes the whitespace trimmed off was leading; trailing whitespace makes
-                    // the start negative, and the catch then falls back to the untrimmed line.
-                    int strippedStart = hit.f - (hit.b.Length - stripped.Length);
+                    // The start is shifted by the leading whitespace only; a highlight outside the
+                    // trimmed text makes the catch fall back to the untrimmed line.
+                    int strippedStart = hit.f - (hit.b.Length - hit.b.TrimStart().Length);
                     return new ColoredTextBlock[] 
                     {
                         fileText,
