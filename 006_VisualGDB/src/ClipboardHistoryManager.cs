@@ -255,6 +255,7 @@ class ClipboardHistoryManager
 			if (strip != null && strip.Items.Count >= 2)
 				strip.Items[1].Select();
 		};
+		menu.Closed += (s, e) => menu.BeginInvoke(new MethodInvoker(menu.Dispose));
 		menu.Show(x, y);
 		return true;
 	}
