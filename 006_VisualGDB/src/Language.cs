@@ -184,8 +184,8 @@ internal class ScanLineSource : ISourceContext
 
 	public string GetText()
 	{
-		// The buffer text is fetched once and cached for the life of this object.
-		return text ?? (text = m_VS.GetBufferText(m_Buffer));
+		// The buffer text is fetched on every call, so later edits to the buffer are seen.
+		return text = m_VS.GetBufferText(m_Buffer);
 	}
 
 	public int Offset { get { return this.m_BaseOffset; } }
