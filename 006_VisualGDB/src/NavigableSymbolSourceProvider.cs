@@ -98,10 +98,11 @@ internal class NavigableSymbolSource : INavigableSymbolSource
                     // span.b is the start and span.a the inclusive end; e.g. 10 and 14 give a span
                     // of length 5.
                     var request = src.a1(point, out var span);
-                    // The result is treated as a PeekSource; any other type gives a symbol with a
-                    // null source.
+                    // The result is treated as a PeekSource; any other type gives no symbol.
                     var scope = await Task.Run(() => src.u.ParseSource(request));
-                    return new NavigableSymbol(scope as PeekSource, m_VsTextView, new SnapshotSpan(m_textBuffer.CurrentSnapshot, span.b, span.a - span.b + 1));
+                    if (!(scope is PeekSource peekSource))
+                        return null;
+                    return new NavigableSymbol(peekSource, m_VsTextView, new SnapshotSpan(m_textBuffer.CurrentSnapshot, span.b, span.a - span.b + 1));
                 }
                 else
                     Diagnostics2.Log.Info("No source associated with " + m_textBuffer + ". Cannot create a peekable item source.");
