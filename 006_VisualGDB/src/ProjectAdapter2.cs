@@ -82,10 +82,12 @@ internal class ProjectAdapter2 : VisualGDB.Interfaces.Plugins.IVCProject
                             IVCRulePropertyStorage propertyGroup = cfg.Rules.Item("ConfigurationGeneral") as IVCRulePropertyStorage;
                             if (propertyGroup != null)
                             {
-                                // The toolset is built from the IDE version with its dots removed,
-                                // e.g. "15.0" becomes "150", giving "v150".
+                                // The toolset is the IDE's default toolset, or, when that is not
+                                // defined, built from the IDE version with its dots removed, e.g.
+                                // "14.0" becomes "140", giving "v140".
                                 string toolsetVersion = enclosingSolution.DTE.Version.Replace(".", "");
-                                propertyGroup.SetPropertyValue("PlatformToolset", $"v{toolsetVersion}");
+                                string toolset = cfg.Evaluate("$(DefaultPlatformToolset)");
+                                propertyGroup.SetPropertyValue("PlatformToolset", string.IsNullOrEmpty(toolset) ? $"v{toolsetVersion}" : toolset);
                             }
                         }
                         catch
@@ -255,17 +257,17 @@ internal class ProjectAdapter2 : VisualGDB.Interfaces.Plugins.IVCProject
         {
             try
             {
-                // The lookup uses only the file name, so an existing file with the same name in
-                // another directory is returned instead of adding the path.
+                // The lookup uses the file name, and a match is returned only when its full path
+                // is the requested path.
                 Microsoft.VisualStudio.VCProjectEngine.VCFile f = ((IVCCollection)enclosingProject.vcProject.Files).Item(Path.GetFileName(path)) as Microsoft.VisualStudio.VCProjectEngine.VCFile;
-                if (f != null)
+                if (f != null && string.Equals(f.FullPath, Path.GetFullPath(Path.Combine(enclosingProject.vcProject.ProjectDirectory, path)), StringComparison.OrdinalIgnoreCase))
                     return new VcProjectFile(f);
             }
             catch
             {
             }
 
-            // AddFile is reached only when no file with that name was found.
+            // AddFile is reached only when no file with that path was found.
             return new VcProjectFile((Microsoft.VisualStudio.VCProjectEngine.VCFile)enclosingProject.vcProject.AddFile(path));
         }
         public bool RemoveFilesByPath(string path)
