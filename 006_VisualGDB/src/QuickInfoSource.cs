@@ -69,7 +69,7 @@ internal class QuickInfoSource : IAsyncQuickInfoSource
         }
 
         // Only a ParserHost can serve advanced requests; any other parser yields no tooltip.
-        var parser = m_source.u.m_2?.Parser;
+        var parser = m_source.u?.m_2?.Parser;
         if (parser is ParserHost realParser)
         {
             var file = m_source.q2(null);
