@@ -737,7 +737,7 @@ namespace VisualGDB.VSPackage
 	[Guid("E02D40AC-F8F2-4C79-9B7F-2102C41F8388")]
 	public class CombinedConsoleToolWindow : PortableControlToolWindow<CombinedOutputToolControl.ControllerImpl>
 	{
-		public CombinedConsoleToolWindow() : base(() => new CombinedOutputToolControl.ControllerImpl(PackageServices.SessionProvider.GetSession(), GetGenericIDE().IDE.CreateCommandExecutor()), ToolWindowCategory.Console, "VisualGDB Output", false)
+		public CombinedConsoleToolWindow() : base(() => GetGenericIDE() is IGenericIDEWithGUI ide ? new CombinedOutputToolControl.ControllerImpl(PackageServices.SessionProvider.GetSession(), ide.IDE.CreateCommandExecutor()) : null, ToolWindowCategory.Console, "VisualGDB Output", false)
 		{
 
 		}
