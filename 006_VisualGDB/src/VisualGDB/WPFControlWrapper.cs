@@ -182,7 +182,7 @@ namespace VisualGDB
                     var line = _View.TextViewLines.GetTextViewLineContainingBufferPosition(new SnapshotPoint(_View.TextBuffer.CurrentSnapshot, offset));
                     // TextTop is in view coordinates. Subtracting ViewportTop makes it relative to
                     // the visual. For example, TextTop 500 with ViewportTop 480 gives y = 20.
-                    var globalPoint = (_View as Visual).PointToScreen(new Point(line.TextLeft, line.TextTop - _View.ViewportTop));
+                    var globalPoint = (_View as Visual).PointToScreen(new Point(line.TextLeft - _View.ViewportLeft, line.TextTop - _View.ViewportTop));
                     return new Rect(globalPoint.X, globalPoint.Y, line.TextWidth, line.TextHeight);
                 });
             }
