@@ -220,7 +220,7 @@ internal class AttributeRegistrationContext : Microsoft.VisualStudio.Shell.Regis
     public override void RemoveValue(string keyName, string valueName)
     {
         // A missing key or value is ignored.
-        try { var x = k.OpenSubKey(keyName); if (x != null) x.DeleteValue(valueName); }
+        try { using (var x = k.OpenSubKey(keyName, true)) { if (x != null) x.DeleteValue(valueName); } }
         catch (Exception) { }
 
     }
