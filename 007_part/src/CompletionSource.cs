@@ -224,6 +224,7 @@ class CompletionSource : IAsyncCompletionSource, IAsyncCompletionItemManager, IA
 				_SpaceManager.AgentChanged -= this.SpaceManager_AgentChanged;
 				_SpaceManager.RemoveAgent(_ReservedSpaceAgent);
 				_ReservedSpaceAgent = null;
+				_SpaceManager = null;
 			}
 		}
 
