@@ -58,7 +58,7 @@ namespace Dravidor.GUI.WPF.AttachedProperties
 
 		/// <summary>
 		/// Per-list helper kept in AutoSizeContextProperty while HasAutoSizedColumns is true;
-		/// Dispose detaches the list events only, not the column or presenter handlers.
+		/// Dispose detaches the list, column, presenter and scroll handlers.
 		/// </summary>
 		public class ListViewColumnAutoResizer : IDisposable
 		{
@@ -81,7 +81,10 @@ namespace Dravidor.GUI.WPF.AttachedProperties
 			{
 				var notifier = col as INotifyPropertyChanged;
 				if (notifier != null)
+				{
+					notifier.PropertyChanged -= Column_PropertyChanged;
 					notifier.PropertyChanged += Column_PropertyChanged;
+				}
 			}
 
 			/// <summary>
@@ -127,6 +130,7 @@ namespace Dravidor.GUI.WPF.AttachedProperties
 				var view = _ListView.View as GridView;
 				if (view != null)
 				{
+					view.Columns.CollectionChanged -= Columns_CollectionChanged;
 					view.Columns.CollectionChanged += Columns_CollectionChanged;
 					foreach (var col in view.Columns)
 						AttachToColumn(col);
@@ -138,6 +142,21 @@ namespace Dravidor.GUI.WPF.AttachedProperties
 				_ListView.Loaded -= _ListView_Loaded;
 				_ListView.SizeChanged -= _ListView_SizeChanged;
 				_ListView.IsVisibleChanged -= _ListView_IsVisibleChanged;
+				var view = _ListView.View as GridView;
+				if (view != null)
+				{
+					view.Columns.CollectionChanged -= Columns_CollectionChanged;
+					foreach (var col in view.Columns)
+					{
+						var notifier = col as INotifyPropertyChanged;
+						if (notifier != null)
+							notifier.PropertyChanged -= Column_PropertyChanged;
+					}
+				}
+				if (_Presenter != null)
+					_Presenter.SizeChanged -= _Presenter_SizeChanged;
+				if (_ScrollViewer != null)
+					_ScrollViewer.ScrollChanged -= _ScrollViewer_ScrollChanged;
 			}
 
 			void _ScrollViewer_ScrollChanged(object sender, ScrollChangedEventArgs e)
