@@ -166,7 +166,7 @@ namespace Dravidor.GUI.WPF.Controls.ComboBoxes
 		{
 			if (coll == null || item == null)
 				return item;
-			int insertIndex = coll.Count;
+			int insertIndex = 0;
 			for (int i = 0; i < coll.Count; i++)
 			{
 				var cmp = (item as IComparable)?.CompareTo(coll[i]) ?? 1;
