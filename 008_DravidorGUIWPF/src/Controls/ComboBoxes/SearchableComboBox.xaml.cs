@@ -55,7 +55,8 @@ namespace Dravidor.GUI.WPF.Controls.ComboBoxes
 			{
 				// A plain append only needs the new items tested; any other change (remove,
 				// replace, move, reset) rebuilds the whole filtered list.
-				if (e.Action == NotifyCollectionChangedAction.Add && e.OldItems == null && e.NewItems != null)
+				if (e.Action == NotifyCollectionChangedAction.Add && e.OldItems == null && e.NewItems != null
+					&& (e.NewStartingIndex < 0 || !(_AllItems is IList) || e.NewStartingIndex + e.NewItems.Count == ((IList)_AllItems).Count))
 				{
 					foreach (var item in e.NewItems)
 						if (_Owner.FilterMatches(item, _Filter))
@@ -207,7 +208,9 @@ namespace Dravidor.GUI.WPF.Controls.ComboBoxes
 			// Reports a selection change once, on close, and only if the item actually differs
 			// from the one held at open.
 			if (cbItems.SelectedItem != _SelectionBeforeDropDown)
-				cbItems_SelectionChanged(sender, null);
+				cbItems_SelectionChanged(cbItems, new SelectionChangedEventArgs(ComboBox.SelectionChangedEvent,
+					_SelectionBeforeDropDown == null ? new object[0] : new[] { _SelectionBeforeDropDown },
+					cbItems.SelectedItem == null ? new object[0] : new[] { cbItems.SelectedItem }));
 			_SelectionBeforeDropDown = null;
 		}
 
