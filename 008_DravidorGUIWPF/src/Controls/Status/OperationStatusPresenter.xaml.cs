@@ -73,6 +73,7 @@ namespace Dravidor.GUI.WPF.Controls.Status
 				_Reporter = reporter;
 				if (_Reporter != null)
 					_Reporter.PropertyChanged += Reporter_PropertyChanged;
+				Reporter_PropertyChanged(this, new PropertyChangedEventArgs(nameof(OperationStatusReporter.Status)));
 			}
 
 			int _StatusGeneration;
