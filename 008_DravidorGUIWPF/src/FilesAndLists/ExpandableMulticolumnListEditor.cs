@@ -60,7 +60,7 @@ namespace Dravidor.GUI.WPF.FilesAndLists
             /// the Add and Remove buttons do not move when reordering is switched.
             /// </summary>
             public Visibility ReorderingButtonVisibility => ShowReorderingButtons ? Visibility.Visible : Visibility.Hidden;
-            public bool ShowReorderingButtons { get => _ShowReorderingButtons; set { _ShowReorderingButtons = value; OnPropertyChanged(nameof(ShowReorderingButtons)); } }
+            public bool ShowReorderingButtons { get => _ShowReorderingButtons; set { _ShowReorderingButtons = value; OnPropertyChanged(nameof(ShowReorderingButtons)); OnPropertyChanged(nameof(ReorderingButtonVisibility)); } }
             public string SummaryLine { get => _SummaryLine; set { _SummaryLine = value; OnPropertyChanged(nameof(SummaryLine)); } }
             public int SelectedIndex { get => _SelectedIndex; set { _SelectedIndex = value; OnPropertyChanged(nameof(SelectedIndex)); } }
 
