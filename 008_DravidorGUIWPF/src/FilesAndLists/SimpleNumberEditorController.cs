@@ -61,14 +61,14 @@ namespace Dravidor.GUI.WPF.FilesAndLists
 				switch (knownTargetType)
 				{
 					case TargetType.UInt:
-						RawValue = uint.Parse(text, style) * (uint)multiplier;
+						RawValue = checked(uint.Parse(text, style) * (uint)multiplier);
 						break;
 					case TargetType.Ulong:
-						RawValue = ulong.Parse(text, style) * (uint)multiplier;
+						RawValue = checked(ulong.Parse(text, style) * (uint)multiplier);
 						break;
 					case TargetType.Int:
 					default:
-						RawValue = int.Parse(text, style) * multiplier;
+						RawValue = checked(int.Parse(text, style) * multiplier);
 						break;
 				}
 			}
@@ -321,6 +321,7 @@ namespace Dravidor.GUI.WPF.FilesAndLists
 							Text = string.Format("{0}", value);
 							break;
 					}
+					ErrorText = null;
 				}
 				finally
 				{
@@ -335,6 +336,8 @@ namespace Dravidor.GUI.WPF.FilesAndLists
 				var result = ParseValue();
 				var longValue = result.ToLong();
 				longValue += delta;
+				if (longValue < 0 && (result.Type == NumberWrapper.TargetType.UInt || result.Type == NumberWrapper.TargetType.Ulong))
+					longValue = 0;
 				if (_MinValue != null)
 				{
 					// A limit whose raw value cannot convert to long is skipped.
