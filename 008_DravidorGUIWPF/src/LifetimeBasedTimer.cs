@@ -19,7 +19,7 @@ namespace Dravidor.GUI.WPF
             if (control != null && period > 0 && tickHandler != null)
             {
                 _UpdateTimer = new DispatcherTimer(TimeSpan.FromMilliseconds(period), DispatcherPriority.Normal, HandleTick, control.Dispatcher);
-                _UpdateTimer.IsEnabled = false;
+                _UpdateTimer.IsEnabled = control.IsLoaded;
                 // Both events re-read IsLoaded instead of assuming true or false, so the timer
                 // always matches the control's actual state.
                 control.Loaded += (s, e) => _UpdateTimer.IsEnabled = control.IsLoaded;
