@@ -46,7 +46,7 @@ namespace Dravidor.GUI.WPF.SmartTextEditors
                 var sugestionManager = Controller?.Suggestions;
                 if (sugestionManager != null && sugestionManager.SuggestedFilters != null)
                     if (!string.IsNullOrEmpty(_LastKnownFilter))
-                        if ((DateTime.Now - _LastKnownFilterTime).TotalMilliseconds > sugestionManager.AutoAddTimeout)
+                        if (sugestionManager.AutoAddTimeout >= 0 && (DateTime.Now - _LastKnownFilterTime).TotalMilliseconds > sugestionManager.AutoAddTimeout)
                         {
                             sugestionManager.AddSuggestion(_LastKnownFilter, SuggestionAddReason.TimeThreshold);
                             _LastKnownFilter = null;
@@ -122,7 +122,10 @@ namespace Dravidor.GUI.WPF.SmartTextEditors
                     var sugestionManager = Controller?.Suggestions;
                     if (sugestionManager != null && sugestionManager.SuggestedFilters != null)
                         if (!string.IsNullOrEmpty(_LastKnownFilter))
+                        {
                             sugestionManager.AddSuggestion(_LastKnownFilter, SuggestionAddReason.ReturnPressed);
+                            _LastKnownFilter = null;
+                        }
                 }
             }
             catch
