@@ -35,7 +35,7 @@ namespace Dravidor.GUI.WPF.ThemeKeys
 
     public static class CodeAnnotation
     {
-        public static object TextBrushKey { get; set; } = SystemColors.ControlBrushKey;
+        public static object TextBrushKey { get; set; } = SystemColors.ControlTextBrushKey;
     }
 
     public static class ComboBox
