@@ -120,7 +120,7 @@ internal class AddInHost : fl3, IDisposable
 				string report = wg3.k(exception, Dravidor.GUI.Portable.Services.PortableGUIService.ProductVersionString);
 				// A named mutex is system-wide, so appends from several Visual Studio processes to
 				// the same Exceptions.txt are serialized.
-				var mutex = new Mutex(false, "{6DD93677-32FE-4E8C-BE54-DFDF4EB0B298}");
+				using (var mutex = new Mutex(false, "{6DD93677-32FE-4E8C-BE54-DFDF4EB0B298}"))
 				try
 				{
 					// Header example: "*** [time] EXCEPTION/1 @crash ||| version", where the
@@ -271,6 +271,10 @@ public mu3 ActiveAddInService { get { return EnsureInitialized(false)?.o; } }
 	{
 		// Raised before the services and logger are disposed, so handlers can still use them.
 		Disposed?.Invoke(this, EventArgs.Empty);
+
+		cleanupTimer?.Stop();
+		cleanupTimer?.Dispose();
+		AppDomain.CurrentDomain.UnhandledException -= new UnhandledExceptionEventHandler(this.OnUnhandledException);
 
 		this.services?.Dispose();
 		this.Logger?.Dispose();
