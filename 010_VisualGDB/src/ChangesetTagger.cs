@@ -75,7 +75,13 @@ internal class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTe
         {
             var oldRange = new SnapshotSpan(e.Before, change.OldSpan).AsSourceRange();
             var newRange = new SnapshotSpan(e.After, change.NewSpan).AsSourceRange();
-            state?.ApplyTextChange(new IErrorSink(oldRange.InclusiveStart, oldRange.ExclusiveEnd, newRange.ExclusiveEnd));
+            // The new end is taken relative to the change start, as earlier changes are not applied
+            // yet.
+            int newLines = newRange.ExclusiveEnd.Line - newRange.InclusiveStart.Line;
+            var newEnd = newLines == 0
+                ? new SourceCoordinates(oldRange.InclusiveStart.Line, oldRange.InclusiveStart.CharOffset + newRange.ExclusiveEnd.CharOffset - newRange.InclusiveStart.CharOffset)
+                : new SourceCoordinates(oldRange.InclusiveStart.Line + newLines, newRange.ExclusiveEnd.CharOffset);
+            state?.ApplyTextChange(new IErrorSink(oldRange.InclusiveStart, oldRange.ExclusiveEnd, newEnd));
         }
     }
 
@@ -671,6 +677,16 @@ internal class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTe
             // merged line.
             if (ls == null && le == null)
             {
+                for (int i = deletedLines.InclusiveStart.Line + 1; i < deletedLines.ExclusiveEnd.Line; i++)
+                {
+                    var middle = _lines.TryGet(i);
+                    if (middle == null)
+                        continue;
+                    middle.BlockEdit?.Dismiss();
+                    middle.LeadingEdit?.Dismiss();
+                    middle.TrailingEdit?.Dismiss();
+                    middle.InvalidateInlineEdits();
+                }
                 _lines.RemoveRange(deletedLines.InclusiveStart.Line, deletedLines.ExclusiveEnd.Line - deletedLines.InclusiveStart.Line);
                 return;
             }
@@ -759,7 +775,15 @@ internal class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTe
             ls?.MoveInlineEdits(mergedLine, 0, 0);
             le?.MoveInlineEdits(mergedLine, deletedLines.InclusiveStart.CharOffset, 0);
             for (int i = deletedLines.InclusiveStart.Line + 1; i < deletedLines.ExclusiveEnd.Line; i++)
-                _lines.TryGet(i)?.InvalidateInlineEdits();
+            {
+                var middle = _lines.TryGet(i);
+                middle?.InvalidateInlineEdits();
+                middle?.LeadingEdit?.Dismiss();
+                middle?.TrailingEdit?.Dismiss();
+            }
+            // Inserts anchored between the boundary lines go with the removed text.
+            ls?.TrailingEdit?.Dismiss();
+            le?.LeadingEdit?.Dismiss();
 
             _lines.RemoveRange(deletedLines.InclusiveStart.Line, deletedLines.ExclusiveEnd.Line - deletedLines.InclusiveStart.Line);
             _lines[deletedLines.InclusiveStart.Line] = mergedLine;
@@ -1160,6 +1184,7 @@ internal class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTe
         {
             private ChangesetSession _session;
             private int? _editCount;
+            private int _editCountGeneration;
 
             public NavigationModel(ChangesetSession session)
             {
@@ -1193,10 +1218,13 @@ internal class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTe
                 {
                     if (_session._edits.IsNullOrEmpty())
                         return 0;
-                    // The pending count is cached, and null means it is recomputed on the next
-                    // read.
-                    if (!_editCount.HasValue)
+                    // The pending count is cached, and null or a changed generation means it is
+                    // recomputed on the next read.
+                    if (!_editCount.HasValue || _editCountGeneration != _session._generation)
+                    {
                         _editCount = GetPendingEdits()?.Length ?? 0;
+                        _editCountGeneration = _session._generation;
+                    }
                     return _editCount.Value;
                 }
                 private set
@@ -1261,6 +1289,7 @@ internal class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTe
                 _session._owner.ReplaceAdornments();
                 // The caret goes to the next pending edit after the handled group, wrapping to the
                 // start.
+                _session.UpdateLineNumbers();
                 SelectNextAfter(indices[0]);
                 if (EditCount == 0)
                     RaiseMessage(ReviewActions.Complete);
@@ -1297,9 +1326,9 @@ internal class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTe
                     position = _session._owner.GetCaretPosition();
 
                 _session.UpdateLineNumbers();
-                // If no pending edit starts after the position, selected stays 0 and the forward
-                // search wraps to the first edit.
-                int selected = 0;
+                // If no pending edit starts after the position, the forward search wraps to the
+                // first edit and the backward search takes the last one.
+                int selected = backward ? edits.Length - 1 : 0;
                 for (int i = 0; i < edits.Length; i++)
                 {
                     var range = edits[i].GetHighlightRange();
