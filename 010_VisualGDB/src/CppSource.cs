@@ -166,7 +166,7 @@ internal class CppSource : Microsoft.VisualStudio.Package.Source, ISourceWrapper
 
 	private void FixCommentSpan(ref TextSpan span)
 	{
-		if (span.iEndIndex == 0)
+		if (span.iEndIndex == 0 && span.iEndLine > span.iStartLine)
 		{
 			try
 			{
@@ -543,6 +543,8 @@ internal class CppSource : Microsoft.VisualStudio.Package.Source, ISourceWrapper
 					ErrorHandler.ThrowOnFailure(buffer.GetLengthOfLine(lineCount - 1, out lastLineLength));
 					editSpan.iStartLine = lineCount - 1;
 					editSpan.iStartIndex = lastLineLength;
+					editSpan.iEndLine = lineCount - 1;
+					editSpan.iEndIndex = lastLineLength;
 					text = lineEnding + text;
 				}
 				mgr.Add(new EditSpan(editSpan, text));
