@@ -101,6 +101,7 @@ class DeadlockWatchdog : IDisposable, IDeadlockInfoProvider
 			else
 				lastReportID = 0;
 		}
+		_terminationEvent.Dispose();
 	}
 
 	private bool SatisfiesPrefixCheck(StackTrace stackTrace)
@@ -131,6 +132,9 @@ class DeadlockWatchdog : IDisposable, IDeadlockInfoProvider
 
 	public void Dispose()
 	{
+		_checkTimer.Enabled = false;
+		_checkTimer.Tick -= _checkTimer_Tick;
+		_checkTimer.Dispose();
 		_terminationEvent.Set();
 	}
 
