@@ -106,7 +106,7 @@ internal class DebugStackFrame : VisualGDB.ComHelperBase, IDebugStackFrame2, IDe
             {
                 var node = CreateVariableNode(group.Name);
                 foreach (var register in group.Registers)
-                    node.AddChild(register.Name, register.Value, new EventHandler(RegisterWarning.ClearPending));
+                    node.AddChild(register.Name, register.Value, RegisterWarning != null ? new EventHandler(RegisterWarning.ClearPending) : null);
 
                 properties.Add(new DebugProperty(session, null, node, evaluator, thread, null));
             }
