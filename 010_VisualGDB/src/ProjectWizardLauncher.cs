@@ -27,6 +27,9 @@ static class ProjectWizardLauncher
 
     [DllImport("user32.dll", SetLastError = true)]
     static extern bool DestroyIcon(IntPtr icon);
+
+    [DllImport("kernel32", SetLastError = true)]
+    static extern bool FreeLibrary(IntPtr module);
     /// <summary>
     /// Builds the wizard list from *.vsdir files in WizardTemplates beside the settings assembly.
     /// Fields are '|'-separated: 0 is the path of a file holding a "Wizard=" GUID line, 2 the
@@ -60,12 +63,13 @@ static class ProjectWizardLauncher
                         }
                         catch { continue; }
                         var j = IntPtr.Zero;
+                        var moduleHandle = IntPtr.Zero;
                         var z = new Item { FileNameBase = ks[8], Name = ks[2], Type = ItemType.Wizard, Tag = ss };
                         // Icon failures, including a non-numeric field 6, are swallowed. The item
                         // is still added, just without an icon.
                         try
                         {
-                            var moduleHandle = LoadLibrary(n);
+                            moduleHandle = LoadLibrary(n);
                             if (moduleHandle != IntPtr.Zero)
                             {
                                 j = LoadIcon(moduleHandle, (IntPtr)int.Parse(ks[6]));
@@ -79,6 +83,8 @@ static class ProjectWizardLauncher
                             // destroyed whether or not conversion succeeded.
                             if (j != IntPtr.Zero)
                                 DestroyIcon(j);
+                            if (moduleHandle != IntPtr.Zero)
+                                FreeLibrary(moduleHandle);
                         }
 
                         l.Add(z);
@@ -104,6 +110,7 @@ static class ProjectWizardLauncher
                 installdir = installdir + "\\";
             object[] contextParams = new object[] { null, ds.FinalName, Path.Combine(ds.Location, ds.FinalName), installdir, true, "" };
             x?.SetValue("DefaultProjectLocation", ds.Location);
+            x?.Close();
             ((global::EnvDTE._Solution)((global::EnvDTE._DTE)package.DTE).Solution).Close(false);
             object[] customParams = new object[] { };
             // Stays at cancel unless the wizard sets it.
@@ -111,6 +118,7 @@ static class ProjectWizardLauncher
 
             w.Execute(package.DTE, 0, ref contextParams, ref customParams, ref result);
         }
+        x?.Close();
     }
     public static void RunImportWizard(VisualGDBPackageCommon package)
     {
