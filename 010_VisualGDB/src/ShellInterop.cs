@@ -210,7 +210,7 @@ internal sealed class DataObject : IDataObject
 
             // Copy the Invocation string right after the DROPFILE structure:
             IntPtr pvData = new IntPtr((long)pv + sizeOfDropFiles);
-            ClipboardFormat.CopyMemory(stringBuilder.ToString(), pvData, nSize);
+            ClipboardFormat.CopyMemory(stringBuilder.ToString(), pvData, nSize - sizeOfDropFiles);
         }
         finally
         {
