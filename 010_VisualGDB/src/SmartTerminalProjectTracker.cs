@@ -172,6 +172,20 @@ internal class SmartTerminalProjectTracker : IDisposable
 
     public void Dispose()
     {
+        _owner.Package.ProjectLoadMonitor.ProjectLoaded -= OnProjectLoaded;
+        _owner.Package.ProjectLoadMonitor.ProjectUnloaded -= OnProjectUnloaded;
+        _owner.Package.ProjectLoadMonitor.ProjectSavedOrReloaded -= new Action<IVsHierarchy, bool>(OnProjectTrackingRefreshEvent);
+        _owner.Package.ProjectLoadMonitor.ProjectClosing -= OnProjectClosing;
+        _owner.Package.ProjectLoadMonitor.SolutionSettingsChanged -= OnSolutionSettingsChanged;
+        _owner.Package.ProjectLoadMonitor.ActiveConfigurationChanged -= OnActiveConfigurationChanged;
+
+        _owner.HierarchyRemoved -= OnHierarchyRemoved;
+
+        foreach (var p in _projects.Values)
+            p?.Dispose();
+        _projects.Clear();
+        _cachedStartupProject = null;
+        _cachedCurrentProject = null;
     }
 
     static bool IsSupportedProject(IVsHierarchy project)
