@@ -278,6 +278,8 @@ internal class SolutionConfigurator
         var solutionFile = dte.Solution.FullName;
         // No save is requested here because the solution and projects were saved above.
         dte.Solution.Close(false);
+        try
+        {
         var s = new SolutionFile(solutionFile);
 
         // Names are collected before clearExisting empties the tables. A new platform therefore
@@ -362,6 +364,20 @@ internal class SolutionConfigurator
         }
 
         s.Save();
+        }
+        catch
+        {
+            Interlocked.Increment(ref _GDBCompletionDeferred);
+            try
+            {
+                dte.Solution.Open(solutionFile);
+            }
+            finally
+            {
+                Interlocked.Decrement(ref _GDBCompletionDeferred);
+            }
+            throw;
+        }
 
         try
         {
