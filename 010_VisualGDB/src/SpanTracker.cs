@@ -211,7 +211,12 @@ internal class SpanTracker : SpanListener
 							wasActive = true;
 						}
 						bool wasPinned = value.IsPinned;
-						value?.Dispose();
+						// The key is reused by the new span, so it is only disposed when the old
+						// span holds a different key object.
+						if (!ReferenceEquals(value?.key, key))
+						{
+							value?.Dispose();
+						}
 						ITextSnapshot textSnapshot = textView.TextSnapshot;
 						TrackedSpan value2 = new TrackedSpan(key, textSnapshot.CreateTrackingSpan(new SnapshotSpan(textSnapshot, info.a, info.b), SpanTrackingMode.EdgeInclusive), isPinned);
 						this.spans[key] = value2;
