@@ -237,6 +237,8 @@ internal class ToolWindowController<_ControlClass, _WindowClass, _ActivationReas
             return;
         
         _ControlClass ctrl = wnd.GetControlMaybeAttach(true);
+        if (ctrl == null)
+            return;
         if (!ctrl.IsEnabled)
             throw new Exception("Your edition of VisualGDB does not support this feature");
 
