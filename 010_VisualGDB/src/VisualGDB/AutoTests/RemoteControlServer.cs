@@ -631,7 +631,7 @@ namespace VisualGDB.AutoTests
 						return _Properties?.GetProperties();
 					}
 
-					public string[] PropertyNames => _Properties?.GetProperties()?.ArraySelect(p => p.Name);
+					public string[] PropertyNames => ExtensibilityHelper.RunOnUiReturning(() => ProvideProperties()?.ArraySelect(p => p.Name));
 
 					public string GetPropertyValueAsString(string key)
 					{
