@@ -148,7 +148,7 @@ namespace VisualGDB
             // synchronously.
             foreach (var p in rgpPrograms)
             {
-                var tp = (ThreadGroup)rgpPrograms[0];
+                var tp = (ThreadGroup)p;
                 try
                 {
                     Attach(tp);
@@ -942,9 +942,9 @@ namespace VisualGDB
                         m_ThreadsToRefresh.Clear();
                     }
 
+                    m_Timer.IsEnabled = false;
                     foreach (var t in toUpdate)
                         AddPendingThread(t);
-                    m_Timer.IsEnabled = false;
                 }
             }
 
@@ -1121,6 +1121,8 @@ namespace VisualGDB
                         m_CompletionHandler = completionHandler;
                         first = m_PendingEvents.Dequeue();
                     }
+                    else
+                        m_CompletionHandler += completionHandler;
                     m_SyncEventPending = true;
                 }
 
