@@ -126,7 +126,7 @@ internal class QuickInfoSource : IQuickInfoSource, IDisposable
             applicableToSpan = this.computation.AugmentSession(session, quickInfoContent);
             this.computation = null;
         }
-        else if ((this.computation?.TryCancel() ?? true) && source.CppService.m_2?.Parser is QuickInfoParser parser)
+        else if ((this.computation?.TryCancel() ?? true) && source.CppService?.m_2?.Parser is QuickInfoParser parser)
         {
             ITextSnapshotLine containingLine = triggerPoint.GetContainingLine();
             // The column is the offset from the line start: position 1050 on a line starting at
