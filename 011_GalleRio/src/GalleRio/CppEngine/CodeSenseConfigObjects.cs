@@ -63,11 +63,11 @@ namespace GalleRio.CppEngine
             hashCode = hashCode * -1521134295 + SearchInProjectDir.GetHashCode();
             hashCode = hashCode * -1521134295 + SearchInSourceDirs.GetHashCode();
             hashCode = hashCode * -1521134295 + SearchInIncludeSubdirs.GetHashCode();
-            // The hash uses array reference identity while Equals compares contents. Equal
-            // settings held in distinct arrays may therefore hash differently.
-            hashCode = hashCode * -1521134295 + EqualityComparer<string[]>.Default.GetHashCode(ExtraSearchDirs);
-            hashCode = hashCode * -1521134295 + EqualityComparer<string[]>.Default.GetHashCode(IgnoredDirs);
-            hashCode = hashCode * -1521134295 + EqualityComparer<string[]>.Default.GetHashCode(IgnoredHeaders);
+            // Arrays contribute only their length, so settings that Equals treats as equal
+            // by content also hash equally.
+            hashCode = hashCode * -1521134295 + (ExtraSearchDirs?.Length ?? 0);
+            hashCode = hashCode * -1521134295 + (IgnoredDirs?.Length ?? 0);
+            hashCode = hashCode * -1521134295 + (IgnoredHeaders?.Length ?? 0);
             return hashCode;
         }
     }
@@ -249,11 +249,11 @@ namespace GalleRio.CppEngine
             // A header that was never resolved cannot match any directory.
             if (ResolvedPath == null || Name == null) return false;
 
-            string name = Name.Replace('\\', '/'), fullPath = ResolvedPath.Replace('\\', '/'), trimmedDir = dir.Replace('\\', '/');
+            string name = Name.Replace('\\', '/'), fullPath = ResolvedPath.Replace('\\', '/'), trimmedDir = dir.Replace('\\', '/').TrimEnd('/');
             if (!fullPath.EndsWith(name, StringComparison.InvariantCultureIgnoreCase)) return false;
 
-            // Trailing separators are removed on the resolved side only. A dir passed with a
-            // trailing slash therefore does not match.
+            // Trailing separators are removed on both sides, so a dir passed with a
+            // trailing slash still matches.
             string dirToResolved = fullPath.Substring(0, fullPath.Length - name.Length).TrimEnd(new[] { '\\', '/' });
             if (StringComparer.InvariantCultureIgnoreCase.Compare(dirToResolved, trimmedDir) != 0) return false;
 
