@@ -385,9 +385,9 @@ namespace Dravidor.Build.Tasks
 					else if (r[0] == '/')
 						rpath.Add(r);
 					else if (Path.IsPathRooted(r))
-						rpath.Add("$ORIGIN" + (GetRelativeFilePath(outputDirectory, r)).Replace('\\', '/'));
+						rpath.Add("$ORIGIN/" + (GetRelativeFilePath(outputDirectory, r)).Replace('\\', '/'));
 					else
-						rpath.Add("$ORIGIN" + (r).Replace('\\', '/'));
+						rpath.Add("$ORIGIN/" + (r).Replace('\\', '/'));
 				}
 				foreach (var path in rpath.Distinct())
 				{
