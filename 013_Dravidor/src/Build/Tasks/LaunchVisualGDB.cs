@@ -87,6 +87,12 @@ namespace Dravidor.Build.Tasks
                     SmartSwitchTask.LogErrorFromExceptionEx(Log, ex, adapter.ErrorsReported);
                     return false;
                 }
+                finally
+                {
+                    var cancelEvent = _CancelEvent;
+                    _CancelEvent = null;
+                    cancelEvent?.Dispose();
+                }
             }
         }
 
