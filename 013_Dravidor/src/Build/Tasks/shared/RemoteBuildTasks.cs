@@ -200,6 +200,12 @@ namespace Dravidor.build.tasks.shared
                     SmartSwitchTask.LogErrorFromExceptionEx(base.Log, ex, adapter.ErrorsReported);
                     return false;
                 }
+                finally
+                {
+                    var cancelEvent = _CancelEvent;
+                    _CancelEvent = null;
+                    cancelEvent?.Dispose();
+                }
             }
         }
 
