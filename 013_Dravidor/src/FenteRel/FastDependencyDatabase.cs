@@ -55,7 +55,7 @@ namespace FenteRel
 			using (var stream = new FileStream(fileName, FileMode.Open, FileAccess.Read))
 			{
 				byte[] data = new byte[stream.Length];
-				if (stream.Read(data, 0, data.Length) != data.Length)
+				if (stream.Read(data, 0, data.Length) != data.Length || data.Length < Signature.Length + 8)
 					return;
 				if (Encoding.UTF8.GetString(data, 0, Signature.Length) != Signature)
 					return;
@@ -70,8 +70,18 @@ namespace FenteRel
 				offset += 8;
 				for (int i = 0; i < recordCount; i++)
 				{
+					if (data.Length - offset < 4)
+					{
+						_PresentSourcesAndFlags |= DependencyRecordSource.LoadFailed;
+						return;
+					}
 					int length = BitConverter.ToInt32(data, offset);
 					offset += 4;
+					if (length < 0 || length > data.Length - offset - 8)
+					{
+						_PresentSourcesAndFlags |= DependencyRecordSource.LoadFailed;
+						return;
+					}
 					string path = Encoding.UTF8.GetString(data, offset, length);
 					offset += length;
 					long timestamp = BitConverter.ToInt64(data, offset);
@@ -138,7 +148,8 @@ namespace FenteRel
 		}
 
 		/// <summary>
-		/// Sets IsIncomplete before a step runs; if it was already set, or markFailed is given,
+		/// Sets IsIncomplete before a step runs; if it was already set and propagatePreviousDirtyToFail
+		/// is given, or markFailed is given,
 		/// HasErrors is also set. An empty file is left as is.
 		/// </summary>
 		public static void MarkDirty(string fileName, bool propagatePreviousDirtyToFail, bool markFailed = false)
@@ -155,7 +166,7 @@ namespace FenteRel
 					throw new Exception("Signature mismatch for " + fileName);
 
 				DependencyRecordSource flags = (DependencyRecordSource)BitConverter.ToInt32(header, Signature.Length + 4);
-				if ((flags & DependencyRecordSource.IsIncomplete) != 0 || markFailed)
+				if (((flags & DependencyRecordSource.IsIncomplete) != 0 && propagatePreviousDirtyToFail) || markFailed)
 					flags |= DependencyRecordSource.HasErrors;
 
 				flags |= DependencyRecordSource.IsIncomplete;
