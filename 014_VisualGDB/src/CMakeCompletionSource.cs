@@ -119,10 +119,10 @@ internal class CMakeCompletionSource : CompletionResult, DataTipResult, GoToResu
         if (_Tokens[_TokenPosition].Type == TokenType.MacroReference || _Tokens[_TokenPosition].Type == TokenType.EnvVariableReference)
         {
             string text = GetToken(_TokenPosition);
-            // Characters between the token start and the caret; zero or past the end gives no
-            // completion.
+            // Characters between the token start and the caret; zero or less, or past the end,
+            // gives no completion.
             int offset = _FileTokenIndex - _Tokens[_TokenPosition].StartOfToken;
-            if(text == null || offset == 0 || offset > text.Length)
+            if(text == null || offset <= 0 || offset > text.Length)
                 return default(SuggestionData);
             char cBrace = text[offset - 1];
 
