@@ -46,8 +46,8 @@ internal class CMakeParser : ParseRequestHandlerBase
             }
             else
             {
-                // A comment run that reaches end of file is never emitted, since the check only
-                // happens when a non-comment token follows.
+                // A comment run is emitted here when a non-comment token follows; a run that
+                // reaches end of file is emitted after the loop.
                 if (currentSectionLength >= 3 && outlines != null)
                 {
                     var outliningEntry = new HiddenRegionDescriptor()
@@ -99,6 +99,15 @@ internal class CMakeParser : ParseRequestHandlerBase
                     }
                 }
             }
+        }
+
+        if (currentSectionLength >= 3 && outlines != null)
+        {
+            outlines.Add(new HiddenRegionDescriptor()
+            {
+                Range = new SourceRange(((ITextPositionMapper)request.Buffer).PositionOf(tokenOutliningStart), ((ITextPositionMapper)request.Buffer).PositionOf(tokenOutliningEnd)),
+                CollapsedText = "# ...",
+            });
         }
 
         // The caret offset is passed on so the completion source can locate the token under it.
