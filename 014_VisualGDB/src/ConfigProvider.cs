@@ -172,13 +172,13 @@ class ConfigProvider : IVsCfgProvider2, IVsCfgProvider, IVsProjectCfgProvider, I
 				var = false;
 				break;
 			case __VSCFGPROPID.VSCFGPROPID_SupportsPlatformAdd:
-				// Platform add and configuration rename are reported as supported only when the
-				// manager is editable, yet AddCfgsOfPlatformName and RenameCfgsOfCfgName throw
+				// Platform add and configuration rename are reported as unsupported, since
+				// AddCfgsOfPlatformName and RenameCfgsOfCfgName throw
 				// NotSupportedException.
-				var = projectNode.HostProject.GetConfigurationManager() is IEditableConfigurationManager;
+				var = false;
 				break;
 			case __VSCFGPROPID.VSCFGPROPID_SupportsCfgRename:
-				var = projectNode.HostProject.GetConfigurationManager() is IEditableConfigurationManager;
+				var = false;
 				break;
 		}
 		return VSConstants.S_OK;
@@ -409,10 +409,9 @@ class ConfigProvider : IVsCfgProvider2, IVsCfgProvider, IVsProjectCfgProvider, I
 
 						Diagnostics2.Log.Info(string.Format("ReportQueuedMessages() - reporting: {0}:{1} - {2} ({3})", msg.Details.Location.File.FullPath, msg.Details.Location.Position, msg.Details.Text, projectName));
 						// When the remote-file setting is on and the node accepts the task, the
-						// node owns the task item and only the text goes to the pane. No "\r\n" is
-						// added on this path.
+						// node owns the task item and only the text goes to the pane.
 						if (ExtensionHost.ServiceLocator.GetSettings().Common.GUI.SpecialErrorReportingForRemoteFiles && node.TryAddBuildTask(msg.Details, priority))
-							pane.OutputString(msg.Text);
+							pane.OutputString(msg.Text + "\r\n");
 						else
 						{
 							var location = msg.Details.Location;
@@ -633,9 +632,8 @@ class ConfigProvider : IVsCfgProvider2, IVsCfgProvider, IVsProjectCfgProvider, I
 			var pages = propertyPages;
 			if (pages == null)
 				return null;
-			// If no page matches the type, FirstOrDefault returns null and reading Instance
-			// throws.
-			return pages.FirstOrDefault(a => a.PageType == f).Instance;
+			// If no page matches the type, FirstOrDefault returns null and null is returned.
+			return pages.FirstOrDefault(a => a.PageType == f)?.Instance;
 		}
 
 		void GetPropertyPages()
