@@ -181,7 +181,7 @@ internal class CppSource : Source, IEditorSource
     /// </summary>
     private void ExcludeTrailingLineBreak(ref TextSpan span)
     {
-        if (span.iEndIndex == 0)
+        if (span.iEndIndex == 0 && span.iEndLine > span.iStartLine)
         {
             try
             {
@@ -605,8 +605,8 @@ internal class CppSource : Source, IEditorSource
             {
                 var editSpan = VsTextLinesExtensions.ToTextSpan(edit.c);
                 string newText = edit.b;
-                // An edit past the last line is moved to the end of the last line, with the last
-                // line's text put in front of the new text; an empty buffer skips it.
+                // An edit past the last line is moved to the end of the last line, with that
+                // line's ending put in front of the new text; an empty buffer skips it.
                 if (editSpan.iStartLine >= lineCount || editSpan.iEndLine >= lineCount)
                 {
                     if (lineCount == 0)
@@ -615,6 +615,8 @@ internal class CppSource : Source, IEditorSource
                     ErrorHandler.ThrowOnFailure(textLines.GetLengthOfLine(lineCount - 1, out var lastLineLength));
                     editSpan.iStartLine = lineCount - 1;
                     editSpan.iStartIndex = lastLineLength;
+                    editSpan.iEndLine = lineCount - 1;
+                    editSpan.iEndIndex = lastLineLength;
                     newText = lastLine + newText;
                 }
                 mgr.Add(new EditSpan(editSpan, newText));
