@@ -157,7 +157,7 @@ namespace CyraTecImpl.CMake
                 end = line.IndexOf('}', index);
 
                 // Both markers must exist; the '}' is searched from index forward.
-                if (start != -1 && end != -1)
+                if (start != -1 && end != -1 && line.IndexOf('}', start) == end)
                 {
                     // Rejects matches where "ENV" is the tail of a longer identifier, such as
                     // "MYENV{".
