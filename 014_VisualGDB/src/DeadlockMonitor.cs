@@ -86,6 +86,9 @@ class DeadlockMonitor : IDisposable, IDeadlockInfoProvider
 
     public void Dispose()
     {
+        updater.Enabled = false;
+        updater.Tick -= Updater_Tick;
+        updater.Dispose();
         terminated.Set();
     }
 
