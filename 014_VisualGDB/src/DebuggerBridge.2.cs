@@ -154,7 +154,8 @@ internal partial class DebuggerBridge
 			_hostWindow.Topmost = true;
 			_hostWindow.Content = view;
 
-			return new ActionDisposable(close);
+			var shown = _hostWindow;
+			return new ActionDisposable(() => { if (_hostWindow == shown) close(); });
 		}
 
 		/// <summary>
@@ -231,6 +232,7 @@ internal partial class DebuggerBridge
 				readonly IVsWindowFrame Frame;
 				readonly TopSourceBar _bar;
 				IDisposable Attachment;
+				bool _disposed;
 
 				public Exception LastError { get => _updateException; private set => _updateException = value; }
 
@@ -300,12 +302,14 @@ internal partial class DebuggerBridge
 
 				public void Dispose()
 				{
+					_disposed = true;
 					Detach();
 				}
 
 				private void OnViewChanged(object sender, EventArgs e)
 				{
-					Update();
+					if (!_disposed)
+						Update();
 				}
 			}
 		}
