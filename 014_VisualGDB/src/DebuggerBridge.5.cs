@@ -193,7 +193,7 @@ internal partial class DebuggerBridge
 			EnvDTE.Project project = null;
 			try
 			{
-				project = new ProjectEnumerator(CommandSet.Dte2).AllProjects.FirstOrDefault(p => Path.GetFullPath(p.FullName).ToLower() == normalizedPath);
+				project = new ProjectEnumerator(CommandSet.Dte2).AllProjects.FirstOrDefault(p => PathMatches(p, normalizedPath));
 			}
 			catch
 			{
@@ -203,6 +203,18 @@ internal partial class DebuggerBridge
 				project = CommandSet.Dte2.Solution.AddFromFile(path, false);
 
 			return (project.Object as VirtualProjectNode)?.HostProject;
+		}
+
+		private static bool PathMatches(EnvDTE.Project p, string normalizedPath)
+		{
+			try
+			{
+				return Path.GetFullPath(p.FullName).ToLower() == normalizedPath;
+			}
+			catch
+			{
+				return false;
+			}
 		}
 
 		public void BuildSolution(Action onDone)
