@@ -570,9 +570,9 @@ partial class ExpressionProperty: ComHelperBase, IDebugExpression2, IDebugProper
                                 break;
 
                             if (hintExpression.IsArray)
-                                tempStr.AppendFormat("{0}", child.Value.ToString(DescriptionFormattingOptionsFromSoftOptions(nRadix)));
+                                tempStr.AppendFormat("{0}", child.Value?.ToString(DescriptionFormattingOptionsFromSoftOptions(nRadix)) ?? "???");
                             else
-                                tempStr.AppendFormat("{0} = {1}", child.ShortName, child.Value.ToString(DescriptionFormattingOptionsFromSoftOptions(nRadix)));
+                                tempStr.AppendFormat("{0} = {1}", child.ShortName, child.Value?.ToString(DescriptionFormattingOptionsFromSoftOptions(nRadix)) ?? "???");
 
                             // Stops before adding a child entry that would take the text past 50
                             // characters. For example, with 45 characters already written, a
