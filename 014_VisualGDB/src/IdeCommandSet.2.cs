@@ -444,7 +444,10 @@ internal partial class IdeCommandSet : CommandBase, IDisposable
 			finally
 			{
 				if (pInfo != IntPtr.Zero)
+				{
+					Marshal.DestroyStructure(pInfo, typeof(VsDebugTargetInfo));
 					Marshal.FreeCoTaskMem(pInfo);
+				}
 			}
 		}
 		catch (Exception e)
