@@ -118,6 +118,7 @@ internal partial class IdeCommandSet : CommandBase, IDisposable
 			{
 				this.manager = manager;
 				this.session = session;
+				IsActive = true;
 			}
 
 			public void Dispose()
