@@ -587,9 +587,13 @@ internal partial class IdeCommandSet : CommandBase, IDisposable
             }
             try
             {
-                OpenFileDialog dlg = new OpenFileDialog() { Title = "Open a CSV file", Filter = "CSV files|*.csv|All files|*.*" };
-                if (dlg.ShowDialog() != DialogResult.OK)
-                    return;
+                string fileName;
+                using (OpenFileDialog dlg = new OpenFileDialog() { Title = "Open a CSV file", Filter = "CSV files|*.csv|All files|*.*" })
+                {
+                    if (dlg.ShowDialog() != DialogResult.OK)
+                        return;
+                    fileName = dlg.FileName;
+                }
 
                 IVsWindowFrame frame;
                 var shellDoc = Parent.PackageCommon.GetService<SVsUIShellOpenDocument, IVsUIShellOpenDocument>();
@@ -600,7 +604,7 @@ internal partial class IdeCommandSet : CommandBase, IDisposable
                 Guid view = Microsoft.VisualStudio.VSConstants.LOGVIEWID_Primary;
 
                 // A failing HRESULT becomes an exception, which the catch below reports.
-                Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(shellDoc.OpenDocumentViaProjectWithSpecific(dlg.FileName, (uint)(__VSSPECIFICEDITORFLAGS.VSSPECIFICEDITOR_DoOpen | __VSSPECIFICEDITORFLAGS.VSSPECIFICEDITOR_UseEditor), ref editorType, null, ref view,
+                Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(shellDoc.OpenDocumentViaProjectWithSpecific(fileName, (uint)(__VSSPECIFICEDITORFLAGS.VSSPECIFICEDITOR_DoOpen | __VSSPECIFICEDITORFLAGS.VSSPECIFICEDITOR_UseEditor), ref editorType, null, ref view,
                 out Microsoft.VisualStudio.OLE.Interop.IServiceProvider isp, out IVsUIHierarchy hier, out uint itemId, out frame));
 
                 frame.Show();
