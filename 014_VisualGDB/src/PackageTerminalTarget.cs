@@ -147,7 +147,7 @@ public class PackageTerminalTarget : ISmartTerminalTarget
                 bool executablesOnly = (request.Flags & TerminalLookupFlags.ExecutableOnly) != 0;
                 bool directoriesOnly = (request.Flags & TerminalLookupFlags.DirectoriesOnly) != 0;
                 // Without ReportErrors, a listing failure in one directory is swallowed and the
-                // remaining directories are still searched. Cancellation is filtered the same way.
+                // remaining directories are still searched. Cancellation is not swallowed.
                 bool ignoreErrors = (request.Flags & TerminalLookupFlags.ReportErrors) == 0;
 
                 var returnedPaths = new HashSet<string>();
@@ -202,7 +202,7 @@ public class PackageTerminalTarget : ISmartTerminalTarget
                             result.Add(new SmartTerminalSuggestion(name, kind, file.Name));
                         }
                     }
-                    catch when (ignoreErrors)
+                    catch (Exception ex) when (ignoreErrors && !(ex is OperationCanceledException))
                     {
                     }
                 }
@@ -313,12 +313,12 @@ public class PackageTerminalTarget : ISmartTerminalTarget
                     var localRequest = new TerminalCommandRequest(new StartCommandRequest(launcher.BuildLaunchCommand(tempFile), new DocumentPath(Environment.CurrentDirectory, null), null), request.TerminalSize);
                     // The temporary script is released by the callback handed to RunLocalCommand.
                     // The original request is passed along with it, not the local launcher one.
-                    return RegularTerminalCommandFactory.RunLocalCommand(localRequest, () => TemporaryFiles.Release(tempFile), request.ProcessRequest);
+                    return RegularTerminalCommandFactory.RunLocalCommand(localRequest, () => { TemporaryFiles.Release(tempFile); proc.Dispose(); }, request.ProcessRequest);
                 }
             }
 
             // The connection is only closed here when no backend handled the request. On the two
-            // success paths above it is not disposed in this method.
+            // success paths above it is closed by the session or by the completion callback.
             proc.Dispose();
             throw new Exception("This target type does not support terminal commands");
         }
