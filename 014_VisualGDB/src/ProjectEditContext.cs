@@ -426,7 +426,7 @@ internal class ProjectEditContext : IProjectEditContext, IDisposable
 		// instead of through the IDE object model, which gets slow when files are added one at a
 		// time.
 		bool updateUsingXML = _SmallFileUpdateCount > ExtensionHost.ServiceLocator.GetSettings().Common.GUI.FastFileImportThreshold;
-		if (_OfflineUpdate)
+		if (_OfflineUpdate || _PackageInformation != null)
 			updateUsingXML = true;
 
 		// Folders whose entries carry unexpanded paths are checked against the live project only
@@ -1071,7 +1071,7 @@ internal class ProjectEditContext : IProjectEditContext, IDisposable
 						// condition is overwritten instead of duplicated.
 						if (setting.ConfigurationName != null)
 							condition = "'$(Configuration)|$(Platform)'=='" + setting.ConfigurationName + "|VisualGDB'";
-						var existingNode = efile.Element.SelectNodes(setting.SettingName).OfType<XmlElement>().FirstOrDefault(_ => (_.GetAttribute("Condition") ?? "") == (condition ?? ""));
+						var existingNode = efile.Element.ChildNodes.OfType<XmlElement>().Where(_ => _.LocalName == setting.SettingName).FirstOrDefault(_ => (_.GetAttribute("Condition") ?? "") == (condition ?? ""));
 						if (existingNode == null)
 						{
 							existingNode = efile.Element.OwnerDocument.CreateElement(setting.SettingName, Namespace);
