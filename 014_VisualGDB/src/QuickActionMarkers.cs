@@ -452,6 +452,8 @@ class QuickActionMarkers : IMarkerProvider
     public void AddMarker(MarkerKey info, TextSpan2 errorSpan)
     {
         var ptr = ConstructAndInitializeMarker(errorSpan, info);
+        if (ptr == null)
+            return;
 
         bool removeNewMarker = false;
         lock (this.errorMarkers)
