@@ -144,8 +144,8 @@ class SnippetViewFilter : Microsoft.VisualStudio.Package.ViewFilter
 				return true;
 			}
 		}
-		else if (commandGroup == typeof(VSConstants.VSStd97CmdID).GUID)
-			if (commandId == 655 || commandGroup == AlternateReferenceCommandSet && commandId == 1)
+		else if (commandGroup == typeof(VSConstants.VSStd97CmdID).GUID || commandGroup == AlternateReferenceCommandSet)
+			if (commandGroup == typeof(VSConstants.VSStd97CmdID).GUID && commandId == 655 || commandGroup == AlternateReferenceCommandSet && commandId == 1)
 			{
 				if (handler != null)
 				{
@@ -157,7 +157,7 @@ class SnippetViewFilter : Microsoft.VisualStudio.Package.ViewFilter
 						return true;
 				}
 			}
-			else if (commandId == 377)
+			else if (commandGroup == typeof(VSConstants.VSStd97CmdID).GUID && commandId == 377)
 			{
 				a04 args = new a04();
 				expansionRequested?.Invoke(this, args);
