@@ -172,6 +172,16 @@ internal class SolutionProjectTracker : IDisposable
 
 	public void Dispose()
 	{
+		_Driver.PackageCommon.ProjectLoadMonitor.ProjectReferenceLoaded -= ProjectReferenceLoaded;
+		_Driver.PackageCommon.ProjectLoadMonitor.StartProjectChanged -= StartProjectChanged;
+		_Driver.PackageCommon.ProjectLoadMonitor.AfterProjectLoadCompleted -= AfterProjectLoadCompleted;
+		_Driver.PackageCommon.ProjectLoadMonitor.AfterDeactivatedProject -= AfterDeactivatedProject;
+		_Driver.PackageCommon.ProjectLoadMonitor.OpenSolutionCompleted -= OpenSolutionCompleted;
+		_Driver.PackageCommon.ProjectLoadMonitor.SolutionCloseCompleted -= SolutionCloseCompleted;
+		_Driver.StartupHierarchyChanged -= OnHierarchyReloaded;
+		foreach (var p in _CachedProjects.Values)
+			p?.Dispose();
+		_CachedProjects.Clear();
 	}
 
 	public static readonly Guid ProjectTypeGuid = new Guid("8bc9ceb8-8b4a-11d0-8d11-00a0c91bc942");
@@ -192,7 +202,11 @@ internal class SolutionProjectTracker : IDisposable
 	void AfterDeactivatedProject(IVsHierarchy obj, bool unloaded)
 	{
 		if (obj != null)
-			_CachedProjects.GetOrDefault(obj)?.MarkDisabled();
+		{
+			var ctx = _CachedProjects.GetOrDefault(obj);
+			ctx?.MarkDisabled();
+			ctx?.Dispose();
+		}
 		MarkProjectListOutdated();
 	}
 
@@ -411,6 +425,8 @@ internal class SolutionProjectTracker : IDisposable
 
 		protected void MarkDisabled()
 		{
+			if (ProjectObject is AndroidApplicationProject)
+				(ProjectObject as AndroidApplicationProject).BeforeBackendRefreshed -= BackendRefreshed;
 			IsDisabled = true;
 			_CachedContext?.Dispose();
 			_CachedContext = null;
@@ -472,7 +488,12 @@ internal class SolutionProjectTracker : IDisposable
 				}
 				// Falls back to the project file's directory when the build context is unavailable
 				// or throws.
-				return new DocumentPath(Path.GetDirectoryName(VsProject.FullName));
+				var vsProject = VsProject;
+				if (vsProject != null)
+					return new DocumentPath(Path.GetDirectoryName(vsProject.FullName));
+				if (ErrorHandler.Succeeded(Hierarchy.GetProperty(VSConstants.VSITEMID_ROOT, (int)__VSHPROPID.VSHPROPID_ProjectDir, out object dir)) && dir is string dirPath)
+					return new DocumentPath(dirPath);
+				return default(DocumentPath);
 			}
 		}
 
@@ -505,7 +526,10 @@ internal class SolutionProjectTracker : IDisposable
 		public void OpenEnvironmentSetEditor()
 		{
 			SaveSettings(TerminalProjectSaveFlags.SkipFileDialog);
-			ExtensionHost.ServiceLocator.GetSettingsEditorHost().OpenSettingsFile(Settings.SavedFileName, true, typeof(SmartTerminalSettingsPage.Stub));
+			var settings = Settings;
+			if (settings == null)
+				return;
+			ExtensionHost.ServiceLocator.GetSettingsEditorHost().OpenSettingsFile(settings.SavedFileName, true, typeof(SmartTerminalSettingsPage.Stub));
 		}
 
 		/// <summary>
