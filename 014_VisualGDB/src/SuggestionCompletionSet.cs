@@ -540,6 +540,14 @@ class SuggestionCompletionSet : CompletionSet
 
 		public int UpdateCompletionStatus(IVsCompletionSet pCompSet, uint dwFlags)
 		{
+			// A null completion set means the list is being dismissed, so the custom popup closes.
+			if (pCompSet == null)
+			{
+				m_Shown = true;
+				((IEventSource)m_Session).Dispose();
+				return VSConstants.S_OK;
+			}
+
 			((IEventSource)m_Session).GetLogger().Log("Showing custom completion form", LogCategory.General);
 
 			int line, startCol, endCol;
