@@ -99,7 +99,7 @@ internal class ToolWindowHost<_ControlClass, _WindowClass, _ActivationReasonEnum
             // The window is still hidden here, so the callback is stored to run when the window is
             // next shown instead of now.
             if (visibility == ToolWindowActivationMode.ActivateWhileFocused)
-                _toolWindow.PendingInitialization = AfterActivateCallback;
+                _toolWindow.PendingInitialization = AfterInitCallback + AfterActivateCallback;
             else
                 frame.ShowNoActivate();
         }
