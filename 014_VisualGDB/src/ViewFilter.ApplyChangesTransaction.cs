@@ -45,13 +45,13 @@ internal class CppSourceFileHandler : CppEditorHandler, IDisposable
     }
 
     /// <summary>
-    /// The backend is disposed before the document is closed, and the object is flagged as disposed
+    /// The document is closed before the backend is disposed, and the object is flagged as disposed
     /// only after both steps succeed.
     /// </summary>
     public void Dispose()
     {
-        context.Dispose();
         context.Backend.CloseDocument(ActiveSession, context);
+        context.Dispose();
         m_Disposed = true;
     }
 
@@ -558,7 +558,7 @@ internal class CppSourceFileHandler : CppEditorHandler, IDisposable
         int lastLine = span.iEndLine;
         // A selection ending at column 0 of a line does not include that line. For example, lines
         // 3 to (5,0) toggle lines 3 and 4 only.
-        if (span.iEndIndex == 0)
+        if (span.iEndIndex == 0 && span.iEndLine > span.iStartLine)
             lastLine--;
 
         // The last line is clamped to the buffer's final line, so a span that runs past the end
