@@ -55,6 +55,8 @@ class VirtualProjectNode : VirtualHierarchyBase, IVsProject2, IVsProject, IVsGet
     private BuildRequest _PendingBuildRequest;
     TaskProvider _BuildLogTaskProvider;
     private static SolutionBuildListener _SolutionBuildListener;
+    private uint _SolutionBuildEventsCookie;
+    private IVsSolutionBuildManager _SolutionBuildEventsManager;
     private readonly EditableFileManager _EditableFileManager;
     private IVsSccManager2 _SccManager;
     private bool _SccProviderRegistered;
@@ -505,10 +507,13 @@ class VirtualProjectNode : VirtualHierarchyBase, IVsProject2, IVsProject, IVsGet
             if (buildManager != null)
             {
                 // The listener is kept in a static field, so the last node to receive a site
-                // replaces it for every instance. The advise cookie is not stored.
+                // replaces it for every instance. The advise cookie is kept so the subscription
+                // can be removed again.
+                if (_SolutionBuildEventsCookie != 0)
+                    _SolutionBuildEventsManager.UnadviseUpdateSolutionEvents(_SolutionBuildEventsCookie);
                 _SolutionBuildListener = new SolutionBuildListener(buildManager);
-                uint cookie;
-                buildManager.AdviseUpdateSolutionEvents(_SolutionBuildListener, out cookie);
+                buildManager.AdviseUpdateSolutionEvents(_SolutionBuildListener, out _SolutionBuildEventsCookie);
+                _SolutionBuildEventsManager = buildManager;
             }
         }
         return result;
@@ -530,6 +535,11 @@ class VirtualProjectNode : VirtualHierarchyBase, IVsProject2, IVsProject, IVsGet
             _BuildLogTaskProvider = null;
         }
         _EditableFileManager.RegisterProject(this, false);
+        if (_SolutionBuildEventsCookie != 0)
+        {
+            _SolutionBuildEventsManager.UnadviseUpdateSolutionEvents(_SolutionBuildEventsCookie);
+            _SolutionBuildEventsCookie = 0;
+        }
         return base.Close();
     }
 
