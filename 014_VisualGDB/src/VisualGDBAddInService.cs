@@ -77,6 +77,7 @@ class VisualGDBAddInService : AddInServiceBase, IDisposable
 				AppDomain.CurrentDomain.UnhandledException += OnUnhandledException;
 				ExtensionHost.GetPortableGui().MessageBoxes.ExceptionReportHook += OnExceptionReported;
 			}
+			key.Close();
 		}
 	}
 
@@ -92,7 +93,7 @@ class VisualGDBAddInService : AddInServiceBase, IDisposable
 			StringWriter writer = new StringWriter();
 			writer.WriteLine(string.Format("Time: {0}\r\nVersion: {1}\r\nClass: {2}\r\nTrace:", DateTime.Now, PortableGUIService.ProductVersionString, sender.GetType().FullName));
 			foreach (StackFrame frame in trace.GetFrames())
-				writer.WriteLine("at " + frame.GetMethod().DeclaringType.FullName + "." + frame.GetMethod().Name);
+				writer.WriteLine("at " + frame.GetMethod().DeclaringType?.FullName + "." + frame.GetMethod().Name);
 			File.WriteAllText(fileName, writer.ToString());
 		}
 		catch
@@ -117,7 +118,7 @@ class VisualGDBAddInService : AddInServiceBase, IDisposable
 				string details = ExceptionFormatter.Format(ex, PortableGUIService.ProductVersionString);
 				// A named mutex keys appends to Exceptions.txt across processes, so entries from
 				// parallel instances do not interleave.
-				Mutex mutex = new Mutex(false, "{6DD93677-32FE-4E8C-BE54-DFDF4EB0B298}");
+				using (Mutex mutex = new Mutex(false, "{6DD93677-32FE-4E8C-BE54-DFDF4EB0B298}"))
 				try
 				{
 					string entry = string.Format("*** [{0}] EXCEPTION/{1} @{2} ||| {3}\r\n", DateTime.Now, (int)severity, context, PortableGUIService.ProductVersionString) + details;
@@ -200,6 +201,7 @@ class VisualGDBAddInService : AddInServiceBase, IDisposable
 					Diagnostics2.Log.Info("Initializing " + PortableGUIService.ProductVersionString);
 
 					object trackValue = key?.GetValue("TrackInitializationStack");
+					key?.Close();
 					if (trackValue is int depth && depth > 0)
 					{
 						foreach (StackFrame frame in new StackTrace().GetFrames())
@@ -289,6 +291,12 @@ class VisualGDBAddInService : AddInServiceBase, IDisposable
 		Disposing?.Invoke(this, EventArgs.Empty);
 		commandSet?.Dispose();
 		ProcessLauncher?.Dispose();
+		cleanupTimer?.Dispose();
+		if (AutoExceptionDumpDir != null)
+		{
+			AppDomain.CurrentDomain.UnhandledException -= OnUnhandledException;
+			ExtensionHost.GetPortableGui().MessageBoxes.ExceptionReportHook -= OnExceptionReported;
+		}
 	}
 
 	public WatchHandle ResolveService(WatchRequest request)
