@@ -82,10 +82,9 @@ internal sealed class FormatEtcEntry
             lock (lockObject)
             {
                 // We only handle HGLOBAL pointers
-                if (disposing && (this.data != 0))
+                if (this.data != 0)
                 {
-                    // The HGLOBAL is freed only on explicit Dispose. A finalizer run marks the
-                    // entry disposed without freeing the memory.
+                    // The HGLOBAL is freed on explicit Dispose or when the finalizer runs.
                     Marshal.FreeHGlobal((IntPtr)this.data);
                     this.data = 0;
                 }
