@@ -225,7 +225,7 @@ namespace SmarTTY.GUI.Backend
 
 		public void ExportPreferences(CommonGUIPreferences prefs)
 		{
-			OpenSettingsKey();
+			OpenSettingsKey()?.Dispose();
 			prefs.FullScreen = FullScreenMode;
 			prefs.Minimalistic = MinimalisticMode;
 		}
@@ -249,6 +249,7 @@ namespace SmarTTY.GUI.Backend
 			// entry, that is, for the first real session.
 			wrapper.ShowNewSessionTab = (AllSessions.Count == 1);
 			AllSessions.Insert(firstPage, wrapper);
+			AllSessions.CollectionChanged -= AllSessions_CollectionChanged;
 			AllSessions.CollectionChanged += AllSessions_CollectionChanged;
 			ActiveSessionIndex = firstPage;
 			return wrapper;
@@ -691,7 +692,7 @@ namespace SmarTTY.GUI.Backend
 		{
 			if (NewConnectionController == null)
 			{
-				var prefs = CommonGUIPreferences.Load();
+				var prefs = CommonGUIPreferences.Load() ?? new CommonGUIPreferences();
 				NewConnectionController = new ConnectionSelectionWindow.ControllerImpl(GUIService, false, null, new CommonGUIPreferences
 				{
 					ProbeConnections = prefs.ProbeConnections,
@@ -876,10 +877,9 @@ namespace SmarTTY.GUI.Backend
 						throw new Exception("No active terminal");
 					var dlg = new System.Windows.Forms.SaveFileDialog();
 					// One flag serves the whole window. The second call clears LogFileName on
-					// whichever terminal is active then, which need not be the one that started
-					// logging.
+					// the terminal that started logging.
 					if (_LogInProgress)
-						curTrm.LogFileName = null;
+						_LogTerminal.LogFileName = null;
 					else
 						if (dlg.ShowDialog() == System.Windows.Forms.DialogResult.OK)
 						curTrm.LogFileName = dlg.FileName;
@@ -887,6 +887,7 @@ namespace SmarTTY.GUI.Backend
 						return;
 					// Cancelling the dialog returns above, so the flag changes only when logging
 					// really starts or stops.
+					_LogTerminal = _LogInProgress ? null : curTrm;
 					_LogInProgress = !_LogInProgress;
 				}
 				catch (Exception ex)
@@ -895,6 +896,7 @@ namespace SmarTTY.GUI.Backend
 				}
 			}
 			bool _LogInProgress;
+			TerminalEmulatorControl _LogTerminal;
 
 			internal void OpenFile(ITabContext tabWithCurrentDir = null)
 			{
@@ -1364,14 +1366,14 @@ namespace SmarTTY.GUI.Backend
 						else
 						{
 							Status1 = $"SCP: {scpStatistics.TotalTransfers} transfers ({scpStatistics.TotalDone.GetFileSizeString()}/{scpStatistics.TotalSize.GetFileSizeString()})";
-							// A zero total becomes 1 to avoid dividing by zero, and a done count
-							// above the total is reset to 0, which keeps Progress in [0, 1]. For
-							// example, 3 MB done of 10 MB gives 0.3.
-							if (scpStatistics.TotalSize == 0)
-								scpStatistics.TotalSize = 1;
-							if (scpStatistics.TotalDone > scpStatistics.TotalSize)
-								scpStatistics.TotalDone = 0;
 						}
+						// A zero total becomes 1 to avoid dividing by zero, and a done count
+						// above the total is reset to 0, which keeps Progress in [0, 1]. For
+						// example, 3 MB done of 10 MB gives 0.3.
+						if (scpStatistics.TotalSize == 0)
+							scpStatistics.TotalSize = 1;
+						if (scpStatistics.TotalDone > scpStatistics.TotalSize)
+							scpStatistics.TotalDone = 0;
 						Progress = (double)scpStatistics.TotalDone / scpStatistics.TotalSize;
 					}
 					var bs = ((SSHSession)session.Session).GetBandwidthStatistics();
