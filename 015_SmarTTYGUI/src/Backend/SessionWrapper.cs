@@ -165,7 +165,10 @@ namespace SmarTTY.GUI.Backend
             // creates it later.
             if(_Analyzer != null)
                 lock(_Sync)
+                {
+                    _Analyzer.Dispose();
                     _Analyzer = new CommandAnalyzer(this, session);
+                }
 
             // Clearing the inactive flag puts the new-tab shortcuts back.
             this.IsInactive = false;
@@ -284,7 +287,7 @@ namespace SmarTTY.GUI.Backend
                 {
                     using (SSHChannel r = Session.ExecuteCommand("pwd", null, CommandFlags.None))
                     using(var sr = new System.IO.StreamReader(r.OutputStream))
-                        dir = sr.ReadLine();
+                        dir = sr.ReadLine() ?? dir;
                 }catch (Exception)
                 {
 
@@ -293,7 +296,7 @@ namespace SmarTTY.GUI.Backend
 
         public void DoUploadFile(string file, string remoteDir)
         {
-            LastDownloadDir = UnixPath.GetDirectoryName(file);
+            LastDownloadDir = remoteDir;
 
             string fileName = System.IO.Path.GetFileName(file);
             // Trailing slashes are trimmed so "dir/" and "dir" both give "dir/name".
@@ -390,8 +393,7 @@ namespace SmarTTY.GUI.Backend
         }
 
         /// <summary>
-        /// FirstOrDefault returns 0 when there is no pseudo tab, so new pages then go at index 0
-        /// and CloseFirstMatchingPage treats the session as empty.
+        /// FirstOrDefault returns 0 when there is no pseudo tab, so new pages then go at index 0.
         /// </summary>
         int FirstPseudoPage => Enumerable.Range(0, Tabs.Count).FirstOrDefault(i => Tabs[i] is PseudoTabContext);
 
@@ -588,9 +590,8 @@ namespace SmarTTY.GUI.Backend
                 }
             }
 
-            // The session closes once no real page is left before the shortcuts, as well as when
-            // there are no pseudo tabs at all. closeSessionIfEmpty is not consulted.
-            if (FirstPseudoPage == 0)
+            // The session closes once no real page is left, if closeSessionIfEmpty is set.
+            if (closeSessionIfEmpty && !Tabs.Any(t => !(t is PseudoTabContext)))
                 _Controller.CloseSession(this);
         }
 
