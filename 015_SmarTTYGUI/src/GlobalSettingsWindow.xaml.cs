@@ -101,9 +101,9 @@ namespace SmarTTY.GUI
                 using (var gfx = System.Drawing.Graphics.FromHwnd(new WindowInteropHelper(this).Handle))
                 {
                     string[] chars = { "M", "|", ".", "l", "L" };
-                    // The first sample is measured without typographic formatting to seed both
+                    // The first sample is measured with typographic formatting to seed both
                     // bounds, then every sample is measured again with it.
-                    float min_width = gfx.MeasureString(chars[0], dlg.Font).Width, max_width = min_width;
+                    float min_width = gfx.MeasureString(chars[0], dlg.Font, 32767, System.Drawing.StringFormat.GenericTypographic).Width, max_width = min_width;
                     foreach (string ch in chars)
                     {
                         var sz = gfx.MeasureString(ch, dlg.Font, 32767, System.Drawing.StringFormat.GenericTypographic);
