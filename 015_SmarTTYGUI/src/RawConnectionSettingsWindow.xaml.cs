@@ -32,8 +32,9 @@ namespace SmarTTY.GUI
 		protected override void OnClosed(EventArgs e)
 		{
 			base.OnClosed(e);
-			// The typed endpoint is written back into Settings on every close, including Cancel.
-			_Controller.ApplyTCPEndpoint();
+			// The typed endpoint is written back into Settings on every close, including Cancel,
+			// unless its port cannot be parsed.
+			try { _Controller.ApplyTCPEndpoint(); } catch (FormatException) { }
 		}
 
 		public bool SaveSettings => _Controller.SaveSettings;
@@ -99,7 +100,7 @@ namespace SmarTTY.GUI
 
 				// Counts are in half-bits so that 1.5 stop bits stays an integer: each data bit
 				// adds 2, plus a start bit of 2.
-				int bitsPerBaud = (5 + ss.DataBits) * 2;
+				int bitsPerBaud = ss.DataBits * 2;
 				bitsPerBaud += 2;
 
 				if (ss.Parity != DeviceTerminalSettings.ConnectionSettings.Serial.Parity.None)
@@ -113,7 +114,7 @@ namespace SmarTTY.GUI
 				}
 
 				// The factor 2 undoes the half-bit units. Example: 9600 baud, 8N1 gives
-				// (5+8)*2+2+2 = 30 half-bits, so 9600*2/30 = 640 bytes/s.
+				// 8*2+2+2 = 20 half-bits, so 9600*2/20 = 960 bytes/s.
 				double speed = ss.BaudRate * 2d / bitsPerBaud;
 				// Thresholds are binary: above 1048576 bytes/s shows MB/s, above 1024 shows KB/s.
 				if (speed > 1048576)
