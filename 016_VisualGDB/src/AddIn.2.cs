@@ -219,10 +219,13 @@ internal partial class AddIn : StartupProjectController, IDisposable
 			// A missing key gives null here. A missing value, or one not stored as a DWORD, also
 			// yields false, so Android is treated as disabled unless the value is a non-zero
 			// integer.
-			object enabled = Registry.LocalMachine.OpenSubKey(key)?.GetValue("Enabled");
-			if (enabled is int value)
-				return value != 0;
-			return false;
+			using (var regKey = Registry.LocalMachine.OpenSubKey(key))
+			{
+				object enabled = regKey?.GetValue("Enabled");
+				if (enabled is int value)
+					return value != 0;
+				return false;
+			}
 		}
 	}
 
@@ -287,6 +290,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 					settings.Android.Tools.AndroidStudioPath = path;
 					changed = true;
 				}
+				key?.Dispose();
 			}
 			if (string.IsNullOrEmpty(settings.Android.Tools.SDKPath))
 			{
@@ -296,6 +300,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 					settings.Android.Tools.SDKPath = path;
 					changed = true;
 				}
+				key?.Dispose();
 			}
 			if (string.IsNullOrEmpty(settings.Android.Tools.NDKPath))
 			{
@@ -307,6 +312,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 					settings.Android.Tools.NDKPath = path;
 					changed = true;
 				}
+				key?.Dispose();
 			}
 			if (string.IsNullOrEmpty(settings.Android.Tools.ANTPath))
 			{
@@ -316,6 +322,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 					settings.Android.Tools.ANTPath = path;
 					changed = true;
 				}
+				key?.Dispose();
 			}
 			// A JDK lookup that throws leaves the path empty. If it returns normally, its result
 			// is stored and counted as a change, even when that result is null.
@@ -536,7 +543,10 @@ internal partial class AddIn : StartupProjectController, IDisposable
 			finally
 			{
 				if (outputArray != IntPtr.Zero)
+				{
+					Marshal.DestroyStructure(outputArray, typeof(Microsoft.VisualStudio.Shell.Interop.VsDebugTargetInfo));
 					Marshal.FreeCoTaskMem(outputArray);
+				}
 			}
 		}
 		catch (Exception ex)
