@@ -900,8 +900,14 @@ internal partial class AddIn : StartupProjectController, IDisposable
                     // Keeps LoadSuppressionCount raised for the whole reload; the finally block
                     // always lowers it again, even when ReloadItem or the language service throws.
                     ++owner.addIn.LoadSuppressionCount;
-                    parentHierarchy.ReloadItem(itemId, 0);
-                    parentHierarchy.IgnoreItemFileChanges(itemId, 0);
+                    try
+                    {
+                        parentHierarchy.ReloadItem(itemId, 0);
+                    }
+                    finally
+                    {
+                        parentHierarchy.IgnoreItemFileChanges(itemId, 0);
+                    }
                     // The result is discarded; the lookup runs right after the reload and before
                     // the cached handles are cleared.
                     ProjectLocator.FindProjectByFullPath(owner.addIn.Dte, FullName);
@@ -917,6 +923,9 @@ internal partial class AddIn : StartupProjectController, IDisposable
                 }
                 catch
                 {
+                    owner.cachedProject = null;
+                    owner.vcProject = null;
+                    throw;
                 }
                 finally
                 {
