@@ -831,7 +831,7 @@ class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTextAdornme
 
 					// The window reaches one line above the counted run. It also reaches up to
 					// five diff lines below, stopping at the first line that has no diff.
-					for (int i = line - before - 1; i < line + after; i++)
+					for (int i = line - before; i < line + after; i++)
 						if (lines.TryGet(i)?.SourceDiff is { } diff)
 							diffs.Add(diff);
 					if (diffs.Count == 0)
@@ -1254,7 +1254,7 @@ class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTextAdornme
 
 				// When no edit lies after the caret while going forward, this default wraps
 				// navigation to the first edit.
-				int selected = 0;
+				int selected = backwards ? edits.Length - 1 : 0;
 				for (int i = 0; i < edits.Length; i++)
 				{
 					var range = edits[i].GetRange();
