@@ -131,6 +131,8 @@ internal class ClangFormatFrame : DocumentDataPane, Microsoft.VisualStudio.TextM
     private readonly System.Windows.Threading.DispatcherTimer _reloadTimer;
     private readonly System.IServiceProvider _serviceProvider;
     private readonly VisualGDB.Common_GUI.WPF.ClangFormatEditorControl _control;
+    private Microsoft.VisualStudio.OLE.Interop.IConnectionPoint _connectionPoint;
+    private uint _adviseCookie;
 
     /// <summary>
     /// Nonzero while this pane writes to the buffer, so its own edits are not reported back as
@@ -249,8 +251,9 @@ internal class ClangFormatFrame : DocumentDataPane, Microsoft.VisualStudio.TextM
         var sink = typeof(Microsoft.VisualStudio.TextManager.Interop.IVsTextLinesEvents).GUID;
         ((Microsoft.VisualStudio.OLE.Interop.IConnectionPointContainer)lines).FindConnectionPoint(ref sink, out var cp);
 
-        // The advise cookie is not kept, so this subscription is never removed.
-        cp.Advise(this, out var ck);
+        // The advise cookie is kept, so this subscription is removed when the pane is disposed.
+        cp.Advise(this, out _adviseCookie);
+        _connectionPoint = cp;
 
 
         _persistDocData = lines as Microsoft.VisualStudio.Shell.Interop.IVsPersistDocData 
@@ -274,6 +277,16 @@ internal class ClangFormatFrame : DocumentDataPane, Microsoft.VisualStudio.TextM
     protected override void LoadDocument(string fileName)
     {
         throw new NotSupportedException();
+    }
+
+    protected override void Dispose(bool disposing)
+    {
+        if (disposing && _connectionPoint != null)
+        {
+            _connectionPoint.Unadvise(_adviseCookie);
+            _connectionPoint = null;
+        }
+        base.Dispose(disposing);
     }
 
     public override System.Windows.Forms.IWin32Window Window => null;
