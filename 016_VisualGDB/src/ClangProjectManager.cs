@@ -263,7 +263,7 @@ internal class ClangProjectManager : IDisposable, IVsUpdateSolutionEvents, CppPr
 				}
 				else if (string.IsNullOrEmpty(dirBase))
 					path = string.Format(@"{0}\.visualgdb\{1}\{2}-{3}",
-						Path.GetDirectoryName(_DTE.Solution.FullName).TrimEnd('\\'),
+						Path.GetDirectoryName(string.IsNullOrEmpty(_DTE.Solution.FullName) ? fullName : _DTE.Solution.FullName).TrimEnd('\\'),
 						_AssistDatabase.Settings.Indexing.Other.CodeDBFolderName,
 						Project.Name,
 						vcConfig.NameIncludingPlatform.Replace('|', '-'));
