@@ -139,9 +139,8 @@ internal class ImageListAdapter : CppProjectEngine.Interfaces.ILanguageServiceIm
         try
         {
             System.Drawing.Size size = imageList.ImageSize;
-            // Index 0 and any index past the end of the strip always fall back to the plain list
-            // image.
-            if (clone && themedBitmap != null && i > 0 && (i + 1) * size.Width <= themedBitmap.Height)
+            // Any index past the end of the strip always falls back to the plain list image.
+            if (clone && themedBitmap != null && i >= 0 && (i + 1) * size.Width <= themedBitmap.Height)
             {
                 System.Drawing.Bitmap bitmap = themedBitmap.Clone(new System.Drawing.Rectangle(0, i * size.Width, size.Width, size.Height), System.Drawing.Imaging.PixelFormat.Format32bppArgb);
                 // The pixel at the left edge of the last row is treated as the background color
@@ -204,7 +203,15 @@ internal class ImageListAdapter : CppProjectEngine.Interfaces.ILanguageServiceIm
         if (img == null)
             return null;
 
-        return Dravidor.GUI.WPF.WPFTools.ToByteArray(img);
+        try
+        {
+            return Dravidor.GUI.WPF.WPFTools.ToByteArray(img);
+        }
+        finally
+        {
+            if (item.Index < baseImageCount)
+                img.Dispose();
+        }
     }
 
     private byte[] GetCategoryImageBytes(ZalmeZa.Editor.Suggestions.SpecialCategoryIcon kind)
@@ -217,7 +224,15 @@ internal class ImageListAdapter : CppProjectEngine.Interfaces.ILanguageServiceIm
         if (img == null)
             return null;
 
-        return Dravidor.GUI.WPF.WPFTools.ToByteArray(img);
+        try
+        {
+            return Dravidor.GUI.WPF.WPFTools.ToByteArray(img);
+        }
+        finally
+        {
+            if (item.Index < baseImageCount)
+                img.Dispose();
+        }
     }
 }
 /// <summary>
