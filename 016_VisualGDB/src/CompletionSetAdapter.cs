@@ -290,7 +290,8 @@ class CompletionSetAdapter : CompletionSet
                 // Commit keys close the popup even when OnCommit did not accept the commit.
                 if (hr == VSConstants.S_OK || isCommitKey)
                 {
-                    _Committed = true;
+                    if (hr == VSConstants.S_OK)
+                        _Committed = true;
                     _Owner.Dismiss();
                     if (!string.IsNullOrEmpty(completion))
                         TextEditHelper.InsertText(editor, completion, false, false);
