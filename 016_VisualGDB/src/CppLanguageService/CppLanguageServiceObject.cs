@@ -103,18 +103,19 @@ namespace CppLanguageService
 			{
 				// A missing or non-integer value counts as enabled; only an explicit 0 hides the
 				// message.
-				if (GetUserSettingsKey()?.GetValue("ShowWelcomeMessage") is int enabledValue && enabledValue==0)
-					return false;
+				using (var key = GetUserSettingsKey())
+					if (key?.GetValue("ShowWelcomeMessage") is int enabledValue && enabledValue==0)
+						return false;
 				return true;
 			}
-			set { GetUserSettingsKey().SetValue("ShowWelcomeMessage", value?1:0);}
+			set { using (var key = GetUserSettingsKey()) key.SetValue("ShowWelcomeMessage", value?1:0);}
 		}
 
 		public void ShowWelcomeMessageIfEnabled(ref bool engineEnabled, string productName)
 		{
 			bool showVaxWarning = true;
 
-			var key = GetUserSettingsKey();
+			using var key = GetUserSettingsKey();
 			if (key != null && key.GetValue("ShowVAXWarning") is int enabledValue)
 				showVaxWarning = enabledValue != 0;
 
