@@ -155,7 +155,7 @@ namespace CyraTecImpl.CMake
                 start = line.LastIndexOf("ENV{", index, StringComparison.InvariantCultureIgnoreCase);
                 end = line.IndexOf('}', index);
 
-                if (start != -1 && end != -1)
+                if (start != -1 && end != -1 && line.IndexOf('}', start) == end)
                 {
                     // "ENV{" counts only at the line start or after a non-identifier character, so
                     // "MYENV{" is rejected. The end index is moved past the "}".
