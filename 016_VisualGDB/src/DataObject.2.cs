@@ -30,8 +30,8 @@ class AdviseEnumerator : IEnumSTATDATA
     {
         uint TransferredCount = 0;
         // Every element taken from the iterator counts toward pceltFetched, even when rgelt has no
-        // slot for it. Once the list is exhausted, the remaining iterations do nothing and S_OK is
-        // still returned.
+        // slot for it. Once the list is exhausted, the remaining iterations do nothing and S_FALSE is
+        // returned.
         for (uint i = 0; i < celt; i++)
         {
             if (Iterator.MoveNext())
@@ -48,7 +48,7 @@ class AdviseEnumerator : IEnumSTATDATA
 
         pceltFetched = TransferredCount;
 
-        return VSConstants.S_OK;
+        return TransferredCount == celt ? VSConstants.S_OK : VSConstants.S_FALSE;
     }
 
     int IEnumSTATDATA.Reset()
@@ -98,13 +98,13 @@ class FormatEnumerator : IEnumFORMATETC
                     rgelt[i] = Current.FormatEtc;
             }
             else
-                return VSConstants.S_FALSE;
+                break;
         }
 
         if (pceltFetched != null && pceltFetched.Length > 0) 
             pceltFetched[0] = TransferredCount;
 
-        return VSConstants.S_OK;
+        return TransferredCount == celt ? VSConstants.S_OK : VSConstants.S_FALSE;
     }
 
     int IEnumFORMATETC.Reset()
