@@ -39,6 +39,7 @@ internal sealed class DataObject : IDataObject
 		data.pAdvSink = pAdvSink;
 		pdwConnection = m_Sinks.Add(data);
 		data.dwConnection = pdwConnection;
+		m_Sinks[pdwConnection] = data;
 		return 0;
 	}
 
