@@ -40,8 +40,8 @@ internal partial class DebugEngineAdapter : IDebugEngine
 
 	public bool IsStopped
 	{
-		// Any mode other than design mode, including running, counts as stopped.
-		get { return _Package.DTE.Debugger.CurrentMode != EnvDTE.dbgDebugMode.dbgDesignMode; }
+		// Only break mode counts as stopped.
+		get { return _Package.DTE.Debugger.CurrentMode == EnvDTE.dbgDebugMode.dbgBreakMode; }
 	}
 
 	public IModuleSet Modules
