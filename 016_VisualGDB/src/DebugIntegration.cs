@@ -241,7 +241,7 @@ internal partial class DebugIntegration : SettingsFileFilter, ISolutionManager, 
 
 	public void ToggleHexDisplay()
 	{
-		addIn.Dte2.Debugger.HexDisplayMode = addIn.Dte2.Debugger.HexDisplayMode;
+		addIn.Dte2.Debugger.HexDisplayMode = !addIn.Dte2.Debugger.HexDisplayMode;
 	}
 
 	public void RunCommand(string name, string args)
@@ -1648,6 +1648,8 @@ internal partial class DebugIntegration : SettingsFileFilter, ISolutionManager, 
 
 				public void Dispose()
 				{
+					if (set.Provider is SuggestionProviderBase notifier)
+						notifier.SuggestionChanged -= OnProviderChanged;
 					Detach();
 				}
 
