@@ -275,6 +275,8 @@ public class DocumentTracker : DocumentSourceBase, IDisposable
 		public void Dispose()
 		{
 			_table.UnadviseRunningDocTableEvents(_cookie);
+			foreach (var doc in _mapper.GetAllDocuments())
+				doc.Close();
 		}
 
 		public OpenDocument2 FindDocument(IVsTextLines buffer)
