@@ -321,8 +321,8 @@ internal class EditorElementLayer : GalleRio.IntelliSense.IEditorBarManager
 			{
 				// With appendAtEnd, the element goes before the first child from another assembly,
 				// i.e. after elements from its own assembly. If every child comes from that
-				// assembly, index 0 is used.
-				int num = 0;
+				// assembly, it is appended after them.
+				int num = this.multiViewHost.Children.Count;
 				for (int i = 0; i < this.multiViewHost.Children.Count; i++)
 				{
 					if (this.multiViewHost.Children[i].GetType().Assembly != element.GetType().Assembly)
