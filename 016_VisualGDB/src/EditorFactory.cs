@@ -84,9 +84,9 @@ internal static class EditorFactory
             else
                 arr = VisualGDB.Common_GUI.WPF.ListEditWindow.RunForSimpleList("Edit List", arr, _sep) ?? arr;
 
-            // The result is joined with ';' whatever the separator is, and the array is cached
+            // The result is joined with the property's separator, and the array is cached
             // under that string so ListText can take it back without splitting.
-            var str = string.Join(";", arr);
+            var str = string.Join(new string(_sep, 1), arr);
             _cachedList = new KeyValuePair<string, string[]>(str, arr);
             return str;
         }
