@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Text.RegularExpressions;
 
 /// <summary>
 /// Holds a makefile as an ordered list of typed lines, each remembering the zero-based file lines
@@ -45,7 +46,7 @@ public class MakefileDocument
                     Lines.Add(new CommentLine(itemText, curLineStart, i));
                 else if (DirectiveLine.IsDirective(itemText))
                     Lines.Add(new DirectiveLine(itemText, curLineStart, i));
-                else if (VariableLine.IsAssignment(itemText))
+                else if (!(lastWasAction && RecipeLine.IsRecipeLine(itemText, currentRecipePrefix)) && VariableLine.IsAssignment(itemText))
                 {
                     var
                     newItem = new VariableLine(itemText, curLineStart, i);
@@ -106,13 +107,13 @@ public class MakefileDocument
     {
         if (Lines.Count == 0)
             return 0;
-        // Past the last index the result is the list count, which callers use as an exclusive
+        // Past the last covered line the result is the list count, which callers use as an exclusive
         // upper bound or as an append position.
-        if (startLine >= Lines.Count)
+        if (startLine > LastLine)
             return Lines.Count;
         else
         {
-            for (int i = startLine; i >= 0; --i)
+            for (int i = Math.Min(startLine, Lines.Count - 1); i >= 0; --i)
             {
                 if (Lines[i].StartLine <= startLine && Lines[i].EndLine >= startLine)
                     return i;
@@ -168,7 +169,7 @@ public class MakefileDocument
         if (TryUpdateVariable(name, value) == false)
         {
             // A missing variable is added as a := assignment at the end of the document.
-            this.InsertLine(new VariableLine(name, value, AssignmentOperator.Simple, 0, 0), this.Lines.Count);
+            this.InsertLine(new VariableLine(name, value, AssignmentOperator.Simple, 0, 0), this.Lines.Count == 0 ? 0 : LastLine + 1);
         }
     }
 
@@ -277,7 +278,7 @@ public class MakefileDocument
 
         if (TryUpdateVariable(name, value) == false)
         {
-            this.InsertLine(new VariableLine(name, value, op, 0, 0), this.Lines.Count);
+            this.InsertLine(new VariableLine(name, value, op, 0, 0), this.Lines.Count == 0 ? 0 : LastLine + 1);
         }
     }
 
@@ -519,16 +520,15 @@ public class MakefileDocument
             string originalText = completeItemText;
 
             bool wasBrokenIntoMultipleLines = false;
-            while(startIndex - 1 >= 0 && currentLine.EndsWith("\\"))
+            while(firstLine - 1 >= 0 && source.Text(ZalmeZa.Editor.Coordinates.SourceRange.MakeSingleLine(firstLine - 1, 0, source.LineLength(firstLine - 1))).EndsWith("\\"))
             {
                 wasBrokenIntoMultipleLines = true;
-                startIndex--;
-                currentLineLength = source.LineLength(startIndex);
-                currentLine = source.Text(ZalmeZa.Editor.Coordinates.SourceRange.MakeSingleLine(startIndex, 0, currentLineLength));
+                firstLine--;
+                currentLineLength = source.LineLength(firstLine);
+                currentLine = source.Text(ZalmeZa.Editor.Coordinates.SourceRange.MakeSingleLine(firstLine, 0, currentLineLength));
             }
             if (wasBrokenIntoMultipleLines)
             {
-                firstLine = startIndex + 1;
                 currentLineLength = source.LineLength(firstLine);
                 currentLine = source.Text(ZalmeZa.Editor.Coordinates.SourceRange.MakeSingleLine(firstLine, 0, currentLineLength));
                 result = firstLine;
@@ -681,7 +681,7 @@ public class MakefileDocument
                 }
                 else spaceBetweenNameAndEquals = "";
 
-                noWhitespaceValue = noCommentText.Substring(equalsStart + 1);
+                noWhitespaceValue = Regex.Replace(noCommentText.Substring(equalsStart + 1), @"[ \t]*\\\r\n[ \t]*", " ");
                 this.cachedValue = noWhitespaceValue.Trim();
                 // IndexOf of the trimmed value finds its position inside the untrimmed one, giving
                 // the spacing before and after it.
