@@ -206,6 +206,13 @@ class OverLineTagger : ITagger<InterLineAdornmentTag>
 	
 	void OnTextViewClosed(object sender, EventArgs e)
 	{
+		textView.Closed -= OnTextViewClosed;
+		buffer.Changed -= Buffer_Changed;
+		if (_annotationSource != null)
+			_annotationSource.RemoveChangedHandler(InvalidateTags);
+		_annotationSource = null;
+		foreach (var list in _layers.Keys)
+			list.OverLineAnnotationsChanged -= List_OverLineAnnotationsChanged;
 		_layers.Clear();
 	}
 
@@ -228,8 +235,8 @@ class OverLineTagger : ITagger<InterLineAdornmentTag>
 			// Re-enabling the same list replaces its entry and tracker, so edits recorded before
 			// that point are lost for that list.
 			_layers[list] = state;
-			// The handler is added on every visible call with no removal first, so enabling a list
-			// twice subscribes twice.
+			// Any earlier subscription is removed first, so enabling a list twice subscribes once.
+			list.OverLineAnnotationsChanged -= List_OverLineAnnotationsChanged;
 			list.OverLineAnnotationsChanged += List_OverLineAnnotationsChanged;
 		}
 		else
@@ -508,6 +515,7 @@ class OverLineSpaceAgent : ISpaceReservationAgent
 
 			if (element != null)
 			{
+				adornmentRect = new Rect(line.TextLeft, line.TextTop , line.TextWidth,line.TextHeight + 1);
 				if (item.AdjustWidthToViewport)
 					adornmentRect.Width = view.ViewportWidth;
 
