@@ -537,5 +537,17 @@ internal class ProjectContextTracker : IDisposable
 
     public void Dispose()
     {
+        _Controller.Package.ProjectLoadMonitor.HierarchyProjectOpened -= OnProjectLoaded;
+        _Controller.Package.ProjectLoadMonitor.ProjectReady -= OnDTEProjectCoreRecached;
+        _Controller.Package.ProjectLoadMonitor.HierarchyOpened -= OnSolutionProjectOpened;
+        _Controller.Package.ProjectLoadMonitor.HierarchyClosed -= OnSolutionProjectClosing;
+        _Controller.Package.ProjectLoadMonitor.BuildFinished -= OnSolutionClosing;
+        _Controller.Package.ProjectLoadMonitor.BuildStarted -= OnModificationsReverted;
+
+        _Controller.StartupProjectChanged -= OnHierarchyClosed;
+
+        foreach (var pi in mProjects.Values)
+            pi?.Dispose();
+        mProjects.Clear();
     }
 }
