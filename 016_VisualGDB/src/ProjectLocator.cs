@@ -58,6 +58,8 @@ internal class ProjectLocator
 
 			if (activeProjects == null || activeProjects.Length < 1)
 				return null;
+
+			return FindProjectByUniqueName(dte.Solution, activeProjects[0]);
 		}
 
 		return activeProjects[0] as Project;
@@ -115,9 +117,12 @@ internal class ProjectLocator
                 Project sub = FindSubProject(p, uniqueName);
 				if (sub != null)
 				{
-					// This branch writes the cache without taking the lock used elsewhere.
-					lastRequestedProject.Name = uniqueName;
-					lastRequestedProject.Project = sub;
+					// This branch writes the cache under the same lock used elsewhere.
+					lock (lastRequestedProject)
+					{
+						lastRequestedProject.Name = uniqueName;
+						lastRequestedProject.Project = sub;
+					}
 					return sub;
 				}
 			}
