@@ -24,6 +24,10 @@ internal static class ProjectWizardHelper
 	[return: MarshalAs(UnmanagedType.Bool)]
 	private static extern bool DestroyIcon(IntPtr lpIconName);
 
+	[DllImport("kernel32", SetLastError = true)]
+	[return: MarshalAs(UnmanagedType.Bool)]
+	private static extern bool FreeLibrary(IntPtr hModule);
+
 
 	public static void RunNewProjectWizard(VisualGDBPackageCommon pkg)
 	{
@@ -53,13 +57,14 @@ internal static class ProjectWizardHelper
 				catch { continue; }
 
 				IntPtr hIcon = IntPtr.Zero;
+				IntPtr hInstance = IntPtr.Zero;
 				var item = new AddNewProjectItemWindow.Item { FileNameBase = fields[8], Name = fields[2], Type = AddNewProjectItemWindow.ItemType.VisualGDBWizard, Tag = guid };
 				try
 				{
 					// The icon is loaded from this package's own assembly by the numeric id in
 					// field 6; any failure leaves the item without a custom icon instead of
 					// dropping it.
-					IntPtr hInstance = LoadLibrary(ourAssembly);
+					hInstance = LoadLibrary(ourAssembly);
 					if (hInstance != IntPtr.Zero)
 					{
 						hIcon = LoadIcon(hInstance, (IntPtr)int.Parse(fields[6]));
@@ -73,6 +78,8 @@ internal static class ProjectWizardHelper
 					// destroyed in every case, including when conversion threw.
 					if (hIcon != IntPtr.Zero)
 						DestroyIcon(hIcon);
+					if (hInstance != IntPtr.Zero)
+						FreeLibrary(hInstance);
 				}
 				items.Add(item);
 			}
