@@ -104,12 +104,12 @@ internal partial class SnippetViewFilter : ViewFilter
 				return true;
 			}
 		}
-		else if (guidCmdGroup == typeof(VSConstants.VSStd97CmdID).GUID)
+		else if (guidCmdGroup == typeof(VSConstants.VSStd97CmdID).GUID || guidCmdGroup == AlternateCommandSetGuid)
 		{
 			// Paste is offered to the source file first with a point one line below the caret, so
 			// any UI it shows does not cover the caret line; ExecutePaste is the callback to paste
 			// normally.
-			if (id == 655 || (guidCmdGroup == AlternateCommandSetGuid && id == 1))
+			if ((guidCmdGroup == typeof(VSConstants.VSStd97CmdID).GUID && id == 655) || (guidCmdGroup == AlternateCommandSetGuid && id == 1))
 			{
 				if (sourceFile != null)
 				{
@@ -121,7 +121,7 @@ internal partial class SnippetViewFilter : ViewFilter
 					}
 				}
 			}
-			else if (id == 377)
+			else if (guidCmdGroup == typeof(VSConstants.VSStd97CmdID).GUID && id == 377)
 			{
 				BufferEventArgs eventArgs = new BufferEventArgs();
 				ExpansionRequested?.Invoke(this, eventArgs);
@@ -365,6 +365,7 @@ internal partial class SnippetViewFilter : ViewFilter
 							bool flag2 = id == 1561;
 							expansionSession = new ExpansionSession(service, TextView, buffer as IVsExpansion, guid, spans[0], flag2);
 							VsExpansionManager.InvokeInsertionUI(TextView, expansionSession, guid, null, 0, 0, null, 0, 0, flag2 ? "Surround With" : "Insert Snippet", null);
+							return 0;
 						}
 					}
 				}
