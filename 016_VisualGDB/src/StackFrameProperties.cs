@@ -99,9 +99,10 @@ class StackFrameProperties : ComHelperBase, IDebugStackFrame2, IDebugExpressionC
 				RegisterGroup group = CreateRegisterGroup(row.Title);
 				foreach (VariableScopes.VariableScope.VariableItem r in row.Items)
 				{
-					// Each register gets a callback that clears the warning's pending state; this
-					// dereferences RegisterWarning without a null check.
-					group.AddRegister(r.Name, r.Value, new EventHandler(RegisterWarning.ClearPending));
+					// Each register gets a callback that clears the warning's pending state; when
+					// this thread has no warning, the callback does nothing.
+					var warning = RegisterWarning;
+					group.AddRegister(r.Name, r.Value, warning != null ? new EventHandler(warning.ClearPending) : new EventHandler((s, e) => { }));
 				}
 
 				result.Add(new ExpressionProperty(m_Session, null, group, m_ExpressionContext, m_Thread, null));
