@@ -40,7 +40,7 @@ partial class StartupProjectAttachLauncher : LaunchSessionBase
 
     public override int GetName(enum_GETNAME_TYPE type, out string pbstrLongProcessName)
     {
-        if (type == enum_GETNAME_TYPE.GN_TITLE)
+        if (type == enum_GETNAME_TYPE.GN_TITLE && m_Title != null)
         {
             pbstrLongProcessName = m_Title;
             return 0;
