@@ -78,7 +78,7 @@ class ToolWindowController<TControlClass, TWindowClass, TActivationReasonEnum> :
             // nothing is shown yet. The control callbacks below are skipped until DeferredAction
             // is cleared.
             if (activationMode == ToolWindowActivationMode.Delayed)
-                Frame.DeferredAction = controlInitializer;
+                Frame.DeferredAction = savedInitializer + controlInitializer;
             else
                 shell.ShowNoActivate();
         }
@@ -184,6 +184,8 @@ class ToolWindowController<TControlClass, TWindowClass, TActivationReasonEnum> :
             return;
 
         var control = frame.GetControl(true);
+        if (control == null)
+            return;
         // The menu path throws for a disabled control, while the activation paths return null.
         if (!control.IsEnabled)
             throw new Exception("Your edition of VisualGDB does not support this feature");
