@@ -55,9 +55,9 @@ public class MakefileParser : IParser
 
         for (int i = repIndex; i < text.Length; i++)
         {
-            // Any non-letter such as a digit or underscore gives an empty prefix, so all variables
-            // are offered.
-            if (!Char.IsLetter(text[i]))
+            // Letters, digits and underscores form the name; any other character, such as a
+            // closing parenthesis, gives an empty prefix, so all variables are offered.
+            if (!Char.IsLetterOrDigit(text[i]) && text[i] != '_')
                 return "";
         }
         isvariable = true;
@@ -194,9 +194,8 @@ public class MakefileParser : IParser
                     continue;
 
                 int index = 0;
-                // The > 0 test stops at a bracket in column 0 and also ends the scan for that
-                // line.
-                while (index < lines[i].Length && (index = lines[i].IndexOfAny(brackets_chars, index)) > 0)
+                // The >= 0 test ends the scan for that line once no bracket remains.
+                while (index < lines[i].Length && (index = lines[i].IndexOfAny(brackets_chars, index)) >= 0)
                 {
                     switch (lines[i][index])
                     {
