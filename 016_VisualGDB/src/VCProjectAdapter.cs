@@ -74,10 +74,11 @@ class VCProjectAdapter : VisualGDB.Interfaces.Plugins.IVCProject
                             Microsoft.VisualStudio.VCProjectEngine.IVCRulePropertyStorage generalRule = configuration.Rules.Item("ConfigurationGeneral") as Microsoft.VisualStudio.VCProjectEngine.IVCRulePropertyStorage;
                             if (generalRule != null)
                             {
-                                // The toolset name is built from the DTE version with its dots
-                                // removed, so a version of "15.0" gives "v150".
+                                // The toolset name is taken from the IDE's default toolset, or,
+                                // when that is not defined, built from the DTE version with its dots removed.
                                 string version = (solution as EnvDTE._Solution).DTE.Version.Replace(".", "");
-                                generalRule.SetPropertyValue("PlatformToolset", "v" + version);
+                                string toolset = configuration.Evaluate("$(DefaultPlatformToolset)");
+                                generalRule.SetPropertyValue("PlatformToolset", string.IsNullOrEmpty(toolset) ? "v" + version : toolset);
                             }
                         }
                         catch { }
@@ -253,11 +254,11 @@ class VCProjectAdapter : VisualGDB.Interfaces.Plugins.IVCProject
         {
             try
             {
-                // The lookup uses only the file name, so a file with the same name in another
-                // directory is returned rather than adding the path.
+                // The lookup uses the file name, and a match is returned only when its full path
+                // is the requested path.
                 VCFile result = ((IVCCollection)owner.project.Files).Item(System.IO.Path.GetFileName(path)) as VCFile;
  
-                if (result != null)
+                if (result != null && string.Equals(result.FullPath, System.IO.Path.GetFullPath(System.IO.Path.Combine(owner.project.ProjectDirectory, path)), StringComparison.OrdinalIgnoreCase))
                     return new VcProjectFile(result);
             }
             catch 
