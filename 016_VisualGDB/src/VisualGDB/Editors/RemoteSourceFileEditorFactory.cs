@@ -224,9 +224,9 @@ namespace VisualGDB.Editors
 				if (ErrorHandler.Succeeded(IsDocDataDirty(out dirty)) && dirty == 0)
 					return VSConstants.S_OK;
 				
-				// Save-copy-as writes the buffer back to the temporary file without changing the
+				// A silent save writes the buffer back to the temporary file without changing the
 				// document's moniker; the upload then copies that file to the remote path.
-				var result = (Buffer as Microsoft.VisualStudio.Shell.Interop.IVsPersistDocData).SaveDocData(VSSAVEFLAGS.VSSAVE_SaveCopyAs, out savedDocument, out pfSaveCanceled);
+				var result = (Buffer as Microsoft.VisualStudio.Shell.Interop.IVsPersistDocData).SaveDocData(VSSAVEFLAGS.VSSAVE_SilentSave, out savedDocument, out pfSaveCanceled);
 				
 				if (ErrorHandler.Failed(result))
 					return result;
