@@ -144,10 +144,12 @@ public class PackageTerminalTarget : ISmartTerminalTarget
 					PathHolder holder = new PathHolder();
 					holder.path = AppHost.GetTempFileName();
 					ShellCommandProvider.WriteEnvironmentScript(request.ProcessRequest.CommandLine, request.ProcessRequest.WorkingDirectory.FullPath, request.ProcessRequest.Environment, CommandFlags.None, holder.path, out unused);
-					return LocalTerminalSession.Start(
+					IPresentableTerminalSession localSession = LocalTerminalSession.Start(
 						new TerminalCommandRequest(new TerminalProcessRequest(commandEnvironment.BuildCommandLine(holder.path), new DocumentPath(Environment.CurrentDirectory, null, null), null), request.TerminalSize),
 						holder.OpenPath,
 						request.ProcessRequest);
+					connection.Dispose();
+					return localSession;
 				}
 			}
 
@@ -342,7 +344,7 @@ public class PackageTerminalTarget : ISmartTerminalTarget
 							}
 						}
 					}
-					catch when (ignoreErrors)
+					catch (Exception ex) when (ignoreErrors && !(ex is OperationCanceledException))
 					{
 					}
 				}
