@@ -178,7 +178,10 @@ namespace VisualGDB.VSPackage
 					ek.SetValue("State", 0x21);
 				else
 					ek.SetValue("State", 0x20);
+				ek.Close();
 			}
+
+			eek.Close();
 		}
 
 		public override void Unregister(RegistrationContext context)
