@@ -285,11 +285,23 @@ internal class MenuCommandManager : IVsSelectionEvents, IDisposable
     {
         try
         {
-            monitorSelection.GetCurrentSelection(out var hierarchyPointer, out var itemId, out var multiSelect, out var _);
+            monitorSelection.GetCurrentSelection(out var hierarchyPointer, out var itemId, out var multiSelect, out var containerPointer);
+            if (containerPointer != IntPtr.Zero)
+            {
+                Marshal.Release(containerPointer);
+            }
             if (hierarchyPointer != IntPtr.Zero)
             {
                 // Any failure in the COM lookup falls through to the null return.
-                IVsHierarchy hierarchy = Marshal.GetTypedObjectForIUnknown(hierarchyPointer, typeof(IVsHierarchy)) as IVsHierarchy;
+                IVsHierarchy hierarchy;
+                try
+                {
+                    hierarchy = Marshal.GetTypedObjectForIUnknown(hierarchyPointer, typeof(IVsHierarchy)) as IVsHierarchy;
+                }
+                finally
+                {
+                    Marshal.Release(hierarchyPointer);
+                }
                 object ppvar = null;
                 if (hierarchy != null)
                 {
