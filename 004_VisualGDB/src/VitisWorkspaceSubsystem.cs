@@ -189,8 +189,8 @@ internal class AppView : TargetItemBase<ParsedApp>, IProjectTarget
 			args.DebugCPUName = AppDebuggableCpu;
 
 		// This falls back to the first platform when no platform is mapped to the app. If the
-		// workspace has no platforms at all, this dereferences null.
-		var domain = (a.TryLookupPlatformForApp(Object) ?? a.Platforms.FirstOrDefault()).FSBLDomain;
+		// workspace has no platforms at all, no boot loader is set.
+		var domain = (a.TryLookupPlatformForApp(Object) ?? a.Platforms.FirstOrDefault())?.FSBLDomain;
 
 		if (domain != null)
 		{
