@@ -86,18 +86,18 @@ internal class ImportedAppTarget : TargetItemBase<ImportedAppModel>, ISelectable
 	protected override void CollectPaths(ParsedVitisWorkspace a, ref TargetItemBase<ImportedAppModel>.BuildPaths args)
 	{
 		// The platform is matched by name, falling back to the first platform. With no platforms,
-		// the next line dereferences null.
+		// neither the hardware file nor a boot loader is set.
 		var platform = a.Platforms.FirstOrDefault(p => p.Name == Object.App.PlatformName) ?? a.Platforms.FirstOrDefault();
 
 		// The XSA path is resolved to a full path and uses forward slashes; when it is null, the
 		// hardware file is left unchanged.
-		if (platform.XSAFile != null)
+		if (platform?.XSAFile != null)
 			args.HardwareFile = Path.GetFullPath(platform.XSAFile).Replace('\\', '/');
 
 		args.DebugCPUName = AppDebuggableCpu;
 		args.ExecutableFile = Path.GetFullPath(Object.FullPath);
 
-		var domain = platform.FSBLDomain;
+		var domain = platform?.FSBLDomain;
 
 		if (domain != null)
 		{
