@@ -179,10 +179,9 @@ class XilinxApp : TargetItemBase<ParsedVitisWorkspace.ParsedApp>, INodeIdentity
         if (mItem.CPUInstance != null)
             ret.ProjectCPUName = DebuggableCPUName;
 
-        // Falls back to the first platform when the app has no platform of its own. This throws a
-        // NullReferenceException if the workspace has no platforms at all, because .FSBLDomain is
-        // read on the null result.
-        var domain = (workspace.TryLookupPlatformForApp(mItem) ?? workspace.Platforms.FirstOrDefault()).FSBLDomain;
+        // Falls back to the first platform when the app has no platform of its own. If the
+        // workspace has no platforms at all, no boot loader is set.
+        var domain = (workspace.TryLookupPlatformForApp(mItem) ?? workspace.Platforms.FirstOrDefault())?.FSBLDomain;
         if (domain != null)
         {
             var fsbl = domain?.BuiltInApp;
@@ -394,12 +393,12 @@ class ExternalApp : TargetItemBase<ImportedApp>, IImportable, INodeIdentity
     protected override void FillSettings(ParsedVitisWorkspace workspace, ref LaunchSettingsEditorData ret)
     {
         // Looks the platform up by name and falls back to the first one. With no platforms,
-        // platform is null and the XSAFile access below throws.
+        // platform is null and no XSA or boot loader path is set.
         var platform = workspace.Platforms.FirstOrDefault(x => x.Name == mItem.App.PlatformName);
         if (platform == null)
             platform = workspace.Platforms.FirstOrDefault();
 
-        if(platform.XSAFile != null)
+        if(platform?.XSAFile != null)
             ret.XSAFile = Path.GetFullPath(platform.XSAFile).Replace('\\', '/');
 
         ret.ProjectCPUName = DebuggableCPUName;
@@ -407,7 +406,7 @@ class ExternalApp : TargetItemBase<ImportedApp>, IImportable, INodeIdentity
         // unlike the XSA and bootloader paths.
         ret.ExecutableToLaunch = Path.GetFullPath(mItem.FullPath);
 
-        var domain = platform.FSBLDomain;
+        var domain = platform?.FSBLDomain;
         if (domain != null)
         {
             var fsbl = domain?.BuiltInApp;
