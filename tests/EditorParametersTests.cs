@@ -22,4 +22,11 @@ public class EditorParametersTests
         Assert.Equal(8, edit.RangeToReplace.ExclusiveEnd.CharOffset);
         Assert.Equal(EditKind.Formatting, edit.Kind);
     }
+
+    [Fact]
+    public void DecreasingAMixedIndentStopsAtTheTabStop()
+    {
+        var tabs = new EditingParameters(4, true);
+        Assert.Equal(" \t\t\t", tabs.DoUpdateIndent(" \t\t\t  ", true));
+    }
 }
