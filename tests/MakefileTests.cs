@@ -67,4 +67,61 @@ public class MakefileTests
         Assert.Equal("-O0 -gdwarf-2", reread[1].Flags.CFLAGS);
         Assert.Equal(AndroidModuleType.BUILD_EXECUTABLE, reread[2].OutputType);
     }
+
+    [Fact]
+    public void AndroidMkModulesLeftOutOfTheListAreAllRemoved()
+    {
+        var makefile = new Makefile("Android.mk", new[]
+        {
+            "LOCAL_PATH := $(call my-dir)",
+            "include $(CLEAR_VARS)",
+            "LOCAL_MODULE := first",
+            "LOCAL_SRC_FILES := first.c",
+            "include $(BUILD_SHARED_LIBRARY)",
+            "",
+            "include $(CLEAR_VARS)",
+            "LOCAL_MODULE := app",
+            "LOCAL_SRC_FILES := main.cpp",
+            "include $(BUILD_SHARED_LIBRARY)",
+            "",
+            "include $(CLEAR_VARS)",
+            "LOCAL_MODULE := last",
+            "LOCAL_SRC_FILES := last.c",
+            "include $(BUILD_SHARED_LIBRARY)",
+        });
+
+        makefile.UpdateAndroidModules(makefile.GetAndroidModules().Where(m => m.Name == "app").ToList());
+
+        var reread = new Makefile("Android.mk", makefile.ToString().Split(new[] { "\r\n" }, System.StringSplitOptions.None)).GetAndroidModules();
+        Assert.Equal(new[] { "app" }, reread.Select(m => m.Name));
+        Assert.Equal(new[] { "main.cpp" }, reread[0].LocalSourceFiles);
+    }
+
+    [Fact]
+    public void AndroidMkModuleAfterAContinuedSourceListReadsOnlyItsOwnLines()
+    {
+        var modules = new Makefile("Android.mk", new[]
+        {
+            "LOCAL_PATH := $(call my-dir)",
+            "include $(CLEAR_VARS)",
+            "LOCAL_MODULE := lib",
+            "LOCAL_SRC_FILES := a.c \\",
+            "\tb.c \\",
+            "\tc.c \\",
+            "\td.c \\",
+            "\te.c \\",
+            "\tf.c",
+            "include $(BUILD_STATIC_LIBRARY)",
+            "include $(CLEAR_VARS)",
+            "LOCAL_MODULE := headers",
+            "include $(BUILD_STATIC_LIBRARY)",
+            "include $(CLEAR_VARS)",
+            "LOCAL_MODULE := app",
+            "LOCAL_SRC_FILES := main.c",
+            "include $(BUILD_SHARED_LIBRARY)",
+        }).GetAndroidModules();
+
+        Assert.Equal(new[] { "lib", "headers", "app" }, modules.Select(m => m.Name));
+        Assert.Null(modules[1].LocalSourceFiles);
+    }
 }
