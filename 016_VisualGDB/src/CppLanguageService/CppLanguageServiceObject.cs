@@ -198,8 +198,8 @@ namespace CppLanguageService
 
 			try
 			{
-				var key = Registry.CurrentUser.CreateSubKey("SOFTWARE\\Dravidor\\VisualGDB\\Settings\\CppEngine");
-				RegistryPersistence.LoadFromRegistry(Settings, key, typeof(CppEngine.Statements.StatementFormattingSettings).Assembly);
+				using (var key = Registry.CurrentUser.CreateSubKey("SOFTWARE\\Dravidor\\VisualGDB\\Settings\\CppEngine"))
+					RegistryPersistence.LoadFromRegistry(Settings, key, typeof(CppEngine.Statements.StatementFormattingSettings).Assembly);
 				// From major version 14 the IDE keeps C/C++ settings under the roaming
 				// private-settings key; older versions use the language-services key.
 				if (VSVersion >= 14)
