@@ -412,9 +412,9 @@ internal class RelatedNodesCommand : ReferenceSearchBase, ICodeMapCommand
 
             isEnabled = true;
             optionName = null;
-            // Search kinds are compared exactly, so the Reverse variants match no case and never
-            // produce the "indexing disabled" note.
-            switch (searchKind)
+            // The Reverse flag is ignored, so the Reverse variants share the "indexing disabled"
+            // note of their forward kind.
+            switch (searchKind & ~SearchKind.Reverse)
             {
                 case SearchKind.Calls:
                     isEnabled = project.Service.Settings.Indexing.GlobalCache.IndexCallTree;
