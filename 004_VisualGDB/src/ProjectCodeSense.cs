@@ -1477,7 +1477,7 @@ public partial class ProjectCodeSense : IDisposable
                 string text = provider.Value.GetContent();
                 provider.Value.Apply(text);
                 var arduino = languageExtension as DomainSpecificLanguageExtension.Arduino;
-                if (arduino != null && StringComparer.InvariantCultureIgnoreCase.Compare(PathUtilities2.NormalizePath(provider.Key), arduino.MainSketchPath) == 0)
+                if (text != null && arduino != null && StringComparer.InvariantCultureIgnoreCase.Compare(PathUtilities2.NormalizePath(provider.Key), arduino.MainSketchPath) == 0)
                     _PrototypeInjection = PrototypeInjectionLocator.FindInjectionPoint(provider.Key, new SourceText(text), arduino.PrototypeMacroName, logger);
 
                 // Empty or unreadable text (GetContent returns null on failure) is not sent to the
