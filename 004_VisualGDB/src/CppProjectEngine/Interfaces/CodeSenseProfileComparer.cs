@@ -48,7 +48,7 @@ namespace CppProjectEngine.Interfaces
             foreach (var file in filesToRemove)
             {
                 if (file.Value != null)
-                    rv.Add(new KeyValuePair<string, CompilerFlagsForCodeSense>(Path.Combine(projectDir, file.Key), null));
+                    rv.Add(new KeyValuePair<string, CompilerFlagsForCodeSense>(PathUtil2.IsRelative(file.Key) ? Path.GetFullPath(Path.Combine(projectDir, file.Key)) : file.Key, null));
             }
 
             return rv;
