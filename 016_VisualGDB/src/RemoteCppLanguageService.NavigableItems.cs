@@ -85,9 +85,11 @@ class NavigableSymbolSource : INavigableSymbolSource
                     // Parsing can be slow, so it runs on the thread pool to avoid blocking the
                     // editor during mouse hover.
                     var engineObject = await Task.Run(() => model.Language.ParseSource(parseRequest));
+                    if (!(engineObject is CodeAuthoringScope scope))
+                        return null;
                     // The token end is inclusive, hence +1, e.g. start 20 and end 24 give a length
                     // of 5.
-                    return new NavigableSymbol(engineObject as CodeAuthoringScope, VsTextView, new SnapshotSpan(_subjectBuffer.CurrentSnapshot, tokenSpan.Start, tokenSpan.End - tokenSpan.Start + 1));
+                    return new NavigableSymbol(scope, VsTextView, new SnapshotSpan(_subjectBuffer.CurrentSnapshot, tokenSpan.Start, tokenSpan.End - tokenSpan.Start + 1));
                 }
                 else
                     Diagnostics2.Log.Info($"No source associated with {_subjectBuffer}. Cannot create a peekable item source.");
