@@ -60,7 +60,7 @@ class QuickInfoSource : IQuickInfoSource
 		{
 			// Runs only when there was no job or the previous one had already finished; a job
 			// still running is asked to cancel and this hover starts nothing.
-			var parser = model.Language.Configuration2?.Parser as ISourceParseRequestSink;
+			var parser = model.Language?.Configuration2?.Parser as ISourceParseRequestSink;
 			if (parser != null)
 			{
 				var line = triggerPoint.GetContainingLine();
