@@ -170,7 +170,7 @@ namespace VisualGDB
               var line = _View.TextViewLines.GetTextViewLineContainingBufferPosition(new Microsoft.VisualStudio.Text.SnapshotPoint(_View.TextBuffer.CurrentSnapshot, offset));
               // Line coordinates are in view space, so subtracting ViewportTop makes them relative
               // to the visible area before converting to screen space.
-              var pt = (_View as Visual).PointToScreen(new Point(line.TextLeft, line.TextTop - _View.ViewportTop));
+              var pt = (_View as Visual).PointToScreen(new Point(line.TextLeft - _View.ViewportLeft, line.TextTop - _View.ViewportTop));
               return new Rect(pt.X, pt.Y, line.TextWidth, line.TextHeight);
           }
             );
