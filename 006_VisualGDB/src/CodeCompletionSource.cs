@@ -54,6 +54,7 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
                 reservationManager.AgentChanged -= OnAgentChanged;
                 reservationManager.RemoveAgent(popupAgent);
                 popupAgent = null;
+                reservationManager = null;
             }
         }
 
