@@ -48,7 +48,7 @@ public class MakefileDocument
 				{
 					Lines.Add(new DirectiveLine(text, start, i));
 				}
-				else if (VariableLine.IsAssignment(text))
+				else if (!(afterRule && RecipeLine.StartsWithRecipePrefix(text, recipePrefix)) && VariableLine.IsAssignment(text))
 				{
 					VariableLine variable = new VariableLine(text, start, i);
 					Lines.Add(variable);
@@ -98,16 +98,16 @@ public class MakefileDocument
 
 	/// <summary>
 	/// Maps a physical line number to an index in Lines. It searches backwards from index = line,
-	/// which works because each entry covers at least one physical line. Past the end it returns
-	/// Count, which is the append position.
+	/// capped at the last entry, which works because each entry covers at least one physical line.
+	/// Past the last line it returns Count, which is the append position.
 	/// </summary>
 	protected int FindLineIndex(int line)
 	{
 		if (Lines.Count == 0)
 			return 0;
-		if (line >= Lines.Count)
+		if (line > LastLineNumber)
 			return Lines.Count;
-		for (int i = line; i >= 0; i--)
+		for (int i = Math.Min(line, Lines.Count - 1); i >= 0; i--)
 		{
 			if (Lines[i].StartLine <= line && Lines[i].EndLine >= line)
 				return i;
@@ -151,7 +151,7 @@ public class MakefileDocument
 		if (value == null)
 			return;
 		if (!SetVariableValue(name, value, 0, -1))
-			InsertLine(new VariableLine(name, value, AssignmentOperator.Simple, 0, 0), Lines.Count);
+			InsertLine(new VariableLine(name, value, AssignmentOperator.Simple, 0, 0), Lines.Count == 0 ? 0 : LastLineNumber + 1);
 	}
 
 	public string[] GetValues(string name, string separator = " ", int startLine = 0, int endLine = -1)
@@ -240,7 +240,7 @@ public class MakefileDocument
 		// An existing assignment keeps its own operator and only its value is replaced. op is used
 		// only when a new line is appended.
 		if (!SetVariableValue(name, value, 0, -1))
-			InsertLine(new VariableLine(name, value, op, 0, 0), Lines.Count);
+			InsertLine(new VariableLine(name, value, op, 0, 0), Lines.Count == 0 ? 0 : LastLineNumber + 1);
 	}
 
 	protected void AddLine(MakefileLine line)
@@ -499,18 +499,18 @@ public class MakefileDocument
 			bool flag = false;
 
 			// Ищем самую первую строку в "линии"
-			while ((startindex - 1) >= 0 && lineTrim.EndsWith("\\"))
+			while ((startindex - 1) >= 0)
 			{
+				lineLength = context.GetLineLength(startindex - 1);
+				if (!context.GetRangeText(ZalmeZa.Editor.Coordinates.SourceRange.MakeSingleLine(startindex - 1, 0, lineLength)).EndsWith("\\"))
+					break;
 				flag = true;
 				startindex--;
-
-				lineLength = context.GetLineLength(startindex);
-
-				lineTrim = context.GetRangeText(ZalmeZa.Editor.Coordinates.SourceRange.MakeSingleLine(startindex, 0, lineLength));
 			}
 			if (flag)
 			{
-				start = startindex + 1;
+				start = startindex;
+				startindex--;
 
 				lineLength = context.GetLineLength(start);
 
@@ -845,7 +845,7 @@ public class MakefileDocument
 				flag = t.Substring(0, pos).Trim().IndexOf(" ") >= 0;
 			}
 
-			if (pos > 0 && !flag && !t.TrimStart().StartsWith("$") && !t.TrimStart().StartsWith("\"") && !t.TrimStart().StartsWith("'"))
+			if (pos > 0 && t.Substring(0, pos).Trim().Length > 0 && !flag && !t.TrimStart().StartsWith("$") && !t.TrimStart().StartsWith("\"") && !t.TrimStart().StartsWith("'"))
 			{
 				return true;
 			}
