@@ -51,8 +51,8 @@ internal class Makefile
     /// line joined by backslash continuations, and the loop's increment moves past it. The order of
     /// the checks matters. Comments go first so a '#' line holding '=' or ':' is never parsed as
     /// code. Assignments go before rules so "A := b" is not read as a rule. Recipe lines are only
-    /// recognised while the last code line was a rule. Any exception ends parsing quietly and keeps
-    /// the lines read so far.
+    /// recognised while the last code line was a rule, and there a recipe line is never read as an
+    /// assignment. Any exception ends parsing quietly and keeps the lines read so far.
     /// </summary>
     private void ParseMakefile(string[] allText)
     {
@@ -75,7 +75,7 @@ internal class Makefile
                 {
                     Lines.Add(new Directive(str, start, index));
                 }
-                else if (Assignment.IsVariableLine(str))
+                else if (!(wasRecipe && RecipeLine.StartsWithPrefix(str, RecipePrefix)) && Assignment.IsVariableLine(str))
                 {
                     Assignment assignment = new Assignment(str, start, index);
                     Lines.Add(assignment);
@@ -1347,7 +1347,7 @@ internal class Makefile
 
         /// <summary>
         /// A line is an assignment only if '=' is not the first character, the name before the
-        /// operator has no inner space, the line does not start with a quote, and a leading '$' is
+        /// operator is not empty and has no inner space, the line does not start with a quote, and a leading '$' is
         /// only allowed as a "$(" variable reference in the name. For "$(X) := 1", the result is
         /// true.
         /// </summary>
@@ -1369,7 +1369,7 @@ internal class Makefile
                 }
                 hasSpaceInName = fullText.Substring(0, indexOfAssignmentSpacer).Trim().IndexOf(" ") >= 0;
             }
-            if (indexOfAssignmentSpacer > 0 && !hasSpaceInName && !fullText.TrimStart().StartsWith("\"") && !fullText.TrimStart().StartsWith("'"))
+            if (indexOfAssignmentSpacer > 0 && fullText.Substring(0, indexOfAssignmentSpacer).Trim().Length > 0 && !hasSpaceInName && !fullText.TrimStart().StartsWith("\"") && !fullText.TrimStart().StartsWith("'"))
             {
                 if (!fullText.StartsWith("$"))
                     return true;
