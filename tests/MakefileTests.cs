@@ -124,4 +124,21 @@ public class MakefileTests
         Assert.Equal(new[] { "lib", "headers", "app" }, modules.Select(m => m.Name));
         Assert.Null(modules[1].LocalSourceFiles);
     }
+
+    [Fact]
+    public void AnAssignmentInARuleRecipeStaysPartOfTheRecipe()
+    {
+        var makefile = new Makefile("Makefile", new[]
+        {
+            "all:",
+            "\tCFLAGS=-O2 $(MAKE) -C lib",
+            "",
+            "CFLAGS := -g",
+        });
+
+        Assert.Equal("-g", makefile.GetValue("CFLAGS", 0, -1));
+        makefile.SetOrAddVariable("CFLAGS", "-O0", Makefile.AssignmentOperator.Simple);
+        Assert.Contains("\tCFLAGS=-O2 $(MAKE) -C lib\r\n", makefile.ToString());
+        Assert.Equal("-O0", makefile.GetValue("CFLAGS", 0, -1));
+    }
 }
