@@ -652,6 +652,19 @@ public class CodeSenseTests
         Assert.Equal(new[] { "-DCPP_FILE" }, factory.PrepareArguments(null, false, filter).AllFlags);
     }
 
+    [Fact]
+    public void AFileOverrideRemovedFromTheProfileIsDroppedUnderThePathItWasAddedWith()
+    {
+        string projectDir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "proj");
+        var flags = new CppProjectEngine.Interfaces.CompilerFlagsForCodeSense(new CppProjectEngine.Interfaces.CompilerFlagChunkForCodeSense(new[] { "-DSHARED" }));
+        var withOverride = new GalleRio.CppEngine.CodeSenseProfile { PerFileConfigurations = new[] { new GalleRio.CppEngine.CodeSenseProfile.PerFileConfiguration { FilePathRelativeToProject = "../shared/util.c", CompilerArgumentsOverride = flags } } };
+
+        var added = Assert.Single(CppProjectEngine.Interfaces.CodeSenseProfileComparer.ComputePendingFileUpdates(projectDir, null, withOverride));
+        var removed = Assert.Single(CppProjectEngine.Interfaces.CodeSenseProfileComparer.ComputePendingFileUpdates(projectDir, withOverride, new GalleRio.CppEngine.CodeSenseProfile()));
+        Assert.Equal(added.Key, removed.Key);
+        Assert.Null(removed.Value);
+    }
+
     class LineTokens : SyntaxSessions.SourceText
     {
         readonly string _Line;
