@@ -142,7 +142,7 @@ namespace VisualGDB.WPF.Controls
 			if (coll == null || item == null)
 				return item;
 
-			int insertPoint = coll.Count;
+			int insertPoint = 0;
 			for (int i = 0; i < coll.Count; i++)
 			{
 				// A non-IComparable item counts as greater than everything, so it is appended.
