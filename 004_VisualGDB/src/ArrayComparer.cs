@@ -633,7 +633,7 @@ public static class ArrayComparer
 
 		// The scan runs over the whole list and places the value after the last element it
 		// compares greater than, so the list must already be sorted by the same comparison.
-		int iInsertPosition = cList.Count;
+		int iInsertPosition = 0;
 
 		for (int i = 0; i < cList.Count; i++)
 		{
