@@ -36,7 +36,7 @@ namespace Dravidor.GUI.WPF.SmartTextEditors
                 var manager = Controller?.Suggestions;
                 if (manager?.SuggestedFilters != null && !string.IsNullOrEmpty(_LastKnownFilter))
                 {
-                    if ((DateTime.Now - _LastKnownFilterTime).TotalMilliseconds > manager.AutoAddTimeout)
+                    if (manager.AutoAddTimeout >= 0 && (DateTime.Now - _LastKnownFilterTime).TotalMilliseconds > manager.AutoAddTimeout)
                     {
                         manager.AddSuggestion(_LastKnownFilter, SuggestionAddReason.TimeThreshold);
                         _LastKnownFilter = null;
@@ -102,6 +102,7 @@ namespace Dravidor.GUI.WPF.SmartTextEditors
                     if (manager?.SuggestedFilters != null && !string.IsNullOrEmpty(_LastKnownFilter))
                     {
                         manager.AddSuggestion(_LastKnownFilter, SuggestionAddReason.ReturnPressed);
+                        _LastKnownFilter = null;
                     }
                 }
             }
