@@ -157,7 +157,7 @@ namespace Dravidor.GUI.Portable.SmartTextEditors
 				{
 					// The check can only pass on a tick, so an entry is added on the first tick
 					// after AutoAddTimeout has elapsed since the last text change.
-					if ((DateTime.Now - _LastKnownFilterTime).TotalMilliseconds > suggestions.AutoAddTimeout)
+					if (suggestions.AutoAddTimeout >= 0 && (DateTime.Now - _LastKnownFilterTime).TotalMilliseconds > suggestions.AutoAddTimeout)
 					{
 						suggestions.AddSuggestion(_LastKnownFilter, SuggestionAddReason.TimeThreshold);
 						// Clearing the text stops the same filter from being added again on every
@@ -208,10 +208,12 @@ namespace Dravidor.GUI.Portable.SmartTextEditors
 					Controller?.OnEnterPressed();
 
 					var suggestions = Controller?.Suggestions;
-					// Unlike the timer path, the text is not cleared here, so a later tick can add
-					// the same text again with TimeThreshold.
+					// As on the timer path, the text is cleared so a later tick does not add it again.
 					if (suggestions != null && suggestions.SuggestedFilters != null && !string.IsNullOrEmpty(_LastKnownFilter))
+					{
 						suggestions.AddSuggestion(_LastKnownFilter, SuggestionAddReason.ReturnPressed);
+						_LastKnownFilter = null;
+					}
 				}
 			}
 			catch
