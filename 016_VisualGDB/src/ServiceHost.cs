@@ -129,7 +129,7 @@ internal class ServiceHost : ProjectWizardComponent, IDisposable
 				string details = Dravidor.GUI.WPF.Basics.BasicStatusMessage.GenerateExceptionReport(ex, PortableGUIService.ProductVersionString);
 				// A named mutex serializes appends to Exceptions.txt across processes sharing the
 				// directory.
-				Mutex mutex = new Mutex(false, "{6DD93677-32FE-4E8C-BE54-DFDF4EB0B298}");
+				using (Mutex mutex = new Mutex(false, "{6DD93677-32FE-4E8C-BE54-DFDF4EB0B298}"))
 				try
 				{
 					// The header carries the numeric ExceptionSource, the context and the product
@@ -333,6 +333,9 @@ internal class ServiceHost : ProjectWizardComponent, IDisposable
 	{
 		// Subscribers are notified before the AddIn and timers are disposed.
 		Changed?.Invoke(this, EventArgs.Empty);
+		_cleanupTimer?.Stop();
+		_cleanupTimer?.Dispose();
+		AppDomain.CurrentDomain.UnhandledException -= OnUnhandledException;
 		_addIn?.Dispose();
 		Timers?.Dispose();
 		_sshManager.Dispose();
