@@ -72,8 +72,13 @@ class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTextAdornme
 			SourceRange oldRange = OverLineTagger.ToSourceRange(new SnapshotSpan(e.Before, change.OldSpan));
 			SourceRange newRange = OverLineTagger.ToSourceRange(new SnapshotSpan(e.After, change.NewSpan));
 			// A change is passed as three coordinates: the shared start, the old end (what was
-			// removed) and the new end (what was inserted).
-			session?.ApplyTextChange(new TextLinesChange(oldRange.InclusiveStart, oldRange.ExclusiveEnd, newRange.ExclusiveEnd));
+			// removed) and the new end (what was inserted). The new end is taken relative to the
+			// start, as the earlier changes are not applied yet.
+			int newLines = newRange.ExclusiveEnd.Line - newRange.InclusiveStart.Line;
+			var newEnd = newLines == 0
+				? new SourceCoordinates(oldRange.InclusiveStart.Line, oldRange.InclusiveStart.CharOffset + newRange.ExclusiveEnd.CharOffset - newRange.InclusiveStart.CharOffset)
+				: new SourceCoordinates(oldRange.InclusiveStart.Line + newLines, newRange.ExclusiveEnd.CharOffset);
+			session?.ApplyTextChange(new TextLinesChange(oldRange.InclusiveStart, oldRange.ExclusiveEnd, newEnd));
 		}
 	}
 
@@ -610,8 +615,19 @@ class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTextAdornme
 			LineState last = lines.TryGet(range.ExclusiveEnd.Line);
 			if (first == null && last == null)
 			{
-				// When neither boundary line carries state, only the list slots need to go.
-				// Removing end - start entries leaves the start slot standing for the joined line.
+				// When neither boundary line carries state, only the list slots need to go, with the
+				// edits of the lines between them. Removing end - start entries leaves the start
+				// slot standing for the joined line.
+				for (int line = range.InclusiveStart.Line + 1; line < range.ExclusiveEnd.Line; line++)
+				{
+					if (lines.TryGet(line) is { } middle)
+					{
+						middle.Block?.Remove();
+						middle.LeadingEdit?.Remove();
+						middle.TrailingEdit?.Remove();
+						middle.DetachEdits();
+					}
+				}
 				lines.RemoveRange(range.InclusiveStart.Line, range.ExclusiveEnd.Line - range.InclusiveStart.Line);
 				return;
 			}
@@ -700,7 +716,15 @@ class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTextAdornme
 			// (3,8).
 			last?.MoveEditsTo(merged, range.InclusiveStart.CharOffset, 0);
 			for (int line = range.InclusiveStart.Line + 1; line < range.ExclusiveEnd.Line; line++)
-				lines.TryGet(line)?.DetachEdits();
+			{
+				var middle = lines.TryGet(line);
+				middle?.DetachEdits();
+				middle?.LeadingEdit?.Remove();
+				middle?.TrailingEdit?.Remove();
+			}
+			// Line edits anchored between the boundary lines go with the removed text.
+			first?.TrailingEdit?.Remove();
+			last?.LeadingEdit?.Remove();
 			// Removes end - start slots starting at the first line, then reuses that first slot
 			// for the merged state. The count of lines therefore drops by exactly the number of
 			// line breaks deleted.
@@ -1154,12 +1178,15 @@ class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTextAdornme
 				{
 					if (session.edits.IsNullOrEmpty())
 						return 0;
-					if (editCount is { } count)
+					// The cached count is recomputed once the generation has moved on, as text
+					// changes remove edits too.
+					if (editCount is { } count && editCountGeneration == session.generation)
 						return count;
 					else
 					{
 						var value = GetActiveEdits()?.Length ?? 0;
 						editCount = value;
+						editCountGeneration = session.generation;
 						return value;
 					}
 				}
@@ -1170,6 +1197,7 @@ class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTextAdornme
 
 			public event EventHandler ContentChanged, LayoutInvalidated;
 			int? editCount;
+			int editCountGeneration;
 
 			public void RevertEdits(bool applyToText)
 			{
@@ -1210,8 +1238,8 @@ class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTextAdornme
 					entry.Release();
 					if (applyToText)
 						RevertEdit(session.tagger.view, entry);
-					// Kept in step with each release, so EditCount does not need a full recount
-					// after a revert.
+					// Kept in step with each release; EditCount still recounts, as each release
+					// moves the generation on.
 					editCount--;
 				}
 
@@ -1219,6 +1247,7 @@ class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTextAdornme
 				// After the reverse, the first entry is the highest removed index, so the caret
 				// moves to the first active edit after the reverted group, wrapping around if
 				// needed.
+				session.UpdateLineIndexes();
 				SelectNextAfter(indexesToRemove[0]);
 				// Reverting the last remaining edit raises the same action as confirming all on
 				// save.
