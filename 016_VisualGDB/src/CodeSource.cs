@@ -295,9 +295,9 @@ internal class CodeSource : Source, GalleRio.IUniversalSmartTagBackendClient
     {
         // A selection ending at column 0 of a line does not really include that line, so the end
         // moves back to the end of the previous line before commenting. For example, an end of
-        // line 5, column 0 becomes the end of line 4. If line 4 does not exist, the exception is
-        // swallowed and the span is left as it is.
-        if (a.iEndIndex == 0)
+        // line 5, column 0 becomes the end of line 4. A span ending on its start line is left as
+        // it is, so the end never moves before the start.
+        if (a.iEndIndex == 0 && a.iEndLine > a.iStartLine)
         {
             try
             {
@@ -819,6 +819,8 @@ internal class CodeSource : Source, GalleRio.IUniversalSmartTagBackendClient
                     ErrorHandler.ThrowOnFailure(ppBuffer.GetLengthOfLine(plCount - 1, out var plLength));
                     span.iStartLine = plCount - 1;
                     span.iStartIndex = plLength;
+                    span.iEndLine = plCount - 1;
+                    span.iEndIndex = plLength;
                     newText = text + newText;
                 }
                 b.Add(new EditSpan(span, newText));
