@@ -112,6 +112,7 @@ class DeadlockWatchdog : IDeadlockInfoProvider, IDisposable
 			else
 				locked = 0;
 		}
+		disposalSignal.Dispose();
 	}
 
 	bool ContainsDravidorCode(StackTrace trace)
@@ -139,6 +140,8 @@ class DeadlockWatchdog : IDeadlockInfoProvider, IDisposable
 
 	public void Dispose()
 	{
+		timer.Enabled = false;
+		timer.Dispose();
 		disposalSignal.Set();
 	}
 
