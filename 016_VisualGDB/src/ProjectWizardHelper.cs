@@ -116,6 +116,7 @@ internal static class ProjectWizardHelper
 				wizard.Execute(pkg.DTE, IntPtr.Zero, ref args, ref customparams, ref result);
 			}
 		}
+		key?.Close();
 	}
 
 	public static void RunImportProjectWizard(VisualGDBPackageCommon pkg)
