@@ -100,7 +100,7 @@ class SolutionConfigurationHelper
 
     /// <summary>
     /// Saves everything, closes the solution, edits the file directly and reopens it. Always
-    /// returns true. Any exception leaves the solution closed.
+    /// returns true. A failed edit reopens the solution before the exception is passed on.
     /// </summary>
     public static bool ModifySolutionAndReopen(DTE dte, IEnumerable<string> platforms, IEnumerable<string> configurationsToAdd,
         IEnumerable<string> platformsToRemove, IEnumerable<string> configurationsToRemove,
@@ -118,7 +118,8 @@ class SolutionConfigurationHelper
 
         var slnPath = dte.Solution.FullName;
         dte.Solution.Close(false);
-
+        try
+        {
         var sln = new SolutionFile(slnPath);
         // Names are captured before any clearing, so with replaceExisting the new platforms still
         // get every configuration name the file had before.
@@ -194,6 +195,21 @@ class SolutionConfigurationHelper
         }
 
         sln.Save();
+        }
+        catch
+        {
+            // A failed rewrite reopens the solution as it is on disk before passing the error on.
+            Interlocked.Increment(ref s_ConstructionCount);
+            try
+            {
+                dte.Solution.Open(slnPath);
+            }
+            finally
+            {
+                Interlocked.Decrement(ref s_ConstructionCount);
+            }
+            throw;
+        }
         try
         {
             // The counter is decremented in finally, so it goes back even if Open throws.
