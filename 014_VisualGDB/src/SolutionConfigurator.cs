@@ -111,7 +111,8 @@ internal class SolutionConfigurator
         // The solution must be closed before its .sln file is rewritten. Changes are not saved
         // here, because the save above already wrote them.
         dte.Solution.Close(false);
-
+        try
+        {
         var sd = new SerializableSolution(SlnPath);
         // Collected before any clearing, so new platforms get every configuration name that
         // existed before, even when clearExistingConfigs is set. Example: Debug on Win32 and
@@ -204,6 +205,21 @@ internal class SolutionConfigurator
         }
 
         sd.Save();
+        }
+        catch
+        {
+            // A failed rewrite reopens the solution as it is on disk before passing the error on.
+            Interlocked.Increment(ref _SolutionUpdateSuppressionDepth);
+            try
+            {
+                dte.Solution.Open(SlnPath);
+            }
+            finally
+            {
+                Interlocked.Decrement(ref _SolutionUpdateSuppressionDepth);
+            }
+            throw;
+        }
 
         try
         {
