@@ -123,13 +123,15 @@ namespace VisualGDB
                     foreach (var e in relatedEvents)
                         this.nonLastEvents.Enqueue(e);
 
-                    // When a batch is already in progress, new events join its queue. The earlier
-                    // batch keeps its continuation, so evt from this call is dropped.
+                    // When a batch is already in progress, new events join its queue, and evt
+                    // from this call runs after the earlier batch's continuation.
                     if (!this.isEventQueued)        //Send the first event
                     {
                         this.queuedEvent = evt;
                         eventToTest = this.nonLastEvents.Dequeue();
                     }
+                    else
+                        this.queuedEvent += evt;
 
                     this.isEventQueued = true;
                 }
