@@ -49,12 +49,11 @@ namespace VisualGDB
                     threads.Clear();
                 }
 
-                foreach (var t in threadsToFlush)
-                    ScheduleRefresh(t);
-
-                // Disabled after the flush; ScheduleRefresh turns it on again when it buffers a
+                // Disabled before the flush; ScheduleRefresh turns it on again when it buffers a
                 // thread.
                 timer.IsEnabled = false;
+                foreach (var t in threadsToFlush)
+                    ScheduleRefresh(t);
             }
 
             public IDisposable BeginSuspension()
