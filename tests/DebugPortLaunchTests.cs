@@ -107,6 +107,21 @@ public class DebugPortLaunchTests : IDisposable
         }
     }
 
+    /// <summary>
+    /// A batch of synchronous events queued while an earlier batch waits for the IDE keeps its
+    /// continuation: once the IDE has continued from every event, both continuations have run.
+    /// </summary>
+    [Fact]
+    public void ABatchQueuedBehindAPendingOneRunsItsContinuation()
+    {
+        int ran = 0;
+        engine.EnqueueEvent(e => ran |= 1, new ImmediateProgramCreateEvent(null));
+        engine.EnqueueEvent(e => ran |= 2, new ImmediateProgramCreateEvent(null));
+        engine.ContinueFromSynchronousEvent(null);
+        engine.ContinueFromSynchronousEvent(null);
+        Assert.Equal(3, ran);
+    }
+
     IDebugProcess2 Launch(GDBSessionLaunchOptions options)
     {
         string xml = XmlTools.SaveObjectToString(options, AppHost.TestContainerSerializer);
