@@ -227,7 +227,7 @@ class CMakeParser : IParser
             {
                 // A run of three or more consecutive line comments is reported as a "# ..."
                 // diagnostic spanning the run, and only on Check parses. A run that is still open
-                // when the file ends is never reported.
+                // when the file ends is reported after the loop.
                 if (commentLineCount >= 3 && diagnostics != null)
                 {
                     diagnostics.Add(new OutlineNode
@@ -283,6 +283,9 @@ class CMakeParser : IParser
                 }
             }
         }
+
+        if (commentLineCount >= 3 && diagnostics != null)
+            diagnostics.Add(new OutlineNode { source_range = new SourceRange(positions.GetCoordinates(commentBlockStart), positions.GetCoordinates(commentBlockEnd)), collapsed = "# ..." });
 
         int caretOffset = ((ISourceDocument)request.Handler).GetPositionOf(request.Input.Caret);
         return new ParseResult(new CMakeCompletionSource(text, tokens.ToArray(), caretOffset, request.Input.FileName, _Service))
