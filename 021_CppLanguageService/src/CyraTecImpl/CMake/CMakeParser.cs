@@ -39,7 +39,7 @@ namespace CyraTecImpl.CMake
 			foreach (var entry in m_Impl.Parse(line, ref cmt))
 			{
 				// Consecutive shell comment tokens are counted as one run; the run becomes a fold
-				// only when a non-comment token ends it with at least 3 comments in it.
+				// when a non-comment token or the end of the file ends it with at least 3 comments.
 				if (entry.Token == CMakeScanner.ScannerTokenKind.ShellComment)
 				{
 					if (startOfCommentBlock == -1)
@@ -95,6 +95,9 @@ namespace CyraTecImpl.CMake
 					}
 				}
 			}
+
+			if (lastLinetWithLineComment >= 3 && outlining != null)
+				outlining.Add(new ErrorItem { Range = new TextSpan2(context.Buffer.ConvertOffset(startOfCommentBlock), context.Buffer.ConvertOffset(endOfComment)), DefaultCollapsedText = "# ..." });
 
 			var caretOffset = context.Buffer.ConvertToOffset(context.Lexer.Position);
 			return new ParseContext(new CMakeStructureNode(line, tokens.ToArray(), caretOffset, context.Lexer.FilePath, m_Service))
