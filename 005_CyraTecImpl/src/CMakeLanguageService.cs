@@ -139,7 +139,7 @@ public class CMakeLanguageService : IRangeFinder, ILanguageHost, IDisposable
             // ePos yield false.
             sPos = s.LastIndexOf("ENV{", ePos, StringComparison.InvariantCultureIgnoreCase);
             endPos = s.IndexOf('}', ePos);
-            if (sPos != -1 && endPos != -1)
+            if (sPos != -1 && endPos != -1 && s.IndexOf('}', sPos) == endPos)
             {
                 if (sPos == 0 || !CharClass.IsCMakeToken(s[sPos - 1]))
                 {
