@@ -131,7 +131,7 @@ namespace CyraTecImpl.CMake
 			{
 				start = line.LastIndexOf("ENV{", index, StringComparison.InvariantCultureIgnoreCase);
 				end = line.IndexOf('}', index);
-				if (start != -1 && end != -1)
+				if (start != -1 && end != -1 && line.IndexOf('}', start) == end)
 				{
 					// "ENV{" only counts when it begins a token, so "MYENV{" is not matched.
 					if (start == 0 || !CMakeScanner.IsTokenChar(line[start-1]))
