@@ -400,7 +400,7 @@ internal class ConfigProvider : IVsCfgProvider2, IVsCfgProvider, IVsProjectCfgPr
 						// only the pane text is written. Otherwise the pane creates the task item
 						// from the location.
 						if (AppHost.ActionRunner.Settings.Common.GUI.SpecialErrorReportingForRemoteFiles && project.AddErrorTask(message.info, priority))
-							pane.OutputString(message.text);
+							pane.OutputString(message.text + "\r\n");
 						else
 						{
 							LogSource location = message.info.Location;
@@ -624,7 +624,7 @@ internal class ConfigProvider : IVsCfgProvider2, IVsCfgProvider, IVsProjectCfgPr
 			PropertyPageEntry[] currentPages = pages;
 			if (currentPages == null)
 				return null;
-			return currentPages.FirstOrDefault(p => p.PageType == type).Page;
+			return currentPages.FirstOrDefault(p => p.PageType == type)?.Page;
 		}
 
 		/// <summary>
