@@ -1500,7 +1500,7 @@ internal partial class DebugIntegration : SettingsFileFilter, ISolutionManager, 
 
 		/// <summary>
 		/// Only one floating window exists at a time, so an earlier one is closed first. Topmost is
-		/// set after Show. Disposing the result closes the window.
+		/// set after Show. Disposing the result closes the window unless a later one replaced it.
 		/// </summary>
 		private IDisposable ShowInFloatingWindow(System.Windows.FrameworkElement element)
 		{
@@ -1511,7 +1511,8 @@ internal partial class DebugIntegration : SettingsFileFilter, ISolutionManager, 
 			floatingWindow.Show();
 			floatingWindow.Topmost = true;
 			floatingWindow.Content = element;
-			return new ActionDisposable(close);
+			var shown = floatingWindow;
+			return new ActionDisposable(() => { if (floatingWindow == shown) close(); });
 		}
 
 		public IDisposable AttachDocument(IResultResolver provider)
@@ -2226,7 +2227,7 @@ internal partial class DebugIntegration : SettingsFileFilter, ISolutionManager, 
 			Project project = null;
 			try
 			{
-				project = new ProjectEnumerator(Host.Dte2).Projects.FirstOrDefault(p => Path.GetFullPath(p.FullName).ToLower() == fullPath);
+				project = new ProjectEnumerator(Host.Dte2).Projects.FirstOrDefault(p => { try { return Path.GetFullPath(p.FullName).ToLower() == fullPath; } catch { return false; } });
 			}
 			catch
 			{
