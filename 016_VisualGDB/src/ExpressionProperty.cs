@@ -558,9 +558,9 @@ partial class ExpressionProperty : ComHelperBase,
                                 break;
 
                             if (expression.IsArray)
-                                item.AppendFormat("{0}", child.Value.ToString(GetFormattingOptions(radix)));
+                                item.AppendFormat("{0}", child.Value?.ToString(GetFormattingOptions(radix)) ?? "???");
                             else
-                                item.AppendFormat("{0} = {1}", child.ShortName, child.Value.ToString(GetFormattingOptions(radix)));
+                                item.AppendFormat("{0} = {1}", child.ShortName, child.Value?.ToString(GetFormattingOptions(radix)) ?? "???");
 
                             if (summary.Length + item.Length > maxLength)
                             {
