@@ -198,6 +198,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 			{
 				this.host = host;
 				this.viewSession = viewSession;
+				IsActive = true;
 			}
 
 			public bool IsActive
