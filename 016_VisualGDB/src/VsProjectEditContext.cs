@@ -1081,7 +1081,7 @@ class VsProjectEditContext : IProjectEditContext, IDisposable
                             // configuration.
                             if (cs.ConfigurationName != null)
                                 configurationCondition = @"'$(Configuration)|$(Platform)'=='" + cs.ConfigurationName + @"|VisualGDB'";
-                            var setting = existingReference.ProjectReference.SelectNodes(cs.SettingName).OfType<XmlElement>().FirstOrDefault(e => (e.GetAttribute("Condition") ?? "") == (configurationCondition ?? ""));
+                            var setting = existingReference.ProjectReference.ChildNodes.OfType<XmlElement>().Where(e => e.LocalName == cs.SettingName).FirstOrDefault(e => (e.GetAttribute("Condition") ?? "") == (configurationCondition ?? ""));
                             if (setting == null)
                             {
                                 setting = existingReference.ProjectReference.OwnerDocument.CreateElement(cs.SettingName, XmlNamespace);
