@@ -163,6 +163,21 @@ public class MSBuildTasksTests : IDisposable
     }
 
     [Fact]
+    public void GCCLinkPutsARelativeRPATHUnderTheOutputsFolder()
+    {
+        Compile("main", "int greet(void);\nint main() { return greet(); }\n");
+        Directory.CreateDirectory(Path.Combine(_Dir, "Debug", "lib"));
+        File.WriteAllText(Path.Combine(_Dir, "greet.c"), "int greet(void) { return 7; }\n");
+        Run("gcc", "-shared -fPIC -o Debug/lib/libgreet.so greet.c", _Dir, out int exitCode);
+        Assert.Equal(0, exitCode);
+
+        Build("Link", "Libraries=greet", "LinkerOptions=-LDebug/lib", "RPATH=lib");
+
+        string output = Run(Path.Combine(_Dir, "Debug", "app"), "", _Dir, out exitCode);
+        Assert.True(exitCode == 7, output);
+    }
+
+    [Fact]
     public void LinkerErrorsReachTheBuildLogAsErrors()
     {
         Compile("main", "void missing_function(void);\nint main() { missing_function(); return 0; }\n");
