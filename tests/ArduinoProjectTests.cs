@@ -64,6 +64,24 @@ public class ArduinoProjectTests : IDisposable
 	}
 
 	[Fact]
+	public void AChecklistCutShortCountsAsOutdated()
+	{
+		Directory.CreateDirectory(_Dir);
+		string checklist = Path.Combine(_Dir, "UpToDateChecklist.db"), source = Path.Combine(_Dir, "Blink.ino");
+		File.WriteAllText(source, "void setup() {}\n");
+		var database = new FenteRel.FastDependencyDatabase(FenteRel.FastDependencyDatabase.DependencyRecordSource.None);
+		database.AddRecord(source, File.GetLastWriteTime(source));
+		database.Save(checklist, false, true);
+
+		using (var stream = new FileStream(checklist, FileMode.Open))
+			stream.SetLength(stream.Length - 4);
+		Assert.False(ArduinoProject.UpToDateChecker.IsChecklistUpToDate(_Dir));
+
+		File.WriteAllBytes(checklist, new byte[0]);
+		Assert.False(ArduinoProject.UpToDateChecker.IsChecklistUpToDate(_Dir));
+	}
+
+	[Fact]
 	public void TheSketchFlagRulesEditTheProjectsExtraCompilerAndLinkerFlags()
 	{
 		Directory.CreateDirectory(_Dir);
