@@ -281,7 +281,7 @@ internal class ClangProjectManager : IDisposable, IVsUpdateSolutionEvents, CppPr
 				{
 					// Default, for example: for Debug|Win32 of project App the folder is <solution
 					// dir>\.visualgdb\<CodeDB folder>\App-Debug-Win32.
-					local2 = Path.GetDirectoryName(dte.Solution.FullName).TrimEnd('\\') + "\\.visualgdb\\" + languageService.Settings.Indexing.Other.CodeDBFolderName + "\\" + iVCProject.Name + "-" + iVCConfiguration.NameIncludingPlatform.Replace('|', '-');
+					local2 = Path.GetDirectoryName(string.IsNullOrEmpty(dte.Solution.FullName) ? name : dte.Solution.FullName).TrimEnd('\\') + "\\.visualgdb\\" + languageService.Settings.Indexing.Other.CodeDBFolderName + "\\" + iVCProject.Name + "-" + iVCConfiguration.NameIncludingPlatform.Replace('|', '-');
 				}
 				else
 				{
