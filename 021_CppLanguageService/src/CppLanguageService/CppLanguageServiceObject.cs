@@ -570,14 +570,16 @@ namespace CppLanguageService
             {
                 // Only an explicit DWORD value of 0 turns the welcome message off. A missing
                 // value, or a value of another type, leaves it on.
-                if (GetUserSettingsKey()?.GetValue("ShowWelcomeMessage") is int v && v == 0)
-                    return false;
+                using (var key = GetUserSettingsKey())
+                    if (key?.GetValue("ShowWelcomeMessage") is int v && v == 0)
+                        return false;
 
                 return true;
             }
             set
             {
-                GetUserSettingsKey().SetValue("ShowWelcomeMessage", value ? 1:0);
+                using (var key = GetUserSettingsKey())
+                    key.SetValue("ShowWelcomeMessage", value ? 1:0);
             }
         }
 
@@ -588,7 +590,7 @@ namespace CppLanguageService
         public void ShowWelcomeMessageIfEnabled(ref bool engineEnabled, string productName)
         {
             bool showVaxMessage = true;
-            var userKey = GetUserSettingsKey();
+            using var userKey = GetUserSettingsKey();
             if (userKey != null)
             {
                 if (userKey.GetValue("ShowVAXWarning") is int v)
