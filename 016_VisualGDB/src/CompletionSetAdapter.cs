@@ -521,6 +521,14 @@ class CompletionSetAdapter : CompletionSet
 
         public int UpdateCompletionStatus(IVsCompletionSet set, uint cw)
         {
+            // A null completion set means the list is being dismissed, so the custom popup closes.
+            if (set == null)
+            {
+                _Shown = true;
+                ((ISessionEvents)_Session).Dispose();
+                return 0;
+            }
+
             ((ISessionEvents)_Session).GetLogger().Log("Showing custom completion form", Constants.Info);
             _Owner.GetInitialExtent(out int line, out int startCol, out var endCol);
             var pt = new POINT[1];
