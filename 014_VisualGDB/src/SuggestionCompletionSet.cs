@@ -302,10 +302,12 @@ class SuggestionCompletionSet : CompletionSet
 				string commitText;
 				int res = m_Owner.OnCommit(text, caretIndex, selected, (ushort)ch, out commitText);
 				bool forced = CommitResult.ForcesCommit(ch);
-				// Some characters force a commit even when OnCommit fails.
+				// Some characters close the list even when OnCommit fails; only an accepted commit
+				// counts as committed.
 				if (res == VSConstants.S_OK || forced)
 				{
-					m_Committed = true;
+					if (res == VSConstants.S_OK)
+						m_Committed = true;
 					// Dismissed before inserting, so the inserted text is not fed back into the
 					// closing list.
 					m_Owner.Dismiss();
