@@ -528,7 +528,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
         var cmds = new List<TextChange>();
         // A selection ending at column 0 of a line does not include that line.
         int end = r.iEndLine;
-        if (r.iEndIndex == 0) end--;
+        if (r.iEndIndex == 0 && r.iEndLine > r.iStartLine) end--;
         // Lines are walked from bottom to top and clamped to the line count, so edits collected
         // for later lines do not shift the ranges of earlier ones.
         for (int i = Math.Min(end, lc - 1); i >= r.iStartLine; i--)
