@@ -3193,7 +3193,7 @@ internal class CppFileSession : IEditSession, IDisposable, ISmartTagLocator
 		int lineCount = buffer.GetLineCount();
 		List<KeyValuePair<TextSpan, string>> edits = new List<KeyValuePair<TextSpan, string>>();
 		int lastLine = span.iEndLine;
-		if (span.iEndIndex == 0)
+		if (span.iEndIndex == 0 && span.iEndLine > span.iStartLine)
 			lastLine--;
 		for (int line = Math.Min(lastLine, lineCount - 1); line >= span.iStartLine; line--)
 		{
