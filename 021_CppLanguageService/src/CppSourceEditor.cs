@@ -620,7 +620,7 @@ internal class CppSourceEditor : ISourceFile, IDisposable
         List<CommentEdit> edits = new List<CommentEdit>();
         int lastLine = span.iEndLine;
         // A selection that ends at column 0 does not include that last line.
-        if (span.iEndIndex == 0)
+        if (span.iEndIndex == 0 && span.iEndLine > span.iStartLine)
             lastLine--;
 
         // The start line is clamped to the last line of the buffer.
