@@ -205,7 +205,7 @@ class VisualGDBAddInService : AddInServiceBase, IDisposable
 					if (trackValue is int depth && depth > 0)
 					{
 						foreach (StackFrame frame in new StackTrace().GetFrames())
-							Diagnostics2.Log.Info("at " + frame.GetMethod().DeclaringType.FullName + "." + frame.GetMethod().Name);
+							Diagnostics2.Log.Info("at " + frame.GetMethod().DeclaringType?.FullName + "." + frame.GetMethod().Name);
 					}
 
 					using (Diagnostics2.Log.Measure("Level 2 initialization", -1))
