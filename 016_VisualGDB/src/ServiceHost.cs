@@ -104,7 +104,7 @@ internal class ServiceHost : ProjectWizardComponent, IDisposable
 			StringWriter writer = new StringWriter();
 			writer.WriteLine(string.Format("Time: {0}\r\nVersion: {1}\r\nClass: {2}\r\nTrace:", DateTime.Now, PortableGUIService.ProductVersionString, sender.GetType().FullName));
 			foreach (var frame in trace.GetFrames())
-				writer.WriteLine("at " + frame.GetMethod().DeclaringType.FullName + "." + frame.GetMethod().Name);
+				writer.WriteLine("at " + frame.GetMethod().DeclaringType?.FullName + "." + frame.GetMethod().Name);
 			File.WriteAllText(fileName, writer.ToString());
 		}
 		catch
@@ -231,7 +231,7 @@ internal class ServiceHost : ProjectWizardComponent, IDisposable
 					if (trackStack is int && (int)trackStack > 0)
 					{
 						foreach (var frame in new StackTrace().GetFrames())
-							Diagnostics2.Log.Info("at " + frame.GetMethod().DeclaringType.FullName + "." + frame.GetMethod().Name);
+							Diagnostics2.Log.Info("at " + frame.GetMethod().DeclaringType?.FullName + "." + frame.GetMethod().Name);
 					}
 
 					using (Diagnostics2.Log.Measure("Level 2 initialization", -1))
