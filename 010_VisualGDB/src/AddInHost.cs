@@ -98,7 +98,7 @@ internal class AddInHost : fl3, IDisposable
 			w.WriteLine($"Time: {DateTime.Now}\r\nVersion: {Dravidor.GUI.Portable.Services.PortableGUIService.ProductVersionString}\r\nClass: {sender.GetType().FullName}" + "\r\nTrace:");
 			// Each frame is written as "at Type.Method", without file or line information.
 			foreach (var method in stack.GetFrames())
-				w.WriteLine("at " + method.GetMethod().DeclaringType.FullName + "." + method.GetMethod().Name);
+				w.WriteLine("at " + method.GetMethod().DeclaringType?.FullName + "." + method.GetMethod().Name);
 			File.WriteAllText(fileName, w.ToString());
 		}
 		catch { }
@@ -183,7 +183,7 @@ public mu3 ActiveAddInService { get { return EnsureInitialized(false)?.o; } }
 				Log.p1.l("Initializing " + Dravidor.GUI.Portable.Services.PortableGUIService.ProductVersionString);
 				if (ExtensibilityHelper.z3(true)?.GetValue("TrackInitializationStack") is int stackTrack && stackTrack > 0)
 					foreach (var method in new System.Diagnostics.StackTrace().GetFrames())
-						Log.p1.l("at " + method.GetMethod().DeclaringType.FullName + "." + method.GetMethod().Name);
+						Log.p1.l("at " + method.GetMethod().DeclaringType?.FullName + "." + method.GetMethod().Name);
 
 
 				using (Log.p1.f("Level 2 initialization", -1))
