@@ -91,6 +91,7 @@ internal class ServiceHost : ProjectWizardComponent, IDisposable
 				AppDomain.CurrentDomain.UnhandledException += OnUnhandledException;
 				AppHost.GUIService.MessageBoxes.ExceptionReportHook += OnExceptionReported;
 			}
+			key.Close();
 		}
 	}
 
@@ -226,6 +227,7 @@ internal class ServiceHost : ProjectWizardComponent, IDisposable
 					Diagnostics2.Log.Info("Initializing " + PortableGUIService.ProductVersionString);
 
 					object trackStack = key?.GetValue("TrackInitializationStack");
+					key?.Close();
 					// A positive DWORD logs the call stack that triggered initialization, to help
 					// trace which caller started it.
 					if (trackStack is int && (int)trackStack > 0)
@@ -339,6 +341,8 @@ internal class ServiceHost : ProjectWizardComponent, IDisposable
 		_addIn?.Dispose();
 		Timers?.Dispose();
 		_sshManager.Dispose();
+		if (ExceptionDumpDir != null)
+			AppHost.GUIService.MessageBoxes.ExceptionReportHook -= OnExceptionReported;
 	}
 
 	/// <summary>
