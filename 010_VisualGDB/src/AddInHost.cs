@@ -80,6 +80,7 @@ internal class AddInHost : fl3, IDisposable
 				AppDomain.CurrentDomain.UnhandledException += new UnhandledExceptionEventHandler(this.OnUnhandledException);
 				ExtensibilityHelper.u2().MessageBoxes.ExceptionReportHook += ReportGUIException;
 			}
+			rk.Close();
 		}
 	}
 
@@ -275,6 +276,8 @@ public mu3 ActiveAddInService { get { return EnsureInitialized(false)?.o; } }
 		cleanupTimer?.Stop();
 		cleanupTimer?.Dispose();
 		AppDomain.CurrentDomain.UnhandledException -= new UnhandledExceptionEventHandler(this.OnUnhandledException);
+		if (_exceptionDumpDir != null)
+			ExtensibilityHelper.u2().MessageBoxes.ExceptionReportHook -= ReportGUIException;
 
 		this.services?.Dispose();
 		this.Logger?.Dispose();
