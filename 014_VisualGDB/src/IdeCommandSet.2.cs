@@ -176,7 +176,9 @@ internal partial class IdeCommandSet : CommandBase, IDisposable
 			// A 64-bit process reads under Wow6432Node so that it sees the same key a 32-bit
 			// process would.
 			string keyPath = (IntPtr.Size == 8 ? "SOFTWARE\\Wow6432Node" : "SOFTWARE") + "\\Dravidor\\VisualGDB\\Settings\\Android";
-			object value = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(keyPath)?.GetValue("Enabled");
+			object value;
+			using (var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(keyPath))
+				value = key?.GetValue("Enabled");
 			// A missing key, a missing value or a non-integer value all count as disabled.
 			if (value is int)
 				return (int)value != 0;
@@ -212,6 +214,7 @@ internal partial class IdeCommandSet : CommandBase, IDisposable
 			{
 				Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\Android SDK Tools");
 				string path = key == null ? null : key.GetValue("Path") as string;
+				key?.Dispose();
 				if (path != null && Directory.Exists(path))
 				{
 					settings.Android.Tools.SDKPath = path;
@@ -224,6 +227,7 @@ internal partial class IdeCommandSet : CommandBase, IDisposable
 				// running Visual Studio instance.
 				Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(Dte.RegistryRoot + "_Config\\setup\\vs\\SecondaryInstaller\\AndroidNDK");
 				string path = key == null ? null : key.GetValue("NDK_HOME") as string;
+				key?.Dispose();
 				if (path != null && Directory.Exists(path))
 				{
 					settings.Android.Tools.NDKPath = path;
@@ -234,6 +238,7 @@ internal partial class IdeCommandSet : CommandBase, IDisposable
 			{
 				Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(Dte.RegistryRoot + "_Config\\setup\\vs\\SecondaryInstaller\\Ant");
 				string path = key == null ? null : key.GetValue("ANT_HOME") as string;
+				key?.Dispose();
 				if (path != null && Directory.Exists(path))
 				{
 					settings.Android.Tools.ANTPath = path;
