@@ -729,8 +729,14 @@ internal partial class IdeCommandSet : CommandBase, IDisposable
                     owner.addIn.pendingCount++;
                     // The reload comes before notifications are resumed, so the IDE does not also
                     // react to the earlier save.
-                    hierarchyItem.ReloadItem(itemId, 0);
-                    hierarchyItem.IgnoreItemFileChanges(itemId, 0);
+                    try
+                    {
+                        hierarchyItem.ReloadItem(itemId, 0);
+                    }
+                    finally
+                    {
+                        hierarchyItem.IgnoreItemFileChanges(itemId, 0);
+                    }
                     ProjectFinder.GetProjectByFileName(owner.addIn.Dte, FullName);
                     // The cached Project and VC wrapper are invalid after the reload. Clearing
                     // project forces RefreshProject to look it up again.
@@ -738,7 +744,12 @@ internal partial class IdeCommandSet : CommandBase, IDisposable
                     owner.cachedVcProject = null;
                     owner.addIn.PackageCommon.GetCppLanguageServiceInstance()?.ReattachToProject(owner.projectFullName);
                 }
-                catch { }
+                catch
+                {
+                    owner.project = null;
+                    owner.cachedVcProject = null;
+                    throw;
+                }
                 finally { owner.addIn.pendingCount--; }
             }
         }
