@@ -40,6 +40,8 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, IVirtualProj
     private readonly System.Windows.Threading.Dispatcher dispatcher = System.Windows.Threading.Dispatcher.CurrentDispatcher;
     private StatusBarElement statusBarElement;
     private SolutionUpdateListener solutionUpdateListener;
+    private uint solutionUpdateCookie;
+    private IVsSolutionBuildManager solutionUpdateManager;
     private EntryBase pendingBuildRequest;
     private TaskProvider errorTaskProvider;
     private IVsSccManager2 sccManager;
@@ -550,8 +552,11 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, IVirtualProj
             IVsSolutionBuildManager iVsSolutionBuildManager = GetService2<SVsSolutionBuildManager, IVsSolutionBuildManager>();
             if (iVsSolutionBuildManager != null)
             {
+                if (solutionUpdateCookie != 0)
+                    solutionUpdateManager.UnadviseUpdateSolutionEvents(solutionUpdateCookie);
                 solutionUpdateListener = new SolutionUpdateListener(iVsSolutionBuildManager);
-                iVsSolutionBuildManager.AdviseUpdateSolutionEvents(solutionUpdateListener, out _);
+                iVsSolutionBuildManager.AdviseUpdateSolutionEvents(solutionUpdateListener, out solutionUpdateCookie);
+                solutionUpdateManager = iVsSolutionBuildManager;
             }
         }
 
@@ -582,6 +587,11 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, IVirtualProj
         }
 
         package.EditableFileManager.RegisterProject(this, false);
+        if (solutionUpdateCookie != 0)
+        {
+            solutionUpdateManager.UnadviseUpdateSolutionEvents(solutionUpdateCookie);
+            solutionUpdateCookie = 0;
+        }
         return base.Close();
     }
 
