@@ -51,8 +51,8 @@ internal sealed class FormatEtcEntry : IDisposable
 		{
 			lock (s_Lock)
 			{
-				// The finalizer path frees nothing, so the handle leaks unless Dispose is called.
-				if (disposing && m_Handle != 0)
+				// The handle is freed on explicit Dispose or when the finalizer runs.
+				if (m_Handle != 0)
 				{
 					Marshal.FreeHGlobal((IntPtr)m_Handle);
 					m_Handle = 0;
