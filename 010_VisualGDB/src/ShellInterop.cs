@@ -54,7 +54,7 @@ internal sealed class FormatEntry : IDisposable
             lock(lockObject)
             {
                 // The handle is zeroed after freeing so it is never freed twice.
-                if(disposing == true && this.handle != 0)
+                if(this.handle != 0)
                 {
                     Marshal.FreeHGlobal(new IntPtr(this.handle));
                     handle = 0;
