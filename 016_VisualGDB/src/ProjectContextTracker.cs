@@ -271,7 +271,12 @@ internal class ProjectContextTracker : IDisposable
                 {
                     Diagnostics2.Log.Error(ex, "failed to compute base directory for " + Name);
                 }
-                return new DocumentPath(Path.GetDirectoryName(Project.FullName), null, null);
+                var project = Project;
+                if (project != null)
+                    return new DocumentPath(Path.GetDirectoryName(project.FullName), null, null);
+                if (ErrorHandler.Succeeded(Hierarchy.GetProperty(VSConstants.VSITEMID_ROOT, (int)__VSHPROPID.VSHPROPID_ProjectDir, out object dir)) && dir is string dirPath)
+                    return new DocumentPath(dirPath, null, null);
+                return default(DocumentPath);
             }
         }
 
@@ -309,7 +314,10 @@ internal class ProjectContextTracker : IDisposable
         public void OpenEnvironmentSetEditor()
         {
             SaveSettings(TerminalProjectSaveFlags.SkipSavingFiles);
-            AppHost.Instance.OpenProjectProperties(Settings.SavedFileName, true, typeof(SmartTerminalSettingsPage.Stub));
+            var settings = Settings;
+            if (settings == null)
+                return;
+            AppHost.Instance.OpenProjectProperties(settings.SavedFileName, true, typeof(SmartTerminalSettingsPage.Stub));
         }
 
         public override void SaveSettings(TerminalProjectSaveFlags saveFlags)
