@@ -551,7 +551,12 @@ internal class SmartTerminalProjectTracker : IDisposable
                 }
                 // When the build directory cannot be computed, the directory of the project file
                 // is used.
-                return new DocumentPath(Path.GetDirectoryName(Project.FullName), null, null);
+                var project = Project;
+                if (project != null)
+                    return new DocumentPath(Path.GetDirectoryName(project.FullName), null, null);
+                if (ErrorHandler.Succeeded(hierarchy.GetProperty(VSConstants.VSITEMID_ROOT, (int)__VSHPROPID.VSHPROPID_ProjectDir, out object dir)) && dir is string dirPath)
+                    return new DocumentPath(dirPath, null, null);
+                return default(DocumentPath);
             }
         }
 
@@ -587,7 +592,10 @@ internal class SmartTerminalProjectTracker : IDisposable
             // Marks the settings dirty without committing them, so the editor opens on the current
             // terminal values.
             SaveSettings(TerminalProjectSaveFlags.DeferSave);
-            ExtensibilityHelper.Host.GetPropertyPageService().OpenSettingsFile(Settings.SavedFileName, true, typeof(VisualGDB.Common_GUI.WPF.Property_pages.SmartTerminalSettingsPage.Stub));
+            var settings = Settings;
+            if (settings == null)
+                return;
+            ExtensibilityHelper.Host.GetPropertyPageService().OpenSettingsFile(settings.SavedFileName, true, typeof(VisualGDB.Common_GUI.WPF.Property_pages.SmartTerminalSettingsPage.Stub));
         }
 
         public override void SaveSettings(TerminalProjectSaveFlags flags)
