@@ -31,4 +31,19 @@ public class CMakeTokenizerTests
         Assert.Equal(TokenClass.Text, word.Type);
         Assert.Equal(0, state & 0xFFFFFF);
     }
+
+    /// <summary>
+    /// The expression the CMake editor evaluates at a position (016's
+    /// CMakeLanguageService.TryGetFullExpression): the ENV{...} reference the position is in, up to
+    /// its own "}", and none for a position in a later reference that is not an ENV one.
+    /// </summary>
+    [Fact]
+    public void AnEnvReferenceEndsAtItsOwnBrace()
+    {
+        var service = new CyraTecImpl.CMake.CMakeLanguageService(false);
+        string line = "set(P $ENV{HOME} ${NAME})";
+        Assert.True(service.TryGetFullExpression(line, line.IndexOf("HOME"), out int start, out int end));
+        Assert.Equal("ENV{HOME}", line.Substring(start, end - start));
+        Assert.False(service.TryGetFullExpression(line, line.IndexOf("NAME"), out start, out end));
+    }
 }
