@@ -17,6 +17,17 @@ public class NewLineIndentationTests
         public string TextInRange(SourceRange range, bool clip) => Text[range.InclusiveStart.Line].Substring(range.InclusiveStart.CharOffset);
     }
 
+    // The same lines as the editor hands them to its comment commands, edited in place.
+    class EditableLines : Lines, CppProjectEngine.Interfaces.ISourceFileEditorWithSnippets
+    {
+        public SourceCoordinates Coordinates { get; set; }
+        public void ReplaceTextInRange(SourceRange range, string text) => Text[range.InclusiveStart.Line] = Text[range.InclusiveStart.Line].Substring(0, range.InclusiveStart.CharOffset) + text + Text[range.InclusiveStart.Line].Substring(range.ExclusiveEnd.CharOffset);
+        public TokenSpan GetTokenInfo(SourceCoordinates position) => default(TokenSpan);
+        public int GetPositionOf(SourceCoordinates position) => 0;
+        public SourceCoordinates GetCoordinates(int offset) => default(SourceCoordinates);
+        public void InsertCodeSnippet(string snippet, SourceRange sourceRange) { }
+    }
+
     /// <summary>
     /// The new-line indentation of a C/C++ editor (004's EditorContext, used by 016's
     /// CppEditorAdapter): the previous non-empty line's, one level deeper after "{", and between
@@ -38,5 +49,26 @@ public class NewLineIndentationTests
         editor.Text = new[] { "    if (x) {", "    }" };
         Assert.Equal("    ", file.GetNewLineIndentation(editor, 1, out closingIndent));
         Assert.Equal("        ", closingIndent);
+    }
+
+    /// <summary>
+    /// Uncommenting in a C/C++ editor (016's CppEditorAdapter.AdjustSnippetSpan): with the caret at
+    /// the start of a line and nothing selected, the caret's line is uncommented; a selection that
+    /// ends at column 0 of a later line leaves that line alone.
+    /// </summary>
+    [Fact]
+    public void UncommentingAtTheStartOfALineTakesThatLine()
+    {
+        var file = (EditorContext)FormatterServices.GetUninitializedObject(typeof(EditorContext));
+        var editor = new CppEditorAdapter(null, file);
+        var lines = new EditableLines { Text = new[] { "// int a;", "    // int b;" } };
+
+        var caret = new Microsoft.VisualStudio.TextManager.Interop.TextSpan { iStartLine = 1, iEndLine = 1 };
+        Assert.True(editor.AdjustSnippetSpan(lines, ref caret, false));
+        Assert.Equal(new[] { "// int a;", "     int b;" }, lines.Text);
+
+        var selection = new Microsoft.VisualStudio.TextManager.Interop.TextSpan { iStartLine = 0, iEndLine = 1 };
+        Assert.True(editor.AdjustSnippetSpan(lines, ref selection, false));
+        Assert.Equal(new[] { " int a;", "     int b;" }, lines.Text);
     }
 }
