@@ -38,9 +38,10 @@ internal class MakefileParser : IParser
 
 			for (int i = varStart; i < prefix.Length; i++)
 			{
-				// A non-letter after "$(" gives an empty prefix, not null, so completion is still
-				// offered with no filter. Example: "$(AB" gives "AB", "$(A_B" gives "".
-				if (!char.IsLetter(prefix[i]))
+				// Letters, digits and underscores form the name; any other character after "$("
+				// gives an empty prefix, not null, so completion is still offered with no filter.
+				// Example: "$(A_B" gives "A_B", "$(A) " gives "".
+				if (!char.IsLetterOrDigit(prefix[i]) && prefix[i] != '_')
 					return "";
 			}
 			isExpression = true;
