@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Text.RegularExpressions;
 
 public class MakefileDocument
 {
@@ -690,7 +691,7 @@ public class MakefileDocument
 				else
 					_Separator1 = "";
 
-				string rs = text.Substring(pos + 1);
+				string rs = Regex.Replace(text.Substring(pos + 1), @"[ \t]*\\\r\n[ \t]*", " ");
 				this._Value = rs.Trim();
 				// The whitespace around the value is kept in _Separator2 and _ValWs, so BuildText
 				// gives back the original spacing.
