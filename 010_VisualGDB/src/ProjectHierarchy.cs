@@ -1121,9 +1121,12 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 		var monitorSelection = serviceProvider.GetService(typeof(IVsMonitorSelection)) as IVsMonitorSelection;
 
 		ErrorHandler.ThrowOnFailure(monitorSelection.GetCurrentSelection(out IntPtr ppHier, out uint pitemid, out IVsMultiItemSelect ppMIS, out IntPtr ppSC));
+		if (ppSC != IntPtr.Zero)
+			Marshal.Release(ppSC);
 		if (pitemid != NilItemId && ppHier != IntPtr.Zero)
 		{
 			IVsHierarchy hierarchy = Marshal.GetObjectForIUnknown(ppHier) as IVsHierarchy;
+			Marshal.Release(ppHier);
 			if (pitemid != VSConstants.VSITEMID_SELECTION)
 			{
 				// A single selected item must be known to its hierarchy, because TryGetByID throws
