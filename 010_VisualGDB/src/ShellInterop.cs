@@ -97,6 +97,7 @@ internal sealed class DataObject : IDataObject
         dataAdvise.pAdvSink = adviseSink;
         pdwConnection = dataExchangeAdviseSinkCollection.Add(dataAdvise);
         dataAdvise.dwConnection = pdwConnection;
+        dataExchangeAdviseSinkCollection[pdwConnection] = dataAdvise;
 
         return VSConstants.S_OK;
     }
