@@ -154,9 +154,10 @@ internal sealed class ClipboardDataObject
 
         c = this.eventSinks.Add(statdata);
 
-        // statdata is a struct already copied into the collection, so setting the connection here
-        // does not update the stored entry.
+        // statdata is a struct already copied into the collection, so the entry is stored again
+        // once the connection is set.
         statdata.dwConnection = c;
+        this.eventSinks[c] = statdata;
 
         return VSConstants.S_OK;
     }
