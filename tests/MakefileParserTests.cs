@@ -45,4 +45,16 @@ public class MakefileParserTests : IDisposable
         Assert.Equal(2, fold.source_range.InclusiveStart.Line);
         Assert.Equal(4, fold.source_range.ExclusiveEnd.Line);
     }
+
+    [Fact]
+    public void AVariableNameWithAnUnderscoreIsCompletedByItsTypedPrefix()
+    {
+        string text = "CC_FLAGS := -O2\nCC = gcc\nall:\n\techo $(CC_F";
+        var request = new Request { Input = new ParseInputData(Path.Combine(_Dir, "Makefile"), text, new SourceCoordinates(3, 12), default(TokenSpan), false), Reason = ParseReasonWrapper.Check };
+
+        var result = new Dravidor.LanguageServices.MakefileLanguageService(false).Parser.Parse(request, false);
+
+        var items = result.FileInfo.GetResult(null, request.Input.Caret).Properties.GetItems().Cast<CompletionItemBase>();
+        Assert.Equal(new[] { "CC_FLAGS)" }, items.Select(i => i.Text));
+    }
 }
