@@ -179,10 +179,12 @@ internal class VisualGdbLanguageService : LanguageService, IServiceHost, IVsImme
             if (tip == null)
             {
                 var tipResult = _Backend.Parser.Parse(context, false);
-                // Here source is dereferenced without a null check. The cached result is stored
+                // The result is cached on the source when there is one. The cached result is stored
                 // even when Outline is null, and in that case execution falls through to the
                 // reason switch below.
-                source.Session = tip = tipResult.Outline;
+                tip = tipResult.Outline;
+                if (source != null)
+                    source.Session = tip;
             }
 
             if (tip != null)
@@ -673,10 +675,13 @@ internal class VisualGdbLanguageService : LanguageService, IServiceHost, IVsImme
         if (pCmdWnd == null)
             return VSConstants.E_POINTER;
 
-        if (fInitialEnable != 0)
+        if (fInstall != 0)
         {
+            CommandFilter oldFilter;
+            if (_CommandFilters.TryGetValue(pCmdWnd, out oldFilter) && oldFilter != null)
+                oldFilter.Dispose();
             var filter = new CommandFilter(this, pCmdWnd);
-            // Installing again for the same window replaces the old filter without disposing it.
+            // Installing again for the same window disposes and replaces the old filter.
             _CommandFilters[pCmdWnd] = filter;
         }
         else
