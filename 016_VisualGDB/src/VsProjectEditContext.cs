@@ -644,11 +644,10 @@ class VsProjectEditContext : IProjectEditContext, IDisposable
                 {
                     Progress.Progress++;
                     Progress.CurrentFileName = Path.GetFileName(fa.ShortPath);
-                    if (!DryRun)
+                    if (existingFiles.TryGetValue(Path.GetFullPath(fa.FullPath.Replace('\\', '/')), out var existing))
+                        existing.SkipRemoval = true;
+                    else if (!DryRun)
                     {
-                        if (existingFiles.TryGetValue(Path.GetFullPath(fa.FullPath.Replace('\\', '/')), out var existing))
-                            existing.SkipRemoval = true;
-                        else
                         {
                             try
                             {
