@@ -41,8 +41,9 @@ namespace VisualGDBTestExtensionShared
             // instance.
             _PermanentPipeID = Environment.GetEnvironmentVariable("VISUALGDB_TEST_REPORTING_PIPE_ID");
 
-            var key = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Dravidor\\VisualGDB\\Settings");
-            object value = key?.GetValue("ExtraVerboseTestExecutorLogging");
+            object value;
+            using (var key = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Dravidor\\VisualGDB\\Settings"))
+                value = key?.GetValue("ExtraVerboseTestExecutorLogging");
             // Only a positive DWORD value turns logging on; a missing key, a string or zero leaves
             // it off.
             if(value is int && (int)value > 0)
@@ -272,12 +273,12 @@ namespace VisualGDBTestExtensionShared
 
                 if (pkt == null)
                 {
-                    // A test that failed but never sent an end packet is still completed; one with
-                    // no failure details is dropped silently.
-                    if (result != null && !failureDetails.IsNullOrEmpty())
+                    // A test that started but never sent an end packet is still completed and
+                    // reported as failed.
+                    if (result != null)
                     {
                         queuedTests.Remove(currentTest);
-                        ReportTestCompletion(frameworkHandle, outcome, failureDetails, currentTest, result);
+                        ReportTestCompletion(frameworkHandle, TestReportingProtocolReader.TestOutcome.Failed, failureDetails, currentTest, result);
                         currentTest = default(CallFrame);
                         result = null;
                     }
