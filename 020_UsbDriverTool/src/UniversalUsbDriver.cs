@@ -42,7 +42,7 @@ namespace UsbDriverTool{
 		[XmlIgnore]
 		public static bool SignDriversUsingTemporaryCertificate {
 			get {
-				var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Dravidor\UsbDriverTool");
+				using (var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Dravidor\UsbDriverTool"))
 				if (key != null)
 				{
 					var val = key.GetValue("SignGeneratedDrivers");
@@ -54,7 +54,8 @@ namespace UsbDriverTool{
 				return true;
 			}
 			set {
-				Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Dravidor\UsbDriverTool").SetValue("SignGeneratedDrivers", value ? 1 : 0);
+				using (var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Dravidor\UsbDriverTool"))
+					key.SetValue("SignGeneratedDrivers", value ? 1 : 0);
 			}
 		}
 
@@ -253,7 +254,7 @@ namespace UsbDriverTool{
 			
 			string deviceId = deviceEntry.Device.DeviceID;
 
-			using (devSet)
+			try
 			{
 				var deviceInfo = devSet.TryLookupDeviceById(deviceId);
 				if (deviceInfo == null)
@@ -311,10 +312,17 @@ namespace UsbDriverTool{
 						throw new Exception($"Cannot find {deviceId}. Please unplug the device and plug it back.");
 				}
 
+				if (!driverReady)
+					throw new Exception($"The driver did not become available for {deviceId}.");
+
 				devSet.InstallSpecificDriverForDevice(deviceInfo, driverInfo, parentWindow);
 				// Runs after the install, with no ID, so every older package from this tool is
 				// removed and Windows cannot prefer one of them later.
 				CleanupUnusedInfFiles();
+			}
+			finally
+			{
+				devSet.Dispose();
 			}
 		}
 	}
