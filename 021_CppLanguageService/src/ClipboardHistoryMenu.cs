@@ -310,6 +310,9 @@ class ClipboardHistoryMenu
 
 		// Pre-selects the second item, because the first one matches the current clipboard.
 		ctx.Opening += new CancelEventHandler((q, e) => _SelectFirstItem(q, e));
+		// Releases the popup once the current message has been handled, so that click handlers
+		// still reach their parent menu.
+		ctx.Closed += new ToolStripDropDownClosedEventHandler((q, e) => ctx.BeginInvoke(new MethodInvoker(ctx.Dispose)));
 		ctx.Show(x, y);
 		return true;
 	}
