@@ -285,7 +285,7 @@ public override bool IsFunctionLike(int index)
 public int ComputeKindMask()
 	{
 	int mask = 0;
-	for (int i = 0; i < xmlInfo.Items.Length; i++)
+	for (int i = 0; i < xmlInfo.Items.Length + dummyVector.Length; i++)
 		mask |= 1 << GetItemKindValue(i);
 
 	// Bit 0 is set for the synthetic entries.
