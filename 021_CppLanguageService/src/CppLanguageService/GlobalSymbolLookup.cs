@@ -366,7 +366,11 @@ namespace CppLanguageService
                 if (_PendingSelectedFQN == null || !SelectItemByFQN(_PendingSelectedFQN))
                     ApplyFilter(LookupFlags.None);
             }
-            catch { }
+            catch (Exception ex)
+            {
+                Exception = ex;
+                ApplyFilter(LookupFlags.None);
+            }
         }
 
         public bool IsReady => Status == null;
