@@ -100,7 +100,7 @@ internal class CppSourceEditor : ISourceFile, IDisposable
                 {
                     TokenInfo c1 = MapPositionIfPossible(buffer);
                     TokenClassifier classifier = TokenClassifier.c;
-                    if (classifier.v(c1.c) && BackgroundWork.u1.q1().b4())
+                    if (classifier.v(c1.c) && BackgroundWork.u1.q1()?.b4() == true)
                         return 3;
                     return 0;
                 }
