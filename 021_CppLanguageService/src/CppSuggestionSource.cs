@@ -331,10 +331,10 @@ internal partial class MemberCompletionSource : CompletionSourceBase
     public int ComputeKindMask()
     {
         int mask = 0;
-        // The loop passes raw suggestion positions to GetKindCode, which treats the first
-        // _extraItems.Length of them as synthetic entries.
+        // The loop shifts suggestion positions past the synthetic entries before passing them to
+        // GetKindCode, which expects an index into the combined list.
         for (int i = 0; i < _suggestions.g.Length; i++)
-            mask |= 1 << GetKindCode(i);
+            mask |= 1 << GetKindCode(i + _extraItems.Length);
 
         if (_extraItems.Length != 0)
             mask |= 1;
