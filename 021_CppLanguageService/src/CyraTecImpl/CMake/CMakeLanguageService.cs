@@ -11,8 +11,8 @@ namespace CyraTecImpl.CMake
 			_Parser = new CMakeParser (this);
 			_Commenter = new CommentSettings
 			{
-				BlockEnd = "#",
-				UsesBlockComments = true,
+				LineStart = "#",
+				UsesLineComments = true,
 			};
 
 			// Sized from the enum's member count; RegisterColor stores each entry at its numeric
