@@ -30,6 +30,7 @@ public class EngineSelectionDialog : FormBase
 	{
 		base.OnShown(e);
 		rbClang.Checked = rbVax.Checked = false;
+		button1.Enabled = false;
 	}
 
 	public bool ClangSelected { get { return rbClang.Checked; } set { rbClang.Checked = value; } }
@@ -111,6 +112,7 @@ public class EngineSelectionDialog : FormBase
 		this.rbVax.TabStop = true;
 		this.rbVax.Text = "Use Visual Assist X + native VS engine. GCC-specific code may produce error messages.";
 		this.rbVax.UseVisualStyleBackColor = true;
+		this.rbVax.CheckedChanged += new System.EventHandler(this.rb_CheckedChanged);
 		// 
 		// label3
 		// 
