@@ -279,9 +279,8 @@ partial class IncludeCompletionSource : ye1
         try
         {
             insertedText = null;
-            // An index equal to entries.Count passes this check and would throw below; the catch
-            // then returns false.
-            if (index < 0 || index > entries.Count || matchFlags == 0)
+            // Out-of-range indexes and empty matches are rejected without committing.
+            if (index < 0 || index >= entries.Count || matchFlags == 0)
                 return false;
 
             IncludeEntry entry = entries[index];
