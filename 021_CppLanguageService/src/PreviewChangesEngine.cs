@@ -701,16 +701,20 @@ class PreviewChangesEngine : IVsPreviewChangesEngine, IVsTextMarkerClient
 			return _VSTREESTATECHANGEREFRESH.TSCR_NONE;
 		}
 
+		IPreviewItem[] m_Children;
+
 		public IPreviewItem[] Children
 		{
 			get
 			{
+				if (m_Children != null)
+					return m_Children;
 				// For macros and macro arguments, references with incompatible names are left out
 				// of the list altogether. For other kinds they are shown with a warning icon.
 				if (m_Kind == SymbolKind.Macro || m_Kind == SymbolKind.MacroArgument)
-					return DelegateHelpers.ToArray(DelegateHelpers.MapWhere<ReferenceChange, ChangeItem>(m_References.Value, new DelegateHelpers.Converter<ReferenceChange, ChangeItem>(CreateItem), r => !r.IsIncompatibleName));
+					return m_Children = DelegateHelpers.ToArray(DelegateHelpers.MapWhere<ReferenceChange, ChangeItem>(m_References.Value, new DelegateHelpers.Converter<ReferenceChange, ChangeItem>(CreateItem), r => !r.IsIncompatibleName));
 
-				return DelegateHelpers.Map(m_References.Value.ToArray(), new DelegateHelpers.Converter<ReferenceChange, ChangeItem>(CreateItem));
+				return m_Children = DelegateHelpers.Map(m_References.Value.ToArray(), new DelegateHelpers.Converter<ReferenceChange, ChangeItem>(CreateItem));
 			}
 		}
 
@@ -771,11 +775,13 @@ class PreviewChangesEngine : IVsPreviewChangesEngine, IVsTextMarkerClient
 			return _VSTREESTATECHANGEREFRESH.TSCR_NONE;
 		}
 
+		IPreviewItem[] m_Children;
+
 		public IPreviewItem[] Children
 		{
 			get
 			{
-				return DelegateHelpers.Map(DelegateHelpers.ToArray(m_Group.FileReferences), new DelegateHelpers.Converter<KeyValuePair<string, List<ReferenceChange>>, FileGroupItem>(CreateFileItem));
+				return m_Children ?? (m_Children = DelegateHelpers.Map(DelegateHelpers.ToArray(m_Group.FileReferences), new DelegateHelpers.Converter<KeyValuePair<string, List<ReferenceChange>>, FileGroupItem>(CreateFileItem)));
 			}
 		}
 
