@@ -457,7 +457,7 @@ partial class SymbolCompletionSource : ye1
     {
         int mask = 0;
         for (int i = 0; i < Source.e.Length; i++)
-            mask |= 1 << GetItemKind(i);
+            mask |= 1 << GetItemKind(i + PrefixItems.Length);
         if (PrefixItems.Length != 0)
             mask |= 1;
         return mask;
