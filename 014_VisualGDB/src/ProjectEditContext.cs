@@ -644,16 +644,16 @@ internal class ProjectEditContext : IProjectEditContext, IDisposable
 					progress.Progress++;
 					progress.CurrentFileName = Path.GetFileName(file.RelativePath);
 
+					// Files already present are left alone and marked matched, so a replace
+					// does not delete them later.
+					if (existing.TryGetValue(Path.GetFullPath(file.FullPath.Replace('\\', '/')), out var eFile))
+					{
+						eFile.IsMatched = true;
+						continue;
+					}
+
 					if (!_Replace)
 					{
-						// Files already present are left alone and marked matched, so a replace
-						// does not delete them later.
-						if (existing.TryGetValue(Path.GetFullPath(file.FullPath.Replace('\\', '/')), out var eFile))
-						{
-							eFile.IsMatched = true;
-							continue;
-						}
-
 						try
 						{
 							VCFile added = null;
