@@ -60,6 +60,27 @@ public class TestAdapterTests
     }
 
     /// <summary>
+    /// A test whose program exits before the test's end packet is completed as failed, not
+    /// reported as skipped with the tests that never started.
+    /// </summary>
+    [Fact]
+    public void TestWhoseProgramExitsBeforeItsEndIsReportedFailed()
+    {
+        string dir = Path.Combine(Path.GetTempPath(), "adapter-" + Path.GetRandomFileName());
+        Directory.CreateDirectory(dir);
+        string container = LauncherTests.CreateTestProject(dir);
+        string program = Path.Combine(dir, "tests.c");
+        File.WriteAllText(program, File.ReadAllText(program).Replace("report_failure(\"5 - 3 is not 3\");", "exit(1);"));
+        Process.Start(new ProcessStartInfo("gcc", "-g -O0 -o tests tests.c") { WorkingDirectory = dir, UseShellExecute = false }).WaitForExit();
+        var handle = new RecordingHandle();
+
+        new VisualGDBTestExecutor().RunTests(new[] { container }, null, handle);
+
+        Assert.Contains(handle.Results, r => r.TestCase.DisplayName == "Addition" && r.Outcome == TestOutcome.Passed);
+        Assert.Contains(handle.Results, r => r.TestCase.DisplayName == "Subtraction" && r.Outcome == TestOutcome.Failed);
+    }
+
+    /// <summary>
     /// The README's command: the test platform's console from NuGet, under Mono, loads the adapter
     /// from its folder, discovers the tests of a test container and runs them.
     /// </summary>
