@@ -27,14 +27,14 @@ public class EngineSelectionDialog : DpiAwareForm
          // Clears both choices each time the dialog is shown so the user must pick one; Continue
          // stays disabled until a radio button is checked.
          rbClang.Checked = rbVax.Checked = false;
+         button1.Enabled = false;
      }
 
      public bool UseClangEngine { get { return rbClang.Checked; } set { rbClang.Checked = value; } }
 
      private void rbClang_CheckedChanged(object sender, EventArgs e)
      {
-         // Only rbClang is wired to this handler, but radio buttons in one container uncheck each
-         // other, so any change to either button raises this event.
+         // Both radio buttons are wired to this handler, so checking either one enables Continue.
          button1.Enabled = rbClang.Checked || rbVax.Checked;
      }
 
@@ -114,6 +114,7 @@ public class EngineSelectionDialog : DpiAwareForm
          this.rbVax.TabStop = true;
          this.rbVax.Text = "Use Visual Assist X + native VS engine. GCC-specific code may produce error messages.";
          this.rbVax.UseVisualStyleBackColor = true;
+         this.rbVax.CheckedChanged += new System.EventHandler(this.rbClang_CheckedChanged);
          // 
          // label3
          // 
