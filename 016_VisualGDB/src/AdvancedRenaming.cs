@@ -630,17 +630,21 @@ internal class RenamePreview : IVsPreviewChangesEngine, IVsTextMarkerClient
             return _VSTREESTATECHANGEREFRESH.TSCR_NONE;
         }
 
+        IPreviewItem[] m_Children;
+
         public IPreviewItem[] Children
         {
             get
             {
+                if (m_Children != null)
+                    return m_Children;
                 // Declaration and reference groups hide mismatched names. Every other group kind
                 // lists all of its entries, including the mismatches that are flagged with a
                 // warning icon.
                 if (m_Mode == SymbolKind.Declaration || m_Mode == SymbolKind.Reference)
-                    return ArrayComparer.ToArrayCopy(ArrayComparer.SelectWhereLazy<RenameContext.ReferenceEntry, ReferenceItem>(m_File.Value, CreateItem, x => !x.IsNameMismatch));
+                    return m_Children = ArrayComparer.ToArrayCopy(ArrayComparer.SelectWhereLazy<RenameContext.ReferenceEntry, ReferenceItem>(m_File.Value, CreateItem, x => !x.IsNameMismatch));
 
-                return ArrayComparer.SelectToArray<RenameContext.ReferenceEntry, ReferenceItem>(m_File.Value.ToArray(), CreateItem);
+                return m_Children = ArrayComparer.SelectToArray<RenameContext.ReferenceEntry, ReferenceItem>(m_File.Value.ToArray(), CreateItem);
             }
         }
 
@@ -683,8 +687,10 @@ internal class RenamePreview : IVsPreviewChangesEngine, IVsTextMarkerClient
             return _VSTREESTATECHANGEREFRESH.TSCR_NONE;
         }
 
-        public IPreviewItem[] Children => ArrayComparer.SelectToArray<KeyValuePair<string, List<RenameContext.ReferenceEntry>>, FileItem>(
-            ArrayComparer.ToArrayCopy<KeyValuePair<string, List<RenameContext.ReferenceEntry>>>(m_Source.Files), CreateFileItem);
+        IPreviewItem[] m_Children;
+
+        public IPreviewItem[] Children => m_Children ?? (m_Children = ArrayComparer.SelectToArray<KeyValuePair<string, List<RenameContext.ReferenceEntry>>, FileItem>(
+            ArrayComparer.ToArrayCopy<KeyValuePair<string, List<RenameContext.ReferenceEntry>>>(m_Source.Files), CreateFileItem));
 
         FileItem CreateFileItem(KeyValuePair<string, List<RenameContext.ReferenceEntry>> file)
         {
