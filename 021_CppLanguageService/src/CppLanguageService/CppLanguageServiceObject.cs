@@ -420,7 +420,7 @@ namespace CppLanguageService
                 if (url == null)
                     return default;
 
-                return new DocumentationSummary { URL = url, ShortLabel = _Catalog?.ShortLabel, LongLabel = _Catalog?.LongLabel };
+                return new DocumentationSummary { URL = url, ShortLabel = catalog.ShortLabel, LongLabel = catalog.LongLabel };
             }
 
             /// <summary>
