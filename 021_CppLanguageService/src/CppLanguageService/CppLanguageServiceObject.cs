@@ -692,10 +692,10 @@ namespace CppLanguageService
             ErrorImageListProvider = new ErrorImageProvider();
             Commenter = new CommentSettings()
             {
-                BlockEnd = "//",
+                BlockEnd = "*/",
                 UsesBlockComments = true,
                 BlockStart = "/*",
-                LineComment = "*/"
+                LineComment = "//"
             };
             // Size 31 must be at least the highest ColorableItemKind value in use, because of the
             // kind-1 indexing in the Register methods.
