@@ -786,7 +786,7 @@ namespace CppLanguageService
 				if (url == null)
 					return new DocumentationSummary();
 
-				return new DocumentationSummary { URL = url, ShortLabel = _Catalog?.ShortLabel, LongLabel = _Catalog?.LongLabel };
+				return new DocumentationSummary { URL = url, ShortLabel = catalog.ShortLabel, LongLabel = catalog.LongLabel };
 			}
 
 			private void UpdateThreadBody()
