@@ -763,7 +763,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 		private VisualGDBPackageCommon package;
 		private readonly IProjectServiceHostFeatures ide;
 		private readonly WebClientWrapper webClient = new WebClientWrapper();
-		private readonly s05 statusBar = new NullStatusBar();
+		private readonly IStatusBarControl statusBar = new NullStatusBar();
 
 		public GuiHostImpl(EnvDTE.DTE dte, VisualGDBPackageCommon package, VisualGDBServices services)
 		{
@@ -795,7 +795,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 			get { return ide; }
 		}
 
-		public s05 StatusBar
+		public IStatusBarControl StatusBar
 		{
 			get { return statusBar; }
 		}
@@ -830,14 +830,14 @@ internal partial class AddIn : StartupProjectController, IDisposable
 			return package.ShowToolWindow<Ty>();
 		}
 
-		public gh OpenVirtualDocument(by1 document)
+		public IVirtualDocumentContext OpenVirtualDocument(VirtualDocumentFactory factory)
 		{
 			throw new NotSupportedException();
 		}
 
-		private class NullStatusBar : s05
+		private class NullStatusBar : IStatusBarControl
 		{
-			public void SetStatusText(string text, su4 progress = null)
+			public void SetStatusText(string text, StatusBarIcon icon = null)
 			{
 			}
 		}

@@ -4,7 +4,7 @@ namespace GardaTec
 	/// What a virtual document is opened from (AddIn.GuiHostImpl.OpenVirtualDocument); no file reads a
 	/// member of it, so it declares none.
 	/// </summary>
-	public interface by1
+	public interface VirtualDocumentFactory
 	{
 	}
 }
