@@ -31,7 +31,7 @@ using VisualGDB.Backend.Subsystems;
 
 internal partial class AddIn : StartupProjectController, IDisposable
 {
-	internal static q15 SharedState = new q15();
+	internal static CommandSharedState SharedState = new CommandSharedState();
 
 	public int LoadNestingDepth
 	{

@@ -4,7 +4,7 @@ namespace VisualGDB.Add_In
 	/// The state that the add-in's commands share (AddIn.SharedState); no file reads a member of it,
 	/// so it declares none.
 	/// </summary>
-	internal class q15
+	internal class CommandSharedState
 	{
 	}
 }
