@@ -308,7 +308,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 		return new PathSegments(fallbackSettings, null, null, PathSegments.ContextKind.Default, default(ContextFlags), LaunchSettingsFactory.CreateProjectInfo(WrapProject(project, true), false), null);
 	}
 
-	private void RunLoadTimeChecks(EnvDTE.Project project, CMakeProjectModel presets, oo1 checkContext)
+	private void RunLoadTimeChecks(EnvDTE.Project project, CMakeProjectModel presets, ValidationBatch checkContext)
 	{
 		// Checks are skipped while load suppression is active or while a wizard build is running.
 		if (LoadSuppressionCount != 0 || ProjectWizardBase.BuildFlags != 0)
@@ -316,21 +316,21 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
 		// A real project takes priority over presets. When both are null, there is nothing to
 		// check.
-		t63 checks;
+		ProjectLoadedValidator checks;
 		if (project != null)
-			checks = new t63.i(WrapProject(project, true), checkContext);
+			checks = new ProjectLoadedValidator.DteProjectValidator(WrapProject(project, true), checkContext);
 		else if (presets != null)
-			checks = new t63.h(presets, checkContext);
+			checks = new ProjectLoadedValidator.ProjectModelValidator(presets, checkContext);
 		else
 			return;
 
-		// The check object is disposed even when d() throws. The exception is only logged, so a
+		// The check object is disposed even when Run() throws. The exception is only logged, so a
 		// failing check never breaks project loading.
 		using (checks)
 		{
 			try
 			{
-				checks.d();
+				checks.Run();
 			}
 			catch (Exception ex)
 			{
@@ -539,7 +539,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 	private class CommandHandlers : IDisposable
 	{
 		private readonly AddIn owner;
-		private oo1 pendingChecks;
+		private ValidationBatch pendingChecks;
 
 		public CommandHandlers(AddIn owner)
 		{
@@ -555,10 +555,10 @@ internal partial class AddIn : StartupProjectController, IDisposable
 			CMakeProjectModel presets = project;
 			if (presets != null)
 			{
-				// One oo1 collects results across every project loaded in one batch. It is created
+				// One ValidationBatch collects results across every project loaded in one batch. It is created
 				// lazily on the first project and flushed in OnLoadCompleted.
 				if (pendingChecks == null)
-					pendingChecks = new oo1();
+					pendingChecks = new ValidationBatch();
 				owner.RunLoadTimeChecks(null, presets, pendingChecks);
 			}
 		}
@@ -566,7 +566,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 		private void OnProjectLoading(EnvDTE.Project project)
 		{
 			if (pendingChecks == null)
-				pendingChecks = new oo1();
+				pendingChecks = new ValidationBatch();
 			owner.RunLoadTimeChecks(project, null, pendingChecks);
 		}
 
@@ -577,7 +577,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 			// kept for a later completion.
 			if (owner.pendingBuilds == 0)
 			{
-				pendingChecks?.f();
+				pendingChecks?.Complete();
 				pendingChecks = null;
 			}
 		}

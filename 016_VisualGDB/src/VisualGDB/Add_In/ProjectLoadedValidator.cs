@@ -6,15 +6,15 @@ using VisualGDB.Interfaces.Plugins;
 namespace VisualGDB.Add_In
 {
 	/// <summary>
-	/// The project-load checks of one loaded project (AddIn.RunLoadTimeChecks): d() runs the checks
+	/// The project-load checks of one loaded project (AddIn.RunLoadTimeChecks): Run() runs the checks
 	/// that the plug-in of the project's subsystem names for its settings
 	/// (ISettingsResolver.ResolveSettings) against the project's context, and each problem that a
-	/// check binds goes to the batch (oo1) that the add-in presents when loading has ended. i is a
-	/// project of the IDE's own kind, h a project that the package's own project node loads.
+	/// check binds goes to the batch (ValidationBatch) that the add-in presents when loading has ended. DteProjectValidator is a
+	/// project of the IDE's own kind, ProjectModelValidator a project that the package's own project node loads.
 	/// </summary>
-	internal abstract class t63 : IDataSourceContext, IDisposable
+	internal abstract class ProjectLoadedValidator : IDataSourceContext, IDisposable
 	{
-		readonly oo1 _Batch;
+		readonly ValidationBatch _Batch;
 		readonly Dictionary<Type, DataSourceItem> _Items = new Dictionary<Type, DataSourceItem>();
 		bool _Bound;
 
@@ -23,7 +23,7 @@ namespace VisualGDB.Add_In
 		/// </summary>
 		protected PathSegments OwnedProject;
 
-		protected t63(oo1 batch)
+		protected ProjectLoadedValidator(ValidationBatch batch)
 		{
 			_Batch = batch;
 		}
@@ -39,7 +39,7 @@ namespace VisualGDB.Add_In
 		/// <summary>
 		/// Runs the checks; one that throws is logged, and the others still run.
 		/// </summary>
-		public void d()
+		public void Run()
 		{
 			VisualGDBProjectSettings2 settings = Project?.ProjectSettings;
 			ISettingsResolver plugin = settings == null ? null : ConfigurationLocator.Locate<ISettingsResolver>(settings.Project, false);
@@ -94,12 +94,12 @@ namespace VisualGDB.Add_In
 		/// A project of the IDE's own kind: its settings as it stores them, and the project file as
 		/// the IDE holds it.
 		/// </summary>
-		public class i : t63
+		public class DteProjectValidator : ProjectLoadedValidator
 		{
 			readonly BuildTarget3 _Source;
 			readonly PathSegments _Project;
 
-			public i(IProjectInfo project, oo1 batch) : base(batch)
+			public DteProjectValidator(IProjectInfo project, ValidationBatch batch) : base(batch)
 			{
 				_Source = new BuildTarget3(project.FullName, VCProjectAdapter.FromNativeProject(project.NativeProject));
 				using (IVisualGDBPackageWrapper settings = project.OpenSettings(false))
@@ -118,12 +118,12 @@ namespace VisualGDB.Add_In
 		/// A project that the package's project node loads: its model, and the model's context (or
 		/// one made from its settings before the model has loaded its code model).
 		/// </summary>
-		public class h : t63
+		public class ProjectModelValidator : ProjectLoadedValidator
 		{
 			readonly CMakeProjectModel _Target;
 			readonly PathSegments _Project;
 
-			public h(CMakeProjectModel project, oo1 batch) : base(batch)
+			public ProjectModelValidator(CMakeProjectModel project, ValidationBatch batch) : base(batch)
 			{
 				_Target = project;
 				_Project = (project as BuildSystemBase)?.ProjectContext;
