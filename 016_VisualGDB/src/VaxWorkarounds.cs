@@ -6,11 +6,11 @@ using System;
 /// the host side: that extension is another product inside the host program, so nothing is hooked
 /// and no error is reported.
 /// </summary>
-internal class gd5
+internal class VaxWorkarounds
 {
-	static readonly gd5 s_Instance = new gd5();
+	static readonly VaxWorkarounds s_Instance = new VaxWorkarounds();
 
-	public static gd5 c()
+	public static VaxWorkarounds GetInstance()
 	{
 		return s_Instance;
 	}
@@ -18,7 +18,7 @@ internal class gd5
 	/// <summary>
 	/// The error text of a failed install, or null.
 	/// </summary>
-	public string b(EnvDTE.DTE dte, IntPtr mainWindow)
+	public string Install(EnvDTE.DTE dte, IntPtr mainWindow)
 	{
 		return null;
 	}
