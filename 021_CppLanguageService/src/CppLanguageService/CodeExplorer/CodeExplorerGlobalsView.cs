@@ -807,7 +807,7 @@ namespace CppLanguageService.CodeExplorer
                 );
         }
 
-        public void DisableOnBusy(string text, fa1 state)
+        public void DisableOnBusy(string text, CodeDatabaseBusyState state)
         {
             IsEnabled = false;
         }
