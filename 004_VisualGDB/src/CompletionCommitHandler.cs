@@ -95,7 +95,7 @@ public class CompletionCommitHandler : TabKeyHandler, IPreviewGenerator
 
 	/// <summary>
 	/// The bracket that follows a committed function ('(') or template ('<'). The engine's kinds
-	/// are clang's cursor kinds (Shell's ErrorCode), which 021's copy of this commit (ni1.cs) names:
+	/// are clang's cursor kinds (Shell's ErrorCode), which 021's copy of this commit (SymbolCompletionSource.cs) names:
 	/// Code8 FunctionDecl, Code21 CXXMethod, Code30 FunctionTemplate, Code31 ClassTemplate.
 	/// </summary>
 	char GetBracket(ErrorCode kind, char commitChar)
