@@ -5,7 +5,7 @@ using MeldeTia.Tools;
 /// Routes a parsed option to the rewriter registered under the option's label; labels are unique
 /// keys, case-sensitive per the default dictionary comparer.
 /// </summary>
-public class StatementRouter<_Statement, _NewStatementArgs> : mm where _Statement : ComponentReference
+public class StatementRouter<_Statement, _NewStatementArgs> : StatementRouterBase where _Statement : ComponentReference
 {
     public readonly IEnumerable<ParserSetting> Exceptions;
     private readonly InputSource[] _Plugins;

@@ -2,6 +2,6 @@
 /// The common base of the rule tables built from rule definitions (the statement routers), so
 /// that tables of different statement types can be held side by side.
 /// </summary>
-public abstract class mm
+public abstract class StatementRouterBase
 {
 }
