@@ -35,7 +35,7 @@ internal class CommandLineRunner
 			int iteration = 0;
 			while (true)
 			{
-				nk4.d(AppHost.k2.f(), "uname", "-a", flags, true);
+				WslCommandRunner.Run(AppHost.k2.f(), "uname", "-a", flags, true);
 				Console.WriteLine(string.Format("+[{0}]", iteration));
 				iteration++;
 			}
@@ -289,7 +289,7 @@ internal class CommandLineRunner
 							return 0;
 						}
 
-						zv4.c(client, ssh, null, false);
+						SshTerminalLauncher.Launch(client, ssh, null, false);
 						return 0;
 					}
 				}
