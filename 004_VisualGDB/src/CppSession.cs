@@ -271,7 +271,7 @@ public class CppSession : DisposableBase {
 	public void SetFileType(string path, bool useMemory = true) {
 		path = NormalizePath(path);
 		try {
-			this.engine.l(path, (ou5)(useMemory ? 0 : 1));
+			this.engine.l(path, (NativeFileStorage)(useMemory ? 0 : 1));
 		}
 		catch {
 		}
@@ -293,7 +293,7 @@ public class CppSession : DisposableBase {
 
 			// Callers pass zero-based positions; the engine takes one-based ones, so line 0,
 			// column 4 is sent as 1, 5.
-			using (CppSession.ReleaseGuard<vt4> p2 = Guard(p.Value.f_2(file, line + 1, column + 1, (CompletionFlags)detail, null, null, 0, qualifiedSymbol))) {
+			using (CppSession.ReleaseGuard<IPositionQueryResult> p2 = Guard(p.Value.f_2(file, line + 1, column + 1, (CompletionFlags)detail, null, null, 0, qualifiedSymbol))) {
 				if (p2 == null) {
 					return null;
 				}
@@ -369,7 +369,7 @@ public class CppSession : DisposableBase {
 				return null;
 			}
 
-			using (CppSession.ReleaseGuard<vt4> fileWithDetail = Guard(cpp.Value.f_2(file, line + 1, column + 1, (CompletionFlags)detail, prefix, sourceContents, prefixBytes, exportSymbolName))) {
+			using (CppSession.ReleaseGuard<IPositionQueryResult> fileWithDetail = Guard(cpp.Value.f_2(file, line + 1, column + 1, (CompletionFlags)detail, prefix, sourceContents, prefixBytes, exportSymbolName))) {
 				if (fileWithDetail == null) {
 					return null;
 				}
@@ -428,7 +428,7 @@ public class CppSession : DisposableBase {
 			}
 
 			// Bit 1024 is always added to the caller's detail flags for range queries.
-			using (CppSession.ReleaseGuard<vt4> fileWithDetail = Guard(cpp.Value.f_2(fileName, line + 1, column + 1, (CompletionFlags)(detail | 1024), qualifiedSymbol, null, 0, diskPath))) {
+			using (CppSession.ReleaseGuard<IPositionQueryResult> fileWithDetail = Guard(cpp.Value.f_2(fileName, line + 1, column + 1, (CompletionFlags)(detail | 1024), qualifiedSymbol, null, 0, diskPath))) {
 				if (fileWithDetail == null) {
 					return default(CppSession.SymbolRange);
 				}
@@ -448,10 +448,10 @@ public class CppSession : DisposableBase {
 	public override void Dispose() {
 		this.eventRelay.ReportCompleted();
 		this.engine.r();
-		r26.a(this.sourceManager, true);
+		NativeObjectReleaser.Release(this.sourceManager, true);
 		this.sourceManager = null;
 		this.eventRelay.Dispose();
-		r26.a(this.engine, true);
+		NativeObjectReleaser.Release(this.engine, true);
 		this.engine = null;
 		base.Dispose();
 	}
@@ -476,7 +476,7 @@ public class CppSession : DisposableBase {
 			unit.a_2(lines != null, (lines == null) ? 0 : lines.Length, lines);
 		}
 		finally {
-			r26.a(unit, true);
+			NativeObjectReleaser.Release(unit, true);
 		}
 
 		return true;
@@ -529,7 +529,7 @@ public class CppSession : DisposableBase {
 		}
 		finally {
 			if (cpp != null) {
-				r26.a(cpp, true);
+				NativeObjectReleaser.Release(cpp, true);
 			}
 		}
 
@@ -603,7 +603,7 @@ public class CppSession : DisposableBase {
 				flags |= CompletionFlags.r;
 			}
 
-			using (CppSession.ReleaseGuard<vt4> p2 = Guard(p.Value.f_2(file, line + 1, column + 1, flags, null, null, 0, qualifiedSymbol))) {
+			using (CppSession.ReleaseGuard<IPositionQueryResult> p2 = Guard(p.Value.f_2(file, line + 1, column + 1, flags, null, null, 0, qualifiedSymbol))) {
 				if (p2 == null) {
 					return default(SymbolQuery);
 				}
@@ -644,7 +644,7 @@ public class CppSession : DisposableBase {
 			}
 			finally {
 				if (ownsGraph && graph != null) {
-					r26.a(graph, true);
+					NativeObjectReleaser.Release(graph, true);
 				}
 			}
 		}
@@ -703,7 +703,7 @@ public class CppSession : DisposableBase {
 			return array;
 		}
 		finally {
-			r26.a(cz, true);
+			NativeObjectReleaser.Release(cz, true);
 		}
 	}
 
@@ -793,7 +793,7 @@ public class CppSession : DisposableBase {
 	}
 
 	internal static CppSession.SymbolInfo[] ReadSymbols(mb3 tuIterator, int index, out bool mainFile) {
-		s22 s = null;
+		IFileParseResult s = null;
 		System.Collections.Generic.List<CppSession.SymbolInfo> list = new System.Collections.Generic.List<CppSession.SymbolInfo>();
 		try {
 			// mainFile is assigned before any return because it is an out parameter.
@@ -820,7 +820,7 @@ public class CppSession : DisposableBase {
 		}
 		finally {
 			if (s != null) {
-				r26.a(s, true);
+				NativeObjectReleaser.Release(s, true);
 			}
 		}
 	}
@@ -833,7 +833,7 @@ public class CppSession : DisposableBase {
 		}
 
 		mb3 mb = this.sourceManager.c_2(array, array.Length);
-		pj3 pj = this.eventRelay.RunParse(options, mb, updatedParams);
+		IParseTracker pj = this.eventRelay.RunParse(options, mb, updatedParams);
 		if (pj == null) {
 			return null;
 		}
@@ -841,14 +841,14 @@ public class CppSession : DisposableBase {
 		return new CppSession.TranslationUnitResult(this, pj, mb, filesInVirtualDir.Length);
 	}
 
-	internal pj3 ParseSource(re1 offlineParser, ActivityState options, out s23 unit) {
+	internal IParseTracker ParseSource(IOfflineParser offlineParser, ActivityState options, out IInMemorySource unit) {
 		unit = this.sourceManager.a_2();
-		zi1 zi = re5.b<zi1>(unit);
+		IParseInput zi = NativeInterfaces.Query<IParseInput>(unit);
 		try {
 			return this.eventRelay.RunParse(options, zi, new DiagnosticMessage(Severity.Info, null) { b = offlineParser });
 		}
 		finally {
-			re5.a(zi);
+			NativeInterfaces.Release(zi);
 		}
 	}
 
@@ -891,7 +891,7 @@ public class CppSession : DisposableBase {
 		}
 
 		mb3 mb = this.sourceManager.b_2(files.Length, array, array2);
-		pj3 pj = this.eventRelay.RunParse(options, mb, updatedParams);
+		IParseTracker pj = this.eventRelay.RunParse(options, mb, updatedParams);
 		if (pj == null) {
 			return null;
 		}
@@ -1036,7 +1036,7 @@ public class CppSession : DisposableBase {
 
 		public void Dispose() {
 			if (this.Value != null) {
-				r26.a(this.Value, true);
+				NativeObjectReleaser.Release(this.Value, true);
 			}
 		}
 	}
@@ -1049,10 +1049,10 @@ public class CppSession : DisposableBase {
 		}
 
 		public void Dispose() {
-			r26.a(this.store, true);
+			NativeObjectReleaser.Release(this.store, true);
 		}
 
-		public pj3 RunParse(ActivityState mainFileId, zi1 createInfo, DiagnosticMessage updatedParams) {
+		public IParseTracker RunParse(ActivityState mainFileId, IParseInput createInfo, DiagnosticMessage updatedParams) {
 			// Progress subscribers are notified before the parse starts, not after.
 			this.ProgressReported?.Invoke(updatedParams);
 			return this.store.a_2(mainFileId, createInfo);
@@ -1202,10 +1202,10 @@ public class CppSession : DisposableBase {
 	public class TranslationUnitResult : DisposableBase {
 		private CppSession owner;
 		private mb3 iterator;
-		private pj3 tracker;
+		private IParseTracker tracker;
 		private readonly int inputFilesInDir;
 
-		public TranslationUnitResult(CppSession owner, pj3 outputTracker, mb3 tuIterator, int inputFilesInDir) {
+		public TranslationUnitResult(CppSession owner, IParseTracker outputTracker, mb3 tuIterator, int inputFilesInDir) {
 			this.owner = owner;
 			this.iterator = tuIterator;
 			this.tracker = outputTracker;
@@ -1235,8 +1235,8 @@ public class CppSession : DisposableBase {
 		/// no iterator.
 		/// </summary>
 		public override void Dispose() {
-			r26.a(this.tracker, true);
-			r26.a(this.iterator, true);
+			NativeObjectReleaser.Release(this.tracker, true);
+			NativeObjectReleaser.Release(this.iterator, true);
 			this.tracker = null;
 			this.iterator = null;
 		}
@@ -1260,7 +1260,7 @@ public class CppSession : DisposableBase {
 		}
 
 		public byte[] GetData(int index) {
-			s22 s = null;
+			IFileParseResult s = null;
 			try {
 				mb3 mb = this.iterator;
 				if (mb == null) {
@@ -1291,7 +1291,7 @@ public class CppSession : DisposableBase {
 			}
 			finally {
 				if (s != null) {
-					r26.a(s, true);
+					NativeObjectReleaser.Release(s, true);
 				}
 			}
 		}

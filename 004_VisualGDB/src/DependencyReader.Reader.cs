@@ -90,7 +90,7 @@ public partial class DependencyReader : IDisposable
 
 	public void Dispose()
 	{
-		r26.a(_Graph, true);
+		NativeObjectReleaser.Release(_Graph, true);
 		_Graph = null;
 	}
 }

@@ -10,7 +10,7 @@ public class DiagnosticMessage
 	/// <summary>
 	/// The offline parser a parse of a single source was started for, or null.
 	/// </summary>
-	public re1 b;
+	public IOfflineParser b;
 
 	public DiagnosticMessage(Severity severity, string text)
 	{

@@ -15,7 +15,7 @@ public class FileSymbolCache : IDisposable
 
 	public void Dispose()
 	{
-		r26.a(_Cache, true);
+		NativeObjectReleaser.Release(_Cache, true);
 		_Cache = null;
 	}
 }

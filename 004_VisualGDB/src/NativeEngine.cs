@@ -51,7 +51,7 @@ public interface NativeEngine
 
 	void s(string path, byte[] contents, int length);
 
-	void l(string path, ou5 storage);
+	void l(string path, NativeFileStorage storage);
 
 	void c_2();
 

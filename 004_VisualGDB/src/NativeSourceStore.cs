@@ -10,5 +10,5 @@ public interface NativeSourceStore
 	/// <summary>
 	/// A new in-memory source for an offline parse.
 	/// </summary>
-	s23 a_2();
+	IInMemorySource a_2();
 }

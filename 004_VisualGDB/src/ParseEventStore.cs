@@ -3,5 +3,5 @@
 /// </summary>
 public interface ParseEventStore
 {
-	pj3 a_2(ActivityState state, zi1 sources);
+	IParseTracker a_2(ActivityState state, IParseInput sources);
 }

@@ -20,7 +20,7 @@ public struct SymbolQuery
 	public RangeList Signature;
 	public RangeList Parameters;
 
-	public SymbolQuery(vt4 result, NativeEngine engine)
+	public SymbolQuery(IPositionQueryResult result, NativeEngine engine)
 	{
 		int count, tokenBytes, lineBytes;
 		result.g_2(out count, out tokenBytes, out lineBytes);

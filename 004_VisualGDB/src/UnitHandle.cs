@@ -24,7 +24,7 @@ public interface UnitHandle
 
 	byte[] c_2(string filters, string[] providers, int providerCount);
 
-	vt4 f_2(string file, int line, int column, CompletionFlags flags, string prefix, string contents, int itemKind, string qualifiedSymbol);
+	IPositionQueryResult f_2(string file, int line, int column, CompletionFlags flags, string prefix, string contents, int itemKind, string qualifiedSymbol);
 
 	byte[] k(string symbol, int indexMSB, int indexLSB, int mask, int value);
 

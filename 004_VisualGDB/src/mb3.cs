@@ -1,7 +1,7 @@
 /// <summary>
 /// The files of one parse in the native engine and what it found in each (see NativeEngine).
 /// </summary>
-public interface mb3 : zi1
+public interface mb3 : IParseInput
 {
 	/// <summary>
 	/// The parse includes the main file.
@@ -11,7 +11,7 @@ public interface mb3 : zi1
 	/// <summary>
 	/// The symbols and data found in one file, or null.
 	/// </summary>
-	s22 f(int index);
+	IFileParseResult f(int index);
 
 	void d(int inputFiles, out int[] includeIds, out bool mainFile);
 }

@@ -1,6 +1,6 @@
 /// <summary>
 /// An in-memory source for an offline parse in the native engine (see NativeSourceStore.a_2).
 /// </summary>
-public interface s23 : zi1
+public interface IInMemorySource : IParseInput
 {
 }

@@ -1,6 +1,6 @@
 /// <summary>
 /// The offline parser that a parse of a single source reports to (see CppSession.ParseSource).
 /// </summary>
-public interface re1
+public interface IOfflineParser
 {
 }

@@ -5,9 +5,9 @@ using System.Runtime.InteropServices;
 /// Releases an object of the native engine: a COM object loses its references at once (all of
 /// them when final is set), anything else is disposed if it can be. Null is ignored.
 /// </summary>
-public static class r26
+public static class NativeObjectReleaser
 {
-	public static void a(object instance, bool final)
+	public static void Release(object instance, bool final)
 	{
 		if (instance == null)
 			return;

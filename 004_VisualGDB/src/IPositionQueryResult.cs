@@ -2,7 +2,7 @@
 /// The result of a query at one position of a unit in the native engine: completions, a tooltip
 /// or a symbol's range (see NativeEngine).
 /// </summary>
-public interface vt4
+public interface IPositionQueryResult
 {
 	void g_2(out int count, out int tokenBytes, out int lineBytes);
 

@@ -1,7 +1,7 @@
 /// <summary>
 /// The symbols and data that a parse found in one file (see mb3).
 /// </summary>
-public interface s22
+public interface IFileParseResult
 {
 	/// <summary>
 	/// The number of symbols.

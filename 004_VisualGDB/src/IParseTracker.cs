@@ -1,7 +1,7 @@
 /// <summary>
 /// A running parse in the native engine (see NativeEngine).
 /// </summary>
-public interface pj3
+public interface IParseTracker
 {
 	/// <summary>
 	/// Waits for the parse to end; false when the timeout passed first.

@@ -1,0 +1,6 @@
+/// <summary>
+/// Something the native engine can parse: a set of files (mb3) or an in-memory source (IInMemorySource).
+/// </summary>
+public interface IParseInput
+{
+}
