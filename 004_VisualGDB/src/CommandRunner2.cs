@@ -699,7 +699,7 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, IFileControllerOwne
         get { return controller; }
     }
 
-    public SyncTotals SyncDirectory(QuickSyncRequest request, pv reporter, TransferSession session = null, fg errorHandler = null)
+    public SyncTotals SyncDirectory(QuickSyncRequest request, ISyncReporter reporter, TransferSession session = null, fg errorHandler = null)
     {
         // Normalised to a full path first, because the log file location and the log-directory
         // comparison in TransferFilter both use this value.
@@ -761,7 +761,7 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, IFileControllerOwne
         throw new Exception("This target type does not support running QuickSync requests");
     }
 
-    public zs ListRemoteDirectory(string path, pv reporter = null, SyncPolicy policy = SyncPolicy.h, FileEntry3[] entries = null)
+    public DirectoryListing ListRemoteDirectory(string path, ISyncReporter reporter = null, SyncPolicy policy = SyncPolicy.h, FileEntry3[] entries = null)
     {
         FileTransfer transfer = AppHost.ActionRunner.Connections.i2;
         if (target is LocalFileSystem)
@@ -1197,7 +1197,7 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, IFileControllerOwne
     /// Supplies the transfer callbacks: record sinks come from the host, and the sync log file is
     /// matched so it can be told apart from synced files.
     /// </summary>
-    private class TransferFilter : y1
+    private class TransferFilter : ITransferFilter
     {
         private PathUtilities logDirectory;
         private FileSystemHost host;
@@ -1237,11 +1237,11 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, IFileControllerOwne
         }
     }
 
-    public class FileModeProvider : ry1
+    public class FileModeProvider : IFileModeProvider
     {
         private HashSet<string> executableExtensions = new HashSet<string>(AppHost.ActionRunner.Settings.Common.SSH.ExecutableExtensions?.Split(new char[] { ';' }) ?? new string[0], StringComparer.InvariantCultureIgnoreCase);
 
-        public int a(PathUtilities path)
+        public int GetFileMode(PathUtilities path)
         {
             if (executableExtensions.Contains(Path.GetExtension(path.a).TrimStart(new char[] { '.' })))
                 return Convert.ToInt32("755", 8);
@@ -1249,13 +1249,13 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, IFileControllerOwne
         }
     }
 
-    private class ProgressReporterAdapter : pv
+    private class ProgressReporterAdapter : ISyncReporter
     {
         private IItemizedProgressReporter reporter;
         private List<string> warnings;
-        private readonly ry1 fileModeManager = new FileModeProvider();
+        private readonly IFileModeProvider fileModeManager = new FileModeProvider();
 
-        public ry1 FileModeManager
+        public IFileModeProvider FileModeManager
         {
             get { return fileModeManager; }
         }
@@ -1294,14 +1294,14 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, IFileControllerOwne
     /// Progress sink for reported syncs. It adds cancellation checks, counts warnings and detects
     /// clock skew.
     /// </summary>
-    private class ProgressCancelTracker : pv
+    private class ProgressCancelTracker : ISyncReporter
     {
         private ActionRunnerBase runner;
         private readonly EventWaitHandle cancelEvent;
         private readonly Action<ProgressEventArgs> onProgress;
-        private readonly ry1 fileModeManager = new FileModeProvider();
+        private readonly IFileModeProvider fileModeManager = new FileModeProvider();
 
-        public ry1 FileModeManager
+        public IFileModeProvider FileModeManager
         {
             get { return fileModeManager; }
         }
@@ -1349,7 +1349,7 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, IFileControllerOwne
         }
     }
 
-    private class AsyncCommandProcess : CMakeSession, px3, IDisposable, ILineListener
+    private class AsyncCommandProcess : CMakeSession, IProcessControl, IDisposable, ILineListener
     {
         private CommandRunner2 runner;
         private DisplayFlags displayFlags;

@@ -48,7 +48,7 @@ public class FileTransfer
 	/// warnings (and to the filter's error handler, which may stop the synchronization); the
 	/// copied files are written to the log, if one is given.
 	/// </summary>
-	public SyncTotals b(SshConnectionInfo connection, QuickSyncRequest request, pv reporter, TransferSession session, y1 filter, StreamWriter log)
+	public SyncTotals b(SshConnectionInfo connection, QuickSyncRequest request, ISyncReporter reporter, TransferSession session, ITransferFilter filter, StreamWriter log)
 	{
 		if (connection == null)
 			throw new ArgumentNullException("connection");
@@ -119,7 +119,7 @@ public class FileTransfer
 						}
 					}
 					var fileRef = new PathUtilities { a = localPath, c = Path.GetDirectoryName(localPath) };
-					int? mode = reporter?.FileModeManager?.a(fileRef);
+					int? mode = reporter?.FileModeManager?.GetFileMode(fileRef);
 					DateTime time = request.Context.b ? default(DateTime) : file.Value.ModificationTime + delta;
 					using (var input = File.OpenRead(localPath))
 					using (var output = connection.CreateFileTransferStream(remotePath, file.Value.Size, time, mode))
@@ -167,17 +167,17 @@ public class FileTransfer
 	/// The contents of a directory: of this computer when the connection is null, of the SSH host
 	/// otherwise; with SyncPolicy.h the subdirectories too. The rules select the files listed.
 	/// </summary>
-	public zs l(SshConnectionInfo connection, string path, pv reporter, SyncPolicy policy, FileEntry3[] rules)
+	public DirectoryListing l(SshConnectionInfo connection, string path, ISyncReporter reporter, SyncPolicy policy, FileEntry3[] rules)
 	{
 		bool recursive = (policy & SyncPolicy.h) != 0;
 		reporter?.OnProgressUpdated(new ProgressEventArgs { a = "Listing " + path });
 		if (connection == null)
-			return new zs(ListLocalDirectory(new DirectoryInfo(path), "", recursive, rules));
+			return new DirectoryListing(ListLocalDirectory(new DirectoryInfo(path), "", recursive, rules));
 
 		string remotePath = path.Replace('\\', '/');
 		if (!connection.DirectoryExists(remotePath))
 			throw new DirectoryNotFoundException("Cannot list " + remotePath + ": no such directory on " + connection.HostName);
-		return new zs(ListRemoteDirectory(connection, remotePath, "", recursive, rules, reporter));
+		return new DirectoryListing(ListRemoteDirectory(connection, remotePath, "", recursive, rules, reporter));
 	}
 
 	static bool IsSelected(QuickSyncRequest request, string relativePath)
@@ -227,7 +227,7 @@ public class FileTransfer
 		}
 	}
 
-	long Copy(Stream input, Stream output, pv reporter, string action, long doneBefore, long total)
+	long Copy(Stream input, Stream output, ISyncReporter reporter, string action, long doneBefore, long total)
 	{
 		byte[] buffer = new byte[BufferSize];
 		long done = 0;
@@ -241,7 +241,7 @@ public class FileTransfer
 		return done;
 	}
 
-	static void ListLocal(PathUtilities directory, string relativePrefix, y1 filter, Dictionary<string, FileState> result)
+	static void ListLocal(PathUtilities directory, string relativePrefix, ITransferFilter filter, Dictionary<string, FileState> result)
 	{
 		foreach (var file in new DirectoryInfo(directory.a).GetFiles())
 		{
@@ -270,22 +270,22 @@ public class FileTransfer
 		}
 	}
 
-	static zs.DirectoryInfo ListLocalDirectory(DirectoryInfo directory, string relativePath, bool recursive, FileEntry3[] rules)
+	static DirectoryListing.DirectoryInfo ListLocalDirectory(DirectoryInfo directory, string relativePath, bool recursive, FileEntry3[] rules)
 	{
-		var result = new zs.DirectoryInfo { Name = directory.Name, FullPath = directory.FullName };
+		var result = new DirectoryListing.DirectoryInfo { Name = directory.Name, FullPath = directory.FullName };
 		foreach (var file in directory.GetFiles())
 			if (FileEntry3.IsSelected(rules, relativePath + file.Name))
-				result.Files.Add(new zs.FileInfo { Name = file.Name, Size = file.Length, ModificationTime = file.LastWriteTimeUtc });
+				result.Files.Add(new DirectoryListing.FileInfo { Name = file.Name, Size = file.Length, ModificationTime = file.LastWriteTimeUtc });
 		if (recursive)
 			foreach (var subdirectory in directory.GetDirectories())
 				result.Subdirectories.Add(ListLocalDirectory(subdirectory, relativePath + subdirectory.Name + "/", true, rules));
 		return result;
 	}
 
-	static zs.DirectoryInfo ListRemoteDirectory(SshConnectionInfo connection, string path, string relativePath, bool recursive, FileEntry3[] rules, pv reporter)
+	static DirectoryListing.DirectoryInfo ListRemoteDirectory(SshConnectionInfo connection, string path, string relativePath, bool recursive, FileEntry3[] rules, ISyncReporter reporter)
 	{
 		string name = path.TrimEnd('/');
-		var result = new zs.DirectoryInfo { Name = name.Substring(name.LastIndexOf('/') + 1), FullPath = path };
+		var result = new DirectoryListing.DirectoryInfo { Name = name.Substring(name.LastIndexOf('/') + 1), FullPath = path };
 		IEnumerable<ISftpFile> entries;
 		try
 		{
@@ -308,7 +308,7 @@ public class FileTransfer
 					result.Subdirectories.Add(ListRemoteDirectory(connection, entry.FullName, relativePath + entry.Name + "/", true, rules, reporter));
 			}
 			else if (entry.IsRegularFile && FileEntry3.IsSelected(rules, relativePath + entry.Name))
-				result.Files.Add(new zs.FileInfo { Name = entry.Name, Size = entry.Length, ModificationTime = entry.LastWriteTimeUtc });
+				result.Files.Add(new DirectoryListing.FileInfo { Name = entry.Name, Size = entry.Length, ModificationTime = entry.LastWriteTimeUtc });
 		}
 		return result;
 	}

@@ -1,5 +1,5 @@
 /// <summary>
-/// A warning reported during a synchronization (see pv.OnWarning).
+/// A warning reported during a synchronization (see ISyncReporter.OnWarning).
 /// </summary>
 public class SyncWarningEventArgs
 {

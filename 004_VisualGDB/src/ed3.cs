@@ -1,5 +1,5 @@
 /// <summary>
-/// An internal event of a synchronization, for the diagnostic log (see pv.LogInternalEvent).
+/// An internal event of a synchronization, for the diagnostic log (see ISyncReporter.LogInternalEvent).
 /// </summary>
 public class ed3
 {

@@ -70,7 +70,7 @@ namespace VisualGDB.Common_GUI.WPF
 				try
 				{
 					// The whole tree is read at once: the window checks entries at any depth.
-					zs listing;
+					DirectoryListing listing;
 					using (var runner = AppHost.ActionRunner.Connections.Connect(settings.RemoteHost, ConnectionMode.Default, null))
 						listing = runner.ListRemoteDirectory(settings.RootFolder, null, SyncPolicy.h, null);
 					Nodes = CreateChildren(listing.Root, "", settings.ShowFileNodes);
@@ -88,7 +88,7 @@ namespace VisualGDB.Common_GUI.WPF
 
 			static string Normalize(string path) => (path ?? "").Replace('\\', '/').Trim('/');
 
-			static List<Node> CreateChildren(zs.DirectoryInfo directory, string prefix, bool showFiles)
+			static List<Node> CreateChildren(DirectoryListing.DirectoryInfo directory, string prefix, bool showFiles)
 			{
 				var result = new List<Node>();
 				foreach (var subdirectory in directory.Subdirectories.OrderBy(d => d.Name, StringComparer.OrdinalIgnoreCase))

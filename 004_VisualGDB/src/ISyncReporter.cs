@@ -2,9 +2,9 @@
 /// Receives what a synchronization reports: its progress, its warnings and its internal events,
 /// and chooses the permissions of the files it copies.
 /// </summary>
-public interface pv
+public interface ISyncReporter
 {
-	ry1 FileModeManager { get; }
+	IFileModeProvider FileModeManager { get; }
 	void LogInternalEvent(ed3 e);
 	/// <summary>
 	/// May throw OperationCanceledException to stop the synchronization.

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 /// The contents of a directory as a synchronization sees them: its files (size and modification
 /// time) and, for a recursive listing, its subdirectories and theirs.
 /// </summary>
-public class zs
+public class DirectoryListing
 {
 	public class FileInfo
 	{
@@ -44,7 +44,7 @@ public class zs
 
 	public readonly DirectoryInfo Root;
 
-	public zs(DirectoryInfo root)
+	public DirectoryListing(DirectoryInfo root)
 	{
 		Root = root;
 	}

@@ -1,10 +1,10 @@
 /// <summary>
 /// Chooses the Unix permissions of files copied to a target.
 /// </summary>
-public interface ry1
+public interface IFileModeProvider
 {
 	/// <summary>
 	/// The permissions (e.g. octal 644) for the file.
 	/// </summary>
-	int a(PathUtilities file);
+	int GetFileMode(PathUtilities file);
 }

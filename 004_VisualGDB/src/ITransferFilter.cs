@@ -1,7 +1,7 @@
 /// <summary>
 /// What a synchronization leaves out, and who handles its errors.
 /// </summary>
-public interface y1
+public interface ITransferFilter
 {
 	/// <summary>
 	/// The handler of files that fail to copy; null to only report them.
