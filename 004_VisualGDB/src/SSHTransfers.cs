@@ -24,7 +24,7 @@ public class PasswordProtector
         // Non-ASCII characters take several bytes each, so the character limit is lower than 200.
         if (passwordBytes.Length > 200)
             throw new Exception("Maximum saved password length is 200 bytes");
-        RSACryptoServiceProvider rsaProvider = vd3.c(keyContainerName, 2048, true);
+        RSACryptoServiceProvider rsaProvider = RsaKeyContainer.Open(keyContainerName, 2048, true);
         if (rsaProvider == null)
             throw new Exception("RSA key container is damaged or unreadable.");
 
@@ -39,7 +39,7 @@ public class PasswordProtector
             return null;
         // Unlike EncryptPassword, there is no null check on the provider here, so a missing
         // container surfaces as an exception from the Decrypt call.
-        RSACryptoServiceProvider rsaProvider = vd3.c(keyContainerName, 2048, true);
+        RSACryptoServiceProvider rsaProvider = RsaKeyContainer.Open(keyContainerName, 2048, true);
         return Encoding.UTF8.GetString(rsaProvider.Decrypt(encryptedPassword, false));
     }
 
@@ -532,7 +532,7 @@ public partial class RemoteCopier
         {
             // Any listing error aborts the whole count, and the caller then falls back to zero
             // totals.
-            foreach (FileEntry e in ts4.n.m(PathUtilities.f(directory), false))
+            foreach (FileEntry e in LocalDirectoryLister.Instance.GetEntries(PathUtilities.f(directory), false))
             {
                 if (e.IsDotEntry)
                     continue;
@@ -605,7 +605,7 @@ public partial class RemoteCopier
         FileEntry[] entries;
         try
         {
-            entries = ts4.n.m(PathUtilities.f(localDirectory), false).ToArray();    
+            entries = LocalDirectoryLister.Instance.GetEntries(PathUtilities.f(localDirectory), false).ToArray();    
         }
         catch
         {
@@ -681,7 +681,7 @@ public partial class RemoteCopier
             exec.DataReceived += output.Write;
             exec.ReadStdErr = true;
             exec.y.ReadFully = true;
-            RecursiveUpload2(new qk5(staticFilter), exec.k1, localDirectory, "", ref fileCount, ref totalBytes, filter, endBlock);
+            RecursiveUpload2(new TarHeaderBuilder(staticFilter), exec.k1, localDirectory, "", ref fileCount, ref totalBytes, filter, endBlock);
             // The closing two zero blocks are written after all entries and before the channel is
             // closed.
             exec.k1.Write(endBlock, 0, 1024);
@@ -690,13 +690,13 @@ public partial class RemoteCopier
         SendOutputToGUI(output);
     }
 
-    void RecursiveUpload2(qk5 headerBuilder, Stream outStream, string localDirectory, string tarBase, ref int fileCount, ref long totalBytes, FileFilter filter0, 
+    void RecursiveUpload2(TarHeaderBuilder headerBuilder, Stream outStream, string localDirectory, string tarBase, ref int fileCount, ref long totalBytes, FileFilter filter0, 
         byte[] endBlock)
     {
         FileEntry[] entries;
         try
         {
-            entries = ts4.n.m(PathUtilities.f(localDirectory), false).ToArray();    
+            entries = LocalDirectoryLister.Instance.GetEntries(PathUtilities.f(localDirectory), false).ToArray();    
         }
         catch
         {
@@ -731,7 +731,7 @@ public partial class RemoteCopier
                         int pst;
                         // pst is the count of padding bytes after the data, taken from the same
                         // endBlock zeros.
-                        byte[] blk = headerBuilder.p(remotePath, false, localStream.Length, dt, out pst, null);
+                        byte[] blk = headerBuilder.CreateHeader(remotePath, false, localStream.Length, dt, out pst, null);
 
                         outStream.Write(blk, 0, blk.Length);                        
                         TransferStream(localStream, outStream, ref fileCount, ref totalBytes, localPath, localStream.Length);
@@ -764,7 +764,7 @@ public partial class RemoteCopier
             int pst;            
             // A directory header is one 512-byte block with no data. Its contents come after it
             // with paths under dirPath.
-            outStream.Write(headerBuilder.p(dirPath, true, 0, info.Modified, out pst, null), 0, 512);
+            outStream.Write(headerBuilder.CreateHeader(dirPath, true, 0, info.Modified, out pst, null), 0, 512);
 
             RecursiveUpload2(headerBuilder, outStream, Path.Combine(localDirectory, info.Name), dirPath, ref fileCount, ref totalBytes, filter0, endBlock);
         }

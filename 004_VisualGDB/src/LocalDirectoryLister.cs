@@ -5,15 +5,15 @@ using System.IO;
 /// Lists local directories as <see cref="FileEntry"/> records (name, attributes, size and
 /// modification time), the form the file transfers walk.
 /// </summary>
-internal class ts4
+internal class LocalDirectoryLister
 {
-	public static readonly ts4 n = new ts4();
+	public static readonly LocalDirectoryLister Instance = new LocalDirectoryLister();
 
 	/// <summary>
 	/// The files and subdirectories directly in the directory; with includeDotEntries the "." and
 	/// ".." entries come first, as the native directory listing gives them.
 	/// </summary>
-	public IEnumerable<FileEntry> m(PathUtilities directory, bool includeDotEntries)
+	public IEnumerable<FileEntry> GetEntries(PathUtilities directory, bool includeDotEntries)
 	{
 		var info = new DirectoryInfo(directory.a);
 		if (includeDotEntries)

@@ -5,12 +5,12 @@ using System.Text;
 /// Builds the 512-byte headers of a tar stream (POSIX ustar, read by GNU tar and busybox) for the
 /// files and directories that the SSH upload writes into a remote "tar -x".
 /// </summary>
-internal class qk5
+internal class TarHeaderBuilder
 {
 	const int BlockSize = 512;
 
 	/// <param name="excludes">The patterns of the upload's static filter; the headers do not depend on them.</param>
-	public qk5(string[] excludes)
+	public TarHeaderBuilder(string[] excludes)
 	{
 	}
 
@@ -20,7 +20,7 @@ internal class qk5
 	/// the file's data to fill its last block. A path too long for the ustar name and prefix fields
 	/// gets a GNU long-name entry in front of the header (files only).
 	/// </summary>
-	public byte[] p(string path, bool isDirectory, long size, DateTime modified, out int padding, string linkTarget)
+	public byte[] CreateHeader(string path, bool isDirectory, long size, DateTime modified, out int padding, string linkTarget)
 	{
 		path = path.Replace('\\', '/');
 		if (isDirectory && !path.EndsWith("/"))
