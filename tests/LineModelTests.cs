@@ -18,7 +18,7 @@ public class LineModelTests
         public TokenMark Placeholder => null;
         public AnnotationEntry StartAnchor { get; set; }
         public AnnotationEntry EndAnchor { get; set; }
-        public void SetIsCollapsedWithNotification(bool collapsed, v71 source) => IsCollapsed = collapsed;
+        public void SetIsCollapsedWithNotification(bool collapsed, ICollapseChangeSource source) => IsCollapsed = collapsed;
     }
 
     // Five lines with a folded region from line 1 to line 3.

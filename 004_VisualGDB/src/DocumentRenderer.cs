@@ -382,9 +382,9 @@ public class DocumentRenderer : j1, Dravidor.GUI.Portable.AdvancedEditor.ITextBu
 	{
 		readonly List<LineModel.CollectionItem> _Items = new List<LineModel.CollectionItem>();
 
-		public event EventHandler<qz4> m;
+		public event EventHandler<LinesChangedEventArgs> m;
 
-		public event EventHandler<qw4> h;
+		public event EventHandler<LinesReplacedEventArgs> h;
 
 		public int Count => _Items.Count;
 
@@ -393,7 +393,7 @@ public class DocumentRenderer : j1, Dravidor.GUI.Portable.AdvancedEditor.ITextBu
 		public void AddRange(IEnumerable<LineModel.CollectionItem> lines)
 		{
 			_Items.AddRange(lines);
-			m?.Invoke(this, new qz4(null, true));
+			m?.Invoke(this, new LinesChangedEventArgs(null, true));
 		}
 
 		/// <summary>
@@ -405,7 +405,7 @@ public class DocumentRenderer : j1, Dravidor.GUI.Portable.AdvancedEditor.ITextBu
 			_Items.RemoveRange(index, oldLines.Length);
 			_Items.InsertRange(index, newLines);
 			SourceRange replaced = new SourceRange(new SourceCoordinates(index, 0), new SourceCoordinates(index + oldLines.Length, 0));
-			h?.Invoke(this, new qw4(oldLines, newLines, new qw4.Edit(replaced, new SourceCoordinates(index + newLines.Length, 0)), true, false));
+			h?.Invoke(this, new LinesReplacedEventArgs(oldLines, newLines, new LinesReplacedEventArgs.Edit(replaced, new SourceCoordinates(index + newLines.Length, 0)), true, false));
 		}
 
 		public IEnumerator<LineModel.CollectionItem> GetEnumerator() => _Items.GetEnumerator();

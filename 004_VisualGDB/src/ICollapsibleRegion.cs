@@ -8,5 +8,5 @@ public interface ICollapsibleRegion
 
 	TokenMark Placeholder { get; }
 
-	void SetIsCollapsedWithNotification(bool collapsed, v71 source);
+	void SetIsCollapsedWithNotification(bool collapsed, ICollapseChangeSource source);
 }

@@ -403,7 +403,7 @@ internal class LineModel : TextEditorBase, IDisassemblyView, ih1, ScrollBarColor
 		public abstract void ResetCache();
 	}
 
-	internal class CollapsedBlock : CollapsibleLine, EditorLine, IInstructionNode, t95
+	internal class CollapsedBlock : CollapsibleLine, EditorLine, IInstructionNode, IStyleRunSource
 	{
 		private System.Collections.Generic.List<BlockEntry> entries = new System.Collections.Generic.List<BlockEntry>();
 
@@ -621,7 +621,7 @@ internal class LineModel : TextEditorBase, IDisassemblyView, ih1, ScrollBarColor
 			return lines.OfType<EditorLine>().SelectMany((EditorLine line) => line.GetTokens().EnsureNotNull());
 		}
 
-		public System.Collections.Generic.IEnumerable<tf4> GetStyles()
+		public System.Collections.Generic.IEnumerable<IStyleRun> GetStyles()
 		{
 			return styleRuns?.ToArray();
 		}
@@ -640,7 +640,7 @@ internal class LineModel : TextEditorBase, IDisassemblyView, ih1, ScrollBarColor
 			return members.SelectMany((CollectionItem member) => member.GetSpans(a).EnsureNotNull());
 		}
 
-		private class StyleRun : tf4
+		private class StyleRun : IStyleRun
 		{
 			private readonly IReadinessState style;
 
@@ -850,7 +850,7 @@ internal class LineModel : TextEditorBase, IDisassemblyView, ih1, ScrollBarColor
 		}
 	}
 
-	public class NullSink : v71, sx4
+	public class NullSink : ICollapseChangeSource, sx4
 	{
 	}
 
@@ -904,7 +904,7 @@ internal class LineModel : TextEditorBase, IDisassemblyView, ih1, ScrollBarColor
 			}
 		}
 
-		public void SetLineSlot(sa4 a, LineElement2 b)
+		public void SetLineSlot(IInsertedLine a, LineElement2 b)
 		{
 			if (a is CollectionItem m)
 			{
@@ -1158,21 +1158,21 @@ internal class LineModel : TextEditorBase, IDisassemblyView, ih1, ScrollBarColor
 			generation++;
 		}
 
-		internal void ApplyLineChanges(qz4 a)
+		internal void ApplyLineChanges(LinesChangedEventArgs a)
 		{
-			if (a.a == null)
+			if (a.Lines == null)
 			{
-				if (a.b)
+				if (a.HighlightsChanged)
 				{
 					ResetAll();
 				}
 			}
 			else
 			{
-				foreach (CollectionItem item in a.a)
+				foreach (CollectionItem item in a.Lines)
 				{
 					// Skips lines that no longer sit at their own line number.
-					if (a.b && owner.GetLineOrNull(item.LineNumber) == item)
+					if (a.HighlightsChanged && owner.GetLineOrNull(item.LineNumber) == item)
 					{
 						logical.SetAt(item.LineNumber, item.Highlight);
 					}
@@ -1181,11 +1181,11 @@ internal class LineModel : TextEditorBase, IDisassemblyView, ih1, ScrollBarColor
 			generation++;
 		}
 
-		internal void ApplyLineUpdate(qw4 a)
+		internal void ApplyLineUpdate(LinesReplacedEventArgs a)
 		{
-			if (owner.GetLineOrNull(a.e[0].LineNumber) == a.e[0])
+			if (owner.GetLineOrNull(a.NewLines[0].LineNumber) == a.NewLines[0])
 			{
-				logical.ReplaceSpan(a.e[0].LineNumber, a.h, a.e.ArraySelect((CollectionItem line) => line.Highlight));
+				logical.ReplaceSpan(a.NewLines[0].LineNumber, a.OldLineCount, a.NewLines.ArraySelect((CollectionItem line) => line.Highlight));
 				generation++;
 			}
 		}
@@ -1457,7 +1457,7 @@ internal class LineModel : TextEditorBase, IDisassemblyView, ih1, ScrollBarColor
 
 	public LogicalModel<LineStatus2> Highlights => highlights;
 
-	public event System.EventHandler<s5> Changed;
+	public event System.EventHandler<ViewChangedEventArgs> Changed;
 
 	public IStatusSink ActiveSelection
 	{
@@ -1495,15 +1495,15 @@ internal class LineModel : TextEditorBase, IDisassemblyView, ih1, ScrollBarColor
 	/// A null list means all lines changed, so the cache is dropped. Otherwise, blocks owning the
 	/// changed lines lose their element cache.
 	/// </summary>
-	private void OnLinesChanged(object sender, qz4 args)
+	private void OnLinesChanged(object sender, LinesChangedEventArgs args)
 	{
-		if (args.a == null)
+		if (args.Lines == null)
 		{
 			visibleLines = null;
 		}
 		else if (visibleLines != null)
 		{
-			foreach (CollectionItem line in args.a)
+			foreach (CollectionItem line in args.Lines)
 			{
 				(line.Owner as CollapsibleLine)?.Expand();
 			}
@@ -1511,34 +1511,34 @@ internal class LineModel : TextEditorBase, IDisassemblyView, ih1, ScrollBarColor
 		highlights?.ApplyLineChanges(args);
 	}
 
-	private void OnLinesReplaced(object sender, qw4 args)
+	private void OnLinesReplaced(object sender, LinesReplacedEventArgs args)
 	{
 		// Captured before the coordinate notifications. If anything in between rebuilt or dropped
 		// visibleLines, the comparison below fails and the list is left for a full rebuild.
 		VisibleLineList list = visibleLines;
-		if (args.c)
+		if (args.HasHighlights)
 		{
 			highlights?.ApplyLineUpdate(args);
 		}
-		NotifyCoordinate(args.f.e.d.InclusiveStart);
-		NotifyCoordinate(args.f.j);
+		NotifyCoordinate(args.Change.Replaced.Range.InclusiveStart);
+		NotifyCoordinate(args.Change.NewEnd);
 		if (list != null && list == visibleLines && IsAugmented)
 		{
-			// When one line is replaced by one line and args.j is set, only the owning block's
+			// When one line is replaced by one line and args.WithinLine is set, only the owning block's
 			// cache and a single highlight need refreshing.
-			if (args.h == 1 && args.e.Length == 1 && args.j)
+			if (args.OldLineCount == 1 && args.NewLines.Length == 1 && args.WithinLine)
 			{
-				CollapsibleLine collapsible = args.e[0].Owner as CollapsibleLine;
+				CollapsibleLine collapsible = args.NewLines[0].Owner as CollapsibleLine;
 				collapsible?.Expand();
-				highlights?.ApplyLine(collapsible ?? args.e[0]);
+				highlights?.ApplyLine(collapsible ?? args.NewLines[0]);
 				return;
 			}
-			if (args.d.Length != 0)
+			if (args.OldLines.Length != 0)
 			{
 				bool flag = false;
-				int num = args.d[0].GetIndexIn(this);
+				int num = args.OldLines[0].GetIndexIn(this);
 				int num2 = num;
-				foreach (CollectionItem obj in args.d)
+				foreach (CollectionItem obj in args.OldLines)
 				{
 					int num3 = obj.GetIndexIn(this);
 					// The in-place patch holds only when the old lines are unfolded, currently
@@ -1552,8 +1552,8 @@ internal class LineModel : TextEditorBase, IDisassemblyView, ih1, ScrollBarColor
 				}
 				if (!flag)
 				{
-					list.ReplaceRange(num, args.d.Length, args.e);
-					highlights?.ApplyRange(num, args.d.Length, args.e.ArraySelect((CollectionItem line) => line.Highlight));
+					list.ReplaceRange(num, args.OldLines.Length, args.NewLines);
+					highlights?.ApplyRange(num, args.OldLines.Length, args.NewLines.ArraySelect((CollectionItem line) => line.Highlight));
 					// The replacement can differ in count, so every index from the patch to the
 					// end is renumbered. Example: replacing 2 lines by 3 at index 10 moves the old
 					// item at 12 to 13.
@@ -1708,8 +1708,8 @@ internal class LineModel : TextEditorBase, IDisassemblyView, ih1, ScrollBarColor
 
 	public SourceCoordinates GetSourceCoordinates(CharPosition a)
 	{
-		// Elements owned by an sa4 line have no source position.
-		if ((a.Element as ColumnNode)?.Site.Owner is sa4)
+		// Elements owned by an IInsertedLine have no source position.
+		if ((a.Element as ColumnNode)?.Site.Owner is IInsertedLine)
 		{
 			return SourceCoordinates.Invalid;
 		}
@@ -1787,7 +1787,7 @@ internal class LineModel : TextEditorBase, IDisassemblyView, ih1, ScrollBarColor
 
 	private void RaiseChanged()
 	{
-		Changed?.Invoke(this, new s5(fn5.e));
+		Changed?.Invoke(this, new ViewChangedEventArgs(fn5.e));
 	}
 
 	internal void Invalidate()

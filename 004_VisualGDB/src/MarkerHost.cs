@@ -62,7 +62,7 @@ public class MarkerHost : RangeCollectionBase<TokenMark>
 		/// <summary>
 		/// The view is told by listing its lines again; the source needs nothing more.
 		/// </summary>
-		public void SetIsCollapsedWithNotification(bool collapsed, v71 source)
+		public void SetIsCollapsedWithNotification(bool collapsed, ICollapseChangeSource source)
 		{
 			if (collapsed == _IsCollapsed)
 				return;

@@ -9,7 +9,7 @@ public interface PromptDocumentHandle : IDisposable
 {
 	void SetSlot(int line, LineElement2 element);
 
-	void SetLineSlot(sa4 line, LineElement2 element);
+	void SetLineSlot(IInsertedLine line, LineElement2 element);
 
 	void InsertElement(ISourceEditor document, SourceCoordinates position, ITrackedObject owner);
 

@@ -6,7 +6,7 @@ using System;
 /// </summary>
 internal interface bu4 : IItemCollection
 {
-	event EventHandler<qz4> m;
+	event EventHandler<LinesChangedEventArgs> m;
 
-	event EventHandler<qw4> h;
+	event EventHandler<LinesReplacedEventArgs> h;
 }

@@ -6,7 +6,7 @@ using System;
 /// </summary>
 public interface ih1
 {
-	event EventHandler<s5> Changed;
+	event EventHandler<ViewChangedEventArgs> Changed;
 
 	PromptDocumentHandle CreateAugmentation(DocumentRenderer renderer);
 }

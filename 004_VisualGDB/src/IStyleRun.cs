@@ -1,7 +1,7 @@
 /// <summary>
 /// A run of elements of a line, from Start to End, that share one style.
 /// </summary>
-public interface tf4
+public interface IStyleRun
 {
 	IReadinessState Style { get; }
 

@@ -2,6 +2,6 @@
 /// A line that an augmentation inserts into an editor view; it stands for no line of the document,
 /// so its elements have no source position.
 /// </summary>
-public interface sa4 : IInstructionNode
+public interface IInsertedLine : IInstructionNode
 {
 }

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 /// A line of an editor view that shows folded text: the runs of its elements whose style is not
 /// ready yet, which the view draws as placeholders.
 /// </summary>
-public interface t95
+public interface IStyleRunSource
 {
-	IEnumerable<tf4> GetStyles();
+	IEnumerable<IStyleRun> GetStyles();
 }
