@@ -13,7 +13,7 @@ using ZalmeZa.ELFParser;
 public partial class LiveSymbolParser
 {
 	readonly DwarfReader _Reader;
-	readonly o61.Table _Types;
+	readonly DwarfType.Table _Types;
 	readonly Dictionary<string, GlobalVariable> _Variables = new Dictionary<string, GlobalVariable>();
 	readonly Dictionary<string, long> _TypeNames = new Dictionary<string, long>();
 
@@ -26,7 +26,7 @@ public partial class LiveSymbolParser
 	public LiveSymbolParser(string elfFile)
 	{
 		_Reader = new DwarfReader(elfFile);
-		_Types = new o61.Table(_Reader);
+		_Types = new DwarfType.Table(_Reader);
 		foreach (var unit in _Reader.LoadUnits(FileFlags.Read).Symbols)
 		{
 			var tree = unit.LoadEntries(_Reader);
@@ -99,11 +99,11 @@ public partial class LiveSymbolParser
 	{
 		if (name == null || !_TypeNames.TryGetValue(name, out var offset))
 			return null;
-		var type = _Types.j(offset)?.o() as o61.k;
+		var type = _Types.j(offset)?.o() as DwarfType.StructType;
 		return type == null ? null : StructTypeBase.Create(type);
 	}
 
-	public FileAndLine a_4(o61.k.bxc member)
+	public FileAndLine GetMemberLocation(DwarfType.StructType.Member member)
 	{
 		return member.DeclFile == null ? default(FileAndLine) : new FileAndLine(member.DeclFile, member.v - 1);
 	}
@@ -117,17 +117,17 @@ public partial class LiveSymbolParser
 	/// The variable of the given type at the address; null (after logging why) for a type that
 	/// cannot be watched, such as void or a function.
 	/// </summary>
-	static IPinnedVariable e(ya1 parser, o61 type, ulong address, PinnedVariableExpression expression, o info)
+	static IPinnedVariable e(IMemberLocationSource parser, DwarfType type, ulong address, PinnedVariableExpression expression, o info)
 	{
 		switch (type?.o())
 		{
-			case o61.k structure:
+			case DwarfType.StructType structure:
 				return new PinnedStructVariable(parser, expression, address, structure, info);
-			case o61.i1 enumeration:
+			case DwarfType.EnumType enumeration:
 				return new PinnedEnumVariable(parser, expression, address, enumeration, enumeration.BaseType, info);
-			case o61.f1 scalar:
+			case DwarfType.ScalarType scalar:
 				return new t(parser, expression, address, scalar, info);
-			case o61.Array array:
+			case DwarfType.Array array:
 				return new PinnedArrayVariable(parser, expression, address, array, info);
 			default:
 				Diagnostics2.Log.Warning(string.Format("Cannot watch {0}: unsupported type {1}", expression, type?.o()?.ToString() ?? "(unknown)"));
@@ -151,14 +151,14 @@ public partial class LiveSymbolParser
 	/// </summary>
 	private class x
 	{
-		readonly Func<o61, bool> _Condition;
+		readonly Func<DwarfType, bool> _Condition;
 
-		public x(Func<o61, bool> condition)
+		public x(Func<DwarfType, bool> condition)
 		{
 			_Condition = condition;
 		}
 
-		public bool c(pj type) => _Condition(type.Type);
+		public bool c(DwarfTypeHandle type) => _Condition(type.Type);
 	}
 
 	private class p : Exception
@@ -174,10 +174,10 @@ public partial class LiveSymbolParser
 	/// </summary>
 	private abstract class b
 	{
-		protected readonly ya1 fxl;
+		protected readonly IMemberLocationSource fxl;
 		readonly o _Info;
 
-		protected b(ya1 parser, ulong address, int size, PinnedVariableExpression expression, string typeName, o info)
+		protected b(IMemberLocationSource parser, ulong address, int size, PinnedVariableExpression expression, string typeName, o info)
 		{
 			fxl = parser;
 			Address = address;
@@ -203,9 +203,9 @@ public partial class LiveSymbolParser
 	/// </summary>
 	private class t : b, IPinnedVariable
 	{
-		readonly o61.f1 _Type;
+		readonly DwarfType.ScalarType _Type;
 
-		public t(ya1 parser, PinnedVariableExpression expression, ulong address, o61.f1 type, o info)
+		public t(IMemberLocationSource parser, PinnedVariableExpression expression, ulong address, DwarfType.ScalarType type, o info)
 			: base(parser, address, type?.b ?? 0, expression, type?.s, info)
 		{
 			_Type = type;
@@ -222,7 +222,7 @@ public partial class LiveSymbolParser
 			return null;
 		}
 
-		protected override bool MatchesFilter(x filter) => filter.c(new pj(_Type));
+		protected override bool MatchesFilter(x filter) => filter.c(new DwarfTypeHandle(_Type));
 
 		public override string ToString() => Expression.ToString();
 	}
@@ -232,9 +232,9 @@ public partial class LiveSymbolParser
 	/// </summary>
 	private class PinnedArrayVariable : b, IPinnedVariable
 	{
-		readonly o61.Array _Type;
+		readonly DwarfType.Array _Type;
 
-		public PinnedArrayVariable(ya1 parser, PinnedVariableExpression expression, ulong address, o61.Array type, o info)
+		public PinnedArrayVariable(IMemberLocationSource parser, PinnedVariableExpression expression, ulong address, DwarfType.Array type, o info)
 			: base(parser, address, type.a_2_2_2_2_2_2_2_2() ?? 0, expression, type.s, info)
 		{
 			_Type = type;
@@ -278,21 +278,21 @@ public partial class LiveSymbolParser
 			return element;
 		}
 
-		protected override bool MatchesFilter(x filter) => filter.c(new pj(_Type));
+		protected override bool MatchesFilter(x filter) => filter.c(new DwarfTypeHandle(_Type));
 
 		public override string ToString() => Expression.ToString();
 	}
 
 	private abstract partial class StructTypeBase
 	{
-		private readonly o61.k d;
+		private readonly DwarfType.StructType d;
 		private Dictionary<string, PinnedStructType.PinnedStructMember> ibg;
 
-		protected StructTypeBase(o61.k type)
+		protected StructTypeBase(DwarfType.StructType type)
 		{
 			d = type;
 		}
 
-		public static IPinnedVariableStructType Create(o61.k type) => new PinnedStructType(type);
+		public static IPinnedVariableStructType Create(DwarfType.StructType type) => new PinnedStructType(type);
 	}
 }

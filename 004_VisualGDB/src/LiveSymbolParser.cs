@@ -4,16 +4,16 @@ using System.Linq;
 using MeldeTia.Tools;
 using VisualGDBExtensibility.LiveWatch;
 
-public partial class LiveSymbolParser : ILiveSymbolParser, IDisposable, ya1
+public partial class LiveSymbolParser : ILiveSymbolParser, IDisposable, IMemberLocationSource
 {
 	private class PinnedEnumVariable : t, IPinnedEnumVariable, IPinnedVariable
 	{
 		private readonly SimpleEnumValue[] _enumValues;
 
-		public PinnedEnumVariable(ya1 parser, PinnedVariableExpression expression, ulong address, o61.i1 enumType, o61.f1 baseType, o info)
+		public PinnedEnumVariable(IMemberLocationSource parser, PinnedVariableExpression expression, ulong address, DwarfType.EnumType enumType, DwarfType.ScalarType baseType, o info)
 			: base(parser, expression, address, baseType, info)
 		{
-			List<o61.i1.bxd> values = enumType.f;
+			List<DwarfType.EnumType.EnumValue> values = enumType.f;
 			// A null value list leaves EnumValues null rather than empty.
 			_enumValues = values == null ? null : DataExtensions.ArraySelect(values, v => new SimpleEnumValue(v.a, v.b));
 		}
@@ -23,10 +23,10 @@ public partial class LiveSymbolParser : ILiveSymbolParser, IDisposable, ya1
 
 	private class PinnedStructVariable : b, IPinnedVariable
 	{
-		private readonly pj _type;
+		private readonly DwarfTypeHandle _type;
 
-		public PinnedStructVariable(ya1 parser, PinnedVariableExpression expression, ulong address, o61.k type, o info)
-			: base(parser, address, ((o61.t)type).b.Value, expression, type.s, info)
+		public PinnedStructVariable(IMemberLocationSource parser, PinnedVariableExpression expression, ulong address, DwarfType.StructType type, o info)
+			: base(parser, address, ((DwarfType.SizedType)type).b.Value, expression, type.s, info)
 		{
 			_type = type.m();
 		}
@@ -39,17 +39,17 @@ public partial class LiveSymbolParser : ILiveSymbolParser, IDisposable, ya1
 
 		public IPinnedVariable[] LookupChildren(ulong address)
 		{
-			return BuildChildren(fxl, _type.e<o61.k>(), Expression, Address, ".");
+			return BuildChildren(fxl, _type.As<DwarfType.StructType>(), Expression, Address, ".");
 		}
 
 		/// <summary>
 		/// Members that cannot be resolved are dropped, so the children may be fewer than the
 		/// declared members.
 		/// </summary>
-		public static IPinnedVariable[] BuildChildren(ya1 parser, o61.k type, PinnedVariableExpression expression, ulong address, string separator = ".")
+		public static IPinnedVariable[] BuildChildren(IMemberLocationSource parser, DwarfType.StructType type, PinnedVariableExpression expression, ulong address, string separator = ".")
 		{
 			List<IPinnedVariable> children = new List<IPinnedVariable>();
-			foreach (o61.k.bxc member in type.b)
+			foreach (DwarfType.StructType.Member member in type.b)
 			{
 				IPinnedVariable child = BuildChild(parser, type, member, expression, address, separator);
 				if (child != null)
@@ -68,9 +68,9 @@ public partial class LiveSymbolParser : ILiveSymbolParser, IDisposable, ya1
 		/// Returns null when the member's size is unknown or it has no name, after logging the
 		/// reason.
 		/// </summary>
-		public static IPinnedVariable BuildChild(ya1 parser, o61.k parentType, o61.k.bxc member, PinnedVariableExpression expression, ulong address, string separator = ".")
+		public static IPinnedVariable BuildChild(IMemberLocationSource parser, DwarfType.StructType parentType, DwarfType.StructType.Member member, PinnedVariableExpression expression, ulong address, string separator = ".")
 		{
-			o61 memberType = parentType.g1.j(member.l)?.o();
+			DwarfType memberType = parentType.g1.j(member.l)?.o();
 			int? size = memberType?.a_2_2_2_2_2_2_2_2();
 			if (!size.HasValue)
 			{
@@ -95,7 +95,7 @@ public partial class LiveSymbolParser : ILiveSymbolParser, IDisposable, ya1
 			o info = new o
 			{
 				c = member.e,
-				d = parser.a_4(member),
+				d = parser.GetMemberLocation(member),
 				a = BitfieldMemberInfo.FromDWARFTag(member.d, member.h, member.s, size.Value, ref offset)
 			};
 			return LiveSymbolParser.e(parser, memberType, address + (uint)offset, expression.Derive("{0}" + separator + member.e), info);
@@ -108,8 +108,8 @@ public partial class LiveSymbolParser : ILiveSymbolParser, IDisposable, ya1
 
 		public IPinnedVariable LookupSpecificChild(string name, ulong address = 0UL, bool throwIfNotFound = false)
 		{
-			o61.k structType = _type.e<o61.k>();
-			o61.k.bxc member = structType.b.FirstOrDefault(m => m.e == name);
+			DwarfType.StructType structType = _type.As<DwarfType.StructType>();
+			DwarfType.StructType.Member member = structType.b.FirstOrDefault(m => m.e == name);
 			// FirstOrDefault yields a default member when none matches, so a null name means the
 			// lookup failed.
 			if (member.e == null)
@@ -127,16 +127,16 @@ public partial class LiveSymbolParser : ILiveSymbolParser, IDisposable, ya1
 	{
 		private class PinnedStructType : StructTypeBase, IPinnedVariableStructType, IPinnedVariableType
 		{
-			private readonly o61.k _type;
+			private readonly DwarfType.StructType _type;
 
-			public PinnedStructType(o61.k type)
+			public PinnedStructType(DwarfType.StructType type)
 				: base(type)
 			{
 				_type = type;
-				IEnumerable<o61.k.bxc> namedMembers = type.b?.Where(m => m.e != null);
+				IEnumerable<DwarfType.StructType.Member> namedMembers = type.b?.Where(m => m.e != null);
 				// Unnamed members are left out, and when names repeat the later member takes that
 				// name.
-				ibg = namedMembers == null ? null : DataExtensions.ToOverridingDictionary<string, PinnedStructMember, o61.k.bxc>(namedMembers, m => m.e, CreateMember, null);
+				ibg = namedMembers == null ? null : DataExtensions.ToOverridingDictionary<string, PinnedStructMember, DwarfType.StructType.Member>(namedMembers, m => m.e, CreateMember, null);
 			}
 
 			public override string ToString() => _type.s;
@@ -152,7 +152,7 @@ public partial class LiveSymbolParser : ILiveSymbolParser, IDisposable, ya1
 
 			public IPinnedVariableStructMember[] AllMembers => ibg == null ? new IPinnedVariableStructMember[0] : ibg.Values.OrderBy(m => m.Offset).ToArray();
 
-			private PinnedStructMember CreateMember(o61.k.bxc member)
+			private PinnedStructMember CreateMember(DwarfType.StructType.Member member)
 			{
 				return new PinnedStructMember(this, member);
 			}
@@ -160,9 +160,9 @@ public partial class LiveSymbolParser : ILiveSymbolParser, IDisposable, ya1
 			internal class PinnedStructMember : IPinnedVariableStructMember
 			{
 				private readonly PinnedStructType _owner;
-				private readonly o61.k.bxc _member;
+				private readonly DwarfType.StructType.Member _member;
 
-				public PinnedStructMember(PinnedStructType owner, o61.k.bxc member)
+				public PinnedStructMember(PinnedStructType owner, DwarfType.StructType.Member member)
 				{
 					_owner = owner;
 					_member = member;

@@ -9,9 +9,9 @@ public partial class VariableTracer
 	{
 		private class TracedMember : n
 		{
-			private readonly o61.k _structType;
+			private readonly DwarfType.StructType _structType;
 
-			public TracedMember(VariableTracer tracer, o61.k structType, string name, hy2 flags, TraceHelpers.a accessor)
+			public TracedMember(VariableTracer tracer, DwarfType.StructType structType, string name, hy2 flags, TraceHelpers.a accessor)
 				: base(tracer, structType, name, AddStructFlag(flags), accessor)
 			{
 				_structType = structType;
@@ -26,9 +26,9 @@ public partial class VariableTracer
 			protected override IEnumerable<TraceHelpers.l> BuildMembers()
 			{
 				List<TraceHelpers.l> result = new List<TraceHelpers.l>();
-				foreach (o61.k.bxc member in DataExtensions.EnsureNotNull<o61.k.bxc>(_structType.b))
+				foreach (DwarfType.StructType.Member member in DataExtensions.EnsureNotNull<DwarfType.StructType.Member>(_structType.b))
 				{
-					o61 memberType = _structType.g1.j(member.l)?.o();
+					DwarfType memberType = _structType.g1.j(member.l)?.o();
 					int? knownSize = memberType?.a_2_2_2_2_2_2_2_2();
 					// -1 stands for an unknown size, which keeps it apart from a real size of
 					// zero.

@@ -2,11 +2,11 @@
 /// A handle to a type of the debug information, as a pinned variable keeps it to look at it again
 /// as the kind it expects.
 /// </summary>
-public class pj
+public class DwarfTypeHandle
 {
-	public readonly o61 Type;
+	public readonly DwarfType Type;
 
-	public pj(o61 type)
+	public DwarfTypeHandle(DwarfType type)
 	{
 		Type = type;
 	}
@@ -14,5 +14,5 @@ public class pj
 	/// <summary>
 	/// The type as the given kind; null when it is another kind.
 	/// </summary>
-	public T e<T>() where T : o61 => Type as T;
+	public T As<T>() where T : DwarfType => Type as T;
 }

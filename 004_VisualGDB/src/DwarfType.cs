@@ -6,7 +6,7 @@ using ZalmeZa.ELFParser;
 /// A type of the program's DWARF debug information, as the live watch and the variable tracer
 /// walk it: its name (s), the table of the program's types it was read from (g1) and its size.
 /// </summary>
-public abstract class o61
+public abstract class DwarfType
 {
 	public string s;
 	public Table g1;
@@ -23,14 +23,14 @@ public abstract class o61
 	/// <summary>
 	/// The type itself, or for a typedef or a const/volatile qualifier the type it ends at.
 	/// </summary>
-	public virtual o61 o() => this;
+	public virtual DwarfType o() => this;
 
 	public override string ToString() => s ?? "(unnamed)";
 
 	/// <summary>
 	/// A type with a size of its own (b, in bytes).
 	/// </summary>
-	public class t : o61
+	public class SizedType : DwarfType
 	{
 		public int? b;
 
@@ -40,7 +40,7 @@ public abstract class o61
 	/// <summary>
 	/// A scalar: a base type (with its DW_ATE encoding) or a pointer.
 	/// </summary>
-	public class f1 : t
+	public class ScalarType : SizedType
 	{
 		/// <summary>
 		/// The base type's DW_AT_encoding (DW_ATE_*); 0 for a pointer.
@@ -58,12 +58,12 @@ public abstract class o61
 	/// <summary>
 	/// An enumeration: its values (f) and the scalar type it is stored as.
 	/// </summary>
-	public class i1 : t
+	public class EnumType : SizedType
 	{
-		public List<bxd> f = new List<bxd>();
-		public f1 BaseType;
+		public List<EnumValue> f = new List<EnumValue>();
+		public ScalarType BaseType;
 
-		public struct bxd
+		public struct EnumValue
 		{
 			public string a;
 			public long b;
@@ -73,19 +73,19 @@ public abstract class o61
 	/// <summary>
 	/// A structure, union or class and its members (b).
 	/// </summary>
-	public class k : t
+	public class StructType : SizedType
 	{
-		public new List<bxc> b = new List<bxc>();
+		public new List<Member> b = new List<Member>();
 		public bool IsUnion;
 
-		public pj m() => new pj(this);
+		public DwarfTypeHandle m() => new DwarfTypeHandle(this);
 
 		/// <summary>
 		/// A member: its byte offset (c), name (e), type (l), declaration file and line (t, v).
 		/// For a bitfield, d is the storage size, h the width in bits and s the offset in bits from
 		/// the start of the structure; s is -1 for any other member. q marks a base class.
 		/// </summary>
-		public struct bxc
+		public struct Member
 		{
 			public int c;
 			public int d;
@@ -105,12 +105,12 @@ public abstract class o61
 	/// <summary>
 	/// An array of Count elements (0 when the bound is not given).
 	/// </summary>
-	public class Array : o61
+	public class Array : DwarfType
 	{
 		public long ElementType;
 		public int Count;
 
-		public o61 Element => g1.j(ElementType);
+		public DwarfType Element => g1.j(ElementType);
 
 		public override int? a_2_2_2_2_2_2_2_2() => Element?.a_2_2_2_2_2_2_2_2() * Count;
 	}
@@ -118,14 +118,14 @@ public abstract class o61
 	/// <summary>
 	/// A typedef or a const, volatile, restrict or atomic qualifier of another type.
 	/// </summary>
-	public class Alias : o61
+	public class Alias : DwarfType
 	{
 		public long Target;
 
-		public override o61 o()
+		public override DwarfType o()
 		{
 			// A chain that loops back on itself ends at the last type seen.
-			o61 type = this;
+			DwarfType type = this;
 			for (int i = 0; i < 64 && type is Alias alias; i++)
 			{
 				var next = g1.j(alias.Target);
@@ -142,7 +142,7 @@ public abstract class o61
 	/// <summary>
 	/// A type that a variable cannot be watched as (void, a function type).
 	/// </summary>
-	public class Other : t
+	public class Other : SizedType
 	{
 		public DwarfConstants.dwarf_tag Tag;
 	}
@@ -156,7 +156,7 @@ public abstract class o61
 		readonly Dictionary<long, DebugInfo.DieRecord> _Entries = new Dictionary<long, DebugInfo.DieRecord>();
 		readonly Dictionary<long, DebugInfo> _Units = new Dictionary<long, DebugInfo>();
 		readonly Dictionary<long, DwarfLineTable> _Files = new Dictionary<long, DwarfLineTable>();
-		readonly Dictionary<long, o61> _Types = new Dictionary<long, o61>();
+		readonly Dictionary<long, DwarfType> _Types = new Dictionary<long, DwarfType>();
 
 		public Table(DwarfReader reader)
 		{
@@ -199,7 +199,7 @@ public abstract class o61
 		/// <summary>
 		/// The type whose entry is at the given offset; null when there is none.
 		/// </summary>
-		public o61 j(long offset)
+		public DwarfType j(long offset)
 		{
 			if (offset < 0)
 				return null;
@@ -213,37 +213,37 @@ public abstract class o61
 			type.Offset = offset;
 			// Cached before the members are read, so that a structure that points to itself ends.
 			_Types[offset] = type;
-			if (type is k structure)
+			if (type is StructType structure)
 				ReadMembers(entry, structure);
 			return type;
 		}
 
-		o61 Read(DebugInfo.DieRecord entry)
+		DwarfType Read(DebugInfo.DieRecord entry)
 		{
 			int? size = (int?)entry.Attributes.GetNumber(DwarfConstants.dwarf_attribute.DW_AT_byte_size);
 			switch (entry.Tag)
 			{
 				case DwarfConstants.dwarf_tag.DW_TAG_base_type:
-					return new f1 { b = size, Encoding = (int)(entry.Attributes.GetNumber(DwarfConstants.dwarf_attribute.DW_AT_encoding) ?? 0) };
+					return new ScalarType { b = size, Encoding = (int)(entry.Attributes.GetNumber(DwarfConstants.dwarf_attribute.DW_AT_encoding) ?? 0) };
 				case DwarfConstants.dwarf_tag.DW_TAG_pointer_type:
 				case DwarfConstants.dwarf_tag.DW_TAG_reference_type:
 				case DwarfConstants.dwarf_tag.DW_TAG_rvalue_reference_type:
-					return new f1 { b = size ?? _Units[entry.Offset].AddressSize, IsPointer = true, PointerTarget = GetReference(entry, DwarfConstants.dwarf_attribute.DW_AT_type) };
+					return new ScalarType { b = size ?? _Units[entry.Offset].AddressSize, IsPointer = true, PointerTarget = GetReference(entry, DwarfConstants.dwarf_attribute.DW_AT_type) };
 				case DwarfConstants.dwarf_tag.DW_TAG_structure_type:
 				case DwarfConstants.dwarf_tag.DW_TAG_class_type:
 				case DwarfConstants.dwarf_tag.DW_TAG_union_type:
-					var structure = new k { IsUnion = entry.Tag == DwarfConstants.dwarf_tag.DW_TAG_union_type };
-					((t)structure).b = size;
+					var structure = new StructType { IsUnion = entry.Tag == DwarfConstants.dwarf_tag.DW_TAG_union_type };
+					((SizedType)structure).b = size;
 					return structure;
 				case DwarfConstants.dwarf_tag.DW_TAG_enumeration_type:
-					var enumeration = new i1 { b = size };
+					var enumeration = new EnumType { b = size };
 					foreach (var value in entry.Children)
 						if (value.Tag == DwarfConstants.dwarf_tag.DW_TAG_enumerator)
-							enumeration.f.Add(new i1.bxd { a = GetName(value), b = (long)(value.Attributes.GetNumber(DwarfConstants.dwarf_attribute.DW_AT_const_value) ?? 0) });
+							enumeration.f.Add(new EnumType.EnumValue { a = GetName(value), b = (long)(value.Attributes.GetNumber(DwarfConstants.dwarf_attribute.DW_AT_const_value) ?? 0) });
 					// Without a DW_AT_type (before DWARF 3), the values are stored as an unsigned
 					// integer of the enumeration's size.
-					enumeration.BaseType = j(GetReference(entry, DwarfConstants.dwarf_attribute.DW_AT_type))?.o() as f1
-						?? new f1 { b = size, s = GetName(entry), Encoding = f1.DW_ATE_unsigned, g1 = this };
+					enumeration.BaseType = j(GetReference(entry, DwarfConstants.dwarf_attribute.DW_AT_type))?.o() as ScalarType
+						?? new ScalarType { b = size, s = GetName(entry), Encoding = ScalarType.DW_ATE_unsigned, g1 = this };
 					return enumeration;
 				case DwarfConstants.dwarf_tag.DW_TAG_array_type:
 					var array = new Array { ElementType = GetReference(entry, DwarfConstants.dwarf_attribute.DW_AT_type) };
@@ -272,7 +272,7 @@ public abstract class o61
 			}
 		}
 
-		void ReadMembers(DebugInfo.DieRecord entry, k structure)
+		void ReadMembers(DebugInfo.DieRecord entry, StructType structure)
 		{
 			foreach (var member in entry.Children)
 			{
@@ -301,7 +301,7 @@ public abstract class o61
 				}
 
 				int file = (int)(member.Attributes.GetNumber(DwarfConstants.dwarf_attribute.DW_AT_decl_file) ?? 0);
-				structure.b.Add(new k.bxc
+				structure.b.Add(new StructType.Member
 				{
 					c = offset,
 					d = byteSize,
