@@ -30,7 +30,7 @@ internal class BspCMakeProject : CMakeProject
     /// Passes build output lines on to the output window. Lines with a parsed command go through
     /// the command path; the rest are shown as warnings or errors.
     /// </summary>
-    private class OutputLogger : p94
+    private class OutputLogger : IOutputLogger
 	{
 		private readonly ActionRunnerBase output;
 

@@ -32,7 +32,7 @@ using CFLAGSFilters = CppProjectEngine.Settings.CFLAGSFilters;
 using ITopSourceBarModel = CppProjectEngine.Interfaces.ITopSourceBarModel;
 using RawGCCSpecs = CppProjectEngine.Reconstructed.RawGCCSpecs;
 
-internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, cy2, ut, z9, ITargetMatcher<ProjectModel2.ProjectTarget>, IAdvancedProjectWithHeaderDiscoverySupport, CppProjectEngine.Interfaces.IBuildSettingsAccesor, b2, ma2, yu, BuildableDocument, DebugLaunchProvider
+internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInstance, IDisposable, cy2, ut, z9, ITargetMatcher<ProjectModel2.ProjectTarget>, IAdvancedProjectWithHeaderDiscoverySupport, CppProjectEngine.Interfaces.IBuildSettingsAccesor, b2, ma2, yu, BuildableDocument, DebugLaunchProvider
 {
 
     // The project's state: its CMake context and client, the code model last received and the
@@ -81,7 +81,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
     /// </summary>
     public Dictionary<string, CMakeBuildSubsystemSettings.CMakeTargetSpecificSettings> TargetSettings;
 
-    internal static rq CreateProjectInstance(CMakeProjectService a, VisualGDB.VisualGDBProjectSettings2 b)
+    internal static ICMakeProjectInstance CreateProjectInstance(CMakeProjectService a, VisualGDB.VisualGDBProjectSettings2 b)
     {
         var cmake = (b.Build as CMakeBuildSubsystemSettings)?.ProjectModeSettings;
         var android = cmake?.AndroidExtension;

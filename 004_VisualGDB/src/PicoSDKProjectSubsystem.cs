@@ -145,7 +145,7 @@ class PicoSDKSubsystem : EmbeddedProjectBase2, EmbeddedProject, ITestFrameworkSo
         return null;
     }
 
-    public IAdvancedProjectDebugService GetAdvancedDebugService(r12 request)
+    public IAdvancedProjectDebugService GetAdvancedDebugService(AdvancedDebugServiceRequest request)
     {
         return null;
     }

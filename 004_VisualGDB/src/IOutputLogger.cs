@@ -5,7 +5,7 @@ using ZalmeZa.Commands;
 /// OutputLogger passes them to the output window): a line with its parsed command, else a line
 /// shown as a warning or an error.
 /// </summary>
-internal interface p94
+internal interface IOutputLogger
 {
 	void WriteOutput(string line, bool isWarning = false, CommandLineAction fullyParsedLine = null);
 }
