@@ -28,7 +28,7 @@ public struct SymbolId
 
 	/// <summary>
 	/// The entity has a unique name that a search over other files can find: it is named and is
-	/// not of the Medium size class, which searches never report (2_T.ShouldReport).
+	/// not of the Medium size class, which searches never report (ReferenceExtensions.ShouldReport).
 	/// </summary>
 	public bool IsGlobal => Entity.Name != null && (Entity.Size & ItemSize.Maximal) != ItemSize.Medium;
 }
