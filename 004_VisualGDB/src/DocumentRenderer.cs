@@ -10,7 +10,7 @@ using ZalmeZa.Editor.Coordinates;
 /// (u1). A detached copy (t1) keeps lines of its own, so an augmentation set can put the view's
 /// lines into it (k1) while the view shows others.
 /// </summary>
-public class DocumentRenderer : j1, Dravidor.GUI.Portable.AdvancedEditor.ITextBuffer, Dravidor.GUI.Portable.AdvancedEditor.ILanguageInformation, IDisposable
+public class DocumentRenderer : IDetachedDocumentCopy, Dravidor.GUI.Portable.AdvancedEditor.ITextBuffer, Dravidor.GUI.Portable.AdvancedEditor.ILanguageInformation, IDisposable
 {
 	/// <summary>
 	/// How many line elements were made for this document.
@@ -21,7 +21,7 @@ public class DocumentRenderer : j1, Dravidor.GUI.Portable.AdvancedEditor.ITextBu
 	readonly List<AnnotationEntry> _Annotations = new List<AnnotationEntry>();
 	TokenizerState[] _LineStates = new TokenizerState[0];
 
-	internal bu4 Lines => _Lines;
+	internal IDocumentLineList Lines => _Lines;
 
 	public DocumentRenderer()
 	{
@@ -32,7 +32,7 @@ public class DocumentRenderer : j1, Dravidor.GUI.Portable.AdvancedEditor.ITextBu
 	/// into words, spaces and single characters), its view is a LineModel over them, and its
 	/// service node is the owner's.
 	/// </summary>
-	public DocumentRenderer(ILineProvider owner, TextBuffer mergedDocument, bool trackHighlights, ISettingWriter<bq> logWriter, CompletionBase language)
+	public DocumentRenderer(ILineProvider owner, TextBuffer mergedDocument, bool trackHighlights, ISettingWriter<LineModelLogCategory> logWriter, CompletionBase language)
 	{
 		SystematicNode = owner?.SystematicNode;
 		MergedDocument = mergedDocument;
@@ -55,7 +55,7 @@ public class DocumentRenderer : j1, Dravidor.GUI.Portable.AdvancedEditor.ITextBu
 	/// A new augmentation set of the document's view: what it attaches to the lines goes away
 	/// when it is disposed.
 	/// </summary>
-	public PromptDocumentHandle CreateHandle() => ((ih1)View).CreateAugmentation(this);
+	public PromptDocumentHandle CreateHandle() => ((IAugmentableView)View).CreateAugmentation(this);
 
 	public CopyRange Selection { get; set; }
 
@@ -378,7 +378,7 @@ public class DocumentRenderer : j1, Dravidor.GUI.Portable.AdvancedEditor.ITextBu
 		}
 	}
 
-	sealed class LineList : bu4
+	sealed class LineList : IDocumentLineList
 	{
 		readonly List<LineModel.CollectionItem> _Items = new List<LineModel.CollectionItem>();
 

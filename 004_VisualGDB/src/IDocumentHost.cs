@@ -1,7 +1,7 @@
 using System;
 using ZalmeZa.Documents;
 
-public interface IDocumentHost: li
+public interface IDocumentHost: IDocumentHostBase
 {
 	DocumentPath RootPath { get; }
 	string Caption { get; }

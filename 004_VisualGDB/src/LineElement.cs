@@ -9,7 +9,7 @@ public interface LineElement
 	IPresenterHolder ExtensionData { get; set; }
 
 	/// <summary>
-	/// The side of a boundary marker (cy): a, the text after it; b, the text before it.
+	/// The side of a boundary marker (IBoundaryMarker): a, the text after it; b, the text before it.
 	/// </summary>
 	public enum a
 	{

@@ -5,7 +5,7 @@ using System.Threading;
 using MeldeTia.Tools;
 using ZalmeZa.Editor.Coordinates;
 
-internal class LineModel : TextEditorBase, IDisassemblyView, ih1, ScrollBarColorSource {
+internal class LineModel : TextEditorBase, IDisassemblyView, IAugmentableView, ScrollBarColorSource {
 	class VisibleLineList : List<CollectionItem>, IItemCollection
 	{
 		/// <summary>
@@ -273,9 +273,9 @@ internal class LineModel : TextEditorBase, IDisassemblyView, ih1, ScrollBarColor
 				{
 					return new CharPosition(m, ni, a - num);
 				}
-				// A cy marker of kind LineElement.a.a sitting exactly at the offset takes
+				// An IBoundaryMarker of kind LineElement.a.a sitting exactly at the offset takes
 				// precedence over the text around it.
-				if (num == a && ni is cy { a_4: LineElement.a.a })
+				if (num == a && ni is IBoundaryMarker { Side: LineElement.a.a })
 				{
 					return new CharPosition(m, ni, a - num);
 				}
@@ -717,7 +717,7 @@ internal class LineModel : TextEditorBase, IDisassemblyView, ih1, ScrollBarColor
 		}
 	}
 
-	internal abstract class ColumnNode : TokenMark, LineElement, lt2
+	internal abstract class ColumnNode : TokenMark, LineElement, ILocatableElement
 	{
 		protected readonly Dravidor.GUI.Portable.AdvancedEditor.ITextBuffer document;
 
@@ -928,7 +928,7 @@ internal class LineModel : TextEditorBase, IDisassemblyView, ih1, ScrollBarColor
 
 		public void InsertElement(ISourceEditor a, SourceCoordinates b, ITrackedObject c)
 		{
-			if (c is f63)
+			if (c is IStructuralAugmentation)
 			{
 				MarkStructural();
 			}
@@ -1012,36 +1012,36 @@ internal class LineModel : TextEditorBase, IDisassemblyView, ih1, ScrollBarColor
 			owner.ActiveSelection = (statusSink = a);
 		}
 
-		public void ApplyFlags(ln3 a)
+		public void ApplyFlags(AugmentationChangeFlags a)
 		{
-			// ln3.e clears the element cache of every block, ln3.a drops the visible list, and
-			// ln3.b bumps styleGeneration for EnumHighlightCache.
-			if ((a & ln3.e) != 0)
+			// AugmentationChangeFlags.e clears the element cache of every block, AugmentationChangeFlags.a drops the visible list, and
+			// AugmentationChangeFlags.b bumps styleGeneration for EnumHighlightCache.
+			if ((a & AugmentationChangeFlags.e) != 0)
 			{
 				foreach (CollapsedBlock item in owner.visibleLines.EnsureNotNull().OfType<CollapsedBlock>())
 				{
 					item.Expand();
 				}
 			}
-			if ((a & ln3.a) != 0)
+			if ((a & AugmentationChangeFlags.a) != 0)
 			{
 				owner.visibleLines = null;
 			}
-			if ((a & ln3.b) != 0)
+			if ((a & AugmentationChangeFlags.b) != 0)
 			{
 				owner.styleGeneration++;
 			}
 			owner.RaiseChanged();
 		}
 
-		public j1 CreateDetachedCopy()
+		public IDetachedDocumentCopy CreateDetachedCopy()
 		{
 			// Only one detached copy is allowed per set, and ReplaceLine requires it to exist.
 			if (detachedCopy != null)
 			{
 				throw new Exception("This augmentation set already has an original document copy");
 			}
-			return (detachedCopy = renderer.t1()) as j1;
+			return (detachedCopy = renderer.t1()) as IDetachedDocumentCopy;
 		}
 
 		public void ReplaceLine(int b, int a)
@@ -1431,7 +1431,7 @@ internal class LineModel : TextEditorBase, IDisassemblyView, ih1, ScrollBarColor
 
 	private readonly IItemCollection lines;
 
-	private readonly ISettingWriter<bq> logWriter;
+	private readonly ISettingWriter<LineModelLogCategory> logWriter;
 
 	private readonly CursorNavigator cursor;
 
@@ -1477,7 +1477,7 @@ internal class LineModel : TextEditorBase, IDisassemblyView, ih1, ScrollBarColor
 	/// </summary>
 	private bool IsAugmented => forced || hasStructuralAugmentations;
 
-	public LineModel(bu4 lines, ISettingWriter<bq> logWriter, bool trackHighlights)
+	public LineModel(IDocumentLineList lines, ISettingWriter<LineModelLogCategory> logWriter, bool trackHighlights)
 	{
 		cursor = new CursorNavigator(this);
 		this.lines = lines;
@@ -1721,18 +1721,18 @@ internal class LineModel : TextEditorBase, IDisassemblyView, ih1, ScrollBarColor
 		{
 			return new SourceCoordinates(line.LineNumber, 0);
 		}
-		if (a.Element is lt2 located)
+		if (a.Element is ILocatableElement located)
 		{
 			return located.ToSourceCoordinates(a.Offset);
 		}
-		// For a cy marker, walks from its neighbour in the marker's direction to the first element
+		// For an IBoundaryMarker, walks from its neighbour in the marker's direction to the first element
 		// that can be located.
-		if (a.Element is cy marker && a.Line != null)
+		if (a.Element is IBoundaryMarker marker && a.Line != null)
 		{
-			int step = marker.a_4 == LineElement.a.a ? 1 : -1;
+			int step = marker.Side == LineElement.a.a ? 1 : -1;
 			foreach (LineElement candidate in RenderLine(a.Line, a.Element, step, step))
 			{
-				if (!(candidate is cy) && candidate is lt2 candidateLocated)
+				if (!(candidate is IBoundaryMarker) && candidate is ILocatableElement candidateLocated)
 				{
 					return candidateLocated.ToSourceCoordinates(a.Offset);
 				}
@@ -1787,7 +1787,7 @@ internal class LineModel : TextEditorBase, IDisassemblyView, ih1, ScrollBarColor
 
 	private void RaiseChanged()
 	{
-		Changed?.Invoke(this, new ViewChangedEventArgs(fn5.e));
+		Changed?.Invoke(this, new ViewChangedEventArgs(ViewChangeKind.e));
 	}
 
 	internal void Invalidate()
@@ -1864,7 +1864,7 @@ internal class LineModel : TextEditorBase, IDisassemblyView, ih1, ScrollBarColor
 							}
 						}
 					}
-					else if (entry.Value is il5 inlay && block?.Target == null)
+					else if (entry.Value is IInlineReplacement inlay && block?.Target == null)
 					{
 						if (block == null)
 						{
@@ -1909,7 +1909,7 @@ internal class LineModel : TextEditorBase, IDisassemblyView, ih1, ScrollBarColor
 			visibleLines = result;
 			// Bumping this makes EnumHighlightCache rebuild its entries and raise its Generation.
 			visibleGeneration++;
-			logWriter?.Write(bq.f, string.Format("Rebuilt {0} visible lines based on {1} logical lines (generation {2}).", result.Count, lines.Count, visibleGeneration));
+			logWriter?.Write(LineModelLogCategory.f, string.Format("Rebuilt {0} visible lines based on {1} logical lines (generation {2}).", result.Count, lines.Count, visibleGeneration));
 		}
 		return visibleLines;
 	}

@@ -25,7 +25,7 @@ public class MarkerHost : RangeCollectionBase<TokenMark>
 	{
 		bool changed = ApplyRanges(regions.Select(r => new RangeEntry(r.Value, r.Key)), true);
 		if (changed)
-			_View?.ApplyFlags(ln3.a);
+			_View?.ApplyFlags(AugmentationChangeFlags.a);
 		return changed;
 	}
 
@@ -36,10 +36,10 @@ public class MarkerHost : RangeCollectionBase<TokenMark>
 
 	void OnCollapsedChanged()
 	{
-		_View?.ApplyFlags(ln3.a);
+		_View?.ApplyFlags(AugmentationChangeFlags.a);
 	}
 
-	public class FoldingMarker : TrackedItem<TokenMark>, ICollapsibleRegion, f63
+	public class FoldingMarker : TrackedItem<TokenMark>, ICollapsibleRegion, IStructuralAugmentation
 	{
 		readonly MarkerHost _Host;
 		bool _IsCollapsed;

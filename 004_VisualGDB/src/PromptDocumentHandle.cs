@@ -22,9 +22,9 @@ public interface PromptDocumentHandle : IDisposable
 
 	void SetActive(IStatusSink sink);
 
-	void ApplyFlags(ln3 flags);
+	void ApplyFlags(AugmentationChangeFlags flags);
 
-	j1 CreateDetachedCopy();
+	IDetachedDocumentCopy CreateDetachedCopy();
 
 	void ReplaceLine(int viewLine, int copyLine);
 }

@@ -5,9 +5,9 @@ using System;
 /// </summary>
 public class ViewChangedEventArgs : EventArgs
 {
-	public readonly fn5 Kind;
+	public readonly ViewChangeKind Kind;
 
-	public ViewChangedEventArgs(fn5 kind)
+	public ViewChangedEventArgs(ViewChangeKind kind)
 	{
 		Kind = kind;
 	}

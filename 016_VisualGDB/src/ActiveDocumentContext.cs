@@ -6,7 +6,7 @@ using Microsoft.VisualStudio.TextManager.Interop;
 using ZalmeZa.Documents;
 using ZalmeZa.Editor.Coordinates;
 
-class ActiveDocumentContext : li, IDocumentHost
+class ActiveDocumentContext : IDocumentHostBase, IDocumentHost
 {
 	public CppBuildErrorTracker Host;
 	readonly ScopeBase _ContentSource;

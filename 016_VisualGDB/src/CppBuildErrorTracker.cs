@@ -231,7 +231,7 @@ public class CppBuildErrorTracker : ErrorSetProvider
 	}
 
 	
-	public li CreateOutlineNodeView(RootedSemanticOutlineNode item, ScopeBase buffer)
+	public IDocumentHostBase CreateOutlineNodeView(RootedSemanticOutlineNode item, ScopeBase buffer)
 	{
 		return new ActiveDocumentContext
 			(this, item?.PrimaryLocation ?? SourceCoordinates.Invalid, buffer);

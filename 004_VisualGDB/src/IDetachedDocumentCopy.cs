@@ -2,6 +2,6 @@
 /// A copy of a document detached from its view (PromptDocumentHandle.CreateDetachedCopy): it keeps
 /// the lines as they were, while the augmentation set shows other lines in their place.
 /// </summary>
-public interface j1
+public interface IDetachedDocumentCopy
 {
 }

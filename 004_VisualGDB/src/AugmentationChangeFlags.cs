@@ -4,7 +4,7 @@
 /// elements shown in place of folded text (every folded block builds its elements again).
 /// </summary>
 [System.Flags]
-public enum ln3
+public enum AugmentationChangeFlags
 {
 	a = 1,
 	b = 2,

@@ -1,7 +1,7 @@
 /// <summary>
 /// Log categories of an editor's line model; f: the list of visible lines was rebuilt.
 /// </summary>
-public enum bq
+public enum LineModelLogCategory
 {
 	f,
 }

@@ -4,7 +4,7 @@ using System;
 /// The lines of a document as its view reads them, with their change notifications: m, lines
 /// changed in place; h, lines were replaced by others.
 /// </summary>
-internal interface bu4 : IItemCollection
+internal interface IDocumentLineList : IItemCollection
 {
 	event EventHandler<LinesChangedEventArgs> m;
 

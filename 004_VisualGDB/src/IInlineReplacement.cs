@@ -4,7 +4,7 @@ using System.Collections.Generic;
 /// What a document anchor shows inline in place of the text after it (up to the next anchor): its
 /// elements, drawn once their style is ready.
 /// </summary>
-public interface il5 : ITrackedObject
+public interface IInlineReplacement : ITrackedObject
 {
 	IEnumerable<TokenMark> h();
 

@@ -2,6 +2,6 @@
 /// The base of a document that an AI session works on (IDocumentHost); it adds no members of its
 /// own.
 /// </summary>
-public interface li
+public interface IDocumentHostBase
 {
 }
