@@ -356,7 +356,7 @@ public class CppSession : DisposableBase {
 			}
 		}
 
-		this.engine.f_2((ej4)type, items, items.Length);
+		this.engine.f_2((NativeOptionList)type, items, items.Length);
 	}
 
 	public int GetStatus() {
@@ -684,19 +684,19 @@ public class CppSession : DisposableBase {
 	}
 
 	public System.Collections.Generic.KeyValuePair<FileHandle, ReadOptions2>[] GetFileEntries(string fileName, bool absolutePath = false) {
-		cz5 cz = this.engine.g1(fileName, absolutePath);
+		IFileTableEntries cz = this.engine.g1(fileName, absolutePath);
 		if (cz == null) {
 			return null;
 		}
 
 		try {
-			int count = cz.a_2;
+			int count = cz.Count;
 			System.Collections.Generic.KeyValuePair<FileHandle, ReadOptions2>[] array = new System.Collections.Generic.KeyValuePair<FileHandle, ReadOptions2>[count];
 			for (int i = 0; i < count; i++) {
 				string text;
 				uint val;
 				ReadOptions2 value;
-				cz.b_2(i, out text, out val, out value);
+				cz.GetEntry(i, out text, out val, out value);
 				array[i] = new System.Collections.Generic.KeyValuePair<FileHandle, ReadOptions2>(new FileHandle(text, val, null), value);
 			}
 
@@ -792,17 +792,17 @@ public class CppSession : DisposableBase {
 		this.engine.j();
 	}
 
-	internal static CppSession.SymbolInfo[] ReadSymbols(mb3 tuIterator, int index, out bool mainFile) {
+	internal static CppSession.SymbolInfo[] ReadSymbols(IParsedFileSet tuIterator, int index, out bool mainFile) {
 		IFileParseResult s = null;
 		System.Collections.Generic.List<CppSession.SymbolInfo> list = new System.Collections.Generic.List<CppSession.SymbolInfo>();
 		try {
 			// mainFile is assigned before any return because it is an out parameter.
-			mainFile = tuIterator != null ? tuIterator.e : false;
+			mainFile = tuIterator != null ? tuIterator.IncludesMainFile : false;
 			if (tuIterator == null) {
 				return null;
 			}
 
-			s = tuIterator.f(index);
+			s = tuIterator.GetFileResult(index);
 			if (s == null) {
 				return null;
 			}
@@ -826,13 +826,13 @@ public class CppSession : DisposableBase {
 	}
 
 	public CppSession.TranslationUnitResult ParseFiles(ActivityState options, CppSession.SymbolBinding[] filesInVirtualDir, DiagnosticMessage updatedParams) {
-		fa3[] array = new fa3[filesInVirtualDir.Length];
+		ParseFileEntry[] array = new ParseFileEntry[filesInVirtualDir.Length];
 		for (int i = 0; i < filesInVirtualDir.Length; i++) {
-			array[i].b = filesInVirtualDir[i].Flags;
-			array[i].a = SelectPath(filesInVirtualDir[i].Source, ref array[i].b);
+			array[i].Kind = filesInVirtualDir[i].Flags;
+			array[i].Path = SelectPath(filesInVirtualDir[i].Source, ref array[i].Kind);
 		}
 
-		mb3 mb = this.sourceManager.c_2(array, array.Length);
+		IParsedFileSet mb = this.sourceManager.c_2(array, array.Length);
 		IParseTracker pj = this.eventRelay.RunParse(options, mb, updatedParams);
 		if (pj == null) {
 			return null;
@@ -890,7 +890,7 @@ public class CppSession : DisposableBase {
 			}
 		}
 
-		mb3 mb = this.sourceManager.b_2(files.Length, array, array2);
+		IParsedFileSet mb = this.sourceManager.b_2(files.Length, array, array2);
 		IParseTracker pj = this.eventRelay.RunParse(options, mb, updatedParams);
 		if (pj == null) {
 			return null;
@@ -1201,11 +1201,11 @@ public class CppSession : DisposableBase {
 
 	public class TranslationUnitResult : DisposableBase {
 		private CppSession owner;
-		private mb3 iterator;
+		private IParsedFileSet iterator;
 		private IParseTracker tracker;
 		private readonly int inputFilesInDir;
 
-		public TranslationUnitResult(CppSession owner, IParseTracker outputTracker, mb3 tuIterator, int inputFilesInDir) {
+		public TranslationUnitResult(CppSession owner, IParseTracker outputTracker, IParsedFileSet tuIterator, int inputFilesInDir) {
 			this.owner = owner;
 			this.iterator = tuIterator;
 			this.tracker = outputTracker;
@@ -1241,8 +1241,8 @@ public class CppSession : DisposableBase {
 			this.iterator = null;
 		}
 
-		public md2 GetMetadata() {
-			md2 search;
+		public ParseMetadata GetMetadata() {
+			ParseMetadata search;
 			this.tracker.b_2(out search);
 			return search;
 		}
@@ -1251,7 +1251,7 @@ public class CppSession : DisposableBase {
 			int[] reasons = null;
 			mainFile = false;
 			// With no iterator, this returns null and mainFile stays false.
-			this.iterator?.d(this.inputFilesInDir, out reasons, out mainFile);
+			this.iterator?.GetIncludeIds(this.inputFilesInDir, out reasons, out mainFile);
 			return reasons;
 		}
 
@@ -1262,12 +1262,12 @@ public class CppSession : DisposableBase {
 		public byte[] GetData(int index) {
 			IFileParseResult s = null;
 			try {
-				mb3 mb = this.iterator;
+				IParsedFileSet mb = this.iterator;
 				if (mb == null) {
 					return null;
 				}
 
-				s = mb.f(index);
+				s = mb.GetFileResult(index);
 
 				if (s == null) {
 					return null;

@@ -1,5 +1,5 @@
 /// <summary>
-/// The symbols and data that a parse found in one file (see mb3).
+/// The symbols and data that a parse found in one file (see IParsedFileSet).
 /// </summary>
 public interface IFileParseResult
 {

@@ -1,5 +1,5 @@
 /// <summary>
-/// Something the native engine can parse: a set of files (mb3) or an in-memory source (IInMemorySource).
+/// Something the native engine can parse: a set of files (IParsedFileSet) or an in-memory source (IInMemorySource).
 /// </summary>
 public interface IParseInput
 {

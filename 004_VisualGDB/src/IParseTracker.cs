@@ -10,7 +10,7 @@ public interface IParseTracker
 
 	void d_2(out CppEngine.SymbolSearchPhase phase, out string file, out string message, out int done, out int total);
 
-	void b_2(out md2 metadata);
+	void b_2(out ParseMetadata metadata);
 
 	void a_2();
 }

@@ -61,7 +61,7 @@ public interface NativeEngine
 
 	void t(int kind, string[] paths, int count);
 
-	void f_2(ej4 kind, string[] items, int count);
+	void f_2(NativeOptionList kind, string[] items, int count);
 
 	int z();
 
@@ -80,7 +80,7 @@ public interface NativeEngine
 
 	bool v(int option);
 
-	cz5 g1(string fileName, bool absolutePath);
+	IFileTableEntries g1(string fileName, bool absolutePath);
 
 	void b_2(out SessionInfo info);
 

@@ -3,9 +3,9 @@
 /// </summary>
 public interface NativeSourceStore
 {
-	mb3 c_2(fa3[] files, int count);
+	IParsedFileSet c_2(ParseFileEntry[] files, int count);
 
-	mb3 b_2(int count, string[] names, int[] scopes);
+	IParsedFileSet b_2(int count, string[] names, int[] scopes);
 
 	/// <summary>
 	/// A new in-memory source for an offline parse.

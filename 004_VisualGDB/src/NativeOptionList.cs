@@ -1,7 +1,7 @@
 /// <summary>
 /// The native engine's option lists (see CppSession.SetFileOptions).
 /// </summary>
-public enum ej4
+public enum NativeOptionList
 {
 	Defines = 0,
 	InputFiles = 1,

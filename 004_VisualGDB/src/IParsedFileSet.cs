@@ -1,17 +1,17 @@
 /// <summary>
 /// The files of one parse in the native engine and what it found in each (see NativeEngine).
 /// </summary>
-public interface mb3 : IParseInput
+public interface IParsedFileSet : IParseInput
 {
 	/// <summary>
 	/// The parse includes the main file.
 	/// </summary>
-	bool e { get; }
+	bool IncludesMainFile { get; }
 
 	/// <summary>
 	/// The symbols and data found in one file, or null.
 	/// </summary>
-	IFileParseResult f(int index);
+	IFileParseResult GetFileResult(int index);
 
-	void d(int inputFiles, out int[] includeIds, out bool mainFile);
+	void GetIncludeIds(int inputFiles, out int[] includeIds, out bool mainFile);
 }

@@ -1,8 +1,8 @@
 /// <summary>
 /// One file to parse: its path and kind (see NativeSourceStore.c_2).
 /// </summary>
-public struct fa3
+public struct ParseFileEntry
 {
-	public string a;
-	public CursorCategory b;
+	public string Path;
+	public CursorCategory Kind;
 }

@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 /// What a finished parse reports about itself (CppSession.TranslationUnitResult.GetMetadata).
 /// </summary>
 [StructLayout(LayoutKind.Sequential)]
-public struct md2
+public struct ParseMetadata
 {
 	public int ParsedFiles;
 	public int CachedFiles;
