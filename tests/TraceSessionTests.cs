@@ -103,8 +103,8 @@ int main()
             launch.SetLogging(false);
             Assert.True(exited.WaitOne(20000), "the program did not end");
 
-            var trace = (ITraceViewingSession)((da5)launch).t2;
-            ((i23)trace).h1_2();
+            var trace = (ITraceViewingSession)((ITracingDebugSession)launch).Trace;
+            ((ITraceRecording)trace).WaitForPendingData();
             check(trace);
         }
     }

@@ -17,9 +17,9 @@ using VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Session;
 /// GdbSession2, loads the program with its arguments and working directory and runs it (the session
 /// of LocalDebugSubsystemSettings). Sessions for other targets (a Linux machine, gdbserver,
 /// profilers) override the steps they change. A launch with tracing parameters also records the
-/// trace of its tracepoints (t2).
+/// trace of its tracepoints (Trace).
 /// </summary>
-internal class DebugSessionBase : da5, IDisposable
+internal class DebugSessionBase : ITracingDebugSession, IDisposable
 {
 	protected readonly DebugLaunchContext Context;
 	protected readonly DebugSubsystemSettingsBase DebugSettings;
@@ -77,7 +77,7 @@ internal class DebugSessionBase : da5, IDisposable
 			throw new Exception("Detaching failed: " + result.ErrorMessage);
 	}
 
-	public i23 t2 => _Trace;
+	public ITraceRecording Trace => _Trace;
 
 	/// <summary>
 	/// How the program is started: its file, arguments, working directory and the GDB to use.

@@ -759,8 +759,8 @@ internal class CommandLineRunner
 			stopped.WaitOne();
 			global::System.Console.WriteLine("Stopped in " + lastStop + ". Waiting for trace reader to process data...");
 
-			i23 traceSession = (chv.q as da5)?.t2;
-			traceSession?.h1_2();
+			ITraceRecording traceSession = (chv.q as ITracingDebugSession)?.Trace;
+			traceSession?.WaitForPendingData();
 
 			bool hasErrors = false;
 

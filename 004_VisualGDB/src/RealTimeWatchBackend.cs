@@ -173,7 +173,7 @@ internal class RealTimeWatchBackend : IRealTimeWatchBackend, DebugOption, IBasic
 
 	public bool RealTimeWatchEnabled => CustomTimingUnit != null || _DataReceived;
 
-	public bool IsSoftwareTracingEnabled => (_Process?.Context?.q as MbedSettingsBase)?.t2 != null;
+	public bool IsSoftwareTracingEnabled => (_Process?.Context?.q as MbedSettingsBase)?.Trace != null;
 
 	public string TimeUnitName => @"ticks";
 

@@ -19,7 +19,7 @@ namespace VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Session
 	/// (/traceconfig:) nothing is traced: the project's own tracepoint store (TracepointCache) is
 	/// not in this build.
 	/// </summary>
-	internal class TraceViewingSession : i23, ITraceViewingSession, ITraceSessionStopper
+	internal class TraceViewingSession : ITraceRecording, ITraceViewingSession, ITraceSessionStopper
 	{
 		const string EventTag = "trace:";
 
@@ -104,7 +104,7 @@ namespace VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Session
 		/// answer to a command after everything printed before it; so once a command has been
 		/// answered, every event sent so far has been counted.
 		/// </summary>
-		public void h1_2()
+		public void WaitForPendingData()
 		{
 			if (_Recording && !_Session.GdbExited)
 				_Session.ExecuteMi("-list-features");
