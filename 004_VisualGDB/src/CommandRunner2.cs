@@ -699,7 +699,7 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, IFileControllerOwne
         get { return controller; }
     }
 
-    public SyncTotals SyncDirectory(QuickSyncRequest request, ISyncReporter reporter, TransferSession session = null, fg errorHandler = null)
+    public SyncTotals SyncDirectory(QuickSyncRequest request, ISyncReporter reporter, TransferSession session = null, ISyncFailureHandler errorHandler = null)
     {
         // Normalised to a full path first, because the log file location and the log-directory
         // comparison in TransferFilter both use this value.
@@ -781,7 +781,7 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, IFileControllerOwne
         throw new Exception("This target type does not support running QuickSync-based directory queries");
     }
 
-    public SyncTotals SyncDirectoryWithProgress(QuickSyncRequest request, IItemizedProgressReporter reporter = null, TransferSession session = null, fg errorHandler = null)
+    public SyncTotals SyncDirectoryWithProgress(QuickSyncRequest request, IItemizedProgressReporter reporter = null, TransferSession session = null, ISyncFailureHandler errorHandler = null)
     {
         return SyncDirectory(request, new ProgressReporterAdapter(reporter, null), session, errorHandler);
     }
@@ -1201,15 +1201,15 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, IFileControllerOwne
     {
         private PathUtilities logDirectory;
         private FileSystemHost host;
-        private readonly fg errorHandler;
+        private readonly ISyncFailureHandler errorHandler;
 
-        public TransferFilter(FileSystemHost host, fg errorHandler)
+        public TransferFilter(FileSystemHost host, ISyncFailureHandler errorHandler)
         {
             this.host = host;
             this.errorHandler = errorHandler;
         }
 
-        public fg e
+        public ISyncFailureHandler e
         {
             get { return errorHandler; }
         }
@@ -1266,7 +1266,7 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, IFileControllerOwne
             this.warnings = warnings;
         }
 
-        public void LogInternalEvent(ed3 e)
+        public void LogInternalEvent(SyncInternalEvent e)
         {
             Diagnostics2.Log.Info(e.ToString());
         }
@@ -1317,7 +1317,7 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, IFileControllerOwne
             this.onProgress = onProgress;
         }
 
-        public void LogInternalEvent(ed3 e)
+        public void LogInternalEvent(SyncInternalEvent e)
         {
             Diagnostics2.Log.Info(e.ToString());
         }

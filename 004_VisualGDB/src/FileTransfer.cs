@@ -157,7 +157,7 @@ public class FileTransfer
 			totals.BytesTransferred += file.Value.Size;
 			log?.WriteLine((upload ? "> " : "< ") + file.Key);
 			if (y.b)
-				reporter?.LogInternalEvent(new ed3(action + " (" + file.Value.Size + " bytes)"));
+				reporter?.LogInternalEvent(new SyncInternalEvent(action + " (" + file.Value.Size + " bytes)"));
 		}
 		log?.Flush();
 		return totals;

@@ -5,7 +5,7 @@
 public interface ISyncReporter
 {
 	IFileModeProvider FileModeManager { get; }
-	void LogInternalEvent(ed3 e);
+	void LogInternalEvent(SyncInternalEvent e);
 	/// <summary>
 	/// May throw OperationCanceledException to stop the synchronization.
 	/// </summary>

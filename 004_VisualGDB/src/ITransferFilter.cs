@@ -6,7 +6,7 @@ public interface ITransferFilter
 	/// <summary>
 	/// The handler of files that fail to copy; null to only report them.
 	/// </summary>
-	fg e { get; }
+	ISyncFailureHandler e { get; }
 
 	/// <summary>
 	/// True for a file of the remote directory that is not copied to this computer.

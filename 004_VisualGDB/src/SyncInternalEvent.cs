@@ -1,11 +1,11 @@
 /// <summary>
 /// An internal event of a synchronization, for the diagnostic log (see ISyncReporter.LogInternalEvent).
 /// </summary>
-public class ed3
+public class SyncInternalEvent
 {
 	public readonly string Text;
 
-	public ed3(string text)
+	public SyncInternalEvent(string text)
 	{
 		Text = text;
 	}

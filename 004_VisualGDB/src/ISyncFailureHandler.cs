@@ -2,7 +2,7 @@
 /// Handles a file that a synchronization failed to copy. The warning is reported in any case;
 /// returning false stops the synchronization with the error.
 /// </summary>
-public interface fg
+public interface ISyncFailureHandler
 {
 	bool a(SyncWarning warning);
 }
