@@ -125,11 +125,11 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, IFileControllerOwne
             return new AsyncTool(action, title, null, false, out startupError, true, false, null);
         }
 
-        var console = new bh5() { d_4 = title, a_6 = action };
+        var console = new RemoteConsoleProgram() { Title = title, Command = action };
         IPipedProcess process = StartPipedProcessFromAction(console, action, flags);
         if (process != null)
         {
-            console.f = process;
+            console.Pipe = process;
             return console;
         }
         return null;

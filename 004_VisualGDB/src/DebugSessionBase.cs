@@ -428,7 +428,7 @@ internal class DebugSessionBase : ITracingDebugSession, IDisposable
 			// The analyzer starts the program stopped before its first instruction, with a
 			// console of its own; its vgdb serves GDB in place of a gdbserver.
 			var vgdb = _Profiler.CreateVgdbCommand(Context.TargetHost, null, program, null, action.Environment, Context);
-			var console = new bh5 { d_4 = "vgdb" };
+			var console = new RemoteConsoleProgram { Title = "vgdb" };
 			GdbServer = new GdbServerInstance { ServerProcess = console };
 			TargetRunner.StartPipedProcessFromAction(console, vgdb, CommandFlags.Asynchronous);
 		}

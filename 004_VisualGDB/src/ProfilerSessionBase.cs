@@ -22,8 +22,8 @@ internal abstract class ProfilerSessionBase : LocalAnalysisBackend, IDisposable
     protected readonly CommandRunner2 Connection;
     protected readonly DebugLaunchContext DebugSubsystem;
 
-    protected bh5 RemoteConsole;
-    protected bh5 ValgrindConsole;
+    protected RemoteConsoleProgram RemoteConsole;
+    protected RemoteConsoleProgram ValgrindConsole;
 
     IPipedProcess ValgrindProcess;
     IPipedProcess LogProcess;
@@ -125,10 +125,10 @@ internal abstract class ProfilerSessionBase : LocalAnalysisBackend, IDisposable
         ValgrindProcess = Connection.StartPipedProcessFromAction(outputReader, commands.ValgrindCommand, CommandFlags.Asynchronous);
         LogProcess = Connection.StartPipedProcessFromAction(errorReader, commands.LogCommand, CommandFlags.Asynchronous);
 
-        if(outputReader is bh5 res)
-           res.a_6 = commands.ValgrindCommand;
-        if(errorReader is bh5 res1)
-           res1.a_6 = commands.LogCommand;
+        if(outputReader is RemoteConsoleProgram res)
+           res.Command = commands.ValgrindCommand;
+        if(errorReader is RemoteConsoleProgram res1)
+           res1.Command = commands.LogCommand;
 
         // From here the wait thread owns cleanup, so ReleaseWaiters no longer deletes the work
         // directory itself.
@@ -166,8 +166,8 @@ internal abstract class ProfilerSessionBase : LocalAnalysisBackend, IDisposable
         else
             vgdbPath = "vgdb";
 
-        RemoteConsole = new bh5 { d_4 = "Remote Console" };
-        ValgrindConsole = new bh5 { d_4 = "Valgrind Diagnostics" };
+        RemoteConsole = new RemoteConsoleProgram { Title = "Remote Console" };
+        ValgrindConsole = new RemoteConsoleProgram { Title = "Valgrind Diagnostics" };
         StartValgrind(RemoteConsole, ValgrindConsole, true);
 
         // IsValgrindReady also returns true once either console stops, so this wait ends early on
@@ -190,9 +190,9 @@ internal abstract class ProfilerSessionBase : LocalAnalysisBackend, IDisposable
         // A console that stopped during the wait means startup failed. Its text and exit code go
         // into the exception.
         if(!ValgrindConsole.IsRunning)
-            throw new OperationCancelledMarker(ValgrindConsole.a_6, Connection?.HostSettings, "Valgrind failed to initialize.", ValgrindConsole.AllText.Split('\n'), ValgrindConsole.ExitCode);
+            throw new OperationCancelledMarker(ValgrindConsole.Command, Connection?.HostSettings, "Valgrind failed to initialize.", ValgrindConsole.AllText.Split('\n'), ValgrindConsole.ExitCode);
         if(!RemoteConsole.IsRunning)
-            throw new OperationCancelledMarker(RemoteConsole.a_6, Connection?.HostSettings, "Valgrind output stream terminated.", RemoteConsole.AllText.Split('\n'), RemoteConsole.ExitCode);
+            throw new OperationCancelledMarker(RemoteConsole.Command, Connection?.HostSettings, "Valgrind output stream terminated.", RemoteConsole.AllText.Split('\n'), RemoteConsole.ExitCode);
 
         var action = new CommandLineAction
             {

@@ -19,12 +19,12 @@ namespace VisualGDB.WPF.Profiler
 		/// <summary>
 		/// The console of valgrind and the program it runs.
 		/// </summary>
-		public readonly bh5 ValgrindInstanceCallabcks = new bh5 { d_4 = "Program output" };
+		public readonly RemoteConsoleProgram ValgrindInstanceCallabcks = new RemoteConsoleProgram { Title = "Program output" };
 
 		/// <summary>
 		/// The reader of valgrind's log.
 		/// </summary>
-		public readonly bh5 ValgrindLogReaderCallbacks = new bh5 { d_4 = "Valgrind log" };
+		public readonly RemoteConsoleProgram ValgrindLogReaderCallbacks = new RemoteConsoleProgram { Title = "Valgrind log" };
 
 		public LinuxProfilingProgressWindow(CallgrindProfiler profiler)
 		{

@@ -3,29 +3,29 @@ using ZalmeZa.Commands;
 
 /// <summary>
 /// A program on a remote host whose output is piped to a console the user can see: the pipe
-/// (f) is handed over when it is created, and everything the program prints is kept (AllText).
+/// (Pipe) is handed over when it is created, and everything the program prints is kept (AllText).
 /// </summary>
-public class bh5 : TransportBase, CommandArgs2, DeviceTarget, BSPEngine.IExternalToolInstance, IDisposable
+public class RemoteConsoleProgram : TransportBase, CommandArgs2, DeviceTarget, BSPEngine.IExternalToolInstance, IDisposable
 {
 	/// <summary>
 	/// The title of the console.
 	/// </summary>
-	public string d_4;
+	public string Title;
 	/// <summary>
 	/// The command that runs in it.
 	/// </summary>
-	public CommandLineAction a_6;
+	public CommandLineAction Command;
 	/// <summary>
 	/// The pipe to the program; null until it is created.
 	/// </summary>
-	public IPipedProcess f;
+	public IPipedProcess Pipe;
 
 	/// <summary>
 	/// The exit code once the program has ended (null while it runs or when it is not known).
 	/// </summary>
 	public int? ExitCode { get; private set; }
 
-	public void PipeCreated(IPipedProcess pipe) => f = pipe;
+	public void PipeCreated(IPipedProcess pipe) => Pipe = pipe;
 
 	/// <summary>
 	/// Raised with each piece of text that the process writes, as it arrives.
@@ -44,11 +44,11 @@ public class bh5 : TransportBase, CommandArgs2, DeviceTarget, BSPEngine.IExterna
 		ReportExit(exitCode);
 	}
 
-	public void TerminateProgram() => f?.Dispose();
+	public void TerminateProgram() => Pipe?.Dispose();
 
-	public bool SendBreak() => f?.SendInterrupt() ?? false;
+	public bool SendBreak() => Pipe?.SendInterrupt() ?? false;
 
-	public void SendText(string text) => f?.WriteText(text);
+	public void SendText(string text) => Pipe?.WriteText(text);
 
-	public void Dispose() => f?.Dispose();
+	public void Dispose() => Pipe?.Dispose();
 }
