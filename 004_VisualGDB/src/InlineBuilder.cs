@@ -54,7 +54,7 @@ internal class InlineBuilder : IDisposable
 
 	/// <summary>
 	/// Builds the project in the IDE and hands the lines of its log to the sink. Throws
-	/// lt.PipeConnectionException when the IDE cannot be reached, and an exception with the IDE's
+	/// InlineBuildPipes.PipeConnectionException when the IDE cannot be reached, and an exception with the IDE's
 	/// message when the IDE could not build.
 	/// </summary>
 	public bool Build(BuildMode mode, ProjectBuilder.ProjectLaunchInfo info, IFormattedBuildLogLineSink sink)
@@ -67,7 +67,7 @@ internal class InlineBuilder : IDisposable
 			}
 			catch (Exception ex) when (ex is TimeoutException || ex is IOException)
 			{
-				throw new lt.PipeConnectionException(_PipeName, ex);
+				throw new InlineBuildPipes.PipeConnectionException(_PipeName, ex);
 			}
 
 			var writer = new BinaryWriter(pipe, Encoding.UTF8);

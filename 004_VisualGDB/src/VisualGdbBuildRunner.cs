@@ -56,7 +56,7 @@ class VisualGdbBuildRunner
 					Log("VisualGDB: " + string.Format("Attempting inline build ({0})...", mode));
 				return m_coreBuildClient.Build(mode, settings, m_logLineSink);
 			}
-			catch (lt.PipeConnectionException)
+			catch (InlineBuildPipes.PipeConnectionException)
 			{
 				Log("Inline build failed - cannot connect to pipe. Doing a normal build...");
 			}

@@ -3,7 +3,7 @@ using System;
 /// <summary>
 /// The named pipes between the command-line program and the IDE that builds inline for it.
 /// </summary>
-internal static partial class lt
+internal static partial class InlineBuildPipes
 {
 	/// <summary>
 	/// The IDE's pipe could not be reached (no IDE with that process ID, or one without an inline
