@@ -148,16 +148,16 @@ public partial class RemoteCopier
             exec.ReadStdErr = true;
             exec.y.ReadFully = true;
             ExtractionContext context = new ExtractionContext(localDirectory, null, null, null) { CollectFailures = true };
-            a24 tar = new a24(exec.y, context) { o = true };
+            TarExtractor tar = new TarExtractor(exec.y, context) { AskBeforeOverwrite = true };
             if (Skipping != null)
                 context.Overwriting += Skipping;
             context.LogLine += DevOutput;
-            tar.j = new a24.f(DownloadedFileCallback);
+            tar.FileProgress = new TarExtractor.FileProgressHandler(DownloadedFileCallback);
             // Reading the archive into items comes before the extraction pass, and statistics are
             // gathered only after extraction, so the order of these three calls matters.
-            List<IImportItem> items = tar.t(false);
+            List<IImportItem> items = tar.Extract(false);
             context.ResolveLinks(items, out outFiles, remoteDirectory, OnFileExtracted);
-            tar.e(stat);
+            tar.AddTotals(stat);
             SendOutputToGUI(output);
         }
 
@@ -202,10 +202,10 @@ public partial class RemoteCopier
                     exec.ReadStdErr = true;
                     exec.y.ReadFully = true;
                     ExtractionContext retryContext = new ExtractionContext(localDirectory, null, null, null) { CollectFailures = true };
-                    a24 tar = new a24(exec.y, retryContext) { o = bAppendSkippedCallback, j = new a24.f(RetriedFileCallback) };
-                    List<IImportItem> additionalItems = tar.t(false);
+                    TarExtractor tar = new TarExtractor(exec.y, retryContext) { AskBeforeOverwrite = bAppendSkippedCallback, FileProgress = new TarExtractor.FileProgressHandler(RetriedFileCallback) };
+                    List<IImportItem> additionalItems = tar.Extract(false);
                     retryContext.ResolveLinks(additionalItems, out outFiles, remoteDirectory, OnRetriedFileExtracted);
-                    tar.e(stat);
+                    tar.AddTotals(stat);
                     SendOutputToGUI(output);
                 }
                 if (outFiles.Count == 0)

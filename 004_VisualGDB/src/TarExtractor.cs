@@ -10,7 +10,7 @@ using MeldeTia;
 /// <see cref="ExtractionContext"/> as they arrive. Links are returned as <see cref="IImportItem"/>s
 /// for the context to resolve once every file is in place.
 /// </summary>
-internal class a24
+internal class TarExtractor
 {
 	const int BlockSize = 512;
 
@@ -18,7 +18,7 @@ internal class a24
 	/// Progress of one file: bCompleted at its end; dataOffset is the number of file bytes of the
 	/// archive before it, bytesWritten those of this file so far.
 	/// </summary>
-	public delegate void f(bool bCompleted, string fileName, long fileSize, long dataOffset, int fileCount, long bytesWritten);
+	public delegate void FileProgressHandler(bool bCompleted, string fileName, long fileSize, long dataOffset, int fileCount, long bytesWritten);
 
 	readonly Stream _Input;
 	readonly ExtractionContext _Context;
@@ -29,14 +29,14 @@ internal class a24
 	/// <summary>
 	/// An existing file is only overwritten after the context's overwrite handlers agree.
 	/// </summary>
-	public bool o;
+	public bool AskBeforeOverwrite;
 
 	/// <summary>
 	/// Reports the progress of each file.
 	/// </summary>
-	public f j;
+	public FileProgressHandler FileProgress;
 
-	public a24(Stream input, ExtractionContext context)
+	public TarExtractor(Stream input, ExtractionContext context)
 	{
 		_Input = input;
 		_Context = context;
@@ -53,7 +53,7 @@ internal class a24
 	/// Reads the archive to its end. With listOnly nothing is written: the files are only counted.
 	/// Returns the links of the archive.
 	/// </summary>
-	public List<IImportItem> t(bool listOnly)
+	public List<IImportItem> Extract(bool listOnly)
 	{
 		var links = new List<IImportItem>();
 		string longName = null, longLink = null;
@@ -119,7 +119,7 @@ internal class a24
 	/// <summary>
 	/// The number of files and their bytes, into the statistics when given.
 	/// </summary>
-	public void e(DirectoryStatistics statistics)
+	public void AddTotals(DirectoryStatistics statistics)
 	{
 		if (statistics == null)
 			return;
@@ -131,7 +131,7 @@ internal class a24
 	{
 		long dataOffset = _TotalBytes;
 		string targetPath = listOnly ? null : _Context.MapEntry(name);
-		if (targetPath != null && o && File.Exists(targetPath) && _Context.ShouldKeepExisting(targetPath))
+		if (targetPath != null && AskBeforeOverwrite && File.Exists(targetPath) && _Context.ShouldKeepExisting(targetPath))
 			targetPath = null;
 
 		Stream output = null;
@@ -169,7 +169,7 @@ internal class a24
 					_Context.ReportFailed(name, ex);
 				}
 				done += count;
-				j?.Invoke(false, name, size, dataOffset, _FileCount, done);
+				FileProgress?.Invoke(false, name, size, dataOffset, _FileCount, done);
 			}
 			SkipPadding(size);
 		}
@@ -182,7 +182,7 @@ internal class a24
 
 		_FileCount++;
 		_TotalBytes += size;
-		j?.Invoke(true, name, size, dataOffset, _FileCount, size);
+		FileProgress?.Invoke(true, name, size, dataOffset, _FileCount, size);
 	}
 
 	static void TryDelete(string path)
