@@ -638,14 +638,14 @@ internal class ProjectSourcePage : SourcePageBase
                     // Without CMake, the project is probed for TARGET_CXX. The probe runs in the
                     // sub-project directory if there is one, otherwise in the root, and passes the
                     // user's extra ndk-build arguments.
-                    fp3 detection = new fp3(
+                    NdkBuildVariableQuery detection = new NdkBuildVariableQuery(
                         string.IsNullOrEmpty(subProjectDir) ? fsProjectPath.Text : Path.Combine(fsProjectPath.Text, subProjectDir),
                         txtNdkBuildArgs.Text);
 
                     bool ok = false;
                     try
                     {
-                        ok = detection.b("TARGET_CXX", new Dictionary<string, bool>(), null, null, null) != null;
+                        ok = detection.GetVariable("TARGET_CXX", new Dictionary<string, bool>(), null, null, null) != null;
                     }
                     catch
                     {
@@ -739,7 +739,7 @@ internal class ProjectSourcePage : SourcePageBase
                 }
                 // The catalog is reloaded from the stored setting only when this call returns
                 // true.
-                if (a01.f(bitem.frameworks))
+                if (AndroidFrameworkInstaller.InstallFramework(bitem.frameworks))
                     this.GetFrameworks(AppHost.ActionRunner.Settings.Android.Integration.FrameworksDir);
             }
             else

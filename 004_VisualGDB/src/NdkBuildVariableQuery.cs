@@ -7,12 +7,12 @@ using System.Text.RegularExpressions;
 /// DUMP_name prints it), with the user's extra ndk-build arguments: the Android wizard's check
 /// that it can find the project's compiler (TARGET_CXX).
 /// </summary>
-internal class fp3
+internal class NdkBuildVariableQuery
 {
     readonly string projectDirectory;
     readonly string extraArguments;
 
-    public fp3(string projectDirectory, string extraArguments)
+    public NdkBuildVariableQuery(string projectDirectory, string extraArguments)
     {
         this.projectDirectory = projectDirectory;
         this.extraArguments = extraArguments;
@@ -23,7 +23,7 @@ internal class fp3
     /// records each variable asked and whether a value came back; abi (when given) is passed as
     /// APP_ABI; environment and listener go to the ndk-build process.
     /// </summary>
-    public string b(string variable, Dictionary<string, bool> queried, string abi, ModifiedEnvirionment environment, ILineListener listener)
+    public string GetVariable(string variable, Dictionary<string, bool> queried, string abi, ModifiedEnvirionment environment, ILineListener listener)
     {
         string arguments = "DUMP_" + variable;
         // The ABI becomes part of the command line, so only plain ABI names are passed on.
