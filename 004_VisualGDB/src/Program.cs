@@ -200,7 +200,7 @@ internal class CommandLineRunner
 		if (firstArg == "/prj2cmake" && args.Length >= 6)
 		{
 			string targetDir = args[1];
-			cz1.d(cz1.i(args[2]), Path.Combine(targetDir, args[3]), args[4], args[5]);
+			ProjectToCMakeConverter.WriteCMakeLists(ProjectToCMakeConverter.Load(args[2]), Path.Combine(targetDir, args[3]), args[4], args[5]);
 			return 0;
 		}
 

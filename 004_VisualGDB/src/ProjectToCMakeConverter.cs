@@ -7,11 +7,11 @@ using System.IO;
 /// <summary>
 /// Converts a project file of another IDE into a CMake project (/prj2cmake).
 /// </summary>
-internal class cz1
+internal class ProjectToCMakeConverter
 {
 	public readonly string ProjectFile;
 
-	cz1(string projectFile)
+	ProjectToCMakeConverter(string projectFile)
 	{
 		ProjectFile = projectFile;
 	}
@@ -19,7 +19,7 @@ internal class cz1
 	/// <summary>
 	/// Loads the project file to convert.
 	/// </summary>
-	public static cz1 i(string projectFile)
+	public static ProjectToCMakeConverter Load(string projectFile)
 	{
 		if (!File.Exists(projectFile))
 			throw new FileNotFoundException("Project file not found: " + projectFile, projectFile);
@@ -31,7 +31,7 @@ internal class cz1
 	/// <summary>
 	/// Writes the loaded project as CMakeLists.txt at the given path.
 	/// </summary>
-	public static void d(cz1 project, string outputFile, string projectName, string toolchain)
+	public static void WriteCMakeLists(ProjectToCMakeConverter project, string outputFile, string projectName, string toolchain)
 	{
 		throw new NotSupportedException("Cannot convert " + project.ProjectFile + " to " + outputFile + ": this build has no importer for its project format");
 	}
