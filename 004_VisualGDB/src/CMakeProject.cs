@@ -32,7 +32,7 @@ using CFLAGSFilters = CppProjectEngine.Settings.CFLAGSFilters;
 using ITopSourceBarModel = CppProjectEngine.Interfaces.ITopSourceBarModel;
 using RawGCCSpecs = CppProjectEngine.Reconstructed.RawGCCSpecs;
 
-internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInstance, IDisposable, cy2, ut, z9, ITargetMatcher<ProjectModel2.ProjectTarget>, IAdvancedProjectWithHeaderDiscoverySupport, CppProjectEngine.Interfaces.IBuildSettingsAccesor, b2, ma2, yu, BuildableDocument, DebugLaunchProvider
+internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInstance, IDisposable, IProjectSettingsSaver, ut, z9, ITargetMatcher<ProjectModel2.ProjectTarget>, IAdvancedProjectWithHeaderDiscoverySupport, CppProjectEngine.Interfaces.IBuildSettingsAccesor, b2, ma2, yu, BuildableDocument, DebugLaunchProvider
 {
 
     // The project's state: its CMake context and client, the code model last received and the
@@ -1325,7 +1325,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
         CodeModelUpdater.Update(true);
     }
 
-    void cy2.s1(string b, bool a)
+    void IProjectSettingsSaver.SaveSettingsTo(string b, bool a)
     {
         m_ModeSettings.ProjectItemSettings = ProjectItemSettings;
         m_ModeSettings.TargetSpecificSettings = TargetSettings.Values.ToArray();
@@ -1337,7 +1337,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
     /// into its mode settings first.
     /// </summary>
     public override void SaveSettings()
-        => ((cy2)this).s1(ProjectSettings.SavedFileName, true);
+        => ((IProjectSettingsSaver)this).SaveSettingsTo(ProjectSettings.SavedFileName, true);
 
     protected override void SaveSettingsAs(string a, bool b)
     {
@@ -2810,7 +2810,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
         }
     };
 
-    private partial class DeploymentSettingsWrapper : lr1, ICommitScopeFactory
+    private partial class DeploymentSettingsWrapper : CMakeDeploymentSettings, ICommitScopeFactory
     {
         readonly CMakeProject _Project;
 

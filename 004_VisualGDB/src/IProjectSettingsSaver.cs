@@ -2,7 +2,7 @@
 /// A project whose settings can be saved to its settings file: the CMake project stores its
 /// item and per-target settings into its mode settings first.
 /// </summary>
-internal interface cy2
+internal interface IProjectSettingsSaver
 {
-	void s1(string fileName, bool flag);
+	void SaveSettingsTo(string fileName, bool flag);
 }

@@ -5,7 +5,7 @@ using System.ComponentModel;
 /// Solution Explorer shows them (CMakeProject's DeploymentSettingsWrapper reads them from the
 /// project's settings and writes them back when they change).
 /// </summary>
-internal class lr1
+internal class CMakeDeploymentSettings
 {
 	[Category("Deployment"), FormattingException("Deployment directory", null)]
 	public string DeploymentDirectory { get; set; }
