@@ -254,7 +254,7 @@ class PicoSDKSubsystem : EmbeddedProjectBase2, EmbeddedProject, ITestFrameworkSo
         return null;
     }
 
-    public void PrepareCMakeBuild(it2 build, PathSegments project, CMakeConfiguration configuration, CMakeBuildSubsystemSettings settings)
+    public void PrepareCMakeBuild(CMakeBuild build, PathSegments project, CMakeConfiguration configuration, CMakeBuildSubsystemSettings settings)
     {
     }
 
