@@ -236,10 +236,10 @@ public class CodeSenseTests
         return ConditionalTracker.ParseBlocks("main.c", new SourceText(ConditionalSource), parsed, true, settings);
     }
 
-    static dc1.a Scalar(string key, string value)
+    static ClangFormatSettingsDocument.Entry Scalar(string key, string value)
     {
-        var entry = new dc1.a.b { c = value };
-        ((dc1.a)entry).c = key;
+        var entry = new ClangFormatSettingsDocument.Entry.Scalar { c = value };
+        ((ClangFormatSettingsDocument.Entry)entry).c = key;
         return entry;
     }
 
@@ -256,15 +256,15 @@ public class CodeSenseTests
             "...",
         });
 
-        dc1 document = config.ToDocument();
+        ClangFormatSettingsDocument document = config.ToDocument();
         Assert.Equal(new[] { "BasedOnStyle", "BraceWrapping", "ColumnLimit" }, document.c.Select(e => e.c).ToArray());
-        var braces = Assert.IsType<dc1.a.d>(document.c[1]);
+        var braces = Assert.IsType<ClangFormatSettingsDocument.Entry.Mapping>(document.c[1]);
         Assert.Equal(new[] { "AfterClass", "AfterEnum" }, braces.b.Select(e => e.c).ToArray());
-        Assert.Equal("false", ((dc1.a.b)braces.b[1]).c);
+        Assert.Equal("false", ((ClangFormatSettingsDocument.Entry.Scalar)braces.b[1]).c);
 
-        var reference = new dc1();
+        var reference = new ClangFormatSettingsDocument();
         reference.c.Add(Scalar("BasedOnStyle", "llvm"));
-        reference.c.Add(new dc1.a.d { c = "BraceWrapping", b = new[] { Scalar("AfterClass", "false"), Scalar("AfterEnum", "false"), Scalar("AfterStruct", "true") } });
+        reference.c.Add(new ClangFormatSettingsDocument.Entry.Mapping { c = "BraceWrapping", b = new[] { Scalar("AfterClass", "false"), Scalar("AfterEnum", "false"), Scalar("AfterStruct", "true") } });
         reference.c.Add(Scalar("IndentWidth", "4"));
 
         var issues = config.Compare(reference);
@@ -280,9 +280,9 @@ public class CodeSenseTests
     {
         var config = new ClangFormatConfig(new[] { "---", "CommentPragmas: '^ #pragma'", "ColumnLimit: 80 # wide", "..." });
 
-        Assert.Equal("'^ #pragma'", ((dc1.a.b)config.ToDocument().c[0]).c);
+        Assert.Equal("'^ #pragma'", ((ClangFormatSettingsDocument.Entry.Scalar)config.ToDocument().c[0]).c);
 
-        var reference = new dc1();
+        var reference = new ClangFormatSettingsDocument();
         reference.c.Add(Scalar("CommentPragmas", "'^ #pragma'"));
         reference.c.Add(Scalar("ColumnLimit", "100"));
         Assert.Equal(new[] { "Changed at line 2 : ColumnLimit: 100 # wide" }, config.Compare(reference).Select(i => i.ToString()).ToArray());

@@ -157,8 +157,8 @@ internal class ClangFormatConfig {
         }
     }
 
-    public dc1 ToDocument() {
-        return new dc1() {
+    public ClangFormatSettingsDocument ToDocument() {
+        return new ClangFormatSettingsDocument() {
             c = m_Lines.Select(l => l.ToSettingEntry()).WhereNotNull().ToList()
         };
     }
@@ -168,7 +168,7 @@ internal class ClangFormatConfig {
     /// are reported as additions at insertIdx. Entries without a key, such as plain list items, are
     /// neither checked nor reported.
     /// </summary>
-    static void EnsureChildBlockExists(IEnumerable<FormatEntry> blockItems, IEnumerable<dc1.a> items, List<Issue> warnings, int insertIdx, string parentPrefix) {
+    static void EnsureChildBlockExists(IEnumerable<FormatEntry> blockItems, IEnumerable<ClangFormatSettingsDocument.Entry> items, List<Issue> warnings, int insertIdx, string parentPrefix) {
         // Reference items without a name share the "" key, so for duplicate keys one entry
         // overrides the others.
         var itemDictionary = items.ToOverridingDictionary(i => i.c ?? "", null);
@@ -196,13 +196,13 @@ internal class ClangFormatConfig {
     /// Reports a reference item that has to be inserted. Blocks are reported with their key and
     /// then their children indented by two more spaces; blocks without children add nothing.
     /// </summary>
-    public static void AddIssues(dc1.a item, List<Issue> warnings, int insertIdx, string parentPrefix) {
-        if (item is dc1.a.b) {
-            var sitem = item as dc1.a.b;
-            warnings.Add(new Issue() { Line = insertIdx, Text = parentPrefix + ((dc1.a)sitem).c + ": " + sitem.c, Kind = ChangeKind.Unchanged });
+    public static void AddIssues(ClangFormatSettingsDocument.Entry item, List<Issue> warnings, int insertIdx, string parentPrefix) {
+        if (item is ClangFormatSettingsDocument.Entry.Scalar) {
+            var sitem = item as ClangFormatSettingsDocument.Entry.Scalar;
+            warnings.Add(new Issue() { Line = insertIdx, Text = parentPrefix + ((ClangFormatSettingsDocument.Entry)sitem).c + ": " + sitem.c, Kind = ChangeKind.Unchanged });
         }
-        else if (item is dc1.a.d) {
-            var aitem = item as dc1.a.d;
+        else if (item is ClangFormatSettingsDocument.Entry.Mapping) {
+            var aitem = item as ClangFormatSettingsDocument.Entry.Mapping;
             if (aitem.b.Length > 0) {
                 warnings.Add(new Issue() { Line = insertIdx, Text = parentPrefix + aitem.c + ": ", Kind = ChangeKind.Unchanged });
                 foreach (var v in aitem.b) {
@@ -212,7 +212,7 @@ internal class ClangFormatConfig {
         }
     }
 
-    public Issue[] Compare(dc1 refs) {
+    public Issue[] Compare(ClangFormatSettingsDocument refs) {
         List<Issue> warnings = new List<Issue>();
         // Top-level additions are reported one line above the end marker.
         EnsureChildBlockExists(m_Lines, refs.c, warnings, m_EndOfFileLine - 1, "");
@@ -256,9 +256,9 @@ internal class ClangFormatConfig {
     private abstract class FormatEntry {
         public abstract int LastLine { get; }
 
-        public abstract dc1.a ToSettingEntry();
+        public abstract ClangFormatSettingsDocument.Entry ToSettingEntry();
 
-        public abstract bool Matches(dc1.a entry, List<Issue> issues);
+        public abstract bool Matches(ClangFormatSettingsDocument.Entry entry, List<Issue> issues);
 
         public abstract void ReportMissing(List<Issue> issues);
 
@@ -281,15 +281,15 @@ internal class ClangFormatConfig {
                 return this.Key + ": " + this.Value;
             }
 
-            public override dc1.a ToSettingEntry() {
-                var result = new dc1.a.b();
-                ((dc1.a)result).c = this.Key;
+            public override ClangFormatSettingsDocument.Entry ToSettingEntry() {
+                var result = new ClangFormatSettingsDocument.Entry.Scalar();
+                ((ClangFormatSettingsDocument.Entry)result).c = this.Key;
                 result.c = this.Value;
                 return result;
             }
 
-            public override bool Matches(dc1.a entry, List<Issue> issues) {
-                dc1.a.b scalar = entry as dc1.a.b;
+            public override bool Matches(ClangFormatSettingsDocument.Entry entry, List<Issue> issues) {
+                ClangFormatSettingsDocument.Entry.Scalar scalar = entry as ClangFormatSettingsDocument.Entry.Scalar;
                 bool result;
                 if (scalar != null) {
                     if (scalar.c == this.Value) {
@@ -339,11 +339,11 @@ internal class ClangFormatConfig {
             /// List items never match, so their reference counterpart is always reported as an
             /// addition.
             /// </summary>
-            public override bool Matches(dc1.a entry, List<Issue> issues) {
+            public override bool Matches(ClangFormatSettingsDocument.Entry entry, List<Issue> issues) {
                 return false;
             }
 
-            public override dc1.a ToSettingEntry() {
+            public override ClangFormatSettingsDocument.Entry ToSettingEntry() {
                 // List items produce no setting and are dropped through WhereNotNull.
                 return null;
             }
@@ -376,15 +376,15 @@ internal class ClangFormatConfig {
                 return string.Format("{0}: {1} values", this.Key, this.Children.Count);
             }
 
-            public override dc1.a ToSettingEntry() {
-                return new dc1.a.d {
+            public override ClangFormatSettingsDocument.Entry ToSettingEntry() {
+                return new ClangFormatSettingsDocument.Entry.Mapping {
                     c = this.Key,
                     b = this.Children.Select(x => x.ToSettingEntry()).WhereNotNull().ToArray()
                 };
             }
 
-            public override bool Matches(dc1.a entry, List<Issue> issues) {
-                dc1.a.d mapping = entry as dc1.a.d;
+            public override bool Matches(ClangFormatSettingsDocument.Entry entry, List<Issue> issues) {
+                ClangFormatSettingsDocument.Entry.Mapping mapping = entry as ClangFormatSettingsDocument.Entry.Mapping;
                 bool result;
                 if (mapping != null) {
                     FormatEntry last = this.Children.LastOrDefault();

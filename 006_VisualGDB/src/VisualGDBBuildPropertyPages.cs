@@ -49,23 +49,23 @@ internal class ClangFormatSettingsSynchronizer : CppLanguageService.CppLanguageS
 			}
 
 			ClangFormatConfig configFile = new ClangFormatConfig(list.ToArray());
-			dc1 group = configFile.ToDocument();
+			ClangFormatSettingsDocument group = configFile.ToDocument();
 			// Keys are matched without regard to case, so an existing "tabwidth" line is updated
 			// rather than duplicated as "TabWidth".
-			System.Collections.Generic.Dictionary<string, dc1.a> dictionary = group.c.ToOverridingDictionary((dc1.a e) => e.c,
+			System.Collections.Generic.Dictionary<string, ClangFormatSettingsDocument.Entry> dictionary = group.c.ToOverridingDictionary((ClangFormatSettingsDocument.Entry e) => e.c,
 				System.StringComparer.InvariantCultureIgnoreCase);
 			clangFormatSettings.ApplyOptions(dictionary);
 			// Defaults are added only when the file has no BasedOnStyle. In that case ColumnLimit
 			// is set to "0" even if the file already has a ColumnLimit.
 			if (!dictionary.ContainsKey("BasedOnStyle"))
 			{
-				dictionary["BasedOnStyle"] = new dc1.a.b("BasedOnStyle", "llvm");
-				dictionary["ColumnLimit"] = new dc1.a.b("ColumnLimit", "0");
+				dictionary["BasedOnStyle"] = new ClangFormatSettingsDocument.Entry.Scalar("BasedOnStyle", "llvm");
+				dictionary["ColumnLimit"] = new ClangFormatSettingsDocument.Entry.Scalar("ColumnLimit", "0");
 			}
 
 			// Entries are written sorted by lower-cased key, so the output order stays stable no
 			// matter how the dictionary was filled.
-			group.c = dictionary.Values.OrderBy((dc1.a v) => v.c.ToLower()).ToList();
+			group.c = dictionary.Values.OrderBy((ClangFormatSettingsDocument.Entry v) => v.c.ToLower()).ToList();
 			ClangFormatConfig.Issue[] array = configFile.Compare(group);
 			if (array.Length != 0)
 			{
@@ -170,7 +170,7 @@ internal class ClangFormatSettingsSynchronizer : CppLanguageService.CppLanguageS
             return null;
         }
 
-        public void ApplyOptions(System.Collections.Generic.Dictionary<string, dc1.a> dictionary)
+        public void ApplyOptions(System.Collections.Generic.Dictionary<string, ClangFormatSettingsDocument.Entry> dictionary)
         {
             // IndentWidth is written to four keys: ConstructorInitializerIndentWidth,
             // ContinuationIndentWidth, IndentWidth and TabWidth. TabWidth uses TabWidth instead.
@@ -185,20 +185,20 @@ internal class ClangFormatSettingsSynchronizer : CppLanguageService.CppLanguageS
             // force keeps an existing scalar BreakBeforeBraces value and only adds "Custom" when
             // the key is missing or is not a scalar.
             Set(dictionary, "BreakBeforeBraces", "Custom", force: true);
-            dc1.a value;
-            dc1.a.d braceWrapping;
+            ClangFormatSettingsDocument.Entry value;
+            ClangFormatSettingsDocument.Entry.Mapping braceWrapping;
             // An existing BraceWrapping block is reused so that sub-keys not set here are
             // preserved. Any other kind of entry under that key is replaced.
-            if (dictionary.TryGetValue("BraceWrapping", out value) && value is dc1.a.d sub)
+            if (dictionary.TryGetValue("BraceWrapping", out value) && value is ClangFormatSettingsDocument.Entry.Mapping sub)
             {
                 braceWrapping = sub;
             }
             else
             {
-                braceWrapping = new dc1.a.d { c = "BraceWrapping", b = new dc1.a[0] };
+                braceWrapping = new ClangFormatSettingsDocument.Entry.Mapping { c = "BraceWrapping", b = new ClangFormatSettingsDocument.Entry[0] };
                 dictionary["BraceWrapping"] = braceWrapping;
             }
-            System.Collections.Generic.Dictionary<string, dc1.a> dictionary2 = braceWrapping.b.ToOverridingDictionary((dc1.a e) => e.c,
+            System.Collections.Generic.Dictionary<string, ClangFormatSettingsDocument.Entry> dictionary2 = braceWrapping.b.ToOverridingDictionary((ClangFormatSettingsDocument.Entry e) => e.c,
 				System.StringComparer.InvariantCultureIgnoreCase);
             Set(dictionary2, "AfterControlStatement", newLines.controlBlocks);
             Set(dictionary2, "AfterClass", newLines.types);
@@ -211,10 +211,10 @@ internal class ClangFormatSettingsSynchronizer : CppLanguageService.CppLanguageS
             Set(dictionary2, "BeforeCatch", newLines.catchOnNewLine);
             Set(dictionary2, "IndentBraces", indentBraces);
             // Sub-entries are written back sorted the same way as the top-level keys.
-            braceWrapping.b = dictionary2.Values.OrderBy((dc1.a v) => v.c.ToLower()).ToArray();
+            braceWrapping.b = dictionary2.Values.OrderBy((ClangFormatSettingsDocument.Entry v) => v.c.ToLower()).ToArray();
         }
 
-        private void Set(System.Collections.Generic.Dictionary<string, dc1.a> dictionary, string key, bool? boolValue)
+        private void Set(System.Collections.Generic.Dictionary<string, ClangFormatSettingsDocument.Entry> dictionary, string key, bool? boolValue)
         {
             if (!boolValue.HasValue)
             {
@@ -226,11 +226,11 @@ internal class ClangFormatSettingsSynchronizer : CppLanguageService.CppLanguageS
             }
         }
 
-        private void Set(System.Collections.Generic.Dictionary<string, dc1.a> dictionary, string key, string value, bool force = false)
+        private void Set(System.Collections.Generic.Dictionary<string, ClangFormatSettingsDocument.Entry> dictionary, string key, string value, bool force = false)
         {
             // A non-scalar entry under the key is replaced by a scalar. An existing scalar is
             // overwritten unless force is set.
-            if (dictionary.TryGetValue(key, out var value2) && value2 is dc1.a.b atomic)
+            if (dictionary.TryGetValue(key, out var value2) && value2 is ClangFormatSettingsDocument.Entry.Scalar atomic)
             {
                 if (!force)
                 {
@@ -239,7 +239,7 @@ internal class ClangFormatSettingsSynchronizer : CppLanguageService.CppLanguageS
             }
             else
             {
-                dictionary[key] = new dc1.a.b(key, value);
+                dictionary[key] = new ClangFormatSettingsDocument.Entry.Scalar(key, value);
             }
         }
 

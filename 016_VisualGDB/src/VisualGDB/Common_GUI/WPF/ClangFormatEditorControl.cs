@@ -51,7 +51,7 @@ namespace VisualGDB.Common_GUI.WPF
 				_Owner = owner;
 			}
 
-			internal dc1 Document { get; private set; }
+			internal ClangFormatSettingsDocument Document { get; private set; }
 
 			public event EventHandler SettingChanged;
 
@@ -65,13 +65,13 @@ namespace VisualGDB.Common_GUI.WPF
 				}
 			}
 
-			public void AttachConfigurationObject(dc1 config)
+			public void AttachConfigurationObject(ClangFormatSettingsDocument config)
 			{
-				Document = config ?? new dc1();
+				Document = config ?? new ClangFormatSettingsDocument();
 				_Owner.ShowSettings();
 			}
 
-			public dc1 GetConfigurationObjectForSaving() => Document ?? new dc1();
+			public ClangFormatSettingsDocument GetConfigurationObjectForSaving() => Document ?? new ClangFormatSettingsDocument();
 
 			internal void OnSettingChanged() => SettingChanged?.Invoke(this, EventArgs.Empty);
 		}
@@ -149,7 +149,7 @@ namespace VisualGDB.Common_GUI.WPF
 				_Settings.Children.Clear();
 				foreach (var entry in Controller.Document.c)
 					AddRows(entry, "");
-				_BaseStyle.SelectedItem = (Controller.Document.c.OfType<dc1.a.b>().FirstOrDefault(e => ((dc1.a)e).c == BasedOnStyleKey))?.c;
+				_BaseStyle.SelectedItem = (Controller.Document.c.OfType<ClangFormatSettingsDocument.Entry.Scalar>().FirstOrDefault(e => ((ClangFormatSettingsDocument.Entry)e).c == BasedOnStyleKey))?.c;
 			}
 			finally
 			{
@@ -157,9 +157,9 @@ namespace VisualGDB.Common_GUI.WPF
 			}
 		}
 
-		void AddRows(dc1.a entry, string indent)
+		void AddRows(ClangFormatSettingsDocument.Entry entry, string indent)
 		{
-			if (entry is dc1.a.b scalar)
+			if (entry is ClangFormatSettingsDocument.Entry.Scalar scalar)
 			{
 				var value = new TextBox { Text = scalar.c, Margin = new Thickness(4, 1, 4, 1), MinWidth = 150 };
 				value.LostFocus += (s, e) =>
@@ -169,12 +169,12 @@ namespace VisualGDB.Common_GUI.WPF
 					scalar.c = value.Text;
 					Controller.OnSettingChanged();
 				};
-				_Settings.Children.Add(Row(new TextBlock { Text = indent + ((dc1.a)scalar).c + ":", MinWidth = 250, Margin = new Thickness(4, 1, 4, 1), VerticalAlignment = VerticalAlignment.Center }, value));
+				_Settings.Children.Add(Row(new TextBlock { Text = indent + ((ClangFormatSettingsDocument.Entry)scalar).c + ":", MinWidth = 250, Margin = new Thickness(4, 1, 4, 1), VerticalAlignment = VerticalAlignment.Center }, value));
 			}
-			else if (entry is dc1.a.d block)
+			else if (entry is ClangFormatSettingsDocument.Entry.Mapping block)
 			{
 				_Settings.Children.Add(new TextBlock { Text = indent + block.c + ":", Margin = new Thickness(4, 1, 4, 1) });
-				foreach (var child in block.b ?? new dc1.a[0])
+				foreach (var child in block.b ?? new ClangFormatSettingsDocument.Entry[0])
 					AddRows(child, indent + "    ");
 			}
 		}
@@ -185,9 +185,9 @@ namespace VisualGDB.Common_GUI.WPF
 		void SetValue(string key, string value)
 		{
 			var document = Controller.GetConfigurationObjectForSaving();
-			var entry = document.c.OfType<dc1.a.b>().FirstOrDefault(e => ((dc1.a)e).c == key);
+			var entry = document.c.OfType<ClangFormatSettingsDocument.Entry.Scalar>().FirstOrDefault(e => ((ClangFormatSettingsDocument.Entry)e).c == key);
 			if (entry == null)
-				document.c.Add(new dc1.a.b(key, value));
+				document.c.Add(new ClangFormatSettingsDocument.Entry.Scalar(key, value));
 			else if (entry.c == value)
 				return;
 			else
