@@ -382,9 +382,9 @@ public class DocumentRenderer : IDetachedDocumentCopy, Dravidor.GUI.Portable.Adv
 	{
 		readonly List<LineModel.CollectionItem> _Items = new List<LineModel.CollectionItem>();
 
-		public event EventHandler<LinesChangedEventArgs> m;
+		public event EventHandler<LinesChangedEventArgs> LinesChanged;
 
-		public event EventHandler<LinesReplacedEventArgs> h;
+		public event EventHandler<LinesReplacedEventArgs> LinesReplaced;
 
 		public int Count => _Items.Count;
 
@@ -393,7 +393,7 @@ public class DocumentRenderer : IDetachedDocumentCopy, Dravidor.GUI.Portable.Adv
 		public void AddRange(IEnumerable<LineModel.CollectionItem> lines)
 		{
 			_Items.AddRange(lines);
-			m?.Invoke(this, new LinesChangedEventArgs(null, true));
+			LinesChanged?.Invoke(this, new LinesChangedEventArgs(null, true));
 		}
 
 		/// <summary>
@@ -405,7 +405,7 @@ public class DocumentRenderer : IDetachedDocumentCopy, Dravidor.GUI.Portable.Adv
 			_Items.RemoveRange(index, oldLines.Length);
 			_Items.InsertRange(index, newLines);
 			SourceRange replaced = new SourceRange(new SourceCoordinates(index, 0), new SourceCoordinates(index + oldLines.Length, 0));
-			h?.Invoke(this, new LinesReplacedEventArgs(oldLines, newLines, new LinesReplacedEventArgs.Edit(replaced, new SourceCoordinates(index + newLines.Length, 0)), true, false));
+			LinesReplaced?.Invoke(this, new LinesReplacedEventArgs(oldLines, newLines, new LinesReplacedEventArgs.Edit(replaced, new SourceCoordinates(index + newLines.Length, 0)), true, false));
 		}
 
 		public IEnumerator<LineModel.CollectionItem> GetEnumerator() => _Items.GetEnumerator();

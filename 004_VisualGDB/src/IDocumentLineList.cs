@@ -1,12 +1,12 @@
 using System;
 
 /// <summary>
-/// The lines of a document as its view reads them, with their change notifications: m, lines
-/// changed in place; h, lines were replaced by others.
+/// The lines of a document as its view reads them, with their change notifications: LinesChanged, lines
+/// changed in place; LinesReplaced, lines were replaced by others.
 /// </summary>
 internal interface IDocumentLineList : IItemCollection
 {
-	event EventHandler<LinesChangedEventArgs> m;
+	event EventHandler<LinesChangedEventArgs> LinesChanged;
 
-	event EventHandler<LinesReplacedEventArgs> h;
+	event EventHandler<LinesReplacedEventArgs> LinesReplaced;
 }

@@ -6,7 +6,7 @@ using System.Collections.Generic;
 /// </summary>
 public interface IInlineReplacement : ITrackedObject
 {
-	IEnumerable<TokenMark> h();
+	IEnumerable<TokenMark> GetElements();
 
-	IReadinessState j { get; }
+	IReadinessState Readiness { get; }
 }

@@ -1481,8 +1481,8 @@ internal class LineModel : TextEditorBase, IDisassemblyView, IAugmentableView, S
 	{
 		cursor = new CursorNavigator(this);
 		this.lines = lines;
-		lines.m += OnLinesChanged;
-		lines.h += OnLinesReplaced;
+		lines.LinesChanged += OnLinesChanged;
+		lines.LinesReplaced += OnLinesReplaced;
 		this.logWriter = logWriter;
 		if (trackHighlights)
 		{
@@ -1871,9 +1871,9 @@ internal class LineModel : TextEditorBase, IDisassemblyView, IAugmentableView, S
 							block = StartCollapsedBlock(result, line);
 						}
 						block.AddChild(line, pendingStart, entry);
-						foreach (TokenMark element in inlay.h().EnsureNotNull())
+						foreach (TokenMark element in inlay.GetElements().EnsureNotNull())
 						{
-							block.AddElement(element, inlay.j);
+							block.AddElement(element, inlay.Readiness);
 						}
 						pendingStart = entry;
 					}
