@@ -270,9 +270,9 @@ namespace Dravidor.Build.Tasks
 			string outputDirectory = Path.GetDirectoryName(output);
 			bool isInWholeArchiveBlock = false;
 
-			List<string> ixviro8List = null;
+			List<string> inputListEntries = null;
 			if (ToolSubtype == GCCCompile.ToolSubtype.CXSTM8)
-				ixviro8List = new List<string>();
+				inputListEntries = new List<string>();
 			
 
 			foreach (ITaskItem f in Sources)
@@ -289,8 +289,8 @@ namespace Dravidor.Build.Tasks
 				allInputs.Add(s);
 				s = MakeGNUSafePath(s);
 				// CXSTM8 takes its inputs from a list file instead of the command line.
-				if (ixviro8List != null)
-					ixviro8List.Add(s);
+				if (inputListEntries != null)
+					inputListEntries.Add(s);
 				else
 				{
 					if (f.GetMetadata("LinkWholeArchive")?.ToLower() == "true")
@@ -402,8 +402,8 @@ namespace Dravidor.Build.Tasks
 				foreach (var inp in additionalInputs.Split(';').Where((i) => i != ""))
 				{
 					var safeInput = default(SmartSwitchTask.FlagFormattingContext).TransformPath(inp);
-					if (ixviro8List != null)
-						ixviro8List.Add(safeInput);
+					if (inputListEntries != null)
+						inputListEntries.Add(safeInput);
 					else
 					{
 						sb.Append(" ");
@@ -452,7 +452,7 @@ namespace Dravidor.Build.Tasks
 					throw new Exception("CXSTM8 projects require an explicit linker script!");
 				if (string.IsNullOrEmpty(InputListFile))
 					throw new Exception("CXSTM8 projects must define a linker input list file");
-				var text = string.Join("\r\n", ixviro8List.Select(f => f.Trim('"').Replace('\\', '/')).Select(x => "\"" + x + "\"").ToArray());
+				var text = string.Join("\r\n", inputListEntries.Select(f => f.Trim('"').Replace('\\', '/')).Select(x => "\"" + x + "\"").ToArray());
 				// The list file is only rewritten when its content changes, so its timestamp does
 				// not force a relink.
 				if (!File.Exists(InputListFile) || File.ReadAllText(InputListFile) != text)
