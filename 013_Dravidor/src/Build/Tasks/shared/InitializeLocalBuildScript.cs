@@ -22,11 +22,11 @@ namespace Dravidor.build.tasks.shared
             {
                 // Opening with append false means a rerun never keeps commands from a previous
                 // build.
-                using (StreamWriter ixviro = new StreamWriter(LocalBuildScript, false))
+                using (StreamWriter sw = new StreamWriter(LocalBuildScript, false))
                 {
-                    ixviro.WriteLine("@echo off");
-                    ixviro.WriteLine("REM Run this file to build the project outside of the IDE.");
-                    ixviro.WriteLine("REM WARNING: if using a different machine, copy the .rsp files together with this script.");
+                    sw.WriteLine("@echo off");
+                    sw.WriteLine("REM Run this file to build the project outside of the IDE.");
+                    sw.WriteLine("REM WARNING: if using a different machine, copy the .rsp files together with this script.");
                 }
                 return true;
             }
