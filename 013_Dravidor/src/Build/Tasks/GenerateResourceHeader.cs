@@ -25,7 +25,7 @@ namespace Dravidor.Build.Tasks
 				if (File.Exists(OutputFile))
 				{
 					bool needsRebuild = false;
-					var timeA = File.GetLastWriteTime(OutputFile);
+					var outputTimestamp = File.GetLastWriteTime(OutputFile);
 					foreach (var src in Sources)
 					{
 						if (!File.Exists(src.ItemSpec))
@@ -33,7 +33,7 @@ namespace Dravidor.Build.Tasks
 						else
 						{
 							var timeB = File.GetLastWriteTime(src.ItemSpec);
-							if (timeB > timeA)
+							if (timeB > outputTimestamp)
 							{
 								needsRebuild = true;
 								break;

@@ -43,41 +43,41 @@ namespace Dravidor.Build.Tasks
             /// </summary>
             static string EscapeCommand(string cmd, bool translateMakeTokens)
             {
-                int next = 0, m = 0;
+                int next = 0, copyStart = 0;
                 var sb = new StringBuilder() { Capacity = cmd.Length };
                 for (next = cmd.IndexOf('$'); next != -1; next = cmd.IndexOf('$', next + 1))
                 {
-                    sb.Append(cmd.Substring(m, next - m));
-                    var n = (next + 1 < cmd.Length) ? cmd[next + 1] : '\0';
-                    if (n == '{')
+                    sb.Append(cmd.Substring(copyStart, next - copyStart));
+                    var nextChar = (next + 1 < cmd.Length) ? cmd[next + 1] : '\0';
+                    if (nextChar == '{')
                     {
                         sb.Append("$$");
                         // Only the '$' is consumed here. The '{' is copied by the next Substring
                         // or by the final append.
-                        m = next + 1;
+                        copyStart = next + 1;
                     }
                     else if (translateMakeTokens)
                     {
-                        if (n == '<' || n == '*')
+                        if (nextChar == '<' || nextChar == '*')
                         {
                             sb.Append("$in");
-                            m = next + 2;
+                            copyStart = next + 2;
                         }
-                        else if (n == '@')
+                        else if (nextChar == '@')
                         {
                             sb.Append("$out");
-                            m = next + 2;
+                            copyStart = next + 2;
                         }
                         else
                         {
                             sb.Append("$$");
-                            m = next + 1;
+                            copyStart = next + 1;
                         }
                     }
                     else
-                        m = next;
+                        copyStart = next;
                 }
-                sb.Append(cmd.Substring(m));
+                sb.Append(cmd.Substring(copyStart));
                 return sb.ToString();
             }
 

@@ -169,17 +169,17 @@ namespace Dravidor.Build.Tasks
 		/// </summary>
 		protected void OutputSyntheticMessage(string line, MessageImportance messageImportance, OutputLineType type = OutputLineType.Info)
 		{
-			bool dummy = false;
+			bool sentToAdvancedSink = false;
 			if(messageImportance != MessageImportance.Low || (type != OutputLineType.Info && type != OutputLineType.CustomMessage))
 			{
 				if(_BuildHelper != null)
 				{
 					_BuildHelper.SendSyntheticLineToAdvancedSink(line, type, null);
-					dummy = true;
+					sentToAdvancedSink = true;
 				}
 			}
 
-			if (!dummy)
+			if (!sentToAdvancedSink)
 			{
 				switch (type)
 				{
