@@ -515,8 +515,7 @@ namespace Dravidor.Build.Tasks
 
 		protected override string GetPreInvocationMessage(SimpleToolInvocation inv)
 		{
-			var outFile = inv.Output.Replace('\\', '/');
-			return "Linking " + outFile + "...";
+			return "Linking " + inv.Output.Replace('\\', '/') + "...";
 		}
 	}
 }

@@ -187,8 +187,7 @@ namespace Dravidor.Build.Tasks
 				{
 					foreach (var kv in allItems)
 					{
-						TaskItem ti = new TaskItem(kv.Key);
-						items.Add(ti);
+						items.Add(new TaskItem(kv.Key));
 					}
 				}
 

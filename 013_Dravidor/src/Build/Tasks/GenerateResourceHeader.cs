@@ -32,8 +32,7 @@ namespace Dravidor.Build.Tasks
 							Log.LogWarning("Missing " + src.ItemSpec);
 						else
 						{
-							var timeB = File.GetLastWriteTime(src.ItemSpec);
-							if (timeB > outputTimestamp)
+							if (File.GetLastWriteTime(src.ItemSpec) > outputTimestamp)
 							{
 								needsRebuild = true;
 								break;
@@ -47,8 +46,7 @@ namespace Dravidor.Build.Tasks
 				var symbols = new List<string>();
 				foreach (var src in Sources)
 				{
-					string symbol = BuildHelper.ExtractBinarySymbolName(src.ItemSpec);
-					symbols.Add(symbol);
+					symbols.Add(BuildHelper.ExtractBinarySymbolName(src.ItemSpec));
 				}
 
 				BuildHelper.GenerateResourceHeader(OutputFile, symbols.ToArray());

@@ -32,8 +32,7 @@ namespace Dravidor.Build.Tasks
 					outputFileDirs.Add(Path.GetDirectoryName(objFile));
 				}
 
-				var longPaths = outputFileDirs.Select(d => new TaskItem(d)).ToArray();
-				ObjectDirectories = longPaths;
+				ObjectDirectories = outputFileDirs.Select(d => new TaskItem(d)).ToArray();
 				return true;
 			}
 			catch (Exception ex)

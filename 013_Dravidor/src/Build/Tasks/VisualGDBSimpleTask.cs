@@ -215,8 +215,7 @@ namespace Dravidor.Build.Tasks
 				{
 					if (toolType == RemoteBuildToolType.Make)
 					{
-						var finalTarget = WriteMakeRulesForTool(tool, sw, inv);
-						finalTargets.Add(finalTarget);
+						finalTargets.Add(WriteMakeRulesForTool(tool, sw, inv));
 					}
 					else
 						WriteNinjaRulesForTool(tool, sw, inv);
