@@ -21,7 +21,7 @@ internal class AssemblyVersionInfo
 	{
 		get
 		{
-			string[] components = "6.2.0.1".Split('.');
+			string[] components = AssemblyVersion.Split('.');
 			if (components.Length > 3)
 				Array.Resize(ref components, 3);
 			return string.Join(".", components);
