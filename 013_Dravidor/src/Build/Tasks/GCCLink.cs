@@ -185,7 +185,7 @@ namespace Dravidor.Build.Tasks
 
 			var switches = ParseSwitchDefinitions("Link", null);
 			
-			var additionalInputSwitch = switches.FirstOrDefault(sw => sw.Name == "AdditionalLibraryNames".ToString());
+			var additionalInputSwitch = switches.FirstOrDefault(sw => sw.Name == "AdditionalLibraryNames");
 			// GNU links need this switch because user libraries are appended after the object
 			// files, not in the switch block.
 			if (ToolchainSubtype == VisualGDBTask.KnownToolchainSubtype.GCC && additionalInputSwitch == null)
@@ -365,7 +365,7 @@ namespace Dravidor.Build.Tasks
 					// -T unless a LinkerScript switch is defined.
 					linkerScript = scripts[0];
 					sb.Append(" ");
-					var forcedLinkerSwitch = switches.FirstOrDefault(sw => sw.Name == "LinkerScript".ToString()) as SmartSwitchTask.SmartToolSwitch.String ??
+					var forcedLinkerSwitch = switches.FirstOrDefault(sw => sw.Name == "LinkerScript") as SmartSwitchTask.SmartToolSwitch.String ??
 						new SmartSwitchTask.SmartToolSwitch.String("LinkerScript", "-", "T", true);
 					sb.Append(forcedLinkerSwitch.ToCommandLineArgs(linkerScript));
 				}
