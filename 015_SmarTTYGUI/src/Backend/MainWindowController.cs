@@ -292,12 +292,12 @@ namespace SmarTTY.GUI.Backend
 			{
 				ctl = new TerminalEmulatorControl();
 				// The Tag keeps the channel that the resize and input handlers below look up.
-				var ch = ((SSHSession)session.Session).StartShell(initialCommand.Command, "xterm", TerminalMode.CharacterAtTime);
+				var ch = session.Session.StartShell(initialCommand.Command, "xterm", TerminalMode.CharacterAtTime);
 				ch.SetupXTerm(TerminalMode.Raw);
 				ctl.HandleTerminalInput = terminalEmulatorControl1_HandleTerminalInput;
 				ctl.TerminalSizeChanged = terminalEmulatorControl1_TerminalSizeChanged;
 				ctl.Tag = new TerminalTag { Channel = ch, Session = session };
-				session.AttachChannelToControl((TerminalEmulatorControl)ctl, ch, initialCommand.Command != null);
+				session.AttachChannelToControl(ctl, ch, initialCommand.Command != null);
 			}
 			// New controls start inactive. OnActiveTabChanged activates the one that gets
 			// selected.
@@ -1121,7 +1121,7 @@ namespace SmarTTY.GUI.Backend
 				var session = _Controller.ActiveSession;
 				if (session == null)
 					return;
-				var dlg = new CreateOrModifyPublicKeyForm((SSHSession)session.Session, session.Settings);
+				var dlg = new CreateOrModifyPublicKeyForm(session.Session, session.Settings);
 				dlg.ShowDialog();
 			}
 
@@ -1137,7 +1137,7 @@ namespace SmarTTY.GUI.Backend
 					var session = _Controller.ActiveSession;
 					if (session == null)
 						throw new Exception("No session active");
-					var dlg = new UploadOrDownloadDirectoryForm(((SSHSession)session.Session).Connection, false) { LocalDirectoryName = _Controller.Settings.DefaultDownloadDirectory };
+					var dlg = new UploadOrDownloadDirectoryForm(session.Session.Connection, false) { LocalDirectoryName = _Controller.Settings.DefaultDownloadDirectory };
 					dlg.FormClosed += Frm_FormClosed;
 					dlg.Show();
 				}
@@ -1168,7 +1168,7 @@ namespace SmarTTY.GUI.Backend
 					var session = _Controller.ActiveSession;
 					if (session == null)
 						throw new Exception("No session active");
-					var dlg = new UploadOrDownloadDirectoryForm(((SSHSession)session.Session).Connection, true) { LinuxDirectoryName = _Controller.Settings.DefaultUploadDirectory };
+					var dlg = new UploadOrDownloadDirectoryForm(session.Session.Connection, true) { LinuxDirectoryName = _Controller.Settings.DefaultUploadDirectory };
 					dlg.FormClosed += Frm_FormClosed;
 					dlg.Show();
 				}
@@ -1376,7 +1376,7 @@ namespace SmarTTY.GUI.Backend
 							scpStatistics.TotalDone = 0;
 						Progress = (double)scpStatistics.TotalDone / scpStatistics.TotalSize;
 					}
-					var bs = ((SSHSession)session.Session).GetBandwidthStatistics();
+					var bs = session.Session.GetBandwidthStatistics();
 					Status2 = $"{bs.TotalSent.GetFileSizeString()}B sent, {bs.TotalReceived.GetFileSizeString()}B received";
 
 					foreach (var s in _Controller.AllSessions)
@@ -1386,7 +1386,7 @@ namespace SmarTTY.GUI.Backend
 						// check.
 						try
 						{
-							((SSHSession)s.Session)?.SendKeepAlive();
+							s.Session?.SendKeepAlive();
 						}
 						catch { }
 					}

@@ -25,7 +25,7 @@ namespace DravidorWindowsIntegration
 			var client = TryConnect();
 			if (client != null || string.IsNullOrEmpty(settings?.XServerPath))
 				return client;
-			bool start = (bool)dispatcher.Invoke(new Func<bool>(() => MessageBox.Show(owner, "A remote program wants to open a window, but no X server runs. Start " + settings.XServerPath + "?", "X server", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes));
+			bool start = dispatcher.Invoke(new Func<bool>(() => MessageBox.Show(owner, "A remote program wants to open a window, but no X server runs. Start " + settings.XServerPath + "?", "X server", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes));
 			if (!start)
 				return null;
 			Process.Start(settings.XServerPath);
