@@ -53,7 +53,7 @@ namespace SmarTTY.GUI
 
 			Controller.CloseNewConnectionPopup += () => NewConnectionPopup.IsOpen = false;
 			Controller.OnLastSessionClosed += Close;
-			var SC = Controller.AddSession(session, connectionSettings, false);
+			var firstSession = Controller.AddSession(session, connectionSettings, false);
 
 			// The intro dialog appears only when no initial command was given and no default mode
 			// is stored. If it is dismissed without a result, the mode stays NotSet and a regular
@@ -77,9 +77,9 @@ namespace SmarTTY.GUI
 			// Virtual mode is used only without an initial command, because only the regular page
 			// is passed the command to run.
 			if (_InitialCommand.Command == null && mode == VisualTTY.VirtualTerminalMode.Enabled)
-				SC.CreateNewTerminalPage(true);
+				firstSession.CreateNewTerminalPage(true);
 			else
-				SC.CreateNewTerminalPage(false, _InitialCommand);
+				firstSession.CreateNewTerminalPage(false, _InitialCommand);
 
 			_ResizeTimer.Tick += _ResizeTimer_Tick;
 		}
@@ -168,12 +168,12 @@ namespace SmarTTY.GUI
 			base.OnClosed(e);
 			// Preferences are written only when an import succeeds. The controller is disposed
 			// after its state has been exported.
-			var p = CommonGUIPreferences.Load();
-			if (p != null)
+			var prefs = CommonGUIPreferences.Load();
+			if (prefs != null)
 			{
-				Controller.ExportPreferences(p);
-				p.MainWindow.Save(this);
-				p.Save();
+				Controller.ExportPreferences(prefs);
+				prefs.MainWindow.Save(this);
+				prefs.Save();
 			}
 
 			Controller.Dispose();

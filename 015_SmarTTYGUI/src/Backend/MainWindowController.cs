@@ -854,10 +854,10 @@ namespace SmarTTY.GUI.Backend
 						throw new Exception("No active terminal");
 					var dlg = new System.Windows.Forms.OpenFileDialog();
 					if (dlg.ShowDialog() == System.Windows.Forms.DialogResult.OK)
-						using (var ixviro = File.OpenRead(dlg.FileName))
+						using (var stream = File.OpenRead(dlg.FileName))
 						{
-							var data = new byte[ixviro.Length];
-							ixviro.Read(data, 0, data.Length);
+							var data = new byte[stream.Length];
+							stream.Read(data, 0, data.Length);
 							// The whole file is read and decoded as UTF-8 for replay.
 							new LogReplayForm(System.Text.Encoding.UTF8.GetString(data), curTrm).Show();
 						}

@@ -259,11 +259,11 @@ namespace SmarTTY.GUI.Backend
         /// </summary>
         public SCPStatistics SendUpdateEventsAndGetStatistics()
         {
-            SCPStatistics r = new SCPStatistics();
+            SCPStatistics statistics = new SCPStatistics();
             foreach (TransferObject t in ActiveTransfers.ToArray())
-                t.SendUpdateEvents(ref r);
+                t.SendUpdateEvents(ref statistics);
 
-            return r;
+            return statistics;
         }
 
         public void Close()

@@ -208,9 +208,9 @@ namespace SmarTTY.GUI.Backend
             TerminalTextDecoder reader = new TerminalTextDecoder();
 
             chn.SetDataHandler(
-               (o,d,x,y,z)=>
+               (sender,data,offset,count,isStdErr)=>
                 {
-                    AppendText(ctl, reader.Decode(d, x, y), d, x, y);
+                    AppendText(ctl, reader.Decode(data, offset, count), data, offset, count);
                 }
             );
 

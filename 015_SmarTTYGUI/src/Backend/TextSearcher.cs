@@ -68,24 +68,24 @@ namespace SmarTTY.GUI.Backend
         {
             try
             {
-                var a = _Editor;
+                var editor = _Editor;
                 var caret = new ManagedLibSSH2.Terminal.BufferPoint(0, 0);
-                if (a.CaretPositionOrNone.IsValid)
-                    caret = a.CaretPositionOrNone;
+                if (editor.CaretPositionOrNone.IsValid)
+                    caret = editor.CaretPositionOrNone;
                 // Starts from the selection end rather than the caret when that moves the search
                 // further along, so searching again does not return the same match.
                 if (up)
                 {
-                    if (a.SelectionEnd.IsValid && caret >= a.SelectionEnd)
-                        caret = a.SelectionEnd;
+                    if (editor.SelectionEnd.IsValid && caret >= editor.SelectionEnd)
+                        caret = editor.SelectionEnd;
                 }
                 else
                 {
-                    if (a.SelectionEnd.IsValid && caret <= a.SelectionEnd)
-                        caret = a.SelectionEnd;
+                    if (editor.SelectionEnd.IsValid && caret <= editor.SelectionEnd)
+                        caret = editor.SelectionEnd;
                 }
 
-                var found = a.FindString(caret, SearchedText, up, !CaseSensitive, true, EditorControl.DoubleBufferSelection.Regular);
+                var found = editor.FindString(caret, SearchedText, up, !CaseSensitive, true, EditorControl.DoubleBufferSelection.Regular);
                 if (found.IsValid == false)
                     MessageBoxes.Info("Cannot find \"" + SearchedText + "\"");
             }

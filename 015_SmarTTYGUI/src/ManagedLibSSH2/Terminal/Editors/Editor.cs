@@ -235,8 +235,8 @@ namespace ManagedLibSSH2.Terminal.Editors
 
 		public override void SetSelection(BufferPoint start, BufferPoint end)
 		{
-			int a = IndexOfPoint(start), b = IndexOfPoint(end);
-			_Text.Select(Math.Min(a, b), Math.Abs(b - a));
+			int startIndex = IndexOfPoint(start), endIndex = IndexOfPoint(end);
+			_Text.Select(Math.Min(startIndex, endIndex), Math.Abs(endIndex - startIndex));
 		}
 
 		public override void ScrollToLine(int line) => _Text.ScrollToCaret();
