@@ -294,8 +294,8 @@ namespace SmarTTY.GUI.Backend
 				// The Tag keeps the channel that the resize and input handlers below look up.
 				var ch = session.Session.StartShell(initialCommand.Command, "xterm", TerminalMode.CharacterAtTime);
 				ch.SetupXTerm(TerminalMode.Raw);
-				ctl.HandleTerminalInput = terminalEmulatorControl1_HandleTerminalInput;
-				ctl.TerminalSizeChanged = terminalEmulatorControl1_TerminalSizeChanged;
+				ctl.HandleTerminalInput = ShellTerminal_HandleTerminalInput;
+				ctl.TerminalSizeChanged = ShellTerminal_TerminalSizeChanged;
 				ctl.Tag = new TerminalTag { Channel = ch, Session = session };
 				session.AttachChannelToControl(ctl, ch, initialCommand.Command != null);
 			}
@@ -466,7 +466,7 @@ namespace SmarTTY.GUI.Backend
 				}
 		}
 
-		private void terminalEmulatorControl1_TerminalSizeChanged(TerminalEmulatorControl sender, int newWidth, int newHeight, Worker w)
+		private void ShellTerminal_TerminalSizeChanged(TerminalEmulatorControl sender, int newWidth, int newHeight, Worker w)
 		{
 			// The window-change request is made through the worker. Only channel-backed terminals
 			// register this handler, so the Tag carries a channel here.
@@ -477,7 +477,7 @@ namespace SmarTTY.GUI.Backend
 		/// Keystroke bytes are written straight to the channel stream of the terminal that raised
 		/// them.
 		/// </summary>
-		private void terminalEmulatorControl1_HandleTerminalInput(object sender, byte[] input, TerminalInputType type)
+		private void ShellTerminal_HandleTerminalInput(object sender, byte[] input, TerminalInputType type)
 		{
 			((TerminalTag)((TerminalEmulatorControl)sender).Tag).Channel.Stream.Write(input, 0, input.Length);
 		}

@@ -470,7 +470,7 @@ namespace SmarTTY.GUI.Backend
                     {
                         ProbeConnections = false
                     }, true);
-                    _ReconnectionController.SessionCreated += _MainController_SessionCreated;
+                    _ReconnectionController.SessionCreated += ReconnectionController_SessionCreated;
                 }
 
                 _ReconnectionController.BeginSSHConnection(_Session.Settings);
@@ -481,7 +481,7 @@ namespace SmarTTY.GUI.Backend
             /// CreatedSession is read again inside the UI callback. Clearing Fixer afterwards
             /// disposes this fixer and its reconnection controller.
             /// </summary>
-            private void _MainController_SessionCreated()
+            private void ReconnectionController_SessionCreated()
             {
                 if (_ReconnectionController?.CreatedSession != null)
                 {
