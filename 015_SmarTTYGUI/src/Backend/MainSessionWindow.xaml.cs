@@ -98,8 +98,7 @@ namespace SmarTTY.GUI.Backend
             {
                 get
 				{
-                    var s = Entry.ActivationHandler;
-					if (s is FileOrDirectoryInfo fileOrDir)
+					if (Entry.ActivationHandler is FileOrDirectoryInfo fileOrDir)
 					{
 						if (!fileOrDir.IsDirectory)
 							return ShortcutButtonIcon.Open;
@@ -116,8 +115,7 @@ namespace SmarTTY.GUI.Backend
             {
                 get
                 {
-					var s = Entry.ActivationHandler;
-					if (s is FileOrDirectoryInfo fileOrDir)
+					if (Entry.ActivationHandler is FileOrDirectoryInfo fileOrDir)
 					{
 						if (!fileOrDir.IsDirectory)
 							return "Open in text editor";
@@ -299,8 +297,7 @@ namespace SmarTTY.GUI.Backend
         /// </summary>
         private System.Windows.Point PointToRelative(double x, double y)
         {
-			var controller = _Controller;
-			return controller.PointFromScreen(new System.Windows.Point(x, y));
+			return _Controller.PointFromScreen(new System.Windows.Point(x, y));
         }
 
 		Item _MouseDownItem = null;

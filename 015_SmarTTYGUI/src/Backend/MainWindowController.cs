@@ -1010,8 +1010,7 @@ namespace SmarTTY.GUI.Backend
 
 			internal void Search()
 			{
-				var tab = _Controller.ActiveSession?.ActiveTab;
-				tab?.Searcher?.Activate();
+				_Controller.ActiveSession?.ActiveTab?.Searcher?.Activate();
 			}
 
 			public bool AutoCloseTabs
@@ -1121,8 +1120,7 @@ namespace SmarTTY.GUI.Backend
 				var session = _Controller.ActiveSession;
 				if (session == null)
 					return;
-				var dlg = new CreateOrModifyPublicKeyForm(session.Session, session.Settings);
-				dlg.ShowDialog();
+				new CreateOrModifyPublicKeyForm(session.Session, session.Settings).ShowDialog();
 			}
 
 			internal void About()
