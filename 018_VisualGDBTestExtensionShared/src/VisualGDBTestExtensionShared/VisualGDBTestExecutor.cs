@@ -130,29 +130,29 @@ namespace VisualGDBTestExtensionShared
 
         private void DoRunTests(IEnumerable<TestSet> sets, IRunContext runContext, IFrameworkHandle frameworkHandle)
         {
-            string testContainer = null;
-            using (SharedMemoryBlock variable = SharedMemory.OpenForProcess(Process.GetCurrentProcess().Id))
+            string pipeName = null;
+            using (SharedMemoryBlock sharedMemory = SharedMemory.OpenForProcess(Process.GetCurrentProcess().Id))
             {
-                if (variable != null)
+                if (sharedMemory != null)
                 {
                     // The block holds an ASCII pipe name padded with NUL bytes; a block of only
                     // NULs and spaces gives null.
-                    byte[] data = variable.ReadData(0, variable.LengthInBytes);
+                    byte[] data = sharedMemory.ReadData(0, sharedMemory.LengthInBytes);
                     if (data != null)
-                        testContainer = System.Text.Encoding.ASCII.GetString(data).TrimEnd('\0').Trim().NullIfEmpty();
+                        pipeName = System.Text.Encoding.ASCII.GetString(data).TrimEnd('\0').Trim().NullIfEmpty();
                     // Zeroes the block after reading so the same pipe name is not picked up by a
                     // later run.
-                    variable.WriteData(0, new byte[variable.LengthInBytes], 0, -1);
+                    sharedMemory.WriteData(0, new byte[sharedMemory.LengthInBytes], 0, -1);
                 }
             }
 
             //If the test container has specified a pipe name, we bypass the file->VSTestHost communication for the first executed container
-            if (testContainer != null)
+            if (pipeName != null)
             {
                 // A newly announced pipe replaces any previous one, and the one-container limit
                 // restarts with it.
                 _RemoteCommunicationPipe?.Dispose();
-                _RemoteCommunicationPipe = PipeConnector.OpenClientPipe(testContainer, FileAccess.ReadWrite, 1000);
+                _RemoteCommunicationPipe = PipeConnector.OpenClientPipe(pipeName, FileAccess.ReadWrite, 1000);
                 _RemoteTestsStarted = false;
             }
             else if (!string.IsNullOrEmpty(_PermanentPipeID) && _RemoteCommunicationPipe == null)
@@ -261,7 +261,7 @@ namespace VisualGDBTestExtensionShared
             // never started.
             HashSet<CallFrame> queuedTests = tests.EnsureNotNull().Where(t => selectedTests?.ContainsKey(t.TestID) ?? true).ToHashSet();
 
-            TestReportingProtocolReader r = new TestReportingProtocolReader();
+            TestReportingProtocolReader reader = new TestReportingProtocolReader();
             while (true)
             {
                 LogVerboseIfEnabled(frameworkHandle, "Waiting for test packet...");
@@ -269,7 +269,7 @@ namespace VisualGDBTestExtensionShared
                     return;
 
                 // Null means the stream has ended, which ends the loop.
-                var pkt = r.ReadPacket(stream);
+                var pkt = reader.ReadPacket(stream);
 
                 if (pkt == null)
                 {
