@@ -298,8 +298,7 @@ namespace VisualGDBTestExtensionShared
                         }
                         foreach (var missing in queuedTests)
                         {
-                            TestCase c = TestTestDiscoverer.VisualGDBTestDiscoverer.BuildTestCase(testContainer, ctx, missing);
-                            frameworkHandle.RecordResult(new TestResult(c) { Outcome = TestOutcome.Skipped });
+                            frameworkHandle.RecordResult(new TestResult(TestTestDiscoverer.VisualGDBTestDiscoverer.BuildTestCase(testContainer, ctx, missing)) { Outcome = TestOutcome.Skipped });
                         }
                     }
                     LogVerboseIfEnabled(frameworkHandle, "Got null packet. Ending session.");
