@@ -156,7 +156,7 @@ namespace RTXThreadPlugin.LiveWatch
             else
                 return null;
             // Null and all-ones pointers, in 32-bit or 64-bit form, are treated as no name.
-            if (addr == 0 || addr == ~0UL || addr == (uint)~0U)
+            if (addr == 0 || addr == ~0UL || addr == ~0U)
                 return null;
             string s;
             // Nothing here adds entries to _ObjectNames, so on a miss the name is read from target
