@@ -68,9 +68,9 @@ namespace RTXThreadPlugin.LiveWatch
         {
             if (str == null)
                 return 0;
-            int by = str.IndexOf(' ');
-            if (by != -1)
-                str = str.Substring(0, by);
+            int spaceIndex = str.IndexOf(' ');
+            if (spaceIndex != -1)
+                str = str.Substring(0, spaceIndex);
             byte result;
             if (str.StartsWith("0x", StringComparison.InvariantCultureIgnoreCase))
                 return byte.TryParse(str.Substring(2), System.Globalization.NumberStyles.AllowHexSpecifier, null, out result) ? result : (byte)0;
