@@ -158,10 +158,10 @@ namespace UsbDriverTool{
 			foreach (var directory in Directory.GetDirectories(sourceDirectory))
 			{
 				string relativeDirectory = directory.Substring(sourceDirectory.Length + 1);
-				string destinationDirectory2 = Path.Combine(destinationDirectory, relativeDirectory);
-				if (!Directory.Exists(destinationDirectory2))
-					Directory.CreateDirectory(destinationDirectory2);
-				CopyDirectoryRecursiveAndExpandInfFiles(directory, destinationDirectory2, variableDictionary);
+				string destinationSubdirectory = Path.Combine(destinationDirectory, relativeDirectory);
+				if (!Directory.Exists(destinationSubdirectory))
+					Directory.CreateDirectory(destinationSubdirectory);
+				CopyDirectoryRecursiveAndExpandInfFiles(directory, destinationSubdirectory, variableDictionary);
 			}
 		}
 
