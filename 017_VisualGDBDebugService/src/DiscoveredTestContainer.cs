@@ -10,17 +10,17 @@ using MeldeTia.Tools;
 class DiscoveredTestContainer : ITestContainer
 {
     readonly ITestContainerDiscoverer m_Discoverer;
-    readonly DateTime m_Wti;
+    readonly DateTime m_SourceTimestamp;
     readonly IEnumerable<Guid> m_DebugEngines = new Guid[] { VisualGDB.GDBDebugEngine.GUID };
     readonly string m_Source;
-    DateTime[] m_Others;
+    DateTime[] m_ExtraSourceTimestamps;
 
-    public DiscoveredTestContainer(ITestContainerDiscoverer discoverer, DateTime start, string source, string[] extraSources)
+    public DiscoveredTestContainer(ITestContainerDiscoverer discoverer, DateTime sourceTimestamp, string source, string[] extraSources)
     {
         m_Discoverer = discoverer;
-        m_Wti = start;
+        m_SourceTimestamp = sourceTimestamp;
         m_Source = source;
-        m_Others = extraSources.EnsureNotNull().Where(x => File.Exists(x)).Select(TimeOf).ToArray();
+        m_ExtraSourceTimestamps = extraSources.EnsureNotNull().Where(x => File.Exists(x)).Select(TimeOf).ToArray();
     }
 
     static DateTime TimeOf(string path)
@@ -77,15 +77,15 @@ class DiscoveredTestContainer : ITestContainer
         if (o == null)
             return -1;
 
-        rc = m_Wti.CompareTo(o.m_Wti);
+        rc = m_SourceTimestamp.CompareTo(o.m_SourceTimestamp);
 
         if (rc != 0)
             return rc;
 
-        if (o.m_Others == null || m_Others == null)
-            return object.ReferenceEquals(o.m_Others, m_Others) ? 0 : 1;
+        if (o.m_ExtraSourceTimestamps == null || m_ExtraSourceTimestamps == null)
+            return object.ReferenceEquals(o.m_ExtraSourceTimestamps, m_ExtraSourceTimestamps) ? 0 : 1;
 
-        return o.m_Others.SequenceEqual(m_Others) ? 0 : 1;
+        return o.m_ExtraSourceTimestamps.SequenceEqual(m_ExtraSourceTimestamps) ? 0 : 1;
     }
 
     public IDeploymentData DeployAppContainer()
