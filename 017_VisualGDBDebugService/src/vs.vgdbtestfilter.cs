@@ -67,7 +67,7 @@ class SuggestionTag : MarkerTag
 
     static System.Collections.ObjectModel.ReadOnlyCollection<SmartTagActionSet> CreateActions(IntellisenseItem diag)
     {
-        List<SmartTagActionSet> l = new List<SmartTagActionSet>();
+        List<SmartTagActionSet> actionSets = new List<SmartTagActionSet>();
         List<ISmartTagAction> actions = new List<ISmartTagAction>();
         if (diag.Actions != null)
         {
@@ -76,8 +76,8 @@ class SuggestionTag : MarkerTag
         }
 
         SmartTagActionSet set = new SmartTagActionSet(actions.AsReadOnly());
-        l.Add(set);
-        return l.AsReadOnly();
+        actionSets.Add(set);
+        return actionSets.AsReadOnly();
     }
 
     public bool IsDismissed
