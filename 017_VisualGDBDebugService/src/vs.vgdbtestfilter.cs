@@ -75,8 +75,7 @@ class SuggestionTag : MarkerTag
                 actions.Add(new SuggestionAction(action));
         }
 
-        SmartTagActionSet set = new SmartTagActionSet(actions.AsReadOnly());
-        actionSets.Add(set);
+        actionSets.Add(new SmartTagActionSet(actions.AsReadOnly()));
         return actionSets.AsReadOnly();
     }
 
