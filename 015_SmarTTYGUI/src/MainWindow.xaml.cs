@@ -510,22 +510,22 @@ namespace SmarTTY.GUI
 
 		private void ManagePackages_Click(object sender, RoutedEventArgs e)
 		{
-			SessionWrapper s = Controller.ActiveSession;
-			if (s == null)
+			SessionWrapper session = Controller.ActiveSession;
+			if (session == null)
 				return;
 
 			try
 			{
-				var window = new PackageManagerWindow(s) { Owner = this };
+				var window = new PackageManagerWindow(session) { Owner = this };
 				ApplyTheme(window, Controller.Settings.Theme, ref window._ThemeDictionary);
 				if (window.ShowDialog() == true && window.CommandLine != null)
 				{
-					var editor = s.ActiveTab.EditorControl as VirtualTerminalControl;
+					var editor = session.ActiveTab.EditorControl as VirtualTerminalControl;
 					// The command is first typed into the current terminal. If the active tab is
 					// not a combined terminal, or it refuses the command, a new terminal page runs
 					// and echoes it.
 					if (editor == null || !editor.ProcessBufferTypedCommand(window.CommandLine))
-						s.CreateNewTerminalPage(false, new InitialCommand(window.CommandLine, true));
+						session.CreateNewTerminalPage(false, new InitialCommand(window.CommandLine, true));
 				}
 			}
 			catch (Exception ex)
