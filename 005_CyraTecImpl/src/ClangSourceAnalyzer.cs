@@ -614,8 +614,8 @@ internal class ClangSourceAnalyzer : IDisposable
 		// positions in Text below.
 		if (sourceFile.HasMultibyteChars)
 		{
-			LineOffsetUtilities.f(sourceFile.Bytes, rangeStarts);
-			LineOffsetUtilities.f(sourceFile.Bytes, rangeEnds);
+			LineOffsetUtilities.ConvertToCharOffsets(sourceFile.Bytes, rangeStarts);
+			LineOffsetUtilities.ConvertToCharOffsets(sourceFile.Bytes, rangeEnds);
 		}
 
 		int rangeIndex = 0;
@@ -853,7 +853,7 @@ internal class ClangSourceAnalyzer : IDisposable
 		// Addresses arrive as byte offsets; with multibyte characters they are converted in place
 		// to character offsets so they can be compared against Text positions.
 		if (currentSource.HasMultibyteChars)
-			LineOffsetUtilities.f(currentSource.Bytes, arr);
+			LineOffsetUtilities.ConvertToCharOffsets(currentSource.Bytes, arr);
 
 		int ptr = 0, line = 0;
 		for (int start = 0; start < currentSource.Text.Length; )
@@ -1247,7 +1247,7 @@ internal class ClangSourceAnalyzer : IDisposable
 
 		// Line starts are built lazily once and reused; edits do not rebuild them.
 		if (_lineStarts == null)
-			_lineStarts = LineOffsetUtilities.j(_sourceFile.Bytes);
+			_lineStarts = LineOffsetUtilities.GetLineStarts(_sourceFile.Bytes);
 		if (_lineStarts == null || coords.Line >= _lineStarts.Length)
 			return -1;
 
@@ -1258,7 +1258,7 @@ internal class ClangSourceAnalyzer : IDisposable
 		{
 			if (offset >= _sourceFile.Bytes.Length)
 				break;
-			int cnt = LineOffsetUtilities.i(_sourceFile.Bytes[offset]);
+			int cnt = LineOffsetUtilities.GetUtf8SequenceLength(_sourceFile.Bytes[offset]);
 			offset += cnt;
 		}
 		return offset;

@@ -1684,7 +1684,7 @@ partial class CodeSenseBackend : ICodeSenseSession, IDisposable, IViewOptions
 		// Engine offsets are UTF-8 byte offsets. With multibyte characters they are converted in
 		// place to character offsets on a clone, so the caller's array is left unchanged.
 		if (str.HasMultibyteChars)
-			LineOffsetUtilities.f(str.Bytes, offsets);
+			LineOffsetUtilities.ConvertToCharOffsets(str.Bytes, offsets);
 		int char_out = 0;
 		while (char_out < str.Text.Length)
 		{
@@ -1931,7 +1931,7 @@ partial class CodeSenseBackend : ICodeSenseSession, IDisposable, IViewOptions
 					// Function entries are rekeyed after their byte offsets are converted to
 					// character offsets, because the key field may change.
 					var pending = result.m.a.Values.ToArray();
-					LineOffsetUtilities.e<RdbInfoBlock.RdbFunctions.RdbFunctionEntry>(source.Bytes, pending, new ChunkPairAccessor());
+					LineOffsetUtilities.ConvertRecordsToCharOffsets<RdbInfoBlock.RdbFunctions.RdbFunctionEntry>(source.Bytes, pending, new ChunkPairAccessor());
 					result.m.a.Clear();
 					foreach (var val in pending)
 						result.m.a[val.f] = val;
@@ -2277,7 +2277,7 @@ partial class CodeSenseBackend : ICodeSenseSession, IDisposable, IViewOptions
 			if (!HasMultibyteChars)
 				return byteOffset;
 			int[] offsets = new int[] { byteOffset };
-			LineOffsetUtilities.f(Bytes, offsets);
+			LineOffsetUtilities.ConvertToCharOffsets(Bytes, offsets);
 			return offsets[0];
 		}
 
@@ -2350,7 +2350,7 @@ partial class CodeSenseBackend : ICodeSenseSession, IDisposable, IViewOptions
 		public int Line;
 	}
 
-	private class ChunkPairAccessor : LineOffsetUtilities.g<RdbInfoBlock.RdbFunctions.RdbFunctionEntry>
+	private class ChunkPairAccessor : LineOffsetUtilities.IOffsetAccessor<RdbInfoBlock.RdbFunctions.RdbFunctionEntry>
 	{
 		public int FieldCount
 		{

@@ -9,7 +9,7 @@ public static class LineOffsetUtilities
 	/// <summary>
 	/// Reads and writes the offset fields of one record; index runs from 0 to FieldCount - 1.
 	/// </summary>
-	public interface g<T>
+	public interface IOffsetAccessor<T>
 	{
 		int FieldCount { get; }
 
@@ -21,7 +21,7 @@ public static class LineOffsetUtilities
 	/// <summary>
 	/// Length of the UTF-8 sequence that starts with the given byte.
 	/// </summary>
-	public static int i(byte leadByte)
+	public static int GetUtf8SequenceLength(byte leadByte)
 	{
 		if (leadByte < 0x80)
 			return 1;
@@ -37,7 +37,7 @@ public static class LineOffsetUtilities
 	/// <summary>
 	/// Byte offset of the start of every line; lines end at '\n'.
 	/// </summary>
-	public static int[] j(byte[] bytes)
+	public static int[] GetLineStarts(byte[] bytes)
 	{
 		var starts = new System.Collections.Generic.List<int> { 0 };
 		for (int p = 0; p < bytes.Length; p++)
@@ -49,7 +49,7 @@ public static class LineOffsetUtilities
 	/// <summary>
 	/// Converts byte offsets to character offsets in place.
 	/// </summary>
-	public static void f(byte[] bytes, int[] offsets)
+	public static void ConvertToCharOffsets(byte[] bytes, int[] offsets)
 	{
 		Convert(bytes, offsets, true);
 	}
@@ -57,7 +57,7 @@ public static class LineOffsetUtilities
 	/// <summary>
 	/// Converts the byte offsets held in each record to character offsets.
 	/// </summary>
-	public static void e<T>(byte[] bytes, T[] items, g<T> accessor)
+	public static void ConvertRecordsToCharOffsets<T>(byte[] bytes, T[] items, IOffsetAccessor<T> accessor)
 	{
 		ConvertFields(bytes, items, accessor, true);
 	}
@@ -65,12 +65,12 @@ public static class LineOffsetUtilities
 	/// <summary>
 	/// Converts the character offsets held in each record to byte offsets.
 	/// </summary>
-	public static void k<T>(byte[] bytes, T[] items, g<T> accessor)
+	public static void ConvertRecordsToByteOffsets<T>(byte[] bytes, T[] items, IOffsetAccessor<T> accessor)
 	{
 		ConvertFields(bytes, items, accessor, false);
 	}
 
-	static void ConvertFields<T>(byte[] bytes, T[] items, g<T> accessor, bool bytesToChars)
+	static void ConvertFields<T>(byte[] bytes, T[] items, IOffsetAccessor<T> accessor, bool bytesToChars)
 	{
 		int count = accessor.FieldCount;
 		int[] offsets = new int[items.Length * count];
@@ -101,7 +101,7 @@ public static class LineOffsetUtilities
 			int target = offsets[n];
 			while (bytePos < bytes.Length && (bytesToChars ? bytePos : charPos) < target)
 			{
-				int len = i(bytes[bytePos]);
+				int len = GetUtf8SequenceLength(bytes[bytePos]);
 				bytePos += len;
 				charPos += len == 4 ? 2 : 1;
 			}

@@ -268,11 +268,11 @@ internal abstract class UsageAction : INode
 		tsms[0].Info = newProps;
 		// Converts every line/column in the slot to an absolute offset via the adapter, in field
 		// order 0 to 6.
-		LineOffsetUtilities.k<UsageSlot>(sfc.Bytes, tsms, new OffsetAdapter(tlines));
+		LineOffsetUtilities.ConvertRecordsToByteOffsets<UsageSlot>(sfc.Bytes, tsms, new OffsetAdapter(tlines));
 		return Apply(sync, errorLoc, tsms[0]);
 	}
 
-	private class OffsetAdapter : LineOffsetUtilities.g<UsageSlot>
+	private class OffsetAdapter : LineOffsetUtilities.IOffsetAccessor<UsageSlot>
 	{
 		private IVsTextLines _lines;
 		public OffsetAdapter(IVsTextLines lines)
