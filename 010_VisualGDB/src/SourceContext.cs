@@ -239,7 +239,7 @@ class CodeContext : DebugMemoryContext, global::Microsoft.VisualStudio.Debugger.
     /// <summary>
     /// Forwards each interface member to the shared base enumerator.
     /// </summary>
-    public class CodeContextEnumerator : VisualGDB.ComHelperBase.e<IDebugCodeContext2, IEnumDebugCodeContexts2>, global::Microsoft.VisualStudio.Debugger.Interop.IEnumDebugCodeContexts2
+    public class CodeContextEnumerator : VisualGDB.ComHelperBase.SingleContextEnumerator<IDebugCodeContext2, IEnumDebugCodeContexts2>, global::Microsoft.VisualStudio.Debugger.Interop.IEnumDebugCodeContexts2
     {
         int global::Microsoft.VisualStudio.Debugger.Interop.IEnumDebugCodeContexts2.Next(uint celt, IDebugCodeContext2[] rgelt, ref uint rgceltFetched) => base.Next(celt, rgelt, ref rgceltFetched);
         int global::Microsoft.VisualStudio.Debugger.Interop.IEnumDebugCodeContexts2.Skip(uint celt) => base.Skip(celt);

@@ -138,14 +138,14 @@ internal abstract class DebugHostBase : ComHelperBase, IDebugProcess2, IDebugPro
 	public int EnumThreads(out IEnumDebugThreads2 ppEnum)
 	{
 		var threads = m_Engine?.GetProcessThreads(this);
-		ppEnum = new ThreadEnumerator { b = threads == null ? new DebugContext[0] : new System.Collections.Generic.List<DebugContext>(threads).ToArray() };
+		ppEnum = new ThreadEnumerator { Elements = threads == null ? new DebugContext[0] : new System.Collections.Generic.List<DebugContext>(threads).ToArray() };
 		return VSConstants.S_OK;
 	}
 
 	#region IDebugProcess2
 	public int EnumPrograms(out IEnumDebugPrograms2 ppEnum)
 	{
-		ppEnum = new ProgramEnumerator { a = this };
+		ppEnum = new ProgramEnumerator { Item = this };
 		return VSConstants.S_OK;
 	}
 
@@ -313,7 +313,7 @@ internal abstract class DebugHostBase : ComHelperBase, IDebugProcess2, IDebugPro
 	public int EnumModules(out IEnumDebugModules2 ppEnum)
 	{
 		var modules = m_Engine?.GetDebugModules(0);
-		ppEnum = new ModuleEnumerator { b = modules == null ? new DebugModule[0] : Array.ConvertAll(modules, m => m_Engine.GetOrCreateModule(m)) };
+		ppEnum = new ModuleEnumerator { Elements = modules == null ? new DebugModule[0] : Array.ConvertAll(modules, m => m_Engine.GetOrCreateModule(m)) };
 		return VSConstants.S_OK;
 	}
 
@@ -371,7 +371,7 @@ internal abstract class DebugHostBase : ComHelperBase, IDebugProcess2, IDebugPro
 	}
 	#endregion
 
-	class ProgramEnumerator : d<IDebugProgram2, IEnumDebugPrograms2>, IEnumDebugPrograms2
+	class ProgramEnumerator : SingleItemEnumerator<IDebugProgram2, IEnumDebugPrograms2>, IEnumDebugPrograms2
 	{
 		int IEnumDebugPrograms2.Next(uint celt, IDebugProgram2[] rgelt, ref uint pceltFetched) => Next(celt, rgelt, ref pceltFetched);
 		int IEnumDebugPrograms2.Skip(uint celt) => Skip(celt);
@@ -380,7 +380,7 @@ internal abstract class DebugHostBase : ComHelperBase, IDebugProcess2, IDebugPro
 		int IEnumDebugPrograms2.GetCount(out uint pcelt) => GetCount(out pcelt);
 	}
 
-	class ThreadEnumerator : c<IDebugThread2, DebugContext, IEnumDebugThreads2>, IEnumDebugThreads2
+	class ThreadEnumerator : ArrayEnumerator<IDebugThread2, DebugContext, IEnumDebugThreads2>, IEnumDebugThreads2
 	{
 		int IEnumDebugThreads2.Next(uint celt, IDebugThread2[] rgelt, ref uint pceltFetched) => Next(celt, rgelt, ref pceltFetched);
 		int IEnumDebugThreads2.Skip(uint celt) => Skip(celt);
@@ -389,7 +389,7 @@ internal abstract class DebugHostBase : ComHelperBase, IDebugProcess2, IDebugPro
 		int IEnumDebugThreads2.GetCount(out uint pcelt) => GetCount(out pcelt);
 	}
 
-	class ModuleEnumerator : c<IDebugModule2, DebugModule, IEnumDebugModules2>, IEnumDebugModules2
+	class ModuleEnumerator : ArrayEnumerator<IDebugModule2, DebugModule, IEnumDebugModules2>, IEnumDebugModules2
 	{
 		int IEnumDebugModules2.Next(uint celt, IDebugModule2[] rgelt, ref uint pceltFetched) => Next(celt, rgelt, ref pceltFetched);
 		int IEnumDebugModules2.Skip(uint celt) => Skip(celt);

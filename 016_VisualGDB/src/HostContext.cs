@@ -128,11 +128,11 @@ internal class HostContext : ComHelperBase, IDebugPort2, IDebugPortNotify2, ICon
 	public int EnumProcesses(out IEnumDebugProcesses2 ppEnum)
 	{
 		lock (m_Processes)
-			ppEnum = new ProcessEnumerator { b = m_Processes.ToArray() };
+			ppEnum = new ProcessEnumerator { Elements = m_Processes.ToArray() };
 		return VSConstants.S_OK;
 	}
 
-	class ProcessEnumerator : c<IDebugProcess2, DebugHostBase, IEnumDebugProcesses2>, IEnumDebugProcesses2
+	class ProcessEnumerator : ArrayEnumerator<IDebugProcess2, DebugHostBase, IEnumDebugProcesses2>, IEnumDebugProcesses2
 	{
 		int IEnumDebugProcesses2.Next(uint celt, IDebugProcess2[] rgelt, ref uint pceltFetched) => Next(celt, rgelt, ref pceltFetched);
 		int IEnumDebugProcesses2.Skip(uint celt) => Skip(celt);

@@ -12,10 +12,10 @@ internal class ProcessEnumContainer : HostContext
     }
 
     // enumerator for processes
-    private class ProcessEnumerator : c<IDebugProcess2, DebugHostBase, IEnumDebugProcesses2>, IEnumDebugProcesses2
+    private class ProcessEnumerator : ArrayEnumerator<IDebugProcess2, DebugHostBase, IEnumDebugProcesses2>, IEnumDebugProcesses2
     {
         /// <summary>
-        /// Each explicit member forwards to the enumerator base (ComHelperBase.c) method of the same name, which supplies
+        /// Each explicit member forwards to the enumerator base (ComHelperBase.ArrayEnumerator) method of the same name, which supplies
         /// the enumerator's behaviour.
         /// </summary>
         int IEnumDebugProcesses2.Next(uint celt, IDebugProcess2[] rgelt, ref uint pceltFetched) => Next(celt, rgelt, ref pceltFetched);

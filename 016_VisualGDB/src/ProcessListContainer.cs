@@ -12,7 +12,7 @@ internal class ProcessListContainer : HostContext
     {
     }
 
-    private class ProcessListEnumerator : c<IDebugProcess2, StartupProjectAttachLauncher, IEnumDebugProcesses2>, IEnumDebugProcesses2
+    private class ProcessListEnumerator : ArrayEnumerator<IDebugProcess2, StartupProjectAttachLauncher, IEnumDebugProcesses2>, IEnumDebugProcesses2
     {
         /// <summary>
         /// Same forwarding as the snapshot enumerator, but the items come from a

@@ -66,29 +66,29 @@ namespace VisualGDB
         }
 
         /// <summary>
-        /// Enumerates the array in b, handing each element out as T.
+        /// Enumerates the array in Elements, handing each element out as T.
         /// </summary>
-        public class c<T, TSource, TEnum> : EnumeratorBase<T, TEnum> where T : class where TSource : T where TEnum : class
+        public class ArrayEnumerator<T, TSource, TEnum> : EnumeratorBase<T, TEnum> where T : class where TSource : T where TEnum : class
         {
-            public TSource[] b;
+            public TSource[] Elements;
 
-            protected override T[] Items => b == null ? new T[0] : Array.ConvertAll(b, x => (T)x);
+            protected override T[] Items => Elements == null ? new T[0] : Array.ConvertAll(Elements, x => (T)x);
         }
 
         /// <summary>
-        /// Enumerates the one object in a (nothing when it is null).
+        /// Enumerates the one object in Item (nothing when it is null).
         /// </summary>
-        public class d<T, TEnum> : EnumeratorBase<T, TEnum> where T : class where TEnum : class
+        public class SingleItemEnumerator<T, TEnum> : EnumeratorBase<T, TEnum> where T : class where TEnum : class
         {
-            public T a;
+            public T Item;
 
-            protected override T[] Items => a == null ? new T[0] : new[] { a };
+            protected override T[] Items => Item == null ? new T[0] : new[] { Item };
         }
 
         /// <summary>
-        /// Enumerates the one object in b (nothing when it is null).
+        /// Enumerates the one object in m_context (nothing when it is null).
         /// </summary>
-        public class e<T, TEnum> : EnumeratorBase<T, TEnum> where T : class where TEnum : class
+        public class SingleContextEnumerator<T, TEnum> : EnumeratorBase<T, TEnum> where T : class where TEnum : class
         {
             public T m_context;
 

@@ -44,7 +44,7 @@ namespace VisualGDB
         public int EnumPorts(out IEnumDebugPorts2 ppEnum)
         {
             lock (m_Ports)
-                ppEnum = new PortEnumerator { b = m_Ports.ToArray() };
+                ppEnum = new PortEnumerator { Elements = m_Ports.ToArray() };
             return VSConstants.S_OK;
         }
 
@@ -75,7 +75,7 @@ namespace VisualGDB
                 return m_Ports.Remove(pPort as HostContext) ? VSConstants.S_OK : VSConstants.E_FAIL;
         }
 
-        class PortEnumerator : c<IDebugPort2, HostContext, IEnumDebugPorts2>, IEnumDebugPorts2
+        class PortEnumerator : ArrayEnumerator<IDebugPort2, HostContext, IEnumDebugPorts2>, IEnumDebugPorts2
         {
             int IEnumDebugPorts2.Next(uint celt, IDebugPort2[] rgelt, ref uint pceltFetched) => Next(celt, rgelt, ref pceltFetched);
             int IEnumDebugPorts2.Skip(uint celt) => Skip(celt);

@@ -197,7 +197,7 @@ namespace VisualGDB
 
         public static IEnumDebugBoundBreakpoints2 CreateBoundEnumerator(IDebugBoundBreakpoint2[] items)
         {
-            return new BoundBreakpointEnumerator() { b = items };
+            return new BoundBreakpointEnumerator() { Elements = items };
         }
 
         public int Bind()
@@ -271,13 +271,13 @@ namespace VisualGDB
         {
             // The enumerator holds a snapshot array, so later changes to boundLocations do not
             // affect it.
-            ppEnum = new BoundBreakpointEnumerator() { b = boundLocations.ToArray() };
+            ppEnum = new BoundBreakpointEnumerator() { Elements = boundLocations.ToArray() };
             return VSConstants.S_OK;
         }
 
         public int EnumErrorBreakpoints(enum_BP_ERROR_TYPE bpErrorType, out IEnumDebugErrorBreakpoints2 ppEnum)
         {
-            ppEnum = new ErrorBreakpointEnumerator() { a = this };
+            ppEnum = new ErrorBreakpointEnumerator() { Item = this };
             return VSConstants.S_OK;
         }
 
@@ -475,7 +475,7 @@ namespace VisualGDB
             return VSConstants.S_OK;
         }
 
-        private class BoundBreakpointEnumerator : c<IDebugBoundBreakpoint2, IDebugBoundBreakpoint2, IEnumDebugBoundBreakpoints2>, IEnumDebugBoundBreakpoints2
+        private class BoundBreakpointEnumerator : ArrayEnumerator<IDebugBoundBreakpoint2, IDebugBoundBreakpoint2, IEnumDebugBoundBreakpoints2>, IEnumDebugBoundBreakpoints2
         {
             int IEnumDebugBoundBreakpoints2.Next(uint celt, IDebugBoundBreakpoint2[] rgpBoundBreakpoint, ref uint pceltFetched)
             {
@@ -503,7 +503,7 @@ namespace VisualGDB
             }
         }
 
-        private class ErrorBreakpointEnumerator : d<IDebugErrorBreakpoint2, IEnumDebugErrorBreakpoints2>, IEnumDebugErrorBreakpoints2
+        private class ErrorBreakpointEnumerator : SingleItemEnumerator<IDebugErrorBreakpoint2, IEnumDebugErrorBreakpoints2>, IEnumDebugErrorBreakpoints2
         {
             int IEnumDebugErrorBreakpoints2.Next(uint celt, IDebugErrorBreakpoint2[] rgpErrorBreakpoint, ref uint pceltFetched)
             {

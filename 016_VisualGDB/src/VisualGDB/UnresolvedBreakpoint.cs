@@ -56,7 +56,7 @@ namespace VisualGDB
         public int EnumErrorBreakpoints(enum_BP_ERROR_TYPE bpErrorType, out IEnumDebugErrorBreakpoints2 ppEnum)
         {
             // The enumerator yields this object itself as the single error breakpoint.
-            ppEnum = new UnresolvedErrorEnumerator() { a = this };
+            ppEnum = new UnresolvedErrorEnumerator() { Item = this };
             return VSConstants.S_OK;
         }
 
@@ -130,7 +130,7 @@ namespace VisualGDB
             return VSConstants.S_OK;
         }
 
-        private class UnresolvedErrorEnumerator : d<IDebugErrorBreakpoint2, IEnumDebugErrorBreakpoints2>, IEnumDebugErrorBreakpoints2
+        private class UnresolvedErrorEnumerator : SingleItemEnumerator<IDebugErrorBreakpoint2, IEnumDebugErrorBreakpoints2>, IEnumDebugErrorBreakpoints2
         {
             public UnresolvedErrorEnumerator()
             {
