@@ -197,43 +197,43 @@ class CodeContext : DebugMemoryContext, global::Microsoft.VisualStudio.Debugger.
     /// Replaces dwFields with only the fields filled here. The module URL is reported only when a
     /// module name is known. Address strings fall back to "???" when the session lookup is null.
     /// </summary>
-    public override int GetInfo(enum_CONTEXT_INFO_FIELDS dwFields, CONTEXT_INFO[] ao)
+    public override int GetInfo(enum_CONTEXT_INFO_FIELDS dwFields, CONTEXT_INFO[] info)
     {
         ResolveLocation();
         var flags = dwFields;
-        enum_CONTEXT_INFO_FIELDS flags2 = 0;
+        enum_CONTEXT_INFO_FIELDS filledFields = 0;
 
         if ((flags & enum_CONTEXT_INFO_FIELDS.CIF_MODULEURL) != 0 && this.location.Module != null)
         {
-            flags2 |= enum_CONTEXT_INFO_FIELDS.CIF_MODULEURL;
-            ao[0].bstrModuleUrl = this.location.Module;
+            filledFields |= enum_CONTEXT_INFO_FIELDS.CIF_MODULEURL;
+            info[0].bstrModuleUrl = this.location.Module;
         }
 
         if ((flags & enum_CONTEXT_INFO_FIELDS.CIF_FUNCTION) != 0)
         {
-            flags2 |= enum_CONTEXT_INFO_FIELDS.CIF_FUNCTION;
-            ao[0].bstrFunction = this.location.Function.Name;
+            filledFields |= enum_CONTEXT_INFO_FIELDS.CIF_FUNCTION;
+            info[0].bstrFunction = this.location.Function.Name;
         }
 
         if ((flags & enum_CONTEXT_INFO_FIELDS.CIF_ADDRESSABSOLUTE) != 0)
         {
-            flags2 |= enum_CONTEXT_INFO_FIELDS.CIF_ADDRESSABSOLUTE;
-            ao[0].bstrAddressAbsolute = Session.GetMemoryProvider()?.FormatAddress(address, 8) ?? "???";
+            filledFields |= enum_CONTEXT_INFO_FIELDS.CIF_ADDRESSABSOLUTE;
+            info[0].bstrAddressAbsolute = Session.GetMemoryProvider()?.FormatAddress(address, 8) ?? "???";
         }
 
         if ((flags & enum_CONTEXT_INFO_FIELDS.CIF_ADDRESSOFFSET) != 0)
         {
-            flags2 |= enum_CONTEXT_INFO_FIELDS.CIF_ADDRESSOFFSET;
-            ao[0].bstrAddressOffset = Session.GetMemoryProvider()?.FormatAddress(address, 8) ?? "???";
+            filledFields |= enum_CONTEXT_INFO_FIELDS.CIF_ADDRESSOFFSET;
+            info[0].bstrAddressOffset = Session.GetMemoryProvider()?.FormatAddress(address, 8) ?? "???";
         }
 
         if ((flags & enum_CONTEXT_INFO_FIELDS.CIF_ADDRESS) != 0)
         {
-            flags2 |= enum_CONTEXT_INFO_FIELDS.CIF_ADDRESS;
-            ao[0].bstrAddress = Session.GetMemoryProvider()?.FormatAddress(address, 8) ?? "???";
+            filledFields |= enum_CONTEXT_INFO_FIELDS.CIF_ADDRESS;
+            info[0].bstrAddress = Session.GetMemoryProvider()?.FormatAddress(address, 8) ?? "???";
         }
 
-        ao[0].dwFields = flags2;
+        info[0].dwFields = filledFields;
         return 0;
     }
     /// <summary>
