@@ -3,6 +3,7 @@ using global::System.Collections.Generic;
 using global::System.Linq;
 using global::System.Text;
 using global::Microsoft.VisualStudio.Debugger.Interop;
+using global::Microsoft.VisualStudio;
 using global::VisualGDB.VSPackage;
 using global::VisualGDBExtensibility;
 using global::VisualGDB;
@@ -25,7 +26,7 @@ class CodeContext : DebugMemoryContext, global::Microsoft.VisualStudio.Debugger.
     public int Compare(enum_DOCCONTEXT_COMPARE compare, IDebugDocumentContext2[] contexts, uint count, out uint foundIndex)
     {
         foundIndex = 0;
-        return unchecked((int)0x80004001);
+        return VSConstants.E_NOTIMPL;
     }
 
     public int EnumCodeContexts(out IEnumDebugCodeContexts2 contexts)
@@ -36,7 +37,7 @@ class CodeContext : DebugMemoryContext, global::Microsoft.VisualStudio.Debugger.
     public int GetDocument(out IDebugDocument2 document)
     {
         document = null;
-        return unchecked((int)0x80004001);
+        return VSConstants.E_NOTIMPL;
     }
     /// <summary>
     /// Resolves once and caches; a nonzero location.Address marks it done. Address 0 is therefore
@@ -181,7 +182,7 @@ class CodeContext : DebugMemoryContext, global::Microsoft.VisualStudio.Debugger.
     public int Seek(int count, out IDebugDocumentContext2 context)
     {
         context = null;
-        return unchecked((int)0x80004001);
+        return VSConstants.E_NOTIMPL;
     }
     public override string ToString()
     {
