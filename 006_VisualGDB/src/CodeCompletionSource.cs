@@ -36,7 +36,7 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
         private Microsoft.VisualStudio.Text.Editor.ISpaceReservationManager reservationManager;
         private Microsoft.VisualStudio.Text.Editor.ISpaceReservationAgent popupAgent;
 
-        public CompletionPresenter(Microsoft.VisualStudio.Text.Editor.ITextView textView, CodeSource engine, Microsoft.VisualStudio.Text.ITextBuffer b, Microsoft.VisualStudio.Editor.IVsEditorAdaptersFactoryService x)
+        public CompletionPresenter(Microsoft.VisualStudio.Text.Editor.ITextView textView, CodeSource engine, Microsoft.VisualStudio.Text.ITextBuffer textBuffer, Microsoft.VisualStudio.Editor.IVsEditorAdaptersFactoryService editorAdapters)
         {
             this.textView = textView;
             this.engine = engine;
@@ -88,10 +88,10 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
         }
     }
 
-    public CodeCompletionSource(CodeSource parser, Microsoft.VisualStudio.Text.ITextBuffer tb, Microsoft.VisualStudio.Editor.IVsEditorAdaptersFactoryService x)
+    public CodeCompletionSource(CodeSource parser, Microsoft.VisualStudio.Text.ITextBuffer textBuffer, Microsoft.VisualStudio.Editor.IVsEditorAdaptersFactoryService editorAdapters)
     {
         engine = parser;
-        editorAdapters = x;
+        this.editorAdapters = editorAdapters;
         // Commit candidates are printable ASCII 32..125 (94 codes) minus letters, so typing a
         // letter extends the filter while digits, punctuation and space can commit.
         PotentialCommitCharacters = Enumerable.Range(32, 94).Select(c => (char)c).Where(c => (c < 'a' || c > 'z') && (c < 'A' || c > 'Z')).ToArray();
@@ -120,9 +120,9 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
             imageLibrary = ImageLibrary.Default;
         }
 
-        public ImageElement GetImageElement(EnumSelection a)
+        public ImageElement GetImageElement(EnumSelection icon)
         {
-            if (!a.HasValue)
+            if (!icon.HasValue)
                 return null;
             IImageHandle handle;
             // The lock guards the dictionary because descriptions and list updates can request
@@ -131,13 +131,13 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
             {
                 // A null handle is cached too, so a key whose bitmap could not be produced is not
                 // retried on later lookups.
-                if (!dic.TryGetValue(a, out handle))
+                if (!dic.TryGetValue(icon, out handle))
                 {
-                    var img = this.img?.ToWinformsBitmap(a);
+                    var img = this.img?.ToWinformsBitmap(icon);
                     if (img != null)
                         handle = imageLibrary.AddCustomImage(WPFTools.ToWPFImage(img), false);
 
-                    dic[a] = handle;
+                    dic[icon] = handle;
                 }
             }
 
@@ -145,7 +145,7 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
                 return null;
             // The moniker string embeds the key so each distinct icon gets its own image element
             // identity.
-            return new ImageElement(handle.Moniker.ToImageId(), $"{"VisualGDB"}.CodeCompletion.Icon.{a}");
+            return new ImageElement(handle.Moniker.ToImageId(), $"{"VisualGDB"}.CodeCompletion.Icon.{icon}");
         }
     }
 
@@ -253,12 +253,12 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
         return false;
     }
 
-    private CompletionFilterWithState ToFilterState(ICategoryFilterButton c)
+    private CompletionFilterWithState ToFilterState(ICategoryFilterButton button)
     {
         // The filter state is cached in the button's Tag, so the same CompletionFilter instance is
         // returned on each update and only its selected flag is refreshed from IsChecked.
-        var state = c.Tag as CompletionFilterWithState ?? new CompletionFilterWithState(new CompletionFilter(c.Text, c.AccessKey.ToString(), imageCache.GetImageElement(new EnumSelection(c.Icon))), true, c.IsChecked);
-        c.Tag = state = state.WithSelected(c.IsChecked);
+        var state = button.Tag as CompletionFilterWithState ?? new CompletionFilterWithState(new CompletionFilter(button.Text, button.AccessKey.ToString(), imageCache.GetImageElement(new EnumSelection(button.Icon))), true, button.IsChecked);
+        button.Tag = state = state.WithSelected(button.IsChecked);
         return state;
     }
 
@@ -347,9 +347,9 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
             Close();
         }
 
-        public static CompletionSession GetSession(IAsyncCompletionSession s)
+        public static CompletionSession GetSession(IAsyncCompletionSession session)
         {
-            s.Properties.TryGetProperty(typeof(CompletionSession), out CompletionSession result);
+            session.Properties.TryGetProperty(typeof(CompletionSession), out CompletionSession result);
             return result;
         }
 
@@ -533,7 +533,7 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
         }
     }
 
-    public CompletionStartData InitializeCompletion(CompletionTrigger t, SnapshotPoint tp, CancellationToken token)
+    public CompletionStartData InitializeCompletion(CompletionTrigger trigger, SnapshotPoint triggerLocation, CancellationToken token)
     {
         logger?.Log("InitializeCompletion()");
         try
@@ -542,7 +542,7 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
             if (engine.Host?.Extension?.HandlesCommands != true)
                 return new CompletionStartData(CompletionParticipation.DoesNotProvideItems, default(SnapshotSpan));
 
-            switch (t.Reason)
+            switch (trigger.Reason)
             {
                 case CompletionTriggerReason.Insertion:
                 case CompletionTriggerReason.Deletion:
@@ -553,18 +553,18 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
                     return new CompletionStartData(CompletionParticipation.DoesNotProvideItems, default(SnapshotSpan));
             }
 
-            var loff = GetCompletionPoint(tp);
+            var loff = GetCompletionPoint(triggerLocation);
 
             var tokenInfo = engine.GetTokenInfo(loff.LineNumber, loff.EndColumn);
             // Typing starts a session only at a member-select trigger token; other triggers are
             // accepted unconditionally.
-            if (t.Reason == CompletionTriggerReason.Insertion)
+            if (trigger.Reason == CompletionTriggerReason.Insertion)
             {
                 if (0 == (tokenInfo.Trigger & TokenTriggers.MemberSelect))
                     return new CompletionStartData(CompletionParticipation.DoesNotProvideItems, default(SnapshotSpan));
             }
 
-            var span = new SnapshotSpan(tp.Snapshot, new Span(loff.Start, loff.Length));
+            var span = new SnapshotSpan(triggerLocation.Snapshot, new Span(loff.Start, loff.Length));
             try
             {
                 logger?.Log($"InitializeCompletion({loff.LineNumber}, {loff.StartColumn}):  \"{loff}\"");
@@ -583,10 +583,10 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
         return new CompletionStartData(CompletionParticipation.DoesNotProvideItems, default(SnapshotSpan));
     }
 
-    public async Task<FilteredCompletionModel> UpdateCompletionListAsync(IAsyncCompletionSession s, AsyncCompletionSessionDataSnapshot data, CancellationToken token)
+    public async Task<FilteredCompletionModel> UpdateCompletionListAsync(IAsyncCompletionSession session, AsyncCompletionSessionDataSnapshot data, CancellationToken token)
     {
         logger?.Log("UpdateCompletionListAsync() - background thread");
-        var ctx = CompletionSession.GetSession(s);
+        var ctx = CompletionSession.GetSession(session);
         if (ctx == null)
             return null;
 
@@ -620,7 +620,7 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
         {
             if (ContainsNonIdentifierChars(filter))
             {
-                s.Dismiss();
+                session.Dismiss();
                 return null;
             }
 
@@ -634,11 +634,11 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
         return result;
     }
 
-    public bool ShouldCommitCompletion(IAsyncCompletionSession s, SnapshotPoint caretPos, char typedChar, CancellationToken token)
+    public bool ShouldCommitCompletion(IAsyncCompletionSession session, SnapshotPoint caretPos, char typedChar, CancellationToken token)
     {
         try
         {
-            var ctx = CompletionSession.GetSession(s);
+            var ctx = CompletionSession.GetSession(session);
             if (ctx == null)
                 return false;
 
@@ -657,7 +657,7 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
         }
     }
 
-    public CommitResult TryCommit(IAsyncCompletionSession session, Microsoft.VisualStudio.Text.ITextBuffer b, CompletionItem item, char typedChar, CancellationToken token)
+    public CommitResult TryCommit(IAsyncCompletionSession session, Microsoft.VisualStudio.Text.ITextBuffer buffer, CompletionItem item, char typedChar, CancellationToken token)
     {
         var ctx = CompletionSession.GetSession(session);
         // Commit is cancelled when nothing is selected, which leaves the typed text as it is.
@@ -688,7 +688,7 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
             {
                 logger?.Log($"TryCommit(): fallback commit of '{editInfo.TextToInsert}'");
                 if (!editInfo.TextToInsert.IsNullOrEmpty())
-                    b.Replace(session.ApplicableToSpan.GetSpan(b.CurrentSnapshot).Span, editInfo.TextToInsert);
+                    buffer.Replace(session.ApplicableToSpan.GetSpan(buffer.CurrentSnapshot).Span, editInfo.TextToInsert);
             }
         }
 
