@@ -66,31 +66,30 @@ internal class ClangFormatSettingsSynchronizer : CppLanguageService.CppLanguageS
 			// Entries are written sorted by lower-cased key, so the output order stays stable no
 			// matter how the dictionary was filled.
 			group.c = dictionary.Values.OrderBy((ClangFormatSettingsDocument.Entry v) => v.c.ToLower()).ToList();
-			ClangFormatConfig.Issue[] array = configFile.Compare(group);
-			if (array.Length != 0)
+			ClangFormatConfig.Issue[] issues = configFile.Compare(group);
+			if (issues.Length != 0)
 			{
 				// Edits are applied from the highest line index down, so every index refers to the
 				// original line numbering. Applying them in ascending order would shift later
 				// indexes after each insert or remove. Reverse runs before the stable sort, so
 				// edits on the same line with the same Priority run in the reverse of the
 				// order Compare returned them.
-				ClangFormatConfig.Issue[] array2 = Enumerable.Reverse(array).OrderByDescending((ClangFormatConfig.Issue l) => l.Line)
+				ClangFormatConfig.Issue[] edits = Enumerable.Reverse(issues).OrderByDescending((ClangFormatConfig.Issue l) => l.Line)
 					.ThenBy((ClangFormatConfig.Issue l) => l.Priority)
 					.ToArray();
 				// Tracks the last removed index, so that several Missing (remove) edits aimed at one line
 				// delete it only once. Without this, a second RemoveAt would delete the
 				// neighbouring line.
-				int num = -1;
-				ClangFormatConfig.Issue[] array3 = array2;
-				foreach (ClangFormatConfig.Issue edit in array3)
+				int lastRemovedLine = -1;
+				foreach (ClangFormatConfig.Issue edit in edits)
 				{
 					switch (edit.Kind)
 					{
 					case ClangFormatConfig.ChangeKind.Missing:
-						if (num != edit.Line)
+						if (lastRemovedLine != edit.Line)
 						{
 							list.RemoveAt(edit.Line);
-							num = edit.Line;
+							lastRemovedLine = edit.Line;
 						}
 
 						break;
@@ -230,7 +229,7 @@ internal class ClangFormatSettingsSynchronizer : CppLanguageService.CppLanguageS
         {
             // A non-scalar entry under the key is replaced by a scalar. An existing scalar is
             // overwritten unless force is set.
-            if (dictionary.TryGetValue(key, out var value2) && value2 is ClangFormatSettingsDocument.Entry.Scalar atomic)
+            if (dictionary.TryGetValue(key, out var existing) && existing is ClangFormatSettingsDocument.Entry.Scalar atomic)
             {
                 if (!force)
                 {
