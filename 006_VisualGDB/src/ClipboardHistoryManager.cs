@@ -312,10 +312,10 @@ class ClipboardHistoryManager
 	}
 
 	[DllImport("ole32.dll")]
-	static extern int OleSetClipboard([MarshalAs(UnmanagedType.IUnknown)] object a);
+	static extern int OleSetClipboard([MarshalAs(UnmanagedType.IUnknown)] object dataObject);
 
 	[DllImport("ole32.dll")]
-	static extern int OleGetClipboard([MarshalAs(UnmanagedType.IUnknown)] out object a);
+	static extern int OleGetClipboard([MarshalAs(UnmanagedType.IUnknown)] out object dataObject);
 
 	class HistoryMenuRenderer : ToolStripProfessionalRenderer
 	{

@@ -409,14 +409,14 @@ namespace Dravidor.GUI.WPF.Controls.Specialized
             base.OnMouseDown(e);
             if (_HighlightedBlock != null)
             {
-                var a = new HighlightableElementEventArgs(_HighlightedBlock);
+                var args = new HighlightableElementEventArgs(_HighlightedBlock);
 
                 // ClickCount of two or more raises only the double-click event; the first click of
                 // the pair has already raised Clicked.
                 if (e.ClickCount >= 2)
-                    HighlightedBlockDoubleClicked?.Invoke(this, a);
+                    HighlightedBlockDoubleClicked?.Invoke(this, args);
                 else
-                HighlightedBlockClicked?.Invoke(this, a);
+                HighlightedBlockClicked?.Invoke(this, args);
             }
         }
 
