@@ -100,8 +100,7 @@ namespace Dravidor.GUI.WPF.FilesAndLists
 			{
 			}
 
-			string ret = OpenFolderDialogWrapper.BrowseForFolder(request.WindowHandle, request.Title, initialFolder);
-			return ret;
+			return OpenFolderDialogWrapper.BrowseForFolder(request.WindowHandle, request.Title, initialFolder);
 		}
 	}
 }

@@ -82,8 +82,7 @@ namespace Dravidor.GUI.WPF.Controls.Specialized
 			{
 				// Returns a copy, so callers cannot change the internal list, and each read
 				// allocates.
-				ICategoryBasedFilter[] result = _Filters.ToArray();
-				return result;
+				return _Filters.ToArray();
 			}
 		}
 		public event System.EventHandler FiltersChanged;
