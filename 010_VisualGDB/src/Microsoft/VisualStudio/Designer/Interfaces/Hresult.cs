@@ -28,7 +28,7 @@ public enum ViewMode
 }
 public interface IProjectResolver
 {
-	VisualGDB.Interfaces.Plugins.IVCProject ResolveProject(EnvDTE.Solution a, EnvDTE.Project b);
+	VisualGDB.Interfaces.Plugins.IVCProject ResolveProject(EnvDTE.Solution solution, EnvDTE.Project project);
 }
 
 internal enum ReparseFlags
@@ -74,7 +74,7 @@ public enum ExpansionFlags
 }
 public interface ISettingsApplier
 {
-	void Apply(VisualGDB.VisualGDBProjectSettings2 a);
+	void Apply(VisualGDB.VisualGDBProjectSettings2 settings);
 }
 /// <summary>
 /// This Guid is the IID of the standard COM IMessageFilter, whose three methods it mirrors in
@@ -84,15 +84,15 @@ public interface ISettingsApplier
 internal interface IIncomingCallFilter
 {
 	[PreserveSig]
-	int HandleIncomingCall(int c, IntPtr b, int d, IntPtr a);
+	int HandleIncomingCall(int dwCallType, IntPtr hTaskCaller, int dwTickCount, IntPtr lpInterfaceInfo);
 	/// <summary>
 	/// The returned int steers COM: -1 cancels the call, 0 to 99 retries at once, and 100 or more
 	/// waits that many milliseconds before retrying.
 	/// </summary>
 	[PreserveSig]
-	int RetryRejectedCall(IntPtr b, int a, int c);
+	int RetryRejectedCall(IntPtr hTaskCallee, int dwTickCount, int dwRejectType);
 	[PreserveSig]
-	int MessagePending(IntPtr b, int a, int c);
+	int MessagePending(IntPtr hTaskCallee, int dwTickCount, int dwPendingType);
 }
 [StructLayout(LayoutKind.Sequential)]
 public struct CommentDelimiters
@@ -161,6 +161,6 @@ public interface ILineSource
 	object Owner { get; }
 	string GetText();
 	int LineCount { get; }
-	string GetRangeText(ZalmeZa.Editor.Coordinates.SourceRange a);
-	int GetLineLength(int a);
+	string GetRangeText(ZalmeZa.Editor.Coordinates.SourceRange range);
+	int GetLineLength(int line);
 }
