@@ -87,15 +87,15 @@ internal class SolutionEventListener : IProjectEvents, IVsSolutionEvents, IDispo
                 return 0;
             }
 
-            Guid temp;
-            pHierarchy.GetGuidProperty((uint)VSConstants.VSITEMID.Root, (int)__VSHPROPID.VSHPROPID_TypeGuid, out temp);
+            Guid typeGuid;
+            pHierarchy.GetGuidProperty((uint)VSConstants.VSITEMID.Root, (int)__VSHPROPID.VSHPROPID_TypeGuid, out typeGuid);
 
             // The same GUID filters the startup enumeration.
-            if (temp == ProjectTypeFilter)
+            if (typeGuid == ProjectTypeFilter)
             {
-                object temp2 = null;
-                pHierarchy.GetProperty((uint)VSConstants.VSITEMID.Root, (int)__VSHPROPID.VSHPROPID_ExtObject, out temp2);
-                Project projectDTE = temp2 as Project;
+                object extObject = null;
+                pHierarchy.GetProperty((uint)VSConstants.VSITEMID.Root, (int)__VSHPROPID.VSHPROPID_ExtObject, out extObject);
+                Project projectDTE = extObject as Project;
                 // Only hierarchies exposing a DTE Project raise ProjectOpened, then ProjectReady,
                 // in that order.
                 if (projectDTE != null)
