@@ -248,22 +248,22 @@ namespace Dravidor.GUI.WPF.FilesAndLists
 
                 int lastPos = 0, nestingLevel = 0;
 
-                foreach (var ref_ in refs)//We add a part (normal or highlighted) to the styled parts only when an open-close pair is completed. This way we merge the overlapping regions into one.
+                foreach (var edge in refs)//We add a part (normal or highlighted) to the styled parts only when an open-close pair is completed. This way we merge the overlapping regions into one.
                 {
-                    var newNestingLevel = nestingLevel + ref_.Delta;
+                    var newNestingLevel = nestingLevel + edge.Delta;
                     bool anyChange = (newNestingLevel != 0) != (nestingLevel != 0);
                     nestingLevel = newNestingLevel;
                     if (!anyChange)
                         continue;
                     // An edge at or before lastPos would produce an empty or backward substring,
                     // so it is skipped.
-                    if (ref_.Index <= lastPos)
+                    if (edge.Index <= lastPos)
                         continue;
                     // Reaching zero closes a highlighted run; leaving zero ends a plain run that
                     // lies before the highlight.
                     bool isHighlighted = (newNestingLevel == 0); //New nesting level will be 0 once the closing tag is found
-                    components.Add(new ColoredTextBlock(text.Substring(lastPos, ref_.Index - lastPos), isHighlighted ? highlightType : 0, 0));
-                    lastPos = ref_.Index;
+                    components.Add(new ColoredTextBlock(text.Substring(lastPos, edge.Index - lastPos), isHighlighted ? highlightType : 0, 0));
+                    lastPos = edge.Index;
                 }
                 // The rest after the last closing edge is added as plain text.
                 if (lastPos < text.Length)
