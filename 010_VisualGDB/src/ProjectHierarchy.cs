@@ -604,21 +604,21 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 					return ResultSuccess;
 
 				case __VSHPROPID.VSHPROPID_NextSibling:
-					if (node.Parent2?.Node?.Children2 == null)
+					if (node.Parent?.Node?.Children2 == null)
 						pvar = ConvertToPropertyValue(NilItemId);
 					else
 					{
-						int idx = node.Parent2.Node.Children2.IndexOf(n);
-						if (idx == -1 || idx >= node.Parent2.Node.Children2.Count - 1)
+						int idx = node.Parent.Node.Children2.IndexOf(n);
+						if (idx == -1 || idx >= node.Parent.Node.Children2.Count - 1)
 							pvar = ConvertToPropertyValue(NilItemId);
 						else
-							pvar = ConvertToPropertyValue((node.Parent2.Node.Children2[idx + 1].Tag as HierarchyItem).ItemId);
+							pvar = ConvertToPropertyValue((node.Parent.Node.Children2[idx + 1].Tag as HierarchyItem).ItemId);
 					}
 					return ResultSuccess;
 
 				case __VSHPROPID.VSHPROPID_Parent:
-					// The root has no Parent2, so it reports 0.
-					pvar = ConvertToPropertyValue(node.Parent2 == null ? 0 : node.Parent2.ItemId);
+					// The root has no Parent, so it reports 0.
+					pvar = ConvertToPropertyValue(node.Parent == null ? 0 : node.Parent.ItemId);
 					return ResultSuccess;
 
 				case __VSHPROPID.VSHPROPID_Expandable:
@@ -839,9 +839,9 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 		}
 		// pvaIn packs the click position into one 32-bit value, with x in the low 16 bits and y in
 		// the high 16, each signed. 0x00C8FFF6 gives x = -10 and y = 200.
-		var var = (uint) Marshal.GetObjectForNativeVariant(pvaIn);
-		var xPos = (short)(var & 0x0000ffff);
-		var yPos = (short)((var & 0xffff0000) / 0x10000);
+		var packedPosition = (uint) Marshal.GetObjectForNativeVariant(pvaIn);
+		var xPos = (short)(packedPosition & 0x0000ffff);
+		var yPos = (short)((packedPosition & 0xffff0000) / 0x10000);
 		var pp = new POINTS { x = xPos, y = yPos };
 		return ShowContextMenu(menuIntId, menuId, pp, new CommandTarget(nodes, this));
 	}
@@ -1642,7 +1642,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 		public readonly ProjectHierarchy Hierarchy;
 		private AnalysisResult _node;
 		public readonly uint ItemId;
-		public readonly HierarchyItem Parent2;
+		public readonly HierarchyItem Parent;
 		public ProjectConfigurationNode Context;
 		public bool IsLoaded;
 		public int Handle;
@@ -1652,7 +1652,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 			Hierarchy = hierarchy;
 			Node = node;
 			ItemId = id;
-			Parent2 = parent;
+			Parent = parent;
 		}
 
 		public AnalysisResult Node
@@ -1711,7 +1711,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 		public RemovedItemInfo(HierarchyItem item)
 		{
 			// Items with no parent record the root as their parent.
-			ParentId = item.Parent2 == null ? RootItemId : item.Parent2.ItemId;
+			ParentId = item.Parent == null ? RootItemId : item.Parent.ItemId;
 		}
 	}
 
