@@ -98,10 +98,10 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
 
         // The image cache is stored on the shared language service object so every completion
         // source reuses one cache and its registered image handles instead of adding images again.
-        var ds = engine.Language ?? throw new Exception("Failed to locate the language service object");
-        imageCache = ds.CoreIconCache as ImageCache;
+        var language = engine.Language ?? throw new Exception("Failed to locate the language service object");
+        imageCache = language.CoreIconCache as ImageCache;
         if (imageCache == null)
-            ds.CoreIconCache = imageCache = new ImageCache(ds.ImageList);
+            language.CoreIconCache = imageCache = new ImageCache(language.ImageList);
 
         logger = engine.Language.Configuration2.DebugLogger;
     }
@@ -191,7 +191,7 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
             return CompletionContext.Empty;
         }
 
-        var loff = intellisense.CaretPosition;
+        var caretCoordinates = intellisense.CaretPosition;
         try
         {
             TriggerState snippet = intellisense.State;
@@ -212,7 +212,7 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
                     // The line is refetched from the new snapshot because the stored line object
                     // belongs to the snapshot before the replacement.
                     coords.Line = session.TextView.TextSnapshot.GetLineFromLineNumber(coords.Line.LineNumber);
-                    snippet.AdjustCaret(ref loff);
+                    snippet.AdjustCaret(ref caretCoordinates);
                 }
             }
         }
@@ -228,7 +228,7 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
         logger?.Log("GetCompletionContextAsync() switched to GUI thread");
         // Attaching stores the session in the completion session properties; the later callbacks
         // find it there and bail out if it is missing.
-        new CompletionSession(session, completionListWrapper, coords, engine, engine.Language, src, intellisense.Committer, loff).Attach();
+        new CompletionSession(session, completionListWrapper, coords, engine, engine.Language, src, intellisense.Committer, caretCoordinates).Attach();
 
         // These placeholder items only size the initial list; the real items are built in
         // UpdateCompletionListAsync, which maps by index into the suggestion list.
@@ -553,9 +553,9 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
                     return new CompletionStartData(CompletionParticipation.DoesNotProvideItems, default(SnapshotSpan));
             }
 
-            var loff = GetCompletionPoint(triggerLocation);
+            var coords = GetCompletionPoint(triggerLocation);
 
-            var tokenInfo = engine.GetTokenInfo(loff.LineNumber, loff.EndColumn);
+            var tokenInfo = engine.GetTokenInfo(coords.LineNumber, coords.EndColumn);
             // Typing starts a session only at a member-select trigger token; other triggers are
             // accepted unconditionally.
             if (trigger.Reason == CompletionTriggerReason.Insertion)
@@ -564,10 +564,10 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
                     return new CompletionStartData(CompletionParticipation.DoesNotProvideItems, default(SnapshotSpan));
             }
 
-            var span = new SnapshotSpan(triggerLocation.Snapshot, new Span(loff.Start, loff.Length));
+            var span = new SnapshotSpan(triggerLocation.Snapshot, new Span(coords.Start, coords.Length));
             try
             {
-                logger?.Log($"InitializeCompletion({loff.LineNumber}, {loff.StartColumn}):  \"{loff}\"");
+                logger?.Log($"InitializeCompletion({coords.LineNumber}, {coords.StartColumn}):  \"{coords}\"");
             }
             catch
             {
