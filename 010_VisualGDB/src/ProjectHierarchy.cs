@@ -950,7 +950,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 	{
 		if (_pathToNode.TryGetValue(PathUtil2.NormalizePath(item.Path), out var nodes) && nodes.Count > 0)
 		{
-			var projWindow = VsShellUtilities.GetUIHierarchyWindow((System.IServiceProvider)package, new Guid("3AE79031-E1BC-11D0-8F78-00A0C9110057"));	//HierarchyWindow
+			var projWindow = VsShellUtilities.GetUIHierarchyWindow((System.IServiceProvider)package, VSConstants.StandardToolWindows.SolutionExplorer);	//HierarchyWindow
 			if (projWindow != null)
 			{
 				// Selects the first node at the path. For rename, the Rename command is posted, so
@@ -1106,7 +1106,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 		// Failures are swallowed, so RegisterItem and the property handlers are not interrupted.
 		try
 		{
-			IVsUIHierarchyWindow hierWin = VsShellUtilities.GetUIHierarchyWindow((System.IServiceProvider)package, new Guid("3AE79031-E1BC-11D0-8F78-00A0C9110057")); //HierarchyWindow
+			IVsUIHierarchyWindow hierWin = VsShellUtilities.GetUIHierarchyWindow((System.IServiceProvider)package, VSConstants.StandardToolWindows.SolutionExplorer); //HierarchyWindow
 			if (bold)
 				hierWin.ExpandItem(this, itemId, EXPANDFLAGS.EXPF_BoldItem);
 			else
@@ -1372,7 +1372,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 		if (cut)
 		{
 			GetClipboardHelper().Cut((IDataObject)dataObject);
-			var projWindow = VsShellUtilities.GetUIHierarchyWindow((System.IServiceProvider)package, new Guid("3AE79031-E1BC-11D0-8F78-00A0C9110057"));	//HierarchyWindow
+			var projWindow = VsShellUtilities.GetUIHierarchyWindow((System.IServiceProvider)package, VSConstants.StandardToolWindows.SolutionExplorer);	//HierarchyWindow
 			if (projWindow != null)
 			{
 				bool first = true;
@@ -1448,7 +1448,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 	{
 		if (_cutHighlightedItems.Count == 0)
 			return;
-		var mgr = VsShellUtilities.GetUIHierarchyWindow((System.IServiceProvider)package, new Guid("3AE79031-E1BC-11D0-8F78-00A0C9110057")); //HierarchyWindow
+		var mgr = VsShellUtilities.GetUIHierarchyWindow((System.IServiceProvider)package, VSConstants.StandardToolWindows.SolutionExplorer); //HierarchyWindow
 		if (mgr != null)
 		{
 			foreach (var id in _cutHighlightedItems)
