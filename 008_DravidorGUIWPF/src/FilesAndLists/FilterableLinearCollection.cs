@@ -69,16 +69,16 @@ namespace Dravidor.GUI.WPF.FilesAndLists
             FilteredItems = _UnfilteredItems?.ArrayWhere(f => ShouldShowItem(f, parsedFilter)).OfType<PublicTy>().ToArray();
         }
 
-        private bool ShouldShowItem(Ty f, IAdvancedFilter parsedFilter)
+        private bool ShouldShowItem(Ty item, IAdvancedFilter parsedFilter)
         {
             // Only an explicit false hides an item; a null ExtraFilter lets it pass.
-            if(_ExtraFilter?.Invoke(f) == false)
+            if(_ExtraFilter?.Invoke(item) == false)
             {
                 return false;
             }
             if(parsedFilter != null)
             {
-                if(_Predicate?.Invoke(f, parsedFilter) == false)
+                if(_Predicate?.Invoke(item, parsedFilter) == false)
                 {
                     return false;
                 }

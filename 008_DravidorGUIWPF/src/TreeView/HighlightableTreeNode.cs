@@ -40,10 +40,10 @@ namespace Dravidor.GUI.WPF.TreeView
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
         }
 
-        public virtual ProgressPhase ApplyNameFilter(AdvancedFilterControllerBase.IAdvancedFilter f)
+        public virtual ProgressPhase ApplyNameFilter(AdvancedFilterControllerBase.IAdvancedFilter filter)
         {
             // With no filter every node is shown.
-            if (f!=null && !f.MatchesString(Text))
+            if (filter!=null && !filter.MatchesString(Text))
                 return ProgressPhase.Build;
             return ProgressPhase.Finish;
         }
