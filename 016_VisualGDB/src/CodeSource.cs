@@ -29,14 +29,14 @@ internal class CodeSource : Source, GalleRio.IUniversalSmartTagBackendClient
 
         internal ICheckResult resultData;
 
-        public ParseSink(CodeSource b, ParseReason e, int d, int a, int c, bool f)
-            : base(e, d, a, c)
+        public ParseSink(CodeSource owner, ParseReason reason, int line, int col, int maxErrors, bool isMatching)
+            : base(reason, line, col, maxErrors)
         {
-            Owner = b;
-            IsMatching = f;
+            Owner = owner;
+            IsMatching = isMatching;
         }
 
-        public void ScheduleHighlights(TextSpan[] a)
+        public void ScheduleHighlights(TextSpan[] braceSpans)
         {
             void AddValidSpans(TextSpan[] spans)
             {
@@ -60,33 +60,33 @@ internal class CodeSource : Source, GalleRio.IUniversalSmartTagBackendClient
             }
 
             // A null or empty array adds nothing, so no work is queued.
-            if ((a?.Length ?? 0) == 0)
+            if ((braceSpans?.Length ?? 0) == 0)
             {
                 return;
             }
             // The spans are validated and collected on a queued callback rather than inline;
             // matchSpans stays null until at least one valid span arrives, which is how
             // OnBraceMatchParsed tells that there is nothing to highlight.
-            AppHost.BeginInvoke(() => AddValidSpans(a));
+            AppHost.BeginInvoke(() => AddValidSpans(braceSpans));
         }
 
-        internal void SetTags(MemberInfo[] a)
+        internal void SetTags(MemberInfo[] decorations)
         {
-            tags = a;
+            tags = decorations;
         }
 
-        public void AddHiddenRegions(System.Collections.Generic.List<OutlineNode> a)
+        public void AddHiddenRegions(System.Collections.Generic.List<OutlineNode> regions)
         {
             try
             {
-                if (a == null)
+                if (regions == null)
                 {
                     return;
                 }
                 // Definition spans are rebuilt from scratch on every call, so a region that
                 // vanishes from the parse also drops out of CollapseToDefinitions.
                 Owner.definitionSpans.Clear();
-                foreach (OutlineNode item in a)
+                foreach (OutlineNode item in regions)
                 {
                     ProcessHiddenRegions = true;
                     NewHiddenRegion region = default(NewHiddenRegion);
@@ -195,16 +195,16 @@ internal class CodeSource : Source, GalleRio.IUniversalSmartTagBackendClient
 
     private TipSource tipSource;
 
-    public CodeSource(VisualGdbLanguageService d, IVsTextLines e, Colorizer c, CommentInfo a, SourceFile b)
-        : base(d, e, c)
+    public CodeSource(VisualGdbLanguageService service, IVsTextLines textLines, Colorizer colorizer, CommentInfo commentFormat, SourceFile sourceFile)
+        : base(service, textLines, colorizer)
     {
-        CommentFormat = a;
-        Host = b;
-        b.Reparsed += new System.EventHandler(OnHostReparsed);
+        CommentFormat = commentFormat;
+        Host = sourceFile;
+        sourceFile.Reparsed += new System.EventHandler(OnHostReparsed);
         FilePath = GetFilePath();
         UpdateSuggestedActionsSink();
-        serviceHub = ServiceHub.FromTextLines(e);
-        serviceHub?.Publish<AnnotationSource>(b?.Extension?.Annotations);
+        serviceHub = ServiceHub.FromTextLines(textLines);
+        serviceHub?.Publish<AnnotationSource>(sourceFile?.Extension?.Annotations);
         try
         {
             // Reads the base class's private cookie by reflection so hidden regions created here
@@ -219,7 +219,7 @@ internal class CodeSource : Source, GalleRio.IUniversalSmartTagBackendClient
         }
     }
 
-    private void OnHostReparsed(object b, System.EventArgs a)
+    private void OnHostReparsed(object sender, System.EventArgs e)
     {
         suggestedActionsSink = null;
         UpdateSuggestedActionsSink();
@@ -291,18 +291,18 @@ internal class CodeSource : Source, GalleRio.IUniversalSmartTagBackendClient
         return CommentFormat;
     }
 
-    private void AdjustSpanEnd(ref TextSpan a)
+    private void AdjustSpanEnd(ref TextSpan span)
     {
         // A selection ending at column 0 of a line does not really include that line, so the end
         // moves back to the end of the previous line before commenting. For example, an end of
         // line 5, column 0 becomes the end of line 4. A span ending on its start line is left as
         // it is, so the end never moves before the start.
-        if (a.iEndIndex == 0 && a.iEndLine > a.iStartLine)
+        if (span.iEndIndex == 0 && span.iEndLine > span.iStartLine)
         {
             try
             {
-                a.iEndLine--;
-                a.iEndIndex = GetLineLength(a.iEndLine);
+                span.iEndLine--;
+                span.iEndIndex = GetLineLength(span.iEndLine);
             }
             catch
             {
@@ -310,49 +310,49 @@ internal class CodeSource : Source, GalleRio.IUniversalSmartTagBackendClient
         }
     }
 
-    public override TextSpan CommentSpan(TextSpan a)
+    public override TextSpan CommentSpan(TextSpan span)
     {
         // When the extension handles the request itself, the span it writes back is returned
         // unchanged and the base commenting is skipped.
-        if (Host?.Extension?.AdjustSnippetSpan(GetBufferInfo(null), ref a, true) == true)
+        if (Host?.Extension?.AdjustSnippetSpan(GetBufferInfo(null), ref span, true) == true)
         {
-            return a;
+            return span;
         }
-        AdjustSpanEnd(ref a);
-        return base.CommentSpan(a);
+        AdjustSpanEnd(ref span);
+        return base.CommentSpan(span);
     }
 
-    public override TextSpan UncommentSpan(TextSpan a)
+    public override TextSpan UncommentSpan(TextSpan span)
     {
         // The span is captured before the extension can rewrite it through the ref argument, so
         // when the extension handles uncommenting the caller gets back the original span, not the
         // rewritten one.
-        SourceSpan visibleSpan = TokenConversions.TextSpanToNativeSpan(a);
-        if (Host?.Extension?.AdjustSnippetSpan(GetBufferInfo(null), ref a, false) == true)
+        SourceSpan visibleSpan = TokenConversions.TextSpanToNativeSpan(span);
+        if (Host?.Extension?.AdjustSnippetSpan(GetBufferInfo(null), ref span, false) == true)
         {
             return TokenConversions.NativeSpanToTextSpan(visibleSpan);
         }
-        AdjustSpanEnd(ref a);
-        return base.UncommentSpan(a);
+        AdjustSpanEnd(ref span);
+        return base.UncommentSpan(span);
     }
 
-    internal static bool IsWordChar(char a)
+    internal static bool IsWordChar(char ch)
     {
-        if ((a >= '0' && a <= '9') || (a >= 'a' && a <= 'z') || (a >= 'A' && a <= 'Z') || a == '_')
+        if ((ch >= '0' && ch <= '9') || (ch >= 'a' && ch <= 'z') || (ch >= 'A' && ch <= 'Z') || ch == '_')
         {
             return true;
         }
         return false;
     }
 
-    public override AuthoringSink CreateAuthoringSink(ParseReason b, int c, int a)
+    public override AuthoringSink CreateAuthoringSink(ParseReason reason, int line, int col)
     {
-        if (b == ParseReason.Goto)
+        if (reason == ParseReason.Goto)
         {
             Language?.Configuration2?.DebugLogger?.Log("Preparing for GoTo parsing", Constants.Info);
         }
         bool flag = false;
-        switch (b)
+        switch (reason)
         {
             case ParseReason.MemberSelect:
             case ParseReason.MemberSelectAndHighlightBraces:
@@ -360,11 +360,11 @@ internal class CodeSource : Source, GalleRio.IUniversalSmartTagBackendClient
             case ParseReason.DisplayMemberList:
                 // Only word starts mark a sink as matching. MemberSelectAndHighlightBraces passes
                 // false so that the typed-character rule in IsWordStart can also apply.
-                flag = IsWordStart(c, a, b != ParseReason.MemberSelectAndHighlightBraces);
+                flag = IsWordStart(line, col, reason != ParseReason.MemberSelectAndHighlightBraces);
                 if (flag)
                 {
-                    lastWordLine = c;
-                    lastWordColumn = a;
+                    lastWordLine = line;
+                    lastWordColumn = col;
                 }
                 else
                 {
@@ -374,29 +374,29 @@ internal class CodeSource : Source, GalleRio.IUniversalSmartTagBackendClient
                 }
                 break;
         }
-        return new ParseSink(this, b, c, a, Language.Preferences.MaxErrorMessages, flag);
+        return new ParseSink(this, reason, line, col, Language.Preferences.MaxErrorMessages, flag);
     }
 
-    internal bool IsWordStart(int b, int a, bool c)
+    internal bool IsWordStart(int lineNumber, int col, bool strict)
     {
         bool result = false;
         try
         {
-            string line = GetLine(b);
-            if (line != null && a < line.Length)
+            string line = GetLine(lineNumber);
+            if (line != null && col < line.Length)
             {
                 // A column of 0 is a word start only if it holds a word character. At column 0
                 // with a non-word character, the next test reads line[-1], which throws; the catch
                 // below then logs it and the result stays false.
-                if (a == 0 && IsWordChar(line[a]))
+                if (col == 0 && IsWordChar(line[col]))
                 {
                     result = true;
                 }
-                else if (!IsWordChar(line[a - 1]))
+                else if (!IsWordChar(line[col - 1]))
                 {
                     result = true;
                 }
-                else if (a >= 1 && a < line.Length && lastTypedChar == line[a - 1] && !c && IsWordChar(line[a]) && (a < 2 || !IsWordChar(line[a - 2])))
+                else if (col >= 1 && col < line.Length && lastTypedChar == line[col - 1] && !strict && IsWordChar(line[col]) && (col < 2 || !IsWordChar(line[col - 2])))
                 {
                     result = true;
                 }
@@ -405,19 +405,19 @@ internal class CodeSource : Source, GalleRio.IUniversalSmartTagBackendClient
             // The position is also accepted when it sits one column after the last recorded word
             // start on the same line during typing, so a word that is still growing keeps its
             // completion session.
-            if (!result && lastWordLine == b && lastWordColumn == a - 1 && lastWordColumn != -1 && lastTypedChar != 0)
+            if (!result && lastWordLine == lineNumber && lastWordColumn == col - 1 && lastWordColumn != -1 && lastTypedChar != 0)
             {
                 result = true;
             }
 
             if (!result)
             {
-                Language?.Configuration2?.DebugLogger.Log($"Creating non-word-start authoring sink (text=\"{line}\", col={a}, lastLine={lastWordLine}, lastCol={lastWordColumn}, ch={(int)lastTypedChar})", Constants.Info);
+                Language?.Configuration2?.DebugLogger.Log($"Creating non-word-start authoring sink (text=\"{line}\", col={col}, lastLine={lastWordLine}, lastCol={lastWordColumn}, ch={(int)lastTypedChar})", Constants.Info);
             }
         }
-        catch (Exception s)
+        catch (Exception ex)
         {
-            Language?.Configuration2?.DebugLogger.LogException(s, "Failed to determine start-of-word status");
+            Language?.Configuration2?.DebugLogger.LogException(ex, "Failed to determine start-of-word status");
         }
         return result;
     }
@@ -457,18 +457,18 @@ internal class CodeSource : Source, GalleRio.IUniversalSmartTagBackendClient
         }
     }
 
-    public override void OnChangeLineText(TextLineChange[] b, int a)
+    public override void OnChangeLineText(TextLineChange[] lineChange, int last)
     {
-        base.OnChangeLineText(b, a);
-        LastChanges = b;
+        base.OnChangeLineText(lineChange, last);
+        LastChanges = lineChange;
         // Only the first change record is forwarded to the extension; any further records in the
         // array are not.
-        if (b != null && b.Length != 0)
+        if (lineChange != null && lineChange.Length != 0)
         {
             ISourceFile extension = Host.Extension;
-            SourceCoordinates start = new SourceCoordinates(b[0].iStartLine, b[0].iStartIndex);
-            SourceCoordinates oldEnd = new SourceCoordinates(b[0].iOldEndLine, b[0].iOldEndIndex);
-            SourceCoordinates newEnd = new SourceCoordinates(b[0].iNewEndLine, b[0].iNewEndIndex);
+            SourceCoordinates start = new SourceCoordinates(lineChange[0].iStartLine, lineChange[0].iStartIndex);
+            SourceCoordinates oldEnd = new SourceCoordinates(lineChange[0].iOldEndLine, lineChange[0].iOldEndIndex);
+            SourceCoordinates newEnd = new SourceCoordinates(lineChange[0].iNewEndLine, lineChange[0].iNewEndIndex);
             TextLinesChange change = new TextLinesChange(start, oldEnd, newEnd);
             TextViewEditor editor = GetBufferInfo(null);
             extension?.RequestCompletion(editor, editor?.GetUndoContext(), change);
@@ -485,51 +485,51 @@ internal class CodeSource : Source, GalleRio.IUniversalSmartTagBackendClient
         return completionSet = base.CreateCompletionSet();
     }
 
-    internal TextViewEditor GetBufferInfo(IVsTextView a)
+    internal TextViewEditor GetBufferInfo(IVsTextView textView)
     {
-        return Host.viewRegistry.GetEditorOrDefault(a);
+        return Host.viewRegistry.GetEditorOrDefault(textView);
     }
 
-    public override void OnCommand(IVsTextView b, VSConstants.VSStd2KCmdID c, char a)
+    public override void OnCommand(IVsTextView textView, VSConstants.VSStd2KCmdID command, char ch)
     {
         ISourceFile extension = Host.Extension;
-        if (c == VSConstants.VSStd2KCmdID.TYPECHAR)
+        if (command == VSConstants.VSStd2KCmdID.TYPECHAR)
         {
             if (extension != null)
             {
-                extension.OnSnippetCharTyped(GetBufferInfo(b), a);
+                extension.OnSnippetCharTyped(GetBufferInfo(textView), ch);
             }
         }
-        else if (c == VSConstants.VSStd2KCmdID.BACKSPACE)
+        else if (command == VSConstants.VSStd2KCmdID.BACKSPACE)
         {
             if (extension != null)
             {
-                extension.OnSnippetCharTyped(GetBufferInfo(b), '\b');
+                extension.OnSnippetCharTyped(GetBufferInfo(textView), '\b');
             }
         }
-        else if (c == VSConstants.VSStd2KCmdID.TAB)
+        else if (command == VSConstants.VSStd2KCmdID.TAB)
         {
             if (extension != null)
             {
-                extension.OnSnippetCharTyped(GetBufferInfo(b), '\t');
+                extension.OnSnippetCharTyped(GetBufferInfo(textView), '\t');
             }
         }
-        else if (c == VSConstants.VSStd2KCmdID.RETURN)
+        else if (command == VSConstants.VSStd2KCmdID.RETURN)
         {
             if (extension != null)
             {
-                extension.OnSnippetCharTyped(GetBufferInfo(b), '\n');
+                extension.OnSnippetCharTyped(GetBufferInfo(textView), '\n');
             }
         }
         // A completion commit made while the command runs leaves what is to follow it here (006
         // CodeCompletionSource.TryCommit); it is read once the command is done.
         CommitFollowUp followUp = null;
         IDisposable followUpScope = null;
-        if (c == VSConstants.VSStd2KCmdID.TYPECHAR || c == VSConstants.VSStd2KCmdID.TAB || c == VSConstants.VSStd2KCmdID.RETURN)
+        if (command == VSConstants.VSStd2KCmdID.TYPECHAR || command == VSConstants.VSStd2KCmdID.TAB || command == VSConstants.VSStd2KCmdID.RETURN)
             followUpScope = CommitFollowUp.Begin(this, out followUp);
         try
         {
-            if (c == VSConstants.VSStd2KCmdID.TYPECHAR)
+            if (command == VSConstants.VSStd2KCmdID.TYPECHAR)
             {
                 if (IsInteractive)
                 {
@@ -541,10 +541,10 @@ internal class CodeSource : Source, GalleRio.IUniversalSmartTagBackendClient
                 // The typed character is visible only for the duration of the base command
                 // handling (word-start checks and method tips read it), and the finally block
                 // always resets it to '\0'.
-                lastTypedChar = a;
+                lastTypedChar = ch;
             }
 
-            base.OnCommand(b, c, a);
+            base.OnCommand(textView, command, ch);
         }
         finally
         {
@@ -555,16 +555,16 @@ internal class CodeSource : Source, GalleRio.IUniversalSmartTagBackendClient
         if (followUp == null)
             return;
         // The committed entry asks for its parameters to be shown at the caret.
-        if (followUp.ShowParameterInfo && ErrorHandler.Succeeded(b.GetCaretPos(out int line, out int column)))
-            MethodTip(b, line, column, new TokenInfo());
+        if (followUp.ShowParameterInfo && ErrorHandler.Succeeded(textView.GetCaretPos(out int line, out int column)))
+            MethodTip(textView, line, column, new TokenInfo());
         // The commit took over an opening bracket: it is typed now, the normal way.
         if (followUp.Flags.Finished && followUp.TriggerChar != '\0')
-            OnCommand(b, VSConstants.VSStd2KCmdID.TYPECHAR, followUp.TriggerChar);
+            OnCommand(textView, VSConstants.VSStd2KCmdID.TYPECHAR, followUp.TriggerChar);
     }
 
-    public override void Completion(IVsTextView a, TokenInfo b, Microsoft.VisualStudio.Package.ParseReason c)
+    public override void Completion(IVsTextView textView, TokenInfo info, Microsoft.VisualStudio.Package.ParseReason reason)
     {
-        if (c == Microsoft.VisualStudio.Package.ParseReason.MemberSelectAndHighlightBraces || c == Microsoft.VisualStudio.Package.ParseReason.MemberSelect)
+        if (reason == Microsoft.VisualStudio.Package.ParseReason.MemberSelectAndHighlightBraces || reason == Microsoft.VisualStudio.Package.ParseReason.MemberSelect)
         {
             bool? skip;
             // While a completion list is displayed but not yet committed, member-select triggers
@@ -583,14 +583,14 @@ internal class CodeSource : Source, GalleRio.IUniversalSmartTagBackendClient
                 return;
             }
         }
-        if (Language?.Configuration2?.ShouldCancelParse((Dravidor.LanguageServices.Interfaces.ParseReasonWrapper)c) == true)
+        if (Language?.Configuration2?.ShouldCancelParse((Dravidor.LanguageServices.Interfaces.ParseReasonWrapper)reason) == true)
         {
             return;
         }
-        base.Completion(a, b, c);
+        base.Completion(textView, info, reason);
     }
 
-    public int GetColorStateAtLineStart(int a)
+    public int GetColorStateAtLineStart(int line)
     {
         if (!(GetTextLines() is IVsTextColorState pIVsTextColorState))
         {
@@ -598,7 +598,7 @@ internal class CodeSource : Source, GalleRio.IUniversalSmartTagBackendClient
         }
         int iState;
         // If the buffer does not expose color state, or the call fails, state 0 is returned.
-        int result = ((!ErrorHandler.Failed(pIVsTextColorState.GetColorStateAtStartOfLine(a, out iState))) ? iState : 0);
+        int result = ((!ErrorHandler.Failed(pIVsTextColorState.GetColorStateAtStartOfLine(line, out iState))) ? iState : 0);
         return result;
     }
 
@@ -607,20 +607,20 @@ internal class CodeSource : Source, GalleRio.IUniversalSmartTagBackendClient
         return methodData = base.CreateMethodData();
     }
 
-    private void OnMethodTipParsed(ParseRequest a)
+    private void OnMethodTipParsed(ParseRequest request)
     {
         try
         {
             // Results are applied only if the buffer has not changed since the request was made.
             // An empty result dismisses the tip, and stale results only close a tip that is
             // already showing.
-            if (a.Timestamp == base.ChangeCount && methodData != null)
+            if (request.Timestamp == base.ChangeCount && methodData != null)
             {
-                if (a.Scope.GetMethods(a.Line, a.Col, null) is MethodOverloadList methods)
+                if (request.Scope.GetMethods(request.Line, request.Col, null) is MethodOverloadList methods)
                 {
                     if (methods.GetCount() > 0)
                     {
-                        methodData.Refresh(a.View, methods, methods.ContextId, TextLinesExtensions.ToTextSpan(methods.options.Position));
+                        methodData.Refresh(request.View, methods, methods.ContextId, TextLinesExtensions.ToTextSpan(methods.options.Position));
                         return;
                     }
                 }
@@ -636,67 +636,67 @@ internal class CodeSource : Source, GalleRio.IUniversalSmartTagBackendClient
         }
     }
 
-    public override void MethodTip(IVsTextView c, int b, int a, TokenInfo d)
+    public override void MethodTip(IVsTextView textView, int line, int index, TokenInfo info)
     {
         // Method tips are not requested while an identifier is being typed.
         if (!IsWordChar(lastTypedChar))
         {
-            BeginParse(b, a, d, Microsoft.VisualStudio.Package.ParseReason.MethodTip, c, OnMethodTipParsed);
+            BeginParse(line, index, info, Microsoft.VisualStudio.Package.ParseReason.MethodTip, textView, OnMethodTipParsed);
         }
     }
 
-    public override void MatchBraces(IVsTextView d, int c, int a, TokenInfo b)
+    public override void MatchBraces(IVsTextView textView, int line, int index, TokenInfo info)
     {
         if (Host.Extension != null && Host.Extension.HandlesCommands)
         {
             BraceMatch match = lastBraceMatch;
             // The cached highlight is shown at once when the same token on the same line is
             // matched again; the parse below then refreshes it.
-            if (match != null && match.Token != null && b != null && match.Token.StartIndex == b.StartIndex && match.Line == c)
+            if (match != null && match.Token != null && info != null && match.Token.StartIndex == info.StartIndex && match.Line == line)
             {
                 if (match.Spans != null)
                 {
-                    d.HighlightMatchingBrace((uint)Language.Preferences.HighlightMatchingBraceFlags, (uint)match.Spans.Length, match.Spans);
+                    textView.HighlightMatchingBrace((uint)Language.Preferences.HighlightMatchingBraceFlags, (uint)match.Spans.Length, match.Spans);
                 }
             }
-            BeginParse(c, a, b, Microsoft.VisualStudio.Package.ParseReason.HighlightBraces, d, OnBraceMatchParsed);
+            BeginParse(line, index, info, Microsoft.VisualStudio.Package.ParseReason.HighlightBraces, textView, OnBraceMatchParsed);
         }
         else
         {
-            base.MatchBraces(d, c, a, b);
+            base.MatchBraces(textView, line, index, info);
         }
     }
 
-    private void OnBraceMatchParsed(ParseRequest a)
+    private void OnBraceMatchParsed(ParseRequest request)
     {
         try
         {
             // Results are dropped if the buffer changed after the request or if no valid spans
             // were collected.
-            if (Language == null || a.Timestamp != base.ChangeCount || !(a.Sink is ParseSink) || (a.Sink as ParseSink).matchSpans == null)
+            if (Language == null || request.Timestamp != base.ChangeCount || !(request.Sink is ParseSink) || (request.Sink as ParseSink).matchSpans == null)
             {
                 return;
             }
-            TextSpan[] array = (a.Sink as ParseSink).matchSpans.ToArray();
+            TextSpan[] array = (request.Sink as ParseSink).matchSpans.ToArray();
             lastBraceMatch = new BraceMatch
             {
                 Spans = array,
-                Token = a.TokenInfo,
-                Line = a.Line
+                Token = request.TokenInfo,
+                Line = request.Line
             };
-            ErrorHandler.ThrowOnFailure(a.View.HighlightMatchingBrace((uint)Language.Preferences.HighlightMatchingBraceFlags, (uint)array.Length, array));
+            ErrorHandler.ThrowOnFailure(request.View.HighlightMatchingBrace((uint)Language.Preferences.HighlightMatchingBraceFlags, (uint)array.Length, array));
         }
         catch
         {
         }
     }
 
-    private static string FormatLocation(string b, int d, int c, string a)
+    private static string FormatLocation(string file, int line, int column, string text)
     {
-        return string.Format("{0}:{1}:{2}:{3}", b, d, c, a);
+        return string.Format("{0}:{1}:{2}:{3}", file, line, column, text);
     }
 
-    private void OnParseCompleted(ParseRequest a)
+    private void OnParseCompleted(ParseRequest request)
     {
         try
         {
@@ -707,8 +707,8 @@ internal class CodeSource : Source, GalleRio.IUniversalSmartTagBackendClient
 
             // The parse time is recorded before the result is processed, so it advances even if
             // applying the result fails.
-            base.LastParseTime = a.Timestamp;
-            ProjectInfo2 result = (a.Sink as ParseSink)?.resultData?.Report(new ParseContext(this, a.View));
+            base.LastParseTime = request.Timestamp;
+            ProjectInfo2 result = (request.Sink as ParseSink)?.resultData?.Report(new ParseContext(this, request.View));
             if (result != null)
             {
                 ApplyTags(result.Entries);
@@ -724,13 +724,13 @@ internal class CodeSource : Source, GalleRio.IUniversalSmartTagBackendClient
 
                 if (result.IsEnabled)
                 {
-                    a.View.GetBuffer(out IVsTextLines ppBuffer);
+                    request.View.GetBuffer(out IVsTextLines ppBuffer);
                     (ppBuffer as IVsTextColorState)?.ReColorizeLines(-1, -1);
                     try
                     {
-                        if (ErrorHandler.Succeeded(a.View.GetCaretPos(out var piLine, out var piCol)))
+                        if (ErrorHandler.Succeeded(request.View.GetCaretPos(out var piLine, out var piCol)))
                         {
-                            MatchBraces(a.View, piLine, piCol, GetTokenInfo(piLine, piCol));
+                            MatchBraces(request.View, piLine, piCol, GetTokenInfo(piLine, piCol));
                         }
                     }
                     catch
@@ -738,20 +738,20 @@ internal class CodeSource : Source, GalleRio.IUniversalSmartTagBackendClient
                     }
                 }
             }
-            else if (a.Timestamp == base.ChangeCount && Language?.ErrorTasks != null)
+            else if (request.Timestamp == base.ChangeCount && Language?.ErrorTasks != null)
             {
-                if (a.Sink is ParseSink sink)
+                if (request.Sink is ParseSink sink)
                 {
                     ApplyTags(sink.tags);
                 }
 
-                if (a.Sink.ProcessHiddenRegions)
+                if (request.Sink.ProcessHiddenRegions)
                 {
                     // The base sink keeps its hidden regions in a private field, so they are read
                     // by reflection; if the field is missing, region updates are skipped silently.
                     if (typeof(AuthoringSink).GetField("hiddenRegions", BindingFlags.Instance | BindingFlags.NonPublic) is FieldInfo fieldInfo)
                     {
-                        if (fieldInfo.GetValue(a.Sink) is ArrayList value)
+                        if (fieldInfo.GetValue(request.Sink) is ArrayList value)
                         {
                             ProcessHiddenRegions(value);
                         }
@@ -759,7 +759,7 @@ internal class CodeSource : Source, GalleRio.IUniversalSmartTagBackendClient
                 }
             }
 
-            Language.OnParseComplete(a);
+            Language.OnParseComplete(request);
         }
         catch
         {
@@ -795,13 +795,13 @@ internal class CodeSource : Source, GalleRio.IUniversalSmartTagBackendClient
         }
     }
 
-    public override void ReformatSpan(EditArray b, TextSpan a)
+    public override void ReformatSpan(EditArray edits, TextSpan selection)
     {
         if (Host.Extension is { } extension)
         {
-            ErrorHandler.ThrowOnFailure(b.TextView.GetBuffer(out IVsTextLines ppBuffer));
+            ErrorHandler.ThrowOnFailure(edits.TextView.GetBuffer(out IVsTextLines ppBuffer));
             ErrorHandler.ThrowOnFailure(ppBuffer.GetLineCount(out var plCount));
-            System.Collections.Generic.IEnumerable<TextChange> enumerable = extension.Format(GetBufferInfo(b.TextView), VsTextExtensions.ToSourceRange(a), FormatMode.Selection, out SourceRange? prangeToSelect);
+            System.Collections.Generic.IEnumerable<TextChange> enumerable = extension.Format(GetBufferInfo(edits.TextView), VsTextExtensions.ToSourceRange(selection), FormatMode.Selection, out SourceRange? prangeToSelect);
             foreach (TextChange item in enumerable.EnsureNotNull())
             {
                 TextSpan span = VsTextExtensions.ToTextSpan(item.Range);
@@ -823,42 +823,42 @@ internal class CodeSource : Source, GalleRio.IUniversalSmartTagBackendClient
                     span.iEndIndex = plLength;
                     newText = text + newText;
                 }
-                b.Add(new EditSpan(span, newText));
+                edits.Add(new EditSpan(span, newText));
             }
 
             if (prangeToSelect.HasValue)
             {
-                IVsTextView textView = b.TextView;
+                IVsTextView textView = edits.TextView;
                 // Edits are applied now so the selection refers to the reformatted text; when
                 // there is no range to select, applying them is left to the caller.
-                b.ApplyEdits();
+                edits.ApplyEdits();
                 SelectRange(textView, prangeToSelect.Value);
             }
         }
         else
         {
-            base.ReformatSpan(b, a);
+            base.ReformatSpan(edits, selection);
         }
     }
 
-    public static void SelectRange(IVsTextView b, SourceRange a)
+    public static void SelectRange(IVsTextView textView, SourceRange range)
     {
-        if (a.IsValid)
+        if (range.IsValid)
         {
-            b.SetSelection(a.InclusiveStart.Line, a.InclusiveStart.CharOffset, a.ExclusiveEnd.Line, a.ExclusiveEnd.CharOffset);
+            textView.SetSelection(range.InclusiveStart.Line, range.InclusiveStart.CharOffset, range.ExclusiveEnd.Line, range.ExclusiveEnd.CharOffset);
         }
     }
 
-    public bool AutoIndent(IVsTextView a)
+    public bool AutoIndent(IVsTextView textView)
     {
-        ErrorHandler.ThrowOnFailure(a.GetCaretPos(out var piLine, out var piCol));
+        ErrorHandler.ThrowOnFailure(textView.GetCaretPos(out var piLine, out var piCol));
         ISourceFile extension = Host.Extension;
         if (extension == null)
         {
             return false;
         }
 
-        string smartIndentation = extension.GetLineIndent(GetBufferInfo(a), piLine, out var tokenPrefix);
+        string smartIndentation = extension.GetLineIndent(GetBufferInfo(textView), piLine, out var tokenPrefix);
         if (smartIndentation == null)
         {
             return false;
@@ -874,15 +874,15 @@ internal class CodeSource : Source, GalleRio.IUniversalSmartTagBackendClient
 
         if (smartIndentation != line.Substring(0, num))
         {
-            a.ReplaceTextOnLine(piLine, 0, num, smartIndentation, smartIndentation.Length);
+            textView.ReplaceTextOnLine(piLine, 0, num, smartIndentation, smartIndentation.Length);
         }
 
         if (piCol < smartIndentation.Length && tokenPrefix == null)
         {
-            a.SetCaretPos(piLine, smartIndentation.Length);
+            textView.SetCaretPos(piLine, smartIndentation.Length);
         }
 
-        if (tokenPrefix != null && piLine > 0 && ErrorHandler.Succeeded(a.GetBuffer(out IVsTextLines ppBuffer)))
+        if (tokenPrefix != null && piLine > 0 && ErrorHandler.Succeeded(textView.GetBuffer(out IVsTextLines ppBuffer)))
         {
             // The prefix is inserted at the start of the caret line along with the newline style
             // of the line above it, which pushes the current text down one line; the caret then
@@ -900,35 +900,35 @@ internal class CodeSource : Source, GalleRio.IUniversalSmartTagBackendClient
                 Marshal.FreeBSTR(intPtr);
             }
 
-            a.SetCaretPos(piLine, tokenPrefix.Length);
+            textView.SetCaretPos(piLine, tokenPrefix.Length);
         }
 
         return true;
     }
 
-    public void OnBackendAvailable(GalleRio.IUniversalSmartTagBackend a)
+    public void OnBackendAvailable(GalleRio.IUniversalSmartTagBackend backend)
     {
         UpdateSuggestedActionsSink();
     }
 
-    public void ApplyTags(MemberInfo[] a)
+    public void ApplyTags(MemberInfo[] decorations)
     {
         // A null argument clears the decorations and errors instead of leaving stale ones.
-        if (a == null)
+        if (decorations == null)
         {
-            a = new MemberInfo[0];
+            decorations = new MemberInfo[0];
         }
 
-        Host.decorations = a;
-        Language?.ErrorTasks?.SetErrors(a, base.GetTextLines());
+        Host.decorations = decorations;
+        Language?.ErrorTasks?.SetErrors(decorations, base.GetTextLines());
     }
 
-    public override void OnHiddenRegionChange(IVsHiddenRegion b, HIDDEN_REGION_EVENT a, int c)
+    public override void OnHiddenRegionChange(IVsHiddenRegion region, HIDDEN_REGION_EVENT evType, int fBufferModifiedAsWell)
     {
-        base.OnHiddenRegionChange(b, a, c);
+        base.OnHiddenRegionChange(region, evType, fBufferModifiedAsWell);
     }
 
-    public void ApplyHiddenRegionSpans(System.Collections.Generic.IEnumerable<OutlineNode> a)
+    public void ApplyHiddenRegionSpans(System.Collections.Generic.IEnumerable<OutlineNode> regions)
     {
         // A throwaway sink is used only to gather regions in the form that ProcessHiddenRegions
         // expects.
@@ -937,7 +937,7 @@ internal class CodeSource : Source, GalleRio.IUniversalSmartTagBackendClient
             ProcessHiddenRegions = true
         };
         definitionSpans.Clear();
-        foreach (OutlineNode item in a.EnsureNotNull())
+        foreach (OutlineNode item in regions.EnsureNotNull())
         {
             NewHiddenRegion region = default(NewHiddenRegion);
             region.dwBehavior = 0u;
@@ -962,14 +962,14 @@ internal class CodeSource : Source, GalleRio.IUniversalSmartTagBackendClient
         }
     }
 
-    public ParseRequest CreateParseRequestAt(int b, out TokenSpan a)
+    public ParseRequest CreateParseRequestAt(int position, out TokenSpan tokenSpan)
     {
-        GetLineIndexOfPosition(b, out var line, out var col);
+        GetLineIndexOfPosition(position, out var line, out var col);
         int positionOfLineIndex = GetPositionOfLineIndex(line, 0);
         TokenInfo tokenInfo = GetTokenInfo(line, col);
         // The token bounds are turned from column offsets into absolute buffer positions by adding
         // the position of the line start.
-        a = new TokenSpan
+        tokenSpan = new TokenSpan
         {
             Start = positionOfLineIndex + tokenInfo.StartIndex,
             End = positionOfLineIndex + tokenInfo.EndIndex
@@ -983,9 +983,9 @@ internal class CodeSource : Source, GalleRio.IUniversalSmartTagBackendClient
         return Language.CreateParseRequest(this, line, col, tokenInfo, GetText(), GetFilePath(), ParseReason.Goto, lastActiveTextView);
     }
 
-    public CodeAuthoringScope ParseAt(int a)
+    public CodeAuthoringScope ParseAt(int position)
     {
-        ParseRequest parseRequest = CreateParseRequestAt(a, out _);
+        ParseRequest parseRequest = CreateParseRequestAt(position, out _);
         if (!(Language.ParseSource(parseRequest) is CodeAuthoringScope result))
         {
             throw new Exception("Source parse failed");
@@ -1053,20 +1053,20 @@ internal class CodeSource : Source, GalleRio.IUniversalSmartTagBackendClient
         return false;
     }
 
-    public void SetOperation(string b, SourceRange a)
+    public void SetOperation(string xml, SourceRange range)
     {
         tipData = new SnippetViewFilter.SnippetXmlAction
         {
-            snippetXml = b,
-            span = VsTextExtensions.ToTextSpan(a),
+            snippetXml = xml,
+            span = VsTextExtensions.ToTextSpan(range),
             kind = SnippetViewFilter.PendingAction.FormatOnCommit
         };
     }
 
-    public void NotifyChange(BufferChange a)
+    public void NotifyChange(BufferChange change)
     {
         tipSource ??= new ReflectedPropertyAccessor(GetTextLines()).ReadProperty(typeof(TipSource)) as TipSource;
-        tipSource?.a(a);
+        tipSource?.a(change);
     }
 
     private class BraceMatch
@@ -1119,11 +1119,11 @@ internal class CodeSource : Source, GalleRio.IUniversalSmartTagBackendClient
             }
         }
 
-        public ParseContext(CodeSource a, IVsTextView b)
+        public ParseContext(CodeSource source, IVsTextView textView)
         {
-            owner = a;
-            view = b;
-            session = a.GetBufferInfo(b);
+            owner = source;
+            view = textView;
+            session = source.GetBufferInfo(textView);
         }
     }
 
@@ -1131,9 +1131,9 @@ internal class CodeSource : Source, GalleRio.IUniversalSmartTagBackendClient
     {
         bool HasSession { get; }
 
-        void SetUndoEnabled(bool a);
+        void SetUndoEnabled(bool enabled);
 
-        IValueProvider GetState2(int a);
+        IValueProvider GetState2(int index);
     }
 
     public struct TokenSpan
