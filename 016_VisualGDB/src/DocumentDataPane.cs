@@ -43,20 +43,20 @@ public abstract class DocumentDataPane : WindowPane, IOleCommandTarget, IVsPersi
 		
 		public DocDataAdapter(IVsTextLines textLines) { TextLines = textLines; }
 
-		public virtual int GetGuidEditorType(out Guid a) { return PersistDocData.GetGuidEditorType(out a); }
-		public          int IsDocDataDirty(out int   a)  { return PersistDocData.IsDocDataDirty(out a); }
-		public          int SetUntitledDocPath(string a) { return PersistDocData.SetUntitledDocPath(a); }
-		public virtual  int LoadDocData(string        a) { return PersistDocData.LoadDocData(a); }
-		public virtual  int SaveDocData(VSSAVEFLAGS c, out string b, out int a) { return PersistDocData.SaveDocData(c, out b, out a); }
+		public virtual int GetGuidEditorType(out Guid pClassID) { return PersistDocData.GetGuidEditorType(out pClassID); }
+		public          int IsDocDataDirty(out int   dirty)  { return PersistDocData.IsDocDataDirty(out dirty); }
+		public          int SetUntitledDocPath(string pszDocDataPath) { return PersistDocData.SetUntitledDocPath(pszDocDataPath); }
+		public virtual  int LoadDocData(string        fileName) { return PersistDocData.LoadDocData(fileName); }
+		public virtual  int SaveDocData(VSSAVEFLAGS saveType, out string pbstrMkDocumentNew, out int pfSaveCanceled) { return PersistDocData.SaveDocData(saveType, out pbstrMkDocumentNew, out pfSaveCanceled); }
 		public virtual  int Close() { return PersistDocData.Close(); }
 		public          int OnRegisterDocData(uint docCookie, IVsHierarchy pHierNew, uint itemidNew) { return PersistDocData.OnRegisterDocData(docCookie, pHierNew, itemidNew); }
 		public          int RenameDocData(uint grfAttribs, IVsHierarchy pHierNew, uint itemidNew, string pszMkDocumentNew) { return PersistDocData.RenameDocData(grfAttribs, pHierNew, itemidNew, pszMkDocumentNew); }
 		public          int IsDocDataReloadable(out int pfReloadable) { return PersistDocData.IsDocDataReloadable(out pfReloadable); }
 		public          int ReloadDocData(uint grfFlags) { return PersistDocData.ReloadDocData(grfFlags); }
 
-		public int GetTextBuffer(out IVsTextLines a) { a = TextLines; return 0; }
-		public int SetTextBuffer(IVsTextLines a) { return VSConstants.E_NOTIMPL; }
-		public int LockTextBuffer(int a) { return VSConstants.E_NOTIMPL; }
+		public int GetTextBuffer(out IVsTextLines ppTextBuffer) { ppTextBuffer = TextLines; return 0; }
+		public int SetTextBuffer(IVsTextLines pTextBuffer) { return VSConstants.E_NOTIMPL; }
+		public int LockTextBuffer(int fLock) { return VSConstants.E_NOTIMPL; }
 
 		internal void SetLanguageServiceId(Guid languageServiceId) { TextLines.SetLanguageServiceID(ref languageServiceId); }
 	}
@@ -66,7 +66,7 @@ public abstract class DocumentDataPane : WindowPane, IOleCommandTarget, IVsPersi
 	/// The current file is cleared after OnClose, so OnClose can still read CurrentFile.
 	/// </summary>
 	public int Close() { OnClose(); currentFile = null; return 0; }
-	public int GetClassID(out Guid a) { a = editorFactoryType.GUID; return 0; }
+	public int GetClassID(out Guid pClassID) { pClassID = editorFactoryType.GUID; return 0; }
 
 	public int GetCurFile(out string fileName, out uint format)
 	{
@@ -79,17 +79,17 @@ public abstract class DocumentDataPane : WindowPane, IOleCommandTarget, IVsPersi
 	/// Produces the filter string for save dialogs, with items separated by newlines, e.g. ".rtw"
 	/// gives "Test Editor (*.rtw)\n*.rtw\n\n".
 	/// </summary>
-	public int GetFormatList(out string a)
+	public int GetFormatList(out string formatList)
 	{
 		if (fileExtension == null)
-			a = null;
+			formatList = null;
 		else
-			a = string.Format("Test Editor (*{0}){1}*{0}{1}{1}", fileExtension, '\n');
+			formatList = string.Format("Test Editor (*{0}){1}*{0}{1}{1}", fileExtension, '\n');
 		
 		return 0;
 	}
 	
-	public int GetGuidEditorType(out Guid a) { a = editorFactoryType.GUID; return 0; }
+	public int GetGuidEditorType(out Guid pClassID) { pClassID = editorFactoryType.GUID; return 0; }
 	public int InitNew(uint format) { return 0; }
 	public int IsDirty(out int dirty) { dirty = 0; return 0; }
 	public virtual int IsDocDataDirty(out int dirty) { dirty = 0; return 0; }

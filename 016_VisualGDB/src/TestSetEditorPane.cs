@@ -40,9 +40,9 @@ internal class TestSetEditorPane : AutoCreateControlPane<TestSetEditControl>
 	private void OnRecordNewTest(object sender, EventArgs e) { if (editorControl.IsUnsaved) SaveTestSet(CurrentFile); Microsoft.VisualStudio.Shell.Interop.IVsUIHierarchy hierarchy; uint itemId; Microsoft.VisualStudio.Shell.Interop.IVsWindowFrame frame; if (Microsoft.VisualStudio.Shell.VsShellUtilities.IsDocumentOpen(new Microsoft.VisualStudio.Shell.ServiceProvider((Microsoft.VisualStudio.OLE.Interop.IServiceProvider)(GetService(typeof(DTE)) as DTE)), CurrentFile, System.Guid.Empty, out hierarchy, out itemId, out frame) && hierarchy != null) { object extObject = null; hierarchy.GetProperty(Microsoft.VisualStudio.VSConstants.VSITEMID_ROOT, (int)Microsoft.VisualStudio.Shell.Interop.__VSHPROPID.VSHPROPID_ExtObject, out extObject); var project = extObject as EnvDTE.Project; if (project != null) AddIn.RecordIntegrationTest.DoExecute(package.EnsureAddInIsInitialized(false), project, CurrentFile); } }
 	protected override void LoadDocument(string fileName) { editorControl.BaseDir = System.IO.Path.GetDirectoryName(fileName); editorControl.TestSet = XmlTools.LoadObject<VisualGDBTestSet>(fileName); }
 	
-	public override int IsDocDataDirty(out int a)
+	public override int IsDocDataDirty(out int dirty)
 	{
-		a = editorControl.IsUnsaved ? 1 : 0;
+		dirty = editorControl.IsUnsaved ? 1 : 0;
 		return 0;
 	}
 	
@@ -60,16 +60,16 @@ internal class TestSetEditorPane : AutoCreateControlPane<TestSetEditControl>
 		editorControl.IsUnsaved = false;
 	}
 	
-	public override int Save(string a, int b, uint c)
+	public override int Save(string fileName, int remember, uint format)
 	{
-		SaveTestSet(a);
+		SaveTestSet(fileName);
 		return 0;
 	}
 	
-	public override int SaveDocData(VSSAVEFLAGS c, out string b, out int a)
+	public override int SaveDocData(VSSAVEFLAGS saveType, out string pbstrMkDocumentNew, out int pfSaveCanceled)
 	{
-		b = CurrentFile;
-		a = 0;
+		pbstrMkDocumentNew = CurrentFile;
+		pfSaveCanceled = 0;
 		SaveTestSet(CurrentFile);
 		return 0;
 	}
