@@ -172,7 +172,7 @@ internal partial class DebugIntegration : SettingsFileFilter, ISolutionManager, 
 	/// Moves all buffered text to the Output window. WriteText only appends to a buffer, so text
 	/// shows up only after this handler or FlushText runs.
 	/// </summary>
-	void OutputPaneChangedHandler(object a, EventArgs b)
+	void OutputPaneChangedHandler(object sender, EventArgs e)
 	{
 		foreach (var p in panes)
 			p.FlushText();
@@ -182,10 +182,10 @@ internal partial class DebugIntegration : SettingsFileFilter, ISolutionManager, 
 	/// Returns null when the Output window has no pane with this GUID. Callers use the pane fields
 	/// with ?. for that reason. A wrapper is only added to the panes list when it is created.
 	/// </summary>
-	OutputPane GetPane(IVsOutputWindow vsOutputWindow, Guid g, bool consolidate = false)
+	OutputPane GetPane(IVsOutputWindow vsOutputWindow, Guid paneGuid, bool consolidate = false)
 	{
 		IVsOutputWindowPane pane;
-		vsOutputWindow.GetPane(ref g, out pane);
+		vsOutputWindow.GetPane(ref paneGuid, out pane);
 		if (pane == null)
 			return null;
 		var rv = new OutputPane(pane, consolidate);
@@ -273,11 +273,11 @@ internal partial class DebugIntegration : SettingsFileFilter, ISolutionManager, 
 		}
 	}
 
-	public string EvaluatePreprocessed(string p)
+	public string EvaluatePreprocessed(string expression)
 	{
 		// The "$PREPROCESS:" prefix tells the engine to treat the expression as a preprocess
 		// request. A null expression gives null rather than throwing.
-		return addIn.Dte2.Debugger.GetExpression("$PREPROCESS:" + p, false, -1)?.Value;
+		return addIn.Dte2.Debugger.GetExpression("$PREPROCESS:" + expression, false, -1)?.Value;
 	}
 
 	public VisualGDBProjectSettings2 GetProjectSettings()
@@ -1005,12 +1005,12 @@ internal partial class DebugIntegration : SettingsFileFilter, ISolutionManager, 
 
 	public IProgressDialog StartWaitDialog(string title, string message, bool cancellable)
 	{
-		var f = package.GetService<SVsThreadedWaitDialogFactory, IVsThreadedWaitDialogFactory>();
-		if (f == null)
+		var factory = package.GetService<SVsThreadedWaitDialogFactory, IVsThreadedWaitDialogFactory>();
+		if (factory == null)
 			return null;
 
 		IVsThreadedWaitDialog2 dlg;
-		f.CreateInstance(out dlg);
+		factory.CreateInstance(out dlg);
 		if (ErrorHandler.Succeeded(dlg.StartWaitDialog(title, message, null, null, null, 0, cancellable, true)))
 			return new WaitDialogProgress(dlg);
 		return null;

@@ -117,21 +117,21 @@ internal class DropdownCodeWindowManager : Microsoft.VisualStudio.Package.CodeWi
         }
     }
 
-    public override void OnSetFocus(Microsoft.VisualStudio.TextManager.Interop.IVsTextView p0)
+    public override void OnSetFocus(Microsoft.VisualStudio.TextManager.Interop.IVsTextView textView)
     {
-        base.OnSetFocus(p0);
+        base.OnSetFocus(textView);
         source.Host.SetActive(true);
     }
 
-    public override void OnKillFocus(Microsoft.VisualStudio.TextManager.Interop.IVsTextView p0)
+    public override void OnKillFocus(Microsoft.VisualStudio.TextManager.Interop.IVsTextView textView)
     {
-        base.OnKillFocus(p0);
+        base.OnKillFocus(textView);
         source.Host.SetActive(false);
     }
 
-    public override int OnNewView(Microsoft.VisualStudio.TextManager.Interop.IVsTextView p0)
+    public override int OnNewView(Microsoft.VisualStudio.TextManager.Interop.IVsTextView textView)
     {
-        return base.OnNewView(p0);
+        return base.OnNewView(textView);
     }
 
     class CodeWindowView : AdornmentViewBase, ICodeWindowView
@@ -151,9 +151,9 @@ internal class DropdownCodeWindowManager : Microsoft.VisualStudio.Package.CodeWi
 
         public EditorSession Buffer => buffer;
 
-        public System.IDisposable CreateAdornment(object a, bool v)
+        public System.IDisposable CreateAdornment(object bar, bool toBack)
         {
-            return adornmentHost.AttachWpfBar((FrameworkElement)a, v);
+            return adornmentHost.AttachWpfBar((FrameworkElement)bar, toBack);
         }
 
         public void ForceFocus()
@@ -237,7 +237,7 @@ internal class DropdownCodeWindowManager : Microsoft.VisualStudio.Package.CodeWi
             return Microsoft.VisualStudio.VSConstants.S_OK;
         }
 
-        void OnEntriesChanged(object sender, EventArgs v)
+        void OnEntriesChanged(object sender, EventArgs e)
         {
             for (int i = 0; i < combos.Length; i++)
             {
