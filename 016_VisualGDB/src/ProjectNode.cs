@@ -713,12 +713,12 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, IVirtualProj
         return OpenItemCore(itemid, ref rguidLogicalView, punkDocDataExisting, ItemOpener.WindowShowMode.Activate, out ppWindowFrame, find);
     }
 
-    public EditableDocumentHandle m1_2(DocumentRef document, bool bDisableEditing)
+    public EditableDocumentHandle GetEditableDocument(DocumentRef document, bool bDisableEditing)
     {
         return package.EditableFileManager.GetDocument(ToDocumentPath(document), () => OpenTextDocument(document, bDisableEditing));
     }
 
-    public EditableTextHandle p1_2(DocumentRef document)
+    public EditableTextHandle GetEditableText(DocumentRef document)
     {
         return package.EditableFileManager.GetEditableText(ToDocumentPath(document), () => documentTracker.IsOpen(document.Path) ? null : ReadDocumentText(document), () => documentTracker.IsOpen(document.Path));
     }
@@ -743,12 +743,12 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, IVirtualProj
         if (RemoteFileAccessManager == null)
             throw new Exception("No remote file access manager to read " + document.Path);
 
-        // A remote file is downloaded to the path in r2.Path and read from there. r2 is disposed
+        // A remote file is downloaded to the temporary file and read from there. The file is disposed
         // after the read.
-        using (AppHost.TemporaryFile r2 = AppHost.CreateTemporaryFile())
+        using (AppHost.TemporaryFile tempFile = AppHost.CreateTemporaryFile())
         {
-            RemoteFileAccessManager.DownloadFile(document.Path, r2.Path);
-            return File.ReadAllText(r2.Path);
+            RemoteFileAccessManager.DownloadFile(document.Path, tempFile.Path);
+            return File.ReadAllText(tempFile.Path);
         }
     }
 
@@ -816,20 +816,20 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, IVirtualProj
         return sccManager;
     }
 
-    protected override VsStateIcon GetStateIcon(AnalysisResult i2)
+    protected override VsStateIcon GetStateIcon(AnalysisResult node)
     {
         IVsSccManager2 manager = GetSccManager(true);
         if (manager == null)
             return VsStateIcon.STATEICON_NOSTATEICON;
 
-        DocumentRef file = i2.GetCanonicalName();
+        DocumentRef file = node.GetCanonicalName();
         // Only local files get source-control glyphs. Remote files always show no state icon.
         if (file.Kind != DocumentKind.Local)
             return VsStateIcon.STATEICON_NOSTATEICON;
 
         // The parent directory is reported to source control before the glyph query.
         this.ReportDirectoryToScc(file.Path);
-        i2.UpdateState();
+        node.UpdateState();
         VsStateIcon[] array = new VsStateIcon[1];
         uint[] array2 = new uint[1];
         if (ErrorHandler.Succeeded(manager.GetSccGlyph(1, new string[1] { file.Path }, array, array2)))
