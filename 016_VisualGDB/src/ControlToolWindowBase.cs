@@ -41,9 +41,9 @@ public abstract class ControlToolWindowBase<_ControlClass> : ToolWindowPane, IVs
 		// normally created here in the constructor.
 		if (Window == null)
 		{
-			var c = CreateContent();
-			if (c != null)
-				this.Content = c;
+			var content = CreateContent();
+			if (content != null)
+				this.Content = content;
 		}
 	}
 
@@ -123,9 +123,9 @@ public abstract class ControlToolWindowBase<_ControlClass> : ToolWindowPane, IVs
 	{
 		get
 		{
-			var c = this.Window as System.Windows.Forms.Control;
-			if (c != null)
-				return c.Visible;
+			var control = this.Window as System.Windows.Forms.Control;
+			if (control != null)
+				return control.Visible;
 
 			var el = Content as UIElement;
 			return el != null && el.IsVisible;
@@ -151,13 +151,13 @@ public abstract class ControlToolWindowBase<_ControlClass> : ToolWindowPane, IVs
 					// notifications repeat. It is posted to the dispatcher so it runs after the
 					// current notification returns, and a failure is logged rather than thrown
 					// back into the shell.
-					var c = Interlocked.Exchange(ref DeferredAction, null);
-					if (c != null)
+					var deferredAction = Interlocked.Exchange(ref DeferredAction, null);
+					if (deferredAction != null)
 						m_UIThread.BeginInvoke(new Action(() =>
 						{
 							try
 							{
-								c(instance);
+								deferredAction(instance);
 							}
 							catch (Exception ex)
 							{
@@ -169,9 +169,9 @@ public abstract class ControlToolWindowBase<_ControlClass> : ToolWindowPane, IVs
 			case __FRAMESHOW.FRAMESHOW_WinHidden:
 			case __FRAMESHOW.FRAMESHOW_TabDeactivated:
 			case __FRAMESHOW.FRAMESHOW_WinClosed:
-				var c1 = GetControl(false);
-				if (c1 != null)
-					c1.OnToolWindowVisibilityChanged(false);
+				var control = GetControl(false);
+				if (control != null)
+					control.OnToolWindowVisibilityChanged(false);
 				// The window only becomes dormant on a second consecutive WinHidden in the same
 				// mode. A single hide after being shown leaves it active.
 				if (fShow == (int) __FRAMESHOW.FRAMESHOW_WinHidden && previousValue == __FRAMESHOW.FRAMESHOW_WinHidden)
@@ -337,11 +337,11 @@ public class LazyControlToolWindow<_ControlClass> : ControlToolWindowBase<_Contr
 		m_FrameworkHost.Loaded -= OnFrameworkHostLoaded;
 	}
 
-	private void UpdateAppearance(object o)
+	private void UpdateAppearance(object control)
 	{
 		try
 		{
-			var fw = o as IWpfToolWindowWithFontCallbacks;
+			var fw = control as IWpfToolWindowWithFontCallbacks;
 			if (fw != null)
 			{
 				// Failures while applying the style are ignored, so a missing theme leaves default
@@ -421,12 +421,12 @@ public partial class PortableToolWindow<_ControlClass> : LazyControlToolWindow<T
 		return addIn.IdeGuiService;
 	}
 
-	protected override bool PreProcessMessage(ref System.Windows.Forms.Message a)
+	protected override bool PreProcessMessage(ref System.Windows.Forms.Message msg)
 	{
 		const int WM_KEYDOWN = 256;
 		// Only key-down messages are previewed, and only when preview was enabled. If the inner
 		// control handles the key, that result is returned and base processing is skipped.
-		if (m_EnableKeyboardPreview && a.Msg == WM_KEYDOWN)
+		if (m_EnableKeyboardPreview && msg.Msg == WM_KEYDOWN)
 		{
 			var host = GetControl(false);
 			if (host != null)
@@ -434,13 +434,13 @@ public partial class PortableToolWindow<_ControlClass> : LazyControlToolWindow<T
 				var ce = host.InnerControl as IPortableToolWindowWithKeyboardPreview;
 				if (ce != null)
 				{
-					var ke = PortableKeyboard.Translate_WM_KEYDOWN((int)a.WParam, (int)a.LParam);
+					var ke = PortableKeyboard.Translate_WM_KEYDOWN((int)msg.WParam, (int)msg.LParam);
 					if (ke != null)
 						return ce.PreviewKeyPress(ke.Value);
 				}
 			}
 		}
-		return base.PreProcessMessage(ref a);
+		return base.PreProcessMessage(ref msg);
 	}
 }
 
@@ -451,26 +451,26 @@ public class KeyboardPreviewToolWindow<_ControlClass>
 	{
 	}
 
-	protected override bool PreProcessMessage(ref System.Windows.Forms.Message a)
+	protected override bool PreProcessMessage(ref System.Windows.Forms.Message msg)
 	{
 		const int WM_KEYDOWN = 256;
 		const int VK_ESCAPE = 27;
-		if (a.Msg == WM_KEYDOWN)
+		if (msg.Msg == WM_KEYDOWN)
 		{
-			var c = GetControl(false);
-			if (c != null)
+			var control = GetControl(false);
+			if (control != null)
 			{
-				var ce = c as IToolWindowWithKeyboardPreview;
+				var ce = control as IToolWindowWithKeyboardPreview;
 				if (ce != null)
 				{
-					var ke = PortableKeyboard.Translate_WM_KEYDOWN((int)a.WParam, (int)a.LParam);
+					var ke = PortableKeyboard.Translate_WM_KEYDOWN((int)msg.WParam, (int)msg.LParam);
 					// A handled preview consumes the key. Otherwise Escape is offered to a
 					// SmartTextBox that contains the focus before the message goes on to the base
 					// handler.
 					if (ke != null && ce.PreviewKeyPress(ke.Value))
 						return true;
 				}
-				if ((int) a.WParam == VK_ESCAPE)
+				if ((int) msg.WParam == VK_ESCAPE)
 				{
 					// Walks up from the focused element, so Escape only reaches the nearest
 					// enclosing SmartTextBox.
@@ -480,6 +480,6 @@ public class KeyboardPreviewToolWindow<_ControlClass>
 				}
 			}
 		}
-		return base.PreProcessMessage(ref a);
+		return base.PreProcessMessage(ref msg);
 	}
 }
