@@ -44,29 +44,29 @@ public class ProjectConfigurationNode : ObjectDescriptor, ISpecifyPropertyPages,
 	/// </summary>
 	public void GetPages(CAUUID[] pPages)
 	{
-		PropertyPageEntry[] a = PageSource?.GetPages();
-		if (a?.Length > 0)
-			pPages[0] = PackageUtilities.CreateCAUUIDFromGuidArray(a.Select(p => p.PageType.GUID).ToArray());
+		PropertyPageEntry[] pages = PageSource?.GetPages();
+		if (pages?.Length > 0)
+			pPages[0] = PackageUtilities.CreateCAUUIDFromGuidArray(pages.Select(p => p.PageType.GUID).ToArray());
 	}
 
 	/// <summary>
 	/// The root node hands back the project's own provider; any other node gets a wrapper, built
 	/// once and kept, so its configurations carry this node's PageSource.
 	/// </summary>
-	public int GetCfgProvider(out IVsCfgProvider p)
+	public int GetCfgProvider(out IVsCfgProvider provider)
 	{
 		var parentNode = _node.Owner.ActiveItemReference;
 		if (!(parentNode.Owner is ProjectNode csProject))
 			throw new Exception($"Cannot get configuration provider for a hierarchy node that does not have a valid associated ProjectNode");
 
 		if (_node.Equals(parentNode))
-			return csProject.GetCfgProvider(out p);
+			return csProject.GetCfgProvider(out provider);
 		else
 		{
 			if (_configurationProvider == null)
 				_configurationProvider = new ConfigProvider(csProject.ConfigProvider, this);
 
-			p = _configurationProvider;
+			provider = _configurationProvider;
 			return 0;
 		}
 	}
@@ -99,17 +99,13 @@ public class ProjectConfigurationNode : ObjectDescriptor, ISpecifyPropertyPages,
 	}
 
 	/// <summary>
-	/// The anonymous wrapper only captures t for the lambda. If no page type matches,
-	/// FirstOrDefault yields null and reading .Page throws, unless the entry type is a struct.
+	/// If no page type matches, FirstOrDefault yields null and reading .Page throws, unless the
+	/// entry type is a struct.
 	/// </summary>
-	public object GetService(Type t)
+	public object GetService(Type serviceType)
 	{
-		var h = new
-		{
-			t
-		};
 		return PageSource?.GetPages()
-			?.FirstOrDefault(g => g.PageType == h.t).Page;
+			?.FirstOrDefault(g => g.PageType == serviceType).Page;
 	}
 
 	/// <summary>
@@ -319,22 +315,21 @@ public class ProjectConfigurationNode : ObjectDescriptor, ISpecifyPropertyPages,
 					_PropertyPages = _pageSource.GetPages();
 			}
 
-			public void GetPages(CAUUID[] a)
+			public void GetPages(CAUUID[] pPages)
 			{
 				EnsurePages();
 				var pp = _PropertyPages;
 				if (pp?.Length > 0)
-					a[0] = PackageUtilities.CreateCAUUIDFromGuidArray(pp.Select(c => c.PageType.GUID).ToArray());
+					pPages[0] = PackageUtilities.CreateCAUUIDFromGuidArray(pp.Select(c => c.PageType.GUID).ToArray());
 			}
 
 			/// <summary>
 			/// Same lookup as the node-level GetService, against this configuration's pages.
 			/// </summary>
-			public object GetService(Type t)
+			public object GetService(Type serviceType)
 			{
-				var h = new { t };
 				EnsurePages();
-				return _PropertyPages?.FirstOrDefault(g => g.PageType == h.t).Page;
+				return _PropertyPages?.FirstOrDefault(g => g.PageType == serviceType).Page;
 			}
 		}
 	}
