@@ -52,7 +52,7 @@ public class NewLineIndentationTests
     }
 
     /// <summary>
-    /// Uncommenting in a C/C++ editor (016's CppEditorAdapter.AdjustSnippetSpan): with the caret at
+    /// Uncommenting in a C/C++ editor (016's CppEditorAdapter.CommentOrUncommentLines): with the caret at
     /// the start of a line and nothing selected, the caret's line is uncommented; a selection that
     /// ends at column 0 of a later line leaves that line alone.
     /// </summary>
@@ -64,11 +64,11 @@ public class NewLineIndentationTests
         var lines = new EditableLines { Text = new[] { "// int a;", "    // int b;" } };
 
         var caret = new Microsoft.VisualStudio.TextManager.Interop.TextSpan { iStartLine = 1, iEndLine = 1 };
-        Assert.True(editor.AdjustSnippetSpan(lines, ref caret, false));
+        Assert.True(editor.CommentOrUncommentLines(lines, ref caret, false));
         Assert.Equal(new[] { "// int a;", "     int b;" }, lines.Text);
 
         var selection = new Microsoft.VisualStudio.TextManager.Interop.TextSpan { iStartLine = 0, iEndLine = 1 };
-        Assert.True(editor.AdjustSnippetSpan(lines, ref selection, false));
+        Assert.True(editor.CommentOrUncommentLines(lines, ref selection, false));
         Assert.Equal(new[] { " int a;", "     int b;" }, lines.Text);
     }
 }

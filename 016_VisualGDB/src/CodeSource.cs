@@ -314,7 +314,7 @@ internal class CodeSource : Source, GalleRio.IUniversalSmartTagBackendClient
     {
         // When the extension handles the request itself, the span it writes back is returned
         // unchanged and the base commenting is skipped.
-        if (Host?.Extension?.AdjustSnippetSpan(GetBufferInfo(null), ref span, true) == true)
+        if (Host?.Extension?.CommentOrUncommentLines(GetBufferInfo(null), ref span, true) == true)
         {
             return span;
         }
@@ -328,7 +328,7 @@ internal class CodeSource : Source, GalleRio.IUniversalSmartTagBackendClient
         // when the extension handles uncommenting the caller gets back the original span, not the
         // rewritten one.
         SourceSpan visibleSpan = TokenConversions.TextSpanToNativeSpan(span);
-        if (Host?.Extension?.AdjustSnippetSpan(GetBufferInfo(null), ref span, false) == true)
+        if (Host?.Extension?.CommentOrUncommentLines(GetBufferInfo(null), ref span, false) == true)
         {
             return TokenConversions.NativeSpanToTextSpan(visibleSpan);
         }

@@ -22,11 +22,11 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
     public readonly CppLanguageService.CppLanguageServiceObject ServiceObject;
     readonly string path;
     public readonly EditorContext EditorContext;
-    public CppEditorAdapter(CppLanguageService.CppLanguageServiceObject s, EditorContext h)
+    public CppEditorAdapter(CppLanguageService.CppLanguageServiceObject serviceObject, EditorContext editorContext)
     {
-        EditorContext = h;
-        ServiceObject = s;
-        path = h.FilePath;
+        EditorContext = editorContext;
+        ServiceObject = serviceObject;
+        path = editorContext.FilePath;
     }
 
     public FileHandle ActiveSnapshot { get { return this.EditorContext.Handle; } }
@@ -35,7 +35,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
     bool disposalCompleted;
 
     /// <summary>
-    /// EditorContext is disposed before the snapshot is handed to w1, so ActiveSnapshot is read
+    /// EditorContext is disposed before the snapshot is handed to OnSourceFileClosed, so ActiveSnapshot is read
     /// from an already disposed context; the flag is set last, so IsDisposed stays false if either
     /// call throws.
     /// </summary>
@@ -48,11 +48,11 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
 
     public ILogger MessageSink { get { return this.EditorContext.Logger; } }
 
-    public void RequestCompletion(EditorSession filePath, SourceChange changes, CompletionCallback logWriter)
+    public void RequestCompletion(EditorSession session, SourceChange changes, CompletionCallback callback)
     {
         try
         {
-            this.EditorContext.OnTextChanged(filePath, changes, logWriter);
+            this.EditorContext.OnTextChanged(session, changes, callback);
         }
         catch(Exception ex)
         {
@@ -70,17 +70,17 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
     /// Returns the default entity when the cursor is invalid or when any part of the synchronized
     /// chain is null, so callers get an empty value instead of an exception.
     /// </summary>
-    private LineStatus GetEntityAtCursor(EditorSession filePath)
+    private LineStatus GetEntityAtCursor(EditorSession session)
     {
-        var cursor = ((EditorView)filePath).Coordinates;
+        var cursor = ((EditorView)session).Coordinates;
         if (!cursor.Valid)
             return default(LineStatus);
-        TokenSpan token = ((ISourceDocument)filePath).GetTokenInfo(cursor);
+        TokenSpan token = ((ISourceDocument)session).GetTokenInfo(cursor);
         using (var sync = this.EditorContext.AcquireParseResult(false, false))
             return (sync?.Target?.Owner?.GetLineStatus(cursor.WithCharOffset(token.Start))).GetValueOrDefault();
     }
 
-    public int QueryCommandStatus(EditorSession filePath, ExecCommandId command)
+    public int QueryCommandStatus(EditorSession session, ExecCommandId command)
     {
         switch(command)
         {
@@ -88,7 +88,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
             case ExecCommandId.Go_To_Code_Explorer:
                 return CommandEnabled;
             case ExecCommandId.Add_Realtime_Watch:
-                var entity = GetEntityAtCursor(filePath);
+                var entity = GetEntityAtCursor(session);
                 var filter = ReferenceKind.CodeData;
                 // The live watch command is enabled only for entities whose data uses are indexed
                 // (variables, fields, functions) and when the edition has the real-time watch.
@@ -109,7 +109,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
         }
     }
 
-    public int ExecuteCommand(EditorSession filePath, ExecCommandId command, uint pcmdexecopt, IntPtr pvain, IntPtr pvaout)
+    public int ExecuteCommand(EditorSession session, ExecCommandId command, uint pcmdexecopt, IntPtr pvain, IntPtr pvaout)
     {
         try
         {
@@ -118,16 +118,16 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
             {
                 case ExecCommandId.Add_to_CodeMap:
                     EditorContext.CodeSense.FlushUnsavedContents();
-                    EditorContext.CodeSense.PreprocessSelection(ActiveSnapshot, path, EditorContext, SelectionOf(filePath), null);
+                    EditorContext.CodeSense.PreprocessSelection(ActiveSnapshot, path, EditorContext, SelectionOf(session), null);
                     break;
                 case ExecCommandId.Add_Realtime_Watch:
                     // GetEntityReferencesForCommand throws rather than returning an empty array,
                     // so indexing [0] is reached only when there is at least one match.
-                    entities = GetEntityReferencesForCommand(filePath);
+                    entities = GetEntityReferencesForCommand(session);
                     AppHost.Instance.ActivateRealTimeWatch(new RealtimeWatchRequest.ByClangID() { ClangGlobalID = entities[0].Entity.Name, DemangledName = entities[0].Entity.ToDisplayString() });
                     break;
                 case ExecCommandId.Go_To_Code_Explorer:
-                    entities = GetEntityReferencesForCommand(filePath);
+                    entities = GetEntityReferencesForCommand(session);
                     ServiceObject.InnerService.Services.OpenCodeExplorer(true, entities[0].Entity.Name);
                     break;
                 case ExecCommandId.Walk_Disassembly_Here:
@@ -147,39 +147,39 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
         return VSConstants.S_OK;
     }
 
-    private EntityReferences[] GetEntityReferencesForCommand(EditorSession filePath)
+    private EntityReferences[] GetEntityReferencesForCommand(EditorSession session)
     {
-        var entity = ((EditorView)filePath).Coordinates;
-        TokenSpan token = ((ISourceDocument)filePath).GetTokenInfo(entity);
-        var r = EditorContext.FindReferences(entity.WithCharOffset(token.Start), Lexer2.TokenType.Identifier, null, true, ReferenceFilter.None, default(FindOptions), true, EditorContext.ReferenceMode.IncludeReferencingFile);
-        if (r == null || r.Length == 0)
+        var cursor = ((EditorView)session).Coordinates;
+        TokenSpan token = ((ISourceDocument)session).GetTokenInfo(cursor);
+        var references = EditorContext.FindReferences(cursor.WithCharOffset(token.Start), Lexer2.TokenType.Identifier, null, true, ReferenceFilter.None, default(FindOptions), true, EditorContext.ReferenceMode.IncludeReferencingFile);
+        if (references == null || references.Length == 0)
             throw new Exception("Cannot locate entity at cursor location");
-        return r;
+        return references;
     }
 
-    public void OnCaretLineChanged(EditorSession filePath, int caret)
+    public void OnCaretLineChanged(EditorSession session, int line)
     {
         if (ServiceObject.InnerService.IsPreprocessorLensShown)
         {
             EditorContext.CodeSense.FlushUnsavedContents();
-            EditorContext.CodeSense.SchedulePreprocessing(ActiveSnapshot, path, SelectionOf(filePath), EditorContext);
+            EditorContext.CodeSense.SchedulePreprocessing(ActiveSnapshot, path, SelectionOf(session), EditorContext);
         }
-        ProfilerDisassembly.OnActiveDocumentLineChanged(path, caret);
+        ProfilerDisassembly.OnActiveDocumentLineChanged(path, line);
     }
 
-    public NativeTokenInfo ClassifyToken(ITextBuffer2 parserOptions, string text)
+    public NativeTokenInfo ClassifyToken(ITextBuffer2 buffer, string text)
     {
-        CppTokenizerWrapper na = new CppTokenizerWrapper(ServiceObject.InnerService);
+        CppTokenizerWrapper tokenizer = new CppTokenizerWrapper(ServiceObject.InnerService);
         try
         {
-            int ds = 0;
+            int state = 0;
             // Tokenizes the watch line as an expression; only the last token is kept, and an empty
             // result gives the default token.
-            var r = na.Tokenize(new TokenizationRequest(text, -1, null, null, TokenizationRequestFlags.WatchWindowMode, default(DocumentPath)), ref ds, null, true).GetTokens();
+            var tokens = tokenizer.Tokenize(new TokenizationRequest(text, -1, null, null, TokenizationRequestFlags.WatchWindowMode, default(DocumentPath)), ref state, null, true).GetTokens();
             NativeTokenInfo result = default(NativeTokenInfo);
-            if (r != null)
-                foreach (var a in r)
-                    result = a;
+            if (tokens != null)
+                foreach (var token in tokens)
+                    result = token;
             return result;
         }
         catch (Exception ex)
@@ -189,11 +189,11 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
         }
     }
 
-    public string[] GetCompletionWords(EditorSession filePath, SourceCoordinates cursor, int how)
+    public string[] GetCompletionWords(EditorSession session, SourceCoordinates cursor, int maxCount)
     {
         try
         {
-            var rv = EditorContext.GetAutoExpressions(filePath, cursor, how);
+            var rv = EditorContext.GetAutoExpressions(session, cursor, maxCount);
             // The pseudo-expression for the returned value is added only when the debugger says
             // one is available.
             if (HasReturnedValue())
@@ -208,24 +208,24 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
         }
     }
 
-    public SourceRange GetWordRange(EditorSession filePath, SourceCoordinates atPos)
+    public SourceRange GetWordRange(EditorSession session, SourceCoordinates position)
     {
-        return EditorContext?.FindExpressionAt(filePath, atPos) ?? SourceRange.Invalid;
+        return EditorContext?.FindExpressionAt(session, position) ?? SourceRange.Invalid;
     }
 
-    public void OnCharTyped(EditorSession filePath, char proposedChar, ref bool handled)
+    public void OnCharTyped(EditorSession session, char proposedChar, ref bool handled)
     {
-        EditorContext.OnCharTyped(filePath, proposedChar, ref handled);
+        EditorContext.OnCharTyped(session, proposedChar, ref handled);
     }
 
-    public void OnSnippetCharTyped(ISourceFileEditorWithSnippets source, char cCh)
+    public void OnSnippetCharTyped(ISourceFileEditorWithSnippets source, char ch)
     {
-        this.EditorContext.OnCharInserted((EditorSession)source, cCh);
+        this.EditorContext.OnCharInserted((EditorSession)source, ch);
     }
 
-    public string GetLineIndent(EditorSession filePath, int pos, out string typeName)
+    public string GetLineIndent(EditorSession session, int line, out string trailer)
     {
-        return this.EditorContext.GetNewLineIndentation(filePath, pos, out typeName);
+        return this.EditorContext.GetNewLineIndentation(session, line, out trailer);
     }
 
     public GalleRio.IUniversalSmartTagManager Features { get { return EditorContext.Actions; } }
@@ -234,38 +234,38 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
 
     public Adornment CreateAdornment(ICodeWindowView snapshot) => EditorContext.CreateNavigationBar(snapshot);
 
-    public bool CanExecuteExpansion(ExpansionCommand command, EditorSession filePath)
+    public bool CanExecuteExpansion(ExpansionCommand command, EditorSession session)
     {
         switch(command)
         {
             case ExpansionCommand.AddToCodeMap:
                 // The command is enabled only when the cursor entity maps to a non-zero code map
                 // node kind.
-                return NodeKindMapper.FromEntityKind(GetEntityAtCursor(filePath).Kind) != 0;
+                return NodeKindMapper.FromEntityKind(GetEntityAtCursor(session).Kind) != 0;
             case ExpansionCommand.OpenIncludeFile:
-                var cursor = ((EditorView)filePath).Coordinates;
+                var cursor = ((EditorView)session).Coordinates;
                 if (!cursor.Valid)
                     return false;
-                return SourceRangeHelpers.ToTokenType(((ISourceDocument)filePath).GetTokenInfo(cursor).Token) == Lexer2.TokenType.IncludeDirectiveArgument;
+                return SourceRangeHelpers.ToTokenType(((ISourceDocument)session).GetTokenInfo(cursor).Token) == Lexer2.TokenType.IncludeDirectiveArgument;
             case ExpansionCommand.SwitchHeaderSource:
                 return true;
             case ExpansionCommand.Rename:
                 try
                 {
-                    using (var a = EditorContext.AcquireParseResult(false, false))
-                        if (a?.Target?.Owner != null)
+                    using (var sync = EditorContext.AcquireParseResult(false, false))
+                        if (sync?.Target?.Owner != null)
                         {
-                            var at = ((EditorView)filePath).Coordinates;
-                            if (!at.Valid)
+                            var position = ((EditorView)session).Coordinates;
+                            if (!position.Valid)
                                 return false;
-                            var be = EditorContext.FindRenameTarget(a.Target, filePath, at);
-                            if (be?.Name != null)
+                            var target = EditorContext.FindRenameTarget(sync.Target, session, position);
+                            if (target?.Name != null)
                                 return true;
                         }
                 }
-                catch (Exception p)
+                catch (Exception ex)
                 {
-                    this.ErrorLog.LogException(p, "while trying to rename entity");
+                    this.ErrorLog.LogException(ex, "while trying to rename entity");
                 }
                 return false;
             default:
@@ -273,12 +273,12 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
         }
     }
 
-    public void ExecuteExpansion(ExpansionCommand command, EditorSession filePath, GalleRio.ICodeMapProvider options)
+    public void ExecuteExpansion(ExpansionCommand command, EditorSession session, GalleRio.ICodeMapProvider codeMapProvider)
     {
         switch (command)
         {
             case ExpansionCommand.AddToCodeMap:
-                AddToCodeMap(filePath, options);
+                AddToCodeMap(session, codeMapProvider);
                 break;
             case ExpansionCommand.SwitchHeaderSource:
                 try
@@ -348,11 +348,11 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
             case ExpansionCommand.OpenIncludeFile:
                 try
                 {
-                    var s = EditorContext.FindIncludedFile(filePath, ((EditorView)filePath).Coordinates);
+                    var includedFile = EditorContext.FindIncludedFile(session, ((EditorView)session).Coordinates);
                     // The resolved include path is opened if the engine recognizes it or if it
                     // exists on disk; otherwise the user gets a status bar hint.
-                    if (!string.IsNullOrEmpty(s) && (PathUtilities2.IsUnixPath(s) || File.Exists(s)))
-                        ServiceObject.ServiceWrapper.OpenSourceFile(s, SourceRange.Invalid, true, false);
+                    if (!string.IsNullOrEmpty(includedFile) && (PathUtilities2.IsUnixPath(includedFile) || File.Exists(includedFile)))
+                        ServiceObject.ServiceWrapper.OpenSourceFile(includedFile, SourceRange.Invalid, true, false);
                     else
                     {
                         var sb = ServiceObject.GetService<SVsStatusbar, IVsStatusbar>();
@@ -372,11 +372,11 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
                     {
                         if (sync?.Target?.Owner != null)
                         {
-                            var baseCoordinates = ((EditorView)filePath).Coordinates;
+                            var baseCoordinates = ((EditorView)session).Coordinates;
                             // An invalid cursor silently ends the rename without a message.
                             if (!baseCoordinates.Valid)
                                 break;
-                            var entity = EditorContext.FindRenameTarget(sync.Target, filePath, baseCoordinates) ?? default(EditorContext.RenameTarget);
+                            var entity = EditorContext.FindRenameTarget(sync.Target, session, baseCoordinates) ?? default(EditorContext.RenameTarget);
                             if (entity.Name == null)
                                 throw new Exception("Invalid rename trigger");
                             // The entity start is translated into the current snapshot because the
@@ -391,7 +391,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
                             var newName = RenameWindow.Ask(entity.Name, entity.KindName, ref RenameSymbolGlobally);
                             // A cancelled dialog or an unchanged name skips the rename.
                             if (newName != null && newName != entity.Name)
-                                SymbolRenamer.Rename(EditorContext, filePath, entity, translatedPosition, newName, !RenameSymbolGlobally);
+                                SymbolRenamer.Rename(EditorContext, session, entity, translatedPosition, newName, !RenameSymbolGlobally);
                         }
                     }
                 }
@@ -446,24 +446,24 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
     /// Matches names without case and requires the opposite kind: a source file when isHeader is
     /// true, a header otherwise.
     /// </summary>
-    private bool IsCounterpartFile(string p, string baseNameWithoutExtension, bool isHeader)
+    private bool IsCounterpartFile(string filePath, string baseNameWithoutExtension, bool isHeader)
     {
-        if (string.Compare(baseNameWithoutExtension, Path.GetFileNameWithoutExtension(p), StringComparison.InvariantCultureIgnoreCase) != 0)
+        if (string.Compare(baseNameWithoutExtension, Path.GetFileNameWithoutExtension(filePath), StringComparison.InvariantCultureIgnoreCase) != 0)
             return false;
-        return ServiceObject.IsSourceFileExtension(Path.GetExtension(p)) == isHeader;
+        return ServiceObject.IsSourceFileExtension(Path.GetExtension(filePath)) == isHeader;
     }
 
-    private void AddToCodeMap(EditorSession filePath, GalleRio.ICodeMapProvider options)
+    private void AddToCodeMap(EditorSession session, GalleRio.ICodeMapProvider codeMapProvider)
     {
         try
         {
-            var cursor = ((EditorView)filePath).Coordinates;
-            TokenSpan token = ((ISourceDocument)filePath).GetTokenInfo(cursor);
+            var cursor = ((EditorView)session).Coordinates;
+            TokenSpan token = ((ISourceDocument)session).GetTokenInfo(cursor);
             EditorContext.CodeSense.FlushUnsavedContents();
             var entities = EditorContext.FindReferences(cursor.WithCharOffset(token.Start), Lexer2.TokenType.Identifier, null, true, ReferenceFilter.None, default(FindOptions), true, EditorContext.ReferenceMode.IncludeReferencingFile);
             if (entities == null || entities.Length == 0)
                 throw new Exception("Cannot locate entity at cursor location");
-            var map = options.CreateOrGetCodeMapForCurrentProject().BeginTransaction();
+            var map = codeMapProvider.CreateOrGetCodeMapForCurrentProject().BeginTransaction();
             CodeMapCommandProvider.GetOrCreateNode(map, new CppSession.SourceDescriptor(entities[0].Entity.Name, entities[0].Entity.Size == ItemSize.Medium, null), NodeKindMapper.FromEntityKind(entities[0].Entity.Kind), this.Service.Settings.CodeMap.StripScopeFromNodeNames);
             if (this.Service.Settings.CodeMap.FetchConnectionsToExistingNodes)
             {
@@ -497,46 +497,46 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
         }
     }
 
-    public void SaveState(EditorSession filePath, out object result)
+    public void SaveState(EditorSession session, out object state)
     {
         try
         {
-            result = ClipboardHelper.GetText(IntPtr.Zero);
+            state = ClipboardHelper.GetText(IntPtr.Zero);
         }
         catch
         {
-            result = null;
+            state = null;
         }
     }
 
-    public bool ShowContextMenu(Point ab, ThreadStart processNextEntry) => ServiceObject.ClipboardRing.ShowHistoryMenu(ab.X, ab.Y, processNextEntry);
+    public bool ShowContextMenu(Point location, ThreadStart callback) => ServiceObject.ClipboardRing.ShowHistoryMenu(location.X, location.Y, callback);
 
-    public void RestoreState(EditorSession filePath, object vs)
+    public void RestoreState(EditorSession session, object state)
     {
         try
         {
-            ServiceObject.ClipboardRing.RecordClipboard(vs as string);
+            ServiceObject.ClipboardRing.RecordClipboard(state as string);
         }
         catch
         {
         }
     }
 
-    public bool AdjustSnippetSpan(ISourceFileEditorWithSnippets source, ref TextSpan r, bool start)
+    public bool CommentOrUncommentLines(ISourceFileEditorWithSnippets source, ref TextSpan span, bool comment)
     {
         var lc = ((TextDocument2)source).LineCount;
         var cmds = new List<TextChange>();
         // A selection ending at column 0 of a line does not include that line.
-        int end = r.iEndLine;
-        if (r.iEndIndex == 0 && r.iEndLine > r.iStartLine) end--;
+        int end = span.iEndLine;
+        if (span.iEndIndex == 0 && span.iEndLine > span.iStartLine) end--;
         // Lines are walked from bottom to top and clamped to the line count, so edits collected
         // for later lines do not shift the ranges of earlier ones.
-        for (int i = Math.Min(end, lc - 1); i >= r.iStartLine; i--)
+        for (int i = Math.Min(end, lc - 1); i >= span.iStartLine; i--)
         {
             var l = TextEditHelper.GetLineText((ITextSource)source, i);
             if (l != null)
             {
-                if (start)
+                if (comment)
                 {
                     int skip = 0;
                     // With this style the "//" goes after the leading whitespace; otherwise it
@@ -560,7 +560,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
         return true;
     }
 
-    public IEnumerable<TextChange> Format(EditorSession filePath, SourceRange changedSpan, FormatMode c, out SourceRange? selectionAfterFormatting) => EditorContext.FormatRange(filePath, changedSpan, c, out selectionAfterFormatting);
+    public IEnumerable<TextChange> Format(EditorSession session, SourceRange changedSpan, FormatMode mode, out SourceRange? selectionAfterFormatting) => EditorContext.FormatRange(session, changedSpan, mode, out selectionAfterFormatting);
 
     public Guid LanguageGuid { get { return typeof(ToolWindowMarker).GUID; } }
 

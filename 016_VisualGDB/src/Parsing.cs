@@ -88,7 +88,7 @@ public interface ISourceFile : IDisposable
 
     bool ShowContextMenu(Point location, ThreadStart callback);
 
-    bool AdjustSnippetSpan(ISourceFileEditorWithSnippets editor, ref TextSpan span, bool expand);
+    bool CommentOrUncommentLines(ISourceFileEditorWithSnippets editor, ref TextSpan span, bool comment);
 
     Guid LanguageGuid { get; }
 
