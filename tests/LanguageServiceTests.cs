@@ -9,14 +9,14 @@ public class LanguageServiceTests
         // Two overloads of a call written with angle brackets, as the parameter-info tip shows them.
         var overloads = new[]
         {
-            new MethodOverload { a = "memcpy", b = "Copies memory", e = "void *", c = new[]
+            new MethodOverload { Name = "memcpy", Description = "Copies memory", ReturnType = "void *", Parameters = new[]
             {
-                new MethodOverload.OverloadParameter { a = "dest", b = "destination buffer", c = "void *dest" },
-                new MethodOverload.OverloadParameter { a = "n", b = "byte count", c = "size_t n" },
+                new MethodOverload.OverloadParameter { Name = "dest", Description = "destination buffer", Display = "void *dest" },
+                new MethodOverload.OverloadParameter { Name = "n", Description = "byte count", Display = "size_t n" },
             } },
-            new MethodOverload { a = "memcpy", b = "No parameter data", e = "int" },
+            new MethodOverload { Name = "memcpy", Description = "No parameter data", ReturnType = "int" },
         };
-        var list = new MethodOverloadList(overloads, 1, new DelimiterOptions { b = '<', c = '>' });
+        var list = new MethodOverloadList(overloads, 1, new DelimiterOptions { OpenBracket = '<', CloseBracket = '>' });
 
         Assert.Equal(2, list.GetCount());
         Assert.Equal("void *", list.GetType(0));

@@ -149,13 +149,13 @@ public class MethodTipBase
 			var signature = Signatures[i];
 			result[i] = new MethodOverload
 			{
-				a = signature.Name,
-				b = signature.Comment == null ? null : string.Concat(Array.ConvertAll(signature.Comment, c => c.ToString())).Trim(),
-				e = signature.ReturnType,
-				c = Array.ConvertAll(signature.Parameters ?? new SymbolQuery.Parameter[0], p => new MethodOverload.OverloadParameter
+				Name = signature.Name,
+				Description = signature.Comment == null ? null : string.Concat(Array.ConvertAll(signature.Comment, c => c.ToString())).Trim(),
+				ReturnType = signature.ReturnType,
+				Parameters = Array.ConvertAll(signature.Parameters ?? new SymbolQuery.Parameter[0], p => new MethodOverload.OverloadParameter
 				{
-					a = p.Name,
-					c = string.IsNullOrEmpty(p.Name) ? p.Type : p.Type + " " + p.Name,
+					Name = p.Name,
+					Display = string.IsNullOrEmpty(p.Name) ? p.Type : p.Type + " " + p.Name,
 				}),
 			};
 		}
@@ -165,6 +165,6 @@ public class MethodTipBase
 	public DelimiterOptions GetDeclarationSource()
 	{
 		var position = new SourceCoordinates(OpenBracket.Line, OpenBracket.Offset);
-		return BracketKind == BracketType.Angle ? new DelimiterOptions { b = '<', c = '>', Position = position } : new DelimiterOptions { b = '(', c = ')', Position = position };
+		return BracketKind == BracketType.Angle ? new DelimiterOptions { OpenBracket = '<', CloseBracket = '>', Position = position } : new DelimiterOptions { OpenBracket = '(', CloseBracket = ')', Position = position };
 	}
 }

@@ -3,8 +3,8 @@
 /// </summary>
 public struct DelimiterOptions
 {
-	public char b;	//Open bracket
-	public char c;	//Close bracket
+	public char OpenBracket;
+	public char CloseBracket;
 	/// <summary>
 	/// Where the call's bracket opens: the place of the call that its signature tip belongs to.
 	/// </summary>

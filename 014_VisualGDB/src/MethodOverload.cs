@@ -3,15 +3,15 @@
 /// </summary>
 public class MethodOverload
 {
-	public string a;	//Name
-	public string b;	//Description
-	public OverloadParameter[] c;	//Parameters (can be null)
-	public string e;	//Type
+	public string Name;
+	public string Description;
+	public OverloadParameter[] Parameters;	// can be null
+	public string ReturnType;
 
 	public class OverloadParameter
 	{
-		public string a;	//Name
-		public string b;	//Description
-		public string c;	//Display
+		public string Name;
+		public string Description;
+		public string Display;
 	}
 }
