@@ -425,8 +425,8 @@ public class VisualStudioColorProvider : ThemeProviderBase, GalleRio.CppEngine.I
 			ErrorHandler.ThrowOnFailure(store.OpenCategory(ref outputCategory, ReadOnlyWithDefaults));
 			try
 			{
-				result.c = store.GetFontInfo(true).ToTypeface(out result.a);
-				result.b = GetGradientColor(store, "Plain Text", outputCategory, System.Drawing.Color.Black, System.Drawing.Color.White).ToBrushPair(default, default).Foreground;
+				result.Typeface = store.GetFontInfo(true).ToTypeface(out result.FontSize);
+				result.TextBrush = GetGradientColor(store, "Plain Text", outputCategory, System.Drawing.Color.Black, System.Drawing.Color.White).ToBrushPair(default, default).Foreground;
 			}
 			finally
 			{
@@ -577,9 +577,9 @@ public class VisualStudioColorProvider : ThemeProviderBase, GalleRio.CppEngine.I
 	public GalleRio.CppEngine.OutputWindowVisualSettings GetOutputWindowVisualSettings()
 	{
 		var colors = GetOutputWindowColors();
-		var result = new GalleRio.CppEngine.OutputWindowVisualSettings { TextColors = new GalleRio.CppEngine.ColorPair { Foreground = colors.b } };
-		if (colors.c != null)
-			result.Font = colors.c.ToWinformsFont(colors.a);
+		var result = new GalleRio.CppEngine.OutputWindowVisualSettings { TextColors = new GalleRio.CppEngine.ColorPair { Foreground = colors.TextBrush } };
+		if (colors.Typeface != null)
+			result.Font = colors.Typeface.ToWinformsFont(colors.FontSize);
 		return result;
 	}
 
