@@ -4,18 +4,18 @@ using Microsoft.VisualStudio.Shell;
 
 /// <summary>
 /// A package menu command whose id is a member of one of the command-id enums: the enum's GUID is
-/// the command set and the member's value the id. When g names a UI context, the command shows
+/// the command set and the member's value the id. When ContextGuid names a UI context, the command shows
 /// only while that context is active (MenuCommandManager sets IsEnabled as the context changes).
 /// </summary>
 internal abstract class CommandBase2 : OleMenuCommand, ContextBinding
 {
-	public readonly Guid g;
+	public readonly Guid ContextGuid;
 	private bool m_ContextActive = true;
 
 	protected CommandBase2(Enum id, string contextGuid)
 		: base(OnInvoke, null, OnBeforeQueryStatus, new CommandID(id.GetType().GUID, Convert.ToInt32(id)))
 	{
-		g = string.IsNullOrEmpty(contextGuid) ? Guid.Empty : new Guid(contextGuid);
+		ContextGuid = string.IsNullOrEmpty(contextGuid) ? Guid.Empty : new Guid(contextGuid);
 	}
 
 	public bool IsEnabled

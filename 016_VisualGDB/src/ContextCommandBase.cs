@@ -3,19 +3,19 @@ using VisualGDB.VSPackage;
 
 /// <summary>
 /// A command of a context menu (project, file or editor). Before the menu shows it, IsVisible
-/// is asked with the object under the selection; Execute gets the same object. When a names a UI
+/// is asked with the object under the selection; Execute gets the same object. When ContextId names a UI
 /// context, the command shows only while that context is active.
 /// </summary>
 internal abstract class ContextCommandBase : CommandBase2
 {
-	public readonly Guid a;
+	public readonly Guid ContextId;
 	protected readonly VisualGDBPackageCommon Package;
 
 	protected ContextCommandBase(VisualGDBPackageCommon package, Enum id, string contextGuid = null)
 		: base(id, contextGuid)
 	{
 		Package = package;
-		a = g;
+		ContextId = ContextGuid;
 	}
 
 	protected abstract bool IsVisible(object contextObj, ref bool enabled);

@@ -366,7 +366,7 @@ internal class MenuCommandManager : IVsSelectionEvents, IDisposable
         // Runs for every item, including hidden ones, so any placeholder with the same ID is
         // always replaced.
         ReplaceCommand(item);
-        BindToContext(item.g, item);
+        BindToContext(item.ContextGuid, item);
     }
 
     private void BindToContext(Guid contextGuid, ContextBinding binding)
@@ -374,7 +374,7 @@ internal class MenuCommandManager : IVsSelectionEvents, IDisposable
         // An empty GUID means the item has no UI context, so no binding is kept.
         if (!(contextGuid == Guid.Empty))
         {
-            // A failed cookie lookup leaves the binding untracked and its c_2 unchanged.
+            // A failed cookie lookup leaves the binding untracked and its IsEnabled unchanged.
             if (monitorSelection.GetCmdUIContextCookie(ref contextGuid, out var pdwCmdUICookie) < 0)
             {
                 return;
@@ -404,7 +404,7 @@ internal class MenuCommandManager : IVsSelectionEvents, IDisposable
     public void RegisterProjectCommand(ContextCommandBase command)
     {
         ReplaceCommand(command);
-        BindToContext(command.a, command);
+        BindToContext(command.ContextId, command);
     }
 
     public void UnregisterItem(DynamicVisualGdbCommand command)
