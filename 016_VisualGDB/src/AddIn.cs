@@ -211,7 +211,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
         // after settings, fonts and language services are set up.
         string activationKey = this.CheckActivation();
         AppHost.Initialize(null, null, null);
-        ProjectFileHelper.j();
+        ProjectFileHelper.PreloadSerializationTypes();
         int vsMajorVersion;
         // Only the part of the DTE version before the first '.' is parsed. If parsing fails,
         // vsMajorVersion stays 0 and the version-gated setup further down is skipped.
@@ -224,7 +224,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
         this.ConsoleFocusService = new DebugIntegration(package, this, globalComponent);
         this.solutionEventSink = new ProjectContextTracker(this);
         this.sessionMonitor = new ShortcutCommandProvider(this.solutionEventSink, this);
-        CommandContext.o1 = "VisualGDB";
+        CommandContext.HostName = "VisualGDB";
         AppDomain.CurrentDomain.AssemblyResolve += new ResolveEventHandler(this.ResolveProfilerAssembly);
         ((FieldInfo)typeof(CommandResult).Assembly.GetType("b7", false).GetMember("a", BindingFlags.Static | BindingFlags.NonPublic)[0]).SetValue(null, typeof(lf2).GetType().Name);
         // A throwaway Control is created so that Windows Forms installs its synchronization

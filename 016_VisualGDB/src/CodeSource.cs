@@ -1066,7 +1066,7 @@ internal class CodeSource : Source, GalleRio.IUniversalSmartTagBackendClient
     public void NotifyChange(BufferChange change)
     {
         tipSource ??= new ReflectedPropertyAccessor(GetTextLines()).ReadProperty(typeof(TipSource)) as TipSource;
-        tipSource?.a(change);
+        tipSource?.OnBufferChanged(change);
     }
 
     private class BraceMatch

@@ -1,10 +1,10 @@
 /// <summary>
 /// The commands that scripts and plug-ins send to the IDE (DebugIntegration.AddBreakpoint), and
-/// the host's name (o1), which the add-in sets when it starts.
+/// the host's name, which the add-in sets when it starts.
 /// </summary>
 public static class CommandContext
 {
-	public static string o1;
+	public static string HostName;
 
 	public static class BreakpointCommands
 	{

@@ -21,7 +21,7 @@ internal static class ProjectFileHelper
 	/// settings file can hold are gathered once here (a scan of the library's types), so that the
 	/// first project that opens does not wait for it.
 	/// </summary>
-	public static void j()
+	public static void PreloadSerializationTypes()
 	{
 		_ = VisualGDBProjectSettings2.SerializationTypes;
 	}

@@ -15,7 +15,7 @@ public class TipSource
         get { return Anchor.IsValid; }
     }
 
-    public void a(BufferChange change)
+    public void OnBufferChanged(BufferChange change)
     {
         if (!Anchor.IsValid)
             return;
