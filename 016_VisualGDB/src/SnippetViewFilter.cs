@@ -408,13 +408,13 @@ internal partial class SnippetViewFilter : ViewFilter
 					{
 						// The backend state is captured before the base command runs and handed
 						// back after it, so the backend can restore it around the edit.
-						object v1 = null;
+						object state = null;
 						if (sourceFile != null)
-							sourceFile.SaveState(CurrentEditor, out v1);
-						int id2 = base.ExecCommand(ref guidCmdGroup, id, nCmdexecopt, args, ptr2);
+							sourceFile.SaveState(CurrentEditor, out state);
+						int result = base.ExecCommand(ref guidCmdGroup, id, nCmdexecopt, args, ptr2);
 						if (sourceFile != null)
-							sourceFile.RestoreState(CurrentEditor, v1);
-						return id2;
+							sourceFile.RestoreState(CurrentEditor, state);
+						return result;
 					}
 				}
 
@@ -733,7 +733,7 @@ internal partial class SnippetViewFilter : ViewFilter
 	{
 		private readonly Guid languageGuid;
 		private readonly TextSpan span;
-		private readonly IVsExpansion k;
+		private readonly IVsExpansion expansion;
 		IVsExpansionSession session;
 		CodeSource source;
 		IVsTextView textView;
@@ -742,7 +742,7 @@ internal partial class SnippetViewFilter : ViewFilter
 		private bool insertingSnippetXml;
 		public ExpansionSession(CodeSource source, IVsTextView textView, IVsExpansion expansion, Guid languageGuid, TextSpan span, bool surround)
 		{
-			this.k = expansion;
+			this.expansion = expansion;
 			this.languageGuid = languageGuid;
 			this.source = source;
 			this.textView = textView;
@@ -837,7 +837,7 @@ internal partial class SnippetViewFilter : ViewFilter
 		public int OnItemChosen(string pszTitle, string pszPath)
 		{
 			PrepareInsertion();
-			return k.InsertNamedExpansion(pszTitle, pszPath, span, this, languageGuid, 0, out session);
+			return expansion.InsertNamedExpansion(pszTitle, pszPath, span, this, languageGuid, 0, out session);
 		}
 
 		public void InsertSnippetXml(string text)
@@ -849,7 +849,7 @@ internal partial class SnippetViewFilter : ViewFilter
 
 			insertingSnippetXml = true;
 
-			k.InsertSpecificExpansion(document, span, this, languageGuid, "snippet", out session);
+			expansion.InsertSpecificExpansion(document, span, this, languageGuid, "snippet", out session);
 		}
 
 		/// <summary>
