@@ -72,14 +72,14 @@ internal partial class SnippetViewFilter : ViewFilter
 
 	public override bool HandlePreExec(ref Guid guidCmdGroup, uint id, uint nCmdexecopt, IntPtr args, IntPtr ptr2)
 	{
-		if (guidCmdGroup == VSConstants.VSStd2K && id == 107)
+		if (guidCmdGroup == VSConstants.VSStd2K && id == (uint)VSConstants.VSStd2KCmdID.COMPLETEWORD)
 			service.Language.Configuration2.DebugLogger.Log("Completion start", Constants.Info);
 		bool flag = false;
 		ISourceFile sourceFile = service.Host.Extension;
 
 		if (guidCmdGroup == VSConstants.VSStd2K)
 		{
-			if (id == 3)
+			if (id == (uint)VSConstants.VSStd2KCmdID.RETURN)
 			{
 				// Return first cancels an active snippet session; only when none is active does
 				// the backend see the newline.
@@ -87,16 +87,16 @@ internal partial class SnippetViewFilter : ViewFilter
 					return true;
 				sourceFile?.OnCharTyped(CurrentEditor, '\n', ref flag);
 			}
-			else if (id == 4)
+			else if (id == (uint)VSConstants.VSStd2KCmdID.TAB)
 				sourceFile?.OnCharTyped(CurrentEditor, '\t', ref flag);
 			// Tab and BackTab move between snippet fields while a session is active, and this
 			// takes precedence over a pending insert-on-tab action below.
-			if (expansionSession != null && (id == 4 || id == 5))
+			if (expansionSession != null && (id == (uint)VSConstants.VSStd2KCmdID.TAB || id == (uint)VSConstants.VSStd2KCmdID.BACKTAB))
 			{
-				if (expansionSession.MoveToField(id == 5))
+				if (expansionSession.MoveToField(id == (uint)VSConstants.VSStd2KCmdID.BACKTAB))
 					return true;
 			}
-			if (service.tipData?.kind == PendingAction.InsertOnTab && id == 4 && sourceFile != null)
+			if (service.tipData?.kind == PendingAction.InsertOnTab && id == (uint)VSConstants.VSStd2KCmdID.TAB && sourceFile != null)
 			{
 				// Interlocked.Exchange takes the pending action and clears it in one step, so it
 				// runs at most once even if another thread reads tipData at the same time.
@@ -109,7 +109,7 @@ internal partial class SnippetViewFilter : ViewFilter
 			// Paste is offered to the source file first with a point one line below the caret, so
 			// any UI it shows does not cover the caret line; ExecutePaste is the callback to paste
 			// normally.
-			if ((guidCmdGroup == typeof(VSConstants.VSStd97CmdID).GUID && id == 655) || (guidCmdGroup == AlternateCommandSetGuid && id == 1))
+			if ((guidCmdGroup == typeof(VSConstants.VSStd97CmdID).GUID && id == (uint)VSConstants.VSStd97CmdID.PasteNextTBXCBItem) || (guidCmdGroup == AlternateCommandSetGuid && id == 1))
 			{
 				if (sourceFile != null)
 				{
@@ -121,7 +121,7 @@ internal partial class SnippetViewFilter : ViewFilter
 					}
 				}
 			}
-			else if (guidCmdGroup == typeof(VSConstants.VSStd97CmdID).GUID && id == 377)
+			else if (guidCmdGroup == typeof(VSConstants.VSStd97CmdID).GUID && id == (uint)VSConstants.VSStd97CmdID.F1Help)
 			{
 				BufferEventArgs eventArgs = new BufferEventArgs();
 				ExpansionRequested?.Invoke(this, eventArgs);
@@ -132,7 +132,7 @@ internal partial class SnippetViewFilter : ViewFilter
 
 		try
 		{
-			if (guidCmdGroup == VSConstants.VSStd2K && id == 1)
+			if (guidCmdGroup == VSConstants.VSStd2K && id == (uint)VSConstants.VSStd2KCmdID.TYPECHAR)
 			{
 				// The typed character arrives as a native VARIANT in args; any failure to convert
 				// it is swallowed by the empty catch so the command still reaches the base
@@ -142,7 +142,7 @@ internal partial class SnippetViewFilter : ViewFilter
 				if (enableBraceSurround && SurroundSelection(typedChar))
 					return true;
 			}
-			else if (guidCmdGroup == VSConstants.VSStd2K && id == 107 && service.IsInteractive)
+			else if (guidCmdGroup == VSConstants.VSStd2K && id == (uint)VSConstants.VSStd2KCmdID.COMPLETEWORD && service.IsInteractive)
 				return false;
 		}
 		catch
@@ -175,20 +175,20 @@ internal partial class SnippetViewFilter : ViewFilter
 
 		if (guidCmdGroup == VSConstants.VSStd2K)
 		{
-			if (id == 138 && sourceFile != null && sourceFile.CanExecuteExpansion(ExpansionCommand.OpenIncludeFile, CurrentEditor))
+			if (id == (uint)VSConstants.VSStd2KCmdID.OPENFILE && sourceFile != null && sourceFile.CanExecuteExpansion(ExpansionCommand.OpenIncludeFile, CurrentEditor))
 				return 3;
-			if (id == 150)
+			if (id == (uint)VSConstants.VSStd2KCmdID.ECMD_LEFTCLICK)
 				return 3;
-			if (id == 323 || id == 1561)
+			if (id == (uint)VSConstants.VSStd2KCmdID.INSERTSNIPPET || id == (uint)VSConstants.VSStd2KCmdID.SURROUNDWITH)
 			{
 				if (sourceFile != null && sourceFile.LanguageGuid != Guid.Empty)
 					return 3;
 			}
-			if (id == 1550 && sourceFile != null && sourceFile.CanExecuteExpansion(ExpansionCommand.Rename, CurrentEditor))
+			if (id == (uint)VSConstants.VSStd2KCmdID.RENAME && sourceFile != null && sourceFile.CanExecuteExpansion(ExpansionCommand.Rename, CurrentEditor))
 				return 3;
-			if (id == 133)
+			if (id == (uint)VSConstants.VSStd2KCmdID.OUTLN_COLLAPSE_TO_DEF)
 				return 3;
-			if (id == 350)
+			if (id == (uint)VSConstants.VSStd2KCmdID.COMPILE)
 			{
 				string filePath = service.GetFilePath();
 				BuildableDocument supportsSingleFileBuilds = service.Language.GetProjectDocument(filePath) as BuildableDocument;
@@ -234,13 +234,13 @@ internal partial class SnippetViewFilter : ViewFilter
 		}
 		else if (guidCmdGroup == typeof(VSConstants.VSStd97CmdID).GUID)
 		{
-			if (id == 1915)
+			if (id == (uint)VSConstants.VSStd97CmdID.FindReferences)
 				return 3;
-			if (id == 1107)
+			if (id == (uint)VSConstants.VSStd97CmdID.GotoRef)
 				return VSConstants.E_FAIL;
 		}
 
-		if (guidCmdGroup == typeof(VSConstants.VSStd97CmdID).GUID && id == 655 && sourceFile != null)
+		if (guidCmdGroup == typeof(VSConstants.VSStd97CmdID).GUID && id == (uint)VSConstants.VSStd97CmdID.PasteNextTBXCBItem && sourceFile != null)
 			return 3;
 		return base.QueryCommandStatus(ref guidCmdGroup, id);
 	}
@@ -285,7 +285,7 @@ internal partial class SnippetViewFilter : ViewFilter
 	{
 		// If no completion session is active, the language may consume this key press before any
 		// scope is pushed; returning 0 marks it as handled.
-		if (guidCmdGroup == VSConstants.VSStd2K && id == 103 && !service.IsCompletionSessionActive2() && service.Language.RaiseKeyPress(service))
+		if (guidCmdGroup == VSConstants.VSStd2K && id == (uint)VSConstants.VSStd2KCmdID.CANCEL && !service.IsCompletionSessionActive2() && service.Language.RaiseKeyPress(service))
 			return 0;
 
 		// The scope must be disposed on every return path; a non-null State means an enclosing
@@ -298,7 +298,7 @@ internal partial class SnippetViewFilter : ViewFilter
 			bool flag = false;
 			if (guidCmdGroup == typeof(VSConstants.VSStd97CmdID).GUID)
 			{
-				if (id == 43 || id == 29)
+				if (id == (uint)VSConstants.VSStd97CmdID.Undo || id == (uint)VSConstants.VSStd97CmdID.Redo)
 				{
 					// These commands run inside a compound edit so their changes undo as one step;
 					// depth is raised here and lowered in the finally block.
@@ -315,25 +315,25 @@ internal partial class SnippetViewFilter : ViewFilter
 				return 0;
 			}
 
-			if (guidCmdGroup == VSConstants.VSStd2K && id == 138 && sourceFile != null)
+			if (guidCmdGroup == VSConstants.VSStd2K && id == (uint)VSConstants.VSStd2KCmdID.OPENFILE && sourceFile != null)
 			{
 				sourceFile.ExecuteExpansion(ExpansionCommand.OpenIncludeFile, CurrentEditor, null);
 				return 0;
 			}
 
-			if (guidCmdGroup == VSConstants.VSStd2K && id == 133 && sourceFile != null)
+			if (guidCmdGroup == VSConstants.VSStd2K && id == (uint)VSConstants.VSStd2KCmdID.OUTLN_COLLAPSE_TO_DEF && sourceFile != null)
 			{
 				service.CollapseToDefinitions();
 				return 0;
 			}
 
-			if (guidCmdGroup == VSConstants.VSStd2K && id == 1550 && sourceFile != null)
+			if (guidCmdGroup == VSConstants.VSStd2K && id == (uint)VSConstants.VSStd2KCmdID.RENAME && sourceFile != null)
 			{
 				sourceFile.ExecuteExpansion(ExpansionCommand.Rename, CurrentEditor, null);
 				return 0;
 			}
 
-			if (guidCmdGroup == VSConstants.VSStd2K && id == 350)
+			if (guidCmdGroup == VSConstants.VSStd2K && id == (uint)VSConstants.VSStd2KCmdID.COMPILE)
 			{
 				string filePath = service.GetFilePath();
 				BuildableDocument supportsSingleFileBuilds = service.Language.GetProjectDocument(filePath) as BuildableDocument;
@@ -346,7 +346,7 @@ internal partial class SnippetViewFilter : ViewFilter
 					return GetHierarchyTarget().Exec(ref guidCmdGroup, id);
 			}
 
-			if (guidCmdGroup == VSConstants.VSStd2K && (id == 323 || id == 1561))
+			if (guidCmdGroup == VSConstants.VSStd2K && (id == (uint)VSConstants.VSStd2KCmdID.INSERTSNIPPET || id == (uint)VSConstants.VSStd2KCmdID.SURROUNDWITH))
 			{
 				if (sourceFile != null)
 				{
@@ -362,7 +362,7 @@ internal partial class SnippetViewFilter : ViewFilter
 							// disposed before the insertion UI starts a new one.
 							if (expansionSession != null)
 								expansionSession.Dispose();
-							bool flag2 = id == 1561;
+							bool flag2 = id == (uint)VSConstants.VSStd2KCmdID.SURROUNDWITH;
 							expansionSession = new ExpansionSession(service, TextView, buffer as IVsExpansion, guid, spans[0], flag2);
 							VsExpansionManager.InvokeInsertionUI(TextView, expansionSession, guid, null, 0, 0, null, 0, 0, flag2 ? "Surround With" : "Insert Snippet", null);
 							return 0;
@@ -398,13 +398,13 @@ internal partial class SnippetViewFilter : ViewFilter
 				}
 				else if (guidCmdGroup == typeof(VSConstants.VSStd97CmdID).GUID)
 				{
-					if (id == 1915)
+					if (id == (uint)VSConstants.VSStd97CmdID.FindReferences)
 						HandleGoto((VSConstants.VSStd97CmdID)(int)id);
 				}
 
 				if (guidCmdGroup == typeof(VSConstants.VSStd97CmdID).GUID)
 				{
-					if (id == 15 || id == 16)
+					if (id == (uint)VSConstants.VSStd97CmdID.Copy || id == (uint)VSConstants.VSStd97CmdID.Cut)
 					{
 						// The backend state is captured before the base command runs and handed
 						// back after it, so the backend can restore it around the edit.
@@ -457,7 +457,7 @@ internal partial class SnippetViewFilter : ViewFilter
 		base.HandlePostExec(ref guidCmdGroup, id, nCmdexecopt, args, ptr2, bufferWasChanged);
 		// Only paste-like commands reformat, and only the first changed span, from its start to
 		// its new end, is formatted.
-		if (guidCmdGroup == VSConstants.VSStd2K && id == 60 || guidCmdGroup == VSConstants.GUID_VSStandardCommandSet97 && id == 26)
+		if (guidCmdGroup == VSConstants.VSStd2K && id == (uint)VSConstants.VSStd2KCmdID.PASTE || guidCmdGroup == VSConstants.GUID_VSStandardCommandSet97 && id == (uint)VSConstants.VSStd97CmdID.Paste)
 		{
 			var changes = service.LastChanges;
 			if (changes != null && changes.Length > 0)
