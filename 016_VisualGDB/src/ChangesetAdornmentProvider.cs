@@ -35,8 +35,8 @@ public class ChangesetAdornmentProvider : IViewTaggerProvider
 	[Import]
 	internal IOutliningManagerService outliningManager;
 	public const string PresenterName = "VisualGDBChangeset Presenter";
-	private PreferencesBase<AIEngineVSHost.ChangeReviewPreferences> d;
-	internal PreferencesBase<AIEngineVSHost.ChangeReviewPreferences> ReviewPreferences { get => d; set => d = value; }
+	private PreferencesBase<AIEngineVSHost.ChangeReviewPreferences> reviewPreferences;
+	internal PreferencesBase<AIEngineVSHost.ChangeReviewPreferences> ReviewPreferences { get => reviewPreferences; set => reviewPreferences = value; }
 	public ITagger<T> CreateTagger<T>(ITextView textView, Microsoft.VisualStudio.Text.ITextBuffer buffer) where T : ITag
 	{
 		if (!(textView is IWpfTextView view) || buffer == null)
@@ -66,7 +66,7 @@ public class ChangesetAdornmentProvider : IViewTaggerProvider
 	/// GetOrDefault gives null for a view with no tagger, and calling StartSession on it then
 	/// throws.
 	/// </summary>
-	internal ChangesetTagger.ChangesetSession GetAdornmentTagger(IWpfTextView view, ChangeSet r, CreateOptions keyRange) 
-		=> taggers.GetOrDefault(view).StartSession(r, keyRange);
+	internal ChangesetTagger.ChangesetSession GetAdornmentTagger(IWpfTextView view, ChangeSet changeSet, CreateOptions options) 
+		=> taggers.GetOrDefault(view).StartSession(changeSet, options);
 	internal readonly ColorTable presenterState = new ColorTable();
 }
