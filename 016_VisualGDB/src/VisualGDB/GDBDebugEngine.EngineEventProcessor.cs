@@ -66,7 +66,7 @@ namespace VisualGDB
                     eventToSend.Invoke(this.engine);
             }
 
-            private bool SendEvent(DebugEvent n, bool synchronous = false)
+            private bool SendEvent(DebugEvent debugEvent, bool synchronous = false)
             {
                 // The lock ensures the callback cannot be replaced while a send is in progress.
                 lock (this.syncEventSending)
@@ -76,12 +76,12 @@ namespace VisualGDB
                         return false;       //Event cannot be sent, the caller should try later
 
                     if (synchronous)
-                        InvokeCallback(cb, n.program, n);
+                        InvokeCallback(cb, debugEvent.program, debugEvent);
                     else
                     {
                         AppHost.Invoke(delegate()
                         {
-                            InvokeCallback(cb, n.program, n);
+                            InvokeCallback(cb, debugEvent.program, debugEvent);
                         });
                     }
                 }
@@ -89,20 +89,20 @@ namespace VisualGDB
                 return true;
             }
 
-            private void InvokeCallback(IDebugEventCallback2 callback, IDebugProgram2 p, DebugEvent n)
+            private void InvokeCallback(IDebugEventCallback2 callback, IDebugProgram2 program, DebugEvent debugEvent)
             {
-                Guid id = n.EventInterface.GUID;
-                callback.Event(this.engine, null, p, n.thread, (IDebugEvent2)n, ref id, n.Attributes);
+                Guid id = debugEvent.EventInterface.GUID;
+                callback.Event(this.engine, null, program, debugEvent.thread, (IDebugEvent2)debugEvent, ref id, debugEvent.Attributes);
             }
 
-            public bool Send(ProgramScopedEvent n, bool synchronous = false)
+            public bool Send(ProgramScopedEvent debugEvent, bool synchronous = false)
             {
                 // Synchronous events have to go through Enqueue, because only that path waits for
                 // the IDE's continue.
-                if ((n.Attributes & (uint)enum_EVENTATTRIBUTES.EVENT_SYNCHRONOUS) != 0)
+                if ((debugEvent.Attributes & (uint)enum_EVENTATTRIBUTES.EVENT_SYNCHRONOUS) != 0)
                     throw new NotSupportedException();
 
-                return SendEvent(n, synchronous);
+                return SendEvent(debugEvent, synchronous);
             }
 
             public bool Enqueue(DebugEngineCallback evt, params ImmediateEvent[] relatedEvents)

@@ -38,9 +38,9 @@ namespace VisualGDB
                 this.process = process;
             }
 
-            private bool SendEvent(ProgramScopedEvent n, bool synchronous = false)
+            private bool SendEvent(ProgramScopedEvent debugEvent, bool synchronous = false)
             {
-                return this.engine.SendDebugEvent(n, synchronous);
+                return this.engine.SendDebugEvent(debugEvent, synchronous);
             }
 
             public void AttachSession(DebugSessionWrapper session)

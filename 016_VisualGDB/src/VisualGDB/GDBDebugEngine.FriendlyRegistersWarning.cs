@@ -16,7 +16,7 @@ namespace VisualGDB
             Timer timer;
             const int interval = 1000;
 
-            public void ClearPending(object s, EventArgs e)
+            public void ClearPending(object sender, EventArgs e)
             {
                 queryIsActive = false;
             }

@@ -91,20 +91,20 @@ namespace VisualGDB
 
             class BusyScope : IDisposable
             {
-                ThreadWindowRefresher c;
+                ThreadWindowRefresher refresher;
 
-                public BusyScope(ThreadWindowRefresher c)
+                public BusyScope(ThreadWindowRefresher refresher)
                 {
-                    this.c = c;
-                    Interlocked.Increment(ref this.c.timerSuspended);
+                    this.refresher = refresher;
+                    Interlocked.Increment(ref this.refresher.timerSuspended);
                 }
 
                 public void Dispose()
                 {
                     // The end time is written before the count drops, so CanUpdateInPlace cannot
                     // see zero together with an old end time.
-                    this.c.previousTimerStopTime = DateTime.Now;
-                    Interlocked.Decrement(ref this.c.timerSuspended);
+                    this.refresher.previousTimerStopTime = DateTime.Now;
+                    Interlocked.Decrement(ref this.refresher.timerSuspended);
                 }
             }
         }

@@ -509,9 +509,9 @@ namespace VisualGDB
         /// Static and given copies of the host and session, because the fields have already been
         /// set to null by the time this runs, possibly on another thread.
         /// </summary>
-        static void DetachFromSession(bool synchronous, StopKind stopKind, DebugSessionHost host, DebugSessionWrapper s)
+        static void DetachFromSession(bool synchronous, StopKind stopKind, DebugSessionHost host, DebugSessionWrapper session)
         {
-            var sessionCopy = s;
+            var sessionCopy = session;
 
             host?.DetachSession(synchronous);
             // Only StopKind.Forced asks the session to stop forcibly.
@@ -653,11 +653,11 @@ namespace VisualGDB
             }
         }
 
-        public void StepSession(GdbDebugger.StepKind t, int index, int mode)
+        public void StepSession(GdbDebugger.StepKind stepKind, int index, int mode)
         {
             try
             {
-                this.session.Step(t, index);
+                this.session.Step(stepKind, index);
             }
             catch (Exception ex)
             {
