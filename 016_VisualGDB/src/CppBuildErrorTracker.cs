@@ -41,14 +41,14 @@ public class CppBuildErrorTracker : ErrorSetProvider
 	/// </summary>
 	Dictionary<string, EditableDocument> pendingDocuments=new Dictionary<string, EditableDocument>(StringComparer.OrdinalIgnoreCase);
 	internal readonly ChangesetAdornmentProvider changesetAdorner;
-	internal CppBuildErrorTracker(VisualGDBPackageCommon vdb,AddIn vAssist)
+	internal CppBuildErrorTracker(VisualGDBPackageCommon vdb,AddIn addIn)
 	{
-		this.addIn=vAssist;
+		this.addIn=addIn;
 		// Created before the language-service check, so the field is set even though the
 		// constructor may still throw.
 		backgroundScan=new BackgroundScanAction(this);
 		this.cppService=vdb.GetCppLanguageServiceInstance();
-		this.serviceProvider=new Microsoft.VisualStudio.Shell.ServiceProvider((Microsoft.VisualStudio.OLE.Interop.IServiceProvider)vAssist.Dte2);
+		this.serviceProvider=new Microsoft.VisualStudio.Shell.ServiceProvider((Microsoft.VisualStudio.OLE.Interop.IServiceProvider)addIn.Dte2);
 		// Every later service lookup goes through the language service, so construction fails
 		// early when it has no host.
 		if(this.cppService?.InnerHost==null)
@@ -56,18 +56,18 @@ public class CppBuildErrorTracker : ErrorSetProvider
 
 		this.colorManager=new PromptTagColorManager();
 		this.Package=vdb;
-		this.Dte=vAssist.Dte2;
+		this.Dte=addIn.Dte2;
 		this.componentModel=this.cppService.GetService<Microsoft.VisualStudio.ComponentModelHost.SComponentModel,Microsoft.VisualStudio.ComponentModelHost.IComponentModel>();
 		
 		this.editorAdapters = this.componentModel.GetService<Microsoft.VisualStudio.Editor.IVsEditorAdaptersFactoryService>()??throw new Exception("Failed to query IVsEditorAdaptersFactoryService");
 		this.undoHistoryRegistry=this.componentModel.GetService<Microsoft.VisualStudio.Text.Operations.ITextUndoHistoryRegistry>();
 		// The listener receives this tracker through SetHost, so it can report closed views back
 		// to HandleViewClosed.
-		EditorViewListener f2=this.componentModel.GetService<EditorViewListener>();
-		if(f2==null)
+		EditorViewListener viewListener=this.componentModel.GetService<EditorViewListener>();
+		if(viewListener==null)
 			throw new Exception("Missing TextView listener");
 		this.changesetAdorner=this.componentModel.GetService<ChangesetAdornmentProvider>()??throw new Exception("Missing changeset adorner");
-		f2.SetHost(this);
+		viewListener.SetHost(this);
 		// The adorner reads its review preferences from this property; it must be set here, before
 		// any change session starts.
 		this.changesetAdorner.ReviewPreferences=AppHost.GetDiagnostics().b<AIEngineVSHost.ChangeReviewPreferences>();
@@ -76,7 +76,7 @@ public class CppBuildErrorTracker : ErrorSetProvider
 		vdb.ProjectLoadMonitor.BuildFinished+=OnProjectLoadMonitorUpdated;
 	}
 
-	private void OnKeyPress(object s, VisualGdbLanguageService.StatementKeyEventArgs e)
+	private void OnKeyPress(object sender, VisualGdbLanguageService.StatementKeyEventArgs e)
 	{
 		if (e.KeyCode == PortableKeyCode.Return)
 		{
@@ -146,58 +146,58 @@ public class CppBuildErrorTracker : ErrorSetProvider
 	{
 		// The project is resolved from the full path, and it may be null for files outside any
 		// project.
-		var p=cppService.InnerHost.FindProjectForSourceFile(DocumentPathHelper.GetFullPath(file));
-		p?.FlushUnsavedContents();
+		var project=cppService.InnerHost.FindProjectForSourceFile(DocumentPathHelper.GetFullPath(file));
+		project?.FlushUnsavedContents();
 		var fileName=DocumentPathHelper.GetFullPath(file);
 
-		EditorContext f=null;
+		EditorContext editorContext=null;
 
 		DocumentContent semanticOutline=null;
 
 		// When the file is open, the outline uses the editor buffer's text, which can hold unsaved
 		// edits, rather than the file on disk.
 		if (Microsoft.VisualStudio.Shell.VsShellUtilities.IsDocumentOpen(serviceProvider, fileName, Guid.Empty, out _, 
-			out _, out IVsWindowFrame fr))
+			out _, out IVsWindowFrame frame))
 		{
-			var pointer = Microsoft.VisualStudio.Shell.VsShellUtilities.GetTextView(fr);
-			Microsoft.VisualStudio.TextManager.Interop.IVsTextLines fi = null;
-			pointer?.GetBuffer(out fi );
-			var fa=new ReflectedPropertyAccessor(fi).ReadProperty(typeof(CodeSource)) as CodeSource;
-			if(fa!=null)
-				f=(fa.Host?.Navigation as EditorContext);
-			var tx=fi==null ? null : VsTextExtensions.GetText(fi, SourceRange.EntireDocument, false);
-			if(tx!=null)
-				semanticOutline=new DocumentContent(tx);
+			var pointer = Microsoft.VisualStudio.Shell.VsShellUtilities.GetTextView(frame);
+			Microsoft.VisualStudio.TextManager.Interop.IVsTextLines textLines = null;
+			pointer?.GetBuffer(out textLines );
+			var codeSource=new ReflectedPropertyAccessor(textLines).ReadProperty(typeof(CodeSource)) as CodeSource;
+			if(codeSource!=null)
+				editorContext=(codeSource.Host?.Navigation as EditorContext);
+			var text=textLines==null ? null : VsTextExtensions.GetText(textLines, SourceRange.EntireDocument, false);
+			if(text!=null)
+				semanticOutline=new DocumentContent(text);
 		}
 
-		var fx = new OutlineContext(file, f, relative_to_file);
+		var outlineContext = new OutlineContext(file, editorContext, relative_to_file);
 		// Text source order: open editor buffer, then the project's copy, then a disk read. The
 		// disk read throws if the file is missing.
-		var ta = semanticOutline??((p?.ReadSourceText(fileName) is SourceText projectText ? new DocumentContent(projectText.Text) : null) ?? new DocumentContent(System.IO.File.ReadAllText(fileName)));
+		var content = semanticOutline??((project?.ReadSourceText(fileName) is SourceText projectText ? new DocumentContent(projectText.Text) : null) ?? new DocumentContent(System.IO.File.ReadAllText(fileName)));
 
 		// The editor keeps no outline of its own: the source computes it with the parser.
 		WrappedSemanticOutline outline = null;
-		return new SemanticOutlineSource(fx, this.cppService.InnerService.OutlineParser,ta , p, outline);
+		return new SemanticOutlineSource(outlineContext, this.cppService.InnerService.OutlineParser,content , project, outline);
 	}
 	
-	internal OpenResult CreateDocumentHandle(DocumentPath doc_path, CreateOptions monitor, Placement pc)
+	internal OpenResult CreateDocumentHandle(DocumentPath doc_path, CreateOptions options, Placement placement)
 	{
 		string fileName=DocumentPathHelper.GetFullPath(doc_path);
 
-		Microsoft.VisualStudio.Text.Editor.IWpfTextView wt=null;
+		Microsoft.VisualStudio.Text.Editor.IWpfTextView textView=null;
 		if (Microsoft.VisualStudio.Shell.VsShellUtilities.IsDocumentOpen(serviceProvider, fileName, Guid.Empty, 
-			out _, out _, out var fr))
+			out _, out _, out var frame))
 		{
-			var pointer = Microsoft.VisualStudio.Shell.VsShellUtilities.GetTextView(fr);
-			wt = editorAdapters.GetWpfTextView(pointer);
+			var pointer = Microsoft.VisualStudio.Shell.VsShellUtilities.GetTextView(frame);
+			textView = editorAdapters.GetWpfTextView(pointer);
 		}
 		
 		// Documents without an open view are remembered by full path so that a later view can be
 		// attached to them.
-		var ap = new EditableDocument(this, doc_path, monitor, pc, wt);
-		if(wt == null)
-			pendingDocuments[fileName]=ap;
-		return ap;
+		var document = new EditableDocument(this, doc_path, options, placement, textView);
+		if(textView == null)
+			pendingDocuments[fileName]=document;
+		return document;
 	}
 	
 	/// <summary>
@@ -207,16 +207,16 @@ public class CppBuildErrorTracker : ErrorSetProvider
 	{
 		pendingDocuments.Remove(DocumentPathHelper.GetFullPath(path));
 	}
-	internal void HandleViewClosed(IWpfTextView wt)
+	internal void HandleViewClosed(IWpfTextView textView)
 	{
-		Microsoft.VisualStudio.Text.ITextDocument td;
-		if(((Microsoft.VisualStudio.Utilities.IPropertyOwner)wt.TextBuffer).Properties.TryGetProperty(typeof(Microsoft.VisualStudio.Text.ITextDocument), out
-				td))
+		Microsoft.VisualStudio.Text.ITextDocument document;
+		if(((Microsoft.VisualStudio.Utilities.IPropertyOwner)textView.TextBuffer).Properties.TryGetProperty(typeof(Microsoft.VisualStudio.Text.ITextDocument), out
+				document))
 		{
 			// The lookup uses the buffer's FilePath as it stands, so it only finds a match when
 			// that path is in the same full form the map was filled with.
-			if (td?.FilePath is string p && pendingDocuments.TryGetValue(p,out var ap))
-				ap.SetTextView(wt);
+			if (document?.FilePath is string filePath && pendingDocuments.TryGetValue(filePath,out var pendingDocument))
+				pendingDocument.SetTextView(textView);
 		}
 		
 	}
@@ -237,14 +237,14 @@ public class CppBuildErrorTracker : ErrorSetProvider
 			(this, item?.PrimaryLocation ?? SourceCoordinates.Invalid, buffer);
 	}
 
-	public CodeTrimmingSettings CreateTrimmingSettings(PreferencesBase<AIEditingPreferences> ch)
+	public CodeTrimmingSettings CreateTrimmingSettings(PreferencesBase<AIEditingPreferences> preferences)
 	{
 		// The size limit and excluded symbols come from global settings, but skipping well-known
 		// files comes from the preferences passed in.
-		var s = AppHost.ActionRunner.Settings;
+		var settings = AppHost.ActionRunner.Settings;
 		// ExcludedSymbols is split on ';'. If it is null, IgnoredSymbolSpecifiers is null too.
-		return new CodeTrimmingSettings {SnippetSizeLimit = s.AI.CodeSizeLimitPerRequest,
-			IgnoredSymbolSpecifiers = s.AI.ExcludedSymbols?.Split(';'), IgnoreSymbolsFromSystemDirectories = ((IPreferencesSource<AIEditingPreferences>)ch).CurrentPreferences.SkipWellKnownFiles
+		return new CodeTrimmingSettings {SnippetSizeLimit = settings.AI.CodeSizeLimitPerRequest,
+			IgnoredSymbolSpecifiers = settings.AI.ExcludedSymbols?.Split(';'), IgnoreSymbolsFromSystemDirectories = ((IPreferencesSource<AIEditingPreferences>)preferences).CurrentPreferences.SkipWellKnownFiles
 			};
 	}
 
@@ -368,11 +368,11 @@ public class CppBuildErrorTracker : ErrorSetProvider
 				var msgs=new List<ActionableReference>();
 				// Covers every file in every project, not just one path. A file that throws is
 				// skipped so that the rest are still reported.
-				foreach(var p in owner.cppService.InnerService.GetProjects().SelectMany(project=>project.ActiveFilesSnapshot))
+				foreach(var file in owner.cppService.InnerService.GetProjects().SelectMany(project=>project.ActiveFilesSnapshot))
 				{
 					try
 					{
-						var current = CollectReferences(p);
+						var current = CollectReferences(file);
 						msgs.AddRange(current);
 					}
 					catch
@@ -386,11 +386,11 @@ public class CppBuildErrorTracker : ErrorSetProvider
 		}
 		public bool IsSelectable => false;
 
-		public static ActionableReference[] CollectReferences(EditorContext p)
+		public static ActionableReference[] CollectReferences(EditorContext editorContext)
 		{
 			// The file's last parse errors (EditorContext.GetParseErrors), those of the file itself.
-			return p.GetParseErrors().EnsureNotNull()
-				.ArrayWhere(it => NativePath.ArePathsEqual(it.FilePath, p.FilePath));
+			return editorContext.GetParseErrors().EnsureNotNull()
+				.ArrayWhere(it => NativePath.ArePathsEqual(it.FilePath, editorContext.FilePath));
 		}
 	}
 }
