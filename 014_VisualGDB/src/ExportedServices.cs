@@ -151,16 +151,16 @@ class MakeConfiguration : VcConfigurationWrapper, IMakeConfiguration
 	/// Copies settings from another makefile configuration when one is given. ForcedIncludes is not
 	/// part of the copy.
 	/// </summary>
-	public MakeConfiguration(VCConfiguration config, IMakeConfiguration c) : this(config)
+	public MakeConfiguration(VCConfiguration config, IMakeConfiguration source) : this(config)
 	{
-		if(c != null)
+		if(source != null)
 		{
-			BuildCommand = c.BuildCommand;
-			RebuildCommandLine = c.RebuildCommandLine;
-			CleanCommand = c.CleanCommand;
-			MainExecutable = c.MainExecutable;
-			IncludePaths = c.IncludePaths;
-			PreprocessorDefinitions = c.PreprocessorDefinitions;
+			BuildCommand = source.BuildCommand;
+			RebuildCommandLine = source.RebuildCommandLine;
+			CleanCommand = source.CleanCommand;
+			MainExecutable = source.MainExecutable;
+			IncludePaths = source.IncludePaths;
+			PreprocessorDefinitions = source.PreprocessorDefinitions;
 		}
 	}
 

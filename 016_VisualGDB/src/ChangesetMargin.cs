@@ -109,11 +109,11 @@ class ScrollBarOverlayElement : FrameworkElement
 	{
 		// Blocks are laid out against the current pixel height and line count on every render, so
 		// a resize or a line count change only needs a new render.
-		var h = model.GetHighlightBlocks((int)ActualHeight, lineCountProvider(), theme);
+		var blocks = model.GetHighlightBlocks((int)ActualHeight, lineCountProvider(), theme);
 		int width = (int)ActualWidth;
-		foreach (var b in h.EnsureNotNull())
+		foreach (var block in blocks.EnsureNotNull())
 		{
-			AdvancedScrollBar.DrawOverlayBlock(drawingContext, new Rect(0, b.Start, width, b.Length), b.Attributes);
+			AdvancedScrollBar.DrawOverlayBlock(drawingContext, new Rect(0, block.Start, width, block.Length), block.Attributes);
 		}
 
 		base.OnRender(drawingContext);

@@ -36,9 +36,9 @@ class ClipboardRingForm : DialogBase
         DisplayItemsFuzzy(null);
     }
 
-    protected override void OnShown(EventArgs a)
+    protected override void OnShown(EventArgs e)
     {
-        base.OnShown(a);
+        base.OnShown(e);
         txtFilter.Focus();
     }
 

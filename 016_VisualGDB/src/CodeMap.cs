@@ -140,10 +140,10 @@ class CodeMapView2 : ICodeMapWindow
         // The search writes into a copy of the graph, not the live document, so a background
         // thread never touches the displayed graph. The selection is mapped to the copy's nodes by
         // id. The results reach the window only through MergeIntoView.
-        var g = Document.Graph.Copy();
+        var graph = Document.Graph.Copy();
 
-        var nodes = (from n in Document.Selection where n is GraphNode select (ICodeMapNode)new CodeMapNode(g.Nodes.Get((n as GraphNode).Id))).ToArray();
-        return new CodeMapSearchResult(this, g, nodes);
+        var nodes = (from n in Document.Selection where n is GraphNode select (ICodeMapNode)new CodeMapNode(graph.Nodes.Get((n as GraphNode).Id))).ToArray();
+        return new CodeMapSearchResult(this, graph, nodes);
     }
 
     public ICodeMapNode[] SelectedNodes

@@ -93,10 +93,10 @@ internal static class ProjectWizardHelper
 		{
 			// A null Item or a Tag that is not a Guid means the dialog was cancelled, and nothing
 			// further happens.
-			object o3 = res.Item?.Tag;
-			if (o3 is Guid)
+			object tag = res.Item?.Tag;
+			if (tag is Guid)
 			{
-				Guid rclsid = (Guid)o3;
+				Guid rclsid = (Guid)tag;
 				Guid pIID = typeof(IDTWizard).GUID;
 				wizard = (IDTWizard)((Package)pkg).CreateInstance(ref rclsid, ref pIID, typeof(IDTWizard));
 				object dir; pkg.GetService<SVsShell, IVsShell>().GetProperty((int)__VSSPROPID.VSSPROPID_InstallDirectory, out dir);

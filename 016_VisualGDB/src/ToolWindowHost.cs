@@ -64,11 +64,11 @@ public partial class ToolWindowHost<TControl>: ContentControl, IToolWindowBase, 
 	{
 		if (InnerControl != null)
 			return;
-		var c = _ControlFactory();
-		if (c == null)
+		var control = _ControlFactory();
+		if (control == null)
 			throw new Exception("Failed to create inner control");
 
-		InnerControl = c;
+		InnerControl = control;
 		// Subscribe only after assignment so OnInnerTitleChanged can read InnerControl.Name.
 		InnerControl.TitleChanged += OnInnerTitleChanged;
 

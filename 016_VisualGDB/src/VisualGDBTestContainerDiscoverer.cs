@@ -35,11 +35,11 @@ public class VisualGDBTestContainerDiscoverer : ITestContainerDiscoverer
 			_testFileTimestamps = testSetFiles.EnsureNotNull().Where(f => File.Exists(f)).Select(LastWriteTime).ToArray();
 		}
 
-		private static DateTime LastWriteTime(string f)
+		private static DateTime LastWriteTime(string path)
 		{
 			try
 			{
-				return File.GetLastWriteTime(f);
+				return File.GetLastWriteTime(path);
 			}
 			catch
 			{
@@ -192,14 +192,14 @@ public class VisualGDBTestContainerDiscoverer : ITestContainerDiscoverer
 		}
 	}
 
-	static bool IsGeneratedViaVisualGDB(IDELevelProjectInfoForDebugging x)
+	static bool IsGeneratedViaVisualGDB(IDELevelProjectInfoForDebugging project)
 	{
-		if (x == null)
+		if (project == null)
 			return false;
-		if (x.TargetPath == null)
-			if ((x.DependentArtifacts?.Count ?? 0) == 0)
-				if (x.CMakeInfo == null)
-					return (x.ExtraProjectVariables?.Entries?.Length ?? 0) != 0;
+		if (project.TargetPath == null)
+			if ((project.DependentArtifacts?.Count ?? 0) == 0)
+				if (project.CMakeInfo == null)
+					return (project.ExtraProjectVariables?.Entries?.Length ?? 0) != 0;
 		return true;
 	}
 

@@ -26,16 +26,16 @@ public static class VsTextExtensions
     /// Converts the text span to inclusive-start and exclusive-end coordinates before comparing,
     /// matching how SourceRange is built below.
     /// </summary>
-    public static SourceCoordinates.SpanComparisonResult CompareWithSpan(this SourceCoordinates c, TextSpan range)
+    public static SourceCoordinates.SpanComparisonResult CompareWithSpan(this SourceCoordinates position, TextSpan range)
     {
         var start = new SourceCoordinates(range.iStartLine, range.iStartIndex);
         var end = new SourceCoordinates(range.iEndLine, range.iEndIndex);
-        return c.CompareWithTextSpan(start, end);
+        return position.CompareWithTextSpan(start, end);
     }
 
-    public static TextSpan ToTextSpan(this SourceRange re)
+    public static TextSpan ToTextSpan(this SourceRange range)
     {
-        return new TextSpan() {iStartLine = re.InclusiveStart.Line, iStartIndex = re.InclusiveStart.CharOffset, iEndLine = re.ExclusiveEnd.Line, iEndIndex = re.ExclusiveEnd.CharOffset};
+        return new TextSpan() {iStartLine = range.InclusiveStart.Line, iStartIndex = range.InclusiveStart.CharOffset, iEndLine = range.ExclusiveEnd.Line, iEndIndex = range.ExclusiveEnd.CharOffset};
     }
 
     public static SourceRange ToSourceRange(this TextSpan sp)
