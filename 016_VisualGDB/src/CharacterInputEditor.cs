@@ -16,7 +16,7 @@ class CharacterInputEditor : CompletionSession2
     private readonly CodeSource _view;
     private readonly IVsTextView _textView;
 
-    public CharacterInputEditor(CodeSource view, IVsTextView textView, CompletionSearcher buffer, EditorView parser, SourceCoordinates p, string originalText, int parseID, bool syntaxHighlighting, char defaultInitialChar) : base(buffer?.Items, parser, p, originalText, parseID, syntaxHighlighting, defaultInitialChar)
+    public CharacterInputEditor(CodeSource view, IVsTextView textView, CompletionSearcher buffer, EditorView parser, SourceCoordinates position, string originalText, int parseID, bool syntaxHighlighting, char defaultInitialChar) : base(buffer?.Items, parser, position, originalText, parseID, syntaxHighlighting, defaultInitialChar)
     {
         _view = view;
         _textView = textView;

@@ -81,10 +81,10 @@ internal class CodeAuthoringScope : Microsoft.VisualStudio.Package.AuthoringScop
         /// On the last line that call fails and the point of the requested character is kept. The
         /// point is then changed from view client coordinates to screen coordinates.
         /// </summary>
-        public Dravidor.Editor.DataModel.EditorPoint GetPopupLocation(ZalmeZa.Editor.Coordinates.SourceCoordinates x)
+        public Dravidor.Editor.DataModel.EditorPoint GetPopupLocation(ZalmeZa.Editor.Coordinates.SourceCoordinates position)
         {
-            int line = x.Line;
-            int ch = x.CharOffset;
+            int line = position.Line;
+            int ch = position.CharOffset;
             var lp = new Microsoft.VisualStudio.OLE.Interop.POINT[1];
             Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(View.GetPointOfLineColumn(line, ch, lp));
             var pt = new Dravidor.Editor.DataModel.EditorPoint { X = lp[0].x, Y = lp[0].y };
@@ -111,13 +111,13 @@ internal class CodeAuthoringScope : Microsoft.VisualStudio.Package.AuthoringScop
     /// Opens the target file itself, then always throws OperationCanceledException instead of
     /// returning a text span. It returns null only when no symbols are available.
     /// </summary>
-    public override string Goto(Microsoft.VisualStudio.VSConstants.VSStd97CmdID v, Microsoft.VisualStudio.TextManager.Interop.IVsTextView tv, int line, int ch, out Microsoft.VisualStudio.TextManager.Interop.TextSpan span)
+    public override string Goto(Microsoft.VisualStudio.VSConstants.VSStd97CmdID cmd, Microsoft.VisualStudio.TextManager.Interop.IVsTextView tv, int line, int ch, out Microsoft.VisualStudio.TextManager.Interop.TextSpan span)
     {
         span = default(Microsoft.VisualStudio.TextManager.Interop.TextSpan);
         if (LanguageContext.Symbols == null)
             return null;
 
-        var param = new CodeAuthoringScope.GoToRequest(service, TokenConversions.ToCommandKind(v), tv, line, ch);
+        var param = new CodeAuthoringScope.GoToRequest(service, TokenConversions.ToCommandKind(cmd), tv, line, ch);
         var result = LanguageContext.Symbols.GetDefinition(param);
 
         if (result.DestinationFile != null)

@@ -492,11 +492,11 @@ public class CodeMapController : ICodeMapProvider, IGraphDocumentNotify
     /// <summary>
     /// A null node, or one with none of the three known categories, is Other.
     /// </summary>
-    internal static CodeMapNodeType GetNodeCategory(GraphNode n)
+    internal static CodeMapNodeType GetNodeCategory(GraphNode node)
     {
-        if (n == null)
+        if (node == null)
             return CodeMapNodeType.Unknown;
-        foreach (var c in n.Categories)
+        foreach (var c in node.Categories)
         {
             if (c.Id == NodeCategories.Method.Id)
                 return CodeMapNodeType.Method;
@@ -755,11 +755,11 @@ public class CodeMapController : ICodeMapProvider, IGraphDocumentNotify
             private ICodeMapCommand m_hint;
             private readonly CodeMapView2 m_Window;
 
-            public CodeMapSubMenuCommand(CommandID id, CodeMapView2 w, ICodeMapCommand hint)
+            public CodeMapSubMenuCommand(CommandID id, CodeMapView2 view, ICodeMapCommand hint)
                 : base(new EventHandler(OnClick), id)
             {
                 m_hint = hint;
-                m_Window = w;
+                m_Window = view;
             }
 
             static void OnClick(object sender, EventArgs e)

@@ -18,9 +18,9 @@ internal class ProjectLocator
 	/// <summary>
 	/// Depth-first search through nested solution folders for a project with the given unique name.
 	/// </summary>
-	static Project FindSubProject(Project p, string uniqueName)
+	static Project FindSubProject(Project project, string uniqueName)
 	{
-		foreach (EnvDTE.ProjectItem item in p.ProjectItems)
+		foreach (EnvDTE.ProjectItem item in project.ProjectItems)
 		{
 			if (item.Object is Project)
 			{
@@ -346,22 +346,22 @@ internal class ProjectLocator
 		return null;
 	}
 
-	public static Project FindProjectRecursive(DTE context, Project p, Func<Project, bool> predicate)
+	public static Project FindProjectRecursive(DTE context, Project project, Func<Project, bool> predicate)
 	{
 		// Exceptions from the predicate count as no match, and the search goes on.
 		try
 		{
-			if (predicate(p))
-				return p;
+			if (predicate(project))
+				return project;
 		}
 		catch
 		{
 		}
 
 		// Only solution folders are descended into; ordinary projects' items are not searched.
-		if (p.Kind.Equals(SolutionFolderKind, StringComparison.OrdinalIgnoreCase))
+		if (project.Kind.Equals(SolutionFolderKind, StringComparison.OrdinalIgnoreCase))
 		{
-			foreach (EnvDTE.ProjectItem item in p.ProjectItems)
+			foreach (EnvDTE.ProjectItem item in project.ProjectItems)
 			{
 				if (item.Object is Project)
 				{
@@ -486,11 +486,11 @@ internal class ProjectLocator
 		return null;
     }
 
-	static string GetProjectOutput(Project p, string configuration)
+	static string GetProjectOutput(Project dteProject, string configuration)
 	{
 		try
 		{
-			var project = VcProjectFactory.WrapProject(p.DTE.Solution, p);
+			var project = VcProjectFactory.WrapProject(dteProject.DTE.Solution, dteProject);
 			// First throws when no configuration has this "Config|Platform" name; the outer catch
 			// then returns null.
 			var config = project?.Configurations.First(c => c.NameIncludingPlatform == configuration);
@@ -504,7 +504,7 @@ internal class ProjectLocator
 			if (!string.IsNullOrEmpty(settingsPath))
 			{
 				if (!System.IO.Path.IsPathRooted(settingsPath))
-					settingsPath = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(p.FullName), settingsPath);
+					settingsPath = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(dteProject.FullName), settingsPath);
 
 				return settingsPath;
 			}

@@ -100,9 +100,9 @@ public static partial class TextLinesExtensions
 		}
 	}
 
-	public static TextSpan ToTextSpan(this SourceCoordinates c)
+	public static TextSpan ToTextSpan(this SourceCoordinates position)
 	{
-		return new TextSpan { iStartLine = c.Line, iEndLine = c.Line, iStartIndex = c.CharOffset, iEndIndex = c.CharOffset };
+		return new TextSpan { iStartLine = position.Line, iEndLine = position.Line, iStartIndex = position.CharOffset, iEndIndex = position.CharOffset };
 	}
 }
 #pragma warning restore

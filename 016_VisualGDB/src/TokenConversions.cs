@@ -230,16 +230,16 @@ public static class TokenConversions
     /// </summary>
     /// <param name="r">The source range.</param>
     /// <returns></returns>
-    public static Microsoft.VisualStudio.TextManager.Interop.TextSpan SourceRangeToTextSpan(SourceRange r)
+    public static Microsoft.VisualStudio.TextManager.Interop.TextSpan SourceRangeToTextSpan(SourceRange range)
     {
         // The exclusive end maps straight onto the VS end index, so both sides treat the end
         // column as exclusive.
         return new Microsoft.VisualStudio.TextManager.Interop.TextSpan
         {
-            iEndIndex = r.ExclusiveEnd.CharOffset,
-            iEndLine = r.ExclusiveEnd.Line,
-            iStartIndex = r.InclusiveStart.CharOffset,
-            iStartLine = r.InclusiveStart.Line,
+            iEndIndex = range.ExclusiveEnd.CharOffset,
+            iEndLine = range.ExclusiveEnd.Line,
+            iStartIndex = range.InclusiveStart.CharOffset,
+            iStartLine = range.InclusiveStart.Line,
         };
     }
 
@@ -248,13 +248,13 @@ public static class TokenConversions
     /// </summary>
     /// <param name="r">The source ranges.</param>
     /// <returns></returns>
-    public static Microsoft.VisualStudio.TextManager.Interop.TextSpan[] SourceRangesToTextSpans(SourceRange[] r)
+    public static Microsoft.VisualStudio.TextManager.Interop.TextSpan[] SourceRangesToTextSpans(SourceRange[] ranges)
     {
         // The result has the same length and order as the input; a null array throws.
-        Microsoft.VisualStudio.TextManager.Interop.TextSpan[] result = new Microsoft.VisualStudio.TextManager.Interop.TextSpan[r.Length];
+        Microsoft.VisualStudio.TextManager.Interop.TextSpan[] result = new Microsoft.VisualStudio.TextManager.Interop.TextSpan[ranges.Length];
         for (int i = 0; i < result.Length; i++)
         {
-            result[i] = SourceRangeToTextSpan(r[i]);
+            result[i] = SourceRangeToTextSpan(ranges[i]);
         }
         return result;
     }

@@ -8,16 +8,16 @@ public static class VsTextExtensions
     /// <summary>
     /// Reads every line without its line break; an empty buffer yields an empty array.
     /// </summary>
-    public static string[] ReadAllLines(this IVsTextLines t)
+    public static string[] ReadAllLines(this IVsTextLines textLines)
     {
         int lines;
-        ErrorHandler.ThrowOnFailure(t.GetLineCount(out lines));
+        ErrorHandler.ThrowOnFailure(textLines.GetLineCount(out lines));
         string[] res = new string[lines];
         for (int i = 0; i < lines; i++)
         {
             int len;
-            ErrorHandler.ThrowOnFailure(t.GetLengthOfLine(i, out len));
-            ErrorHandler.ThrowOnFailure(t.GetLineText(i, 0, i, len, out res[i]));
+            ErrorHandler.ThrowOnFailure(textLines.GetLengthOfLine(i, out len));
+            ErrorHandler.ThrowOnFailure(textLines.GetLineText(i, 0, i, len, out res[i]));
         }
         return res;
     }

@@ -1291,10 +1291,10 @@ namespace CppLanguageService
 			{
 				public EntityReferences Refs;
 
-				public EntityWrapper(EntityReferences r, ILanguageServiceImageList imageList)
+				public EntityWrapper(EntityReferences references, ILanguageServiceImageList imageList)
 				{
-					Refs = r;
-					System.Drawing.Image bitmap = imageList.ToWinformsBitmap(r.Entity.Kind);
+					Refs = references;
+					System.Drawing.Image bitmap = imageList.ToWinformsBitmap(references.Entity.Kind);
 					Icon = bitmap == null ? null : WPFTools.ToWPFImage(bitmap);
 				}
 

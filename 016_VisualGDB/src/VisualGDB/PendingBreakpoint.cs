@@ -40,9 +40,9 @@ namespace VisualGDB
         /// unmanaged members of the location on every path, including failures, so callers must not
         /// use them afterwards.
         /// </summary>
-        internal static BindLocation CreateLocation(BP_REQUEST_INFO r, DebugSessionWrapper session)
+        internal static BindLocation CreateLocation(BP_REQUEST_INFO request, DebugSessionWrapper session)
         {
-            var loc = r.bpLocation;
+            var loc = request.bpLocation;
 
             try
             {

@@ -35,15 +35,15 @@ namespace VisualGDB.Editors
 		{
 			if (clsid != Guid.Empty)
 			{
-				IntPtr a;
-				Guid r = typeof(_Iface).GUID;
+				IntPtr punkOut;
+				Guid iid = typeof(_Iface).GUID;
 
-				if (ErrorHandler.Succeeded(localRegistry.CreateInstance(clsid, null, ref r, (uint)CLSCTX.CLSCTX_INPROC_SERVER, out a)))
+				if (ErrorHandler.Succeeded(localRegistry.CreateInstance(clsid, null, ref iid, (uint)CLSCTX.CLSCTX_INPROC_SERVER, out punkOut)))
 				{
 					// The marshalled object keeps its own reference, so the raw pointer from
 					// CreateInstance is released in every case.
-					try { return Marshal.GetObjectForIUnknown(a) as _Iface; }
-					finally { Marshal.Release(a); }
+					try { return Marshal.GetObjectForIUnknown(punkOut) as _Iface; }
+					finally { Marshal.Release(punkOut); }
 				}
 			}
 
