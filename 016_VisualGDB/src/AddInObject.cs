@@ -986,8 +986,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             {
                 // Returns an empty array instead of null when there is no active context, settings
                 // or suggestion list.
-                object[] result = GetLaunchSettings()?.Settings?.ProgramArgumentsSuggestions?.ToArray();
-                return result ?? new object[0];
+                return GetLaunchSettings()?.Settings?.ProgramArgumentsSuggestions?.ToArray() ?? new object[0];
             }
         }
         

@@ -307,8 +307,7 @@ class CodeMapSearchResult : IOwnedCodeMapTransaction
 
     public ICodeMapNode[] GetAllGraphNodes()
     {
-        ICodeMapNode[] nodes = (from n in m_newNodes.Nodes select new CodeMapNode(n)).ToArray();
-        return nodes;
+        return (from n in m_newNodes.Nodes select new CodeMapNode(n)).ToArray();
     }
 }
 

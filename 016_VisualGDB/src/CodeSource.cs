@@ -598,8 +598,7 @@ internal class CodeSource : Source, GalleRio.IUniversalSmartTagBackendClient
         }
         int iState;
         // If the buffer does not expose color state, or the call fails, state 0 is returned.
-        int result = ((!ErrorHandler.Failed(pIVsTextColorState.GetColorStateAtStartOfLine(line, out iState))) ? iState : 0);
-        return result;
+        return (!ErrorHandler.Failed(pIVsTextColorState.GetColorStateAtStartOfLine(line, out iState))) ? iState : 0;
     }
 
     public override MethodData CreateMethodData()

@@ -372,8 +372,7 @@ public class CppBuildErrorTracker : ErrorSetProvider
 				{
 					try
 					{
-						var current = CollectReferences(file);
-						msgs.AddRange(current);
+						msgs.AddRange(CollectReferences(file));
 					}
 					catch
 					{

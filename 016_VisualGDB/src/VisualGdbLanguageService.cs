@@ -833,8 +833,7 @@ internal class VisualGdbLanguageService : LanguageService, IServiceHost, IVsImme
         get
         {
             // Returns a snapshot copy, so callers can enumerate it while _SourceTable changes.
-            IDocumentHandle2[] result = _SourceTable.Values.ToArray();
-            return result;
+            return _SourceTable.Values.ToArray();
         }
     }
 
