@@ -93,7 +93,7 @@ internal class CodeSource : Source, GalleRio.IUniversalSmartTagBackendClient
                     region.dwBehavior = 0u;
                     // Regions whose c flag is false start with state 1 (expanded); the rest start
                     // with state 0.
-                    region.dwState = (uint)((!item.included) ? 1u : 0u);
+                    region.dwState = (!item.included) ? 1u : 0u;
                     region.iType = 1;
                     region.pszBanner = item.collapsed;
                     region.tsHiddenText = VsTextExtensions.ToTextSpan(item.source_range);
@@ -940,7 +940,7 @@ internal class CodeSource : Source, GalleRio.IUniversalSmartTagBackendClient
         {
             NewHiddenRegion region = default(NewHiddenRegion);
             region.dwBehavior = 0u;
-            region.dwState = (uint)((!item.included) ? 1u : 0u);
+            region.dwState = (!item.included) ? 1u : 0u;
             region.iType = 1;
             region.pszBanner = item.collapsed;
             region.tsHiddenText = VsTextExtensions.ToTextSpan(item.source_range);
