@@ -476,8 +476,8 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, IVirtualProj
 
     internal int OpenItemCore(uint itemId, ref Guid LOGICAL_VIEW, IntPtr punkDocDataExisting, ItemOpener.WindowShowMode showBehavior, out IVsWindowFrame ppWindowFrame, ItemOpener.EditorOptions find = null)
     {
-        AnalysisResult zi = GetNodeById(itemId, false);
-        if (zi == null)
+        AnalysisResult node = GetNodeById(itemId, false);
+        if (node == null)
         {
             DocumentRef document = GetItemName(itemId);
             if (document.Path != null)
@@ -490,7 +490,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, IVirtualProj
             return -2147024809;
         }
 
-        DocumentRef itemDocument = zi.GetCanonicalName();
+        DocumentRef itemDocument = node.GetCanonicalName();
         // Only local and remote documents can be opened. Any other kind gives E_INVALIDARG.
         if (itemDocument.Kind != DocumentKind.Local && itemDocument.Kind != DocumentKind.Remote)
         {
