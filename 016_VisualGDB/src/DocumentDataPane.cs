@@ -114,12 +114,12 @@ public abstract class DocumentDataPane : WindowPane, IOleCommandTarget, IVsPersi
 		{
 			// DocumentLoadException is returned as E_FAIL without going to the error reporter; any
 			// other exception is reported first.
-			return -2147467259;
+			return VSConstants.E_FAIL;
 		}
 		catch (System.Exception ex)
 		{
 			ErrorReporter.ReportException(ex);
-			return -2147467259;
+			return VSConstants.E_FAIL;
 		}
 	}
 	

@@ -466,7 +466,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, IVirtualProj
     {
         // Tries the project item first, then the bare document reference. E_INVALIDARG when
         // neither has a path.
-        return (pbstrMkDocument = GetNodeById(itemid, false)?.GetCanonicalName().Path) != null || (pbstrMkDocument = GetItemName(itemid).Path) != null ? 0 : -2147024809;
+        return (pbstrMkDocument = GetNodeById(itemid, false)?.GetCanonicalName().Path) != null || (pbstrMkDocument = GetItemName(itemid).Path) != null ? 0 : VSConstants.E_INVALIDARG;
     }
 
     public int OpenItem(uint itemid, ref Guid LOGICAL_VIEW, IntPtr punkDocDataExisting, out IVsWindowFrame ppWindowFrame)
@@ -487,7 +487,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, IVirtualProj
             }
 
             ppWindowFrame = null;
-            return -2147024809;
+            return VSConstants.E_INVALIDARG;
         }
 
         DocumentRef itemDocument = node.GetCanonicalName();
@@ -495,7 +495,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, IVirtualProj
         if (itemDocument.Kind != DocumentKind.Local && itemDocument.Kind != DocumentKind.Remote)
         {
             ppWindowFrame = null;
-            return -2147024809;
+            return VSConstants.E_INVALIDARG;
         }
 
         ppWindowFrame = documentTracker.OpenDocument(new HierarchyNode2(this, itemId), itemDocument, showBehavior, false, LOGICAL_VIEW, find);
