@@ -227,8 +227,8 @@ internal class CodeSource : Source, GalleRio.IUniversalSmartTagBackendClient
 
     public void CollapseToDefinitions()
     {
-        TextSpan[] array = new TextSpan[1] { GetDocumentSpan() };
-        ErrorHandler.ThrowOnFailure(GetHiddenTextSession().EnumHiddenRegions(1u, (IntPtr)HiddenRegionCookie, array, out IVsEnumHiddenRegions ppenum));
+        TextSpan[] documentSpan = new TextSpan[1] { GetDocumentSpan() };
+        ErrorHandler.ThrowOnFailure(GetHiddenTextSession().EnumHiddenRegions(1u, (IntPtr)HiddenRegionCookie, documentSpan, out IVsEnumHiddenRegions ppenum));
         IVsHiddenRegion[] rgelt = new IVsHiddenRegion[1];
         // All state changes are grouped into one compound action so a single undo restores every
         // region.
@@ -245,9 +245,9 @@ internal class CodeSource : Source, GalleRio.IUniversalSmartTagBackendClient
                 {
                     continue;
                 }
-                TextSpan[] array2 = new TextSpan[1];
-                ErrorHandler.ThrowOnFailure(rgelt[0].GetSpan(array2));
-                if (definitionSpans.Contains(array2[0]))
+                TextSpan[] regionSpan = new TextSpan[1];
+                ErrorHandler.ThrowOnFailure(rgelt[0].GetSpan(regionSpan));
+                if (definitionSpans.Contains(regionSpan[0]))
                 {
                     pdwState ^= 1u;
                     ErrorHandler.ThrowOnFailure(rgelt[0].SetState(pdwState, 0u));
@@ -351,7 +351,7 @@ internal class CodeSource : Source, GalleRio.IUniversalSmartTagBackendClient
         {
             Language?.Configuration2?.DebugLogger?.Log("Preparing for GoTo parsing", Constants.Info);
         }
-        bool flag = false;
+        bool isWordStart = false;
         switch (reason)
         {
             case ParseReason.MemberSelect:
@@ -360,8 +360,8 @@ internal class CodeSource : Source, GalleRio.IUniversalSmartTagBackendClient
             case ParseReason.DisplayMemberList:
                 // Only word starts mark a sink as matching. MemberSelectAndHighlightBraces passes
                 // false so that the typed-character rule in IsWordStart can also apply.
-                flag = IsWordStart(line, col, reason != ParseReason.MemberSelectAndHighlightBraces);
-                if (flag)
+                isWordStart = IsWordStart(line, col, reason != ParseReason.MemberSelectAndHighlightBraces);
+                if (isWordStart)
                 {
                     lastWordLine = line;
                     lastWordColumn = col;
@@ -374,7 +374,7 @@ internal class CodeSource : Source, GalleRio.IUniversalSmartTagBackendClient
                 }
                 break;
         }
-        return new ParseSink(this, reason, line, col, Language.Preferences.MaxErrorMessages, flag);
+        return new ParseSink(this, reason, line, col, Language.Preferences.MaxErrorMessages, isWordStart);
     }
 
     internal bool IsWordStart(int lineNumber, int col, bool strict)
@@ -676,14 +676,14 @@ internal class CodeSource : Source, GalleRio.IUniversalSmartTagBackendClient
             {
                 return;
             }
-            TextSpan[] array = (request.Sink as ParseSink).matchSpans.ToArray();
+            TextSpan[] spans = (request.Sink as ParseSink).matchSpans.ToArray();
             lastBraceMatch = new BraceMatch
             {
-                Spans = array,
+                Spans = spans,
                 Token = request.TokenInfo,
                 Line = request.Line
             };
-            ErrorHandler.ThrowOnFailure(request.View.HighlightMatchingBrace((uint)Language.Preferences.HighlightMatchingBraceFlags, (uint)array.Length, array));
+            ErrorHandler.ThrowOnFailure(request.View.HighlightMatchingBrace((uint)Language.Preferences.HighlightMatchingBraceFlags, (uint)spans.Length, spans));
         }
         catch
         {
@@ -864,16 +864,16 @@ internal class CodeSource : Source, GalleRio.IUniversalSmartTagBackendClient
         }
 
         string line = GetLine(piLine);
-        int num;
+        int indentLength;
         // Counts the leading spaces and tabs on the line, so only the existing indentation is
         // replaced.
-        for (num = 0; num < line.Length && (line[num] == ' ' || line[num] == '\t'); num++)
+        for (indentLength = 0; indentLength < line.Length && (line[indentLength] == ' ' || line[indentLength] == '\t'); indentLength++)
         {
         }
 
-        if (smartIndentation != line.Substring(0, num))
+        if (smartIndentation != line.Substring(0, indentLength))
         {
-            textView.ReplaceTextOnLine(piLine, 0, num, smartIndentation, smartIndentation.Length);
+            textView.ReplaceTextOnLine(piLine, 0, indentLength, smartIndentation, smartIndentation.Length);
         }
 
         if (piCol < smartIndentation.Length && tokenPrefix == null)
@@ -889,14 +889,14 @@ internal class CodeSource : Source, GalleRio.IUniversalSmartTagBackendClient
             string text = tokenPrefix + GetNewLine(piLine - 1);
             TextSpan[] deletedSpan = new TextSpan[1];
             // The buffer API takes a BSTR, which is always freed, even if the replace call fails.
-            nint intPtr = Marshal.StringToBSTR(text);
+            nint bstr = Marshal.StringToBSTR(text);
             try
             {
-                ppBuffer.ReplaceLines(piLine, 0, piLine, 0, intPtr, text.Length, deletedSpan);
+                ppBuffer.ReplaceLines(piLine, 0, piLine, 0, bstr, text.Length, deletedSpan);
             }
             finally
             {
-                Marshal.FreeBSTR(intPtr);
+                Marshal.FreeBSTR(bstr);
             }
 
             textView.SetCaretPos(piLine, tokenPrefix.Length);

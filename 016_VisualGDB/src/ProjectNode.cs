@@ -177,10 +177,10 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, IVirtualProj
             {
                 case FileOperationKind.Add:
                     {
-                        VSQUERYADDFILERESULTS[] array = new VSQUERYADDFILERESULTS[1];
+                        VSQUERYADDFILERESULTS[] addResults = new VSQUERYADDFILERESULTS[1];
                         // Only the first file's result is checked, even when several files are
                         // queried.
-                        if (ErrorHandler.Failed(tracker.OnQueryAddFiles(this, fileCount, request.Files, new VSQUERYADDFILEFLAGS[fileCount], array, null)) || array[0] != 0)
+                        if (ErrorHandler.Failed(tracker.OnQueryAddFiles(this, fileCount, request.Files, new VSQUERYADDFILEFLAGS[fileCount], addResults, null)) || addResults[0] != 0)
                             throw new OperationCanceledException("Source Control Logic does not allow adding this file");
 
                         return new ActionDisposable(() => tracker.OnAfterAddFiles(this, fileCount, request.Files));
@@ -211,8 +211,8 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, IVirtualProj
                     }
                 case FileOperationKind.Remove:
                     {
-                        VSQUERYREMOVEFILERESULTS[] array2 = new VSQUERYREMOVEFILERESULTS[1];
-                        if (ErrorHandler.Failed(tracker.OnQueryRemoveFiles(this, fileCount, request.Files, new VSQUERYREMOVEFILEFLAGS[fileCount], array2, null)) || array2[0] != 0)
+                        VSQUERYREMOVEFILERESULTS[] removeResults = new VSQUERYREMOVEFILERESULTS[1];
+                        if (ErrorHandler.Failed(tracker.OnQueryRemoveFiles(this, fileCount, request.Files, new VSQUERYREMOVEFILEFLAGS[fileCount], removeResults, null)) || removeResults[0] != 0)
                             throw new OperationCanceledException("Source Control Logic does not allow removing this file");
 
                         return new ActionDisposable(() => tracker.OnAfterRemoveFiles(this, fileCount, request.Files, new VSREMOVEFILEFLAGS[fileCount]));
@@ -254,10 +254,10 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, IVirtualProj
 
             if (tracker != null)
             {
-                string[] array = new string[1] { text };
-                VSQUERYADDDIRECTORYRESULTS[] array2 = new VSQUERYADDDIRECTORYRESULTS[1];
-                if (!ErrorHandler.Failed(tracker.OnQueryAddDirectories(this, array.Length, array, new VSQUERYADDDIRECTORYFLAGS[array.Length], array2, null)) && array2[0] == VSQUERYADDDIRECTORYRESULTS.VSQUERYADDDIRECTORYRESULTS_AddOK)
-                    tracker.OnAfterAddDirectories(this, array.Length, array);
+                string[] directories = new string[1] { text };
+                VSQUERYADDDIRECTORYRESULTS[] addResults = new VSQUERYADDDIRECTORYRESULTS[1];
+                if (!ErrorHandler.Failed(tracker.OnQueryAddDirectories(this, directories.Length, directories, new VSQUERYADDDIRECTORYFLAGS[directories.Length], addResults, null)) && addResults[0] == VSQUERYADDDIRECTORYRESULTS.VSQUERYADDDIRECTORYRESULTS_AddOK)
+                    tracker.OnAfterAddDirectories(this, directories.Length, directories);
             }
         }
         catch (Exception ex)
@@ -830,10 +830,10 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, IVirtualProj
         // The parent directory is reported to source control before the glyph query.
         this.ReportDirectoryToScc(file.Path);
         node.UpdateState();
-        VsStateIcon[] array = new VsStateIcon[1];
-        uint[] array2 = new uint[1];
-        if (ErrorHandler.Succeeded(manager.GetSccGlyph(1, new string[1] { file.Path }, array, array2)))
-            return array[0];
+        VsStateIcon[] icons = new VsStateIcon[1];
+        uint[] sccStatus = new uint[1];
+        if (ErrorHandler.Succeeded(manager.GetSccGlyph(1, new string[1] { file.Path }, icons, sccStatus)))
+            return icons[0];
 
         return VsStateIcon.STATEICON_NOSTATEICON;
     }
@@ -1259,14 +1259,14 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, IVirtualProj
             // Only this project type is handled. Other hierarchies are ignored and still get S_OK.
             if (pIVsHierarchy is ProjectNode project)
             {
-                IVsProjectCfg[] array = new IVsProjectCfg[1];
+                IVsProjectCfg[] activeCfg = new IVsProjectCfg[1];
                 try
                 {
-                    ErrorHandler.ThrowOnFailure(buildManager.FindActiveProjectCfg(IntPtr.Zero, IntPtr.Zero, project, array));
-                    if (array[0] is ConfigProvider.ProjectCfg cfg)
+                    ErrorHandler.ThrowOnFailure(buildManager.FindActiveProjectCfg(IntPtr.Zero, IntPtr.Zero, project, activeCfg));
+                    if (activeCfg[0] is ConfigProvider.ProjectCfg cfg)
                         cfg.NotifyUpdate();
                     else
-                        throw new Exception($"Active project configuration ({array[0]}) is of invalid type");
+                        throw new Exception($"Active project configuration ({activeCfg[0]}) is of invalid type");
                 }
                 catch (Exception ex)
                 {
@@ -1289,8 +1289,8 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, IVirtualProj
                 result.cElems = (uint)strings.Length;
                 // The stride is the pointer size, and the address sum is done in 64 bits so it
                 // also holds on 64-bit hosts.
-                int num = Marshal.SizeOf(typeof(IntPtr));
-                result.pElems = Marshal.AllocCoTaskMem(strings.Length * num);
+                int elementSize = Marshal.SizeOf(typeof(IntPtr));
+                result.pElems = Marshal.AllocCoTaskMem(strings.Length * elementSize);
                 IntPtr ptr = result.pElems;
                 foreach (string text in strings)
                 {
@@ -1298,7 +1298,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, IVirtualProj
                     // with the array.
                     IntPtr val = Marshal.StringToCoTaskMemUni(text);
                     Marshal.WriteIntPtr(ptr, val);
-                    ptr = new IntPtr(ptr.ToInt64() + num);
+                    ptr = new IntPtr(ptr.ToInt64() + elementSize);
                 }
             }
 
@@ -1312,13 +1312,13 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, IVirtualProj
             if (flags != null)
             {
                 result.cElems = (uint)flags.Length;
-                int num = Marshal.SizeOf(typeof(uint));
-                result.pElems = Marshal.AllocCoTaskMem(flags.Length * num);
+                int elementSize = Marshal.SizeOf(typeof(uint));
+                result.pElems = Marshal.AllocCoTaskMem(flags.Length * elementSize);
                 IntPtr ptr = result.pElems;
                 foreach (tagVsSccFilesFlags flag in flags)
                 {
                     Marshal.WriteInt32(ptr, (int)flag);
-                    ptr = new IntPtr(ptr.ToInt64() + num);
+                    ptr = new IntPtr(ptr.ToInt64() + elementSize);
                 }
             }
 
@@ -1368,12 +1368,12 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, IVirtualProj
                         if (e.OldItems.Count != e.NewItems.Count)
                             throw new Exception("Replacing lines with mismatching counts is not supported");
 
-                        for (int num2 = 0; num2 < e.OldItems.Count; num2++)
+                        for (int i = 0; i < e.OldItems.Count; i++)
                         {
                             // Lines whose length cannot be read are skipped without being
                             // replaced.
-                            if (!Microsoft.VisualStudio.ErrorHandler.Failed(textLines.GetLengthOfLine(e.OldStartingIndex + num2, out int piLength)))
-                                TextLinesExtensions.ReplaceRange(textLines, new SourceRange(new SourceCoordinates(e.OldStartingIndex + num2, 0), new SourceCoordinates(e.OldStartingIndex + num2, piLength)), (string)e.NewItems[num2]);
+                            if (!Microsoft.VisualStudio.ErrorHandler.Failed(textLines.GetLengthOfLine(e.OldStartingIndex + i, out int piLength)))
+                                TextLinesExtensions.ReplaceRange(textLines, new SourceRange(new SourceCoordinates(e.OldStartingIndex + i, 0), new SourceCoordinates(e.OldStartingIndex + i, piLength)), (string)e.NewItems[i]);
                         }
 
                         break;
