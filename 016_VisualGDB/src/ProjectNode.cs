@@ -180,7 +180,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, IVirtualProj
                         VSQUERYADDFILERESULTS[] addResults = new VSQUERYADDFILERESULTS[1];
                         // Only the first file's result is checked, even when several files are
                         // queried.
-                        if (ErrorHandler.Failed(tracker.OnQueryAddFiles(this, fileCount, request.Files, new VSQUERYADDFILEFLAGS[fileCount], addResults, null)) || addResults[0] != 0)
+                        if (ErrorHandler.Failed(tracker.OnQueryAddFiles(this, fileCount, request.Files, new VSQUERYADDFILEFLAGS[fileCount], addResults, null)) || addResults[0] != VSQUERYADDFILERESULTS.VSQUERYADDFILERESULTS_AddOK)
                             throw new OperationCanceledException("Source Control Logic does not allow adding this file");
 
                         return new ActionDisposable(() => tracker.OnAfterAddFiles(this, fileCount, request.Files));
@@ -212,7 +212,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, IVirtualProj
                 case FileOperationKind.Remove:
                     {
                         VSQUERYREMOVEFILERESULTS[] removeResults = new VSQUERYREMOVEFILERESULTS[1];
-                        if (ErrorHandler.Failed(tracker.OnQueryRemoveFiles(this, fileCount, request.Files, new VSQUERYREMOVEFILEFLAGS[fileCount], removeResults, null)) || removeResults[0] != 0)
+                        if (ErrorHandler.Failed(tracker.OnQueryRemoveFiles(this, fileCount, request.Files, new VSQUERYREMOVEFILEFLAGS[fileCount], removeResults, null)) || removeResults[0] != VSQUERYREMOVEFILERESULTS.VSQUERYREMOVEFILERESULTS_RemoveOK)
                             throw new OperationCanceledException("Source Control Logic does not allow removing this file");
 
                         return new ActionDisposable(() => tracker.OnAfterRemoveFiles(this, fileCount, request.Files, new VSREMOVEFILEFLAGS[fileCount]));
