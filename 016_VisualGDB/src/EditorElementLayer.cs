@@ -174,8 +174,8 @@ internal class EditorElementLayer : GalleRio.IntelliSense.IEditorBarManager
 				{
 					return;
 				}
-				int num = -1;
-				bool flag = false;
+				int lineIndex = -1;
+				bool layoutChanged = false;
 				foreach (ITextViewLine current in this.view.TextViewLines)
 				{
 					double textTop = current.TextTop;
@@ -194,7 +194,7 @@ internal class EditorElementLayer : GalleRio.IntelliSense.IEditorBarManager
 						double y = point.Y;
 						point = this.view.VisualElement.TranslatePoint(new Point(0.0, current.TextBottom - viewportTop), this.host.Element);
 						double y2 = point.Y;
-						num++;
+						lineIndex++;
 						DocumentChangeInfo existing;
 						DocumentChangeInfo layout = new DocumentChangeInfo
 						{
@@ -205,18 +205,18 @@ internal class EditorElementLayer : GalleRio.IntelliSense.IEditorBarManager
 
 						// Entries that are unchanged at the same index are skipped, so the host is
 						// notified only when something differs.
-						if (num < this.lineLayouts.Count)
+						if (lineIndex < this.lineLayouts.Count)
 						{
-							existing = this.lineLayouts[num];
+							existing = this.lineLayouts[lineIndex];
 							if (existing.Equals(layout))
 							{
 								continue;
 							}
 						}
-						flag = true;
-						if (num < this.lineLayouts.Count)
+						layoutChanged = true;
+						if (lineIndex < this.lineLayouts.Count)
 						{
-							this.lineLayouts[num] = layout;
+							this.lineLayouts[lineIndex] = layout;
 						}
 						else
 						{
@@ -224,15 +224,15 @@ internal class EditorElementLayer : GalleRio.IntelliSense.IEditorBarManager
 						}
 					}
 				}
-				// num was the last used index; incrementing gives the count of visible lines, and
+				// lineIndex was the last used index; incrementing gives the count of visible lines, and
 				// surplus old entries are trimmed.
-				if (this.lineLayouts.Count > ++num)
+				if (this.lineLayouts.Count > ++lineIndex)
 				{
-					this.lineLayouts.RemoveRange(num, this.lineLayouts.Count - num);
-					flag = true;
+					this.lineLayouts.RemoveRange(lineIndex, this.lineLayouts.Count - lineIndex);
+					layoutChanged = true;
 				}
 				// Text changes are always forwarded, even when the visible layout did not change.
-				if (flag || changes != null)
+				if (layoutChanged || changes != null)
 				{
 					this.host.OnDocumentLayoutChanged(changes, this.lineLayouts.ToArray());
 				}
@@ -322,12 +322,12 @@ internal class EditorElementLayer : GalleRio.IntelliSense.IEditorBarManager
 				// With appendAtEnd, the element goes before the first child from another assembly,
 				// i.e. after elements from its own assembly. If every child comes from that
 				// assembly, it is appended after them.
-				int num = this.multiViewHost.Children.Count;
+				int insertIndex = this.multiViewHost.Children.Count;
 				for (int i = 0; i < this.multiViewHost.Children.Count; i++)
 				{
 					if (this.multiViewHost.Children[i].GetType().Assembly != element.GetType().Assembly)
 					{
-						num = i;
+						insertIndex = i;
 						break;
 					}
 				}
@@ -335,7 +335,7 @@ internal class EditorElementLayer : GalleRio.IntelliSense.IEditorBarManager
 				{
 					// Insertion failures are ignored, for example when the element already has a
 					// parent; the tracker is still attached.
-					this.multiViewHost.Children.Insert(num, element);
+					this.multiViewHost.Children.Insert(insertIndex, element);
 				}
 				catch
 				{

@@ -74,7 +74,7 @@ internal partial class SnippetViewFilter : ViewFilter
 	{
 		if (guidCmdGroup == VSConstants.VSStd2K && id == (uint)VSConstants.VSStd2KCmdID.COMPLETEWORD)
 			service.Language.Configuration2.DebugLogger.Log("Completion start", Constants.Info);
-		bool flag = false;
+		bool handled = false;
 		ISourceFile sourceFile = service.Host.Extension;
 
 		if (guidCmdGroup == VSConstants.VSStd2K)
@@ -85,10 +85,10 @@ internal partial class SnippetViewFilter : ViewFilter
 				// the backend see the newline.
 				if (expansionSession != null && expansionSession.CancelExpansion())
 					return true;
-				sourceFile?.OnCharTyped(CurrentEditor, '\n', ref flag);
+				sourceFile?.OnCharTyped(CurrentEditor, '\n', ref handled);
 			}
 			else if (id == (uint)VSConstants.VSStd2KCmdID.TAB)
-				sourceFile?.OnCharTyped(CurrentEditor, '\t', ref flag);
+				sourceFile?.OnCharTyped(CurrentEditor, '\t', ref handled);
 			// Tab and BackTab move between snippet fields while a session is active, and this
 			// takes precedence over a pending insert-on-tab action below.
 			if (expansionSession != null && (id == (uint)VSConstants.VSStd2KCmdID.TAB || id == (uint)VSConstants.VSStd2KCmdID.BACKTAB))
@@ -138,7 +138,7 @@ internal partial class SnippetViewFilter : ViewFilter
 				// it is swallowed by the empty catch so the command still reaches the base
 				// handler.
 				char typedChar = Convert.ToChar(Marshal.GetObjectForNativeVariant(args));
-				sourceFile?.OnCharTyped(CurrentEditor, typedChar, ref flag);
+				sourceFile?.OnCharTyped(CurrentEditor, typedChar, ref handled);
 				if (enableBraceSurround && SurroundSelection(typedChar))
 					return true;
 			}
@@ -149,9 +149,9 @@ internal partial class SnippetViewFilter : ViewFilter
 		{
 		}
 
-		// The backend sets flag when it consumed the key, in which case the default handling is
+		// The backend sets handled when it consumed the key, in which case the default handling is
 		// skipped.
-		if (flag)
+		if (handled)
 			return true;
 		return base.HandlePreExec(ref guidCmdGroup, id, nCmdexecopt, args, ptr2);
 	}
@@ -295,14 +295,14 @@ internal partial class SnippetViewFilter : ViewFilter
 			if (scope.State != null)
 				return (int)scope.State;
 
-			bool flag = false;
+			bool inCompoundEdit = false;
 			if (guidCmdGroup == typeof(VSConstants.VSStd97CmdID).GUID)
 			{
 				if (id == (uint)VSConstants.VSStd97CmdID.Undo || id == (uint)VSConstants.VSStd97CmdID.Redo)
 				{
 					// These commands run inside a compound edit so their changes undo as one step;
 					// depth is raised here and lowered in the finally block.
-					flag = true;
+					inCompoundEdit = true;
 					viewContext?.ChangeCompoundDepth(true);
 				}
 			}
@@ -362,9 +362,9 @@ internal partial class SnippetViewFilter : ViewFilter
 							// disposed before the insertion UI starts a new one.
 							if (expansionSession != null)
 								expansionSession.Dispose();
-							bool flag2 = id == (uint)VSConstants.VSStd2KCmdID.SURROUNDWITH;
-							expansionSession = new ExpansionSession(service, TextView, buffer as IVsExpansion, guid, spans[0], flag2);
-							VsExpansionManager.InvokeInsertionUI(TextView, expansionSession, guid, null, 0, 0, null, 0, 0, flag2 ? "Surround With" : "Insert Snippet", null);
+							bool surround = id == (uint)VSConstants.VSStd2KCmdID.SURROUNDWITH;
+							expansionSession = new ExpansionSession(service, TextView, buffer as IVsExpansion, guid, spans[0], surround);
+							VsExpansionManager.InvokeInsertionUI(TextView, expansionSession, guid, null, 0, 0, null, 0, 0, surround ? "Surround With" : "Insert Snippet", null);
 							return 0;
 						}
 					}
@@ -422,7 +422,7 @@ internal partial class SnippetViewFilter : ViewFilter
 			}
 			finally
 			{
-				if (flag)
+				if (inCompoundEdit)
 					viewContext?.ChangeCompoundDepth(false);
 				// Runs after every command, including ones that throw, so caret-dependent state
 				// stays current.

@@ -40,48 +40,48 @@ public class VcProjectFactory : ProjectProviderBase, IVCProjectResolver
 	{
 		// The template path is resolved in order: product template (when options are given), NMake
 		// template, then the Visual Studio default template, then a copy beside this assembly.
-		string text = null;
-		bool flag = false;
+		string templatePath = null;
+		bool usedNMakeTemplate = false;
 		// The templates are named after the IDE's major version: the DTE version before its first dot.
 		string ideVersion = solution.DTE.Version.Split('.')[0];
 		if (options != null)
 		{
-			text = Path.Combine(Path.GetDirectoryName(AppHost.InstallDirectory), string.Format("ProjectTemplates\\vs{0}.vcxproj", ideVersion));
+			templatePath = Path.Combine(Path.GetDirectoryName(AppHost.InstallDirectory), string.Format("ProjectTemplates\\vs{0}.vcxproj", ideVersion));
 		}
 		else
 		{
-			string text2 = Path.Combine(Path.GetDirectoryName(AppHost.InstallDirectory), string.Format("ProjectTemplates\\vs{0}-NMake.vcxproj", ideVersion));
-			if (File.Exists(text2))
+			string nmakeTemplate = Path.Combine(Path.GetDirectoryName(AppHost.InstallDirectory), string.Format("ProjectTemplates\\vs{0}-NMake.vcxproj", ideVersion));
+			if (File.Exists(nmakeTemplate))
 			{
-				text = text2;
+				templatePath = nmakeTemplate;
 				// Records that the NMake template was used, so its configuration types are kept as
 				// defined in the template.
-				flag = true;
+				usedNMakeTemplate = true;
 			}
 		}
-		if (text == null)
+		if (templatePath == null)
 		{
 			// vsInstallDir is concatenated directly, so it must end with a path separator.
-			text = vsInstallDir + "..\\..\\VC\\VCWizards\\default." + this.ProjectExtension;
-			if (!File.Exists(text))
+			templatePath = vsInstallDir + "..\\..\\VC\\VCWizards\\default." + this.ProjectExtension;
+			if (!File.Exists(templatePath))
 			{
-				string[] array = new string[]
+				string[] candidates = new string[]
 				{
 					vsInstallDir + "VC\\VCWizards\\default." + this.ProjectExtension,
 					Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "default.vcxproj")
 				};
-				foreach (string text3 in array)
+				foreach (string candidate in candidates)
 				{
-					if (File.Exists(text3))
+					if (File.Exists(candidate))
 					{
-						text = text3;
+						templatePath = candidate;
 						break;
 					}
 				}
-				if (!File.Exists(text))
+				if (!File.Exists(templatePath))
 				{
-					Diagnostics2.Log.Info("Missing " + text);
-					VisualGDBPackageCommon.ReportMissingVCPPTools("Failed to create a project from " + text + " (" + text + " does not exist)", null);
+					Diagnostics2.Log.Info("Missing " + templatePath);
+					VisualGDBPackageCommon.ReportMissingVCPPTools("Failed to create a project from " + templatePath + " (" + templatePath + " does not exist)", null);
 					// Cancellation is thrown after the missing tools have been reported, so
 					// callers can stop without a second error message.
 					throw new OperationCanceledException();
@@ -96,12 +96,12 @@ public class VcProjectFactory : ProjectProviderBase, IVCProjectResolver
 			// this is checked first.
 			if (Directory.Exists(path))
 			{
-				string text4 = "Visual Studio will not be able to create a project in " + destination + " because it already has a '" + Path.GetFileNameWithoutExtension(projectName) + "' subdirectory.";
+				string message = "Visual Studio will not be able to create a project in " + destination + " because it already has a '" + Path.GetFileNameWithoutExtension(projectName) + "' subdirectory.";
 				// Only an empty directory is offered for deletion; a non-empty one stops creation
 				// with an error.
 				if (Directory.GetFiles(path).Length == 0 && Directory.GetDirectories(path).Length == 0)
 				{
-					if (ErrorReporter.AskYesNo(text4 + "\nDo you want to delete " + path + "?"))
+					if (ErrorReporter.AskYesNo(message + "\nDo you want to delete " + path + "?"))
 					{
 						// If the user declines, AddFromTemplate still runs and may raise a
 						// COMException, which is handled below.
@@ -110,15 +110,15 @@ public class VcProjectFactory : ProjectProviderBase, IVCProjectResolver
 				}
 				else
 				{
-					Exception ex = new Exception(text4);
+					Exception ex = new Exception(message);
 					throw ex;
 				}
 			}
-			project = solution.AddFromTemplate(text, destination, projectName, exclusive);
+			project = solution.AddFromTemplate(templatePath, destination, projectName, exclusive);
 		}
 		catch (COMException ex2)
 		{
-			VisualGDBPackageCommon.ReportMissingVCPPTools("Failed to create a project from " + text, ex2);
+			VisualGDBPackageCommon.ReportMissingVCPPTools("Failed to create a project from " + templatePath, ex2);
 			throw new OperationCanceledException();
 		}
 		if (project == null)
@@ -135,7 +135,7 @@ public class VcProjectFactory : ProjectProviderBase, IVCProjectResolver
 		VcProjectFactory.CreateFilter(vCProject, "Resource files", "rc;ico;cur;bmp;dlg;rc2;rct;bin;rgs;gif;jpg;jpeg;jpe;resx;tiff;tif;png;wav");
 		// A project built from the plain default template has no configuration type set by this
 		// code, so every configuration is marked as unknown.
-		if (options == null && !flag)
+		if (options == null && !usedNMakeTemplate)
 		{
 			foreach (VCConfiguration vCConfiguration in (IVCCollection)vCProject.Configurations)
 			{

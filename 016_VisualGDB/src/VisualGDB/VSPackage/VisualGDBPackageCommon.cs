@@ -142,21 +142,21 @@ namespace VisualGDB.VSPackage
 
         FilePathFilter _CppFilePathFilter;
         /// <summary>
-        /// Hooks the text manager with the makefile and CMake language service GUIDs. When obj is
+        /// Hooks the text manager with the makefile and CMake language service GUIDs. When languageService is
         /// null, the C/C++ GUID stays empty and no extensions or filter are passed.
         /// </summary>
-        private void DoHookTextManager(DTE dte, CppLanguageServiceObject obj)
+        private void DoHookTextManager(DTE dte, CppLanguageServiceObject languageService)
         {
             try
             {
                 Guid cppGuid = Guid.Empty;
                 string cppExtensions = null;
 
-                if (obj != null)
+                if (languageService != null)
                 {
                     // The filter is kept in a field so the delegate handed to the hook stays
                     // referenced by the package.
-                    _CppFilePathFilter = fn => obj.CanHandleCppFile(fn);
+                    _CppFilePathFilter = fn => languageService.CanHandleCppFile(fn);
                     cppGuid = typeof(CppLanguageServiceObject).GUID;
                     // The result has the form of C++ extensions then C extensions, all joined by
                     // ";". For example, two C++ and one C extension give "a;b;c".
@@ -254,19 +254,19 @@ namespace VisualGDB.VSPackage
                         var engineLog = CreateGlobalCppEngineLogIfEnabled();
                         engineLog?.WriteLine("Creating CppEngine...");
                         // The out-of-process flag is true only for OutOfProc. InProc passes false.
-                        var obj = new CppLanguageServiceObject(this, dte, _CppLanguageServiceMode == CppLanguageServiceMode.OutOfProc, engineLog, new IntelliSenseFeatures());
+                        var languageService = new CppLanguageServiceObject(this, dte, _CppLanguageServiceMode == CppLanguageServiceMode.OutOfProc, engineLog, new IntelliSenseFeatures());
                         engineLog?.WriteLine("CppEngine created...");
-                        obj.PerformDelayedInitialization();
+                        languageService.PerformDelayedInitialization();
                         VisualGDB.Add_In.Tool_Windows.WPF.ClangIntellISenseDiagnosticsToolControl.Instance?.UpdateDataContext();
 
                         // Text manager hooking happens only when the PatchTextManager option is
                         // on. It happens after delayed initialization.
                         if (AppHost.ActionRunner.Settings.Common.CodingAssistance.PatchTextManager)
-                            DoHookTextManager(dte, obj);
+                            DoHookTextManager(dte, languageService);
                         // The service is stored only after its setup succeeds. A factory that
                         // throws leaves _CppLanguageService null.
-                        _CppLanguageService = obj;
-                        return obj;
+                        _CppLanguageService = languageService;
+                        return languageService;
                     }));
                 }
 
@@ -462,7 +462,7 @@ namespace VisualGDB.VSPackage
         /// The first project containing any of the marker strings triggers add-in initialization
         /// and unsubscribes this handler. Later loads are then not scanned.
         /// </summary>
-        private void ProjectLoadMonitor_VCProjectLoadedHook(IVsHierarchy hier, EnvDTE.Project obj)
+        private void ProjectLoadMonitor_VCProjectLoadedHook(IVsHierarchy hier, EnvDTE.Project project)
         {
             try
             {
@@ -472,18 +472,18 @@ namespace VisualGDB.VSPackage
 
                     bool vgdbProject = false;
 
-                    using (var stream = File.Open(obj.FullName, FileMode.Open, System.IO.FileAccess.Read, FileShare.ReadWrite))
+                    using (var stream = File.Open(project.FullName, FileMode.Open, System.IO.FileAccess.Read, FileShare.ReadWrite))
                     {
                         // Reads the whole project file as ASCII. The markers are plain ASCII, so
                         // non-ASCII bytes do not affect the match. A single Read call is assumed
                         // to fill the buffer.
                         var buf = new byte[stream.Length];
                         stream.Read(buf, 0, buf.Length);
-                        var str = Encoding.ASCII.GetString(buf);
+                        var projectText = Encoding.ASCII.GetString(buf);
 
                         foreach (var marker in vgdbProjectMarkers)
                         {
-                            if (str.Contains(marker))
+                            if (projectText.Contains(marker))
                             {
                                 vgdbProject = true;
                                 Diagnostics2.Log.Info("Loading VisualGDB");
@@ -494,13 +494,13 @@ namespace VisualGDB.VSPackage
 
                     if (vgdbProject)
                     {
-                        Diagnostics2.Log.Info($"{obj.FullName} is a VisualGDB project. Loading VisualGDB...");
+                        Diagnostics2.Log.Info($"{project.FullName} is a VisualGDB project. Loading VisualGDB...");
                         EnsureAddInIsInitialized();
                         ProjectLoadMonitor.ProjectOpened -= ProjectLoadMonitor_VCProjectLoadedHook;
                     }
                     else
                     {
-                        Diagnostics2.Log.Info($"{obj.FullName} is not a VisualGDB project.");
+                        Diagnostics2.Log.Info($"{project.FullName} is not a VisualGDB project.");
                     }
                 }
             }
