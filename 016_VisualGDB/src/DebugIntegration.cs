@@ -548,9 +548,9 @@ internal partial class DebugIntegration : SettingsFileFilter, ISolutionManager, 
 		package.GetCppLanguageServiceInstance().InvalidateProjectConfiguration(project);
 	}
 
-	public void StartGdbSession(GDBSessionLaunchOptions options, bool flag)
+	public void StartGdbSession(GDBSessionLaunchOptions options, bool launchWithoutDebugging)
 	{
-		addIn.launchGDBPlatformsDebuggerHost(options, flag);
+		addIn.launchGDBPlatformsDebuggerHost(options, launchWithoutDebugging);
 	}
 
 	public void ResetLanguageService()

@@ -48,9 +48,9 @@ public class GlobalSymbolList
 			string[] DepFiles = new string[dependencies.ReadInt()];
 			for (int i = 0; i < dependenciesCount; i++)
 			{
-				int value1 = dependencies.ReadInt();
-				string text = dependencies.ReadString();
-				DepFiles[value1] = text;
+				int index = dependencies.ReadInt();
+				string depFile = dependencies.ReadString();
+				DepFiles[index] = depFile;
 			}
 
 			var result = new List<SymbolLocation2.SymbolEntry>();

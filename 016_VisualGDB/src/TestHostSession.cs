@@ -187,9 +187,9 @@ partial class TestHostSession : DebugHostBase, ITestHost
             return new TestHostInfo(Stream, tokens[0].Trim(), tokens.Skip(1).Select(x => x.Trim()).ToArray());
         }
 
-        private void SynchronouslyProcessMessage(PipeConnection obj)
+        private void SynchronouslyProcessMessage(PipeConnection connection)
         {
-            ServiceMessageSynchronously(obj);
+            ServiceMessageSynchronously(connection);
         }
 
         void SnapTestProcess()
@@ -219,25 +219,25 @@ partial class TestHostSession : DebugHostBase, ITestHost
         // Waits up to the configured timeout off the GUI thread; the completer then reports either
         // the session or the error.
         AppHost.GUIService.Invoker.RunBackgroundTaskWithInvokedCompleter<TestHostInfo>(ctx => 
-        WaitForTestInfo(TestProcessSetupTimeout), (ctx, obj, ex) =>
+        WaitForTestInfo(TestProcessSetupTimeout), (ctx, testInfo, ex) =>
         {
             if (ex != null)
                 callback(null, ex);
             else
-                callback(CreateTestSession(obj) ?? throw new Exception("Failed to instantiate test session"), null);
+                callback(CreateTestSession(testInfo) ?? throw new Exception("Failed to instantiate test session"), null);
         }, null);
     }
 
-    DebugSessionWrapper CreateTestSession(TestHostInfo obj)
+    DebugSessionWrapper CreateTestSession(TestHostInfo testInfo)
     {
         // A null result means the wait timed out. The message divides milliseconds by 1000 using
         // integer division, so 2500 ms shows as 2 seconds.
-        if (obj == null)
+        if (testInfo == null)
             throw new Exception(
                 $"The test host process did not communicate to the debugger within {TestProcessSetupTimeout / 1000} seconds.\r\n" + 
                 $"Consider increasing the test process setup timeout via settings.");
 
-        var launchOptions = new SessionLaunchContext(obj.LaunchOptions) { MainSettingsFile = new ProjectSettingsFileInfo(obj.CookedSettingsFile), TestCommand = obj };
+        var launchOptions = new SessionLaunchContext(testInfo.LaunchOptions) { MainSettingsFile = new ProjectSettingsFileInfo(testInfo.CookedSettingsFile), TestCommand = testInfo };
         return DebugSessionWrapper.Launch(launchOptions);
     }
 }

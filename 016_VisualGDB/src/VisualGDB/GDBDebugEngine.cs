@@ -65,9 +65,9 @@ namespace VisualGDB
                 var key = AppHost.OpenRegistryKey(true);
                 if (key != null)
                 {
-                    var obj = key.GetValue("EngineInitializationDelay");
-                    if (obj is int)
-                        engineInitializationDelay = (int)obj;
+                    var delay = key.GetValue("EngineInitializationDelay");
+                    if (delay is int)
+                        engineInitializationDelay = (int)delay;
                 }
             }
             catch
