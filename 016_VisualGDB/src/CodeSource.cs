@@ -91,7 +91,7 @@ internal class CodeSource : Source, GalleRio.IUniversalSmartTagBackendClient
                     ProcessHiddenRegions = true;
                     NewHiddenRegion region = default(NewHiddenRegion);
                     region.dwBehavior = 0u;
-                    // Regions whose c flag is false start with state 1 (expanded); the rest start
+                    // Regions whose included flag is false start with state 1 (expanded); the rest start
                     // with state 0.
                     region.dwState = (!item.included) ? 1u : 0u;
                     region.iType = 1;

@@ -507,7 +507,7 @@ internal class ConfigProvider : IVsCfgProvider2, IVsCfgProvider, IVsProjectCfgPr
 
 		public int get_IsDebugOnly(out int pfIsDebugOnly)
 		{
-			// f_2 is a nullable flag. true means debug-only and false means release-only; null
+			// IsDebug is a nullable flag. true means debug-only and false means release-only; null
 			// makes both getters return 0.
 			pfIsDebugOnly = Source.IsDebug == true ? 1 : 0;
 			return VSConstants.S_OK;

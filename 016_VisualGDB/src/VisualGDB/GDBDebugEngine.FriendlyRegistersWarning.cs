@@ -49,7 +49,7 @@ namespace VisualGDB
                 // one-second interval.
                 if ((DateTime.Now - lastQueryTime).TotalMilliseconds > interval)
                 {
-                    // For v_2 values 8 and 9, the hint is shown only when the Registers tool
+                    // For IdeVersion values 8 and 9, the hint is shown only when the Registers tool
                     // window is actually visible.
                     if (AppHost.ActionRunner.IdeVersion == 8 || AppHost.ActionRunner.IdeVersion == 9)
                     {

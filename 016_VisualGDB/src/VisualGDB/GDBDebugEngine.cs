@@ -262,7 +262,7 @@ namespace VisualGDB
                     }
                     catch (Exception reportException)
                     {
-                        // Reporting runs in a delegate posted through g3, so a failure there is
+                        // Reporting runs in a delegate posted through AppHost.Invoke, so a failure there is
                         // only logged and not thrown again.
                         Diagnostics2.Log.Error(reportException, "failed to report GDB start exception");
                     }
