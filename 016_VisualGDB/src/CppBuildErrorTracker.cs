@@ -97,7 +97,7 @@ public class CppBuildErrorTracker : ErrorSetProvider
 
 	public event EventHandler ErrorsChanged;
 
-	public SymbolSearchBase CreateSession(DocumentOpenRequest language)=>new SymbolSearchSession(this,language);
+	public SymbolSearchBase CreateSession(DocumentOpenRequest request)=>new SymbolSearchSession(this,request);
 
 	public DocumentPath ResolveDocument(string key)
 	{
@@ -111,7 +111,7 @@ public class CppBuildErrorTracker : ErrorSetProvider
 	
 	internal GlobalSymbolList Session { get => session; set => session = value; }
 	
-	public void Refresh(DocumentPath items)
+	public void Refresh(DocumentPath path)
 	{
 	}
 
@@ -256,17 +256,17 @@ public class CppBuildErrorTracker : ErrorSetProvider
 			TelemetryReporter2.Report(TelemetryReporter2.TelemetryEvent.ChangeReviewPerOperationEnabled);
 	}
 
-	public IOutlineNode[] GetErrorSets(ErrorSetQuery configuration,
+	public IOutlineNode[] GetErrorSets(ErrorSetQuery query,
 	    DocumentPath path)
 	{
-		List<IOutlineNode> rs = new List<IOutlineNode>();
-		// Build errors are skipped when configuration.SkipBuildErrors is set, and only the
+		List<IOutlineNode> errorSets = new List<IOutlineNode>();
+		// Build errors are skipped when query.SkipBuildErrors is set, and only the
 		// background scan is considered.
-		if (!configuration.SkipBuildErrors)
+		if (!query.SkipBuildErrors)
 		{
-			var ap = GetBuildErrors();
-			if (ap != null)
-				rs.Add(ap);
+			var buildErrors = GetBuildErrors();
+			if (buildErrors != null)
+				errorSets.Add(buildErrors);
 		}
 
 		try
@@ -278,7 +278,7 @@ public class CppBuildErrorTracker : ErrorSetProvider
 				if (NativePath.ArePathsEqual(file.FilePath, path.FullPath))
 				{
 					if (BackgroundScanAction.CollectReferences(file).Length > 0)
-						rs.Add(backgroundScan);
+						errorSets.Add(backgroundScan);
 					break;
 				}
 			}
@@ -290,7 +290,7 @@ public class CppBuildErrorTracker : ErrorSetProvider
 			cppService.InnerService.ReportException(e, "failed to compute actionable errors");
         }
 
-		return rs.ToArray();
+		return errorSets.ToArray();
 	}
 
 	/// <summary>
