@@ -336,13 +336,13 @@ internal class ClangProjectManager : IDisposable, IVsUpdateSolutionEvents, CppPr
 			{
 				if (guid == VCProjectGuid)
 					wrapper = AttachToProject(hierarchy, fullName, request?.Profile);
-				else if (hierarchy is CppProjectEngine.Interfaces.IClangCodeSenseCompatibleProjectHost ch && ch.Project is CppProjectEngine.Interfaces.IClangCodeSenseCompatibleProject ch2)
+				else if (hierarchy is CppProjectEngine.Interfaces.IClangCodeSenseCompatibleProjectHost codeSenseHost && codeSenseHost.Project is CppProjectEngine.Interfaces.IClangCodeSenseCompatibleProject codeSenseProject)
 				{
 					// The connection call uses ?. on _AssistDatabase, but the very next argument
 					// dereferences it without a check.
-					ch2.Initialize(_AssistDatabase?.InnerService.GetCppCodeSenseService(), _AssistDatabase.InnerService.EngineCallbacks);
-					var profile = request?.Profile ?? ch2.BuildInitialCodeSenseProfile();
-					SourceFileSet sources = request?.Files ?? ch2.GetAllSourceFiles(false);
+					codeSenseProject.Initialize(_AssistDatabase?.InnerService.GetCppCodeSenseService(), _AssistDatabase.InnerService.EngineCallbacks);
+					var profile = request?.Profile ?? codeSenseProject.BuildInitialCodeSenseProfile();
+					SourceFileSet sources = request?.Files ?? codeSenseProject.GetAllSourceFiles(false);
 					ICompilerFlagsCodeSense indexer = null;
 					if (profile != null)
 					{
@@ -351,11 +351,11 @@ internal class ClangProjectManager : IDisposable, IVsUpdateSolutionEvents, CppPr
 						// project path is then used to derive the code database folder.
 						if (computedSolutionPath == "")
 							computedSolutionPath = fullName;
-						var context = new ProjectFrontend(this, fullName, ch2.GetCodeDatabaseDirectory(Path.GetDirectoryName(computedSolutionPath), _AssistDatabase.Settings.Indexing.Other.CodeDBFolderName), ch2);
+						var context = new ProjectFrontend(this, fullName, codeSenseProject.GetCodeDatabaseDirectory(Path.GetDirectoryName(computedSolutionPath), _AssistDatabase.Settings.Indexing.Other.CodeDBFolderName), codeSenseProject);
 						indexer = _ProjectHost.CreateCompilerFlags(context, sources, profile);
 					}
 
-					wrapper = new CodeSenseProjectWrapper(this, hierarchy, ch2, fullName, indexer, sources, profile);
+					wrapper = new CodeSenseProjectWrapper(this, hierarchy, codeSenseProject, fullName, indexer, sources, profile);
 				}
 				else
 					wrapper = null;

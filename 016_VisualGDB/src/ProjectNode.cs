@@ -117,14 +117,14 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, IVirtualProj
 
             if (status != null)
             {
-                IVsUIShell cd2 = GetService2<SVsUIShell, IVsUIShell>();
-                if (cd2 == null)
+                IVsUIShell uiShell = GetService2<SVsUIShell, IVsUIShell>();
+                if (uiShell == null)
                     throw new Exception("Missing UI shell service");
 
                 Guid ToolWindowCLSID = new Guid("{3AE79031-E1BC-11D0-8F78-00A0C9110057}");
                 IVsWindowFrame window;
 
-                cd2.FindToolWindow(8388608u, ref ToolWindowCLSID, out window);
+                uiShell.FindToolWindow(8388608u, ref ToolWindowCLSID, out window);
                 object host;
                 // The info-bar host is reached by reflection, so a shell without AddInfoBar or
                 // RemoveInfoBar just gets no bar, not an error.

@@ -116,18 +116,18 @@ public class ServiceHub
 	{
 		if (buffer.Properties.ContainsProperty(typeof(ServiceHub)))
 		{
-			ServiceHub ra = buffer.Properties.GetProperty(typeof(ServiceHub)) as ServiceHub;
-			if (ra != null)
+			ServiceHub existing = buffer.Properties.GetProperty(typeof(ServiceHub)) as ServiceHub;
+			if (existing != null)
 			{
-				return ra;
+				return existing;
 			}
 			// A stale entry that is not a ServiceHub is removed first, because AddProperty throws
 			// if the key is already present.
 			buffer.Properties.RemoveProperty(typeof(ServiceHub));
 		}
-		ServiceHub ra2 = new ServiceHub();
-		buffer.Properties.AddProperty(typeof(ServiceHub), ra2);
-		return ra2;
+		ServiceHub hub = new ServiceHub();
+		buffer.Properties.AddProperty(typeof(ServiceHub), hub);
+		return hub;
 	}
 
 	public delegate void ServiceCallback<_Service>(_Service service);

@@ -55,10 +55,10 @@ namespace VisualGDB
             private void OnSessionStopped(object sender, SessionStoppedEventArgs e)
             {
                 Diagnostics2.Log.Info("GDB stop event received");
-                StopReason r = e.Reason;
+                StopReason reason = e.Reason;
 
                 // This stop reason ends the session instead of pausing at a location.
-                if (r is StopReason.Exited)
+                if (reason is StopReason.Exited)
                 {
                     this.RequestStop(false);
                     return;
@@ -66,7 +66,7 @@ namespace VisualGDB
 
                 // Any stop other than the entry point shows the target ran, so the "no breakpoint hit"
                 // dialog is suppressed from here on.
-                if (!(r is StopReason.EntryPoint))
+                if (!(reason is StopReason.EntryPoint))
                     engine.suppressFailureDialog = true;
 
                 var cache = this.threadCache;
@@ -76,34 +76,34 @@ namespace VisualGDB
                     return;
                 }
 
-                var thread = cache.GetOrCreateThread(r.ThreadId, true);
+                var thread = cache.GetOrCreateThread(reason.ThreadId, true);
                 if (thread == null)
                 {
-                    Diagnostics2.Log.Info("Failed to lookup thread object for ID = " + r.ThreadId);
+                    Diagnostics2.Log.Info("Failed to lookup thread object for ID = " + reason.ThreadId);
                     return;
                 }
 
                 // The order matters: breakpoint hits first, then exceptions, step completion, the
                 // entry point, a pending auto-resume, and finally a plain break.
-                StopReason.BreakpointHit hr = r as StopReason.BreakpointHit;
-                if (hr != null)
+                StopReason.BreakpointHit breakpointHit = reason as StopReason.BreakpointHit;
+                if (breakpointHit != null)
                 {
-                    var wrapper = hr.Breakpoint as PendingBreakpoint;
+                    var wrapper = breakpointHit.Breakpoint as PendingBreakpoint;
                     if (wrapper != null)
                     {
                         Diagnostics2.Log.Info("Sending a breakpoint hit event for " + ((object)wrapper.Target)?.ToString());
                         var notification = new BreakpointEvent(thread);
-                        notification.boundBreakpoints = wrapper.FindBreakpoints(hr.Address);
+                        notification.boundBreakpoints = wrapper.FindBreakpoints(breakpointHit.Address);
                         SendEvent(notification, false);
                         return;
                     }
                 }
 
-                StopReason.BreakpointHit hr2 = r as StopReason.BreakpointHit;
+                StopReason.BreakpointHit ownBreakpointHit = reason as StopReason.BreakpointHit;
 
-                if (hr2 != null)
+                if (ownBreakpointHit != null)
                 {
-                    var ownBreakpoint = hr2.Breakpoint as UnmanagedPendingBreakpoint;
+                    var ownBreakpoint = ownBreakpointHit.Breakpoint as UnmanagedPendingBreakpoint;
                     if (ownBreakpoint != null)
                     {
                         var notification = new BreakpointEvent(thread);
@@ -113,20 +113,20 @@ namespace VisualGDB
                     }
                 }
 
-                StopReason.Signal er = r as StopReason.Signal;
+                StopReason.Signal er = reason as StopReason.Signal;
                 if (er != null && er.Message != null)
                 {
                     SendEvent(new ExceptionEvent(thread) { InformationalText = er.Message }, false);
                     return;
                 }
 
-                if (r is StopReason.StepComplete)
+                if (reason is StopReason.StepComplete)
                 {
                     SendEvent(new StepCompleteEvent(thread), false);
                     return;
                 }
 
-                if (r is StopReason.EntryPoint)
+                if (reason is StopReason.EntryPoint)
                 {
                     SendEvent(new EntryPointEvent(thread), false);
                     return;

@@ -20,7 +20,7 @@ namespace VisualGDB
         DebugSessionWrapper session;
         /// <summary>
         /// Once true, StopAndDetachFromProcess shows the failure dialog only if GDB is found dead.
-        /// It is set by an intentional shutdown, by any stop other than the oy5.g kind, and after
+        /// It is set by an intentional shutdown, by any stop other than the entry point, and after
         /// the dialog has been shown once.
         /// </summary>
         bool suppressFailureDialog;
