@@ -121,14 +121,14 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, IVirtualProj
                 if (uiShell == null)
                     throw new Exception("Missing UI shell service");
 
-                Guid ToolWindowCLSID = new Guid("{3AE79031-E1BC-11D0-8F78-00A0C9110057}");
+                Guid ToolWindowCLSID = VSConstants.StandardToolWindows.SolutionExplorer;
                 IVsWindowFrame window;
 
-                uiShell.FindToolWindow(8388608u, ref ToolWindowCLSID, out window);
+                uiShell.FindToolWindow((uint)__VSFINDTOOLWIN.FTW_fFindFirst, ref ToolWindowCLSID, out window);
                 object host;
                 // The info-bar host is reached by reflection, so a shell without AddInfoBar or
                 // RemoveInfoBar just gets no bar, not an error.
-                if (window != null && ErrorHandler.Succeeded(window.GetProperty(-5033, out host)) && host != null)
+                if (window != null && ErrorHandler.Succeeded(window.GetProperty((int)__VSFPROPID7.VSFPROPID_InfoBarHost, out host)) && host != null)
                 {
                     System.Reflection.MethodInfo methodInfo = host.GetType().GetMethod("AddInfoBar");
                     System.Reflection.MethodInfo removeMethod = host.GetType().GetMethod("RemoveInfoBar");
