@@ -712,8 +712,7 @@ namespace VisualGDB
                     Guid guid = new Guid(s);
                     IVsWindowFrame frame = null;
 
-                    // Flag value 8388608 is passed to FindToolWindow unchanged.
-                    uiShell.FindToolWindow(8388608u, ref guid, out frame);
+                    uiShell.FindToolWindow((uint)__VSFINDTOOLWIN.FTW_fFindFirst, ref guid, out frame);
                     if (frame != null)
                     {
                         int isVisible;
