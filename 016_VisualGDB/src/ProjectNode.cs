@@ -976,22 +976,22 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, IVirtualProj
         if (ppWindowFrame == null)
             throw new Exception($"Failed to open {documentPath} - empty frame");
 
-        ErrorHandler.ThrowOnFailure(ppWindowFrame.GetProperty(-4004, out object o));
-        ErrorHandler.ThrowOnFailure(ppWindowFrame.GetProperty(-4000, out object pvar));
-        IVsTextLines ppTextLines = o as IVsTextLines;
+        ErrorHandler.ThrowOnFailure(ppWindowFrame.GetProperty((int)__VSFPROPID.VSFPROPID_DocData, out object docData));
+        ErrorHandler.ThrowOnFailure(ppWindowFrame.GetProperty((int)__VSFPROPID.VSFPROPID_DocCookie, out object cookieValue));
+        IVsTextLines ppTextLines = docData as IVsTextLines;
         // Some document data exposes its text only through a buffer provider, so that is tried
         // before failing.
         if (ppTextLines == null)
-            (o as IVsTextBufferProvider)?.GetTextBuffer(out ppTextLines);
+            (docData as IVsTextBufferProvider)?.GetTextBuffer(out ppTextLines);
 
         if (ppTextLines == null)
             throw new Exception($"Failed to open {documentPath} - not a text file");
 
         // The second frame property is turned into a uint and used as the cookie key for the
         // document manager lookup.
-        uint itemid = Convert.ToUInt32(pvar);
+        uint docCookie = Convert.ToUInt32(cookieValue);
         // A null here means the open-document event did not reach the document manager.
-        return package.DocumentManager.FindByCookie(itemid) ?? throw new Exception(document.Path + " did not raise the document opened event");
+        return package.DocumentManager.FindByCookie(docCookie) ?? throw new Exception(document.Path + " did not raise the document opened event");
     }
 
     /// <summary>
