@@ -255,13 +255,13 @@ internal class MenuCommandManager : IVsSelectionEvents, IDisposable
     {
         // Only element 3 is handled. A value that is not a hierarchy still raises the change, with
         // both fields null.
-        if (elementId == 3)
+        if (elementId == (uint)VSConstants.VSSELELEMID.SEID_StartupProject)
         {
             object obj = null;
             IVsHierarchy vsHierarchy = newValue as IVsHierarchy;
             if (vsHierarchy != null)
             {
-                vsHierarchy.GetProperty(VSConstants.VSITEMID_ROOT, -2027, out obj);
+                vsHierarchy.GetProperty(VSConstants.VSITEMID_ROOT, (int)__VSHPROPID.VSHPROPID_ExtObject, out obj);
             }
             SetStartupProject(vsHierarchy, obj as Project);
         }
@@ -305,7 +305,7 @@ internal class MenuCommandManager : IVsSelectionEvents, IDisposable
                 object ppvar = null;
                 if (hierarchy != null)
                 {
-                    hierarchy.GetProperty(itemId, -2027, out ppvar);
+                    hierarchy.GetProperty(itemId, (int)__VSHPROPID.VSHPROPID_ExtObject, out ppvar);
                 }
                 // When the hierarchy gives no object for the item, a ProjectHierarchy selection is
                 // wrapped with its item ID. Otherwise the result may be null.
@@ -468,7 +468,7 @@ internal class MenuCommandManager : IVsSelectionEvents, IDisposable
     {
         try
         {
-            if (ErrorHandler.Succeeded(monitorSelection.GetCurrentElementValue(3u, out var pvar)) && pvar is IVsHierarchy vsHierarchy && ErrorHandler.Succeeded(vsHierarchy.GetProperty(VSConstants.VSITEMID_ROOT, -2027, out var pvar2)))
+            if (ErrorHandler.Succeeded(monitorSelection.GetCurrentElementValue((uint)VSConstants.VSSELELEMID.SEID_StartupProject, out var pvar)) && pvar is IVsHierarchy vsHierarchy && ErrorHandler.Succeeded(vsHierarchy.GetProperty(VSConstants.VSITEMID_ROOT, (int)__VSHPROPID.VSHPROPID_ExtObject, out var pvar2)))
             {
                 Project project = pvar2 as Project;
                 // Raises only when the project object changed. Compares by reference, so an equal
