@@ -8,9 +8,9 @@ using ZalmeZa.Parsing.SemanticOutline;
 /// </summary>
 public static class SymbolKindExtensions
 {
-    public static string GetKindDescription(this SymbolKind a)
+    public static string GetKindDescription(this SymbolKind kind)
     {
-        switch (a)
+        switch (kind)
         {
             case SymbolKind.s: return "Class template";
             case SymbolKind.i: return "Enum constant";
@@ -49,9 +49,9 @@ public static class SymbolKindExtensions
         }
     }
 
-    public static bool IsCallable(this SymbolKind a)
+    public static bool IsCallable(this SymbolKind kind)
     {
-        switch (a)
+        switch (kind)
         {
             case SymbolKind.x:
             case SymbolKind.w:
@@ -70,11 +70,11 @@ public static class SymbolKindExtensions
     /// <summary>
     /// True for every kind except y, so non-callable kinds also return true.
     /// </summary>
-    public static bool IsNotStaticFunction(this SymbolKind a) => a != SymbolKind.y ? true : false;
+    public static bool IsNotStaticFunction(this SymbolKind kind) => kind != SymbolKind.y ? true : false;
 
-    public static bool IsDataMember(this SymbolKind a)
+    public static bool IsDataMember(this SymbolKind kind)
     {
-        switch (a)
+        switch (kind)
         {
             case SymbolKind.m:
             case SymbolKind.u:
@@ -90,9 +90,9 @@ public static class SymbolKindExtensions
         return false;
     }
 
-    public static bool IsFieldOrVariable(this SymbolKind a)
+    public static bool IsFieldOrVariable(this SymbolKind kind)
     {
-        switch (a)
+        switch (kind)
         {
             case SymbolKind.m:
             case SymbolKind.f:
@@ -107,9 +107,9 @@ public static class SymbolKindExtensions
     /// The returned prefix keeps its trailing space so callers can prepend it directly; kinds
     /// without a keyword give null, not an empty string.
     /// </summary>
-    public static string GetKeywordPrefix(this SymbolKind a)
+    public static string GetKeywordPrefix(this SymbolKind kind)
     {
-        switch (a)
+        switch (kind)
         {
             case SymbolKind.b1:
             case SymbolKind.z:
@@ -136,29 +136,29 @@ public static class SymbolKindExtensions
     /// The checks run in order and the first match wins, so a kind in both the callable and data
     /// sets would get the callable flags. A null result means the kind gets no outline node flags.
     /// </summary>
-    public static Nullable<SemanticOutlineNodeFlags> GetOutlineFlags(this SymbolKind a)
+    public static Nullable<SemanticOutlineNodeFlags> GetOutlineFlags(this SymbolKind kind)
     {
         // Callables are not recursed into and are exported as one unit, so their bodies produce no
         // child outline nodes.
-        if (IsCallable(a))
+        if (IsCallable(kind))
             return SemanticOutlineNodeFlags.CanAutoSelectFromRange | SemanticOutlineNodeFlags.DoNotRecurse | SemanticOutlineNodeFlags.SuggestEditingScope | 
                 SemanticOutlineNodeFlags.ExportedAtomically | SemanticOutlineNodeFlags.CreateNavigationAnnotation | SemanticOutlineNodeFlags.CreateAuxiliaryScopeAnnotation;
-        if (IsDataMember(a))
+        if (IsDataMember(kind))
             return SemanticOutlineNodeFlags.CanAutoSelectFromRange | SemanticOutlineNodeFlags.ExportedAtomically;
         // Only type-like kinds mark their children as possibly annotated; namespaces below get the
         // same flags without it.
-        if (IsTypeLike(a))
+        if (IsTypeLike(kind))
             return SemanticOutlineNodeFlags.CanAutoSelectFromRange | SemanticOutlineNodeFlags.SuggestEditingScope |
                 SemanticOutlineNodeFlags.CreateNavigationAnnotation | SemanticOutlineNodeFlags.CreateAuxiliaryScopeAnnotation | SemanticOutlineNodeFlags.ChildrenMayHaveAnnotations;
-        if (a == SymbolKind.e1)
+        if (kind == SymbolKind.e1)
             return SemanticOutlineNodeFlags.CanAutoSelectFromRange | SemanticOutlineNodeFlags.SuggestEditingScope | SemanticOutlineNodeFlags.CreateNavigationAnnotation | SemanticOutlineNodeFlags.CreateAuxiliaryScopeAnnotation;
 
         return null;
     }
 
-    public static bool IsTypeLike(this SymbolKind a)
+    public static bool IsTypeLike(this SymbolKind kind)
     {
-        switch (a)
+        switch (kind)
         {
             case SymbolKind.s:
             case SymbolKind.o:
@@ -170,9 +170,9 @@ public static class SymbolKindExtensions
         return false;
     }
 
-    public static bool IsParameterLike(this SymbolKind a)
+    public static bool IsParameterLike(this SymbolKind kind)
     {
-        switch (a)
+        switch (kind)
         {
             case SymbolKind.u:
             case SymbolKind.l:
@@ -184,9 +184,9 @@ public static class SymbolKindExtensions
         return false;
     }
 
-    public static bool IsPrimaryQualifier(this ReferenceKind2 a)
+    public static bool IsPrimaryQualifier(this ReferenceKind2 kind)
     {
-        switch (a)
+        switch (kind)
         {
             case ReferenceKind2.h:
             case ReferenceKind2.l:
@@ -196,9 +196,9 @@ public static class SymbolKindExtensions
         return false;
     }
 
-    public static bool IsSecondaryQualifier(this ReferenceKind2 a)
+    public static bool IsSecondaryQualifier(this ReferenceKind2 kind)
     {
-        switch (a)
+        switch (kind)
         {
             case ReferenceKind2.u:
             // l belongs to both the primary and secondary qualifier sets.
@@ -213,38 +213,38 @@ public static class SymbolKindExtensions
     /// The low four bits carry an AssignmentKind only when flag f is clear; with f set they carry
     /// an AccessMode instead. For example 0x23 gives kind value 3.
     /// </summary>
-    public static AssignmentKind GetReferenceFlags(this AccessFlagSet a)
+    public static AssignmentKind GetReferenceFlags(this AccessFlagSet flags)
     {
-        if (a.IsReference())
+        if (flags.IsReference())
             throw new Exception("This access flag set does not contain reference flags");
-        return (AssignmentKind)((byte)a & 15);
+        return (AssignmentKind)((byte)flags & 15);
     }
 
     /// <summary>
     /// Keeps the high nibble only, for example 0x2B becomes 0x20.
     /// </summary>
-    public static AccessFlagSet WithoutReferenceFlags(this AccessFlagSet a) => a & (AccessFlagSet)0xF0;
+    public static AccessFlagSet WithoutReferenceFlags(this AccessFlagSet flags) => flags & (AccessFlagSet)0xF0;
 
     /// <summary>
-    /// True when any bit of b is set in a, not only when all of them are.
+    /// True when any bit of flag is set in flags, not only when all of them are.
     /// </summary>
-    public static bool HasFlag(this AccessFlagSet a, AccessFlagSet b) => (a & b) != 0;
+    public static bool HasFlag(this AccessFlagSet flags, AccessFlagSet flag) => (flags & flag) != 0;
 
-    public static bool IsReference(this AccessFlagSet a) => SymbolKindExtensions.HasFlag(a, AccessFlagSet.f);
+    public static bool IsReference(this AccessFlagSet flags) => SymbolKindExtensions.HasFlag(flags, AccessFlagSet.f);
 
     /// <summary>
     /// Mirror of GetReferenceFlags: the low nibble is read as an AccessMode only when f is set.
     /// </summary>
-    public static AccessMode GetSemanticFlags(this AccessFlagSet a)
+    public static AccessMode GetSemanticFlags(this AccessFlagSet flags)
     {
-        if (!a.IsReference())
+        if (!flags.IsReference())
             throw new Exception("This access flag set does not contain semantic flags");
-        return (AccessMode)((byte)a & 15);
+        return (AccessMode)((byte)flags & 15);
     }
 
-    public static bool IsCompoundKind(this CursorCategory a)
+    public static bool IsCompoundKind(this CursorCategory category)
     {
-        switch (a)
+        switch (category)
         {
             case CursorCategory.h:
             case CursorCategory.Field:
