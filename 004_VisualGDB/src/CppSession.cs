@@ -247,13 +247,13 @@ public class CppSession : DisposableBase {
 
 	public FileHandle RegisterFile(string file, string[] defines = null) {
 		file = NormalizePath(file);
-		uint val = this.engine.j1(file, (defines == null) ? 0 : defines.Length, defines, false, 0u, null);
-		return new FileHandle(file, val, null);
+		uint id = this.engine.j1(file, (defines == null) ? 0 : defines.Length, defines, false, 0u, null);
+		return new FileHandle(file, id, null);
 	}
 
-	public CacheStatistics Compile(CppSession.CompilationBuffers s) {
+	public CacheStatistics Compile(CppSession.CompilationBuffers buffers) {
 		CacheStatistics result;
-		this.engine.i1(s.Contents, s.Contents.Length, s.Metadata, s.Metadata.Length, s.Symbols, s.Symbols.Length, out result);
+		this.engine.i1(buffers.Contents, buffers.Contents.Length, buffers.Metadata, buffers.Metadata.Length, buffers.Symbols, buffers.Symbols.Length, out result);
 		return result;
 	}
 
@@ -350,9 +350,9 @@ public class CppSession : DisposableBase {
 		for (int i = 0; i < items.Length; i++) {
 			// Everything up to and including the last ':' is dropped, so "a:b:c" becomes "c". The
 			// caller's array is modified in place.
-			int num = items[i].LastIndexOf(':');
-			if (num != -1) {
-				items[i] = items[i].Substring(num + 1);
+			int separator = items[i].LastIndexOf(':');
+			if (separator != -1) {
+				items[i] = items[i].Substring(separator + 1);
 			}
 		}
 
@@ -374,17 +374,17 @@ public class CppSession : DisposableBase {
 					return null;
 				}
 
-				TooltipData lc = new TooltipData();
-				lc.e = fileWithDetail.Value.h(-1, this.engine, out lc.b, out lc.a, out lc.d, out lc.g, out lc.c, out lc.f);
+				TooltipData tooltip = new TooltipData();
+				tooltip.e = fileWithDetail.Value.h(-1, this.engine, out tooltip.b, out tooltip.a, out tooltip.d, out tooltip.g, out tooltip.c, out tooltip.f);
 				// The tooltip's text comes in the result's line buffer, as for SymbolQuery.
 				int count, tokenBytes, lineBytes;
 				fileWithDetail.Value.g_2(out count, out tokenBytes, out lineBytes);
 				if (lineBytes > 0) {
 					byte[] tokens = new byte[tokenBytes], text = new byte[lineBytes];
 					if (fileWithDetail.Value.e_2(tokens, tokenBytes, text, lineBytes) > 0)
-						lc.Lines = System.Text.Encoding.UTF8.GetString(text).TrimEnd('\0').Replace("\r", "").Split('\n');
+						tooltip.Lines = System.Text.Encoding.UTF8.GetString(text).TrimEnd('\0').Replace("\r", "").Split('\n');
 				}
-				return lc;
+				return tooltip;
 			}
 		}
 	}
@@ -461,15 +461,15 @@ public class CppSession : DisposableBase {
 	}
 
 	public bool SetFileDependencies(string visibleFilePath, string[] lines) {
-		string path;
-		uint num = this.engine.p(visibleFilePath, true, out path);
-		if (num == 0) {
+		string fixedCase;
+		uint fileId = this.engine.p(visibleFilePath, true, out fixedCase);
+		if (fileId == 0) {
 			return false;
 		}
 
 		// Resolved with the visible path; the unit is released in finally even when the engine
 		// call throws.
-		UnitHandle unit = this.engine.d_2(num, visibleFilePath, null);
+		UnitHandle unit = this.engine.d_2(fileId, visibleFilePath, null);
 		try {
 			// The first argument tells the engine whether a list was supplied, so null and an
 			// empty array are distinguished.
@@ -493,13 +493,13 @@ public class CppSession : DisposableBase {
 	}
 
 	public FileHandle GetFileHandle(string filePath) {
-		string path;
-		uint num = this.engine.p(filePath, true, out path);
-		if (num == 0) {
+		string fixedCase;
+		uint fileId = this.engine.p(filePath, true, out fixedCase);
+		if (fileId == 0) {
 			return default(FileHandle);
 		}
 
-		return new FileHandle(filePath, num, DataExtensions.NullIfEmpty(path));
+		return new FileHandle(filePath, fileId, DataExtensions.NullIfEmpty(fixedCase));
 	}
 
 	public string[] GetEntries(FileHandle consumerId, char independentTokenSeparator) {
@@ -684,26 +684,26 @@ public class CppSession : DisposableBase {
 	}
 
 	public System.Collections.Generic.KeyValuePair<FileHandle, ReadOptions2>[] GetFileEntries(string fileName, bool absolutePath = false) {
-		IFileTableEntries cz = this.engine.g1(fileName, absolutePath);
-		if (cz == null) {
+		IFileTableEntries entries = this.engine.g1(fileName, absolutePath);
+		if (entries == null) {
 			return null;
 		}
 
 		try {
-			int count = cz.Count;
+			int count = entries.Count;
 			System.Collections.Generic.KeyValuePair<FileHandle, ReadOptions2>[] array = new System.Collections.Generic.KeyValuePair<FileHandle, ReadOptions2>[count];
 			for (int i = 0; i < count; i++) {
-				string text;
-				uint val;
+				string path;
+				uint id;
 				ReadOptions2 value;
-				cz.GetEntry(i, out text, out val, out value);
-				array[i] = new System.Collections.Generic.KeyValuePair<FileHandle, ReadOptions2>(new FileHandle(text, val, null), value);
+				entries.GetEntry(i, out path, out id, out value);
+				array[i] = new System.Collections.Generic.KeyValuePair<FileHandle, ReadOptions2>(new FileHandle(path, id, null), value);
 			}
 
 			return array;
 		}
 		finally {
-			NativeObjectReleaser.Release(cz, true);
+			NativeObjectReleaser.Release(entries, true);
 		}
 	}
 
@@ -767,8 +767,8 @@ public class CppSession : DisposableBase {
 			knownFileId = 0u;
 		}
 
-		uint val = this.engine.j1(filePath, 0, null, true, knownFileId, consumerId.d);
-		return new FileHandle(filePath, val, consumerId.d);
+		uint id = this.engine.j1(filePath, 0, null, true, knownFileId, consumerId.d);
+		return new FileHandle(filePath, id, consumerId.d);
 	}
 
 	/// <summary>
@@ -793,7 +793,7 @@ public class CppSession : DisposableBase {
 	}
 
 	internal static CppSession.SymbolInfo[] ReadSymbols(IParsedFileSet tuIterator, int index, out bool mainFile) {
-		IFileParseResult s = null;
+		IFileParseResult fileResult = null;
 		System.Collections.Generic.List<CppSession.SymbolInfo> list = new System.Collections.Generic.List<CppSession.SymbolInfo>();
 		try {
 			// mainFile is assigned before any return because it is an out parameter.
@@ -802,16 +802,16 @@ public class CppSession : DisposableBase {
 				return null;
 			}
 
-			s = tuIterator.GetFileResult(index);
-			if (s == null) {
+			fileResult = tuIterator.GetFileResult(index);
+			if (fileResult == null) {
 				return null;
 			}
 
 			// count is read once from the native list before the loop.
-			for (int i = 0, count = s.b_2; i < count; i++) {
+			for (int i = 0, count = fileResult.b_2; i < count; i++) {
 				CppSession.SymbolInfo symbol = default(CppSession.SymbolInfo);
 				uint kind;
-				s.a_2(i, out symbol.Name, out symbol.Line, out symbol.AlternateName, out symbol.Flags, out kind);
+				fileResult.a_2(i, out symbol.Name, out symbol.Line, out symbol.AlternateName, out symbol.Flags, out kind);
 				symbol.Kind = (SymbolKind)(int)kind;
 				list.Add(symbol);
 			}
@@ -819,56 +819,56 @@ public class CppSession : DisposableBase {
 			return list.ToArray();
 		}
 		finally {
-			if (s != null) {
-				NativeObjectReleaser.Release(s, true);
+			if (fileResult != null) {
+				NativeObjectReleaser.Release(fileResult, true);
 			}
 		}
 	}
 
 	public CppSession.TranslationUnitResult ParseFiles(ActivityState options, CppSession.SymbolBinding[] filesInVirtualDir, DiagnosticMessage updatedParams) {
-		ParseFileEntry[] array = new ParseFileEntry[filesInVirtualDir.Length];
+		ParseFileEntry[] entries = new ParseFileEntry[filesInVirtualDir.Length];
 		for (int i = 0; i < filesInVirtualDir.Length; i++) {
-			array[i].Kind = filesInVirtualDir[i].Flags;
-			array[i].Path = SelectPath(filesInVirtualDir[i].Source, ref array[i].Kind);
+			entries[i].Kind = filesInVirtualDir[i].Flags;
+			entries[i].Path = SelectPath(filesInVirtualDir[i].Source, ref entries[i].Kind);
 		}
 
-		IParsedFileSet mb = this.sourceManager.c_2(array, array.Length);
-		IParseTracker pj = this.eventRelay.RunParse(options, mb, updatedParams);
-		if (pj == null) {
+		IParsedFileSet fileSet = this.sourceManager.c_2(entries, entries.Length);
+		IParseTracker tracker = this.eventRelay.RunParse(options, fileSet, updatedParams);
+		if (tracker == null) {
 			return null;
 		}
 
-		return new CppSession.TranslationUnitResult(this, pj, mb, filesInVirtualDir.Length);
+		return new CppSession.TranslationUnitResult(this, tracker, fileSet, filesInVirtualDir.Length);
 	}
 
 	internal IParseTracker ParseSource(IOfflineParser offlineParser, ActivityState options, out IInMemorySource unit) {
 		unit = this.sourceManager.a_2();
-		IParseInput zi = NativeInterfaces.Query<IParseInput>(unit);
+		IParseInput input = NativeInterfaces.Query<IParseInput>(unit);
 		try {
-			return this.eventRelay.RunParse(options, zi, new DiagnosticMessage(Severity.Info, null) { b = offlineParser });
+			return this.eventRelay.RunParse(options, input, new DiagnosticMessage(Severity.Info, null) { b = offlineParser });
 		}
 		finally {
-			NativeInterfaces.Release(zi);
+			NativeInterfaces.Release(input);
 		}
 	}
 
 	private static string SelectPath(CppSession.SourceDescriptor source, ref CursorCategory category) {
-		bool flag = false;
+		bool usesPrimaryPath = false;
 		// Only the bits under CursorCategory.j form the kind. Kinds 5 through 7 always use the
 		// primary path and never the alternate.
 		int kind = (int)(category & CursorCategory.j);
 		if (kind >= 5 && kind <= 7) {
-			flag = true;
+			usesPrimaryPath = true;
 		}
 
 		string result;
-		if (flag && source.isVirtual) {
+		if (usesPrimaryPath && source.isVirtual) {
 			result = source.path;
 			// Virtual sources of those kinds keep their own path and get CursorCategory.a set.
 			category |= CursorCategory.a;
 		}
 		else {
-			result = (flag || string.IsNullOrEmpty(source.alternatePath)) ? source.path : source.alternatePath;
+			result = (usesPrimaryPath || string.IsNullOrEmpty(source.alternatePath)) ? source.path : source.alternatePath;
 			// -131073 is ~0x20000, so this clears only bit 17 and leaves every other category bit
 			// as the caller passed it.
 			category &= (CursorCategory)(-131073);
@@ -878,27 +878,27 @@ public class CppSession : DisposableBase {
 	}
 
 	public CppSession.TranslationUnitResult ParseWithOptions(ActivityState options, CppSession.SearchRequest[] files, DiagnosticMessage updatedParams) {
-		string[] array = new string[files.Length];
-		int[] array2 = new int[files.Length];
+		string[] names = new string[files.Length];
+		int[] scopes = new int[files.Length];
 		for (int i = 0; i < files.Length; i++) {
-			array[i] = files[i].Name;
-			array2[i] = (int)files[i].Scope;
+			names[i] = files[i].Name;
+			scopes[i] = (int)files[i].Scope;
 			if (files[i].HasAlternate) {
 				// Bit 30 (0x40000000) is ORed over the Scope value to tell the engine an alternate
 				// name exists. Scope values must therefore stay below that bit.
-				array2[i] |= 1073741824;
+				scopes[i] |= 1073741824;
 			}
 		}
 
-		IParsedFileSet mb = this.sourceManager.b_2(files.Length, array, array2);
-		IParseTracker pj = this.eventRelay.RunParse(options, mb, updatedParams);
-		if (pj == null) {
+		IParsedFileSet fileSet = this.sourceManager.b_2(files.Length, names, scopes);
+		IParseTracker tracker = this.eventRelay.RunParse(options, fileSet, updatedParams);
+		if (tracker == null) {
 			return null;
 		}
 
 		// All requests go into one iterator, so the result reports a single input file. ParseFiles
 		// instead reports one per binding.
-		return new CppSession.TranslationUnitResult(this, pj, mb, 1);
+		return new CppSession.TranslationUnitResult(this, tracker, fileSet, 1);
 	}
 
 	/// <summary>
@@ -913,8 +913,8 @@ public class CppSession : DisposableBase {
 		return path1.Replace('/', '\\').ToLower() == path2.Replace('/', '\\').ToLower();
 	}
 
-	public global::SymbolInfo FindDefinition(FileHandle d, string file, uint detail, bool needFilter = false) {
-		using (CppSession.ReleaseGuard<UnitHandle> p = Guard(this.OpenUnit(d))) {
+	public global::SymbolInfo FindDefinition(FileHandle consumer, string file, uint detail, bool needFilter = false) {
+		using (CppSession.ReleaseGuard<UnitHandle> p = Guard(this.OpenUnit(consumer))) {
 			if (p == null) {
 				return default(global::SymbolInfo);
 			}
@@ -924,9 +924,9 @@ public class CppSession : DisposableBase {
 					return default(global::SymbolInfo);
 				}
 
-				global::SymbolInfo obj;
-				p2.Value.p(file, detail, out obj);
-				return obj;
+				global::SymbolInfo symbol;
+				p2.Value.p(file, detail, out symbol);
+				return symbol;
 			}
 		}
 	}
@@ -951,8 +951,8 @@ public class CppSession : DisposableBase {
 		}
 	}
 
-	public byte[] GetSymbolTable(FileHandle d, string relPath, int detail) {
-		using (CppSession.ReleaseGuard<UnitHandle> p = Guard(this.OpenUnit(d))) {
+	public byte[] GetSymbolTable(FileHandle consumer, string relPath, int detail) {
+		using (CppSession.ReleaseGuard<UnitHandle> p = Guard(this.OpenUnit(consumer))) {
 			if (p == null) {
 				return null;
 			}
@@ -1165,29 +1165,29 @@ public class CppSession : DisposableBase {
 					break;
 				}
 
-				int num = System.BitConverter.ToInt32(this.bytes, startPos);
+				int nameLength = System.BitConverter.ToInt32(this.bytes, startPos);
 				startPos += 4;
-				if (startPos + num > this.count) {
+				if (startPos + nameLength > this.count) {
 					break;
 				}
 
-				string @string = System.Text.Encoding.UTF8.GetString(this.bytes, startPos, num);
-				startPos += num;
+				string file = System.Text.Encoding.UTF8.GetString(this.bytes, startPos, nameLength);
+				startPos += nameLength;
 				if (startPos + 4 > this.count) {
 					break;
 				}
 
-				int num2 = System.BitConverter.ToInt32(this.bytes, startPos);
+				int entryCount = System.BitConverter.ToInt32(this.bytes, startPos);
 				startPos += 4;
 				// Each entry is exactly 5 bytes, so the whole entry block is bounds-checked once
 				// before the loop.
-				if (startPos + num2 * 5 > this.count) {
+				if (startPos + entryCount * 5 > this.count) {
 					break;
 				}
 
-				for (int i = 0; i < num2; i++, startPos += 5) {
+				for (int i = 0; i < entryCount; i++, startPos += 5) {
 					CppSession.IncludeEntry item = default(CppSession.IncludeEntry);
-					item.File = @string;
+					item.File = file;
 					item.Line = System.BitConverter.ToInt32(this.bytes, startPos);
 					// Only the low byte carries the flags; the cast widens it to AccessFlagSet.
 					item.Flags = (AccessFlagSet)this.bytes[startPos + 4];
@@ -1260,38 +1260,38 @@ public class CppSession : DisposableBase {
 		}
 
 		public byte[] GetData(int index) {
-			IFileParseResult s = null;
+			IFileParseResult fileResult = null;
 			try {
-				IParsedFileSet mb = this.iterator;
-				if (mb == null) {
+				IParsedFileSet fileSet = this.iterator;
+				if (fileSet == null) {
 					return null;
 				}
 
-				s = mb.GetFileResult(index);
+				fileResult = fileSet.GetFileResult(index);
 
-				if (s == null) {
+				if (fileResult == null) {
 					return null;
 				}
 
-				int num = s.c_2;
+				int size = fileResult.c_2;
 				// An empty payload is returned as null, like the NullIfEmpty results elsewhere.
-				if (num == 0) {
+				if (size == 0) {
 					return null;
 				}
 
-				byte[] array = new byte[num];
+				byte[] data = new byte[size];
 				// The engine may copy fewer bytes than it first reported; the array is trimmed to
 				// the copied length.
-				int num2 = s.e_2(array, num);
-				if (num2 != num) {
-					System.Array.Resize(ref array, num2);
+				int copied = fileResult.e_2(data, size);
+				if (copied != size) {
+					System.Array.Resize(ref data, copied);
 				}
 
-				return array;
+				return data;
 			}
 			finally {
-				if (s != null) {
-					NativeObjectReleaser.Release(s, true);
+				if (fileResult != null) {
+					NativeObjectReleaser.Release(fileResult, true);
 				}
 			}
 		}
