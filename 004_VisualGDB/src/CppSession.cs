@@ -286,31 +286,31 @@ public class CppSession : DisposableBase {
 	}
 
 	public CompletionSession ResolveSymbol(FileHandle key, string file, int line, int column, int detail, string qualifiedSymbol = null) {
-		using (CppSession.ReleaseGuard<UnitHandle> p = Guard(this.OpenUnit(key))) {
-			if (p == null) {
+		using (CppSession.ReleaseGuard<UnitHandle> unit = Guard(this.OpenUnit(key))) {
+			if (unit == null) {
 				return null;
 			}
 
 			// Callers pass zero-based positions; the engine takes one-based ones, so line 0,
 			// column 4 is sent as 1, 5.
-			using (CppSession.ReleaseGuard<IPositionQueryResult> p2 = Guard(p.Value.f_2(file, line + 1, column + 1, (CompletionFlags)detail, null, null, 0, qualifiedSymbol))) {
-				if (p2 == null) {
+			using (CppSession.ReleaseGuard<IPositionQueryResult> query = Guard(unit.Value.f_2(file, line + 1, column + 1, (CompletionFlags)detail, null, null, 0, qualifiedSymbol))) {
+				if (query == null) {
 					return null;
 				}
 
 				int count, tokenBytes, lineBytes;
-				p2.Value.g_2(out count, out tokenBytes, out lineBytes);
+				query.Value.g_2(out count, out tokenBytes, out lineBytes);
 				byte[] tokens = new byte[tokenBytes];
 				byte[] lines = new byte[lineBytes];
 				// No token bytes means nothing to copy, so the copy call is skipped.
-				int available = (tokenBytes == 0) ? 0 : p2.Value.e_2(tokens, tokenBytes, lines, lineBytes);
+				int available = (tokenBytes == 0) ? 0 : query.Value.e_2(tokens, tokenBytes, lines, lineBytes);
 				// The reported count is clamped to the entries actually copied, so a consumer
 				// never indexes past the buffers.
 				count = System.Math.Min(count, available);
 				CompletionContextInfo type = default(CompletionContextInfo);
-				p2.Value.c_2(out type.b, out type.d, out type.c, out type.a);
+				query.Value.c_2(out type.b, out type.d, out type.c, out type.a);
 				CompletionMetadata metadata;
-				p2.Value.a_2(out metadata);
+				query.Value.a_2(out metadata);
 				return new CompletionSession(count, tokens, lines, type, metadata, key);
 			}
 		}
@@ -390,33 +390,33 @@ public class CppSession : DisposableBase {
 	}
 
 	public byte[] GetDependencyData(FileHandle sources, string filter, DependencyFlags options, bool catchExceptions = true) {
-		using (CppSession.ReleaseGuard<UnitHandle> cpp = Guard(this.OpenUnit(sources))) {
-			if (cpp == null) {
+		using (CppSession.ReleaseGuard<UnitHandle> unit = Guard(this.OpenUnit(sources))) {
+			if (unit == null) {
 				return null;
 			}
 
-			using (CppSession.ReleaseGuard<IncludeGraphHandle> p = Guard(cpp.Value.r(AccessFlags2.Write, 0, null))) {
-				if (p == null) {
+			using (CppSession.ReleaseGuard<IncludeGraphHandle> graph = Guard(unit.Value.r(AccessFlags2.Write, 0, null))) {
+				if (graph == null) {
 					return null;
 				}
 
-				return DataExtensions.NullIfEmpty(p.Value.f_2(filter, options, catchExceptions));
+				return DataExtensions.NullIfEmpty(graph.Value.f_2(filter, options, catchExceptions));
 			}
 		}
 	}
 
 	public byte[] GetPreprocessed(FileHandle consumerId, string symbol, string[] labels) {
-		using (CppSession.ReleaseGuard<UnitHandle> cpp = Guard(this.OpenUnit(consumerId))) {
-			if (cpp == null) {
+		using (CppSession.ReleaseGuard<UnitHandle> unit = Guard(this.OpenUnit(consumerId))) {
+			if (unit == null) {
 				return null;
 			}
 
-			using (CppSession.ReleaseGuard<IncludeGraphHandle> p = Guard(cpp.Value.r(AccessFlags2.Read, labels.Length, labels))) {
-				if (p == null) {
+			using (CppSession.ReleaseGuard<IncludeGraphHandle> graph = Guard(unit.Value.r(AccessFlags2.Read, labels.Length, labels))) {
+				if (graph == null) {
 					return null;
 				}
 
-				return DataExtensions.NullIfEmpty(p.Value.k());
+				return DataExtensions.NullIfEmpty(graph.Value.k());
 			}
 		}
 	}
@@ -483,12 +483,12 @@ public class CppSession : DisposableBase {
 	}
 
 	public void Invalidate(FileHandle id) {
-		using (CppSession.ReleaseGuard<UnitHandle> p = Guard(this.engine.d_2(id.c, id.d, id.g))) {
-			if (p == null) {
+		using (CppSession.ReleaseGuard<UnitHandle> unit = Guard(this.engine.d_2(id.c, id.d, id.g))) {
+			if (unit == null) {
 				return;
 			}
 
-			p.Value.t();
+			unit.Value.t();
 		}
 	}
 
@@ -503,14 +503,14 @@ public class CppSession : DisposableBase {
 	}
 
 	public string[] GetEntries(FileHandle consumerId, char independentTokenSeparator) {
-		using (CppSession.ReleaseGuard<UnitHandle> p = Guard(this.OpenUnit(consumerId))) {
-			if (p == null) {
+		using (CppSession.ReleaseGuard<UnitHandle> unit = Guard(this.OpenUnit(consumerId))) {
+			if (unit == null) {
 				return null;
 			}
 
 			// '|' joins entries on the native side, so entries must not contain it. A null reply
 			// stays null.
-			return p.Value.o('|', independentTokenSeparator)?.Split('|');
+			return unit.Value.o('|', independentTokenSeparator)?.Split('|');
 		}
 	}
 
@@ -538,20 +538,20 @@ public class CppSession : DisposableBase {
 	}
 
 	public void ClearChanged(FileHandle id, string content) {
-		using (CppSession.ReleaseGuard<UnitHandle> p = Guard(this.OpenUnit(id))) {
-			if (p == null) {
+		using (CppSession.ReleaseGuard<UnitHandle> unit = Guard(this.OpenUnit(id))) {
+			if (unit == null) {
 				return;
 			}
 
-			p.Value.h(false);
+			unit.Value.h(false);
 		}
 
 		this.engine.a_2(id.c, content);
 	}
 
 	public DependencyReader OpenReader(FileHandle consumers, bool isMainFile, DependencyFlags options) {
-		using (CppSession.ReleaseGuard<UnitHandle> p = Guard(this.OpenUnit(consumers))) {
-			if (p == null) {
+		using (CppSession.ReleaseGuard<UnitHandle> unit = Guard(this.OpenUnit(consumers))) {
+			if (unit == null) {
 				return null;
 			}
 
@@ -569,7 +569,7 @@ public class CppSession : DisposableBase {
 			}
 
 			// The returned graph is not released here; the DependencyReader takes ownership.
-			IncludeGraphHandle consumer = p.Value.r(flags, 0, null);
+			IncludeGraphHandle consumer = unit.Value.r(flags, 0, null);
 			if (consumer == null) {
 				return null;
 			}
@@ -579,18 +579,18 @@ public class CppSession : DisposableBase {
 	}
 
 	public byte[] GetRawContents(FileHandle consumerId, string filters, string[] providers) {
-		using (CppSession.ReleaseGuard<UnitHandle> p = Guard(this.OpenUnit(consumerId))) {
-			if (p == null) {
+		using (CppSession.ReleaseGuard<UnitHandle> unit = Guard(this.OpenUnit(consumerId))) {
+			if (unit == null) {
 				return null;
 			}
 
-			return DataExtensions.NullIfEmpty(p.Value.c_2(filters, providers, providers?.Length ?? 0));
+			return DataExtensions.NullIfEmpty(unit.Value.c_2(filters, providers, providers?.Length ?? 0));
 		}
 	}
 
 	public SymbolQuery CreateSymbolQuery(FileHandle id, string file, int line, int column, bool isPostFix, bool prune, string qualifiedSymbol = null) {
-		using (CppSession.ReleaseGuard<UnitHandle> p = Guard(this.OpenUnit(id))) {
-			if (p == null) {
+		using (CppSession.ReleaseGuard<UnitHandle> unit = Guard(this.OpenUnit(id))) {
+			if (unit == null) {
 				return default(SymbolQuery);
 			}
 
@@ -603,19 +603,19 @@ public class CppSession : DisposableBase {
 				flags |= CompletionFlags.r;
 			}
 
-			using (CppSession.ReleaseGuard<IPositionQueryResult> p2 = Guard(p.Value.f_2(file, line + 1, column + 1, flags, null, null, 0, qualifiedSymbol))) {
-				if (p2 == null) {
+			using (CppSession.ReleaseGuard<IPositionQueryResult> query = Guard(unit.Value.f_2(file, line + 1, column + 1, flags, null, null, 0, qualifiedSymbol))) {
+				if (query == null) {
 					return default(SymbolQuery);
 				}
 
-				return new SymbolQuery(p2.Value, this.engine);
+				return new SymbolQuery(query.Value, this.engine);
 			}
 		}
 	}
 
 	public global::SymbolInfo[] FindReferences(FileHandle consumer, string file, int line, string contents, int options, DependencyReader satelliteCache = null, int useLineFilter = -1) {
-		using (CppSession.ReleaseGuard<UnitHandle> p = Guard(this.OpenUnit(consumer))) {
-			if (p == null) {
+		using (CppSession.ReleaseGuard<UnitHandle> unit = Guard(this.OpenUnit(consumer))) {
+			if (unit == null) {
 				return null;
 			}
 
@@ -624,7 +624,7 @@ public class CppSession : DisposableBase {
 			IncludeGraphHandle graph = satelliteCache?.p;
 			bool ownsGraph = false;
 			if (graph == null) {
-				graph = p.Value.r(AccessFlags2.Write, 0, null);
+				graph = unit.Value.r(AccessFlags2.Write, 0, null);
 				ownsGraph = true;
 			}
 
@@ -640,7 +640,7 @@ public class CppSession : DisposableBase {
 
 				// line is passed through unchanged, unlike the +1 conversion in the completion
 				// queries.
-				return graph.j(file, line, contents, (ReferenceFilter)options, p.Value, useLineFilter, this.engine);
+				return graph.j(file, line, contents, (ReferenceFilter)options, unit.Value, useLineFilter, this.engine);
 			}
 			finally {
 				if (ownsGraph && graph != null) {
@@ -651,8 +651,8 @@ public class CppSession : DisposableBase {
 	}
 
 	public CppSession.DependencyData FindSymbolLocations(FileHandle consumer, string file, global::SymbolInfo cursor, bool isMainFile, int futureProofingControl, bool requestStructInNamespace = false) {
-		using (CppSession.ReleaseGuard<UnitHandle> p = Guard(this.OpenUnit(consumer))) {
-			if (p == null) {
+		using (CppSession.ReleaseGuard<UnitHandle> unit = Guard(this.OpenUnit(consumer))) {
+			if (unit == null) {
 				return null;
 			}
 
@@ -661,7 +661,7 @@ public class CppSession : DisposableBase {
 				flags = (AccessFlags2)12;
 			}
 
-			using (DependencyReader reader = new DependencyReader(this, p.Value.r(flags, 0, null), DependencyFlags.m)) {
+			using (DependencyReader reader = new DependencyReader(this, unit.Value.r(flags, 0, null), DependencyFlags.m)) {
 				return reader.CollectReferences(cursor, file, isMainFile, futureProofingControl);
 			}
 		}
@@ -715,19 +715,19 @@ public class CppSession : DisposableBase {
 
 	internal CppEngine.InclusionCheckResult CheckInclusion(FileHandle consumerId, string filePath, bool loadPchData) {
 		// The unit is opened without the handle's extra path, unlike OpenUnit.
-		using (CppSession.ReleaseGuard<UnitHandle> p = Guard(this.engine.d_2(consumerId.c, consumerId.d, null))) {
-			if (p == null) {
+		using (CppSession.ReleaseGuard<UnitHandle> unit = Guard(this.engine.d_2(consumerId.c, consumerId.d, null))) {
+			if (unit == null) {
 				return CppEngine.InclusionCheckResult.DoesNotContainFile;
 			}
 
-			using (CppSession.ReleaseGuard<IncludeGraphHandle> p2 = Guard(p.Value.r((AccessFlags2)(loadPchData ? 1 : 12), 0, null))) {
-				if (p2 == null) {
+			using (CppSession.ReleaseGuard<IncludeGraphHandle> graph = Guard(unit.Value.r((AccessFlags2)(loadPchData ? 1 : 12), 0, null))) {
+				if (graph == null) {
 					return CppEngine.InclusionCheckResult.DependencyDataUnavailable;
 				}
 
 				// 1 means the file is contained and 2 that it is not; unit and graph failures map
 				// to their own results above.
-				return (CppEngine.InclusionCheckResult)(p2.Value.l(filePath) ? 1 : 2);
+				return (CppEngine.InclusionCheckResult)(graph.Value.l(filePath) ? 1 : 2);
 			}
 		}
 	}
@@ -914,70 +914,70 @@ public class CppSession : DisposableBase {
 	}
 
 	public global::SymbolInfo FindDefinition(FileHandle consumer, string file, uint detail, bool needFilter = false) {
-		using (CppSession.ReleaseGuard<UnitHandle> p = Guard(this.OpenUnit(consumer))) {
-			if (p == null) {
+		using (CppSession.ReleaseGuard<UnitHandle> unit = Guard(this.OpenUnit(consumer))) {
+			if (unit == null) {
 				return default(global::SymbolInfo);
 			}
 
-			using (CppSession.ReleaseGuard<IncludeGraphHandle> p2 = Guard(p.Value.r((AccessFlags2)(needFilter ? 8 : 2), 0, null))) {
-				if (p2 == null) {
+			using (CppSession.ReleaseGuard<IncludeGraphHandle> graph = Guard(unit.Value.r((AccessFlags2)(needFilter ? 8 : 2), 0, null))) {
+				if (graph == null) {
 					return default(global::SymbolInfo);
 				}
 
 				global::SymbolInfo symbol;
-				p2.Value.p(file, detail, out symbol);
+				graph.Value.p(file, detail, out symbol);
 				return symbol;
 			}
 		}
 	}
 
 	public byte[] GetPreprocessedRange(FileHandle consumer, string symbol, int indexMSB, int indexLSB, int mask, int value) {
-		using (CppSession.ReleaseGuard<UnitHandle> p = Guard(this.OpenUnit(consumer))) {
-			if (p == null) {
+		using (CppSession.ReleaseGuard<UnitHandle> unit = Guard(this.OpenUnit(consumer))) {
+			if (unit == null) {
 				return null;
 			}
 
-			return DataExtensions.NullIfEmpty(p.Value.k(symbol, indexMSB, indexLSB, mask, value));
+			return DataExtensions.NullIfEmpty(unit.Value.k(symbol, indexMSB, indexLSB, mask, value));
 		}
 	}
 
 	public byte[] GetTokens(FileHandle id, string file, int line) {
-		using (CppSession.ReleaseGuard<UnitHandle> p = Guard(this.OpenUnit(id))) {
-			if (p == null) {
+		using (CppSession.ReleaseGuard<UnitHandle> unit = Guard(this.OpenUnit(id))) {
+			if (unit == null) {
 				return null;
 			}
 
-			return DataExtensions.NullIfEmpty(p.Value.e_2(file, line));
+			return DataExtensions.NullIfEmpty(unit.Value.e_2(file, line));
 		}
 	}
 
 	public byte[] GetSymbolTable(FileHandle consumer, string relPath, int detail) {
-		using (CppSession.ReleaseGuard<UnitHandle> p = Guard(this.OpenUnit(consumer))) {
-			if (p == null) {
+		using (CppSession.ReleaseGuard<UnitHandle> unit = Guard(this.OpenUnit(consumer))) {
+			if (unit == null) {
 				return null;
 			}
 
-			return DataExtensions.NullIfEmpty(p.Value.m(relPath, detail));
+			return DataExtensions.NullIfEmpty(unit.Value.m(relPath, detail));
 		}
 	}
 
 	public byte[] GetHoverInfo(FileHandle consumerId, string symbol, int line, int fromColumn, int toColumn, int narrowToMask, int lexFlags) {
-		using (CppSession.ReleaseGuard<UnitHandle> p = Guard(this.OpenUnit(consumerId))) {
-			if (p == null) {
+		using (CppSession.ReleaseGuard<UnitHandle> unit = Guard(this.OpenUnit(consumerId))) {
+			if (unit == null) {
 				return null;
 			}
 
-			return DataExtensions.NullIfEmpty(p.Value.s(symbol, line, fromColumn, toColumn, narrowToMask, lexFlags));
+			return DataExtensions.NullIfEmpty(unit.Value.s(symbol, line, fromColumn, toColumn, narrowToMask, lexFlags));
 		}
 	}
 
 	public bool IsDirty(FileHandle consumer) {
-		using (CppSession.ReleaseGuard<UnitHandle> p = Guard(this.OpenUnit(consumer))) {
-			if (p == null) {
+		using (CppSession.ReleaseGuard<UnitHandle> unit = Guard(this.OpenUnit(consumer))) {
+			if (unit == null) {
 				return false;
 			}
 
-			return p.Value.p;
+			return unit.Value.p;
 		}
 	}
 
