@@ -271,7 +271,7 @@ public class CppSession : DisposableBase {
 	public void SetFileType(string path, bool useMemory = true) {
 		path = NormalizePath(path);
 		try {
-			this.engine.l(path, (NativeFileStorage)(useMemory ? 0 : 1));
+			this.engine.l(path, useMemory ? NativeFileStorage.Memory : NativeFileStorage.Disk);
 		}
 		catch {
 		}
@@ -725,9 +725,8 @@ public class CppSession : DisposableBase {
 					return CppEngine.InclusionCheckResult.DependencyDataUnavailable;
 				}
 
-				// 1 means the file is contained and 2 that it is not; unit and graph failures map
-				// to their own results above.
-				return (CppEngine.InclusionCheckResult)(graph.Value.l(filePath) ? 1 : 2);
+				// Unit and graph failures map to their own results above.
+				return graph.Value.l(filePath) ? CppEngine.InclusionCheckResult.ContainsFile : CppEngine.InclusionCheckResult.DoesNotContainFile;
 			}
 		}
 	}
@@ -869,9 +868,9 @@ public class CppSession : DisposableBase {
 		}
 		else {
 			result = (usesPrimaryPath || string.IsNullOrEmpty(source.alternatePath)) ? source.path : source.alternatePath;
-			// -131073 is ~0x20000, so this clears only bit 17 and leaves every other category bit
-			// as the caller passed it.
-			category &= (CursorCategory)(-131073);
+			// This clears only CursorCategory.a and leaves every other category bit as the caller
+			// passed it.
+			category &= ~CursorCategory.a;
 		}
 
 		return result;
