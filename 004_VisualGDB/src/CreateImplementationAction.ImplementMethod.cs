@@ -14,8 +14,7 @@ public partial class CreateImplementationAction
     {
         // The tracked span runs from the declaration start to the semicolon, not just to the end
         // of in_range.
-        SourceRangeHelpers.RangeRelation r = SourceRangeHelpers.Classify(new SourceRange(in_range.InclusiveStart, implementation_start), change);
-        switch (r)
+        switch (SourceRangeHelpers.Classify(new SourceRange(in_range.InclusiveStart, implementation_start), change))
         {
             case SourceRangeHelpers.RangeRelation.After:
                 result = default(ActionOutput);
@@ -44,7 +43,7 @@ public partial class CreateImplementationAction
 
                     // The edited text is reparsed with the stored name; if it no longer parses as
                     // a signature the action is dropped.
-                    string current_text = ((ITextSource)document).TextInRange(new SourceRange(in_range.InclusiveStart, implementation_start), false);
+                    string current_text = document.TextInRange(new SourceRange(in_range.InclusiveStart, implementation_start), false);
                     if (current_text != null)
                     {
                         TokenSignature changed_content = TokenSignature.Parse(current_text, in_range.InclusiveStart, m_name, true, true);
@@ -143,7 +142,7 @@ public partial class CreateImplementationAction
                 throw new Exception("Cannot extract the size of last expression token");
             stmt_stop = stmt_stop.WithCharOffset(ident_stop.End + 1);
 
-            string stmt = ((ITextSource)document).TextInRange(new SourceRange(stmt_start, stmt_stop), true);
+            string stmt = document.TextInRange(new SourceRange(stmt_start, stmt_stop), true);
             string sym_name = entry.ShortName;
             if (sym_name.StartsWith("~"))
                 sym_name = sym_name.Substring(1);

@@ -67,7 +67,7 @@ public partial class CreateImplementationAction : CodeActionBase, IEditAwareActi
             if (context.Actions.HasImplementation(resolve.Entity.k))
                 return null;
 
-            string decl_text = ((ITextSource)document).TextInRange(whole, true);
+            string decl_text = document.TextInRange(whole, true);
             SourceCoordinates decl_end = SourceCoordinates.Invalid;
 
             // Scans forward from the declaration end: a brace before the first semicolon means a
