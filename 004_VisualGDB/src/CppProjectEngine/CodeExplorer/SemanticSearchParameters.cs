@@ -11,12 +11,13 @@ namespace CppProjectEngine.CodeExplorer
 		public uint Options;
 
 		/// <summary>
-		/// The relation words of a details search, named as the Code Explorer's globals view sets them:
-		/// c the relation bits (CodeExplorerRelationType) the search follows, b those it must not
-		/// follow, a the search option bits the chosen relations add (ProjectItem.b()).
+		/// The relation words of a details search, as the Code Explorer's globals view sets them:
+		/// IncludedRelations the relation bits (CodeExplorerRelationType) the search follows,
+		/// ExcludedRelations those it must not follow, RelationOptions the search option bits the
+		/// chosen relations add (ProjectItem.GetSearchOptions()).
 		/// </summary>
-		public uint a;
-		public uint b;
-		public uint c;
+		public uint RelationOptions;
+		public uint ExcludedRelations;
+		public uint IncludedRelations;
 	}
 }

@@ -22,12 +22,12 @@ namespace CppLanguageService
 		/// The semantic-search queries for a symbol selected in the globals list: the symbol itself, by
 		/// its entry ID and fully qualified name.
 		/// </summary>
-		public static SymbolReference2[] b(IGlobalSymbolItem item) => new[] { new SymbolReference2(item.GetInternalID(), default(ReferenceKinds), item.FQN) };
+		public static SymbolReference2[] GetQueries(IGlobalSymbolItem item) => new[] { new SymbolReference2(item.GetInternalID(), default(ReferenceKinds), item.FQN) };
 
 		/// <summary>
 		/// The details pane's relation kind for the relation a related entry reports (fg3.a.n()): the
 		/// engine's relation bits and the pane's are the same CodeExplorerRelationType flags.
 		/// </summary>
-		public static CodeExplorerRelationType d(CodeExplorerRelationType relation) => relation;
+		public static CodeExplorerRelationType ToRelationKind(CodeExplorerRelationType relation) => relation;
 	}
 }

@@ -331,9 +331,9 @@ namespace CppLanguageService.CodeExplorer
                 {
                     // A multi-selection takes precedence over the primary selection. The single
                     // item is queried only when there is no multi-selection.
-                    queries = _multipleSelectedItems?.SelectMany(i => IconProvider.b(i)).ToArray();
+                    queries = _multipleSelectedItems?.SelectMany(i => IconProvider.GetQueries(i)).ToArray();
                     if (queries == null && primarySelectedItem != null)
-                        queries = IconProvider.b(primarySelectedItem);
+                        queries = IconProvider.GetQueries(primarySelectedItem);
                 }
 
                 // This also returns early when nothing is selected. In that case DetailsLoaded is
@@ -364,7 +364,7 @@ namespace CppLanguageService.CodeExplorer
                 if (findCommonRoots)
                 {
                     var rootFlags = default(SemanticSearchParameters);
-                    this.AddFilterFlags(ref rootFlags, categories.SelectedItems[0].e());
+                    this.AddFilterFlags(ref rootFlags, categories.SelectedItems[0].GetInverse());
 
                     // The search runs off the UI thread. ShowCommonRoots, ShowDetailResults and
                     // MarkDetailsLoaded run later on the captured dispatcher. The lookup is
@@ -563,14 +563,14 @@ namespace CppLanguageService.CodeExplorer
 
         private void AddFilterFlags(ref SemanticSearchParameters flags, ProjectItem item)
         {
-            // Include items set the c bits and exclude items set the b bits. Both kinds add their
-            // a flags.
-            uint mask = item.a.a1();
-            if (item.f())
-                flags.c |= mask;
+            // Include items set the included bits and exclude items set the excluded bits. Both
+            // kinds add their option flags.
+            uint mask = item.Type.GetRelationBits();
+            if (item.IsIncluded())
+                flags.IncludedRelations |= mask;
             else
-                flags.b |= mask;
-            flags.a |= item.b();
+                flags.ExcludedRelations |= mask;
+            flags.RelationOptions |= item.GetSearchOptions();
         }
 
         public void CancelDetailLoad()
@@ -1374,7 +1374,7 @@ namespace CppLanguageService.CodeExplorer
                 base.SetLoadOnDemand(true);
                 // Matches with a relation of zero contribute no relation. An empty set is stored
                 // as null.
-                base.Relations = matches.Where(i => (uint)i.n() != 0).Select(i => IconProvider.d(i.n())).Distinct().ToArray();
+                base.Relations = matches.Where(i => (uint)i.n() != 0).Select(i => IconProvider.ToRelationKind(i.n())).Distinct().ToArray();
                 if (base.Relations.Length == 0)
                     base.Relations = null;
 

@@ -34,26 +34,21 @@ namespace CppLanguageService.CodeExplorer
 		public const uint InverseSearchOption = 1;
 
 		/// <summary>
-		/// The relation's kind (the globals view's name for Type).
-		/// </summary>
-		public RelationType a => Type;
-
-		/// <summary>
 		/// True: the relation's bits are followed by a search; false: they are kept out of it. Every
 		/// relation of All is followed.
 		/// </summary>
-		public bool f() => true;
+		public bool IsIncluded() => true;
 
 		/// <summary>
 		/// The search option bits of the relation: InverseSearchOption for an inverse one.
 		/// </summary>
-		public uint b() => Inverse ? InverseSearchOption : 0;
+		public uint GetSearchOptions() => Inverse ? InverseSearchOption : 0;
 
 		/// <summary>
 		/// The relation of the other direction, which a common-roots search climbs through (the first
 		/// relation of All whose Inverse differs; this one when there is none).
 		/// </summary>
-		public ProjectItem e() => All.FirstOrDefault(r => r.Inverse != Inverse) ?? this;
+		public ProjectItem GetInverse() => All.FirstOrDefault(r => r.Inverse != Inverse) ?? this;
 
 		public class RelationType
 		{
@@ -73,9 +68,9 @@ namespace CppLanguageService.CodeExplorer
 			public bool IsDirect() => Direct;
 
 			/// <summary>
-			/// The relation's bits as a semantic search takes them (SemanticSearchParameters.c/b).
+			/// The relation's bits as a semantic search takes them (SemanticSearchParameters.IncludedRelations/ExcludedRelations).
 			/// </summary>
-			public uint a1() => (uint)Relations;
+			public uint GetRelationBits() => (uint)Relations;
 		}
 
 		const CodeExplorerRelationType AnyReference = CodeExplorerRelationType.Read | CodeExplorerRelationType.Write | CodeExplorerRelationType.Instance |
