@@ -254,7 +254,7 @@ namespace CppLanguageService
             return _LanguageService.ProjectManager.GetBackend(projectFile, true) as CppLanguageServiceProject;
         }
 
-        void NotifyPropertyChanged(string p) { PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(p)); }
+        void NotifyPropertyChanged(string propertyName) { PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName)); }
 
         private void _Timer_Tick(object sender, EventArgs e)
         {
@@ -760,25 +760,25 @@ namespace CppLanguageService
                 if (ViewSettings?.ShowObjectTypes ?? false)
                     parentType = completion.Scopes.LastOrDefault().GetParentType() ?? TokenClassifier.GetTypeName(entry.GetKind());
 
-                var l = _Filter;
-                if (string.IsNullOrEmpty(l) || string.IsNullOrEmpty(original))
+                var filter = _Filter;
+                if (string.IsNullOrEmpty(filter) || string.IsNullOrEmpty(original))
                     return MeldeTia.Text.ColoredTextBlockCollection.MakeSimple(parentType + original);
 
                 // The parsed matcher is cached per filter text. If it fails or returns null, plain
                 // case-insensitive substring highlighting is used.
                 try
                 {
-                    if (_FilterMatcherHolder?.Filter2 != l)
-                        _FilterMatcherHolder = new FilterMatcherHolder(l);
+                    if (_FilterMatcherHolder?.FilterText != filter)
+                        _FilterMatcherHolder = new FilterMatcherHolder(filter);
 
-                    var r = _FilterMatcherHolder?.Matcher?.TryComputeHighlights(original, typeof(HighlightBrushType), (int)HighlightBrushType.Normal, parentType);
-                    if (r != null)
-                        return r;
+                    var highlights = _FilterMatcherHolder?.Matcher?.TryComputeHighlights(original, typeof(HighlightBrushType), (int)HighlightBrushType.Normal, parentType);
+                    if (highlights != null)
+                        return highlights;
                 }
                 catch
                 {
                 }
-                return MeldeTia.Text.ColoredTextBlockCollection.HighlightAll(original, l, StringComparison.InvariantCultureIgnoreCase, HighlightBrushType.Normal, parentType, null);
+                return MeldeTia.Text.ColoredTextBlockCollection.HighlightAll(original, filter, StringComparison.InvariantCultureIgnoreCase, HighlightBrushType.Normal, parentType, null);
             }
             catch
             {
@@ -789,10 +789,10 @@ namespace CppLanguageService
         class FilterMatcherHolder
         {
             public readonly Dravidor.GUI.WPF.FilesAndLists.AdvancedFilterControllerBase.IAdvancedFilter Matcher;
-            public readonly string Filter2;
+            public readonly string FilterText;
             public FilterMatcherHolder(string text)
             {
-                Filter2 = text;
+                FilterText = text;
                 Matcher = Dravidor.GUI.WPF.FilesAndLists.AdvancedFilterControllerBase.ParseFilter(text);
             }
         }

@@ -825,13 +825,13 @@ namespace CppLanguageService.CodeExplorer
                 this.OutdatedMessage = "Code Explorer is paused.";
         }
 
-        public void OnStateChanged(CodeExplorerState a)
+        public void OnStateChanged(CodeExplorerState state)
         {
             // The refresh timer runs only while the view is Ready.
-            _refreshTimer.IsEnabled = a == CodeExplorerState.Ready;
-            this._state = a;
+            _refreshTimer.IsEnabled = state == CodeExplorerState.Ready;
+            this._state = state;
 
-            if (a == CodeExplorerState.Ready)
+            if (state == CodeExplorerState.Ready)
             {
                 IsEnabled = true;
 
