@@ -801,7 +801,7 @@ namespace CppLanguageService
         public SemanticSearch.SemanticSearchMatch[] PerformSemanticSearch(SemanticSearchParameters arguments, params SymbolReference2[] searchOptions)
         {
             return CppLanguageServiceEntrySerializer.Deserialize<SemanticSearch.SemanticSearchMatch[]>(
-                _FileList.MatchSymbols(arguments.Pattern, arguments.MaxResults, (uint)arguments.Options, searchOptions), 0, SerializerSettings.Options.None);
+                _FileList.MatchSymbols(arguments.Pattern, arguments.MaxResults, arguments.Options, searchOptions), 0, SerializerSettings.Options.None);
         }
 
         public void CancelSemanticSearch()
@@ -829,8 +829,7 @@ namespace CppLanguageService
             // The dispatcher is captured on the constructing thread, so construction must happen
             // on the UI thread for OnReady to run there.
             _UIThread = Dispatcher.CurrentDispatcher;
-            var t = new Thread(UpdateThreadProc);
-            t.Start();
+            new Thread(UpdateThreadProc).Start();
 
             if (_PersistenceManager != null)
                 _PersistenceManager.SymbolFlagsChanged += _PersistenceManager_SymbolFlagsChanged;
