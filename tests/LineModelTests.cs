@@ -27,11 +27,11 @@ public class LineModelTests
         var document = new DocumentRenderer();
         lines = Enumerable.Range(0, 5).Select(i => new Line { LineNumber = i }).ToList();
         for (int i = 0; i < lines.Count; i++)
-            document.k1(i, lines[i]);
+            document.SetLine(i, lines[i]);
 
         region = new Region { IsCollapsed = true };
-        region.StartAnchor = document.u1(new SourceCoordinates(1, 2), ItemKind.Primary, region);
-        region.EndAnchor = document.u1(new SourceCoordinates(3, 1), ItemKind.Secondary, region);
+        region.StartAnchor = document.AddAnnotation(new SourceCoordinates(1, 2), ItemKind.Primary, region);
+        region.EndAnchor = document.AddAnnotation(new SourceCoordinates(3, 1), ItemKind.Secondary, region);
         lines[1].Anchors.Add(region.StartAnchor);
         lines[3].Anchors.Add(region.EndAnchor);
 
@@ -83,7 +83,7 @@ public class LineModelTests
         var document = new DocumentRenderer();
         var lines = Enumerable.Range(0, 3).Select(i => new Line { LineNumber = i }).ToList();
         for (int i = 0; i < lines.Count; i++)
-            document.k1(i, lines[i]);
+            document.SetLine(i, lines[i]);
         var model = new LineModel(document.Lines, null, false);
         var inserted = new Line { LineNumber = -1 };
 

@@ -7,15 +7,15 @@ using ZalmeZa.Editor.Coordinates;
 
 /// <summary>
 /// The lines of a document as an editor view shows them, with the anchors kept in its text
-/// (u1). A detached copy (t1) keeps lines of its own, so an augmentation set can put the view's
-/// lines into it (k1) while the view shows others.
+/// (AddAnnotation). A detached copy (CreateDetachedCopy) keeps lines of its own, so an
+/// augmentation set can put the view's lines into it (SetLine) while the view shows others.
 /// </summary>
 public class DocumentRenderer : IDetachedDocumentCopy, Dravidor.GUI.Portable.AdvancedEditor.ITextBuffer, Dravidor.GUI.Portable.AdvancedEditor.ILanguageInformation, IDisposable
 {
 	/// <summary>
 	/// How many line elements were made for this document.
 	/// </summary>
-	internal int n1;
+	internal int CreatedElementCount;
 
 	readonly LineList _Lines = new LineList();
 	readonly List<AnnotationEntry> _Annotations = new List<AnnotationEntry>();
@@ -238,7 +238,7 @@ public class DocumentRenderer : IDetachedDocumentCopy, Dravidor.GUI.Portable.Adv
 	/// Adds an anchor at the position for the owner; kind tells a range's start (Primary) from its
 	/// end (Secondary).
 	/// </summary>
-	public AnnotationEntry u1(SourceCoordinates position, ItemKind kind, ITrackedObject owner)
+	public AnnotationEntry AddAnnotation(SourceCoordinates position, ItemKind kind, ITrackedObject owner)
 	{
 		AnnotationEntry entry = new AnnotationEntry(this, position, kind, owner);
 		_Annotations.Add(entry);
@@ -262,7 +262,7 @@ public class DocumentRenderer : IDetachedDocumentCopy, Dravidor.GUI.Portable.Adv
 	/// A copy with the same lines, detached from this document: replacing its lines leaves this
 	/// document as it is.
 	/// </summary>
-	public DocumentRenderer t1()
+	public DocumentRenderer CreateDetachedCopy()
 	{
 		DocumentRenderer copy = new DocumentRenderer();
 		copy._Lines.AddRange(_Lines);
@@ -272,7 +272,7 @@ public class DocumentRenderer : IDetachedDocumentCopy, Dravidor.GUI.Portable.Adv
 	/// <summary>
 	/// Puts the line at the index (one past the last line appends it) and tells the views.
 	/// </summary>
-	internal void k1(int index, LineModel.CollectionItem line)
+	internal void SetLine(int index, LineModel.CollectionItem line)
 	{
 		if (index < 0 || index > _Lines.Count)
 			throw new IndexOutOfRangeException($"Invalid line index {index} out of {_Lines.Count}");

@@ -782,7 +782,7 @@ internal class LineModel : TextEditorBase, IDisassemblyView, IAugmentableView, S
 			document = b;
 			if (b is DocumentRenderer renderer)
 			{
-				renderer.n1++;
+				renderer.CreatedElementCount++;
 			}
 			text = a;
 		}
@@ -932,7 +932,7 @@ internal class LineModel : TextEditorBase, IDisassemblyView, IAugmentableView, S
 			{
 				MarkStructural();
 			}
-			AnnotationEntry item = (a as DocumentRenderer ?? throw new Exception("Unsupported document object")).u1(b, ItemKind.None, c);
+			AnnotationEntry item = (a as DocumentRenderer ?? throw new Exception("Unsupported document object")).AddAnnotation(b, ItemKind.None, c);
 			Track(item);
 		}
 
@@ -1041,7 +1041,7 @@ internal class LineModel : TextEditorBase, IDisassemblyView, IAugmentableView, S
 			{
 				throw new Exception("This augmentation set already has an original document copy");
 			}
-			return (detachedCopy = renderer.t1()) as IDetachedDocumentCopy;
+			return (detachedCopy = renderer.CreateDetachedCopy()) as IDetachedDocumentCopy;
 		}
 
 		public void ReplaceLine(int b, int a)
@@ -1051,7 +1051,7 @@ internal class LineModel : TextEditorBase, IDisassemblyView, IAugmentableView, S
 				throw new System.InvalidOperationException("Call CreateDetachedDocumentCopy before calling this method.");
 			}
 			CollectionItem m = owner.GetLineOrNull(b) ?? throw new System.IndexOutOfRangeException($"Invalid line index {b} out of {owner.lines.Count}");
-			detachedCopy.k1(a, m);
+			detachedCopy.SetLine(a, m);
 		}
 
 		public void Finish()

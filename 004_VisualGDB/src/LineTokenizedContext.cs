@@ -44,6 +44,6 @@ public class LineTokenizedContext
 	/// </summary>
 	public AnnotationEntry AddRegion(int column, ItemKind kind, ITrackedObject owner)
 	{
-		return Document.u1(new ZalmeZa.Editor.Coordinates.SourceCoordinates(LineIndex, column), kind, owner);
+		return Document.AddAnnotation(new ZalmeZa.Editor.Coordinates.SourceCoordinates(LineIndex, column), kind, owner);
 	}
 }
