@@ -341,7 +341,7 @@ public class FileCollection
 
         public void WriteTokens(string scriptFile, string sourceFile, string outputFile, EngineFactory context)
         {
-            var options = new LexerOptions().a;
+            var options = new LexerOptions().Presets;
             var lexer = new Lexer(options);
             // The lexer state is carried from line to line, so multi-line tokens stay intact. It
             // is reset for each file.
