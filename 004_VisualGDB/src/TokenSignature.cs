@@ -169,11 +169,11 @@ public class TokenSignature
 			return null;
 		}
 	}
-	public SignatureWriter Format(PathUtilities2 currentFileContext, bool requireLineWrapping, IndentOptions p, OutputMode forceChunk, string indentation = "")
+	public SignatureWriter Format(PathUtilities2 currentFileContext, bool requireLineWrapping, IndentOptions indentOptions, OutputMode forceChunk, string indentation = "")
 	{
 		// The constructor opens the first line with the indentation, and NewLine stores it at
 		// once, so the first returned line holds only the indentation.
-		var snippet = new SignatureWriter(p.Prefix, currentFileContext.Settings.Formatting.Indentation.EnableParenthesisBasedIndentation, indentation);
+		var snippet = new SignatureWriter(indentOptions.Prefix, currentFileContext.Settings.Formatting.Indentation.EnableParenthesisBasedIndentation, indentation);
 		snippet.NewLine();
 
 		foreach (var ch in Parts)
@@ -369,7 +369,7 @@ public class TokenSignature
 		int indentationLevel;
 		Stack<int> parentheses = new Stack<int>();
 
-		public SignatureWriter(string s, bool p, string f) { IndentationString = s; EnableParenthesisBasedIndentation = p; FirstLine = f; if (FirstLine != null) curr.Append(FirstLine); }
+		public SignatureWriter(string indentationString, bool enableParenthesisBasedIndentation, string firstLine) { IndentationString = indentationString; EnableParenthesisBasedIndentation = enableParenthesisBasedIndentation; FirstLine = firstLine; if (FirstLine != null) curr.Append(FirstLine); }
 
 		public void Append(string whitespace, string token)
 		{
