@@ -42,32 +42,32 @@ public class DocumentResolver : IDebugSymbolFileContext
 	/// Returns the existing entry for a path, or registers it under a name unique among known
 	/// files: a second "main.c" becomes "main-2.c", a third "main-3.c".
 	/// </summary>
-	private DocumentEntry Internalize(ZalmeZa.Documents.DocumentPath p)
+	private DocumentEntry Internalize(ZalmeZa.Documents.DocumentPath path)
 	{
 		lock (m_Sync)
 		{
-			if (m_KnownPaths.TryGetValue(p, out var r))
-				return r;
+			if (m_KnownPaths.TryGetValue(path, out var entry))
+				return entry;
 
-			var fileName = p.FileName;
+			var fileName = path.FileName;
 			var renameCounter = 2;
 
 			while (m_KnownFileNames.ContainsKey(fileName))
 			{
-				var noext = p.NameWithoutExtension;
-				var ext = p.Extension;
+				var noext = path.NameWithoutExtension;
+				var ext = path.Extension;
 
 				fileName = $"{noext}-{renameCounter++}{ext}";
 			}
 
 			// The index equals the entry's position in m_FileList, so lookups by decoded index
 			// reach the same entry.
-			r = new DocumentEntry(p, m_FileList.Count, fileName);
+			entry = new DocumentEntry(path, m_FileList.Count, fileName);
 
-			m_KnownPaths[p] = r;
-			m_KnownFileNames[fileName] = r;
-			m_FileList.Add(r);
-			return r;
+			m_KnownPaths[path] = entry;
+			m_KnownFileNames[fileName] = entry;
+			m_FileList.Add(entry);
+			return entry;
 		}
 	}
 
@@ -159,19 +159,19 @@ public class DocumentResolver : IDebugSymbolFileContext
 	/// Overwrites each sub-frame's f in place with the encoded registry index and records its line
 	/// for HasLineBreakpoint.
 	/// </summary>
-	public void RebindDocumentIndexes(NodeInfo.ExecutionState dap, ISourceFileTable b1)
+	public void RebindDocumentIndexes(NodeInfo.ExecutionState dap, ISourceFileTable fileTable)
 	{
 		foreach (var thread in dap.Threads ?? new NodeInfo.ThreadDetails[0])
 		{
 			if (thread.Frames != null)
 				for (var i = 0; i < thread.Frames.Length; i++)
 				{
-					var p = b1.GetPathAt(thread.Frames[i].File);
-					if (p.IsValid)
+					var path = fileTable.GetPathAt(thread.Frames[i].File);
+					if (path.IsValid)
 					{
-						var rf = Internalize(p);
-						rf.AddMarkedLine(thread.Frames[i].Line);
-						thread.Frames[i].File = EncodeIndex(rf.Index);
+						var entry = Internalize(path);
+						entry.AddMarkedLine(thread.Frames[i].Line);
+						thread.Frames[i].File = EncodeIndex(entry.Index);
 					}
 				}
 		}
