@@ -107,24 +107,23 @@ using System.Windows.Controls;
             var lut = new RangeSweeper(items);
             foreach (var patch in EnumeratePatches(version, removed))
             {
-                var p = patch;
-                var current = p.Range.InclusiveStart;
+                var current = patch.Range.InclusiveStart;
                 // A change crossing node boundaries is split into pieces; each piece goes to the
                 // innermost node covering its start. Example: lines 10 to 30 with a method at 15
                 // to 20 give pieces 10-15, 15-20 and 20-30.
                 do
                 {
                     var cn = lut.FindOwner(current).Node;
-                    var next = lut.ClampToNextBoundary(p.Range.ExclusiveEnd);
+                    var next = lut.ClampToNextBoundary(patch.Range.ExclusiveEnd);
                     var patchRange = new SourceRange(current, next);
 
                     var tg = version.GetText(patchRange, removed);
                     if (cn == null)
-                        (patches ??= new()).Add(p.Slice(patchRange, tg));
+                        (patches ??= new()).Add(patch.Slice(patchRange, tg));
                     else
-                        cn.AttachPatch(p.Slice(patchRange, tg), removed);
+                        cn.AttachPatch(patch.Slice(patchRange, tg), removed);
                     current = next;
-                } while (current < p.Range.ExclusiveEnd);
+                } while (current < patch.Range.ExclusiveEnd);
             }
         }
 
