@@ -97,9 +97,9 @@ namespace CppProjectEngine.SourceBars
 				{
 					this.SourceFile.Document.Update(UpdateKinds.Reparse);
 				}
-				catch (Exception s)
+				catch (Exception ex)
 				{
-					this.SourceFile.Logger.LogException(s, "while trying to initiate a reparse for " + this.SourceFile.FilePath, ProbeOptions.None);
+					this.SourceFile.Logger.LogException(ex, "while trying to initiate a reparse for " + this.SourceFile.FilePath, ProbeOptions.None);
 				}
 				return;
 			}, DispatchPriority.Background);
@@ -330,9 +330,9 @@ namespace CppProjectEngine.SourceBars
 					}
 				}
 			}
-			catch (Exception s)
+			catch (Exception ex)
 			{
-				SourceFile?.CodeSense.headerDiscoveryLogger?.LogException(s, "while trying to update header discovery state", ProbeOptions.None);
+				SourceFile?.CodeSense.headerDiscoveryLogger?.LogException(ex, "while trying to update header discovery state", ProbeOptions.None);
 			}
 		}
 
@@ -343,23 +343,23 @@ namespace CppProjectEngine.SourceBars
 		/// </summary>
 		private void TranslateMissingFileList(MissingHeaderFileList stateObject, IEnumerable<HeaderDiscoveryState.FileRecord> headerFiles)
 		{
-			int num = 0;
+			int index = 0;
 			ObservableCollection<MissingHeaderFile> files = stateObject.Files;
 			foreach (HeaderDiscoveryState.FileRecord headerFile in headerFiles)
 			{
-				if (num >= files.Count)
+				if (index >= files.Count)
 				{
 					files.Add(new MissingHeaderFile(headerFile.Name, headerFile.ResolvedPath.NullIfEmpty(), this.ResolveInclusionPoint(headerFile), headerFile));
 				}
-				else if (!headerFile.Equals(files[num].Key))
+				else if (!headerFile.Equals(files[index].Key))
 				{
-					files[num] = new MissingHeaderFile(headerFile.Name, headerFile.ResolvedPath.NullIfEmpty(), this.ResolveInclusionPoint(headerFile), headerFile);
+					files[index] = new MissingHeaderFile(headerFile.Name, headerFile.ResolvedPath.NullIfEmpty(), this.ResolveInclusionPoint(headerFile), headerFile);
 				}
-				num++;
+				index++;
 			}
-			while (num < files.Count)
+			while (index < files.Count)
 			{
-				files.RemoveAt(num);
+				files.RemoveAt(index);
 			}
 		}
 
@@ -480,9 +480,9 @@ namespace CppProjectEngine.SourceBars
 					this._CachedSettingsAccessor = this.Service.Services.AccessCodeSenseSettings(this.SourceFile.CodeSense.ProjectPath);
 				}
 			}
-			catch (Exception s)
+			catch (Exception ex)
 			{
-				this.SourceFile.CodeSense.headerDiscoveryLogger.LogException(s, "while trying to create a settings accessor for the project", ProbeOptions.None);
+				this.SourceFile.CodeSense.headerDiscoveryLogger.LogException(ex, "while trying to create a settings accessor for the project", ProbeOptions.None);
 			}
 		}
 
@@ -490,22 +490,22 @@ namespace CppProjectEngine.SourceBars
 		/// Returns null when there is no including file, no line is found, or anything throws. A
 		/// missing inclusion point never blocks the file list.
 		/// </summary>
-		private MissingHeaderFile.FileInclusionPoint ResolveInclusionPoint(HeaderDiscoveryState.FileRecord f)
+		private MissingHeaderFile.FileInclusionPoint ResolveInclusionPoint(HeaderDiscoveryState.FileRecord record)
 		{
 			try
 			{
-				if (string.IsNullOrEmpty(f.IncludingFile))
+				if (string.IsNullOrEmpty(record.IncludingFile))
 				{
 					return null;
 				}
-				SourceLine2[] lines = this.SourceFile.CodeSense.GetTokenSpans(f.IncludingFile, new int[]
+				SourceLine2[] lines = this.SourceFile.CodeSense.GetTokenSpans(record.IncludingFile, new int[]
 				{
-					f.IncludingLine
+					record.IncludingLine
 				});
 				SourceLine2? line = (lines != null) ? lines.Select((SourceLine2 l) => (SourceLine2?)l).FirstOrDefault<SourceLine2?>() : (SourceLine2?)null;
 				if (line != null)
 				{
-					return new MissingHeaderFile.FileInclusionPoint(PathUtil2.Normalize(f.IncludingFile), line.Value.Line);
+					return new MissingHeaderFile.FileInclusionPoint(PathUtil2.Normalize(record.IncludingFile), line.Value.Line);
 				}
 			}
 			catch
@@ -550,9 +550,9 @@ namespace CppProjectEngine.SourceBars
 					}
 				}
 			}
-			catch (Exception s2)
+			catch (Exception ex)
 			{
-				this.Service.ReportException(s2);
+				this.Service.ReportException(ex);
 			}
 		}
 
@@ -564,8 +564,8 @@ namespace CppProjectEngine.SourceBars
 		{
 			try
 			{
-				ProjectCodeSense g = this.SourceFile?.CodeSense;
-				if (g != null)
+				ProjectCodeSense codeSense = this.SourceFile?.CodeSense;
+				if (codeSense != null)
 				{
 					string[] files;
 					if (!string.IsNullOrEmpty(fileNameIfIgnoringSpecificFile))
@@ -578,10 +578,10 @@ namespace CppProjectEngine.SourceBars
 					{
 						files = this._UnresolvedFileNames;
 					}
-					g.UpdateIgnoredHeaders(true, files, true);
+					codeSense.UpdateIgnoredHeaders(true, files, true);
 					if (persistent)
 					{
-						using (IEditableCodeSenseProjectSettings editableCodeSenseProjectSettings = g.ProjectInfo.Project.GetEditableProjectSettings())
+						using (IEditableCodeSenseProjectSettings editableCodeSenseProjectSettings = codeSense.ProjectInfo.Project.GetEditableProjectSettings())
 						{
 							editableCodeSenseProjectSettings.EditHeaderDiscoverySettings(delegate(HeaderDiscoverySettings s)
 							{
@@ -595,9 +595,9 @@ namespace CppProjectEngine.SourceBars
 					}
 				}
 			}
-			catch (Exception s)
+			catch (Exception ex)
 			{
-				this.Service.ReportException(s);
+				this.Service.ReportException(ex);
 			}
 		}
 
@@ -607,9 +607,9 @@ namespace CppProjectEngine.SourceBars
 			{
 				this.SourceFile?.CodeSense.RetryHeaderDiscovery();
 			}
-			catch (Exception s)
+			catch (Exception ex)
 			{
-				this.Service.ReportException(s);
+				this.Service.ReportException(ex);
 			}
 		}
 
@@ -619,9 +619,9 @@ namespace CppProjectEngine.SourceBars
 			{
 				this.SourceFile?.CodeSense.AddHeaderDiscoveryDirectory(dir, recursive);
 			}
-			catch (Exception s)
+			catch (Exception ex)
 			{
-				this.Service.ReportException(s);
+				this.Service.ReportException(ex);
 			}
 		}
 
@@ -629,16 +629,16 @@ namespace CppProjectEngine.SourceBars
 		{
 			try
 			{
-				ProjectCodeSense g = this.SourceFile.CodeSense;
-				if (g != null)
+				ProjectCodeSense codeSense = this.SourceFile.CodeSense;
+				if (codeSense != null)
 				{
-					g.UpdateIgnoredHeaders(false, new string[]
+					codeSense.UpdateIgnoredHeaders(false, new string[]
 					{
 						dir
 					}, true);
 					if (persistent)
 					{
-						using (IEditableCodeSenseProjectSettings editableCodeSenseProjectSettings = g.ProjectInfo.Project.GetEditableProjectSettings())
+						using (IEditableCodeSenseProjectSettings editableCodeSenseProjectSettings = codeSense.ProjectInfo.Project.GetEditableProjectSettings())
 						{
 							editableCodeSenseProjectSettings.EditHeaderDiscoverySettings(delegate(HeaderDiscoverySettings s)
 							{
@@ -655,9 +655,9 @@ namespace CppProjectEngine.SourceBars
 					}
 				}
 			}
-			catch (Exception s)
+			catch (Exception ex)
 			{
-				this.Service.ReportException(s);
+				this.Service.ReportException(ex);
 			}
 		}
 
@@ -680,11 +680,11 @@ namespace CppProjectEngine.SourceBars
 						}
 						this._CachedDirectoryAddContexts = this._CachedSettingsAccessor.BuildSettingsAccessor.GetSupportedAddContexts(this.SourceFile.FilePath);
 					}
-					catch (Exception s)
+					catch (Exception ex)
 					{
 						this._CachedDirectoryAddContexts = new DiscoveredHeaderDirectoryAddContext[]
 						{
-							new DiscoveredHeaderDirectoryAddContext.Error(s.Message)
+							new DiscoveredHeaderDirectoryAddContext.Error(ex.Message)
 						};
 					}
 				}
@@ -718,9 +718,9 @@ namespace CppProjectEngine.SourceBars
 					select d);
 				}
 			}
-			catch (Exception s)
+			catch (Exception ex)
 			{
-				this.Service.ReportException(s);
+				this.Service.ReportException(ex);
 			}
 		}
 
