@@ -508,13 +508,13 @@ public class ParseRequestHandler : ISourceParseRequestSink
 		throw new Exception(message.ToString());
 	}
 
-	ImmediateCompletionData GetImmediateStatement(SourceParseRequest.Core coreRequest, EditorContext p, string line, SourceRange immediateRange)
+	ImmediateCompletionData GetImmediateStatement(SourceParseRequest.Core coreRequest, EditorContext file, string line, SourceRange immediateRange)
 	{
 		try
 		{
-			using (var d = p.CreateScanCursor(immediateRange.InclusiveStart.Line, int.MaxValue, (TextDocument2)coreRequest.Editor, coreRequest.Context.Text?.Split('\n')))
+			using (var cursor = file.CreateScanCursor(immediateRange.InclusiveStart.Line, int.MaxValue, (TextDocument2)coreRequest.Editor, coreRequest.Context.Text?.Split('\n')))
 			{
-				var statementStart = FindStatementStart(d, immediateRange.InclusiveStart.Line, int.MaxValue);
+				var statementStart = FindStatementStart(cursor, immediateRange.InclusiveStart.Line, int.MaxValue);
 				return new ImmediateCompletionData
 				{
 					Expression = line,
@@ -525,7 +525,7 @@ public class ParseRequestHandler : ISourceParseRequestSink
 		}
 		catch (Exception e)
 		{
-			p.Logger.LogException(e, "while trying to determine the bounds of the current statement", ProbeOptions.None);
+			file.Logger.LogException(e, "while trying to determine the bounds of the current statement", ProbeOptions.None);
 			// On failure the data is still returned with a (-1, -1) statement start, so completion
 			// goes ahead without statement bounds.
 			return new ImmediateCompletionData
@@ -541,28 +541,28 @@ public class ParseRequestHandler : ISourceParseRequestSink
 	/// Walks tokens backward from the caret to the start of the current statement. `line` is only
 	/// used for the one-based number in the error message.
 	/// </summary>
-	public static SourceCoordinates FindStatementStart(SyntaxSessions.ScanCursor a, int line, int maxLine = int.MaxValue)
+	public static SourceCoordinates FindStatementStart(SyntaxSessions.ScanCursor cursor, int line, int maxLine = int.MaxValue)
 	{
 		// Each `}` raises the balance and its `{` lowers it, so nested blocks behind the caret are
 		// skipped whole. In `if (a) { b; } c(` the `;` inside the braces is ignored and the start
 		// of `if` is returned.
 		var balance = 0;
-		foreach (var token in a.Scan(false, maxLine, -1, false))
+		foreach (var token in cursor.Scan(false, maxLine, -1, false))
 		{
-			var s = a.GetText(token);
-			if (s == "}")
+			var text = cursor.GetText(token);
+			if (text == "}")
 				balance++;
-			else if (balance > 0 && s == "{")
+			else if (balance > 0 && text == "{")
 				balance--;
 			else if (balance == 0)
 			{
 				// A control keyword at depth 0 yields its start. A `;` or an unmatched `{` yields
 				// its end, so the statement begins right after it.
-				if (s == "if" || s == "for" || s == "do" || s == "while")
+				if (text == "if" || text == "for" || text == "do" || text == "while")
 				{
 					return new SourceCoordinates { Line = token.Line, CharOffset = token.Token.Start };
 				}
-				else if (s == ";" || s == "{")
+				else if (text == ";" || text == "{")
 				{
 					return new SourceCoordinates { Line = token.Line, CharOffset = token.Token.End };
 				}
@@ -575,13 +575,13 @@ public class ParseRequestHandler : ISourceParseRequestSink
 	}
 
 
-	private OutlineInfo DoParseFunctionSignatures(SourceParseRequest.Core a, EditorContext file)
+	private OutlineInfo DoParseFunctionSignatures(SourceParseRequest.Core coreRequest, EditorContext file)
 	{
 		ImmediateCompletionData id = null;
-		if (a.Immediate is ViewRange ir && ir.Range.IsValid)
-			id = GetImmediateStatement(a, file, ((ITextSource)a.Editor).TextInRange(SourceRange.MakeSingleLine(a.Context.Caret.Line, 0, a.Context.Caret.CharOffset), true), ir.Range);
-		var cpos = a.Context.Token;
-		var location = a.Context.Caret;
+		if (coreRequest.Immediate is ViewRange ir && ir.Range.IsValid)
+			id = GetImmediateStatement(coreRequest, file, ((ITextSource)coreRequest.Editor).TextInRange(SourceRange.MakeSingleLine(coreRequest.Context.Caret.Line, 0, coreRequest.Context.Caret.CharOffset), true), ir.Range);
+		var cpos = coreRequest.Context.Token;
+		var location = coreRequest.Context.Caret;
 		var ttype = SourceRangeHelpers.ToTokenType(cpos.Token);
 		// Inside a character or string literal, the lookup position moves to the literal start.
 		if (ttype == Lexer2.TokenType.CharacterLiteral || ttype == Lexer2.TokenType.StringLiteral)
@@ -590,24 +590,24 @@ public class ParseRequestHandler : ISourceParseRequestSink
 		// Null when no overloads are found, so no signature help is shown.
 		if (overloads.Overloads == null)
 			return null;
-		return new MethodTipInfo(overloads, a.Context.Text, location, file);
+		return new MethodTipInfo(overloads, coreRequest.Context.Text, location, file);
 	}
 
-	private ScopeInfo[] DoParseBracesMatches(SourceParseRequest.Core a, EditorContext b)
+	private ScopeInfo[] DoParseBracesMatches(SourceParseRequest.Core coreRequest, EditorContext file)
 	{
 		var result = new List<ScopeInfo>();
-		CppLanguageServiceSettings settings = b.CodeSense.Host.Settings;
+		CppLanguageServiceSettings settings = file.CodeSense.Host.Settings;
 		bool highlightLoops = settings.BracketHighlight.HighlightLoops;
 		bool highlightConditionals = settings.BracketHighlight.HighlightConditionals;
 		bool highlightSwitches = settings.BracketHighlight.HighlightSwitches;
 		int maxDistance = settings.BracketHighlight.MaxUpwardScanDistance;
-		int caretLine = a.Context.Caret.Line;
+		int caretLine = coreRequest.Context.Caret.Line;
 		// A non-positive maximum means the upward and downward scans below are not limited by line
 		// distance.
 		if (maxDistance <= 0)
 			maxDistance = int.MaxValue;
 
-		using (var scanner = b.CreateScanCursor(a.Context.Caret.Line, a.Context.Caret.CharOffset, (TextDocument2)a.Editor, a.Context.Text?.Split('\n')))
+		using (var scanner = file.CreateScanCursor(coreRequest.Context.Caret.Line, coreRequest.Context.Caret.CharOffset, (TextDocument2)coreRequest.Editor, coreRequest.Context.Text?.Split('\n')))
 		{
 			var tokens = scanner.GetCurrentTokens();
 			if (tokens == null || tokens.Length == 0)
@@ -725,7 +725,7 @@ public class ParseRequestHandler : ISourceParseRequestSink
 						}
 					}
 				}
-				else if (token.Token.Type == Lexer2.TokenType.PreprocessorDirective && b.CodeSense.Host.Settings.BracketHighlight.HighlightPreprocessorDirectives)
+				else if (token.Token.Type == Lexer2.TokenType.PreprocessorDirective && file.CodeSense.Host.Settings.BracketHighlight.HighlightPreprocessorDirectives)
 				{
 					var kind = SyntaxSessions.GetDirectiveKind(scanner.GetText(token));
 					if (kind != default(SyntaxSessions.DirectiveKind))
@@ -795,14 +795,14 @@ public class ParseRequestHandler : ISourceParseRequestSink
 				{
 					// Same-symbol highlighting waits until the editor has been idle longer than
 					// the configured delay, because it runs a reference search.
-					if (b.CodeSense.Host.Settings.BracketHighlight.HighlightSameVariableReferences && b.IdleTime > Host.Settings.BracketHighlight.ReferenceHighlightDelay)
+					if (file.CodeSense.Host.Settings.BracketHighlight.HighlightSameVariableReferences && file.IdleTime > Host.Settings.BracketHighlight.ReferenceHighlightDelay)
 					{
-						SourceText source = b.CodeSense.ReadSourceText(a.Context.FileName);
+						SourceText source = file.CodeSense.ReadSourceText(coreRequest.Context.FileName);
 						string name = scanner.GetText(token);
-						var references = b.FindReferences(token.Start, token.Token.Type, name, true, ReferenceFilter.Default, FindOptions.AllReferences, true, EditorContext.ReferenceMode.Default);
+						var references = file.FindReferences(token.Start, token.Token.Type, name, true, ReferenceFilter.Default, FindOptions.AllReferences, true, EditorContext.ReferenceMode.Default);
 						if (references != null)
 						{
-							b.Tracker.OnReferencesFound(references);
+							file.Tracker.OnReferencesFound(references);
 							// If any candidate is a local variable, only that one is highlighted.
 							foreach (var reference in references)
 							{
@@ -832,8 +832,8 @@ public class ParseRequestHandler : ISourceParseRequestSink
 											offsets[i] = source.ToCharOffset(offsets[i]);
 									for (int i = 0; i < sorted.Count; i++)
 									{
-										var coords = ((ISourceDocument)a.Editor).GetCoordinates(offsets[i]);
-										var range = SourceRangeExtensions.GetRangeAt((ISourceDocument)a.Editor, coords, RangeOptions.Word);
+										var coords = ((ISourceDocument)coreRequest.Editor).GetCoordinates(offsets[i]);
+										var range = SourceRangeExtensions.GetRangeAt((ISourceDocument)coreRequest.Editor, coords, RangeOptions.Word);
 										if (range.IsValid)
 											ranges.Add(range);
 									}
@@ -940,14 +940,14 @@ public class ParseRequestHandler : ISourceParseRequestSink
 		return new MethodOverrideCompletionProvider(file, chainInfo, core.Context.Caret);
 	}
 
-	private static SemanticTokenSet DoParseIncludeDirectivePath(SourceParseRequest.Core a, EditorContext file)
+	private static SemanticTokenSet DoParseIncludeDirectivePath(SourceParseRequest.Core coreRequest, EditorContext file)
 	{
-		string str = ((ITextSource)a.Editor).TextInRange(SourceRange.MakeSingleLine(a.Context.Caret.Line, 0, a.Context.Caret.CharOffset), true);
+		string str = ((ITextSource)coreRequest.Editor).TextInRange(SourceRange.MakeSingleLine(coreRequest.Context.Caret.Line, 0, coreRequest.Context.Caret.CharOffset), true);
 
 		// For `#include "sub/dir/fo`: the quote is at 9, the prefix becomes `sub/dir`, and pos
 		// becomes 18, where `fo` begins.
 		int quotePos = str.LastIndexOfAny(new[] { '<', '"' });
-		int pos = a.Context.Caret.CharOffset;
+		int pos = coreRequest.Context.Caret.CharOffset;
 		string prefix = "";
 		string driveLetter = null;
 		bool useQuotes = false;
@@ -995,7 +995,7 @@ public class ParseRequestHandler : ISourceParseRequestSink
 
 		// The `..` entry is always offered, even when no files were found.
 		suggestions.Add(new IncludePathCompletion.IncludeItem(null, "..", true, false, false));
-		return new HeaderFileCompletionProvider(file, suggestions, useQuotes, a.Context.Caret.Line, pos, file.CodeSense.languageExtension?.HeaderProvider?.GetSuggestedHeaderFiles(file.FilePath, driveLetter ?? prefix));
+		return new HeaderFileCompletionProvider(file, suggestions, useQuotes, coreRequest.Context.Caret.Line, pos, file.CodeSense.languageExtension?.HeaderProvider?.GetSuggestedHeaderFiles(file.FilePath, driveLetter ?? prefix));
 	}
 
 	public bool SupportsType<T>()
