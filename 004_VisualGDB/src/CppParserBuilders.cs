@@ -8,7 +8,7 @@ using ZalmeZa.Parsing.BuildLog;
 public class BuildMessageParserBase
 {
 	protected readonly CppRegularExpressionCollection.BuildMessageRegexes regexes;
-	public BuildMessageParserBase(CppRegularExpressionCollection.BuildMessageRegexes c) { regexes = c; }
+	public BuildMessageParserBase(CppRegularExpressionCollection.BuildMessageRegexes buildMessageRegexes) { regexes = buildMessageRegexes; }
 	/// <summary>
 	/// Case-insensitive. Any category text not listed, including an empty one, is treated as an
 	/// error, so unknown severities are never downgraded.
@@ -31,7 +31,7 @@ public class ToolMessageParser : BuildMessageParserBase, IPathTranslator
 {
 	public int Priority { get => 1000; }
 
-	public ToolMessageParser(CppRegularExpressionCollection.BuildMessageRegexes c) : base(c)
+	public ToolMessageParser(CppRegularExpressionCollection.BuildMessageRegexes buildMessageRegexes) : base(buildMessageRegexes)
 	{
 	}
 
@@ -49,15 +49,15 @@ public class ToolMessageParser : BuildMessageParserBase, IPathTranslator
 		ToolMessageParser parent;
 		BuildMessage msg;
 
-		public ToolMessageSession(ToolMessageParser r) { parent = r; }
+		public ToolMessageSession(ToolMessageParser owner) { parent = owner; }
 		public BuildMessage CreateHandle(bool partial)
 		{
 			return msg;
 		}
 
-		public ParseResult2 ReadSettings(string s, ref ParseState c, IPathResolver d, ref BuildMessageState status, out LogLineData result, out int n)
+		public ParseResult2 ReadSettings(string s, ref ParseState parseState, IPathResolver resolver, ref BuildMessageState status, out LogLineData result, out int linesToSkip)
 		{
-			n = 0;
+			linesToSkip = 0;
 			s = s.Replace('\t', ' ');
 			// A blank line ends the message and is accepted as part of it.
 			if (s.Trim() == "") { result = new LogLineData(s, BrushKind2.None, default(LogSource)); return ParseResult2.Complete; }
@@ -68,7 +68,7 @@ public class ToolMessageParser : BuildMessageParserBase, IPathTranslator
 				// type.
 				msg.Type = (m.Groups[1].Value == "warning") ? ParsedBuildMessageType.Warning : default(ParsedBuildMessageType);
 				// Group 3 holds the file, groups 4 and 5 the line and column.
-				msg.Location = GccMessageParser.BuildLocation(m.Groups, d, 3);
+				msg.Location = GccMessageParser.BuildLocation(m.Groups, resolver, 3);
 				msg.Message = m.Groups[6].Value;
 				status.AssignFrom(msg);
 				result = new LogLineData(s, msg.Brush, msg.Location, m.Groups, 1, 1);
@@ -83,7 +83,7 @@ public class ToolMessageParser : BuildMessageParserBase, IPathTranslator
 public class GccMessageParser : BuildMessageParserBase, IPathTranslator
 {
 	public int Priority { get => 1000; }
-	public GccMessageParser(CppRegularExpressionCollection.BuildMessageRegexes c) : base(c)
+	public GccMessageParser(CppRegularExpressionCollection.BuildMessageRegexes buildMessageRegexes) : base(buildMessageRegexes)
 	{
 	}
 
@@ -92,12 +92,12 @@ public class GccMessageParser : BuildMessageParserBase, IPathTranslator
 	/// column, with an optional leading ':'. Both are converted from 1-based to 0-based: "12" and
 	/// ":5" give line 11, column 4. A missing or unparsable number stays 0 and becomes -1.
 	/// </summary>
-	public static LogSource BuildLocation(BasicRegexGroup[] groups, IPathResolver d, int loc, int addOffset = 0)
+	public static LogSource BuildLocation(BasicRegexGroup[] groups, IPathResolver resolver, int loc, int addOffset = 0)
 	{
 		int ln = 0, col = 0;
 		if (groups[loc + addOffset + 1].Length > 0) int.TryParse(groups[loc + addOffset + 1].Value.TrimStart(':'), out ln);
 		if (groups[loc + addOffset + 2].Length > 0) int.TryParse(groups[loc + addOffset + 2].Value.TrimStart(':'), out col);
-		return new LogSource(d.Locate(groups[loc].Value), groups[loc].Value, ln - 1, col - 1);
+		return new LogSource(resolver.Locate(groups[loc].Value), groups[loc].Value, ln - 1, col - 1);
 	}
 
 	public IConfigReader Translate(string s, IBuildLogSource site)
@@ -118,7 +118,7 @@ public class GccMessageParser : BuildMessageParserBase, IPathTranslator
 		public enum GccContextKind { Idle, Inclusion, Disambiguation }
 		GccContextKind next = GccContextKind.Idle;
 
-		public GccContextKind MatchContext(GccMessageParser parent, IPathResolver d, string s, ref BuildMessageState state, out LogLineData result)
+		public GccContextKind MatchContext(GccMessageParser parent, IPathResolver resolver, string s, ref BuildMessageState state, out LogLineData result)
 		{
 			RegexMatch m;
 			if ((m = parent.regexes.GCC.InclusionMessage.Match(s)).Success)
@@ -130,7 +130,7 @@ public class GccMessageParser : BuildMessageParserBase, IPathTranslator
 					collectLocators = new List<LogSource>();
 					CustomLocatorStackProvider = null;
 				}
-				var loc = BuildLocation(m.Groups, d, 2);
+				var loc = BuildLocation(m.Groups, resolver, 2);
 				collectLocators.Add(loc);
 				state.Assign(ParsedBuildMessageType.Note, "included from here", loc);
 				result = new LogLineData(s, BrushKind2.None, loc, m.Groups, 2, 2);
@@ -142,7 +142,7 @@ public class GccMessageParser : BuildMessageParserBase, IPathTranslator
 				// Context lines accumulate only while they follow each other; otherwise a new list
 				// is started.
 				if (next != GccContextKind.Disambiguation || CustomLocatorStackProvider == null) CustomLocatorStackProvider = new List<BuildNote>();
-				var pos = BuildLocation(m.Groups, d, 1);
+				var pos = BuildLocation(m.Groups, resolver, 1);
 				var buildMessageLocatorInfo = new BuildNote { Location = pos, Context = m.Groups[4].Value, Name = m.Groups[5].Value, Kind = NoteKind.Context };
 				CustomLocatorStackProvider.Add(buildMessageLocatorInfo);
 				state.Assign(ParsedBuildMessageType.Note, "In " + buildMessageLocatorInfo.Context + " '" + buildMessageLocatorInfo.Name + "'", pos);
@@ -169,7 +169,7 @@ public class GccMessageParser : BuildMessageParserBase, IPathTranslator
 
 	private class GccMessageSession : IConfigReader
 	{
-		public GccMessageSession(GccMessageParser r) { parent = r; }
+		public GccMessageSession(GccMessageParser owner) { parent = owner; }
 		GccMessageParser parent;
 
 		BuildMessage msg = new BuildMessage();
@@ -193,7 +193,7 @@ public class GccMessageParser : BuildMessageParserBase, IPathTranslator
 
 		public ParseResult2 ReadSettings(string s,
 			ref ParseState LocatorParserFoundLocators,
-			IPathResolver d, ref BuildMessageState status, out LogLineData result, out int linesToSkip)
+			IPathResolver resolver, ref BuildMessageState status, out LogLineData result, out int linesToSkip)
 		{
 			GccParseState FromMultiLocationInfo = LocatorParserFoundLocators as GccParseState;
 			if (FromMultiLocationInfo == null) LocatorParserFoundLocators = FromMultiLocationInfo = new GccParseState();
@@ -235,7 +235,7 @@ public class GccMessageParser : BuildMessageParserBase, IPathTranslator
 				}
 			}
 
-			var status2 = FromMultiLocationInfo.MatchContext(parent, d, s, ref status, out result);
+			var status2 = FromMultiLocationInfo.MatchContext(parent, resolver, s, ref status, out result);
 			if (status2 != GccParseState.GccContextKind.Idle)
 			{
 				// A context line after a diagnostic belongs to the next diagnostic, so this
@@ -259,7 +259,7 @@ public class GccMessageParser : BuildMessageParserBase, IPathTranslator
 				if (expectedCodeQuote != GccSessionState.Idle) { result = default(LogLineData); return ParseResult2.Error; }
 
 				msg.Type = ParseMessageType(m.Groups[4].Value);
-				msg.Location = BuildLocation(m.Groups, d, 1);
+				msg.Location = BuildLocation(m.Groups, resolver, 1);
 				msg.Message = m.Groups[5].Value;
 				msg.PresentationOptions = MessageFlags.WrapMessage;
 				// Notes are marked as continuation parents so later lines can attach to them.
@@ -273,14 +273,14 @@ public class GccMessageParser : BuildMessageParserBase, IPathTranslator
 
 				// A trailing bracketed tag becomes the category: "unused variable 'x'
 				// [-Wunused-variable]" gives category "-Wunused-variable" and description "unused
-				// variable 'x'". Length - n - 2 leaves out both brackets.
+				// variable 'x'". Length - bracket - 2 leaves out both brackets.
 				if (msg.Message.EndsWith("]"))
 				{
-					var n = msg.Message.IndexOf('[');
-					if (n != -1)
+					var bracket = msg.Message.IndexOf('[');
+					if (bracket != -1)
 					{
-						msg.SourceSpecificIDCategory = msg.Message.Substring(n + 1, msg.Message.Length - n - 2);
-						msg.Message = msg.Message.Substring(0, n);
+						msg.SourceSpecificIDCategory = msg.Message.Substring(bracket + 1, msg.Message.Length - bracket - 2);
+						msg.Message = msg.Message.Substring(0, bracket);
 					}
 				}
 				msg.Message = msg.Message.Trim();
@@ -293,7 +293,7 @@ public class GccMessageParser : BuildMessageParserBase, IPathTranslator
 			else if ((m = parent.regexes.GCC.RequiredFromMessage.Match(s)).Success)
 			{
 				if (pendingRequiredFromLocations == null) pendingRequiredFromLocations = new List<BuildNote>();
-				var pos = BuildLocation(m.Groups, d, 1);
+				var pos = BuildLocation(m.Groups, resolver, 1);
 				// Template instantiation steps are gathered until the diagnostic they lead to is
 				// read.
 				var buildMessageLocatorInfo = new BuildNote { Location = pos, Name = m.Groups[5].Value, Kind = NoteKind.RequiredFrom };
@@ -313,7 +313,7 @@ public class GccMessageParser : BuildMessageParserBase, IPathTranslator
 public class IarMessageParser : BuildMessageParserBase, IPathTranslator
 {
 	public int Priority { get => 1000; }
-	public IarMessageParser(CppRegularExpressionCollection.BuildMessageRegexes c) : base(c)
+	public IarMessageParser(CppRegularExpressionCollection.BuildMessageRegexes buildMessageRegexes) : base(buildMessageRegexes)
 	{
 	}
 
@@ -338,7 +338,7 @@ public class IarMessageParser : BuildMessageParserBase, IPathTranslator
 		enum IarQuoteState { Idle, CodeQuote, Underline }
 		IarQuoteState expectedCodeQuote = IarQuoteState.Idle;
 
-		public IarCompilerSession(IarMessageParser r) { parent = r; }
+		public IarCompilerSession(IarMessageParser owner) { parent = owner; }
 		public BuildMessage CreateHandle(bool partial)
 		{
 			// The required-from array always holds two entries, a default one first and the
@@ -348,9 +348,9 @@ public class IarMessageParser : BuildMessageParserBase, IPathTranslator
 			return msg;
 		}
 
-		public ParseResult2 ReadSettings(string s, ref ParseState c, IPathResolver d, ref BuildMessageState state, out LogLineData result, out int n)
+		public ParseResult2 ReadSettings(string s, ref ParseState parseState, IPathResolver resolver, ref BuildMessageState state, out LogLineData result, out int linesToSkip)
 		{
-			n = 0;
+			linesToSkip = 0;
 			s = s.Replace('\t', ' ');
 
 			// Once the underline has been read, later lines are no longer treated as quotes, so
@@ -377,7 +377,7 @@ public class IarMessageParser : BuildMessageParserBase, IPathTranslator
 							{
 								// A quoted line with no underline after it is not taken as a
 								// quote; one line is skipped.
-								n = 1;
+								linesToSkip = 1;
 								return ParseResult2.Error;
 							}
 						}
@@ -392,7 +392,7 @@ public class IarMessageParser : BuildMessageParserBase, IPathTranslator
 			{
 				overrideText += " " + txt;
 				result = new LogLineData(s, BrushKind2.None, default(LogSource));
-				return HandleInstantiation(d);
+				return HandleInstantiation(resolver);
 			}
 			RegexMatch m;
 			// Once a message has started, every non-blank line is either the start of an
@@ -403,7 +403,7 @@ public class IarMessageParser : BuildMessageParserBase, IPathTranslator
 				{
 					result = new LogLineData(s, BrushKind2.None, default(LogSource));
 					overrideText = txt;
-					return HandleInstantiation(d);
+					return HandleInstantiation(resolver);
 				}
 
 				result = new LogLineData(s, msg.Brush, default(LogSource));
@@ -417,13 +417,13 @@ public class IarMessageParser : BuildMessageParserBase, IPathTranslator
 				// quote tracking starts over.
 				if (expectedCodeQuote == IarQuoteState.CodeQuote)
 				{
-					n = 1;
+					linesToSkip = 1;
 					expectedCodeQuote = IarQuoteState.Idle;
 				}
 				msg.Type = (m.Groups[3].Value == "Warning") ? ParsedBuildMessageType.Warning : default(ParsedBuildMessageType);
 				// This format carries no column, so column 0 is used; the line is converted to
 				// 0-based.
-				msg.Location = new LogSource(d.Locate(m.Groups[1].Value), m.Groups[1].Value, int.Parse(m.Groups[2].Value) - 1, 0);
+				msg.Location = new LogSource(resolver.Locate(m.Groups[1].Value), m.Groups[1].Value, int.Parse(m.Groups[2].Value) - 1, 0);
 				msg.SourceSpecificIDPrefix = m.Groups[4].Value.TrimEnd(':');
 				msg.Message = m.Groups[5].Value;
 				state.AssignFrom(msg);
@@ -436,12 +436,12 @@ public class IarMessageParser : BuildMessageParserBase, IPathTranslator
 
 		}
 		string overrideText;
-		ParseResult2 HandleInstantiation(IPathResolver d)
+		ParseResult2 HandleInstantiation(IPathResolver resolver)
 		{
 			RegexMatch m;
 			if ((m = parent.regexes.IAR.InstantiationMessage.Match(overrideText ?? "")).Success)
 			{
-				pendingRequiredFromInformation = new BuildNote { Name = m.Groups[1].Value, Kind = NoteKind.RequiredFrom, Location = new LogSource(d.Locate(m.Groups[3].Value), m.Groups[3].Value, int.Parse(m.Groups[2].Value) - 1, 0) };
+				pendingRequiredFromInformation = new BuildNote { Name = m.Groups[1].Value, Kind = NoteKind.RequiredFrom, Location = new LogSource(resolver.Locate(m.Groups[3].Value), m.Groups[3].Value, int.Parse(m.Groups[2].Value) - 1, 0) };
 				return ParseResult2.AcceptedButPossibleContinuation | ParseResult2.Complete;
 			}
 			else if ((m = parent.regexes.IAR.SameFileInstantiationMessage.Match(overrideText ?? "")).Success)
@@ -459,14 +459,14 @@ public class IarMessageParser : BuildMessageParserBase, IPathTranslator
 	private class IarLinkerSession : IConfigReader
 	{
 		IarMessageParser parent; BuildMessage msg = new BuildMessage();
-		public IarLinkerSession(IarMessageParser r) { parent = r; }
+		public IarLinkerSession(IarMessageParser owner) { parent = owner; }
 		public BuildMessage CreateHandle(bool partial)
 		{
 			return msg;
 		}
 
 		public ParseResult2 ReadSettings(string s,
-			ref ParseState LocatorParserFoundLocators, IPathResolver d, ref BuildMessageState state,
+			ref ParseState LocatorParserFoundLocators, IPathResolver resolver, ref BuildMessageState state,
 			out LogLineData result, out int linesToSkip)
 		{
 			var m = parent.regexes.IAR.LinkerMessage.Match(s);
@@ -505,7 +505,7 @@ public class IarMessageParser : BuildMessageParserBase, IPathTranslator
 public class KeilMessageParser : BuildMessageParserBase, IPathTranslator
 {
 	public int Priority { get => 1000; }
-	public KeilMessageParser(CppRegularExpressionCollection.BuildMessageRegexes c) : base(c)
+	public KeilMessageParser(CppRegularExpressionCollection.BuildMessageRegexes buildMessageRegexes) : base(buildMessageRegexes)
 	{
 	}
 
@@ -523,15 +523,15 @@ public class KeilMessageParser : BuildMessageParserBase, IPathTranslator
 		KeilQuoteState expectedCodeQuote = KeilQuoteState.Idle;
 
 		BuildMessage msg = new BuildMessage();
-		public KeilMessageSession(KeilMessageParser r) { parent = r; }
+		public KeilMessageSession(KeilMessageParser owner) { parent = owner; }
 		public BuildMessage CreateHandle(bool partial)
 		{
 			return msg;
 		}
 
-		public ParseResult2 ReadSettings(string s, ref ParseState c, IPathResolver d, ref BuildMessageState state, out LogLineData result, out int n)
+		public ParseResult2 ReadSettings(string s, ref ParseState parseState, IPathResolver resolver, ref BuildMessageState state, out LogLineData result, out int linesToSkip)
 		{
-			n = 0;
+			linesToSkip = 0;
 			s = s.Replace('\t', ' ');
 			// Keil quote handling follows the GCC scheme: the message, then a quoted line, then an
 			// underline, which completes the message.
@@ -556,7 +556,7 @@ public class KeilMessageParser : BuildMessageParserBase, IPathTranslator
 							{
 								// A non-underlined line after the quote ends the message and is
 								// skipped.
-								n = 1;
+								linesToSkip = 1;
 								return ParseResult2.Error;
 							}
 						}
@@ -568,7 +568,7 @@ public class KeilMessageParser : BuildMessageParserBase, IPathTranslator
 			{
 				msg.Type = (m.Groups[3].Value == "Warning") ? ParsedBuildMessageType.Warning : default(ParsedBuildMessageType);
 				// No column in this form; column 0 is used.
-				msg.Location = new LogSource(d.Locate(m.Groups[1].Value), m.Groups[1].Value, int.Parse(m.Groups[2].Value) - 1, 0);
+				msg.Location = new LogSource(resolver.Locate(m.Groups[1].Value), m.Groups[1].Value, int.Parse(m.Groups[2].Value) - 1, 0);
 				msg.SourceSpecificIDPrefix = m.Groups[4].Value.TrimEnd(':');
 				msg.Message = m.Groups[5].Value;
 				state.AssignFrom(msg);
@@ -580,7 +580,7 @@ public class KeilMessageParser : BuildMessageParserBase, IPathTranslator
 			if ((m = parent.regexes.Keil.CompilerMessageWithColumn.Match(s)).Success)
 			{
 				msg.Type = (m.Groups[4].Value == "Warning") ? ParsedBuildMessageType.Warning : default(ParsedBuildMessageType);
-				msg.Location = new LogSource(d.Locate(m.Groups[1].Value), m.Groups[1].Value, int.Parse(m.Groups[2].Value) - 1, int.Parse(m.Groups[3].Value) - 1);
+				msg.Location = new LogSource(resolver.Locate(m.Groups[1].Value), m.Groups[1].Value, int.Parse(m.Groups[2].Value) - 1, int.Parse(m.Groups[3].Value) - 1);
 				msg.SourceSpecificIDPrefix = m.Groups[5].Value.TrimEnd(':');
 				msg.Message = m.Groups[6].Value;
 				state.AssignFrom(msg);
@@ -605,7 +605,7 @@ public class KeilMessageParser : BuildMessageParserBase, IPathTranslator
 public class LintMessageParser : BuildMessageParserBase, IPathTranslator
 {
 	public int Priority { get => 1000; }
-	public LintMessageParser(CppRegularExpressionCollection.BuildMessageRegexes c) : base(c)
+	public LintMessageParser(CppRegularExpressionCollection.BuildMessageRegexes buildMessageRegexes) : base(buildMessageRegexes)
 	{
 	}
 
@@ -622,9 +622,9 @@ public class LintMessageParser : BuildMessageParserBase, IPathTranslator
 		LintMessageParser parent;
 		BuildMessage msg = new BuildMessage();
 
-		public LintMessageSession(LintMessageParser r)
+		public LintMessageSession(LintMessageParser owner)
 		{
-			parent = r;
+			parent = owner;
 		}
 
 		public BuildMessage CreateHandle(bool partial)
@@ -632,11 +632,11 @@ public class LintMessageParser : BuildMessageParserBase, IPathTranslator
 			return msg;
 		}
 
-		public ParseResult2 ReadSettings(string s, ref ParseState locParserState, IPathResolver d, ref BuildMessageState state, out LogLineData result, out int n)
+		public ParseResult2 ReadSettings(string s, ref ParseState locParserState, IPathResolver resolver, ref BuildMessageState state, out LogLineData result, out int linesToSkip)
 		{
 			// Every line is accepted, so the session runs until the caller ends it.
 			result = new LogLineData(s, BrushKind2.None, default(LogSource));
-			n = 0;
+			linesToSkip = 0;
 
 			var m = parent.regexes.Lint.Message.Match(s);
 			if (m.Success)
