@@ -7,37 +7,37 @@ using CppEngine.Statements;
 /// </summary>
 public class CatchClause : SyntaxNode
 {
-	public CatchClause(LexerExtensions.TokenInfo t, Expression condition, StatementBlock block)
+	public CatchClause(LexerExtensions.TokenInfo catchToken, Expression condition, StatementBlock block)
 	{
-		_CatchToken = t;
+		_CatchToken = catchToken;
 		_Condition = condition;
 		_Block = block;
 	}
 
 	//Throws in case of error
-	public static CatchClause ParseCatch(StatementReader a)
+	public static CatchClause ParseCatch(StatementReader reader)
 	{
-		if (a.CurrentToken.Value != "catch")
-			throw new SyntaxException(a.CurrentToken, "Invalid 'catch' statement");
+		if (reader.CurrentToken.Value != "catch")
+			throw new SyntaxException(reader.CurrentToken, "Invalid 'catch' statement");
 
-		var e = a.CurrentToken;
-		if (!a.Advance())
+		var catchToken = reader.CurrentToken;
+		if (!reader.Advance())
 			return null;
 
 		Expression cond = null;
 		// A parenthesised condition is optional; the block is parsed directly when it is absent.
-		if (a.CurrentToken.Value == "(")
+		if (reader.CurrentToken.Value == "(")
 		{
-            cond = Expression.Parse(a, Expression.ExpressionFlags.ExtensionKeywords | Expression.ExpressionFlags.Types);
+            cond = Expression.Parse(reader, Expression.ExpressionFlags.ExtensionKeywords | Expression.ExpressionFlags.Types);
             if (cond == null)
                 return null;
 		}
 
-		var block = StatementBlock.ParseBlock(a);
+		var block = StatementBlock.ParseBlock(reader);
 		if (block == null)
 			return null;
 
-		return new CatchClause(e, cond, block);
+		return new CatchClause(catchToken, cond, block);
 	}
 
 	public override LexerExtensions.TokenInfo FirstToken

@@ -71,24 +71,24 @@ public class ExpressionStatement : SyntaxNode
     /// block-headed, and end-of-scope statements; otherwise it bumps the skip count and returns
     /// null.
     /// </summary>
-    internal static ExpressionStatement ParseStatement(StatementReader a)
+    internal static ExpressionStatement ParseStatement(StatementReader reader)
     {
-        Expression expr = Expression.Parse(a, Expression.ExpressionFlags.ExtensionKeywords | Expression.ExpressionFlags.Labels | Expression.ExpressionFlags.Declarations);
+        Expression expr = Expression.Parse(reader, Expression.ExpressionFlags.ExtensionKeywords | Expression.ExpressionFlags.Labels | Expression.ExpressionFlags.Declarations);
         if (expr == null)
             return null;
 
         var forInitializer = expr as ForInitializer;
         if (forInitializer != null)
         {
-            LexerExtensions.TokenInfo terminator = a.CurrentToken;
-            a.Advance();
+            LexerExtensions.TokenInfo terminator = reader.CurrentToken;
+            reader.Advance();
             LexerExtensions.TokenInfo next;
             // The next token is recorded only after a real ';' with more input, so spacing after
             // it is only adjusted then.
-            if (terminator.Value != ";" || a.IsEnd)
+            if (terminator.Value != ";" || reader.IsEnd)
                 next = default(LexerExtensions.TokenInfo);
             else
-                next = a.CurrentToken;
+                next = reader.CurrentToken;
             return new ForStatement(forInitializer, terminator, next);
         }
 
@@ -100,23 +100,23 @@ public class ExpressionStatement : SyntaxNode
         if (accessSpecifier != null)
             return new AccessSpecifierStatement(accessSpecifier);
 
-        if (a.CurrentToken.Value == ";" || a.CurrentToken.Value == "else")
+        if (reader.CurrentToken.Value == ";" || reader.CurrentToken.Value == "else")
         {
             // Before 'else' there is no ';', so the expression's last token becomes the terminator
             // and the 'else' itself is consumed.
-            LexerExtensions.TokenInfo terminator = a.CurrentToken.Value == ";" ? a.CurrentToken : expr.LastToken;
-            a.Advance();
+            LexerExtensions.TokenInfo terminator = reader.CurrentToken.Value == ";" ? reader.CurrentToken : expr.LastToken;
+            reader.Advance();
             LexerExtensions.TokenInfo next;
-            if (!a.IsEnd)
-                next = a.CurrentToken;
+            if (!reader.IsEnd)
+                next = reader.CurrentToken;
             else
                 next = default(LexerExtensions.TokenInfo);
             return new ExpressionStatement(expr, terminator, next);
         }
 
-        if (a.CurrentToken.Value == "{")
+        if (reader.CurrentToken.Value == "{")
         {
-            StatementBlock block = StatementBlock.ParseBlock(a);
+            StatementBlock block = StatementBlock.ParseBlock(reader);
             if (block == null)
                 return null;
 
@@ -147,10 +147,10 @@ public class ExpressionStatement : SyntaxNode
             return new BlockStatement(expr, block);
         }
 
-        if (a.CurrentToken.Value == "}" || a.IsEnd)
+        if (reader.CurrentToken.Value == "}" || reader.IsEnd)
             return new ExpressionStatement(expr, expr.LastToken, default(LexerExtensions.TokenInfo));
 
-        a.IncrementSkipCount();
+        reader.IncrementSkipCount();
         return null;
     }
 

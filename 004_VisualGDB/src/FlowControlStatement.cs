@@ -23,52 +23,52 @@ public class FlowControlStatement : SyntaxNode
 	/// Reads the keyword and its required terminator (';' or ':'), then consumes that terminator;
 	/// returns null only if input ends right after the keyword.
 	/// </summary>
-	internal static FlowControlStatement ParseFlowControl(StatementReader a)
+	internal static FlowControlStatement ParseFlowControl(StatementReader reader)
 	{
-		LexerExtensions.TokenInfo keyword = a.CurrentToken;
-		if (!a.Advance())
+		LexerExtensions.TokenInfo keyword = reader.CurrentToken;
+		if (!reader.Advance())
 			return null;
 
 		Expression expr = null;
-		FlowKind b;
+		FlowKind kind;
 		switch (keyword.Value)
 		{
 			case "break":
-				b = FlowKind.Break;
-				if (a.CurrentToken.Value != ";")
-					throw new SyntaxException(a.CurrentToken, "Expected ';' after 'break'");
+				kind = FlowKind.Break;
+				if (reader.CurrentToken.Value != ";")
+					throw new SyntaxException(reader.CurrentToken, "Expected ';' after 'break'");
 				break;
 
 			case "continue":
-				b = FlowKind.Continue;
-				if (a.CurrentToken.Value != ";")
-					throw new SyntaxException(a.CurrentToken, "Expected ';' after 'continue'");
+				kind = FlowKind.Continue;
+				if (reader.CurrentToken.Value != ";")
+					throw new SyntaxException(reader.CurrentToken, "Expected ';' after 'continue'");
 				break;
 
 			case "case":
-				b = FlowKind.Case;
+				kind = FlowKind.Case;
 				// The case label may contain types and nested expressions, so these flags are
 				// wider than for plain statements.
-				expr = Expression.Parse(a, Expression.ExpressionFlags.ExtensionKeywords | Expression.ExpressionFlags.Types | Expression.ExpressionFlags.NestedExpressions);
-				if (a.CurrentToken.Value != ":")
-					throw new SyntaxException(a.CurrentToken, "Expected ':' after the case expression");
+				expr = Expression.Parse(reader, Expression.ExpressionFlags.ExtensionKeywords | Expression.ExpressionFlags.Types | Expression.ExpressionFlags.NestedExpressions);
+				if (reader.CurrentToken.Value != ":")
+					throw new SyntaxException(reader.CurrentToken, "Expected ':' after the case expression");
 				break;
 
 			case "default":
-				b = FlowKind.Default;
-				if (a.CurrentToken.Value != ":")
-					throw new SyntaxException(a.CurrentToken, "Expected ':' after 'default'");
+				kind = FlowKind.Default;
+				if (reader.CurrentToken.Value != ":")
+					throw new SyntaxException(reader.CurrentToken, "Expected ':' after 'default'");
 				break;
 
 			default:
 				throw new SyntaxException(keyword, "Unexpected flow control statement: " + keyword.Value);
 		}
 
-		LexerExtensions.TokenInfo endToken = a.CurrentToken;
+		LexerExtensions.TokenInfo endToken = reader.CurrentToken;
 		// The return value of Advance is ignored: a terminator at the very end of input is still
 		// accepted.
-		a.Advance();
-		return new FlowControlStatement(keyword, endToken, b, expr);
+		reader.Advance();
+		return new FlowControlStatement(keyword, endToken, kind, expr);
 	}
 
 	public override LexerExtensions.TokenInfo FirstToken

@@ -15,19 +15,19 @@ public class ReturnStatement : SyntaxNode
 	/// The trailing ';' is optional; without it the token after the value becomes the end token and
 	/// is not consumed.
 	/// </summary>
-	internal static ReturnStatement ParseReturn(StatementReader a)
+	internal static ReturnStatement ParseReturn(StatementReader reader)
 	{
-		LexerExtensions.TokenInfo keyword = a.CurrentToken;
-		if (!a.Advance())
+		LexerExtensions.TokenInfo keyword = reader.CurrentToken;
+		if (!reader.Advance())
 			return null;
 
-		var value = Expression.Parse(a, Expression.ExpressionFlags.ExtensionKeywords);
+		var value = Expression.Parse(reader, Expression.ExpressionFlags.ExtensionKeywords);
 		if (value == null)
 			return null;
 
-		LexerExtensions.TokenInfo endToken = a.CurrentToken;
+		LexerExtensions.TokenInfo endToken = reader.CurrentToken;
 		if (endToken.Value == ";")
-			a.Advance();
+			reader.Advance();
 
 		return new ReturnStatement(keyword, value, endToken);
 	}

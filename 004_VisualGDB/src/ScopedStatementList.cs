@@ -20,29 +20,29 @@ public class ScopedStatementList : SyntaxNode
 	/// Parses 'if ... else if ... else' into one flat list of branches; returns null if any branch
 	/// fails to parse, and null if the first 'if' does.
 	/// </summary>
-	public static ScopedStatementList ParseIfElseChain(StatementReader a)
+	public static ScopedStatementList ParseIfElseChain(StatementReader reader)
 	{
 		var children = new List<StatementNode>();
-		var firstIf = StatementNode.ParseBranch(a, default(LexerExtensions.TokenInfo));
+		var firstIf = StatementNode.ParseBranch(reader, default(LexerExtensions.TokenInfo));
 		if (firstIf == null)
 			return null;
 
 		children.Add(firstIf);
 
-		a.SkipLeadingComments();
+		reader.SkipLeadingComments();
 
 		// Comments between a branch and the next 'else' are skipped first, so they don't hide the
 		// keyword.
-		while (!a.IsEnd && a.CurrentToken.Value == "else")
+		while (!reader.IsEnd && reader.CurrentToken.Value == "else")
 		{
-			LexerExtensions.TokenInfo e = a.CurrentToken;
-			if (!a.Advance())
+			LexerExtensions.TokenInfo elseToken = reader.CurrentToken;
+			if (!reader.Advance())
 			{
 				// A trailing 'else' at the end of input is kept as a bare node only when the
 				// reader already reports errors; otherwise the whole chain is rejected.
-				if (a.hasErrors)
+				if (reader.hasErrors)
 				{
-					children.Add(new BareElseStatement(e));
+					children.Add(new BareElseStatement(elseToken));
 					break;
 				}
 				else
@@ -51,8 +51,8 @@ public class ScopedStatementList : SyntaxNode
 
 			// A plain 'else' (not followed by 'if') ends the chain, so the loop stops after adding
 			// it.
-			var needsEmptyElse = a.CurrentToken.Value != "if";
-			var next = StatementNode.ParseBranch(a, e);
+			var needsEmptyElse = reader.CurrentToken.Value != "if";
+			var next = StatementNode.ParseBranch(reader, elseToken);
 			if (next == null)
 				return null;
 
@@ -60,7 +60,7 @@ public class ScopedStatementList : SyntaxNode
 			if (needsEmptyElse)
 				break;
 
-			a.SkipLeadingComments();
+			reader.SkipLeadingComments();
 		}
 
 		return new ScopedStatementList(children.ToArray());

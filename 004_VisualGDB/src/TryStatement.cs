@@ -16,27 +16,27 @@ public class TryStatement : SyntaxNode
 	/// Collects zero or more 'catch' clauses after the block; an empty list is allowed and
 	/// LastToken then falls back to the try block.
 	/// </summary>
-	public static TryStatement ParseTry(StatementReader a)
+	public static TryStatement ParseTry(StatementReader reader)
 	{
-		if (a.CurrentToken.Value != "try")
-			throw new SyntaxException(a.CurrentToken, "Invalid 'try' statement");
+		if (reader.CurrentToken.Value != "try")
+			throw new SyntaxException(reader.CurrentToken, "Invalid 'try' statement");
 
-		var keyword = a.CurrentToken;
-		if (!a.Advance())
+		var keyword = reader.CurrentToken;
+		if (!reader.Advance())
 			return null;
 
-		var block = StatementBlock.ParseBlock(a);
+		var block = StatementBlock.ParseBlock(reader);
 		if (block == null)
 			return null;
 
 		var range = new List<CatchClause>();
-		while (!a.IsEnd && a.CurrentToken.Value == "catch")
+		while (!reader.IsEnd && reader.CurrentToken.Value == "catch")
 		{
-			var cs = CatchClause.ParseCatch(a);
-			if (cs == null)
+			var clause = CatchClause.ParseCatch(reader);
+			if (clause == null)
 				return null;
 
-			range.Add(cs);
+			range.Add(clause);
 		}
 
 		return new TryStatement(keyword, block, range.ToArray());
