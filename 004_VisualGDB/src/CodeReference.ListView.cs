@@ -13,26 +13,26 @@ public static partial class CodeReferenceExtensions
   /// </summary>
   public static CodeReferenceHighlightKind GetHighlightKind(this AccessFlagSet flags)
   {
-    bool flag;
+    bool isWrite;
 
     if (SymbolKindExtensions.IsReference(flags))
     {
-      flag = SymbolKindExtensions.GetSemanticFlags(flags) == AccessMode.a;
+      isWrite = SymbolKindExtensions.GetSemanticFlags(flags) == AccessMode.a;
     }
     else
     {
-      flag = SymbolKindExtensions.GetReferenceFlags(flags) == AssignmentKind.h;
+      isWrite = SymbolKindExtensions.GetReferenceFlags(flags) == AssignmentKind.h;
     }
 
     // The macro flag picks the family, and the write flag picks the variant within it.
     if (SymbolKindExtensions.HasFlag(flags, AccessFlagSet.d))
     {
-      if (!flag)
+      if (!isWrite)
         return CodeReferenceHighlightKind.Macro;
       return CodeReferenceHighlightKind.MacroWrite;
     }
 
-    if (!flag)
+    if (!isWrite)
       return CodeReferenceHighlightKind.Normal;
     return CodeReferenceHighlightKind.Write;
   }
@@ -58,18 +58,18 @@ public static partial class CodeReferenceExtensions
     // unhighlighted text.
     try
     {
-      string s = line.Text.Trim();
+      string text = line.Text.Trim();
       // The line is trimmed before display, so the column is shifted left by the leading
       // whitespace. For example, with four leading spaces and offset 6, the highlight starts at 2
       // in the trimmed text.
-      int num = line.Column - (line.Text.Length - line.Text.TrimStart().Length);
+      int start = line.Column - (line.Text.Length - line.Text.TrimStart().Length);
 
       return new ColoredTextBlockCollection(typeof (CodeReferenceHighlightKind), new ColoredTextBlock[]
       {
         prefix,
-        new ColoredTextBlock(s.Substring(0, num)),
-        new ColoredTextBlock(s.Substring(num, line.Length), (int) highlightKind),
-        new ColoredTextBlock(s.Substring(num + line.Length))
+        new ColoredTextBlock(text.Substring(0, start)),
+        new ColoredTextBlock(text.Substring(start, line.Length), (int) highlightKind),
+        new ColoredTextBlock(text.Substring(start + line.Length))
       });
     }
     catch
