@@ -108,23 +108,23 @@ public static class TableSerializer
     {
         // Each int takes four bytes in BitConverter order, so 3 values become a 12-byte table with
         // entry size 4.
-        byte[] array = new byte[values.Length * 4];
+        byte[] bytes = new byte[values.Length * 4];
         for (int i = 0; i < values.Length; i++)
         {
-            BitConverter.GetBytes(values[i]).CopyTo(array, i * 4);
+            BitConverter.GetBytes(values[i]).CopyTo(bytes, i * 4);
         }
-        TableSerializer.WriteTable(writer, array, 4);
+        TableSerializer.WriteTable(writer, bytes, 4);
     }
 
     public static EntryTable ReadTable(BinaryReader reader)
     {
-        int num;
-        EntryTable result = new EntryTable(TableSerializer.ReadTableBytes(reader, out num));
+        int entrySize;
+        EntryTable result = new EntryTable(TableSerializer.ReadTableBytes(reader, out entrySize));
         // The entry size is checked only after the bytes are read, so a mismatch still advances
         // the stream past the table.
-        if (num != 4)
+        if (entrySize != 4)
         {
-            throw new Exception("Unexpected entry size: " + num);
+            throw new Exception("Unexpected entry size: " + entrySize);
         }
         return result;
     }
@@ -141,13 +141,13 @@ public static class TableSerializer
         if (reader.ReadByte() == 113)
         {
             entrySize = reader.ReadInt32();
-            int num = reader.ReadInt32();
-            if (num % entrySize != 0)
+            int length = reader.ReadInt32();
+            if (length % entrySize != 0)
             {
-                throw new Exception(string.Format("Inconsistent table length: {0}/{1}", num, entrySize));
+                throw new Exception(string.Format("Inconsistent table length: {0}/{1}", length, entrySize));
             }
             // The bytes returned can be fewer than the stated length if the stream ends early.
-            return reader.ReadBytes(num);
+            return reader.ReadBytes(length);
         }
         throw new Exception("Unsupported format version");
     }
