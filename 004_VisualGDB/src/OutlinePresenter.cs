@@ -295,10 +295,10 @@ public class OutlinePresenter : IDisposable
     /// </summary>
     public IDisposable BeginScope(ChangeSet context, RootedSemanticOutlineNode[] rootOverride)
     {
-        var obj = new HighlightScope(this, rootOverride ?? GetRootedNodes(), context);
-        _ThreeWayMergeContext = obj;
+        var scope = new HighlightScope(this, rootOverride ?? GetRootedNodes(), context);
+        _ThreeWayMergeContext = scope;
         _WaitingForSemanticTree = false;
-        return obj;
+        return scope;
     }
 
     public class HighlightScope : IDisposable
