@@ -379,16 +379,16 @@ namespace AlviVia
 				public Brush ColorCategory { get; private set; }
 				public double Height { get; private set; } = Height_16;
 
-				public Entry(ParseTimingData.TimingEntry e, int msecToSubtract = 0)
+				public Entry(ParseTimingData.TimingEntry entry, int msecToSubtract = 0)
 				{
-					switch (e.Type)
+					switch (entry.Type)
 					{
 						case ParseTimingData.TimingEntryKind.AreUpToDate:
 						case ParseTimingData.TimingEntryKind.CompareFileTimes:
 							Text = "Checking up-to-date state";
 							break;
 						case ParseTimingData.TimingEntryKind.CompiledPrecompiledHeader:
-							Text = "Precompiling " + e.EntityFileName;
+							Text = "Precompiling " + entry.EntityFileName;
 							break;
 						case ParseTimingData.TimingEntryKind.MainSourceFile:
 							Text = "Parsing main file";
@@ -400,7 +400,7 @@ namespace AlviVia
 							Text = "Analyzing references (lightweight)";
 							break;
 						case ParseTimingData.TimingEntryKind.OpenOrReopenAST:
-							Text = "Parsing " + NativePath.GetFileName(e.EntityFileName);
+							Text = "Parsing " + NativePath.GetFileName(entry.EntityFileName);
 							break;
 						default:
 							Text = "???";
@@ -408,8 +408,8 @@ namespace AlviVia
 					}
 					// The "sec" form is chosen on the raw MsecTaken, but the value shown, the
 					// colour and the bar height all use the adjusted _RawTime.
-					_RawTime = e.MsecTaken - msecToSubtract;
-					if (e.MsecTaken > 10000)
+					_RawTime = entry.MsecTaken - msecToSubtract;
+					if (entry.MsecTaken > 10000)
 						Time = String.Format("{0} sec", _RawTime / 1000);
 					else
 						Time = String.Format("{0} msec", _RawTime);
@@ -453,21 +453,21 @@ namespace AlviVia
 			public string FullPath;
 			public int Line;
 
-			public FormattedCodeQuote(CodeQuote q)
+			public FormattedCodeQuote(CodeQuote quote)
 			{
-				FullPath = q.FileName;
-				Line = q.LineNumber;
+				FullPath = quote.FileName;
+				Line = quote.LineNumber;
 
 				// LineNumber is zero-based, and one is added for display.
-				FileAndLine = String.Format("{0}:{1} ", Path.GetFileName(q.FileName), q.LineNumber + 1);
-				var m = IncludeRegex.Match(q.LineContent ?? "");
+				FileAndLine = String.Format("{0}:{1} ", Path.GetFileName(quote.FileName), quote.LineNumber + 1);
+				var m = IncludeRegex.Match(quote.LineContent ?? "");
 				if (m.Success)
 				{
 					DirectiveText = "#include ";
 					DirectiveArgument = m.Groups[1].Value;
 				}
 				else
-					OtherText = q.LineContent ?? "";
+					OtherText = quote.LineContent ?? "";
 			}
 
 			public string FileAndLine { get; set; }
