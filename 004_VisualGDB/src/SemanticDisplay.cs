@@ -105,32 +105,32 @@ public static class SelectionResolver
 	}
 
 	/// <summary>
-	/// Descends from the nearest ancestor of parent that contains c. It stops at a leaf, or at the
-	/// deepest node with no child containing c.
+	/// Descends from the nearest ancestor of parent that contains position. It stops at a leaf, or
+	/// at the deepest node with no child containing position.
 	/// </summary>
-	public static SelectionResult ResolveSelection(SourceCoordinates c, PresentableSemanticOutlineNode parent, IEnumerable<PresentableSemanticOutlineNode> rootNodes)
+	public static SelectionResult ResolveSelection(SourceCoordinates position, PresentableSemanticOutlineNode parent, IEnumerable<PresentableSemanticOutlineNode> rootNodes)
 	{
 		// Re-roots parent on its own chain so the search never starts inside a node that excludes
 		// the cursor.
-		parent = parent?.WalkParentChain(true)?.OfType<PresentableSemanticOutlineNode>()?.FirstOrDefault(o => o.InnerNode.EntireRange.Contains(c));
-		PresentableSemanticOutlineNode n, closestMatchInStatementContext, closestMatchInOverlappedContext;
+		parent = parent?.WalkParentChain(true)?.OfType<PresentableSemanticOutlineNode>()?.FirstOrDefault(o => o.InnerNode.EntireRange.Contains(position));
+		PresentableSemanticOutlineNode node, closestMatchInStatementContext, closestMatchInOverlappedContext;
 		for (; ; )
 		{
-			n = SelectionResolver.FindContainingNode(parent?.ChildrenIfCanRecurse ?? rootNodes, c, out closestMatchInOverlappedContext, out closestMatchInStatementContext);
-			if (n == null)
+			node = SelectionResolver.FindContainingNode(parent?.ChildrenIfCanRecurse ?? rootNodes, position, out closestMatchInOverlappedContext, out closestMatchInStatementContext);
+			if (node == null)
 			{
-				n = parent;
+				node = parent;
 				break;
 			}
-			else if (n.ChildrenIfCanRecurse.IsNullOrEmpty())
+			else if (node.ChildrenIfCanRecurse.IsNullOrEmpty())
 				break;
 			else
-				parent = n;
+				parent = node;
 		}
-		var result = new SelectionResult { PrimaryNode = n };
+		var result = new SelectionResult { PrimaryNode = node };
 		// A neighbour is only chosen when the cursor did not land on a leaf. The next node after
 		// the cursor is preferred over the last node before it.
-		if (n == null || n.ChildrenIfCanRecurse?.Count > 0)
+		if (node == null || node.ChildrenIfCanRecurse?.Count > 0)
 		{
 			if (closestMatchInStatementContext != null)
 			{
