@@ -383,9 +383,9 @@ public class OutlinePresenter : IDisposable
         return _WrappedSemanticOutline?.LookupNode(reference);
     }
 
-    public OutlineScope CreateScope(RootedSemanticOutlineNode n)
+    public OutlineScope CreateScope(RootedSemanticOutlineNode node)
     {
-        return WrappedSemanticOutline.MakeScope(n, _documentContext?.Path ?? default(DocumentPath));
+        return WrappedSemanticOutline.MakeScope(node, _documentContext?.Path ?? default(DocumentPath));
     }
 
     public PresentableSemanticOutlineNode[] CopyNodes()
@@ -418,8 +418,8 @@ public class OutlinePresenter : IDisposable
 
     public ICoordinateResolver SourceDescriptor { get; private set; }
 
-    PresentableSemanticOutlineNode WrapForGui(RootedSemanticOutlineNode n)
+    PresentableSemanticOutlineNode WrapForGui(RootedSemanticOutlineNode node)
     {
-        return new PresentableSemanticOutlineNode(null, this, n, null);
+        return new PresentableSemanticOutlineNode(null, this, node, null);
     }
 }

@@ -176,9 +176,9 @@ public class SymbolCollection
         bool symbolsBuilt;
         internal readonly SourceFileTable Strings = new SourceFileTable();
 
-        public bool HasOption(FileFlags t)
+        public bool HasOption(FileFlags flag)
         {
-            return (Options & t) != 0;
+            return (Options & flag) != 0;
         }
 
         public void Dispose()

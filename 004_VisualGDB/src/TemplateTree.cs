@@ -137,17 +137,17 @@ public class TemplateTree : PathNode
     /// Builds a nameless filtered copy. Subgroups are kept only when something survives, and
     /// accepted leaves are copied rather than shared.
     /// </summary>
-    public TemplateTree(TemplateTree s, IndexableNameSubtype subtype) : base(null)
+    public TemplateTree(TemplateTree source, IndexableNameSubtype subtype) : base(null)
     {
-        foreach (PathSegment c in s.Branches)
+        foreach (PathSegment branch in source.Branches)
         {
-            if (c is TemplateTree sub)
+            if (branch is TemplateTree sub)
             {
                 var filtered = new TemplateTree(sub, subtype);
                 if (filtered.Branches.Any())
                     AddBranch(sub.Name, filtered);
             }
-            else if (c is TemplateLeaf sn && sn.Accepts(subtype))
+            else if (branch is TemplateLeaf sn && sn.Accepts(subtype))
                 AddBranch(sn.Name, sn.Copy());
         }
     }
