@@ -1467,12 +1467,12 @@ public class ParseRequestHandler : ISourceParseRequestSink
 
 		public int ActiveParameterIndex => CurrentIndex;
 
-		public bool TryMatchArgument(int a, int c, string b)
+		public bool TryMatchArgument(int line, int column, string text)
 		{
 			try
 			{
 				// Any exception while matching counts as no match.
-				return MatchArgument(a, c, b, null);
+				return MatchArgument(line, column, text, null);
 			}
 			catch
 			{

@@ -438,9 +438,9 @@ namespace CppProjectEngine.SourceBars
 				{
 					// The view switches to RemoteItems only the first time remote items appear,
 					// when the previous value was null.
-					bool flag = this.DiscoveredRemoteItems != null;
+					bool hadRemoteItems = this.DiscoveredRemoteItems != null;
 					this.DiscoveredRemoteItems = ((this._RemoteFileLocator != null) ? this._RemoteFileLocator.DiscoveredFiles : null);
-					if (!flag && this.DiscoveredRemoteItems != null)
+					if (!hadRemoteItems && this.DiscoveredRemoteItems != null)
 					{
 						this.ViewMode = HeaderDiscoveryViewMode.RemoteItems;
 					}
