@@ -138,18 +138,18 @@ public class CppSession : DisposableBase {
 	public TranslationUnitLocator FindTranslationUnit(LookupRequest tu) {
 		FileHandle cachedFile = default(FileHandle);
 		if (this.Verbose) {
-			this.Log("Preparing TU lookup for " + tu.e + "...");
+			this.Log("Preparing TU lookup for " + tu.FilePath + "...");
 		}
 
 		string fixedCase;
-		uint fileId = this.engine.p(tu.e, tu.d, out fixedCase);
+		uint fileId = this.engine.p(tu.FilePath, tu.MayBeSourceFile, out fixedCase);
 		if (fileId != 0) {
 			if (this.Verbose) {
-				this.Log(System.String.Format("Found {0} among sources (ID={1})", tu.e, fileId));
+				this.Log(System.String.Format("Found {0} among sources (ID={1})", tu.FilePath, fileId));
 			}
 
 			// true marks a direct hit; the recheck path below passes false.
-			return new TranslationUnitLocator(new FileHandle(tu.e, fileId, DataExtensions.NullIfEmpty(fixedCase)), true);
+			return new TranslationUnitLocator(new FileHandle(tu.FilePath, fileId, DataExtensions.NullIfEmpty(fixedCase)), true);
 		}
 
 		if (!string.IsNullOrEmpty(tu.Context)) {
@@ -158,46 +158,46 @@ public class CppSession : DisposableBase {
 				cachedFile = new FileHandle(tu.Context, fileId, DataExtensions.NullIfEmpty(fixedCase));
 			}
 		}
-		else if (tu.b) {
+		else if (tu.UseCache) {
 			lock (this.inputFileCache) {
-				if (this.inputFileCacheKey.Equals((object)tu.g)) {
-					this.inputFileCache.TryGetValue(tu.e, out cachedFile);
+				if (this.inputFileCacheKey.Equals((object)tu.LastActiveUnit)) {
+					this.inputFileCache.TryGetValue(tu.FilePath, out cachedFile);
 				}
 			}
 		}
 
 		if (cachedFile.i) {
 			if (this.Verbose) {
-				this.Log(System.String.Format("Found {0}=>{1} mapping in cache. Rechecking...", tu.e, cachedFile));
+				this.Log(System.String.Format("Found {0}=>{1} mapping in cache. Rechecking...", tu.FilePath, cachedFile));
 			}
 
 			using (CppSession.ReleaseGuard<UnitHandle> unit = Guard(this.engine.d_2(cachedFile.c, cachedFile.d, null))) {
 				if (unit != null) {
 					try {
-						// 1 or 4 picks the graph access mode from tu.a; the same values are used
-						// in CheckInclusion.
-						using (CppSession.ReleaseGuard<IncludeGraphHandle> graph = Guard(unit.Value.r((AccessFlags2)(tu.a ? 1 : 4), 0, null))) {
+						// 1 or 4 picks the graph access mode from tu.LoadPchData; the same values are
+						// used in CheckInclusion.
+						using (CppSession.ReleaseGuard<IncludeGraphHandle> graph = Guard(unit.Value.r((AccessFlags2)(tu.LoadPchData ? 1 : 4), 0, null))) {
 							if (graph != null) {
-								if (graph.Value.l(tu.e)) {
+								if (graph.Value.l(tu.FilePath)) {
 									if (this.Verbose) {
-										this.Log(System.String.Format("{0} includes {1}. Performing full lookup...", cachedFile, tu.e));
+										this.Log(System.String.Format("{0} includes {1}. Performing full lookup...", cachedFile, tu.FilePath));
 									}
 
 									if (this.allowRecentPreambles) {
-										cachedFile = this.RefreshUnit(tu.e, cachedFile, null);
+										cachedFile = this.RefreshUnit(tu.FilePath, cachedFile, null);
 									}
 
 									return new TranslationUnitLocator(cachedFile, false);
 								}
 
 								if (this.Verbose) {
-									this.Log(System.String.Format("{0} does not include {1}. Performing full lookup...", cachedFile, tu.e));
+									this.Log(System.String.Format("{0} does not include {1}. Performing full lookup...", cachedFile, tu.FilePath));
 								}
 
 								// A stale mapping is dropped so the next lookup does not recheck
 								// the same unit again.
 								lock (this.inputFileCache) {
-									this.inputFileCache.Remove(tu.e);
+									this.inputFileCache.Remove(tu.FilePath);
 								}
 							}
 						}
@@ -213,7 +213,7 @@ public class CppSession : DisposableBase {
 		}
 
 		TranslationUnitLocator locator = new TranslationUnitLocator(this, tu);
-		locator.Start(tu.i);
+		locator.Start(tu.Synchronous);
 		return locator;
 	}
 

@@ -4,7 +4,7 @@ using System.Threading;
 using ZalmeZa;
 
 /// <summary>
-/// Searches for a translation unit that includes request.e. It can run on a worker thread,
+/// Searches for a translation unit that includes request.FilePath. It can run on a worker thread,
 /// publishes progress under syncRoot and is cancelled through a manual-reset event.
 /// </summary>
 public class TranslationUnitLocator : DisposableBase
@@ -72,7 +72,7 @@ public class TranslationUnitLocator : DisposableBase
             lock (syncRoot)
                 progress = new SearchProgress(SearchStage.Starting);
             if (session.Verbose)
-                session.Log("Searching for a TU that uses " + request.e + "...");
+                session.Log("Searching for a TU that uses " + request.FilePath + "...");
             session.Prepare();
             // Waits until the session reports option 500, polling the cancel event in the meantime
             // so the wait can be cancelled.
@@ -88,16 +88,16 @@ public class TranslationUnitLocator : DisposableBase
 
             // The last active unit is checked first. A hit there skips the file-table query and
             // maps the header to that unit for both cached keys.
-            if (request.g.i)
+            if (request.LastActiveUnit.i)
             {
-                if (session.Verbose) session.Log(string.Format("Checking last active TU: {0}", request.g));
-                lock (syncRoot) progress = new SearchProgress(SearchStage.CheckingFile, request.g.d);
-                var lastResult = session.CheckInclusion(request.g, request.e, false);
-                if (session.Verbose) session.Log(string.Format("Inclusion check result for {0} => {1}: {2}", request.g, request.e, lastResult));
+                if (session.Verbose) session.Log(string.Format("Checking last active TU: {0}", request.LastActiveUnit));
+                lock (syncRoot) progress = new SearchProgress(SearchStage.CheckingFile, request.LastActiveUnit.d);
+                var lastResult = session.CheckInclusion(request.LastActiveUnit, request.FilePath, false);
+                if (session.Verbose) session.Log(string.Format("Inclusion check result for {0} => {1}: {2}", request.LastActiveUnit, request.FilePath, lastResult));
                 if (lastResult == CppEngine.InclusionCheckResult.ContainsFile)
                 {
-                    result = RefreshIfNeeded(request.g);
-                    session.CacheMapping(request.e, request.g, request.g);
+                    result = RefreshIfNeeded(request.LastActiveUnit);
+                    session.CacheMapping(request.FilePath, request.LastActiveUnit, request.LastActiveUnit);
                     lock (syncRoot) progress = new SearchProgress(SearchStage.Completed);
                     return true;
                 }
@@ -106,12 +106,12 @@ public class TranslationUnitLocator : DisposableBase
             lock (syncRoot)
                 progress = new SearchProgress(SearchStage.QueryingFileTable);
             if (session.Verbose)
-                session.Log("Querying global file table for sources including " + request.e + "...");
-            var candidates = session.GetFileEntries(request.e, session.Verbose);
+                session.Log("Querying global file table for sources including " + request.FilePath + "...");
+            var candidates = session.GetFileEntries(request.FilePath, session.Verbose);
             if (candidates != null && candidates.Length > 0)
             {
                 if (session.Verbose)
-                    session.Log(string.Format("Found {0} files potentially including {1}.", candidates.Length, request.e));
+                    session.Log(string.Format("Found {0} files potentially including {1}.", candidates.Length, request.FilePath));
                 for (int index = 0; index < candidates.Length; index++)
                 {
                     // Cancellation is checked only between candidates, so one running inclusion
@@ -121,17 +121,17 @@ public class TranslationUnitLocator : DisposableBase
                     lock (syncRoot)
                         progress = new SearchProgress(SearchStage.CheckingFile, candidates[index].Key.d, index, candidates.Length);
                     if (session.Verbose)
-                        session.Log(string.Format("Checking if {0} includes {1}...", candidates[index].Key, request.e));
-                    // The last active unit passes false here, while candidates use request.a.
-                    var checkResult = session.CheckInclusion(candidates[index].Key, request.e, request.a);
+                        session.Log(string.Format("Checking if {0} includes {1}...", candidates[index].Key, request.FilePath));
+                    // The last active unit passes false here, while candidates use request.LoadPchData.
+                    var checkResult = session.CheckInclusion(candidates[index].Key, request.FilePath, request.LoadPchData);
                     if (session.Verbose)
-                        session.Log(string.Format("Inclusion check result for {0} => {1}: {2}", candidates[index].Key, request.e, checkResult));
+                        session.Log(string.Format("Inclusion check result for {0} => {1}: {2}", candidates[index].Key, request.FilePath, checkResult));
                     if (checkResult == CppEngine.InclusionCheckResult.ContainsFile)
                     {
                         if (session.Verbose)
-                            session.Log("Found a TU including " + request.e + ".");
+                            session.Log("Found a TU including " + request.FilePath + ".");
                         result = RefreshIfNeeded(candidates[index].Key);
-                        session.CacheMapping(request.e, candidates[index].Key, request.g);
+                        session.CacheMapping(request.FilePath, candidates[index].Key, request.LastActiveUnit);
                         lock (syncRoot)
                             progress = new SearchProgress(SearchStage.Completed);
                         return true;
@@ -139,10 +139,10 @@ public class TranslationUnitLocator : DisposableBase
                 }
             }
             else if (session.Verbose)
-                session.Log("No files fincluding " + request.e + " found.");
+                session.Log("No files fincluding " + request.FilePath + " found.");
 
             if (session.Verbose)
-                session.Log("No matching TU found for " + request.e + ".");
+                session.Log("No matching TU found for " + request.FilePath + ".");
             return false;
         }
         catch (Exception ex)
@@ -154,7 +154,7 @@ public class TranslationUnitLocator : DisposableBase
     }
 
 
-    private FileHandle RefreshIfNeeded(FileHandle unit) => session.AutoUpdate ? session.RefreshUnit(request.e, unit, null) : unit;
+    private FileHandle RefreshIfNeeded(FileHandle unit) => session.AutoUpdate ? session.RefreshUnit(request.FilePath, unit, null) : unit;
 
     /// <summary>
     /// Search constructor. Start must be called before results or cancellation are used.
@@ -195,10 +195,10 @@ public class TranslationUnitLocator : DisposableBase
 
     private void Run()
     {
-        // When the search fails and request.h is set, a fresh unit is built with request.Context instead
+        // When the search fails and request.CreateIfNotFound is set, a fresh unit is built with request.Context instead
         // of returning nothing.
-        if (!FindMatchingUnit() && request.h)
-            result = session.RefreshUnit(request.e, default(FileHandle), request.Context);
+        if (!FindMatchingUnit() && request.CreateIfNotFound)
+            result = session.RefreshUnit(request.FilePath, default(FileHandle), request.Context);
         lock (syncRoot)
             progress = new SearchProgress(SearchStage.Completed);
     }
