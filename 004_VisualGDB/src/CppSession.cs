@@ -160,7 +160,7 @@ public class CppSession : DisposableBase {
 		}
 		else if (tu.UseCache) {
 			lock (this.inputFileCache) {
-				if (this.inputFileCacheKey.Equals((object)tu.LastActiveUnit)) {
+				if (this.inputFileCacheKey.Equals(tu.LastActiveUnit)) {
 					this.inputFileCache.TryGetValue(tu.FilePath, out cachedFile);
 				}
 			}
