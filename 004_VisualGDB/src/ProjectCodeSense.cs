@@ -1283,16 +1283,16 @@ public partial class ProjectCodeSense : IDisposable
         if (immediateCompletionData != null)
             src = SubstituteImmediateExpression(file, ref line, ref character, immediateCompletionData, out immediateCompletionLine, out immediateCompletionChar);
 
-        SymbolQuery gs = _Session.CreateSymbolQuery(handle, file, line, character, resolveTemplateTypes, qualifyTypedefs, src);
+        SymbolQuery query = _Session.CreateSymbolQuery(handle, file, line, character, resolveTemplateTypes, qualifyTypedefs, src);
         if (src != null)
         {
             // Signature and parameter ranges come back relative to the substituted text and are
             // moved back to the statement's real position.
-            gs.Signature.Shift(immediateCompletionLine, immediateCompletionChar);
-            gs.Parameters.Shift(immediateCompletionLine, immediateCompletionChar);
+            query.Signature.Shift(immediateCompletionLine, immediateCompletionChar);
+            query.Parameters.Shift(immediateCompletionLine, immediateCompletionChar);
         }
 
-        return gs;
+        return query;
     }
 
     public SourceText GetSourceTextForPath(DocumentPath path)
