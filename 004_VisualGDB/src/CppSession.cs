@@ -111,7 +111,7 @@ public class CppSession : DisposableBase {
 	}
 
 	protected UnitHandle OpenUnit(FileHandle info) {
-		return this.engine.d_2(info.c, info.d, info.g);
+		return this.engine.d_2(info.Id, info.Path, info.g);
 	}
 
 	/// <summary>
@@ -166,12 +166,12 @@ public class CppSession : DisposableBase {
 			}
 		}
 
-		if (cachedFile.i) {
+		if (cachedFile.IsValid) {
 			if (this.Verbose) {
 				this.Log(System.String.Format("Found {0}=>{1} mapping in cache. Rechecking...", tu.FilePath, cachedFile));
 			}
 
-			using (CppSession.ReleaseGuard<UnitHandle> unit = Guard(this.engine.d_2(cachedFile.c, cachedFile.d, null))) {
+			using (CppSession.ReleaseGuard<UnitHandle> unit = Guard(this.engine.d_2(cachedFile.Id, cachedFile.Path, null))) {
 				if (unit != null) {
 					try {
 						// 1 or 4 picks the graph access mode from tu.LoadPchData; the same values are
@@ -483,7 +483,7 @@ public class CppSession : DisposableBase {
 	}
 
 	public void Invalidate(FileHandle id) {
-		using (CppSession.ReleaseGuard<UnitHandle> unit = Guard(this.engine.d_2(id.c, id.d, id.g))) {
+		using (CppSession.ReleaseGuard<UnitHandle> unit = Guard(this.engine.d_2(id.Id, id.Path, id.g))) {
 			if (unit == null) {
 				return;
 			}
@@ -534,7 +534,7 @@ public class CppSession : DisposableBase {
 		}
 
 		// The content is pushed even when no unit could be opened.
-		this.engine.a_2(id.c, content);
+		this.engine.a_2(id.Id, content);
 	}
 
 	public void ClearChanged(FileHandle id, string content) {
@@ -546,7 +546,7 @@ public class CppSession : DisposableBase {
 			unit.Value.h(false);
 		}
 
-		this.engine.a_2(id.c, content);
+		this.engine.a_2(id.Id, content);
 	}
 
 	public DependencyReader OpenReader(FileHandle consumers, bool isMainFile, DependencyFlags options) {
@@ -715,7 +715,7 @@ public class CppSession : DisposableBase {
 
 	internal CppEngine.InclusionCheckResult CheckInclusion(FileHandle consumerId, string filePath, bool loadPchData) {
 		// The unit is opened without the handle's extra path, unlike OpenUnit.
-		using (CppSession.ReleaseGuard<UnitHandle> unit = Guard(this.engine.d_2(consumerId.c, consumerId.d, null))) {
+		using (CppSession.ReleaseGuard<UnitHandle> unit = Guard(this.engine.d_2(consumerId.Id, consumerId.Path, null))) {
 			if (unit == null) {
 				return CppEngine.InclusionCheckResult.DoesNotContainFile;
 			}
@@ -741,7 +741,7 @@ public class CppSession : DisposableBase {
 
 		string fixedCase;
 		uint knownFileId;
-		if (consumerId.i) {
+		if (consumerId.IsValid) {
 			// A consumer with a recorded path is re-resolved first, so a stale id is replaced.
 			// Resolution errors keep the original handle.
 			if (consumerId.g != null) {
@@ -755,7 +755,7 @@ public class CppSession : DisposableBase {
 				}
 			}
 
-			knownFileId = consumerId.c;
+			knownFileId = consumerId.Id;
 		}
 		else if (!string.IsNullOrEmpty(altFilePathForPreambleCheck)) {
 			// With no consumer, the alternate path supplies the id used for the preamble check; 0
@@ -766,8 +766,8 @@ public class CppSession : DisposableBase {
 			knownFileId = 0u;
 		}
 
-		uint id = this.engine.j1(filePath, 0, null, true, knownFileId, consumerId.d);
-		return new FileHandle(filePath, id, consumerId.d);
+		uint id = this.engine.j1(filePath, 0, null, true, knownFileId, consumerId.Path);
+		return new FileHandle(filePath, id, consumerId.Path);
 	}
 
 	/// <summary>

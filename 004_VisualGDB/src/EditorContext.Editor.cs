@@ -626,7 +626,7 @@ public partial class EditorContext
 	public AnalysisSession OpenAnalysisSession(AnalysisScope scope, bool wait)
 	{
 		FileHandle handle = Handle;
-		Document2 document = handle.d == null ? null : CodeSense.GetExtendedRdbData(handle, FilePath, DependencyFlags.h | DependencyFlags.o, wait);
+		Document2 document = handle.Path == null ? null : CodeSense.GetExtendedRdbData(handle, FilePath, DependencyFlags.h | DependencyFlags.o, wait);
 		return new AnalysisSession(this, scope, document);
 	}
 

@@ -129,7 +129,7 @@ public partial class EditorContext : SourceTree
 		{
 			lock (_Lock)
 			{
-				if (_Handle.d == null && _Locator != null && !_Locator.IsRunning)
+				if (_Handle.Path == null && _Locator != null && !_Locator.IsRunning)
 				{
 					FileHandle unit;
 					bool isLocal;
@@ -157,7 +157,7 @@ public partial class EditorContext : SourceTree
 				return _Resource.Clone();
 
 			FileHandle handle = Handle;
-			if (handle.d == null)
+			if (handle.Path == null)
 				return null;
 
 			SharedResource resource = CodeSense.CreateParseSession(handle, FilePath, DependencyFlags.Full, CodeSense.ReadSourceText(FilePath));
@@ -363,7 +363,7 @@ public partial class EditorContext : SourceTree
 			return action;
 
 		FileHandle handle = Handle;
-		if (handle.d == null)
+		if (handle.Path == null)
 			return null;
 
 		ResolveContext resolve = ResolveContext.Resolve(CodeSense.GetExtendedRdbData(handle, FilePath, DependencyFlags.h | DependencyFlags.o, false), CodeSense.ReadSourceText(FilePath), document, position);

@@ -7,12 +7,12 @@ public struct FileHandle
 	/// <summary>
 	/// The engine's id of the file.
 	/// </summary>
-	public readonly uint c;
+	public readonly uint Id;
 
 	/// <summary>
 	/// The path the file was registered under.
 	/// </summary>
-	public readonly string d;
+	public readonly string Path;
 
 	/// <summary>
 	/// The path with its case as on disk, or null.
@@ -21,20 +21,15 @@ public struct FileHandle
 
 	public FileHandle(string path, uint id, string fixedCase)
 	{
-		d = path;
-		c = id;
+		Path = path;
+		Id = id;
 		g = fixedCase;
 	}
 
 	/// <summary>
 	/// A default handle, or one the engine returned 0 for, names no file.
 	/// </summary>
-	public bool i => c != 0;
-
-	/// <summary>
-	/// The path the file was registered under (d).
-	/// </summary>
-	public string Path => d;
+	public bool IsValid => Id != 0;
 
 	/// <summary>
 	/// The path with its case as on disk (g), or null.
@@ -43,6 +38,6 @@ public struct FileHandle
 
 	public override string ToString()
 	{
-		return string.Format("{0} (ID={1})", d, c);
+		return string.Format("{0} (ID={1})", Path, Id);
 	}
 }

@@ -1172,7 +1172,7 @@ public partial class ProjectCodeSense : IDisposable
         bool cached = false;
         TranslationUnitLocator locator = _Session.FindTranslationUnit(new LookupRequest(path, hint) { Lightweight = !allowParsing });
         locator.TryGetResult(100, out result, out cached);
-        if (!result.i && locator.IsRunning)
+        if (!result.IsValid && locator.IsRunning)
         {
             int timeout = 100;
             if (Host.ShowLookupProgress)
@@ -1436,7 +1436,7 @@ public partial class ProjectCodeSense : IDisposable
 
     public string[] GetCompletionTriggers(FileHandle handle, char typedChar)
     {
-        if (!handle.i)
+        if (!handle.IsValid)
             return null;
         return _Session.GetEntries(handle, typedChar);
     }
@@ -1559,7 +1559,7 @@ public partial class ProjectCodeSense : IDisposable
             FileHandle actualHandle = handle;
             bool temporaryHandle = false;
             // When there is no session, reader stays null and default results are returned.
-            if (!actualHandle.i)
+            if (!actualHandle.IsValid)
             {
                 actualHandle = _Session.RefreshUnit(path, default(FileHandle), null);
                 temporaryHandle = true;

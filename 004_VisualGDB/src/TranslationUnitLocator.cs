@@ -88,10 +88,10 @@ public class TranslationUnitLocator : DisposableBase
 
             // The last active unit is checked first. A hit there skips the file-table query and
             // maps the header to that unit for both cached keys.
-            if (request.LastActiveUnit.i)
+            if (request.LastActiveUnit.IsValid)
             {
                 if (session.Verbose) session.Log(string.Format("Checking last active TU: {0}", request.LastActiveUnit));
-                lock (syncRoot) progress = new SearchProgress(SearchStage.CheckingFile, request.LastActiveUnit.d);
+                lock (syncRoot) progress = new SearchProgress(SearchStage.CheckingFile, request.LastActiveUnit.Path);
                 var lastResult = session.CheckInclusion(request.LastActiveUnit, request.FilePath, false);
                 if (session.Verbose) session.Log(string.Format("Inclusion check result for {0} => {1}: {2}", request.LastActiveUnit, request.FilePath, lastResult));
                 if (lastResult == CppEngine.InclusionCheckResult.ContainsFile)
@@ -119,7 +119,7 @@ public class TranslationUnitLocator : DisposableBase
                     if (cancelEvent.WaitOne(0, false))
                         return false;
                     lock (syncRoot)
-                        progress = new SearchProgress(SearchStage.CheckingFile, candidates[index].Key.d, index, candidates.Length);
+                        progress = new SearchProgress(SearchStage.CheckingFile, candidates[index].Key.Path, index, candidates.Length);
                     if (session.Verbose)
                         session.Log(string.Format("Checking if {0} includes {1}...", candidates[index].Key, request.FilePath));
                     // The last active unit passes false here, while candidates use request.LoadPchData.
@@ -207,7 +207,7 @@ public class TranslationUnitLocator : DisposableBase
 
     /// <summary>
     /// Returns false on timeout with a default unit. After completion it is true only when the
-    /// unit's d is non-null; isLocal is always the constructor flag.
+    /// unit's Path is non-null; isLocal is always the constructor flag.
     /// </summary>
     public bool TryGetResult(int timeout, out FileHandle unit, out bool isLocal)
     {
@@ -218,6 +218,6 @@ public class TranslationUnitLocator : DisposableBase
             return false;
         }
         unit = result;
-        return result.d != null;
+        return result.Path != null;
     }
 }

@@ -198,14 +198,14 @@ internal class CppFileSession : IEditSession, IDisposable, ISmartTagLocator
 			}
 			// This is evaluated on every tick, not only when a context arrives, so the
 			// detached-file tip also tracks the current setting.
-			if (!this.MasterUnit.i && string.IsNullOrEmpty(this.MasterUnit.Path) && this.backend.Plugin.Settings.ErrorReporting.WarnAboutDetachedSources)
+			if (!this.MasterUnit.IsValid && string.IsNullOrEmpty(this.MasterUnit.Path) && this.backend.Plugin.Settings.ErrorReporting.WarnAboutDetachedSources)
 				this.detachedSourceTip = new DetachedSourceTip(this, this.filePath.EndsWith(".h", StringComparison.InvariantCultureIgnoreCase) || this.filePath.EndsWith(".hpp", StringComparison.InvariantCultureIgnoreCase));
 			else
 				this.detachedSourceTip = null;
 			// The backend is told about the change off the UI thread, and the reparse request is
 			// then posted back to the UI thread. Exceptions are dropped because the thread has no
 			// other place to report them.
-			if (previousUnit.i)
+			if (previousUnit.IsValid)
 				new Thread(delegate()
 				{
 					try
@@ -1448,7 +1448,7 @@ internal class CppFileSession : IEditSession, IDisposable, ISmartTagLocator
 			if (this.MasterUnit.Path != null && !exactLocation)
 			{
 				FileHandle masterFile = this.backend.LookupFileId(this.MasterUnit.Path);
-				if (masterFile.i)
+				if (masterFile.IsValid)
 				{
 					this.CoreLog.Info2("Extending reference search scope from " + this.MasterUnit.ToString() + " to " + masterFile.ToString());
 					unit = masterFile;
@@ -3272,7 +3272,7 @@ internal class CppFileSession : IEditSession, IDisposable, ISmartTagLocator
 			// Standalone means built directly and valid, with no path.
 			if (this.isDirectSource)
 			{
-				if (this.MasterUnit.i)
+				if (this.MasterUnit.IsValid)
 					return this.MasterUnit.Path == null;
 			}
 			return false;

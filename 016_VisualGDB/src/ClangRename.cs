@@ -519,13 +519,13 @@ internal abstract class CodeMapCommandBase : ReferenceSearchBase, ICodeMapComman
                                 if (!string.IsNullOrEmpty(path) && File.Exists(path))
                                 {
                                     location = searchProject.ResolveCompletion(path, false, default(FileHandle), out locationOutdated);
-                                    if (location.i)
+                                    if (location.IsValid)
                                         break;
                                 }
                             }
                         }
 
-                        if (!location.i || searchProject == null)
+                        if (!location.IsValid || searchProject == null)
                             break;
 
                         // Nesting and entity tables are requested because the subclasses read
