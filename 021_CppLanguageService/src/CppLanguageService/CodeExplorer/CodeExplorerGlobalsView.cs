@@ -788,8 +788,7 @@ namespace CppLanguageService.CodeExplorer
             {
                 foreach (var result in results)
                 {
-                    var n = new SemanticResultNode(this, result, results.Length == 1);
-                    collection.Add(n);
+                    collection.Add(new SemanticResultNode(this, result, results.Length == 1));
                 }
             }
         }
