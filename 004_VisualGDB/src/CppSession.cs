@@ -427,8 +427,9 @@ public class CppSession : DisposableBase {
 				return default(CppSession.SymbolRange);
 			}
 
-			// Bit 1024 is always added to the caller's detail flags for range queries.
-			using (CppSession.ReleaseGuard<IPositionQueryResult> fileWithDetail = Guard(cpp.Value.f_2(fileName, line + 1, column + 1, (CompletionFlags)(detail | 1024), qualifiedSymbol, null, 0, diskPath))) {
+			// CompletionFlags.SymbolRange is always added to the caller's detail flags for range
+			// queries.
+			using (CppSession.ReleaseGuard<IPositionQueryResult> fileWithDetail = Guard(cpp.Value.f_2(fileName, line + 1, column + 1, (CompletionFlags)detail | CompletionFlags.SymbolRange, qualifiedSymbol, null, 0, diskPath))) {
 				if (fileWithDetail == null) {
 					return default(CppSession.SymbolRange);
 				}
