@@ -1925,16 +1925,16 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
         return true;
     }
 
-    private void DiscoverHeaders(ProjectModel2 a)
+    private void DiscoverHeaders(ProjectModel2 model)
     {
-        if (a == null)
+        if (model == null)
             return;
 
-        Dictionary<SearchDirectoryKey, string[]> fc = new Dictionary<SearchDirectoryKey, string[]>();
+        Dictionary<SearchDirectoryKey, string[]> listings = new Dictionary<SearchDirectoryKey, string[]>();
 
         using (Diagnostics2.Log.Measure("Locating headers for CMake targets...", -1))
         {
-            foreach (var target in a.Targets)
+            foreach (var target in model.Targets)
             {
                 try
                 {
@@ -1944,7 +1944,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
 
                     var discoverySpecs = new List<HeaderDiscoveryBase>();
                     HeaderDirectoryDiscovery autoDiscovery = null;
-                    var b = new FolderInfo(target.SourceDirectory, PathKind.Directory);
+                    var sourceFolder = new FolderInfo(target.SourceDirectory, PathKind.Directory);
 
                     var headerDiscoveryMode = ProjectModeSettings.DefaultHeaderDiscoveryMode;
                     string[] wellKnownIncludeDirectories = null;
@@ -1956,7 +1956,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
                             headerDiscoveryMode = settings.HeaderDiscoveryMode;
 
                         foreach (var r in settings.ResourceDirectories.EnsureNotNull())
-                            discoverySpecs.Add(new RegexHeaderDiscovery(b, r, target));
+                            discoverySpecs.Add(new RegexHeaderDiscovery(sourceFolder, r, target));
                     }
 
                     OnHeaderDiscoveryTarget(target, target.SourceDirectory, ref headerDiscoveryMode, ref wellKnownIncludeDirectories);
@@ -1965,17 +1965,17 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
                     // AsGlobalSettings add nothing, while resource-directory regexes still apply.
                     if (headerDiscoveryMode != CMakeBuildSubsystemSettings.TargetHeaderDiscoveryMode.None && headerDiscoveryMode != CMakeBuildSubsystemSettings.TargetHeaderDiscoveryMode.AsGlobalSettings)
                     {
-                        discoverySpecs.Add(autoDiscovery = new HeaderDirectoryDiscovery(b,
+                        discoverySpecs.Add(autoDiscovery = new HeaderDirectoryDiscovery(sourceFolder,
                             wellKnownIncludeDirectories == null || wellKnownIncludeDirectories.Length == 0
-                            ? new[] { b.Path }
-                            : wellKnownIncludeDirectories.Select(p => b.CreateEntry(p).FullPath).ToArray(),
+                            ? new[] { sourceFolder.Path }
+                            : wellKnownIncludeDirectories.Select(p => sourceFolder.CreateEntry(p).FullPath).ToArray(),
                             headerDiscoveryMode == CMakeBuildSubsystemSettings.TargetHeaderDiscoveryMode.HeaderDirectoryAndSubdirectories,
                             ProjectModeSettings.HeaderExtensions ?? HeaderFileExtensions));
                     }
 
                     foreach (var spec in discoverySpecs)
                     {
-                        foreach (var dir in spec.a)
+                        foreach (var dir in spec.Directories)
                         {
                             // Without a direct SSH filesystem, remote paths are mapped to local
                             // ones and missing directories are skipped; with it, files are listed
@@ -1986,38 +1986,38 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
                                 if (local == null || !System.IO.Directory.Exists(local))
                                     continue;
 
-                                var cacheKey = new SearchDirectoryKey { a = local, b = spec.c };
+                                var cacheKey = new SearchDirectoryKey { Directory = local, Recursive = spec.Recursive };
                                 // Listings are cached per directory and recursion flag, so targets
                                 // sharing a directory scan the disk once.
-                                foreach (var h in fc.GetOrInsert(cacheKey, eee => Directory.GetFiles(eee.a, "*", eee.b ? System.IO.SearchOption.AllDirectories : System.IO.SearchOption.TopDirectoryOnly)))
-                                    if (spec.b_2(h))
+                                foreach (var h in listings.GetOrInsert(cacheKey, key => Directory.GetFiles(key.Directory, "*", key.Recursive ? System.IO.SearchOption.AllDirectories : System.IO.SearchOption.TopDirectoryOnly)))
+                                    if (spec.Accepts(h))
                                     {
                                         var rel = NativePath.GetRelativePath2(local, h, false);
-                                        spec.d.Add(spec.b.CreateEntry(PathUtil2.Combine(dir, rel)));
+                                        spec.FoundFiles.Add(spec.Folder.CreateEntry(PathUtil2.Combine(dir, rel)));
                                     }
                             }
                             else
                             {
                                 ComponentEntry[] files;
-                                if (spec.c)
+                                if (spec.Recursive)
                                 {
-                                    var cacheKey = new SearchDirectoryKey { a = dir, b = true };
-                                    files = fc.GetOrInsert(cacheKey, ListRemoteFilesRecursive).Where(spec.b_2).Select(s => spec.b.CreateEntry(s)).ToArray();
+                                    var cacheKey = new SearchDirectoryKey { Directory = dir, Recursive = true };
+                                    files = listings.GetOrInsert(cacheKey, ListRemoteFilesRecursive).Where(spec.Accepts).Select(s => spec.Folder.CreateEntry(s)).ToArray();
                                 }
                                 else
                                 {
-                                    var cacheKey = new SearchDirectoryKey { a = dir, b = false };
-                                    files = fc.GetOrInsert(cacheKey, ListRemoteFiles).Where(spec.b_2).Select(s => spec.b.CreateEntry(PathUtil2.Combine(dir, s))).ToArray();
+                                    var cacheKey = new SearchDirectoryKey { Directory = dir, Recursive = false };
+                                    files = listings.GetOrInsert(cacheKey, ListRemoteFiles).Where(spec.Accepts).Select(s => spec.Folder.CreateEntry(PathUtil2.Combine(dir, s))).ToArray();
                                 }
-                                spec.d.AddRange(files);
+                                spec.FoundFiles.AddRange(files);
                             }
                         }
                     }
 
-                    if (autoDiscovery?.d?.Count > 0)
-                        target.ComponentEntries = autoDiscovery.d.ToArray();
+                    if (autoDiscovery?.FoundFiles?.Count > 0)
+                        target.ComponentEntries = autoDiscovery.FoundFiles.ToArray();
 
-                    target.ResourceDirectories = discoverySpecs.OfType<RegexHeaderDiscovery>().Select(s => s.d()).ToArray();
+                    target.ResourceDirectories = discoverySpecs.OfType<RegexHeaderDiscovery>().Select(s => s.ToResourceDirectory()).ToArray();
                 }
                 catch (Exception ex)
                 {
@@ -2033,23 +2033,23 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
         /// The directories to search (as the build machine names them), the folder the found files
         /// are made relative to, whether subdirectories are searched, and the files found.
         /// </summary>
-        public readonly string[] a;
-        public readonly FolderInfo b;
-        public readonly bool c;
-        public readonly List<ComponentEntry> d;
+        public readonly string[] Directories;
+        public readonly FolderInfo Folder;
+        public readonly bool Recursive;
+        public readonly List<ComponentEntry> FoundFiles;
 
-        protected HeaderDiscoveryBase(FolderInfo b, string[] a, bool c)
+        protected HeaderDiscoveryBase(FolderInfo folder, string[] directories, bool recursive)
         {
-            this.d = new List<ComponentEntry>();
-            this.b = b;
-            this.a = a;
-            this.c = c;
+            this.FoundFiles = new List<ComponentEntry>();
+            this.Folder = folder;
+            this.Directories = directories;
+            this.Recursive = recursive;
         }
 
         /// <summary>
         /// Whether a file of a searched directory is taken.
         /// </summary>
-        public abstract bool b_2(string a);
+        public abstract bool Accepts(string path);
     }
 
     private partial class HeaderDirectoryDiscovery : HeaderDiscoveryBase
@@ -2057,16 +2057,16 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
         /// <summary>
         /// The header extensions (".h", ...) whose files are taken.
         /// </summary>
-        new readonly HashSet<string> a;
+        readonly HashSet<string> m_Extensions;
 
-        public HeaderDirectoryDiscovery(FolderInfo a, string[] c, bool b, string[] d) : base(a, c, b)
+        public HeaderDirectoryDiscovery(FolderInfo folder, string[] directories, bool recursive, string[] extensions) : base(folder, directories, recursive)
         {
-            this.a = d.ToHashSet(StringComparer.InvariantCultureIgnoreCase);
+            this.m_Extensions = extensions.ToHashSet(StringComparer.InvariantCultureIgnoreCase);
         }
 
-        public override bool b_2(string a)
+        public override bool Accepts(string path)
         {
-            return this.a.Contains(Path.GetExtension(a));
+            return this.m_Extensions.Contains(Path.GetExtension(path));
         }
     }
 
@@ -2076,34 +2076,34 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
         /// The resource directory of the target (its path relative to the target's source
         /// directory, its file masks), the masks as regexes, and the target.
         /// </summary>
-        new readonly ResourceDirectoryReference a;
-        new readonly List<Regex> b;
-        new readonly ProjectModel2.ProjectTarget c;
+        readonly ResourceDirectoryReference m_Reference;
+        readonly List<Regex> m_Masks;
+        readonly ProjectModel2.ProjectTarget m_Target;
 
-        public RegexHeaderDiscovery(FolderInfo a, ResourceDirectoryReference b, ProjectModel2.ProjectTarget c)
-            : base(a, new[] { a.CreateEntry(b.RelativePath ?? ".").FullPath }, b.IncludeSubdirectories)
+        public RegexHeaderDiscovery(FolderInfo folder, ResourceDirectoryReference reference, ProjectModel2.ProjectTarget target)
+            : base(folder, new[] { folder.CreateEntry(reference.RelativePath ?? ".").FullPath }, reference.IncludeSubdirectories)
         {
-            this.a = b;
-            this.c = c;
+            this.m_Reference = reference;
+            this.m_Target = target;
             // FileMasks holds wildcards separated by semicolons ("*.h;*.inc"); none takes every file.
-            this.b = (b.FileMasks ?? "").Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries).Select(m => PathSegments.CreateRegexFromPattern(m.Trim(), true).Key).ToList();
+            this.m_Masks = (reference.FileMasks ?? "").Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries).Select(m => PathSegments.CreateRegexFromPattern(m.Trim(), true).Key).ToList();
         }
 
-        public override bool b_2(string a)
+        public override bool Accepts(string path)
         {
             // An empty regex list accepts every file.
-            if (this.b.Count == 0)
+            if (this.m_Masks.Count == 0)
                 return true;
-            var fileName = Path.GetFileName(a);
-            foreach (Regex re in this.b)
+            var fileName = Path.GetFileName(path);
+            foreach (Regex re in this.m_Masks)
                 if (re.IsMatch(fileName))
                     return true;
             return false;
         }
 
-        public ProjectModel2.ResourceDirectory d()
+        public ProjectModel2.ResourceDirectory ToResourceDirectory()
         {
-            return new ProjectModel2.ResourceDirectory { Files = base.d.ToArray(), Reference = this.a, Target = this.c };
+            return new ProjectModel2.ResourceDirectory { Files = base.FoundFiles.ToArray(), Reference = this.m_Reference, Target = this.m_Target };
         }
     }
 
@@ -2112,12 +2112,12 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
         /// <summary>
         /// A directory and whether its subdirectories are listed too.
         /// </summary>
-        public string a;
-        public bool b;
+        public string Directory;
+        public bool Recursive;
 
         public override string ToString()
         {
-            return this.a;
+            return this.Directory;
         }
     }
 
@@ -2226,11 +2226,11 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
         Reconfigure(ReloadMode.ReloadModeDefault, 0);
     }
 
-    private string[] ListRemoteFilesRecursive(SearchDirectoryKey a)
-        => RemoteFileSystem.ListFilesRecursive(a.a);
+    private string[] ListRemoteFilesRecursive(SearchDirectoryKey key)
+        => RemoteFileSystem.ListFilesRecursive(key.Directory);
 
-    private string[] ListRemoteFiles(SearchDirectoryKey a)
-        => RemoteFileSystem.ListDirectories(new[] { RemoteFileSystem.RemoteRoot + "/" + a.a })[0].Entries.EnsureNotNull().ArraySelect(e => e.Name);
+    private string[] ListRemoteFiles(SearchDirectoryKey key)
+        => RemoteFileSystem.ListDirectories(new[] { RemoteFileSystem.RemoteRoot + "/" + key.Directory })[0].Entries.EnsureNotNull().ArraySelect(e => e.Name);
 
     #endregion
 
