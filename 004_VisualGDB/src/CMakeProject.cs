@@ -166,8 +166,8 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
 
         var request = new CMakeBuildRequest();
         ((EntryBase)request).m_Type = ZalmeZa.Building.VirtualProjectBuildType.Build;
-        request.d = b;
-        request.a = a;
+        request.SourceFile = b;
+        request.SingleFileMode = a;
         ((EntryBase)request).OnlyNeedImportedPaths = true;
         RebuildProjectAsync(request);
     }
@@ -338,9 +338,9 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
         return result.ToArray();
     }
 
-    internal void SetExtraFiles(SettingsFileSource a)
+    internal void SetExtraFiles(SettingsFileSource source)
     {
-        m_ModeSettings.ExtraFiles = a.a.ToArray();
+        m_ModeSettings.ExtraFiles = source.Files.ToArray();
         SaveSettings();
     }
 
@@ -405,22 +405,22 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
         result.CMakeInfo.ReconfigureProjectCallback = ReconfigureForMissingMakefile;
         if (a is CMakeBuildRequest request)
         {
-            if (request.e != null)
+            if (request.Target != null)
             {
                 // With Ninja the build directory is not overridden per target.
                 if (CMakeSettings.CMakeMakefileType != "Ninja")
-                    result.CMakeInfo.BuildDirectoryOverride = request.e.BuildDirectory;
+                    result.CMakeInfo.BuildDirectoryOverride = request.Target.BuildDirectory;
                 if (!ProjectItemSettings.BuildAllTargetsInSubdir)
-                    result.CMakeInfo.SpecificTargetName = request.e.RawModel.name;
+                    result.CMakeInfo.SpecificTargetName = request.Target.RawModel.name;
                 // A per-target alternate build name wins over the CMake target name.
-                if (TargetSettings.TryGetValue(CMakeTargetItem.GetTargetNameOrEmpty(request.e), out var settings) && !string.IsNullOrEmpty(settings.AlternateNameForBuilding))
+                if (TargetSettings.TryGetValue(CMakeTargetItem.GetTargetNameOrEmpty(request.Target), out var settings) && !string.IsNullOrEmpty(settings.AlternateNameForBuilding))
                     result.CMakeInfo.SpecificTargetName = settings.AlternateNameForBuilding;
-                result.CMakeInfo.DisconnectRawTerminal = request.c;
+                result.CMakeInfo.DisconnectRawTerminal = request.DisconnectRawTerminal;
             }
 
-            result.CMakeInfo.SpecificSourceFile = request.d;
-            result.CMakeInfo.SingleFileBuildMode = request.a;
-            result.CMakeInfo.Install = request.b;
+            result.CMakeInfo.SpecificSourceFile = request.SourceFile;
+            result.CMakeInfo.SingleFileBuildMode = request.SingleFileMode;
+            result.CMakeInfo.Install = request.Install;
 
         }
 
@@ -2358,10 +2358,10 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
 
     public void BuildTarget(ProjectModel2.ProjectTarget b, VirtualProjectBuildType c, bool d = false, bool a = false)
     {
-        var request = new CMakeBuildRequest { e = b };
+        var request = new CMakeBuildRequest { Target = b };
         ((EntryBase)request).m_Type = (ZalmeZa.Building.VirtualProjectBuildType)c;
-        request.b = d;
-        request.c = a;
+        request.Install = d;
+        request.DisconnectRawTerminal = a;
         ((EntryBase)request).OnlyNeedImportedPaths = true;
         RebuildProjectAsync(request);
     }
@@ -2381,106 +2381,106 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
         /// <summary>
         /// The project, the code model it received and its build context.
         /// </summary>
-        readonly CMakeProject f;
-        readonly ProjectModel2 a;
-        readonly PathSegments d;
+        readonly CMakeProject m_Project;
+        readonly ProjectModel2 m_Model;
+        readonly PathSegments m_Context;
 
         /// <summary>
         /// The build machine's remote source cache (the local copies of its headers), for a project
         /// built on another machine; null otherwise.
         /// </summary>
-        readonly string g;
+        readonly string m_RemoteSourceCache;
 
-        public IntelliSenseSetupProvider(CMakeProject c, ProjectModel2 a, PathSegments b)
+        public IntelliSenseSetupProvider(CMakeProject project, ProjectModel2 model, PathSegments context)
         {
-            this.f = c;
-            this.a = a;
-            this.d = b;
+            this.m_Project = project;
+            this.m_Model = model;
+            this.m_Context = context;
 
-            if (b?.IsRemote == true)
+            if (context?.IsRemote == true)
                 try
                 {
-                    if (RemoteHostSettings.ExtractHostName(b.BuildHost, out var hostname))
-                        this.g = SourceMappingContext.GetCacheDirectory(b.BuildHost, true);
+                    if (RemoteHostSettings.ExtractHostName(context.BuildHost, out var hostname))
+                        this.m_RemoteSourceCache = SourceMappingContext.GetCacheDirectory(context.BuildHost, true);
                 }
                 catch
                 {
                 }
         }
 
-        public void AddSourceFilesToDocuments(SourceFileSet b, Dictionary<string, bool> a)
+        public void AddSourceFilesToDocuments(SourceFileSet files, Dictionary<string, bool> extensions)
         {
-            foreach (var t in (this.a?.Targets).EnsureNotNull())
+            foreach (var t in (this.m_Model?.Targets).EnsureNotNull())
             {
                 foreach (var s in t.SourceFilePaths)
                 {
                     try
                     {
-                        var p = this.f.GetBrowseSettings(s.FullPath).LocalPath;
-                        b.AddFile(new DocumentPath(p, null, null), a.TryGetValue(Path.GetExtension(p), out var fm) && fm);
+                        var p = this.m_Project.GetBrowseSettings(s.FullPath).LocalPath;
+                        files.AddFile(new DocumentPath(p, null, null), extensions.TryGetValue(Path.GetExtension(p), out var fm) && fm);
                     }
                     catch
                     {
                     }
                 }
 
-                this.c(b, t, a);
+                this.AddEditedSources(files, t, extensions);
 
             }
         }
 
-        public void b(SourceFileSet b, Dictionary<string, bool> a)
+        public void AddEditedSourcesOfAllTargets(SourceFileSet files, Dictionary<string, bool> extensions)
         {
-            if (!this.f.EditManager.HasNoTargets)
-                foreach (var target in (this.a?.Targets).EnsureNotNull())
-                    this.c(b, target, a);
+            if (!this.m_Project.EditManager.HasNoTargets)
+                foreach (var target in (this.m_Model?.Targets).EnsureNotNull())
+                    this.AddEditedSources(files, target, extensions);
         }
 
-        void c(SourceFileSet b, ProjectModel2.ProjectTarget c, Dictionary<string, bool> a)
+        void AddEditedSources(SourceFileSet files, ProjectModel2.ProjectTarget target, Dictionary<string, bool> extensions)
         {
-            CMakeEditManager.TargetState targetFileNamesList = this.f.EditManager.GetTargetState(c);
+            CMakeEditManager.TargetState targetFileNamesList = this.m_Project.EditManager.GetTargetState(target);
             if (targetFileNamesList == null) return;
 
             foreach (var synthesizedImplicitAutogeneratedFile in targetFileNamesList.AddedSources.EnsureNotNull())
             {
                 // Synthesized files are added under the target's source directory; originals
-                // listed in a are removed and replaced by their mapped names, if any.
-                var dest = this.f.GetBrowseSettings(c.SourceDirectory + "/" + synthesizedImplicitAutogeneratedFile).LocalPath;
-                b.AddFile(new DocumentPath(dest, null, null), a != null
-                    ? a.GetOrDefault(Path.GetExtension(dest))
+                // listed in its overrides are removed and replaced by their mapped names, if any.
+                var dest = this.m_Project.GetBrowseSettings(target.SourceDirectory + "/" + synthesizedImplicitAutogeneratedFile).LocalPath;
+                files.AddFile(new DocumentPath(dest, null, null), extensions != null
+                    ? extensions.GetOrDefault(Path.GetExtension(dest))
                     : true);
             }
 
             foreach (var originalAutogeneratedFile in targetFileNamesList.Overrides.EnsureNotNull())
             {
-                b.RemoveFile(new DocumentPath(this.f.GetBrowseSettings(c.SourceDirectory + "/" + originalAutogeneratedFile.Key).LocalPath, null, null));
+                files.RemoveFile(new DocumentPath(this.m_Project.GetBrowseSettings(target.SourceDirectory + "/" + originalAutogeneratedFile.Key).LocalPath, null, null));
                 //safety check when the value is null
                 if (originalAutogeneratedFile.Value?.NewName != null)
                 {
-                    var dest = this.f.GetBrowseSettings(c.SourceDirectory + "/" + originalAutogeneratedFile.Value.NewName).LocalPath;
-                    b.AddFile(new DocumentPath(dest, null, null), a != null
-                        ? a.GetOrDefault(Path.GetExtension(dest))
+                    var dest = this.m_Project.GetBrowseSettings(target.SourceDirectory + "/" + originalAutogeneratedFile.Value.NewName).LocalPath;
+                    files.AddFile(new DocumentPath(dest, null, null), extensions != null
+                        ? extensions.GetOrDefault(Path.GetExtension(dest))
                         : true);
                 }
             }
         }
 
-        public bool ShouldSkipFile(string a)
-            => d?.IsRemoteSourceCacheFile(a, this.g) == true;
+        public bool ShouldSkipFile(string file)
+            => m_Context?.IsRemoteSourceCacheFile(file, this.m_RemoteSourceCache) == true;
 
-        public ProjectModel BuildCodeModel(CFLAGSFilters b, SourceFileSet a, Dictionary<string, bool> d, IntelliSenseSetupProgressObject e, CodeSenseProfile c)
+        public ProjectModel BuildCodeModel(CFLAGSFilters filter, SourceFileSet files, Dictionary<string, bool> extensions, IntelliSenseSetupProgressObject progress, CodeSenseProfile profile)
         {
             var map = new Dictionary<string, CodeModelEntry>(StringComparer.InvariantCultureIgnoreCase);
             var defs = new List<CodeModelEntry>();
 
-            foreach (var target in (this.a?.Targets).EnsureNotNull())
+            foreach (var target in (this.m_Model?.Targets).EnsureNotNull())
                 if (!(target.BuildData.Sources.IsNullOrEmpty()))
                     foreach (var sg in target.BuildData.CompileGroups.EnsureNotNull())
                         if (sg.Sources != null)
                         {
                             var inf = sg.Group;
                             // Every language except "C" is treated as C++ for this group of flags.
-                            var def = new CodeModelEntry(b) { IsCXX = (inf.language != "C") };
+                            var def = new CodeModelEntry(filter) { IsCXX = (inf.language != "C") };
                             var defid = def.GetConfiguration();
                             defs.Add(def);
                             foreach (var macro in inf.defines.EnsureNotNull())
@@ -2497,27 +2497,27 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
                             foreach (var t in sg.Sources)
                                 try
                                 {
-                                    var p = this.f.GetBrowseSettings(t.File.FullPath).LocalPath;
+                                    var p = this.m_Project.GetBrowseSettings(t.File.FullPath).LocalPath;
                                     map[p] = def;
                                     bool included = false;
-                                    if (a != null)
-                                        a.AddFile(new DocumentPath(p, null, null), (d?.TryGetValue(Path.GetExtension(p), out included) ?? false) & included);
+                                    if (files != null)
+                                        files.AddFile(new DocumentPath(p, null, null), (extensions?.TryGetValue(Path.GetExtension(p), out included) ?? false) & included);
                                 }
                                 catch
                                 {
                                 }
                         }
 
-            if (a != null)
+            if (files != null)
             {
-                AppHost.Invoke(() => this.b(a, d));
+                AppHost.Invoke(() => this.AddEditedSourcesOfAllTargets(files, extensions));
             }
 
             return new ProjectModel
             {
                 FileMap = map,
                 Entries = defs,
-                ReattachingMode = f.LoadState.IsModelUpdate
+                ReattachingMode = m_Project.LoadState.IsModelUpdate
                     ? ExistingFileReattachingMode.WhenSourceFilesChanged
                     : ExistingFileReattachingMode.Always
             };
@@ -2529,26 +2529,26 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
         /// <summary>
         /// The extra settings files (relative to the project's directory) and that directory.
         /// </summary>
-        public readonly List<string> a;
-        readonly FolderInfo b;
+        public readonly List<string> Files;
+        readonly FolderInfo m_Folder;
 
-        public SettingsFileSource(string a, IEnumerable<string> b)
-            : base("Natvis Files", new FolderInfo(a, PathKind.Directory))
+        public SettingsFileSource(string directory, IEnumerable<string> files)
+            : base("Natvis Files", new FolderInfo(directory, PathKind.Directory))
         {
-            this.b = PathResolver;
-            var a1 = b?.ToList();
-            if (a1 == null)
-                a1 = new List<string>();
+            this.m_Folder = PathResolver;
+            var list = files?.ToList();
+            if (list == null)
+                list = new List<string>();
 
-            this.a = a1;
+            this.Files = list;
             ItemKind = CMakeImageIndex.File_Generic;
-            FileFilter = new Dravidor.GUI.Portable.Services.MultiFileBrowseRequest("Add Natvis files", "Natvis files (*.natvis)|*.natvis", a);
+            FileFilter = new Dravidor.GUI.Portable.Services.MultiFileBrowseRequest("Add Natvis files", "Natvis files (*.natvis)|*.natvis", directory);
             ItemTemplates = new[] { new AddNewProjectItemWindow.Item { Name = "Debugger Visualization File", FileNameBase = "natvis.natvis", Type = AddNewProjectItemWindow.ItemType.GenericFile, Tag = new FileTemplate { FileName = "natvis.natvis", Contents = "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<AutoVisualizer xmlns=\"http://schemas.microsoft.com/vstudio/debugger/natvis/2010\">\n</AutoVisualizer>" } } };
         }
 
         public override string UniqueID => "<settings file list>";
 
-        public override IEnumerable<ComponentEntry> GetItems() => this.a.Select(c => b.CreateEntry(c)).ToArray();
+        public override IEnumerable<ComponentEntry> GetItems() => this.Files.Select(c => m_Folder.CreateEntry(c)).ToArray();
 
         /// <summary>
         /// The files are kept relative to the project's directory; one that is listed already is
@@ -2556,39 +2556,39 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
         /// </summary>
         public override void AddFiles(string[] fullPaths)
         {
-            this.a.AddRange(fullPaths.Select(f => b.GetRelativePath(f)).Where(f => !this.a.Contains(f)).ToArray());
+            this.Files.AddRange(fullPaths.Select(f => m_Folder.GetRelativePath(f)).Where(f => !this.Files.Contains(f)).ToArray());
             OnChanged();
         }
 
         public override void RemoveItem(ComponentEntry item)
         {
             // The comparison is exact and case-sensitive; the list is saved only if an entry went.
-            if (this.a.RemoveAll(f => StringComparer.InvariantCulture.Compare(f, item.Path) == 0) > 0)
+            if (this.Files.RemoveAll(f => StringComparer.InvariantCulture.Compare(f, item.Path) == 0) > 0)
                 OnChanged();
         }
 
         public override NodeResult RenameItem(ComponentEntry item, string newName)
         {
-            for (int i = 0; i < this.a.Count; i++)
+            for (int i = 0; i < this.Files.Count; i++)
             {
-                if (StringComparer.InvariantCulture.Compare(this.a[i], item.Path) != 0)
+                if (StringComparer.InvariantCulture.Compare(this.Files[i], item.Path) != 0)
                     continue;
 
                 // The directory part of the entry stays ("dbg/a.natvis" renamed to b.natvis gives
                 // "dbg/b.natvis"); an entry without one becomes the new name.
-                var old = this.a[i];
+                var old = this.Files[i];
                 var leaf = old.LastIndexOfAny(new[] { '\\', '/' });
-                this.a[i] = leaf == -1 ? newName : old.Substring(0, leaf + 1) + newName;
+                this.Files[i] = leaf == -1 ? newName : old.Substring(0, leaf + 1) + newName;
                 OnChanged();
-                return new NodeResult { OldPath = new BrowseSettings(b.CreateEntry(old).FullPath), NewPath = new BrowseSettings(b.CreateEntry(this.a[i]).FullPath) };
+                return new NodeResult { OldPath = new BrowseSettings(m_Folder.CreateEntry(old).FullPath), NewPath = new BrowseSettings(m_Folder.CreateEntry(this.Files[i]).FullPath) };
             }
 
             return default(NodeResult);
         }
 
-        public List<SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.FileNode> d(SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget> a)
+        public List<SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.FileNode> CreateFileNodes(SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget> parent)
         {
-            return this.a.EnsureNotNull().Select(c => new SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.FileNode(b.CreateEntry(c), this) { kind = CMakeImageIndex.File_Generic }).ToList();
+            return this.Files.EnsureNotNull().Select(c => new SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.FileNode(m_Folder.CreateEntry(c), this) { kind = CMakeImageIndex.File_Generic }).ToList();
         }
     }
 
@@ -2597,33 +2597,33 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
         /// <summary>
         /// The result's text, the backtrace entry it was made from and where its file is.
         /// </summary>
-        readonly ColoredTextBlock[] a;
-        readonly Dravidor.PropertyEngine.TargetBacktraceEntry b;
-        readonly BrowseSettings c;
+        readonly ColoredTextBlock[] m_Text;
+        readonly Dravidor.PropertyEngine.TargetBacktraceEntry m_Entry;
+        readonly BrowseSettings m_Location;
 
-        public ColoredTextBlock[] Text => this.a;
+        public ColoredTextBlock[] Text => this.m_Text;
 
-        public SymbolFindResultNode(Dravidor.PropertyEngine.TargetBacktraceEntry b, BrowseSettings a, string c)
+        public SymbolFindResultNode(Dravidor.PropertyEngine.TargetBacktraceEntry entry, BrowseSettings location, string line)
         {
-            this.b = b;
-            this.c = a;
+            this.m_Entry = entry;
+            this.m_Location = location;
 
-            c = c.Trim();
+            line = line.Trim();
             var text = new List<ColoredTextBlock>();
-            text.Add(new ColoredTextBlock { Text = $"{b.RawFilePath} ({b.LineNumber}): " });
+            text.Add(new ColoredTextBlock { Text = $"{entry.RawFilePath} ({entry.LineNumber}): " });
             // Highlights the first match of the statement name in yellow; when there is none, the
             // line is shown unmarked.
-            var pos = c.IndexOf(b.StatementName ?? "");
-            if (b.StatementName.IsNonTrivial() && pos != -1)
+            var pos = line.IndexOf(entry.StatementName ?? "");
+            if (entry.StatementName.IsNonTrivial() && pos != -1)
             {
-                text.Add(new ColoredTextBlock { Text = c.Substring(0, pos) });
-                text.Add(new ColoredTextBlock { Text = c.Substring(pos, b.StatementName.Length), Background = System.Windows.Media.Brushes.Yellow });
-                text.Add(new ColoredTextBlock { Text = c.Substring(pos + b.StatementName.Length) });
+                text.Add(new ColoredTextBlock { Text = line.Substring(0, pos) });
+                text.Add(new ColoredTextBlock { Text = line.Substring(pos, entry.StatementName.Length), Background = System.Windows.Media.Brushes.Yellow });
+                text.Add(new ColoredTextBlock { Text = line.Substring(pos + entry.StatementName.Length) });
             }
             else
-                text.Add(new ColoredTextBlock { Text = c });
+                text.Add(new ColoredTextBlock { Text = line });
 
-            this.a = text.ToArray();
+            this.m_Text = text.ToArray();
         }
 
         public int ImageIndex => -1;
@@ -2633,7 +2633,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
         public void OnDoubleClick()
         {
             // Line numbers in results start at 1, and the editor call takes them from 0.
-            AppHost.ActionRunner.ActiveSession.OpenSolutionRelativePath(c.LocalPath, b.LineNumber - 1, -1, CsvOpenMode.OpenInEditor);
+            AppHost.ActionRunner.ActiveSession.OpenSolutionRelativePath(m_Location.LocalPath, m_Entry.LineNumber - 1, -1, CsvOpenMode.OpenInEditor);
         }
 
         public void TriggerTextUpdate()
@@ -2669,36 +2669,36 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
     private partial class CMakeBuildRequest : EntryBase
     {
         /// <summary>
-        /// How a single source file is built (a), whether the build installs the project (b), whether
-        /// the raw terminal is let go after the build (c), the source file to build alone (d) and the
-        /// target to build (e; null for the whole project).
+        /// How a single source file is built, whether the build installs the project, whether
+        /// the raw terminal is let go after the build, the source file to build alone and the
+        /// target to build (null for the whole project).
         /// </summary>
-        public SingleFileBuildMode a;
-        public bool b;
-        public bool c;
-        public string d;
-        public ProjectModel2.ProjectTarget e;
+        public SingleFileBuildMode SingleFileMode;
+        public bool Install;
+        public bool DisconnectRawTerminal;
+        public string SourceFile;
+        public ProjectModel2.ProjectTarget Target;
     }
 
     private partial class StartupTargetProvider : StartupTarget
     {
-        readonly CMakeProject h;
+        readonly CMakeProject m_Project;
 
-        public StartupTargetProvider(CMakeProject a)
+        public StartupTargetProvider(CMakeProject project)
         {
-            this.h = a;
+            this.m_Project = project;
         }
 
         public object[] SuggestedValues
-            => h.TargetNodes.Where(a => a.IsExecutable).ToArray();
+            => m_Project.TargetNodes.Where(a => a.IsExecutable).ToArray();
 
         public object Value
         {
-            get => h.m_StartupTarget;
+            get => m_Project.m_StartupTarget;
             set
             {
                 if (value is CMakeTargetItem mt)
-                    this.h.SetStartupTarget(mt);
+                    this.m_Project.SetStartupTarget(mt);
                 else
                     throw new Exception("Invalid property value");
             }
@@ -2717,37 +2717,37 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
 
     private class ConfigurationSet : IStatusNotifier, global::ConfigurationSet
     {
-        public ConfigurationSet(DeviceInfo[] a) : base()
+        public ConfigurationSet(DeviceInfo[] configurations) : base()
         {
-            this.Configurations = a;
+            this.Configurations = configurations;
         }
 
         public DeviceInfo[] Configurations { get; private set; }
 
         public event EventHandler<SourceEventArgs> StatusChanged;
 
-        public void Update(DeviceInfo[] a)
+        public void Update(DeviceInfo[] configurations)
         {
             var platforms = this.Configurations.Select(p => p.ImplicitPlatformName).WhereNotNull().Distinct().ToArray();
             var configs = this.Configurations.Select(p => p.ImplicitConfigurationName).WhereNotNull().Distinct().ToArray();
 
             // The old and new sets are compared: a name only in the new set is reported as added,
             // a name only in the old set as deleted, for configurations and platforms alike.
-            Configurations = a ?? new DeviceInfo[0];
+            Configurations = configurations ?? new DeviceInfo[0];
 
             var newPlatforms = this.Configurations.Select(p => p.ImplicitPlatformName).WhereNotNull().Distinct().ToArray();
             var newConfigs = this.Configurations.Select(p => p.ImplicitConfigurationName).WhereNotNull().Distinct().ToArray();
 
-            f(newConfigs, configs, EventOwner.Removed);
-            f(configs, newConfigs, EventOwner.Added);
-            f(newPlatforms, platforms, EventOwner.PlatformRemoved);
-            f(platforms, newPlatforms, EventOwner.PlatformAdded);
+            ReportNamesNotIn(newConfigs, configs, EventOwner.Removed);
+            ReportNamesNotIn(configs, newConfigs, EventOwner.Added);
+            ReportNamesNotIn(newPlatforms, platforms, EventOwner.PlatformRemoved);
+            ReportNamesNotIn(platforms, newPlatforms, EventOwner.PlatformAdded);
         }
 
-        private void f(string[] b, string[] c, EventOwner a)
+        private void ReportNamesNotIn(string[] other, string[] names, EventOwner change)
         {
-            foreach (var n in c.Except(b))
-                this.StatusChanged?.Invoke(this, new SourceEventArgs { Message = n, Source = a });
+            foreach (var n in names.Except(other))
+                this.StatusChanged?.Invoke(this, new SourceEventArgs { Message = n, Source = change });
         }
     }
 
@@ -2883,6 +2883,6 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
 
     protected class CMakeProjectException : Exception
     {
-        public CMakeProjectException(string a) : base(a) { }
+        public CMakeProjectException(string message) : base(message) { }
     }
 }
