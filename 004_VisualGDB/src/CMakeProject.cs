@@ -73,7 +73,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
     /// The build log of the configure step while the project loads its structure (null once the
     /// load has settled).
     /// </summary>
-    BuildEnvironment2 u1;
+    BuildEnvironment2 m_ConfigureLog;
 
     /// <summary>
     /// The per-target settings stored in the project file, by target name ("" for a target
@@ -81,26 +81,26 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
     /// </summary>
     public Dictionary<string, CMakeBuildSubsystemSettings.CMakeTargetSpecificSettings> TargetSettings;
 
-    internal static ICMakeProjectInstance CreateProjectInstance(CMakeProjectService a, VisualGDB.VisualGDBProjectSettings2 b)
+    internal static ICMakeProjectInstance CreateProjectInstance(CMakeProjectService service, VisualGDB.VisualGDBProjectSettings2 settings)
     {
-        var cmake = (b.Build as CMakeBuildSubsystemSettings)?.ProjectModeSettings;
+        var cmake = (settings.Build as CMakeBuildSubsystemSettings)?.ProjectModeSettings;
         var android = cmake?.AndroidExtension;
         if (android != null)
-            return new AndroidNdkProject(a, b, android);
+            return new AndroidNdkProject(service, settings, android);
 
         var esp = cmake?.ESPIDFExtension;
         if (esp != null)
-            return new EspIdfCMakeProjectModel(a, b, esp);
+            return new EspIdfCMakeProjectModel(service, settings, esp);
 
         var nrf = cmake?.NRFConnectExtension;
         if (nrf != null)
-            return new NRFConnectCMakeProject(a, b, nrf);
+            return new NRFConnectCMakeProject(service, settings, nrf);
 
         var pico = cmake?.EffectiveExtension as VisualGDB.Integration.RaspberryPi.Subsystems.PicoSDKSettingsExtension;
         if (pico != null)
-            return new PicoSDKProjectSubsystem(a, b, pico);
+            return new PicoSDKProjectSubsystem(service, settings, pico);
 
-        return new CMakeProject(a, b);
+        return new CMakeProject(service, settings);
     }
 
     /// <summary>
@@ -128,57 +128,57 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
     public override Type[] ExportedTypes { get; } = new Type[] { typeof(CommandId), typeof(ProjectTreeCommand) };
     public override Type IconIndexType => typeof(CMakeImageIndex);
 
-    public void StartDebugSession(bool a, string b = null)
+    public void StartDebugSession(bool clean, string initialBreakpoint = null)
     {
-        var jd = m_ActiveConfiguration;
+        var configuration = m_ActiveConfiguration;
         var info = new IDELevelProjectInfoForDebugging();
-        FillProjectInfo(info, jd);
+        FillProjectInfo(info, configuration);
         int port = AppHost.ActionRunner.Settings.CMake.CMakeDebuggerPort;
-        Reconfigure(a ? ReloadMode.ReloadModeClean : ReloadMode.ReloadModeDefault, port);
+        Reconfigure(clean ? ReloadMode.ReloadModeClean : ReloadMode.ReloadModeDefault, port);
         string hostName = m_Context?.BuildHost?.HostName ?? "localhost";
         var flo = new GDBSessionLaunchOptions
         {
             MainSettingsFile = new ProjectSettingsFileInfo(ProjectSettings.SavedFileName),
             ProjectInfo = info,
-            CMakeEndpoint = new GDBSessionLaunchOptions.CMakeDebuggerEndpoint { Hostname = hostName, Port = port, InitialTargetBreakpoint = b }
+            CMakeEndpoint = new GDBSessionLaunchOptions.CMakeDebuggerEndpoint { Hostname = hostName, Port = port, InitialTargetBreakpoint = initialBreakpoint }
         };
         AppHost.ActionRunner.ActiveSession.OpenGDBSession(flo, false);
     }
 
-    public virtual void BuildSourceFile(string b, SingleFileBuildMode a)
+    public virtual void BuildSourceFile(string path, SingleFileBuildMode mode)
     {
-        if (b == null)
+        if (path == null)
             return;
 
         if (RemoteFileSystem != null)
         {
             // With direct SSH access, the local mirror prefix is replaced by "/". Example: prefix
             // "C:\\m\\" and "C:\\m\\src/a.c" give "/src/a.c".
-            if (!b.StartsWith(RemoteFileSystem.LocalMirrorPrefix))
+            if (!path.StartsWith(RemoteFileSystem.LocalMirrorPrefix))
             {
-                Dialogs2.ShowError("Not a valid remote path: " + b);
+                Dialogs2.ShowError("Not a valid remote path: " + path);
                 return;
             }
-            b = "/" + b.Substring(RemoteFileSystem.LocalMirrorPrefix.Length);
+            path = "/" + path.Substring(RemoteFileSystem.LocalMirrorPrefix.Length);
         }
         else if (m_Context?.IsRemote ?? false)
-            b = m_Context.CurrentSourceDirMapping.LocalSourcePathToGDBSourcePath(b, m_Context.BuildEnv, false);
+            path = m_Context.CurrentSourceDirMapping.LocalSourcePathToGDBSourcePath(path, m_Context.BuildEnv, false);
 
         var request = new CMakeBuildRequest();
         ((EntryBase)request).m_Type = ZalmeZa.Building.VirtualProjectBuildType.Build;
-        request.SourceFile = b;
-        request.SingleFileMode = a;
+        request.SourceFile = path;
+        request.SingleFileMode = mode;
         ((EntryBase)request).OnlyNeedImportedPaths = true;
         RebuildProjectAsync(request);
     }
 
-    public virtual bool CanBuildSourceFile(string a, SingleFileBuildMode b)
+    public virtual bool CanBuildSourceFile(string path, SingleFileBuildMode mode)
         => true;
 
     private CMakeBuildSubsystemSettings CMakeSettings
         => (m_Context ?? throw new Exception("Missing project context")).Configuration.Build as CMakeBuildSubsystemSettings ?? throw new Exception("Failed to locate CMake settings");
 
-    public void AddReferenceDirectory(CommandId a)
+    public void AddReferenceDirectory(CommandId command)
     {
         string dir;
         if (m_Context?.IsRemote ?? false)
@@ -199,7 +199,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
             dir = Path.GetDirectoryName(dlg.FileName).Replace('\\', '/');
         }
 
-        if (a == CommandId.AddPrefixDirectory)
+        if (command == CommandId.AddPrefixDirectory)
             CMakeSettings.ExtraPrefixDirectories = CMakeSettings.ExtraPrefixDirectories.EnsureNotNull().AppendSlow(dir).ToArray();
         else
             CMakeSettings.ExtraModuleDirectories = CMakeSettings.ExtraModuleDirectories.EnsureNotNull().AppendSlow(dir).ToArray();
@@ -235,9 +235,9 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
         SaveSettings();
     }
 
-    public void ScheduleReload(bool a = false)
+    public void ScheduleReload(bool discoverHeaders = false)
     {
-        if (a)
+        if (discoverHeaders)
         {
             new Thread(DiscoverHeadersInBackground).Start();
             return;
@@ -249,18 +249,18 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
         UpdateState();
     }
 
-    public void CompleteLoad(bool a)
+    public void CompleteLoad(bool clean)
     {
         this.m_LastError = null;
         // On a successful load with a live client, the client is restarted without a full
         // reconfigure unless a clean reload was asked for.
-        if (LoadState.Mode == NodeMode.Loaded && m_Client != null && !a)
+        if (LoadState.Mode == NodeMode.Loaded && m_Client != null && !clean)
         {
             RefreshProjectContext(m_ActiveConfiguration);
             m_Client.BeginQuery(null, false, null);
         }
         else
-            Reconfigure(a ? ReloadMode.ReloadModeClean : ReloadMode.ReloadModeDefault, 0);
+            Reconfigure(clean ? ReloadMode.ReloadModeClean : ReloadMode.ReloadModeDefault, 0);
 
         if (LoadState.Mode == NodeMode.Failed)
         {
@@ -272,10 +272,10 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
 
     #region Project loading / unloading
 
-    public CMakeProject(CMakeProjectService a, VisualGDB.VisualGDBProjectSettings2 b) : base(b)
+    public CMakeProject(CMakeProjectService service, VisualGDB.VisualGDBProjectSettings2 settings) : base(settings)
     {
         this.m_ItemFactory = new ProjectItemFactory();
-        this.Service = a;
+        this.Service = service;
         this.m_StartupTargetProvider = new StartupTargetProvider(this);
 
         EditManager = CreateTargetTracker();
@@ -315,13 +315,13 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
             return DefaultConfigurations.ArraySelect(CreateDefaultConfiguration);
 
         var cfgs = new HashSet<string>();
-        var x = new HashSet<string>();
+        var platforms = new HashSet<string>();
         foreach (var cfg in ProjectSettings.Configurations)
         {
             if (!string.IsNullOrEmpty(cfg.Name))
                 cfgs.Add(cfg.Name);
             if (!string.IsNullOrEmpty(cfg.PlatformName))
-                x.Add(cfg.PlatformName);
+                platforms.Add(cfg.PlatformName);
         }
 
         var result = new List<BuildConfigurationBase>();
@@ -330,9 +330,9 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
         if (cfgs.Count == 0)
             foreach (var baseCfg in DefaultConfigurations)
                 cfgs.Add(baseCfg);
-        if (x.Count == 0)
-            x.Add(CMakeProject.DefaultConfigurationName);
-        foreach (var platform in x)
+        if (platforms.Count == 0)
+            platforms.Add(CMakeProject.DefaultConfigurationName);
+        foreach (var platform in platforms)
         foreach (var config in cfgs)
             result.Add(new BuildConfigurationBase(this, config, platform));
         return result.ToArray();
@@ -373,14 +373,14 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
         throw new OperationCanceledException();
     }
 
-    public void SetStartupTarget(CMakeTargetItem a)
+    public void SetStartupTarget(CMakeTargetItem target)
     {
         if (m_StartupTarget != null)
             m_StartupTarget.SetModified(false);
 
-        m_StartupTarget = a;
-        m_ModeSettings.StartupTarget = CMakeTargetItem.GetTargetName(a?.Target);
-        a.SetModified(true);
+        m_StartupTarget = target;
+        m_ModeSettings.StartupTarget = CMakeTargetItem.GetTargetName(target?.Target);
+        target.SetModified(true);
 
         SaveSettings();
     }
@@ -395,15 +395,15 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
     #endregion
     #region Launch
 
-    protected override IDELevelProjectInfoForBuilding GetBuildInfo(DeviceInfo b, EntryBase a)
+    protected override IDELevelProjectInfoForBuilding GetBuildInfo(DeviceInfo configuration, EntryBase entry)
     {
-        if (!(b is BuildConfigurationBase jd))
+        if (!(configuration is BuildConfigurationBase buildConfiguration))
             throw new Exception($"Invalid CMake configuration object");
 
         var result = new IDELevelProjectInfoForBuilding();
-        FillProjectInfo(result, jd);
+        FillProjectInfo(result, buildConfiguration);
         result.CMakeInfo.ReconfigureProjectCallback = ReconfigureForMissingMakefile;
-        if (a is CMakeBuildRequest request)
+        if (entry is CMakeBuildRequest request)
         {
             if (request.Target != null)
             {
@@ -436,7 +436,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
 
     #region Utility section
 
-    public override bool IsUpToDate(bool a, DeviceInfo b)
+    public override bool IsUpToDate(bool quickCheck, DeviceInfo configuration)
     {
         if (m_WorkDirectory == null)
             return false;
@@ -463,17 +463,17 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
         return true;
     }
 
-    public override void SetActiveConfiguration(DeviceInfo a)
+    public override void SetActiveConfiguration(DeviceInfo configuration)
     {
-        if (!(a is BuildConfigurationBase jd))
+        if (!(configuration is BuildConfigurationBase buildConfiguration))
             return;
 
-        if (m_ActiveConfiguration == a)
+        if (m_ActiveConfiguration == configuration)
             return;
 
-        m_Watcher?.WriteMessage($"{ProjectSettings?.SavedFileName}: active configuration changed to {jd.ConfigurationName}");
+        m_Watcher?.WriteMessage($"{ProjectSettings?.SavedFileName}: active configuration changed to {buildConfiguration.ConfigurationName}");
 
-        m_ActiveConfiguration = jd;
+        m_ActiveConfiguration = buildConfiguration;
         Reconfigure(ReloadMode.ReloadModeConfigurationChanged, 0);
     }
 
@@ -481,15 +481,15 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
 
     #region CMake Server interface
 
-    protected virtual void FillProjectInfo(IDELevelProjectInfoForDebugging a, BuildConfigurationBase b)
+    protected virtual void FillProjectInfo(IDELevelProjectInfoForDebugging info, BuildConfigurationBase configuration)
     {
-        if (b == null)
+        if (configuration == null)
             return;
 
-        a.ConfigurationNameOverride = b.ConfigurationName;
-        a.ExplicitPlatformName = b.PlatformName;
-        var ce = new CMakeSpecificIDEInfo { CurrentConfiguration = b.GetCMakeBuildType(m_ModeSettings.ConfigurationNameCase), AllCMakeFiles = CMakeInputFiles };
-        a.ProjectSpecificInfo = ce;
+        info.ConfigurationNameOverride = configuration.ConfigurationName;
+        info.ExplicitPlatformName = configuration.PlatformName;
+        var ce = new CMakeSpecificIDEInfo { CurrentConfiguration = configuration.GetCMakeBuildType(m_ModeSettings.ConfigurationNameCase), AllCMakeFiles = CMakeInputFiles };
+        info.ProjectSpecificInfo = ce;
 
         foreach (var v in CacheEntries.EnsureNotNull())
         {
@@ -500,7 +500,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
         }
 
         if (m_StartupTarget != null)
-            a.ExtraProjectVariables = PropertyDictionary.MakePropertyDictionary(new Dictionary<string, string> { [ConfigurationVariable] = m_StartupTarget?.Path2.Path });
+            info.ExtraProjectVariables = PropertyDictionary.MakePropertyDictionary(new Dictionary<string, string> { [ConfigurationVariable] = m_StartupTarget?.Path2.Path });
     }
 
     public virtual CMakeTargetItem[] TargetNodes
@@ -573,37 +573,37 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
         return path;
     }
 
-    protected virtual void FillDebugInfo(IDELevelProjectInfoForDebugging a, BuildConfigurationBase b, CMakeTargetItem c)
+    protected virtual void FillDebugInfo(IDELevelProjectInfoForDebugging info, BuildConfigurationBase configuration, CMakeTargetItem target)
     {
-        FillProjectInfo(a, b);
+        FillProjectInfo(info, configuration);
 
         var rootDir = Path.GetDirectoryName(ProjectSettings.SavedFileName);
-        a.AllNatvisFiles = m_ModeSettings.ExtraFiles?.Select(x => Path.Combine(rootDir, x))?.ToArray();
+        info.AllNatvisFiles = m_ModeSettings.ExtraFiles?.Select(x => Path.Combine(rootDir, x))?.ToArray();
 
-        if (c == null)
+        if (target == null)
             throw new CMakeProjectException($"No startup target defined for {ProjectSettings.SavedFileName}. Please select a startup target via VisualGDB Project Properties");
 
-        var ts = TargetSettings.GetOrDefault(c.TargetName);
+        var ts = TargetSettings.GetOrDefault(target.TargetName);
 
-        var currentDir = PathUtil2.ParentDirectory(c.Path2.Path);
+        var currentDir = PathUtil2.ParentDirectory(target.Path2.Path);
 
         if (IsRemoteBuild || m_ModeSettings.SetLDLibraryPathFromDependentArtifacts)
         {
-            var requiredTargets = new HashSet<ProjectModel2.ProjectTarget> { c.Target };
+            var requiredTargets = new HashSet<ProjectModel2.ProjectTarget> { target.Target };
             int currentLen;
             do
             {
                 currentLen = requiredTargets.Count;
                 foreach (var t in requiredTargets.ToArray())
-                    foreach (var d in (t.Links?.Dependencies).EnsureNotNull())
-                        if (d.Target != null)
-                            requiredTargets.Add(d.Target);
+                    foreach (var dependency in (t.Links?.Dependencies).EnsureNotNull())
+                        if (dependency.Target != null)
+                            requiredTargets.Add(dependency.Target);
             } while (requiredTargets.Count != currentLen);
 
             if (IsRemoteBuild)
             {
-                a.FirstDependentArtifactIsPrimaryTarget = true;
-                a.DeploymentDirectory = m_ModeSettings.DeploymentDirectory ?? PathUtil2.ParentDirectory((m_Context?.Configuration.Debug as RemoteDebugSubsystemSettings)?.DeploymentTargetPath) ?? "/tmp";
+                info.FirstDependentArtifactIsPrimaryTarget = true;
+                info.DeploymentDirectory = m_ModeSettings.DeploymentDirectory ?? PathUtil2.ParentDirectory((m_Context?.Configuration.Debug as RemoteDebugSubsystemSettings)?.DeploymentTargetPath) ?? "/tmp";
             }
 
             var librariesForLDLibraryPath = new List<string>();
@@ -644,15 +644,15 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
                     // The startup target is inserted first, which
                     // FirstDependentArtifactIsPrimaryTarget relies on; it is launched from the
                     // deployment directory.
-                    if (t == c)
+                    if (t == target)
                     {
-                        a.DependentArtifacts.Insert(0, rt);
+                        info.DependentArtifacts.Insert(0, rt);
                         currentDir = "$(DeployDir)";
                     }
                     else
                     {
                         librariesForLDLibraryPath.Add(rt.DeploymentPath);
-                        a.DependentArtifacts.Add(rt);
+                        info.DependentArtifacts.Add(rt);
                     }
 
                     if (!settings.Deployment.DoNotDeployVersionedBinaries)
@@ -662,7 +662,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
                             var rt2 = rt.Clone();
                             rt2.BuildPath = af;
                             rt2.DeploymentPath = (settings.Deployment.Path ?? $"$(DeployDir)/%(FileName)").Replace("%(FileName)", Path.GetFileName(af));
-                            a.DependentArtifacts.Add(rt2);
+                            info.DependentArtifacts.Add(rt2);
                         }
 
                         foreach(var loc in t.Target.UnresolvedPaths.EnsureNotNull())
@@ -678,19 +678,19 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
                                     rt2.DeploymentCondition = RemoteDebugSubsystemSettings.DeploymentCondition.Never;
                                     rt2.BuildPath = loc;
                                     rt2.DeploymentPath = (settings.Deployment.Path ?? $"$(DeployDir)/%(FileName)").Replace("%(FileName)", Path.GetFileName(loc));
-                                    a.DependentArtifacts.Add(rt2);
+                                    info.DependentArtifacts.Add(rt2);
                                 }
                             }
                             catch { }
                         }
                     }
                 }
-                else if (t != c)
+                else if (t != target)
                     librariesForLDLibraryPath.Add(t.Path2.Path);
             }
 
             if (m_ModeSettings.SetLDLibraryPathFromDependentArtifacts)
-                a.ExtraLibrariesForLDLibraryPath = librariesForLDLibraryPath.ToArray();
+                info.ExtraLibrariesForLDLibraryPath = librariesForLDLibraryPath.ToArray();
         }
 
 
@@ -699,15 +699,15 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
         if (ts.Debug.WorkingDirectory.IsNullOrEmpty())
             ts.Debug.WorkingDirectory = currentDir;
 
-        a.ExtraProjectVariables = PropertyDictionary.MakePropertyDictionary(new Dictionary<string, string> {
-            [ConfigurationVariable] = c.Path2.Path,
+        info.ExtraProjectVariables = PropertyDictionary.MakePropertyDictionary(new Dictionary<string, string> {
+            [ConfigurationVariable] = target.Path2.Path,
             [ArgumentsVariable] = ts.Debug.Arguments,
             [WorkingDirectoryVariable] = ts.Debug.WorkingDirectory
         });
     }
 
-    public string MapPath(string a)
-        => m_Context?.BuildEnv.ExpandVariables(a) ?? a;
+    public string MapPath(string path)
+        => m_Context?.BuildEnv.ExpandVariables(path) ?? path;
 
     #endregion
 
@@ -723,7 +723,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
         }
     }
 
-    protected virtual void OnBeforeBuild(CMakeConfiguration b, BuildEnvironment2 a) { }
+    protected virtual void OnBeforeBuild(CMakeConfiguration configuration, BuildEnvironment2 log) { }
 
     /// <summary>
     /// The directories of the toolchain that builds the configuration: the base takes the
@@ -784,17 +784,17 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
     /// Makes the kind of project's build-message filter for the configuration whose context was
     /// just refreshed and keeps it for the project's builds.
     /// </summary>
-    void UpdateBuildMessageFilter(PathSegments a, BuildEnvironment2 b)
+    void UpdateBuildMessageFilter(PathSegments segments, BuildEnvironment2 environment)
     {
-        BuildMessageFilter = CreateBuildMessageFilter(a, b);
+        BuildMessageFilter = CreateBuildMessageFilter(segments, environment);
     }
 
-    public void Reconfigure(ReloadMode b = ReloadMode.ReloadModeDefault, int a = 0)
+    public void Reconfigure(ReloadMode mode = ReloadMode.ReloadModeDefault, int debuggerPort = 0)
     {
         try
         {
-            var jd = m_ActiveConfiguration;
-            if (jd == null)
+            var configuration = m_ActiveConfiguration;
+            if (configuration == null)
                 return;
             // Disposes the previous CMake client before starting another one, so two instances
             // never write to the same build directory.
@@ -802,19 +802,19 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
             m_Client = null;
             GetProjectWatcher(true);
 
-            RefreshProjectContext(jd);
-            UpdateBuildMessageFilter(m_Context, u1);
+            RefreshProjectContext(configuration);
+            UpdateBuildMessageFilter(m_Context, m_ConfigureLog);
 
             m_WorkDirectory = ((ProjectContext4)m_Context)?.BuildIntermediateDir;
             Directory.CreateDirectory(m_WorkDirectory);
-            var ffa = new GenerationOptions(ProjectItemSettings.RedundantTargetMode, ProjectItemSettings.SortTargetsByName);
-            var cz = new CMakeReplyLoader(m_WorkDirectory, ffa, m_Context, Diagnostics2.Log, VisualGDB.Backend.RegularExpressionCollection.Instance.BuildMessages.CMake);
-            var newData = cz.TryLoadCachedCodeModel(null);
+            var generationOptions = new GenerationOptions(ProjectItemSettings.RedundantTargetMode, ProjectItemSettings.SortTargetsByName);
+            var loader = new CMakeReplyLoader(m_WorkDirectory, generationOptions, m_Context, Diagnostics2.Log, VisualGDB.Backend.RegularExpressionCollection.Instance.BuildMessages.CMake);
+            var newData = loader.TryLoadCachedCodeModel(null);
             // Keeps the previous code model when nothing could be read from the build directory,
             // so the tree stays populated while CMake runs.
             this.CurrentCodeModel = newData ?? CurrentCodeModel;
-            var bs = m_Context.GetSubsystem<EnvironmentService>(false) ?? throw new Exception("Failed to obtain CMake build subsystem");
-            var buildDirs = bs.CreateCommandContext(m_Context, ReportOptions.Summary | ReportOptions.Detailed);
+            var environment = m_Context.GetSubsystem<EnvironmentService>(false) ?? throw new Exception("Failed to obtain CMake build subsystem");
+            var buildDirs = environment.CreateCommandContext(m_Context, ReportOptions.Summary | ReportOptions.Detailed);
             bool isCygwin = m_Context.Toolchain?.Host == PathMode2.Cygwin;
             // Build directories are made absolute only for local non-Cygwin builds; remote and
             // Cygwin paths are not Windows paths and must stay as given.
@@ -829,14 +829,14 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
             // The cache shortcut applies only to a plain configuration switch without a debugger
             // port, and only when a code model was read from disk and the subclass accepts it; the
             // base CanReuseCache always refuses.
-            if ((b & ReloadMode.ReloadModeConfigurationChanged) != 0 && a == 0 && newData != null && CanReuseCache(newData, buildDirs, jd))
+            if ((mode & ReloadMode.ReloadModeConfigurationChanged) != 0 && debuggerPort == 0 && newData != null && CanReuseCache(newData, buildDirs, configuration))
             {
-                u1?.WriteLine("Cached code model is valid. Skipping reconfiguration...", false, null);
+                m_ConfigureLog?.WriteLine("Cached code model is valid. Skipping reconfiguration...", false, null);
                 UpdateState(new ProjectLoadState(NodeMode.Loaded, true));
                 return;
             }
 
-            StartCMake(b, a, cz, bs, buildDirs, isCygwin);
+            StartCMake(mode, debuggerPort, loader, environment, buildDirs, isCygwin);
 
         }
         catch (Exception ex)
@@ -846,39 +846,39 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
         }
     }
 
-    private void StartCMake(ReloadMode d, int e, CMakeReplyLoader c, EnvironmentService f, CMakeConfiguration b, bool a)
+    private void StartCMake(ReloadMode mode, int debuggerPort, CMakeReplyLoader loader, EnvironmentService environment, CMakeConfiguration configuration, bool isCygwin)
     {
-        OnBeforeBuild(b, u1);
+        OnBeforeBuild(configuration, m_ConfigureLog);
 
-        if (e == 0)
+        if (debuggerPort == 0)
             UpdateState(new ProjectLoadState(NodeMode.Loading, new Dravidor.GUI.WPF.Basics.BasicStatusMessage("Loading project structure...", -1d)));
         else
             UpdateState(new ProjectLoadState(NodeMode.Loading, (Dravidor.GUI.WPF.Basics.BasicStatusMessage)null));
 
-        if ((d & ReloadMode.ReloadModeClean) != 0)
+        if ((mode & ReloadMode.ReloadModeClean) != 0)
         {
-            u1?.WriteLine(string.Format("Deleting {0}...", (object)b.BuildDirectory), false, null);
-            m_Context.GetCommandRunner(m_Context.BuildHost, false).DeleteDirectoryNow(b.BuildDirectory);
-            m_Context.GetCommandRunner(m_Context.BuildHost, false).TryCreateDirectory(b.BuildDirectory);
-            if (b.ToolchainFile != null)
-                f.GenerateToolchainFile(m_Context, b.ToolchainFile, true);
+            m_ConfigureLog?.WriteLine(string.Format("Deleting {0}...", (object)configuration.BuildDirectory), false, null);
+            m_Context.GetCommandRunner(m_Context.BuildHost, false).DeleteDirectoryNow(configuration.BuildDirectory);
+            m_Context.GetCommandRunner(m_Context.BuildHost, false).TryCreateDirectory(configuration.BuildDirectory);
+            if (configuration.ToolchainFile != null)
+                environment.GenerateToolchainFile(m_Context, configuration.ToolchainFile, true);
         }
 
         // Seeds the CMake client options: only "-D" cache definitions are taken from the user's
         // CMake arguments (after variable expansion), then the build-directory extras are
-        // appended; a nonzero a enables the debugger port.
-        var ec = new CMakeServerClient.Options
+        // appended; a nonzero debuggerPort enables the debugger port.
+        var options = new CMakeServerClient.Options
         {
-            SourceDirectory = b.SourceDirectory,
-            BuildDirectory = b.BuildDirectory,
+            SourceDirectory = configuration.SourceDirectory,
+            BuildDirectory = configuration.BuildDirectory,
             CacheArguments = KeyValueSplitter.SplitArguments(m_Context.BuildEnv.ExpandVariables(CMakeSettings.CMakeCommand.Arguments))
-                .Where(s => s.StartsWith("-D")).Select(CMakeConfiguration.CMakeVariable.FromSingleString).Concat(b.Variables).Select(s => s.ToDefinition(false)).ToArray(),
+                .Where(s => s.StartsWith("-D")).Select(CMakeConfiguration.CMakeVariable.FromSingleString).Concat(configuration.Variables).Select(s => s.ToDefinition(false)).ToArray(),
             Generator = CMakeSettings.CMakeMakefileType ?? AppHost.ActionRunner.Settings.CMake.DefaultCMakeGenerator,
-            DebuggerPort = e
+            DebuggerPort = debuggerPort
         };
 
-        var vcr = f.CreateConfigureCommand(m_Context, b, true);
-        if (!m_Context.IsRemote && !a)
+        var vcr = environment.CreateConfigureCommand(m_Context, configuration, true);
+        if (!m_Context.IsRemote && !isCygwin)
             vcr.Command = CcacheOptions.GetCMakePath(CcacheOptions.CMakeLocatorFlag.None, CcacheOptions.LocateMode.Prompt);
 
         var fingerprint = new CMakeFileAPIFallbackKey
@@ -908,28 +908,28 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
 
         if (api == VisualGDBSettings.CMakeAPIType.FileAPI)
         {
-            if (e != 0)
-                vcr.AppendArguments("--debug-server-port=" + e);
+            if (debuggerPort != 0)
+                vcr.AppendArguments("--debug-server-port=" + debuggerPort);
             var dir = vcr.WorkingDirectory;
-            if (a)
+            if (isCygwin)
                 m_Context?.Toolchain?.PrepareCommand(vcr, CygwinShellMode.InteractiveBash);
 
-            m_Client = new CMakeClient2(new ToolLauncher(m_Context.GetCommandRunner(m_Context.BuildHost, false), vcr, dir), c, ConfigurationMutex, ec.DebuggerPort != 0, Diagnostics2.Log);
+            m_Client = new CMakeClient2(new ToolLauncher(m_Context.GetCommandRunner(m_Context.BuildHost, false), vcr, dir), loader, ConfigurationMutex, options.DebuggerPort != 0, Diagnostics2.Log);
         }
         else
         {
             ConnectionBase server;
             if (m_Context.IsRemote)
                 server = new RemoteCMakeServerSession(m_Context.GetCommandRunner(m_Context.BuildHost, false), vcr.Command, vcr.Environment);
-            else if (a)
+            else if (isCygwin)
                 server = new CygwinCMakeServerSession(m_Context.Toolchain.ToolchainDirectory, vcr.Command, vcr.Environment);
             else
                 server = new LocalCMakeServerSession(vcr.Command, vcr.Environment);
 
-            m_Client = new CMakeServerClient(server, ec, m_Context.IsRemote, c) { DisableAutomaticReload = !AppHost.ActionRunner.IsInteractive || !ProjectItemSettings.AutoRefreshProject };
+            m_Client = new CMakeServerClient(server, options, m_Context.IsRemote, loader) { DisableAutomaticReload = !AppHost.ActionRunner.IsInteractive || !ProjectItemSettings.AutoRefreshProject };
         }
 
-        m_Client.OutputReceived += (line, isError, action) => u1?.WriteLine(line, isError, action);
+        m_Client.OutputReceived += (line, isError, action) => m_ConfigureLog?.WriteLine(line, isError, action);
         m_Client.StatusChanged += (sender, args) => AppHost.BeginInvoke(() =>
         {
             if (!args.Finished && !string.IsNullOrEmpty(args.ProgressText))
@@ -938,7 +938,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
                 AppHost.ActionRunner.ActiveSession?.ReportProgress(null, 0, 0);
         });
         m_Client.ErrorOccurred += (sender, args) => ReportError(args.GetException());
-        c.ErrorRaised += (sender, args) =>
+        loader.ErrorRaised += (sender, args) =>
         {
             // A CMakeException failure means the file API never replied: the fingerprint is stored in memory
             // and on disk so the next Reconfigure picks server mode, then the reload is queued on
@@ -947,7 +947,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
             {
                 m_ServerModeFallbackKey = fingerprint;
                 BSPEngine.XmlTools.SaveObject(fingerprint, markerFile);
-                u1?.WriteLine("No reply via CMake file API. Restarting CMake in server mode...", false, null);
+                m_ConfigureLog?.WriteLine("No reply via CMake file API. Restarting CMake in server mode...", false, null);
                 AppHost.BeginInvoke(() => Reconfigure(ReloadMode.ReloadModeDefault, 0));
                 return;
             }
@@ -956,7 +956,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
             // applies to remote or Cygwin builds.
             if (args.IsCritical && !m_OldCMakeWarningShown)
             {
-                if ((m_Context?.IsRemote ?? false) | a)
+                if ((m_Context?.IsRemote ?? false) | isCygwin)
                 {
                     m_OldCMakeWarningShown = true;
                     AppHost.BeginInvoke(() =>
@@ -975,7 +975,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
                 {
                     // Only one retry: a reload already running with ReloadModeServer never
                     // restarts itself again, which prevents an endless restart loop.
-                    if ((d & ReloadMode.ReloadModeServer) == 0 && PrepareServerRestart())
+                    if ((mode & ReloadMode.ReloadModeServer) == 0 && PrepareServerRestart())
                         AppHost.BeginInvoke(() => Reconfigure(ReloadMode.ReloadModeServer, 0));
                     else
                     {
@@ -990,37 +990,37 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
                 }
             }).Start();
         };
-        c.CodeModelLoaded += OnCodeModelReceived;
+        loader.CodeModelLoaded += OnCodeModelReceived;
 
         m_Client.BeginQuery(null, false, null);
     }
 
-    protected virtual bool CanReuseCache(CodeModelResult a, CMakeConfiguration b, BuildConfigurationBase c)
+    protected virtual bool CanReuseCache(CodeModelResult model, CMakeConfiguration configuration, BuildConfigurationBase buildConfiguration)
         => false;
 
-    private void RefreshProjectContext(BuildConfigurationBase a)
+    private void RefreshProjectContext(BuildConfigurationBase configuration)
     {
-        if (a == null)
+        if (configuration == null)
             return;
 
         var info = new IDELevelProjectInfoForBuilding();
-        FillProjectInfo(info, a);
+        FillProjectInfo(info, configuration);
         m_Context?.Dispose();
         m_Context = CreateProjectContext(info);
     }
 
-    private PathSegments CreateProjectContext(IDELevelProjectInfoForBuilding a)
+    private PathSegments CreateProjectContext(IDELevelProjectInfoForBuilding info)
     {
-        u1?.Dispose();
-        u1 = CreateLogSink();
+        m_ConfigureLog?.Dispose();
+        m_ConfigureLog = CreateLogSink();
 
-        var ctx = new PathSegments(ProjectSettings, AppHost.ActionRunner.Connections, u1?.Output, PathSegments.ContextKind.Configuration, ContextFlags.ProjectLoad, a);
+        var ctx = new PathSegments(ProjectSettings, AppHost.ActionRunner.Connections, m_ConfigureLog?.Output, PathSegments.ContextKind.Configuration, ContextFlags.ProjectLoad, info);
         if (ProjectSettings.Build is BuildSubsystemSettingsWithToolchain w)
             if (w.Toolchain != null && w.ToolchainID.ID == null)
             {
                 w.ToolchainID = AppHost.FrameworkCatalog.Toolchains.RegisterToolchain(ctx.BuildHost, w.Toolchain, ctx.ToolchainType);
                 CommitSettingsChange();
-                ctx = new PathSegments(ProjectSettings, AppHost.ActionRunner.Connections, null, PathSegments.ContextKind.Configuration, ContextFlags.Default, a);
+                ctx = new PathSegments(ProjectSettings, AppHost.ActionRunner.Connections, null, PathSegments.ContextKind.Configuration, ContextFlags.Default, info);
             }
 
         if (ctx.Toolchain == null && ctx.ToolchainID.ID != null)
@@ -1039,7 +1039,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
     public BuildEnvironment2 CreateLogSink()
         => AppHost.ActionRunner.ActiveSession.OpenBuildLog(BuildLogSinkFactory.CreateBuildLogSink(AdvancedBuildLogSinkRequestType.Configure, ProjectSettings, ProjectFilePath));
 
-    protected virtual void OnBeforeStateApplied(PathSegments a, CMakeConfiguration c, NodeMode b) { }
+    protected virtual void OnBeforeStateApplied(PathSegments context, CMakeConfiguration configuration, NodeMode mode) { }
 
     bool UploadSourcesForServer()
     {
@@ -1048,11 +1048,11 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
         if (m_Context?.IsRemote != true)
             return false;
 
-        u1?.WriteLine("Uploading sources to the build machine to initialize CMake Server...", false, null);
+        m_ConfigureLog?.WriteLine("Uploading sources to the build machine to initialize CMake Server...", false, null);
 
-        var a = new IDELevelProjectInfoForBuilding();
-        FillProjectInfo(a, ActiveConfigurationInfo);
-        using var bu = new SourceUploadContext(ProjectSettings, AppHost.ActionRunner.Connections, a, u1?.Output);
+        var info = new IDELevelProjectInfoForBuilding();
+        FillProjectInfo(info, ActiveConfigurationInfo);
+        using var bu = new SourceUploadContext(ProjectSettings, AppHost.ActionRunner.Connections, info, m_ConfigureLog?.Output);
         bu.Uploader.UploadSources(false, out _);
         return true;
     }
@@ -1091,10 +1091,10 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
     public bool SupportsRemoteDebug()
         => false;
 
-    public void OnPathChanged(string a) { }
+    public void OnPathChanged(string path) { }
 
     /// <summary>
-    /// While loading is in progress, the request is only flagged in x; PrepareServerRestart later
+    /// While loading is in progress, the request is only flagged in m_ReloadPending; PrepareServerRestart later
     /// consumes the flag with Interlocked.Exchange, so a reload requested mid-load forces one
     /// restart instead of being lost.
     /// </summary>
@@ -1109,14 +1109,14 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
         Reconfigure(ReloadMode.ReloadModeDefault, 0);
     }
 
-    public override IDELevelProjectInfoForPropertyEditing GetPropertyEditingInfo(DeviceInfo a = null)
+    public override IDELevelProjectInfoForPropertyEditing GetPropertyEditingInfo(DeviceInfo requestedConfig = null)
     {
         var info = new IDELevelProjectInfoForPropertyEditing();
-        FillProjectInfo(info, a as BuildConfigurationBase ?? m_ActiveConfiguration);
+        FillProjectInfo(info, requestedConfig as BuildConfigurationBase ?? m_ActiveConfiguration);
         return info;
     }
 
-    public string MapLocalPathToRemote(string a)
+    public string MapLocalPathToRemote(string path)
     {
         var ctx = m_Context;
         if (ctx == null)
@@ -1124,15 +1124,15 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
 
         // The strict mapping is tried first; the lenient one is used only when the target is not
         // remote Unix.
-        string result = ctx.CurrentSourceDirMapping.LocalSourcePathToGDBSourcePath(a, ctx.BuildEnv, true);
+        string result = ctx.CurrentSourceDirMapping.LocalSourcePathToGDBSourcePath(path, ctx.BuildEnv, true);
         if (result != null)
             return result;
 
         if (ctx.CurrentSourceDirMapping.PathStyle != GDBPathStyle.RemoteUnix)
-            result = ctx.CurrentSourceDirMapping.LocalSourcePathToGDBSourcePath(a, ctx.BuildEnv, false);
+            result = ctx.CurrentSourceDirMapping.LocalSourcePathToGDBSourcePath(path, ctx.BuildEnv, false);
 
         if (result == null)
-            throw new Exception("Don't know how to map " + a + " to the path on the target system. Please select another location.");
+            throw new Exception("Don't know how to map " + path + " to the path on the target system. Please select another location.");
         return result;
     }
 
@@ -1145,22 +1145,22 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
         Reconfigure(ReloadMode.ReloadModeDefault, 0);
     }
 
-    private void ReportError(Exception a)
+    private void ReportError(Exception exception)
     {
-        if (u1 != null)
+        if (m_ConfigureLog != null)
         {
-            foreach (var line in a.ToString().Split('\n'))
-                u1?.WriteLine(line, true, null);
+            foreach (var line in exception.ToString().Split('\n'))
+                m_ConfigureLog?.WriteLine(line, true, null);
             return;
         }
 
-        m_Watcher?.WriteMessage(a.ToString());
+        m_Watcher?.WriteMessage(exception.ToString());
     }
 
-    private void UpdateState(ProjectLoadState? a = null)
+    private void UpdateState(ProjectLoadState? newState = null)
     {
-        if (a.HasValue)
-            LoadState = a.Value;
+        if (newState.HasValue)
+            LoadState = newState.Value;
 
         var state = LoadState.Mode;
         var model = CurrentCodeModel?.Model;
@@ -1238,13 +1238,13 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
         }
 
         if (state != NodeMode.Failed)
-            u1?.Complete();
+            m_ConfigureLog?.Complete();
 
         // The configure log sink lives only while loading; in any settled state it is disposed.
         if (state != NodeMode.Loading)
         {
-            u1?.Dispose();
-            u1 = null;
+            m_ConfigureLog?.Dispose();
+            m_ConfigureLog = null;
         }
     }
 
@@ -1254,12 +1254,12 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
     /// </summary>
     protected virtual bool IsTargetExcludedFromAmbiguity(ProjectModel2.ProjectTarget target) => false;
 
-    private void CheckForMacroDefinedTargets(IEnumerable<ProjectModel2.ProjectTarget> a)
+    private void CheckForMacroDefinedTargets(IEnumerable<ProjectModel2.ProjectTarget> targets)
     {
         int total = 0;
         int notEditable = 0;
         int unknown = 0;
-        foreach (var target in a.EnsureNotNull())
+        foreach (var target in targets.EnsureNotNull())
         {
             var type = target.RawModel?.type;
             if (type == null || IsTargetExcludedFromAmbiguity(target))
@@ -1286,17 +1286,17 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
             HighLevelTip = null;
     }
 
-    protected virtual CMakeTargetItem UpdateTargetModel(ProjectModel2 a, bool b, ProjectStateData c, CMakeConfiguration d)
+    protected virtual CMakeTargetItem UpdateTargetModel(ProjectModel2 model, bool failed, ProjectStateData renames, CMakeConfiguration configuration)
     {
-        if ((m_RootNode as ProjectItem2)?.UpdateFilter(a) != true)
+        if ((m_RootNode as ProjectItem2)?.UpdateFilter(model) != true)
         {
-            m_RootNode = new ProjectItem2(this, a);
+            m_RootNode = new ProjectItem2(this, model);
             OnRootNodeReplaced();
         }
 
         var root = m_RootNode as ProjectItem2;
-        if (root.IsFailed != b)
-            root.IsFailed = b;
+        if (root.IsFailed != failed)
+            root.IsFailed = failed;
 
         return FindStartupTarget();
     }
@@ -1314,9 +1314,9 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
         return startup;
     }
 
-    public void ShowSourceFile(BrowseSettings b, bool a = false)
+    public void ShowSourceFile(BrowseSettings file, bool force = false)
     {
-        QueryBuilder.Append(b.GetLocation(), a);
+        QueryBuilder.Append(file.GetLocation(), force);
     }
 
     public virtual void OnProjectLoaded()
@@ -1325,11 +1325,11 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
         CodeModelUpdater.Update(true);
     }
 
-    void IProjectSettingsSaver.SaveSettingsTo(string b, bool a)
+    void IProjectSettingsSaver.SaveSettingsTo(string fileName, bool updateSavedFileName)
     {
         m_ModeSettings.ProjectItemSettings = ProjectItemSettings;
         m_ModeSettings.TargetSpecificSettings = TargetSettings.Values.ToArray();
-        SaveSettingsAs(b, a);
+        SaveSettingsAs(fileName, updateSavedFileName);
     }
 
     /// <summary>
@@ -1339,22 +1339,22 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
     public override void SaveSettings()
         => ((IProjectSettingsSaver)this).SaveSettingsTo(ProjectSettings.SavedFileName, true);
 
-    protected override void SaveSettingsAs(string a, bool b)
+    protected override void SaveSettingsAs(string fileName, bool updateSavedFileName)
     {
         if (ProjectSettings.Build is CMakeBuildSubsystemSettings cmake)
             cmake.MainCMakeTarget = m_ModeSettings.StartupTarget;
-        base.SaveSettingsAs(a, b);
+        base.SaveSettingsAs(fileName, updateSavedFileName);
     }
 
     #region Debugging
 
-    public bool IsCMakeConfiguration(DeviceInfo a)
-        => a is BuildConfigurationBase;
+    public bool IsCMakeConfiguration(DeviceInfo configuration)
+        => configuration is BuildConfigurationBase;
 
     public BuildConfigurationBase ActiveConfigurationInfo => m_ActiveConfiguration;
 
-    public void SetConfiguration(DeviceInfo a, bool b)
-        => LaunchDebugSession(a, b, false, null);
+    public void SetConfiguration(DeviceInfo configuration, bool programOnly)
+        => LaunchDebugSession(configuration, programOnly, false, null);
 
     // 016 ConfigProvider's QueryDebugLaunch and DebugLaunch (true: without the debugger) reach the two above here.
     bool DebugLaunchProvider.IsConfigurationSupported(DeviceInfo cfg) => IsCMakeConfiguration(cfg);
@@ -1367,9 +1367,9 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
         return result;
     }
 
-    internal void LaunchDebugSession(DeviceInfo b, bool c, bool a, CMakeTargetItem d)
+    internal void LaunchDebugSession(DeviceInfo configuration, bool programOnly, bool withoutDebugging, CMakeTargetItem target)
     {
-        var jd = b as BuildConfigurationBase;
+        var buildConfiguration = configuration as BuildConfigurationBase;
 
         var settings = new VisualGDB.Backend.Subsystems.IDELevelProjectInfoForDebugging();
         if (base.SettingsChangePending)
@@ -1378,7 +1378,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
             base.SettingsChangePending = false;
         }
 
-        FillLaunchInfo(d, jd, settings);
+        FillLaunchInfo(target, buildConfiguration, settings);
 
         if (ProjectSettings.Debug is DirectDebugSubsystemSettingsBase dsssb)
         {
@@ -1420,7 +1420,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
 
         var flo = new GDBSessionLaunchOptions { MainSettingsFile = new ProjectSettingsFileInfo(ProjectSettings.SavedFileName), ProjectInfo = settings };
 
-        if (c)
+        if (programOnly)
         {
             DebugLaunchContext runner = null;
             // Runs the launcher on a worker thread; failures are shown on the UI thread, with the
@@ -1448,7 +1448,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
             }).Start();
         }
         else
-            AppHost.ActionRunner.ActiveSession.OpenGDBSession(flo, a);
+            AppHost.ActionRunner.ActiveSession.OpenGDBSession(flo, withoutDebugging);
 
     }
 
@@ -1457,8 +1457,8 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
     /// target's node (null: the project node, which debugs the startup target): each starts
     /// debugging the target with its setup.
     /// </summary>
-    public DynamicCommandItem[] CreateDebuggerSetups(CMakeTargetItem a)
-        => ProjectSettings?.DebuggerSetups.EnsureNotNull().Select(setup => (DynamicCommandItem)new DebuggerSetupCommand(this, a, setup)).ToArray();
+    public DynamicCommandItem[] CreateDebuggerSetups(CMakeTargetItem target)
+        => ProjectSettings?.DebuggerSetups.EnsureNotNull().Select(setup => (DynamicCommandItem)new DebuggerSetupCommand(this, target, setup)).ToArray();
 
     void StartDebuggerSetup(CMakeTargetItem target, AlternateDebuggerSetup setup)
     {
@@ -1497,14 +1497,14 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
     /// Whether a file of the tree can be copied into the project directory to be edited there
     /// (the copy of a BSP's or framework's file that an embedded project makes).
     /// </summary>
-    public virtual bool CanExecuteOperation(SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.FileNode a) => false;
+    public virtual bool CanExecuteOperation(SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.FileNode file) => false;
 
-    public virtual void ApplyOperation(SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.FileNode a)
+    public virtual void ApplyOperation(SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.FileNode file)
         => throw new NotSupportedException("Only the files of a BSP or framework can be copied into the project directory");
 
-    protected virtual void FillLaunchInfo(CMakeTargetItem c, BuildConfigurationBase a, IDELevelProjectInfoForDebugging b)
+    protected virtual void FillLaunchInfo(CMakeTargetItem target, BuildConfigurationBase configuration, IDELevelProjectInfoForDebugging info)
     {
-        var startup = c ?? m_StartupTarget;
+        var startup = target ?? m_StartupTarget;
         // Python launches without a startup target use the first target found.
         if (startup == null)
             if (((ProjectSettings.Debug as DirectDebugSubsystemSettingsBase)?.LaunchGDBSettings) is GDBLaunchParametersPython)
@@ -1513,18 +1513,18 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
         if (startup == null)
             throw new CMakeProjectException($"No startup target defined for CMake project. Please define a startup target by right-clicking on it.");
 
-        FillDebugInfo(b, a, startup);
+        FillDebugInfo(info, configuration, startup);
     }
 
     #endregion
 
-    public void OnDebugSessionStart(DeviceInfo a) { }
+    public void OnDebugSessionStart(DeviceInfo configuration) { }
 
-    protected static IEnumerable<CMakeTargetItem> EnumerateTargets(AnalysisResult a)
+    protected static IEnumerable<CMakeTargetItem> EnumerateTargets(AnalysisResult node)
     {
         // A CMakeTargetItem ends the descent unless it is an EspIdfMainItem, whose children may hold more
         // targets.
-        var target = a as CMakeTargetItem;
+        var target = node as CMakeTargetItem;
         if (target != null)
         {
             yield return target;
@@ -1532,7 +1532,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
                 yield break;
         }
 
-        foreach (var child in a.Children2.EnsureNotNull())
+        foreach (var child in node.Children2.EnsureNotNull())
             foreach (var t2 in EnumerateTargets(child))
                 yield return t2;
     }
@@ -1571,21 +1571,21 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
     /// </summary>
     public override AnalysisResult CurrentConfigurationNode => m_RootNode;
 
-    ProjectModel2.ProjectTarget CreateDebugOnlyTarget(ProjectModel2.CMakeConfig b, DebugOnlyTarget a)
+    ProjectModel2.ProjectTarget CreateDebugOnlyTarget(ProjectModel2.CMakeConfig project, DebugOnlyTarget debugTarget)
     {
-        if (string.IsNullOrEmpty(a?.Path))
+        if (string.IsNullOrEmpty(debugTarget?.Path))
             return null;
 
-        var bd = MeldeTia.Tools.DataExtensions.ReplaceIfNullOrEmpty(PathUtil2.ParentDirectory(a.Path), "/");
-        return new ProjectModel2.ProjectTarget(b, new Dravidor.ProjectSystems.CMake.Session.CMakeServerMessage.Reply.CMakeServerCodeModel.Target { buildDirectory = bd, sourceDirectory = bd, type = "EXECUTABLE", name = Path.GetFileName(a.Path), fullName = Path.GetFileName(a.Path), artifacts = new[] { a.Path } }) { DebugTarget = a, OutputPath = a.Path };
+        var bd = MeldeTia.Tools.DataExtensions.ReplaceIfNullOrEmpty(PathUtil2.ParentDirectory(debugTarget.Path), "/");
+        return new ProjectModel2.ProjectTarget(project, new Dravidor.ProjectSystems.CMake.Session.CMakeServerMessage.Reply.CMakeServerCodeModel.Target { buildDirectory = bd, sourceDirectory = bd, type = "EXECUTABLE", name = Path.GetFileName(debugTarget.Path), fullName = Path.GetFileName(debugTarget.Path), artifacts = new[] { debugTarget.Path } }) { DebugTarget = debugTarget, OutputPath = debugTarget.Path };
     }
 
     #endregion
 
     #endregion
 
-    public ILineSink GetProjectWatcher(bool a = true)
-        => AppHost.ActionRunner.ActiveSession?.CreateOutputSink(NodeExpansionMode.Collapsed, a);
+    public ILineSink GetProjectWatcher(bool activate = true)
+        => AppHost.ActionRunner.ActiveSession?.CreateOutputSink(NodeExpansionMode.Collapsed, activate);
     public override DeviceInfo ActiveConfiguration => m_ActiveConfiguration;
     public bool IsRemoteBuild => m_Context?.NeedsDeployment == true;
     public RemoteHostSettings RemoteHost => m_Context.BuildHost;
@@ -1633,89 +1633,89 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
         return new ProjectConfiguration(this.ProjectSettings, null, GetPropertyEditingInfo(null), false, null, ContextFlags.Default);
     }
 
-    public virtual string MatchesTarget(ProjectModel2.ProjectTarget a, string c, bool b)
+    public virtual string MatchesTarget(ProjectModel2.ProjectTarget target, string relativePath, bool useSourceDirectory)
     {
-        if (!c.IsNullOrEmpty())
-            return a.SourceDirectory + "/" + c;
-        if (!b)
-            return a.SourceDirectory;
+        if (!relativePath.IsNullOrEmpty())
+            return target.SourceDirectory + "/" + relativePath;
+        if (!useSourceDirectory)
+            return target.SourceDirectory;
         try
         {
-            var unique = a.SourceFilePaths.Select(x => PathUtil2.ParentDirectory(x.Path)).Distinct().ToArray();
+            var unique = target.SourceFilePaths.Select(x => PathUtil2.ParentDirectory(x.Path)).Distinct().ToArray();
             if (unique.Length == 1)
-                return PathUtil2.Combine(a.SourceDirectory, unique[0]);
+                return PathUtil2.Combine(target.SourceDirectory, unique[0]);
             if (unique.Length > 1)
             {
                 // A common prefix is taken from the shortest directory when every other directory
                 // starts with it. Example: "src" and "src/x" give "src"; "src" and "lib" give no
-                // shared prefix, so the group path stays a.SourceDirectory.
+                // shared prefix, so the group path stays target.SourceDirectory.
                 var shortestFirst = unique.OrderBy(s => s.Length).ToArray();
                 if (shortestFirst.Skip(1).FirstOrDefault(s => !s.StartsWith(shortestFirst[0])) == null)
-                    return PathUtil2.Combine(a.SourceDirectory, shortestFirst[0]);
+                    return PathUtil2.Combine(target.SourceDirectory, shortestFirst[0]);
             }
         }
         catch
         {
         }
-        return a.SourceDirectory;
+        return target.SourceDirectory;
     }
 
     #endregion
 
     #region High-level bookkeeping
 
-    public override bool TryGetVirtualFolder(BuildTarget c, out VirtualSourceFolder b, bool a = false)
+    public override bool TryGetVirtualFolder(BuildTarget buildTarget, out VirtualSourceFolder folder, bool create = false)
     {
-        if (c is ProjectModel2.ProjectTarget target)
+        if (buildTarget is ProjectModel2.ProjectTarget target)
         {
             // Per-target settings are keyed by target name, with "" for unnamed targets; a missing
-            // entry is created only when a is true.
+            // entry is created only when create is true.
             if (TargetSettings.TryGetValue(CMakeTargetItem.GetTargetNameOrEmpty(target) ?? "", out var ts))
             {
-                b = ts.RootVirtualSourceFolder;
-                if (b == null && a)
-                    b = ts.RootVirtualSourceFolder = new VirtualSourceFolder();
+                folder = ts.RootVirtualSourceFolder;
+                if (folder == null && create)
+                    folder = ts.RootVirtualSourceFolder = new VirtualSourceFolder();
             }
             else
             {
-                if (a)
-                    TargetSettings[CMakeTargetItem.GetTargetNameOrEmpty(target)] = new CMakeBuildSubsystemSettings.CMakeTargetSpecificSettings { RootVirtualSourceFolder = (b = new VirtualSourceFolder()), TargetID = CMakeTargetItem.GetTargetNameOrEmpty(target) };
+                if (create)
+                    TargetSettings[CMakeTargetItem.GetTargetNameOrEmpty(target)] = new CMakeBuildSubsystemSettings.CMakeTargetSpecificSettings { RootVirtualSourceFolder = (folder = new VirtualSourceFolder()), TargetID = CMakeTargetItem.GetTargetNameOrEmpty(target) };
                 else
-                    b = null;
+                    folder = null;
             }
 
             return true;
         }
 
-        return base.TryGetVirtualFolder(c, out b, a);
+        return base.TryGetVirtualFolder(buildTarget, out folder, create);
     }
 
-    public override string GetItemDisplayName(object a)
+    public override string GetItemDisplayName(object item)
     {
-        if (a is SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.FileNode x)
+        if (item is SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.FileNode x)
             return x.DisplayName;
-        return base.GetItemDisplayName(a);
+        return base.GetItemDisplayName(item);
     }
 
-    public LanguageServiceInterfaces.ISymbolFindResultsNode CreateSymbolFindResult(Dravidor.PropertyEngine.TargetBacktraceEntry a)
+    public LanguageServiceInterfaces.ISymbolFindResultsNode CreateSymbolFindResult(Dravidor.PropertyEngine.TargetBacktraceEntry entry)
     {
-        var p = GetBrowseSettings(a.RawFilePath);
+        var p = GetBrowseSettings(entry.RawFilePath);
         var path = p.GetLocation();
         if (!path.HasPath)
             throw new Exception("Backtrace entry contains no path");
         var lines = (QueryBuilder.GetOpenDocument(path)?.Lines ?? QueryBuilder.GetParseContext(path, false)?.Lines) ?? throw new Exception($"Failed to open {path}");
-        var text = lines.TryGet(a.ZeroBasedLineNumber) ?? throw new Exception($"No line {a.LineNumber} in {path}");
+        var text = lines.TryGet(entry.ZeroBasedLineNumber) ?? throw new Exception($"No line {entry.LineNumber} in {path}");
 
-        return new SymbolFindResultNode(a, p, text);
+        return new SymbolFindResultNode(entry, p, text);
     }
 
     /// <summary>
     /// Shows where the target is defined: each statement of its backtrace (the line of the CMake
     /// file that made it, and the calls that led there) in the symbol results window.
     /// </summary>
-    public void ShowTargetBacktrace(ProjectModel2.ProjectTarget a)
+    public void ShowTargetBacktrace(ProjectModel2.ProjectTarget target)
     {
-        AppHost.ActionRunner.ActiveSession?.PresentSymbolResults(new CMakeBacktraceProvider(a?.BacktraceEntries ?? new Dravidor.PropertyEngine.TargetBacktraceEntry[0], this));
+        AppHost.ActionRunner.ActiveSession?.PresentSymbolResults(new CMakeBacktraceProvider(target?.BacktraceEntries ?? new Dravidor.PropertyEngine.TargetBacktraceEntry[0], this));
     }
 
     #region Command-line arguments
@@ -1733,7 +1733,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
         return argsStr;
     }
 
-    public bool TrySetProgramArguments(string a, out string b)
+    public bool TrySetProgramArguments(string arguments, out string oldArguments)
     {
         var dp = this.ProjectSettings?.Debug is DirectDebugSubsystemSettingsBase d && d.LaunchGDBSettings is GDBLaunchParametersNewInstance debugParams ? debugParams : null;
         if (dp?.ProgramArguments == "$(SelectedCMakeTargetArgs)")
@@ -1742,11 +1742,11 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
             if (startSelectedTarget != null)
             {
                 var ts = TargetSettings.GetOrDefault(startSelectedTarget);
-                b = ts.Debug.Arguments;
-                ts.Debug.Arguments = a;
+                oldArguments = ts.Debug.Arguments;
+                ts.Debug.Arguments = arguments;
                 TargetSettings[startSelectedTarget] = ts;
 
-                this.m_StartupTarget?.DebugSettingsObject?.UpdateDebugArgs(a);
+                this.m_StartupTarget?.DebugSettingsObject?.UpdateDebugArgs(arguments);
                 SaveSettings();
                 return true;
             }
@@ -1754,13 +1754,13 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
 
         if (dp != null)
         {
-            b = dp.ProgramArguments;
-            dp.ProgramArguments = a;
+            oldArguments = dp.ProgramArguments;
+            dp.ProgramArguments = arguments;
             SaveSettings();
             return true;
         }
 
-        b = null;
+        oldArguments = null;
         return false;
 
     }
@@ -1769,16 +1769,16 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
 
     #region Bookkeeping for target configuration tracking
 
-    static void CollectPlatformsAndConfigurations(IEnumerable<DeviceInfo> c, out HashSet<string> a, out HashSet<string> b)
+    static void CollectPlatformsAndConfigurations(IEnumerable<DeviceInfo> configurations, out HashSet<string> platforms, out HashSet<string> configurationNames)
     {
-        a = new HashSet<string>();
-        b = new HashSet<string>();
-        foreach (var bp in c)
+        platforms = new HashSet<string>();
+        configurationNames = new HashSet<string>();
+        foreach (var bp in configurations)
         {
             if (bp.ImplicitConfigurationName != null)
-                b.Add(bp.ImplicitConfigurationName);
+                configurationNames.Add(bp.ImplicitConfigurationName);
             if (bp.ImplicitPlatformName != null)
-                a.Add(bp.ImplicitPlatformName);
+                platforms.Add(bp.ImplicitPlatformName);
         }
     }
 
@@ -1786,12 +1786,12 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
     {
         var rci = new RuntimeConfigurationSet(configurationSource, DefaultConfigurations, new[] { DefaultConfigurationName });
 
-        var newCfg = ShowConfigurationDialog(rci, out var f);
+        var newCfg = ShowConfigurationDialog(rci, out var changed);
 
-        if (f)
+        if (changed)
             ApplySolutionChanges(newCfg);
 
-        return f;
+        return changed;
     }
 
     /// <summary>
@@ -1799,10 +1799,10 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
     /// or empty: the default set), saves them, and offers to add and remove the solution's
     /// configurations and platforms to match.
     /// </summary>
-    public void ApplySolutionChanges(List<VisualGDBConfiguration> a)
+    public void ApplySolutionChanges(List<VisualGDBConfiguration> configurations)
     {
         CollectPlatformsAndConfigurations(configurationSource.Configurations, out var initialPlatforms, out var initialConfigurations);
-        UpdateConfigurations(a);
+        UpdateConfigurations(configurations);
 
         CollectPlatformsAndConfigurations(configurationSource.Configurations, out var newPlatforms, out var newConfigs);
 
@@ -1831,21 +1831,21 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
     /// Stores the project's configurations and saves the project (the solution's configurations
     /// are left as they are).
     /// </summary>
-    protected void UpdateConfigurations(List<VisualGDBConfiguration> a)
+    protected void UpdateConfigurations(List<VisualGDBConfiguration> configurations)
     {
         // An empty list from the manager is stored as null, which makes CreateConfigurations
         // fall back to the default set.
-        if (a.IsNullOrEmpty())
+        if (configurations.IsNullOrEmpty())
             ProjectSettings.Configurations = null;
         else
-            ProjectSettings.Configurations = a;
+            ProjectSettings.Configurations = configurations;
 
         m_Configurations.Update(CreateConfigurations());
         SaveSettings();
     }
 
-    protected virtual List<VisualGDBConfiguration> ShowConfigurationDialog(RuntimeConfigurationSet a, out bool b)
-        => VisualGDB.GUI.Portable.AdvancedConfigurationManagerDialog.Run(this, a, out b);
+    protected virtual List<VisualGDBConfiguration> ShowConfigurationDialog(RuntimeConfigurationSet runtimeConfigurations, out bool changed)
+        => VisualGDB.GUI.Portable.AdvancedConfigurationManagerDialog.Run(this, runtimeConfigurations, out changed);
 
     #endregion
 
@@ -1918,9 +1918,9 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
             QueryBuilder.Append(this.GetBrowseSettings(path).GetLocation(), false);
     }
 
-    protected virtual bool IsBuildableTarget(ProjectModel2.ProjectTarget a)
+    protected virtual bool IsBuildableTarget(ProjectModel2.ProjectTarget target)
     {
-        if (a?.RawModel.type == "UTILITY")
+        if (target?.RawModel.type == "UTILITY")
             return false;
         return true;
     }
@@ -2121,19 +2121,19 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
         }
     }
 
-    protected virtual void OnCodeModelPreview(CodeModelResult a)
+    protected virtual void OnCodeModelPreview(CodeModelResult result)
     {
 
     }
 
-    void OnCodeModelReceived(object b, CodeModelResult a)
+    void OnCodeModelReceived(object sender, CodeModelResult result)
     {
-        OnCodeModelPreview(a);
+        OnCodeModelPreview(result);
         try
         {
             // Header discovery runs on the delivering thread before the UI update is queued, so
             // the model assigned below already holds discovered headers.
-            DiscoverHeaders(a?.Model);
+            DiscoverHeaders(result?.Model);
         }
         catch (Exception ex)
         {
@@ -2146,15 +2146,15 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
               {
                   // Results from a client replaced by a later Reconfigure are dropped: the sender
                   // must still be the current m_Client.
-                  if (b != m_Client?.ErrorSink)
+                  if (sender != m_Client?.ErrorSink)
                       return;
                   // A model that carries an error object still updates the tree but marks the
                   // project failed.
-                  if (a.Model?.LoadError != null)
+                  if (result.Model?.LoadError != null)
                       LoadState = new ProjectLoadState(NodeMode.Failed, true);
                   else
                       LoadState = new ProjectLoadState(NodeMode.Loaded, true);
-                  this.CurrentCodeModel = a;
+                  this.CurrentCodeModel = result;
                   EditManager.StopRefresh();
                   UpdateState();
               }
@@ -2182,13 +2182,13 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
         ScheduleReload(false);
     }
 
-    private bool IsStartupTarget(CMakeTargetItem a)
-        => CMakeTargetItem.GetTargetName(a.Target) == m_ModeSettings.StartupTarget;
+    private bool IsStartupTarget(CMakeTargetItem target)
+        => CMakeTargetItem.GetTargetName(target.Target) == m_ModeSettings.StartupTarget;
 
-    private BuildConfigurationBase CreateDefaultConfiguration(string a)
-        => new BuildConfigurationBase(this, a, null);
+    private BuildConfigurationBase CreateDefaultConfiguration(string name)
+        => new BuildConfigurationBase(this, name, null);
 
-    private bool ReconfigureForMissingMakefile(PathSegments a)
+    private bool ReconfigureForMissingMakefile(PathSegments context)
     {
         var server = this.m_Client;
         // Reconfigures only when the project is not failed and a client that supports it exists;
@@ -2200,17 +2200,17 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
         {
             if (action != null)
             {
-                a.ReportCommand(line, ZalmeZa.Building.OutputLineType.Info, action);
+                context.ReportCommand(line, ZalmeZa.Building.OutputLineType.Info, action);
                 return;
             }
-            a.ReportLine(line, isError ? ZalmeZa.Building.OutputLineType.RawStderr : ZalmeZa.Building.OutputLineType.Raw);
+            context.ReportLine(line, isError ? ZalmeZa.Building.OutputLineType.RawStderr : ZalmeZa.Building.OutputLineType.Raw);
         };
 
         try
         {
             server.OutputReceived += forwarder;
-            a.ReportLine("Reconfiguring project due to missing Makefile...", ZalmeZa.Building.OutputLineType.Raw);
-            server.BeginQuery(a.StopEvent, true, null);
+            context.ReportLine("Reconfiguring project due to missing Makefile...", ZalmeZa.Building.OutputLineType.Raw);
+            server.BeginQuery(context.StopEvent, true, null);
         }
         finally
         {
@@ -2234,9 +2234,9 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
 
     #endregion
 
-    public void UploadChangedFile(CMakeFileItem a)
+    public void UploadChangedFile(CMakeFileItem file)
     {
-        var ch = a.Path2;
+        var ch = file.Path2;
         try
         {
             if (m_Context?.IsRemote == true && this.RemoteFileSystem == null)
@@ -2274,20 +2274,20 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
         }
     }
 
-    public DiscoveredHeaderDirectoryAddContext[] GetSupportedAddContexts(string a)
+    public DiscoveredHeaderDirectoryAddContext[] GetSupportedAddContexts(string referringFile)
     {
         var targets = new List<object>();
         object selected = null;
-        if (a != null)
+        if (referringFile != null)
         {
             foreach (var target in TargetNodes)
             {
                 targets.Add(target);
                 foreach (var src in target.Target.SourceFilePaths)
                 {
-                    if (this.GetBrowseSettings(src.FullPath).LocalPath?.ToLower() == a.ToLower())
+                    if (this.GetBrowseSettings(src.FullPath).LocalPath?.ToLower() == referringFile.ToLower())
                     {
-                        Diagnostics2.Log.Info("Found " + a + " in the source file list for " + target.TargetName + ".");
+                        Diagnostics2.Log.Info("Found " + referringFile + " in the source file list for " + target.TargetName + ".");
                         selected = target;
                         break;
                     }
@@ -2306,68 +2306,68 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
         };
     }
 
-    public void AddIncludeDirectories(IEnumerable<AutoDiscoveredDirectory> a, DiscoveredHeaderDirectoryAddContext b)
+    public void AddIncludeDirectories(IEnumerable<AutoDiscoveredDirectory> directories, DiscoveredHeaderDirectoryAddContext context)
     {
-        var target = (b as DiscoveredHeaderDirectoryAddContext.SpecificTarget)?.SelectedTarget as CMakeTargetItem;
+        var target = (context as DiscoveredHeaderDirectoryAddContext.SpecificTarget)?.SelectedTarget as CMakeTargetItem;
         if (target == null)
             throw new Exception("Cannot add CMake include directory without a known target");
         // Include directories are added through the edit manager for the selected target's CMake
         // file.
-        EditManager.AddIncludeDirectories(target.Target, this.m_SourceDirectory, a);
+        EditManager.AddIncludeDirectories(target.Target, this.m_SourceDirectory, directories);
     }
 
-    public override string[] GetFilesWithExtension(string a)
+    public override string[] GetFilesWithExtension(string extension)
     {
         var baseDir = Path.GetDirectoryName(ProjectFilePath);
         return m_ModeSettings.ExtraFiles.EnsureNotNull()
-            .Where(f => f.EndsWith(a, StringComparison.InvariantCultureIgnoreCase))
+            .Where(f => f.EndsWith(extension, StringComparison.InvariantCultureIgnoreCase))
             .Select(f => Path.Combine(baseDir, f))
             .ToArray();
     }
 
-    public NodeResult RenameSourceFile(SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.FileNode a, string b)
+    public NodeResult RenameSourceFile(SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.FileNode file, string newName)
     {
         NodeResult result;
-        if (a.Owner is ItemFolder folder)
-            result = folder.RenameItem(a.SourcePath, b);
-        else if (a.Owner is ProjectModel2.ProjectTarget target)
-            result = EditManager.RenameSourceFile(target, a, b);
+        if (file.Owner is ItemFolder folder)
+            result = folder.RenameItem(file.SourcePath, newName);
+        else if (file.Owner is ProjectModel2.ProjectTarget target)
+            result = EditManager.RenameSourceFile(target, file, newName);
         else
-            throw new NotSupportedException("Don't know how to rename a source file from " + a.Owner?.ToString());
+            throw new NotSupportedException("Don't know how to rename a source file from " + file.Owner?.ToString());
         return result;
     }
 
-    public bool SourceFileExists(BrowseSettings a)
+    public bool SourceFileExists(BrowseSettings file)
     {
-        if (!a.IsRemote || RemoteFileSystem == null)
-            return File.Exists(a.LocalPath);
-        return RemoteFileSystem.FileExists(a.Path);
+        if (!file.IsRemote || RemoteFileSystem == null)
+            return File.Exists(file.LocalPath);
+        return RemoteFileSystem.FileExists(file.Path);
     }
 
-    public NodeResult DeleteSourceFile(SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.FileNode a)
+    public NodeResult DeleteSourceFile(SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.FileNode file)
     {
         NodeResult result = default;
-        if (a.Owner is ItemFolder folder)
-            folder.RemoveItem(a.SourcePath);
-        else if (a.Owner is ProjectModel2.ProjectTarget target)
-            result = EditManager.RenameSourceFile(target, a, null);
+        if (file.Owner is ItemFolder folder)
+            folder.RemoveItem(file.SourcePath);
+        else if (file.Owner is ProjectModel2.ProjectTarget target)
+            result = EditManager.RenameSourceFile(target, file, null);
         else
-            throw new NotSupportedException("Don't know how to delete a source file from " + a.Owner?.ToString());
+            throw new NotSupportedException("Don't know how to delete a source file from " + file.Owner?.ToString());
         return result;
     }
 
-    public void BuildTarget(ProjectModel2.ProjectTarget b, VirtualProjectBuildType c, bool d = false, bool a = false)
+    public void BuildTarget(ProjectModel2.ProjectTarget target, VirtualProjectBuildType type, bool install = false, bool disconnectRawTerminal = false)
     {
-        var request = new CMakeBuildRequest { Target = b };
-        ((EntryBase)request).m_Type = (ZalmeZa.Building.VirtualProjectBuildType)c;
-        request.Install = d;
-        request.DisconnectRawTerminal = a;
+        var request = new CMakeBuildRequest { Target = target };
+        ((EntryBase)request).m_Type = (ZalmeZa.Building.VirtualProjectBuildType)type;
+        request.Install = install;
+        request.DisconnectRawTerminal = disconnectRawTerminal;
         ((EntryBase)request).OnlyNeedImportedPaths = true;
         RebuildProjectAsync(request);
     }
 
-    public virtual bool HasItemTarget(SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.FileNode a)
-        => a.Owner != null;
+    public virtual bool HasItemTarget(SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.FileNode file)
+        => file.Owner != null;
 
 
     #endregion
