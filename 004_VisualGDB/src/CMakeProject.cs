@@ -165,10 +165,10 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
             path = m_Context.CurrentSourceDirMapping.LocalSourcePathToGDBSourcePath(path, m_Context.BuildEnv, false);
 
         var request = new CMakeBuildRequest();
-        ((EntryBase)request).m_Type = ZalmeZa.Building.VirtualProjectBuildType.Build;
+        request.m_Type = ZalmeZa.Building.VirtualProjectBuildType.Build;
         request.SourceFile = path;
         request.SingleFileMode = mode;
-        ((EntryBase)request).OnlyNeedImportedPaths = true;
+        request.OnlyNeedImportedPaths = true;
         RebuildProjectAsync(request);
     }
 
@@ -857,7 +857,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
 
         if ((mode & ReloadMode.ReloadModeClean) != 0)
         {
-            m_ConfigureLog?.WriteLine(string.Format("Deleting {0}...", (object)configuration.BuildDirectory), false, null);
+            m_ConfigureLog?.WriteLine(string.Format("Deleting {0}...", configuration.BuildDirectory), false, null);
             m_Context.GetCommandRunner(m_Context.BuildHost, false).DeleteDirectoryNow(configuration.BuildDirectory);
             m_Context.GetCommandRunner(m_Context.BuildHost, false).TryCreateDirectory(configuration.BuildDirectory);
             if (configuration.ToolchainFile != null)
@@ -2359,10 +2359,10 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
     public void BuildTarget(ProjectModel2.ProjectTarget target, VirtualProjectBuildType type, bool install = false, bool disconnectRawTerminal = false)
     {
         var request = new CMakeBuildRequest { Target = target };
-        ((EntryBase)request).m_Type = (ZalmeZa.Building.VirtualProjectBuildType)type;
+        request.m_Type = (ZalmeZa.Building.VirtualProjectBuildType)type;
         request.Install = install;
         request.DisconnectRawTerminal = disconnectRawTerminal;
-        ((EntryBase)request).OnlyNeedImportedPaths = true;
+        request.OnlyNeedImportedPaths = true;
         RebuildProjectAsync(request);
     }
 
