@@ -66,9 +66,9 @@ public class LiveVariablesViewerTests : IClassFixture<XDisplayFixture>
             // Left edge: time 0; right edge: time 2000.
             Mouse(viewer, "OnMouseDown", MouseButtons.Left, 0);
             Mouse(viewer, "OnMouseMove", MouseButtons.None, 399);
-            Assert.False(viewer.LiveMarker.e);
-            Assert.Equal("v\nΔt=2000 msec\nΔY=6\nrate=3.00/sec\nmax = 7", viewer.LiveMarker.c1);
-            Assert.True(viewer.RangeBand.x);
+            Assert.False(viewer.LiveMarker.Hidden);
+            Assert.Equal("v\nΔt=2000 msec\nΔY=6\nrate=3.00/sec\nmax = 7", viewer.LiveMarker.Text);
+            Assert.True(viewer.RangeBand.Visible);
             Assert.Equal(new[] { 0.0, 2000.0 }, new[] { viewer.RangeBand.Left, viewer.RangeBand.Right });
 
             viewer.SetSelection(500, 1500);

@@ -24,19 +24,19 @@ public class GraphView : Control
 	/// </summary>
 	public class GraphHandle
 	{
-		public readonly Series c1;
+		public readonly Series Series;
 		public readonly Color Color;
 		public readonly int LineWidth;
-		public readonly string c_2;
+		public readonly string Name;
 		public object Tag;
 		internal readonly LiveWatch2 Hover;
 
 		public GraphHandle(Series series, Color color, int lineWidth, string name)
 		{
-			c1 = series;
+			Series = series;
 			Color = color;
 			LineWidth = lineWidth;
-			c_2 = name;
+			Name = name;
 			Hover = new LiveWatch2(this);
 		}
 
@@ -44,9 +44,9 @@ public class GraphView : Control
 		/// Finds the last sample at or before x (the first one when x is before all of them); -1
 		/// when the series is empty.
 		/// </summary>
-		public void i1(double x, out int index)
+		public void FindSample(double x, out int index)
 		{
-			var samples = c1.Samples;
+			var samples = Series.Samples;
 			index = samples.Count == 0 ? -1 : 0;
 			for (int i = 0; i < samples.Count && samples[i].X <= x; i++)
 				index = i;
@@ -54,24 +54,24 @@ public class GraphView : Control
 	}
 
 	/// <summary>
-	/// The text marker that follows the cursor: hidden while e is set, otherwise c1 is drawn at the
-	/// data point (m1, s) with text color k, border i and fill g1.
+	/// The text marker that follows the cursor: hidden while Hidden is set, otherwise Text is drawn at
+	/// the data point (X, Y) with TextColor, BorderColor and FillColor.
 	/// </summary>
 	public class LiveOverlay
 	{
-		public Color k = Color.Black, i = Color.Black, g1 = Color.White;
-		public bool e = true;
-		public string c1;
-		public double m1, s;
+		public Color TextColor = Color.Black, BorderColor = Color.Black, FillColor = Color.White;
+		public bool Hidden = true;
+		public string Text;
+		public double X, Y;
 	}
 
 	/// <summary>
-	/// A shaded X range, drawn while x is set.
+	/// A shaded X range, drawn while Visible is set.
 	/// </summary>
 	public class BoundsMarker
 	{
 		public double Left, Right;
-		public bool x;
+		public bool Visible;
 	}
 
 	public class GridLineDefinition
@@ -110,7 +110,7 @@ public class GraphView : Control
 
 	public event ValueFormatter FormatXValue, FormatYValue;
 	public event EventHandler<GridLineComputation> ComputeGridLines;
-	public event ViewerMouseEventHandler r1, u1, j1;
+	public event ViewerMouseEventHandler ViewerMouseDown, ViewerMouseUp, ViewerMouseMove;
 
 	public GraphView()
 	{
@@ -155,16 +155,16 @@ public class GraphView : Control
 		UpdateScaling();
 	}
 
-	public LiveOverlay x1()
+	public LiveOverlay AddLiveOverlay()
 	{
 		var overlay = new LiveOverlay();
 		_Overlays.Add(overlay);
 		return overlay;
 	}
 
-	public BoundsMarker p1(double left, double right, bool visible)
+	public BoundsMarker AddBoundsMarker(double left, double right, bool visible)
 	{
-		var marker = new BoundsMarker { Left = left, Right = right, x = visible };
+		var marker = new BoundsMarker { Left = left, Right = right, Visible = visible };
 		_Markers.Add(marker);
 		return marker;
 	}
@@ -177,7 +177,7 @@ public class GraphView : Control
 	{
 		get
 		{
-			var samples = _Graphs.SelectMany(g => g.c1.Samples).ToList();
+			var samples = _Graphs.SelectMany(g => g.Series.Samples).ToList();
 			if (samples.Count == 0)
 				return new ViewBounds(0, 1, 0, 1);
 			double left = samples.Min(p => p.X), right = samples.Max(p => p.X);
@@ -206,10 +206,10 @@ public class GraphView : Control
 			var normal = NormalTransformedBounds;
 			if (!_ForceCustomBounds)
 				return normal;
-			double left = double.IsNaN(_ForcedLeft) ? normal.b : _ForcedLeft;
-			double right = double.IsNaN(_ForcedRight) ? normal.h : _ForcedRight;
-			double min = double.IsNaN(_ForcedMin) ? normal.p : _ForcedMin;
-			double max = double.IsNaN(_ForcedMax) ? normal.e : _ForcedMax;
+			double left = double.IsNaN(_ForcedLeft) ? normal.Left : _ForcedLeft;
+			double right = double.IsNaN(_ForcedRight) ? normal.Right : _ForcedRight;
+			double min = double.IsNaN(_ForcedMin) ? normal.Min : _ForcedMin;
+			double max = double.IsNaN(_ForcedMax) ? normal.Max : _ForcedMax;
 			if (right <= left)
 				right = left + 1;
 			if (max <= min)
@@ -235,11 +235,11 @@ public class GraphView : Control
 	{
 		var bounds = TransformedBounds;
 		var plot = PlotArea;
-		var args = new GridLineComputation { MinValue = bounds.p, MaxValue = bounds.e, GraphAreaSizeInPixels = plot.Height };
+		var args = new GridLineComputation { MinValue = bounds.Min, MaxValue = bounds.Max, GraphAreaSizeInPixels = plot.Height };
 		ComputeGridLines?.Invoke(this, args);
 		if (args.MaxValue <= args.MinValue)
 			args.MaxValue = args.MinValue + 1;
-		_DrawnBounds = new ViewBounds(bounds.b, bounds.h, args.MinValue, args.MaxValue);
+		_DrawnBounds = new ViewBounds(bounds.Left, bounds.Right, args.MinValue, args.MaxValue);
 		if (args.GridLines != null)
 			_GridLines = args.GridLines;
 		else
@@ -259,15 +259,15 @@ public class GraphView : Control
 		}
 	}
 
-	int MapX(double x) => PlotArea.Left + (int)((x - _DrawnBounds.b) / _DrawnBounds.k * PlotArea.Width);
-	int MapY(double y) => PlotArea.Bottom - (int)((y - _DrawnBounds.p) / (_DrawnBounds.e - _DrawnBounds.p) * PlotArea.Height);
+	int MapX(double x) => PlotArea.Left + (int)((x - _DrawnBounds.Left) / _DrawnBounds.Width * PlotArea.Width);
+	int MapY(double y) => PlotArea.Bottom - (int)((y - _DrawnBounds.Min) / (_DrawnBounds.Max - _DrawnBounds.Min) * PlotArea.Height);
 
 	public double UnmapX(int x, bool clamp)
 	{
 		var plot = PlotArea;
 		if (clamp)
 			x = Math.Max(plot.Left, Math.Min(plot.Right, x));
-		return _DrawnBounds.b + (double)(x - plot.Left) / plot.Width * _DrawnBounds.k;
+		return _DrawnBounds.Left + (double)(x - plot.Left) / plot.Width * _DrawnBounds.Width;
 	}
 
 	public double UnmapY(int y, bool clamp)
@@ -275,35 +275,35 @@ public class GraphView : Control
 		var plot = PlotArea;
 		if (clamp)
 			y = Math.Max(plot.Top, Math.Min(plot.Bottom, y));
-		return _DrawnBounds.p + (double)(plot.Bottom - y) / plot.Height * (_DrawnBounds.e - _DrawnBounds.p);
+		return _DrawnBounds.Min + (double)(plot.Bottom - y) / plot.Height * (_DrawnBounds.Max - _DrawnBounds.Min);
 	}
 
-	public double UnmapWidth(int width) => (double)width / PlotArea.Width * _DrawnBounds.k;
+	public double UnmapWidth(int width) => (double)width / PlotArea.Width * _DrawnBounds.Width;
 
 	/// <summary>
 	/// Finds the graph whose sample at data X x is drawn nearest to pixel row y, and returns its
 	/// hover record with that sample; null when no graph has a sample there (or, with visibleOnly,
 	/// none inside the shown X range).
 	/// </summary>
-	public LiveWatch2 o1(double x, int y, bool visibleOnly)
+	public LiveWatch2 FindNearestGraph(double x, int y, bool visibleOnly)
 	{
 		LiveWatch2 best = null;
 		int bestDistance = int.MaxValue;
 		foreach (var graph in _Graphs)
 		{
-			graph.i1(x, out int index);
+			graph.FindSample(x, out int index);
 			if (index < 0)
 				continue;
-			var point = graph.c1.Samples[index];
-			if (visibleOnly && (point.X < _DrawnBounds.b || point.X > _DrawnBounds.h))
+			var point = graph.Series.Samples[index];
+			if (visibleOnly && (point.X < _DrawnBounds.Left || point.X > _DrawnBounds.Right))
 				continue;
 			int distance = Math.Abs(MapY(point.Y) - y);
 			if (distance < bestDistance)
 			{
 				bestDistance = distance;
 				best = graph.Hover;
-				best.c = point;
-				best.d = point.X;
+				best.Sample = point;
+				best.X = point.X;
 			}
 		}
 		return best;
@@ -314,19 +314,19 @@ public class GraphView : Control
 	protected override void OnMouseDown(MouseEventArgs e)
 	{
 		base.OnMouseDown(e);
-		r1?.Invoke(this, Translate(e));
+		ViewerMouseDown?.Invoke(this, Translate(e));
 	}
 
 	protected override void OnMouseUp(MouseEventArgs e)
 	{
 		base.OnMouseUp(e);
-		u1?.Invoke(this, Translate(e));
+		ViewerMouseUp?.Invoke(this, Translate(e));
 	}
 
 	protected override void OnMouseMove(MouseEventArgs e)
 	{
 		base.OnMouseMove(e);
-		j1?.Invoke(this, Translate(e));
+		ViewerMouseMove?.Invoke(this, Translate(e));
 		Invalidate();
 	}
 
@@ -351,7 +351,7 @@ public class GraphView : Control
 		using (var gridPen = new Pen(Color.FromArgb(60, ForeColor)))
 		using (var textBrush = new SolidBrush(ForeColor))
 		{
-			foreach (var marker in _Markers.Where(m => m.x))
+			foreach (var marker in _Markers.Where(m => m.Visible))
 				using (var fill = new SolidBrush(Color.FromArgb(40, ForeColor)))
 					g.FillRectangle(fill, Math.Min(MapX(marker.Left), MapX(marker.Right)), plot.Top, Math.Abs(MapX(marker.Right) - MapX(marker.Left)), plot.Height);
 
@@ -363,15 +363,15 @@ public class GraphView : Control
 			}
 
 			g.DrawRectangle(gridPen, plot);
-			g.DrawString(Format(FormatXValue, _DrawnBounds.b), Font, textBrush, plot.Left, plot.Bottom + 2);
-			string right = Format(FormatXValue, _DrawnBounds.h);
+			g.DrawString(Format(FormatXValue, _DrawnBounds.Left), Font, textBrush, plot.Left, plot.Bottom + 2);
+			string right = Format(FormatXValue, _DrawnBounds.Right);
 			g.DrawString(right, Font, textBrush, plot.Right - g.MeasureString(right, Font).Width, plot.Bottom + 2);
 
 			g.SetClip(plot);
 			foreach (var graph in _Graphs)
 			{
-				var points = graph.c1.Samples.Select(p => new Point(MapX(p.X), MapY(p.Y))).ToArray();
-				using (var pen = new Pen(graph.Color, graph.LineWidth + (graph.Hover.j == WatchStatus.e ? 1 : 0)))
+				var points = graph.Series.Samples.Select(p => new Point(MapX(p.X), MapY(p.Y))).ToArray();
+				using (var pen = new Pen(graph.Color, graph.LineWidth + (graph.Hover.Status == WatchStatus.e ? 1 : 0)))
 				{
 					if (points.Length > 1)
 						g.DrawLines(pen, points);
@@ -388,24 +388,24 @@ public class GraphView : Control
 				{
 					using (var brush = new SolidBrush(graph.Color))
 						g.FillRectangle(brush, plot.Right - 120, y + 4, 10, 4);
-					g.DrawString(graph.c_2, Font, textBrush, plot.Right - 106, y);
+					g.DrawString(graph.Name, Font, textBrush, plot.Right - 106, y);
 					y += Font.Height;
 				}
 			}
 
-			foreach (var overlay in _Overlays.Where(o => !o.e && o.c1 != null))
+			foreach (var overlay in _Overlays.Where(o => !o.Hidden && o.Text != null))
 			{
-				int x = MapX(overlay.m1);
+				int x = MapX(overlay.X);
 				g.DrawLine(gridPen, x, plot.Top, x, plot.Bottom);
-				var size = g.MeasureString(overlay.c1, Font);
-				var box = new RectangleF(Math.Min(x + 4, plot.Right - size.Width), Math.Max(plot.Top, MapY(overlay.s) - size.Height), size.Width, size.Height);
-				using (var fill = new SolidBrush(overlay.g1))
-				using (var border = new Pen(overlay.i))
-				using (var text = new SolidBrush(overlay.k))
+				var size = g.MeasureString(overlay.Text, Font);
+				var box = new RectangleF(Math.Min(x + 4, plot.Right - size.Width), Math.Max(plot.Top, MapY(overlay.Y) - size.Height), size.Width, size.Height);
+				using (var fill = new SolidBrush(overlay.FillColor))
+				using (var border = new Pen(overlay.BorderColor))
+				using (var text = new SolidBrush(overlay.TextColor))
 				{
 					g.FillRectangle(fill, box);
 					g.DrawRectangle(border, box.X, box.Y, box.Width, box.Height);
-					g.DrawString(overlay.c1, Font, text, box.Location);
+					g.DrawString(overlay.Text, Font, text, box.Location);
 				}
 			}
 		}

@@ -102,13 +102,13 @@ class LiveVariablesViewer : ThemableGraphViewer
 	public LiveVariablesViewer(ChartHost host)
 	{
 		chartHost = host;
-		LiveMarker = x1();
-		LiveMarker.k = Color.Black;
-		LiveMarker.i = Color.Black;
+		LiveMarker = AddLiveOverlay();
+		LiveMarker.TextColor = Color.Black;
+		LiveMarker.BorderColor = Color.Black;
 
-		LiveMarker.g1 = Color.FromArgb(170, Color.LightGreen);
+		LiveMarker.FillColor = Color.FromArgb(170, Color.LightGreen);
 
-		RangeBand = p1(0, 0, false);
+		RangeBand = AddBoundsMarker(0, 0, false);
 
 		ComputeGridLines += (aa, b) =>
 		{
@@ -179,10 +179,10 @@ class LiveVariablesViewer : ThemableGraphViewer
 				Diagnostics2.Log.Error(ex, "failed to interpret value scaling anchors");
 			}
 		};
-		base.r1 += HandleMouseDown;
+		base.ViewerMouseDown += HandleMouseDown;
 		MouseLeave += HandleMouseLeave;
-		base.u1 += HandleMouseUp;
-		base.j1 += HandleMouseMove;
+		base.ViewerMouseUp += HandleMouseUp;
+		base.ViewerMouseMove += HandleMouseMove;
 
 		RangeFunctions = new[]
 		{
@@ -241,10 +241,10 @@ class LiveVariablesViewer : ThemableGraphViewer
 	{
 		try
 		{
-			LiveMarker.e = true;
+			LiveMarker.Hidden = true;
 			if (highlightedWatch != null)
 			{
-				highlightedWatch.j = WatchStatus.c;
+				highlightedWatch.Status = WatchStatus.c;
 				highlightedWatch = null;
 			}
 			Invalidate();
@@ -284,34 +284,34 @@ class LiveVariablesViewer : ThemableGraphViewer
 			// The override label replaces all value lookup, so the marker shows that text alone.
 			if (OverrideLabel != null)
 			{
-				LiveMarker.e = false;
-				LiveMarker.c1 = OverrideLabel;
-				LiveMarker.m1 = cursor.f;
-				LiveMarker.s = cursor.e;
+				LiveMarker.Hidden = false;
+				LiveMarker.Text = OverrideLabel;
+				LiveMarker.X = cursor.DataX;
+				LiveMarker.Y = cursor.DataY;
 				Invalidate();
 				return;
 			}
-			var v = o1(target.f, target.Y, true);
+			var v = FindNearestGraph(target.DataX, target.Y, true);
 			SamplePoint? taKey = null;
 			int ofs;
 			if (anchor != null && v != null)
 			{
 				// This finds the anchor's sample index in the same watch under the cursor. An
 				// offset outside the sample list leaves no anchor key.
-				v.m.i1(anchor.f, out ofs);
-				if (ofs >= 0 && ofs < v.m.c1.Samples.Count)
-					taKey = v.m.c1.Samples[ofs];
+				v.Graph.FindSample(anchor.DataX, out ofs);
+				if (ofs >= 0 && ofs < v.Graph.Series.Samples.Count)
+					taKey = v.Graph.Series.Samples[ofs];
 			}
 
 			string str = null;
 
-			ValueTimeline man = v?.m?.Tag as ValueTimeline;
+			ValueTimeline man = v?.Graph?.Tag as ValueTimeline;
 			if (v != null)
 			{
-				var cell = man?.LookupValue(v.c);
+				var cell = man?.LookupValue(v.Sample);
 				if (cell != null)
 				{
-					str = v.m.c_2;
+					str = v.Graph.Name;
 					var ts = cell.TimeLabel;
 					if (ts != null && ts != "")
 						str += "\r\n" + ts;
@@ -344,7 +344,7 @@ class LiveVariablesViewer : ThemableGraphViewer
 							else
 								difference = string.Format("{0}", Convert.ToInt64(n) - Convert.ToInt64(o));
 
-							str = v.m.c_2 + dtString + "\nΔY=" + difference;
+							str = v.Graph.Name + dtString + "\nΔY=" + difference;
 							if (!double.IsNaN(msec))
 								str += string.Format("\nrate={0:f2}/sec", (Convert.ToDouble(n) - Convert.ToDouble(o)) / msec * 1000);
 
@@ -356,7 +356,7 @@ class LiveVariablesViewer : ThemableGraphViewer
 									// Range values are fetched once, and only when at least one
 									// function is checked.
 									if (rangeValues == null)
-										rangeValues = man?.GetValues(Math.Min(v.d, taKey.Value.X), Math.Max(v.d, taKey.Value.X));
+										rangeValues = man?.GetValues(Math.Min(v.X, taKey.Value.X), Math.Max(v.X, taKey.Value.X));
 									if (rangeValues == null)
 										break;
 									str += "\n" + f.Format(rangeValues);
@@ -372,26 +372,26 @@ class LiveVariablesViewer : ThemableGraphViewer
 			else
 			{
 				if (highlightedWatch != null && highlightedWatch != v)
-					highlightedWatch.j = WatchStatus.c;
+					highlightedWatch.Status = WatchStatus.c;
 				highlightedWatch = v;
 				// The watch is marked highlighted only in plain hover mode, not while a range is
 				// shown.
 				if (taKey == null)
-					v.j = WatchStatus.e;
+					v.Status = WatchStatus.e;
 
-				LiveMarker.e = false;
-				LiveMarker.c1 = str;
-				LiveMarker.m1 = cursor.f;
-				LiveMarker.s = cursor.e;
+				LiveMarker.Hidden = false;
+				LiveMarker.Text = str;
+				LiveMarker.X = cursor.DataX;
+				LiveMarker.Y = cursor.DataY;
 				if (taKey != null)
 				{
 					// The band is kept within the visible bounds so it is not drawn off-chart.
-					RangeBand.Left = ClampToBounds(Math.Min(taKey.Value.X, v.d));
-					RangeBand.Right = ClampToBounds(Math.Max(taKey.Value.X, v.d));
-					RangeBand.x = RangeActive = true;
+					RangeBand.Left = ClampToBounds(Math.Min(taKey.Value.X, v.X));
+					RangeBand.Right = ClampToBounds(Math.Max(taKey.Value.X, v.X));
+					RangeBand.Visible = RangeActive = true;
 				}
 				else
-					RangeBand.x = RangeActive = false;
+					RangeBand.Visible = RangeActive = false;
 			}
 		}
 		catch (Exception ex)
@@ -403,8 +403,8 @@ class LiveVariablesViewer : ThemableGraphViewer
 	double ClampToBounds(double value)
 	{
 		var tb = TransformedBounds;
-		value = Math.Max(value, tb.b);
-		value = Math.Min(value, tb.h);
+		value = Math.Max(value, tb.Left);
+		value = Math.Min(value, tb.Right);
 		return value;
 	}
 
@@ -413,11 +413,11 @@ class LiveVariablesViewer : ThemableGraphViewer
 	public void ResetLiveState()
 	{
 		if (highlightedWatch != null)
-			highlightedWatch.j = WatchStatus.c;
+			highlightedWatch.Status = WatchStatus.c;
 		highlightedWatch = null;
 		if (LiveMarker != null)
-			LiveMarker.e = true;
-		RangeBand.x = RangeActive = false;
+			LiveMarker.Hidden = true;
+		RangeBand.Visible = RangeActive = false;
 		dragMode = DragMode.Idle;
 	}
 
@@ -452,15 +452,15 @@ class LiveVariablesViewer : ThemableGraphViewer
 		// Each wheel notch (delta 120) scales the visible width by 0.9^1.2, about 0.88; negative
 		// deltas widen it. The left edge moves toward the cursor so the point under it stays put.
 		double zoom = Math.Pow(0.9, a.Delta / 100.0);
-		double left = x - zoom * (x - tb.b);
-		double width = tb.k * zoom;
+		double left = x - zoom * (x - tb.Left);
+		double width = tb.Width * zoom;
 		var normal = NormalTransformedBounds;
 
-		if (left < normal.b)
-			left = normal.b;
+		if (left < normal.Left)
+			left = normal.Left;
 		// Once the zoomed window would run past the right edge of the normal bounds, the zoom is
 		// dropped and the full view comes back.
-		if (left + width > normal.h)
+		if (left + width > normal.Right)
 		{
 			zoomFrom = zoomTo = double.NaN;
 		}
@@ -501,8 +501,8 @@ class LiveVariablesViewer : ThemableGraphViewer
 			if (value)
 			{
 				var tb = TransformedBounds;
-				lockedMin = tb.p;
-				lockedMax = tb.e;
+				lockedMin = tb.Min;
+				lockedMax = tb.Max;
 			}
 			else
 				lockedMin = lockedMax = null;
@@ -543,8 +543,8 @@ class LiveVariablesViewer : ThemableGraphViewer
 		// window stays inside the normal bounds.
 		var delta = -UnmapWidth(b.X - panStartX.Value);
 		var normal = NormalTransformedBounds;
-		var min = normal.b - panStartBounds.b;
-		var max = normal.h - panStartBounds.h;
+		var min = normal.Left - panStartBounds.Left;
+		var max = normal.Right - panStartBounds.Right;
 
 		// When the view at drag start already spans the normal bounds, panning has no room, so the
 		// zoom is cleared.
@@ -557,8 +557,8 @@ class LiveVariablesViewer : ThemableGraphViewer
 			if (delta > max)
 				delta = max;
 
-			zoomFrom = panStartBounds.b + delta;
-			zoomTo = panStartBounds.h + delta;
+			zoomFrom = panStartBounds.Left + delta;
+			zoomTo = panStartBounds.Right + delta;
 		}
 
 		UpdateDataRanges();
@@ -575,7 +575,7 @@ class LiveVariablesViewer : ThemableGraphViewer
 
 		// After a data refresh, a visible marker is rebuilt at the last mouse position so its text
 		// stays current.
-		if (!LiveMarker.e)
+		if (!LiveMarker.Hidden)
 			HandleMouseMove(null, new ViewerMouseEventArgs(new System.Windows.Forms.MouseEventArgs(System.Windows.Forms.MouseButtons.None, 0, lastMousePosition.X, lastMousePosition.Y, 0), UnmapX(lastMousePosition.X, true), UnmapY(lastMousePosition.Y, true)));
 	}
 

@@ -1,20 +1,20 @@
 /// <summary>
-/// The data range of a GraphView (part of its stand-in): X from b to h (width k), Y from p to e.
+/// The data range of a GraphView (part of its stand-in): X from Left to Right (width Width), Y from Min to Max.
 /// </summary>
 public struct ViewBounds
 {
-	public readonly double b;
-	public readonly double h;
-	public readonly double k;
-	public readonly double p;
-	public readonly double e;
+	public readonly double Left;
+	public readonly double Right;
+	public readonly double Width;
+	public readonly double Min;
+	public readonly double Max;
 
 	public ViewBounds(double left, double right, double min, double max)
 	{
-		b = left;
-		h = right;
-		k = right - left;
-		p = min;
-		e = max;
+		Left = left;
+		Right = right;
+		Width = right - left;
+		Min = min;
+		Max = max;
 	}
 }

@@ -2,17 +2,17 @@ using System.Windows.Forms;
 
 /// <summary>
 /// A mouse event of a GraphView (part of its stand-in): the mouse event with the data coordinates
-/// under the cursor, X in f and Y in e.
+/// under the cursor, DataX and DataY.
 /// </summary>
 public class ViewerMouseEventArgs : MouseEventArgs
 {
-	public readonly double f;
-	public readonly double e;
+	public readonly double DataX;
+	public readonly double DataY;
 
 	public ViewerMouseEventArgs(MouseEventArgs args, double dataX, double dataY)
 		: base(args.Button, args.Clicks, args.X, args.Y, args.Delta)
 	{
-		f = dataX;
-		e = dataY;
+		DataX = dataX;
+		DataY = dataY;
 	}
 }

@@ -1,19 +1,19 @@
 namespace VisualGDB.Cores
 {
 	/// <summary>
-	/// The hover record of one plotted graph: the graph (m), the sample nearest to the cursor (c,
-	/// at X d) and whether the graph is drawn highlighted (j). GraphView.o1 fills it.
+	/// The hover record of one plotted graph: the graph, the sample nearest to the cursor (at
+	/// X) and whether the graph is drawn highlighted. GraphView.FindNearestGraph fills it.
 	/// </summary>
 	public class LiveWatch2
 	{
-		public readonly GraphView.GraphHandle m;
-		public SamplePoint c;
-		public double d;
-		public WatchStatus j;
+		public readonly GraphView.GraphHandle Graph;
+		public SamplePoint Sample;
+		public double X;
+		public WatchStatus Status;
 
 		public LiveWatch2(GraphView.GraphHandle graph)
 		{
-			m = graph;
+			Graph = graph;
 		}
 	}
 }
