@@ -36,22 +36,22 @@ class LiveVariablesViewer : ThemableGraphViewer
 			}
 		}
 
-		private readonly Func<IEnumerable<double>, string> _Func1;
-		private readonly Func<IEnumerable<ulong>, string> _Func2;
-		private readonly Func<IEnumerable<long>, string> _Func3;
+		private readonly Func<IEnumerable<double>, string> _DoubleFunc;
+		private readonly Func<IEnumerable<ulong>, string> _UnsignedFunc;
+		private readonly Func<IEnumerable<long>, string> _SignedFunc;
 
-		public RangeFunction(string name, Func<IEnumerable<double>, string> func1, Func<IEnumerable<ulong>, string> func2, Func<IEnumerable<long>, string> func3)
+		public RangeFunction(string name, Func<IEnumerable<double>, string> doubleFunc, Func<IEnumerable<ulong>, string> unsignedFunc, Func<IEnumerable<long>, string> signedFunc)
 		{
-			_Func1 = func1; _Func2 = func2; _Func3 = func3; ID = name;
+			_DoubleFunc = doubleFunc; _UnsignedFunc = unsignedFunc; _SignedFunc = signedFunc; ID = name;
 		}
 
-		public RangeFunction(string name, Func<IEnumerable<double>, double> func1, Func<IEnumerable<ulong>, ulong> func2, Func<IEnumerable<long>, long> func3)
-			: this(name, a => FormatValue(func1(a)), a => func2(a).ToString(), a => func3(a).ToString())
+		public RangeFunction(string name, Func<IEnumerable<double>, double> doubleFunc, Func<IEnumerable<ulong>, ulong> unsignedFunc, Func<IEnumerable<long>, long> signedFunc)
+			: this(name, a => FormatValue(doubleFunc(a)), a => unsignedFunc(a).ToString(), a => signedFunc(a).ToString())
 		{
 		}
 
-		public RangeFunction(string name, Func<IEnumerable<double>, double> func1, Func<IEnumerable<ulong>, double> func2, Func<IEnumerable<long>, double> func3)
-			: this(name, a => FormatValue(func1(a)), a => FormatValue(func2(a)), a => FormatValue(func3(a)))
+		public RangeFunction(string name, Func<IEnumerable<double>, double> doubleFunc, Func<IEnumerable<ulong>, double> unsignedFunc, Func<IEnumerable<long>, double> signedFunc)
+			: this(name, a => FormatValue(doubleFunc(a)), a => FormatValue(unsignedFunc(a)), a => FormatValue(signedFunc(a)))
 		{
 		}
 
@@ -68,11 +68,11 @@ class LiveVariablesViewer : ThemableGraphViewer
 			// The type of the first element picks the overload for the whole set, and every value
 			// is converted to that type. Unsigned and other types fall back to the ulong function.
 			if (values[0] is double || values[0] is float)
-				res = _Func1(values.Select(Convert.ToDouble));
+				res = _DoubleFunc(values.Select(Convert.ToDouble));
 			else if (values[0] is int || values[0] is short || values[0] is long || values[0] is sbyte)
-				res = _Func3(values.Select(Convert.ToInt64));
+				res = _SignedFunc(values.Select(Convert.ToInt64));
 			else
-				res = _Func2(values.Select(Convert.ToUInt64));
+				res = _UnsignedFunc(values.Select(Convert.ToUInt64));
 			return ID + " = " + res;
 		}
 	}
@@ -110,32 +110,32 @@ class LiveVariablesViewer : ThemableGraphViewer
 
 		RangeBand = AddBoundsMarker(0, 0, false);
 
-		ComputeGridLines += (aa, b) =>
+		ComputeGridLines += (sender, args) =>
 		{
 			try
 			{
-				string kw = AppHost.ActionRunner.Settings.Embedded.LiveVariables.ValueScalingAnchors;
-				if (String.IsNullOrEmpty(kw))
+				string anchorSetting = AppHost.ActionRunner.Settings.Embedded.LiveVariables.ValueScalingAnchors;
+				if (String.IsNullOrEmpty(anchorSetting))
 					return;
 
 				// Any non-integer entry makes int.Parse throw, and the catch below then leaves the
 				// default grid lines in place.
-				var sb = kw.Split(';').ArraySelect(int.Parse).ToHashSet();
+				var anchors = anchorSetting.Split(';').ArraySelect(int.Parse).ToHashSet();
 				// 1 and 10 are always among the anchors, so every decade has at least those
 				// preferred steps.
-				sb.Add(1);
-				sb.Add(10);
-				int[] magics = sb.ToArray().OrderBy(i => i).ToArray();
+				anchors.Add(1);
+				anchors.Add(10);
+				int[] magics = anchors.ToArray().OrderBy(i => i).ToArray();
 
 				// Fixed or locked bounds must not be widened to preferred numbers.
 				if (!boundsOverridden)
-					ScaleBoundsPicker.PickPreferredScaleBounds(ref b.MinValue, ref b.MaxValue, magics);
+					ScaleBoundsPicker.PickPreferredScaleBounds(ref args.MinValue, ref args.MaxValue, magics);
 
 				// The number of lines that fit at the configured pixel spacing sets the raw step.
 				// For example, 300 px at 30 px spacing over a range of 0..5 gives a raw step of
 				// 0.5 before alignment.
-				double maxLines = b.GraphAreaSizeInPixels / b.GridSettings.SpacingParameter;
-				double step = (b.MaxValue - b.MinValue) / maxLines;
+				double maxLines = args.GraphAreaSizeInPixels / args.GridSettings.SpacingParameter;
+				double step = (args.MaxValue - args.MinValue) / maxLines;
 				step = ScaleBoundsPicker.AlignToPreferredNumber(step, true, magics);
 
 				// A zero step would make the loop below never advance.
@@ -148,7 +148,7 @@ class LiveVariablesViewer : ThemableGraphViewer
 					decimalDigits = (int)Math.Ceiling(-Math.Log10(Math.Abs(step)));
 
 				var lines = new List<GridLineDefinition>();
-				for (double v = b.MinValue; v < b.MaxValue; v += step)
+				for (double v = args.MinValue; v < args.MaxValue; v += step)
 				{
 					lines.Add(new GridLineDefinition()
 					{
@@ -160,7 +160,7 @@ class LiveVariablesViewer : ThemableGraphViewer
 					// is discarded, so the default lines stay.
 					if (lines.Count > 1000)
 					{
-						Diagnostics2.Log.Info(string.Format("Too many grid lines (size={0}, spacing={1}, cnt = {2}, range={3}, step={4})", b.GraphAreaSizeInPixels, b.GridSettings.SpacingParameter, maxLines, b.MaxValue - b.MinValue, step));
+						Diagnostics2.Log.Info(string.Format("Too many grid lines (size={0}, spacing={1}, cnt = {2}, range={3}, step={4})", args.GraphAreaSizeInPixels, args.GridSettings.SpacingParameter, maxLines, args.MaxValue - args.MinValue, step));
 						return;
 					}
 				}
@@ -168,11 +168,11 @@ class LiveVariablesViewer : ThemableGraphViewer
 				// it.
 				lines.Add(new GridLineDefinition()
 				{
-					Value = b.MaxValue,
-					ExplicitLabel = string.Format("{0:f" + decimalDigits + "}", b.MaxValue)
+					Value = args.MaxValue,
+					ExplicitLabel = string.Format("{0:f" + decimalDigits + "}", args.MaxValue)
 				});
 
-				b.GridLines = lines.ToArray();
+				args.GridLines = lines.ToArray();
 			}
 			catch (Exception ex)
 			{
@@ -193,7 +193,7 @@ class LiveVariablesViewer : ThemableGraphViewer
 		};
 	}
 
-	private static double Square(double a) { return a * a; }
+	private static double Square(double value) { return value * value; }
 
 	/// <summary>
 	/// This is the population standard deviation (divides by n), not the sample one. An empty
@@ -292,23 +292,23 @@ class LiveVariablesViewer : ThemableGraphViewer
 				return;
 			}
 			var v = FindNearestGraph(target.DataX, target.Y, true);
-			SamplePoint? taKey = null;
-			int ofs;
+			SamplePoint? anchorSample = null;
+			int anchorIndex;
 			if (anchor != null && v != null)
 			{
 				// This finds the anchor's sample index in the same watch under the cursor. An
 				// offset outside the sample list leaves no anchor key.
-				v.Graph.FindSample(anchor.DataX, out ofs);
-				if (ofs >= 0 && ofs < v.Graph.Series.Samples.Count)
-					taKey = v.Graph.Series.Samples[ofs];
+				v.Graph.FindSample(anchor.DataX, out anchorIndex);
+				if (anchorIndex >= 0 && anchorIndex < v.Graph.Series.Samples.Count)
+					anchorSample = v.Graph.Series.Samples[anchorIndex];
 			}
 
 			string str = null;
 
-			ValueTimeline man = v?.Graph?.Tag as ValueTimeline;
+			ValueTimeline timeline = v?.Graph?.Tag as ValueTimeline;
 			if (v != null)
 			{
-				var cell = man?.LookupValue(v.Sample);
+				var cell = timeline?.LookupValue(v.Sample);
 				if (cell != null)
 				{
 					str = v.Graph.Name;
@@ -316,9 +316,9 @@ class LiveVariablesViewer : ThemableGraphViewer
 					if (ts != null && ts != "")
 						str += "\r\n" + ts;
 					str += string.Format("\r\nValue: {0}", cell);
-					if (taKey != null)
+					if (anchorSample != null)
 					{
-						var baseCell = man?.LookupValue(taKey.Value);
+						var baseCell = timeline?.LookupValue(anchorSample.Value);
 						if (baseCell != null)
 						{
 							var msec = cell.MillisecondsElapsedFrom(baseCell);
@@ -356,7 +356,7 @@ class LiveVariablesViewer : ThemableGraphViewer
 									// Range values are fetched once, and only when at least one
 									// function is checked.
 									if (rangeValues == null)
-										rangeValues = man?.GetValues(Math.Min(v.X, taKey.Value.X), Math.Max(v.X, taKey.Value.X));
+										rangeValues = timeline?.GetValues(Math.Min(v.X, anchorSample.Value.X), Math.Max(v.X, anchorSample.Value.X));
 									if (rangeValues == null)
 										break;
 									str += "\n" + f.Format(rangeValues);
@@ -376,18 +376,18 @@ class LiveVariablesViewer : ThemableGraphViewer
 				highlightedWatch = v;
 				// The watch is marked highlighted only in plain hover mode, not while a range is
 				// shown.
-				if (taKey == null)
+				if (anchorSample == null)
 					v.Status = WatchStatus.e;
 
 				LiveMarker.Hidden = false;
 				LiveMarker.Text = str;
 				LiveMarker.X = cursor.DataX;
 				LiveMarker.Y = cursor.DataY;
-				if (taKey != null)
+				if (anchorSample != null)
 				{
 					// The band is kept within the visible bounds so it is not drawn off-chart.
-					RangeBand.Left = ClampToBounds(Math.Min(taKey.Value.X, v.X));
-					RangeBand.Right = ClampToBounds(Math.Max(taKey.Value.X, v.X));
+					RangeBand.Left = ClampToBounds(Math.Min(anchorSample.Value.X, v.X));
+					RangeBand.Right = ClampToBounds(Math.Max(anchorSample.Value.X, v.X));
 					RangeBand.Visible = RangeActive = true;
 				}
 				else
@@ -443,15 +443,15 @@ class LiveVariablesViewer : ThemableGraphViewer
 		chartHost.CanZoomOut = !double.IsNaN(zoomFrom);
 	}
 
-	protected override void OnMouseWheel(System.Windows.Forms.MouseEventArgs a)
+	protected override void OnMouseWheel(System.Windows.Forms.MouseEventArgs e)
 	{
-		base.OnMouseWheel(a);
+		base.OnMouseWheel(e);
 		var tb = TransformedBounds;
 
-		double x = UnmapX(a.X, false);
+		double x = UnmapX(e.X, false);
 		// Each wheel notch (delta 120) scales the visible width by 0.9^1.2, about 0.88; negative
 		// deltas widen it. The left edge moves toward the cursor so the point under it stays put.
-		double zoom = Math.Pow(0.9, a.Delta / 100.0);
+		double zoom = Math.Pow(0.9, e.Delta / 100.0);
 		double left = x - zoom * (x - tb.Left);
 		double width = tb.Width * zoom;
 		var normal = NormalTransformedBounds;
@@ -520,13 +520,13 @@ class LiveVariablesViewer : ThemableGraphViewer
 	int? panStartX = null;
 	ViewBounds panStartBounds;
 
-	public void BeginDrag(ViewerMouseEventArgs b)
+	public void BeginDrag(ViewerMouseEventArgs args)
 	{
-		panStartX = b.X;
+		panStartX = args.X;
 		panStartBounds = TransformedBounds;
 	}
 
-	public bool EndDrag(ViewerMouseEventArgs b)
+	public bool EndDrag(ViewerMouseEventArgs args)
 	{
 		if (panStartX == null)
 			return false;
@@ -534,14 +534,14 @@ class LiveVariablesViewer : ThemableGraphViewer
 		return true;
 	}
 
-	public bool UpdateDrag(ViewerMouseEventArgs b)
+	public bool UpdateDrag(ViewerMouseEventArgs args)
 	{
 		if (panStartX == null)
 			return false;
 
 		// Dragging right moves the view left, hence the sign flip. The shift is clamped so the
 		// window stays inside the normal bounds.
-		var delta = -UnmapWidth(b.X - panStartX.Value);
+		var delta = -UnmapWidth(args.X - panStartX.Value);
 		var normal = NormalTransformedBounds;
 		var min = normal.Left - panStartBounds.Left;
 		var max = normal.Right - panStartBounds.Right;
@@ -579,21 +579,21 @@ class LiveVariablesViewer : ThemableGraphViewer
 			HandleMouseMove(null, new ViewerMouseEventArgs(new System.Windows.Forms.MouseEventArgs(System.Windows.Forms.MouseButtons.None, 0, lastMousePosition.X, lastMousePosition.Y, 0), UnmapX(lastMousePosition.X, true), UnmapY(lastMousePosition.Y, true)));
 	}
 
-	public Color ContrastColor(Color a)
+	public Color ContrastColor(Color color)
 	{
 		// On dark backgrounds the color is blended 60/40 toward white. For example, R=100 becomes
 		// 100*0.6+255*0.4 = 162.
 		if (BackColor.GetBrightness() < 0.3)
 		{
 			double f = 0.6;
-			return Color.FromArgb((int)(a.R * f + 255 * (1 - f)), (int)(a.G * f + 255 * (1 - f)), (int)(a.B * f + 255 * (1 - f)));
+			return Color.FromArgb((int)(color.R * f + 255 * (1 - f)), (int)(color.G * f + 255 * (1 - f)), (int)(color.B * f + 255 * (1 - f)));
 		}
 		else
-			return a;
+			return color;
 	}
 
-	private static string FormatValue(double d)
+	private static string FormatValue(double value)
 	{
-		return FormatterFactory.FormatNumber(d);
+		return FormatterFactory.FormatNumber(value);
 	}
 }
