@@ -93,8 +93,8 @@ public class CMakeClient2 : ClientBase, IDisposable
             using (var session = new QuerySession(this, _launcher.CreateSession()))
             {
                 _configurationInProgress = session;
-                ReportMessage($@"Running CMake", false, session.Session.a_2);
-                _activeClientListener?.Log(session.Session.a_2.ToString(), Constants.CMakeCategory);
+                ReportMessage($@"Running CMake", false, session.Session.Action);
+                _activeClientListener?.Log(session.Session.Action.ToString(), Constants.CMakeCategory);
                 // Index 0 is the session's finished event, set when the thread-exit notification
                 // arrives, so ExitCode is already filled in when this wait succeeds.
                 if (WaitHandle.WaitAny(DataExtensions.WhereNotNullArray(new WaitHandle[] { session.finished, _disposedEvent, cancellationToken })) != 0)
@@ -176,7 +176,7 @@ public class CMakeClient2 : ClientBase, IDisposable
                 if (DataExtensions.IsNullOrEmpty(indexFiles))
                 {
                     if (session.ExitCode == 0)
-                        throw new CMakeException(true, session.Output, session.Session.a_2, null);
+                        throw new CMakeException(true, session.Output, session.Session.Action, null);
                     throw new Exception("CMake exited with code " + session.ExitCode);
                 }
                 // A reply folder read back from the launcher is made relative to the reporter
@@ -191,7 +191,7 @@ public class CMakeClient2 : ClientBase, IDisposable
             // A missing reply folder is turned into a CMake error carrying the captured output and
             // command line.
             if (ex is DirectoryNotFoundException dirNotFound)
-                ex = new CMakeException(true, session.Output, session.Session.a_2, dirNotFound.Message);
+                ex = new CMakeException(true, session.Output, session.Session.Action, dirNotFound.Message);
             ErrorSink.ReportError(ex, null, false);
         }
     }
@@ -216,8 +216,8 @@ public class CMakeClient2 : ClientBase, IDisposable
         {
             _client = client;
             Session = session;
-            session.g_2 += OnOutputReceived;
-            session.l_2();
+            session.NotificationReceived += OnOutputReceived;
+            session.Start();
         }
 
         private void OnOutputReceived(CMakeSession sender, DebugNotification e)
@@ -258,7 +258,7 @@ public class CMakeClient2 : ClientBase, IDisposable
         {
             _discardUnwantedResults = true;
             if (Session != null)
-                Session.g_2 -= OnOutputReceived;
+                Session.NotificationReceived -= OnOutputReceived;
             Session?.Dispose();
             finished.Dispose();
         }
@@ -276,7 +276,7 @@ public class CMakeClient2 : ClientBase, IDisposable
         {
             // Waits with no timeout for the session to complete before releasing it; Dispose later
             // calls Session.Dispose a second time.
-            Session.n(-1);
+            Session.WaitForExit(-1);
             Session.Dispose();
         }
     }

@@ -10,23 +10,23 @@ public interface CMakeSession : IDisposable
 	/// <summary>
 	/// The command that runs.
 	/// </summary>
-	CommandLineAction a_2 { get; }
+	CommandLineAction Action { get; }
 
 	/// <summary>
 	/// The exit code; -1 until the program ends or when it ended without one.
 	/// </summary>
-	int j_2 { get; }
+	int ExitCode { get; }
 
-	event ArgsEventHandler<CMakeSession, DebugNotification> g_2;
+	event ArgsEventHandler<CMakeSession, DebugNotification> NotificationReceived;
 
 	/// <summary>
 	/// Starts the program (once).
 	/// </summary>
-	void l_2();
+	void Start();
 
 	/// <summary>
 	/// Waits up to the timeout (milliseconds, -1 for no limit) for the program to end; true when
 	/// it has.
 	/// </summary>
-	bool n(int timeout);
+	bool WaitForExit(int timeout);
 }

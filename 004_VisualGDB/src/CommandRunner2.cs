@@ -177,7 +177,7 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, IFileControllerOwne
             collector.Channel = channel;
 
             if (timeout == -1)
-                collector.b();
+                collector.WaitForCompletion();
             else if (!collector.Accept(timeout))
                 return new CommandResult2(HostSettings, action, -1, null);
 
@@ -526,7 +526,7 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, IFileControllerOwne
                 if (r.IsMatch(fileName))
                 {
                     if (logger != null)
-                        logger.b_2(dir);
+                        logger.ReportSkippedDirectory(dir);
                     return;
                 }
         }
@@ -564,14 +564,14 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, IFileControllerOwne
                 catch (Exception ex)
                 {
                     if (logger != null)
-                        logger.a_2(ex);
+                        logger.ReportError(ex);
                 }
             }
         }
         catch (Exception ex)
         {
             if (logger != null)
-                logger.a_2(ex);
+                logger.ReportError(ex);
         }
 
         // Runs even when listing this directory's files failed, so one unreadable folder does not
@@ -585,7 +585,7 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, IFileControllerOwne
         catch (Exception ex)
         {
             if (logger != null)
-                logger.a_2(ex);
+                logger.ReportError(ex);
         }
     }
 
@@ -612,7 +612,7 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, IFileControllerOwne
             collector.Channel = channel;
 
             if (timeout == -1)
-                collector.b();
+                collector.WaitForCompletion();
             else if (!collector.Accept(timeout))
                 throw new TimeoutException();
 
@@ -1040,7 +1040,7 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, IFileControllerOwne
             return CompletionEvent.WaitOne(timeout, false);
         }
 
-        public bool b()
+        public bool WaitForCompletion()
         {
             return CompletionEvent.WaitOne();
         }
@@ -1209,22 +1209,22 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, IFileControllerOwne
             this.errorHandler = errorHandler;
         }
 
-        public ISyncFailureHandler e
+        public ISyncFailureHandler FailureHandler
         {
             get { return errorHandler; }
         }
 
-        public IRecordSink a_2(string path)
+        public IRecordSink CreateRecordSink(string path)
         {
             return host.z(path);
         }
 
-        public bool c_2(PathUtilities path, string name)
+        public bool SkipsRemoteFile(PathUtilities path, string name)
         {
             return false;
         }
 
-        public bool d_2(PathUtilities path, string name)
+        public bool SkipsLocalFile(PathUtilities path, string name)
         {
             // True only for the sync log file itself inside the log directory, compared
             // case-insensitively. It is false for every path while no log directory has been set.
@@ -1365,7 +1365,7 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, IFileControllerOwne
             this.action = action;
         }
 
-        public CommandLineAction a_2
+        public CommandLineAction Action
         {
             get { return action; }
         }
@@ -1373,29 +1373,29 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, IFileControllerOwne
         /// <summary>
         /// -1 until the session ends or when it ended without a code.
         /// </summary>
-        public int j_2
+        public int ExitCode
         {
             get { return exitCode.GetValueOrDefault(-1); }
         }
 
-        public event ArgsEventHandler<CMakeSession, DebugNotification> g_2;
+        public event ArgsEventHandler<CMakeSession, DebugNotification> NotificationReceived;
 
         public void Dispose()
         {
             channel?.Dispose();
         }
 
-        public void w()
+        public void Stop()
         {
             Dispose();
         }
 
-        public bool q()
+        public bool Interrupt()
         {
             return channel?.Interrupt() ?? false;
         }
 
-        public void l(string line)
+        public void SendLine(string line)
         {
             channel?.SendLine(line);
         }
@@ -1403,15 +1403,15 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, IFileControllerOwne
         /// <summary>
         /// Only one start is allowed per instance.
         /// </summary>
-        public void l_2()
+        public void Start()
         {
             if (channel != null)
                 throw new Exception("The process is already running");
             CommandFlags flags = CommandFlags.None;
-            channel = runner.StartProcessFromAction(this, a_2, flags);
+            channel = runner.StartProcessFromAction(this, Action, flags);
         }
 
-        public bool n(int timeout)
+        public bool WaitForExit(int timeout)
         {
             if (channel == null)
                 throw new Exception("The process has not been started yet");
@@ -1420,20 +1420,20 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, IFileControllerOwne
 
         void ILineListener.LineReceived(CommandChannel sender, SwitchState stream, string line)
         {
-            g_2?.Invoke(this, new DebugNotification.OutputNotification(line, stream));
+            NotificationReceived?.Invoke(this, new DebugNotification.OutputNotification(line, stream));
         }
 
         void ILineListener.SessionTerminated(CommandChannel sender, int? code)
         {
             exitCode = code;
             exitEvent.Set();
-            g_2?.Invoke(this, new DebugNotification.ThreadExitNotification(code));
+            NotificationReceived?.Invoke(this, new DebugNotification.ThreadExitNotification(code));
         }
     }
 
     public interface IErrorSink
     {
-        void a_2(Exception ex);
-        void b_2(string directory);
+        void ReportError(Exception ex);
+        void ReportSkippedDirectory(string directory);
     }
 }

@@ -83,7 +83,7 @@ public class FileTransfer
 			if (!upload && filter != null)
 			{
 				string localPath = Path.Combine(localRoot, file.Key.Replace('/', Path.DirectorySeparatorChar));
-				if (filter.c_2(PathUtilities.f(Path.GetDirectoryName(localPath)), Path.GetFileName(localPath)))
+				if (filter.SkipsRemoteFile(PathUtilities.f(Path.GetDirectoryName(localPath)), Path.GetFileName(localPath)))
 					continue;
 			}
 			FileState existing;
@@ -149,7 +149,7 @@ public class FileTransfer
 			{
 				var warning = new SyncWarning(upload ? QuickSyncWarningType.CannotCreateTargetFile : QuickSyncWarningType.CannotUpdateLocalFile, upload ? remotePath : localPath, ex);
 				reporter?.OnWarning(new SyncWarningEventArgs { b = warning });
-				if (filter?.e != null && !filter.e.a(warning))
+				if (filter?.FailureHandler != null && !filter.FailureHandler.a(warning))
 					throw;
 				continue;
 			}
@@ -245,7 +245,7 @@ public class FileTransfer
 	{
 		foreach (var file in new DirectoryInfo(directory.a).GetFiles())
 		{
-			if (filter != null && filter.d_2(directory, file.Name))
+			if (filter != null && filter.SkipsLocalFile(directory, file.Name))
 				continue;
 			result[relativePrefix + file.Name] = new FileState { Size = file.Length, ModificationTime = file.LastWriteTimeUtc };
 		}

@@ -1,10 +1,10 @@
 /// <summary>
-/// Controls a running program: stops it (w), interrupts it (q; false when it cannot be) and sends
-/// it a line of input (l).
+/// Controls a running program: stops it, interrupts it (false when it cannot be) and sends it a
+/// line of input.
 /// </summary>
 public interface IProcessControl
 {
-	void w();
-	bool q();
-	void l(string line);
+	void Stop();
+	bool Interrupt();
+	void SendLine(string line);
 }

@@ -818,12 +818,12 @@ internal class ProcessSignals : ActionRunnerBase, IDisposable
       _handler = handler;
     }
 
-    public void a_2(Exception ex)
+    public void ReportError(Exception ex)
     {
       _handler?.Invoke(ex.Message, OutputLineType.Error);
     }
 
-    public void b_2(string path)
+    public void ReportSkippedDirectory(string path)
     {
       if(Diagnostics4.VerboseLogging)
         _handler?.Invoke("Skipping " + path + " due to global excluded subdirectory list", OutputLineType.Raw);
