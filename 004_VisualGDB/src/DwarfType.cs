@@ -4,12 +4,12 @@ using ZalmeZa.ELFParser;
 
 /// <summary>
 /// A type of the program's DWARF debug information, as the live watch and the variable tracer
-/// walk it: its name (s), the table of the program's types it was read from (g1) and its size.
+/// walk it: its name, the table of the program's types it was read from and its size.
 /// </summary>
 public abstract class DwarfType
 {
-	public string s;
-	public Table g1;
+	public string Name;
+	public Table Types;
 	/// <summary>
 	/// Offset of the type's entry in .debug_info.
 	/// </summary>
@@ -18,23 +18,23 @@ public abstract class DwarfType
 	/// <summary>
 	/// The size in bytes; null when the debug information does not give it.
 	/// </summary>
-	public abstract int? a_2_2_2_2_2_2_2_2();
+	public abstract int? GetSize();
 
 	/// <summary>
 	/// The type itself, or for a typedef or a const/volatile qualifier the type it ends at.
 	/// </summary>
-	public virtual DwarfType o() => this;
+	public virtual DwarfType Resolve() => this;
 
-	public override string ToString() => s ?? "(unnamed)";
+	public override string ToString() => Name ?? "(unnamed)";
 
 	/// <summary>
-	/// A type with a size of its own (b, in bytes).
+	/// A type with a size of its own (in bytes).
 	/// </summary>
 	public class SizedType : DwarfType
 	{
-		public int? b;
+		public int? Size;
 
-		public override int? a_2_2_2_2_2_2_2_2() => b;
+		public override int? GetSize() => Size;
 	}
 
 	/// <summary>
@@ -56,49 +56,50 @@ public abstract class DwarfType
 	}
 
 	/// <summary>
-	/// An enumeration: its values (f) and the scalar type it is stored as.
+	/// An enumeration: its values and the scalar type it is stored as.
 	/// </summary>
 	public class EnumType : SizedType
 	{
-		public List<EnumValue> f = new List<EnumValue>();
+		public List<EnumValue> Values = new List<EnumValue>();
 		public ScalarType BaseType;
 
 		public struct EnumValue
 		{
-			public string a;
-			public long b;
+			public string Name;
+			public long Value;
 		}
 	}
 
 	/// <summary>
-	/// A structure, union or class and its members (b).
+	/// A structure, union or class and its members.
 	/// </summary>
 	public class StructType : SizedType
 	{
-		public new List<Member> b = new List<Member>();
+		public List<Member> Members = new List<Member>();
 		public bool IsUnion;
 
-		public DwarfTypeHandle m() => new DwarfTypeHandle(this);
+		public DwarfTypeHandle GetHandle() => new DwarfTypeHandle(this);
 
 		/// <summary>
-		/// A member: its byte offset (c), name (e), type (l), declaration file and line (t, v).
-		/// For a bitfield, d is the storage size, h the width in bits and s the offset in bits from
-		/// the start of the structure; s is -1 for any other member. q marks a base class.
+		/// A member: its byte offset, name, type, declaration file and line. For a bitfield,
+		/// ByteSize is the storage size, BitSize the width in bits and BitOffset the offset in bits
+		/// from the start of the structure; BitOffset is -1 for any other member. IsBase marks a
+		/// base class.
 		/// </summary>
 		public struct Member
 		{
-			public int c;
-			public int d;
-			public string e;
-			public int h;
-			public long l;
-			public bool q;
-			public int s;
-			public int t;
-			public int v;
+			public int Offset;
+			public int ByteSize;
+			public string Name;
+			public int BitSize;
+			public long Type;
+			public bool IsBase;
+			public int BitOffset;
+			public int DeclFileIndex;
+			public int DeclLine;
 			public string DeclFile;
 
-			public override string ToString() => e ?? "(unnamed)";
+			public override string ToString() => Name ?? "(unnamed)";
 		}
 	}
 
@@ -110,9 +111,9 @@ public abstract class DwarfType
 		public long ElementType;
 		public int Count;
 
-		public DwarfType Element => g1.j(ElementType);
+		public DwarfType Element => Types.FindType(ElementType);
 
-		public override int? a_2_2_2_2_2_2_2_2() => Element?.a_2_2_2_2_2_2_2_2() * Count;
+		public override int? GetSize() => Element?.GetSize() * Count;
 	}
 
 	/// <summary>
@@ -122,13 +123,13 @@ public abstract class DwarfType
 	{
 		public long Target;
 
-		public override DwarfType o()
+		public override DwarfType Resolve()
 		{
 			// A chain that loops back on itself ends at the last type seen.
 			DwarfType type = this;
 			for (int i = 0; i < 64 && type is Alias alias; i++)
 			{
-				var next = g1.j(alias.Target);
+				var next = Types.FindType(alias.Target);
 				if (next == null)
 					return null;
 				type = next;
@@ -136,7 +137,7 @@ public abstract class DwarfType
 			return type;
 		}
 
-		public override int? a_2_2_2_2_2_2_2_2() => o()?.a_2_2_2_2_2_2_2_2();
+		public override int? GetSize() => Resolve()?.GetSize();
 	}
 
 	/// <summary>
@@ -199,7 +200,7 @@ public abstract class DwarfType
 		/// <summary>
 		/// The type whose entry is at the given offset; null when there is none.
 		/// </summary>
-		public DwarfType j(long offset)
+		public DwarfType FindType(long offset)
 		{
 			if (offset < 0)
 				return null;
@@ -208,8 +209,8 @@ public abstract class DwarfType
 			if (!_Entries.TryGetValue(offset, out var entry))
 				return null;
 			type = Read(entry);
-			type.s = type.s ?? GetName(entry);
-			type.g1 = this;
+			type.Name = type.Name ?? GetName(entry);
+			type.Types = this;
 			type.Offset = offset;
 			// Cached before the members are read, so that a structure that points to itself ends.
 			_Types[offset] = type;
@@ -224,26 +225,26 @@ public abstract class DwarfType
 			switch (entry.Tag)
 			{
 				case DwarfConstants.dwarf_tag.DW_TAG_base_type:
-					return new ScalarType { b = size, Encoding = (int)(entry.Attributes.GetNumber(DwarfConstants.dwarf_attribute.DW_AT_encoding) ?? 0) };
+					return new ScalarType { Size = size, Encoding = (int)(entry.Attributes.GetNumber(DwarfConstants.dwarf_attribute.DW_AT_encoding) ?? 0) };
 				case DwarfConstants.dwarf_tag.DW_TAG_pointer_type:
 				case DwarfConstants.dwarf_tag.DW_TAG_reference_type:
 				case DwarfConstants.dwarf_tag.DW_TAG_rvalue_reference_type:
-					return new ScalarType { b = size ?? _Units[entry.Offset].AddressSize, IsPointer = true, PointerTarget = GetReference(entry, DwarfConstants.dwarf_attribute.DW_AT_type) };
+					return new ScalarType { Size = size ?? _Units[entry.Offset].AddressSize, IsPointer = true, PointerTarget = GetReference(entry, DwarfConstants.dwarf_attribute.DW_AT_type) };
 				case DwarfConstants.dwarf_tag.DW_TAG_structure_type:
 				case DwarfConstants.dwarf_tag.DW_TAG_class_type:
 				case DwarfConstants.dwarf_tag.DW_TAG_union_type:
 					var structure = new StructType { IsUnion = entry.Tag == DwarfConstants.dwarf_tag.DW_TAG_union_type };
-					((SizedType)structure).b = size;
+					structure.Size = size;
 					return structure;
 				case DwarfConstants.dwarf_tag.DW_TAG_enumeration_type:
-					var enumeration = new EnumType { b = size };
+					var enumeration = new EnumType { Size = size };
 					foreach (var value in entry.Children)
 						if (value.Tag == DwarfConstants.dwarf_tag.DW_TAG_enumerator)
-							enumeration.f.Add(new EnumType.EnumValue { a = GetName(value), b = (long)(value.Attributes.GetNumber(DwarfConstants.dwarf_attribute.DW_AT_const_value) ?? 0) });
+							enumeration.Values.Add(new EnumType.EnumValue { Name = GetName(value), Value = (long)(value.Attributes.GetNumber(DwarfConstants.dwarf_attribute.DW_AT_const_value) ?? 0) });
 					// Without a DW_AT_type (before DWARF 3), the values are stored as an unsigned
 					// integer of the enumeration's size.
-					enumeration.BaseType = j(GetReference(entry, DwarfConstants.dwarf_attribute.DW_AT_type))?.o() as ScalarType
-						?? new ScalarType { b = size, s = GetName(entry), Encoding = ScalarType.DW_ATE_unsigned, g1 = this };
+					enumeration.BaseType = FindType(GetReference(entry, DwarfConstants.dwarf_attribute.DW_AT_type))?.Resolve() as ScalarType
+						?? new ScalarType { Size = size, Name = GetName(entry), Encoding = ScalarType.DW_ATE_unsigned, Types = this };
 					return enumeration;
 				case DwarfConstants.dwarf_tag.DW_TAG_array_type:
 					var array = new Array { ElementType = GetReference(entry, DwarfConstants.dwarf_attribute.DW_AT_type) };
@@ -268,7 +269,7 @@ public abstract class DwarfType
 				case DwarfConstants.dwarf_tag.DW_TAG_atomic_type:
 					return new Alias { Target = GetReference(entry, DwarfConstants.dwarf_attribute.DW_AT_type) };
 				default:
-					return new Other { b = size, Tag = entry.Tag };
+					return new Other { Size = size, Tag = entry.Tag };
 			}
 		}
 
@@ -295,23 +296,23 @@ public abstract class DwarfType
 					{
 						// DWARF 2 and 3 count the bits from the most significant one of the storage
 						// unit at the member's offset (for a little-endian target).
-						int storageBits = (byteSize > 0 ? byteSize : (j(GetReference(member, DwarfConstants.dwarf_attribute.DW_AT_type))?.a_2_2_2_2_2_2_2_2() ?? 0)) * 8;
+						int storageBits = (byteSize > 0 ? byteSize : (FindType(GetReference(member, DwarfConstants.dwarf_attribute.DW_AT_type))?.GetSize() ?? 0)) * 8;
 						bitOffset = offset * 8 + storageBits - (int)msbBitOffset.Value - bitSize;
 					}
 				}
 
 				int file = (int)(member.Attributes.GetNumber(DwarfConstants.dwarf_attribute.DW_AT_decl_file) ?? 0);
-				structure.b.Add(new StructType.Member
+				structure.Members.Add(new StructType.Member
 				{
-					c = offset,
-					d = byteSize,
-					e = GetName(member),
-					h = bitSize,
-					l = GetReference(member, DwarfConstants.dwarf_attribute.DW_AT_type),
-					q = member.Tag == DwarfConstants.dwarf_tag.DW_TAG_inheritance,
-					s = bitOffset,
-					t = file,
-					v = (int)(member.Attributes.GetNumber(DwarfConstants.dwarf_attribute.DW_AT_decl_line) ?? 0),
+					Offset = offset,
+					ByteSize = byteSize,
+					Name = GetName(member),
+					BitSize = bitSize,
+					Type = GetReference(member, DwarfConstants.dwarf_attribute.DW_AT_type),
+					IsBase = member.Tag == DwarfConstants.dwarf_tag.DW_TAG_inheritance,
+					BitOffset = bitOffset,
+					DeclFileIndex = file,
+					DeclLine = (int)(member.Attributes.GetNumber(DwarfConstants.dwarf_attribute.DW_AT_decl_line) ?? 0),
 					DeclFile = file > 0 ? _Files.GetOrDefault(member.Offset)?.GetFilePath(file) : null,
 				});
 			}

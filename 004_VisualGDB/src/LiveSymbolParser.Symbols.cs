@@ -88,7 +88,7 @@ public partial class LiveSymbolParser
 	{
 		if (name == null || !_Variables.TryGetValue(name, out var variable))
 			return null;
-		return e(this, _Types.j(variable.Type), variable.Address, new PinnedVariableExpression(name, "C"), new o { c = name });
+		return e(this, _Types.FindType(variable.Type), variable.Address, new PinnedVariableExpression(name, "C"), new o { c = name });
 	}
 
 	/// <summary>
@@ -99,13 +99,13 @@ public partial class LiveSymbolParser
 	{
 		if (name == null || !_TypeNames.TryGetValue(name, out var offset))
 			return null;
-		var type = _Types.j(offset)?.o() as DwarfType.StructType;
+		var type = _Types.FindType(offset)?.Resolve() as DwarfType.StructType;
 		return type == null ? null : StructTypeBase.Create(type);
 	}
 
 	public FileAndLine GetMemberLocation(DwarfType.StructType.Member member)
 	{
-		return member.DeclFile == null ? default(FileAndLine) : new FileAndLine(member.DeclFile, member.v - 1);
+		return member.DeclFile == null ? default(FileAndLine) : new FileAndLine(member.DeclFile, member.DeclLine - 1);
 	}
 
 	public void Dispose()
@@ -119,7 +119,7 @@ public partial class LiveSymbolParser
 	/// </summary>
 	static IPinnedVariable e(IMemberLocationSource parser, DwarfType type, ulong address, PinnedVariableExpression expression, o info)
 	{
-		switch (type?.o())
+		switch (type?.Resolve())
 		{
 			case DwarfType.StructType structure:
 				return new PinnedStructVariable(parser, expression, address, structure, info);
@@ -130,7 +130,7 @@ public partial class LiveSymbolParser
 			case DwarfType.Array array:
 				return new PinnedArrayVariable(parser, expression, address, array, info);
 			default:
-				Diagnostics2.Log.Warning(string.Format("Cannot watch {0}: unsupported type {1}", expression, type?.o()?.ToString() ?? "(unknown)"));
+				Diagnostics2.Log.Warning(string.Format("Cannot watch {0}: unsupported type {1}", expression, type?.Resolve()?.ToString() ?? "(unknown)"));
 				return null;
 		}
 	}
@@ -206,7 +206,7 @@ public partial class LiveSymbolParser
 		readonly DwarfType.ScalarType _Type;
 
 		public t(IMemberLocationSource parser, PinnedVariableExpression expression, ulong address, DwarfType.ScalarType type, o info)
-			: base(parser, address, type?.b ?? 0, expression, type?.s, info)
+			: base(parser, address, type?.Size ?? 0, expression, type?.Name, info)
 		{
 			_Type = type;
 		}
@@ -235,7 +235,7 @@ public partial class LiveSymbolParser
 		readonly DwarfType.Array _Type;
 
 		public PinnedArrayVariable(IMemberLocationSource parser, PinnedVariableExpression expression, ulong address, DwarfType.Array type, o info)
-			: base(parser, address, type.a_2_2_2_2_2_2_2_2() ?? 0, expression, type.s, info)
+			: base(parser, address, type.GetSize() ?? 0, expression, type.Name, info)
 		{
 			_Type = type;
 		}
@@ -259,8 +259,8 @@ public partial class LiveSymbolParser
 
 		IPinnedVariable GetElement(int index)
 		{
-			var elementType = _Type.Element?.o();
-			int size = elementType?.a_2_2_2_2_2_2_2_2() ?? 0;
+			var elementType = _Type.Element?.Resolve();
+			int size = elementType?.GetSize() ?? 0;
 			if (size == 0 || index < 0 || index >= _Type.Count)
 				return null;
 			return e(fxl, elementType, Address + (ulong)index * (ulong)size, Expression.Derive("{0}[" + index + "]"), new o { c = "[" + index + "]" });

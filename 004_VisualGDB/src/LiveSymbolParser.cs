@@ -13,9 +13,9 @@ public partial class LiveSymbolParser : ILiveSymbolParser, IDisposable, IMemberL
 		public PinnedEnumVariable(IMemberLocationSource parser, PinnedVariableExpression expression, ulong address, DwarfType.EnumType enumType, DwarfType.ScalarType baseType, o info)
 			: base(parser, expression, address, baseType, info)
 		{
-			List<DwarfType.EnumType.EnumValue> values = enumType.f;
+			List<DwarfType.EnumType.EnumValue> values = enumType.Values;
 			// A null value list leaves EnumValues null rather than empty.
-			_enumValues = values == null ? null : DataExtensions.ArraySelect(values, v => new SimpleEnumValue(v.a, v.b));
+			_enumValues = values == null ? null : DataExtensions.ArraySelect(values, v => new SimpleEnumValue(v.Name, v.Value));
 		}
 
 		public SimpleEnumValue[] EnumValues => _enumValues;
@@ -26,9 +26,9 @@ public partial class LiveSymbolParser : ILiveSymbolParser, IDisposable, IMemberL
 		private readonly DwarfTypeHandle _type;
 
 		public PinnedStructVariable(IMemberLocationSource parser, PinnedVariableExpression expression, ulong address, DwarfType.StructType type, o info)
-			: base(parser, address, ((DwarfType.SizedType)type).b.Value, expression, type.s, info)
+			: base(parser, address, ((DwarfType.SizedType)type).Size.Value, expression, type.Name, info)
 		{
-			_type = type.m();
+			_type = type.GetHandle();
 		}
 
 		public PinnedVariableType Type => PinnedVariableType.Struct;
@@ -49,7 +49,7 @@ public partial class LiveSymbolParser : ILiveSymbolParser, IDisposable, IMemberL
 		public static IPinnedVariable[] BuildChildren(IMemberLocationSource parser, DwarfType.StructType type, PinnedVariableExpression expression, ulong address, string separator = ".")
 		{
 			List<IPinnedVariable> children = new List<IPinnedVariable>();
-			foreach (DwarfType.StructType.Member member in type.b)
+			foreach (DwarfType.StructType.Member member in type.Members)
 			{
 				IPinnedVariable child = BuildChild(parser, type, member, expression, address, separator);
 				if (child != null)
@@ -70,35 +70,35 @@ public partial class LiveSymbolParser : ILiveSymbolParser, IDisposable, IMemberL
 		/// </summary>
 		public static IPinnedVariable BuildChild(IMemberLocationSource parser, DwarfType.StructType parentType, DwarfType.StructType.Member member, PinnedVariableExpression expression, ulong address, string separator = ".")
 		{
-			DwarfType memberType = parentType.g1.j(member.l)?.o();
-			int? size = memberType?.a_2_2_2_2_2_2_2_2();
+			DwarfType memberType = parentType.Types.FindType(member.Type)?.Resolve();
+			int? size = memberType?.GetSize();
 			if (!size.HasValue)
 			{
-				Diagnostics2.Log.Warning(string.Format("Unknown size for {0}::{1} (field at offset {2})", parentType.s, member.e, member.c));
+				Diagnostics2.Log.Warning(string.Format("Unknown size for {0}::{1} (field at offset {2})", parentType.Name, member.Name, member.Offset));
 				return null;
 			}
 
 			// A member flagged this way is shown as a cast of the parent address to its own type,
 			// named by the type in brackets, and is given no field name.
-			if (member.q)
-				return LiveSymbolParser.e(parser, memberType, address + (uint)member.c, expression.Derive("((" + memberType.s + "){0})"), new o { c = "[" + memberType.s + "]" });
+			if (member.IsBase)
+				return LiveSymbolParser.e(parser, memberType, address + (uint)member.Offset, expression.Derive("((" + memberType.Name + "){0})"), new o { c = "[" + memberType.Name + "]" });
 
-			if (member.e == null)
+			if (member.Name == null)
 			{
-				Diagnostics2.Log.Warning(string.Format("Unknown name field of {0} at offset {1}", parentType.s, member.c));
+				Diagnostics2.Log.Warning(string.Format("Unknown name field of {0} at offset {1}", parentType.Name, member.Offset));
 				return null;
 			}
 
 			// For a bitfield, the call can move the offset, so the adjusted value is what the
 			// address is built from.
-			int offset = member.c;
+			int offset = member.Offset;
 			o info = new o
 			{
-				c = member.e,
+				c = member.Name,
 				d = parser.GetMemberLocation(member),
-				a = BitfieldMemberInfo.FromDWARFTag(member.d, member.h, member.s, size.Value, ref offset)
+				a = BitfieldMemberInfo.FromDWARFTag(member.ByteSize, member.BitSize, member.BitOffset, size.Value, ref offset)
 			};
-			return LiveSymbolParser.e(parser, memberType, address + (uint)offset, expression.Derive("{0}" + separator + member.e), info);
+			return LiveSymbolParser.e(parser, memberType, address + (uint)offset, expression.Derive("{0}" + separator + member.Name), info);
 		}
 
 		protected override bool MatchesFilter(x filter)
@@ -109,13 +109,13 @@ public partial class LiveSymbolParser : ILiveSymbolParser, IDisposable, IMemberL
 		public IPinnedVariable LookupSpecificChild(string name, ulong address = 0UL, bool throwIfNotFound = false)
 		{
 			DwarfType.StructType structType = _type.As<DwarfType.StructType>();
-			DwarfType.StructType.Member member = structType.b.FirstOrDefault(m => m.e == name);
+			DwarfType.StructType.Member member = structType.Members.FirstOrDefault(m => m.Name == name);
 			// FirstOrDefault yields a default member when none matches, so a null name means the
 			// lookup failed.
-			if (member.e == null)
+			if (member.Name == null)
 			{
 				if (throwIfNotFound)
-					throw new p(structType.s, name);
+					throw new p(structType.Name, name);
 				return null;
 			}
 
@@ -133,20 +133,20 @@ public partial class LiveSymbolParser : ILiveSymbolParser, IDisposable, IMemberL
 				: base(type)
 			{
 				_type = type;
-				IEnumerable<DwarfType.StructType.Member> namedMembers = type.b?.Where(m => m.e != null);
+				IEnumerable<DwarfType.StructType.Member> namedMembers = type.Members?.Where(m => m.Name != null);
 				// Unnamed members are left out, and when names repeat the later member takes that
 				// name.
-				ibg = namedMembers == null ? null : DataExtensions.ToOverridingDictionary<string, PinnedStructMember, DwarfType.StructType.Member>(namedMembers, m => m.e, CreateMember, null);
+				ibg = namedMembers == null ? null : DataExtensions.ToOverridingDictionary<string, PinnedStructMember, DwarfType.StructType.Member>(namedMembers, m => m.Name, CreateMember, null);
 			}
 
-			public override string ToString() => _type.s;
+			public override string ToString() => _type.Name;
 
 			public IPinnedVariableStructMember LookupMember(string name, bool throwIfMissing)
 			{
 				PinnedStructMember member = DataExtensions.GetOrDefault(ibg, name);
 				// A missing member gives null unless throwIfMissing is set.
 				if (member == null && throwIfMissing)
-					throw new Exception("'" + _type.s + "' does not have a member '" + name + "'");
+					throw new Exception("'" + _type.Name + "' does not have a member '" + name + "'");
 				return member;
 			}
 
@@ -168,14 +168,14 @@ public partial class LiveSymbolParser : ILiveSymbolParser, IDisposable, IMemberL
 					_member = member;
 				}
 
-				public uint Offset => (uint)_member.c;
+				public uint Offset => (uint)_member.Offset;
 
-				public string Name => _member.e;
+				public string Name => _member.Name;
 
 				/// <summary>
 				/// Gives 0 when the member's type or its size cannot be resolved.
 				/// </summary>
-				public int Size => _owner.d.g1?.j(_member.l)?.a_2_2_2_2_2_2_2_2() ?? 0;
+				public int Size => _owner.d.Types?.FindType(_member.Type)?.GetSize() ?? 0;
 			}
 		}
 	}
