@@ -88,7 +88,7 @@ public partial class LiveSymbolParser
 	{
 		if (name == null || !_Variables.TryGetValue(name, out var variable))
 			return null;
-		return e(this, _Types.FindType(variable.Type), variable.Address, new PinnedVariableExpression(name, "C"), new o { c = name });
+		return CreateVariable(this, _Types.FindType(variable.Type), variable.Address, new PinnedVariableExpression(name, "C"), new VariableInfo { Name = name });
 	}
 
 	/// <summary>
@@ -117,7 +117,7 @@ public partial class LiveSymbolParser
 	/// The variable of the given type at the address; null (after logging why) for a type that
 	/// cannot be watched, such as void or a function.
 	/// </summary>
-	static IPinnedVariable e(IMemberLocationSource parser, DwarfType type, ulong address, PinnedVariableExpression expression, o info)
+	static IPinnedVariable CreateVariable(IMemberLocationSource parser, DwarfType type, ulong address, PinnedVariableExpression expression, VariableInfo info)
 	{
 		switch (type?.Resolve())
 		{
@@ -126,7 +126,7 @@ public partial class LiveSymbolParser
 			case DwarfType.EnumType enumeration:
 				return new PinnedEnumVariable(parser, expression, address, enumeration, enumeration.BaseType, info);
 			case DwarfType.ScalarType scalar:
-				return new t(parser, expression, address, scalar, info);
+				return new PinnedScalarVariable(parser, expression, address, scalar, info);
 			case DwarfType.Array array:
 				return new PinnedArrayVariable(parser, expression, address, array, info);
 			default:
@@ -136,34 +136,34 @@ public partial class LiveSymbolParser
 	}
 
 	/// <summary>
-	/// How a variable is shown: its name (c), its bits for a bitfield member (a) and where it is
-	/// declared (d).
+	/// How a variable is shown: its name, its bits for a bitfield member and where it is
+	/// declared.
 	/// </summary>
-	private class o
+	private class VariableInfo
 	{
-		public BitfieldMemberInfo a;
-		public string c;
-		public FileAndLine d;
+		public BitfieldMemberInfo Bitfield;
+		public string Name;
+		public FileAndLine Location;
 	}
 
 	/// <summary>
 	/// A condition on the type of a variable.
 	/// </summary>
-	private class x
+	private class TypeFilter
 	{
 		readonly Func<DwarfType, bool> _Condition;
 
-		public x(Func<DwarfType, bool> condition)
+		public TypeFilter(Func<DwarfType, bool> condition)
 		{
 			_Condition = condition;
 		}
 
-		public bool c(DwarfTypeHandle type) => _Condition(type.Type);
+		public bool Matches(DwarfTypeHandle type) => _Condition(type.Type);
 	}
 
-	private class p : Exception
+	private class MemberNotFoundException : Exception
 	{
-		public p(string typeName, string memberName)
+		public MemberNotFoundException(string typeName, string memberName)
 			: base("'" + typeName + "' does not have a member '" + memberName + "'")
 		{
 		}
@@ -172,14 +172,14 @@ public partial class LiveSymbolParser
 	/// <summary>
 	/// A variable at a fixed address: its size, its expression and how it is shown.
 	/// </summary>
-	private abstract class b
+	private abstract class PinnedVariableBase
 	{
-		protected readonly IMemberLocationSource fxl;
-		readonly o _Info;
+		protected readonly IMemberLocationSource _Parser;
+		readonly VariableInfo _Info;
 
-		protected b(IMemberLocationSource parser, ulong address, int size, PinnedVariableExpression expression, string typeName, o info)
+		protected PinnedVariableBase(IMemberLocationSource parser, ulong address, int size, PinnedVariableExpression expression, string typeName, VariableInfo info)
 		{
-			fxl = parser;
+			_Parser = parser;
 			Address = address;
 			Size = size;
 			Expression = expression;
@@ -191,21 +191,21 @@ public partial class LiveSymbolParser
 		public int Size { get; }
 		public PinnedVariableExpression Expression { get; }
 		public string TypeName { get; }
-		public string UserFriendlyName => _Info?.c ?? Expression.ToString();
-		public FileAndLine SourceLocation => _Info?.d ?? default(FileAndLine);
-		public BitfieldMemberInfo Bitfield => _Info?.a;
+		public string UserFriendlyName => _Info?.Name ?? Expression.ToString();
+		public FileAndLine SourceLocation => _Info?.Location ?? default(FileAndLine);
+		public BitfieldMemberInfo Bitfield => _Info?.Bitfield;
 
-		protected abstract bool MatchesFilter(x filter);
+		protected abstract bool MatchesFilter(TypeFilter filter);
 	}
 
 	/// <summary>
 	/// A variable of a base type or a pointer; it has no children.
 	/// </summary>
-	private class t : b, IPinnedVariable
+	private class PinnedScalarVariable : PinnedVariableBase, IPinnedVariable
 	{
 		readonly DwarfType.ScalarType _Type;
 
-		public t(IMemberLocationSource parser, PinnedVariableExpression expression, ulong address, DwarfType.ScalarType type, o info)
+		public PinnedScalarVariable(IMemberLocationSource parser, PinnedVariableExpression expression, ulong address, DwarfType.ScalarType type, VariableInfo info)
 			: base(parser, address, type?.Size ?? 0, expression, type?.Name, info)
 		{
 			_Type = type;
@@ -218,11 +218,11 @@ public partial class LiveSymbolParser
 		public IPinnedVariable LookupSpecificChild(string name, ulong address = 0UL, bool throwIfNotFound = false)
 		{
 			if (throwIfNotFound)
-				throw new p(TypeName, name);
+				throw new MemberNotFoundException(TypeName, name);
 			return null;
 		}
 
-		protected override bool MatchesFilter(x filter) => filter.c(new DwarfTypeHandle(_Type));
+		protected override bool MatchesFilter(TypeFilter filter) => filter.Matches(new DwarfTypeHandle(_Type));
 
 		public override string ToString() => Expression.ToString();
 	}
@@ -230,11 +230,11 @@ public partial class LiveSymbolParser
 	/// <summary>
 	/// An array; its children are its elements, named by their index.
 	/// </summary>
-	private class PinnedArrayVariable : b, IPinnedVariable
+	private class PinnedArrayVariable : PinnedVariableBase, IPinnedVariable
 	{
 		readonly DwarfType.Array _Type;
 
-		public PinnedArrayVariable(IMemberLocationSource parser, PinnedVariableExpression expression, ulong address, DwarfType.Array type, o info)
+		public PinnedArrayVariable(IMemberLocationSource parser, PinnedVariableExpression expression, ulong address, DwarfType.Array type, VariableInfo info)
 			: base(parser, address, type.GetSize() ?? 0, expression, type.Name, info)
 		{
 			_Type = type;
@@ -263,7 +263,7 @@ public partial class LiveSymbolParser
 			int size = elementType?.GetSize() ?? 0;
 			if (size == 0 || index < 0 || index >= _Type.Count)
 				return null;
-			return e(fxl, elementType, Address + (ulong)index * (ulong)size, Expression.Derive("{0}[" + index + "]"), new o { c = "[" + index + "]" });
+			return CreateVariable(_Parser, elementType, Address + (ulong)index * (ulong)size, Expression.Derive("{0}[" + index + "]"), new VariableInfo { Name = "[" + index + "]" });
 		}
 
 		/// <summary>
@@ -274,23 +274,23 @@ public partial class LiveSymbolParser
 			int index;
 			var element = int.TryParse(name?.Trim('[', ']'), out index) ? GetElement(index) : null;
 			if (element == null && throwIfNotFound)
-				throw new p(Expression.ToString(), name);
+				throw new MemberNotFoundException(Expression.ToString(), name);
 			return element;
 		}
 
-		protected override bool MatchesFilter(x filter) => filter.c(new DwarfTypeHandle(_Type));
+		protected override bool MatchesFilter(TypeFilter filter) => filter.Matches(new DwarfTypeHandle(_Type));
 
 		public override string ToString() => Expression.ToString();
 	}
 
 	private abstract partial class StructTypeBase
 	{
-		private readonly DwarfType.StructType d;
-		private Dictionary<string, PinnedStructType.PinnedStructMember> ibg;
+		private readonly DwarfType.StructType _StructType;
+		private Dictionary<string, PinnedStructType.PinnedStructMember> _Members;
 
 		protected StructTypeBase(DwarfType.StructType type)
 		{
-			d = type;
+			_StructType = type;
 		}
 
 		public static IPinnedVariableStructType Create(DwarfType.StructType type) => new PinnedStructType(type);

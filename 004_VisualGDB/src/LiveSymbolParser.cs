@@ -6,11 +6,11 @@ using VisualGDBExtensibility.LiveWatch;
 
 public partial class LiveSymbolParser : ILiveSymbolParser, IDisposable, IMemberLocationSource
 {
-	private class PinnedEnumVariable : t, IPinnedEnumVariable, IPinnedVariable
+	private class PinnedEnumVariable : PinnedScalarVariable, IPinnedEnumVariable, IPinnedVariable
 	{
 		private readonly SimpleEnumValue[] _enumValues;
 
-		public PinnedEnumVariable(IMemberLocationSource parser, PinnedVariableExpression expression, ulong address, DwarfType.EnumType enumType, DwarfType.ScalarType baseType, o info)
+		public PinnedEnumVariable(IMemberLocationSource parser, PinnedVariableExpression expression, ulong address, DwarfType.EnumType enumType, DwarfType.ScalarType baseType, VariableInfo info)
 			: base(parser, expression, address, baseType, info)
 		{
 			List<DwarfType.EnumType.EnumValue> values = enumType.Values;
@@ -21,12 +21,12 @@ public partial class LiveSymbolParser : ILiveSymbolParser, IDisposable, IMemberL
 		public SimpleEnumValue[] EnumValues => _enumValues;
 	}
 
-	private class PinnedStructVariable : b, IPinnedVariable
+	private class PinnedStructVariable : PinnedVariableBase, IPinnedVariable
 	{
 		private readonly DwarfTypeHandle _type;
 
-		public PinnedStructVariable(IMemberLocationSource parser, PinnedVariableExpression expression, ulong address, DwarfType.StructType type, o info)
-			: base(parser, address, ((DwarfType.SizedType)type).Size.Value, expression, type.Name, info)
+		public PinnedStructVariable(IMemberLocationSource parser, PinnedVariableExpression expression, ulong address, DwarfType.StructType type, VariableInfo info)
+			: base(parser, address, type.Size.Value, expression, type.Name, info)
 		{
 			_type = type.GetHandle();
 		}
@@ -39,7 +39,7 @@ public partial class LiveSymbolParser : ILiveSymbolParser, IDisposable, IMemberL
 
 		public IPinnedVariable[] LookupChildren(ulong address)
 		{
-			return BuildChildren(fxl, _type.As<DwarfType.StructType>(), Expression, Address, ".");
+			return BuildChildren(_Parser, _type.As<DwarfType.StructType>(), Expression, Address, ".");
 		}
 
 		/// <summary>
@@ -81,7 +81,7 @@ public partial class LiveSymbolParser : ILiveSymbolParser, IDisposable, IMemberL
 			// A member flagged this way is shown as a cast of the parent address to its own type,
 			// named by the type in brackets, and is given no field name.
 			if (member.IsBase)
-				return LiveSymbolParser.e(parser, memberType, address + (uint)member.Offset, expression.Derive("((" + memberType.Name + "){0})"), new o { c = "[" + memberType.Name + "]" });
+				return LiveSymbolParser.CreateVariable(parser, memberType, address + (uint)member.Offset, expression.Derive("((" + memberType.Name + "){0})"), new VariableInfo { Name = "[" + memberType.Name + "]" });
 
 			if (member.Name == null)
 			{
@@ -92,18 +92,18 @@ public partial class LiveSymbolParser : ILiveSymbolParser, IDisposable, IMemberL
 			// For a bitfield, the call can move the offset, so the adjusted value is what the
 			// address is built from.
 			int offset = member.Offset;
-			o info = new o
+			VariableInfo info = new VariableInfo
 			{
-				c = member.Name,
-				d = parser.GetMemberLocation(member),
-				a = BitfieldMemberInfo.FromDWARFTag(member.ByteSize, member.BitSize, member.BitOffset, size.Value, ref offset)
+				Name = member.Name,
+				Location = parser.GetMemberLocation(member),
+				Bitfield = BitfieldMemberInfo.FromDWARFTag(member.ByteSize, member.BitSize, member.BitOffset, size.Value, ref offset)
 			};
-			return LiveSymbolParser.e(parser, memberType, address + (uint)offset, expression.Derive("{0}" + separator + member.Name), info);
+			return LiveSymbolParser.CreateVariable(parser, memberType, address + (uint)offset, expression.Derive("{0}" + separator + member.Name), info);
 		}
 
-		protected override bool MatchesFilter(x filter)
+		protected override bool MatchesFilter(TypeFilter filter)
 		{
-			return filter.c(_type);
+			return filter.Matches(_type);
 		}
 
 		public IPinnedVariable LookupSpecificChild(string name, ulong address = 0UL, bool throwIfNotFound = false)
@@ -115,11 +115,11 @@ public partial class LiveSymbolParser : ILiveSymbolParser, IDisposable, IMemberL
 			if (member.Name == null)
 			{
 				if (throwIfNotFound)
-					throw new p(structType.Name, name);
+					throw new MemberNotFoundException(structType.Name, name);
 				return null;
 			}
 
-			return BuildChild(fxl, structType, member, Expression, Address, ".");
+			return BuildChild(_Parser, structType, member, Expression, Address, ".");
 		}
 	}
 
@@ -136,21 +136,21 @@ public partial class LiveSymbolParser : ILiveSymbolParser, IDisposable, IMemberL
 				IEnumerable<DwarfType.StructType.Member> namedMembers = type.Members?.Where(m => m.Name != null);
 				// Unnamed members are left out, and when names repeat the later member takes that
 				// name.
-				ibg = namedMembers == null ? null : DataExtensions.ToOverridingDictionary<string, PinnedStructMember, DwarfType.StructType.Member>(namedMembers, m => m.Name, CreateMember, null);
+				_Members = namedMembers == null ? null : DataExtensions.ToOverridingDictionary<string, PinnedStructMember, DwarfType.StructType.Member>(namedMembers, m => m.Name, CreateMember, null);
 			}
 
 			public override string ToString() => _type.Name;
 
 			public IPinnedVariableStructMember LookupMember(string name, bool throwIfMissing)
 			{
-				PinnedStructMember member = DataExtensions.GetOrDefault(ibg, name);
+				PinnedStructMember member = DataExtensions.GetOrDefault(_Members, name);
 				// A missing member gives null unless throwIfMissing is set.
 				if (member == null && throwIfMissing)
 					throw new Exception("'" + _type.Name + "' does not have a member '" + name + "'");
 				return member;
 			}
 
-			public IPinnedVariableStructMember[] AllMembers => ibg == null ? new IPinnedVariableStructMember[0] : ibg.Values.OrderBy(m => m.Offset).ToArray();
+			public IPinnedVariableStructMember[] AllMembers => _Members == null ? new IPinnedVariableStructMember[0] : _Members.Values.OrderBy(m => m.Offset).ToArray();
 
 			private PinnedStructMember CreateMember(DwarfType.StructType.Member member)
 			{
@@ -175,7 +175,7 @@ public partial class LiveSymbolParser : ILiveSymbolParser, IDisposable, IMemberL
 				/// <summary>
 				/// Gives 0 when the member's type or its size cannot be resolved.
 				/// </summary>
-				public int Size => _owner.d.Types?.FindType(_member.Type)?.GetSize() ?? 0;
+				public int Size => _owner._StructType.Types?.FindType(_member.Type)?.GetSize() ?? 0;
 			}
 		}
 	}
