@@ -129,40 +129,40 @@ public class PropertyTreeParser : ParserBase
             if (lines[index].a < indent)
                 break;
 
-            int num2 = -1;
-            string str2 = null;
+            int separatorIndex = -1;
+            string separator = null;
 
             // Picks the separator that occurs earliest in the line, so "a=b:c" splits on "="
             // rather than ":".
             for (int i = 0; i < separators.Length; i++)
             {
-                var num3 = lines[index].c.IndexOf(separators[i]);
+                var position = lines[index].c.IndexOf(separators[i]);
 
-                if (num3 != -1)
+                if (position != -1)
                 {
-                    if (num2 == -1 || num3 < num2)
+                    if (separatorIndex == -1 || position < separatorIndex)
                     {
-                        num2 = num3;
-                        str2 = separators[i];
+                        separatorIndex = position;
+                        separator = separators[i];
                     }
                 }
             }
 
-            if (str2 == null)
+            if (separator == null)
             {
                 m("Invalid property definition style", lines[index].b);
                 // Stops the whole block here without advancing index.
                 return list;
             }
 
-            var name = lines[index].c.Substring(0, num2).Trim();
-            var str4 = lines[index].c.Substring(num2 + str2.Length).Trim();
+            var name = lines[index].c.Substring(0, separatorIndex).Trim();
+            var definition = lines[index].c.Substring(separatorIndex + separator.Length).Trim();
             CommandOption p;
 
-            switch (str2)
+            switch (separator)
             {
                 case ":":
-                    p = ParseHeader(str4);
+                    p = ParseHeader(definition);
                     if (p == null)
                     {
                         m("Invalid new property definition", lines[index].b);
@@ -174,13 +174,13 @@ public class PropertyTreeParser : ParserBase
 
                     break;
                 case "=":
-                    p = new CommandOption.FilePathOption { Path = str4 };
+                    p = new CommandOption.FilePathOption { Path = definition };
                     break;
                 case "->":
-                    p = new CommandOption.ClassReference { Value = str4 };
+                    p = new CommandOption.ClassReference { Value = definition };
                     break;
                 default:
-                    throw new NotImplementedException("Unsupported separator: " + str2);
+                    throw new NotImplementedException("Unsupported separator: " + separator);
             }
 
             var match = nameRegex.Match(name);
@@ -199,19 +199,19 @@ public class PropertyTreeParser : ParserBase
             }
 
             p.Origin = lines[index].b;
-            var list2 = new List<KeyValuePair<string, string>>();
+            var entries = new List<KeyValuePair<string, string>>();
             // Lines deeper than one level below the definition are entries split on ":"; lines
             // exactly one level deeper are attributes split on "=".
-            var num5 = lines[index].a + 1;
+            var attributeIndent = lines[index].a + 1;
 
             index++;
 
             while (index < lines.Length && lines[index].a > indent)
             {
-                if (lines[index].a > num5)
+                if (lines[index].a > attributeIndent)
                 {
                     var entry = ParserBase.c(lines[index].c, ':', lines[index].c);
-                    list2.Add(entry);
+                    entries.Add(entry);
                 }
                 else
                 {
@@ -233,7 +233,7 @@ public class PropertyTreeParser : ParserBase
             // definition is still kept.
             try
             {
-                p.ConfigureEntries(list2);
+                p.ConfigureEntries(entries);
             }
             catch (Exception ex)
             {
@@ -313,8 +313,8 @@ public class PropertyTreeParser : ParserBase
                     p.Help = existing.Help;
 
 
-                if ((p is CommandOption.ClassReference p2) && (existing is CommandOption.ClassReference p3))
-                    p2.MergeFrom(p3);
+                if ((p is CommandOption.ClassReference reference) && (existing is CommandOption.ClassReference existingReference))
+                    reference.MergeFrom(existingReference);
 
                 this.definitions[pos] = p;
             }
