@@ -9,25 +9,25 @@ internal class LineModel : TextEditorBase, IDisassemblyView, IAugmentableView, S
 	class VisibleLineList : List<CollectionItem>, IItemCollection
 	{
 		/// <summary>
-		/// Replaces a items starting at c with the items of b, overwriting the overlap first.
-		/// Example: with c=5 and a=3, a b of 5 overwrites 5..7 and inserts two at 8, while a b of 1
-		/// overwrites 5 and removes 6..7.
+		/// Replaces oldCount items starting at index with the items, overwriting the overlap first.
+		/// Example: with index=5 and oldCount=3, 5 items overwrite 5..7 and insert two at 8, while 1
+		/// item overwrites 5 and removes 6..7.
 		/// </summary>
-		public void ReplaceRange(int c, int a, CollectionItem[] b)
+		public void ReplaceRange(int index, int oldCount, CollectionItem[] items)
 		{
-			int count = b.Length;
-			int num = Math.Min(a, count);
+			int count = items.Length;
+			int num = Math.Min(oldCount, count);
 			for (int i = 0; i < num; i++)
 			{
-				base[c + i] = b[i];
+				base[index + i] = items[i];
 			}
-			if (count > a)
+			if (count > oldCount)
 			{
-				InsertRange(c + num, b.Skip(num).ToArray());
+				InsertRange(index + num, items.Skip(num).ToArray());
 			}
-			else if (count < a)
+			else if (count < oldCount)
 			{
-				RemoveRange(c + count, a - count);
+				RemoveRange(index + count, oldCount - count);
 			}
 		}
 	}
@@ -114,9 +114,9 @@ internal class LineModel : TextEditorBase, IDisassemblyView, IAugmentableView, S
 			}
 		}
 
-		public CursorNavigator(LineModel a)
+		public CursorNavigator(LineModel model)
 		{
-			owner = a;
+			owner = model;
 		}
 
 		public void Sync(SteppedRange range)
@@ -158,15 +158,15 @@ internal class LineModel : TextEditorBase, IDisassemblyView, IAugmentableView, S
 			}
 		}
 
-		public void MoveBy(IInstructionNode a, int b)
+		public void MoveBy(IInstructionNode line, int delta)
 		{
-			CollectionItem obj = a as CollectionItem;
+			CollectionItem obj = line as CollectionItem;
 			if (obj != null)
 			{
 				pendingLine = null;
 				IItemCollection zr = owner.GetVisibleLines();
 				// Clamped to 0..Count, where Count itself is one past the last line.
-				int val = obj.GetIndexIn(owner) + b;
+				int val = obj.GetIndexIn(owner) + delta;
 				val = Math.Max(0, val);
 				val = Math.Min(zr.Count, val);
 				position = val;
@@ -253,11 +253,11 @@ internal class LineModel : TextEditorBase, IDisassemblyView, IAugmentableView, S
 		/// <summary>
 		/// Folded lines resolve against their block's elements. With OffsetSide.End an offset on a
 		/// boundary belongs to the token it ends, and with OffsetSide.Start to the token it starts.
-		/// Example: for tokens of length 3 and 4 at offset 3, side b gives the first token at 3 and
-		/// side a gives the second at 0. An offset past the end gives the last token at its length,
+		/// Example: for tokens of length 3 and 4 at offset 3, side End gives the first token at 3 and
+		/// side Start gives the second at 0. An offset past the end gives the last token at its length,
 		/// and an empty line gives a null token at 0.
 		/// </summary>
-		public CharPosition GetTokenAt(int a, OffsetSide b = OffsetSide.End)
+		public CharPosition GetTokenAt(int offset, OffsetSide side = OffsetSide.End)
 		{
 			CollectionItem m = Owner ?? this;
 			System.Collections.Generic.IList<TokenMark> list = m.GetElements();
@@ -269,20 +269,20 @@ internal class LineModel : TextEditorBase, IDisassemblyView, IAugmentableView, S
 			for (int i = 0; i < list.Count; i++)
 			{
 				TokenMark ni = list[i];
-				if (b == OffsetSide.Start && num >= a)
+				if (side == OffsetSide.Start && num >= offset)
 				{
-					return new CharPosition(m, ni, a - num);
+					return new CharPosition(m, ni, offset - num);
 				}
 				// An IBoundaryMarker of kind LineElement.a.a sitting exactly at the offset takes
 				// precedence over the text around it.
-				if (num == a && ni is IBoundaryMarker { Side: LineElement.a.a })
+				if (num == offset && ni is IBoundaryMarker { Side: LineElement.a.a })
 				{
-					return new CharPosition(m, ni, a - num);
+					return new CharPosition(m, ni, offset - num);
 				}
 				num += ni.Length;
-				if (b == OffsetSide.End && num >= a)
+				if (side == OffsetSide.End && num >= offset)
 				{
-					return new CharPosition(m, ni, a - (num - ni.Length));
+					return new CharPosition(m, ni, offset - (num - ni.Length));
 				}
 				if (i == list.Count - 1)
 				{
@@ -301,9 +301,9 @@ internal class LineModel : TextEditorBase, IDisassemblyView, IAugmentableView, S
 			return LineNumber;
 		}
 
-		public int GetIndexIn(LineModel a)
+		public int GetIndexIn(LineModel model)
 		{
-			return GetIndex(a.IsAugmented);
+			return GetIndex(model.IsAugmented);
 		}
 
 		public int EndColumn
@@ -338,7 +338,7 @@ internal class LineModel : TextEditorBase, IDisassemblyView, IAugmentableView, S
 			}
 		}
 
-		public virtual System.Collections.Generic.IEnumerable<LineElement2> GetSpans(bool a)
+		public virtual System.Collections.Generic.IEnumerable<LineElement2> GetSpans(bool all)
 		{
 			return slots?.WhereNotNull();
 		}
@@ -363,25 +363,25 @@ internal class LineModel : TextEditorBase, IDisassemblyView, IAugmentableView, S
 			}
 		}
 
-		internal void AddFlags(TextFragmentFlags a)
+		internal void AddFlags(TextFragmentFlags added)
 		{
-			Flags |= a;
+			Flags |= added;
 		}
 
 		/// <summary>
 		/// Slot storage is created on first use.
 		/// </summary>
-		internal void SetSlot(int a, LineElement2 b)
+		internal void SetSlot(int slot, LineElement2 element)
 		{
-			(slots ?? (slots = new MeldeTia.Collections.CompactArray<LineElement2>(1024, 4, 3))).ProvideSlot(a) = b;
+			(slots ?? (slots = new MeldeTia.Collections.CompactArray<LineElement2>(1024, 4, 3))).ProvideSlot(slot) = element;
 		}
 
-		internal void ClearSlot(int a)
+		internal void ClearSlot(int slot)
 		{
 			// Out-of-range slots, and lines that never stored any, are ignored.
-			if (a >= 0 && a < slots?.Length)
+			if (slot >= 0 && slot < slots?.Length)
 			{
-				slots[a] = null;
+				slots[slot] = null;
 			}
 		}
 	}
@@ -396,7 +396,7 @@ internal class LineModel : TextEditorBase, IDisassemblyView, IAugmentableView, S
 
 	internal abstract class CollapsibleLine : CollectionItem
 	{
-		public abstract bool ContainsCoordinate(CollectionItem a, SourceCoordinates b);
+		public abstract bool ContainsCoordinate(CollectionItem line, SourceCoordinates coordinates);
 
 		public abstract void Expand();
 
@@ -564,11 +564,11 @@ internal class LineModel : TextEditorBase, IDisassemblyView, IAugmentableView, S
 		/// Both bounds are inclusive. A missing start counts as 0 and a missing end as
 		/// int.MaxValue.
 		/// </summary>
-		public override bool ContainsCoordinate(CollectionItem a, SourceCoordinates b)
+		public override bool ContainsCoordinate(CollectionItem line, SourceCoordinates coordinates)
 		{
 			foreach (BlockEntry item in entries)
 			{
-				if (item.Line != a || b.Line != a.LineNumber)
+				if (item.Line != line || coordinates.Line != line.LineNumber)
 				{
 					continue;
 				}
@@ -582,7 +582,7 @@ internal class LineModel : TextEditorBase, IDisassemblyView, IAugmentableView, S
 				{
 					num2 = int.MaxValue;
 				}
-				if (b.CharOffset >= num && b.CharOffset <= num2)
+				if (coordinates.CharOffset >= num && coordinates.CharOffset <= num2)
 				{
 					return true;
 				}
@@ -604,14 +604,14 @@ internal class LineModel : TextEditorBase, IDisassemblyView, IAugmentableView, S
 			});
 		}
 
-		public void AddElement(TokenMark a, IReadinessState b = null)
+		public void AddElement(TokenMark element, IReadinessState style = null)
 		{
-			if (a != null)
+			if (element != null)
 			{
 				entries.Add(new BlockEntry
 				{
-					Element = a,
-					BlockStyle = b
+					Element = element,
+					BlockStyle = style
 				});
 			}
 		}
@@ -626,18 +626,18 @@ internal class LineModel : TextEditorBase, IDisassemblyView, IAugmentableView, S
 			return styleRuns?.ToArray();
 		}
 
-		internal void AddLine(CollectionItem a)
+		internal void AddLine(CollectionItem line)
 		{
-			members.Add(a);
+			members.Add(line);
 		}
 
-		public override System.Collections.Generic.IEnumerable<LineElement2> GetSpans(bool a)
+		public override System.Collections.Generic.IEnumerable<LineElement2> GetSpans(bool all)
 		{
-			if (!a)
+			if (!all)
 			{
-				return members.FirstOrDefault()?.GetSpans(a) ?? new LineElement2[0];
+				return members.FirstOrDefault()?.GetSpans(all) ?? new LineElement2[0];
 			}
-			return members.SelectMany((CollectionItem member) => member.GetSpans(a).EnsureNotNull());
+			return members.SelectMany((CollectionItem member) => member.GetSpans(all).EnsureNotNull());
 		}
 
 		private class StyleRun : IStyleRun
@@ -664,10 +664,10 @@ internal class LineModel : TextEditorBase, IDisassemblyView, IAugmentableView, S
 				}
 			}
 
-			public StyleRun(IReadinessState b, TokenMark a)
+			public StyleRun(IReadinessState runStyle, TokenMark first)
 			{
-				style = b;
-				start = (End = a);
+				style = runStyle;
+				start = (End = first);
 			}
 		}
 
@@ -705,9 +705,9 @@ internal class LineModel : TextEditorBase, IDisassemblyView, IAugmentableView, S
 			}
 		}
 
-		public SourceAnchor(IInstructionNode a)
+		public SourceAnchor(IInstructionNode owner)
 		{
-			Owner = a;
+			Owner = owner;
 			Offset = (Column = 0);
 		}
 
@@ -777,23 +777,23 @@ internal class LineModel : TextEditorBase, IDisassemblyView, IAugmentableView, S
 
 		public int EndColumn => StartColumn + Width;
 
-		public ColumnNode(Dravidor.GUI.Portable.AdvancedEditor.ITextBuffer b, string a)
+		public ColumnNode(Dravidor.GUI.Portable.AdvancedEditor.ITextBuffer buffer, string content)
 		{
-			document = b;
-			if (b is DocumentRenderer renderer)
+			document = buffer;
+			if (buffer is DocumentRenderer renderer)
 			{
 				renderer.CreatedElementCount++;
 			}
-			text = a;
+			text = content;
 		}
 
-		public abstract ColumnNode Split(int b, int a);
+		public abstract ColumnNode Split(int length, int start);
 
-		public SourceCoordinates ToSourceCoordinates(int a)
+		public SourceCoordinates ToSourceCoordinates(int offset)
 		{
 			if (Site.Owner is CollectionItem m)
 			{
-				return new SourceCoordinates(m.LineNumber, StartOffset + a);
+				return new SourceCoordinates(m.LineNumber, StartOffset + offset);
 			}
 			return SourceCoordinates.Invalid;
 		}
@@ -811,25 +811,25 @@ internal class LineModel : TextEditorBase, IDisassemblyView, IAugmentableView, S
 	{
 		private int column;
 
-		public PositionResolver(int a)
+		public PositionResolver(int targetColumn)
 		{
-			column = a;
+			column = targetColumn;
 		}
 
 		/// <summary>
 		/// Text elements take a column inside them. Any other element is atomic: the offset is 0
 		/// only exactly at its start, and 1 otherwise.
 		/// </summary>
-		public CharPosition? Resolve(IInstructionNode a)
+		public CharPosition? Resolve(IInstructionNode node)
 		{
-			if (!(a is CollectionItem m))
+			if (!(node is CollectionItem m))
 			{
 				return null;
 			}
 			System.Collections.Generic.IList<TokenMark> list = m.GetElements();
 			if (list.Count == 0)
 			{
-				return new CharPosition(a, null, 0);
+				return new CharPosition(node, null, 0);
 			}
 			foreach (ColumnNode item in list.OfType<ColumnNode>())
 			{
@@ -837,16 +837,16 @@ internal class LineModel : TextEditorBase, IDisassemblyView, IAugmentableView, S
 				{
 					if (item is TextElement)
 					{
-						return new CharPosition(a, item, column - item.StartColumn);
+						return new CharPosition(node, item, column - item.StartColumn);
 					}
 					if (column == item.StartColumn)
 					{
-						return new CharPosition(a, item, 0);
+						return new CharPosition(node, item, 0);
 					}
-					return new CharPosition(a, item, 1);
+					return new CharPosition(node, item, 1);
 				}
 			}
-			return new CharPosition(a, list.LastOrDefault(), list.LastOrDefault().Length);
+			return new CharPosition(node, list.LastOrDefault(), list.LastOrDefault().Length);
 		}
 	}
 
@@ -874,41 +874,41 @@ internal class LineModel : TextEditorBase, IDisassemblyView, IAugmentableView, S
 
 		private IStatusSink statusSink;
 
-		public AugmentationSet(LineModel b, int a, DocumentRenderer c)
+		public AugmentationSet(LineModel model, int index, DocumentRenderer documentRenderer)
 		{
-			owner = b;
-			slot = a;
-			renderer = c;
+			owner = model;
+			slot = index;
+			renderer = documentRenderer;
 		}
 
 		/// <summary>
 		/// Negative indices are ignored. An index past the last line targets the placeholder that
 		/// is shown after the last line.
 		/// </summary>
-		public void SetSlot(int a, LineElement2 b)
+		public void SetSlot(int line, LineElement2 element)
 		{
-			if (b is ITargetProvider)
+			if (element is ITargetProvider)
 			{
 				MarkStructural();
 			}
-			if (a >= 0)
+			if (line >= 0)
 			{
-				if (a >= owner.lines.Count)
+				if (line >= owner.lines.Count)
 				{
-					owner.trailingLine.SetSlot(slot, b);
+					owner.trailingLine.SetSlot(slot, element);
 				}
 				else
 				{
-					owner.lines[a]?.SetSlot(slot, b);
+					owner.lines[line]?.SetSlot(slot, element);
 				}
 			}
 		}
 
-		public void SetLineSlot(IInsertedLine a, LineElement2 b)
+		public void SetLineSlot(IInsertedLine line, LineElement2 element)
 		{
-			if (a is CollectionItem m)
+			if (line is CollectionItem m)
 			{
-				m.SetSlot(slot, b);
+				m.SetSlot(slot, element);
 			}
 		}
 
@@ -926,13 +926,13 @@ internal class LineModel : TextEditorBase, IDisassemblyView, IAugmentableView, S
 			RequestRebuild();
 		}
 
-		public void InsertElement(ISourceEditor a, SourceCoordinates b, ITrackedObject c)
+		public void InsertElement(ISourceEditor document, SourceCoordinates position, ITrackedObject trackedObject)
 		{
-			if (c is IStructuralAugmentation)
+			if (trackedObject is IStructuralAugmentation)
 			{
 				MarkStructural();
 			}
-			AnnotationEntry item = (a as DocumentRenderer ?? throw new Exception("Unsupported document object")).AddAnnotation(b, ItemKind.None, c);
+			AnnotationEntry item = (document as DocumentRenderer ?? throw new Exception("Unsupported document object")).AddAnnotation(position, ItemKind.None, trackedObject);
 			Track(item);
 		}
 
@@ -952,15 +952,15 @@ internal class LineModel : TextEditorBase, IDisassemblyView, IAugmentableView, S
 
 		/// <summary>
 		/// Nestable. When the last one is disposed, the visible list is rebuilt if a rebuild was
-		/// requested, or always when a is true.
+		/// requested, or always when rebuild is true.
 		/// </summary>
-		public System.IDisposable Suspend(bool a = true)
+		public System.IDisposable Suspend(bool rebuild = true)
 		{
 			depth++;
 			return new ActionDisposable(delegate
 			{
 				int num = (--depth);
-				if (num == 0 && (pendingRebuild || a))
+				if (num == 0 && (pendingRebuild || rebuild))
 				{
 					RequestRebuild();
 					pendingRebuild = false;
@@ -968,9 +968,9 @@ internal class LineModel : TextEditorBase, IDisassemblyView, IAugmentableView, S
 			});
 		}
 
-		public void Track(System.IDisposable a)
+		public void Track(System.IDisposable item)
 		{
-			(tracked = tracked ?? new System.Collections.Generic.HashSet<System.IDisposable>()).Add(a);
+			(tracked = tracked ?? new System.Collections.Generic.HashSet<System.IDisposable>()).Add(item);
 		}
 
 		/// <summary>
@@ -1007,27 +1007,27 @@ internal class LineModel : TextEditorBase, IDisassemblyView, IAugmentableView, S
 			owner.RaiseChanged();
 		}
 
-		public void SetActive(IStatusSink a)
+		public void SetActive(IStatusSink sink)
 		{
-			owner.ActiveSelection = (statusSink = a);
+			owner.ActiveSelection = (statusSink = sink);
 		}
 
-		public void ApplyFlags(AugmentationChangeFlags a)
+		public void ApplyFlags(AugmentationChangeFlags flags)
 		{
 			// AugmentationChangeFlags.e clears the element cache of every block, AugmentationChangeFlags.a drops the visible list, and
 			// AugmentationChangeFlags.b bumps styleGeneration for EnumHighlightCache.
-			if ((a & AugmentationChangeFlags.e) != 0)
+			if ((flags & AugmentationChangeFlags.e) != 0)
 			{
 				foreach (CollapsedBlock item in owner.visibleLines.EnsureNotNull().OfType<CollapsedBlock>())
 				{
 					item.Expand();
 				}
 			}
-			if ((a & AugmentationChangeFlags.a) != 0)
+			if ((flags & AugmentationChangeFlags.a) != 0)
 			{
 				owner.visibleLines = null;
 			}
-			if ((a & AugmentationChangeFlags.b) != 0)
+			if ((flags & AugmentationChangeFlags.b) != 0)
 			{
 				owner.styleGeneration++;
 			}
@@ -1044,14 +1044,14 @@ internal class LineModel : TextEditorBase, IDisassemblyView, IAugmentableView, S
 			return (detachedCopy = renderer.CreateDetachedCopy()) as IDetachedDocumentCopy;
 		}
 
-		public void ReplaceLine(int b, int a)
+		public void ReplaceLine(int viewLine, int copyLine)
 		{
 			if (detachedCopy == null)
 			{
 				throw new System.InvalidOperationException("Call CreateDetachedDocumentCopy before calling this method.");
 			}
-			CollectionItem m = owner.GetLineOrNull(b) ?? throw new System.IndexOutOfRangeException($"Invalid line index {b} out of {owner.lines.Count}");
-			detachedCopy.SetLine(a, m);
+			CollectionItem m = owner.GetLineOrNull(viewLine) ?? throw new System.IndexOutOfRangeException($"Invalid line index {viewLine} out of {owner.lines.Count}");
+			detachedCopy.SetLine(copyLine, m);
 		}
 
 		public void Finish()
@@ -1081,9 +1081,9 @@ internal class LineModel : TextEditorBase, IDisassemblyView, IAugmentableView, S
 			}
 		}
 
-		public HighlightProvider(LineModel a)
+		public HighlightProvider(LineModel model)
 		{
-			owner = a;
+			owner = model;
 		}
 
 		public System.Collections.Generic.IEnumerable<EnumSpan<LineStatus2>> GetHighlightBlocks()
@@ -1099,12 +1099,12 @@ internal class LineModel : TextEditorBase, IDisassemblyView, IAugmentableView, S
 		/// Writes highlights as runs of consecutive indices. Returns how many lines have a logical
 		/// index but no visual one, that is, how many are folded.
 		/// </summary>
-		private static int StoreHighlights(System.Collections.Generic.IEnumerable<CollectionItem> b, RunLengthMap<LineStatus2> a, bool visualIndices)
+		private static int StoreHighlights(System.Collections.Generic.IEnumerable<CollectionItem> lines, RunLengthMap<LineStatus2> map, bool visualIndices)
 		{
 			int num = -1;
 			System.Collections.Generic.List<LineStatus2> list = new System.Collections.Generic.List<LineStatus2>();
 			int num2 = 0;
-			foreach (CollectionItem item in b)
+			foreach (CollectionItem item in lines)
 			{
 				int num3 = item.GetIndex(visualIndices);
 				if (num3 >= 0)
@@ -1125,7 +1125,7 @@ internal class LineModel : TextEditorBase, IDisassemblyView, IAugmentableView, S
 					}
 					else
 					{
-						a.ReplaceSpan(num, list.Count, list.ToArray());
+						map.ReplaceSpan(num, list.Count, list.ToArray());
 						num = num3;
 						list.Clear();
 						list.Add(item2);
@@ -1135,16 +1135,16 @@ internal class LineModel : TextEditorBase, IDisassemblyView, IAugmentableView, S
 			}
 			if (list.Count > 0)
 			{
-				a.ReplaceSpan(num, list.Count, list.ToArray());
+				map.ReplaceSpan(num, list.Count, list.ToArray());
 			}
 			return num2;
 		}
 
-		public void OnLinesAdded(System.Collections.Generic.IEnumerable<CollectionItem> a)
+		public void OnLinesAdded(System.Collections.Generic.IEnumerable<CollectionItem> lines)
 		{
 			// Folded lines cannot be mapped one by one, so the visual runs are rebuilt from the
 			// whole visible list, when one exists.
-			if (StoreHighlights(a, logical, false) > 0)
+			if (StoreHighlights(lines, logical, false) > 0)
 			{
 				if (owner.visibleLines != null)
 				{
@@ -1153,26 +1153,26 @@ internal class LineModel : TextEditorBase, IDisassemblyView, IAugmentableView, S
 			}
 			else
 			{
-				StoreHighlights(a, visual, true);
+				StoreHighlights(lines, visual, true);
 			}
 			generation++;
 		}
 
-		internal void ApplyLineChanges(LinesChangedEventArgs a)
+		internal void ApplyLineChanges(LinesChangedEventArgs args)
 		{
-			if (a.Lines == null)
+			if (args.Lines == null)
 			{
-				if (a.HighlightsChanged)
+				if (args.HighlightsChanged)
 				{
 					ResetAll();
 				}
 			}
 			else
 			{
-				foreach (CollectionItem item in a.Lines)
+				foreach (CollectionItem item in args.Lines)
 				{
 					// Skips lines that no longer sit at their own line number.
-					if (a.HighlightsChanged && owner.GetLineOrNull(item.LineNumber) == item)
+					if (args.HighlightsChanged && owner.GetLineOrNull(item.LineNumber) == item)
 					{
 						logical.SetAt(item.LineNumber, item.Highlight);
 					}
@@ -1181,18 +1181,18 @@ internal class LineModel : TextEditorBase, IDisassemblyView, IAugmentableView, S
 			generation++;
 		}
 
-		internal void ApplyLineUpdate(LinesReplacedEventArgs a)
+		internal void ApplyLineUpdate(LinesReplacedEventArgs args)
 		{
-			if (owner.GetLineOrNull(a.NewLines[0].LineNumber) == a.NewLines[0])
+			if (owner.GetLineOrNull(args.NewLines[0].LineNumber) == args.NewLines[0])
 			{
-				logical.ReplaceSpan(a.NewLines[0].LineNumber, a.OldLineCount, a.NewLines.ArraySelect((CollectionItem line) => line.Highlight));
+				logical.ReplaceSpan(args.NewLines[0].LineNumber, args.OldLineCount, args.NewLines.ArraySelect((CollectionItem line) => line.Highlight));
 				generation++;
 			}
 		}
 
-		internal void RebuildHighlights(VisibleLineList a)
+		internal void RebuildHighlights(VisibleLineList visibleLines)
 		{
-			visual.SetFromPairs(from pair in Enumerable.Range(0, a.Count).Select((int i) => new KeyValuePair<int, LineStatus2>(i, a[i].Highlight))
+			visual.SetFromPairs(from pair in Enumerable.Range(0, visibleLines.Count).Select((int i) => new KeyValuePair<int, LineStatus2>(i, visibleLines[i].Highlight))
 				where pair.Value != default(LineStatus2)
 				select pair);
 			generation++;
@@ -1206,21 +1206,21 @@ internal class LineModel : TextEditorBase, IDisassemblyView, IAugmentableView, S
 			generation++;
 		}
 
-		public void ApplyLine(CollectionItem a)
+		public void ApplyLine(CollectionItem line)
 		{
-			visual.SetAt(a.GetIndexIn(owner), a.Highlight);
+			visual.SetAt(line.GetIndexIn(owner), line.Highlight);
 			generation++;
 		}
 
-		internal void ApplyRange(int c, int b, LineStatus2[] a)
+		internal void ApplyRange(int start, int count, LineStatus2[] highlights)
 		{
-			visual.ReplaceSpan(c, b, a);
+			visual.ReplaceSpan(start, count, highlights);
 			generation++;
 		}
 
-		private KeyValuePair<int, LineStatus2> CreateLogicalEntry(int a)
+		private KeyValuePair<int, LineStatus2> CreateLogicalEntry(int index)
 		{
-			return new KeyValuePair<int, LineStatus2>(a, owner.lines[a].Highlight);
+			return new KeyValuePair<int, LineStatus2>(index, owner.lines[index].Highlight);
 		}
 	}
 
@@ -1234,10 +1234,10 @@ internal class LineModel : TextEditorBase, IDisassemblyView, IAugmentableView, S
 
 		public int Generation => source.Generation;
 
-		public EnumHighlightProvider(LineModel a, IHighlighter<TEnum> b)
+		public EnumHighlightProvider(LineModel model, IHighlighter<TEnum> highlighter)
 		{
-			owner = a;
-			source = b;
+			owner = model;
+			source = highlighter;
 		}
 
 		public System.Collections.Generic.IEnumerable<EnumSpan<TEnum>> GetHighlightBlocks()
@@ -1249,9 +1249,9 @@ internal class LineModel : TextEditorBase, IDisassemblyView, IAugmentableView, S
 			return GetVisualBlocks();
 		}
 
-		private int GetVisualIndex(int a)
+		private int GetVisualIndex(int lineNumber)
 		{
-			CollectionItem m = owner.GetLineOrNull(a);
+			CollectionItem m = owner.GetLineOrNull(lineNumber);
 			if (m == null)
 			{
 				return -1;
@@ -1325,9 +1325,9 @@ internal class LineModel : TextEditorBase, IDisassemblyView, IAugmentableView, S
 			}
 		}
 
-		public EnumHighlightCache(LineModel a)
+		public EnumHighlightCache(LineModel model)
 		{
-			owner = a;
+			owner = model;
 		}
 
 		public System.Collections.Generic.IEnumerable<EnumSpan<TEnum>> GetHighlightBlocks()
@@ -1414,10 +1414,10 @@ internal class LineModel : TextEditorBase, IDisassemblyView, IAugmentableView, S
 
 			public IEnumSelector<TEnum> Entry;
 
-			public EnumHighlightEntry(CollectionItem a, IEnumSelector<TEnum> b)
+			public EnumHighlightEntry(CollectionItem line, IEnumSelector<TEnum> entry)
 			{
-				Line = a;
-				Entry = b;
+				Line = line;
+				Entry = entry;
 			}
 
 			public override string ToString()
@@ -1689,52 +1689,52 @@ internal class LineModel : TextEditorBase, IDisassemblyView, IAugmentableView, S
 		return firstOffset - secondOffset;
 	}
 
-	public ILocator CreateResolver(CharPosition a)
+	public ILocator CreateResolver(CharPosition position)
 	{
-		System.Collections.Generic.IList<TokenMark> elements = (a.Line as CollectionItem)?.GetElements();
-		ColumnNode node = a.Element as ColumnNode ?? elements?.FirstOrDefault() as ColumnNode;
+		System.Collections.Generic.IList<TokenMark> elements = (position.Line as CollectionItem)?.GetElements();
+		ColumnNode node = position.Element as ColumnNode ?? elements?.FirstOrDefault() as ColumnNode;
 		if (node == null)
 		{
 			return new PositionResolver(0);
 		}
 		if (node is TextElement)
 		{
-			return new PositionResolver(node.StartColumn + a.Offset);
+			return new PositionResolver(node.StartColumn + position.Offset);
 		}
 		// Inverse of PositionResolver. A non-text element is either before it (offset 0) or after
 		// it (any positive offset).
-		return new PositionResolver(a.Offset > 0 ? node.EndColumn : node.StartColumn);
+		return new PositionResolver(position.Offset > 0 ? node.EndColumn : node.StartColumn);
 	}
 
-	public SourceCoordinates GetSourceCoordinates(CharPosition a)
+	public SourceCoordinates GetSourceCoordinates(CharPosition position)
 	{
 		// Elements owned by an IInsertedLine have no source position.
-		if ((a.Element as ColumnNode)?.Site.Owner is IInsertedLine)
+		if ((position.Element as ColumnNode)?.Site.Owner is IInsertedLine)
 		{
 			return SourceCoordinates.Invalid;
 		}
-		if (a.Line != null && (a.Line.Flags & (TextFragmentFlags.Hidden | TextFragmentFlags.Collapsed)) != 0)
+		if (position.Line != null && (position.Line.Flags & (TextFragmentFlags.Hidden | TextFragmentFlags.Collapsed)) != 0)
 		{
 			return SourceCoordinates.Invalid;
 		}
-		if (a.Element == null && a.Line is CollectionItem line)
+		if (position.Element == null && position.Line is CollectionItem line)
 		{
 			return new SourceCoordinates(line.LineNumber, 0);
 		}
-		if (a.Element is ILocatableElement located)
+		if (position.Element is ILocatableElement located)
 		{
-			return located.ToSourceCoordinates(a.Offset);
+			return located.ToSourceCoordinates(position.Offset);
 		}
 		// For an IBoundaryMarker, walks from its neighbour in the marker's direction to the first element
 		// that can be located.
-		if (a.Element is IBoundaryMarker marker && a.Line != null)
+		if (position.Element is IBoundaryMarker marker && position.Line != null)
 		{
 			int step = marker.Side == LineElement.a.a ? 1 : -1;
-			foreach (LineElement candidate in RenderLine(a.Line, a.Element, step, step))
+			foreach (LineElement candidate in RenderLine(position.Line, position.Element, step, step))
 			{
 				if (!(candidate is IBoundaryMarker) && candidate is ILocatableElement candidateLocated)
 				{
-					return candidateLocated.ToSourceCoordinates(a.Offset);
+					return candidateLocated.ToSourceCoordinates(position.Offset);
 				}
 			}
 			return SourceCoordinates.Invalid;
@@ -1742,21 +1742,21 @@ internal class LineModel : TextEditorBase, IDisassemblyView, IAugmentableView, S
 		return SourceCoordinates.Invalid;
 	}
 
-	public CharPosition GetPosition(SourceCoordinates a)
+	public CharPosition GetPosition(SourceCoordinates coordinates)
 	{
 		GetVisibleLines();
-		if (a.Line >= 0 && a.Line < lines.Count)
+		if (coordinates.Line >= 0 && coordinates.Line < lines.Count)
 		{
-			return lines[a.Line]?.GetTokenAt(a.CharOffset, OffsetSide.End) ?? default(CharPosition);
+			return lines[coordinates.Line]?.GetTokenAt(coordinates.CharOffset, OffsetSide.End) ?? default(CharPosition);
 		}
 		return default(CharPosition);
 	}
 
-	private CollectionItem GetLineOrNull(int a)
+	private CollectionItem GetLineOrNull(int index)
 	{
-		if (a >= 0 && a < lines.Count)
+		if (index >= 0 && index < lines.Count)
 		{
-			return lines[a];
+			return lines[index];
 		}
 		return null;
 	}
@@ -1764,23 +1764,23 @@ internal class LineModel : TextEditorBase, IDisassemblyView, IAugmentableView, S
 	/// <summary>
 	/// Orders by the start anchors first, then by the end anchors.
 	/// </summary>
-	public static int CompareRanges(TrackableBase a, TrackableBase b)
+	public static int CompareRanges(TrackableBase first, TrackableBase second)
 	{
-		SourceCoordinates start = a.StartAnchor.Coordinates;
-		int result = start.CompareTo(b.StartAnchor.Coordinates);
+		SourceCoordinates start = first.StartAnchor.Coordinates;
+		int result = start.CompareTo(second.StartAnchor.Coordinates);
 		if (result != 0)
 		{
 			return result;
 		}
-		start = a.EndAnchor.Coordinates;
-		return start.CompareTo(b.EndAnchor.Coordinates);
+		start = first.EndAnchor.Coordinates;
+		return start.CompareTo(second.EndAnchor.Coordinates);
 	}
 
-	public void SetForced(bool a)
+	public void SetForced(bool value)
 	{
 		// Refresh must run before the mode changes, while CurrentLine still reads the old list.
 		cursor.Refresh();
-		forced = a;
+		forced = value;
 		visibleLines = null;
 		RaiseChanged();
 	}
@@ -1946,13 +1946,13 @@ internal class LineModel : TextEditorBase, IDisassemblyView, IAugmentableView, S
 		}
 	}
 
-	public void NotifyCoordinate(SourceCoordinates a)
+	public void NotifyCoordinate(SourceCoordinates coordinates)
 	{
-		if (!IsHiddenCoordinate(a))
+		if (!IsHiddenCoordinate(coordinates))
 		{
 			return;
 		}
-		foreach (ICollapsibleRegion region in GetEnclosingRegions(a).EnsureNotNull())
+		foreach (ICollapsibleRegion region in GetEnclosingRegions(coordinates).EnsureNotNull())
 		{
 			region.SetIsCollapsedWithNotification(false, new NullSink());
 		}
@@ -1962,14 +1962,14 @@ internal class LineModel : TextEditorBase, IDisassemblyView, IAugmentableView, S
 	/// A coordinate is hidden when its line is folded into a block and it falls outside every kept
 	/// piece of that line.
 	/// </summary>
-	private bool IsHiddenCoordinate(SourceCoordinates a)
+	private bool IsHiddenCoordinate(SourceCoordinates coordinates)
 	{
-		if (IsAugmented && a.Line >= 0 && a.Line < lines.Count)
+		if (IsAugmented && coordinates.Line >= 0 && coordinates.Line < lines.Count)
 		{
-			CollectionItem line = lines[a.Line];
+			CollectionItem line = lines[coordinates.Line];
 			if (line?.Owner is CollapsibleLine owner)
 			{
-				return !owner.ContainsCoordinate(line, a);
+				return !owner.ContainsCoordinate(line, coordinates);
 			}
 		}
 		return false;
@@ -1980,13 +1980,13 @@ internal class LineModel : TextEditorBase, IDisassemblyView, IAugmentableView, S
 	/// target line at or after the offset. A close that is not on top is removed wherever it sits.
 	/// Returns null when no line has the target line number.
 	/// </summary>
-	private System.Collections.Generic.List<ICollapsibleRegion> GetEnclosingRegions(SourceCoordinates a)
+	private System.Collections.Generic.List<ICollapsibleRegion> GetEnclosingRegions(SourceCoordinates coordinates)
 	{
 		System.Collections.Generic.List<ICollapsibleRegion> result = new System.Collections.Generic.List<ICollapsibleRegion>();
 		foreach (CollectionItem line in lines)
 		{
 			System.Collections.Generic.IEnumerable<AnnotationEntry> entries = (line as EditorLine)?.GetTokens()?.Where((AnnotationEntry entry) => entry.Value is ICollapsibleRegion);
-			bool isTargetLine = line.LineNumber == a.Line;
+			bool isTargetLine = line.LineNumber == coordinates.Line;
 			if (entries != null)
 			{
 				foreach (AnnotationEntry entry in entries)
@@ -1996,7 +1996,7 @@ internal class LineModel : TextEditorBase, IDisassemblyView, IAugmentableView, S
 					{
 						continue;
 					}
-					if (isTargetLine && entry.Coordinates.CharOffset >= a.CharOffset)
+					if (isTargetLine && entry.Coordinates.CharOffset >= coordinates.CharOffset)
 					{
 						return result;
 					}
@@ -2025,12 +2025,12 @@ internal class LineModel : TextEditorBase, IDisassemblyView, IAugmentableView, S
 		return null;
 	}
 
-	public PromptDocumentHandle CreateAugmentation(DocumentRenderer a)
+	public PromptDocumentHandle CreateAugmentation(DocumentRenderer renderer)
 	{
 		// Reuses the first freed slot, otherwise appends a new one.
 		int? free = augmentationSets.IndexOf((AugmentationSet set) => set == null);
 		int slot = free ?? augmentationSets.Count;
-		AugmentationSet result = new AugmentationSet(this, slot, a);
+		AugmentationSet result = new AugmentationSet(this, slot, renderer);
 		if (slot == augmentationSets.Count)
 		{
 			augmentationSets.Add(result);
@@ -2042,23 +2042,23 @@ internal class LineModel : TextEditorBase, IDisassemblyView, IAugmentableView, S
 		return result;
 	}
 
-	public void Highlight(System.Collections.Generic.IEnumerable<CollectionItem> a)
+	public void Highlight(System.Collections.Generic.IEnumerable<CollectionItem> changedLines)
 	{
-		highlights?.OnLinesAdded(a);
+		highlights?.OnLinesAdded(changedLines);
 	}
 
-	internal static void CompleteAugmentation(PromptDocumentHandle a)
+	internal static void CompleteAugmentation(PromptDocumentHandle augmentation)
 	{
-		(a as AugmentationSet ?? throw new Exception("Unsupported augmentation set")).Finish();
+		(augmentation as AugmentationSet ?? throw new Exception("Unsupported augmentation set")).Finish();
 	}
 
-	public LogicalModel<TEnum> CreateColorMap<TEnum>(IHighlighter<TEnum> a) where TEnum : struct, Enum
+	public LogicalModel<TEnum> CreateColorMap<TEnum>(IHighlighter<TEnum> highlighter) where TEnum : struct, Enum
 	{
-		if (a == null)
+		if (highlighter == null)
 		{
 			return null;
 		}
-		return new EnumHighlightProvider<TEnum>(this, a);
+		return new EnumHighlightProvider<TEnum>(this, highlighter);
 	}
 
 	internal LogicalModel<TEnum> CreateEnumHighlightCache<TEnum>() where TEnum : struct, Enum
