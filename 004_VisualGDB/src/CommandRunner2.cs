@@ -725,9 +725,9 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, IFileControllerOwne
                     request.Policy |= SyncPolicy.a;
                 request.Context = new SyncContext() { b = settings.DisableTarTimestamps, a = settings.TimestampDelta };
                 SshConnectionInfo connection = sshHost.Connection;
-                FileTransfer transfer = AppHost.ActionRunner.Connections.i2;
-                transfer.y.b = logTransfers;
-                return transfer.b(connection, request, reporter, session, filter, log);
+                FileTransfer transfer = AppHost.ActionRunner.Connections.FileTransfer;
+                transfer.Options.LogCopiedFiles = logTransfers;
+                return transfer.Synchronize(connection, request, reporter, session, filter, log);
             }
         }
 
@@ -763,7 +763,7 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, IFileControllerOwne
 
     public DirectoryListing ListRemoteDirectory(string path, ISyncReporter reporter = null, SyncPolicy policy = SyncPolicy.h, FileEntry3[] entries = null)
     {
-        FileTransfer transfer = AppHost.ActionRunner.Connections.i2;
+        FileTransfer transfer = AppHost.ActionRunner.Connections.FileTransfer;
         if (target is LocalFileSystem)
             return transfer.l(null, path, reporter, policy, entries);
 

@@ -30,7 +30,7 @@ public class ConnectionPool : IDisposable
 	/// <summary>
 	/// Synchronizes directories with the pool's hosts.
 	/// </summary>
-	public readonly FileTransfer i2 = new FileTransfer();
+	public readonly FileTransfer FileTransfer = new FileTransfer();
 
 	/// <summary>
 	/// Tells runners of the same connection apart from others: "user@host" for a remote host, an

@@ -20,10 +20,10 @@ public class FileTransfer
 		/// <summary>
 		/// Each copied file is also reported as an internal event (the diagnostic log).
 		/// </summary>
-		public bool b;
+		public bool LogCopiedFiles;
 	}
 
-	public readonly Settings y = new Settings();
+	public readonly Settings Options = new Settings();
 
 	const int BufferSize = 65536;
 
@@ -48,7 +48,7 @@ public class FileTransfer
 	/// warnings (and to the filter's error handler, which may stop the synchronization); the
 	/// copied files are written to the log, if one is given.
 	/// </summary>
-	public SyncTotals b(SshConnectionInfo connection, QuickSyncRequest request, ISyncReporter reporter, TransferSession session, ITransferFilter filter, StreamWriter log)
+	public SyncTotals Synchronize(SshConnectionInfo connection, QuickSyncRequest request, ISyncReporter reporter, TransferSession session, ITransferFilter filter, StreamWriter log)
 	{
 		if (connection == null)
 			throw new ArgumentNullException("connection");
@@ -156,7 +156,7 @@ public class FileTransfer
 			totals.FilesTransferred++;
 			totals.BytesTransferred += file.Value.Size;
 			log?.WriteLine((upload ? "> " : "< ") + file.Key);
-			if (y.b)
+			if (Options.LogCopiedFiles)
 				reporter?.LogInternalEvent(new SyncInternalEvent(action + " (" + file.Value.Size + " bytes)"));
 		}
 		log?.Flush();
