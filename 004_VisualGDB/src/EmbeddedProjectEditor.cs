@@ -303,19 +303,19 @@ class EmbeddedProjectEditor : CMakeEditManager
 				r.UsesSpecialSyntax = r.IsEditable = true;
 				r.PathHint = " (" + tf.Framework?.Name + ")";
 			}
-			else if(data is FrameworkKinds.BspData e)
+			else if(data is FrameworkKinds.BspData bspData)
 			{
 				bsps.Add(r);
 				r.Icon = ProjectReferenceIcon.BSP;
 				r.UsesSpecialSyntax = r.IsEditable = true;
-				r.PathHint = $" ({e.DeviceName})";
+				r.PathHint = $" ({bspData.DeviceName})";
 			}
-			else if(data is FrameworkKinds.FrameworkData f)
+			else if(data is FrameworkKinds.FrameworkData frameworkData)
 			{
-				if (f.Type != EmbeddedFrameworkType.StandaloneEFP)
+				if (frameworkData.Type != EmbeddedFrameworkType.StandaloneEFP)
 					continue;
 				r.Icon = ProjectReferenceIcon.StandAloneFramework;
-				r.PathHint = $" ({f.Caption})";
+				r.PathHint = $" ({frameworkData.Caption})";
 				other.Add(r);
 			}
 			else
@@ -446,8 +446,8 @@ class EmbeddedProjectEditor : CMakeEditManager
 			var args = StandaloneProjectConversionWindow.Run(target.RawModel.name);
 
 			var source = project.GetPropertyEditingInfo(null);
-			if (source.CMakeInfo?.Extension is EmbeddedCMakeExtension e)
-				e.BSPReference = new CMakeTargetReference(target ?? throw new Exception("Missing BSP target"));
+			if (source.CMakeInfo?.Extension is EmbeddedCMakeExtension extension)
+				extension.BSPReference = new CMakeTargetReference(target ?? throw new Exception("Missing BSP target"));
 			else
 				throw new Exception("Failed to locate target extension");
 
@@ -483,15 +483,15 @@ class EmbeddedProjectEditor : CMakeEditManager
 
 				PropertyExtensions.SetString(GetTargetProperties(target).FindProperty("bsp.explicit_path", true), NativePath.GetRelativePath2(project.ProjectLocation.Path, dir, false).Replace('\\', '/'));
 			}
-			else if (target.State is FrameworkKinds.TestFrameworkData g)
+			else if (target.State is FrameworkKinds.TestFrameworkData testFramework)
 			{
-				if (string.IsNullOrEmpty(g.Directory))
+				if (string.IsNullOrEmpty(testFramework.Directory))
 					throw new Exception("Invalid test framework directory");
 
 				var dir = BSPCopyWindow.Run(Path.GetFullPath(project.ProjectLocation.Path + @"\..\TestFW"));
 				Directory.CreateDirectory(dir);
 
-				var oper = new BspCopier(g.Directory, dir);
+				var oper = new BspCopier(testFramework.Directory, dir);
 				AppHost.RunWithProgress(oper.CopyFiles, "Copying Test Framework", "Copying Test Framework...", true, oper.CancelCopy);
 
 				PropertyExtensions.SetString(GetTargetProperties(target).FindProperty("tests.fwref.explicit_path", true), NativePath.GetRelativePath2(project.ProjectLocation.Path, dir, false).Replace('\\', '/'));
@@ -577,14 +577,14 @@ class EmbeddedProjectEditor : CMakeEditManager
 				return;
 
 			LoadProfile(target, out VisualGDB.Backend.Subsystems.Project.EmbeddedProfile source, out BSPEngine.LoadedBSP.ConfiguredMCU mcu);
-			var f = target.State as FrameworkKinds.BspData;
-			if (string.IsNullOrEmpty(f?.Source))
+			var bspData = target.State as FrameworkKinds.BspData;
+			if (string.IsNullOrEmpty(bspData?.Source))
 				throw new Exception("Unknown stand-alone BSP directory");
 
 			var args = BSPExportWindow.Run(mcu, target, project.TargetNodes.ArraySelect(r => r.Target), exportSessionHint);
 			exportSessionHint = args;
 
-			BspExporter.ExportBsp(source, mcu, f.Source, args);
+			BspExporter.ExportBsp(source, mcu, bspData.Source, args);
 		}
 		catch (Exception ex) { Dialogs2.ReportException(ex, true); }
 	}
@@ -691,9 +691,9 @@ class EmbeddedProjectEditor : CMakeEditManager
 				all[u.ID] = all[u.ClassID ?? ""] = u;
 		}
 
-		var f = all.GetOrDefault(framework.FrameworkKey) ?? throw new Exception($"Failed to locate framework");
+		var found = all.GetOrDefault(framework.FrameworkKey) ?? throw new Exception($"Failed to locate framework");
 
-		var list = new HashSet<string>() { f.IDForReferenceList };
+		var list = new HashSet<string>() { found.IDForReferenceList };
 
 		// Dependencies are expanded until the set stops growing. Every framework that the removed
 		// one requires is added to the removal set, and so on transitively. For example, removing
@@ -785,7 +785,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 			var record = GetOrCreateTargetRecord(ref target, ResolveMode.AddSources, UpdateFlags.SkipLoad);
 			var source = new BrowseSettings(node.DisplayName);
 
-			NodeResult e;
+			NodeResult result;
 			if (!string.IsNullOrEmpty(newName))
 			{
 				var header = new BrowseSettings(PathUtil2.ReplaceFileName(node.DisplayName, newName));
@@ -794,7 +794,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 				((TargetState)record).Overrides.GetOrInsertNew(node.FileExtension).NewName = dir;
 				node.ApplySegment(dir, true);
 				record.RenamedFiles.Add(dir);
-				e = new NodeResult
+				result = new NodeResult
 				{
 					NewPath = header,
 					OldPath = source,
@@ -804,7 +804,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 			else
 			{
 				((TargetState)record).Overrides.GetOrInsertNew(node.FileExtension).IsDeleted = true;
-				e = new NodeResult
+				result = new NodeResult
 				{
 					OldPath = source,
 					Handle = project.SuppressChangeNotifications(Priority3.Medium, new[] { source.Path })
@@ -814,7 +814,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 			pendingRefresh = true;
 			project.OnProjectLoaded();
 
-			return e;
+			return result;
 		}
 		return base.RenameSourceFile(target, node, newName);
 	}
