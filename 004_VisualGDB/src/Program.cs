@@ -337,8 +337,8 @@ internal class CommandLineRunner
 				{
 					var sig = new MachineFingerprint().Fingerprint;
 					var sb = new StringBuilder();
-					foreach (var b in sig)
-						sb.AppendFormat("{0:X2}", b);
+					foreach (var value in sig)
+						sb.AppendFormat("{0:X2}", value);
 					Console.WriteLine(sb.ToString());
 					return 0;
 				}
@@ -735,12 +735,12 @@ internal class CommandLineRunner
 			var stopped = new ManualResetEvent(false);
 
 			chv.q.ApplySettings(new DebugCustomizationSettings(), false);
-			chv.q.Profile.StopReceived += new ItemSelectedHandler((session, b1) =>
+			chv.q.Profile.StopReceived += new ItemSelectedHandler((session, stop) =>
 			{
 				// Stops at the entry point, and stops whose reason is listed in /skipstops:, are
 				// resumed on a separate thread so the handler returns first. Any other stop ends
 				// the wait below.
-				if (b1.Reason == GDBController.KnownStopReason.EntryPoint || (b1.Function != null && skipStops != null && skipStops.Contains(b1.Function)))
+				if (stop.Reason == GDBController.KnownStopReason.EntryPoint || (stop.Function != null && skipStops != null && skipStops.Contains(stop.Function)))
 				{
 					new Thread(() =>
 					{
@@ -750,7 +750,7 @@ internal class CommandLineRunner
 					return;
 				}
 
-				lastStop = b1.Function;
+				lastStop = stop.Function;
 				stopped.Set();
 			});
 			chv.q.SetLogging(false);
@@ -764,12 +764,12 @@ internal class CommandLineRunner
 
 			bool hasErrors = false;
 
-			foreach (TracepointGroup c in (traceSession as ITraceViewingSession).Tracepoints.AllTracepoints)
+			foreach (TracepointGroup group in (traceSession as ITraceViewingSession).Tracepoints.AllTracepoints)
 			{
-				var ex = c.i_2.Error;
+				var ex = group.i_2.Error;
 				if (ex != null)
 				{
-					global::System.Console.WriteLine("*** TRACEPOINT ERROR @" + c.u + ": " + ex.Message + "***");
+					global::System.Console.WriteLine("*** TRACEPOINT ERROR @" + group.u + ": " + ex.Message + "***");
 					hasErrors = true;
 				}
 			}
@@ -970,9 +970,9 @@ internal class CommandLineRunner
 		{
 		}
 
-		public void WriteMessage(string a)
+		public void WriteMessage(string message)
 		{
-			Console.WriteLine(a);
+			Console.WriteLine(message);
 		}
 	}
 
