@@ -1792,11 +1792,11 @@ internal partial class AndroidLauncher
         bool winReadOnly = false;
 
         string sdkPath = AppHost.ActionRunner.Settings.Android.Tools.SDKPath;
-        Guid g = Guid.NewGuid();
+        Guid guid = Guid.NewGuid();
         // Probes write access with a unique file name. If the SDK folder is not writable, the tool
         // is started elevated through the "runas" verb, on Windows versions with major version 6
         // and above.
-        string testFileName = Path.Combine(sdkPath, g.ToString() + ".txt");
+        string testFileName = Path.Combine(sdkPath, guid.ToString() + ".txt");
 
         try
         {

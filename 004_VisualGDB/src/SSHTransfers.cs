@@ -46,12 +46,12 @@ public class PasswordProtector
     /// <summary>
     /// Both arrays must be non-null. The loop exits at the first differing byte.
     /// </summary>
-    public static bool BytesEqual(byte[] a1, byte[] a2)
+    public static bool BytesEqual(byte[] first, byte[] second)
     {
-        if (a1.Length != a2.Length)
+        if (first.Length != second.Length)
             return false;
-        for (int i = 0; i < a2.Length; i++)
-            if (a1[i] != a2[i])
+        for (int i = 0; i < second.Length; i++)
+            if (first[i] != second[i])
                 return false;
         return true;
     }
@@ -532,17 +532,17 @@ public partial class RemoteCopier
         {
             // Any listing error aborts the whole count, and the caller then falls back to zero
             // totals.
-            foreach (FileEntry e in LocalDirectoryLister.Instance.GetEntries(PathUtilities.f(directory), false))
+            foreach (FileEntry entry in LocalDirectoryLister.Instance.GetEntries(PathUtilities.f(directory), false))
             {
-                if (e.IsDotEntry)
+                if (entry.IsDotEntry)
                     continue;
 
-                if (e.IsDirectory)
-                    subDirList.Add(e.Name);
-                else if (filter == null || filter(Path.Combine(directory, e.Name)))
+                if (entry.IsDirectory)
+                    subDirList.Add(entry.Name);
+                else if (filter == null || filter(Path.Combine(directory, entry.Name)))
                 {
                     fileCount++;
-                    totalBytes += e.Size;
+                    totalBytes += entry.Size;
                 }
             }
         }
