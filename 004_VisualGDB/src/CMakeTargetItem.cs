@@ -263,13 +263,13 @@ internal class CMakeTargetItem : FileItemBase, EditableNode, DragItem, ITargetHo
         }
     }
 
-    private bool IsIgnoredSourceFile(ProjectModel2.BuildConfig.CMakeSourceFile f)
+    private bool IsIgnoredSourceFile(ProjectModel2.BuildConfig.CMakeSourceFile sourceFile)
     {
         // Only files with the flag set are candidates for hiding; others stay even if they end in
         // .o or .obj.
-        if (!f.IsGenerated)
+        if (!sourceFile.IsGenerated)
             return false;
-        string extension = PathUtil2.GetFullPathOrNull(f.File.FileName)?.ToLower();
+        string extension = PathUtil2.GetFullPathOrNull(sourceFile.File.FileName)?.ToLower();
         return extension == ".o" || extension == ".obj";
     }
 
