@@ -325,7 +325,7 @@ public partial class FileSystemProvider
 				{
 					try
 					{
-						reader.a_2(ref buffer, ref disconnected, ref processed, deferred);
+						reader.ReadAvailable(ref buffer, ref disconnected, ref processed, deferred);
 					}
 					catch (Exception ex)
 					{

@@ -11,5 +11,5 @@ public interface IChannelReader
 	/// amount of work done to processed. Sets disconnected when the connection is lost. Notifications
 	/// that must not run inside the poll go to deferred when it is given.
 	/// </summary>
-	void a_2(ref byte[] buffer, ref bool disconnected, ref int processed, List<ThreadStart> deferred);
+	void ReadAvailable(ref byte[] buffer, ref bool disconnected, ref int processed, List<ThreadStart> deferred);
 }

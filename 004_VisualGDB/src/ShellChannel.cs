@@ -104,12 +104,12 @@ public class ShellChannel : DeviceChannel, IChannelReader, IChannelCore
       // One drain right after opening picks up output that arrived before polling was registered.
       this._transport.RunBlocking(new FileSystemProvider.LIBSSH2Action<int>(() =>
       {
-        ((IChannelReader) this).a_2(ref buffer, ref disconnected, ref totalSize, null);
+        ((IChannelReader) this).ReadAvailable(ref buffer, ref disconnected, ref totalSize, null);
         return 0;
       }));
     }
   }
-  void IChannelReader.a_2(ref byte[] buffer, ref bool disconnected, ref int processed, List<ThreadStart> deferred)
+  void IChannelReader.ReadAvailable(ref byte[] buffer, ref bool disconnected, ref int processed, List<ThreadStart> deferred)
   {
     int num;
     do

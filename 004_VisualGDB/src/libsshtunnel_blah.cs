@@ -174,7 +174,7 @@ public partial class SshShellChannel : SshChannelStream, IChannelReader, IChanne
 		}
 	}
 
-	void IChannelReader.a_2(ref byte[] buffer, ref bool connectionLost, ref int eventCount, List<ThreadStart> deferredActions)
+	void IChannelReader.ReadAvailable(ref byte[] buffer, ref bool connectionLost, ref int eventCount, List<ThreadStart> deferredActions)
 	{
 		int read = _Session.TryReadStream(_Channel, 0, buffer);
 		// -43 from the read is treated as a lost connection; the data callback still runs for a
