@@ -217,7 +217,7 @@ internal class AndroidDebugPropertyPage : EditorControlBase, IComponentHost2
 		{
 			// The manifest is read from the project directory. If it is missing, the activity list
 			// keeps its current items.
-			string manifestPath = Path.Combine(((PathSegments)projectContext).ProjectDirectory, "AndroidManifest.xml");
+			string manifestPath = Path.Combine(projectContext.ProjectDirectory, "AndroidManifest.xml");
 			if (File.Exists(manifestPath))
 			{
 				ManifestActivityReader mf = new ManifestActivityReader(manifestPath, false);

@@ -151,7 +151,7 @@ internal class AndroidLaunchSession : BuildActionBase, IDebugCustomizationServic
 		projectPath = paths.BuildEnv.ExpandVariables(target.ProjectPath);
 		isLibraryOnly = !apkLocator.IsApplication;
 		reinstallMode = apkLocator.ReinstallMode;
-		settingsFileName = ((ProjectContext4)paths).ProjectSettings.SavedFileName;
+		settingsFileName = paths.ProjectSettings.SavedFileName;
 		this.apkLocator = apkLocator;
 		this.standaloneExecutable = standaloneExecutable;
 		this.userId = userId;
@@ -197,7 +197,7 @@ internal class AndroidLaunchSession : BuildActionBase, IDebugCustomizationServic
 		try
 		{
 			session = Launch(report, ref gdbServerSession);
-			((Context as DebugLaunchContext)?.LogSink)?.AddSource(GdbLogSink.LogSource.GdbServer, GdbLogSink.LogLevel.Info, gdbServerSession?.Program, (CancellationToken?)null);
+			((Context as DebugLaunchContext)?.LogSink)?.AddSource(GdbLogSink.LogSource.GdbServer, GdbLogSink.LogLevel.Info, gdbServerSession?.Program, null);
 			if (settings.AdditionalStartupCommands.GDBStartupCommands != null)
 			{
 				string[] gDBStartupCommands = settings.AdditionalStartupCommands.GDBStartupCommands;
@@ -206,7 +206,7 @@ internal class AndroidLaunchSession : BuildActionBase, IDebugCustomizationServic
 					session.ExecuteUserInput(Context.BuildEnv.ExpandVariables(command));
 				}
 			}
-			((GdbDebugger)session).ExitCommands = settings.AdditionalStartupCommands.GDBFinalizationCommands;
+            session.ExitCommands = settings.AdditionalStartupCommands.GDBFinalizationCommands;
 		}
 		catch (global::System.Exception ex)
 		{
@@ -276,7 +276,7 @@ internal class AndroidLaunchSession : BuildActionBase, IDebugCustomizationServic
 		else if (settingsFileName == null && (!string.IsNullOrEmpty(projectPath)))
 		{
 			Diagnostics2.Log.Info("Building settings from a vs-android project in " + projectPath + "...");
-			launcher = new AndroidLauncher((object)null, Path.GetDirectoryName(projectPath));
+			launcher = new AndroidLauncher(null, Path.GetDirectoryName(projectPath));
 		}
 		else
 		{
@@ -285,7 +285,7 @@ internal class AndroidLaunchSession : BuildActionBase, IDebugCustomizationServic
 		}
 		// This must run before PrepareForDebugging or Deploy, because the tracker acts through the
 		// launcher's PreInstallCheck and MainActivityLaunched events raised during those calls.
-		DeploymentStatusTracker.Create(((ProjectContext4)Context).StateDirectory, launcher);
+		DeploymentStatusTracker.Create(Context.StateDirectory, launcher);
 		AndroidLauncher.LaunchResult result;
 		if (!string.IsNullOrEmpty(standaloneExecutable))
 		{
@@ -555,7 +555,7 @@ internal class AndroidLaunchSession : BuildActionBase, IDebugCustomizationServic
 		{
 			flags |= RunOptions.Flags.UseJobObject;
 		}
-		RunOptions runner = new RunOptions(action.ExpandVariables(Context.BuildEnv, true), (ILineListener)target, logPath, flags, (ConsoleSignals.IWarningReporter)(Context as DebugLaunchContext)?.WarningReporter);
+		RunOptions runner = new RunOptions(action.ExpandVariables(Context.BuildEnv, true), target, logPath, flags, (Context as DebugLaunchContext)?.WarningReporter);
 		IDisposable runnerToDispose = runner;
 		try
 		{
@@ -588,7 +588,7 @@ internal class AndroidLaunchSession : BuildActionBase, IDebugCustomizationServic
 					throw new global::System.OperationCanceledException();
 				}
 				launchResult.GdbServerProcess = new GdbServerConnection(launchResult.Session.controlClient);
-				((Context as DebugLaunchContext)?.LogSink)?.AddSource(GdbLogSink.LogSource.GdbServer, GdbLogSink.LogLevel.Info, launchResult.GdbServerProcess, (CancellationToken?)null);
+				((Context as DebugLaunchContext)?.LogSink)?.AddSource(GdbLogSink.LogSource.GdbServer, GdbLogSink.LogLevel.Info, launchResult.GdbServerProcess, null);
 			}
 			Func<bool> isStarted = () => IsGdbServerStarted(launchResult);
 			// With a cancel event there is no dialog. The loop polls every 100 ms until the
@@ -599,7 +599,7 @@ internal class AndroidLaunchSession : BuildActionBase, IDebugCustomizationServic
 				DateTime startTime = DateTime.Now;
 				while (!isStarted())
 				{
-					if ((DateTime.Now - startTime).TotalMilliseconds > (double)settings.GDBServerStartupTimeout)
+					if ((DateTime.Now - startTime).TotalMilliseconds > settings.GDBServerStartupTimeout)
 					{
 						report.Errors.Add("**** Timeout waiting for gdbserver to initialize ****");
 						return null;
@@ -901,7 +901,7 @@ internal class AndroidLaunchSession : BuildActionBase, IDebugCustomizationServic
 
 	private void ConnectToGdbServer(AndroidTarget target, AndroidLauncher.LaunchResult launchResult, LaunchDiagnostics.Report report)
 	{
-		target.SetCacheDirectory(((ProjectContext4)Context).StateDirectory);
+		target.SetCacheDirectory(Context.StateDirectory);
 		RecordUpdatedHandler logHandler = delegate(ResponseSession sender, GdbEventTarget eventTarget, GdbStreamKind streamKind, string line, object data, DateTime time)
 		{
 			report.GdbLog.Add(line);
@@ -1030,7 +1030,7 @@ internal class AndroidLaunchSession : BuildActionBase, IDebugCustomizationServic
 			return;
 		}
 		AndroidLauncher launcher = new AndroidLauncher(Context, false);
-		DeploymentStatusTracker.Create(((ProjectContext4)Context).StateDirectory, launcher);
+		DeploymentStatusTracker.Create(Context.StateDirectory, launcher);
 		List<string> output = new List<string>();
 		try
 		{

@@ -47,13 +47,13 @@ internal partial class AndroidLauncher
     /// </summary>
     public AndroidLauncher(PathSegments info, bool noDevice = false)
     {
-        _ProjectFileName = ((ProjectContext4)info).ProjectSettings.SavedFileName;
+        _ProjectFileName = info.ProjectSettings.SavedFileName;
         _ProjectDir = info.ProjectDirectory;
-        _ProjectSettings = ((ProjectContext4)info).ProjectSettings;
+        _ProjectSettings = info.ProjectSettings;
         ApkLocator locator = info.ApkLocator;
         string[] libraryDirs = locator?.GetLibraryDirectories(info);
         _AltLibraryDirectory = libraryDirs?.FirstOrDefault();
-        _AndroidSettings = ((ProjectContext4)info).ProjectSettings.Debug as AndroidDebugSubsystemSettings;
+        _AndroidSettings = info.ProjectSettings.Debug as AndroidDebugSubsystemSettings;
         if (_AndroidSettings == null)
             throw new Exception("Android project launcher requires an Android project");
         _BinaryDir = info.BuildEnv.ExpandVariables(info.ApkLocator.BinaryDirectory);

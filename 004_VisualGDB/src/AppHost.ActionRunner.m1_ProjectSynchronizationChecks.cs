@@ -335,7 +335,7 @@ internal class ImportedProjectSynchronizer : IResolver2
 			var replacement = ReimportProject(projectDir, embedded.ImportedProject);
 			Diagnostics2.Log.Info("Applying changes to " + project.ProjectFilePath + "...");
 
-			using (var upd = new ProjectConfiguration(((ProjectContext4)native).ProjectSettings, null, ((ProjectContext4)native).IdeInfo as IDELevelProjectInfoForPropertyEditing, false, null, ContextFlags.Default, null))
+			using (var upd = new ProjectConfiguration(native.ProjectSettings, null, native.IdeInfo as IDELevelProjectInfoForPropertyEditing, false, null, ContextFlags.Default, null))
 			{
 				// Sync uses the old profile as the baseline for what came from the previous
 				// import. The profile must be replaced only after Sync, at the line below.
@@ -412,7 +412,7 @@ internal class ImportedProjectSynchronizer : IResolver2
 			var cmake = ctx.Source?.GetExposedObject() as BspCMakeProject ?? throw new Exception("Failed to get an embedded CMake project");
 
 			var native = ctx.Project;
-			using (var upd = new ProjectConfiguration(((ProjectContext4)native).ProjectSettings, null, ((ProjectContext4)native).IdeInfo as IDELevelProjectInfoForPropertyEditing, false, null, ContextFlags.Default, null))
+			using (var upd = new ProjectConfiguration(native.ProjectSettings, null, native.IdeInfo as IDELevelProjectInfoForPropertyEditing, false, null, ContextFlags.Default, null))
 			{
 				var synchronizer = new CMakeImportSynchronizer((upd.BuildSubsystem as LicenseDataBlock).GlobalExecutableMacros,
 					_Descriptor.FullPath, _Descriptor.InclusionPath, _Descriptor.Profile, replacement,

@@ -1075,7 +1075,7 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
                 new ResponseFileExpander().ExpandResponseFiles(model);
 
                 var result = new ProjectNodeContext(model);
-                result.Folder = new FolderInfo(((ProjectContext4)Context).ProjectDirectory, PathKind.Default);
+                result.Folder = new FolderInfo(Context.ProjectDirectory, PathKind.Default);
 
                 string outputFile = null;
                 List<string> linkerArgs = KeyValueSplitter.SplitArguments(model.LinkerCommandLine);
@@ -1187,7 +1187,7 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
                     result.CodeModel.Targets[libraryTarget.Output] = libraryTarget;
                 }
 
-                result.Toolchain = DetectToolchain(model, ((ProjectContext4)Context).ProjectDirectory);
+                result.Toolchain = DetectToolchain(model, Context.ProjectDirectory);
 
                 bool hasDebugInfo = false;
                 // Any argument starting with "-g" (for example "-g" or "-ggdb3") counts as debug
@@ -1269,7 +1269,7 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
                 // and extra files, so the project tree stays usable and the error, along with any
                 // outdated packages, can be shown in the top bar.
                 var errorResult = new ProjectNodeContext(null);
-                errorResult.Folder = new FolderInfo(((ProjectContext4)Context).ProjectDirectory, PathKind.Default);
+                errorResult.Folder = new FolderInfo(Context.ProjectDirectory, PathKind.Default);
                 errorResult.Error = ex;
 
                 try
@@ -1322,8 +1322,8 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
 
         private string GetDefaultOutputFile()
         {
-            var buildSettings = ((ProjectContext4)Context).Configuration.Build as ArduinoBuildSubsystemSettings ?? throw new Exception("The project configuration is missing the Arduino build settings");
-            string outputDirectory = Path.Combine(((ProjectContext4)Context).ProjectDirectory, Context.BuildEnv.ExpandVariables(buildSettings.OutputSubdirectory));
+            var buildSettings = Context.Configuration.Build as ArduinoBuildSubsystemSettings ?? throw new Exception("The project configuration is missing the Arduino build settings");
+            string outputDirectory = Path.Combine(Context.ProjectDirectory, Context.BuildEnv.ExpandVariables(buildSettings.OutputSubdirectory));
             string mainSketch = owner.ProjectModeSettings.MainSketchFile;
             // The default output is "<main sketch>.elf" in the output subdirectory, or
             // "output.elf" when no main sketch is set.
@@ -1443,7 +1443,7 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
             Directory.CreateDirectory(Context.BuildDirectory);
             CommandLineAction command = spiffsSettings.CreateCodeModelCommand(Context, codeModelPath, true);
             command = command.ExpandVariables(Context.BuildEnv, true);
-            var executor = new RunOptions(command, listener, (string)null, RunOptions.Flags.None, (ConsoleSignals.IWarningReporter)null);
+            var executor = new RunOptions(command, listener, null, RunOptions.Flags.None, null);
 
             var output = Log?.BeginScope(command, null);
             if (output != null)

@@ -26,7 +26,7 @@ internal class ArduinoProjectSubsystem : EmbeddedProjectBase2
 	/// </summary>
 	public override LoadedBSP.ConfiguredMCU LoadConfiguredMcu(PathSegments project, object settings)
 	{
-		var info = ((ProjectContext4)project).IdeInfo?.ProjectSpecificInfo as ArduinoProjectIDEInfo;
+		var info = project.IdeInfo?.ProjectSpecificInfo as ArduinoProjectIDEInfo;
 		if (info == null)
 			return null;
 

@@ -85,7 +85,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
 
         // The arguments are reversed, so index 0 is the last argument. For "a.c PROPERTIES
         // HEADER_FILE_ONLY TRUE" this gives ["true", "header_file_only", "properties"].
-        string[] lastArguments = Enumerable.Reverse((IEnumerable<CMakeArgument>)statement.Arguments).Take(3).ArraySelect(x => x.Text?.ToLower());
+        string[] lastArguments = Enumerable.Reverse(statement.Arguments).Take(3).ArraySelect(x => x.Text?.ToLower());
         // A statement with fewer than three arguments cannot hold the property triple.
         if (lastArguments.Length < 3)
             return false;
@@ -258,9 +258,9 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
         else
             relativePath = NativePath.GetRelativePath2(directory.LocalPath, Path.GetDirectoryName(file), false).Replace('\\', '/');
 
-        IQueryBuilder builder = ((CMakeProjectModel)m_Project).QueryBuilder;
+        IQueryBuilder builder = m_Project.QueryBuilder;
         BrowseSettings listFile = m_Project.GetBrowseSettings(directory.Path + "/CMakeLists.txt");
-        ParseContext2 context = ((IDocumentServices)builder).GetParseContext(listFile.GetLocation(), true);
+        ParseContext2 context = builder.GetParseContext(listFile.GetLocation(), true);
         // CMake needs an explicit binary directory when the source directory lies outside the
         // current tree. A path starting with ".." gets a second argument for that.
         if (relativePath.StartsWith(".."))
@@ -384,7 +384,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
             }
         }
 
-        ((CMakeProjectModel)m_Project).QueryBuilder.Filter(x => true);
+        m_Project.QueryBuilder.Filter(x => true);
     }
 
     protected virtual ComponentLocation GetBaseDefinitions()
@@ -773,7 +773,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
             if (!exists)
                 m_Project.CreateFile(directory, CMakeListsFileName, "", false, true);
 
-            ParseContext2 parentContext = ((IDocumentServices)((CMakeProjectModel)m_Project).QueryBuilder).GetParseContext(parentListFile.GetLocation(), false);
+            ParseContext2 parentContext = m_Project.QueryBuilder.GetParseContext(parentListFile.GetLocation(), false);
             string relativePath = PathUtil2.MakeRelative(parentListFile.GetParent().Path, directory.Path, true);
             parentContext.AppendLines(new string[] { "", "add_subdirectory(" + relativePath + ")" });
         }
@@ -793,10 +793,10 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
                 firstFile = createdFile;
         }
 
-        ((IDocumentServices)((CMakeProjectModel)m_Project).QueryBuilder).GetParseContext(listFile.GetLocation(), false).AppendLines(new string[] { "", expander.ReplaceTargetSources(template) });
-        ((CMakeProjectModel)m_Project).QueryBuilder.Filter(null);
+        m_Project.QueryBuilder.GetParseContext(listFile.GetLocation(), false).AppendLines(new string[] { "", expander.ReplaceTargetSources(template) });
+        m_Project.QueryBuilder.Filter(null);
         if (firstFile != null && (options & LinkOptions.OpenFile) != 0)
-            ((CMakeProjectModel)m_Project).QueryBuilder.Append(new FileLocation(firstFile), true);
+            m_Project.QueryBuilder.Append(new FileLocation(firstFile), true);
     }
 
     /// <summary>
@@ -881,7 +881,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
                 reference.Key.Contains(reference.Value);
         }
 
-        ((CMakeProjectModel)m_Project).QueryBuilder.Filter(null);
+        m_Project.QueryBuilder.Filter(null);
     }
 
     /// <summary>
@@ -965,7 +965,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
         nameProperty.Title = newName;
         record.PendingName = newName;
         m_PendingRename = new PendingRename { OriginalDefinition = new ProjectModel2.BacktraceLocation(record.RewriteContext.Statement.Backtrace), NewName = newName, Target = target };
-        ((CMakeProjectModel)m_Project).QueryBuilder.Filter(null);
+        m_Project.QueryBuilder.Filter(null);
     }
 
     public string GetTargetName(ProjectTarget target)
@@ -1188,7 +1188,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
             {
                 if (!string.IsNullOrEmpty(m_Project.ProjectModeSettings.CustomTargetDefinitionDirectory))
                 {
-                    string directory = Path.Combine(Path.GetDirectoryName(((CMakeProjectModel)m_Project).ProjectFilePath), m_Project.MapLocalPathToRemote(m_Project.ProjectModeSettings.CustomTargetDefinitionDirectory));
+                    string directory = Path.Combine(Path.GetDirectoryName(m_Project.ProjectFilePath), m_Project.MapLocalPathToRemote(m_Project.ProjectModeSettings.CustomTargetDefinitionDirectory));
                     // A custom definition directory is layered on top of the base definitions, and
                     // only if it exists. Errors are logged and the base set is kept.
                     if (Directory.Exists(directory))
@@ -1377,7 +1377,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
             }
         }
 
-        ((CMakeProjectModel)m_Project).QueryBuilder.Filter(x => true);
+        m_Project.QueryBuilder.Filter(x => true);
     }
 
     /// <summary>
@@ -1534,9 +1534,9 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
         // The list file is emptied first, so the appended definition replaces any confirmed old
         // contents.
         File.WriteAllText(listFile, "");
-        IQueryBuilder builder = ((CMakeProjectModel)m_Project).QueryBuilder;
+        IQueryBuilder builder = m_Project.QueryBuilder;
         BrowseSettings location = m_Project.GetBrowseSettings(listFile);
-        ParseContext2 context = ((IDocumentServices)builder).GetParseContext(location.GetLocation(), true);
+        ParseContext2 context = builder.GetParseContext(location.GetLocation(), true);
         string[] sources = importResult.Contents.AllFilesRecursively.ArraySelect(x => NativePath.GetRelativePath2(importResult.FinalPath, x, false).Replace('\\', '/'));
         // Each distinct directory of the sources becomes an include directory.
         string[] includeDirs = sources.Select(x => PathUtil2.ParentDirectory(x)).Distinct().ToArray();

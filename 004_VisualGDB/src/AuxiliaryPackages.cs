@@ -182,7 +182,7 @@ internal class PackageInstaller
                 if (finalDirectory != null && finalDirectory != targetDirectory)
                 {
                     if (reporter != null)
-                        reporter.ReportTaskProgress((string)null);
+                        reporter.ReportTaskProgress(null);
                     Cleaner.MoveDirectory(targetDirectory, finalDirectory);
                 }
             }

@@ -39,7 +39,7 @@ internal class BspProjectNode : FileItemBase, ITargetHolder<ProjectModel2.Projec
         {
             // The inactive suffix takes priority over the stand-alone suffix and the device-name
             // suffix.
-            if (((FrameworkKinds.BspFramework)bsp).IsInactive)
+            if (bsp.IsInactive)
                 ShortName += " (inactive)";
             else if (bsp.IsStandalone)
                 ShortName += " (Stand-alone)";

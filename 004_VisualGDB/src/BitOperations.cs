@@ -296,7 +296,7 @@ public class BitOperations {
 
 	public static ulong OverrideField (ulong Value, ulong NewValue, int startBit, int NumBits) {
 		// Same result as Set, with the parameters in a different order.
-		return (Value & ~(((1UL << NumBits) - 1) << (int)startBit)) | ((NewValue << startBit) & ((1UL << NumBits) - 1) << startBit);
+		return (Value & ~(((1UL << NumBits) - 1) << startBit)) | ((NewValue << startBit) & ((1UL << NumBits) - 1) << startBit);
 	}
 
 	public static ulong StringToVal (string str) {

@@ -130,7 +130,7 @@ internal class BspCMakeProject : CMakeProject
 				}
 				cfg.Add(new VisualGDBConfiguration() { PlatformName = mainPlatformName });
 			}
-			CMakeBuildSubsystemSettings build = (((ProjectContext4)Context).ProjectSettings.Build as CMakeBuildSubsystemSettings)?.Clone();
+			CMakeBuildSubsystemSettings build = (Context.ProjectSettings.Build as CMakeBuildSubsystemSettings)?.Clone();
 			if (build == null)
 				throw new Exception("Failed to load CMake build settings");
 			build.ToolchainID = n.Toolchain.Key;
@@ -193,7 +193,7 @@ internal class BspCMakeProject : CMakeProject
 				ext.StartupTargetReference = new CMakeTargetReference(GetStartupTarget(false).Target);
 				if (GetStartupTarget(false).Target?.State is FrameworkKinds.CMakeProjectData project)
 				{
-					ProjectModel2.ProjectTarget bspTarget = ((FrameworkKinds.BspFramework)project).BspTarget;
+					ProjectModel2.ProjectTarget bspTarget = project.BspTarget;
 					if (bspTarget != null)
 					{
 						ext.BSPReference = new CMakeTargetReference(bspTarget);
@@ -288,7 +288,7 @@ internal class BspCMakeProject : CMakeProject
 
 	public ToolchainSubtype ToolchainSubtype => Context?.Toolchain?.Subtype ?? 0;
     public string ToolchainName => Context?.Toolchain?.GnuTargetId;
-	public bool HasWindowsConfiguration => ((CMakeProjectModel)this).ProjectSettings.Configurations?.FirstOrDefault(o => o.ProjectSettingsOverride is WindowsProjectSubsystemSettings) != null;
+	public bool HasWindowsConfiguration => this.ProjectSettings.Configurations?.FirstOrDefault(o => o.ProjectSettingsOverride is WindowsProjectSubsystemSettings) != null;
 
 	public bool HasImportedProjectProfile => (ProjectSettings?.Project as EmbeddedProjectSubsystemSettings)?.ImportedProjectProfile != null;
 
@@ -329,7 +329,7 @@ internal class BspCMakeProject : CMakeProject
 						bsp.TargetsExcludedFromCoverage = KeyNameExtensions.ComposeUnderscoredKey(CMakeCache, name, "TARGETS_EXCLUDED_FROM_COVERAGE")?.Split(new[] { ';' });
 						bsp.DeviceName = KeyNameExtensions.ComposeUnderscoredKey(CMakeCache, name, "MCU");
 
-                        ((FrameworkKinds.BspFramework)bsp).BspTarget = g;
+                        bsp.BspTarget = g;
 						bsp.Toolchain = (Context?.Toolchain?.CreateContext()).GetValueOrDefault();
 						VisualGDB.Common_GUI.IDAndVersion id = new VisualGDB.Common_GUI.IDAndVersion(KeyNameExtensions.ComposeUnderscoredKey(CMakeCache, name, "ID"), KeyNameExtensions.ComposeUnderscoredKey(CMakeCache, name, "VERSION"));
                         // BSP details are resolved only when an ID is present. Without one, the
@@ -365,7 +365,7 @@ internal class BspCMakeProject : CMakeProject
                     case "standalone_framework":
 						ProjectModel2.ProjectTarget packageTarget = g;
 						FrameworkKinds.PackageData package = new FrameworkKinds.PackageData();
-						((FrameworkKinds.FrameworkData)package).FrameworkKey = KeyNameExtensions.ComposeKeySeparated(CMakeCache, name, "FRAMEWORK_ID");
+                        package.FrameworkKey = KeyNameExtensions.ComposeKeySeparated(CMakeCache, name, "FRAMEWORK_ID");
 						package.Caption = KeyNameExtensions.ComposeKeySeparated(CMakeCache, name, "FRAMEWORK_CAPTION");
 						package.Directory = KeyNameExtensions.ComposeKeySeparated(CMakeCache, name, "FRAMEWORK_LOCATION");
 						packageTarget.State = package;
@@ -560,7 +560,7 @@ internal class BspCMakeProject : CMakeProject
 		ProjectModel2.ProjectTarget bspTarget = ((a.Owner as ProjectModel2.ProjectTarget)?.State as FrameworkKinds.BspFramework)?.BspTarget;
 		if (bspTarget == null)
 			throw new Exception("Failed to locate the BSP corresponding to " + a.DisplayName);
-		ProjectModel2.ProjectTarget tg = CodeModelTargets.FirstOrDefault(o => o.State is FrameworkKinds.CMakeProjectData exe && ((FrameworkKinds.BspFramework)exe).BspTarget == bspTarget) ?? throw new Exception("No executables reference " + bspTarget.RawModel.name);
+		ProjectModel2.ProjectTarget tg = CodeModelTargets.FirstOrDefault(o => o.State is FrameworkKinds.CMakeProjectData exe && exe.BspTarget == bspTarget) ?? throw new Exception("No executables reference " + bspTarget.RawModel.name);
 		string targetDir = System.IO.Path.GetFullPath(tg.SourceDirectory);
 		string targetFile = System.IO.Path.Combine(targetDir, a.SourcePath.b);
 		string overwriteWarning = null;

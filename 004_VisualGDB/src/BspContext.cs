@@ -757,7 +757,7 @@ internal partial class BspContext : EmbeddedProject, ISubsystem, INodeProcessor,
 				SaveProfileInformation();
 			else if (Profile is ArmToolchainSettings)
 			{
-				if (AppHost.ActionRunner.ActiveSession.FindProject(((ProjectContext4)configData).ProjectSettings.SavedFileName)?.GetExposedObject() is BspCMakeProject proj)
+				if (AppHost.ActionRunner.ActiveSession.FindProject(configData.ProjectSettings.SavedFileName)?.GetExposedObject() is BspCMakeProject proj)
 				{
 					// Paths must be relative to the project root, so the "$(ProjectDir)" prefix
 					// and any leading separator are dropped.
@@ -771,7 +771,7 @@ internal partial class BspContext : EmbeddedProject, ISubsystem, INodeProcessor,
 				if (importedProject != null)
 				{
 					importedProject.MCUDefinitionFile = mcuFileName;
-					var target = AppHost.ActionRunner.ActiveSession.FindProject(((ProjectContext4)configData).ProjectSettings.SavedFileName);
+					var target = AppHost.ActionRunner.ActiveSession.FindProject(configData.ProjectSettings.SavedFileName);
 					if (target?.GetExposedObject() is BspCMakeProject proj)
 					{
 						var settings = proj.ProjectSettings.Project as EmbeddedProjectSubsystemSettings;

@@ -790,7 +790,7 @@ internal abstract class BuildSystemBase : CMakeProjectModel, ITargetMatcher<Buil
 			{
 				var checklist = new DependencyDatabaseBuilder(FenteRel.FastDependencyDatabase.DependencyRecordSource.Linker);
 				string skipped = string.IsNullOrEmpty(buildDirectory) ? null : Path.GetFullPath(buildDirectory).TrimEnd('\\', '/');
-				AddDirectory(checklist, classifier, ((ProjectContext4)Context).ProjectDirectory, skipped);
+				AddDirectory(checklist, classifier, Context.ProjectDirectory, skipped);
 				foreach (string file in extraFiles ?? new string[0])
 					checklist.AddFile(file, true, null);
 				Directory.CreateDirectory(Path.GetDirectoryName(checklistFile));

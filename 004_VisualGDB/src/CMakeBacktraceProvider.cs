@@ -35,7 +35,7 @@ class CMakeBacktraceProvider : ISearchProvider
                 var d = p.GetLocation();
                 if (!d.HasPath)
                     throw new Exception("Backtrace entry contains no path");
-                var lines = ((CMakeProjectModel)project).QueryBuilder.GetOpenDocument(d)?.Lines ?? ((CMakeProjectModel)project).QueryBuilder.GetParseContext(d, false)?.Lines;
+                var lines = project.QueryBuilder.GetOpenDocument(d)?.Lines ?? project.QueryBuilder.GetParseContext(d, false)?.Lines;
                 if (lines == null)
                     throw new Exception("Failed to open " + d);
                 // ZeroBasedLineNumber picks the line, while LineNumber is the one-based value

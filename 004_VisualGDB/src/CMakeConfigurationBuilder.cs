@@ -50,7 +50,7 @@ class CMakeConfigurationBuilder
         var pms = m_Settings.ProjectModeSettings;
         if (pms != null)
         {
-            var ctxOverride = ((ProjectContext4)m_Properties).IdeInfo?.ConfigurationNameOverride;
+            var ctxOverride = m_Properties.IdeInfo?.ConfigurationNameOverride;
             if (ctxOverride != null)
                 expectedConfigurationType = GetConfigurationName(ctxOverride, pms.ConfigurationNameCase);
         }
@@ -205,8 +205,8 @@ class CMakeConfigurationBuilder
             if (!string.IsNullOrEmpty(v))
                 AllEnv.Add(CMakeVariable.FromSingleString(v));
 
-        if (m_Properties.IsARM && ((ProjectContext4)m_Properties).IdeInfo != null && m_Properties.BuildHost == null)
-            AllEnv.Add(new CMakeVariable("PLATFORM", ((ProjectContext4)m_Properties).IdeInfo.ExplicitPlatformName));
+        if (m_Properties.IsARM && m_Properties.IdeInfo != null && m_Properties.BuildHost == null)
+            AllEnv.Add(new CMakeVariable("PLATFORM", m_Properties.IdeInfo.ExplicitPlatformName));
 
         var bspContext = m_Properties.GetSubsystem<BspContext>(false);
 
@@ -408,7 +408,7 @@ class CMakeConfigurationBuilder
                         }
                         RuntimeEnv.Add(new CMakeVariable("IDF_GIT_DIR", gitDir));
 
-                        RuntimeEnv.Add(new CMakeVariable("IDF_PYTHON_DIR", ((PythonClientSubsystem)p).PythonLocation));
+                        RuntimeEnv.Add(new CMakeVariable("IDF_PYTHON_DIR", p.PythonLocation));
                         RuntimeEnv.Add(new CMakeVariable("IDF_PYTHON_ENV_PATH", p.InstallPath));
 
                         setupCommandExecutor = IDFCheckoutManager.ProvideVirtualPythonEnvironment(idfInfo, idfPath, MeldeTia.Settings.YesNoAsk.Ask, p, false);
@@ -484,12 +484,12 @@ class CMakeConfigurationBuilder
             RuntimeEnv.Add(new CMakeVariable("ANDROID_SDK", AppHost.ActionRunner.Settings.Android.Tools.SDKPath));
             RuntimeEnv.Add(new CMakeVariable("ANDROID_NDK", AppHost.ActionRunner.Settings.Android.Tools.NDKPath));
 
-            if (((ProjectContext4)m_Properties).IdeInfo?.ExplicitPlatformName != null)
-                AllEnv.Add(new CMakeVariable("ANDROID_ABI", ((ProjectContext4)m_Properties).IdeInfo.ExplicitPlatformName));
+            if (m_Properties.IdeInfo?.ExplicitPlatformName != null)
+                AllEnv.Add(new CMakeVariable("ANDROID_ABI", m_Properties.IdeInfo.ExplicitPlatformName));
 
             string NDKPath = AppHost.ActionRunner.Settings.Android.Tools.NDKPath.Replace('\\', '/');
 
-            if (((ProjectContext4)m_Properties).IdeInfo?.ExplicitPlatformName != null)
+            if (m_Properties.IdeInfo?.ExplicitPlatformName != null)
                 AllEnv.Add(new CMakeVariable("ANDROID_NDK", NDKPath));
 
             AllEnv.Add(new CMakeVariable("ANDROID_NDK", AppHost.ActionRunner.Settings.Android.Tools.NDKPath.Replace('\\', '/')));
@@ -505,7 +505,7 @@ class CMakeConfigurationBuilder
             if (!string.IsNullOrEmpty(m_Settings.ExistingToolchainFile))
                 toolchainFile = new ToolchainFile(m_Properties.BuildEnv.ExpandVariables(m_Settings.ExistingToolchainFile), false);
             else if (m_Properties.TestFramework != null || (m_Properties.Toolchain?.UseCompilerWrapper == false && !m_Settings.DisableToolchainFile))
-                toolchainFile = new ToolchainFile(CMakeConfigurationFactory.GetLocalCMakeCustomToolchainFileName(((ProjectContext4)m_Properties).IdeInfo?.ConfigurationNameOverride ?? ((ProjectContext4)m_Properties).ProjectSettings.ConfigurationName, m_Properties.IsSecondStageProject), true);
+                toolchainFile = new ToolchainFile(CMakeConfigurationFactory.GetLocalCMakeCustomToolchainFileName(m_Properties.IdeInfo?.ConfigurationNameOverride ?? m_Properties.ProjectSettings.ConfigurationName, m_Properties.IsSecondStageProject), true);
         }
 
         var setupContext = new ToolchainSetupContext { Project = m_Properties, Settings = m_Settings, Extension = settings, CacheVariables = AllEnv, RuntimeVariables = RuntimeEnv, SetupEnvironment = setupCommandExecutor, LocalSourcesDirectory = localSourcesDirectory };

@@ -172,12 +172,12 @@ class AddItemsFolderItem : FolderItemBase<ItemFolder>, ICommandHandler, IFolderA
                     var filter = UnderlyingObject.FileFilter;
                     // Both dialogs start in the project file's directory; a cancelled dialog
                     // returns null and adds nothing.
-                    string[] files = AppHost.GUIService.CommonDialogs.ShowMultiFileDialog(new MultiFileBrowseRequest(filter.Title, filter.Filter, Path.GetDirectoryName(((CMakeProjectModel)project).ProjectFilePath)));
+                    string[] files = AppHost.GUIService.CommonDialogs.ShowMultiFileDialog(new MultiFileBrowseRequest(filter.Title, filter.Filter, Path.GetDirectoryName(project.ProjectFilePath)));
                     if (files != null)
                         AddFiles(files);
                     return;
                 case CommandGroup.AddNewItem:
-                    CreateNewItem(AddNewProjectItemWindow.Run(AppHost.GUIService, UnderlyingObject.ItemTemplates, Path.GetDirectoryName(((CMakeProjectModel)project).ProjectFilePath), this, null));
+                    CreateNewItem(AddNewProjectItemWindow.Run(AppHost.GUIService, UnderlyingObject.ItemTemplates, Path.GetDirectoryName(project.ProjectFilePath), this, null));
                     return;
             }
         }
@@ -217,7 +217,7 @@ class AddItemsFolderItem : FolderItemBase<ItemFolder>, ICommandHandler, IFolderA
     void OnFolderChanged(object sender, FolderChangedEventArgs e)
     {
         // Ignores events from a folder this node is no longer bound to.
-        if (sender == (object)UnderlyingObject)
+        if (sender == UnderlyingObject)
             UpdateFilter(UnderlyingObject);
     }
 

@@ -853,7 +853,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, ICMakeProjectInsta
         if (debuggerPort == 0)
             UpdateState(new ProjectLoadState(NodeMode.Loading, new Dravidor.GUI.WPF.Basics.BasicStatusMessage("Loading project structure...", -1d)));
         else
-            UpdateState(new ProjectLoadState(NodeMode.Loading, (Dravidor.GUI.WPF.Basics.BasicStatusMessage)null));
+            UpdateState(new ProjectLoadState(NodeMode.Loading, null));
 
         if ((mode & ReloadMode.ReloadModeClean) != 0)
         {

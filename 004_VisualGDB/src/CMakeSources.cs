@@ -177,7 +177,7 @@ internal class ProjectItem2 : FileItemBase, ISymbolMapper
 
     public ProjectItem2(CMakeProject hostingProject, ProjectModel2 tag) : base(hostingProject, true)
     {
-        Path2 = new BrowseSettings(((CMakeProjectModel)hostingProject).ProjectFilePath, ((CMakeProjectModel)hostingProject).ProjectFilePath, false);
+        Path2 = new BrowseSettings(hostingProject.ProjectFilePath, hostingProject.ProjectFilePath, false);
         Style = DefaultFolderKind.Project;
         IconIndex = CMakeImageIndex.CMake;
         // Called through the setter so that the icon and caption start in the not-failed state.
@@ -194,7 +194,7 @@ internal class ProjectItem2 : FileItemBase, ISymbolMapper
         {
             get
             {
-                return ((CMakeProjectModel)_Item.project).ProjectFilePath;
+                return _Item.project.ProjectFilePath;
             }
         }
 

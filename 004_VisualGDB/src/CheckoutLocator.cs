@@ -24,7 +24,7 @@ partial class CheckoutLocator : EmbeddedProjectBase2
 	/// </summary>
 	public override BSPEngine.LoadedBSP.ConfiguredMCU LoadConfiguredMcu(PathSegments project, object settings)
 	{
-		var es = (((ProjectContext4)project).Configuration.Build as VisualGDB.Backend.Subsystems.Build.CMake.CMakeBuildSubsystemSettings)?.ProjectModeSettings?.ESPIDFExtension;
+		var es = (project.Configuration.Build as VisualGDB.Backend.Subsystems.Build.CMake.CMakeBuildSubsystemSettings)?.ProjectModeSettings?.ESPIDFExtension;
 		if (es == null)
 			return null;
 

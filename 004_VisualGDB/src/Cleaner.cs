@@ -602,7 +602,7 @@ public static class Cleaner
             long total = drive.TotalSize;
             long free = drive.AvailableFreeSpace;
             // A total size of 0 makes the percentage NaN rather than throwing.
-            double percent = (double)free / (double)total * 100;
+            double percent = free / (double)total * 100;
             return string.Format("{0} has {1} out of {2} free ({3:f0}%)", root, KeyValueSplitter.FormatSize(free, true), KeyValueSplitter.FormatSize(total, true), percent);
         }
         catch when (returnNullOnError)
@@ -639,7 +639,7 @@ public static class Cleaner
                 // index.
                 try
                 {
-                    return (IEnumerable<string>)Directory.GetFiles(dir);
+                    return Directory.GetFiles(dir);
                 }
                 catch
                 {

@@ -425,7 +425,7 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, IFileControllerOwne
     {
         try
         {
-            ((ISshConnection)controller).RunScriptFile(path, (line, stream) => onLine?.Invoke(line, stream == default(SwitchState) ? OutputLineType.Error : OutputLineType.Info));
+            controller.RunScriptFile(path, (line, stream) => onLine?.Invoke(line, stream == default(SwitchState) ? OutputLineType.Error : OutputLineType.Info));
             return true;
         }
         catch (Exception ex)

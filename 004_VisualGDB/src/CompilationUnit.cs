@@ -434,7 +434,7 @@ public class CompilationUnit
 			symbols[i] = new Function2 { Name = r.ReadString(), Address = r.ReadUInt64(), Size = r.ReadUInt64(), Line = r.ReadInt32(), FileIndex = r.ReadInt32(), IsFunction = r.ReadBoolean(), IsExternal = r.ReadBoolean(), DieOffset = r.ReadInt32() };
 			bool hasRanges = r.ReadBoolean();
 			ulong ranges = r.ReadUInt64();
-			symbols[i].RangesOffset = hasRanges ? (ulong?)ranges : null;
+			symbols[i].RangesOffset = hasRanges ? ranges : null;
 			symbols[i].Type = EntityId.FromRaw(r.ReadUInt32());
 		}
 		var fileIndices = new int[r.ReadInt32()];

@@ -129,7 +129,7 @@ class ComponentSourceBuilder : ComponentModelBase
                     values[i] = newEntry.RelativePath;
             }
             // The whole value list is rebuilt so that the order of the other sources is kept.
-            setting.Variables = new ItemValue((IEnumerable<string>)values);
+            setting.Variables = new ItemValue(values);
             modelEntry.Overrides.GetOrInsertNew(entry.FullPath).Replacement = newEntry;
         }
         else
@@ -595,7 +595,7 @@ class WicedProject : BuildSystemBase
                 {
                     // The application makefile's NAME variable names the main component. If
                     // reading it fails, the error is logged and the fallback below applies.
-                    Makefile makefile = new Makefile(environment.MakefilePath, (string[])null);
+                    Makefile makefile = new Makefile(environment.MakefilePath, null);
                     string[] words = makefile.GetWords("NAME", " ", 0, -1);
                     string appName = words?.FirstOrDefault();
                     elf.MainComponent = elf.Components.EnsureNotNull().FirstOrDefault(m => StringComparer.InvariantCultureIgnoreCase.Compare(PathUtil2.Canonicalize(m.Entry.FullPath), appName) == 0);

@@ -492,7 +492,7 @@ public static partial class ConditionalTracker
         // overrides another.
         Dictionary<SourceCoordinates, Entity> overrides = DataExtensions.ToOverridingDictionary<SourceCoordinates, Entity>(
             DataExtensions.EnsureNotNull<Entity>(entities).Where(e => e.IsOverride),
-            e => ((SourceRange2)e).End,
+            e => e.End,
             null);
 
         for (int i = 0; i < blocks.Length; i++)
@@ -518,7 +518,7 @@ public static partial class ConditionalTracker
                     startsAtStatement = true;
                 }
                 else
-                    start = new SourcePoint(((SourceRange2)entity).Start);
+                    start = new SourcePoint(entity.Start);
 
                 blocks[i] = new PreprocessorSyntaxNode.BlockNode(start, end, entity, startsAtStatement);
             }

@@ -44,7 +44,7 @@ public abstract class ControlBase2 : UserControl
 	/// <summary>
 	/// The directory that relative paths start from; null: paths are taken as they are.
 	/// </summary>
-	[DefaultValue((string)null)]
+	[DefaultValue(null)]
 	public string RootFolder { get; set; }
 
 	/// <summary>

@@ -142,7 +142,7 @@ public class Definition
 		string name = r.ReadString(), file = r.ReadString();
 		bool isCopy = r.ReadBoolean();
 		int size = r.ReadInt32(), count = r.ReadInt32();
-		var result = new Definition(tag, name == "" ? null : name, size < 0 ? null : (int?)size, EntityId.FromRaw(r.ReadUInt32()), count, file == "" ? null : file, isCopy);
+		var result = new Definition(tag, name == "" ? null : name, size < 0 ? null : size, EntityId.FromRaw(r.ReadUInt32()), count, file == "" ? null : file, isCopy);
 		result._Resolver = resolver;
 		result.Identity = identity;
 		return result;

@@ -85,7 +85,7 @@ public class DirectoryListEditForm : DpiAwareForm
     /// The cast selects the ItemListBase Values, the same member the designer reaches through a
     /// cast.
     /// </summary>
-    public string[] Items { get { return ((ItemListBase)lecItems).Values; } set { ((ItemListBase)lecItems).Values = value; } }
+    public string[] Items { get { return lecItems.Values; } set { lecItems.Values = value; } }
     
     /// <summary>
     /// Prefix is stored as the editor's ProjectDirectory.

@@ -571,7 +571,7 @@ public partial class DisassemblyView : TextEditorBase, IDisassemblyView
 			m_Tokens.Clear();
 			var builder = new DocumentRenderer.TokenBuilder(owner.m_Host, this, 16);
 			foreach (var token in DocumentRenderer.DefaultTokenizer.Split(new SingleItemList2<ZalmeZa.Editor.LineToken>(new ZalmeZa.Editor.LineToken(null, 0, Text.Length, Text)), Text))
-				m_Tokens.Add((TokenMark)builder.CreateToken(token.Kind, token.GetText(Text)));
+				m_Tokens.Add(builder.CreateToken(token.Kind, token.GetText(Text)));
 			return true;
 		}
 

@@ -204,7 +204,7 @@ public class DocumentRenderer : IDetachedDocumentCopy, Dravidor.GUI.Portable.Adv
 
 			var builder = new TokenBuilder(document, this, 4);
 			foreach (var token in DefaultTokenizer.Split(covered, text))
-				_Tokens.Add((TokenMark)builder.CreateToken(token.Kind, token.GetText(text)));
+				_Tokens.Add(builder.CreateToken(token.Kind, token.GetText(text)));
 		}
 
 		public override IList<TokenMark> GetElements() => _Tokens;

@@ -133,7 +133,7 @@ public class DwarfLineTable
     internal static DwarfLineTable ReadLineTable(ElfBase.ElfSectionStream _in, ulong debug_line_offset, string DebugFileDirectory, DwarfReader isHex, DebugInfo dwarfParser, string primaryFileName, LineProgram debugContext = null)
     {
         _in.Seek((long)debug_line_offset, SeekOrigin.Begin);
-        bool bigEndian = ((ElfBase)isHex).IsBigEndian;
+        bool bigEndian = isHex.IsBigEndian;
         LineProgramHeader header = default(LineProgramHeader);
 
         byte[] b = new byte[8];

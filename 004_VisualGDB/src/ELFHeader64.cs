@@ -25,9 +25,9 @@ public class ELFHeader64 : IFileHeader
 	public ushort ObjectType { get { return e_type; } set { e_type = value; } }
 	public ushort Machine { get { return e_machine; } set { e_machine = value; } }
 	public uint Version { get { return e_version; } set { e_version = value; } }
-	public ulong EntryAddress { get { return e_entry; } set { e_entry = (ulong)value; } }
-	public ulong ProgramHeaderOffset { get { return e_phoff; } set { e_phoff = (ulong)value; } }
-	public ulong SectionHeaderOffset { get { return e_shoff; } set { e_shoff = (ulong)value; } }
+	public ulong EntryAddress { get { return e_entry; } set { e_entry = value; } }
+	public ulong ProgramHeaderOffset { get { return e_phoff; } set { e_phoff = value; } }
+	public ulong SectionHeaderOffset { get { return e_shoff; } set { e_shoff = value; } }
 	public uint Flags { get { return e_flags; } set { e_flags = value; } }
 	public ushort HeaderSize { get { return e_ehsize; } set { e_ehsize = value; } }
 	public ushort ProgramHeaderEntrySize { get { return e_phentsize; } set { e_phentsize = value; } }

@@ -224,7 +224,7 @@ public class ElfBase : IDisposable
 		/// <summary>
 		/// Null for a section of an object file that is not linked yet: its address is relative.
 		/// </summary>
-		public ulong? AbsoluteAddress => Section.IsRelative ? (ulong?)null : Section.Address;
+		public ulong? AbsoluteAddress => Section.IsRelative ? null : Section.Address;
 
 		public override string ToString()
 		{

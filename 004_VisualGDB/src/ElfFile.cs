@@ -257,7 +257,7 @@ public class ElfFile
 	/// </summary>
 	uint AddString(string text)
 	{
-		var section = _Sections[(int)_HeaderSection.Header.SectionNameIndex];
+		var section = _Sections[_HeaderSection.Header.SectionNameIndex];
 		if (section.Header.SHType != 3)
 			throw new Exception("Cannot modify ELF file: invalid string table");
 
@@ -294,7 +294,7 @@ public class ElfFile
 
 	public ElfSection AddSection(string name, byte[] data, ulong baseAddress, ulong? newAddress, SectionParameters options)
 	{
-		IELFSectionEntry entry = FileHeader.Is64Bit ? new ELFSectionEntry64() : (IELFSectionEntry)new ELFSectionEntry32();
+		IELFSectionEntry entry = FileHeader.Is64Bit ? new ELFSectionEntry64() : new ELFSectionEntry32();
 		entry.SHName = AddString(name);
 		entry.SHType = (uint)(int)options.Type;
 		entry.SHFlags = (uint)(int)options.Flags;
@@ -718,7 +718,7 @@ public class ElfFile
 		{
 			Offset = (long)header.ProgramHeaderOffset;
 			var data = reader.ReadBytes((long)header.ProgramHeaderOffset, header.ProgramHeaderCount * header.ProgramHeaderEntrySize);
-			Segments = new IELFProgramHeader[(int)header.ProgramHeaderCount];
+			Segments = new IELFProgramHeader[header.ProgramHeaderCount];
 			var itemReader = reader.GetReader(typeof(IELFProgramHeader));
 			for (int i = 0; i < Segments.Length; i++)
 			{

@@ -73,7 +73,7 @@ public class AbbreviationTable
 		/// <summary>
 		/// A zero tag marks an entry that holds no real abbreviation.
 		/// </summary>
-		public bool IsValid { get { return (ushort)Tag != 0; } }
+		public bool IsValid { get { return Tag != 0; } }
 
 		public override string ToString()
 		{
@@ -144,7 +144,7 @@ public class AbbreviationTable
 				long constValue = 0;
 				// An attribute and form pair that are both zero ends the attribute list of this
 				// entry.
-				if ((ushort)attrib == 0 && (byte)form == 0)
+				if (attrib == 0 && form == 0)
 					break;
 				// Only this form carries its value in the table itself, as a LEB128 number after
 				// the form.

@@ -173,7 +173,7 @@ internal abstract class EmbeddedProjectBase2 : EmbeddedProject, ISubsystem, INod
         {
             // A missing service, an unknown saved file or a configuration that is not CMake all
             // leave projectModel null and skip the update.
-            BuildTarget3 buildTarget = AppHost.ActionRunner.ActiveSession?.FindProject(((ProjectContext4)project).ProjectSettings.SavedFileName);
+            BuildTarget3 buildTarget = AppHost.ActionRunner.ActiveSession?.FindProject(project.ProjectSettings.SavedFileName);
             CMakeProjectModel projectModel = (buildTarget as CMakeConfiguration2)?.Model;
             if (projectModel != null)
             {

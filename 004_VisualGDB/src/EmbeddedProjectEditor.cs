@@ -397,7 +397,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 			src = Path.Combine(project.ProjectLocation.Path, "CMakeLists.txt");
 		VisualGDB.Backend.Subsystems.Project.EmbeddedProfile source;
 		BSPEngine.LoadedBSP.ConfiguredMCU mcu;
-		LoadProfile(((FrameworkKinds.BspFramework)framework).BspTarget, out source, out mcu);
+		LoadProfile(framework.BspTarget, out source, out mcu);
 		var cw = StandaloneFrameworkWindow.Run(mcu, framework.FrameworkKey, Path.GetDirectoryName(src));
 		if (cw.Directory == null)
 			return;
@@ -411,10 +411,10 @@ class EmbeddedProjectEditor : CMakeEditManager
 		// slashes, as CMake expects.
 		var item = new List<string> { "NAME", cw.TargetName, "PATH", NativePath.GetRelativePath2(Path.GetDirectoryName(src), cw.Directory, false).Replace('\\', '/') };
 
-		if(((FrameworkKinds.BspFramework)framework).BspTarget.RawModel.name != "BSP")
+		if(framework.BspTarget.RawModel.name != "BSP")
 		{	//Preserve user-requested BSP target name (and hence the default frameworks and properties)
 			item.Add("BSP_ALIAS");
-			item.Add(((FrameworkKinds.BspFramework)framework).BspTarget.RawModel.name);
+			item.Add(framework.BspTarget.RawModel.name);
 		}
 
 		foreach (var pair in cw.Configuration.EnsureNotNull())
@@ -451,7 +451,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 			else
 				throw new Exception("Failed to locate target extension");
 
-			using (var p = new ProjectConfiguration(((CMakeProjectModel)project).ProjectSettings, null, source, false, null, ContextFlags.Default))
+			using (var p = new ProjectConfiguration(project.ProjectSettings, null, source, false, null, ContextFlags.Default))
 				(p.BuildSubsystem as LicenseDataBlock).h1(null, args.CopyFiles, args.BSPSubdirectory, project);
 			project.ReloadConfigurations();
 
@@ -608,7 +608,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 
 			// Distinct() keeps repeated additions of the same file from duplicating entries in
 			// EFP.xml.
-			UpdateFrameworkPackage(root, ((FrameworkKinds.FrameworkData)fw).FrameworkKey, v => v.AdditionalSourceFiles = v.AdditionalSourceFiles.EnsureNotNull().Concat(sources).Distinct().ToArray());
+			UpdateFrameworkPackage(root, fw.FrameworkKey, v => v.AdditionalSourceFiles = v.AdditionalSourceFiles.EnsureNotNull().Concat(sources).Distinct().ToArray());
 			GetOrCreateTargetRecord(ref target, ResolveMode.AddSources, UpdateFlags.SkipLoad).AddedSources.AddRange(entries.Select(v => v.k));
 			if (folder != null)
 			{
@@ -645,7 +645,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 
 		// Cancelling the customize window throws before EFP.xml is saved, so the package file is
 		// left unchanged.
-		UpdateFrameworkPackage(fw.Directory, ((FrameworkKinds.FrameworkData)fw).FrameworkKey, d => { if (!CustomizeStandaloneFrameworkWindow.Run(d, fw.Directory)) throw new OperationCanceledException(); });
+		UpdateFrameworkPackage(fw.Directory, fw.FrameworkKey, d => { if (!CustomizeStandaloneFrameworkWindow.Run(d, fw.Directory)) throw new OperationCanceledException(); });
 		project.CompleteLoad(false);
 	}
 
@@ -660,7 +660,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 			cfgProp = GetTargetProperties(target).FindProperty("self.configuration", true);
 		else
 		{
-			var lib = ((FrameworkKinds.BspFramework)framework).BspTarget ?? throw new Exception($"Failed to locate the BSP");
+			var lib = framework.BspTarget ?? throw new Exception($"Failed to locate the BSP");
 			cfgProp = GetTargetProperties(lib).FindProperty("bsp.frameworks.configuration", true);
 		}
 
@@ -672,7 +672,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 
 	public void RemoveFramework(ProjectModel2.ProjectTarget target, FrameworkKinds.FrameworkData framework)
 	{
-		var lib = ((FrameworkKinds.BspFramework)framework).BspTarget ?? throw new Exception($"Failed to locate the BSP");
+		var lib = framework.BspTarget ?? throw new Exception($"Failed to locate the BSP");
 		LoadProfile(lib, out VisualGDB.Backend.Subsystems.Project.EmbeddedProfile source, out BSPEngine.LoadedBSP.ConfiguredMCU mcu);
 
 		var all = new Dictionary<string, BSPEngine.EmbeddedFramework>();
@@ -781,7 +781,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 				throw new Exception($"Embedded Frameworks can only contain sources inside the framework directory (i.e. {root})");
 			var frameworkPath = "$$SYS:FRAMEWORK_ROOT$$/" + relativePath.Replace('\\', '/');
 
-			UpdateFrameworkPackage(root, ((FrameworkKinds.FrameworkData)fw).FrameworkKey, v => { ReplaceFileReference(ref v.AdditionalSourceFiles, frameworkPath, newName); ReplaceFileReference(ref v.AdditionalHeaderFiles, frameworkPath, newName); });
+			UpdateFrameworkPackage(root, fw.FrameworkKey, v => { ReplaceFileReference(ref v.AdditionalSourceFiles, frameworkPath, newName); ReplaceFileReference(ref v.AdditionalHeaderFiles, frameworkPath, newName); });
 			var record = GetOrCreateTargetRecord(ref target, ResolveMode.AddSources, UpdateFlags.SkipLoad);
 			var source = new BrowseSettings(node.DisplayName);
 
@@ -791,7 +791,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 				var header = new BrowseSettings(PathUtil2.ReplaceFileName(node.DisplayName, newName));
 				string dir = PathUtil2.ReplaceFileName(node.FileExtension, newName);
 
-				((TargetState)record).Overrides.GetOrInsertNew(node.FileExtension).NewName = dir;
+                record.Overrides.GetOrInsertNew(node.FileExtension).NewName = dir;
 				node.ApplySegment(dir, true);
 				record.RenamedFiles.Add(dir);
 				result = new NodeResult
@@ -803,7 +803,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 			}
 			else
 			{
-				((TargetState)record).Overrides.GetOrInsertNew(node.FileExtension).IsDeleted = true;
+                record.Overrides.GetOrInsertNew(node.FileExtension).IsDeleted = true;
 				result = new NodeResult
 				{
 					OldPath = source,

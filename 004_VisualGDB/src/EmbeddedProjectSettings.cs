@@ -135,7 +135,7 @@ public class EmbeddedProjectSettings
 			if (File.Exists(cmakeFile))
 				return result;
 		}
-		else if (translator == null && (object)Source == null)
+		else if (translator == null && Source == null)
 		{
 			string mainFile = Path.Combine(projectDir, SafeName + (UseCPP ? ".cpp" : ".c"));
 			File.WriteAllText(mainFile, IsLibrary ? $"int {SafeName}Function()\n{{\n\treturn 123;\n}}\n" : "int main()\n{\n\tfor (;;)\n\t{\n\t}\n}\n");

@@ -129,7 +129,7 @@ public partial class EmbeddedProjectWizard : IProjectWizard, IImportingProjectWi
 
             // Samples are copied only when the smart configurator did not generate the project and
             // a sample was picked.
-            if (model.MCUSettings.SmartConfiguratorResult.Translator == null && (object)model.Source != null)
+            if (model.MCUSettings.SmartConfiguratorResult.Translator == null && model.Source != null)
                 model.SetCodeSample(projectData, parentDir, model.Source, !model.UseCPP, files.CreatedSourceDir);
 
             // Files that are neither source nor header are not added to either category.

@@ -172,7 +172,7 @@ internal class CoreTargetItem : EmbeddedTargetItem, ITopLevelTargetNode
   base.PrependExtraNodes(ref children);
   var core = Target.State as FrameworkKinds.CMakeProjectData;
   // IsBsp must be true before the cast to BspFramework is attempted.
-  if (core != null && core.IsBsp && ((FrameworkKinds.BspFramework)core).BspTarget != null)
+  if (core != null && core.IsBsp && core.BspTarget != null)
   {
    var lc = children.ToList();
 
@@ -186,7 +186,7 @@ internal class CoreTargetItem : EmbeddedTargetItem, ITopLevelTargetNode
     }
    }
 
-   lc.Insert(idx, ((FrameworkKinds.BspFramework)core).BspTarget);
+   lc.Insert(idx, core.BspTarget);
    children = lc;
   }
  }

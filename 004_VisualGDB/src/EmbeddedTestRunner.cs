@@ -197,7 +197,7 @@ internal class EmbeddedTestRunner : TestRunnerBase
         {
             gdbSession = session;
             gdbSession.AddStopFilter(this);
-            ((ResponseSession)gdbSession).CommandSending += OnCommandSending;
+            gdbSession.CommandSending += OnCommandSending;
             _ExternalAbort = externalAbort;
             _HaltWatchdog = halt;
         }
@@ -214,7 +214,7 @@ internal class EmbeddedTestRunner : TestRunnerBase
         public void Dispose()
         {
             gdbSession.RemoveStopFilter(this);
-            ((ResponseSession)gdbSession).CommandSending -= OnCommandSending;
+            gdbSession.CommandSending -= OnCommandSending;
             // The filter is removed first so no later stop overwrites the record. If a test
             // failed, the last stop is reported as a received signal carrying the failure message.
             ItemEventArgs lastStopInfo = _StopInfo;

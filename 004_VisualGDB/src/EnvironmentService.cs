@@ -290,7 +290,7 @@ internal class EnvironmentService : BuildSubsystemBase, INodeProcessor, IDisposa
 		if (!cmakeSettings.ExportCompileCommands)
 			return null;
 		if (project.IsRemoteSSHConnection)
-			return Path.Combine(((ProjectContext4)project).ProjectDirectory, CompileCommandsFileName);
+			return Path.Combine(project.ProjectDirectory, CompileCommandsFileName);
 		return project.BuildEnv.ExpandVariables("$(BuildDir)/" + cmakeSettings.BinaryDirectory + "/compile_commands.json");
 	}
 
@@ -309,7 +309,7 @@ internal class EnvironmentService : BuildSubsystemBase, INodeProcessor, IDisposa
 	/// </summary>
 	public string GetLocalRootDirectory(PathSegments project)
 	{
-		return project.LocalSourceDirectory ?? ((ProjectContext4)project).ProjectDirectory;
+		return project.LocalSourceDirectory ?? project.ProjectDirectory;
 	}
 
 	/// <summary>
@@ -352,7 +352,7 @@ internal class EnvironmentService : BuildSubsystemBase, INodeProcessor, IDisposa
 		// For direct SSH, toolchainFile is the remote path, and a local copy is kept in the
 		// project directory for comparison and upload.
 		if (project.IsRemoteSSHConnection)
-			localFile = Path.Combine(((ProjectContext4)project).ProjectDirectory, ToolchainFileName);
+			localFile = Path.Combine(project.ProjectDirectory, ToolchainFileName);
 
 		ToolchainKey key = project.ToolchainID;
 		string id = key.ToString();

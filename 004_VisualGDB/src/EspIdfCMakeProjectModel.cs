@@ -18,9 +18,9 @@ using Model = GardaTec.Terminal.SmartTerminalToolWindow.ModelImpl;
 
 internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 {
-	internal static readonly ToolchainFilter Esp32Toolchain = new ToolchainFilter(ToolchainType.Embedded, "xtensa-esp32-elf;esp32", (ToolchainSubtype[])null);
-	internal static readonly ToolchainFilter Esp8266Toolchain = new ToolchainFilter(ToolchainType.Embedded, "xtensa-lx106-elf;esp8266", (ToolchainSubtype[])null);
-	internal static readonly ToolchainFilter AnyEspToolchain = new ToolchainFilter(ToolchainType.Embedded, "xtensa-esp32-elf;esp32;xtensa-lx106-elf;esp8266", (ToolchainSubtype[])null);
+	internal static readonly ToolchainFilter Esp32Toolchain = new ToolchainFilter(ToolchainType.Embedded, "xtensa-esp32-elf;esp32", null);
+	internal static readonly ToolchainFilter Esp8266Toolchain = new ToolchainFilter(ToolchainType.Embedded, "xtensa-lx106-elf;esp8266", null);
+	internal static readonly ToolchainFilter AnyEspToolchain = new ToolchainFilter(ToolchainType.Embedded, "xtensa-esp32-elf;esp32;xtensa-lx106-elf;esp8266", null);
 
 	private CMakeBuildSubsystemSettings.ESPIDFSettings _settings;
 
@@ -208,7 +208,7 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 				// export path order wins.
 				string gdbName = project.Description?.monitor_toolprefix + "gdb" + Platform2.ExecutableExtension;
 				EspIdfLocations.ExportEnvironment environment = sdk.GetExportEnvironment(project.IdfPath);
-				Diagnostics2.Log.Info($"Trying to locate {gdbName} for debugging {((CMakeProjectModel)this).ProjectFilePath}...");
+				Diagnostics2.Log.Info($"Trying to locate {gdbName} for debugging {this.ProjectFilePath}...");
 				foreach (string dir in environment.Paths)
 				{
 					string candidate = Path.Combine(dir, gdbName);
@@ -341,7 +341,7 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 					{
 						string targetDir = MatchesTarget(spiffs.Settings, null, false);
 						spiffs.Node = new SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.ContainerNode(
-							new FolderInfo(targetDir, PathKind.a).c(sourceDir), (IIdentifiable[])null, (IItemOwner)spiffs)
+							new FolderInfo(targetDir, PathKind.a).c(sourceDir), null, spiffs)
 						{
 							CollapsedIcon = CMakeImageIndex.File_Generic
 						};
@@ -664,7 +664,7 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 				break;
 			case ProjectTreeCommand.OpenComponentMakefile:
 				{
-					IQueryBuilder queryBuilder = ((CMakeProjectModel)this).QueryBuilder;
+					IQueryBuilder queryBuilder = this.QueryBuilder;
 					ProjectModel2.ProjectTarget target = item?.Target ?? ProjectInfo?.MainComponent;
 					// Opens CMakeLists.txt of the selected target, or of the main component when
 					// nothing is selected.
@@ -701,7 +701,7 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 			var environment = artifacts.OfType<ProjectLevelSmartTerminalContext.NamedEnvironmentWithIcon>().FirstOrDefault();
 			// Without a named environment, the terminal opens but no command is started.
 			if (environment != null)
-				terminal.StartCommand(new GardaTec.Terminal.TerminalProcessRequest("idf.py -B " + toolchain.BuildDirName + " " + arguments, new DocumentPath(Context.ProjectDirectory, null, default(bool?)), (ModifiedEnvirionment)environment));
+				terminal.StartCommand(new GardaTec.Terminal.TerminalProcessRequest("idf.py -B " + toolchain.BuildDirName + " " + arguments, new DocumentPath(Context.ProjectDirectory, null, default(bool?)), environment));
 		}
 
 		return terminal;
@@ -807,7 +807,7 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 	private class UnresolvedComponentTarget : BuildConfigurationBase
 	{
 		public UnresolvedComponentTarget(CMakeProject project, string path)
-			: base(project, ConfigurationNames.GetTestConfigurationName(path), (string)null)
+			: base(project, ConfigurationNames.GetTestConfigurationName(path), null)
 		{
 		}
 	}

@@ -23,11 +23,11 @@ class EspIdfCheckoutCheck : IResolver2
 		PathSegments project = loadSettings.Project;
 		// CMake projects keep the checkout under the ESP-IDF extension settings; any null along
 		// the chain falls through to the legacy ESP-IDF build settings below.
-		CMakeBuildSubsystemSettings.ESPIDFSettings settings = (((ProjectContext4)project).Configuration.Build as CMakeBuildSubsystemSettings)?.ProjectModeSettings?.ESPIDFExtension;
+		CMakeBuildSubsystemSettings.ESPIDFSettings settings = (project.Configuration.Build as CMakeBuildSubsystemSettings)?.ProjectModeSettings?.ESPIDFExtension;
 		IDFCheckoutDatabase.IDFCheckout checkout;
 		if(settings == null)
 		{
-			ESPIDFBuildSubsystemSettings legacySettings = ((ProjectContext4)project).Configuration.Build as ESPIDFBuildSubsystemSettings;
+			ESPIDFBuildSubsystemSettings legacySettings = project.Configuration.Build as ESPIDFBuildSubsystemSettings;
 			if(legacySettings != null)
 				checkout = legacySettings.IDFCheckout;
 			else
@@ -131,12 +131,12 @@ class EspIdfCheckoutCheck : IResolver2
 		private void ApplySelectedCheckout(RepairContext decision, IDFCheckoutDatabase.IDFCheckout checkout)
 		{
 			PathSegments project = decision.Project;
-			CMakeBuildSubsystemSettings.ESPIDFSettings settings = (((ProjectContext4)project).Configuration.Build as CMakeBuildSubsystemSettings)?.ProjectModeSettings?.ESPIDFExtension;
+			CMakeBuildSubsystemSettings.ESPIDFSettings settings = (project.Configuration.Build as CMakeBuildSubsystemSettings)?.ProjectModeSettings?.ESPIDFExtension;
 			if(settings != null)
 				settings.IDFCheckout = checkout;
 			else
 			{
-				ESPIDFBuildSubsystemSettings legacySettings = ((ProjectContext4)project).Configuration.Build as ESPIDFBuildSubsystemSettings;
+				ESPIDFBuildSubsystemSettings legacySettings = project.Configuration.Build as ESPIDFBuildSubsystemSettings;
 				if(legacySettings != null)
 					legacySettings.IDFCheckout = checkout;
 			}

@@ -453,7 +453,7 @@ public class EspIdfLocations : BuildCommand
 					using (job.CreateStatusTracker())
 					{
 						ExtractorRunner.Run(new ExtractorDirectory(parent.GuiContext.ExtractorDirectory),
-							new LaunchSpec(scriptFile, new DocumentPath(sample.TargetPath, null, default(bool?)), (ModifiedEnvirionment)null),
+							new LaunchSpec(scriptFile, new DocumentPath(sample.TargetPath, null, default(bool?)), null),
 							progress, null, false, null);
 					}
 					return true;
@@ -795,7 +795,7 @@ public class EspIdfLocations : BuildCommand
 				throw new Exception("Missing " + git);
 		}
 
-		return new GitCommand(new ExtractorDirectory(GuiContext.ExtractorDirectory), new LaunchSpec(git, default(DocumentPath), (ModifiedEnvirionment)null), null);
+		return new GitCommand(new ExtractorDirectory(GuiContext.ExtractorDirectory), new LaunchSpec(git, default(DocumentPath), null), null);
 	}
 
 	public string DetectVersion(string idfPath)

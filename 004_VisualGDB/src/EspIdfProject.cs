@@ -33,7 +33,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
 
         public void RecordBuildState(EspIdfToolchain toolchain)
         {
-            string projectDir = ((ProjectContext4)Context).ProjectDirectory;
+            string projectDir = Context.ProjectDirectory;
             CheckFiles(new HeaderPathClassifier(), projectDir + "\\" + toolchain.BuildDirName, new string[] { Path.Combine(projectDir, "Makefile"), Path.Combine(projectDir, toolchain.SdkConfigName) });
         }
     }
@@ -78,7 +78,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
             this.owner.ProjectSettings.Configurations.Add(configuration);
             this.entries.Add(new ConfigurationEntry2(configuration));
             this.StatusChanged?.Invoke(this, new SourceEventArgs() { Source = EventOwner.Added, Message = matcher.targetName });
-            ((CMakeProjectModel)this.owner).SaveSettings();
+            owner.SaveSettings();
         }
 
         public void RemoveConfiguration(string name)
@@ -129,7 +129,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
 
             this.entries.RemoveAll(filter.MatchesEntryName);
             this.StatusChanged?.Invoke(this, new SourceEventArgs() { Source = EventOwner.Removed, Message = filter.configName });
-            ((CMakeProjectModel)this.owner).SaveSettings();
+            owner.SaveSettings();
         }
 
         [Serializable]
@@ -268,7 +268,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
                 var toolchain = this.buildEnvironment.d(Context);
                 var writer = new BuildSystemBase.SnapshotWriter(new HeaderPathClassifier());
 
-                var projectDir = ((ProjectContext4)Context).ProjectDirectory;
+                var projectDir = Context.ProjectDirectory;
                 // The sdkconfig file and the top-level Makefile are always recorded, so editing
                 // either of them marks the snapshot stale even when no source file changed.
                 writer.AddFile(Path.Combine(projectDir, toolchain.SdkConfigName));
@@ -323,7 +323,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
                 var makefilePath = Path.Combine(componentDir, "component.mk");
                 if (File.Exists(makefilePath))
                 {
-                    var makefile = new Makefile(makefilePath, (string[])null);
+                    var makefile = new Makefile(makefilePath, null);
                     var directories = makefile.GetWords("COMPONENT_SRCDIRS", " ", 0, -1);
                     if (directories == null)
                     {
@@ -366,7 +366,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
                 model.ExtraComponentDirectories = new string[] { this.owner.GetBrowseSettings(model.IdfRoot?.ToString() + "/components").LocalPath };
             }
 
-            foreach (var node in ((ProjectAnalysisResult)model).CodeModel.Targets.Values)
+            foreach (var node in model.CodeModel.Targets.Values)
             {
                 var mapper = new ComponentFileMapper();
                 mapper.component = node.Model as ComponentRecord;
@@ -419,13 +419,13 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
                 }
             }
 
-            Diagnostics2.Log.Info(string.Format("ESP-IDF code model: found {0} targets: ", ((ProjectAnalysisResult)model).CodeModel.Targets.Count));
-            foreach (var entry in ((ProjectAnalysisResult)model).CodeModel.Targets)
+            Diagnostics2.Log.Info(string.Format("ESP-IDF code model: found {0} targets: ", model.CodeModel.Targets.Count));
+            foreach (var entry in model.CodeModel.Targets)
             {
                 Diagnostics2.Log.Info(string.Format("    {0}: {1} inputs, IsStaticLibrary={2}", entry.Value.Entry, entry.Value.Inputs?.Count, entry.Value.IsStaticLibrary));
             }
 
-            var executables = ((ProjectAnalysisResult)model).CodeModel.Targets.Values.Where(ModelFilters.Instance2.IsNotStaticLibrary).ToArray();
+            var executables = model.CodeModel.Targets.Values.Where(ModelFilters.Instance2.IsNotStaticLibrary).ToArray();
             // The bootloader is an executable too, but it must never be picked as the primary
             // target. It is left out of the candidate list here.
             var bootloader = executables.FirstOrDefault(ModelFilters.Instance2.IsBootloaderTarget);
@@ -480,7 +480,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
                 // The Makefile and sdkconfig are attached to the primary target as project-level
                 // files, matching the two files tracked in the snapshot.
                 primary.ProjectFiles = new ComponentEntry[] { projectFolder.c("Makefile"), projectFolder.c(toolchain.SdkConfigName) };
-                primary.Components = primary.Components.Concat(((ProjectAnalysisResult)model).CodeModel.Targets.Values.Where(ModelFilters.Instance2.IsPrimaryComponent)).ToArray();
+                primary.Components = primary.Components.Concat(model.CodeModel.Targets.Values.Where(ModelFilters.Instance2.IsPrimaryComponent)).ToArray();
                 model.MainSourceFile = primary.MainComponent?.Inputs.FirstOrDefault().Source?.Entry;
             }
             else

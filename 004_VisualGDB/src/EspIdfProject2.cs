@@ -39,7 +39,7 @@ internal partial class EspIdfProject2 : SourceItemNode, EditableNode
         try
         {
             var mpi = HasError.Record?.MakefileDir ?? throw new Exception("Failed to locate the primary makefile for the current target");
-            var makefile = new Makefile(project.GetBrowseSettings(mpi.Path).LocalPath + "\\Makefile", (string[])null);
+            var makefile = new Makefile(project.GetBrowseSettings(mpi.Path).LocalPath + "\\Makefile", null);
             var name = makefile.GetValue("PROJECT_NAME", 0, -1);
             if (!string.IsNullOrEmpty(name))
                 return name;

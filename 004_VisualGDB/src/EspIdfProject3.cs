@@ -315,7 +315,7 @@ internal partial class EspIdfProject3 : CMakeEditManager
 
 		Project.ApplyUnitTestSelection(new[] { compName }, true);
 
-		((CMakeProjectModel)Project).SaveSettings();
+        Project.SaveSettings();
 
 		Project.Reconfigure();
 	}

@@ -101,7 +101,7 @@ public class FileSelector : ControlBase2
 		}
 	}
 
-	[DefaultValue((string)null)]
+	[DefaultValue(null)]
 	public RemoteHostSettings RemoteHost
 	{
 		get
@@ -127,7 +127,7 @@ public class FileSelector : ControlBase2
 		}
 	}
 
-	[DefaultValue((string)null)]
+	[DefaultValue(null)]
 	[Browsable(false)]
 	[DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
 	public string ConfigPath

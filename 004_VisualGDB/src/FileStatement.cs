@@ -139,7 +139,7 @@ public abstract class FileStatement<_RawStatementType, _FileType> : ISourceRange
 		Flush();
 	}
 
-	IItemIndex ComponentReference.Owner => (IItemIndex)File;
+	IItemIndex ComponentReference.Owner => File;
 
 	CodeModel2.ComponentSource ComponentReference.MappedTo => Metadata;
 

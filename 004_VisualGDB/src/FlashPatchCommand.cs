@@ -80,7 +80,7 @@ public class FlashPatchCommand
 				throw new Exception($"FLASH patcher for {patchableMemory.UserFriendlyName} ({loader.TotalSize} bytes) cannot fit into RAM at 0x{patchableMemory.RAMLayout.Start:x8}..0x{lastBackedUpAddress.Value:x8}");
 
 			var genuinePatcherSizeAvailable = availableRAM - loader.TotalSize;
-			var maxBufferAvailable = Math.Min(genuinePatcherSizeAvailable, (ulong)maxBufferSize);
+			var maxBufferAvailable = Math.Min(genuinePatcherSizeAvailable, maxBufferSize);
 			maxBufferSize = (uint)maxBufferAvailable;
 
 			placementAddress = (lastBackedUpAddress.Value - loader.TotalSize - maxBufferAvailable) & 0xFFFFFFF0UL;
@@ -631,11 +631,11 @@ public class FlashPatchCommand
 				return null;
 
 			// Returns null for an unloaded page or an out-of-range slice.
-			if (offset >= _OriginalData.Length || (long)offset + length > _OriginalData.Length)
+			if (offset >= _OriginalData.Length || offset + length > _OriginalData.Length)
 				return null;
 
 			byte[] result = new byte[length];
-			Array.Copy(_OriginalData, (long)offset, result, 0L, (long)length);
+			Array.Copy(_OriginalData, offset, result, 0L, length);
 			return result;
 		}
 
@@ -674,12 +674,12 @@ public class FlashPatchCommand
 							if (missingBytes == 0)
 								break;
 
-							int toRead = (int)Math.Min(missingBytes, (ulong)(Page.Size - done));
+							int toRead = (int)Math.Min(missingBytes, Page.Size - done);
 							byte[] chunk = target.ReadMemory(Page.Start + done, toRead);
 							if (chunk == null || chunk.Length != toRead)
 								throw new Exception(string.Format("Failed to read page at 0x{0:x8}", Page.Start + done));
 
-							chunk.CopyTo(data, (long)done);
+							chunk.CopyTo(data, done);
 							done += (uint)chunk.Length;
 						}
 					}
@@ -715,7 +715,7 @@ public class FlashPatchCommand
 			public void ApplyChange(PatchSpan span)
 			{
 				FLASHPage page = _Owner.Page;
-				if (span.Offset >= page.Size || (long)span.Offset + span.Length > (long)page.Size)
+				if (span.Offset >= page.Size || span.Offset + span.Length > page.Size)
 					throw new Exception(string.Format("Invalid request for page #{0} ({1} bytes): {2}..{3}", page.ID, page.Size, span.Offset, span.Offset + span.Length));
 
 				for (int i = 0; i < span.Length; i++)
@@ -1003,7 +1003,7 @@ public class FlashPatchCommand
 				uint readIndex = ReadSlot(target, SlotState.Running);
 				uint bytesInUse = Math.Min(totalWrittenBytes - readIndex, (uint)_BufferSize);
 
-				var bytesToMove = (uint)Math.Min((long)(allData.Length - offset), _BufferSize - writeIndex);
+				var bytesToMove = (uint)Math.Min(allData.Length - offset, _BufferSize - writeIndex);
 				bytesToMove = Math.Min(bytesToMove, (uint)_BufferSize - bytesInUse);
 
 				if (bytesToMove == 0)

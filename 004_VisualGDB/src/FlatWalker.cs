@@ -138,7 +138,7 @@ internal class FlatWalker
                 uint num2 = 0u;
                 bool terminated = false;
                 // A negative limit means the limit from the settings is used.
-                while ((long)num2 != ((str.MaxLength < 0) ? this.settings.MaxStringLength : str.MaxLength))
+                while (num2 != ((str.MaxLength < 0) ? this.settings.MaxStringLength : str.MaxLength))
                 {
                     if (this.reader.ReadMemory(frame.Address + str.Offset + num2, this.buffer, 0, 1) != 1)
                     {

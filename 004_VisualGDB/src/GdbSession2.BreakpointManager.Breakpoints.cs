@@ -83,7 +83,7 @@ public partial class GdbSession2 : GdbSession
 							return fullName;
 						// When the breakpoint has no top-level fullname, the first location with
 						// an absolute path beginning with "/" is used.
-						foreach (MiOutput.MiInstruction location in ((IEnumerable<MiOutput.MiInstruction>)info.GetResultList("locations")).EnsureNotNull())
+						foreach (MiOutput.MiInstruction location in info.GetResultList("locations").EnsureNotNull())
 						{
 							string path = (location.Value as MiOutput.MiTuple)?.GetString("fullname");
 							if (path != null && path.StartsWith("/"))

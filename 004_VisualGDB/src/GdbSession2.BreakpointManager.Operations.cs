@@ -66,7 +66,7 @@ public partial class GdbSession2 : GdbSession
             Owner = owner;
 
             Owner.LogWritten += OnGdbOutput;
-            ((ResponseSession)Owner).StopPreparing += OnStopped;
+            Owner.StopPreparing += OnStopped;
         }
 
         /// <summary>

@@ -29,7 +29,7 @@ public partial class GdbSession2 : GdbSession
                 options = " --simple-values";
         }
 
-        range = string.Format(" {0} {1}", (object) start, (object) (start + count));
+        range = string.Format(" {0} {1}", start, start + count);
         if (this.expandState.NoRangeSupport || count < 0)
             range = "";
 
@@ -46,7 +46,7 @@ public partial class GdbSession2 : GdbSession
                     {
                         // Builds a GDB array slice expression, e.g. path p, start 100, count 20
                         // gives (*((p) + 100))@20, whose children are numbered from 0.
-                        sliceExpression = string.Format("(*(({0}) + {1}))@{2}", (object) path, (object) start, (object) count);
+                        sliceExpression = string.Format("(*(({0}) + {1}))@{2}", path, start, count);
                         if (variable.Slices == null)
                         {
                             variable.Slices = new System.Collections.Generic.Dictionary<int, GdbSession2.VariableObject>();

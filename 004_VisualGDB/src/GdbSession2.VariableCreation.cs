@@ -80,7 +80,7 @@ public partial class GdbSession2 : GdbSession
 
 	public VariableObject GetCurrentVariable()
 	{
-		ResponseSession.FrameArgs args = ((ResponseSession)this).LastResultVariable;
+		ResponseSession.FrameArgs args = this.LastResultVariable;
 		if (args.Name == null)
 			return null;
 

@@ -361,7 +361,7 @@ class IncludePathCompletion : CompletionProviderBase, ICompletionInserter
                 return false;
 
             var cursor = session.TextBuffer.Coordinates;
-            var line = ((ITextSource)session.TextBuffer).TextInRange(SourceRange.MakeSingleLine(cursor.Line, 0, int.MaxValue), true); //Reading the line
+            var line = session.TextBuffer.TextInRange(SourceRange.MakeSingleLine(cursor.Line, 0, int.MaxValue), true); //Reading the line
             // The name being completed starts after the last '<', quote or separator before the
             // cursor; without one on the line nothing is inserted.
             int start = line.LastIndexOfAny(new[] {'<', '\"', '/', '\\'}, cursor.CharOffset - 1);

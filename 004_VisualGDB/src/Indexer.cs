@@ -15,7 +15,7 @@ public struct PercentScale
     {
         // Widening to long keeps value times Percent from overflowing int before the divide; 250
         // at 40 gives 100, and the quotient truncates toward zero.
-        return (int)((long)value * (long)this.Percent / 100L);
+        return (int)(value * (long)this.Percent / 100L);
     }
 }
 public static class SymbolTypeMapper

@@ -42,7 +42,7 @@ internal sealed class ParentChild<T0, T1>
 	{
 		ParentChild<T0, T1> other = obj as ParentChild<T0, T1>;
 		// Reference check first so comparing an instance with itself skips the member comparisons.
-		if ((object)this == other)
+		if (this == other)
 		{
 			return true;
 		}
@@ -67,10 +67,10 @@ internal sealed class ParentChild<T0, T1>
 	public override string ToString()
 	{
 		// A null member is passed as null, which the format call renders as empty text.
-		return String.Format((IFormatProvider)null, "{{ Parent = {0}, Child = {1} }}", new object[2]
+		return String.Format(null, "{{ Parent = {0}, Child = {1} }}", new object[2]
 		{
-			(object)_Parent_ != null ? _Parent_.ToString() : null,
-			(object)_Child_ != null ? _Child_.ToString() : null
+            _Parent_ != null ? _Parent_.ToString() : null,
+            _Child_ != null ? _Child_.ToString() : null
 		});
 	}
 }
@@ -113,7 +113,7 @@ internal sealed class AreaSize<T1, T2>
 	public override bool Equals(object obj)
 	{
 		AreaSize<T1, T2> other = obj as AreaSize<T1, T2>;
-		if ((object)this == other)
+		if (this == other)
 		{
 			return true;
 		}
@@ -134,10 +134,10 @@ internal sealed class AreaSize<T1, T2>
 	[DebuggerHidden]
 	public override string ToString()
 	{
-		return String.Format((IFormatProvider)null, "{{ Area = {0}, Size = {1} }}", new object[2]
+		return String.Format(null, "{{ Area = {0}, Size = {1} }}", new object[2]
 		{
-			(object)_Area_ != null ? _Area_.ToString() : null,
-			(object)_Size_ != null ? _Size_.ToString() : null
+            _Area_ != null ? _Area_.ToString() : null,
+            _Size_ != null ? _Size_.ToString() : null
 		});
 	}
 }

@@ -99,7 +99,7 @@ class LibrariesFolderNode : ProjectSettingsBase<MbedProjectSettings>
             }
             // Returning null rather than false leaves the enabled state of unrecognized commands
             // undecided by this handler.
-            return (bool?)null;
+            return null;
         }
     }
 }

@@ -1041,7 +1041,7 @@ internal class LineModel : TextEditorBase, IDisassemblyView, IAugmentableView, S
 			{
 				throw new Exception("This augmentation set already has an original document copy");
 			}
-			return (detachedCopy = renderer.CreateDetachedCopy()) as IDetachedDocumentCopy;
+			return detachedCopy = renderer.CreateDetachedCopy();
 		}
 
 		public void ReplaceLine(int viewLine, int copyLine)

@@ -192,7 +192,7 @@ public class ListEditor : ControlBase
             form.Items = SplitItems(text);
             form.ListName = projectDir;
             form.HostSettings = remoteHost;
-            if (((DpiAwareForm)form).ShowDialogTracked() == DialogResult.OK)
+            if (form.ShowDialogTracked() == DialogResult.OK)
                 Text = JoinItems(form.Items);
             form.Dispose();
         }

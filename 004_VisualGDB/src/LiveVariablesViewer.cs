@@ -512,8 +512,8 @@ class LiveVariablesViewer : ThemableGraphViewer
 
 	public void SetOverrideBounds(double min, double max)
 	{
-		overrideMin = min.IsNaN() ? null as double? : min;
-		overrideMax = max.IsNaN() ? null as double? : max;
+		overrideMin = min.IsNaN() ? null : min;
+		overrideMax = max.IsNaN() ? null : max;
 		UpdateDataRanges();
 	}
 

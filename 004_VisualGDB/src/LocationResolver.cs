@@ -100,7 +100,7 @@ public class LocationResolver
 				if (log != null)
 				{
 					log.WriteLine(string.Format("{0}\t[location list entry for 0x{1:x8}-0x{2:x8} <{3}-byte program>]", prefix, list.Start, list.End, list.Length));
-					Disassembler.Decode(list.Program, Unit.Header, ((ElfBase)Image).IsBigEndian).Dump(log, prefix + "\t\t");
+					Disassembler.Decode(list.Program, Unit.Header, Image.IsBigEndian).Dump(log, prefix + "\t\t");
 				}
 
 				if (list.Contains(pc))
@@ -142,7 +142,7 @@ public class LocationResolver
 			{
 				if (log != null)
 					log.WriteLine(prefix + "Running a DWARF program...");
-				locator = Disassembler.Decode(program, Unit.Header, ((ElfBase)Image).IsBigEndian);
+				locator = Disassembler.Decode(program, Unit.Header, Image.IsBigEndian);
 			}
 		}
 		else if (location is DebugInfo.DieAttributes.AttributeValue.SingleLocationAttribute locationProgram)
@@ -150,10 +150,10 @@ public class LocationResolver
 			if (log != null)
 			{
 				log.WriteLine(prefix + _functionName + "::" + variableName + " has a single location program:");
-				Disassembler.Decode(locationProgram.Expression, Unit.Header, ((ElfBase)Image).IsBigEndian).Dump(log, prefix + "\t");
+				Disassembler.Decode(locationProgram.Expression, Unit.Header, Image.IsBigEndian).Dump(log, prefix + "\t");
 			}
 
-			locator = Disassembler.Decode(locationProgram.Expression, Unit.Header, ((ElfBase)Image).IsBigEndian);
+			locator = Disassembler.Decode(locationProgram.Expression, Unit.Header, Image.IsBigEndian);
 		}
 
 		DebugFrame.LocationBuilder result = new DebugFrame.LocationBuilder();
@@ -176,7 +176,7 @@ public class LocationResolver
 			else if (_dwarf_frame != null)
 			{
 				result.SetKind(DebugFrame.LocationBuilder.LocationKind.Complete);
-				if (((Disassembler.Decode(_dwarf_frame, Unit.Header, ((ElfBase)Image).IsBigEndian)) as DwarfExpression.TranslatableExpression)?.Translate(result) != true)
+				if (((Disassembler.Decode(_dwarf_frame, Unit.Header, Image.IsBigEndian)) as DwarfExpression.TranslatableExpression)?.Translate(result) != true)
 					return null;
 			}
 			else
@@ -193,7 +193,7 @@ public class LocationResolver
 			ElfBase.ElfSectionStream section = Image.OpenSectionStream(".debug_frame", false);
 			if (section == null)
 				return null;
-			CallFrameReader parser = new CallFrameReader(Disassembler, section, Unit.Header.AddressSize, ((ElfBase)Image).IsBigEndian);
+			CallFrameReader parser = new CallFrameReader(Disassembler, section, Unit.Header.AddressSize, Image.IsBigEndian);
 			int n = FDEList?.FdeEntries?.BinarySearchForLowerBound(pc, (v, v2) => v.StartAddress.CompareTo(v2)) ?? -1;
 			// The lower-bound search may land before the last FDE starting at or below the PC, so
 			// step forward to the closest one.
@@ -248,7 +248,7 @@ public class LocationResolver
 					cie.Dump(log, prefix + "\t");
 				}
 
-				CallFrameReader.CfiRow state = CallFrameReader.ComputeRow(Disassembler, cie, fde, ((ElfBase)Image).IsBigEndian, pc);
+				CallFrameReader.CfiRow state = CallFrameReader.ComputeRow(Disassembler, cie, fde, Image.IsBigEndian, pc);
 				if (state.Cfa == null)
 					return null;
 

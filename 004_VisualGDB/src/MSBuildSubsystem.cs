@@ -81,7 +81,7 @@ class MSBuildSubsystem : ProjectSubsystemBase, BuildSettingsProvider, IBuildSett
 
 		if (settings.Manager != null)
 		{
-			ApplyConfigurationSettings(manager.Target, config, settings.Manager, manager.Context.GetCommandRunner(((PathSegments)manager.Context).BuildHost, false), ((PathSegments)manager.Context).BuildHost, manager.Context.BuildEnv);
+			ApplyConfigurationSettings(manager.Target, config, settings.Manager, manager.Context.GetCommandRunner(manager.Context.BuildHost, false), manager.Context.BuildHost, manager.Context.BuildEnv);
 			// Only for this license type are the toolchain settings also copied to every other
 			// configuration with the same platform.
 			if ((manager.Context as ProjectConfiguration)?.BuildSubsystem is LicenseDataBlock)
@@ -89,7 +89,7 @@ class MSBuildSubsystem : ProjectSubsystemBase, BuildSettingsProvider, IBuildSett
 				foreach (var otherConfig in manager.Target.VCProject.Configurations)
 				{
 					if (otherConfig.PlatformName == config.PlatformName && otherConfig.Name != config.Name)
-						ApplyConfigurationSettings(manager.Target, otherConfig, settings.Manager, manager.Context.GetCommandRunner(((PathSegments)manager.Context).BuildHost, false), ((PathSegments)manager.Context).BuildHost, manager.Context.BuildEnv);
+						ApplyConfigurationSettings(manager.Target, otherConfig, settings.Manager, manager.Context.GetCommandRunner(manager.Context.BuildHost, false), manager.Context.BuildHost, manager.Context.BuildEnv);
 				}
 			}
 		}
@@ -130,10 +130,10 @@ class MSBuildSubsystem : ProjectSubsystemBase, BuildSettingsProvider, IBuildSett
 			}
 		}
 
-		if (((CustomBuildSettings)settings).BuildInfo != null)
+		if (settings.BuildInfo != null)
 		{
-			manager.SetBuildInfo(((CustomBuildSettings)settings).BuildInfo);
-			WriteTestFrameworkFiles(ProjectContext.TestFramework, manager.Target.ProjectFilePath, config, ProjectContext.BuildHost, ((ProjectContext4)ProjectContext).ProjectSettings?.TestFrameworkSubdirectory);
+			manager.SetBuildInfo(settings.BuildInfo);
+			WriteTestFrameworkFiles(ProjectContext.TestFramework, manager.Target.ProjectFilePath, config, ProjectContext.BuildHost, ProjectContext.ProjectSettings?.TestFrameworkSubdirectory);
 		}
 
 		if (settings.DefaultRemoteHostSettings != null)

@@ -42,7 +42,7 @@ class MSBuildSubsystem2 : BuildActionBase, IBuildSubsystemSupport, IDisposable
           Arguments = " /t:clean";
         System.Diagnostics.ProcessStartInfo StartInfo = new System.Diagnostics.ProcessStartInfo();
         StartInfo.FileName = "msbuild.exe";
-        StartInfo.Arguments = System.IO.Path.Combine(((ProjectContext4)this.currentEnvironment).ProjectDirectory, this.settings.ProjectFile) + " /property:Platform=" + PlatformName + " /property:Configuration=" + ((ProjectContext4)this.currentEnvironment).ProjectSettings.ConfigurationName + Arguments;
+        StartInfo.Arguments = System.IO.Path.Combine(currentEnvironment.ProjectDirectory, this.settings.ProjectFile) + " /property:Platform=" + PlatformName + " /property:Configuration=" + currentEnvironment.ProjectSettings.ConfigurationName + Arguments;
         StartInfo.UseShellExecute = false;
         System.Diagnostics.Process process = System.Diagnostics.Process.Start(StartInfo);
         if (Diagnostics4.VerboseLogging)

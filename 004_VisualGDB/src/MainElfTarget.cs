@@ -25,7 +25,7 @@ class MainElfTarget : AppComponentTarget, IImageSelectable
 		UpdateFilter(obj);
 	}
 
-	public override FileLocation Value2 => new FileLocation(((CMakeProjectModel)project).ProjectFilePath);
+	public override FileLocation Value2 => new FileLocation(project.ProjectFilePath);
 
 	protected override void AddSettingsPages(List<PropertyPageEntry> pages)
 	{
@@ -55,7 +55,7 @@ class MainElfTarget : AppComponentTarget, IImageSelectable
 		if (!m_AppComponent.UpdateFilter(obj.AppTarget) || !base.UpdateFilter(obj.ELFTarget))
 			return false;
 
-		ShortName = PathUtil2.Canonicalize(((CMakeProjectModel)project).ProjectFilePath);
+		ShortName = PathUtil2.Canonicalize(project.ProjectFilePath);
 		return true;
 	}
 

@@ -174,7 +174,7 @@ internal class MakeBuildSubsystem : BuildSubsystemBase, INodeProcessor, IDisposa
             result.Directories = new CoverageDirectorySet();
             // This cast throws unless the segments object is a ProjectContext4; the catch below
             // then turns it into null.
-            result.Directories.BaseDirectoryOnWindowsMachine = ((ProjectContext4)info).ProjectDirectory;
+            result.Directories.BaseDirectoryOnWindowsMachine = info.ProjectDirectory;
             result.BuildTimeDirectoryIsLocal = false;
             // The build directory from the flags file is taken as relative to the source directory
             // on the build machine.

@@ -101,7 +101,7 @@ partial class MbedBuildSystem : ProjectBuildBase
 			writer.AddFile(Context.BuildDirectory + "\\AdditionalFlags.json");
 			writer.AddFile(Context.BuildDirectory + "\\PatchedProfile.json");
 
-			var mbedSettings = ((ProjectContext4)Context).Configuration.Build as MbedBuildSubsystemSettings;
+			var mbedSettings = Context.Configuration.Build as MbedBuildSubsystemSettings;
 			// A null settings object or a null list gives an empty loop. An entry that fails to
 			// expand or resolve is skipped without affecting the others.
 			foreach (string dir in (mbedSettings?.ExtraSourceDirectories).EnsureNotNull())
@@ -131,7 +131,7 @@ partial class MbedBuildSystem : ProjectBuildBase
 		buildProgress.ReportProgress(this, new StatusReport("Analyzing project structure...", -1));
 		var project = Context ?? throw new Exception("Missing project context");
 		var handle = project.GetSubsystem<MbedService>(true).OpenProject(project, true);
-		string frameworkPath = Path.Combine(((ProjectContext4)project).BuildIntermediateDir, TargetFrameworkDirName);
+		string frameworkPath = Path.Combine(project.BuildIntermediateDir, TargetFrameworkDirName);
 		string dumpResultsFile = Path.Combine(frameworkPath, SourceDirectoryBaseName);
 		// If the dumper produced no results file, there is nothing to analyze. A null return also
 		// makes the snapshot builder skip writing.
@@ -529,7 +529,7 @@ partial class MbedBuildSystem : ProjectBuildBase
 	{
 		var project = Context ?? throw new Exception("Missing project context");
 		var handle = project.GetSubsystem<MbedService>(true).OpenProject(project, true);
-		string frameworkPath = Path.Combine(((ProjectContext4)project).BuildIntermediateDir, TargetFrameworkDirName);
+		string frameworkPath = Path.Combine(project.BuildIntermediateDir, TargetFrameworkDirName);
 		Directory.CreateDirectory(frameworkPath);
 
 		// The parent of the framework folder is marked hidden, not only the framework

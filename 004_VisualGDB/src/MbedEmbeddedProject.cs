@@ -24,7 +24,7 @@ internal class MbedEmbeddedProject : EmbeddedProjectBase2, IBuildTestRunner
 	/// </summary>
 	public override LoadedBSP.ConfiguredMCU LoadConfiguredMcu(PathSegments project, object settings)
 	{
-		var info = ((ProjectContext4)project).IdeInfo?.ProjectSpecificInfo as MbedProjectIDEInfo;
+		var info = project.IdeInfo?.ProjectSpecificInfo as MbedProjectIDEInfo;
 		if (info == null)
 			return null;
 

@@ -340,7 +340,7 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 				var sourceFile = path.PrimaryTarget.Inputs.FirstOrDefault()?.Compilation;
 				if (sourceFile == null)
 				{
-					sourceFile = ((ProjectAnalysisResult)path).CodeModel.Targets.EnsureNotNull()
+					sourceFile = path.CodeModel.Targets.EnsureNotNull()
 						.Select(kv => kv.Value.Inputs == null ? null : kv.Value.Inputs.FirstOrDefault()?.Compilation)
 						.WhereNotNull()
 						.FirstOrDefault();
@@ -360,7 +360,7 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 				var memories = mems.Values.ArrayWhere(m => m.Address != ulong.MaxValue && m.Size != 0);
 
 				var tests = new List<BuiltTestBinary>();
-				foreach (var node in (((ProjectAnalysisResult)path).CodeModel?.Targets?.Values).EnsureNotNull())
+				foreach (var node in (path.CodeModel?.Targets?.Values).EnsureNotNull())
 				{
 					if (node.Source is LibrarySourceBase lib && lib.TestCases != null)
 					{

@@ -53,8 +53,8 @@ class MbedSourceFolderNode : SourceItemNode
 	{
 		return new IIdentifiable[]
 		{
-			MbedConfigNodes.Create(((BuildTarget2)Target).Context, BuildData),
-			LibraryDependencyNodes.Create(((BuildTarget2)Target).Context, BuildData, base.SourceItem)
+			MbedConfigNodes.Create(Target.Context, BuildData),
+			LibraryDependencyNodes.Create(Target.Context, BuildData, base.SourceItem)
 		}.WhereNotNull().ToArray();
 	}
 

@@ -234,8 +234,8 @@ partial class NRFConnectCMakeProject : CMakeProject, IHighLevelHeaderDiscoveryTi
 			string workspaceDir = null;
 			// A relative BoardRoot is expanded and resolved against the project directory; it is
 			// used only when set.
-			if (((ProjectContext4)Context).Configuration.Project is NRFConnectProjectSubsystemSettings nsettings && !string.IsNullOrEmpty(nsettings.BoardRoot))
-				workspaceDir = Path.Combine(((ProjectContext4)Context).ProjectDirectory, Context.BuildEnv.ExpandVariables(nsettings.BoardRoot));
+			if (Context.Configuration.Project is NRFConnectProjectSubsystemSettings nsettings && !string.IsNullOrEmpty(nsettings.BoardRoot))
+				workspaceDir = Path.Combine(Context.ProjectDirectory, Context.BuildEnv.ExpandVariables(nsettings.BoardRoot));
 
 			var platformDialog = new EmbeddedPlatformsWindow(new NRFConnectPlatformSource(nrf, oldPlatforms, workspaceDir));
 
@@ -336,7 +336,7 @@ partial class NRFConnectCMakeProject : CMakeProject, IHighLevelHeaderDiscoveryTi
 			throw new Exception($"The board directory ({relativeName} under {dir}) doesn't start with 'boards'");
 		// The relative layout is kept under BoardRoot, which defaults to the project directory, so
 		// the build can find the copy the same way.
-		var destination = Path.Combine(((ProjectContext4)Context).ProjectDirectory, Context.BuildEnv.ExpandVariables(ext.BoardRoot ?? "$(ProjectDir)"), relativeName);
+		var destination = Path.Combine(Context.ProjectDirectory, Context.BuildEnv.ExpandVariables(ext.BoardRoot ?? "$(ProjectDir)"), relativeName);
 		if (Directory.Exists(destination) && !Dialogs2.AskYesNo($"{destination} already exists. Overwrite it?"))
 			throw new OperationCanceledException();
 
@@ -368,7 +368,7 @@ partial class NRFConnectCMakeProject : CMakeProject, IHighLevelHeaderDiscoveryTi
 			m_Extension = ext;
 			ItemKind = CMakeImageIndex.File_Generic;
 			FileFilter = new Dravidor.GUI.Portable.Services.MultiFileBrowseRequest("Add Device Tree Overlay Files", "DTC overlay files (*.overlay)|*.overlay", Path.GetDirectoryName(owner.ProjectSettings.SavedFileName));
-			string fileName = Path.GetFileNameWithoutExtension(((CMakeProjectModel)owner).ProjectFilePath) + ".overlay";
+			string fileName = Path.GetFileNameWithoutExtension(owner.ProjectFilePath) + ".overlay";
 			ItemTemplates = new AddNewProjectItemWindow.Item[]
 			{
 				new AddNewProjectItemWindow.Item

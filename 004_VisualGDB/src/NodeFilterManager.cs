@@ -192,7 +192,7 @@ public class NodeFilterManager<TCommonBase> : NodeStore<TCommonBase> where TComm
 			rv |= FilterResult.Expand;
 
 		// The selected node always reports Expand, which keeps the path to it open.
-		if ((object)node == (object)selectedNode)
+		if (node == selectedNode)
 			rv |= FilterResult.Expand | FilterResult.Root;
 
 		return rv;

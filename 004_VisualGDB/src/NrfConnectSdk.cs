@@ -249,7 +249,7 @@ static partial class NrfConnectSdk
                 return CheckOutcome.Skipped;
 
             VisualGDB.Backend.Subsystems.Build.CMake.CMakeBuildSubsystemSettings.NRFConnectSettings settings =
-(((ProjectContext4)context.Project).Configuration.Build as VisualGDB.Backend.Subsystems.Build.CMake.CMakeBuildSubsystemSettings)?.ProjectModeSettings.EffectiveExtension as VisualGDB.Backend.Subsystems.Build.CMake.CMakeBuildSubsystemSettings.NRFConnectSettings;
+(context.Project.Configuration.Build as VisualGDB.Backend.Subsystems.Build.CMake.CMakeBuildSubsystemSettings)?.ProjectModeSettings.EffectiveExtension as VisualGDB.Backend.Subsystems.Build.CMake.CMakeBuildSubsystemSettings.NRFConnectSettings;
 
             // settings can be null here if the project is not in NRFConnect mode, and the
             // version is then null.

@@ -6,14 +6,14 @@ public static class NullSafeEquality
     public static bool AreEqualSafe(TokenizerState left, TokenizerState right)
     {
         if (left == null || right == null)
-            return (object)left == (object)right;
+            return left == right;
         return left.IsSameState(right);
     }
 
     public static bool AreEqualValues(IColorMappable left, IColorMappable right)
     {
         if (left == null || right == null)
-            return (object)left == (object)right;
+            return left == right;
         return left.Equals(right);
     }
 }

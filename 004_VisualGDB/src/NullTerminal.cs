@@ -52,7 +52,7 @@ internal class NullTerminal : TransportBase, CommandArgs2, IDisposable
 				comparand = original;
 				changed = (EventHandler)Delegate.Combine( comparand, value );
 				original = Interlocked.CompareExchange( ref m_disconnectedEvent, changed, comparand );
-			} while ( (object)original != (object)comparand );
+			} while (original != (object)comparand );
 		}
 		remove
 		{
@@ -63,7 +63,7 @@ internal class NullTerminal : TransportBase, CommandArgs2, IDisposable
 				comparand = original;
 				changed = (EventHandler)Delegate.Remove( comparand, value );
 				original = Interlocked.CompareExchange( ref m_disconnectedEvent, changed, comparand );
-			} while ( (object)original != (object)comparand );
+			} while (original != (object)comparand );
 		}
 	}
 

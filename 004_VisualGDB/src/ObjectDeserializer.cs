@@ -126,7 +126,7 @@ public static class ObjectDeserializer
 
     private static DataValue2.ObjectValue CreateObject(string[] typeNames, KeyValuePair<string, DataValue2>[] properties)
     {
-        var result = new DataValue2.ObjectValue((string) null, typeNames);
+        var result = new DataValue2.ObjectValue(null, typeNames);
         foreach (var property in properties)
         {
             // "$FQN" is not copied as-is; it is expanded into three name properties derived from

@@ -28,12 +28,12 @@ public static class ObservableValueExtensions
             // Changed is re-raised with this adapter as the sender, and Index is passed through
             // unchanged.
             if (Changed != null)
-                Changed(this, new ValueChangedEventArgs<TBase>((TBase)e.Value, e.Index));
+                Changed(this, new ValueChangedEventArgs<TBase>(e.Value, e.Index));
         }
 
         public TBase Current
         {
-            get { return (TBase)inner.Current; }
+            get { return inner.Current; }
         }
 
         public int Version
@@ -45,7 +45,7 @@ public static class ObservableValueExtensions
 
         public TBase Fetch()
         {
-            return (TBase)inner.Fetch();
+            return inner.Fetch();
         }
 
         public void Reset()

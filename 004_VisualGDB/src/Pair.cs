@@ -24,7 +24,7 @@ internal sealed class Pair<T0, T1> {
     // Reference identity short-circuits first, and a null or differently typed argument yields
     // false. Components are compared with their default equality comparers, so null components
     // compare equal to each other.
-    return ((object) this == (object) other) || (other != null && System.Collections.Generic.EqualityComparer<T0>.Default.Equals(this.first, other.first) && System.Collections.Generic.EqualityComparer<T1>.Default.Equals(this.second, other.second));
+    return (this == other) || (other != null && System.Collections.Generic.EqualityComparer<T0>.Default.Equals(this.first, other.first) && System.Collections.Generic.EqualityComparer<T1>.Default.Equals(this.second, other.second));
   }
   [System.Diagnostics.DebuggerHidden]
   public override int GetHashCode() {
@@ -38,6 +38,6 @@ internal sealed class Pair<T0, T1> {
     string secondText = this.second != null ? this.second.ToString() : null;
     // Null components print as empty text. The labels in the output are fixed and do not change
     // with T0 or T1.
-    return string.Format((System.IFormatProvider) null, "{{ Extension = {0}, Count = {1} }}", firstText, secondText);
+    return string.Format(null, "{{ Extension = {0}, Count = {1} }}", firstText, secondText);
   }
 }

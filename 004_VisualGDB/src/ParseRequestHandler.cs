@@ -1231,7 +1231,7 @@ public class ParseRequestHandler : ISourceParseRequestSink
 				// line. The inserted text then replaces that `#` instead of repeating it.
 				if (range.InclusiveStart.CharOffset == range.ExclusiveEnd.CharOffset)
 				{
-					var prefix = ((ITextSource)context.TextBuffer).TextInRange(SourceRange.MakeSingleLine(range.InclusiveStart.Line, 0, range.InclusiveStart.CharOffset), true).LastIndexOf('#');
+					var prefix = context.TextBuffer.TextInRange(SourceRange.MakeSingleLine(range.InclusiveStart.Line, 0, range.InclusiveStart.CharOffset), true).LastIndexOf('#');
 					if (prefix != -1)
 					{
 						var orig = range.InclusiveStart;
@@ -1240,7 +1240,7 @@ public class ParseRequestHandler : ISourceParseRequestSink
 				}
 				else
 				{
-					var existing = ((ITextSource)context.TextBuffer).TextInRange(SourceRange.MakeSingleLine(range.InclusiveStart.Line, range.InclusiveStart.CharOffset, range.ExclusiveEnd.CharOffset), true);
+					var existing = context.TextBuffer.TextInRange(SourceRange.MakeSingleLine(range.InclusiveStart.Line, range.InclusiveStart.CharOffset, range.ExclusiveEnd.CharOffset), true);
 					// When the existing word has no `#`, the `#` is stripped from the insertion.
 					// For example, `if` typed after `# ` is completed without a second `#`.
 					if (existing != null && !existing.StartsWith("#"))

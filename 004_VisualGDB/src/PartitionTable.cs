@@ -126,7 +126,7 @@ public class PartitionTable
 		bool ok = text.StartsWith("0x", StringComparison.OrdinalIgnoreCase)
 			? long.TryParse(text.Substring(2), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out value)
 			: long.TryParse(text, NumberStyles.None, CultureInfo.InvariantCulture, out value);
-		return ok ? value * multiplier : (long?)null;
+		return ok ? value * multiplier : null;
 	}
 
 	/// <summary>

@@ -37,7 +37,7 @@ public class PersistentExpansionManager : ExpansionManagerBase
         if (persistentID == null)
             return;
 
-        bool? expandedState = (node.IsExpanded == node.IsDefaultExpanded) ? null : (bool?)node.IsExpanded;
+        bool? expandedState = (node.IsExpanded == node.IsDefaultExpanded) ? null : node.IsExpanded;
 
         // An existing record always has its override cleared here, even when the user picked a
         // non-default state, and it is dropped once no scope tracks it either.

@@ -116,9 +116,9 @@ class PicoSDKSubsystem : EmbeddedProjectBase2, EmbeddedProject, ITestFrameworkSo
     public override LoadedBSP.ConfiguredMCU LoadConfiguredMcu(PathSegments project, object settings)
     {
         // Returns null for projects whose CMake mode settings carry no Pico extension.
-        var emb = (((ProjectContext4)project).Configuration.Build as CMakeBuildSubsystemSettings)?.ProjectModeSettings?.Extension as PicoSDKSettingsExtension;
+        var emb = (project.Configuration.Build as CMakeBuildSubsystemSettings)?.ProjectModeSettings?.Extension as PicoSDKSettingsExtension;
         if (emb != null)
-            return CreateConfiguredMcu(project.Toolchain, emb.SDK, emb.Configuration.Board, emb.PicoPlatform, (((ProjectContext4)project).IdeInfo as IDELevelProjectInfoForDebugging)?.GDBExecutableOverride);
+            return CreateConfiguredMcu(project.Toolchain, emb.SDK, emb.Configuration.Board, emb.PicoPlatform, project.IdeInfo?.GDBExecutableOverride);
 
         return null;
     }

@@ -17,7 +17,7 @@ internal partial class PicoSdkProjectCheck : IResolver2
 
 		// Settings that are not CMake, or a mode without a Pico extension, leave data null; the
 		// check then falls through to the build-tools version test below.
-		var baseData = ((ProjectContext4)context.Project).Configuration.Build as CMakeBuildSubsystemSettings;
+		var baseData = context.Project.Configuration.Build as CMakeBuildSubsystemSettings;
 		PicoSDKSettingsExtension data = baseData?.ProjectModeSettings.EffectiveExtension as PicoSDKSettingsExtension;
 
 		// Manual SDKs are skipped because their location is user-managed; a null Version means no

@@ -87,12 +87,12 @@ public partial class PioDebugger : ObservableBase, IPIODebugger, IDisposable
         Memory = (host.Context.Host as IGdbLaunchSupport).LiveMemory ?? throw new Exception("PIO Debugger requires a live memory engine");
         _gdb = host.Session ?? throw new Exception("PIO Debugger requires a GDB session");
         SignalOverrideSet = overrideSet;
-        ((ResponseSession)_gdb).CommandSending += Debugger_CommandSending;
+        _gdb.CommandSending += Debugger_CommandSending;
         _gdb.StopReceived += Debugger_StopReceived;
         // Index must be assigned before the ReadBitField call below, because every register access
         // adds it to the offset.
         Index = baseAddress;
-        _targetStopped = !((ResponseSession)_gdb).IsRunning;
+        _targetStopped = !_gdb.IsRunning;
         // The state machine count comes from bits 11:8 of the register at offset 0x44, so the mask
         // is 0xF. A count of zero is rejected.
         StateMachines = new PIOControl[(int)ReadBitField(0x44, 11, 8)];
@@ -351,7 +351,7 @@ public partial class PioDebugger : ObservableBase, IPIODebugger, IDisposable
     public override string ToString() => Name;
     public void Dispose()
     {
-        ((ResponseSession)_gdb).CommandSending -= Debugger_CommandSending;
+        _gdb.CommandSending -= Debugger_CommandSending;
         _gdb.StopReceived -= Debugger_StopReceived;
         SignalOverrideSet.PreferencesSaving -= PreferencesController_PreferencesSaving;
         SignalOverrideSet.PreferencesUpdated -= _preferencesModel_PreferencesUpdated;

@@ -15,7 +15,7 @@ public static class ProcessRunner
 	public static string[] RunAndReturnOutput(IItemizedProgressReporter progress, string executable, string arguments, string workingDirectory, ModifiedEnvirionment environment)
 	{
 		progress?.AppendLogLine(executable + " " + arguments);
-		using (var process = new RunOptions(executable, arguments, workingDirectory, environment, (ILineListener)null, null, RunOptions.OutputFraming.Lines, null, null))
+		using (var process = new RunOptions(executable, arguments, workingDirectory, environment, null, null, RunOptions.OutputFraming.Lines, null, null))
 		{
 			if (progress != null)
 				process.LineReceived += (stream, line) => progress.AppendLogLine(line);

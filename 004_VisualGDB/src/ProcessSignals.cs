@@ -22,10 +22,10 @@ internal class ProcessSignals : ActionRunnerBase, IDisposable
     if(ctx == null)
       throw new ArgumentNullException(nameof(ctx));
 
-    if(((ProjectContext4)ctx).IsDisposed)
+    if(ctx.IsDisposed)
       throw new InvalidOperationException("Cannot run custom action list on a disposed project context");
 
-    this.mFilePathResolver = new ActionPathContext(((ProjectContext4)ctx).ProjectDirectory);
+    this.mFilePathResolver = new ActionPathContext(ctx.ProjectDirectory);
     _ctx = ctx;
     _allowDisabledActionLists = allowDisabledActionLists;
 
@@ -878,7 +878,7 @@ internal class ProcessSignals : ActionRunnerBase, IDisposable
       // failed actions.
       int failedCount = AppHost.ActionRunner.RunItemized<int>(new ItemizedAction<int>(progress => RunActionList(progress, actionList.List)), "Executing actions...", default(ErrorHandler), actionNames.ToArray());
 
-      if(((ProjectContext4)_ctx).ProjectSettings.CustomShortcuts?.ShowMessageAfterExecuting ?? false)
+      if(_ctx.ProjectSettings.CustomShortcuts?.ShowMessageAfterExecuting ?? false)
       {
         AdvancedMessageBox messageBox;
         if(failedCount != 0)
@@ -892,8 +892,8 @@ internal class ProcessSignals : ActionRunnerBase, IDisposable
         // session.
         if(messageBox.CheckBoxIsChecked)
         {
-          ((ProjectContext4)_ctx).ProjectSettings.CustomShortcuts.ShowMessageAfterExecuting = false;
-          ((ProjectContext4)_ctx).ProjectSettings.SaveOrThrow();
+                    _ctx.ProjectSettings.CustomShortcuts.ShowMessageAfterExecuting = false;
+                    _ctx.ProjectSettings.SaveOrThrow();
         }
       }
     }

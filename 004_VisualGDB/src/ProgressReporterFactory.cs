@@ -83,7 +83,7 @@ public static class ProgressReporterFactory
             {
                 // Only a proper fraction is reported, so the value stays in [0, 1); done 3 of
                 // total 4 gives 0.75, while done equal to total or a zero total sends nothing.
-                this._options.ReportProgress(new StatusReport(text, (double)done / (double)total));
+                this._options.ReportProgress(new StatusReport(text, done / (double)total));
             }
         }
 

@@ -112,7 +112,7 @@ public partial class ProjectCodeSense : IDisposable
         codeGenerationLogger = host.Log.CreateScope(EntryLogger.Component.CodeGeneration);
         preprocessorLogger = host.Log.CreateScope(EntryLogger.Component.Preprocessor);
         var discoverySettings = _ProjectSettings.DiscoverySettings;
-        headerDiscoveryMode = discoverySettings == null ? default(HeaderDiscoveryMode) : (HeaderDiscoveryMode)discoverySettings.Mode;
+        headerDiscoveryMode = discoverySettings == null ? default(HeaderDiscoveryMode) : discoverySettings.Mode;
         _DownloadablePackageRoots = profile?.DownloadablePackageRoots;
         // List-file paths are resolved against the project file's directory; rooted and Unix-style
         // paths are kept unchanged.

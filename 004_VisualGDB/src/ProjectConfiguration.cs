@@ -97,7 +97,7 @@ class ProjectConfiguration:PathSegments
 	/// </summary>
 	IVisualGDBExtensionFactory LoadExtensionFactory()
 	{
-		var name=((ProjectContext4)this).ProjectSettings.ProjectExtension;
+		var name= this.ProjectSettings.ProjectExtension;
 		if(string.IsNullOrEmpty(name))
 			return null;
 		EnsureOfficialVisualGDBBuild();
@@ -353,7 +353,7 @@ class ProjectConfiguration:PathSegments
 			a.ForcedIncludes.AddRange(d);
 		}
 		else
-			a.IncludeDirs=VisualGDB.Wizard.Toolchains.ToolchainDefinition.MapDetectedIncludeDirs(CurrentSourceDirMapping,v,((ProjectContext4)this).ProjectDirectory,null);
+			a.IncludeDirs=VisualGDB.Wizard.Toolchains.ToolchainDefinition.MapDetectedIncludeDirs(CurrentSourceDirMapping,v, this.ProjectDirectory,null);
 
 		if(!(ProjectSubsystem is ManagedSubsystem))
 		{
@@ -423,8 +423,8 @@ class ProjectConfiguration:PathSegments
 		if(v != null && v.SupportsRemove)
 			v.RemoveConfigurationFile(a);
 		// Deletes the saved settings file when it exists.
-		if (!string.IsNullOrEmpty(((ProjectContext4)this).ProjectSettings.SavedFileName) && System.IO.File.Exists(((ProjectContext4)this).ProjectSettings.SavedFileName))
-			System.IO.File.Delete(((ProjectContext4)this).ProjectSettings.SavedFileName);
+		if (!string.IsNullOrEmpty(this.ProjectSettings.SavedFileName) && System.IO.File.Exists(this.ProjectSettings.SavedFileName))
+			System.IO.File.Delete(this.ProjectSettings.SavedFileName);
 	}
 	public IEnumerable<LaunchConfiguration> GetLaunchConfigurations()
 	{
@@ -483,7 +483,7 @@ class ProjectConfiguration:PathSegments
 				if (System.IO.Path.IsPathRooted(q))
 					g=System.IO.Path.GetFullPath(q);
 				else
-					g=System.IO.Path.GetFullPath(System.IO.Path.Combine(((ProjectContext4)this).ProjectDirectory,q));
+					g=System.IO.Path.GetFullPath(System.IO.Path.Combine(this.ProjectDirectory,q));
 				// Directories that do not exist are silently left out. Copies of the build machine's
 				// directories in the source cache are system directories (-isystem), the others -I.
 				if(System.IO.Directory.Exists(g))
@@ -524,7 +524,7 @@ class ProjectConfiguration:PathSegments
 					if(v0)
 						c.Add(s);
 					else
-						c.Add(System.IO.Path.Combine(((ProjectContext4)this).ProjectDirectory,s));
+						c.Add(System.IO.Path.Combine(this.ProjectDirectory,s));
 				}
 				catch
 				{
@@ -559,7 +559,7 @@ class ProjectConfiguration:PathSegments
 						line=v1.ReadLine();
 					}
 				}
-				var resolver=new IConfigurationContext.MacroPathResolver(((ProjectContext4)this).ProjectDirectory,a?.Configuration);
+				var resolver=new IConfigurationContext.MacroPathResolver(this.ProjectDirectory,a?.Configuration);
 				if(v0 && settings.DetectedSpecs!=null)
 				{
 					AppHost.ActionRunner.ActiveSession?.OnBeforeSavingProfile(prefixFileName);
@@ -594,8 +594,8 @@ class ProjectConfiguration:PathSegments
 			DefaultCFLAGS=flags,
 			DefaultCXXFLAGS=flags,
 			Timestamp=v,
-			ExternalSourceSetFiles=((ProjectContext4)this).ProjectSettings.CodeSense.ExternalSourceFileList==null?null:new []{((ProjectContext4)this).ProjectSettings.CodeSense.ExternalSourceFileList},
-			ProviderSpecificTag=((ProjectContext4)this).ProjectSettings.SavedFileName,
+			ExternalSourceSetFiles= this.ProjectSettings.CodeSense.ExternalSourceFileList==null?null:new []{ this.ProjectSettings.CodeSense.ExternalSourceFileList},
+			ProviderSpecificTag= this.ProjectSettings.SavedFileName,
 		};
 		if(debugSubsystem!=null)
 		{
@@ -661,7 +661,7 @@ class ProjectConfiguration:PathSegments
 		// absent.
 		if (string.IsNullOrEmpty(toolchainDir) || toolchainDir?.Contains("$(") == true)
 			toolchainDir = null;
-		var rel=NativePath.GetRelativePath2(((ProjectContext4)this).ProjectDirectory,fullPath,false);
+		var rel=NativePath.GetRelativePath2(this.ProjectDirectory,fullPath,false);
 		if (string.IsNullOrEmpty(rel))
 			rel=".";
 		bool isSelectorPath = false;
@@ -740,11 +740,11 @@ class ProjectConfiguration:PathSegments
 		var v = Toolchain?.Identity as ManagedToolchain;
 		// Only a ManagedToolchain can be edited; any other toolchain throws.
 		if(v==null)
-			throw new Exception("Failed to load toolchain referenced in "+((ProjectContext4)this).ProjectSettings?.SavedFileName+". Please check your settings.");
+			throw new Exception("Failed to load toolchain referenced in "+ this.ProjectSettings?.SavedFileName+". Please check your settings.");
 
 		return new ProjectCreationContext(){
 			ProjectPath=a,
-			ProjectSettings=((ProjectContext4)this).ProjectSettings,
+			ProjectSettings= this.ProjectSettings,
 			Toolchain=v,
 			SourceHostSettings=ProjectSubsystem.RemoteHostSettings,
 			TargetHostSettings=TargetHost,
@@ -773,29 +773,29 @@ class ProjectConfiguration:PathSegments
 
 	public void ApplyCodeSenseFlags(CodeSenseProfile a)
 	{
-		if(((ProjectContext4)this).ProjectSettings.CodeSense.CFLAGS!=null && a.DefaultCFLAGS!=null)
-			a.DefaultCFLAGS=new CompilerFlagChunkForCodeSense(((ProjectContext4)this).ProjectSettings.CodeSense.CFLAGS.Split(' '),a.DefaultCFLAGS);
-		if(((ProjectContext4)this).ProjectSettings.CodeSense.CXXFLAGS!=null && a.DefaultCXXFLAGS!=null)
-			a.DefaultCXXFLAGS=new CompilerFlagChunkForCodeSense(((ProjectContext4)this).ProjectSettings.CodeSense.CXXFLAGS.Split(' '),a.DefaultCXXFLAGS);
+		if(this.ProjectSettings.CodeSense.CFLAGS!=null && a.DefaultCFLAGS!=null)
+			a.DefaultCFLAGS=new CompilerFlagChunkForCodeSense(this.ProjectSettings.CodeSense.CFLAGS.Split(' '),a.DefaultCFLAGS);
+		if(this.ProjectSettings.CodeSense.CXXFLAGS!=null && a.DefaultCXXFLAGS!=null)
+			a.DefaultCXXFLAGS=new CompilerFlagChunkForCodeSense(this.ProjectSettings.CodeSense.CXXFLAGS.Split(' '),a.DefaultCXXFLAGS);
 
-		ApplyPerFileFlags(a,((ProjectContext4)this).ProjectSettings.CodeSense.CFLAGS?.Split(' '),((ProjectContext4)this).ProjectSettings.CodeSense.CXXFLAGS?.Split(' '));
+		ApplyPerFileFlags(a, this.ProjectSettings.CodeSense.CFLAGS?.Split(' '), this.ProjectSettings.CodeSense.CXXFLAGS?.Split(' '));
 
-		a.Settings=((ProjectContext4)this).ProjectSettings.CodeSense.ExtraSettings;
+		a.Settings= this.ProjectSettings.CodeSense.ExtraSettings;
 		a.DownloadablePackageRoots=new [] {(ProjectSubsystem as ManagedSubsystem)?.GetBspDirectory(),AppHost.FrameworkCatalog?.Directories.EFPBase,AppHost.FrameworkCatalog?.Directories.TestFWBase}.WhereNotNull().ToArray();
 
 		try
 		{
-			var v=new {root=((ProjectContext4)this).ProjectDirectory};
-			a.AdditionalCodedTracepointDirectories = ((ProjectContext4)this).ProjectSettings.CodedTracepoints?.ExtraDirectoriesToScan?.ArraySelect(c=>PathUtil.MakeAbsolute(v.root,c,MeldeTia.Tools.PathSemanticsFlags.Default));
+			var v=new {root= this.ProjectDirectory};
+			a.AdditionalCodedTracepointDirectories = this.ProjectSettings.CodedTracepoints?.ExtraDirectoriesToScan?.ArraySelect(c=>PathUtil.MakeAbsolute(v.root,c,MeldeTia.Tools.PathSemanticsFlags.Default));
 		}
 		catch
 		{
 		}
 		// Analyzer flags go after the defaults and after every existing per-file override. Files
 		// without an override are not touched.
-		if (((ProjectContext4)this).ProjectSettings.CodeSense.CodeAnalyzerSettings.Valid)
+		if (this.ProjectSettings.CodeSense.CodeAnalyzerSettings.Valid)
 		{
-			var extra=new CompilerFlagChunkForCodeSense(((ProjectContext4)this).ProjectSettings.CodeSense.CodeAnalyzerSettings.AppendTo(new string[0]));
+			var extra=new CompilerFlagChunkForCodeSense(this.ProjectSettings.CodeSense.CodeAnalyzerSettings.AppendTo(new string[0]));
 			a.DefaultCFLAGS=new CompilerFlagChunkForCodeSense(a.DefaultCFLAGS,extra.Flags);
 			a.DefaultCXXFLAGS=new CompilerFlagChunkForCodeSense(a.DefaultCXXFLAGS,extra.Flags);
 			if (a.PerFileConfigurations != null)
@@ -875,7 +875,7 @@ class ProjectConfiguration:PathSegments
 				});
 		}
 
-		var v4=RemotePathHelpers.CreateDocumentPath(null,((ProjectContext4)this).ProjectDirectory);
+		var v4=RemotePathHelpers.CreateDocumentPath(null, this.ProjectDirectory);
 		if(v4.IsValid && v4!=v2)
 			a.Add(new ProjectLevelSmartTerminalContext.NamedDirectory()
 			{
@@ -1033,7 +1033,7 @@ class ProjectConfiguration:PathSegments
 				{
 					if(sysrootResolver?.TryRelativizePath(ref a.Path,false)==true)
 						return;
-					a.Path=((ProjectContext4)this.project).Configuration.Project.CustomSourceDirectories.LocalSourcePathToGDBSourcePath(a.Path,this.project.BuildEnv,false);
+					a.Path= project.Configuration.Project.CustomSourceDirectories.LocalSourcePathToGDBSourcePath(a.Path,this.project.BuildEnv,false);
 				}
 				if(a.IsSubstitutionAllowed(AutoPathTransformationTypes.SubstituteVariables))
 				{
@@ -1072,7 +1072,7 @@ class ProjectConfiguration:PathSegments
 				{
 					if(sysrootResolver?.TryResolvePath(ref a.Path)==true)
 						return;
-					a.Path=((ProjectContext4)this.project).Configuration.Project.CustomSourceDirectories.GDBSourcePathToLocalSourcePath(a.Path,this.project.BuildEnv,false,false);
+					a.Path= project.Configuration.Project.CustomSourceDirectories.GDBSourcePathToLocalSourcePath(a.Path,this.project.BuildEnv,false,false);
 				}
 			}
 		}
@@ -1138,7 +1138,7 @@ class ProjectConfiguration:PathSegments
 		{
 			// Elements with no automation id in their ancestry share one key per project, ending
 			// in ":".
-			return ((ProjectContext4)project).ProjectSettings?.SavedFileName + ":" + FindAutomationId(a);
+			return project.ProjectSettings?.SavedFileName + ":" + FindAutomationId(a);
 		}
 		public void SetDefaultDirectory(FrameworkElement b,string a)
 		{

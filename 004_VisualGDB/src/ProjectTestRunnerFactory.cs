@@ -79,7 +79,7 @@ class ProjectTestRunnerFactory : ISnapshotSource
 
         // A missing configuration or IDE info gives zero, which is rejected the same as an
         // explicit zero.
-        var baudRate = (((ProjectContext4)m_segment).IdeInfo?.ProjectSpecificInfo as MbedProjectIDEInfo)?.SerialBaudRate ?? 0;
+        var baudRate = (m_segment.IdeInfo?.ProjectSpecificInfo as MbedProjectIDEInfo)?.SerialBaudRate ?? 0;
         if (baudRate == 0)
             throw new Exception("Unknown baud rate for the mbed project");
 

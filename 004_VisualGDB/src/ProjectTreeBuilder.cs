@@ -34,7 +34,7 @@ internal class ProjectTreeBuilder : ProjectItem2
                 // CMake project and that project points back to this BSP.
                 if (bsp is FrameworkKinds.LibraryData && cmakeTargets.Length == 1)
                 {
-                    if (cmakeTargets[0].State is FrameworkKinds.CMakeProjectData cmakeData && ((FrameworkKinds.BspFramework)cmakeData).BspTarget == target)
+                    if (cmakeTargets[0].State is FrameworkKinds.CMakeProjectData cmakeData && cmakeData.BspTarget == target)
                     {
                         group.IsMergedWithProject = true;
                         cmakeData.HasMergedBsp = true;

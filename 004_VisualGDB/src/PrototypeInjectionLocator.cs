@@ -48,7 +48,7 @@ public static class PrototypeInjectionLocator
                             // offset within the line, e.g. 120 + 4 gives char 124.
                             var position = ((LexerExtensions.LineTextFragment)statement.FirstToken.Line).LineNumber + nextNode.FirstToken.Token.Start;
                             var bytePosition = source.ToByteOffset(position);
-                            log?.Log(string.Format("Injecting function prototypes in {0} at byte offset {1} (global char offset {2}, line #{3})...", filePath, bytePosition, position, ((LexerExtensions.LineText)statement.FirstToken.Line).Offset + 1), Constants.Info);
+                            log?.Log(string.Format("Injecting function prototypes in {0} at byte offset {1} (global char offset {2}, line #{3})...", filePath, bytePosition, position, statement.FirstToken.Line.Offset + 1), Constants.Info);
                             return new InjectionPoint { FilePath = filePath, ByteOffset = bytePosition, Content = content };
                         }
                     }
@@ -75,7 +75,7 @@ public static class PrototypeInjectionLocator
                         }
                         var position = p.LineNumber + tokenWithStatements.Start;
                         var bytePosition = source.ToByteOffset(position);
-                        log?.Log(string.Format("Injecting function prototypes at fallback location in {0} at byte offset {1} (global char offset {2}, line #{3})...", filePath, bytePosition, position, ((LexerExtensions.LineText)p).Offset + 1), Constants.Info);
+                        log?.Log(string.Format("Injecting function prototypes at fallback location in {0} at byte offset {1} (global char offset {2}, line #{3})...", filePath, bytePosition, position, p.Offset + 1), Constants.Info);
                         return new InjectionPoint { FilePath = filePath, ByteOffset = bytePosition, Content = content };
                     }
                 }

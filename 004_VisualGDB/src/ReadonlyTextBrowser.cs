@@ -1605,14 +1605,14 @@ public class ReadonlyTextBrowser: DpiAwareControl, IEditorHost
        if (highlightStyle.Foreground != null)
         for (int j = Math.Max(hs, gl); j < Math.Min(ib, gz + 1); j++)
          markup[i, j - gl] = highlightStyle.Foreground;
-       int hg = (int)this.RoundToInt(this.GetColumnX(hs));
-       int hr = (int)this.RoundToInt(this.GetColumnX(ib));
+       int hg = this.RoundToInt(this.GetColumnX(hs));
+       int hr = this.RoundToInt(this.GetColumnX(ib));
        // In a multi-line range, a row where the range has zero width still gets a
        // quarter-character mark, so that empty lines inside a selection stay visible.
        if (gn != fu.Line || gn != sc.Line)
         {
          if (hs == ib)
-         hr = hg + (int)this.RoundToInt(this.charSize.Width / 4);
+         hr = hg + this.RoundToInt(this.charSize.Width / 4);
         }
        // Virtual rows copy the edges of the previous row, so the outline continues through
        // inserted rows.
@@ -1621,7 +1621,7 @@ public class ReadonlyTextBrowser: DpiAwareControl, IEditorHost
          hg = hu;
          hr = hv;
         }
-       int hf = (int)this.RoundToInt(this.GetRowY(i));
+       int hf = this.RoundToInt(this.GetRowY(i));
        if (highlightStyle.Background != null)
         g.FillRectangle(highlightStyle.Background, hg, hf, hr - hg, this.charSize.Height);
        if (highlightStyle.Border != null)
@@ -1655,7 +1655,7 @@ public class ReadonlyTextBrowser: DpiAwareControl, IEditorHost
    int row = this.GetRowOfLine(line);
    if (row == -1)
     return;
-   this.Invalidate(new Rectangle(0, (int)this.RoundToInt(this.textBounds.Top + row * this.charSize.Height), this.Width, (int)Math.Ceiling(this.charSize.Height)));
+   this.Invalidate(new Rectangle(0, this.RoundToInt(this.textBounds.Top + row * this.charSize.Height), this.Width, (int)Math.Ceiling(this.charSize.Height)));
   }
  /// <summary>
  /// The arguments may come in either order, and they are clamped to the visible lines before being
@@ -1679,7 +1679,7 @@ public class ReadonlyTextBrowser: DpiAwareControl, IEditorHost
     return;
    if (ln2 < ln1)
     return;
-   this.Invalidate(new Rectangle(0, (int)this.RoundToInt(this.textBounds.Top + ln1 * this.charSize.Height), this.Width, (int)Math.Ceiling((ln2 - ln1 + 1) * this.charSize.Height + 1)));
+   this.Invalidate(new Rectangle(0, this.RoundToInt(this.textBounds.Top + ln1 * this.charSize.Height), this.Width, (int)Math.Ceiling((ln2 - ln1 + 1) * this.charSize.Height + 1)));
   }
 
  protected virtual ColorSpan[] GetLineColoringInfo(int line)
@@ -1751,7 +1751,7 @@ public class ReadonlyTextBrowser: DpiAwareControl, IEditorHost
    if (r.Length > str.Length - leftHiddenChars)
     r.Length = str.Length - leftHiddenChars;
    int x = this.textBounds.Left;
-   int y = (int)this.RoundToInt(this.textBounds.Top + row * this.charSize.Height);
+   int y = this.RoundToInt(this.textBounds.Top + row * this.charSize.Height);
    int virtualBehaviour = -1;
    ColorSpan[] coloringInfo = null;
    if (ta != null)

@@ -74,7 +74,7 @@ internal class RealTimeWatchBackend : IRealTimeWatchBackend, DebugOption, IBasic
 		}
 
 		a.Session.StopReceived += _OnStopReceived;
-		((ResponseSession)a.Session).CommandSending += _OnCommandSending;
+        a.Session.CommandSending += _OnCommandSending;
 		a.Session.SessionEnded += _OnSessionEnded;
 		a.Session.StopPrepared += _OnStopPrepared;
 		a.CloseRequested += _OnSavingPreferences;

@@ -358,7 +358,7 @@ class RealtimeWatchManager
         // The lock covers only the lookup; the handler runs outside it so that plotting does not
         // block registration.
         lock (_Trackers)
-            if (!_Trackers.TryGetValue(((ConstantFormatter.ConstantKind.ObjectIdRecord)rec).nonce, out ctrl))
+            if (!_Trackers.TryGetValue(rec.nonce, out ctrl))
                 return;
 
         if (ctrl != null)

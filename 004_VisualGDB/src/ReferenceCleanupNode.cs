@@ -12,7 +12,7 @@ internal class ReferenceCleanupNode : FilterFolderNode, ISymbolMapper
 	protected override void ApplyFilter(SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FilterDefinition filter)
 	{
 		base.ApplyFilter(filter);
-		if ((object)filter.Target is SketchTarget)
+		if (filter.Target is SketchTarget)
 		{
 			// Sketch image entries get a SourceFileNode handler; other node contexts get the
 			// generic handler.

@@ -297,7 +297,7 @@ public static class ReferenceExtensions
     public static CppSession.SourceDescriptor ToDescriptor(this SymbolInfo symbol)
     {
         // Large items are the only ones described with the alternate flag set.
-        return new CppSession.SourceDescriptor(symbol.Name, (symbol.Size & ItemSize.Maximal) == ItemSize.Large, (string)null);
+        return new CppSession.SourceDescriptor(symbol.Name, (symbol.Size & ItemSize.Maximal) == ItemSize.Large, null);
     }
 
     public static CppSession.SearchRequest ToOptions(this SymbolInfo symbol, DisplayFormat format = DisplayFormat.Default)

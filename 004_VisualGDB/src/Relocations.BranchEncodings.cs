@@ -162,7 +162,7 @@ internal partial class Relocations
 		{
 			private static uint ComputePCDistance(ulong sourceStartAddress, ulong _targetAddress)
 			{
-				uint distance = (uint)(-(long)(uint)(_targetAddress - (sourceStartAddress & ~3UL) - 4));
+				uint distance = (uint)(-(uint)(_targetAddress - (sourceStartAddress & ~3UL) - 4));
 				if (distance > 255)
 					throw new BranchOutOfRangeException("adr+sub", sourceStartAddress, _targetAddress, (int)distance);
 				return distance;

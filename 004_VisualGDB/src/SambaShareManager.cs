@@ -260,7 +260,7 @@ internal class SambaShareManager
         var output = rtc.ShowDialog("getsebool", "samba_export_all_rw", null, false, false, null);
         if (output.ExitCode == 0 && !output.OutputText.Contains("--> on"))
         {
-            if (((IGuiThreadInvoker)rtc).InvokeGUIAction<bool>(() => Dialogs2.Confirm("The current SELinux settings do not allow write access to the samba service. You may encounter problems writing files on the remote machine. Do you want to give write access to the Samba service on the SELinux level?")))
+            if (rtc.InvokeGUIAction<bool>(() => Dialogs2.Confirm("The current SELinux settings do not allow write access to the samba service. You may encounter problems writing files on the remote machine. Do you want to give write access to the Samba service on the SELinux level?")))
             {
                 if (rtc.ShowDialog("setsebool", "-P samba_export_all_rw=1", null, true, true, null).ExitCode != 0)
                     throw new Exception("Failed to update SELinux configuration");

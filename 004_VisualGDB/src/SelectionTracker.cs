@@ -46,7 +46,7 @@ public class SelectionTracker<Ty>
 		{
 			states = new Ty[0];
 		}
-		HashSet<Ty> hashSet = new HashSet<Ty>((IEnumerable<Ty>)states);
+		HashSet<Ty> hashSet = new HashSet<Ty>(states);
 		// While deselected no callbacks fire; items are just replaced. Removed items get false,
 		// added items get true, and items kept in both lists get nothing.
 		if (Selected)

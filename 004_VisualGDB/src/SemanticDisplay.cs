@@ -160,7 +160,7 @@ public static class SelectionResolver
 		PresentableSemanticOutlineNode containingNode = null;
 		PresentableSemanticOutlineNode closestMatchInOverlappedContext = null;
 		closestParentScope = closestChildScope = null;
-		foreach (var node in (where ?? (IEnumerable<PresentableSemanticOutlineNode>)new PresentableSemanticOutlineNode[0]).OfType<PresentableSemanticOutlineNode>())
+		foreach (var node in (where ?? (new PresentableSemanticOutlineNode[0])).OfType<PresentableSemanticOutlineNode>())
 		{
 			var node_range = node.InnerNode.EntireRange;
 			if (node_range.Contains(position))

@@ -185,11 +185,11 @@ public static class SeriesSourceFactory
 			// A value error takes precedence over the loading text, and the loading text over the
 			// empty-data error.
 			if (value != null && (value.Flags & DebugOptions.HasError) != 0)
-				_status = new StatusReport(StatusReportType.Error, value.Format(default(ValueFormattingOptions)), (Func<string>)null);
+				_status = new StatusReport(StatusReportType.Error, value.Format(default(ValueFormattingOptions)), null);
 			else if (alternativeText != null)
 				_status = new StatusReport(alternativeText, -1);
 			else if (points.Count == 0 && _view.Children?.Children?.Length > 0)
-				_status = new StatusReport(StatusReportType.Error, "Could not find any data points", (Func<string>)null);
+				_status = new StatusReport(StatusReportType.Error, "Could not find any data points", null);
 			else
 				_status = null;
 

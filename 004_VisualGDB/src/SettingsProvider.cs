@@ -47,7 +47,7 @@ internal class SettingsProvider : BuildSubsystemBase, TerminalArtifactProvider
 	/// </summary>
 	public EspIdfToolchain d(PathSegments project)
 	{
-		var settings = (((ProjectContext4)project).Configuration.Build as ESPIDFBuildSubsystemSettings) ?? _Settings;
+		var settings = (project.Configuration.Build as ESPIDFBuildSubsystemSettings) ?? _Settings;
 		var extension = GetExtension(settings);
 		return _Locator.CreateEnvironment(project, settings.IDFCheckout, extension?.SDKConfigFile ?? DefaultSdkConfigFile, extension?.OutputSubdirectory ?? DefaultOutputSubdirectory, false, null);
 	}
@@ -73,7 +73,7 @@ internal class SettingsProvider : BuildSubsystemBase, TerminalArtifactProvider
 		if (!string.IsNullOrEmpty(ideInfo?.TargetPath))
 			return ideInfo.TargetPath;
 		string makefile = Path.Combine(_Context.ProjectDirectory, "Makefile");
-		string name = File.Exists(makefile) ? new Makefile(makefile, (string[])null).GetValue("PROJECT_NAME", 0, -1) : null;
+		string name = File.Exists(makefile) ? new Makefile(makefile, null).GetValue("PROJECT_NAME", 0, -1) : null;
 		if (string.IsNullOrEmpty(name))
 			return null;
 		return "$(ProjectDir)/" + OutputSubdirectory + "/" + name + ".elf";

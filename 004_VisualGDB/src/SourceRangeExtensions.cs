@@ -60,7 +60,7 @@ public static class SourceRangeExtensions
             // Example: query at column 4 and caret at column 7 gives a filter of the 3 characters
             // between them.
             int defaultFilterLength = filterRange.ExclusiveEnd.CharOffset - filterRange.InclusiveStart.CharOffset;
-            var textAfter = ((ITextSource)writer).TextInRange(new SourceRange(filterRange.InclusiveStart, filterRange.ExclusiveEnd.WithCharOffset(int.MaxValue)), true);
+            var textAfter = writer.TextInRange(new SourceRange(filterRange.InclusiveStart, filterRange.ExclusiveEnd.WithCharOffset(int.MaxValue)), true);
             string proposedFilter = textAfter.Substring(0, defaultFilterLength);
 
             // The filter ends a word when nothing follows it on the line or the next character is

@@ -697,7 +697,7 @@ public class SshChannelToolControl : TerminalHostBase
 		if (channel == null)
 			return;
 
-		SshConnectionInfo session = ((DeviceChannel)channel).Connection as SshConnectionInfo;
+		SshConnectionInfo session = channel.Connection;
 		if (session == null)
 			return;
 

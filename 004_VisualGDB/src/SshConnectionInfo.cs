@@ -270,7 +270,7 @@ public class SshConnectionInfo : IDisposable
 			if (modificationTime != default(DateTime))
 				attributes.LastWriteTime = modificationTime;
 			if (mode.HasValue)
-				attributes.SetPermissions((short)Convert.ToInt16(Convert.ToString(mode.Value, 8)));
+				attributes.SetPermissions(Convert.ToInt16(Convert.ToString(mode.Value, 8)));
 			sftp.SetAttributes(remotePath, attributes);
 		});
 	}

@@ -15,7 +15,7 @@
 
       public override string ToString()
       {
-        return string.Format("{0} bytes in stack ({1} own)", (object) this.TotalBytes, (object) this.OwnBytes);
+        return string.Format("{0} bytes in stack ({1} own)", TotalBytes, OwnBytes);
       }
     }
   }

@@ -187,7 +187,7 @@ public abstract class StatementContainer<_StatementType, _NewStatementArgs> : IV
 	{
 		// An editor is usable only while it belongs to the current valid context; a reparse
 		// invalidates all earlier editors.
-		if (Editor == null || _Context?.IsValid != true || (object)Editor.Context != _Context)
+		if (Editor == null || _Context?.IsValid != true || Editor.Context != _Context)
 			return false;
 		return true;
 	}
@@ -200,7 +200,7 @@ public abstract class StatementContainer<_StatementType, _NewStatementArgs> : IV
 		ParseContext2 context = Describe();
 		string[] lines = context.Lines;
 		// An anchor from another file is ignored with a warning and the default placement is used.
-		if (Anchor != null && (object)Anchor.Owner != this)
+		if (Anchor != null && Anchor.Owner != this)
 		{
 			Logger?.Log($"WARNING: Mismatching file object when using {Anchor} as anchor point", Constants.Warning);
 			Anchor = default(_StatementType);

@@ -37,7 +37,7 @@ public class StatementRouter<_Statement, _NewStatementArgs> : StatementRouterBas
         // A null label is looked up as the empty string, so it fails with the same unknown-type
         // error unless a rewriter was registered under "".
         var rewriter = DataExtensions.GetOrDefault(_Rewriters, option.Label ?? "")
-            ?? throw new ParserSetting("Unknown statement type: " + option.Label, ((CommandOption)option).Origin);
+            ?? throw new ParserSetting("Unknown statement type: " + option.Label, option.Origin);
 
         var args = new CommandArguments { Values = option.Items, Argument = argument };
         return rewriter.Rewrite(factory, log, args, logger, false);

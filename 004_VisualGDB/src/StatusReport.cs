@@ -47,7 +47,7 @@ public class StatusReport
         }
         // Fraction in 0..1 when done lies within total, e.g. 25 of 200 gives 0.125; a total of
         // zero or less marks progress as indeterminate.
-        progress = (double)done / (double)total;
+        progress = done / (double)total;
     }
 
     public MeldeTia.StatusReportType MessageType
@@ -89,7 +89,7 @@ public class StatusReport
     public static bool AreSameMessage(StatusReport first, StatusReport second)
     {
         // Two nulls count as the same message; progress and details are ignored in the comparison.
-        if ((object)first == (object)second)
+        if (first == second)
             return true;
         if (first == null || second == null)
             return false;
@@ -104,7 +104,7 @@ public class StatusReport
 
         for (Exception current = ex; current != null; current = current.InnerException)
         {
-            if ((object)current != (object)ex)
+            if (current != ex)
                 result.AppendLine("------------------ Inner exception ------------------ ");
 
             result.AppendLine("------------------ " + current.GetType().FullName + " ------------------");

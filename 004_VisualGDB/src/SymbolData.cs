@@ -112,11 +112,11 @@ public class SymbolData
                 builder.Append(this.Path.ToString());
                 builder.Append(", Offsets = ");
                 // An array is appended as its type name, not its elements.
-                builder.Append((object)this.Offsets);
+                builder.Append(Offsets);
                 builder.Append(", Coordinates = ");
-                builder.Append((object)this.Coordinates);
+                builder.Append(Coordinates);
                 builder.Append(", ResolvedFileContents = ");
-                builder.Append((object)this.ResolvedContents);
+                builder.Append(ResolvedContents);
                 return true;
             }
 

@@ -203,7 +203,7 @@ class TestSession : TestRunnerBase, ITestSession, IDisposable
 			// A fresh marker object identifies this breakpoint. Only stops at a breakpoint whose Tag
 			// is this exact object are handled below.
 			helperBP.Tag = new object();
-			((ResponseSession)Session.q.Profile).StopPreparing += (session, stop) =>
+            Session.q.Profile.StopPreparing += (session, stop) =>
 			{
 				if (stop.Reason == GDBController.KnownStopReason.Breakpoint && (stop.Extra as GdbSession2.BreakpointManager.Breakpoint2)?.Tag == helperBP.Tag)
 				{
@@ -257,7 +257,7 @@ class TestSession : TestRunnerBase, ITestSession, IDisposable
 						throw new Exception("Failed to create a breakpoint at " + hookChannel.ChannelSelectionHook + ": " + error);
 
 					helperBP.Tag = new object();
-					((ResponseSession)Session.q.Profile).StopPreparing += (session, stop) =>
+                    Session.q.Profile.StopPreparing += (session, stop) =>
 					{
 						if (stop.Reason == GDBController.KnownStopReason.Breakpoint && (stop.Extra as GdbSession2.BreakpointManager.Breakpoint2)?.Tag == helperBP.Tag)
 						{
@@ -337,7 +337,7 @@ class TestSession : TestRunnerBase, ITestSession, IDisposable
 				else
 					helperBP.Tag = hook;
 			}
-			((ResponseSession)Session.q.Profile).StopPreparing += OnExamineHook;
+            Session.q.Profile.StopPreparing += OnExamineHook;
 		}
 		
 		// Any data from the program refreshes LastActivity and clears Error, which restarts the

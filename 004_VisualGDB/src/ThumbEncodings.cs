@@ -78,7 +78,7 @@ public struct WideAdr
             // second time. If that check fails the setter throws instead of returning false.
             instruction = new ThumbEncodings.WideAdr
             {
-                Address = (uint)data[offset] << 16 | (uint)data[offset + 1] << 24 | (uint)data[offset + 2] | (uint)data[offset + 3] << 8
+                Address = (uint)data[offset] << 16 | (uint)data[offset + 1] << 24 | data[offset + 2] | (uint)data[offset + 3] << 8
             };
             return true;
         }
@@ -221,7 +221,7 @@ public struct WideBranch
         {
             instruction = new ThumbEncodings.WideBranch
             {
-                Value = (uint)data[offset] << 16 | (uint)data[offset + 1] << 24 | (uint)data[offset + 2] | (uint)data[offset + 3] << 8
+                Value = (uint)data[offset] << 16 | (uint)data[offset + 1] << 24 | data[offset + 2] | (uint)data[offset + 3] << 8
             };
             return true;
         }
@@ -328,7 +328,7 @@ public struct WideConditionalBranch
         {
             instruction = new ThumbEncodings.WideConditionalBranch
             {
-                Value = (uint)data[offset] << 16 | (uint)data[offset + 1] << 24 | (uint)data[offset + 2] | (uint)data[offset + 3] << 8
+                Value = (uint)data[offset] << 16 | (uint)data[offset + 1] << 24 | data[offset + 2] | (uint)data[offset + 3] << 8
             };
             return true;
         }
@@ -446,7 +446,7 @@ public struct WideHint
         {
             instruction = new ThumbEncodings.WideHint
             {
-                Value = (uint)data[offset] << 16 | (uint)data[offset + 1] << 24 | (uint)data[offset + 2] | (uint)data[offset + 3] << 8
+                Value = (uint)data[offset] << 16 | (uint)data[offset + 1] << 24 | data[offset + 2] | (uint)data[offset + 3] << 8
             };
             return true;
         }
@@ -671,7 +671,7 @@ public struct WideLdcl
         {
             instruction = new ThumbEncodings.WideLdcl
             {
-                Value = (uint)data[offset] << 16 | (uint)data[offset + 1] << 24 | (uint)data[offset + 2] | (uint)data[offset + 3] << 8
+                Value = (uint)data[offset] << 16 | (uint)data[offset + 1] << 24 | data[offset + 2] | (uint)data[offset + 3] << 8
             };
             return true;
         }
@@ -801,7 +801,7 @@ public struct WideLdc
         {
             instruction = new ThumbEncodings.WideLdc
             {
-                Value = (uint)data[offset] << 16 | (uint)data[offset + 1] << 24 | (uint)data[offset + 2] | (uint)data[offset + 3] << 8
+                Value = (uint)data[offset] << 16 | (uint)data[offset + 1] << 24 | data[offset + 2] | (uint)data[offset + 3] << 8
             };
             return true;
         }
@@ -923,7 +923,7 @@ public struct WideLdrbImmediate
         {
             instruction = new ThumbEncodings.WideLdrbImmediate
             {
-                Value = (uint)data[offset] << 16 | (uint)data[offset + 1] << 24 | (uint)data[offset + 2] | (uint)data[offset + 3] << 8
+                Value = (uint)data[offset] << 16 | (uint)data[offset + 1] << 24 | data[offset + 2] | (uint)data[offset + 3] << 8
             };
             return true;
         }
@@ -1038,7 +1038,7 @@ public struct WideLdrdPostIndex
         {
             instruction = new ThumbEncodings.WideLdrdPostIndex
             {
-                Value = (uint)data[offset] << 16 | (uint)data[offset + 1] << 24 | (uint)data[offset + 2] | (uint)data[offset + 3] << 8
+                Value = (uint)data[offset] << 16 | (uint)data[offset + 1] << 24 | data[offset + 2] | (uint)data[offset + 3] << 8
             };
             return true;
         }
@@ -1187,7 +1187,7 @@ public struct WideLdrdPreIndex
         {
             instruction = new ThumbEncodings.WideLdrdPreIndex
             {
-                Value = (uint)data[offset] << 16 | (uint)data[offset + 1] << 24 | (uint)data[offset + 2] | (uint)data[offset + 3] << 8
+                Value = (uint)data[offset] << 16 | (uint)data[offset + 1] << 24 | data[offset + 2] | (uint)data[offset + 3] << 8
             };
             return true;
         }
@@ -1319,7 +1319,7 @@ public struct WideLdrdLiteral
         {
             instruction = new ThumbEncodings.WideLdrdLiteral
             {
-                Value = (uint)data[offset] << 16 | (uint)data[offset + 1] << 24 | (uint)data[offset + 2] | (uint)data[offset + 3] << 8
+                Value = (uint)data[offset] << 16 | (uint)data[offset + 1] << 24 | data[offset + 2] | (uint)data[offset + 3] << 8
             };
             return true;
         }
@@ -1439,7 +1439,7 @@ public struct WideLdrhImmediate
         {
             instruction = new ThumbEncodings.WideLdrhImmediate
             {
-                Value = (uint)data[offset] << 16 | (uint)data[offset + 1] << 24 | (uint)data[offset + 2] | (uint)data[offset + 3] << 8
+                Value = (uint)data[offset] << 16 | (uint)data[offset + 1] << 24 | data[offset + 2] | (uint)data[offset + 3] << 8
             };
             return true;
         }
@@ -1547,7 +1547,7 @@ public struct WideLdrsbImmediate
         {
             instruction = new ThumbEncodings.WideLdrsbImmediate
             {
-                Value = (uint)data[offset] << 16 | (uint)data[offset + 1] << 24 | (uint)data[offset + 2] | (uint)data[offset + 3] << 8
+                Value = (uint)data[offset] << 16 | (uint)data[offset + 1] << 24 | data[offset + 2] | (uint)data[offset + 3] << 8
             };
             return true;
         }
@@ -1654,7 +1654,7 @@ public struct WideLdrshImmediate
         {
             instruction = new ThumbEncodings.WideLdrshImmediate
             {
-                Value = (uint)data[offset] << 16 | (uint)data[offset + 1] << 24 | (uint)data[offset + 2] | (uint)data[offset + 3] << 8
+                Value = (uint)data[offset] << 16 | (uint)data[offset + 1] << 24 | data[offset + 2] | (uint)data[offset + 3] << 8
             };
             return true;
         }
@@ -1762,7 +1762,7 @@ public struct WideLdrLiteral
         {
             instruction = new ThumbEncodings.WideLdrLiteral
             {
-                Value = (uint)data[offset] << 16 | (uint)data[offset + 1] << 24 | (uint)data[offset + 2] | (uint)data[offset + 3] << 8
+                Value = (uint)data[offset] << 16 | (uint)data[offset + 1] << 24 | data[offset + 2] | (uint)data[offset + 3] << 8
             };
             return true;
         }
@@ -1864,7 +1864,7 @@ public struct CoprocessorToRegister
 	{
 		// The tests on byte 0 and byte 2 are the L bit (20) and bit 4 respectively.
 		if ((data [offset] & 16) == 16 && (data [offset + 1] & 255) == 238 && (data [offset + 2] & 16) == 16) {
-			instruction = new ThumbEncodings.CoprocessorToRegister { Value = (uint)data [offset] << 16 | (uint)data [offset + 1] << 24 | (uint)data [offset + 2] | (uint)data [offset + 3] << 8 };
+			instruction = new ThumbEncodings.CoprocessorToRegister { Value = (uint)data [offset] << 16 | (uint)data [offset + 1] << 24 | data[offset + 2] | (uint)data [offset + 3] << 8 };
 			return true;
 		}
 		instruction = default(ThumbEncodings.CoprocessorToRegister);
@@ -2693,7 +2693,7 @@ public struct BranchLink
         {
             instruction = new ThumbEncodings.BranchLink
             {
-                Value = (uint)data[offset] << 16 | (uint)data[offset + 1] << 24 | (uint)data[offset + 2] | (uint)data[offset + 3] << 8
+                Value = (uint)data[offset] << 16 | (uint)data[offset + 1] << 24 | data[offset + 2] | (uint)data[offset + 3] << 8
             };
             return true;
         }
@@ -2795,7 +2795,7 @@ public struct BranchLinkExchangeImmediate
         {
             instruction = new ThumbEncodings.BranchLinkExchangeImmediate
             {
-                Value = (uint)data[offset] << 16 | (uint)data[offset + 1] << 24 | (uint)data[offset + 2] | (uint)data[offset + 3] << 8
+                Value = (uint)data[offset] << 16 | (uint)data[offset + 1] << 24 | data[offset + 2] | (uint)data[offset + 3] << 8
             };
             return true;
         }

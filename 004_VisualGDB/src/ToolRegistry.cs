@@ -42,10 +42,10 @@ public class ToolRegistry
         bool PrintMembers(System.Text.StringBuilder builder)
         {
             builder.Append("ContextType = ");
-            builder.Append((object) ContextType);
+            builder.Append(ContextType);
 
             builder.Append(", ImplementingType = ");
-            builder.Append((object) ImplementingType);
+            builder.Append(ImplementingType);
             return true;
         }
 

@@ -8,7 +8,7 @@ internal class ToolchainRepairCheck : IResolver2
 	{
 		var settings = ctx.Project;
 
-		var thisConfig = ((ProjectContext4)settings).ProjectSettings.Build as VisualGDB.Backend.Subsystems.BuildSubsystemSettingsWithToolchain;
+		var thisConfig = settings.ProjectSettings.Build as VisualGDB.Backend.Subsystems.BuildSubsystemSettingsWithToolchain;
 		// Only projects without their own project file are scanned per configuration; each
 		// configuration whose build settings override names a toolchain that cannot be located
 		// gets its own warning, tied to that override.
@@ -16,7 +16,7 @@ internal class ToolchainRepairCheck : IResolver2
 		{
 			// A null configuration list is treated as empty, so no per-configuration warnings are
 			// raised.
-			foreach (var config in ((ProjectContext4)settings).ProjectSettings.Configurations ?? new List<VisualGDB.VisualGDBConfiguration>())
+			foreach (var config in settings.ProjectSettings.Configurations ?? new List<VisualGDB.VisualGDBConfiguration>())
 				if (config.ProjectSettingsOverride == null)
 					if (config.BuildSettingsOverride is VisualGDB.Backend.Subsystems.BuildSubsystemSettingsWithToolchain creatorConfig && AppHost.FrameworkCatalog.Toolchains.CreateToolchainByID(settings.BuildHost, null, creatorConfig.ToolchainID, default(BSPEngine.ToolchainType), ContextFlags.None) == null)
 					{
@@ -155,7 +155,7 @@ internal class ToolchainRepairCheck : IResolver2
                         hostOverride.SubstituteDefaultRemoteToolchainID(ctx.Source?.ProjectFilePath, info.Key, key);
                     else
                     {
-                        var thisConfig = ((ProjectContext4)settings).ProjectSettings.Build as VisualGDB.Backend.Subsystems.BuildSubsystemSettingsWithToolchain;
+                        var thisConfig = settings.ProjectSettings.Build as VisualGDB.Backend.Subsystems.BuildSubsystemSettingsWithToolchain;
                         if (thisConfig != null)
                             thisConfig.ToolchainID = key;
                         else

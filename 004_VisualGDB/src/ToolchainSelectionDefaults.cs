@@ -18,5 +18,5 @@ public struct ToolchainSelectionDefaults
 	/// <summary>
 	/// A key without an ID names no toolchain and gives Default.
 	/// </summary>
-	public static ToolchainSelectionDefaults FromKey(ToolchainKey key) => new ToolchainSelectionDefaults(string.IsNullOrEmpty(key.ID) ? (ToolchainKey?)null : key);
+	public static ToolchainSelectionDefaults FromKey(ToolchainKey key) => new ToolchainSelectionDefaults(string.IsNullOrEmpty(key.ID) ? null : key);
 }

@@ -49,7 +49,7 @@ internal class UnitTestsItem : FileItemBase
 		{
 			// The project is compared by reference. A change of project or mode rejects the
 			// update, so the node gets rebuilt with the right label.
-			if ((object)TestInfo.Project != info.Project)
+			if (TestInfo.Project != info.Project)
 				return false;
 			if (TestInfo.Mode != info.Mode)
 				return false;

@@ -158,7 +158,7 @@ public class FlashPatcherTester
 							TargetName = Target.Name;
 							// Summed as long, so the total size of many pages cannot overflow an
 							// int.
-							long TotalFLASH = Target.Patchers.SelectMany(m => m.Banks).SelectMany(b => b.Pages).Sum(p => (long)p.Size);
+							long TotalFLASH = Target.Patchers.SelectMany(m => m.Banks).SelectMany(b => b.Pages).Sum(p => p.Size);
 							WriteStatusLine(string.Format("Detected {0} with {1} hardware breakpoints and {2}KB of FLASH", Target.Name, Target.HardwareBreakpointCount, TotalFLASH / 1024));
 
 							foreach (var PatchedFLASH in Target.Patchers)

@@ -96,7 +96,7 @@ internal partial class VitisItemCommands : TargetResolver<ParsedVitisWorkspace.P
 		if (context.Properties?.IsValid() != true)
 		{
 			var props = Resolve(matcher, name, out var _);
-			var backtrace = new Dravidor.PropertyEngine.TargetBacktraceEntry { RawFilePath = ((CMakeProjectModel)_Settings).ProjectFilePath, LineNumber = 0, StatementName = (target as ParsedVitisWorkspace.ParsedApp)?.Name };
+			var backtrace = new Dravidor.PropertyEngine.TargetBacktraceEntry { RawFilePath = _Settings.ProjectFilePath, LineNumber = 0, StatementName = (target as ParsedVitisWorkspace.ParsedApp)?.Name };
 
 			context.Properties = props.CreateProperties<ProjectItem, ProjectItem.Factory>(new IRewriteLogger()
 			{

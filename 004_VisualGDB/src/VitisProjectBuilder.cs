@@ -233,7 +233,7 @@ class VitisProjectBuilder : ProjectBuildBase2
 		HashSet<string> selectedApps = null;
 		HashSet<string> selectedSystems = null;
 		bool rebuildRequired = false;
-		System.DateTime settingsTime = System.IO.File.GetLastWriteTime(((ProjectContext4)context).ProjectSettings.SavedFileName);
+		System.DateTime settingsTime = System.IO.File.GetLastWriteTime(context.ProjectSettings.SavedFileName);
 		if (!controller.Settings.InvalidateTargetsWhenSettingsChanged)
 		{
 			// With MinValue, the settings file never looks newer than an artifact, so settings

@@ -91,11 +91,11 @@ class WindowsProjectSubsystem : ITemplateProvider, IBuildSettingsProvider, IDisp
 
 	public UserProjectTemplate CreateProjectTemplate(BuildConfig setup, BuildSettingsProvider buildSettingsGenerator, TemplateOptions transactionContext)
 	{
-		return new LinuxUserProjectTemplate(((ProjectContext4)_Backend).ProjectDirectory)
+		return new LinuxUserProjectTemplate(_Backend.ProjectDirectory)
 		{
-			DebugSettings = (object)((ProjectContext4)_Backend).Configuration.Debug as RemoteDebugSubsystemSettings,
+			DebugSettings = (object)_Backend.Configuration.Debug as RemoteDebugSubsystemSettings,
 			ProjectSettings = ProjectSettings,
-			DeploymentDir = PathUtil2.ParentDirectory(((object)((ProjectContext4)_Backend).Configuration.Debug as RemoteDebugSubsystemSettings)?.DeploymentTargetPath),
+			DeploymentDir = PathUtil2.ParentDirectory(((object)_Backend.Configuration.Debug as RemoteDebugSubsystemSettings)?.DeploymentTargetPath),
 			ToolchainID = _Backend.ToolchainID,
 			BuildSettings = buildSettingsGenerator.CreateBuildSettings(setup, transactionContext)
 		};

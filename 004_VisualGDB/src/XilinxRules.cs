@@ -311,7 +311,7 @@ internal abstract partial class TargetItemBase<TargetType> : BackendItemNode<Tar
     /// </summary>
     public BuildArtifact MainBinary => new BuildArtifact { Title = Title, Path = ((ParsedTarget)Object)?.FullPath };
 
-    public ParsedTarget Value2 => (ParsedTarget)Object;
+    public ParsedTarget Value2 => Object;
 
     public TargetItemBase(XilinxVitisProject gui, TargetType item, bool RefreshChildren = true) : base(gui, item, RefreshChildren)
     {
@@ -392,7 +392,7 @@ internal abstract partial class TargetItemBase<TargetType> : BackendItemNode<Tar
 
     private IIdentifiable CreateFolderReference(FolderInfo folder, FolderSnapshot snapshot, IChildResolver resolver, ExternalProjectImageIndex imageIndex, string name = null)
     {
-        return CreateItem((IItemOwner)Object, folder, snapshot, resolver, imageIndex, name);
+        return CreateItem(Object, folder, snapshot, resolver, imageIndex, name);
     }
 
     protected override IEnumerable<IIdentifiable> GetChildNodes(TargetType item)
@@ -401,7 +401,7 @@ internal abstract partial class TargetItemBase<TargetType> : BackendItemNode<Tar
         // name would both show the same folders.
         var rawReferences = GUI.ProjectMode.ResourceDirectories.EnsureNotNull()
             .Where(r => r.TargetName == Object.Name)
-            .Select(r => new ChildFolderNode(GUI, r, (IItemOwner)Object) { CollapsedIcon = ExternalProjectImageIndex.File_Generic })
+            .Select(r => new ChildFolderNode(GUI, r, Object) { CollapsedIcon = ExternalProjectImageIndex.File_Generic })
             .ToArray();
 
         // Each extra folder node is registered as a known folder before being returned with the

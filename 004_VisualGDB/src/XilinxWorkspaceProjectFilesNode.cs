@@ -14,7 +14,7 @@ internal class VitisWorkspaceItem : BackendItemNode<ParsedVitisWorkspace>
     public VitisWorkspaceItem(XilinxVitisProject project, ParsedVitisWorkspace workspace)
         : base(project, workspace, true)
     {
-        UniqueKey = new BrowseSettings(((CMakeProjectModel)project).ProjectFilePath, ((CMakeProjectModel)project).ProjectFilePath, false);
+        UniqueKey = new BrowseSettings(project.ProjectFilePath, project.ProjectFilePath, false);
         IsRootNode = true;
         DefaultImageIndex = ExternalProjectImages.ExternalProjectImageIndex.Xilinx;
     }
@@ -23,8 +23,8 @@ internal class VitisWorkspaceItem : BackendItemNode<ParsedVitisWorkspace>
     {
         // The identity is rebuilt from the project file on every refresh so the node stays matched
         // to it if the file path changes.
-        UniqueKey = new BrowseSettings(((CMakeProjectModel)GUI).ProjectFilePath, ((CMakeProjectModel)GUI).ProjectFilePath, false);
-        DisplayName = Path.GetFileNameWithoutExtension(((CMakeProjectModel)GUI).ProjectFilePath);
+        UniqueKey = new BrowseSettings(GUI.ProjectFilePath, GUI.ProjectFilePath, false);
+        DisplayName = Path.GetFileNameWithoutExtension(GUI.ProjectFilePath);
     }
 
     protected override void SetCheckState(ICommandSource args, object command)
@@ -167,7 +167,7 @@ internal class VitisPlatformItem : BackendItemNode<ParsedPlatform>
             // Only systems whose looked-up platform is this exact instance are kept; the
             // comparison is by reference, so an equal but distinct platform object does not match.
             Dictionary<string, ParsedSystem> systems = workspace.Systems
-                .Where(s => (object)workspace.TryLookupPlatformForSystem(s) == (object)platform)
+                .Where(s => workspace.TryLookupPlatformForSystem(s) == platform)
                 .ToOverridingDictionary(s => s.Name ?? "", null);
 
             foreach (IGrouping<string, ParsedApp> group in workspace.Apps.GroupBy(app => app.System))
@@ -179,7 +179,7 @@ internal class VitisPlatformItem : BackendItemNode<ParsedPlatform>
                 {
                     systems.Remove(group.Key ?? "");
                     ParsedPlatform systemPlatform = workspace.TryLookupPlatformForSystem(system);
-                    if (systemPlatform == null || (object)systemPlatform == (object)platform)
+                    if (systemPlatform == null || systemPlatform == platform)
                     {
                         result.Add(new SystemNode
                         {

@@ -298,9 +298,9 @@ internal class QMakeBuildRunner : BuildActionBase, IBuildSubsystemSupport, IDisp
 				Directory.CreateDirectory(localDir);
 				QuickSyncRequest request = new QuickSyncRequest() { Source = ProfileSource.a, Path = remoteDir, Name = localDir, Outputs = FileEntry3.CreateMasks(new string[] { "*.c", "*.cpp", "*.h" }, false) };
 				currentEnvironment.BuildRunner.SyncDirectoriesReported(new QuickSyncRequest[] { request }, currentEnvironment.Output, null, DownloadOptions.g.b, null);
-				AppHost.ActionRunner.ActiveSession?.InvalidateProjectConfiguration2(AppHost.ActionRunner.ActiveSession?.FindProject(((ProjectContext4)currentEnvironment).ProjectSettings.SavedFileName)?.ProjectFilePath);
+				AppHost.ActionRunner.ActiveSession?.InvalidateProjectConfiguration2(AppHost.ActionRunner.ActiveSession?.FindProject(currentEnvironment.ProjectSettings.SavedFileName)?.ProjectFilePath);
 				{
-					LinuxProjectSubsystemSettings linuxSettings = ((ProjectContext4)currentEnvironment).Configuration.Project as LinuxProjectSubsystemSettings;
+					LinuxProjectSubsystemSettings linuxSettings = currentEnvironment.Configuration.Project as LinuxProjectSubsystemSettings;
 					// When the main source transfer uses a local cache, the cache is synced with
 					// the downloaded directory as well.
 					if (linuxSettings != null && linuxSettings.MountInfo == null && linuxSettings.MainSourceTransferCommand != null && linuxSettings.MainSourceTransferCommand.UsesLocalCache && currentEnvironment.VolatileCache != null)

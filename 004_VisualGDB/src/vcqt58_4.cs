@@ -14,16 +14,16 @@ internal class CommandLineProjectResolver
         // The extension decides how the path is used: .vcproj and .vcxproj are projects whose
         // settings file is looked up, while .vgdbcmake and .vgdbproj are used as both the project
         // and the settings file. Extensions are matched case-insensitively.
-        if (path.EndsWith(".vcproj", true, (CultureInfo)null) || path.EndsWith(".vcxproj", true, (CultureInfo)null))
+        if (path.EndsWith(".vcproj", true, null) || path.EndsWith(".vcxproj", true, null))
         {
             projectFile = path;
             isVcProject = true;
         }
-        else if (path.EndsWith(".vgdbcmake", true, (CultureInfo)null))
+        else if (path.EndsWith(".vgdbcmake", true, null))
         {
             projectFile = path;
         }
-        else if (path.EndsWith(".vgdbproj", true, (CultureInfo)null))
+        else if (path.EndsWith(".vgdbproj", true, null))
         {
             projectFile = path;
             // A .vgdbproj step gets platform "VisualGDB" only when none was given, so this default
@@ -44,22 +44,22 @@ internal class CommandLineProjectResolver
         // with whatever is still known. A null project then makes GetSettingsFilePath return null.
         if (!string.IsNullOrEmpty(projectFile) && !File.Exists(projectFile))
         {
-            Console.WriteLine("VisualGDB: Warning: The project file {0} does not exist!", (object)projectFile);
+            Console.WriteLine("VisualGDB: Warning: The project file {0} does not exist!", projectFile);
             projectFile = null;
         }
         else if (verbose)
         {
-            Console.WriteLine("VisualGDB: using project file {0}", (object)projectFile);
+            Console.WriteLine("VisualGDB: using project file {0}", projectFile);
         }
 
         if (!string.IsNullOrEmpty(settings.SolutionPath) && !File.Exists(settings.SolutionPath))
         {
-            Console.WriteLine("VisualGDB: Warning: The solution file {0} does not exist! Please reload your solution.", (object)(settings.SolutionPath ?? ""));
+            Console.WriteLine("VisualGDB: Warning: The solution file {0} does not exist! Please reload your solution.", settings.SolutionPath ?? "");
             settings.SolutionPath = null;
         }
         else if (verbose)
         {
-            Console.WriteLine("VisualGDB: using solution file {0}", (object)settings.SolutionPath);
+            Console.WriteLine("VisualGDB: using solution file {0}", settings.SolutionPath);
         }
 
         // The configuration default is applied after the name-based guess, so a name without a '-'
@@ -71,7 +71,7 @@ internal class CommandLineProjectResolver
         }
         else if (verbose)
         {
-            Console.WriteLine("VisualGDB: using configuration {0}", (object)settings.Configuration);
+            Console.WriteLine("VisualGDB: using configuration {0}", settings.Configuration);
         }
 
         if (string.IsNullOrEmpty(settings.Platform))
@@ -199,9 +199,9 @@ internal class ProjectUtils
             return null;
 
         string result = null;
-        if (projectFile.EndsWith("vcxproj", true, (CultureInfo)null))
+        if (projectFile.EndsWith("vcxproj", true, null))
             result = GetVcxprojOutput(projectFile, configuration, platform);
-        else if (projectFile.EndsWith("vcproj", true, (CultureInfo)null))
+        else if (projectFile.EndsWith("vcproj", true, null))
             result = GetVcprojOutput(projectFile, configuration, platform);
 
         // When the project output is not a .vgdbsettings file,
@@ -353,9 +353,9 @@ internal class ProjectUtils
     {
         if (string.IsNullOrEmpty(projectFile) || !File.Exists(projectFile))
             throw new ArgumentException("Invalid project file: " + projectFile);
-        if (projectFile.EndsWith("vcxproj", true, (CultureInfo)null))
+        if (projectFile.EndsWith("vcxproj", true, null))
             return new VcxProject(projectFile, configuration, platform);
-        if (projectFile.EndsWith("vcproj", true, (CultureInfo)null))
+        if (projectFile.EndsWith("vcproj", true, null))
             return new LegacyVcProject(projectFile, configuration, platform);
         throw new Exception("Unknown project file extension: " + projectFile);
     }

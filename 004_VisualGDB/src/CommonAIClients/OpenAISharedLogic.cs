@@ -555,7 +555,7 @@ public class ProfileChatClient : ChatSession, IDisposable
 				var ts = extraProperties?.TryLookupByPath(Parent.Profile.ModelList.ModelTimestampSelector);
 
 				if (ts is JSONObject.Int intTs)
-					return (long)intTs.Value;
+					return intTs.Value;
 				if (ts is JSONObject.String strTs)
 				{
 					if (DateTime.TryParse(strTs.Value, out var d))

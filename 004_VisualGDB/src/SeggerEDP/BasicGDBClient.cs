@@ -96,7 +96,7 @@ namespace SeggerEDP
 					// The '+' acknowledgement is checked only when the caller asks for it, as it
 					// is before no-ack mode is active.
 					var n = _Socket.GetStream().ReadByte();
-					if (n != (int)'+')
+					if (n != '+')
 						throw new Exception(string.Format("Unexpected ACK byte to {0} packet: {1}", text, (char)n));
 				}
 				var res = ReadReply();

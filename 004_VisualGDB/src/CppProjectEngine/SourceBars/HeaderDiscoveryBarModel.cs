@@ -502,7 +502,7 @@ namespace CppProjectEngine.SourceBars
 				{
 					record.IncludingLine
 				});
-				SourceLine2? line = (lines != null) ? lines.Select((SourceLine2 l) => (SourceLine2?)l).FirstOrDefault<SourceLine2?>() : (SourceLine2?)null;
+				SourceLine2? line = (lines != null) ? lines.Select((SourceLine2 l) => (SourceLine2?)l).FirstOrDefault<SourceLine2?>() : null;
 				if (line != null)
 				{
 					return new MissingHeaderFile.FileInclusionPoint(PathUtil2.Normalize(record.IncludingFile), line.Value.Line);

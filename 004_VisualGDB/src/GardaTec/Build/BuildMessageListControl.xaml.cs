@@ -94,7 +94,7 @@ namespace GardaTec.Build
 		private void GoToBuildLog_Click(object sender, RoutedEventArgs e)
 		{
 			if (Collection.MessageTree.SelectedNode is PresentableBuildMessageCollection.BuildMessageNodeBase node)
-				GoToBuildLogRequested?.Invoke(this, new MessageEventArgs((IPresentableBuildMessage)node));
+				GoToBuildLogRequested?.Invoke(this, new MessageEventArgs(node));
 		}
 
 		private void CopyRequested_Click(object sender, RoutedEventArgs e)

@@ -43,7 +43,7 @@ namespace ManagedLibSSH2.Connections
 			string file = GetKeyFile(type);
 			lock (_Lock)
 			{
-				AsymmetricAlgorithm key = type == PublicKeyType.DSA ? (AsymmetricAlgorithm)new DSACryptoServiceProvider(1024) : new RSACryptoServiceProvider(2048);
+				AsymmetricAlgorithm key = type == PublicKeyType.DSA ? new DSACryptoServiceProvider(1024) : new RSACryptoServiceProvider(2048);
 				if (File.Exists(file))
 				{
 					((ICspAsymmetricAlgorithm)key).ImportCspBlob(File.ReadAllBytes(file));

@@ -65,7 +65,7 @@ namespace VisualGDB.Linux_Packages
 		{
 			var runner = Connect();
 			var infos = packages.Select(p => new LinuxPackageInfo { ID = p.DefaultPackageName }).ToArray();
-			ILinuxPackageManagerClient client = runner.TryFindCommand("apt-get") == true ? new AptPackageManagerClient() : (ILinuxPackageManagerClient)new YumPackageManagerClient();
+			ILinuxPackageManagerClient client = runner.TryFindCommand("apt-get") == true ? new AptPackageManagerClient() : new YumPackageManagerClient();
 			string commandLine = client.GetCommandLineForPackageOperation(infos, LinuxPackageInfo.PackageAction.Install, new PackageCommitOptions { NoPrompt = true });
 			progress?.ReportTaskProgress("Installing " + string.Join(", ", packages.Select(p => p.ToString())) + "...");
 			var result = runner.RunCommand("sudo", "-n " + commandLine, null, null, -1, CommandFlags.None, null);

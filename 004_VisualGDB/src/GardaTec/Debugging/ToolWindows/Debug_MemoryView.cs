@@ -192,7 +192,7 @@ namespace GardaTec.Debugging.ToolWindows
 			if (wordSize <= 1)
 				wordSize = 1;
 
-			return Math.Ceiling((double)AddressSpaceLimit / (double)wordSize);
+			return Math.Ceiling(AddressSpaceLimit / (double)wordSize);
 		}
 
 		public void CommitEdit(ILayoutPass start, int offsetInWords, string newText, bool isHex)
@@ -295,7 +295,7 @@ namespace GardaTec.Debugging.ToolWindows
 
 			public MemoryLayoutParameters Mode => _Parameters;
 
-			public double ScrollBarPosition => (double)UnalignedPosition / (double)_Owner.AddressSpaceLimit;
+			public double ScrollBarPosition => UnalignedPosition / (double)_Owner.AddressSpaceLimit;
 
 			readonly DebugMemoryDocument _Owner;
 			public readonly ulong Position, UnalignedPosition;
@@ -421,7 +421,7 @@ namespace GardaTec.Debugging.ToolWindows
 				if (limit > _LoadedData.Length)
 					return -1;
 				stream.Write(_LoadedData.Buffer, _LoadedData.Start + start, limit - start);
-				return (int)(limit - start);
+				return limit - start;
 			}
 
 			public ILayoutPass SubstituteFirstRow()

@@ -169,7 +169,7 @@ namespace GardaTec.Debugging.ToolWindows
 
 				var array = values.ToArray();
 				foreach (var wrapper in Wrappers)
-					wrapper.SetResult(wrapper.IsEnabled && array.Length > 0 ? wrapper.Function(array) : (double?)null);
+					wrapper.SetResult(wrapper.IsEnabled && array.Length > 0 ? wrapper.Function(array) : null);
 			}
 
 			public class RangeFunctionWrapper : ObservableBase

@@ -120,7 +120,7 @@ namespace VisualGDB.Backend.AdvancedBuildLogs
 			}
 
 			// A line that points at a file links to it.
-			LogSource? location = data.FilePosition.IsValid ? data.FilePosition : (LogSource?)null;
+			LogSource? location = data.FilePosition.IsValid ? data.FilePosition : null;
 			var entry = new LogEntry(data, origin, null, location, sink, lineNumber);
 			(pendingMessage as PendingMessage)?.AddLine(lineNumber);
 			Dispatch(() => AddLines(new[] { entry }));
@@ -158,7 +158,7 @@ namespace VisualGDB.Backend.AdvancedBuildLogs
 					if (i >= Items.Count)
 						continue;
 					var old = Items[i];
-					Items[i] = new LogEntry(old.Data, old.CommandLine, attached, old.RelatedLocation ?? (message.Location.IsValid ? message.Location : (LogSource?)null), old.Tag, old.LineNumber);
+					Items[i] = new LogEntry(old.Data, old.CommandLine, attached, old.RelatedLocation ?? (message.Location.IsValid ? message.Location : null), old.Tag, old.LineNumber);
 				}
 				Host?.Invalidate();
 			});

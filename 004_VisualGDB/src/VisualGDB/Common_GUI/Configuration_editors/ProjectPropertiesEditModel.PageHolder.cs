@@ -167,7 +167,7 @@ namespace VisualGDB.Common_GUI.Configuration_editors
 
 			public virtual System.Windows.UIElement WPFControl { get { return host?.Control; } }
 
-			public Enum Icon { get { return (VisualGDB.Backend.Subsystems.ProjectPropertyPageIcon)(Definition?.Icon ?? VisualGDB.Backend.Subsystems.ProjectPropertyPageIcon.None); } }
+			public Enum Icon { get { return Definition?.Icon ?? VisualGDB.Backend.Subsystems.ProjectPropertyPageIcon.None; } }
 		}
 	}
 }

@@ -883,7 +883,7 @@ namespace VisualGDB.GUI.Portable
 
 				using (var ms = new System.IO.MemoryStream())
 				{
-					_Serializer.Serialize(ms, (object)obj);
+					_Serializer.Serialize(ms, obj);
 					ms.Position = 0;
 					return (_Ty)_Serializer.Deserialize(ms);
 				}

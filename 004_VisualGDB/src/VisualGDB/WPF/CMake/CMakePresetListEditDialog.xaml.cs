@@ -53,7 +53,7 @@ namespace VisualGDB.WPF.CMake
 
 			public ModelImpl(CMakePresetCollection presets, IToolchainProvider2 fsAccessor, PathSegments optionalProjectContext, CMakeProject project, bool isConsolidatedMode)
 			{
-				_OverrideManager = new OverrideManager(((CMakeProjectModel)project).ProjectSettings);
+				_OverrideManager = new OverrideManager(project.ProjectSettings);
 				// The presets are reparsed into a copy, so edits stay off the caller's collection
 				// until they are written back.
 				Presets = presets.ReparseIntoCopy(fsAccessor, _OverrideManager);

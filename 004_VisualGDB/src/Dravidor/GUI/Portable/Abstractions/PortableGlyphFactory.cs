@@ -53,7 +53,7 @@ namespace Dravidor.GUI.Portable.Abstractions
 			{
 				// A single unmapped character switches the whole run to the fallback font, not
 				// just that character.
-				if(!_GlyphTypeface.CharacterToGlyphMap.TryGetValue((int)text[i], out var glyphIndex))
+				if(!_GlyphTypeface.CharacterToGlyphMap.TryGetValue(text[i], out var glyphIndex))
 				{
 					if(_AllowFallback)
 					{
@@ -61,7 +61,7 @@ namespace Dravidor.GUI.Portable.Abstractions
 							_FallbackFactory = new PortableGlyphFactory(SystemFonts.MessageFontFamily, _FontSize);
 						return _FallbackFactory.CreateGlyphRun(text, out widths);
 					}
-					else if(!_GlyphTypeface.CharacterToGlyphMap.TryGetValue((int)'?', out glyphIndex))
+					else if(!_GlyphTypeface.CharacterToGlyphMap.TryGetValue('?', out glyphIndex))
 						continue;
 				}
 				indices[i] = glyphIndex;

@@ -555,7 +555,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 
 					holder.LastLayoutGeneration = Generation;
 
-					_Holders.Add((IElementPresenterHolderInternal)holder);
+					_Holders.Add(holder);
 				}
 
 				public void AddPresentersFromExternalSources(LineLayoutPass lctx, IScheduledEditorElementSource[] scopes, AdvancedEditorLayoutPass pass)

@@ -680,7 +680,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 			}
 		}
 
-		private void InvalidateLayout() => ((System.Windows.UIElement)this).InvalidateArrange();
+		private void InvalidateLayout() => this.InvalidateArrange();
 
         public bool HighlightEditedLine { get; set; }
     }

@@ -33,7 +33,7 @@ namespace Dravidor.GUI.Portable.Services
 
 		public string ShowFileDialog(FileBrowseRequest request)
 		{
-			FileDialog dlg = request.Type == FileDialogType.Save ? (FileDialog)new SaveFileDialog() : new OpenFileDialog();
+			FileDialog dlg = request.Type == FileDialogType.Save ? new SaveFileDialog() : new OpenFileDialog();
 			if (request.Title != null)
 				dlg.Title = request.Title;
 			if (request.Filter != null)

@@ -99,13 +99,13 @@ namespace Dravidor.GUI.WPF.FilesAndLists
 
 		public object Value
 		{
-			get { return (object)GetValue(ValueProperty); }
+			get { return GetValue(ValueProperty); }
 			set { SetValue(ValueProperty, value); }
 		}
 
 		public static readonly DependencyProperty ValueProperty =
 			DependencyProperty.Register("Value", typeof(object), typeof(TextFieldWithError),
-				new FrameworkPropertyMetadata((object) null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault));
+				new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault));
 
 
 		public static readonly DependencyProperty IsEditableProperty =

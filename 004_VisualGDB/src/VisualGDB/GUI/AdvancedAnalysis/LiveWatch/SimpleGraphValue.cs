@@ -124,7 +124,7 @@ namespace VisualGDB.GUI.AdvancedAnalysis.LiveWatch
 			// Prefers ToNumber2 when the formatter implements ILiveWatchFormatter2. A null result
 			// from it also falls back to ToNumber, and a formatter implementing neither interface
 			// throws InvalidCastException.
-			return (object)(formatter as ILiveWatchFormatter2)?.ToNumber2(RawValue) ?? (object)((ILiveWatchFormatter)formatter).ToNumber(RawValue);
+			return ((formatter as ILiveWatchFormatter2)?.ToNumber2(RawValue)) ?? formatter.ToNumber(RawValue);
 		}
 	}
 }

@@ -43,7 +43,7 @@ namespace VisualGDB.WPF.Wizards.Linux {
                 // BuildOnWindows takes precedence over UseLXSS. Without gdbserver, no deployment
                 // computer is passed.
                 if (BuildOnWindows)
-                    DebugLayout = new SessionLayout((ZalmeZa.Commands.RemoteHostSettings)null, CrossDeploymentComputer, false);
+                    DebugLayout = new SessionLayout(null, CrossDeploymentComputer, false);
                 else if (UseLXSS)
                     DebugLayout = new SessionLayout(true);
                 else

@@ -27,13 +27,13 @@ namespace Dravidor.GUI.Portable.AdvancedEditor.CodeAnnotations
 		/// All three brushes default to null.
 		/// </summary>
 		public static readonly StyledProperty<Brush> NormalColorProperty =
-				PortablePropertyFactory<Brush>.Register<SimpleCodeAnnotationLabel>(nameof(NormalColor), null, PortablePropertyFlags.None) as StyledProperty<Brush>;
+				PortablePropertyFactory<Brush>.Register<SimpleCodeAnnotationLabel>(nameof(NormalColor), null, PortablePropertyFlags.None);
 		
 		public static readonly StyledProperty<Brush> HoverColorProperty =
-				PortablePropertyFactory<Brush>.Register<SimpleCodeAnnotationLabel>(nameof(HoverColor), null, PortablePropertyFlags.None) as StyledProperty<Brush>;
+				PortablePropertyFactory<Brush>.Register<SimpleCodeAnnotationLabel>(nameof(HoverColor), null, PortablePropertyFlags.None);
 
 		public static readonly StyledProperty<Brush> PushedColorProperty =
-				PortablePropertyFactory<Brush>.Register<SimpleCodeAnnotationLabel>(nameof(PushedColor), null, PortablePropertyFlags.None) as StyledProperty<Brush>;
+				PortablePropertyFactory<Brush>.Register<SimpleCodeAnnotationLabel>(nameof(PushedColor), null, PortablePropertyFlags.None);
 		
 		public Brush NormalColor
 		{

@@ -55,7 +55,7 @@ namespace Dravidor.GUI.Portable.Controls.Basic
 			// The glyph square's edge is the smallest of width, height and BaseSize. For example,
 			// 40 by 12 bounds with BaseSize 16 give 12. The glyph is drawn from the top-left
 			// corner.
-			var sizeFactor = Math.Min(Math.Min(Bounds.Width, Bounds.Height), (double)BaseSize);
+			var sizeFactor = Math.Min(Math.Min(Bounds.Width, Bounds.Height), BaseSize);
 
 			PathGeometry geometry = null;
 			bool hollowArrow = false;

@@ -27,7 +27,7 @@ namespace GardaTec.Debugging.Tracing.ToolWindows.Models
 		public string[] GetFolderPath(bool includeSelf)
 		{
 			var path = new List<string>();
-			for (var node = includeSelf ? (TracepointNodeBase)this : ParentNode; node != null; node = node.ParentNode)
+			for (var node = includeSelf ? this : ParentNode; node != null; node = node.ParentNode)
 				if (node is TracepointFolderNode folder)
 					path.Insert(0, folder.Name);
 			return path.ToArray();

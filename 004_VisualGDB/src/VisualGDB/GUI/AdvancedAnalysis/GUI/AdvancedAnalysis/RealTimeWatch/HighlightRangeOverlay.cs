@@ -214,9 +214,14 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.RealTimeWatch
         {
             // Queues the redraw through the Dispatcher, so it runs on the UI thread whichever
             // thread raised DataUpdated. Exceptions from it are swallowed.
-            Dispatcher.BeginInvoke((Action)(() => { try {
-                InvalidateVisual();
-            } catch { } }));
+            Dispatcher.BeginInvoke(() =>
+            {
+                try
+                {
+                    InvalidateVisual();
+                }
+                catch { }
+            });
         }
     }
 }
