@@ -523,7 +523,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
                         // process changes.
                         if (logCat.Device == null || logCat.Device.Serial != androidContext.GetDevice().Serial)
                         {
-                            var adbClient = new AdbClient(SdkTools.AdbPath, (ManualResetEvent)null);
+                            var adbClient = new AdbClient(SdkTools.AdbPath, null);
                             adbClient.SelectedDevice = androidContext.GetDevice();
                             adbClient.StartLogcat(logCat, androidContext.GetDevice());
                         }
@@ -558,7 +558,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
                     var backend = new RealTimeWatchBackend(session, embedded);
                     addIn.RealTimeWatchWindow.ActivateWithReason(
                         backend.RealTimeWatchEnabled ? RealTimeWatchActivationReason.CompatibleSessionStarted : RealTimeWatchActivationReason.IncompatibleSessionStarted,
-                        control => control.OnSessionStarted((IRealTimeWatchBackend)backend));
+                        control => control.OnSessionStarted(backend));
                     return true;
                 }
             }
@@ -628,7 +628,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
                         session?.GetDeviceSettings(),
                         session.Settings?.LaunchOptions?.ProjectInfo?.RawTerminalResetSequence,
                         (session?.Settings as ITerminalSettingsProvider)?.TerminalSettings);
-                    addIn.RawTerminalWindow.ActivateWithReason(RawTerminalActivationReason.SessionStarting, host => host.InnerControl?.Initialize((ITerminalSettings)settingsBundle));
+                    addIn.RawTerminalWindow.ActivateWithReason(RawTerminalActivationReason.SessionStarting, host => host.InnerControl?.Initialize(settingsBundle));
                     return true;
                 }
             }
@@ -689,14 +689,14 @@ internal partial class AddIn : StartupProjectController, IDisposable
             // the project's remote host decide, and that branch also accepts a WSL host.
             if (session.Settings?.Configuration?.Transport?.HostSettings?.Transport == TransportType.SSH)
             {
-                addIn.sshChannelWindow.ActivateWithReason(SSHConsoleActivationReason.SessionStarting, channel => channel.ConnectSession(session.Settings.Configuration.Transport.HostSettings, session.GetDeviceSettings(), (RemoteHostSettingsSource)null));
+                addIn.sshChannelWindow.ActivateWithReason(SSHConsoleActivationReason.SessionStarting, channel => channel.ConnectSession(session.Settings.Configuration.Transport.HostSettings, session.GetDeviceSettings(), null));
                 return true;
             }
 
             var transport = session.Settings?.BuildHost?.Transport;
             if (transport == TransportType.SSH || transport == TransportType.LinuxSubsystem)
             {
-                addIn.sshChannelWindow.ActivateWithReason(SSHConsoleActivationReason.SessionStarting, channel => channel.ConnectSession(session.Settings.BuildHost, session.GetDeviceSettings(), (RemoteHostSettingsSource)null));
+                addIn.sshChannelWindow.ActivateWithReason(SSHConsoleActivationReason.SessionStarting, channel => channel.ConnectSession(session.Settings.BuildHost, session.GetDeviceSettings(), null));
                 return true;
             }
             return false;

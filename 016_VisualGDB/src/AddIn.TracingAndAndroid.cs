@@ -322,7 +322,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
 				public void Reattach(ITraceViewingSession session)
 				{
-					if (StringComparer.InvariantCultureIgnoreCase.Compare(session != null ? ((ISimplifiedTraceViewingSession)session).TraceFilePath : null, traceFilePath) != 0)
+					if (StringComparer.InvariantCultureIgnoreCase.Compare(session != null ? session.TraceFilePath : null, traceFilePath) != 0)
 					{
 						owner.host.Owner.ConsoleFocusService.CloseDocument(JoinTracePath(traceFilePath, viewId), false);
 						return;
@@ -411,7 +411,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
 		public override void Execute()
 		{
-			((DpiAwareForm)new AndroidSettingsForm()).ShowDialogTracked();
+            new AndroidSettingsForm().ShowDialogTracked();
 		}
 	}
 
@@ -421,7 +421,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
 		public override void Execute()
 		{
-			((DpiAwareForm)new AndroidFrameworksSelection()).ShowDialogTracked();
+            new AndroidFrameworksSelection().ShowDialogTracked();
 		}
 	}
 
@@ -431,7 +431,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
 		public override void Execute()
 		{
-			((DpiAwareForm)new AndroidMatchingCompatCenterForm()).ShowDialogTracked();
+            new AndroidMatchingCompatCenterForm().ShowDialogTracked();
 		}
 	}
 
@@ -464,7 +464,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 			}
 			else if (ErrorReporter.AskYesNo("Android SDK path is not set correctly. Do you want to set it now?"))
 			{
-				((DpiAwareForm)new AndroidSettingsForm()).ShowDialogTracked();
+                new AndroidSettingsForm().ShowDialogTracked();
 			}
 		}
 	}
@@ -486,7 +486,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 			if (!AndroidToolchainDetector.Instance.HasNdk)
 			{
 				if (ErrorReporter.AskYesNo("Android SDK/NDK paths are not set correctly. Do you want to set them now?"))
-					((DpiAwareForm)new AndroidSettingsForm()).ShowDialogTracked();
+                    new AndroidSettingsForm().ShowDialogTracked();
 
 				if (!AndroidToolchainDetector.Instance.HasNdk)
 					return;
@@ -596,7 +596,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 			if (!AndroidToolchainDetector.Instance.HasNdk)
 			{
 				if (ErrorReporter.AskYesNo("Android SDK/NDK paths are not set correctly. Do you want to set them now?"))
-					((DpiAwareForm)new AndroidSettingsForm()).ShowDialogTracked();
+                    new AndroidSettingsForm().ShowDialogTracked();
 
 				if (!AndroidToolchainDetector.Instance.HasNdk)
 					return;
@@ -663,7 +663,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 			if (!AndroidToolchainDetector.Instance.HasNdk)
 			{
 				if (ErrorReporter.AskYesNo("Android SDK/NDK paths are not set correctly. Do you want to set them now?"))
-					((DpiAwareForm)new AndroidSettingsForm()).ShowDialogTracked();
+                    new AndroidSettingsForm().ShowDialogTracked();
 
 				if (!AndroidToolchainDetector.Instance.HasNdk)
 					return;
@@ -690,7 +690,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 			if (!AndroidToolchainDetector.Instance.HasNdk)
 			{
 				if (ErrorReporter.AskYesNo("Android SDK/NDK paths are not set correctly. Do you want to set them now?"))
-					((DpiAwareForm)new AndroidSettingsForm()).ShowDialogTracked();
+                    new AndroidSettingsForm().ShowDialogTracked();
 
 				if (!AndroidToolchainDetector.Instance.HasNdk)
 					return;
@@ -719,7 +719,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 				if (!AndroidToolchainDetector.Instance.HasNdk)
 				{
 					if (ErrorReporter.AskYesNo("Android SDK/NDK paths are not set correctly. Do you want to set them now?"))
-						((DpiAwareForm)new AndroidSettingsForm()).ShowDialogTracked();
+                        new AndroidSettingsForm().ShowDialogTracked();
 
 					if (!AndroidToolchainDetector.Instance.HasNdk)
 						return;

@@ -265,7 +265,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             // missing key, a missing value or a non-int value all leave it enabled.
             if (registryKey == null || !(registryKey.GetValue("DisableVAXWorkarounds") is int) || (int)registryKey.GetValue("DisableVAXWorkarounds") == 0)
             {
-                string text = VaxWorkarounds.GetInstance().Install(this.Dte, (IntPtr)this.Dte.MainWindow.HWnd);
+                string text = VaxWorkarounds.GetInstance().Install(this.Dte, Dte.MainWindow.HWnd);
                 if (text != null)
                 {
                     ErrorReporter.ShowError("Failed to install a workaround for VAX compatibility issues: " + text);

@@ -468,7 +468,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
                 }
             };
 
-            var cmakeCommand = ((ICommandLineBuilder)new CommandLineBuilders()).CreateCMakeCommandLine(preset.Action, true);
+            var cmakeCommand = new CommandLineBuilders().CreateCMakeCommandLine(preset.Action, true);
             cmakeCommand.AppendArguments("--debug-server-port=" + port);
 
             CommandRunner2 session = AppHost.ActionRunner.Connections.Connect(preset.RemoteHost, ConnectionMode.Command, null);
@@ -548,14 +548,14 @@ internal partial class AddIn : StartupProjectController, IDisposable
             {
                 if (ErrorReporter.AskYesNo("Android SDK/NDK paths are not set correctly. Do you want to set them now?"))
                 {
-                    ((DpiAwareForm)new AndroidSettingsForm()).ShowDialogTracked();
+                    new AndroidSettingsForm().ShowDialogTracked();
                 }
                 if (!AndroidToolchainDetector.Instance.HasNdk)
                     return;
             }
 
             var customAPKRunWindow = new CustomApkWindow();
-            if (((DpiAwareForm)customAPKRunWindow).ShowDialogTracked() != DialogResult.OK)
+            if (customAPKRunWindow.ShowDialogTracked() != DialogResult.OK)
                 return;
 
             var preset = customAPKRunWindow.GetPreset();
@@ -612,7 +612,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
         }
         public override void Execute()
         {
-            ((DpiAwareForm)new RemoteSourceCacheWindow()).ShowDialogTracked();
+            new RemoteSourceCacheWindow().ShowDialogTracked();
         }
     }
 
@@ -624,7 +624,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
         }
         public override void Execute()
         {
-            ((DpiAwareForm)new GroupedSSHHostManagerWindow()).ShowDialogTracked();
+            new GroupedSSHHostManagerWindow().ShowDialogTracked();
         }
     }
 
@@ -636,7 +636,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
         }
         public override void Execute()
         {
-            ((DpiAwareForm)new GroupedSSHHostManagerWindow()).ShowDialogTracked();
+            new GroupedSSHHostManagerWindow().ShowDialogTracked();
         }
     }
 
@@ -648,7 +648,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
         }
         public override void Execute()
         {
-            ((DpiAwareForm)new RemoteSourceCacheWindow()).ShowDialogTracked();
+            new RemoteSourceCacheWindow().ShowDialogTracked();
         }
     }
     private class ManageSharedFolders : CommandBase3
@@ -659,7 +659,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
         }
         public override void Execute()
         {
-            ((DpiAwareForm)new SharedFoldersWindow()).ShowDialogTracked();
+            new SharedFoldersWindow().ShowDialogTracked();
         }
     }
 

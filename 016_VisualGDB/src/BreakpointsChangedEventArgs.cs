@@ -23,7 +23,7 @@ public class BreakpointsChangedEventArgs : EventArgs
 	/// <summary>
 	/// null when GDB does not hold the program for the change.
 	/// </summary>
-	public Action Continuation => m_Hold == null ? null : (Action)Release;
+	public Action Continuation => m_Hold == null ? null : Release;
 
 	public void MarkDeferred()
 	{

@@ -328,7 +328,7 @@ class CMakeCompletionSource : SemanticTokenSet, ISourceLocator, IGoToProvider
                 BSPEngine.PropertyDictionary.KeyValue variableData = data.FirstOrDefault(variable => variable.Key?.ToLower() == variableName);
                 if (variableData.Key != null)
                 {
-                    SourceCoordinates sourceCoordinates = ((IPositionProvider)codeFiles).GetCoordinates(_Tokens[_TokenIndexAfterPosition].Start);
+                    SourceCoordinates sourceCoordinates = codeFiles.GetCoordinates(_Tokens[_TokenIndexAfterPosition].Start);
                     string value = (variableData.Value ?? "(undefined)");
                     return new KeyValuePair<string, SourceRange>(variableData.Key + " = " + value, sourceCoordinates.ToRange(_Tokens[_TokenIndexAfterPosition].Length()));
                 }
@@ -338,7 +338,7 @@ class CMakeCompletionSource : SemanticTokenSet, ISourceLocator, IGoToProvider
         SetCommand ctx = GetAssignmentForVariable();
         if (ctx != null)
         {
-            SourceRange textRange = ((IPositionProvider)codeFiles).GetCoordinates(_Tokens[_TokenIndexAfterPosition].Start).ToRange(_Tokens[_TokenIndexAfterPosition].Length());
+            SourceRange textRange = codeFiles.GetCoordinates(_Tokens[_TokenIndexAfterPosition].Start).ToRange(_Tokens[_TokenIndexAfterPosition].Length());
             // The quick-info text runs from the command name through its closing ")". For example,
             // it shows "set(A 1)".
             int valueBegin = _Tokens[ctx.ValueIndex - 1].Start;

@@ -327,9 +327,9 @@ class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTextAdornme
 				return;
 
 			var preferences = tagger.provider.ReviewPreferences;
-			if (preferences != null && ((IPreferencesSource<ChangeReviewPreferences>)preferences).CurrentPreferences != null)
+			if (preferences != null && preferences.CurrentPreferences != null)
 			{
-				var confirmAll = ((IPreferencesSource<ChangeReviewPreferences>)preferences).CurrentPreferences.ConfirmAllOnSave;
+				var confirmAll = preferences.CurrentPreferences.ConfirmAllOnSave;
 				if (AppHost.GUIService.MessageBoxes.ResolveYesNoAsk(ref confirmAll, "Do you want to confirm all suggested edits when saving files?"))
 				{
 					tagger.provider.ReviewPreferences.BeginEditing().ConfirmAllOnSave = confirmAll;

@@ -1070,7 +1070,7 @@ internal class ClangProjectManager : IDisposable, IVsUpdateSolutionEvents, CppPr
 
 			public void Dispose()
 			{
-				((IDisposable)_Editor).Dispose();
+                _Editor.Dispose();
 			}
 
 			public void EditCodeAnalyzerSettings(EditCodeAnalyzerSettingsHandler handler)
@@ -1581,7 +1581,7 @@ internal class ClangProjectManager : IDisposable, IVsUpdateSolutionEvents, CppPr
 		public override void Dispose()
 		{
 			ClangProject.CodingAssistanceConfigurationChanged -= OnCodingAssistanceConfigurationChanged;
-			((IDisposable)ClangProject).Dispose();
+            ClangProject.Dispose();
 			base.Dispose();
 		}
 

@@ -159,7 +159,7 @@ internal class CodeAuthoringScope : Microsoft.VisualStudio.Package.AuthoringScop
                 case Microsoft.VisualStudio.Package.ParseReason.MemberSelectAndHighlightBraces:
                 case Microsoft.VisualStudio.Package.ParseReason.CompleteWord:
                 case Microsoft.VisualStudio.Package.ParseReason.DisplayMemberList:
-                    decls = LanguageContext.FileInfo.GetResult((TextDocument2)source.GetBufferInfo(tv), position);
+                    decls = LanguageContext.FileInfo.GetResult(source.GetBufferInfo(tv), position);
                     break;
                 default:
                     throw new System.ArgumentException(nameof(reason));

@@ -694,7 +694,7 @@ public class CodeMapController : ICodeMapProvider, IGraphDocumentNotify
             // to, so the search runs on the calling thread with no progress reporter.
             if (view.UiContext == null)
             {
-                command.Invoke((ICodeMapTransaction)searchResult, null);
+                command.Invoke(searchResult, null);
                 searchResult.Complete();
                 return;
             }
@@ -718,7 +718,7 @@ public class CodeMapController : ICodeMapProvider, IGraphDocumentNotify
             {
                 try
                 {
-                    command.Invoke((ICodeMapTransaction)searchResult, progressReporter);
+                    command.Invoke(searchResult, progressReporter);
                     view.UiContext.Post((x) =>
                     {
                         try

@@ -199,7 +199,7 @@ public partial class CodeSenseProfileProvider
         {
             // All settings-file handling sits inside a catch-all. If any of it fails, the profile
             // still comes back with only the define added.
-            ProjectSettingsFileInfo projectSettingsFileInfo = LaunchSettings.ToSettingsFileInfo(ProjectLocator.GetLaunchSettings((EnvDTE.Project)(object)selection.Project.NativeProject, false, null));
+            ProjectSettingsFileInfo projectSettingsFileInfo = LaunchSettings.ToSettingsFileInfo(ProjectLocator.GetLaunchSettings((EnvDTE.Project)selection.Project.NativeProject, false, null));
             if (projectSettingsFileInfo.SettingsFileExists)
             {
                 // The settings path is stored here so that HasSettingsFile and
@@ -295,7 +295,7 @@ public partial class CodeSenseProfileProvider
                 VisualGDBProjectSettings2 settings = ProjectFileHelper.LoadSettings(this.settingsFile);
                 this.context = new ProjectConfiguration(settings, null, this.vsProject as IDELevelProjectInfoForPropertyEditing, false, null, default(ContextFlags));
                 IProjectInfo project = AppHost.ActionRunner.SolutionManager.FindAssociatedVisualGDBProject(this.settingsFile.ProjectFilePath);
-                this.buildSettingsAccessor = (project != null ? (object)project.NativeProject : null) as IBuildSettingsAccesor;
+                this.buildSettingsAccessor = (project != null ? project.NativeProject : null) as IBuildSettingsAccesor;
             }
         }
 
@@ -367,17 +367,17 @@ public partial class CodeSenseProfileProvider
                     {
                         return null;
                     }
-                    mappings = ((PathSegments)this.context).MapCodeSenseDirectories(makeIncludeDirectories, out hostSettings, true);
+                    mappings = context.MapCodeSenseDirectories(makeIncludeDirectories, out hostSettings, true);
                 }
                 else
                 {
-                    mappings = ((PathSegments)this.context).MapCodeSenseDirectories(includeDirectories, out hostSettings, false);
+                    mappings = context.MapCodeSenseDirectories(includeDirectories, out hostSettings, false);
                 }
                 if (mappings == null || hostSettings == null)
                 {
                     return null;
                 }
-                return new RemoteHeaderLocator(hostSettings, mappings, (PathSegments)this.context);
+                return new RemoteHeaderLocator(hostSettings, mappings, context);
             }
             catch (Exception ex)
             {
@@ -586,7 +586,7 @@ public partial class CodeSenseProfileProvider
             public override bool IsMatch(SuggestedConfigurationChange other)
             {
                 ConfigurationChange change = other as ConfigurationChange;
-                return change != null && ((object)((FixableBuildErrors.FixAction)change.FixAction).Key).Equals(((FixableBuildErrors.FixAction)this.FixAction).Key);
+                return change != null && change.FixAction.Key.Equals(FixAction.Key);
             }
         }
     }

@@ -285,7 +285,7 @@ class CompletionSetAdapter : CompletionSet
                 // Cursor offset 1 means an item is selected; -1 or suppressed selection passes 0,
                 // which the commit logic treats as no selection.
                 int selected = (index == -1 || suppressSelection) ? 0 : 1;
-                int hr = _Owner.OnCommit(text, index, selected, (ushort)ch, out string completion);
+                int hr = _Owner.OnCommit(text, index, selected, ch, out string completion);
                 bool isCommitKey = CharacterInterceptResult.IsCommitKey(ch);
                 // Commit keys close the popup even when OnCommit did not accept the commit.
                 if (hr == VSConstants.S_OK || isCommitKey)

@@ -708,7 +708,7 @@ internal class ConfigProvider : IVsCfgProvider2, IVsCfgProvider, IVsProjectCfgPr
 
 		private BuildRunner Runner
 		{
-			get { return cfg.provider.project.BusinessObject as BuildRunner; }
+			get { return cfg.provider.project.BusinessObject; }
 		}
 
 		private void BeginBuild(BuildRunner runner, VirtualProjectBuildType buildType, IVsOutputWindowPane pane)

@@ -35,7 +35,7 @@ partial class AddIn
             var hostSettings = _Type == ConnectionType.BuildHost ? context.BuildHost : context.TargetHost;
             // The build host uses the context toolchain; the deployment host uses the toolchain
             // derived from the Linux toolchain setup.
-            AppHost.Instance.ShowTerminal(hostSettings, new RemoteHostSettingsSource.ToolchainBased(_Type == ConnectionType.BuildHost ? context.GetToolchain() : FileExtensionHelper.ToToolchain(context.GetLinuxToolchainSetup())), ((ProjectContext4)context).Configuration);
+            AppHost.Instance.ShowTerminal(hostSettings, new RemoteHostSettingsSource.ToolchainBased(_Type == ConnectionType.BuildHost ? context.GetToolchain() : FileExtensionHelper.ToToolchain(context.GetLinuxToolchainSetup())), context.Configuration);
         }
 
         protected override bool IsVisible(object contextObj, ref bool enabled)

@@ -210,7 +210,7 @@ public class CppBuildErrorTracker : ErrorSetProvider
 	internal void HandleViewClosed(IWpfTextView textView)
 	{
 		Microsoft.VisualStudio.Text.ITextDocument document;
-		if(((Microsoft.VisualStudio.Utilities.IPropertyOwner)textView.TextBuffer).Properties.TryGetProperty(typeof(Microsoft.VisualStudio.Text.ITextDocument), out
+		if(textView.TextBuffer.Properties.TryGetProperty(typeof(Microsoft.VisualStudio.Text.ITextDocument), out
 				document))
 		{
 			// The lookup uses the buffer's FilePath as it stands, so it only finds a match when
@@ -244,7 +244,7 @@ public class CppBuildErrorTracker : ErrorSetProvider
 		var settings = AppHost.ActionRunner.Settings;
 		// ExcludedSymbols is split on ';'. If it is null, IgnoredSymbolSpecifiers is null too.
 		return new CodeTrimmingSettings {SnippetSizeLimit = settings.AI.CodeSizeLimitPerRequest,
-			IgnoredSymbolSpecifiers = settings.AI.ExcludedSymbols?.Split(';'), IgnoreSymbolsFromSystemDirectories = ((IPreferencesSource<AIEditingPreferences>)preferences).CurrentPreferences.SkipWellKnownFiles
+			IgnoredSymbolSpecifiers = settings.AI.ExcludedSymbols?.Split(';'), IgnoreSymbolsFromSystemDirectories = preferences.CurrentPreferences.SkipWellKnownFiles
 			};
 	}
 

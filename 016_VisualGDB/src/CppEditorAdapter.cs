@@ -524,7 +524,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
 
     public bool CommentOrUncommentLines(ISourceFileEditorWithSnippets source, ref TextSpan span, bool comment)
     {
-        var lc = ((TextDocument2)source).LineCount;
+        var lc = source.LineCount;
         var cmds = new List<TextChange>();
         // A selection ending at column 0 of a line does not include that line.
         int end = span.iEndLine;
@@ -533,7 +533,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
         // for later lines do not shift the ranges of earlier ones.
         for (int i = Math.Min(end, lc - 1); i >= span.iStartLine; i--)
         {
-            var l = TextEditHelper.GetLineText((ITextSource)source, i);
+            var l = TextEditHelper.GetLineText(source, i);
             if (l != null)
             {
                 if (comment)

@@ -739,7 +739,7 @@ internal partial class DebugIntegration : SettingsFileFilter, ISolutionManager, 
 				if (workingDir is RemoteHostSettingsSource.WorkingDirectorySource directory)
 					tw.CurrentDirectory = DocumentPathConverter.TranslatePath(settings, directory.Directory);
 				else if (workingDir is RemoteHostSettingsSource.CommandSource command)
-					tw.StartCommand(new GardaTec.Terminal.TerminalProcessRequest(((RemoteHostSettingsSource)command).GetCommandLine(), DocumentPathConverter.TranslatePath(settings, command.WorkingDirectory), null));
+					tw.StartCommand(new GardaTec.Terminal.TerminalProcessRequest(command.GetCommandLine(), DocumentPathConverter.TranslatePath(settings, command.WorkingDirectory), null));
 				else
 					tw.CurrentDirectory = DocumentPathConverter.TranslatePath(settings, @"/");
 			}
@@ -1532,7 +1532,7 @@ internal partial class DebugIntegration : SettingsFileFilter, ISolutionManager, 
 					{
 						var binding = new DocumentBindingSet.DocumentBinding(frame, set, this);
 						set.ByFrame[frame] = binding;
-						DataExtensions.GetOrInsertNew(set.ByDocument, (DocumentBase)document).Add(binding);
+						DataExtensions.GetOrInsertNew(set.ByDocument, document).Add(binding);
 					}
 				}
 			});

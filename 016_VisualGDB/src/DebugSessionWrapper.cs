@@ -347,7 +347,7 @@ public class DebugSessionWrapper : IDisposable
 				var breakpoint = stop.Extra as GdbSession2.BreakpointManager.Breakpoint2 ?? m_Session.Options.GetBreakpoints(false)?.FirstOrDefault(b => b.Number == number);
 				ulong address = 0;
 				bool hasAddress = stop.Notification?.Results != null && stop.Notification.Results.TryGetULong("frame.addr", out address);
-				return new StopReason.BreakpointHit(stop.ThreadId, breakpoint?.Tag ?? breakpoint, hasAddress ? address : (ulong?)null);
+				return new StopReason.BreakpointHit(stop.ThreadId, breakpoint?.Tag ?? breakpoint, hasAddress ? address : null);
 			case GDBController.KnownStopReason.SignalReceived:
 				return new StopReason.Signal(stop.ThreadId, stop.Description ?? stop.RawReason);
 			case GDBController.KnownStopReason.StepComplete:

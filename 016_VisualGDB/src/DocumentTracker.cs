@@ -53,7 +53,7 @@ public class DocumentTracker : DocumentSourceBase, IDisposable
 		// document is first shown.
 		var detailed = args as NotificationEventArgs.DetailedNotificationEventArgs;
 		if (detailed != null)
-			DocumentActivated?.Invoke(this, new DocumentEventArgs((DocumentBase)detailed.Payload));
+			DocumentActivated?.Invoke(this, new DocumentEventArgs(detailed.Payload));
 	}
 
 	public void Initialize()

@@ -12,7 +12,7 @@ internal class DropdownCodeWindowManager : Microsoft.VisualStudio.Package.CodeWi
     private DropdownCodeWindowManager.CodeWindowView view;
     private Adornment adornment;
 
-    public DropdownCodeWindowManager(Microsoft.VisualStudio.TextManager.Interop.IVsCodeWindow codeWindow, CodeSource source) : base((Microsoft.VisualStudio.Package.LanguageService)source.Language, codeWindow, (Microsoft.VisualStudio.Package.Source)source)
+    public DropdownCodeWindowManager(Microsoft.VisualStudio.TextManager.Interop.IVsCodeWindow codeWindow, CodeSource source) : base(source.Language, codeWindow, source)
     {
         this.source = source;
     }

@@ -49,7 +49,7 @@ public class ExceptionBreakmode
 	public bool? GetExceptionState(string name)
 	{
 		lock (m_Stops)
-			return m_Stops.TryGetValue(name, out bool stop) ? stop : (bool?)null;
+			return m_Stops.TryGetValue(name, out bool stop) ? stop : null;
 	}
 
 	internal void ApplyAll()

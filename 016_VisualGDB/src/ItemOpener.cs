@@ -210,7 +210,7 @@ public class ItemOpener : IDisposable
                     int IsOpenFlag;
                     uint[] OpenItemID = new uint[1];
                     IVsUIHierarchy OpenHierarchy;
-                    if (ErrorHandler.Succeeded(OpenDocumentShell.IsDocumentOpen((IVsUIHierarchy)Session.Owner, Session.Index, FileID.Path, ref AssociatedView, (uint)__VSIDOFLAGS.IDO_IgnoreLogicalView,
+                    if (ErrorHandler.Succeeded(OpenDocumentShell.IsDocumentOpen(Session.Owner, Session.Index, FileID.Path, ref AssociatedView, (uint)__VSIDOFLAGS.IDO_IgnoreLogicalView,
                         out OpenHierarchy, OpenItemID, out OpenedFrame, out IsOpenFlag)) && IsOpenFlag != 0 && OpenedFrame != null)
                         return OpenedFrame;
                 }
@@ -223,10 +223,10 @@ public class ItemOpener : IDisposable
 
                     if(Editor != null)
                         ErrorHandler.ThrowOnFailure(OpenDocumentShell.OpenSpecificEditor(Editor.Flags, FileID.Path, ref Editor.EditorType,
-                            Editor.PhysicalView, ref AssociatedView, TabTitle, (IVsUIHierarchy)Session.Owner, Session.Index, Pointer.Handle, ServiceProvider, out OpenedFrame));
+                            Editor.PhysicalView, ref AssociatedView, TabTitle, Session.Owner, Session.Index, Pointer.Handle, ServiceProvider, out OpenedFrame));
                     else
-                        ErrorHandler.ThrowOnFailure(OpenDocumentShell.OpenStandardEditor((uint)__VSOSEFLAGS.OSE_ChooseBestStdEditor, FileID.Path, ref AssociatedView, TabTitle, 
-                            (IVsUIHierarchy)Session.Owner, Session.Index, Pointer.Handle, ServiceProvider, out OpenedFrame));
+                        ErrorHandler.ThrowOnFailure(OpenDocumentShell.OpenStandardEditor((uint)__VSOSEFLAGS.OSE_ChooseBestStdEditor, FileID.Path, ref AssociatedView, TabTitle,
+                            Session.Owner, Session.Index, Pointer.Handle, ServiceProvider, out OpenedFrame));
                 }
                 else
                 {
@@ -413,10 +413,10 @@ public class ItemOpener : IDisposable
             {
                 // Only a document owned by VSProject itself is closed. The comparison is by
                 // reference.
-                if ((object)ParentHierarchy != VSProject)
+                if (ParentHierarchy != VSProject)
                     return;
 
-                ErrorHandler.ThrowOnFailure(Solution.CloseSolutionElement(30u, (IVsHierarchy)VSProject, Cookie));
+                ErrorHandler.ThrowOnFailure(Solution.CloseSolutionElement(30u, VSProject, Cookie));
             }
         }
     }

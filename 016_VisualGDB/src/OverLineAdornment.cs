@@ -139,7 +139,7 @@ class OverLineTagger : ITagger<InterLineAdornmentTag>
 				{
 					// The character offset is added without clamping to the line length; a failure
 					// here is caught below so one bad item does not drop the rest.
-					var offset = snapshot.GetLineFromLineNumber((int)coords.Line).Start + coords.CharOffset;
+					var offset = snapshot.GetLineFromLineNumber(coords.Line).Start + coords.CharOffset;
 					rv.Add(new OverLineTagSpan(new Microsoft.VisualStudio.Text.SnapshotSpan(snapshot, (int)offset, 0), item));
 				}
 			}
@@ -323,12 +323,12 @@ class OverLineTagSpan : ITagSpan<InterLineAdornmentTag>
 		// Elements handed out by CreateElement are returned to the same factory when the editor
 		// drops the adornment.
 		if (element is FrameworkElement whole)
-			((IAdornmentElementFactory)_annotation).ReleaseElement(whole);
+            _annotation.ReleaseElement(whole);
 	}
 
 	UIElement CreateUIElement(InterLineAdornmentTag c, IWpfTextView v, SnapshotPoint point)
 	{
-		var rv = ((IAdornmentElementFactory)_annotation).CreateElement();
+		var rv = _annotation.CreateElement();
 		if (rv is FrameworkElement fwe)
 		{
 			fwe.SizeChanged += Fwe_SizeChanged;

@@ -64,7 +64,7 @@ public partial class ProjectAutomation : EnvDTE.Project, ISupportVSProperties
 		get
 		{
 			if (_projects == null)
-				_projects = new ProjectItemsCollection(this, ((ProjectHierarchy)impl).RootNode, this);
+				_projects = new ProjectItemsCollection(this, impl.RootNode, this);
 			return _projects;
 		}
 	}

@@ -32,7 +32,7 @@ internal class ProjectItemAutomation : EnvDTE.ProjectItem
 	public Window Open(string ViewKind = EnvDTE.Constants.vsViewKindPrimary)
 	{
 		var project = (ProjectNode)ContainingProject.Object;
-		var window = project.documentTracker.OpenDocument(new HierarchyNode2(project, ((ProjectHierarchy)project).GetItemId(_file)), _file.GetCanonicalName(), ItemOpener.WindowShowMode.Activate, false, new System.Guid(ViewKind.Trim('{', '}')), null);
+		var window = project.documentTracker.OpenDocument(new HierarchyNode2(project, project.GetItemId(_file)), _file.GetCanonicalName(), ItemOpener.WindowShowMode.Activate, false, new System.Guid(ViewKind.Trim('{', '}')), null);
 		return Microsoft.VisualStudio.Shell.VsShellUtilities.GetWindowObject(window);
 	}
 

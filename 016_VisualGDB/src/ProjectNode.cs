@@ -841,7 +841,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, IVirtualProj
     public int SetSccLocation(string pszProjectName, string pszAuxProjPath, string pszLocalPath, string pszProvider)
     {
         Diagnostics2.Log.Info("SetSccLocation(" + pszProjectName + ", " + pszAuxProjPath + ", " + pszLocalPath + ", " + pszProvider + ")");
-        ISourceControlledProject sccProject = BusinessObject as ISourceControlledProject;
+        ISourceControlledProject sccProject = BusinessObject;
         if (sccProject != null)
         {
             SccInformation sccInfo = new SccInformation

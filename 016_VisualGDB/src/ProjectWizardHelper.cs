@@ -98,7 +98,7 @@ internal static class ProjectWizardHelper
 			{
 				Guid rclsid = (Guid)tag;
 				Guid pIID = typeof(IDTWizard).GUID;
-				wizard = (IDTWizard)((Package)pkg).CreateInstance(ref rclsid, ref pIID, typeof(IDTWizard));
+				wizard = (IDTWizard)pkg.CreateInstance(ref rclsid, ref pIID, typeof(IDTWizard));
 				object dir; pkg.GetService<SVsShell, IVsShell>().GetProperty((int)__VSSPROPID.VSSPROPID_InstallDirectory, out dir);
 				string InstallDir = dir as string ?? throw new Exception("Unknown installation directory");
 				// The install directory is passed to the wizard with a trailing backslash.

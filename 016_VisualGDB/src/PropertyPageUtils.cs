@@ -241,11 +241,11 @@ public class ManagedPropertyPage : IPropertyPage, IVsPropertyPage
               msg.message <= WM_KEYLAST) &&
             !(msg.message >= WM_MOUSEFIRST &&
               msg.message <= WM_MOUSELAST))
-            return (int)VSConstants.S_FALSE;
+            return VSConstants.S_FALSE;
 
         //http://referencesource.microsoft.com/#VsPublishHelpers/Hierarchy/SlnExplorerHelpAttribute.cs,548
         if (!IsDialogMessageA(_mainControl.Handle, ref msg))
-            return (int)VSConstants.S_FALSE;
+            return VSConstants.S_FALSE;
 
         return VSConstants.S_OK;
     }

@@ -67,7 +67,7 @@ class QuickInfoSource : IQuickInfoSource
 				// The column is the offset from the line start, e.g. position 1050 on a line
 				// starting at 1040 gives column 10.
 				pendingQITask = new QuickInfoJob(this, session, triggerPoint, parser, new AdvancedQuickInfoRequest(model.Host?.Navigation,
-					(ParseHandler)model.GetBufferInfo(null), new SourceCoordinates(line.LineNumber, triggerPoint.Position - line.Start)));
+                    model.GetBufferInfo(null), new SourceCoordinates(line.LineNumber, triggerPoint.Position - line.Start)));
 				pendingQITask.Start2(dispatcher);
 			}
 		}

@@ -10,11 +10,11 @@ using System;
 [Flags]
 public enum SearchKind
 {
-    Relations = (int)CursorCategory.Unknown,
-    BaseTypes = (int)CursorCategory.Inheritance,
-    Overrides = (int)CursorCategory.Overrides,
-    Calls = (int)CursorCategory.Calls,
-    DataUses = (int)CursorCategory.CodeData,
-    Definition = (int)CursorCategory.Definition,
+    Relations = CursorCategory.Unknown,
+    BaseTypes = CursorCategory.Inheritance,
+    Overrides = CursorCategory.Overrides,
+    Calls = CursorCategory.Calls,
+    DataUses = CursorCategory.CodeData,
+    Definition = CursorCategory.Definition,
     Reverse = 0x100000,
 }

@@ -62,7 +62,7 @@ partial class StartupProjectAttachLauncher : LaunchSessionBase
                 IProjectInfo linuxProject = solution.FindAssociatedVisualGDBProject(solution.ActiveProjectPath);
                 if (linuxProject == null)
                     throw new Exception($"Could not find startup project: {solution.ActiveProjectPath}");
-                var settings = ProjectFileHelper.LoadSettings(linuxProject.GetSettingsFileInfo((ConfigurationBase)null));
+                var settings = ProjectFileHelper.LoadSettings(linuxProject.GetSettingsFileInfo(null));
                 var linuxProjectSettings = settings.Project as LinuxProjectSubsystemSettings;
                 if (linuxProjectSettings == null)
                     throw new Exception("Startup project is not a Linux project");
@@ -156,7 +156,7 @@ partial class StartupProjectAttachLauncher : LaunchSessionBase
         customSettings.Debug.AdditionalGDBSettings.StepIntoNewInstanceEntry = null;
         // With no project info, the attach happens in BeforeLaunch through
         // ReportAttachErrorAndClose.
-        return new SessionLaunchContext((IDELevelProjectInfoForDebugging)null) { CookedSettings = customSettings, BeforeLaunch = ReportAttachErrorAndClose };
+        return new SessionLaunchContext(null) { CookedSettings = customSettings, BeforeLaunch = ReportAttachErrorAndClose };
     }
 
     private void ReportAttachErrorAndClose(GdbSession2 obj)

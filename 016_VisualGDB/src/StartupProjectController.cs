@@ -52,7 +52,7 @@ class StartupProjectController
 	{
 		// Runs before any field is set, so these calls can't depend on this instance.
 		lf2.r.c1();
-		TelemetryEvents.q.h((byte[])null);
+		TelemetryEvents.q.h(null);
 
 		Dte = dte;
 		this.Package = package;

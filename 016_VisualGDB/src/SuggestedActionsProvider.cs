@@ -41,7 +41,7 @@ class SuggestedActionsFactory
 	{
 		try
 		{
-			if (((IPropertyOwner)textBuffer).Properties.TryGetProperty(typeof(Microsoft.VisualStudio.Text.ITextDocument), out Microsoft.VisualStudio.Text.ITextDocument doc))
+			if (textBuffer.Properties.TryGetProperty(typeof(Microsoft.VisualStudio.Text.ITextDocument), out Microsoft.VisualStudio.Text.ITextDocument doc))
 				return doc.FilePath;
 
 		}
@@ -93,7 +93,7 @@ class SuggestedActionsFactory
 				Diagnostics2.Log.Info("Backend client " + (client == null ? "missing" : "found"));
 				// The cast throws if the source is not a smart-tag backend; the catch below logs
 				// it.
-				client?.OnBackendAvailable((GalleRio.IUniversalSmartTagBackend)reference);
+				client?.OnBackendAvailable(reference);
 			}
 			else
 				Diagnostics2.Log.Info("No backend client found. Could not create the SuggestedActionsProvider");

@@ -65,7 +65,7 @@ class TestHostTitleUpdater : IDisposable
 			wnd.GetType().GetProperty("Title").SetValue(wnd, "Microsoft Visual Studio - Dravidor Test Host", null);
 		}
 		else
-			SetWindowText((IntPtr)mainWindow.HWnd, "Microsoft Visual Studio - Dravidor Test Host");
+			SetWindowText(mainWindow.HWnd, "Microsoft Visual Studio - Dravidor Test Host");
 
 		// Hides the GDB session tool window only in design mode and only after the package has
 		// initialized.

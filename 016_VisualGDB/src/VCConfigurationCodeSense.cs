@@ -25,7 +25,7 @@ internal static class VCConfigurationCodeSense
 	{
 		var toolFlags = MSBuildSubsystem.ReadToolFlags(configuration.Configuration);
 		var profile = FromFlags(configuration.Target.ProjectFilePath, configuration.Configuration, toolFlags.IncludeDirectories, toolFlags.PreprocessorMacros);
-		profile.ProviderSpecificTag = ((ProjectContext4)context).ProjectSettings.SavedFileName;
+		profile.ProviderSpecificTag = context.ProjectSettings.SavedFileName;
 		try
 		{
 			var state = context.DebugSubsystem?.GetDefaultBuildState();

@@ -14,7 +14,7 @@ class VCProjectAdapter : VisualGDB.Interfaces.Plugins.IVCProject
     }
 
     public string Name { get { return project.Name; } }
-    public string FullPath { get { return project.ProjectFile as string; } }
+    public string FullPath { get { return project.ProjectFile; } }
 
     public IVCConfiguration[] Configurations
     {
@@ -76,7 +76,7 @@ class VCProjectAdapter : VisualGDB.Interfaces.Plugins.IVCProject
                             {
                                 // The toolset name is taken from the IDE's default toolset, or,
                                 // when that is not defined, built from the DTE version with its dots removed.
-                                string version = (solution as EnvDTE._Solution).DTE.Version.Replace(".", "");
+                                string version = solution.DTE.Version.Replace(".", "");
                                 string toolset = configuration.Evaluate("$(DefaultPlatformToolset)");
                                 generalRule.SetPropertyValue("PlatformToolset", string.IsNullOrEmpty(toolset) ? "v" + version : toolset);
                             }
@@ -184,7 +184,7 @@ class VCProjectAdapter : VisualGDB.Interfaces.Plugins.IVCProject
 		get
 		{
 			List<string> result = new List<string>();
-			foreach (BuildDependency dependency in (solution as _Solution).SolutionBuild.BuildDependencies)
+			foreach (BuildDependency dependency in solution.SolutionBuild.BuildDependencies)
 			{
 				// Dependencies are matched on the project file path given to the constructor, not
 				// on FullPath.

@@ -118,7 +118,7 @@ public class VisualGDBTestContainerDiscoverer : ITestContainerDiscoverer
 					var testSetSearchDirs = project.GetPropertyValues("").EnsureNotNull().Where(x => File.Exists(x)).ToArray();
 					try
 					{
-						var settingsFile = project.GetSettingsFileInfo((ConfigurationBase)null);
+						var settingsFile = project.GetSettingsFileInfo(null);
 						bool hasIntegrationTests = testSetSearchDirs.Length > 0;
 						var settings = VisualGDBProjectConfiguration.LoadSettings(settingsFile);
 

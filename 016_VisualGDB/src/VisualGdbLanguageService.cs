@@ -108,7 +108,7 @@ internal class VisualGdbLanguageService : LanguageService, IServiceHost, IVsImme
                 // Reparses only after the idle time exceeds the smaller of the absolute threshold
                 // and the last parse duration times Ratio. For example, with a 2000 ms threshold,
                 // a 300 ms parse and Ratio 3, the limit is min(2000, 900) = 900 ms.
-                if (timing != null && timing.IdleMilliseconds > Math.Min((double)settings.AbsoluteDelayThreshold, timing.ElapsedMilliseconds * settings.Ratio))
+                if (timing != null && timing.IdleMilliseconds > Math.Min(settings.AbsoluteDelayThreshold, timing.ElapsedMilliseconds * settings.Ratio))
                 {
                     // Also waits until the last edit is older than ModificationIdleTimeout, so the
                     // parse does not start while the user is still typing.
@@ -311,7 +311,7 @@ internal class VisualGdbLanguageService : LanguageService, IServiceHost, IVsImme
         }
 
         base.Dispose();
-        ((IDisposable)_Backend).Dispose();
+        _Backend.Dispose();
 
         foreach (var s in _SourceTable.Values)
             s.Dispose();

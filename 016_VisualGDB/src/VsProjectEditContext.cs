@@ -31,7 +31,7 @@ class VsProjectEditContext : IProjectEditContext, IDisposable
     public VsProjectEditContext(ProjectNodeBase project, string description)
     {
         m_Description = description;
-        FullProjectPath = ((IProjectInfo)project).FullName;
+        FullProjectPath = project.FullName;
         m_ProjectDir = Path.GetDirectoryName(FullProjectPath);
         m_Project = project;
         RootFolder = new VirtualFolder(this, VirtualFolder.Kind.RootFolder);
@@ -170,7 +170,7 @@ class VsProjectEditContext : IProjectEditContext, IDisposable
                 string newPackageKey = string.Join("|", new[] { pkg.ToolchainID, pkg.ToolchainVersion, pkg.BSP_ID, pkg.BSP_VERSION, pkg.RelativeBSPPath });
                 // Only the first configuration is read; a null there gives a null key, which never
                 // equals the new key and so forces direct editing.
-                string oldPackageKey = ((IEnumerable<ConfigurationBase>)((IProjectInfo)m_Project).Configurations).FirstOrDefault()?.Configuration?.ExpandMacros("$(ToolchainID)|$(ToolchainVersion)|$(BSP_ID)|$(BSP_VERSION)|$(RelativeBSPPath)");
+                string oldPackageKey = m_Project.Configurations.FirstOrDefault()?.Configuration?.ExpandMacros("$(ToolchainID)|$(ToolchainVersion)|$(BSP_ID)|$(BSP_VERSION)|$(RelativeBSPPath)");
                 if (newPackageKey != oldPackageKey)
                     editFileDirectly = true;
             }
@@ -237,12 +237,12 @@ class VsProjectEditContext : IProjectEditContext, IDisposable
         {
             // The first pass is a dry run and changes nothing; it only counts the steps so the
             // progress bar has a maximum.
-            var adder = new VcProjectAdder(m_Project.VCProject, ((IProjectInfo)m_Project).FullName, true);
+            var adder = new VcProjectAdder(m_Project.VCProject, m_Project.FullName, true);
             adder.Run(this);
             int total = adder.Progress.Progress;
             // A fresh adder is made for the real pass so its progress starts at zero instead of
             // continuing the dry-run count.
-            adder = new VcProjectAdder(m_Project.VCProject, ((IProjectInfo)m_Project).FullName, false);
+            adder = new VcProjectAdder(m_Project.VCProject, m_Project.FullName, false);
             // A progress window is only shown for more than 10 steps; smaller batches run straight
             // away.
             if (total > 10)

@@ -128,7 +128,7 @@ namespace CppLanguageService
 			{
 				using (var dlg = new EngineSelectionDialog(productName) { UseClangEngine = engineEnabled })
 				{
-					((DpiAwareForm)dlg).ShowDialogTracked();
+                    dlg.ShowDialogTracked();
 					engineEnabled = dlg.UseClangEngine;
 					key?.SetValue("ShowVAXWarning", 0);
 				}
@@ -302,7 +302,7 @@ namespace CppLanguageService
 		public ColorableItem2[] ColorableItems => _ColorableItems;
 
 		public ITokenizer GetTokenizer() 
-			=> new TokenizerAdapter(new CppTokenizerWrapper((ITokenizationService)InnerService));
+			=> new TokenizerAdapter(new CppTokenizerWrapper(InnerService));
 
 		public class TokenizerAdapter : LineTokenizer, ITokenizer
 		{
@@ -809,7 +809,7 @@ namespace CppLanguageService
 							// file exists; an empty or absent file forces a full download.
 							if (lwt != DateTime.MinValue && new FileInfo(_CompressedCatalogFileName).Length > 0)
 								client.SetIfModifiedSince(lwt);
-							var data = ((WebClient)client).DownloadData(_URL);
+							var data = client.DownloadData(_URL);
 							File.WriteAllBytes(_CompressedCatalogFileName, data);
 						}
 						catch (WebException ex)
@@ -889,7 +889,7 @@ namespace CppLanguageService
 					((ISessionEvents)session).GetLogger().Log("Showing custom completion popup", Constants.Info);
 
 					var list = new SmartSuggestionListPopup(session, _Service.InnerService.DelayedCallbackTrigger, _Service.Settings.CodeCompletion.SuggestionTooltipDelay);
-					wpfHost.ShowCompletionPopup(new CompletionPopupRequest((CompletionPresenter)list.Controller, default(SourceCoordinates)));
+					wpfHost.ShowCompletionPopup(new CompletionPopupRequest(list.Controller, default(SourceCoordinates)));
 				}
 			}
 		}
@@ -1144,7 +1144,7 @@ namespace CppLanguageService
 								{
 									(view as ICodeExplorerHost)?.OnStateChanged(CodeExplorerState.Unknown);
 									if (selectionFQN != null)
-										((ICodeExplorerView)view).SelectionFQN = selectionFQN;
+                                        view.SelectionFQN = selectionFQN;
 								}
 							}
 							else
@@ -1201,7 +1201,7 @@ namespace CppLanguageService
 				var pt = new System.Windows.Point(point.X, point.Y);
 				if (point.UseMousePosition())
 					pt = System.Windows.Input.Mouse.GetPosition(null);
-				var item = EntitySelectionPopupWindow.Show(pt, DataExtensions.ArraySelect(entities, r => new EntityWrapper(r, _Service.ServiceWrapper.ImageList))) as ISimpleSelectableEntity as EntityWrapper;
+				var item = EntitySelectionPopupWindow.Show(pt, DataExtensions.ArraySelect(entities, r => new EntityWrapper(r, _Service.ServiceWrapper.ImageList))) as EntityWrapper;
 				if (item != null)
 					return item.Refs;
 				// Closing the popup without a choice is reported as cancellation.

@@ -92,7 +92,7 @@ namespace VisualGDB
             private void InvokeCallback(IDebugEventCallback2 callback, IDebugProgram2 program, DebugEvent debugEvent)
             {
                 Guid id = debugEvent.EventInterface.GUID;
-                callback.Event(this.engine, null, program, debugEvent.thread, (IDebugEvent2)debugEvent, ref id, debugEvent.Attributes);
+                callback.Event(this.engine, null, program, debugEvent.thread, debugEvent, ref id, debugEvent.Attributes);
             }
 
             public bool Send(ProgramScopedEvent debugEvent, bool synchronous = false)

@@ -237,7 +237,7 @@ namespace VisualGDB
 
                 process.Identity = wrapper.GetProcessIdentity();
                 if (this.engineInitializationDelay > 0)
-                    RunOnGDBSTAThread(delegate() { ((DpiAwareForm)new EngineInitForm(this.engineInitializationDelay)).ShowDialogTracked(); });
+                    RunOnGDBSTAThread(delegate() { new EngineInitForm(this.engineInitializationDelay).ShowDialogTracked(); });
 
                 RunOnGDBSTAThread(delegate() { SendDebugEvent(new EngineCreateEvent(this), false); });
 
@@ -645,7 +645,7 @@ namespace VisualGDB
                             summaryBuilder ?? new string[0],
                             "http://help.example/KB/startdiag.php",
                             Array.Empty<string>());
-                    ((DpiAwareForm)errMessage).ShowDialogTracked();
+                    errMessage.ShowDialogTracked();
                     return false;
                 }
 
@@ -825,7 +825,7 @@ namespace VisualGDB
                     suppressFailureDialog = true;
                     var debugTarget = commandArguments?.LogSink;
                     var hostSettings = commandArguments?.DebugHost;
-                    var projectSettings = commandArguments != null ? ((ProjectContext4)commandArguments).ProjectSettings : null;
+                    var projectSettings = commandArguments != null ? commandArguments.ProjectSettings : null;
                     AppHost.Invoke(delegate()
                     {
                         ReportDebuggingFailure(debugTarget, hostSettings, projectSettings, gdbCrashed);

@@ -900,7 +900,7 @@ namespace VisualGDB.VSPackage
         public const bool ShowNewProjectCommand = false;
 
         private EditableFileStore _EditMgr;
-        internal EditableFileStore EditableFileManager => _EditMgr ?? (_EditMgr = new EditableFileStore((DocumentSourceBase)DocumentManager, (ILogger)Diagnostics2.Log));
+        internal EditableFileStore EditableFileManager => _EditMgr ?? (_EditMgr = new EditableFileStore(DocumentManager, Diagnostics2.Log));
         #endregion
 
         #region Portable debugger integration

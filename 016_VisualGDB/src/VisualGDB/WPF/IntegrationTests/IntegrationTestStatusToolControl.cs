@@ -58,7 +58,7 @@ namespace VisualGDB.WPF.IntegrationTests
 		/// </summary>
 		internal void OnSessionStarted(TestFrameworkSettings framework, DebugSettings2 timestamps)
 		{
-			OnSessionStarted((EmbeddedTestRunner)null);
+			OnSessionStarted(null);
 			Dispatcher.BeginInvoke(new Action(() => _Status.Text = "Debugging a project with the " + (framework?.Definition?.Name ?? framework?.Definition?.ID) + " test framework: no integration tests are being replayed."));
 		}
 

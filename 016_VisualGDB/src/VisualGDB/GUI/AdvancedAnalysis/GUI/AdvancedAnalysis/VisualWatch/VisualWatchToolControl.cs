@@ -172,7 +172,7 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.VisualWatch
 				if (stop.Reason == GDBController.KnownStopReason.Exited)
 					return;
 				_Stopped = true;
-				var watches = (VisualWatch[])_Control.Dispatcher.Invoke(new Func<VisualWatch[]>(() => Watches.ToArray()));
+				var watches = _Control.Dispatcher.Invoke(new Func<VisualWatch[]>(() => Watches.ToArray()));
 				// GDB cannot answer on the thread that reports the stop.
 				ThreadPool.QueueUserWorkItem(_ => Read((GdbSession2)session, watches));
 			}
