@@ -525,7 +525,7 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
                 return "";
 
             var descriptionHost = itemData as ZalmeZa.ExtensibilityLinkage.Editors.IDescriptionHost;
-            return AppHost.Invoke(() => new VisualGDB.WPF.Adornments.SuggestionDescriptionPopup(descriptionHost?.Description ?? itemData.ToString(), descriptionHost?.ExtraText, descriptionHost?.ActionText, descriptionHost?.ActionText == null ? null : (EventHandler)((sender, e) => descriptionHost.Execute())));
+            return AppHost.Invoke(() => new VisualGDB.WPF.Adornments.SuggestionDescriptionPopup(descriptionHost?.Description ?? itemData.ToString(), descriptionHost?.ExtraText, descriptionHost?.ActionText, descriptionHost?.ActionText == null ? null : ((sender, e) => descriptionHost.Execute())));
         }
         catch
         {

@@ -811,7 +811,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 			menuIntId = ProjectNodeMenuId;
 		else
 		{
-			var ranges = nodes.Select(n => (object) n.Node.Commands?.CommandGroupId ?? 0)
+			var ranges = nodes.Select(n => (n.Node.Commands?.CommandGroupId) ?? 0)
 				.Distinct().ToArray();
 
 			if (ranges.Length == 1)
@@ -950,7 +950,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 	{
 		if (_pathToNode.TryGetValue(PathUtil2.NormalizePath(item.Path), out var nodes) && nodes.Count > 0)
 		{
-			var projWindow = VsShellUtilities.GetUIHierarchyWindow((System.IServiceProvider)package, VSConstants.StandardToolWindows.SolutionExplorer);	//HierarchyWindow
+			var projWindow = VsShellUtilities.GetUIHierarchyWindow(package, VSConstants.StandardToolWindows.SolutionExplorer);	//HierarchyWindow
 			if (projWindow != null)
 			{
 				// Selects the first node at the path. For rename, the Rename command is posted, so
@@ -1106,7 +1106,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 		// Failures are swallowed, so RegisterItem and the property handlers are not interrupted.
 		try
 		{
-			IVsUIHierarchyWindow hierWin = VsShellUtilities.GetUIHierarchyWindow((System.IServiceProvider)package, VSConstants.StandardToolWindows.SolutionExplorer); //HierarchyWindow
+			IVsUIHierarchyWindow hierWin = VsShellUtilities.GetUIHierarchyWindow(package, VSConstants.StandardToolWindows.SolutionExplorer); //HierarchyWindow
 			if (bold)
 				hierWin.ExpandItem(this, itemId, EXPANDFLAGS.EXPF_BoldItem);
 			else
@@ -1371,8 +1371,8 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 		ErrorHandler.ThrowOnFailure(NativeMemory.OleSetClipboard(dataObject));
 		if (cut)
 		{
-			GetClipboardHelper().Cut((IDataObject)dataObject);
-			var projWindow = VsShellUtilities.GetUIHierarchyWindow((System.IServiceProvider)package, VSConstants.StandardToolWindows.SolutionExplorer);	//HierarchyWindow
+			GetClipboardHelper().Cut(dataObject);
+			var projWindow = VsShellUtilities.GetUIHierarchyWindow(package, VSConstants.StandardToolWindows.SolutionExplorer);	//HierarchyWindow
 			if (projWindow != null)
 			{
 				bool first = true;
@@ -1387,7 +1387,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 			}
 		}
 		else
-			GetClipboardHelper().Copy((IDataObject)dataObject);
+			GetClipboardHelper().Copy(dataObject);
 	}
 
 	private void StandardPaste(IEnumerable<HierarchyItem> nodeObjects)
@@ -1448,7 +1448,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 	{
 		if (_cutHighlightedItems.Count == 0)
 			return;
-		var mgr = VsShellUtilities.GetUIHierarchyWindow((System.IServiceProvider)package, VSConstants.StandardToolWindows.SolutionExplorer); //HierarchyWindow
+		var mgr = VsShellUtilities.GetUIHierarchyWindow(package, VSConstants.StandardToolWindows.SolutionExplorer); //HierarchyWindow
 		if (mgr != null)
 		{
 			foreach (var id in _cutHighlightedItems)

@@ -25,7 +25,7 @@ namespace RTXThreadPlugin.LiveWatch
             if (v == null)
                 return null;
             var value = _Source.Engine.Memory.ReadMemory(v.Address, v.Size);
-            return value.Value == null ? (ulong?)null : value.ToUlong();
+            return value.Value == null ? null : value.ToUlong();
         }
 
         string ReadState()

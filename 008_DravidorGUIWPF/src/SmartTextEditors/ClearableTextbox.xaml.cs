@@ -45,7 +45,7 @@ namespace Dravidor.GUI.WPF.SmartTextEditors
         {
 			// Pushes null to the binding source of Text rather than only setting the local value,
 			// so a binding on Text is not replaced.
-			ParsedBinding.UpdateSource(this, TextProperty, (object)null, ParsedBindingFlags.ClearDependencyProperties);
+			ParsedBinding.UpdateSource(this, TextProperty, null, ParsedBindingFlags.ClearDependencyProperties);
         }
 
 		public void FocusOnTextBox()

@@ -491,7 +491,7 @@ namespace CppLanguageService
 
                     if ((flags & LookupFlags.RestoreScroll) != 0 && previousScroll != null)
                         ApplyQueryResult(ScrollType.Absolute, previousScroll.Offset, uint.MaxValue, previousScroll);
-                    else if ((long)result.TopEntryIndex <= result.MatchCount)
+                    else if (result.TopEntryIndex <= result.MatchCount)
                     {
                         // The target sits within the first screen, so the list starts at 0. Near
                         // the end it scrolls to int.MaxValue, which ApplyQueryResult clamps to
@@ -721,10 +721,10 @@ namespace CppLanguageService
             set
             {
                 if (_ViewSettings != null)
-                    ((INotifyPropertyChanged)_ViewSettings).PropertyChanged -= OnViewSettingsChanged;
+                    _ViewSettings.PropertyChanged -= OnViewSettingsChanged;
                 _ViewSettings = value;
                 if (_ViewSettings != null)
-                    ((INotifyPropertyChanged)_ViewSettings).PropertyChanged += OnViewSettingsChanged;
+                    _ViewSettings.PropertyChanged += OnViewSettingsChanged;
                 NotifyPropertyChanged(nameof(ViewSettings));
 
                 if (value != null)

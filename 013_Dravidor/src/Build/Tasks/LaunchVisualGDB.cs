@@ -42,7 +42,7 @@ namespace Dravidor.Build.Tasks
 
                     Exception threadException = null;
                     bool done = false;
-                    var thread = new System.Threading.Thread((System.Threading.ThreadStart)delegate ()
+                    var thread = new System.Threading.Thread(delegate ()
                     {
                         try
                         {

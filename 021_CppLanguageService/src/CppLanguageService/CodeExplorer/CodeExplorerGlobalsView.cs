@@ -76,7 +76,7 @@ namespace CppLanguageService.CodeExplorer
         {
             // The database can raise this event for other senders too. Only changes from this
             // view's database are handled.
-            if (sender != (object)_symbolDatabase)
+            if (sender != _symbolDatabase)
                 return;
 
             foreach (var item in this.DetailNodes.GetAllNodesRecursively().OfType<IRefreshableNode>())
@@ -143,7 +143,7 @@ namespace CppLanguageService.CodeExplorer
             this.primarySelectedItem = item;
             this._multipleSelectedItems = null;
             if (item != null)
-                this._lastSelectedFQN = ((ILanguageEntityItem)item).FQN;
+                this._lastSelectedFQN = item.FQN;
             LoadDetails(null);
         }
 
