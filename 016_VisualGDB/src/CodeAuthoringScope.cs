@@ -70,9 +70,9 @@ internal class CodeAuthoringScope : Microsoft.VisualStudio.Package.AuthoringScop
         public string GetWordAtCursor()
         {
             string tokenText = null;
-            Microsoft.VisualStudio.TextManager.Interop.TextSpan[] r = new Microsoft.VisualStudio.TextManager.Interop.TextSpan[1];
-            if (Microsoft.VisualStudio.ErrorHandler.Succeeded(View.GetWordExtent(Position.Line, Position.CharOffset, (uint)0, r)))
-                Microsoft.VisualStudio.ErrorHandler.Succeeded(View.GetTextStream(r[0].iStartLine, r[0].iStartIndex, r[0].iEndLine, r[0].iEndIndex, out tokenText));
+            Microsoft.VisualStudio.TextManager.Interop.TextSpan[] wordExtent = new Microsoft.VisualStudio.TextManager.Interop.TextSpan[1];
+            if (Microsoft.VisualStudio.ErrorHandler.Succeeded(View.GetWordExtent(Position.Line, Position.CharOffset, (uint)0, wordExtent)))
+                Microsoft.VisualStudio.ErrorHandler.Succeeded(View.GetTextStream(wordExtent[0].iStartLine, wordExtent[0].iStartIndex, wordExtent[0].iEndLine, wordExtent[0].iEndIndex, out tokenText));
             return tokenText;
         }
 

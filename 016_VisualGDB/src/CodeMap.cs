@@ -418,8 +418,8 @@ public class CodeMapController : ICodeMapProvider, IGraphDocumentNotify
                 {
                     using (Stream stream = architectureExplorerPackageAssembly.GetManifestResourceStream("Microsoft.VisualStudio.Progression.Resources.StandardTemplate.dgml"))
                     {
-                        Microsoft.VisualStudio.GraphModel.Graph g = Microsoft.VisualStudio.GraphModel.Graph.Load(stream, new[] { DgmlCommonSchema.Schema });
-                        window.Graph.Merge(g);
+                        Microsoft.VisualStudio.GraphModel.Graph templateGraph = Microsoft.VisualStudio.GraphModel.Graph.Load(stream, new[] { DgmlCommonSchema.Schema });
+                        window.Graph.Merge(templateGraph);
                     }
                 }
 

@@ -383,19 +383,19 @@ internal class ProjectLocator
 
 		for (int i = 0; i < numProjects; i++)
 		{
-			Project p = null;
+			Project project = null;
 			try
 			{
 				// Projects collection is 1-based. Entries that throw, such as unloaded projects,
 				// are skipped.
-				p = dte.Solution.Projects.Item(i + 1);
+				project = dte.Solution.Projects.Item(i + 1);
 			}
 			catch
 			{
 			}
 
-			if (p != null)
-				yield return p;
+			if (project != null)
+				yield return project;
 		}
 	}
 

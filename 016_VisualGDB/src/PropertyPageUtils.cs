@@ -545,10 +545,10 @@ public partial class ObjectDescriptor : ICustomTypeDescriptor
 
         public override bool ShouldSerializeValue(object component)
         {
-            object o = GetValue(component);
+            object value = GetValue(component);
             // Whether the grid shows the value as changed depends on the pending value, not the
             // stored one.
-            return !IsDefaultRawValue(o);
+            return !IsDefaultRawValue(value);
         }
     }
 

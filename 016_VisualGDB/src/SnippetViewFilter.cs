@@ -673,10 +673,10 @@ internal partial class SnippetViewFilter : ViewFilter
 	{
 		int line, idx;
 		ErrorHandler.ThrowOnFailure(view.GetCaretPos(out line, out idx));
-		POINT[] p = new POINT[1];
-		ErrorHandler.ThrowOnFailure(view.GetPointOfLineColumn(line, idx, p));
+		POINT[] points = new POINT[1];
+		ErrorHandler.ThrowOnFailure(view.GetPointOfLineColumn(line, idx, points));
 		IntPtr window = view.GetWindowHandle();
-		var pt = new System.Drawing.Point(p[0].x, p[0].y);
+		var pt = new System.Drawing.Point(points[0].x, points[0].y);
 		ClientToScreen(window, ref pt);
 		return pt;
 	}

@@ -271,8 +271,8 @@ internal class MenuCommandManager : IVsSelectionEvents, IDisposable
     private void SetStartupProject(IVsHierarchy hierarchy, Project project)
     {
         // Assigns before raising, so handlers reading CurrentStartupProject see the new value.
-        StartupProjectInfo t = (CurrentStartupProject = new StartupProjectInfo(hierarchy, project));
-        startupProjectChanged?.Invoke(t);
+        StartupProjectInfo info = (CurrentStartupProject = new StartupProjectInfo(hierarchy, project));
+        startupProjectChanged?.Invoke(info);
     }
 
     public int OnSelectionChanged(IVsHierarchy pHierOld, uint itemidOld, IVsMultiItemSelect pMISOld, ISelectionContainer pSCOld, IVsHierarchy pHierNew, uint itemidNew, IVsMultiItemSelect pMISNew, ISelectionContainer pSCNew)

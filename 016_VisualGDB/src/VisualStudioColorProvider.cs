@@ -478,32 +478,32 @@ public class VisualStudioColorProvider : ThemeProviderBase, GalleRio.CppEngine.I
 		// current theme rather than a snapshot taken at registration.
 		service.ThemingEngine.RegisterDynamicColoredBlockBrushProvider<CodeReferenceHighlightKind>(() =>
 		{
-			var t = new Dravidor.GUI.Portable.Controls.Specialized.TypedColoredTextBlockBrushes<CodeReferenceHighlightKind>();
-			t.BrushesByType[(int)CodeReferenceHighlightKind.None] = new Dravidor.GUI.Portable.Controls.Specialized.ColoredTextBlockBrushes.BrushPair();
-			t.BrushesByType[(int)CodeReferenceHighlightKind.Normal] = GetReferenceHighlightColors(CodeReferenceHighlightKind.Normal).ToBrushPair(System.Windows.Media.Colors.Black, System.Windows.Media.Colors.Yellow);
-			t.BrushesByType[(int)CodeReferenceHighlightKind.Write] = GetReferenceHighlightColors(CodeReferenceHighlightKind.Write).ToBrushPair(System.Windows.Media.Colors.Black, System.Windows.Media.Colors.Red);
-			t.BrushesByType[(int)CodeReferenceHighlightKind.Macro] = GetReferenceHighlightColors(CodeReferenceHighlightKind.Macro).ToBrushPair(System.Windows.Media.Colors.Black, System.Windows.Media.Colors.LightGray);
-			t.BrushesByType[(int)CodeReferenceHighlightKind.MacroWrite] = GetReferenceHighlightColors(CodeReferenceHighlightKind.MacroWrite).ToBrushPair(System.Windows.Media.Colors.Black, System.Windows.Media.Colors.LightGray);
+			var brushes = new Dravidor.GUI.Portable.Controls.Specialized.TypedColoredTextBlockBrushes<CodeReferenceHighlightKind>();
+			brushes.BrushesByType[(int)CodeReferenceHighlightKind.None] = new Dravidor.GUI.Portable.Controls.Specialized.ColoredTextBlockBrushes.BrushPair();
+			brushes.BrushesByType[(int)CodeReferenceHighlightKind.Normal] = GetReferenceHighlightColors(CodeReferenceHighlightKind.Normal).ToBrushPair(System.Windows.Media.Colors.Black, System.Windows.Media.Colors.Yellow);
+			brushes.BrushesByType[(int)CodeReferenceHighlightKind.Write] = GetReferenceHighlightColors(CodeReferenceHighlightKind.Write).ToBrushPair(System.Windows.Media.Colors.Black, System.Windows.Media.Colors.Red);
+			brushes.BrushesByType[(int)CodeReferenceHighlightKind.Macro] = GetReferenceHighlightColors(CodeReferenceHighlightKind.Macro).ToBrushPair(System.Windows.Media.Colors.Black, System.Windows.Media.Colors.LightGray);
+			brushes.BrushesByType[(int)CodeReferenceHighlightKind.MacroWrite] = GetReferenceHighlightColors(CodeReferenceHighlightKind.MacroWrite).ToBrushPair(System.Windows.Media.Colors.Black, System.Windows.Media.Colors.LightGray);
 			// Inactive text has no colours of its own and is drawn at half transparency.
-			t.BrushesByType[(int)CodeReferenceHighlightKind.InactiveText] = new Dravidor.GUI.Portable.Controls.Specialized.ColoredTextBlockBrushes.BrushPair(null, null)
+			brushes.BrushesByType[(int)CodeReferenceHighlightKind.InactiveText] = new Dravidor.GUI.Portable.Controls.Specialized.ColoredTextBlockBrushes.BrushPair(null, null)
 			{
 				Transparency = 0.5
 			};
-			return t;
+			return brushes;
 		}
 		);
 
 		service.ThemingEngine.RegisterDefaultChunkFactory<GardaTec.Suggestions.CodeSuggestionPopupTheme>(() =>
 		{
 			var colors = GetThemeColors();
-			var t = new GardaTec.Suggestions.CodeSuggestionPopupTheme()
+			var theme = new GardaTec.Suggestions.CodeSuggestionPopupTheme()
 			{
 				Font = WPFTools.ToPortableFont(colors.FontTypeface, colors.FontSize),
 			};
 			// When the package or language service is not available, the popup height falls back
 			// to 200.
-			t.MaxHeight = package?.GetCppLanguageServiceInstance()?.Settings.CodeCompletion.MaximumSuggestionPopupHeight ?? 200;
-			return t;
+			theme.MaxHeight = package?.GetCppLanguageServiceInstance()?.Settings.CodeCompletion.MaximumSuggestionPopupHeight ?? 200;
+			return theme;
 		});
 	}
 

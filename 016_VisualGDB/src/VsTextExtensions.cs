@@ -85,14 +85,14 @@ public static class VsTextExtensions
         if (endCharOffset < 0 || endCharOffset == int.MaxValue)
             tl.GetLengthOfLine(endLine, out endCharOffset);
 
-        int r;
+        int hr;
         string rv;
-        r = tl.GetLineText(range.InclusiveStart.Line, range.InclusiveStart.CharOffset, endLine, endCharOffset, out rv);
+        hr = tl.GetLineText(range.InclusiveStart.Line, range.InclusiveStart.CharOffset, endLine, endCharOffset, out rv);
         // With useExceptions false a failed read returns null rather than throwing, so callers
         // must tell null apart from "".
         if (useExceptions)
-            ErrorHandler.ThrowOnFailure(r);
-        else if (ErrorHandler.Failed(r))
+            ErrorHandler.ThrowOnFailure(hr);
+        else if (ErrorHandler.Failed(hr))
             rv = null;
         return rv;
     }

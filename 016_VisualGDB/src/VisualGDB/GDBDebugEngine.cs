@@ -97,17 +97,17 @@ namespace VisualGDB
 
             foreach (var prog in portsToDbg)
             {
-                var p = (DebugHostBase)prog;
+                var process = (DebugHostBase)prog;
                 try
                 {
-                    AttachToProcess(p);
+                    AttachToProcess(process);
                 }
                 catch (Exception ex)
                 {
                     ErrorReporter.ReportException(ex);
                     // Sent synchronously so the IDE has dropped the failed program before the next
                     // one in the array is attached.
-                    SendDebugEvent(new ProgramDestroyEvent(p, 0u), true);
+                    SendDebugEvent(new ProgramDestroyEvent(process, 0u), true);
                 }
             }
 
@@ -561,8 +561,8 @@ namespace VisualGDB
             {
                 // Anything else expects options to be serialized GDBSessionLaunchOptions XML; a
                 // parse failure is reported to the user and returns E_FAIL with a null process.
-                GDBSessionLaunchOptions o = BSPEngine.XmlTools.LoadObjectFromString<GDBSessionLaunchOptions>(options, AppHost.TestContainerSerializer);
-                process = new GDBLaunchedProcess(dte, o);
+                GDBSessionLaunchOptions launchOptions = BSPEngine.XmlTools.LoadObjectFromString<GDBSessionLaunchOptions>(options, AppHost.TestContainerSerializer);
+                process = new GDBLaunchedProcess(dte, launchOptions);
                 return VSConstants.S_OK;
             }
             catch (Exception ex)
@@ -738,9 +738,9 @@ namespace VisualGDB
         {
             get
             {
-                var s = this.session;
+                var currentSession = this.session;
                 // A session in the default state (NotStarted) counts as inactive.
-                return (s != null && s.GetSessionState() != default(GDBSessionState));
+                return (currentSession != null && currentSession.GetSessionState() != default(GDBSessionState));
             }
         }
 

@@ -53,15 +53,15 @@ namespace VisualGDB
                             // unionmember2 holds a document position object here; a failure from
                             // GetFileName or GetRange throws and ends up as the generic
                             // unsupported or failed binding.
-                            var s = (IDebugDocumentPosition2)Marshal.GetObjectForIUnknown(loc.unionmember2);
+                            var documentPosition = (IDebugDocumentPosition2)Marshal.GetObjectForIUnknown(loc.unionmember2);
                             string fileName;
 
-                            ErrorHandler.ThrowOnFailure(s.GetFileName(out fileName));
+                            ErrorHandler.ThrowOnFailure(documentPosition.GetFileName(out fileName));
                             var rfile = session.TranslateLocalPath(fileName);
                             var start = new TEXT_POSITION[1];
                             var end = new TEXT_POSITION[1];
 
-                            ErrorHandler.ThrowOnFailure(s.GetRange(start, end));
+                            ErrorHandler.ThrowOnFailure(documentPosition.GetRange(start, end));
 
                             // TEXT_POSITION lines are zero-based, while source locations here are
                             // one-based: line 0 in the editor becomes line 1.
@@ -70,11 +70,11 @@ namespace VisualGDB
 
                     case enum_BP_LOCATION_TYPE.BPLT_CODE_FUNC_OFFSET:
                         {
-                            var s = (IDebugFunctionPosition2)Marshal.GetObjectForIUnknown(loc.unionmember2);
+                            var functionPosition = (IDebugFunctionPosition2)Marshal.GetObjectForIUnknown(loc.unionmember2);
                             string function;
-                            ErrorHandler.ThrowOnFailure(s.GetFunctionName(out function));
+                            ErrorHandler.ThrowOnFailure(functionPosition.GetFunctionName(out function));
                             var offset = new TEXT_POSITION[1];
-                            ErrorHandler.ThrowOnFailure(s.GetOffset(offset));
+                            ErrorHandler.ThrowOnFailure(functionPosition.GetOffset(offset));
 
                             // The offset's dwLine is passed through as the line offset within the
                             // function.
@@ -342,24 +342,24 @@ namespace VisualGDB
             if (underlyingBreakpoint == null)
                 return E_BP_DELETED;
 
-            BreakpointPassCountModeType m;
+            BreakpointPassCountModeType mode;
 
             switch (bpPassCount.stylePassCount)
             {
                 case enum_BP_PASSCOUNT_STYLE.BP_PASSCOUNT_NONE:
-                    m = BreakpointPassCountModeType.None;
+                    mode = BreakpointPassCountModeType.None;
                     break;
                 
                 case enum_BP_PASSCOUNT_STYLE.BP_PASSCOUNT_EQUAL_OR_GREATER:
-                    m = BreakpointPassCountModeType.GreaterOrEqual;
+                    mode = BreakpointPassCountModeType.GreaterOrEqual;
                     break;
                 
                 case enum_BP_PASSCOUNT_STYLE.BP_PASSCOUNT_EQUAL:
-                    m = BreakpointPassCountModeType.EqualTo;
+                    mode = BreakpointPassCountModeType.EqualTo;
                     break;
 
                 case enum_BP_PASSCOUNT_STYLE.BP_PASSCOUNT_MOD:
-                    m = BreakpointPassCountModeType.Mod;
+                    mode = BreakpointPassCountModeType.Mod;
                     break;
 
                 // Unknown styles throw instead of returning an HRESULT.
@@ -369,7 +369,7 @@ namespace VisualGDB
 
             // The pass count is cast from uint to int, so values above int.MaxValue become
             // negative.
-            params_s.SetPassCount(underlyingBreakpoint, m, (int)bpPassCount.dwPassCount);
+            params_s.SetPassCount(underlyingBreakpoint, mode, (int)bpPassCount.dwPassCount);
             return VSConstants.S_OK;
         }
 

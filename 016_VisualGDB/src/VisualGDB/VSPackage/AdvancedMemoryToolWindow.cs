@@ -41,16 +41,16 @@ namespace VisualGDB.VSPackage
 				// Any failure is swallowed so the base show handling still runs.
 				if (!_InstanceQueried)
 				{
-					object o;
-					var res = ((IVsWindowFrame)Frame).GetProperty(VSFPROPID_InstanceNum, out o);
-					if (o is uint)
+					object instanceNum;
+					var res = ((IVsWindowFrame)Frame).GetProperty(VSFPROPID_InstanceNum, out instanceNum);
+					if (instanceNum is uint)
 					{
-						this.Caption = TextPrefix + " " + (((uint)o) + 1);
+						this.Caption = TextPrefix + " " + (((uint)instanceNum) + 1);
 						_InstanceQueried = true;
 						// The accessor is attached only once. It may be null when no debug session
 						// or target is active.
 						if (!GetControl(true).HasAccessor)
-							GetControl(true).AttachMemoryAccessor((int)(uint)o, AppHost.Instance?.debugSession?.CurrentSession?.Engine?.GetMemoryAccessor());
+							GetControl(true).AttachMemoryAccessor((int)(uint)instanceNum, AppHost.Instance?.debugSession?.CurrentSession?.Engine?.GetMemoryAccessor());
 					}
 				}
 			}

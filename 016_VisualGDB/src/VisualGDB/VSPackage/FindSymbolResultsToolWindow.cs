@@ -15,14 +15,14 @@ namespace VisualGDB.VSPackage
 
 	    private static GardaTec.Search.SymbolResultsToolWindow.ModelImpl DoCreateWindow()
 	    {
-	        var p = VisualGDBPackageCommon.ProvideActiveInstance();
-	        var i = p?.EnsureAddInIsInitialized(false);
-	        var cls = p?.GetCppLanguageServiceInstance();
+	        var package = VisualGDBPackageCommon.ProvideActiveInstance();
+	        var addIn = package?.EnsureAddInIsInitialized(false);
+	        var languageService = package?.GetCppLanguageServiceInstance();
 	        // Returns null when the add-in or the C++ language service is unavailable. The lazy
 	        // window then shows no control and tries the factory again on later demand.
-	        if (i == null || cls == null)
+	        if (addIn == null || languageService == null)
 	            return null;
-	        return new GardaTec.Search.SymbolResultsToolWindow.ModelImpl(i.IdeGuiService, AppHost.Core.GetServices(), cls.SymbolOperationHostAdapter);
+	        return new GardaTec.Search.SymbolResultsToolWindow.ModelImpl(addIn.IdeGuiService, AppHost.Core.GetServices(), languageService.SymbolOperationHostAdapter);
 	    }
 	}
 }
