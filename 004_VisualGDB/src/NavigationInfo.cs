@@ -183,7 +183,7 @@ public class NavigationInfo
                 return null;
 
             if (hideScopePrefix)
-                flags &= ~(MemberFlags)1;
+                flags &= ~MemberFlags.OmitScope;
 
             if (hideScopePrefix)
             {
