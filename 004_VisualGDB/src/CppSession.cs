@@ -364,24 +364,24 @@ public class CppSession : DisposableBase {
 	}
 
 	public TooltipData GetCompletions(FileHandle consumer, string file, int line, int column, int detail, string prefix, int prefixBytes, string exportSymbolName = null, string sourceContents = null) {
-		using (CppSession.ReleaseGuard<UnitHandle> cpp = Guard(this.OpenUnit(consumer))) {
-			if (cpp == null) {
+		using (CppSession.ReleaseGuard<UnitHandle> unit = Guard(this.OpenUnit(consumer))) {
+			if (unit == null) {
 				return null;
 			}
 
-			using (CppSession.ReleaseGuard<IPositionQueryResult> fileWithDetail = Guard(cpp.Value.f_2(file, line + 1, column + 1, (CompletionFlags)detail, prefix, sourceContents, prefixBytes, exportSymbolName))) {
-				if (fileWithDetail == null) {
+			using (CppSession.ReleaseGuard<IPositionQueryResult> query = Guard(unit.Value.f_2(file, line + 1, column + 1, (CompletionFlags)detail, prefix, sourceContents, prefixBytes, exportSymbolName))) {
+				if (query == null) {
 					return null;
 				}
 
 				TooltipData tooltip = new TooltipData();
-				tooltip.e = fileWithDetail.Value.h(-1, this.engine, out tooltip.b, out tooltip.a, out tooltip.d, out tooltip.g, out tooltip.c, out tooltip.f);
+				tooltip.e = query.Value.h(-1, this.engine, out tooltip.b, out tooltip.a, out tooltip.d, out tooltip.g, out tooltip.c, out tooltip.f);
 				// The tooltip's text comes in the result's line buffer, as for SymbolQuery.
 				int count, tokenBytes, lineBytes;
-				fileWithDetail.Value.g_2(out count, out tokenBytes, out lineBytes);
+				query.Value.g_2(out count, out tokenBytes, out lineBytes);
 				if (lineBytes > 0) {
 					byte[] tokens = new byte[tokenBytes], text = new byte[lineBytes];
-					if (fileWithDetail.Value.e_2(tokens, tokenBytes, text, lineBytes) > 0)
+					if (query.Value.e_2(tokens, tokenBytes, text, lineBytes) > 0)
 						tooltip.Lines = System.Text.Encoding.UTF8.GetString(text).TrimEnd('\0').Replace("\r", "").Split('\n');
 				}
 				return tooltip;
@@ -422,21 +422,21 @@ public class CppSession : DisposableBase {
 	}
 
 	public CppSession.SymbolRange GetRange(FileHandle id, string fileName, int line, int column, int detail, string qualifiedSymbol, string diskPath) {
-		using (CppSession.ReleaseGuard<UnitHandle> cpp = Guard(this.OpenUnit(id))) {
-			if (cpp == null) {
+		using (CppSession.ReleaseGuard<UnitHandle> unit = Guard(this.OpenUnit(id))) {
+			if (unit == null) {
 				return default(CppSession.SymbolRange);
 			}
 
 			// CompletionFlags.SymbolRange is always added to the caller's detail flags for range
 			// queries.
-			using (CppSession.ReleaseGuard<IPositionQueryResult> fileWithDetail = Guard(cpp.Value.f_2(fileName, line + 1, column + 1, (CompletionFlags)detail | CompletionFlags.SymbolRange, qualifiedSymbol, null, 0, diskPath))) {
-				if (fileWithDetail == null) {
+			using (CppSession.ReleaseGuard<IPositionQueryResult> query = Guard(unit.Value.f_2(fileName, line + 1, column + 1, (CompletionFlags)detail | CompletionFlags.SymbolRange, qualifiedSymbol, null, 0, diskPath))) {
+				if (query == null) {
 					return default(CppSession.SymbolRange);
 				}
 
 				CppSession.SymbolRange range = default(CppSession.SymbolRange);
 				// The engine writes End first and then Begin, matching its out-parameter order.
-				fileWithDetail.Value.b_2(out range.End, out range.Begin);
+				query.Value.b_2(out range.End, out range.Begin);
 				return range;
 			}
 		}
@@ -519,18 +519,18 @@ public class CppSession : DisposableBase {
 	/// Failure to flag the unit is ignored; the new content still reaches the engine by file id.
 	/// </summary>
 	public void MarkChanged(FileHandle id, string content, bool useContentForPreambles) {
-		UnitHandle cpp = null;
+		UnitHandle unit = null;
 		try {
-			cpp = this.OpenUnit(id);
-			if (cpp != null) {
-				cpp.h(true);
+			unit = this.OpenUnit(id);
+			if (unit != null) {
+				unit.h(true);
 			}
 		}
 		catch {
 		}
 		finally {
-			if (cpp != null) {
-				NativeObjectReleaser.Release(cpp, true);
+			if (unit != null) {
+				NativeObjectReleaser.Release(unit, true);
 			}
 		}
 
