@@ -692,16 +692,16 @@ public class CppSession : DisposableBase {
 
 		try {
 			int count = entries.Count;
-			System.Collections.Generic.KeyValuePair<FileHandle, ReadOptions2>[] array = new System.Collections.Generic.KeyValuePair<FileHandle, ReadOptions2>[count];
+			System.Collections.Generic.KeyValuePair<FileHandle, ReadOptions2>[] result = new System.Collections.Generic.KeyValuePair<FileHandle, ReadOptions2>[count];
 			for (int i = 0; i < count; i++) {
 				string path;
 				uint id;
 				ReadOptions2 value;
 				entries.GetEntry(i, out path, out id, out value);
-				array[i] = new System.Collections.Generic.KeyValuePair<FileHandle, ReadOptions2>(new FileHandle(path, id, null), value);
+				result[i] = new System.Collections.Generic.KeyValuePair<FileHandle, ReadOptions2>(new FileHandle(path, id, null), value);
 			}
 
-			return array;
+			return result;
 		}
 		finally {
 			NativeObjectReleaser.Release(entries, true);
