@@ -307,11 +307,11 @@ public class CppSession : DisposableBase {
 				// The reported count is clamped to the entries actually copied, so a consumer
 				// never indexes past the buffers.
 				count = System.Math.Min(count, available);
-				CompletionContextInfo type = default(CompletionContextInfo);
-				query.Value.c_2(out type.b, out type.d, out type.c, out type.a);
+				CompletionContextInfo context = default(CompletionContextInfo);
+				query.Value.c_2(out context.b, out context.d, out context.c, out context.a);
 				CompletionMetadata metadata;
 				query.Value.a_2(out metadata);
-				return new CompletionSession(count, tokens, lines, type, metadata, key);
+				return new CompletionSession(count, tokens, lines, context, metadata, key);
 			}
 		}
 	}
