@@ -1052,10 +1052,10 @@ public class CppSession : DisposableBase {
 			NativeObjectReleaser.Release(this.store, true);
 		}
 
-		public IParseTracker RunParse(ActivityState mainFileId, IParseInput createInfo, DiagnosticMessage updatedParams) {
+		public IParseTracker RunParse(ActivityState options, IParseInput input, DiagnosticMessage updatedParams) {
 			// Progress subscribers are notified before the parse starts, not after.
 			this.ProgressReported?.Invoke(updatedParams);
-			return this.store.a_2(mainFileId, createInfo);
+			return this.store.a_2(options, input);
 		}
 
 		public event System.Action<DiagnosticMessage> ProgressReported;
