@@ -184,9 +184,9 @@ public partial class CreateImplementationAction
                     }
                 }
             }
-            catch (Exception x)
+            catch (Exception ex)
             {
-                context.Logger.LogException(x, "while trying to resolve nested type names", ProbeOptions.None);
+                context.Logger.LogException(ex, "while trying to resolve nested type names", ProbeOptions.None);
             }
 
             TokenSignature.SignatureWriter writer = signature.Format(context.CodeSense.Host, argumentsPerLine, context.Indentation, TokenSignature.OutputMode.Brief, "");
@@ -250,9 +250,9 @@ public partial class CreateImplementationAction
             context.Actions.MarkImplemented(entry);
             context.Actions.Remove(this);
         }
-        catch (Exception x)
+        catch (Exception ex)
         {
-            context.CodeSense.Host.ReportException(x);
+            context.CodeSense.Host.ReportException(ex);
         }
     }
 
