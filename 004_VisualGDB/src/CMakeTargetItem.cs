@@ -730,8 +730,7 @@ internal class CMakeTargetItem : FileItemBase, EditableNode, DragItem, ITargetHo
             {
                 get
                 {
-                    object[] vals = new string[] { EditLinkText };
-                    return vals;
+                    return new string[] { EditLinkText };
                 }
             }
 

@@ -1407,8 +1407,7 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, IFileControllerOwne
         {
             if (channel != null)
                 throw new Exception("The process is already running");
-            CommandFlags flags = CommandFlags.None;
-            channel = runner.StartProcessFromAction(this, Action, flags);
+            channel = runner.StartProcessFromAction(this, Action, CommandFlags.None);
         }
 
         public bool WaitForExit(int timeout)

@@ -53,8 +53,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
         {
             get
             {
-                var result = this.entries.ToArray();
-                return result;
+                return this.entries.ToArray();
             }
         }
 

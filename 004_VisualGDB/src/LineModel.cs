@@ -959,8 +959,7 @@ internal class LineModel : TextEditorBase, IDisassemblyView, IAugmentableView, S
 			depth++;
 			return new ActionDisposable(delegate
 			{
-				int num = (--depth);
-				if (num == 0 && (pendingRebuild || rebuild))
+				if (--depth == 0 && (pendingRebuild || rebuild))
 				{
 					RequestRebuild();
 					pendingRebuild = false;

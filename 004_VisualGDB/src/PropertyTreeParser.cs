@@ -78,8 +78,7 @@ public class PropertyTreeParser : ParserBase
 
         var location = new Dravidor.PropertyEngine.TargetBacktraceEntry{RawFilePath = source};
         location.LineNumber = 0;
-        var result = new PropertyDescriptorSet(location, groups.ArraySelect(g => g.ToGroupData()), h.ToArray(), new InputSource[] { InputSource.d(source) });
-        return result;
+        return new PropertyDescriptorSet(location, groups.ArraySelect(g => g.ToGroupData()), h.ToArray(), new InputSource[] { InputSource.d(source) });
     }
 
 	Regex nameRegex = new Regex("(.*)\\[(.*)\\]");
