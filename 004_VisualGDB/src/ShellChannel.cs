@@ -117,7 +117,7 @@ public class ShellChannel : DeviceChannel, IChannelReader, IChannelCore
       num = this._transport.TryReadStream(this.dct, 0, buffer);
       // A result of -43 marks the link as disconnected. The loop still exits, since the value is
       // not positive.
-      if (num == -43)
+      if (num == Libssh2Native.LIBSSH2_ERROR_SOCKET_RECV)
         disconnected = true;
       if (num > 0)
         processed += num;

@@ -179,7 +179,7 @@ public partial class SshShellChannel : SshChannelStream, IChannelReader, IChanne
 		int read = _Session.TryReadStream(_Channel, 0, buffer);
 		// -43 from the read is treated as a lost connection; the data callback still runs for a
 		// zero result.
-		if (read == -43)
+		if (read == Libssh2Native.LIBSSH2_ERROR_SOCKET_RECV)
 			connectionLost = true;
 
 		if (read > 0)
