@@ -723,7 +723,7 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, IFileControllerOwne
                 HostConfiguration.HostSettings settings = sshHost.t1;
                 if (settings.DisableDravidorSync)
                     request.Policy |= SyncPolicy.a;
-                request.Context = new SyncContext() { b = settings.DisableTarTimestamps, a = settings.TimestampDelta };
+                request.Context = new SyncContext() { DisableTimestamps = settings.DisableTarTimestamps, TimestampOffset = settings.TimestampDelta };
                 SshConnectionInfo connection = sshHost.Connection;
                 FileTransfer transfer = AppHost.ActionRunner.Connections.FileTransfer;
                 transfer.Options.LogCopiedFiles = logTransfers;
@@ -1228,12 +1228,12 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, IFileControllerOwne
         {
             // True only for the sync log file itself inside the log directory, compared
             // case-insensitively. It is false for every path while no log directory has been set.
-            return logDirectory.c != null && name == SyncLogFileName && StringComparer.InvariantCultureIgnoreCase.Compare(path.c, logDirectory.c) == 0;
+            return logDirectory.Directory != null && name == SyncLogFileName && StringComparer.InvariantCultureIgnoreCase.Compare(path.Directory, logDirectory.Directory) == 0;
         }
 
         internal void SetLogDirectory(string dir)
         {
-            logDirectory = PathUtilities.f(dir);
+            logDirectory = PathUtilities.FromDirectory(dir);
         }
     }
 
@@ -1243,7 +1243,7 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, IFileControllerOwne
 
         public int GetFileMode(PathUtilities path)
         {
-            if (executableExtensions.Contains(Path.GetExtension(path.a).TrimStart(new char[] { '.' })))
+            if (executableExtensions.Contains(Path.GetExtension(path.FullPath).TrimStart(new char[] { '.' })))
                 return Convert.ToInt32("755", 8);
             return Convert.ToInt32("644", 8);
         }
@@ -1275,12 +1275,12 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, IFileControllerOwne
         {
             // A negative e.h selects the text-only progress report; otherwise the overload with
             // the extra values is used.
-            if (e.h < 0d)
+            if (e.Fraction < 0d)
             {
-                reporter?.ReportTaskProgress(e.a);
+                reporter?.ReportTaskProgress(e.Action);
                 return;
             }
-            reporter?.ReportTaskProgress(e.c, e.d, e.a);
+            reporter?.ReportTaskProgress(e.Done, e.Total, e.Action);
         }
 
         public void OnWarning(SyncWarningEventArgs e)
@@ -1338,14 +1338,14 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, IFileControllerOwne
             // Stderr lines containing both "stamp" and "in the future" are taken as a sign of
             // clock skew between the machines. They set the flag and are still forwarded, but they
             // do not count as warnings.
-            if (e.b.b == QuickSyncWarningType.StderrLine && e.b.e != null && e.b.e.Contains("stamp") && e.b.e.Contains("in the future"))
+            if (e.Warning.b == QuickSyncWarningType.StderrLine && e.Warning.e != null && e.Warning.e.Contains("stamp") && e.Warning.e.Contains("in the future"))
             {
                 ClockSkewDetected = true;
                 isClockWarning = true;
             }
             if (!isClockWarning)
                 WarningCount++;
-            runner?.LogMessage(e.b.ToString(), OutputLineType.Warning, null);
+            runner?.LogMessage(e.Warning.ToString(), OutputLineType.Warning, null);
         }
     }
 

@@ -56,12 +56,12 @@ public class FileTransfer
 		string remoteRoot = request.Path.Replace('\\', '/').TrimEnd('/');
 		if (remoteRoot == "")
 			remoteRoot = "/";
-		TimeSpan delta = TimeSpan.FromSeconds(request.Context.a);
+		TimeSpan delta = TimeSpan.FromSeconds(request.Context.TimestampOffset);
 		bool upload = request.Source == ProfileSource.c;
 
 		var local = new Dictionary<string, FileState>(StringComparer.InvariantCultureIgnoreCase);
 		if (Directory.Exists(localRoot))
-			ListLocal(PathUtilities.f(localRoot), "", upload ? filter : null, local);
+			ListLocal(PathUtilities.FromDirectory(localRoot), "", upload ? filter : null, local);
 		var remote = new Dictionary<string, FileState>(StringComparer.InvariantCulture);
 		var remoteDirectories = new HashSet<string>(StringComparer.InvariantCulture);
 		if (connection.DirectoryExists(remoteRoot))
@@ -83,7 +83,7 @@ public class FileTransfer
 			if (!upload && filter != null)
 			{
 				string localPath = Path.Combine(localRoot, file.Key.Replace('/', Path.DirectorySeparatorChar));
-				if (filter.SkipsRemoteFile(PathUtilities.f(Path.GetDirectoryName(localPath)), Path.GetFileName(localPath)))
+				if (filter.SkipsRemoteFile(PathUtilities.FromDirectory(Path.GetDirectoryName(localPath)), Path.GetFileName(localPath)))
 					continue;
 			}
 			FileState existing;
@@ -100,7 +100,7 @@ public class FileTransfer
 			string localPath = Path.Combine(localRoot, file.Key.Replace('/', Path.DirectorySeparatorChar));
 			string remotePath = remoteRoot.TrimEnd('/') + "/" + file.Key;
 			string action = (upload ? "Uploading " : "Downloading ") + file.Key;
-			reporter?.OnProgressUpdated(new ProgressEventArgs { a = action, c = doneBytes, d = totalBytes, h = totalBytes == 0 ? 0 : (double)doneBytes / totalBytes });
+			reporter?.OnProgressUpdated(new ProgressEventArgs { Action = action, Done = doneBytes, Total = totalBytes, Fraction = totalBytes == 0 ? 0 : (double)doneBytes / totalBytes });
 			try
 			{
 				if (upload)
@@ -118,9 +118,9 @@ public class FileTransfer
 								break;
 						}
 					}
-					var fileRef = new PathUtilities { a = localPath, c = Path.GetDirectoryName(localPath) };
+					var fileRef = new PathUtilities { FullPath = localPath, Directory = Path.GetDirectoryName(localPath) };
 					int? mode = reporter?.FileModeManager?.GetFileMode(fileRef);
-					DateTime time = request.Context.b ? default(DateTime) : file.Value.ModificationTime + delta;
+					DateTime time = request.Context.DisableTimestamps ? default(DateTime) : file.Value.ModificationTime + delta;
 					using (var input = File.OpenRead(localPath))
 					using (var output = connection.CreateFileTransferStream(remotePath, file.Value.Size, time, mode))
 						doneBytes += Copy(input, output, reporter, action, doneBytes, totalBytes);
@@ -137,7 +137,7 @@ public class FileTransfer
 					using (var input = connection.OpenSFTPStream(remotePath))
 					using (var output = File.Create(localPath))
 						doneBytes += Copy(input, output, reporter, action, doneBytes, totalBytes);
-					if (!request.Context.b)
+					if (!request.Context.DisableTimestamps)
 						File.SetLastWriteTimeUtc(localPath, file.Value.ModificationTime);
 				}
 			}
@@ -148,8 +148,8 @@ public class FileTransfer
 			catch (Exception ex)
 			{
 				var warning = new SyncWarning(upload ? QuickSyncWarningType.CannotCreateTargetFile : QuickSyncWarningType.CannotUpdateLocalFile, upload ? remotePath : localPath, ex);
-				reporter?.OnWarning(new SyncWarningEventArgs { b = warning });
-				if (filter?.FailureHandler != null && !filter.FailureHandler.a(warning))
+				reporter?.OnWarning(new SyncWarningEventArgs { Warning = warning });
+				if (filter?.FailureHandler != null && !filter.FailureHandler.HandleFailure(warning))
 					throw;
 				continue;
 			}
@@ -170,7 +170,7 @@ public class FileTransfer
 	public DirectoryListing l(SshConnectionInfo connection, string path, ISyncReporter reporter, SyncPolicy policy, FileEntry3[] rules)
 	{
 		bool recursive = (policy & SyncPolicy.h) != 0;
-		reporter?.OnProgressUpdated(new ProgressEventArgs { a = "Listing " + path });
+		reporter?.OnProgressUpdated(new ProgressEventArgs { Action = "Listing " + path });
 		if (connection == null)
 			return new DirectoryListing(ListLocalDirectory(new DirectoryInfo(path), "", recursive, rules));
 
@@ -205,7 +205,7 @@ public class FileTransfer
 	public static void WaitSync(TransferSession session, PathUtilities directory, bool includeSubdirectories)
 	{
 		string root = session.LocalDirectory.TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
-		foreach (var file in new DirectoryInfo(directory.a).GetFiles("*", includeSubdirectories ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly))
+		foreach (var file in new DirectoryInfo(directory.FullPath).GetFiles("*", includeSubdirectories ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly))
 			if (file.FullName.StartsWith(root, StringComparison.OrdinalIgnoreCase))
 				session.RecordCopy(file.FullName.Substring(root.Length).Replace('\\', '/'), file.Length, file.LastWriteTimeUtc);
 	}
@@ -236,21 +236,21 @@ public class FileTransfer
 		{
 			output.Write(buffer, 0, read);
 			done += read;
-			reporter?.OnProgressUpdated(new ProgressEventArgs { a = action, c = doneBefore + done, d = total, h = total == 0 ? 0 : (double)(doneBefore + done) / total });
+			reporter?.OnProgressUpdated(new ProgressEventArgs { Action = action, Done = doneBefore + done, Total = total, Fraction = total == 0 ? 0 : (double)(doneBefore + done) / total });
 		}
 		return done;
 	}
 
 	static void ListLocal(PathUtilities directory, string relativePrefix, ITransferFilter filter, Dictionary<string, FileState> result)
 	{
-		foreach (var file in new DirectoryInfo(directory.a).GetFiles())
+		foreach (var file in new DirectoryInfo(directory.FullPath).GetFiles())
 		{
 			if (filter != null && filter.SkipsLocalFile(directory, file.Name))
 				continue;
 			result[relativePrefix + file.Name] = new FileState { Size = file.Length, ModificationTime = file.LastWriteTimeUtc };
 		}
-		foreach (var subdirectory in new DirectoryInfo(directory.a).GetDirectories())
-			ListLocal(PathUtilities.f(subdirectory.FullName), relativePrefix + subdirectory.Name + "/", filter, result);
+		foreach (var subdirectory in new DirectoryInfo(directory.FullPath).GetDirectories())
+			ListLocal(PathUtilities.FromDirectory(subdirectory.FullName), relativePrefix + subdirectory.Name + "/", filter, result);
 	}
 
 	static void ListRemote(SshConnectionInfo connection, string directory, string relativePrefix, bool recursive, Dictionary<string, FileState> files, HashSet<string> directories, TimeSpan delta)
@@ -295,7 +295,7 @@ public class FileTransfer
 		{
 			if (relativePath == "")
 				throw;
-			reporter?.OnWarning(new SyncWarningEventArgs { b = new SyncWarning(QuickSyncWarningType.UnreadableRemoteDirectory, path, ex) });
+			reporter?.OnWarning(new SyncWarningEventArgs { Warning = new SyncWarning(QuickSyncWarningType.UnreadableRemoteDirectory, path, ex) });
 			return result;
 		}
 		foreach (var entry in entries)

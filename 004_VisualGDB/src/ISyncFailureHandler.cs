@@ -4,5 +4,5 @@
 /// </summary>
 public interface ISyncFailureHandler
 {
-	bool a(SyncWarning warning);
+	bool HandleFailure(SyncWarning warning);
 }

@@ -15,7 +15,7 @@ internal class LocalDirectoryLister
 	/// </summary>
 	public IEnumerable<FileEntry> GetEntries(PathUtilities directory, bool includeDotEntries)
 	{
-		var info = new DirectoryInfo(directory.a);
+		var info = new DirectoryInfo(directory.FullPath);
 		if (includeDotEntries)
 		{
 			yield return ToEntry(info, ".");

@@ -2,21 +2,21 @@ using System.IO;
 
 /// <summary>
 /// Converts between the paths the user gives and the full paths that file operations take. A
-/// value of it is a local file or directory that a synchronization handles: its full path (a) and
-/// the directory it is in (c; the directory itself for a directory).
+/// value of it is a local file or directory that a synchronization handles: its full path and the
+/// directory it is in (the directory itself for a directory).
 /// </summary>
 public struct PathUtilities
 {
-	public string a;
-	public string c;
+	public string FullPath;
+	public string Directory;
 
 	/// <summary>
 	/// The directory (as a full path).
 	/// </summary>
-	public static PathUtilities f(string directory)
+	public static PathUtilities FromDirectory(string directory)
 	{
 		string fullPath = Path.GetFullPath(directory);
-		return new PathUtilities { a = fullPath, c = fullPath };
+		return new PathUtilities { FullPath = fullPath, Directory = fullPath };
 	}
 
 	/// <summary>

@@ -594,7 +594,7 @@ internal class ProcessSignals : ActionRunnerBase, IDisposable
 
   void ReportSyncProgress(ProgressEventArgs status)
   {
-    _progress?.ReportTaskProgress(status?.c ?? 0, status?.d ?? 0, status?.a);
+    _progress?.ReportTaskProgress(status?.Done ?? 0, status?.Total ?? 0, status?.Action);
   }
 
   void RunAndroidCommandLineAction(VisualGDBProjectHelpers.AndroidCommandLineAction action)

@@ -532,7 +532,7 @@ public partial class RemoteCopier
         {
             // Any listing error aborts the whole count, and the caller then falls back to zero
             // totals.
-            foreach (FileEntry entry in LocalDirectoryLister.Instance.GetEntries(PathUtilities.f(directory), false))
+            foreach (FileEntry entry in LocalDirectoryLister.Instance.GetEntries(PathUtilities.FromDirectory(directory), false))
             {
                 if (entry.IsDotEntry)
                     continue;
@@ -605,7 +605,7 @@ public partial class RemoteCopier
         FileEntry[] entries;
         try
         {
-            entries = LocalDirectoryLister.Instance.GetEntries(PathUtilities.f(localDirectory), false).ToArray();    
+            entries = LocalDirectoryLister.Instance.GetEntries(PathUtilities.FromDirectory(localDirectory), false).ToArray();    
         }
         catch
         {
@@ -696,7 +696,7 @@ public partial class RemoteCopier
         FileEntry[] entries;
         try
         {
-            entries = LocalDirectoryLister.Instance.GetEntries(PathUtilities.f(localDirectory), false).ToArray();    
+            entries = LocalDirectoryLister.Instance.GetEntries(PathUtilities.FromDirectory(localDirectory), false).ToArray();    
         }
         catch
         {

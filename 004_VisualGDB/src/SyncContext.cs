@@ -7,9 +7,9 @@ public struct SyncContext
 	/// Seconds to add to this computer's time to get the target's (the target's clock offset):
 	/// a remote file time minus this is compared with a local one.
 	/// </summary>
-	public int a;
+	public int TimestampOffset;
 	/// <summary>
 	/// The copied files keep the time of the copy instead of the source's modification time.
 	/// </summary>
-	public bool b;
+	public bool DisableTimestamps;
 }

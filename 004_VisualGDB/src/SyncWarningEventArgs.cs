@@ -3,7 +3,7 @@
 /// </summary>
 public class SyncWarningEventArgs
 {
-	public SyncWarning b;
+	public SyncWarning Warning;
 
-	public override string ToString() => b?.ToString() ?? "";
+	public override string ToString() => Warning?.ToString() ?? "";
 }

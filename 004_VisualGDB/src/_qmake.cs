@@ -307,7 +307,7 @@ internal class QMakeBuildRunner : BuildActionBase, IBuildSubsystemSupport, IDisp
 					{
 						VisualGDBProjectHelpers.SourceTransferAction transferCommand = linuxSettings.MainSourceTransferCommand.ExpandVariables(currentEnvironment.BuildEnv);
 						using (TransferSession task = currentEnvironment.VolatileCache.a(transferCommand.LocalDirectory, transferCommand.RemoteDirectory, DownloadOptions.g.c))
-							FileTransfer.WaitSync(task, PathUtilities.f(localDir), false);
+							FileTransfer.WaitSync(task, PathUtilities.FromDirectory(localDir), false);
 					}
 				}
 			}
