@@ -18,7 +18,7 @@ public class EspIdfMakeBuildTests
 	[Fact]
 	public void TheEnvironmentUsesTheConfigurationsSdkconfigAndBuildDirectory()
 	{
-		var settings = new VisualGDBProjectSettings2 { Project = new ESPIDFProjectSubsystemSettings(), Build = new ESPIDFBuildSubsystemSettings(), Configurations = SettingsProvider.b() };
+		var settings = new VisualGDBProjectSettings2 { Project = new ESPIDFProjectSubsystemSettings(), Build = new ESPIDFBuildSubsystemSettings(), Configurations = SettingsProvider.CreateDefaultConfigurations() };
 		var previousRunner = AppHost.ActionRunner;
 		AppHost.ActionRunner = new AppHost.ConsoleActionRunner(null, new VisualGDBSettings());
 		try
@@ -58,7 +58,7 @@ public class EspIdfMakeBuildTests
 		Process.Start("chmod", "+x " + shell).WaitForExit();
 		File.WriteAllText(Path.Combine(dir, "Makefile"), "PROJECT_NAME := app\n");
 		File.WriteAllText(Path.Combine(dir, "main", "main.c"), "void app_main(void) {}\n");
-		var settings = new VisualGDBProjectSettings2(Path.Combine(dir, "app.vgdbsettings")) { Project = new ESPIDFProjectSubsystemSettings(), Build = new ESPIDFBuildSubsystemSettings(), Configurations = SettingsProvider.b() };
+		var settings = new VisualGDBProjectSettings2(Path.Combine(dir, "app.vgdbsettings")) { Project = new ESPIDFProjectSubsystemSettings(), Build = new ESPIDFBuildSubsystemSettings(), Configurations = SettingsProvider.CreateDefaultConfigurations() };
 		var previousRunner = AppHost.ActionRunner;
 		AppHost.ActionRunner = new AppHost.ConsoleActionRunner(null, new VisualGDBSettings());
 		try
@@ -103,7 +103,7 @@ public class EspIdfMakeBuildTests
 	{
 		string dir = Path.Combine(Path.GetTempPath(), "espidfterm-" + Path.GetRandomFileName());
 		Directory.CreateDirectory(dir);
-		var settings = new VisualGDBProjectSettings2(Path.Combine(dir, "app.vgdbsettings")) { Project = new ESPIDFProjectSubsystemSettings(), Build = new ESPIDFBuildSubsystemSettings(), Debug = new VisualGDB.Backend.Subsystems.Debugging.EmbeddedDebugSubsystemSettings(), Configurations = SettingsProvider.b() };
+		var settings = new VisualGDBProjectSettings2(Path.Combine(dir, "app.vgdbsettings")) { Project = new ESPIDFProjectSubsystemSettings(), Build = new ESPIDFBuildSubsystemSettings(), Debug = new VisualGDB.Backend.Subsystems.Debugging.EmbeddedDebugSubsystemSettings(), Configurations = SettingsProvider.CreateDefaultConfigurations() };
 		var previousRunner = AppHost.ActionRunner;
 		AppHost.ActionRunner = new AppHost.ConsoleActionRunner(null, new VisualGDBSettings());
 		try

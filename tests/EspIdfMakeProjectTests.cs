@@ -15,7 +15,7 @@ public class EspIdfMakeProjectTests
 		{
 			Project = new ESPIDFProjectSubsystemSettings { ProjectModeSettings = new ESPIDFProjectModeSettings { ProjectGUID = Guid.NewGuid() } },
 			Build = new ESPIDFBuildSubsystemSettings(),
-			Configurations = SettingsProvider.b(),
+			Configurations = SettingsProvider.CreateDefaultConfigurations(),
 		};
 		return new EspIdfProject(null, settings);
 	}

@@ -28,7 +28,7 @@ class EspIdfEnvironmentSubsystem : BuildSettingsProvider, IBuildSettingsProvider
 
     public EspIdfToolchain GetEnvironment()
     {
-        return m_SettingsProvider.d(m_Segments);
+        return m_SettingsProvider.CreateEnvironment(m_Segments);
     }
 
     public bool SupportsCleaning => false;

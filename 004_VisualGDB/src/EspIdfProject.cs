@@ -264,7 +264,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
 
             try
             {
-                var toolchain = this.buildEnvironment.d(Context);
+                var toolchain = this.buildEnvironment.CreateEnvironment(Context);
                 var writer = new BuildSystemBase.SnapshotWriter(new HeaderPathClassifier());
 
                 var projectDir = Context.ProjectDirectory;
@@ -473,7 +473,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
             {
                 primary.MainComponent = primary.Components.EnsureNotNull().FirstOrDefault(ModelFilters.Instance2.IsLibmainArchive);
                 primary.Bootloader = bootloader;
-                var toolchain = this.buildEnvironment.d(Context);
+                var toolchain = this.buildEnvironment.CreateEnvironment(Context);
                 var projectFolder = new FolderInfo(this.owner.ToGdbPathChecked(toolchain.ProjectDir), PathKind.d);
                 primary.MakefileDir = projectFolder;
                 // The Makefile and sdkconfig are attached to the primary target as project-level
@@ -495,7 +495,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
             var context = this.owner.ProjectContext ?? throw new Exception("Missing project context");
             var remoteDir = context.CurrentSourceDirMapping.LocalSourcePathToGDBSourcePath(context.BuildDirectory, context.BuildEnv, false);
             var projectDir = context.ProjectDirectory;
-            var toolchain = this.buildEnvironment.d(Context);
+            var toolchain = this.buildEnvironment.CreateEnvironment(Context);
             var sdkConfig = Path.Combine(projectDir, toolchain.SdkConfigName);
 
             CommandLineAction command;
@@ -733,7 +733,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
         // saved before the configuration collection reads them.
         if ((settings.Configurations?.Count ?? 0) == 0)
         {
-            settings.Configurations = SettingsProvider.b();
+            settings.Configurations = SettingsProvider.CreateDefaultConfigurations();
             ProjectSettings.SaveOrThrow();
         }
 
@@ -952,7 +952,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
     public override void ExecuteCommand( ProjectTreeCommand command, BuildTarget2 target, string subPath )
     {
         var provider = ProjectContext?.GetSubsystem<SettingsProvider>(false) ?? throw new Exception("Failed to determine build environment");
-        var toolchain = provider.d(ProjectContext ?? throw new Exception("No valid project context"));
+        var toolchain = provider.CreateEnvironment(ProjectContext ?? throw new Exception("No valid project context"));
         var path = target?.Folder?.Path;
 
         if (path != null && subPath != null)
@@ -1052,7 +1052,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
     public void SetVisible(bool waitForExit)
     {
         var provider = ProjectContext?.GetSubsystem<SettingsProvider>(false) ?? throw new Exception("Failed to determine build environment");
-        var toolchain = provider.d(ProjectContext ?? throw new Exception("No valid project context"));
+        var toolchain = provider.CreateEnvironment(ProjectContext ?? throw new Exception("No valid project context"));
         var action = toolchain.CreateShellCommand("make menuconfig " + toolchain.BuildMakeArguments(null, null));
         var startInfo = new System.Diagnostics.ProcessStartInfo(action.Command, action.Arguments) { UseShellExecute = false, CreateNoWindow = false };
         if (!string.IsNullOrEmpty(action.WorkingDirectory))
@@ -1075,7 +1075,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
             using (AppHost.ActionRunner.ActiveSession?.PauseTerminalSession(null))
             {
                 var provider = ProjectContext?.GetSubsystem<SettingsProvider>(false) ?? throw new Exception("Failed to determine build environment");
-                var toolchain = provider.d(ProjectContext ?? throw new Exception("No valid project context"));
+                var toolchain = provider.CreateEnvironment(ProjectContext ?? throw new Exception("No valid project context"));
                 ProgramRunner.ExecuteAndCaptureOutput(toolchain.CreateShellCommand("make flash " + toolchain.BuildMakeArguments(null, null)), "Programming FLASH memory", "FLASH programming failed", new Nullable<HelpTopics.HelpTopic>());
             }
         }
@@ -1089,7 +1089,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
     {
         var info = base.GetDebuggingInfo();
         var provider = ProjectContext?.GetSubsystem<SettingsProvider>(false) ?? throw new Exception("Failed to determine build environment");
-        var toolchain = provider.d(ProjectContext ?? throw new Exception("No valid project context"));
+        var toolchain = provider.CreateEnvironment(ProjectContext ?? throw new Exception("No valid project context"));
         info.AdditionalEmbeddedVariables = (this.AnalysisResults?.FirstOrDefault() as EspIdfGroup)?.FlashArguments?.GetCommandLine(ProjectContext ?? throw new Exception("Project context not set for ESP-IDF project"), toolchain, true);
         return info;
     }

@@ -58,7 +58,7 @@ internal class PlatformPage : SourcePageBase
     /// The platforms are listed again on each entry (the SDK may have changed); the one the
     /// chosen source's manifest targets is selected when it is installed.
     /// </summary>
-    public override void OnEnter(n mode)
+    public override void OnEnter(EnterMode mode)
     {
         base.OnEnter(mode);
         AndroidPlatformInfo previous = Platform;

@@ -113,14 +113,14 @@ internal class ProjectSourcePage : SourcePageBase
         comboBox1.SelectedIndex = 0;
     }
 
-    public override void OnEnter(SourcePageBase.n mode)
+    public override void OnEnter(SourcePageBase.EnterMode mode)
     {
         base.OnEnter(mode);
 
         // Samples are listed only in this mode. A sample whose manifest fails to load is skipped.
         // An unreadable samples directory leaves the list empty, which shows the "missing samples"
         // panel.
-        if (mode == SourcePageBase.n.a)
+        if (mode == SourcePageBase.EnterMode.a)
         {
             try
             {
@@ -606,9 +606,9 @@ internal class ProjectSourcePage : SourcePageBase
     /// At the default stage, the CMake settings are reset to their defaults before detection, so a
     /// previous attempt's values do not carry over.
     /// </summary>
-    public override void OnBeforeCreate(SourcePageBase.b stage)
+    public override void OnBeforeCreate(SourcePageBase.CreationStage stage)
     {
-        if (stage == default(SourcePageBase.b))
+        if (stage == default(SourcePageBase.CreationStage))
         {
             UsesCMake = false;  //Reset to default value
             CmakeSourceDir = "src/main/cpp";

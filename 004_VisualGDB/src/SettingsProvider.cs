@@ -45,7 +45,7 @@ internal class SettingsProvider : BuildSubsystemBase, TerminalArtifactProvider
 	/// checkout that the build settings name, and the configuration's sdkconfig file and build
 	/// directory.
 	/// </summary>
-	public EspIdfToolchain d(PathSegments project)
+	public EspIdfToolchain CreateEnvironment(PathSegments project)
 	{
 		var settings = (project.Configuration.Build as ESPIDFBuildSubsystemSettings) ?? _Settings;
 		var extension = GetExtension(settings);
@@ -56,7 +56,7 @@ internal class SettingsProvider : BuildSubsystemBase, TerminalArtifactProvider
 	/// The configurations of a new project: Debug and Release, each with its own build directory
 	/// and sdkconfig file, named as EspIdfProject names those of an added configuration.
 	/// </summary>
-	public static List<VisualGDBConfiguration> b()
+	public static List<VisualGDBConfiguration> CreateDefaultConfigurations()
 	{
 		var result = new List<VisualGDBConfiguration>();
 		foreach (string name in new[] { "Debug", "Release" })
@@ -96,7 +96,7 @@ internal class SettingsProvider : BuildSubsystemBase, TerminalArtifactProvider
 	/// <summary>
 	/// The project's smart terminal gets the environment of the ESP-IDF toolchain's shell.
 	/// </summary>
-	public void AddProjectArtifacts(PathSegments project, List<ProjectLevelSmartTerminalContext.IProjectLevelArtifact> artifacts) => d(project).AddArtifacts(artifacts);
+	public void AddProjectArtifacts(PathSegments project, List<ProjectLevelSmartTerminalContext.IProjectLevelArtifact> artifacts) => CreateEnvironment(project).AddArtifacts(artifacts);
 
 	public void RegisterBuildDirectories(BuildDirectoryRegistry registry)
 	{
@@ -131,7 +131,7 @@ internal class SettingsProvider : BuildSubsystemBase, TerminalArtifactProvider
 
 		bool RunMake(string target)
 		{
-			EspIdfToolchain toolchain = _Provider.d(_Context);
+			EspIdfToolchain toolchain = _Provider.CreateEnvironment(_Context);
 			CommandLineAction command = toolchain.CreateShellCommand("make " + target + " " + toolchain.BuildMakeArguments()).ExpandVariables(_Context.BuildEnv, true);
 			return _Context.RunCommandAndWait(command, BuildMessages2.Normal, CommandFlags.None, true);
 		}
@@ -142,7 +142,7 @@ internal class SettingsProvider : BuildSubsystemBase, TerminalArtifactProvider
 				return false;
 			if (!RunMake("all"))
 				return false;
-			new EspIdfProject.ProjectStateTracker(_Context).RecordBuildState(_Provider.d(_Context));
+			new EspIdfProject.ProjectStateTracker(_Context).RecordBuildState(_Provider.CreateEnvironment(_Context));
 			return true;
 		}
 

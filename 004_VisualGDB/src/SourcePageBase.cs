@@ -12,7 +12,7 @@ internal class SourcePageBase : UserControl
     /// How the page is entered: a = going forward from the previous page, b = coming back from
     /// the next one.
     /// </summary>
-    public enum n
+    public enum EnterMode
     {
         a,
         b,
@@ -22,7 +22,7 @@ internal class SourcePageBase : UserControl
     /// The stage of creation: a (the default) = the dialog's Finish, before the dialog closes and
     /// the project is created.
     /// </summary>
-    public enum b
+    public enum CreationStage
     {
         a,
     }
@@ -32,7 +32,7 @@ internal class SourcePageBase : UserControl
     /// </summary>
     public event EventHandler ControlsChanged;
 
-    public virtual void OnEnter(n mode)
+    public virtual void OnEnter(EnterMode mode)
     {
     }
 
@@ -47,7 +47,7 @@ internal class SourcePageBase : UserControl
     /// <summary>
     /// Throws OperationCanceledException to keep the dialog open without creating the project.
     /// </summary>
-    public virtual void OnBeforeCreate(b stage)
+    public virtual void OnBeforeCreate(CreationStage stage)
     {
     }
 
