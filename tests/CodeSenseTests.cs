@@ -422,7 +422,7 @@ public class CodeSenseTests
         Assert.Equal("ns::A::f", ((RefactorScript.DataValue2.StringValue)function["QualifiedName"]).Value);
         Assert.Equal("ns::A<int>::f(int, char)", ((RefactorScript.DataValue2.StringValue)function["UniqueName"]).Value);
         Assert.Equal("f", ((RefactorScript.DataValue2.StringValue)function["ShortName"]).Value);
-        Assert.Equal("f", function.c);
+        Assert.Equal("f", function.Name);
         var declaration = Assert.IsType<RefactorScript.DataValue2.SymbolValue>(function["Declaration"]);
         Assert.Equal("main.cpp", declaration.File);
         Assert.Equal(120, declaration.Position);

@@ -61,8 +61,8 @@ public static class ObjectDeserializer
         {
             for (var i = 0; i < list.Items.Length; i++)
             {
-                if (list.Items[i] is DataValue2.ReferenceValue reference && values.TryGetValue(reference.g, out var target))
-                    list.Items[i] = reference.a(target);
+                if (list.Items[i] is DataValue2.ReferenceValue reference && values.TryGetValue(reference.Key, out var target))
+                    list.Items[i] = reference.Resolve(target);
                 ResolveReferences(list.Items[i], values, visited);
             }
         }
@@ -70,9 +70,9 @@ public static class ObjectDeserializer
         {
             // Iterates over a snapshot because the loop assigns back into the same property
             // collection.
-            foreach (var property in obj.a_4.ToArray())
+            foreach (var property in obj.Properties.ToArray())
             {
-                if (property.Value is DataValue2.ReferenceValue reference && values.TryGetValue(reference.g, out var target))
+                if (property.Value is DataValue2.ReferenceValue reference && values.TryGetValue(reference.Key, out var target))
                     obj[property.Key] = target;
                 // Recurses into the original reference node, not the replacement target; the
                 // target is covered when the caller reaches it as a top-level value.
@@ -142,8 +142,8 @@ public static class ObjectDeserializer
                 result["UniqueName"] = new DataValue2.StringValue(name.q(MemberFlags.c));
                 result["ShortName"] = new DataValue2.StringValue(name.q(MemberFlags.g));
                 // The short name becomes the object's name only when none was set before.
-                if (result.c == null)
-                    result.c = name.q(MemberFlags.g);
+                if (result.Name == null)
+                    result.Name = name.q(MemberFlags.g);
             }
             else
             {

@@ -148,39 +148,39 @@ namespace RefactorScript
 		}
 
 		/// <summary>
-		/// A value that names another top-level value by its key (g).
+		/// A value that names another top-level value by its key.
 		/// </summary>
 		public class ReferenceValue : DataValue2
 		{
-			public readonly string g;
+			public readonly string Key;
 
 			public ReferenceValue(string key)
 			{
-				g = key;
+				Key = key;
 			}
 
 			/// <summary>
 			/// The value this reference stands for, once it is found.
 			/// </summary>
-			public DataValue2 a(DataValue2 target) => target;
+			public DataValue2 Resolve(DataValue2 target) => target;
 		}
 
 		/// <summary>
-		/// An object with a name (c), the names of its types, and named properties (a_4).
+		/// An object with a name, the names of its types, and named properties.
 		/// </summary>
 		public class ObjectValue : DataValue2
 		{
-			public string c;
+			public string Name;
 			public readonly string[] TypeNames;
 			readonly Dictionary<string, DataValue2> _Properties = new Dictionary<string, DataValue2>();
 
 			public ObjectValue(string name, string[] typeNames)
 			{
-				c = name;
+				Name = name;
 				TypeNames = typeNames;
 			}
 
-			public IEnumerable<KeyValuePair<string, DataValue2>> a_4 => _Properties;
+			public IEnumerable<KeyValuePair<string, DataValue2>> Properties => _Properties;
 
 			public DataValue2 this[string key]
 			{
