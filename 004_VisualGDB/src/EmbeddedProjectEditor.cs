@@ -80,7 +80,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 			throw new Exception($"No BSP target matches {settings.BSPReference.Location.RawFilePath}:{settings.BSPReference.Location.LineNumber}");
 
 		var bspProperties = CreateSession(bspTarget, null);
-		ImportToolsUtilities.u1(bspProperties, profile, project.ProjectLocation.Path, GetProjectFile);
+		ImportToolsUtilities.WriteBspProperties(bspProperties, profile, project.ProjectLocation.Path, GetProjectFile);
 
 		var startupTarget = project.GetStartupTarget(false);
 
@@ -94,7 +94,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 			PropertyExtensions.SetString(startupProperties.FindProperty("target.memlist_file", true), settings.MemoryListFile);
 
 		if (profile.ExtraMemories != null && settings.MemoryListFile != null)
-			BSPEngine.XmlTools.SaveObject(settings.ExtraMemories, ImportToolsUtilities.h1(settings));
+			BSPEngine.XmlTools.SaveObject(settings.ExtraMemories, ImportToolsUtilities.GetMemoryListFile(settings));
 
 		if (profile.TestFrameworkID == null)
 		{
@@ -123,7 +123,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 				using (configProperties.BeginUpdate())
 				{
 					PropertyExtensions.SetString(configProperties.FindProperty("tests.fwref.id", true), profile.TestFrameworkID);
-					PropertyExtensions.SetList(configProperties.FindProperty("tests.fwref.configuration", true), ImportToolsUtilities.q1(profile.TestFrameworkProperties));
+					PropertyExtensions.SetList(configProperties.FindProperty("tests.fwref.configuration", true), ImportToolsUtilities.ToListItems(profile.TestFrameworkProperties));
 				}
 			}
 		}

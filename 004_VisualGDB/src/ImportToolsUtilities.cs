@@ -82,7 +82,7 @@ internal static class ImportToolsUtilities
 	/// the startup target's memory list file, relative to the CMakeLists.txt of the BSP target
 	/// unless it is absolute.
 	/// </summary>
-	public static string h1(ArmToolchainSettings settings)
+	public static string GetMemoryListFile(ArmToolchainSettings settings)
 	{
 		string listsFile = settings.BSPReference.Location.RawFilePath;
 		if (listsFile == null)
@@ -94,7 +94,7 @@ internal static class ImportToolsUtilities
 	/// A property dictionary as the list property of a CMake target holds it (tests.fwref.configuration):
 	/// one "KEY=VALUE" item an entry (PropertyDictionary.KeyValue.FromString reads them back).
 	/// </summary>
-	public static string[] q1(PropertyDictionary dict)
+	public static string[] ToListItems(PropertyDictionary dict)
 	{
 		return dict?.Entries?.Select(kv => kv.ToString()).ToArray() ?? new string[0];
 	}
@@ -107,16 +107,16 @@ internal static class ImportToolsUtilities
 	/// project goes to bsp.explicit_path, relative to the project directory with forward slashes,
 	/// as CopyTargetUnderSourceControl writes it.
 	/// </summary>
-	public static void u1(PropertySet bspProperties, EmbeddedProfile profile, string projectDirectory, Func<string, CMakeDocument> getProjectFile)
+	public static void WriteBspProperties(PropertySet bspProperties, EmbeddedProfile profile, string projectDirectory, Func<string, CMakeDocument> getProjectFile)
 	{
 		using (bspProperties.BeginUpdate())
 		{
 			PropertyExtensions.SetString(bspProperties.FindProperty("bsp.id", true), profile.BspID);
 			PropertyExtensions.SetString(bspProperties.FindProperty("bsp.version", true), profile.BspVersion);
 			PropertyExtensions.SetString(bspProperties.FindProperty("bsp.mcu", true), profile.McuID);
-			PropertyExtensions.SetList(bspProperties.FindProperty("bsp.configuration", true), q1(profile.MCUProperties));
+			PropertyExtensions.SetList(bspProperties.FindProperty("bsp.configuration", true), ToListItems(profile.MCUProperties));
 			PropertyExtensions.SetList(bspProperties.FindProperty("bsp.frameworks", true), profile.ReferencedFrameworks ?? new string[0]);
-			PropertyExtensions.SetList(bspProperties.FindProperty("bsp.frameworks.configuration", true), q1(profile.FrameworkProperties));
+			PropertyExtensions.SetList(bspProperties.FindProperty("bsp.frameworks.configuration", true), ToListItems(profile.FrameworkProperties));
 
 			if (!string.IsNullOrEmpty(profile.RelativeBSPPath))
 			{
