@@ -270,10 +270,10 @@ public class LiveMemoryAgent : BSPEngine.ILiveMemoryEvaluator3
 		System.Collections.Generic.HashSet<string> permissionErrors;
 		int permissionErrorCount;
 
-		public ReplyParser(int a, BSPEngine.AlignedIORequest[] b)
+		public ReplyParser(int minimumIndex, BSPEngine.AlignedIORequest[] requests)
 		{
-			this.minimumIndex = a;
-			this.requests = b;
+			this.minimumIndex = minimumIndex;
+			this.requests = requests;
 		}
 
 		/// <summary>

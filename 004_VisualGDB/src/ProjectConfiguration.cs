@@ -908,18 +908,18 @@ class ProjectConfiguration:PathSegments
 			}
 		}
 		public int ShortcutCount=>(shortcutSettings?.Shortcuts.Count??0)+extensionShortcuts.Count;
-		public void RunShortcut(int a)
+		public void RunShortcut(int index)
 		{
 			// Indexes cover the extension shortcuts first, then the settings shortcuts. Example:
 			// with 2 extension and 3 settings shortcuts, index 3 runs settings shortcut 1, named
 			// "2 ...".
-			if(a<this.extensionShortcuts.Count)
+			if(index<this.extensionShortcuts.Count)
 			{
 				var v=new ProjectSettingsLauncher();
 				// The extension only hands settings to the launcher. When it does, they are saved
 				// to a temporary file, a session is started from that file, and the file is then
 				// deleted.
-				this.extensionShortcuts[a].Execute(v);
+				this.extensionShortcuts[index].Execute(v);
 				if(v.Settings!=null)
 				{
 					var fn=AppHost.GetTempFileName();
@@ -930,24 +930,24 @@ class ProjectConfiguration:PathSegments
 			}
 			else
 			{
-				a-=this.extensionShortcuts.Count;
-				if(a<0 || shortcutSettings==null || a>=shortcutSettings.Shortcuts.Count)
+				index-=this.extensionShortcuts.Count;
+				if(index<0 || shortcutSettings==null || index>=shortcutSettings.Shortcuts.Count)
 					return;
-				Diagnostics2.Log.Info($"Running low-level shortcut #{a}...");
-			new ProcessSignals.CustomActionListRunner(project,true).ExecuteActions(shortcutSettings.Shortcuts[a]);
+				Diagnostics2.Log.Info($"Running low-level shortcut #{index}...");
+			new ProcessSignals.CustomActionListRunner(project,true).ExecuteActions(shortcutSettings.Shortcuts[index]);
 			}
 		}
-		public string GetShortcutName(int a)
+		public string GetShortcutName(int index)
 		{
-			if(a<this.extensionShortcuts.Count)
-				return this.extensionShortcuts[a].Name;
+			if(index<this.extensionShortcuts.Count)
+				return this.extensionShortcuts[index].Name;
 			else
 			{
-				a-=this.extensionShortcuts.Count;
-				if(a<0 || shortcutSettings==null || a>=shortcutSettings.Shortcuts.Count)
+				index-=this.extensionShortcuts.Count;
+				if(index<0 || shortcutSettings==null || index>=shortcutSettings.Shortcuts.Count)
 					return "Invalid shortcut";
 				// Names are numbered from 1 within the settings shortcuts only.
-				return $"{a+1} {shortcutSettings.Shortcuts[a].GetName()}";
+				return $"{index+1} {shortcutSettings.Shortcuts[index].GetName()}";
 			}
 		}
 		List<IVisualGDBCustomShortcut> extensionShortcuts=new ();

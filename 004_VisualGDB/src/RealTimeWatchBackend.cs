@@ -48,11 +48,11 @@ internal class RealTimeWatchBackend : IRealTimeWatchBackend, DebugOption, IBasic
 		public readonly int Index;
 		public readonly ulong Address;
 
-		public FunctionWatch(string a, int b, ulong c) : base(a)
+		public FunctionWatch(string name, int index, ulong address) : base(name)
 		{
 			base.Label = "Timing diagram";
-			Index = b;
-			Address = c;
+			Index = index;
+			Address = address;
 		}
 	}
 
@@ -555,11 +555,11 @@ internal class RealTimeWatchBackend : IRealTimeWatchBackend, DebugOption, IBasic
 		return objs;
 	}
 
-	public IBasicCompletionSession TryStartCompletionSession(ICompletionProviderContext c, string b, ref int d, char a)
+	public IBasicCompletionSession TryStartCompletionSession(ICompletionProviderContext context, string text, ref int cursorPosition, char typedChar)
 	{
 		// A zero character means completion was requested explicitly rather than triggered by
 		// typing.
-		if (a == 0 || Lexer2.IsIdentifierChar(a))
+		if (typedChar == 0 || Lexer2.IsIdentifierChar(typedChar))
 			return new BasicCompletionSession(_GetCompletionSuggestions());
 		return null;
 	}

@@ -132,9 +132,9 @@ public class TerminalColorBase : ReadonlyTextBrowser
 	/// whose attributes are invalid get no span. The result is null for a line with no cells or no
 	/// valid run.
 	/// </summary>
-	protected override ColorSpan[] GetLineColoringInfo(int a)
+	protected override ColorSpan[] GetLineColoringInfo(int line)
 	{
-		LineInfo info = Document?.GetAttributes(a) ?? default(LineInfo);
+		LineInfo info = Document?.GetAttributes(line) ?? default(LineInfo);
 
 		// Separator lines are drawn as one span over the whole width.
 		if (info.IsHR)
@@ -363,7 +363,7 @@ public class TerminalColorBase : ReadonlyTextBrowser
 				owner.SetSelection(false, owner.SelectionAnchor);
 		}
 
-		public void OnLineLengthIncreased(int a) { owner.MeasureLineWidth(a); }
+		public void OnLineLengthIncreased(int line) { owner.MeasureLineWidth(line); }
 
 		public void MoveCaret(SourceCoordinates a)
 		{
@@ -401,7 +401,7 @@ public class TerminalColorBase : ReadonlyTextBrowser
 
 			public void ReplaceLineSubstring(SourceCoordinates c, int rangeLength, string newText)
 			{ Buffer.ReplaceInLine(c.Line, c.CharOffset, rangeLength, newText, TextDocument.LineEnding.CarriageReturnLineFeed); }
-			public void RemoveLines(int a, int lineCount) { Buffer.RemoveLines(a, lineCount); }
+			public void RemoveLines(int firstLine, int lineCount) { Buffer.RemoveLines(firstLine, lineCount); }
 
 			public void InsertText(SourceCoordinates a, string newText)
 			{
