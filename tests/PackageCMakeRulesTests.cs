@@ -47,7 +47,7 @@ public class PackageCMakeRulesTests
             XmlTools.SaveObject(efp, Path.Combine(dir, "EFP.xml"), PropertyEntry.EntryTypes);
             Assert.False(FrameworkFileChecks.f(dir));
 
-            FrameworkFileChecks.b(null, dir, true);
+            FrameworkFileChecks.WriteRules(null, dir, true);
 
             Assert.True(FrameworkFileChecks.f(dir));
             string rules = File.ReadAllText(Path.Combine(dir, "framework.cmake"));

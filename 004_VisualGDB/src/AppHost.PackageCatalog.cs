@@ -12,7 +12,7 @@ public static partial class AppHost
 	/// </summary>
 	public static event Action PackageCatalogChanged;
 
-	public static void y2() => PackageCatalogChanged?.Invoke();
+	public static void RaisePackageCatalogChanged() => PackageCatalogChanged?.Invoke();
 
 	/// <summary>
 	/// Where the auxiliary tools (CMake, XMing, ccache, ...) are installed, one folder each.

@@ -170,7 +170,7 @@ internal class PackageInstaller
             if (File.Exists(Path.Combine(targetDirectory, "BSP.xml")))
                 BspFileProcessor.UpdateBspFiles(null, targetDirectory, false);
             if (File.Exists(Path.Combine(targetDirectory, "EFP.xml")))
-                FrameworkFileChecks.b(null, targetDirectory, false);
+                FrameworkFileChecks.WriteRules(null, targetDirectory, false);
             if (File.Exists(Path.Combine(targetDirectory, "TestFramework.xml")))
                 FrameworkFileChecks.a(null, targetDirectory, false);
 

@@ -776,7 +776,7 @@ internal class BspManager : IDisposable
 	public void RemoveInstalledPackages()
 	{
 		foreach (var e in m_EmbeddedEFPs)
-			FrameworkFileChecks.b(e.Package, e.Directory, true);
+			FrameworkFileChecks.WriteRules(e.Package, e.Directory, true);
 		foreach (var e in AppHost.InstalledTestFrameworks())
 			FrameworkFileChecks.a(e.Key, e.Value, true);
 	}

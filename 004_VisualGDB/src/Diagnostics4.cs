@@ -22,9 +22,9 @@ internal static class Diagnostics4
 	/// <summary>
 	/// Whether makefiles that are saved over keep their old contents.
 	/// </summary>
-	public static bool c => s_MakefileBackups;
+	public static bool KeepMakefileBackups => s_MakefileBackups;
 
-	public static void b(bool showDiagnosticOutput)
+	public static void SetShowDiagnosticOutput(bool showDiagnosticOutput)
 	{
 		s_DiagnosticOutput = showDiagnosticOutput;
 	}
@@ -54,6 +54,6 @@ internal static class Diagnostics4
 		if (Environment.GetEnvironmentVariable("VISUALGDB_VERBOSE_OUTPUT") == "1")
 			EnableVerboseOutput(true, false);
 		if (Environment.GetEnvironmentVariable("VISUALGDB_SHOW_DIAGNOSTIC_OUTPUT") == "1")
-			b(true);
+			SetShowDiagnosticOutput(true);
 	}
 }

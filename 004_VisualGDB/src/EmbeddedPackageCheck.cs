@@ -87,7 +87,7 @@ internal class EmbeddedPackageCheck : IResolver2 {
 				} else if (localPackage != null) {
 					var localDir = Path.Combine(AppHost.FrameworkCatalog.Directories.EFPBase, localPackage.DirectoryName);
 					if ((p.Configuration.Build is VisualGDB.Backend.Subsystems.Build.CMake.CMakeBuildSubsystemSettings) && !FrameworkFileChecks.f(localDir))
-						context.Bind(new FolderPathRef { folderPath = localDir }, MessageKind.RepairAction, new MissingCMakeRulesPrompt<EmbeddedFrameworkPackage>(localPackage, localDir, localPackage.PackageDescription, FrameworkFileChecks.b), MessageOptions.AutoRepairable);
+						context.Bind(new FolderPathRef { folderPath = localDir }, MessageKind.RepairAction, new MissingCMakeRulesPrompt<EmbeddedFrameworkPackage>(localPackage, localDir, localPackage.PackageDescription, FrameworkFileChecks.WriteRules), MessageOptions.AutoRepairable);
 				}
 			}
 
@@ -221,7 +221,7 @@ internal class EmbeddedPackageCheck : IResolver2 {
 					// the prompt's Generate action passes true.
 					BspFileProcessor.UpdateBspFiles(bsp, newDir, false);
 					result = bsp;
-					AppHost.y2();
+					AppHost.RaisePackageCatalogChanged();
 				}
 			}
 			// Translates the dialog result into a MissingBspChoice. Cancel, or closing the file

@@ -832,7 +832,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 		update(fw);
 
 		BSPEngine.XmlTools.SaveObject(efp, path);
-		FrameworkFileChecks.b(efp, directory, true);
+		FrameworkFileChecks.WriteRules(efp, directory, true);
 	}
 
 	protected override string FormatLibraryDeclaration(string name)

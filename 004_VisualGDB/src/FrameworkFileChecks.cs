@@ -38,7 +38,7 @@ internal static class FrameworkFileChecks
 	/// Writes the CMake rules for the package (or, without one, for the package whose EFP.xml is
 	/// at path); with force, also where they exist already.
 	/// </summary>
-	public static void b(EmbeddedFrameworkPackage package, string path, bool force)
+	public static void WriteRules(EmbeddedFrameworkPackage package, string path, bool force)
 	{
 		string directory = PackageDirectory(path);
 		if (!force && File.Exists(Path.Combine(directory, RulesFileName)))

@@ -24,7 +24,7 @@ internal class CommandLineRunner
 {
 	public static void Main(string[] args)
 	{
-		Diagnostics4.b(false);
+		Diagnostics4.SetShowDiagnosticOutput(false);
 		CommandFlags flags = default(CommandFlags);
 		// This switch loops forever, running "uname -a" and printing an iteration counter, and
 		// never reaches the normal command handling below.
@@ -256,7 +256,7 @@ internal class CommandLineRunner
 				else if (lcase == "/decover")
 					speedTestUnitTests = true;
 				else if (lcase == "/diag")
-					Diagnostics4.b(true);
+					Diagnostics4.SetShowDiagnosticOutput(true);
 				else if (lcase.StartsWith("/vspid:"))
 				{
 					// 7 is the length of "/vspid:". A value that is not a number makes int.Parse
@@ -596,7 +596,7 @@ internal class CommandLineRunner
 				}
 				else if (mode == BuildMode.RegenerateCMake)
 				{
-					FrameworkFileChecks.b(null, settingsFile, true);
+					FrameworkFileChecks.WriteRules(null, settingsFile, true);
 				}
 				else if (!bp.BuildProject(Path.GetFullPath(settingsFile), mode, customLaunchInfo, null, false))
 				{
@@ -643,7 +643,7 @@ internal class CommandLineRunner
 			var wnd = new VisualGDB.GUI.WPF.PackageManagerWindow(null,
 				VisualGDB.Interfaces.Plugins.FixedPackageFilter.None, 0);
 			co.ShowWindow(wnd);
-			AppHost.y2();
+			AppHost.RaisePackageCatalogChanged();
 		}
 	}
 

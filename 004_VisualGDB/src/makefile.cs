@@ -139,7 +139,7 @@ internal class Makefile
     public void SaveTo(string path)
     {
         AppHost.ActionRunner.ActiveSession?.OnBeforeSavingProfile(path);
-        if (Diagnostics4.c && !string.IsNullOrEmpty(path) && File.Exists(path))
+        if (Diagnostics4.KeepMakefileBackups && !string.IsNullOrEmpty(path) && File.Exists(path))
         {
             string backupPath = path + ".old";
             if (File.Exists(backupPath))

@@ -123,7 +123,7 @@ namespace VisualGDB.Common_GUI.WPF.Embedded.Classic
 				FileConditions = conditions.ToArray(),
 			};
 			XmlTools.SaveObject(package, Path.Combine(dir, "EFP.xml"));
-			FrameworkFileChecks.b(package, dir, true);
+			FrameworkFileChecks.WriteRules(package, dir, true);
 		}
 
 		public class ControllerImpl : ObservableBase
