@@ -6,7 +6,7 @@ public static partial class AppHost
 	/// <summary>
 	/// The distributions of the Windows Subsystem for Linux that this user has registered.
 	/// </summary>
-	public static class k2
+	public static class WslDistributions
 	{
 		const string LxssKey = @"Software\Microsoft\Windows\CurrentVersion\Lxss";
 
@@ -14,7 +14,7 @@ public static partial class AppHost
 		/// The default distribution. Where the program runs on Linux, or no distribution is
 		/// registered, the context has no name and commands run in the local shell.
 		/// </summary>
-		public static ExecutionContext f()
+		public static ExecutionContext GetDefault()
 		{
 			using (var key = Environment.OSVersion.Platform == PlatformID.Win32NT ? Registry.CurrentUser.OpenSubKey(LxssKey, false) : null)
 			{

@@ -271,7 +271,7 @@ internal class BspManager : IDisposable
 		writer.WriteLine("</PropertyGroup>");
 		writer.WriteLine("<PropertyGroup>");
 		writer.Indent();
-		foreach (ExecutionContext host in AppHost.k2.GetDistributions(true))
+		foreach (ExecutionContext host in AppHost.WslDistributions.GetDistributions(true))
 		{
 			string remotePath = host.WindowsToLinuxPath(AppHost.TestFrameworksDirectory);
 			// Hosts for which no remote path is returned get no override and keep the local
@@ -1239,7 +1239,7 @@ internal class BspManager : IDisposable
 		{
 			// When only the test framework is needed, the path is converted through
 			// ExecutionContext instead of just having its slashes flipped.
-			env.Records.Add(new ModifiedEnvirionment.Record("TESTFW_BASE", AppHost.k2.f().WindowsToLinuxPath(AppHost.TestFrameworksDirectory)));
+			env.Records.Add(new ModifiedEnvirionment.Record("TESTFW_BASE", AppHost.WslDistributions.GetDefault().WindowsToLinuxPath(AppHost.TestFrameworksDirectory)));
 			return;
 		}
 

@@ -1,6 +1,6 @@
 /// <summary>
 /// The kinds of work that a host runs, for which its execution context is asked
-/// (AppHost.k2.GetExecutionContext).
+/// (AppHost.WslDistributions.GetExecutionContext).
 /// </summary>
 public static class HostKinds
 {

@@ -19,7 +19,7 @@ static class HostResolver
 	{
 		var resolved = AppHost.ActionRunner.Stores.AliasStore.MakeCopy(host, true);
 		if (resolved?.Transport == TransportType.LinuxSubsystem && string.IsNullOrEmpty(resolved.HostName))
-			resolved.HostName = AppHost.k2.f().Name;
+			resolved.HostName = AppHost.WslDistributions.GetDefault().Name;
 		return resolved;
 	}
 

@@ -189,7 +189,7 @@ class MSBuildSubsystem : ProjectSubsystemBase, BuildSettingsProvider, IBuildSett
 		// The property path is fixed to $(ProjectDir)TestFramework.props, which matches the file
 		// written below next to the project file.
 		config.SetCustomPropertyValue("ConfigurationGeneral", "TestFrameworkPropertyListFile", "$(ProjectDir)TestFramework.props");
-		var unittestContext = AppHost.k2.GetExecutionContext(rhs, HostKinds.PlatformKind.UnitTest);
+		var unittestContext = AppHost.WslDistributions.GetExecutionContext(rhs, HostKinds.PlatformKind.UnitTest);
 
 		using (var writer = new PropsFileWriter(testProps, new string[0]))
 		{

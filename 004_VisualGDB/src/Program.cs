@@ -35,7 +35,7 @@ internal class CommandLineRunner
 			int iteration = 0;
 			while (true)
 			{
-				WslCommandRunner.Run(AppHost.k2.f(), "uname", "-a", flags, true);
+				WslCommandRunner.Run(AppHost.WslDistributions.GetDefault(), "uname", "-a", flags, true);
 				Console.WriteLine(string.Format("+[{0}]", iteration));
 				iteration++;
 			}

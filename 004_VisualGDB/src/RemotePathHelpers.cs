@@ -43,7 +43,7 @@ public static class RemotePathHelpers
             // Linux-subsystem hosts (the default distribution) map the Windows path to its path
             // there and throw when it has none. Other hosts prefix the URL qualifier.
             if (settings.Transport == TransportType.LinuxSubsystem)
-                return AppHost.k2.f().WindowsToLinuxPath(path.FullPath) ?? throw new Exception("Failed to translate "+path.FullPath);
+                return AppHost.WslDistributions.GetDefault().WindowsToLinuxPath(path.FullPath) ?? throw new Exception("Failed to translate "+path.FullPath);
             else
                 return settings.GetURLQualifier("vgdb")+"/"+path.FullPath;
         }

@@ -73,7 +73,7 @@ namespace VisualGDB.WPF.Wizards.Linux
 			public bool UseGdbserver { get => _UseGdbserver; set => Set(ref _UseGdbserver, value, nameof(UseGdbserver)); }
 			public bool RemoteToolchainEnabled { get => _RemoteToolchainEnabled; set => Set(ref _RemoteToolchainEnabled, value, nameof(RemoteToolchainEnabled)); }
 
-			public ExecutionContext[] WSLDistros { get; } = AppHost.k2.GetDistributions(true);
+			public ExecutionContext[] WSLDistros { get; } = AppHost.WslDistributions.GetDistributions(true);
 			ExecutionContext _SelectedWSLDistro;
 			public ExecutionContext SelectedWSLDistro { get => _SelectedWSLDistro; set => Set(ref _SelectedWSLDistro, value, nameof(SelectedWSLDistro)); }
 
