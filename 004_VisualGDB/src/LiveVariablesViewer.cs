@@ -291,27 +291,27 @@ class LiveVariablesViewer : ThemableGraphViewer
 				Invalidate();
 				return;
 			}
-			var v = FindNearestGraph(target.DataX, target.Y, true);
+			var watch = FindNearestGraph(target.DataX, target.Y, true);
 			SamplePoint? anchorSample = null;
 			int anchorIndex;
-			if (anchor != null && v != null)
+			if (anchor != null && watch != null)
 			{
 				// This finds the anchor's sample index in the same watch under the cursor. An
 				// offset outside the sample list leaves no anchor key.
-				v.Graph.FindSample(anchor.DataX, out anchorIndex);
-				if (anchorIndex >= 0 && anchorIndex < v.Graph.Series.Samples.Count)
-					anchorSample = v.Graph.Series.Samples[anchorIndex];
+				watch.Graph.FindSample(anchor.DataX, out anchorIndex);
+				if (anchorIndex >= 0 && anchorIndex < watch.Graph.Series.Samples.Count)
+					anchorSample = watch.Graph.Series.Samples[anchorIndex];
 			}
 
 			string str = null;
 
-			ValueTimeline timeline = v?.Graph?.Tag as ValueTimeline;
-			if (v != null)
+			ValueTimeline timeline = watch?.Graph?.Tag as ValueTimeline;
+			if (watch != null)
 			{
-				var cell = timeline?.LookupValue(v.Sample);
+				var cell = timeline?.LookupValue(watch.Sample);
 				if (cell != null)
 				{
-					str = v.Graph.Name;
+					str = watch.Graph.Name;
 					var ts = cell.TimeLabel;
 					if (ts != null && ts != "")
 						str += "\r\n" + ts;
@@ -333,20 +333,20 @@ class LiveVariablesViewer : ThemableGraphViewer
 							else
 								dtString = string.Format("\nΔt={0:f0} msec", msec);
 
-							var o = baseCell.AsNumber;
-							var n = cell.AsNumber;
+							var baseNumber = baseCell.AsNumber;
+							var number = cell.AsNumber;
 
 							string difference;
 							// The anchor value's type decides between floating-point and integer
 							// subtraction, so fractions are not truncated for float data.
-							if (o is double || o is float)
-								difference = FormatValue(Convert.ToDouble(n) - Convert.ToDouble(o));
+							if (baseNumber is double || baseNumber is float)
+								difference = FormatValue(Convert.ToDouble(number) - Convert.ToDouble(baseNumber));
 							else
-								difference = string.Format("{0}", Convert.ToInt64(n) - Convert.ToInt64(o));
+								difference = string.Format("{0}", Convert.ToInt64(number) - Convert.ToInt64(baseNumber));
 
-							str = v.Graph.Name + dtString + "\nΔY=" + difference;
+							str = watch.Graph.Name + dtString + "\nΔY=" + difference;
 							if (!double.IsNaN(msec))
-								str += string.Format("\nrate={0:f2}/sec", (Convert.ToDouble(n) - Convert.ToDouble(o)) / msec * 1000);
+								str += string.Format("\nrate={0:f2}/sec", (Convert.ToDouble(number) - Convert.ToDouble(baseNumber)) / msec * 1000);
 
 							object[] rangeValues = null;
 							foreach (var f in RangeFunctions)
@@ -356,7 +356,7 @@ class LiveVariablesViewer : ThemableGraphViewer
 									// Range values are fetched once, and only when at least one
 									// function is checked.
 									if (rangeValues == null)
-										rangeValues = timeline?.GetValues(Math.Min(v.X, anchorSample.Value.X), Math.Max(v.X, anchorSample.Value.X));
+										rangeValues = timeline?.GetValues(Math.Min(watch.X, anchorSample.Value.X), Math.Max(watch.X, anchorSample.Value.X));
 									if (rangeValues == null)
 										break;
 									str += "\n" + f.Format(rangeValues);
@@ -367,17 +367,17 @@ class LiveVariablesViewer : ThemableGraphViewer
 				}
 			}
 
-			if (v == null || str == null)
+			if (watch == null || str == null)
 				ResetLiveState();
 			else
 			{
-				if (highlightedWatch != null && highlightedWatch != v)
+				if (highlightedWatch != null && highlightedWatch != watch)
 					highlightedWatch.Status = WatchStatus.c;
-				highlightedWatch = v;
+				highlightedWatch = watch;
 				// The watch is marked highlighted only in plain hover mode, not while a range is
 				// shown.
 				if (anchorSample == null)
-					v.Status = WatchStatus.e;
+					watch.Status = WatchStatus.e;
 
 				LiveMarker.Hidden = false;
 				LiveMarker.Text = str;
@@ -386,8 +386,8 @@ class LiveVariablesViewer : ThemableGraphViewer
 				if (anchorSample != null)
 				{
 					// The band is kept within the visible bounds so it is not drawn off-chart.
-					RangeBand.Left = ClampToBounds(Math.Min(anchorSample.Value.X, v.X));
-					RangeBand.Right = ClampToBounds(Math.Max(anchorSample.Value.X, v.X));
+					RangeBand.Left = ClampToBounds(Math.Min(anchorSample.Value.X, watch.X));
+					RangeBand.Right = ClampToBounds(Math.Max(anchorSample.Value.X, watch.X));
 					RangeBand.Visible = RangeActive = true;
 				}
 				else
