@@ -72,6 +72,20 @@ public class LineModelTests
         Assert.False(region.IsCollapsed);
     }
 
+    [Fact]
+    public void ALineThatGetsFoldedKeepsTheViewOnTheNextShownLine()
+    {
+        var model = CreateFoldedModel(out var region, out var lines);
+        model.SetForced(false);
+        Assert.Equal(0.0, model.Viewport.Position);
+
+        // The view stands on line 2, which folding hides: it lands on line 4, the third shown item.
+        model.Viewport.Position = 2;
+        model.SetForced(true);
+        Assert.Equal(2.0, model.Viewport.Position);
+        Assert.Same(lines[4], model.Viewport.FirstVisibleLine);
+    }
+
     class InsertedLines : ITargetProvider
     {
         public IInstructionNode[] Targets { get; set; }

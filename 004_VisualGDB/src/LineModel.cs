@@ -152,7 +152,7 @@ internal class LineModel : TextEditorBase, IDisassemblyView, IAugmentableView, S
 				num = zr[i].LineNumber;
 				if (num >= y)
 				{
-					position = num;
+					position = i;
 					break;
 				}
 			}
