@@ -307,7 +307,7 @@ namespace GardaTec.Build
                             var lnPosition = ctx.Line.GetTokenAt(d.StartOffset, OffsetSide.End);
                             var xlead = (int)ctx.StructuredPositionToPixels(lnPosition.Element, lnPosition.Offset).X;
                             var lnPositionEnd = ctx.Line.GetTokenAt(d.StartOffset + d.Length, OffsetSide.End);
-                            var xEnd = (int)ctx.StructuredPositionToPixels(lnPosition.Element, lnPositionEnd.Offset).X;
+                            var xEnd = (int)ctx.StructuredPositionToPixels(lnPositionEnd.Element, lnPositionEnd.Offset).X;
                             // Matches with a negative edge or no positive width are skipped; for
                             // example, xlead 40 and xEnd 40 add nothing.
                             if (xlead >= 0 && xEnd >= 0 && xEnd > xlead)
