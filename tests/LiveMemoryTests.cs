@@ -60,6 +60,24 @@ int main()
     }
 
     [Fact]
+    public void AgentIsBuiltLocallyForAProjectWithoutAToolchain()
+    {
+        var settings = new VisualGDB.VisualGDBProjectSettings2 { Project = new VisualGDB.Backend.Subsystems.Project.LinuxProjectSubsystemSettings() };
+        using (var context = new PathSegments(settings, null, null, PathSegments.ContextKind.Default, ContextFlags.None, null))
+        {
+            string executable = BuildHelper2.BuildExecutable(context, Path.GetFileName(dir) + "-agent", "LiveMemoryAgent.c", "-O0", false);
+            try
+            {
+                Assert.True(File.Exists(executable), executable);
+            }
+            finally
+            {
+                File.Delete(executable);
+            }
+        }
+    }
+
+    [Fact]
     public void AgentOfAProcessThatIsGoneReportsTheFailure()
     {
         var gone = Process.Start(new ProcessStartInfo("true") { UseShellExecute = false });

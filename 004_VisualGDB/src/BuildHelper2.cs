@@ -19,7 +19,7 @@ class BuildHelper2
     {
         CommandLineAction gccVersionAction = new CommandLineAction {Command = "gcc"};
         ToolchainInfo engine = p.Toolchain;
-        string gccVersionCommandLine = engine.GetToolPath(KnownToolchainTool.GCC, false);
+        string gccVersionCommandLine = engine?.GetToolPath(KnownToolchainTool.GCC, false);
         if (gccVersionCommandLine != null)
             gccVersionAction = ParseCommand(engine, gccVersionCommandLine);
 
