@@ -248,7 +248,7 @@ internal class BspCMakeProject : CMakeProject
 		if (w is VariableModel.IDisplayable os)
 			a = os.Title == "1";
 		else
-			if (se is VariableModel.IToggleable mc)
+			if (w is VariableModel.IToggleable mc)
 				a = mc.Enabled;
 			else
 				throw new Exception("Unexpected property type: " + w?.GetType());
@@ -256,7 +256,7 @@ internal class BspCMakeProject : CMakeProject
 		{
 			if (w is VariableModel.IDisplayable os_1)
 				os_1.Title = "1";
-			else if (se is VariableModel.IToggleable mc_1)
+			else if (w is VariableModel.IToggleable mc_1)
 				mc_1.Enabled = true;
 		}
 	}
