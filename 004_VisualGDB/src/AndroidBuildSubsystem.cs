@@ -457,10 +457,8 @@ internal class AndroidBuildSubsystem : NdkBuildSubsystemBase, IBuildSubsystemSup
         {
             signer.AppendArguments("-verbose");
         }
-        // The jarsigner result is ignored, so signing always reports success once it reaches this
-        // point.
-        Project.RunCommandAndWait(signer, BuildMessages2.Normal, (VisualGDBExtensibility.CommandFlags)0, true);
-        return true;
+        // A failed jarsigner run (such as a wrong password or alias) fails the signing.
+        return Project.RunCommandAndWait(signer, BuildMessages2.Normal, (VisualGDBExtensibility.CommandFlags)0, true);
     }
     private bool AlignApp()
     {
