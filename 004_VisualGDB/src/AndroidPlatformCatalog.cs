@@ -22,6 +22,7 @@ public class AndroidPlatformCatalog
         {
             // After a failure the catalog stays empty, so lookups return 0 and no platforms are
             // listed.
+            _platforms = new List<AndroidPlatformInfo>();
             Dialogs2.ShowError("Cannot load " + AndroidResourcePaths.AndroidPlatformsResource.FileName + ". Please check your installation.");
         }
     }
