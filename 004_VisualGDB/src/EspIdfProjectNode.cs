@@ -92,7 +92,7 @@ partial class EspIdfProjectNode : CMakeTargetNode, IRemotableTargetConfiguration
 			if (sc.GetEntry("PARTITION_TABLE_SINGLE_APP")?.IsEnabled ?? false)
 				partitionTableObject.CreationMode = PartitionLayout.OneApplication;
 			else if (sc.GetEntry("PARTITION_TABLE_TWO_OTA")?.IsEnabled ?? false)
-				partitionTableObject.CreationMode = PartitionLayout.OneApplication;
+				partitionTableObject.CreationMode = PartitionLayout.TwoOta;
 			else
 				partitionTableObject.CreationMode = PartitionLayout.MergeAllFiles;
 
