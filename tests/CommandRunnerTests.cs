@@ -94,6 +94,22 @@ public class CommandRunnerTests
         using (var target = new LocalFileSystem())
             Assert.Null(target.StartProcess(new Collector(), "/nonexistent/program", "", null, null, CommandFlags.None));
     }
+
+    [Fact]
+    public void ReadingTheTextOfAnExistingFileGivesItsContents()
+    {
+        string file = Path.GetTempFileName();
+        File.WriteAllText(file, "set(CMAKE_SYSTEM_NAME Linux)\n");
+        try
+        {
+            using (var runner = CommandRunner2.CreateLocal())
+                Assert.Equal("set(CMAKE_SYSTEM_NAME Linux)\n", runner.ReadRemoteText(file));
+        }
+        finally
+        {
+            File.Delete(file);
+        }
+    }
 }
 
 public class SshTargetTests : IClassFixture<SshServerFixture>

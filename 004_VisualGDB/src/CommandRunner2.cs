@@ -877,7 +877,7 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, IFileControllerOwne
 
     public string ReadRemoteText(string path)
     {
-        if (!DirectoryExists(path))
+        if (!FileExists(path))
             return null;
         return DownloadText(path);
     }
