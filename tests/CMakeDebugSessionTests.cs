@@ -166,6 +166,41 @@ public class CMakeDebugSessionTests : IDisposable
     }
 
     [Fact]
+    public void AFileLineBreakpointIsSetOnItsFileAndLine()
+    {
+        var stops = new BlockingCollection<SessionStoppedEventArgs>();
+        var session = new CMakeDebugSession(Open(SaveProject()), "127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port, null);
+        session.Stopped += (s, e) => stops.Add(e);
+        var server = new Thread(() =>
+        {
+            Accept();
+            Send(HLDP.PacketType.scTargetStopped, StopAt(HLDP.TargetStopReason.InitialBreakIn, 0, 1));
+        });
+        server.Start();
+        session.Start();
+        Assert.True(server.Join(5000));
+        Assert.True(stops.TryTake(out _, 5000));
+
+        var type = default(HLDP.PacketType);
+        byte[] payload = null;
+        server = new Thread(() =>
+        {
+            var header = Read(8);
+            type = (HLDP.PacketType)BitConverter.ToInt32(header, 0);
+            payload = Read(BitConverter.ToInt32(header, 4));
+            Send(HLDP.PacketType.scBreakpointCreated, new BreakpointIdPacket { ID = 3 });
+        });
+        server.Start();
+        session.CreateBreakpoint(new BreakpointTarget.FileLineTarget("/src/CMakeLists.txt", 7, true));
+        Assert.True(server.Join(5000));
+        Assert.Equal(HLDP.PacketType.csCreateBreakpoint, type);
+        var request = RawBlockReader.Deserialize<CreateBreakpointRequest>(payload);
+        Assert.Equal("/src/CMakeLists.txt", request.File);
+        Assert.Equal(7, request.Line);
+        session.Dispose();
+    }
+
+    [Fact]
     public void ExpandsAVariableUnderTheServersPathSeparatorAndReportsTheServersRefusal()
     {
         var stops = new BlockingCollection<SessionStoppedEventArgs>();

@@ -223,7 +223,7 @@ internal class DapCMakeSession : Debugger, IDisposable
       if (action is BreakpointTarget.SourceLocationTarget byLocation)
          return new DapBreakpoint(this, byLocation.Location);
       else if (action is BreakpointTarget.FileLineTarget byFile)
-         return new DapBreakpoint(this, byFile.FilePath);
+         return new DapBreakpoint(this, new RawSourceLocation(byFile.FilePath, byFile.LineNumber));
       else
          throw new Exception("DAP debugger only supports file:line and function breakpoints.");
    }

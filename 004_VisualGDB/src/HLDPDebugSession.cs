@@ -148,8 +148,8 @@ abstract class HldpDebugSession : DebugSessionWrapper, ILifecycle, IDisposable, 
 		{
 			case BreakpointTarget.SourceLocationTarget location:
 				return new Breakpoint2(this, location.Location);
-			case BreakpointTarget.FileLineTarget func:
-				return new Breakpoint2(this, func.FilePath);
+			case BreakpointTarget.FileLineTarget fileLine:
+				return new Breakpoint2(this, new RawSourceLocation(fileLine.FilePath, fileLine.LineNumber));
 		}
 		throw new Exception("High-level debugger protocol only supports file:line-style breakpoints.");
 	}
