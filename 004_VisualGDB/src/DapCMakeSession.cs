@@ -119,7 +119,8 @@ internal class DapCMakeSession : Debugger, IDisposable
    public void Interrupt()
    {
       m_State = DebuggerState.Continuing;
-      m_Session.ExecuteCommand(new DebugFlow.ContinueRequest(), true);
+      // Thread 1, the ID that GetThreads and the stopped events fall back to.
+      m_Session.Pause(1, true);
    }
 
    public void Step(GenericLegacyStepType kind, int threadID)

@@ -165,6 +165,12 @@ public class DebugSession2 : IDisposable
 	}
 
 	/// <summary>
+	/// Asks the adapter to stop the given thread; a stopped event follows.
+	/// </summary>
+	public void Pause(int threadId, bool waitForResponse)
+		=> SendRequest("pause", new JObject { ["threadId"] = threadId }, waitForResponse);
+
+	/// <summary>
 	/// Asks the adapter to end the debugged program.
 	/// </summary>
 	public void Terminate(DapRequestArguments.RestartArguments args, bool ignoreErrors)
