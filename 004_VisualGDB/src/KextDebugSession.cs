@@ -36,13 +36,13 @@ public partial class KextDebugSession : GdbSession, IDebugSession {
 
     private void RunStartup()
     {
-        if(!EditionFeatures.a(EditionFeatures.b.m, false))
-        {
-            UserMessages.c1("Your edition of VisualGDB does not support KEXT projects.");
-            throw new NotSupportedException();
-        }
         try
         {
+            if(!EditionFeatures.a(EditionFeatures.b.m, false))
+            {
+                UserMessages.c1("Your edition of VisualGDB does not support KEXT projects.");
+                throw new NotSupportedException();
+            }
             string text = this.b.KernelPath;
             if (this.b.KernelDebugVolumeLocation != null)
             {
