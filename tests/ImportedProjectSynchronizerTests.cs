@@ -2,8 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using BSPEngine;
 using VisualGDB;
+using VisualGDB.Backend.AdvancedProjectHelpers;
 using VisualGDB.Backend.Subsystems.Project;
 using VisualGDB.Interfaces.Plugins;
 using Xunit;
@@ -106,5 +108,23 @@ public class ImportedProjectSynchronizerTests : IDisposable
 			Assert.Equal(CheckOutcome.Done, check.Resolve(context));
 			Assert.Contains("'app.ewp'", Assert.Single(context.Prompts).Prompt.Text);
 		}
+	}
+
+	// A CMake re-import that brings a group the target's virtual folders do not have yet adds the
+	// group as a subfolder, with its file.
+	[Fact]
+	public void AGroupNewInTheReimportIsAddedToTheVirtualFolders()
+	{
+		var type = typeof(ImportedProjectSynchronizer).GetNestedType("CMakeImportSynchronizer", BindingFlags.NonPublic);
+		var synchronizer = Activator.CreateInstance(type, new object[] { null, Path.Combine(_Dir, "CMakeLists.txt"), "app", null, null, null });
+		var root = new VirtualSourceFolder();
+		var drivers = new ImportedExternalProject.VirtualDirectory { Name = "Drivers", Files = new[] { new ImportedExternalProject.ImportedFile { FullPath = Path.Combine(_Dir, "drv.c") } } };
+		var replacement = new ImportedExternalProject.VirtualDirectory { Name = "", Subdirectories = new[] { drivers } };
+
+		type.GetMethod("Sync", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(synchronizer, new object[] { null, replacement, root, PathConverter.Create(_Dir, _Dir, "app") });
+
+		var group = Assert.Single(root.Subfolders);
+		Assert.Equal("Drivers", group.Name);
+		Assert.Equal("drv.c", Assert.Single(group.Files));
 	}
 }

@@ -538,7 +538,7 @@ internal class ImportedProjectSynchronizer : IResolver2
 				originalGroups.TryGetValue(f.Name, out var odir);
 				// After this loop, originalGroups holds only the groups the new import dropped.
 				originalGroups.Remove(f.Name);
-				Sync(odir, f, folderGroups.GetOrInsert(f.Name, name => new VirtualSourceFolder { Name = name }), conv);
+				Sync(odir, f, folderGroups.GetOrInsert(f.Name, name => { var created = new VirtualSourceFolder { Name = name }; folder.Subfolders.Add(created); return created; }), conv);
 			}
 
 			foreach (var d in originalGroups.Values)
