@@ -41,4 +41,34 @@ public class CMakeBuildSubsystemPluginTests
             Directory.Delete(dir, true);
         }
     }
+
+    /// <summary>
+    /// Without a preset, the configure command gives the leading hook arguments, then the
+    /// configuration's own arguments, then the trailing hook arguments.
+    /// </summary>
+    [Fact]
+    public void TrailingHookArgumentsEndTheConfigureCommandWithoutAPreset()
+    {
+        var previousRunner = AppHost.ActionRunner;
+        string dir = Path.Combine(Path.GetTempPath(), "cmakebuild-" + Path.GetRandomFileName());
+        Directory.CreateDirectory(dir);
+        try
+        {
+            AppHost.ActionRunner = new AppHost.ConsoleActionRunner(null, new VisualGDBSettings());
+            var build = new CMakeBuildSubsystemSettings { BinaryDirectory = "build/Debug", CMakeCommand = new ZalmeZa.Commands.CommandLineAction { Command = "cmake" } };
+            var settings = new VisualGDBProjectSettings2(Path.Combine(dir, "app.vgdbcmake")) { Project = new WindowsProjectSubsystemSettings(), Build = build };
+            using (var context = new PathSegments(settings, null, null, PathSegments.ContextKind.Default, ContextFlags.None, null))
+            {
+                var service = context.GetSubsystem<EnvironmentService>(true);
+                var hooks = new ConfigureArgumentHooks { LeadingArguments = "--fresh", TrailingArguments = "-Wno-dev" };
+                var cmd = service.CreateConfigureCommand(context, new CMakeConfiguration { GeneratorType = "Ninja" }, false, null, hooks);
+                Assert.Equal("--fresh .. -G \"Ninja\" -Wno-dev", cmd.Arguments);
+            }
+        }
+        finally
+        {
+            AppHost.ActionRunner = previousRunner;
+            Directory.Delete(dir, true);
+        }
+    }
 }

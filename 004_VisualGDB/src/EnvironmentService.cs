@@ -89,9 +89,10 @@ internal class EnvironmentService : BuildSubsystemBase, INodeProcessor, IDisposa
 		{
 			cmd.WorkingDirectory = GetBuildDirectory(project);
 			hooks.AppendLeadingArguments(cmd);
-			hooks.AppendTrailingArguments(cmd);
-			// Without a preset, the configuration's own arguments follow all hook arguments.
+			// Without a preset, the configuration's own arguments come between the leading and the
+			// trailing hook arguments.
 			cmd.AppendArguments(configuration.ConfigureArguments);
+			hooks.AppendTrailingArguments(cmd);
 		}
 
 		ApplyEnvironment(project, cmd, configuration);
