@@ -591,7 +591,7 @@ class CMakeReferenceItem : ProjectItemBase, EditableNode
                 throw new Exception("Could not locate changes collection for target");
 
             state.AddedReferences.Remove(_Reference.Name);
-            state.RemovedReferences.Add(_Reference.ReferencedTarget.Id);
+            state.RemovedReferences.Add(_Reference.FullPath);
             Project.ScheduleReload(false);
         }
     }
