@@ -79,6 +79,16 @@ void _start(void) { main(); for (;;) ; }
     }
 
     [Fact]
+    public void SavesASectionAddedWithoutData()
+    {
+        var file = new ElfFile(elf);
+        file.AddSection(".extra", null, 0, null, ElfFile.SectionParameters.Bss);
+        file.Save();
+
+        Assert.Contains(" .extra ", Run("readelf", "-SW prog"));
+    }
+
+    [Fact]
     public void RefusesFilesWithUnaccountedBytes()
     {
         using (var stream = File.Open(elf, FileMode.Append))

@@ -304,7 +304,7 @@ public class ElfFile
 		entry.SHSize = (ulong)((data != null) ? data.Length : 0);
 
 		// The section gets the next index and no file offset yet; Save assigns the offset.
-		var section = new ElfSection { Name = name, Data = data, NewAddress = newAddress, Index = _Sections.Count, Header = entry };
+		var section = new ElfSection { Name = name, Data = data ?? new byte[0], NewAddress = newAddress, Index = _Sections.Count, Header = entry };
 		_Sections.Add(section);
 		return section;
 	}
