@@ -102,4 +102,23 @@ public class MemoryDumpTests
 
         Assert.Equal(new byte[] { 0x44, 0x33, 0x22, 0x11, 1, (byte)'h', (byte)'e', (byte)'l', (byte)'l', (byte)'o', 0, 0, 1, 0, 2, 0, 3, 0 }, data);
     }
+
+    [Fact]
+    public void WalkedChainSkipsTheBodyOfAnEmptyRepeat()
+    {
+        var chain = new ChainNode[]
+        {
+            new ChainNode.OffsetNode(Base, null, false),
+                new ChainNode.RepeatNode(4, 0x20, 0),
+                    new ChainNode.CopyNode(2),
+                    new ChainNode.CopyNode(2),
+                new ChainNode.EndNode(),
+                new ChainNode.CopyNode(4),
+            new ChainNode.EndNode(),
+        };
+
+        byte[] data = new FlatWalker(new ImageMemory(), new ReadSettings(4, 1024), chain).Flatten();
+
+        Assert.Equal(new byte[] { 0x44, 0x33, 0x22, 0x11 }, data);
+    }
 }

@@ -83,7 +83,8 @@ internal class FlatWalker
             {
                 // Each pass rewinds to the first body node, so the body is walked once per
                 // element. After the last pass, the position is on the body's EndNode, and the
-                // step at the loop's end moves past it.
+                // step at the loop's end moves past it. With no elements the body is skipped to
+                // that EndNode.
                 int nextInstruction = ++this.position;
                 uint j;
                 for (j = 0u; j < repeat.Count; j++)
@@ -94,6 +95,10 @@ internal class FlatWalker
                     child.Address = frame.Address + repeat.Offset + repeat.Stride * j;
                     child.Offset = 0u;
                     this.Walk(child);
+                }
+                if (j == 0u)
+                {
+                    this.SkipSubtree();
                 }
             }
             else if (node is ChainNode.PointerNode pointer)
