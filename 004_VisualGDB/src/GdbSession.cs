@@ -526,7 +526,7 @@ public abstract partial class GdbSession : GdbDebugger
     {
         None,
         Inline,
-        TailCall,
+        Outermost,
     }
 
     public struct SignalInfo

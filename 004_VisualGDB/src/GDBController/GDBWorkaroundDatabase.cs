@@ -512,7 +512,7 @@ namespace GDBController
 
 					m = OutermostFrameMessage?.Match(r);
 					if (m?.Success == true)
-						result.Flags |= GdbSession.FrameFlags.TailCall;
+						result.Flags |= GdbSession.FrameFlags.Outermost;
 
 					// The start line itself is not split, but every line after it is split by
 					// SavedRegisterSeparator. A register whose address group fails to parse is
