@@ -146,6 +146,36 @@ int main(void)
         }
     }
 
+    /// <summary>
+    /// Answers each command at once, as a GDB that puts a numbered command's number before its
+    /// console output too.
+    /// </summary>
+    class NumberingChannel : CommandChannel
+    {
+        readonly ResponseSession _Session;
+        public NumberingChannel(ResponseSession session) { _Session = session; }
+        public void SendLine(string line)
+        {
+            string token = new string(line.TakeWhile(char.IsDigit).ToArray());
+            _Session.LineReceived(this, SwitchState.On, token + "~\"out\\n\"");
+            _Session.LineReceived(this, SwitchState.On, token + "^done");
+        }
+        public bool Interrupt() => false;
+        public bool IsAttached => true;
+        public void OnCommandFinished() { }
+        public void ReportProgress(string text) { }
+        public void Dispose() { }
+    }
+
+    [Fact]
+    public void ParallelCommandsKeepTheirNumberedConsoleOutput()
+    {
+        var session = new ResponseSession(GdbPatterns(), new GDBController.GDBSettings());
+        Assert.True(session.AttachTransport(new NumberingChannel(session)));
+        CommandResult[] results = session.ExecuteParallel(new[] { "-a", "-b" });
+        Assert.Equal(new[] { "out\n" }, results[1].ConsoleOutput);
+    }
+
     [Fact]
     public void ParsesNestedRecords()
     {

@@ -182,8 +182,8 @@ public partial class ResponseSession : ILineListener, IDisposable
                     return;
                 }
             }
-            else if (line[0] == '~')
-                _results[index].ConsoleOutput.Add(KeyValueSplitter.Unescape(line.Substring(1)));
+            else if (rest[0] == '~')
+                _results[index].ConsoleOutput.Add(KeyValueSplitter.Unescape(rest.Substring(1)));
         }
 
         public CommandResult[] TakeResults()
