@@ -176,6 +176,25 @@ int main(void)
         Assert.Equal(new[] { "out\n" }, results[1].ConsoleOutput);
     }
 
+    /// <summary>
+    /// The test program exits before it reaches its socket-ready hook: no report comes, and the
+    /// stream ends at the exit.
+    /// </summary>
+    [Fact]
+    public void SocketReportEndsWhenTheProgramExitsBeforeItsSocketIsReady()
+    {
+        var target = new AndroidTarget(new GDBController.GDBSettings(), new AdbClient.Device { Serial = "emulator-5554" });
+        using (var channel = StartGdb(target))
+        {
+            Assert.True(target.AttachTransport(channel, true));
+            Assert.True(target.ExecuteMi("-file-exec-and-symbols prog").Succeeded);
+            var stream = new SocketReportStream(target, "report", null, "add");
+            var exit = System.Threading.Tasks.Task.Run(() => stream.CompleteReport(ReportStage.ProgramExited, null));
+            Assert.True(exit.Wait(10000), "the stream waits for a receiver that was never started");
+            Assert.Equal(0, stream.Read(new byte[1], 0, 1));
+        }
+    }
+
     [Fact]
     public void ParsesNestedRecords()
     {

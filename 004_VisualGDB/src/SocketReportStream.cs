@@ -63,6 +63,16 @@ class SocketReportStream : TimestampGatedStream
 		}
 	}
 
+	/// <summary>
+	/// Until the socket-ready stop no receiver thread exists to complete the stream, so an exit
+	/// before it does not wait for one.
+	/// </summary>
+	protected override void OnReportReceived(ReportStage stage, GdbSession2 session)
+	{
+		if (_StartupComplete || stage != ReportStage.ProgramExited)
+			base.OnReportReceived(stage, session);
+	}
+
 	void ReceiveData(int port)
 	{
 		// Connection attempts repeat until one succeeds or Dispose sets _Closed.
