@@ -70,20 +70,23 @@ internal class SyncSession : IDisposable, ISyncSession
         }
 
         FileCacheEntry[] results = null;
+        bool[] failedFiles = null;
         Dictionary<int, KeyValuePair<string, string>> pendingSymlinks = null;
         // Hashes and symlinks are gathered only when they will be stored in the local cache;
         // otherwise results stays null and the callbacks skip all bookkeeping.
         if (notify != null && settings.Trigger == QuickSync.QuickSyncOverwriteTrigger.LocalCache)
         {
             results = new FileCacheEntry[files.Count];
+            failedFiles = new bool[files.Count];
             pendingSymlinks = new Dictionary<int, KeyValuePair<string, string>>();
         }
 
         OutputReader outputParser = new OutputReader(this, remote);
         outputParser.LineReceived += delegate(string s) { io?.OnWarning(new QuickSyncWarningEvent { Warning = new QuickSyncWarning(QuickSync.QuickSyncWarningType.StderrLine, s, 0) }); };
         outputParser.OutputCorrupted += delegate() { io?.OnWarning(new QuickSyncWarningEvent { Warning = new QuickSyncWarning(QuickSync.QuickSyncWarningType.RemoteOutputCorrupt, (string)null, 0) }); };
-        // The remote reports by action index; for a file, the matching cache entry is cleared so a
-        // failed transfer is not recorded as current.
+        // The remote reports by action index; for a file, the matching cache entry is marked failed
+        // so a failed transfer is not recorded as current, even if the report comes while it is
+        // still being sent.
         outputParser.ItemProgress += delegate(int actionIndex, int err)
         {
             if (actionIndex >= 0 && actionIndex < actions.Count)
@@ -91,7 +94,7 @@ internal class SyncSession : IDisposable, ISyncSession
                 if (results != null)
                 {
                     if (actions[actionIndex].type == QuickSyncPlan.ActionType.TransferFile)
-                        results[actions[actionIndex].fileIndex] = default(FileCacheEntry);
+                        failedFiles[actions[actionIndex].fileIndex] = true;
                     else if (actions[actionIndex].type == QuickSyncPlan.ActionType.CreateRemoteSymlink)
                     {
                         // ItemProgress runs on the channel's data callback while this thread fills
@@ -158,12 +161,12 @@ internal class SyncSession : IDisposable, ISyncSession
             outputParser.WaitForExit(Session.ExitTimeout);
         }
 
-        // Only entries that were sent and not cleared by an error report are stored; symlinks
+        // Only entries that were sent and not marked failed by an error report are stored; symlinks
         // still in the dictionary are those not reported as failed.
         if (results != null)
         {
             for (int i = 0; i < results.Length; i++)
-                if (results[i].isValid)
+                if (results[i].isValid && !failedFiles[i])
                     notify.SetFileHash(i, results[i]);
             var filter = PathUtilities.Create(settings.Name);
             foreach (var p in pendingSymlinks)
