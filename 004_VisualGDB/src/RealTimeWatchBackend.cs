@@ -289,7 +289,7 @@ internal class RealTimeWatchBackend : IRealTimeWatchBackend, DebugOption, IBasic
 
 		// An RTOS thread of that name takes precedence over a symbol of the same name.
 		var v = _RTOSDataSource?.FindThreadWatch(a.Text);
-		if (v != null || create)
+		if (v != null)
 			return v;
 
 		
