@@ -231,7 +231,7 @@ internal partial class Relocations : ElementType
 				if (ins.IsPush)
 				{
 					ins.State.i(saveSlotBase + tmpSlots);
-					maxTmpSlotOffset = Math.Max(tmpSlots, tmpSlots += 1);
+					maxTmpSlotOffset = Math.Max(maxTmpSlotOffset, tmpSlots++);
 				}
 				else
 				{
