@@ -46,4 +46,17 @@ public class TracepointListTests
         Assert.Equal(new[] { "io" }, c.FolderPath);
         Assert.Equal(new[] { "a", "b", "c" }, ((TracepointFolderNode)list.Tree.Nodes.Single()).Children.Select(n => n.Name));
     }
+
+    [Fact]
+    public void FolderCollapsedWhileAScopeTracksItKeepsTheUsersChoice()
+    {
+        var list = new CodedTracepointNodeCollection(null, null);
+        list.RebuildNodes(new ITagSource[] { new Tag("a", 1, "1", "io") }, TracepointGroupingMode.ByFolder);
+        var folder = list.Tree.Nodes[0];
+        list.NodeExpansionManager.CreateScope("filters").TrackNode(folder);
+
+        folder.SetIsExpandedFromGUIThread(false, ItemState.UserAction);
+
+        Assert.False(list.NodeExpansionManager.StoredStates.Single().IsExpanded);
+    }
 }

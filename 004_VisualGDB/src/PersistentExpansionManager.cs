@@ -39,11 +39,11 @@ public class PersistentExpansionManager : ExpansionManagerBase
 
         bool? expandedState = (node.IsExpanded == node.IsDefaultExpanded) ? null : node.IsExpanded;
 
-        // An existing record always has its override cleared here, even when the user picked a
-        // non-default state, and it is dropped once no scope tracks it either.
+        // An existing record takes the new override (null for the default state), and it is
+        // dropped once it has none and no scope tracks it either.
         if (_Records.TryGetValue(persistentID, out NodeExpansionRecord record))
         {
-            record.userOverride = null;
+            record.userOverride = expandedState;
             if (record.IsUnused)
             {
                 _Records.Remove(persistentID);
