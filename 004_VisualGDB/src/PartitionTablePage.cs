@@ -73,7 +73,9 @@ partial class PartitionTablePage : ItemNodeBase
 		}
 		catch (Exception ex)
 		{
-			// The exception is kept on the node and shown from its error details.
+			// The old children are cleared so the error node replaces them. The exception is kept
+			// on the node and shown from its error details.
+			UpdateFilteredBranch(new object[0]);
 			AddChild(new LoadErrorItem(ex));
 		}
 	}
