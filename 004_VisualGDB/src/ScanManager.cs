@@ -100,12 +100,11 @@ public class ScanManager : ScanServiceBase, IDisposable
 				}
 
 				if (add.Count > 0)
-				{
 					filesWithTags++;
-					lock (m_PendingResults)
-						m_PendingResults.Add(new DocumentScanningResult(file.d, add.ToArray(), generation));
-					m_ResultThrottle.KickOff(false);
-				}
+				// A file with no tags is queued too, so the tags it had before are removed.
+				lock (m_PendingResults)
+					m_PendingResults.Add(new DocumentScanningResult(file.d, add.ToArray(), generation));
+				m_ResultThrottle.KickOff(false);
 			}
 			catch (Exception ex)
 			{
