@@ -365,3 +365,36 @@ int main(int argc, char **argv)
         }
     }
 }
+
+/// <summary>
+/// The connection that /vagrant_ssh makes from what `vagrant ssh-config` prints.
+/// </summary>
+[Collection("AppHost")]
+public class VagrantConnectionTests
+{
+    /// <summary>
+    /// A machine that signs in with a password: the settings carry it, saved as the terminal
+    /// program (part 015) reads saved passwords.
+    /// </summary>
+    [Fact]
+    public void PasswordFromSshConfigIsSavedInTheSettings()
+    {
+        var previousRunner = AppHost.ActionRunner;
+        string dir = Path.Combine(Path.GetTempPath(), "vagrant-" + Path.GetRandomFileName()), vagrant = Path.Combine(dir, "vagrant.exe");
+        Directory.CreateDirectory(dir);
+        File.WriteAllText(vagrant, "#!/bin/sh\nprintf 'Host default\\n  HostName 127.0.0.1\\n  Port 2222\\n  User vagrant\\n  PasswordAuthentication yes\\n  Password s3cret\\n'\n");
+        Process.Start("chmod", "+x " + vagrant).WaitForExit();
+        try
+        {
+            var settings = new VisualGDB.VisualGDBSettings();
+            settings.Common.Tools.VagrantLocation = vagrant;
+            AppHost.ActionRunner = new AppHost.ConsoleActionRunner(null, settings);
+            var ssh = VagrantHelper.CreateConnectionSettings(new VagrantHelper.MachineInfo { Id = "f00d", VagrantfilePath = dir, Name = "default" }, null);
+            Assert.Equal("s3cret", VisualTTY.Backend.NewConnectionController.DecryptSavedPassword(ssh));
+        }
+        finally
+        {
+            AppHost.ActionRunner = previousRunner;
+        }
+    }
+}

@@ -127,7 +127,7 @@ public class SshConnectionInfo : IDisposable
 	/// </summary>
 	public static SshConnectionInfo TryConnect(SSHConnectionSettings settings)
 	{
-		var connection = new SshConnectionInfo(settings, null);
+		var connection = new SshConnectionInfo(settings, settings.EncryptedSavedPassword == null ? null : System.Text.Encoding.UTF8.GetString(System.Security.Cryptography.ProtectedData.Unprotect(settings.EncryptedSavedPassword, null, System.Security.Cryptography.DataProtectionScope.CurrentUser)));
 		try
 		{
 			connection.Connect();

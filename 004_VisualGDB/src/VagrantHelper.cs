@@ -267,6 +267,7 @@ class VagrantHelper
 			result.AuthenticationType = AuthType.Password;
 			if (!sshConfig.Options.TryGetValue("Password", out tmp))
 				throw new Exception("Cannot determine password for the " + vm.ToString() + " VM");
+			result.EncryptedSavedPassword = System.Security.Cryptography.ProtectedData.Protect(System.Text.Encoding.UTF8.GetBytes(tmp), null, System.Security.Cryptography.DataProtectionScope.CurrentUser);
 		}
 		else
 		{
