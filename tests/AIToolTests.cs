@@ -26,6 +26,17 @@ public class AIToolTests
 		}
 	}
 
+	public class ScaleRequest : ContextForwarder<List<string>>
+	{
+		public float Factor;
+		public ScaleRequest(ComponentContext c) : base(c) { }
+	}
+
+	public class ScaleTools : IComponent<List<string>>
+	{
+		public string Scale(List<string> log, float factor) => (factor * 2).ToString(System.Globalization.CultureInfo.InvariantCulture);
+	}
+
 	static ComponentContext Call(string json) => new ComponentContext((JSONObject.Dictionary)JsonReader.ParseDocument(json));
 
 	[Fact]
@@ -56,6 +67,23 @@ public class AIToolTests
 		((IContextHandler<List<string>>)host.GetRoot().CreateContext(call)).Process(new List<string>());
 		Assert.StartsWith("***", call.Response);
 		Assert.EndsWith("***", call.Response);
+	}
+
+	// A number sent for a float field of a factory type or a float parameter of a tool method is
+	// narrowed to float, not refused by reflection.
+	[Fact]
+	public void NumberArgumentsFillFloatFieldsAndParameters()
+	{
+		var host = new ToolRegistry().CreateRegistrar<List<string>>();
+		host.AddFactory(c => new ScaleRequest(c));
+		host.AddComponent(new ScaleTools());
+
+		var request = (ScaleRequest)host.GetRoot().CreateContext(Call("{\"id\": \"s\", \"function\": {\"name\": \"ScaleRequest\", \"arguments\": \"{\\\"Factor\\\": 1.5}\"}}"));
+		Assert.Equal(1.5f, request.Factor);
+
+		var call = Call("{\"id\": \"t\", \"function\": {\"name\": \"Scale\", \"arguments\": \"{\\\"factor\\\": 1.5}\"}}");
+		((IContextHandler<List<string>>)host.GetRoot().CreateContext(call)).Process(new List<string>());
+		Assert.Equal("3", call.Response);
 	}
 
 	class ToolCallingService : IHttpRequestContext

@@ -208,7 +208,7 @@ public class ToolRegistry
             {
                 ToolParameter p = Parameters[i];
                 object v = p.ReadValue(dict);
-                values.Add(v);
+                values.Add(Method.GetParameters()[i + 1].ParameterType == typeof(float) ? Convert.ToSingle(v) : v);
             }
 
             return new MethodInvoker<TContext>(target, Method, values.ToArray(), contextArgs);
@@ -354,8 +354,8 @@ public class ToolRegistry
         {
             object v = ReadValue(args);
             // The boxed value must match the field type exactly: an int, long, bool, enum or
-            // string goes straight in, while a float field would receive a double.
-            field.SetValue(target, v);
+            // string goes straight in, while the double read for a float field is narrowed first.
+            field.SetValue(target, field.FieldType == typeof(float) ? Convert.ToSingle(v) : v);
         }
 
         public Dictionary ToJsonSchema()
@@ -472,8 +472,8 @@ public class ToolRegistry
             if (t == typeof(int)) return ParameterKind.Integer;
             if (t == typeof(long)) return ParameterKind.Long;
             if (t == typeof(bool)) return ParameterKind.Boolean;
-            // float parameters are described as "number" but are read as double; the reflection
-            // call then has to convert the double to float.
+            // float parameters are described as "number" but are read as double; CreateInvoker
+            // then narrows the double to float.
             if (t == typeof(double) || t == typeof(float)) return ParameterKind.Double;
             if (t.IsEnum) return ParameterKind.Enum;
             return null;
