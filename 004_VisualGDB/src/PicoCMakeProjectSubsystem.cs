@@ -293,7 +293,7 @@ internal partial class PicoCMakeProjectSubsystem : CMakeEditManager
 			var filePath = p.Target?.BacktraceEntries?.FirstOrDefault().RawFilePath;
 
 			// Only executables defined in the active CMakeLists.txt are edited.
-			if (NativePath.ArePathsEqual(filePath, projectContext.ProjectLocation.Path))
+			if (NativePath.ArePathsEqual(filePath, projectContext.ProjectLocation.GetChild("CMakeLists.txt").Path))
 			{
 				var dir = GetReferencedProperties(p.Target).Properties;
 				List<string> moduleNamesMentioned = new List<string>();
