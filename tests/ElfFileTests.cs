@@ -88,6 +88,17 @@ void _start(void) { main(); for (;;) ; }
         Assert.Contains(" .extra ", Run("readelf", "-SW prog"));
     }
 
+    // Without a memory map, a trace buffer just after .data is drawn with .data, the only section
+    // of its group.
+    [Fact]
+    public void TracingLayoutShowsTheSectionNextToTheBuffer()
+    {
+        var layout = new VisualGDB.Common_GUI.WPF.Property_pages.Controls.TracingMemoryLayout(new ElfFile(elf), new AddressRange2(0x20000010, 0x100, false), null, 0);
+
+        Assert.Null(layout.Error);
+        Assert.Equal(new[] { ".data", "Trace buffer" }, layout.Ranges.Select(r => r.Name));
+    }
+
     [Fact]
     public void RefusesFilesWithUnaccountedBytes()
     {

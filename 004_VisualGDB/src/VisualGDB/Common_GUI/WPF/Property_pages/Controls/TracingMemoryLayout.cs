@@ -100,7 +100,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Controls
 							else
 								iStart++;
 
-						ranges.AddRange(sections.Skip(s).Take(iStart - 1 - s).Select(rs => new Range(rs.Header.SHAddr, rs.Header.SHSize, rs.Name, RangeKind.NormalSection)));
+						ranges.AddRange(sections.Skip(s).Take(iStart - s).Select(rs => new Range(rs.Header.SHAddr, rs.Header.SHSize, rs.Name, RangeKind.NormalSection)));
 					}
 				}
 
