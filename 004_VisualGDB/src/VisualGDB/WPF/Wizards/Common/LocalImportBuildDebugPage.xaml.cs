@@ -266,7 +266,7 @@ namespace VisualGDB.WPF.Wizards.Common
 			{
 				try
 				{
-					if (e.Direction == PathMapDirection.TextBoxToBrowse)
+					if (e.Direction == PathMapDirection.BrowseToTextBox)
 					{
 						if (!Path.IsPathRooted(e.Path))
 							return;
