@@ -75,4 +75,22 @@ public class SshTerminalTests : IClassFixture<SshServerFixture>
         Assert.Null(SmarTTY.GUI.SmarTTYCommandLine.Parse(new string[0]).ResolveSettings(null));
         Assert.Throws<ArgumentException>(() => SmarTTY.GUI.SmarTTYCommandLine.Parse(new[] { "/telnet:host" }));
     }
+
+    // A connection saved for the first time into a folder not made yet makes the folder.
+    [Fact]
+    public void SavingAConnectionMakesItsFolder()
+    {
+        string dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "sshsave-" + System.IO.Path.GetRandomFileName());
+        string file = System.IO.Path.Combine(dir, "builder@saved.xml");
+        try
+        {
+            new VisualTTY.SSHConnectionSettings { HostName = "saved", UserName = "builder", FileName = file }.Save();
+            Assert.Equal("saved", BSPEngine.XmlTools.LoadObject<VisualTTY.SSHConnectionSettings>(file).HostName);
+        }
+        finally
+        {
+            if (System.IO.Directory.Exists(dir))
+                System.IO.Directory.Delete(dir, true);
+        }
+    }
 }

@@ -89,11 +89,6 @@ namespace VisualTTY
 				throw new InvalidOperationException("Cannot save SSH connection settings without a file name");
 
 			XmlSerializer ser = new XmlSerializer(typeof(SSHConnectionSettings));
-			// File.Create overwrites any existing file; the directory is forced only afterwards,
-			// so a missing directory makes this throw first.
-			using (var fs = File.Create(FileName))
-				ser.Serialize(fs, this);
-
 			try
 			{
 				Directory.CreateDirectory(Path.GetDirectoryName(FileName));
@@ -101,6 +96,10 @@ namespace VisualTTY
 			catch
 			{
 			}
+
+			// File.Create overwrites any existing file; the directory was forced above.
+			using (var fs = File.Create(FileName))
+				ser.Serialize(fs, this);
 		}
 
 		/// <summary>
