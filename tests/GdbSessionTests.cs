@@ -189,8 +189,9 @@ int main(void)
             Assert.True(target.AttachTransport(channel, true));
             Assert.True(target.ExecuteMi("-file-exec-and-symbols prog").Succeeded);
             var stream = new SocketReportStream(target, "report", null, "add");
-            var exit = System.Threading.Tasks.Task.Run(() => stream.CompleteReport(ReportStage.ProgramExited, null));
-            Assert.True(exit.Wait(10000), "the stream waits for a receiver that was never started");
+            var exit = new Thread(() => stream.CompleteReport(ReportStage.ProgramExited, null));
+            exit.Start();
+            Assert.True(exit.Join(10000), "the stream waits for a receiver that was never started");
             Assert.Equal(0, stream.Read(new byte[1], 0, 1));
         }
     }
