@@ -214,10 +214,10 @@ public partial class SshShellChannel : SshChannelStream, IChannelReader, IChanne
 
 	protected override void Dispose(bool disposing)
 	{
-		base.Dispose(disposing);
-		// Runs after the base release, so the reader registration is removed even after the
-		// channel is closed.
+		// The reader registration is removed before the base release, so the poll thread cannot
+		// read a channel that is already closed and freed.
 		IsReading = false;
+		base.Dispose(disposing);
 	}
 
 	public event BufferReceivedCallback DataReceived;
