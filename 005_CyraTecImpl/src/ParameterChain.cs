@@ -52,7 +52,6 @@ internal class ParameterChain
 			if (analyzer == null || analyzer.RdbInfo == null || analyzer.RdbInfo.r == null || analyzer.RdbInfo.m == null || analyzer.RdbInfo.i == null)
 				throw new Exception("Failed to parse " + session.FilePath);
 
-			_Positions = new List<SplitPosition>();
 			Dictionary<uint, bool> members = new Dictionary<uint, bool>();
 			RdbInfoBlock.h.c scope;
 			if (parameter.f == null)
@@ -91,6 +90,7 @@ internal class ParameterChain
 				}
 			}
 
+			_Positions = new List<SplitPosition>();
 			bool sameFile = SourceFileUtils.k2(parameter.e, session.FilePath);
 			int lastEnd = 0;
 			foreach (RdbInfoBlock.RdbFunctions.RdbFunctionEntry function in analyzer.RdbInfo.m.b)
