@@ -331,9 +331,18 @@ namespace Dravidor.GUI.WPF.FilesAndLists
 
 			public void ApplyDelta(int delta, int minHexCharacters, SimpleNumberEditorFormat numberFormat)
 			{
-				// Stepping starts from the typed text, not the bound value. ParseValue throws if
-				// that text does not parse.
-				var result = ParseValue();
+				// Stepping starts from the typed text, not the bound value. Text that does not parse
+				// shows its error as ErrorText and the step is skipped.
+				NumberWrapper result;
+				try
+				{
+					result = ParseValue();
+				}
+				catch (Exception ex)
+				{
+					ErrorText = ex.Message;
+					return;
+				}
 				var longValue = result.ToLong();
 				longValue += delta;
 				if (longValue < 0 && (result.Type == NumberWrapper.TargetType.UInt || result.Type == NumberWrapper.TargetType.Ulong))
