@@ -242,9 +242,19 @@ internal class ServiceHost : ProjectWizardComponent, IDisposable
 					}
 
 					// Runs after the AddIn exists and before commands are refreshed, in the order
-					// the actions were queued; the list is then emptied.
+					// the actions were queued; one that throws is logged and the rest still run; the
+					// list is then emptied.
 					foreach (Action action in _deferredActions)
-						action?.Invoke();
+					{
+						try
+						{
+							action?.Invoke();
+						}
+						catch (Exception ex)
+						{
+							Diagnostics2.Log.Error(ex, "failed to run a deferred action");
+						}
+					}
 					_deferredActions.Clear();
 
 					_addIn.OnCommandsReady();
