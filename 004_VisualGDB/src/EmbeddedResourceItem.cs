@@ -105,14 +105,14 @@ internal class EmbeddedResourceItem : FileItemBase, ITargetHolder<ProjectModel2.
  }
 
  /// <summary>
- /// UpdateFilter runs before the icon is set. The generic icon assigned afterwards replaces the
- /// application icon UpdateFilter gives to owned resources.
+ /// The generic icon is set before UpdateFilter runs, so the application icon UpdateFilter gives
+ /// to owned resources is kept.
  /// </summary>
  public EmbeddedResourceItem(BspCMakeProject workspace, ResourceEntry resource) : base(workspace, false)
  {
   Resource = resource;
-  UpdateFilter(resource);
   IconIndex = CMakeImageIndex.File_Generic;
+  UpdateFilter(resource);
   Commands = new ResourceCommandHandler(this);
  }
 
