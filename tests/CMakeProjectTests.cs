@@ -337,4 +337,18 @@ public class CMakeProjectTests : IDisposable
         Assert.Equal("/c/work/a.c", mingw.LocalSourcePathToGDBSourcePath("C:\\work\\a.c", env, false));
         Assert.Equal("c:/work/a.c", mingw.GDBSourcePathToLocalSourcePath("/c/work/a.c", env, false, false));
     }
+
+    public class Sizes
+    {
+        public long Size;
+        public double Ratio;
+    }
+
+    [Fact]
+    public void LongAndDoubleFieldsAreSerializedAsNumbers()
+    {
+        var read = JsonSerialization.Deserialize<Sizes>(JsonReader.ParseDocument(JsonSerialization.Serialize(new Sizes { Size = 5000000000, Ratio = 0.25 })));
+        Assert.Equal(5000000000, read.Size);
+        Assert.Equal(0.25, read.Ratio);
+    }
 }

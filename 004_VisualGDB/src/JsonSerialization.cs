@@ -228,11 +228,11 @@ public static class JsonSerialization
         }
 
         var type = value.GetType();
-        // Only int is written as a bare number; other numbers and bool fall through to the object
-        // branch and come out as their public members.
-        if (type == typeof(int))
+        // Numbers are written bare, in the invariant culture; bool falls through to the object
+        // branch and comes out as its public members.
+        if (type == typeof(int) || type == typeof(uint) || type == typeof(long) || type == typeof(ulong) || type == typeof(double))
         {
-            dic.Append(value.ToString());
+            dic.Append(Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture));
             return;
         }
 
