@@ -85,6 +85,19 @@ public class ThumbEncodingTests : IDisposable
         Assert.Contains("tSTRspi", ex.Message);
     }
 
+    [Fact]
+    public void IfThenKeepsItsFirstConditionAboveItsMask()
+    {
+        byte[] bytes = Assemble("ite ne\nmovne r0, r1\nmoveq r0, r2");
+        Assert.True(ThumbEncodings.IfThen.TryDecode(bytes, 0, out var it));
+        // NE is condition 1; the mask of "ite" after an odd condition is 0100.
+        Assert.Equal(1u, it.Condition);
+        Assert.Equal(4u, it.Mask);
+        var written = new byte[2];
+        new ThumbEncodings.IfThen { Condition = 1, Mask = 4 }.Emit(written, 0);
+        Assert.Equal(new[] { bytes[0], bytes[1] }, written);
+    }
+
     /// <summary>
     /// The branches and PC-relative loads of a trace program reach the addresses that the
     /// assembler and linker give for the same code placed at 0x08000000.

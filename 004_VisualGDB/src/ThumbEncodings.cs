@@ -563,23 +563,9 @@ public struct IfThen
         return false;
     }
     /// <summary>
-    /// First condition in bits 3..0.
+    /// First condition in bits 7..4.
     /// </summary>
     public uint Condition
-    {
-        get
-        {
-            return this.raw & 15u;
-        }
-        set
-        {
-            this.raw = (this.raw & 4294967280u | (value & 15u));
-        }
-    }
-    /// <summary>
-    /// Mask in bits 7..4. The raw four bits are kept as stored.
-    /// </summary>
-    public uint Mask
     {
         get
         {
@@ -588,6 +574,20 @@ public struct IfThen
         set
         {
             this.raw = (this.raw & 4294967055u | (value & 15u) << 4);
+        }
+    }
+    /// <summary>
+    /// Mask in bits 3..0. The raw four bits are kept as stored.
+    /// </summary>
+    public uint Mask
+    {
+        get
+        {
+            return this.raw & 15u;
+        }
+        set
+        {
+            this.raw = (this.raw & 4294967280u | (value & 15u));
         }
     }
     /// <summary>
