@@ -351,4 +351,15 @@ public class CMakeProjectTests : IDisposable
         Assert.Equal(5000000000, read.Size);
         Assert.Equal(0.25, read.Ratio);
     }
+
+    public class Flags
+    {
+        public bool Enabled;
+    }
+
+    [Fact]
+    public void BoolFieldsAreSerializedAsTrueOrFalse()
+    {
+        Assert.True(JsonSerialization.Deserialize<Flags>(JsonReader.ParseDocument(JsonSerialization.Serialize(new Flags { Enabled = true }))).Enabled);
+    }
 }

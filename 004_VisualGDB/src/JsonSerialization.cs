@@ -228,11 +228,16 @@ public static class JsonSerialization
         }
 
         var type = value.GetType();
-        // Numbers are written bare, in the invariant culture; bool falls through to the object
-        // branch and comes out as its public members.
+        // Numbers are written bare, in the invariant culture, and bool as true or false.
         if (type == typeof(int) || type == typeof(uint) || type == typeof(long) || type == typeof(ulong) || type == typeof(double))
         {
             dic.Append(Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture));
+            return;
+        }
+
+        if (type == typeof(bool))
+        {
+            dic.Append((bool)value ? "true" : "false");
             return;
         }
 
