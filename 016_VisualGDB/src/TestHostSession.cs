@@ -221,10 +221,21 @@ partial class TestHostSession : DebugHostBase, ITestHost
         AppHost.GUIService.Invoker.RunBackgroundTaskWithInvokedCompleter<TestHostInfo>(ctx => 
         WaitForTestInfo(TestProcessSetupTimeout), (ctx, testInfo, ex) =>
         {
+            DebugSessionWrapper session = null;
+            try
+            {
+                if (ex == null)
+                    session = CreateTestSession(testInfo) ?? throw new Exception("Failed to instantiate test session");
+            }
+            catch (Exception e)
+            {
+                ex = e;
+            }
+
             if (ex != null)
                 callback(null, ex);
             else
-                callback(CreateTestSession(testInfo) ?? throw new Exception("Failed to instantiate test session"), null);
+                callback(session, null);
         }, null);
     }
 
