@@ -2,6 +2,8 @@ using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
+using System.Runtime.Serialization;
 using System.Threading;
 using VisualGDB;
 using VisualGDB.Backend.Subsystems.Debugging;
@@ -204,6 +206,26 @@ int main(void)
             Assert.Equal(9, GdbStackFrame.ListFrames(session.Session, hit.ThreadId)[0].FileAndLine.OneBasedLine);
             session.Terminate(false);
         }
+    }
+
+    /// <summary>
+    /// The engine's thread list (016 ThreadTracker) follows the session's thread events: a thread
+    /// that GDB reports as exited leaves the list.
+    /// </summary>
+    [Fact]
+    public void AThreadThatGdbReportsExitedLeavesTheEnginesThreadList()
+    {
+        var engine = (GDBDebugEngine)FormatterServices.GetUninitializedObject(typeof(GDBDebugEngine));
+        var dispatcher = typeof(GDBDebugEngine).GetNestedType("EventDispatcher", BindingFlags.NonPublic);
+        typeof(GDBDebugEngine).GetField("eventProcessor", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(engine, Activator.CreateInstance(dispatcher, engine));
+        var session = (DebugSessionWrapper)FormatterServices.GetUninitializedObject(typeof(DebugSessionWrapper));
+        var tracker = new ThreadTracker(engine, session, (DebugHostBase)FormatterServices.GetUninitializedObject(typeof(GDBLaunchedProcess)));
+        void Raise(string name) => typeof(DebugSessionWrapper).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(session, new object[] { null, 2, null });
+
+        Raise("OnThreadCreated");
+        Assert.NotNull(tracker.GetOrCreateThread(2, false));
+        Raise("OnThreadExited");
+        Assert.Null(tracker.GetOrCreateThread(2, false));
     }
 
     string SaveSettings()

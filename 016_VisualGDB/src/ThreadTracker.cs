@@ -46,6 +46,9 @@ partial class ThreadTracker
 			case ThreadEventKind.ThreadCreated:
 				AddThread(args.ThreadID, args.GroupID);
 				return;
+			case ThreadEventKind.ThreadExited:
+				RemoveThread(args.ThreadID, args.GroupID);
+				return;
 			case ThreadEventKind.ThreadGroupChanged:
 				AddThread(args.ThreadID, args.GroupID);
 				return;
