@@ -260,6 +260,10 @@ namespace UsbDriverTool{
 				if (deviceInfo == null)
 					throw new Exception($"Cannot find {deviceId}. Please unplug the device and plug it back.");
 
+				// Runs before the new package is registered, with this driver's ID, so only older
+				// packages of this driver set are removed and Windows cannot prefer one of them.
+				CleanupUnusedInfFiles(this.UniqueDriverId);
+
 				if (FixedDriver != null)
 				{
 					// A fixed driver is registered from its source folder as it is, with no
@@ -316,9 +320,6 @@ namespace UsbDriverTool{
 					throw new Exception($"The driver did not become available for {deviceId}.");
 
 				devSet.InstallSpecificDriverForDevice(deviceInfo, driverInfo, parentWindow);
-				// Runs after the install, with no ID, so every older package from this tool is
-				// removed and Windows cannot prefer one of them later.
-				CleanupUnusedInfFiles();
 			}
 			finally
 			{
