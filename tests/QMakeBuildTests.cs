@@ -51,6 +51,30 @@ public class QMakeBuildTests
     }
 
     [Fact]
+    public void ASecondBuildGivesQMakeItsExtraArgumentsOnlyOnce()
+    {
+        string dir = Path.Combine(Path.GetTempPath(), "qmaketwice-" + Path.GetRandomFileName());
+        Directory.CreateDirectory(dir);
+        File.WriteAllText(Path.Combine(dir, "qmake.sh"), "echo \"$@\" > qmake-args.txt\n");
+        var build = new QMakeBuildSubsystemSettings
+        {
+            QMakeCommand = new CommandLineAction { Command = "sh", Arguments = "qmake.sh app.pro", WorkingDirectory = "$(BuildDir)" },
+            QMakeAdditionalArguments = "CONFIG+=debug",
+            MakeCommandTemplate = new CommandLineAction { Command = "true" },
+        };
+        var settings = new VisualGDBProjectSettings2(Path.Combine(dir, "app.vgdbsettings")) { Project = new VisualGDB.Backend.Subsystems.Project.WindowsProjectSubsystemSettings() };
+        using (var context = new PathSegments(settings, null, null, PathSegments.ContextKind.Default, ContextFlags.None, null))
+        {
+            context.BuildEnv.SetVariableValue("BuildDir", dir);
+            var qmake = new QMakeBuildSubsystemBase(context, build, null);
+            for (int i = 0; i < 2; i++)
+                using (var steps = qmake.CreateBuildSteps(context))
+                    Assert.True(steps.Build(false, null));
+        }
+        Assert.Equal("app.pro CONFIG+=debug", File.ReadAllText(Path.Combine(dir, "qmake-args.txt")).Trim());
+    }
+
+    [Fact]
     public void OutputPathComesFromTheMakefileTargetAndTheConfigurationsBinaryDirectory()
     {
         string dir = Path.Combine(Path.GetTempPath(), "qmakeout-" + Path.GetRandomFileName());

@@ -257,13 +257,14 @@ internal class QMakeBuildRunner : BuildActionBase, IBuildSubsystemSupport, IDisp
 	}
 	/// <summary>
 	/// Runs qmake and then make in $(BuildDir), stopping at the first failure. Extra qmake
-	/// arguments are appended to the shared settings command, so each call adds them again.
+	/// arguments are appended to a copy of the settings command, so the stored one is unchanged.
 	/// </summary>
 	public bool Build(bool addRemoteCommands, EventWaitHandle cancelEvent)
 	{
+		CommandLineAction qmakeAction = settings.QMakeCommand.Clone();
 		if (settings.QMakeAdditionalArguments != null)
-			settings.QMakeCommand.AppendArguments(settings.QMakeAdditionalArguments);
-		bool succeeded = currentEnvironment.RunCommandAndWait(settings.QMakeCommand, BuildMessages2.Normal, CommandFlags.None, true);
+			qmakeAction.AppendArguments(settings.QMakeAdditionalArguments);
+		bool succeeded = currentEnvironment.RunCommandAndWait(qmakeAction, BuildMessages2.Normal, CommandFlags.None, true);
 		if (!succeeded)
 			return succeeded;
 		// The template is cloned so that setting the working directory does not change the stored
