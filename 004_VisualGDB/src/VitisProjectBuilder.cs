@@ -805,14 +805,13 @@ class VitisProjectBuilder : ProjectBuildBase2
 				continue;
 			}
 
-			// A listed file that does not exist ends the whole scan with false, so files after it
-			// are not checked.
+			// A listed file that does not exist is skipped, so files after it are still checked.
 			foreach (string path in artifact.Makefiles)
 			{
 				file = path;
 				if (!File.Exists(path))
 				{
-					return false;
+					continue;
 				}
 				// Example: for "C:\ws\app\Debug\makefile" the text searched for is
 				// "C:/ws/app/Debug/_sdk", matched case-insensitively.
