@@ -78,6 +78,26 @@ public class ToolchainRepairCheckTests
 		Assert.Empty(Check(settings));
 	}
 
+	// A host that cannot download toolchains takes an installed substitute; with none, the
+	// configuration keeps its toolchain instead of getting an empty one.
+	[Fact]
+	public void WithoutDownloadsOrASubstituteTheOverrideKeepsItsToolchain()
+	{
+		var release = ReleaseOnMissingToolchain();
+		var prompt = Assert.Single(Check(new VisualGDBProjectSettings2 { Project = new LinuxProjectSubsystemSettings(), Build = new MakeBuildSubsystemSettings(), Configurations = new List<VisualGDBConfiguration> { release } }));
+		var previousRunner = AppHost.ActionRunner;
+		AppHost.ActionRunner = MemoryExplorerTests.Answering<ProjectWizardComponent>.Make((name, args) => null);
+		try
+		{
+			Assert.Throws<System.Exception>(() => prompt.ApplyResolution(new RepairContext(), null));
+		}
+		finally
+		{
+			AppHost.ActionRunner = previousRunner;
+		}
+		Assert.Equal("com.example.no-such-release-toolchain", ((MakeBuildSubsystemSettings)release.BuildSettingsOverride).ToolchainID.ID);
+	}
+
 	// An embedded project keeps its toolchain in its profile as well: the repair's choice (the
 	// installed version of the missing toolchain's ID) goes into the build settings and, through
 	// the project subsystem (BspContext.SetToolchainKey), into the profile file.

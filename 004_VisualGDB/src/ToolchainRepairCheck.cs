@@ -136,6 +136,8 @@ internal class ToolchainRepairCheck : IResolver2
             }
             else
                 key = AppHost.FrameworkCatalog.Toolchains.FindToolchain(info.Key, info.Host, info.Kind, null);
+            if (key.ID == null)
+                throw new Exception("Missing toolchain:" + info.Key.ToString());
 
             // If the resolved key equals the original, the project is left untouched and only
             // marked resolved.
