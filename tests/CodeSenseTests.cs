@@ -765,4 +765,45 @@ public class CodeSenseTests
         Assert.Equal("Updating global file table", table.Text);
         Assert.Equal(-1, table.Fraction);
     }
+    class RelationParse : IParseTracker, IParsedFileSet
+    {
+        public byte[][] Data;
+        public bool c_2(int timeoutMs) => true;
+        public void d_2(out CppEngine.SymbolSearchPhase phase, out string file, out string message, out int done, out int total) { phase = default; file = message = null; done = total = 0; }
+        public void b_2(out ParseMetadata metadata) { metadata = default; }
+        public void a_2() { }
+        public bool IncludesMainFile => false;
+        public IFileParseResult GetFileResult(int index) => new RelationData { Data = Data[index] };
+        public void GetIncludeIds(int inputFiles, out int[] includeIds, out bool mainFile) { includeIds = null; mainFile = false; }
+    }
+
+    class RelationData : IFileParseResult
+    {
+        public byte[] Data;
+        public int b_2 => 0;
+        public int c_2 => Data.Length;
+        public void a_2(int index, out string name, out int line, out string alternateName, out AccessFlagSet flags, out uint kind) => throw new NotSupportedException();
+        public int e_2(byte[] buffer, int size) { Array.Copy(Data, buffer, size); return size; }
+    }
+
+    [Fact]
+    public void ReferenceSearchGivesEachRelationPartItsOwnRecords()
+    {
+        var search = (ReferenceSearch)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(ReferenceSearch));
+        var flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
+        var groupType = typeof(ReferenceSearch).GetNestedType("SymbolSearchGroup", System.Reflection.BindingFlags.NonPublic);
+        var parts = Array.CreateInstance(groupType, 2);
+        for (int i = 0; i < 2; i++)
+            parts.SetValue(Activator.CreateInstance(groupType, new ReferenceSearch.Query { Relations = new CppSession.SearchRequest[0] }.ToRequest()), i);
+        // Part 0 found relation (kind 1, to 2, from 3), part 1 found relation (kind 4, to 5, from 6).
+        var parse = new RelationParse { Data = new[] { new byte[] { 1, 0, 0, 0, 2, 0, 0, 0, 3, 0, 0, 0 }, new byte[] { 4, 0, 0, 0, 5, 0, 0, 0, 6, 0, 0, 0 } } };
+        typeof(ReferenceSearch).GetField("m_Parts", flags).SetValue(search, parts);
+        typeof(ReferenceSearch).GetField("m_Lock", flags).SetValue(search, new object());
+        typeof(ReferenceSearch).GetField("m_FallbackProjects", flags).SetValue(search, new List<string>());
+        typeof(ReferenceSearch).GetField("m_Index", flags).SetValue(search, new CppSession.TranslationUnitResult(null, parse, parse, 0));
+
+        Assert.True(search.Advance(0).IsDone);
+        Assert.Equal(new[] { "3>2:1" }, search.Requests[0].Keys.Select(r => r.From + ">" + r.To + ":" + (int)r.Kind).ToArray());
+        Assert.Equal(new[] { "6>5:4" }, search.Requests[1].Keys.Select(r => r.From + ">" + r.To + ":" + (int)r.Kind).ToArray());
+    }
 }

@@ -143,7 +143,7 @@ class ReferenceSearch
 						{
 							// Records are 12 bytes each: kind at offset 0, target node at 4, source node at 8.
 							// Buffers whose length is not a multiple of 12 are ignored.
-							var raw = query.GetData(0);
+							var raw = query.GetData(i);
 							if (raw != null && raw.Length % 12 == 0)
 							{
 								int count = raw.Length / 12;
