@@ -52,4 +52,20 @@ public class CodeExplorerTests : IDisposable
         var store = new GlobalSymbolPersistence(new PathUtilities2(), null);
         Assert.Equal("Invalid file format", Assert.Throws<Exception>(() => store.LoadFavorites(file)).Message);
     }
+    [Fact]
+    public void ALoadedIncludeListsEachIncludedFileOnce()
+    {
+        var view = System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(CppLanguageService.CodeExplorer.CodeExplorerOutlineView));
+        var flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
+        view.GetType().GetField("m_ExpandedFQNSummary", flags).SetValue(view, new GlobalSymbolPersistence.FileFilterState());
+        var header = new CppLanguageService.CodeExplorer.IncludedFileLocationTreeNode { UniquePath = "/p/uart.h", IncludedFiles = new[] { new CppLanguageService.CodeExplorer.IncludedFileLocationTreeNode { UniquePath = "/p/regs.h" } } };
+        var include = new CppLanguageService.CodeExplorer.SemanticTree.IncludeDirectiveNode { HintFQN = "uart.h", Directive = new CppLanguageService.CodeExplorer.SemanticTree.IncludeDirective { Loaded = true, IncludedFile = header } };
+        var roots = new System.Collections.ObjectModel.Collection<GridItem>();
+        var apply = view.GetType().GetMethod("Apply", flags);
+        var parameters = apply.GetParameters();
+        apply.Invoke(view, new[] { Activator.CreateInstance(parameters[0].ParameterType), roots, null, new[] { include }, default(CppProjectEngine.Settings.CppLanguageServiceSettings.CodeExplorerSettings), null, null, Enum.ToObject(parameters[7].ParameterType, 0) });
+
+        Assert.Single(roots);
+        Assert.Single(roots[0].Children);
+    }
 }

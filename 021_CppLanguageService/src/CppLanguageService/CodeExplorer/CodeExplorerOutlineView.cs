@@ -829,10 +829,9 @@ namespace CppLanguageService.CodeExplorer
 						containerNode = node;
 					}
 
-					// The included files of a loaded directive hang under the node, even when it
-					// was shown as an IncludeNode that already added the same children in its own
-					// constructor.
-					if (incNode != null && incNode.Directive.IncludedFile != null)
+					// The included files of a directive not shown as an IncludeNode hang under its
+					// node; an IncludeNode already added them in its own constructor.
+					if (incNode != null && !incNode.Directive.IsLoaded() && incNode.Directive.IncludedFile != null)
 						foreach (var ch in incNode.Directive.IncludedFile.IncludedFiles)
 							containerNode.Children.Add(new IncludeNode(this, ch));
 
