@@ -32,7 +32,7 @@ public class PioLanguageService : BaseLanguageService, System.IDisposable, ILang
 	readonly IParser _Parser = new EmptyParser();
 	public IParser Parser { get { return _Parser; } }
 
-	readonly CommentSettings _Commenter = new CommentSettings { BlockEnd = ";", UsesBlockComments = true };
+	readonly CommentSettings _Commenter = new CommentSettings { LineStart = ";", UseLineComments = true };
 	public CommentSettings Commenter { get { return _Commenter; } }
 
 	readonly ColorableItem[] _ColorableItems = new ColorableItem[]
