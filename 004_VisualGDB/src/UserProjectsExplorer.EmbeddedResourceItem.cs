@@ -12,8 +12,8 @@ class EmbeddedResourceItem : FileItemBase, IProjectNode<ProjectNode>, IBrowsable
 		: base(host, false)
 	{
 		Source = resource;
-		UpdateCaption(resource);
 		Image = ImageCatalog.ImageIndex.File_Generic;
+		UpdateCaption(resource);
 		Handler = new ResourceCommandHandler(this);
 	}
 
