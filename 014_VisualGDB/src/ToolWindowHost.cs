@@ -272,9 +272,7 @@ internal class ToolWindowHost<_ControlClass, _WindowClass, _ActivationReasonEnum
             _WindowClass window = _toolWindow;
             if (window == null)
                 return false;
-            // Returns true when the window exists and is not hidden, which is the opposite of what
-            // the name says.
-            return !window.IsHidden;
+            return window.IsHidden;
         }
     }
 

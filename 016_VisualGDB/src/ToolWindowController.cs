@@ -201,9 +201,9 @@ class ToolWindowController<TControlClass, TWindowClass, TActivationReasonEnum> :
 
     public bool IsActivated => state == WindowState.Active;
     /// <summary>
-    /// Despite the name, this is true when the window exists and is not dormant.
+    /// True when the window exists and is dormant (hidden).
     /// </summary>
-    public bool IsHidden => Frame != null && !Frame.IsDormant;
+    public bool IsHidden => Frame != null && Frame.IsDormant;
 
     public bool QueryCommandStatus(SessionContext context, DebugLaunchContext arguments, GdbCompletionHost result)
     {
