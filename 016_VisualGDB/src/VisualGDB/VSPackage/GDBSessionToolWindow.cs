@@ -17,11 +17,10 @@ namespace VisualGDB.VSPackage
     public class CombinedConsoleToolWindow : PortableToolWindow<VisualGDB.GUI.Portable.ToolWindows.CombinedOutputToolControl.ControllerImpl>
     {
         /// <summary>
-        /// GetGenericIde may return null here, and dereferencing it would then throw inside the
-        /// factory.
+        /// GetGenericIde may return null here; the window then opens with no console manager.
         /// </summary>
         public CombinedConsoleToolWindow()
-	        : base(() => new VisualGDB.GUI.Portable.ToolWindows.CombinedOutputToolControl.ControllerImpl(AppHost.Core.GetServices(), GetGenericIde().IDE.GetConnectionManager()), ToolWindowImage.Output, "VisualGDB Output", false)
+	        : base(() => new VisualGDB.GUI.Portable.ToolWindows.CombinedOutputToolControl.ControllerImpl(AppHost.Core.GetServices(), GetGenericIde()?.IDE.GetConnectionManager()), ToolWindowImage.Output, "VisualGDB Output", false)
         {
         }
 	}
