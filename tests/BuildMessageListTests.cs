@@ -10,13 +10,13 @@ public class BuildMessageListTests
     {
         public ItemInfo[] AllMessages { get; set; }
         public event ArgsEventHandler<IMessageLog, CommandEventArgs> MessagesChanged { add { } remove { } }
-        public FilterSet ProjectFilters => null;
+        public FilterSet ProjectFilters { get; set; }
     }
 
-    static ItemInfo Message(ParsedBuildMessageType type, string file, int line, string text)
+    static ItemInfo Message(ParsedBuildMessageType type, string file, int line, string text, MsBuildLogProjectDeclarationEntry.ProjectScope scope = null)
     {
         var msg = new BuildMessage { Type = type, Location = new LogSource(file, file, line, 0), Message = text };
-        return new ItemInfo(new AttachableBuildMessage(msg), null, null);
+        return new ItemInfo(new AttachableBuildMessage(msg), scope, null);
     }
 
     [Fact]
@@ -44,5 +44,22 @@ public class BuildMessageListTests
         Assert.Equal(new[] { "b.c", "a.c" }, groups.Select(g => g.Description).ToArray());
         Assert.Equal("1 error", groups[0].FileName);
         Assert.Equal(BuildMessageNodeType.Error, groups[0].Type);
+    }
+
+    [Fact]
+    public void ChosenProjectHidesOtherProjectsMessages()
+    {
+        var log = new Log
+        {
+            ProjectFilters = new FilterSet { SelectedFilterObject = new FilterSet.ProjectOrFileOrConfigurationPair("/p/a.vcxproj", null) },
+            AllMessages = new[]
+            {
+                Message(ParsedBuildMessageType.Warning, "/src/a.c", 3, "in a", new MsBuildLogProjectDeclarationEntry.ProjectScope("/p/a.vcxproj", "Debug")),
+                Message(ParsedBuildMessageType.Warning, "/src/b.c", 5, "in b", new MsBuildLogProjectDeclarationEntry.ProjectScope("/p/b.vcxproj", "Debug")),
+            }
+        };
+        var list = new PresentableBuildMessageCollection(log, new ObservableValue2<BuildMessageViewPreferences>(new BuildMessageViewPreferences()));
+
+        Assert.Equal(new[] { "in a" }, list.MessageTree.Nodes.Where(n => !((ITreeItem)n).FilterMatched).Select(n => n.Description).ToArray());
     }
 }

@@ -748,7 +748,7 @@ namespace GardaTec.Build
 				}
 			}
 
-			public bool ShowAllNodes => _SelectedProjectScope?.ShowAll != true;
+			public bool ShowAllNodes => _SelectedProjectScope?.ShowAll != false;
 
 			public event EventHandler FilterChanged;
 
