@@ -119,9 +119,8 @@ partial class NRFConnectCMakeProject : CMakeProject, IHighLevelHeaderDiscoveryTi
 				{
 					if (t.RawModel.name != null && t.SourceDirectory != null)
 					{
-						// When no backtrace entry matches, FirstOrDefault yields null and reading
-						// StatementName on it throws; the caller then treats the model as
-						// unusable.
+						// When no backtrace entry matches, FirstOrDefault yields an empty entry (a
+						// struct) whose StatementName is null, so no module is taken.
 						string module = t.BacktraceEntries?.FirstOrDefault(n => n.StatementName == "zephyr_library").StatementName;
 						if (module != null)
 						{
