@@ -10,7 +10,7 @@ using Xunit;
 /// <summary>
 /// The debug launch of an Android app (AndroidLaunchSession): without a licence for it the launch
 /// ends as a cancellation before a device is looked for or GDB is started; the launcher's choice
-/// of the project's library folder for the device's ABI.
+/// of the project's library folder for the device's ABI; a process killed on the chosen device.
 /// </summary>
 public class AndroidLaunchTests
 {
@@ -48,5 +48,20 @@ public class AndroidLaunchTests
         Assert.Equal(new[] { "arm64" }, AndroidLauncher.GetAbiFallbacks("arm64-v8a", false));
         Assert.Equal(new[] { "arm64", "armeabi-v7a", "armeabi" }, AndroidLauncher.GetAbiFallbacks("arm64-v8a", true));
         Assert.Empty(AndroidLauncher.GetAbiFallbacks("x86", true));
+    }
+
+    [Fact]
+    public void AProcessIsKilledOnTheSelectedDevice()
+    {
+        string dir = Path.Combine(Path.GetTempPath(), "adbkill-" + Path.GetRandomFileName());
+        Directory.CreateDirectory(dir);
+        string adb = Path.Combine(dir, "adb");
+        File.WriteAllText(adb, "#!/bin/sh\necho \"$@\" > \"$0.args\"\n");
+        System.Diagnostics.Process.Start("chmod", "+x " + adb).WaitForExit();
+
+        new AdbClient(adb) { SelectedDevice = new AdbClient.Device { Serial = "emulator-5556" } }.KillProcess(42, "com.example.app");
+
+        Assert.Equal("-s emulator-5556 shell run-as com.example.app kill -9 42", File.ReadAllText(adb + ".args").Trim());
+        Directory.Delete(dir, true);
     }
 }

@@ -503,7 +503,7 @@ internal class AdbClient
 
     public void KillProcess(int procID, string runAs)
     {
-        ExecuteShell(MaybeRunAsPrefix(string.Format("kill -9 {0}", procID), runAs), null);
+        ExecuteShell(MaybeRunAsPrefix(string.Format("kill -9 {0}", procID), runAs), SelectedDevice);
     }
 
     static string MaybeRunAsPrefix(string command, string runAs)
