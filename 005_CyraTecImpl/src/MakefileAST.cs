@@ -38,9 +38,6 @@ public class MakefileDocument
         FilePath = filePath;
         try
         {
-            // The whole parse sits in a try with an empty catch, so a missing or unreadable file
-            // leaves Lines empty (or holding whatever was read before the failure) instead of
-            // throwing.
             string[] lines = File.ReadAllLines(filePath);
             bool prevLineIsRule = false;
             for (int lineIndex = 0; lineIndex < lines.Length; ++lineIndex)
@@ -98,6 +95,7 @@ public class MakefileDocument
         }
         catch
         {
+            throw;
         }
     }
 
