@@ -57,4 +57,10 @@ public class MakefileParserTests : IDisposable
         var items = result.FileInfo.GetResult(null, request.Input.Caret).Properties.GetItems().Cast<CompletionItemBase>();
         Assert.Equal(new[] { "CC_FLAGS)" }, items.Select(i => i.Text));
     }
+
+    [Fact]
+    public void AMakefileThatCannotBeReadIsNotTakenForAnEmptyOne()
+    {
+        Assert.Throws<FileNotFoundException>(() => new MakefileDocument(Path.Combine(_Dir, "Makefile")));
+    }
 }

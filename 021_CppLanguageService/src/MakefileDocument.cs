@@ -25,7 +25,7 @@ public class MakefileDocument
 
 	/// <summary>
 	/// Reads the file and sorts each logical (backslash-joined) line by type. Any read or parse
-	/// exception leaves Lines partly or wholly filled, and it is never rethrown.
+	/// exception is rethrown.
 	/// </summary>
 	public MakefileDocument(string filePath)
 	{
@@ -80,6 +80,7 @@ public class MakefileDocument
 		}
 		catch
 		{
+			throw;
 		}
 	}
 
