@@ -26,8 +26,6 @@ public class MakefileDocument
     public MakefileDocument(string _fileName)
     {
         FilePath = _fileName;
-        // Any read or parse failure leaves the document with whatever lines were parsed so far,
-        // possibly none.
         try
         {
             var content = File.ReadAllLines(_fileName);
@@ -77,6 +75,7 @@ public class MakefileDocument
         }
         catch
         {
+            throw;
         }
     }
 
