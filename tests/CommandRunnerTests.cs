@@ -88,6 +88,21 @@ public class CommandRunnerTests
         Assert.Equal(7, collector.ExitCode);
     }
 
+    // A waiter released by the exit finds the exit code and the exited state already stored.
+    [Fact]
+    public void AWaiterForAnAsynchronousProcessReadsItsExitCode()
+    {
+        using (var runner = CommandRunner2.CreateLocal())
+            for (int i = 0; i < 50; i++)
+                using (var process = ((IVisualGDBTarget)runner).CreateAsynchronousProcess("sh", "-c \"exit 3\"", null, null))
+                {
+                    process.Start();
+                    while (!process.WaitForExit(0)) { }
+                    Assert.Equal(3, process.ExitCode);
+                    Assert.True(process.HasExited);
+                }
+    }
+
     [Fact]
     public void AProgramThatCannotStartGivesNoChannel()
     {

@@ -1100,12 +1100,12 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, IFileControllerOwne
         public void SessionTerminated(CommandChannel sender, int? code)
         {
             ProcessExited?.Invoke(this, code);
-            exitEvent.Set();
             hasExited = true;
             if (code.HasValue)
                 exitCode = code.Value;
             else
                 exitCode = -1;
+            exitEvent.Set();
         }
 
         /// <summary>
