@@ -138,7 +138,7 @@ class FileByFileSyncEngine : QuickSyncEngine
 					{
 						// The value saved here is later turned into the remote modification time
 						// by touch in CreateEnumeratedFilesInRemoteDirCore.
-						creationProgress[i].Timestamp = destination.CurrentPermissionRegisters;
+						creationProgress[i].Timestamp = destination.ModificationTime;
 						warningType = QuickSyncWarningType.CannotCreateTargetFile;
 
 						using (DestinationStream output = _FileProvider.CreateFile(creationProgress[i].Path, destination.ModificationTime, default(DateTime), null))
