@@ -88,6 +88,16 @@ void _start(void) { main(); for (;;) ; }
         Assert.Contains(" .extra ", Run("readelf", "-SW prog"));
     }
 
+    [Fact]
+    public void AddedSectionKeepsItsAlignmentAndNoEntrySize()
+    {
+        var file = new ElfFile(elf);
+        file.AddSection(".extra", null, 0, null, ElfFile.SectionParameters.Bss);
+        file.Save();
+
+        Assert.Matches(@"\.extra\s+NOBITS\s+\S+\s+\S+\s+\S+\s+00\s+0\s+0\s+8\n", Run("readelf", "-SW prog"));
+    }
+
     // Without a memory map, a trace buffer just after .data is drawn with .data, the only section
     // of its group.
     [Fact]

@@ -298,9 +298,8 @@ public class ElfFile
 		entry.SHName = AddString(name);
 		entry.SHType = (uint)(int)options.Type;
 		entry.SHFlags = (uint)(int)options.Flags;
-		entry.SHEntSize = (uint)options.Alignment;
 		entry.SHAddr = (uint)(baseAddress);
-		entry.SHAddrAlign = 4;
+		entry.SHAddrAlign = options.Alignment != 0 ? (uint)options.Alignment : 4u;
 		entry.SHSize = (ulong)((data != null) ? data.Length : 0);
 
 		// The section gets the next index and no file offset yet; Save assigns the offset.
