@@ -431,6 +431,34 @@ int main(void)
         }
     }
 
+    [Fact]
+    public void FallsBackToTheFramePointerWhenFrameInfoFails()
+    {
+        File.WriteAllText(Path.Combine(dir, "broken.gdbworkaround"), "<GDBWorkaroundDatabase><VersionRegex><RegexString>.</RegexString></VersionRegex><GetFrameInfo><CommandTemplate>info no_such_frame {0}</CommandTemplate></GetFrameInfo></GDBWorkaroundDatabase>");
+        var patterns = GdbPatterns();
+        patterns.WorkaroundDirectory = dir;
+        var session = new GdbSession2(new GDBController.GDBSettings(), patterns);
+        ItemEventArgs stop = null;
+        var stopped = new ManualResetEvent(false);
+        session.StopReceived += (s, e) => { stop = e; stopped.Set(); };
+
+        using (var channel = StartGdb(session))
+        {
+            Assert.True(session.AttachTransport(channel, true));
+            Assert.True(session.ExecuteMi("-file-exec-and-symbols prog").Succeeded);
+            Assert.NotNull(session.Options.SetBreakpointByLocation("add"));
+            string error;
+            Assert.True(session.Run(out error), error);
+            Assert.True(stopped.WaitOne(20000), "no stop reported");
+
+            GdbSession.StackFrame2 frame = session.GetFrame(stop.ThreadId, 0);
+            Assert.NotNull(frame);
+            ulong framePointer;
+            Assert.True(KeyValueSplitter.ParseULong(session.EvaluateExpression("$fp").Split(' ').Last(), out framePointer));
+            Assert.Equal(framePointer, frame.FrameAddress);
+        }
+    }
+
     /// <summary>
     /// The stop awaited through BeginWaitingForBreak (FlashPatchCommand's step, a debug method's
     /// InterceptFirstStoppedEvent) is consumed, not shown; the next stop is shown again.

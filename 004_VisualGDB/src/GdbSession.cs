@@ -368,7 +368,7 @@ public abstract partial class GdbSession : GdbDebugger
                 return frame;
             }
 
-            var response = ExecuteDoneCommand(string.Format("-data-evaluate -expression --thread {0} --frame {1} $fp", threadId, frameLevel), options);
+            var response = ExecuteDoneCommand(string.Format("-data-evaluate-expression --thread {0} --frame {1} $fp", threadId, frameLevel), options);
             if (response != null && response.Results != null)
             {
                 ulong framePointer = response.Results.GetULong("value");
