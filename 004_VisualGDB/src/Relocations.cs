@@ -599,7 +599,7 @@ internal partial class Relocations : ElementType
 					if (onStack.kmk < 128 && !forceLiteral)
 					{
 						writer.t(new ThumbEncodings.MovRegister { Rd = target, Rm = (uint)onStack.b }.ToInstruction());
-						writer.t(new ThumbEncodings.LdrImmediate { Rt = target, Imm5 = EncodingHelpers.b(target, (uint)onStack.kmk, 0) }.ToInstruction());
+						writer.t(new ThumbEncodings.LdrImmediate { Rt = target, Imm5 = EncodingHelpers.b(target, (uint)onStack.kmk, 2) }.ToInstruction());
 						return;
 					}
 
