@@ -573,7 +573,7 @@ internal partial class Relocations : ElementType
 
 					if (adjustment < 0)
 					{
-						writer.t(new ThumbEncodings.SubImmediate8 { Imm8 = target, Rdn = (uint)(-adjustment) }.ToInstruction());
+						writer.t(new ThumbEncodings.SubImmediate8 { Rdn = target, Imm8 = (uint)(-adjustment) }.ToInstruction());
 						return;
 					}
 					return;
@@ -641,7 +641,7 @@ internal partial class Relocations : ElementType
 
 				if (addConst.Constant < 0 && -addConst.Constant <= 255 && !forceLiteral)
 				{
-					writer.t(new ThumbEncodings.SubImmediate8 { Imm8 = register, Rdn = (byte)(-addConst.Constant) }.ToInstruction());
+					writer.t(new ThumbEncodings.SubImmediate8 { Rdn = register, Imm8 = (byte)(-addConst.Constant) }.ToInstruction());
 					return;
 				}
 
@@ -733,7 +733,7 @@ internal partial class Relocations : ElementType
 					FlushPendingAdjust();
 				}
 
-				writer.t(new ThumbEncodings.SubImmediate8 { Imm8 = 5u, Rdn = 1u }.ToInstruction());
+				writer.t(new ThumbEncodings.SubImmediate8 { Rdn = 5u, Imm8 = 1u }.ToInstruction());
 				if (BranchEncodings.BranchIfNotEqual.CanEncode(writer.a1(endRepeat.Region.a)))
 					writer.s(BranchEncodings.BranchIfNotEqual, endRepeat.Region.a, 0ul);
 				else if (useThumb2)
@@ -995,7 +995,7 @@ internal partial class Relocations : ElementType
 					return;
 				}
 
-				writer.t(new ThumbEncodings.SubImmediate8 { Imm8 = register, Rdn = (uint)(-delta) }.ToInstruction());
+				writer.t(new ThumbEncodings.SubImmediate8 { Rdn = register, Imm8 = (uint)(-delta) }.ToInstruction());
 				return;
 			}
 
@@ -1166,7 +1166,7 @@ internal partial class Relocations : ElementType
 					int back = physicalOffset - virtualOffset;
 					if (back < 255)
 					{
-						writer.t(new ThumbEncodings.SubImmediate8 { Imm8 = baseRegister, Rdn = (uint)back }.ToInstruction());
+						writer.t(new ThumbEncodings.SubImmediate8 { Rdn = baseRegister, Imm8 = (uint)back }.ToInstruction());
 					}
 					else
 					{
