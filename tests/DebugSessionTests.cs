@@ -114,6 +114,7 @@ int main(int argc, char **argv)
             Assert.Equal("add", frame.GetString("func"));
             Assert.Equal(5, frame.GetInt("line", -1));
             Assert.Equal("42", session.EvaluateExpression("a+b", stop.ThreadId, 0));
+            Assert.True(session.TryEvaluateAddress("&sum", out _, 1, stop.ThreadId), "main's local is not found in its frame");
         }
     }
 

@@ -56,9 +56,7 @@ public partial class GdbSession2 : GdbSession
 
 	public bool TryEvaluateAddress(string name, out UInt64 address, int stackFrame = -1, int thread = -1)
 	{
-		// The stackFrame and thread arguments are not passed on; the expression is always
-		// evaluated with -1 for both.
-		return GDBController.GDBWorkaroundDatabase.ParseAddr(EvaluateExpression(name, -1, -1, true),out address);
+		return GDBController.GDBWorkaroundDatabase.ParseAddr(EvaluateExpression(name, thread, stackFrame, true),out address);
 	}
 
 	public string EvaluateExpression(string expression, int thread = -1, int stackFrame = -1, bool AlreadyEscaped = true)
