@@ -237,6 +237,19 @@ int main(int argc, char **argv)
     }
 
     /// <summary>
+    /// A Linux project debugged on this machine deploys nothing: its session lists no deployed items.
+    /// </summary>
+    [Fact]
+    public void LocalLinuxSessionListsNoDeployedItems()
+    {
+        string file = Path.Combine(dir, "local.vgdbsettings");
+        new VisualGDBProjectSettings2 { Debug = new RemoteDebugSubsystemSettings() }.SaveAsOrThrow(file, true);
+        var loaded = VisualGDBProjectSettings2.Load(new ProjectSettingsFileInfo(file));
+        using (var context = new DebugLaunchContext(loaded, null, new GDBSessionLaunchOptions(null), null, LaunchMode.Default, PathSegments.ContextKind.Default))
+            Assert.Null(new RemoteGdbSession(context, (RemoteDebugSubsystemSettings)loaded.Debug, context.LaunchOptions).GetDeployedItems());
+    }
+
+    /// <summary>
     /// /launch of a Linux project goes to its remote session, whose edition check refuses without
     /// a licence.
     /// </summary>

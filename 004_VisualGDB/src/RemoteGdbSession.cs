@@ -476,7 +476,7 @@ class RemoteGdbSession : DebugSessionBase, IGdbLaunchSupport, IDebugSessionHost
 
     public DeploymentModel.DeployedItemSummary[] GetDeployedItems()
     {
-        return CollectDeployedArtifacts(false).Select(x => x.GetSummary()).ToArray();
+        return CollectDeployedArtifacts(false)?.Select(x => x.GetSummary()).ToArray();
     }
 
     protected override List<DeploymentModel.DeploymentTarget> CollectDeployedArtifacts(bool strip = false)
