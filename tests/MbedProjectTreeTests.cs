@@ -10,6 +10,7 @@ using Xunit;
 /// The project tree of an mbed program (the target's Libraries folder and the Tests folder of the
 /// target, as MbedProjectSubsystem makes their nodes) and its property rules.
 /// </summary>
+[Collection("AppHost")]
 public class MbedProjectTreeTests : IDisposable
 {
 	readonly string _Dir = Path.Combine(Path.GetTempPath(), "mbed-tree-" + Guid.NewGuid().ToString("N"));
@@ -108,6 +109,30 @@ public class MbedProjectTreeTests : IDisposable
 
 		Assert.Equal("Tests", folder.Label);
 		Assert.Equal(new[] { "blinky", "uart (loading...)", PathUtil2.Canonicalize(Path.Combine(_Dir, "TESTS", "basic", "timer")) }, folder.Children2.Select(c => c.Label));
+	}
+
+	/// <summary>
+	/// A library removed from the project but kept on disk: no mbed command runs, so the checkout
+	/// keeps its files.
+	/// </summary>
+	[Fact]
+	public void RemovingALibraryFromTheProjectRunsNoMbedCommand()
+	{
+		var project = CreateProject();
+		File.WriteAllText(Path.Combine(_Dir, "BLE.lib"), "");
+		var previousRunner = AppHost.ActionRunner;
+		AppHost.ActionRunner = new AppHost.ConsoleActionRunner(null, new VisualGDBSettings());
+		try
+		{
+			File.WriteAllText(Path.Combine(_Dir, "python.exe"), "");
+			AppHost.ActionRunner.Settings.Common.Tools.PythonLocationForMbed = _Dir;
+			project.CodeModel.RemoveLibrary("BLE", false);
+		}
+		finally
+		{
+			AppHost.ActionRunner = previousRunner;
+		}
+		Assert.True(File.Exists(Path.Combine(_Dir, "BLE.lib")));
 	}
 
 	/// <summary>

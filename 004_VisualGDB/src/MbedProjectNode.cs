@@ -261,8 +261,7 @@ partial class MbedProjectNode : ComponentModelBase
 		BeginSourceUpdate();
 		RequireEmbeddedConfigInstalled();
 
-		MbedCommands.StartMbedProcess(PythonLocator.Instance.EnsurePython(CreatePythonClient()),
-			"rm " + libraryName, Subsystem.ProjectLocation.LocalPath, new CommandRunListener(this, libraryName, null));
+		RunConoleCommand(libraryName, deleteFiles ? "rm " + libraryName : null, null);
 	}
 
 	void RunConoleCommand(string name, string arguments, Action callback)
