@@ -246,13 +246,13 @@ internal partial class MbedLibraries : ProjectBackendBase
         }
     }
 
-    public void RemoveLibrary(string lib, bool useGitCmd)
+    public void RemoveLibrary(string lib, bool deleteFiles)
     {
         ThrowIfIncompatible();
         // Called before the CLI runs, so cached support files are reset even when the command
         // later fails.
         BeforeLocalSupportFilesModified();
-        MbedCLIRunner.RunMBedCommands(MbedToolLocator.Instance.GetExecutablePath(CreateBoardManager()), "rm " + lib, Project.ProjectLocation.FullPath, new MbedCommandSession(this, lib, null));
+        AddLocalLibrary(lib, deleteFiles ? "rm " + lib : null, null);
     }
 
     /// <summary>
