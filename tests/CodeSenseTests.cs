@@ -503,6 +503,16 @@ public class CodeSenseTests
     }
 
     [Fact]
+    public void AFunctionLikeMacroWithoutItsParenthesisKeepsTheTokenAfterIt()
+    {
+        var joiner = new TextJoiner();
+        var definition = joiner.ParseMacroDefinition(new TextJoiner.SourceText("m.h", "F(x) x\n"), 0, "F");
+        var tokens = joiner.ParseMacroCall(new TextJoiner.SourceText("m.c", "F + y\n"), 0).ToArray();
+        var expanded = joiner.ExpandMacros(tokens, (name, line) => name == "F" ? definition : null);
+        Assert.Equal(new[] { "<<Missing '(' in macro expansion>>", "+", "y" }, expanded.Select(t => t.Value).ToArray());
+    }
+
+    [Fact]
     public void SymbolIndexTablesReadBackWhatWasWrittenAndRejectPartialEntries()
     {
         var values = new MeldeTia.Collections.CompactArray<int>(2, 3, 2);

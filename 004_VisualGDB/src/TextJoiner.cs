@@ -169,6 +169,7 @@ public class TextJoiner
 					if (i < tokens.Length && tokens[i].Value != "(")
 					{
 						result.Add(new TokenInfo() { Column = (int)ParsedTokenType.Error, Value = "<<Missing '(' in macro expansion>>" });
+						i--;
 						continue;
 					}
 					i++;
