@@ -86,6 +86,14 @@ public class BuildLogTests
     }
 
     [Fact]
+    public void ABracketInTheMessageStaysInItsTextAndOnlyTheTrailingTagIsTheCategory()
+    {
+        var warning = Parse(new[] { "main.c:12:5: warning: array subscript 5 is above array bounds of 'int[4]' [-Warray-bounds]" }).Messages.Single();
+        Assert.Equal("array subscript 5 is above array bounds of 'int[4]'", warning.Message);
+        Assert.Equal("-Warray-bounds", warning.SourceSpecificIDCategory);
+    }
+
+    [Fact]
     public void MessageLinesGoToTheSinkInTheIdeForm()
     {
         var sink = new Sink();

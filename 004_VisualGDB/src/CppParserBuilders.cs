@@ -276,7 +276,7 @@ public class GccMessageParser : BuildMessageParserBase, IPathTranslator
 				// variable 'x'". Length - bracket - 2 leaves out both brackets.
 				if (msg.Message.EndsWith("]"))
 				{
-					var bracket = msg.Message.IndexOf('[');
+					var bracket = msg.Message.LastIndexOf('[');
 					if (bracket != -1)
 					{
 						msg.SourceSpecificIDCategory = msg.Message.Substring(bracket + 1, msg.Message.Length - bracket - 2);
