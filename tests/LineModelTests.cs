@@ -86,6 +86,35 @@ public class LineModelTests
         Assert.Same(lines[4], model.Viewport.FirstVisibleLine);
     }
 
+    class Colors : IHighlighter<System.DayOfWeek>
+    {
+        public int Generation => 7;
+        public IEnumerable<EnumSpan<System.DayOfWeek>> GetHighlightBlocks() => new[] { new EnumSpan<System.DayOfWeek>(System.DayOfWeek.Monday, 4, 1) };
+    }
+
+    [Fact]
+    public void ColorsOfLinesMoveWithTheFoldingAndTellByTheirGeneration()
+    {
+        var model = CreateFoldedModel(out var region, out _);
+        model.EnumerateLines(null, 0, 1, false).ToList();
+        var colors = model.CreateColorMap(new Colors());
+        Assert.Equal(2, colors.GetHighlightBlocks().Single().Start);
+        int generation = colors.Generation;
+
+        model.SetForced(false);
+        Assert.Equal(4, colors.GetHighlightBlocks().Single().Start);
+        Assert.NotEqual(generation, colors.Generation);
+
+        model.SetForced(true);
+        model.EnumerateLines(null, 0, 1, false).ToList();
+        generation = colors.Generation;
+        region.IsCollapsed = false;
+        model.Invalidate();
+        model.EnumerateLines(null, 0, 1, false).ToList();
+        Assert.Equal(4, colors.GetHighlightBlocks().Single().Start);
+        Assert.NotEqual(generation, colors.Generation);
+    }
+
     class InsertedLines : ITargetProvider
     {
         public IInstructionNode[] Targets { get; set; }

@@ -1231,7 +1231,7 @@ internal class LineModel : TextEditorBase, IDisassemblyView, IAugmentableView, S
 
 		private System.Collections.Generic.IEqualityComparer<TEnum> comparer = System.Collections.Generic.EqualityComparer<TEnum>.Default;
 
-		public int Generation => source.Generation;
+		public int Generation => (source.Generation + owner.visibleGeneration) ^ (owner.IsAugmented ? 1073741824 : 0);
 
 		public EnumHighlightProvider(LineModel model, IHighlighter<TEnum> highlighter)
 		{
