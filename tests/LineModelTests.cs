@@ -92,6 +92,11 @@ public class LineModelTests
         public IEnumerable<EnumSpan<System.DayOfWeek>> GetHighlightBlocks() => new[] { new EnumSpan<System.DayOfWeek>(System.DayOfWeek.Monday, 4, 1) };
     }
 
+    class Monday : IEnumSelector<System.DayOfWeek>
+    {
+        public System.DayOfWeek Value => System.DayOfWeek.Monday;
+    }
+
     [Fact]
     public void ColorsOfLinesMoveWithTheFoldingAndTellByTheirGeneration()
     {
@@ -100,10 +105,16 @@ public class LineModelTests
         var colors = model.CreateColorMap(new Colors());
         Assert.Equal(2, colors.GetHighlightBlocks().Single().Start);
         int generation = colors.Generation;
+        model.CreateAugmentation(null).SetSlot(3, new Monday());
+        var cache = model.CreateEnumHighlightCache<System.DayOfWeek>();
+        Assert.Equal(1, cache.GetHighlightBlocks().Single().Start);
+        int cached = cache.Generation;
 
         model.SetForced(false);
         Assert.Equal(4, colors.GetHighlightBlocks().Single().Start);
         Assert.NotEqual(generation, colors.Generation);
+        Assert.Equal(3, cache.GetHighlightBlocks().Single().Start);
+        Assert.NotEqual(cached, cache.Generation);
 
         model.SetForced(true);
         model.EnumerateLines(null, 0, 1, false).ToList();

@@ -1320,7 +1320,7 @@ internal class LineModel : TextEditorBase, IDisassemblyView, IAugmentableView, S
 					lastVisibleGeneration = owner.visibleGeneration;
 					lastStyleGeneration = owner.styleGeneration;
 				}
-				return generation;
+				return generation ^ (owner.IsAugmented ? 1073741824 : 0);
 			}
 		}
 
